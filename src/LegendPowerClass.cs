@@ -1,0 +1,34 @@
+using System.Collections.Generic;
+
+namespace CysaRa.Content
+{
+    // The base of every legendary power. A subclass names itself, attaches its
+    // state to a legend, and may describe, gate, forget and forge.
+    internal abstract class LegendPowerClass
+    {
+        /// <summary>
+        /// Used to tell the powers apart.
+        /// </summary>
+        internal abstract string Name { get; }
+
+        // Builds the power's state from its parameters, adding to problems what is wrong.
+        internal abstract object Attach(Legend legend, Dictionary<string, object> parameters, List<string> problems);
+
+        // Tooltip text for the power.
+        internal virtual string Describe(ItemDrop.ItemData item, Legend legend, object state) => "";
+
+        /// <summary>
+        /// True when the power gates its legend; off unless a subclass says so.
+        /// </summary>
+        internal virtual bool Gates(Legend legend, object state) => false;
+
+        // Frees what the power holds once it is gone.
+        internal virtual void Forget(Legend legend, object state) { }
+
+        /// <summary>
+        /// Changes the item prefab and shared data for the power; the empty default leaves them as
+        /// they are.
+        /// </summary>
+        internal virtual string Forge(UnityEngine.GameObject prefab, ItemDrop.ItemData.SharedData shared, Legend legend, object state) => "";
+    }
+}

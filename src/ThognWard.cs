@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace CysaRa.Content
+{
+    internal sealed class ThognWard : MonoBehaviour
+    {
+    }
+}

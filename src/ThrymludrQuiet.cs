@@ -1,0 +1,10 @@
+using UnityEngine;
+
+namespace CysaRa.Content;
+
+/// <summary>
+/// Empty marker component; carries no data or behaviour.
+/// </summary>
+internal sealed class ThrymludrQuiet : MonoBehaviour
+{
+}

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using HarmonyLib;
 using Jotunn.Managers;
 using UnityEngine;
-using CysaRa.Wardrobe;
 
 /// <summary>
 /// The daylight half of the legendary armour look. While the local player stands in sunlight, the

@@ -2,8 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using BepInEx.Configuration;
-using CysaRa.Config;
-using CysaRa.Core;
 using UnityEngine;
 
 namespace CysaRa.Content

@@ -1,6 +1,5 @@
 using HarmonyLib;
 using Jotunn.Managers;
-using CysaRa.Core;
 using UnityEngine;
 
 namespace CysaRa.Content

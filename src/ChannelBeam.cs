@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using HarmonyLib;
 using Jotunn.Entities;
 using Jotunn.Managers;
-using CysaRa.Config;
 using UnityEngine;
 
 namespace CysaRa.Content

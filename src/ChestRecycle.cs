@@ -1,6 +1,5 @@
 using BepInEx.Configuration;
 using HarmonyLib;
-using CysaRa.Config;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using Jotunn.Managers;
-using CysaRa.Core;
 using UnityEngine;
 
 namespace CysaRa.Content {

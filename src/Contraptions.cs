@@ -5,9 +5,7 @@ using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using UnityEngine;
-using CysaRa.UI;
 using HarmonyLib;
-using CysaRa.Systems;
 
 namespace CysaRa.Content
 {

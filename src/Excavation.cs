@@ -5,7 +5,6 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using HarmonyLib;
-using CysaRa.Ui;
 using UnityEngine;
 
 namespace CysaRa.Content

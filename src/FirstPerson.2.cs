@@ -2,7 +2,6 @@ namespace CysaRa.Content;
 
 using BepInEx.Configuration;
 using HarmonyLib;
-using CysaRa.Live;
 using UnityEngine;
 
 /// <summary>

@@ -4,7 +4,6 @@ using System;
 using BepInEx.Configuration;
 using HarmonyLib;
 using Jotunn.Configs;
-using CysaRa.Live;
 using UnityEngine;
 
 /// <summary>

@@ -1,5 +1,4 @@
 using Jotunn.Managers;
-using CysaRa.UI;
 using UnityEngine;
 using UnityEngine.UI;
 

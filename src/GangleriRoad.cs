@@ -1,5 +1,4 @@
 using System.Globalization;
-using CysaRa.Uli;
 using UnityEngine;
 
 namespace CysaRa.Content

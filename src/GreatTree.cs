@@ -6,7 +6,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using BepInEx;
-using CysaRa.Content.Joke;
 using CysaRa.Patches;
 using UnityEngine;
 

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Reflection;
 using BepInEx.Configuration;
 using HarmonyLib;
-using CysaRa.GameTweaks;
 using CysaRa.Patches;
 using UnityEngine;
 

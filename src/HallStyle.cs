@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Globalization;
 using BepInEx.Configuration;
-using CysaRa.Config;
-using CysaRa.Integrations;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -11,7 +11,7 @@ namespace CysaRa.Content
     internal static class HallWork
     {
         // A fireplace's own script, which nothing else exposes.
-        private static readonly AccessTools.FieldRef<Fireplace, ZNetView> FireView =
+        private static readonly HarmonyLib.AccessTools.FieldRef<Fireplace, ZNetView> FireView =
             SafeAccess.FieldRef<Fireplace, ZNetView>("m_nview");
 
         /// <summary>Close enough to the mark that the work can be done.</summary>

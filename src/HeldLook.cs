@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using HarmonyLib;
-using RarityEtch;
+using static CysaRa.Content.RarityEtch;
 using UnityEngine;
 
 namespace CysaRa.Content

@@ -5,8 +5,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using Jotunn.Managers;
-using CysaRa.Foundation;
-using CysaRa.Integrations;
 using UnityEngine;
 
 namespace CysaRa.Content

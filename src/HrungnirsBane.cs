@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Globalization;
 using BepInEx.Configuration;
-using CysaRa.Config;
-using CysaRa.Core;
 using UnityEngine;
 
 namespace CysaRa.Content

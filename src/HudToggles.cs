@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using CysaRa.Packs;
 
 namespace CysaRa.Content
 {

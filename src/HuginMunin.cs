@@ -1,6 +1,5 @@
 using System.Globalization;
 using Jotunn.Managers;
-using CysaRa.Uli;
 using UnityEngine;
 
 namespace CysaRa.Content

@@ -2,8 +2,6 @@ using System;
 using BepInEx;
 using HarmonyLib;
 using Jotunn.Managers;
-using CysaRa.Contracts;
-using CysaRa.Maritime;
 using UnityEngine;
 
 namespace CysaRa.Content

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using HarmonyLib;
-using CysaRa.Core;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

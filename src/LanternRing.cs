@@ -6,7 +6,6 @@ using HarmonyLib;
 using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
-using CysaRa.UI;
 using UnityEngine;
 
 namespace CysaRa.Content

@@ -9,7 +9,6 @@ using Jotunn.Configs;
 using Jotunn.Managers;
 using Splatform;
 using Jotunn.Utils;
-using CysaRa.Vestige;
 using UnityEngine;
 
 namespace CysaRa.Content;

@@ -4,8 +4,6 @@ using System.Globalization;
 using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
-using CysaRa.Assets;
-using CysaRa.Compat;
 using UnityEngine;
 
 namespace CysaRa.Content

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
-using CysaRa.Config;
 using UnityEngine;
 
 namespace CysaRa.Content

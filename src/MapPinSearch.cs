@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using HarmonyLib;
-using CysaRa.Core;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

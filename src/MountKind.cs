@@ -2,7 +2,6 @@ using System;
 using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
-using CysaRa.Provider;
 using UnityEngine;
 
 namespace CysaRa.Content

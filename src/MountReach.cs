@@ -1,5 +1,4 @@
 using HarmonyLib;
-using CysaRa.Game;
 using CysaRa.Patches;
 using UnityEngine;
 

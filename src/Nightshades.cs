@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using BepInEx;
 using HarmonyLib;
 using UnityEngine;
-using CysaRa.Melee;
 
 namespace CysaRa.Content
 {

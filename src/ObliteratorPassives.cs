@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using BepInEx.Configuration;
 using HarmonyLib;
-using CysaRa.Gameplay;
 using UnityEngine;
 
 namespace CysaRa.Content

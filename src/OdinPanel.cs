@@ -3,7 +3,6 @@ using System.Globalization;
 using BepInEx;
 using HarmonyLib;
 using Jotunn.Managers;
-using CysaRa.Uli;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

@@ -24,7 +24,7 @@ internal static class PackhorseCarry
     private static string _parsed;
 
     /// <summary>While on, the carry bonus is not added.</summary>
-    [ThreadStatic] private static bool _asking;
+    [System.ThreadStatic] private static bool _asking;
 
     /// <summary>The carry weight each skill adds at its top level.</summary>
     private static readonly Dictionary<Skills.SkillType, float> Weights = new Dictionary<Skills.SkillType, float>();

@@ -1,5 +1,4 @@
 using HarmonyLib;
-using CysaRa.Pilot;
 using UnityEngine;
 
 namespace CysaRa.Content

@@ -7,7 +7,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using CysaRa.Patches;
-using CysaRa.Util;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

@@ -9,7 +9,7 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using Jotunn.Managers;
 using UnityEngine;
-using static TestPilot;
+using static CysaRa.Content.TestPilot;
 
 namespace CysaRa.Content
 {

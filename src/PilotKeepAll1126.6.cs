@@ -7,7 +7,6 @@ using System.Linq;
 using BepInEx;
 using HarmonyLib;
 using Jotunn.Managers;
-using CysaRa.Util;
 using UnityEngine;
 
 namespace CysaRa.Content

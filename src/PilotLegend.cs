@@ -8,7 +8,6 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using Jotunn.Managers;
 using Jotunn.Utils;
-using CysaRa.Data;
 using UnityEngine;
 
 namespace CysaRa.Content

@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
-using static CysaRa.PilotKit;
+using static CysaRa.Content.PilotKit;
 
 namespace CysaRa.Content
 {

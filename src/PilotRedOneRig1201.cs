@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
-using static CysaRa.Progression.BossOrigin;
+using static CysaRa.Content.BossOrigin;
 
 
 namespace CysaRa.Content

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Text;
 using BepInEx;
 using HarmonyLib;
-using CysaRa.Debugging;
 using UnityEngine;
 using UnityEngine.UI;
 

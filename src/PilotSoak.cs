@@ -7,8 +7,6 @@ using Jotunn.Managers;
 using Jotunn.Utils;
 using UnityEngine;
 using CysaRa.Patches;
-using CysaRa.UnderWater;
-using CysaRa.Utils;
 
 namespace CysaRa.Content
 {

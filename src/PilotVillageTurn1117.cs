@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using HarmonyLib;
-using CysaRa.Test;
 using UnityEngine;
 
 namespace CysaRa.Content

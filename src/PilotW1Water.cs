@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using CysaRa.Features;
 using UnityEngine;
 
 namespace CysaRa.Content

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using CysaRa.Common;
 
 namespace CysaRa.Content
 {

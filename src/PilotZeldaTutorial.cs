@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using BepInEx.Configuration;
 using HarmonyLib;
-using CysaRa.Admin;
 using UnityEngine;
 
 namespace CysaRa.Content

@@ -1,5 +1,4 @@
 using HarmonyLib;
-using CysaRa.Magic;
 using Jotunn.Extensions;
 using Jotunn.Managers;
 using System;

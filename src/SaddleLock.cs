@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using CysaRa.Configuration;
 using UnityEngine;
 
 namespace CysaRa.Content

@@ -7,7 +7,6 @@ using Jotunn.Configs;
 using Jotunn.Extensions;
 using Jotunn.Managers;
 using Jotunn.Utils;
-using CysaRa.Buildings;
 using UnityEngine;
 
 namespace CysaRa.Content

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using BepInEx.Configuration;
-using CysaRa.Core;
 using UnityEngine;
 
 namespace CysaRa.Content

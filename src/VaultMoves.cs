@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using HarmonyLib;
-using CysaRa.Supporters;
 using UnityEngine;
 
 namespace CysaRa.Content;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using CysaRa.Team;
 using HarmonyLib;
 using Jotunn.Managers;
 using UnityEngine;

@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
-using Shortcuts = CysaRa.Content.Shortcuts;
+using Shortcuts = CysaRa.Shortcuts;
 
 namespace CysaRa.Content
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using UnityEngine;
-using Shortcuts = CysaRa.Content.Shortcuts;
+using Shortcuts = CysaRa.Shortcuts;
 
 namespace CysaRa.Content
 {

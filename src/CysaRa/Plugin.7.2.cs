@@ -16,6 +16,9 @@ namespace CysaRa
 {
     public partial class Plugin : BaseUnityPlugin
     {
+        // BindPackHallow, BindPackRuneEmit, BindPackAutobuild, BindPackStability and BindPackItemSafe
+        // repeat Plugin.7.cs, which is built, so they stay out of the build.
+#if PLUGIN_7_REPEATS
         // The Hallow Hunt, on or off as one:
         private void BindPackHallow()
         {
@@ -185,6 +188,7 @@ namespace CysaRa
             ItemSafe.EmptyIntoChest = Bind("9 - Crafting and inventory", "Rows that go away empty into a chest", false,
                 "When a bag row past the game's 9 goes away because Bag rows past 9 was lowered or turned off, CysaRa keeps that row until it is empty, so nothing is dropped. With this on, once a player has stood on solid ground for 30 seconds, whatever still sits in those rows goes into a chest at their feet instead and the bag shrinks right away. Worn gear and CysaRa items stay in the bag. It never happens at sea, while swimming or on a server without CysaRa. Off keeps the rows until they are empty. This is a server setting.");
         }
+#endif
 
         // The Ultrahand, on or off as one:
         private void BindPackUltrahand()

@@ -11,7 +11,6 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using Jotunn.Utils;
 using CysaRa.Content;
-using CysaRa.Content.Supporters;
 using CysaRa.Patches;
 using UnityEngine;
 

@@ -1,0 +1,34 @@
+// The game's plain stand-in: ArmorStand.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class ArmorStand : MonoBehaviour
+{
+    public EffectList m_effects = new EffectList();
+    public List<ArmorStandSlot> m_slots = new List<ArmorStandSlot>();
+
+    public void UpdateSupports()
+    {
+    }
+
+    public void UpdateVisual()
+    {
+    }
+
+    [Serializable]
+    public partial class ArmorStandSlot
+    {
+        public VisSlot m_slot;
+        public Transform m_switch;
+        public List<ItemDrop.ItemData.ItemType> m_supportedTypes = new List<ItemDrop.ItemData.ItemType>();
+        [NonSerialized]
+        public string m_visualName = "";
+        [NonSerialized]
+        public int m_visualHash;
+        [NonSerialized]
+        public int m_visualVariant;
+    }
+    [NonSerialized]
+    public ZNetView m_nview;
+}

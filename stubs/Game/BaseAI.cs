@@ -1,0 +1,148 @@
+// The game's plain stand-in: BaseAI.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class BaseAI : MonoBehaviour
+{
+    public void Follow(GameObject go, float dt)
+    {
+    }
+
+    public void IdleMovement(float dt)
+    {
+    }
+
+    public void UpdateRegeneration()
+    {
+    }
+
+    // Fields the plug-in reaches by name.
+    public bool m_alerted;
+    public ZSyncAnimation m_animator;
+    public Character m_character;
+    public Vector3 m_fleeTarget;
+    public bool m_huntPlayer;
+    public Vector3 m_lastFindPathTarget;
+    public float m_lastFindPathTime;
+    public ZNetView m_nview;
+    public List<Vector3> m_path = new List<Vector3>();
+    public Tameable m_tamable;
+    public static void AggravateAllInArea(Vector3 position, object m_aggravateRange, BaseAI.AggravatedReason theif)
+    {
+    }
+    public void Alert()
+    {
+    }
+    public bool CanSenseTarget(Character target)
+    {
+        return default;
+    }
+    public bool CanUseAttack(ItemDrop.ItemData item)
+    {
+        return default;
+    }
+    public static void DoProjectileHitNoise(Vector3 point, float arg1, Character owner)
+    {
+    }
+    public bool HaveTarget()
+    {
+        return default;
+    }
+    public bool IsAggravatable()
+    {
+        return default;
+    }
+    public bool IsAlerted()
+    {
+        return default;
+    }
+    public static bool IsEnemy(Character a, Character b)
+    {
+        return default;
+    }
+    public bool m_afraidOfFire;
+    public Vector3 m_fleeRange;
+    public float m_hearRange;
+    public float m_randomMoveRange;
+    public float m_viewRange;
+    public void MoveTowards(Vector3 stepDir, bool arg1)
+    {
+    }
+    public void SetHuntPlayer(bool arg0)
+    {
+    }
+    public void StopMoving()
+    {
+    }
+    public virtual bool UpdateAI(float dt)
+    {
+        return m_nview == null || !m_nview.IsValid() || m_nview.IsOwner();
+    }
+
+    public DateTime m_spawnTime = DateTime.Now;
+
+    public TimeSpan GetTimeSinceSpawned()
+    {
+        return DateTime.Now - m_spawnTime;
+    }
+
+    public Vector3 m_patrolPoint;
+    public bool m_patrol;
+    public ZDOID m_targetInfo;
+
+    public bool AvoidFire(float dt, Character moveToTarget, bool superAfraid)
+    {
+        return false;
+    }
+
+    public Character FindEnemy()
+    {
+        return null;
+    }
+
+    public bool Flee(float dt, Vector3 from)
+    {
+        return false;
+    }
+
+    public bool HavePath(Vector3 target)
+    {
+        return true;
+    }
+
+    public void LookAt(Vector3 point)
+    {
+        m_lookAtPoint = point;
+    }
+
+    public Vector3 m_lookAtPoint;
+
+    public bool MoveTo(float dt, Vector3 point, float dist, bool run)
+    {
+        return Vector3.Distance(transform.position, point) <= dist;
+    }
+
+    public void SetAlerted(bool alert)
+    {
+        m_alerted = alert;
+    }
+
+    public void SetPatrolPoint(Vector3 point)
+    {
+        m_patrol = true;
+        m_patrolPoint = point;
+    }
+
+    public void SetTargetInfo(ZDOID targetID)
+    {
+        m_targetInfo = targetID;
+    }
+
+    public enum AggravatedReason
+    {
+        Damage,
+        Building,
+        Theif,
+    }
+}

@@ -1,0 +1,12 @@
+// The game's plain stand-in: DestructibleType.
+using System;
+
+[Flags]
+public enum DestructibleType
+{
+    None = 0,
+    Default = 1,
+    Tree = 2,
+    Character = 4,
+    Everything = Default | Tree | Character
+}

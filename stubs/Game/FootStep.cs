@@ -1,0 +1,33 @@
+// The game's plain stand-in: FootStep.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class FootStep : MonoBehaviour
+{
+    // Fields the plug-in reaches by name.
+    public Animator m_animator;
+    public void SetEffectCreator(GameObject go)
+    {
+    }
+    public enum GroundMaterial
+    {
+        None,
+        Default,
+        Water,
+        Stone,
+        Wood,
+        Snow,
+        Mud,
+        Grass,
+        GenericGround,
+        Metal,
+        Tar,
+        Ashlands,
+        Lava,
+        IceSolid,
+        SnowLight,
+        SnowHeavy,
+        Everything,
+    }
+}

@@ -1,0 +1,107 @@
+// The game's plain stand-in: GameCamera, the player's camera: its distance, zoom limits, free-fly state and shakes.
+using UnityEngine;
+
+public partial class GameCamera : MonoBehaviour
+{
+    public static GameCamera m_instance;
+
+    public Camera m_camera;
+    public float m_distance = 4f;
+    public float m_minDistance = 1f;
+    public float m_maxDistance = 6f;
+    public float m_maxDistanceBoat = 6f;
+    public float m_zoomSens = 10f;
+    public float m_fov = 65f;
+    public bool m_freeFly;
+    public float m_freeFlySpeed = 20f;
+    public float m_shakeIntensity;
+    public float m_shakeTimer;
+    public Vector3 m_freeFlyPosition;
+    public Quaternion m_freeFlyRotation = Quaternion.identity;
+
+    public static GameCamera instance => m_instance;
+
+    public void Awake()
+    {
+        m_instance = this;
+        m_camera = GetComponent<Camera>();
+    }
+
+    public void OnDestroy()
+    {
+        if (m_instance == this)
+        {
+            m_instance = null;
+        }
+    }
+
+    public static bool InFreeFly()
+    {
+        return m_instance != null && m_instance.m_freeFly;
+    }
+
+    public void LateUpdate()
+    {
+        float deltaTime = Time.unscaledDeltaTime;
+        if (m_freeFly)
+        {
+            UpdateFreeFly(deltaTime);
+        }
+        else
+        {
+            UpdateCamera(deltaTime);
+        }
+        m_shakeTimer = Mathf.Max(0f, m_shakeTimer - deltaTime);
+        if (m_shakeTimer <= 0f)
+        {
+            m_shakeIntensity = 0f;
+        }
+    }
+
+    public void UpdateCamera(float dt)
+    {
+        float scroll = ZInput.GetMouseScrollWheel();
+        if (!Chat.instance || !Chat.instance.HasFocus())
+        {
+            m_distance -= scroll / m_zoomSens;
+        }
+        Player player = Player.m_localPlayer;
+        float max = player != null && player.GetControlledShip() != null ? m_maxDistanceBoat : m_maxDistance;
+        m_distance = Mathf.Clamp(m_distance, m_minDistance, max);
+        if (player != null)
+        {
+            Vector3 eye = player.GetEyePoint();
+            Quaternion rotation = player.m_eye != null ? player.m_eye.rotation : player.transform.rotation;
+            transform.position = eye - rotation * Vector3.forward * m_distance;
+            transform.rotation = rotation;
+        }
+    }
+
+    public void UpdateFreeFly(float dt)
+    {
+        transform.position = m_freeFlyPosition;
+        transform.rotation = m_freeFlyRotation;
+    }
+
+    public void ToggleFreeFly()
+    {
+        m_freeFly = !m_freeFly;
+        m_freeFlyPosition = transform.position;
+        m_freeFlyRotation = transform.rotation;
+    }
+
+    public void AddShake(Vector3 point, float range, float strength, bool continous)
+    {
+        if (Vector3.Distance(point, transform.position) > range)
+        {
+            return;
+        }
+        m_shakeIntensity = Mathf.Max(m_shakeIntensity, strength);
+        m_shakeTimer = continous ? Time.deltaTime : 0.5f;
+    }
+
+    public void ScreenShot()
+    {
+        ScreenCapture.CaptureScreenshot("screenshot.png");
+    }
+}

@@ -1,0 +1,512 @@
+// The game's plain stand-in: GameStandIn, the start-up driver that raises the main menu and a world (the game's singletons,
+// each Awake running as it is added), builds the vanilla placeholder prefabs, runs console lines and keeps what is printed.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Reflection;
+using System.Text;
+using UnityEngine;
+using Valheim.UI;
+
+public static class GameStandIn
+{
+    public const string DataFileName = "VanillaPrefabs.txt";
+
+    public static readonly List<string> Printed = new List<string>();
+
+    public static List<GameObject> VanillaPrefabs;
+
+    public static List<StatusEffect> VanillaStatusEffects;
+
+    public static bool MainMenuStarted;
+
+    public static bool WorldStarted;
+
+    public static GameObject MainMenuRoot;
+
+    public static GameObject NetSceneRoot;
+
+    public static GameObject GameMainRoot;
+
+    public static GameObject GuiRoot;
+
+    public static GameObject PlayerPrefab;
+
+    public static event Action<string> LinePrinted;
+
+    public static void Print(string line)
+    {
+        Printed.Add(line);
+        LinePrinted?.Invoke(line);
+    }
+
+    // The main menu scene ("start"): the word store, then the menu itself.
+    public static void StartMainMenu()
+    {
+        if (MainMenuStarted)
+        {
+            return;
+        }
+        MainMenuStarted = true;
+        RaiseScene("start");
+        Localization.Initialize();
+        ZInput.Initialize();
+        BuildVanillaPrefabs();
+        MainMenuRoot = AddSingleton<FejdStartup>(null, "FejdStartup", null);
+        EngineStandIn.RunFrame();
+    }
+
+    // The main scene ("main"): the network and world singletons, the object database, the GUI, then the local player.
+    public static void StartWorld(string playerName = "Host")
+    {
+        StartMainMenu();
+        if (WorldStarted)
+        {
+            return;
+        }
+        WorldStarted = true;
+        if (string.IsNullOrEmpty(playerName))
+        {
+            playerName = "Host";
+        }
+        Splatform.PlatformManager.DistributionPlatform.LocalUser.DisplayName = playerName;
+        if (FejdStartup.instance != null)
+        {
+            FejdStartup.instance.m_startingWorld = true;
+        }
+        RaiseScene("main");
+
+        NetSceneRoot = new GameObject("_NetScene");
+        ZNet.m_isServer = true;
+        AddSingleton<ZNet>(NetSceneRoot, "ZNet", null);
+        AddSingleton<ZNetScene>(NetSceneRoot, "ZNetScene", scene =>
+        {
+            foreach (GameObject prefab in VanillaPrefabs)
+            {
+                if (prefab.GetComponent<PieceTable>() != null)
+                {
+                    continue;
+                }
+                if (prefab.GetComponent<ZNetView>() != null)
+                {
+                    scene.m_prefabs.Add(prefab);
+                }
+                else
+                {
+                    scene.m_nonNetViewPrefabs.Add(prefab);
+                }
+            }
+        });
+
+        GameMainRoot = new GameObject("_GameMain");
+        AddSingleton<ObjectDB>(GameMainRoot, "ObjectDB", database =>
+        {
+            foreach (GameObject prefab in VanillaPrefabs)
+            {
+                if (prefab.GetComponent<ItemDrop>() != null)
+                {
+                    database.m_items.Add(prefab);
+                }
+            }
+            database.m_StatusEffects.AddRange(VanillaStatusEffects);
+        });
+        AddSingleton<ZoneSystem>(GameMainRoot, "ZoneSystem", null);
+        AddSingleton<EnvMan>(GameMainRoot, "EnvMan", null);
+        AddSingleton<Achievements>(GameMainRoot, "Achievements", null);
+        AddSingleton<Game>(GameMainRoot, "Game", game =>
+        {
+            game.m_playerPrefab = PlayerPrefab;
+            game.m_playerProfile = new PlayerProfile(playerName, FileHelpers.FileSource.Local);
+            game.m_playerProfile.SetName(playerName);
+        });
+
+        GuiRoot = NewChild(GameMainRoot, "GUI");
+        AddSingleton<Chat>(GuiRoot, "Chat", null);
+        AddSingleton<Console>(GuiRoot, "Console", null);
+        AddSingleton<MessageHud>(GuiRoot, "MessageHud", null);
+        AddSingleton<Hud>(GuiRoot, "Hud", hud =>
+        {
+            hud.m_rootObject = NewChild(hud.gameObject, "hudroot");
+            hud.m_radialMenu = NewChild(hud.gameObject, "RadialMenu").AddComponent<RadialBase>();
+            hud.m_config = ScriptableObject.CreateInstance<ValheimRadialConfig>();
+        });
+        AddSingleton<Minimap>(GuiRoot, "Minimap", null);
+        AddSingleton<InventoryGui>(GuiRoot, "Inventory_screen", gui =>
+        {
+            gui.m_playerGrid = NewChild(gui.gameObject, "PlayerGrid").AddComponent<InventoryGrid>();
+            gui.m_containerGrid = NewChild(gui.gameObject, "ContainerGrid").AddComponent<InventoryGrid>();
+        });
+        AddSingleton<StoreGui>(GuiRoot, "Store_Screen", null);
+        AddSingleton<EnemyHud>(GuiRoot, "EnemyHud", null);
+        AddSingleton<Menu>(GuiRoot, "Menu", null);
+        AddSingleton<TextInput>(GuiRoot, "TextInput", null);
+        AddSingleton<KeyHints>(GuiRoot, "KeyHints", null);
+        AddSingleton<HotkeyBar>(GuiRoot, "HotkeyBar", null);
+        AddSingleton<GameCamera>(GameMainRoot, "Main Camera", camera =>
+        {
+            camera.gameObject.AddComponent<Camera>();
+            camera.gameObject.AddComponent<CameraEffects>();
+        });
+
+        SpawnLocalPlayer(playerName);
+        EngineStandIn.RunFrames(3);
+    }
+
+    // Runs a line as if typed into the console; the output lands in Printed.
+    public static bool RunConsoleLine(string line)
+    {
+        if (Console.instance == null)
+        {
+            var consoleObject = new GameObject("Console");
+            consoleObject.AddComponent<Console>();
+        }
+        string text = (line ?? "").Trim();
+        if (text.Length == 0)
+        {
+            return false;
+        }
+        Console.instance.AddString("> " + text);
+        bool found = Console.instance.TryRunCommand(text);
+        EngineStandIn.RunFrame();
+        return found;
+    }
+
+    public static void SpawnLocalPlayer(string playerName)
+    {
+        if (Player.m_localPlayer != null || PlayerPrefab == null)
+        {
+            return;
+        }
+        Player player = Game.instance != null ? Game.instance.SpawnPlayer(Vector3.zero, false) : null;
+        if (player == null)
+        {
+            player = UnityEngine.Object.Instantiate(PlayerPrefab, Vector3.zero, Quaternion.identity).GetComponent<Player>();
+        }
+        player.gameObject.name = "Player";
+        Player.m_localPlayer = player;
+        player.m_name = playerName;
+    }
+
+    // ---- scenes
+
+    private static void RaiseScene(string sceneName)
+    {
+        Type sceneManager = typeof(UnityEngine.SceneManagement.SceneManager);
+        MethodInfo raise = sceneManager.GetMethod("RaiseSceneLoaded", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static, null, new[] { typeof(string) }, null);
+        if (raise != null)
+        {
+            raise.Invoke(null, new object[] { sceneName });
+        }
+    }
+
+    // ---- singletons
+
+    // Makes an inactive object (under parent), adds the component and lets setUp fill its fields and add more, then
+    // activates the object: Awake runs then, seeing the fields.
+    private static GameObject AddSingleton<T>(GameObject parent, string name, Action<T> setUp) where T : Component
+    {
+        var gameObject = new GameObject(name);
+        gameObject.SetActive(false);
+        if (parent != null)
+        {
+            gameObject.transform.SetParent(parent.transform, false);
+        }
+        T component = gameObject.AddComponent<T>();
+        setUp?.Invoke(component);
+        gameObject.SetActive(true);
+        return gameObject;
+    }
+
+    private static GameObject NewChild(GameObject parent, string name)
+    {
+        var child = new GameObject(name);
+        child.transform.SetParent(parent.transform, false);
+        return child;
+    }
+
+    // ---- vanilla placeholder prefabs
+
+    public static string ReadDataFile()
+    {
+        Assembly assembly = typeof(GameStandIn).Assembly;
+        using (Stream stream = assembly.GetManifestResourceStream(DataFileName))
+        {
+            if (stream != null)
+            {
+                using (var reader = new StreamReader(stream, Encoding.UTF8))
+                {
+                    return reader.ReadToEnd();
+                }
+            }
+        }
+        var folders = new List<string>();
+        if (!string.IsNullOrEmpty(assembly.Location))
+        {
+            folders.Add(Path.GetDirectoryName(assembly.Location));
+        }
+        folders.Add(AppContext.BaseDirectory);
+        foreach (string folder in folders)
+        {
+            string path = Path.Combine(folder ?? "", DataFileName);
+            if (File.Exists(path))
+            {
+                return File.ReadAllText(path);
+            }
+        }
+        Debug.LogWarning("GameStandIn: " + DataFileName + " was found neither in the assembly nor beside it; no vanilla prefabs.");
+        return "";
+    }
+
+    public static void BuildVanillaPrefabs()
+    {
+        if (VanillaPrefabs != null)
+        {
+            return;
+        }
+        VanillaPrefabs = new List<GameObject>();
+        VanillaStatusEffects = new List<StatusEffect>();
+        var tables = new Dictionary<string, PieceTable>();
+        var items = new List<ItemDrop>();
+        var pieces = new List<GameObject>();
+        foreach (string rawLine in ReadDataFile().Split('\n'))
+        {
+            string line = rawLine.Trim();
+            if (line.Length == 0 || line.StartsWith("#"))
+            {
+                continue;
+            }
+            string[] words = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+            string name = words[0];
+            string kind = words.Length > 1 ? words[1] : "object";
+            if (kind == "statuseffect")
+            {
+                VanillaStatusEffects.Add(MakeStatusEffect(name));
+                continue;
+            }
+            GameObject prefab = MakePrefab(name, kind, words.Length > 2 ? words[2] : null);
+            VanillaPrefabs.Add(prefab);
+            if (prefab.GetComponent<PieceTable>() != null)
+            {
+                tables[name] = prefab.GetComponent<PieceTable>();
+            }
+            if (prefab.GetComponent<ItemDrop>() != null)
+            {
+                items.Add(prefab.GetComponent<ItemDrop>());
+            }
+            if (prefab.GetComponent<Piece>() != null)
+            {
+                pieces.Add(prefab);
+            }
+            if (kind == "player")
+            {
+                PlayerPrefab = prefab;
+            }
+        }
+        foreach (ItemDrop item in items)
+        {
+            if (tables.TryGetValue("_" + item.gameObject.name + "PieceTable", out PieceTable table))
+            {
+                item.m_itemData.m_shared.m_buildPieces = table;
+            }
+        }
+        foreach (GameObject piece in pieces)
+        {
+            string tableName = piece.GetComponent<Plant>() != null ? "_CultivatorPieceTable" : "_HammerPieceTable";
+            if (tables.TryGetValue(tableName, out PieceTable table))
+            {
+                table.m_pieces.Add(piece);
+            }
+        }
+    }
+
+    private static GameObject MakePrefab(string name, string kind, string itemType)
+    {
+        var prefab = new GameObject(name);
+        EngineStandIn.MarkAsAsset(prefab);
+        string words = DisplayName(name);
+        string key = name.ToLowerInvariant();
+        switch (kind)
+        {
+            case "item":
+                prefab.AddComponent<ZNetView>();
+                MakeItem(prefab, key, words, itemType);
+                break;
+            case "piecetable":
+                prefab.AddComponent<PieceTable>();
+                break;
+            case "player":
+                prefab.AddComponent<ZNetView>();
+                prefab.AddComponent<Rigidbody>();
+                prefab.AddComponent<ZSyncAnimation>();
+                prefab.AddComponent<VisEquipment>();
+                prefab.AddComponent<Skills>();
+                prefab.AddComponent<Player>().m_name = "Human";
+                break;
+            case "creature":
+                prefab.AddComponent<ZNetView>();
+                prefab.AddComponent<Humanoid>().m_name = Word("enemy_" + key, words);
+                prefab.AddComponent<MonsterAI>();
+                break;
+            case "animal":
+                prefab.AddComponent<ZNetView>();
+                prefab.AddComponent<Character>().m_name = Word("enemy_" + key, words);
+                prefab.AddComponent<AnimalAI>();
+                break;
+            case "trader":
+                prefab.AddComponent<ZNetView>();
+                prefab.AddComponent<Trader>().m_name = Word("npc_" + key, words);
+                break;
+            case "tombstone":
+                prefab.AddComponent<ZNetView>();
+                prefab.AddComponent<Container>();
+                prefab.AddComponent<TombStone>();
+                break;
+            case "pickable":
+                prefab.AddComponent<ZNetView>();
+                prefab.AddComponent<Pickable>();
+                break;
+            case "projectile":
+                prefab.AddComponent<ZNetView>();
+                prefab.AddComponent<Projectile>();
+                break;
+            case "object":
+                prefab.AddComponent<ZNetView>();
+                break;
+            case "effect":
+                break;
+            default:
+                prefab.AddComponent<ZNetView>();
+                MakePiece(prefab, kind, key, words);
+                break;
+        }
+        return prefab;
+    }
+
+    private static void MakeItem(GameObject prefab, string key, string words, string itemType)
+    {
+        ItemDrop drop = prefab.AddComponent<ItemDrop>();
+        ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
+        shared.m_name = Word("item_" + key, words);
+        shared.m_description = Word("item_" + key + "_description", words);
+        if (!string.IsNullOrEmpty(itemType) && Enum.TryParse(itemType, out ItemDrop.ItemData.ItemType type))
+        {
+            shared.m_itemType = type;
+        }
+        bool stacks = shared.m_itemType == ItemDrop.ItemData.ItemType.Material
+            || shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable
+            || shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo
+            || shared.m_itemType == ItemDrop.ItemData.ItemType.Trophy
+            || shared.m_itemType == ItemDrop.ItemData.ItemType.Fish;
+        shared.m_maxStackSize = stacks ? (shared.m_itemType == ItemDrop.ItemData.ItemType.Material ? 50 : 20) : 1;
+        shared.m_maxQuality = stacks ? 1 : 4;
+        shared.m_weight = stacks ? 0.5f : 2f;
+        shared.m_icons = new[] { Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero) };
+        drop.m_itemData.m_dropPrefab = prefab;
+        drop.m_itemData.m_stack = 1;
+    }
+
+    private static void MakePiece(GameObject prefab, string kind, string key, string words)
+    {
+        string pieceKey = key.StartsWith("piece_") ? key.Substring("piece_".Length) : key;
+        Piece piece = prefab.AddComponent<Piece>();
+        piece.m_name = Word("piece_" + pieceKey, words);
+        piece.m_description = Word("piece_" + pieceKey + "_description", words);
+        piece.m_icon = Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero);
+        switch (kind)
+        {
+            case "station":
+                prefab.AddComponent<CraftingStation>().m_name = piece.m_name;
+                break;
+            case "extension":
+                prefab.AddComponent<StationExtension>();
+                break;
+            case "smelter":
+                prefab.AddComponent<Smelter>();
+                break;
+            case "container":
+                prefab.AddComponent<Container>().m_name = piece.m_name;
+                break;
+            case "fireplace":
+                prefab.AddComponent<Fireplace>();
+                break;
+            case "bed":
+                prefab.AddComponent<Bed>();
+                break;
+            case "door":
+                prefab.AddComponent<Door>();
+                break;
+            case "portal":
+                prefab.AddComponent<TeleportWorld>();
+                break;
+            case "sign":
+                prefab.AddComponent<Sign>();
+                break;
+            case "itemstand":
+                prefab.AddComponent<ItemStand>();
+                break;
+            case "cookingstation":
+                prefab.AddComponent<CookingStation>();
+                break;
+            case "beehive":
+                prefab.AddComponent<Beehive>();
+                break;
+            case "ward":
+                prefab.AddComponent<PrivateArea>();
+                break;
+            case "plant":
+                prefab.AddComponent<Plant>().m_name = piece.m_name;
+                break;
+            case "ship":
+                prefab.AddComponent<Rigidbody>();
+                prefab.AddComponent<Ship>();
+                break;
+            case "cart":
+                prefab.AddComponent<Rigidbody>();
+                prefab.AddComponent<Vagon>();
+                break;
+        }
+    }
+
+    private static StatusEffect MakeStatusEffect(string name)
+    {
+        SE_Stats effect = ScriptableObject.CreateInstance<SE_Stats>();
+        effect.name = name;
+        effect.m_name = Word("se_" + name.ToLowerInvariant() + "_name", DisplayName(name));
+        return effect;
+    }
+
+    // Adds the English word for a token (unless one was added already) and returns the token.
+    private static string Word(string key, string text)
+    {
+        Localization localization = Localization.instance;
+        if (!Localization.m_languageWords.TryGetValue(Localization.DefaultLanguage, out Dictionary<string, string> english)
+            || !english.ContainsKey(key))
+        {
+            localization.AddWord(Localization.DefaultLanguage, key, text);
+        }
+        return "$" + key;
+    }
+
+    // "SwordIron" -> "Sword iron", "piece_workbench" -> "Workbench", "Greydwarf_Elite" -> "Greydwarf elite".
+    public static string DisplayName(string name)
+    {
+        string bare = name.StartsWith("piece_") ? name.Substring("piece_".Length) : name.TrimStart('_');
+        var text = new StringBuilder();
+        for (int index = 0; index < bare.Length; index++)
+        {
+            char character = bare[index];
+            if (character == '_')
+            {
+                text.Append(' ');
+                continue;
+            }
+            if (index > 0 && char.IsUpper(character) && char.IsLower(bare[index - 1]))
+            {
+                text.Append(' ');
+            }
+            text.Append(text.Length == 0 ? char.ToUpperInvariant(character) : char.ToLowerInvariant(character));
+        }
+        return text.ToString().Replace("  ", " ").Trim();
+    }
+}

@@ -1,0 +1,7 @@
+// The game's plain stand-in: LiquidType, what a liquid volume holds.
+public enum LiquidType
+{
+    Water,
+    Tar,
+    All = 10
+}

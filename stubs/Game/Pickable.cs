@@ -1,0 +1,79 @@
+// The game's plain stand-in: Pickable.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class Pickable : MonoBehaviour
+{
+    public void Awake()
+    {
+    }
+
+    public void RPC_Pick(int bonus)
+    {
+    }
+
+    public bool ShouldRespawn()
+    {
+        return default;
+    }
+
+    // Fields the plug-in reaches by name.
+    public int m_enabled;
+    public ZNetView m_nview;
+    public bool m_pickedLocal;
+    public bool m_picked;
+    public bool CanBePicked()
+    {
+        return default;
+    }
+    public string GetHoverName()
+    {
+        return default;
+    }
+    public string GetHoverText()
+    {
+        return default;
+    }
+    public bool GetPicked()
+    {
+        return default;
+    }
+    public bool Interact(Humanoid character, bool arg1, bool arg2)
+    {
+        return default;
+    }
+    public float m_aggravateRange;
+    public int m_amount;
+    public bool m_dontScale;
+    public DropTable m_extraDrops;
+    public GameObject m_hideWhenPicked;
+    public GameObject m_itemPrefab;
+    public float m_minAmountScaled;
+    public string m_overrideName = "";
+    public bool m_pickEffectAtSpawnPoint;
+    public EffectList m_pickEffector = new EffectList();
+    public Skills.SkillType m_pickRaiseSkill;
+    public float m_respawnTimeMinutes;
+    public void Drop(GameObject prefab, int offset, int stack)
+    {
+        if (prefab == null)
+        {
+            return;
+        }
+        GameObject dropped = UnityEngine.Object.Instantiate(prefab, transform.position + GetSpawnOffset(), Quaternion.identity);
+        ItemDrop drop = dropped.GetComponent<ItemDrop>();
+        if (drop != null)
+        {
+            drop.SetStack(stack);
+        }
+    }
+
+    public Vector3 GetSpawnOffset()
+    {
+        return m_pickItemSpawnOffset;
+    }
+
+    public Vector3 m_pickItemSpawnOffset = Vector3.up * 0.2f;
+
+}

@@ -1,0 +1,30 @@
+// The game's plain stand-in: SE_Rested.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class SE_Rested : SE_Stats
+{
+    public List<Piece> GetNearbyComfortPieces(Vector3 point)
+    {
+        return default;
+    }
+
+    public static int CalculateComfortLevel(bool arg0, Vector3 inside)
+    {
+        return default;
+    }
+    public static int CalculateComfortLevel(Player player)
+    {
+        return default;
+    }
+    public override float GetDuration()
+    {
+        return default;
+    }
+    public float m_baseTTL;
+    public float m_TTLPerComfortLevel;
+    public void UpdateTTL()
+    {
+    }
+}

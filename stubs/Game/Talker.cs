@@ -1,0 +1,15 @@
+// The game's plain stand-in: Talker.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class Talker : MonoBehaviour
+{
+    public enum Type
+    {
+        Whisper,
+        Normal,
+        Shout,
+        Ping,
+    }
+}

@@ -1,0 +1,13 @@
+// The game's plain stand-in: UIInputHandler, the clicks a UI part reports.
+using System;
+using UnityEngine;
+
+public partial class UIInputHandler : MonoBehaviour
+{
+    public Action<UIInputHandler> m_onLeftDown;
+    public Action<UIInputHandler> m_onLeftClick;
+    public Action<UIInputHandler> m_onRightDown;
+    public Action<UIInputHandler> m_onRightClick;
+    public Action<UIInputHandler> m_onPointerEnter;
+    public Action<UIInputHandler> m_onPointerExit;
+}

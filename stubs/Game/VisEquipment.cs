@@ -1,0 +1,162 @@
+// The game's plain stand-in: VisEquipment.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class VisEquipment : MonoBehaviour
+{
+    public void SetBackEquipped(ref int leftItem, ref int rightItem, ref int leftVariant)
+    {
+    }
+
+    public void SetHelmetEquipped(ref int hash)
+    {
+    }
+
+    public void SetLeftHandEquipped(ref int hash, ref int variant)
+    {
+    }
+
+    public void SetRightHandEquipped(ref int hash)
+    {
+    }
+
+    public void SetShoulderEquipped(ref int hash, ref int variant)
+    {
+    }
+
+    public void UpdateEquipmentVisuals()
+    {
+    }
+
+    // Fields the plug-in reaches by name.
+    public GameObject m_beardItemInstance;
+    public List<GameObject> m_chestItemInstances = new List<GameObject>();
+    public int m_currentBeardItemHash;
+    public int m_currentChestItemHash;
+    public int m_currentHairItemHash;
+    public int m_currentHelmetItemHash;
+    public int m_currentLeftBackItemHash;
+    public int m_currentLeftItemHash;
+    public int m_currentLegItemHash;
+    public int m_currentModelIndex;
+    public int m_currentRightBackItemHash;
+    public int m_currentRightItemHash;
+    public int m_currentShoulderItemHash;
+    public int m_currentTrinketItemHash;
+    public int m_currentUtilityItemHash;
+    public Vector3 m_hairColor;
+    public GameObject m_hairItemInstance;
+    public GameObject m_helmetItemInstance;
+    public GameObject m_leftBackItemInstance;
+    public GameObject m_leftItemInstance;
+    public List<GameObject> m_legItemInstances = new List<GameObject>();
+    public LODGroup m_lodGroup;
+    public int m_modelIndex;
+    public ZNetView m_nview;
+    public GameObject m_rightBackItemInstance;
+    public GameObject m_rightItemInstance;
+    public List<GameObject> m_shoulderItemInstances = new List<GameObject>();
+    public Vector3 m_skinColor;
+    public List<GameObject> m_utilityItemInstances = new List<GameObject>();
+    public List<GameObject> AttachArmor()
+    {
+        return default;
+    }
+    public GameObject AttachItem(int itemHash, Transform joint, bool backAttach)
+    {
+        return default;
+    }
+    public void CustomUpdate(float arg0, float arg1)
+    {
+    }
+    public Transform m_backAtgeir;
+    public Transform m_backBow;
+    public Transform m_backMelee;
+    public Transform m_backShield;
+    public Transform m_backTool;
+    public Transform m_backTwohandedMelee;
+    public SkinnedMeshRenderer m_bodyModel;
+    public Transform m_helmet;
+    public bool m_isArmorStand;
+    public bool m_isPlayer;
+    public Transform m_leftHand;
+    public VisEquipment.PlayerModel[] m_models = new VisEquipment.PlayerModel[0];
+    public Transform m_rightHand;
+    public void SetBeardItem(int h)
+    {
+    }
+    public bool SetChestEquipped(int hash)
+    {
+        if (m_currentChestItemHash == hash)
+        {
+            return false;
+        }
+        m_currentChestItemHash = hash;
+        return true;
+    }
+    public void SetChestItem(int itemHash)
+    {
+    }
+    public void SetHairColor(Vector3 c)
+    {
+    }
+    public void SetHairItem(int h)
+    {
+    }
+    public void SetHelmetItem(int itemHash)
+    {
+    }
+    public void SetLeftBackItem(int itemHash, int variant, int m_quality)
+    {
+    }
+    public void SetLeftItem(int itemHash, int variant, int m_quality)
+    {
+    }
+    public bool SetLegEquipped(int hash)
+    {
+        if (m_currentLegItemHash == hash)
+        {
+            return false;
+        }
+        m_currentLegItemHash = hash;
+        return true;
+    }
+    public void SetLegItem(int itemHash)
+    {
+    }
+    public void SetModel(int arg0)
+    {
+    }
+    public void SetRightBackItem(int itemHash, int arg1)
+    {
+    }
+    public void SetRightItem(int itemHash, int arg1)
+    {
+    }
+    public void SetShoulderItem(int itemHash, int variant, int quality)
+    {
+    }
+    public void SetSkinColor(Vector3 c)
+    {
+    }
+    public void SetTrinketItem(int hash)
+    {
+        m_currentTrinketItemHash = hash;
+    }
+    public void SetUtilityItem(int hash)
+    {
+    }
+    public void UpdateVisuals()
+    {
+    }
+
+    public void UpdateLodgroup()
+    {
+    }
+
+    [Serializable]
+    public partial class PlayerModel
+    {
+    }
+}

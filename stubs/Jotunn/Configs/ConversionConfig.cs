@@ -1,0 +1,50 @@
+// A small working replacement of the modding library Jotunn: an item conversion named by prefab names, for the station it names.
+namespace Jotunn.Configs
+{
+    public abstract class ConversionConfig
+    {
+        public string Station { get; set; }
+
+        public string FromItem { get; set; }
+
+        public string ToItem { get; set; }
+    }
+
+    public class FermenterConversionConfig : ConversionConfig
+    {
+        public int ProducedItems { get; set; } = 6;
+
+        public FermenterConversionConfig()
+        {
+            Station = "fermenter";
+        }
+    }
+
+    public class SmelterConversionConfig : ConversionConfig
+    {
+        public SmelterConversionConfig()
+        {
+            Station = "smelter";
+        }
+    }
+
+    public class CookingConversionConfig : ConversionConfig
+    {
+        public float CookTime { get; set; } = 10f;
+
+        public CookingConversionConfig()
+        {
+            Station = "piece_cookingstation";
+        }
+    }
+
+    public class IncineratorConversionConfig : ConversionConfig
+    {
+        public int ProducedItems { get; set; } = 1;
+
+        public IncineratorConversionConfig()
+        {
+            Station = "incinerator";
+        }
+    }
+}

@@ -1,0 +1,71 @@
+// A small working replacement of the modding library Jotunn: what a plug-in sets on a building piece and where it goes.
+using System;
+using UnityEngine;
+
+namespace Jotunn.Configs
+{
+    public class PieceConfig
+    {
+        public string Name { get; set; }
+
+        public string Description { get; set; }
+
+        public bool Enabled { get; set; } = true;
+
+        public bool AllowedInDungeons { get; set; }
+
+        public string PieceTable { get; set; } = string.Empty;
+
+        public string Category { get; set; } = string.Empty;
+
+        public string CraftingStation { get; set; } = string.Empty;
+
+        public string ExtendStation { get; set; } = string.Empty;
+
+        public Sprite Icon { get; set; }
+
+        public RequirementConfig[] Requirements { get; set; } = Array.Empty<RequirementConfig>();
+
+        public void AddRequirement(RequirementConfig requirement)
+        {
+            if (requirement == null) return;
+            RequirementConfig[] list = Requirements ?? Array.Empty<RequirementConfig>();
+            Array.Resize(ref list, list.Length + 1);
+            list[list.Length - 1] = requirement;
+            Requirements = list;
+        }
+
+        public Piece.Requirement[] GetRequirements()
+        {
+            return RequirementConfig.Resolve(Requirements, Name);
+        }
+
+        // Writes the names, icon and enabled state into the piece; stations, ingredients and category follow at registration.
+        public void Apply(GameObject prefab)
+        {
+            Piece piece = prefab != null ? prefab.GetComponent<Piece>() : null;
+            if (piece == null) return;
+            if (!string.IsNullOrEmpty(Name)) piece.m_name = Name;
+            if (!string.IsNullOrEmpty(Description)) piece.m_description = Description;
+            if (Icon != null) piece.m_icon = Icon;
+            piece.m_enabled = Enabled;
+        }
+
+        // Resolves the names of stations and ingredients, once the game's prefabs are there.
+        internal void Fill(Piece piece)
+        {
+            if (piece == null) return;
+            if (!string.IsNullOrEmpty(CraftingStation))
+            {
+                CraftingStation station = RequirementConfig.FindStation(CraftingStation);
+                if (station != null) piece.m_craftingStation = station;
+                else Jotunn.Logger.LogWarning("The piece " + piece.name + " names the station " + CraftingStation + ", which is not known.");
+            }
+            if (Requirements != null && Requirements.Length > 0)
+            {
+                Piece.Requirement[] requirements = GetRequirements();
+                if (piece.m_resources == null || requirements.Length >= piece.m_resources.Length) piece.m_resources = requirements;
+            }
+        }
+    }
+}

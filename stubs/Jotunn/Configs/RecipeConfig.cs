@@ -1,0 +1,57 @@
+// A small working replacement of the modding library Jotunn: a recipe described by names, turned into the game's Recipe.
+using System;
+using UnityEngine;
+
+namespace Jotunn.Configs
+{
+    public class RecipeConfig
+    {
+        public string Name { get; set; }
+
+        public string Item { get; set; }
+
+        public int Amount { get; set; } = 1;
+
+        public bool Enabled { get; set; } = true;
+
+        public string CraftingStation { get; set; }
+
+        public string RepairStation { get; set; }
+
+        public int MinStationLevel { get; set; } = 1;
+
+        public bool RequireOnlyOneIngredient { get; set; }
+
+        public RequirementConfig[] Requirements { get; set; } = Array.Empty<RequirementConfig>();
+
+        public Piece.Requirement[] GetRequirements()
+        {
+            return RequirementConfig.Resolve(Requirements, Name ?? Item);
+        }
+
+        public Recipe GetRecipe()
+        {
+            Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
+            recipe.name = string.IsNullOrEmpty(Name) ? "Recipe_" + Item : Name;
+            recipe.m_amount = Amount;
+            recipe.m_enabled = Enabled;
+            recipe.m_minStationLevel = MinStationLevel;
+            recipe.m_requireOnlyOneIngredient = RequireOnlyOneIngredient;
+            Fill(recipe);
+            return recipe;
+        }
+
+        // Sets the item, stations and ingredients found by name; what is not known yet stays as it was.
+        internal void Fill(Recipe recipe)
+        {
+            ItemDrop item = RequirementConfig.FindItem(Item);
+            if (item != null) recipe.m_item = item;
+            CraftingStation station = RequirementConfig.FindStation(CraftingStation);
+            if (station != null) recipe.m_craftingStation = station;
+            CraftingStation repair = RequirementConfig.FindStation(RepairStation);
+            if (repair != null) recipe.m_repairStation = repair;
+            Piece.Requirement[] requirements = GetRequirements();
+            if (recipe.m_resources == null || requirements.Length >= recipe.m_resources.Length) recipe.m_resources = requirements;
+        }
+    }
+}

@@ -1,0 +1,48 @@
+// A small working replacement of the modding library Jotunn: a recipe a plug-in adds to the object database.
+using Jotunn.Configs;
+using UnityEngine;
+
+namespace Jotunn.Entities
+{
+    public class CustomRecipe : CustomEntity
+    {
+        public Recipe Recipe { get; internal set; }
+
+        public bool FixReference { get; set; }
+
+        public bool FixRequirementReferences { get; set; }
+
+        internal RecipeConfig Config { get; private set; }
+
+        public CustomRecipe(Recipe recipe, bool fixReference, bool fixRequirementReferences)
+        {
+            Recipe = recipe;
+            FixReference = fixReference;
+            FixRequirementReferences = fixRequirementReferences;
+        }
+
+        public CustomRecipe(RecipeConfig recipeConfig)
+        {
+            Config = recipeConfig;
+            Recipe = recipeConfig != null ? recipeConfig.GetRecipe() : null;
+            FixReference = true;
+            FixRequirementReferences = true;
+        }
+
+        // Fills in the item, stations and requirements from the names the config gave, once the game's prefabs are there.
+        internal void Resolve()
+        {
+            if (Config != null && Recipe != null) Config.Fill(Recipe);
+        }
+
+        public bool IsValid()
+        {
+            return Recipe != null && Recipe.m_item != null;
+        }
+
+        public override string ToString()
+        {
+            return Recipe != null ? Recipe.name : base.ToString();
+        }
+    }
+}

@@ -1,0 +1,181 @@
+// A small working replacement of the modding library Jotunn: the Harmony hooks on the game's start-up that make the managers' registrations land and their events fire.
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using HarmonyLib;
+using Jotunn.Managers;
+using UnityEngine;
+
+namespace Jotunn
+{
+    internal static class GameHooks
+    {
+        private static Harmony _harmony;
+
+        // True once ObjectDB has woken in this world and got the added things, so later additions go in at once.
+        internal static bool ObjectDBRegistered { get; private set; }
+
+        internal static bool ZonesRegistered { get; private set; }
+
+        private static ObjectDB _registeredDatabase;
+
+        private static ZoneSystem _registeredZones;
+
+        internal static void Apply()
+        {
+            if (_harmony != null) return;
+            _harmony = new Harmony(Main.ModGuid);
+            Patch(typeof(FejdStartup), "Awake", null, nameof(FejdStartupAwake));
+            Patch(typeof(ZNetScene), "Awake", null, nameof(ZNetSceneAwake));
+            Patch(typeof(ObjectDB), "Awake", null, nameof(ObjectDBAwake));
+            Patch(typeof(ZoneSystem), "Awake", null, nameof(ZoneSystemAwake));
+            Patch(typeof(Localization), "SetupLanguage", null, nameof(SetupLanguage));
+            Patch(typeof(Terminal), "InitTerminal", null, nameof(InitTerminal));
+            if (!Patch(typeof(Skills), "Awake", null, nameof(SkillsAwake)))
+            {
+                Patch(typeof(Player), "Awake", null, nameof(PlayerAwake));
+            }
+            Patch(typeof(Hud), "Awake", null, nameof(GuiAwake));
+            Patch(typeof(Player), "TakeInput", null, nameof(TakeInput));
+        }
+
+        private static bool Patch(Type type, string methodName, string prefix, string postfix)
+        {
+            MethodInfo target = AccessTools.DeclaredMethod(type, methodName);
+            if (target == null)
+            {
+                Jotunn.Logger.LogDebug("The game has no " + type.Name + "." + methodName + " to hook.");
+                return false;
+            }
+            try
+            {
+                _harmony.Patch(target,
+                    prefix != null ? new HarmonyMethod(AccessTools.Method(typeof(GameHooks), prefix)) : null,
+                    postfix != null ? new HarmonyMethod(AccessTools.Method(typeof(GameHooks), postfix)) : null);
+                return true;
+            }
+            catch (Exception e)
+            {
+                Jotunn.Logger.LogWarning("Could not hook " + type.Name + "." + methodName + ": " + e.Message);
+                return false;
+            }
+        }
+
+        // Runs a plug-in event, each handler on its own so that one failing does not stop the others.
+        internal static void Fire(Action action, string name)
+        {
+            if (action == null) return;
+            foreach (Delegate handler in action.GetInvocationList())
+            {
+                try
+                {
+                    ((Action)handler)();
+                }
+                catch (Exception e)
+                {
+                    Jotunn.Logger.LogWarning("A handler of " + (name ?? "an event") + " failed: " + e);
+                }
+            }
+        }
+
+        // Makes the object database's lookup tables follow its lists.
+        internal static void UpdateObjectDB(ObjectDB database)
+        {
+            if (database == null) return;
+            MethodInfo update = AccessTools.Method(typeof(ObjectDB), "UpdateRegisters") ?? AccessTools.Method(typeof(ObjectDB), "UpdateItemHashes");
+            if (update != null && update.GetParameters().Length == 0)
+            {
+                try
+                {
+                    update.Invoke(database, null);
+                    return;
+                }
+                catch (Exception e)
+                {
+                    Jotunn.Logger.LogDebug("ObjectDB could not update its tables: " + e.Message);
+                }
+            }
+            FieldInfo byHash = AccessTools.Field(typeof(ObjectDB), "m_itemByHash");
+            if (byHash != null && byHash.GetValue(database) is Dictionary<int, GameObject> table && database.m_items != null)
+            {
+                foreach (GameObject item in database.m_items)
+                {
+                    if (item != null) table[item.name.GetStableHashCode()] = item;
+                }
+            }
+        }
+
+        private static void FejdStartupAwake()
+        {
+            PrefabManager.Instance.VanillaPrefabsAvailable();
+            ItemManager.Instance.ResolveWaiting();
+            ItemManager.Instance.FireItemsRegisteredFejd();
+            GUIManager.Instance.GuiAvailable();
+        }
+
+        private static void ZNetSceneAwake(ZNetScene __instance)
+        {
+            PrefabManager.Instance.RegisterAll(__instance, false);
+        }
+
+        private static void ObjectDBAwake(ObjectDB __instance)
+        {
+            if (_registeredDatabase == __instance) return;
+            _registeredDatabase = __instance;
+            ObjectDBRegistered = false;
+            PrefabManager.Instance.VanillaPrefabsAvailable();
+            ItemManager.Instance.RegisterAll(__instance);
+            PieceManager.Instance.RegisterAll();
+            ObjectDBRegistered = true;
+            PrefabManager.Instance.RegisterAll(ZNetScene.instance, true);
+            ItemManager.Instance.FireItemsRegistered();
+            PieceManager.Instance.FirePiecesRegistered();
+            CreatureManager.Instance.FireCreaturesRegistered();
+        }
+
+        private static void ZoneSystemAwake(ZoneSystem __instance)
+        {
+            if (_registeredZones == __instance) return;
+            _registeredZones = __instance;
+            ZonesRegistered = false;
+            ZoneManager.Instance.RegisterAll(__instance);
+            ZonesRegistered = true;
+        }
+
+        private static void SetupLanguage(Localization __instance, string __0)
+        {
+            LocalizationManager.Instance.Apply(__instance, __0);
+        }
+
+        private static void InitTerminal()
+        {
+            CommandManager.Instance.RegisterAll();
+        }
+
+        private static void SkillsAwake(Skills __instance)
+        {
+            SkillManager.Instance.AddTo(__instance);
+        }
+
+        private static void PlayerAwake(Player __instance)
+        {
+            Skills skills = __instance != null ? __instance.GetComponent<Skills>() : null;
+            if (skills == null && __instance != null)
+            {
+                skills = Traverse.Create(__instance).Field("m_skills").GetValue<Skills>();
+            }
+            SkillManager.Instance.AddTo(skills);
+        }
+
+        // While a window blocks input, the player's character takes none.
+        private static void TakeInput(ref bool __result)
+        {
+            if (GUIManager.InputBlocked) __result = false;
+        }
+
+        private static void GuiAwake()
+        {
+            GUIManager.Instance.GuiAvailable();
+        }
+    }
+}

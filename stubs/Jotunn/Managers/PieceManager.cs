@@ -1,0 +1,201 @@
+// A small working replacement of the modding library Jotunn: puts added pieces into the piece tables their configs name, making categories where asked.
+using System;
+using System.Collections.Generic;
+using System.Text;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using UnityEngine;
+
+namespace Jotunn.Managers
+{
+    public class PieceManager
+    {
+        private static PieceManager _instance;
+
+        public static PieceManager Instance
+        {
+            get
+            {
+                if (_instance == null)
+                {
+                    _instance = new PieceManager();
+                    GameHooks.Apply();
+                }
+                return _instance;
+            }
+        }
+
+        public static event Action OnPiecesRegistered;
+
+        internal readonly Dictionary<string, CustomPiece> Pieces = new Dictionary<string, CustomPiece>(StringComparer.Ordinal);
+
+        // Categories added by name, with the value each was given after the game's own.
+        internal readonly Dictionary<string, Piece.PieceCategory> PieceCategories =
+            new Dictionary<string, Piece.PieceCategory>(StringComparer.Ordinal);
+
+        public bool AddPiece(CustomPiece customPiece)
+        {
+            if (customPiece == null || !customPiece.IsValid())
+            {
+                Jotunn.Logger.LogWarning("A piece without a prefab or Piece component was not added.");
+                return false;
+            }
+            string name = customPiece.PiecePrefab.name;
+            if (Pieces.ContainsKey(name))
+            {
+                Jotunn.Logger.LogWarning("A piece named " + name + " is already added.");
+                return false;
+            }
+            Pieces.Add(name, customPiece);
+            if (!string.IsNullOrEmpty(customPiece.Category)) customPiece.Piece.m_category = GetOrAddCategory(customPiece.Category);
+            PrefabManager.Cache.Add(customPiece.PiecePrefab);
+            if (ObjectDB.instance != null && GameHooks.ObjectDBRegistered) RegisterPiece(customPiece);
+            if (ZNetScene.instance != null) PrefabManager.Instance.RegisterToZNetScene(customPiece.PiecePrefab);
+            return true;
+        }
+
+        public CustomPiece GetPiece(string pieceName)
+        {
+            if (string.IsNullOrEmpty(pieceName)) return null;
+            return Pieces.TryGetValue(pieceName, out CustomPiece piece) ? piece : null;
+        }
+
+        public void RemovePiece(string pieceName)
+        {
+            CustomPiece piece = GetPiece(pieceName);
+            if (piece == null) return;
+            Pieces.Remove(pieceName);
+            PieceTable table = GetPieceTable(piece.PieceTable);
+            if (table != null && table.m_pieces != null) table.m_pieces.Remove(piece.PiecePrefab);
+        }
+
+        // The piece table of the tool named (Hammer, Hoe, Cultivator ...) or the table prefab of that name.
+        public PieceTable GetPieceTable(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return null;
+            GameObject tool = null;
+            if (ObjectDB.instance != null) tool = ObjectDB.instance.GetItemPrefab(name);
+            if (tool == null) tool = PrefabManager.Instance.GetPrefab(name);
+            ItemDrop drop = tool != null ? tool.GetComponent<ItemDrop>() : null;
+            if (drop != null && drop.m_itemData != null && drop.m_itemData.m_shared != null && drop.m_itemData.m_shared.m_buildPieces != null)
+            {
+                return drop.m_itemData.m_shared.m_buildPieces;
+            }
+            PieceTable table = PrefabManager.Cache.GetPrefab<PieceTable>(name);
+            if (table == null) table = PrefabManager.Cache.GetPrefab<PieceTable>("_" + name + "PieceTable");
+            return table;
+        }
+
+        public Piece.PieceCategory AddPieceCategory(string name)
+        {
+            return GetOrAddCategory(name);
+        }
+
+        public Piece.PieceCategory AddPieceCategory(string table, string name)
+        {
+            Piece.PieceCategory category = GetOrAddCategory(name);
+            AddCategoryToTable(GetPieceTable(table), category);
+            return category;
+        }
+
+        public void RemovePieceCategory(string table, string name)
+        {
+            PieceTable pieceTable = GetPieceTable(table);
+            if (pieceTable == null || !PieceCategories.TryGetValue(name, out Piece.PieceCategory category) || pieceTable.m_categories == null) return;
+            int at = pieceTable.m_categories.IndexOf(category);
+            if (at < 0) return;
+            pieceTable.m_categories.RemoveAt(at);
+            if (pieceTable.m_categoryLabels != null && at < pieceTable.m_categoryLabels.Count) pieceTable.m_categoryLabels.RemoveAt(at);
+        }
+
+        public Piece.PieceCategory? GetPieceCategory(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return null;
+            if (Enum.TryParse(name, false, out Piece.PieceCategory vanilla) && Enum.IsDefined(typeof(Piece.PieceCategory), vanilla)) return vanilla;
+            return PieceCategories.TryGetValue(name, out Piece.PieceCategory added) ? added : (Piece.PieceCategory?)null;
+        }
+
+        public Dictionary<string, Piece.PieceCategory> GetPieceCategoriesMap()
+        {
+            Dictionary<string, Piece.PieceCategory> map = new Dictionary<string, Piece.PieceCategory>(StringComparer.Ordinal);
+            foreach (Piece.PieceCategory vanilla in Enum.GetValues(typeof(Piece.PieceCategory))) map[vanilla.ToString()] = vanilla;
+            foreach (KeyValuePair<string, Piece.PieceCategory> added in PieceCategories) map[added.Key] = added.Value;
+            return map;
+        }
+
+        // The label token the tab shows, e.g. "$jotunn_cat_yule" for the category "Yule".
+        public static string CategoryToken(string name)
+        {
+            StringBuilder token = new StringBuilder("jotunn_cat_");
+            foreach (char c in name ?? string.Empty) token.Append(char.IsLetterOrDigit(c) ? char.ToLowerInvariant(c) : '_');
+            return token.ToString();
+        }
+
+        internal Piece.PieceCategory GetOrAddCategory(string name)
+        {
+            Piece.PieceCategory? known = GetPieceCategory(name);
+            if (known.HasValue) return known.Value;
+            int next = (int)Piece.PieceCategory.Max + 1 + PieceCategories.Count;
+            Piece.PieceCategory made = (Piece.PieceCategory)next;
+            PieceCategories[name] = made;
+            // The tab reads its own name until a translation says otherwise.
+            LocalizationManager.Instance.JotunnLocalization.AddTranslation("English", new Dictionary<string, string> { { CategoryToken(name), name } });
+            return made;
+        }
+
+        internal string LabelOf(Piece.PieceCategory category)
+        {
+            foreach (KeyValuePair<string, Piece.PieceCategory> added in PieceCategories)
+            {
+                if (added.Value == category) return "$" + CategoryToken(added.Key);
+            }
+            return category.ToString();
+        }
+
+        private void AddCategoryToTable(PieceTable table, Piece.PieceCategory category)
+        {
+            if (table == null) return;
+            if (table.m_categories == null) table.m_categories = new List<Piece.PieceCategory>();
+            if (table.m_categoryLabels == null) table.m_categoryLabels = new List<string>();
+            if (table.m_categories.Contains(category)) return;
+            table.m_categories.Add(category);
+            table.m_categoryLabels.Add(LabelOf(category));
+        }
+
+        internal void RegisterAll()
+        {
+            foreach (CustomPiece piece in Pieces.Values) RegisterPiece(piece);
+        }
+
+        internal void FirePiecesRegistered()
+        {
+            GameHooks.Fire(OnPiecesRegistered, "PieceManager.OnPiecesRegistered");
+        }
+
+        internal void RegisterToZNetScene()
+        {
+            foreach (CustomPiece piece in Pieces.Values)
+            {
+                if (piece.PiecePrefab != null) PrefabManager.Instance.RegisterToZNetScene(piece.PiecePrefab);
+            }
+        }
+
+        private void RegisterPiece(CustomPiece customPiece)
+        {
+            if (customPiece.Config != null) customPiece.Config.Fill(customPiece.Piece);
+            if (string.IsNullOrEmpty(customPiece.PieceTable)) return;
+            PieceTable table = GetPieceTable(customPiece.PieceTable);
+            if (table == null)
+            {
+                Jotunn.Logger.LogWarning("The piece " + customPiece + " names the piece table " + customPiece.PieceTable + ", which is not known.");
+                return;
+            }
+            if (table.m_pieces == null) table.m_pieces = new List<GameObject>();
+            if (!table.m_pieces.Contains(customPiece.PiecePrefab)) table.m_pieces.Add(customPiece.PiecePrefab);
+            if (customPiece.Piece != null && PieceCategories.ContainsValue(customPiece.Piece.m_category))
+            {
+                AddCategoryToTable(table, customPiece.Piece.m_category);
+            }
+        }
+    }
+}

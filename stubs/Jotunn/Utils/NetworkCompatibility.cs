@@ -1,0 +1,38 @@
+// A small working replacement of the modding library Jotunn: how a plug-in says whether the peers of a game must have it too, and how strictly versions must match.
+using System;
+
+namespace Jotunn.Utils
+{
+    public enum CompatibilityLevel
+    {
+        NotEnforced,
+        VersionCheckOnly,
+        EveryoneMustHaveMod,
+        ClientMustHaveMod,
+        ServerMustHaveMod,
+        NoNeedForSync,
+        OnlySyncWhenInstalled
+    }
+
+    public enum VersionStrictness
+    {
+        None,
+        Major,
+        Minor,
+        Patch
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
+    public class NetworkCompatibilityAttribute : Attribute
+    {
+        public CompatibilityLevel EnforceModOnClients { get; set; }
+
+        public VersionStrictness EnforceSameVersion { get; set; }
+
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
+        {
+            EnforceModOnClients = enforceModOnClients;
+            EnforceSameVersion = enforceSameVersion;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+// The engine's plain stand-in: a TextMeshPro font.
+using UnityEngine;
+
+namespace TMPro
+{
+    public class TMP_FontAsset : ScriptableObject
+    {
+    }
+}

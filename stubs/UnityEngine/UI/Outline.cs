@@ -1,0 +1,7 @@
+// The engine's plain stand-in: a UI outline effect.
+namespace UnityEngine.UI
+{
+    public class Outline : Shadow
+    {
+    }
+}

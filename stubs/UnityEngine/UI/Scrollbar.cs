@@ -1,0 +1,7 @@
+// The engine's plain stand-in: a UI scrollbar.
+namespace UnityEngine.UI
+{
+    public class Scrollbar : Selectable
+    {
+    }
+}

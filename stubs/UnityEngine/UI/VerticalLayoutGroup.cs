@@ -1,0 +1,7 @@
+// The engine's plain stand-in: a vertical layout group.
+namespace UnityEngine.UI
+{
+    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup
+    {
+    }
+}

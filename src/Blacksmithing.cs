@@ -5,7 +5,7 @@ using HarmonyLib;
 using Jotunn.Configs;
 using Jotunn.Managers;
 using UnityEngine;
-using static CysaRa.Content.SafeAccess;
+using static CysaRa.SafeAccess;
 
 namespace CysaRa.Content
 {

@@ -1399,7 +1399,7 @@ namespace CysaRa.Content
                     // A squad with no post and no job takes the place it stands
                     // on as its post.
                     if (zdo.GetVec3("MP_Home", Vector3.zero) == Vector3.zero
-                        && CompanionJobs.Read(zdo, out at) == CompanionJobs.JobKind.None)
+                        && CompanionJobs.Read(zdo, out at) == JobKind.None)
                     {
                         zdo.Set("MP_Home", zdo.GetPosition());
                     }
@@ -1431,7 +1431,7 @@ namespace CysaRa.Content
                 case OrderRelease:
                     // A squad with a job drops it and keeps where it stands as
                     // its post.
-                    if (CompanionJobs.Read(zdo, out at) == CompanionJobs.JobKind.None) break;
+                    if (CompanionJobs.Read(zdo, out at) == JobKind.None) break;
                     ClearJob(zdo);
                     zdo.Set("MP_Home", zdo.GetPosition());
                     break;

@@ -280,7 +280,7 @@ namespace CysaRa.Content
             catch (System.Exception e) { Plugin.Log.LogDebug("Cooking tooltip skipped: " + e.Message); }
         }
 
-        [HarmonyPrefix, HarmonyPatch(typeof(Fermenter), nameof(Fermenter.Interact))]
+        [HarmonyPrefix, HarmonyPatch(typeof(Fermenter), nameof(global::Fermenter.Interact))]
         private static void ClaimTheBarrel(Fermenter __instance, Humanoid user, bool hold)
         {
             if (hold || !Brewing || __instance == null || user == null || user != Player.m_localPlayer
@@ -293,7 +293,7 @@ namespace CysaRa.Content
             if (nview != null && nview.IsValid() && !nview.IsOwner()) nview.ClaimOwnership();
         }
 
-        [HarmonyPostfix, HarmonyPatch(typeof(Fermenter), nameof(Fermenter.RPC_AddItem))]
+        [HarmonyPostfix, HarmonyPatch(typeof(Fermenter), nameof(global::Fermenter.RPC_AddItem))]
         private static void RememberTheBrewer(Fermenter __instance, long sender)
         {
             if (!Brewing || __instance == null || FermenterView == null) return;
@@ -326,7 +326,7 @@ namespace CysaRa.Content
             return Mathf.Clamp01(nview.GetZDO().GetInt(BrewKey, 0) / 100f);
         }
 
-        [HarmonyPostfix, HarmonyPatch(typeof(Fermenter), nameof(Fermenter.GetFermentationTime))]
+        [HarmonyPostfix, HarmonyPatch(typeof(Fermenter), nameof(global::Fermenter.GetFermentationTime))]
         private static void BrewsFaster(Fermenter __instance, ref double __result)
         {
             if (__result <= 0d) return;
@@ -340,7 +340,7 @@ namespace CysaRa.Content
                                * level;
         }
 
-        [HarmonyPrefix, HarmonyPatch(typeof(Fermenter), nameof(Fermenter.DelayedTap))]
+        [HarmonyPrefix, HarmonyPatch(typeof(Fermenter), nameof(global::Fermenter.DelayedTap))]
         private static void MoreFromTheTap(Fermenter __instance,
                                            out KeyValuePair<Fermenter.ItemConversion, int> __state)
         {
@@ -368,7 +368,7 @@ namespace CysaRa.Content
             }
         }
 
-        [HarmonyFinalizer, HarmonyPatch(typeof(Fermenter), nameof(Fermenter.DelayedTap))]
+        [HarmonyFinalizer, HarmonyPatch(typeof(Fermenter), nameof(global::Fermenter.DelayedTap))]
         private static System.Exception TapDone(Fermenter __instance,
                                                 KeyValuePair<Fermenter.ItemConversion, int> __state,
                                                 System.Exception __exception)
@@ -387,7 +387,7 @@ namespace CysaRa.Content
             return __exception;
         }
 
-        [HarmonyPostfix, HarmonyPatch(typeof(Fermenter), nameof(Fermenter.RPC_Tap))]
+        [HarmonyPostfix, HarmonyPatch(typeof(Fermenter), nameof(global::Fermenter.RPC_Tap))]
         private static void TapperLearns(long sender)
         {
             if (!Brewing || Player.m_localPlayer == null || sender != ZDOMan.GetSessionID()) return;

@@ -3,6 +3,7 @@ using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using static CysaRa.Loc;
+using PickSpecial = CysaRa.Content.FishSpecial;
 
 namespace CysaRa.Content;
 

@@ -40,6 +40,9 @@ namespace CysaRa.Content
         internal string Name = "";
         internal string Gloss = "";
         internal string Needs = "";
+        // The homeland it grows in on a map tree, and its icon there.
+        internal string Region = "";
+        internal string Icon = "";
     }
 
     /// <summary>
@@ -66,6 +69,11 @@ namespace CysaRa.Content
         internal string Gloss = "";
         internal string Needs = "";
         internal int Bosses;
+        // On a map tree: the homeland it sits in, its icon and where it is drawn on the map.
+        internal string Region = "";
+        internal string Icon = "";
+        internal float MapX;
+        internal float MapY;
     }
 
     /// <summary>
@@ -152,6 +160,37 @@ namespace CysaRa.Content
         internal readonly Dictionary<string, float[]> Presets = new Dictionary<string, float[]>(StringComparer.OrdinalIgnoreCase);
         internal readonly List<TreeThemeDef> Themes = new List<TreeThemeDef>();
         internal readonly Dictionary<string, TreeClusterDef> Clusters = new Dictionary<string, TreeClusterDef>(StringComparer.Ordinal);
+
+        // A map tree (format 3) also has homelands, starts, drawn sizes by kind and drawn paths.
+        internal bool IsMap => Format == TreeModel.MapCodeFormat;
+        internal readonly Dictionary<string, float> Sizes = new Dictionary<string, float>(StringComparer.Ordinal);
+        internal readonly List<TreeRegionDef> Regions = new List<TreeRegionDef>();
+        internal readonly Dictionary<string, TreeStartDef> Starts = new Dictionary<string, TreeStartDef>(StringComparer.Ordinal);
+        internal readonly List<TreeEdgeDef> Edges = new List<TreeEdgeDef>();
+
+        internal bool IsStart(string id)
+        {
+            return id != null && Starts.ContainsKey(id);
+        }
+
+        /// <summary>The homeland with this id, or null.</summary>
+        internal TreeRegionDef RegionDef(string id)
+        {
+            return id == null ? null : Regions.Find(r => string.Equals(r.Id, id, StringComparison.Ordinal));
+        }
+
+        /// <summary>The homeland a start sits in, or "" for an unknown start.</summary>
+        internal string RegionOfStart(string start)
+        {
+            return start != null && Starts.TryGetValue(start, out TreeStartDef found) ? found.Region ?? "" : "";
+        }
+
+        /// <summary>The start a homeland grows from, or "" for an unknown homeland.</summary>
+        internal string StartOf(string region)
+        {
+            TreeRegionDef found = RegionDef(region);
+            return found != null ? found.Start ?? "" : "";
+        }
         internal readonly Dictionary<string, string> Features = new Dictionary<string, string>(StringComparer.Ordinal);
         internal readonly Dictionary<string, TreeStatDef> Stats = new Dictionary<string, TreeStatDef>(StringComparer.Ordinal);
 

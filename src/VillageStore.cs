@@ -191,7 +191,7 @@ namespace CysaRa.Content
             // This is reset first so a closed or hostile village shows a sell count of zero.
             Counts[SellTab] = 0;
             Player player = Player.m_localPlayer;
-            if (player == null || seen == null || !seen.Buys || seen.Hostile || seen.Tier == VillageTier.None) return;
+            if (player == null || seen == null || !seen.Buys || seen.Hostile || seen.Tier == (int)VillageTier.None) return;
             string coin = CoinName();
             Valuables.Clear();
             player.GetInventory().GetValuableItems(Valuables);

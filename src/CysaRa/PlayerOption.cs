@@ -74,6 +74,8 @@ namespace CysaRa
 
         void ConfigSync.IPlayerOption.SetHeld(bool on) => _held = on;
 
+        object ConfigSync.IPlayerOption.InForce => Value;
+
         string ConfigSync.IPlayerOption.SerializeEffective() =>
             TomlTypeConverter.ConvertToString(Value, typeof(T));
 

@@ -17,16 +17,16 @@ namespace BepInEx
 
         public string Name { get; protected set; }
 
-        public Version Version { get; protected set; }
+        public System.Version Version { get; protected set; }
 
-        private static Version ParseVersion(string text)
+        private static System.Version ParseVersion(string text)
         {
             if (string.IsNullOrWhiteSpace(text))
             {
                 return null;
             }
-            Version parsed;
-            return Version.TryParse(text.Trim(), out parsed) ? parsed : null;
+            System.Version parsed;
+            return System.Version.TryParse(text.Trim(), out parsed) ? parsed : null;
         }
     }
 

@@ -5,7 +5,6 @@ using UnityEngine;
 
 public partial class ArcheryTarget : MonoBehaviour
 {
-
     public void OnProjectileHit(Character owner)
     {
     }

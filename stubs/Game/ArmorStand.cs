@@ -8,6 +8,32 @@ public partial class ArmorStand : MonoBehaviour
     public EffectList m_effects = new EffectList();
     public List<ArmorStandSlot> m_slots = new List<ArmorStandSlot>();
 
+    [NonSerialized]
+    public ZNetView m_nview;
+
+    public void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    public string GetAttachedItem(int index)
+    {
+        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString(index + "_item", "") : "";
+    }
+
+    public void SetAttachedItem(int index, string itemName)
+    {
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_nview.GetZDO().Set(index + "_item", itemName);
+        }
+        if (index >= 0 && index < m_slots.Count)
+        {
+            m_slots[index].m_visualName = itemName;
+            m_slots[index].m_visualHash = itemName.GetStableHashCode();
+        }
+    }
+
     public void UpdateSupports()
     {
     }
@@ -29,6 +55,4 @@ public partial class ArmorStand : MonoBehaviour
         [NonSerialized]
         public int m_visualVariant;
     }
-    [NonSerialized]
-    public ZNetView m_nview;
 }

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
+[Serializable]
 public partial class Attack
 {
     public void AddHitPoint(GameObject go)
@@ -27,7 +28,19 @@ public partial class Attack
 
     public bool UseAmmo()
     {
-        return default;
+        m_ammoItem = null;
+        if (m_character == null || m_weapon == null || string.IsNullOrEmpty(m_weapon.m_shared.m_ammoType))
+        {
+            return true;
+        }
+        ItemDrop.ItemData ammo = m_character.GetAmmoItem() ?? m_character.GetInventory().GetAmmoItem(m_weapon.m_shared.m_ammoType);
+        if (ammo == null)
+        {
+            return false;
+        }
+        m_ammoItem = ammo;
+        m_character.GetInventory().RemoveItem(ammo, 1);
+        return true;
     }
 
     public string m_drawAnimationState = "";
@@ -45,7 +58,7 @@ public partial class Attack
     public static Collider[] s_hits;
     public Attack Clone()
     {
-        return default;
+        return (Attack)MemberwiseClone();
     }
     public void DoMeleeAttack()
     {
@@ -56,7 +69,7 @@ public partial class Attack
     }
     public ItemDrop.ItemData GetWeapon()
     {
-        return default;
+        return m_weapon;
     }
     public float m_attackAngle;
     public string m_attackAnimation = "";
@@ -113,9 +126,21 @@ public partial class Attack
     public void OnAttackTrigger()
     {
     }
+    // Records who attacks with what; no animation, hit detection or damage is played out.
     public bool Start(Humanoid character, ItemDrop.ItemData weapon, float attackDrawPercentage)
     {
-        return default;
+        m_character = character;
+        m_weapon = weapon;
+        m_wasInAttack = true;
+        if (character != null && m_attackStamina > 0f)
+        {
+            character.UseStamina(m_attackStamina);
+        }
+        if (character != null && m_attackEitr > 0f)
+        {
+            character.UseEitr(m_attackEitr);
+        }
+        return true;
     }
     public float GetAttackStamina()
     {

@@ -8,9 +8,10 @@ public partial class AutoJumpLedge : MonoBehaviour
     public float m_forwardVel;
     public float m_upVel;
 
+    [NonSerialized]
+    public bool m_forwardOnly;
+
     public void OnTriggerStay(Collider collider)
     {
     }
-    [NonSerialized]
-    public bool m_forwardOnly;
 }

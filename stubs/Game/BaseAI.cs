@@ -36,30 +36,37 @@ public partial class BaseAI : MonoBehaviour
     }
     public bool CanSenseTarget(Character target)
     {
-        return default;
+        return target != null && Vector3.Distance(transform.position, target.transform.position) <= Math.Max(m_viewRange, m_hearRange);
     }
     public bool CanUseAttack(ItemDrop.ItemData item)
     {
-        return default;
+        return item != null;
     }
     public static void DoProjectileHitNoise(Vector3 point, float arg1, Character owner)
     {
     }
     public bool HaveTarget()
     {
-        return default;
+        return false;
     }
     public bool IsAggravatable()
     {
-        return default;
+        return m_aggravatable;
     }
     public bool IsAlerted()
     {
-        return default;
+        return m_alerted;
     }
+    // Characters of different factions are enemies; tamed ones side with the players.
     public static bool IsEnemy(Character a, Character b)
     {
-        return default;
+        if (a == null || b == null || a == b)
+        {
+            return false;
+        }
+        Character.Faction factionA = a.IsTamed() ? Character.Faction.Players : a.GetFaction();
+        Character.Faction factionB = b.IsTamed() ? Character.Faction.Players : b.GetFaction();
+        return factionA != factionB;
     }
     public bool m_afraidOfFire;
     public Vector3 m_fleeRange;
@@ -138,6 +145,8 @@ public partial class BaseAI : MonoBehaviour
     {
         m_targetInfo = targetID;
     }
+
+    public bool m_aggravatable;
 
     public enum AggravatedReason
     {

@@ -41,6 +41,26 @@ public partial class Bed : MonoBehaviour, Hoverable, Interactable
             && Vector3.Distance(Game.instance.GetPlayerProfile().GetCustomSpawnPoint(), GetSpawnPoint()) < 1f;
     }
 
+    public bool CheckEnemies(Player human)
+    {
+        return true;
+    }
+
+    public bool CheckExposure(Player human)
+    {
+        return true;
+    }
+
+    public bool CheckFire(Player human)
+    {
+        return true;
+    }
+
+    public bool CheckWet(Player human)
+    {
+        return !EnvMan.IsWet();
+    }
+
     public Vector3 GetSpawnPoint()
     {
         return m_spawnPoint != null ? m_spawnPoint.position : transform.position;

@@ -32,6 +32,12 @@ public partial class CameraEffects : MonoBehaviour
         }
     }
 
+    public void ApplySettings()
+    {
+        SetDof(PlayerPrefs.GetInt("DOF", 1) == 1);
+        SetMotionBlur(PlayerPrefs.GetInt("MotionBlur", 1) == 1);
+    }
+
     public void SetDof(bool enabled)
     {
         m_dofEnabled = enabled;

@@ -199,7 +199,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     public float m_flySlowSpeed;
     public Character.GroundTiltType m_groundTilt;
     public string m_group = "";
-    public float m_health;
+    public float m_health = 10f;
     public EffectList m_jumpEffects = new EffectList();
     public float m_jumpForce;
     public float m_jumpForceForward;
@@ -381,7 +381,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
 
     public virtual void SetupMaxHealth()
     {
-        SetMaxHealth(m_health * Math.Max(1, m_level));
+        SetMaxHealth(m_health);
     }
 
     public virtual void SetMaxHealth(float health)
@@ -391,7 +391,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         {
             m_nview.GetZDO().Set(ZDOVars.s_maxHealth, health);
         }
-        if (m_currentHealth < 0f || m_currentHealth > health)
+        if (m_currentHealth > health)
         {
             SetHealth(health);
         }
@@ -418,10 +418,6 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         if (m_nview != null && m_nview.IsValid())
         {
             m_nview.GetZDO().Set(ZDOVars.s_health, m_currentHealth);
-        }
-        if (m_currentHealth <= 0f)
-        {
-            CheckDeath();
         }
     }
 
@@ -475,6 +471,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         }
         SetHealth(GetHealth() - total);
         m_onDamaged?.Invoke(total, hit.GetAttacker());
+        CheckDeath();
     }
 
     public virtual void CheckDeath()

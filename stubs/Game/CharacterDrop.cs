@@ -14,9 +14,26 @@ public partial class CharacterDrop : MonoBehaviour
     public static void DropItems(List<KeyValuePair<GameObject, int>> drops, Vector3 centerPos, float dropArea)
     {
     }
+    // Every drop with its minimum amount (times the level when m_levelMultiplier); no chance is rolled.
     public List<KeyValuePair<GameObject, int>> GenerateDropList()
     {
-        return default;
+        List<KeyValuePair<GameObject, int>> drops = new List<KeyValuePair<GameObject, int>>();
+        Character character = GetComponent<Character>();
+        int level = character != null ? Math.Max(1, character.GetLevel()) : 1;
+        foreach (CharacterDrop.Drop drop in m_drops)
+        {
+            if (drop.m_prefab == null)
+            {
+                continue;
+            }
+            int amount = Math.Max(1, drop.m_amountMin);
+            if (drop.m_levelMultiplier)
+            {
+                amount *= level;
+            }
+            drops.Add(new KeyValuePair<GameObject, int>(drop.m_prefab, amount));
+        }
+        return drops;
     }
     public bool m_cheated;
     public List<CharacterDrop.Drop> m_drops = new List<CharacterDrop.Drop>();
@@ -24,6 +41,7 @@ public partial class CharacterDrop : MonoBehaviour
     public void SetDropsEnabled(bool arg0)
     {
     }
+    [Serializable]
     public partial class Drop
     {
         public int m_amountMax;

@@ -6,11 +6,11 @@ using UnityEngine;
 public partial class CircleProjector : MonoBehaviour
 {
     public LayerMask m_mask;
-    public float m_nrOfSegments;
+    public int m_nrOfSegments = 20;
     public float m_radius;
+    public List<GameObject> m_segments = new List<GameObject>();
 
     public void Update()
     {
     }
-    public List<GameObject> m_segments = new List<GameObject>();
 }

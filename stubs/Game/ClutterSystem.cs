@@ -6,6 +6,7 @@ using UnityEngine;
 public partial class ClutterSystem : MonoBehaviour
 {
     public static ClutterSystem instance;
+
     public float m_amountScale;
     public List<Clutter> m_clutter = new List<Clutter>();
 
@@ -44,6 +45,10 @@ public partial class ClutterSystem : MonoBehaviour
 
     [NonSerialized]
     public List<KeyValuePair<Vector3, float>> m_resetGrass = new List<KeyValuePair<Vector3, float>>();
+    public float m_distance;
+
+    [NonSerialized]
+    public bool m_forceRebuild;
 
     public void Awake()
     {
@@ -63,10 +68,8 @@ public partial class ClutterSystem : MonoBehaviour
         m_resetGrass.Add(new KeyValuePair<Vector3, float>(center, radius));
         m_forceRebuild = true;
     }
-    public float m_distance;
 
     public void ApplySettings()
     {
     }
-    public bool m_forceRebuild;
 }

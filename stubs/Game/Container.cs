@@ -328,22 +328,23 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
         m_lastDataString = data;
     }
 
-    public void Load()
+    public bool Load()
     {
         if (m_nview == null || !m_nview.IsValid())
         {
-            return;
+            return false;
         }
         string data = m_nview.GetZDO().GetString(ZDOVars.s_items, "");
         m_lastRevision = m_nview.GetZDO().DataRevision;
         if (string.IsNullOrEmpty(data) || data == m_lastDataString)
         {
-            return;
+            return false;
         }
         m_loading = true;
         m_inventory.Load(new ZPackage(data));
         m_loading = false;
         m_lastDataString = data;
+        return true;
     }
 
     public void UpdateRows()

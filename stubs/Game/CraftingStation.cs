@@ -42,6 +42,8 @@ public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
     public bool m_haveFire;
     [NonSerialized]
     public bool m_areaMarkerShown;
+    [NonSerialized]
+    public float m_updateExtensionTimer;
 
     public void Awake()
     {

@@ -13,6 +13,8 @@ public partial class DungeonGenerator : MonoBehaviour
         CampGrid,
         CampRadial
     }
+
+    [NonSerialized]
     public int m_maxRooms;
     public int m_minRooms;
     public Room.Theme m_themes = Room.Theme.Crypt;

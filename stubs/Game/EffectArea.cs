@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public partial class EffectArea : MonoBehaviour
+public partial class EffectArea : MonoBehaviour, IMonoUpdater
 {
     [Flags]
     public enum Type
@@ -21,7 +21,7 @@ public partial class EffectArea : MonoBehaviour
         Everything = 255
     }
 
-    public static List<EffectArea> Instances { get; } = new List<EffectArea>();
+    public static List<IMonoUpdater> Instances { get; } = new List<IMonoUpdater>();
 
     public Type m_type = Type.None;
     public string m_statusEffect = "";
@@ -45,7 +45,7 @@ public partial class EffectArea : MonoBehaviour
 
     public static EffectArea IsPointInsideArea(Vector3 p, Type type, float radius = 0f)
     {
-        foreach (EffectArea area in Instances)
+        foreach (EffectArea area in GetAllAreas())
         {
             if (area != null && (area.m_type & type) != 0 && Vector3.Distance(area.transform.position, p) < area.GetRadius() + radius)
             {
@@ -58,7 +58,7 @@ public partial class EffectArea : MonoBehaviour
     public static int GetBaseValue(Vector3 p, float radius)
     {
         int count = 0;
-        foreach (EffectArea area in Instances)
+        foreach (EffectArea area in GetAllAreas())
         {
             if (area != null && (area.m_type & Type.PlayerBase) != 0 && Vector3.Distance(area.transform.position, p) < area.GetRadius() + radius)
             {
@@ -70,6 +70,14 @@ public partial class EffectArea : MonoBehaviour
 
     public static List<EffectArea> GetAllAreas()
     {
-        return Instances;
+        List<EffectArea> areas = new List<EffectArea>();
+        foreach (IMonoUpdater updater in Instances)
+        {
+            if (updater is EffectArea area)
+            {
+                areas.Add(area);
+            }
+        }
+        return areas;
     }
 }

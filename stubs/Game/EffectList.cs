@@ -3,17 +3,41 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
+[Serializable]
 public partial class EffectList
 {
     public bool HasEffects()
     {
-        return default;
+        foreach (EffectList.EffectData effect in m_effectPrefabs)
+        {
+            if (effect != null && effect.m_enabled && effect.m_prefab != null)
+            {
+                return true;
+            }
+        }
+        return false;
     }
-    public GameObject[] Create(Vector3 position, Quaternion rotation, Transform transform = null, float arg3 = 0, int arg4 = 0, ZDOID arg5 = default)
+    // Instantiates each enabled effect prefab at the point (under the parent when it attaches).
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1, ZDOID attachedTo = default)
     {
-        return default;
+        List<GameObject> made = new List<GameObject>();
+        foreach (EffectList.EffectData effect in m_effectPrefabs)
+        {
+            if (effect == null || !effect.m_enabled || effect.m_prefab == null || (variant >= 0 && effect.m_variant >= 0 && effect.m_variant != variant))
+            {
+                continue;
+            }
+            GameObject instance = UnityEngine.Object.Instantiate(effect.m_prefab, basePos, baseRot);
+            if (effect.m_attach && baseParent != null)
+            {
+                instance.transform.SetParent(baseParent, true);
+            }
+            made.Add(instance);
+        }
+        return made.ToArray();
     }
     public EffectList.EffectData[] m_effectPrefabs = new EffectList.EffectData[0];
+    [Serializable]
     public partial class EffectData
     {
         public bool m_attach;

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public partial class EggGrow : MonoBehaviour
+public partial class EggGrow : MonoBehaviour, Hoverable
 {
     public bool CanGrow()
     {
@@ -26,4 +26,9 @@ public partial class EggGrow : MonoBehaviour
     public bool m_requireNearbyFire;
     public bool m_requireUnderRoof;
     public bool m_tamed;
+    public string GetHoverName()
+    {
+        return "";
+    }
+
 }

@@ -49,12 +49,22 @@ public partial class EnvMan : MonoBehaviour
     public double m_skipToTime;
     [NonSerialized]
     public long m_environmentPeriod;
+    [NonSerialized]
+    public double m_timeSkipSpeed = 1.0;
+    [NonSerialized]
+    public EnvSetup m_periodEnv;
+    [NonSerialized]
+    public BiomeSector m_periodBiome;
 
     public static EnvMan instance => s_instance;
 
     public void Awake()
     {
         s_instance = this;
+        if (m_environments.Count == 0)
+        {
+            AddDefaultEnvironments();
+        }
         foreach (BiomeEnvSetup biome in m_biomes)
         {
             foreach (EnvEntry entry in biome.m_environments)
@@ -63,6 +73,35 @@ public partial class EnvMan : MonoBehaviour
             }
         }
         m_currentEnv = GetDefaultEnv();
+    }
+
+    // The vanilla weathers by name, for a scene that brings none: what each one means for wet, cold and light.
+    private void AddDefaultEnvironments()
+    {
+        m_environments.Add(new EnvSetup { m_name = "Clear", m_default = true });
+        m_environments.Add(new EnvSetup { m_name = "Twilight_Clear" });
+        m_environments.Add(new EnvSetup { m_name = "Misty" });
+        m_environments.Add(new EnvSetup { m_name = "Rain", m_isWet = true });
+        m_environments.Add(new EnvSetup { m_name = "LightRain", m_isWet = true });
+        m_environments.Add(new EnvSetup { m_name = "ThunderStorm", m_isWet = true, m_alwaysDark = true });
+        m_environments.Add(new EnvSetup { m_name = "SwampRain", m_isWet = true });
+        m_environments.Add(new EnvSetup { m_name = "Snow", m_isFreezing = true });
+        m_environments.Add(new EnvSetup { m_name = "SnowStorm", m_isFreezing = true, m_alwaysDark = true });
+        m_environments.Add(new EnvSetup { m_name = "Twilight_Snow", m_isFreezing = true });
+        m_environments.Add(new EnvSetup { m_name = "Crypt", m_alwaysDark = true });
+        m_environments.Add(new EnvSetup { m_name = "SunkenCrypt", m_alwaysDark = true, m_isWet = true });
+        m_environments.Add(new EnvSetup { m_name = "Ghosts", m_alwaysDark = true });
+        m_environments.Add(new EnvSetup { m_name = "Eikthyr", m_alwaysDark = true });
+        m_environments.Add(new EnvSetup { m_name = "GDKing", m_alwaysDark = true });
+        m_environments.Add(new EnvSetup { m_name = "Bonemass", m_alwaysDark = true, m_isWet = true });
+        m_environments.Add(new EnvSetup { m_name = "Moder", m_alwaysDark = true, m_isFreezing = true });
+        m_environments.Add(new EnvSetup { m_name = "GoblinKing", m_alwaysDark = true });
+        if (m_biomes.Count == 0)
+        {
+            BiomeEnvSetup meadows = new BiomeEnvSetup { m_name = "Meadows", m_biome = Heightmap.Biome.Meadows };
+            meadows.m_environments.Add(new EnvEntry { m_environment = "Clear", m_weight = 1f });
+            m_biomes.Add(meadows);
+        }
     }
 
     public void OnDestroy()
@@ -84,7 +123,11 @@ public partial class EnvMan : MonoBehaviour
         Player player = Player.m_localPlayer;
         if (player != null && Heightmap.FindHeightmap(player.transform.position) is Heightmap heightmap)
         {
-            m_currentBiome = new BiomeSector(heightmap.GetBiome(player.transform.position));
+            Heightmap.Biome biome = heightmap.GetBiome(player.transform.position);
+            if (m_currentBiome == null || m_currentBiome.m_biome != biome)
+            {
+                m_currentBiome = new BiomeSector(biome);
+            }
         }
         EnvSetup env = SelectEnvironment();
         if (env != null && env != m_currentEnv)
@@ -114,9 +157,19 @@ public partial class EnvMan : MonoBehaviour
         {
             return GetEnv(environmentOverride);
         }
-        List<EnvEntry> available = GetAvailableEnvironments(m_currentBiome);
-        EnvSetup selected = available != null && available.Count > 0 ? SelectWeightedEnvironment(available) : null;
-        return selected ?? m_currentEnv ?? GetDefaultEnv();
+        double time = ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.time;
+        long period = (long)(time / Math.Max(1L, m_environmentDuration));
+        if (m_periodEnv == null || period != m_environmentPeriod || !Equals(m_periodBiome, m_currentBiome))
+        {
+            m_environmentPeriod = period;
+            m_periodBiome = m_currentBiome;
+            List<EnvEntry> available = GetAvailableEnvironments(m_currentBiome);
+            UnityEngine.Random.State state = UnityEngine.Random.state;
+            UnityEngine.Random.InitState((int)period);
+            m_periodEnv = available != null && available.Count > 0 ? SelectWeightedEnvironment(available) : null;
+            UnityEngine.Random.state = state;
+        }
+        return m_periodEnv ?? m_currentEnv ?? GetDefaultEnv();
     }
 
     public string GetEnvironmentOverride()

@@ -6,4 +6,14 @@ using UnityEngine;
 public partial class Fire : MonoBehaviour
 {
     public static List<Fire> s_fires = new List<Fire>();
+
+    public void Awake()
+    {
+        s_fires.Add(this);
+    }
+
+    public void OnDestroy()
+    {
+        s_fires.Remove(this);
+    }
 }

@@ -20,7 +20,7 @@ public partial class Fireplace : MonoBehaviour, Hoverable, Interactable
     public bool m_infiniteFuel;
     public bool m_disableCoverCheck;
     public float m_checkTerrainOffset = 0.2f;
-    public Vector3 m_coverCheckOffset = Vector3.zero;
+    public float m_coverCheckOffset = 0.5f;
     public float m_holdRepeatInterval = 0.2f;
     public bool m_canTurnOff;
     public bool m_canRefill = true;

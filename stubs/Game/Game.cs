@@ -50,6 +50,8 @@ public partial class Game : MonoBehaviour
     [NonSerialized]
     public bool m_requestRespawn;
     [NonSerialized]
+    public bool m_queuedIntro;
+    [NonSerialized]
     public float m_respawnWait;
     [NonSerialized]
     public DateTime m_lastCollectResources = DateTime.MinValue;

@@ -6,6 +6,14 @@ public partial class GameCamera : MonoBehaviour
     public static GameCamera m_instance;
 
     public Camera m_camera;
+    public Camera m_skyCamera;
+    public Vector3 m_playerPos;
+    public Vector3 m_playerVel;
+    public Transform m_freeFlyTarget;
+    public Transform m_freeFlyLockon;
+    public float m_freeFlyYaw;
+    public float m_freeFlyPitch;
+    public Vector3 m_freeFlySavedVel;
     public float m_distance = 4f;
     public float m_minDistance = 1f;
     public float m_maxDistance = 6f;
@@ -72,6 +80,8 @@ public partial class GameCamera : MonoBehaviour
         {
             Vector3 eye = player.GetEyePoint();
             Quaternion rotation = player.m_eye != null ? player.m_eye.rotation : player.transform.rotation;
+            m_playerVel = dt > 0f ? (eye - m_playerPos) / dt : Vector3.zero;
+            m_playerPos = eye;
             transform.position = eye - rotation * Vector3.forward * m_distance;
             transform.rotation = rotation;
         }
@@ -79,8 +89,14 @@ public partial class GameCamera : MonoBehaviour
 
     public void UpdateFreeFly(float dt)
     {
+        if (m_freeFlyTarget != null)
+        {
+            m_freeFlyPosition = m_freeFlyTarget.position;
+        }
         transform.position = m_freeFlyPosition;
-        transform.rotation = m_freeFlyRotation;
+        transform.rotation = m_freeFlyLockon != null
+            ? Quaternion.LookRotation(m_freeFlyLockon.position - m_freeFlyPosition)
+            : Quaternion.Euler(m_freeFlyPitch, m_freeFlyYaw, 0f);
     }
 
     public void ToggleFreeFly()
@@ -88,6 +104,8 @@ public partial class GameCamera : MonoBehaviour
         m_freeFly = !m_freeFly;
         m_freeFlyPosition = transform.position;
         m_freeFlyRotation = transform.rotation;
+        m_freeFlyYaw = transform.rotation.eulerAngles.y;
+        m_freeFlyPitch = transform.rotation.eulerAngles.x;
     }
 
     public void AddShake(Vector3 point, float range, float strength, bool continous)

@@ -7,6 +7,7 @@ using System.IO;
 using System.Reflection;
 using System.Text;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Valheim.UI;
 
 public static class GameStandIn
@@ -192,12 +193,7 @@ public static class GameStandIn
 
     private static void RaiseScene(string sceneName)
     {
-        Type sceneManager = typeof(UnityEngine.SceneManagement.SceneManager);
-        MethodInfo raise = sceneManager.GetMethod("RaiseSceneLoaded", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static, null, new[] { typeof(string) }, null);
-        if (raise != null)
-        {
-            raise.Invoke(null, new object[] { sceneName });
-        }
+        SceneManager.RaiseSceneLoaded(sceneName);
     }
 
     // ---- singletons
@@ -341,16 +337,22 @@ public static class GameStandIn
                 prefab.AddComponent<ZSyncAnimation>();
                 prefab.AddComponent<VisEquipment>();
                 prefab.AddComponent<Skills>();
-                prefab.AddComponent<Player>().m_name = "Human";
+                Player player = prefab.AddComponent<Player>();
+                player.m_name = "Human";
+                player.m_health = 25f;
                 break;
             case "creature":
                 prefab.AddComponent<ZNetView>();
-                prefab.AddComponent<Humanoid>().m_name = Word("enemy_" + key, words);
+                Humanoid humanoid = prefab.AddComponent<Humanoid>();
+                humanoid.m_name = Word("enemy_" + key, words);
+                humanoid.m_health = 100f;
                 prefab.AddComponent<MonsterAI>();
                 break;
             case "animal":
                 prefab.AddComponent<ZNetView>();
-                prefab.AddComponent<Character>().m_name = Word("enemy_" + key, words);
+                Character character = prefab.AddComponent<Character>();
+                character.m_name = Word("enemy_" + key, words);
+                character.m_health = 100f;
                 prefab.AddComponent<AnimalAI>();
                 break;
             case "trader":

@@ -57,6 +57,8 @@ public partial class Heightmap : MonoBehaviour
     public int m_doLateUpdate;
     [NonSerialized]
     public TerrainComp m_terrainCompiler;
+    [NonSerialized]
+    public Mesh m_renderMesh;
 
     public bool IsDistantLod => m_isDistantLod;
 

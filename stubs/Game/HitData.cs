@@ -154,6 +154,7 @@ public partial class HitData
         SlightlyResistant,
         SlightlyWeak,
     }
+    [Serializable]
     public partial struct DamageTypes
     {
         public float m_blunt;
@@ -243,6 +244,7 @@ public partial class HitData
             return GetTotalDamage() > 0f;
         }
     }
+    [Serializable]
     public partial struct DamageModifiers
     {
         public HitData.DamageModifier m_blunt;
@@ -304,6 +306,7 @@ public partial class HitData
             }
         }
     }
+    [Serializable]
     public partial struct DamageModPair
     {
         public HitData.DamageModifier m_modifier;

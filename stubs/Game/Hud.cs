@@ -39,6 +39,8 @@ public partial class Hud : MonoBehaviour
     public Image[] m_foodBars = new Image[0];
     public Image[] m_foodIcons = new Image[0];
     public TMP_Text[] m_foodTime = new TMP_Text[0];
+    public RectTransform m_healthPanel;
+    public RectTransform m_gpRoot;
     public RectTransform m_healthBarRoot;
     public RectTransform m_staminaBar2Root;
     public RectTransform m_eitrBarRoot;

@@ -613,6 +613,7 @@ public partial class Humanoid : Character
     {
     }
 
+    [Serializable]
     public partial class ItemSet
     {
         public GameObject[] m_items = new GameObject[0];

@@ -11,6 +11,9 @@ public partial class Incinerator : MonoBehaviour
     public List<IncineratorConversion> m_conversions = new List<IncineratorConversion>();
 
     [NonSerialized]
+    public bool isInUse;
+
+    [NonSerialized]
     public ZNetView m_nview;
 
     public void Awake()

@@ -574,29 +574,14 @@ public partial class Inventory
         return allowAllItems || m_inventory.All(item => item.m_shared.m_teleportable);
     }
 
+    // The save format: the item format version (int), the count (ushort), then each item as ItemDrop.ItemData.Save writes it.
     public void Save(ZPackage pkg)
     {
-        pkg.Write(m_inventory.Count);
+        pkg.Write((int)Version.Item.Current);
+        pkg.Write((ushort)m_inventory.Count);
         foreach (ItemDrop.ItemData item in m_inventory)
         {
-            pkg.Write(item.m_dropPrefab != null ? item.m_dropPrefab.name : "");
-            pkg.Write(item.m_stack);
-            pkg.Write(item.m_durability);
-            pkg.Write(item.m_gridPos.x);
-            pkg.Write(item.m_gridPos.y);
-            pkg.Write(item.m_equipped);
-            pkg.Write(item.m_quality);
-            pkg.Write(item.m_variant);
-            pkg.Write(item.m_crafterID);
-            pkg.Write(item.m_crafterName ?? "");
-            pkg.Write(item.m_customData.Count);
-            foreach (KeyValuePair<string, string> pair in item.m_customData)
-            {
-                pkg.Write(pair.Key);
-                pkg.Write(pair.Value);
-            }
-            pkg.Write(item.m_worldLevel);
-            pkg.Write(item.m_pickedUp);
+            ItemDrop.ItemData.Save(pkg, item);
         }
     }
 
@@ -616,47 +601,20 @@ public partial class Inventory
     public void Load(ZPackage pkg)
     {
         m_inventory.Clear();
-        int count = pkg.ReadInt();
+        Version.Item version = (Version.Item)pkg.ReadInt();
+        int count = pkg.ReadUShort();
         for (int index = 0; index < count; index++)
         {
-            string prefabName = pkg.ReadString();
-            int stack = pkg.ReadInt();
-            float durability = pkg.ReadSingle();
-            int x = pkg.ReadInt();
-            int y = pkg.ReadInt();
-            bool equipped = pkg.ReadBool();
-            int quality = pkg.ReadInt();
-            int variant = pkg.ReadInt();
-            long crafterID = pkg.ReadLong();
-            string crafterName = pkg.ReadString();
-            Dictionary<string, string> customData = new Dictionary<string, string>();
-            int customCount = pkg.ReadInt();
-            for (int entry = 0; entry < customCount; entry++)
-            {
-                string key = pkg.ReadString();
-                customData[key] = pkg.ReadString();
-            }
-            int worldLevel = pkg.ReadInt();
-            bool pickedUp = pkg.ReadBool();
-            GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(prefabName) : null;
+            ItemDrop.ItemData item = new ItemDrop.ItemData();
+            int hash = ItemDrop.ItemData.Load(pkg, item, version);
+            GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(hash) : null;
             ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
             if (drop == null)
             {
                 continue;
             }
-            ItemDrop.ItemData item = drop.m_itemData.Clone();
+            item.m_shared = drop.m_itemData.m_shared;
             item.m_dropPrefab = prefab;
-            item.m_stack = stack;
-            item.m_durability = durability;
-            item.m_gridPos = new Vector2i(x, y);
-            item.m_equipped = equipped;
-            item.m_quality = quality;
-            item.m_variant = variant;
-            item.m_crafterID = crafterID;
-            item.m_crafterName = crafterName;
-            item.m_customData = customData;
-            item.m_worldLevel = worldLevel;
-            item.m_pickedUp = pickedUp;
             m_inventory.Add(item);
         }
         Changed();

@@ -96,6 +96,10 @@ public partial class InventoryGui : MonoBehaviour
     public EffectList m_closeInventoryEffects = new EffectList();
     public Animator m_animator;
     public float m_craftDuration = 2f;
+    public float m_playerHeight;
+    public float m_invGridHeight = 70f;
+    public Color m_minStationLevelBasecolor = Color.white;
+    public bool m_waitForContainerStack;
     public int m_multiCraftAmount = 1;
     public float m_autoCloseDistance = 4f;
     public List<RecipeDataPair> m_availableRecipes = new List<RecipeDataPair>();
@@ -455,6 +459,23 @@ public partial class InventoryGui : MonoBehaviour
                 return;
             }
         }
+    }
+
+    public bool HaveRepairableItems()
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null)
+        {
+            return false;
+        }
+        foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems())
+        {
+            if (CanRepair(item) && item.m_durability < item.GetMaxDurability())
+            {
+                return true;
+            }
+        }
+        return false;
     }
 
     public bool CanRepair(ItemDrop.ItemData item)

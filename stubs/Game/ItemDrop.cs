@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public partial class ItemDrop : MonoBehaviour
+public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
 {
     public void Start()
     {
@@ -16,9 +16,6 @@ public partial class ItemDrop : MonoBehaviour
     // Fields the plug-in reaches by name.
     public ZNetView m_nview;
     public static List<ItemDrop> s_instances = new List<ItemDrop>();
-    public void Awake()
-    {
-    }
     public bool CanPickup(bool autoPickupDelay = true)
     {
         return true;
@@ -45,7 +42,7 @@ public partial class ItemDrop : MonoBehaviour
     }
     public string GetHoverText()
     {
-        return default;
+        return m_itemData.m_shared.m_name + (m_itemData.m_stack > 1 ? " x" + m_itemData.m_stack : "");
     }
     public bool InTar()
     {
@@ -56,9 +53,6 @@ public partial class ItemDrop : MonoBehaviour
         return default;
     }
     public void Load()
-    {
-    }
-    public static void LoadFromZDO(ItemDrop.ItemData item, ZDO zdo, int index = 0)
     {
     }
     public bool m_autoPickup;
@@ -94,9 +88,6 @@ public partial class ItemDrop : MonoBehaviour
     public void RequestOwn()
     {
     }
-    public static void SaveToZDO(ItemDrop.ItemData copy, ZDO zdo, int i = 0)
-    {
-    }
     public void SetQuality(int quality)
     {
         m_itemData.m_quality = quality;
@@ -125,11 +116,94 @@ public partial class ItemDrop : MonoBehaviour
         }
     }
 
+    public string GetHoverName()
+    {
+        return m_itemData.m_shared.m_name;
+    }
+
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        return !hold && user != null && user.Pickup(gameObject, true, false);
+    }
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        return false;
+    }
+
+    public virtual void Awake()
+    {
+        if (!s_instances.Contains(this))
+        {
+            s_instances.Add(this);
+        }
+        m_nview = GetComponent<ZNetView>();
+        m_spawnTime = DateTime.Now;
+        // A copy's m_dropPrefab points at the copy itself; items name their prefab, as ObjectDB knows it.
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject)) : null;
+        if (prefab != null)
+        {
+            m_itemData.m_dropPrefab = prefab;
+        }
+        if (m_nview != null && m_nview.IsValid())
+        {
+            LoadFromZDO(m_itemData, m_nview.GetZDO());
+        }
+    }
+
+    public virtual void OnDestroy()
+    {
+        s_instances.Remove(this);
+    }
+
+
+
+
+    // index >= 0 keeps several items in one ZDO (keys prefixed by the index).
+    public static void SaveToZDO(ItemDrop.ItemData item, ZDO zdo, int index = -1)
+    {
+        string prefix = index < 0 ? "" : index + "_";
+        zdo.Set(prefix + "durability", item.m_durability);
+        zdo.Set(prefix + "stack", item.m_stack);
+        zdo.Set(prefix + "quality", item.m_quality);
+        zdo.Set(prefix + "variant", item.m_variant);
+        zdo.Set(prefix + "crafterID", item.m_crafterID);
+        zdo.Set(prefix + "crafterName", item.m_crafterName ?? "");
+        zdo.Set(prefix + "worldLevel", item.m_worldLevel);
+        zdo.Set(prefix + "pickedUp", item.m_pickedUp);
+        zdo.Set(prefix + "dataCount", item.m_customData.Count);
+        int entry = 0;
+        foreach (KeyValuePair<string, string> pair in item.m_customData)
+        {
+            zdo.Set(prefix + "data_" + entry, pair.Key);
+            zdo.Set(prefix + "data__" + entry, pair.Value);
+            entry++;
+        }
+    }
+
+    public static void LoadFromZDO(ItemDrop.ItemData item, ZDO zdo, int index = -1)
+    {
+        string prefix = index < 0 ? "" : index + "_";
+        item.m_durability = zdo.GetFloat(prefix + "durability", item.m_durability);
+        item.m_stack = zdo.GetInt(prefix + "stack", item.m_stack);
+        item.m_quality = zdo.GetInt(prefix + "quality", item.m_quality);
+        item.m_variant = zdo.GetInt(prefix + "variant", item.m_variant);
+        item.m_crafterID = zdo.GetLong(prefix + "crafterID", item.m_crafterID);
+        item.m_crafterName = zdo.GetString(prefix + "crafterName", item.m_crafterName);
+        item.m_worldLevel = zdo.GetInt(prefix + "worldLevel", item.m_worldLevel);
+        item.m_pickedUp = zdo.GetBool(prefix + "pickedUp", item.m_pickedUp);
+        int count = zdo.GetInt(prefix + "dataCount", 0);
+        for (int entry = 0; entry < count; entry++)
+        {
+            item.m_customData[zdo.GetString(prefix + "data_" + entry, "")] = zdo.GetString(prefix + "data__" + entry, "");
+        }
+    }
+
+    [Serializable]
     public partial class ItemData
     {
-        public float GetDeflectionForce(int arg0)
+        public float GetDeflectionForce(int quality)
         {
-            return default;
+            return m_shared.m_deflectionForce;
         }
 
         public bool m_pickedUp;
@@ -155,9 +229,9 @@ public partial class ItemDrop : MonoBehaviour
             }
             return m_shared.m_blockPower + Math.Max(0, quality - 1) * m_shared.m_blockPowerPerLevel;
         }
-        public float GetBlockPower(float arg0)
+        public float GetBlockPower(float skillFactor)
         {
-            return default;
+            return GetBaseBlockPower();
         }
         public HitData.DamageTypes GetDamage(int quality = -1, float worldLevel = 0)
         {
@@ -217,7 +291,7 @@ public partial class ItemDrop : MonoBehaviour
 
         public float GetWeaponLoadingTime()
         {
-            return default;
+            return m_shared.m_attack.m_reloadTime;
         }
         public float GetWeight(int stack = -1)
         {
@@ -249,9 +323,50 @@ public partial class ItemDrop : MonoBehaviour
             ItemDrop.ItemData.ItemType type = m_shared.m_itemType;
             return type == ItemDrop.ItemData.ItemType.OneHandedWeapon || type == ItemDrop.ItemData.ItemType.Bow || type == ItemDrop.ItemData.ItemType.TwoHandedWeapon || type == ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft || type == ItemDrop.ItemData.ItemType.Torch;
         }
-        public static int Load(ZPackage pkg, ItemDrop.ItemData item, object format)
+        // Writes one item as Inventory.Save does: the prefab's name hash first, then the item's own values.
+        public static void Save(ZPackage pkg, ItemDrop.ItemData item)
         {
-            return default;
+            pkg.Write(item.m_dropPrefab != null ? item.m_dropPrefab.name.GetStableHashCode() : 0);
+            pkg.Write(item.m_stack);
+            pkg.Write(item.m_durability);
+            pkg.Write(item.m_gridPos);
+            pkg.Write(item.m_equipped);
+            pkg.Write(item.m_quality);
+            pkg.Write(item.m_variant);
+            pkg.Write(item.m_crafterID);
+            pkg.Write(item.m_crafterName ?? "");
+            pkg.Write(item.m_customData.Count);
+            foreach (KeyValuePair<string, string> pair in item.m_customData)
+            {
+                pkg.Write(pair.Key);
+                pkg.Write(pair.Value);
+            }
+            pkg.Write(item.m_worldLevel);
+            pkg.Write(item.m_pickedUp);
+        }
+
+        // Reads one item written by Save into the given ItemData and answers its prefab's name hash.
+        public static int Load(ZPackage pkg, ItemDrop.ItemData item, Version.Item version)
+        {
+            int hash = pkg.ReadInt();
+            item.m_stack = pkg.ReadInt();
+            item.m_durability = pkg.ReadSingle();
+            item.m_gridPos = pkg.ReadVector2i();
+            item.m_equipped = pkg.ReadBool();
+            item.m_quality = pkg.ReadInt();
+            item.m_variant = pkg.ReadInt();
+            item.m_crafterID = pkg.ReadLong();
+            item.m_crafterName = pkg.ReadString();
+            item.m_customData = new Dictionary<string, string>();
+            int count = pkg.ReadInt();
+            for (int index = 0; index < count; index++)
+            {
+                string key = pkg.ReadString();
+                item.m_customData[key] = pkg.ReadString();
+            }
+            item.m_worldLevel = pkg.ReadInt();
+            item.m_pickedUp = pkg.ReadBool();
+            return hash;
         }
         public bool m_cheated;
         public long m_crafterID;
@@ -326,6 +441,7 @@ public partial class ItemDrop : MonoBehaviour
             Default,
             Hidden,
         }
+        [Serializable]
         public partial class SharedData
         {
             public float m_backstabBonus;

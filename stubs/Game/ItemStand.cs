@@ -6,27 +6,6 @@ using UnityEngine;
 
 public partial class ItemStand : MonoBehaviour, Hoverable, Interactable
 {
-    [Flags]
-    public enum Orientation
-    {
-        Horizontal = 1,
-        Vertical = 2,
-        Wall = 4,
-        Floor = 8,
-        Ceiling = 16,
-        Cocoon = 32,
-        WallFloorOrCeiling = Wall | Floor | Ceiling
-    }
-
-    [Serializable]
-    public partial class OrientationSettings
-    {
-        public Vector3 m_position;
-        public Vector3 m_rotation;
-        public Vector3 m_scale = Vector3.one;
-        public Orientation m_orientations;
-    }
-
     public ZNetView m_netViewOverride;
     public string m_name = "";
     public Transform m_attachOther;
@@ -55,6 +34,27 @@ public partial class ItemStand : MonoBehaviour, Hoverable, Interactable
     [NonSerialized]
     public int m_visualVariant;
 
+    [Flags]
+    public enum Orientation
+    {
+        Horizontal = 1,
+        Vertical = 2,
+        Wall = 4,
+        Floor = 8,
+        Ceiling = 16,
+        Cocoon = 32,
+        WallFloorOrCeiling = Wall | Floor | Ceiling
+    }
+
+    [Serializable]
+    public partial class OrientationSettings
+    {
+        public Vector3 m_position;
+        public Vector3 m_rotation;
+        public Vector3 m_scale = Vector3.one;
+        public Orientation m_orientations;
+    }
+
     public void Awake()
     {
         m_nview = m_netViewOverride != null ? m_netViewOverride : GetComponent<ZNetView>();
@@ -75,7 +75,7 @@ public partial class ItemStand : MonoBehaviour, Hoverable, Interactable
         {
             return Localization.instance.Localize(m_name + " ( $piece_itemstand_empty )\n[<color=yellow><b>$KEY_Use</b></color>] $piece_itemstand_attach");
         }
-        return Localization.instance.Localize(m_name + " ( " + GetAttachedItem() + " )\n[<color=yellow><b>$KEY_Use</b></color>] $piece_itemstand_take");
+        return Localization.instance.Localize(m_name + " ( " + GetAttachedItemName() + " )\n[<color=yellow><b>$KEY_Use</b></color>] $piece_itemstand_take");
     }
 
     public string GetHoverName()
@@ -156,7 +156,7 @@ public partial class ItemStand : MonoBehaviour, Hoverable, Interactable
         m_queuedItem = null;
         Zdo.Set(ZDOVars.s_item, item.m_dropPrefab.name);
         ItemDrop.SaveToZDO(item, Zdo);
-        SetVisualItem(item.m_dropPrefab.name, item.m_variant, item.m_quality);
+        SendVisualItem(item.m_dropPrefab.name, item.m_variant, item.m_quality);
         m_effects.Create(transform.position, transform.rotation);
     }
 
@@ -171,7 +171,7 @@ public partial class ItemStand : MonoBehaviour, Hoverable, Interactable
         {
             return;
         }
-        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(GetAttachedItem()) : null;
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(GetAttachedItemName()) : null;
         if (prefab != null)
         {
             Vector3 at = m_dropSpawnPoint != null ? m_dropSpawnPoint.position : transform.position + Vector3.up * 0.5f;
@@ -183,7 +183,7 @@ public partial class ItemStand : MonoBehaviour, Hoverable, Interactable
             }
         }
         Zdo.Set(ZDOVars.s_item, "");
-        SetVisualItem("", 0, 0);
+        SendVisualItem("", 0, 0);
         m_effects.Create(transform.position, transform.rotation);
     }
 
@@ -200,7 +200,7 @@ public partial class ItemStand : MonoBehaviour, Hoverable, Interactable
         if (Zdo != null && m_nview.IsOwner() && HaveAttachment())
         {
             Zdo.Set(ZDOVars.s_item, "");
-            SetVisualItem("", 0, 0);
+            SendVisualItem("", 0, 0);
             m_destroyEffects.Create(transform.position, transform.rotation);
         }
     }
@@ -210,7 +210,7 @@ public partial class ItemStand : MonoBehaviour, Hoverable, Interactable
         m_nview?.InvokeRPC("DestroyAttachment");
     }
 
-    public void SetVisualItem(string itemName, int variant, int quality)
+    public void SendVisualItem(string itemName, int variant, int quality)
     {
         if (m_nview != null && m_nview.IsValid())
         {
@@ -247,7 +247,7 @@ public partial class ItemStand : MonoBehaviour, Hoverable, Interactable
 
     public void UpdateVisual()
     {
-        string item = GetAttachedItem();
+        string item = GetAttachedItemName();
         if (item != m_visualName)
         {
             SetVisualItem(item.GetStableHashCode());
@@ -268,12 +268,18 @@ public partial class ItemStand : MonoBehaviour, Hoverable, Interactable
 
     public bool HaveAttachment()
     {
-        return GetAttachedItem() != "";
+        return GetAttachedItemName() != "";
     }
 
-    public string GetAttachedItem()
+    public string GetAttachedItemName()
     {
         return Zdo != null ? Zdo.GetString(ZDOVars.s_item, "") : "";
+    }
+
+    public int GetAttachedItem()
+    {
+        string item = GetAttachedItemName();
+        return item == "" ? 0 : item.GetStableHashCode();
     }
 
     public StatusEffect GetGuardianPower()

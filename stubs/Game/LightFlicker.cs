@@ -10,4 +10,10 @@ public partial class LightFlicker : MonoBehaviour
     public float m_movement;
     [NonSerialized]
     public float m_baseIntensity;
+
+    public void Awake()
+    {
+        Light light = GetComponent<Light>();
+        m_baseIntensity = light != null ? light.intensity : 1f;
+    }
 }

@@ -11,4 +11,10 @@ public partial class LightLod : MonoBehaviour
     public bool m_shadowLod;
     [NonSerialized]
     public float m_baseRange;
+
+    public void Awake()
+    {
+        Light light = GetComponent<Light>();
+        m_baseRange = light != null ? light.range : 0f;
+    }
 }

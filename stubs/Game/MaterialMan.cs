@@ -9,6 +9,10 @@ public partial class MaterialMan : MonoBehaviour
 
     [NonSerialized]
     public Dictionary<int, Dictionary<int, object>> m_values = new Dictionary<int, Dictionary<int, object>>();
+    [NonSerialized]
+    public System.Collections.IDictionary m_blocks = new Dictionary<int, object>();
+    [NonSerialized]
+    public System.Collections.IList m_containersToUpdate = new List<object>();
 
     public void Awake()
     {
@@ -52,8 +56,5 @@ public partial class MaterialMan : MonoBehaviour
     public void Update()
     {
     }
-    [NonSerialized]
-    public System.Collections.IDictionary m_blocks = new Dictionary<int, object>();
-    [NonSerialized]
-    public System.Collections.IList m_containersToUpdate = new List<object>();
+
 }

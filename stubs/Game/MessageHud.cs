@@ -46,6 +46,7 @@ public partial class MessageHud : MonoBehaviour
     public Queue<MsgData> m_msgQeue = new Queue<MsgData>();
     public Queue<UnlockMsg> m_unlockMsgQueue = new Queue<UnlockMsg>();
     public List<string> m_messageLog = new List<string>();
+    public List<GameObject> m_unlockMessages = new List<GameObject>();
     public int m_unlockMsgCount;
     public float m_msgQueueTimer = -1f;
     public CrossFadeText m_centerFade = new CrossFadeText();

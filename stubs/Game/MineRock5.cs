@@ -12,8 +12,11 @@ public partial class MineRock5 : MonoBehaviour, IDestructible, Hoverable
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
     public DropTable m_dropItems = new DropTable();
+
     [NonSerialized]
     public List<HitArea> m_hitAreas = new List<HitArea>();
+    [NonSerialized]
+    public ZNetView m_nview;
 
     public partial class HitArea
     {
@@ -24,9 +27,6 @@ public partial class MineRock5 : MonoBehaviour, IDestructible, Hoverable
         public bool m_supported;
         public float m_baseScale;
     }
-
-    [NonSerialized]
-    public ZNetView m_nview;
 
     public void Awake()
     {

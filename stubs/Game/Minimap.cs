@@ -140,6 +140,9 @@ public partial class Minimap : MonoBehaviour
     public float m_pinSizeLarge = 48f;
     public MapMode m_mode;
     public float m_exploreTimer;
+    public Texture2D m_fogTexture;
+    public Texture2D m_heightTexture;
+    public bool m_hasGenerated;
     public bool[] m_explored;
     public bool[] m_exploredOthers;
     public List<PinData> m_pins = new List<PinData>();
@@ -288,6 +291,51 @@ public partial class Minimap : MonoBehaviour
 
     public void UpdatePins()
     {
+    }
+
+    public void UpdatePingPins()
+    {
+        m_pingPins.Clear();
+        if (Chat.instance == null)
+        {
+            return;
+        }
+        var pings = new List<Chat.WorldTextInstance>();
+        Chat.instance.GetPingWorldTexts(pings);
+        foreach (Chat.WorldTextInstance ping in pings)
+        {
+            m_pingPins.Add(new PinData { m_type = PinType.Ping, m_name = ping.m_name, m_pos = ping.m_position, m_icon = m_pingIcon });
+        }
+    }
+
+    public void UpdateShoutPins()
+    {
+        m_shoutPins.Clear();
+        if (Chat.instance == null)
+        {
+            return;
+        }
+        foreach (Chat.WorldTextInstance text in Chat.instance.m_worldTexts)
+        {
+            if (text.m_type == Talker.Type.Shout)
+            {
+                m_shoutPins.Add(new PinData { m_type = PinType.Shout, m_name = text.m_name, m_pos = text.m_position });
+            }
+        }
+    }
+
+    // The map point under a screen point: the large map shows m_largeZoom of the world around m_mapOffset.
+    public Vector3 ScreenToWorldPoint(Vector3 mousePos)
+    {
+        float worldSize = m_textureSize * m_pixelSize;
+        float x = (mousePos.x / Mathf.Max(1, Screen.width) - 0.5f) * worldSize * m_largeZoom;
+        float z = (mousePos.y / Mathf.Max(1, Screen.height) - 0.5f) * worldSize * m_largeZoom;
+        return new Vector3(m_mapOffset.x + x, 0f, m_mapOffset.z + z);
+    }
+
+    public PinData GetClosestPinToCursor()
+    {
+        return GetClosestPin(ScreenToWorldPoint(ZInput.pointerPosition), m_removeRadius * (m_largeZoom * 2f));
     }
 
     public void UpdateExplore(float dt, Player player)
@@ -444,6 +492,11 @@ public partial class Minimap : MonoBehaviour
 
     public void RemovePinUnderPointer()
     {
+        PinData pin = GetClosestPinToCursor();
+        if (pin != null)
+        {
+            RemovePin(pin);
+        }
     }
 
     public void OnMapLeftClick()

@@ -23,7 +23,7 @@ public partial class MonsterAI : BaseAI
     public StaticTarget m_targetStatic;
     public bool CanSeeTarget(Character target)
     {
-        return default;
+        return CanSenseTarget(target);
     }
     public bool DespawnInDay()
     {
@@ -39,15 +39,15 @@ public partial class MonsterAI : BaseAI
     }
     public StaticTarget GetStaticTarget()
     {
-        return default;
+        return m_targetStatic;
     }
     public Character GetTargetCreature()
     {
-        return default;
+        return m_targetCreature;
     }
     public bool HuntPlayer()
     {
-        return default;
+        return m_huntPlayer;
     }
     public bool IsEventCreature()
     {
@@ -59,9 +59,8 @@ public partial class MonsterAI : BaseAI
     }
     public bool IsSleeping()
     {
-        return default;
+        return m_sleeping;
     }
-    public bool m_aggravatable;
     public float m_airDuration;
     public EffectList m_alertedEffects = new EffectList();
     public string m_alertedMessage = "";

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public partial class Pickable : MonoBehaviour
+public partial class Pickable : MonoBehaviour, Hoverable, Interactable
 {
     public void Awake()
     {
@@ -25,19 +25,24 @@ public partial class Pickable : MonoBehaviour
     public bool m_picked;
     public bool CanBePicked()
     {
-        return default;
+        return !m_picked;
     }
     public string GetHoverName()
     {
-        return default;
+        if (!string.IsNullOrEmpty(m_overrideName))
+        {
+            return m_overrideName;
+        }
+        ItemDrop drop = m_itemPrefab != null ? m_itemPrefab.GetComponent<ItemDrop>() : null;
+        return drop != null ? drop.m_itemData.m_shared.m_name : "";
     }
     public string GetHoverText()
     {
-        return default;
+        return GetHoverName();
     }
     public bool GetPicked()
     {
-        return default;
+        return m_picked;
     }
     public bool Interact(Humanoid character, bool arg1, bool arg2)
     {
@@ -46,7 +51,7 @@ public partial class Pickable : MonoBehaviour
     public float m_aggravateRange;
     public int m_amount;
     public bool m_dontScale;
-    public DropTable m_extraDrops;
+    public DropTable m_extraDrops = new DropTable();
     public GameObject m_hideWhenPicked;
     public GameObject m_itemPrefab;
     public float m_minAmountScaled;
@@ -75,5 +80,10 @@ public partial class Pickable : MonoBehaviour
     }
 
     public Vector3 m_pickItemSpawnOffset = Vector3.up * 0.2f;
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        return false;
+    }
 
 }

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public partial class Plant : MonoBehaviour
+public partial class Plant : MonoBehaviour, Hoverable
 {
     public void Awake()
     {
@@ -11,7 +11,7 @@ public partial class Plant : MonoBehaviour
 
     public float GetGrowTime()
     {
-        return default;
+        return m_growTime;
     }
 
     public GameObject Grow()
@@ -32,11 +32,11 @@ public partial class Plant : MonoBehaviour
     public Plant.Status m_status;
     public string GetHoverText()
     {
-        return default;
+        return m_name;
     }
     public Plant.Status GetStatus()
     {
-        return default;
+        return m_status;
     }
     public float m_attachDistance;
     public Heightmap.Biome m_biome;

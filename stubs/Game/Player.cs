@@ -1516,6 +1516,14 @@ public partial class Player : Humanoid
         return 0f;
     }
 
+    public override void SetupMaxHealth()
+    {
+        GetTotalFoodValue(out float hp, out float stamina, out float eitr);
+        SetMaxHealth(hp);
+        m_maxStamina = stamina;
+        m_maxEitr = eitr;
+    }
+
     public enum PlacementStatus
     {
         Valid,

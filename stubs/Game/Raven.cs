@@ -26,6 +26,17 @@ public partial class Raven : MonoBehaviour
     public bool m_away = true;
     public bool m_flying;
 
+    public bool IsSpawned()
+    {
+        return !m_away;
+    }
+
+    public void FlyAway(bool forceTeleport = false)
+    {
+        m_away = true;
+        m_flying = !forceTeleport;
+    }
+
     public bool IsAway()
     {
         return m_away;

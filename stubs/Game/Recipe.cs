@@ -11,13 +11,13 @@ public partial class Recipe : ScriptableObject
         singleReqItem = null;
         return m_amount * craftMultiplier;
     }
-    public CraftingStation GetRequiredStation(int m_quality)
+    public CraftingStation GetRequiredStation(int quality)
     {
-        return default;
+        return m_craftingStation;
     }
     public int GetRequiredStationLevel(int quality)
     {
-        return default;
+        return Math.Max(1, m_minStationLevel);
     }
     public int m_amount;
     public CraftingStation m_craftingStation;

@@ -58,7 +58,6 @@ public partial class RuneStone : MonoBehaviour, Hoverable, Interactable
         public string m_text = "";
     }
 
-
     public string GetHoverName()
     {
         return name;

@@ -3,15 +3,15 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public partial class Sadle : MonoBehaviour, IDoodadController
+public partial class Sadle : MonoBehaviour, IDoodadController, Hoverable, Interactable
 {
     public float GetMaxStamina()
     {
-        return default;
+        return m_maxStamina;
     }
     public Vector3 GetPosition()
     {
-        return default;
+        return transform.position;
     }
     public bool UpdateRiding(float dt)
     {
@@ -19,23 +19,29 @@ public partial class Sadle : MonoBehaviour, IDoodadController
     }
     public Character GetCharacter()
     {
-        return default;
+        return m_character;
     }
     public string GetHoverText()
     {
-        return default;
+        return m_hoverText;
     }
     public float GetStamina()
     {
-        return default;
+        return m_stamina;
     }
     public bool HaveValidUser()
     {
-        return default;
+        return m_user != null;
     }
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {
-        return default;
+        if (repeat || !(character is Player player))
+        {
+            return false;
+        }
+        m_user = player;
+        player.m_doodadController = this;
+        return true;
     }
     public string m_attachAnimation = "";
     public Transform m_attachPoint;
@@ -54,5 +60,25 @@ public partial class Sadle : MonoBehaviour, IDoodadController
     }
     public void UseStamina(float v)
     {
+        m_stamina = Math.Max(0f, m_stamina - v);
     }
+    public Character m_character;
+    public float m_stamina;
+    public Player m_user;
+
+    public virtual void Awake()
+    {
+        m_character = GetComponentInParent<Character>();
+        m_stamina = m_maxStamina;
+    }
+
+    public string GetHoverName()
+    {
+        return m_hoverText;
+    }
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        return false;
+    }
+
 }

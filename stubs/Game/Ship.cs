@@ -16,6 +16,7 @@ public partial class Ship : MonoBehaviour, IMonoUpdater
     }
 
     public static List<IMonoUpdater> Instances { get; } = new List<IMonoUpdater>();
+
     public static List<Ship> s_currentShips = new List<Ship>();
 
     public GameObject m_sailObject;

@@ -103,7 +103,7 @@ public partial class Smelter : MonoBehaviour
         return GetQueueSize() > 0 ? Zdo.GetString("item0", "") : "";
     }
 
-    public void QueueOre(string name)
+    public void QueueOre(string name, bool cheated = false)
     {
         if (Zdo == null)
         {

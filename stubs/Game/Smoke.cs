@@ -5,7 +5,6 @@ using UnityEngine;
 
 public partial class Smoke : MonoBehaviour
 {
-
     public void Awake()
     {
     }

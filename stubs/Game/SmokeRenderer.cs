@@ -5,9 +5,9 @@ using UnityEngine;
 
 public partial class SmokeRenderer : MonoBehaviour
 {
+    public float m_smokeBallSize;
 
     public void LateUpdate()
     {
     }
-    public float m_smokeBallSize;
 }

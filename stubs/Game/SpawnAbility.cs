@@ -49,6 +49,7 @@ public partial class SpawnAbility : MonoBehaviour, IProjectile
         Position,
         RandomPathfindablePosition,
     }
+    [Serializable]
     public partial class LevelUpSettings
     {
     }

@@ -18,21 +18,67 @@ public partial class SpawnArea : MonoBehaviour
     public float m_spawnRadius;
     public float m_triggerDistance;
 
+    [NonSerialized]
+    public ZNetView m_nview;
+    [NonSerialized]
+    public List<GameObject> m_spawned = new List<GameObject>();
+
     public void Awake()
     {
+        m_nview = GetComponent<ZNetView>();
     }
 
     public float GetLevelUpChance()
     {
-        return 0f;
+        return m_levelupChance;
     }
 
-    public void SpawnOne()
+    public SpawnData SelectWeightedPrefab()
     {
+        float total = 0f;
+        foreach (SpawnData data in m_prefabs)
+        {
+            total += data.m_weight;
+        }
+        float pick = UnityEngine.Random.Range(0f, total);
+        float sum = 0f;
+        foreach (SpawnData data in m_prefabs)
+        {
+            sum += data.m_weight;
+            if (pick <= sum)
+            {
+                return data;
+            }
+        }
+        return m_prefabs.Count > 0 ? m_prefabs[m_prefabs.Count - 1] : null;
+    }
+
+    public bool SpawnOne()
+    {
+        m_spawned.RemoveAll(spawned => spawned == null);
+        if (m_maxTotal > 0 && m_spawned.Count >= m_maxTotal)
+        {
+            return false;
+        }
+        SpawnData data = SelectWeightedPrefab();
+        if (data == null || data.m_prefab == null)
+        {
+            return false;
+        }
+        Vector2 offset = UnityEngine.Random.insideUnitCircle * m_spawnRadius;
+        Vector3 at = transform.position + new Vector3(offset.x, 0f, offset.y);
+        GameObject go = Instantiate(data.m_prefab, at, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f));
+        m_spawned.Add(go);
+        m_spawnEffects.Create(at, Quaternion.identity);
+        return true;
     }
 
     public void UpdateSpawn()
     {
+        if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner())
+        {
+            SpawnOne();
+        }
     }
 
     [Serializable]

@@ -6,6 +6,17 @@ using UnityEngine;
 
 public partial class SpawnSystem : MonoBehaviour
 {
+    public static List<SpawnSystem> m_instances = new List<SpawnSystem>();
+    public static bool m_nospawn;
+
+    public List<SpawnSystemList> m_spawnLists = new List<SpawnSystemList>();
+    public float m_levelupChance = 10f;
+
+    [NonSerialized]
+    public ZNetView m_nview;
+    [NonSerialized]
+    public List<GameObject> m_spawned = new List<GameObject>();
+
     [Serializable]
     public partial class SpawnData
     {
@@ -60,16 +71,6 @@ public partial class SpawnSystem : MonoBehaviour
         }
     }
 
-    public static List<SpawnSystem> m_instances = new List<SpawnSystem>();
-    public static bool m_nospawn;
-
-    public List<SpawnSystemList> m_spawnLists = new List<SpawnSystemList>();
-    public float m_levelupChance = 10f;
-
-    [NonSerialized]
-    public ZNetView m_nview;
-    [NonSerialized]
-    public List<GameObject> m_spawned = new List<GameObject>();
 
     public void Awake()
     {

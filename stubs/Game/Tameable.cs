@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public partial class Tameable : MonoBehaviour
+public partial class Tameable : MonoBehaviour, Hoverable, Interactable
 {
     public void RPC_Command(ZDOID characterID)
     {
@@ -23,11 +23,12 @@ public partial class Tameable : MonoBehaviour
     }
     public string GetHoverName()
     {
-        return default;
+        Character character = GetComponent<Character>();
+        return character != null ? character.GetHoverName() : "";
     }
     public string GetHoverText()
     {
-        return default;
+        return GetHoverName();
     }
     public string GetStatusString()
     {
@@ -39,7 +40,7 @@ public partial class Tameable : MonoBehaviour
     }
     public bool HaveRider()
     {
-        return default;
+        return m_saddle != null && m_saddle.HaveValidUser();
     }
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
@@ -51,7 +52,8 @@ public partial class Tameable : MonoBehaviour
     }
     public bool IsTamed()
     {
-        return default;
+        Character character = GetComponent<Character>();
+        return character != null && character.IsTamed();
     }
     public bool m_commandable;
     public Vector3 m_dropItemVel;

@@ -295,7 +295,8 @@ public partial class Terminal : MonoBehaviour
 
     public void AddString(PlatformUserID user, string text, Talker.Type type, bool timestamp = false)
     {
-        string name = user.IsValid ? user.ToString() : "";
+        LocalUser localUser = PlatformManager.DistributionPlatform.LocalUser;
+        string name = user == localUser.PlatformUserID ? localUser.DisplayName : user.IsValid ? user.ToString() : "";
         if (type == Talker.Type.Shout)
         {
             AddString(name + ": " + text.ToUpperInvariant());

@@ -99,13 +99,13 @@ public partial class TerrainComp : MonoBehaviour
         Vector3 pos = pkg.ReadVector3();
         TerrainOp.Settings settings = new TerrainOp.Settings();
         settings.Deserialize(pkg);
-        DoOperation(pos, settings);
+        DoOperation(pos, Vector3.up, settings);
     }
 
-    public void DoOperation(Vector3 pos, TerrainOp.Settings modifier)
+    public void DoOperation(Vector3 pos, Vector3 normal, TerrainOp.Settings modifier)
     {
         InternalDoOperation(pos, modifier);
-        Save();
+        Save(true);
         ApplyToHeightmap();
     }
 
@@ -198,7 +198,7 @@ public partial class TerrainComp : MonoBehaviour
         }
     }
 
-    public void PaintCleared(Vector3 worldPos, float radius, TerrainModifier.PaintType paintType, bool heightCheck, bool apply)
+    public void PaintCleared(Vector3 worldPos, float radius, TerrainModifier.PaintType paintType, bool heightCheck, bool apply, TerrainOp.Settings settings = null)
     {
         Color color = paintType == TerrainModifier.PaintType.Cultivate ? Heightmap.m_paintMaskCultivated
             : paintType == TerrainModifier.PaintType.Paved ? Heightmap.m_paintMaskPaved
@@ -246,7 +246,7 @@ public partial class TerrainComp : MonoBehaviour
         m_hmap.Poke(false);
     }
 
-    public void Save()
+    public void Save(bool applyToHeightmap = false)
     {
         if (m_nview == null || !m_nview.IsValid())
         {
@@ -262,5 +262,9 @@ public partial class TerrainComp : MonoBehaviour
             pkg.Write(m_smoothDelta[i]);
         }
         m_nview.GetZDO().Set(ZDOVars.s_TCData, Utils.Compress(pkg.GetArray()));
+        if (applyToHeightmap)
+        {
+            ApplyToHeightmap();
+        }
     }
 }

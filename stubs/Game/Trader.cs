@@ -3,15 +3,23 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public partial class Trader : MonoBehaviour
+public partial class Trader : MonoBehaviour, Hoverable, Interactable
 {
     public List<Trader.TradeItem> GetAvailableItems()
     {
-        return default;
+        List<Trader.TradeItem> available = new List<Trader.TradeItem>();
+        foreach (Trader.TradeItem item in m_items)
+        {
+            if (string.IsNullOrEmpty(item.m_requiredGlobalKey) || ZoneSystem.instance == null || ZoneSystem.instance.GetGlobalKey(item.m_requiredGlobalKey))
+            {
+                available.Add(item);
+            }
+        }
+        return available;
     }
     public string GetHoverText()
     {
-        return default;
+        return m_name;
     }
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
@@ -44,6 +52,16 @@ public partial class Trader : MonoBehaviour
     public void Start()
     {
     }
+    public string GetHoverName()
+    {
+        return m_name;
+    }
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        return false;
+    }
+
+    [Serializable]
     public partial class TradeItem
     {
         public string m_buyKey = "";

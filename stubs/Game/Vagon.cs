@@ -13,6 +13,25 @@ public partial class Vagon : MonoBehaviour, Hoverable, Interactable
     public float m_detachDistance;
     public float m_itemWeightMassFactor;
     public List<Vagon.LoadData> m_loadVis = new List<Vagon.LoadData>();
+    public string m_name = "Cart";
+    public float m_playerExtraPullMass;
+    public float m_spring;
+    public float m_springDamping;
+    public Rigidbody[] m_wheels;
+
+    [NonSerialized]
+    public ConfigurableJoint m_attachJoin;
+    [NonSerialized]
+    public GameObject m_attachedObject;
+
+    public static List<Vagon> m_instances = new List<Vagon>();
+
+    [NonSerialized]
+    public ZNetView m_nview;
+    [NonSerialized]
+    public Rigidbody m_body;
+    [NonSerialized]
+    public Humanoid m_useRequester;
 
     [Serializable]
     public partial class LoadData
@@ -20,11 +39,6 @@ public partial class Vagon : MonoBehaviour, Hoverable, Interactable
         public GameObject m_gameobject;
         public float m_minPercentage;
     }
-    public string m_name = "Cart";
-    public float m_playerExtraPullMass;
-    public float m_spring;
-    public float m_springDamping;
-    public Rigidbody[] m_wheels;
 
     public void Awake()
     {
@@ -132,18 +146,6 @@ public partial class Vagon : MonoBehaviour, Hoverable, Interactable
     {
         return false;
     }
-    [NonSerialized]
-    public ConfigurableJoint m_attachJoin;
-    [NonSerialized]
-    public GameObject m_attachedObject;
-    public static List<Vagon> m_instances = new List<Vagon>();
-    [NonSerialized]
-    public ZNetView m_nview;
-    [NonSerialized]
-    public Rigidbody m_body;
-    [NonSerialized]
-    public Humanoid m_useRequester;
-
 
     public string GetHoverName()
     {

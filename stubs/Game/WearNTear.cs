@@ -68,6 +68,14 @@ public partial class WearNTear : MonoBehaviour, IDestructible
     public bool m_haveRoof = true;
     [NonSerialized]
     public bool m_isWet;
+    [NonSerialized]
+    public Collider[] m_colliders = new Collider[0];
+    [NonSerialized]
+    public float m_lastRepair;
+    [NonSerialized]
+    public float m_rainTimer;
+    [NonSerialized]
+    public bool m_rainWet;
 
     public void Awake()
     {

@@ -311,8 +311,13 @@ public partial class ZDO : IEquatable<ZDO>
         {
             return;
         }
+        Vector2i before = GetSector();
         m_position = pos;
         IncreaseDataRevision();
+        if (ZDOMan.instance != null && GetSector() != before)
+        {
+            ZDOMan.instance.ZDOSectorInvalidated(this);
+        }
     }
 
     public Vector3 GetPosition()

@@ -11,7 +11,7 @@ public partial class ZDOMan
 
     public Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
     public List<ZDO> m_portalObjects = new List<ZDO>();
-    public HashSet<ZDOID> m_deadZDOs = new HashSet<ZDOID>();
+    public Dictionary<ZDOID, long> m_deadZDOs = new Dictionary<ZDOID, long>();
     public List<ZDOID> m_destroySendList = new List<ZDOID>();
     public List<ZDOID> m_forceSendList = new List<ZDOID>();
     public List<ZNetPeer> m_peers = new List<ZNetPeer>();
@@ -19,6 +19,9 @@ public partial class ZDOMan
     public int m_currentSaveState;
     public object m_saveData;
     public int m_width;
+    public int m_halfWidth;
+    public List<ZDO>[] m_objectsBySector;
+    public Dictionary<ZDO, int> m_sectorOfObject = new Dictionary<ZDO, int>();
     public uint m_nextUid = 1u;
     public Action<ZDO> m_onZDODestroyed;
     public bool m_portalsDirty;
@@ -28,6 +31,8 @@ public partial class ZDOMan
     public ZDOMan(int width)
     {
         m_width = width;
+        m_halfWidth = width / 2;
+        m_objectsBySector = new List<ZDO>[width * width];
         s_instance = this;
         ZDOExtraData.Init();
     }
@@ -69,15 +74,52 @@ public partial class ZDOMan
         zdo.m_owner = GetSessionID();
         zdo.Created = true;
         m_objectsByID[uid] = zdo;
+        AddToSector(zdo, zdo.GetSector());
         return zdo;
+    }
+
+    public int SectorToIndex(Vector2i sector)
+    {
+        int x = sector.x + m_halfWidth;
+        int y = sector.y + m_halfWidth;
+        if (x < 0 || y < 0 || x >= m_width || y >= m_width)
+        {
+            return -1;
+        }
+        return y * m_width + x;
     }
 
     public void AddToSector(ZDO zdo, Vector2i sector)
     {
+        int index = SectorToIndex(sector);
+        if (index < 0)
+        {
+            return;
+        }
+        if (m_objectsBySector[index] == null)
+        {
+            m_objectsBySector[index] = new List<ZDO>();
+        }
+        if (!m_objectsBySector[index].Contains(zdo))
+        {
+            m_objectsBySector[index].Add(zdo);
+        }
+        m_sectorOfObject[zdo] = index;
+    }
+
+    public void RemoveFromSector(ZDO zdo)
+    {
+        if (m_sectorOfObject.TryGetValue(zdo, out int index))
+        {
+            m_objectsBySector[index]?.Remove(zdo);
+            m_sectorOfObject.Remove(zdo);
+        }
     }
 
     public void ZDOSectorInvalidated(ZDO zdo)
     {
+        RemoveFromSector(zdo);
+        AddToSector(zdo, zdo.GetSector());
     }
 
     public void SetDirtySector(ZDO zdo)
@@ -113,7 +155,8 @@ public partial class ZDOMan
         m_onZDODestroyed?.Invoke(zdo);
         m_objectsByID.Remove(uid);
         m_portalObjects.Remove(zdo);
-        m_deadZDOs.Add(uid);
+        RemoveFromSector(zdo);
+        m_deadZDOs[uid] = ZNet.instance != null ? ZNet.instance.GetTime().Ticks : 0L;
         zdo.Reset();
         if (ZNetScene.instance != null)
         {
@@ -297,6 +340,7 @@ public partial class ZDOMan
             ZDO zdo = new ZDO(id, Vector3.zero);
             zdo.Deserialize(pkg);
             m_objectsByID[id] = zdo;
+            AddToSector(zdo, zdo.GetSector());
             if (id.UserID == GetSessionID() && id.ID >= m_nextUid)
             {
                 m_nextUid = id.ID + 1u;

@@ -77,7 +77,7 @@ public partial class ZNet : MonoBehaviour
     {
         s_instance = this;
         m_routedRpc = new ZRoutedRpc(m_isServer);
-        m_zdoMan = new ZDOMan(10);
+        m_zdoMan = new ZDOMan(512);
         m_routedRpc.SetUID(ZDOMan.GetSessionID());
         string folder = Application.persistentDataPath;
         m_adminList = new SyncedList(Path.Combine(folder, "adminlist.txt"), "List admin players ID  ONE per line");
@@ -166,6 +166,24 @@ public partial class ZNet : MonoBehaviour
     public void SendPlayerList()
     {
         UpdatePlayerList();
+    }
+
+    public ZPackage WritePlayerInfo(List<PlayerInfo> playerList)
+    {
+        ZPackage pkg = new ZPackage();
+        pkg.Write(playerList.Count);
+        foreach (PlayerInfo info in playerList)
+        {
+            pkg.Write(info.m_name ?? "");
+            pkg.Write(info.m_host ?? "");
+            pkg.Write(info.m_characterID);
+            pkg.Write(info.m_publicPosition);
+            if (info.m_publicPosition)
+            {
+                pkg.Write(info.m_position);
+            }
+        }
+        return pkg;
     }
 
     public List<PlayerInfo> GetPlayerList()
@@ -380,6 +398,24 @@ public partial class ZNet : MonoBehaviour
         peer.m_playerName = pkg.ReadString();
         peer.m_refPos = pkg.ReadVector3();
         peer.m_characterID = pkg.ReadZDOID();
+    }
+
+    public void SendAdminList()
+    {
+        ZPackage pkg = new ZPackage();
+        List<string> admins = GetAdminList();
+        pkg.Write(admins.Count);
+        foreach (string admin in admins)
+        {
+            pkg.Write(admin);
+        }
+        foreach (ZNetPeer peer in m_peers)
+        {
+            if (peer.IsReady())
+            {
+                peer.m_rpc.Invoke("AdminList", pkg);
+            }
+        }
     }
 
     public void RPC_AdminList(ZRpc rpc, ZPackage pkg)

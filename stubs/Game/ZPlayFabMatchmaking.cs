@@ -5,6 +5,7 @@ using UnityEngine;
 
 public partial class ZPlayFabMatchmaking
 {
+    public float m_retryIn;
 
     public void CreateAndJoinNetwork()
     {
@@ -21,5 +22,4 @@ public partial class ZPlayFabMatchmaking
     public void OnSessionUpdated()
     {
     }
-    public float m_retryIn;
 }

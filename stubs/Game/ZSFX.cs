@@ -5,7 +5,16 @@ using UnityEngine;
 
 public partial class ZSFX : MonoBehaviour
 {
-    public AudioClip[] m_audioClips;
+    public AudioClip[] m_audioClips = new AudioClip[0];
+    public float m_minPitch = 1f;
+    public float m_maxPitch = 1f;
+    public float m_minVol = 1f;
+    public float m_maxVol = 1f;
+
+    [NonSerialized]
+    public float m_pitchModifier = 1f;
+    [NonSerialized]
+    public float m_volumeModifier = 1f;
 
     public void Awake()
     {
@@ -13,9 +22,11 @@ public partial class ZSFX : MonoBehaviour
 
     public void SetPitchModifier(float value)
     {
+        m_pitchModifier = value;
     }
 
     public void SetVolumeModifier(float value)
     {
+        m_volumeModifier = value;
     }
 }

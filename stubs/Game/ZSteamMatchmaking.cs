@@ -5,7 +5,6 @@ using UnityEngine;
 
 public partial class ZSteamMatchmaking
 {
-
     public void RegisterServer()
     {
     }

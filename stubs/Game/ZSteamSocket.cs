@@ -5,7 +5,6 @@ using UnityEngine;
 
 public partial class ZSteamSocket
 {
-
     public void Close()
     {
     }

@@ -11,9 +11,9 @@ public partial class ZSyncAnimation : MonoBehaviour
 
     // Fields the plug-in reaches by name.
     public Animator m_animator;
-    public static int GetHash(string trigger)
+    public static int GetHash(string name)
     {
-        return default;
+        return name.GetStableHashCode();
     }
     public bool HasParameter(string name, AnimatorControllerParameterType trigger)
     {

@@ -207,6 +207,10 @@ public partial class ZoneSystem : MonoBehaviour
     public List<ClearArea> m_tempClearAreas = new List<ClearArea>();
     [NonSerialized]
     public bool m_locationsGenerated;
+    [NonSerialized]
+    public Dictionary<string, List<LocationInstance>> m_locationGroupCache = new Dictionary<string, List<LocationInstance>>();
+    [NonSerialized]
+    public float m_timeSlicedGenerationTimeBudget = 0.1f;
 
     public event Action GenerateLocationsCompleted;
 
@@ -217,6 +221,10 @@ public partial class ZoneSystem : MonoBehaviour
     public void Awake()
     {
         s_instance = this;
+        if (WorldGenerator.instance == null)
+        {
+            WorldGenerator.Initialize(ZNet.World ?? new World("StandInWorld", "StandIn"));
+        }
         foreach (ZoneLocation location in m_locations)
         {
             if (location != null)
@@ -310,6 +318,11 @@ public partial class ZoneSystem : MonoBehaviour
     {
         m_locationsGenerated = true;
         GenerateLocationsCompleted?.Invoke();
+    }
+
+    public System.Collections.IEnumerator GenerateLocationsTimeSliced(ZoneLocation location, System.Diagnostics.Stopwatch timeSliceStopwatch, ZPackage iterationsPkg)
+    {
+        yield break;
     }
 
     public void PlaceLocations(Vector2s zoneID, Vector3 zoneCenterPos, Transform parent, Heightmap hmap, List<ClearArea> clearAreas, SpawnMode mode, List<GameObject> spawnedObjects)

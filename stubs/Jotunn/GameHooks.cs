@@ -109,7 +109,6 @@ namespace Jotunn
         {
             PrefabManager.Instance.VanillaPrefabsAvailable();
             ItemManager.Instance.ResolveWaiting();
-            ItemManager.Instance.FireItemsRegisteredFejd();
             GUIManager.Instance.GuiAvailable();
         }
 
@@ -130,7 +129,6 @@ namespace Jotunn
             PrefabManager.Instance.RegisterAll(ZNetScene.instance, true);
             ItemManager.Instance.FireItemsRegistered();
             PieceManager.Instance.FirePiecesRegistered();
-            CreatureManager.Instance.FireCreaturesRegistered();
         }
 
         private static void ZoneSystemAwake(ZoneSystem __instance)

@@ -12,7 +12,7 @@ namespace Jotunn
         public const string ModName = "Jotunn";
         public const string Version = "2.30.0";
 
-        public static Main Instance { get; private set; }
+        internal static Main Instance { get; private set; }
 
         internal static ManualLogSource Log { get; private set; }
 

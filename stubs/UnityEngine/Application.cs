@@ -65,6 +65,13 @@ namespace UnityEngine
             Debug.Log("OpenURL: " + url);
         }
 
+        internal static void Reset()
+        {
+            HasQuit = false;
+            isFocused = true;
+            targetFrameRate = -1;
+        }
+
         internal static void RaiseQuitting()
         {
             quitting?.Invoke();
@@ -76,10 +83,29 @@ namespace UnityEngine
             focusChanged?.Invoke(focus);
         }
 
+        [ThreadStatic]
+        private static bool _raisingLogMessage;
+
         internal static void RaiseLogMessage(string condition, string stackTrace, LogType type)
         {
-            logMessageReceived?.Invoke(condition, stackTrace, type);
-            logMessageReceivedThreaded?.Invoke(condition, stackTrace, type);
+            if (_raisingLogMessage)
+            {
+                return;
+            }
+            _raisingLogMessage = true;
+            try
+            {
+                logMessageReceived?.Invoke(condition, stackTrace, type);
+                logMessageReceivedThreaded?.Invoke(condition, stackTrace, type);
+            }
+            catch (Exception exception)
+            {
+                System.Console.Error.WriteLine(exception);
+            }
+            finally
+            {
+                _raisingLogMessage = false;
+            }
         }
 
         private static RuntimePlatform DetectPlatform()

@@ -130,8 +130,6 @@ namespace UnityEngine
 
     public sealed class Font : Object
     {
-        private static readonly string[] InstalledFonts = { "Arial", "Liberation Sans", "DejaVu Sans" };
-
         public Font()
         {
         }
@@ -151,11 +149,7 @@ namespace UnityEngine
 
         public int lineHeight => fontSize + fontSize / 4;
 
-        public static event Action<Font> textureRebuilt;
-
         public bool HasCharacter(char c) => true;
-
-        internal static void RaiseTextureRebuilt(Font font) => textureRebuilt?.Invoke(font);
     }
 
     public class AnimationClip : Object

@@ -4,11 +4,30 @@ namespace UnityEngine
     [RequireComponent(typeof(RectTransform))]
     public class Canvas : Behaviour
     {
-        public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
+        private RenderMode _renderMode = RenderMode.ScreenSpaceOverlay;
+        private float _scaleFactor = 1f;
+
+        public RenderMode renderMode
+        {
+            get => _renderMode;
+            set
+            {
+                _renderMode = value;
+                PlaceOnScreen();
+            }
+        }
 
         public Camera worldCamera { get; set; }
 
-        public float scaleFactor { get; set; } = 1f;
+        public float scaleFactor
+        {
+            get => _scaleFactor;
+            set
+            {
+                _scaleFactor = value;
+                PlaceOnScreen();
+            }
+        }
 
         public int sortingOrder { get; set; }
 
@@ -42,7 +61,8 @@ namespace UnityEngine
         {
         }
 
-        // A root canvas that draws over the screen is placed by the engine so that its world space is the screen's pixels.
+        // A root canvas that draws over the screen is kept by the engine so that its world space is the screen's pixels
+        // (placed here when its mode or scale is set, and when screen points or corners are worked out).
         internal void PlaceOnScreen()
         {
             if (!isRootCanvas || renderMode == RenderMode.WorldSpace || transform == null)

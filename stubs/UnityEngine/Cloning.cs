@@ -168,7 +168,8 @@ namespace UnityEngine
                 {
                     continue;
                 }
-                if (sourceValue != null && !IsCopiedByValue(sourceValue))
+                bool serialized = IsSerializedField(field);
+                if (sourceValue != null && !IsCopiedByValue(sourceValue, serialized))
                 {
                     // Objects the engine would not serialize (dictionaries, sets, helpers) are not shared
                     // with the original: a copy keeps the one its own initializer made, if any.
@@ -180,11 +181,17 @@ namespace UnityEngine
                     field.SetValue(target, sourceValue);
                     continue;
                 }
-                field.SetValue(target, CopyValue(sourceValue, map, 0));
+                field.SetValue(target, CopyValue(sourceValue, map, 0, serialized));
             }
         }
 
-        private static bool IsCopiedByValue(object value)
+        // The engine serializes public fields and [SerializeField] ones; their class instances are copied, not shared.
+        private static bool IsSerializedField(FieldInfo field)
+        {
+            return (field.IsPublic || field.IsDefined(typeof(SerializeField), false)) && (field.Attributes & FieldAttributes.NotSerialized) == 0;
+        }
+
+        private static bool IsCopiedByValue(object value, bool serialized)
         {
             if (value is Object || value is string || value is Array)
             {
@@ -199,10 +206,10 @@ namespace UnityEngine
             {
                 return true;
             }
-            return IsUserSerializable(type);
+            return IsUserSerializable(type) || (serialized && IsUserClass(type));
         }
 
-        private static object CopyValue(object value, Dictionary<object, object> map, int depth)
+        private static object CopyValue(object value, Dictionary<object, object> map, int depth, bool serialized)
         {
             if (value == null)
             {
@@ -213,32 +220,28 @@ namespace UnityEngine
                 return map.TryGetValue(engineObject, out object mapped) ? mapped : value;
             }
             Type type = value.GetType();
-            if (type.IsPrimitive || type.IsEnum || value is string || value is Delegate || depth > 16)
+            if (type.IsPrimitive || type.IsEnum || value is string || value is Delegate || depth > 16 || (type.IsValueType && !HoldsReferences(type)))
             {
                 return value;
             }
-            if (map.TryGetValue(value, out object already) && !type.IsValueType)
+            if (!type.IsValueType && map.TryGetValue(value, out object already))
             {
                 return already;
             }
             if (value is Array array)
             {
                 Type elementType = type.GetElementType();
-                if (elementType.IsPrimitive || elementType.IsEnum || elementType == typeof(string))
+                if (elementType.IsPrimitive || elementType.IsEnum || elementType == typeof(string) || array.Rank != 1)
                 {
                     var plainCopy = (Array)array.Clone();
                     map[value] = plainCopy;
                     return plainCopy;
                 }
-                if (array.Rank != 1)
-                {
-                    return array.Clone();
-                }
                 var copy = Array.CreateInstance(elementType, array.Length);
                 map[value] = copy;
                 for (int i = 0; i < array.Length; i++)
                 {
-                    copy.SetValue(CopyValue(array.GetValue(i), map, depth + 1), i);
+                    copy.SetValue(CopyValue(array.GetValue(i), map, depth + 1, serialized), i);
                 }
                 return copy;
             }
@@ -248,35 +251,81 @@ namespace UnityEngine
                 map[value] = list;
                 foreach (object item in (IList)value)
                 {
-                    list.Add(CopyValue(item, map, depth + 1));
+                    list.Add(CopyValue(item, map, depth + 1, serialized));
                 }
                 return list;
             }
-            if (IsUserSerializable(type))
+            if (IsUserSerializable(type) || (serialized && IsUserClass(type)))
             {
-                object copy = type.IsValueType ? value : RuntimeHelpers_GetUninitialized(type);
                 if (type.IsValueType)
                 {
                     object boxed = value;
                     foreach (FieldInfo field in AllInstanceFields(type))
                     {
                         object fieldValue = field.GetValue(boxed);
-                        if (fieldValue != null && !field.FieldType.IsPrimitive && !field.FieldType.IsEnum)
+                        if (fieldValue != null && !field.FieldType.IsPrimitive && !field.FieldType.IsEnum && !(fieldValue is Delegate))
                         {
-                            field.SetValue(boxed, CopyValue(fieldValue, map, depth + 1));
+                            field.SetValue(boxed, CopyValue(fieldValue, map, depth + 1, IsSerializedField(field)));
                         }
                     }
                     return boxed;
                 }
+                object copy = RuntimeHelpers_GetUninitialized(type);
                 map[value] = copy;
                 foreach (FieldInfo field in AllInstanceFields(type))
                 {
                     object fieldValue = field.GetValue(value);
-                    field.SetValue(copy, (field.Attributes & FieldAttributes.NotSerialized) != 0 ? fieldValue : CopyValue(fieldValue, map, depth + 1));
+                    bool nested = IsSerializedField(field);
+                    bool keepShared = fieldValue is Delegate || (fieldValue != null && !IsCopiedByValue(fieldValue, nested));
+                    field.SetValue(copy, keepShared ? fieldValue : CopyValue(fieldValue, map, depth + 1, nested));
                 }
                 return copy;
             }
             return value;
+        }
+
+        private static readonly Dictionary<Type, bool> ReferenceHolders = new Dictionary<Type, bool>();
+
+        private static bool HoldsReferences(Type type)
+        {
+            lock (ReferenceHolders)
+            {
+                if (ReferenceHolders.TryGetValue(type, out bool holds))
+                {
+                    return holds;
+                }
+            }
+            bool result = false;
+            foreach (FieldInfo field in AllInstanceFields(type))
+            {
+                Type fieldType = field.FieldType;
+                if (!fieldType.IsValueType || (fieldType != type && !fieldType.IsPrimitive && !fieldType.IsEnum && HoldsReferences(fieldType)))
+                {
+                    result = true;
+                    break;
+                }
+            }
+            lock (ReferenceHolders)
+            {
+                ReferenceHolders[type] = result;
+            }
+            return result;
+        }
+
+        private static bool IsUserClass(Type type)
+        {
+            if (typeof(Delegate).IsAssignableFrom(type) || typeof(Object).IsAssignableFrom(type) || type.IsPointer || type.IsCOMObject)
+            {
+                return false;
+            }
+            return !IsSystemAssembly(type);
+        }
+
+        private static bool IsSystemAssembly(Type type)
+        {
+            string assembly = type.Assembly.GetName().Name ?? string.Empty;
+            return assembly == "System.Private.CoreLib" || assembly.StartsWith("System", StringComparison.Ordinal) || assembly.StartsWith("Microsoft", StringComparison.Ordinal) || assembly == "mscorlib" || assembly == "netstandard"
+                || assembly == "0Harmony" || assembly.StartsWith("Mono.", StringComparison.Ordinal);
         }
 
         private static object RuntimeHelpers_GetUninitialized(Type type)
@@ -290,23 +339,11 @@ namespace UnityEngine
             {
                 return false;
             }
-            string assembly = type.Assembly.GetName().Name ?? string.Empty;
-            if (assembly == "System.Private.CoreLib" || assembly.StartsWith("System", StringComparison.Ordinal) || assembly.StartsWith("Microsoft", StringComparison.Ordinal) || assembly == "mscorlib" || assembly == "netstandard")
+            if (IsSystemAssembly(type))
             {
                 return false;
             }
-            if (type.IsValueType)
-            {
-                foreach (FieldInfo field in AllInstanceFields(type))
-                {
-                    if (!field.FieldType.IsValueType)
-                    {
-                        return true;
-                    }
-                }
-                return false;
-            }
-            return true;
+            return !type.IsValueType || HoldsReferences(type);
         }
 
         private static IEnumerable<FieldInfo> AllInstanceFields(Type type)

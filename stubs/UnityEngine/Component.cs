@@ -69,17 +69,6 @@ namespace UnityEngine
         public void GetComponentsInParent<T>(bool includeInactive, List<T> results) => _gameObject.GetComponentsInParent(includeInactive, results);
         public Component[] GetComponentsInParent(Type t) => _gameObject.GetComponentsInParent(t, false);
         public Component[] GetComponentsInParent(Type t, bool includeInactive) => _gameObject.GetComponentsInParent(t, includeInactive);
-
-        public void SendMessage(string methodName) => _gameObject.SendMessage(methodName);
-        public void SendMessage(string methodName, object value) => _gameObject.SendMessage(methodName, value);
-        public void SendMessage(string methodName, SendMessageOptions options) => _gameObject.SendMessage(methodName, options);
-        public void SendMessage(string methodName, object value, SendMessageOptions options) => _gameObject.SendMessage(methodName, value, options);
-        public void SendMessageUpwards(string methodName) => _gameObject.SendMessageUpwards(methodName);
-        public void SendMessageUpwards(string methodName, object value) => _gameObject.SendMessageUpwards(methodName, value);
-        public void SendMessageUpwards(string methodName, object value, SendMessageOptions options) => _gameObject.SendMessageUpwards(methodName, value, options);
-        public void BroadcastMessage(string methodName) => _gameObject.BroadcastMessage(methodName);
-        public void BroadcastMessage(string methodName, object parameter) => _gameObject.BroadcastMessage(methodName, parameter);
-        public void BroadcastMessage(string methodName, object parameter, SendMessageOptions options) => _gameObject.BroadcastMessage(methodName, parameter, options);
     }
 
     public class Behaviour : Component

@@ -160,6 +160,8 @@ namespace UnityEngine
             Input.Reset();
             PlayerPrefs.DeleteAll();
             AssetBundle.ResetAll();
+            Screen.Reset();
+            Application.Reset();
             Random.InitState(Environment.TickCount);
             _inFrame = false;
         }
@@ -698,37 +700,6 @@ namespace UnityEngine
                 }
             }
             return result;
-        }
-    }
-
-    internal static class Messaging
-    {
-        public static bool Send(GameObject gameObject, string methodName, object value)
-        {
-            bool received = false;
-            foreach (Component component in gameObject._components.ToArray())
-            {
-                if (!(component is MonoBehaviour behaviour) || component._destroyed)
-                {
-                    continue;
-                }
-                var method = Lifecycle.FindMethod(behaviour.GetType(), methodName);
-                if (method == null)
-                {
-                    continue;
-                }
-                received = true;
-                try
-                {
-                    object[] arguments = method.GetParameters().Length == 0 ? null : new[] { value };
-                    method.Invoke(behaviour, arguments);
-                }
-                catch (System.Reflection.TargetInvocationException exception)
-                {
-                    Debug.LogException(exception.InnerException ?? exception, behaviour);
-                }
-            }
-            return received;
         }
     }
 }

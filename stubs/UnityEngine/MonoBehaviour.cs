@@ -199,6 +199,10 @@ namespace UnityEngine
             {
                 Debug.LogException(exception.InnerException ?? exception, behaviour);
             }
+            catch (Exception exception) when (exception is ArgumentException || exception is MemberAccessException || exception is InvalidOperationException)
+            {
+                Debug.LogException(exception, behaviour);
+            }
             return true;
         }
 

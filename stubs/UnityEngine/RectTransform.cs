@@ -232,6 +232,11 @@ namespace UnityEngine
                 Debug.LogError("Calling GetWorldCorners with an array that is null or has less than 4 elements.");
                 return;
             }
+            Canvas canvas = GetComponentInParent<Canvas>(true);
+            if (canvas != null)
+            {
+                canvas.rootCanvas.PlaceOnScreen();
+            }
             Rect local = rect;
             fourCornersArray[0] = new Vector3(local.xMin, local.yMin, 0f);
             fourCornersArray[1] = new Vector3(local.xMin, local.yMax, 0f);

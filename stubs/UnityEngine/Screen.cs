@@ -15,6 +15,16 @@ namespace UnityEngine
 
         public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
 
+        internal static void Reset()
+        {
+            width = 1920;
+            height = 1080;
+            fullScreen = false;
+            fullScreenMode = FullScreenMode.Windowed;
+            Cursor.visible = true;
+            Cursor.lockState = CursorLockMode.None;
+        }
+
         public static void SetResolution(int width, int height, bool fullscreen)
         {
             SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);

@@ -4,7 +4,7 @@ using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
 
-namespace CysaRa.Settings;
+namespace CysaRa.Content;
 
 /// <summary>
 ///     Scales a Midgard panel from how big the game is drawing its interface on this screen. A panel carries
@@ -104,7 +104,7 @@ internal static class PanelScale
     /// <summary>
     ///     Fits <paramref name="panel"/> now and keeps it fitted, rechecking once a second.
     /// </summary>
-    internal static void Attach(RectTransform panel, Vector2 design, float minimum, Action<Vector2> moved)
+    internal static void Attach(RectTransform panel, Vector2 design, float minimum = 0.3f, Action<Vector2> moved = null)
     {
         if (panel == null)
         {
@@ -325,7 +325,7 @@ internal static class PanelScale
     ///     Works in the parent's coordinates, which do not follow the panel's own scale. Reports the new
     ///     position to <paramref name="moved"/> when it moved.
     /// </summary>
-    internal static void KeepOnScreen(RectTransform panel, Action<Vector2> moved)
+    internal static void KeepOnScreen(RectTransform panel, Action<Vector2> moved = null)
     {
         RectTransform parent = panel != null ? panel.parent as RectTransform : null;
         if (parent == null)

@@ -17,7 +17,5 @@ namespace BepInEx.Configuration
         public AcceptableValueBase AcceptableValues { get; }
 
         public object[] Tags { get; }
-
-        public static ConfigDescription Empty { get; } = new ConfigDescription("");
     }
 }

@@ -28,7 +28,14 @@ namespace BepInEx.Configuration
                     return;
                 }
                 _typedValue = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
+                try
+                {
+                    SettingChanged?.Invoke(this, EventArgs.Empty);
+                }
+                catch (Exception error)
+                {
+                    ConfigFile.Log.LogError("A SettingChanged handler of " + Definition + " failed: " + error);
+                }
                 OnSettingChanged(this);
             }
         }

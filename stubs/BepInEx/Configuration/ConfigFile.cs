@@ -20,11 +20,6 @@ namespace BepInEx.Configuration
         private bool _reloading;
         private bool _binding;
 
-        public ConfigFile(string configPath, bool saveOnInit)
-            : this(configPath, saveOnInit, null)
-        {
-        }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             if (configPath == null)
@@ -172,8 +167,6 @@ namespace BepInEx.Configuration
             }
         }
 
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry) => TryGetEntry(new ConfigDefinition(section, key), out entry);
-
         /// <summary>Takes a setting out of the file (its value is written no more).</summary>
         public bool Remove(ConfigDefinition key)
         {
@@ -191,7 +184,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
+        private ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription)
         {
             if (configDefinition == null)
             {
@@ -382,7 +375,14 @@ namespace BepInEx.Configuration
             {
                 return;
             }
-            SettingChanged?.Invoke(sender, new SettingChangedEventArgs(changedEntry));
+            try
+            {
+                SettingChanged?.Invoke(sender, new SettingChangedEventArgs(changedEntry));
+            }
+            catch (Exception error)
+            {
+                Log.LogError("A SettingChanged handler of " + Path.GetFileName(ConfigFilePath) + " failed on " + changedEntry.Definition + ": " + error);
+            }
             if (!_reloading && SaveOnConfigSet)
             {
                 Save();

@@ -36,6 +36,11 @@ namespace SoftReferenceableAssets
             }
         }
 
+        public void HoldReference()
+        {
+            m_loadCount++;
+        }
+
         public void WaitForLoadToComplete()
         {
         }

@@ -3,7 +3,7 @@ namespace Jotunn.Configs
 {
     public abstract class ConversionConfig
     {
-        public string Station { get; set; }
+        internal string Station { get; set; }
 
         public string FromItem { get; set; }
 
@@ -17,34 +17,6 @@ namespace Jotunn.Configs
         public FermenterConversionConfig()
         {
             Station = "fermenter";
-        }
-    }
-
-    public class SmelterConversionConfig : ConversionConfig
-    {
-        public SmelterConversionConfig()
-        {
-            Station = "smelter";
-        }
-    }
-
-    public class CookingConversionConfig : ConversionConfig
-    {
-        public float CookTime { get; set; } = 10f;
-
-        public CookingConversionConfig()
-        {
-            Station = "piece_cookingstation";
-        }
-    }
-
-    public class IncineratorConversionConfig : ConversionConfig
-    {
-        public int ProducedItems { get; set; } = 1;
-
-        public IncineratorConversionConfig()
-        {
-            Station = "incinerator";
         }
     }
 }

@@ -5,15 +5,12 @@ namespace Jotunn.Configs
 {
     public class CreatureConfig
     {
-        public string Name { get; set; }
-
         public Character.Faction? Faction { get; set; }
 
-        public void Apply(GameObject prefab)
+        internal void Apply(GameObject prefab)
         {
             Character character = prefab != null ? prefab.GetComponent<Character>() : null;
             if (character == null) return;
-            if (!string.IsNullOrEmpty(Name)) character.m_name = Name;
             if (Faction.HasValue) character.m_faction = Faction.Value;
         }
     }

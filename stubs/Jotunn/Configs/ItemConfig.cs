@@ -17,8 +17,6 @@ namespace Jotunn.Configs
 
         public string CraftingStation { get; set; } = string.Empty;
 
-        public string RepairStation { get; set; }
-
         public int MinStationLevel { get; set; } = 1;
 
         public bool RequireOnlyOneIngredient { get; set; }
@@ -37,22 +35,8 @@ namespace Jotunn.Configs
 
         public RequirementConfig[] Requirements { get; set; } = Array.Empty<RequirementConfig>();
 
-        public void AddRequirement(RequirementConfig requirement)
-        {
-            if (requirement == null) return;
-            RequirementConfig[] list = Requirements ?? Array.Empty<RequirementConfig>();
-            Array.Resize(ref list, list.Length + 1);
-            list[list.Length - 1] = requirement;
-            Requirements = list;
-        }
-
-        public Piece.Requirement[] GetRequirements()
-        {
-            return RequirementConfig.Resolve(Requirements, Name);
-        }
-
         // Writes the names, icons, stack size and weight into the item's shared data.
-        public void Apply(GameObject prefab)
+        internal void Apply(GameObject prefab)
         {
             ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
             if (drop == null) return;
@@ -67,7 +51,7 @@ namespace Jotunn.Configs
         }
 
         // The item's recipe, or null when the config names no ingredients.
-        public CustomRecipe GetRecipe(GameObject prefab)
+        internal CustomRecipe GetRecipe(GameObject prefab)
         {
             if (prefab == null || Requirements == null || Requirements.Length == 0) return null;
             RecipeConfig recipe = new RecipeConfig
@@ -77,7 +61,6 @@ namespace Jotunn.Configs
                 Amount = Amount,
                 Enabled = Enabled,
                 CraftingStation = CraftingStation,
-                RepairStation = RepairStation,
                 MinStationLevel = MinStationLevel,
                 RequireOnlyOneIngredient = RequireOnlyOneIngredient,
                 Requirements = Requirements

@@ -7,15 +7,11 @@ namespace Jotunn.Configs
     {
         public Heightmap.Biome Biome { get; set; }
 
-        public Heightmap.BiomeArea BiomeArea { get; set; } = Heightmap.BiomeArea.Everything;
-
         public int Quantity { get; set; }
 
         public bool Priotized { get; set; }
 
         public bool CenterFirst { get; set; }
-
-        public bool Unique { get; set; }
 
         public string Group { get; set; } = string.Empty;
 
@@ -47,16 +43,14 @@ namespace Jotunn.Configs
 
         public float MaxTerrainDelta { get; set; } = 2f;
 
-        public ZoneSystem.ZoneLocation GetZoneLocation()
+        internal ZoneSystem.ZoneLocation GetZoneLocation()
         {
             ZoneSystem.ZoneLocation location = new ZoneSystem.ZoneLocation();
             location.m_enable = true;
             location.m_biome = Biome;
-            location.m_biomeArea = BiomeArea;
             location.m_quantity = Quantity;
             location.m_prioritized = Priotized;
             location.m_centerFirst = CenterFirst;
-            location.m_unique = Unique;
             location.m_group = Group;
             location.m_minDistanceFromSimilar = MinDistanceFromSimilar;
             location.m_exteriorRadius = ExteriorRadius;

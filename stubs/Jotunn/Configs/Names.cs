@@ -3,7 +3,6 @@ namespace Jotunn.Configs
 {
     public static class CraftingStations
     {
-        public static string None => string.Empty;
         public static string Workbench => "piece_workbench";
         public static string Forge => "forge";
         public static string Stonecutter => "piece_stonecutter";
@@ -24,8 +23,6 @@ namespace Jotunn.Configs
     {
         public static string Misc => "Misc";
         public static string Crafting => "Crafting";
-        public static string Building => "BuildingWorkbench";
         public static string Furniture => "Furniture";
-        public static string All => "All";
     }
 }

@@ -10,17 +10,11 @@ namespace Jotunn.Configs
 
         public string Description { get; set; }
 
-        public bool Enabled { get; set; } = true;
-
-        public bool AllowedInDungeons { get; set; }
-
         public string PieceTable { get; set; } = string.Empty;
 
         public string Category { get; set; } = string.Empty;
 
         public string CraftingStation { get; set; } = string.Empty;
-
-        public string ExtendStation { get; set; } = string.Empty;
 
         public Sprite Icon { get; set; }
 
@@ -35,20 +29,14 @@ namespace Jotunn.Configs
             Requirements = list;
         }
 
-        public Piece.Requirement[] GetRequirements()
-        {
-            return RequirementConfig.Resolve(Requirements, Name);
-        }
-
-        // Writes the names, icon and enabled state into the piece; stations, ingredients and category follow at registration.
-        public void Apply(GameObject prefab)
+        // Writes the names and icon into the piece; stations, ingredients and category follow at registration.
+        internal void Apply(GameObject prefab)
         {
             Piece piece = prefab != null ? prefab.GetComponent<Piece>() : null;
             if (piece == null) return;
             if (!string.IsNullOrEmpty(Name)) piece.m_name = Name;
             if (!string.IsNullOrEmpty(Description)) piece.m_description = Description;
             if (Icon != null) piece.m_icon = Icon;
-            piece.m_enabled = Enabled;
         }
 
         // Resolves the names of stations and ingredients, once the game's prefabs are there.
@@ -63,7 +51,7 @@ namespace Jotunn.Configs
             }
             if (Requirements != null && Requirements.Length > 0)
             {
-                Piece.Requirement[] requirements = GetRequirements();
+                Piece.Requirement[] requirements = RequirementConfig.Resolve(Requirements, Name);
                 if (piece.m_resources == null || requirements.Length >= piece.m_resources.Length) piece.m_resources = requirements;
             }
         }

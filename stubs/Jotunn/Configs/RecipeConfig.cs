@@ -20,16 +20,11 @@ namespace Jotunn.Configs
 
         public int MinStationLevel { get; set; } = 1;
 
-        public bool RequireOnlyOneIngredient { get; set; }
+        internal bool RequireOnlyOneIngredient { get; set; }
 
         public RequirementConfig[] Requirements { get; set; } = Array.Empty<RequirementConfig>();
 
-        public Piece.Requirement[] GetRequirements()
-        {
-            return RequirementConfig.Resolve(Requirements, Name ?? Item);
-        }
-
-        public Recipe GetRecipe()
+        internal Recipe GetRecipe()
         {
             Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
             recipe.name = string.IsNullOrEmpty(Name) ? "Recipe_" + Item : Name;
@@ -37,12 +32,12 @@ namespace Jotunn.Configs
             recipe.m_enabled = Enabled;
             recipe.m_minStationLevel = MinStationLevel;
             recipe.m_requireOnlyOneIngredient = RequireOnlyOneIngredient;
-            Fill(recipe);
+            Fill(recipe, false);
             return recipe;
         }
 
         // Sets the item, stations and ingredients found by name; what is not known yet stays as it was.
-        internal void Fill(Recipe recipe)
+        internal void Fill(Recipe recipe, bool warn = true)
         {
             ItemDrop item = RequirementConfig.FindItem(Item);
             if (item != null) recipe.m_item = item;
@@ -50,7 +45,7 @@ namespace Jotunn.Configs
             if (station != null) recipe.m_craftingStation = station;
             CraftingStation repair = RequirementConfig.FindStation(RepairStation);
             if (repair != null) recipe.m_repairStation = repair;
-            Piece.Requirement[] requirements = GetRequirements();
+            Piece.Requirement[] requirements = RequirementConfig.Resolve(Requirements, Name ?? Item, warn);
             if (recipe.m_resources == null || requirements.Length >= recipe.m_resources.Length) recipe.m_resources = requirements;
         }
     }

@@ -27,13 +27,13 @@ namespace Jotunn.Configs
             Recover = recover;
         }
 
-        public bool IsValid()
+        internal bool IsValid()
         {
             return !string.IsNullOrEmpty(Item) && (Amount > 0 || AmountPerLevel > 0);
         }
 
         // The game's requirement, its item found by name among the game's and the added prefabs; null while the item is unknown.
-        public Piece.Requirement GetRequirement()
+        internal Piece.Requirement GetRequirement()
         {
             ItemDrop item = FindItem(Item);
             if (item == null) return null;
@@ -54,7 +54,7 @@ namespace Jotunn.Configs
             return prefab != null ? prefab.GetComponent<ItemDrop>() : null;
         }
 
-        internal static Piece.Requirement[] Resolve(RequirementConfig[] requirements, string owner)
+        internal static Piece.Requirement[] Resolve(RequirementConfig[] requirements, string owner, bool warn = true)
         {
             List<Piece.Requirement> resolved = new List<Piece.Requirement>();
             if (requirements == null) return resolved.ToArray();
@@ -64,7 +64,7 @@ namespace Jotunn.Configs
                 Piece.Requirement requirement = config.GetRequirement();
                 if (requirement == null)
                 {
-                    Jotunn.Logger.LogWarning("The requirement " + config.Item + " of " + owner + " names no known item, so it is left out.");
+                    if (warn) Jotunn.Logger.LogWarning("The requirement " + config.Item + " of " + owner + " names no known item, so it is left out.");
                     continue;
                 }
                 resolved.Add(requirement);

@@ -15,7 +15,7 @@ namespace Jotunn.Configs
 
         public Sprite Icon { get; set; }
 
-        public Skills.SkillType UID
+        internal Skills.SkillType UID
         {
             get { return FromIdentifier(Identifier); }
         }

@@ -5,8 +5,6 @@ namespace Jotunn.Configs
     {
         public Heightmap.Biome Biome { get; set; }
 
-        public Heightmap.BiomeArea BiomeArea { get; set; } = Heightmap.BiomeArea.Everything;
-
         public float Min { get; set; }
 
         public float Max { get; set; } = 10f;
@@ -29,14 +27,11 @@ namespace Jotunn.Configs
 
         public float MinAltitude { get; set; } = -1000f;
 
-        public float MaxAltitude { get; set; } = 1000f;
-
-        public ZoneSystem.ZoneVegetation ToVegetation()
+        internal ZoneSystem.ZoneVegetation ToVegetation()
         {
             ZoneSystem.ZoneVegetation vegetation = new ZoneSystem.ZoneVegetation();
             vegetation.m_enable = true;
             vegetation.m_biome = Biome;
-            vegetation.m_biomeArea = BiomeArea;
             vegetation.m_min = Min;
             vegetation.m_max = Max;
             vegetation.m_blockCheck = BlockCheck;
@@ -48,7 +43,6 @@ namespace Jotunn.Configs
             vegetation.m_groupSizeMax = GroupSizeMax;
             vegetation.m_maxTilt = MaxTilt;
             vegetation.m_minAltitude = MinAltitude;
-            vegetation.m_maxAltitude = MaxAltitude;
             return vegetation;
         }
     }

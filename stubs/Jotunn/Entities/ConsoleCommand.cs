@@ -9,14 +9,6 @@ namespace Jotunn.Entities
 
         public abstract string Help { get; }
 
-        public virtual bool IsCheat => false;
-
-        public virtual bool IsNetwork => false;
-
-        public virtual bool IsSecret => false;
-
-        public virtual bool OnlyServer => false;
-
         public abstract void Run(string[] args);
 
         public virtual List<string> CommandOptionList()

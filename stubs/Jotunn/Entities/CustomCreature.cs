@@ -8,24 +8,16 @@ namespace Jotunn.Entities
     {
         public GameObject Prefab { get; private set; }
 
-        public bool FixReference { get; set; }
-
         internal CreatureConfig Config { get; private set; }
 
         public CustomCreature(GameObject creaturePrefab, bool fixReference, CreatureConfig creatureConfig)
         {
             Prefab = creaturePrefab;
-            FixReference = fixReference;
             Config = creatureConfig ?? new CreatureConfig();
             if (Prefab != null) Config.Apply(Prefab);
         }
 
-        public CustomCreature(GameObject creaturePrefab, bool fixReference)
-            : this(creaturePrefab, fixReference, new CreatureConfig())
-        {
-        }
-
-        public bool IsValid()
+        internal bool IsValid()
         {
             return Prefab != null && Prefab.GetComponent<Character>() != null;
         }

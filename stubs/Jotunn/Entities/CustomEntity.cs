@@ -7,6 +7,8 @@ using BepInEx;
 
 namespace Jotunn.Entities
 {
+    // The constructors of the entities take the fixReference flag their callers pass; this replacement keeps no mock
+    // references to resolve, so the flag changes nothing.
     public abstract class CustomEntity
     {
         public BepInPlugin SourceMod { get; internal set; }

@@ -1,6 +1,5 @@
 // A small working replacement of the modding library Jotunn: an item a plug-in adds, with its recipe.
 using Jotunn.Configs;
-using Jotunn.Extensions;
 using Jotunn.Managers;
 using UnityEngine;
 
@@ -14,10 +13,6 @@ namespace Jotunn.Entities
 
         public CustomRecipe Recipe { get; set; }
 
-        public bool FixReference { get; set; }
-
-        public bool FixConfig { get; set; }
-
         internal ItemConfig Config { get; private set; }
 
         internal string Name { get; private set; }
@@ -27,7 +22,6 @@ namespace Jotunn.Entities
         public CustomItem(GameObject itemPrefab, bool fixReference)
         {
             SetPrefab(itemPrefab);
-            FixReference = fixReference;
         }
 
         public CustomItem(GameObject itemPrefab, bool fixReference, ItemConfig itemConfig)
@@ -44,15 +38,6 @@ namespace Jotunn.Entities
             {
                 SetPrefab(PrefabManager.Instance.CreateClonedPrefab(name, basePrefabName));
             }
-            UseConfig(itemConfig);
-        }
-
-        public CustomItem(string name, bool addZNetView, ItemConfig itemConfig)
-        {
-            Name = name;
-            GameObject prefab = PrefabManager.Instance.CreateEmptyPrefab(name, addZNetView);
-            if (prefab != null) prefab.GetOrAddComponent<ItemDrop>();
-            SetPrefab(prefab);
             UseConfig(itemConfig);
         }
 
@@ -83,14 +68,9 @@ namespace Jotunn.Entities
             if (prefab != null) Name = prefab.name;
         }
 
-        public bool IsValid()
+        internal bool IsValid()
         {
             return ItemPrefab != null && ItemDrop != null;
-        }
-
-        public static bool IsCustomItem(string prefabName)
-        {
-            return ItemManager.Instance.GetItem(prefabName) != null;
         }
 
         public override string ToString()

@@ -6,17 +6,14 @@ namespace Jotunn.Entities
 {
     public class CustomItemConversion : CustomEntity
     {
-        public ConversionKind Type { get; }
+        internal ConversionKind Type { get; }
 
-        public ConversionConfig Config { get; }
+        internal ConversionConfig Config { get; }
 
         public CustomItemConversion(ConversionConfig config)
         {
             Config = config;
-            if (config is FermenterConversionConfig) Type = ConversionKind.Fermenter;
-            else if (config is CookingConversionConfig) Type = ConversionKind.CookingStation;
-            else if (config is IncineratorConversionConfig) Type = ConversionKind.Incinerator;
-            else Type = ConversionKind.Smelter;
+            Type = ConversionKind.Fermenter;
         }
 
         public override string ToString()

@@ -31,39 +31,19 @@ namespace Jotunn.Entities
             AddTranslation(language, new Dictionary<string, string> { { key, value } });
         }
 
-        public void AddTranslation(string language, string key, string value)
-        {
-            AddTranslation(language, new Dictionary<string, string> { { key, value } });
-        }
-
-        public void AddTranslation(Dictionary<string, string> words)
-        {
-            AddTranslation("English", words);
-        }
-
-        public void AddJsonFile(string language, string content)
-        {
-            AddTranslation(language, Jotunn.Utils.FlatJson.Parse(content));
-        }
-
-        public bool TryTranslate(string language, string key, out string value)
+        internal bool TryTranslate(string language, string key, out string value)
         {
             value = null;
             return key != null && _languages.TryGetValue(language ?? "English", out Dictionary<string, string> table)
                 && table.TryGetValue(Bare(key), out value);
         }
 
-        public bool Contains(string language, string key)
+        internal bool Contains(string language, string key)
         {
             return TryTranslate(language, key, out _);
         }
 
-        public IEnumerable<string> GetLanguages()
-        {
-            return _languages.Keys;
-        }
-
-        public IReadOnlyDictionary<string, string> GetTranslations(string language)
+        internal IReadOnlyDictionary<string, string> GetTranslations(string language)
         {
             return _languages.TryGetValue(language ?? "", out Dictionary<string, string> table)
                 ? table

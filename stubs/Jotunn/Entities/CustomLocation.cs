@@ -12,17 +12,14 @@ namespace Jotunn.Entities
 
         public Location Location { get; }
 
-        public ZoneSystem.ZoneLocation ZoneLocation { get; }
+        internal ZoneSystem.ZoneLocation ZoneLocation { get; }
 
-        public string Name { get; }
-
-        public bool FixReference { get; set; }
+        internal string Name { get; }
 
         public CustomLocation(GameObject exteriorPrefab, bool fixReference, LocationConfig locationConfig)
         {
             Prefab = exteriorPrefab;
             Name = exteriorPrefab != null ? exteriorPrefab.name : null;
-            FixReference = fixReference;
             if (exteriorPrefab != null)
             {
                 Location = exteriorPrefab.GetOrAddComponent<Location>();
@@ -33,7 +30,7 @@ namespace Jotunn.Entities
             if (Location != null) (locationConfig ?? new LocationConfig()).Apply(Location);
         }
 
-        public bool IsValid()
+        internal bool IsValid()
         {
             return Prefab != null && Location != null;
         }

@@ -1,7 +1,5 @@
 // A small working replacement of the modding library Jotunn: a building piece a plug-in adds to a piece table.
 using Jotunn.Configs;
-using Jotunn.Extensions;
-using Jotunn.Managers;
 using UnityEngine;
 
 namespace Jotunn.Entities
@@ -12,41 +10,15 @@ namespace Jotunn.Entities
 
         public Piece Piece { get; private set; }
 
-        public string PieceTable { get; set; }
+        internal string PieceTable { get; set; }
 
-        public string Category { get; set; }
-
-        public bool FixReference { get; set; }
-
-        public bool FixConfig { get; set; }
+        internal string Category { get; set; }
 
         internal PieceConfig Config { get; private set; }
 
         public CustomPiece(GameObject piecePrefab, bool fixReference, PieceConfig pieceConfig)
         {
             SetPrefab(piecePrefab);
-            FixReference = fixReference;
-            UseConfig(pieceConfig);
-        }
-
-        public CustomPiece(GameObject piecePrefab, string pieceTable, bool fixReference)
-        {
-            SetPrefab(piecePrefab);
-            PieceTable = pieceTable;
-            FixReference = fixReference;
-        }
-
-        public CustomPiece(string name, string baseName, PieceConfig pieceConfig)
-        {
-            SetPrefab(PrefabManager.Instance.CreateClonedPrefab(name, baseName));
-            UseConfig(pieceConfig);
-        }
-
-        public CustomPiece(string name, bool addZNetView, PieceConfig pieceConfig)
-        {
-            GameObject prefab = PrefabManager.Instance.CreateEmptyPrefab(name, addZNetView);
-            if (prefab != null) prefab.GetOrAddComponent<Piece>();
-            SetPrefab(prefab);
             UseConfig(pieceConfig);
         }
 
@@ -65,14 +37,9 @@ namespace Jotunn.Entities
             if (PiecePrefab != null) pieceConfig.Apply(PiecePrefab);
         }
 
-        public bool IsValid()
+        internal bool IsValid()
         {
             return PiecePrefab != null && Piece != null;
-        }
-
-        public static bool IsCustomPiece(string prefabName)
-        {
-            return PieceManager.Instance.GetPiece(prefabName) != null;
         }
 
         public override string ToString()

@@ -8,15 +8,12 @@ namespace Jotunn.Entities
     {
         public GameObject Prefab { get; }
 
-        public bool FixReference { get; set; }
-
         public CustomPrefab(GameObject prefab, bool fixReference)
         {
             Prefab = prefab;
-            FixReference = fixReference;
         }
 
-        public bool IsValid()
+        internal bool IsValid()
         {
             return Prefab != null && !string.IsNullOrEmpty(Prefab.name);
         }

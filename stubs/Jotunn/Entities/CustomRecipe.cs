@@ -8,25 +8,12 @@ namespace Jotunn.Entities
     {
         public Recipe Recipe { get; internal set; }
 
-        public bool FixReference { get; set; }
-
-        public bool FixRequirementReferences { get; set; }
-
         internal RecipeConfig Config { get; private set; }
-
-        public CustomRecipe(Recipe recipe, bool fixReference, bool fixRequirementReferences)
-        {
-            Recipe = recipe;
-            FixReference = fixReference;
-            FixRequirementReferences = fixRequirementReferences;
-        }
 
         public CustomRecipe(RecipeConfig recipeConfig)
         {
             Config = recipeConfig;
             Recipe = recipeConfig != null ? recipeConfig.GetRecipe() : null;
-            FixReference = true;
-            FixRequirementReferences = true;
         }
 
         // Fills in the item, stations and requirements from the names the config gave, once the game's prefabs are there.
@@ -35,7 +22,7 @@ namespace Jotunn.Entities
             if (Config != null && Recipe != null) Config.Fill(Recipe);
         }
 
-        public bool IsValid()
+        internal bool IsValid()
         {
             return Recipe != null && Recipe.m_item != null;
         }

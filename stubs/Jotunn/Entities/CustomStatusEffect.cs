@@ -5,17 +5,14 @@ namespace Jotunn.Entities
 {
     public class CustomStatusEffect : CustomEntity
     {
-        public StatusEffect StatusEffect { get; }
-
-        public bool FixReference { get; set; }
+        internal StatusEffect StatusEffect { get; }
 
         public CustomStatusEffect(StatusEffect statusEffect, bool fixReference)
         {
             StatusEffect = statusEffect;
-            FixReference = fixReference;
         }
 
-        public bool IsValid()
+        internal bool IsValid()
         {
             return StatusEffect != null && !string.IsNullOrEmpty(StatusEffect.name);
         }

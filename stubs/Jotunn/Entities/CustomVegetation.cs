@@ -7,25 +7,22 @@ namespace Jotunn.Entities
 {
     public class CustomVegetation : CustomEntity
     {
-        public GameObject Prefab { get; }
+        internal GameObject Prefab { get; }
 
         public ZoneSystem.ZoneVegetation Vegetation { get; }
 
-        public string Name { get; }
-
-        public bool FixReference { get; set; }
+        internal string Name { get; }
 
         public CustomVegetation(GameObject prefab, bool fixReference, VegetationConfig vegetationConfig)
         {
             Prefab = prefab;
             Name = prefab != null ? prefab.name : null;
-            FixReference = fixReference;
             Vegetation = (vegetationConfig ?? new VegetationConfig()).ToVegetation();
             Vegetation.m_prefab = prefab;
             Vegetation.m_name = Name;
         }
 
-        public bool IsValid()
+        internal bool IsValid()
         {
             return Prefab != null;
         }

@@ -3,9 +3,6 @@ namespace Jotunn.Enums
 {
     public enum ConversionKind
     {
-        CookingStation,
-        Fermenter,
-        Smelter,
-        Incinerator
+        Fermenter
     }
 }

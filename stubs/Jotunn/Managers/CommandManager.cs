@@ -25,11 +25,6 @@ namespace Jotunn.Managers
 
         internal readonly List<ConsoleCommand> CustomCommands = new List<ConsoleCommand>();
 
-        public ConsoleCommand[] GetCommands()
-        {
-            return CustomCommands.ToArray();
-        }
-
         public void AddConsoleCommand(ConsoleCommand command)
         {
             if (command == null || string.IsNullOrEmpty(command.Name)) return;
@@ -51,7 +46,7 @@ namespace Jotunn.Managers
         internal static void Register(ConsoleCommand command)
         {
             ConsoleCommand own = command;
-            new Terminal.ConsoleCommand(own.Name, own.Help, args => Run(own, args), isCheat: own.IsCheat,
+            new Terminal.ConsoleCommand(own.Name, own.Help, args => Run(own, args),
                 optionsFetcher: () => own.CommandOptionList() ?? new List<string>());
         }
 

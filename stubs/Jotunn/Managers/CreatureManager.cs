@@ -23,8 +23,6 @@ namespace Jotunn.Managers
             }
         }
 
-        public static event Action OnCreaturesRegistered;
-
         internal readonly List<CustomCreature> Creatures = new List<CustomCreature>();
 
         public bool AddCreature(CustomCreature customCreature)
@@ -46,23 +44,9 @@ namespace Jotunn.Managers
             return true;
         }
 
-        public CustomCreature GetCreature(string creatureName)
+        internal CustomCreature GetCreature(string creatureName)
         {
             return Creatures.Find(c => c.Prefab != null && c.Prefab.name == creatureName);
-        }
-
-        public GameObject GetCreaturePrefab(string creatureName)
-        {
-            CustomCreature custom = GetCreature(creatureName);
-            if (custom != null) return custom.Prefab;
-            GameObject prefab = PrefabManager.Instance.GetPrefab(creatureName);
-            return prefab != null && prefab.GetComponent<Character>() != null ? prefab : null;
-        }
-
-        public void RemoveCreature(string creatureName)
-        {
-            CustomCreature custom = GetCreature(creatureName);
-            if (custom != null) Creatures.Remove(custom);
         }
 
         internal void RegisterToZNetScene()
@@ -71,11 +55,6 @@ namespace Jotunn.Managers
             {
                 if (creature.Prefab != null) PrefabManager.Instance.RegisterToZNetScene(creature.Prefab);
             }
-        }
-
-        internal void FireCreaturesRegistered()
-        {
-            GameHooks.Fire(OnCreaturesRegistered, "CreatureManager.OnCreaturesRegistered");
         }
     }
 }

@@ -1,6 +1,4 @@
 // A small working replacement of the modding library Jotunn: the canvases plug-ins put their windows on, and helpers that build windows, texts, buttons, fields and scroll views from the engine's UI components.
-using System;
-using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Rendering;
@@ -26,10 +24,8 @@ namespace Jotunn.Managers
             }
         }
 
-        public static event Action OnCustomGUIAvailable;
-
         // The canvas root of the windows plug-ins make, drawn over the game's own GUI.
-        public static GameObject PixelFix { get; private set; }
+        private static GameObject PixelFix { get; set; }
 
         // Windows in front of the game's GUI.
         public static GameObject CustomGUIFront { get; private set; }
@@ -39,13 +35,11 @@ namespace Jotunn.Managers
 
         private static int _inputBlocks;
 
-        public static bool InputBlocked => _inputBlocks > 0;
+        internal static bool InputBlocked => _inputBlocks > 0;
 
         public Color ValheimOrange { get; } = new Color(1f, 0.631f, 0.235f, 1f);
 
         public Color ValheimBeige { get; } = new Color(0.858f, 0.788f, 0.643f, 1f);
-
-        public Color ValheimYellow { get; } = new Color(1f, 0.82f, 0f, 1f);
 
         public ColorBlock ValheimScrollbarHandleColorBlock
         {
@@ -66,15 +60,12 @@ namespace Jotunn.Managers
         private Font _averiaSerif;
         private Font _averiaSerifBold;
         private Font _norseBold;
-        private Font _norse;
 
         public Font AveriaSerif => _averiaSerif ?? (_averiaSerif = FindFont("AveriaSerifLibre-Regular"));
 
         public Font AveriaSerifBold => _averiaSerifBold ?? (_averiaSerifBold = FindFont("AveriaSerifLibre-Bold"));
 
         public Font NorseBold => _norseBold ?? (_norseBold = FindFont("Norsebold"));
-
-        public Font Norse => _norse ?? (_norse = FindFont("Norse"));
 
         // A process in batch mode or without a graphics device (a dedicated server) has no GUI to build.
         public static bool IsHeadless()
@@ -104,7 +95,6 @@ namespace Jotunn.Managers
                 CustomGUIBack = Layer("CustomGUIBack", PixelFix.transform);
                 CustomGUIFront = Layer("CustomGUIFront", PixelFix.transform);
             }
-            GameHooks.Fire(OnCustomGUIAvailable, "GUIManager.OnCustomGUIAvailable");
         }
 
         private static GameObject Layer(string name, Transform parent)
@@ -231,46 +221,6 @@ namespace Jotunn.Managers
             scroll.viewport = viewportRect;
             scroll.content = contentRect;
             return canvas;
-        }
-
-        public GameObject CreateToggle(Transform parent, float width, float height)
-        {
-            GameObject made = new GameObject("Toggle", typeof(RectTransform));
-            made.transform.SetParent(parent, false);
-            Place((RectTransform)made.transform, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, width, height);
-            Image box = made.AddComponent<Image>();
-            box.color = new Color(0f, 0f, 0f, 0.6f);
-            GameObject check = new GameObject("Checkmark", typeof(RectTransform));
-            check.transform.SetParent(made.transform, false);
-            Stretch((RectTransform)check.transform);
-            Image mark = check.AddComponent<Image>();
-            mark.color = ValheimOrange;
-            Toggle toggle = made.AddComponent<Toggle>();
-            toggle.targetGraphic = box;
-            toggle.graphic = mark;
-            return made;
-        }
-
-        public void ApplyTextStyle(Text text, Font font, Color color, int fontSize = 16, bool createOutline = true)
-        {
-            if (text == null) return;
-            text.font = font;
-            text.color = color;
-            text.fontSize = fontSize;
-            if (createOutline && text.GetComponent<Outline>() == null) text.gameObject.AddComponent<Outline>().effectColor = Color.black;
-        }
-
-        public void ApplyTextStyle(Text text, Color color, int fontSize = 16)
-        {
-            ApplyTextStyle(text, AveriaSerifBold, color, fontSize, true);
-        }
-
-        public void ApplyButtonStyle(Button button, int fontSize = 16)
-        {
-            if (button == null) return;
-            button.colors = ValheimScrollbarHandleColorBlock;
-            Text label = button.GetComponentInChildren<Text>();
-            if (label != null) ApplyTextStyle(label, AveriaSerifBold, ValheimOrange, fontSize, true);
         }
 
         private static void Place(RectTransform rect, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, float width, float height)

@@ -26,8 +26,6 @@ namespace Jotunn.Managers
 
         public static event Action OnItemsRegistered;
 
-        public static event Action OnItemsRegisteredFejd;
-
         internal readonly Dictionary<string, CustomItem> Items = new Dictionary<string, CustomItem>(StringComparer.Ordinal);
 
         internal readonly List<CustomItem> Waiting = new List<CustomItem>();
@@ -77,19 +75,6 @@ namespace Jotunn.Managers
             return Items.TryGetValue(itemName, out CustomItem item) ? item : null;
         }
 
-        public void RemoveItem(string itemName)
-        {
-            if (string.IsNullOrEmpty(itemName)) return;
-            if (!Items.TryGetValue(itemName, out CustomItem item)) return;
-            Items.Remove(itemName);
-            if (ObjectDB.instance != null && item.ItemPrefab != null)
-            {
-                ObjectDB.instance.m_items.Remove(item.ItemPrefab);
-                GameHooks.UpdateObjectDB(ObjectDB.instance);
-            }
-            if (item.Recipe != null) RemoveRecipe(item.Recipe);
-        }
-
         public bool AddRecipe(CustomRecipe customRecipe)
         {
             if (customRecipe == null || customRecipe.Recipe == null) return false;
@@ -101,18 +86,6 @@ namespace Jotunn.Managers
             Recipes.Add(customRecipe);
             if (ObjectDB.instance != null && GameHooks.ObjectDBRegistered) RegisterRecipe(ObjectDB.instance, customRecipe);
             return true;
-        }
-
-        public CustomRecipe GetRecipe(string recipeName)
-        {
-            return Recipes.Find(r => r.Recipe != null && r.Recipe.name == recipeName);
-        }
-
-        public void RemoveRecipe(CustomRecipe customRecipe)
-        {
-            if (customRecipe == null) return;
-            Recipes.Remove(customRecipe);
-            if (ObjectDB.instance != null && customRecipe.Recipe != null) ObjectDB.instance.m_recipes.Remove(customRecipe.Recipe);
         }
 
         public bool AddStatusEffect(CustomStatusEffect customStatusEffect)
@@ -130,7 +103,11 @@ namespace Jotunn.Managers
             }
             StatusEffects.Add(customStatusEffect);
             PrefabManager.Cache.Add(customStatusEffect.StatusEffect);
-            if (ObjectDB.instance != null && GameHooks.ObjectDBRegistered) RegisterStatusEffect(ObjectDB.instance, customStatusEffect);
+            if (ObjectDB.instance != null && GameHooks.ObjectDBRegistered)
+            {
+                RegisterStatusEffect(ObjectDB.instance, customStatusEffect);
+                GameHooks.UpdateObjectDB(ObjectDB.instance);
+            }
             return true;
         }
 
@@ -168,11 +145,6 @@ namespace Jotunn.Managers
             GameHooks.Fire(OnItemsRegistered, "ItemManager.OnItemsRegistered");
         }
 
-        internal void FireItemsRegisteredFejd()
-        {
-            GameHooks.Fire(OnItemsRegisteredFejd, "ItemManager.OnItemsRegisteredFejd");
-        }
-
         internal void RegisterToZNetScene()
         {
             ResolveWaiting();
@@ -185,6 +157,11 @@ namespace Jotunn.Managers
         private static void RegisterItem(ObjectDB database, CustomItem item)
         {
             if (item.ItemPrefab == null) return;
+            // An item's drop prefab is the prefab it was registered with, so dropped and saved copies find it again.
+            if (item.ItemDrop != null && item.ItemDrop.m_itemData != null && item.ItemDrop.m_itemData.m_dropPrefab == null)
+            {
+                item.ItemDrop.m_itemData.m_dropPrefab = item.ItemPrefab;
+            }
             if (database.m_items == null) database.m_items = new List<GameObject>();
             GameObject present = database.m_items.Find(p => p != null && p.name == item.ItemPrefab.name);
             if (present == null)
@@ -236,18 +213,6 @@ namespace Jotunn.Managers
                 made.m_to = to;
                 made.m_producedItems = fermenting.ProducedItems;
                 fermenter.m_conversion.Add(made);
-                return;
-            }
-            if (config is SmelterConversionConfig)
-            {
-                Smelter smelter = stationPrefab.GetComponent<Smelter>();
-                if (smelter == null) return;
-                if (smelter.m_conversion == null) smelter.m_conversion = new List<Smelter.ItemConversion>();
-                if (smelter.m_conversion.Exists(c => c != null && c.m_from == from)) return;
-                Smelter.ItemConversion made = new Smelter.ItemConversion();
-                made.m_from = from;
-                made.m_to = to;
-                smelter.m_conversion.Add(made);
                 return;
             }
             Jotunn.Logger.LogWarning("The conversion " + conversion + " is of a kind this Jotunn does not place.");

@@ -1,9 +1,7 @@
 // A small working replacement of the modding library Jotunn: keeps the words plug-ins add, per language, and puts them into the game's Localization for the chosen language.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using Jotunn.Entities;
-using Jotunn.Utils;
 using BepInEx;
 
 namespace Jotunn.Managers
@@ -25,9 +23,7 @@ namespace Jotunn.Managers
             }
         }
 
-        public const string DefaultLanguage = "English";
-
-        public static event Action OnLocalizationAdded;
+        internal const string DefaultLanguage = "English";
 
         // One set of words for each plug-in, in the order they were first asked for.
         internal readonly List<CustomLocalization> Localizations = new List<CustomLocalization>();
@@ -61,49 +57,6 @@ namespace Jotunn.Managers
             return made;
         }
 
-        public void AddLocalization(CustomLocalization customLocalization)
-        {
-            if (customLocalization == null || Localizations.Contains(customLocalization)) return;
-            Localizations.Add(customLocalization);
-            foreach (string language in customLocalization.GetLanguages()) Added(customLocalization, language);
-        }
-
-        public void AddTranslation(string language, Dictionary<string, string> words)
-        {
-            GetLocalization().AddTranslation(language, words);
-        }
-
-        public void AddJson(string language, string content)
-        {
-            GetLocalization().AddJsonFile(language, content);
-        }
-
-        public void AddJsonFile(string language, string path)
-        {
-            if (!File.Exists(path)) return;
-            AddJson(language, File.ReadAllText(path));
-        }
-
-        // The text for a $token (or a bare key) in the chosen language, English when that language has none.
-        public string TryTranslate(string word)
-        {
-            if (string.IsNullOrEmpty(word)) return word;
-            string key = CustomLocalization.Bare(word);
-            Localization game = RunningLocalization();
-            if (game != null)
-            {
-                string text = game.Localize("$" + key);
-                if (!string.IsNullOrEmpty(text) && text != "[" + key + "]" && text != "$" + key) return text;
-            }
-            string own = Find(SelectedLanguage(), key);
-            return own ?? word;
-        }
-
-        public string GetTranslation(string word)
-        {
-            return TryTranslate(word);
-        }
-
         // Called when words are added: the game's running Localization gets them at once.
         internal void Added(CustomLocalization localization, string language)
         {
@@ -116,7 +69,6 @@ namespace Jotunn.Managers
                     Apply(game, selected, localization);
                 }
             }
-            GameHooks.Fire(OnLocalizationAdded, null);
         }
 
         // Puts every plug-in's words for the language (English where it has none) into the game's table of words.
@@ -151,19 +103,6 @@ namespace Jotunn.Managers
             catch (Exception)
             {
             }
-        }
-
-        private string Find(string language, string key)
-        {
-            for (int i = Localizations.Count - 1; i >= 0; i--)
-            {
-                if (Localizations[i].TryTranslate(language, key, out string text)) return text;
-            }
-            for (int i = Localizations.Count - 1; i >= 0; i--)
-            {
-                if (Localizations[i].TryTranslate(DefaultLanguage, key, out string text)) return text;
-            }
-            return null;
         }
 
         // The game's Localization once the game has made it; asking Localization.instance would make it too early.

@@ -2,7 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Jotunn.Configs;
+using Jotunn.Consts;
 using Jotunn.Entities;
 using UnityEngine;
 
@@ -54,23 +54,14 @@ namespace Jotunn.Managers
             return true;
         }
 
-        public CustomPiece GetPiece(string pieceName)
+        internal CustomPiece GetPiece(string pieceName)
         {
             if (string.IsNullOrEmpty(pieceName)) return null;
             return Pieces.TryGetValue(pieceName, out CustomPiece piece) ? piece : null;
         }
 
-        public void RemovePiece(string pieceName)
-        {
-            CustomPiece piece = GetPiece(pieceName);
-            if (piece == null) return;
-            Pieces.Remove(pieceName);
-            PieceTable table = GetPieceTable(piece.PieceTable);
-            if (table != null && table.m_pieces != null) table.m_pieces.Remove(piece.PiecePrefab);
-        }
-
         // The piece table of the tool named (Hammer, Hoe, Cultivator ...) or the table prefab of that name.
-        public PieceTable GetPieceTable(string name)
+        internal PieceTable GetPieceTable(string name)
         {
             if (string.IsNullOrEmpty(name)) return null;
             GameObject tool = null;
@@ -91,42 +82,17 @@ namespace Jotunn.Managers
             return GetOrAddCategory(name);
         }
 
-        public Piece.PieceCategory AddPieceCategory(string table, string name)
-        {
-            Piece.PieceCategory category = GetOrAddCategory(name);
-            AddCategoryToTable(GetPieceTable(table), category);
-            return category;
-        }
-
-        public void RemovePieceCategory(string table, string name)
-        {
-            PieceTable pieceTable = GetPieceTable(table);
-            if (pieceTable == null || !PieceCategories.TryGetValue(name, out Piece.PieceCategory category) || pieceTable.m_categories == null) return;
-            int at = pieceTable.m_categories.IndexOf(category);
-            if (at < 0) return;
-            pieceTable.m_categories.RemoveAt(at);
-            if (pieceTable.m_categoryLabels != null && at < pieceTable.m_categoryLabels.Count) pieceTable.m_categoryLabels.RemoveAt(at);
-        }
-
-        public Piece.PieceCategory? GetPieceCategory(string name)
+        internal Piece.PieceCategory? GetPieceCategory(string name)
         {
             if (string.IsNullOrEmpty(name)) return null;
             if (Enum.TryParse(name, false, out Piece.PieceCategory vanilla) && Enum.IsDefined(typeof(Piece.PieceCategory), vanilla)) return vanilla;
             return PieceCategories.TryGetValue(name, out Piece.PieceCategory added) ? added : (Piece.PieceCategory?)null;
         }
 
-        public Dictionary<string, Piece.PieceCategory> GetPieceCategoriesMap()
-        {
-            Dictionary<string, Piece.PieceCategory> map = new Dictionary<string, Piece.PieceCategory>(StringComparer.Ordinal);
-            foreach (Piece.PieceCategory vanilla in Enum.GetValues(typeof(Piece.PieceCategory))) map[vanilla.ToString()] = vanilla;
-            foreach (KeyValuePair<string, Piece.PieceCategory> added in PieceCategories) map[added.Key] = added.Value;
-            return map;
-        }
-
         // The label token the tab shows, e.g. "$jotunn_cat_yule" for the category "Yule".
-        public static string CategoryToken(string name)
+        internal static string CategoryToken(string name)
         {
-            StringBuilder token = new StringBuilder("jotunn_cat_");
+            StringBuilder token = new StringBuilder(Tokens.CategoryPrefix);
             foreach (char c in name ?? string.Empty) token.Append(char.IsLetterOrDigit(c) ? char.ToLowerInvariant(c) : '_');
             return token.ToString();
         }
@@ -135,7 +101,9 @@ namespace Jotunn.Managers
         {
             Piece.PieceCategory? known = GetPieceCategory(name);
             if (known.HasValue) return known.Value;
-            int next = (int)Piece.PieceCategory.Max + 1 + PieceCategories.Count;
+            // The first value after the game's own that neither the game nor an added category uses.
+            int next = (int)Piece.PieceCategory.Max + 1;
+            while (Enum.IsDefined(typeof(Piece.PieceCategory), next) || PieceCategories.ContainsValue((Piece.PieceCategory)next)) next++;
             Piece.PieceCategory made = (Piece.PieceCategory)next;
             PieceCategories[name] = made;
             // The tab reads its own name until a translation says otherwise.

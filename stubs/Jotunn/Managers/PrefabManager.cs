@@ -1,6 +1,7 @@
 // A small working replacement of the modding library Jotunn: finds the game's prefabs and the added ones, copies them, and puts the added ones into ZNetScene when the world starts.
 using System;
 using System.Collections.Generic;
+using Jotunn.Consts;
 using Jotunn.Entities;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -102,28 +103,6 @@ namespace Jotunn.Managers
             return Cache.GetPrefab<GameObject>(name);
         }
 
-        public void RemovePrefab(string name)
-        {
-            if (string.IsNullOrEmpty(name)) return;
-            Prefabs.Remove(name);
-        }
-
-        public void DestroyPrefab(string name)
-        {
-            if (string.IsNullOrEmpty(name)) return;
-            if (Prefabs.TryGetValue(name, out CustomPrefab custom))
-            {
-                Prefabs.Remove(name);
-                if (ZNetScene.instance != null && custom.Prefab != null)
-                {
-                    ZNetScene.instance.m_prefabs.Remove(custom.Prefab);
-                    Dictionary<int, GameObject> named = NamedPrefabs(ZNetScene.instance);
-                    if (named != null) named.Remove(name.GetStableHashCode());
-                }
-                if (custom.Prefab != null) Object.Destroy(custom.Prefab);
-            }
-        }
-
         // Puts the prefab into the running ZNetScene's list and its table by name hash, unless one of that name is there.
         public void RegisterToZNetScene(GameObject gameObject)
         {
@@ -154,7 +133,7 @@ namespace Jotunn.Managers
         {
             if (PrefabContainer == null)
             {
-                PrefabContainer = new GameObject("Prefabs");
+                PrefabContainer = new GameObject(Tokens.PrefabContainer);
                 PrefabContainer.SetActive(false);
                 Object.DontDestroyOnLoad(PrefabContainer);
             }
@@ -190,8 +169,8 @@ namespace Jotunn.Managers
         // Every prefab of the game and every added one, by name and by the component type asked for.
         public static class Cache
         {
-            private static readonly Dictionary<Type, Dictionary<string, Object>> ByType =
-                new Dictionary<Type, Dictionary<string, Object>>();
+            private static readonly Dictionary<Type, KeyValuePair<long, Dictionary<string, Object>>> ByType =
+                new Dictionary<Type, KeyValuePair<long, Dictionary<string, Object>>>();
 
             private static readonly List<Object> Added = new List<Object>();
 
@@ -201,37 +180,57 @@ namespace Jotunn.Managers
                 return found as T;
             }
 
-            public static Object GetPrefab(Type type, string name)
+            internal static Object GetPrefab(Type type, string name)
             {
                 if (type == null || string.IsNullOrEmpty(name)) return null;
-                Dictionary<string, Object> table = GetPrefabs(type);
-                if (table.TryGetValue(name, out Object found) && found != null) return found;
-                Refresh();
-                table = GetPrefabs(type);
-                return table.TryGetValue(name, out found) && found != null ? found : null;
+                return GetPrefabs(type).TryGetValue(name, out Object found) && found != null ? found : null;
             }
 
-            public static Dictionary<string, Object> GetPrefabs(Type type)
+            // The table of one type, made again when the game's or the added prefabs have changed since it was made.
+            internal static Dictionary<string, Object> GetPrefabs(Type type)
             {
                 if (type == null) return new Dictionary<string, Object>();
-                if (!ByType.TryGetValue(type, out Dictionary<string, Object> table))
+                long signature = Signature();
+                if (!ByType.TryGetValue(type, out KeyValuePair<long, Dictionary<string, Object>> built) || built.Key != signature)
                 {
-                    table = Build(type);
-                    ByType[type] = table;
+                    built = new KeyValuePair<long, Dictionary<string, Object>>(signature, Build(type));
+                    ByType[type] = built;
                 }
-                return table;
+                return built.Value;
             }
 
             internal static void Add(Object prefab)
             {
                 if (prefab == null || Added.Contains(prefab)) return;
                 Added.Add(prefab);
-                ByType.Clear();
             }
 
             internal static void Refresh()
             {
                 ByType.Clear();
+            }
+
+            private static long Signature()
+            {
+                unchecked
+                {
+                    long signature = 17;
+                    ZNetScene scene = ZNetScene.instance;
+                    ObjectDB database = ObjectDB.instance;
+                    signature = signature * 31 + (scene != null ? System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(scene) : 0);
+                    signature = signature * 31 + (scene != null && scene.m_prefabs != null ? scene.m_prefabs.Count : -1);
+                    signature = signature * 31 + (database != null ? System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(database) : 0);
+                    signature = signature * 31 + (database != null && database.m_items != null ? database.m_items.Count : -1);
+                    signature = signature * 31 + (database != null && database.m_StatusEffects != null ? database.m_StatusEffects.Count : -1);
+                    signature = signature * 31 + (database != null && database.m_recipes != null ? database.m_recipes.Count : -1);
+                    signature = signature * 31 + (GameStandIn.VanillaPrefabs != null ? GameStandIn.VanillaPrefabs.Count : -1);
+                    signature = signature * 31 + Added.Count;
+                    signature = signature * 31 + ItemManager.Instance.Items.Count;
+                    signature = signature * 31 + PieceManager.Instance.Pieces.Count;
+                    signature = signature * 31 + CreatureManager.Instance.Creatures.Count;
+                    signature = signature * 31 + ItemManager.Instance.StatusEffects.Count;
+                    return signature;
+                }
             }
 
             private static Dictionary<string, Object> Build(Type type)

@@ -30,14 +30,9 @@ namespace Jotunn.Managers
             return sprite;
         }
 
-        public Sprite Render(GameObject target, Quaternion rotation)
-        {
-            return Render(new RenderRequest(target) { Rotation = rotation });
-        }
-
         public class RenderRequest
         {
-            public GameObject Target { get; }
+            internal GameObject Target { get; }
 
             public Quaternion Rotation { get; set; } = Quaternion.identity;
 
@@ -45,13 +40,7 @@ namespace Jotunn.Managers
 
             public int Height { get; set; } = 128;
 
-            public float FieldOfView { get; set; } = 0.5f;
-
-            public float DistanceMultiplier { get; set; } = 1f;
-
             public float ParticleSimulationTime { get; set; } = 5f;
-
-            public bool UseCache { get; set; }
 
             public RenderRequest(GameObject target)
             {

@@ -50,11 +50,6 @@ namespace Jotunn.Managers
             return type;
         }
 
-        public Skills.SkillType AddSkill(string identifier, string name, string description, float increaseStep = 1f, UnityEngine.Sprite icon = null)
-        {
-            return AddSkill(new SkillConfig { Identifier = identifier, Name = name, Description = description, IncreaseStep = increaseStep, Icon = icon });
-        }
-
         public Skills.SkillDef GetSkill(Skills.SkillType skillType)
         {
             if (Definitions.TryGetValue(skillType, out Skills.SkillDef def)) return def;

@@ -1,6 +1,7 @@
 // A small working replacement of the modding library Jotunn: adds plug-ins' locations and vegetation to the game's zone system when it wakes.
 using System;
 using System.Collections.Generic;
+using Jotunn.Consts;
 using Jotunn.Entities;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -26,11 +27,7 @@ namespace Jotunn.Managers
 
         public static event Action OnVanillaLocationsAvailable;
 
-        public static event Action OnLocationsRegistered;
-
         public static event Action OnVanillaVegetationAvailable;
-
-        public static event Action OnVegetationRegistered;
 
         internal readonly Dictionary<string, CustomLocation> Locations = new Dictionary<string, CustomLocation>(StringComparer.Ordinal);
 
@@ -52,20 +49,12 @@ namespace Jotunn.Managers
             if (string.IsNullOrEmpty(name)) return null;
             if (_locationContainer == null)
             {
-                _locationContainer = new GameObject("Locations");
+                _locationContainer = new GameObject(Tokens.LocationContainer);
                 _locationContainer.SetActive(false);
                 Object.DontDestroyOnLoad(_locationContainer);
             }
             GameObject container = new GameObject(name);
             container.transform.SetParent(_locationContainer.transform, false);
-            return container;
-        }
-
-        public GameObject CreateLocationContainer(GameObject gameObject)
-        {
-            if (gameObject == null) return null;
-            GameObject container = CreateLocationContainer(gameObject.name);
-            Object.Instantiate(gameObject, container.transform, false).name = gameObject.name;
             return container;
         }
 
@@ -124,28 +113,13 @@ namespace Jotunn.Managers
             return true;
         }
 
-        public CustomVegetation GetCustomVegetation(string name)
-        {
-            if (string.IsNullOrEmpty(name)) return null;
-            return Vegetations.TryGetValue(name, out CustomVegetation vegetation) ? vegetation : null;
-        }
-
-        public ZoneSystem.ZoneVegetation GetZoneVegetation(string name)
-        {
-            ZoneSystem zones = ZoneSystem.instance;
-            if (zones == null || zones.m_vegetation == null) return null;
-            return zones.m_vegetation.Find(v => v != null && v.m_prefab != null && v.m_prefab.name == name);
-        }
-
         // Called when ZoneSystem wakes: the game's places are known, then the added ones join them.
         internal void RegisterAll(ZoneSystem zones)
         {
             GameHooks.Fire(OnVanillaLocationsAvailable, "ZoneManager.OnVanillaLocationsAvailable");
             foreach (CustomLocation location in Locations.Values) RegisterLocation(zones, location);
-            GameHooks.Fire(OnLocationsRegistered, "ZoneManager.OnLocationsRegistered");
             GameHooks.Fire(OnVanillaVegetationAvailable, "ZoneManager.OnVanillaVegetationAvailable");
             foreach (CustomVegetation vegetation in Vegetations.Values) RegisterVegetation(zones, vegetation);
-            GameHooks.Fire(OnVegetationRegistered, "ZoneManager.OnVegetationRegistered");
         }
 
         private static void RegisterLocation(ZoneSystem zones, CustomLocation location)

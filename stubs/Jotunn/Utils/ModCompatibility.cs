@@ -19,18 +19,18 @@ namespace Jotunn.Utils
 
         public CompatibilityLevel CompatibilityLevel { get; }
 
-        public VersionStrictness VersionStrictness { get; }
+        internal VersionStrictness VersionStrictness { get; }
 
         public ModModule(BepInPlugin plugin, NetworkCompatibilityAttribute attribute)
         {
             ModID = plugin.GUID;
             ModName = plugin.Name;
             Version = plugin.Version;
-            CompatibilityLevel = attribute != null ? attribute.EnforceModOnClients : CompatibilityLevel.NotEnforced;
-            VersionStrictness = attribute != null ? attribute.EnforceSameVersion : VersionStrictness.None;
+            CompatibilityLevel = attribute != null ? attribute.EnforceModOnClients : CompatibilityLevel.NoNeedForSync;
+            VersionStrictness = attribute != null ? attribute.EnforceSameVersion : VersionStrictness.Minor;
         }
 
-        public ModModule(string modID, string modName, System.Version version, CompatibilityLevel compatibilityLevel, VersionStrictness versionStrictness)
+        internal ModModule(string modID, string modName, System.Version version, CompatibilityLevel compatibilityLevel, VersionStrictness versionStrictness)
         {
             ModID = modID;
             ModName = modName;
@@ -44,31 +44,16 @@ namespace Jotunn.Utils
             return CompatibilityLevel == CompatibilityLevel.EveryoneMustHaveMod || CompatibilityLevel == CompatibilityLevel.ClientMustHaveMod;
         }
 
-        public bool IsNeededOnServer()
+        internal bool IsNeededOnServer()
         {
             return CompatibilityLevel == CompatibilityLevel.EveryoneMustHaveMod || CompatibilityLevel == CompatibilityLevel.ServerMustHaveMod;
         }
 
-        public bool OnlyVersionCheck()
-        {
-            return CompatibilityLevel == CompatibilityLevel.VersionCheckOnly || CompatibilityLevel == CompatibilityLevel.OnlySyncWhenInstalled;
-        }
-
         // True when the other side's version of the same plug-in is close enough under this one's strictness.
-        public bool IsSameVersion(ModModule other)
+        internal bool IsSameVersion(ModModule other)
         {
             if (other == null || Version == null || other.Version == null) return false;
-            switch (VersionStrictness)
-            {
-                case VersionStrictness.Major:
-                    return Version.Major == other.Version.Major;
-                case VersionStrictness.Minor:
-                    return Version.Major == other.Version.Major && Version.Minor == other.Version.Minor;
-                case VersionStrictness.Patch:
-                    return Version.Major == other.Version.Major && Version.Minor == other.Version.Minor && Version.Build == other.Version.Build;
-                default:
-                    return true;
-            }
+            return Version.Major == other.Version.Major && Version.Minor == other.Version.Minor;
         }
 
         public override string ToString()
@@ -80,18 +65,11 @@ namespace Jotunn.Utils
     // What one side runs: the game's version and the plug-ins that take part in the check.
     public class ModuleVersionData
     {
-        public System.Version ValheimVersion { get; set; }
-
         public List<ModModule> Modules { get; set; } = new List<ModModule>();
 
-        public ModuleVersionData(List<ModModule> modules)
+        internal ModuleVersionData(List<ModModule> modules)
         {
             Modules = modules ?? new List<ModModule>();
-        }
-
-        public ModModule Find(string modID)
-        {
-            return Modules.FirstOrDefault(m => m.ModID == modID);
         }
     }
 
@@ -112,19 +90,19 @@ namespace Jotunn.Utils
                     .FirstOrDefault() as NetworkCompatibilityAttribute;
                 if (attribute == null) continue;
                 ModModule module = new ModModule(info.Metadata, attribute);
-                if (module.CompatibilityLevel == CompatibilityLevel.NotEnforced || module.CompatibilityLevel == CompatibilityLevel.NoNeedForSync) continue;
+                if (module.CompatibilityLevel == CompatibilityLevel.NoNeedForSync) continue;
                 modules.Add(module);
             }
             return modules;
         }
 
-        public static ModuleVersionData GetVersionData()
+        internal static ModuleVersionData GetVersionData()
         {
             return new ModuleVersionData(GetEnforcableMods().ToList());
         }
 
         // True when the joining player's plug-ins fit what the host asks for.
-        public static bool CompareVersionData(ModuleVersionData serverData, ModuleVersionData clientData)
+        internal static bool CompareVersionData(ModuleVersionData serverData, ModuleVersionData clientData)
         {
             return Problems(serverData, clientData).Count == 0;
         }

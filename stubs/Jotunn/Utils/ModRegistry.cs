@@ -13,11 +13,6 @@ namespace Jotunn.Utils
             return PrefabManager.Instance.Prefabs.Values.ToList();
         }
 
-        public static IEnumerable<CustomPrefab> GetPrefabs(string modGuid)
-        {
-            return GetPrefabs().Where(p => Owned(p, modGuid)).ToList();
-        }
-
         public static IEnumerable<CustomItem> GetItems()
         {
             return ItemManager.Instance.Items.Values.ToList();
@@ -38,16 +33,6 @@ namespace Jotunn.Utils
             return GetPieces().Where(p => Owned(p, modGuid)).ToList();
         }
 
-        public static IEnumerable<CustomCreature> GetCreatures()
-        {
-            return CreatureManager.Instance.Creatures.ToList();
-        }
-
-        public static IEnumerable<ConsoleCommand> GetCommands()
-        {
-            return CommandManager.Instance.CustomCommands.ToList();
-        }
-
         private static bool Owned(CustomEntity entity, string modGuid)
         {
             return entity != null && entity.SourceMod != null && entity.SourceMod.GUID == modGuid;
@@ -57,8 +42,6 @@ namespace Jotunn.Utils
     // A prefab some plug-in added, with the plug-in it came from.
     public interface IModPrefab
     {
-        UnityEngine.GameObject Prefab { get; }
-
         BepInEx.BepInPlugin SourceMod { get; }
     }
 
@@ -66,8 +49,6 @@ namespace Jotunn.Utils
     {
         private sealed class ModPrefab : IModPrefab
         {
-            public UnityEngine.GameObject Prefab { get; set; }
-
             public BepInEx.BepInPlugin SourceMod { get; set; }
         }
 
@@ -76,23 +57,13 @@ namespace Jotunn.Utils
         {
             if (string.IsNullOrEmpty(name)) return null;
             CustomItem item = ItemManager.Instance.GetItem(name);
-            if (item != null) return new ModPrefab { Prefab = item.ItemPrefab, SourceMod = item.SourceMod };
+            if (item != null) return new ModPrefab { SourceMod = item.SourceMod };
             CustomPiece piece = PieceManager.Instance.GetPiece(name);
-            if (piece != null) return new ModPrefab { Prefab = piece.PiecePrefab, SourceMod = piece.SourceMod };
+            if (piece != null) return new ModPrefab { SourceMod = piece.SourceMod };
             CustomCreature creature = CreatureManager.Instance.GetCreature(name);
-            if (creature != null) return new ModPrefab { Prefab = creature.Prefab, SourceMod = creature.SourceMod };
-            if (PrefabManager.Instance.Prefabs.TryGetValue(name, out CustomPrefab prefab)) return new ModPrefab { Prefab = prefab.Prefab, SourceMod = prefab.SourceMod };
+            if (creature != null) return new ModPrefab { SourceMod = creature.SourceMod };
+            if (PrefabManager.Instance.Prefabs.TryGetValue(name, out CustomPrefab prefab)) return new ModPrefab { SourceMod = prefab.SourceMod };
             return null;
-        }
-
-        public static IEnumerable<IModPrefab> GetPrefabs()
-        {
-            List<IModPrefab> all = new List<IModPrefab>();
-            foreach (CustomItem item in ItemManager.Instance.Items.Values) all.Add(new ModPrefab { Prefab = item.ItemPrefab, SourceMod = item.SourceMod });
-            foreach (CustomPiece piece in PieceManager.Instance.Pieces.Values) all.Add(new ModPrefab { Prefab = piece.PiecePrefab, SourceMod = piece.SourceMod });
-            foreach (CustomCreature creature in CreatureManager.Instance.Creatures) all.Add(new ModPrefab { Prefab = creature.Prefab, SourceMod = creature.SourceMod });
-            foreach (CustomPrefab prefab in PrefabManager.Instance.Prefabs.Values) all.Add(new ModPrefab { Prefab = prefab.Prefab, SourceMod = prefab.SourceMod });
-            return all;
         }
     }
 }

@@ -5,21 +5,15 @@ namespace Jotunn.Utils
 {
     public enum CompatibilityLevel
     {
-        NotEnforced,
-        VersionCheckOnly,
         EveryoneMustHaveMod,
         ClientMustHaveMod,
         ServerMustHaveMod,
-        NoNeedForSync,
-        OnlySyncWhenInstalled
+        NoNeedForSync
     }
 
     public enum VersionStrictness
     {
-        None,
-        Major,
-        Minor,
-        Patch
+        Minor
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
@@ -27,7 +21,7 @@ namespace Jotunn.Utils
     {
         public CompatibilityLevel EnforceModOnClients { get; set; }
 
-        public VersionStrictness EnforceSameVersion { get; set; }
+        internal VersionStrictness EnforceSameVersion { get; set; }
 
         public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
         {

@@ -3,6 +3,8 @@ namespace UnityEngine.UI
 {
     public class Image : MaskableGraphic
     {
+        private Sprite _overrideSprite;
+
         public enum Type
         {
             Simple,
@@ -18,8 +20,6 @@ namespace UnityEngine.UI
             get => _overrideSprite != null ? _overrideSprite : sprite;
             set => _overrideSprite = value;
         }
-
-        private Sprite _overrideSprite;
 
         public Type type { get; set; }
 

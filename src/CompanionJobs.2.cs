@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
 using Jotunn.Configs;
-using Jotunn.ConsoleCommands;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using UnityEngine;

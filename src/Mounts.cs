@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using BepInEx;
 using BepInEx.Bootstrap;
 using HarmonyLib;
 using Jotunn.Configs;

@@ -5,6 +5,7 @@ using System.Globalization;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
+using BatteryKind = CysaRa.Content.DeviceBatteryMath;
 
 namespace CysaRa.Content
 {

@@ -36,6 +36,7 @@ internal static class StabilityFixes
     internal static Synced<bool> JoinCode;
     internal static Synced<bool> StationItems;
     internal static Synced<bool> LogSpam;
+    internal static Synced<bool> RunawayItems;
 
     /// <summary>
     /// Patterns for other mods' plugin ids. Each one allows the optional com and author prefixes.

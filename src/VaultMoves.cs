@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using HarmonyLib;
+using static CysaRa.Content.Supporters;
 using UnityEngine;
 
 namespace CysaRa.Content;

@@ -11,6 +11,7 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using Jotunn.Utils;
 using CysaRa.Content;
+using static CysaRa.Content.Supporters;
 using CysaRa.Patches;
 using UnityEngine;
 

@@ -1,6 +1,7 @@
 // The game's plain stand-in: Achievements, the game's achievement catalogue (Achievement, AchievementList) and whether the
 // character and world may still earn them.
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public enum RequirementOperator
@@ -86,11 +87,13 @@ public partial class Achievements : MonoBehaviour
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool IsCheatedAtAll()
     {
         return m_cheated || Terminal.m_cheat;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool CanGetAchievements(bool showMessage)
     {
         bool allowed = !IsCheatedAtAll();

@@ -72,5 +72,4 @@ public partial class Aoe : MonoBehaviour, IProjectile
     {
         return "";
     }
-
 }

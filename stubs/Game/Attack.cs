@@ -18,12 +18,16 @@ public partial class Attack
     {
     }
 
-    public void GetMeleeAttackDir(Transform originJoint, ref Vector3 attackDir)
+    public void GetMeleeAttackDir(out Transform originJoint, out Vector3 attackDir)
     {
+        originJoint = m_character != null ? m_character.transform : null;
+        attackDir = m_character != null ? m_character.transform.forward : Vector3.forward;
     }
 
-    public void GetProjectileSpawnPoint(ref Vector3 spawnPoint, ref Vector3 aimDir)
+    public void GetProjectileSpawnPoint(out Vector3 spawnPoint, out Vector3 aimDir)
     {
+        spawnPoint = m_character != null ? m_character.transform.position + Vector3.up * m_attackHeight : Vector3.zero;
+        aimDir = m_character != null ? m_character.transform.forward : Vector3.forward;
     }
 
     public bool UseAmmo()
@@ -33,11 +37,13 @@ public partial class Attack
         {
             return true;
         }
+
         ItemDrop.ItemData ammo = m_character.GetAmmoItem() ?? m_character.GetInventory().GetAmmoItem(m_weapon.m_shared.m_ammoType);
         if (ammo == null)
         {
             return false;
         }
+
         m_ammoItem = ammo;
         m_character.GetInventory().RemoveItem(ammo, 1);
         return true;
@@ -50,27 +56,33 @@ public partial class Attack
     public string m_reloadAnimation = "";
     public EffectList m_startEffect = new EffectList();
     public EffectList m_triggerEffect = new EffectList();
+
     // Fields the plug-in reaches by name.
     public Humanoid m_character;
     public int m_currentAttackCainLevel;
     public bool m_wasInAttack;
     public ItemDrop.ItemData m_weapon;
     public static Collider[] s_hits;
+
     public Attack Clone()
     {
         return (Attack)MemberwiseClone();
     }
+
     public void DoMeleeAttack()
     {
     }
+
     public float GetAttackEitr(Character character, ItemDrop.ItemData weapon)
     {
         return m_attackEitr;
     }
+
     public ItemDrop.ItemData GetWeapon()
     {
         return m_weapon;
     }
+
     public float m_attackAngle;
     public string m_attackAnimation = "";
     public float m_attackChainLevels;
@@ -123,9 +135,11 @@ public partial class Attack
     public float m_staminaReturnPerMissingHP;
     public bool m_useCharacterFacing;
     public bool m_useCharacterFacingYAim;
+
     public void OnAttackTrigger()
     {
     }
+
     // Records who attacks with what; no animation, hit detection or damage is played out.
     public bool Start(Humanoid character, ItemDrop.ItemData weapon, float attackDrawPercentage)
     {
@@ -136,12 +150,15 @@ public partial class Attack
         {
             character.UseStamina(m_attackStamina);
         }
+
         if (character != null && m_attackEitr > 0f)
         {
             character.UseEitr(m_attackEitr);
         }
+
         return true;
     }
+
     public float GetAttackStamina()
     {
         return m_attackStamina;

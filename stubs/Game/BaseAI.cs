@@ -28,35 +28,44 @@ public partial class BaseAI : MonoBehaviour
     public ZNetView m_nview;
     public List<Vector3> m_path = new List<Vector3>();
     public Tameable m_tamable;
+
     public static void AggravateAllInArea(Vector3 position, object m_aggravateRange, BaseAI.AggravatedReason theif)
     {
     }
+
     public void Alert()
     {
     }
+
     public bool CanSenseTarget(Character target)
     {
         return target != null && Vector3.Distance(transform.position, target.transform.position) <= Math.Max(m_viewRange, m_hearRange);
     }
+
     public bool CanUseAttack(ItemDrop.ItemData item)
     {
         return item != null;
     }
-    public static void DoProjectileHitNoise(Vector3 point, float arg1, Character owner)
+
+    public static void DoProjectileHitNoise(Vector3 point, float range, Character owner)
     {
     }
+
     public bool HaveTarget()
     {
         return false;
     }
+
     public bool IsAggravatable()
     {
         return m_aggravatable;
     }
+
     public bool IsAlerted()
     {
         return m_alerted;
     }
+
     // Characters of different factions are enemies; tamed ones side with the players.
     public static bool IsEnemy(Character a, Character b)
     {
@@ -64,24 +73,30 @@ public partial class BaseAI : MonoBehaviour
         {
             return false;
         }
+
         Character.Faction factionA = a.IsTamed() ? Character.Faction.Players : a.GetFaction();
         Character.Faction factionB = b.IsTamed() ? Character.Faction.Players : b.GetFaction();
         return factionA != factionB;
     }
+
     public bool m_afraidOfFire;
     public Vector3 m_fleeRange;
     public float m_hearRange;
     public float m_randomMoveRange;
     public float m_viewRange;
-    public void MoveTowards(Vector3 stepDir, bool arg1)
+
+    public void MoveTowards(Vector3 stepDir, bool run)
     {
     }
-    public void SetHuntPlayer(bool arg0)
+
+    public void SetHuntPlayer(bool hunt)
     {
     }
+
     public void StopMoving()
     {
     }
+
     public virtual bool UpdateAI(float dt)
     {
         return m_nview == null || !m_nview.IsValid() || m_nview.IsOwner();
@@ -148,10 +163,10 @@ public partial class BaseAI : MonoBehaviour
 
     public bool m_aggravatable;
 
+    public float m_timeSinceHurt = 99999f;
+
     public enum AggravatedReason
     {
-        Damage,
-        Building,
         Theif,
     }
 }

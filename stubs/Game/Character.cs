@@ -6,7 +6,7 @@ using UnityEngine;
 
 public partial class Character : MonoBehaviour, IDestructible, Hoverable
 {
-    public void ApplyPushback(Vector3 arg0, float pushForce)
+    public void ApplyPushback(Vector3 dir, float pushForce)
     {
     }
 
@@ -56,20 +56,25 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     public GameObject m_visual;
     public float m_waterLevel;
     public ZSyncAnimation m_zanim;
+
     public void AddNoise(float range)
     {
     }
+
     public bool AddStaggerDamage(float damage, Vector3 forceDirection)
     {
         return default;
     }
+
     public void ApplyGroundForce(ref Vector3 vel, Vector3 targetVel)
     {
     }
+
     public bool CanMove()
     {
         return default;
     }
+
     public void ForceJump(Vector3 impulse, bool resetVelocity = true)
     {
         if (m_body != null)
@@ -77,34 +82,42 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
             m_body.linearVelocity = resetVelocity ? impulse : m_body.linearVelocity + impulse;
         }
     }
+
     public virtual float GetBodyArmor()
     {
         return 0f;
     }
+
     public Collider GetLastGroundCollider()
     {
         return default;
     }
+
     public Ship GetStandingOnShip()
     {
         return default;
     }
+
     public bool InAttack()
     {
         return default;
     }
+
     public bool InDodge()
     {
         return default;
     }
+
     public bool InEmote()
     {
         return default;
     }
+
     public virtual bool InGodMode()
     {
         return false;
     }
+
     public static bool InInterior(Vector3 point)
     {
         return false;
@@ -114,73 +127,92 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     {
         return InInterior(transform.position);
     }
+
     public bool InMinorAction()
     {
         return default;
     }
+
     public int InNumShipVolumes;
+
     public bool InWater()
     {
         return default;
     }
-    public bool IsAttached()
+
+    public virtual bool IsAttached()
     {
-        return default;
+        return false;
     }
+
     public bool IsBlocking()
     {
         return default;
     }
+
     public virtual bool IsCrouching()
     {
         return false;
     }
+
     public bool IsDodgeInvincible()
     {
         return default;
     }
+
     public bool IsDrawingBow()
     {
         return default;
     }
+
     public bool IsFlying()
     {
-        return default;
+        return m_flying;
     }
+
     public bool IsKnockedBack()
     {
         return default;
     }
+
     public bool IsOnGround()
     {
-        return default;
+        return !m_flying;
     }
+
     public virtual bool IsPVPEnabled()
     {
         return false;
     }
+
     public bool IsRunning()
     {
-        return default;
+        return m_run;
     }
+
     public bool IsStaggering()
     {
         return default;
     }
+
     public bool IsSwimming()
     {
         return default;
     }
+
     public bool IsTeleporting()
     {
         return default;
     }
-    public void Jump(bool arg0)
+
+    public void Jump(bool force = false)
     {
     }
+
     public void Land()
     {
     }
+
     public float m_acceleration;
     public float m_airControl;
     public bool m_boss;
@@ -219,36 +251,50 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     public float m_turnSpeed;
     public float m_walkSpeed;
     public WeakSpot[] m_weakSpots = new WeakSpot[0];
-    public void OnTargeted(bool arg0, bool arg1)
+
+    public void OnTargeted(bool sensed, bool alerted)
     {
     }
+
     public void SetRun(bool run)
     {
+        m_run = run;
     }
-    public void SetWalk(bool arg0)
+
+    public void SetWalk(bool walk)
     {
+        m_walk = walk;
     }
+
     public void Stagger(Vector3 away)
     {
     }
-    public void StartAttack(object arg0, bool secondaryAttack)
+
+    public virtual bool StartAttack(Character target, bool secondaryAttack)
     {
+        return false;
     }
+
     public void TakeOff()
     {
     }
+
     public void UpdateSmoke()
     {
     }
+
     public void UpdateSwimming()
     {
     }
+
     public static List<Character> s_characters = new List<Character>();
     public SEMan m_seman;
     public float m_currentHealth = -1f;
     public float m_maxHealth;
     public bool m_tamed;
     public bool m_dead;
+    public bool m_walk;
+    public bool m_run;
     public List<string> m_messages = new List<string>();
 
     public virtual void Awake()
@@ -257,6 +303,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         {
             s_characters.Add(this);
         }
+
         m_nview = GetComponent<ZNetView>();
         m_body = GetComponent<Rigidbody>();
         m_collider = GetComponent<CapsuleCollider>();
@@ -267,6 +314,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         {
             m_level = 1;
         }
+
         SetupMaxHealth();
     }
 
@@ -306,6 +354,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
                 return true;
             }
         }
+
         return false;
     }
 
@@ -341,6 +390,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         {
             m_nview.GetZDO().Set(ZDOVars.s_level, m_level);
         }
+
         SetupMaxHealth();
         m_onLevelSet?.Invoke(m_level);
     }
@@ -391,6 +441,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         {
             m_nview.GetZDO().Set(ZDOVars.s_maxHealth, health);
         }
+
         if (m_currentHealth > health)
         {
             SetHealth(health);
@@ -443,6 +494,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         {
             return;
         }
+
         SetHealth(Math.Min(GetHealth() + hp, GetMaxHealth()));
     }
 
@@ -458,6 +510,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         {
             return;
         }
+
         m_lastHit = hit;
         ApplyDamage(hit, true, true);
     }
@@ -469,6 +522,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         {
             return;
         }
+
         SetHealth(GetHealth() - total);
         m_onDamaged?.Invoke(total, hit.GetAttacker());
         CheckDeath();
@@ -626,29 +680,29 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         return DestructibleType.Character;
     }
 
+    public Vector3 m_currentVel;
+    public Vector3 m_lastGroundNormal = Vector3.up;
+
+    public Vector3 GetLastGroundNormal()
+    {
+        return m_lastGroundNormal;
+    }
+
     public enum Faction
     {
         Players,
         AnimalsVeg,
         ForestMonsters,
         Undead,
-        Demon,
-        MountainMonsters,
         SeaMonsters,
         PlainsMonsters,
         Boss,
-        MistlandsMonsters,
         Dverger,
-        PlayerSpawned,
         TrainingDummy,
     }
+
     public enum GroundTiltType
     {
         None,
-        Pitch,
-        Full,
-        PitchRaycast,
-        FullRaycast,
-        Flying,
     }
 }

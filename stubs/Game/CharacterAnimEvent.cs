@@ -14,6 +14,7 @@ public partial class CharacterAnimEvent : MonoBehaviour
     public Character m_character;
     public float m_pauseTimer;
     public Transform m_lookAt;
+
     public void Speed(float speedScale)
     {
     }

@@ -11,9 +11,11 @@ public partial class CharacterDrop : MonoBehaviour
 
     // Fields the plug-in reaches by name.
     public bool m_dropsEnabled;
+
     public static void DropItems(List<KeyValuePair<GameObject, int>> drops, Vector3 centerPos, float dropArea)
     {
     }
+
     // Every drop with its minimum amount (times the level when m_levelMultiplier); no chance is rolled.
     public List<KeyValuePair<GameObject, int>> GenerateDropList()
     {
@@ -26,21 +28,27 @@ public partial class CharacterDrop : MonoBehaviour
             {
                 continue;
             }
+
             int amount = Math.Max(1, drop.m_amountMin);
             if (drop.m_levelMultiplier)
             {
                 amount *= level;
             }
+
             drops.Add(new KeyValuePair<GameObject, int>(drop.m_prefab, amount));
         }
+
         return drops;
     }
+
     public bool m_cheated;
     public List<CharacterDrop.Drop> m_drops = new List<CharacterDrop.Drop>();
     public Vector3 m_spawnOffset;
-    public void SetDropsEnabled(bool arg0)
+
+    public void SetDropsEnabled(bool enabled)
     {
     }
+
     [Serializable]
     public partial class Drop
     {

@@ -1,5 +1,6 @@
 // The game's plain stand-in: Chat, the chat window (a Terminal) keeping the lines said, pings and the texts shown above heads.
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using Splatform;
 using UnityEngine;
 
@@ -57,6 +58,15 @@ public partial class Chat : Terminal
 
     public override void Update()
     {
+        if (!m_focused && ZInput.GetButtonDown("Chat") && !Console.IsVisible())
+        {
+            m_focused = true;
+            m_lastInput = "";
+        }
+        else
+        {
+            base.Update();
+        }
         float deltaTime = Time.deltaTime;
         m_hideTimer += deltaTime;
         for (int index = m_worldTexts.Count - 1; index >= 0; index--)
@@ -78,6 +88,7 @@ public partial class Chat : Terminal
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool HasFocus()
     {
         return m_focused;
@@ -90,8 +101,9 @@ public partial class Chat : Terminal
 
     public override void InputText()
     {
-        string text = m_input != null ? m_input.text : m_lastInput;
+        string text = m_input != null && !string.IsNullOrEmpty(m_input.text) ? m_input.text : m_lastInput;
         m_lastInput = "";
+        m_focused = false;
         if (string.IsNullOrEmpty(text))
         {
             return;

@@ -27,6 +27,17 @@ public partial class Console : Terminal
         return m_instance != null && m_instance.m_focused;
     }
 
+    public override void Update()
+    {
+        if (ZInput.GetButtonDown("Console") && m_consoleEnabled)
+        {
+            m_focused = !m_focused;
+            m_lastInput = "";
+            return;
+        }
+        base.Update();
+    }
+
     public void Print(string text)
     {
         AddString(text);

@@ -12,19 +12,19 @@ public partial class DamageText : MonoBehaviour
     public void ShowText(HitData.DamageModifier type, Vector3 pos, float dmg, bool player = false)
     {
     }
+
     public void ShowText(DamageText.TextType type, Vector3 pos, string text, bool player = false)
     {
     }
+
     public static DamageText instance;
+
     public enum TextType
     {
-        Normal,
-        Resistant,
         Weak,
         Immune,
         Heal,
         TooHard,
-        Blocked,
         Bonus,
     }
 }

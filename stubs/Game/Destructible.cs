@@ -11,17 +11,21 @@ public partial class Destructible : MonoBehaviour, IDestructible, Hoverable
 
     // Fields the plug-in reaches by name.
     public ZNetView m_nview;
+
     public void Damage(HitData hit)
     {
     }
+
     public HitData.DamageModifiers m_damages;
     public DestructibleType m_destructibleType;
     public float m_health;
     public int m_minToolTier;
     public GameObject m_spawnWhenDestroyed;
+
     public void RPC_Damage()
     {
     }
+
     public DestructibleType GetDestructibleType()
     {
         return m_destructibleType;
@@ -41,5 +45,4 @@ public partial class Destructible : MonoBehaviour, IDestructible, Hoverable
     {
         UnityEngine.Object.Destroy(gameObject);
     }
-
 }

@@ -7,6 +7,5 @@ public enum DestructibleType
     None = 0,
     Default = 1,
     Tree = 2,
-    Character = 4,
-    Everything = Default | Tree | Character
+    Character = 4
 }

@@ -13,11 +13,13 @@ public partial class DropTable
         {
             amount = Math.Max(m_dropMin, m_drops.Count > 0 ? 1 : 0);
         }
+
         List<GameObject> drops = new List<GameObject>();
         if (m_drops.Count == 0)
         {
             return drops;
         }
+
         for (int index = 0; index < amount; index++)
         {
             DropTable.DropData data = m_drops[index % m_drops.Count];
@@ -25,15 +27,18 @@ public partial class DropTable
             {
                 continue;
             }
+
             for (int stack = 0; stack < Math.Max(1, data.m_stackMin); stack++)
             {
                 drops.Add(data.m_item);
             }
+
             if (m_oneOfEach && index + 1 >= m_drops.Count)
             {
                 break;
             }
         }
+
         return drops;
     }
 
@@ -41,6 +46,7 @@ public partial class DropTable
     {
         return m_drops.Count == 0;
     }
+
     public List<ItemDrop.ItemData> GetDropListItems()
     {
         List<ItemDrop.ItemData> items = new List<ItemDrop.ItemData>();
@@ -54,13 +60,16 @@ public partial class DropTable
                 items.Add(item);
             }
         }
+
         return items;
     }
+
     public float m_dropChance;
     public int m_dropMax;
     public int m_dropMin;
     public List<DropTable.DropData> m_drops = new List<DropTable.DropData>();
     public bool m_oneOfEach;
+
     [Serializable]
     public partial struct DropData
     {

@@ -15,8 +15,10 @@ public partial class EffectList
                 return true;
             }
         }
+
         return false;
     }
+
     // Instantiates each enabled effect prefab at the point (under the parent when it attaches).
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1, ZDOID attachedTo = default)
     {
@@ -27,16 +29,21 @@ public partial class EffectList
             {
                 continue;
             }
+
             GameObject instance = UnityEngine.Object.Instantiate(effect.m_prefab, basePos, baseRot);
             if (effect.m_attach && baseParent != null)
             {
                 instance.transform.SetParent(baseParent, true);
             }
+
             made.Add(instance);
         }
+
         return made.ToArray();
     }
+
     public EffectList.EffectData[] m_effectPrefabs = new EffectList.EffectData[0];
+
     [Serializable]
     public partial class EffectData
     {

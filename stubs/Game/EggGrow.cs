@@ -12,13 +12,16 @@ public partial class EggGrow : MonoBehaviour, Hoverable
 
     // Fields the plug-in reaches by name.
     public ZNetView m_nview;
+
     public string GetHoverText()
     {
-        return default;
+        return "";
     }
+
     public void GrowUpdate()
     {
     }
+
     public GameObject m_grownPrefab;
     public float m_growTime;
     public EffectList m_hatchEffect = new EffectList();
@@ -26,9 +29,9 @@ public partial class EggGrow : MonoBehaviour, Hoverable
     public bool m_requireNearbyFire;
     public bool m_requireUnderRoof;
     public bool m_tamed;
+
     public string GetHoverName()
     {
         return "";
     }
-
 }

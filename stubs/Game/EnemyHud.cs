@@ -1,5 +1,6 @@
 // The game's plain stand-in: EnemyHud, the health bars above creatures: one HudData per character shown, kept in m_huds.
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -68,6 +69,7 @@ public partial class EnemyHud : MonoBehaviour
         UpdateHuds(player, Time.deltaTime);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TestShow(Character c, bool isVisible)
     {
         Player player = Player.m_localPlayer;

@@ -9,20 +9,25 @@ public partial class Fish : MonoBehaviour, IMonoUpdater
     {
         return m_name;
     }
+
     public static List<IMonoUpdater> Instances = new List<IMonoUpdater>();
+
     public bool IsHooked()
     {
         return default;
     }
+
     public bool IsOutOfWater()
     {
         return default;
     }
+
     public List<Fish.BaitSetting> m_baits = new List<Fish.BaitSetting>();
     public DropTable m_extraDrops = new DropTable();
     public EffectList m_jumpEffects = new EffectList();
     public string m_name = "";
-    public void OnHooked(object arg0)
+
+    public void OnHooked(FishingFloat ff)
     {
     }
 

@@ -12,21 +12,26 @@ public partial class FishingFloat : MonoBehaviour
     public float m_nibbleTime;
     public Fish m_nibbler;
     public ZNetView m_nview;
+
     public void FixedUpdate()
     {
     }
+
     public string GetBait()
     {
-        return default;
+        return "";
     }
+
     public Fish GetCatch()
     {
         return default;
     }
+
     public bool IsInWater()
     {
         return default;
     }
+
     public float m_breakDistance;
     public EffectList m_lineBreakEffect = new EffectList();
     public float m_maxDistance;
@@ -51,6 +56,7 @@ public partial class FishingFloat : MonoBehaviour
         {
             s_allInstances.Add(this);
         }
+
         m_nview = GetComponent<ZNetView>();
         m_body = GetComponent<Rigidbody>();
     }
@@ -82,5 +88,4 @@ public partial class FishingFloat : MonoBehaviour
     {
         m_baitConsumed = false;
     }
-
 }

@@ -7,20 +7,19 @@ public partial class FootStep : MonoBehaviour
 {
     // Fields the plug-in reaches by name.
     public Animator m_animator;
+
     public void SetEffectCreator(GameObject go)
     {
     }
+
     public enum GroundMaterial
     {
-        None,
         Default,
-        Water,
         Stone,
         Wood,
         Snow,
         Mud,
         Grass,
-        GenericGround,
         Metal,
         Tar,
         Ashlands,
@@ -28,6 +27,5 @@ public partial class FootStep : MonoBehaviour
         IceSolid,
         SnowLight,
         SnowHeavy,
-        Everything,
     }
 }

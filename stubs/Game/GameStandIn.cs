@@ -7,6 +7,7 @@ using System.IO;
 using System.Reflection;
 using System.Text;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using Valheim.UI;
 
@@ -54,6 +55,10 @@ public static class GameStandIn
         Localization.Initialize();
         ZInput.Initialize();
         BuildVanillaPrefabs();
+        if (EventSystem.current == null)
+        {
+            new GameObject("EventSystem").AddComponent<EventSystem>();
+        }
         MainMenuRoot = AddSingleton<FejdStartup>(null, "FejdStartup", null);
         EngineStandIn.RunFrame();
     }
@@ -122,7 +127,9 @@ public static class GameStandIn
             game.m_playerProfile.SetName(playerName);
         });
 
-        GuiRoot = NewChild(GameMainRoot, "GUI");
+        GuiRoot = new GameObject("GUI", typeof(RectTransform));
+        GuiRoot.transform.SetParent(GameMainRoot.transform, false);
+        GuiRoot.AddComponent<Canvas>();
         AddSingleton<Chat>(GuiRoot, "Chat", null);
         AddSingleton<Console>(GuiRoot, "Console", null);
         AddSingleton<MessageHud>(GuiRoot, "MessageHud", null);
@@ -146,12 +153,35 @@ public static class GameStandIn
         AddSingleton<HotkeyBar>(GuiRoot, "HotkeyBar", null);
         AddSingleton<GameCamera>(GameMainRoot, "Main Camera", camera =>
         {
+            camera.gameObject.tag = "MainCamera";
             camera.gameObject.AddComponent<Camera>();
             camera.gameObject.AddComponent<CameraEffects>();
         });
 
         SpawnLocalPlayer(playerName);
         EngineStandIn.RunFrames(3);
+    }
+
+    // Forgets everything the driver started (for tests, after EngineStandIn.Reset()): flags, prefabs, printed lines,
+    // console commands, the word store, the local player.
+    public static void Reset()
+    {
+        MainMenuStarted = false;
+        WorldStarted = false;
+        MainMenuRoot = null;
+        NetSceneRoot = null;
+        GameMainRoot = null;
+        GuiRoot = null;
+        PlayerPrefab = null;
+        VanillaPrefabs = null;
+        VanillaStatusEffects = null;
+        Printed.Clear();
+        Terminal.commands.Clear();
+        Terminal.m_terminalInitialized = false;
+        Terminal.m_cheat = false;
+        Localization.m_instance = null;
+        Localization.m_languageWords.Clear();
+        Player.m_localPlayer = null;
     }
 
     // Runs a line as if typed into the console; the output lands in Printed.
@@ -202,7 +232,8 @@ public static class GameStandIn
     // activates the object: Awake runs then, seeing the fields.
     private static GameObject AddSingleton<T>(GameObject parent, string name, Action<T> setUp) where T : Component
     {
-        var gameObject = new GameObject(name);
+        bool userInterface = GuiRoot != null && parent == GuiRoot;
+        GameObject gameObject = userInterface ? new GameObject(name, typeof(RectTransform)) : new GameObject(name);
         gameObject.SetActive(false);
         if (parent != null)
         {
@@ -216,7 +247,7 @@ public static class GameStandIn
 
     private static GameObject NewChild(GameObject parent, string name)
     {
-        var child = new GameObject(name);
+        GameObject child = parent.GetComponent<RectTransform>() != null ? new GameObject(name, typeof(RectTransform)) : new GameObject(name);
         child.transform.SetParent(parent.transform, false);
         return child;
     }
@@ -372,6 +403,10 @@ public static class GameStandIn
                 prefab.AddComponent<ZNetView>();
                 prefab.AddComponent<Projectile>();
                 break;
+            case "aoe":
+                prefab.AddComponent<ZNetView>();
+                prefab.AddComponent<Aoe>();
+                break;
             case "object":
                 prefab.AddComponent<ZNetView>();
                 break;
@@ -425,6 +460,9 @@ public static class GameStandIn
                 break;
             case "smelter":
                 prefab.AddComponent<Smelter>();
+                break;
+            case "fermenter":
+                prefab.AddComponent<Fermenter>();
                 break;
             case "container":
                 prefab.AddComponent<Container>().m_name = piece.m_name;

@@ -26,6 +26,7 @@ public partial class HitData
     public float m_staggerMultiplier;
     public int m_statusEffectHash;
     public int m_toolTier;
+
     public HitData()
     {
     }
@@ -83,6 +84,7 @@ public partial class HitData
         {
             return m_attackerCharacter;
         }
+
         foreach (Character character in Character.GetAllCharacters())
         {
             if (!m_attacker.IsNone() && character.GetZDOID() == m_attacker)
@@ -90,6 +92,7 @@ public partial class HitData
                 return character;
             }
         }
+
         return null;
     }
 
@@ -106,17 +109,16 @@ public partial class HitData
         Blunt = 1,
         Slash = 2,
         Pierce = 4,
-        Chop = 8,
         Pickaxe = 16,
         Fire = 32,
         Frost = 64,
         Lightning = 128,
         Poison = 256,
         Spirit = 512,
-        Damage = Blunt | Slash | Pierce | Chop | Pickaxe | Fire | Frost | Lightning | Poison | Spirit,
-        Physical = Blunt | Slash | Pierce | Chop | Pickaxe,
-        Elemental = Fire | Frost | Lightning,
+        Damage = Blunt | Slash | Pierce | Pickaxe | Fire | Frost | Lightning | Poison | Spirit,
+        Physical = Blunt | Slash | Pierce | Pickaxe,
     }
+
     public enum HitType
     {
         Undefined,
@@ -128,20 +130,14 @@ public partial class HitData
         Freezing,
         Poisoned,
         Water,
-        Smoke,
-        EdgeOfWorld,
         Impact,
-        Cart,
         Tree,
         Self,
         Structural,
         Turret,
-        Boat,
-        Stalagtite,
-        Catapult,
-        CinderFire,
         AshlandsOcean,
     }
+
     public enum DamageModifier
     {
         Normal,
@@ -154,6 +150,7 @@ public partial class HitData
         SlightlyResistant,
         SlightlyWeak,
     }
+
     [Serializable]
     public partial struct DamageTypes
     {
@@ -210,11 +207,13 @@ public partial class HitData
             {
                 return;
             }
+
             float total = GetTotalBlockableDamage();
             if (total <= 0f)
             {
                 return;
             }
+
             float remaining = Math.Max(0f, total - ac);
             Modify(remaining / total);
         }
@@ -229,21 +228,12 @@ public partial class HitData
             return m_blunt + m_slash + m_pierce;
         }
 
-        public float GetTotalElementalDamage()
-        {
-            return m_fire + m_frost + m_lightning;
-        }
-
         public float GetTotalBlockableDamage()
         {
             return m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
         }
-
-        public bool HaveDamage()
-        {
-            return GetTotalDamage() > 0f;
-        }
     }
+
     [Serializable]
     public partial struct DamageModifiers
     {
@@ -278,7 +268,6 @@ public partial class HitData
                 case HitData.DamageType.Blunt: m_blunt = modifier; break;
                 case HitData.DamageType.Slash: m_slash = modifier; break;
                 case HitData.DamageType.Pierce: m_pierce = modifier; break;
-                case HitData.DamageType.Chop: m_chop = modifier; break;
                 case HitData.DamageType.Pickaxe: m_pickaxe = modifier; break;
                 case HitData.DamageType.Fire: m_fire = modifier; break;
                 case HitData.DamageType.Frost: m_frost = modifier; break;
@@ -295,7 +284,6 @@ public partial class HitData
                 case HitData.DamageType.Blunt: return m_blunt;
                 case HitData.DamageType.Slash: return m_slash;
                 case HitData.DamageType.Pierce: return m_pierce;
-                case HitData.DamageType.Chop: return m_chop;
                 case HitData.DamageType.Pickaxe: return m_pickaxe;
                 case HitData.DamageType.Fire: return m_fire;
                 case HitData.DamageType.Frost: return m_frost;
@@ -306,6 +294,7 @@ public partial class HitData
             }
         }
     }
+
     [Serializable]
     public partial struct DamageModPair
     {

@@ -1,6 +1,7 @@
 // The game's plain stand-in: Hud, the in-game overlay: bars, crosshair and hover text, the build menu, status effects, the event
 // bar and the loading screen, holding their values and visible state.
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -147,16 +148,19 @@ public partial class Hud : MonoBehaviour
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetHealthBarSize(float size)
     {
         m_healthBarSize = size;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetStaminaBarSize(float size)
     {
         m_staminaBarSize = size;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetEitrBarSize(float size)
     {
         m_eitrBarSize = size;
@@ -172,6 +176,7 @@ public partial class Hud : MonoBehaviour
         m_eitrFlashes++;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void TogglePieceSelection()
     {
         m_pieceSelectionVisible = !m_pieceSelectionVisible;

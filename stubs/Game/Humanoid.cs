@@ -20,17 +20,21 @@ public partial class Humanoid : Character
     public ItemDrop.ItemData m_shoulderItem;
     public ItemDrop.ItemData m_utilityItem;
     public VisEquipment m_visEquipment;
-    public void AttachStart(object m_spawnPoint, GameObject gameObject, bool arg2, bool arg3, bool arg4, string arg5, Vector3 arg6, object arg7)
+
+    public virtual void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip, string attachAnimation, Vector3 detachOffset, Transform cameraPos = null)
     {
     }
+
     public Vector3 GetAimDir(Vector3 root)
     {
         return default;
     }
+
     public GameObject GetHoverObject()
     {
         return default;
     }
+
     // removed LeftItem
     public bool m_aiCannotTargetOthers;
     public EffectList m_consumeItemEffects = new EffectList();
@@ -87,7 +91,7 @@ public partial class Humanoid : Character
         }
     }
 
-    public void GiveDefaultItem(GameObject prefab)
+    private void GiveDefaultItem(GameObject prefab)
     {
         ItemDrop.ItemData item = PickupPrefab(prefab, 0, false);
         if (item != null && item.IsEquipable())
@@ -103,22 +107,26 @@ public partial class Humanoid : Character
         {
             return null;
         }
+
         ItemDrop.ItemData item = drop.m_itemData.Clone();
         item.m_dropPrefab = prefab;
         if (stackSize > 0)
         {
             item.m_stack = stackSize;
         }
+
         item.m_durability = item.GetMaxDurability();
         if (!m_inventory.AddItem(item))
         {
             return null;
         }
+
         ItemDrop.ItemData added = m_inventory.GetItemAt(item.m_gridPos.x, item.m_gridPos.y) ?? item;
         if (autoequip && added.IsEquipable())
         {
             EquipItem(added, true);
         }
+
         return added;
     }
 
@@ -129,15 +137,18 @@ public partial class Humanoid : Character
         {
             return false;
         }
+
         ItemDrop.ItemData item = drop.m_itemData;
         if (!m_inventory.CanAddItem(item))
         {
             return false;
         }
+
         if (item.m_dropPrefab == null)
         {
             item.m_dropPrefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(go)) : null;
         }
+
         item.m_pickedUp = true;
         bool added = m_inventory.AddItem(item);
         if (added)
@@ -148,6 +159,7 @@ public partial class Humanoid : Character
                 EquipItem(item, true);
             }
         }
+
         return added;
     }
 
@@ -162,10 +174,12 @@ public partial class Humanoid : Character
         {
             return m_rightItem;
         }
+
         if (m_leftItem != null && m_leftItem.IsWeapon() && m_leftItem.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Torch)
         {
             return m_leftItem;
         }
+
         return m_unarmedWeapon != null ? m_unarmedWeapon.m_itemData : null;
     }
 
@@ -190,6 +204,7 @@ public partial class Humanoid : Character
         {
             return false;
         }
+
         return m_rightItem == item || m_leftItem == item || m_chestItem == item || m_legItem == item || m_helmetItem == item || m_shoulderItem == item || m_utilityItem == item || m_trinketItem == item || m_ammoItem == item || m_hiddenRightItem == item || m_hiddenLeftItem == item;
     }
 
@@ -200,6 +215,7 @@ public partial class Humanoid : Character
         {
             return false;
         }
+
         switch (item.m_shared.m_itemType)
         {
             case ItemDrop.ItemData.ItemType.OneHandedWeapon:
@@ -209,28 +225,34 @@ public partial class Humanoid : Character
                 {
                     UnequipItem(m_rightItem, triggerEquipEffects);
                 }
+
                 if (m_leftItem != null && m_leftItem.IsTwoHanded())
                 {
                     UnequipItem(m_leftItem, triggerEquipEffects);
                 }
+
                 if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Torch && m_rightItem != null && m_leftItem == null)
                 {
                     m_leftItem = item;
                 }
+
                 else
                 {
                     m_rightItem = item;
                 }
+
                 break;
             case ItemDrop.ItemData.ItemType.Shield:
                 if (m_leftItem != null)
                 {
                     UnequipItem(m_leftItem, triggerEquipEffects);
                 }
+
                 if (m_rightItem != null && m_rightItem.IsTwoHanded())
                 {
                     UnequipItem(m_rightItem, triggerEquipEffects);
                 }
+
                 m_leftItem = item;
                 break;
             case ItemDrop.ItemData.ItemType.Bow:
@@ -275,6 +297,7 @@ public partial class Humanoid : Character
             default:
                 return false;
         }
+
         item.m_equipped = true;
         SetupEquipment();
         return true;
@@ -286,50 +309,62 @@ public partial class Humanoid : Character
         {
             return;
         }
+
         if (m_hiddenLeftItem == item)
         {
             m_hiddenLeftItem = null;
         }
+
         if (m_hiddenRightItem == item)
         {
             m_hiddenRightItem = null;
         }
+
         if (m_rightItem == item)
         {
             m_rightItem = null;
         }
+
         if (m_leftItem == item)
         {
             m_leftItem = null;
         }
+
         if (m_chestItem == item)
         {
             m_chestItem = null;
         }
+
         if (m_legItem == item)
         {
             m_legItem = null;
         }
+
         if (m_helmetItem == item)
         {
             m_helmetItem = null;
         }
+
         if (m_shoulderItem == item)
         {
             m_shoulderItem = null;
         }
+
         if (m_utilityItem == item)
         {
             m_utilityItem = null;
         }
+
         if (m_trinketItem == item)
         {
             m_trinketItem = null;
         }
+
         if (m_ammoItem == item)
         {
             m_ammoItem = null;
         }
+
         item.m_equipped = false;
         SetupEquipment();
     }
@@ -355,6 +390,7 @@ public partial class Humanoid : Character
             UnequipItem(m_rightItem, false);
             m_hiddenRightItem = m_hiddenRightItem ?? null;
         }
+
         if (!onlyRightHand && m_leftItem != null)
         {
             m_hiddenLeftItem = m_leftItem;
@@ -362,6 +398,7 @@ public partial class Humanoid : Character
             m_leftItem = null;
             left.m_equipped = false;
         }
+
         SetupEquipment();
     }
 
@@ -375,6 +412,7 @@ public partial class Humanoid : Character
         {
             EquipItem(right, false);
         }
+
         if (!onlyRightHand && left != null)
         {
             EquipItem(left, false);
@@ -387,6 +425,7 @@ public partial class Humanoid : Character
         {
             SetupVisEquipment(m_visEquipment, false);
         }
+
         UpdateEquipmentStatusEffects();
     }
 
@@ -396,6 +435,7 @@ public partial class Humanoid : Character
         {
             return;
         }
+
         visEq.SetRightItem(ItemHash(m_rightItem), m_rightItem != null ? m_rightItem.m_variant : 0);
         visEq.SetLeftItem(ItemHash(m_leftItem), m_leftItem != null ? m_leftItem.m_variant : 0, m_leftItem != null ? m_leftItem.m_quality : 0);
         visEq.SetChestItem(ItemHash(m_chestItem));
@@ -422,6 +462,7 @@ public partial class Humanoid : Character
                 wanted.Add(item.m_shared.m_equipStatusEffect);
             }
         }
+
         foreach (StatusEffect effect in m_equipmentStatusEffects)
         {
             if (!wanted.Contains(effect))
@@ -429,6 +470,7 @@ public partial class Humanoid : Character
                 m_seman?.RemoveStatusEffect(effect.NameHash(), true);
             }
         }
+
         foreach (StatusEffect effect in wanted)
         {
             if (!m_equipmentStatusEffects.Contains(effect))
@@ -436,6 +478,7 @@ public partial class Humanoid : Character
                 m_seman?.AddStatusEffect(effect, false, 0, 0f);
             }
         }
+
         m_equipmentStatusEffects = wanted;
     }
 
@@ -449,6 +492,7 @@ public partial class Humanoid : Character
                 weight += item.m_shared.m_weight;
             }
         }
+
         return weight;
     }
 
@@ -458,16 +502,19 @@ public partial class Humanoid : Character
         {
             inventory = m_inventory;
         }
+
         if (item == null || !inventory.ContainsItem(item))
         {
             return;
         }
+
         if (item.IsEquipable())
         {
             if (IsItemEquiped(item))
             {
                 UnequipItem(item, true);
             }
+
             else
             {
                 EquipItem(item, true);
@@ -481,14 +528,17 @@ public partial class Humanoid : Character
         {
             return false;
         }
+
         if (inventory == null)
         {
             inventory = m_inventory;
         }
+
         if (IsItemEquiped(item))
         {
             UnequipItem(item, false);
         }
+
         ItemDrop.ItemData dropped = item.Clone();
         dropped.m_stack = Math.Min(amount, item.m_stack);
         inventory.RemoveItem(item, dropped.m_stack);
@@ -497,18 +547,20 @@ public partial class Humanoid : Character
     }
 
     // No attack is played out; the attack is only recorded as the current one.
-    public virtual bool StartAttack(Character target, bool secondaryAttack)
+    public override bool StartAttack(Character target, bool secondaryAttack)
     {
         ItemDrop.ItemData weapon = GetCurrentWeapon();
         if (weapon == null)
         {
             return false;
         }
+
         Attack attack = secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack;
         if (attack == null)
         {
             return false;
         }
+
         m_currentAttack = attack.Clone();
         m_currentAttackIsSecondary = secondaryAttack;
         m_currentAttack.Start(this, weapon, 0f);
@@ -574,6 +626,7 @@ public partial class Humanoid : Character
                 return IsItemEquiped(item) || EquipItem(item, true);
             }
         }
+
         return false;
     }
 
@@ -589,6 +642,7 @@ public partial class Humanoid : Character
         {
             return m_leftItem;
         }
+
         return GetCurrentWeapon();
     }
 

@@ -10,6 +10,7 @@ public partial class Inventory
     {
         return default;
     }
+
     public string m_name = "";
     public Sprite m_bkg;
     public int m_width = 4;
@@ -138,6 +139,7 @@ public partial class Inventory
         {
             count += item.m_stack;
         }
+
         return count;
     }
 
@@ -150,6 +152,7 @@ public partial class Inventory
                 return item;
             }
         }
+
         return null;
     }
 
@@ -173,6 +176,7 @@ public partial class Inventory
                 }
             }
         }
+
         else
         {
             for (int y = m_height - 1; y >= 0; y--)
@@ -186,6 +190,7 @@ public partial class Inventory
                 }
             }
         }
+
         return new Vector2i(-1, -1);
     }
 
@@ -209,19 +214,8 @@ public partial class Inventory
                 free += item.m_shared.m_maxStackSize - item.m_stack;
             }
         }
-        return free;
-    }
 
-    public ItemDrop.ItemData FindFreeStackItem(string name, int quality, float worldLevel)
-    {
-        foreach (ItemDrop.ItemData item in m_inventory)
-        {
-            if (item.m_shared.m_name == name && item.m_quality == quality && item.m_stack < item.m_shared.m_maxStackSize)
-            {
-                return item;
-            }
-        }
-        return null;
+        return free;
     }
 
     public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
@@ -230,6 +224,7 @@ public partial class Inventory
         {
             stack = item.m_stack;
         }
+
         return FindFreeStackSpace(item.m_shared.m_name, item.m_worldLevel) + GetEmptySlots() * item.m_shared.m_maxStackSize >= stack;
     }
 
@@ -240,6 +235,7 @@ public partial class Inventory
         {
             return false;
         }
+
         return CanAddItem(drop.m_itemData, stack <= 0 ? drop.m_itemData.m_stack : stack);
     }
 
@@ -250,6 +246,7 @@ public partial class Inventory
         {
             return false;
         }
+
         if (item.m_shared.m_maxStackSize > 1)
         {
             foreach (ItemDrop.ItemData stack in m_inventory)
@@ -258,6 +255,7 @@ public partial class Inventory
                 {
                     break;
                 }
+
                 if (stack != item && stack.m_shared.m_name == item.m_shared.m_name && stack.m_quality == item.m_quality && stack.m_stack < stack.m_shared.m_maxStackSize)
                 {
                     int moved = Math.Min(stack.m_shared.m_maxStackSize - stack.m_stack, item.m_stack);
@@ -265,18 +263,21 @@ public partial class Inventory
                     item.m_stack -= moved;
                 }
             }
+
             if (item.m_stack <= 0)
             {
                 Changed();
                 return true;
             }
         }
+
         Vector2i slot = FindEmptySlot(TopFirst(item));
         if (slot.x < 0)
         {
             Changed();
             return false;
         }
+
         item.m_gridPos = slot;
         m_inventory.Add(item);
         Changed();
@@ -299,6 +300,7 @@ public partial class Inventory
         {
             return false;
         }
+
         amount = Math.Min(amount, item.m_stack);
         ItemDrop.ItemData there = GetItemAt(x, y);
         if (there != null)
@@ -307,15 +309,18 @@ public partial class Inventory
             {
                 return false;
             }
+
             int moved = Math.Min(there.m_shared.m_maxStackSize - there.m_stack, amount);
             if (moved <= 0)
             {
                 return false;
             }
+
             there.m_stack += moved;
             Changed();
             return moved == amount;
         }
+
         ItemDrop.ItemData placed = item.Clone();
         placed.m_stack = amount;
         placed.m_gridPos = new Vector2i(x, y);
@@ -331,6 +336,7 @@ public partial class Inventory
         {
             return false;
         }
+
         ItemDrop.ItemData item = drop.m_itemData.Clone();
         item.m_dropPrefab = prefab;
         item.m_stack = amount;
@@ -350,6 +356,7 @@ public partial class Inventory
         {
             return null;
         }
+
         ItemDrop.ItemData item = drop.m_itemData.Clone();
         item.m_dropPrefab = prefab;
         item.m_stack = Math.Min(stack, Math.Max(1, item.m_shared.m_maxStackSize));
@@ -363,6 +370,7 @@ public partial class Inventory
         {
             return null;
         }
+
         return GetItemAt(item.m_gridPos.x, item.m_gridPos.y) ?? item;
     }
 
@@ -372,16 +380,19 @@ public partial class Inventory
         {
             return false;
         }
+
         fromInventory.m_inventory.Remove(item);
         if (AddItem(item))
         {
             fromInventory.Changed();
             return true;
         }
+
         if (item.m_stack > 0 && !fromInventory.m_inventory.Contains(item))
         {
             fromInventory.m_inventory.Add(item);
         }
+
         fromInventory.Changed();
         return false;
     }
@@ -392,6 +403,7 @@ public partial class Inventory
         {
             return false;
         }
+
         amount = Math.Min(amount, item.m_stack);
         if (fromInventory == this)
         {
@@ -403,11 +415,13 @@ public partial class Inventory
                 return true;
             }
         }
+
         int before = CountItems(item.m_shared.m_name);
         if (!AddItem(item, amount, x, y))
         {
             return false;
         }
+
         fromInventory.RemoveItem(item, amount);
         return true;
     }
@@ -430,6 +444,7 @@ public partial class Inventory
                 moved++;
             }
         }
+
         return moved;
     }
 
@@ -439,6 +454,7 @@ public partial class Inventory
         {
             return false;
         }
+
         Changed();
         return true;
     }
@@ -449,11 +465,13 @@ public partial class Inventory
         {
             return false;
         }
+
         item.m_stack -= Math.Min(amount, item.m_stack);
         if (item.m_stack <= 0)
         {
             m_inventory.Remove(item);
         }
+
         Changed();
         return true;
     }
@@ -475,6 +493,7 @@ public partial class Inventory
             {
                 break;
             }
+
             if (item.m_shared.m_name == name && (itemQuality < 0 || item.m_quality == itemQuality))
             {
                 int taken = Math.Min(item.m_stack, amount);
@@ -486,6 +505,7 @@ public partial class Inventory
                 }
             }
         }
+
         Changed();
     }
 
@@ -520,6 +540,7 @@ public partial class Inventory
                 count += item.m_stack;
             }
         }
+
         return count;
     }
 
@@ -543,6 +564,7 @@ public partial class Inventory
                 return item;
             }
         }
+
         return null;
     }
 
@@ -566,6 +588,7 @@ public partial class Inventory
                 return item;
             }
         }
+
         return null;
     }
 
@@ -613,10 +636,12 @@ public partial class Inventory
             {
                 continue;
             }
+
             item.m_shared = drop.m_itemData.m_shared;
             item.m_dropPrefab = prefab;
             m_inventory.Add(item);
         }
+
         Changed();
     }
 }

@@ -13,7 +13,7 @@ public partial class InventoryElement : MonoBehaviour
     public Image m_queued;
     public Image m_noteleport;
     public Image m_food;
-    public Image m_selected;
+    public GameObject m_selected;
     public Image m_dropFocus;
     public GuiBar m_durability;
     public UITooltip m_tooltip;

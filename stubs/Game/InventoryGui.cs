@@ -2,6 +2,7 @@
 // the recipes listed and the selected one; crafting takes the requirements and gives the item.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -478,6 +479,7 @@ public partial class InventoryGui : MonoBehaviour
         return false;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanRepair(ItemDrop.ItemData item)
     {
         return item != null && item.m_shared.m_canBeReparied;

@@ -16,48 +16,59 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
     // Fields the plug-in reaches by name.
     public ZNetView m_nview;
     public static List<ItemDrop> s_instances = new List<ItemDrop>();
+
     public bool CanPickup(bool autoPickupDelay = true)
     {
         return true;
     }
+
     public static ItemDrop DropItem(ItemDrop.ItemData item, int amount, Vector3 position, Quaternion rotation)
     {
         if (item == null || item.m_dropPrefab == null)
         {
             return null;
         }
+
         GameObject dropped = UnityEngine.Object.Instantiate(item.m_dropPrefab, position, rotation);
         ItemDrop drop = dropped.GetComponent<ItemDrop>();
         if (drop == null)
         {
             return null;
         }
+
         drop.m_itemData = item.Clone();
         if (amount > 0)
         {
             drop.m_itemData.m_stack = amount;
         }
+
         drop.m_itemData.m_equipped = false;
         return drop;
     }
+
     public string GetHoverText()
     {
         return m_itemData.m_shared.m_name + (m_itemData.m_stack > 1 ? " x" + m_itemData.m_stack : "");
     }
+
     public bool InTar()
     {
         return default;
     }
+
     public bool IsPiece()
     {
         return default;
     }
+
     public void Load()
     {
     }
+
     public bool m_autoPickup;
     public ItemDrop.ItemData m_itemData = new ItemDrop.ItemData();
     public string m_name = "";
+
     public static void OnCreateNew(GameObject go, bool cheated = false)
     {
         ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null;
@@ -75,6 +86,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             drop.m_itemData.m_cheated = cheated;
         }
     }
+
     public bool RemoveOne()
     {
         if (m_itemData.m_stack <= 1)
@@ -82,20 +94,25 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             UnityEngine.Object.Destroy(gameObject);
             return true;
         }
+
         m_itemData.m_stack--;
         return true;
     }
+
     public void RequestOwn()
     {
     }
+
     public void SetQuality(int quality)
     {
         m_itemData.m_quality = quality;
     }
+
     public void SetStack(int stack)
     {
         m_itemData.m_stack = Mathf.Clamp(stack, 1, Mathf.Max(1, m_itemData.m_shared.m_maxStackSize));
     }
+
     public DateTime m_spawnTime = DateTime.Now;
 
     public double GetTimeSinceSpawned()
@@ -125,6 +142,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
     {
         return !hold && user != null && user.Pickup(gameObject, true, false);
     }
+
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
     {
         return false;
@@ -136,14 +154,17 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         {
             s_instances.Add(this);
         }
+
         m_nview = GetComponent<ZNetView>();
         m_spawnTime = DateTime.Now;
+
         // A copy's m_dropPrefab points at the copy itself; items name their prefab, as ObjectDB knows it.
         GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject)) : null;
         if (prefab != null)
         {
             m_itemData.m_dropPrefab = prefab;
         }
+
         if (m_nview != null && m_nview.IsValid())
         {
             LoadFromZDO(m_itemData, m_nview.GetZDO());
@@ -154,9 +175,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
     {
         s_instances.Remove(this);
     }
-
-
-
 
     // index >= 0 keeps several items in one ZDO (keys prefixed by the index).
     public static void SaveToZDO(ItemDrop.ItemData item, ZDO zdo, int index = -1)
@@ -207,58 +225,71 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         }
 
         public bool m_pickedUp;
+
         public ItemDrop.ItemData Clone()
         {
             ItemDrop.ItemData copy = (ItemDrop.ItemData)MemberwiseClone();
             copy.m_customData = new Dictionary<string, string>(m_customData);
             return copy;
         }
+
         public float GetArmor(int quality = -1, float worldLevel = 0)
         {
             if (quality < 0)
             {
                 quality = m_quality;
             }
+
             return m_shared.m_armor + Math.Max(0, quality - 1) * m_shared.m_armorPerLevel;
         }
+
         public float GetBaseBlockPower(int quality = -1)
         {
             if (quality < 0)
             {
                 quality = m_quality;
             }
+
             return m_shared.m_blockPower + Math.Max(0, quality - 1) * m_shared.m_blockPowerPerLevel;
         }
+
         public float GetBlockPower(float skillFactor)
         {
             return GetBaseBlockPower();
         }
+
         public HitData.DamageTypes GetDamage(int quality = -1, float worldLevel = 0)
         {
             if (quality < 0)
             {
                 quality = m_quality;
             }
+
             HitData.DamageTypes damages = m_shared.m_damages.Clone();
             if (quality > 1)
             {
                 damages.Add(m_shared.m_damagesPerLevel, quality - 1);
             }
+
             return damages;
         }
+
         public float GetDrawStaminaDrain()
         {
             return m_shared.m_attack.m_drawStaminaDrain;
         }
+
         public float GetDurabilityPercentage()
         {
             float max = GetMaxDurability();
             return max > 0f ? Mathf.Clamp01(m_durability / max) : 1f;
         }
+
         public Sprite GetIcon()
         {
             return m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
         }
+
         public float GetMaxDurability()
         {
             return GetMaxDurability(m_quality);
@@ -268,22 +299,27 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         {
             return m_shared.m_maxDurability + Math.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
         }
+
         public float GetNonStackedWeight()
         {
             return m_shared.m_weight;
         }
+
         public static string GetTooltip(ItemDrop.ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1, bool appending = false)
         {
             if (item == null)
             {
                 return "";
             }
+
             return item.m_shared.m_description ?? "";
         }
+
         public static string GetTooltip(ItemDrop.ItemData item, int qualityLevel, bool crafting, int worldLevel)
         {
             return GetTooltip(item, qualityLevel, crafting, (float)worldLevel);
         }
+
         public string GetTooltip(int stackOverride = -1)
         {
             return GetTooltip(this, m_quality, false, m_worldLevel, stackOverride);
@@ -293,36 +329,44 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         {
             return m_shared.m_attack.m_reloadTime;
         }
+
         public float GetWeight(int stack = -1)
         {
             return m_shared.m_weight * (stack < 0 ? m_stack : stack);
         }
+
         public bool HavePrimaryAttack()
         {
             return m_shared.m_attack != null && !string.IsNullOrEmpty(m_shared.m_attack.m_attackAnimation);
         }
+
         public bool HaveSecondaryAttack()
         {
             return m_shared.m_secondaryAttack != null && !string.IsNullOrEmpty(m_shared.m_secondaryAttack.m_attackAnimation);
         }
+
         public bool IsEquipable()
         {
             ItemDrop.ItemData.ItemType type = m_shared.m_itemType;
             return type == ItemDrop.ItemData.ItemType.Tool || IsWeapon() || type == ItemDrop.ItemData.ItemType.Shield || type == ItemDrop.ItemData.ItemType.Helmet || type == ItemDrop.ItemData.ItemType.Chest || type == ItemDrop.ItemData.ItemType.Legs || type == ItemDrop.ItemData.ItemType.Shoulder || type == ItemDrop.ItemData.ItemType.Ammo || type == ItemDrop.ItemData.ItemType.Utility || type == ItemDrop.ItemData.ItemType.Trinket || type == ItemDrop.ItemData.ItemType.Hands || type == ItemDrop.ItemData.ItemType.Customization;
         }
+
         public bool IsSameType(ItemDrop.ItemData item)
         {
             return item != null && m_shared.m_name == item.m_shared.m_name;
         }
+
         public bool IsTwoHanded()
         {
             return m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon || m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft || m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow;
         }
+
         public bool IsWeapon()
         {
             ItemDrop.ItemData.ItemType type = m_shared.m_itemType;
             return type == ItemDrop.ItemData.ItemType.OneHandedWeapon || type == ItemDrop.ItemData.ItemType.Bow || type == ItemDrop.ItemData.ItemType.TwoHandedWeapon || type == ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft || type == ItemDrop.ItemData.ItemType.Torch;
         }
+
         // Writes one item as Inventory.Save does: the prefab's name hash first, then the item's own values.
         public static void Save(ZPackage pkg, ItemDrop.ItemData item)
         {
@@ -341,6 +385,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
                 pkg.Write(pair.Key);
                 pkg.Write(pair.Value);
             }
+
             pkg.Write(item.m_worldLevel);
             pkg.Write(item.m_pickedUp);
         }
@@ -364,10 +409,12 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
                 string key = pkg.ReadString();
                 item.m_customData[key] = pkg.ReadString();
             }
+
             item.m_worldLevel = pkg.ReadInt();
             item.m_pickedUp = pkg.ReadBool();
             return hash;
         }
+
         public bool m_cheated;
         public long m_crafterID;
         public string m_crafterName = "";
@@ -383,6 +430,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public int m_stack = 1;
         public int m_variant;
         public int m_worldLevel;
+
         public enum ItemType
         {
             None,
@@ -410,15 +458,13 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             AmmoNonEquipable,
             Trinket,
         }
+
         public enum AnimationState
         {
             Unarmed,
             OneHanded,
             TwoHandedClub,
             Bow,
-            Shield,
-            Torch,
-            LeftTorch,
             Atgeir,
             TwoHandedAxe,
             FishingRod,
@@ -430,17 +476,18 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             DualAxes,
             Feaster,
         }
+
         public enum AiTarget
         {
             Enemy,
-            FriendHurt,
-            Friend,
         }
+
         public enum HelmetHairType
         {
             Default,
             Hidden,
         }
+
         [Serializable]
         public partial class SharedData
         {

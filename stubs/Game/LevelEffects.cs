@@ -9,13 +9,16 @@ public partial class LevelEffects : MonoBehaviour
     {
     }
 
-    public void SetupLevelVisualization(ref int level)
+    public void SetupLevelVisualization(int level)
     {
+        m_level = level;
     }
 
     // Fields the plug-in reaches by name.
     public Character m_character;
     public List<LevelEffects.LevelSetup> m_levelSetups = new List<LevelEffects.LevelSetup>();
+
+    public int m_level;
 
     [Serializable]
     public partial class LevelSetup

@@ -154,6 +154,10 @@ public partial class Localization
         {
             return text;
         }
+        if (word.StartsWith("KEY_", StringComparison.Ordinal) && ZInput.TryGetButtonKey(word.Substring(4), out KeyCode key))
+        {
+            return key.ToString();
+        }
         return "[" + word + "]";
     }
 

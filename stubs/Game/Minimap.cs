@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.CompilerServices;
 using Splatform;
 using TMPro;
 using UnityEngine;
@@ -206,11 +207,13 @@ public partial class Minimap : MonoBehaviour
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool IsOpen()
     {
         return m_instance != null && m_instance.m_mode == MapMode.Large;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool InTextInput()
     {
         return m_instance != null && m_instance.m_mode == MapMode.Large && m_instance.m_nameInput != null && m_instance.m_nameInput.isFocused;

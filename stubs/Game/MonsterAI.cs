@@ -5,8 +5,9 @@ using UnityEngine;
 
 public partial class MonsterAI : BaseAI
 {
-    public void FindClosestConsumableItem(ref float maxRange)
+    public ItemDrop FindClosestConsumableItem(float maxRange)
     {
+        return null;
     }
 
     public ItemDrop.ItemData SelectBestAttack(Humanoid humanoid)
@@ -21,46 +22,57 @@ public partial class MonsterAI : BaseAI
     public Vector3 m_lastKnownTargetPos;
     public Character m_targetCreature;
     public StaticTarget m_targetStatic;
+
     public bool CanSeeTarget(Character target)
     {
         return CanSenseTarget(target);
     }
+
     public bool DespawnInDay()
     {
         return default;
     }
+
     public bool DoAttack()
     {
         return default;
     }
+
     public GameObject GetFollowTarget()
     {
         return default;
     }
+
     public StaticTarget GetStaticTarget()
     {
         return m_targetStatic;
     }
+
     public Character GetTargetCreature()
     {
         return m_targetCreature;
     }
+
     public bool HuntPlayer()
     {
         return m_huntPlayer;
     }
+
     public bool IsEventCreature()
     {
         return default;
     }
+
     public bool IsLookingAt(Vector3 point, float m_aiAttackMaxAngle, bool m_aiInvertAngleCheck = false)
     {
         return default;
     }
+
     public bool IsSleeping()
     {
         return m_sleeping;
     }
+
     public float m_airDuration;
     public EffectList m_alertedEffects = new EffectList();
     public string m_alertedMessage = "";
@@ -97,29 +109,37 @@ public partial class MonsterAI : BaseAI
     public string m_spawnMessage = "";
     public float m_wakeUpDelayMax;
     public float m_wakeUpDelayMin;
+
     public void MakeTame()
     {
     }
+
     public void ResetPatrolPoint()
     {
     }
-    public void SetEventCreature(bool arg0)
+
+    public void SetEventCreature(bool eventCreature)
     {
     }
+
     public void SetFollowTarget(GameObject gameObject)
     {
     }
+
     public void SetPatrolPoint()
     {
     }
+
     public override bool UpdateAI(float dt)
     {
         return default;
     }
+
     public bool UpdateConsumeItem(Humanoid humanoid, float dt)
     {
         return default;
     }
+
     public bool UpdateTarget(Humanoid humanoid, float dt, out bool canHearTarget, out bool canSeeTarget)
     {
         canHearTarget = false;

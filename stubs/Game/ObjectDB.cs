@@ -45,6 +45,7 @@ public partial class ObjectDB : MonoBehaviour
                 m_itemByHash[item.name.GetStableHashCode()] = item;
             }
         }
+
         m_statusEffectByHash.Clear();
         foreach (StatusEffect effect in m_StatusEffects)
         {
@@ -53,6 +54,7 @@ public partial class ObjectDB : MonoBehaviour
                 m_statusEffectByHash[effect.NameHash()] = effect;
             }
         }
+
         m_terrainOpByName.Clear();
         foreach (TerrainOp op in m_terrainOps)
         {
@@ -78,6 +80,7 @@ public partial class ObjectDB : MonoBehaviour
         {
             return null;
         }
+
         return GetItemPrefab(name.GetStableHashCode());
     }
 
@@ -87,6 +90,7 @@ public partial class ObjectDB : MonoBehaviour
         {
             return item;
         }
+
         // Items added to m_items without UpdateRegisters are still found.
         foreach (GameObject candidate in m_items)
         {
@@ -96,19 +100,7 @@ public partial class ObjectDB : MonoBehaviour
                 return candidate;
             }
         }
-        return null;
-    }
 
-    public GameObject GetItemByName(string name)
-    {
-        foreach (GameObject item in m_items)
-        {
-            ItemDrop drop = item != null ? item.GetComponent<ItemDrop>() : null;
-            if (drop != null && drop.m_itemData.m_shared.m_name == name)
-            {
-                return item;
-            }
-        }
         return null;
     }
 
@@ -123,6 +115,7 @@ public partial class ObjectDB : MonoBehaviour
                 items.Add(drop);
             }
         }
+
         return items;
     }
 
@@ -132,6 +125,7 @@ public partial class ObjectDB : MonoBehaviour
         {
             return effect;
         }
+
         foreach (StatusEffect candidate in m_StatusEffects)
         {
             if (candidate != null && candidate.NameHash() == nameHash)
@@ -140,6 +134,7 @@ public partial class ObjectDB : MonoBehaviour
                 return candidate;
             }
         }
+
         return null;
     }
 
@@ -149,6 +144,7 @@ public partial class ObjectDB : MonoBehaviour
         {
             return null;
         }
+
         foreach (Recipe recipe in m_recipes)
         {
             if (recipe != null && recipe.m_item != null && recipe.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name)
@@ -156,6 +152,7 @@ public partial class ObjectDB : MonoBehaviour
                 return recipe;
             }
         }
+
         return null;
     }
 
@@ -165,6 +162,7 @@ public partial class ObjectDB : MonoBehaviour
         {
             return true;
         }
+
         foreach (TerrainOp op in m_terrainOps)
         {
             if (op != null && op.gameObject.name == name)
@@ -173,6 +171,7 @@ public partial class ObjectDB : MonoBehaviour
                 return true;
             }
         }
+
         prefab = null;
         return false;
     }

@@ -8,17 +8,5 @@ public partial class Pathfinding : MonoBehaviour
     public enum AgentType
     {
         Humanoid = 1,
-        TrollSize,
-        HugeSize,
-        HorseSize,
-        HumanoidNoSwim,
-        HumanoidAvoidWater,
-        Fish,
-        HumanoidBig,
-        BigFish,
-        GoblinBruteSize,
-        HumanoidBigNoSwim,
-        Abomination,
-        SeekerQueen
     }
 }

@@ -23,31 +23,38 @@ public partial class Pickable : MonoBehaviour, Hoverable, Interactable
     public ZNetView m_nview;
     public bool m_pickedLocal;
     public bool m_picked;
+
     public bool CanBePicked()
     {
         return !m_picked;
     }
+
     public string GetHoverName()
     {
         if (!string.IsNullOrEmpty(m_overrideName))
         {
             return m_overrideName;
         }
+
         ItemDrop drop = m_itemPrefab != null ? m_itemPrefab.GetComponent<ItemDrop>() : null;
         return drop != null ? drop.m_itemData.m_shared.m_name : "";
     }
+
     public string GetHoverText()
     {
         return GetHoverName();
     }
+
     public bool GetPicked()
     {
         return m_picked;
     }
-    public bool Interact(Humanoid character, bool arg1, bool arg2)
+
+    public bool Interact(Humanoid character, bool repeat, bool alt)
     {
         return default;
     }
+
     public float m_aggravateRange;
     public int m_amount;
     public bool m_dontScale;
@@ -60,12 +67,14 @@ public partial class Pickable : MonoBehaviour, Hoverable, Interactable
     public EffectList m_pickEffector = new EffectList();
     public Skills.SkillType m_pickRaiseSkill;
     public float m_respawnTimeMinutes;
+
     public void Drop(GameObject prefab, int offset, int stack)
     {
         if (prefab == null)
         {
             return;
         }
+
         GameObject dropped = UnityEngine.Object.Instantiate(prefab, transform.position + GetSpawnOffset(), Quaternion.identity);
         ItemDrop drop = dropped.GetComponent<ItemDrop>();
         if (drop != null)
@@ -85,5 +94,4 @@ public partial class Pickable : MonoBehaviour, Hoverable, Interactable
     {
         return false;
     }
-
 }

@@ -18,7 +18,7 @@ public partial class PieceTable : MonoBehaviour
     public Skills.SkillType m_skill = Skills.SkillType.None;
 
     [NonSerialized]
-    public List<Piece> m_availablePieces = new List<Piece>();
+    public HashSet<Piece> m_availablePieces = new HashSet<Piece>();
     [NonSerialized]
     public List<List<Piece>> m_availablePiecesByCategory = new List<List<Piece>>();
     [NonSerialized]

@@ -30,14 +30,17 @@ public partial class Plant : MonoBehaviour, Hoverable
     // Fields the plug-in reaches by name.
     public ZNetView m_nview;
     public Plant.Status m_status;
+
     public string GetHoverText()
     {
         return m_name;
     }
+
     public Plant.Status GetStatus()
     {
         return m_status;
     }
+
     public float m_attachDistance;
     public Heightmap.Biome m_biome;
     public bool m_destroyIfCantGrow;
@@ -52,6 +55,7 @@ public partial class Plant : MonoBehaviour, Hoverable
     public bool m_needCultivatedGround;
     public bool m_tolerateCold;
     public bool m_tolerateHeat;
+
     public string GetHoverName()
     {
         return m_name;
@@ -60,11 +64,7 @@ public partial class Plant : MonoBehaviour, Hoverable
     public enum Status
     {
         Healthy,
-        NoSun,
-        NotCultivated,
-        WrongBiome,
         NoSpace,
-        TooHot,
         TooCold,
         NotEnoughSpace,
         NoAttachPiece,

@@ -14,16 +14,11 @@ public partial class Player : Humanoid
     {
     }
 
-
-    public void FindHoverObject(ref GameObject hover)
+    public void FindHoverObject(out GameObject hover, out Character hoverCreature)
     {
+        hover = null;
+        hoverCreature = m_hoveringCreature;
     }
-
-
-
-
-
-
 
     public override void Interact(GameObject go, bool hold, bool alt)
     {
@@ -33,10 +28,9 @@ public partial class Player : Humanoid
     {
     }
 
-    public void OnSneaking(ref float dt)
+    public void OnSneaking(float dt)
     {
     }
-
 
     public void QueueEquipAction(ItemDrop.ItemData item)
     {
@@ -46,13 +40,13 @@ public partial class Player : Humanoid
     {
     }
 
-    public void RPC_HitWhileDodging(long arg0)
+    public void RPC_HitWhileDodging(long sender)
     {
     }
 
-
     public void SetSleeping(bool sleep)
     {
+        m_sleeping = sleep;
     }
 
     public void SetWeaponLoaded(ItemDrop.ItemData weapon)
@@ -62,7 +56,6 @@ public partial class Player : Humanoid
     public void SetupPlacementGhost()
     {
     }
-
 
     public void UpdateAttach()
     {
@@ -95,6 +88,7 @@ public partial class Player : Humanoid
     public void UpdateEvents()
     {
     }
+
     // Fields the plug-in reaches by name.
     public List<Player.MinorActionData> m_actionQueue = new List<Player.MinorActionData>();
     public bool m_altPlace;
@@ -142,31 +136,41 @@ public partial class Player : Humanoid
     public HashSet<string> m_knownBiome = new HashSet<string>();
     public float m_lookPitch;
     public bool AlternativePlacementActive;
+
     public void ApplyArmorDamageMods(ref HitData.DamageModifiers mods)
     {
     }
+
     public void AttachStop()
     {
+        m_attached = false;
+        m_attachPoint = null;
     }
+
     public void AutoPickup(float dt)
     {
     }
+
     public bool CanRotatePiece()
     {
         return default;
     }
+
     public bool CheckCanRemovePiece(Piece piece)
     {
         return default;
     }
+
     public bool CheckKeyboardRadialPressed()
     {
         return default;
     }
+
     public bool CheckPlacementGhostVSPlayers()
     {
         return default;
     }
+
     public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality = -1, int multiplier = 1)
     {
         foreach (Piece.Requirement requirement in requirements)
@@ -175,6 +179,7 @@ public partial class Player : Humanoid
             {
                 continue;
             }
+
             int amount = requirement.GetAmount(qualityLevel) * multiplier;
             if (amount > 0)
             {
@@ -182,49 +187,57 @@ public partial class Player : Humanoid
             }
         }
     }
+
     public void FaceLookDirection()
     {
     }
+
     public void FixedUpdate()
     {
     }
+
     public void GetActionProgress(out string name, out float progress, out Player.MinorActionData data)
     {
         data = m_actionQueue.Count > 0 ? m_actionQueue[0] : null;
         name = data != null ? data.m_progressText : "";
         progress = data != null && data.m_duration > 0f ? Mathf.Clamp01(data.m_time / data.m_duration) : 0f;
     }
+
     public void GetAvailableRecipes(ref List<Recipe> available)
     {
     }
+
     public Heightmap.Biome GetCurrentBiome()
     {
         return default;
     }
-    public Vector3 GetLastGroundNormal()
-    {
-        return default;
-    }
+
+
     public float GetLiquidLevel()
     {
         return default;
     }
+
     public bool InCutscene()
     {
         return default;
     }
+
     public bool InIntro()
     {
         return default;
     }
+
     public bool InLiquid()
     {
         return default;
     }
+
     public bool InShelter()
     {
         return default;
     }
+
     public float m_autoPickupRange;
     public float m_hardDeathCooldown;
     public float m_maxCarryWeight;
@@ -239,47 +252,63 @@ public partial class Player : Humanoid
     public float m_swimStaminaDrainMaxSkill;
     public float m_swimStaminaDrainMinSkill;
     public GameObject m_tombstone;
+
     public void OnNearFire(Vector3 position)
     {
     }
-    public void OnSpawned(bool arg0)
+
+    public void OnSpawned(bool spawnValkyrie)
     {
     }
+
     public bool PlacementCostDisabled;
-    public void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool cheated, bool arg4)
+
+    public void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool cheated, bool doAttack)
     {
     }
+
     public void RemoveEquipAction(ItemDrop.ItemData item)
     {
     }
+
     public bool RemovePiece()
     {
         return default;
     }
+
     public void Repair(ItemDrop.ItemData toolItem, Piece repairPiece)
     {
     }
+
     public void ResetLoadedWeapon()
     {
     }
+
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge)
     {
     }
+
     public void SetInventorySize(int rows)
     {
+        m_inventory.SetHeight(rows);
     }
+
     public void SetMouseLook(Vector2 mouseLook)
     {
     }
+
     public void ShowPickupMessage(ItemDrop.ItemData bought, int take)
     {
     }
+
     public void StartDoodadControl(object m_saddle)
     {
     }
+
     public void StopDoodadControl()
     {
     }
+
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
         transform.position = pos;
@@ -288,35 +317,45 @@ public partial class Player : Humanoid
         m_distantTeleport = distantTeleport;
         return true;
     }
+
     public bool TestGhostClipping(GameObject ghost)
     {
         return default;
     }
+
     public void ToggleNoPlacementCost()
     {
     }
+
     public bool TryPlacePiece(Piece piece)
     {
         return default;
     }
+
     public void UpdateAttackBowDraw(ItemDrop.ItemData weapon)
     {
     }
+
     public void UpdateDoodadControls()
     {
     }
+
     public void UpdateEnvStatusEffects()
     {
     }
+
     public void UpdatePlacement(bool takeInput)
     {
     }
+
     public void UpdatePlacementGhost()
     {
     }
+
     public void UseHotbarItem(int slot)
     {
     }
+
     public static Player m_localPlayer;
     public static List<Player> s_players = new List<Player>();
 
@@ -346,11 +385,13 @@ public partial class Player : Humanoid
         {
             s_players.Add(this);
         }
+
         m_skills = GetComponent<Skills>();
         if (m_skills != null)
         {
             m_skills.m_player = this;
         }
+
         if (m_maxCarryWeight <= 0f)
         {
             m_maxCarryWeight = 300f;
@@ -394,6 +435,7 @@ public partial class Player : Humanoid
                 return player;
             }
         }
+
         return null;
     }
 
@@ -410,6 +452,7 @@ public partial class Player : Humanoid
                 closest = player;
             }
         }
+
         return closest;
     }
 
@@ -433,6 +476,7 @@ public partial class Player : Humanoid
                 return true;
             }
         }
+
         return false;
     }
 
@@ -455,6 +499,7 @@ public partial class Player : Humanoid
                 count++;
             }
         }
+
         return count;
     }
 
@@ -492,6 +537,7 @@ public partial class Player : Humanoid
         {
             MessageHud.instance.ShowMessage(type, msg, amount, icon);
         }
+
         else
         {
             GameStandIn.Print("[message " + type + "] " + msg);
@@ -514,6 +560,7 @@ public partial class Player : Humanoid
         {
             return;
         }
+
         m_stamina = Math.Max(0f, m_stamina - v);
     }
 
@@ -543,6 +590,7 @@ public partial class Player : Humanoid
         {
             return;
         }
+
         m_eitr = Math.Max(0f, m_eitr - v);
     }
 
@@ -577,6 +625,7 @@ public partial class Player : Humanoid
         {
             return;
         }
+
         float multiplier = 1f;
         m_seman?.ModifyRaiseSkill(skill, ref multiplier);
         m_skills.RaiseSkill(skill, value * multiplier);
@@ -617,13 +666,9 @@ public partial class Player : Humanoid
         {
             return;
         }
+
         m_knownStations.TryGetValue(station.m_name, out int level);
         m_knownStations[station.m_name] = Math.Max(level, 1);
-    }
-
-    public void AddKnownText(string label, string text)
-    {
-        m_knownTexts[label] = text;
     }
 
     public bool IsRecipeKnown(string name)
@@ -682,6 +727,7 @@ public partial class Player : Humanoid
                 return true;
             }
         }
+
         value = null;
         return false;
     }
@@ -715,6 +761,7 @@ public partial class Player : Humanoid
                 return false;
             }
         }
+
         return m_foods.Count < 3;
     }
 
@@ -724,6 +771,7 @@ public partial class Player : Humanoid
         {
             return false;
         }
+
         Player.Food food = new Player.Food();
         food.m_name = item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name;
         food.m_item = item;
@@ -771,6 +819,7 @@ public partial class Player : Humanoid
                 m_foods.Remove(food);
             }
         }
+
         GetTotalFoodValue(out float hp, out float stamina, out float eitr);
         SetMaxHealth(hp);
         m_maxStamina = stamina;
@@ -785,17 +834,20 @@ public partial class Player : Humanoid
         {
             return;
         }
+
         Player.MinorActionData action = m_actionQueue[0];
         action.m_time += dt;
         if (action.m_time < action.m_duration)
         {
             return;
         }
+
         m_actionQueue.RemoveAt(0);
         if (action.m_type == Player.MinorActionData.ActionType.Equip)
         {
             EquipItem(action.m_item, true);
         }
+
         else if (action.m_type == Player.MinorActionData.ActionType.Unequip)
         {
             UnequipItem(action.m_item, true);
@@ -878,12 +930,14 @@ public partial class Player : Humanoid
             pkg.Write(station.Key);
             pkg.Write(station.Value);
         }
+
         pkg.Write(m_knownTexts.Count);
         foreach (KeyValuePair<string, string> text in m_knownTexts)
         {
             pkg.Write(text.Key);
             pkg.Write(text.Value);
         }
+
         pkg.Write(m_guardianPower ?? "");
         pkg.Write(m_guardianPowerCooldown);
         pkg.Write(m_customData.Count);
@@ -892,11 +946,13 @@ public partial class Player : Humanoid
             pkg.Write(pair.Key);
             pkg.Write(pair.Value);
         }
+
         ZPackage skills = new ZPackage();
         if (m_skills != null)
         {
             m_skills.Save(skills);
         }
+
         pkg.Write(skills);
     }
 
@@ -920,6 +976,7 @@ public partial class Player : Humanoid
             string key = pkg.ReadString();
             m_knownStations[key] = pkg.ReadInt();
         }
+
         m_knownTexts.Clear();
         int texts = pkg.ReadInt();
         for (int index = 0; index < texts; index++)
@@ -927,6 +984,7 @@ public partial class Player : Humanoid
             string key = pkg.ReadString();
             m_knownTexts[key] = pkg.ReadString();
         }
+
         SetGuardianPower(pkg.ReadString());
         m_guardianPowerCooldown = pkg.ReadSingle();
         m_customData.Clear();
@@ -936,11 +994,13 @@ public partial class Player : Humanoid
             string key = pkg.ReadString();
             m_customData[key] = pkg.ReadString();
         }
+
         ZPackage skills = pkg.ReadPackage();
         if (m_skills != null)
         {
             m_skills.Load(skills);
         }
+
         foreach (ItemDrop.ItemData item in m_inventory.GetAllItems().ToList())
         {
             if (item.m_equipped)
@@ -1016,6 +1076,7 @@ public partial class Player : Humanoid
         {
             return;
         }
+
         foreach (Recipe recipe in ObjectDB.instance.m_recipes)
         {
             if (recipe != null && recipe.m_enabled && recipe.m_item != null && IsMaterialKnown(recipe.m_item.m_itemData.m_shared.m_name))
@@ -1029,7 +1090,6 @@ public partial class Player : Humanoid
     public Piece m_selectedPiece;
     public Character m_hoveringCreature;
     public Piece m_hoveringPiece;
-    public bool m_walk;
     public bool m_crouching;
     public bool m_inBed;
     public bool m_debugFly;
@@ -1037,8 +1097,6 @@ public partial class Player : Humanoid
     public int m_modelIndex;
     public Vector3 m_hairColor = Vector3.one;
     public Vector3 m_skinColor = Vector3.one;
-    public string m_beard = "";
-    public string m_hair = "";
 
     public bool TakeInput()
     {
@@ -1099,6 +1157,7 @@ public partial class Player : Humanoid
                 sum += value(item);
             }
         }
+
         return sum;
     }
 
@@ -1120,6 +1179,7 @@ public partial class Player : Humanoid
             {
                 continue;
             }
+
             int needed = requirement.GetAmount(qualityLevel) * craftMultiplier;
             for (int quality = 0; quality <= requirement.m_resItem.m_itemData.m_shared.m_maxQuality + 1; quality++)
             {
@@ -1131,6 +1191,7 @@ public partial class Player : Humanoid
                 }
             }
         }
+
         amount = 0;
         extraAmount = 0;
         return null;
@@ -1144,6 +1205,7 @@ public partial class Player : Humanoid
             {
                 continue;
             }
+
             string name = requirement.m_resItem.m_itemData.m_shared.m_name;
             if (discover)
             {
@@ -1151,14 +1213,17 @@ public partial class Player : Humanoid
                 {
                     return false;
                 }
+
                 continue;
             }
+
             int needed = requirement.GetAmount(qualityLevel) * amount;
             if (m_inventory.CountItems(name) < needed)
             {
                 return false;
             }
         }
+
         return true;
     }
 
@@ -1168,6 +1233,7 @@ public partial class Player : Humanoid
         {
             return false;
         }
+
         return NoCostCheat() || HaveRequirementItems(recipe, discover, qualityLevel, amount);
     }
 
@@ -1179,6 +1245,7 @@ public partial class Player : Humanoid
             {
                 continue;
             }
+
             string name = requirement.m_resItem.m_itemData.m_shared.m_name;
             if (mode == Player.RequirementMode.IsKnown)
             {
@@ -1187,6 +1254,7 @@ public partial class Player : Humanoid
                     return false;
                 }
             }
+
             else if (mode == Player.RequirementMode.CanAlmostBuild)
             {
                 if (!m_inventory.HaveItem(name))
@@ -1194,11 +1262,13 @@ public partial class Player : Humanoid
                     return false;
                 }
             }
+
             else if (!NoCostCheat() && m_inventory.CountItems(name) < requirement.m_amount)
             {
                 return false;
             }
         }
+
         return true;
     }
 
@@ -1209,6 +1279,7 @@ public partial class Player : Humanoid
         {
             return true;
         }
+
         return m_currentStation != null && m_currentStation.m_name == required.m_name;
     }
 
@@ -1243,10 +1314,12 @@ public partial class Player : Humanoid
         {
             return false;
         }
+
         if (item.m_shared.m_food > 0f || item.m_shared.m_foodStamina > 0f || item.m_shared.m_foodEitr > 0f)
         {
             return CanEat(item, false);
         }
+
         return true;
     }
 
@@ -1256,14 +1329,17 @@ public partial class Player : Humanoid
         {
             return false;
         }
+
         if (item.m_shared.m_consumeStatusEffect != null)
         {
             m_seman.AddStatusEffect(item.m_shared.m_consumeStatusEffect, true, 0, 0f);
         }
+
         if (item.m_shared.m_food > 0f || item.m_shared.m_foodStamina > 0f || item.m_shared.m_foodEitr > 0f)
         {
             EatFood(item);
         }
+
         inventory.RemoveOneItem(item);
         return true;
     }
@@ -1274,14 +1350,17 @@ public partial class Player : Humanoid
         {
             return false;
         }
+
         if (IsItemEquiped(item))
         {
             UnequipItem(item, true);
         }
+
         else
         {
             EquipItem(item, true);
         }
+
         return true;
     }
 
@@ -1450,12 +1529,12 @@ public partial class Player : Humanoid
 
     public void SetHair(string hair)
     {
-        m_hair = hair ?? "";
+        m_hairItem = hair ?? "";
     }
 
     public void SetBeard(string beard)
     {
-        m_beard = beard ?? "";
+        m_beardItem = beard ?? "";
     }
 
     public long GetOwner()
@@ -1506,6 +1585,7 @@ public partial class Player : Humanoid
         {
             return false;
         }
+
         m_seman.AddStatusEffect(m_guardianSE, true, 0, 0f);
         m_guardianPowerCooldown = m_guardianSE.m_cooldown;
         return true;
@@ -1524,6 +1604,34 @@ public partial class Player : Humanoid
         m_maxEitr = eitr;
     }
 
+    public override bool IsAttached()
+    {
+        return m_attached;
+    }
+
+    public override void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip, string attachAnimation, Vector3 detachOffset, Transform cameraPos = null)
+    {
+        m_attached = true;
+        m_attachPoint = attachPoint;
+        m_inBed = isBed;
+    }
+
+    public string m_beardItem = "";
+    public string m_hairItem = "";
+    public GameObject m_hovering;
+    public float m_teleportCooldown;
+    public float m_timeSinceDeath = 999999f;
+
+    public void SetCrouch(bool crouch)
+    {
+        m_crouching = crouch;
+    }
+
+    public void StopEmote()
+    {
+        m_emote = "";
+    }
+
     public enum PlacementStatus
     {
         Valid,
@@ -1532,20 +1640,20 @@ public partial class Player : Humanoid
         NoBuildZone,
         PrivateZone,
         MoreSpace,
-        NoTeleportArea,
         ExtensionMissingStation,
         WrongBiome,
         NeedCultivated,
         NeedDirt,
-        NotInDungeon,
         NoRayHits,
     }
+
     public enum RequirementMode
     {
         CanBuild,
         IsKnown,
         CanAlmostBuild,
     }
+
     public partial class Food
     {
         public float m_eitr;
@@ -1555,6 +1663,7 @@ public partial class Player : Humanoid
         public string m_name = "";
         public float m_time;
     }
+
     public partial class MinorActionData
     {
         public float m_duration;
@@ -1563,6 +1672,7 @@ public partial class Player : Humanoid
         public EffectList m_startEffect = new EffectList();
         public float m_time;
         public Player.MinorActionData.ActionType m_type;
+
         public enum ActionType
         {
             Equip,

@@ -9,9 +9,9 @@ public partial class PlayerProfile
     public byte[] m_playerData = new byte[0];
     public FileHelpers.FileSource m_fileSource;
     public PlayerProfile.PlayerStats[] m_playerStats = new PlayerProfile.PlayerStats[] { new PlayerProfile.PlayerStats() };
+
     public enum Stats
     {
-        None,
         ScourgesDefeated
     }
 
@@ -69,11 +69,6 @@ public partial class PlayerProfile
         return m_homePoint;
     }
 
-    public void SetHomePoint(Vector3 point)
-    {
-        m_homePoint = point;
-    }
-
     public bool HaveCustomSpawnPoint()
     {
         return m_customSpawnPoint.HasValue;
@@ -84,16 +79,6 @@ public partial class PlayerProfile
         return m_customSpawnPoint ?? Vector3.zero;
     }
 
-    public void SetCustomSpawnPoint(Vector3 point)
-    {
-        m_customSpawnPoint = point;
-    }
-
-    public void ClearCustomSpawnPoint()
-    {
-        m_customSpawnPoint = null;
-    }
-
     public byte[] GetMapData()
     {
         return m_mapData;
@@ -102,12 +87,6 @@ public partial class PlayerProfile
     public void SetMapData(byte[] data)
     {
         m_mapData = data;
-    }
-
-    public void IncrementStat(PlayerStatType stat, float amount = 1f)
-    {
-        m_playerStats[0].m_stats.TryGetValue(stat, out float value);
-        m_playerStats[0].m_stats[stat] = value + amount;
     }
 
     public void IncrementStatPickable(string name)
@@ -123,6 +102,7 @@ public partial class PlayerProfile
         {
             return;
         }
+
         ZPackage pkg = new ZPackage();
         player.Save(pkg);
         m_playerData = pkg.GetArray();
@@ -134,6 +114,7 @@ public partial class PlayerProfile
         {
             return;
         }
+
         player.SetPlayerID(m_playerID, m_playerName);
         if (m_playerData != null && m_playerData.Length > 0)
         {
@@ -157,6 +138,7 @@ public partial class PlayerProfile
             m_playerStats = saved.m_playerStats;
             return true;
         }
+
         return false;
     }
 

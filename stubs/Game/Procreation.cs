@@ -26,13 +26,14 @@ public partial class Procreation : MonoBehaviour
     public bool m_spawnRandomDirection;
     public float m_totalCheckRange;
     public float m_updateInterval;
+
     public void Procreate()
     {
     }
+
     public bool ReadyForProcreation()
     {
         Character character = GetComponent<Character>();
         return character != null && !character.IsDead() && character.IsTamed();
     }
-
 }

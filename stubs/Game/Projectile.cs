@@ -22,7 +22,7 @@ public partial class Projectile : MonoBehaviour, IProjectile
         return default;
     }
 
-    public void SpawnOnHit(GameObject arg0, Collider arg1, Vector3 arg2)
+    public void SpawnOnHit(GameObject go, Collider collider, Vector3 normal)
     {
     }
 
@@ -31,14 +31,17 @@ public partial class Projectile : MonoBehaviour, IProjectile
     public int m_statusEffectHash;
     public Vector3 m_vel;
     public ItemDrop.ItemData m_weapon;
+
     public static GameObject FindHitObject(Collider collider)
     {
         return default;
     }
+
     public Vector3 GetVelocity()
     {
         return default;
     }
+
     public float m_aoe;
     public bool m_aoeSkipWearNTear;
     public bool m_attachToClosestBone;
@@ -82,9 +85,11 @@ public partial class Projectile : MonoBehaviour, IProjectile
     public bool m_stayAfterHitStatic;
     public float m_stayTTL;
     public float m_ttl;
+
     public void OnHit(Collider collider, Vector3 hitPoint, bool water, Vector3 normal)
     {
     }
+
     public Character m_owner;
     public ItemDrop.ItemData m_ammo;
 
@@ -104,5 +109,4 @@ public partial class Projectile : MonoBehaviour, IProjectile
     {
         return "";
     }
-
 }

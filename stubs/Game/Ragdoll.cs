@@ -9,16 +9,20 @@ public partial class Ragdoll : MonoBehaviour
     {
         UnityEngine.Object.Destroy(gameObject);
     }
+
     public Vector3 GetAverageBodyPosition()
     {
         return default;
     }
+
     public bool m_dropItems;
     public EffectList m_removeEffect = new EffectList();
     public float m_ttl;
+
     public void Setup(CharacterDrop characterDrop)
     {
     }
+
     public void Start()
     {
     }

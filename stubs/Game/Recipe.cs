@@ -11,17 +11,20 @@ public partial class Recipe : ScriptableObject
         singleReqItem = null;
         return m_amount * craftMultiplier;
     }
+
     public CraftingStation GetRequiredStation(int quality)
     {
         return m_craftingStation;
     }
+
     public int GetRequiredStationLevel(int quality)
     {
         return Math.Max(1, m_minStationLevel);
     }
+
     public int m_amount;
     public CraftingStation m_craftingStation;
-    public bool m_enabled;
+    public bool m_enabled = true;
     public ItemDrop m_item;
     public int m_minStationLevel;
     public CraftingStation m_repairStation;

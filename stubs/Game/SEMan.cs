@@ -47,16 +47,6 @@ public partial class SEMan
         return HaveStatusEffect(name.GetStableHashCode());
     }
 
-    public bool HaveStatusEffectCategory(string category)
-    {
-        return !string.IsNullOrEmpty(category) && m_statusEffects.Any(effect => effect.m_category == category);
-    }
-
-    public bool HaveStatusAttribute(StatusEffect.StatusAttribute value)
-    {
-        return (m_statusEffectAttributes & value) != 0;
-    }
-
     public StatusEffect GetStatusEffect(int nameHash)
     {
         foreach (StatusEffect effect in m_statusEffects)
@@ -66,6 +56,7 @@ public partial class SEMan
                 return effect;
             }
         }
+
         return null;
     }
 
@@ -89,13 +80,16 @@ public partial class SEMan
                 existing.ResetTime();
                 existing.SetLevel(itemLevel, skillLevel);
             }
+
             return existing;
         }
+
         StatusEffect prefab = ObjectDB.instance != null ? ObjectDB.instance.GetStatusEffect(nameHash) : null;
         if (prefab == null)
         {
             return null;
         }
+
         return AddStatusEffect(prefab, false, itemLevel, skillLevel);
     }
 
@@ -106,6 +100,7 @@ public partial class SEMan
         {
             return null;
         }
+
         int nameHash = statusEffect.NameHash();
         StatusEffect existing = GetStatusEffect(nameHash);
         if (existing != null)
@@ -115,12 +110,15 @@ public partial class SEMan
                 existing.ResetTime();
                 existing.SetLevel(itemLevel, skillLevel);
             }
+
             return existing;
         }
+
         if (!statusEffect.CanAdd(m_character))
         {
             return null;
         }
+
         StatusEffect added = statusEffect.Clone();
         m_statusEffects.Add(added);
         m_statusEffectsHashSet.Add(nameHash);
@@ -142,24 +140,18 @@ public partial class SEMan
         {
             return false;
         }
+
         StatusEffect carried = m_statusEffects.Contains(se) ? se : GetStatusEffect(se.NameHash());
         if (carried == null)
         {
             return false;
         }
+
         carried.Stop();
         m_statusEffects.Remove(carried);
         m_statusEffectsHashSet.Remove(carried.NameHash());
         UpdateAttributes();
         return true;
-    }
-
-    public void RemoveAllStatusEffects(bool quiet = false)
-    {
-        foreach (StatusEffect effect in m_statusEffects.ToList())
-        {
-            RemoveStatusEffect(effect, quiet);
-        }
     }
 
     // Ticks every effect's time and removes those whose time is up.
@@ -174,14 +166,16 @@ public partial class SEMan
                 m_removeList.Add(effect);
             }
         }
+
         foreach (StatusEffect effect in m_removeList)
         {
             RemoveStatusEffect(effect, true);
         }
+
         m_removeList.Clear();
     }
 
-    public void UpdateAttributes()
+    private void UpdateAttributes()
     {
         m_statusEffectAttributes = StatusEffect.StatusAttribute.None;
         foreach (StatusEffect effect in m_statusEffects)
@@ -267,6 +261,7 @@ public partial class SEMan
         {
             effect.ModifyRunStaminaDrain(baseDrain, ref drain, dir, minZero);
         }
+
         if (minZero && drain < 0f)
         {
             drain = 0f;
@@ -284,24 +279,6 @@ public partial class SEMan
         }
     }
 
-    public void ModifySkillLevel(Skills.SkillType skill, ref float level)
-    {
-        foreach (StatusEffect effect in m_statusEffects)
-        {
-            if (effect is SE_Stats stats)
-            {
-                if (stats.m_skillLevel == skill || stats.m_skillLevel == Skills.SkillType.All)
-                {
-                    level += stats.m_skillLevelModifier;
-                }
-                if (stats.m_skillLevel2 == skill || stats.m_skillLevel2 == Skills.SkillType.All)
-                {
-                    level += stats.m_skillLevelModifier2;
-                }
-            }
-        }
-    }
-
     public void ModifyFallDamage(float baseDamage, ref float damage)
     {
         foreach (StatusEffect effect in m_statusEffects)
@@ -311,6 +288,7 @@ public partial class SEMan
                 damage += baseDamage * stats.m_fallDamageModifier;
             }
         }
+
         if (damage < 0f)
         {
             damage = 0f;
@@ -400,17 +378,6 @@ public partial class SEMan
     {
     }
 
-    public void ModifyArmor(float baseArmor, ref float armor)
-    {
-        foreach (StatusEffect effect in m_statusEffects)
-        {
-            if (effect is SE_Stats stats)
-            {
-                armor += stats.m_addArmor + baseArmor * stats.m_armorMultiplier;
-            }
-        }
-    }
-
     public void OnDamaged(HitData hit, Character attacker)
     {
         foreach (StatusEffect effect in m_statusEffects.ToList())
@@ -428,6 +395,7 @@ public partial class SEMan
                 staminaUse += baseStaminaUse * modifier(stats);
             }
         }
+
         if (minZero && staminaUse < 0f)
         {
             staminaUse = 0f;

@@ -10,4 +10,9 @@ public partial class SE_Finder : StatusEffect
     public EffectList m_pingEffectFar = new EffectList();
     public EffectList m_pingEffectMed = new EffectList();
     public EffectList m_pingEffectNear = new EffectList();
+    public override void UpdateStatusEffect(float dt)
+    {
+        base.UpdateStatusEffect(dt);
+    }
+
 }

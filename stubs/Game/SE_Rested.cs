@@ -7,23 +7,27 @@ public partial class SE_Rested : SE_Stats
 {
     public List<Piece> GetNearbyComfortPieces(Vector3 point)
     {
-        return default;
+        return new List<Piece>();
     }
 
-    public static int CalculateComfortLevel(bool arg0, Vector3 inside)
+    public static int CalculateComfortLevel(bool inShelter, Vector3 position)
     {
         return default;
     }
+
     public static int CalculateComfortLevel(Player player)
     {
         return default;
     }
+
     public override float GetDuration()
     {
         return default;
     }
+
     public float m_baseTTL;
     public float m_TTLPerComfortLevel;
+
     public void UpdateTTL()
     {
     }

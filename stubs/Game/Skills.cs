@@ -21,7 +21,7 @@ public partial class Skills : MonoBehaviour
         m_player = GetComponent<Player>();
     }
 
-    public Skills.SkillDef GetSkillDef(Skills.SkillType type)
+    private Skills.SkillDef GetSkillDef(Skills.SkillType type)
     {
         foreach (Skills.SkillDef def in m_skills)
         {
@@ -30,6 +30,7 @@ public partial class Skills : MonoBehaviour
                 return def;
             }
         }
+
         return null;
     }
 
@@ -40,11 +41,13 @@ public partial class Skills : MonoBehaviour
         {
             return skill;
         }
+
         Skills.SkillDef def = GetSkillDef(skillType);
         if (def == null)
         {
             def = new Skills.SkillDef { m_skill = skillType };
         }
+
         skill = new Skills.Skill(def);
         m_skillData.Add(skillType, skill);
         return skill;
@@ -55,30 +58,19 @@ public partial class Skills : MonoBehaviour
         return m_skillData.Values.ToList();
     }
 
-    public bool IsSkillValid(Skills.SkillType type)
-    {
-        return type != Skills.SkillType.None && (GetSkillDef(type) != null || m_skillData.ContainsKey(type));
-    }
-
     public float GetSkillLevel(Skills.SkillType skillType)
     {
         if (skillType == Skills.SkillType.None)
         {
             return 0f;
         }
+
         return GetSkill(skillType).m_level;
     }
 
     public float GetSkillFactor(Skills.SkillType skillType)
     {
         return Mathf.Clamp01(GetSkillLevel(skillType) / c_maxSkillLevel);
-    }
-
-    public void GetRandomSkillRange(out float min, out float max, Skills.SkillType skillType)
-    {
-        float factor = GetSkillFactor(skillType);
-        min = factor;
-        max = factor;
     }
 
     public float GetRandomSkillFactor(Skills.SkillType skillType)
@@ -92,6 +84,7 @@ public partial class Skills : MonoBehaviour
         {
             return;
         }
+
         Skills.Skill skill = GetSkill(skillType);
         float before = skill.m_level;
         if (skill.Raise(factor) && m_player != null)
@@ -124,7 +117,7 @@ public partial class Skills : MonoBehaviour
         m_skillData.Remove(skillType);
     }
 
-    public bool TryFindSkill(string name, out Skills.SkillType type)
+    private bool TryFindSkill(string name, out Skills.SkillType type)
     {
         foreach (Skills.SkillDef def in m_skills)
         {
@@ -134,6 +127,7 @@ public partial class Skills : MonoBehaviour
                 return true;
             }
         }
+
         foreach (Skills.SkillType value in Enum.GetValues(typeof(Skills.SkillType)))
         {
             if (string.Equals(value.ToString(), name, StringComparison.OrdinalIgnoreCase))
@@ -142,6 +136,7 @@ public partial class Skills : MonoBehaviour
                 return true;
             }
         }
+
         type = Skills.SkillType.None;
         return false;
     }
@@ -155,12 +150,15 @@ public partial class Skills : MonoBehaviour
                 Skills.Skill each = GetSkill(def.m_skill);
                 each.m_level = Mathf.Clamp(each.m_level + value, 0f, c_maxSkillLevel);
             }
+
             return;
         }
+
         if (!TryFindSkill(name, out Skills.SkillType type))
         {
             return;
         }
+
         Skills.Skill skill = GetSkill(type);
         skill.m_level = Mathf.Clamp(skill.m_level + value, 0f, c_maxSkillLevel);
         if (showMessage && m_player != null)
@@ -176,6 +174,7 @@ public partial class Skills : MonoBehaviour
             m_skillData.Clear();
             return;
         }
+
         if (TryFindSkill(name, out Skills.SkillType type))
         {
             ResetSkill(type);
@@ -267,6 +266,7 @@ public partial class Skills : MonoBehaviour
             {
                 return false;
             }
+
             m_accumulator += (m_info != null ? m_info.m_increseStep : 1f) * factor;
             float needed = GetNextLevelRequirement();
             if (m_accumulator >= needed)
@@ -275,21 +275,13 @@ public partial class Skills : MonoBehaviour
                 m_accumulator = 0f;
                 return true;
             }
+
             return false;
         }
 
         public float GetNextLevelRequirement()
         {
             return Mathf.Pow(Mathf.Floor(m_level + 1f), 1.5f) * 0.5f + 0.5f;
-        }
-
-        public float GetLevelPercentage()
-        {
-            if (m_level >= c_maxSkillLevel)
-            {
-                return 0f;
-            }
-            return Mathf.Clamp01(m_accumulator / GetNextLevelRequirement());
         }
     }
 }

@@ -43,12 +43,10 @@ public partial class SpawnAbility : MonoBehaviour, IProjectile
 
     public enum TargetType
     {
-        ClosestEnemy,
         RandomEnemy,
         Caster,
-        Position,
-        RandomPathfindablePosition,
     }
+
     [Serializable]
     public partial class LevelUpSettings
     {

@@ -31,6 +31,7 @@ public partial class StatusEffect : ScriptableObject
         {
             m_nameHash = name.GetStableHashCode();
         }
+
         return m_nameHash;
     }
 
@@ -143,20 +144,19 @@ public partial class StatusEffect : ScriptableObject
         {
             return "";
         }
+
         int minutes = Mathf.FloorToInt(time / 60f);
         int seconds = Mathf.FloorToInt(time % 60f);
         if (minutes > 0 || alwaysShowMinutes)
         {
             return minutes + ":" + seconds.ToString("00");
         }
+
         return seconds + (sufix ? "s" : "");
     }
 
     public enum StatusAttribute
     {
         None,
-        ColdResistance,
-        DoubleImpactDamage,
-        SailingPower,
     }
 }

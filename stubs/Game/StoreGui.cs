@@ -1,6 +1,7 @@
 // The game's plain stand-in: StoreGui, the trader's shop window: the trader shown, the items listed and selected, buying and selling
 // against the player's coins.
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -192,6 +193,7 @@ public partial class StoreGui : MonoBehaviour
         FillList();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanAfford(Trader.TradeItem item)
     {
         return item != null && GetPlayerCoins() >= item.m_price;

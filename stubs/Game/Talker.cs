@@ -7,7 +7,6 @@ public partial class Talker : MonoBehaviour
 {
     public enum Type
     {
-        Whisper,
         Normal,
         Shout,
         Ping,

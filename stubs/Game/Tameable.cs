@@ -12,49 +12,61 @@ public partial class Tameable : MonoBehaviour, Hoverable, Interactable
     // Fields the plug-in reaches by name.
     public float m_lastPetTime;
     public ZNetView m_nview;
+
     public void Awake()
     {
     }
+
     public void Command(Humanoid user, bool message = true)
     {
     }
+
     public void DecreaseRemainingTime(float time)
     {
     }
+
     public string GetHoverName()
     {
         Character character = GetComponent<Character>();
         return character != null ? character.GetHoverName() : "";
     }
+
     public string GetHoverText()
     {
         return GetHoverName();
     }
+
     public string GetStatusString()
     {
-        return default;
+        return "";
     }
+
     public string GetText()
     {
-        return default;
+        return "";
     }
+
     public bool HaveRider()
     {
         return m_saddle != null && m_saddle.HaveValidUser();
     }
+
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         return false;
     }
+
     public bool IsHungry()
     {
         return default;
     }
+
     public bool IsTamed()
     {
         Character character = GetComponent<Character>();
         return character != null && character.IsTamed();
     }
+
     public bool m_commandable;
     public Vector3 m_dropItemVel;
     public Vector3 m_dropSaddleOffset;
@@ -71,25 +83,32 @@ public partial class Tameable : MonoBehaviour, Hoverable, Interactable
     public float m_tamingSpeedMultiplierRange;
     public float m_unsummonDistance;
     public float m_unsummonOnOwnerLogoutSeconds;
+
     public void OnConsumedItem()
     {
     }
-    public void SetText(string arg0)
+
+    public void SetText(string text)
     {
     }
+
     public void SpawnSaddle(Vector3 flyDirection)
     {
     }
+
     public static void TameAllInArea(Vector3 point, float radius)
     {
     }
+
     public void TamingUpdate()
     {
     }
+
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
     {
         return false;
     }
+
     public float GetRemainingTime()
     {
         return m_tamingTime;
@@ -114,5 +133,11 @@ public partial class Tameable : MonoBehaviour, Hoverable, Interactable
             character.SetTamed(true);
         }
     }
+    public void ResetFeedingTimer()
+    {
+        m_lastFeedingTime = DateTime.Now;
+    }
+
+    public DateTime m_lastFeedingTime = DateTime.Now;
 
 }

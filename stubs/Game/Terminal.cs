@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Runtime.CompilerServices;
 using Splatform;
 using TMPro;
 using UnityEngine;
@@ -186,8 +187,43 @@ public partial class Terminal : MonoBehaviour
         InitTerminal();
     }
 
+    // Typing: while focused, the engine's Input.inputString is added to the line; Return runs it, Escape leaves.
     public virtual void Update()
     {
+        if (!m_focused)
+        {
+            return;
+        }
+        foreach (char character in Input.inputString)
+        {
+            if (character == '\b')
+            {
+                if (m_lastInput.Length > 0)
+                {
+                    m_lastInput = m_lastInput.Substring(0, m_lastInput.Length - 1);
+                }
+            }
+            else if (character != '\n' && character != '\r')
+            {
+                m_lastInput += character;
+            }
+        }
+        if (m_input != null)
+        {
+            m_input.text = m_lastInput;
+        }
+        if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter))
+        {
+            InputText();
+            if (m_input != null)
+            {
+                m_input.text = "";
+            }
+        }
+        else if (Input.GetKeyDown(KeyCode.Escape))
+        {
+            m_focused = false;
+        }
     }
 
     public static void InitTerminal()
@@ -222,6 +258,7 @@ public partial class Terminal : MonoBehaviour
         });
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual bool IsCheatsEnabled()
     {
         return m_cheat;
@@ -268,7 +305,7 @@ public partial class Terminal : MonoBehaviour
 
     public virtual void InputText()
     {
-        string text = m_input != null ? m_input.text : m_lastInput;
+        string text = m_input != null && !string.IsNullOrEmpty(m_input.text) ? m_input.text : m_lastInput;
         m_lastInput = "";
         if (string.IsNullOrEmpty(text))
         {

@@ -15,16 +15,20 @@ public partial class Trader : MonoBehaviour, Hoverable, Interactable
                 available.Add(item);
             }
         }
+
         return available;
     }
+
     public string GetHoverText()
     {
         return m_name;
     }
+
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         return false;
     }
+
     public List<Trader.TradeItem> m_items = new List<Trader.TradeItem>();
     public string m_name = "";
     public List<string> m_randomBuy = new List<string>();
@@ -43,19 +47,24 @@ public partial class Trader : MonoBehaviour, Hoverable, Interactable
     public EffectList m_randomTalkFX = new EffectList();
     public List<string> m_randomUseItemAlreadyRecieved = new List<string>();
     public List<Trader.TraderUseItem> m_useItems = new List<Trader.TraderUseItem>();
+
     public void OnBought(Trader.TradeItem item)
     {
     }
+
     public void OnSold()
     {
     }
+
     public void Start()
     {
     }
+
     public string GetHoverName()
     {
         return m_name;
     }
+
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
     {
         return false;

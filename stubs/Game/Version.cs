@@ -58,7 +58,6 @@ public partial class Version : System.IComparable<Version>
 
     public enum Item
     {
-        Initial = 100,
         Current = 106
     }
 }

@@ -5,24 +5,40 @@ using UnityEngine;
 
 public partial class VisEquipment : MonoBehaviour
 {
-    public void SetBackEquipped(ref int leftItem, ref int rightItem, ref int leftVariant)
+    public bool SetBackEquipped(int leftItem, int rightItem, int leftVariant)
     {
+        bool changed = m_currentLeftBackItemHash != leftItem || m_currentRightBackItemHash != rightItem;
+        m_currentLeftBackItemHash = leftItem;
+        m_currentRightBackItemHash = rightItem;
+        return changed;
     }
 
-    public void SetHelmetEquipped(ref int hash)
+    public bool SetHelmetEquipped(int hash, int hairHash = 0)
     {
+        bool changed = m_currentHelmetItemHash != hash;
+        m_currentHelmetItemHash = hash;
+        return changed;
     }
 
-    public void SetLeftHandEquipped(ref int hash, ref int variant)
+    public bool SetLeftHandEquipped(int hash, int variant)
     {
+        bool changed = m_currentLeftItemHash != hash;
+        m_currentLeftItemHash = hash;
+        return changed;
     }
 
-    public void SetRightHandEquipped(ref int hash)
+    public bool SetRightHandEquipped(int hash)
     {
+        bool changed = m_currentRightItemHash != hash;
+        m_currentRightItemHash = hash;
+        return changed;
     }
 
-    public void SetShoulderEquipped(ref int hash, ref int variant)
+    public bool SetShoulderEquipped(int hash, int variant)
     {
+        bool changed = m_currentShoulderItemHash != hash;
+        m_currentShoulderItemHash = hash;
+        return changed;
     }
 
     public void UpdateEquipmentVisuals()
@@ -59,17 +75,21 @@ public partial class VisEquipment : MonoBehaviour
     public List<GameObject> m_shoulderItemInstances = new List<GameObject>();
     public Vector3 m_skinColor;
     public List<GameObject> m_utilityItemInstances = new List<GameObject>();
+
     public List<GameObject> AttachArmor()
     {
-        return default;
+        return new List<GameObject>();
     }
+
     public GameObject AttachItem(int itemHash, Transform joint, bool backAttach)
     {
         return default;
     }
-    public void CustomUpdate(float arg0, float arg1)
+
+    public void CustomUpdate(float deltaTime, float time)
     {
     }
+
     public Transform m_backAtgeir;
     public Transform m_backBow;
     public Transform m_backMelee;
@@ -83,70 +103,105 @@ public partial class VisEquipment : MonoBehaviour
     public Transform m_leftHand;
     public VisEquipment.PlayerModel[] m_models = new VisEquipment.PlayerModel[0];
     public Transform m_rightHand;
-    public void SetBeardItem(int h)
+
+    public void SetBeardItem(int hash)
     {
+        m_currentBeardItemHash = hash;
     }
+
     public bool SetChestEquipped(int hash)
     {
         if (m_currentChestItemHash == hash)
         {
             return false;
         }
+
         m_currentChestItemHash = hash;
         return true;
     }
+
     public void SetChestItem(int itemHash)
     {
+        SetChestEquipped(itemHash);
     }
-    public void SetHairColor(Vector3 c)
+
+    public void SetHairColor(Vector3 color)
     {
+        m_hairColor = color;
     }
-    public void SetHairItem(int h)
+
+    public void SetHairItem(int hash)
     {
+        m_currentHairItemHash = hash;
     }
+
     public void SetHelmetItem(int itemHash)
     {
+        SetHelmetEquipped(itemHash);
     }
-    public void SetLeftBackItem(int itemHash, int variant, int m_quality)
+
+    public void SetLeftBackItem(int itemHash, int variant, int quality)
     {
+        m_currentLeftBackItemHash = itemHash;
     }
-    public void SetLeftItem(int itemHash, int variant, int m_quality)
+
+    public void SetLeftItem(int itemHash, int variant, int quality)
     {
+        SetLeftHandEquipped(itemHash, variant);
     }
+
     public bool SetLegEquipped(int hash)
     {
         if (m_currentLegItemHash == hash)
         {
             return false;
         }
+
         m_currentLegItemHash = hash;
         return true;
     }
+
     public void SetLegItem(int itemHash)
     {
+        SetLegEquipped(itemHash);
     }
-    public void SetModel(int arg0)
+
+    public void SetModel(int index)
     {
+        m_modelIndex = index;
+        m_currentModelIndex = index;
     }
-    public void SetRightBackItem(int itemHash, int arg1)
+
+    public void SetRightBackItem(int itemHash, int variant)
     {
+        m_currentRightBackItemHash = itemHash;
     }
-    public void SetRightItem(int itemHash, int arg1)
+
+    public void SetRightItem(int itemHash, int variant)
     {
+        SetRightHandEquipped(itemHash);
     }
+
     public void SetShoulderItem(int itemHash, int variant, int quality)
     {
+        SetShoulderEquipped(itemHash, variant);
     }
-    public void SetSkinColor(Vector3 c)
+
+    public void SetSkinColor(Vector3 color)
     {
+        m_skinColor = color;
     }
+
     public void SetTrinketItem(int hash)
     {
         m_currentTrinketItemHash = hash;
     }
+
     public void SetUtilityItem(int hash)
     {
+        m_currentUtilityItemHash = hash;
     }
+
     public void UpdateVisuals()
     {
     }

@@ -6,6 +6,13 @@ using UnityEngine;
 
 public partial class ZDOMan
 {
+    public partial class SaveData
+    {
+        public List<Tuple<ZoneSystem.ChunkIndex, List<ZDO>>> m_objectsByChunk = new List<Tuple<ZoneSystem.ChunkIndex, List<ZDO>>>();
+        public long m_sessionID;
+        public uint m_nextUid;
+    }
+
     public static ZDOMan s_instance;
     private static long s_sessionID;
 
@@ -17,7 +24,7 @@ public partial class ZDOMan
     public List<ZNetPeer> m_peers = new List<ZNetPeer>();
     public HashSet<ZoneSystem.ChunkIndex>[] m_dirtyChunks = new HashSet<ZoneSystem.ChunkIndex>[] { new HashSet<ZoneSystem.ChunkIndex>(), new HashSet<ZoneSystem.ChunkIndex>() };
     public int m_currentSaveState;
-    public object m_saveData;
+    public SaveData m_saveData;
     public int m_width;
     public int m_halfWidth;
     public List<ZDO>[] m_objectsBySector;
@@ -312,13 +319,46 @@ public partial class ZDOMan
 
     public void PrepareSave()
     {
+        SaveData data = new SaveData();
+        data.m_sessionID = GetSessionID();
+        data.m_nextUid = m_nextUid;
+        Dictionary<ZoneSystem.ChunkIndex, List<ZDO>> byChunk = new Dictionary<ZoneSystem.ChunkIndex, List<ZDO>>();
+        foreach (ZDO zdo in m_objectsByID.Values)
+        {
+            if (!zdo.Persistent)
+            {
+                continue;
+            }
+            ZoneSystem.ChunkIndex chunk = ZoneSystem.GetZonesChunk(zdo.GetSectorIndex());
+            if (!byChunk.TryGetValue(chunk, out List<ZDO> list))
+            {
+                list = new List<ZDO>();
+                byChunk[chunk] = list;
+            }
+            list.Add(zdo);
+        }
+        foreach (KeyValuePair<ZoneSystem.ChunkIndex, List<ZDO>> pair in byChunk)
+        {
+            data.m_objectsByChunk.Add(new Tuple<ZoneSystem.ChunkIndex, List<ZDO>>(pair.Key, pair.Value));
+        }
+        m_saveData = data;
         ZDOExtraData.PrepareSave();
+        m_dirtyChunks[m_currentSaveState].Clear();
+        m_currentSaveState = 1 - m_currentSaveState;
     }
 
     public void SaveAsync(BinaryWriter writer)
     {
-        writer.Write(m_objectsByID.Count);
+        List<ZDO> persistent = new List<ZDO>();
         foreach (ZDO zdo in m_objectsByID.Values)
+        {
+            if (zdo.Persistent)
+            {
+                persistent.Add(zdo);
+            }
+        }
+        writer.Write(persistent.Count);
+        foreach (ZDO zdo in persistent)
         {
             ZPackage pkg = new ZPackage();
             pkg.Write(zdo.m_uid);
@@ -339,6 +379,7 @@ public partial class ZDOMan
             ZDOID id = pkg.ReadZDOID();
             ZDO zdo = new ZDO(id, Vector3.zero);
             zdo.Deserialize(pkg);
+            zdo.m_owner = GetSessionID();
             m_objectsByID[id] = zdo;
             AddToSector(zdo, zdo.GetSector());
             if (id.UserID == GetSessionID() && id.ID >= m_nextUid)

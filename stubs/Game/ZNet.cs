@@ -46,7 +46,7 @@ public partial class ZNet : MonoBehaviour
 
     public List<ZNetPeer> m_peers = new List<ZNetPeer>();
     public List<PlayerInfo> m_players = new List<PlayerInfo>();
-    public double m_netTime;
+    public double m_netTime = 1524.0;
     public ZDOID m_characterID = ZDOID.None;
     public Vector3 m_referencePosition;
     public bool m_publicReferencePosition;

@@ -11,6 +11,7 @@ public partial class ZNetScene : MonoBehaviour
     public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
     public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     public Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
+    public HashSet<ZDOID> m_hadInstance = new HashSet<ZDOID>();
     public Transform m_netSceneRoot;
 
     public static ZNetScene instance => s_instance;
@@ -73,6 +74,7 @@ public partial class ZNetScene : MonoBehaviour
     public void AddInstance(ZDO zdo, ZNetView nview)
     {
         m_instances[zdo] = nview;
+        m_hadInstance.Add(zdo.m_uid);
     }
 
     public void RemoveInstance(ZDOID uid)
@@ -194,6 +196,7 @@ public partial class ZNetScene : MonoBehaviour
         {
             if (!HaveInstance(zdo))
             {
+                m_hadInstance.Add(zdo.m_uid);
                 CreateObject(zdo);
             }
         }
@@ -237,7 +240,25 @@ public partial class ZNetScene : MonoBehaviour
         }
     }
 
+    // ZDOs that never had an object here (loaded from the world, or made with ZDOMan.CreateNewZDO) get one.
     public void Update()
     {
+        if (ZDOMan.instance == null)
+        {
+            return;
+        }
+        List<ZDO> missing = null;
+        foreach (ZDO zdo in ZDOMan.instance.m_objectsByID.Values)
+        {
+            if (!m_hadInstance.Contains(zdo.m_uid) && GetPrefab(zdo.GetPrefab()) != null)
+            {
+                missing = missing ?? new List<ZDO>();
+                missing.Add(zdo);
+            }
+        }
+        if (missing != null)
+        {
+            CreateObjects(missing, null);
+        }
     }
 }

@@ -232,7 +232,10 @@ public partial class ZNetView : MonoBehaviour
 
     public void HandleRoutedRPC(ZRoutedRpc.RoutedRPCData rpcData)
     {
-        Call(rpcData.m_senderPeerID, rpcData.m_methodHash, rpcData.m_arguments);
+        if (m_functions.TryGetValue(rpcData.m_methodHash, out RoutedMethod method))
+        {
+            method.Invoke(rpcData.m_senderPeerID, ZRoutedRpc.ArgumentsFor(method, rpcData));
+        }
     }
 
     private void Call(long sender, int methodHash, object[] parameters)

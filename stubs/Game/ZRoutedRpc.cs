@@ -132,7 +132,7 @@ public partial class ZRoutedRpc
         {
             if (peer.IsReady() && (rpcData.m_targetPeerID == Everybody || rpcData.m_targetPeerID == peer.m_uid))
             {
-                peer.m_rpc.m_invoked.Add("RoutedRPC");
+                peer.m_rpc.Invoke("RoutedRPC", pkg);
             }
         }
     }
@@ -153,7 +153,7 @@ public partial class ZRoutedRpc
         {
             if (m_functions.TryGetValue(data.m_methodHash, out RoutedMethod method))
             {
-                method.Invoke(data.m_senderPeerID, data.m_arguments);
+                method.Invoke(data.m_senderPeerID, ArgumentsFor(method, data));
             }
             return;
         }
@@ -167,6 +167,17 @@ public partial class ZRoutedRpc
         {
             view.HandleRoutedRPC(data);
         }
+    }
+
+    // A call that came through a package (from a peer) carries its arguments in m_parameters only.
+    public static object[] ArgumentsFor(RoutedMethod method, RoutedRPCData data)
+    {
+        if (data.m_arguments.Length == 0 && method.m_argumentTypes.Length > 0 && data.m_parameters.Size() > 0)
+        {
+            data.m_parameters.SetPos(0);
+            data.m_arguments = method.ReadArguments(data.m_parameters);
+        }
+        return data.m_arguments;
     }
 
     private long GetServerPeerID()

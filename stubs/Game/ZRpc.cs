@@ -1,5 +1,5 @@
-// The game's plain stand-in: ZRpc, a peer connection's RPC table. With no other machine, Invoke runs the
-// handlers registered on this same connection (loopback), with this connection as the caller.
+// The game's plain stand-in: ZRpc, a peer connection's RPC table. There is no other machine: Invoke (a send to the peer)
+// is recorded in m_sent, and Receive runs the handler registered here as if the peer had sent the call.
 using System;
 using System.Collections.Generic;
 
@@ -8,6 +8,7 @@ public partial class ZRpc : IDisposable
     public ISocket m_socket;
     public Dictionary<int, RoutedMethod> m_functions = new Dictionary<int, RoutedMethod>();
     public List<string> m_invoked = new List<string>();
+    public List<KeyValuePair<string, object[]>> m_sent = new List<KeyValuePair<string, object[]>>();
 
     public ZRpc(ISocket socket)
     {
@@ -48,15 +49,19 @@ public partial class ZRpc : IDisposable
     public void Invoke(string method, params object[] parameters)
     {
         m_invoked.Add(method);
-        if (m_functions.TryGetValue(method.GetStableHashCode(), out RoutedMethod routed))
-        {
-            routed.Invoke(this, parameters);
-        }
+        m_sent.Add(new KeyValuePair<string, object[]>(method, parameters ?? Array.Empty<object>()));
     }
-}
 
-public partial class ZRpc
-{
+    public bool Receive(string method, params object[] parameters)
+    {
+        if (!m_functions.TryGetValue(method.GetStableHashCode(), out RoutedMethod routed))
+        {
+            return false;
+        }
+        routed.Invoke(this, parameters);
+        return true;
+    }
+
     // Writes the values it knows how to write; anything else travels as the object itself in a local call.
     public static void Serialize(object[] parameters, ref ZPackage pkg)
     {
@@ -84,6 +89,9 @@ public partial class ZRpc
                 case UnityEngine.Quaternion value: pkg.Write(value); break;
                 case Vector2i value: pkg.Write(value); break;
                 case Vector2s value: pkg.Write(value); break;
+                case Enum value:
+                    pkg.Write(Convert.ToInt32(value));
+                    break;
                 case System.Collections.Generic.List<string> value:
                     pkg.Write(value.Count);
                     foreach (string text in value)

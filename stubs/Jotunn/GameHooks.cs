@@ -25,33 +25,32 @@ namespace Jotunn
         {
             if (_harmony != null) return;
             _harmony = new Harmony(Main.ModGuid);
-            Patch(typeof(FejdStartup), "Awake", null, nameof(FejdStartupAwake));
-            Patch(typeof(ZNetScene), "Awake", null, nameof(ZNetSceneAwake));
-            Patch(typeof(ObjectDB), "Awake", null, nameof(ObjectDBAwake));
-            Patch(typeof(ZoneSystem), "Awake", null, nameof(ZoneSystemAwake));
-            Patch(typeof(Localization), "SetupLanguage", null, nameof(SetupLanguage));
-            Patch(typeof(Terminal), "InitTerminal", null, nameof(InitTerminal));
-            if (!Patch(typeof(Skills), "Awake", null, nameof(SkillsAwake)))
+            Patch(typeof(FejdStartup), "Awake", nameof(FejdStartupAwake));
+            Patch(typeof(ZNetScene), "Awake", nameof(ZNetSceneAwake));
+            Patch(typeof(ObjectDB), "Awake", nameof(ObjectDBAwake));
+            Patch(typeof(ZoneSystem), "Awake", nameof(ZoneSystemAwake));
+            Patch(typeof(Localization), "SetupLanguage", nameof(SetupLanguage));
+            Patch(typeof(Terminal), "InitTerminal", nameof(InitTerminal));
+            if (!Patch(typeof(Skills), "Awake", nameof(SkillsAwake)))
             {
-                Patch(typeof(Player), "Awake", null, nameof(PlayerAwake));
+                Patch(typeof(Player), "Awake", nameof(PlayerAwake));
             }
-            Patch(typeof(Hud), "Awake", null, nameof(GuiAwake));
-            Patch(typeof(Player), "TakeInput", null, nameof(TakeInput));
+            Patch(typeof(Hud), "Awake", nameof(GuiAwake));
+            Patch(typeof(Player), "TakeInput", nameof(TakeInput));
         }
 
-        private static bool Patch(Type type, string methodName, string prefix, string postfix)
+        // Adds the postfix to the game's method of that name declared on the type; a method the game lacks is skipped.
+        private static bool Patch(Type type, string methodName, string postfix)
         {
-            MethodInfo target = AccessTools.DeclaredMethod(type, methodName);
-            if (target == null)
-            {
-                Jotunn.Logger.LogDebug("The game has no " + type.Name + "." + methodName + " to hook.");
-                return false;
-            }
             try
             {
-                _harmony.Patch(target,
-                    prefix != null ? new HarmonyMethod(AccessTools.Method(typeof(GameHooks), prefix)) : null,
-                    postfix != null ? new HarmonyMethod(AccessTools.Method(typeof(GameHooks), postfix)) : null);
+                MethodInfo target = AccessTools.DeclaredMethod(type, methodName);
+                if (target == null)
+                {
+                    Jotunn.Logger.LogDebug("The game has no " + type.Name + "." + methodName + " to hook.");
+                    return false;
+                }
+                _harmony.Patch(target, postfix: new HarmonyMethod(AccessTools.Method(typeof(GameHooks), postfix)));
                 return true;
             }
             catch (Exception e)

@@ -21,7 +21,6 @@ namespace Jotunn
             Instance = this;
             Log = Logger;
             GameHooks.Apply();
-            CommandManager.Instance.AddConsoleCommand(new ConsoleCommands.ListAddedCommand());
             Jotunn.Logger.LogInfo(ModName + " " + Version + " is ready and hooked into the game's start-up.");
         }
     }

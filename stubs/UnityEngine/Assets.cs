@@ -141,8 +141,6 @@ namespace UnityEngine
 
         public Material material { get; set; }
 
-        public string[] fontNames { get; set; } = Array.Empty<string>();
-
         public bool dynamic => true;
 
         public int fontSize { get; set; } = 16;

@@ -238,8 +238,6 @@ namespace UnityEngine
 
         public float GetDistanceToPoint(Vector3 point) => Vector3.Dot(m_Normal, point) + m_Distance;
 
-        public bool GetSide(Vector3 point) => GetDistanceToPoint(point) > 0f;
-
         public bool Raycast(Ray ray, out float enter)
         {
             float along = Vector3.Dot(ray.direction, m_Normal);

@@ -12,7 +12,6 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour _owner;
-        internal string _methodName;
         private readonly IEnumerator _first;
         private readonly Stack<IEnumerator> _stack = new Stack<IEnumerator>();
         private object _waitingFor;
@@ -21,11 +20,10 @@ namespace UnityEngine
         internal bool _finished;
         private int _lastStepFrame = -1;
 
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine, string methodName)
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             _owner = owner;
             _first = routine;
-            _methodName = methodName;
             _stack.Push(routine);
         }
 

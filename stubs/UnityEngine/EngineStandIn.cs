@@ -29,6 +29,15 @@ namespace UnityEngine
             set => _gameFolder = value;
         }
 
+        /// <summary>What SystemInfo.graphicsDeviceType answers: a real device (Vulkan) by default, as for a game client;
+        /// GraphicsDeviceType.Null for a headless run (dedicated server), which makes Jotunn and src build no windows.</summary>
+        public static UnityEngine.Rendering.GraphicsDeviceType GraphicsDeviceType { get; set; } = DefaultGraphicsDevice();
+
+        private static UnityEngine.Rendering.GraphicsDeviceType DefaultGraphicsDevice()
+        {
+            return Enum.TryParse("Vulkan", out UnityEngine.Rendering.GraphicsDeviceType device) ? device : UnityEngine.Rendering.GraphicsDeviceType.Null;
+        }
+
         public static Vector3 MousePosition
         {
             get => Input.mousePosition;
@@ -72,6 +81,7 @@ namespace UnityEngine
             {
                 Time.Advance(deltaTime);
                 Input.BeginFrame();
+                RunStarts();
 
                 if (Time.timeAsDouble - Time.fixedTimeAsDouble > Time.maximumDeltaTime + Time.fixedDeltaTime)
                 {
@@ -91,7 +101,6 @@ namespace UnityEngine
                     Time.EndFixedStep();
                 }
 
-                RunStarts();
                 foreach (MonoBehaviour behaviour in Behaviours.ToArray())
                 {
                     if (behaviour._switchedOn && behaviour._started && !behaviour._destroyed)
@@ -162,6 +171,8 @@ namespace UnityEngine
             AssetBundle.ResetAll();
             Screen.Reset();
             Application.Reset();
+            NonCoreState.Reset();
+            GraphicsDeviceType = DefaultGraphicsDevice();
             Random.InitState(Environment.TickCount);
             _inFrame = false;
         }
@@ -171,7 +182,7 @@ namespace UnityEngine
         {
             foreach (MonoBehaviour behaviour in Behaviours.ToArray())
             {
-                if (!behaviour._destroyed)
+                if (!behaviour._destroyed && behaviour._awakened)
                 {
                     Lifecycle.Call(behaviour, "OnApplicationQuit");
                 }

@@ -396,10 +396,5 @@ namespace UnityEngine
             }
             return gameObject;
         }
-
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            return EngineStandIn.LiveGameObjects().FirstOrDefault(candidate => candidate._tag == tag && candidate.activeInHierarchy);
-        }
     }
 }

@@ -211,8 +211,6 @@ namespace UnityEngine
         public void SetFloat(int nameID, float value) => _values[Key(nameID)] = value;
         public void SetInt(string name, int value) => _values[name] = (float)value;
         public void SetInt(int nameID, int value) => _values[Key(nameID)] = (float)value;
-        public void SetInteger(string name, int value) => _values[name] = (float)value;
-        public void SetInteger(int nameID, int value) => _values[Key(nameID)] = (float)value;
         public void SetColor(string name, Color value) => _values[name] = value;
         public void SetColor(int nameID, Color value) => _values[Key(nameID)] = value;
         public void SetVector(string name, Vector4 value) => _values[name] = value;
@@ -394,8 +392,6 @@ namespace UnityEngine
         public void SetFloat(int nameID, float value) => _values[Key(nameID)] = value;
         public void SetInt(string name, int value) => _values[name] = (float)value;
         public void SetInt(int nameID, int value) => _values[Key(nameID)] = (float)value;
-        public void SetInteger(string name, int value) => _values[name] = (float)value;
-        public void SetInteger(int nameID, int value) => _values[Key(nameID)] = (float)value;
         public void SetColor(string name, Color value) => _values[name] = value;
         public void SetColor(int nameID, Color value) => _values[Key(nameID)] = value;
         public void SetVector(string name, Vector4 value) => _values[name] = value;

@@ -440,14 +440,6 @@ namespace UnityEngine
             uvs.AddRange(GetUv(channel).Select(uv => (Vector4)uv));
         }
 
-        public void GetBoneWeights(List<BoneWeight> boneWeights)
-        {
-            boneWeights.Clear();
-            boneWeights.AddRange(_boneWeights);
-        }
-
-        public void SetBoneWeights(BoneWeight[] weights) => boneWeights = weights;
-
         public Unity.Collections.NativeArray<byte> GetBonesPerVertex()
         {
             var counts = new byte[_boneWeights.Length];
@@ -478,31 +470,6 @@ namespace UnityEngine
             {
                 all.Add(new BoneWeight1 { boneIndex = boneIndex, weight = weight });
             }
-        }
-
-        public void SetBoneWeights(Unity.Collections.NativeArray<byte> bonesPerVertex, Unity.Collections.NativeArray<BoneWeight1> weights)
-        {
-            var result = new BoneWeight[bonesPerVertex.Length];
-            int at = 0;
-            for (int vertex = 0; vertex < result.Length; vertex++)
-            {
-                var weight = new BoneWeight();
-                int count = bonesPerVertex[vertex];
-                for (int i = 0; i < count; i++)
-                {
-                    BoneWeight1 one = weights[at + i];
-                    switch (i)
-                    {
-                        case 0: weight.boneIndex0 = one.boneIndex; weight.weight0 = one.weight; break;
-                        case 1: weight.boneIndex1 = one.boneIndex; weight.weight1 = one.weight; break;
-                        case 2: weight.boneIndex2 = one.boneIndex; weight.weight2 = one.weight; break;
-                        case 3: weight.boneIndex3 = one.boneIndex; weight.weight3 = one.weight; break;
-                    }
-                }
-                at += count;
-                result[vertex] = weight;
-            }
-            _boneWeights = result;
         }
 
         public int[] GetTriangles(int submesh) => submesh >= 0 && submesh < _subMeshes.Count ? (int[])_subMeshes[submesh].Clone() : Array.Empty<int>();

@@ -28,34 +28,10 @@ namespace UnityEngine
                 Debug.LogError("Coroutine couldn't be started because the the game object '" + name + "' is inactive!");
                 return null;
             }
-            var coroutine = new Coroutine(this, routine, null);
+            var coroutine = new Coroutine(this, routine);
             _coroutines.Add(coroutine);
             EngineStandIn.Coroutines.Add(coroutine);
             coroutine.Step();
-            return coroutine;
-        }
-
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
-
-        public Coroutine StartCoroutine(string methodName, object value)
-        {
-            MethodInfo method = Lifecycle.FindMethod(GetType(), methodName);
-            if (method == null)
-            {
-                Debug.LogError("Coroutine '" + methodName + "' couldn't be started!");
-                return null;
-            }
-            object[] arguments = method.GetParameters().Length == 0 ? null : new[] { value };
-            var routine = method.Invoke(this, arguments) as IEnumerator;
-            if (routine == null)
-            {
-                return null;
-            }
-            Coroutine coroutine = StartCoroutine(routine);
-            if (coroutine != null)
-            {
-                coroutine._methodName = methodName;
-            }
             return coroutine;
         }
 
@@ -79,17 +55,6 @@ namespace UnityEngine
             if (routine != null && ReferenceEquals(routine._owner, this))
             {
                 routine.Stop();
-            }
-        }
-
-        public void StopCoroutine(string methodName)
-        {
-            foreach (Coroutine coroutine in _coroutines.ToArray())
-            {
-                if (coroutine._methodName == methodName)
-                {
-                    coroutine.Stop();
-                }
             }
         }
 

@@ -13,8 +13,6 @@ namespace UnityEngine
 
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
 
-        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
-
         internal static void Reset()
         {
             width = 1920;
@@ -49,17 +47,6 @@ namespace UnityEngine
         }
     }
 
-    public struct Resolution
-    {
-        public int width { get; set; }
-
-        public int height { get; set; }
-
-        public int refreshRate { get; set; }
-
-        public override string ToString() => width + " x " + height + " @ " + refreshRate + "Hz";
-    }
-
     public enum FullScreenMode
     {
         ExclusiveFullScreen = 0,
@@ -84,11 +71,9 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        public const string unsupportedIdentifier = "n/a";
+        public static UnityEngine.Rendering.GraphicsDeviceType graphicsDeviceType => EngineStandIn.GraphicsDeviceType;
 
-        public static UnityEngine.Rendering.GraphicsDeviceType graphicsDeviceType => UnityEngine.Rendering.GraphicsDeviceType.Null;
-
-        public static string graphicsDeviceName => "Null Device";
+        public static string graphicsDeviceName => graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.Null ? "Null Device" : graphicsDeviceType + " stand-in";
 
         public static bool graphicsMultiThreaded => false;
 

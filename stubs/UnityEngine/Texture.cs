@@ -427,8 +427,6 @@ namespace UnityEngine
 
         public int volumeDepth { get; set; } = 1;
 
-        public bool IsCreated() => true;
-
         public bool Create() => true;
 
         public void Release()

@@ -1,12 +1,11 @@
 // A small working replacement of the modding library Jotunn: a recipe a plug-in adds to the object database.
 using Jotunn.Configs;
-using UnityEngine;
 
 namespace Jotunn.Entities
 {
     public class CustomRecipe : CustomEntity
     {
-        public Recipe Recipe { get; internal set; }
+        public Recipe Recipe { get; }
 
         internal RecipeConfig Config { get; private set; }
 
@@ -20,11 +19,6 @@ namespace Jotunn.Entities
         internal void Resolve()
         {
             if (Config != null && Recipe != null) Config.Fill(Recipe);
-        }
-
-        internal bool IsValid()
-        {
-            return Recipe != null && Recipe.m_item != null;
         }
 
         public override string ToString()

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using Jotunn.Configs;
 using Jotunn.Entities;
+using Jotunn.Enums;
 using UnityEngine;
 
 namespace Jotunn.Managers
@@ -202,7 +203,7 @@ namespace Jotunn.Managers
                 Jotunn.Logger.LogWarning("The conversion " + conversion + " at " + config.Station + " names something unknown, so it is left out.");
                 return;
             }
-            if (config is FermenterConversionConfig fermenting)
+            if (conversion.Type == ConversionKind.Fermenter && config is FermenterConversionConfig fermenting)
             {
                 Fermenter fermenter = stationPrefab.GetComponent<Fermenter>();
                 if (fermenter == null) return;

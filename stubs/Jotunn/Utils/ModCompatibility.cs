@@ -78,7 +78,7 @@ namespace Jotunn.Utils
         // The data each joining player sent, by the address it came from.
         internal static readonly Dictionary<string, ModuleVersionData> ClientVersions = new Dictionary<string, ModuleVersionData>();
 
-        // The loaded plug-ins whose attribute asks for a check, made afresh each time so that changes to the requirement apply.
+        // The loaded plug-ins that carry a NetworkCompatibility attribute, made afresh each time so that changes to the requirement apply.
         public static IEnumerable<ModModule> GetEnforcableMods()
         {
             List<ModModule> modules = new List<ModModule>();
@@ -89,22 +89,9 @@ namespace Jotunn.Utils
                     .GetCustomAttributes(typeof(NetworkCompatibilityAttribute), true)
                     .FirstOrDefault() as NetworkCompatibilityAttribute;
                 if (attribute == null) continue;
-                ModModule module = new ModModule(info.Metadata, attribute);
-                if (module.CompatibilityLevel == CompatibilityLevel.NoNeedForSync) continue;
-                modules.Add(module);
+                modules.Add(new ModModule(info.Metadata, attribute));
             }
             return modules;
-        }
-
-        internal static ModuleVersionData GetVersionData()
-        {
-            return new ModuleVersionData(GetEnforcableMods().ToList());
-        }
-
-        // True when the joining player's plug-ins fit what the host asks for.
-        internal static bool CompareVersionData(ModuleVersionData serverData, ModuleVersionData clientData)
-        {
-            return Problems(serverData, clientData).Count == 0;
         }
 
         // The text a player who cannot join is shown, a line for each plug-in that does not fit.
@@ -124,6 +111,7 @@ namespace Jotunn.Utils
             List<ModModule> client = clientData != null ? clientData.Modules : new List<ModModule>();
             foreach (ModModule module in server)
             {
+                if (module.CompatibilityLevel == CompatibilityLevel.NoNeedForSync) continue;
                 ModModule other = client.FirstOrDefault(m => m.ModID == module.ModID);
                 if (other == null)
                 {

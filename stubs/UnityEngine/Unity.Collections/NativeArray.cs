@@ -30,8 +30,6 @@ namespace Unity.Collections
 
         public int Length => _items?.Length ?? 0;
 
-        public bool IsCreated => _items != null;
-
         public T this[int index]
         {
             get => _items[index];

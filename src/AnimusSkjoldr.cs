@@ -375,6 +375,45 @@ internal static partial class AnimusSkjoldr
         return eyes;
     }
 
+    /// <summary>
+    /// The eyes among a mesh's vertices: those whose UV lies in EyeUv, gathered into one eye for
+    /// every group that lies within MostReach of the mesh's size of its first vertex. Each eye is its
+    /// group's middle, with the farthest vertex's distance from it in w; null when there is none.
+    /// </summary>
+    private static Vector4[] Split(Vector3[] vertices, Vector2[] uv, float size)
+    {
+        if (vertices == null || uv == null || uv.Length != vertices.Length) return null;
+        float reach = MostReach * size;
+        var seeds = new List<Vector3>();
+        var groups = new List<List<Vector3>>();
+        for (var i = 0; i < vertices.Length; i++)
+        {
+            if (!EyeUv.Contains(uv[i])) continue;
+            var joined = false;
+            for (var g = 0; g < seeds.Count && !joined; g++)
+            {
+                if ((vertices[i] - seeds[g]).magnitude > reach) continue;
+                groups[g].Add(vertices[i]);
+                joined = true;
+            }
+            if (joined) continue;
+            seeds.Add(vertices[i]);
+            groups.Add(new List<Vector3> { vertices[i] });
+        }
+        if (groups.Count == 0) return null;
+        var eyes = new Vector4[groups.Count];
+        for (var g = 0; g < groups.Count; g++)
+        {
+            var middle = Vector3.zero;
+            foreach (var point in groups[g]) middle += point;
+            middle /= groups[g].Count;
+            var radius = 0f;
+            foreach (var point in groups[g]) radius = Mathf.Max(radius, (point - middle).magnitude);
+            eyes[g] = new Vector4(middle.x, middle.y, middle.z, radius);
+        }
+        return eyes;
+    }
+
     private static Mesh Ball()
     {
         if (_ball == null)

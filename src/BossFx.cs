@@ -56,12 +56,12 @@ namespace CysaRa.Content
         /// Shows the effect of that name here only, scaled, for life seconds (0 or less: it ends on
         /// its own). Null when nothing is shown.
         /// </summary>
-        internal static GameObject Local(string name, Vector3 at, Quaternion rotation, float life, float scale = 1f)
+        internal static GameObject Local(string name, Vector3 at, Quaternion rotation, float life = 0f, float scale = 1f)
         {
             return NoScreen() ? null : Local(Find(name), at, rotation, life, scale);
         }
 
-        internal static GameObject Local(GameObject prefab, Vector3 at, Quaternion rotation, float life, float scale = 1f)
+        internal static GameObject Local(GameObject prefab, Vector3 at, Quaternion rotation, float life = 0f, float scale = 1f)
         {
             if (prefab == null || NoScreen())
             {

@@ -279,7 +279,7 @@ internal static class LegendWarm
 			{
 				if (f.FieldType != typeof(string)) continue;
 				// These two string fields are skipped because they are not looks.
-				if (f.Name == nameof(LegendClass.Source) || f.Name == nameof(LegendClass.Pin)) continue;
+				if (f.Name == "Source" || f.Name == "Pin") continue;
 				One((string)f.GetValue(cls), tone.Value, build);
 			}
 		}

@@ -325,7 +325,7 @@ namespace CysaRa.Content
                 _asm = info.Instance.GetType().Assembly;
                 _cfg = info.Instance.Config;
                 c.Put("version", info.Metadata.Version.ToString());
-                c.Expect(info.Metadata.Version >= new Version(0, 6, 0), "Lodge is older than 0.6.0");
+                c.Expect(info.Metadata.Version >= new System.Version(0, 6, 0), "Lodge is older than 0.6.0");
                 // A Lodge without the Spellcraft types clears _asm, which ends the suite before
                 // any other step runs.
                 if (!c.Expect(T(Section) != null && T("SpellMenu") != null, "this Lodge has no Spellcraft")) { _asm = null; return; }

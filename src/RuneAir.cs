@@ -3,6 +3,7 @@ using HarmonyLib;
 using Jotunn.Configs;
 using Jotunn.Managers;
 using UnityEngine;
+using DeviceBatteries = CysaRa.Content.DeviceBatteryMath;
 
 namespace CysaRa.Content
 {

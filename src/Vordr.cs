@@ -80,7 +80,7 @@ namespace CysaRa.Content
 
             // Without a body for this process the registration still runs in full,
             // and the body is put on once its bundle is ready.
-            bool proxyBody = LegendArt.Mode(true) == LegendScheme.Attention;
+            bool proxyBody = LegendArt.Mode(true) == LegendArt.Later;
             GameObject dressed = proxyBody ? null : Model();
             if (proxyBody ? !Bundles.Holds(BundleName, BundleAsset) : dressed == null)
             {

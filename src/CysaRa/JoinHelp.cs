@@ -25,7 +25,7 @@ namespace CysaRa
                     + Environment.NewLine
                     + Loc.T("rest_join_none_b", client);
 
-            Version s, c;
+            System.Version s, c;
             if (!TryParse(server, out s) || !TryParse(client, out c))
                 return "";
 
@@ -49,12 +49,12 @@ namespace CysaRa
         }
 
         // A version that cannot be read is not worth a sentence that may be wrong.
-        private static bool TryParse(string text, out Version version)
+        private static bool TryParse(string text, out System.Version version)
         {
             // A leading "v" is dropped: "v1.4.2" reads as 1.4.2. Version needs two to four numeric
             // parts, so "1" or "1.x" fails and yields no message.
-            try { version = new Version(text.Trim().TrimStart('v', 'V')); return true; }
-            catch { version = new Version(0, 0); return false; }
+            try { version = new System.Version(text.Trim().TrimStart('v', 'V')); return true; }
+            catch { version = new System.Version(0, 0); return false; }
         }
     }
 }

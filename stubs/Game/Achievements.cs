@@ -1,5 +1,4 @@
-// The game's plain stand-in: Achievements, the game's achievement catalogue (Achievement, AchievementList) and whether the
-// character and world may still earn them.
+// The game's plain stand-in: Achievements (the catalogue, Achievement, AchievementList) and whether they may be earned.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;

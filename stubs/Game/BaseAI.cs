@@ -29,8 +29,17 @@ public partial class BaseAI : MonoBehaviour
     public List<Vector3> m_path = new List<Vector3>();
     public Tameable m_tamable;
 
-    public static void AggravateAllInArea(Vector3 position, object m_aggravateRange, BaseAI.AggravatedReason theif)
+    public static void AggravateAllInArea(Vector3 point, float radius, BaseAI.AggravatedReason reason)
     {
+        foreach (Character character in Character.GetAllCharacters())
+        {
+            BaseAI ai = character.GetBaseAI();
+            if (ai != null && ai.IsAggravatable() && Vector3.Distance(character.transform.position, point) <= radius)
+            {
+                ai.m_aggravated = true;
+                ai.SetAlerted(true);
+            }
+        }
     }
 
     public void Alert()
@@ -162,6 +171,7 @@ public partial class BaseAI : MonoBehaviour
     }
 
     public bool m_aggravatable;
+    public bool m_aggravated;
 
     public float m_timeSinceHurt = 99999f;
 

@@ -78,15 +78,15 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
 
     public void AddDefaultItems()
     {
-        if (m_defaultItems == null || m_defaultItems.m_drops == null)
+        if (m_defaultItems == null)
         {
             return;
         }
-        foreach (DropTable.DropData drop in m_defaultItems.m_drops)
+        foreach (ItemDrop.ItemData item in m_defaultItems.GetDropListItems())
         {
-            if (drop.m_item != null)
+            if (item != null)
             {
-                m_inventory.AddItem(drop.m_item, Mathf.Max(1, (int)drop.m_stackMin));
+                m_inventory.AddItem(item);
             }
         }
     }

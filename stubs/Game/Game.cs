@@ -215,6 +215,12 @@ public partial class Game : MonoBehaviour
             return null;
         }
         GameObject go = Instantiate(m_playerPrefab, spawnPoint, Quaternion.identity);
+        ZNetView view = go.GetComponent<ZNetView>();
+        if (ZNet.instance != null && view != null && view.IsValid())
+        {
+            ZNet.instance.SetCharacterID(view.GetZDO().m_uid);
+            ZNet.instance.SetReferencePosition(spawnPoint);
+        }
         return go.GetComponent<Player>();
     }
 

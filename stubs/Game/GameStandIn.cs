@@ -1,8 +1,6 @@
-// The game's plain stand-in: GameStandIn, the start-up driver that raises the main menu and a world (the game's singletons,
-// each Awake running as it is added), builds the vanilla placeholder prefabs, runs console lines and keeps what is printed.
+// The game's plain stand-in: GameStandIn, the start-up driver (menu, world, vanilla placeholders, console lines, printed lines).
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Text;
@@ -80,6 +78,12 @@ public static class GameStandIn
         if (FejdStartup.instance != null)
         {
             FejdStartup.instance.m_startingWorld = true;
+        }
+        // Loading the main scene unloads the menu scene: its objects go before the world's wake.
+        if (MainMenuRoot != null)
+        {
+            UnityEngine.Object.DestroyImmediate(MainMenuRoot);
+            MainMenuRoot = null;
         }
         RaiseScene("main");
 
@@ -312,6 +316,10 @@ public static class GameStandIn
                 continue;
             }
             GameObject prefab = MakePrefab(name, kind, words.Length > 2 ? words[2] : null);
+            if (words.Length > 3 && int.TryParse(words[3], out int maxStack) && prefab.GetComponent<ItemDrop>() != null)
+            {
+                prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize = maxStack;
+            }
             VanillaPrefabs.Add(prefab);
             if (prefab.GetComponent<PieceTable>() != null)
             {

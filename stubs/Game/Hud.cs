@@ -1,5 +1,4 @@
-// The game's plain stand-in: Hud, the in-game overlay: bars, crosshair and hover text, the build menu, status effects, the event
-// bar and the loading screen, holding their values and visible state.
+// The game's plain stand-in: Hud, the in-game overlay (bars, crosshair, build menu, event bar, loading screen) and its state.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using TMPro;

@@ -1,5 +1,4 @@
-// The game's plain stand-in: InventoryGui, the inventory, container and crafting window: its open state, the open container,
-// the recipes listed and the selected one; crafting takes the requirements and gives the item.
+// The game's plain stand-in: InventoryGui, the inventory, container and crafting window, its state and crafting bookkeeping.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -167,7 +166,9 @@ public partial class InventoryGui : MonoBehaviour
             Hide();
             return;
         }
+        UpdateInventory(player);
         UpdateContainer(player);
+        UpdateInventoryWeight(player);
         UpdateRecipe(player, Time.deltaTime);
     }
 
@@ -229,6 +230,14 @@ public partial class InventoryGui : MonoBehaviour
         {
             CloseContainer();
             return;
+        }
+        if (m_containerGrid != null)
+        {
+            m_containerGrid.UpdateInventory(m_currentContainer.GetInventory(), null, m_dragItem);
+        }
+        if (m_containerName != null)
+        {
+            m_containerName.text = Localization.instance.Localize(m_currentContainer.GetInventory().GetName());
         }
         m_firstContainerUpdate = false;
     }

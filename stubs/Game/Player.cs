@@ -301,12 +301,14 @@ public partial class Player : Humanoid
     {
     }
 
-    public void StartDoodadControl(object m_saddle)
+    public void StartDoodadControl(IDoodadController shipControl)
     {
+        m_doodadController = shipControl;
     }
 
     public void StopDoodadControl()
     {
+        m_doodadController = null;
     }
 
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)

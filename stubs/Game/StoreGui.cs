@@ -1,5 +1,4 @@
-// The game's plain stand-in: StoreGui, the trader's shop window: the trader shown, the items listed and selected, buying and selling
-// against the player's coins.
+// The game's plain stand-in: StoreGui, the trader's shop window: the trader shown, items listed and selected, buying and selling.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using TMPro;

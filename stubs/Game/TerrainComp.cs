@@ -41,6 +41,34 @@ public partial class TerrainComp : MonoBehaviour
             m_nview.Register<ZPackage>("ApplyOperation", RPC_ApplyOperation);
         }
         Initialize();
+        if (m_hmap == null)
+        {
+            m_hmap = Heightmap.FindHeightmap(transform.position);
+        }
+        Load();
+    }
+
+    public bool Load()
+    {
+        if (m_nview == null || !m_nview.IsValid())
+        {
+            return false;
+        }
+        byte[] data = m_nview.GetZDO().GetByteArray(ZDOVars.s_TCData);
+        if (data == null)
+        {
+            return false;
+        }
+        ZPackage pkg = new ZPackage(Utils.Decompress(data));
+        m_operations = pkg.ReadInt();
+        int count = pkg.ReadInt();
+        for (int i = 0; i < count && i < m_levelDelta.Length; i++)
+        {
+            m_modifiedHeight[i] = pkg.ReadBool();
+            m_levelDelta[i] = pkg.ReadSingle();
+            m_smoothDelta[i] = pkg.ReadSingle();
+        }
+        return true;
     }
 
     public void OnDestroy()

@@ -12,6 +12,7 @@ public partial class ZNetView : MonoBehaviour
     public static ZDO m_initZDO;
     public static bool m_ghostInit;
     public static List<ZNetView> m_ghostObjects = new List<ZNetView>();
+    public static Dictionary<ZDO, ZNetView> s_viewsByZDO = new Dictionary<ZDO, ZNetView>();
 
     public bool m_persistent;
     public bool m_distant;
@@ -70,15 +71,38 @@ public partial class ZNetView : MonoBehaviour
                 m_ghostObjects.Add(this);
             }
         }
+        s_viewsByZDO[m_zdo] = this;
         if (ZNetScene.instance != null)
         {
             ZNetScene.instance.AddInstance(m_zdo, this);
         }
     }
 
+    public static ZNetView FindView(ZDO zdo)
+    {
+        if (zdo == null)
+        {
+            return null;
+        }
+        ZNetView view = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(zdo) : null;
+        if (view == null && s_viewsByZDO.TryGetValue(zdo, out ZNetView known) && known != null)
+        {
+            view = known;
+        }
+        return view;
+    }
+
     public void OnDestroy()
     {
-        if (m_zdo != null && ZNetScene.instance != null)
+        if (m_zdo == null)
+        {
+            return;
+        }
+        if (s_viewsByZDO.TryGetValue(m_zdo, out ZNetView known) && known == this)
+        {
+            s_viewsByZDO.Remove(m_zdo);
+        }
+        if (ZNetScene.instance != null)
         {
             ZNetScene.instance.RemoveInstance(m_zdo.m_uid);
         }
@@ -134,6 +158,10 @@ public partial class ZNetView : MonoBehaviour
 
     public void ResetZDO()
     {
+        if (m_zdo != null && s_viewsByZDO.TryGetValue(m_zdo, out ZNetView known) && known == this)
+        {
+            s_viewsByZDO.Remove(m_zdo);
+        }
         m_zdo = null;
     }
 

@@ -158,11 +158,7 @@ public partial class ZRoutedRpc
             return;
         }
         ZDO zdo = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(data.m_targetZDO) : null;
-        if (zdo == null || ZNetScene.instance == null)
-        {
-            return;
-        }
-        ZNetView view = ZNetScene.instance.FindInstance(zdo);
+        ZNetView view = ZNetView.FindView(zdo);
         if (view != null)
         {
             view.HandleRoutedRPC(data);

@@ -14,10 +14,6 @@ namespace UnityEngine
 
         public static event Action quitting;
 
-        public static event Func<bool> wantsToQuit;
-
-        public static event Action<bool> focusChanged;
-
         public static string dataPath => Path.Combine(EngineStandIn.GameFolder, "valheim_Data");
 
         public static string persistentDataPath => Path.Combine(EngineStandIn.GameFolder, "persistent");
@@ -46,23 +42,8 @@ namespace UnityEngine
 
         public static void Quit(int exitCode)
         {
-            if (wantsToQuit != null)
-            {
-                foreach (Func<bool> handler in wantsToQuit.GetInvocationList())
-                {
-                    if (!handler())
-                    {
-                        return;
-                    }
-                }
-            }
             HasQuit = true;
             EngineStandIn.Quit();
-        }
-
-        public static void OpenURL(string url)
-        {
-            Debug.Log("OpenURL: " + url);
         }
 
         internal static void Reset()
@@ -75,12 +56,6 @@ namespace UnityEngine
         internal static void RaiseQuitting()
         {
             quitting?.Invoke();
-        }
-
-        internal static void RaiseFocusChanged(bool focus)
-        {
-            isFocused = focus;
-            focusChanged?.Invoke(focus);
         }
 
         [ThreadStatic]

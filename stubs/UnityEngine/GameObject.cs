@@ -123,15 +123,6 @@ namespace UnityEngine
             EngineStandIn.RefreshActivation(_transform);
         }
 
-        public void SetActiveRecursively(bool state)
-        {
-            SetActive(state);
-            foreach (Transform child in _transform.ChildrenSnapshot())
-            {
-                child.gameObject.SetActiveRecursively(state);
-            }
-        }
-
         public bool CompareTag(string tag) => _tag == tag;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -189,11 +180,6 @@ namespace UnityEngine
             old.HandOverTo(replacement);
             old._destroyed = true;
             return replacement;
-        }
-
-        internal void SetTransformForClone(Transform transform)
-        {
-            _transform = transform;
         }
 
         public T GetComponent<T>()

@@ -37,8 +37,6 @@ namespace UnityEngine
             _instanceId = System.Threading.Interlocked.Increment(ref _nextInstanceId);
         }
 
-        internal bool IsAlive => !_destroyed;
-
         public override int GetHashCode() => _instanceId;
 
         public override bool Equals(object other)

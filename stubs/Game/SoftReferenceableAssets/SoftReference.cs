@@ -1,5 +1,4 @@
-// The game's plain stand-in: SoftReferenceableAssets.SoftReference, a reference to an asset that is loaded on demand
-// (here the asset is held from the start; Load and Release count the holders).
+// The game's plain stand-in: SoftReferenceableAssets.SoftReference, a reference to an asset loaded on demand (held at once here).
 using UnityEngine;
 
 namespace SoftReferenceableAssets

@@ -6,7 +6,7 @@ using System.Text;
 using System.Globalization;
 using BepInEx.Configuration;
 using UnityEngine;
-using Supporters;
+using static CysaRa.Content.Supporters;
 
 namespace CysaRa.Content
 {

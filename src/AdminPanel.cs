@@ -60,13 +60,13 @@ internal static partial class AdminPanel
         Sized(Label(mode, Loc.T("lout_gear"), 14, Muted), 70f);
         GearButton(mode, "gear:auto", Loc.T("lout_mode_auto"), 130f, !given, () =>
         {
-            CompanionLoadout.SetMode(view, CompanionLoadout.Mode.Auto);
+            CompanionLoadout.SetMode(view, CompanionLoadout.Auto);
             Tell(Loc.T("lout_now_auto", who));
             _loutSign = null;
         });
         GearButton(mode, "gear:given", Loc.T("lout_mode_given"), 130f, given, () =>
         {
-            CompanionLoadout.SetMode(view, CompanionLoadout.Mode.Given);
+            CompanionLoadout.SetMode(view, CompanionLoadout.AsGiven);
             Tell(Loc.T("lout_now_given", who));
             _loutSign = null;
         });

@@ -847,7 +847,7 @@ namespace CysaRa.Content
             return found == 1 ? only : null;
         }
 
-        internal static int Spawn(GameObject prefab, int count, int level, bool tamed, int trait, int rarity)
+        internal static int Spawn(GameObject prefab, int count, int level, bool tamed, int trait, int rarity = 0)
         {
             var player = Player.m_localPlayer;
             if (player == null || prefab == null) return 0;

@@ -166,7 +166,7 @@ namespace CysaRa.Content
         /// or at its root. With centred, the attach offset is undone so the model sits at the
         /// copy's origin.
         /// </summary>
-        internal static bool Dress(GameObject copy, string asset, bool centred)
+        internal static bool Dress(GameObject copy, string asset, bool centred = false)
         {
             GameObject item = Asset(asset);
             if(copy == null || item == null) return false;

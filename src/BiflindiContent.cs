@@ -62,7 +62,7 @@ namespace CysaRa.Content
         /// <summary>
         /// Effects with an empty name are skipped, so an unset look in the config costs nothing.
         /// </summary>
-        internal static void Show(string look, Vector3 at, float scale)
+        internal static void Show(string look, Vector3 at, float scale = 1f)
         {
             if (string.IsNullOrEmpty(look)) { return; }
             LegendFx.Show(look, at, Quaternion.identity, scale, 6f, FxNear.Push);

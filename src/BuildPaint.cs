@@ -94,7 +94,7 @@ namespace CysaRa.Content
             return view != null && view.IsValid();
         }
 
-        internal static bool Allowed(Piece piece, bool flash)
+        internal static bool Allowed(Piece piece, bool flash = false)
         {
             return piece != null && PrivateArea.CheckAccess(piece.transform.position, 0f, flash, false);
         }

@@ -35,7 +35,7 @@ namespace CysaRa.Content
             if (piece == null) return;
 
             // UpdateCrosshair runs every frame; refreshing every 0.15 seconds is quick enough.
-            if (!Cache.Fresh(piece)) Cache.Keep(piece, Line(piece), 0.15f);
+            if (!Cache.Fresh(piece, null)) Cache.Keep(piece, null, Line(piece), 0.15f);
             if (Cache.Line == null) return;
 
             HoverName.Add(__instance, Cache);

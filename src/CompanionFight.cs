@@ -93,7 +93,7 @@ namespace CysaRa.Content
         /// <summary>
         /// The companion is walked with the game's own call.
         /// </summary>
-        internal static bool Walk(BaseAI ai, float dt, UnityEngine.Vector3 point, float stopAt, bool run)
+        internal static bool Walk(BaseAI ai, float dt, UnityEngine.Vector3 point, float stopAt, bool run = false)
         {
             return ai != null && MoveTo != null && MoveTo(ai, dt, point, stopAt, run);
         }

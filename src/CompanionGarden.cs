@@ -153,7 +153,7 @@ namespace CysaRa.Content
         /// </summary>
         private static bool Plants(PieceTable table, string saplingName)
         {
-            GameObject[] pcs = table.m_pieces;
+            GameObject[] pcs = table.m_pieces.ToArray();
             for (int i = 0; i < pcs.Length; i++)
             {
                 GameObject gameObject = pcs[i];
@@ -193,7 +193,7 @@ namespace CysaRa.Content
             TerrainOp cached;
             if (Tillers.TryGetValue(key, out cached)) return cached;
             TerrainOp found = null;
-            GameObject[] options = table.m_pieces;
+            GameObject[] options = table.m_pieces.ToArray();
             for (int i = 0; i < options.Length; i++)
             {
                 TerrainOp op = options[i] != null ? options[i].GetComponent<TerrainOp>() : null;

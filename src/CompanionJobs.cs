@@ -645,7 +645,7 @@ namespace CysaRa.Content
         // Counts are tallied and written out every so often, and anything about the
         // job itself goes out at once. The Household board reads the lines.
 
-        internal static void Note(JobState job, string key, string item, int count)
+        internal static void Note(JobState job, string key, string item, int count = 1)
         {
             if (job == null || count <= 0) return;
             // The tally is keyed by "key|item", so the same action on different items is counted

@@ -110,7 +110,7 @@ internal static class CraftReserve
   }
 
   /// <summary>Nearby crafting counts with the floor taken off — what the recipe row shows as chest material.</summary>
-  internal static int Count(Vector3 position, float range, string sharedName, int quality)
+  internal static int Count(Vector3 position, float range, string sharedName, int quality = -1)
   {
     // Items the pull rules keep are not counted at all.
     if (CraftPullRules.Keeps(sharedName)) return 0;

@@ -240,7 +240,7 @@ namespace CysaRa.Content
         }
 
         // <summary>Keeps a foe's blood-drop tally, making one only when there is something to count</summary>
-        internal static void Tally(Character who, int count, int cap, float sealedUntil, Color tone, bool pulse)
+        internal static void Tally(Character who, int count, int cap, float sealedUntil, Color tone, bool pulse = false)
         {
             if (who == null || who.IsDead())
             {

@@ -1048,7 +1048,7 @@ namespace CysaRa.Content
         //	        5 ask help, 6 declare war, 7 break what you have.
         //	target: the faction fighting him, for asking help, which is the one
         //	        action here that concerns a third people.
-        internal static void Act(int faction, int action, int target)
+        internal static void Act(int faction, int action, int target = 0)
         {
             Player local = Player.m_localPlayer;
             if (local == null || ZNet.instance == null)

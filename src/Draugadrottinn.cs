@@ -516,7 +516,7 @@ namespace CysaRa.Content
             return found;
         }
 
-        internal static Character Raise(Player lord, Grave grave, double until, float might, string rise, string raise)
+        internal static Character Raise(Player lord, Grave grave, double until, float might, string rise, string raise = "")
         {
             if (lord == null || grave == null || grave.Raised || ZNetScene.instance == null)
             {

@@ -302,7 +302,7 @@ namespace CysaRa.Content
             string kind = run.Revealed ? run.Catch.Name : Loc.T("fish_unknown");
 
             // Stars read as `*` characters after the name.
-            if (run.Revealed && run.Catch.Special == FishingFight.Enchanted.None
+            if (run.Revealed && run.Catch.Special == FishSpecial.None
                 && run.Catch.Stars > 1)
                 kind += "  " + new string('*', run.Catch.Stars - 1);
 
@@ -313,7 +313,7 @@ namespace CysaRa.Content
             _name.text = kind;
             _name.color = run.Revealed && run.Catch.Kind != null
                           && run.Catch.Kind.Rarity == FishRarity.Legendary
-                          && run.Catch.Special == FishingFight.Enchanted.None
+                          && run.Catch.Special == FishSpecial.None
                 ? ArmourPaintPanel.GoldLit
                 : ArmourPaintPanel.Gold;
             // Invariant culture keeps the decimal point a dot whatever the system locale.
@@ -401,7 +401,7 @@ namespace CysaRa.Content
                     hint = Loc.T(tap ? "fish_hint_tap" : "fish_hint");
                 }
                 else if (run.Revealed && run.Line < 8f
-                         && run.Catch.Special == FishingFight.Enchanted.None
+                         && run.Catch.Special == FishSpecial.None
                          && run.Catch.Kind != null && run.Catch.Kind.Bait
                          && run.Catch.Kind.Rarity < FishRarity.Rare)
                     hint = Loc.T("fish_live_hint");
@@ -427,7 +427,7 @@ namespace CysaRa.Content
 
             _iconCatch = made;
             _iconFor = null;
-            string prefab = made.Special != FishingFight.Enchanted.None
+            string prefab = made.Special != FishSpecial.None
                 ? FishingItems.SpecialPrefab(made.Special)
                 : made.Kind?.Prefab;
             GameObject item = ObjectDB.instance != null && !string.IsNullOrEmpty(prefab)

@@ -75,14 +75,14 @@ namespace CysaRa.Content
         /// handed over like the first, and counted as a catch-board stat.</summary>
         internal static void Double(Player owner, FishCatch made, Fish hooked, FishFightState s, bool perfect)
         {
-            if (!Fishing.RewardsOn || owner == null || made == null || made.Special != FishingKinds.Special.None
+            if (!Fishing.RewardsOn || owner == null || made == null || made.Special != FishSpecial.None
                 || s == null) return;
             var chance = DoubleChance(made.Kind, s.Place != null ? s.Place.Skill : 0f, s.Rod, perfect);
             // Random.value lies in [0, 1], so a chance of 0 never fires.
             if (chance <= 0f || UnityEngine.Random.value >= chance) return;
             // The twin copies only the kind and stars. The size is rolled fresh.
             var twin = new FishCatch { Kind = made.Kind, Stars = made.Stars };
-            FishingKinds.Size(twin, remainder: false);
+            FishingKinds.Size(twin, live: false);
             FishingItems.GiveFish(owner, twin, hooked);
             // The twin counts as a second catch in the fishing stat.
             Game.instance?.IncrementPlayerStat(PlayerStatType.Fishing, 1L);
@@ -95,7 +95,7 @@ namespace CysaRa.Content
         internal static void Landed(Player owner, FishCatch made, FishFightState s, bool perfect, bool quick, string bait)
         {
             if (!Fishing.RewardsOn || owner == null || made == null) return;
-            if (made.Special == FishingKinds.Special.None && made.Kind != null)
+            if (made.Special == FishSpecial.None && made.Kind != null)
             {
                 try { Milestones(owner); }
                 catch (Exception ex) { Plugin.Detail($"Fishing: a journal gift was skipped ({ex.Message})."); }
@@ -103,7 +103,7 @@ namespace CysaRa.Content
             }
             // Special catches never roll for treasure. A perfect landing beats a quick one: 35%
             // against 15%.
-            var chance = made.Special != FishingKinds.Special.None ? 0f : perfect ? 0.35f : quick ? 0.15f : 0f;
+            var chance = made.Special != FishSpecial.None ? 0f : perfect ? 0.35f : quick ? 0.15f : 0f;
             // The place is needed to pick the biome tier, so without a fight state there is no
             // treasure.
             if (chance > 0f && UnityEngine.Random.value < chance && s != null) Treasure(owner, s.Place, bait);
@@ -496,7 +496,7 @@ namespace CysaRa.Content
         internal static void Caught(Vector3 at, FishCatch made, FishPlace place)
         {
             // Near(at) stops a new shoal from starting inside a live one.
-            if (!Fishing.On || made == null || made.Special != FishingKinds.Special.None || made.Kind == null
+            if (!Fishing.On || made == null || made.Special != FishSpecial.None || made.Kind == null
                 || made.Kind.Rarity == FishRarity.Legendary || Near(at)) return;
             // Crew is 40, so this needs 40 / 20 = 2 floats, the catcher's own included, within 40
             // m of the catch.

@@ -735,7 +735,7 @@ namespace CysaRa.Content
         /// Colours a text object and remembers its colour, its font and its size, because text
         /// does not always follow its parent's colouring and some of it resizes itself.
         /// </summary>
-        internal static void Ink(TMP_Text text, Color color, bool heading, float size = -1f)
+        internal static void Ink(TMP_Text text, Color color, bool heading = false, float size = -1f)
         {
             if (text == null)
             {

@@ -351,7 +351,7 @@ namespace CysaRa.Content
             return count;
         }
 
-        internal static void Say(long target, string key, string arg)
+        internal static void Say(long target, string key, string arg = "")
         {
             if (ZRoutedRpc.instance == null) return;
             ZPackage package = new ZPackage();

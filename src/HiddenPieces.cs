@@ -779,7 +779,7 @@ namespace CysaRa.Content
             catch (Exception error) { Plugin.Log.LogDebug("The hammer could not be refreshed after a find: " + error.Message); }
         }
 
-        internal static bool Take(Player player, string prefab, Heightmap.Biome biome, List<string> kinds, List<string> names)
+        internal static bool Take(Player player, string prefab, Heightmap.Biome biome, List<string> kinds = null, List<string> names = null)
         {
             Load(player);
             string kind = FoundBy(prefab, biome);

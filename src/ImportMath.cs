@@ -112,6 +112,7 @@ namespace CysaRa.Content
         internal const string Done = "done";
         internal const string Undone = "undone";
         internal const string Reset = "reset";
+        internal const string StateDone = Done, StateUndone = Undone, StateReset = Reset;
         internal const string Preview = "preview";
 
         internal static readonly string[] Paths =

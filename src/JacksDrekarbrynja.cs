@@ -168,7 +168,7 @@ namespace CysaRa.Content
         {
             // Players are foes only where PvP allows the hit.
             return who.IsPlayer()
-                ? CysaRa.Api.PowerApi.CanHit(player, who, pvp: true)
+                ? CysaRa.Api.PowerApi.CanHit(player, who, hitPlayers: true)
                 : LegendPowers.Foe(player, who);
         }
 
@@ -181,7 +181,7 @@ namespace CysaRa.Content
         {
             GameObject fx = LegendFx.Worn(look, at, Quaternion.identity, scale, 2f, near);
             // The tint is not permanent, so the effect's own colours return.
-            if (fx != null) LegendKit.Drench(fx, tint, 1.4f, permanent: false);
+            if (fx != null) LegendKit.Drench(fx, tint, 1.4f, grey: false);
         }
 
         /// <summary>

@@ -201,7 +201,7 @@ namespace CysaRa.Content
         }
 
         /// <summary>Shows an effect once in place, tinted when it glows.</summary>
-        internal static void Look(string look, Vector3 at, float scale, Color tint, float glow)
+        internal static void Look(string look, Vector3 at, float scale, Color tint, float glow = 0f)
         {
             if (string.IsNullOrEmpty(look) || LegendFx.Blind) return;
             GameObject drawn = LegendFx.Show(look, at, Quaternion.identity, LegendFx.Big(scale * 0.8f, scale),

@@ -348,7 +348,7 @@ namespace CysaRa.Content
 
 
         // two aimed points joined in a line for the sweeps and shears.
-        internal static void Line(Vector3 from, Vector3 to, Color tone, float width, float life, bool links)
+        internal static void Line(Vector3 from, Vector3 to, Color tone, float width, float life, bool links = false)
         {
             // At 24 live flashes new ones are dropped unless the limit is bypassed. The count goes
             // down in OnDestroy.

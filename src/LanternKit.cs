@@ -44,7 +44,7 @@ internal static class LanternKit
 
     // One status effect: named for the effect id, worded under <key>_name / <key>_tooltip,
     // the ring's icon as its face. Returns null when the effect could not be registered.
-    internal static StatusEffect Status(string name, string key, float ttl, Action<SE_Stats> shape)
+    internal static StatusEffect Status(string name, string key, float ttl, Action<SE_Stats> shape = null)
     {
         var se = ScriptableObject.CreateInstance<SE_Stats>();
         se.name = name;
@@ -165,7 +165,7 @@ internal static class LanternKit
 
     // A cone ahead of the aim: every foe there struck and given the status.
     internal static int Cone(Player player, Vector3 from, Vector3 way, float length, float angle,
-        HitData.DamageTypes hurt, float push, float stagger, StatusEffect se)
+        HitData.DamageTypes hurt, float push, float stagger, StatusEffect se = null)
     {
         way.y = 0;
         // A near-vertical aim flattens to almost nothing; below 0.01 squared length the player's
@@ -219,7 +219,7 @@ internal static class LanternKit
     }
 
     // Every foe in a radius struck once, each given the status.
-    internal static int Area(Player player, Vector3 at, float radius, HitData.DamageTypes hurt, float push, float stagger, StatusEffect se)
+    internal static int Area(Player player, Vector3 at, float radius, HitData.DamageTypes hurt, float push, float stagger = 1f, StatusEffect se = null)
     {
         int n = 0;
         foreach (var c in Foes(player, at, radius))
@@ -232,7 +232,7 @@ internal static class LanternKit
     }
 
     // Heals every friend within reach and gives each the status.
-    internal static int Heal(Player player, Vector3 at, float radius, float amount, StatusEffect se)
+    internal static int Heal(Player player, Vector3 at, float radius, float amount, StatusEffect se = null)
     {
         int n = 0;
         foreach (var c in Friends(player, at, radius))
@@ -393,7 +393,7 @@ internal static class LanternKit
             {
                 if (ZNet.instance.GetTime().Ticks > until)
                 {
-                    LanternLooks.Burst("vfx_ghost_death", self.GetCenterPoint(), LanternRing.Unwoken, 1f, playSound: true);
+                    LanternLooks.Burst("vfx_ghost_death", self.GetCenterPoint(), LanternRing.Unwoken, 1f);
                     ZNetScene.instance.Destroy(self.gameObject);
                     __result = true;
                     return false;
@@ -625,7 +625,7 @@ internal sealed class LanternWindup
         {
             _rang = true;
             var hand = LanternConstructs.Hand(player);
-            LanternLooks.Sound("sfx_StaffLightning_charge", hand, playSound: true);
+            LanternLooks.Sound("sfx_StaffLightning_charge", hand);
             LanternLooks.Flash(hand, tone, 4f, 2.5f, 0.3f);
         }
         // The hold ends once the time passes most, whether or not the charge rang.

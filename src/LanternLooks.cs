@@ -951,7 +951,7 @@ namespace CysaRa.Content
         }
 
         /// <summary>A short, pooled flash of light.</summary>
-        internal static void Flash(Vector3 at, Color tone, float range, float intensity, float life)
+        internal static void Flash(Vector3 at, Color tone, float range, float intensity, float life = 0.6f)
         {
             range *= LanternLooks.ReachShare;
             intensity *= LanternLooks.LightShare;

@@ -60,48 +60,48 @@ namespace CysaRa.Content
                 se.m_mods = LanternKit.Mods(HitData.DamageModifier.Resistant, new[] { HitData.DamageType.Lightning });
             });
 
-            LanternPowers.Add(tone: 6, slot: 0, new LanternPower
+            LanternPowers.Add(colour: 6, slot: 0, new LanternPower
             {
                 Id = "white_spear", Cost = 3f, Rest = 0.4f, Cast = Needle,
             });
-            LanternPowers.Add(tone: 6, slot: 1, new LanternPower
+            LanternPowers.Add(colour: 6, slot: 1, new LanternPower
             {
                 Id = "white_choosing", Cost = 20f, Rest = 8f,
                 Cast = TorrentStart, Hold = TorrentHold, Release = TorrentRelease, Charged = true, // the spear, held and storming
             });
-            LanternPowers.Add(tone: 6, slot: 2, new LanternPower
+            LanternPowers.Add(colour: 6, slot: 2, new LanternPower
             {
                 Id = "white_field", Lasting = true, Cost = 18f, Rest = 14f, Cast = Hill,
             });
-            LanternPowers.Add(tone: 6, slot: 3, new LanternPower
+            LanternPowers.Add(colour: 6, slot: 3, new LanternPower
             {
                 Id = "white_wings", Lasting = true, Cost = 12f, Rest = 6f, Cast = Step,
             });
-            LanternPowers.Add(tone: 6, slot: 4, new LanternPower
+            LanternPowers.Add(colour: 6, slot: 4, new LanternPower
             {
                 Id = "white_shield", Lasting = true, Cost = 18f, Rest = 22f, Cast = Mirror,
             });
-            LanternPowers.Add(tone: 6, slot: 5, new LanternPower
+            LanternPowers.Add(colour: 6, slot: 5, new LanternPower
             {
                 Id = "white_bragi", Cost = 20f, Rest = 22f, Cast = Lull,
             });
-            LanternPowers.Add(tone: 6, slot: 6, new LanternPower
+            LanternPowers.Add(colour: 6, slot: 6, new LanternPower
             {
                 Id = "white_valkyries", Lasting = true, Cost = 30f, Rest = 40f, Cast = Maidens,
             });
-            LanternPowers.Add(tone: 6, slot: 7, new LanternPower
+            LanternPowers.Add(colour: 6, slot: 7, new LanternPower
             {
                 Id = "white_heidrun", Cost = 18f, Rest = 12f, Cast = Link, // on you, or on a friend you are looking at
             });
-            LanternPowers.Add(tone: 6, slot: 10, new LanternPower
+            LanternPowers.Add(colour: 6, slot: 10, new LanternPower
             {
                 Id = "white_gate", Cost = 70f, Rest = 150f, Cast = Mercy,
             });
-            LanternPowers.Add(tone: 6, slot: 8, new LanternPower
+            LanternPowers.Add(colour: 6, slot: 8, new LanternPower
             {
                 Id = "white_gjallarhorn", Cost = 22f, Rest = 30f, Cast = Gjallarhorn,
             });
-            LanternPowers.Add(tone: 6, slot: 9, new LanternPower
+            LanternPowers.Add(colour: 6, slot: 9, new LanternPower
             {
                 Id = "white_bifrost", Cost = 18f, Rest = 9f, Cast = Bifrost,
             });
@@ -487,7 +487,7 @@ namespace CysaRa.Content
             LanternPowers.Fx(FxMercy, Colour, at, new Vector3(25f, 0f, 0f));
             // The origin is fixed at cast time, so moving during the 0.9-second wind-up doesn't
             // shift the gate.
-            LanternConstructs.After(wait: 0.9f, () => {
+            LanternConstructs.After(delay: 0.9f, () => {
                 foreach (var friend in LanternKit.Friends(player, at, 25f))
                 {
                     friend.Heal(friend.GetMaxHealth(), true);

@@ -108,6 +108,14 @@ namespace CysaRa.Content
             s.Gloss = Num(p, "gloss", s.Gloss, -1f, 1f);
             s.Shade = Num(p, "shade", s.Shade, 0.3f, 1f);
             s.ShadeTop = Num(p, "shade_top", s.ShadeTop, 0.5f, 1f);
+            s.HideBase = LegendDefinitions.Bool(p, "hide_base", false);
+            s.HurtGlow = Num(p, "hurt_glow", s.HurtGlow, 0f, 8f);
+            s.HurtLasts = Num(p, "hurt_lasts", s.HurtLasts, 0.5f, 10f);
+            s.HurtRest = Num(p, "hurt_rest", s.HurtRest, 0f, s.HurtGlow);
+            s.NightRest = Num(p, "night_rest", s.NightRest, 0f, 8f);
+            s.GameShader = LegendDefinitions.Bool(p, "game_shader", false);
+            s.TwoSided = LegendDefinitions.Bool(p, "two_sided", false);
+            s.HoodPart = LegendDefinitions.Str(p, "hood_part", s.HoodPart);
             // Each entry must be Model:Bone with text on both sides of the first colon; ":Bone",
             // "Model:" and a line with no colon are reported and skipped, and the rest still load.
             foreach (string line in LegendDefinitions.Strings(p, "parts"))

@@ -59,7 +59,7 @@ namespace CysaRa.Content
             {
                 ItemDrop.ItemData weapon = LegendCharge.Charged(player);
                 Legend owned = SupporterLegendaries.Of(weapon);
-                if (owned == null || owned.Bar == null || !owned.Bar.KeyCasts || owned.Bar.Release != "hold_key" || !LegendWaking.Opens(weapon, LegendWaking.Form))
+                if (owned == null || owned.Bar == null || !owned.Bar.KeyCasts || owned.Bar.Release != "hold_key" || !LegendWaking.Opens(weapon, LegendWaking.Special))
                 {
                     _held = 0;
                     _gathered = false;
@@ -472,7 +472,7 @@ namespace CysaRa.Content
                     Rings(ground, wide, size, cast.Tint);
                     continue;
                 }
-                GameObject made = LegendFx.Show(look, ground, facing, size, radius: 8f, near: FxNear.Ground);
+                GameObject made = LegendFx.Show(look, ground, facing, size, life: 8f, near: FxNear.Ground);
                 if (made != null && cast.Tint.a > 0) LegendKit.Drench(made, cast.Tint, LookMost);
                 FxBurst.Calm(made, wide, LookBright);
             }

@@ -53,6 +53,8 @@ namespace CysaRa.Content
             // capped by the server maximum, which relies on the enum order Light < Tame < Full.
             return mine <= most ? mine : most;
         }
+        internal static float Big() => Big(1f, 1f);
+        internal static float Big(float size) => Big(size, size);
         internal static float Big(float tame, float full)
         {
             switch (Level)
@@ -64,6 +66,7 @@ namespace CysaRa.Content
                 default: return Mathf.Lerp(tame, full, TameGrow);
             }
         }
+        internal static int Many(int count) => Many(count, count);
         internal static int Many(int tame, int full)
         {
             switch (Level)

@@ -81,7 +81,7 @@ internal sealed class LegendChain : MonoBehaviour
 	private static Material _rope;
 	private static bool _looked;
 
-	internal static LegendChain Link(Character from, Vector3 fromAt, Character to, Vector3 toAt, float life, Color tone, float width)
+	internal static LegendChain Link(Character from, Vector3 fromAt, Character to, Vector3 toAt, float life, Color tone, float width = 0.03f)
 	{
 		// Only caps the life at 4 seconds; a life of zero or less is then raised to 0.1 seconds
 		// below, so every chain shows for at least one frame.

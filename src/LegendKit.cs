@@ -562,7 +562,7 @@ internal static class LegendKit
     /// new one each time. Colours may be glowing (values above one) for effects that should read
     /// against bright sky. Returns null if <paramref name="source"/> is missing or not a projectile.
     /// </summary>
-    internal static GameObject Clone(string name, string source, Color tone, float glow, float lamp)
+    internal static GameObject Clone(string name, string source, Color tone, float glow, float lamp = 0f)
     {
         // A clone already registered under this name is returned as it stands: tone, glow and lamp
         // from this call are ignored, and the first call's colours stick.
@@ -735,7 +735,7 @@ internal static class LegendKit
     /// <paramref name="prefab"/> is Shoot's to dress.
     /// </summary>
     internal static int Radial(GameObject prefab, Player player, ItemDrop.ItemData item, Vector3 center,
-        int many, float speed, HitData.DamageTypes bite, float push, float life, float lift, float turn)
+        int many, float speed, HitData.DamageTypes bite, float push, float life, float lift, float turn = 0f)
     {
         int shot = 0;
         // At least one shot goes out even when zero or fewer are asked for. The shot count

@@ -410,7 +410,7 @@ namespace CysaRa.Content
 
         // ----- drops ----------------------------------------------------------------------------------
 
-        internal static void Drops(GameObject made, List<KeyValuePair<string, int>> drops, string trophy)
+        internal static void Drops(GameObject made, List<KeyValuePair<string, int>> drops, string trophy = null)
         {
             var character = made.GetComponent<CharacterDrop>() ?? made.AddComponent<CharacterDrop>();
             var list = new List<CharacterDrop.Drop>();

@@ -386,7 +386,7 @@ namespace CysaRa.Content
             player.UseStamina(Stamina);
             player.UseEitr(Eitr);
             LegendCharge.Spend();
-            LegendHold.Loosed("MagicGloves", held: true);
+            LegendHold.Loosed("MagicGloves", done: true);
             _readyAt = Time.time + Cooldown;
             // How long it was gathered sets the burst. A full charge gives 1. At the shortest
             // throw, t = 1/3.5 ≈ 0.29, it gives about 0.54.

@@ -446,7 +446,7 @@ namespace CysaRa.Content
             yield break;
         }
 
-        internal static string Short(string text, int max)
+        internal static string Short(string text, int max = 200)
         {
             if (text == null)
             {

@@ -83,7 +83,7 @@ namespace CysaRa.Content
         /// handler still runs first.
         /// </summary>
         protected static void Hook(Projectile shot, Player player, ItemDrop.ItemData item, Legend legend,
-            System.Action<Vector3, Character> then)
+            System.Action<Vector3, Character> then = null)
         {
             if (shot == null) { return; }
 

@@ -305,7 +305,7 @@ namespace CysaRa.Content
         }
 
         internal static void Land(
-            Player player, Vector3 at, Quaternion turn, Character foe)
+            Player player, Vector3 at, Quaternion turn, Character foe = null)
         {
             // The player is moved before Face, so the look rotation is computed from the landing
             // spot.

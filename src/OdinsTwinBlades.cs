@@ -390,7 +390,7 @@ namespace CysaRa.Content
 
         // strikes every foe around a point and returns how many; a list handed in is reused
         internal static int Sphere(Player player, ItemDrop.ItemData item, HitData.DamageTypes bite,
-            Vector3 at, float radius, float push, Vector3 away, List<Character> into)
+            Vector3 at, float radius, float push, Vector3 away, List<Character> into = null)
         {
             // Without a list from the caller, a fresh one of 16 is made on every call.
             List<Character> near = into != null ? into : new List<Character>(16);

@@ -670,6 +670,14 @@ namespace CysaRa.Content
         internal float Gloss = -1f;
         internal float Shade = 1f;
         internal float ShadeTop = 0.9f;
+        internal bool HideBase;
+        internal float HurtGlow;
+        internal float HurtLasts = 1.5f;
+        internal float HurtRest;
+        internal float NightRest;
+        internal bool GameShader;
+        internal bool TwoSided;
+        internal string HoodPart = "";
 
         /// <summary>
         /// The piece name is given a capital first letter, for example "chest" → "Chest". An empty

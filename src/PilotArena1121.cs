@@ -202,18 +202,18 @@ namespace CysaRa.Content
 
             // Every later step reads _boss and _stage, so they run only if setup raised a boss
             // with his stage.
-            yield return t.Run(S, "a CysaRa boss stands in his arena at size 1", c => Setup(c), secs: 90);
+            yield return t.Run(S, "a CysaRa boss stands in his arena at size 1", c => Setup(c), timeout: 90);
             if (_boss != null && _stage != null)
             {
                 yield return t.Run(S, "at size 1 the ring, leash and domain are today's numbers",
-                    c => Today(c), secs: 60);
+                    c => Today(c), timeout: 60);
                 yield return t.Run(S, "at size 1 a player at 1.3 rings out is outside, so he mends",
-                    c => Leash(c, 1.0f), secs: 60);
+                    c => Leash(c, 1.0f), timeout: 60);
                 yield return t.Run(S, "at size 1.6 the ring, pillars, leash and domain grow 1.6 times",
-                    c => Grown(c), secs: 60);
+                    c => Grown(c), timeout: 60);
                 yield return t.Run(S, "at size 1.6 the same player is inside, so he does not mend and the domain holds",
-                    c => Leash(c, 1.6f), secs: 60);
-                yield return t.Run(S, "wide shots of the bigger arena", c => Shots(c), secs: 60);
+                    c => Leash(c, 1.6f), timeout: 60);
+                yield return t.Run(S, "wide shots of the bigger arena", c => Shots(c), timeout: 60);
                 yield return t.Run(S, "screenshots saved", c =>
                 {
                     c.Put("shots", string.Join(";", Saved.ToArray()));

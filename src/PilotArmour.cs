@@ -26,7 +26,7 @@ namespace CysaRa.Content
 
         static IEnumerator Suite(TestPilot t)
         {
-            yield return t.Run(S, "Ulfhednar spawn, equip and grow", c => Wear(c), secs: 90);
+            yield return t.Run(S, "Ulfhednar spawn, equip and grow", c => Wear(c), timeout: 90);
         }
 
         static IEnumerator Wear(TestPilot.Check c)

@@ -44,7 +44,7 @@ namespace CysaRa.Content
                 StaysOurs(c);
             });
             yield return t.Run(Cost, "placing a piece takes exactly its cost across bag and chests", c => ExactCost(c),
-                timeoutSeconds: 240f);
+                timeout: 240f);
         }
 
         // Brivovel has no chest crafting of its own, so ours never steps aside
@@ -530,7 +530,7 @@ namespace CysaRa.Content
             }
             yield return new WaitForSeconds(1f);
             yield return t.Run(S, "craft list stays full through refreshes, search and tabs", c => CraftList(c, true),
-                timeoutSeconds: 60f);
+                timeout: 60f);
 
             // And once with ours off, so only Brivovel is working on the list.
             PilotKit.Cfg("1 - Quality of Life", "Crafting search", false);
@@ -538,10 +538,10 @@ namespace CysaRa.Content
             PilotKit.Cfg("1 - Quality of Life", "Craft sort button", false);
             yield return new WaitForSeconds(1f);
             yield return t.Run(S, "craft list stays full with our crafting extras off", c => CraftList(c, false),
-                timeoutSeconds: 60f);
+                timeout: 60f);
 
             yield return t.Run(S, "twin features step aside only while the Brivovel one is on", c => Twinned(c),
-                timeoutSeconds: 120f);
+                timeout: 120f);
 
             yield return t.Run(S, "repair: Brivovel's repair all stands back when ours charges", c =>
             {
@@ -839,27 +839,27 @@ namespace CysaRa.Content
             });
 
             yield return t.Run(tag, "new twins step aside only while the Brivovel side is on", c => Twinned1126(c),
-                timeoutSeconds: 120f);
+                timeout: 120f);
 
             yield return t.Run(tag, "warning lines know when the Brivovel side is on", c => Warnings(c));
 
             yield return t.Run(tag, "a named chest warns next to Brivovel's chest labels", c => ChestNameWarning(c),
-                timeoutSeconds: 60f);
+                timeout: 60f);
 
             yield return t.Run(tag, "spearfishing leaves thrown spears to Brivovel", c => SpearsLeft(c));
 
             yield return t.Run(tag, "Brivovel's short tooltips and the CysaRa lines", c => Tooltips(c),
-                timeoutSeconds: 60f);
+                timeout: 60f);
 
             yield return t.Run(tag, "no game method carries a transpiler from both mods", c => PatchClash(c));
 
             yield return t.Run(tag, "Brivovel hooks CysaRa reaches into are still there", c => Bridges(c));
 
             yield return t.Run(tag, "Monster Mayhem leaves CysaRa creatures alone and keeps its own tames", c => MayhemLeavesOurs(c),
-                timeoutSeconds: 60f);
+                timeout: 60f);
 
             yield return t.Run(tag, "chest, map and Brivovel station screens for a look", c => Screens(c),
-                timeoutSeconds: 120f);
+                timeout: 120f);
 
             yield return t.Run(tag, "new compat strings in the game language", c =>
             {

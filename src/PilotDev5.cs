@@ -369,7 +369,7 @@ namespace CysaRa.Content
 
         /// <summary>The safe TeleportTo: wait until the last one has ended, say yes, then wait for the zone
         /// to load before doing anything else.</summary>
-        internal static IEnumerator TeleportNear(Vector3 at, TestPilot.Check c, float side = 8f)
+        internal static IEnumerator TeleportNear(Vector3 at, TestPilot.Check c = null, float side = 8f)
         {
             Player p = PilotKit.Me;
             Vector3 to = at + new Vector3(side, 0f, 0f);
@@ -507,7 +507,7 @@ namespace CysaRa.Content
 
         /// <summary>A place in Meadows that is dry and nearly flat, searched around the given point first
         /// and then around the world's centre, in widening rings.</summary>
-        internal static Vector3 FlatLand(Vector3 near, TestPilot.Check c)
+        internal static Vector3 FlatLand(Vector3 near, TestPilot.Check c = null)
         {
             WorldGenerator wg = WorldGenerator.instance;
             // Falls back to 30 when ZoneSystem is missing.
@@ -650,7 +650,7 @@ namespace CysaRa.Content
             who.Damage(hit);
         }
 
-        internal static void ClearAround(Vector3 at, float radius, Player keep)
+        internal static void ClearAround(Vector3 at, float radius, Player keep = null)
         {
             List<Character> near = new List<Character>();
             Character.GetCharactersInRange(at, radius, near);

@@ -212,7 +212,7 @@ namespace CysaRa.Content
             // offset keeps the shot centred while the dragon moves.
             if (follow) yield return PilotSoak.Vista("dragonraise_" + name, bounds.center,
                 bearing - _whelp.transform.eulerAngles.y, distance, 1.5f, c,
-                follow: _whelp.transform, dy: bounds.center.y - _whelp.transform.position.y);
+                follow: _whelp.transform, lift: bounds.center.y - _whelp.transform.position.y);
             else yield return PilotSoak.Vista("dragonraise_" + name, bounds.center, bearing, distance, 1.5f, c);
         }
 

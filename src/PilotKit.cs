@@ -41,7 +41,7 @@ namespace CysaRa.Content
         }
 
         /// <summary>Set a grouped setting everywhere it is meant to be: locally, and on the server via the mod's own packet.</summary>
-        internal static IEnumerator ServerCfg(string section, string key, object value, Func<bool> took, TestPilot.Check c)
+        internal static IEnumerator ServerCfg(string section, string key, object value, Func<bool> took, TestPilot.Check c = null)
         {
             // The local set always happens first, on a server and off it alike.
             Cfg(section, key, value);

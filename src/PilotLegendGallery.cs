@@ -69,7 +69,7 @@ internal static class PilotLegendGallery
         PilotKit.ClearBag();
         PilotDev5.ClearAround(p.transform.position, 30f, p);
         PilotDev5.ClearGrowth(p.transform.position, 20f);
-        var it = PilotKit.Give(prefab, level: 1, quality: 1);
+        var it = PilotKit.Give(prefab, stack: 1, quality: 1);
         if (!c.Expect(it != null, "could not give " + prefab)) yield break;
         // The item is woken and set full-grown before it is equipped, so it is equipped in its
         // full state.
@@ -296,7 +296,7 @@ internal static class PilotLegendGallery
         PilotKit.ClearBag();
         PilotDev5.ClearAround(p.transform.position, 30f, p);
         PilotDev5.ClearGrowth(p.transform.position, 20f);
-        var it = PilotKit.Give(prefab, level: 1, quality: 1);
+        var it = PilotKit.Give(prefab, stack: 1, quality: 1);
         if (!c.Expect(it != null, "could not give " + prefab)) yield break;
         LegendWaking.Wake(p, it);
         LegendGrowth.Set(it, 1f);
@@ -353,7 +353,7 @@ internal static class PilotLegendGallery
         if (p.GetCurrentWeapon() != it && p.LeftItem != it)
         {
             c.Put("rearmed", "the secondary left the hand empty (a thrown spear), so a fresh copy is held");
-            it = PilotKit.Give(prefab, level: 1, quality: 1);
+            it = PilotKit.Give(prefab, stack: 1, quality: 1);
             if (it != null)
             {
                 LegendWaking.Wake(p, it);

@@ -36,14 +36,14 @@ namespace CysaRa.Content
             // way for every weapon.
             PilotDev5.Day();
             yield return t.Run(S, "the Hallow King drops the new legends only with Hallow Hunt on",
-                Drops, timeoutSeconds: 20);
+                Drops, timeout: 20);
             foreach (string prefab in Prefabs)
             {
                 // Copied into a local so each queued check keeps its own prefab rather than
                 // depending on how the loop variable is captured.
                 string p = prefab;
                 yield return t.Run(S, p + " fires its projectile, secondary, combo, area and special",
-                    c => Kit(c, p), timeoutSeconds: 240);
+                    c => Kit(c, p), timeout: 240);
             }
             // Runs once after all three weapons, so the last legend is not left in the bag.
             PilotKit.ClearBag();

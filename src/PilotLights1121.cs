@@ -61,13 +61,13 @@ namespace CysaRa.Content
                 yield return new WaitForSeconds(2f);
 
                 yield return t.Run(S, "the bright wall lantern you build lights the room about 10 m out with a slow soft pulse",
-                    c => Built(c, "MP_BrightLantern_Wall", true), timeoutSeconds: 60);
+                    c => Built(c, "MP_BrightLantern_Wall", true), timeout: 60);
                 yield return t.Run(S, "the bright pole lantern you build lights the room about 10 m out with a slow soft pulse",
-                    c => Built(c, "MP_BrightLantern_Pole", false), timeoutSeconds: 60);
+                    c => Built(c, "MP_BrightLantern_Pole", false), timeout: 60);
                 yield return t.Run(S, "Dvergr lanterns nobody built keep the game's own small light",
-                    Town, timeoutSeconds: 60);
+                    Town, timeout: 60);
                 yield return t.Run(S, "the Runaljos rune light reaches about 12 m before it fades",
-                    Rune, timeoutSeconds: 30);
+                    Rune, timeout: 30);
                 yield return t.Run(S, "screenshots of the lit room", Listed);
             }
             finally

@@ -126,7 +126,7 @@ namespace CysaRa.Content
             });
             if (_asm == null) yield break;
 
-            yield return t.Run(S, "Lodge ready and admin max", c => Ready(c), seconds: 90);
+            yield return t.Run(S, "Lodge ready and admin max", c => Ready(c), timeout: 90);
 
             var arts = Arts();
             var p = PilotKit.Me;
@@ -176,10 +176,10 @@ namespace CysaRa.Content
                 yield return new WaitForSeconds(2f);
 
                 yield return t.Run(S, "every chunk B kind has a real runner",
-                    c => Runners(c, arts), seconds: 20);
+                    c => Runners(c, arts), timeout: 20);
                 foreach (var art in arts)
                     yield return t.Run(S, "art " + art.Kind + " " + art.Id,
-                        c => Cast(c, art), seconds: 60);
+                        c => Cast(c, art), timeout: 60);
             }
             finally
             {

@@ -270,7 +270,7 @@ namespace CysaRa.Content
             PilotWeaponShot.Sharp(true);
             // The camera sits 35° off the sunlight, at height `far` × 0.3, e.g. 0.9 m for a 3 m
             // shot.
-            yield return PilotSoak.Vista(name, focus, SunYaw() + 35f, far, far * 0.3f, c, clock: 1.25f, subject: subject);
+            yield return PilotSoak.Vista(name, focus, SunYaw() + 35f, far, far * 0.3f, c, lift: 1.25f, subject: subject);
             PilotWeaponShot.Sharp(false);
         }
 
@@ -353,7 +353,7 @@ namespace CysaRa.Content
                     Vector3 mid = Vector3.Lerp(left.position, right.position, 0.5f);
                     PilotWeaponShot.Sharp(true);
                     yield return PilotSoak.Vista("ravens1130_hands_s" + stage, mid, p.transform.eulerAngles.y + 35f,
-                        1.35f, 0.25f, c, clock: 1.25f, subject: p.transform);
+                        1.35f, 0.25f, c, lift: 1.25f, subject: p.transform);
                     PilotWeaponShot.Sharp(false);
                 }
             }
@@ -559,7 +559,7 @@ namespace CysaRa.Content
             yield return PilotWeaponShot.SunHeld("ravens1130_alfodr_worn", p, c);
             PilotWeaponShot.Sharp(true);
             yield return PilotSoak.Vista("ravens1130_alfodr_shoulders", p.GetHeadPoint() + Vector3.down * 0.25f,
-                p.transform.eulerAngles.y + 35f, 1.7f, 0.35f, c, clock: 1.25f, subject: p.transform);
+                p.transform.eulerAngles.y + 35f, 1.7f, 0.35f, c, lift: 1.25f, subject: p.transform);
             PilotWeaponShot.Sharp(false);
             foreach (ItemDrop.ItemData it in worn) p.UnequipItem(it);
             PilotKit.ClearBag();

@@ -220,7 +220,7 @@ namespace CysaRa.Content
             }
         }
 
-        internal static void Spawn(string name, Vector3 at, Quaternion turn, bool own, float scale = 1.0f)
+        internal static void Spawn(string name, Vector3 at, Quaternion turn, bool own = false, float scale = 1.0f)
         {
             GameObject fab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(name) : null;
             if (fab == null)

@@ -124,12 +124,12 @@ namespace CysaRa.Content {
 
         internal static int KindOf(ItemDrop.ItemData item) {
             // Order does not matter, since each name maps to exactly one kind; an unknown item
-            // gives `Kind.None`.
+            // gives 0, no kind.
             if (RuneDevices.Is(item, "MP_Rune_Eldmunnr")) return RuneEmitMath.Eldmunnr;
             if (RuneDevices.Is(item, "MP_Rune_Hrimmunnr")) return RuneEmitMath.Hrimmunnr;
             if (RuneDevices.Is(item, "MP_Rune_Gneistmunnr")) return RuneEmitMath.Gneistmunnr;
             if (RuneDevices.Is(item, "MP_Rune_Ljosgeisli")) return RuneEmitMath.Ljosgeisli;
-            return Kind.None;
+            return 0;
         }
 
         /// <summary>
@@ -345,7 +345,7 @@ namespace CysaRa.Content {
             ContraptionPart part = hit.GetComponentInParent<ContraptionPart>();
             // A contraption part decides alone: a non-mirror part returns null without falling
             // through to the piece check.
-            if (part != null) return part.Kind == Kind.Mirror ? part.transform : null;
+            if (part != null) return part.Kind == ContraptionMath.Mirror ? part.transform : null;
             Piece piece = hit.GetComponentInParent<Piece>();
             // A placed build piece counts as a mirror only by its prefab name matching
             // `MirrorPart`.

@@ -229,7 +229,7 @@ namespace CysaRa.Content
             return false;
         }
 
-        internal static int LandsVisited(Player player, bool withOcean)
+        internal static int LandsVisited(Player player, bool withOcean = false)
         {
             int count = 0;
             foreach (Heightmap.Biome biome in Lands)

@@ -210,7 +210,7 @@ namespace CysaRa.Content
             lamp.AddComponent<WyrmFade>().Life = Mathf.Max(0.05f, life);
         }
 
-        internal static void Breath(Vector3 from, Vector3 way, Color tone, float length, float angle, float life)
+        internal static void Breath(Vector3 from, Vector3 way, Color tone, float length, float angle, float life = 1f)
         {
             if (GUIManager.IsHeadless() || LegendFx.Blind) return;
             LanternCone.Blow(from, way, tone, length, angle, life);

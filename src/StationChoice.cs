@@ -169,7 +169,7 @@ namespace CysaRa.Content
         /// Tokens that are not a station: "doll", "mail box", and the like. Told
         /// back as unread, since a typo there would otherwise watch nothing.
         /// </summary>
-        internal static Dictionary<string, StationChoice> Parse(string raw, List<string> unread)
+        internal static Dictionary<string, StationChoice> Parse(string raw, List<string> unread = null)
         {
             var table = new Dictionary<string, StationChoice>(StringComparer.Ordinal);
             if (string.IsNullOrWhiteSpace(raw))

@@ -433,7 +433,7 @@ namespace CysaRa.Content
         // The chest a bare pickup belongs to: a food barrel or kind chest meant for its item,
         // else a worded chest keeping one like it, else the nearby chest already holding that
         // item.
-        internal static Container HomeFor(ItemDrop.ItemData item, List<Container> chests, Container except)
+        internal static Container HomeFor(ItemDrop.ItemData item, List<Container> chests, Container except = null)
         {
             if (item?.m_shared == null) return null;
             FoodBarrels.Kind wanted = FoodBarrels.BestFor(item);
@@ -512,7 +512,7 @@ namespace CysaRa.Content
 
         // The nearby chest already holding something of the item's own group, for stackable
         // items in a group of their own.
-        internal static Container Related(ItemDrop.ItemData item, List<Container> chests, Container except)
+        internal static Container Related(ItemDrop.ItemData item, List<Container> chests, Container except = null)
         {
             // Items that hold one per slot are never routed by group.
             if (item?.m_shared == null || item.m_shared.m_maxStackSize <= 1) return null;

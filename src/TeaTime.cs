@@ -86,7 +86,7 @@ internal sealed class TeaTime
                     // Heals the wielder, tamed creatures, and players the power gate would not let
                     // this power hit, so friends heal and foes do not.
                     if (who != player && !(who.IsPlayer() && !PowerApi.CanHit(
-                            player, who, playersToo: true)) && !who.IsTamed())
+                            player, who, hitPlayers: true)) && !who.IsTamed())
                     {
                         continue;
                     }

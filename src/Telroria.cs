@@ -89,7 +89,7 @@ internal static class Telroria
         {
             return LegendPowers.Foe(player, who);
         }
-        return PowerApi.CanHit(player, who, playersToo: true);
+        return PowerApi.CanHit(player, who, hitPlayers: true);
     }
 
     /// <summary>The fair targets within a radius of a point.</summary>
@@ -163,7 +163,7 @@ internal static class Telroria
             JarlPowers.Strike(player, item, who, bite,
                 push: push * share,
                 stagger: who.IsPlayer() || who.IsBoss() ? Mathf.Min(1f, stagger) : stagger,
-                way: way);
+                away: way);
         }
         finally
         {
@@ -230,7 +230,7 @@ internal static class Telroria
                     && !player.IsSwimming() && !player.IsTeleporting()
                     && !player.IsStaggering() && !LegendKit.Busy(player)
                     && !tea.Pouring;
-        if (LegendHold.Gate(player, HoldName, free, allowPower: true))
+        if (LegendHold.Gate(player, HoldName, free, ready: true))
         {
             _held += Time.deltaTime;
             // The gather effect and line play once per hold, when the meter first reaches Hold.

@@ -22,7 +22,7 @@ internal sealed class ThrudhendrArc : MonoBehaviour
     private int _points;
     private float _next;
 
-    internal static ThrudhendrArc Strike(Vector3 from, Vector3 to, float life, float width, float jag, float lamp)
+    internal static ThrudhendrArc Strike(Vector3 from, Vector3 to, float life, float width, float jag, float lamp = 0f)
     {
         // Returns null when LegendFx refuses more effects; callers must allow for a missing arc.
         if (!LegendFx.Allow())

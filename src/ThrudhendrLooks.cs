@@ -52,7 +52,7 @@ internal static class ThrudhendrLooks
     /// it would hurt made harmless, and tinted to the bolt colour unless the
     /// look is one LegendFx already recolours.
     /// </summary>
-    internal static void Show(string look, Vector3 at, float scale)
+    internal static void Show(string look, Vector3 at, float scale = 1f)
     {
         // Three seconds of life, pushed per FxNear.Push.
         Show(look, at, scale, 3f, FxNear.Push);

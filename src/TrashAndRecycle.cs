@@ -213,7 +213,7 @@ namespace CysaRa.Content
         // ---- Recycle -------------------------------------------------------------
 
         /// <summary>Whether an item can be recycled at all.</summary>
-        internal static bool CanRecycle(Player player, ItemDrop.ItemData item, int amount)
+        internal static bool CanRecycle(Player player, ItemDrop.ItemData item, int amount = 0)
         {
             // Mirrors the checks in Recycle so a caller can ask beforehand without side effects;
             // keep the two in step.

@@ -12,7 +12,7 @@ namespace CysaRa.Content
         internal static readonly Color Storm = new Color(0.66f, 0.82f, 1f, 1f);
         internal static readonly Color HelGrey = new Color(0.52f, 0.58f, 0.7f, 1f);
 
-        internal static LineRenderer Line(GameObject on, Color tone, float width, int points, bool loop)
+        internal static LineRenderer Line(GameObject on, Color tone, float width, int points, bool loop = false)
         {
             LineRenderer line = on.AddComponent<LineRenderer>();
             line.useWorldSpace = true;

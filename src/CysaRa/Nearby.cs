@@ -285,7 +285,7 @@ namespace CysaRa
             return TakeFrom(ForMachines(position, range), sharedName, wanted);
         }
 
-        internal static int CountIn(List<Container> chests, string sharedName, int quality)
+        internal static int CountIn(List<Container> chests, string sharedName, int quality = -1)
         {
             int total = 0;
             foreach (Container container in chests)

@@ -64,7 +64,7 @@ namespace CysaRa
             return Call<T>(type, name, null);
         }
 
-        internal static T Call<T>(Type type, string name, Type[] parameters) where T : Delegate
+        internal static T Call<T>(Type type, string name, params Type[] parameters) where T : Delegate
         {
             if (type == null) { return null; }
             try
@@ -80,7 +80,7 @@ namespace CysaRa
         }
 
         // The same, but for a static method that belongs to another mod.
-        internal static T ModCall<T>(Type type, string name, string mod, Type[] parameters) where T : Delegate
+        internal static T ModCall<T>(Type type, string name, string mod, params Type[] parameters) where T : Delegate
         {
             if (type == null) { return null; }
             try

@@ -234,7 +234,7 @@ namespace CysaRa
         // wards covering it: allowed where none covers it, or where one of
         // them was made by the player, lists the player as permitted, or is
         // let in by the extra check.
-        internal static bool WardAllows(Vector3 spot, long playerId, Func<ZDO, long, bool> alsoLetsIn)
+        internal static bool WardAllows(Vector3 spot, long playerId, Func<ZDO, long, bool> alsoLetsIn = null)
         {
             Around(spot, 64f, Scratch);
             bool covered = false;

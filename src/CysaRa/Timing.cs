@@ -178,7 +178,7 @@ namespace CysaRa
             Report(name, ms, more);
         }
 
-        internal static void Report(string name, double ms, string more)
+        internal static void Report(string name, double ms, string more = "")
         {
             if (Plugin.Log == null) return;
             var role = ZNet.instance == null ? "no world" : ZNet.instance.IsDedicated() ? "dedicated server" : ZNet.instance.IsServer() ? "host" : "client";

@@ -89,7 +89,7 @@ public partial class BaseAI : MonoBehaviour
     }
 
     public bool m_afraidOfFire;
-    public Vector3 m_fleeRange;
+    public float m_fleeRange;
     public float m_hearRange;
     public float m_randomMoveRange;
     public float m_viewRange;

@@ -546,7 +546,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         }
     }
 
-    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool insertFirst = false)
     {
         m_messages.Add(msg);
     }

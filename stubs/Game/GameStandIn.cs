@@ -57,6 +57,9 @@ public static class GameStandIn
         {
             new GameObject("EventSystem").AddComponent<EventSystem>();
         }
+        AddSingleton<AudioMan>(null, "_AudioMan", null);
+        AddSingleton<MusicMan>(null, "_MusicMan", null);
+        AddSingleton<DLCMan>(null, "_DLCMan", null);
         MainMenuRoot = AddSingleton<FejdStartup>(null, "FejdStartup", null);
         EngineStandIn.RunFrame();
     }

@@ -343,13 +343,24 @@ public partial class Inventory
         return AddItem(item);
     }
 
-    public ItemDrop.ItemData AddItem(string name, int stack, int quality = 1, int variant = 0, long crafterID = 0L, string crafterName = "", bool pickedUp = false, bool cheated = false)
+    public ItemDrop.ItemData AddItem(string name, int stack, int quality = 1, int variant = 0, long crafterID = 0L, string crafterName = "", bool pickedUp = false, bool cheated = false, bool devDefence = false, bool craftUpgrade = false)
     {
-        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
-        return AddItem(prefab, stack, quality, variant, crafterID, crafterName, pickedUp, cheated);
+        return AddItem(name, stack, quality, variant, crafterID, crafterName, new Vector2i(-1, -1), pickedUp, cheated, devDefence, craftUpgrade);
     }
 
-    public ItemDrop.ItemData AddItem(GameObject prefab, int stack, int quality, int variant, long crafterID, string crafterName, bool pickedUp = false, bool cheated = false)
+    public ItemDrop.ItemData AddItem(GameObject prefab, int stack, int quality, int variant, long crafterID, string crafterName, bool pickedUp = false, bool cheated = false, bool devDefence = false, bool craftUpgrade = false)
+    {
+        return AddItem(prefab, stack, quality, variant, crafterID, crafterName, new Vector2i(-1, -1), pickedUp, cheated, devDefence, craftUpgrade);
+    }
+
+    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, Vector2i position, bool pickedUp = false, bool cheated = false, bool devDefence = false, bool craftUpgrade = false)
+    {
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
+        return AddItem(prefab, stack, quality, variant, crafterID, crafterName, position, pickedUp, cheated, devDefence, craftUpgrade);
+    }
+
+    // A new item made from the prefab; position (-1, -1) means the first place it fits, else that grid cell.
+    public ItemDrop.ItemData AddItem(GameObject prefab, int stack, int quality, int variant, long crafterID, string crafterName, Vector2i position, bool pickedUp = false, bool cheated = false, bool devDefence = false, bool craftUpgrade = false)
     {
         ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
         if (drop == null)
@@ -365,8 +376,10 @@ public partial class Inventory
         item.m_crafterID = crafterID;
         item.m_crafterName = crafterName ?? "";
         item.m_pickedUp = pickedUp;
+        item.m_cheated = cheated;
         item.m_durability = item.GetMaxDurability();
-        if (!AddItem(item))
+        bool added = position.x >= 0 && position.y >= 0 ? AddItem(item, item.m_stack, position.x, position.y) : AddItem(item);
+        if (!added)
         {
             return null;
         }

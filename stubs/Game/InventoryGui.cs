@@ -177,6 +177,10 @@ public partial class InventoryGui : MonoBehaviour
         m_activeGroup = activeGroup;
         if (container != null)
         {
+            if (m_currentContainer != null && m_currentContainer != container)
+            {
+                m_currentContainer.SetInUse(false);
+            }
             m_currentContainer = container;
             m_firstContainerUpdate = true;
         }
@@ -203,8 +207,13 @@ public partial class InventoryGui : MonoBehaviour
         m_craftRecipe = null;
     }
 
+    // The chest that was open is no longer in use once its window closes.
     public void CloseContainer()
     {
+        if (m_currentContainer != null)
+        {
+            m_currentContainer.SetInUse(false);
+        }
         m_currentContainer = null;
         if (m_containerGrid != null)
         {

@@ -1,5 +1,6 @@
 // The game's plain stand-in: Minimap, the map with its pins (kept in m_pins), its mode and the explored grid.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
@@ -144,8 +145,8 @@ public partial class Minimap : MonoBehaviour
     public Texture2D m_fogTexture;
     public Texture2D m_heightTexture;
     public bool m_hasGenerated;
-    public bool[] m_explored;
-    public bool[] m_exploredOthers;
+    public BitArray m_explored;
+    public BitArray m_exploredOthers;
     public List<PinData> m_pins = new List<PinData>();
     public Dictionary<Vector3, PinData> m_locationPins = new Dictionary<Vector3, PinData>();
     public PinData m_deathPin;
@@ -190,8 +191,8 @@ public partial class Minimap : MonoBehaviour
     public void Awake()
     {
         m_instance = this;
-        m_explored = new bool[m_textureSize * m_textureSize];
-        m_exploredOthers = new bool[m_textureSize * m_textureSize];
+        m_explored = new BitArray(m_textureSize * m_textureSize);
+        m_exploredOthers = new BitArray(m_textureSize * m_textureSize);
     }
 
     public void Start()

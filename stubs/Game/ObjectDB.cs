@@ -175,4 +175,21 @@ public partial class ObjectDB : MonoBehaviour
         prefab = null;
         return false;
     }
+
+    // By the hash of the op prefab's name (what a stroke carries); an op prefab only in ZNetScene is found too.
+    public bool TryGetTerrainOp(int hash, out TerrainOp prefab)
+    {
+        foreach (TerrainOp op in m_terrainOps)
+        {
+            if (op != null && Utils.GetPrefabName(op.gameObject).GetStableHashCode() == hash)
+            {
+                prefab = op;
+                return true;
+            }
+        }
+
+        GameObject scenePrefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(hash) : null;
+        prefab = scenePrefab != null ? scenePrefab.GetComponent<TerrainOp>() : null;
+        return prefab != null;
+    }
 }

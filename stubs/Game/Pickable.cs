@@ -61,7 +61,7 @@ public partial class Pickable : MonoBehaviour, Hoverable, Interactable
     public DropTable m_extraDrops = new DropTable();
     public GameObject m_hideWhenPicked;
     public GameObject m_itemPrefab;
-    public float m_minAmountScaled;
+    public int m_minAmountScaled;
     public string m_overrideName = "";
     public bool m_pickEffectAtSpawnPoint;
     public EffectList m_pickEffector = new EffectList();

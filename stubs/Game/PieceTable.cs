@@ -84,17 +84,10 @@ public partial class PieceTable : MonoBehaviour
         return m_selectedCategory;
     }
 
+    // Takes the category's value (src passes (int)category).
     public void SetCategory(int index)
     {
-        if (m_useCategories && m_categories.Count > 0)
-        {
-            index = Mathf.Clamp(index, 0, m_categories.Count - 1);
-            m_selectedCategory = m_categories[index];
-        }
-        else
-        {
-            m_selectedCategory = (Piece.PieceCategory)Mathf.Clamp(index, 0, (int)Piece.PieceCategory.Max - 1);
-        }
+        m_selectedCategory = (Piece.PieceCategory)Mathf.Clamp(index, 0, (int)Piece.PieceCategory.Max - 1);
     }
 
     public void SetCategory(Piece.PieceCategory category)
@@ -105,13 +98,19 @@ public partial class PieceTable : MonoBehaviour
     public void NextCategory()
     {
         int at = m_categories.IndexOf(m_selectedCategory);
-        SetCategory(m_categories.Count > 0 ? (at + 1) % m_categories.Count : 0);
+        if (m_categories.Count > 0)
+        {
+            SetCategory(m_categories[(at + 1) % m_categories.Count]);
+        }
     }
 
     public void PrevCategory()
     {
         int at = m_categories.IndexOf(m_selectedCategory);
-        SetCategory(m_categories.Count > 0 ? (at - 1 + m_categories.Count) % m_categories.Count : 0);
+        if (m_categories.Count > 0)
+        {
+            SetCategory(m_categories[(at - 1 + m_categories.Count) % m_categories.Count]);
+        }
     }
 
     public Vector2Int GetSelectedIndex()

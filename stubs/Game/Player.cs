@@ -69,10 +69,6 @@ public partial class Player : Humanoid
     {
     }
 
-    public void UpdateModifiers()
-    {
-    }
-
     public void UpdateStats(float dt)
     {
     }
@@ -532,12 +528,12 @@ public partial class Player : Humanoid
     }
 
     // Kept on the player and shown through MessageHud (which prints it), or printed directly when there is none.
-    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool insertFirst = false)
     {
-        base.Message(type, msg, amount, icon);
+        base.Message(type, msg, amount, icon, insertFirst);
         if (MessageHud.instance != null)
         {
-            MessageHud.instance.ShowMessage(type, msg, amount, icon);
+            MessageHud.instance.ShowMessage(type, msg, amount, icon, insertFirst);
         }
 
         else
@@ -1070,6 +1066,11 @@ public partial class Player : Humanoid
 
     public void UpdateAvailablePiecesList()
     {
+        if (m_buildPieces != null)
+        {
+            m_buildPieces.UpdateAvailable(m_knownRecipes, this, false, m_noPlacementCost);
+            m_selectedPiece = m_buildPieces.GetSelectedPiece();
+        }
     }
 
     public void UpdateKnownRecipesList()
@@ -1119,34 +1120,62 @@ public partial class Player : Humanoid
 
     public float m_dodgeStaminaUsage = 10f;
 
+    // The equipment modifiers, one value per SharedData field below, summed over the equipped items by UpdateModifiers.
+    public static System.Reflection.FieldInfo[] s_equipmentModifierSourceFields = new[]
+    {
+        "m_runStaminaModifier", "m_jumpStaminaModifier", "m_attackStaminaModifier", "m_blockStaminaModifier",
+        "m_dodgeStaminaModifier", "m_swimStaminaModifier", "m_homeItemsStaminaModifier", "m_sneakStaminaModifier",
+        "m_heatResistanceModifier", "m_movementModifier", "m_eitrRegenModifier"
+    }.Select(name => typeof(ItemDrop.ItemData.SharedData).GetField(name)).ToArray();
+
+    public void UpdateModifiers()
+    {
+        if (m_equipmentModifierValues == null || m_equipmentModifierValues.Length != s_equipmentModifierSourceFields.Length)
+        {
+            m_equipmentModifierValues = new float[s_equipmentModifierSourceFields.Length];
+        }
+
+        for (int index = 0; index < s_equipmentModifierSourceFields.Length; index++)
+        {
+            System.Reflection.FieldInfo field = s_equipmentModifierSourceFields[index];
+            m_equipmentModifierValues[index] = EquipmentSum(item => (float)field.GetValue(item.m_shared));
+        }
+    }
+
+    private float EquipmentModifier(string fieldName)
+    {
+        int index = Array.FindIndex(s_equipmentModifierSourceFields, field => field.Name == fieldName);
+        return m_equipmentModifierValues != null && index >= 0 && index < m_equipmentModifierValues.Length ? m_equipmentModifierValues[index] : 0f;
+    }
+
     public float GetEquipmentEitrRegenModifier()
     {
-        return EquipmentSum(item => item.m_shared.m_eitrRegenModifier);
+        return EquipmentModifier("m_eitrRegenModifier");
     }
 
     public float GetEquipmentAttackStaminaModifier()
     {
-        return EquipmentSum(item => item.m_shared.m_attackStaminaModifier);
+        return EquipmentModifier("m_attackStaminaModifier");
     }
 
     public float GetEquipmentHeatResistanceModifier()
     {
-        return EquipmentSum(item => item.m_shared.m_heatResistanceModifier);
+        return EquipmentModifier("m_heatResistanceModifier");
     }
 
     public float GetEquipmentHomeItemModifier()
     {
-        return EquipmentSum(item => item.m_shared.m_homeItemsStaminaModifier);
+        return EquipmentModifier("m_homeItemsStaminaModifier");
     }
 
     public float GetEquipmentMovementModifier()
     {
-        return EquipmentSum(item => item.m_shared.m_movementModifier);
+        return EquipmentModifier("m_movementModifier");
     }
 
     public float GetEquipmentSwimStaminaModifier()
     {
-        return EquipmentSum(item => item.m_shared.m_swimStaminaModifier);
+        return EquipmentModifier("m_swimStaminaModifier");
     }
 
     private float EquipmentSum(Func<ItemDrop.ItemData, float> value)
@@ -1393,13 +1422,61 @@ public partial class Player : Humanoid
 
     public Piece GetSelectedPiece()
     {
-        return m_selectedPiece;
+        return m_buildPieces != null ? m_buildPieces.GetSelectedPiece() : null;
     }
 
+    // Only a piece offered by the build tool in hand (known, or every piece without placement cost) can be selected.
     public bool SetSelectedPiece(Piece piece)
     {
-        m_selectedPiece = piece;
-        return piece != null;
+        if (m_buildPieces == null || piece == null || !m_buildPieces.GetPieceIndex(piece, out Vector2Int index, out Piece.PieceCategory category))
+        {
+            return false;
+        }
+
+        m_buildPieces.SetCategory(category);
+        SetSelectedPiece(index);
+        return true;
+    }
+
+    public void SetSelectedPiece(Vector2Int p)
+    {
+        if (m_buildPieces == null)
+        {
+            return;
+        }
+
+        m_buildPieces.SetSelected(p);
+        m_selectedPiece = m_buildPieces.GetSelectedPiece();
+        SetupPlacementGhost();
+    }
+
+    public override bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        bool equipped = base.EquipItem(item, triggerEquipEffects);
+        UpdateModifiers();
+        UpdateBuildTool();
+        return equipped;
+    }
+
+    public override void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        base.UnequipItem(item, triggerEquipEffects);
+        UpdateModifiers();
+        UpdateBuildTool();
+    }
+
+    // The build tool is the piece table of the item in the right hand (place mode while there is one).
+    private void UpdateBuildTool()
+    {
+        ItemDrop.ItemData right = GetRightItem();
+        PieceTable table = right != null ? right.m_shared.m_buildPieces : null;
+        if (table == m_buildPieces)
+        {
+            return;
+        }
+
+        m_buildPieces = table;
+        UpdateAvailablePiecesList();
     }
 
     public Piece GetHoveringPiece()

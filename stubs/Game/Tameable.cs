@@ -68,7 +68,7 @@ public partial class Tameable : MonoBehaviour, Hoverable, Interactable
     }
 
     public bool m_commandable;
-    public Vector3 m_dropItemVel;
+    public float m_dropItemVel;
     public Vector3 m_dropSaddleOffset;
     public float m_fedDuration;
     public float m_levelUpFactor;

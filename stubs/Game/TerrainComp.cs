@@ -38,7 +38,7 @@ public partial class TerrainComp : MonoBehaviour
         m_nview = GetComponent<ZNetView>();
         if (m_nview != null && m_nview.IsValid())
         {
-            m_nview.Register<ZPackage>("ApplyOperation", RPC_ApplyOperation);
+            m_nview.Register<ZPackage>("RPC_ApplyOperation", RPC_ApplyOperation);
         }
         Initialize();
         if (m_hmap == null)
@@ -114,20 +114,43 @@ public partial class TerrainComp : MonoBehaviour
         return m_nview == null || m_nview.IsOwner();
     }
 
+    // The stroke goes to the terrain's owner as: position, rotation flag (and the op's forward when set), then the op
+    // prefab's name hash (TerrainOp.Settings.Serialize); the owner finds the op's settings in ObjectDB by that hash.
     public void ApplyOperation(TerrainOp modifier)
     {
         ZPackage pkg = new ZPackage();
         pkg.Write(modifier.transform.position);
-        modifier.m_settings.Serialize(pkg);
-        RPC_ApplyOperation(ZNet.GetUID(), new ZPackage(pkg.GetArray()));
+        pkg.Write(modifier.m_settings.m_rotation);
+        if (modifier.m_settings.m_rotation)
+        {
+            pkg.Write(modifier.transform.forward);
+        }
+        modifier.m_settings.Serialize(pkg, modifier.gameObject);
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_nview.InvokeRPC("RPC_ApplyOperation", pkg);
+        }
+        else
+        {
+            RPC_ApplyOperation(ZNet.GetUID(), new ZPackage(pkg.GetArray()));
+        }
     }
 
     public void RPC_ApplyOperation(long sender, ZPackage pkg)
     {
         Vector3 pos = pkg.ReadVector3();
-        TerrainOp.Settings settings = new TerrainOp.Settings();
-        settings.Deserialize(pkg);
-        DoOperation(pos, Vector3.up, settings);
+        Vector3 forward = Vector3.forward;
+        if (pkg.ReadBool())
+        {
+            forward = pkg.ReadVector3();
+        }
+        int hash = pkg.ReadInt();
+        if (ObjectDB.instance == null || !ObjectDB.instance.TryGetTerrainOp(hash, out TerrainOp op) || op == null || op.m_settings == null)
+        {
+            ZLog.LogWarning("Missing terrain op with hash " + hash);
+            return;
+        }
+        DoOperation(pos, forward, op.m_settings);
     }
 
     public void DoOperation(Vector3 pos, Vector3 normal, TerrainOp.Settings modifier)

@@ -46,6 +46,13 @@ public partial class TerrainOp : MonoBehaviour
             pkg.Write(m_paintRadius);
         }
 
+        // What travels with a stroke: the hash of the terrain op prefab's name, which the terrain's owner looks up in
+        // ObjectDB (TryGetTerrainOp) for the settings.
+        public void Serialize(ZPackage pkg, GameObject prefab)
+        {
+            pkg.Write(Utils.GetPrefabName(prefab).GetStableHashCode());
+        }
+
         public void Deserialize(ZPackage pkg)
         {
             m_levelOffset = pkg.ReadSingle();

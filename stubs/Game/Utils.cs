@@ -13,7 +13,7 @@ public static partial class Utils
 
     private static long s_lastUID;
 
-    public static string GetPrefabName(GameObject gameObject)
+    public static string GetPrefabName(this GameObject gameObject)
     {
         return gameObject == null ? "" : GetPrefabName(gameObject.name);
     }

@@ -102,16 +102,9 @@ namespace UnityEngine
                 {
                     return default;
                 }
-                if (SceneForObject != null)
-                {
-                    return (UnityEngine.SceneManagement.Scene)SceneForObject.Invoke(null, new object[] { transform.root.gameObject._dontDestroyOnLoad });
-                }
-                return UnityEngine.SceneManagement.SceneManager.GetActiveScene();
+                return UnityEngine.SceneManagement.SceneManager.SceneForObject(transform.root.gameObject._dontDestroyOnLoad);
             }
         }
-
-        private static readonly System.Reflection.MethodInfo SceneForObject = typeof(UnityEngine.SceneManagement.SceneManager).GetMethod(
-            "SceneForObject", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, new[] { typeof(bool) }, null);
 
         public void SetActive(bool value)
         {

@@ -39,7 +39,7 @@ namespace CysaRa.Api
         }
 
         // Show without the API's active check; near outside 0 to 3 counts as 0.
-        internal static GameObject ShowOwn(string prefab, Vector3 at, Quaternion turn, float scale, float life, int near)
+        internal static GameObject ShowOwn(string prefab, Vector3 at, Quaternion turn, float scale, float life, int near = 0)
         {
             if (!LegendCasts.Looks(prefab))
             {

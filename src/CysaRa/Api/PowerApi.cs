@@ -102,7 +102,7 @@ namespace CysaRa.Api
         /// asked for and both have PvP on, and then only in a duel or outside the
         /// caster's party and guild; never a tamed creature or one on the players' side.
         /// </summary>
-        public static bool CanHit(Character caster, Character target, bool hitPlayers)
+        public static bool CanHit(Character caster, Character target, bool hitPlayers = true)
         {
             if (target == null || target == caster) return false;
             if (target.IsPlayer())

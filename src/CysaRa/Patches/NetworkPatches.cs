@@ -54,6 +54,8 @@ namespace CysaRa.Patches
             Add(rpc, "CysaRa_AdminLogRequest", CysaRa.Content.AdminPanel.OnAuditRequest);
             Add(rpc, "CysaRa_AdminLogResult", CysaRa.Content.AdminPanel.OnAuditResult);
             Add(rpc, "CysaRa_AdminPreset", CysaRa.Content.AdminPanel.OnPresetRequest);
+            Add(rpc, "CysaRa_StartValues", CysaRa.Content.AdminPanel.OnStartRequest);
+            Add(rpc, "CysaRa_StartValuesResult", CysaRa.Content.AdminPanel.OnStartResult);
             Add(rpc, "CysaRa_AdminCommand", CysaRa.Content.AdminTools.OnCommand);
             Add(rpc, "CysaRa_AdminCommandResult", CysaRa.Content.AdminTools.OnCommandResult);
             Add(rpc, "CysaRa_AdminCommandLog", CysaRa.Content.AdminTools.OnLog);

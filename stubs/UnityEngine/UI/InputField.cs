@@ -89,6 +89,11 @@ namespace UnityEngine.UI
             }
         }
 
+        // The caret is not kept (typed characters always go at the end), so there is nothing to move.
+        public void MoveTextEnd(bool shift)
+        {
+        }
+
         public void ActivateInputField()
         {
             if (IsActive() && IsInteractable())

@@ -15,6 +15,8 @@ namespace UnityEngine.UI
 
         public SliderEvent onValueChanged { get; set; } = new SliderEvent();
 
+        public RectTransform handleRect { get; set; }
+
         public virtual float value
         {
             get => _value;

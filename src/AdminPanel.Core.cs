@@ -1,6 +1,5 @@
 // The admin panel's core piece: the window's state, its tabs and navigation, the UI helpers the other pieces build with, and its nested types.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;

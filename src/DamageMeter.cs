@@ -207,8 +207,8 @@ namespace CysaRa.Content
         private static bool _serverBroken;
 
         /* Timing section ids, registered once at class init so a toggle never re-registers. */
-        private static readonly int TickTiming = CysaRa.Content.Timing.Part("Damage meter after Hud.Update");
-        private static readonly int ServerTiming = CysaRa.Content.Timing.Part("Damage meter after ZNet.Update");
+        private static readonly int TickTiming = CysaRa.Timing.Part("Damage meter after Hud.Update");
+        private static readonly int ServerTiming = CysaRa.Timing.Part("Damage meter after ZNet.Update");
 
         /// <summary>What your own peer has done since it was last sent.</summary>
         private static readonly Bundle Outgoing = new Bundle();
@@ -290,7 +290,7 @@ namespace CysaRa.Content
             {
                 return;
             }
-            var span = CysaRa.Content.Timing.Begin();
+            var span = CysaRa.Timing.Begin();
             try
             {
                 Tick();
@@ -306,7 +306,7 @@ namespace CysaRa.Content
             }
             finally
             {
-                CysaRa.Content.Timing.Add(TickTiming, span);
+                CysaRa.Timing.Add(TickTiming, span);
             }
         }
 
@@ -341,7 +341,7 @@ namespace CysaRa.Content
             {
                 return;
             }
-            var span = CysaRa.Content.Timing.Begin();
+            var span = CysaRa.Timing.Begin();
             try
             {
                 ShareOut();
@@ -353,7 +353,7 @@ namespace CysaRa.Content
             }
             finally
             {
-                CysaRa.Content.Timing.Add(ServerTiming, span);
+                CysaRa.Timing.Add(ServerTiming, span);
             }
         }
 

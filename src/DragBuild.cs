@@ -274,15 +274,16 @@ namespace CysaRa.Content
             else
             {
                 Camera eye = Utils.GetMainCamera();
-                float t;
+                float distance;
                 if (eye != null)
                 {
-                    Vector3 o = eye.transform.position;
-                    Vector3 r = eye.transform.forward;
-                    Vector3 s = _drag.Start;
-                    if (DragBuildMath.Meet(o.x, o.y, o.z, r.x, r.y, r.z, s.x, s.y, s.z, 0f, 1f, 0f, AimReach, out t))
+                    Vector3 origin = eye.transform.position;
+                    Vector3 ray = eye.transform.forward;
+                    Vector3 start = _drag.Start;
+                    if (DragBuildMath.Meet(origin.x, origin.y, origin.z, ray.x, ray.y, ray.z, start.x, start.y, start.z,
+                            0f, 1f, 0f, AimReach, out distance))
                     {
-                        end = o + r * t;
+                        end = origin + ray * distance;
                     }
                 }
             }
@@ -298,9 +299,11 @@ namespace CysaRa.Content
         private static void Lay(Player player)
         {
             Drag drag = _drag;
-            Vector3 d = drag.End - drag.Start;
-            int a = drag.StepA.sqrMagnitude > 0f ? DragBuildMath.Steps(d.x, d.y, d.z, drag.StepA.x, drag.StepA.y, drag.StepA.z) : 0;
-            int b = drag.StepB.sqrMagnitude > 0f ? DragBuildMath.Steps(d.x, d.y, d.z, drag.StepB.x, drag.StepB.y, drag.StepB.z) : 0;
+            Vector3 offset = drag.End - drag.Start;
+            int a = drag.StepA.sqrMagnitude > 0f
+                ? DragBuildMath.Steps(offset.x, offset.y, offset.z, drag.StepA.x, drag.StepA.y, drag.StepA.z) : 0;
+            int b = drag.StepB.sqrMagnitude > 0f
+                ? DragBuildMath.Steps(offset.x, offset.y, offset.z, drag.StepB.x, drag.StepB.y, drag.StepB.z) : 0;
             int side = Side();
             DragBuildMath.Cap(ref a, ref b, side, side);
             drag.A = a;

@@ -68,6 +68,12 @@ namespace CysaRa.Content
         /// <summary>Our prefabs whose picture belongs to something else, so they are drawn anew.</summary>
         private static readonly HashSet<GameObject> Borrowed = new HashSet<GameObject>();
 
+        /// <summary>Pieces asked by other parts of the mod to get a picture of their own, whatever they show now.</summary>
+        private static readonly HashSet<GameObject> Wanted = new HashSet<GameObject>();
+
+        /// <summary>Pictures drawn elsewhere for their own thing, which are never repainted.</summary>
+        private static readonly HashSet<Sprite> Settled = new HashSet<Sprite>();
+
         /// <summary>Prefixes of the things that keep the picture they have.</summary>
         private static readonly string[] KeepTheirLook = { "MP_Legend_Slot", "MP_Vault_", "MP_Passive_" };
 
@@ -90,6 +96,31 @@ namespace CysaRa.Content
 
             LearnCreatureGear();
             return CreatureGear.Contains(prefab);
+        }
+
+        /// <summary>Asks for a picture of its own to be drawn for this piece on the next pass.</summary>
+        internal static void Want(GameObject prefab)
+        {
+            if (prefab == null || !Wanted.Add(prefab)) { return; }
+
+            Request();
+        }
+
+        /// <summary>Withdraws the ask for a picture of its own, so the piece keeps the one it is given back.</summary>
+        internal static void Unwant(GameObject prefab)
+        {
+            if (prefab == null) { return; }
+
+            Wanted.Remove(prefab);
+            Borrowed.Remove(prefab);
+        }
+
+        /// <summary>Takes a picture drawn elsewhere for its own thing, so the passes leave it as it is.</summary>
+        internal static Sprite Settle(Sprite drawn)
+        {
+            if (drawn != null) { Settled.Add(drawn); }
+
+            return drawn;
         }
 
         [HarmonyPostfix]
@@ -371,6 +402,12 @@ namespace CysaRa.Content
                     Borrowed.Add(piece.gameObject);
                     pieces.Add(piece);
                 }
+                else if (Wanted.Contains(piece.gameObject) && !Settled.Contains(piece.m_icon) && !Drawn.ContainsValue(piece.m_icon))
+                {
+                    // Asked for through Want: drawn anew once, then its drawn picture is left alone.
+                    Borrowed.Add(piece.gameObject);
+                    pieces.Add(piece);
+                }
             }
 
             if (db?.m_items == null) { return; }
@@ -569,7 +606,7 @@ namespace CysaRa.Content
         {
             // A picture that is already one of our variants is never repainted again, so repeated
             // passes do not stack variants.
-            if (icon == null || IconVariants.IsOurs(icon)) { return false; }
+            if (icon == null || IconVariants.IsOurs(icon) || Settled.Contains(icon)) { return false; }
             if (borrowed) { return true; }
 
             // Seeing the same name twice is not sharing, so a second pass over one thing does not

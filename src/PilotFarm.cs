@@ -362,7 +362,7 @@ namespace CysaRa.Content
                 // Each spot is put on its own ground height before it is checked, as a click would
                 // place it.
                 pos.y = Planting.Ground(pos, pos.y);
-                var why = CysaRa.Patches.PlantingPatches.WhyNot(fit, fitPlant, ref pos);
+                var why = Planting.WhyNot(fit, fitPlant, ref pos);
                 if (why == null) empty++; else reasons.Add(why);
             }
             c.Put("empty_field_spots_ok", empty + "/" + lay.Total);

@@ -37,7 +37,7 @@ internal static class PilotItemSafe
     }
 
     /// A CysaRa item from the ObjectDB: a material if there is one, else the first that cannot be equipped.
-    private static string BoundPrefab()
+    internal static string BoundPrefab()
     {
         if (ObjectDB.instance == null) return null;
         string other = null;
@@ -67,7 +67,7 @@ internal static class PilotItemSafe
     }
 
     /// Remembers the settings the checks change, sets them for the check and empties the bag.
-    private static IEnumerator Setup(TestPilot.Check c, int beyond)
+    internal static IEnumerator Setup(TestPilot.Check c, int beyond)
     {
         _beyondWas = PilotKit.CfgGet(Section, Beyond);
         _panelWas = PilotKit.CfgGet(Section, PanelAllowed);
@@ -86,7 +86,7 @@ internal static class PilotItemSafe
         yield return PilotKit.Seconds(1.5f);
     }
 
-    private static IEnumerator Cleanup(TestPilot.Check c)
+    internal static IEnumerator Cleanup(TestPilot.Check c)
     {
         // AutoChest shortens AutoWait to 3 s; it is put back to 30 here so a failed check does not
         // leave the short wait in play.
@@ -109,7 +109,7 @@ internal static class PilotItemSafe
 
     /// Filler across the first nine rows (one cell kept for a CysaRa item), a few items in
     /// rows 10 to 12 with a helmet worn if asked, and a second CysaRa item past row 9.
-    private static List<Kept> Fill(TestPilot.Check c, bool wear, out string bound)
+    internal static List<Kept> Fill(TestPilot.Check c, bool wear, out string bound)
     {
         Player p = PilotKit.Me;
         Inventory bag = PilotKit.Bag;
@@ -135,10 +135,10 @@ internal static class PilotItemSafe
         return Snap(bag);
     }
 
-    private sealed class Kept { internal string Name; internal int Stack, Quality, X, Y; internal bool Worn, Bound; }
+    internal sealed class Kept { internal string Name; internal int Stack, Quality, X, Y; internal bool Worn, Bound; }
 
     /// Snapshot of what is in a bag, written as plain values.
-    private static List<Kept> Snap(Inventory bag)
+    internal static List<Kept> Snap(Inventory bag)
     {
         List<Kept> all = new List<Kept>();
         foreach (ItemDrop.ItemData item in bag.GetAllItems())
@@ -150,7 +150,7 @@ internal static class PilotItemSafe
     }
 
     /// Count of snapped items not found as they were in a bag; first describes the first of them.
-    private static int Missing(List<Kept> want, Inventory bag, bool checkWorn, out string first)
+    internal static int Missing(List<Kept> want, Inventory bag, bool checkWorn, out string first)
     {
         first = "";
         int missing = 0;
@@ -165,7 +165,7 @@ internal static class PilotItemSafe
     }
 
     /// How many snapped items the save should set aside: CysaRa items and those the game cannot hold.
-    private static int Expected(List<Kept> want)
+    internal static int Expected(List<Kept> want)
     {
         int expected = 0;
         foreach (Kept w in want) if (w.Bound || !ItemSafeMath.GameHolds(w.X, w.Y, 9)) expected++;
@@ -174,7 +174,7 @@ internal static class PilotItemSafe
 
     /// A copy of the player prefab far below the tester, made with net view init switched off,
     /// for Player.Load to fill. Drop destroys it.
-    private static Player Preview()
+    internal static Player Preview()
     {
         GameObject prefab = Game.instance != null ? Game.instance.m_playerPrefab : null;
         if (prefab == null || ForceDisableInit == null) return null;
@@ -193,7 +193,7 @@ internal static class PilotItemSafe
         return preview;
     }
 
-    private static void Drop(Player look)
+    internal static void Drop(Player look)
     {
         if (look != null) Object.DestroyImmediate(look.gameObject);
     }
@@ -257,7 +257,7 @@ internal static class PilotItemSafe
     }
 
     /// Saves the live character; the live bag and its custom data must come out of it unchanged.
-    private static byte[] Save(TestPilot.Check c, List<Kept> want, string tag)
+    internal static byte[] Save(TestPilot.Check c, List<Kept> want, string tag)
     {
         Player p = PilotKit.Me;
         ZPackage package = new ZPackage();

@@ -367,6 +367,15 @@ namespace CysaRa.Content
                 return;
             }
 
+            Force(want);
+            Print(Loc.T("seasons_cmd_set", NameOf(want)));
+        }
+
+        /// <summary>Moves the year so today is the first day of the wanted season, as the console's "set" does.</summary>
+        internal static void Force(Season want)
+        {
+            if (ZoneSystem.instance == null || ZNet.instance == null || EnvMan.instance == null) return;
+
             int per = Days();
             long year = per * 4L;
             // This is the whole day count despite its name, matching the day count in Refresh.
@@ -380,8 +389,28 @@ namespace CysaRa.Content
             // The key and its value go in one string, split on the space when read back.
             ZoneSystem.instance.SetGlobalKey("mpseasonoffset " + wanted.ToString(System.Globalization.CultureInfo.InvariantCulture));
             ForceRefresh();
-            Print(Loc.T("seasons_cmd_set", NameOf(want)));
         }
+
+        /// <summary>Reads the offset and works the season out again at once, after the offset key was changed.</summary>
+        internal static void Reread()
+        {
+            ForceRefresh();
+            Refresh();
+        }
+
+        /// <summary>Where today is in the year, 0 at the start of spring to 1, counted to the fraction of a day.</summary>
+        internal static float YearPosition()
+        {
+            if (ZNet.instance == null || EnvMan.instance == null) return 0f;
+            double per = Days();
+            double year = per * 4d;
+            // The same count as Refresh, with the start season and the offset, but not rounded to the day.
+            double day = ZNet.instance.GetTimeSeconds() / DayLength() + Offset() + StartIndex() * per;
+            return (float)((day % year + year) % year / year);
+        }
+
+        /// <summary>How far the year leans to winter at a place in the year: 1 at midwinter, -1 at midsummer, 0 at mid-spring and mid-autumn, turning smoothly.</summary>
+        internal static float WinterLean(float yearPosition) => Mathf.Cos((yearPosition - 0.875f) * 2f * Mathf.PI);
 
         /// <summary>Writes to the console, ignoring any failure to do so.</summary>
         private static void Print(string text)

@@ -11,7 +11,7 @@ namespace CysaRa.Content
     [HarmonyPatch]
     internal static class WorldToolsPatches
     {
-        private static readonly int TickTiming = Content.Timing.Part("World tools and runaway watch after ZNet.Update");
+        private static readonly int TickTiming = CysaRa.Timing.Part("World tools and runaway watch after ZNet.Update");
 
         // ---------- World tick ----------
 
@@ -27,14 +27,14 @@ namespace CysaRa.Content
         private static void WorldToolsTick()
         {
             // Time spent in the tick is added to TickTiming even when Tick throws.
-            long work = Content.Timing.Begin();
+            long work = CysaRa.Timing.Begin();
             try
             {
                 WorldTools.Tick();
             }
             finally
             {
-                Content.Timing.Add(TickTiming, work);
+                CysaRa.Timing.Add(TickTiming, work);
             }
         }
 

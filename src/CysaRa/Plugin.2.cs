@@ -433,7 +433,7 @@ namespace CysaRa
             PackSkills.Init();
             PackHearth.Init();
             PieceDiscovery.Init();
-            Transmog.Init();
+            Content.Transmog.Init();
             ArmourPaint.Init();
             BuildPaint.Init();
             StartupClock.Mark("packs, transmog, paint");

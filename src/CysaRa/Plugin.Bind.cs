@@ -13,6 +13,7 @@ namespace CysaRa
         /// </summary>
         private void BindSettings()
         {
+            BindPluginSettings();
             BindWorldPack();
             BindPackDoors();
             BindPackWorld();

@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using BepInEx;
 using UnityEngine;
+using ThreadPriority = System.Threading.ThreadPriority;
 
 namespace CysaRa
 {

@@ -294,6 +294,27 @@ public partial class Game : MonoBehaviour
         }
     }
 
+    public void ClearCurrentlyConnectingPortals()
+    {
+        m_connectingPortals.Clear();
+    }
+
+    public void AddToCurrentlyConnectingPortals(ZDO portalA, ZDO portalB)
+    {
+        m_connectingPortals.Add(portalA);
+        m_connectingPortals.Add(portalB);
+    }
+
+    // Points the portal's connection at the target (ZDOID.None disconnects it), taking ownership first when asked.
+    public void SetConnection(ZDO portal, ZDOID target, bool updateOwnership)
+    {
+        if (updateOwnership)
+        {
+            portal.SetOwner(ZDOMan.GetSessionID());
+        }
+        portal.UpdateConnection(ZDOExtraData.ConnectionType.Portal, target);
+    }
+
     public ZDO FindRandomUnconnectedPortal(List<ZDO> portals, ZDO skip, string tag)
     {
         foreach (ZDO zdo in portals)

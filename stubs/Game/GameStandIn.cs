@@ -123,10 +123,18 @@ public static class GameStandIn
                 }
             }
             database.m_StatusEffects.AddRange(VanillaStatusEffects);
+            foreach (GameObject prefab in VanillaPrefabs)
+            {
+                if (prefab.GetComponent<TerrainOp>() != null)
+                {
+                    database.m_terrainOps.Add(prefab.GetComponent<TerrainOp>());
+                }
+            }
         });
         AddSingleton<ZoneSystem>(GameMainRoot, "ZoneSystem", null);
         AddSingleton<EnvMan>(GameMainRoot, "EnvMan", null);
         AddSingleton<Achievements>(GameMainRoot, "Achievements", null);
+        AddSingleton<Tutorial>(GameMainRoot, "Tutorial", null);
         AddSingleton<Game>(GameMainRoot, "Game", game =>
         {
             game.m_playerPrefab = PlayerPrefab;
@@ -156,6 +164,7 @@ public static class GameStandIn
         AddSingleton<EnemyHud>(GuiRoot, "EnemyHud", null);
         AddSingleton<Menu>(GuiRoot, "Menu", null);
         AddSingleton<TextInput>(GuiRoot, "TextInput", null);
+        AddSingleton<TextViewer>(GuiRoot, "TextViewer", null);
         AddSingleton<KeyHints>(GuiRoot, "KeyHints", null);
         AddSingleton<HotkeyBar>(GuiRoot, "HotkeyBar", null);
         AddSingleton<GameCamera>(GameMainRoot, "Main Camera", camera =>
@@ -303,6 +312,7 @@ public static class GameStandIn
         var tables = new Dictionary<string, PieceTable>();
         var items = new List<ItemDrop>();
         var pieces = new List<GameObject>();
+        var terrainOpTables = new Dictionary<GameObject, string>();
         foreach (string rawLine in ReadDataFile().Split('\n'))
         {
             string line = rawLine.Trim();
@@ -336,6 +346,15 @@ public static class GameStandIn
             {
                 pieces.Add(prefab);
             }
+            TerrainOp terrainOp = prefab.GetComponent<TerrainOp>();
+            if (terrainOp != null)
+            {
+                terrainOpTables[prefab] = words.Length > 2 ? "_" + words[2] + "PieceTable" : "_HoePieceTable";
+                if (words.Length > 3 && Enum.TryParse(words[3], out TerrainModifier.PaintType paint))
+                {
+                    terrainOp.m_settings.m_paintType = paint;
+                }
+            }
             if (kind == "player")
             {
                 PlayerPrefab = prefab;
@@ -351,6 +370,10 @@ public static class GameStandIn
         foreach (GameObject piece in pieces)
         {
             string tableName = piece.GetComponent<Plant>() != null ? "_CultivatorPieceTable" : "_HammerPieceTable";
+            if (terrainOpTables.TryGetValue(piece, out string toolTable))
+            {
+                tableName = toolTable;
+            }
             if (tables.TryGetValue(tableName, out PieceTable table))
             {
                 table.m_pieces.Add(piece);
@@ -465,6 +488,9 @@ public static class GameStandIn
         {
             case "station":
                 prefab.AddComponent<CraftingStation>().m_name = piece.m_name;
+                break;
+            case "terrainop":
+                prefab.AddComponent<TerrainOp>();
                 break;
             case "extension":
                 prefab.AddComponent<StationExtension>();

@@ -740,9 +740,18 @@ public partial class Player : Humanoid
         m_shownTutorials.Add(name);
     }
 
+    // A tutorial is shown once (unless forced): marked seen, then Tutorial hands its text to the raven.
     public void ShowTutorial(string name, bool force = false)
     {
+        if (!force && HaveSeenTutorial(name))
+        {
+            return;
+        }
         SetSeenTutorial(name);
+        if (Tutorial.instance != null)
+        {
+            Tutorial.instance.ShowText(name, force);
+        }
     }
 
     public List<Player.Food> GetFoods()

@@ -5,6 +5,9 @@ using UnityEngine;
 
 public partial class PlayerProfile
 {
+    // Whether profiles skip the cheat checks (never set here).
+    public static bool s_bypassCheatChecks { get; set; }
+
     // Fields the plug-in reaches by name.
     public byte[] m_playerData = new byte[0];
     public FileHelpers.FileSource m_fileSource;

@@ -65,7 +65,7 @@ public partial class Projectile : MonoBehaviour, IProjectile
     public bool m_hitOwner;
     public EffectList m_hitWaterEffects = new EffectList();
     public bool m_noDamageFriendly;
-    public Action<Collider, Vector3, bool> m_onHit;
+    public OnProjectileHit m_onHit;
     public bool m_onlySpawnedProjectilesDealDamage;
     public bool m_onlyStopOnTerrain;
     public bool m_projectilesInheritHitData;

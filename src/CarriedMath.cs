@@ -14,6 +14,9 @@ namespace CysaRa.Content
         internal const int LeftHip = HeldRight + 6;
         internal const int BackOne = HeldRight + 7;
         internal const int BackTwo = 7;
+        /// <summary>The back slot lying on the back itself, and the one stacked outside it (see Layout).</summary>
+        internal const int Inner = BackOne;
+        internal const int Outer = BackTwo;
         internal const int Most = RightHip;
         internal const float HipLongest = 1.25f;
         internal const float BackLean = 30f;

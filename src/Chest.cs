@@ -31,7 +31,7 @@ internal static class ConsoleGuard
             return;
         }
 
-        Patches info = Harmony.GetPatchInfo(target);
+        HarmonyLib.Patches info = Harmony.GetPatchInfo(target);
         if (info == null)
         {
             return;

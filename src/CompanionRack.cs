@@ -61,7 +61,7 @@ namespace CysaRa.Content
             if (!CompanionBarracks.On) return false;
             // Interact only asks for the open; the gear is laid out later, when the open response
             // comes back granted.
-            return _container.Interact(user, repeat: false, alt: false);
+            return _container.Interact(user, hold: false, alt: false);
         }
 
         // ---------------------------------------------------------------- owner

@@ -5,6 +5,15 @@ namespace CysaRa.Content;
 // One holder on a contraption.
 internal sealed class ContraptionPart : MonoBehaviour
 {
+    // The kinds of the moving parts, as Contraptions' part table numbers them.
+    internal const int Wheel = 3;
+    internal const int Steer = 10;
+    internal const int Hover = 11;
+    internal const int Level = 12;
+    internal const int Follow = 13;
+    internal const int Sled = 14;
+    internal const int WheelSled = 15;
+
     internal int Index;
     /// <summary>
     /// Kind 22 marks a construct head holder, checked by ConstructHead and ConstructHold.

@@ -715,7 +715,7 @@ namespace CysaRa.Content
                 if (!Measure(_item, out Bounds size)) { _shown = false; return; }
 
                 // Turned so its longest side stands upright.
-                switch (CraftPreviewMath.Longest(size.x, size.y, size.z))
+                switch (CraftPreviewMath.Longest(size.size.x, size.size.y, size.size.z))
                 {
                     // Index 0 is x, laid upright by a quarter turn about z; 2 is z, tipped up
                     // about x. Any other index, y, already stands upright and is left as it is.

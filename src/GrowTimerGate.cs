@@ -21,7 +21,7 @@ namespace CysaRa.Content
             var p = Player.m_localPlayer;
             // With no local player (menus, loading) the timer stays hidden whenever a level is
             // set.
-            return p != null && p.GetSkillLevel(MoreSkills.Farming) >= level;
+            return p != null && p.GetSkillLevel(Skills.SkillType.Farming) >= level;
         }
     }
 }

@@ -185,7 +185,7 @@ namespace CysaRa.Content
             // Any one failing check refuses with the same message; the rope is kept.
             if (target.IsBoss()
                 || target.GetComponent<MonsterAI>() == null
-                || TameAny.Ready(target, out can) != TameAny.Verdict.Ready
+                || TameAny.Ready(target, out can) != TameAny.Refusal.None
                 || can == null || TameAny.Excluded(can)
                 || Tame == null)
             {

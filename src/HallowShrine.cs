@@ -583,7 +583,7 @@ namespace CysaRa.Content
 
         // The drawn part of a prefab. It is the named child when one is asked for, never the snow,
         // and otherwise the part whose mesh takes the most room.
-        internal static Look Take(string source, string child)
+        internal static Look Take(string source, string child = null)
         {
             GameObject prefab = PrefabManager.Instance.GetPrefab(source);
             if (prefab == null)

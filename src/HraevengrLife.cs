@@ -471,7 +471,7 @@ namespace CysaRa.Content
         private void Update()
         {
             // Timing is recorded in finally, so frames that return early still count.
-            long __mpTime = CysaRa.Diag.Timing.Begin();
+            long __mpTime = Timing.Begin();
             try
             {
                 if (_character == null) return;
@@ -499,10 +499,10 @@ namespace CysaRa.Content
                 _said = true;
                 Plugin.Detail("Hraevengr the Hallsold is standing here and this machine owns him.", "D:\\MPSpill\\wt\\integ-1121c\\mod\\CysaRa.Content\\HraevengrLife.cs", 582);
             }
-            finally { CysaRa.Diag.Timing.Add(UpdateTiming, __mpTime); }
+            finally { Timing.Add(UpdateTiming, __mpTime); }
         }
 
-        private static readonly int UpdateTiming = CysaRa.Diag.Timing.Part("HraevengrLife.Update, every one of them");
+        private static readonly int UpdateTiming = Timing.Part("HraevengrLife.Update, every one of them");
 
         internal List<string> Report()
         {

@@ -83,7 +83,7 @@ namespace CysaRa.Content
         private static bool Has(System.Reflection.MethodBase method, string name, bool finalizer = false)
         {
             if (method == null) return false;
-            Patches info = Harmony.GetPatchInfo(method);
+            HarmonyLib.Patches info = Harmony.GetPatchInfo(method);
             if (info == null) return false;
             IEnumerable<Patch> list = finalizer ? info.Finalizers : info.Prefixes;
             foreach (Patch patch in list)

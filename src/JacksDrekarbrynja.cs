@@ -458,7 +458,7 @@ namespace CysaRa.Content
             // The heal is a rounded share of max health: 0.12 of 250 heals 30. A share that rounds
             // to 0 heals nothing.
             float heal = Mathf.Round(player.GetMaxHealth() * rule.HealOf(g));
-            if (heal > 0f) player.Heal(heal, showEffects: true);
+            if (heal > 0f) player.Heal(heal, showText: true);
             LegendKit.Say(player, "legend_jacks_drekarbrynja_wings_beat");
         }
 
@@ -483,7 +483,7 @@ namespace CysaRa.Content
             });
             OdinsTwinBlades.Show(rule.Sound, player.GetCenterPoint());
             float heal = Mathf.Round(player.GetMaxHealth() * rule.HealOf(growth));
-            if (heal > 0f) player.Heal(heal, showEffects: true);
+            if (heal > 0f) player.Heal(heal, showText: true);
             LegendKit.Shout(player, rule.Words + "_full");
         }
 

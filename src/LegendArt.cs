@@ -269,7 +269,7 @@ namespace CysaRa.Content
 
         private static bool Ours(MethodBase method)
         {
-            Patches patches = method != null ? Harmony.GetPatchInfo(method) : null;
+            HarmonyLib.Patches patches = method != null ? Harmony.GetPatchInfo(method) : null;
             if (patches == null)
             {
                 return false;

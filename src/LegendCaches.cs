@@ -246,6 +246,16 @@ namespace CysaRa.Content
             }
         }
 
+        /// <summary>
+        /// Homes worked out all at once as the world loaded: the record is written again with them, and the
+        /// next server tick comes at once rather than after its wait.
+        /// </summary>
+        internal static void HomesDecided()
+        {
+            _dirty = true;
+            _nextServer = 0f;
+        }
+
         private static void ServerTick()
         {
             if (Time.time < _nextServer)

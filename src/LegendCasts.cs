@@ -30,6 +30,9 @@ namespace CysaRa.Content
         private static readonly HashSet<Legend> Allowed = new HashSet<Legend>();
         private static bool _listed;
 
+        // Set while a full bar is passed on to the worn set.
+        private static bool _fanning;
+
         private static readonly List<Character> Near = new List<Character>(32);
 
         // ------------------------------------------------------------ the casting list
@@ -87,12 +90,25 @@ namespace CysaRa.Content
         internal static void Fire(Player player, ItemDrop.ItemData item, Legend legend, string trigger,
             Character target = null, Vector3 point = default)
         {
-            if (legend == null || (_listed && !Allowed.Contains(legend)))
+            if (legend != null && (!_listed || Allowed.Contains(legend)))
             {
-                return;
+                FireOwn(player, item, legend, trigger, target, point);
             }
 
-            FireOwn(player, item, legend, trigger, target, point);
+            // A full bar is the worn set's as well: every worn piece but the one that cast answers
+            // it. A worn piece's own full bar, fired from the set, does not fan out again.
+            if (trigger == "full_bar" && !_fanning && !VaultWorn.Armour(item, legend))
+            {
+                _fanning = true;
+                try
+                {
+                    VaultWorn.Fire(player, trigger, target, point, item);
+                }
+                finally
+                {
+                    _fanning = false;
+                }
+            }
         }
 
         /// <summary>
@@ -331,9 +347,8 @@ namespace CysaRa.Content
             }
 
             // The landing's looks, scorch and shake, grown with the cast.
-            Vector3 toward = at - player.transform.position;
             float grown = cast.BaseScale > 0f ? cast.Scale / cast.BaseScale : 1f;
-            LegendFlourish.Dress(cast, at, toward, grown, 1f);
+            LegendFlourish.Dress(cast, at, at - player.transform.position, grown, 1f);
 
             if (cast.Mark > 0f && foe != null && !foe.IsDead())
             {
@@ -852,8 +867,21 @@ namespace CysaRa.Content
                     }
                 }
 
-                // The bar that is charging takes its share, whichever hand carries it.
-                LegendCharge.FillOnBlock(player, bar, __state);
+                // A bar released by the next block is loosed by this one; otherwise the bar that is
+                // charging takes its share, whichever hand carries it.
+                if (bar != null && LegendGrowth.FinisherEarned(charged) && LegendCharge.ReleaseOnBlock(player, charged, bar))
+                {
+                    LastBlockBy = "next block";
+                    Fire(player, charged, bar, "full_bar", attacker, at);
+                    if (MidgardApi.Active)
+                    {
+                        PowerApi.RaiseTriggered(player, charged, "full_bar", attacker, at);
+                    }
+                }
+                else
+                {
+                    LegendCharge.FillOnBlock(player, bar, __state);
+                }
             }
             catch (Exception error)
             {

@@ -628,7 +628,7 @@ namespace CysaRa.Content
             Legend legend = SupporterLegendaries.Of(weapon);
             // The Talon keeps full hit-effect size. Other legendaries use the level's hit shrink:
             // 0.6 at Tame-based scaling, and 1 at Full.
-            return legend != null && legend.Prefab == SupporterLegendaries.Talon
+            return legend != null && legend.Prefab == SupporterLegendaries.SweatysTalon
                 ? 1f : HitLook();
         }
         private static float HitLook()

@@ -148,6 +148,38 @@ internal static class LegendLibrary
         return extra;
     }
 
+    /// <summary>
+    /// Dresses the piece with each power's looks, in the order the legend holds its powers; the text
+    /// each adds is joined as Forge joins it.
+    /// </summary>
+    internal static string Dress(GameObject prefab, ItemDrop.ItemData.SharedData shared, Legend legend)
+    {
+        if (legend == null || legend.Classes.Count == 0) return "";
+        var extra = "";
+        foreach (var kv in legend.Classes)
+        {
+            if (!Classes.TryGetValue(kv.Key, out var power)) continue;
+            try { extra += power.Dress(prefab, shared, legend, kv.Value); }
+            catch (Exception e) { Plugin.Log.LogWarning("Supporter legendaries: " + legend.Prefab + " could not dress " + kv.Key + ": " + e.Message); }
+        }
+        return extra;
+    }
+
+    /// <summary>
+    /// Whether the legend's looks may wait until the piece is first seen: only when every power it holds lets them.
+    /// </summary>
+    internal static bool Waits(Legend legend)
+    {
+        if (legend == null) return true;
+        foreach (var kv in legend.Classes)
+        {
+            if (!Classes.TryGetValue(kv.Key, out var power)) continue;
+            try { if (!power.Waits(legend, kv.Value)) return false; }
+            catch (Exception e) { Plugin.Detail("Supporter legendaries: " + kv.Key + " could not say whether its looks wait: " + e.Message); return false; }
+        }
+        return true;
+    }
+
     internal static void Forget(Legend legend)
     {
         if (legend == null || legend.Classes.Count == 0) return;

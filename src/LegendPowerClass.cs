@@ -30,5 +30,16 @@ namespace CysaRa.Content
         /// they are.
         /// </summary>
         internal virtual string Forge(UnityEngine.GameObject prefab, ItemDrop.ItemData.SharedData shared, Legend legend, object state) => "";
+
+        /// <summary>
+        /// Puts the power's looks on the item prefab once the legend is dressed (at once, or when first seen);
+        /// the empty default adds nothing.
+        /// </summary>
+        internal virtual string Dress(UnityEngine.GameObject prefab, ItemDrop.ItemData.SharedData shared, Legend legend, object state) => "";
+
+        /// <summary>
+        /// True when the power's looks may wait until the piece is first seen; a power whose looks must be on at once says false.
+        /// </summary>
+        internal virtual bool Waits(Legend legend, object state) => true;
     }
 }

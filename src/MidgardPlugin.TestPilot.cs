@@ -28,6 +28,7 @@ namespace CysaRa.Content
         internal string OutDir;
         internal bool Joining;      // joining a server instead of starting a solo world
         internal bool KeepOpen;     // stay in the game after the run instead of quitting
+        internal string Running;    // the suite, and the check within it, under way; null between suites
         private StreamWriter _out;
         private string _outPath;
         private bool _measuring;
@@ -282,7 +283,9 @@ namespace CysaRa.Content
                 _suiteGc = GC.CollectionCount(0);
                 _suiteMeasuring = true;
                 // Suite frame timing covers only the suite body, not the respawn wait above.
+                Running = suiteName;
                 yield return Guard(suiteName, "suite body", suite(this));
+                Running = null;
                 _suiteMeasuring = false;
                 SuiteFrames(suiteName, Time.realtimeSinceStartup - sStart);
                 Log("suite " + suiteName + " ends in " + (Time.realtimeSinceStartup - sStart).ToString("0.0", CultureInfo.InvariantCulture) + " s");
@@ -363,6 +366,8 @@ namespace CysaRa.Content
                 yield return EnsureAlive(suite);
             }
             Check check = new Check(suite, name);
+            string runningBefore = Running;
+            Running = suite + "/" + name;
             int errBefore = _errors;
             _lastErrorText = null;
             float t0 = Time.realtimeSinceStartup;
@@ -431,6 +436,7 @@ namespace CysaRa.Content
                 }
             }
             Line(suite, name, check.Status, string.Join(" | ", check.Notes.ToArray()), Time.realtimeSinceStartup - t0, check.Data);
+            Running = runningBefore;
         }
 
         internal IEnumerator Run(string suite, string name, Action<Check> body)

@@ -2006,6 +2006,24 @@ namespace CysaRa.Content
         /// </summary>
         internal static bool Blocked(Sadle sadle, Humanoid user, bool alt)
         {
+            if (!Refused(sadle, alt, out string why))
+            {
+                return false;
+            }
+            if (user != null)
+            {
+                user.Message(MessageHud.MessageType.Center, why);
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Whether the host's list, the feature switches or the dragon switch refuse this ride;
+        /// <paramref name="why"/> is the line the rider is told, null when the ride goes.
+        /// </summary>
+        internal static bool Refused(Sadle sadle, bool alt, out string why)
+        {
+            why = null;
             if (alt)
             {
                 return false;
@@ -2013,10 +2031,7 @@ namespace CysaRa.Content
             Character mount = sadle != null ? sadle.GetCharacter() : null;
             if (mount != null && NotRiddenHere(mount))
             {
-                if (user != null)
-                {
-                    user.Message(MessageHud.MessageType.Center, Loc.T("mounts_not_ridden", mount.GetHoverName()));
-                }
+                why = Loc.T("mounts_not_ridden", mount.GetHoverName());
                 return true;
             }
             Rideable rideable = Find(sadle);
@@ -2029,27 +2044,16 @@ namespace CysaRa.Content
                                                         MountsBySize.On,
                                                         WildDragonRide.IsDragon(rideable.Kind.Creature),
                                                         WildDragonRide.On);
-            if (ride == RideGateMath.Ride.Aloud)
+            if (ride == RideGateMath.Ride.Go)
             {
                 return false;
             }
             if (ride == RideGateMath.Ride.DragonOff)
             {
-                if (user != null)
-                {
-                    user.Message(MessageHud.MessageType.Center,
-                                 Loc.T("dragonride_off",
-                                       sadle.GetCharacter() != null ? sadle.GetCharacter().GetHoverName() : ""));
-                }
+                why = Loc.T("dragonride_off", mount != null ? mount.GetHoverName() : "");
                 return true;
             }
-            if (user != null)
-            {
-                user.Message(MessageHud.MessageType.Center,
-                             Loc.T(ride == RideGateMath.Ride.SizeOff
-                                       ? "mounts_size_off"
-                                       : "mounts_off"));
-            }
+            why = Loc.T(ride == RideGateMath.Ride.SizeOff ? "mounts_size_off" : "mounts_off");
             return true;
         }
 

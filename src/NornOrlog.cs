@@ -131,7 +131,7 @@ namespace CysaRa.Content
                 float angle = many == 1 ? 0f : Mathf.Lerp(-spread, spread, i / (float)(many - 1));
                 Vector3 direction = Quaternion.AngleAxis(angle, Vector3.up) * forward;
                 float roll = LegendKit.Roll(player, item, share);
-                GameObject coin = LegendKit.Shoot(Made, player, item, from, direction, Speed,
+                Projectile coin = LegendKit.Shoot(Made, player, item, from, direction, Speed,
                     Blow(roll, legend), 40f, reach / Mathf.Max(1f, Speed) + 0.1f);
                 Hook(coin, player, item, legend);
             }

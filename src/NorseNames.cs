@@ -356,6 +356,17 @@ namespace CysaRa.Content
             return value.Insert(at, " (" + meaning + ")");
         }
 
+        /// <summary>Whether a Megin word's own text in this language already holds its meaning, so
+        /// the option adds nothing to it.</summary>
+        internal static bool MeginGlosses(string language, string key)
+        {
+            Word word;
+            if (key == null || !Whole.TryGetValue(key, out word) || word.Group != "megin") return false;
+            string value = Loc.FindIn(language, key);
+            return !string.IsNullOrEmpty(value)
+                && (Holds(value, Loc.FindIn(language, "norse_g_" + word.Id)) || Holds(value, Loc.FindIn(language, "norse_m_" + word.Id)));
+        }
+
         private static bool Holds(string value, string meaning)
         {
             return !string.IsNullOrEmpty(meaning) && value.IndexOf(meaning, StringComparison.OrdinalIgnoreCase) >= 0;

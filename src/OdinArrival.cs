@@ -569,14 +569,14 @@ namespace CysaRa.Content
         {
             Now = Phase.Done;
             // Read before Stop(), which forces Now to Done and clears the body. The panel opens
-            // only on a normal finish: to the Map page if a wake is still asleep, else to the Star
+            // only on a normal finish: to the World page if a wake is still asleep, else to the Welcome
             // page.
             bool wakes = !Skipped && _openPanel;
             Stop();
             if (!Skipped)
             {
                 OdinStones.Met(Player.m_localPlayer);
-                OdinPanel.Open(wakes ? OdinPanel.Page.Map : OdinPanel.Page.Star);
+                OdinPanel.Open(wakes ? OdinPanel.Page.World : OdinPanel.Page.Welcome);
             }
         }
 

@@ -134,10 +134,14 @@ namespace CysaRa.Content
             PilotTreePoe.Register();
             PilotBowRun.Register();
             PilotGameGuard1125.Register();
+#if TESTPILOT
             PilotShapes1119.Register();
+#endif
             PilotLegendPower1119.Register();
             PilotSaddleGate1117.Register();
+#if TESTPILOT
             PilotServerOnly1121.Register();
+#endif
             PilotImporter.Register();
             PilotMountReach1117.Register();
             PilotSkjaldmeyKit.Register();
@@ -191,7 +195,9 @@ namespace CysaRa.Content
             PilotZonaiModels.Register();
             PilotAutobuild.Register();
             PilotUltrahand.Register();
+#if PILOT_ZELDA_TUTORIAL
             PilotZeldaTutorial.Register();
+#endif
             PilotHallowNight.Register();
             PilotLegendBoxes.Register();
             PilotBellows.Register();

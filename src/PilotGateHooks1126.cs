@@ -69,7 +69,7 @@ namespace CysaRa.Content
             // Reads the hooks off the live method through Harmony rather than trusting the gate's
             // own bookkeeping, so a gate that reports a part as out while its patch is still
             // attached fails here.
-            Patches pi = original == null ? null : Harmony.GetPatchInfo(original);
+            HarmonyLib.Patches pi = original == null ? null : Harmony.GetPatchInfo(original);
             if (pi == null) return 0;
             // Counts every patch kind and keeps only those under the "cysara" owner whose
             // patch method is declared in owner; a null method or missing patch info gives 0.

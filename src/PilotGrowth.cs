@@ -176,8 +176,7 @@ namespace CysaRa.Content
 
             Transform spotPoint = _station.transform.Find("MP_IncubatorEggSpot");
             Vector3 focus = spotPoint != null ? spotPoint.position : _station.transform.position + Vector3.up;
-            yield return PilotSoak.Vista("growth_egg_warm", focus, Away(focus), 4.5f, 1.2f, c,
-                fit: 1.25f, adorn: false);
+            yield return PilotSoak.Vista("growth_egg_warm", focus, Away(focus), 4.5f, 1.2f, c);
         }
 
         /// <summary>A bearing that puts the camera on the far side of <paramref name="focus"/>, seen from the player.</summary>
@@ -289,8 +288,7 @@ namespace CysaRa.Content
             c.Put("size_" + name, PilotKit.F(box.size.x) + " x " + PilotKit.F(box.size.y) + " x " + PilotKit.F(box.size.z));
             c.Put("shot_" + name, "three quarter front view, sun behind the camera, " +
                 PilotKit.F(fit) + " m away, " + PilotKit.F(up) + " m up");
-            yield return PilotSoak.Vista("growth_" + name, box.center, turn, fit, up, c,
-                fit: 1.25f, adorn: true, focusOn: _whelp.transform);
+            yield return PilotSoak.Vista("growth_" + name, box.center, turn, fit, up, c);
 
             // The state is restored only while the whelp still exists, because it may be gone
             // after the yield.

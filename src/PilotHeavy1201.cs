@@ -75,7 +75,7 @@ namespace CysaRa.Content
             // ToList takes a snapshot so the patch set is read from a fixed list while each
             // method's info is looked up.
             foreach (MethodBase o in Harmony.GetAllPatchedMethods().ToList()) {
-                Patches p = Harmony.GetPatchInfo(o);
+                HarmonyLib.Patches p = Harmony.GetPatchInfo(o);
                 // A method can show as patched yet have no info; it is skipped rather than
                 // counted.
                 if (p == null) continue;

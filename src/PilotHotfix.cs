@@ -338,7 +338,7 @@ namespace CysaRa.Content
             try
             {
                 set?.Invoke(null, new object[] { true });
-                option.ApplyServerValue("true");
+                ((ConfigSync.IPlayerOption)option).ApplyServerValue("true");
                 c.Put("server_follow", BoatFirstPerson.Enabled.FollowsServer);
                 c.Put("server_effective", BoatFirstPerson.Enabled.Value);
             }
@@ -352,7 +352,7 @@ namespace CysaRa.Content
             {
                 // The server value and session flag are restored before the expectations run, so a
                 // failed expectation does not leave them changed.
-                option.ClearServerValue();
+                ((ConfigSync.IPlayerOption)option).ClearServerValue();
                 set?.Invoke(null, new object[] { wasSession });
             }
             catch (Exception ex) { c.Note("could not put the session back: " + ex.Message); }

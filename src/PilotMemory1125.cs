@@ -370,7 +370,7 @@ internal static class PilotMemory1125
         c.Expect(rune.texture.width == (int)rect.width && rune.texture.height == (int)rect.height,
             "the Rune Hand icon is not the size of the hammer icon");
 
-        var tinted = RuneHand.Tinted(hammer, true);
+        var tinted = RuneHand.Tinted(hammer);
         var whole = WholeSheet(hammer);
         if (!c.Expect(tinted != null && whole != null, "the icon could not be tinted both ways to compare"))
             return;

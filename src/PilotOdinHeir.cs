@@ -176,7 +176,7 @@ namespace CysaRa.Content
             for (int i = 0; i < marks.Length; i++)
             {
                 float until = Time.time + 12f;
-                while (OdinArrival.Running == run && run.Now <= OdinArrival.Phase.Lightning &&
+                while (OdinArrival.Running == run && run.Now <= OdinArrival.Phase.Fly &&
                        run.FlyT < marks[i] && Time.time < until)
                 {
                     // Frame times are sampled only during these waits, in unscaled time, so
@@ -208,11 +208,11 @@ namespace CysaRa.Content
             c.Put("fly_mean_frame_ms", F(frames > 0 ? spentFrames / frames * 1000f : 0f));
 
             float landBy = Time.time + 12f;
-            while (OdinArrival.Running == run && run.Now < OdinArrival.Phase.Stand && Time.time < landBy)
+            while (OdinArrival.Running == run && run.Now < OdinArrival.Phase.Land && Time.time < landBy)
                 yield return null;
             // run.Now is read even if Running changed, because run keeps the reference to this
             // arrival.
-            c.Expect(run.Now >= OdinArrival.Phase.Stand, "he lands");
+            c.Expect(run.Now >= OdinArrival.Phase.Land, "he lands");
 
             yield return new WaitForSeconds(0.12f);
             yield return Screen("odin_strike_land", c);

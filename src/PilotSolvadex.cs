@@ -543,11 +543,11 @@ namespace CysaRa.Content
             foreach (var tier in set.Tiers)
             {
                 var tag = kit.Tag + "_tier" + tier.Pieces;
-                c.Put(tag, "bonus " + (tier.Made != null) + ", classes " + string.Join("/", tier.Classes.Keys.ToArray())
+                c.Put(tag, "bonus " + (tier.Made != null) + ", classes " + string.Join("/", tier.Classes.Select(entry => entry.Key).ToArray())
                     + ", casts " + (tier.Legend != null ? tier.Legend.Casts.Count : 0));
                 if (tier.Made != null)
                     c.Expect(se != null && se.HaveStatusEffect(tier.Made.NameHash()), tag + ": the set bonus is not on the player");
-                foreach (var cls in tier.Classes.Keys)
+                foreach (var cls in tier.Classes.Select(entry => entry.Key))
                     c.Expect(have.Contains(cls), tag + ": " + cls + " did not join the worn pieces");
             }
             c.Expect(set.Tiers.Count > 0, kit.Tag + ": the set has no tiers");

@@ -176,7 +176,7 @@ namespace CysaRa.Content
 
             // The client's access check only avoids a pointless request; the server checks ward
             // access again.
-            if (!PrivateArea.CheckAccess(portal.transform.position, 0f, noticeIfFail: true, flash: false))
+            if (!PrivateArea.CheckAccess(portal.transform.position, 0f, flash: true, wardCheck: false))
             {
                 player.Message(MessageHud.MessageType.Center, "$piece_noaccess");
                 return;
@@ -612,7 +612,7 @@ namespace CysaRa.Content
             {
                 return;
             }
-            if (!PrivateArea.CheckAccess(source.transform.position, 0f, noticeIfFail: true, flash: false))
+            if (!PrivateArea.CheckAccess(source.transform.position, 0f, flash: true, wardCheck: false))
             {
                 player.Message(MessageHud.MessageType.Center, "$piece_noaccess");
                 return;

@@ -165,11 +165,11 @@ namespace CysaRa.Content
             {
                 if (!ConfigSync.RemoteSession)
                 {
-                    return Loc.T("diplo_off_own");
+                    return Loc.T("village_realm_off_own");
                 }
-                return Enabled == null || Enabled.IsServerControlled ? Loc.T("diplo_off_server") : Loc.T("diplo_off_unheard");
+                return Enabled == null || Enabled.IsServerControlled ? Loc.T("village_realm_off_server") : Loc.T("village_realm_off_unheard");
             }
-            return Loc.T(ConfigSync.RemoteSession ? "diplo_off_needs_one" : "diplo_off_own_needs_one", "Villages");
+            return Loc.T("village_realm_off_villages");
         }
 
         private static bool Server

@@ -133,49 +133,7 @@ internal sealed class ReturningThrow : MonoBehaviour, IProjectile
         // The model: the projectile's own renderers go, the look takes their place.
         if (look != null)
         {
-            foreach (Renderer old in made.GetComponentsInChildren<Renderer>(true))
-            {
-                // Particle renderers are kept so the projectile's trails stay; only mesh renderers
-                // and their filters are swapped for the look.
-                if (old == null || old is ParticleSystemRenderer)
-                {
-                    continue;
-                }
-                MeshFilter gone = old.GetComponent<MeshFilter>();
-                Object.DestroyImmediate(old);
-                if (gone != null)
-                {
-                    Object.DestroyImmediate(gone);
-                }
-            }
-
-            Transform stage = made.transform;
-            if (rule.Spin > 0f)
-            {
-                // The model turns by its own spin, on a child of its own, so the turning of the
-                // flight never meets what turns the mesh.
-                GameObject pivot = new(SpinName);
-                pivot.transform.SetParent(made.transform, false);
-                pivot.transform.localPosition = Vector3.zero;
-                pivot.transform.localRotation = Quaternion.identity;
-                pivot.layer = made.layer;
-                pivot.AddComponent<ThrowSpin>().Speed = rule.Spin;
-                stage = pivot.transform;
-            }
-            GameObject shown = Object.Instantiate(look, stage, false);
-            shown.name = LookName;
-            shown.transform.localPosition = rule.LookOffset;
-            shown.transform.localRotation = Quaternion.Euler(rule.LookTurn);
-            shown.transform.localScale = Vector3.one;
-            foreach (Transform part in shown.GetComponentsInChildren<Transform>(true))
-            {
-                part.gameObject.layer = made.layer;
-            }
-            // Colliders on the look are removed so the sweep never meets the spear's own model.
-            foreach (Collider c in shown.GetComponentsInChildren<Collider>(true))
-            {
-                Object.DestroyImmediate(c);
-            }
+            Wear(made, look, rule);
         }
 
         if (rule.Glow.a > 0f)
@@ -194,6 +152,73 @@ internal sealed class ReturningThrow : MonoBehaviour, IProjectile
         rule.Made = made;
         Plugin.Detail($"Returning throw: {name} is shaped from {from.name}{(look != null ? " wearing " + look.name : "")}.");
         return made;
+    }
+
+    /// <summary>Puts a look on a throw made earlier without one, as the legend's looks arrive when the
+    /// piece is first seen. False when there is no look to put on or the throw already wears one.</summary>
+    internal static bool Clothe(GameObject made, GameObject look, ThrowRule rule)
+    {
+        if (made == null || look == null || rule is null)
+        {
+            return false;
+        }
+        foreach (Transform part in made.GetComponentsInChildren<Transform>(true))
+        {
+            if (part.name == LookName)
+            {
+                return false;
+            }
+        }
+        Wear(made, look, rule);
+        return true;
+    }
+
+    /// <summary>Swaps the throw's own mesh renderers for the look.</summary>
+    private static void Wear(GameObject made, GameObject look, ThrowRule rule)
+    {
+        foreach (Renderer old in made.GetComponentsInChildren<Renderer>(true))
+        {
+            // Particle renderers are kept so the projectile's trails stay; only mesh renderers
+            // and their filters are swapped for the look.
+            if (old == null || old is ParticleSystemRenderer)
+            {
+                continue;
+            }
+            MeshFilter gone = old.GetComponent<MeshFilter>();
+            Object.DestroyImmediate(old);
+            if (gone != null)
+            {
+                Object.DestroyImmediate(gone);
+            }
+        }
+
+        Transform stage = made.transform;
+        if (rule.Spin > 0f)
+        {
+            // The model turns by its own spin, on a child of its own, so the turning of the
+            // flight never meets what turns the mesh.
+            GameObject pivot = new(SpinName);
+            pivot.transform.SetParent(made.transform, false);
+            pivot.transform.localPosition = Vector3.zero;
+            pivot.transform.localRotation = Quaternion.identity;
+            pivot.layer = made.layer;
+            pivot.AddComponent<ThrowSpin>().Speed = rule.Spin;
+            stage = pivot.transform;
+        }
+        GameObject shown = Object.Instantiate(look, stage, false);
+        shown.name = LookName;
+        shown.transform.localPosition = rule.LookOffset;
+        shown.transform.localRotation = Quaternion.Euler(rule.LookTurn);
+        shown.transform.localScale = Vector3.one;
+        foreach (Transform part in shown.GetComponentsInChildren<Transform>(true))
+        {
+            part.gameObject.layer = made.layer;
+        }
+        // Colliders on the look are removed so the sweep never meets the spear's own model.
+        foreach (Collider c in shown.GetComponentsInChildren<Collider>(true))
+        {
+            Object.DestroyImmediate(c);
+        }
     }
 
     /// <summary>Puts the throw on the weapon's own secondary attack (or on the attack it borrows)

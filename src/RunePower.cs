@@ -394,7 +394,7 @@ namespace CysaRa.Content
         }
 
         // The item's own icon, tinted by its alpha.
-        private static Sprite Tinted(Sprite from)
+        internal static Sprite Tinted(Sprite from)
         {
             RenderTexture previous = RenderTexture.active;
             RenderTexture target = null;

@@ -990,7 +990,7 @@ namespace CysaRa.Content
 
                 byte[] bytes = null;
                 Mode mode;
-                if (result == ServerCharacterStore.LoadResult.Missing)
+                if (result == ServerCharacterStore.LoadResult.None)
                 {
                     // A missing copy is not an error. StartFresh decides whether the first join
                     // uses the local character or a new one.

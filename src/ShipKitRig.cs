@@ -650,13 +650,13 @@ internal sealed class ShipKitRig : MonoBehaviour
             }
             float floor = yard.FloorAt(0f, front);
             Vector3 at = new Vector3(0f, floor, front);
-            float w = ShipyardFrame.TurretRoom(yard.HullBeam, 1.7f);
+            Vector3 w = ShipyardFrame.TurretRoom(yard.HullBeam, 1.7f);
             ShipyardFrame.Put("turret", on, at, Quaternion.identity, w);
         }
         if (ShipKit.Has(arms, 12))
         {
             float z = yard.HullCentre + yard.HullLength * 0.44f;
-            Transform beam = ShipyardFrame.Lay("beam", on, new Vector3(0f, yard.DeckY - 0.9f, z),
+            GameObject beam = ShipyardFrame.Lay("beam", on, new Vector3(0f, yard.DeckY - 0.9f, z),
                 new Vector3(0f, yard.DeckY - 1.05f, yard.HullCentre + yard.HullLength * 0.5f + 1.1f), Vector3.up, 0.32f, 0.28f);
             ShipyardFrame.Tint(beam, ShipyardFrame.Dark);
         }

@@ -552,7 +552,7 @@ namespace CysaRa.Content
         }
         private static string SharedName(string prefab)
         {
-            ItemDrop soul = Shipyard.Shared(prefab);
+            ItemDrop.ItemData.SharedData soul = Shipyard.Shared(prefab);
             return soul == null ? null : soul.m_name;
         }
     }

@@ -971,7 +971,7 @@ namespace CysaRa.Content
                 {
                     // Build slots always keep the ship's fitted option, so only non-build slots
                     // take the design's choices.
-                    if (proposed.Hull.Slots[i].Kind == Shipyard.SlotKind.Build) { _refit[i] = _refitBase[i]; }
+                    if (proposed.Hull.Slots[i].Kind == Shipyard.Kind.Planks) { _refit[i] = _refitBase[i]; }
                 }
                 Fill();
                 return;

@@ -568,15 +568,15 @@ namespace CysaRa.Content
                 float lay = -1f;
                 for (int R = 0; R < rays; R++)
                 {
-                    float along = Vector3.Dot(to, ways[R]);
-                    // A negative along means the foe is behind the player, so foes behind are
+                    float ahead = Vector3.Dot(to, ways[R]);
+                    // A negative distance ahead means the foe is behind the player, so foes behind are
                     // never queued.
-                    if (along < 0f || along > range) continue;
+                    if (ahead < 0f || ahead > range) continue;
                     // The sideways distance is measured from the foe's edge rather than its
                     // centre. With a Width of 4 and a foe radius of 0.5, a foe counts within 2.5 m
                     // of the line.
-                    if ((to - ways[R] * along).magnitude > roll.Width * 0.5f + foe.GetRadius()) continue;
-                    if (lay < 0f || along < lay) lay = along;
+                    if ((to - ways[R] * ahead).magnitude > roll.Width * 0.5f + foe.GetRadius()) continue;
+                    if (lay < 0f || ahead < lay) lay = ahead;
                 }
                 if (lay >= 0f) queue.Add(new KeyValuePair<float, Character>(lay, foe));
             }

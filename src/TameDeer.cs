@@ -134,6 +134,17 @@ namespace CysaRa.Content
             catch (Exception e) { Plugin.Log.LogWarning("Tameable animals could not reach " + type.Name + "." + name + ", so deer and hares stay wild: " + e.Message); return null; }
         }
 
+        /// <summary>
+        /// Whether this animal is one of the tameable kinds while its kind is switched off or not
+        /// swapped, so it runs as the game made it rather than on this class's thinking.
+        /// </summary>
+        internal static bool Paused(GameObject animal)
+        {
+            if (animal == null) return false;
+            var kind = KindOf(Utils.GetPrefabName(animal));
+            return kind != null && (!kind.On() || !Ours.Contains(Utils.GetPrefabName(animal).GetStableHashCode()));
+        }
+
         internal static bool IsKind(string prefab)
         {
             return KindOf(prefab) != null;

@@ -173,7 +173,7 @@ internal static class UlfarrTest
 
         // The pack count is added to the message, so a clear that finds only the pack still
         // reports something.
-        int froze = UlfarrPowers.Dismiss(from, ClearReach, withhold: true);
+        int froze = UlfarrPowers.Dismiss(from, ClearReach, claim: true);
 
         // The "none found" line appears only when nothing at all was cleared, including the
         // remembered statue.

@@ -118,6 +118,17 @@ internal static class VaultMoves
         return BySlot.TryGetValue(slot, out var move) ? move : null;
     }
 
+    /// <summary>The prefab a vault slot's old prefab moved to, or null when that prefab did not move.</summary>
+    internal static string MovedTo(string from)
+    {
+        if (string.IsNullOrEmpty(from))
+        {
+            return null;
+        }
+        Read();
+        return ByFrom.TryGetValue(from, out var move) ? move.Prefab : null;
+    }
+
     private static Move ForPrefab(GameObject prefab)
     {
         if (prefab == null)

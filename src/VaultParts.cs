@@ -371,6 +371,6 @@ namespace CysaRa.Content {
         }
 
         private static readonly HarmonyLib.AccessTools.FieldRef<VisEquipment, int> BodyIndex =
-            CysaRa.Content.SafeAccess.FieldRef<VisEquipment, int>("m_modelIndex");
+            CysaRa.SafeAccess.FieldRef<VisEquipment, int>("m_modelIndex");
     }
 }

@@ -864,7 +864,7 @@ namespace CysaRa.Content
                 try
                 {
                     MethodInfo spawn = AccessTools.Method(typeof(ZoneSystem), "SpawnLocation");
-                    Patches patches = spawn != null ? Harmony.GetPatchInfo(spawn) : null;
+                    HarmonyLib.Patches patches = spawn != null ? Harmony.GetPatchInfo(spawn) : null;
                     if (patches != null)
                     {
                         foreach (Patch patch in patches.Prefixes)

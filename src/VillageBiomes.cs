@@ -190,6 +190,16 @@ internal static class VillageBiomes
         new[] { "ArmorDeepNorthMediumChest", "ArmorDeepNorthMediumlegs" },
     };
 
+    // The hash of the chest or leg piece a land's villagers wear, 0 when the
+    // land has none or the game does not know the item.
+    internal static int ClothesFor(int kind, bool legs)
+    {
+        if (kind < 0 || kind >= Clothes.Length) return 0;
+        var name = Clothes[kind][legs ? 1 : 0];
+        var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
+        return prefab != null ? name.GetStableHashCode() : 0;
+    }
+
     internal static readonly string[] North =
     {
         "Skeleton_DeepNorth", "Skeleton_DeepNorth", "Draugr_Elite",

@@ -13,7 +13,7 @@ namespace CysaRa.Content
 
         internal VoiceEncoder()
         {
-            _opus = OpusEncoder.Create(VoiceMath.Rate, 1, OpusApplication.OPUS_APPLICATION_VOIP);
+            _opus = new OpusEncoder(VoiceMath.Rate, 1, OpusApplication.OPUS_APPLICATION_VOIP);
             _opus.Bitrate = VoiceMath.Bitrate;
             _opus.Complexity = VoiceMath.Complexity;
             _opus.SignalType = OpusSignal.OPUS_SIGNAL_VOICE;
@@ -40,7 +40,7 @@ namespace CysaRa.Content
 
         internal VoiceDecoder()
         {
-            _opus = OpusDecoder.Create(VoiceMath.Rate, 1);
+            _opus = new OpusDecoder(VoiceMath.Rate, 1);
         }
 
         internal int Decode(byte[] data, int offset, int length, short[] pcm)

@@ -325,7 +325,7 @@ namespace CysaRa.Content
             {
                 return;
             }
-            view.Register<Int64>(Waterproofing.RpcName, (Int64 body) =>
+            view.Register(Waterproofing.RpcName, (Int64 body) =>
             {
                 // The flag is set only by the owner, and only while waterproofing is on at the
                 // owner's end. The Int64 argument is not used.

@@ -11,6 +11,8 @@ namespace CysaRa.Content
     /// </summary>
     internal sealed class WhelpBody : MonoBehaviour
     {
+        /// <summary>The body number when no whelp body of its own is worn: the grown kind's own body.</summary>
+        internal const int Off = WhelpBodies.Adult;
         internal int Current;
         internal int Phase;
         internal float Frac;

@@ -260,7 +260,7 @@ internal static class WildDragonSculpt
 
             // Glow strength depends on age: 0.8 for adults and 0.45 for babies.
             Material[][] skins = Materials(label, shape, host, baby ? BabyGlow : AdultGlow);
-            SkinnedMeshRenderer bound = WildDragonBind.Wear(prefab, shape, skins);
+            Transform[] bound = WildDragonBind.Wear(prefab, shape, skins);
             if (bound == null)
             {
                 fit.Why = "Moder's skeleton did not match";

@@ -573,7 +573,7 @@ namespace CysaRa
             // reports while this loops.
             foreach (MethodBase original in Harmony.GetAllPatchedMethods().ToList())
             {
-                Patches info = Harmony.GetPatchInfo(original);
+                HarmonyLib.Patches info = Harmony.GetPatchInfo(original);
                 if (info == null) continue;
 
                 // The patch list is copied too, as unpatching changes the patch info it came from.
@@ -700,7 +700,7 @@ namespace CysaRa
             int count = 0;
             foreach (MethodBase original in Harmony.GetAllPatchedMethods().ToList())
             {
-                Patches info = Harmony.GetPatchInfo(original);
+                HarmonyLib.Patches info = Harmony.GetPatchInfo(original);
                 if (info == null) continue;
 
                 foreach (Patch patch in info.Prefixes.Concat(info.Postfixes).Concat(info.Transpilers).Concat(info.Finalizers))

@@ -39,6 +39,17 @@ namespace CysaRa
             BindPackUltrahand();
             BindPackOrphans();
             BindPackTraits1121();
+            BindPackLootRarity();
+            BindPackEnchanting();
+            BindPackVillage();
+            BindPackParties();
+            BindPackGuilds();
+            BindPackFeatures();
+            BindPackBuildHelpers();
+            BindPackCompass();
+            BindPackAutoPins();
+            BindPackWorld2();
+            BindPackPlayerGear();
         }
 
         /// <summary>

@@ -43,9 +43,9 @@ namespace CysaRa
                 "The key for paint road. Empty turns the key off.");
             PlacedPickablesNotFarmable = Bind(SecQoL, "Placed pickables not farmable", false,
                 "Turns on placed pickables not farmable. Off is the game's own way. This is a server setting.");
-            TieredPortalGlow = Own(Config.Bind(SecQoL, "Tiered portal glow", 0f, new ConfigDescription(
-                "Sets tiered portal glow (0 is the default). On a server that controls player options, the server's value is used while you are connected.",
-                new AcceptableValueRange<float>(0f, 5f))), 0f);
+            TieredPortalGlow = Own(Config.Bind(SecQoL, "Tiered portal glow", 1f, new ConfigDescription(
+                "Sets tiered portal glow (1 is the default). On a server that controls player options, the server's value is used while you are connected.",
+                new AcceptableValueRange<float>(0.25f, 5f))), 1f);
             NightBrightness = Own(Config.Bind(SecQoL, "Night brightness", 1f, new ConfigDescription(
                 "Sets night brightness (1 is the default). On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<float>(0f, 3f))), 1f);
@@ -83,8 +83,8 @@ namespace CysaRa
                 "Multiplies breeding limit. 1 is the game's own. This is a server setting.");
             CartHitchEnabled = Bind(SecQoL, "Cart hitch enabled", false,
                 "Turns on cart hitch enabled. Off is the game's own way. This is a server setting.");
-            CartHitchRange = Bind(SecQoL, "Cart hitch range", 0f,
-                "Sets cart hitch range (0 is the default). This is a server setting.");
+            CartHitchRange = Range(SecQoL, "Cart hitch range", 5f, 2f, 10f,
+                "Sets cart hitch range (5 is the default). This is a server setting.");
             CartHitchKey = Config.Bind(SecQoL, "Cart hitch key", KeyboardShortcut.Empty,
                 "The key for cart hitch. Empty turns the key off.");
             SaddleSeatHeight = Own(Config.Bind(SecQoL, "Saddle seat height", 0f,
@@ -163,9 +163,9 @@ namespace CysaRa
                 "Turns on hover stats pickables. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
             HoverStatsContainers = Own(Config.Bind(SecQoL, "Hover stats containers", false,
                 "Turns on hover stats containers. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
-            HoverStatsTopItems = Own(Config.Bind(SecQoL, "Hover stats top items", 0, new ConfigDescription(
-                "Sets hover stats top items (0 is the default). On a server that controls player options, the server's value is used while you are connected.",
-                new AcceptableValueRange<int>(0, 5))), 0);
+            HoverStatsTopItems = Own(Config.Bind(SecQoL, "Hover stats top items", 3, new ConfigDescription(
+                "Sets hover stats top items (3 is the default). On a server that controls player options, the server's value is used while you are connected.",
+                new AcceptableValueRange<int>(0, 5))), 3);
             HoverStatsStations = Own(Config.Bind(SecQoL, "Hover stats stations", false,
                 "Turns on hover stats stations. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
             HoverStatsCreatures = Own(Config.Bind(SecQoL, "Hover stats creatures", false,
@@ -274,8 +274,8 @@ namespace CysaRa
                 "Turns on mounts enabled. Off is the game's own way. This is a server setting.");
             MountWhistleKey = Config.Bind(SecPlayer, "Mount whistle key", KeyboardShortcut.Empty,
                 "The key for mount whistle. Empty turns the key off.");
-            CrouchHeight = Bind(SecPlayer, "Crouch height", 0.7f,
-                "Sets crouch height (0.7 is the default). This is a server setting.");
+            CrouchHeight = Bind(SecPlayer, "Crouch height", 0f,
+                "Sets crouch height (0 is the default). This is a server setting.");
             WaterWorkedOutBy = Bind(SecPlayer, "Water worked out by", "",
                 "Sets water worked out by (empty is the game's own). This is a server setting.");
             FoodDurationMultiplier = Bind(SecPlayer, "Food duration multiplier", 1f,
@@ -310,8 +310,8 @@ namespace CysaRa
                 "Turns on flametal never sinks. Off is the game's own way. This is a server setting.");
             ServerLogsToKeep = Bind(SecWorld, "Server logs to keep", 0,
                 "Sets server logs to keep (0 is the default). This is a server setting.");
-            MistlandsMist = Bind(SecWorld, "Mistlands mist", 0f,
-                "Sets mistlands mist (0 is the default). This is a server setting.");
+            MistlandsMist = Bind(SecWorld, "Mistlands mist", 1f,
+                "Sets mistlands mist (1 is the default). This is a server setting.");
             MapShipsAndPortals = Bind(SecWorld, "Map ships and portals", false,
                 "Turns on map ships and portals. Off is the game's own way. This is a server setting.");
             MapOnlyAtTables = Bind(SecWorld, "Map only at tables", false,
@@ -364,10 +364,10 @@ namespace CysaRa
                 "Sets sea serpent alert range (80 is the default). This is a server setting.");
             SailingSkillEnabled = Bind(SecWorld, "Sailing skill enabled", false,
                 "Turns on sailing skill enabled. Off is the game's own way. This is a server setting.");
-            ExploreRadiusSea = Bind(SecWorld, "Explore radius sea", 0f,
-                "Sets explore radius sea (0 is the default). This is a server setting.");
-            ExploreRadiusLand = Bind(SecWorld, "Explore radius land", 0f,
-                "Sets explore radius land (0 is the default). This is a server setting.");
+            ExploreRadiusSea = Bind(SecWorld, "Explore radius sea", 1f,
+                "Sets explore radius sea (1 is the default). This is a server setting.");
+            ExploreRadiusLand = Bind(SecWorld, "Explore radius land", 1f,
+                "Sets explore radius land (1 is the default). This is a server setting.");
             WishboneFindTargets = Bind(SecWorld, "Wishbone find targets", "",
                 "Sets wishbone find targets (empty is the game's own). This is a server setting.");
             WishboneReach = Bind(SecWorld, "Wishbone reach", 0f,
@@ -396,8 +396,8 @@ namespace CysaRa
                 "Turns on tames follow through portals. Off is the game's own way. This is a server setting.");
             TamesThroughPortals = Bind(SecWorld, "Tames through portals", "Following",
                 "Sets tames through portals. This is a server setting.");
-            PortalTravelRadius = Bind(SecWorld, "Portal travel radius", 0f,
-                "Sets portal travel radius (0 is the default). This is a server setting.");
+            PortalTravelRadius = Range(SecWorld, "Portal travel radius", 15f, 5f, 50f,
+                "Sets portal travel radius (15 is the default). This is a server setting.");
             PortalCreatureLimit = Bind(SecWorld, "Portal creature limit", 0,
                 "Sets portal creature limit (0 is the default). This is a server setting.");
             PortalsTakeWolves = Bind(SecWorld, "Portals take wolves", false,
@@ -536,10 +536,12 @@ namespace CysaRa
                 "Multiplies hoe radius. 1 is the game's own. This is a server setting.");
             WorldGridEnabled = Bind(SecBuild, "World grid enabled", false,
                 "Turns on world grid enabled. Off is the game's own way. This is a server setting.");
-            WorldGridSize = Config.Bind(SecBuild, "World grid size", 0f,
-                "Sets world grid size (0 is the default).");
-            CropGridSize = Config.Bind(SecBuild, "Crop grid size", 0f,
-                "Sets crop grid size (0 is the default).");
+            WorldGridSize = Config.Bind(SecBuild, "World grid size", 1f, new ConfigDescription(
+                "Sets world grid size (1 is the default).",
+                new AcceptableValueRange<float>(0.25f, 8f)));
+            CropGridSize = Config.Bind(SecBuild, "Crop grid size", 1f, new ConfigDescription(
+                "Sets crop grid size (1 is the default).",
+                new AcceptableValueRange<float>(0.25f, 4f)));
             WorldGridKey = Config.Bind(SecBuild, "World grid key", KeyboardShortcut.Empty,
                 "The key for world grid. Empty turns the key off.");
             WorldGridSizeKey = Config.Bind(SecBuild, "World grid size key", KeyboardShortcut.Empty,
@@ -556,14 +558,15 @@ namespace CysaRa
                 "The key for ground higher. Empty turns the key off.");
             GroundLowerKey = Config.Bind(SecBuild, "Ground lower key", KeyboardShortcut.Empty,
                 "The key for ground lower. Empty turns the key off.");
-            GroundHeightStep = Config.Bind(SecBuild, "Ground height step", 0f,
-                "Sets ground height step (0 is the default).");
+            GroundHeightStep = Config.Bind(SecBuild, "Ground height step", 0.25f, new ConfigDescription(
+                "Sets ground height step (0.25 is the default).",
+                new AcceptableValueRange<float>(0.01f, 2f)));
             ExcavationEnabled = Bind(SecBuild, "Excavation enabled", false,
                 "Turns on excavation enabled. Off is the game's own way. This is a server setting.");
-            ExcavationMaxSize = Bind(SecBuild, "Excavation max size", 0f,
-                "Sets excavation max size (0 is the default). This is a server setting.");
-            ExcavationMaxDepth = Bind(SecBuild, "Excavation max depth", 0f,
-                "Sets excavation max depth (0 is the default). This is a server setting.");
+            ExcavationMaxSize = Range(SecBuild, "Excavation max size", 100f, 4f, 100f,
+                "Sets excavation max size (100 is the default). This is a server setting.");
+            ExcavationMaxDepth = Range(SecBuild, "Excavation max depth", 8f, 8f, 30f,
+                "Sets excavation max depth (8 is the default). This is a server setting.");
             TerrainHeightLimit = Bind(SecBuild, "Terrain height limit", 0f,
                 "Sets terrain height limit (0 is the default). This is a server setting.");
             SeaLevelOffset = Range(SecBuild, "Sea level offset", 0f, -4f, 4f,
@@ -692,8 +695,8 @@ namespace CysaRa
                 "Multiplies beehive speed. 1 is the game's own. This is a server setting.");
             BeehiveHoneyMultiplier = Bind(SecCraft, "Beehive honey multiplier", 1,
                 "Multiplies beehive honey. 1 is the game's own. This is a server setting.");
-            BeehiveCapacity = Bind(SecCraft, "Beehive capacity", 0,
-                "Sets beehive capacity (0 is the default). This is a server setting.");
+            BeehiveCapacity = Bind(SecCraft, "Beehive capacity", 4,
+                "Sets beehive capacity (4 is the default). This is a server setting.");
             FireplaceFuelMultiplier = Bind(SecCraft, "Fireplace fuel multiplier", 1f,
                 "Multiplies fireplace fuel. 1 is the game's own. This is a server setting.");
             InfiniteFireplaceFuel = Bind(SecCraft, "Infinite fireplace fuel", false,
@@ -742,8 +745,8 @@ namespace CysaRa
                 "Sets forge sure idols (0 is the default). This is a server setting.");
             ForgeChanceMultiplier = Range(SecCraft, "Forge chance multiplier", 1f, 0.1f, 1f,
                 "Multiplies forge chance. 1 is the game's own. This is a server setting.");
-            CraftingQueueAmount = Bind(SecCraft, "Crafting queue amount", 0,
-                "Sets crafting queue amount (0 is the default). This is a server setting.");
+            CraftingQueueAmount = Range(SecCraft, "Crafting queue amount", 1, 1, 100,
+                "Sets crafting queue amount (1 is the default). This is a server setting.");
             ToolsNeverWearOut = Bind(SecCraft, "Tools never wear out", false,
                 "Turns on tools never wear out. Off is the game's own way. This is a server setting.");
             ToolsCostNoStamina = Bind(SecCraft, "Tools cost no stamina", false,
@@ -782,8 +785,8 @@ namespace CysaRa
                 "Multiplies taming time. 1 is the game's own. This is a server setting.");
             AnimalFoodAttractionRange = Bind(SecCraft, "Animal food attraction range", 1f,
                 "Sets animal food attraction range (1 is the default). This is a server setting.");
-            TamePantryRange = Bind(SecCraft, "Tame pantry range", 5f,
-                "Sets tame pantry range (5 is the default). This is a server setting.");
+            TamePantryRange = Bind(SecCraft, "Tame pantry range", 0f,
+                "Sets tame pantry range (0 is the default). This is a server setting.");
             CropsGrowAnywhere = Bind(SecCraft, "Crops grow anywhere", false,
                 "Turns on crops grow anywhere. Off is the game's own way. This is a server setting.");
             ExtraCropBiomes = Bind(SecCraft, "Extra crop biomes", "",
@@ -802,8 +805,8 @@ namespace CysaRa
                 "Sets obliterator passive mode (empty is the game's own). This is a server setting.");
             ObliteratorPassiveItems = Bind(SecCraft, "Obliterator passive items", "",
                 "Sets obliterator passive items (empty is the game's own). This is a server setting.");
-            ObliteratorShrineRange = Bind(SecCraft, "Obliterator shrine range", 30f,
-                "Sets obliterator shrine range (30 is the default). This is a server setting.");
+            ObliteratorShrineRange = Bind(SecCraft, "Obliterator shrine range", 0f,
+                "Sets obliterator shrine range (0 is the default). This is a server setting.");
             UpgradeTreeKey = Config.Bind(SecCraft, "Upgrade tree key", KeyboardShortcut.Empty,
                 "The key for upgrade tree. Empty turns the key off.");
         }
@@ -978,8 +981,8 @@ namespace CysaRa
                 "Turns on companion levels enabled. Off is the game's own way. This is a server setting.");
             CompanionXpMultiplier = Bind(SecContent, "Companion XP multiplier", 1f,
                 "Multiplies companion XP. 1 is the game's own. This is a server setting.");
-            CompanionMaxLevel = Bind(SecContent, "Companion max level", 10,
-                "Sets companion max level (10 is the default). This is a server setting.");
+            CompanionMaxLevel = Bind(SecContent, "Companion max level", 0,
+                "Sets companion max level (0 is the default). This is a server setting.");
             CompanionGearByLevel = Bind(SecContent, "Companion gear by level", false,
                 "Turns on companion gear by level. Off is the game's own way. This is a server setting.");
             CompanionKeepLevels = Bind(SecContent, "Companion keep levels", false,
@@ -998,8 +1001,8 @@ namespace CysaRa
                 "Turns on alchemist job. Off is the game's own way. This is a server setting.");
             GuardPatrols = Bind(SecContent, "Guard patrols", false,
                 "Turns on guard patrols. Off is the game's own way. This is a server setting.");
-            GuardWatchSeconds = Bind(SecContent, "Guard watch seconds", 20,
-                "Sets guard watch seconds (20 is the default). This is a server setting.");
+            GuardWatchSeconds = Bind(SecContent, "Guard watch seconds", 0,
+                "Sets guard watch seconds (0 is the default). This is a server setting.");
             GathererCarts = Bind(SecContent, "Gatherer carts", false,
                 "Turns on gatherer carts. Off is the game's own way. This is a server setting.");
             CompanionCrew = Bind(SecContent, "Companion crew", false,
@@ -1034,8 +1037,8 @@ namespace CysaRa
                 "Sets quick stack range (0 is the default). This is a server setting.");
             SmeltersFillChests = Bind(SecChests, "Smelters fill chests", false,
                 "Turns on smelters fill chests. Off is the game's own way. This is a server setting.");
-            SmelterChestRange = Bind(SecChests, "Smelter chest range", 0f,
-                "Sets smelter chest range (0 is the default). This is a server setting.");
+            SmelterChestRange = Range(SecChests, "Smelter chest range", 10f, 5f, 50f,
+                "Sets smelter chest range (10 is the default). This is a server setting.");
             SharedChestsEnabled = Bind(SecChests, "Shared chests enabled", false,
                 "Turns on shared chests enabled. Off is the game's own way. This is a server setting.");
             ChestSnapPointsEnabled = Bind(SecChests, "Chest snap points enabled", false,
@@ -1100,9 +1103,9 @@ namespace CysaRa
                 "Turns on equipment and quick slots allowed. Off is the game's own way. This is a server setting.");
             EquipmentAndQuickSlots = Own(Config.Bind("9 - Crafting and inventory", "Equipment and quick slots", false,
                 "Turns on equipment and quick slots. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
-            FoodSlots = Own(Config.Bind("9 - Crafting and inventory", "Food slots", 0, new ConfigDescription(
-                "Sets food slots (0 is the default). On a server that controls player options, the server's value is used while you are connected.",
-                new AcceptableValueRange<int>(0, 3))), 0);
+            FoodSlots = Own(Config.Bind("9 - Crafting and inventory", "Food slots", 3, new ConfigDescription(
+                "Sets food slots (3 is the default). On a server that controls player options, the server's value is used while you are connected.",
+                new AcceptableValueRange<int>(0, 3))), 3);
             TrashItems = Bind("9 - Crafting and inventory", "Trash items", false,
                 "Turns on trash items. Off is the game's own way. This is a server setting.");
             RecycleReturn = Bind("9 - Crafting and inventory", "Recycle return", 0f,

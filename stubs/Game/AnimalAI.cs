@@ -6,4 +6,9 @@ using UnityEngine;
 public partial class AnimalAI : BaseAI
 {
     public float m_timeToSafe;
+
+    public override bool UpdateAI(float dt)
+    {
+        return base.UpdateAI(dt);
+    }
 }

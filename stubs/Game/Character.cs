@@ -70,7 +70,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     {
     }
 
-    public bool CanMove()
+    public virtual bool CanMove()
     {
         return default;
     }

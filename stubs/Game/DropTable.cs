@@ -6,8 +6,13 @@ using UnityEngine;
 [Serializable]
 public partial class DropTable
 {
+    public List<GameObject> GetDropList()
+    {
+        return GetDropList(-1);
+    }
+
     // The plainest drop: the first m_dropMin..m_dropMax entries in order, each taken once, no weights or chance.
-    public List<GameObject> GetDropList(int amount = -1)
+    public List<GameObject> GetDropList(int amount)
     {
         if (amount < 0)
         {

@@ -1768,4 +1768,20 @@ public partial class Player : Humanoid
             Reload,
         }
     }
+
+    // The player's own death, movement check and hover text: the character's, declared here so patches on Player find them.
+    public override void OnDeath()
+    {
+        base.OnDeath();
+    }
+
+    public override bool CanMove()
+    {
+        return base.CanMove();
+    }
+
+    public override string GetHoverText()
+    {
+        return base.GetHoverText();
+    }
 }

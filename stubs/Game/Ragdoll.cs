@@ -7,8 +7,25 @@ public partial class Ragdoll : MonoBehaviour
 {
     public void DestroyNow()
     {
+        if (m_dropItems)
+        {
+            SpawnLoot(GetAverageBodyPosition());
+        }
         UnityEngine.Object.Destroy(gameObject);
     }
+
+    // The body's loot, taken from its creature at Setup, falls where the body lies when it goes.
+    public void SpawnLoot(Vector3 center)
+    {
+        List<KeyValuePair<GameObject, int>> drops = m_loot;
+        m_loot = null;
+        if (drops != null && drops.Count > 0)
+        {
+            CharacterDrop.DropItems(drops, center, 0.5f);
+        }
+    }
+
+    public List<KeyValuePair<GameObject, int>> m_loot;
 
     public Vector3 GetAverageBodyPosition()
     {
@@ -21,6 +38,10 @@ public partial class Ragdoll : MonoBehaviour
 
     public void Setup(CharacterDrop characterDrop)
     {
+        if (m_dropItems && characterDrop != null)
+        {
+            m_loot = characterDrop.GenerateDropList();
+        }
     }
 
     public void Start()

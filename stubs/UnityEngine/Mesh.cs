@@ -379,12 +379,14 @@ namespace UnityEngine
 
         public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices?.ToArray();
+        public void SetVertices(Vector3[] inVertices, int start, int length) => vertices = inVertices?.Skip(start).Take(length).ToArray();
         public void SetNormals(Vector3[] inNormals) => normals = inNormals;
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals?.ToArray();
         public void SetTangents(Vector4[] inTangents) => tangents = inTangents;
         public void SetTangents(List<Vector4> inTangents) => tangents = inTangents?.ToArray();
         public void SetColors(Color[] inColors) => colors = inColors;
         public void SetColors(List<Color> inColors) => colors = inColors?.ToArray();
+        public void SetColors(Color[] inColors, int start, int length) => colors = inColors?.Skip(start).Take(length).ToArray();
         public void SetColors(Color32[] inColors) => colors32 = inColors;
         public void SetColors(List<Color32> inColors) => colors32 = inColors?.ToArray();
         public void SetUVs(int channel, Vector2[] uvs) => _uvs[channel] = uvs?.ToArray();
@@ -519,6 +521,8 @@ namespace UnityEngine
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds) => SetTriangles(indices, submesh, calculateBounds, 0);
 
         public void SetIndices(List<int> indices, MeshTopology topology, int submesh) => SetTriangles(indices?.ToArray(), submesh, true, 0);
+
+        public void SetIndices(int[] indices, int indicesStart, int indicesLength, MeshTopology topology, int submesh, bool calculateBounds) => SetTriangles(indices?.Skip(indicesStart).Take(indicesLength).ToArray(), submesh, calculateBounds, 0);
 
         public void CombineMeshes(CombineInstance[] combine) => CombineMeshes(combine, true, true, false);
 

@@ -1,0 +1,115 @@
+// The plug-in's own binding of settings declared in other classes that no other Bind method binds.
+using BepInEx;
+
+namespace CysaRa
+{
+    public partial class Plugin : BaseUnityPlugin
+    {
+        /// <summary>
+        /// Binds the loot rarity switches. The keys are the ones the loot pilots and Step aside
+        /// name ("6 - World/Loot rarity"). Readers clamp the curse chance to 0 to 100.
+        /// </summary>
+        private void BindPackLootRarity()
+        {
+            CysaRa.Content.LootRarity.Enabled = Bind(SecWorld, "Loot rarity", false,
+                "Found, dropped and rewarded gear can come with a rarity tier that adds marks and strength to it. Off is the game's own loot. This is a server setting.");
+            CysaRa.Content.LootRarity.KindsEnabled = Bind(SecWorld, "Loot rarity kinds", false,
+                "Rarity weapons also roll a kind of element and rarity armour a ward. Needs Loot rarity. This is a server setting.");
+            CysaRa.Content.LootRarity.Rewards = Bind(SecWorld, "Loot rarity rewards", true,
+                "Bosses, sieges and bounties give rarity gear as a reward. Needs Loot rarity. This is a server setting.");
+            CysaRa.Content.LootRarity.PlainNames = Bind(SecWorld, "Loot rarity plain names", false,
+                "Rarity gear keeps its plain item name, without its tier in it. This is a server setting.");
+            CysaRa.Content.LootRarity.CurseChance = Range(SecWorld, "Loot rarity curse chance", 0, 0, 100,
+                "The chance in a hundred that a rarity piece is found cursed. 0 curses nothing. This is a server setting.");
+            CysaRa.Content.LootRarity.Strength = Range(SecWorld, "Loot rarity strength", 1f, 0f, 5f,
+                "How strong the marks and kinds on rarity gear are, as a multiplier: 1 is as made, 0 takes their strength away. This is a server setting.");
+            CysaRa.Content.LootRarity.Chance = Range(SecWorld, "Loot rarity chance", 0, 0, 100,
+                "The chance in a hundred, grown by the creature's stars and for bosses, that a creature drops a piece of rarity gear from its land. 0 drops none. This is a server setting.");
+            CysaRa.Content.LootRarity.CreatureGear = Bind(SecWorld, "Loot rarity adds gear to creature drops", false,
+                "Creatures can drop a piece of rarity gear from their land at Loot rarity chance. Needs Loot rarity. This is a server setting.");
+        }
+
+        /// <summary>Binds the enchanting table; the key is the one Step aside and the pilots name.</summary>
+        private void BindPackEnchanting()
+        {
+            CysaRa.Content.Enchanting.Enabled = Bind(SecWorld, "Enchanting", false,
+                "Adds the enchanting table, which works marks into gear. Off is the game's own way. This is a server setting.");
+            CysaRa.Content.Enchanting.StoneChance = Range(SecWorld, "Enchanting stone chance", 0, 0, 100,
+                "The chance in a hundred that enchanting gives a stone back. 0 gives none. This is a server setting.");
+        }
+
+        /// <summary>
+        /// Binds the village. "Village" and "Village trader buys from players" are the keys the
+        /// village pilots name; readers clamp rarity to 0 to 200, villagers to 0 to 8, restock to
+        /// 5 to 720 minutes and the purse to 0 to 100000 coins.
+        /// </summary>
+        private void BindPackVillage()
+        {
+            CysaRa.Content.Village.Enabled = Bind(SecWorld, "Village", false,
+                "New ground can hold a village with a trader and villagers of the Hearthguard. Off: no villages, as in the game. This is a server setting.");
+            CysaRa.Content.Village.Biome = Choice(SecWorld, "Village biome", CysaRa.Content.Village.BiomeChoices[0], CysaRa.Content.Village.BiomeChoices,
+                "The lands new villages are placed in. This is a server setting.");
+            CysaRa.Content.Village.Rarity = Range(SecWorld, "Village rarity", 40, 0, 200,
+                "How many villages the world tries to place in new ground. This is a server setting.");
+            CysaRa.Content.Village.Villagers = Range(SecWorld, "Villagers", 4, 0, 8,
+                "How many villagers live in each village, up to 8. This is a server setting.");
+            CysaRa.Content.Village.TraderBuys = Bind(SecWorld, "Village trader buys from players", false,
+                "The village trader also buys things from players, paying from the village purse. This is a server setting.");
+            CysaRa.Content.Village.RestockMinutes = Range(SecWorld, "Village restock minutes", 60, 5, 720,
+                "How many minutes the village trader takes to restock its wares and purse. This is a server setting.");
+            CysaRa.Content.Village.Purse = Range(SecWorld, "Village trader purse", 1000, 0, 100000,
+                "The most coins the village trader holds to buy from players. This is a server setting.");
+            CysaRa.Content.Village.StandingPrices = Bind(SecWorld, "Village prices follow standing", false,
+                "Village prices and bounties follow your standing with the Hearthguard, and shut to those with none. This is a server setting.");
+            CysaRa.Content.Village.NearTheStart = Bind(SecWorld, "Village near the start", false,
+                "Places a village near the start of a new world. This is a server setting.");
+            CysaRa.Content.VillageLife.Growth = Bind(SecWorld, "Village growth", false,
+                "Villages grow with the trade and help they get. Needs Village. This is a server setting.");
+        }
+
+        /// <summary>Binds the parties; readers clamp the size to 2 to 10 and take 5 when unbound.</summary>
+        private void BindPackParties()
+        {
+            CysaRa.Content.Parties.Enabled = Bind(SecWorld, "Parties", false,
+                "Players can form parties. This is a server setting.");
+            CysaRa.Content.Parties.SizeLimit = Range(SecWorld, "Party size limit", 5, 2, 10,
+                "The most players in one party. This is a server setting.");
+            CysaRa.Content.Parties.ShareWards = Bind(SecWorld, "Parties share wards", false,
+                "Party members are let in at each other's wards. Needs Parties. This is a server setting.");
+            CysaRa.Content.Parties.NoFriendlyFire = Bind(SecWorld, "Parties no friendly fire", false,
+                "Party members cannot hurt each other. Needs Parties. This is a server setting.");
+            CysaRa.Content.Parties.ForceMapVisibility = Bind(SecWorld, "Parties show on the map", false,
+                "Party members always show to each other on the map. Needs Parties. This is a server setting.");
+        }
+
+        /// <summary>
+        /// Binds the guilds and the switches parties and guilds share; readers clamp the guild
+        /// size to 2 to 200 and take 40 when unbound. The section is the one Step aside names
+        /// ("6 - World/Guilds").
+        /// </summary>
+        private void BindPackGuilds()
+        {
+            CysaRa.Content.Guilds.Enabled = Bind(SecWorld, "Guilds", false,
+                "Players can found guilds and join them. This is a server setting.");
+            CysaRa.Content.Guilds.SizeLimit = Range(SecWorld, "Guild size limit", 40, 2, 200,
+                "The most players in one guild. This is a server setting.");
+            CysaRa.Content.Guilds.ShareWards = Bind(SecWorld, "Guilds share wards", false,
+                "Guild members are let in at each other's wards. Needs Guilds. This is a server setting.");
+            CysaRa.Content.Guilds.NoFriendlyFire = Bind(SecWorld, "Guilds no friendly fire", false,
+                "Guild members cannot hurt each other. Needs Guilds. This is a server setting.");
+            CysaRa.Content.Groups.ShareWards = Bind(SecWorld, "Groups share wards", false,
+                "Members of the same party or guild are let in at each other's wards, whatever each group's own switch says. This is a server setting.");
+            CysaRa.Content.Groups.NoFriendlyFire = Bind(SecWorld, "Groups no friendly fire", false,
+                "Members of the same party or guild cannot hurt each other, whatever each group's own switch says. This is a server setting.");
+        }
+
+        /// <summary>Binds the feature switches the admin panel and the ring altar read.</summary>
+        private void BindPackFeatures()
+        {
+            CysaRa.Content.LanternAltar.WaitsForEikthyr = Bind("0 - Features", "Ring altar waits for Eikthyr", false,
+                "The ring altar sleeps until Eikthyr has fallen. This is a server setting.");
+            CysaRa.Content.AdminPanel.StartValuesSetting = Bind("0 - Features", "Starting values for new players", false,
+                "New players start with the starting values set in the admin panel. This is a server setting.");
+        }
+    }
+}

@@ -50,6 +50,11 @@ namespace CysaRa
             BindPackAutoPins();
             BindPackWorld2();
             BindPackPlayerGear();
+            BindPacks3();
+            BindPacks4();
+            BindPacks5();
+            BindPacks6();
+            BindPacks7();
         }
 
         /// <summary>

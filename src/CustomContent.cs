@@ -64,6 +64,7 @@ namespace CysaRa.Content
             Safe("CraftStations", CraftStations.Register);
             Safe("DeviceBattery", DeviceBattery.Register);
             Safe("DragonIncubator", DragonIncubator.Register);
+            Safe("Enchanting", Enchanting.Register);
             Safe("ExtraPieces", ExtraPieces.Register);
             Safe("Fishing", Fishing.Register);
             Safe("Flashbang", Flashbang.Register);

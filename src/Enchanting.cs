@@ -2,6 +2,8 @@
 using System.Collections.Generic;
 using System.Text;
 using HarmonyLib;
+using Jotunn.Configs;
+using Jotunn.Entities;
 using Jotunn.Managers;
 using UnityEngine;
 
@@ -103,6 +105,59 @@ namespace CysaRa.Content
             Vector3 at = player.transform.position;
             CraftingStation table = CraftingStation.HaveBuildStationInRange(TableToken, at);
             return table != null ? table : JarlsBench.HostNear(at);
+        }
+
+        private static bool _registered;
+
+        /// <summary>
+        /// Adds the runestone that creatures drop and the table that spends it, both cloned from the
+        /// game's own prefabs. The table follows the switch through ShowTable.
+        /// </summary>
+        internal static void Register()
+        {
+            if (_registered)
+            {
+                return;
+            }
+            _registered = true;
+            GameObject stone = PrefabManager.Instance.CreateClonedPrefab(StonePrefab, "Ruby");
+            if (stone != null)
+            {
+                ItemManager.Instance.AddItem(new CustomItem(stone, false, new ItemConfig
+                {
+                    Name = StoneToken,
+                    Description = Loc.Token("ench_stone_desc")
+                }));
+            }
+            GameObject table = PrefabManager.Instance.CreateClonedPrefab(TablePrefab, "piece_workbench");
+            if (table == null)
+            {
+                Plugin.Log.LogWarning("Could not clone a table for the enchanting table, so it will be unavailable.");
+                return;
+            }
+            CraftingStation station = table.GetComponent<CraftingStation>();
+            if (station != null)
+            {
+                station.m_name = TableToken;
+                station.m_showBasicRecipies = false;
+                station.m_rangeBuild = 0f;
+            }
+            PieceManager.Instance.AddPiece(new CustomPiece(table, false, new PieceConfig
+            {
+                Name = TableToken,
+                Description = Loc.Token("ench_table_desc"),
+                PieceTable = PieceTables.Hammer,
+                Category = PieceCategories.Crafting,
+                CraftingStation = CraftingStations.Workbench,
+                Requirements = new[]
+                {
+                    new RequirementConfig { Item = "FineWood", Amount = 10, Recover = true },
+                    new RequirementConfig { Item = Matters[0], Amount = 10, Recover = true },
+                    new RequirementConfig { Item = Matters[1], Amount = 2, Recover = true }
+                }
+            }));
+            ConfigSync.Changed += ShowTable;
+            PieceManager.OnPiecesRegistered += ShowTable;
         }
 
         /// <summary>The table is in the hammer while enchanting is on and no Jarl's Bench has taken its work.</summary>

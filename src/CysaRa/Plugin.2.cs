@@ -434,6 +434,7 @@ namespace CysaRa
             PackHearth.Init();
             PieceDiscovery.Init();
             Content.Transmog.Init();
+            ReplayAltars.Init();
             ArmourPaint.Init();
             BuildPaint.Init();
             StartupClock.Mark("packs, transmog, paint");

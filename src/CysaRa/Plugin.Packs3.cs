@@ -1,5 +1,6 @@
 // The plug-in's own binding of settings declared in other classes that no other Bind method binds (part 3).
 using BepInEx;
+using BepInEx.Configuration;
 
 namespace CysaRa
 {
@@ -8,6 +9,865 @@ namespace CysaRa
         /// <summary>Binds the settings of the classes in this part, one method a class.</summary>
         private void BindPacks3()
         {
+            BindPackAchievementGoals();
+            BindPackAdminBuildZones();
+            BindPackAdminRegalia();
+            BindPackAffixes();
+            BindPackArmourPaint();
+            BindPackArrowFlight();
+            BindPackArrowRetrieval();
+            BindPackAttackWalls();
+            BindPackAutoEat();
+            BindPackAutoPinToggle();
+            BindPackBackpack();
+            BindPackBagFill();
+            BindPackBeehiveSpace();
+            BindPackBlacksmithing();
+            BindPackBlueprints();
+            BindPackBoatFirstPerson();
+            BindPackBodySkills();
+            BindPackBokr();
+            BindPackBokrPowers();
+            BindPackBoneMeal();
+            BindPackBossChest();
+            BindPackBossDirector();
+            BindPackBossDomains();
+            BindPackBossOfferings();
+            BindPackBossProgress();
+            BindPackBossRewards();
+            BindPackBossScaling();
+            BindPackBowCraft();
+            BindPackBowStrength();
+            BindPackBuildCamera();
+            BindPackBuildModCompat();
+            BindPackBuildNearPlaces();
+            BindPackBuildPaint();
+            BindPackBuildPanel();
+            BindPackBuildSites();
+            BindPackBuildSupportReadout();
+            BindPackBuildUndo();
+            BindPackBuildingSkill();
+            BindPackCarriedOnBody();
+            BindPackCartoTravel();
+            BindPackCaveDust();
+            BindPackChairGuard();
+            BindPackCharacterImport();
+            BindPackChatWindow();
+            BindPackChestNames();
+            BindPackChestSnapPoints();
+            BindPackChestTrails();
+            BindPackCoinWallet();
+            BindPackCollateral();
+            BindPackCombatSkills();
+            BindPackCombatTweaks();
+            BindPackCompanionArmour();
+            BindPackCompanionBarracks();
+            BindPackCompanionBedRest();
+            BindPackCompanionBodySwap();
+            BindPackCompanionOptions();
+            BindPackCompanionPrefs();
+            BindPackCompanionSmoke();
+            BindPackCompanionSteward();
+            BindPackCompanionUnarm();
+            BindPackCookingSkill();
+        }
+
+        /// <summary>Binds the achievement goals board; the key is the one PersonalChoice names.</summary>
+        private void BindPackAchievementGoals()
+        {
+            CysaRa.Content.AchievementGoals.Enabled = Own(Config.Bind(SecQoL, "Achievement goals", false,
+                "Pin up to three of the game's achievements and a board at the right of the screen keeps score of them for this character. On a server that controls player options, the server's value is used while you are connected."), false);
+            CysaRa.Content.AchievementGoals.Key = Config.Bind(SecQoL, "Achievement goals key", KeyboardShortcut.Empty,
+                "Opens and closes the list of achievements to pin. Needs Achievement goals. Empty turns the key off.");
+        }
+
+        /// <summary>
+        /// Binds the admin build zones; the switch is the key HookGate names. Readers hold the
+        /// radius to 5 to 100 metres and take 30 when unbound.
+        /// </summary>
+        private void BindPackAdminBuildZones()
+        {
+            CysaRa.Content.AdminBuildZones.Enabled = Bind(SecBuild, "Only admins build near spawn and boss altars", false,
+                "Only admins can build or remove pieces near the spawn stone and the boss altars; others are told why. Off lets everyone build there, as in the game. This is a server setting.");
+            CysaRa.Content.AdminBuildZones.Radius = Range(SecBuild, "Admin build zone radius", 30f, 5f, 100f,
+                "How far, in metres, around the spawn stone and each boss altar only admins may build. This is a server setting.");
+        }
+
+        /// <summary>Binds the keys of the admin regalia's powers, in the order of its powers.</summary>
+        private void BindPackAdminRegalia()
+        {
+            CysaRa.Content.AdminRegalia.FlyKey = Config.Bind(SecWorld, "Admin regalia fly key", KeyboardShortcut.Empty,
+                "While you wear the admin regalia as an admin, press it to start or stop flying. Empty turns the key off.");
+            CysaRa.Content.AdminRegalia.BlinkKey = Config.Bind(SecWorld, "Admin regalia blink key", KeyboardShortcut.Empty,
+                "While you wear the admin regalia as an admin, press it to blink to where you aim. Empty turns the key off.");
+            CysaRa.Content.AdminRegalia.HealKey = Config.Bind(SecWorld, "Admin regalia heal key", KeyboardShortcut.Empty,
+                "While you wear the admin regalia as an admin, press it to heal yourself and the players near you fully. Empty turns the key off.");
+            CysaRa.Content.AdminRegalia.MendKey = Config.Bind(SecWorld, "Admin regalia mend key", KeyboardShortcut.Empty,
+                "While you wear the admin regalia as an admin, press it to repair the built pieces near you and your worn down gear. Empty turns the key off.");
+            CysaRa.Content.AdminRegalia.SmiteKey = Config.Bind(SecWorld, "Admin regalia smite key", KeyboardShortcut.Empty,
+                "While you wear the admin regalia as an admin, press it to smite the creature you aim at. Empty turns the key off.");
+            CysaRa.Content.AdminRegalia.FreezeKey = Config.Bind(SecWorld, "Admin regalia freeze key", KeyboardShortcut.Empty,
+                "While you wear the admin regalia as an admin, press it to freeze the creature you aim at, or let it go. Empty turns the key off.");
+            CysaRa.Content.AdminRegalia.GhostKey = Config.Bind(SecWorld, "Admin regalia ghost key", KeyboardShortcut.Empty,
+                "While you wear the admin regalia as an admin, press it to turn ghost mode on or off. Empty turns the key off.");
+            CysaRa.Content.AdminRegalia.SummonKey = Config.Bind(SecWorld, "Admin regalia summon key", KeyboardShortcut.Empty,
+                "While you wear the admin regalia as an admin, tap it to pick another player and hold it to summon them to you. Empty turns the key off.");
+            CysaRa.Content.AdminRegalia.ClearKey = Config.Bind(SecWorld, "Admin regalia clear key", KeyboardShortcut.Empty,
+                "While you wear the admin regalia as an admin, press it to kill the hostile creatures within 40 metres, sparing bosses and tames. Empty turns the key off.");
+        }
+
+        /// <summary>
+        /// Binds the creature traits. The keys are the ones the trait pilots name ("0 - Features/
+        /// Creature traits" and "4 - Combat/Creature trait chance", ...). Readers hold the chance
+        /// to 0 to 100, the strength to 0 or more and the four weights to 0 to 100, full when
+        /// unbound.
+        /// </summary>
+        private void BindPackAffixes()
+        {
+            CysaRa.Content.Affixes.Enabled = Bind("0 - Features", "Creature traits", false,
+                "Creatures can be born with a trait, such as Shielded, Enraged, Reflective or Hardy, that makes them harder to fight. Off: no traits, as in the game. This is a server setting.");
+            CysaRa.Content.Affixes.Chance = Range(SecCombat, "Creature trait chance", 0, 0, 100,
+                "The chance in a hundred that a creature is born with a trait. 0 gives none. Needs Creature traits. This is a server setting.");
+            CysaRa.Content.Affixes.Strength = Range(SecCombat, "Creature trait strength", 1f, 0f, 5f,
+                "How strong creature traits are, as a multiplier: 1 is as made, 0 takes their strength away. Needs Creature traits. This is a server setting.");
+            CysaRa.Content.Affixes.BetterLoot = Bind(SecCombat, "Creature traits pay better", false,
+                "A creature with traits drops more: half again for one trait and a quarter more for each further one, and boss affixes add to a boss's drops. Needs Creature traits. This is a server setting.");
+            CysaRa.Content.Affixes.ShieldedWeight = Range(SecCombat, "Shielded trait weight", 100, 0, 100,
+                "How often Shielded is drawn against the other traits, from 0, never, to 100, full weight. Needs Creature traits. This is a server setting.");
+            CysaRa.Content.Affixes.EnragedWeight = Range(SecCombat, "Enraged trait weight", 100, 0, 100,
+                "How often Enraged is drawn against the other traits, from 0, never, to 100, full weight. Needs Creature traits. This is a server setting.");
+            CysaRa.Content.Affixes.ReflectiveWeight = Range(SecCombat, "Reflective trait weight", 100, 0, 100,
+                "How often Reflective is drawn against the other traits, from 0, never, to 100, full weight. Needs Creature traits. This is a server setting.");
+            CysaRa.Content.Affixes.HardyWeight = Range(SecCombat, "Hardy trait weight", 100, 0, 100,
+                "How often Hardy is drawn against the other traits, from 0, never, to 100, full weight. Needs Creature traits. This is a server setting.");
+        }
+
+        /// <summary>
+        /// Binds armour painting; the switch is the key HookGate names. The paint key is shared
+        /// with building painting.
+        /// </summary>
+        private void BindPackArmourPaint()
+        {
+            CysaRa.Content.ArmourPaint.Enabled = Bind(SecCombat, "Armour painting", false,
+                "Worn armour and shields can be painted with a main colour, an accent and a pattern that every player sees. Off: armour keeps its own colours, as in the game. This is a server setting.");
+            CysaRa.Content.ArmourPaint.Cost = Choice(SecCombat, "Armour painting cost", "Free",
+                new[] { "Free", "Raspberries", "Blueberries", "Resin", "Coal", "Guck" },
+                "What one coat of paint costs: nothing, or one of the item named. This is a server setting.");
+            CysaRa.Content.ArmourPaint.Key = Config.Bind(SecCombat, "Paint key", KeyboardShortcut.Empty,
+                "Press it to paint your armour; held while you open the build menu on a piece it paints the piece instead, when Building painting is on. Empty turns the key off.");
+        }
+
+        /// <summary>
+        /// Binds the arrow flight settings; readers take 1 for the numbers and off for the
+        /// crosshair when unbound. The recovery chance is the key Step aside names, held to 0 to
+        /// 100 by its reader.
+        /// </summary>
+        private void BindPackArrowFlight()
+        {
+            CysaRa.Content.ArrowFlight.FollowCrosshair = Bind(SecCombat, "Arrows follow the crosshair", false,
+                "Your arrows fly to the point under the crosshair instead of along the way you face. This is a server setting.");
+            CysaRa.Content.ArrowFlight.ArrowSpeed = Range(SecCombat, "Arrow speed multiplier", 1f, 0.1f, 5f,
+                "Multiplies how fast the arrows you shoot fly. 1 is the game's own. This is a server setting.");
+            CysaRa.Content.ArrowFlight.ArrowDrop = Range(SecCombat, "Arrow drop multiplier", 1f, 0f, 5f,
+                "Multiplies how fast the arrows you shoot fall: below 1 they fly flatter. 1 is the game's own. This is a server setting.");
+            CysaRa.Content.ArrowFlight.ArrowSpread = Range(SecCombat, "Arrow spread multiplier", 1f, 0f, 5f,
+                "Multiplies how far your bow shots stray from where you aim: 0.5 halves it. 1 is the game's own. This is a server setting.");
+            CysaRa.Content.ArrowFlight.ArrowRecovery = Range(SecCombat, "Arrow recovery chance", 0, 0, 100,
+                "The chance in a hundred that an arrow that hits comes back, dropped where it struck. 0 brings none back, as in the game. This is a server setting.");
+        }
+
+        /// <summary>Binds how arrows come back; the keys are the ones Step aside names.</summary>
+        private void BindPackArrowRetrieval()
+        {
+            CysaRa.Content.ArrowRetrieval.ByKind = Bind(SecCombat, "Arrow recovery by arrow kind", false,
+                "Each kind of arrow comes back at its own share of Arrow recovery chance: sturdy ones more often, fire arrows never. This is a server setting.");
+            CysaRa.Content.ArrowRetrieval.FromKills = Bind(SecCombat, "Arrow recovery from kills", false,
+                "Arrows that hit a creature stay in it and drop where it dies, instead of where they struck. This is a server setting.");
+        }
+
+        /// <summary>Binds the walls that stop attacks; the key is the one HookGate and the pilots name.</summary>
+        private void BindPackAttackWalls()
+        {
+            CysaRa.Content.AttackWalls.Enabled = Bind(SecCombat, "Attacks stop at walls", false,
+                "A creature's melee and area attacks do not reach through a built piece standing between it and its target. Off: attacks reach as in the game. This is a server setting.");
+        }
+
+        /// <summary>
+        /// Binds auto eat, player options whose keys PersonalChoice names. Readers hold the
+        /// warning to 1 to 50 percent and eating to 0 to the warning.
+        /// </summary>
+        private void BindPackAutoEat()
+        {
+            CysaRa.Content.AutoEat.Enabled = Own(Config.Bind(SecPlayer, "Auto eat", false,
+                "When a food is running low you eat the same food again from your bag, and you are told when the bag has none left. On a server that controls player options, the server's value is used while you are connected."), false);
+            CysaRa.Content.AutoEat.WarnPercent = Own(Config.Bind(SecPlayer, "Auto eat warning percent", 5, new ConfigDescription(
+                "The share of a food's time left, in percent, at which you are warned that it runs low. On a server that controls player options, the server's value is used while you are connected.",
+                new AcceptableValueRange<int>(1, 50))), 5);
+            CysaRa.Content.AutoEat.EatPercent = Own(Config.Bind(SecPlayer, "Auto eat percent", 2, new ConfigDescription(
+                "The share of a food's time left, in percent, at which it is eaten again from your bag; never above the warning percent, and 0 waits until it runs out. On a server that controls player options, the server's value is used while you are connected.",
+                new AcceptableValueRange<int>(0, 50))), 2);
+            CysaRa.Content.AutoEat.PauseNearStations = Own(Config.Bind(SecPlayer, "Auto eat pauses near a workbench or on a boat", false,
+                "Your food timers stand still while you stand by a crafting station or are aboard a ship. Needs Auto eat. On a server that controls player options, the server's value is used while you are connected."), false);
+            CysaRa.Content.AutoEat.KeepFoodAfterDeath = Bind(SecPlayer, "Keep food after death", false,
+                "The foods you had eaten when you died are back on your next body with the time each still had. Off: death empties your plate, as in the game. This is a server setting.");
+        }
+
+        /// <summary>Binds the big map's button and key that hide the automatic pins.</summary>
+        private void BindPackAutoPinToggle()
+        {
+            CysaRa.Content.AutoPinToggle.Button = Config.Bind(SecQoL, "Auto pin button on the big map", false,
+                "Shows a button on the big map that hides the automatic pins and brings them back.");
+            CysaRa.Content.AutoPinToggle.Key = Config.Bind(SecQoL, "Auto pin hide key", KeyboardShortcut.Empty,
+                "Press it to hide the automatic pins on the map, and again to bring them back. Empty turns the key off.");
+        }
+
+        /// <summary>
+        /// Binds the backpack; the switch is the key the pilots name. Readers hold the carry to 0
+        /// to 30 a level.
+        /// </summary>
+        private void BindPackBackpack()
+        {
+            CysaRa.Content.Backpack.Enabled = Bind("9 - Crafting and inventory", "Backpack", false,
+                "Adds a backpack to craft and wear that gives you more bag rows and carry weight as it is upgraded. This is a server setting.");
+            CysaRa.Content.Backpack.BiomePacks = Bind("9 - Crafting and inventory", "Biome backpacks", false,
+                "The backpack can be upgraded further with each land, up to level 7, and each level adds a charm. Needs Backpack. This is a server setting.");
+            CysaRa.Content.Backpack.CarryPerLevel = Range("9 - Crafting and inventory", "Backpack carry weight per level", 15, 0, 30,
+                "The carry weight each level of the worn backpack adds. This is a server setting.");
+            CysaRa.Content.Backpack.Slot = Own(Config.Bind("9 - Crafting and inventory", "Backpack slot", true,
+                "The backpack is worn in a slot of its own. Needs Backpack. On a server that controls player options, the server's value is used while you are connected."), false);
+            CysaRa.Content.Backpack.ShowOnBack = Config.Bind("9 - Crafting and inventory", "Show the backpack on your back", true,
+                "The backpack you wear shows on your character's back.");
+        }
+
+        /// <summary>Binds where new items go in the bag; the key is the one PersonalChoice names.</summary>
+        private void BindPackBagFill()
+        {
+            CysaRa.Content.BagFill.From = Own(Config.Bind("9 - Crafting and inventory", "New items fill the bag from", "Vanilla", new ConfigDescription(
+                "Where picked up items go first in your bag: Vanilla keeps the game's order, Top fills from the top row and takes the hotbar last, Bottom fills from the bottom row. On a server that controls player options, the server's value is used while you are connected.",
+                new AcceptableValueList<string>("Vanilla", "Top", "Bottom"))), "Vanilla");
+        }
+
+        /// <summary>Binds the beehive checks; the player option's key is the one PersonalChoice names.</summary>
+        private void BindPackBeehiveSpace()
+        {
+            CysaRa.Content.BeehiveSpace.Check = Own(Config.Bind("5 - Production", "Beehive space check", false,
+                "A beehive says what stops it: the wrong land or too little open space around it. On a server that controls player options, the server's value is used while you are connected."), false);
+            CysaRa.Content.BeehiveSpace.IgnoreSpace = Bind("5 - Production", "Beehives ignore space", false,
+                "Beehives make honey however crowded the space around them is; they still need the right land. This is a server setting.");
+        }
+
+        /// <summary>
+        /// Binds the blacksmithing skill; the switch is the key the pilots name. Readers hold the
+        /// durability to 0 to 200 and the repair discount to 0 to 100.
+        /// </summary>
+        private void BindPackBlacksmithing()
+        {
+            CysaRa.Content.Blacksmithing.Enabled = Bind(SecWorld, "Blacksmithing skill", false,
+                "Adds the Blacksmithing skill: crafting and repairing raise it, gear you make carries your skill in it and repairs cost less as it grows. This is a server setting.");
+            CysaRa.Content.Blacksmithing.DurabilityAt100 = Range(SecWorld, "Blacksmithing durability at skill 100", 0, 0, 200,
+                "How much more durability, in percent, gear made at Blacksmithing 100 has; less skill gives a share of it. 0 adds none. This is a server setting.");
+            CysaRa.Content.Blacksmithing.RepairDiscountAt100 = Range(SecWorld, "Blacksmithing repair discount at skill 100", 0, 0, 100,
+                "How much less, in percent, a repair costs at Blacksmithing 100; less skill gives a share of it. 0 takes nothing off. This is a server setting.");
+        }
+
+        /// <summary>Binds the blueprints; readers hold the most pieces to 1 to 5000 and take 500 when unbound.</summary>
+        private void BindPackBlueprints()
+        {
+            CysaRa.Content.Blueprints.Enabled = Bind(SecBuild, "Blueprints", false,
+                "Lets you save an area of built pieces as a blueprint with the blueprint console command and put it down again elsewhere, as finished pieces or as plans. This is a server setting.");
+            CysaRa.Content.Blueprints.MaxPieces = Range(SecBuild, "Blueprint most pieces", 500, 1, 5000,
+                "The most pieces one blueprint may hold. This is a server setting.");
+            CysaRa.Content.Blueprints.SelectKey = Config.Bind(SecBuild, "Blueprint select key", KeyboardShortcut.Empty,
+                "Press it at two corners to mark the area a blueprint is saved from. Needs Blueprints. Empty turns the key off.");
+            CysaRa.Content.Blueprints.PlaceKey = Config.Bind(SecBuild, "Blueprint place key", KeyboardShortcut.Empty,
+                "Press it to place the last blueprint you saved or placed again, or to stop placing one. Needs Blueprints. Empty turns the key off.");
+        }
+
+        /// <summary>Binds first person on ships, the key the pilots and HookGate name.</summary>
+        private void BindPackBoatFirstPerson()
+        {
+            CysaRa.Content.BoatFirstPerson.Enabled = Own(Config.Bind("10 - Sailing", "First person on ships", false,
+                "While you are aboard a ship the camera moves to your eyes, and back out a moment after you step off. On a server that controls player options, the server's value is used while you are connected."), false);
+        }
+
+        /// <summary>Binds the four body skills, each its own switch.</summary>
+        private void BindPackBodySkills()
+        {
+            CysaRa.Content.BodySkills.TenacityEnabled = Bind(SecPlayer, "Tenacity skill", false,
+                "Adds the Tenacity skill, raised by taking hits: it cuts the damage and stagger you take, never by more than half. This is a server setting.");
+            CysaRa.Content.BodySkills.EnduranceEnabled = Bind(SecPlayer, "Endurance skill", false,
+                "Adds the Endurance skill, raised by using stamina: it gives you more stamina and faster stamina regeneration. This is a server setting.");
+            CysaRa.Content.BodySkills.VitalityEnabled = Bind(SecPlayer, "Vitality skill", false,
+                "Adds the Vitality skill, raised by healing and staying alive: it gives you more health and faster health regeneration. This is a server setting.");
+            CysaRa.Content.BodySkills.EitrEnabled = Bind(SecPlayer, "Eitr skill", false,
+                "Adds the Eitr skill, raised by using eitr: it gives you more eitr and faster eitr regeneration. This is a server setting.");
+        }
+
+        /// <summary>
+        /// Binds Bokr, the Fuling berserker boss, in the way the Audulfr and Hallow King settings
+        /// are bound. Readers hold health to 10 to 200000, damage to 1 to 2000, size to 0.5 to 3
+        /// and the arrival distance to 0 to 90 metres.
+        /// </summary>
+        private void BindPackBokr()
+        {
+            CysaRa.Content.Bokr.Enabled = Bind("0 - Features", "Bokr boss", false,
+                "Adds Bokr, a Fuling berserker boss with his own altar, body and maul, who drops black metal, needles, tar, linen thread and a totem. This is a server setting.");
+            CysaRa.Content.Bokr.Health = Range(SecWorld, "Bokr health", 20000f, 10f, 200000f,
+                "How much health Bokr has, for one player. Needs Bokr boss. This is a server setting.");
+            CysaRa.Content.Bokr.Damage = Range(SecWorld, "Bokr damage", 150f, 1f, 2000f,
+                "How hard one blow of Bokr's maul lands, before your armour. Needs Bokr boss. This is a server setting.");
+            CysaRa.Content.Bokr.Size = Range(SecWorld, "Bokr size", 1.4f, 0.5f, 3f,
+                "Scales Bokr and his maul; 1 is a Fuling berserker's own size. Needs Bokr boss. This is a server setting.");
+            CysaRa.Content.Bokr.WeakTo = Choice(SecWorld, "Bokr weak to", "Frost", CysaRa.Content.BossWeakness.Kinds,
+                "Which kind of damage bites deeper into Bokr. None leaves him evenly armoured. Needs Bokr boss. This is a server setting.");
+            CysaRa.Content.Bokr.Resists = Choice(SecWorld, "Bokr shrugs off", "Pierce", CysaRa.Content.BossWeakness.Kinds,
+                "Which kind of damage barely troubles Bokr. Set it to the same kind as Bokr weak to and the weakness wins. Needs Bokr boss. This is a server setting.");
+            CysaRa.Content.Bokr.Arrive = Range(SecWorld, "Bokr arrival distance", 22f, 0f, 90f,
+                "How far from his altar, in metres, Bokr stands when he is called; 0 puts him at the stone. Needs Bokr boss. This is a server setting.");
+        }
+
+        /// <summary>
+        /// Binds Bokr's later stages and powers, each with its own switch. The ranges are the
+        /// clamps of BokrPowers' readers, and the defaults the values they take when unbound.
+        /// </summary>
+        private void BindPackBokrPowers()
+        {
+            CysaRa.Content.BokrPowers.Stages = Bind(SecWorld, "Bokr stages", false,
+                "As Bokr loses health he steps into a second and a third stage, and his own blows land harder in each. Off, he fights the same to the end. Needs Bokr boss. This is a server setting.");
+            CysaRa.Content.BokrPowers.SecondPhase = Range(SecWorld, "Bokr second stage health", 60, 5, 95,
+                "The health, in percent, at which Bokr steps into his second stage. Needs Bokr stages. This is a server setting.");
+            CysaRa.Content.BokrPowers.ThirdPhase = Range(SecWorld, "Bokr third stage health", 30, 5, 95,
+                "The health, in percent, at which Bokr steps into his third stage. Never above the second stage. Needs Bokr stages. This is a server setting.");
+            CysaRa.Content.BokrPowers.DamageStep = Range(SecWorld, "Bokr damage per stage", 1.15f, 1f, 3f,
+                "What Bokr's blows are multiplied by with each stage he steps into. 1 keeps them as they were. Needs Bokr stages. This is a server setting.");
+            CysaRa.Content.BokrPowers.Tribe = Bind(SecWorld, "Bokr calls his tribe", false,
+                "From his second stage Bokr calls Fulings of his own, warriors, archers and shamans that drop nothing and are gone when he falls. Needs Bokr stages. This is a server setting.");
+            CysaRa.Content.BokrPowers.TribeSize = Range(SecWorld, "Bokr tribe per call", 4, 1, 12,
+                "How many Fulings Bokr calls each time. Needs Bokr calls his tribe. This is a server setting.");
+            CysaRa.Content.BokrPowers.TribeLimit = Range(SecWorld, "Bokr tribe limit", 8, 1, 30,
+                "The most of his own Fulings Bokr can have standing at once. Needs Bokr calls his tribe. This is a server setting.");
+            CysaRa.Content.BokrPowers.TribeRest = Range(SecWorld, "Bokr tribe call seconds", 45f, 10f, 300f,
+                "How many seconds Bokr waits between calls to his tribe. Needs Bokr calls his tribe. This is a server setting.");
+            CysaRa.Content.BokrPowers.Shield = Bind(SecWorld, "Bokr shamans shield him", false,
+                "Bokr's shamans put a shield on him that has to be broken before he can be hurt again; after it breaks he waits a while before another goes up. Needs Bokr calls his tribe. This is a server setting.");
+            CysaRa.Content.BokrPowers.ShieldStrength = Range(SecWorld, "Bokr shield strength", 1500f, 50f, 50000f,
+                "How much damage the shaman's shield on Bokr takes before it breaks. Needs Bokr shamans shield him. This is a server setting.");
+            CysaRa.Content.BokrPowers.Eats = Bind(SecWorld, "Bokr eats his tribe", false,
+                "Every little while Bokr heals from the Fulings of his tribe standing near him. Needs Bokr calls his tribe. This is a server setting.");
+            CysaRa.Content.BokrPowers.PageHeal = Range(SecWorld, "Bokr heal per Fuling", 0.5f, 0.05f, 5f,
+                "How much Bokr heals for each Fuling of his near him when he eats, in percent of his health. Needs Bokr eats his tribe. This is a server setting.");
+            CysaRa.Content.BokrPowers.Nova = Bind(SecWorld, "Bokr fire nova", false,
+                "In his third stage Bokr smashes the ground and sends out a ring of fire around him. Needs Bokr stages. This is a server setting.");
+            CysaRa.Content.BokrPowers.NovaDamage = Range(SecWorld, "Bokr fire nova damage", 45f, 1f, 1000f,
+                "How hard Bokr's fire nova hits. Needs Bokr fire nova. This is a server setting.");
+            CysaRa.Content.BokrPowers.NovaRest = Range(SecWorld, "Bokr fire nova seconds", 20f, 5f, 300f,
+                "How many seconds Bokr waits between fire novas. Needs Bokr fire nova. This is a server setting.");
+            CysaRa.Content.BokrPowers.Meteors = Bind(SecWorld, "Bokr meteors", false,
+                "In his third stage Bokr brings a rain of meteors down on his foes nearby. Needs Bokr stages. This is a server setting.");
+            CysaRa.Content.BokrPowers.MeteorCount = Range(SecWorld, "Bokr meteor count", 4, 1, 20,
+                "How many meteors fall in each of Bokr's rains. Needs Bokr meteors. This is a server setting.");
+            CysaRa.Content.BokrPowers.MeteorDamage = Range(SecWorld, "Bokr meteor damage", 90f, 1f, 1000f,
+                "How hard each of Bokr's meteors hits. Needs Bokr meteors. This is a server setting.");
+            CysaRa.Content.BokrPowers.MeteorRest = Range(SecWorld, "Bokr meteor seconds", 25f, 5f, 300f,
+                "How many seconds Bokr waits between rains of meteors. Needs Bokr meteors. This is a server setting.");
+        }
+
+        /// <summary>Binds bone meal, the key HookGate names.</summary>
+        private void BindPackBoneMeal()
+        {
+            CysaRa.Content.BoneMeal.Enabled = Bind(SecCraft, "Bone meal fertilizer", false,
+                "Using bone fragments on a crop that is less than half grown spends two of them and brings its harvest a quarter of its grow time nearer. This is a server setting.");
+        }
+
+        /// <summary>Binds the boss loot chest, the key the boss pilots name.</summary>
+        private void BindPackBossChest()
+        {
+            CysaRa.Content.BossChest.Enabled = Bind(SecWorld, "Boss loot in a chest", false,
+                "The loot a boss drops is packed into chests beside it, or into floating crates when it falls over water, instead of lying scattered on the ground. This is a server setting.");
+        }
+
+        /// <summary>
+        /// Binds the cinematic boss fights. The keys the arena, rewards and Norse pilots name are
+        /// used as they are; readers hold the arena healing to 0 to 5 percent, the super move
+        /// damage to 0.1 to 5 and the arena size to 1 to 3.
+        /// </summary>
+        private void BindPackBossDirector()
+        {
+            CysaRa.Content.BossDirector.Enabled = Bind("0 - Features", "Cinematic boss fights", false,
+                "Boss fights play as scenes: an opening, music, an arena, set pieces and great moves, each with its own switch below. Off: bosses fight as in the game. This is a server setting.");
+            CysaRa.Content.BossDirector.Intro = Bind(SecWorld, "Cinematic boss intro", false,
+                "The first moment of a boss fight is played to the players near it. Needs Cinematic boss fights. This is a server setting.");
+            CysaRa.Content.BossDirector.Music = Bind(SecWorld, "Cinematic boss music", false,
+                "A boss fight plays its own music. Needs Cinematic boss fights. This is a server setting.");
+            CysaRa.Content.BossDirector.Arena = Bind(SecWorld, "Cinematic boss arena", false,
+                "A boss fight holds a ring around the boss, and a boss left with no player inside his ring heals back. Needs Cinematic boss fights. This is a server setting.");
+            CysaRa.Content.BossDirector.SetPieces = Bind(SecWorld, "Cinematic boss set pieces", false,
+                "When a boss steps up a stage he roars, shoves those near him back and cannot be hurt for a moment while his volley starts. Needs Cinematic boss fights. This is a server setting.");
+            CysaRa.Content.BossDirector.Supers = Bind(SecWorld, "Cinematic boss super moves", false,
+                "Bosses use a great move, marked on the ground before it lands. Needs Cinematic boss fights. This is a server setting.");
+            CysaRa.Content.BossDirector.Ambient = Bind(SecWorld, "Cinematic boss ambience", false,
+                "The place around a boss fight comes alive with sounds and sights of its own. Needs Cinematic boss fights. This is a server setting.");
+            CysaRa.Content.BossDirector.Deaths = Bind(SecWorld, "Cinematic boss deaths", false,
+                "A boss's fall is played as a scene to the players within 120 metres. Needs Cinematic boss fights. This is a server setting.");
+            CysaRa.Content.BossDirector.SlowMotion = Bind(SecWorld, "Cinematic slow motion", false,
+                "The great moments of a boss fight play in slow motion, unless you skip boss cutscenes. Needs Cinematic boss fights. This is a server setting.");
+            CysaRa.Content.BossDirector.ArenaHealing = Range(SecWorld, "Cinematic arena healing", 1f, 0f, 5f,
+                "How much of his health, in percent, a boss heals each time he is checked while no player stands inside his arena. 0 heals nothing. Needs Cinematic boss arena. This is a server setting.");
+            CysaRa.Content.BossDirector.SuperDamage = Range(SecWorld, "Cinematic boss super move damage", 1f, 0.1f, 5f,
+                "Multiplies the damage of the bosses' great moves. 1 is as made. Needs Cinematic boss super moves. This is a server setting.");
+            CysaRa.Content.BossDirector.ArenaSize = Range("0 - Features", "Boss arena size", 1f, 1f, 3f,
+                "Multiplies the size of the ring a boss fight holds. 1 is as made. This is a server setting.");
+            CysaRa.Content.BossDirector.SkipScenesEntry = Config.Bind(SecQoL, "Skip boss cutscenes", false,
+                "Skips the slow motion of cinematic boss fights for you.");
+        }
+
+        /// <summary>Binds boss domains, the key the arena pilot names.</summary>
+        private void BindPackBossDomains()
+        {
+            CysaRa.Content.BossDomains.Enabled = Bind("0 - Features", "Boss domains", false,
+                "While a boss fight is on, a player standing inside the boss's ring sees the boss's own sky instead of the world's weather. This is a server setting.");
+        }
+
+        /// <summary>Binds the boss offerings, the key the boss chest pilot names.</summary>
+        private void BindPackBossOfferings()
+        {
+            CysaRa.Content.BossOfferings.Wanted = Bind(SecWorld, "Boss offerings", "",
+                "What each boss altar asks for instead of the game's own offering, as the boss, a colon, the item and how many, parts split by semicolons, like Eikthyr: TrophyDeer 2. Empty leaves every altar as in the game. This is a server setting.");
+        }
+
+        /// <summary>
+        /// Binds the boss keys kept on each character; readers hold the reach to 10 to 400 metres
+        /// and take 100 when unbound.
+        /// </summary>
+        private void BindPackBossProgress()
+        {
+            CysaRa.Content.BossProgress.Enabled = Bind(SecWorld, "Boss progress per character", false,
+                "Each character carries the boss keys it earned itself, kept with the character instead of the world. This is a server setting.");
+            CysaRa.Content.BossProgress.ShareReach = Range(SecWorld, "Boss progress share reach", 100, 10, 400,
+                "How close to a boss, in metres, a character has to be for the boss's defeat to count for it. Needs Boss progress per character. This is a server setting.");
+        }
+
+        /// <summary>Binds the boss rewards; the keys are the ones the boss rewards pilot names.</summary>
+        private void BindPackBossRewards()
+        {
+            CysaRa.Content.BossRewards.Trophies = Bind(SecWorld, "Boss trophies", false,
+                "The mod's bosses leave a trophy for every player near the kill. This is a server setting.");
+            CysaRa.Content.BossRewards.Powers = Bind(SecWorld, "Boss trophy powers", false,
+                "Each boss trophy carries a timed power, taken like a Forsaken power. This is a server setting.");
+            CysaRa.Content.BossRewards.Marks = Bind(SecWorld, "Boss marks", false,
+                "Every boss a player kills gives them a lasting mark, kept by the server for each world, and the marks add up to a small bonus. This is a server setting.");
+            CysaRa.Content.BossRewards.GameMarks = Bind(SecWorld, "Boss marks from the game's bosses", false,
+                "The game's own bosses give boss marks too. Needs Boss marks. This is a server setting.");
+        }
+
+        /// <summary>
+        /// Binds boss scaling, the key Step aside names. Readers hold the players to 1 to 20, the
+        /// health and summon shares to 0 to 2, the damage share to 0 to 1 and the relief to 0.25
+        /// to 1, and take 10, 0.6, 0.1, 0.35 and 0.85 when unbound.
+        /// </summary>
+        private void BindPackBossScaling()
+        {
+            CysaRa.Content.BossScaling.Enabled = Bind(SecWorld, "Boss scaling", false,
+                "A boss's health, damage and summons grow with the players near it, and a player alone gets some relief. Off: bosses follow the game's own scaling. This is a server setting.");
+            CysaRa.Content.BossScaling.MostPlayers = Range(SecWorld, "Boss scaling most players", 10, 1, 20,
+                "The most players counted when a boss grows. Needs Boss scaling. This is a server setting.");
+            CysaRa.Content.BossScaling.HealthShare = Range(SecWorld, "Boss scaling health share", 0.6f, 0f, 2f,
+                "How much health a boss gains for each player past the first, as a share of its own. Needs Boss scaling. This is a server setting.");
+            CysaRa.Content.BossScaling.DamageShare = Range(SecWorld, "Boss scaling damage share", 0.1f, 0f, 1f,
+                "How much harder a boss hits for each player past the first, as a share of its own blows. Needs Boss scaling. This is a server setting.");
+            CysaRa.Content.BossScaling.SummonShare = Range(SecWorld, "Boss scaling summon share", 0.35f, 0f, 2f,
+                "How many more creatures a boss summons for each player past the first, as a share of its own. Needs Boss scaling. This is a server setting.");
+            CysaRa.Content.BossScaling.AloneRelief = Range(SecWorld, "Boss scaling alone relief", 0.85f, 0.25f, 1f,
+                "What a boss's health is multiplied by when a player fights it alone. 1 gives no relief. Needs Boss scaling. This is a server setting.");
+            CysaRa.Content.BossScaling.GrowWithWorld = Bind(SecWorld, "Boss scaling grows with the world", false,
+                "A boss also grows by a share for each boss the world has beaten past it. Needs Boss scaling. This is a server setting.");
+        }
+
+        /// <summary>
+        /// Binds the bow tuning; the keys the bow pilots name are used as they are. Readers hold
+        /// draw and reload speed to 0.25 to 4, draw stamina to 0 to 3, recoil to 0 to 2, the
+        /// experience to 0 to 10, the critical chance to 0 to 100 and its damage to 1 to 10.
+        /// </summary>
+        private void BindPackBowCraft()
+        {
+            CysaRa.Content.BowCraft.DrawSpeed = Range(SecCombat, "Bow draw speed multiplier", 1f, 0.25f, 4f,
+                "Multiplies how fast you draw a bow. 1 is the game's own. This is a server setting.");
+            CysaRa.Content.BowCraft.DrawStamina = Range(SecCombat, "Bow draw stamina multiplier", 1f, 0f, 3f,
+                "Multiplies the stamina drawing a bow costs. 1 is the game's own. This is a server setting.");
+            CysaRa.Content.BowCraft.ReloadSpeed = Range(SecCombat, "Crossbow reload speed multiplier", 1f, 0.25f, 4f,
+                "Multiplies how fast you load a crossbow: 2 loads it in half the time. 1 is the game's own. This is a server setting.");
+            CysaRa.Content.BowCraft.Recoil = Range(SecCombat, "Crossbow recoil multiplier", 1f, 0f, 2f,
+                "Multiplies how far a crossbow shot pushes you back. 1 is the game's own. This is a server setting.");
+            CysaRa.Content.BowCraft.ArcheryXp = Range(SecCombat, "Archery experience multiplier", 1f, 0f, 10f,
+                "Multiplies the experience you earn in Bows, Crossbows and Hunting. 1 is the game's own. This is a server setting.");
+            CysaRa.Content.BowCraft.CritChance = Range(SecCombat, "Critical arrow chance", 0, 0, 100,
+                "The chance in a hundred that an arrow you shoot is a critical one and does more damage. 0 never crits, as in the game. This is a server setting.");
+            CysaRa.Content.BowCraft.CritDamage = Range(SecCombat, "Critical arrow damage multiplier", 2f, 1f, 10f,
+                "What a critical arrow's damage is multiplied by. This is a server setting.");
+            CysaRa.Content.BowCraft.HuntingSteadies = Bind(SecCombat, "Hunting steadies the bow", false,
+                "Your Hunting skill makes you draw and reload faster and gives you a better critical chance against prey. This is a server setting.");
+            CysaRa.Content.BowCraft.CrouchedDraw = Bind(SecCombat, "Stay crouched while drawing a bow", false,
+                "Drawing a bow while you crouch keeps you crouched. This is a server setting.");
+        }
+
+        /// <summary>
+        /// Binds bow strength, the key HookGate and Step aside name. Readers hold the bonus to 0
+        /// to 50 percent and take 25 when unbound.
+        /// </summary>
+        private void BindPackBowStrength()
+        {
+            CysaRa.Content.BowStrength.Enabled = Bind(SecCombat, "Bow strength", false,
+                "Every bow and crossbow has a weight from 1 to 6 that your Strength skill and the weapon's own skill pull against: pull above it draws faster and cheaper, pull below it slower and dearer. Adds the Strength skill. This is a server setting.");
+            CysaRa.Content.BowStrength.BonusMost = Range(SecCombat, "Bow strength most bonus", 25, 0, 50,
+                "The most, in percent, that pulling well above a bow's weight takes off its draw. Needs Bow strength. This is a server setting.");
+            CysaRa.Content.BowStrength.SkillLevels = Bind(SecCombat, "Bow and crossbow needs", "",
+                "The Bows level each weapon needs, as item names and levels split by commas, like BowFineWood:20. A weapon used short of it draws as if too heavy and earns no bonus. Empty needs none. Needs Bow strength. This is a server setting.");
+        }
+
+        /// <summary>Binds the build camera's own switches, next to the build camera keys bound already.</summary>
+        private void BindPackBuildCamera()
+        {
+            CysaRa.Content.BuildCamera.EscapeLeaves = Config.Bind(SecBuild, "Build camera escape leaves", false,
+                "Escape leaves the build camera instead of opening the menu.");
+            CysaRa.Content.BuildCamera.PicksUp = Bind(SecBuild, "Build camera picks up items", false,
+                "Items near the build camera are picked up as they would be near you. This is a server setting.");
+        }
+
+        /// <summary>Binds handing copied rotations to other build mods, a player option.</summary>
+        private void BindPackBuildModCompat()
+        {
+            CysaRa.Content.BuildModCompat.Enabled = Own(Config.Bind(SecBuild, "Copied rotation goes to other build mods", false,
+                "When you copy a piece with the hammer, its rotation is handed to Perfect Placement or ValheimPlus's free rotation, which would put their own back otherwise. On a server that controls player options, the server's value is used while you are connected."), false);
+        }
+
+        /// <summary>Binds the loosened placement rules, each its own switch; the slopes key is the one the build pilot names.</summary>
+        private void BindPackBuildNearPlaces()
+        {
+            CysaRa.Content.BuildNearPlaces.SpawnStones = Bind(SecBuild, "Build near the spawn stones", false,
+                "Lets you build inside the no-build area around the spawn stones. This is a server setting.");
+            CysaRa.Content.BuildNearPlaces.Altars = Bind(SecBuild, "Build in no-build places", false,
+                "Lets you build inside every other place where the game forbids building, such as around boss altars. This is a server setting.");
+            CysaRa.Content.BuildNearPlaces.LooseChests = Bind(SecBuild, "Chests skip the clipping check", false,
+                "A piece that holds a container can be placed where it overlaps other things. This is a server setting.");
+            CysaRa.Content.BuildNearPlaces.LoosePieces = Bind(SecBuild, "Pieces skip the clipping check", false,
+                "Ordinary pieces can be placed where they overlap other things, players or another station's extensions. This is a server setting.");
+            CysaRa.Content.BuildNearPlaces.Slopes = Bind(SecBuild, "Pieces on slopes", false,
+                "Ordinary pieces the game refuses on tilted ground can be placed there. This is a server setting.");
+        }
+
+        /// <summary>Binds building painting, the key HookGate names; it shares the paint key with armour painting.</summary>
+        private void BindPackBuildPaint()
+        {
+            CysaRa.Content.BuildPaint.Enabled = Bind(SecBuild, "Building painting", false,
+                "Built pieces can be painted in colours every player sees: hold the paint key while you open the build menu on a piece. This is a server setting.");
+        }
+
+        /// <summary>
+        /// Binds the build panel, player options whose keys PersonalChoice and Step aside name.
+        /// Readers hold the rows to the game's 6 to 12.
+        /// </summary>
+        private void BindPackBuildPanel()
+        {
+            CysaRa.Content.BuildPanel.Movable = Own(Config.Bind(SecQoL, "Movable build panel", false,
+                "You can drag the build menu where you like, and each tool keeps its own place. On a server that controls player options, the server's value is used while you are connected."), false);
+            CysaRa.Content.BuildPanel.Rows = Own(Config.Bind(SecQoL, "Build panel rows", 6, new ConfigDescription(
+                "How many rows of pieces the build menu shows; the game shows 6. On a server that controls player options, the server's value is used while you are connected.",
+                new AcceptableValueRange<int>(6, 12))), 6);
+        }
+
+        /// <summary>Binds the build sites.</summary>
+        private void BindPackBuildSites()
+        {
+            CysaRa.Content.BuildSites.Enabled = Bind(SecBuild, "Build sites", false,
+                "Adds hut and wall sites: someone stakes one out, anyone can bring materials to it and help build it, and it becomes a real building. This is a server setting.");
+        }
+
+        /// <summary>Binds the support readout, the key HookGate names.</summary>
+        private void BindPackBuildSupportReadout()
+        {
+            CysaRa.Content.BuildSupportReadout.Shown = Own(Config.Bind(SecBuild, "Support numbers while building", false,
+                "Shows a piece's structural support as a number while you build. On a server that controls player options, the server's value is used while you are connected."), false);
+        }
+
+        /// <summary>Binds the build undo key.</summary>
+        private void BindPackBuildUndo()
+        {
+            CysaRa.Content.BuildUndo.Key = Config.Bind(SecBuild, "Build undo key", KeyboardShortcut.Empty,
+                "Press it to take back your last drag to build, however many pieces it laid, or your last move of a piece. Empty turns the key off.");
+        }
+
+        /// <summary>Binds the Building skill, decided by the host.</summary>
+        private void BindPackBuildingSkill()
+        {
+            CysaRa.Content.BuildingSkill.Enabled = Bind(SecBuild, "Building skill", false,
+                "Adds the Building skill: pieces you place get more health with your level, building costs less stamina and repairs reach further. This is a server setting.");
+        }
+
+        /// <summary>Binds the items kept off the body, beside Carried weapons on body.</summary>
+        private void BindPackCarriedOnBody()
+        {
+            CysaRa.Content.CarriedOnBody.LeftOff = Own(Config.Bind(SecCombat, "Carried weapons left off", "",
+                "Items that Carried weapons on body leaves off your character, split by commas: item names, or kinds such as tool, pickaxe or fishing. Empty leaves nothing off. On a server that controls player options, the server's value is used while you are connected."), "");
+        }
+
+        /// <summary>Binds cartography travel, the key HookGate names.</summary>
+        private void BindPackCartoTravel()
+        {
+            CysaRa.Content.CartoTravel.Enabled = Bind(SecWorld, "Cartography travel", false,
+                "Trophies upgrade the cartography table tier by tier, and using the table with Alt held opens the map to pick a spot and travel there for one way stone. This is a server setting.");
+        }
+
+        /// <summary>
+        /// Binds the cave dust, the key the fix pilot names; readers hold it to 0 to 1 and take 1
+        /// when unbound.
+        /// </summary>
+        private void BindPackCaveDust()
+        {
+            CysaRa.Content.CaveDust.Amount = Range(SecQoL, "Cave dust and haze", 1f, 0f, 1f,
+                "How much of the dust, fog and haze in caves is shown, from 1, the game's own, to 0, none. This is a server setting.");
+        }
+
+        /// <summary>Binds the chair guard, the key HookGate names.</summary>
+        private void BindPackChairGuard()
+        {
+            CysaRa.Content.ChairGuard.Enabled = Bind(SecCombat, "Chairs are no shelter", false,
+                "A hostile hit that does damage or pushes knocks you out of the chair you sit on, and standing up puts you on a clear spot by the chair. This is a server setting.");
+        }
+
+        /// <summary>Binds the character importer, the key the importer pilot names.</summary>
+        private void BindPackCharacterImport()
+        {
+            CysaRa.Content.CharacterImport.Enabled = Bind(SecWorld, "Character importer", false,
+                "Brings a character's progress across from Path of Valheiman, EpicMMO and the skills of mods no longer loaded; the server keeps a record so it can be undone. This is a server setting.");
+        }
+
+        /// <summary>Binds the better chat window, the key PersonalChoice and HookGate name.</summary>
+        private void BindPackChatWindow()
+        {
+            CysaRa.Content.ChatWindow.Enabled = Own(Config.Bind(SecQoL, "Better chat window", false,
+                "The chat window becomes a piece of the HUD layout that you can move and scale. On a server that controls player options, the server's value is used while you are connected."), false);
+        }
+
+        /// <summary>Binds chest names and colours; the switches are the keys the pilots and HookGate name.</summary>
+        private void BindPackChestNames()
+        {
+            CysaRa.Content.ChestNames.Enabled = Bind(SecChests, "Chest names", false,
+                "Chests can be given a name of their own, shown in place of the usual one. This is a server setting.");
+            CysaRa.Content.ChestNames.Key = Config.Bind(SecChests, "Chest name key", KeyboardShortcut.Empty,
+                "Press it while you look at a chest to name it. Needs Chest names. Empty turns the key off.");
+            CysaRa.Content.ChestNames.Colours = Bind(SecChests, "Chest name colours", false,
+                "Chests can be given a colour, kept on the chest itself. This is a server setting.");
+            CysaRa.Content.ChestNames.ColourKey = Config.Bind(SecChests, "Chest colour key", KeyboardShortcut.Empty,
+                "Press it while you look at a chest to change its colour. Needs Chest name colours. Empty turns the key off.");
+        }
+
+        /// <summary>Binds the chest snap points' player option, beside Chest snap points enabled.</summary>
+        private void BindPackChestSnapPoints()
+        {
+            CysaRa.Content.ChestSnapPoints.OnlyChests = Own(Config.Bind(SecChests, "Chests snap only to chests", false,
+                "A chest in your hand snaps only to the snap points of another chest. On a server that controls player options, the server's value is used while you are connected."), false);
+        }
+
+        /// <summary>Binds the chest trails, the key ChestTrails names.</summary>
+        private void BindPackChestTrails()
+        {
+            CysaRa.Content.ChestTrails.Enabled = Config.Bind(SecQoL, "Show chests used for crafting", false,
+                "Draws a line from the crafting station you use to every nearby chest crafting can take from: gold when it holds something the selected recipe needs.");
+        }
+
+        /// <summary>
+        /// Binds the coin wallet, the key the wallet pilots name. An unbound weight switch counts
+        /// as on.
+        /// </summary>
+        private void BindPackCoinWallet()
+        {
+            CysaRa.Content.CoinWallet.Enabled = Bind("9 - Crafting and inventory", "Coin wallet", false,
+                "Coins you pick up go into a wallet instead of your bag, and traders are paid from it. This is a server setting.");
+            CysaRa.Content.CoinWallet.Weightless = Bind("9 - Crafting and inventory", "Coin wallet weighs nothing", true,
+                "Coins weigh nothing while the coin wallet is on. Needs Coin wallet. This is a server setting.");
+        }
+
+        /// <summary>
+        /// Binds the blows that smash the area, the key HookGate names. Readers hold the share to
+        /// 0.1 to 2 and take 0.5 when unbound.
+        /// </summary>
+        private void BindPackCollateral()
+        {
+            CysaRa.Content.Collateral.Enabled = Bind(SecCombat, "Trolls and bosses smash the area", false,
+                "A troll's or a boss's blow also hits the built pieces and standing trees in front of it; anything inside an active ward is left alone. This is a server setting.");
+            CysaRa.Content.Collateral.Share = Range(SecCombat, "Trolls and bosses smash damage share", 0.5f, 0.1f, 2f,
+                "How much of the blow's damage the pieces and trees around take, from a tenth to twice. Needs Trolls and bosses smash the area. This is a server setting.");
+        }
+
+        /// <summary>
+        /// Binds the skill driven combat tweaks; the dodge and block keys are the ones Step aside
+        /// names.
+        /// </summary>
+        private void BindPackCombatSkills()
+        {
+            CysaRa.Content.CombatSkills.DodgeEnabled = Bind("0 - Features", "Dodge skill bonuses", false,
+                "Dodging costs less stamina as your Dodge skill rises. This is a server setting.");
+            CysaRa.Content.CombatSkills.SneakEnabled = Bind("0 - Features", "Sneak skill bonuses", false,
+                "You crouch walk faster as your Sneak skill rises, more so with a bow, crossbow, spear or knife while Hunting steadies the bow is on. This is a server setting.");
+            CysaRa.Content.CombatSkills.ReliableBlock = Bind(SecCombat, "Reliable block", false,
+                "A blocked hit that would stagger you is held as long as you still have stamina. This is a server setting.");
+        }
+
+        /// <summary>
+        /// Binds the combat options; the damage numbers key is the one PersonalChoice names.
+        /// Readers hold knockback to 0 to 2 and the damage to pieces to 0 to 1.
+        /// </summary>
+        private void BindPackCombatTweaks()
+        {
+            CysaRa.Content.CombatTweaks.DamageNumbers = Own(Config.Bind(SecCombat, "Damage numbers", "Everyone", new ConfigDescription(
+                "Which damage numbers you see: Everyone's, as in the game, only Mine, the hits you deal and take, or None. On a server that controls player options, the server's value is used while you are connected.",
+                new AcceptableValueList<string>("Everyone", "Mine", "None"))), "Everyone");
+            CysaRa.Content.CombatTweaks.KnockbackOnPlayers = Range(SecCombat, "Knockback on players multiplier", 1f, 0f, 2f,
+                "Multiplies how far hits push players back: 0 takes knockback away, 2 doubles it. 1 is the game's own. This is a server setting.");
+            CysaRa.Content.CombatTweaks.KnockbackOnCreatures = Range(SecCombat, "Knockback on creatures multiplier", 1f, 0f, 2f,
+                "Multiplies how far hits push creatures back: 0 takes knockback away, 2 doubles it. 1 is the game's own. This is a server setting.");
+            CysaRa.Content.CombatTweaks.FistsSpareYourThings = Own(Config.Bind(SecCombat, "Fists spare your things", false,
+                "Your bare fists do no damage to built pieces. On a server that controls player options, the server's value is used while you are connected."), false);
+            CysaRa.Content.CombatTweaks.PieceDamage = Own(Config.Bind(SecCombat, "Your damage to built pieces", 1f, new ConfigDescription(
+                "The share of your damage that pieces players built take from you, from 1, all of it as in the game, to 0, none. On a server that controls player options, the server's value is used while you are connected.",
+                new AcceptableValueRange<float>(0f, 1f))), 1f);
+        }
+
+        /// <summary>
+        /// Binds companion armour, the key HookGate names. Readers hold the strength to 10 to 100
+        /// percent and take 50 when unbound.
+        /// </summary>
+        private void BindPackCompanionArmour()
+        {
+            CysaRa.Content.CompanionArmour.Enabled = Bind(SecContent, "Companion armour protects", false,
+                "The armour a companion wears takes a share off the hits it takes, after its resistances. This is a server setting.");
+            CysaRa.Content.CompanionArmour.Strength = Range(SecContent, "Companion armour strength", 50, 10, 100,
+                "The share of its worn armour, in percent, that a companion's hits are reduced by. Needs Companion armour protects. This is a server setting.");
+        }
+
+        /// <summary>
+        /// Binds the barracks; the house rule is the key the pilots name. Readers hold the
+        /// companions per house to 1 to 10 and take 2 when unbound.
+        /// </summary>
+        private void BindPackCompanionBarracks()
+        {
+            CysaRa.Content.CompanionBarracks.SmallAllowed = Bind(SecContent, "Small barracks", false,
+                "Adds the small barracks, a bed that houses companions. Needs Companions. This is a server setting.");
+            CysaRa.Content.CompanionBarracks.RackAllowed = Bind(SecContent, "Barracks rack", false,
+                "Adds the barracks rack, a weapon rack that houses companions. Needs Companions. This is a server setting.");
+            CysaRa.Content.CompanionBarracks.NeedsHouse = Bind(SecContent, "Companions need a barracks", false,
+                "A household can only keep as many companions as its barracks house. Needs Companions. This is a server setting.");
+            CysaRa.Content.CompanionBarracks.PerHouse = Range(SecContent, "Companions per barracks", 2, 1, 10,
+                "How many companions each barracks houses, never more than the companion limit. Needs Companions need a barracks. This is a server setting.");
+        }
+
+        /// <summary>Binds companions resting in beds, the key HookGate and the class name.</summary>
+        private void BindPackCompanionBedRest()
+        {
+            CysaRa.Content.CompanionBedRest.NeedsBed = Bind(SecContent, "Companions rest in beds", false,
+                "Companions only heal back by a bed, a stone work marker or a small barracks; away from one they do not regenerate. This is a server setting.");
+        }
+
+        /// <summary>Binds changing a companion's body.</summary>
+        private void BindPackCompanionBodySwap()
+        {
+            CysaRa.Content.CompanionBodySwap.Enabled = Bind(SecContent, "Companion body swap", false,
+                "A companion's body can be changed from its own menu, keeping everything stored for it. This is a server setting.");
+        }
+
+        /// <summary>
+        /// Binds what builders, gardeners and cooks may use. Readers hold the garden sign reach to
+        /// 8 to 64 metres and take 16 when unbound.
+        /// </summary>
+        private void BindPackCompanionOptions()
+        {
+            CysaRa.Content.CompanionOptions.BuildersOnlyKilns = Bind(SecContent, "Builders only load kilns", false,
+                "Builder companions load only kilns, leaving the other stations alone. This is a server setting.");
+            CysaRa.Content.CompanionOptions.GardenersChestSeedsOnly = Bind(SecContent, "Gardeners plant only chest seeds", false,
+                "Gardener companions plant only seeds they take from chests. This is a server setting.");
+            CysaRa.Content.CompanionOptions.CooksFoodBarrelsOnly = Bind(SecContent, "Cooks use only food barrels", false,
+                "Cook companions take what they cook with only from food barrels. This is a server setting.");
+            CysaRa.Content.CompanionOptions.GardenSignReach = Range(SecContent, "Garden sign reach", 16f, 8f, 64f,
+                "How far, in metres, a garden sign marks the ground a gardener companion tends. This is a server setting.");
+        }
+
+        /// <summary>
+        /// Binds every per-player companion setting, with the keys PersonalChoice names. A reach
+        /// of 0 leaves the server's own; the follow distance is held to 2 to 20 metres and the
+        /// retreat to 0 to 1.
+        /// </summary>
+        private void BindPackCompanionPrefs()
+        {
+            CysaRa.Content.CompanionPrefs.FollowDistance = Own(Config.Bind(SecContent, "Companion follow distance", CysaRa.Content.CompanionPrefs.DefaultFollow, new ConfigDescription(
+                "How far behind you, in metres, your companions follow. On a server that controls player options, the server's value is used while you are connected.",
+                new AcceptableValueRange<float>(2f, 20f))), CysaRa.Content.CompanionPrefs.DefaultFollow);
+            CysaRa.Content.CompanionPrefs.WorkReach = Own(Config.Bind(SecContent, "Companion work reach", 0f,
+                "How far, in metres, your companions go for their work; it can only bring the server's reach in. 0 keeps the server's. On a server that controls player options, the server's value is used while you are connected."), 0f);
+            CysaRa.Content.CompanionPrefs.ChestReach = Own(Config.Bind(SecContent, "Companion chest reach", 0f,
+                "How far, in metres, your companions go to chests; it can only bring the server's reach in. 0 keeps the server's. On a server that controls player options, the server's value is used while you are connected."), 0f);
+            CysaRa.Content.CompanionPrefs.GuardReach = Own(Config.Bind(SecContent, "Companion guard radius", 0f,
+                "How far, in metres, your guarding companions watch around their post; it can only bring the server's radius in. 0 keeps the server's. On a server that controls player options, the server's value is used while you are connected."), 0f);
+            CysaRa.Content.CompanionPrefs.RecallReach = Own(Config.Bind(SecContent, "Companion recall reach", 0f,
+                "How far, in metres, your companions stray before they are called back to you; it can only bring the server's reach in. 0 keeps the server's. On a server that controls player options, the server's value is used while you are connected."), 0f);
+            CysaRa.Content.CompanionPrefs.RetreatAt = Own(Config.Bind(SecContent, "Companion retreat at", 0f, new ConfigDescription(
+                "The share of its health, from 0 to 1, at which your companion draws back from a fight. 0 keeps the server's. On a server that controls player options, the server's value is used while you are connected.",
+                new AcceptableValueRange<float>(0f, 1f))), 0f);
+            CysaRa.Content.CompanionPrefs.FeederReach = Own(Config.Bind(SecContent, "Companion feeder reach", 0f,
+                "How far, in metres, your companions go to a feeder; it can only bring the server's reach in. 0 keeps the server's. On a server that controls player options, the server's value is used while you are connected."), 0f);
+            CysaRa.Content.CompanionPrefs.FightChoice = Own(Config.Bind(SecContent, "Companion fighters take on", CysaRa.Content.CompanionPrefs.FightChoices[0], new ConfigDescription(
+                "What your fighting companions take on: only what goes for you and them, or anything close to you. On a server that controls player options, the server's value is used while you are connected.",
+                new AcceptableValueList<string>(CysaRa.Content.CompanionPrefs.FightChoices))), CysaRa.Content.CompanionPrefs.FightChoices[0]);
+            CysaRa.Content.CompanionPrefs.EatChoice = Own(Config.Bind(SecContent, "Companion meals", CysaRa.Content.CompanionPrefs.EatChoices[0], new ConfigDescription(
+                "When your companions eat: when they are hurt, or all the time to keep them fed. On a server that controls player options, the server's value is used while you are connected.",
+                new AcceptableValueList<string>(CysaRa.Content.CompanionPrefs.EatChoices))), CysaRa.Content.CompanionPrefs.EatChoices[0]);
+            CysaRa.Content.CompanionPrefs.SleepAtNight = Own(Config.Bind(SecContent, "Companions sleep at night", false,
+                "Your companions go to sleep at night. On a server that controls player options, the server's value is used while you are connected."), false);
+            CysaRa.Content.CompanionPrefs.Quiet = Own(Config.Bind(SecContent, "Your companions keep quiet", false,
+                "Your companions do not talk. On a server that controls player options, the server's value is used while you are connected."), false);
+            CysaRa.Content.CompanionPrefs.OnlyGiven = Own(Config.Bind(SecContent, "Companions wear only what you give", false,
+                "Your companions wear only the gear you give them, and never pick up better gear themselves. On a server that controls player options, the server's value is used while you are connected."), false);
+            CysaRa.Content.CompanionPrefs.CompanionPlates = Own(Config.Bind(SecContent, "Companion nameplates", CysaRa.Content.CompanionPrefs.PlateChoices[0], new ConfigDescription(
+                "When your companions' nameplates show: as in the game, always, or never. On a server that controls player options, the server's value is used while you are connected.",
+                new AcceptableValueList<string>(CysaRa.Content.CompanionPrefs.PlateChoices))), CysaRa.Content.CompanionPrefs.PlateChoices[0]);
+            CysaRa.Content.CompanionPrefs.TamePlates = Own(Config.Bind(SecContent, "Tame nameplates", CysaRa.Content.CompanionPrefs.PlateChoices[0], new ConfigDescription(
+                "When the nameplates of other tamed creatures show: as in the game, always, or never. On a server that controls player options, the server's value is used while you are connected.",
+                new AcceptableValueList<string>(CysaRa.Content.CompanionPrefs.PlateChoices))), CysaRa.Content.CompanionPrefs.PlateChoices[0]);
+            CysaRa.Content.CompanionPrefs.LeadReach = Own(Config.Bind(SecContent, "Your lead tames radius", 0f,
+                "How far, in metres, her light leads your tames; it can only bring the server's radius in. 0 keeps the server's. On a server that controls player options, the server's value is used while you are connected."), 0f);
+        }
+
+        /// <summary>Binds keeping smoke off companions, the key HookGate names.</summary>
+        private void BindPackCompanionSmoke()
+        {
+            CysaRa.Content.CompanionSmoke.Enabled = Bind(SecContent, "Companions shrug off smoke", false,
+                "Smoke does not hurt the barracks companions; players and other creatures are untouched. This is a server setting.");
+        }
+
+        /// <summary>Binds the barracks steward.</summary>
+        private void BindPackCompanionSteward()
+        {
+            CysaRa.Content.CompanionSteward.Allowed = Bind(SecContent, "Barracks steward", false,
+                "Adds the barracks steward, a viking built with the hammer who stands where he was placed and tends the furnaces, fires and benches near him. Needs Companions. This is a server setting.");
+        }
+
+        /// <summary>Binds unarming companions; the switch is the key HookGate names.</summary>
+        private void BindPackCompanionUnarm()
+        {
+            CysaRa.Content.CompanionUnarm.Allowed = Bind(SecContent, "Companions can be unarmed", false,
+                "A key puts a companion's weapons away, then its gear, and fetches them back. Needs Companions. This is a server setting.");
+            CysaRa.Content.CompanionUnarm.Key = Config.Bind(SecContent, "Companion unarm key", KeyboardShortcut.Empty,
+                "Press it while you look at your companion to put its weapons away, then its gear, then fetch them back. Needs Companions can be unarmed. Empty turns the key off.");
+        }
+
+        /// <summary>Binds the Cooking skill bonuses; the switch is the key Step aside names.</summary>
+        private void BindPackCookingSkill()
+        {
+            CysaRa.Content.CookingSkill.Enabled = Bind("0 - Features", "Cooking skill bonuses", false,
+                "Cooked food gives more health, stamina and eitr, mends faster and lasts longer as your Cooking skill rises. This is a server setting.");
+            CysaRa.Content.CookingSkill.Fermenter = Bind(SecCraft, "Cooking skill brewing", false,
+                "A fermenter filled by a good cook brews faster and gives more, and brewing raises Cooking. Needs Cooking skill bonuses. This is a server setting.");
+            CysaRa.Content.CookingSkill.FoodRegen = Bind(SecPlayer, "Food feeds stamina regeneration", false,
+                "The stamina of the food you have eaten speeds up your stamina regeneration, cooked food more so. This is a server setting.");
         }
     }
 }

@@ -119,6 +119,9 @@ namespace CysaRa
             LegendCharge.Tick,
             LegendForms.Tick,
             StormwingPowers.Tick,
+            DeathCounter.Tick,
+            ClockHud.Tick,
+            DiplomacyPanel.Tick,
         };
 
         /// <summary>Looks again, every five seconds, at which other mods the settings step aside for.</summary>

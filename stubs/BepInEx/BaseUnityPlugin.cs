@@ -10,6 +10,12 @@ namespace BepInEx
 {
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
+        // The loader puts its Harmony fork's class processor in place before the first plug-in is made.
+        static BaseUnityPlugin()
+        {
+            HarmonyLib.ClassProcessorFork.Apply();
+        }
+
         /// <summary>
         /// Takes the PluginInfo the loader put in the chainloader's table for this GUID (or makes one from the
         /// class's attributes when the plug-in is added by hand), names the log source after the plug-in and

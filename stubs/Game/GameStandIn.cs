@@ -19,6 +19,8 @@ public static class GameStandIn
 
     public static List<StatusEffect> VanillaStatusEffects;
 
+    public static List<ZoneSystem.ZoneLocation> VanillaLocations;
+
     public static bool MainMenuStarted;
 
     public static bool WorldStarted;
@@ -97,7 +99,7 @@ public static class GameStandIn
         {
             foreach (GameObject prefab in VanillaPrefabs)
             {
-                if (prefab.GetComponent<PieceTable>() != null)
+                if (prefab.GetComponent<PieceTable>() != null || prefab.GetComponent<Location>() != null)
                 {
                     continue;
                 }
@@ -131,7 +133,7 @@ public static class GameStandIn
                 }
             }
         });
-        AddSingleton<ZoneSystem>(GameMainRoot, "ZoneSystem", null);
+        AddSingleton<ZoneSystem>(GameMainRoot, "ZoneSystem", zones => zones.m_locations.AddRange(VanillaLocations));
         AddSingleton<EnvMan>(GameMainRoot, "EnvMan", null);
         AddSingleton<Achievements>(GameMainRoot, "Achievements", null);
         AddSingleton<Tutorial>(GameMainRoot, "Tutorial", null);
@@ -191,6 +193,7 @@ public static class GameStandIn
         PlayerPrefab = null;
         VanillaPrefabs = null;
         VanillaStatusEffects = null;
+        VanillaLocations = null;
         Printed.Clear();
         Terminal.commands.Clear();
         Terminal.m_terminalInitialized = false;
@@ -309,10 +312,12 @@ public static class GameStandIn
         }
         VanillaPrefabs = new List<GameObject>();
         VanillaStatusEffects = new List<StatusEffect>();
+        VanillaLocations = new List<ZoneSystem.ZoneLocation>();
         var tables = new Dictionary<string, PieceTable>();
         var items = new List<ItemDrop>();
         var pieces = new List<GameObject>();
         var terrainOpTables = new Dictionary<GameObject, string>();
+        var optionsOf = new Dictionary<GameObject, string[]>();
         foreach (string rawLine in ReadDataFile().Split('\n'))
         {
             string line = rawLine.Trim();
@@ -320,7 +325,9 @@ public static class GameStandIn
             {
                 continue;
             }
-            string[] words = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] allWords = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] words = Array.FindAll(allWords, word => word.IndexOf('=') < 0);
+            string[] options = Array.FindAll(allWords, word => word.IndexOf('=') > 0);
             string name = words[0];
             string kind = words.Length > 1 ? words[1] : "object";
             if (kind == "statuseffect")
@@ -329,6 +336,14 @@ public static class GameStandIn
                 continue;
             }
             GameObject prefab = MakePrefab(name, kind, words.Length > 2 ? words[2] : null);
+            if (options.Length > 0)
+            {
+                optionsOf[prefab] = options;
+            }
+            if (kind == "location")
+            {
+                VanillaLocations.Add(MakeZoneLocation(prefab, words.Length > 3 ? words[3] : null));
+            }
             if (words.Length > 3 && int.TryParse(words[3], out int maxStack) && prefab.GetComponent<ItemDrop>() != null)
             {
                 prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize = maxStack;
@@ -358,6 +373,13 @@ public static class GameStandIn
             if (kind == "player")
             {
                 PlayerPrefab = prefab;
+            }
+        }
+        foreach (KeyValuePair<GameObject, string[]> entry in optionsOf)
+        {
+            foreach (string option in entry.Value)
+            {
+                ApplyOption(entry.Key, option.Substring(0, option.IndexOf('=')), option.Substring(option.IndexOf('=') + 1));
             }
         }
         foreach (ItemDrop item in items)
@@ -444,6 +466,14 @@ public static class GameStandIn
             case "object":
                 prefab.AddComponent<ZNetView>();
                 break;
+            case "location":
+                prefab.AddComponent<Location>();
+                if (itemType == "runestone")
+                {
+                    RuneStone stone = NewChild(prefab, "Runestone").AddComponent<RuneStone>();
+                    stone.m_name = Word("location_" + key, words);
+                }
+                break;
             case "effect":
                 break;
             default:
@@ -452,6 +482,63 @@ public static class GameStandIn
                 break;
         }
         return prefab;
+    }
+
+    // A data file option (key=value after the positional words): projectile=<prefab> sets an item's attack projectile,
+    // consume=<status effect> the effect eating it gives, child=<name> adds an empty child (an attach point),
+    // model=<material> adds a child "model" with a blank box mesh and a blank material of that name.
+    private static void ApplyOption(GameObject prefab, string key, string value)
+    {
+        ItemDrop drop = prefab.GetComponent<ItemDrop>();
+        switch (key)
+        {
+            case "projectile":
+                GameObject projectile = VanillaPrefabs.Find(candidate => candidate.name == value);
+                if (drop != null && projectile != null)
+                {
+                    drop.m_itemData.m_shared.m_attack.m_attackProjectile = projectile;
+                }
+                else
+                {
+                    Debug.LogWarning("GameStandIn: " + prefab.name + " names no item or no projectile " + value + " in " + DataFileName + ".");
+                }
+                break;
+            case "consume":
+                StatusEffect effect = VanillaStatusEffects.Find(candidate => candidate.name == value);
+                if (drop != null && effect != null)
+                {
+                    drop.m_itemData.m_shared.m_consumeStatusEffect = effect;
+                }
+                else
+                {
+                    Debug.LogWarning("GameStandIn: " + prefab.name + " names no item or no status effect " + value + " in " + DataFileName + ".");
+                }
+                break;
+            case "child":
+                NewChild(prefab, value);
+                break;
+            case "model":
+                GameObject model = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                model.name = "model";
+                UnityEngine.Object.DestroyImmediate(model.GetComponent<Collider>());
+                model.transform.SetParent(prefab.transform, false);
+                model.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = value };
+                break;
+            default:
+                Debug.LogWarning("GameStandIn: " + prefab.name + " has an unknown option " + key + " in " + DataFileName + ".");
+                break;
+        }
+    }
+
+    // The world generator's entry for a location placeholder (its biome from the data file, Meadows when none is given).
+    private static ZoneSystem.ZoneLocation MakeZoneLocation(GameObject prefab, string biomeName)
+    {
+        var location = new ZoneSystem.ZoneLocation();
+        location.m_prefabName = prefab.name;
+        location.m_prefab = new SoftReferenceableAssets.SoftReference<GameObject>(prefab);
+        location.m_hash = prefab.name.GetStableHashCode();
+        location.m_biome = !string.IsNullOrEmpty(biomeName) && Enum.TryParse(biomeName, out Heightmap.Biome biome) ? biome : Heightmap.Biome.Meadows;
+        return location;
     }
 
     private static void MakeItem(GameObject prefab, string key, string words, string itemType)
@@ -520,7 +607,9 @@ public static class GameStandIn
                 prefab.AddComponent<Sign>();
                 break;
             case "itemstand":
-                prefab.AddComponent<ItemStand>();
+                ItemStand stand = prefab.AddComponent<ItemStand>();
+                stand.m_attachOther = NewChild(prefab, "attach").transform;
+                stand.m_dropSpawnPoint = NewChild(prefab, "dropspawn").transform;
                 break;
             case "cookingstation":
                 prefab.AddComponent<CookingStation>();

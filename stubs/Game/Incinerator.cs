@@ -1,5 +1,6 @@
 // The game's plain stand-in: Incinerator.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -30,42 +31,46 @@ public partial class Incinerator : MonoBehaviour
         return Localization.instance.Localize("[<color=yellow><b>$KEY_Use</b></color>] $piece_pull");
     }
 
-    public void Incinerate()
+    // The lever pull: the coroutine waits one step (the lever's swing), then burns what the basket holds into the
+    // conversions' results and the default result, and frees the lever.
+    public IEnumerator Incinerate(long uid)
     {
-        if (m_container == null)
+        isInUse = true;
+        yield return null;
+        if (m_container != null)
         {
-            return;
-        }
-        Inventory inventory = m_container.GetInventory();
-        List<ItemDrop> toAdd = new List<ItemDrop>();
-        List<IncineratorConversion> conversions = new List<IncineratorConversion>(m_conversions);
-        conversions.Sort((a, b) => b.m_priority.CompareTo(a.m_priority));
-        foreach (IncineratorConversion conversion in conversions)
-        {
-            conversion.AttemptCraft(inventory, toAdd);
-        }
-        if (m_defaultResult != null && m_defaultCost > 0)
-        {
-            int left = inventory.NrOfItemsIncludingStacks();
-            for (int i = 0; i < left / m_defaultCost; i++)
+            Inventory inventory = m_container.GetInventory();
+            List<ItemDrop> toAdd = new List<ItemDrop>();
+            List<IncineratorConversion> conversions = new List<IncineratorConversion>(m_conversions);
+            conversions.Sort((a, b) => b.m_priority.CompareTo(a.m_priority));
+            foreach (IncineratorConversion conversion in conversions)
             {
-                toAdd.Add(m_defaultResult);
+                conversion.AttemptCraft(inventory, toAdd);
+            }
+            if (m_defaultResult != null && m_defaultCost > 0)
+            {
+                int left = inventory.NrOfItemsIncludingStacks();
+                for (int i = 0; i < left / m_defaultCost; i++)
+                {
+                    toAdd.Add(m_defaultResult);
+                }
+            }
+            inventory.RemoveAll();
+            foreach (ItemDrop drop in toAdd)
+            {
+                inventory.AddItem(drop.gameObject, 1);
             }
         }
-        inventory.RemoveAll();
-        foreach (ItemDrop drop in toAdd)
-        {
-            inventory.AddItem(drop.gameObject, 1);
-        }
+        isInUse = false;
     }
 
     public void RPC_RequestIncinerate(long uid, long playerID)
     {
-        if (m_container != null && m_container.IsInUse())
+        if (isInUse || (m_container != null && m_container.IsInUse()))
         {
             return;
         }
-        Incinerate();
+        StartCoroutine(Incinerate(uid));
     }
 
     [Serializable]

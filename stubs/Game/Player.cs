@@ -128,7 +128,7 @@ public partial class Player : Humanoid
     public float m_updateCoverTimer;
     public ItemDrop.ItemData m_weaponLoaded;
     public IDoodadController m_doodadController;
-    public bool m_enableAutoPickup;
+    public static bool m_enableAutoPickup = true;
     public HashSet<string> m_knownBiome = new HashSet<string>();
     public float m_lookPitch;
     public bool AlternativePlacementActive;
@@ -342,7 +342,7 @@ public partial class Player : Humanoid
     {
     }
 
-    public void UpdatePlacement(bool takeInput)
+    public void UpdatePlacement(bool takeInput, float dt)
     {
     }
 

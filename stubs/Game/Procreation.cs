@@ -5,8 +5,18 @@ using UnityEngine;
 
 public partial class Procreation : MonoBehaviour
 {
-    public void IsDue()
+    // Whether the pregnancy stored on the object (its start time in ticks) has lasted m_pregnancyDuration seconds.
+    public bool IsDue()
     {
+        ZNetView view = m_nview != null ? m_nview : GetComponent<ZNetView>();
+        ZDO zdo = view != null && view.IsValid() ? view.GetZDO() : null;
+        long pregnant = zdo != null ? zdo.GetLong(ZDOVars.s_pregnant, 0L) : 0L;
+        if (pregnant == 0L)
+        {
+            return false;
+        }
+        DateTime now = ZNet.instance != null ? ZNet.instance.GetTime() : DateTime.Now;
+        return (now - new DateTime(pregnant)).TotalSeconds > m_pregnancyDuration;
     }
 
     // Fields the plug-in reaches by name.

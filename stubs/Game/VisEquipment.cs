@@ -76,12 +76,14 @@ public partial class VisEquipment : MonoBehaviour
     public Vector3 m_skinColor;
     public List<GameObject> m_utilityItemInstances = new List<GameObject>();
 
-    public List<GameObject> AttachArmor()
+    // The armour pieces made for an item (its item hash first, as patches read it); a blank placeholder has none.
+    public List<GameObject> AttachArmor(int itemHash)
     {
         return new List<GameObject>();
     }
 
-    public GameObject AttachItem(int itemHash, Transform joint, bool backAttach)
+    // The item's model attached to a joint; a blank placeholder has none.
+    public GameObject AttachItem(int itemHash, int variant, Transform joint, bool enableEquipEffects = true, bool backAttach = false, int quality = 0)
     {
         return default;
     }
@@ -117,6 +119,7 @@ public partial class VisEquipment : MonoBehaviour
         }
 
         m_currentChestItemHash = hash;
+        m_chestItemInstances = hash != 0 ? AttachArmor(hash) : new List<GameObject>();
         return true;
     }
 
@@ -158,6 +161,7 @@ public partial class VisEquipment : MonoBehaviour
         }
 
         m_currentLegItemHash = hash;
+        m_legItemInstances = hash != 0 ? AttachArmor(hash) : new List<GameObject>();
         return true;
     }
 

@@ -176,6 +176,40 @@ public partial class WearNTear : MonoBehaviour, IDestructible
         return m_support;
     }
 
+    // The piece's centre of mass: the middle of its colliders, or its position when it has none.
+    public Vector3 GetCOM()
+    {
+        bool any = false;
+        Bounds all = new Bounds(transform.position, Vector3.zero);
+        foreach (Collider collider in m_colliders)
+        {
+            if (collider == null)
+            {
+                continue;
+            }
+            if (!any)
+            {
+                all = collider.bounds;
+                any = true;
+            }
+            else
+            {
+                all.Encapsulate(collider.bounds);
+            }
+        }
+        return all.center;
+    }
+
+    // Where a piece whose centre of mass is at com rests on the supporting piece: the collider's point nearest to it.
+    public static Vector3 FindSupportPoint(Vector3 com, WearNTear support, Collider supportCollider)
+    {
+        if (supportCollider != null)
+        {
+            return supportCollider.ClosestPoint(com);
+        }
+        return support != null ? support.GetCOM() : com;
+    }
+
     public float GetMaxSupport()
     {
         GetMaterialProperties(out float maxSupport, out float _, out float _, out float _);

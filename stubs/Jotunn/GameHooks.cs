@@ -15,11 +15,18 @@ namespace Jotunn
         // True once ObjectDB has woken in this world and got the added things, so later additions go in at once.
         internal static bool ObjectDBRegistered { get; private set; }
 
+        // True once the world's object database is filled and the events that follow have run: what is still unknown then
+        // is said, and what comes later fills it in.
+        internal static bool Settled { get; private set; }
+
         internal static bool ZonesRegistered { get; private set; }
 
         private static ObjectDB _registeredDatabase;
 
         private static ZoneSystem _registeredZones;
+
+        // True while recipes and pieces look again, so that what they add does not start another look.
+        private static bool _retrying;
 
         internal static void Apply()
         {
@@ -121,6 +128,7 @@ namespace Jotunn
             if (_registeredDatabase == __instance) return;
             _registeredDatabase = __instance;
             ObjectDBRegistered = false;
+            Settled = false;
             PrefabManager.Instance.VanillaPrefabsAvailable();
             ItemManager.Instance.RegisterAll(__instance);
             PieceManager.Instance.RegisterAll();
@@ -128,7 +136,28 @@ namespace Jotunn
             PrefabManager.Instance.RegisterAll(ZNetScene.instance, true);
             ItemManager.Instance.FireItemsRegistered();
             PieceManager.Instance.FirePiecesRegistered();
+            ItemArrived();
+            Settled = true;
+            ItemManager.Instance.ReportUnresolved();
+            PieceManager.Instance.ReportUnresolved();
         }
+
+        // Something recipes, pieces or conversions may name came after the object database was filled: they look again.
+        internal static void ItemArrived()
+        {
+            if (!ObjectDBRegistered || ObjectDB.instance == null || _retrying) return;
+            _retrying = true;
+            try
+            {
+                ItemManager.Instance.RetryUnresolved(ObjectDB.instance);
+                PieceManager.Instance.RetryUnresolved();
+            }
+            finally
+            {
+                _retrying = false;
+            }
+        }
+
 
         private static void ZoneSystemAwake(ZoneSystem __instance)
         {

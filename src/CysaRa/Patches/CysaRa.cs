@@ -25,6 +25,7 @@ namespace CysaRa.Patches
         {
             Content.Realms.RegisterRpcs();
             Content.Realms.RegisterCommand();
+            Content.Diplomacy.RegisterRpcs();
         }
 
         [HarmonyPrefix, HarmonyPatch(typeof(ZNet), "Shutdown")]
@@ -34,6 +35,7 @@ namespace CysaRa.Patches
             // state is reset under it.
             Content.RealmPanel.Close();
             Content.Realms.Reset();
+            Content.Diplomacy.Reset();
         }
 
         private static readonly int TickTiming = Timing.Part("Realms after ZNet.Update");

@@ -1,5 +1,6 @@
 // A small working replacement of the modding library Jotunn: what a plug-in sets on a building piece and where it goes.
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace Jotunn.Configs
@@ -39,19 +40,20 @@ namespace Jotunn.Configs
             if (Icon != null) piece.m_icon = Icon;
         }
 
-        // Resolves the names of stations and ingredients, once the game's prefabs are there.
-        internal void Fill(Piece piece)
+        // Resolves the names of stations and ingredients, once the game's prefabs are there; the names not known yet go
+        // into missing.
+        internal void Fill(Piece piece, List<string> missing = null)
         {
             if (piece == null) return;
             if (!string.IsNullOrEmpty(CraftingStation))
             {
                 CraftingStation station = RequirementConfig.FindStation(CraftingStation);
                 if (station != null) piece.m_craftingStation = station;
-                else Jotunn.Logger.LogWarning("The piece " + piece.name + " names the station " + CraftingStation + ", which is not known.");
+                else if (missing != null) missing.Add(CraftingStation);
             }
             if (Requirements != null && Requirements.Length > 0)
             {
-                Piece.Requirement[] requirements = RequirementConfig.Resolve(Requirements, Name);
+                Piece.Requirement[] requirements = RequirementConfig.Resolve(Requirements, missing);
                 if (piece.m_resources == null || requirements.Length >= piece.m_resources.Length) piece.m_resources = requirements;
             }
         }

@@ -1,5 +1,6 @@
 // A small working replacement of the modding library Jotunn: a recipe described by names, turned into the game's Recipe.
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace Jotunn.Configs
@@ -32,20 +33,24 @@ namespace Jotunn.Configs
             recipe.m_enabled = Enabled;
             recipe.m_minStationLevel = MinStationLevel;
             recipe.m_requireOnlyOneIngredient = RequireOnlyOneIngredient;
-            Fill(recipe, false);
+            Fill(recipe);
             return recipe;
         }
 
-        // Sets the item, stations and ingredients found by name; what is not known yet stays as it was.
-        internal void Fill(Recipe recipe, bool warn = true)
+        // Sets the item, stations and ingredients found by name; what is not known yet stays as it was and its name goes
+        // into missing.
+        internal void Fill(Recipe recipe, List<string> missing = null)
         {
             ItemDrop item = RequirementConfig.FindItem(Item);
             if (item != null) recipe.m_item = item;
+            else if (missing != null) missing.Add(Item ?? "(no item)");
             CraftingStation station = RequirementConfig.FindStation(CraftingStation);
             if (station != null) recipe.m_craftingStation = station;
+            else if (missing != null && !string.IsNullOrEmpty(CraftingStation)) missing.Add(CraftingStation);
             CraftingStation repair = RequirementConfig.FindStation(RepairStation);
             if (repair != null) recipe.m_repairStation = repair;
-            Piece.Requirement[] requirements = RequirementConfig.Resolve(Requirements, Name ?? Item, warn);
+            else if (missing != null && !string.IsNullOrEmpty(RepairStation)) missing.Add(RepairStation);
+            Piece.Requirement[] requirements = RequirementConfig.Resolve(Requirements, missing);
             if (recipe.m_resources == null || requirements.Length >= recipe.m_resources.Length) recipe.m_resources = requirements;
         }
     }

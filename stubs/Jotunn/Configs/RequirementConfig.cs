@@ -54,7 +54,8 @@ namespace Jotunn.Configs
             return prefab != null ? prefab.GetComponent<ItemDrop>() : null;
         }
 
-        internal static Piece.Requirement[] Resolve(RequirementConfig[] requirements, string owner, bool warn = true)
+        // The requirements whose items are known now; the names of the others go into missing.
+        internal static Piece.Requirement[] Resolve(RequirementConfig[] requirements, List<string> missing)
         {
             List<Piece.Requirement> resolved = new List<Piece.Requirement>();
             if (requirements == null) return resolved.ToArray();
@@ -64,7 +65,7 @@ namespace Jotunn.Configs
                 Piece.Requirement requirement = config.GetRequirement();
                 if (requirement == null)
                 {
-                    if (warn) Jotunn.Logger.LogWarning("The requirement " + config.Item + " of " + owner + " names no known item, so it is left out.");
+                    if (missing != null && !missing.Contains(config.Item)) missing.Add(config.Item);
                     continue;
                 }
                 resolved.Add(requirement);

@@ -37,6 +37,16 @@ namespace Jotunn.Managers
 
         internal readonly List<CustomItemConversion> ItemConversions = new List<CustomItemConversion>();
 
+        // Recipes that name something not known yet (their item, a station or an ingredient), with those names. They are
+        // filled in again whenever an item comes later, so a recipe finds items added at any point of the start.
+        private readonly Dictionary<CustomRecipe, List<string>> _unresolved = new Dictionary<CustomRecipe, List<string>>();
+
+        // Conversions whose station or items are not known yet.
+        private readonly List<CustomItemConversion> _unplaced = new List<CustomItemConversion>();
+
+        // What was already said to be missing, so that each is said once.
+        private readonly HashSet<string> _reported = new HashSet<string>(StringComparer.Ordinal);
+
         public bool AddItem(CustomItem customItem)
         {
             if (customItem == null) return false;
@@ -63,10 +73,12 @@ namespace Jotunn.Managers
                 return false;
             }
             Items.Add(name, customItem);
-            if (customItem.Recipe != null) AddRecipe(customItem.Recipe);
             PrefabManager.Cache.Add(customItem.ItemPrefab);
             if (ObjectDB.instance != null && GameHooks.ObjectDBRegistered) RegisterItem(ObjectDB.instance, customItem);
             if (ZNetScene.instance != null) PrefabManager.Instance.RegisterToZNetScene(customItem.ItemPrefab);
+            if (customItem.Recipe != null) AddRecipe(customItem.Recipe);
+            // Recipes and pieces added before this item that name it find it now.
+            if (GameHooks.ObjectDBRegistered) GameHooks.ItemArrived();
             return true;
         }
 
@@ -85,7 +97,11 @@ namespace Jotunn.Managers
                 return false;
             }
             Recipes.Add(customRecipe);
-            if (ObjectDB.instance != null && GameHooks.ObjectDBRegistered) RegisterRecipe(ObjectDB.instance, customRecipe);
+            if (ObjectDB.instance != null && GameHooks.ObjectDBRegistered)
+            {
+                RegisterRecipe(ObjectDB.instance, customRecipe);
+                if (GameHooks.Settled) ReportUnresolved();
+            }
             return true;
         }
 
@@ -116,7 +132,11 @@ namespace Jotunn.Managers
         {
             if (customItemConversion == null || customItemConversion.Config == null) return false;
             ItemConversions.Add(customItemConversion);
-            if (ObjectDB.instance != null && GameHooks.ObjectDBRegistered) RegisterConversion(customItemConversion);
+            if (ObjectDB.instance != null && GameHooks.ObjectDBRegistered && !RegisterConversion(customItemConversion))
+            {
+                _unplaced.Add(customItemConversion);
+                if (GameHooks.Settled) ReportUnresolved();
+            }
             return true;
         }
 
@@ -138,7 +158,55 @@ namespace Jotunn.Managers
             foreach (CustomStatusEffect effect in StatusEffects) RegisterStatusEffect(database, effect);
             GameHooks.UpdateObjectDB(database);
             foreach (CustomRecipe recipe in Recipes) RegisterRecipe(database, recipe);
-            foreach (CustomItemConversion conversion in ItemConversions) RegisterConversion(conversion);
+            _unplaced.Clear();
+            foreach (CustomItemConversion conversion in ItemConversions)
+            {
+                if (!RegisterConversion(conversion)) _unplaced.Add(conversion);
+            }
+        }
+
+        // Fills in again the recipes and conversions that named something unknown, now that more is known.
+        internal void RetryUnresolved(ObjectDB database)
+        {
+            if (database == null) return;
+            foreach (CustomRecipe recipe in new List<CustomRecipe>(_unresolved.Keys))
+            {
+                RegisterRecipe(database, recipe);
+                if (!_unresolved.ContainsKey(recipe) && _reported.Contains(recipe.ToString()))
+                {
+                    Jotunn.Logger.LogInfo("The recipe " + recipe + " found what it waited for and is complete now.");
+                }
+            }
+            foreach (CustomItemConversion conversion in _unplaced.ToArray())
+            {
+                if (RegisterConversion(conversion)) _unplaced.Remove(conversion);
+            }
+        }
+
+        // Says once for each recipe and conversion what it still lacks (called when the world's object database is filled
+        // and its events have run).
+        internal void ReportUnresolved()
+        {
+            foreach (KeyValuePair<CustomRecipe, List<string>> pending in _unresolved)
+            {
+                CustomRecipe recipe = pending.Key;
+                if (!_reported.Add(recipe.ToString())) continue;
+                string names = string.Join(", ", pending.Value);
+                if (recipe.Recipe.m_item == null)
+                {
+                    Jotunn.Logger.LogWarning("The recipe " + recipe + " makes " + recipe.Config.Item + ", which neither the game nor a plug-in has added, so it is left out (unknown: " + names + ").");
+                }
+                else
+                {
+                    Jotunn.Logger.LogWarning("The recipe " + recipe + " names " + names + ", which neither the game nor a plug-in has added, so that part of it is left out.");
+                }
+            }
+            foreach (CustomItemConversion conversion in _unplaced)
+            {
+                if (!_reported.Add("conversion " + conversion)) continue;
+                ConversionConfig config = conversion.Config;
+                Jotunn.Logger.LogWarning("The conversion " + config.FromItem + " to " + config.ToItem + " at " + config.Station + " names something unknown, so it is left out.");
+            }
         }
 
         internal void FireItemsRegistered()
@@ -172,15 +240,16 @@ namespace Jotunn.Managers
             }
         }
 
-        private static void RegisterRecipe(ObjectDB database, CustomRecipe recipe)
+        // Puts the recipe into the database once its item is known; what it names that is not known yet is noted, so that
+        // it is filled in when that comes.
+        private void RegisterRecipe(ObjectDB database, CustomRecipe recipe)
         {
             if (recipe.Recipe == null) return;
-            recipe.Resolve();
-            if (recipe.Recipe.m_item == null)
-            {
-                Jotunn.Logger.LogWarning("The recipe " + recipe.Recipe.name + " names no known item, so it is left out.");
-                return;
-            }
+            List<string> missing = new List<string>();
+            recipe.Resolve(missing);
+            if (missing.Count > 0) _unresolved[recipe] = missing;
+            else _unresolved.Remove(recipe);
+            if (recipe.Recipe.m_item == null) return;
             if (database.m_recipes == null) database.m_recipes = new List<Recipe>();
             if (!database.m_recipes.Exists(r => r != null && r.name == recipe.Recipe.name)) database.m_recipes.Add(recipe.Recipe);
         }
@@ -192,31 +261,33 @@ namespace Jotunn.Managers
             if (!database.m_StatusEffects.Exists(s => s != null && s.name == effect.StatusEffect.name)) database.m_StatusEffects.Add(effect.StatusEffect);
         }
 
-        private static void RegisterConversion(CustomItemConversion conversion)
+        // Places the conversion in the station it names; false while the station or an item is not known.
+        private static bool RegisterConversion(CustomItemConversion conversion)
         {
             ConversionConfig config = conversion.Config;
             GameObject stationPrefab = PrefabManager.Instance.GetPrefab(config.Station);
             ItemDrop from = RequirementConfig.FindItem(config.FromItem);
             ItemDrop to = RequirementConfig.FindItem(config.ToItem);
-            if (stationPrefab == null || from == null || to == null)
-            {
-                Jotunn.Logger.LogWarning("The conversion " + conversion + " at " + config.Station + " names something unknown, so it is left out.");
-                return;
-            }
+            if (stationPrefab == null || from == null || to == null) return false;
             if (conversion.Type == ConversionKind.Fermenter && config is FermenterConversionConfig fermenting)
             {
                 Fermenter fermenter = stationPrefab.GetComponent<Fermenter>();
-                if (fermenter == null) return;
+                if (fermenter == null)
+                {
+                    Jotunn.Logger.LogWarning("The conversion " + conversion + " names " + config.Station + ", which is no fermenter, so it is left out.");
+                    return true;
+                }
                 if (fermenter.m_conversion == null) fermenter.m_conversion = new List<Fermenter.ItemConversion>();
-                if (fermenter.m_conversion.Exists(c => c != null && c.m_from == from)) return;
+                if (fermenter.m_conversion.Exists(c => c != null && c.m_from == from)) return true;
                 Fermenter.ItemConversion made = new Fermenter.ItemConversion();
                 made.m_from = from;
                 made.m_to = to;
                 made.m_producedItems = fermenting.ProducedItems;
                 fermenter.m_conversion.Add(made);
-                return;
+                return true;
             }
             Jotunn.Logger.LogWarning("The conversion " + conversion + " is of a kind this Jotunn does not place.");
+            return true;
         }
     }
 }

@@ -33,6 +33,14 @@ namespace Jotunn.Managers
         internal readonly Dictionary<string, Piece.PieceCategory> PieceCategories =
             new Dictionary<string, Piece.PieceCategory>(StringComparer.Ordinal);
 
+        // Pieces that name a station or ingredient not known yet, with those names; filled in again when an item comes.
+        private readonly Dictionary<CustomPiece, List<string>> _unresolved = new Dictionary<CustomPiece, List<string>>();
+
+        // Pieces whose piece table is not known yet (the table of a tool added later); placed when it comes.
+        private readonly List<CustomPiece> _unplaced = new List<CustomPiece>();
+
+        private readonly HashSet<string> _reported = new HashSet<string>(StringComparer.Ordinal);
+
         public bool AddPiece(CustomPiece customPiece)
         {
             if (customPiece == null || !customPiece.IsValid())
@@ -49,8 +57,14 @@ namespace Jotunn.Managers
             Pieces.Add(name, customPiece);
             if (!string.IsNullOrEmpty(customPiece.Category)) customPiece.Piece.m_category = GetOrAddCategory(customPiece.Category);
             PrefabManager.Cache.Add(customPiece.PiecePrefab);
-            if (ObjectDB.instance != null && GameHooks.ObjectDBRegistered) RegisterPiece(customPiece);
             if (ZNetScene.instance != null) PrefabManager.Instance.RegisterToZNetScene(customPiece.PiecePrefab);
+            if (ObjectDB.instance != null && GameHooks.ObjectDBRegistered)
+            {
+                RegisterPiece(customPiece);
+                // A station that comes as a piece is named by recipes and pieces added before it.
+                GameHooks.ItemArrived();
+                if (GameHooks.Settled) ReportUnresolved();
+            }
             return true;
         }
 
@@ -132,6 +146,7 @@ namespace Jotunn.Managers
 
         internal void RegisterAll()
         {
+            _unplaced.Clear();
             foreach (CustomPiece piece in Pieces.Values) RegisterPiece(piece);
         }
 
@@ -148,22 +163,68 @@ namespace Jotunn.Managers
             }
         }
 
+        // Fills in again the pieces that named something unknown, now that more is known.
+        internal void RetryUnresolved()
+        {
+            foreach (CustomPiece piece in new List<CustomPiece>(_unresolved.Keys))
+            {
+                Fill(piece);
+                if (!_unresolved.ContainsKey(piece) && _reported.Contains(piece.ToString()))
+                {
+                    Jotunn.Logger.LogInfo("The piece " + piece + " found what it waited for and is complete now.");
+                }
+            }
+            foreach (CustomPiece piece in _unplaced.ToArray())
+            {
+                if (!Place(piece)) continue;
+                _unplaced.Remove(piece);
+                if (_reported.Contains("table " + piece)) Jotunn.Logger.LogInfo("The piece " + piece + " found its piece table " + piece.PieceTable + " now.");
+            }
+        }
+
+        // Says once for each piece what it still lacks.
+        internal void ReportUnresolved()
+        {
+            foreach (KeyValuePair<CustomPiece, List<string>> pending in _unresolved)
+            {
+                if (!_reported.Add(pending.Key.ToString())) continue;
+                Jotunn.Logger.LogWarning("The piece " + pending.Key + " names " + string.Join(", ", pending.Value) + ", which neither the game nor a plug-in has added, so that part of it is left out.");
+            }
+            foreach (CustomPiece piece in _unplaced)
+            {
+                if (!_reported.Add("table " + piece)) continue;
+                Jotunn.Logger.LogWarning("The piece " + piece + " names the piece table " + piece.PieceTable + ", which is not known, so it is in no table.");
+            }
+        }
+
+        private void Fill(CustomPiece customPiece)
+        {
+            if (customPiece.Config == null) return;
+            List<string> missing = new List<string>();
+            customPiece.Config.Fill(customPiece.Piece, missing);
+            if (missing.Count > 0) _unresolved[customPiece] = missing;
+            else _unresolved.Remove(customPiece);
+        }
+
         private void RegisterPiece(CustomPiece customPiece)
         {
-            if (customPiece.Config != null) customPiece.Config.Fill(customPiece.Piece);
-            if (string.IsNullOrEmpty(customPiece.PieceTable)) return;
+            Fill(customPiece);
+            if (!Place(customPiece) && !_unplaced.Contains(customPiece)) _unplaced.Add(customPiece);
+        }
+
+        // Puts the piece into the table its config names; false while that table is not known.
+        private bool Place(CustomPiece customPiece)
+        {
+            if (string.IsNullOrEmpty(customPiece.PieceTable)) return true;
             PieceTable table = GetPieceTable(customPiece.PieceTable);
-            if (table == null)
-            {
-                Jotunn.Logger.LogWarning("The piece " + customPiece + " names the piece table " + customPiece.PieceTable + ", which is not known.");
-                return;
-            }
+            if (table == null) return false;
             if (table.m_pieces == null) table.m_pieces = new List<GameObject>();
             if (!table.m_pieces.Contains(customPiece.PiecePrefab)) table.m_pieces.Add(customPiece.PiecePrefab);
             if (customPiece.Piece != null && PieceCategories.ContainsValue(customPiece.Piece.m_category))
             {
                 AddCategoryToTable(table, customPiece.Piece.m_category);
             }
+            return true;
         }
     }
 }

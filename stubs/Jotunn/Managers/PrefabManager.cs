@@ -94,6 +94,8 @@ namespace Jotunn.Managers
             Prefabs.Add(name, customPrefab);
             Cache.Add(customPrefab.Prefab);
             if (ZNetScene.instance != null) RegisterToZNetScene(customPrefab.Prefab);
+            // Recipes and pieces added before it that name it (an item or a station) find it now.
+            GameHooks.ItemArrived();
         }
 
         public GameObject GetPrefab(string name)
@@ -183,7 +185,11 @@ namespace Jotunn.Managers
             internal static Object GetPrefab(Type type, string name)
             {
                 if (type == null || string.IsNullOrEmpty(name)) return null;
-                return GetPrefabs(type).TryGetValue(name, out Object found) && found != null ? found : null;
+                if (!GetPrefabs(type).TryGetValue(name, out Object found) || found == null) return null;
+                if (found.name == name) return found;
+                // Renamed since the table was made: the table is made again under the names of now.
+                ByType.Remove(type);
+                return GetPrefabs(type).TryGetValue(name, out found) && found != null ? found : null;
             }
 
             // The table of one type, made again when the game's or the added prefabs have changed since it was made.

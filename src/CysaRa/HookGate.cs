@@ -863,7 +863,7 @@ namespace CysaRa
             new[] { "CysaRa.Content.UnderwaterLight", "Underwater diving" },
             new[] { "CysaRa.Content.UnlockLog", "Unlocks in the Saga Book" },
             new[] { "CysaRa.Content.VeinMining", "Vein mining" },
-            new[] { "CysaRa.Content.WhoAddedThisPatches", "Say which mod added a thing" },
+            new[] { "CysaRa.Patches.WhoAddedThisPatches", "Say which mod added a thing" },
             new[] { "CysaRa.Content.WorkAreaPatches", "Work area markers" },
             new[] { "CysaRa.Content.YulePieces+WallHang", "Yule decorations" },
             new[] { "CysaRa.Patches.AxeComboPatches", "Axe combos on trees" },

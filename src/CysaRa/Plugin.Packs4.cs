@@ -141,7 +141,7 @@ namespace CysaRa
             CysaRa.Content.CreatureFear.Enabled = Bind(SecCombat, "Creature fear", false,
                 "Creatures that stand far enough below a player's gear tier flee instead of fighting. Bosses, tames, folk, bounties and creatures near a home never flee. Off: creatures fight as they always have. This is a server setting.");
             CysaRa.Content.CreatureFear.Gap = Range(SecCombat, "Creature fear tier gap", 2, 1, 6,
-                "How many gear tiers a player's armour and weapon must stand above a creature before it flees. Needs Creature fear. This is a server setting.");
+                "How many tiers the power of a player's armour and weapon must stand above a creature's own tier before it flees; creatures of three stars or more count one tier higher. Needs Creature fear. This is a server setting.");
         }
 
         /// <summary>Binds the damage meter.</summary>
@@ -173,7 +173,7 @@ namespace CysaRa
         private void BindPackDiplomacy()
         {
             CysaRa.Content.Diplomacy.Enabled = Bind(SecWorld, "Diplomacy", false,
-                "Your standing with each faction goes beyond fame to trade, pacts, alliances, tribute and war, kept by the server for each character. Needs the factions and their fame. This is a server setting.");
+                "Your standing with each faction goes beyond fame to trade, pacts, alliances, tribute and war, kept by the server for each character. Needs NPC factions and Faction fame. This is a server setting.");
         }
 
         /// <summary>Binds the door flip.</summary>
@@ -272,9 +272,9 @@ namespace CysaRa
         /// </summary>
         private void BindPackExplorationSkill()
         {
-            CysaRa.Content.ExplorationSkill.Enabled = Bind(SecWorld, "Exploration skill", false,
+            CysaRa.Content.ExplorationSkill.Enabled = Bind(SecPlayer, "Exploration skill", false,
                 "Adds the Exploration skill, which rises as you find new ground and gives more speed and a wider map reveal. This is a server setting.");
-            CysaRa.Content.ExplorationSkill.Sight = Bind(SecWorld, "Exploration skill sight", false,
+            CysaRa.Content.ExplorationSkill.Sight = Bind(SecPlayer, "Exploration skill sight", false,
                 "How far the map reveals around you also follows the light, the weather, your height and the trees around you. Off: the reveal is a plain ring. This is a server setting.");
         }
 
@@ -311,7 +311,7 @@ namespace CysaRa
         /// <summary>Binds the Farming skill.</summary>
         private void BindPackFarmingSkill()
         {
-            CysaRa.Content.FarmingSkill.Enabled = Bind(SecCraft, "Farming skill", false,
+            CysaRa.Content.FarmingSkill.Enabled = Bind(SecPlayer, "Farming skill", false,
                 "Adds the Farming skill: planting trains it, and with it what you plant grows faster, crops you pick may give one more and your harvest reaches further. This is a server setting.");
         }
 
@@ -356,7 +356,7 @@ namespace CysaRa
         private void BindPackFocusRunes()
         {
             CysaRa.Content.FocusRunes.Enabled = Bind(SecWorld, "Focus runes", false,
-                "The enchanting table can make focus runes, each tied to one spell. Needs Enchanting, Loot rarity and spell marks. This is a server setting.");
+                "The enchanting table can make focus runes, each tied to one spell. Needs Enchanting, Loot rarity and Spell marks. This is a server setting.");
             CysaRa.Content.FocusRunes.StoneCost = Range(SecWorld, "Focus rune stone cost", 8, 1, 99,
                 "How many runestones each focus rune costs, beside its own ingredient. This is a server setting.");
         }
@@ -578,7 +578,7 @@ namespace CysaRa
         /// <summary>Binds the Herbalist skill; the key is the one Hook gate names.</summary>
         private void BindPackHerbalism()
         {
-            CysaRa.Content.Herbalism.Enabled = Bind(SecWorld, "Herbalist skill", false,
+            CysaRa.Content.Herbalism.Enabled = Bind(SecPlayer, "Herbalist skill", false,
                 "Adds the Herbalist skill, which rises as you pick herbs, gives an extra herb now and then and shortens potion effects. This is a server setting.");
         }
 
@@ -678,10 +678,10 @@ namespace CysaRa
         /// </summary>
         private void BindPackHoverSkill()
         {
-            CysaRa.Content.HoverSkill.Forage = Bind(SecWorld, "Forage info by Herbalist skill", false,
+            CysaRa.Content.HoverSkill.Forage = Bind(SecPlayer, "Forage info by Herbalist skill", false,
                 "Looking at a plant that grows back tells you, as your Herbalist skill rises, how many it gives (at 10), when it grows back (at 30) and what extra it may drop (at 50). Needs Herbalist skill. This is a server setting.");
             CysaRa.Content.HoverSkill.TameLevel = Range(SecQoL, "Tame info by Ranching skill", 0, 0, 100,
-                "The Ranching skill level needed before taming progress shows on animals; breeding status needs 15 more and a tame's full info 30 more. 0 shows them as the other settings say. Needs the Ranching skill. This is a server setting.");
+                "The Ranching skill level needed before taming progress shows on animals; breeding status needs 15 more and a tame's full info 30 more. 0 shows them as the other settings say. Needs Ranching skill. This is a server setting.");
         }
 
         /// <summary>
@@ -968,7 +968,7 @@ namespace CysaRa
         private void BindPackLegendCaches()
         {
             CysaRa.Content.LegendCaches.Enabled = Bind(SecWorld, "Legendary caches", false,
-                "A legendary with a home in the world can lie in a cache near it, a chest guarded by that land's own creatures, which gives each player the legendary once. Needs legendaries in the loot. This is a server setting.");
+                "A legendary with a home in the world can lie in a cache near it, a chest guarded by that land's own creatures, which gives each player the legendary once. Needs Supporter legendaries in loot. This is a server setting.");
             CysaRa.Content.LegendCaches.MoveDays = Range(SecWorld, "Legendary caches move after days", 5, 1, 100,
                 "How many days a legendary cache stands before it is taken up and laid somewhere else. This is a server setting.");
             CysaRa.Content.LegendCaches.CircleSize = Range(SecWorld, "Legendary caches search circle", 120, 30, 700,

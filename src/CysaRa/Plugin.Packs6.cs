@@ -258,7 +258,7 @@ namespace CysaRa
         private void BindPackSeedBed()
         {
             CysaRa.Content.SeedBed.Enabled = Bind(SecCraft, "Seed beds", false,
-                "Adds the seed bed, a wooden bed of soil that grows the seedlings planted on it faster and keeps them safe from the cold. This is a server setting.");
+                "Adds the seed bed to the hammer, a bed of wood and stone: a crop planted in it grows without tilled ground, sun, the right land or warmth, though Seasons still rest it in winter unless it is kept warm. This is a server setting.");
         }
 
         /// <summary>Binds the characters kept on a dedicated server; the keys are the ones Step aside names ("6 - World").</summary>
@@ -462,7 +462,7 @@ namespace CysaRa
             CysaRa.Content.SiegeScale.Cap = Range(SecCombat, "Siege threat most raiders", 2f, 1f, 3f,
                 "The most a base's threat tier multiplies the number of raiders by. This is a server setting.");
             CysaRa.Content.SiegeScale.EnvyEnabled = Bind(SecCombat, "Siege envy", false,
-                "The factions grow envious of a hoard past what they tolerate: your standing with them falls and their raids come more often, unless you pay them tribute. Needs Sieges follow your base, NPC factions and Faction fame. This is a server setting.");
+                "The factions grow envious of a hoard past what they tolerate: your standing with them falls and their raids turn on you, unless you pay them tribute. Needs Sieges follow your base, NPC factions and Faction fame. This is a server setting.");
         }
 
         /// <summary>

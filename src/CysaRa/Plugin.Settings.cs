@@ -38,13 +38,13 @@ namespace CysaRa
             QuickFillKey = Config.Bind(SecQoL, "Quick fill key", KeyboardShortcut.Empty,
                 "The key for quick fill. Empty turns the key off.");
             ShowOreSupport = Own(Config.Bind(SecQoL, "Show ore support", false,
-                "Turns on show ore support. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "While a pickaxe is in hand, the ore deposit you look at shows how each piece is held up: green on the ground, amber held by its neighbours, red hanging from nothing. On a server that controls player options, the server's value is used while you are connected."), false);
             PaintRoadKey = Config.Bind(SecQoL, "Paint road key", KeyboardShortcut.Empty,
-                "The key for paint road. Empty turns the key off.");
+                "Hold this key on a carried map to paint roads on it. Empty turns the key off.");
             PlacedPickablesNotFarmable = Bind(SecQoL, "Placed pickables not farmable", false,
                 "Turns on placed pickables not farmable. Off is the game's own way. This is a server setting.");
             TieredPortalGlow = Own(Config.Bind(SecQoL, "Tiered portal glow", 1f, new ConfigDescription(
-                "Sets tiered portal glow (1 is the default). On a server that controls player options, the server's value is used while you are connected.",
+                "How bright the glow of tiered portals is (0.25 to 5). 1 is as made. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<float>(0.25f, 5f))), 1f);
             NightBrightness = Own(Config.Bind(SecQoL, "Night brightness", 1f, new ConfigDescription(
                 "Sets night brightness (1 is the default). On a server that controls player options, the server's value is used while you are connected.",
@@ -72,36 +72,34 @@ namespace CysaRa
             GlowOnGamePortals = Own(Config.Bind(SecQoL, "Glow on game portals", false,
                 "Turns on glow on game portals. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
             PortalDestinationPicker = Bind(SecQoL, "Portal destination picker", false,
-                "Turns on portal destination picker. Off is the game's own way. This is a server setting.");
-            RarityGlow = Own(Config.Bind(SecQoL, "Rarity glow", false,
-                "Turns on rarity glow. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Using a portal opens a list of the portals in the world to choose where you go; Alt and use keeps the game's own rename. This is a server setting.");
             HuntingGlow = Own(Config.Bind(SecQoL, "Hunting glow", false,
-                "Turns on hunting glow. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "With the Hunting skill, creatures you can hunt nearby glow so you can find them. On a server that controls player options, the server's value is used while you are connected."), false);
             HuntingGlowStrength = Own(Config.Bind(SecQoL, "Hunting glow strength", 1f,
                 "Sets hunting glow strength (1 is the default). On a server that controls player options, the server's value is used while you are connected."), 1f);
             BreedingLimitMultiplier = Bind(SecQoL, "Breeding limit multiplier", 1f,
                 "Multiplies breeding limit. 1 is the game's own. This is a server setting.");
             CartHitchEnabled = Bind(SecQoL, "Cart hitch enabled", false,
-                "Turns on cart hitch enabled. Off is the game's own way. This is a server setting.");
+                "Lets you hitch a nearby cart with the cart hitch key, without walking into its shafts. This is a server setting.");
             CartHitchRange = Range(SecQoL, "Cart hitch range", 5f, 2f, 10f,
-                "Sets cart hitch range (5 is the default). This is a server setting.");
+                "How far, in metres, the cart hitch key reaches for a cart (2 to 10). This is a server setting.");
             CartHitchKey = Config.Bind(SecQoL, "Cart hitch key", KeyboardShortcut.Empty,
-                "The key for cart hitch. Empty turns the key off.");
+                "The key that hitches or unhitches a cart near you. Empty turns the key off.");
             SaddleSeatHeight = Own(Config.Bind(SecQoL, "Saddle seat height", 0f,
                 "Sets saddle seat height (0 is the default). On a server that controls player options, the server's value is used while you are connected."), 0f);
-            SkipIntroEnabled = Config.Bind(SecQoL, "Skip intro enabled", false,
+            SkipIntroEnabled = Config.Bind(SecQoL, "Skip intro", false,
                 "Turns on skip intro enabled. Off is the game's own way.");
             ThemedTitleScreen = Config.Bind(SecQoL, "Themed title screen", false,
-                "Turns on themed title screen. Off is the game's own way.");
+                "Shows CysaRa's own picture behind the title screen.");
             YuleTitleScreen = Config.Bind(SecQoL, "Yule title screen", false,
                 "Turns on yule title screen. Off is the game's own way.");
             KeepAchievements = Config.Bind(SecQoL, "Keep achievements", false,
                 "Turns on keep achievements. Off is the game's own way.");
             DetailedLog = Config.Bind(SecQoL, "Detailed log", false,
-                "Turns on detailed log. Off is the game's own way.");
-            DeathCounterEnabled = Own(Config.Bind(SecQoL, "Death counter enabled", false,
-                "Turns on death counter enabled. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
-            ClockHudEnabled = Own(Config.Bind(SecQoL, "Clock HUD enabled", false,
+                "Writes every repeated line to the log instead of only the first of each kind. Useful when reporting a problem.");
+            DeathCounterEnabled = Own(Config.Bind(SecQoL, "Death counter", false,
+                "Counts your deaths and shows the count on the HUD. On a server that controls player options, the server's value is used while you are connected."), false);
+            ClockHudEnabled = Own(Config.Bind(SecQoL, "Clock", false,
                 "Turns on clock HUD enabled. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
             LighterGraphics = Config.Bind(SecQoL, "Lighter graphics", "",
                 "Sets lighter graphics (empty is the game's own).");
@@ -113,20 +111,20 @@ namespace CysaRa
                 "Sets lighter detail (empty is the game's own).");
             LighterEffects = Config.Bind(SecQoL, "Lighter effects", "",
                 "Sets lighter effects (empty is the game's own).");
-            ShowMeadLine = Own(Config.Bind(SecQoL, "Show mead line", false,
+            ShowMeadLine = Own(Config.Bind(SecQoL, "Show the mead line", false,
                 "Turns on show mead line. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
-            ShowGuideHint = Own(Config.Bind(SecQoL, "Show guide hint", false,
+            ShowGuideHint = Own(Config.Bind(SecQoL, "Show the guide hint on join", false,
                 "Turns on show guide hint. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
             ShowFeatureHints = Own(Config.Bind(SecQoL, "Show feature hints", false,
                 "Turns on show feature hints. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
             NorseMeanings = Own(Config.Bind(SecQoL, "Norse meanings", false,
-                "Turns on norse meanings. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Writes the meaning of CysaRa's Norse names beside them in brackets, in your language, map pins too. On a server that controls player options, the server's value is used while you are connected."), false);
             ShowGrowTimers = Own(Config.Bind(SecQoL, "Show grow timers", false,
-                "Turns on show grow timers. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Crops, saplings, fermenters and stations show how long they still need when you look at them. On a server that controls player options, the server's value is used while you are connected."), false);
             ShowTamingProgress = Own(Config.Bind(SecQoL, "Show taming progress", false,
-                "Turns on show taming progress. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "A creature being tamed shows how far its taming has come when you look at it. On a server that controls player options, the server's value is used while you are connected."), false);
             ShowBreedingStatus = Own(Config.Bind(SecQoL, "Show breeding status", false,
-                "Turns on show breeding status. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Tame creatures show whether they can breed and how near they are to it when you look at them. On a server that controls player options, the server's value is used while you are connected."), false);
             ShowTameInfo = Own(Config.Bind(SecQoL, "Show tame info", false,
                 "Turns on show tame info. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
             TameLabelsFromAfar = Own(Config.Bind(SecQoL, "Tame labels from afar", false,
@@ -146,7 +144,7 @@ namespace CysaRa
             HolsterOffsetAtgeir = Own(Config.Bind(SecQoL, "Holster offset atgeir", "",
                 "Sets holster offset atgeir (empty is the game's own). On a server that controls player options, the server's value is used while you are connected."), "");
             CraftingSearch = Own(Config.Bind(SecQoL, "Crafting search", false,
-                "Turns on crafting search. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Adds a search box to the crafting window to find a recipe by name. On a server that controls player options, the server's value is used while you are connected."), false);
             CraftSortButton = Own(Config.Bind(SecQoL, "Craft sort button", false,
                 "Turns on craft sort button. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
             CraftCategoryTabs = Own(Config.Bind(SecQoL, "Craft category tabs", false,
@@ -164,7 +162,7 @@ namespace CysaRa
             HoverStatsContainers = Own(Config.Bind(SecQoL, "Hover stats containers", false,
                 "Turns on hover stats containers. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
             HoverStatsTopItems = Own(Config.Bind(SecQoL, "Hover stats top items", 3, new ConfigDescription(
-                "Sets hover stats top items (3 is the default). On a server that controls player options, the server's value is used while you are connected.",
+                "How many of the items a chest holds most of show when you look at it (0 to 5). 0 shows only how full it is. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<int>(0, 5))), 3);
             HoverStatsStations = Own(Config.Bind(SecQoL, "Hover stats stations", false,
                 "Turns on hover stats stations. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
@@ -184,13 +182,13 @@ namespace CysaRa
                 "Turns on god mode extras. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
             CompanionMapIcons = Own(Config.Bind(SecQoL, "Companion map icons", false,
                 "Turns on companion map icons. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
-            HudLayoutEnabled = Config.Bind(SecQoL, "HUD layout enabled", false,
-                "Turns on hUD layout enabled. Off is the game's own way.");
+            HudLayoutEnabled = Config.Bind(SecQoL, "Move HUD pieces", false,
+                "Lets you move the parts of the HUD where you want them with the HUD layout key.");
             HudLayoutKey = Config.Bind(SecQoL, "HUD layout key", KeyboardShortcut.Empty,
-                "The key for hUD layout. Empty turns the key off.");
+                "The key that opens the HUD layout editor, to move the parts of the HUD. Empty turns the key off.");
             RadialMenuPage = Own(Config.Bind(SecQoL, "Radial menu page", false,
                 "Turns on radial menu page. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
-            PanelScaleSetting = Config.Bind(SecQoL, "Panel scale setting", 0f,
+            PanelScaleSetting = Config.Bind(SecQoL, "Panel scale", 0f,
                 "Sets panel scale setting (0 is the default).");
             HudBarLongest = Config.Bind(SecQoL, "HUD bar longest", 0f,
                 "Sets hUD bar longest (0 is the default).");
@@ -198,6 +196,28 @@ namespace CysaRa
                 "Sets radial menu extras (empty is the game's own).");
             RadialMenuAllowedMethods = Bind(SecQoL, "Radial menu allowed methods", "",
                 "Sets radial menu allowed methods (empty is the game's own). This is a server setting.");
+            AdminPanelSteamIds = Bind(SecQoL, "Admin panel Steam IDs", "",
+                "Steam IDs, apart by commas, of the admins who may change this server's CysaRa settings from the admin panel. Empty lets everyone on adminlist.txt change them. This is a server setting.");
+            CarriedWeaponsOnBody = Own(Config.Bind(SecQoL, "Carried weapons on the body", false,
+                "Turns on carried weapons on body. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+            DoubleTapDodge = Bind(SecQoL, "Double tap to dodge", false,
+                "Tapping a direction key twice quickly dodges that way. This is a server setting.");
+            HideSkyTree = Own(Config.Bind(SecQoL, "Hide the sky tree", false,
+                "Turns on hide sky tree. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+            HolsterWeaponPositions = Own(Config.Bind(SecQoL, "Holstered weapon positions", false,
+                "Turns on holster weapon positions. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+            HoverStatsPieces = Own(Config.Bind(SecQoL, "Hover stats build pieces", false,
+                "Turns on hover stats pieces. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+            LetStaffHelp = Bind(SecQoL, "Let CysaRa staff help here", false,
+                "Lets CysaRa's staff (Hallvard Stone, Brironor and TorraRex) count as admins on this server while they play here, so they can help. This is a server setting.");
+            PortalPickerOnUse = Own(Config.Bind(SecQoL, "Portal picker on E", false,
+                "Using a portal opens the destination picker; with this off, the picker opens with Alt and use instead. On a server that controls player options, the server's value is used while you are connected."), false);
+            MapShipsAndPortals = Bind(SecQoL, "Ships and portals on the map", false,
+                "Turns on map ships and portals. Off is the game's own way. This is a server setting.");
+            ShowAreaSize = Own(Config.Bind(SecQoL, "Show area size while building", false,
+                "Turns on show area size. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+            TamesEatFromChests = Bind(SecQoL, "Tames eat from nearby chests", false,
+                "Hungry tame creatures eat food from chests near them. This is a server setting.");
         }
 
         private void BindSettingsPlayer()
@@ -219,7 +239,7 @@ namespace CysaRa
             HealthRegenMultiplier = Bind(SecPlayer, "Health regen multiplier", 1f,
                 "Multiplies health regen. 1 is the game's own. This is a server setting.");
             SmoothHealthRegen = Bind(SecPlayer, "Smooth health regen", false,
-                "Turns on smooth health regen. Off is the game's own way. This is a server setting.");
+                "Health comes back a little every moment instead of in a lump every ten seconds, as the game does. This is a server setting.");
             EitrRegenMultiplier = Bind(SecPlayer, "Eitr regen multiplier", 1f,
                 "Multiplies eitr regen. 1 is the game's own. This is a server setting.");
             BaseHealthBonus = Bind(SecPlayer, "Base health bonus", 0f,
@@ -238,12 +258,10 @@ namespace CysaRa
                 "Turns on wake fully restored. Off is the game's own way. This is a server setting.");
             WakeRestores = Bind(SecPlayer, "Wake restores", "Everything",
                 "Sets wake restores. This is a server setting.");
-            DoubleTapDodge = Bind(SecPlayer, "Double tap dodge", false,
-                "Turns on double tap dodge. Off is the game's own way. This is a server setting.");
             UnderwaterDiving = Bind(SecPlayer, "Underwater diving", false,
-                "Turns on underwater diving. Off is the game's own way. This is a server setting.");
+                "Lets players dive under water with the dive key and swim there while their breath lasts. This is a server setting.");
             DivingBreathSeconds = Bind(SecPlayer, "Diving breath seconds", 45f,
-                "Sets diving breath seconds (45 is the default). This is a server setting.");
+                "How many seconds a player can hold their breath under water while diving. This is a server setting.");
             DiveKey = Config.Bind(SecPlayer, "Dive key", KeyboardShortcut.Empty,
                 "The key for dive. Empty turns the key off.");
             DodgeKey = Config.Bind(SecPlayer, "Dodge key", KeyboardShortcut.Empty,
@@ -251,27 +269,25 @@ namespace CysaRa
             NoDoubleTapDodgeForMe = Config.Bind(SecPlayer, "No double tap dodge for me", false,
                 "Turns on no double tap dodge for me. Off is the game's own way.");
             UseItemsInWater = Bind(SecPlayer, "Use items in water", false,
-                "Turns on use items in water. Off is the game's own way. This is a server setting.");
+                "Lets players eat, drink and use items while swimming in deep water. Off refuses them there, as the game does. This is a server setting.");
             StaminaCostMultiplier = Bind(SecPlayer, "Stamina cost multiplier", 1f,
-                "Multiplies stamina cost. 1 is the game's own. This is a server setting.");
+                "Multiplies the stamina every action costs: 0.5 halves it, 0 makes every action free. 1 is the game's own. This is a server setting.");
             RunSpeedMultiplier = Bind(SecPlayer, "Run speed multiplier", 1f,
                 "Multiplies run speed. 1 is the game's own. This is a server setting.");
             PathSpeedMultiplier = Bind(SecPlayer, "Path speed multiplier", 1f,
                 "Multiplies path speed. 1 is the game's own. This is a server setting.");
             WetEffect = Bind(SecPlayer, "Wet effect", "",
-                "Sets wet effect (empty is the game's own). This is a server setting.");
+                "What being wet does: No penalty keeps the wet status but takes away its penalty, Never applied means you never get wet. Empty is the game's own. This is a server setting.");
             ArmourNeverSlowsYou = Bind(SecPlayer, "Armour never slows you", false,
-                "Turns on armour never slows you. Off is the game's own way. This is a server setting.");
-            FlowingWaterEnabled = Bind(SecPlayer, "Flowing water enabled", false,
-                "Turns on flowing water enabled. Off is the game's own way. This is a server setting.");
+                "Armour never lowers your movement speed. This is a server setting.");
+            FlowingWaterEnabled = Bind(SecPlayer, "Flowing water", false,
+                "Adds flowing water: water sources you place run downhill and spread over the ground, filling hollows. This is a server setting.");
             SkillXpMultiplier = Bind(SecPlayer, "Skill XP multiplier", 1f,
                 "Multiplies skill XP. 1 is the game's own. This is a server setting.");
             NewSkillsEnabled = Bind(SecPlayer, "New skills enabled", false,
-                "Turns on new skills enabled. Off is the game's own way. This is a server setting.");
+                "Adds CysaRa's own skills (mining, foraging, sailing, packhorse, breathing and others), which rise as you use them and help what they name. This is a server setting.");
             NewSkillStrength = Range(SecPlayer, "New skill strength", 1f, 0.25f, 3f,
                 "Sets new skill strength (1 is the default). This is a server setting.");
-            MountsEnabled = Bind(SecPlayer, "Mounts enabled", false,
-                "Turns on mounts enabled. Off is the game's own way. This is a server setting.");
             MountWhistleKey = Config.Bind(SecPlayer, "Mount whistle key", KeyboardShortcut.Empty,
                 "The key for mount whistle. Empty turns the key off.");
             CrouchHeight = Bind(SecPlayer, "Crouch height", 0f,
@@ -279,55 +295,47 @@ namespace CysaRa
             WaterWorkedOutBy = Bind(SecPlayer, "Water worked out by", "",
                 "Sets water worked out by (empty is the game's own). This is a server setting.");
             FoodDurationMultiplier = Bind(SecPlayer, "Food duration multiplier", 1f,
-                "Multiplies food duration. 1 is the game's own. This is a server setting.");
+                "Multiplies how long food lasts: 2 makes each meal last twice as long. 1 is the game's own. This is a server setting.");
             FoodStatsMultiplier = Range(SecPlayer, "Food stats multiplier", 1f, 0.1f, 3f,
                 "Multiplies food stats. 1 is the game's own. This is a server setting.");
-            BagRowsBeyondNine = Bind(SecPlayer, "Bag rows beyond nine", 0,
-                "Sets bag rows beyond nine (0 is the default). This is a server setting.");
-            ShowEverySkill = Own(Config.Bind(SecPlayer, "Show every skill", false,
+            ShowEverySkill = Own(Config.Bind(SecPlayer, "Show every skill from the start", false,
                 "Turns on show every skill. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
-            QuickSlotsAnyItem = Own(Config.Bind(SecPlayer, "Quick slots any item", false,
-                "Turns on quick slots any item. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
             QuickFood1Key = Config.Bind(SecPlayer, "Quick food 1 key", KeyboardShortcut.Empty,
-                "The key for quick food 1. Empty turns the key off.");
+                "The key that eats the food in your first food slot. Empty turns the key off.");
             QuickFood2Key = Config.Bind(SecPlayer, "Quick food 2 key", KeyboardShortcut.Empty,
-                "The key for quick food 2. Empty turns the key off.");
+                "The key that eats the food in your second food slot. Empty turns the key off.");
             QuickFood3Key = Config.Bind(SecPlayer, "Quick food 3 key", KeyboardShortcut.Empty,
-                "The key for quick food 3. Empty turns the key off.");
+                "The key that eats the food in your third food slot. Empty turns the key off.");
+            SmallerCrouchBody = Bind(SecPlayer, "Smaller body when crouching", false,
+                "Turns on smaller crouch body. Off is the game's own way. This is a server setting.");
+            WeaponsInWater = Bind(SecPlayer, "Weapons in water", false,
+                "Lets players keep their weapons and tools in hand while swimming in deep water. This is a server setting.");
         }
 
         private void BindSettingsWorld()
         {
             PortalsCarryEverything = Bind(SecWorld, "Portals carry everything", false,
-                "Turns on portals carry everything. Off is the game's own way. This is a server setting.");
+                "Portals let every item through, ores and metals too, except those named in Items portals never carry. This is a server setting.");
             DayLengthSeconds = Bind(SecWorld, "Day length seconds", 0,
                 "Sets day length seconds (0 is the default). This is a server setting.");
             WorldSaveIntervalMinutes = Bind(SecWorld, "World save interval minutes", 0,
                 "Sets world save interval minutes (0 is the default). This is a server setting.");
             NoFloatingOre = Bind(SecWorld, "No floating ore", false,
-                "Turns on no floating ore. Off is the game's own way. This is a server setting.");
-            FlametalNeverSinks = Bind(SecWorld, "Flametal never sinks", false,
+                "When part of an ore deposit is mined away, the pieces left hanging from nothing break off and drop, instead of floating in the air. This is a server setting.");
+            FlametalNeverSinks = Bind(SecWorld, "Flametal ore never sinks", false,
                 "Turns on flametal never sinks. Off is the game's own way. This is a server setting.");
             ServerLogsToKeep = Bind(SecWorld, "Server logs to keep", 0,
                 "Sets server logs to keep (0 is the default). This is a server setting.");
             MistlandsMist = Bind(SecWorld, "Mistlands mist", 1f,
                 "Sets mistlands mist (1 is the default). This is a server setting.");
-            MapShipsAndPortals = Bind(SecWorld, "Map ships and portals", false,
-                "Turns on map ships and portals. Off is the game's own way. This is a server setting.");
-            MapOnlyAtTables = Bind(SecWorld, "Map only at tables", false,
+            MapOnlyAtTables = Bind(SecWorld, "Map only at cartography tables", false,
                 "Turns on map only at tables. Off is the game's own way. This is a server setting.");
-            CarriedMaps = Bind(SecWorld, "Carried maps", false,
-                "Turns on carried maps. Off is the game's own way. This is a server setting.");
-            CarriedMapRoads = Bind(SecWorld, "Carried map roads", false,
+            CarriedMapRoads = Bind(SecWorld, "Paint roads on carried maps", false,
                 "Turns on carried map roads. Off is the game's own way. This is a server setting.");
-            HideOwnMapMarker = Bind(SecWorld, "Hide own map marker", false,
-                "Turns on hide own map marker. Off is the game's own way. This is a server setting.");
-            HammerRemovesShipsAndCarts = Bind(SecWorld, "Hammer removes ships and carts", false,
-                "Turns on hammer removes ships and carts. Off is the game's own way. This is a server setting.");
             VehiclesComeApartWithCargo = Bind(SecWorld, "Vehicles come apart with cargo", false,
                 "Turns on vehicles come apart with cargo. Off is the game's own way. This is a server setting.");
             EverythingFloats = Bind(SecWorld, "Everything floats", false,
-                "Turns on everything floats. Off is the game's own way. This is a server setting.");
+                "Every item dropped in water floats, not only those the game lets float. This is a server setting.");
             KarveSize = Bind(SecWorld, "Karve size", "",
                 "Sets karve size (empty is the game's own). This is a server setting.");
             LongshipSize = Bind(SecWorld, "Longship size", "",
@@ -359,14 +367,14 @@ namespace CysaRa
             SkiffTurningMultiplier = Bind(SecWorld, "Skiff turning multiplier", 1f,
                 "Multiplies skiff turning. 1 is the game's own. This is a server setting.");
             SeaSerpentAlertAllowed = Bind(SecWorld, "Sea serpent alert allowed", false,
-                "Turns on sea serpent alert allowed. Off is the game's own way. This is a server setting.");
+                "Lets players be warned when a sea serpent comes within Sea serpent alert range of them at sea. This is a server setting.");
             SeaSerpentAlertRange = Bind(SecWorld, "Sea serpent alert range", 80f,
-                "Sets sea serpent alert range (80 is the default). This is a server setting.");
+                "How near, in metres, a sea serpent comes before the sea serpent alert warns you. This is a server setting.");
             SailingSkillEnabled = Bind(SecWorld, "Sailing skill enabled", false,
                 "Turns on sailing skill enabled. Off is the game's own way. This is a server setting.");
             ExploreRadiusSea = Bind(SecWorld, "Explore radius sea", 1f,
                 "Sets explore radius sea (1 is the default). This is a server setting.");
-            ExploreRadiusLand = Bind(SecWorld, "Explore radius land", 1f,
+            ExploreRadiusLand = Bind(SecWorld, "Explore radius on land", 1f,
                 "Sets explore radius land (1 is the default). This is a server setting.");
             WishboneFindTargets = Bind(SecWorld, "Wishbone find targets", "",
                 "Sets wishbone find targets (empty is the game's own). This is a server setting.");
@@ -375,25 +383,25 @@ namespace CysaRa
             WishboneTargetKey = Config.Bind(SecWorld, "Wishbone target key", KeyboardShortcut.Empty,
                 "The key for wishbone target. Empty turns the key off.");
             TieredPortalsEnabled = Bind(SecWorld, "Tiered portals enabled", false,
-                "Turns on tiered portals enabled. Off is the game's own way. This is a server setting.");
+                "Adds portals of higher tiers, built from better materials, each tier bringing perks of its own that show when you look at it. This is a server setting.");
             SilverPortalFollowsItsTier = Bind(SecWorld, "Silver portal follows its tier", false,
-                "Turns on silver portal follows its tier. Off is the game's own way. This is a server setting.");
+                "The silver portal carries metals and ores, as its tier allows, even when portals otherwise do not. This is a server setting.");
             WaterFlowSeconds = Bind(SecWorld, "Water flow seconds", 0f,
-                "Sets water flow seconds (0 is the default). This is a server setting.");
+                "How many seconds flowing water takes to spread one step. 0 keeps the built-in speed. This is a server setting.");
             WaterCellsPerSource = Bind(SecWorld, "Water cells per source", 200,
-                "Sets water cells per source (200 is the default). This is a server setting.");
+                "How much water one flowing water source can spread, in cells. This is a server setting.");
             WaterSpreadDistance = Bind(SecWorld, "Water spread distance", 0,
                 "Sets water spread distance (0 is the default). This is a server setting.");
             WaterCellsInWorld = Bind(SecWorld, "Water cells in world", 5000,
-                "Sets water cells in world (5000 is the default). This is a server setting.");
+                "The most cells of flowing water the whole world can hold at once. This is a server setting.");
             WaterSourcesPerPlayer = Bind(SecWorld, "Water sources per player", 10,
-                "Sets water sources per player (10 is the default). This is a server setting.");
+                "How many flowing water sources each player may place. This is a server setting.");
             WaterfallsEnabled = Bind(SecWorld, "Waterfalls enabled", false,
                 "Turns on waterfalls enabled. Off is the game's own way. This is a server setting.");
             WaterfallMaxDrop = Range(SecWorld, "Waterfall max drop", 40f, 5f, 100f,
-                "Sets waterfall max drop (40 is the default). This is a server setting.");
+                "The furthest, in metres, a waterfall falls (5 to 100). This is a server setting.");
             TamesFollowThroughPortals = Bind(SecWorld, "Tames follow through portals", false,
-                "Turns on tames follow through portals. Off is the game's own way. This is a server setting.");
+                "Tames that follow you go through a portal with you. This is a server setting.");
             TamesThroughPortals = Bind(SecWorld, "Tames through portals", "Following",
                 "Sets tames through portals. This is a server setting.");
             PortalTravelRadius = Range(SecWorld, "Portal travel radius", 15f, 5f, 50f,
@@ -409,23 +417,23 @@ namespace CysaRa
             CreaturesLeftAtPortals = Bind(SecWorld, "Creatures left at portals", "",
                 "Sets creatures left at portals (empty is the game's own). This is a server setting.");
             PortalToll = Range(SecWorld, "Portal toll", 0, 0, 90,
-                "Sets portal toll (0 is the default). This is a server setting.");
+                "Each trip through a portal takes this percent of every item kind you carry that a portal would not let through (0 to 90). 0 takes nothing. This is a server setting.");
             PortalTollFreeItems = Bind(SecWorld, "Portal toll free items", "",
                 "Sets portal toll free items (empty is the game's own). This is a server setting.");
             ItemsPortalsNeverCarry = Bind(SecWorld, "Items portals never carry", "",
                 "Sets items portals never carry (empty is the game's own). This is a server setting.");
             CartsThroughPortals = Bind(SecWorld, "Carts through portals", false,
-                "Turns on carts through portals. Off is the game's own way. This is a server setting.");
+                "A cart you pull goes through a portal with you. This is a server setting.");
             EnemiesAtPortals = Bind(SecWorld, "Enemies at portals", "",
                 "Sets enemies at portals (empty is the game's own). This is a server setting.");
             PortalPerksFollowTiers = Bind(SecWorld, "Portal perks follow tiers", false,
-                "Turns on portal perks follow tiers. Off is the game's own way. This is a server setting.");
+                "Each tier of portal brings its own perks (carts, tames, lower toll and faster travel), shown when you look at it. This is a server setting.");
             FasterPortalTravel = Bind(SecWorld, "Faster portal travel", "Off",
-                "Sets faster portal travel. This is a server setting.");
+                "Shortens the fade and the wait at the far side of a portal trip: Quick for every portal, By portal tier more for higher tiers, Off is the game's own. This is a server setting.");
             PortalStations = Bind(SecWorld, "Portal stations", "Off",
-                "Sets portal stations. This is a server setting.");
+                "Off is the game's own. Stations adds a portal tier that works as a station; Stations and travel stone adds the travel stone too, which takes you home. This is a server setting.");
             TravelStoneCooldown = Range(SecWorld, "Travel stone cooldown", 15, 1, 240,
-                "Sets travel stone cooldown (15 is the default). This is a server setting.");
+                "How many minutes the travel stone waits after taking you home before it works again (1 to 240). This is a server setting.");
             ServerListEnabled = Config.Bind(SecWorld, "Server list enabled", false,
                 "Turns on server list enabled. Off is the game's own way.");
             ServerListName = Config.Bind(SecWorld, "Server list name", "",
@@ -435,51 +443,47 @@ namespace CysaRa
             ServerListDescription = Config.Bind(SecWorld, "Server list description", "",
                 "Sets server list description (empty is the game's own).");
             SagaStonesEnabled = Bind(SecWorld, "Saga stones enabled", false,
-                "Turns on saga stones enabled. Off is the game's own way. This is a server setting.");
+                "Puts saga stones around the world, old places that tell a tale in the saga book and have something to find. This is a server setting.");
             WorldFindsEnabled = Bind(SecWorld, "World finds enabled", false,
-                "Turns on world finds enabled. Off is the game's own way. This is a server setting.");
+                "Puts things to find around the world, shown in the saga book once found. This is a server setting.");
             ServerControlsPlayerOptions = Bind(SecWorld, "Server controls player options", false,
-                "Turns on server controls player options. Off is the game's own way. This is a server setting.");
+                "On a server, players' own options follow the values in this server's file while they are connected, except those the server lets them choose for themselves. This is a server setting.");
             PlayersChooseTheirOwn = Bind(SecWorld, "Players choose their own", "",
-                "Sets players choose their own (empty is the game's own). This is a server setting.");
-            LockSettings = Bind(SecWorld, "Lock settings", false,
-                "Turns on lock settings. Off is the game's own way. This is a server setting.");
+                "Settings, by section/key apart by commas, that this server lets its players choose for themselves while the server controls player options. All lets them choose every player option. This is a server setting.");
+            LockSettings = Bind(SecWorld, "Lock settings between updates", false,
+                "Keeps every setting's value in cysara.lock.txt beside this file, so a setting an update adds or the file loses starts at the locked value instead of its default. This is a server setting.");
             AnimalGrowUpTimes = Bind(SecWorld, "Animal grow up times", "",
-                "Sets animal grow up times (empty is the game's own). This is a server setting.");
+                "How long young animals take to grow up, for each kind: Name=amount pairs apart by commas, where a plain number multiplies the time (Boar=0.5) and +seconds adds to it (Wolf=+600). Kinds not listed keep the game's own time. This is a server setting.");
             TamingTimes = Bind(SecWorld, "Taming times", "",
                 "Sets taming times (empty is the game's own). This is a server setting.");
             BreedingTimes = Bind(SecWorld, "Breeding times", "",
                 "Sets breeding times (empty is the game's own). This is a server setting.");
             AdminPanelKey = Config.Bind(SecWorld, "Admin panel key", KeyboardShortcut.Empty,
-                "The key for admin panel. Empty turns the key off.");
-            AdminPanelSteamIds = Bind(SecWorld, "Admin panel Steam IDs", "",
-                "Sets admin panel Steam IDs (empty is the game's own). This is a server setting.");
+                "The key that opens the admin panel, which shows what this world has switched on and lets admins change it. Empty turns the key off.");
             AdminPanelRemoteMods = Bind(SecWorld, "Admin panel remote mods", "",
                 "Sets admin panel remote mods (empty is the game's own). This is a server setting.");
             AdminChangeLog = Bind(SecWorld, "Admin change log", false,
                 "Turns on admin change log. Off is the game's own way. This is a server setting.");
             AdminDevcommands = Bind(SecWorld, "Admin devcommands", false,
                 "Turns on admin devcommands. Off is the game's own way. This is a server setting.");
-            LetStaffHelp = Bind(SecWorld, "Let staff help", false,
-                "Turns on let staff help. Off is the game's own way. This is a server setting.");
             AdminCommandsOff = Bind(SecWorld, "Admin commands off", "",
                 "Sets admin commands off (empty is the game's own). This is a server setting.");
             AdminCommandsOnJoin = Config.Bind(SecWorld, "Admin commands on join", "",
                 "Sets admin commands on join (empty is the game's own).");
             MapTeleportKey = Config.Bind(SecWorld, "Map teleport key", KeyboardShortcut.Empty,
                 "The key for map teleport. Empty turns the key off.");
-            PortalPickerOnUse = Own(Config.Bind(SecWorld, "Portal picker on use", false,
-                "Turns on portal picker on use. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
             CopyMapTableMarkers = Bind(SecWorld, "Copy map table markers", false,
-                "Turns on copy map table markers. Off is the game's own way. This is a server setting.");
+                "Reading a map table also copies the markers others have written on it into your map. This is a server setting.");
             TakeOthersMapTableMarkers = Own(Config.Bind(SecWorld, "Take others map table markers", false,
                 "Turns on take others map table markers. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
             ServerLeaderboard = Bind(SecWorld, "Server leaderboard", false,
-                "Turns on server leaderboard. Off is the game's own way. This is a server setting.");
+                "Keeps a leaderboard of what each player has done in this world, which everyone can open. This is a server setting.");
             LeaderboardKey = Config.Bind(SecWorld, "Leaderboard key", KeyboardShortcut.Empty,
-                "The key for leaderboard. Empty turns the key off.");
+                "The key that opens the server leaderboard. Empty turns the key off.");
             DiplomacyKey = Config.Bind(SecWorld, "Diplomacy key", KeyboardShortcut.Empty,
                 "The key for diplomacy. Empty turns the key off.");
+            RarityGlow = Own(Config.Bind(SecWorld, "Loot rarity glow", false,
+                "Turns on rarity glow. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
         }
 
         private void BindSettingsBuilding()
@@ -489,11 +493,11 @@ namespace CysaRa
             NoDoubleTapDodgeWhileBuilding = Own(Config.Bind(SecBuild, "No double tap dodge while building", false,
                 "Turns on no double tap dodge while building. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
             FreeBuilding = Bind(SecBuild, "Free building", false,
-                "Turns on free building. Off is the game's own way. This is a server setting.");
+                "Building pieces costs no materials and needs no workbench, and every piece can be placed and copied. Crafting still costs as usual. This is a server setting.");
             IgnoreStability = Bind(SecBuild, "Ignore stability", false,
                 "Turns on ignore stability. Off is the game's own way. This is a server setting.");
             BuildInDungeons = Bind(SecBuild, "Build in dungeons", false,
-                "Turns on build in dungeons. Off is the game's own way. This is a server setting.");
+                "Lets players build inside dungeons and other places where the game forbids it. This is a server setting.");
             BuildRangeMultiplier = Bind(SecBuild, "Build range multiplier", 1f,
                 "Multiplies build range. 1 is the game's own. This is a server setting.");
             WorldGridOnGround = Own(Config.Bind(SecBuild, "World grid on ground", false,
@@ -504,22 +508,14 @@ namespace CysaRa
                 "Turns on hammer repairs ships anywhere. Off is the game's own way. This is a server setting.");
             BoatRepairNeedsWorkbench = Bind(SecBuild, "Boat repair needs workbench", false,
                 "Turns on boat repair needs workbench. Off is the game's own way. This is a server setting.");
-            CultivatorClearsWild = Bind(SecBuild, "Cultivator clears wild", false,
-                "Turns on cultivator clears wild. Off is the game's own way. This is a server setting.");
-            GlassAndRoundPiecesEnabled = Bind(SecBuild, "Glass and round pieces enabled", false,
-                "Turns on glass and round pieces enabled. Off is the game's own way. This is a server setting.");
-            DvergrAndMarblePiecesEnabled = Bind(SecBuild, "Dvergr and marble pieces enabled", false,
-                "Turns on dvergr and marble pieces enabled. Off is the game's own way. This is a server setting.");
             AreaRepairRadius = Bind(SecBuild, "Area repair radius", 0f,
-                "Sets area repair radius (0 is the default). This is a server setting.");
-            BuildCameraAllowed = Bind(SecBuild, "Build camera allowed", false,
-                "Turns on build camera allowed. Off is the game's own way. This is a server setting.");
+                "One repair with the hammer mends every damaged piece within this many metres. 0 repairs one piece at a time, as the game does. This is a server setting.");
+            BuildCameraAllowed = Bind(SecBuild, "Build camera", false,
+                "Lets players fly a free camera around their building with the build camera key, to look at it from anywhere. This is a server setting.");
             BuildCameraPlacement = Bind(SecBuild, "Build camera placement", false,
-                "Turns on build camera placement. Off is the game's own way. This is a server setting.");
+                "Lets you place and remove pieces while looking through the build camera. This is a server setting.");
             BuildCameraReach = Bind(SecBuild, "Build camera reach", 0f,
                 "Sets build camera reach (0 is the default). This is a server setting.");
-            GroundCollectEnabled = Bind(SecBuild, "Ground collect enabled", false,
-                "Turns on ground collect enabled. Off is the game's own way. This is a server setting.");
             GroundCollectRange = Bind(SecBuild, "Ground collect range", 0f,
                 "Sets ground collect range (0 is the default). This is a server setting.");
             GroundCollectOnlyHeld = Bind(SecBuild, "Ground collect only held", false,
@@ -527,15 +523,15 @@ namespace CysaRa
             GroundCollectDelay = Bind(SecBuild, "Ground collect delay", 0f,
                 "Sets ground collect delay (0 is the default). This is a server setting.");
             BuildCameraDistance = Bind(SecBuild, "Build camera distance", 0f,
-                "Sets build camera distance (0 is the default). This is a server setting.");
+                "How far, in metres, the build camera may move from your character. 0 sets no limit. This is a server setting.");
             BuildCameraSpeed = Bind(SecBuild, "Build camera speed", 0f,
                 "Sets build camera speed (0 is the default). This is a server setting.");
-            BuildCameraWheelTurns = Own(Config.Bind(SecBuild, "Build camera wheel turns", false,
+            BuildCameraWheelTurns = Own(Config.Bind(SecBuild, "Build camera wheel turns pieces", false,
                 "Turns on build camera wheel turns. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
             HoeRadiusMultiplier = Range(SecBuild, "Hoe radius multiplier", 1f, 1f, 10f,
-                "Multiplies hoe radius. 1 is the game's own. This is a server setting.");
+                "Multiplies how wide the hoe levels, raises and paints the ground (1 to 10). 1 is the game's own. This is a server setting.");
             WorldGridEnabled = Bind(SecBuild, "World grid enabled", false,
-                "Turns on world grid enabled. Off is the game's own way. This is a server setting.");
+                "Lets players show a grid laid over the world with the world grid key, to line up pieces and ground work. This is a server setting.");
             WorldGridSize = Config.Bind(SecBuild, "World grid size", 1f, new ConfigDescription(
                 "Sets world grid size (1 is the default).",
                 new AcceptableValueRange<float>(0.25f, 8f)));
@@ -549,10 +545,10 @@ namespace CysaRa
             ZoneBordersEnabled = Bind(SecBuild, "Zone borders enabled", false,
                 "Turns on zone borders enabled. Off is the game's own way. This is a server setting.");
             ZoneBordersKey = Config.Bind(SecBuild, "Zone borders key", KeyboardShortcut.Empty,
-                "The key for zone borders. Empty turns the key off.");
-            SquareGroundTools = Bind(SecBuild, "Square ground tools", false,
-                "Turns on square ground tools. Off is the game's own way. This is a server setting.");
-            ResetGroundEnabled = Bind(SecBuild, "Reset ground enabled", false,
+                "The key that shows and hides the borders of the world's zones on the ground. Empty turns the key off.");
+            SquareGroundTools = Bind(SecBuild, "Hoe and cultivator work in squares", false,
+                "The hoe and the cultivator work on a square instead of a circle, lined up with the world grid. This is a server setting.");
+            ResetGroundEnabled = Bind(SecBuild, "Reset ground on the hoe", false,
                 "Turns on reset ground enabled. Off is the game's own way. This is a server setting.");
             GroundHigherKey = Config.Bind(SecBuild, "Ground higher key", KeyboardShortcut.Empty,
                 "The key for ground higher. Empty turns the key off.");
@@ -561,10 +557,8 @@ namespace CysaRa
             GroundHeightStep = Config.Bind(SecBuild, "Ground height step", 0.25f, new ConfigDescription(
                 "Sets ground height step (0.25 is the default).",
                 new AcceptableValueRange<float>(0.01f, 2f)));
-            ExcavationEnabled = Bind(SecBuild, "Excavation enabled", false,
-                "Turns on excavation enabled. Off is the game's own way. This is a server setting.");
             ExcavationMaxSize = Range(SecBuild, "Excavation max size", 100f, 4f, 100f,
-                "Sets excavation max size (100 is the default). This is a server setting.");
+                "The biggest room, in metres across, the excavation window can dig out at once (4 to 100). This is a server setting.");
             ExcavationMaxDepth = Range(SecBuild, "Excavation max depth", 8f, 8f, 30f,
                 "Sets excavation max depth (8 is the default). This is a server setting.");
             TerrainHeightLimit = Bind(SecBuild, "Terrain height limit", 0f,
@@ -578,23 +572,23 @@ namespace CysaRa
             WaveFallLimit = Range(SecBuild, "Wave fall limit", 0f, 0f, 8f,
                 "Sets wave fall limit (0 is the default). This is a server setting.");
             ExcavationKey = Config.Bind(SecBuild, "Excavation key", KeyboardShortcut.Empty,
-                "The key for excavation. Empty turns the key off.");
+                "The key that, with a pickaxe in hand, opens the excavation window to dig out a room. Empty turns the key off.");
             ExcavationRotateLeftKey = Config.Bind(SecBuild, "Excavation rotate left key", KeyboardShortcut.Empty,
                 "The key for excavation rotate left. Empty turns the key off.");
             ExcavationRotateRightKey = Config.Bind(SecBuild, "Excavation rotate right key", KeyboardShortcut.Empty,
                 "The key for excavation rotate right. Empty turns the key off.");
             ExtraSnapPointsMode = Own(Config.Bind(SecBuild, "Extra snap points mode", "Off",
                 "Sets extra snap points mode. On a server that controls player options, the server's value is used while you are connected."), "Off");
-            SignSnapPointsEnabled = Bind(SecBuild, "Sign snap points enabled", false,
-                "Turns on sign snap points enabled. Off is the game's own way. This is a server setting.");
+            SignSnapPointsEnabled = Bind(SecBuild, "Sign snap points", false,
+                "Signs, item stands and other wall pieces turn to face out of the wall they are aimed at, sit flush against it and line up with its snap points. Hold Alt to place them freely. This is a server setting.");
             TargetSnapPointsEnabled = Bind(SecBuild, "Target snap points enabled", false,
-                "Turns on target snap points enabled. Off is the game's own way. This is a server setting.");
+                "Lets you pick which snap point of the piece in your hand and of the piece you aim at join, with the target snap point key. This is a server setting.");
             TargetSnapPointKey = Config.Bind(SecBuild, "Target snap point key", KeyboardShortcut.Empty,
                 "The key for target snap point. Empty turns the key off.");
             FreeRotationEnabled = Bind(SecBuild, "Free rotation enabled", false,
-                "Turns on free rotation enabled. Off is the game's own way. This is a server setting.");
+                "Lets you turn pieces by Rotation step instead of the game's fixed step, and tilt them on the other axes with a rotation gizmo while building. This is a server setting.");
             RotationStep = Bind(SecBuild, "Rotation step", 0f,
-                "Sets rotation step (0 is the default). This is a server setting.");
+                "How many degrees one turn of the mouse wheel rotates a piece while Free rotation enabled is on (1 to 90). 0 keeps the game's 22.5. This is a server setting.");
             TiltForwardKey = Config.Bind(SecBuild, "Tilt forward key", KeyboardShortcut.Empty,
                 "The key for tilt forward. Empty turns the key off.");
             TiltBackKey = Config.Bind(SecBuild, "Tilt back key", KeyboardShortcut.Empty,
@@ -604,11 +598,9 @@ namespace CysaRa
             RollRightKey = Config.Bind(SecBuild, "Roll right key", KeyboardShortcut.Empty,
                 "The key for roll right. Empty turns the key off.");
             ResetRotationKey = Config.Bind(SecBuild, "Reset rotation key", KeyboardShortcut.Empty,
-                "The key for reset rotation. Empty turns the key off.");
+                "The key that turns the piece in your hand back to its first rotation. Empty turns the key off.");
             ArrowsPassThroughCages = Bind(SecBuild, "Arrows pass through cages", false,
                 "Turns on arrows pass through cages. Off is the game's own way. This is a server setting.");
-            SmallerCrouchBody = Bind(SecBuild, "Smaller crouch body", false,
-                "Turns on smaller crouch body. Off is the game's own way. This is a server setting.");
             AreaWiderKey = Config.Bind(SecBuild, "Area wider key", KeyboardShortcut.Empty,
                 "The key for area wider. Empty turns the key off.");
             AreaNarrowerKey = Config.Bind(SecBuild, "Area narrower key", KeyboardShortcut.Empty,
@@ -619,17 +611,15 @@ namespace CysaRa
                 "The key for area shorter. Empty turns the key off.");
             AreaSideKey = Config.Bind(SecBuild, "Area side key", KeyboardShortcut.Empty,
                 "The key for area side. Empty turns the key off.");
-            ShowAreaSize = Own(Config.Bind(SecBuild, "Show area size", false,
-                "Turns on show area size. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
             WorkbenchRangeMultiplier = Bind(SecBuild, "Workbench range multiplier", 1f,
                 "Multiplies workbench range. 1 is the game's own. This is a server setting.");
             StationsAnywhere = Bind(SecBuild, "Stations anywhere", false,
                 "Turns on stations anywhere. Off is the game's own way. This is a server setting.");
-            BuildingsDecayInRain = Bind(SecBuild, "Buildings decay in rain", false,
-                "Turns on buildings decay in rain. Off is the game's own way. This is a server setting.");
+            BuildingsDecayInRain = Bind(SecBuild, "Buildings decay in the rain", false,
+                "Wooden pieces out in the rain, not under a roof, are worn down by it over time. Off spares them from the rain. This is a server setting.");
             RainWearMultiplier = Bind(SecBuild, "Rain wear multiplier", 1f,
-                "Multiplies rain wear. 1 is the game's own. This is a server setting.");
-            WaterproofEnabled = Bind(SecBuild, "Waterproof enabled", false,
+                "Multiplies how fast rain wears down pieces left out in it. 1 is the game's own. This is a server setting.");
+            WaterproofEnabled = Bind(SecBuild, "Waterproof pieces with tar or resin", false,
                 "Turns on waterproof enabled. Off is the game's own way. This is a server setting.");
             WaterproofHolds = Bind(SecBuild, "Waterproof holds", false,
                 "Turns on waterproof holds. Off is the game's own way. This is a server setting.");
@@ -637,20 +627,20 @@ namespace CysaRa
                 "Sets waterproof cost (1 is the default). This is a server setting.");
             WaterproofKey = Config.Bind(SecBuild, "Waterproof key", KeyboardShortcut.Empty,
                 "The key for waterproof. Empty turns the key off.");
-            AutoDoorOpen = Bind(SecBuild, "Auto door open", false,
+            AutoDoorOpen = Bind(SecBuild, "Doors open as you walk up", false,
                 "Turns on auto door open. Off is the game's own way. This is a server setting.");
             AutoDoorRange = Bind(SecBuild, "Auto door range", 2.5f,
                 "Sets auto door range (2.5 is the default). This is a server setting.");
-            AutoDoorClose = Bind(SecBuild, "Auto door close", false,
+            AutoDoorClose = Bind(SecBuild, "Doors close behind you", false,
                 "Turns on auto door close. Off is the game's own way. This is a server setting.");
             AutoDoorCloseDelay = Bind(SecBuild, "Auto door close delay", 3f,
                 "Sets auto door close delay (3 is the default). This is a server setting.");
             DoubleDoors = Bind(SecBuild, "Double doors", false,
-                "Turns on double doors. Off is the game's own way. This is a server setting.");
+                "Opening or closing one leaf of a pair of doors side by side swings the other leaf too. This is a server setting.");
             WardRangeMultiplier = Range(SecBuild, "Ward range multiplier", 1f, 0.5f, 10f,
                 "Multiplies ward range. 1 is the game's own. This is a server setting.");
             SupporterNames = Bind(SecBuild, "Supporter names", false,
-                "Turns on supporter names. Off is the game's own way. This is a server setting.");
+                "Places a mead stone at the start naming the people who support CysaRa (the hall of mead). This is a server setting.");
             BuildAreaWidth = Bind(SecBuild, "Build area width", 0,
                 "Sets build area width (0 is the default). This is a server setting.");
             BuildAreaLength = Bind(SecBuild, "Build area length", 0,
@@ -662,23 +652,23 @@ namespace CysaRa
             PlantAnythingEnabled = Bind(SecBuild, "Plant anything enabled", false,
                 "Turns on plant anything enabled. Off is the game's own way. This is a server setting.");
             RainCropBoost = Bind(SecBuild, "Rain crop boost", 0f,
-                "Sets rain crop boost (0 is the default). This is a server setting.");
+                "Makes healthy crops under open sky grow this much faster while it rains: 0.5 is half as fast again. 0 adds nothing. This is a server setting.");
             SmokePassesOpenPieces = Bind(SecBuild, "Smoke passes open pieces", false,
                 "Turns on smoke passes open pieces. Off is the game's own way. This is a server setting.");
             StructuralSupportMultiplier = Range(SecBuild, "Structural support multiplier", 1f, 1f, 5f,
                 "Multiplies structural support. 1 is the game's own. This is a server setting.");
             PlanModeKey = Config.Bind(SecBuild, "Plan mode key", KeyboardShortcut.Empty,
-                "The key for plan mode. Empty turns the key off.");
-            HoverStatsPieces = Own(Config.Bind(SecBuild, "Hover stats pieces", false,
-                "Turns on hover stats pieces. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "The key that switches plan mode on and off, to lay pieces down as plans. Empty turns the key off.");
             BuildCameraKey = Config.Bind(SecBuild, "Build camera key", KeyboardShortcut.Empty,
-                "The key for build camera. Empty turns the key off.");
+                "The key that switches the build camera on and off. Empty turns the key off.");
             HudLayoutSnap = Config.Bind(SecBuild, "HUD layout snap", false,
                 "Turns on hUD layout snap. Off is the game's own way.");
             TurnLeftKey = Config.Bind(SecBuild, "Turn left key", KeyboardShortcut.Empty,
                 "The key for turn left. Empty turns the key off.");
             TurnRightKey = Config.Bind(SecBuild, "Turn right key", KeyboardShortcut.Empty,
                 "The key for turn right. Empty turns the key off.");
+            HammerRemovesShipsAndCarts = Bind(SecBuild, "Hammer takes apart ships and carts", false,
+                "Turns on hammer removes ships and carts. Off is the game's own way. This is a server setting.");
         }
 
         private void BindSettingsProduction()
@@ -700,45 +690,39 @@ namespace CysaRa
             FireplaceFuelMultiplier = Bind(SecCraft, "Fireplace fuel multiplier", 1f,
                 "Multiplies fireplace fuel. 1 is the game's own. This is a server setting.");
             InfiniteFireplaceFuel = Bind(SecCraft, "Infinite fireplace fuel", false,
-                "Turns on infinite fireplace fuel. Off is the game's own way. This is a server setting.");
+                "Fires, torches and braziers burn for ever without using fuel. This is a server setting.");
             QuickFillStations = Bind(SecCraft, "Quick fill stations", false,
-                "Turns on quick fill stations. Off is the game's own way. This is a server setting.");
-            CropsNeedRoom = Bind(SecCraft, "Crops need room", false,
-                "Turns on crops need room. Off is the game's own way. This is a server setting.");
-            TreeReplanting = Bind(SecCraft, "Tree replanting", false,
-                "Turns on tree replanting. Off is the game's own way. This is a server setting.");
+                "Lets you fill a station with fuel and ore from your bag at once with the quick fill key. This is a server setting.");
+            CropsNeedRoom = Bind(SecCraft, "Crops need room to be planted", false,
+                "A crop can only be planted where it can grow: in a biome it grows in, under open sky and neither too hot nor too cold. The player is told why a spot is refused. This is a server setting.");
+            TreeReplanting = Bind(SecCraft, "Felled trees replant themselves", false,
+                "A felled tree leaves a sapling of its kind that grows into a new tree. This is a server setting.");
             TreeReplantChance = Bind(SecCraft, "Tree replant chance", 100,
-                "Sets tree replant chance (100 is the default). This is a server setting.");
+                "The chance, in percent, that a felled tree leaves a sapling that grows again, when Felled trees replant themselves is on. This is a server setting.");
             TreeReplantTrigger = Bind(SecCraft, "Tree replant trigger", "",
-                "Sets tree replant trigger (empty is the game's own). This is a server setting.");
+                "When the sapling is planted: When the tree falls, or When the stump is cleared. Anything else plants at whichever comes first. This is a server setting.");
             TreeReplantDelayMinutes = Bind(SecCraft, "Tree replant delay minutes", 0,
-                "Sets tree replant delay minutes (0 is the default). This is a server setting.");
+                "How many minutes after a tree is felled its sapling is planted. 0 plants it at once. This is a server setting.");
             ExtraRecipesEnabled = Bind(SecCraft, "Extra recipes enabled", false,
                 "Turns on extra recipes enabled. Off is the game's own way. This is a server setting.");
-            HideSkyTree = Own(Config.Bind(SecCraft, "Hide sky tree", false,
-                "Turns on hide sky tree. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
             RecipeDiscovery = Bind(SecCraft, "Recipe discovery", "",
                 "Sets recipe discovery (empty is the game's own). This is a server setting.");
             ResourceYieldMultiplier = Bind(SecCraft, "Resource yield multiplier", 1f,
                 "Multiplies resource yield. 1 is the game's own. This is a server setting.");
             PickupYieldMultiplier = Bind(SecCraft, "Pickup yield multiplier", 1f,
                 "Multiplies pickup yield. 1 is the game's own. This is a server setting.");
-            CreatureLootMultiplier = Bind(SecCraft, "Creature loot multiplier", 1f,
-                "Multiplies creature loot. 1 is the game's own. This is a server setting.");
             AllTamesCanFollow = Bind(SecCraft, "All tames can follow", false,
-                "Turns on all tames can follow. Off is the game's own way. This is a server setting.");
+                "Any tame creature can be told to follow you or stay, not only those the game lets follow. This is a server setting.");
             MultiCraftAmount = Bind(SecCraft, "Multi craft amount", 0,
-                "Sets multi craft amount (0 is the default). This is a server setting.");
+                "How many items holding the craft button makes at once (2 to 100). 0 keeps the game's own 5. This is a server setting.");
             RepairEverythingAtOnce = Bind(SecCraft, "Repair everything at once", false,
                 "Turns on repair everything at once. Off is the game's own way. This is a server setting.");
-            ItemDurabilityLossMultiplier = Bind(SecCraft, "Item durability loss multiplier", 1f,
-                "Multiplies item durability loss. 1 is the game's own. This is a server setting.");
             GearBreaksAtZero = Bind(SecCraft, "Gear breaks at zero", false,
                 "Turns on gear breaks at zero. Off is the game's own way. This is a server setting.");
             BrokenGearMaterialReturn = Bind(SecCraft, "Broken gear material return", 0,
                 "Sets broken gear material return (0 is the default). This is a server setting.");
             RepairCost = Bind(SecCraft, "Repair cost", 0f,
-                "Sets repair cost (0 is the default). This is a server setting.");
+                "What repairing costs, as a share of the item's recipe (0 to 1). 0 repairs for free, as the game does. This is a server setting.");
             ForgeKeepsGear = Bind(SecCraft, "Forge keeps gear", false,
                 "Turns on forge keeps gear. Off is the game's own way. This is a server setting.");
             ForgeSureIdols = Range(SecCraft, "Forge sure idols", 0, 0, 10,
@@ -746,17 +730,15 @@ namespace CysaRa
             ForgeChanceMultiplier = Range(SecCraft, "Forge chance multiplier", 1f, 0.1f, 1f,
                 "Multiplies forge chance. 1 is the game's own. This is a server setting.");
             CraftingQueueAmount = Range(SecCraft, "Crafting queue amount", 1, 1, 100,
-                "Sets crafting queue amount (1 is the default). This is a server setting.");
+                "How many crafts you can queue at a station with one press (1 to 100). 1 is the game's own. This is a server setting.");
             ToolsNeverWearOut = Bind(SecCraft, "Tools never wear out", false,
-                "Turns on tools never wear out. Off is the game's own way. This is a server setting.");
+                "Tools (axes, pickaxes, the hoe, hammer and cultivator) never lose durability. This is a server setting.");
             ToolsCostNoStamina = Bind(SecCraft, "Tools cost no stamina", false,
-                "Turns on tools cost no stamina. Off is the game's own way. This is a server setting.");
+                "Swinging a tool (axe, pickaxe, hoe, hammer, cultivator) costs no stamina. This is a server setting.");
             ExtraUpgradeLevels = Bind(SecCraft, "Extra upgrade levels", 0,
-                "Sets extra upgrade levels (0 is the default). This is a server setting.");
+                "Lets gear be upgraded this many levels past its highest quality in the game (at most 50), each level costing more. 0 keeps the game's own limit. This is a server setting.");
             RepairOnOpeningAStation = Bind(SecCraft, "Repair on opening a station", false,
-                "Turns on repair on opening a station. Off is the game's own way. This is a server setting.");
-            TamingRopesEnabled = Bind(SecCraft, "Taming ropes enabled", false,
-                "Turns on taming ropes enabled. Off is the game's own way. This is a server setting.");
+                "Opening a crafting station repairs all the gear it can repair at once. This is a server setting.");
             PlantingRowLength = Bind(SecCraft, "Planting row length", 0,
                 "Sets planting row length (0 is the default). This is a server setting.");
             CropGrowTimes = Bind(SecCraft, "Crop grow times", "",
@@ -771,7 +753,7 @@ namespace CysaRa
                 "Sets bronze per craft (0 is the default). This is a server setting.");
             PlantGrowTimeMultiplier = Bind(SecCraft, "Plant grow time multiplier", 1f,
                 "Multiplies plant grow time. 1 is the game's own. This is a server setting.");
-            BeehiveCropBoost = Bind(SecCraft, "Beehive crop boost", 0f,
+            BeehiveCropBoost = Bind(SecCraft, "Beehives speed up crops", 0f,
                 "Sets beehive crop boost (0 is the default). This is a server setting.");
             BeehivePollinationRange = Bind(SecCraft, "Beehive pollination range", 10f,
                 "Sets beehive pollination range (10 is the default). This is a server setting.");
@@ -788,9 +770,9 @@ namespace CysaRa
             TamePantryRange = Bind(SecCraft, "Tame pantry range", 0f,
                 "Sets tame pantry range (0 is the default). This is a server setting.");
             CropsGrowAnywhere = Bind(SecCraft, "Crops grow anywhere", false,
-                "Turns on crops grow anywhere. Off is the game's own way. This is a server setting.");
+                "Crops can be planted and grow in every biome, and stand cold and heat there. This is a server setting.");
             ExtraCropBiomes = Bind(SecCraft, "Extra crop biomes", "",
-                "Sets extra crop biomes (empty is the game's own). This is a server setting.");
+                "Biomes, apart by commas, where every crop may also be planted and grow, on top of its own. Empty adds none. This is a server setting.");
             EnchantRerollKey = Config.Bind(SecCraft, "Enchant reroll key", KeyboardShortcut.Empty,
                 "The key for enchant reroll. Empty turns the key off.");
             EnchantRaiseKey = Config.Bind(SecCraft, "Enchant raise key", KeyboardShortcut.Empty,
@@ -800,21 +782,21 @@ namespace CysaRa
             EnchantFocusKey = Config.Bind(SecCraft, "Enchant focus key", KeyboardShortcut.Empty,
                 "The key for enchant focus. Empty turns the key off.");
             ObliteratorYieldMultiplier = Range(SecCraft, "Obliterator yield multiplier", 1, 1, 10,
-                "Multiplies obliterator yield. 1 is the game's own. This is a server setting.");
+                "Multiplies what the obliterator gives back for what it destroys (1 to 10). 1 is the game's own. This is a server setting.");
             ObliteratorPassiveMode = Bind(SecCraft, "Obliterator passive mode", "",
-                "Sets obliterator passive mode (empty is the game's own). This is a server setting.");
+                "What the obliterator does on its own: Used up sends items you use up to it, Shrine works on items near an obliterator shrine. Empty is the game's own. This is a server setting.");
             ObliteratorPassiveItems = Bind(SecCraft, "Obliterator passive items", "",
                 "Sets obliterator passive items (empty is the game's own). This is a server setting.");
             ObliteratorShrineRange = Bind(SecCraft, "Obliterator shrine range", 0f,
-                "Sets obliterator shrine range (0 is the default). This is a server setting.");
+                "How far, in metres, from an obliterator items are sent to it in Shrine mode of Obliterator passive mode. This is a server setting.");
             UpgradeTreeKey = Config.Bind(SecCraft, "Upgrade tree key", KeyboardShortcut.Empty,
-                "The key for upgrade tree. Empty turns the key off.");
+                "The key that opens the upgrade tree. Empty turns the key off.");
+            CultivatorClearsWild = Bind(SecCraft, "Cultivator clears wild spawners", false,
+                "Turns on cultivator clears wild. Off is the game's own way. This is a server setting.");
         }
 
         private void BindSettingsCombat()
         {
-            WeaponsInWater = Bind(SecCombat, "Weapons in water", false,
-                "Turns on weapons in water. Off is the game's own way. This is a server setting.");
             EnemyHealthMultiplier = Bind(SecCombat, "Enemy health multiplier", 1f,
                 "Multiplies enemy health. 1 is the game's own. This is a server setting.");
             EnemyDamageMultiplier = Bind(SecCombat, "Enemy damage multiplier", 1f,
@@ -823,10 +805,6 @@ namespace CysaRa
                 "Multiplies player damage. 1 is the game's own. This is a server setting.");
             HrodvitnirDrawsBlood = Own(Config.Bind(SecCombat, "Hrodvitnir draws blood", false,
                 "Turns on hrodvitnir draws blood. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
-            DualWieldEnabled = Bind(SecCombat, "Dual wield enabled", false,
-                "Turns on dual wield enabled. Off is the game's own way. This is a server setting.");
-            FlashbangsEnabled = Bind(SecCombat, "Flashbangs enabled", false,
-                "Turns on flashbangs enabled. Off is the game's own way. This is a server setting.");
             FlashbangStrength = Config.Bind(SecCombat, "Flashbang strength", 1f,
                 "Sets flashbang strength (1 is the default).");
             FlashbangDaze = Bind(SecCombat, "Flashbang daze", 0f,
@@ -834,9 +812,9 @@ namespace CysaRa
             FlashbangDazeBosses = Bind(SecCombat, "Flashbang daze bosses", false,
                 "Turns on flashbang daze bosses. Off is the game's own way. This is a server setting.");
             DualWieldTwoHanded = Bind(SecCombat, "Dual wield two handed", false,
-                "Turns on dual wield two handed. Off is the game's own way. This is a server setting.");
+                "Lets two-handed weapons be paired too while dual wielding. This is a server setting.");
             DualWieldPickaxes = Bind(SecCombat, "Dual wield pickaxes", false,
-                "Turns on dual wield pickaxes. Off is the game's own way. This is a server setting.");
+                "Lets a pickaxe be held in each hand while dual wielding. This is a server setting.");
             DualWieldDamageMultiplier = Bind(SecCombat, "Dual wield damage multiplier", 1f,
                 "Multiplies dual wield damage. 1 is the game's own. This is a server setting.");
             DualWieldStaminaMultiplier = Bind(SecCombat, "Dual wield stamina multiplier", 1f,
@@ -846,19 +824,19 @@ namespace CysaRa
             AxeCombosOnTrees = Bind(SecCombat, "Axe combos on trees", false,
                 "Turns on axe combos on trees. Off is the game's own way. This is a server setting.");
             KeepCrossbowsLoaded = Bind(SecCombat, "Keep crossbows loaded", false,
-                "Turns on keep crossbows loaded. Off is the game's own way. This is a server setting.");
+                "A loaded crossbow stays loaded when you put it away or swap weapons. This is a server setting.");
             SlopeCombatHelp = Bind(SecCombat, "Slope combat help", false,
-                "Turns on slope combat help. Off is the game's own way. This is a server setting.");
+                "Melee swings reach creatures above and below you on a slope, instead of passing over or under them. This is a server setting.");
             OffHandKey = Config.Bind(SecCombat, "Off hand key", KeyboardShortcut.Empty,
                 "The key for off hand. Empty turns the key off.");
-            WeaponReadoutEnabled = Own(Config.Bind(SecCombat, "Weapon readout enabled", false,
-                "Turns on weapon readout enabled. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+            WeaponReadoutEnabled = Own(Config.Bind(SecCombat, "Weapon readout", false,
+                "Shows a small readout near the crosshair with the ammo you carry and what your weapon's next swing or shot costs. On a server that controls player options, the server's value is used while you are connected."), false);
             WeaponReadoutPosition = Own(Config.Bind(SecCombat, "Weapon readout position", "Right of crosshair",
-                "Sets weapon readout position. On a server that controls player options, the server's value is used while you are connected."), "Right of crosshair");
+                "Where the weapon readout sits: Right of crosshair beside it, Custom where Weapon readout across and Weapon readout up put it, and any other value below the crosshair. On a server that controls player options, the server's value is used while you are connected."), "Right of crosshair");
             WeaponReadoutAcross = Config.Bind(SecCombat, "Weapon readout across", 0f,
-                "Sets weapon readout across (0 is the default).");
+                "How far across the screen the weapon readout sits when Weapon readout position is Custom.");
             WeaponReadoutUp = Config.Bind(SecCombat, "Weapon readout up", 0f,
-                "Sets weapon readout up (0 is the default).");
+                "How far up the screen the weapon readout sits when Weapon readout position is Custom.");
             AmmoSwitchKey = Config.Bind(SecCombat, "Ammo switch key", KeyboardShortcut.Empty,
                 "The key for ammo switch. Empty turns the key off.");
             LootingSkillEnabled = Bind(SecCombat, "Looting skill enabled", false,
@@ -873,7 +851,7 @@ namespace CysaRa
                 "Sets looting on humanoids (0 is the default). This is a server setting.");
             LootingKnifeBonus = Range(SecCombat, "Looting knife bonus", 0, 0, 200,
                 "Adds this much looting knife. 0 is the game's own. This is a server setting.");
-            HuntingSkillEnabled = Bind(SecCombat, "Hunting skill enabled", false,
+            HuntingSkillEnabled = Bind(SecCombat, "Hunting skill", false,
                 "Turns on hunting skill enabled. Off is the game's own way. This is a server setting.");
             HuntingGlowAllowed = Bind(SecCombat, "Hunting glow allowed", false,
                 "Turns on hunting glow allowed. Off is the game's own way. This is a server setting.");
@@ -885,26 +863,24 @@ namespace CysaRa
                 "Multiplies fall damage. 1 is the game's own. This is a server setting.");
             FallDamageCap = Bind(SecCombat, "Fall damage cap", 0,
                 "Sets fall damage cap (0 is the default). This is a server setting.");
-            NewSettingsStartOff = Bind(SecCombat, "New settings start off", false,
-                "Turns on new settings start off. Off is the game's own way. This is a server setting.");
+            NewSettingsStartOff = Bind(SecCombat, "Settings added by updates start off", false,
+                "Server settings that an update adds to cysara.cfg are written at the game's own value, off, instead of their defaults, so an update switches nothing new on. This is a server setting.");
             InstantEnemyLoot = Bind(SecCombat, "Instant enemy loot", false,
                 "Turns on instant enemy loot. Off is the game's own way. This is a server setting.");
-            HolsterWeaponPositions = Own(Config.Bind(SecCombat, "Holster weapon positions", false,
-                "Turns on holster weapon positions. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
-            CarriedWeaponsOnBody = Own(Config.Bind(SecCombat, "Carried weapons on body", false,
-                "Turns on carried weapons on body. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
             TransmogKey = Config.Bind(SecCombat, "Transmog key", KeyboardShortcut.Empty,
                 "The key for transmog. Empty turns the key off.");
             AmmoSlot = Own(Config.Bind(SecCombat, "Ammo slot", false,
-                "Turns on ammo slot. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Adds an ammo slot to the equipment panel, for the arrows or bolts you shoot. On a server that controls player options, the server's value is used while you are connected."), false);
+            CreatureLootMultiplier = Bind(SecCombat, "Creature loot multiplier", 1f,
+                "Multiplies creature loot. 1 is the game's own. This is a server setting.");
         }
 
         private void BindSettingsCompanions()
         {
-            CompanionLimit = Bind(SecContent, "Companion limit", 1,
-                "Sets companion limit (1 is the default). This is a server setting.");
+            CompanionLimit = Bind(SecContent, "Companions per player", 1,
+                "How many companions each player may have at once. This is a server setting.");
             CompanionLimitPerKind = Bind(SecContent, "Companion limit per kind", 0,
-                "Sets companion limit per kind (0 is the default). This is a server setting.");
+                "How many companions of one kind (role) each player may have at once. 0 sets no limit per kind. This is a server setting.");
             DismissOneCompanion = Bind(SecContent, "Dismiss one companion", false,
                 "Turns on dismiss one companion. Off is the game's own way. This is a server setting.");
             CompanionHealthMultiplier = Bind(SecContent, "Companion health multiplier", 1f,
@@ -915,7 +891,7 @@ namespace CysaRa
                 "Sets companion gear (empty is the game's own). This is a server setting.");
             CompanionRecallDistance = Bind(SecContent, "Companion recall distance", 0f,
                 "Sets companion recall distance (0 is the default). This is a server setting.");
-            CompanionScaleToSkill = Bind(SecContent, "Companion scale to skill", false,
+            CompanionScaleToSkill = Bind(SecContent, "Scale companion to player skill", false,
                 "Turns on companion scale to skill. Off is the game's own way. This is a server setting.");
             CompanionBowsFollowSkill = Bind(SecContent, "Companion bows follow skill", false,
                 "Turns on companion bows follow skill. Off is the game's own way. This is a server setting.");
@@ -931,10 +907,8 @@ namespace CysaRa
                 "Sets gatherer combat strength (1 is the default). This is a server setting.");
             BuilderWorkRange = Bind(SecContent, "Builder work range", 0f,
                 "Sets builder work range (0 is the default). This is a server setting.");
-            CompanionsEnabled = Bind(SecContent, "Companions enabled", false,
-                "Turns on companions enabled. Off is the game's own way. This is a server setting.");
             HealerCompanion = Bind(SecContent, "Healer companion", false,
-                "Turns on healer companion. Off is the game's own way. This is a server setting.");
+                "Lets players hire a healer companion, who heals you and the others in your group instead of fighting. This is a server setting.");
             HealerHealAmount = Bind(SecContent, "Healer heal amount", 0f,
                 "Sets healer heal amount (0 is the default). This is a server setting.");
             HealerHealSeconds = Bind(SecContent, "Healer heal seconds", 0f,
@@ -950,41 +924,41 @@ namespace CysaRa
             CompanionCombatLog = Own(Config.Bind(SecContent, "Companion combat log", false,
                 "Turns on companion combat log. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
             BuilderPlansEnabled = Bind(SecContent, "Builder plans enabled", false,
-                "Turns on builder plans enabled. Off is the game's own way. This is a server setting.");
+                "Lets you lay pieces down as plans with the plan mode key. A plan costs nothing to place; anyone, builder companions too, fills it in with the materials later. This is a server setting.");
             GathererIgnoreList = Bind(SecContent, "Gatherer ignore list", "",
                 "Sets gatherer ignore list (empty is the game's own). This is a server setting.");
             GathererLeavesAnimalFood = Bind(SecContent, "Gatherer leaves animal food", false,
                 "Turns on gatherer leaves animal food. Off is the game's own way. This is a server setting.");
-            CompanionsLeaveTrays = Bind(SecContent, "Companions leave trays", false,
+            CompanionsLeaveTrays = Bind(SecContent, "Companions leave serving trays alone", false,
                 "Turns on companions leave trays. Off is the game's own way. This is a server setting.");
             CompanionTalk = Own(Config.Bind(SecContent, "Companion talk", "Normal",
-                "Sets companion talk. On a server that controls player options, the server's value is used while you are connected."), "Normal");
+                "How often companions talk when idle: Sparse (every 5 minutes), Normal (every 2.5 minutes) or Chatty (every minute). On a server that controls player options, the server's value is used while you are connected."), "Normal");
             BuildersLoadKilns = Bind(SecContent, "Builders load kilns", false,
-                "Turns on builders load kilns. Off is the game's own way. This is a server setting.");
+                "Builder companions also carry wood to kilns and keep enough wood back for them. This is a server setting.");
             GuardRadius = Bind(SecContent, "Guard radius", 0f,
                 "Sets guard radius (0 is the default). This is a server setting.");
             GuardLeash = Bind(SecContent, "Guard leash", 0f,
                 "Sets guard leash (0 is the default). This is a server setting.");
             FeederRange = Range(SecContent, "Feeder range", 20f, 5f, 50f,
-                "Sets feeder range (20 is the default). This is a server setting.");
+                "How far, in metres, companions go to eat from a feeder (5 to 50). This is a server setting.");
             FeederLook = Bind(SecContent, "Feeder look", "Table",
-                "Sets feeder look. This is a server setting.");
+                "What the companion feeder looks like: Table, Small table or Chest. This is a server setting.");
             CompanionUnstuck = Bind(SecContent, "Companion unstuck", false,
                 "Turns on companion unstuck. Off is the game's own way. This is a server setting.");
             CompanionRetreatHealth = Bind(SecContent, "Companion retreat health", 0f,
                 "Sets companion retreat health (0 is the default). This is a server setting.");
-            CompanionSmartFight = Bind(SecContent, "Companion smart fight", false,
+            CompanionSmartFight = Bind(SecContent, "Companions fight smarter", false,
                 "Turns on companion smart fight. Off is the game's own way. This is a server setting.");
             CompanionFoodDurationMultiplier = Bind(SecContent, "Companion food duration multiplier", 1f,
                 "Multiplies companion food duration. 1 is the game's own. This is a server setting.");
-            CompanionLevelsEnabled = Bind(SecContent, "Companion levels enabled", false,
-                "Turns on companion levels enabled. Off is the game's own way. This is a server setting.");
+            CompanionLevelsEnabled = Bind(SecContent, "Companion levels", false,
+                "Companions earn experience and level up as they fight and work, growing stronger with each level. This is a server setting.");
             CompanionXpMultiplier = Bind(SecContent, "Companion XP multiplier", 1f,
                 "Multiplies companion XP. 1 is the game's own. This is a server setting.");
             CompanionMaxLevel = Bind(SecContent, "Companion max level", 0,
                 "Sets companion max level (0 is the default). This is a server setting.");
             CompanionGearByLevel = Bind(SecContent, "Companion gear by level", false,
-                "Turns on companion gear by level. Off is the game's own way. This is a server setting.");
+                "Companions with no gear given are handed better gear as they level up. This is a server setting.");
             CompanionKeepLevels = Bind(SecContent, "Companion keep levels", false,
                 "Turns on companion keep levels. Off is the game's own way. This is a server setting.");
             CompanionKeepGear = Bind(SecContent, "Companion keep gear", false,
@@ -994,9 +968,9 @@ namespace CysaRa
             CompanionDeathXpLoss = Bind(SecContent, "Companion death XP loss", 0,
                 "Sets companion death XP loss (0 is the default). This is a server setting.");
             CookStockTarget = Bind(SecContent, "Cook stock target", 10,
-                "Sets cook stock target (10 is the default). This is a server setting.");
+                "How many of each meal cook companions keep made at a cooking station or cauldron before they stop. This is a server setting.");
             CookOrders = Bind(SecContent, "Cook orders", false,
-                "Turns on cook orders. Off is the game's own way. This is a server setting.");
+                "Lets you tell a cook companion what to cook, instead of the cook choosing from what the kitchen has. This is a server setting.");
             AlchemistJob = Bind(SecContent, "Alchemist job", false,
                 "Turns on alchemist job. Off is the game's own way. This is a server setting.");
             GuardPatrols = Bind(SecContent, "Guard patrols", false,
@@ -1005,20 +979,20 @@ namespace CysaRa
                 "Sets guard watch seconds (0 is the default). This is a server setting.");
             GathererCarts = Bind(SecContent, "Gatherer carts", false,
                 "Turns on gatherer carts. Off is the game's own way. This is a server setting.");
-            CompanionCrew = Bind(SecContent, "Companion crew", false,
+            CompanionCrew = Bind(SecContent, "Companions crew ships", false,
                 "Turns on companion crew. Off is the game's own way. This is a server setting.");
         }
 
         private void BindSettingsContainers()
         {
             CraftFromNearbyChests = Bind(SecChests, "Craft from nearby chests", false,
-                "Turns on craft from nearby chests. Off is the game's own way. This is a server setting.");
+                "Crafting, building and the forge also use materials from chests within Chest search range, not only from your bag. This is a server setting.");
             ChestSearchRange = Bind(SecChests, "Chest search range", 20f,
-                "Sets chest search range (20 is the default). This is a server setting.");
+                "How far, in metres, crafting, building, station filling and builder companions look for chests to take materials from. This is a server setting.");
             StationsUseNearbyChests = Bind(SecChests, "Stations use nearby chests", false,
-                "Turns on stations use nearby chests. Off is the game's own way. This is a server setting.");
+                "Smelters, kilns, fires and other stations take their fuel and ore from chests nearby by themselves. This is a server setting.");
             StationChestTypes = Bind(SecChests, "StationChestTypes", "",
-                "Sets stationChestTypes (empty is the game's own). This is a server setting.");
+                "Which kinds of station take fuel and ore from nearby chests, apart by commas (smelter, kiln, fireplace, torch and so on). Empty or all means every station. This is a server setting.");
             WoodChestSize = Bind(SecChests, "Wood chest size", "",
                 "Sets wood chest size (empty is the game's own). This is a server setting.");
             PersonalChestSize = Bind(SecChests, "Personal chest size", "",
@@ -1031,50 +1005,40 @@ namespace CysaRa
                 "Sets barrel size (empty is the game's own). This is a server setting.");
             CartSize = Bind(SecChests, "Cart size", "",
                 "Sets cart size (empty is the game's own). This is a server setting.");
-            ReinforcedChestEnabled = Bind(SecChests, "Reinforced chest enabled", false,
-                "Turns on reinforced chest enabled. Off is the game's own way. This is a server setting.");
             QuickStackRange = Bind(SecChests, "Quick stack range", 0f,
-                "Sets quick stack range (0 is the default). This is a server setting.");
+                "How far, in metres, quick stack looks for chests to put your stacks into. This is a server setting.");
             SmeltersFillChests = Bind(SecChests, "Smelters fill chests", false,
-                "Turns on smelters fill chests. Off is the game's own way. This is a server setting.");
+                "What smelters, kilns and other stations make goes into a chest nearby instead of dropping on the ground. This is a server setting.");
             SmelterChestRange = Range(SecChests, "Smelter chest range", 10f, 5f, 50f,
-                "Sets smelter chest range (10 is the default). This is a server setting.");
+                "How far, in metres, a station looks for a chest to put what it makes into, when Smelters fill chests is on (5 to 50). This is a server setting.");
             SharedChestsEnabled = Bind(SecChests, "Shared chests enabled", false,
-                "Turns on shared chests enabled. Off is the game's own way. This is a server setting.");
-            ChestSnapPointsEnabled = Bind(SecChests, "Chest snap points enabled", false,
-                "Turns on chest snap points enabled. Off is the game's own way. This is a server setting.");
-            TamesEatFromChests = Bind(SecChests, "Tames eat from chests", false,
-                "Turns on tames eat from chests. Off is the game's own way. This is a server setting.");
+                "Lets players reach into other players' wooden chests to take and put things, as far as the chest's ward allows. This is a server setting.");
+            ChestSnapPointsEnabled = Bind(SecChests, "Chest snap points", false,
+                "Gives the game's chests a snap point at each corner, so one chest sits square on top of another. This is a server setting.");
             QuickStackKey = Config.Bind(SecChests, "Quick stack key", KeyboardShortcut.Empty,
-                "The key for quick stack. Empty turns the key off.");
-            QuickStackOnlyWhenOpen = Own(Config.Bind(SecChests, "Quick stack only when open", false,
-                "Turns on quick stack only when open. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
-            QuickStackHotbar = Own(Config.Bind(SecChests, "Quick stack hotbar", false,
-                "Turns on quick stack hotbar. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "The key that puts the stacks in your bag into nearby chests that already hold the same items. Empty turns the key off.");
             SortKey = Config.Bind(SecChests, "Sort key", KeyboardShortcut.Empty,
                 "The key for sort. Empty turns the key off.");
             FavouriteItems = Bind(SecChests, "Favourite items", false,
-                "Turns on favourite items. Off is the game's own way. This is a server setting.");
+                "Lets players star items in their own bag. Starred items have a gold frame and stay behind when stacking into a chest. This is a server setting.");
             FavouriteItemKey = Config.Bind(SecChests, "Favourite item key", KeyboardShortcut.Empty,
                 "The key for favourite item. Empty turns the key off.");
             TrashItemKey = Config.Bind(SecChests, "Trash item key", KeyboardShortcut.Empty,
                 "The key for trash item. Empty turns the key off.");
             RecycleItemKey = Config.Bind(SecChests, "Recycle item key", KeyboardShortcut.Empty,
                 "The key for recycle item. Empty turns the key off.");
-            RecyclingEnabled = Bind(SecChests, "Recycling enabled", false,
-                "Turns on recycling enabled. Off is the game's own way. This is a server setting.");
             StoreAllKey = Config.Bind(SecChests, "Store all key", KeyboardShortcut.Empty,
                 "The key for store all. Empty turns the key off.");
             RestockKey = Config.Bind(SecChests, "Restock key", KeyboardShortcut.Empty,
                 "The key for restock. Empty turns the key off.");
-            RestockFoodTo = Own(Config.Bind(SecChests, "Restock food to", 0,
-                "Sets restock food to (0 is the default). On a server that controls player options, the server's value is used while you are connected."), 0);
             HouseChests = Bind(SecChests, "House chests", false,
                 "Turns on house chests. Off is the game's own way. This is a server setting.");
             TidyHouseKey = Config.Bind(SecChests, "Tidy house key", KeyboardShortcut.Empty,
                 "The key for tidy house. Empty turns the key off.");
             ChestsPassToNeighbours = Bind(SecChests, "Chests pass to neighbours", false,
                 "Turns on chests pass to neighbours. Off is the game's own way. This is a server setting.");
+            GroundCollectEnabled = Bind(SecChests, "Chests collect items on the ground", false,
+                "Chests pick up items lying on the ground near them. This is a server setting.");
         }
 
         private void BindSettingsSailing()
@@ -1092,22 +1056,22 @@ namespace CysaRa
             ArmourDurabilityLossMultiplier = Bind("9 - Crafting and inventory", "Armour durability loss multiplier", 1f,
                 "Multiplies armour durability loss. 1 is the game's own. This is a server setting.");
             ExtraInventoryRows = Bind("9 - Crafting and inventory", "Extra inventory rows", 0,
-                "Sets extra inventory rows (0 is the default). This is a server setting.");
+                "Adds this many rows to every player's bag. 0 keeps the game's four rows. This is a server setting.");
             Transmog = Bind("9 - Crafting and inventory", "Transmog", false,
-                "Turns on transmog. Off is the game's own way. This is a server setting.");
+                "Lets you make your gear look like another piece with the transmog key, keeping its stats. This is a server setting.");
             TransmogOnlyForAllies = Bind("9 - Crafting and inventory", "Transmog only for allies", false,
                 "Turns on transmog only for allies. Off is the game's own way. This is a server setting.");
             WeaponTransmog = Bind("9 - Crafting and inventory", "Weapon transmog", false,
                 "Turns on weapon transmog. Off is the game's own way. This is a server setting.");
             EquipmentAndQuickSlotsAllowed = Bind("9 - Crafting and inventory", "Equipment and quick slots allowed", false,
-                "Turns on equipment and quick slots allowed. Off is the game's own way. This is a server setting.");
+                "Lets players show an equipment and quick slots panel below the bag, with slots for their gear, food and ammo. This is a server setting.");
             EquipmentAndQuickSlots = Own(Config.Bind("9 - Crafting and inventory", "Equipment and quick slots", false,
-                "Turns on equipment and quick slots. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Shows the equipment and quick slots panel below your bag, where the server allows it. On a server that controls player options, the server's value is used while you are connected."), false);
             FoodSlots = Own(Config.Bind("9 - Crafting and inventory", "Food slots", 3, new ConfigDescription(
                 "Sets food slots (3 is the default). On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<int>(0, 3))), 3);
             TrashItems = Bind("9 - Crafting and inventory", "Trash items", false,
-                "Turns on trash items. Off is the game's own way. This is a server setting.");
+                "Lets players destroy the item they hold with the trash key. This is a server setting.");
             RecycleReturn = Bind("9 - Crafting and inventory", "Recycle return", 0f,
                 "Sets recycle return (0 is the default). This is a server setting.");
             RestockAmmoTo = Own(Config.Bind("9 - Crafting and inventory", "Restock ammo to", 0,
@@ -1120,18 +1084,54 @@ namespace CysaRa
                 "Turns on storage buttons. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
             TrashRecycles = Bind("9 - Crafting and inventory", "Trash recycles", false,
                 "Turns on trash recycles. Off is the game's own way. This is a server setting.");
+            BagRowsBeyondNine = Bind("9 - Crafting and inventory", "Bag rows past 9", 0,
+                "Sets bag rows beyond nine (0 is the default). This is a server setting.");
+            ItemDurabilityLossMultiplier = Bind("9 - Crafting and inventory", "Item durability loss multiplier", 1f,
+                "Multiplies item durability loss. 1 is the game's own. This is a server setting.");
+            QuickSlotsAnyItem = Own(Config.Bind("9 - Crafting and inventory", "Quick slots take any item", false,
+                "Turns on quick slots any item. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+            QuickStackOnlyWhenOpen = Own(Config.Bind("9 - Crafting and inventory", "Quick-stack only with a bag or chest open", false,
+                "Quick stack only works while your bag or a chest is open, so the key does nothing by mistake in play. On a server that controls player options, the server's value is used while you are connected."), false);
+            QuickStackHotbar = Own(Config.Bind("9 - Crafting and inventory", "Quick-stack takes the hotbar", false,
+                "Turns on quick stack hotbar. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+            RecyclingEnabled = Bind("9 - Crafting and inventory", "Recycling", false,
+                "Lets you break crafted items back down into part of their materials, with the recycle key or in a chest's recycle tab. This is a server setting.");
+            RestockFoodTo = Own(Config.Bind("9 - Crafting and inventory", "Restock food and meads to", 0,
+                "Sets restock food to (0 is the default). On a server that controls player options, the server's value is used while you are connected."), 0);
         }
 
         private void BindSettingsFeatures()
         {
             LootChestsPerPlayer = Bind("0 - Features", "Loot chests per player", false,
-                "Turns on loot chests per player. Off is the game's own way. This is a server setting.");
+                "Every player finds their own loot in the world's chests: a chest one player empties is still full for the next. This is a server setting.");
             StepAsideForOtherMods = Own(Config.Bind("0 - Features", "Step aside for other mods", false,
                 "Turns on step aside for other mods. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
             NeverStepAsideFor = Own(Config.Bind("0 - Features", "Never step aside for", "",
                 "Sets never step aside for (empty is the game's own). On a server that controls player options, the server's value is used while you are connected."), "");
             CompanionJobs = Bind("0 - Features", "Companion jobs", false,
                 "Turns on companion jobs. Off is the game's own way. This is a server setting.");
+            CarriedMaps = Bind("0 - Features", "Carried maps", false,
+                "Turns on carried maps. Off is the game's own way. This is a server setting.");
+            CompanionsEnabled = Bind("0 - Features", "Companions", false,
+                "Lets players hire companions who follow them, fight, gather and build. Off takes every companion feature out. This is a server setting.");
+            DualWieldEnabled = Bind("0 - Features", "Dual wielding", false,
+                "Lets players take a second one-handed weapon in the off hand and fight with both. This is a server setting.");
+            ExcavationEnabled = Bind("0 - Features", "Excavation", false,
+                "Lets players dig out a room in the ground or rock with a pickaxe, using the excavation key. This is a server setting.");
+            FlashbangsEnabled = Bind("0 - Features", "Flashbangs", false,
+                "Adds flashbangs, thrown bombs that blind and daze creatures near where they burst. Off takes their recipes away. This is a server setting.");
+            GlassAndRoundPiecesEnabled = Bind("0 - Features", "Glass and round pieces", false,
+                "Turns on glass and round pieces enabled. Off is the game's own way. This is a server setting.");
+            DvergrAndMarblePiecesEnabled = Bind("0 - Features", "Dvergr and marble pieces", false,
+                "Adds Dvergr and marble building pieces to the hammer. This is a server setting.");
+            HideOwnMapMarker = Bind("0 - Features", "Hide your marker on carried maps", false,
+                "Turns on hide own map marker. Off is the game's own way. This is a server setting.");
+            MountsEnabled = Bind("0 - Features", "Mounts", false,
+                "Turns on mounts enabled. Off is the game's own way. This is a server setting.");
+            ReinforcedChestEnabled = Bind("0 - Features", "Reinforced chest", false,
+                "Turns on reinforced chest enabled. Off is the game's own way. This is a server setting.");
+            TamingRopesEnabled = Bind("0 - Features", "Taming ropes", false,
+                "Turns on taming ropes enabled. Off is the game's own way. This is a server setting.");
         }
 
         private void BindSettingsDiscord()

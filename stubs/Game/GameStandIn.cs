@@ -486,7 +486,8 @@ public static class GameStandIn
 
     // A data file option (key=value after the positional words): projectile=<prefab> sets an item's attack projectile,
     // consume=<status effect> the effect eating it gives, child=<name> adds an empty child (an attach point),
-    // model=<material> adds a child "model" with a blank box mesh and a blank material of that name.
+    // model=<material> adds a child "model" with a blank box mesh and a blank material of that name,
+    // wear=<WearNTear.MaterialType> makes a piece wear and carry load as that material.
     private static void ApplyOption(GameObject prefab, string key, string value)
     {
         ItemDrop drop = prefab.GetComponent<ItemDrop>();
@@ -516,6 +517,17 @@ public static class GameStandIn
                 break;
             case "child":
                 NewChild(prefab, value);
+                break;
+            case "wear":
+                if (Enum.TryParse(value, out WearNTear.MaterialType material))
+                {
+                    WearNTear wear = prefab.GetComponent<WearNTear>() ?? prefab.AddComponent<WearNTear>();
+                    wear.m_materialType = material;
+                }
+                else
+                {
+                    Debug.LogWarning("GameStandIn: " + prefab.name + " names no WearNTear.MaterialType " + value + " in " + DataFileName + ".");
+                }
                 break;
             case "model":
                 GameObject model = GameObject.CreatePrimitive(PrimitiveType.Cube);
@@ -574,7 +586,12 @@ public static class GameStandIn
         switch (kind)
         {
             case "station":
-                prefab.AddComponent<CraftingStation>().m_name = piece.m_name;
+                CraftingStation station = prefab.AddComponent<CraftingStation>();
+                station.m_name = piece.m_name;
+                GameObject marker = NewChild(prefab, "AreaMarker");
+                marker.AddComponent<CircleProjector>().m_radius = station.m_rangeBuild;
+                marker.SetActive(false);
+                station.m_areaMarker = marker;
                 break;
             case "terrainop":
                 prefab.AddComponent<TerrainOp>();

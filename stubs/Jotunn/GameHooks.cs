@@ -158,7 +158,6 @@ namespace Jotunn
             }
         }
 
-
         private static void ZoneSystemAwake(ZoneSystem __instance)
         {
             if (_registeredZones == __instance) return;
@@ -202,6 +201,8 @@ namespace Jotunn
         private static void GuiAwake()
         {
             GUIManager.Instance.GuiAvailable();
+            // Plug-ins that put items straight into the object database after it woke have done so by now.
+            ItemArrived();
         }
     }
 }

@@ -89,14 +89,14 @@ namespace CysaRa.Tests
         {
             Type type = owner as Type ?? owner.GetType();
             object target = owner is Type ? null : owner;
-            for (Type t = type; t != null; t = t.BaseType)
+            for (Type declaring = type; declaring != null; declaring = declaring.BaseType)
             {
-                FieldInfo field = t.GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance);
+                FieldInfo field = declaring.GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance);
                 if (field != null)
                 {
                     return field.GetValue(target);
                 }
-                PropertyInfo property = t.GetProperty(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance);
+                PropertyInfo property = declaring.GetProperty(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance);
                 if (property != null)
                 {
                     return property.GetValue(target);
@@ -163,7 +163,7 @@ namespace CysaRa.Tests
                 }
 
                 // The backpack's recipe makes the backpack from ingredients that were all found.
-                object recipe = List(Field(database, "m_recipes")).SingleOrDefault(r => Name(r) == "Recipe_MP_Backpack");
+                object recipe = List(Field(database, "m_recipes")).SingleOrDefault(made => Name(made) == "Recipe_MP_Backpack");
                 Assert.NotNull(recipe);
                 Assert.Equal("MP_Backpack", Name(Field(recipe, "m_item")));
                 List<object> resources = List(Field(recipe, "m_resources"));
@@ -173,7 +173,7 @@ namespace CysaRa.Tests
                 // The companion feeder (CompanionFeeder.cs) in the hammer's piece table, its name translated.
                 object hammer = Call(database, "GetItemPrefab", "Hammer");
                 object table = Field(Field(Field(Component(hammer, game.GetType("ItemDrop", true)), "m_itemData"), "m_shared"), "m_buildPieces");
-                object feeder = List(Field(table, "m_pieces")).SingleOrDefault(p => Name(p) == "MP_CompanionFeeder");
+                object feeder = List(Field(table, "m_pieces")).SingleOrDefault(piece => Name(piece) == "MP_CompanionFeeder");
                 Assert.NotNull(feeder);
                 string pieceName = (string)Field(Component(feeder, game.GetType("Piece", true)), "m_name");
                 Assert.Equal("$mp_compa_feeder_name", pieceName);

@@ -154,6 +154,9 @@ namespace Host
             return types.Where(type => type.IsClass && !type.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(type) && type.IsDefined(typeof(BepInPlugin), false)).ToList();
         }
 
+        /// <summary>The load context the host itself runs in, so that plug-ins share its engine, game and loader.</summary>
+        private static AssemblyLoadContext Context => AssemblyLoadContext.GetLoadContext(typeof(PluginLoader).Assembly);
+
         private Assembly LoadAssembly(string path)
         {
             AssemblyName name;
@@ -168,13 +171,13 @@ namespace Host
             }
             try
             {
-                return AssemblyLoadContext.Default.LoadFromAssemblyName(name);
+                return Context.LoadFromAssemblyName(name);
             }
             catch (Exception)
             {
                 try
                 {
-                    return AssemblyLoadContext.Default.LoadFromAssemblyPath(path);
+                    return Context.LoadFromAssemblyPath(path);
                 }
                 catch (Exception error)
                 {

@@ -36,7 +36,7 @@ namespace Host
             ManualLogSource unityLog = BepInEx.Logging.Logger.CreateLogSource(ConsoleLogListener.UnityLogSourceName);
             Application.logMessageReceived += (condition, stackTrace, type) => unityLog.Log(LevelOf(type), condition);
 
-            new PluginLoader(AppContext.BaseDirectory).LoadAll();
+            new PluginLoader(Path.GetDirectoryName(typeof(Program).Assembly.Location)).LoadAll();
 
             Run("starting the main menu", GameStandIn.StartMainMenu);
             Run("starting the world", () => GameStandIn.StartWorld());

@@ -148,7 +148,7 @@ namespace CysaRa.Content
             {
                 MethodInfo method = AccessTools.Method(typeof(BaseAI), "UpdateAI", new[] { typeof(float) });
                 return method != null
-                    ? AccessTools.MethodDelegate<Func<BaseAI, float, bool>>(method, instance: null, virtualCall: false)
+                    ? AccessTools.MethodDelegate<Func<BaseAI, float, bool>>(method, instance: null, virtualCall: false, delegateArgs: new[] { typeof(BaseAI), typeof(float) })
                     : null;
             }
             catch (Exception e)

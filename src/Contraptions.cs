@@ -821,10 +821,9 @@ namespace CysaRa.Content
             Player player = Player.m_localPlayer;
             if (player == null) return;
             if (!On) { Say(Loc.T("ct_off")); return; }
-            // args[0] is the command name itself, so the subcommand is args[1] and the name is
-            // args[2].
-            string what = args != null && args.Length > 1 ? args[1].ToLowerInvariant() : "";
-            string name = args != null && args.Length > 2 ? ContraptionMath.CleanName(args[2]) : null;
+            // The words after the command name: the subcommand is args[0] and the name is args[1].
+            string what = args != null && args.Length > 0 ? args[0].ToLowerInvariant() : "";
+            string name = args != null && args.Length > 1 ? ContraptionMath.CleanName(args[1]) : null;
             if (what == "save")
             {
                 if (name == null) { Say(Loc.T("ct_help")); return; }

@@ -246,7 +246,7 @@ namespace CysaRa.Content
                 MethodInfo method = AccessTools.Method(type, name, parameters, null);
                 // With virtual dispatch turned off, the delegate calls BaseAI's own UpdateAI and
                 // not MonsterAI's override, which would otherwise run the fight logic again.
-                return method != null ? AccessTools.MethodDelegate<Func<BaseAI, float, bool>>(method, null, false) : null;
+                return method != null ? AccessTools.MethodDelegate<Func<BaseAI, float, bool>>(method, null, false, new[] { typeof(BaseAI), typeof(float) }) : null;
             }
             catch (Exception e)
             {

@@ -29,6 +29,9 @@ namespace CysaRa.Content
             Safe("HallowHunt", HallowHunt.Init);
             Safe("MooringPost", MooringPost.Init);
             Safe("ProximityVoice", ProximityVoice.Init);
+            Safe("Seasons", Seasons.RegisterCommand);
+            Safe("ServerCharacters", ServerCharacters.RegisterCommand);
+            Safe("SiegeWatch", SiegeWatch.RegisterCommand);
             Safe("SpearsForward", SpearsForward.Init);
             Safe("TwoHandsAsOne", TwoHandsAsOne.Init);
             Safe("UnderwaterPlaces", UnderwaterPlaces.Init);
@@ -141,6 +144,7 @@ namespace CysaRa.Content
             Safe("Vehicles", Vehicles.Register);
             Safe("VendorUnlocks", VendorUnlocks.Register);
             Safe("Vetr", Vetr.Register);
+            Safe("VillageFolk", VillageFolk.Register);
             Safe("Vordr", Vordr.Register);
             Safe("Waterfall", Waterfall.Register);
             Safe("Whetstones", Whetstones.Register);

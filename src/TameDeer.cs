@@ -129,7 +129,7 @@ namespace CysaRa.Content
                 var method = AccessTools.Method(type, name, parameters);
                 // The false argument binds the delegate non-virtually, so it always runs the body
                 // declared on the given type, even on a subclass.
-                return method != null ? AccessTools.MethodDelegate<T>(method, null, false) : null;
+                return method != null ? AccessTools.MethodDelegate<T>(method, null, false, parameters.Prepend(type).ToArray()) : null;
             }
             catch (Exception e) { Plugin.Log.LogWarning("Tameable animals could not reach " + type.Name + "." + name + ", so deer and hares stay wild: " + e.Message); return null; }
         }

@@ -30,55 +30,55 @@ namespace CysaRa
         private void BindSettingsQualityOfLife()
         {
             StackSizeMultiplier = Bind(SecQoL, "Stack size multiplier", 1f,
-                "Multiplies stack size. 1 is the game's own. This is a server setting.");
+                "Multiplies how many of an item fit in one stack. 1 is the game's own. This is a server setting.");
             HornCallsThemOver = Bind(SecQoL, "Horn calls them over", false,
-                "Turns on horn calls them over. Off is the game's own way. This is a server setting.");
+                "Sounding a horn calls your companions over to you. This is a server setting.");
             HornLeavesStayers = Bind(SecQoL, "Horn leaves stayers", false,
-                "Turns on horn leaves stayers. Off is the game's own way. This is a server setting.");
+                "Companions told to stay keep their place when a horn is sounded. This is a server setting.");
             QuickFillKey = Config.Bind(SecQoL, "Quick fill key", KeyboardShortcut.Empty,
-                "The key for quick fill. Empty turns the key off.");
+                "The key that fills the station you look at with fuel and ore from your bag, when Quick fill stations is on. Empty turns the key off.");
             ShowOreSupport = Own(Config.Bind(SecQoL, "Show ore support", false,
                 "While a pickaxe is in hand, the ore deposit you look at shows how each piece is held up: green on the ground, amber held by its neighbours, red hanging from nothing. On a server that controls player options, the server's value is used while you are connected."), false);
             PaintRoadKey = Config.Bind(SecQoL, "Paint road key", KeyboardShortcut.Empty,
                 "Hold this key on a carried map to paint roads on it. Empty turns the key off.");
             PlacedPickablesNotFarmable = Bind(SecQoL, "Placed pickables not farmable", false,
-                "Turns on placed pickables not farmable. Off is the game's own way. This is a server setting.");
+                "Berries, mushrooms and other pickables placed by players cannot be picked for their loot, only by the player who placed them. This is a server setting.");
             TieredPortalGlow = Own(Config.Bind(SecQoL, "Tiered portal glow", 1f, new ConfigDescription(
                 "How bright the glow of tiered portals is (0.25 to 5). 1 is as made. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<float>(0.25f, 5f))), 1f);
             NightBrightness = Own(Config.Bind(SecQoL, "Night brightness", 1f, new ConfigDescription(
-                "Sets night brightness (1 is the default). On a server that controls player options, the server's value is used while you are connected.",
+                "How bright nights are (0 to 3). 1 is the game's own. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<float>(0f, 3f))), 1f);
             FogDensity = Own(Config.Bind(SecQoL, "Fog density", 1f,
-                "Sets fog density (1 is the default). On a server that controls player options, the server's value is used while you are connected."), 1f);
+                "How thick fog is (0 to 1): 0.5 is half as thick, 0 clears it. 1 is the game's own. On a server that controls player options, the server's value is used while you are connected."), 1f);
             MeadowsBrightness = Own(Config.Bind(SecQoL, "Meadows brightness", 1f,
-                "Sets meadows brightness (1 is the default). On a server that controls player options, the server's value is used while you are connected."), 1f);
+                "How bright the Meadows are (0.5 to 3); the fog there lightens with it. 1 is the game's own. On a server that controls player options, the server's value is used while you are connected."), 1f);
             BlackForestBrightness = Own(Config.Bind(SecQoL, "Black Forest brightness", 1f,
-                "Sets black Forest brightness (1 is the default). On a server that controls player options, the server's value is used while you are connected."), 1f);
+                "How bright the Black Forest is (0.5 to 3); the fog there lightens with it. 1 is the game's own. On a server that controls player options, the server's value is used while you are connected."), 1f);
             SwampBrightness = Own(Config.Bind(SecQoL, "Swamp brightness", 1f,
-                "Sets swamp brightness (1 is the default). On a server that controls player options, the server's value is used while you are connected."), 1f);
+                "How bright the Swamp is (0.5 to 3); the fog there lightens with it. 1 is the game's own. On a server that controls player options, the server's value is used while you are connected."), 1f);
             MountainBrightness = Own(Config.Bind(SecQoL, "Mountain brightness", 1f,
-                "Sets mountain brightness (1 is the default). On a server that controls player options, the server's value is used while you are connected."), 1f);
+                "How bright the Mountains are (0.5 to 3); the fog there lightens with it. 1 is the game's own. On a server that controls player options, the server's value is used while you are connected."), 1f);
             PlainsBrightness = Own(Config.Bind(SecQoL, "Plains brightness", 1f,
-                "Sets plains brightness (1 is the default). On a server that controls player options, the server's value is used while you are connected."), 1f);
+                "How bright the Plains are (0.5 to 3); the fog there lightens with it. 1 is the game's own. On a server that controls player options, the server's value is used while you are connected."), 1f);
             MistlandsBrightness = Own(Config.Bind(SecQoL, "Mistlands brightness", 1f,
-                "Sets mistlands brightness (1 is the default). On a server that controls player options, the server's value is used while you are connected."), 1f);
+                "How bright the Mistlands are (0.5 to 3); the fog there lightens with it. 1 is the game's own. On a server that controls player options, the server's value is used while you are connected."), 1f);
             AshlandsBrightness = Own(Config.Bind(SecQoL, "Ashlands brightness", 1f,
-                "Sets ashlands brightness (1 is the default). On a server that controls player options, the server's value is used while you are connected."), 1f);
+                "How bright the Ashlands are (0.5 to 3); the fog there lightens with it. 1 is the game's own. On a server that controls player options, the server's value is used while you are connected."), 1f);
             DeepNorthBrightness = Own(Config.Bind(SecQoL, "Deep North brightness", 1f,
-                "Sets deep North brightness (1 is the default). On a server that controls player options, the server's value is used while you are connected."), 1f);
+                "How bright the Deep North is (0.5 to 3); the fog there lightens with it. 1 is the game's own. On a server that controls player options, the server's value is used while you are connected."), 1f);
             OceanBrightness = Own(Config.Bind(SecQoL, "Ocean brightness", 1f,
-                "Sets ocean brightness (1 is the default). On a server that controls player options, the server's value is used while you are connected."), 1f);
+                "How bright the Ocean is (0.5 to 3); the fog there lightens with it. 1 is the game's own. On a server that controls player options, the server's value is used while you are connected."), 1f);
             GlowOnGamePortals = Own(Config.Bind(SecQoL, "Glow on game portals", false,
-                "Turns on glow on game portals. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "The game's own portals glow like tiered portals do. On a server that controls player options, the server's value is used while you are connected."), false);
             PortalDestinationPicker = Bind(SecQoL, "Portal destination picker", false,
                 "Using a portal opens a list of the portals in the world to choose where you go; Alt and use keeps the game's own rename. This is a server setting.");
             HuntingGlow = Own(Config.Bind(SecQoL, "Hunting glow", false,
                 "With the Hunting skill, creatures you can hunt nearby glow so you can find them. On a server that controls player options, the server's value is used while you are connected."), false);
             HuntingGlowStrength = Own(Config.Bind(SecQoL, "Hunting glow strength", 1f,
-                "Sets hunting glow strength (1 is the default). On a server that controls player options, the server's value is used while you are connected."), 1f);
+                "How bright the hunting glow is (0.25 to 3), before it grows with your Hunting skill. On a server that controls player options, the server's value is used while you are connected."), 1f);
             BreedingLimitMultiplier = Bind(SecQoL, "Breeding limit multiplier", 1f,
-                "Multiplies breeding limit. 1 is the game's own. This is a server setting.");
+                "Multiplies how many tame animals may live near each other before they stop breeding. 1 is the game's own. This is a server setting.");
             CartHitchEnabled = Bind(SecQoL, "Cart hitch enabled", false,
                 "Lets you hitch a nearby cart with the cart hitch key, without walking into its shafts. This is a server setting.");
             CartHitchRange = Range(SecQoL, "Cart hitch range", 5f, 2f, 10f,
@@ -86,37 +86,37 @@ namespace CysaRa
             CartHitchKey = Config.Bind(SecQoL, "Cart hitch key", KeyboardShortcut.Empty,
                 "The key that hitches or unhitches a cart near you. Empty turns the key off.");
             SaddleSeatHeight = Own(Config.Bind(SecQoL, "Saddle seat height", 0f,
-                "Sets saddle seat height (0 is the default). On a server that controls player options, the server's value is used while you are connected."), 0f);
+                "Lifts or lowers where you sit on a mount, in metres, to fit the saddle. 0 keeps the worked out seat. On a server that controls player options, the server's value is used while you are connected."), 0f);
             SkipIntroEnabled = Config.Bind(SecQoL, "Skip intro", false,
-                "Turns on skip intro enabled. Off is the game's own way.");
+                "Skips the logos and the intro film when the game starts.");
             ThemedTitleScreen = Config.Bind(SecQoL, "Themed title screen", false,
                 "Shows CysaRa's own picture behind the title screen.");
             YuleTitleScreen = Config.Bind(SecQoL, "Yule title screen", false,
-                "Turns on yule title screen. Off is the game's own way.");
+                "Shows the Yule picture behind the title screen all year, not only at Yule.");
             KeepAchievements = Config.Bind(SecQoL, "Keep achievements", false,
-                "Turns on keep achievements. Off is the game's own way.");
+                "Keeps the game's achievements working in a world where cheats or devcommands have been used.");
             DetailedLog = Config.Bind(SecQoL, "Detailed log", false,
                 "Writes every repeated line to the log instead of only the first of each kind. Useful when reporting a problem.");
             DeathCounterEnabled = Own(Config.Bind(SecQoL, "Death counter", false,
                 "Counts your deaths and shows the count on the HUD. On a server that controls player options, the server's value is used while you are connected."), false);
             ClockHudEnabled = Own(Config.Bind(SecQoL, "Clock", false,
-                "Turns on clock HUD enabled. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Shows a clock with the time of day in the game on the HUD. On a server that controls player options, the server's value is used while you are connected."), false);
             LighterGraphics = Config.Bind(SecQoL, "Lighter graphics", "",
-                "Sets lighter graphics (empty is the game's own).");
+                "A preset that lowers graphics for slow machines: Balanced, Low end, or Keep for the game's own. Lighter shadows, grass, detail and effects follow it while they are empty or Preset.");
             LighterShadows = Config.Bind(SecQoL, "Lighter shadows", "",
-                "Sets lighter shadows (empty is the game's own).");
+                "How much shadows are lowered: Keep, Least, any other word eases them, and empty or Preset follows Lighter graphics.");
             LighterGrass = Config.Bind(SecQoL, "Lighter grass", "",
-                "Sets lighter grass (empty is the game's own).");
+                "How much grass is thinned: Keep, Least, any other word eases it, and empty or Preset follows Lighter graphics.");
             LighterDetail = Config.Bind(SecQoL, "Lighter detail", "",
-                "Sets lighter detail (empty is the game's own).");
+                "How much far detail is lowered: Keep, Least, any other word eases it, and empty or Preset follows Lighter graphics.");
             LighterEffects = Config.Bind(SecQoL, "Lighter effects", "",
-                "Sets lighter effects (empty is the game's own).");
+                "How much effects such as particles are lowered: Keep, Least, any other word eases them, and empty or Preset follows Lighter graphics.");
             ShowMeadLine = Own(Config.Bind(SecQoL, "Show the mead line", false,
-                "Turns on show mead line. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Shows a line on the HUD with the meads and their time left. On a server that controls player options, the server's value is used while you are connected."), false);
             ShowGuideHint = Own(Config.Bind(SecQoL, "Show the guide hint on join", false,
-                "Turns on show guide hint. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Tells you on joining a world how to open the guide to what this world has switched on. On a server that controls player options, the server's value is used while you are connected."), false);
             ShowFeatureHints = Own(Config.Bind(SecQoL, "Show feature hints", false,
-                "Turns on show feature hints. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Shows short hints about CysaRa's features in the middle of the screen, each once, when they first matter. On a server that controls player options, the server's value is used while you are connected."), false);
             NorseMeanings = Own(Config.Bind(SecQoL, "Norse meanings", false,
                 "Writes the meaning of CysaRa's Norse names beside them in brackets, in your language, map pins too. On a server that controls player options, the server's value is used while you are connected."), false);
             ShowGrowTimers = Own(Config.Bind(SecQoL, "Show grow timers", false,
@@ -126,96 +126,96 @@ namespace CysaRa
             ShowBreedingStatus = Own(Config.Bind(SecQoL, "Show breeding status", false,
                 "Tame creatures show whether they can breed and how near they are to it when you look at them. On a server that controls player options, the server's value is used while you are connected."), false);
             ShowTameInfo = Own(Config.Bind(SecQoL, "Show tame info", false,
-                "Turns on show tame info. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Looking at a tame creature shows its level, food and other facts about it, with your taming skill. On a server that controls player options, the server's value is used while you are connected."), false);
             TameLabelsFromAfar = Own(Config.Bind(SecQoL, "Tame labels from afar", false,
-                "Turns on tame labels from afar. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Tame creatures' name labels show from further away, not only when you look right at them. On a server that controls player options, the server's value is used while you are connected."), false);
             HideDustClouds = Own(Config.Bind(SecQoL, "Hide dust clouds", false,
-                "Turns on hide dust clouds. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Placing, removing and repairing pieces and working the ground make no dust clouds. On a server that controls player options, the server's value is used while you are connected."), false);
             HolsterOffsetOneHanded = Own(Config.Bind(SecQoL, "Holster offset one-handed", "",
-                "Sets holster offset one-handed (empty is the game's own). On a server that controls player options, the server's value is used while you are connected."), "");
+                "Where a holstered one-handed weapon sits on your back, as x, y, z offsets, when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
             HolsterOffsetTwoHanded = Own(Config.Bind(SecQoL, "Holster offset two-handed", "",
-                "Sets holster offset two-handed (empty is the game's own). On a server that controls player options, the server's value is used while you are connected."), "");
+                "Where a holstered two-handed weapon sits on your back, as x, y, z offsets, when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
             HolsterOffsetBow = Own(Config.Bind(SecQoL, "Holster offset bow", "",
-                "Sets holster offset bow (empty is the game's own). On a server that controls player options, the server's value is used while you are connected."), "");
+                "Where a holstered bow sits on your back, as x, y, z offsets, when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
             HolsterOffsetShield = Own(Config.Bind(SecQoL, "Holster offset shield", "",
-                "Sets holster offset shield (empty is the game's own). On a server that controls player options, the server's value is used while you are connected."), "");
+                "Where a holstered shield sits on your back, as x, y, z offsets, when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
             HolsterOffsetTool = Own(Config.Bind(SecQoL, "Holster offset tool", "",
-                "Sets holster offset tool (empty is the game's own). On a server that controls player options, the server's value is used while you are connected."), "");
+                "Where a holstered tool sits on your back, as x, y, z offsets, when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
             HolsterOffsetAtgeir = Own(Config.Bind(SecQoL, "Holster offset atgeir", "",
-                "Sets holster offset atgeir (empty is the game's own). On a server that controls player options, the server's value is used while you are connected."), "");
+                "Where a holstered atgeir sits on your back, as x, y, z offsets, when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
             CraftingSearch = Own(Config.Bind(SecQoL, "Crafting search", false,
                 "Adds a search box to the crafting window to find a recipe by name. On a server that controls player options, the server's value is used while you are connected."), false);
             CraftSortButton = Own(Config.Bind(SecQoL, "Craft sort button", false,
-                "Turns on craft sort button. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Adds a button to the crafting window that sorts the recipe list. On a server that controls player options, the server's value is used while you are connected."), false);
             CraftCategoryTabs = Own(Config.Bind(SecQoL, "Craft category tabs", false,
-                "Turns on craft category tabs. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Splits the crafting window's recipe list into tabs by kind (weapons, armour, food and so on). On a server that controls player options, the server's value is used while you are connected."), false);
             FermenterTimer = Own(Config.Bind(SecQoL, "Fermenter timer", false,
-                "Turns on fermenter timer. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "A fermenter shows how long until its mead is done when you look at it. On a server that controls player options, the server's value is used while you are connected."), false);
             FermenterTimerStyle = Own(Config.Bind(SecQoL, "Fermenter timer style", "Both",
-                "Sets fermenter timer style. On a server that controls player options, the server's value is used while you are connected."), "Both");
+                "How the fermenter timer shows: Text in words, Bar as a bar, Both as both. On a server that controls player options, the server's value is used while you are connected."), "Both");
             HoverStats = Own(Config.Bind(SecQoL, "Hover stats", false,
-                "Turns on hover stats. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Looking at an item, a piece, a chest or a creature shows more about it (what a chest holds, a station's work, a creature's health). On a server that controls player options, the server's value is used while you are connected."), false);
             HoverStatsItems = Own(Config.Bind(SecQoL, "Hover stats items", false,
-                "Turns on hover stats items. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "With Hover stats on, items lying on the ground show their stats when you look at them. On a server that controls player options, the server's value is used while you are connected."), false);
             HoverStatsPickables = Own(Config.Bind(SecQoL, "Hover stats pickables", false,
-                "Turns on hover stats pickables. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "With Hover stats on, berries, mushrooms and other pickables show when they grow back. On a server that controls player options, the server's value is used while you are connected."), false);
             HoverStatsContainers = Own(Config.Bind(SecQoL, "Hover stats containers", false,
-                "Turns on hover stats containers. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "With Hover stats on, chests show how full they are and what they hold most of. On a server that controls player options, the server's value is used while you are connected."), false);
             HoverStatsTopItems = Own(Config.Bind(SecQoL, "Hover stats top items", 3, new ConfigDescription(
                 "How many of the items a chest holds most of show when you look at it (0 to 5). 0 shows only how full it is. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<int>(0, 5))), 3);
             HoverStatsStations = Own(Config.Bind(SecQoL, "Hover stats stations", false,
-                "Turns on hover stats stations. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "With Hover stats on, stations show what they are working on and how long it still takes. On a server that controls player options, the server's value is used while you are connected."), false);
             HoverStatsCreatures = Own(Config.Bind(SecQoL, "Hover stats creatures", false,
-                "Turns on hover stats creatures. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "With Hover stats on, creatures show their health, level and other facts about them. On a server that controls player options, the server's value is used while you are connected."), false);
             ShowBugSmashers = Bind(SecQoL, "Show bug smashers", false,
-                "Turns on show bug smashers. Off is the game's own way. This is a server setting.");
+                "Sets up a stone at the start naming the players who helped find and fix CysaRa's bugs. This is a server setting.");
             AdminConsoleCommands = Bind(SecQoL, "Admin console commands", false,
-                "Turns on admin console commands. Off is the game's own way. This is a server setting.");
+                "Lets admins use CysaRa's console commands while devcommands are on. The host of a world may always use them. This is a server setting.");
             MapCursorCoordinates = Own(Config.Bind(SecQoL, "Map cursor coordinates", false,
-                "Turns on map cursor coordinates. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "For admins, the big map shows the world coordinates under the mouse. On a server that controls player options, the server's value is used while you are connected."), false);
             MapCoordinatesForPlayers = Bind(SecQoL, "Map coordinates for players", false,
-                "Turns on map coordinates for players. Off is the game's own way. This is a server setting.");
+                "The big map shows every player the world coordinates under the mouse. This is a server setting.");
             CommandPaletteKey = Config.Bind(SecQoL, "Command palette key", KeyboardShortcut.Empty,
-                "The key for command palette. Empty turns the key off.");
+                "The key that opens the admin panel's console line straight away, to type a command. Empty turns the key off.");
             GodModeExtras = Own(Config.Bind(SecQoL, "God mode extras", false,
-                "Turns on god mode extras. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "For an admin in god mode, using stamina and eitr costs nothing and nothing staggers you. On a server that controls player options, the server's value is used while you are connected."), false);
             CompanionMapIcons = Own(Config.Bind(SecQoL, "Companion map icons", false,
-                "Turns on companion map icons. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Your companions are marked on the map. On a server that controls player options, the server's value is used while you are connected."), false);
             HudLayoutEnabled = Config.Bind(SecQoL, "Move HUD pieces", false,
                 "Lets you move the parts of the HUD where you want them with the HUD layout key.");
             HudLayoutKey = Config.Bind(SecQoL, "HUD layout key", KeyboardShortcut.Empty,
                 "The key that opens the HUD layout editor, to move the parts of the HUD. Empty turns the key off.");
             RadialMenuPage = Own(Config.Bind(SecQoL, "Radial menu page", false,
-                "Turns on radial menu page. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Adds a page to the radial menu with buttons for CysaRa's keys and settings. On a server that controls player options, the server's value is used while you are connected."), false);
             PanelScaleSetting = Config.Bind(SecQoL, "Panel scale", 0f,
-                "Sets panel scale setting (0 is the default).");
+                "How big CysaRa's windows are drawn (0.25 to 3). 0 sizes them by the screen.");
             HudBarLongest = Config.Bind(SecQoL, "HUD bar longest", 0f,
-                "Sets hUD bar longest (0 is the default).");
+                "The longest, in pixels, the health, stamina and eitr bars may grow (128 to 2000). 0 keeps the built-in length.");
             RadialMenuExtras = Config.Bind(SecQoL, "Radial menu extras", "",
-                "Sets radial menu extras (empty is the game's own).");
+                "Buttons of your own for the radial menu, as Label=action pairs apart by commas, where the action is a console line or a method to run.");
             RadialMenuAllowedMethods = Bind(SecQoL, "Radial menu allowed methods", "",
-                "Sets radial menu allowed methods (empty is the game's own). This is a server setting.");
+                "Methods, by full name or by type followed by .*, apart by commas, that players' radial menu buttons may run on this server. The host and admins may run any. This is a server setting.");
             AdminPanelSteamIds = Bind(SecQoL, "Admin panel Steam IDs", "",
                 "Steam IDs, apart by commas, of the admins who may change this server's CysaRa settings from the admin panel. Empty lets everyone on adminlist.txt change them. This is a server setting.");
             CarriedWeaponsOnBody = Own(Config.Bind(SecQoL, "Carried weapons on the body", false,
-                "Turns on carried weapons on body. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Weapons and tools you carry but are not holding show on your body, on your back and belt. On a server that controls player options, the server's value is used while you are connected."), false);
             DoubleTapDodge = Bind(SecQoL, "Double tap to dodge", false,
                 "Tapping a direction key twice quickly dodges that way. This is a server setting.");
             HideSkyTree = Own(Config.Bind(SecQoL, "Hide the sky tree", false,
-                "Turns on hide sky tree. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Hides Yggdrasil, the great tree in the sky. On a server that controls player options, the server's value is used while you are connected."), false);
             HolsterWeaponPositions = Own(Config.Bind(SecQoL, "Holstered weapon positions", false,
-                "Turns on holster weapon positions. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Lets you set where each kind of holstered weapon sits on your body with the Holster offset settings. On a server that controls player options, the server's value is used while you are connected."), false);
             HoverStatsPieces = Own(Config.Bind(SecQoL, "Hover stats build pieces", false,
-                "Turns on hover stats pieces. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "With Hover stats on, building pieces show their health and support. On a server that controls player options, the server's value is used while you are connected."), false);
             LetStaffHelp = Bind(SecQoL, "Let CysaRa staff help here", false,
                 "Lets CysaRa's staff (Hallvard Stone, Brironor and TorraRex) count as admins on this server while they play here, so they can help. This is a server setting.");
             PortalPickerOnUse = Own(Config.Bind(SecQoL, "Portal picker on E", false,
                 "Using a portal opens the destination picker; with this off, the picker opens with Alt and use instead. On a server that controls player options, the server's value is used while you are connected."), false);
             MapShipsAndPortals = Bind(SecQoL, "Ships and portals on the map", false,
-                "Turns on map ships and portals. Off is the game's own way. This is a server setting.");
+                "Your ships and portals are marked on the map. This is a server setting.");
             ShowAreaSize = Own(Config.Bind(SecQoL, "Show area size while building", false,
-                "Turns on show area size. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Shows the size of the build or ground area while you build. On a server that controls player options, the server's value is used while you are connected."), false);
             TamesEatFromChests = Bind(SecQoL, "Tames eat from nearby chests", false,
                 "Hungry tame creatures eat food from chests near them. This is a server setting.");
         }
@@ -223,59 +223,59 @@ namespace CysaRa
         private void BindSettingsPlayer()
         {
             ItemWeightMultiplier = Bind(SecPlayer, "Item weight multiplier", 1f,
-                "Multiplies item weight. 1 is the game's own. This is a server setting.");
+                "Multiplies how much every item weighs. 1 is the game's own. This is a server setting.");
             AutoPickupRangeMultiplier = Bind(SecPlayer, "Auto pickup range multiplier", 1f,
-                "Multiplies auto pickup range. 1 is the game's own. This is a server setting.");
+                "Multiplies how far around you items are picked up by themselves. 1 is the game's own. This is a server setting.");
             SkillLossOnDeathMultiplier = Bind(SecPlayer, "Skill loss on death multiplier", 1f,
-                "Multiplies skill loss on death. 1 is the game's own. This is a server setting.");
+                "Multiplies how much skill you lose when you die: 0 loses nothing. 1 is the game's own. This is a server setting.");
             CarryWeightBonus = Bind(SecPlayer, "Carry weight bonus", 0f,
-                "Adds this much carry weight. 0 is the game's own. This is a server setting.");
+                "Adds this much to how much every player can carry. 0 is the game's own. This is a server setting.");
             CarryWeightScale = Bind(SecPlayer, "Carry weight scale", 1f,
-                "Sets carry weight scale (1 is the default). This is a server setting.");
+                "Scales how much a player can carry, between 0.25 and 1: 0.5 is half. 1 or more leaves it as it is. This is a server setting.");
             CarryWeightScaleBaseOnly = Bind(SecPlayer, "Carry weight scale base only", false,
-                "Turns on carry weight scale base only. Off is the game's own way. This is a server setting.");
+                "Carry weight scale lowers only the base carry weight, not what belts and bonuses add on top. This is a server setting.");
             StaminaRegenMultiplier = Bind(SecPlayer, "Stamina regen multiplier", 1f,
-                "Multiplies stamina regen. 1 is the game's own. This is a server setting.");
+                "Multiplies how fast stamina comes back. 1 is the game's own. This is a server setting.");
             HealthRegenMultiplier = Bind(SecPlayer, "Health regen multiplier", 1f,
-                "Multiplies health regen. 1 is the game's own. This is a server setting.");
+                "Multiplies how fast health comes back. 1 is the game's own. This is a server setting.");
             SmoothHealthRegen = Bind(SecPlayer, "Smooth health regen", false,
                 "Health comes back a little every moment instead of in a lump every ten seconds, as the game does. This is a server setting.");
             EitrRegenMultiplier = Bind(SecPlayer, "Eitr regen multiplier", 1f,
-                "Multiplies eitr regen. 1 is the game's own. This is a server setting.");
+                "Multiplies how fast eitr comes back. 1 is the game's own. This is a server setting.");
             BaseHealthBonus = Bind(SecPlayer, "Base health bonus", 0f,
-                "Adds this much base health. 0 is the game's own. This is a server setting.");
+                "Adds this much to every player's base health. 0 is the game's own. This is a server setting.");
             BaseStaminaBonus = Bind(SecPlayer, "Base stamina bonus", 0f,
-                "Adds this much base stamina. 0 is the game's own. This is a server setting.");
+                "Adds this much to every player's base stamina. 0 is the game's own. This is a server setting.");
             BaseEitrBonus = Bind(SecPlayer, "Base eitr bonus", 0f,
-                "Adds this much base eitr. 0 is the game's own. This is a server setting.");
+                "Adds this much to every player's base eitr. 0 is the game's own. This is a server setting.");
             ComfortRangeMultiplier = Range(SecPlayer, "Comfort range multiplier", 1f, 0.5f, 10f,
-                "Multiplies comfort range. 1 is the game's own. This is a server setting.");
+                "Multiplies how far around you comfort pieces count while resting (0.5 to 10). 1 is the game's own. This is a server setting.");
             ComfortLevelBonus = Range(SecPlayer, "Comfort level bonus", 0, 0, 20,
-                "Adds this much comfort level. 0 is the game's own. This is a server setting.");
+                "Adds this much to every player's comfort level while resting (0 to 20). 0 is the game's own. This is a server setting.");
             RestedDurationMultiplier = Range(SecPlayer, "Rested duration multiplier", 1f, 0.1f, 10f,
-                "Multiplies rested duration. 1 is the game's own. This is a server setting.");
+                "Multiplies how long the rested bonus lasts (0.1 to 10). 1 is the game's own. This is a server setting.");
             WakeFullyRestored = Bind(SecPlayer, "Wake fully restored", false,
-                "Turns on wake fully restored. Off is the game's own way. This is a server setting.");
+                "Waking up from sleep refills what Wake restores names. This is a server setting.");
             WakeRestores = Bind(SecPlayer, "Wake restores", "Everything",
-                "Sets wake restores. This is a server setting.");
+                "What waking up refills, when Wake fully restored is on: Everything, or any of Health, Stamina and Eitr. This is a server setting.");
             UnderwaterDiving = Bind(SecPlayer, "Underwater diving", false,
                 "Lets players dive under water with the dive key and swim there while their breath lasts. This is a server setting.");
             DivingBreathSeconds = Bind(SecPlayer, "Diving breath seconds", 45f,
                 "How many seconds a player can hold their breath under water while diving. This is a server setting.");
             DiveKey = Config.Bind(SecPlayer, "Dive key", KeyboardShortcut.Empty,
-                "The key for dive. Empty turns the key off.");
+                "The key that dives under water while swimming, when Underwater diving is on. Empty turns the key off.");
             DodgeKey = Config.Bind(SecPlayer, "Dodge key", KeyboardShortcut.Empty,
-                "The key for dodge. Empty turns the key off.");
+                "A key of its own that dodges the way you are moving. Empty turns the key off.");
             NoDoubleTapDodgeForMe = Config.Bind(SecPlayer, "No double tap dodge for me", false,
-                "Turns on no double tap dodge for me. Off is the game's own way.");
+                "Turns double tap to dodge off for you alone, even where the server has it on.");
             UseItemsInWater = Bind(SecPlayer, "Use items in water", false,
                 "Lets players eat, drink and use items while swimming in deep water. Off refuses them there, as the game does. This is a server setting.");
             StaminaCostMultiplier = Bind(SecPlayer, "Stamina cost multiplier", 1f,
                 "Multiplies the stamina every action costs: 0.5 halves it, 0 makes every action free. 1 is the game's own. This is a server setting.");
             RunSpeedMultiplier = Bind(SecPlayer, "Run speed multiplier", 1f,
-                "Multiplies run speed. 1 is the game's own. This is a server setting.");
+                "Multiplies how fast players run. 1 is the game's own. This is a server setting.");
             PathSpeedMultiplier = Bind(SecPlayer, "Path speed multiplier", 1f,
-                "Multiplies path speed. 1 is the game's own. This is a server setting.");
+                "Players move this much faster on paths and roads: 1.2 is a fifth faster. 1 or less adds nothing. This is a server setting.");
             WetEffect = Bind(SecPlayer, "Wet effect", "",
                 "What being wet does: No penalty keeps the wet status but takes away its penalty, Never applied means you never get wet. Empty is the game's own. This is a server setting.");
             ArmourNeverSlowsYou = Bind(SecPlayer, "Armour never slows you", false,
@@ -283,23 +283,23 @@ namespace CysaRa
             FlowingWaterEnabled = Bind(SecPlayer, "Flowing water", false,
                 "Adds flowing water: water sources you place run downhill and spread over the ground, filling hollows. This is a server setting.");
             SkillXpMultiplier = Bind(SecPlayer, "Skill XP multiplier", 1f,
-                "Multiplies skill XP. 1 is the game's own. This is a server setting.");
+                "Multiplies how fast every skill rises. 1 is the game's own. This is a server setting.");
             NewSkillsEnabled = Bind(SecPlayer, "New skills enabled", false,
                 "Adds CysaRa's own skills (mining, foraging, sailing, packhorse, breathing and others), which rise as you use them and help what they name. This is a server setting.");
             NewSkillStrength = Range(SecPlayer, "New skill strength", 1f, 0.25f, 3f,
-                "Sets new skill strength (1 is the default). This is a server setting.");
+                "How strong the effects of CysaRa's own skills are (0.25 to 3). 1 is as made. This is a server setting.");
             MountWhistleKey = Config.Bind(SecPlayer, "Mount whistle key", KeyboardShortcut.Empty,
-                "The key for mount whistle. Empty turns the key off.");
+                "The key that whistles for your mount to come to you. Empty turns the key off.");
             CrouchHeight = Bind(SecPlayer, "Crouch height", 0f,
-                "Sets crouch height (0 is the default). This is a server setting.");
+                "How tall your body is while crouching, as a share of standing height (0.5 to 1), when Smaller body when crouching is on. 0 keeps the built-in 0.7. This is a server setting.");
             WaterWorkedOutBy = Bind(SecPlayer, "Water worked out by", "",
-                "Sets water worked out by (empty is the game's own). This is a server setting.");
+                "How water's depth and flow are worked out for swimming and diving. Empty is the game's own way. This is a server setting.");
             FoodDurationMultiplier = Bind(SecPlayer, "Food duration multiplier", 1f,
                 "Multiplies how long food lasts: 2 makes each meal last twice as long. 1 is the game's own. This is a server setting.");
             FoodStatsMultiplier = Range(SecPlayer, "Food stats multiplier", 1f, 0.1f, 3f,
-                "Multiplies food stats. 1 is the game's own. This is a server setting.");
+                "Multiplies the health, stamina and eitr food gives (0.1 to 3). 1 is the game's own. This is a server setting.");
             ShowEverySkill = Own(Config.Bind(SecPlayer, "Show every skill from the start", false,
-                "Turns on show every skill. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "The skills window lists every skill from the start, not only those you have raised. On a server that controls player options, the server's value is used while you are connected."), false);
             QuickFood1Key = Config.Bind(SecPlayer, "Quick food 1 key", KeyboardShortcut.Empty,
                 "The key that eats the food in your first food slot. Empty turns the key off.");
             QuickFood2Key = Config.Bind(SecPlayer, "Quick food 2 key", KeyboardShortcut.Empty,
@@ -307,7 +307,7 @@ namespace CysaRa
             QuickFood3Key = Config.Bind(SecPlayer, "Quick food 3 key", KeyboardShortcut.Empty,
                 "The key that eats the food in your third food slot. Empty turns the key off.");
             SmallerCrouchBody = Bind(SecPlayer, "Smaller body when crouching", false,
-                "Turns on smaller crouch body. Off is the game's own way. This is a server setting.");
+                "Your body gets shorter while crouching, so you fit through low gaps. Standing up waits until there is room. This is a server setting.");
             WeaponsInWater = Bind(SecPlayer, "Weapons in water", false,
                 "Lets players keep their weapons and tools in hand while swimming in deep water. This is a server setting.");
         }
@@ -317,71 +317,71 @@ namespace CysaRa
             PortalsCarryEverything = Bind(SecWorld, "Portals carry everything", false,
                 "Portals let every item through, ores and metals too, except those named in Items portals never carry. This is a server setting.");
             DayLengthSeconds = Bind(SecWorld, "Day length seconds", 0,
-                "Sets day length seconds (0 is the default). This is a server setting.");
-            WorldSaveIntervalMinutes = Bind(SecWorld, "World save interval minutes", 0,
-                "Sets world save interval minutes (0 is the default). This is a server setting.");
+                "How long one whole day and night lasts, in real seconds. 0 keeps the game's own length (1800 seconds). This is a server setting.");
+            WorldSaveIntervalMinutes = Bind(SecWorld, "World save interval minutes", 30,
+                "How often, in minutes, the world is saved. 30 is the game's own. This is a server setting.");
             NoFloatingOre = Bind(SecWorld, "No floating ore", false,
                 "When part of an ore deposit is mined away, the pieces left hanging from nothing break off and drop, instead of floating in the air. This is a server setting.");
             FlametalNeverSinks = Bind(SecWorld, "Flametal ore never sinks", false,
-                "Turns on flametal never sinks. Off is the game's own way. This is a server setting.");
+                "Flametal ore dropped in lava or water stays where it can be picked up instead of sinking away. This is a server setting.");
             ServerLogsToKeep = Bind(SecWorld, "Server logs to keep", 0,
-                "Sets server logs to keep (0 is the default). This is a server setting.");
+                "How many of its past logs a dedicated server keeps a copy of. 0 keeps none. This is a server setting.");
             MistlandsMist = Bind(SecWorld, "Mistlands mist", 1f,
-                "Sets mistlands mist (1 is the default). This is a server setting.");
+                "How much of the Mistlands mist there is (0 to 1): 0.5 is half, 0 clears it. 1 is the game's own. This is a server setting.");
             MapOnlyAtTables = Bind(SecWorld, "Map only at cartography tables", false,
-                "Turns on map only at tables. Off is the game's own way. This is a server setting.");
+                "The world map only opens while you stand at a map table. This is a server setting.");
             CarriedMapRoads = Bind(SecWorld, "Paint roads on carried maps", false,
-                "Turns on carried map roads. Off is the game's own way. This is a server setting.");
+                "Lets players paint roads on carried maps with the paint road key. This is a server setting.");
             VehiclesComeApartWithCargo = Bind(SecWorld, "Vehicles come apart with cargo", false,
-                "Turns on vehicles come apart with cargo. Off is the game's own way. This is a server setting.");
+                "Carts and ships can be taken apart with the hammer with their cargo still in them, not only once they are empty. This is a server setting.");
             EverythingFloats = Bind(SecWorld, "Everything floats", false,
                 "Every item dropped in water floats, not only those the game lets float. This is a server setting.");
             KarveSize = Bind(SecWorld, "Karve size", "",
-                "Sets karve size (empty is the game's own). This is a server setting.");
+                "The karve's cargo hold, as columns x rows (for example 6x4). Empty is the game's own. This is a server setting.");
             LongshipSize = Bind(SecWorld, "Longship size", "",
-                "Sets longship size (empty is the game's own). This is a server setting.");
+                "The longship's cargo hold, as columns x rows (for example 8x4). Empty is the game's own. This is a server setting.");
             DrakkarSize = Bind(SecWorld, "Drakkar size", "",
-                "Sets drakkar size (empty is the game's own). This is a server setting.");
+                "The drakkar's cargo hold, as columns x rows (for example 8x5). Empty is the game's own. This is a server setting.");
             TailwindWhenSailing = Bind(SecWorld, "Tailwind when sailing", "",
-                "Sets tailwind when sailing (empty is the game's own). This is a server setting.");
+                "Helpful turns the wind a little toward the back of your sail; Always behind puts it straight behind you. Empty is the game's own wind. This is a server setting.");
             ShipSpeedMultiplier = Bind(SecWorld, "Ship speed multiplier", 1f,
-                "Multiplies ship speed. 1 is the game's own. This is a server setting.");
+                "Multiplies the speed of every ship under sail. 1 is the game's own. This is a server setting.");
             RaftSpeedMultiplier = Bind(SecWorld, "Raft speed multiplier", 1f,
-                "Multiplies raft speed. 1 is the game's own. This is a server setting.");
+                "Multiplies the raft's speed. 1 is the game's own. This is a server setting.");
             RaftTurningMultiplier = Bind(SecWorld, "Raft turning multiplier", 1f,
-                "Multiplies raft turning. 1 is the game's own. This is a server setting.");
+                "Multiplies how fast the raft turns. 1 is the game's own. This is a server setting.");
             KarveSpeedMultiplier = Bind(SecWorld, "Karve speed multiplier", 1f,
-                "Multiplies karve speed. 1 is the game's own. This is a server setting.");
+                "Multiplies the karve's speed. 1 is the game's own. This is a server setting.");
             KarveTurningMultiplier = Bind(SecWorld, "Karve turning multiplier", 1f,
-                "Multiplies karve turning. 1 is the game's own. This is a server setting.");
+                "Multiplies how fast the karve turns. 1 is the game's own. This is a server setting.");
             LongshipSpeedMultiplier = Bind(SecWorld, "Longship speed multiplier", 1f,
-                "Multiplies longship speed. 1 is the game's own. This is a server setting.");
+                "Multiplies the longship's speed. 1 is the game's own. This is a server setting.");
             LongshipTurningMultiplier = Bind(SecWorld, "Longship turning multiplier", 1f,
-                "Multiplies longship turning. 1 is the game's own. This is a server setting.");
+                "Multiplies how fast the longship turns. 1 is the game's own. This is a server setting.");
             DrakkarSpeedMultiplier = Bind(SecWorld, "Drakkar speed multiplier", 1f,
-                "Multiplies drakkar speed. 1 is the game's own. This is a server setting.");
+                "Multiplies the drakkar's speed. 1 is the game's own. This is a server setting.");
             DrakkarTurningMultiplier = Bind(SecWorld, "Drakkar turning multiplier", 1f,
-                "Multiplies drakkar turning. 1 is the game's own. This is a server setting.");
+                "Multiplies how fast the drakkar turns. 1 is the game's own. This is a server setting.");
             SkiffSpeedMultiplier = Bind(SecWorld, "Skiff speed multiplier", 1f,
-                "Multiplies skiff speed. 1 is the game's own. This is a server setting.");
+                "Multiplies the skiff's speed. 1 is as made. This is a server setting.");
             SkiffTurningMultiplier = Bind(SecWorld, "Skiff turning multiplier", 1f,
-                "Multiplies skiff turning. 1 is the game's own. This is a server setting.");
+                "Multiplies how fast the skiff turns. 1 is as made. This is a server setting.");
             SeaSerpentAlertAllowed = Bind(SecWorld, "Sea serpent alert allowed", false,
                 "Lets players be warned when a sea serpent comes within Sea serpent alert range of them at sea. This is a server setting.");
             SeaSerpentAlertRange = Bind(SecWorld, "Sea serpent alert range", 80f,
                 "How near, in metres, a sea serpent comes before the sea serpent alert warns you. This is a server setting.");
             SailingSkillEnabled = Bind(SecWorld, "Sailing skill enabled", false,
-                "Turns on sailing skill enabled. Off is the game's own way. This is a server setting.");
+                "Adds the Sailing skill on its own, even with New skills enabled off. This is a server setting.");
             ExploreRadiusSea = Bind(SecWorld, "Explore radius sea", 1f,
-                "Sets explore radius sea (1 is the default). This is a server setting.");
+                "Multiplies how far around you the map is uncovered while at sea. 1 is the game's own. This is a server setting.");
             ExploreRadiusLand = Bind(SecWorld, "Explore radius on land", 1f,
-                "Sets explore radius land (1 is the default). This is a server setting.");
+                "Multiplies how far around you the map is uncovered on land. 1 is the game's own. This is a server setting.");
             WishboneFindTargets = Bind(SecWorld, "Wishbone find targets", "",
-                "Sets wishbone find targets (empty is the game's own). This is a server setting.");
+                "Which kinds of buried things the wishbone can point to, apart by commas. Empty keeps the game's own finds. This is a server setting.");
             WishboneReach = Bind(SecWorld, "Wishbone reach", 0f,
-                "Sets wishbone reach (0 is the default). This is a server setting.");
+                "How far, in metres, the wishbone senses what it looks for. 0 keeps the game's own reach. This is a server setting.");
             WishboneTargetKey = Config.Bind(SecWorld, "Wishbone target key", KeyboardShortcut.Empty,
-                "The key for wishbone target. Empty turns the key off.");
+                "The key that switches which kind of buried thing the wishbone points to. Empty turns the key off.");
             TieredPortalsEnabled = Bind(SecWorld, "Tiered portals enabled", false,
                 "Adds portals of higher tiers, built from better materials, each tier bringing perks of its own that show when you look at it. This is a server setting.");
             SilverPortalFollowsItsTier = Bind(SecWorld, "Silver portal follows its tier", false,
@@ -391,41 +391,41 @@ namespace CysaRa
             WaterCellsPerSource = Bind(SecWorld, "Water cells per source", 200,
                 "How much water one flowing water source can spread, in cells. This is a server setting.");
             WaterSpreadDistance = Bind(SecWorld, "Water spread distance", 0,
-                "Sets water spread distance (0 is the default). This is a server setting.");
+                "How far, in metres, flowing water may spread from its source. 0 sets no limit besides Water cells per source. This is a server setting.");
             WaterCellsInWorld = Bind(SecWorld, "Water cells in world", 5000,
                 "The most cells of flowing water the whole world can hold at once. This is a server setting.");
             WaterSourcesPerPlayer = Bind(SecWorld, "Water sources per player", 10,
                 "How many flowing water sources each player may place. This is a server setting.");
             WaterfallsEnabled = Bind(SecWorld, "Waterfalls enabled", false,
-                "Turns on waterfalls enabled. Off is the game's own way. This is a server setting.");
+                "Lets flowing water pour over edges as waterfalls. This is a server setting.");
             WaterfallMaxDrop = Range(SecWorld, "Waterfall max drop", 40f, 5f, 100f,
                 "The furthest, in metres, a waterfall falls (5 to 100). This is a server setting.");
             TamesFollowThroughPortals = Bind(SecWorld, "Tames follow through portals", false,
                 "Tames that follow you go through a portal with you. This is a server setting.");
             TamesThroughPortals = Bind(SecWorld, "Tames through portals", "Following",
-                "Sets tames through portals. This is a server setting.");
+                "Which tames go through a portal with you: Following (those following you), Following and named, or All tamed near the portal. This is a server setting.");
             PortalTravelRadius = Range(SecWorld, "Portal travel radius", 15f, 5f, 50f,
-                "Sets portal travel radius (15 is the default). This is a server setting.");
+                "How far, in metres, from a portal creatures are taken through with you, and enemies counted (5 to 50). This is a server setting.");
             PortalCreatureLimit = Bind(SecWorld, "Portal creature limit", 0,
-                "Sets portal creature limit (0 is the default). This is a server setting.");
+                "The most creatures that go through a portal with you on one trip. 0 sets no limit. This is a server setting.");
             PortalsTakeWolves = Bind(SecWorld, "Portals take wolves", false,
-                "Turns on portals take wolves. Off is the game's own way. This is a server setting.");
+                "Tame wolves may go through portals with you. Off keeps them back. This is a server setting.");
             PortalsTakeBoars = Bind(SecWorld, "Portals take boars", false,
-                "Turns on portals take boars. Off is the game's own way. This is a server setting.");
+                "Tame boars may go through portals with you. Off keeps them back. This is a server setting.");
             PortalsTakeLox = Bind(SecWorld, "Portals take lox", false,
-                "Turns on portals take lox. Off is the game's own way. This is a server setting.");
+                "Tame lox may go through portals with you. Off keeps them back. This is a server setting.");
             CreaturesLeftAtPortals = Bind(SecWorld, "Creatures left at portals", "",
-                "Sets creatures left at portals (empty is the game's own). This is a server setting.");
+                "Creatures, by name apart by commas, that never go through a portal with you. This is a server setting.");
             PortalToll = Range(SecWorld, "Portal toll", 0, 0, 90,
                 "Each trip through a portal takes this percent of every item kind you carry that a portal would not let through (0 to 90). 0 takes nothing. This is a server setting.");
             PortalTollFreeItems = Bind(SecWorld, "Portal toll free items", "",
-                "Sets portal toll free items (empty is the game's own). This is a server setting.");
+                "Items, by name apart by commas, that Portal toll never takes. This is a server setting.");
             ItemsPortalsNeverCarry = Bind(SecWorld, "Items portals never carry", "",
-                "Sets items portals never carry (empty is the game's own). This is a server setting.");
+                "Items, by name apart by commas, that no portal lets through, even when Portals carry everything is on. This is a server setting.");
             CartsThroughPortals = Bind(SecWorld, "Carts through portals", false,
                 "A cart you pull goes through a portal with you. This is a server setting.");
             EnemiesAtPortals = Bind(SecWorld, "Enemies at portals", "",
-                "Sets enemies at portals (empty is the game's own). This is a server setting.");
+                "What alerted enemies near a portal do: Block the portal stops it opening while they are near, Come through lets them follow you. Empty is the game's own. This is a server setting.");
             PortalPerksFollowTiers = Bind(SecWorld, "Portal perks follow tiers", false,
                 "Each tier of portal brings its own perks (carts, tames, lower toll and faster travel), shown when you look at it. This is a server setting.");
             FasterPortalTravel = Bind(SecWorld, "Faster portal travel", "Off",
@@ -435,13 +435,13 @@ namespace CysaRa
             TravelStoneCooldown = Range(SecWorld, "Travel stone cooldown", 15, 1, 240,
                 "How many minutes the travel stone waits after taking you home before it works again (1 to 240). This is a server setting.");
             ServerListEnabled = Config.Bind(SecWorld, "Server list enabled", false,
-                "Turns on server list enabled. Off is the game's own way.");
+                "Lists this server on CysaRa's server list, so players can find and join it.");
             ServerListName = Config.Bind(SecWorld, "Server list name", "",
-                "Sets server list name (empty is the game's own).");
+                "The name this server shows on the server list. Empty uses the server's own name.");
             ServerListAddress = Config.Bind(SecWorld, "Server list address", "",
-                "Sets server list address (empty is the game's own).");
+                "The address players join this server by from the server list. Empty finds it by itself.");
             ServerListDescription = Config.Bind(SecWorld, "Server list description", "",
-                "Sets server list description (empty is the game's own).");
+                "A few words about this server, shown on the server list.");
             SagaStonesEnabled = Bind(SecWorld, "Saga stones enabled", false,
                 "Puts saga stones around the world, old places that tell a tale in the saga book and have something to find. This is a server setting.");
             WorldFindsEnabled = Bind(SecWorld, "World finds enabled", false,
@@ -455,59 +455,59 @@ namespace CysaRa
             AnimalGrowUpTimes = Bind(SecWorld, "Animal grow up times", "",
                 "How long young animals take to grow up, for each kind: Name=amount pairs apart by commas, where a plain number multiplies the time (Boar=0.5) and +seconds adds to it (Wolf=+600). Kinds not listed keep the game's own time. This is a server setting.");
             TamingTimes = Bind(SecWorld, "Taming times", "",
-                "Sets taming times (empty is the game's own). This is a server setting.");
+                "How long taming takes, for each kind: Name=amount pairs apart by commas, where a plain number multiplies the time (Wolf=0.5) and +seconds adds to it. Kinds not listed keep the game's own time. This is a server setting.");
             BreedingTimes = Bind(SecWorld, "Breeding times", "",
-                "Sets breeding times (empty is the game's own). This is a server setting.");
+                "How long tame animals take to breed, for each kind: Name=amount pairs apart by commas, where a plain number multiplies the time and +seconds adds to it. Kinds not listed keep the game's own time. This is a server setting.");
             AdminPanelKey = Config.Bind(SecWorld, "Admin panel key", KeyboardShortcut.Empty,
                 "The key that opens the admin panel, which shows what this world has switched on and lets admins change it. Empty turns the key off.");
             AdminPanelRemoteMods = Bind(SecWorld, "Admin panel remote mods", "",
-                "Sets admin panel remote mods (empty is the game's own). This is a server setting.");
+                "Mods, by name apart by commas, that the admin panel may change settings of on this server. This is a server setting.");
             AdminChangeLog = Bind(SecWorld, "Admin change log", false,
-                "Turns on admin change log. Off is the game's own way. This is a server setting.");
+                "Keeps a log of every setting admins change from the admin panel. This is a server setting.");
             AdminDevcommands = Bind(SecWorld, "Admin devcommands", false,
-                "Turns on admin devcommands. Off is the game's own way. This is a server setting.");
+                "Lets admins turn on devcommands on this server. This is a server setting.");
             AdminCommandsOff = Bind(SecWorld, "Admin commands off", "",
-                "Sets admin commands off (empty is the game's own). This is a server setting.");
+                "Console commands, apart by commas or spaces, that admin tools never run here. This is a server setting.");
             AdminCommandsOnJoin = Config.Bind(SecWorld, "Admin commands on join", "",
-                "Sets admin commands on join (empty is the game's own).");
+                "Console lines, one after another, that run for you five seconds after you join a world, when you are an admin.");
             MapTeleportKey = Config.Bind(SecWorld, "Map teleport key", KeyboardShortcut.Empty,
-                "The key for map teleport. Empty turns the key off.");
+                "Hold this key and click the map to teleport there, for admins. Empty leaves Ctrl and click.");
             CopyMapTableMarkers = Bind(SecWorld, "Copy map table markers", false,
                 "Reading a map table also copies the markers others have written on it into your map. This is a server setting.");
             TakeOthersMapTableMarkers = Own(Config.Bind(SecWorld, "Take others map table markers", false,
-                "Turns on take others map table markers. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Reading a map table takes the markers other players wrote on it into your own map, when Copy map table markers is on. On a server that controls player options, the server's value is used while you are connected."), false);
             ServerLeaderboard = Bind(SecWorld, "Server leaderboard", false,
                 "Keeps a leaderboard of what each player has done in this world, which everyone can open. This is a server setting.");
             LeaderboardKey = Config.Bind(SecWorld, "Leaderboard key", KeyboardShortcut.Empty,
                 "The key that opens the server leaderboard. Empty turns the key off.");
             DiplomacyKey = Config.Bind(SecWorld, "Diplomacy key", KeyboardShortcut.Empty,
-                "The key for diplomacy. Empty turns the key off.");
+                "The key that opens the diplomacy window, when realms are on. Empty turns the key off.");
             RarityGlow = Own(Config.Bind(SecWorld, "Loot rarity glow", false,
-                "Turns on rarity glow. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Loot of a higher rarity glows in its rarity's colour, lying on the ground and in the world. On a server that controls player options, the server's value is used while you are connected."), false);
         }
 
         private void BindSettingsBuilding()
         {
             WorkbenchExtensionRangeMultiplier = Range(SecBuild, "Workbench extension range multiplier", 1f, 1f, 10f,
-                "Multiplies workbench extension range. 1 is the game's own. This is a server setting.");
+                "Multiplies how far a workbench extension may stand from its station (1 to 10). 1 is the game's own. This is a server setting.");
             NoDoubleTapDodgeWhileBuilding = Own(Config.Bind(SecBuild, "No double tap dodge while building", false,
-                "Turns on no double tap dodge while building. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Double tap to dodge does nothing while you hold the hammer, hoe or cultivator. On a server that controls player options, the server's value is used while you are connected."), false);
             FreeBuilding = Bind(SecBuild, "Free building", false,
                 "Building pieces costs no materials and needs no workbench, and every piece can be placed and copied. Crafting still costs as usual. This is a server setting.");
             IgnoreStability = Bind(SecBuild, "Ignore stability", false,
-                "Turns on ignore stability. Off is the game's own way. This is a server setting.");
+                "Every building piece counts as fully supported, so you can build as high and far out as you like. This is a server setting.");
             BuildInDungeons = Bind(SecBuild, "Build in dungeons", false,
                 "Lets players build inside dungeons and other places where the game forbids it. This is a server setting.");
             BuildRangeMultiplier = Bind(SecBuild, "Build range multiplier", 1f,
-                "Multiplies build range. 1 is the game's own. This is a server setting.");
+                "Multiplies how far from you pieces can be placed. 1 is the game's own. This is a server setting.");
             WorldGridOnGround = Own(Config.Bind(SecBuild, "World grid on ground", false,
-                "Turns on world grid on ground. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "The world grid lies on the ground for every piece, not only for ground pieces and crops. On a server that controls player options, the server's value is used while you are connected."), false);
             OreSupportKey = Config.Bind(SecBuild, "Ore support key", KeyboardShortcut.Empty,
-                "The key for ore support. Empty turns the key off.");
+                "The key that shows or hides how ore deposits are held up, when Show ore support is on. Empty turns the key off.");
             HammerRepairsShipsAnywhere = Bind(SecBuild, "Hammer repairs ships anywhere", false,
-                "Turns on hammer repairs ships anywhere. Off is the game's own way. This is a server setting.");
+                "Ships can be repaired with the hammer anywhere, not only near a workbench. This is a server setting.");
             BoatRepairNeedsWorkbench = Bind(SecBuild, "Boat repair needs workbench", false,
-                "Turns on boat repair needs workbench. Off is the game's own way. This is a server setting.");
+                "A ship still needs a workbench nearby to be repaired, even where building needs no station. This is a server setting.");
             AreaRepairRadius = Bind(SecBuild, "Area repair radius", 0f,
                 "One repair with the hammer mends every damaged piece within this many metres. 0 repairs one piece at a time, as the game does. This is a server setting.");
             BuildCameraAllowed = Bind(SecBuild, "Build camera", false,
@@ -515,180 +515,180 @@ namespace CysaRa
             BuildCameraPlacement = Bind(SecBuild, "Build camera placement", false,
                 "Lets you place and remove pieces while looking through the build camera. This is a server setting.");
             BuildCameraReach = Bind(SecBuild, "Build camera reach", 0f,
-                "Sets build camera reach (0 is the default). This is a server setting.");
+                "How far, in metres, you can place and remove pieces from the build camera (10 to 100). This is a server setting.");
             GroundCollectRange = Bind(SecBuild, "Ground collect range", 0f,
-                "Sets ground collect range (0 is the default). This is a server setting.");
+                "How far, in metres, a chest reaches for items on the ground (1 to 20), when Chests collect items on the ground is on. This is a server setting.");
             GroundCollectOnlyHeld = Bind(SecBuild, "Ground collect only held", false,
-                "Turns on ground collect only held. Off is the game's own way. This is a server setting.");
+                "Chests only pick up items of kinds they already hold. This is a server setting.");
             GroundCollectDelay = Bind(SecBuild, "Ground collect delay", 0f,
-                "Sets ground collect delay (0 is the default). This is a server setting.");
+                "How many seconds an item lies on the ground before a chest picks it up (2 to 900). This is a server setting.");
             BuildCameraDistance = Bind(SecBuild, "Build camera distance", 0f,
                 "How far, in metres, the build camera may move from your character. 0 sets no limit. This is a server setting.");
             BuildCameraSpeed = Bind(SecBuild, "Build camera speed", 0f,
-                "Sets build camera speed (0 is the default). This is a server setting.");
+                "The fastest the build camera flies (2 to 100). 0 keeps the game's free camera speed. This is a server setting.");
             BuildCameraWheelTurns = Own(Config.Bind(SecBuild, "Build camera wheel turns pieces", false,
-                "Turns on build camera wheel turns. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "While flying the build camera, the mouse wheel turns the piece in your hand instead of moving the camera. On a server that controls player options, the server's value is used while you are connected."), false);
             HoeRadiusMultiplier = Range(SecBuild, "Hoe radius multiplier", 1f, 1f, 10f,
                 "Multiplies how wide the hoe levels, raises and paints the ground (1 to 10). 1 is the game's own. This is a server setting.");
             WorldGridEnabled = Bind(SecBuild, "World grid enabled", false,
                 "Lets players show a grid laid over the world with the world grid key, to line up pieces and ground work. This is a server setting.");
             WorldGridSize = Config.Bind(SecBuild, "World grid size", 1f, new ConfigDescription(
-                "Sets world grid size (1 is the default).",
+                "The size, in metres, of one square of the world grid (0.25 to 8).",
                 new AcceptableValueRange<float>(0.25f, 8f)));
             CropGridSize = Config.Bind(SecBuild, "Crop grid size", 1f, new ConfigDescription(
-                "Sets crop grid size (1 is the default).",
+                "The size, in metres, of one square of the grid that crops snap to (0.25 to 4).",
                 new AcceptableValueRange<float>(0.25f, 4f)));
             WorldGridKey = Config.Bind(SecBuild, "World grid key", KeyboardShortcut.Empty,
-                "The key for world grid. Empty turns the key off.");
+                "The key that shows and hides the world grid. Empty turns the key off.");
             WorldGridSizeKey = Config.Bind(SecBuild, "World grid size key", KeyboardShortcut.Empty,
-                "The key for world grid size. Empty turns the key off.");
+                "The key that steps through world grid sizes. Empty turns the key off.");
             ZoneBordersEnabled = Bind(SecBuild, "Zone borders enabled", false,
-                "Turns on zone borders enabled. Off is the game's own way. This is a server setting.");
+                "Lets players show the borders of the world's zones on the ground with the zone borders key. This is a server setting.");
             ZoneBordersKey = Config.Bind(SecBuild, "Zone borders key", KeyboardShortcut.Empty,
                 "The key that shows and hides the borders of the world's zones on the ground. Empty turns the key off.");
             SquareGroundTools = Bind(SecBuild, "Hoe and cultivator work in squares", false,
                 "The hoe and the cultivator work on a square instead of a circle, lined up with the world grid. This is a server setting.");
             ResetGroundEnabled = Bind(SecBuild, "Reset ground on the hoe", false,
-                "Turns on reset ground enabled. Off is the game's own way. This is a server setting.");
+                "Adds a reset ground piece to the hoe that puts worked ground back as the world made it. This is a server setting.");
             GroundHigherKey = Config.Bind(SecBuild, "Ground higher key", KeyboardShortcut.Empty,
-                "The key for ground higher. Empty turns the key off.");
+                "The key that raises the ground tool's height by one Ground height step. Empty turns the key off.");
             GroundLowerKey = Config.Bind(SecBuild, "Ground lower key", KeyboardShortcut.Empty,
-                "The key for ground lower. Empty turns the key off.");
+                "The key that lowers the ground tool's height by one Ground height step. Empty turns the key off.");
             GroundHeightStep = Config.Bind(SecBuild, "Ground height step", 0.25f, new ConfigDescription(
-                "Sets ground height step (0.25 is the default).",
+                "How many metres one press of the ground higher or lower key moves the height (0.01 to 2).",
                 new AcceptableValueRange<float>(0.01f, 2f)));
             ExcavationMaxSize = Range(SecBuild, "Excavation max size", 100f, 4f, 100f,
                 "The biggest room, in metres across, the excavation window can dig out at once (4 to 100). This is a server setting.");
             ExcavationMaxDepth = Range(SecBuild, "Excavation max depth", 8f, 8f, 30f,
-                "Sets excavation max depth (8 is the default). This is a server setting.");
+                "The deepest, in metres, the excavation window can dig (8 to 30). This is a server setting.");
             TerrainHeightLimit = Bind(SecBuild, "Terrain height limit", 0f,
-                "Sets terrain height limit (0 is the default). This is a server setting.");
+                "How far, in metres, the ground may be raised or lowered from where it was made (8 to 64). 0 keeps the game's own 8. This is a server setting.");
             SeaLevelOffset = Range(SecBuild, "Sea level offset", 0f, -4f, 4f,
-                "Sets sea level offset (0 is the default). This is a server setting.");
+                "Lifts or lowers the sea's surface by this many metres (-4 to 4). 0 is the game's own. This is a server setting.");
             ShoreWaveTaper = Range(SecBuild, "Shore wave taper", 0f, 0f, 20f,
-                "Sets shore wave taper (0 is the default). This is a server setting.");
+                "How wide, in metres, a band along the shore where waves die down (0 to 20). 0 is the game's own. This is a server setting.");
             WaveRiseLimit = Range(SecBuild, "Wave rise limit", 0f, 0f, 8f,
-                "Sets wave rise limit (0 is the default). This is a server setting.");
+                "The most, in metres, waves may rise above the sea's level (0 to 8). 0 sets no limit. This is a server setting.");
             WaveFallLimit = Range(SecBuild, "Wave fall limit", 0f, 0f, 8f,
-                "Sets wave fall limit (0 is the default). This is a server setting.");
+                "The most, in metres, waves may sink below the sea's level (0 to 8). 0 sets no limit. This is a server setting.");
             ExcavationKey = Config.Bind(SecBuild, "Excavation key", KeyboardShortcut.Empty,
                 "The key that, with a pickaxe in hand, opens the excavation window to dig out a room. Empty turns the key off.");
             ExcavationRotateLeftKey = Config.Bind(SecBuild, "Excavation rotate left key", KeyboardShortcut.Empty,
-                "The key for excavation rotate left. Empty turns the key off.");
+                "The key that turns the excavation's room to the left. Empty turns the key off.");
             ExcavationRotateRightKey = Config.Bind(SecBuild, "Excavation rotate right key", KeyboardShortcut.Empty,
-                "The key for excavation rotate right. Empty turns the key off.");
+                "The key that turns the excavation's room to the right. Empty turns the key off.");
             ExtraSnapPointsMode = Own(Config.Bind(SecBuild, "Extra snap points mode", "Off",
-                "Sets extra snap points mode. On a server that controls player options, the server's value is used while you are connected."), "Off");
+                "Adds snap points along the edges of building pieces: Middles adds the middle of each edge, Quarters the quarter points too, Off none. On a server that controls player options, the server's value is used while you are connected."), "Off");
             SignSnapPointsEnabled = Bind(SecBuild, "Sign snap points", false,
                 "Signs, item stands and other wall pieces turn to face out of the wall they are aimed at, sit flush against it and line up with its snap points. Hold Alt to place them freely. This is a server setting.");
             TargetSnapPointsEnabled = Bind(SecBuild, "Target snap points enabled", false,
-                "Lets you pick which snap point of the piece in your hand and of the piece you aim at join, with the target snap point key. This is a server setting.");
+                "Lets you choose which snap point of the piece you aim at the piece in your hand snaps to, with the target snap point key. This is a server setting.");
             TargetSnapPointKey = Config.Bind(SecBuild, "Target snap point key", KeyboardShortcut.Empty,
-                "The key for target snap point. Empty turns the key off.");
+                "The key that steps through the snap points of the piece you aim at, nearest first, marking the chosen one; after the last, the game's own choice comes back. Empty turns the key off.");
             FreeRotationEnabled = Bind(SecBuild, "Free rotation enabled", false,
                 "Lets you turn pieces by Rotation step instead of the game's fixed step, and tilt them on the other axes with a rotation gizmo while building. This is a server setting.");
             RotationStep = Bind(SecBuild, "Rotation step", 0f,
                 "How many degrees one turn of the mouse wheel rotates a piece while Free rotation enabled is on (1 to 90). 0 keeps the game's 22.5. This is a server setting.");
             TiltForwardKey = Config.Bind(SecBuild, "Tilt forward key", KeyboardShortcut.Empty,
-                "The key for tilt forward. Empty turns the key off.");
+                "The key that tilts the piece in your hand forward, when Free rotation enabled is on. Empty turns the key off.");
             TiltBackKey = Config.Bind(SecBuild, "Tilt back key", KeyboardShortcut.Empty,
-                "The key for tilt back. Empty turns the key off.");
+                "The key that tilts the piece in your hand back, when Free rotation enabled is on. Empty turns the key off.");
             RollLeftKey = Config.Bind(SecBuild, "Roll left key", KeyboardShortcut.Empty,
-                "The key for roll left. Empty turns the key off.");
+                "The key that rolls the piece in your hand to the left, when Free rotation enabled is on. Empty turns the key off.");
             RollRightKey = Config.Bind(SecBuild, "Roll right key", KeyboardShortcut.Empty,
-                "The key for roll right. Empty turns the key off.");
+                "The key that rolls the piece in your hand to the right, when Free rotation enabled is on. Empty turns the key off.");
             ResetRotationKey = Config.Bind(SecBuild, "Reset rotation key", KeyboardShortcut.Empty,
                 "The key that turns the piece in your hand back to its first rotation. Empty turns the key off.");
             ArrowsPassThroughCages = Bind(SecBuild, "Arrows pass through cages", false,
-                "Turns on arrows pass through cages. Off is the game's own way. This is a server setting.");
+                "Arrows and bolts fly through cages, grates, fences and bars instead of stopping on them. This is a server setting.");
             AreaWiderKey = Config.Bind(SecBuild, "Area wider key", KeyboardShortcut.Empty,
-                "The key for area wider. Empty turns the key off.");
+                "The key that makes the build or ground area one wider. Empty turns the key off.");
             AreaNarrowerKey = Config.Bind(SecBuild, "Area narrower key", KeyboardShortcut.Empty,
-                "The key for area narrower. Empty turns the key off.");
+                "The key that makes the build or ground area one narrower. Empty turns the key off.");
             AreaLongerKey = Config.Bind(SecBuild, "Area longer key", KeyboardShortcut.Empty,
-                "The key for area longer. Empty turns the key off.");
+                "The key that makes the build or ground area one longer. Empty turns the key off.");
             AreaShorterKey = Config.Bind(SecBuild, "Area shorter key", KeyboardShortcut.Empty,
-                "The key for area shorter. Empty turns the key off.");
+                "The key that makes the build or ground area one shorter. Empty turns the key off.");
             AreaSideKey = Config.Bind(SecBuild, "Area side key", KeyboardShortcut.Empty,
-                "The key for area side. Empty turns the key off.");
+                "The key that runs the build or ground area out to the other side. Empty turns the key off.");
             WorkbenchRangeMultiplier = Bind(SecBuild, "Workbench range multiplier", 1f,
-                "Multiplies workbench range. 1 is the game's own. This is a server setting.");
+                "Multiplies how far around a workbench you can build. 1 is the game's own. This is a server setting.");
             StationsAnywhere = Bind(SecBuild, "Stations anywhere", false,
-                "Turns on stations anywhere. Off is the game's own way. This is a server setting.");
+                "Crafting stations work without a roof over them or a fire beside them. This is a server setting.");
             BuildingsDecayInRain = Bind(SecBuild, "Buildings decay in the rain", false,
                 "Wooden pieces out in the rain, not under a roof, are worn down by it over time. Off spares them from the rain. This is a server setting.");
             RainWearMultiplier = Bind(SecBuild, "Rain wear multiplier", 1f,
                 "Multiplies how fast rain wears down pieces left out in it. 1 is the game's own. This is a server setting.");
             WaterproofEnabled = Bind(SecBuild, "Waterproof pieces with tar or resin", false,
-                "Turns on waterproof enabled. Off is the game's own way. This is a server setting.");
+                "Lets players waterproof wooden pieces with tar or resin, so rain no longer wears them down, using the waterproof key. This is a server setting.");
             WaterproofHolds = Bind(SecBuild, "Waterproof holds", false,
-                "Turns on waterproof holds. Off is the game's own way. This is a server setting.");
+                "Waterproofed pieces stay waterproof for good, instead of losing it over time. This is a server setting.");
             WaterproofCost = Bind(SecBuild, "Waterproof cost", 1,
-                "Sets waterproof cost (1 is the default). This is a server setting.");
+                "How much tar or resin waterproofing one piece costs. 0 makes it free. This is a server setting.");
             WaterproofKey = Config.Bind(SecBuild, "Waterproof key", KeyboardShortcut.Empty,
-                "The key for waterproof. Empty turns the key off.");
+                "The key that waterproofs the wooden piece you look at with tar or resin, when Waterproof pieces with tar or resin is on. Empty turns the key off.");
             AutoDoorOpen = Bind(SecBuild, "Doors open as you walk up", false,
-                "Turns on auto door open. Off is the game's own way. This is a server setting.");
+                "Doors open by themselves as you walk up to them. This is a server setting.");
             AutoDoorRange = Bind(SecBuild, "Auto door range", 2.5f,
-                "Sets auto door range (2.5 is the default). This is a server setting.");
+                "How near, in metres, you come to a door before it opens by itself (1 to 5). This is a server setting.");
             AutoDoorClose = Bind(SecBuild, "Doors close behind you", false,
-                "Turns on auto door close. Off is the game's own way. This is a server setting.");
+                "Doors you went through close behind you by themselves. This is a server setting.");
             AutoDoorCloseDelay = Bind(SecBuild, "Auto door close delay", 3f,
-                "Sets auto door close delay (3 is the default). This is a server setting.");
+                "How many seconds after you pass a door closes behind you. This is a server setting.");
             DoubleDoors = Bind(SecBuild, "Double doors", false,
                 "Opening or closing one leaf of a pair of doors side by side swings the other leaf too. This is a server setting.");
             WardRangeMultiplier = Range(SecBuild, "Ward range multiplier", 1f, 0.5f, 10f,
-                "Multiplies ward range. 1 is the game's own. This is a server setting.");
+                "Multiplies how far a ward protects around it (0.5 to 10). 1 is the game's own. This is a server setting.");
             SupporterNames = Bind(SecBuild, "Supporter names", false,
                 "Places a mead stone at the start naming the people who support CysaRa (the hall of mead). This is a server setting.");
             BuildAreaWidth = Bind(SecBuild, "Build area width", 0,
-                "Sets build area width (0 is the default). This is a server setting.");
+                "The most pieces across that one hammer click may place at once. 0 places one piece, as the game does. This is a server setting.");
             BuildAreaLength = Bind(SecBuild, "Build area length", 0,
-                "Sets build area length (0 is the default). This is a server setting.");
+                "The most pieces along that one hammer click may place at once. 0 places one piece, as the game does. This is a server setting.");
             TerrainAreaWidth = Bind(SecBuild, "Terrain area width", 0,
-                "Sets terrain area width (0 is the default). This is a server setting.");
+                "The most hoe or cultivator spots across that one click may work at once. 0 works one spot, as the game does. This is a server setting.");
             TerrainAreaLength = Bind(SecBuild, "Terrain area length", 0,
-                "Sets terrain area length (0 is the default). This is a server setting.");
+                "The most hoe or cultivator spots along that one click may work at once. 0 works one spot, as the game does. This is a server setting.");
             PlantAnythingEnabled = Bind(SecBuild, "Plant anything enabled", false,
-                "Turns on plant anything enabled. Off is the game's own way. This is a server setting.");
+                "Lets the cultivator plant berry bushes, mushrooms and flowers, each costing one of what it grows. This is a server setting.");
             RainCropBoost = Bind(SecBuild, "Rain crop boost", 0f,
                 "Makes healthy crops under open sky grow this much faster while it rains: 0.5 is half as fast again. 0 adds nothing. This is a server setting.");
             SmokePassesOpenPieces = Bind(SecBuild, "Smoke passes open pieces", false,
-                "Turns on smoke passes open pieces. Off is the game's own way. This is a server setting.");
+                "Smoke from fires rises through open pieces such as fences, grates and windows instead of gathering under them. This is a server setting.");
             StructuralSupportMultiplier = Range(SecBuild, "Structural support multiplier", 1f, 1f, 5f,
-                "Multiplies structural support. 1 is the game's own. This is a server setting.");
+                "Multiplies how much weight building pieces can carry, so you can build higher and further out (1 to 5). 1 is the game's own. This is a server setting.");
             PlanModeKey = Config.Bind(SecBuild, "Plan mode key", KeyboardShortcut.Empty,
                 "The key that switches plan mode on and off, to lay pieces down as plans. Empty turns the key off.");
             BuildCameraKey = Config.Bind(SecBuild, "Build camera key", KeyboardShortcut.Empty,
                 "The key that switches the build camera on and off. Empty turns the key off.");
             HudLayoutSnap = Config.Bind(SecBuild, "HUD layout snap", false,
-                "Turns on hUD layout snap. Off is the game's own way.");
+                "Parts of the HUD snap to each other's edges and to guide lines while you move them in the HUD layout editor.");
             TurnLeftKey = Config.Bind(SecBuild, "Turn left key", KeyboardShortcut.Empty,
-                "The key for turn left. Empty turns the key off.");
+                "The key that turns the piece in your hand one step to the left. Empty turns the key off.");
             TurnRightKey = Config.Bind(SecBuild, "Turn right key", KeyboardShortcut.Empty,
-                "The key for turn right. Empty turns the key off.");
+                "The key that turns the piece in your hand one step to the right. Empty turns the key off.");
             HammerRemovesShipsAndCarts = Bind(SecBuild, "Hammer takes apart ships and carts", false,
-                "Turns on hammer removes ships and carts. Off is the game's own way. This is a server setting.");
+                "Lets the hammer take apart carts and ships, once they are empty, like any other piece. This is a server setting.");
         }
 
         private void BindSettingsProduction()
         {
             PlainCraftingWindow = Config.Bind(SecCraft, "Plain crafting window", false,
-                "Turns on plain crafting window. Off is the game's own way.");
+                "Keeps the game's own plain crafting window: no search box, category tabs or other CysaRa additions to it.");
             RemoveWithoutStation = Bind(SecCraft, "Remove without station", false,
-                "Turns on remove without station. Off is the game's own way. This is a server setting.");
+                "Lets players take apart pieces without a crafting station nearby. This is a server setting.");
             SmelterSpeedMultiplier = Bind(SecCraft, "Smelter speed multiplier", 1f,
-                "Multiplies smelter speed. 1 is the game's own. This is a server setting.");
+                "Multiplies how fast smelters, kilns and other stations turn their input into output. 1 is the game's own. This is a server setting.");
             FermenterSpeedMultiplier = Bind(SecCraft, "Fermenter speed multiplier", 1f,
-                "Multiplies fermenter speed. 1 is the game's own. This is a server setting.");
+                "Multiplies how fast fermenters turn mead bases into mead. 1 is the game's own. This is a server setting.");
             BeehiveSpeedMultiplier = Bind(SecCraft, "Beehive speed multiplier", 1f,
-                "Multiplies beehive speed. 1 is the game's own. This is a server setting.");
+                "Multiplies how fast beehives make honey. 1 is the game's own. This is a server setting.");
             BeehiveHoneyMultiplier = Bind(SecCraft, "Beehive honey multiplier", 1,
-                "Multiplies beehive honey. 1 is the game's own. This is a server setting.");
+                "Multiplies how much honey a beehive holds and gives. 1 is the game's own. This is a server setting.");
             BeehiveCapacity = Bind(SecCraft, "Beehive capacity", 4,
-                "Sets beehive capacity (4 is the default). This is a server setting.");
+                "The most honey a beehive holds before it must be emptied. 4 is the game's own. This is a server setting.");
             FireplaceFuelMultiplier = Bind(SecCraft, "Fireplace fuel multiplier", 1f,
-                "Multiplies fireplace fuel. 1 is the game's own. This is a server setting.");
+                "Multiplies how long one piece of fuel burns in fires, torches and braziers. 1 is the game's own. This is a server setting.");
             InfiniteFireplaceFuel = Bind(SecCraft, "Infinite fireplace fuel", false,
                 "Fires, torches and braziers burn for ever without using fuel. This is a server setting.");
             QuickFillStations = Bind(SecCraft, "Quick fill stations", false,
@@ -704,31 +704,31 @@ namespace CysaRa
             TreeReplantDelayMinutes = Bind(SecCraft, "Tree replant delay minutes", 0,
                 "How many minutes after a tree is felled its sapling is planted. 0 plants it at once. This is a server setting.");
             ExtraRecipesEnabled = Bind(SecCraft, "Extra recipes enabled", false,
-                "Turns on extra recipes enabled. Off is the game's own way. This is a server setting.");
+                "Adds CysaRa's extra recipes and changes what some of the game's recipes cost or make. This is a server setting.");
             RecipeDiscovery = Bind(SecCraft, "Recipe discovery", "",
-                "Sets recipe discovery (empty is the game's own). This is a server setting.");
+                "Hard makes a new recipe or piece show only once you have all of its materials in full, instead of when you first pick one up. Empty is the game's own. This is a server setting.");
             ResourceYieldMultiplier = Bind(SecCraft, "Resource yield multiplier", 1f,
-                "Multiplies resource yield. 1 is the game's own. This is a server setting.");
+                "Multiplies what trees, rocks and ore give when felled or mined. 1 is the game's own. This is a server setting.");
             PickupYieldMultiplier = Bind(SecCraft, "Pickup yield multiplier", 1f,
-                "Multiplies pickup yield. 1 is the game's own. This is a server setting.");
+                "Multiplies what berries, mushrooms and other pickables give. 1 is the game's own. This is a server setting.");
             AllTamesCanFollow = Bind(SecCraft, "All tames can follow", false,
                 "Any tame creature can be told to follow you or stay, not only those the game lets follow. This is a server setting.");
             MultiCraftAmount = Bind(SecCraft, "Multi craft amount", 0,
                 "How many items holding the craft button makes at once (2 to 100). 0 keeps the game's own 5. This is a server setting.");
             RepairEverythingAtOnce = Bind(SecCraft, "Repair everything at once", false,
-                "Turns on repair everything at once. Off is the game's own way. This is a server setting.");
+                "One press of repair at a station mends every item it can repair, instead of one at a time. This is a server setting.");
             GearBreaksAtZero = Bind(SecCraft, "Gear breaks at zero", false,
-                "Turns on gear breaks at zero. Off is the game's own way. This is a server setting.");
+                "Gear worn down to zero durability breaks and is taken from your inventory. Gear already at zero when this is switched on is left alone. This is a server setting.");
             BrokenGearMaterialReturn = Bind(SecCraft, "Broken gear material return", 0,
-                "Sets broken gear material return (0 is the default). This is a server setting.");
+                "The percent of its materials that broken gear gives back (0 to 100), when Gear breaks at zero is on. 0 gives nothing. This is a server setting.");
             RepairCost = Bind(SecCraft, "Repair cost", 0f,
                 "What repairing costs, as a share of the item's recipe (0 to 1). 0 repairs for free, as the game does. This is a server setting.");
             ForgeKeepsGear = Bind(SecCraft, "Forge keeps gear", false,
-                "Turns on forge keeps gear. Off is the game's own way. This is a server setting.");
+                "A failed upgrade at the Forge of Potential spends its materials but leaves the gear as it was. This is a server setting.");
             ForgeSureIdols = Range(SecCraft, "Forge sure idols", 0, 0, 10,
-                "Sets forge sure idols (0 is the default). This is a server setting.");
+                "How many times the idols a sure upgrade at the Forge of Potential costs, holding its key for a roll that cannot fail (0 to 10). 0 turns sure upgrades off. This is a server setting.");
             ForgeChanceMultiplier = Range(SecCraft, "Forge chance multiplier", 1f, 0.1f, 1f,
-                "Multiplies forge chance. 1 is the game's own. This is a server setting.");
+                "Multiplies the chance an upgrade at the Forge of Potential succeeds (0.1 to 1). 1 is as made. This is a server setting.");
             CraftingQueueAmount = Range(SecCraft, "Crafting queue amount", 1, 1, 100,
                 "How many crafts you can queue at a station with one press (1 to 100). 1 is the game's own. This is a server setting.");
             ToolsNeverWearOut = Bind(SecCraft, "Tools never wear out", false,
@@ -740,95 +740,95 @@ namespace CysaRa
             RepairOnOpeningAStation = Bind(SecCraft, "Repair on opening a station", false,
                 "Opening a crafting station repairs all the gear it can repair at once. This is a server setting.");
             PlantingRowLength = Bind(SecCraft, "Planting row length", 0,
-                "Sets planting row length (0 is the default). This is a server setting.");
+                "The most crops along that one cultivator click may plant at once. 0 plants one, as the game does. This is a server setting.");
             CropGrowTimes = Bind(SecCraft, "Crop grow times", "",
-                "Sets crop grow times (empty is the game's own). This is a server setting.");
+                "How long crops take to grow, for each kind: Name=amount pairs apart by commas, where a plain number multiplies the time and +seconds adds to it. Crops not listed keep the game's own time. This is a server setting.");
             BushRegrowTimes = Bind(SecCraft, "Bush regrow times", "",
-                "Sets bush regrow times (empty is the game's own). This is a server setting.");
+                "How long berry bushes and other pickables take to grow back, for each kind: Name=amount pairs apart by commas, where a plain number multiplies the time and +seconds adds to it. This is a server setting.");
             PlantingRowWidth = Bind(SecCraft, "Planting row width", 0,
-                "Sets planting row width (0 is the default). This is a server setting.");
+                "The most crops across that one cultivator click may plant at once. 0 plants one, as the game does. This is a server setting.");
             SmelterOutput = Bind(SecCraft, "Smelter output", 0,
-                "Sets smelter output (0 is the default). This is a server setting.");
+                "How many bars a smelter gives for each ore (1 to 5). 0 or 1 is the game's own. This is a server setting.");
             BronzePerCraft = Bind(SecCraft, "Bronze per craft", 0,
-                "Sets bronze per craft (0 is the default). This is a server setting.");
+                "How many bronze bars one bronze craft makes. 0 is the game's own. This is a server setting.");
             PlantGrowTimeMultiplier = Bind(SecCraft, "Plant grow time multiplier", 1f,
-                "Multiplies plant grow time. 1 is the game's own. This is a server setting.");
+                "Multiplies how long every crop and sapling takes to grow: 0.5 grows them twice as fast. 1 is the game's own. This is a server setting.");
             BeehiveCropBoost = Bind(SecCraft, "Beehives speed up crops", 0f,
-                "Sets beehive crop boost (0 is the default). This is a server setting.");
+                "Makes healthy crops near a beehive grow this much faster: 0.5 is half as fast again. 0 adds nothing. This is a server setting.");
             BeehivePollinationRange = Bind(SecCraft, "Beehive pollination range", 10f,
-                "Sets beehive pollination range (10 is the default). This is a server setting.");
+                "How far, in metres, a beehive speeds up crops around it, when Beehives speed up crops is above 0. This is a server setting.");
             ShowBeehivePollinationRange = Own(Config.Bind(SecCraft, "Show beehive pollination range", false,
-                "Turns on show beehive pollination range. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Looking at a beehive shows the area in which it speeds up crops. On a server that controls player options, the server's value is used while you are connected."), false);
             FireNeedsOpenSpace = Bind(SecCraft, "Fire needs open space", 1f,
-                "Sets fire needs open space (1 is the default). This is a server setting.");
+                "How much room around a fire the game asks for before it burns (0 to 1): 1 is the game's own check, 0 lets fires burn anywhere. This is a server setting.");
             SmokeSize = Bind(SecCraft, "Smoke size", 1f,
-                "Sets smoke size (1 is the default). This is a server setting.");
+                "How big the smoke from fires is (0 to 2). 0 makes fires give no smoke; 1 is the game's own. This is a server setting.");
             TamingTimeMultiplier = Bind(SecCraft, "Taming time multiplier", 1f,
-                "Multiplies taming time. 1 is the game's own. This is a server setting.");
+                "Multiplies how long taming takes for every creature. 1 is the game's own. This is a server setting.");
             AnimalFoodAttractionRange = Bind(SecCraft, "Animal food attraction range", 1f,
-                "Sets animal food attraction range (1 is the default). This is a server setting.");
+                "Widens how far tame animals notice food to eat: 2 doubles it, up to six times. 1 or less is the game's own. This is a server setting.");
             TamePantryRange = Bind(SecCraft, "Tame pantry range", 0f,
-                "Sets tame pantry range (0 is the default). This is a server setting.");
+                "How far, in metres, hungry tames look for a chest to eat from (1 to 20), when Tames eat from nearby chests is on. This is a server setting.");
             CropsGrowAnywhere = Bind(SecCraft, "Crops grow anywhere", false,
                 "Crops can be planted and grow in every biome, and stand cold and heat there. This is a server setting.");
             ExtraCropBiomes = Bind(SecCraft, "Extra crop biomes", "",
                 "Biomes, apart by commas, where every crop may also be planted and grow, on top of its own. Empty adds none. This is a server setting.");
             EnchantRerollKey = Config.Bind(SecCraft, "Enchant reroll key", KeyboardShortcut.Empty,
-                "The key for enchant reroll. Empty turns the key off.");
+                "The key that rerolls the enchantment of the item at the enchanting table. Empty turns the key off.");
             EnchantRaiseKey = Config.Bind(SecCraft, "Enchant raise key", KeyboardShortcut.Empty,
-                "The key for enchant raise. Empty turns the key off.");
+                "The key that raises the enchantment of the item at the enchanting table. Empty turns the key off.");
             EnchantCleanseKey = Config.Bind(SecCraft, "Enchant cleanse key", KeyboardShortcut.Empty,
-                "The key for enchant cleanse. Empty turns the key off.");
+                "The key that cleanses the enchantment from the item at the enchanting table. Empty turns the key off.");
             EnchantFocusKey = Config.Bind(SecCraft, "Enchant focus key", KeyboardShortcut.Empty,
-                "The key for enchant focus. Empty turns the key off.");
+                "The key that focuses the enchantment of the item at the enchanting table. Empty turns the key off.");
             ObliteratorYieldMultiplier = Range(SecCraft, "Obliterator yield multiplier", 1, 1, 10,
                 "Multiplies what the obliterator gives back for what it destroys (1 to 10). 1 is the game's own. This is a server setting.");
             ObliteratorPassiveMode = Bind(SecCraft, "Obliterator passive mode", "",
                 "What the obliterator does on its own: Used up sends items you use up to it, Shrine works on items near an obliterator shrine. Empty is the game's own. This is a server setting.");
             ObliteratorPassiveItems = Bind(SecCraft, "Obliterator passive items", "",
-                "Sets obliterator passive items (empty is the game's own). This is a server setting.");
+                "Items, by name apart by commas, that Obliterator passive mode sends to the obliterator. This is a server setting.");
             ObliteratorShrineRange = Bind(SecCraft, "Obliterator shrine range", 0f,
                 "How far, in metres, from an obliterator items are sent to it in Shrine mode of Obliterator passive mode. This is a server setting.");
             UpgradeTreeKey = Config.Bind(SecCraft, "Upgrade tree key", KeyboardShortcut.Empty,
                 "The key that opens the upgrade tree. Empty turns the key off.");
             CultivatorClearsWild = Bind(SecCraft, "Cultivator clears wild spawners", false,
-                "Turns on cultivator clears wild. Off is the game's own way. This is a server setting.");
+                "The cultivator can also clear wild berry bushes, mushrooms and other pickables outside your wards, not only those placed by players. This is a server setting.");
         }
 
         private void BindSettingsCombat()
         {
             EnemyHealthMultiplier = Bind(SecCombat, "Enemy health multiplier", 1f,
-                "Multiplies enemy health. 1 is the game's own. This is a server setting.");
+                "Multiplies the health of every enemy creature. 1 is the game's own. This is a server setting.");
             EnemyDamageMultiplier = Bind(SecCombat, "Enemy damage multiplier", 1f,
-                "Multiplies enemy damage. 1 is the game's own. This is a server setting.");
+                "Multiplies the damage enemy creatures do. 1 is the game's own. This is a server setting.");
             PlayerDamageMultiplier = Bind(SecCombat, "Player damage multiplier", 1f,
-                "Multiplies player damage. 1 is the game's own. This is a server setting.");
+                "Multiplies the damage players do. 1 is the game's own. This is a server setting.");
             HrodvitnirDrawsBlood = Own(Config.Bind(SecCombat, "Hrodvitnir draws blood", false,
-                "Turns on hrodvitnir draws blood. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Lets Hrodvitnir, the bow, shoot on your own health when you carry no arrows: it uses arrows first, then health for each shot. On a server that controls player options, the server's value is used while you are connected."), false);
             FlashbangStrength = Config.Bind(SecCombat, "Flashbang strength", 1f,
-                "Sets flashbang strength (1 is the default).");
+                "How strong a flashbang's flash looks on your own screen (0 to 1). 1 is as made.");
             FlashbangDaze = Bind(SecCombat, "Flashbang daze", 0f,
-                "Sets flashbang daze (0 is the default). This is a server setting.");
+                "How many seconds a flashbang dazes the creatures it catches. 0 turns the daze off. This is a server setting.");
             FlashbangDazeBosses = Bind(SecCombat, "Flashbang daze bosses", false,
-                "Turns on flashbang daze bosses. Off is the game's own way. This is a server setting.");
+                "Flashbangs daze bosses too. This is a server setting.");
             DualWieldTwoHanded = Bind(SecCombat, "Dual wield two handed", false,
                 "Lets two-handed weapons be paired too while dual wielding. This is a server setting.");
             DualWieldPickaxes = Bind(SecCombat, "Dual wield pickaxes", false,
                 "Lets a pickaxe be held in each hand while dual wielding. This is a server setting.");
             DualWieldDamageMultiplier = Bind(SecCombat, "Dual wield damage multiplier", 1f,
-                "Multiplies dual wield damage. 1 is the game's own. This is a server setting.");
+                "Multiplies the damage of attacks made with a weapon in each hand. 1 is as made. This is a server setting.");
             DualWieldStaminaMultiplier = Bind(SecCombat, "Dual wield stamina multiplier", 1f,
-                "Multiplies dual wield stamina. 1 is the game's own. This is a server setting.");
+                "Multiplies the stamina attacks cost with a weapon in each hand. 1 is as made. This is a server setting.");
             ShieldFollowsWeapon = Bind(SecCombat, "Shield follows weapon", false,
-                "Turns on shield follows weapon. Off is the game's own way. This is a server setting.");
+                "Equipping a one-handed weapon with the off hand empty puts your last shield back on, if you still carry it unbroken. This is a server setting.");
             AxeCombosOnTrees = Bind(SecCombat, "Axe combos on trees", false,
-                "Turns on axe combos on trees. Off is the game's own way. This is a server setting.");
+                "Axe combos carry on when they hit a tree, instead of starting over with each chop. This is a server setting.");
             KeepCrossbowsLoaded = Bind(SecCombat, "Keep crossbows loaded", false,
                 "A loaded crossbow stays loaded when you put it away or swap weapons. This is a server setting.");
             SlopeCombatHelp = Bind(SecCombat, "Slope combat help", false,
                 "Melee swings reach creatures above and below you on a slope, instead of passing over or under them. This is a server setting.");
             OffHandKey = Config.Bind(SecCombat, "Off hand key", KeyboardShortcut.Empty,
-                "The key for off hand. Empty turns the key off.");
+                "The key that takes a second one-handed weapon into your off hand, when Dual wielding is on. Empty turns the key off.");
             WeaponReadoutEnabled = Own(Config.Bind(SecCombat, "Weapon readout", false,
                 "Shows a small readout near the crosshair with the ammo you carry and what your weapon's next swing or shot costs. On a server that controls player options, the server's value is used while you are connected."), false);
             WeaponReadoutPosition = Own(Config.Bind(SecCombat, "Weapon readout position", "Right of crosshair",
@@ -838,41 +838,41 @@ namespace CysaRa
             WeaponReadoutUp = Config.Bind(SecCombat, "Weapon readout up", 0f,
                 "How far up the screen the weapon readout sits when Weapon readout position is Custom.");
             AmmoSwitchKey = Config.Bind(SecCombat, "Ammo switch key", KeyboardShortcut.Empty,
-                "The key for ammo switch. Empty turns the key off.");
+                "The key that switches to the next kind of arrow or bolt you carry. Empty turns the key off.");
             LootingSkillEnabled = Bind(SecCombat, "Looting skill enabled", false,
-                "Turns on looting skill enabled. Off is the game's own way. This is a server setting.");
+                "Adds the Looting skill: creatures you kill may drop extra loot, more as the skill rises. This is a server setting.");
             LootingBonusAt100 = Range(SecCombat, "Looting bonus at 100", 0, 0, 200,
-                "Sets looting bonus at 100 (0 is the default). This is a server setting.");
+                "The chance, in percent, of extra loot at Looting skill 100 (0 to 200); it grows with the skill from 0. This is a server setting.");
             LootingOnTamed = Bind(SecCombat, "Looting on tamed", 0f,
-                "Sets looting on tamed (0 is the default). This is a server setting.");
+                "How much the Looting chance counts for tame creatures you kill: 1 in full, 0 not at all. This is a server setting.");
             LootingOnWild = Bind(SecCombat, "Looting on wild", 0f,
-                "Sets looting on wild (0 is the default). This is a server setting.");
+                "How much the Looting chance counts for wild creatures you kill: 1 in full, 0 not at all. This is a server setting.");
             LootingOnHumanoids = Bind(SecCombat, "Looting on humanoids", 0f,
-                "Sets looting on humanoids (0 is the default). This is a server setting.");
+                "How much the Looting chance counts for humanoids you kill, such as Greydwarfs and Fulings: 1 in full, 0 not at all. This is a server setting.");
             LootingKnifeBonus = Range(SecCombat, "Looting knife bonus", 0, 0, 200,
-                "Adds this much looting knife. 0 is the game's own. This is a server setting.");
+                "Extra chance, in percent, of extra loot when an animal is killed with a knife (0 to 200), added to Looting bonus at 100. This is a server setting.");
             HuntingSkillEnabled = Bind(SecCombat, "Hunting skill", false,
-                "Turns on hunting skill enabled. Off is the game's own way. This is a server setting.");
+                "Adds the Hunting skill, which helps bows, crossbows, spears and knives against animals and lets you stalk them. This is a server setting.");
             HuntingGlowAllowed = Bind(SecCombat, "Hunting glow allowed", false,
-                "Turns on hunting glow allowed. Off is the game's own way. This is a server setting.");
+                "Lets players turn on the hunting glow, which lights up animals near them with the Hunting skill. This is a server setting.");
             HuntingGlowRange = Bind(SecCombat, "Hunting glow range", 0f,
-                "Sets hunting glow range (0 is the default). This is a server setting.");
+                "How far, in metres, the hunting glow reaches at full Hunting skill (at least 15). It grows from a quarter of that at skill 0. This is a server setting.");
             CreatureStarChanceMultiplier = Bind(SecCombat, "Creature star chance multiplier", 1f,
-                "Multiplies creature star chance. 1 is the game's own. This is a server setting.");
+                "Multiplies the chance that a creature spawns with stars (at most 100 percent). 1 is the game's own. This is a server setting.");
             FallDamageMultiplier = Range(SecCombat, "Fall damage multiplier", 1f, 0f, 5f,
-                "Multiplies fall damage. 1 is the game's own. This is a server setting.");
+                "Multiplies the damage players take from falling (0 to 5). 1 is the game's own. This is a server setting.");
             FallDamageCap = Bind(SecCombat, "Fall damage cap", 0,
-                "Sets fall damage cap (0 is the default). This is a server setting.");
+                "The most damage one fall can do, as a percent of the player's health. 0 or 100 sets no limit. This is a server setting.");
             NewSettingsStartOff = Bind(SecCombat, "Settings added by updates start off", false,
                 "Server settings that an update adds to cysara.cfg are written at the game's own value, off, instead of their defaults, so an update switches nothing new on. This is a server setting.");
             InstantEnemyLoot = Bind(SecCombat, "Instant enemy loot", false,
-                "Turns on instant enemy loot. Off is the game's own way. This is a server setting.");
+                "Killed enemies drop their loot at once, without waiting for the body to fade. This is a server setting.");
             TransmogKey = Config.Bind(SecCombat, "Transmog key", KeyboardShortcut.Empty,
-                "The key for transmog. Empty turns the key off.");
+                "The key that makes the item you point at look like another, when Transmog is on. Empty turns the key off.");
             AmmoSlot = Own(Config.Bind(SecCombat, "Ammo slot", false,
                 "Adds an ammo slot to the equipment panel, for the arrows or bolts you shoot. On a server that controls player options, the server's value is used while you are connected."), false);
             CreatureLootMultiplier = Bind(SecCombat, "Creature loot multiplier", 1f,
-                "Multiplies creature loot. 1 is the game's own. This is a server setting.");
+                "Multiplies what creatures drop when killed. 1 is the game's own. This is a server setting.");
         }
 
         private void BindSettingsCompanions()
@@ -882,105 +882,105 @@ namespace CysaRa
             CompanionLimitPerKind = Bind(SecContent, "Companion limit per kind", 0,
                 "How many companions of one kind (role) each player may have at once. 0 sets no limit per kind. This is a server setting.");
             DismissOneCompanion = Bind(SecContent, "Dismiss one companion", false,
-                "Turns on dismiss one companion. Off is the game's own way. This is a server setting.");
+                "Lets you dismiss one companion at a time, instead of all together. This is a server setting.");
             CompanionHealthMultiplier = Bind(SecContent, "Companion health multiplier", 1f,
-                "Multiplies companion health. 1 is the game's own. This is a server setting.");
+                "Multiplies companions' health. 1 is as made. This is a server setting.");
             CompanionLevel = Bind(SecContent, "Companion level", 1,
-                "Sets companion level (1 is the default). This is a server setting.");
+                "The star level a newly hired companion starts at. 1 is a plain companion. This is a server setting.");
             CompanionGear = Bind(SecContent, "Companion gear", "",
-                "Sets companion gear (empty is the game's own). This is a server setting.");
+                "Items, by name apart by commas, every new companion is given. Empty gives each kind its own gear. This is a server setting.");
             CompanionRecallDistance = Bind(SecContent, "Companion recall distance", 0f,
-                "Sets companion recall distance (0 is the default). This is a server setting.");
+                "Companions within this many metres come through a portal with you. 0 leaves them behind. This is a server setting.");
             CompanionScaleToSkill = Bind(SecContent, "Scale companion to player skill", false,
-                "Turns on companion scale to skill. Off is the game's own way. This is a server setting.");
+                "Companions roll their skills with their owner's skill for the weapon they hold, instead of their own level. This is a server setting.");
             CompanionBowsFollowSkill = Bind(SecContent, "Companion bows follow skill", false,
-                "Turns on companion bows follow skill. Off is the game's own way. This is a server setting.");
+                "A companion's bow skill follows its level, so it hits harder and draws faster as it levels up. This is a server setting.");
             CompanionMinimumStrength = Bind(SecContent, "Companion minimum strength", 1f,
-                "Sets companion minimum strength (1 is the default). This is a server setting.");
+                "The least strength companions fight with, as a share of their full strength, whatever their level. This is a server setting.");
             GathererReach = Bind(SecContent, "Gatherer reach", 0f,
-                "Sets gatherer reach (0 is the default). This is a server setting.");
+                "How far, in metres, gatherer companions go to pick things up. 0 keeps the built-in reach. This is a server setting.");
             GathererChestRange = Bind(SecContent, "Gatherer chest range", 0f,
-                "Sets gatherer chest range (0 is the default). This is a server setting.");
+                "How far, in metres, gatherer companions carry what they gather to a chest. 0 keeps the built-in range. This is a server setting.");
             GathererStacksOntoMatchingChests = Bind(SecContent, "Gatherer stacks onto matching chests", false,
-                "Turns on gatherer stacks onto matching chests. Off is the game's own way. This is a server setting.");
+                "Gatherer companions put what they gather into chests that already hold the same items. This is a server setting.");
             GathererCombatStrength = Bind(SecContent, "Gatherer combat strength", 1f,
-                "Sets gatherer combat strength (1 is the default). This is a server setting.");
+                "How strong gatherer companions are in a fight, as a share of a fighter's strength. 1 is as strong. This is a server setting.");
             BuilderWorkRange = Bind(SecContent, "Builder work range", 0f,
-                "Sets builder work range (0 is the default). This is a server setting.");
+                "How far, in metres, builder companions go to build plans. 0 keeps the built-in range. This is a server setting.");
             HealerCompanion = Bind(SecContent, "Healer companion", false,
                 "Lets players hire a healer companion, who heals you and the others in your group instead of fighting. This is a server setting.");
             HealerHealAmount = Bind(SecContent, "Healer heal amount", 0f,
-                "Sets healer heal amount (0 is the default). This is a server setting.");
+                "How much health a healer companion gives with each heal. 0 keeps the built-in amount. This is a server setting.");
             HealerHealSeconds = Bind(SecContent, "Healer heal seconds", 0f,
-                "Sets healer heal seconds (0 is the default). This is a server setting.");
+                "How many seconds a healer companion waits between heals. 0 keeps the built-in wait. This is a server setting.");
             HealerHealRange = Bind(SecContent, "Healer heal range", 0f,
-                "Sets healer heal range (0 is the default). This is a server setting.");
+                "How far, in metres, a healer companion reaches to heal. 0 keeps the built-in range. This is a server setting.");
             HealerHealsToFull = Bind(SecContent, "Healer heals to full", false,
-                "Turns on healer heals to full. Off is the game's own way. This is a server setting.");
+                "A healer companion keeps healing until its target is at full health. This is a server setting.");
             HealerHealExtraSeconds = Bind(SecContent, "Healer heal extra seconds", 0f,
-                "Sets healer heal extra seconds (0 is the default). This is a server setting.");
+                "How many seconds a heal over time from a healer companion lasts. 0 gives none. This is a server setting.");
             CompanionBody = Bind(SecContent, "Companion body", "",
-                "Sets companion body (empty is the game's own). This is a server setting.");
+                "The body new companions are made with. Empty gives each kind its own. This is a server setting.");
             CompanionCombatLog = Own(Config.Bind(SecContent, "Companion combat log", false,
-                "Turns on companion combat log. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Writes what your companions do in a fight to the log. On a server that controls player options, the server's value is used while you are connected."), false);
             BuilderPlansEnabled = Bind(SecContent, "Builder plans enabled", false,
                 "Lets you lay pieces down as plans with the plan mode key. A plan costs nothing to place; anyone, builder companions too, fills it in with the materials later. This is a server setting.");
             GathererIgnoreList = Bind(SecContent, "Gatherer ignore list", "",
-                "Sets gatherer ignore list (empty is the game's own). This is a server setting.");
-            GathererLeavesAnimalFood = Bind(SecContent, "Gatherer leaves animal food", false,
-                "Turns on gatherer leaves animal food. Off is the game's own way. This is a server setting.");
+                "Items, by name apart by commas, that gatherer companions never pick up. This is a server setting.");
+            GathererLeavesAnimalFood = Bind(SecContent, "Gatherer leaves animal food alone", false,
+                "Gatherer companions leave food alone that a tame animal nearby is eating. This is a server setting.");
             CompanionsLeaveTrays = Bind(SecContent, "Companions leave serving trays alone", false,
-                "Turns on companions leave trays. Off is the game's own way. This is a server setting.");
+                "Gatherer companions leave alone a feast set out on a serving tray. This is a server setting.");
             CompanionTalk = Own(Config.Bind(SecContent, "Companion talk", "Normal",
                 "How often companions talk when idle: Sparse (every 5 minutes), Normal (every 2.5 minutes) or Chatty (every minute). On a server that controls player options, the server's value is used while you are connected."), "Normal");
             BuildersLoadKilns = Bind(SecContent, "Builders load kilns", false,
                 "Builder companions also carry wood to kilns and keep enough wood back for them. This is a server setting.");
             GuardRadius = Bind(SecContent, "Guard radius", 0f,
-                "Sets guard radius (0 is the default). This is a server setting.");
+                "How far, in metres, a guard companion watches around its post. 0 keeps the built-in radius. This is a server setting.");
             GuardLeash = Bind(SecContent, "Guard leash", 0f,
-                "Sets guard leash (0 is the default). This is a server setting.");
+                "How far, in metres, a guard companion chases a foe before going back to its post. 0 keeps the built-in leash. This is a server setting.");
             FeederRange = Range(SecContent, "Feeder range", 20f, 5f, 50f,
                 "How far, in metres, companions go to eat from a feeder (5 to 50). This is a server setting.");
             FeederLook = Bind(SecContent, "Feeder look", "Table",
                 "What the companion feeder looks like: Table, Small table or Chest. This is a server setting.");
             CompanionUnstuck = Bind(SecContent, "Companion unstuck", false,
-                "Turns on companion unstuck. Off is the game's own way. This is a server setting.");
+                "A companion that has not moved for a while sidesteps, and failing that is brought beside its owner. This is a server setting.");
             CompanionRetreatHealth = Bind(SecContent, "Companion retreat health", 0f,
-                "Sets companion retreat health (0 is the default). This is a server setting.");
+                "The share of its health below which a companion backs off from a fight (0 to 1). 0 never backs off. This is a server setting.");
             CompanionSmartFight = Bind(SecContent, "Companions fight smarter", false,
-                "Turns on companion smart fight. Off is the game's own way. This is a server setting.");
+                "Companions choose their weapons with sense, such as keeping their distance with a bow instead of punching. This is a server setting.");
             CompanionFoodDurationMultiplier = Bind(SecContent, "Companion food duration multiplier", 1f,
-                "Multiplies companion food duration. 1 is the game's own. This is a server setting.");
+                "Multiplies how long the food companions eat lasts. 1 is the game's own. This is a server setting.");
             CompanionLevelsEnabled = Bind(SecContent, "Companion levels", false,
                 "Companions earn experience and level up as they fight and work, growing stronger with each level. This is a server setting.");
             CompanionXpMultiplier = Bind(SecContent, "Companion XP multiplier", 1f,
-                "Multiplies companion XP. 1 is the game's own. This is a server setting.");
+                "Multiplies the experience companions earn. 1 is as made. This is a server setting.");
             CompanionMaxLevel = Bind(SecContent, "Companion max level", 0,
-                "Sets companion max level (0 is the default). This is a server setting.");
+                "The highest level companions can reach (1 to 30). 0 keeps the built-in 10. This is a server setting.");
             CompanionGearByLevel = Bind(SecContent, "Companion gear by level", false,
                 "Companions with no gear given are handed better gear as they level up. This is a server setting.");
             CompanionKeepLevels = Bind(SecContent, "Companion keep levels", false,
-                "Turns on companion keep levels. Off is the game's own way. This is a server setting.");
+                "Companions keep their level when they fall; only Companion death XP loss is taken. This is a server setting.");
             CompanionKeepGear = Bind(SecContent, "Companion keep gear", false,
-                "Turns on companion keep gear. Off is the game's own way. This is a server setting.");
+                "Companions keep their gear when they fall. This is a server setting.");
             CompanionNameFilter = Bind(SecContent, "Companion name filter", false,
-                "Turns on companion name filter. Off is the game's own way. This is a server setting.");
+                "Filters rude words out of the names players give their companions. This is a server setting.");
             CompanionDeathXpLoss = Bind(SecContent, "Companion death XP loss", 0,
-                "Sets companion death XP loss (0 is the default). This is a server setting.");
+                "The percent of its experience a companion loses when it falls (0 to 100). This is a server setting.");
             CookStockTarget = Bind(SecContent, "Cook stock target", 10,
                 "How many of each meal cook companions keep made at a cooking station or cauldron before they stop. This is a server setting.");
             CookOrders = Bind(SecContent, "Cook orders", false,
                 "Lets you tell a cook companion what to cook, instead of the cook choosing from what the kitchen has. This is a server setting.");
             AlchemistJob = Bind(SecContent, "Alchemist job", false,
-                "Turns on alchemist job. Off is the game's own way. This is a server setting.");
+                "Adds the alchemist job, for companions who brew meads at fermenters and cauldrons. This is a server setting.");
             GuardPatrols = Bind(SecContent, "Guard patrols", false,
-                "Turns on guard patrols. Off is the game's own way. This is a server setting.");
+                "Guard companions walk a patrol between the waypoints you set, when companion jobs are on. This is a server setting.");
             GuardWatchSeconds = Bind(SecContent, "Guard watch seconds", 0,
-                "Sets guard watch seconds (0 is the default). This is a server setting.");
+                "How many seconds a guard stands watch at each waypoint of its patrol (5 to 300). This is a server setting.");
             GathererCarts = Bind(SecContent, "Gatherer carts", false,
-                "Turns on gatherer carts. Off is the game's own way. This is a server setting.");
+                "Gatherer companions load a cart you give them and pull it home when full. This is a server setting.");
             CompanionCrew = Bind(SecContent, "Companions crew ships", false,
-                "Turns on companion crew. Off is the game's own way. This is a server setting.");
+                "Companions board your ship with you and row or man it as crew. This is a server setting.");
         }
 
         private void BindSettingsContainers()
@@ -994,17 +994,17 @@ namespace CysaRa
             StationChestTypes = Bind(SecChests, "StationChestTypes", "",
                 "Which kinds of station take fuel and ore from nearby chests, apart by commas (smelter, kiln, fireplace, torch and so on). Empty or all means every station. This is a server setting.");
             WoodChestSize = Bind(SecChests, "Wood chest size", "",
-                "Sets wood chest size (empty is the game's own). This is a server setting.");
+                "The wood chest's size, as columns x rows (for example 6x4). Empty is the game's own. This is a server setting.");
             PersonalChestSize = Bind(SecChests, "Personal chest size", "",
-                "Sets personal chest size (empty is the game's own). This is a server setting.");
+                "The personal chest's size, as columns x rows. Empty is the game's own. This is a server setting.");
             ReinforcedChestSize = Bind(SecChests, "Reinforced chest size", "",
-                "Sets reinforced chest size (empty is the game's own). This is a server setting.");
+                "The reinforced chest's size, as columns x rows. Empty is the game's own. This is a server setting.");
             BlackMetalChestSize = Bind(SecChests, "Black metal chest size", "",
-                "Sets black metal chest size (empty is the game's own). This is a server setting.");
+                "The black metal chest's size, as columns x rows. Empty is the game's own. This is a server setting.");
             BarrelSize = Bind(SecChests, "Barrel size", "",
-                "Sets barrel size (empty is the game's own). This is a server setting.");
+                "The size of barrels and CysaRa's food, seed, meat and mead barrels, as columns x rows. Empty is the game's own. This is a server setting.");
             CartSize = Bind(SecChests, "Cart size", "",
-                "Sets cart size (empty is the game's own). This is a server setting.");
+                "The cart's cargo space, as columns x rows. Empty is the game's own. This is a server setting.");
             QuickStackRange = Bind(SecChests, "Quick stack range", 0f,
                 "How far, in metres, quick stack looks for chests to put your stacks into. This is a server setting.");
             SmeltersFillChests = Bind(SecChests, "Smelters fill chests", false,
@@ -1018,25 +1018,25 @@ namespace CysaRa
             QuickStackKey = Config.Bind(SecChests, "Quick stack key", KeyboardShortcut.Empty,
                 "The key that puts the stacks in your bag into nearby chests that already hold the same items. Empty turns the key off.");
             SortKey = Config.Bind(SecChests, "Sort key", KeyboardShortcut.Empty,
-                "The key for sort. Empty turns the key off.");
+                "The key that sorts your bag, or the open chest. Empty turns the key off.");
             FavouriteItems = Bind(SecChests, "Favourite items", false,
                 "Lets players star items in their own bag. Starred items have a gold frame and stay behind when stacking into a chest. This is a server setting.");
             FavouriteItemKey = Config.Bind(SecChests, "Favourite item key", KeyboardShortcut.Empty,
-                "The key for favourite item. Empty turns the key off.");
+                "The key that stars or unstars the item you point at in your bag, when Favourite items is on. Empty turns the key off.");
             TrashItemKey = Config.Bind(SecChests, "Trash item key", KeyboardShortcut.Empty,
-                "The key for trash item. Empty turns the key off.");
+                "The key that destroys the item you hold, when Trash items is on. Empty turns the key off.");
             RecycleItemKey = Config.Bind(SecChests, "Recycle item key", KeyboardShortcut.Empty,
-                "The key for recycle item. Empty turns the key off.");
+                "The key that breaks the item you point at back down into materials, when Recycling is on. Empty turns the key off.");
             StoreAllKey = Config.Bind(SecChests, "Store all key", KeyboardShortcut.Empty,
-                "The key for store all. Empty turns the key off.");
+                "The key that empties your bag into the open chest, passing items on to a chest nearby that suits them better; what the bag keeps stays. Empty turns the key off.");
             RestockKey = Config.Bind(SecChests, "Restock key", KeyboardShortcut.Empty,
-                "The key for restock. Empty turns the key off.");
+                "The key that tops up the stacks your bag already holds from chests nearby. Empty turns the key off.");
             HouseChests = Bind(SecChests, "House chests", false,
-                "Turns on house chests. Off is the game's own way. This is a server setting.");
+                "Chests marked by a sign or name with the kind of things they hold (ore, food, wood and so on) are where quick stack, store all and tidy send those things. This is a server setting.");
             TidyHouseKey = Config.Bind(SecChests, "Tidy house key", KeyboardShortcut.Empty,
-                "The key for tidy house. Empty turns the key off.");
+                "The key that puts stray items in nearby chests back into the chests whose sign or name says they belong there. Empty turns the key off.");
             ChestsPassToNeighbours = Bind(SecChests, "Chests pass to neighbours", false,
-                "Turns on chests pass to neighbours. Off is the game's own way. This is a server setting.");
+                "A chest that is full, or that another chest nearby suits better, passes items on to that chest when you store or quick stack. This is a server setting.");
             GroundCollectEnabled = Bind(SecChests, "Chests collect items on the ground", false,
                 "Chests pick up items lying on the ground near them. This is a server setting.");
         }
@@ -1044,60 +1044,60 @@ namespace CysaRa
         private void BindSettingsSailing()
         {
             SeaSerpentAlert = Own(Config.Bind("10 - Sailing", "Sea serpent alert", false,
-                "Turns on sea serpent alert. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Warns you when a sea serpent comes near while you are at sea, where the server allows the alert. On a server that controls player options, the server's value is used while you are connected."), false);
             SeeThroughSails = Own(Config.Bind("10 - Sailing", "See through sails", 0f,
-                "Sets see through sails (0 is the default). On a server that controls player options, the server's value is used while you are connected."), 0f);
+                "How much of the view sails let through while you sail, in percent. 0 is the game's own solid sail. On a server that controls player options, the server's value is used while you are connected."), 0f);
             SailingZoomOut = Own(Config.Bind("10 - Sailing", "Sailing zoom out", 0f,
-                "Sets sailing zoom out (0 is the default). On a server that controls player options, the server's value is used while you are connected."), 0f);
+                "How much further the camera pulls back while you steer a ship (1 to 3 times). 0 or 1 is the game's own. On a server that controls player options, the server's value is used while you are connected."), 0f);
         }
 
         private void BindSettingsCraftingAndInventory()
         {
             ArmourDurabilityLossMultiplier = Bind("9 - Crafting and inventory", "Armour durability loss multiplier", 1f,
-                "Multiplies armour durability loss. 1 is the game's own. This is a server setting.");
+                "Multiplies how fast armour loses durability: 0.5 is half as fast, 0 never. 1 is the game's own. This is a server setting.");
             ExtraInventoryRows = Bind("9 - Crafting and inventory", "Extra inventory rows", 0,
                 "Adds this many rows to every player's bag. 0 keeps the game's four rows. This is a server setting.");
             Transmog = Bind("9 - Crafting and inventory", "Transmog", false,
                 "Lets you make your gear look like another piece with the transmog key, keeping its stats. This is a server setting.");
             TransmogOnlyForAllies = Bind("9 - Crafting and inventory", "Transmog only for allies", false,
-                "Turns on transmog only for allies. Off is the game's own way. This is a server setting.");
+                "Only your allies see your transmogged look; everyone else sees the gear you really wear. This is a server setting.");
             WeaponTransmog = Bind("9 - Crafting and inventory", "Weapon transmog", false,
-                "Turns on weapon transmog. Off is the game's own way. This is a server setting.");
+                "Transmog also works on weapons, bows, shields and torches held in hand. This is a server setting.");
             EquipmentAndQuickSlotsAllowed = Bind("9 - Crafting and inventory", "Equipment and quick slots allowed", false,
                 "Lets players show an equipment and quick slots panel below the bag, with slots for their gear, food and ammo. This is a server setting.");
             EquipmentAndQuickSlots = Own(Config.Bind("9 - Crafting and inventory", "Equipment and quick slots", false,
                 "Shows the equipment and quick slots panel below your bag, where the server allows it. On a server that controls player options, the server's value is used while you are connected."), false);
             FoodSlots = Own(Config.Bind("9 - Crafting and inventory", "Food slots", 3, new ConfigDescription(
-                "Sets food slots (3 is the default). On a server that controls player options, the server's value is used while you are connected.",
+                "How many food slots the equipment panel has (0 to 3). On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<int>(0, 3))), 3);
             TrashItems = Bind("9 - Crafting and inventory", "Trash items", false,
                 "Lets players destroy the item they hold with the trash key. This is a server setting.");
             RecycleReturn = Bind("9 - Crafting and inventory", "Recycle return", 0f,
-                "Sets recycle return (0 is the default). This is a server setting.");
+                "The share of an item's materials recycling gives back (0 to 1): 0.5 is half. This is a server setting.");
             RestockAmmoTo = Own(Config.Bind("9 - Crafting and inventory", "Restock ammo to", 0,
-                "Sets restock ammo to (0 is the default). On a server that controls player options, the server's value is used while you are connected."), 0);
+                "How many arrows or bolts restock fills each ammo stack to. 0 fills it to a full stack. On a server that controls player options, the server's value is used while you are connected."), 0);
             RestockOnlyFavourites = Own(Config.Bind("9 - Crafting and inventory", "Restock only favourites", false,
-                "Turns on restock only favourites. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Restock only tops up stacks you have starred as favourites. On a server that controls player options, the server's value is used while you are connected."), false);
             SortBy = Own(Config.Bind("9 - Crafting and inventory", "Sort by", "Type",
-                "Sets sort by. On a server that controls player options, the server's value is used while you are connected."), "Type");
+                "How the sort key orders items: Type, Weight, Rarity, Name, Value, Food health, Food stamina, or Food time. On a server that controls player options, the server's value is used while you are connected."), "Type");
             StorageButtons = Own(Config.Bind("9 - Crafting and inventory", "Storage buttons", false,
-                "Turns on storage buttons. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Shows store all, restock, tidy and trash as a row of buttons above your bag in the inventory, for clicking instead of keys. On a server that controls player options, the server's value is used while you are connected."), false);
             TrashRecycles = Bind("9 - Crafting and inventory", "Trash recycles", false,
-                "Turns on trash recycles. Off is the game's own way. This is a server setting.");
+                "Trashing an item that can be recycled gives back its materials, as recycling does, instead of destroying it. This is a server setting.");
             BagRowsBeyondNine = Bind("9 - Crafting and inventory", "Bag rows past 9", 0,
-                "Sets bag rows beyond nine (0 is the default). This is a server setting.");
+                "How many more rows pockets and backpacks may give the bag past the game's limit of 9. Rows that still hold items are kept until emptied. This is a server setting.");
             ItemDurabilityLossMultiplier = Bind("9 - Crafting and inventory", "Item durability loss multiplier", 1f,
-                "Multiplies item durability loss. 1 is the game's own. This is a server setting.");
+                "Multiplies how fast weapons and tools lose durability: 0.5 is half as fast, 0 never. 1 is the game's own. This is a server setting.");
             QuickSlotsAnyItem = Own(Config.Bind("9 - Crafting and inventory", "Quick slots take any item", false,
-                "Turns on quick slots any item. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "The quick slots take any item, not only food, meads and tools. On a server that controls player options, the server's value is used while you are connected."), false);
             QuickStackOnlyWhenOpen = Own(Config.Bind("9 - Crafting and inventory", "Quick-stack only with a bag or chest open", false,
                 "Quick stack only works while your bag or a chest is open, so the key does nothing by mistake in play. On a server that controls player options, the server's value is used while you are connected."), false);
             QuickStackHotbar = Own(Config.Bind("9 - Crafting and inventory", "Quick-stack takes the hotbar", false,
-                "Turns on quick stack hotbar. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Quick stack also puts away matching items from your hotbar, the top row of your bag. On a server that controls player options, the server's value is used while you are connected."), false);
             RecyclingEnabled = Bind("9 - Crafting and inventory", "Recycling", false,
                 "Lets you break crafted items back down into part of their materials, with the recycle key or in a chest's recycle tab. This is a server setting.");
             RestockFoodTo = Own(Config.Bind("9 - Crafting and inventory", "Restock food and meads to", 0,
-                "Sets restock food to (0 is the default). On a server that controls player options, the server's value is used while you are connected."), 0);
+                "How many of each food and mead restock fills a stack to. 0 fills it to a full stack. On a server that controls player options, the server's value is used while you are connected."), 0);
         }
 
         private void BindSettingsFeatures()
@@ -1105,13 +1105,13 @@ namespace CysaRa
             LootChestsPerPlayer = Bind("0 - Features", "Loot chests per player", false,
                 "Every player finds their own loot in the world's chests: a chest one player empties is still full for the next. This is a server setting.");
             StepAsideForOtherMods = Own(Config.Bind("0 - Features", "Step aside for other mods", false,
-                "Turns on step aside for other mods. Off is the game's own way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "When another loaded mod does the same job as a CysaRa feature, CysaRa switches its own off and leaves the job to that mod. On a server that controls player options, the server's value is used while you are connected."), false);
             NeverStepAsideFor = Own(Config.Bind("0 - Features", "Never step aside for", "",
-                "Sets never step aside for (empty is the game's own). On a server that controls player options, the server's value is used while you are connected."), "");
+                "Jobs, by rule id apart by commas, that CysaRa keeps doing itself even when another mod does them too. On a server that controls player options, the server's value is used while you are connected."), "");
             CompanionJobs = Bind("0 - Features", "Companion jobs", false,
-                "Turns on companion jobs. Off is the game's own way. This is a server setting.");
+                "Lets companions be given a job at a station of your base: cook, alchemist, gardener, guard or carter. This is a server setting.");
             CarriedMaps = Bind("0 - Features", "Carried maps", false,
-                "Turns on carried maps. Off is the game's own way. This is a server setting.");
+                "Adds a map made from leather scraps that you carry and read in your hands, drawn as you explore. This is a server setting.");
             CompanionsEnabled = Bind("0 - Features", "Companions", false,
                 "Lets players hire companions who follow them, fight, gather and build. Off takes every companion feature out. This is a server setting.");
             DualWieldEnabled = Bind("0 - Features", "Dual wielding", false,
@@ -1121,36 +1121,36 @@ namespace CysaRa
             FlashbangsEnabled = Bind("0 - Features", "Flashbangs", false,
                 "Adds flashbangs, thrown bombs that blind and daze creatures near where they burst. Off takes their recipes away. This is a server setting.");
             GlassAndRoundPiecesEnabled = Bind("0 - Features", "Glass and round pieces", false,
-                "Turns on glass and round pieces enabled. Off is the game's own way. This is a server setting.");
+                "Adds glass and round building pieces to the hammer. This is a server setting.");
             DvergrAndMarblePiecesEnabled = Bind("0 - Features", "Dvergr and marble pieces", false,
                 "Adds Dvergr and marble building pieces to the hammer. This is a server setting.");
             HideOwnMapMarker = Bind("0 - Features", "Hide your marker on carried maps", false,
-                "Turns on hide own map marker. Off is the game's own way. This is a server setting.");
+                "Your own marker is hidden on carried maps and on the big map read at a table, so a map shows the land, not where you stand. This is a server setting.");
             MountsEnabled = Bind("0 - Features", "Mounts", false,
-                "Turns on mounts enabled. Off is the game's own way. This is a server setting.");
+                "Lets players saddle tame creatures and ride them, and whistle for their mount with the mount whistle key. This is a server setting.");
             ReinforcedChestEnabled = Bind("0 - Features", "Reinforced chest", false,
-                "Turns on reinforced chest enabled. Off is the game's own way. This is a server setting.");
+                "Adds the reinforced chest, a bigger chest made with iron. This is a server setting.");
             TamingRopesEnabled = Bind("0 - Features", "Taming ropes", false,
-                "Turns on taming ropes enabled. Off is the game's own way. This is a server setting.");
+                "Adds taming ropes, crafted in tiers, to lead creatures and help tame them. This is a server setting.");
         }
 
         private void BindSettingsDiscord()
         {
             DiscordWebhookUrl = Config.Bind(SecDiscord, "Discord webhook URL", "",
-                "Sets discord webhook URL (empty is the game's own).");
+                "The address of the Discord webhook that this server posts joins, deaths, bosses and milestones to. Empty posts nothing.");
             DiscordJoins = Config.Bind(SecDiscord, "Discord joins", false,
-                "Turns on discord joins. Off is the game's own way.");
+                "Posts to Discord when a player joins or leaves.");
             DiscordBosses = Config.Bind(SecDiscord, "Discord bosses", false,
-                "Turns on discord bosses. Off is the game's own way.");
+                "Posts to Discord when a boss is beaten.");
             DiscordDeaths = Config.Bind(SecDiscord, "Discord deaths", false,
-                "Turns on discord deaths. Off is the game's own way.");
+                "Posts to Discord when a player dies.");
             DiscordMilestones = Config.Bind(SecDiscord, "Discord milestones", false,
-                "Turns on discord milestones. Off is the game's own way.");
+                "Posts to Discord when a player reaches a milestone, such as a skill level or a new biome.");
             DiscordOnlineMinutes = Config.Bind(SecDiscord, "Discord online minutes", 0, new ConfigDescription(
-                "Sets discord online minutes (0 is the default).",
+                "How often, in minutes, the list of players online is posted to Discord (at most 1440). 0 posts no list.",
                 new AcceptableValueRange<int>(0, 1440)));
             DiscordServerName = Config.Bind(SecDiscord, "Discord server name", "",
-                "Sets discord server name (empty is the game's own).");
+                "The server name used in Discord posts. Empty uses the server's own name, or else the world's.");
         }
     }
 }

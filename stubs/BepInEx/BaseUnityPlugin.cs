@@ -13,7 +13,11 @@ namespace BepInEx
         // The loader puts its Harmony fork's class processor in place before the first plug-in is made.
         static BaseUnityPlugin()
         {
-            HarmonyLib.ClassProcessorFork.Apply();
+            if (!HarmonyLib.ClassProcessorFork.Apply())
+            {
+                BepInEx.Logging.Logger.CreateLogSource("HarmonyX").LogWarning(
+                    "The Harmony fork's class processor could not be put in place: " + HarmonyLib.ClassProcessorFork.Failure);
+            }
         }
 
         /// <summary>

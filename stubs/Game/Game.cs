@@ -215,13 +215,28 @@ public partial class Game : MonoBehaviour
             return null;
         }
         GameObject go = Instantiate(m_playerPrefab, spawnPoint, Quaternion.identity);
+        Player player = go.GetComponent<Player>();
+        // The local player: it becomes Player.m_localPlayer, takes its id, name and saved state from the profile,
+        // then the network learns which character is the local one.
+        if (player != null)
+        {
+            Player.m_localPlayer = player;
+            if (m_playerProfile != null)
+            {
+                m_playerProfile.LoadPlayerData(player);
+            }
+        }
         ZNetView view = go.GetComponent<ZNetView>();
         if (ZNet.instance != null && view != null && view.IsValid())
         {
             ZNet.instance.SetCharacterID(view.GetZDO().m_uid);
             ZNet.instance.SetReferencePosition(spawnPoint);
         }
-        return go.GetComponent<Player>();
+        if (player != null)
+        {
+            player.OnSpawned(spawnValkyrie);
+        }
+        return player;
     }
 
     public void CollectResourcesCheckPeriodic()

@@ -231,7 +231,12 @@ public static class GameStandIn
         Player player = Game.instance != null ? Game.instance.SpawnPlayer(Vector3.zero, false) : null;
         if (player == null)
         {
+            // No Game to spawn it: the player still takes an id and name from a profile of its own, as the game's does.
             player = UnityEngine.Object.Instantiate(PlayerPrefab, Vector3.zero, Quaternion.identity).GetComponent<Player>();
+            Player.m_localPlayer = player;
+            var profile = new PlayerProfile(playerName, FileHelpers.FileSource.Local);
+            profile.SetName(playerName);
+            profile.LoadPlayerData(player);
         }
         player.gameObject.name = "Player";
         Player.m_localPlayer = player;

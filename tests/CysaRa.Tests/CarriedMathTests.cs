@@ -174,6 +174,29 @@ namespace CysaRa.Tests
         }
 
         [Fact]
+        public void TheOuterBackItemSettlesInWhereTheInnerOnesPointsLeaveRoom()
+        {
+            // The inner item's hull is 0.1 deep, but its mesh lies only in the 0.02 on the body's side.
+            var points = new List<CarriedVec>();
+            for (int i = -10; i <= 10; i++)
+            {
+                for (int j = -40; j <= 40; j++)
+                {
+                    points.Add(new CarriedVec(i * 0.01f, j * 0.01f, -0.05f));
+                    points.Add(new CarriedVec(i * 0.01f, j * 0.01f, -0.03f));
+                }
+            }
+            CarriedItem inner = Item(CarriedMath.BackOne, CarriedLie.TipUp, 0.2f, 0.8f, 0.1f);
+            CarriedItem outer = Item(CarriedMath.BackTwo, CarriedLie.TipUp, 0.3f, 0.8f, 0.04f);
+            CarriedMath.Layout(CarriedBody.Plain, new List<CarriedItem> { inner, outer });
+            float hullOnly = outer.Box.Center.Z;
+
+            inner.Points = points.ToArray();
+            CarriedMath.Layout(CarriedBody.Plain, new List<CarriedItem> { inner, outer });
+            Assert.Equal(hullOnly + 0.08f, outer.Box.Center.Z, 3);
+        }
+
+        [Fact]
         public void PackedTextReadsBackAndBadRunsAreDropped()
         {
             Assert.Equal("6,-123,1,3", CarriedMath.Pack(6, -123, 1, 3));

@@ -20,9 +20,9 @@ namespace CysaRa.Tests
             "cysara map", "cysara map all on", "cysara map", "cysara map all off",
             "cysara pregen", "cysara hallow", "cysara recovery", "cysara gravejarl",
             "mp_import status", "mp_import undo", "mp_import x",
-            "mp_itemsafe", "mp_itemsafe chest",
+            "mp_itemsafe", "mp_itemsafe chest", "mp_itemsafe all",
             "realms", "realms found",
-            "ringtutorial", "ringtutorial skip", "mp_ring 5",
+            "ringtutorial skip", "ringtutorial", "ringtutorial", "ringtutorial skip", "mp_ring x", "mp_ring 5",
             "runehandtutorial", "runehandtutorial next", "runehandtutorial back", "runehandtutorial stop", "runehandtutorial stop",
             "guild", "guild list", "guild create Wolves", "guild foo",
             "voice", "voice mute Bob", "voice mutes", "voice unmute Bob", "voice mutes",
@@ -32,8 +32,9 @@ namespace CysaRa.Tests
             "mining", "mining foo",
             "mp_altar_reset", "mp_dragon foo", "mp_underwater_scene clear",
             "where", "tp me 100 200", "where",
-            "settime noon", "weather Rain", "weather reset", "kill 5",
-            "alias hi broadcast hi", "alias", "hi", "unalias hi", "alias",
+            "tp Nobody me", "tp me Nobody",
+            "settime noon", "weather Rain", "weather reset", "weather Foo", "kill 5", "kill", "broadcast Hello all",
+            "alias hi broadcast hi", "alias", "hi", "unalias hi", "alias", "unalias hi", "alias tp x",
             "quit"
         };
 
@@ -41,6 +42,7 @@ namespace CysaRa.Tests
         private const string Settings =
             "[0 - Features]\n" +
             "Contraptions = true\n" +
+            "Lantern Ring = true\n" +
             "Dvergr rune devices = true\n" +
             "Wild dragons = true\n" +
             "Underwater world = true\n\n" +
@@ -187,17 +189,19 @@ namespace CysaRa.Tests
         {
             Assert.Contains("The item safe is on.", English("mp_itemsafe"));
             Assert.Contains("Nothing is waiting.", English("mp_itemsafe chest"));
+            Assert.Contains("Asked the server.", English("mp_itemsafe all"));
         }
 
         [Fact]
-        public void RealmsAndTheRingTutorialAnswerWhileTheirFeatureIsOff()
+        public void RealmsAnswerWhileOffAndTheRingTutorialRunsOnceAndIsSkipped()
         {
             Assert.Contains("Realms are off.", English("realms"));
             Assert.Contains("Realms founded again: 0.", English("realms found"));
-            Assert.Contains("Lantern Ring is switched off", English("ringtutorial"));
-            // Skip works with the ring off, and says there is nothing to end.
-            Assert.Contains("no ring tutorial", English("ringtutorial skip"));
-            Assert.Contains("Lantern Ring is switched off", English("mp_ring 5"));
+            Assert.Contains("There is no ring tutorial to run.", English("ringtutorial skip"));
+            Assert.Contains("already running", English("ringtutorial", 1));
+            Assert.Contains("Tutorial skipped.", English("ringtutorial skip", 1));
+            Assert.Contains("Usage: ringlevel <level>", English("mp_ring x"));
+            Assert.Contains("Ring levels are switched off", English("mp_ring 5"));
         }
 
         [Fact]
@@ -261,7 +265,7 @@ namespace CysaRa.Tests
         }
 
         [Fact]
-        public void AdminCommandsMoveThePlayerSetTimeAndWeatherAndKeepAliases()
+        public void AdminCommandsMoveThePlayerSetTimeAndWeatherKillBroadcastAndKeepAliases()
         {
             Assert.Contains("0, 0", English("where"));
             Assert.Contains("Teleported to 100, 200.", English("tp me 100 200"));
@@ -269,12 +273,21 @@ namespace CysaRa.Tests
             Assert.Contains("The time is now noon", English("settime noon"));
             Assert.Contains("The weather is held at Rain.", English("weather Rain"));
             Assert.Contains("goes back to its own way", English("weather reset"));
+            Assert.Contains("There is no weather called Foo.", English("weather Foo"));
+            Assert.Contains("Nobody online is called Nobody.", English("tp Nobody me"));
+            Assert.Contains("Cannot find a place called Nobody.", English("tp me Nobody"));
             Assert.Contains("within 5 m", English("kill 5"));
+            // Without a radius, kill reaches 30 metres.
+            Assert.Contains("within 30 m", English("kill"));
+            Assert.Contains("Told everyone: Hello all", English("broadcast Hello all"));
             Assert.Contains("You have no aliases.", English("alias", 1));
             Assert.Contains("hi now stands for broadcast hi.", English("alias hi broadcast hi"));
             Assert.Contains("Your aliases: hi", English("alias"));
             Assert.Contains("Told everyone: hi", English("hi"));
             Assert.Contains("Removed the alias hi.", English("unalias hi"));
+            Assert.Contains("There is no alias called hi.", English("unalias hi", 1));
+            // A command's own name cannot be taken by an alias.
+            Assert.Contains("tp is already a command", English("alias tp x"));
         }
     }
 }

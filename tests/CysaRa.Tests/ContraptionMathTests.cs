@@ -14,6 +14,8 @@ namespace CysaRa.Tests
             Assert.Equal(ContraptionMath.Shock, ContraptionMath.KindOf(ContraptionMath.ShockPart));
             Assert.Equal(ContraptionMath.Light, ContraptionMath.KindOf("MP_Rune_Runaljos"));
             Assert.Equal(RuneMoveMath.Steer, ContraptionMath.KindOf(RuneMoveMath.SteerPart));
+            Assert.Equal(ContraptionMath.Flame, ContraptionMath.KindOf(RuneEmitMath.FlamePart));
+            Assert.True(ContraptionMath.Emitter(ContraptionMath.KindOf(RuneEmitMath.BeamPart)));
             Assert.Equal(ContraptionMath.Plank, ContraptionMath.KindOf("wood_beam"));
         }
 

@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Loader;
-using HarmonyLib;
 using Xunit;
 
 namespace CysaRa.Tests
@@ -16,9 +15,9 @@ namespace CysaRa.Tests
         // Assemblies the fresh context shares with the test's own: the patching library and its parts hold no game state.
         private static readonly string[] Shared = { "0Harmony", "MonoMod", "Mono.Cecil" };
 
-        private static string _hostFolder;
-
-        private static AssemblyLoadContext _context;
+        // One start of the host for the tests of this file, in a load context of its own so that its static state
+        // does not mix with the other tests in this process.
+        private static readonly Lazy<AssemblyLoadContext> Started = new Lazy<AssemblyLoadContext>(Start);
 
         private static string HostDll()
         {
@@ -33,10 +32,12 @@ namespace CysaRa.Tests
         private sealed class StartContext : AssemblyLoadContext
         {
             private readonly AssemblyDependencyResolver _resolver;
+            private readonly string _folder;
 
             public StartContext(string hostDll) : base("cysara-start-" + Guid.NewGuid().ToString("N"))
             {
                 _resolver = new AssemblyDependencyResolver(hostDll);
+                _folder = Path.GetDirectoryName(hostDll);
             }
 
             protected override Assembly Load(AssemblyName name)
@@ -48,41 +49,41 @@ namespace CysaRa.Tests
                 string path = _resolver.ResolveAssemblyToPath(name);
                 if (path == null)
                 {
-                    string beside = Path.Combine(_hostFolder, name.Name + ".dll");
+                    string beside = Path.Combine(_folder, name.Name + ".dll");
                     path = File.Exists(beside) ? beside : null;
                 }
                 return path != null ? LoadFromAssemblyPath(path) : null;
             }
         }
 
-        // The host's loader looks beside the running program and loads into the default context; in this test it looks
-        // in the host's folder and loads into the start's own context.
-        private static void ToHostFolder(ref string folder)
+        private static AssemblyLoadContext Start()
         {
-            folder = _hostFolder;
+            string hostDll = HostDll();
+            Assert.True(File.Exists(hostDll), "no host at " + hostDll);
+            var context = new StartContext(hostDll);
+            Assembly host = context.LoadFromAssemblyPath(hostDll);
+            string folder = Path.Combine(Path.GetTempPath(), "cysara-registration-" + Guid.NewGuid().ToString("N"));
+            TextReader input = System.Console.In;
+            try
+            {
+                System.Console.SetIn(new StringReader(string.Empty));
+                object exit = host.GetType("Host.Program", true).GetMethod("Main").Invoke(null, new object[] { new[] { folder } });
+                Assert.Equal(0, exit);
+            }
+            finally
+            {
+                System.Console.SetIn(input);
+                if (Directory.Exists(folder))
+                {
+                    Directory.Delete(folder, true);
+                }
+            }
+            return context;
         }
 
-        private static bool IntoStartContext(string path, ref Assembly __result)
+        private static Assembly Loaded(string name)
         {
-            AssemblyName name;
-            try
-            {
-                name = AssemblyName.GetAssemblyName(path);
-            }
-            catch (Exception)
-            {
-                __result = null;
-                return false;
-            }
-            try
-            {
-                __result = _context.LoadFromAssemblyName(name);
-            }
-            catch (Exception)
-            {
-                __result = null;
-            }
-            return false;
+            return Started.Value.Assemblies.Single(assembly => assembly.GetName().Name == name);
         }
 
         private static object Field(object owner, string name)
@@ -129,72 +130,72 @@ namespace CysaRa.Tests
         [Fact]
         public void ItemsRecipesPiecesEffectsWordsAndCommandsLandInTheGame()
         {
-            string hostDll = HostDll();
-            Assert.True(File.Exists(hostDll), "no host at " + hostDll);
-            _hostFolder = Path.GetDirectoryName(hostDll);
-            _context = new StartContext(hostDll);
-            Assembly host = _context.LoadFromAssemblyPath(hostDll);
-            Type loader = host.GetType("Host.PluginLoader", true);
-            var harmony = new Harmony("cysara.tests.registration." + Guid.NewGuid().ToString("N"));
-            harmony.Patch(AccessTools.Constructor(loader, new[] { typeof(string) }), prefix: new HarmonyMethod(typeof(RegistrationTests), nameof(ToHostFolder)));
-            harmony.Patch(AccessTools.Method(loader, "LoadAssembly"), prefix: new HarmonyMethod(typeof(RegistrationTests), nameof(IntoStartContext)));
+            Assembly game = Loaded("assembly_valheim");
+            object database = Field(game.GetType("ObjectDB", true), "instance");
+            object scene = Field(game.GetType("ZNetScene", true), "instance");
+            Assert.NotNull(database);
+            Assert.NotNull(scene);
 
-            string folder = Path.Combine(Path.GetTempPath(), "cysara-registration-" + Guid.NewGuid().ToString("N"));
-            TextReader input = System.Console.In;
-            try
+            // Items (Backpack.cs, Foraging.cs, Enchanting.cs): in the object database and the network scene.
+            foreach (string item in new[] { "MP_Backpack", "MP_Yarrow", "MP_Runestone" })
             {
-                System.Console.SetIn(new StringReader(string.Empty));
-                object exit = host.GetType("Host.Program", true).GetMethod("Main").Invoke(null, new object[] { new[] { folder } });
-                Assert.Equal(0, exit);
-                Assert.Contains(_context.Assemblies, assembly => assembly.GetName().Name == "CysaRa");
-                Assembly game = _context.Assemblies.Single(assembly => assembly.GetName().Name == "assembly_valheim");
-                object database = Field(game.GetType("ObjectDB", true), "instance");
-                object scene = Field(game.GetType("ZNetScene", true), "instance");
-                Assert.NotNull(database);
-                Assert.NotNull(scene);
-
-                // Items (Backpack.cs, Foraging.cs): in the object database and the network scene.
-                foreach (string item in new[] { "MP_Backpack", "MP_Yarrow" })
-                {
-                    object prefab = Call(database, "GetItemPrefab", item);
-                    Assert.True(prefab != null, item + " is not in ObjectDB");
-                    Assert.NotNull(Component(prefab, game.GetType("ItemDrop", true)));
-                    Assert.True(Call(scene, "GetPrefab", item) != null, item + " is not in ZNetScene");
-                }
-
-                // The backpack's recipe makes the backpack from ingredients that were all found.
-                object recipe = List(Field(database, "m_recipes")).SingleOrDefault(made => Name(made) == "Recipe_MP_Backpack");
-                Assert.NotNull(recipe);
-                Assert.Equal("MP_Backpack", Name(Field(recipe, "m_item")));
-                List<object> resources = List(Field(recipe, "m_resources"));
-                Assert.NotEmpty(resources);
-                Assert.All(resources, requirement => Assert.NotNull(Field(requirement, "m_resItem")));
-
-                // The companion feeder (CompanionFeeder.cs) in the hammer's piece table, its name translated.
-                object hammer = Call(database, "GetItemPrefab", "Hammer");
-                object table = Field(Field(Field(Component(hammer, game.GetType("ItemDrop", true)), "m_itemData"), "m_shared"), "m_buildPieces");
-                object feeder = List(Field(table, "m_pieces")).SingleOrDefault(piece => Name(piece) == "MP_CompanionFeeder");
-                Assert.NotNull(feeder);
-                string pieceName = (string)Field(Component(feeder, game.GetType("Piece", true)), "m_name");
-                Assert.Equal("$mp_compa_feeder_name", pieceName);
-                object localization = Field(game.GetType("Localization", true), "instance");
-                Assert.Equal("Companion feeder", Call(localization, "Localize", pieceName));
-
-                // The yarrow's status effect (Foraging.cs).
-                Assert.Contains("MP_SE_Yarrow", List(Field(database, "m_StatusEffects")).Select(Name));
-
-                // The console command of Diagnostics.cs.
-                IDictionary commands = (IDictionary)Field(game.GetType("Terminal", true), "commands");
-                Assert.True(commands.Contains("cysara"), "no cysara console command");
+                object prefab = Call(database, "GetItemPrefab", item);
+                Assert.True(prefab != null, item + " is not in ObjectDB");
+                Assert.NotNull(Component(prefab, game.GetType("ItemDrop", true)));
+                Assert.True(Call(scene, "GetPrefab", item) != null, item + " is not in ZNetScene");
             }
-            finally
+
+            // The backpack's recipe makes the backpack from ingredients that were all found.
+            object recipe = List(Field(database, "m_recipes")).SingleOrDefault(made => Name(made) == "Recipe_MP_Backpack");
+            Assert.NotNull(recipe);
+            Assert.Equal("MP_Backpack", Name(Field(recipe, "m_item")));
+            List<object> resources = List(Field(recipe, "m_resources"));
+            Assert.NotEmpty(resources);
+            Assert.All(resources, requirement => Assert.NotNull(Field(requirement, "m_resItem")));
+
+            // The companion feeder (CompanionFeeder.cs) in the hammer's piece table, its name translated.
+            object hammer = Call(database, "GetItemPrefab", "Hammer");
+            object table = Field(Field(Field(Component(hammer, game.GetType("ItemDrop", true)), "m_itemData"), "m_shared"), "m_buildPieces");
+            object feeder = List(Field(table, "m_pieces")).SingleOrDefault(piece => Name(piece) == "MP_CompanionFeeder");
+            Assert.NotNull(feeder);
+            string pieceName = (string)Field(Component(feeder, game.GetType("Piece", true)), "m_name");
+            Assert.Equal("$mp_compa_feeder_name", pieceName);
+            object localization = Field(game.GetType("Localization", true), "instance");
+            Assert.Equal("Companion feeder", Call(localization, "Localize", pieceName));
+            Assert.Contains("MP_EnchantTable", List(Field(table, "m_pieces")).Select(Name));
+
+            // The village's people (VillageFolk.cs), which the village location is built around.
+            Assert.True(Call(scene, "GetPrefab", "MP_VillageTrader") != null, "no village trader in ZNetScene");
+
+            // The yarrow's status effect (Foraging.cs).
+            Assert.Contains("MP_SE_Yarrow", List(Field(database, "m_StatusEffects")).Select(Name));
+
+            // The console command of Diagnostics.cs.
+            IDictionary commands = (IDictionary)Field(game.GetType("Terminal", true), "commands");
+            Assert.True(commands.Contains("cysara"), "no cysara console command");
+        }
+
+        // Every setting field that a class of CysaRa declares is bound into cysara.cfg at the start, so no part reads a
+        // setting that is not there. Coastline's fields hold another mod's settings, found only when it is installed;
+        // FirstPerson.HeadHeight and WildDragonSculpt.Enabled are read by nothing.
+        [Fact]
+        public void EverySettingFieldIsBoundAtTheStart()
+        {
+            string[] unread = { "Coastline._dirtyOn", "Coastline._dirtyHigh", "Coastline._dirtyLow", "FirstPerson.HeadHeight", "WildDragonSculpt.Enabled" };
+            string[] kinds = { "Synced`1", "PlayerOption`1", "ConfigEntry`1" };
+            var unbound = new List<string>();
+            foreach (Type type in Loaded("CysaRa").GetTypes().Where(type => !type.ContainsGenericParameters))
             {
-                System.Console.SetIn(input);
-                if (Directory.Exists(folder))
+                foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    Directory.Delete(folder, true);
+                    if (field.FieldType.IsGenericType && kinds.Contains(field.FieldType.GetGenericTypeDefinition().Name)
+                        && field.GetValue(null) == null && !unread.Contains(type.Name + "." + field.Name))
+                    {
+                        unbound.Add(type.FullName + "." + field.Name);
+                    }
                 }
             }
+            Assert.Empty(unbound);
         }
     }
 }

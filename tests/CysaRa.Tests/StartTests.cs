@@ -47,6 +47,9 @@ namespace CysaRa.Tests
                 Assert.Contains("Loading [CysaRa 1.66.1]", first);
                 Assert.Contains("CysaRa v1.66.1 loaded in", first);
                 Assert.DoesNotContain("Error while", first);
+                // Every patch class finds its game method, and every method it binds to by signature.
+                Assert.DoesNotContain("could not patch the game", first);
+                Assert.DoesNotContain("Cannot bind to the target method", first);
                 Assert.Contains("> cysara", first);
 
                 string config = Path.Combine(folder, "BepInEx", "config", "cysara.cfg");

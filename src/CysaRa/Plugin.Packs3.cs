@@ -89,7 +89,7 @@ namespace CysaRa
         {
             CysaRa.Content.AdminBuildZones.Enabled = Bind(SecBuild, "Only admins build near spawn and boss altars", false,
                 "Only admins can build or remove pieces near the spawn stone and the boss altars; others are told why. Off lets everyone build there, as in the game. This is a server setting.");
-            CysaRa.Content.AdminBuildZones.Radius = Range(SecBuild, "Admin build zone radius", 30f, 5f, 100f,
+            CysaRa.Content.AdminBuildZones.Radius = Range(SecBuild, "Admin only build radius", 30f, 5f, 100f,
                 "How far, in metres, around the spawn stone and each boss altar only admins may build. This is a server setting.");
         }
 
@@ -603,11 +603,11 @@ namespace CysaRa
                 "Adds the Building skill: pieces you place get more health with your level, building costs less stamina and repairs reach further. This is a server setting.");
         }
 
-        /// <summary>Binds the items kept off the body, beside Carried weapons on body.</summary>
+        /// <summary>Binds the items kept off the body, beside Carried weapons on the body.</summary>
         private void BindPackCarriedOnBody()
         {
-            CysaRa.Content.CarriedOnBody.LeftOff = Own(Config.Bind(SecCombat, "Carried weapons left off", "",
-                "Items that Carried weapons on body leaves off your character, split by commas: item names, or kinds such as tool, pickaxe or fishing. Empty leaves nothing off. On a server that controls player options, the server's value is used while you are connected."), "");
+            CysaRa.Content.CarriedOnBody.LeftOff = Own(Config.Bind(SecQoL, "Carried weapons left off the body", "",
+                "Items that Carried weapons on the body leaves off your character, split by commas: item names, or kinds such as tool, pickaxe or fishing. Empty leaves nothing off. On a server that controls player options, the server's value is used while you are connected."), "");
         }
 
         /// <summary>Binds cartography travel, the key HookGate names.</summary>
@@ -664,8 +664,8 @@ namespace CysaRa
         /// <summary>Binds the chest snap points' player option, beside Chest snap points enabled.</summary>
         private void BindPackChestSnapPoints()
         {
-            CysaRa.Content.ChestSnapPoints.OnlyChests = Own(Config.Bind(SecChests, "Chests snap only to chests", false,
-                "A chest in your hand snaps only to the snap points of another chest. On a server that controls player options, the server's value is used while you are connected."), false);
+            CysaRa.Content.ChestSnapPoints.OnlyChests = Own(Config.Bind(SecChests, "Chests sit on the floor", false,
+                "A chest in your hand snaps only to the snap points of another chest, so it sits on the floor instead of on the snap points of floors and walls. On a server that controls player options, the server's value is used while you are connected."), false);
         }
 
         /// <summary>Binds the chest trails, the key ChestTrails names.</summary>
@@ -683,7 +683,7 @@ namespace CysaRa
         {
             CysaRa.Content.CoinWallet.Enabled = Bind("9 - Crafting and inventory", "Coin wallet", false,
                 "Coins you pick up go into a wallet instead of your bag, and traders are paid from it. This is a server setting.");
-            CysaRa.Content.CoinWallet.Weightless = Bind("9 - Crafting and inventory", "Coin wallet weighs nothing", true,
+            CysaRa.Content.CoinWallet.Weightless = Bind("9 - Crafting and inventory", "Coins weigh nothing", true,
                 "Coins weigh nothing while the coin wallet is on. Needs Coin wallet. This is a server setting.");
         }
 

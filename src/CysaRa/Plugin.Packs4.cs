@@ -147,9 +147,9 @@ namespace CysaRa
         /// <summary>Binds the damage meter.</summary>
         private void BindPackDamageMeter()
         {
-            CysaRa.Content.DamageMeter.Enabled = Own(Config.Bind(SecCombat, "Damage meter", false,
+            CysaRa.Content.DamageMeter.Enabled = Own(Config.Bind(SecQoL, "Damage meter", false,
                 "Keeps a record of each fight, the damage you and your pets dealt and took, what was healed and the kills, and shows it on the meter panel." + Packs4OptionNote), false);
-            CysaRa.Content.DamageMeter.Key = Config.Bind(SecCombat, "Damage meter key", KeyboardShortcut.Empty,
+            CysaRa.Content.DamageMeter.Key = Config.Bind(SecQoL, "Damage meter key", KeyboardShortcut.Empty,
                 "The key that hides and shows the damage meter panel. Empty turns the key off.");
             CysaRa.Content.DamageMeter.Shares = Bind(SecCombat, "Damage meter shared", false,
                 "The host passes each player's damage meter totals on to players nearby or in the same party, so the meter shows the whole group. Needs Damage meter. This is a server setting.");
@@ -176,13 +176,13 @@ namespace CysaRa
                 "Your standing with each faction goes beyond fame to trade, pacts, alliances, tribute and war, kept by the server for each character. Needs NPC factions and Faction fame. This is a server setting.");
         }
 
-        /// <summary>Binds the door flip.</summary>
+        /// <summary>Binds the door flip; the keys are the ones the door pilots name.</summary>
         private void BindPackDoorFlip()
         {
-            CysaRa.Content.DoorFlip.Key = Config.Bind(SecBuild, "Door flip key", KeyboardShortcut.Empty,
-                "The key that makes the door you look at, one placed by a player, swing the other way for everyone. With Door flip hold, the door swings the other way only while the key is held. Empty turns the key off.");
-            CysaRa.Content.DoorFlip.Hold = Own(Config.Bind(SecBuild, "Door flip hold", false,
-                "Doors you open while holding the door flip key swing the other way, and a press no longer turns a door for good." + Packs4OptionNote), false);
+            CysaRa.Content.DoorFlip.Key = Config.Bind(SecBuild, "Door direction key", KeyboardShortcut.Empty,
+                "The key that makes the door you look at, one placed by a player, swing the other way for everyone. With Hold the door direction key, the door swings the other way only while the key is held. Empty turns the key off.");
+            CysaRa.Content.DoorFlip.Hold = Own(Config.Bind(SecBuild, "Hold the door direction key", false,
+                "Doors you open while holding the door direction key swing the other way, and a press no longer turns a door for good." + Packs4OptionNote), false);
         }
 
         /// <summary>Binds the wild dragons' fury.</summary>
@@ -192,10 +192,10 @@ namespace CysaRa
                 "Wild dragons attack with a volley of elemental breath, then meteors or lightning, then a ring of the element's ground effects around their target, which hurt and push whoever is in reach. This is a server setting.");
         }
 
-        /// <summary>Binds the bow draw bar.</summary>
+        /// <summary>Binds the bow draw bar, under the key PersonalChoice names.</summary>
         private void BindPackDrawBar()
         {
-            CysaRa.Content.DrawBar.Shown = Own(Config.Bind(SecCombat, "Bow draw bar", false,
+            CysaRa.Content.DrawBar.Shown = Own(Config.Bind(SecCombat, "Weapon readout draw bar", false,
                 "Shows a bar under the middle of the screen that fills while you draw a bow." + Packs4OptionNote), false);
         }
 
@@ -304,7 +304,7 @@ namespace CysaRa
         /// <summary>Binds the fame readout's own switch; on hides it.</summary>
         private void BindPackFameHud()
         {
-            CysaRa.Content.FameHud.Hidden = Own(Config.Bind(SecQoL, "Hide fame readout", false,
+            CysaRa.Content.FameHud.Hidden = Own(Config.Bind(SecQoL, "Hide fame bar", false,
                 "Hides the line at the top left that shows your fame and reputation while factions and fame are on." + Packs4OptionNote), false);
         }
 
@@ -341,14 +341,14 @@ namespace CysaRa
         /// <summary>Binds first person; the head height is read by nothing and is left unbound.</summary>
         private void BindPackFirstPerson()
         {
-            CysaRa.Content.FirstPerson.Enabled = Own(Config.Bind(SecPlayer, "First person", false,
+            CysaRa.Content.FirstPerson.Enabled = Own(Config.Bind(SecQoL, "First person view", false,
                 "Scrolling the camera all the way in puts the view behind your own eyes, with your head hidden while it is there." + Packs4OptionNote), false);
         }
 
         /// <summary>Binds the clear view under water while flying.</summary>
         private void BindPackFlyWater()
         {
-            CysaRa.Content.FlyWater.Setting = Own(Config.Bind(SecPlayer, "Clear water while flying", false,
+            CysaRa.Content.FlyWater.Setting = Own(Config.Bind(SecPlayer, "See underwater while flying", false,
                 "Thins the fog under water while you fly in debug mode, so you can see where you go." + Packs4OptionNote), false);
         }
 
@@ -384,10 +384,10 @@ namespace CysaRa
                 "Four Norse mushrooms and herbs grow wild in their own lands, turn up beside the game's own pickables now and then, can be planted and are sold by the Bog Witch; each gives a short effect and then an aftermath. This is a server setting.");
         }
 
-        /// <summary>Binds the forge.</summary>
+        /// <summary>Binds the forge; "Part crafting" is the key Hook gate names for its benches.</summary>
         private void BindPackForge()
         {
-            CysaRa.Content.Forge.Enabled = Bind(SecCraft, "Forge", false,
+            CysaRa.Content.Forge.Enabled = Bind(SecCraft, "Part crafting", false,
                 "Adds the forge: pick a design and seat materials in its slots, which change the item's numbers within fixed limits above its tier in the game. This is a server setting.");
         }
 
@@ -408,10 +408,10 @@ namespace CysaRa
         /// <summary>Binds the boss powers from trophies on item stands.</summary>
         private void BindPackForsakenStands()
         {
-            CysaRa.Content.ForsakenStands.Enabled = Bind(SecWorld, "Trophy stands give powers", false,
+            CysaRa.Content.ForsakenStands.Enabled = Bind(SecWorld, "Forsaken power stands", false,
                 "Holding use on an item stand with a boss trophy on it gives you that boss's power, once the boss has fallen. This is a server setting.");
-            CysaRa.Content.ForsakenStands.NeedWorkbench = Bind(SecWorld, "Trophy stands need a workbench", false,
-                "A trophy stand only gives a power near a workbench. Needs Trophy stands give powers. This is a server setting.");
+            CysaRa.Content.ForsakenStands.NeedWorkbench = Bind(SecWorld, "Forsaken power stands need a workbench", false,
+                "A trophy stand only gives a power near a workbench. Needs Forsaken power stands. This is a server setting.");
         }
 
         /// <summary>
@@ -744,10 +744,10 @@ namespace CysaRa
                 "How many seconds Hraevengr waits between bringing the hall down. Needs Hraevengr hallfall. This is a server setting.");
         }
 
-        /// <summary>Binds the HUD switches on the radial menu.</summary>
+        /// <summary>Binds the HUD buttons on the radial menu.</summary>
         private void BindPackHudToggles()
         {
-            CysaRa.Content.HudToggles.Buttons = Own(Config.Bind(SecQoL, "HUD switches on the radial menu", false,
+            CysaRa.Content.HudToggles.Buttons = Own(Config.Bind(SecQoL, "HUD buttons on the radial menu", false,
                 "The radial menu's HUD section gets switches for the compass, clock, season sign, fame bar and death counter, so you can clear the HUD without the config." + Packs4OptionNote), false);
         }
 
@@ -764,9 +764,9 @@ namespace CysaRa
         private void BindPackHuntingTracks()
         {
             CysaRa.Content.HuntingTracks.Tracks = Bind(SecCombat, "Hunting tracks on the minimap", false,
-                "Wild prey near you is marked on the minimap with its name and distance, further out as your Hunting rank grows. Needs Hunting skill enabled. This is a server setting.");
+                "Wild prey near you is marked on the minimap with its name and distance, further out as your Hunting rank grows. Needs Hunting skill. This is a server setting.");
             CysaRa.Content.HuntingTracks.PreyYield = Bind(SecCombat, "Hunting more meat from starred prey", false,
-                "Starred prey you kill gives more meat as your Hunting rank grows. Needs Hunting skill enabled. This is a server setting.");
+                "Starred prey you kill gives more meat as your Hunting rank grows. Needs Hunting skill. This is a server setting.");
         }
 
         /// <summary>
@@ -775,9 +775,9 @@ namespace CysaRa
         /// </summary>
         private void BindPackIdolDrops()
         {
-            CysaRa.Content.IdolDrops.FromBosses = Range(SecCraft, "Idols from bosses", 0, 0, CysaRa.Content.IdolDrops.MostFromBosses,
+            CysaRa.Content.IdolDrops.FromBosses = Range(SecWorld, "Idols from bosses", 0, 0, CysaRa.Content.IdolDrops.MostFromBosses,
                 "How many upgrader idols from its land's tiers a beaten boss leaves. 0 leaves none. This is a server setting.");
-            CysaRa.Content.IdolDrops.FromStrong = Range(SecCraft, "Idol chance from strong creatures", 0f, 0f, 100f,
+            CysaRa.Content.IdolDrops.FromStrong = Range(SecWorld, "Idols from two star creatures", 0f, 0f, 100f,
                 "The chance, in percent, that a creature of two stars or more leaves an upgrader idol from the land it stands in. 0 leaves none. This is a server setting.");
         }
 
@@ -844,14 +844,14 @@ namespace CysaRa
                 "The key that gives the chest you look at a label from a label station near it. Empty turns the key off.");
         }
 
-        /// <summary>Binds the ladder climb; readers clamp the speed to 1 to 2.</summary>
+        /// <summary>Binds the ladder climb; "Comfortable ladders" is the key Hook gate names. Readers clamp the speed to 1 to 2.</summary>
         private void BindPackLadders()
         {
-            CysaRa.Content.Ladders.Enabled = Bind(SecPlayer, "Ladder climbing", false,
+            CysaRa.Content.Ladders.Enabled = Bind(SecPlayer, "Comfortable ladders", false,
                 "CysaRa takes over the climb at a ladder's ledge from the game, at the ledge's own speeds times Ladder climb speed. This is a server setting.");
             CysaRa.Content.Ladders.ClimbSpeed = Range(SecPlayer, "Ladder climb speed", 1f, 1f, 2f,
-                "How fast you climb a ladder, as a multiplier: 1 is the game's own and 2 twice as fast. Needs Ladder climbing. This is a server setting.");
-            CysaRa.Content.Ladders.Quiet = Own(Config.Bind(SecPlayer, "Quiet ladder climbing", false,
+                "How fast you climb a ladder, as a multiplier: 1 is the game's own and 2 twice as fast. Needs Comfortable ladders. This is a server setting.");
+            CysaRa.Content.Ladders.Quiet = Own(Config.Bind(SecPlayer, "Quiet ladders", false,
                 "Climbing a ladder makes no jump sound." + Packs4OptionNote), false);
         }
 
@@ -875,7 +875,7 @@ namespace CysaRa
                 "How many minutes a Lantern Ring's colour must rest before it can be changed again. 0 lets it change at any time. This is a server setting.");
             CysaRa.Content.LanternRing.FlightKey = Config.Bind(SecWorld, "Lantern Ring flight key", KeyboardShortcut.Empty,
                 "The key that starts and stops flying on the Lantern Ring. Empty turns the key off.");
-            CysaRa.Content.LanternRing.JumpLands = Config.Bind(SecWorld, "Lantern Ring double jump lands", false,
+            CysaRa.Content.LanternRing.JumpLands = Config.Bind(SecCombat, "Double tap jump ends Lantern Ring flight", false,
                 "Pressing jump twice quickly while flying on the Lantern Ring lands you.");
         }
 
@@ -999,7 +999,7 @@ namespace CysaRa
                 "How big the legendaries' effects are for players who leave it to the server: Light, Tame or Full. This is a server setting.");
             CysaRa.Content.LegendFx.MostLevel = Choice(SecWorld, "Legendary effects at most", "Full", CysaRa.Content.LegendFx.Levels,
                 "The biggest level of the legendaries' effects a player may pick for themselves. This is a server setting.");
-            CysaRa.Content.LegendFx.MyLevel = Config.Bind(SecQoL, "My legendary effects", "Server",
+            CysaRa.Content.LegendFx.MyLevel = Config.Bind(SecWorld, "My legendary effects", "Server",
                 new ConfigDescription("How big the legendaries' effects are for you: Server follows Legendary effects, or pick Light, Tame or Full, never above what the server allows.",
                     new AcceptableValueList<string>(CysaRa.Content.LegendFx.Picks)));
         }

@@ -132,17 +132,17 @@ namespace CysaRa
             HideDustClouds = Own(Config.Bind(SecQoL, "Hide dust clouds", false,
                 "Placing, removing and repairing pieces and working the ground make no dust clouds. On a server that controls player options, the server's value is used while you are connected."), false);
             HolsterOffsetOneHanded = Own(Config.Bind(SecQoL, "Holster offset one-handed", "",
-                "Where a holstered one-handed weapon sits on your back, as x, y, z offsets, when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
+                "Where a holstered one-handed weapon sits, as x, y, z in centimetres, then a bar and pitch, yaw, roll in degrees (either part may be left out), when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
             HolsterOffsetTwoHanded = Own(Config.Bind(SecQoL, "Holster offset two-handed", "",
-                "Where a holstered two-handed weapon sits on your back, as x, y, z offsets, when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
+                "Where a holstered two-handed weapon sits, as x, y, z in centimetres, then a bar and pitch, yaw, roll in degrees (either part may be left out), when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
             HolsterOffsetBow = Own(Config.Bind(SecQoL, "Holster offset bow", "",
-                "Where a holstered bow sits on your back, as x, y, z offsets, when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
+                "Where a holstered bow sits, as x, y, z in centimetres, then a bar and pitch, yaw, roll in degrees (either part may be left out), when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
             HolsterOffsetShield = Own(Config.Bind(SecQoL, "Holster offset shield", "",
-                "Where a holstered shield sits on your back, as x, y, z offsets, when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
+                "Where a holstered shield sits, as x, y, z in centimetres, then a bar and pitch, yaw, roll in degrees (either part may be left out), when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
             HolsterOffsetTool = Own(Config.Bind(SecQoL, "Holster offset tool", "",
-                "Where a holstered tool sits on your back, as x, y, z offsets, when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
+                "Where a holstered tool sits, as x, y, z in centimetres, then a bar and pitch, yaw, roll in degrees (either part may be left out), when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
             HolsterOffsetAtgeir = Own(Config.Bind(SecQoL, "Holster offset atgeir", "",
-                "Where a holstered atgeir sits on your back, as x, y, z offsets, when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
+                "Where a holstered atgeir sits, as x, y, z in centimetres, then a bar and pitch, yaw, roll in degrees (either part may be left out), when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
             CraftingSearch = Own(Config.Bind(SecQoL, "Crafting search", false,
                 "Adds a search box to the crafting window to find a recipe by name. On a server that controls player options, the server's value is used while you are connected."), false);
             CraftSortButton = Own(Config.Bind(SecQoL, "Craft sort button", false,
@@ -154,20 +154,20 @@ namespace CysaRa
             FermenterTimerStyle = Own(Config.Bind(SecQoL, "Fermenter timer style", "Both",
                 "How the fermenter timer shows: Text in words, Bar as a bar, Both as both. On a server that controls player options, the server's value is used while you are connected."), "Both");
             HoverStats = Own(Config.Bind(SecQoL, "Hover stats", false,
-                "Looking at an item, a piece, a chest or a creature shows more about it (what a chest holds, a station's work, a creature's health). On a server that controls player options, the server's value is used while you are connected."), false);
+                "Looking at items, pickables, chests, stations, creatures and building pieces shows more about them; the Hover stats settings below choose which. On a server that controls player options, the server's value is used while you are connected."), false);
             HoverStatsItems = Own(Config.Bind(SecQoL, "Hover stats items", false,
-                "With Hover stats on, items lying on the ground show their stats when you look at them. On a server that controls player options, the server's value is used while you are connected."), false);
+                "With Hover stats on, items lying on the ground show their stack, quality and durability when you look at them. On a server that controls player options, the server's value is used while you are connected."), false);
             HoverStatsPickables = Own(Config.Bind(SecQoL, "Hover stats pickables", false,
-                "With Hover stats on, berries, mushrooms and other pickables show when they grow back. On a server that controls player options, the server's value is used while you are connected."), false);
+                "With Hover stats on, berries, mushrooms and other pickables show what they give and when they grow back. On a server that controls player options, the server's value is used while you are connected."), false);
             HoverStatsContainers = Own(Config.Bind(SecQoL, "Hover stats containers", false,
                 "With Hover stats on, chests show how full they are and what they hold most of. On a server that controls player options, the server's value is used while you are connected."), false);
             HoverStatsTopItems = Own(Config.Bind(SecQoL, "Hover stats top items", 3, new ConfigDescription(
                 "How many of the items a chest holds most of show when you look at it (0 to 5). 0 shows only how full it is. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<int>(0, 5))), 3);
             HoverStatsStations = Own(Config.Bind(SecQoL, "Hover stats stations", false,
-                "With Hover stats on, stations show what they are working on and how long it still takes. On a server that controls player options, the server's value is used while you are connected."), false);
+                "With Hover stats on, crafting stations show their level and how many extensions they have. On a server that controls player options, the server's value is used while you are connected."), false);
             HoverStatsCreatures = Own(Config.Bind(SecQoL, "Hover stats creatures", false,
-                "With Hover stats on, creatures show their health, level and other facts about them. On a server that controls player options, the server's value is used while you are connected."), false);
+                "With Hover stats on, creatures show their health when you look at them. On a server that controls player options, the server's value is used while you are connected."), false);
             ShowBugSmashers = Bind(SecQoL, "Show bug smashers", false,
                 "Sets up a stone at the start naming the players who helped find and fix CysaRa's bugs. This is a server setting.");
             AdminConsoleCommands = Bind(SecQoL, "Admin console commands", false,
@@ -285,7 +285,7 @@ namespace CysaRa
             SkillXpMultiplier = Bind(SecPlayer, "Skill XP multiplier", 1f,
                 "Multiplies how fast every skill rises. 1 is the game's own. This is a server setting.");
             NewSkillsEnabled = Bind(SecPlayer, "New skills enabled", false,
-                "Adds CysaRa's own skills (mining, foraging, sailing, packhorse, breathing and others), which rise as you use them and help what they name. This is a server setting.");
+                "Adds CysaRa's own skills, Mining, Foraging, Sailing, Packhorse and Breathing, which rise as you use them and help what they name. This is a server setting.");
             NewSkillStrength = Range(SecPlayer, "New skill strength", 1f, 0.25f, 3f,
                 "How strong the effects of CysaRa's own skills are (0.25 to 3). 1 is as made. This is a server setting.");
             MountWhistleKey = Config.Bind(SecPlayer, "Mount whistle key", KeyboardShortcut.Empty,
@@ -301,11 +301,11 @@ namespace CysaRa
             ShowEverySkill = Own(Config.Bind(SecPlayer, "Show every skill from the start", false,
                 "The skills window lists every skill from the start, not only those you have raised. On a server that controls player options, the server's value is used while you are connected."), false);
             QuickFood1Key = Config.Bind(SecPlayer, "Quick food 1 key", KeyboardShortcut.Empty,
-                "The key that eats the food in your first food slot. Empty turns the key off.");
+                "The key that eats the food in the equipment panel's first food slot. Empty turns the key off.");
             QuickFood2Key = Config.Bind(SecPlayer, "Quick food 2 key", KeyboardShortcut.Empty,
-                "The key that eats the food in your second food slot. Empty turns the key off.");
+                "The key that eats the food in the equipment panel's second food slot. Empty turns the key off.");
             QuickFood3Key = Config.Bind(SecPlayer, "Quick food 3 key", KeyboardShortcut.Empty,
-                "The key that eats the food in your third food slot. Empty turns the key off.");
+                "The key that eats the food in the equipment panel's third food slot. Empty turns the key off.");
             SmallerCrouchBody = Bind(SecPlayer, "Smaller body when crouching", false,
                 "Your body gets shorter while crouching, so you fit through low gaps. Standing up waits until there is room. This is a server setting.");
             WeaponsInWater = Bind(SecPlayer, "Weapons in water", false,
@@ -493,8 +493,8 @@ namespace CysaRa
             NoDoubleTapDodgeWhileBuilding = Own(Config.Bind(SecBuild, "No double tap dodge while building", false,
                 "Double tap to dodge does nothing while you hold the hammer, hoe or cultivator. On a server that controls player options, the server's value is used while you are connected."), false);
             FreeBuilding = Bind(SecBuild, "Free building", false,
-                "Building pieces costs no materials and needs no workbench, and every piece can be placed and copied. Crafting still costs as usual. This is a server setting.");
-            IgnoreStability = Bind(SecBuild, "Ignore stability", false,
+                "Placing pieces costs no materials and needs no workbench, pieces can be taken apart without one, and every piece can be copied. Crafting still costs as usual. This is a server setting.");
+            IgnoreStability = Bind(SecBuild, "Ignore structural stability", false,
                 "Every building piece counts as fully supported, so you can build as high and far out as you like. This is a server setting.");
             BuildInDungeons = Bind(SecBuild, "Build in dungeons", false,
                 "Lets players build inside dungeons and other places where the game forbids it. This is a server setting.");
@@ -613,7 +613,7 @@ namespace CysaRa
                 "The key that runs the build or ground area out to the other side. Empty turns the key off.");
             WorkbenchRangeMultiplier = Bind(SecBuild, "Workbench range multiplier", 1f,
                 "Multiplies how far around a workbench you can build. 1 is the game's own. This is a server setting.");
-            StationsAnywhere = Bind(SecBuild, "Stations anywhere", false,
+            StationsAnywhere = Bind(SecBuild, "Stations without roof or fire", false,
                 "Crafting stations work without a roof over them or a fire beside them. This is a server setting.");
             BuildingsDecayInRain = Bind(SecBuild, "Buildings decay in the rain", false,
                 "Wooden pieces out in the rain, not under a roof, are worn down by it over time. Off spares them from the rain. This is a server setting.");
@@ -635,7 +635,7 @@ namespace CysaRa
                 "Doors you went through close behind you by themselves. This is a server setting.");
             AutoDoorCloseDelay = Bind(SecBuild, "Auto door close delay", 3f,
                 "How many seconds after you pass a door closes behind you. This is a server setting.");
-            DoubleDoors = Bind(SecBuild, "Double doors", false,
+            DoubleDoors = Bind(SecBuild, "Double doors open together", false,
                 "Opening or closing one leaf of a pair of doors side by side swings the other leaf too. This is a server setting.");
             WardRangeMultiplier = Range(SecBuild, "Ward range multiplier", 1f, 0.5f, 10f,
                 "Multiplies how far a ward protects around it (0.5 to 10). 1 is the game's own. This is a server setting.");
@@ -824,7 +824,7 @@ namespace CysaRa
             AxeCombosOnTrees = Bind(SecCombat, "Axe combos on trees", false,
                 "Axe combos carry on when they hit a tree, instead of starting over with each chop. This is a server setting.");
             KeepCrossbowsLoaded = Bind(SecCombat, "Keep crossbows loaded", false,
-                "A loaded crossbow stays loaded when you put it away or swap weapons. This is a server setting.");
+                "A loaded crossbow remembers its bolt when you put it away or swap weapons, and is still loaded when you take it out again. This is a server setting.");
             SlopeCombatHelp = Bind(SecCombat, "Slope combat help", false,
                 "Melee swings reach creatures above and below you on a slope, instead of passing over or under them. This is a server setting.");
             OffHandKey = Config.Bind(SecCombat, "Off hand key", KeyboardShortcut.Empty,
@@ -886,7 +886,7 @@ namespace CysaRa
             CompanionHealthMultiplier = Bind(SecContent, "Companion health multiplier", 1f,
                 "Multiplies companions' health. 1 is as made. This is a server setting.");
             CompanionLevel = Bind(SecContent, "Companion level", 1,
-                "The star level a newly hired companion starts at. 1 is a plain companion. This is a server setting.");
+                "The level a newly hired companion starts at. 1 is a plain companion with no stars. This is a server setting.");
             CompanionGear = Bind(SecContent, "Companion gear", "",
                 "Items, by name apart by commas, every new companion is given. Empty gives each kind its own gear. This is a server setting.");
             CompanionRecallDistance = Bind(SecContent, "Companion recall distance", 0f,
@@ -920,7 +920,7 @@ namespace CysaRa
             HealerHealExtraSeconds = Bind(SecContent, "Healer heal extra seconds", 0f,
                 "How many seconds a heal over time from a healer companion lasts. 0 gives none. This is a server setting.");
             CompanionBody = Bind(SecContent, "Companion body", "",
-                "The body new companions are made with. Empty gives each kind its own. This is a server setting.");
+                "The body new companions are made with: Viking, Fuling, or anything else for a Dvergr. This is a server setting.");
             CompanionCombatLog = Own(Config.Bind(SecContent, "Companion combat log", false,
                 "Writes what your companions do in a fight to the log. On a server that controls player options, the server's value is used while you are connected."), false);
             BuilderPlansEnabled = Bind(SecContent, "Builder plans enabled", false,
@@ -1064,9 +1064,9 @@ namespace CysaRa
             WeaponTransmog = Bind("9 - Crafting and inventory", "Weapon transmog", false,
                 "Transmog also works on weapons, bows, shields and torches held in hand. This is a server setting.");
             EquipmentAndQuickSlotsAllowed = Bind("9 - Crafting and inventory", "Equipment and quick slots allowed", false,
-                "Lets players show an equipment and quick slots panel below the bag, with slots for their gear, food and ammo. This is a server setting.");
+                "Lets players show an equipment and quick slots panel at the bottom of the bag, with slots for their armour, trinkets, food, ammo and quick items. This is a server setting.");
             EquipmentAndQuickSlots = Own(Config.Bind("9 - Crafting and inventory", "Equipment and quick slots", false,
-                "Shows the equipment and quick slots panel below your bag, where the server allows it. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Shows the equipment and quick slots panel in rows of its own at the bottom of your bag, where the server allows it. On a server that controls player options, the server's value is used while you are connected."), false);
             FoodSlots = Own(Config.Bind("9 - Crafting and inventory", "Food slots", 3, new ConfigDescription(
                 "How many food slots the equipment panel has (0 to 3). On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<int>(0, 3))), 3);

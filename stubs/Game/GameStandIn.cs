@@ -468,6 +468,10 @@ public static class GameStandIn
                 prefab.AddComponent<ZNetView>();
                 prefab.AddComponent<Aoe>();
                 break;
+            case "ragdoll":
+                prefab.AddComponent<ZNetView>();
+                prefab.AddComponent<Ragdoll>();
+                break;
             case "object":
                 prefab.AddComponent<ZNetView>();
                 break;
@@ -492,7 +496,8 @@ public static class GameStandIn
     // A data file option (key=value after the positional words): projectile=<prefab> sets an item's attack projectile,
     // consume=<status effect> the effect eating it gives, child=<name> adds an empty child (an attach point),
     // model=<material> adds a child "model" with a blank box mesh and a blank material of that name,
-    // wear=<WearNTear.MaterialType> makes a piece wear and carry load as that material.
+    // wear=<WearNTear.MaterialType> makes a piece wear and carry load as that material; part=, skin=, animator=, lods=,
+    // snap=, roof=, gable=, death= and add= give a placeholder the parts callers look up (see the data file's header).
     private static void ApplyOption(GameObject prefab, string key, string value)
     {
         ItemDrop drop = prefab.GetComponent<ItemDrop>();
@@ -541,10 +546,212 @@ public static class GameStandIn
                 model.transform.SetParent(prefab.transform, false);
                 model.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = value };
                 break;
+            case "part":
+                MakePart(prefab, value, false);
+                break;
+            case "skin":
+                MakePart(prefab, value, true);
+                break;
+            case "animator":
+                Transform animated = ChildAt(prefab, value);
+                if (animated.GetComponent<Animator>() == null)
+                {
+                    animated.gameObject.AddComponent<Animator>();
+                }
+                break;
+            case "lods":
+                MakeLods(prefab, value);
+                break;
+            case "snap":
+                foreach (string point in value.Split(';'))
+                {
+                    if (TryParseVector(point, ',', out Vector3 at))
+                    {
+                        AddSnapPoint(prefab, at);
+                    }
+                    else
+                    {
+                        Debug.LogWarning("GameStandIn: " + prefab.name + " has a snap point " + point + " that is no x,y,z in " + DataFileName + ".");
+                    }
+                }
+                break;
+            case "roof":
+            case "gable":
+                if (float.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float degrees)
+                    && degrees > 0f && degrees < 90f)
+                {
+                    AddSlopeSnapPoints(prefab, degrees, key == "gable");
+                }
+                else
+                {
+                    Debug.LogWarning("GameStandIn: " + prefab.name + " has a slope " + value + " that is no angle in degrees in " + DataFileName + ".");
+                }
+                break;
+            case "add":
+                Type componentType = typeof(GameStandIn).Assembly.GetType(value) ?? typeof(GameObject).Assembly.GetType("UnityEngine." + value);
+                if (componentType != null && typeof(Component).IsAssignableFrom(componentType))
+                {
+                    if (prefab.GetComponent(componentType) == null)
+                    {
+                        prefab.AddComponent(componentType);
+                    }
+                }
+                else
+                {
+                    Debug.LogWarning("GameStandIn: " + prefab.name + " names no component " + value + " in " + DataFileName + ".");
+                }
+                break;
+            case "death":
+                GameObject body = VanillaPrefabs.Find(candidate => candidate.name == value);
+                Character dying = prefab.GetComponent<Character>();
+                if (dying != null && body != null)
+                {
+                    var effects = new List<EffectList.EffectData>(dying.m_deathEffects.m_effectPrefabs ?? new EffectList.EffectData[0]);
+                    effects.Add(new EffectList.EffectData { m_prefab = body, m_enabled = true });
+                    dying.m_deathEffects.m_effectPrefabs = effects.ToArray();
+                }
+                else
+                {
+                    Debug.LogWarning("GameStandIn: " + prefab.name + " names no creature or no death effect " + value + " in " + DataFileName + ".");
+                }
+                break;
             default:
                 Debug.LogWarning("GameStandIn: " + prefab.name + " has an unknown option " + key + " in " + DataFileName + ".");
                 break;
         }
+    }
+
+    // part=<path>:<mesh>:<material>[:<width>x<height>x<depth>] (skin= the same with a SkinnedMeshRenderer): a child at the
+    // path (made with any missing parents) carrying a blank box mesh and a blank material of those names. A piece's
+    // material wears the game's piece shader, a creature's its creature shader.
+    private static void MakePart(GameObject prefab, string value, bool skinned)
+    {
+        string[] fields = value.Split(':');
+        Vector3 size = Vector3.one;
+        if (fields.Length < 3 || fields.Length > 4 || (fields.Length == 4 && !TryParseVector(fields[3], 'x', out size)))
+        {
+            Debug.LogWarning("GameStandIn: " + prefab.name + " has a part " + value + " that is no path:mesh:material[:size] in " + DataFileName + ".");
+            return;
+        }
+        Transform holder = ChildAt(prefab, fields[0]);
+        Mesh mesh = BlankMesh(fields[1], size);
+        string shader = prefab.GetComponent<Piece>() != null ? "Custom/Piece" : prefab.GetComponent<Character>() != null ? "Custom/Creature" : "Standard";
+        var material = new Material(Shader.Find(shader)) { name = fields[2] };
+        if (skinned)
+        {
+            SkinnedMeshRenderer skin = holder.gameObject.AddComponent<SkinnedMeshRenderer>();
+            skin.sharedMesh = mesh;
+            skin.sharedMaterial = material;
+        }
+        else
+        {
+            holder.gameObject.AddComponent<MeshFilter>().sharedMesh = mesh;
+            holder.gameObject.AddComponent<MeshRenderer>().sharedMaterial = material;
+        }
+    }
+
+    // lods=<path>,<path>,...: an LODGroup on the prefab, level n drawing the renderers at the n-th path.
+    private static void MakeLods(GameObject prefab, string value)
+    {
+        var levels = new List<LOD>();
+        string[] paths = value.Split(',');
+        for (int level = 0; level < paths.Length; level++)
+        {
+            Transform holder = prefab.transform.Find(paths[level]);
+            if (holder == null)
+            {
+                Debug.LogWarning("GameStandIn: " + prefab.name + " has no part " + paths[level] + " for its LOD levels in " + DataFileName + ".");
+                continue;
+            }
+            float height = 0.5f / (level + 1);
+            levels.Add(new LOD(height, holder.GetComponentsInChildren<Renderer>(true)));
+        }
+        LODGroup group = prefab.GetComponent<LODGroup>() ?? prefab.AddComponent<LODGroup>();
+        group.SetLODs(levels.ToArray());
+    }
+
+    // The snap points of a sloped piece 2 m wide, rising over a 2 m run at the given angle (26 is the game's one-in-two
+    // slope). A roof's four corners lie on the slope; a gable is the upright right triangle under one slope: its two
+    // foot corners and the apex above one of them.
+    private static void AddSlopeSnapPoints(GameObject prefab, float degrees, bool gable)
+    {
+        float slope = Mathf.Approximately(degrees, 26f) ? 0.5f : Mathf.Tan(degrees * Mathf.Deg2Rad);
+        float rise = 2f * slope;
+        float half = rise / 2f;
+        if (gable)
+        {
+            AddSnapPoint(prefab, new Vector3(-1f, -half, 0f));
+            AddSnapPoint(prefab, new Vector3(1f, -half, 0f));
+            AddSnapPoint(prefab, new Vector3(1f, half, 0f));
+            return;
+        }
+        AddSnapPoint(prefab, new Vector3(-1f, -half, -1f));
+        AddSnapPoint(prefab, new Vector3(1f, -half, -1f));
+        AddSnapPoint(prefab, new Vector3(-1f, half, 1f));
+        AddSnapPoint(prefab, new Vector3(1f, half, 1f));
+    }
+
+    private static void AddSnapPoint(GameObject prefab, Vector3 at)
+    {
+        GameObject point = NewChild(prefab, "_snappoint");
+        point.tag = "snappoint";
+        point.transform.localPosition = at;
+        point.SetActive(false);
+    }
+
+    // The child at a slash-separated path, made (with its missing parents) when it is not there yet.
+    private static Transform ChildAt(GameObject prefab, string path)
+    {
+        Transform current = prefab.transform;
+        foreach (string name in path.Split('/'))
+        {
+            if (name.Length == 0)
+            {
+                continue;
+            }
+            Transform next = current.Find(name);
+            current = next != null ? next : NewChild(current.gameObject, name).transform;
+        }
+        return current;
+    }
+
+    // A blank box mesh of the given name and size, centred on its pivot.
+    private static Mesh BlankMesh(string name, Vector3 size)
+    {
+        GameObject primitive = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        Mesh cube = primitive.GetComponent<MeshFilter>().sharedMesh;
+        UnityEngine.Object.DestroyImmediate(primitive);
+        Vector3[] vertices = cube.vertices;
+        for (int index = 0; index < vertices.Length; index++)
+        {
+            vertices[index] = Vector3.Scale(vertices[index], size);
+        }
+        var mesh = new Mesh { name = name };
+        mesh.vertices = vertices;
+        mesh.normals = cube.normals;
+        mesh.triangles = cube.triangles;
+        mesh.RecalculateBounds();
+        return mesh;
+    }
+
+    private static bool TryParseVector(string text, char separator, out Vector3 vector)
+    {
+        vector = Vector3.zero;
+        string[] parts = text.Split(separator);
+        if (parts.Length != 3)
+        {
+            return false;
+        }
+        var values = new float[3];
+        for (int index = 0; index < 3; index++)
+        {
+            if (!float.TryParse(parts[index], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out values[index]))
+            {
+                return false;
+            }
+        }
+        vector = new Vector3(values[0], values[1], values[2]);
+        return true;
     }
 
     // The world generator's entry for a location placeholder (its biome from the data file, Meadows when none is given).

@@ -59,6 +59,20 @@ public partial class MessageHud : MonoBehaviour
         m_instance = this;
     }
 
+    // A broadcast message: the game registers "ShowMessage" (type, text) so any peer can put a line on every screen.
+    public void Start()
+    {
+        if (ZRoutedRpc.instance != null)
+        {
+            ZRoutedRpc.instance.Register<int, string>("ShowMessage", RPC_ShowMessage);
+        }
+    }
+
+    public void RPC_ShowMessage(long sender, int type, string text)
+    {
+        ShowMessage((MessageType)type, text);
+    }
+
     public void OnDestroy()
     {
         if (m_instance == this)

@@ -131,11 +131,6 @@ namespace CysaRa.Content
             case "MP_Part_Smidshofud": return 22;
             case "MP_Part_Fjodr": return 28;
             case "MP_Part_Stikill": return 29;
-            case RuneEmitMath.FlamePart: return Flame;
-            case RuneEmitMath.FrostPart: return Frost;
-            case RuneEmitMath.SparkPart: return Spark;
-            case RuneEmitMath.BeamPart: return Beam;
-            case RuneEmitMath.MirrorPart: return Mirror;
             default:
                 // Kinds not listed go to move parts, then to emitters, which decide the result for
                 // unknown prefabs.

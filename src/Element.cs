@@ -3,15 +3,17 @@ namespace CysaRa.Content
 {
     /// <summary>
     /// What a rune emitter or one of its parts gives off. RuneEmitMath returns these from int
-    /// methods and RuneEmit takes them as int, so they are numbers; None (0) is no element.
+    /// methods and RuneEmit takes them as int, so they are numbers: the contraption kinds of the
+    /// emitter heads (ContraptionMath.Flame to Mirror), which RunePower.Bit reads; None (0) is no
+    /// element.
     /// </summary>
     internal static class Element
     {
         internal const int None = 0;
-        internal const int Fire = 1;
-        internal const int Frost = 2;
-        internal const int Spark = 3;
-        internal const int Light = 4;
-        internal const int Mirror = 5;
+        internal const int Fire = 23;
+        internal const int Frost = 24;
+        internal const int Spark = 25;
+        internal const int Light = 26;
+        internal const int Mirror = 27;
     }
 }

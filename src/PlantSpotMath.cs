@@ -38,14 +38,18 @@ namespace CysaRa.Content
                     }
                     // The grid is walked a row at a time, so each point is inserted in order of
                     // its distance from the middle.
+                    float d = x * x + z * z;
                     if (count >= cap)
                     {
-                        // Once the arrays are full, further points are dropped rather than written
-                        // past their end.
-                        continue;
+                        // Once the arrays are full, a point nearer than the farthest kept takes its
+                        // place; the others are dropped rather than written past their end.
+                        if (cap == 0 || xs[cap - 1] * xs[cap - 1] + zs[cap - 1] * zs[cap - 1] <= d)
+                        {
+                            continue;
+                        }
+                        count--;
                     }
                     int at = count;
-                    float d = x * x + z * z;
                     // An insertion sort on squared distance; equal distances keep the order they
                     // were walked in, so the middle point, at zero, always comes first.
                     while (at > 0 && xs[at - 1] * xs[at - 1] + zs[at - 1] * zs[at - 1] > d)

@@ -661,7 +661,7 @@ namespace CysaRa
                 "Press it while you look at a chest to change its colour. Needs Chest name colours. Empty turns the key off.");
         }
 
-        /// <summary>Binds the chest snap points' player option, beside Chest snap points enabled.</summary>
+        /// <summary>Binds the chest snap points' player option, beside Chest snap points.</summary>
         private void BindPackChestSnapPoints()
         {
             CysaRa.Content.ChestSnapPoints.OnlyChests = Own(Config.Bind(SecChests, "Chests sit on the floor", false,

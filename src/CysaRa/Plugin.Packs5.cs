@@ -179,12 +179,12 @@ namespace CysaRa
         {
             CysaRa.Content.LivingWater.Enabled = Bind("0 - Features", "Living Water", false,
                 "Adds the Kraken and its spawn, sea events, sea hazards and sea life, with the items they give. Off adds nothing to the sea. This is a server setting.");
-            CysaRa.Content.LivingWater.EventRate = Range(SecWorld, "Living Water event rate", 1f, 0f, 5f,
+            CysaRa.Content.LivingWater.EventRate = Range("10 - Sailing", "Sea event rate", 1f, 0f, 5f,
                 "How often sea events come, as a multiplier: 1 as made, 2 twice as often, 0 none. Needs Living Water. This is a server setting.");
-            CysaRa.Content.LivingWater.Raiders = Bind(SecWorld, "Living Water raiders", false,
+            CysaRa.Content.LivingWater.Raiders = Bind("10 - Sailing", "Sea King raiders", false,
                 "Sea King raiders and merchants sail the sea once Bonemass has fallen. Needs Living Water. This is a server setting.");
-            CysaRa.Content.LivingWater.RaiderStrength = Range(SecWorld, "Living Water raider strength", 1f, 0.25f, 3f,
-                "How many raiders crew a raider ship and how hard its shots and rams hit, as a multiplier. Needs Living Water raiders. This is a server setting.");
+            CysaRa.Content.LivingWater.RaiderStrength = Range("10 - Sailing", "Sea King raider strength", 1f, 0.25f, 3f,
+                "How many raiders crew a raider ship and how hard its shots and rams hit, as a multiplier. Needs Sea King raiders. This is a server setting.");
             CysaRa.Content.LivingWater.KrakenHealth = Range(SecWorld, "Kraken health", 16000f, 1000f, 200000f,
                 "How much health the Kraken has. Needs Living Water. This is a server setting.");
             CysaRa.Content.LivingWater.KrakenDamage = Range(SecWorld, "Kraken damage", 125f, 1f, 1000f,
@@ -304,7 +304,7 @@ namespace CysaRa
         private void BindPackMapMarkers()
         {
             CysaRa.Content.MapMarkers.Carts = Bind(SecQoL, "Carts on the map", false,
-                "Carts show on the map beside ships and portals. Needs Map ships and portals. This is a server setting.");
+                "Carts show on the map beside ships and portals. Needs Ships and portals on the map. This is a server setting.");
         }
 
         /// <summary>Binds the pin name switch, a player option with the key PersonalChoice names.</summary>
@@ -547,7 +547,7 @@ namespace CysaRa
         private void BindPackMountBarding()
         {
             CysaRa.Content.MountBarding.Allowed = Bind(SecPlayer, "Mount barding", false,
-                "A ride can wear barding, a coat buckled on that takes blows so the saddle does not. Needs Mounts enabled. This is a server setting.");
+                "A ride can wear barding, a coat buckled on that takes blows so the saddle does not. Needs Mounts. This is a server setting.");
         }
 
         /// <summary>Binds the safe dismount; the key is the one HookGate and the pilots name.</summary>
@@ -561,9 +561,9 @@ namespace CysaRa
         private void BindPackMountGuard()
         {
             CysaRa.Content.MountGuard.FightBack = Bind(SecPlayer, "Mounts fight for their rider", false,
-                "A ridden mount bites the nearest foe in front of it or what last struck you, and keeps guarding you for a while after the ride. Needs Mounts enabled. This is a server setting.");
+                "A ridden mount bites the nearest foe in front of it or what last struck you, and keeps guarding you for a while after the ride. Needs Mounts. This is a server setting.");
             CysaRa.Content.MountGuard.Perks = Bind(SecPlayer, "Mount perks", false,
-                "Each kind of mount gets a perk of its own, such as a wolf healing from its bites or a heavy hide softening blows. Needs Mounts enabled. This is a server setting.");
+                "Each kind of mount gets a perk of its own, such as a wolf healing from its bites or a heavy hide softening blows. Needs Mounts. This is a server setting.");
         }
 
         /// <summary>
@@ -573,9 +573,9 @@ namespace CysaRa
         private void BindPackMountSize()
         {
             CysaRa.Content.MountSize.Growth = Bind(SecPlayer, "Mounts grow with their level", true,
-                "A mount that can grow gets bigger as it levels up, up to its full size at level 5. Off keeps each at its starting size. Needs Mounts enabled. This is a server setting.");
+                "A mount that can grow gets bigger as it levels up, up to its full size at level 5. Off keeps each at its starting size. Needs Mounts. This is a server setting.");
             CysaRa.Content.MountSize.Multiplier = Range(SecPlayer, "Mount size multiplier", 1f, 0.5f, 2f,
-                "Scales every mount's size. 1 is as made. Needs Mounts enabled. This is a server setting.");
+                "Scales every mount's size. 1 is as made. Needs Mounts. This is a server setting.");
         }
 
         /// <summary>Binds the stepping aside key; it starts unbound.</summary>
@@ -592,26 +592,26 @@ namespace CysaRa
         private void BindPackMounts()
         {
             CysaRa.Content.Mounts.StaminaDrain = Range(SecPlayer, "Mount stamina drain", 1f, 0f, 2f,
-                "Scales the stamina a mount uses while ridden. 1 is the game's own, 0 rides for free. Needs Mounts enabled. This is a server setting.");
+                "Scales the stamina a mount uses while ridden. 1 is the game's own, 0 rides for free. Needs Mounts. This is a server setting.");
             CysaRa.Content.Mounts.FedRegen = Range(SecPlayer, "Fed mount stamina regen", 1f, 1f, 5f,
-                "How much faster a fed mount gets its stamina back, as a multiplier. 1 is the game's own. Needs Mounts enabled. This is a server setting.");
+                "How much faster a fed mount gets its stamina back, as a multiplier. 1 is the game's own. Needs Mounts. This is a server setting.");
             CysaRa.Content.Mounts.NotRidden = Bind(SecPlayer, "Creatures nobody rides", "",
-                "Creature prefab names, separated by commas, that nobody can ride on this server, such as Wolf, Boar. Empty lets every mount be ridden. Needs Mounts enabled. This is a server setting.");
+                "Creature prefab names, separated by commas, that nobody can ride on this server, such as Wolf, Boar. Empty lets every mount be ridden. Needs Mounts. This is a server setting.");
         }
 
         /// <summary>Binds riding any tame big enough; readers hold the size factor to 0.5 to 3.</summary>
         private void BindPackMountsBySize()
         {
             CysaRa.Content.MountsBySize.Allowed = Bind(SecPlayer, "Ride any big tame", false,
-                "Every tame creature at least as big as a boar, times Ride any big tame size, takes the boar's saddle, scaled to its width. Needs Mounts enabled. This is a server setting.");
+                "Every tame creature at least as big as a boar, times Ride any big tame size, takes the boar's saddle, scaled to its width. Needs Mounts. This is a server setting.");
             CysaRa.Content.MountsBySize.MinSize = Range(SecPlayer, "Ride any big tame size", 1f, 0.5f, 3f,
                 "How big a tame must be to be ridden, as a share of a boar's size: 1 is a boar, 2 twice that. Needs Ride any big tame. This is a server setting.");
         }
 
-        /// <summary>Binds fighting from the saddle.</summary>
+        /// <summary>Binds fighting from the saddle, under the section the pilots name.</summary>
         private void BindPackMountsFight()
         {
-            CysaRa.Content.MountsFight.Allowed = Bind(SecPlayer, "Fight from the saddle", false,
+            CysaRa.Content.MountsFight.Allowed = Bind("0 - Features", "Fight from the saddle", false,
                 "A rider can swing, aim and shoot while riding, turned to face where they look. This is a server setting.");
         }
 
@@ -619,13 +619,13 @@ namespace CysaRa
         private void BindPackOaths()
         {
             CysaRa.Content.Oaths.Enabled = Bind(SecWorld, "Village oaths", false,
-                "A player can swear a loyalty oath to a faction at a village flag, kept by the server for this world. Needs Village and the factions. This is a server setting.");
+                "A player can swear a loyalty oath to a faction at a village flag, kept by the server for this world. Needs Village and NPC factions. This is a server setting.");
         }
 
         /// <summary>Binds Odin at the spawn stones; the key is the one HookGate names, and an unbound entry reads as on.</summary>
         private void BindPackOdinStones()
         {
-            CysaRa.Content.OdinStones.Wanted = Config.Bind(SecWorld, "Odin at the spawn stones", true,
+            CysaRa.Content.OdinStones.Wanted = Config.Bind(SecQoL, "Odin at the spawn stones", true,
                 "Odin the Red stands beside the spawn stones, and the alt use key on a boss stone or the rune stone near them opens his pages. Off leaves the stones as the game has them.");
         }
 

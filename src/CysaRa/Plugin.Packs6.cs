@@ -285,7 +285,7 @@ namespace CysaRa
         private void BindPackSettlementSiege()
         {
             CysaRa.Content.SettlementSiege.Assaults = Bind(SecCombat, "Settlement assaults", false,
-                "A player sworn to one side can sound a war horn at a village held by another to start an assault, and the village's defenders come out in three waves. Needs Oaths and Upgraded sieges. This is a server setting.");
+                "A player sworn to one side can sound a war horn at a village held by another to start an assault, and the village's defenders come out in three waves. Needs Village oaths and Upgraded sieges. This is a server setting.");
             CysaRa.Content.SettlementSiege.CooldownMinutes = Range(SecCombat, "Settlement assault cooldown minutes", 60, 5, 1440,
                 "How many minutes of world time a village rests after an assault before it can be called on again. This is a server setting.");
             CysaRa.Content.SettlementSiege.AshenShare = Range(SecCombat, "Villages that start ashen", 0, 0, 100,

@@ -370,11 +370,11 @@ namespace CysaRa
                 "When you come back to your tames, the time you were away, up to a day, counts for the taming and breeding they were fed for. Off: tames only tame and breed while someone is near, as in the game. This is a server setting.");
         }
 
-        /// <summary>Binds the taming rope tiers, beside Taming ropes enabled; the key is the one HookGate names.</summary>
+        /// <summary>Binds the taming rope tiers, beside Taming ropes; the key is the one HookGate names.</summary>
         private void BindPackTamingRope()
         {
             CysaRa.Content.TamingRope.Tiers = Bind(SecCraft, "Taming rope tiers", false,
-                "Adds the better taming ropes past the first; each holds a creature calm for longer and takes more off its taming time. Needs Taming ropes enabled. This is a server setting.");
+                "Adds the better taming ropes past the first; each holds a creature calm for longer and takes more off its taming time. Needs Taming ropes. This is a server setting.");
         }
 
         /// <summary>
@@ -610,16 +610,16 @@ namespace CysaRa
         }
 
         /// <summary>
-        /// Binds the sonar and the sea charts; "2 - Player/Underwater sonar" and "10 - Sailing/Sea
-        /// charts" are the keys the underwater pilots name.
+        /// Binds the sonar and the sea charts; "2 - Player/Underwater sonar", "Sonar key", "Dive
+        /// readout" and "10 - Sailing/Sea charts" are the keys the underwater pilots name.
         /// </summary>
         private void BindPackUnderwaterSonar()
         {
             CysaRa.Content.UnderwaterSonar.Enabled = Own(Config.Bind(SecPlayer, "Underwater sonar", false,
                 "With the diving gear on, the sonar key sends out an echo that pins the sunken sites near you on the map. On a server that controls player options, the server's value is used while you are connected."), false);
-            CysaRa.Content.UnderwaterSonar.Key = Config.Bind(SecPlayer, "Underwater sonar key", KeyboardShortcut.Empty,
+            CysaRa.Content.UnderwaterSonar.Key = Config.Bind(SecPlayer, "Sonar key", KeyboardShortcut.Empty,
                 "Press it with the diving gear on to send out the sonar echo. Empty sends none. Needs Underwater sonar.");
-            CysaRa.Content.UnderwaterSonar.Readout = Own(Config.Bind(SecPlayer, "Underwater sonar readout", false,
+            CysaRa.Content.UnderwaterSonar.Readout = Own(Config.Bind(SecPlayer, "Dive readout", false,
                 "While your head is under water, a line over the breath bar shows the depth, the air left, and the nearest known site and sea chest. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.UnderwaterSonar.Charts = Bind("10 - Sailing", "Sea charts", false,
                 "Sea charts can be read: one pins the nearest sunken sites on the map, and a treasure chart, with Sea guardians on, a distant treasure site. Needs the diving gear. This is a server setting.");
@@ -819,7 +819,7 @@ namespace CysaRa
         private void BindPackWaterproofing()
         {
             CysaRa.Content.Waterproofing.ByUsing = Bind(SecBuild, "Waterproof by using tar or resin", false,
-                "Using tar or resin from the hotbar on a built piece waterproofs it, paid with that material first. Needs Waterproof enabled. This is a server setting.");
+                "Using tar or resin from the hotbar on a built piece waterproofs it, paid with that material first. Needs Waterproof pieces with tar or resin. This is a server setting.");
         }
 
         /// <summary>

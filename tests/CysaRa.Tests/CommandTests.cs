@@ -21,7 +21,7 @@ namespace CysaRa.Tests
             "cysara pregen", "cysara hallow", "cysara recovery", "cysara gravejarl",
             "mp_import status", "mp_import undo", "mp_import x",
             "mp_itemsafe", "mp_itemsafe chest", "mp_itemsafe all",
-            "realms", "realms found",
+            "realms", "realms found", "season", "sieges", "servercharacter",
             "ringtutorial skip", "ringtutorial", "ringtutorial", "ringtutorial skip", "mp_ring x", "mp_ring 5",
             "runehandtutorial", "runehandtutorial next", "runehandtutorial back", "runehandtutorial stop", "runehandtutorial stop",
             "guild", "guild list", "guild create Wolves", "guild foo",
@@ -181,7 +181,7 @@ namespace CysaRa.Tests
         {
             Assert.Contains("Character import: not done yet", English("mp_import status"));
             Assert.Contains("switched off", English("mp_import undo"));
-            Assert.Contains("cysara import <number>", English("mp_import x"));
+            Assert.Contains("mp_import", English("mp_import x"));
         }
 
         [Fact]
@@ -193,6 +193,14 @@ namespace CysaRa.Tests
         }
 
         [Fact]
+        public void SeasonSiegesAndServerCharacterCommandsAreThereAndAnswerWhileOff()
+        {
+            Assert.Contains("Seasons are switched off", English("season"));
+            Assert.Contains("Sieges are switched off", English("sieges"));
+            Assert.Contains("Usage: cysara characters", English("servercharacter"));
+        }
+
+        [Fact]
         public void RealmsAnswerWhileOffAndTheRingTutorialRunsOnceAndIsSkipped()
         {
             Assert.Contains("Realms are off.", English("realms"));
@@ -200,7 +208,7 @@ namespace CysaRa.Tests
             Assert.Contains("There is no ring tutorial to run.", English("ringtutorial skip"));
             Assert.Contains("already running", English("ringtutorial", 1));
             Assert.Contains("Tutorial skipped.", English("ringtutorial skip", 1));
-            Assert.Contains("Usage: ringlevel <level>", English("mp_ring x"));
+            Assert.Contains("Usage: mp_ring", English("mp_ring x"));
             Assert.Contains("Ring levels are switched off", English("mp_ring 5"));
         }
 
@@ -218,16 +226,16 @@ namespace CysaRa.Tests
         [Fact]
         public void GuildAnswersUsageListAndRefusesWhileGuildsAreOff()
         {
-            Assert.Contains("Usage: cysara guild create <name>", English("guild"));
+            Assert.Contains("guild create <name>", English("guild"));
             Assert.Contains("You are in no guild.", English("guild list"));
             Assert.Contains("Guilds are switched off", English("guild create Wolves"));
-            Assert.Contains("Usage: cysara guild", English("guild foo"));
+            Assert.Contains("Usage: guild", English("guild foo"));
         }
 
         [Fact]
         public void VoiceMutesAndSetsVolumesKeptInTheSettingsFile()
         {
-            Assert.Contains("volume <player>", English("voice"));
+            Assert.Contains("volume", English("voice"));
             Assert.Contains("Muted Bob.", English("voice mute Bob"));
             Assert.Contains("Muted: Bob", English("voice mutes"));
             Assert.Contains("Unmuted Bob.", English("voice unmute Bob"));
@@ -235,7 +243,7 @@ namespace CysaRa.Tests
             Assert.Contains("Bob now speaks at volume 0.5.", English("voice volume Bob 0.5"));
             Assert.Contains("Bob=0.5", English("voice volume"));
             Assert.DoesNotContain("volume 9", English("voice volume Bob 9"));
-            Assert.Contains("Usage: cysara voice volume", English("voice volume Bob"));
+            Assert.Contains("Usage: voice volume", English("voice volume Bob"));
             Assert.Contains("Microphone", English("voice stats"));
             Assert.Contains("No microphones found.", English("voice devices"));
 

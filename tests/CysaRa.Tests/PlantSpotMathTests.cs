@@ -25,6 +25,13 @@ namespace CysaRa.Tests
             Assert.True(edge);
 
             Assert.Equal(5, PlantSpotMath.Pattern(1f, 1f, xs, zs));
+            // Arrays too small for the circle keep the nearest points, the middle first.
+            var three = new float[3];
+            var threeZ = new float[3];
+            Assert.Equal(3, PlantSpotMath.Pattern(2f, 1f, three, threeZ));
+            Assert.Equal(0f, three[0]);
+            Assert.Equal(0f, threeZ[0]);
+            Assert.Equal(1f, three[2] * three[2] + threeZ[2] * threeZ[2]);
             Assert.Equal(1, PlantSpotMath.Pattern(0f, 1f, xs, zs));
             Assert.Equal(0, PlantSpotMath.Pattern(-1f, 1f, xs, zs));
             Assert.Equal(0, PlantSpotMath.Pattern(1f, 0f, xs, zs));

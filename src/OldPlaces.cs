@@ -617,7 +617,7 @@ namespace CysaRa.Content
             {
                 string part = parts[i];
                 // An argument that is itself a key, such as a kind label, is translated too.
-                args[i - 1] = part.StartsWith(Prefix, StringComparison.Ordinal) ? Label(part) : part;
+                args[i - 1] = part.StartsWith(Prefix, StringComparison.Ordinal) || Loc.Has("English", part) ? Label(part) : part;
             }
 
             return Loc.T(parts[0], args);

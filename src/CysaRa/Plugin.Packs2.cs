@@ -103,7 +103,7 @@ namespace CysaRa
                 "Beaten bosses can be called again. Off: a boss once beaten stays beaten, as in the game. This is a server setting.");
             CysaRa.Content.Bosses.PowerEnabled = Bind(SecWorld, "Take a power again", false,
                 "A Forsaken power you already hold can be taken again at its stand, which starts it afresh. This is a server setting.");
-            CysaRa.Content.Bosses.All = Bind(SecWorld, "Every CysaRa boss", false,
+            CysaRa.Content.Bosses.All = Bind("0 - Features", "All CysaRa bosses", false,
                 "Every one of CysaRa's own bosses is on, whatever its own switch says. This is a server setting.");
             CysaRa.Content.Bosses.PowerDays = Bind(SecWorld, "Take a power again days", 1,
                 "A power is taken again at most once in this many in-game days. 0 sets no wait. Needs Take a power again. This is a server setting.");

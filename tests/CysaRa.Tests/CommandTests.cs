@@ -197,7 +197,7 @@ namespace CysaRa.Tests
         {
             Assert.Contains("Seasons are switched off", English("season"));
             Assert.Contains("Sieges are switched off", English("sieges"));
-            Assert.Contains("Usage: cysara characters", English("servercharacter"));
+            Assert.Contains("Usage: servercharacter", English("servercharacter"));
         }
 
         [Fact]
@@ -255,9 +255,9 @@ namespace CysaRa.Tests
         [Fact]
         public void BlueprintListsItsFolderAndAnswersAWordWithoutANameWithUsage()
         {
-            Assert.Contains("Usage: cysara blueprint", English("blueprint"));
+            Assert.Contains("Usage: blueprint", English("blueprint"));
             Assert.Contains("No blueprints in " + Path.Combine(session.Folder, "BepInEx", "config", "cysara-blueprints"), English("blueprint list"));
-            Assert.Contains("Usage: cysara blueprint", English("blueprint save"));
+            Assert.Contains("Usage: blueprint", English("blueprint save"));
             Assert.Contains("Blueprint marks cleared.", English("blueprint clear"));
             Assert.Contains("Blueprint cancelled.", English("blueprint cancel"));
         }
@@ -266,7 +266,7 @@ namespace CysaRa.Tests
         public void MiningAltarsDragonsAndTheUnderwaterSceneAnswer()
         {
             Assert.Contains("Vein mining off", English("mining"));
-            Assert.Contains("Usage: cysara mining", English("mining foo"));
+            Assert.Contains("Usage: mining", English("mining foo"));
             Assert.Contains("No boss altars needed a reset.", English("mp_altar_reset"));
             Assert.Contains("Kinds: forest, swamp, frost, plains, dusk, ash", English("mp_dragon foo"));
             Assert.Contains("Cleared 0 objects.", English("mp_underwater_scene clear"));

@@ -27,8 +27,6 @@ namespace BepInEx
 
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
 
-        public static string BepInExConfigPath => Path.Combine(ConfigPath, "BepInEx.cfg");
-
         public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
 
         public static string CachePath => Path.Combine(BepInExRootPath, "cache");

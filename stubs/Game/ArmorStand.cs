@@ -21,19 +21,6 @@ public partial class ArmorStand : MonoBehaviour
         return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString(index + "_item", "") : "";
     }
 
-    public void SetAttachedItem(int index, string itemName)
-    {
-        if (m_nview != null && m_nview.IsValid())
-        {
-            m_nview.GetZDO().Set(index + "_item", itemName);
-        }
-        if (index >= 0 && index < m_slots.Count)
-        {
-            m_slots[index].m_visualName = itemName;
-            m_slots[index].m_visualHash = itemName.GetStableHashCode();
-        }
-    }
-
     public void UpdateSupports()
     {
     }
@@ -46,7 +33,6 @@ public partial class ArmorStand : MonoBehaviour
     public partial class ArmorStandSlot
     {
         public VisSlot m_slot;
-        public Transform m_switch;
         public List<ItemDrop.ItemData.ItemType> m_supportedTypes = new List<ItemDrop.ItemData.ItemType>();
         [NonSerialized]
         public string m_visualName = "";

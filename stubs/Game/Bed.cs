@@ -6,7 +6,6 @@ using UnityEngine;
 public partial class Bed : MonoBehaviour, Hoverable, Interactable
 {
     public Transform m_spawnPoint;
-    public float m_monsterCheckRadius = 20f;
 
     [NonSerialized]
     public ZNetView m_nview;

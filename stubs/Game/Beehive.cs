@@ -8,8 +8,6 @@ public partial class Beehive : MonoBehaviour, Hoverable, Interactable
     public string m_name = "";
     public Transform m_coverPoint;
     public Transform m_spawnPoint;
-    public GameObject m_beeEffect;
-    public bool m_effectOnlyInDaylight = true;
     public float m_maxCover = 0.25f;
     public Heightmap.Biome m_biome;
     public float m_secPerUnit = 10f;
@@ -19,8 +17,6 @@ public partial class Beehive : MonoBehaviour, Hoverable, Interactable
     public string m_extractText = "$piece_beehive_extract";
     public string m_checkText = "$piece_beehive_check";
     public string m_areaText = "$piece_beehive_area";
-    public string m_freespaceText = "$piece_beehive_freespace";
-    public string m_sleepText = "$piece_beehive_sleep";
     public string m_happyText = "$piece_beehive_happy";
 
     [NonSerialized]

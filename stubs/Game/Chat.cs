@@ -33,12 +33,10 @@ public partial class Chat : Terminal
     public static Chat m_instance;
 
     public RectTransform m_chatWindow;
-    public float m_hideDelay = 10f;
     public float m_hideTimer = 10f;
     public float m_worldTextTTL = 5f;
     public List<WorldTextInstance> m_worldTexts = new List<WorldTextInstance>();
     public List<NpcText> m_npcTexts = new List<NpcText>();
-    public bool m_wasFocused;
 
     public static Chat instance => m_instance;
 
@@ -92,11 +90,6 @@ public partial class Chat : Terminal
     public bool HasFocus()
     {
         return m_focused;
-    }
-
-    public bool IsChatDialogWindowVisible()
-    {
-        return m_hideTimer < m_hideDelay || m_focused;
     }
 
     public override void InputText()

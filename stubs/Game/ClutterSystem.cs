@@ -16,31 +16,20 @@ public partial class ClutterSystem : MonoBehaviour
         public string m_name = "";
         public bool m_enabled = true;
         public Heightmap.Biome m_biome;
-        public bool m_instanced;
         public GameObject m_prefab;
         public int m_amount = 80;
-        public bool m_onUncleared = true;
-        public bool m_onCleared;
         public float m_minVegetation;
         public float m_maxVegetation;
         public float m_scaleMin = 1f;
         public float m_scaleMax = 1f;
         public float m_maxTilt = 18f;
         public float m_minTilt;
-        public float m_maxAlt = 1000f;
-        public float m_minAlt = 10f;
         public bool m_snapToWater;
-        public bool m_terrainTilt;
-        public float m_randomOffset;
         public float m_minOceanDepth;
         public float m_maxOceanDepth;
         public bool m_inForest;
         public float m_forestTresholdMin;
         public float m_forestTresholdMax = 1f;
-        public float m_fractalScale;
-        public float m_fractalOffset;
-        public float m_fractalTresholdMin = 0.5f;
-        public float m_fractalTresholdMax = 1f;
     }
 
     [NonSerialized]

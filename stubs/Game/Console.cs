@@ -42,9 +42,4 @@ public partial class Console : Terminal
     {
         AddString(text);
     }
-
-    public bool IsConsoleEnabled()
-    {
-        return m_consoleEnabled;
-    }
 }

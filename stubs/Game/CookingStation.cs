@@ -30,14 +30,11 @@ public partial class CookingStation : MonoBehaviour, Hoverable, Interactable
     public EffectList m_fuelAddedEffects = new EffectList();
     public string m_addItemTooltip = "$piece_cstand_cook";
     public Transform m_spawnPoint;
-    public float m_spawnForce = 5f;
     public ItemDrop m_overCookedItem;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     public Transform[] m_slots = new Transform[0];
     public string m_name = "";
     public bool m_requireFire = true;
-    public Transform[] m_fireCheckPoints = new Transform[0];
-    public float m_fireCheckRadius = 0.25f;
     public bool m_useFuel;
     public ItemDrop m_fuelItem;
     public int m_maxFuel = 10;

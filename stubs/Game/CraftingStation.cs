@@ -129,29 +129,6 @@ public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
         return Vector3.Distance(human.transform.position, transform.position) < m_useDistance;
     }
 
-    public void PokeInUse()
-    {
-    }
-
-    public bool IsExtensionInRange(Vector3 point)
-    {
-        return Vector3.Distance(transform.position, point) < m_rangeBuild;
-    }
-
-    public void PokeExtension(StationExtension extension)
-    {
-        if (!m_attachedExtensions.Contains(extension))
-        {
-            m_attachedExtensions.Add(extension);
-        }
-    }
-
-    public List<StationExtension> GetExtensions()
-    {
-        m_attachedExtensions.RemoveAll(extension => extension == null);
-        return m_attachedExtensions;
-    }
-
     public int GetExtentionCount(bool checkExtensions = true)
     {
         int count = 0;
@@ -186,29 +163,6 @@ public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
             }
         }
         return null;
-    }
-
-    public static CraftingStation GetCraftingStation(Vector3 point)
-    {
-        foreach (CraftingStation station in m_allStations)
-        {
-            if (station != null && Vector3.Distance(station.transform.position, point) < station.m_discoverRange)
-            {
-                return station;
-            }
-        }
-        return null;
-    }
-
-    public static void FindStationsInRange(string name, Vector3 point, float range, List<CraftingStation> stations)
-    {
-        foreach (CraftingStation station in m_allStations)
-        {
-            if (station != null && station.m_name == name && Vector3.Distance(station.transform.position, point) < range)
-            {
-                stations.Add(station);
-            }
-        }
     }
 
     public static CraftingStation FindClosestStationInRange(string name, Vector3 point, float range)

@@ -9,17 +9,11 @@ public partial class CreatureSpawner : MonoBehaviour
     public int m_maxLevel = 1;
     public int m_minLevel = 1;
     public float m_levelupChance = 10f;
-    public float m_respawnTimeMinuts = 20f;
     public float m_triggerDistance = 60f;
-    public float m_triggerNoise;
     public bool m_spawnAtNight = true;
     public bool m_spawnAtDay = true;
-    public bool m_requireSpawnArea;
-    public bool m_spawnInPlayerBase;
-    public bool m_wakeUpAnimation;
     public bool m_setPatrolSpawnPoint;
     public string m_requiredGlobalKey = "";
-    public string m_blockingGlobalKey = "";
     public EffectList m_spawnEffects = new EffectList();
 
     [NonSerialized]
@@ -32,11 +26,6 @@ public partial class CreatureSpawner : MonoBehaviour
 
     public void OnDestroy()
     {
-    }
-
-    public ZDOID GetSpawnedID()
-    {
-        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetZDOID("spawn_id") : ZDOID.None;
     }
 
     public ZNetView Spawn()

@@ -10,7 +10,6 @@ public partial class Door : MonoBehaviour, Hoverable, Interactable
     public bool m_canNotBeClosed;
     public bool m_consumeKey;
     public ItemDrop m_keyItem;
-    public GameObject m_doorObject;
     public EffectList m_openEffects = new EffectList();
     public EffectList m_closeEffects = new EffectList();
     public EffectList m_lockedEffects = new EffectList();

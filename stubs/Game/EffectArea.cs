@@ -26,7 +26,6 @@ public partial class EffectArea : MonoBehaviour, IMonoUpdater
     public Type m_type = Type.None;
     public string m_statusEffect = "";
     public float m_radius = 5f;
-    public bool m_playerOnly;
 
     public void Awake()
     {

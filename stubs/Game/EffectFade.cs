@@ -4,7 +4,6 @@ using UnityEngine;
 
 public partial class EffectFade : MonoBehaviour
 {
-    public float m_fadeDuration = 1f;
 
     [NonSerialized]
     public bool m_active = true;

@@ -14,11 +14,6 @@ public partial class EnemyHud : MonoBehaviour
         public GameObject m_gui;
         public GameObject m_alerted;
         public GameObject m_aware;
-        public GuiBar m_healthFast;
-        public GuiBar m_healthSlow;
-        public TMP_Text m_healthText;
-        public GuiBar m_healthFastFriendly;
-        public GameObject m_level2;
         public GameObject m_level3;
         public TMP_Text m_name;
         public float m_hoverTimer = 99999f;
@@ -26,15 +21,8 @@ public partial class EnemyHud : MonoBehaviour
 
     public static EnemyHud m_instance;
 
-    public GameObject m_hudRoot;
-    public GameObject m_baseHud;
-    public GameObject m_baseHudBoss;
-    public GameObject m_baseHudPlayer;
-    public GameObject m_baseHudMount;
     public float m_maxShowDistance = 10f;
     public float m_maxShowDistanceBoss = 100f;
-    public float m_hoverShowDuration = 60f;
-    public Player m_refPoint;
     public Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
 
     public static EnemyHud instance => m_instance;
@@ -110,17 +98,5 @@ public partial class EnemyHud : MonoBehaviour
             }
             m_huds.Remove(character);
         }
-    }
-
-    public bool ShowingBossHud()
-    {
-        foreach (KeyValuePair<Character, HudData> hud in m_huds)
-        {
-            if (hud.Key != null && hud.Key.IsBoss())
-            {
-                return true;
-            }
-        }
-        return false;
     }
 }

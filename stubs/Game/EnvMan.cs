@@ -19,19 +19,10 @@ public partial class EnvMan : MonoBehaviour
     public float m_debugWindAngle;
     [Range(0f, 1f)]
     public float m_debugWindIntensity = 1f;
-    public float m_sunHorizonTransitionH = 0.08f;
-    public float m_sunHorizonTransitionL = 0.02f;
     public long m_dayLengthSec = 1200L;
-    public float m_transitionDuration = 2f;
     public long m_environmentDuration = 20L;
-    public long m_windPeriodDuration = 10L;
-    public float m_windTransitionDuration = 5f;
     public List<EnvSetup> m_environments = new List<EnvSetup>();
     public List<BiomeEnvSetup> m_biomes = new List<BiomeEnvSetup>();
-    public string m_introEnvironment = "ThunderStorm";
-    public float m_edgeOfWorldWidth = 500f;
-    public float m_randomMusicIntervalMin = 60f;
-    public float m_randomMusicIntervalMax = 200f;
 
     [NonSerialized]
     public string m_forceEnv = "";
@@ -241,20 +232,6 @@ public partial class EnvMan : MonoBehaviour
         return null;
     }
 
-    public void AppendEnvironment(EnvSetup env)
-    {
-        m_environments.Add(env);
-    }
-
-    public void AppendBiomeSetup(BiomeEnvSetup biomeEnv)
-    {
-        foreach (EnvEntry entry in biomeEnv.m_environments)
-        {
-            entry.m_env = GetEnv(entry.m_environment);
-        }
-        m_biomes.Add(biomeEnv);
-    }
-
     public EnvSetup GetCurrentEnvironment()
     {
         return m_currentEnv ?? SelectEnvironment();
@@ -358,12 +335,6 @@ public partial class EnvMan : MonoBehaviour
     public float GetWindIntensity()
     {
         return m_debugWind ? m_debugWindIntensity : m_wind.w;
-    }
-
-    public Vector4 GetWindForce()
-    {
-        Vector3 dir = GetWindDir();
-        return new Vector4(dir.x, dir.y, dir.z, GetWindIntensity());
     }
 
     public bool CalculateCold()

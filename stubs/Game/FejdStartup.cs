@@ -11,7 +11,6 @@ public partial class FejdStartup : MonoBehaviour
     public GameObject m_menuList;
     public GameObject m_loading;
     public GameObject m_characterSelectScreen;
-    public GameObject m_selectWorldScreen;
     public TMP_Text m_versionLabel;
     public World m_world;
     public bool m_startingWorld;

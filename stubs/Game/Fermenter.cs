@@ -26,13 +26,9 @@ public partial class Fermenter : MonoBehaviour, Hoverable, Interactable
     public float m_fermentationDuration = 2400f;
     public GameObject m_fermentingObject;
     public GameObject m_readyObject;
-    public GameObject m_topObject;
     public EffectList m_addedEffects = new EffectList();
     public EffectList m_tapEffects = new EffectList();
     public EffectList m_spawnEffects = new EffectList();
-    public Switch m_addSwitch;
-    public Switch m_tapSwitch;
-    public float m_tapDelay = 1.5f;
     public Transform m_outputPoint;
     public Transform m_roofCheckPoint;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();

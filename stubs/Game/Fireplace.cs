@@ -8,9 +8,6 @@ public partial class Fireplace : MonoBehaviour, Hoverable, Interactable
     [Serializable]
     public partial class FireworkItem
     {
-        public ItemDrop m_fireworkItem;
-        public int m_fireworkItemCount = 1;
-        public EffectList m_fireworksEffects = new EffectList();
     }
 
     public string m_name = "Fire";
@@ -26,21 +23,12 @@ public partial class Fireplace : MonoBehaviour, Hoverable, Interactable
     public bool m_canRefill = true;
     public GameObject m_enabledObject;
     public GameObject m_enabledObjectLow;
-    public GameObject m_enabledObjectHigh;
-    public GameObject m_fullObject;
-    public GameObject m_halfObject;
-    public GameObject m_emptyObject;
-    public GameObject m_playerBaseObject;
     public ItemDrop m_fuelItem;
     public FireworkItem[] m_fireworkItemList = new FireworkItem[0];
     public EffectList m_fuelAddedEffects = new EffectList();
     public EffectList m_toggleOnEffects = new EffectList();
     public float m_igniteInterval;
     public float m_igniteChance;
-    public int m_igniteSpread = 4;
-    public float m_igniteCapsuleRadius;
-    public Vector3 m_igniteCapsuleStart;
-    public Vector3 m_igniteCapsuleEnd;
     public SmokeSpawner m_smokeSpawner;
 
     [NonSerialized]

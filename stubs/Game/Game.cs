@@ -13,29 +13,18 @@ public partial class Game : MonoBehaviour
     public static string m_serverOptionsSummary = "";
     public static int m_worldLevel;
     public static float m_playerDamageRate = 1f;
-    public static float m_enemyDamageRate = 1f;
     public static float m_localDamgeTakenRate = 1f;
-    public static float m_enemyLevelUpRate = 1f;
-    public static float m_enemySpeedSize = 1f;
-    public static float m_resourceRate = 1f;
     public static float m_eventRate = 1f;
     public static float m_staminaRate = 1f;
     public static float m_moveStaminaRate = 1f;
     public static float m_staminaRegenRate = 1f;
-    public static float m_skillGainRate = 1f;
-    public static float m_skillReductionRate = 1f;
     public static float m_foodRate = 1f;
     public static float m_durabilityRate = 1f;
 
     public GameObject m_playerPrefab;
     public GameObject m_portalPrefab;
-    public GameObject m_consolePrefab;
     public float m_difficultyScaleRange = 100f;
-    public int m_difficultyScaleMaxPlayers = 5;
     public float m_collectResourcesInterval = 7200f;
-    public string m_devWorldName = "DevWorld";
-    public string m_devWorldSeed = "";
-    public string m_devProfileName = "beta";
 
     [NonSerialized]
     public PlayerProfile m_playerProfile;
@@ -165,12 +154,6 @@ public partial class Game : MonoBehaviour
     public static void FadeTimeScale(float timeScale = 0f, float transitionSec = 0f)
     {
         Time.timeScale = timeScale;
-    }
-
-    public void RequestRespawn(float delay, bool afterDeath = false)
-    {
-        m_requestRespawn = true;
-        m_respawnWait = delay;
     }
 
     public void UpdateRespawn(float dt)
@@ -385,10 +368,5 @@ public partial class Game : MonoBehaviour
     public float GetDifficultyDamageScaleEnemy(Vector3 pos)
     {
         return 1f;
-    }
-
-    public int GetPlayerDifficulty(Vector3 pos)
-    {
-        return ZNet.instance != null ? ZNet.instance.GetNrOfPlayers() : 1;
     }
 }

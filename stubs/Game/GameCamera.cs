@@ -19,7 +19,6 @@ public partial class GameCamera : MonoBehaviour
     public float m_maxDistance = 6f;
     public float m_maxDistanceBoat = 6f;
     public float m_zoomSens = 10f;
-    public float m_fov = 65f;
     public bool m_freeFly;
     public float m_freeFlySpeed = 20f;
     public float m_shakeIntensity;

@@ -3,7 +3,6 @@ using UnityEngine;
 
 public partial class GuiBar : MonoBehaviour
 {
-    public RectTransform m_bar;
     public float m_value = 1f;
     public float m_maxValue = 1f;
     public float m_width;
@@ -13,16 +12,6 @@ public partial class GuiBar : MonoBehaviour
     public void SetValue(float value)
     {
         m_value = Mathf.Clamp(value, 0f, m_maxValue);
-    }
-
-    public float GetSmoothValue()
-    {
-        return m_value;
-    }
-
-    public void SetMaxValue(float value)
-    {
-        m_maxValue = value;
     }
 
     public void SetColor(Color color)
@@ -38,10 +27,5 @@ public partial class GuiBar : MonoBehaviour
     public void ResetColor()
     {
         m_color = m_originalColor;
-    }
-
-    public void SetWidth(float width)
-    {
-        m_width = width;
     }
 }

@@ -37,15 +37,12 @@ public partial class Heightmap : MonoBehaviour
     public static Color m_paintMaskCultivated = new Color(0f, 1f, 0f, 1f);
     public static Color m_paintMaskPaved = new Color(0f, 0f, 1f, 1f);
     public static Color m_paintMaskNothing = new Color(0f, 0f, 0f, 1f);
-    public static Color m_paintMaskClearVegetation = new Color(0f, 0f, 0f, 0f);
 
     public int m_width = 32;
     public float m_scale = 1f;
     public Material m_material;
     public bool m_isDistantLod;
-    public bool m_distantLodEditorHax;
     public Biome m_biome = Biome.Meadows;
-    public Biome m_cornerBiomes0 = Biome.Meadows;
 
     [NonSerialized]
     public List<float> m_heights = new List<float>();
@@ -135,11 +132,6 @@ public partial class Heightmap : MonoBehaviour
         return WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(point) : Biome.None;
     }
 
-    public static bool HaveQueuedRebuild(Vector3 point, float radius)
-    {
-        return false;
-    }
-
     public static bool GetHeight(Vector3 worldPos, out float height)
     {
         Heightmap heightmap = FindHeightmap(worldPos);
@@ -176,11 +168,6 @@ public partial class Heightmap : MonoBehaviour
     public BiomeArea GetBiomeArea()
     {
         return BiomeArea.Median;
-    }
-
-    public bool HaveBiome(Biome biome)
-    {
-        return (m_biome & biome) != 0;
     }
 
     public bool IsPointInside(Vector3 point, float radius = 0f)
@@ -275,17 +262,6 @@ public partial class Heightmap : MonoBehaviour
         }
         Initialize();
         return m_cultivated[y * m_width + x] || GetPaintMask(x, y).g > 0.5f;
-    }
-
-    public void SetCultivated(Vector3 worldPos, bool cultivated)
-    {
-        WorldToVertexMask(worldPos, out int x, out int y);
-        if (x < 0 || y < 0 || x >= m_width || y >= m_width)
-        {
-            return;
-        }
-        Initialize();
-        m_cultivated[y * m_width + x] = cultivated;
     }
 
     public FootStep.GroundMaterial GetGroundMaterial(Vector3 groundNormal, Vector3 point, float lava = 0.6f)

@@ -15,7 +15,6 @@ public partial class HotkeyBar : MonoBehaviour
         public TMP_Text m_amount;
         public GameObject m_equiped;
         public GameObject m_queued;
-        public GameObject m_selection;
     }
 
     public GameObject m_elementPrefab;

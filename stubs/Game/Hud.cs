@@ -15,21 +15,16 @@ public partial class Hud : MonoBehaviour
     public GameObject m_buildHud;
     public BuildUi m_buildUi;
     public GameObject m_pieceSelectionWindow;
-    public GameObject m_pieceCategoryRoot;
     public RectTransform m_pieceListRoot;
     public RectTransform m_pieceListMask;
-    public GameObject m_pieceIconPrefab;
     public float m_pieceIconSpacing = 64f;
     public TMP_Text m_buildSelection;
     public TMP_Text m_pieceDescription;
     public Image m_buildIcon;
     public GameObject[] m_requirementItems = new GameObject[0];
-    public GameObject m_crosshairObject;
     public Image m_crosshair;
-    public Image m_crosshairBow;
     public TMP_Text m_hoverName;
     public RectTransform m_statusEffectListRoot;
-    public RectTransform m_statusEffectTemplate;
     public float m_statusEffectSpacing = 55f;
     public List<RectTransform> m_statusEffects = new List<RectTransform>();
     public GameObject m_eventBar;
@@ -37,19 +32,10 @@ public partial class Hud : MonoBehaviour
     public RectTransform m_foodBarRoot;
     public RectTransform m_foodBaseBar;
     public Image[] m_foodBars = new Image[0];
-    public Image[] m_foodIcons = new Image[0];
-    public TMP_Text[] m_foodTime = new TMP_Text[0];
     public RectTransform m_healthPanel;
     public RectTransform m_gpRoot;
-    public RectTransform m_healthBarRoot;
     public RectTransform m_staminaBar2Root;
     public RectTransform m_eitrBarRoot;
-    public GuiBar m_healthBarFast;
-    public GuiBar m_healthBarSlow;
-    public GuiBar m_staminaBar2Fast;
-    public GuiBar m_staminaBar2Slow;
-    public GuiBar m_eitrBarFast;
-    public GuiBar m_eitrBarSlow;
     public Animator m_staminaAnimator;
     public Animator m_eitrAnimator;
     public float m_staminaBarSize;
@@ -57,15 +43,12 @@ public partial class Hud : MonoBehaviour
     public float m_eitrBarSize;
     public int m_staminaFlashes;
     public int m_eitrFlashes;
-    public GameObject m_loadingScreen;
     public Image m_loadingImage;
-    public TMP_Text m_loadingTip;
     public List<string> m_loadingTips = new List<string>();
     public RadialBase m_radialMenu;
     public ValheimRadialConfig m_config;
     public bool m_pieceSelectionVisible;
     public int m_selectedPieceIndex;
-    public Piece m_hoveredPiece;
 
     public static Hud instance => m_instance;
 
@@ -182,15 +165,6 @@ public partial class Hud : MonoBehaviour
         if (m_pieceSelectionWindow != null)
         {
             m_pieceSelectionWindow.SetActive(m_pieceSelectionVisible);
-        }
-    }
-
-    public void HidePieceSelection()
-    {
-        m_pieceSelectionVisible = false;
-        if (m_pieceSelectionWindow != null)
-        {
-            m_pieceSelectionWindow.SetActive(false);
         }
     }
 

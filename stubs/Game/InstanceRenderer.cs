@@ -4,14 +4,8 @@ using UnityEngine;
 
 public partial class InstanceRenderer : MonoBehaviour
 {
-    public Mesh m_mesh;
     public Material m_material;
     public Vector3 m_scale = Vector3.one;
-    public bool m_frustumCull = true;
-    public bool m_useLod;
-    public bool m_useXZLodDistance = true;
-    public float m_lodMinDistance = 5f;
-    public float m_lodMaxDistance = 20f;
     public List<Vector4> m_instances = new List<Vector4>();
 
     public void AddInstance(Vector3 pos, Quaternion rot, float scale)

@@ -17,7 +17,6 @@ public partial class InventoryGrid : MonoBehaviour
     public GameObject m_elementPrefab;
     public RectTransform m_gridRoot;
     public RectTransform m_tooltipAnchor;
-    public Scrollbar m_scrollbar;
     public UIGroupHandler m_uiGroup;
     public float m_elementSpace = 70f;
     public int m_width = 4;
@@ -25,7 +24,6 @@ public partial class InventoryGrid : MonoBehaviour
     public Vector2i m_selected = new Vector2i(0, 0);
     public Inventory m_inventory;
     public List<InventoryElement> m_elements = new List<InventoryElement>();
-    public Action<InventoryGrid, ItemDrop.ItemData, Vector2i, Modifier> m_onSelected;
     public Action<InventoryGrid, ItemDrop.ItemData, Vector2i> m_onRightClick;
 
     public Inventory GetInventory()

@@ -48,7 +48,6 @@ public partial class InventoryGui : MonoBehaviour
     public GameObject m_inventoryHints;
     public GameObject m_inventoryWithContainerHints;
     public TMP_Text m_containerName;
-    public TMP_Text m_containerWeight;
     public TMP_Text m_weight;
     public TMP_Text m_armor;
     public Toggle m_pvp;
@@ -56,22 +55,14 @@ public partial class InventoryGui : MonoBehaviour
     public Button m_takeAllButton;
     public Button m_stackAllButton;
     public Button m_craftButton;
-    public Button m_craftCancelButton;
-    public Button m_repairButton;
     public Button m_tabCraft;
     public Button m_tabUpgrade;
     public Button m_variantButton;
-    public GameObject m_repairPanel;
-    public Image m_repairButtonGlow;
-    public GameObject m_repairPanelSelection;
-    public Transform m_craftProgressPanel;
-    public GuiBar m_craftProgressBar;
     public RectTransform m_recipeListRoot;
     public Scrollbar m_recipeListScroll;
     public float m_recipeListSpace = 30f;
     public float m_recipeListBaseSize;
     public GameObject m_recipeElementPrefab;
-    public Image m_recipeIcon;
     public TMP_Text m_recipeName;
     public TMP_Text m_recipeDecription;
     public TMP_Text m_itemCraftType;
@@ -84,16 +75,11 @@ public partial class InventoryGui : MonoBehaviour
     public TMP_Text m_minStationLevelText;
     public Transform m_splitDialog;
     public Transform m_variantDialog;
-    public TextsDialog m_textsDialog;
-    public SkillsDialog m_skillsDialog;
-    public GameObject m_trophiesPanel;
     public InventoryGrid m_playerGrid;
     public InventoryGrid m_containerGrid;
     public EffectList m_moveItemEffects = new EffectList();
     public EffectList m_craftItemEffects = new EffectList();
     public EffectList m_craftItemDoneEffects = new EffectList();
-    public EffectList m_openInventoryEffects = new EffectList();
-    public EffectList m_closeInventoryEffects = new EffectList();
     public Animator m_animator;
     public float m_craftDuration = 2f;
     public float m_playerHeight;
@@ -324,19 +310,6 @@ public partial class InventoryGui : MonoBehaviour
     {
         m_selectedRecipe = index >= 0 && index < m_availableRecipes.Count ? m_availableRecipes[index] : default;
         m_selectedVariant = 0;
-    }
-
-    public int GetSelectedRecipeIndex(bool acceptOneLevelHigher = false)
-    {
-        for (int index = 0; index < m_availableRecipes.Count; index++)
-        {
-            if (m_availableRecipes[index].Recipe == m_selectedRecipe.Recipe
-                && m_availableRecipes[index].ItemData == m_selectedRecipe.ItemData)
-            {
-                return index;
-            }
-        }
-        return -1;
     }
 
     public void UpdateRecipe(Player player, float dt)

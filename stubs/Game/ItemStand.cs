@@ -281,9 +281,4 @@ public partial class ItemStand : MonoBehaviour, Hoverable, Interactable
         string item = GetAttachedItemName();
         return item == "" ? 0 : item.GetStableHashCode();
     }
-
-    public StatusEffect GetGuardianPower()
-    {
-        return m_guardianPower;
-    }
 }

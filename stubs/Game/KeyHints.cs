@@ -9,9 +9,6 @@ public partial class KeyHints : MonoBehaviour
     public GameObject m_combatHints;
     public GameObject m_inventoryHints;
     public GameObject m_inventoryWithContainerHints;
-    public GameObject m_fishingHints;
-    public GameObject m_primaryAttackGP;
-    public GameObject m_secondaryAttackGP;
     public bool m_keyHintsEnabled = true;
 
     public static KeyHints instance => m_instance;

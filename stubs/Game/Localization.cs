@@ -135,14 +135,6 @@ public partial class Localization
         m_cache.EvictAll();
     }
 
-    public void AddWords(string language, IDictionary<string, string> words)
-    {
-        foreach (KeyValuePair<string, string> word in words)
-        {
-            AddWord(language, word.Key, word.Value);
-        }
-    }
-
     public string Translate(string word)
     {
         if (string.IsNullOrEmpty(word))

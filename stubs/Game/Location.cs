@@ -14,11 +14,8 @@ public partial class Location : MonoBehaviour
     public float m_exteriorRadius = 20f;
     public float m_interiorRadius = 20f;
     public bool m_hasInterior;
-    public Transform m_interiorTransform;
-    public bool m_useCustomInteriorTransform;
     public DungeonGenerator m_generator;
     public bool m_applyRandomDamage;
-    public GameObject m_interiorPrefab;
 
     public void Awake()
     {

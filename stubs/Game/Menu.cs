@@ -6,10 +6,6 @@ public partial class Menu : MonoBehaviour
     public static Menu m_instance;
 
     public GameObject m_root;
-    public GameObject m_menuDialog;
-    public GameObject m_quitDialog;
-    public GameObject m_logoutDialog;
-    public GameObject m_settingsInstance;
     public bool m_visible;
     public int m_hiddenFrames;
 

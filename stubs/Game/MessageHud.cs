@@ -37,12 +37,9 @@ public partial class MessageHud : MonoBehaviour
     public TMP_Text m_messageText;
     public TMP_Text m_messageCenterText;
     public Image m_messageIcon;
-    public GameObject m_unlockMsgPrefab;
     public GameObject m_biomeFoundPrefab;
     public GameObject m_biomeFoundStinger;
-    public int m_maxUnlockMsgSpace = 110;
     public int m_maxLogMessages = 50;
-    public float m_messageCenterFadeTime = 4f;
     public Queue<MsgData> m_msgQeue = new Queue<MsgData>();
     public Queue<UnlockMsg> m_unlockMsgQueue = new Queue<UnlockMsg>();
     public List<string> m_messageLog = new List<string>();
@@ -180,10 +177,5 @@ public partial class MessageHud : MonoBehaviour
         {
             m_messageLog.RemoveAt(0);
         }
-    }
-
-    public List<string> GetLog()
-    {
-        return m_messageLog;
     }
 }

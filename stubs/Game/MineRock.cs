@@ -13,8 +13,6 @@ public partial class MineRock : MonoBehaviour, IDestructible, Hoverable
     public EffectList m_hitEffect = new EffectList();
     public DropTable m_dropItems = new DropTable();
     public Collider[] m_hitAreas = new Collider[0];
-    public GameObject m_areaRoot;
-    public GameObject m_baseModel;
 
     [NonSerialized]
     public ZNetView m_nview;

@@ -21,11 +21,9 @@ public partial class MineRock5 : MonoBehaviour, IDestructible, Hoverable
     public partial class HitArea
     {
         public Collider m_collider;
-        public MeshRenderer m_meshRenderer;
         public MeshFilter m_meshFilter;
         public float m_health;
         public bool m_supported;
-        public float m_baseScale;
     }
 
     public void Awake()

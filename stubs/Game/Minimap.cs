@@ -79,13 +79,11 @@ public partial class Minimap : MonoBehaviour
         public bool m_save;
         public long m_ownerID;
         public PlatformUserID m_author;
-        public bool m_shouldDelete;
         public bool m_checked;
         public bool m_doubleSize;
         public bool m_animate;
         public float m_worldSize;
         public RectTransform m_uiElement;
-        public GameObject m_checkedElement;
         public Image m_iconElement;
         public PinNameData m_NamePinData;
 
@@ -101,13 +99,9 @@ public partial class Minimap : MonoBehaviour
     public GameObject m_largeRoot;
     public RawImage m_mapImageSmall;
     public RawImage m_mapImageLarge;
-    public RectTransform m_pinRootSmall;
     public RectTransform m_pinRootLarge;
-    public RectTransform m_pinNameRootSmall;
     public RectTransform m_pinNameRootLarge;
-    public TMP_Text m_biomeNameSmall;
     public TMP_Text m_biomeNameLarge;
-    public RectTransform m_smallShipMarker;
     public RectTransform m_largeShipMarker;
     public RectTransform m_smallMarker;
     public RectTransform m_largeMarker;
@@ -121,11 +115,7 @@ public partial class Minimap : MonoBehaviour
     public Image m_selectedIconDeath;
     public Image m_selectedIconBoss;
     public Sprite m_pingIcon;
-    public GameObject m_pinPrefab;
-    public GameObject m_pinNamePrefab;
     public TMP_InputField m_nameInput;
-    public GameObject m_mapSmall;
-    public GameObject m_mapLarge;
     public List<SpriteData> m_icons = new List<SpriteData>();
     public List<LocationSpriteData> m_locationIcons = new List<LocationSpriteData>();
     public int m_textureSize = 256;
@@ -134,7 +124,6 @@ public partial class Minimap : MonoBehaviour
     public float m_maxZoom = 1f;
     public float m_largeZoom = 0.1f;
     public float m_smallZoom = 0.01f;
-    public float m_showNamesZoom = 0.5f;
     public float m_exploreInterval = 2f;
     public float m_exploreRadius = 100f;
     public float m_removeRadius = 128f;
@@ -149,16 +138,11 @@ public partial class Minimap : MonoBehaviour
     public BitArray m_exploredOthers;
     public List<PinData> m_pins = new List<PinData>();
     public Dictionary<Vector3, PinData> m_locationPins = new Dictionary<Vector3, PinData>();
-    public PinData m_deathPin;
-    public PinData m_spawnPointPin;
-    public Dictionary<Character, PinData> m_playerPins = new Dictionary<Character, PinData>();
     public List<PinData> m_pingPins = new List<PinData>();
     public List<PinData> m_shoutPins = new List<PinData>();
-    public PinType m_selectedType;
     public bool m_pinUpdateRequired;
     public float m_pauseUpdate;
     public Vector3 m_mapOffset;
-    public float m_updateTimer;
 
     public static Minimap instance => m_instance;
 
@@ -359,12 +343,6 @@ public partial class Minimap : MonoBehaviour
         y = Mathf.RoundToInt(point.z / m_pixelSize + half);
     }
 
-    public Vector3 PixelToWorld(int x, int y)
-    {
-        int half = m_textureSize / 2;
-        return new Vector3((x - half) * m_pixelSize, 0f, (y - half) * m_pixelSize);
-    }
-
     public void Explore(Vector3 p, float radius)
     {
         int pixels = (int)Mathf.Ceil(radius / m_pixelSize);
@@ -508,10 +486,6 @@ public partial class Minimap : MonoBehaviour
     }
 
     public void OnMapDblClick()
-    {
-    }
-
-    public void OnMapRightClick()
     {
     }
 

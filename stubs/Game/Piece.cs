@@ -63,7 +63,6 @@ public partial class Piece : StaticTarget
     public Sprite m_icon;
     public bool m_canRotate = true;
     public bool m_canBeRemoved = true;
-    public bool m_allowAltGroundPlacement;
     public bool m_groundPiece;
     public bool m_allowedInDungeons;
     public bool m_groundOnly;
@@ -71,7 +70,6 @@ public partial class Piece : StaticTarget
     public bool m_vegetationGroundOnly;
     public bool m_waterPiece;
     public bool m_clipGround;
-    public bool m_clipEverything;
     public bool m_noInWater;
     public bool m_notOnWood;
     public bool m_notOnTiltingSurface;
@@ -85,18 +83,12 @@ public partial class Piece : StaticTarget
     public float m_spaceRequirement;
     public bool m_repairPiece;
     public bool m_removePiece;
-    public bool m_canBeDismantled = true;
     public bool m_targetNonPlayerBuilt = true;
-    public bool m_harvest;
-    public float m_harvestRadius;
     public int m_comfort;
     public ComfortGroup m_comfortGroup;
-    public GameObject m_comfortObject;
-    public bool m_isUpgrade;
     public int m_extraPlacementDistance;
     public float m_blockRadius;
     public ZNetView m_mustConnectTo;
-    public float m_connectRadius;
     public Heightmap.Biome m_onlyInBiome;
     public string m_dlc = "";
     public CraftingStation m_craftingStation;

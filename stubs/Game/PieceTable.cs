@@ -11,7 +11,6 @@ public partial class PieceTable : MonoBehaviour
     public List<GameObject> m_pieces = new List<GameObject>();
     public List<Piece.PieceCategory> m_categories = new List<Piece.PieceCategory>();
     public List<string> m_categoryLabels = new List<string>();
-    public bool m_useCategories = true;
     public bool m_canRemovePieces = true;
     public bool m_canRemoveFeasts;
     public bool m_hideAdvancedMenu;
@@ -25,8 +24,6 @@ public partial class PieceTable : MonoBehaviour
     public Piece.PieceCategory m_selectedCategory;
     [NonSerialized]
     public Vector2Int[] m_selectedPiece = new Vector2Int[(int)Piece.PieceCategory.Max];
-    [NonSerialized]
-    public Vector2Int[] m_lastSelectedPiece = new Vector2Int[(int)Piece.PieceCategory.Max];
 
     public void UpdateAvailable(HashSet<string> knownRecipies, Player player, bool hideUnavailable, bool noPlacementCost)
     {
@@ -64,11 +61,6 @@ public partial class PieceTable : MonoBehaviour
         return index < m_availablePiecesByCategory.Count ? m_availablePiecesByCategory[index] : new List<Piece>();
     }
 
-    public List<Piece> GetPiecesInSelectedCategory()
-    {
-        return Available(m_selectedCategory);
-    }
-
     public int GetAvailablePiecesInCategory(Piece.PieceCategory category)
     {
         return Available(category).Count;
@@ -77,11 +69,6 @@ public partial class PieceTable : MonoBehaviour
     public int GetAvailablePiecesInSelectedCategory()
     {
         return GetAvailablePiecesInCategory(m_selectedCategory);
-    }
-
-    public Piece.PieceCategory GetSelectedCategory()
-    {
-        return m_selectedCategory;
     }
 
     // Takes the category's value (src passes (int)category).
@@ -93,24 +80,6 @@ public partial class PieceTable : MonoBehaviour
     public void SetCategory(Piece.PieceCategory category)
     {
         m_selectedCategory = category;
-    }
-
-    public void NextCategory()
-    {
-        int at = m_categories.IndexOf(m_selectedCategory);
-        if (m_categories.Count > 0)
-        {
-            SetCategory(m_categories[(at + 1) % m_categories.Count]);
-        }
-    }
-
-    public void PrevCategory()
-    {
-        int at = m_categories.IndexOf(m_selectedCategory);
-        if (m_categories.Count > 0)
-        {
-            SetCategory(m_categories[(at - 1 + m_categories.Count) % m_categories.Count]);
-        }
     }
 
     public Vector2Int GetSelectedIndex()
@@ -173,10 +142,6 @@ public partial class PieceTable : MonoBehaviour
         int index = Mathf.Clamp((at.y + dy) * c_gridWidth + at.x + dx, 0, count - 1);
         SetSelected(new Vector2Int(index % c_gridWidth, index / c_gridWidth));
     }
-
-    public void LeftPiece() => Move(-1, 0);
-
-    public void RightPiece() => Move(1, 0);
 
     public void UpPiece() => Move(0, -1);
 

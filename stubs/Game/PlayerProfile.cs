@@ -25,8 +25,6 @@ public partial class PlayerProfile
     public long m_playerID;
     public Vector3 m_homePoint;
     public Vector3? m_customSpawnPoint;
-    public Vector3? m_logoutPoint;
-    public Vector3? m_deathPoint;
     public byte[] m_mapData;
 
     public PlayerProfile(string filename = null, FileHelpers.FileSource fileSource = FileHelpers.FileSource.Auto)

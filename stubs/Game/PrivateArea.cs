@@ -10,12 +10,9 @@ public partial class PrivateArea : MonoBehaviour, Hoverable, Interactable
 
     public string m_name = "Guard stone";
     public float m_radius = 10f;
-    public float m_updateConnectionsInterval = 5f;
     public bool m_enabledByDefault;
     public Character.Faction m_ownerFaction;
-    public GameObject m_enabledEffect;
     public CircleProjector m_areaMarker;
-    public GameObject m_inRangeEffect;
     public EffectList m_flashEffect = new EffectList();
     public EffectList m_activateEffect = new EffectList();
     public EffectList m_deactivateEffect = new EffectList();
@@ -140,34 +137,6 @@ public partial class PrivateArea : MonoBehaviour, Hoverable, Interactable
     public bool IsInside(Vector3 point, float radius)
     {
         return Utils.DistanceXZ(transform.position, point) < m_radius + radius;
-    }
-
-    public static bool CheckInPrivateArea(Vector3 point, bool flash = false)
-    {
-        foreach (PrivateArea area in m_allAreas)
-        {
-            if (area != null && area.IsEnabled() && area.IsInside(point, 0f))
-            {
-                if (flash)
-                {
-                    area.FlashShield(false);
-                }
-                return true;
-            }
-        }
-        return false;
-    }
-
-    public static bool InsideFactionArea(Vector3 point, Character.Faction faction)
-    {
-        foreach (PrivateArea area in m_allAreas)
-        {
-            if (area != null && area.m_ownerFaction == faction && area.IsInside(point, 0f))
-            {
-                return true;
-            }
-        }
-        return false;
     }
 
     public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false)

@@ -153,11 +153,6 @@ public partial class RandEventSystem : MonoBehaviour
         SetRandomEvent(copy, pos);
     }
 
-    public void SetForcedEvent(RandomEvent ev)
-    {
-        m_forcedEvent = ev;
-    }
-
     public void SetActiveEvent(RandomEvent ev, bool end = false)
     {
         if (ev == m_activeEvent)

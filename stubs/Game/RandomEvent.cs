@@ -22,7 +22,6 @@ public partial class RandomEvent
     public List<string> m_notRequiredGlobalKeys = new List<string>();
     public List<string> m_altRequiredPlayerKeysAny = new List<string>();
     public List<string> m_altRequiredPlayerKeysAll = new List<string>();
-    public List<string> m_altNotRequiredPlayerKeys = new List<string>();
     public string m_startMessage = "";
     public string m_endMessage = "";
     public string m_forceMusic = "";

@@ -13,12 +13,10 @@ public partial class Raven : MonoBehaviour
         public string m_topic = "";
         public string m_label = "";
         public string m_text = "";
-        public bool m_static;
     }
 
     public static bool m_tutorialsEnabled = true;
     public static List<RavenText> m_tempTexts = new List<RavenText>();
-    public static List<RavenText> m_staticTexts = new List<RavenText>();
 
     public bool m_isMunin;
     public GameObject m_visual;

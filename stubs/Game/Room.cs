@@ -5,15 +5,7 @@ using UnityEngine;
 
 public partial class Room : MonoBehaviour
 {
-    public Theme m_theme = Theme.Crypt;
-    public bool m_entrance;
-    public bool m_endCap;
-    public bool m_divider;
-    public int m_endCapPrio;
-    public int m_minPlaceOrder;
     public float m_weight = 1f;
-    public bool m_faceCenter;
-    public bool m_perimeter;
 
     [Flags]
     public enum Theme

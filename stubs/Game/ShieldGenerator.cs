@@ -11,7 +11,6 @@ public partial class ShieldGenerator : MonoBehaviour
     public float m_minShieldRadius = 10f;
     public float m_maxShieldRadius = 30f;
     public int m_maxFuel = 10;
-    public float m_fuelPerDamage = 0.01f;
 
     [NonSerialized]
     public ZNetView m_nview;

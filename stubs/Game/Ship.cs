@@ -21,32 +21,17 @@ public partial class Ship : MonoBehaviour, IMonoUpdater
 
     public GameObject m_sailObject;
     public GameObject m_mastObject;
-    public GameObject m_rudderObject;
     public ShipControlls m_shipControlls;
-    public Transform m_controlGuiPos;
     public BoxCollider m_floatCollider;
     public float m_waterLevelOffset;
-    public float m_forceDistance = 1f;
-    public float m_force = 0.5f;
-    public float m_damping = 0.05f;
     public float m_dampingSideway = 0.05f;
     public float m_dampingForward = 0.01f;
-    public float m_angularDamping = 0.01f;
     public float m_disableLevel = -0.5f;
-    public float m_sailForceOffset;
     public float m_sailForceFactor = 0.1f;
     public float m_rudderSpeed = 0.5f;
-    public float m_stearForceOffset = -10f;
     public float m_stearForce = 0.5f;
     public float m_stearVelForceFactor = 0.1f;
     public float m_backwardForce = 50f;
-    public float m_rudderRotationMax = 30f;
-    public float m_minWaterImpactForce = 2.5f;
-    public float m_minWaterImpactInterval = 2f;
-    public float m_waterImpactDamage = 10f;
-    public float m_upsideDownDmgInterval = 1f;
-    public float m_upsideDownDmg = 20f;
-    public EffectList m_waterImpactEffect = new EffectList();
 
     [NonSerialized]
     public Rigidbody m_body;
@@ -96,10 +81,6 @@ public partial class Ship : MonoBehaviour, IMonoUpdater
     }
 
     public void CustomUpdate(float deltaTime, float time)
-    {
-    }
-
-    public void CustomLateUpdate(float deltaTime)
     {
     }
 
@@ -210,11 +191,6 @@ public partial class Ship : MonoBehaviour, IMonoUpdater
         return m_speed;
     }
 
-    public float GetRudder()
-    {
-        return m_rudder;
-    }
-
     public float GetRudderValue()
     {
         return m_rudderValue;
@@ -252,24 +228,6 @@ public partial class Ship : MonoBehaviour, IMonoUpdater
     public bool IsOwner()
     {
         return m_nview != null && m_nview.IsValid() && m_nview.IsOwner();
-    }
-
-    public void OnTriggerEnter(Collider collider)
-    {
-        Player player = collider.GetComponent<Player>();
-        if (player != null && !m_players.Contains(player))
-        {
-            m_players.Add(player);
-        }
-    }
-
-    public void OnTriggerExit(Collider collider)
-    {
-        Player player = collider.GetComponent<Player>();
-        if (player != null)
-        {
-            m_players.Remove(player);
-        }
     }
 
     public bool IsPlayerInBoat(Player player)

@@ -73,11 +73,6 @@ public partial class ShipControlls : MonoBehaviour, Hoverable, Interactable
         return user != 0L && m_ship != null && m_ship.IsPlayerInBoat(user);
     }
 
-    public bool IsLocalUser()
-    {
-        return Player.m_localPlayer != null && GetUser() == Player.m_localPlayer.GetPlayerID();
-    }
-
     public void RPC_RequestControl(long sender, long playerID)
     {
         if (Zdo == null || !m_nview.IsOwner())
@@ -96,10 +91,5 @@ public partial class ShipControlls : MonoBehaviour, Hoverable, Interactable
         {
             Zdo.Set(ZDOVars.s_user, 0L);
         }
-    }
-
-    public Ship GetShip()
-    {
-        return m_ship;
     }
 }

@@ -7,7 +7,6 @@ public partial class Sign : MonoBehaviour, Hoverable, Interactable, TextReceiver
     public TMPro.TextMeshProUGUI m_textWidget;
     public string m_name = "Sign";
     public string m_defaultText = "Sign";
-    public string m_writtenBy = "Written by";
     public int m_characterLimit = 50;
 
     [NonSerialized]

@@ -10,8 +10,6 @@ public partial class Skills : MonoBehaviour
 
     public List<Skills.SkillDef> m_skills = new List<Skills.SkillDef>();
     public float m_DeathLowerFactor = 0.25f;
-    public bool m_useSkillCap;
-    public float m_totalSkillCap = 600f;
     public EffectList m_skillLevelupEffects = new EffectList();
     public Player m_player;
     public Dictionary<Skills.SkillType, Skills.Skill> m_skillData = new Dictionary<Skills.SkillType, Skills.Skill>();

@@ -15,26 +15,19 @@ public partial class Smelter : MonoBehaviour
 
     public string m_name = "Smelter";
     public string m_addOreTooltip = "$piece_smelter_additem";
-    public string m_emptyOreTooltip = "$piece_smelter_empty";
     public Switch m_addWoodSwitch;
     public Switch m_addOreSwitch;
     public Switch m_emptyOreSwitch;
     public Transform m_outputPoint;
     public Transform m_roofCheckPoint;
     public GameObject m_enabledObject;
-    public GameObject m_disabledObject;
-    public GameObject m_haveFuelObject;
-    public GameObject m_haveOreObject;
-    public GameObject m_noOreObject;
     public ItemDrop m_fuelItem;
     public int m_maxOre = 10;
     public int m_maxFuel = 10;
     public int m_fuelPerProduct = 4;
     public float m_secPerProduct = 10f;
     public bool m_spawnStack;
-    public bool m_requiresRoof;
     public Windmill m_windmill;
-    public float m_addOreAnimationDuration;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     public EffectList m_oreAddedEffects = new EffectList();
     public EffectList m_fuelAddedEffects = new EffectList();

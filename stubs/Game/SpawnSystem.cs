@@ -53,10 +53,8 @@ public partial class SpawnSystem : MonoBehaviour
         public float m_maxOceanDepth;
         public bool m_huntPlayer;
         public float m_groundOffset = 0.5f;
-        public float m_groundOffsetRandom;
         public int m_maxLevel = 1;
         public int m_minLevel = 1;
-        public float m_levelUpMinCenterDistance;
         public float m_overrideLevelupChance = -1f;
         public float m_minDistanceFromCenter;
         public float m_maxDistanceFromCenter;

@@ -3,8 +3,4 @@ using UnityEngine;
 
 public partial class StaticPhysics : MonoBehaviour
 {
-    public bool m_pushUp = true;
-    public bool m_fall = true;
-    public bool m_checkSolids;
-    public float m_fallCheckRadius;
 }

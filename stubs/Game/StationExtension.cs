@@ -10,7 +10,6 @@ public partial class StationExtension : MonoBehaviour, Hoverable
     public CraftingStation m_craftingStation;
     public float m_maxStationDistance = 5f;
     public bool m_stack;
-    public GameObject m_connectionPrefab;
     public Vector3 m_connectionOffset = new Vector3(0f, 0f, 0f);
     public bool m_continousConnection;
 
@@ -38,11 +37,6 @@ public partial class StationExtension : MonoBehaviour, Hoverable
         return m_piece != null ? Localization.instance.Localize(m_piece.m_name) : name;
     }
 
-    public string GetExtensionName()
-    {
-        return m_piece != null ? m_piece.m_name : name;
-    }
-
     public CraftingStation FindClosestStationInRange(Vector3 position)
     {
         return m_craftingStation != null ? CraftingStation.FindClosestStationInRange(m_craftingStation.m_name, position, m_maxStationDistance) : null;
@@ -58,17 +52,5 @@ public partial class StationExtension : MonoBehaviour, Hoverable
             }
         }
         return false;
-    }
-
-    public static void FindExtensions(CraftingStation station, Vector3 pos, List<StationExtension> extensions)
-    {
-        foreach (StationExtension extension in m_allExtensions)
-        {
-            if (extension != null && extension.m_craftingStation != null && extension.m_craftingStation.m_name == station.m_name
-                && Vector3.Distance(extension.transform.position, pos) < extension.m_maxStationDistance)
-            {
-                extensions.Add(extension);
-            }
-        }
     }
 }

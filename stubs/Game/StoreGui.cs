@@ -14,17 +14,13 @@ public partial class StoreGui : MonoBehaviour
     public Button m_sellButton;
     public RectTransform m_listRoot;
     public GameObject m_listElement;
-    public Scrollbar m_listScroll;
-    public TMP_Text m_coinText;
     public EffectList m_buyEffects = new EffectList();
     public EffectList m_sellEffects = new EffectList();
     public float m_hideDistance = 5f;
-    public float m_itemSpacing = 64f;
     public ItemDrop m_coinPrefab;
     public List<GameObject> m_itemList = new List<GameObject>();
     public Trader.TradeItem m_selectedItem;
     public Trader m_trader;
-    public float m_itemlistBaseSize;
     public int m_hiddenFrames;
     public bool m_visible;
 
@@ -126,11 +122,6 @@ public partial class StoreGui : MonoBehaviour
         m_selectedItem = index >= 0 && index < items.Count ? items[index] : null;
     }
 
-    public int GetSelectedItemIndex()
-    {
-        return GetAvailableItems().IndexOf(m_selectedItem);
-    }
-
     public void OnBuyItem()
     {
         BuySelectedItem();
@@ -153,11 +144,6 @@ public partial class StoreGui : MonoBehaviour
             player.ShowPickupMessage(m_selectedItem.m_prefab.m_itemData, m_selectedItem.m_stack);
             FillList();
         }
-    }
-
-    public void OnSellItem()
-    {
-        SellItem();
     }
 
     public ItemDrop.ItemData GetSellableItem()

@@ -31,40 +31,6 @@ public partial class Terminal : MonoBehaviour
         public int Length => Args.Length;
 
         public string this[int index] => Args[index];
-
-        public bool TryParameterInt(int parameterIndex, out int value, int defaultValue = 0)
-        {
-            value = defaultValue;
-            return parameterIndex < Args.Length
-                && int.TryParse(Args[parameterIndex], NumberStyles.Integer, CultureInfo.InvariantCulture, out value);
-        }
-
-        public bool TryParameterLong(int parameterIndex, out long value, long defaultValue = 0L)
-        {
-            value = defaultValue;
-            return parameterIndex < Args.Length
-                && long.TryParse(Args[parameterIndex], NumberStyles.Integer, CultureInfo.InvariantCulture, out value);
-        }
-
-        public bool TryParameterFloat(int parameterIndex, out float value, float defaultValue = 0f)
-        {
-            value = defaultValue;
-            return parameterIndex < Args.Length
-                && float.TryParse(Args[parameterIndex].Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out value);
-        }
-
-        public bool HasArgumentAnywhere(string value, int firstIndexToCheck = 0, bool toLower = true)
-        {
-            for (int index = firstIndexToCheck; index < Args.Length; index++)
-            {
-                string argument = toLower ? Args[index].ToLowerInvariant() : Args[index];
-                if (argument == value)
-                {
-                    return true;
-                }
-            }
-            return false;
-        }
     }
 
     public class ConsoleCommand
@@ -169,7 +135,6 @@ public partial class Terminal : MonoBehaviour
     public static Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
     public static bool m_cheat;
     public static bool m_terminalInitialized;
-    public static int m_testCounter;
 
     public TMP_InputField m_input;
     public TMP_Text m_output;
@@ -179,7 +144,6 @@ public partial class Terminal : MonoBehaviour
     public List<string> m_chatBuffer = new List<string>();
     public List<string> m_history = new List<string>();
     public List<string> m_commandList = new List<string>();
-    public string m_lastSearchedString = "";
     public string m_lastInput = "";
 
     public virtual void Awake()
@@ -364,15 +328,5 @@ public partial class Terminal : MonoBehaviour
             }
         }
         m_commandList.Sort(StringComparer.Ordinal);
-    }
-
-    public void updateSearch(string word, List<string> options, bool isCommand)
-    {
-        m_lastSearchedString = word;
-    }
-
-    public virtual bool isAllowedCommand(ConsoleCommand command)
-    {
-        return true;
     }
 }

@@ -78,20 +78,4 @@ public partial class TerrainModifier : MonoBehaviour
         }
         return radius;
     }
-
-    public int GetSortOrder()
-    {
-        return m_sortOrder;
-    }
-
-    public static void GetModifiers(Vector3 point, float range, List<TerrainModifier> modifiers, TerrainModifier ignore = null)
-    {
-        foreach (TerrainModifier modifier in s_instances)
-        {
-            if (modifier != ignore && Utils.DistanceXZ(point, modifier.transform.position) < modifier.GetRadius() + range)
-            {
-                modifiers.Add(modifier);
-            }
-        }
-    }
 }

@@ -98,7 +98,6 @@ public partial class TerrainOp : MonoBehaviour
     public static bool m_forceDisableTerrainOps;
 
     public Settings m_settings = new Settings();
-    public EffectList m_onPlacedEffect = new EffectList();
     public GameObject m_spawnOnPlaced;
     public float m_chanceToSpawn = 1f;
     public int m_maxSpawned = 1;

@@ -14,7 +14,6 @@ public partial class TreeBase : MonoBehaviour, IDestructible, Hoverable
     public DropTable m_dropWhenDestroyed = new DropTable();
     public GameObject m_logPrefab;
     public GameObject m_stubPrefab;
-    public GameObject m_trunk;
     public Transform m_spawnPoint;
 
     [NonSerialized]

@@ -12,11 +12,7 @@ public partial class TriggerSpawner : MonoBehaviour
     public int m_minLevel = 1;
     public float m_levelupChance = 10f;
     public float m_spawnChance = 100f;
-    public float m_minSpawnInterval = 10f;
     public int m_maxSpawned = 10;
-    public float m_maxExtraPerPlayer;
-    public float m_maxSpawnedRange = 30f;
-    public bool m_setHuntPlayer;
     public bool m_setPatrolSpawnPoint;
     public bool m_useSpawnerRotation;
     public EffectList m_spawnEffects = new EffectList();
@@ -29,17 +25,6 @@ public partial class TriggerSpawner : MonoBehaviour
     public void OnDestroy()
     {
         m_allSpawners.Remove(this);
-    }
-
-    public static void TriggerAllInRange(Vector3 p, float range)
-    {
-        foreach (TriggerSpawner spawner in m_allSpawners)
-        {
-            if (spawner != null && Vector3.Distance(spawner.transform.position, p) < range)
-            {
-                spawner.Trigger();
-            }
-        }
     }
 
     public void Trigger()

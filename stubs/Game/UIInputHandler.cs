@@ -5,9 +5,6 @@ using UnityEngine;
 public partial class UIInputHandler : MonoBehaviour
 {
     public Action<UIInputHandler> m_onLeftDown;
-    public Action<UIInputHandler> m_onLeftClick;
     public Action<UIInputHandler> m_onRightDown;
     public Action<UIInputHandler> m_onRightClick;
-    public Action<UIInputHandler> m_onPointerEnter;
-    public Action<UIInputHandler> m_onPointerExit;
 }

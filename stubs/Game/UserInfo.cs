@@ -10,6 +10,4 @@ public partial class UserInfo
     {
         return new UserInfo { Name = PlatformManager.DistributionPlatform.LocalUser.DisplayName, UserId = PlatformManager.DistributionPlatform.LocalUser.PlatformUserID };
     }
-
-    public string GetDisplayName() => Name;
 }

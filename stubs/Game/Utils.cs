@@ -60,11 +60,6 @@ public static partial class Utils
         return Mathf.Sqrt(v.x * v.x + v.z * v.z);
     }
 
-    public static float DistanceSqr(Vector3 v0, Vector3 v1)
-    {
-        return (v1 - v0).sqrMagnitude;
-    }
-
     public static float LerpStep(float l, float h, float v)
     {
         return Mathf.Clamp01((v - l) / (h - l));

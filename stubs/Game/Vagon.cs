@@ -36,8 +36,6 @@ public partial class Vagon : MonoBehaviour, Hoverable, Interactable
     [Serializable]
     public partial class LoadData
     {
-        public GameObject m_gameobject;
-        public float m_minPercentage;
     }
 
     public void Awake()
@@ -131,15 +129,6 @@ public partial class Vagon : MonoBehaviour, Hoverable, Interactable
         {
             m_body.mass = mass;
         }
-    }
-
-    public void UpdateMass()
-    {
-        if (m_container == null)
-        {
-            return;
-        }
-        SetMass(m_baseMass + m_container.GetInventory().GetTotalWeight() * m_itemWeightMassFactor);
     }
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)

@@ -31,8 +31,6 @@ public partial struct Vector2s : IEquatable<Vector2s>
         return (a - b).Magnitude();
     }
 
-    public Vector2i ToVector2i() => new Vector2i(x, y);
-
     public static Vector2s operator +(Vector2s a, Vector2s b) => new Vector2s(a.x + b.x, a.y + b.y);
     public static Vector2s operator -(Vector2s a, Vector2s b) => new Vector2s(a.x - b.x, a.y - b.y);
     public static bool operator ==(Vector2s a, Vector2s b) => a.x == b.x && a.y == b.y;

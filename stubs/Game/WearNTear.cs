@@ -34,21 +34,15 @@ public partial class WearNTear : MonoBehaviour, IDestructible
     public bool m_noSupportWear = true;
     public MaterialType m_materialType;
     public bool m_supports = true;
-    public Vector3 m_comOffset = Vector3.zero;
-    public bool m_forceCorrectCOMCalculation;
     public float m_health = 100f;
     public HitData.DamageModifiers m_damages;
     public int m_minToolTier;
     public float m_hitNoise;
-    public float m_destroyNoise;
-    public bool m_triggerPrivateArea = true;
     public float m_roofCheckOffset;
     public float m_snowBuildup;
     public GameObject[] m_fragmentRoots;
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
-    public EffectList m_switchEffect = new EffectList();
-    public bool m_autoCreateFragments = true;
 
     [NonSerialized]
     public Action m_onDestroyed;
@@ -153,11 +147,6 @@ public partial class WearNTear : MonoBehaviour, IDestructible
     public bool IsWet()
     {
         return m_isWet;
-    }
-
-    public bool IsUnderWater()
-    {
-        return false;
     }
 
     public bool HaveRoof()

@@ -4,7 +4,6 @@ using UnityEngine;
 public partial class Windmill : MonoBehaviour
 {
     public float m_minWindSpeed = 0.1f;
-    public float m_maxRotationSpeed = 10f;
 
     public float GetPowerOutput()
     {

@@ -22,7 +22,6 @@ public partial class World
     public int m_seed;
     public long m_uid;
     public int m_worldGenVersion = 2;
-    public bool m_menu;
     public bool m_needsDB;
     public bool m_createBackupBeforeSaving;
     public SaveDataError m_dataError;
@@ -115,18 +114,6 @@ public partial class World
         world.m_fileSource = source;
         world.SaveWorldFWLData(DateTime.Now);
         return world;
-    }
-
-    public static World GetMenuWorld()
-    {
-        World world = new World("menu", "");
-        world.m_menu = true;
-        return world;
-    }
-
-    public static World GetDevWorld()
-    {
-        return GetCreateWorld("DevWorld", FileSource.Local);
     }
 
     public bool SaveWorldFWLData(DateTime now)

@@ -25,11 +25,6 @@ public partial class WorldGenerator
         m_instance = new WorldGenerator(world);
     }
 
-    public static void Deinitialize()
-    {
-        m_instance = null;
-    }
-
     public int GetSeed()
     {
         return m_seed;
@@ -67,12 +62,6 @@ public partial class WorldGenerator
         return GetHeight(wx, wy);
     }
 
-    public float GetBiomeHeight(Heightmap.Biome biome, float wx, float wy, out Color mask, bool preGeneration = false)
-    {
-        mask = Color.black;
-        return GetHeight(wx, wy);
-    }
-
     public void GetTerrainDelta(Vector3 center, float radius, out float delta, out Vector3 slopeDirection)
     {
         delta = 0f;
@@ -92,10 +81,5 @@ public partial class WorldGenerator
     public static bool IsAshlands(float x, float y)
     {
         return m_instance != null && m_instance.GetBiome(x, y) == Heightmap.Biome.AshLands;
-    }
-
-    public static bool IsDeepnorth(float x, float y)
-    {
-        return m_instance != null && m_instance.GetBiome(x, y) == Heightmap.Biome.DeepNorth;
     }
 }

@@ -251,11 +251,6 @@ public partial class ZDO : IEquatable<ZDO>
     }
 
     public bool RemoveInt(int hash) => Removed(ZDOExtraData.Remove(ZDOExtraData.s_ints, m_uid, hash));
-    public bool RemoveFloat(int hash) => Removed(ZDOExtraData.Remove(ZDOExtraData.s_floats, m_uid, hash));
-    public bool RemoveLong(int hash) => Removed(ZDOExtraData.Remove(ZDOExtraData.s_longs, m_uid, hash));
-    public bool RemoveVec3(int hash) => Removed(ZDOExtraData.Remove(ZDOExtraData.s_vec3, m_uid, hash));
-    public bool RemoveQuaternion(int hash) => Removed(ZDOExtraData.Remove(ZDOExtraData.s_quats, m_uid, hash));
-    public bool RemoveString(int hash) => Removed(ZDOExtraData.Remove(ZDOExtraData.s_strings, m_uid, hash));
     public bool RemoveByteArray(int hash) => Removed(ZDOExtraData.Remove(ZDOExtraData.s_byteArrays, m_uid, hash));
 
     private bool Removed(bool removed)
@@ -292,12 +287,6 @@ public partial class ZDO : IEquatable<ZDO>
     {
         ZDOConnection connection = ZDOExtraData.GetConnection(m_uid);
         return connection != null && (connection.m_type & ~ZDOExtraData.ConnectionType.Associated) == type ? connection.m_target : ZDOID.None;
-    }
-
-    public ZDOExtraData.ConnectionType GetConnectionType()
-    {
-        ZDOConnection connection = ZDOExtraData.GetConnection(m_uid);
-        return connection != null ? connection.m_type : ZDOExtraData.ConnectionType.None;
     }
 
     public void SetPosition(Vector3 pos)

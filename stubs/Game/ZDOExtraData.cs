@@ -146,18 +146,6 @@ public static partial class ZDOExtraData
         s_saveConnections = new Dictionary<ZDOID, ZDOConnectionHashData>(s_connectionsHashData);
     }
 
-    public static void ClearSave()
-    {
-        s_saveFloats.Clear();
-        s_saveVec3s.Clear();
-        s_saveQuats.Clear();
-        s_saveInts.Clear();
-        s_saveLongs.Clear();
-        s_saveStrings.Clear();
-        s_saveByteArrays.Clear();
-        s_saveConnections.Clear();
-    }
-
     public static void RegenerateConnectionHashData()
     {
         s_connectionsHashData.Clear();

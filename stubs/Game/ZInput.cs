@@ -200,11 +200,6 @@ public partial class ZInput
         return Input.GetAxis("JoyAxis 2");
     }
 
-    public static float GetJoyRightStickX(bool smooth = false)
-    {
-        return Input.GetAxis("JoyAxis 4");
-    }
-
     public static float GetJoyRightStickY(bool smooth = true)
     {
         return Input.GetAxis("JoyAxis 5");

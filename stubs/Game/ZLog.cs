@@ -21,9 +21,4 @@ public static class ZLog
     {
         Debug.LogError(o);
     }
-
-    public static void DevLog(object o)
-    {
-        Debug.Log(o);
-    }
 }

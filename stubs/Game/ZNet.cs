@@ -14,7 +14,6 @@ public partial class ZNet : MonoBehaviour
         public ZDOID m_characterID;
         public bool m_publicPosition;
         public Vector3 m_position;
-        public string m_serverAssignedDisplayName;
         public long m_userID;
     }
 
@@ -42,7 +41,6 @@ public partial class ZNet : MonoBehaviour
     public static string m_serverHost = "";
     public static int m_serverHostPort;
     public static OnlineBackendType m_onlineBackend = OnlineBackendType.Steamworks;
-    public static ConnectionStatus m_connectionStatus = ConnectionStatus.None;
 
     public List<ZNetPeer> m_peers = new List<ZNetPeer>();
     public List<PlayerInfo> m_players = new List<PlayerInfo>();
@@ -58,7 +56,6 @@ public partial class ZNet : MonoBehaviour
     public SyncedList m_adminList;
     public SyncedList m_bannedList;
     public SyncedList m_permittedList;
-    public int m_hostPort = 2456;
     public List<string> m_kicked = new List<string>();
 
     public static ZNet instance => s_instance;
@@ -66,8 +63,6 @@ public partial class ZNet : MonoBehaviour
     public static World World => m_world;
 
     public static bool IsSinglePlayer => m_isServer && !m_openServer;
-
-    public static bool IsOpenServer() => m_openServer;
 
     public ZDOID LocalPlayerCharacterID => m_characterID;
 
@@ -346,11 +341,6 @@ public partial class ZNet : MonoBehaviour
         return m_peers;
     }
 
-    public List<ZNetPeer> GetConnectedPeers()
-    {
-        return m_peers.FindAll(peer => peer.IsReady());
-    }
-
     public ZNetPeer GetServerPeer()
     {
         if (m_isServer)
@@ -358,12 +348,6 @@ public partial class ZNet : MonoBehaviour
             return null;
         }
         return m_peers.Find(peer => peer.m_server);
-    }
-
-    public ZRpc GetServerRPC()
-    {
-        ZNetPeer server = GetServerPeer();
-        return server != null ? server.m_rpc : null;
     }
 
     public void AddPeer(ZNetPeer peer)
@@ -449,12 +433,6 @@ public partial class ZNet : MonoBehaviour
     public DateTime GetTime()
     {
         return new DateTime((long)(m_netTime * TimeSpan.TicksPerSecond));
-    }
-
-    public float GetWrappedDayTimeSeconds()
-    {
-        int dayLength = EnvMan.instance != null ? (int)EnvMan.instance.m_dayLengthSec : 1200;
-        return (float)(m_netTime % dayLength);
     }
 
     public double GetTimeSeconds()

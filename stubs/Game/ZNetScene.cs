@@ -137,21 +137,6 @@ public partial class ZNetScene : MonoBehaviour
         return name == null ? null : GetPrefab(name.GetStableHashCode());
     }
 
-    public int GetPrefabHash(GameObject go)
-    {
-        return Utils.GetPrefabName(go).GetStableHashCode();
-    }
-
-    public List<string> GetPrefabNames()
-    {
-        List<string> names = new List<string>();
-        foreach (GameObject prefab in m_namedPrefabs.Values)
-        {
-            names.Add(prefab.name);
-        }
-        return names;
-    }
-
     public bool IsPrefabZDOValid(ZDO zdo)
     {
         return zdo != null && GetPrefab(zdo.GetPrefab()) != null;
@@ -224,11 +209,6 @@ public partial class ZNetScene : MonoBehaviour
             }
         }
         Object.Destroy(go);
-    }
-
-    public GameObject SpawnObject(Vector3 pos, Quaternion rot, GameObject prefab)
-    {
-        return Object.Instantiate(prefab, pos, rot);
     }
 
     public void RPC_SpawnObject(long spawner, Vector3 pos, Quaternion rot, int prefabHash)

@@ -152,10 +152,6 @@ public partial class ZNetView : MonoBehaviour
         }
     }
 
-    public void LoadFields()
-    {
-    }
-
     public void ResetZDO()
     {
         if (m_zdo != null && s_viewsByZDO.TryGetValue(m_zdo, out ZNetView known) && known == this)
@@ -190,15 +186,6 @@ public partial class ZNetView : MonoBehaviour
         if (IsValid() && !IsOwner())
         {
             m_zdo.SetOwner(ZDOMan.GetSessionID());
-        }
-    }
-
-    public void SetPersistent(bool persistent)
-    {
-        m_persistent = persistent;
-        if (m_zdo != null)
-        {
-            m_zdo.Persistent = persistent;
         }
     }
 

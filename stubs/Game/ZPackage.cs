@@ -62,13 +62,6 @@ public partial class ZPackage
         m_writer.Write(array);
     }
 
-    public void WriteCompressed(ZPackage pkg)
-    {
-        byte[] array = Utils.Compress(pkg.GetArray());
-        m_writer.Write(array.Length);
-        m_writer.Write(array);
-    }
-
     public void Write(byte[] array)
     {
         array = array ?? Array.Empty<byte>();
@@ -131,11 +124,6 @@ public partial class ZPackage
         m_writer.Write(q.y);
         m_writer.Write(q.z);
         m_writer.Write(q.w);
-    }
-
-    public void WriteNumItems(int numItems)
-    {
-        m_writer.Write7BitEncodedInt(numItems);
     }
 
     public int ReadNumItems()

@@ -6,10 +6,6 @@ using UnityEngine;
 public partial class ZSFX : MonoBehaviour
 {
     public AudioClip[] m_audioClips = new AudioClip[0];
-    public float m_minPitch = 1f;
-    public float m_maxPitch = 1f;
-    public float m_minVol = 1f;
-    public float m_maxVol = 1f;
 
     [NonSerialized]
     public float m_pitchModifier = 1f;

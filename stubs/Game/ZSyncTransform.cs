@@ -9,7 +9,6 @@ public partial class ZSyncTransform : MonoBehaviour
     public bool m_syncRotation = true;
     public bool m_syncScale;
     public bool m_syncBodyVelocity;
-    public bool m_characterParentSync;
 
     [NonSerialized]
     public ZNetView m_nview;

@@ -23,15 +23,11 @@ public partial class ZoneSystem : MonoBehaviour
         public bool m_enable = true;
         public float m_min;
         public float m_max = 10f;
-        public bool m_forcePlacement;
         public float m_scaleMin = 1f;
         public float m_scaleMax = 1f;
-        public float m_randTilt;
-        public float m_chanceToUseGroundTilt;
         public Heightmap.Biome m_biome;
         public Heightmap.BiomeArea m_biomeArea = Heightmap.BiomeArea.Everything;
         public bool m_blockCheck = true;
-        public bool m_snapToStaticSolid;
         public float m_minAltitude = -1000f;
         public float m_maxAltitude = 1000f;
         public float m_minVegetation;
@@ -44,7 +40,6 @@ public partial class ZoneSystem : MonoBehaviour
         public float m_maxOceanDepth;
         public float m_minTilt;
         public float m_maxTilt = 90f;
-        public float m_terrainDeltaRadius;
         public float m_maxTerrainDelta = 2f;
         public float m_minTerrainDelta;
         public bool m_snapToWater;
@@ -76,11 +71,9 @@ public partial class ZoneSystem : MonoBehaviour
         public int m_quantity;
         public bool m_prioritized;
         public bool m_centerFirst;
-        public bool m_unique;
         public string m_group = "";
         public string m_groupMax = "";
         public float m_minDistanceFromSimilar;
-        public float m_maxDistanceFromSimilar;
         public bool m_iconAlways;
         public bool m_iconPlaced;
         public bool m_randomRotation = true;
@@ -91,8 +84,6 @@ public partial class ZoneSystem : MonoBehaviour
         public bool m_clearArea;
         public float m_minTerrainDelta;
         public float m_maxTerrainDelta = 2f;
-        public float m_minimumVegetation;
-        public float m_maximumVegetation = 1f;
         public bool m_surroundCheckVegetation;
         public float m_surroundCheckDistance = 20f;
         public int m_surroundCheckLayers = 2;
@@ -185,11 +176,8 @@ public partial class ZoneSystem : MonoBehaviour
     public List<ZoneLocation> m_locations = new List<ZoneLocation>();
     public float m_waterLevel = 30f;
     public int m_activeArea = 1;
-    public int m_activeDistantArea = 1;
     public GameObject m_zonePrefab;
     public GameObject m_zoneCtrlPrefab;
-    public GameObject m_locationProxyPrefab;
-    public bool m_didZoneTest;
 
     [NonSerialized]
     public Dictionary<Vector2s, LocationInstance> m_locationInstances = new Dictionary<Vector2s, LocationInstance>();
@@ -571,11 +559,6 @@ public partial class ZoneSystem : MonoBehaviour
     public void RemoveGlobalKey(GlobalKeys key)
     {
         GlobalKeyRemove(key.ToString());
-    }
-
-    public List<string> GetGlobalKeys()
-    {
-        return new List<string>(m_globalKeys);
     }
 
     public void ResetGlobalKeys()

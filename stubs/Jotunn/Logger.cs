@@ -15,22 +15,12 @@ namespace Jotunn
             LogTarget.Write("Info", data);
         }
 
-        public static void LogMessage(object data)
-        {
-            LogTarget.Write("Message", data);
-        }
-
         public static void LogWarning(object data)
         {
             LogTarget.Write("Warning", data);
         }
 
         public static void LogError(object data)
-        {
-            LogTarget.Write("Error", data);
-        }
-
-        public static void LogFatal(object data)
         {
             LogTarget.Write("Error", data);
         }

@@ -68,15 +68,6 @@ namespace UnityEngine
 
         public void Expand(Vector3 amount) => m_Extents += amount * 0.5f;
 
-        public bool Intersects(Bounds bounds)
-        {
-            Vector3 ownMin = min;
-            Vector3 ownMax = max;
-            Vector3 otherMin = bounds.min;
-            Vector3 otherMax = bounds.max;
-            return ownMin.x <= otherMax.x && ownMax.x >= otherMin.x && ownMin.y <= otherMax.y && ownMax.y >= otherMin.y && ownMin.z <= otherMax.z && ownMax.z >= otherMin.z;
-        }
-
         public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
 
         public bool IntersectRay(Ray ray, out float distance)

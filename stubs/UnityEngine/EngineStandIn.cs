@@ -38,18 +38,6 @@ namespace UnityEngine
             return Enum.TryParse("Vulkan", out UnityEngine.Rendering.GraphicsDeviceType device) ? device : UnityEngine.Rendering.GraphicsDeviceType.Null;
         }
 
-        public static Vector3 MousePosition
-        {
-            get => Input.mousePosition;
-            set => Input.SetMousePosition(value);
-        }
-
-        public static Vector2 MouseScrollDelta
-        {
-            get => Input.mouseScrollDelta;
-            set => Input.SetMouseScrollDelta(value);
-        }
-
         public static void Press(KeyCode key) => Input.Press(key);
 
         public static void Release(KeyCode key) => Input.Release(key);
@@ -197,9 +185,6 @@ namespace UnityEngine
         {
             gameObject._isAsset = true;
         }
-
-        /// <summary>True while the object lies in an asset (see MarkAsAsset).</summary>
-        public static bool IsAsset(GameObject gameObject) => gameObject != null && gameObject.IsInAsset;
 
         internal static int RootIndexOf(Transform transform)
         {

@@ -25,8 +25,6 @@ namespace UnityEngine
 
         public static string inputString { get; private set; } = string.Empty;
 
-        public static bool anyKey => Held.Count > 0;
-
         public static bool anyKeyDown => Down.Count > 0;
 
         public static bool GetKey(KeyCode key) => Held.Contains(key);
@@ -48,12 +46,6 @@ namespace UnityEngine
         public static bool GetMouseButtonUp(int button) => Up.Contains(KeyCode.Mouse0 + button);
 
         public static float GetAxis(string axisName) => Axes.TryGetValue(axisName, out float value) ? value : 0f;
-
-        public static float GetAxisRaw(string axisName)
-        {
-            float value = GetAxis(axisName);
-            return value > 0f ? 1f : value < 0f ? -1f : 0f;
-        }
 
         public static bool GetButton(string buttonName) => GetAxis(buttonName) != 0f;
 
@@ -158,16 +150,6 @@ namespace UnityEngine
         internal static void SetAxis(string axisName, float value)
         {
             Axes[axisName] = Mathf.Clamp(value, -1f, 1f);
-        }
-
-        internal static void SetMousePosition(Vector3 position)
-        {
-            _mousePosition = position;
-        }
-
-        internal static void SetMouseScrollDelta(Vector2 delta)
-        {
-            _pendingScroll = delta;
         }
 
         internal static void AddInputString(string text)

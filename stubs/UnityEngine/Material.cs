@@ -88,14 +88,6 @@ namespace UnityEngine
 
         internal bool Declares(string propertyName) => _properties.Exists(property => property.Name == propertyName);
 
-        internal void Declare(string propertyName, ShaderPropertyType type)
-        {
-            if (!Declares(propertyName))
-            {
-                _properties.Add((propertyName, type));
-            }
-        }
-
         public static void SetGlobalColor(string name, Color value) => Globals[name] = value;
         public static void SetGlobalColor(int nameID, Color value) => Globals[IdToName(nameID)] = value;
         public static Color GetGlobalColor(string name) => Globals.TryGetValue(name, out object value) && value is Color color ? color : Color.clear;

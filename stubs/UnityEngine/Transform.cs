@@ -244,14 +244,6 @@ namespace UnityEngine
             return false;
         }
 
-        public void DetachChildren()
-        {
-            foreach (Transform child in ChildrenSnapshot())
-            {
-                child.SetParent(null, true);
-            }
-        }
-
         public int GetSiblingIndex() => ReferenceEquals(_parent, null) ? EngineStandIn.RootIndexOf(this) : _parent._children.IndexOf(this);
 
         public void SetSiblingIndex(int index)

@@ -83,12 +83,6 @@ namespace BepInEx.Configuration
         /// <summary>True in the frame the main key went down while every modifier (and no other) is held.</summary>
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld();
 
-        /// <summary>True while the main key and every modifier (and no other) are held.</summary>
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld();
-
-        /// <summary>True in the frame the main key came up while every modifier (and no other) is held.</summary>
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld();
-
         private bool ModifiersHeld()
         {
             KeyCode[] wanted = _allKeys.Skip(1).ToArray();

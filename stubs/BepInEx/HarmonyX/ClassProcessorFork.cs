@@ -13,7 +13,7 @@ namespace HarmonyLib
     /// </summary>
     public static class ClassProcessorFork
     {
-        public const string HarmonyId = "BepInEx.HarmonyX.ClassProcessor";
+        private const string HarmonyId = "BepInEx.HarmonyX.ClassProcessor";
 
         private static readonly object Gate = new object();
         private static AccessTools.FieldRef<PatchClassProcessor, Type> _containerType;
@@ -58,7 +58,7 @@ namespace HarmonyLib
         }
 
         /// <summary>Whether the class or one of its own methods carries a Harmony attribute (HarmonyPatch and the like).</summary>
-        public static bool IsAnnotated(Type type)
+        private static bool IsAnnotated(Type type)
         {
             if (type == null)
             {

@@ -95,9 +95,6 @@ namespace UnityEngine.UI
         }
 
         // The caret is not kept (typed characters always go at the end), so there is nothing to move.
-        public void MoveTextEnd(bool shift)
-        {
-        }
 
         public void ActivateInputField()
         {

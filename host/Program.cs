@@ -1,7 +1,9 @@
 // The start: prepares the game folder, does the loader's part, raises the game's start-up and runs console lines from standard input.
 using System;
+using System.Globalization;
 using System.IO;
 using BepInEx;
+using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
 
@@ -14,14 +16,21 @@ namespace Host
 
         private const int FramesAtStart = 10;
         private const int FramesAfterLine = 5;
+        private const float FrameSeconds = 0.02f;
+
+        /// <summary>An input line that presses a key with its modifiers, as cysara.cfg writes them ("#press LeftAlt + U").</summary>
+        public const string PressLine = "#press ";
+
+        /// <summary>An input line that lets the given seconds of game time pass ("#wait 5").</summary>
+        public const string WaitLine = "#wait ";
 
         private static int _printedShown;
 
         public static int Main(string[] args)
         {
-            if (args.Length != 1 || string.IsNullOrWhiteSpace(args[0]))
+            if (args.Length < 1 || string.IsNullOrWhiteSpace(args[0]))
             {
-                System.Console.Error.WriteLine("Usage: dotnet run --project host -- <game folder>");
+                System.Console.Error.WriteLine("Usage: dotnet run --project host -- <game folder> [the game's command line]");
                 return 2;
             }
             string gameFolder = Path.GetFullPath(args[0]);
@@ -40,11 +49,11 @@ namespace Host
 
             Run("starting the main menu", GameStandIn.StartMainMenu);
             Run("starting the world", () => GameStandIn.StartWorld());
-            Run("running frames", () => EngineStandIn.RunFrames(FramesAtStart));
+            Run("running frames", () => RunFrames(FramesAtStart));
             ShowPrinted();
 
             string line;
-            while ((line = System.Console.In.ReadLine()) != null)
+            while (!Application.HasQuit && (line = System.Console.In.ReadLine()) != null)
             {
                 string command = line.Trim();
                 if (command == "quit")
@@ -55,15 +64,72 @@ namespace Host
                 {
                     continue;
                 }
-                Run("running the console line", () => GameStandIn.RunConsoleLine(command));
-                Run("running frames", () => EngineStandIn.RunFrames(FramesAfterLine));
+                if (command.StartsWith(PressLine, StringComparison.Ordinal))
+                {
+                    Run("pressing " + command.Substring(PressLine.Length), () => Press(command.Substring(PressLine.Length)));
+                }
+                else if (command.StartsWith(WaitLine, StringComparison.Ordinal))
+                {
+                    Run("letting time pass", () => Wait(command.Substring(WaitLine.Length)));
+                }
+                else
+                {
+                    Run("running the console line", () => GameStandIn.RunConsoleLine(command));
+                    Run("running frames", () => RunFrames(FramesAfterLine));
+                }
                 ShowPrinted();
             }
 
-            Run("quitting", EngineStandIn.Quit);
+            if (!Application.HasQuit)
+            {
+                Run("quitting", EngineStandIn.Quit);
+            }
             ShowPrinted();
             BepInEx.Logging.Logger.Listeners.Remove(consoleListener);
             return 0;
+        }
+
+        /// <summary>Holds the modifiers, taps the main key for one frame, lets go of the modifiers and runs frames.</summary>
+        private static void Press(string keys)
+        {
+            KeyboardShortcut shortcut = KeyboardShortcut.Deserialize(keys);
+            if (shortcut.MainKey == KeyCode.None)
+            {
+                throw new ArgumentException("no key named '" + keys.Trim() + "' (write it as cysara.cfg does, e.g. LeftAlt + U)");
+            }
+            foreach (KeyCode modifier in shortcut.Modifiers)
+            {
+                EngineStandIn.Press(modifier);
+            }
+            EngineStandIn.Tap(shortcut.MainKey);
+            RunFrames(1);
+            foreach (KeyCode modifier in shortcut.Modifiers)
+            {
+                EngineStandIn.Release(modifier);
+            }
+            RunFrames(FramesAfterLine);
+        }
+
+        /// <summary>Runs frames for the given seconds of game time, or until the game quits.</summary>
+        private static void Wait(string seconds)
+        {
+            if (!float.TryParse(seconds.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out float time) || time < 0f)
+            {
+                throw new ArgumentException("'" + seconds.Trim() + "' is not a number of seconds");
+            }
+            RunFrames((int)Math.Ceiling(time / FrameSeconds));
+        }
+
+        private static void RunFrames(int count)
+        {
+            for (int i = 0; i < count && !Application.HasQuit; i++)
+            {
+                EngineStandIn.RunFrame(FrameSeconds);
+                if (i % 50 == 49)
+                {
+                    ShowPrinted();
+                }
+            }
         }
 
         /// <summary>Runs one step of the game's part; a failure is printed and the host goes on.</summary>

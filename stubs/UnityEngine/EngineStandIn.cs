@@ -35,7 +35,7 @@ namespace UnityEngine
 
         private static UnityEngine.Rendering.GraphicsDeviceType DefaultGraphicsDevice()
         {
-            return Enum.TryParse("Vulkan", out UnityEngine.Rendering.GraphicsDeviceType device) ? device : UnityEngine.Rendering.GraphicsDeviceType.Null;
+            return UnityEngine.Rendering.GraphicsDeviceType.Vulkan;
         }
 
         public static void Press(KeyCode key) => Input.Press(key);

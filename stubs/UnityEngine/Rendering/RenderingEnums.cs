@@ -45,7 +45,8 @@ namespace UnityEngine.Rendering
 
     public enum GraphicsDeviceType
     {
-        Null
+        Null = 4,
+        Vulkan = 21
     }
 
     public enum ShaderPropertyType

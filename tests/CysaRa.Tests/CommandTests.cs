@@ -63,7 +63,7 @@ namespace CysaRa.Tests
                 string config = Path.Combine(Folder, "BepInEx", "config");
                 Directory.CreateDirectory(config);
                 File.WriteAllText(Path.Combine(config, "cysara.cfg"), Settings);
-                Output = Start(Folder, string.Join("\n", Lines) + "\n");
+                Output = HostRun.Start(Folder, string.Join("\n", Lines) + "\n");
 
                 // The console echoes each line as "[console] > line"; what follows up to the next echo is its answer.
                 string command = null;
@@ -103,35 +103,6 @@ namespace CysaRa.Tests
         public CommandTests(Session session)
         {
             this.session = session;
-        }
-
-        private static string HostDll()
-        {
-            // tests/CysaRa.Tests/bin/<Configuration>/net10.0 -> host/bin/<Configuration>/net10.0/Host.dll
-            var here = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-            string framework = here.Name, configuration = here.Parent.Name;
-            string root = here.Parent.Parent.Parent.Parent.Parent.FullName;
-            return Path.Combine(root, "host", "bin", configuration, framework, "Host.dll");
-        }
-
-        private static string Start(string gameFolder, string input)
-        {
-            var start = new ProcessStartInfo("dotnet", "\"" + HostDll() + "\" \"" + gameFolder + "\"")
-            {
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                UseShellExecute = false
-            };
-            using (Process host = Process.Start(start))
-            {
-                var error = host.StandardError.ReadToEndAsync();
-                host.StandardInput.Write(input);
-                host.StandardInput.Close();
-                string output = host.StandardOutput.ReadToEnd();
-                Assert.True(host.WaitForExit(240000), "the host did not stop");
-                return output + error.Result;
-            }
         }
 
         // An answer a user can read: there is one, and no line of it is a bare translation key or an unfilled game token.

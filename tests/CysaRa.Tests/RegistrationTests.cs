@@ -19,15 +19,6 @@ namespace CysaRa.Tests
         // does not mix with the other tests in this process.
         private static readonly Lazy<AssemblyLoadContext> Started = new Lazy<AssemblyLoadContext>(Start);
 
-        private static string HostDll()
-        {
-            // tests/CysaRa.Tests/bin/<Configuration>/net10.0 -> host/bin/<Configuration>/net10.0/Host.dll
-            var here = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-            string framework = here.Name, configuration = here.Parent.Name;
-            string root = here.Parent.Parent.Parent.Parent.Parent.FullName;
-            return Path.Combine(root, "host", "bin", configuration, framework, "Host.dll");
-        }
-
         // A context of its own for one start of the host, loading the host's assemblies from the host's folder.
         private sealed class StartContext : AssemblyLoadContext
         {
@@ -58,7 +49,7 @@ namespace CysaRa.Tests
 
         private static AssemblyLoadContext Start()
         {
-            string hostDll = HostDll();
+            string hostDll = HostRun.HostDll();
             Assert.True(File.Exists(hostDll), "no host at " + hostDll);
             var context = new StartContext(hostDll);
             Assembly host = context.LoadFromAssemblyPath(hostDll);

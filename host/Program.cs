@@ -1,11 +1,16 @@
 // The start: prepares the game folder, does the loader's part, raises the game's start-up and runs console lines from standard input.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
+using Jotunn.Managers;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace Host
 {
@@ -13,6 +18,9 @@ namespace Host
     {
         /// <summary>The name the host answers to as the game's process (the client executable).</summary>
         public const string ProcessFileName = "valheim.exe";
+
+        /// <summary>The object the test pilot makes when it is on (-mptest on the game's command line or in its flag file).</summary>
+        private const string TestPilotObjectName = "CysaRaTestPilot";
 
         private const int FramesAtStart = 10;
         private const int FramesAfterLine = 5;
@@ -26,6 +34,9 @@ namespace Host
 
         private static int _printedShown;
 
+        // The windows shown on the plug-ins' GUI layers, with the title each was printed under.
+        private static readonly List<KeyValuePair<GameObject, string>> _windowsShown = new List<KeyValuePair<GameObject, string>>();
+
         public static int Main(string[] args)
         {
             if (args.Length < 1 || string.IsNullOrWhiteSpace(args[0]))
@@ -37,6 +48,9 @@ namespace Host
             Directory.CreateDirectory(gameFolder);
             EngineStandIn.GameFolder = gameFolder;
             Paths.SetExecutablePath(Path.Combine(gameFolder, ProcessFileName));
+            // The game's command line as the game sees it: its executable, then the arguments after the folder.
+            typeof(Environment).GetField("s_commandLineArgs", BindingFlags.NonPublic | BindingFlags.Static)
+                .SetValue(null, new[] { Paths.ExecutablePath }.Concat(args.Skip(1)).ToArray());
             Directory.CreateDirectory(Paths.ConfigPath);
             Directory.CreateDirectory(Paths.PluginPath);
 
@@ -48,7 +62,11 @@ namespace Host
             new PluginLoader(Path.GetDirectoryName(typeof(Program).Assembly.Location)).LoadAll();
 
             Run("starting the main menu", GameStandIn.StartMainMenu);
-            Run("starting the world", () => GameStandIn.StartWorld());
+            // The test pilot starts its own world through the menu, as a player would.
+            if (GameObject.Find(TestPilotObjectName) == null)
+            {
+                Run("starting the world", () => GameStandIn.StartWorld());
+            }
             Run("running frames", () => RunFrames(FramesAtStart));
             ShowPrinted();
 
@@ -154,7 +172,39 @@ namespace Host
                 System.Console.Out.WriteLine(GameStandIn.Printed[_printedShown]);
                 _printedShown++;
             }
+            ShowWindows();
             System.Console.Out.Flush();
+        }
+
+        /// <summary>Prints the windows that opened or closed on the plug-ins' GUI layers since the last call, by their first text.</summary>
+        private static void ShowWindows()
+        {
+            var open = new List<GameObject>();
+            foreach (GameObject layer in new[] { GUIManager.CustomGUIBack, GUIManager.CustomGUIFront })
+            {
+                if (layer == null)
+                {
+                    continue;
+                }
+                foreach (Transform window in layer.transform)
+                {
+                    if (window.gameObject.activeInHierarchy)
+                    {
+                        open.Add(window.gameObject);
+                    }
+                }
+            }
+            foreach (KeyValuePair<GameObject, string> shown in _windowsShown.Where(shown => !open.Any(window => ReferenceEquals(window, shown.Key))).ToList())
+            {
+                _windowsShown.Remove(shown);
+                System.Console.Out.WriteLine("[window closed] " + shown.Value);
+            }
+            foreach (GameObject window in open.Where(window => !_windowsShown.Any(shown => ReferenceEquals(shown.Key, window))))
+            {
+                Text title = window.GetComponentInChildren<Text>();
+                _windowsShown.Add(new KeyValuePair<GameObject, string>(window, title != null ? title.text : window.name));
+                System.Console.Out.WriteLine("[window] " + _windowsShown[_windowsShown.Count - 1].Value);
+            }
         }
 
         private static LogLevel LevelOf(LogType type)

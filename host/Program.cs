@@ -201,9 +201,10 @@ namespace Host
             }
             foreach (GameObject window in open.Where(window => !_windowsShown.Any(shown => ReferenceEquals(shown.Key, window))))
             {
-                Text title = window.GetComponentInChildren<Text>();
-                _windowsShown.Add(new KeyValuePair<GameObject, string>(window, title != null ? title.text : window.name));
-                System.Console.Out.WriteLine("[window] " + _windowsShown[_windowsShown.Count - 1].Value);
+                Text text = window.GetComponentInChildren<Text>();
+                string title = text != null ? text.text : window.name;
+                _windowsShown.Add(new KeyValuePair<GameObject, string>(window, title));
+                System.Console.Out.WriteLine("[window] " + title);
             }
         }
 

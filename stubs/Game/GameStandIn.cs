@@ -134,6 +134,7 @@ public static class GameStandIn
             }
         });
         AddSingleton<ZoneSystem>(GameMainRoot, "ZoneSystem", zones => zones.m_locations.AddRange(VanillaLocations));
+        AddSingleton<RandEventSystem>(GameMainRoot, "RandEventSystem", null);
         AddSingleton<EnvMan>(GameMainRoot, "EnvMan", null);
         AddSingleton<Achievements>(GameMainRoot, "Achievements", null);
         AddSingleton<Tutorial>(GameMainRoot, "Tutorial", null);

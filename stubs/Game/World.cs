@@ -1,4 +1,5 @@
-// The game's plain stand-in: World, a saved world's name, seed and files (the .fwl file holds name, seed and uid).
+// The game's plain stand-in: World, a saved world's name, seed and files (the .fwl file holds name, seed and uid); a new
+// world makes its folder, where the files kept with it go.
 using System;
 using System.IO;
 using FileHelpers;
@@ -38,6 +39,7 @@ public partial class World
         m_seedName = seed;
         m_seed = string.IsNullOrEmpty(seed) ? 0 : seed.GetStableHashCode();
         m_uid = name.GetStableHashCode() + Utils.GenerateUID();
+        Directory.CreateDirectory(GetWorldSavePath(m_fileSource));
     }
 
     public static string GetWorldSavePath(FileSource fileSource = FileSource.Local)

@@ -210,7 +210,7 @@ namespace Jotunn.Managers
             mask.color = Color.white;
             viewport.AddComponent<Mask>().showMaskGraphic = false;
 
-            GameObject content = new GameObject("Content", typeof(RectTransform));
+            GameObject content = new GameObject("Content", typeof(RectTransform), typeof(VerticalLayoutGroup), typeof(ContentSizeFitter));
             content.transform.SetParent(viewport.transform, false);
             RectTransform contentRect = (RectTransform)content.transform;
             contentRect.anchorMin = new Vector2(0f, 1f);

@@ -1,4 +1,4 @@
-// The engine's plain stand-in: a UI text input field; setting text invokes onValueChanged; leaving the field invokes onEndEdit; while focused it takes the characters typed (Input.inputString), Enter ending a single line.
+// The engine's plain stand-in: a UI text input field; setting text invokes onValueChanged; leaving the field invokes onEndEdit; while focused it takes the characters typed (Input.inputString), Enter ending a single line, Escape letting go of focus.
 using System;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -128,6 +128,11 @@ namespace UnityEngine.UI
         {
             if (!_focused)
             {
+                return;
+            }
+            if (Input.GetKeyDown(KeyCode.Escape))
+            {
+                DeactivateInputField();
                 return;
             }
             string edited = _text;

@@ -54,8 +54,21 @@ namespace CysaRa.Content
             {
                 return;
             }
-            // Last word on the target and the movement once the game's AI has had its turn.
-            behaviour.AfterAI();
+            // A companion that keeps to a work area looks for its work and chests inside that area only.
+            WorkMarker area = WorkAreas.On ? WorkAreas.Find(WorkAreas.MemberOf(behaviour.Zdo)) : null;
+            if (area != null)
+            {
+                WorkAreas.Begin(area.Info.At, area.Info.Radius);
+            }
+            try
+            {
+                // Last word on the target and the movement once the game's AI has had its turn.
+                behaviour.AfterAI();
+            }
+            finally
+            {
+                WorkAreas.End();
+            }
         }
 
         /// <summary>

@@ -140,6 +140,11 @@ public partial class Attack
     {
     }
 
+    public void Stop()
+    {
+        m_wasInAttack = false;
+    }
+
     // Records who attacks with what; no animation, hit detection or damage is played out.
     public bool Start(Humanoid character, ItemDrop.ItemData weapon, float attackDrawPercentage)
     {

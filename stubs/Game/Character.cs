@@ -283,7 +283,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     {
     }
 
-    public void UpdateSwimming()
+    public void UpdateSwimming(float dt)
     {
     }
 

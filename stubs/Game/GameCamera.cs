@@ -1,4 +1,4 @@
-// The game's plain stand-in: GameCamera, the player's camera: its distance, zoom limits, free-fly state and shakes.
+// The game's plain stand-in: GameCamera, the player's camera: its distance, zoom limits, least height over water, free-fly state and shakes.
 using UnityEngine;
 
 public partial class GameCamera : MonoBehaviour
@@ -19,6 +19,7 @@ public partial class GameCamera : MonoBehaviour
     public float m_maxDistance = 6f;
     public float m_maxDistanceBoat = 6f;
     public float m_zoomSens = 10f;
+    public float m_minWaterDistance = 0.3f;
     public bool m_freeFly;
     public float m_freeFlySpeed = 20f;
     public float m_shakeIntensity;

@@ -55,6 +55,10 @@ public partial class Vagon : MonoBehaviour, Hoverable, Interactable
         m_instances.Remove(this);
     }
 
+    public void FixedUpdate()
+    {
+    }
+
     public void RPC_RequestOwn(long sender)
     {
         if (m_nview.IsOwner() && !InUse())

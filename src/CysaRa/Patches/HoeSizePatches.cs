@@ -5,7 +5,7 @@ namespace CysaRa.Patches
 {
     /// <summary>
     /// Hoe stroke size: scales the size a terrain tool works at, sends a sized stroke, reads one off the wire,
-    /// and resizes the range marker.
+    /// lets the ground take a stroke's undo, and resizes the range marker.
     /// </summary>
     [HarmonyPatch]
     internal static class HoeSizePatches
@@ -54,6 +54,16 @@ namespace CysaRa.Patches
             // The package must be read in the format Send wrote; returning false keeps the game
             // from reading it again.
             return HoeSize.Receive(__instance, pkg);
+        }
+
+        /// <summary>
+        /// Every piece of ground takes the undo of a stroke sent to it.
+        /// </summary>
+        [HarmonyPostfix]
+        [HarmonyPatch(typeof(TerrainComp), "Awake")]
+        private static void TakeTheUndo(TerrainComp __instance)
+        {
+            HoeUndo.Register(__instance);
         }
 
         /// <summary>Resizes the range marker to the current stroke size.</summary>

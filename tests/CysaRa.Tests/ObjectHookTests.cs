@@ -9,6 +9,14 @@ using Xunit;
 
 namespace CysaRa.Tests
 {
+    // The start runs alone, after the tests that run side by side: two starts of the host at once in one process trip
+    // over each other.
+    [CollectionDefinition(nameof(ObjectHookTests), DisableParallelization = true)]
+    public class ObjectHookStart
+    {
+    }
+
+    [Collection(nameof(ObjectHookTests))]
     public class ObjectHookTests
     {
         private const string Settings =

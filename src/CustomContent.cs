@@ -146,6 +146,7 @@ namespace CysaRa.Content
             Safe("Vetr", Vetr.Register);
             Safe("VillageFolk", VillageFolk.Register);
             Safe("Vordr", Vordr.Register);
+            Safe("VordrAltar", VordrAltar.Register);
             Safe("Waterfall", Waterfall.Register);
             Safe("Whetstones", Whetstones.Register);
             Safe("WildDragons", WildDragons.Register);

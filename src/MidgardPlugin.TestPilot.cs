@@ -61,6 +61,11 @@ namespace CysaRa.Content
                     // command line's copy of a flag first, so the command line wins.
                     args.AddRange(File.ReadAllText(flag).Split(new[] { ' ', '\n', '\r', '\t' }, StringSplitOptions.RemoveEmptyEntries));
                 }
+                // The keepall1126mixed server helper runs with or without suites of its own.
+                if (args.Contains(PilotKeepAll1126.ServeFlag))
+                {
+                    PilotKeepAll1126.Serve();
+                }
                 int i = args.IndexOf("-mptest");
                 // A -mptest flag with no value after it leaves the pilot off.
                 if (i < 0 || i + 1 >= args.Count)
@@ -99,6 +104,10 @@ namespace CysaRa.Content
                 PilotCoinWeight.Register();
                 PilotPovSweep.Register();
                 PilotHits.Register();
+                PilotFix1207.Register();
+                PilotHeavy1201.Register();
+                PilotHookCost.Register();
+                PilotRedOneRig1201.Register();
                 BepInEx.Logging.Logger.Listeners.Add(new Listener());
                 Plugin.Log.LogWarning("[MPTEST] test pilot awake: suites " + string.Join(",", pilot.SuiteNames)
                     + ", world " + pilot.WorldName + ", character " + pilot.CharName

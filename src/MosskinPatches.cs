@@ -1,10 +1,12 @@
+using System;
 using HarmonyLib;
 using UnityEngine;
 
 namespace CysaRa.Content
 {
-    // Where the game's own calls reach Mosskin: his body when he falls, his
-    // swings as they start and land, and the length of his roots' hold.
+    // Where the game's own calls reach Mosskin: his summons and the Moss Ring,
+    // his body when he falls, his swings as they start and land, and the
+    // length of his roots' hold.
     [HarmonyPatch]
     internal static class MosskinPatches
     {
@@ -15,6 +17,91 @@ namespace CysaRa.Content
         /// </summary>
         static readonly AccessTools.FieldRef<Humanoid, Attack> CurrentAttack = SafeAccess.FieldRef<Humanoid, Attack>("m_currentAttack");
         static readonly AccessTools.FieldRef<SEMan, Character> SemanOwner = SafeAccess.FieldRef<SEMan, Character>("m_character");
+
+        // If there is no ZRoutedRpc when the game starts, the summon message is
+        // never registered this session.
+        [HarmonyPostfix]
+        [HarmonyPatch(typeof(Game), nameof(Game.Start))]
+        static void RegisterSummon()
+        {
+            ZRoutedRpc rpc = ZRoutedRpc.instance;
+            if (rpc == null)
+            {
+                return;
+            }
+
+            try
+            {
+                rpc.Register<ZPackage>(MosskinAltar.SummonRpc, MosskinAltar.OnSummon);
+            }
+            catch (Exception e)
+            {
+                Plugin.Log.LogError("Could not set up the " + MosskinAltar.SummonRpc + " message, so Mosskin will not "
+                                    + "answer the Moss Ring this session. The rest of CysaRa is set up. " + e.Message);
+            }
+        }
+
+        // A Mossheart used on the Moss Ring is offered; when the offer is taken,
+        // the stone's own UseItem is skipped.
+        [HarmonyPrefix]
+        [HarmonyPatch(typeof(RuneStone), nameof(RuneStone.UseItem))]
+        static bool LayTheHeartInTheRing(RuneStone __instance, Humanoid user, ItemDrop.ItemData item, ref bool __result)
+        {
+            Player player = user as Player;
+            if (player == null || player != Player.m_localPlayer)
+            {
+                return true;
+            }
+
+            if (MosskinAltar.Offer(player, __instance, item))
+            {
+                __result = true;
+                return false;
+            }
+
+            return true;
+        }
+
+        [HarmonyPrefix]
+        [HarmonyPatch(typeof(RuneStone), nameof(RuneStone.Interact))]
+        static bool LayTheHeartWithTheUseKey(RuneStone __instance, Humanoid character, bool hold, bool alt, ref bool __result)
+        {
+            if (hold || alt)
+            {
+                return true;
+            }
+
+            Player player = character as Player;
+            if (player == null || player != Player.m_localPlayer)
+            {
+                return true;
+            }
+
+            // With no item, the first Mossheart in the bag is offered.
+            if (MosskinAltar.Offer(player, __instance, null))
+            {
+                __result = true;
+                return false;
+            }
+
+            return true;
+        }
+
+        [HarmonyPostfix]
+        [HarmonyPatch(typeof(RuneStone), nameof(RuneStone.GetHoverText))]
+        static void TellAboutTheHeart(RuneStone __instance, ref string __result)
+        {
+            if (string.IsNullOrEmpty(__result))
+            {
+                return;
+            }
+
+            string line = MosskinAltar.HoverLine(__instance);
+            if (line.Length > 0)
+            {
+                __result += "\n" + line;
+            }
+        }
 
         [HarmonyPostfix]
         [HarmonyPatch(typeof(Humanoid), "OnRagdollCreated")]

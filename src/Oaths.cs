@@ -523,7 +523,7 @@ namespace CysaRa.Content
             // corrections shows nothing.
             if (!string.IsNullOrEmpty(text) && text.StartsWith("oath_", StringComparison.Ordinal))
             {
-                local.Message(MessageHud.MessageType.Center, Loc.T(text, arg));
+                local.Message(MessageHud.MessageType.Center, Loc.T(text, Name(oath), arg));
             }
         }
 

@@ -309,6 +309,17 @@ namespace CysaRa.Content
                     return true;
                 }
 
+                // A player sworn to one side sounds the horn at a village held by another to
+                // storm it, not to call a challenge.
+                int oath = Oaths.Of(player);
+                VillageLife.Known village = SettlementSiege.AssaultsOn && oath != Oaths.None
+                    ? VillageLife.KnownNear(player.transform.position, 30f) : null;
+                if (village != null && village.Clan != oath)
+                {
+                    SettlementSiege.Call();
+                    return true;
+                }
+
                 var view = GetComponent<ZNetView>();
                 // A shrine without a valid net view sends no id, and the host then refuses it.
                 var id = view != null && view.IsValid() ? view.GetZDO().m_uid : ZDOID.None;

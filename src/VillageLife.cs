@@ -253,6 +253,10 @@ namespace CysaRa.Content
                 rpc.Register<ZPackage>(AskRpc, OnAsk);
                 rpc.Register<ZPackage>(ListRpc, OnList);
                 rpc.Register<ZPackage>(TellRpc, OnTell);
+                rpc.Register<ZPackage>(Oaths.AskRpc, Oaths.OnAsk);
+                rpc.Register<ZPackage>(Oaths.ResultRpc, Oaths.OnResult);
+                rpc.Register<ZPackage>(Oaths.CalmRpc, Oaths.OnCalm);
+                rpc.Register<ZPackage>(SettlementSiege.CallRpc, SettlementSiege.OnCall);
                 FactionWar.RegisterRpcs(rpc);
             }
             catch (Exception e)

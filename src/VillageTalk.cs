@@ -471,6 +471,13 @@ namespace CysaRa.Content
                         // depends on.
                         choices.Add(Choice("diplo_talk_elder", () => { Close(); DiplomacyPanel.Open(clan); }));
                     }
+                    // The oath is sworn at the village, to the clan that holds it; one already
+                    // sworn is renounced the same way. The server answers either.
+                    if (Oaths.On && known != null)
+                    {
+                        bool sworn = OathNow != Oaths.None;
+                        choices.Add(Choice(sworn ? "vfolk_oath_renounce" : "vfolk_oath_swear", () => { Close(); Oaths.Ask(!sworn); }));
+                    }
                     choices.Add(Choice("vfolk_farewell", Farewell));
                     Show(Greeting(known), choices.ToArray());
                     break;

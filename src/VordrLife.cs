@@ -271,11 +271,60 @@ internal sealed class VordrLife : MonoBehaviour
 }
 
 /// <summary>
-/// Dresses Vordr's ragdoll in his own body when he dies.
+/// Lets Vordr be called at the Drowned Hearth (his summon message, the ember laid
+/// on the stone or the use key, the stone's hover line) and dresses his ragdoll in
+/// his own body when he dies.
 /// </summary>
 [HarmonyPatch]
 internal static class VordrPatches
 {
+    [HarmonyPostfix]
+    [HarmonyPatch(typeof(Game), nameof(Game.Start))]
+    private static void RegisterSummon()
+    {
+        // With no routed RPC instance the summon is never registered this session.
+        ZRoutedRpc rpc = ZRoutedRpc.instance;
+        if (rpc == null) return;
+        try
+        {
+            rpc.Register<ZPackage>(VordrAltar.SummonRpc, VordrAltar.OnSummon);
+        }
+        catch (Exception e)
+        {
+            Plugin.Log.LogError("Could not set up the " + VordrAltar.SummonRpc + " message, so Vordr will not answer the Drowned Hearth this session. The rest of CysaRa is set up. " + e.Message);
+        }
+    }
+
+    [HarmonyPrefix]
+    [HarmonyPatch(typeof(RuneStone), nameof(RuneStone.UseItem))]
+    private static bool LayTheEmberInTheHearth(RuneStone __instance, Humanoid user, ItemDrop.ItemData item, ref bool __result)
+    {
+        Player player = user as Player;
+        if (player == null || player != Player.m_localPlayer) return true;
+        if (VordrAltar.Offer(player, __instance, item)) { __result = true; return false; }
+        return true;
+    }
+
+    [HarmonyPrefix]
+    [HarmonyPatch(typeof(RuneStone), nameof(RuneStone.Interact))]
+    private static bool LayTheEmberWithTheUseKey(RuneStone __instance, Humanoid character, bool hold, bool alt, ref bool __result)
+    {
+        if (hold || alt) return true;
+        Player player = character as Player;
+        if (player == null || player != Player.m_localPlayer) return true;
+        if (VordrAltar.Offer(player, __instance, null)) { __result = true; return false; }
+        return true;
+    }
+
+    [HarmonyPostfix]
+    [HarmonyPatch(typeof(RuneStone), nameof(RuneStone.GetHoverText))]
+    private static void TellAboutTheEmber(RuneStone __instance, ref string __result)
+    {
+        if (string.IsNullOrEmpty(__result)) return;
+        string line = VordrAltar.HoverLine(__instance);
+        if (line.Length > 0) __result += "\n" + line;
+    }
+
     [HarmonyPostfix]
     [HarmonyPatch(typeof(Humanoid), "OnRagdollCreated")]
     private static void VordrKeepsHisBody(Humanoid __instance, Ragdoll ragdoll)

@@ -54,6 +54,7 @@ namespace CysaRa.Tests
             var context = new StartContext(hostDll);
             Assembly host = context.LoadFromAssemblyPath(hostDll);
             string folder = Path.Combine(Path.GetTempPath(), "cysara-registration-" + Guid.NewGuid().ToString("N"));
+            SummonTests.Prepare(folder);
             TextReader input = System.Console.In;
             try
             {
@@ -72,7 +73,7 @@ namespace CysaRa.Tests
             return context;
         }
 
-        private static Assembly Loaded(string name)
+        internal static Assembly Loaded(string name)
         {
             return Started.Value.Assemblies.Single(assembly => assembly.GetName().Name == name);
         }

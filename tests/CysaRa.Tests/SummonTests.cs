@@ -1,12 +1,12 @@
 // Tests of what the start registers for the bosses' altars, the villages' oaths and war horn, and the test pilot's
-// suites, and of an offering at each of the four altars, looked into in the game's stand-in after one start of the host.
+// suites, and of an offering at each altar, the oath and the horn, looked into in the game's stand-in after the one
+// in-process start of the host that RegistrationTests makes.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.Loader;
 using HarmonyLib;
 using Xunit;
 
@@ -14,9 +14,6 @@ namespace CysaRa.Tests
 {
     public class SummonTests
     {
-        // Assemblies the fresh context shares with the test's own: the patching library and its parts hold no game state.
-        private static readonly string[] Shared = { "0Harmony", "MonoMod", "Mono.Cecil" };
-
         // The four bosses, and the villages with their talk, oaths and assaults, which the war horn shrine sounds.
         private const string Settings = "[0 - Features]\nGravejarl boss = true\nMosskin boss = true\nRed One boss = true\nVordr boss = true\nUpgraded sieges = true\n"
             + "[4 - Combat]\nWar horn shrine = true\nSettlement assaults = true\n"
@@ -28,58 +25,16 @@ namespace CysaRa.Tests
         // The handlers a call reached, by class and method.
         private static readonly List<string> Reached = new List<string>();
 
-        // One start of the host for the tests of this file.
-        private static readonly Lazy<AssemblyLoadContext> Started = new Lazy<AssemblyLoadContext>(Start);
-
-        private sealed class StartContext : AssemblyLoadContext
+        /// <summary>
+        /// Writes into the game folder of RegistrationTests' one start of the host, before it starts, the settings and the
+        /// pilot's flag file these tests look for. A second start in this process could not patch the game again.
+        /// </summary>
+        internal static void Prepare(string folder)
         {
-            private readonly AssemblyDependencyResolver _resolver;
-            private readonly string _folder;
-
-            public StartContext(string hostDll) : base("cysara-summon-" + Guid.NewGuid().ToString("N"))
-            {
-                _resolver = new AssemblyDependencyResolver(hostDll);
-                _folder = Path.GetDirectoryName(hostDll);
-            }
-
-            protected override Assembly Load(AssemblyName name)
-            {
-                if (Shared.Any(prefix => name.Name.StartsWith(prefix, StringComparison.Ordinal)))
-                {
-                    return null;
-                }
-                string path = _resolver.ResolveAssemblyToPath(name);
-                if (path == null)
-                {
-                    string beside = Path.Combine(_folder, name.Name + ".dll");
-                    path = File.Exists(beside) ? beside : null;
-                }
-                return path != null ? LoadFromAssemblyPath(path) : null;
-            }
-        }
-
-        // One start of the host, in a load context of its own, with the bosses on and the pilot asked for.
-        private static AssemblyLoadContext Start()
-        {
-            string folder = HostRun.NewFolder("summon", Settings);
-            string hostDll = HostRun.HostDll();
-            Assert.True(File.Exists(hostDll), "no host at " + hostDll);
-            var context = new StartContext(hostDll);
-            Assembly host = context.LoadFromAssemblyPath(hostDll);
-            File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "cysara-testpilot.flag"), Flag);
-            TextReader input = System.Console.In;
-            try
-            {
-                System.Console.SetIn(new StringReader(string.Empty));
-                object exit = host.GetType("Host.Program", true).GetMethod("Main").Invoke(null, new object[] { new[] { folder } });
-                Assert.Equal(0, exit);
-            }
-            finally
-            {
-                System.Console.SetIn(input);
-                HostRun.Remove(folder);
-            }
-            return context;
+            string config = Path.Combine(folder, "BepInEx", "config");
+            Directory.CreateDirectory(config);
+            File.WriteAllText(Path.Combine(config, "cysara.cfg"), Settings);
+            File.WriteAllText(Path.Combine(config, "cysara-testpilot.flag"), Flag);
         }
 
         private static object Static(Type type, string name)
@@ -96,7 +51,7 @@ namespace CysaRa.Tests
 
         private static Assembly Loaded(string name)
         {
-            return Started.Value.Assemblies.Single(assembly => assembly.GetName().Name == name);
+            return RegistrationTests.Loaded(name);
         }
 
         private static object Component(object gameObject, Type type, bool inChildren = false)
@@ -109,9 +64,12 @@ namespace CysaRa.Tests
             return gameObject.GetType().GetMethod("AddComponent", new[] { typeof(Type) }).Invoke(gameObject, new object[] { type });
         }
 
-        private static void Watch(Harmony harmony, Type type, string method)
+        // A prefix that notes each call of the method; the start shares the patching library with the tests.
+        private static Harmony Watch(Type type, string method)
         {
+            var harmony = new Harmony("cysara.tests.summon." + type.Name + "." + method);
             harmony.Patch(AccessTools.Method(type, method), prefix: new HarmonyMethod(typeof(SummonTests).GetMethod(nameof(Heard), BindingFlags.NonPublic | BindingFlags.Static)));
+            return harmony;
         }
 
         private static void Heard(MethodBase __originalMethod)
@@ -168,12 +126,12 @@ namespace CysaRa.Tests
                 new[] { "RedOneShrine", "MP_WanderersEye", "MP_Saga_Shrine" },
                 new[] { "VordrAltar", "MP_DrownedEmber", "MP_Altar_Vordr" }
             };
-            var harmony = new Harmony("cysara.tests.summon.altars");
+            var watched = new List<Harmony>();
             try
             {
                 foreach (string[] altar in altars)
                 {
-                    Watch(harmony, mod.GetType("CysaRa.Content." + altar[0], true), "OnSummon");
+                    watched.Add(Watch(mod.GetType("CysaRa.Content." + altar[0], true), "OnSummon"));
                     object prefab = Call(database, "GetItemPrefab", altar[1]);
                     Assert.True(prefab != null, altar[1] + " is not in ObjectDB");
                     Assert.True((bool)bag.GetType().GetMethod("AddItem", new[] { prefab.GetType(), typeof(int) }).Invoke(bag, new[] { prefab, (object)1 }));
@@ -188,7 +146,7 @@ namespace CysaRa.Tests
             }
             finally
             {
-                harmony.UnpatchAll(harmony.Id);
+                watched.ForEach(harmony => harmony.UnpatchAll(harmony.Id));
             }
         }
 
@@ -205,11 +163,9 @@ namespace CysaRa.Tests
             Type talk = mod.GetType("CysaRa.Content.VillageTalk", true);
             Type knownType = mod.GetType("CysaRa.Content.VillageLife+Known", true);
             object player = Static(game.GetType("Player", true), "m_localPlayer");
-            var harmony = new Harmony("cysara.tests.summon.village");
+            var watched = new List<Harmony> { Watch(oaths, "OnAsk"), Watch(siege, "OnCall") };
             try
             {
-                Watch(harmony, oaths, "OnAsk");
-                Watch(harmony, siege, "OnCall");
 
                 // A villager, and what this machine has heard of the village held by the Ashen where it stands.
                 object prefab = Call(Static(game.GetType("ZNetScene", true), "instance"), "GetPrefab", "MP_Villager");
@@ -247,7 +203,7 @@ namespace CysaRa.Tests
             }
             finally
             {
-                harmony.UnpatchAll(harmony.Id);
+                watched.ForEach(harmony => harmony.UnpatchAll(harmony.Id));
             }
         }
     }

@@ -2391,10 +2391,14 @@ namespace CysaRa.Content
             private static void Watch(Player __instance)
             {
                 if (__instance != Player.m_localPlayer) return;
-                if (Plugin.AdminPanelKey != null && !KeyActions.Typing() && !Typing() && Shortcuts.Down(Plugin.AdminPanelKey.Value))
+                if (Plugin.AdminPanelKey != null && !Keys.Typing() && !Typing() && Shortcuts.Down(Plugin.AdminPanelKey.Value))
                 {
                     if (_panel != null) Close();
                     else Open();
+                }
+                else if (Plugin.LeaderboardKey != null && !Keys.Typing() && !Typing() && Shortcuts.Down(Plugin.LeaderboardKey.Value))
+                {
+                    Open(Tab.Leaderboard);
                 }
                 Tick();
             }

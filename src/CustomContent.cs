@@ -36,6 +36,7 @@ namespace CysaRa.Content
             Safe("TwoHandsAsOne", TwoHandsAsOne.Init);
             Safe("UnderwaterPlaces", UnderwaterPlaces.Init);
             Safe("Village", Village.Init);
+            Safe("VillageLife", VillageLife.RegisterCommand);
             Safe("WeaponStances", WeaponStances.Init);
             Safe("WorldFinds", WorldFinds.Init);
             PrefabManager.OnVanillaPrefabsAvailable += Register;

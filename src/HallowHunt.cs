@@ -60,6 +60,9 @@ namespace CysaRa.Content
                 case "night":
                     HallowNight.Command(args, print);
                     break;
+                case "horde":
+                    HallowHordeCommand.Command(args, print);
+                    break;
                 default:
                     print(Loc.T("hallow_cmd_usage"));
                     break;

@@ -33,6 +33,9 @@ namespace CysaRa.Content
         // Set while a full bar is passed on to the worn set.
         private static bool _fanning;
 
+        // The add-on's cast being loosed, whose mark goes on what it puts into the world; null for a legend's own.
+        private static CastSpec _marking;
+
         private static readonly List<Character> Near = new List<Character>(32);
 
         // ------------------------------------------------------------ the casting list
@@ -265,7 +268,7 @@ namespace CysaRa.Content
                     {
                         // A ring of shots from the caster, lifted a little off the ground.
                         LegendKit.Radial(prefab, player, striker, player.GetCenterPoint(), count, cast.Speed, bite,
-                            cast.Push, Life(cast, range), 0.05f, cast.Spread);
+                            cast.Push, Life(cast, range), 0.05f, cast.Spread, made => Mark(made.gameObject, player, striker, cast));
                     }
                     else
                     {
@@ -310,6 +313,7 @@ namespace CysaRa.Content
                             if (made != null)
                             {
                                 Dress(made.gameObject, cast, tone);
+                                Mark(made.gameObject, player, striker, cast);
                             }
                         }
                     }
@@ -365,7 +369,7 @@ namespace CysaRa.Content
             if (area && striker != null)
             {
                 // The area deals the damage by its own rules; the foes standing in it are counted.
-                LegendKit.Area(prefab, player, striker, at, bite, cast.Radius, cast.Push);
+                LegendKit.Area(prefab, player, striker, at, bite, cast.Radius, cast.Push, made => Mark(made.gameObject, player, striker, cast));
                 OdinsTwinBlades.Around(player, at, Mathf.Max(0.5f, cast.Radius), Near);
                 return Near.Count;
             }
@@ -648,7 +652,16 @@ namespace CysaRa.Content
                 return result;
             }
 
-            result.Hits = Loose(caster, striker, cast, bite, Color.clear, target, point, spec.HitPlayers, spec.Skill);
+            _marking = spec;
+            try
+            {
+                result.Hits = Loose(caster, striker, cast, bite, Color.clear, target, point, spec.HitPlayers, spec.Skill);
+            }
+            finally
+            {
+                _marking = null;
+            }
+
             Marked(caster, target, spec);
             result.Fired = true;
             return result;
@@ -663,11 +676,45 @@ namespace CysaRa.Content
                 yield break;
             }
 
-            Loose(caster, striker, cast, bite, Color.clear, target, point, spec.HitPlayers, spec.Skill);
+            _marking = spec;
+            try
+            {
+                Loose(caster, striker, cast, bite, Color.clear, target, point, spec.HitPlayers, spec.Skill);
+            }
+            finally
+            {
+                _marking = null;
+            }
+
             Marked(caster, target, spec);
         }
 
-        /// <summary>The spec's status laid on the target it was cast at.</summary>
+        /// <summary>
+        /// The API's mark on a shot or an area an add-on's cast puts into the world: who cast it and how its
+        /// hits are dealt, so the API's hooks keep it to the caster's rules. A legend's own cast is not marked.
+        /// </summary>
+        private static void Mark(GameObject made, Player caster, ItemDrop.ItemData striker, LegendCast cast)
+        {
+            CastSpec spec = _marking;
+            if (made == null || spec == null)
+            {
+                return;
+            }
+
+            ApiMark mark = made.GetComponent<ApiMark>();
+            if (mark == null)
+            {
+                mark = made.AddComponent<ApiMark>();
+            }
+
+            mark.Caster = caster;
+            mark.HitPlayers = spec.HitPlayers;
+            mark.Skill = spec.Skill != Skills.SkillType.None ? spec.Skill
+                : striker != null ? striker.m_shared.m_skillType : Skills.SkillType.None;
+            mark.Status = string.IsNullOrEmpty(spec.StatusOnHit) ? 0 : VaultWorn.StatusName(spec.StatusOnHit).GetStableHashCode();
+            mark.Stagger = cast.Stagger;
+        }
+
         private static void Marked(Player caster, Character target, CastSpec spec)
         {
             if (string.IsNullOrEmpty(spec.StatusOnHit) || target == null || target.IsDead()

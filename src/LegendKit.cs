@@ -735,7 +735,8 @@ internal static class LegendKit
     /// <paramref name="prefab"/> is Shoot's to dress.
     /// </summary>
     internal static int Radial(GameObject prefab, Player player, ItemDrop.ItemData item, Vector3 center,
-        int many, float speed, HitData.DamageTypes bite, float push, float life, float lift, float turn = 0f)
+        int many, float speed, HitData.DamageTypes bite, float push, float life, float lift, float turn = 0f,
+        Action<Projectile> made = null)
     {
         int shot = 0;
         // At least one shot goes out even when zero or fewer are asked for. The shot count
@@ -750,8 +751,10 @@ internal static class LegendKit
             dir.y = lift;
             // Starting 0.6 along the direction spreads the shots out from the centre instead of
             // stacking them at one point.
-            if (Shoot(prefab, player, item, center + dir.normalized * 0.6f, dir, speed, bite, push, life) != null)
+            Projectile one = Shoot(prefab, player, item, center + dir.normalized * 0.6f, dir, speed, bite, push, life);
+            if (one != null)
             {
+                made?.Invoke(one);
                 shot++;
             }
         }
@@ -764,7 +767,7 @@ internal static class LegendKit
     /// area it is given.
     /// </summary>
     internal static void Area(GameObject prefab, Player player, ItemDrop.ItemData item, Vector3 at,
-        HitData.DamageTypes bite, float radius, float push)
+        HitData.DamageTypes bite, float radius, float push, Action<Aoe> more = null)
     {
         if (prefab == null)
         {
@@ -779,6 +782,7 @@ internal static class LegendKit
             {
                 area.m_radius = radius;
             }
+            more?.Invoke(area);
         });
     }
 

@@ -35,6 +35,7 @@ namespace CysaRa.Content
         private const string AskRpc = "CysaRa_VillageLifeAsk";
         private const string ListRpc = "CysaRa_VillageLifeList";
         private const string TellRpc = "CysaRa_VillageLifeTell";
+        private const string CommandRpc = "CysaRa_VillageLifeCommand";
         private const float ScanEvery = 10f;
         private const float LookEvery = 2f;
         private const float AskEvery = 30f;
@@ -178,6 +179,7 @@ namespace CysaRa.Content
         private static float _nextSave;
         private static float _nextAsk;
         private static int _lookIndex;
+        private static bool _commandAdded;
 
         /// <summary>Do the villages grow.</summary>
         internal static bool GrowthOn => Growth != null && Growth.Value && Village.On;
@@ -253,6 +255,7 @@ namespace CysaRa.Content
                 rpc.Register<ZPackage>(AskRpc, OnAsk);
                 rpc.Register<ZPackage>(ListRpc, OnList);
                 rpc.Register<ZPackage>(TellRpc, OnTell);
+                rpc.Register<ZPackage>(CommandRpc, OnCommand);
                 FactionWar.RegisterRpcs(rpc);
             }
             catch (Exception e)
@@ -1163,6 +1166,140 @@ namespace CysaRa.Content
                 PinSlots[key] = slot;
             }
             StartPinned = start;
+        }
+
+        // ------------------------------------------------------------------ the command
+
+        /// <summary>Adds the villages console command, once.</summary>
+        internal static void RegisterCommand()
+        {
+            if (_commandAdded)
+            {
+                return;
+            }
+            _commandAdded = true;
+            try
+            {
+                Jotunn.Managers.CommandManager.Instance.AddConsoleCommand(new VillagesCommand());
+            }
+            catch (Exception e)
+            {
+                Plugin.Log.LogWarning("Could not add the villages console command: " + e.Message);
+            }
+        }
+
+        private sealed class VillagesCommand : Jotunn.Entities.ConsoleCommand
+        {
+            public override string Name => "villages";
+            public override string Help => Loc.T("villages_cmd_help");
+
+            public override void Run(string[] args) => Command(args);
+        }
+
+        /// <summary>Sends the verb and the words after it to the server, which answers in the chat.</summary>
+        private static void Command(string[] args)
+        {
+            ZPackage package = new ZPackage();
+            package.Write(args != null && args.Length > 0 ? args[0].ToLowerInvariant() : "list");
+            package.Write(args != null && args.Length > 1 ? string.Join(" ", args, 1, args.Length - 1) : "");
+            if (ZNet.instance != null && ZNet.instance.IsServer())
+            {
+                OnCommand(ZNet.GetUID(), new ZPackage(package.GetArray()));
+                return;
+            }
+            ZNetPeer peer = ZNet.instance != null ? ZNet.instance.GetServerPeer() : null;
+            if (peer == null || ZRoutedRpc.instance == null)
+            {
+                if (Console.instance != null)
+                {
+                    Console.instance.Print(Loc.T("villages_cmd_no_world"));
+                }
+                return;
+            }
+            ZRoutedRpc.instance.InvokeRoutedRPC(peer.m_uid, CommandRpc, package);
+        }
+
+        /// <summary>The server hands a player's verb to its handler, at the place where the player stands.</summary>
+        private static void OnCommand(long sender, ZPackage package)
+        {
+            if (ZNet.instance == null || !ZNet.instance.IsServer() || package == null)
+            {
+                return;
+            }
+            string verb;
+            string arg;
+            try
+            {
+                verb = package.ReadString() ?? "";
+                arg = package.ReadString() ?? "";
+            }
+            catch (Exception)
+            {
+                return;
+            }
+            if (!PositionOf(sender, out Vector3 where))
+            {
+                TellPeer(sender, 3, "villages_cmd_no_world", 0);
+                return;
+            }
+            switch (verb)
+            {
+                case "list":
+                    ListTo(sender, where);
+                    return;
+                case "biomes":
+                    VillageBiomes.Command(sender, where);
+                    return;
+                case "styles":
+                    VillageStyles.Command(sender, where);
+                    return;
+            }
+            // The verbs that change the world are an admin's.
+            if ((verb == "clear" || verb == "give" || verb == "threat" || verb == "resolve" || verb == "turn") &&
+                !AdminPanel.IsAdmin(sender))
+            {
+                TellPeer(sender, 3, "admin_not_admin", 0);
+                return;
+            }
+            if (verb == "clear")
+            {
+                VillageClear.Run(sender, arg, where);
+                return;
+            }
+            Place place = Near(where, 200f);
+            if (place == null && verb != "war" && verb != "capitals")
+            {
+                TellPeer(sender, 3, "villages_cmd_usage", 0);
+                return;
+            }
+            if (FactionWar.Command(sender, verb, arg, place))
+            {
+                Save();
+                FactionWar.Command(sender, "war", arg, place);
+            }
+        }
+
+        /// <summary>Tells a player every village, nearest first: where it is, how far, its kind and who holds it.</summary>
+        private static void ListTo(long sender, Vector3 where)
+        {
+            List<Place> places = new List<Place>(List);
+            if (places.Count == 0)
+            {
+                TellPeer(sender, 3, "villages_cmd_none", 0);
+                return;
+            }
+            places.Sort((a, b) => Utils.DistanceXZ(a.Centre, where).CompareTo(Utils.DistanceXZ(b.Centre, where)));
+            foreach (Place place in places)
+            {
+                string kind = VillageBiomeMath.Valid(place.Kind)
+                    ? "#vbiome_kind_" + place.Kind.ToString(CultureInfo.InvariantCulture)
+                    : VillageTiers.Describe(VillageTiers.TierOf(place));
+                TellPeer(sender, 3, "villages_cmd_line", 0,
+                    Mathf.RoundToInt(place.Centre.x).ToString(CultureInfo.InvariantCulture),
+                    Mathf.RoundToInt(place.Centre.z).ToString(CultureInfo.InvariantCulture),
+                    Mathf.RoundToInt(Utils.DistanceXZ(place.Centre, where)).ToString(CultureInfo.InvariantCulture),
+                    kind, "%" + ClanOf(place).ToString(CultureInfo.InvariantCulture));
+            }
         }
 
         // ------------------------------------------------------------------ telling

@@ -791,6 +791,13 @@ namespace CysaRa
                     return;
                 }
 
+                if (args != null && args.Length > 0 && (string.Equals(args[0], "world", StringComparison.OrdinalIgnoreCase) || string.Equals(args[0], "worldtools", StringComparison.OrdinalIgnoreCase)))
+                {
+                    foreach (var line in WorldTools.Command(args))
+                        Print(line);
+                    return;
+                }
+
                 if (args != null && args.Length > 0 && string.Equals(args[0], "mosskin", StringComparison.OrdinalIgnoreCase))
                 {
                     foreach (var line in (args.Length > 1 && string.Equals(args[1], "clear", StringComparison.OrdinalIgnoreCase)

@@ -356,10 +356,11 @@ namespace CysaRa
             // lock apply over values the export set, so they run only on an ordinary cfg.
             if (!exportFile)
             {
-                // The check returns quietly when onDisk is empty, because a new or unread file
-                // would list every setting. It also stays quiet when every key is missing, since
-                // that is not the after-update case the message describes.
-                ReportKeysTheFileNeverHad(onDisk);
+                // The check is given the keys on disk and the ones just restored, so a restored key
+                // is not reported again as never had. It returns quietly when that set is empty,
+                // because a new or unread file would list every setting. It also stays quiet when
+                // every key is missing, since that is not the after-update case the message describes.
+                ReportKeysTheFileNeverHad(newKeys);
                 StartNewSettingsAtVanilla(newKeys);
                 SettingsLock.ApplyOnLoad(Config, newKeys);
                 MoveEnchantKeysOffTransfer();

@@ -104,13 +104,9 @@ namespace CysaRa.Patches
             {
                 Content.RealmPanel.Tick();
 
-                if (Content.Diplomacy.Enabled != null && Content.Diplomacy.Enabled.Value)
-                {
-                    // The realm key is the diplomacy key, taken by its own window. Let it be.
-                    return;
-
-                }
-                if (Plugin.DiplomacyKey == null || Plugin.DiplomacyKey.Value.MainKey == KeyCode.None || Content.Realms.Enabled == null || !Content.Realms.Enabled.Value)
+                // The realm key is the diplomacy key; with diplomacy on it opens the diplomacy table.
+                bool diplomacy = Content.Diplomacy.Enabled != null && Content.Diplomacy.Enabled.Value;
+                if (Plugin.DiplomacyKey == null || Plugin.DiplomacyKey.Value.MainKey == KeyCode.None || !diplomacy && (Content.Realms.Enabled == null || !Content.Realms.Enabled.Value))
                 {
                     return;
                 }
@@ -125,8 +121,13 @@ namespace CysaRa.Patches
                     return;
                 }
                 // The window can always be closed, but it is not opened over other blocking UI.
-                if (!Content.RealmPanel.IsOpen && Ui.Blocking())
+                if (!Content.RealmPanel.IsOpen && !Content.DiplomacyPanel.IsOpen && Ui.Blocking())
                 {
+                    return;
+                }
+                if (diplomacy)
+                {
+                    Content.DiplomacyPanel.Toggle();
                     return;
                 }
                 Content.RealmPanel.Toggle();

@@ -1,0 +1,188 @@
+// The villages command and the window keys, tried in one start of the host in this process: a village the world has
+// raised is listed by the command, its other verbs reach their handlers, and the admin panel, leaderboard and
+// diplomacy keys open and close their windows.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Loader;
+using Xunit;
+
+namespace CysaRa.Tests
+{
+    public class VillageCommandAndKeyTests
+    {
+        // Assemblies the fresh context shares with the test's own: the patching library and its parts hold no game state.
+        private static readonly string[] Shared = { "0Harmony", "MonoMod", "Mono.Cecil" };
+
+        private const string Settings =
+            "[6 - World]\n" +
+            "Village = true\n" +
+            "NPC factions = true\n" +
+            "Faction war = true\n" +
+            "Faction fame = true\n" +
+            "Villages in every biome = true\n" +
+            "Diplomacy = true\n" +
+            "Admin panel key = F7\n" +
+            "Leaderboard key = F8\n" +
+            "Diplomacy key = F6\n";
+
+        // One start of the host for this file; what was seen at each step.
+        private static readonly Lazy<Dictionary<string, object>> Seen = new Lazy<Dictionary<string, object>>(Start);
+
+        private static AssemblyLoadContext _context;
+
+        private sealed class StartContext : AssemblyLoadContext
+        {
+            private readonly AssemblyDependencyResolver _resolver;
+            private readonly string _folder;
+
+            public StartContext(string hostDll) : base("cysara-villages-" + Guid.NewGuid().ToString("N"))
+            {
+                _resolver = new AssemblyDependencyResolver(hostDll);
+                _folder = Path.GetDirectoryName(hostDll);
+            }
+
+            protected override Assembly Load(AssemblyName name)
+            {
+                if (Shared.Any(prefix => name.Name.StartsWith(prefix, StringComparison.Ordinal)))
+                {
+                    return null;
+                }
+                string path = _resolver.ResolveAssemblyToPath(name);
+                if (path == null)
+                {
+                    string beside = Path.Combine(_folder, name.Name + ".dll");
+                    path = File.Exists(beside) ? beside : null;
+                }
+                return path != null ? LoadFromAssemblyPath(path) : null;
+            }
+        }
+
+        private static Dictionary<string, object> Start()
+        {
+            string hostDll = HostRun.HostDll();
+            _context = new StartContext(hostDll);
+            Assembly host = _context.LoadFromAssemblyPath(hostDll);
+            string folder = HostRun.NewFolder("villages", Settings);
+            TextReader input = System.Console.In;
+            var seen = new Dictionary<string, object>();
+            try
+            {
+                System.Console.SetIn(new StringReader(string.Empty));
+                Assert.Equal(0, host.GetType("Host.Program", true).GetMethod("Main").Invoke(null, new object[] { new[] { folder } }));
+
+                // A plain village the world has raised, 120 m east and 50 m north of the player; the villages take it in
+                // at their next scan.
+                object zones = Get(Type("assembly_valheim", "ZoneSystem"), "instance");
+                object location = Activator.CreateInstance(Type("assembly_valheim", "ZoneSystem+ZoneLocation"));
+                Put(location, "m_prefabName", "MP_Village");
+                object at = Activator.CreateInstance(Type("UnityEngine", "UnityEngine.Vector3"), 120f, 0f, 50f);
+                Call(zones, "RegisterLocation", location, at, true);
+                Frames(600);
+                seen["list"] = Said("villages list");
+                seen["biomes"] = Said("villages biomes");
+                seen["war"] = Said("villages war");
+                seen["clear"] = Said("villages clear 20");
+                seen["unknown"] = Said("villages foo");
+
+                Type panel = Type("CysaRa", "CysaRa.Content.AdminPanel");
+                Press("F7");
+                seen["panel opened"] = Get(panel, "IsOpen");
+                Press("F7");
+                seen["panel closed"] = Get(panel, "IsOpen");
+                Press("F8");
+                seen["leaderboard opened"] = Get(panel, "IsOpen");
+                seen["leaderboard tab"] = Get(panel, "_tab").ToString();
+                Press("F7");
+                Type diplomacy = Type("CysaRa", "CysaRa.Content.DiplomacyPanel");
+                Press("F6");
+                seen["diplomacy opened"] = Get(diplomacy, "IsOpen");
+                Press("F6");
+                seen["diplomacy closed"] = Get(diplomacy, "IsOpen");
+            }
+            finally
+            {
+                System.Console.SetIn(input);
+                HostRun.Remove(folder);
+            }
+            return seen;
+        }
+
+        [Fact]
+        public void VillagesListTellsEachVillageWhereItIsHowFarItsKindAndHolderAndTheOtherVerbsReachTheirHandlers()
+        {
+            Dictionary<string, object> seen = Seen.Value;
+            Assert.Contains("[chat] 120, 50: 130 m away, Village, Hearthguard", (string)seen["list"]);
+            Assert.Contains("Swamp stilt village: 0 placed", (string)seen["biomes"]);
+            Assert.Contains("The faction war is on.", (string)seen["war"]);
+            Assert.Contains("Nothing of a village to clear within 20 m.", (string)seen["clear"]);
+            Assert.Contains("Usage: villages", (string)seen["unknown"]);
+        }
+
+        [Fact]
+        public void TheAdminPanelKeyOpensAndClosesTheLeaderboardKeyOpensItsTabAndTheDiplomacyKeyTheTable()
+        {
+            Dictionary<string, object> seen = Seen.Value;
+            Assert.Equal(true, seen["panel opened"]);
+            Assert.Equal(false, seen["panel closed"]);
+            Assert.Equal(true, seen["leaderboard opened"]);
+            Assert.Equal("Leaderboard", seen["leaderboard tab"]);
+            Assert.Equal(true, seen["diplomacy opened"]);
+            Assert.Equal(false, seen["diplomacy closed"]);
+        }
+
+        // ── Reaching the started game ══════════════════════
+
+        // What a console line printed, as the host shows it.
+        private static string Said(string line)
+        {
+            var printed = (List<string>)Get(Type("assembly_valheim", "GameStandIn"), "Printed");
+            int before = printed.Count;
+            Call(Type("assembly_valheim", "GameStandIn"), "RunConsoleLine", line);
+            Frames(5);
+            return string.Join("\n", printed.Skip(before));
+        }
+
+        // Taps a key as the host's #press line does, then lets frames run.
+        private static void Press(string key)
+        {
+            Call(Type("UnityEngine", "UnityEngine.EngineStandIn"), "Tap", Enum.Parse(Type("UnityEngine", "UnityEngine.KeyCode"), key));
+            Frames(6);
+        }
+
+        private static void Frames(int count)
+        {
+            Call(Type("UnityEngine", "UnityEngine.EngineStandIn"), "RunFrames", count, 0.02f);
+        }
+
+        private static Type Type(string assembly, string name)
+        {
+            return _context.Assemblies.Single(loaded => loaded.GetName().Name == assembly).GetType(name, true);
+        }
+
+        private const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+
+        private static object Get(object owner, string name)
+        {
+            Type type = owner as Type ?? owner.GetType();
+            FieldInfo field = type.GetField(name, Any);
+            return field != null ? field.GetValue(owner is Type ? null : owner) : type.GetProperty(name, Any).GetValue(owner is Type ? null : owner);
+        }
+
+        private static void Put(object owner, string name, object value)
+        {
+            owner.GetType().GetField(name, Any).SetValue(owner, value);
+        }
+
+        private static object Call(object owner, string name, params object[] arguments)
+        {
+            Type type = owner as Type ?? owner.GetType();
+            MethodInfo method = type.GetMethods(Any).First(candidate => candidate.Name == name && !candidate.IsGenericMethod
+                && candidate.GetParameters().Length == arguments.Length
+                && candidate.GetParameters().Select((parameter, i) => parameter.ParameterType.IsInstanceOfType(arguments[i])).All(fits => fits));
+            return method.Invoke(owner is Type ? null : owner, arguments);
+        }
+    }
+}

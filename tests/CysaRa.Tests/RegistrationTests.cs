@@ -10,6 +10,8 @@ using Xunit;
 
 namespace CysaRa.Tests
 {
+    // Starts of the host in this process share the patching library, so they run one after another.
+    [Collection("Starts in this process")]
     public class RegistrationTests
     {
         // Assemblies the fresh context shares with the test's own: the patching library and its parts hold no game state.

@@ -11,6 +11,7 @@ using Xunit;
 
 namespace CysaRa.Tests
 {
+    [Collection("Starts in this process")]
     public class VillageCommandAndKeyTests
     {
         // Assemblies the fresh context shares with the test's own: the patching library and its parts hold no game state.

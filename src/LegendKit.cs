@@ -732,7 +732,7 @@ internal static class LegendKit
     /// <summary>
     /// Spreads projectiles evenly around a point at a level, since every prefab in scope flies
     /// straight, so an orbit or a burst is faked by choosing the directions. Sets nothing up first:
-    /// <paramref name="prefab"/> is Shoot's to dress.
+    /// <paramref name="prefab"/> is Shoot's to dress. <paramref name="made"/>, when given, is handed each shot made.
     /// </summary>
     internal static int Radial(GameObject prefab, Player player, ItemDrop.ItemData item, Vector3 center,
         int many, float speed, HitData.DamageTypes bite, float push, float life, float lift, float turn = 0f,
@@ -764,7 +764,7 @@ internal static class LegendKit
     /// <summary>
     /// Places an Aoe prefab (a strike, a burst, or a field) with the attack's damage, force and size.
     /// The callback writes <paramref name="bite"/>, <paramref name="push"/> and any radius onto the
-    /// area it is given.
+    /// area it is given, then hands it to <paramref name="more"/> when that is given.
     /// </summary>
     internal static void Area(GameObject prefab, Player player, ItemDrop.ItemData item, Vector3 at,
         HitData.DamageTypes bite, float radius, float push, Action<Aoe> more = null)

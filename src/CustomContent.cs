@@ -120,6 +120,7 @@ namespace CysaRa.Content
             Safe("RuneFan", RuneFan.Register);
             Safe("RuneGuide", RuneGuide.Register);
             Safe("RuneHand", RuneHand.Register);
+            Safe("RuneHearth", RuneHearth.Register);
             Safe("RuneLights", RuneLights.Register);
             Safe("RuneStakes", RuneStakes.Register);
             Safe("SeedBed", SeedBed.Register);

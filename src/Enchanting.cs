@@ -142,6 +142,7 @@ namespace CysaRa.Content
                 station.m_showBasicRecipies = false;
                 station.m_rangeBuild = 0f;
             }
+            table.AddComponent<EnchantTableGlow>();
             PieceManager.Instance.AddPiece(new CustomPiece(table, false, new PieceConfig
             {
                 Name = TableToken,

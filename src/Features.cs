@@ -22,7 +22,10 @@ namespace CysaRa.Content
 
         private static bool _hooked;
 
-        /// <summary>Hooks <see cref="Apply" /> to setting changes and to the registration of pieces and items.</summary>
+        /// <summary>
+        /// Hooks <see cref="Apply" />, and the appliers of the snap points and the flashbang, to setting changes and to
+        /// the registration of pieces and items; the holsters follow their own settings.
+        /// </summary>
         internal static void Init()
         {
             if (_hooked)
@@ -33,6 +36,15 @@ namespace CysaRa.Content
             ConfigSync.Changed += Apply;
             PieceManager.OnPiecesRegistered += Apply;
             ItemManager.OnItemsRegistered += Apply;
+            ConfigSync.Changed += ChestSnapPoints.Apply;
+            PieceManager.OnPiecesRegistered += ChestSnapPoints.Apply;
+            ConfigSync.Changed += () => SignSnapPoints.Apply();
+            PieceManager.OnPiecesRegistered += () => SignSnapPoints.Apply();
+            ConfigSync.Changed += () => ExtraSnapPoints.Apply(false);
+            PieceManager.OnPiecesRegistered += () => ExtraSnapPoints.Apply(true);
+            ConfigSync.Changed += Flashbang.Apply;
+            ItemManager.OnItemsRegistered += Flashbang.Apply;
+            HolsterPlacer.Hook();
         }
 
         /// <summary>A piece shown while a test holds.</summary>

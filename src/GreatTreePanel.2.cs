@@ -70,10 +70,10 @@ namespace CysaRa.Content
         private static Sprite _ringSprite;
 
         /// <summary>
-        /// The panel counts as open exactly while _panel exists; Close nulls it after destroying,
-        /// so a destroyed panel never reads as open.
+        /// The panel counts as open while _panel exists or the map view is up; Close nulls _panel
+        /// after destroying it, so a destroyed panel never reads as open.
         /// </summary>
-        internal static bool IsOpen => _panel != null;
+        internal static bool IsOpen => _panel != null || GreatTreeMap.IsOpen;
         internal static string Page => _page;
         internal static string Selected => _selected;
 
@@ -118,6 +118,11 @@ namespace CysaRa.Content
                 Player.m_localPlayer.Message(MessageHud.MessageType.Center, Loc.T("tree_off"));
                 return;
             }
+            if (GreatTree.MapOn)
+            {
+                GreatTreeMap.Open();
+                return;
+            }
             TreeDef def = GreatTree.Def;
             if (def == null || def.Themes.Count == 0)
             {
@@ -147,6 +152,8 @@ namespace CysaRa.Content
 
         internal static void Close()
         {
+            // Closes the map as well, so one call shuts whichever view is up.
+            GreatTreeMap.Close();
             if (_panel != null)
             {
                 // Destroy only takes effect at frame end, so the references are nulled now to stop
@@ -205,6 +212,7 @@ namespace CysaRa.Content
 
         internal static void Tick()
         {
+            GreatTreeMap.Tick();
             if (_panel == null)
             {
                 return;

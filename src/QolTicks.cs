@@ -17,14 +17,32 @@ internal static class QolTicks
         Lanterns.Tick,
         LoadingScreen.Tick,
         AchievementGoals.Tick,
+        ArrowRetrieval.Tick,
+        CartHitch.Tick,
+        CompanionVoice.Tick,
+        Diving.Tick,
+        OrePins.Tick,
+        QuickBar.Tick,
+        PlayerParts,
     };
 
     /// <summary>
     /// One flag per entry in Parts, matched by index; a part added to Parts needs this length
     /// raised with it.
     /// </summary>
-    private static readonly bool[] Broken = new bool[8];
+    private static readonly bool[] Broken = new bool[15];
     private static readonly int Timed = Timing.Part("QoL pack after Hud.Update");
+
+    /// <summary>The parts that follow the local player on the Hud: the quiver, the draw bar, the arc and the ring's rumour.</summary>
+    private static void PlayerParts()
+    {
+        Player player = Player.m_localPlayer;
+        Hud hud = Hud.instance;
+        Quiver.Tick(player, hud);
+        DrawBar.Tick(player, hud, player != null ? player.GetAttackDrawPercentage() : 0f);
+        Trajectory.Tick(player);
+        RingRumour.Tick(player);
+    }
 
     [HarmonyPostfix]
     [HarmonyPatch(typeof(Hud), nameof(Hud.Update))]

@@ -434,6 +434,8 @@ namespace CysaRa.Content
             FollowWeather(active);
             FollowTint(active);
             FollowLabel(active);
+            SeasonIce.Tick(active);
+            SummerHeat.Tick(active);
         }
 
         private static int _announced = -1;

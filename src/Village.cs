@@ -443,6 +443,8 @@ namespace CysaRa.Content
         internal static void Init()
         {
             ZoneManager.OnVanillaLocationsAvailable += Register;
+            ConfigSync.Changed += VillageTiers.Sync;
+            ConfigSync.Changed += VillageStyles.Sync;
         }
 
         internal static void Reset()

@@ -59,6 +59,8 @@ internal sealed class VordrLife : MonoBehaviour
         _tried = true;
 
         Transform tree = transform.Find("VordrBody");
+        // The body may not exist yet, so it is made here.
+        if (tree == null) tree = Vordr.Dress(gameObject);
         if (tree == null)
         {
             Plugin.Log.LogWarning("Vordr has no VordrBody to rebind, so the abomination underneath would show. His own parts are hidden instead and he will look like nothing at all. Nothing else is affected.");

@@ -122,6 +122,10 @@ namespace CysaRa
             DeathCounter.Tick,
             ClockHud.Tick,
             DiplomacyPanel.Tick,
+            OldWorlds.Tick,
+            RadialMenu.Tick,
+            WorldPregen.Tick,
+            HallowHunt.Tick,
         };
 
         /// <summary>Looks again, every five seconds, at which other mods the settings step aside for.</summary>

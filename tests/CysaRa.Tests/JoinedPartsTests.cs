@@ -1,0 +1,247 @@
+// Tests of first-commit parts that nothing ran before (issue 17): after one start of the host with their settings on, each
+// is found where the program joins it, looked at in the game's stand-in while the game still runs.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Loader;
+using Xunit;
+
+namespace CysaRa.Tests
+{
+    // Alone, after the other tests: the start reads its lines from the process's standard input.
+    [CollectionDefinition("Joined parts", DisableParallelization = true)]
+    public class JoinedPartsCollection
+    {
+    }
+
+    [Collection("Joined parts")]
+    public class JoinedPartsTests
+    {
+        private static readonly string[] Shared = { "0Harmony", "MonoMod", "Mono.Cecil" };
+
+        private const string Settings =
+            "[3 - Building]\nSign snap points = true\n" +
+            "[6 - World]\nUpgrade tree = true\nGreat tree = true\nGreat tree map = true\nNew places in unexplored land of old worlds = true\n" +
+            "Village = true\nVillage sizes = true\n";
+
+        // The lines typed: time for the ticks, the upgrade tree key, which opens the great tree's map, and time for the
+        // settings' listeners after Village sizes is turned off (before the last wait).
+        private static readonly string[] Lines = { "#wait 3", "#press LeftAlt + U", "#wait 1", "quit" };
+
+        private static readonly Lazy<Started> Start = new Lazy<Started>(Run);
+
+        private sealed class Started
+        {
+            public AssemblyLoadContext Context;
+            public readonly Dictionary<string, object> Seen = new Dictionary<string, object>();
+        }
+
+        private sealed class StartContext : AssemblyLoadContext
+        {
+            private readonly AssemblyDependencyResolver _resolver;
+            private readonly string _folder;
+
+            public StartContext(string hostDll) : base("cysara-joined-" + Guid.NewGuid().ToString("N"))
+            {
+                _resolver = new AssemblyDependencyResolver(hostDll);
+                _folder = Path.GetDirectoryName(hostDll);
+            }
+
+            protected override Assembly Load(AssemblyName name)
+            {
+                if (Shared.Any(prefix => name.Name.StartsWith(prefix, StringComparison.Ordinal)))
+                {
+                    return null;
+                }
+                string path = _resolver.ResolveAssemblyToPath(name);
+                if (path == null)
+                {
+                    string beside = Path.Combine(_folder, name.Name + ".dll");
+                    path = File.Exists(beside) ? beside : null;
+                }
+                return path != null ? LoadFromAssemblyPath(path) : null;
+            }
+        }
+
+        // Hands the host its lines; before the last two (the last wait and quit) it runs what the test does in the
+        // running game, on the host's own thread.
+        private sealed class Typed : TextReader
+        {
+            private readonly Queue<string> _lines;
+            private readonly Action _beforeWait;
+            private readonly Action _beforeQuit;
+
+            public Typed(IEnumerable<string> lines, Action beforeWait, Action beforeQuit)
+            {
+                _lines = new Queue<string>(lines);
+                _beforeWait = beforeWait;
+                _beforeQuit = beforeQuit;
+            }
+
+            public override string ReadLine()
+            {
+                if (_lines.Count == 2)
+                {
+                    _beforeWait();
+                }
+                if (_lines.Count == 1)
+                {
+                    _beforeQuit();
+                }
+                return _lines.Count > 0 ? _lines.Dequeue() : null;
+            }
+        }
+
+        private static Started Run()
+        {
+            string hostDll = HostRun.HostDll();
+            Assert.True(File.Exists(hostDll), "no host at " + hostDll);
+            var started = new Started { Context = new StartContext(hostDll) };
+            Assembly host = started.Context.LoadFromAssemblyPath(hostDll);
+            string folder = HostRun.NewFolder("joined", Settings);
+            TextReader input = System.Console.In;
+            try
+            {
+                System.Console.SetIn(new Typed(Lines, () => TurnOffVillageSizes(started), () => Look(started)));
+                object exit = host.GetType("Host.Program", true).GetMethod("Main").Invoke(null, new object[] { new[] { folder } });
+                Assert.Equal(0, exit);
+            }
+            finally
+            {
+                System.Console.SetIn(input);
+                HostRun.Remove(folder);
+            }
+            return started;
+        }
+
+        private static Type Part(Started started, string name)
+        {
+            return Loaded(started, "CysaRa").GetType("CysaRa.Content." + name, true);
+        }
+
+        // As the launcher's settings window does: the setting's own entry is given its new value.
+        private static void TurnOffVillageSizes(Started started)
+        {
+            object entry = Field(Field(Part(started, "VillageTiers"), "Enabled"), "Entry");
+            entry.GetType().GetProperty("BoxedValue").SetValue(entry, false);
+        }
+
+        // What the running game shows, read before it quits.
+        private static void Look(Started started)
+        {
+            started.Seen["map open"] = Field(Part(started, "GreatTreeMap"), "IsOpen");
+            started.Seen["tree open"] = Field(Part(started, "GreatTreePanel"), "IsOpen");
+            started.Seen["companion voice next scan"] = Field(Part(started, "CompanionVoice"), "_nextScan");
+            started.Seen["old worlds waiting since"] = Field(Part(started, "OldWorlds"), "_waitingSince");
+            started.Seen["summer heat last"] = Field(Part(started, "SummerHeat"), "_last");
+            object zones = Field(Loaded(started, "assembly_valheim").GetType("ZoneSystem", true), "instance");
+            started.Seen["hamlets"] = ((IEnumerable)Field(zones, "m_locations")).Cast<object>()
+                .Where(location => (string)Field(location, "m_prefabName") == "MP_VillageHamlet")
+                .Select(location => (int)Field(location, "m_quantity")).ToList();
+        }
+
+        private static Assembly Loaded(Started started, string name)
+        {
+            return started.Context.Assemblies.Single(assembly => assembly.GetName().Name == name);
+        }
+
+        private static object Field(object owner, string name)
+        {
+            Type type = owner as Type ?? owner.GetType();
+            object target = owner is Type ? null : owner;
+            for (Type declaring = type; declaring != null; declaring = declaring.BaseType)
+            {
+                FieldInfo field = declaring.GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance);
+                if (field != null)
+                {
+                    return field.GetValue(target);
+                }
+                PropertyInfo property = declaring.GetProperty(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance);
+                if (property != null)
+                {
+                    return property.GetValue(target);
+                }
+            }
+            throw new MissingMemberException(type.FullName, name);
+        }
+
+        private static object Prefab(string name)
+        {
+            Type manager = Loaded(Start.Value, "Jotunn").GetType("Jotunn.Managers.PrefabManager", true);
+            object instance = Field(manager, "Instance");
+            return manager.GetMethod("GetPrefab", new[] { typeof(string) }).Invoke(instance, new object[] { name });
+        }
+
+        private static object Component(object gameObject, string assembly, string type)
+        {
+            Type kind = Loaded(Start.Value, assembly).GetType(type, true);
+            return gameObject.GetType().GetMethod("GetComponent", Type.EmptyTypes).MakeGenericMethod(kind).Invoke(gameObject, null);
+        }
+
+        private static List<string> Children(object gameObject)
+        {
+            object transform = Field(gameObject, "transform");
+            var names = new List<string>();
+            foreach (object child in (IEnumerable)transform)
+            {
+                names.Add((string)Field(Field(child, "gameObject"), "name"));
+            }
+            return names;
+        }
+
+        [Fact]
+        public void TheRuneHearthIsInTheHammer()
+        {
+            object hammer = Prefab("Hammer");
+            object table = Field(Field(Field(Component(hammer, "assembly_valheim", "ItemDrop"), "m_itemData"), "m_shared"), "m_buildPieces");
+            object hearth = ((IEnumerable)Field(table, "m_pieces")).Cast<object>().SingleOrDefault(piece => piece != null && (string)Field(piece, "name") == "MP_RuneHearth");
+            Assert.NotNull(hearth);
+            Assert.NotNull(Component(hearth, "CysaRa", "CysaRa.Content.RuneHearthLook"));
+        }
+
+        [Fact]
+        public void TheEnchantingTableCarriesItsGlow()
+        {
+            object table = Prefab("MP_EnchantTable");
+            Assert.NotNull(table);
+            Assert.NotNull(Component(table, "CysaRa", "CysaRa.Content.EnchantTableGlow"));
+        }
+
+        // Sign snap points on: the hammer's thin walls get the marker that points out of their backs.
+        [Fact]
+        public void SignSnapPointsFollowTheirSetting()
+        {
+            Assert.Contains("_mp_wallback", Children(Prefab("woodwall")));
+        }
+
+        // The tree key with Great tree map on opens the map, and the tree counts as open while it is up.
+        [Fact]
+        public void TheGreatTreeMapOpensFromTheTreeKey()
+        {
+            Assert.True((bool)Start.Value.Seen["map open"]);
+            Assert.True((bool)Start.Value.Seen["tree open"]);
+        }
+
+        // A tick of each list the parts were joined to has run: the QoL pack's (the companions' voices have scanned),
+        // the plug-in's (new places in old worlds has looked at the world), and the seasons' (summer heat kept time).
+        [Fact]
+        public void TheJoinedTicksRun()
+        {
+            Assert.True((float)Start.Value.Seen["companion voice next scan"] > 0f, "the companions' voices never scanned");
+            Assert.True((float)Start.Value.Seen["old worlds waiting since"] > 0f, "new places in old worlds never looked");
+            Assert.True((float)Start.Value.Seen["summer heat last"] >= 0f, "summer heat never kept time");
+        }
+
+        // Village sizes turned off in the game: the village's setting listener takes the hamlets out of new land.
+        [Fact]
+        public void VillageSizesTurnedOffLeaveNoHamletsInNewLand()
+        {
+            var hamlets = (List<int>)Start.Value.Seen["hamlets"];
+            Assert.NotEmpty(hamlets);
+            Assert.All(hamlets, quantity => Assert.Equal(0, quantity));
+        }
+    }
+}

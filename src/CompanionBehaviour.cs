@@ -7,7 +7,8 @@ namespace CysaRa.Content
     /// A companion's own mind, on its body beside the game's MonsterAI. The owner of the body runs it: after the
     /// game's AI it fights through CompanionFight, works the job it is bound to through CompanionJobs, asks the job
     /// boards for duty when it is free, keeps a post on its leader's ship through CompanionCrew, and says why it is
-    /// idle. A job is bound through the "MP_CompanionJob" RPC, so anyone may ask and the owner writes it.
+    /// idle. A job is bound through the "MP_CompanionJob" RPC, so anyone may ask and the owner writes it; its view
+    /// also takes the XP, level-up and assist calls that CompanionLevels and CompanionFight send it.
     /// </summary>
     internal sealed class CompanionBehaviour : MonoBehaviour
     {
@@ -93,10 +94,35 @@ namespace CysaRa.Content
             if (View != null && View.IsValid())
             {
                 View.Register<int, Vector3>(CompanionJobs.BindRpc, OnBind);
+                View.Register<float>(CompanionLevels.XpRpc, OnXp);
+                View.Register<int>(CompanionLevels.LevelUpRpc, OnLevelUp);
+                View.Register<ZDOID, string>(CompanionFight.AssistRpc, OnAssist);
                 if (View.IsOwner() && View.GetZDO().GetVec3(HomeKey, Vector3.zero) == Vector3.zero)
                 {
                     View.GetZDO().Set(HomeKey, transform.position);
                 }
+                CompanionLevels.Watch(Body, View);
+            }
+        }
+
+        private void OnXp(long sender, float amount)
+        {
+            CompanionLevels.Receive(Body, View, amount);
+        }
+
+        private void OnLevelUp(long sender, int level)
+        {
+            CompanionLevels.Celebrate(Body, level);
+        }
+
+        /// <summary>Its leader struck something or was struck: it turns on the foe.</summary>
+        private void OnAssist(long sender, ZDOID target, string why)
+        {
+            GameObject found = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(target) : null;
+            Character enemy = found != null ? found.GetComponent<Character>() : null;
+            if (enemy != null)
+            {
+                CompanionFight.Assist(Body, _ai, enemy, why);
             }
         }
 

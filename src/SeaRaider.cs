@@ -94,6 +94,8 @@ namespace CysaRa.Content
                 // He must walk decks and water, so he does not shy from water.
                 ai.m_avoidWater = false;
             }
+            // The Sea King is no companion.
+            UnityEngine.Object.DestroyImmediate(king.GetComponent<CompanionBehaviour>(), true);
             king.AddComponent<FolkDress>().Kind = KindRaider;
             LivingWater.Drops(king, new List<KeyValuePair<string, int>>
             {

@@ -107,6 +107,8 @@ namespace CysaRa.Content
             humanoid.m_randomSets = new Humanoid.ItemSet[0];
             humanoid.m_randomItems = new Humanoid.RandomItem[0];
             CompanionCombat.PrepareFists(humanoid);
+            // The companion's own mind; the bodies built here for others take it off again.
+            go.AddComponent<CompanionBehaviour>();
             Plugin.Log.LogInfo("Built " + name + " from the player body (Humanoid on the Dverger's behaviour).");
             return go;
         }

@@ -33,6 +33,8 @@ namespace CysaRa.Api
             {
                 // The group set to the name makes bodies of one prefab count as the same group.
                 humanoid.m_group = prefabName;
+                // Another mod's body is no companion of CysaRa's.
+                UnityEngine.Object.DestroyImmediate(body.GetComponent<CompanionBehaviour>(), true);
             }
 
             return body;

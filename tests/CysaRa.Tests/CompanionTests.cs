@@ -1,0 +1,199 @@
+// Tests of the companion's mind after the host's start: the body VikingBody builds carries CompanionBehaviour, which
+// takes a job, registers the XP, level-up and assist calls on the companion's view and brings its level into its
+// owner's record as it wakes; the bodies built from it for others carry none.
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Loader;
+using Xunit;
+
+namespace CysaRa.Tests
+{
+    public class CompanionTests
+    {
+        private const string Settings = "[7 - Companions]\nCompanion levels = true\nCompanion keep levels = true\n";
+
+        // Assemblies the fresh context shares with the test's own: the patching library and its parts hold no game state.
+        private static readonly string[] Shared = { "0Harmony", "MonoMod", "Mono.Cecil" };
+
+        // One start of the host for this file, in a load context of its own; then one companion prefab built as
+        // VikingBody builds the companion's body and added to the game as Jotunn adds prefabs.
+        private static readonly Lazy<AssemblyLoadContext> Started = new Lazy<AssemblyLoadContext>(Start);
+        private static readonly Lazy<object> Prefab = new Lazy<object>(BuildPrefab);
+
+        private sealed class StartContext : AssemblyLoadContext
+        {
+            private readonly AssemblyDependencyResolver _resolver;
+            private readonly string _folder;
+
+            public StartContext(string hostDll) : base("cysara-companion-" + Guid.NewGuid().ToString("N"))
+            {
+                _resolver = new AssemblyDependencyResolver(hostDll);
+                _folder = Path.GetDirectoryName(hostDll);
+            }
+
+            protected override Assembly Load(AssemblyName name)
+            {
+                if (Shared.Any(prefix => name.Name.StartsWith(prefix, StringComparison.Ordinal)))
+                {
+                    return null;
+                }
+                string path = _resolver.ResolveAssemblyToPath(name);
+                if (path == null)
+                {
+                    string beside = Path.Combine(_folder, name.Name + ".dll");
+                    path = File.Exists(beside) ? beside : null;
+                }
+                return path != null ? LoadFromAssemblyPath(path) : null;
+            }
+        }
+
+        private static AssemblyLoadContext Start()
+        {
+            string hostDll = HostRun.HostDll();
+            Assert.True(File.Exists(hostDll), "no host at " + hostDll);
+            var context = new StartContext(hostDll);
+            Assembly host = context.LoadFromAssemblyPath(hostDll);
+            string folder = HostRun.NewFolder("companion", Settings);
+            TextReader input = System.Console.In;
+            try
+            {
+                System.Console.SetIn(new StringReader(string.Empty));
+                object exit = host.GetType("Host.Program", true).GetMethod("Main").Invoke(null, new object[] { new[] { folder } });
+                Assert.Equal(0, exit);
+            }
+            finally
+            {
+                System.Console.SetIn(input);
+                HostRun.Remove(folder);
+            }
+            return context;
+        }
+
+        private static Type Type(string assembly, string name)
+        {
+            return Started.Value.Assemblies.Single(loaded => loaded.GetName().Name == assembly).GetType(name, true);
+        }
+
+        private static Type Game(string name) => Type("assembly_valheim", name);
+
+        private static object Invoke(object owner, string method, params object[] arguments)
+        {
+            Type type = owner as Type ?? owner.GetType();
+            object target = owner is Type ? null : owner;
+            Type[] types = arguments.Select(argument => argument.GetType()).ToArray();
+            MethodInfo found = type.GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance, null, types, null);
+            Assert.True(found != null, type.Name + "." + method + " not found");
+            return found.Invoke(target, arguments);
+        }
+
+        private static object Field(object owner, string name)
+        {
+            Type type = owner as Type ?? owner.GetType();
+            object target = owner is Type ? null : owner;
+            const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+            FieldInfo field = type.GetField(name, all);
+            return field != null ? field.GetValue(target) : type.GetProperty(name, all).GetValue(target);
+        }
+
+        private static object Component(object gameObject, Type type)
+        {
+            return gameObject.GetType().GetMethod("GetComponent", System.Type.EmptyTypes).MakeGenericMethod(type).Invoke(gameObject, null);
+        }
+
+        private static object Vector(float x, float y, float z)
+        {
+            return Activator.CreateInstance(Type("UnityEngine", "UnityEngine.Vector3"), x, y, z);
+        }
+
+        // The game's own hash of a name, as its tables are keyed.
+        private static int Hash(string name)
+        {
+            return (int)Invoke(Game("StringExtensionMethods"), "GetStableHashCode", name);
+        }
+
+        private static Type Mind => Type("CysaRa", "CysaRa.Content.CompanionBehaviour");
+
+        private static object LocalPlayer => Field(Game("Player"), "m_localPlayer");
+
+        private static object BuildPrefab()
+        {
+            object body = Invoke(Type("CysaRa", "CysaRa.Content.VikingBody"), "Build", "MP_TestCompanion");
+            Assert.NotNull(body);
+            object prefabs = Field(Type("Jotunn", "Jotunn.Managers.PrefabManager"), "Instance");
+            Invoke(prefabs, "AddPrefab", body);
+            return body;
+        }
+
+        // A companion of the local player's at the given level, made from its world data as the game loads one.
+        private static object Spawn(int level)
+        {
+            object prefab = Prefab.Value;
+            object zdos = Field(Game("ZDOMan"), "instance");
+            object zdo = Invoke(zdos, "CreateNewZDO", Vector(3f, 0f, 3f), Hash("MP_TestCompanion"));
+            Invoke(zdo, "Set", "MP_OwnerId", (long)Invoke(LocalPlayer, "GetPlayerID"));
+            Invoke(zdo, "Set", "MP_OwnerName", (string)Invoke(LocalPlayer, "GetPlayerName"));
+            Invoke(zdo, "Set", "MP_CompanionLevel", level);
+            object made = Invoke(Field(Game("ZNetScene"), "instance"), "CreateObject", zdo);
+            Assert.True(made != null && made != prefab, "no companion was made from its world data");
+            return made;
+        }
+
+        private static object View(object companion) => Component(companion, Game("ZNetView"));
+
+        private static object Zdo(object companion) => Invoke(View(companion), "GetZDO");
+
+        [Fact]
+        public void ACompanionBodyCarriesItsMindAndTakesAJob()
+        {
+            object companion = Spawn(1);
+            object mind = Component(companion, Mind);
+            Assert.NotNull(mind);
+            Assert.Contains(mind, ((IEnumerable)Field(Mind, "All")).Cast<object>());
+
+            // The cook's job (JobKind 1) at a spot, asked through the view as any player asks.
+            Invoke(View(companion), "InvokeRPC", "MP_CompanionJob", new object[] { 1, Vector(8f, 0f, 2f) });
+            Assert.Equal(1, Invoke(Zdo(companion), "GetInt", "MP_Job", 0));
+            Assert.Equal(Vector(8f, 0f, 2f), Invoke(Zdo(companion), "GetVec3", "MP_JobAt", Vector(0f, 0f, 0f)));
+        }
+
+        [Fact]
+        public void TheCompanionsViewTakesItsXpLevelUpAndAssistCalls()
+        {
+            object companion = Spawn(1);
+            IDictionary functions = (IDictionary)Field(View(companion), "m_functions");
+            foreach (string name in new[] { "MP_CompanionXp", "MP_CompanionLevelUp", "MP_CompanionAssist" })
+            {
+                Assert.True(functions.Contains(Hash(name)), name + " is not registered on the companion's view");
+            }
+
+            // XP sent to the body, as CompanionLevels.Earn sends it from another peer, reaches the owner's count.
+            Invoke(View(companion), "InvokeRPC", "MP_CompanionXp", new object[] { 5f });
+            Assert.True((float)Invoke(Zdo(companion), "GetFloat", "MP_CompanionXp", 0f) > 0f
+                || (int)Invoke(Zdo(companion), "GetInt", "MP_CompanionLevel", 1) > 1, "the XP sent did not reach the companion");
+        }
+
+        [Fact]
+        public void ACompanionWakingBringsItsLevelIntoItsOwnersRecord()
+        {
+            Spawn(7);
+            IDictionary record = (IDictionary)Field(LocalPlayer, "m_customData");
+            Assert.True(record.Contains("MP_CompanionProgress0"), "the owner keeps no record of the warrior's level");
+            Assert.StartsWith("7|", (string)record["MP_CompanionProgress0"]);
+        }
+
+        [Fact]
+        public void BodiesBuiltFromTheCompanionsForOthersCarryNoMind()
+        {
+            object scene = Field(Game("ZNetScene"), "instance");
+            foreach (string name in new[] { "MP_SeaKing", "MP_Villager", "MP_Bryti" })
+            {
+                object prefab = Invoke(scene, "GetPrefab", name);
+                Assert.True(prefab != null, name + " is not in ZNetScene");
+                Assert.True(Component(prefab, Mind) == null, name + " carries a companion's mind");
+            }
+        }
+    }
+}

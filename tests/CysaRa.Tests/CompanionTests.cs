@@ -11,6 +11,9 @@ using Xunit;
 
 namespace CysaRa.Tests
 {
+    // Two starts of the host in one process at the same time get in each other's way (they share the patching library),
+    // so this file joins the test collection of RegistrationTests, whose classes xunit runs one after another.
+    [Collection("Test collection for CysaRa.Tests.RegistrationTests")]
     public class CompanionTests
     {
         private const string Settings = "[7 - Companions]\nCompanion levels = true\nCompanion keep levels = true\n";

@@ -11,73 +11,32 @@ using Xunit;
 
 namespace CysaRa.Tests
 {
-    // Two starts of the host in one process at the same time get in each other's way (they share the patching library),
-    // so this file joins the test collection of RegistrationTests, whose classes xunit runs one after another.
-    [Collection("Test collection for CysaRa.Tests.RegistrationTests")]
+    [Collection(HostRun.InProcess)]
     public class CompanionTests
     {
         private const string Settings = "[7 - Companions]\nCompanion levels = true\nCompanion keep levels = true\n";
-
-        // Assemblies the fresh context shares with the test's own: the patching library and its parts hold no game state.
-        private static readonly string[] Shared = { "0Harmony", "MonoMod", "Mono.Cecil" };
 
         // One start of the host for this file, in a load context of its own; then one companion prefab built as
         // VikingBody builds the companion's body and added to the game as Jotunn adds prefabs.
         private static readonly Lazy<AssemblyLoadContext> Started = new Lazy<AssemblyLoadContext>(Start);
         private static readonly Lazy<object> Prefab = new Lazy<object>(BuildPrefab);
 
-        private sealed class StartContext : AssemblyLoadContext
-        {
-            private readonly AssemblyDependencyResolver _resolver;
-            private readonly string _folder;
-
-            public StartContext(string hostDll) : base("cysara-companion-" + Guid.NewGuid().ToString("N"))
-            {
-                _resolver = new AssemblyDependencyResolver(hostDll);
-                _folder = Path.GetDirectoryName(hostDll);
-            }
-
-            protected override Assembly Load(AssemblyName name)
-            {
-                if (Shared.Any(prefix => name.Name.StartsWith(prefix, StringComparison.Ordinal)))
-                {
-                    return null;
-                }
-                string path = _resolver.ResolveAssemblyToPath(name);
-                if (path == null)
-                {
-                    string beside = Path.Combine(_folder, name.Name + ".dll");
-                    path = File.Exists(beside) ? beside : null;
-                }
-                return path != null ? LoadFromAssemblyPath(path) : null;
-            }
-        }
-
         private static AssemblyLoadContext Start()
         {
-            string hostDll = HostRun.HostDll();
-            Assert.True(File.Exists(hostDll), "no host at " + hostDll);
-            var context = new StartContext(hostDll);
-            Assembly host = context.LoadFromAssemblyPath(hostDll);
             string folder = HostRun.NewFolder("companion", Settings);
-            TextReader input = System.Console.In;
             try
             {
-                System.Console.SetIn(new StringReader(string.Empty));
-                object exit = host.GetType("Host.Program", true).GetMethod("Main").Invoke(null, new object[] { new[] { folder } });
-                Assert.Equal(0, exit);
+                return HostRun.StartInProcess(folder);
             }
             finally
             {
-                System.Console.SetIn(input);
                 HostRun.Remove(folder);
             }
-            return context;
         }
 
         private static Type Type(string assembly, string name)
         {
-            return Started.Value.Assemblies.Single(loaded => loaded.GetName().Name == assembly).GetType(name, true);
+            return HostRun.Loaded(Started.Value, assembly).GetType(name, true);
         }
 
         private static Type Game(string name) => Type("assembly_valheim", name);

@@ -1,13 +1,85 @@
-// Starts the host as a user does, in a process of its own: the game folder, the game's command line and the lines typed.
+// Starts the host as a user does, in a process of its own: the game folder, the game's command line and the lines typed;
+// or inside the test process, in a load context of its own, for tests that look into the game's stand-in.
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Loader;
 using Xunit;
 
 namespace CysaRa.Tests
 {
+    // Starts of the host in this process share the patching library, so they run one after another.
+    [CollectionDefinition(HostRun.InProcess, DisableParallelization = true)]
+    public class StartsInThisProcess
+    {
+    }
+
     internal static class HostRun
     {
+        public const string InProcess = "Starts in this process";
+
+        // Assemblies a start in this process shares with the test's own: the patching library and its parts hold no game state.
+        private static readonly string[] Shared = { "0Harmony", "MonoMod", "Mono.Cecil" };
+
+        // A context of its own for one start of the host, loading the host's assemblies from the host's folder.
+        private sealed class StartContext : AssemblyLoadContext
+        {
+            private readonly AssemblyDependencyResolver _resolver;
+            private readonly string _folder;
+
+            public StartContext(string hostDll) : base("cysara-start-" + Guid.NewGuid().ToString("N"))
+            {
+                _resolver = new AssemblyDependencyResolver(hostDll);
+                _folder = Path.GetDirectoryName(hostDll);
+            }
+
+            protected override Assembly Load(AssemblyName name)
+            {
+                if (Shared.Any(prefix => name.Name.StartsWith(prefix, StringComparison.Ordinal)))
+                {
+                    return null;
+                }
+                string path = _resolver.ResolveAssemblyToPath(name);
+                if (path == null)
+                {
+                    string beside = Path.Combine(_folder, name.Name + ".dll");
+                    path = File.Exists(beside) ? beside : null;
+                }
+                return path != null ? LoadFromAssemblyPath(path) : null;
+            }
+        }
+
+        /// <summary>
+        /// Runs the host's Main on the folder inside this process, in a load context of its own so that its static state does
+        /// not mix with the other tests'; the lines typed come from the reader made for the context (none when not given).
+        /// </summary>
+        public static AssemblyLoadContext StartInProcess(string gameFolder, Func<AssemblyLoadContext, TextReader> typed = null)
+        {
+            string hostDll = HostDll();
+            Assert.True(File.Exists(hostDll), "no host at " + hostDll);
+            var context = new StartContext(hostDll);
+            Assembly host = context.LoadFromAssemblyPath(hostDll);
+            TextReader input = System.Console.In;
+            try
+            {
+                System.Console.SetIn(typed != null ? typed(context) : new StringReader(string.Empty));
+                object exit = host.GetType("Host.Program", true).GetMethod("Main").Invoke(null, new object[] { new[] { gameFolder } });
+                Assert.Equal(0, exit);
+            }
+            finally
+            {
+                System.Console.SetIn(input);
+            }
+            return context;
+        }
+
+        public static Assembly Loaded(AssemblyLoadContext context, string name)
+        {
+            return context.Assemblies.Single(assembly => assembly.GetName().Name == name);
+        }
+
         public static string HostDll()
         {
             // tests/CysaRa.Tests/bin/<Configuration>/net10.0 -> host/bin/<Configuration>/net10.0/Host.dll

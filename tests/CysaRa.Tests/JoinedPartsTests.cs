@@ -12,16 +12,9 @@ using Xunit;
 namespace CysaRa.Tests
 {
     // Alone, after the other tests: the start reads its lines from the process's standard input.
-    [CollectionDefinition("Joined parts", DisableParallelization = true)]
-    public class JoinedPartsCollection
-    {
-    }
-
-    [Collection("Joined parts")]
+    [Collection(HostRun.InProcess)]
     public class JoinedPartsTests
     {
-        private static readonly string[] Shared = { "0Harmony", "MonoMod", "Mono.Cecil" };
-
         private const string Settings =
             "[3 - Building]\nSign snap points = true\n" +
             "[6 - World]\nUpgrade tree = true\nGreat tree = true\nGreat tree map = true\nNew places in unexplored land of old worlds = true\n" +
@@ -37,33 +30,6 @@ namespace CysaRa.Tests
         {
             public AssemblyLoadContext Context;
             public readonly Dictionary<string, object> Seen = new Dictionary<string, object>();
-        }
-
-        private sealed class StartContext : AssemblyLoadContext
-        {
-            private readonly AssemblyDependencyResolver _resolver;
-            private readonly string _folder;
-
-            public StartContext(string hostDll) : base("cysara-joined-" + Guid.NewGuid().ToString("N"))
-            {
-                _resolver = new AssemblyDependencyResolver(hostDll);
-                _folder = Path.GetDirectoryName(hostDll);
-            }
-
-            protected override Assembly Load(AssemblyName name)
-            {
-                if (Shared.Any(prefix => name.Name.StartsWith(prefix, StringComparison.Ordinal)))
-                {
-                    return null;
-                }
-                string path = _resolver.ResolveAssemblyToPath(name);
-                if (path == null)
-                {
-                    string beside = Path.Combine(_folder, name.Name + ".dll");
-                    path = File.Exists(beside) ? beside : null;
-                }
-                return path != null ? LoadFromAssemblyPath(path) : null;
-            }
         }
 
         // Hands the host its lines; before the last two (the last wait and quit) it runs what the test does in the
@@ -97,21 +63,18 @@ namespace CysaRa.Tests
 
         private static Started Run()
         {
-            string hostDll = HostRun.HostDll();
-            Assert.True(File.Exists(hostDll), "no host at " + hostDll);
-            var started = new Started { Context = new StartContext(hostDll) };
-            Assembly host = started.Context.LoadFromAssemblyPath(hostDll);
+            var started = new Started();
             string folder = HostRun.NewFolder("joined", Settings);
-            TextReader input = System.Console.In;
             try
             {
-                System.Console.SetIn(new Typed(Lines, () => TurnOffVillageSizes(started), () => Look(started)));
-                object exit = host.GetType("Host.Program", true).GetMethod("Main").Invoke(null, new object[] { new[] { folder } });
-                Assert.Equal(0, exit);
+                HostRun.StartInProcess(folder, context =>
+                {
+                    started.Context = context;
+                    return new Typed(Lines, () => TurnOffVillageSizes(started), () => Look(started));
+                });
             }
             finally
             {
-                System.Console.SetIn(input);
                 HostRun.Remove(folder);
             }
             return started;
@@ -145,7 +108,7 @@ namespace CysaRa.Tests
 
         private static Assembly Loaded(Started started, string name)
         {
-            return started.Context.Assemblies.Single(assembly => assembly.GetName().Name == name);
+            return HostRun.Loaded(started.Context, name);
         }
 
         private static object Field(object owner, string name)

@@ -9,14 +9,7 @@ using Xunit;
 
 namespace CysaRa.Tests
 {
-    // The start runs alone, after the tests that run side by side: two starts of the host at once in one process trip
-    // over each other.
-    [CollectionDefinition(nameof(ObjectHookTests), DisableParallelization = true)]
-    public class ObjectHookStart
-    {
-    }
-
-    [Collection(nameof(ObjectHookTests))]
+    [Collection(HostRun.InProcess)]
     public class ObjectHookTests
     {
         private const string Settings =
@@ -24,69 +17,30 @@ namespace CysaRa.Tests
             "[6 - World]\nEverything floats = true\n" +
             "[8 - Containers]\nWood chest size = 6x4\n";
 
-        // Assemblies the fresh context shares with the test's own: the patching library and its parts hold no game state.
-        private static readonly string[] Shared = { "0Harmony", "MonoMod", "Mono.Cecil" };
-
         // One start of the host for the tests of this file, in a load context of its own, as in RegistrationTests.
         private static readonly Lazy<AssemblyLoadContext> Started = new Lazy<AssemblyLoadContext>(Start);
 
-        private sealed class StartContext : AssemblyLoadContext
-        {
-            private readonly AssemblyDependencyResolver _resolver;
-            private readonly string _folder;
-
-            public StartContext(string hostDll) : base("cysara-hooks-" + Guid.NewGuid().ToString("N"))
-            {
-                _resolver = new AssemblyDependencyResolver(hostDll);
-                _folder = Path.GetDirectoryName(hostDll);
-            }
-
-            protected override Assembly Load(AssemblyName name)
-            {
-                if (Shared.Any(prefix => name.Name.StartsWith(prefix, StringComparison.Ordinal)))
-                {
-                    return null;
-                }
-                string path = _resolver.ResolveAssemblyToPath(name);
-                if (path == null)
-                {
-                    string beside = Path.Combine(_folder, name.Name + ".dll");
-                    path = File.Exists(beside) ? beside : null;
-                }
-                return path != null ? LoadFromAssemblyPath(path) : null;
-            }
-        }
-
         private static AssemblyLoadContext Start()
         {
-            string hostDll = HostRun.HostDll();
-            Assert.True(File.Exists(hostDll), "no host at " + hostDll);
-            var context = new StartContext(hostDll);
-            Assembly host = context.LoadFromAssemblyPath(hostDll);
             string folder = HostRun.NewFolder("hooks", Settings);
-            TextReader input = System.Console.In;
             try
             {
-                System.Console.SetIn(new StringReader(string.Empty));
-                object exit = host.GetType("Host.Program", true).GetMethod("Main").Invoke(null, new object[] { new[] { folder } });
-                Assert.Equal(0, exit);
+                return HostRun.StartInProcess(folder);
             }
             finally
             {
-                System.Console.SetIn(input);
                 HostRun.Remove(folder);
             }
-            return context;
         }
 
         private static Type Game(string name)
         {
-            return Started.Value.Assemblies.Single(assembly => assembly.GetName().Name == "assembly_valheim").GetType(name, true);
+            return HostRun.Loaded(Started.Value, "assembly_valheim").GetType(name, true);
         }
 
         private static Type Engine(string name)
         {
-            return Started.Value.Assemblies.Single(assembly => assembly.GetName().Name == "UnityEngine").GetType(name, true);
+            return HostRun.Loaded(Started.Value, "UnityEngine").GetType(name, true);
         }
 
         private static object Field(object owner, string name)

@@ -10,74 +10,29 @@ using Xunit;
 
 namespace CysaRa.Tests
 {
-    // Starts of the host in this process share the patching library, so they run one after another.
-    [Collection("Starts in this process")]
+    [Collection(HostRun.InProcess)]
     public class RegistrationTests
     {
-        // Assemblies the fresh context shares with the test's own: the patching library and its parts hold no game state.
-        private static readonly string[] Shared = { "0Harmony", "MonoMod", "Mono.Cecil" };
-
         // One start of the host for the tests of this file, in a load context of its own so that its static state
         // does not mix with the other tests in this process.
         private static readonly Lazy<AssemblyLoadContext> Started = new Lazy<AssemblyLoadContext>(Start);
 
-        // A context of its own for one start of the host, loading the host's assemblies from the host's folder.
-        private sealed class StartContext : AssemblyLoadContext
-        {
-            private readonly AssemblyDependencyResolver _resolver;
-            private readonly string _folder;
-
-            public StartContext(string hostDll) : base("cysara-start-" + Guid.NewGuid().ToString("N"))
-            {
-                _resolver = new AssemblyDependencyResolver(hostDll);
-                _folder = Path.GetDirectoryName(hostDll);
-            }
-
-            protected override Assembly Load(AssemblyName name)
-            {
-                if (Shared.Any(prefix => name.Name.StartsWith(prefix, StringComparison.Ordinal)))
-                {
-                    return null;
-                }
-                string path = _resolver.ResolveAssemblyToPath(name);
-                if (path == null)
-                {
-                    string beside = Path.Combine(_folder, name.Name + ".dll");
-                    path = File.Exists(beside) ? beside : null;
-                }
-                return path != null ? LoadFromAssemblyPath(path) : null;
-            }
-        }
-
         private static AssemblyLoadContext Start()
         {
-            string hostDll = HostRun.HostDll();
-            Assert.True(File.Exists(hostDll), "no host at " + hostDll);
-            var context = new StartContext(hostDll);
-            Assembly host = context.LoadFromAssemblyPath(hostDll);
-            string folder = Path.Combine(Path.GetTempPath(), "cysara-registration-" + Guid.NewGuid().ToString("N"));
-            SummonTests.Prepare(folder);
-            TextReader input = System.Console.In;
+            string folder = HostRun.NewFolder("registration");
             try
             {
-                System.Console.SetIn(new StringReader(string.Empty));
-                object exit = host.GetType("Host.Program", true).GetMethod("Main").Invoke(null, new object[] { new[] { folder } });
-                Assert.Equal(0, exit);
+                return HostRun.StartInProcess(folder);
             }
             finally
             {
-                System.Console.SetIn(input);
-                if (Directory.Exists(folder))
-                {
-                    Directory.Delete(folder, true);
-                }
+                HostRun.Remove(folder);
             }
-            return context;
         }
 
-        internal static Assembly Loaded(string name)
+        private static Assembly Loaded(string name)
         {
-            return Started.Value.Assemblies.Single(assembly => assembly.GetName().Name == name);
+            return HostRun.Loaded(Started.Value, name);
         }
 
         private static object Field(object owner, string name)

@@ -7,11 +7,13 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Loader;
 using HarmonyLib;
 using Xunit;
 
 namespace CysaRa.Tests
 {
+    [Collection(HostRun.InProcess)]
     public class SummonTests
     {
         // The four bosses, and the villages with their talk, oaths and assaults, which the war horn shrine sounds.
@@ -25,16 +27,26 @@ namespace CysaRa.Tests
         // The handlers a call reached, by class and method.
         private static readonly List<string> Reached = new List<string>();
 
-        /// <summary>
-        /// Writes into the game folder of RegistrationTests' one start of the host, before it starts, the settings and the
-        /// pilot's flag file these tests look for. A second start in this process could not patch the game again.
-        /// </summary>
-        internal static void Prepare(string folder)
+        // One start of the host in this process with the settings above; one more with the pilot asked for in its flag
+        // file (the host then leaves the main menu to the pilot).
+        private static readonly Lazy<AssemblyLoadContext> Started = new Lazy<AssemblyLoadContext>(() => Start(null));
+        private static readonly Lazy<AssemblyLoadContext> Piloted = new Lazy<AssemblyLoadContext>(() => Start(Flag));
+
+        private static AssemblyLoadContext Start(string flag)
         {
-            string config = Path.Combine(folder, "BepInEx", "config");
-            Directory.CreateDirectory(config);
-            File.WriteAllText(Path.Combine(config, "cysara.cfg"), Settings);
-            File.WriteAllText(Path.Combine(config, "cysara-testpilot.flag"), Flag);
+            string folder = HostRun.NewFolder("summon", Settings);
+            try
+            {
+                if (flag != null)
+                {
+                    File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "cysara-testpilot.flag"), flag);
+                }
+                return HostRun.StartInProcess(folder);
+            }
+            finally
+            {
+                HostRun.Remove(folder);
+            }
         }
 
         private static object Static(Type type, string name)
@@ -51,7 +63,7 @@ namespace CysaRa.Tests
 
         private static Assembly Loaded(string name)
         {
-            return RegistrationTests.Loaded(name);
+            return HostRun.Loaded(Started.Value, name);
         }
 
         private static object Component(object gameObject, Type type, bool inChildren = false)
@@ -86,7 +98,6 @@ namespace CysaRa.Tests
         public void MessagesAndSuitesAreRegisteredAtTheStart()
         {
             Assembly game = Loaded("assembly_valheim");
-            Assembly mod = Loaded("CysaRa");
             Type routedType = game.GetType("ZRoutedRpc", true);
             IDictionary routes = (IDictionary)routedType.GetField("m_functions").GetValue(Static(routedType, "s_instance"));
             MethodInfo hash = game.GetType("StringExtensionMethods", true).GetMethod("GetStableHashCode");
@@ -95,12 +106,13 @@ namespace CysaRa.Tests
                 Assert.True(routes.Contains(hash.Invoke(null, new object[] { name })), name + " is not registered");
             }
 
-            IDictionary suites = (IDictionary)Static(mod.GetType("CysaRa.Content.TestPilot", true), "Suites");
+            Assembly piloted = HostRun.Loaded(Piloted.Value, "CysaRa");
+            IDictionary suites = (IDictionary)Static(piloted.GetType("CysaRa.Content.TestPilot", true), "Suites");
             foreach (string suite in new[] { "fix1207", "heavy1201", "hookcost", "hookcostdump", "redonerig1201" })
             {
                 Assert.True(suites.Contains(suite), "no suite " + suite);
             }
-            Assert.NotNull(Static(mod.GetType("CysaRa.Content.PilotKeepServe", true), "Instance"));
+            Assert.NotNull(Static(piloted.GetType("CysaRa.Content.PilotKeepServe", true), "Instance"));
         }
 
         // An offering laid on each altar, as the game calls the rune stone's UseItem with the item, reaches the boss's OnSummon.

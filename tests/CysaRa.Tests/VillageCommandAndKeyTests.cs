@@ -11,12 +11,9 @@ using Xunit;
 
 namespace CysaRa.Tests
 {
-    [Collection("Starts in this process")]
+    [Collection(HostRun.InProcess)]
     public class VillageCommandAndKeyTests
     {
-        // Assemblies the fresh context shares with the test's own: the patching library and its parts hold no game state.
-        private static readonly string[] Shared = { "0Harmony", "MonoMod", "Mono.Cecil" };
-
         private const string Settings =
             "[6 - World]\n" +
             "Village = true\n" +
@@ -34,45 +31,13 @@ namespace CysaRa.Tests
 
         private static AssemblyLoadContext _context;
 
-        private sealed class StartContext : AssemblyLoadContext
-        {
-            private readonly AssemblyDependencyResolver _resolver;
-            private readonly string _folder;
-
-            public StartContext(string hostDll) : base("cysara-villages-" + Guid.NewGuid().ToString("N"))
-            {
-                _resolver = new AssemblyDependencyResolver(hostDll);
-                _folder = Path.GetDirectoryName(hostDll);
-            }
-
-            protected override Assembly Load(AssemblyName name)
-            {
-                if (Shared.Any(prefix => name.Name.StartsWith(prefix, StringComparison.Ordinal)))
-                {
-                    return null;
-                }
-                string path = _resolver.ResolveAssemblyToPath(name);
-                if (path == null)
-                {
-                    string beside = Path.Combine(_folder, name.Name + ".dll");
-                    path = File.Exists(beside) ? beside : null;
-                }
-                return path != null ? LoadFromAssemblyPath(path) : null;
-            }
-        }
-
         private static Dictionary<string, object> Start()
         {
-            string hostDll = HostRun.HostDll();
-            _context = new StartContext(hostDll);
-            Assembly host = _context.LoadFromAssemblyPath(hostDll);
             string folder = HostRun.NewFolder("villages", Settings);
-            TextReader input = System.Console.In;
             var seen = new Dictionary<string, object>();
             try
             {
-                System.Console.SetIn(new StringReader(string.Empty));
-                Assert.Equal(0, host.GetType("Host.Program", true).GetMethod("Main").Invoke(null, new object[] { new[] { folder } }));
+                _context = HostRun.StartInProcess(folder);
 
                 // A plain village the world has raised, 120 m east and 50 m north of the player; the villages take it in
                 // at their next scan.
@@ -105,7 +70,6 @@ namespace CysaRa.Tests
             }
             finally
             {
-                System.Console.SetIn(input);
                 HostRun.Remove(folder);
             }
             return seen;
@@ -160,7 +124,7 @@ namespace CysaRa.Tests
 
         private static Type Type(string assembly, string name)
         {
-            return _context.Assemblies.Single(loaded => loaded.GetName().Name == assembly).GetType(name, true);
+            return HostRun.Loaded(_context, assembly).GetType(name, true);
         }
 
         private const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;

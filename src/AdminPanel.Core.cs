@@ -269,8 +269,7 @@ namespace CysaRa.Content
                     FillPresets();
                     break;
                 case Tab.Creatures:
-                    _content = FullScroll();
-                    FillSpawnerList();
+                    SpawnerControls(FullScroll());
                     break;
                 case Tab.Players:
                     _content = FullScroll();
@@ -1356,23 +1355,337 @@ namespace CysaRa.Content
 
         // The mod's features as the settings page groups them: id, section, then the keys, the master switch first.
         // The groupings are the mod's own; other features join through MoreFeatures at run time.
-        private static readonly string[][] SettingFeatures = new string[0][];
+        private static readonly string[][] SettingFeatures =
+        {
+            new[] { "all_cysara_bosses", "0 - Features", "All CysaRa bosses", "Fight bosses again", "Take a power again", "Take a power again days" },
+            new[] { "audulfr_boss", "0 - Features", "Audulfr boss", "Audulfr health", "Audulfr damage", "Audulfr size", "Audulfr weak to",
+                "Audulfr shrugs off", "Audulfr arrival distance", "Audulfr toll", "Audulfr interest", "Audulfr Gullsproti chance",
+                "Audulfr Úlfbrandr chance" },
+            new[] { "autobuild", "0 - Features", "Autobuild", "Contraption part limit", "Running contraptions per player", "Autobuild key" },
+            new[] { "baby_dragons", "0 - Features", "Baby dragons" },
+            new[] { "bokr_boss", "0 - Features", "Bokr boss", "Bokr health", "Bokr damage", "Bokr size", "Bokr weak to", "Bokr shrugs off",
+                "Bokr arrival distance" },
+            new[] { "boss_domains", "0 - Features", "Boss domains" },
+            new[] { "camp_tents", "0 - Features", "Camp tents" },
+            new[] { "carried_maps", "0 - Features", "Carried maps" },
+            new[] { "chart_table", "0 - Features", "Chart table", "Rune bench" },
+            new[] { "cinematic_boss_fights", "0 - Features", "Cinematic boss fights", "Cinematic boss intro", "Cinematic boss music",
+                "Cinematic boss arena", "Cinematic boss set pieces", "Cinematic boss super moves", "Cinematic boss ambience", "Cinematic boss deaths",
+                "Cinematic slow motion", "Cinematic arena healing", "Cinematic boss super move damage", "Boss arena size", "Skip boss cutscenes" },
+            new[] { "companion_jobs", "0 - Features", "Companion jobs" },
+            new[] { "companions", "0 - Features", "Companions" },
+            new[] { "contraptions", "0 - Features", "Contraptions" },
+            new[] { "creature_traits", "0 - Features", "Creature traits", "Creature trait chance", "Creature trait strength",
+                "Creature traits pay better", "Shielded trait weight", "Enraged trait weight", "Reflective trait weight", "Hardy trait weight",
+                "Traits follow stars", "Most traits on one creature", "Traits follow bosses beaten" },
+            new[] { "device_batteries", "0 - Features", "Device batteries" },
+            new[] { "dragon_egg_incubator", "0 - Features", "Dragon egg incubator" },
+            new[] { "dragon_nest", "0 - Features", "Dragon nest" },
+            new[] { "dragon_raising", "0 - Features", "Dragon raising", "Dragon growth speed" },
+            new[] { "dragon_riding", "0 - Features", "Dragon riding", "Dragon saddle without the Queen" },
+            new[] { "dragons_grow_stronger", "0 - Features", "Dragons grow stronger" },
+            new[] { "dual_wielding", "0 - Features", "Dual wielding" },
+            new[] { "dvergr_and_marble_pieces", "0 - Features", "Dvergr and marble pieces" },
+            new[] { "dvergr_rune_devices", "0 - Features", "Dvergr rune devices", "Leapshield height", "Leapshield key", "Rune rocket strength",
+                "Rune device top speed", "Rune burst key" },
+            new[] { "excavation", "0 - Features", "Excavation" },
+            new[] { "fight_from_the_saddle", "0 - Features", "Fight from the saddle" },
+            new[] { "flashbangs", "0 - Features", "Flashbangs" },
+            new[] { "food_barrels", "0 - Features", "Food barrels", "Mead barrels" },
+            new[] { "glass_and_round_pieces", "0 - Features", "Glass and round pieces" },
+            new[] { "gravejarl_boss", "0 - Features", "Gravejarl boss", "Gravejarl health", "Gravejarl damage", "Gravejarl size", "Gravejarl weak to",
+                "Gravejarl shrugs off", "Gravejarl rises from", "Gravejarl weapons", "Gravejarl bow", "Gravejarl grave axe health" },
+            new[] { "hallow_hunt", "0 - Features", "Hallow Hunt", "Hallow King night sky", "Hallow King health", "Hallow King damage",
+                "Hallow King size", "Hallow King weak to", "Hallow King shrugs off", "Hallow King stages", "Hallow King second stage health",
+                "Hallow King third stage health", "Hallow King roots", "Hallow King minions", "Hallow King minion limit", "Hallow pumpkin chance" },
+            new[] { "hallow_night", "0 - Features", "Hallow night", "Hallow night always" },
+            new[] { "horses", "0 - Features", "Horses" },
+            new[] { "hraevengr_boss", "0 - Features", "Hraevengr boss", "Hraevengr health", "Hraevengr damage", "Hraevengr size", "Hraevengr weak to",
+                "Hraevengr shrugs off", "Hraevengr rises from" },
+            new[] { "lantern_ring", "0 - Features", "Lantern Ring", "Lantern Ring forge recipe", "Lantern Ring armour glow", "Lantern Ring flight",
+                "Lantern Ring flight drain", "Lantern Ring colour change rest", "Lantern Ring flight key", "Double tap jump ends Lantern Ring flight" },
+            new[] { "lantern_ring_grows", "0 - Features", "Lantern Ring grows", "Ring growth" },
+            new[] { "lantern_ring_powers", "0 - Features", "Lantern Ring powers", "Lantern Ring power cost", "Lantern Ring power damage",
+                "Lantern Ring power rest" },
+            new[] { "lively_contraptions", "0 - Features", "Lively contraptions", "Rune springs and stakes" },
+            new[] { "living_water", "0 - Features", "Living Water", "Sea event rate", "Sea King raiders", "Sea King raider strength", "Kraken health",
+                "Kraken damage" },
+            new[] { "load_only_what_you_use", "0 - Features", "Load only what you use", "Leave switched off features unhooked" },
+            new[] { "loot_chests_per_player", "0 - Features", "Loot chests per player" },
+            new[] { "mosskin_boss", "0 - Features", "Mosskin boss", "Mosskin health", "Mosskin damage", "Mosskin size", "Mosskin arrival distance",
+                "Mosskin weak to", "Mosskin shrugs off" },
+            new[] { "mounts", "0 - Features", "Mounts" },
+            new[] { "pack_dragons", "0 - Features", "Pack dragons" },
+            new[] { "professions", "0 - Features", "Professions", "Smart skill gain", "Profession slots", "Profession skills", "Profession cap" },
+            new[] { "red_one_boss", "0 - Features", "Red One boss", "Red One health", "Red One damage", "Red One size", "Red One arrival distance",
+                "Red One weak to", "Red One shrugs off", "Red One throws his spear", "Red One spear beam", "Red One lightning" },
+            new[] { "reinforced_chest", "0 - Features", "Reinforced chest" },
+            new[] { "ring_altar_waits_for_eikthyr", "0 - Features", "Ring altar waits for Eikthyr" },
+            new[] { "ring_batteries", "0 - Features", "Ring batteries", "Ring battery levels per charge" },
+            new[] { "ring_oath", "0 - Features", "Ring oath", "Ring oath minutes", "Ring oath drain cut", "Ring oath power up",
+                "Ring oath shout bonus", "Oath microphone sensitivity" },
+            new[] { "ring_support", "0 - Features", "Ring support", "Ring team attacks", "Ring support reaches" },
+            new[] { "rune_bellows", "0 - Features", "Rune bellows", "Rune bellows key" },
+            new[] { "rune_bellows_blast", "0 - Features", "Rune bellows blast" },
+            new[] { "rune_construct_heads", "0 - Features", "Rune construct heads" },
+            new[] { "rune_emitters", "0 - Features", "Rune emitters", "Rune flame burns buildings" },
+            new[] { "rune_lift_bladders", "0 - Features", "Rune lift bladders", "Rune lift key", "Rune fuse bombs" },
+            new[] { "rune_lights", "0 - Features", "Rune lights" },
+            new[] { "rune_motion_stones", "0 - Features", "Rune motion stones" },
+            new[] { "rune_stakes", "0 - Features", "Rune stakes" },
+            new[] { "rune_water_mouth", "0 - Features", "Rune water mouth", "Rune cannon", "Rune cannon hits buildings", "Rune spray key",
+                "Rune cannon key" },
+            new[] { "safe_dismount", "0 - Features", "Safe dismount" },
+            new[] { "saga_book", "0 - Features", "Saga Book", "Saga Book key" },
+            new[] { "server_only_mode", "0 - Features", "Server-only mode" },
+            new[] { "feat_skills", "0 - Features", "Dodge skill bonuses", "Sneak skill bonuses", "Reliable block", "Cooking skill bonuses",
+                "Cooking skill brewing", "Food feeds stamina regeneration" },
+            new[] { "starting_values_for_new_players", "0 - Features", "Starting values for new players" },
+            new[] { "step_aside_for_other_mods", "0 - Features", "Step aside for other mods" },
+            new[] { "tame_dragon_breath", "0 - Features", "Tame dragon breath" },
+            new[] { "taming_ropes", "0 - Features", "Taming ropes" },
+            new[] { "thogn_boss", "0 - Features", "Thogn boss", "Thogn health", "Thogn damage", "Thogn size", "Thogn weak to", "Thogn shrugs off",
+                "Thogn arrival distance" },
+            new[] { "troll_shoulder_ride", "0 - Features", "Troll shoulder ride" },
+            new[] { "ulfarr_boss", "0 - Features", "Ulfarr boss", "Ulfarr health", "Ulfarr damage", "Ulfarr size", "Ulfarr weak to",
+                "Ulfarr shrugs off", "Ulfarr arrival distance" },
+            new[] { "ultrahand", "0 - Features", "Ultrahand", "Ultrahand weight limit", "Ultrahand stamina cost", "Ultrahand turn left key",
+                "Ultrahand turn right key", "Ultrahand snap key", "Ultrahand free turn key", "Rune Recall key", "Rune Ascend key", "Rune Fuse key" },
+            new[] { "underwater_world", "0 - Features", "Underwater world" },
+            new[] { "upgraded_legend_models", "0 - Features", "Upgraded legend models", "Supporter legendaries in loot" },
+            new[] { "upgraded_sieges", "0 - Features", "Upgraded sieges", "Siege strength", "Siege waves", "Siege length",
+                "Sieges grow with the world", "Siege check minutes", "Siege chance", "Siege warning seconds", "Siege book", "Sieges switched off",
+                "Faction sieges", "Seasonal sieges", "Siege scoring", "Siege rewards", "War horn shrine", "War horn shrine rest minutes" },
+            new[] { "vetrnaetr", "0 - Features", "Vetrnætr" },
+            new[] { "vordr_boss", "0 - Features", "Vordr boss", "Vordr health", "Vordr damage", "Vordr size" },
+            new[] { "wild_dragons", "0 - Features", "Wild dragons" }
+        };
         private static readonly List<string[]> MoreFeatures = new List<string[]>();
         private static readonly List<string> MoreTitles = new List<string>();
 
         // Where a setting shows when its key says little about its feature: key, feature id, place.
-        private static readonly string[][] SettingHomes = new string[0][];
+        private static readonly string[][] SettingHomes =
+        {
+            new[] { "Never step aside for", "step_aside_for_other_mods", "panel_place_features" },
+            new[] { "Hide your marker on carried maps", "carried_maps", "panel_place_features" }
+        };
 
-        // The subgroups of features: name and lever token.
-        private static readonly string[][] SettingSubgroups = new string[0][];
-        private static readonly Dictionary<string, string> SubgroupOfFeature = new Dictionary<string, string>(StringComparer.Ordinal);
-        private static readonly Dictionary<string, string> SubgroupOfSection = new Dictionary<string, string>(StringComparer.Ordinal);
+        // The subgroups of features: name and lever token. Each place of the config is one, in its order.
+        private static readonly string[][] SettingSubgroups =
+        {
+            new[] { "panel_place_features", "place_features" },
+            new[] { "panel_place_quality_of_life", "place_quality_of_life" },
+            new[] { "panel_place_player", "place_player" },
+            new[] { "panel_place_building", "place_building" },
+            new[] { "panel_place_combat", "place_combat" },
+            new[] { "panel_place_production", "place_production" },
+            new[] { "panel_place_world", "place_world" },
+            new[] { "panel_place_companions", "place_companions" },
+            new[] { "panel_place_containers", "place_containers" },
+            new[] { "panel_place_crafting_and_inventory", "place_crafting_and_inventory" },
+            new[] { "panel_place_discord", "place_discord" },
+            new[] { "panel_place_sailing", "place_sailing" }
+        };
+        private static readonly Dictionary<string, string> SubgroupOfFeature = new Dictionary<string, string>(StringComparer.Ordinal)
+        {
+            { "all_cysara_bosses", "panel_place_world" },
+            { "audulfr_boss", "panel_place_world" },
+            { "autobuild", "panel_place_building" },
+            { "baby_dragons", "panel_place_features" },
+            { "bokr_boss", "panel_place_world" },
+            { "boss_domains", "panel_place_features" },
+            { "camp_tents", "panel_place_features" },
+            { "carried_maps", "panel_place_features" },
+            { "chart_table", "panel_place_features" },
+            { "cinematic_boss_fights", "panel_place_world" },
+            { "companion_jobs", "panel_place_features" },
+            { "companions", "panel_place_features" },
+            { "contraptions", "panel_place_features" },
+            { "creature_traits", "panel_place_combat" },
+            { "device_batteries", "panel_place_features" },
+            { "dragon_egg_incubator", "panel_place_features" },
+            { "dragon_nest", "panel_place_features" },
+            { "dragon_raising", "panel_place_world" },
+            { "dragon_riding", "panel_place_features" },
+            { "dragons_grow_stronger", "panel_place_features" },
+            { "dual_wielding", "panel_place_features" },
+            { "dvergr_and_marble_pieces", "panel_place_features" },
+            { "dvergr_rune_devices", "panel_place_player" },
+            { "excavation", "panel_place_features" },
+            { "fight_from_the_saddle", "panel_place_features" },
+            { "flashbangs", "panel_place_features" },
+            { "food_barrels", "panel_place_features" },
+            { "glass_and_round_pieces", "panel_place_features" },
+            { "gravejarl_boss", "panel_place_world" },
+            { "hallow_hunt", "panel_place_world" },
+            { "hallow_night", "panel_place_world" },
+            { "horses", "panel_place_features" },
+            { "hraevengr_boss", "panel_place_world" },
+            { "lantern_ring", "panel_place_world" },
+            { "lantern_ring_grows", "panel_place_world" },
+            { "lantern_ring_powers", "panel_place_world" },
+            { "lively_contraptions", "panel_place_features" },
+            { "living_water", "panel_place_sailing" },
+            { "load_only_what_you_use", "panel_place_features" },
+            { "loot_chests_per_player", "panel_place_features" },
+            { "mosskin_boss", "panel_place_world" },
+            { "mounts", "panel_place_features" },
+            { "pack_dragons", "panel_place_features" },
+            { "professions", "panel_place_player" },
+            { "red_one_boss", "panel_place_world" },
+            { "reinforced_chest", "panel_place_features" },
+            { "ring_altar_waits_for_eikthyr", "panel_place_features" },
+            { "ring_batteries", "panel_place_world" },
+            { "ring_oath", "panel_place_world" },
+            { "ring_support", "panel_place_features" },
+            { "rune_bellows", "panel_place_sailing" },
+            { "rune_bellows_blast", "panel_place_features" },
+            { "rune_construct_heads", "panel_place_features" },
+            { "rune_emitters", "panel_place_combat" },
+            { "rune_lift_bladders", "panel_place_sailing" },
+            { "rune_lights", "panel_place_features" },
+            { "rune_motion_stones", "panel_place_features" },
+            { "rune_stakes", "panel_place_features" },
+            { "rune_water_mouth", "panel_place_combat" },
+            { "safe_dismount", "panel_place_features" },
+            { "saga_book", "panel_place_quality_of_life" },
+            { "server_only_mode", "panel_place_features" },
+            { "feat_skills", "panel_place_combat" },
+            { "starting_values_for_new_players", "panel_place_features" },
+            { "step_aside_for_other_mods", "panel_place_features" },
+            { "tame_dragon_breath", "panel_place_features" },
+            { "taming_ropes", "panel_place_features" },
+            { "thogn_boss", "panel_place_world" },
+            { "troll_shoulder_ride", "panel_place_features" },
+            { "ulfarr_boss", "panel_place_world" },
+            { "ultrahand", "panel_place_building" },
+            { "underwater_world", "panel_place_features" },
+            { "upgraded_legend_models", "panel_place_world" },
+            { "upgraded_sieges", "panel_place_combat" },
+            { "vetrnaetr", "panel_place_features" },
+            { "vordr_boss", "panel_place_world" },
+            { "wild_dragons", "panel_place_features" }
+        };
+        private static readonly Dictionary<string, string> SubgroupOfSection = new Dictionary<string, string>(StringComparer.Ordinal)
+        {
+            { "0 - Features", "panel_place_features" },
+            { "1 - Quality of Life", "panel_place_quality_of_life" },
+            { "2 - Player", "panel_place_player" },
+            { "3 - Building", "panel_place_building" },
+            { "4 - Combat", "panel_place_combat" },
+            { "5 - Production", "panel_place_production" },
+            { "6 - World", "panel_place_world" },
+            { "7 - Companions", "panel_place_companions" },
+            { "8 - Containers", "panel_place_containers" },
+            { "9 - Crafting and inventory", "panel_place_crafting_and_inventory" },
+            { "9 - Discord", "panel_place_discord" },
+            { "10 - Sailing", "panel_place_sailing" }
+        };
 
-        // The category levers: token, then the keys each one switches.
-        private static readonly string[][] LeverSwitches = new string[0][];
-        private static readonly string[] PlaceOrder = new string[0];
+        // The category levers: a key each one switches, its section, and the subgroup whose lever it is.
+        private static readonly string[][] LeverSwitches =
+        {
+            new[] { "All CysaRa bosses", "0 - Features", "panel_place_world" },
+            new[] { "Audulfr boss", "0 - Features", "panel_place_world" },
+            new[] { "Autobuild", "0 - Features", "panel_place_building" },
+            new[] { "Baby dragons", "0 - Features", "panel_place_features" },
+            new[] { "Bokr boss", "0 - Features", "panel_place_world" },
+            new[] { "Boss domains", "0 - Features", "panel_place_features" },
+            new[] { "Camp tents", "0 - Features", "panel_place_features" },
+            new[] { "Carried maps", "0 - Features", "panel_place_features" },
+            new[] { "Chart table", "0 - Features", "panel_place_features" },
+            new[] { "Rune bench", "0 - Features", "panel_place_features" },
+            new[] { "Cinematic boss fights", "0 - Features", "panel_place_world" },
+            new[] { "Companion jobs", "0 - Features", "panel_place_features" },
+            new[] { "Companions", "0 - Features", "panel_place_features" },
+            new[] { "Contraptions", "0 - Features", "panel_place_features" },
+            new[] { "Creature traits", "0 - Features", "panel_place_combat" },
+            new[] { "Device batteries", "0 - Features", "panel_place_features" },
+            new[] { "Dragon egg incubator", "0 - Features", "panel_place_features" },
+            new[] { "Dragon nest", "0 - Features", "panel_place_features" },
+            new[] { "Dragon raising", "0 - Features", "panel_place_world" },
+            new[] { "Dragon riding", "0 - Features", "panel_place_features" },
+            new[] { "Dragon saddle without the Queen", "0 - Features", "panel_place_features" },
+            new[] { "Dragons grow stronger", "0 - Features", "panel_place_features" },
+            new[] { "Dual wielding", "0 - Features", "panel_place_features" },
+            new[] { "Dvergr and marble pieces", "0 - Features", "panel_place_features" },
+            new[] { "Dvergr rune devices", "0 - Features", "panel_place_player" },
+            new[] { "Excavation", "0 - Features", "panel_place_features" },
+            new[] { "Fight from the saddle", "0 - Features", "panel_place_features" },
+            new[] { "Flashbangs", "0 - Features", "panel_place_features" },
+            new[] { "Food barrels", "0 - Features", "panel_place_features" },
+            new[] { "Mead barrels", "0 - Features", "panel_place_features" },
+            new[] { "Glass and round pieces", "0 - Features", "panel_place_features" },
+            new[] { "Gravejarl boss", "0 - Features", "panel_place_world" },
+            new[] { "Hallow Hunt", "0 - Features", "panel_place_world" },
+            new[] { "Hallow night", "0 - Features", "panel_place_world" },
+            new[] { "Horses", "0 - Features", "panel_place_features" },
+            new[] { "Hraevengr boss", "0 - Features", "panel_place_world" },
+            new[] { "Lantern Ring", "0 - Features", "panel_place_world" },
+            new[] { "Lantern Ring forge recipe", "0 - Features", "panel_place_world" },
+            new[] { "Lantern Ring armour glow", "0 - Features", "panel_place_world" },
+            new[] { "Lantern Ring flight", "0 - Features", "panel_place_world" },
+            new[] { "Lantern Ring grows", "0 - Features", "panel_place_world" },
+            new[] { "Lantern Ring powers", "0 - Features", "panel_place_world" },
+            new[] { "Lively contraptions", "0 - Features", "panel_place_features" },
+            new[] { "Rune springs and stakes", "0 - Features", "panel_place_features" },
+            new[] { "Living Water", "0 - Features", "panel_place_sailing" },
+            new[] { "Load only what you use", "0 - Features", "panel_place_features" },
+            new[] { "Leave switched off features unhooked", "0 - Features", "panel_place_features" },
+            new[] { "Loot chests per player", "0 - Features", "panel_place_features" },
+            new[] { "Mosskin boss", "0 - Features", "panel_place_world" },
+            new[] { "Mounts", "0 - Features", "panel_place_features" },
+            new[] { "Pack dragons", "0 - Features", "panel_place_features" },
+            new[] { "Professions", "0 - Features", "panel_place_player" },
+            new[] { "Red One boss", "0 - Features", "panel_place_world" },
+            new[] { "Reinforced chest", "0 - Features", "panel_place_features" },
+            new[] { "Ring altar waits for Eikthyr", "0 - Features", "panel_place_features" },
+            new[] { "Ring batteries", "0 - Features", "panel_place_world" },
+            new[] { "Ring oath", "0 - Features", "panel_place_world" },
+            new[] { "Ring support", "0 - Features", "panel_place_features" },
+            new[] { "Ring team attacks", "0 - Features", "panel_place_features" },
+            new[] { "Rune bellows", "0 - Features", "panel_place_sailing" },
+            new[] { "Rune bellows blast", "0 - Features", "panel_place_features" },
+            new[] { "Rune construct heads", "0 - Features", "panel_place_features" },
+            new[] { "Rune emitters", "0 - Features", "panel_place_combat" },
+            new[] { "Rune lift bladders", "0 - Features", "panel_place_sailing" },
+            new[] { "Rune fuse bombs", "0 - Features", "panel_place_sailing" },
+            new[] { "Rune lights", "0 - Features", "panel_place_features" },
+            new[] { "Rune motion stones", "0 - Features", "panel_place_features" },
+            new[] { "Rune stakes", "0 - Features", "panel_place_features" },
+            new[] { "Rune water mouth", "0 - Features", "panel_place_combat" },
+            new[] { "Safe dismount", "0 - Features", "panel_place_features" },
+            new[] { "Saga Book", "0 - Features", "panel_place_quality_of_life" },
+            new[] { "Server-only mode", "0 - Features", "panel_place_features" },
+            new[] { "Dodge skill bonuses", "0 - Features", "panel_place_combat" },
+            new[] { "Sneak skill bonuses", "0 - Features", "panel_place_combat" },
+            new[] { "Cooking skill bonuses", "0 - Features", "panel_place_combat" },
+            new[] { "Starting values for new players", "0 - Features", "panel_place_features" },
+            new[] { "Step aside for other mods", "0 - Features", "panel_place_features" },
+            new[] { "Tame dragon breath", "0 - Features", "panel_place_features" },
+            new[] { "Taming ropes", "0 - Features", "panel_place_features" },
+            new[] { "Thogn boss", "0 - Features", "panel_place_world" },
+            new[] { "Troll shoulder ride", "0 - Features", "panel_place_features" },
+            new[] { "Ulfarr boss", "0 - Features", "panel_place_world" },
+            new[] { "Ultrahand", "0 - Features", "panel_place_building" },
+            new[] { "Underwater world", "0 - Features", "panel_place_features" },
+            new[] { "Upgraded legend models", "0 - Features", "panel_place_world" },
+            new[] { "Upgraded sieges", "0 - Features", "panel_place_combat" },
+            new[] { "Vetrnætr", "0 - Features", "panel_place_features" },
+            new[] { "Vordr boss", "0 - Features", "panel_place_world" },
+            new[] { "Wild dragons", "0 - Features", "panel_place_features" }
+        };
+        private static readonly string[] PlaceOrder =
+        {
+            "panel_place_features", "panel_place_quality_of_life", "panel_place_player", "panel_place_building", "panel_place_combat",
+            "panel_place_production", "panel_place_world", "panel_place_companions", "panel_place_containers", "panel_place_crafting_and_inventory",
+            "panel_place_discord", "panel_place_sailing"
+        };
         private const string SkillSet = "feat_skills";
-        private static readonly HashSet<string> SkillSwitches = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        private static readonly HashSet<string> SkillSwitches = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        {
+            "Dodge skill bonuses", "Sneak skill bonuses", "Cooking skill bonuses"
+        };
         private static readonly string[] OffWords = { "off", "false", "no", "0", "none", "disabled" };
 
         private const string PilotLeverGroup = "panel_lever_pilot";
@@ -1412,6 +1725,10 @@ namespace CysaRa.Content
         private static void FillSettings(GUIManager gui)
         {
             if (_entryList == null) return;
+            // A group opened or shut fills the page again in place.
+            Clear(_entryList);
+            _built = 0;
+            _left = 0;
             bool admin = PanelAdmin();
             bool client = ZNet.instance != null && !ZNet.instance.IsServer();
             List<ModConfig> mods = Mods();
@@ -1441,7 +1758,7 @@ namespace CysaRa.Content
                     || Loc.T(row.Definition.Key ?? "").IndexOf(needle, StringComparison.OrdinalIgnoreCase) >= 0)).ToList();
                 if (rows.Count == 0) continue;
                 Header(_entryList, mod.Name);
-                _expanding = needle.Length > 0;
+                Expanding(needle.Length > 0, needle);
                 Sections(rows, client, admin);
             }
             if (_left > 0) Note(_entryList, Loc.T("panel_more_left", _left));
@@ -1520,6 +1837,12 @@ namespace CysaRa.Content
             foreach (IGrouping<int, SettingRow> feature in rows.GroupBy(FeatureOf))
             {
                 List<SettingRow> inFeature = feature.ToList();
+                // Settings of no feature stand in the subgroup on their own.
+                if (feature.Key < 0)
+                {
+                    Parts(id, inFeature, client, admin);
+                    continue;
+                }
                 string sub = id + "|" + feature.Key.ToString(CultureInfo.InvariantCulture);
                 bool open = Shown(sub, false);
                 Fold(_entryList, sub, FeatureTitle(feature.Key), inFeature.Count, ChangedNote(inFeature), open, true);
@@ -1686,6 +2009,64 @@ namespace CysaRa.Content
         private static string Picked()
         {
             return string.IsNullOrEmpty(_picked) ? Loc.T("panel_pick_first") : _pickedLabel ?? _picked;
+        }
+
+        // The spawner's controls above its list: what the list shows, then what is spawned and how.
+        private static void SpawnerControls(RectTransform page)
+        {
+            RectTransform filters = Row(page, 40f);
+            InputField search = CreateInputField(filters, Loc.T("panel_spawn_search_hint"), InputField.ContentType.Standard, _search, null);
+            Sized(search, 0f, 38f, 1f);
+            search.onValueChanged.AddListener(value =>
+            {
+                _search = value ?? "";
+                Later(FillSpawnerList);
+            });
+            SpawnPick(filters, 130f, new List<string> { CatAll, CatCreatures, CatBosses, CatItems, CatPieces, CatEffects, CatOther },
+                () => _category, value => _category = value, value => Loc.T("panel_spawn_cat_" + value));
+            SpawnPick(filters, 130f, new List<string> { AllOrigins, "Vanilla", "CysaRa", OtherMods },
+                () => _spawnOrigin, value => _spawnOrigin = value, value => value == AllOrigins ? Loc.T("panel_spawn_origin_all") : value);
+            List<string> factions = new List<string> { AllFactions };
+            factions.AddRange(SpawnIndex().Select(e => e.Faction).Where(f => !string.IsNullOrEmpty(f)).Distinct().OrderBy(f => f, StringComparer.Ordinal));
+            SpawnPick(filters, 130f, factions, () => _faction, value => _faction = value,
+                value => value == AllFactions ? Loc.T("panel_spawn_faction_all") : value);
+            SpawnPick(filters, 150f, new List<string> { "0", "1", "2" }, () => _spawnSort.ToString(CultureInfo.InvariantCulture),
+                value => _spawnSort = ParseInt(value, 0), value => Loc.T("panel_spawn_sort_" + value));
+
+            RectTransform how = Row(page, 40f);
+            _amount = CreateInputField(how, Loc.T("panel_spawn_amount"), InputField.ContentType.IntegerNumber, "1", null);
+            Sized(_amount, 90f, 38f);
+            _level = CreateInputField(how, Loc.T("panel_spawn_level"), InputField.ContentType.IntegerNumber, "1", null);
+            Sized(_level, 90f, 38f);
+            Button tamed = MakeSwitch(how, _tamed, Loc.T("panel_spawn_tamed"), false);
+            Sized(tamed, 120f, 30f);
+            tamed.onClick.AddListener(() =>
+            {
+                _tamed = !_tamed;
+                SetSwitch(tamed, _tamed, Loc.T("panel_spawn_tamed"));
+            });
+            List<string> traits = new List<string>();
+            foreach (Affix affix in Enum.GetValues(typeof(Affix))) traits.Add(((int)affix).ToString(CultureInfo.InvariantCulture));
+            SpawnPick(how, 150f, traits, () => _trait.ToString(CultureInfo.InvariantCulture), value => _trait = ParseInt(value, 0),
+                value => value == "0" ? Loc.T("panel_spawn_trait_none") : Affixes.NameOf((Affix)ParseInt(value, 0)));
+            _pickedText = Label(how, Picked(), 15, TextColor, TextAnchor.MiddleLeft, false);
+            Sized(_pickedText, -1f, -1f, 1f);
+            FixedButton(how, Loc.T("panel_spawn_button"), 110f, false, Spawn);
+
+            _content = Stack(page);
+            FillSpawnerList();
+        }
+
+        // One of the spawner's picks: a button that shows the choice and opens the list of the others.
+        private static void SpawnPick(Transform row, float width, List<string> options, Func<string> current, Action<string> pick, Func<string, string> shown)
+        {
+            Button button = FixedButton(row, shown(current()), width, false, null);
+            button.onClick.AddListener(() => ShowPicker((RectTransform)button.transform, options, current(), value =>
+            {
+                pick(value);
+                SetText(button, shown(value));
+                FillSpawnerList();
+            }, shown));
         }
 
         // The items the spawner knows, with where each came from.

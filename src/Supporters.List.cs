@@ -7,11 +7,14 @@ namespace CysaRa.Content
 {
     internal static partial class Supporters
     {
-        /// <summary>One supporter: the name shown, and the platform id (Steam_...) the perks match by digits.</summary>
+        /// <summary>One supporter: the name shown, the platform id (Steam_...) the perks match by digits, their own title
+        /// after their name, and the body (model index) a companion named after them is given, -1 for none.</summary>
         internal sealed class Supporter
         {
             internal string Name = "";
             internal string Platform = "";
+            internal string Title = "";
+            internal int Body = -1;
         }
 
         /// <summary>Every supporter, in the order the list gives them.</summary>
@@ -39,10 +42,13 @@ namespace CysaRa.Content
             return All.Any(s => string.Equals(s.Name, name, StringComparison.Ordinal));
         }
 
-        /// <summary>A supporter's own title after their name; nobody on the list has one, so it is empty.</summary>
+        /// <summary>A supporter's own title after their name; empty for anyone not on the list or without one.</summary>
         internal static string TitleOf(Player player)
         {
-            return "";
+            if (player == null || !On) return "";
+            string name = player.GetPlayerName();
+            Supporter found = All.FirstOrDefault(s => string.Equals(s.Name, name, StringComparison.Ordinal));
+            return found != null ? found.Title ?? "" : "";
         }
 
         /// <summary>The thanks line under a companion named after a supporter; empty when the name is nobody's.</summary>
@@ -55,7 +61,9 @@ namespace CysaRa.Content
         /// <summary>The body (model index) a companion named after a supporter is given; -1 for any other name.</summary>
         internal static int BodyFor(string name)
         {
-            return -1;
+            if (string.IsNullOrEmpty(name)) return -1;
+            Supporter found = All.FirstOrDefault(s => string.Equals(s.Name, name, StringComparison.Ordinal));
+            return found != null ? found.Body : -1;
         }
     }
 }

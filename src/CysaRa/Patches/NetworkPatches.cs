@@ -133,6 +133,7 @@ namespace CysaRa.Patches
             ConfigSync.ApplyPackage(pkg);
             // World patches are applied again so the settings just received take effect now.
             WorldPatches.Apply();
+            CysaRa.Content.AdminPanel.StartValuesAfterConfig();
         }
 
         /// <summary>

@@ -1,0 +1,395 @@
+// Tests of the admin panel through one start of the host in this process: the panel opened with its key, the creature
+// spawner, the settings page's groups and search, the supporters' list and the starting values a joining client asks for.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Loader;
+using Xunit;
+
+namespace CysaRa.Tests
+{
+    public class AdminPanelTests
+    {
+        // Assemblies the fresh context shares with the test's own: the patching library and its parts hold no game state.
+        private static readonly string[] Shared = { "0Harmony", "MonoMod", "Mono.Cecil" };
+
+        private const string Settings = "[0 - Features]\nStarting values for new players = true\n"
+            + "[3 - Building]\nSupporter names = true\n"
+            + "[6 - World]\nAdmin panel key = F8\n";
+
+        // One start of the host for this file; what was seen at each step, in the order the steps ran.
+        private static readonly Lazy<Dictionary<string, object>> Seen = new Lazy<Dictionary<string, object>>(Start);
+
+        private sealed class StartContext : AssemblyLoadContext
+        {
+            private readonly AssemblyDependencyResolver _resolver;
+            private readonly string _folder;
+
+            public StartContext(string hostDll) : base("cysara-panel-" + Guid.NewGuid().ToString("N"))
+            {
+                _resolver = new AssemblyDependencyResolver(hostDll);
+                _folder = Path.GetDirectoryName(hostDll);
+            }
+
+            protected override Assembly Load(AssemblyName name)
+            {
+                if (Shared.Any(prefix => name.Name.StartsWith(prefix, StringComparison.Ordinal)))
+                {
+                    return null;
+                }
+                string path = _resolver.ResolveAssemblyToPath(name);
+                if (path == null)
+                {
+                    string beside = Path.Combine(_folder, name.Name + ".dll");
+                    path = File.Exists(beside) ? beside : null;
+                }
+                return path != null ? LoadFromAssemblyPath(path) : null;
+            }
+        }
+
+        private static AssemblyLoadContext _context;
+
+        private static Dictionary<string, object> Start()
+        {
+            string hostDll = HostRun.HostDll();
+            Assert.True(File.Exists(hostDll), "no host at " + hostDll);
+            _context = new StartContext(hostDll);
+            Assembly host = _context.LoadFromAssemblyPath(hostDll);
+            string folder = HostRun.NewFolder("panel", Settings);
+            TextReader input = System.Console.In;
+            var seen = new Dictionary<string, object>();
+            try
+            {
+                System.Console.SetIn(new StringReader(string.Empty));
+                object exit = host.GetType("Host.Program", true).GetMethod("Main").Invoke(null, new object[] { new[] { folder } });
+                Assert.Equal(0, exit);
+                // The world stays up after the host's input ends; the steps go on in it as the host's own lines would.
+                Press("F8");
+                seen["open"] = Get(Panel, "IsOpen");
+                Creatures(seen);
+                SettingsPage(seen);
+                SupportersList(seen);
+                JoiningClient(seen);
+            }
+            finally
+            {
+                System.Console.SetIn(input);
+                HostRun.Remove(folder);
+            }
+            return seen;
+        }
+
+        // ── The steps ══════════════════════
+
+        // The Creatures tab, opened from the rail; two of the picked creature spawned.
+        private static void Creatures(Dictionary<string, object> seen)
+        {
+            Click(((Array)Get(Panel, "_navButtons")).GetValue(2));
+            seen["tab"] = Get(Panel, "_tab").ToString();
+            seen["controls"] = new[] { "_amount", "_level", "_pickedText" }.All(name => Get(Panel, name) != null);
+            seen["spawn button"] = ButtonWith(Get(Panel, "_body"), "Spawn") != null;
+            object player = Get(Type("assembly_valheim", "Player"), "m_localPlayer");
+            seen["before"] = Near(player, "Greyling").Count;
+            IDictionary rows = (IDictionary)Get(Panel, "CreatureRows");
+            Click(rows["Greyling"]);
+            Put(Get(Panel, "_amount"), "text", "2");
+            Click(ButtonWith(Get(Panel, "_body"), "Spawn"));
+            seen["after"] = Near(player, "Greyling").Count;
+        }
+
+        // The settings page: the World place with its lever, the Red One's settings under their feature, and a search
+        // whose shut groups last only as long as it.
+        private static void SettingsPage(Dictionary<string, object> seen)
+        {
+            Click(((Array)Get(Panel, "_navButtons")).GetValue(1));
+            seen["settings tab"] = Get(Panel, "_tab").ToString();
+            object world = Fold("World");
+            seen["world lever"] = world != null && Children(world).Any(child => Name(child) == "Lever");
+            seen["health before"] = Shows("Red One health");
+            Click(world);
+            seen["red one fold"] = Fold("Red One boss") != null;
+            Click(Fold("Red One boss"));
+            seen["health under its feature"] = Shows("Red One health");
+
+            Search("Red One");
+            seen["search shows"] = Shows("Red One health");
+            Click(Fold("Red One boss"));
+            seen["shut in search"] = Shows("Red One health");
+            Search("");
+            Search("Red One");
+            seen["search again shows"] = Shows("Red One health");
+            Search("");
+        }
+
+        // A supporter on the list: their title after their name, their body for a companion named after them.
+        private static void SupportersList(Dictionary<string, object> seen)
+        {
+            Type supporters = Type("CysaRa", "CysaRa.Content.Supporters");
+            object player = Get(Type("assembly_valheim", "Player"), "m_localPlayer");
+            string name = (string)Call(player, "GetPlayerName");
+            object supporter = Activator.CreateInstance(supporters.GetNestedType("Supporter", BindingFlags.NonPublic), true);
+            Put(supporter, "Name", name);
+            Put(supporter, "Title", "Skald of the hall");
+            Put(supporter, "Body", 3);
+            IList all = (IList)Get(supporters, "All");
+            all.Add(supporter);
+            seen["hover name"] = Call(player, "GetHoverName");
+            seen["body"] = Call(supporters, "BodyFor", name);
+            seen["body of nobody"] = Call(supporters, "BodyFor", "Nobody");
+            all.Remove(supporter);
+        }
+
+        // This machine as a client of a server peer: the server's settings arrive and the new character asks for its
+        // starting values.
+        private static void JoiningClient(Dictionary<string, object> seen)
+        {
+            Type zNet = Type("assembly_valheim", "ZNet");
+            Type routed = Type("assembly_valheim", "ZRoutedRpc");
+            object net = Get(zNet, "instance");
+            object rpc = Get(routed, "instance");
+            object server = Activator.CreateInstance(Type("assembly_valheim", "ZNetPeer"), new object[] { null, true });
+            Put(server, "m_uid", 4242L);
+            IList peers = (IList)Get(net, "m_peers");
+            object settings = Call(Type("CysaRa", "CysaRa.ConfigSync"), "BuildPackage");
+            Put(zNet, "m_isServer", false);
+            Put(rpc, "m_server", false);
+            peers.Add(server);
+            Call(rpc, "AddPeer", server);
+            try
+            {
+                object data = Activator.CreateInstance(routed.GetNestedType("RoutedRPCData"));
+                Put(data, "m_senderPeerID", 4242L);
+                Put(data, "m_targetPeerID", Call(zNet, "GetUID"));
+                Put(data, "m_methodHash", Hash("CysaRa_ConfigSync"));
+                Put(data, "m_arguments", new[] { settings });
+                Call(rpc, "HandleRoutedRPC", data);
+                var asked = new List<object>();
+                foreach (object sent in (IEnumerable)Get(Get(server, "m_rpc"), "m_sent"))
+                {
+                    object[] arguments = (object[])Get(sent, "Value");
+                    object message = Activator.CreateInstance(routed.GetNestedType("RoutedRPCData"));
+                    object package = arguments[0];
+                    Call(package, "SetPos", 0);
+                    Call(message, "Deserialize", package);
+                    if ((int)Get(message, "m_methodHash") == Hash("CysaRa_StartValues"))
+                    {
+                        asked.Add(message);
+                    }
+                }
+                seen["asked"] = asked.Count;
+            }
+            finally
+            {
+                peers.Remove(server);
+                Call(rpc, "RemovePeer", server);
+                Put(rpc, "m_server", true);
+                Put(zNet, "m_isServer", true);
+            }
+        }
+
+        // ── The tests ══════════════════════
+
+        [Fact]
+        public void CreaturesTabShowsItsControlsAndSpawnsTheAmountPicked()
+        {
+            Dictionary<string, object> seen = Seen.Value;
+            Assert.Equal(true, seen["open"]);
+            Assert.Equal("Creatures", seen["tab"]);
+            Assert.Equal(true, seen["controls"]);
+            Assert.Equal(true, seen["spawn button"]);
+            Assert.Equal(0, seen["before"]);
+            Assert.Equal(2, seen["after"]);
+        }
+
+        [Fact]
+        public void SettingsSitUnderTheirFeatureInAPlaceWithItsLever()
+        {
+            Dictionary<string, object> seen = Seen.Value;
+            Assert.Equal("Settings", seen["settings tab"]);
+            Assert.Equal(true, seen["world lever"]);
+            Assert.Equal(false, seen["health before"]);
+            Assert.Equal(true, seen["red one fold"]);
+            Assert.Equal(true, seen["health under its feature"]);
+        }
+
+        // A group shut during a search opens again in the next search (Expanding clears the shut groups).
+        [Fact]
+        public void GroupsShutInASearchOpenAgainInTheNext()
+        {
+            Dictionary<string, object> seen = Seen.Value;
+            Assert.Equal(true, seen["search shows"]);
+            Assert.Equal(false, seen["shut in search"]);
+            Assert.Equal(true, seen["search again shows"]);
+        }
+
+        [Fact]
+        public void SupportersAreLookedUpInTheList()
+        {
+            Dictionary<string, object> seen = Seen.Value;
+            Assert.Contains("Skald of the hall", (string)seen["hover name"]);
+            Assert.Equal(3, seen["body"]);
+            Assert.Equal(-1, seen["body of nobody"]);
+        }
+
+        [Fact]
+        public void ANewCharacterAsksForItsStartingValuesOnceTheServersSettingsArrive()
+        {
+            Assert.Equal(1, Seen.Value["asked"]);
+        }
+
+        // ── Reaching the started game ══════════════════════
+
+        private static Type Panel => Type("CysaRa", "CysaRa.Content.AdminPanel");
+
+        private static Type Type(string assembly, string name)
+        {
+            return _context.Assemblies.Single(loaded => loaded.GetName().Name == assembly).GetType(name, true);
+        }
+
+        private const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+
+        private static object Get(object owner, string name)
+        {
+            Type type = owner as Type ?? owner.GetType();
+            object target = owner is Type ? null : owner;
+            for (Type declaring = type; declaring != null; declaring = declaring.BaseType)
+            {
+                FieldInfo field = declaring.GetField(name, Any);
+                if (field != null)
+                {
+                    return field.GetValue(target);
+                }
+                PropertyInfo property = declaring.GetProperty(name, Any);
+                if (property != null)
+                {
+                    return property.GetValue(target);
+                }
+            }
+            throw new MissingMemberException(type.FullName, name);
+        }
+
+        private static void Put(object owner, string name, object value)
+        {
+            Type type = owner as Type ?? owner.GetType();
+            object target = owner is Type ? null : owner;
+            for (Type declaring = type; declaring != null; declaring = declaring.BaseType)
+            {
+                FieldInfo field = declaring.GetField(name, Any);
+                if (field != null)
+                {
+                    field.SetValue(target, value);
+                    return;
+                }
+                PropertyInfo property = declaring.GetProperty(name, Any);
+                if (property != null)
+                {
+                    property.SetValue(target, value);
+                    return;
+                }
+            }
+            throw new MissingMemberException(type.FullName, name);
+        }
+
+        private static object Call(object owner, string name, params object[] arguments)
+        {
+            Type type = owner as Type ?? owner.GetType();
+            object target = owner is Type ? null : owner;
+            MethodInfo method = type.GetMethods(Any).First(candidate => candidate.Name == name && !candidate.IsGenericMethod
+                && candidate.GetParameters().Length == arguments.Length
+                && candidate.GetParameters().Select((parameter, i) => arguments[i] == null || parameter.ParameterType.IsInstanceOfType(arguments[i])).All(fits => fits));
+            return method.Invoke(target, arguments);
+        }
+
+        private static int Hash(string text)
+        {
+            return (int)Call(Type("assembly_valheim", "StringExtensionMethods"), "GetStableHashCode", text);
+        }
+
+        // Taps a key as the host's #press line does, then lets frames run.
+        private static void Press(string key)
+        {
+            Type engine = Type("UnityEngine", "UnityEngine.EngineStandIn");
+            Call(engine, "Tap", Enum.Parse(Type("UnityEngine", "UnityEngine.KeyCode"), key));
+            Frames();
+        }
+
+        private static void Frames()
+        {
+            Call(Type("UnityEngine", "UnityEngine.EngineStandIn"), "RunFrames", 6, 0.02f);
+        }
+
+        // Clicks a button (or the button on a game object) and lets frames run.
+        private static void Click(object button)
+        {
+            Assert.NotNull(button);
+            if (button.GetType().Name == "GameObject")
+            {
+                button = Call(button, "GetComponent", Type("UnityEngine", "UnityEngine.UI.Button"));
+            }
+            Call(Get(button, "onClick"), "Invoke");
+            Frames();
+        }
+
+        private static void Search(string text)
+        {
+            object field = Call(Get(Panel, "_entryList"), "GetComponentInChildren", Type("UnityEngine", "UnityEngine.UI.InputField"));
+            Call(Get(field, "onEndEdit"), "Invoke", text);
+            Frames();
+        }
+
+        private static string Name(object unityObject)
+        {
+            return (string)Get(unityObject, "name");
+        }
+
+        private static IEnumerable<object> Children(object gameObject)
+        {
+            object transform = Get(gameObject, "transform");
+            int count = (int)Get(transform, "childCount");
+            for (int i = 0; i < count; i++)
+            {
+                yield return Get(Call(transform, "GetChild", i), "gameObject");
+            }
+        }
+
+        private static IEnumerable<string> Texts(object gameObject)
+        {
+            object[] texts = (object[])Call(gameObject, "GetComponentsInChildren", Type("UnityEngine", "UnityEngine.UI.Text"), true);
+            return texts.Select(text => (string)Get(text, "text"));
+        }
+
+        // A group's header on the settings page, by its title.
+        private static object Fold(string title)
+        {
+            object list = Get(Get(Panel, "_entryList"), "gameObject");
+            return Children(list).FirstOrDefault(child => Name(child) == "Fold" && Texts(child).Any(text => text.Contains("   " + title + "   <color")));
+        }
+
+        // Whether a setting's card is on the settings page.
+        private static bool Shows(string key)
+        {
+            object list = Get(Get(Panel, "_entryList"), "gameObject");
+            return Children(list).Any(child => Name(child) == "Setting" && Texts(child).Any(text => text.StartsWith(key, StringComparison.Ordinal)));
+        }
+
+        private static object ButtonWith(object parent, string label)
+        {
+            object gameObject = Get(parent, "gameObject");
+            object[] buttons = (object[])Call(gameObject, "GetComponentsInChildren", Type("UnityEngine", "UnityEngine.UI.Button"), true);
+            return buttons.FirstOrDefault(button => Texts(Get(button, "gameObject")).Contains(label));
+        }
+
+        // The creatures of a prefab within a few metres of the player.
+        private static List<object> Near(object player, string prefab)
+        {
+            Type vector = Type("UnityEngine", "UnityEngine.Vector3");
+            object at = Get(Get(player, "transform"), "position");
+            object[] characters = (object[])Call(Type("UnityEngine", "UnityEngine.Object"), "FindObjectsOfType", Type("assembly_valheim", "Character"));
+            return characters.Where(character => Name(character).StartsWith(prefab + "(Clone)", StringComparison.Ordinal)
+                && (float)Call(vector, "Distance", Get(Get(character, "transform"), "position"), at) < 6f).ToList();
+        }
+    }
+}

@@ -1675,11 +1675,11 @@ namespace CysaRa.Content
             new[] { "Vordr boss", "0 - Features", "panel_place_world" },
             new[] { "Wild dragons", "0 - Features", "panel_place_features" }
         };
+        // The places that hold features, each with its category lever, in order.
         private static readonly string[] PlaceOrder =
         {
             "panel_place_features", "panel_place_quality_of_life", "panel_place_player", "panel_place_building", "panel_place_combat",
-            "panel_place_production", "panel_place_world", "panel_place_companions", "panel_place_containers", "panel_place_crafting_and_inventory",
-            "panel_place_discord", "panel_place_sailing"
+            "panel_place_world", "panel_place_sailing"
         };
         private const string SkillSet = "feat_skills";
         private static readonly HashSet<string> SkillSwitches = new HashSet<string>(StringComparer.OrdinalIgnoreCase)

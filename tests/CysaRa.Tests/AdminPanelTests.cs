@@ -11,6 +11,14 @@ using Xunit;
 
 namespace CysaRa.Tests
 {
+    // A start in this process loads the game's stand-in in a context of its own, but shares the patching library with
+    // any other start in this process; two at once get in each other's way, so this one runs when no other test does.
+    [CollectionDefinition("Admin panel start", DisableParallelization = true)]
+    public class AdminPanelStart
+    {
+    }
+
+    [Collection("Admin panel start")]
     public class AdminPanelTests
     {
         // Assemblies the fresh context shares with the test's own: the patching library and its parts hold no game state.

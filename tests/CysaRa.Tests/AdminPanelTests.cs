@@ -11,81 +11,32 @@ using Xunit;
 
 namespace CysaRa.Tests
 {
-    // A start in this process loads the game's stand-in in a context of its own, but shares the patching library with
-    // any other start in this process; two at once get in each other's way, so this one runs when no other test does.
-    [CollectionDefinition("Admin panel start", DisableParallelization = true)]
-    public class AdminPanelStart
-    {
-    }
-
-    [Collection("Admin panel start")]
+    [Collection(HostRun.InProcess)]
     public class AdminPanelTests
     {
-        // Assemblies the fresh context shares with the test's own: the patching library and its parts hold no game state.
-        private static readonly string[] Shared = { "0Harmony", "MonoMod", "Mono.Cecil" };
-
-        private const string Settings = "[0 - Features]\nStarting values for new players = true\n"
+        internal const string Settings = "[0 - Features]\nStarting values for new players = true\n"
             + "[3 - Building]\nSupporter names = true\n"
-            + "[6 - World]\nAdmin panel key = F8\n";
+            + "[6 - World]\nAdmin panel key = F7\n";
 
-        // One start of the host for this file; what was seen at each step, in the order the steps ran.
+        // What was seen at each step, in the order the steps ran.
         private static readonly Lazy<Dictionary<string, object>> Seen = new Lazy<Dictionary<string, object>>(Start);
-
-        private sealed class StartContext : AssemblyLoadContext
-        {
-            private readonly AssemblyDependencyResolver _resolver;
-            private readonly string _folder;
-
-            public StartContext(string hostDll) : base("cysara-panel-" + Guid.NewGuid().ToString("N"))
-            {
-                _resolver = new AssemblyDependencyResolver(hostDll);
-                _folder = Path.GetDirectoryName(hostDll);
-            }
-
-            protected override Assembly Load(AssemblyName name)
-            {
-                if (Shared.Any(prefix => name.Name.StartsWith(prefix, StringComparison.Ordinal)))
-                {
-                    return null;
-                }
-                string path = _resolver.ResolveAssemblyToPath(name);
-                if (path == null)
-                {
-                    string beside = Path.Combine(_folder, name.Name + ".dll");
-                    path = File.Exists(beside) ? beside : null;
-                }
-                return path != null ? LoadFromAssemblyPath(path) : null;
-            }
-        }
 
         private static AssemblyLoadContext _context;
 
         private static Dictionary<string, object> Start()
         {
-            string hostDll = HostRun.HostDll();
-            Assert.True(File.Exists(hostDll), "no host at " + hostDll);
-            _context = new StartContext(hostDll);
-            Assembly host = _context.LoadFromAssemblyPath(hostDll);
-            string folder = HostRun.NewFolder("panel", Settings);
-            TextReader input = System.Console.In;
             var seen = new Dictionary<string, object>();
-            try
+            _context = HostRun.InProcessStart;
+            // The world stays up after the host's input ends; the steps go on in it as the host's own lines would.
+            Press("F7");
+            seen["open"] = Get(Panel, "IsOpen");
+            Creatures(seen);
+            SettingsPage(seen);
+            SupportersList(seen);
+            JoiningClient(seen);
+            if ((bool)Get(Panel, "IsOpen"))
             {
-                System.Console.SetIn(new StringReader(string.Empty));
-                object exit = host.GetType("Host.Program", true).GetMethod("Main").Invoke(null, new object[] { new[] { folder } });
-                Assert.Equal(0, exit);
-                // The world stays up after the host's input ends; the steps go on in it as the host's own lines would.
-                Press("F8");
-                seen["open"] = Get(Panel, "IsOpen");
-                Creatures(seen);
-                SettingsPage(seen);
-                SupportersList(seen);
-                JoiningClient(seen);
-            }
-            finally
-            {
-                System.Console.SetIn(input);
-                HostRun.Remove(folder);
+                Press("F7");
             }
             return seen;
         }
@@ -254,7 +205,7 @@ namespace CysaRa.Tests
 
         private static Type Type(string assembly, string name)
         {
-            return _context.Assemblies.Single(loaded => loaded.GetName().Name == assembly).GetType(name, true);
+            return HostRun.Loaded(_context, assembly).GetType(name, true);
         }
 
         private const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;

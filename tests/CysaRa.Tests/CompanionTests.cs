@@ -14,7 +14,7 @@ namespace CysaRa.Tests
     [Collection(HostRun.InProcess)]
     public class CompanionTests
     {
-        private const string Settings = "[7 - Companions]\nCompanion levels = true\nCompanion keep levels = true\n";
+        internal const string Settings = "[7 - Companions]\nCompanion levels = true\nCompanion keep levels = true\n";
 
         // One start of the host for this file, in a load context of its own; then one companion prefab built as
         // VikingBody builds the companion's body and added to the game as Jotunn adds prefabs.
@@ -23,15 +23,7 @@ namespace CysaRa.Tests
 
         private static AssemblyLoadContext Start()
         {
-            string folder = HostRun.NewFolder("companion", Settings);
-            try
-            {
-                return HostRun.StartInProcess(folder);
-            }
-            finally
-            {
-                HostRun.Remove(folder);
-            }
+            return HostRun.InProcessStart;
         }
 
         private static Type Type(string assembly, string name)

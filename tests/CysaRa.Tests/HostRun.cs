@@ -10,7 +10,7 @@ using Xunit;
 
 namespace CysaRa.Tests
 {
-    // Starts of the host in this process share the patching library, so they run one after another.
+    // The tests that look into the one start of the host in this process take their turns, one after another.
     [CollectionDefinition(HostRun.InProcess, DisableParallelization = true)]
     public class StartsInThisProcess
     {
@@ -51,11 +51,26 @@ namespace CysaRa.Tests
             }
         }
 
+        // The one start of the host in this process, with the settings of every test that looks into it: a second start
+        // would meet the first one's game, since the patching library looks types up by name across the whole process.
+        private static readonly Lazy<AssemblyLoadContext> Started = new Lazy<AssemblyLoadContext>(StartOnce);
+
+        public static AssemblyLoadContext InProcessStart => Started.Value;
+
+        private static AssemblyLoadContext StartOnce()
+        {
+            string folder = NewFolder("in-process", SummonTests.Settings + ObjectHookTests.Settings + JoinedPartsTests.Settings
+                + VillageCommandAndKeyTests.Settings + AdminPanelTests.Settings + CompanionTests.Settings);
+            // The world stays up after the host's input ends, and the tests go on in it; its folder goes with the process.
+            AppDomain.CurrentDomain.ProcessExit += (sender, arguments) => Remove(folder);
+            return StartInProcess(folder);
+        }
+
         /// <summary>
         /// Runs the host's Main on the folder inside this process, in a load context of its own so that its static state does
-        /// not mix with the other tests'; the lines typed come from the reader made for the context (none when not given).
+        /// not mix with the other tests', with no lines typed.
         /// </summary>
-        public static AssemblyLoadContext StartInProcess(string gameFolder, Func<AssemblyLoadContext, TextReader> typed = null)
+        private static AssemblyLoadContext StartInProcess(string gameFolder)
         {
             string hostDll = HostDll();
             Assert.True(File.Exists(hostDll), "no host at " + hostDll);
@@ -64,7 +79,7 @@ namespace CysaRa.Tests
             TextReader input = System.Console.In;
             try
             {
-                System.Console.SetIn(typed != null ? typed(context) : new StringReader(string.Empty));
+                System.Console.SetIn(new StringReader(string.Empty));
                 object exit = host.GetType("Host.Program", true).GetMethod("Main").Invoke(null, new object[] { new[] { gameFolder } });
                 Assert.Equal(0, exit);
             }

@@ -11,18 +11,13 @@ using Xunit;
 
 namespace CysaRa.Tests
 {
-    // Alone, after the other tests: the start reads its lines from the process's standard input.
     [Collection(HostRun.InProcess)]
     public class JoinedPartsTests
     {
-        private const string Settings =
+        internal const string Settings =
             "[3 - Building]\nSign snap points = true\n" +
             "[6 - World]\nUpgrade tree = true\nGreat tree = true\nGreat tree map = true\nNew places in unexplored land of old worlds = true\n" +
             "Village = true\nVillage sizes = true\n";
-
-        // The lines typed: time for the ticks, the upgrade tree key, which opens the great tree's map, and time for the
-        // settings' listeners after Village sizes is turned off (before the last wait).
-        private static readonly string[] Lines = { "#wait 3", "#press LeftAlt + U", "#wait 1", "quit" };
 
         private static readonly Lazy<Started> Start = new Lazy<Started>(Run);
 
@@ -32,52 +27,35 @@ namespace CysaRa.Tests
             public readonly Dictionary<string, object> Seen = new Dictionary<string, object>();
         }
 
-        // Hands the host its lines; before the last two (the last wait and quit) it runs what the test does in the
-        // running game, on the host's own thread.
-        private sealed class Typed : TextReader
-        {
-            private readonly Queue<string> _lines;
-            private readonly Action _beforeWait;
-            private readonly Action _beforeQuit;
-
-            public Typed(IEnumerable<string> lines, Action beforeWait, Action beforeQuit)
-            {
-                _lines = new Queue<string>(lines);
-                _beforeWait = beforeWait;
-                _beforeQuit = beforeQuit;
-            }
-
-            public override string ReadLine()
-            {
-                if (_lines.Count == 2)
-                {
-                    _beforeWait();
-                }
-                if (_lines.Count == 1)
-                {
-                    _beforeQuit();
-                }
-                return _lines.Count > 0 ? _lines.Dequeue() : null;
-            }
-        }
-
+        // In the started game, as the host's lines would: time for the ticks, the upgrade tree key, which opens the great
+        // tree's map, and time for the settings' listeners after Village sizes is turned off; then the tree is shut, for the
+        // tests that go on in this game.
         private static Started Run()
         {
-            var started = new Started();
-            string folder = HostRun.NewFolder("joined", Settings);
-            try
-            {
-                HostRun.StartInProcess(folder, context =>
-                {
-                    started.Context = context;
-                    return new Typed(Lines, () => TurnOffVillageSizes(started), () => Look(started));
-                });
-            }
-            finally
-            {
-                HostRun.Remove(folder);
-            }
+            var started = new Started { Context = HostRun.InProcessStart };
+            Frames(started, 150);
+            Key(started, "Press", "LeftAlt");
+            Key(started, "Tap", "U");
+            Frames(started, 1);
+            Key(started, "Release", "LeftAlt");
+            Frames(started, 5);
+            TurnOffVillageSizes(started);
+            Frames(started, 50);
+            Look(started);
+            Part(started, "GreatTreePanel").GetMethod("Close", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            Frames(started, 5);
             return started;
+        }
+
+        private static void Frames(Started started, int count)
+        {
+            Loaded(started, "UnityEngine").GetType("UnityEngine.EngineStandIn", true).GetMethod("RunFrames").Invoke(null, new object[] { count, 0.02f });
+        }
+
+        private static void Key(Started started, string action, string key)
+        {
+            Type engine = Loaded(started, "UnityEngine").GetType("UnityEngine.EngineStandIn", true);
+            engine.GetMethod(action).Invoke(null, new[] { Enum.Parse(Loaded(started, "UnityEngine").GetType("UnityEngine.KeyCode", true), key) });
         }
 
         private static Type Part(Started started, string name)

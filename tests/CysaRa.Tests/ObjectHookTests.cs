@@ -12,7 +12,7 @@ namespace CysaRa.Tests
     [Collection(HostRun.InProcess)]
     public class ObjectHookTests
     {
-        private const string Settings =
+        internal const string Settings =
             "[3 - Building]\nSupporter names = true\n" +
             "[6 - World]\nEverything floats = true\n" +
             "[8 - Containers]\nWood chest size = 6x4\n";
@@ -22,15 +22,7 @@ namespace CysaRa.Tests
 
         private static AssemblyLoadContext Start()
         {
-            string folder = HostRun.NewFolder("hooks", Settings);
-            try
-            {
-                return HostRun.StartInProcess(folder);
-            }
-            finally
-            {
-                HostRun.Remove(folder);
-            }
+            return HostRun.InProcessStart;
         }
 
         private static Type Game(string name)

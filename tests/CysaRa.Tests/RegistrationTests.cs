@@ -19,15 +19,7 @@ namespace CysaRa.Tests
 
         private static AssemblyLoadContext Start()
         {
-            string folder = HostRun.NewFolder("registration");
-            try
-            {
-                return HostRun.StartInProcess(folder);
-            }
-            finally
-            {
-                HostRun.Remove(folder);
-            }
+            return HostRun.InProcessStart;
         }
 
         private static Assembly Loaded(string name)

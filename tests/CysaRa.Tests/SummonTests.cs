@@ -17,37 +17,16 @@ namespace CysaRa.Tests
     public class SummonTests
     {
         // The four bosses, and the villages with their talk, oaths and assaults, which the war horn shrine sounds.
-        private const string Settings = "[0 - Features]\nGravejarl boss = true\nMosskin boss = true\nRed One boss = true\nVordr boss = true\nUpgraded sieges = true\n"
+        internal const string Settings = "[0 - Features]\nGravejarl boss = true\nMosskin boss = true\nRed One boss = true\nVordr boss = true\nUpgraded sieges = true\n"
             + "[4 - Combat]\nWar horn shrine = true\nSettlement assaults = true\n"
             + "[6 - World]\nVillage = true\nNPC factions = true\nVillage oaths = true\nVillage talk = true\n";
 
-        // The pilot's suites, asked for in the flag file the pilot reads beside the command line, with the server helper.
-        private const string Flag = "-mptest fix1207,heavy1201,hookcost,hookcostdump,redonerig1201 -mptest-serve";
+        // The pilot's suites, asked for on the game's command line, with the server helper.
+        private const string Pilot = "-mptest fix1207,heavy1201,hookcost,hookcostdump,redonerig1201 -mptest-serve";
 
         // The handlers a call reached, by class and method.
         private static readonly List<string> Reached = new List<string>();
 
-        // One start of the host in this process with the settings above; one more with the pilot asked for in its flag
-        // file (the host then leaves the main menu to the pilot).
-        private static readonly Lazy<AssemblyLoadContext> Started = new Lazy<AssemblyLoadContext>(() => Start(null));
-        private static readonly Lazy<AssemblyLoadContext> Piloted = new Lazy<AssemblyLoadContext>(() => Start(Flag));
-
-        private static AssemblyLoadContext Start(string flag)
-        {
-            string folder = HostRun.NewFolder("summon", Settings);
-            try
-            {
-                if (flag != null)
-                {
-                    File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "cysara-testpilot.flag"), flag);
-                }
-                return HostRun.StartInProcess(folder);
-            }
-            finally
-            {
-                HostRun.Remove(folder);
-            }
-        }
 
         private static object Static(Type type, string name)
         {
@@ -63,7 +42,7 @@ namespace CysaRa.Tests
 
         private static Assembly Loaded(string name)
         {
-            return HostRun.Loaded(Started.Value, name);
+            return HostRun.Loaded(HostRun.InProcessStart, name);
         }
 
         private static object Component(object gameObject, Type type, bool inChildren = false)
@@ -92,10 +71,9 @@ namespace CysaRa.Tests
             }
         }
 
-        // The summon, oath and war horn messages are registered by the game's start, and the pilot, asked for in its flag
-        // file, knows the four suites by the names it looks them up by and starts the keepall1126mixed server helper.
+        // The summon, oath and war horn messages are registered by the game's start.
         [Fact]
-        public void MessagesAndSuitesAreRegisteredAtTheStart()
+        public void MessagesAreRegisteredAtTheStart()
         {
             Assembly game = Loaded("assembly_valheim");
             Type routedType = game.GetType("ZRoutedRpc", true);
@@ -105,14 +83,28 @@ namespace CysaRa.Tests
             {
                 Assert.True(routes.Contains(hash.Invoke(null, new object[] { name })), name + " is not registered");
             }
+        }
 
-            Assembly piloted = HostRun.Loaded(Piloted.Value, "CysaRa");
-            IDictionary suites = (IDictionary)Static(piloted.GetType("CysaRa.Content.TestPilot", true), "Suites");
-            foreach (string suite in new[] { "fix1207", "heavy1201", "hookcost", "hookcostdump", "redonerig1201" })
+        // The pilot, asked for on the game's command line, finds the four suites by the names it looks them up by and
+        // starts the keepall1126mixed server helper; it runs them in its own world and quits.
+        [Fact]
+        public void ThePilotFindsTheFourSuitesAndStartsTheServerHelper()
+        {
+            string folder = HostRun.NewFolder("pilot");
+            try
             {
-                Assert.True(suites.Contains(suite), "no suite " + suite);
+                string output = HostRun.Start(folder, "#wait 900\nquit\n", Pilot);
+                Assert.Contains("keepall1126mixed helper awake", output);
+                foreach (string suite in new[] { "fix1207", "heavy1201", "hookcost", "hookcostdump", "redonerig1201" })
+                {
+                    Assert.Contains("[MPTEST] suite " + suite + " begins", output);
+                }
+                Assert.DoesNotContain("no such suite", output);
             }
-            Assert.NotNull(Static(piloted.GetType("CysaRa.Content.PilotKeepServe", true), "Instance"));
+            finally
+            {
+                HostRun.Remove(folder);
+            }
         }
 
         // An offering laid on each altar, as the game calls the rune stone's UseItem with the item, reaches the boss's OnSummon.

@@ -14,7 +14,7 @@ namespace CysaRa.Tests
     [Collection(HostRun.InProcess)]
     public class VillageCommandAndKeyTests
     {
-        private const string Settings =
+        internal const string Settings =
             "[6 - World]\n" +
             "Village = true\n" +
             "NPC factions = true\n" +
@@ -26,52 +26,44 @@ namespace CysaRa.Tests
             "Leaderboard key = F8\n" +
             "Diplomacy key = F6\n";
 
-        // One start of the host for this file; what was seen at each step.
+        // What was seen at each step.
         private static readonly Lazy<Dictionary<string, object>> Seen = new Lazy<Dictionary<string, object>>(Start);
 
         private static AssemblyLoadContext _context;
 
         private static Dictionary<string, object> Start()
         {
-            string folder = HostRun.NewFolder("villages", Settings);
             var seen = new Dictionary<string, object>();
-            try
-            {
-                _context = HostRun.StartInProcess(folder);
+            _context = HostRun.InProcessStart;
 
-                // A plain village the world has raised, 120 m east and 50 m north of the player; the villages take it in
-                // at their next scan.
-                object zones = Get(Type("assembly_valheim", "ZoneSystem"), "instance");
-                object location = Activator.CreateInstance(Type("assembly_valheim", "ZoneSystem+ZoneLocation"));
-                Put(location, "m_prefabName", "MP_Village");
-                object at = Activator.CreateInstance(Type("UnityEngine", "UnityEngine.Vector3"), 120f, 0f, 50f);
-                Call(zones, "RegisterLocation", location, at, true);
-                Frames(600);
-                seen["list"] = Said("villages list");
-                seen["biomes"] = Said("villages biomes");
-                seen["war"] = Said("villages war");
-                seen["clear"] = Said("villages clear 20");
-                seen["unknown"] = Said("villages foo");
+            // A plain village the world has raised, 120 m east and 50 m north of the player; the villages take it in
+            // at their next scan.
+            object zones = Get(Type("assembly_valheim", "ZoneSystem"), "instance");
+            object location = Activator.CreateInstance(Type("assembly_valheim", "ZoneSystem+ZoneLocation"));
+            Put(location, "m_prefabName", "MP_Village");
+            object at = Activator.CreateInstance(Type("UnityEngine", "UnityEngine.Vector3"), 120f, 0f, 50f);
+            Call(zones, "RegisterLocation", location, at, true);
+            Frames(600);
+            seen["list"] = Said("villages list");
+            seen["biomes"] = Said("villages biomes");
+            seen["war"] = Said("villages war");
+            seen["clear"] = Said("villages clear 20");
+            seen["unknown"] = Said("villages foo");
 
-                Type panel = Type("CysaRa", "CysaRa.Content.AdminPanel");
-                Press("F7");
-                seen["panel opened"] = Get(panel, "IsOpen");
-                Press("F7");
-                seen["panel closed"] = Get(panel, "IsOpen");
-                Press("F8");
-                seen["leaderboard opened"] = Get(panel, "IsOpen");
-                seen["leaderboard tab"] = Get(panel, "_tab").ToString();
-                Press("F7");
-                Type diplomacy = Type("CysaRa", "CysaRa.Content.DiplomacyPanel");
-                Press("F6");
-                seen["diplomacy opened"] = Get(diplomacy, "IsOpen");
-                Press("F6");
-                seen["diplomacy closed"] = Get(diplomacy, "IsOpen");
-            }
-            finally
-            {
-                HostRun.Remove(folder);
-            }
+            Type panel = Type("CysaRa", "CysaRa.Content.AdminPanel");
+            Press("F7");
+            seen["panel opened"] = Get(panel, "IsOpen");
+            Press("F7");
+            seen["panel closed"] = Get(panel, "IsOpen");
+            Press("F8");
+            seen["leaderboard opened"] = Get(panel, "IsOpen");
+            seen["leaderboard tab"] = Get(panel, "_tab").ToString();
+            Press("F7");
+            Type diplomacy = Type("CysaRa", "CysaRa.Content.DiplomacyPanel");
+            Press("F6");
+            seen["diplomacy opened"] = Get(diplomacy, "IsOpen");
+            Press("F6");
+            seen["diplomacy closed"] = Get(diplomacy, "IsOpen");
             return seen;
         }
 

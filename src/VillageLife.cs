@@ -1258,13 +1258,6 @@ namespace CysaRa.Content
                     VillageStyles.Command(sender, where);
                     return;
             }
-            // The verbs that change the world are an admin's.
-            if ((verb == "clear" || verb == "give" || verb == "threat" || verb == "resolve" || verb == "turn") &&
-                !AdminPanel.IsAdmin(sender))
-            {
-                TellPeer(sender, 3, "admin_not_admin", 0);
-                return;
-            }
             if (verb == "clear")
             {
                 VillageClear.Run(sender, arg, where);

@@ -210,25 +210,7 @@ namespace CysaRa.Tests
 
         private const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
 
-        private static object Get(object owner, string name)
-        {
-            Type type = owner as Type ?? owner.GetType();
-            object target = owner is Type ? null : owner;
-            for (Type declaring = type; declaring != null; declaring = declaring.BaseType)
-            {
-                FieldInfo field = declaring.GetField(name, Any);
-                if (field != null)
-                {
-                    return field.GetValue(target);
-                }
-                PropertyInfo property = declaring.GetProperty(name, Any);
-                if (property != null)
-                {
-                    return property.GetValue(target);
-                }
-            }
-            throw new MissingMemberException(type.FullName, name);
-        }
+        private static object Get(object owner, string name) => HostRun.Field(owner, name);
 
         private static void Put(object owner, string name, object value)
         {

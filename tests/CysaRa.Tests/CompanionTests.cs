@@ -43,14 +43,7 @@ namespace CysaRa.Tests
             return found.Invoke(target, arguments);
         }
 
-        private static object Field(object owner, string name)
-        {
-            Type type = owner as Type ?? owner.GetType();
-            object target = owner is Type ? null : owner;
-            const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
-            FieldInfo field = type.GetField(name, all);
-            return field != null ? field.GetValue(target) : type.GetProperty(name, all).GetValue(target);
-        }
+        private static object Field(object owner, string name) => HostRun.Field(owner, name);
 
         private static object Component(object gameObject, Type type)
         {

@@ -90,6 +90,29 @@ namespace CysaRa.Tests
             return context;
         }
 
+        /// <summary>A field or property of an object (or of a type, for a static one), found on its class or a base class.</summary>
+        public static object Field(object owner, string name)
+        {
+            Type type = owner as Type ?? owner.GetType();
+            object target = owner is Type ? null : owner;
+            for (Type declaring = type; declaring != null; declaring = declaring.BaseType)
+            {
+                FieldInfo field = declaring.GetField(name, AnyMember);
+                if (field != null)
+                {
+                    return field.GetValue(target);
+                }
+                PropertyInfo property = declaring.GetProperty(name, AnyMember);
+                if (property != null)
+                {
+                    return property.GetValue(target);
+                }
+            }
+            throw new MissingMemberException(type.FullName, name);
+        }
+
+        private const BindingFlags AnyMember = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+
         public static Assembly Loaded(AssemblyLoadContext context, string name)
         {
             return context.Assemblies.Single(assembly => assembly.GetName().Name == name);

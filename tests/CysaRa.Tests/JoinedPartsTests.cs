@@ -89,25 +89,7 @@ namespace CysaRa.Tests
             return HostRun.Loaded(started.Context, name);
         }
 
-        private static object Field(object owner, string name)
-        {
-            Type type = owner as Type ?? owner.GetType();
-            object target = owner is Type ? null : owner;
-            for (Type declaring = type; declaring != null; declaring = declaring.BaseType)
-            {
-                FieldInfo field = declaring.GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance);
-                if (field != null)
-                {
-                    return field.GetValue(target);
-                }
-                PropertyInfo property = declaring.GetProperty(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance);
-                if (property != null)
-                {
-                    return property.GetValue(target);
-                }
-            }
-            throw new MissingMemberException(type.FullName, name);
-        }
+        private static object Field(object owner, string name) => HostRun.Field(owner, name);
 
         private static object Prefab(string name)
         {

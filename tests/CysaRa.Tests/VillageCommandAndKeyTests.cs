@@ -121,12 +121,7 @@ namespace CysaRa.Tests
 
         private const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
 
-        private static object Get(object owner, string name)
-        {
-            Type type = owner as Type ?? owner.GetType();
-            FieldInfo field = type.GetField(name, Any);
-            return field != null ? field.GetValue(owner is Type ? null : owner) : type.GetProperty(name, Any).GetValue(owner is Type ? null : owner);
-        }
+        private static object Get(object owner, string name) => HostRun.Field(owner, name);
 
         private static void Put(object owner, string name, object value)
         {

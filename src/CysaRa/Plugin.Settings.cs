@@ -100,7 +100,7 @@ namespace CysaRa
             DeathCounterEnabled = Own(Config.Bind(SecQoL, "Death counter", false,
                 "Counts your deaths and shows the count on the HUD. On a server that controls player options, the server's value is used while you are connected."), false);
             ClockHudEnabled = Own(Config.Bind(SecQoL, "Clock", false,
-                "Shows a clock with the time of day in the game on the HUD. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Shows a clock on the HUD: the day and the time of day in the game, then the time on this machine. On a server that controls player options, the server's value is used while you are connected."), false);
             LighterGraphics = Config.Bind(SecQoL, "Lighter graphics", "",
                 "A preset that lowers graphics for slow machines: Balanced, Low end, or Keep for the game's own. Lighter shadows, grass, detail and effects follow it while they are empty or Preset.");
             LighterShadows = Config.Bind(SecQoL, "Lighter shadows", "",

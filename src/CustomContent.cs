@@ -61,6 +61,7 @@ namespace CysaRa.Content
             Safe("BuildSites", BuildSites.Register);
             Safe("CampTents", CampTents.Register);
             Safe("CarriedMap", CarriedMap.Register);
+            Safe("Companions", Companions.Register);
             Safe("CompanionBarracks", CompanionBarracks.Register);
             Safe("CompanionFeeder", CompanionFeeder.Register);
             Safe("CompanionJobs", CompanionJobs.Register);

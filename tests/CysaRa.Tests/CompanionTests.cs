@@ -14,7 +14,8 @@ namespace CysaRa.Tests
     [Collection(HostRun.InProcess)]
     public class CompanionTests
     {
-        internal const string Settings = "[7 - Companions]\nCompanion levels = true\nCompanion keep levels = true\n";
+        internal const string Settings = "[0 - Features]\nCompanions = true\n"
+            + "[7 - Companions]\nCompanion levels = true\nCompanion keep levels = true\n";
 
         // One start of the host for this file, in a load context of its own; then one companion prefab built as
         // VikingBody builds the companion's body and added to the game as Jotunn adds prefabs.
@@ -91,6 +92,45 @@ namespace CysaRa.Tests
         private static object View(object companion) => Component(companion, Game("ZNetView"));
 
         private static object Zdo(object companion) => Invoke(View(companion), "GetZDO");
+
+        [Fact]
+        public void TheHornsAndEveryBodyAreRegisteredAndTheWarriorsHornCallsACompanionWithItsMind()
+        {
+            object database = Field(Game("ObjectDB"), "instance");
+            object scene = Field(Game("ZNetScene"), "instance");
+            foreach (string horn in new[] { "MP_CompanionHorn", "MP_GathererHorn", "MP_BuilderHorn", "MP_GardenerHorn", "MP_HealerHorn" })
+            {
+                Assert.True(Invoke(database, "GetItemPrefab", horn) != null, horn + " is not in ObjectDB");
+            }
+            foreach (string body in (string[])Field(Type("CysaRa", "CysaRa.Content.CompanionDismiss"), "Prefabs"))
+            {
+                object prefab = Invoke(scene, "GetPrefab", body);
+                Assert.True(prefab != null, body + " is not in ZNetScene");
+                Assert.True(Component(prefab, Mind) != null, body + " carries no companion's mind");
+            }
+
+            // The warrior's horn in the player's bag, used as the player uses an item. The stand-in's ground lies under
+            // its sea, so the player calls from the sea's surface, where a companion is put.
+            object inventory = Invoke(LocalPlayer, "GetInventory");
+            object item = Invoke(inventory, "AddItem", "MP_CompanionHorn", 1, 1, 0, 0L, "", false, false, false, false);
+            object transform = Field(LocalPlayer, "transform");
+            PropertyInfo position = transform.GetType().GetProperty("position");
+            object was = position.GetValue(transform);
+            position.SetValue(transform, Vector(0f, (float)Field(Field(Game("ZoneSystem"), "instance"), "m_waterLevel"), 0f));
+            int before = ((IEnumerable)Field(Mind, "All")).Cast<object>().Count();
+            try
+            {
+                Invoke(LocalPlayer, "UseItem", inventory, item, false);
+            }
+            finally
+            {
+                position.SetValue(transform, was);
+            }
+            object mind = ((IEnumerable)Field(Mind, "All")).Cast<object>().Skip(before).Single();
+            object zdo = Zdo(Field(mind, "gameObject"));
+            Assert.Equal(Hash("MP_Companion"), Invoke(zdo, "GetPrefab"));
+            Assert.Equal(Invoke(LocalPlayer, "GetPlayerID"), Invoke(zdo, "GetLong", "MP_OwnerId", 0L));
+        }
 
         [Fact]
         public void ACompanionBodyCarriesItsMindAndTakesAJob()

@@ -1,126 +1,16 @@
-// Starts the host as a user does, in a process of its own: the game folder, the game's command line and the lines typed;
-// or inside the test process, in a load context of its own, for tests that look into the game's stand-in.
+// Starts the host as a user does, in a process of its own: the game folder, the game's command line and the lines typed.
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
-using System.Reflection;
-using System.Runtime.Loader;
 using Xunit;
 
 namespace CysaRa.Tests
 {
-    // The tests that look into the one start of the host in this process take their turns, one after another.
-    [CollectionDefinition(HostRun.InProcess, DisableParallelization = true)]
-    public class StartsInThisProcess
+    internal static partial class HostRun
     {
-    }
-
-    internal static class HostRun
-    {
-        public const string InProcess = "Starts in this process";
-
-        // Assemblies a start in this process shares with the test's own: the patching library and its parts hold no game state.
-        private static readonly string[] Shared = { "0Harmony", "MonoMod", "Mono.Cecil" };
-
-        // A context of its own for one start of the host, loading the host's assemblies from the host's folder.
-        private sealed class StartContext : AssemblyLoadContext
-        {
-            private readonly AssemblyDependencyResolver _resolver;
-            private readonly string _folder;
-
-            public StartContext(string hostDll) : base("cysara-start-" + Guid.NewGuid().ToString("N"))
-            {
-                _resolver = new AssemblyDependencyResolver(hostDll);
-                _folder = Path.GetDirectoryName(hostDll);
-            }
-
-            protected override Assembly Load(AssemblyName name)
-            {
-                if (Shared.Any(prefix => name.Name.StartsWith(prefix, StringComparison.Ordinal)))
-                {
-                    return null;
-                }
-                string path = _resolver.ResolveAssemblyToPath(name);
-                if (path == null)
-                {
-                    string beside = Path.Combine(_folder, name.Name + ".dll");
-                    path = File.Exists(beside) ? beside : null;
-                }
-                return path != null ? LoadFromAssemblyPath(path) : null;
-            }
-        }
-
-        // The one start of the host in this process, with the settings of every test that looks into it: a second start
-        // would meet the first one's game, since the patching library looks types up by name across the whole process.
-        private static readonly Lazy<AssemblyLoadContext> Started = new Lazy<AssemblyLoadContext>(StartOnce);
-
-        public static AssemblyLoadContext InProcessStart => Started.Value;
-
-        private static AssemblyLoadContext StartOnce()
-        {
-            string folder = NewFolder("in-process", SummonTests.Settings + ObjectHookTests.Settings + JoinedPartsTests.Settings
-                + VillageCommandAndKeyTests.Settings + AdminPanelTests.Settings + CompanionTests.Settings);
-            // The world stays up after the host's input ends, and the tests go on in it; its folder goes with the process.
-            AppDomain.CurrentDomain.ProcessExit += (sender, arguments) => Remove(folder);
-            return StartInProcess(folder);
-        }
-
-        /// <summary>
-        /// Runs the host's Main on the folder inside this process, in a load context of its own so that its static state does
-        /// not mix with the other tests', with no lines typed.
-        /// </summary>
-        private static AssemblyLoadContext StartInProcess(string gameFolder)
-        {
-            string hostDll = HostDll();
-            Assert.True(File.Exists(hostDll), "no host at " + hostDll);
-            var context = new StartContext(hostDll);
-            Assembly host = context.LoadFromAssemblyPath(hostDll);
-            TextReader input = System.Console.In;
-            try
-            {
-                System.Console.SetIn(new StringReader(string.Empty));
-                object exit = host.GetType("Host.Program", true).GetMethod("Main").Invoke(null, new object[] { new[] { gameFolder } });
-                Assert.Equal(0, exit);
-            }
-            finally
-            {
-                System.Console.SetIn(input);
-            }
-            return context;
-        }
-
-        /// <summary>A field or property of an object (or of a type, for a static one), found on its class or a base class.</summary>
-        public static object Field(object owner, string name)
-        {
-            Type type = owner as Type ?? owner.GetType();
-            object target = owner is Type ? null : owner;
-            for (Type declaring = type; declaring != null; declaring = declaring.BaseType)
-            {
-                FieldInfo field = declaring.GetField(name, AnyMember);
-                if (field != null)
-                {
-                    return field.GetValue(target);
-                }
-                PropertyInfo property = declaring.GetProperty(name, AnyMember);
-                if (property != null)
-                {
-                    return property.GetValue(target);
-                }
-            }
-            throw new MissingMemberException(type.FullName, name);
-        }
-
-        private const BindingFlags AnyMember = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
-
-        public static Assembly Loaded(AssemblyLoadContext context, string name)
-        {
-            return context.Assemblies.Single(assembly => assembly.GetName().Name == name);
-        }
-
         public static string HostDll()
         {
-            // tests/CysaRa.Tests/bin/<Configuration>/net10.0 -> host/bin/<Configuration>/net10.0/Host.dll
+            // tests/<test project>/bin/<Configuration>/net10.0 -> host/bin/<Configuration>/net10.0/Host.dll
             var here = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
             string framework = here.Name, configuration = here.Parent.Name;
             string root = here.Parent.Parent.Parent.Parent.Parent.FullName;

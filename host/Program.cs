@@ -27,10 +27,10 @@ namespace Host
         private const float FrameSeconds = 0.02f;
 
         /// <summary>An input line that presses a key with its modifiers, as cysara.cfg writes them ("#press LeftAlt + U").</summary>
-        public const string PressLine = "#press ";
+        private const string PressLine = "#press ";
 
         /// <summary>An input line that lets the given seconds of game time pass ("#wait 5").</summary>
-        public const string WaitLine = "#wait ";
+        private const string WaitLine = "#wait ";
 
         private static int _printedShown;
 

@@ -17,19 +17,12 @@ namespace CysaRa.Tests
         internal const string Settings = "[0 - Features]\nCompanions = true\n"
             + "[7 - Companions]\nCompanion levels = true\nCompanion keep levels = true\n";
 
-        // One start of the host for this file, in a load context of its own; then one companion prefab built as
-        // VikingBody builds the companion's body and added to the game as Jotunn adds prefabs.
-        private static readonly Lazy<AssemblyLoadContext> Started = new Lazy<AssemblyLoadContext>(Start);
+        // One companion prefab built as VikingBody builds the companion's body and added to the game as Jotunn adds prefabs.
         private static readonly Lazy<object> Prefab = new Lazy<object>(BuildPrefab);
-
-        private static AssemblyLoadContext Start()
-        {
-            return HostRun.InProcessStart;
-        }
 
         private static Type Type(string assembly, string name)
         {
-            return HostRun.Loaded(Started.Value, assembly).GetType(name, true);
+            return HostRun.Loaded(HostRun.InProcessStart, assembly).GetType(name, true);
         }
 
         private static Type Game(string name) => Type("assembly_valheim", name);

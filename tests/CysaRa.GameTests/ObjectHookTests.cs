@@ -17,22 +17,14 @@ namespace CysaRa.Tests
             "[6 - World]\nEverything floats = true\n" +
             "[8 - Containers]\nWood chest size = 6x4\n";
 
-        // One start of the host for the tests of this file, in a load context of its own, as in RegistrationTests.
-        private static readonly Lazy<AssemblyLoadContext> Started = new Lazy<AssemblyLoadContext>(Start);
-
-        private static AssemblyLoadContext Start()
-        {
-            return HostRun.InProcessStart;
-        }
-
         private static Type Game(string name)
         {
-            return HostRun.Loaded(Started.Value, "assembly_valheim").GetType(name, true);
+            return HostRun.Loaded(HostRun.InProcessStart, "assembly_valheim").GetType(name, true);
         }
 
         private static Type Engine(string name)
         {
-            return HostRun.Loaded(Started.Value, "UnityEngine").GetType(name, true);
+            return HostRun.Loaded(HostRun.InProcessStart, "UnityEngine").GetType(name, true);
         }
 
         private static object Field(object owner, string name) => HostRun.Field(owner, name);

@@ -13,18 +13,9 @@ namespace CysaRa.Tests
     [Collection(HostRun.InProcess)]
     public class RegistrationTests
     {
-        // One start of the host for the tests of this file, in a load context of its own so that its static state
-        // does not mix with the other tests in this process.
-        private static readonly Lazy<AssemblyLoadContext> Started = new Lazy<AssemblyLoadContext>(Start);
-
-        private static AssemblyLoadContext Start()
-        {
-            return HostRun.InProcessStart;
-        }
-
         private static Assembly Loaded(string name)
         {
-            return HostRun.Loaded(Started.Value, name);
+            return HostRun.Loaded(HostRun.InProcessStart, name);
         }
 
         private static object Field(object owner, string name) => HostRun.Field(owner, name);

@@ -15,6 +15,10 @@ namespace CysaRa.Content
         internal const string HomeKey = "MP_CompanionHome";
         internal const string IdleKey = "MP_CompanionIdle";
         internal const string IdleArgKey = "MP_CompanionIdleArg";
+        internal const string TaskKey = "MP_Task";
+
+        /// <summary>How far from its home a gatherer or builder looks for work, unless a setting says otherwise.</summary>
+        private const float WorkRange = 20f;
 
         /// <summary>Every companion body awake in this game.</summary>
         internal static readonly List<CompanionBehaviour> All = new List<CompanionBehaviour>();
@@ -30,6 +34,13 @@ namespace CysaRa.Content
         private ICompanionDuty _duty;
         private CompanionCrew.Post _post;
         private float _nextAsk;
+        private CompanionLabour.Job _gather;
+        private CompanionBuild.Task _build;
+        private CraftingStation _mender;
+        private float _labourSince;
+        private float _nextLabour;
+        private float _mendAgain;
+        private readonly CompanionUnstuck _unstuck = new CompanionUnstuck();
 
         internal ZDO Zdo => View != null && View.IsValid() ? View.GetZDO() : null;
 
@@ -81,7 +92,9 @@ namespace CysaRa.Content
         internal static string IdleText(ZDO zdo)
         {
             string key = zdo != null ? zdo.GetString(IdleKey, string.Empty) : string.Empty;
-            return key.Length == 0 ? string.Empty : Loc.T("compb_idle_" + key, zdo.GetString(IdleArgKey, string.Empty));
+            // The builder's reasons (CompanionBuild.LastWhy) are whole keys of their own.
+            return key.Length == 0 ? string.Empty
+                : Loc.T(key.StartsWith("cai_why_", System.StringComparison.Ordinal) ? key : "compb_idle_" + key, zdo.GetString(IdleArgKey, string.Empty));
         }
 
         private void Awake()
@@ -235,6 +248,180 @@ namespace CysaRa.Content
                     GoIdle(string.Empty, string.Empty);
                 }
             }
+
+            Labour(fighting);
+            WriteTask();
+        }
+
+        /// <summary>The work the companion is walking to or doing for its role, when it has nothing else on.</summary>
+        private Component LabourTarget =>
+            _mender != null ? _mender : _gather.Target != null ? _gather.Target : _build.Target;
+
+        private float LabourReach => WorkRole == Role.Gatherer ? CompanionLabour.Reach : CompanionBuild.Reach;
+
+        private float LabourDistance(Component target) =>
+            _gather.Target != null && target == _gather.Target
+                ? CompanionLabour.DistanceTo(_gather, transform.position)
+                : CompanionBuild.DistanceTo(target, transform.position);
+
+        /// <summary>
+        /// A gatherer or builder that is bound to no job, on no duty or post and follows nobody works around its
+        /// home: it looks for work, walks to it, gives up on what it cannot reach, and chops, mines, mends its tools,
+        /// repairs, fuels, fills and builds.
+        /// </summary>
+        private void Labour(bool fighting)
+        {
+            Role role = WorkRole;
+            if ((role != Role.Gatherer && role != Role.Builder) || _job.Bound || _duty != null || _post != null || Following || _bag == null)
+            {
+                DropLabour();
+                return;
+            }
+            if (fighting)
+            {
+                if (LabourTarget != null)
+                {
+                    DropLabour();
+                    GoIdle(CompanionDuty.WhyFight, string.Empty);
+                }
+                return;
+            }
+            Component target = LabourTarget;
+            if (target == null)
+            {
+                DropLabour();
+                if (Time.time >= _nextLabour)
+                {
+                    _nextLabour = Time.time + CompanionDuty.AskSeconds;
+                    if (role == Role.Gatherer)
+                    {
+                        LookForGathering();
+                    }
+                    else
+                    {
+                        LookForBuilding();
+                    }
+                }
+                return;
+            }
+            if (LabourDistance(target) > LabourReach)
+            {
+                if (Time.time - _labourSince > CompanionDuty.WalkGiveUpSeconds)
+                {
+                    CompanionLabour.GiveUpOn(_gather.Target, 120f);
+                    CompanionBuild.GiveUp(_build.Target, 120f);
+                    if (_mender != null)
+                    {
+                        _mendAgain = Time.time + 120f;
+                    }
+                    DropLabour();
+                }
+                return;
+            }
+            if (Time.time < _nextLabour)
+            {
+                return;
+            }
+            if (role == Role.Builder)
+            {
+                CompanionBuild.Do(_build, Body, _bag);
+                DropLabour();
+                _nextLabour = Time.time + CompanionLevels.WorkSeconds(Body, CompanionDuty.AskSeconds);
+                return;
+            }
+            if (_mender != null)
+            {
+                CompanionLabour.Mend(_bag, _humanoid, transform.position, out string shortOf);
+                if (shortOf != null)
+                {
+                    Plugin.Log.LogInfo("Gatherer " + Body.m_name + " could not mend: " + shortOf + ".");
+                }
+                _mendAgain = Time.time + 120f;
+                DropLabour();
+                return;
+            }
+            if (!CompanionLabour.Swing(Body, _humanoid, _bag, _gather, out ItemDrop.ItemData broken))
+            {
+                CompanionLabour.GiveUpOn(_gather.Target, 120f);
+                DropLabour();
+                return;
+            }
+            CompanionLevels.Earn(Body, 1f);
+            CompanionWork.TryGather(Body, _bag, Plugin.GathererReach != null && Plugin.GathererReach.Value > 0f ? Plugin.GathererReach.Value : CompanionLabour.Reach);
+            _nextLabour = Time.time + CompanionLevels.SwingSeconds(Body, CompanionLabour.SwingSeconds);
+            if (broken != null)
+            {
+                DropLabour();
+            }
+        }
+
+        /// <summary>A worn tool to mend at a bench in reach first, else a tree, log, stump or rock to work.</summary>
+        private void LookForGathering()
+        {
+            Vector3 home = HomeSpot;
+            if (Time.time >= _mendAgain && CompanionLabour.NeedsMending(_bag, _humanoid))
+            {
+                _mender = CompanionLabour.FindMender(_bag, _humanoid, home, WorkRange, OwnerId);
+            }
+            if (_mender == null)
+            {
+                _gather = CompanionLabour.Find(Body, _humanoid, _bag, home, WorkRange, OwnerId, null, null, out string refusal);
+                if (_gather.Target == null)
+                {
+                    // Told to the owner: the nearest work it had no tool good enough for.
+                    CompanionVoice.Remark(Body, refusal);
+                    return;
+                }
+            }
+            BeginLabour();
+        }
+
+        private void LookForBuilding()
+        {
+            float range = Plugin.BuilderWorkRange != null && Plugin.BuilderWorkRange.Value > 0f ? Plugin.BuilderWorkRange.Value : WorkRange;
+            _build = CompanionBuild.Find(Body, _bag, range, HomeSpot, OwnerId);
+            if (_build.Target == null)
+            {
+                if (CompanionBuild.LastWhy.Length > 0)
+                {
+                    GoIdle(CompanionBuild.LastWhy, CompanionBuild.LastWhyArg);
+                }
+                return;
+            }
+            BeginLabour();
+        }
+
+        /// <summary>Work found: it is busy again, and sets to as soon as it is in reach.</summary>
+        private void BeginLabour()
+        {
+            _labourSince = Time.time;
+            _nextLabour = Time.time;
+            GoIdle(string.Empty, string.Empty);
+        }
+
+        private void DropLabour()
+        {
+            _gather = default(CompanionLabour.Job);
+            _build = default(CompanionBuild.Task);
+            _mender = null;
+        }
+
+        /// <summary>What it is doing, in words, for its hover and the boards: following, its labour, or its job's step.</summary>
+        private void WriteTask()
+        {
+            ZDO zdo = Zdo;
+            if (zdo == null)
+            {
+                return;
+            }
+            string task = Following ? "Following"
+                : (_gather.Target != null ? CompanionLabour.Describe(_gather)
+                : _build.Target != null ? CompanionBuild.Describe(_build)
+                : CompanionJobs.Describe(_job)) ?? string.Empty;
+            if (zdo.GetString(TaskKey, string.Empty) != task)
+            {
+                zdo.Set(TaskKey, task);
+            }
         }
 
         /// <summary>Where it stands with nothing else to do: at its job, or home; false leaves the game's own idling.</summary>
@@ -251,6 +438,28 @@ namespace CysaRa.Content
             if (Following)
             {
                 return false;
+            }
+            Component target = LabourTarget;
+            if (target != null)
+            {
+                if (_unstuck.Stepping)
+                {
+                    _unstuck.Steer(Body, _ai);
+                    return true;
+                }
+                bool away = LabourDistance(target) > LabourReach;
+                if (away)
+                {
+                    // It aims for 60% of the reach, so it stops well inside the distance at which it works.
+                    CompanionFight.Walk(_ai, dt, target.transform.position, LabourReach * 0.6f);
+                }
+                else
+                {
+                    _ai.StopMoving();
+                    CompanionFight.Face(_ai, target.transform.position);
+                }
+                _unstuck.Tick(Body, target.transform.position, away, null, false);
+                return true;
             }
             Vector3 home = HomeSpot;
             float far = Utils.DistanceXZ(transform.position, home);

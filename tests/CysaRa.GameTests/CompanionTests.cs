@@ -68,12 +68,13 @@ namespace CysaRa.Tests
             return body;
         }
 
-        // A companion of the local player's at the given level, made from its world data as the game loads one.
-        private static object Spawn(int level)
+        // A companion of the local player's at the given level (of the test's body, or of a body the game calls), made from
+        // its world data as the game loads one.
+        private static object Spawn(int level, string body = null)
         {
-            object prefab = Prefab.Value;
+            object prefab = body == null ? Prefab.Value : null;
             object zdos = Field(Game("ZDOMan"), "instance");
-            object zdo = Invoke(zdos, "CreateNewZDO", Vector(3f, 0f, 3f), Hash("MP_TestCompanion"));
+            object zdo = Invoke(zdos, "CreateNewZDO", Vector(3f, 0f, 3f), Hash(body ?? "MP_TestCompanion"));
             Invoke(zdo, "Set", "MP_OwnerId", (long)Invoke(LocalPlayer, "GetPlayerID"));
             Invoke(zdo, "Set", "MP_OwnerName", (string)Invoke(LocalPlayer, "GetPlayerName"));
             Invoke(zdo, "Set", "MP_CompanionLevel", level);
@@ -162,6 +163,28 @@ namespace CysaRa.Tests
             IDictionary record = (IDictionary)Field(LocalPlayer, "m_customData");
             Assert.True(record.Contains("MP_CompanionProgress0"), "the owner keeps no record of the warrior's level");
             Assert.StartsWith("7|", (string)record["MP_CompanionProgress0"]);
+        }
+
+        [Fact]
+        public void ABuilderWithNothingElseOnRepairsADamagedPieceBesideItAndSaysWhatItIsDoing()
+        {
+            // The builder's body, with its role as its horn writes it.
+            object companion = Spawn(1, "MP_CompanionBuilder");
+            object mind = Component(companion, Mind);
+            Invoke(Zdo(companion), "Set", "MP_CompanionRole", 2);
+
+            // A wall the player built beside it, worn down to 30%.
+            object zdo = Invoke(Field(Game("ZDOMan"), "instance"), "CreateNewZDO", Vector(4f, 0f, 3f), Hash("stone_wall_1x1"));
+            object wall = Invoke(Field(Game("ZNetScene"), "instance"), "CreateObject", zdo);
+            Invoke(Component(wall, Game("Piece")), "SetCreator", (long)Invoke(LocalPlayer, "GetPlayerID"), Activator.CreateInstance(Game("Splatform.PlatformUserID")));
+            object wear = Component(wall, Game("WearNTear"));
+            Invoke(zdo, "Set", "health", 0.3f * (float)Field(wear, "m_health"));
+
+            // The mind's last word after the game's AI: it picks the repair and says so, then does it.
+            Invoke(mind, "AfterAI");
+            Assert.StartsWith("Repairing ", (string)Invoke(Zdo(companion), "GetString", "MP_Task", ""));
+            Invoke(mind, "AfterAI");
+            Assert.Equal(1f, (float)Invoke(wear, "GetHealthPercentage"));
         }
 
         [Fact]

@@ -169,22 +169,32 @@ namespace CysaRa.Tests
         public void ABuilderWithNothingElseOnRepairsADamagedPieceBesideItAndSaysWhatItIsDoing()
         {
             // The builder's body, with its role as its horn writes it.
+            object scene = Field(Game("ZNetScene"), "instance");
             object companion = Spawn(1, "MP_CompanionBuilder");
             object mind = Component(companion, Mind);
             Invoke(Zdo(companion), "Set", "MP_CompanionRole", 2);
 
             // A wall the player built beside it, worn down to 30%.
             object zdo = Invoke(Field(Game("ZDOMan"), "instance"), "CreateNewZDO", Vector(4f, 0f, 3f), Hash("stone_wall_1x1"));
-            object wall = Invoke(Field(Game("ZNetScene"), "instance"), "CreateObject", zdo);
-            Invoke(Component(wall, Game("Piece")), "SetCreator", (long)Invoke(LocalPlayer, "GetPlayerID"), Activator.CreateInstance(Game("Splatform.PlatformUserID")));
-            object wear = Component(wall, Game("WearNTear"));
-            Invoke(zdo, "Set", "health", 0.3f * (float)Field(wear, "m_health"));
+            object wall = Invoke(scene, "CreateObject", zdo);
+            try
+            {
+                Invoke(Component(wall, Game("Piece")), "SetCreator", (long)Invoke(LocalPlayer, "GetPlayerID"), Activator.CreateInstance(Game("Splatform.PlatformUserID")));
+                object wear = Component(wall, Game("WearNTear"));
+                Invoke(zdo, "Set", "health", 0.3f * (float)Field(wear, "m_health"));
 
-            // The mind's last word after the game's AI: it picks the repair and says so, then does it.
-            Invoke(mind, "AfterAI");
-            Assert.StartsWith("Repairing ", (string)Invoke(Zdo(companion), "GetString", "MP_Task", ""));
-            Invoke(mind, "AfterAI");
-            Assert.Equal(1f, (float)Invoke(wear, "GetHealthPercentage"));
+                // The mind's last word after the game's AI: it picks the repair and says so, then does it.
+                Invoke(mind, "AfterAI");
+                Assert.StartsWith("Repairing ", (string)Invoke(Zdo(companion), "GetString", "MP_Task", ""));
+                Invoke(mind, "AfterAI");
+                Assert.Equal(1f, (float)Invoke(wear, "GetHealthPercentage"));
+            }
+            finally
+            {
+                // Gone again, so the player's one companion may still be called by a horn.
+                Invoke(scene, "Destroy", companion);
+                Invoke(scene, "Destroy", wall);
+            }
         }
 
         [Fact]

@@ -104,6 +104,14 @@ namespace CysaRa.Content
                 zdo.Set(CompanionDismiss.OwnerIdKey, id);
                 zdo.Set(CompanionDismiss.OwnerNameKey, name);
                 CompanionRole.Write(view, role);
+                // The role's companion comes back with the looks and the name last given to it.
+                if (VikingBody.Recall(player, role, zdo))
+                {
+                    string kept = VikingBody.RecallName(player, role);
+                    zdo.Set("MP_CompanionName", kept);
+                    Character named = made.GetComponent<Character>();
+                    if (named != null) named.m_name = kept;
+                }
                 int level = CompanionLevels.StartFrom(player, role, zdo);
                 CompanionLevels.StartGear(player, role, zdo);
                 if (level <= 0 && Plugin.CompanionLevel != null && Plugin.CompanionLevel.Value > 1)

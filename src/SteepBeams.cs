@@ -27,7 +27,7 @@ namespace CysaRa.Content
         private static BaseUnityPlugin _betterBuild;
         private static PropertyInfo _betterBuildMode;
 
-        internal static bool On { get { return Enabled!=null && Enabled.Value; } }
+        internal static bool On { get { return Enabled!=null && Enabled.Value && !OtherModHoldsPieces(); } }
 
         private static readonly AccessTools.FieldRef<WearNTear, float> Support =
             SafeAccess.FieldRef<WearNTear, float>("m_support");

@@ -209,5 +209,12 @@ internal static class TameFamilyPatches
 
     [HarmonyFinalizer, HarmonyPatch(typeof(EggGrow), nameof(EggGrow.GrowUpdate))]
     private static void AfterHatch() => TameFamily.Egg = null;
+
+    // The chick's level is set while its egg hatches.
+    [HarmonyPostfix, HarmonyPatch(typeof(Character), nameof(Character.SetLevel))]
+    private static void Hatched(Character __instance)
+    {
+        if (TameFamily.Egg != null) TameFamily.WasHatched(__instance);
+    }
 }
 }

@@ -1008,4 +1008,17 @@ namespace CysaRa.Content
             return best;
         }
     }
+
+    /// <summary>
+    /// Hit points set up anew by the game, and each step of a ride.
+    /// </summary>
+    [HarmonyPatch]
+    internal static class TameSkillsPatches
+    {
+        [HarmonyPostfix, HarmonyPatch(typeof(Character), nameof(Character.SetupMaxHealth))]
+        private static void HealthSetUp(Character __instance) => TameSkills.AfterSetupHealth(__instance);
+
+        [HarmonyPostfix, HarmonyPatch(typeof(Sadle), nameof(Sadle.UpdateRiding))]
+        private static void Riding(Sadle __instance) => TameSkills.Rode(__instance);
+    }
 }

@@ -87,6 +87,14 @@ namespace CysaRa.Patches
             }
         }
 
+        // A highlight resets the piece's colour, so the sealed tint goes back on after it.
+        [HarmonyPatch(typeof(WearNTear), "ResetHighlight")]
+        [HarmonyPostfix]
+        private static void SealedTintAgain(WearNTear __instance)
+        {
+            RainWreck.AfterHighlight(__instance);
+        }
+
         [HarmonyPatch(typeof(Hud), "UpdateCrosshair")]
         [HarmonyPostfix]
         [HarmonyPriority(Priority.Low)]

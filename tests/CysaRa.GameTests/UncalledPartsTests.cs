@@ -1,0 +1,187 @@
+// Tests of first-commit parts that nothing called, joined where the game does what their names say: the sealed tint put
+// back after a highlight, a chick's record as it hatches, a tame's hit points set up anew, a ride step, sturdy steep
+// beams standing aside for another mod, and a companion called back with the looks and name it was given.
+using System;
+using System.Collections;
+using System.Linq;
+using System.Reflection;
+using Xunit;
+
+namespace CysaRa.Tests
+{
+    [Collection(HostRun.InProcess)]
+    public class UncalledPartsTests
+    {
+        internal const string Settings = "[3 - Building]\nWaterproof pieces with tar or resin = true\nSturdy steep beams = true\n"
+            + "[6 - World]\nTame skills = true\n";
+
+        private static Type Type(string assembly, string name)
+        {
+            return HostRun.Loaded(HostRun.InProcessStart, assembly).GetType(name, true);
+        }
+
+        private static Type Game(string name) => Type("assembly_valheim", name);
+
+        private static Type Ours(string name) => Type("CysaRa", "CysaRa.Content." + name);
+
+        private static object Invoke(object owner, string method, params object[] arguments)
+        {
+            Type type = owner as Type ?? owner.GetType();
+            object target = owner is Type ? null : owner;
+            Type[] types = arguments.Select(argument => argument.GetType()).ToArray();
+            MethodInfo found = type.GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance, null, types, null);
+            Assert.True(found != null, type.Name + "." + method + " not found");
+            return found.Invoke(target, arguments);
+        }
+
+        private static object Field(object owner, string name) => HostRun.Field(owner, name);
+
+        private static void SetField(object owner, string name, object value)
+        {
+            Type type = owner as Type ?? owner.GetType();
+            type.GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance)
+                .SetValue(owner is Type ? null : owner, value);
+        }
+
+        private static object Component(object gameObject, Type type)
+        {
+            return gameObject.GetType().GetMethod("GetComponent", System.Type.EmptyTypes).MakeGenericMethod(type).Invoke(gameObject, null);
+        }
+
+        private static object Add(object gameObject, Type type) => Invoke(gameObject, "AddComponent", type);
+
+        private static object NewObject(string name) => Activator.CreateInstance(Type("UnityEngine", "UnityEngine.GameObject"), name);
+
+        private static object Vector(float x, float y, float z)
+        {
+            return Activator.CreateInstance(Type("UnityEngine", "UnityEngine.Vector3"), x, y, z);
+        }
+
+        private static int Hash(string name) => (int)Invoke(Game("StringExtensionMethods"), "GetStableHashCode", name);
+
+        private static object LocalPlayer => Field(Game("Player"), "m_localPlayer");
+
+        // A wild boar made from its world data as the game loads one, owned here.
+        private static object Boar()
+        {
+            object zdo = Invoke(Field(Game("ZDOMan"), "instance"), "CreateNewZDO", Vector(6f, 0f, 6f), Hash("Boar"));
+            object made = Invoke(Field(Game("ZNetScene"), "instance"), "CreateObject", zdo);
+            Assert.True(made != null, "no boar was made from its world data");
+            return Component(made, Game("Character"));
+        }
+
+        private static object Zdo(object component) => Invoke(Component(Field(component, "gameObject"), Game("ZNetView")), "GetZDO");
+
+        [Fact]
+        public void ASealedPieceTakesItsTintBackAfterAHighlightResetsIt()
+        {
+            if (Field(Game("MaterialMan"), "instance") == null) Add(NewObject("_MaterialMan"), Game("MaterialMan"));
+            object materials = Field(Game("MaterialMan"), "instance");
+            object gameObject = NewObject("sealed_wall");
+            object piece = Add(gameObject, Game("Piece"));
+            object wear = Add(gameObject, Game("WearNTear"));
+            Invoke(Ours("RainWreck"), "Tint", piece);
+            int colour = (int)Field(Ours("RainWreck"), "ColorId");
+            Invoke(materials, "ResetValue", gameObject, colour);
+
+            Invoke(wear, "ResetHighlight");
+
+            object[] read = { gameObject, colour, null };
+            MethodInfo get = materials.GetType().GetMethod("GetValue").MakeGenericMethod(Type("UnityEngine", "UnityEngine.Color"));
+            Assert.True((bool)get.Invoke(materials, read), "the sealed tint did not come back after the highlight");
+            Assert.Equal(Field(Ours("RainWreck"), "SealTint"), read[2]);
+        }
+
+        [Fact]
+        public void AChickWhoseLevelIsSetAsItsEggHatchesIsRecordedAsHatched()
+        {
+            object chick = Boar();
+            object egg = Add(NewObject("egg"), Game("EggGrow"));
+            SetField(Ours("TameFamily"), "Egg", egg);
+            try
+            {
+                Invoke(chick, "SetLevel", 2);
+            }
+            finally
+            {
+                SetField(Ours("TameFamily"), "Egg", null);
+            }
+            Assert.Equal(3, Invoke(Zdo(chick), "GetInt", "MP_TW_How", 0));
+        }
+
+        [Fact]
+        public void HitPointsSetUpAnewLeaveNoOldScaleKept()
+        {
+            object boar = Boar();
+            Invoke(Zdo(boar), "Set", "MP_TS_Hp", 1.5f);
+            Invoke(boar, "SetupMaxHealth");
+            Assert.Equal(1f, Invoke(Zdo(boar), "GetFloat", "MP_TS_Hp", 0f));
+        }
+
+        [Fact]
+        public void ARideStepStartsTheMountsRideClock()
+        {
+            object boar = Boar();
+            object saddle = Add(Field(boar, "gameObject"), Game("Sadle"));
+            SetField(saddle, "m_character", boar);
+            Invoke(saddle, "UpdateRiding", 0.1f);
+            IDictionary clock = (IDictionary)Field(Type("CysaRa", "CysaRa.Content.TameSkills"), "RideClock");
+            Assert.True(clock.Contains(Invoke(saddle, "GetInstanceID")), "the ride step was not counted");
+        }
+
+        [Fact]
+        public void SturdySteepBeamsStandAsideWhileAnotherModHoldsPieces()
+        {
+            Type beams = Ours("SteepBeams");
+            Assert.True((bool)Field(beams, "On"));
+            Invoke(Type("CysaRa", "CysaRa.StepAside"), "PretendFor", "steep_beams", true);
+            try
+            {
+                Assert.False((bool)Field(beams, "On"), "steep beams kept holding pieces while another mod does");
+            }
+            finally
+            {
+                Invoke(Type("CysaRa", "CysaRa.StepAside"), "PretendFor", "steep_beams", false);
+            }
+            Assert.True((bool)Field(beams, "On"));
+        }
+
+        [Fact]
+        public void ACompanionCalledAgainComesBackWithTheLooksAndNameItWasGiven()
+        {
+            IDictionary record = (IDictionary)Field(LocalPlayer, "m_customData");
+            record["MP_CompanionLook_0"] = "Astrid|1|7|8|0.5,0.4,0.3|0.2,0.1,0";
+            object limit = Field(Field(Type("CysaRa", "CysaRa.Plugin"), "CompanionLimit"), "Entry");
+            PropertyInfo boxed = limit.GetType().GetProperty("BoxedValue");
+            object had = boxed.GetValue(limit);
+            boxed.SetValue(limit, 50);
+            Type mind = Ours("CompanionBehaviour");
+            int before = ((IEnumerable)Field(mind, "All")).Cast<object>().Count();
+
+            // The warrior's horn, used from the sea's surface, where the stand-in puts a companion.
+            object inventory = Invoke(LocalPlayer, "GetInventory");
+            object item = Invoke(inventory, "AddItem", "MP_CompanionHorn", 1, 1, 0, 0L, "", false, false, false, false);
+            object transform = Field(LocalPlayer, "transform");
+            PropertyInfo position = transform.GetType().GetProperty("position");
+            object was = position.GetValue(transform);
+            position.SetValue(transform, Vector(0f, (float)Field(Field(Game("ZoneSystem"), "instance"), "m_waterLevel"), 0f));
+            try
+            {
+                Invoke(LocalPlayer, "UseItem", inventory, item, false);
+            }
+            finally
+            {
+                position.SetValue(transform, was);
+                boxed.SetValue(limit, had);
+                record.Remove("MP_CompanionLook_0");
+            }
+
+            object companion = Field(((IEnumerable)Field(mind, "All")).Cast<object>().Skip(before).Single(), "gameObject");
+            object zdo = Invoke(Component(companion, Game("ZNetView")), "GetZDO");
+            Assert.Equal("Astrid", Invoke(zdo, "GetString", "MP_CompanionName", ""));
+            Assert.Equal("Astrid", Field(Component(companion, Game("Character")), "m_name"));
+            Assert.Equal(1, Invoke(zdo, "GetInt", (int)Field(Game("ZDOVars"), "s_modelIndex"), 0));
+            Assert.Equal(7, Invoke(zdo, "GetInt", (int)Field(Game("ZDOVars"), "s_hairItem"), 0));
+        }
+    }
+}

@@ -1,6 +1,7 @@
 // Tests of first-commit parts that nothing called, joined where the game does what their names say: the sealed tint put
 // back after a highlight, a chick's record as it hatches, a tame's hit points set up anew, a ride step, sturdy steep
-// beams standing aside for another mod, and a companion called back with the looks and name it was given.
+// beams standing aside for another mod, a companion called back with the looks and name it was given, and a crop's
+// row planted by the click that places it.
 using System;
 using System.Collections;
 using System.Linq;
@@ -13,7 +14,7 @@ namespace CysaRa.Tests
     public class UncalledPartsTests
     {
         internal const string Settings = "[3 - Building]\nWaterproof pieces with tar or resin = true\nSturdy steep beams = true\n"
-            + "[6 - World]\nTame skills = true\n";
+            + "[5 - Production]\nPlanting row length = 3\n[6 - World]\nTame skills = true\n";
 
         private static Type Type(string assembly, string name)
         {
@@ -182,6 +183,49 @@ namespace CysaRa.Tests
             Assert.Equal("Astrid", Field(Component(companion, Game("Character")), "m_name"));
             Assert.Equal(1, Invoke(zdo, "GetInt", (int)Field(Game("ZDOVars"), "s_modelIndex"), 0));
             Assert.Equal(7, Invoke(zdo, "GetInt", (int)Field(Game("ZDOVars"), "s_hairItem"), 0));
+        }
+
+        [Fact]
+        public void TheClickThatPlacesACropPlantsTheRestOfItsRow()
+        {
+            // The player's row made three long, as the wheel makes it with the cultivator in hand.
+            Type area = Ours("AreaSize");
+            object planting = Enum.Parse(area.GetNestedType("Kind", BindingFlags.NonPublic), "Planting");
+            MethodInfo grow = area.GetMethod("Grow", BindingFlags.NonPublic | BindingFlags.Static);
+            grow.Invoke(null, new object[] { null, planting, 2 });
+            object player = LocalPlayer;
+            object piece = Component(Invoke(Field(Game("ZNetScene"), "instance"), "GetPrefab", "sapling_carrot"), Game("Piece"));
+            object ghost = NewObject("sapling_carrot_ghost");
+            object centre = Vector(12f, 0f, 12f);
+            object turn = Field(Type("UnityEngine", "UnityEngine.Quaternion"), "identity");
+            PropertyInfo at = Field(ghost, "transform").GetType().GetProperty("position");
+            at.SetValue(Field(ghost, "transform"), centre);
+            // The game's world has ground everywhere; the stand-in's has none until a piece of it is made.
+            object ground = NewObject("ground");
+            at.SetValue(Field(ground, "transform"), centre);
+            Add(ground, Game("Heightmap"));
+            object oldGhost = Field(player, "m_placementGhost");
+            object oldYaw = Field(player, "m_lookYaw");
+            SetField(player, "m_placementGhost", ghost);
+            SetField(player, "m_lookYaw", turn);
+            MethodInfo all = Type("UnityEngine", "UnityEngine.Object").GetMethods().First(method => method.Name == "FindObjectsOfType"
+                && method.IsGenericMethod && method.GetParameters().Length == 0).MakeGenericMethod(Game("Plant"));
+            var before = ((IEnumerable)all.Invoke(null, null)).Cast<object>().ToList();
+            try
+            {
+                Invoke(player, "PlacePiece", piece, centre, turn, false, false);
+            }
+            finally
+            {
+                SetField(player, "m_placementGhost", oldGhost);
+                SetField(player, "m_lookYaw", oldYaw);
+                grow.Invoke(null, new object[] { null, planting, -2 });
+                Invoke(Type("UnityEngine", "UnityEngine.Object"), "DestroyImmediate", ground);
+            }
+            var beside = ((IEnumerable)all.Invoke(null, null)).Cast<object>().Except(before)
+                .Select(plant => (float)Invoke(Type("UnityEngine", "UnityEngine.Vector3"), "Distance", at.GetValue(Field(plant, "transform")), centre))
+                .Where(distance => distance > 0.3f).ToList();
+            Assert.True(beside.Count == 2, "the row's two spots beside the clicked crop hold " + beside.Count + " crops");
         }
     }
 }

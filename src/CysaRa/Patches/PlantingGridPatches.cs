@@ -108,6 +108,20 @@ namespace CysaRa.Patches
             Content.Planting.KeepTurn(__instance);
         }
 
+        // The click that placed a crop plants the rest of its row, where the ghost's copies stood.
+        [HarmonyPostfix]
+        [HarmonyPatch(typeof(Player), "PlacePiece")]
+        static void PlantTheRow(Player __instance, Piece piece)
+        {
+            if (__instance != Player.m_localPlayer || piece == null || !AreaSize.Allowed(AreaSize.Kind.Planting) || Content.Planting.Aside) return;
+            Plant plant = piece.GetComponent<Plant>();
+            int length = AreaSize.Length(AreaSize.Kind.Planting);
+            int width = AreaSize.Width(AreaSize.Kind.Planting);
+            if (!Content.Planting.Grid(plant) || length * width <= 1) return;
+            Content.Planting.Layout row = Content.Planting.LayoutFor(__instance, Ghost != null ? Ghost(__instance) : null, plant, length, width);
+            if (row != null) Content.Planting.PlantGrid(piece.gameObject, row.Centre, row.Along, length, width, __instance.GetInventory());
+        }
+
         // Every new ghost starts where the game thinks it should, which
         // would make the crop flash in the wrong place for one frame.
         [HarmonyPrefix]

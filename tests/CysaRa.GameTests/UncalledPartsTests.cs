@@ -178,11 +178,20 @@ namespace CysaRa.Tests
             }
 
             object companion = Field(((IEnumerable)Field(mind, "All")).Cast<object>().Skip(before).Single(), "gameObject");
-            object zdo = Invoke(Component(companion, Game("ZNetView")), "GetZDO");
-            Assert.Equal("Astrid", Invoke(zdo, "GetString", "MP_CompanionName", ""));
-            Assert.Equal("Astrid", Field(Component(companion, Game("Character")), "m_name"));
-            Assert.Equal(1, Invoke(zdo, "GetInt", (int)Field(Game("ZDOVars"), "s_modelIndex"), 0));
-            Assert.Equal(7, Invoke(zdo, "GetInt", (int)Field(Game("ZDOVars"), "s_hairItem"), 0));
+            try
+            {
+                object zdo = Invoke(Component(companion, Game("ZNetView")), "GetZDO");
+                Assert.Equal("Astrid", Invoke(zdo, "GetString", "MP_CompanionName", ""));
+                Assert.Equal("Astrid", Field(Component(companion, Game("Character")), "m_name"));
+                Assert.Equal(1, Invoke(zdo, "GetInt", (int)Field(Game("ZDOVars"), "s_modelIndex"), 0));
+                Assert.Equal(7, Invoke(zdo, "GetInt", (int)Field(Game("ZDOVars"), "s_hairItem"), 0));
+            }
+            finally
+            {
+                // Sent off again, so the player's one companion is free for the other tests' horns.
+                Invoke(Field(Game("ZNetScene"), "instance"), "Destroy", companion);
+                Invoke(Type("UnityEngine", "UnityEngine.Object"), "DestroyImmediate", companion);
+            }
         }
 
         [Fact]

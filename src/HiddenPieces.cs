@@ -575,6 +575,7 @@ namespace CysaRa.Content
         {
             // World copies of an adopted prefab count as removable only when a player placed them.
             if (piece == null || Adopted.Count == 0 || piece.IsPlacedByPlayer() || !Adopted.Contains(Utils.GetPrefabName(piece.gameObject))) return true;
+            CysaRa.Patches.BuildPatches.RefuseRemoval();
             __result = false;
             return false;
         }

@@ -1,4 +1,4 @@
-// The game's plain stand-in: RandEventSystem, the table of random events and the one running (set by name or directly);
+// The game's plain stand-in: RandEventSystem, the table of random events, where one may start and the one running (set by name or directly);
 // the running event's time advances in FixedUpdate and it ends after its duration.
 using System;
 using System.Collections.Generic;
@@ -70,6 +70,17 @@ public partial class RandEventSystem : MonoBehaviour
                 return;
             }
         }
+    }
+
+    // Where an event may start: at each character given (no biome or base rules).
+    public List<Vector3> GetValidEventPoints(RandomEvent ev, List<ZDO> characters)
+    {
+        List<Vector3> points = new List<Vector3>();
+        foreach (ZDO character in characters)
+        {
+            points.Add(character.GetPosition());
+        }
+        return points;
     }
 
     public bool HaveGlobalKeys(RandomEvent ev)

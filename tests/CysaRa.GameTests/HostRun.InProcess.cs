@@ -58,7 +58,7 @@ namespace CysaRa.Tests
         private static AssemblyLoadContext StartOnce()
         {
             string folder = NewFolder("in-process", SummonTests.Settings + ObjectHookTests.Settings + JoinedPartsTests.Settings
-                + VillageCommandAndKeyTests.Settings + AdminPanelTests.Settings + CompanionTests.Settings);
+                + VillageCommandAndKeyTests.Settings + AdminPanelTests.Settings + CompanionTests.Settings + JoinedCallsTests.Settings);
             // The world stays up after the host's input ends, and the tests go on in it; its folder goes with the process.
             AppDomain.CurrentDomain.ProcessExit += (sender, arguments) => Remove(folder);
             return StartInProcess(folder);

@@ -35,6 +35,14 @@ namespace CysaRa.Patches
             Diving.AfterSwim(__instance, __state, dt);
         }
 
+        /// <summary>Returning false keeps a bow from being drawn while the diver's head is under.</summary>
+        [HarmonyPrefix]
+        [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.StartAttack))]
+        private static bool BowUnder(Humanoid __instance)
+        {
+            return !Diving.BowBlocked(__instance);
+        }
+
         /// <summary>Only an attack that really started thrusts or schedules a strike.</summary>
         [HarmonyPostfix]
         [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.StartAttack))]

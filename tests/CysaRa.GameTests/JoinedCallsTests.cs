@@ -1,0 +1,154 @@
+// Tests of first-commit methods that nothing called before: each is reached where the program now joins it, in the one
+// start of the host in this process.
+using System;
+using System.Collections;
+using System.Linq;
+using System.Reflection;
+using Xunit;
+
+namespace CysaRa.Tests
+{
+    [Collection(HostRun.InProcess)]
+    public class JoinedCallsTests
+    {
+        internal const string Settings = "[0 - Features]\nCompanions = true\n"
+            + "[2 - Player]\nUnderwater diving = true\n"
+            + "[5 - Production]\nRemove without station = true\n"
+            + "[6 - World]\nNPC factions = true\nFaction fame = true\nDiplomacy = true\n";
+
+        private static Type Type(string assembly, string name)
+        {
+            return HostRun.Loaded(HostRun.InProcessStart, assembly).GetType(name, true);
+        }
+
+        private static Type Game(string name) => Type("assembly_valheim", name);
+
+        private static Type Ours(string name) => Type("CysaRa", name);
+
+        private static object Invoke(object owner, string method, params object[] arguments)
+        {
+            Type type = owner as Type ?? owner.GetType();
+            object target = owner is Type ? null : owner;
+            Type[] types = arguments.Select(argument => argument.GetType()).ToArray();
+            MethodInfo found = type.GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance, null, types, null);
+            Assert.True(found != null, type.Name + "." + method + " not found");
+            return found.Invoke(target, arguments);
+        }
+
+        private static void Set(object owner, string name, object value)
+        {
+            Type type = owner as Type ?? owner.GetType();
+            type.GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance)
+                .SetValue(owner is Type ? null : owner, value);
+        }
+
+        private static object LocalPlayer => HostRun.Field(Game("Player"), "m_localPlayer");
+
+        private static int Said(string words)
+        {
+            var log = (IEnumerable)HostRun.Field(HostRun.Field(Game("MessageHud"), "instance"), "m_messageLog");
+            return log.Cast<string>().Count(line => line.Contains(words));
+        }
+
+        private static object Piece(string name)
+        {
+            object made = Activator.CreateInstance(Type("UnityEngine", "UnityEngine.GameObject"), name);
+            return made.GetType().GetMethod("AddComponent", System.Type.EmptyTypes).MakeGenericMethod(Game("Piece")).Invoke(made, null);
+        }
+
+        // Removal without a station waives the workbench, but not the refusal of a world copy of a piece this mod adopted.
+        [Fact]
+        public void WorldCopyOfAnAdoptedPieceStaysUnremovableWithoutAStation()
+        {
+            var adopted = (System.Collections.Generic.HashSet<string>)HostRun.Field(Ours("CysaRa.Content.HiddenPieces"), "Adopted");
+            adopted.Add("MP_TestAdopted");
+            try
+            {
+                Assert.True((bool)Invoke(LocalPlayer, "CheckCanRemovePiece", Piece("MP_TestOther")));
+                Assert.False((bool)Invoke(LocalPlayer, "CheckCanRemovePiece", Piece("MP_TestAdopted")));
+            }
+            finally
+            {
+                adopted.Remove("MP_TestAdopted");
+            }
+        }
+
+        // A neighbour whose overlap is on is told to the player as the player spawns.
+        [Fact]
+        public void SpawningTellsTheOverlapsWithOtherMods()
+        {
+            var plugins = (IDictionary)HostRun.Field(Type("BepInEx", "BepInEx.Bootstrap.Chainloader"), "PluginInfos");
+            object info = Activator.CreateInstance(Type("BepInEx", "BepInEx.PluginInfo"));
+            info.GetType().GetProperty("Metadata").SetValue(info,
+                Activator.CreateInstance(Type("BepInEx", "BepInEx.BepInPlugin"), "com.damia.ageofjarls", "AgeOfJarls", "1.0.0"));
+            plugins["com.damia.ageofjarls"] = info;
+            try
+            {
+                int before = Said("AgeOfJarls");
+                Invoke(LocalPlayer, "OnSpawned", false);
+                Assert.Equal(before + 1, Said("AgeOfJarls"));
+            }
+            finally
+            {
+                plugins.Remove("com.damia.ageofjarls");
+                Invoke(Ours("CysaRa.OtherMods"), "Refresh");
+            }
+        }
+
+        // A bow is not drawn while the diver's head is under water, and the player is told why.
+        [Fact]
+        public void ABowIsNotDrawnUnderWater()
+        {
+            object player = LocalPlayer;
+            object prefab = Invoke(HostRun.Field(Game("ObjectDB"), "instance"), "GetItemPrefab", "Bow");
+            object bow = Invoke(player, "PickupPrefab", prefab, 0, true);
+            object shared = HostRun.Field(bow, "m_shared");
+            if (HostRun.Field(shared, "m_attack") == null) Set(shared, "m_attack", Activator.CreateInstance(Game("Attack")));
+            Type diving = Ours("CysaRa.Content.Diving");
+            Set(diving, "HeadUnder", true);
+            try
+            {
+                int before = Said("You cannot draw a bow under water.");
+                Assert.False((bool)Game("Humanoid").GetMethod("StartAttack").Invoke(player, new object[] { null, false }));
+                Assert.Equal(before + 1, Said("You cannot draw a bow under water."));
+            }
+            finally
+            {
+                Set(diving, "HeadUnder", false);
+                Invoke(player, "UnequipItem", bow, false);
+                Invoke(Invoke(player, "GetInventory"), "RemoveItem", bow);
+            }
+        }
+
+        // The Ashen Host's raid passes over a player with a pact with it; another raid still finds the player.
+        [Fact]
+        public void AFactionsRaidPassesOverAPlayerAtPeaceWithIt()
+        {
+            Type diplomacy = Ours("CysaRa.Content.Diplomacy");
+            string key = (string)Invoke(Ours("CysaRa.Content.Fame"), "KeyOf", LocalPlayer);
+            object bond = Invoke(diplomacy, "BondOf", key, 2, true);
+            Set(bond, "PactUntil", 100000);
+            try
+            {
+                object events = HostRun.Field(Game("RandEventSystem"), "instance");
+                object zdo = Activator.CreateInstance(Game("ZDO"));
+                Invoke(zdo, "SetPosition", Invoke(HostRun.Field(Game("ZNet"), "instance"), "GetReferencePosition"));
+                IList characters = (IList)Activator.CreateInstance(typeof(System.Collections.Generic.List<>).MakeGenericType(Game("ZDO")));
+                characters.Add(zdo);
+                Assert.Empty((IList)Invoke(events, "GetValidEventPoints", Raid("mp_siege_ashen_host"), characters));
+                Assert.Single((IList)Invoke(events, "GetValidEventPoints", Raid("army_eikthyr"), characters));
+            }
+            finally
+            {
+                Set(bond, "PactUntil", -1);
+            }
+        }
+
+        private static object Raid(string name)
+        {
+            object raid = Activator.CreateInstance(Game("RandomEvent"));
+            Set(raid, "m_name", name);
+            return raid;
+        }
+    }
+}

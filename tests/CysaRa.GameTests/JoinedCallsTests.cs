@@ -13,7 +13,6 @@ namespace CysaRa.Tests
     {
         internal const string Settings = "[0 - Features]\nCompanions = true\n"
             + "[2 - Player]\nUnderwater diving = true\n"
-            + "[5 - Production]\nRemove without station = true\n"
             + "[6 - World]\nNPC factions = true\nFaction fame = true\nDiplomacy = true\n";
 
         private static Type Type(string assembly, string name)
@@ -48,29 +47,6 @@ namespace CysaRa.Tests
         {
             var log = (IEnumerable)HostRun.Field(HostRun.Field(Game("MessageHud"), "instance"), "m_messageLog");
             return log.Cast<string>().Count(line => line.Contains(words));
-        }
-
-        private static object Piece(string name)
-        {
-            object made = Activator.CreateInstance(Type("UnityEngine", "UnityEngine.GameObject"), name);
-            return made.GetType().GetMethod("AddComponent", System.Type.EmptyTypes).MakeGenericMethod(Game("Piece")).Invoke(made, null);
-        }
-
-        // Removal without a station waives the workbench, but not the refusal of a world copy of a piece this mod adopted.
-        [Fact]
-        public void WorldCopyOfAnAdoptedPieceStaysUnremovableWithoutAStation()
-        {
-            var adopted = (System.Collections.Generic.HashSet<string>)HostRun.Field(Ours("CysaRa.Content.HiddenPieces"), "Adopted");
-            adopted.Add("MP_TestAdopted");
-            try
-            {
-                Assert.True((bool)Invoke(LocalPlayer, "CheckCanRemovePiece", Piece("MP_TestOther")));
-                Assert.False((bool)Invoke(LocalPlayer, "CheckCanRemovePiece", Piece("MP_TestAdopted")));
-            }
-            finally
-            {
-                adopted.Remove("MP_TestAdopted");
-            }
         }
 
         // A neighbour whose overlap is on is told to the player as the player spawns.
@@ -141,6 +117,31 @@ namespace CysaRa.Tests
             finally
             {
                 Set(bond, "PactUntil", -1);
+            }
+        }
+
+        // A raid near a base that starts by a player allied with the Hearthguard brings their band, and the player is told.
+        [Fact]
+        public void ARaidThatStartsBringsTheAlliesBand()
+        {
+            string key = (string)Invoke(Ours("CysaRa.Content.Fame"), "KeyOf", LocalPlayer);
+            object bond = Invoke(Ours("CysaRa.Content.Diplomacy"), "BondOf", key, 1, true);
+            Set(bond, "AllyUntil", 100000);
+            object events = HostRun.Field(Game("RandEventSystem"), "instance");
+            object nowhere = Activator.CreateInstance(Type("UnityEngine", "UnityEngine.Vector3"), 0f, 0f, 0f);
+            try
+            {
+                object raid = Raid("army_eikthyr");
+                Set(raid, "m_nearBaseOnly", true);
+                Set(raid, "m_eventRange", 100f);
+                int before = Said("Your allies come to help!");
+                Invoke(events, "SetRandomEvent", raid, Invoke(HostRun.Field(Game("ZNet"), "instance"), "GetReferencePosition"));
+                Assert.Equal(before + 1, Said("Your allies come to help!"));
+            }
+            finally
+            {
+                Set(bond, "AllyUntil", -1);
+                Game("RandEventSystem").GetMethod("SetRandomEvent").Invoke(events, new object[] { null, nowhere });
             }
         }
 

@@ -81,6 +81,7 @@ namespace CysaRa.Content
                     return false;
                 }
             }
+            if (!CompanionBarracks.CanRecruit(player)) return false;
 
             string body = Plugin.CompanionBody != null ? Plugin.CompanionBody.Value : "";
             string prefabName = string.IsNullOrEmpty(body) ? CompanionRole.PrefabFor(role) : CompanionRole.PrefabFor(role, body);
@@ -99,16 +100,19 @@ namespace CysaRa.Content
             GameObject made = Object.Instantiate(prefab, spot, FacingFrom(spot, player.transform));
             ZNetView view = made.GetComponent<ZNetView>();
             ZDO zdo = view != null && view.IsValid() ? view.GetZDO() : null;
+            Character character = made.GetComponent<Character>();
             if (zdo != null)
             {
                 zdo.Set(CompanionDismiss.OwnerIdKey, id);
                 zdo.Set(CompanionDismiss.OwnerNameKey, name);
+                // The natural cap, set once per spawn: the body's own health times the setting.
+                float multiplier = Plugin.CompanionHealthMultiplier != null ? Plugin.CompanionHealthMultiplier.Value : 1f;
+                if (character != null) zdo.Set("MP_MaxHealth", character.GetMaxHealth() * multiplier);
                 CompanionRole.Write(view, role);
                 int level = CompanionLevels.StartFrom(player, role, zdo);
                 CompanionLevels.StartGear(player, role, zdo);
                 if (level <= 0 && Plugin.CompanionLevel != null && Plugin.CompanionLevel.Value > 1)
                 {
-                    Character character = made.GetComponent<Character>();
                     if (character != null) character.SetLevel(Plugin.CompanionLevel.Value);
                 }
             }
@@ -117,6 +121,7 @@ namespace CysaRa.Content
             if (tame != null) tame.Tame();
             MonsterAI ai = made.GetComponent<MonsterAI>();
             if (ai != null) ai.SetFollowTarget(player.gameObject);
+            CompanionBarracks.Recruited();
             player.Message(MessageHud.MessageType.Center, Loc.T("comp_came"));
             return true;
         }

@@ -1408,7 +1408,7 @@ namespace CysaRa.Content
                 case OrderHome:
                 {
                     // Settles in front of its house, not inside it.
-                    Vector3 post = at + Facing(arg) * 3.5f + Vector3.up * 0.3f;
+                    Vector3 post = SpotNear(at, Facing(arg)) + Vector3.up * 0.3f;
                     ClearJob(zdo);
                     zdo.Set(ZDOVars.s_follow, string.Empty);
                     zdo.Set("MP_Home", post);
@@ -1438,6 +1438,7 @@ namespace CysaRa.Content
 
                 case OrderDismiss:
                     CompanionLevels.Tell(zdo, false);
+                    ReportGone(zdo, null, false);
                     zdo.Set("MP_Dismissed", true);
                     break;
 

@@ -204,6 +204,7 @@ namespace CysaRa.Content
                 _job.Anchor = null;
                 _job.Step = JobStep.None;
                 _job.Target = null;
+                _job.Cart = Zdo.GetZDOID(CompanionCart.CartKey);
             }
             if (_job.Bound && !fighting && CompanionJobs.KindOn(kind) && _bag != null)
             {
@@ -304,6 +305,14 @@ namespace CysaRa.Content
             {
                 return;
             }
+            // A carter lets go of the cart he pulled, and is bound to the cart standing at the spot.
+            Vagon cart = CompanionCart.Instance(zdo.GetZDOID(CompanionCart.CartKey));
+            if (CompanionCart.Hitched(cart, Body))
+            {
+                CompanionCart.Unhitch(cart);
+            }
+            zdo.Set(CompanionCart.CartKey, kind == JobKind.Carter && spot != Vector3.zero
+                ? CompanionCart.IdOf(CompanionCart.Near(spot, CompanionJobs.AnchorSnap)) : ZDOID.None);
             if (kind == JobKind.None || spot == Vector3.zero)
             {
                 zdo.Set(CompanionJobs.JobKey, 0);

@@ -236,6 +236,7 @@ namespace CysaRa.Content
         private static void Dismiss(ZDO zdo)
         {
             CompanionLevels.Tell(zdo, false);
+            CompanionBarracks.ReportGone(zdo, null, false);
             zdo.Set(DismissedKey, true);
         }
 

@@ -33,7 +33,7 @@ namespace CysaRa.Content
 
         internal const float KitchenRadius = 8f;
         internal const float BindReach = 20f;
-        private const float AnchorSnap = 0.3f;
+        internal const float AnchorSnap = 0.3f;
         private const float AnchorSearch = 3f;
         private const int LogLines = 6;
 
@@ -839,6 +839,20 @@ namespace CysaRa.Content
                 return;
             }
 
+            // A carter is hitched to his cart by day once he stands at its harness, and lets it go at night.
+            if (job.Kind == JobKind.Carter)
+            {
+                Vagon cart = (Vagon)job.Anchor;
+                if (CompanionCart.Night())
+                {
+                    if (CompanionCart.Hitched(cart, self)) CompanionCart.Unhitch(cart);
+                }
+                else if (Utils.DistanceXZ(self.transform.position, CompanionCart.Hitch(cart)) <= 3f)
+                {
+                    CompanionCart.HitchTo(cart, self);
+                }
+            }
+
             if (job.Kind == JobKind.Gardener)
             {
                 CompanionWork.TryGather(self, bag, 4f, CompanionFarm.IsProduce);
@@ -922,8 +936,13 @@ namespace CysaRa.Content
                 return true;
             }
 
-            // A moment between steps: stand near the spot rather than drifting off.
+            // A moment between steps: stand near the spot rather than drifting off. A carter's spot
+            // is his cart's harness by day and the nearest bed at night.
             Vector3 spot = job.At;
+            if (job.Kind == JobKind.Carter && job.Anchor is Vagon cart)
+            {
+                spot = CompanionCart.Night() ? CompanionCart.BedNear(job.At, job.At) : CompanionCart.Hitch(cart);
+            }
             float d = Utils.DistanceXZ(self.transform.position, spot);
             if (d > 3f)
             {

@@ -859,7 +859,7 @@ public static class GameStandIn
                 break;
             case "cart":
                 prefab.AddComponent<Rigidbody>();
-                prefab.AddComponent<Vagon>();
+                prefab.AddComponent<Vagon>().m_attachPoint = NewChild(prefab, "AttachPoint").transform;
                 break;
         }
     }

@@ -14,8 +14,9 @@ namespace CysaRa.Tests
     [Collection(HostRun.InProcess)]
     public class CompanionTests
     {
-        internal const string Settings = "[0 - Features]\nCompanions = true\n"
-            + "[7 - Companions]\nCompanion levels = true\nCompanion keep levels = true\n";
+        internal const string Settings = "[0 - Features]\nCompanions = true\nCompanion jobs = true\n"
+            + "[7 - Companions]\nCompanion levels = true\nCompanion keep levels = true\nCompanion keep gear = true\n"
+            + "Gatherer carts = true\nCompanion health multiplier = 2\n";
 
         // One companion prefab built as VikingBody builds the companion's body and added to the game as Jotunn adds prefabs.
         private static readonly Lazy<object> Prefab = new Lazy<object>(BuildPrefab);
@@ -63,6 +64,7 @@ namespace CysaRa.Tests
         {
             object body = Invoke(Type("CysaRa", "CysaRa.Content.VikingBody"), "Build", "MP_TestCompanion");
             Assert.NotNull(body);
+            Invoke(Type("CysaRa", "CysaRa.Content.CompanionGear"), "AddBag", body);
             object prefabs = Field(Type("Jotunn", "Jotunn.Managers.PrefabManager"), "Instance");
             Invoke(prefabs, "AddPrefab", body);
             return body;
@@ -123,6 +125,44 @@ namespace CysaRa.Tests
             object zdo = Zdo(Field(mind, "gameObject"));
             Assert.Equal(Hash("MP_Companion"), Invoke(zdo, "GetPrefab"));
             Assert.Equal(Invoke(LocalPlayer, "GetPlayerID"), Invoke(zdo, "GetLong", "MP_OwnerId", 0L));
+            // Its natural cap, recorded as it came: its body's own health times the multiplier (2).
+            Assert.Equal((float)Invoke(Field(mind, "Body"), "GetMaxHealthBase") * 2f, Invoke(zdo, "GetFloat", "MP_MaxHealth", 0f));
+        }
+
+        [Fact]
+        public void ACarterIsBoundToTheCartAtHisSpotHitchesItByDayAndLetsItGoWhenReleased()
+        {
+            object companion = Spawn(1);
+            object mind = Component(companion, Mind);
+            object zdos = Field(Game("ZDOMan"), "instance");
+            object cart = Invoke(Field(Game("ZNetScene"), "instance"), "CreateObject", Invoke(zdos, "CreateNewZDO", Vector(4f, 0f, 4f), Hash("Cart")));
+            object vagon = Component(cart, Game("Vagon"));
+            Type carts = Type("CysaRa", "CysaRa.Content.CompanionCart");
+            object env = Field(Game("EnvMan"), "instance");
+            object debug = Field(env, "m_debugTimeOfDay"), time = Field(env, "m_debugTime");
+            try
+            {
+                // The carter's job (JobKind 5) at the cart's spot, asked through the view as any player asks.
+                Invoke(View(companion), "InvokeRPC", "MP_CompanionJob", new object[] { 5, Vector(4f, 0f, 4f) });
+                Assert.Equal(Field(Zdo(cart), "m_uid"), Invoke(Zdo(companion), "GetZDOID", "MP_JobCart"));
+                object carter = Enum.ToObject(Type("CysaRa", "CysaRa.Content.JobKind"), 5);
+                Assert.Contains(mind, ((IEnumerable)Invoke(Type("CysaRa", "CysaRa.Content.CompanionJobs"), "WorkingAt", carter, Vector(4f, 0f, 4f), vagon)).Cast<object>());
+
+                // At midday, after his AI, he stands by the harness and is hitched.
+                env.GetType().GetField("m_debugTimeOfDay").SetValue(env, true);
+                env.GetType().GetField("m_debugTime").SetValue(env, 0.5f);
+                Invoke(mind, "AfterAI");
+                Assert.True((bool)Invoke(carts, "Hitched", vagon, Field(mind, "Body")), "the carter did not hitch his cart");
+
+                Invoke(View(companion), "InvokeRPC", "MP_CompanionJob", new object[] { 0, Vector(0f, 0f, 0f) });
+                Assert.False((bool)Invoke(carts, "Hitched", vagon, Field(mind, "Body")), "the released carter still pulls the cart");
+                Assert.Equal(Field(Game("ZDOID"), "None"), Invoke(Zdo(companion), "GetZDOID", "MP_JobCart"));
+            }
+            finally
+            {
+                env.GetType().GetField("m_debugTimeOfDay").SetValue(env, debug);
+                env.GetType().GetField("m_debugTime").SetValue(env, time);
+            }
         }
 
         [Fact]

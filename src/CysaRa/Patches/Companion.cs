@@ -79,6 +79,18 @@ namespace CysaRa.Patches
             return !__instance.IsPlayer() && __instance.m_group != "CysaRaCompanion";
         }
 
+        // As a companion dies, on the machine simulating it: its gear goes to its owner and
+        // the barracks hears that it fell.
+        [HarmonyPrefix]
+        [HarmonyPatch(typeof(Character), nameof(Character.OnDeath))]
+        private static void CompanionFalls(Character __instance)
+        {
+            if (__instance == null || __instance.m_group != "CysaRaCompanion") return;
+            var nv = __instance.GetComponent<ZNetView>();
+            CompanionBarracks.ReportGone(nv != null && nv.IsValid() ? nv.GetZDO() : null, __instance, true);
+            CompanionLevels.SaveGear(nv, __instance.GetComponent<Container>(), __instance as Humanoid);
+        }
+
         // ---- companion interactions ---------------------------------------
         //
         //  Command    — tap Use      (sent once the key comes up)
@@ -438,8 +450,9 @@ namespace CysaRa.Patches
             if (Time.time - _lastBagOpen < 0.7f) { __result = true; return false; }
             _lastBagOpen = Time.time;
 
-            // Check the bag's grid before it shows.
+            // Check the bag's grid, and take out what it cannot show, before it shows.
             CompanionGear.ValidateGrid(container);
+            CompanionCombat.ClearUnshowable(container, __instance.GetComponent<Humanoid>());
 
             // Open it the way any container opens.
             __result = container.Interact(user, false, false);

@@ -1438,7 +1438,6 @@ namespace CysaRa.Content
 
                 case OrderDismiss:
                     CompanionLevels.Tell(zdo, false);
-                    ReportGone(zdo, null, false);
                     zdo.Set("MP_Dismissed", true);
                     break;
 

@@ -65,6 +65,7 @@ namespace CysaRa.Tests
             object body = Invoke(Type("CysaRa", "CysaRa.Content.VikingBody"), "Build", "MP_TestCompanion");
             Assert.NotNull(body);
             Invoke(Type("CysaRa", "CysaRa.Content.CompanionGear"), "AddBag", body);
+            Invoke(body, "AddComponent", Game("Tameable"));
             object prefabs = Field(Type("Jotunn", "Jotunn.Managers.PrefabManager"), "Instance");
             Invoke(prefabs, "AddPrefab", body);
             return body;
@@ -177,6 +178,61 @@ namespace CysaRa.Tests
             Invoke(View(companion), "InvokeRPC", "MP_CompanionJob", new object[] { 1, Vector(8f, 0f, 2f) });
             Assert.Equal(1, Invoke(Zdo(companion), "GetInt", "MP_Job", 0));
             Assert.Equal(Vector(8f, 0f, 2f), Invoke(Zdo(companion), "GetVec3", "MP_JobAt", Vector(0f, 0f, 0f)));
+        }
+
+        [Fact]
+        public void HoldingUseOnACompanionTakesWhatItsBagCannotShowOutBeforeItShows()
+        {
+            object companion = Spawn(1);
+            object bag = Invoke(Component(companion, Game("Container")), "GetInventory");
+            object blank = Activator.CreateInstance(Game("ItemDrop+ItemData"));
+            object shared = Activator.CreateInstance(Game("ItemDrop+ItemData+SharedData"));
+            shared.GetType().GetField("m_name").SetValue(shared, "$item_blank");
+            shared.GetType().GetField("m_icons").SetValue(shared, Array.CreateInstance(Type("UnityEngine", "UnityEngine.Sprite"), 0));
+            blank.GetType().GetField("m_shared").SetValue(blank, shared);
+            blank.GetType().GetField("m_stack").SetValue(blank, 1);
+            Assert.True((bool)Invoke(bag, "AddItem", blank));
+
+            // Nothing else is open, and a second has passed since any bag opened, so the bag may show.
+            object gui = Field(Game("InventoryGui"), "instance");
+            if (gui != null) Invoke(gui, "Hide");
+            Invoke(Type("UnityEngine", "UnityEngine.EngineStandIn"), "RunFrames", 50, 0.02f);
+            try
+            {
+                Invoke(Component(companion, Game("Tameable")), "Interact", LocalPlayer, true, false);
+                Assert.DoesNotContain(blank, ((IEnumerable)Invoke(bag, "GetAllItems")).Cast<object>());
+            }
+            finally
+            {
+                if (gui != null) Invoke(gui, "Hide");
+            }
+        }
+
+        [Fact]
+        public void ACompanionThatDiesHandsItsGearToItsOwnersRecord()
+        {
+            object companion = Spawn(1);
+            object bag = Invoke(Component(companion, Game("Container")), "GetInventory");
+            Invoke(bag, "AddItem", "HelmetLeather", 1, 1, 0, 0L, "", false, false, false, false);
+            IDictionary record = (IDictionary)Field(LocalPlayer, "m_customData");
+            record.Remove("MP_CompanionGear0");
+
+            Invoke(Field(Component(companion, Mind), "Body"), "OnDeath");
+            Assert.True(record.Contains("MP_CompanionGear0"), "the fallen warrior's gear did not reach its owner's record");
+        }
+
+        [Fact]
+        public void ASquadSentHomeStandsAtAFreeSpotInFrontOfItsHouse()
+        {
+            // The stand-in's ground lies under its sea, so the house stands at the sea's surface,
+            // where SafeGround puts a spot; physics hits nothing there, so the nearest spot ahead is free.
+            float sea = (float)Field(Field(Game("ZoneSystem"), "instance"), "m_waterLevel");
+            object zdo = Zdo(Spawn(1));
+            Type barracks = Type("CysaRa", "CysaRa.Content.CompanionBarracks");
+            Invoke(barracks, "Write", zdo, 3, "0;1", Vector(10f, sea, 10f));
+            object stands = Invoke(zdo, "GetPosition");
+            Assert.True((float)Invoke(Type("UnityEngine", "UnityEngine.Vector3"), "Distance", Vector(10f, sea + 0.3f, 12.5f), stands) < 0.01f,
+                "the squad stands at " + stands + ", not at the free spot 2.5 m before its house");
         }
 
         [Fact]

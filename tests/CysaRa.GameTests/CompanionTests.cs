@@ -131,6 +131,29 @@ namespace CysaRa.Tests
         }
 
         [Fact]
+        public void WhenCompanionsNeedABarracksTheHornAsksItBeforeOneComes()
+        {
+            object needs = Field(Field(Type("CysaRa", "CysaRa.Content.CompanionBarracks"), "NeedsHouse"), "_entry");
+            object limit = Field(Field(Type("CysaRa", "CysaRa.Plugin"), "CompanionLimit"), "_entry");
+            object wasNeeded = Field(needs, "Value"), wasLimit = Field(limit, "Value");
+            int before = ((IEnumerable)Field(Mind, "All")).Cast<object>().Count();
+            try
+            {
+                needs.GetType().GetProperty("Value").SetValue(needs, true);
+                limit.GetType().GetProperty("Value").SetValue(limit, 99);
+                Assert.False((bool)Invoke(Type("CysaRa", "CysaRa.Content.Companion"), "TrySummon", LocalPlayer, Enum.ToObject(Type("CysaRa", "CysaRa.Content.Role"), 0)));
+                Assert.Equal(before, ((IEnumerable)Field(Mind, "All")).Cast<object>().Count());
+                string said = ((IEnumerable)Field(LocalPlayer, "m_messages")).Cast<string>().Last();
+                Assert.True(said == "Counting your companions..." || said == "Build barracks first.", "the horn said: " + said);
+            }
+            finally
+            {
+                needs.GetType().GetProperty("Value").SetValue(needs, wasNeeded);
+                limit.GetType().GetProperty("Value").SetValue(limit, wasLimit);
+            }
+        }
+
+        [Fact]
         public void ACarterIsBoundToTheCartAtHisSpotHitchesItByDayAndLetsItGoWhenReleased()
         {
             object companion = Spawn(1);

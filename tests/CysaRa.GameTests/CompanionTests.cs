@@ -14,8 +14,9 @@ namespace CysaRa.Tests
     [Collection(HostRun.InProcess)]
     public class CompanionTests
     {
-        internal const string Settings = "[0 - Features]\nCompanions = true\n"
-            + "[7 - Companions]\nCompanion levels = true\nCompanion keep levels = true\n";
+        internal const string Settings = "[0 - Features]\nCompanions = true\nCompanion jobs = true\n"
+            + "[7 - Companions]\nCompanion levels = true\nCompanion keep levels = true\nCompanion keep gear = true\n"
+            + "Gatherer carts = true\nCompanion health multiplier = 2\n";
 
         // One companion prefab built as VikingBody builds the companion's body and added to the game as Jotunn adds prefabs.
         private static readonly Lazy<object> Prefab = new Lazy<object>(BuildPrefab);
@@ -63,6 +64,8 @@ namespace CysaRa.Tests
         {
             object body = Invoke(Type("CysaRa", "CysaRa.Content.VikingBody"), "Build", "MP_TestCompanion");
             Assert.NotNull(body);
+            Invoke(Type("CysaRa", "CysaRa.Content.CompanionGear"), "AddBag", body);
+            Invoke(body, "AddComponent", Game("Tameable"));
             object prefabs = Field(Type("Jotunn", "Jotunn.Managers.PrefabManager"), "Instance");
             Invoke(prefabs, "AddPrefab", body);
             return body;
@@ -124,6 +127,67 @@ namespace CysaRa.Tests
             object zdo = Zdo(Field(mind, "gameObject"));
             Assert.Equal(Hash("MP_Companion"), Invoke(zdo, "GetPrefab"));
             Assert.Equal(Invoke(LocalPlayer, "GetPlayerID"), Invoke(zdo, "GetLong", "MP_OwnerId", 0L));
+            // Its natural cap, recorded as it came: its body's own health times the multiplier (2).
+            Assert.Equal((float)Invoke(Field(mind, "Body"), "GetMaxHealthBase") * 2f, Invoke(zdo, "GetFloat", "MP_MaxHealth", 0f));
+        }
+
+        [Fact]
+        public void WhenCompanionsNeedABarracksTheHornAsksItBeforeOneComes()
+        {
+            object needs = Field(Field(Type("CysaRa", "CysaRa.Content.CompanionBarracks"), "NeedsHouse"), "_entry");
+            object limit = Field(Field(Type("CysaRa", "CysaRa.Plugin"), "CompanionLimit"), "_entry");
+            object wasNeeded = Field(needs, "Value"), wasLimit = Field(limit, "Value");
+            int before = ((IEnumerable)Field(Mind, "All")).Cast<object>().Count();
+            try
+            {
+                needs.GetType().GetProperty("Value").SetValue(needs, true);
+                limit.GetType().GetProperty("Value").SetValue(limit, 99);
+                Assert.False((bool)Invoke(Type("CysaRa", "CysaRa.Content.Companion"), "TrySummon", LocalPlayer, Enum.ToObject(Type("CysaRa", "CysaRa.Content.Role"), 0)));
+                Assert.Equal(before, ((IEnumerable)Field(Mind, "All")).Cast<object>().Count());
+                string said = ((IEnumerable)Field(LocalPlayer, "m_messages")).Cast<string>().Last();
+                Assert.True(said == "Counting your companions..." || said == "Build barracks first.", "the horn said: " + said);
+            }
+            finally
+            {
+                needs.GetType().GetProperty("Value").SetValue(needs, wasNeeded);
+                limit.GetType().GetProperty("Value").SetValue(limit, wasLimit);
+            }
+        }
+
+        [Fact]
+        public void ACarterIsBoundToTheCartAtHisSpotHitchesItByDayAndLetsItGoWhenReleased()
+        {
+            object companion = Spawn(1);
+            object mind = Component(companion, Mind);
+            object zdos = Field(Game("ZDOMan"), "instance");
+            object cart = Invoke(Field(Game("ZNetScene"), "instance"), "CreateObject", Invoke(zdos, "CreateNewZDO", Vector(4f, 0f, 4f), Hash("Cart")));
+            object vagon = Component(cart, Game("Vagon"));
+            Type carts = Type("CysaRa", "CysaRa.Content.CompanionCart");
+            object env = Field(Game("EnvMan"), "instance");
+            object debug = Field(env, "m_debugTimeOfDay"), time = Field(env, "m_debugTime");
+            try
+            {
+                // The carter's job (JobKind 5) at the cart's spot, asked through the view as any player asks.
+                Invoke(View(companion), "InvokeRPC", "MP_CompanionJob", new object[] { 5, Vector(4f, 0f, 4f) });
+                Assert.Equal(Field(Zdo(cart), "m_uid"), Invoke(Zdo(companion), "GetZDOID", "MP_JobCart"));
+                object carter = Enum.ToObject(Type("CysaRa", "CysaRa.Content.JobKind"), 5);
+                Assert.Contains(mind, ((IEnumerable)Invoke(Type("CysaRa", "CysaRa.Content.CompanionJobs"), "WorkingAt", carter, Vector(4f, 0f, 4f), vagon)).Cast<object>());
+
+                // At midday, after his AI, he stands by the harness and is hitched.
+                env.GetType().GetField("m_debugTimeOfDay").SetValue(env, true);
+                env.GetType().GetField("m_debugTime").SetValue(env, 0.5f);
+                Invoke(mind, "AfterAI");
+                Assert.True((bool)Invoke(carts, "Hitched", vagon, Field(mind, "Body")), "the carter did not hitch his cart");
+
+                Invoke(View(companion), "InvokeRPC", "MP_CompanionJob", new object[] { 0, Vector(0f, 0f, 0f) });
+                Assert.False((bool)Invoke(carts, "Hitched", vagon, Field(mind, "Body")), "the released carter still pulls the cart");
+                Assert.Equal(Field(Game("ZDOID"), "None"), Invoke(Zdo(companion), "GetZDOID", "MP_JobCart"));
+            }
+            finally
+            {
+                env.GetType().GetField("m_debugTimeOfDay").SetValue(env, debug);
+                env.GetType().GetField("m_debugTime").SetValue(env, time);
+            }
         }
 
         [Fact]
@@ -138,6 +202,61 @@ namespace CysaRa.Tests
             Invoke(View(companion), "InvokeRPC", "MP_CompanionJob", new object[] { 1, Vector(8f, 0f, 2f) });
             Assert.Equal(1, Invoke(Zdo(companion), "GetInt", "MP_Job", 0));
             Assert.Equal(Vector(8f, 0f, 2f), Invoke(Zdo(companion), "GetVec3", "MP_JobAt", Vector(0f, 0f, 0f)));
+        }
+
+        [Fact]
+        public void HoldingUseOnACompanionTakesWhatItsBagCannotShowOutBeforeItShows()
+        {
+            object companion = Spawn(1);
+            object bag = Invoke(Component(companion, Game("Container")), "GetInventory");
+            object blank = Activator.CreateInstance(Game("ItemDrop+ItemData"));
+            object shared = Activator.CreateInstance(Game("ItemDrop+ItemData+SharedData"));
+            shared.GetType().GetField("m_name").SetValue(shared, "$item_blank");
+            shared.GetType().GetField("m_icons").SetValue(shared, Array.CreateInstance(Type("UnityEngine", "UnityEngine.Sprite"), 0));
+            blank.GetType().GetField("m_shared").SetValue(blank, shared);
+            blank.GetType().GetField("m_stack").SetValue(blank, 1);
+            Assert.True((bool)Invoke(bag, "AddItem", blank));
+
+            // Nothing else is open, and a second has passed since any bag opened, so the bag may show.
+            object gui = Field(Game("InventoryGui"), "instance");
+            if (gui != null) Invoke(gui, "Hide");
+            Invoke(Type("UnityEngine", "UnityEngine.EngineStandIn"), "RunFrames", 50, 0.02f);
+            try
+            {
+                Invoke(Component(companion, Game("Tameable")), "Interact", LocalPlayer, true, false);
+                Assert.DoesNotContain(blank, ((IEnumerable)Invoke(bag, "GetAllItems")).Cast<object>());
+            }
+            finally
+            {
+                if (gui != null) Invoke(gui, "Hide");
+            }
+        }
+
+        [Fact]
+        public void ACompanionThatDiesHandsItsGearToItsOwnersRecord()
+        {
+            object companion = Spawn(1);
+            object bag = Invoke(Component(companion, Game("Container")), "GetInventory");
+            Invoke(bag, "AddItem", "HelmetLeather", 1, 1, 0, 0L, "", false, false, false, false);
+            IDictionary record = (IDictionary)Field(LocalPlayer, "m_customData");
+            record.Remove("MP_CompanionGear0");
+
+            Invoke(Field(Component(companion, Mind), "Body"), "OnDeath");
+            Assert.True(record.Contains("MP_CompanionGear0"), "the fallen warrior's gear did not reach its owner's record");
+        }
+
+        [Fact]
+        public void ASquadSentHomeStandsAtAFreeSpotInFrontOfItsHouse()
+        {
+            // The stand-in's ground lies under its sea, so the house stands at the sea's surface,
+            // where SafeGround puts a spot; physics hits nothing there, so the nearest spot ahead is free.
+            float sea = (float)Field(Field(Game("ZoneSystem"), "instance"), "m_waterLevel");
+            object zdo = Zdo(Spawn(1));
+            Type barracks = Type("CysaRa", "CysaRa.Content.CompanionBarracks");
+            Invoke(barracks, "Write", zdo, 3, "0;1", Vector(10f, sea, 10f));
+            object stands = Invoke(zdo, "GetPosition");
+            Assert.True((float)Invoke(Type("UnityEngine", "UnityEngine.Vector3"), "Distance", Vector(10f, sea + 0.3f, 12.5f), stands) < 0.01f,
+                "the squad stands at " + stands + ", not at the free spot 2.5 m before its house");
         }
 
         [Fact]

@@ -107,15 +107,18 @@ namespace CysaRa.Content
                 zdo.Set(CompanionDismiss.OwnerNameKey, name);
                 // The natural cap, set once per spawn: the body's own health times the setting.
                 float multiplier = Plugin.CompanionHealthMultiplier != null ? Plugin.CompanionHealthMultiplier.Value : 1f;
-                if (character != null) zdo.Set("MP_MaxHealth", character.GetMaxHealth() * multiplier);
+                if (character != null)
+                {
+                    zdo.Set("MP_MaxHealth", character.GetMaxHealth() * multiplier);
+                    character.SetupMaxHealth();
+                }
                 CompanionRole.Write(view, role);
                 // The role's companion comes back with the looks and the name last given to it.
                 if (VikingBody.Recall(player, role, zdo))
                 {
                     string kept = VikingBody.RecallName(player, role);
                     zdo.Set("MP_CompanionName", kept);
-                    Character named = made.GetComponent<Character>();
-                    if (named != null) named.m_name = kept;
+                    if (character != null) character.m_name = kept;
                 }
                 int level = CompanionLevels.StartFrom(player, role, zdo);
                 CompanionLevels.StartGear(player, role, zdo);

@@ -129,6 +129,8 @@ namespace CysaRa.Tests
             Assert.Equal(Invoke(LocalPlayer, "GetPlayerID"), Invoke(zdo, "GetLong", "MP_OwnerId", 0L));
             // Its natural cap, recorded as it came: its body's own health times the multiplier (2).
             Assert.Equal((float)Invoke(Field(mind, "Body"), "GetMaxHealthBase") * 2f, Invoke(zdo, "GetFloat", "MP_MaxHealth", 0f));
+            // and it comes with that cap.
+            Assert.Equal(Invoke(zdo, "GetFloat", "MP_MaxHealth", 0f), Invoke(Field(mind, "Body"), "GetMaxHealth"));
         }
 
         [Fact]

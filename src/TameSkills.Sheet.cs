@@ -1010,7 +1010,8 @@ namespace CysaRa.Content
     }
 
     /// <summary>
-    /// Hit points set up anew by the game, and each step of a ride.
+    /// Hit points set up anew by the game, each step of a ride, the tame's own update, a pet, a
+    /// meal, each hit, and breeding, birth and growing up.
     /// </summary>
     [HarmonyPatch]
     internal static class TameSkillsPatches
@@ -1020,5 +1021,75 @@ namespace CysaRa.Content
 
         [HarmonyPostfix, HarmonyPatch(typeof(Sadle), nameof(Sadle.UpdateRiding))]
         private static void Riding(Sadle __instance) => TameSkills.Rode(__instance);
+
+        [HarmonyPostfix, HarmonyPatch(typeof(Tameable), nameof(Tameable.TamingUpdate))]
+        private static void Kept(Tameable __instance) => TameSkills.Keep(__instance);
+
+        [HarmonyPostfix, HarmonyPatch(typeof(Tameable), nameof(Tameable.Interact))]
+        private static void Petted(Tameable __instance, Humanoid user, bool hold, bool alt)
+        {
+            if (!hold && !alt) TameSkills.Pet(__instance, user);
+        }
+
+        [HarmonyPostfix, HarmonyPatch(typeof(Tameable), nameof(Tameable.OnConsumedItem))]
+        private static void Fed(Tameable __instance) => TameSkills.Fed(__instance);
+
+        [HarmonyPrefix, HarmonyPatch(typeof(Character), nameof(Character.Damage))]
+        private static void Hitting(Character __instance, HitData hit) => TameSkills.Hitting(__instance, hit);
+
+        [HarmonyPrefix, HarmonyPatch(typeof(Character), nameof(Character.ApplyDamage))]
+        private static void Taking(Character __instance, HitData hit) => TameSkills.Taking(__instance, hit);
+
+        [HarmonyPostfix, HarmonyPatch(typeof(Character), nameof(Character.ApplyDamage))]
+        private static void Took(Character __instance, HitData hit) => TameSkills.Took(__instance, hit);
+
+        // The mother is known while Procreate runs; whether she was pregnant before it is kept
+        // for Conceived.
+        [HarmonyPrefix, HarmonyPatch(typeof(Procreation), nameof(Procreation.Procreate))]
+        private static void Breeding(Procreation __instance, out bool __state)
+        {
+            var zdo = TameSkills.Zdo(__instance);
+            __state = zdo != null && zdo.GetLong(ZDOVars.s_pregnant, 0L) != 0L;
+            TameSkills.Mother = __instance.GetComponent<Character>();
+            TameSkills.MotherBreeding = __instance;
+            TameSkills.Born = false;
+        }
+
+        [HarmonyPostfix, HarmonyPatch(typeof(Procreation), nameof(Procreation.Procreate))]
+        private static void Bred(Procreation __instance, bool __state) => TameSkills.Conceived(__instance, __state);
+
+        [HarmonyFinalizer, HarmonyPatch(typeof(Procreation), nameof(Procreation.Procreate))]
+        private static void BredDone()
+        {
+            TameSkills.Mother = null;
+            TameSkills.MotherBreeding = null;
+        }
+
+        [HarmonyPrefix, HarmonyPatch(typeof(Growup), nameof(Growup.GrowUpdate))]
+        private static void Growing(Growup __instance) => TameSkills.Baby = __instance.GetComponent<Character>();
+
+        [HarmonyFinalizer, HarmonyPatch(typeof(Growup), nameof(Growup.GrowUpdate))]
+        private static void GrowingDone() => TameSkills.Baby = null;
+
+        // The young one is the character levelled while its mother's Procreate runs; the grown
+        // one is the character levelled while the young one's GrowUpdate runs.
+        [HarmonyPostfix, HarmonyPatch(typeof(Character), nameof(Character.SetLevel))]
+        private static void Levelled(Character __instance)
+        {
+            if (TameSkills.Mother != null && !TameSkills.Born && __instance != TameSkills.Mother)
+            {
+                TameSkills.Born = true;
+                TameSkills.Birth(__instance);
+                TameFamily.WasBorn(TameSkills.Mother, TameSkills.MotherBreeding, __instance);
+            }
+
+            if (TameSkills.Baby != null && __instance != TameSkills.Baby)
+            {
+                var baby = TameSkills.Baby;
+                TameSkills.Baby = null;
+                TameSkills.GrewUp(baby, __instance);
+                TameFamily.GrewUp(baby, __instance);
+            }
+        }
     }
 }

@@ -1,7 +1,7 @@
 // Tests of first-commit parts that nothing called, joined where the game does what their names say: the sealed tint put
-// back after a highlight, a chick's record as it hatches, a tame's hit points set up anew, a ride step, sturdy steep
-// beams standing aside for another mod, a companion called back with the looks and name it was given, and a crop's
-// row planted by the click that places it.
+// back after a highlight, a chick's record as it hatches, a tame's hit points set up anew, a ride step, a pet, a meal, a
+// fight and a birth training or passing on a tame's skills, sturdy steep beams standing aside for another mod, a
+// companion called back with the looks and name it was given, and a crop's row planted by the click that places it.
 using System;
 using System.Collections;
 using System.Linq;
@@ -14,7 +14,7 @@ namespace CysaRa.Tests
     public class UncalledPartsTests
     {
         internal const string Settings = "[3 - Building]\nWaterproof pieces with tar or resin = true\nSturdy steep beams = true\n"
-            + "[5 - Production]\nPlanting row length = 3\n[6 - World]\nTame skills = true\n";
+            + "[5 - Production]\nPlanting row length = 3\n[6 - World]\nTame skills = true\nTame skills pass to offspring = true\n";
 
         private static Type Type(string assembly, string name)
         {
@@ -128,6 +128,80 @@ namespace CysaRa.Tests
             Invoke(saddle, "UpdateRiding", 0.1f);
             IDictionary clock = (IDictionary)Field(Type("CysaRa", "CysaRa.Content.TameSkills"), "RideClock");
             Assert.True(clock.Contains(Invoke(saddle, "GetInstanceID")), "the ride step was not counted");
+        }
+
+        // A tamed boar whose five skills were rolled at the given value.
+        private static object Tame(float skill)
+        {
+            object boar = Boar();
+            Invoke(boar, "SetTamed", true);
+            foreach (string key in new[] { "MP_TS_Vit", "MP_TS_Str", "MP_TS_Swi", "MP_TS_End", "MP_TS_Tou" })
+                Invoke(Zdo(boar), "Set", key, skill);
+            return boar;
+        }
+
+        private static float Skill(object boar, string key) => (float)Invoke(Zdo(boar), "GetFloat", key, 0f);
+
+        private static object Tameable(object boar) => Component(Field(boar, "gameObject"), Game("Tameable"));
+
+        [Fact]
+        public void PettingATameTrainsItsSkills()
+        {
+            object boar = Tame(30f);
+            Invoke(Tameable(boar), "Interact", LocalPlayer, false, false);
+            Assert.True(Skill(boar, "MP_TS_Vit") > 30f, "the pet trained nothing");
+        }
+
+        [Fact]
+        public void FeedingATameTrainsItsSkills()
+        {
+            object boar = Tame(30f);
+            Invoke(Tameable(boar), "OnConsumedItem");
+            Assert.True(Skill(boar, "MP_TS_Swi") > 30f, "the meal trained nothing");
+        }
+
+        [Fact]
+        public void AFightTrainsATamesStrengthAndToughness()
+        {
+            object tame = Tame(30f);
+            object wild = Boar();
+            object dealt = Activator.CreateInstance(Game("HitData"), 1f);
+            Invoke(dealt, "SetAttacker", tame);
+            Invoke(wild, "Damage", dealt);
+            Assert.True(Skill(tame, "MP_TS_Str") > 30f, "the tame's hit trained no strength");
+
+            object taken = Activator.CreateInstance(Game("HitData"), 1f);
+            Invoke(taken, "SetAttacker", wild);
+            float health = (float)Invoke(tame, "GetHealth");
+            Invoke(tame, "Damage", taken);
+            Assert.True(Skill(tame, "MP_TS_Tou") > 30f, "the hit taken trained no toughness");
+            Assert.InRange(health - (float)Invoke(tame, "GetHealth"), 0.01f, 0.999f);
+        }
+
+        [Fact]
+        public void AYoungOneBornOfTamesTakesItsParentsSkills()
+        {
+            object mother = Tame(80f);
+            Invoke(Zdo(mother), "Set", "MP_TS_Gen", 2);
+            Invoke(Zdo(mother), "Set", "MP_TS_Mate", "60;60;60;60;60;0;4");
+            object child = Boar();
+            Type skills = Ours("TameSkills");
+            SetField(skills, "Mother", mother);
+            SetField(skills, "MotherBreeding", Component(Field(mother, "gameObject"), Game("Procreation")));
+            try
+            {
+                // The game levels its offspring as Procreate brings it.
+                Invoke(child, "SetLevel", 1);
+            }
+            finally
+            {
+                SetField(skills, "Mother", null);
+                SetField(skills, "MotherBreeding", null);
+                SetField(skills, "Born", false);
+            }
+            Assert.Equal(5, Invoke(Zdo(child), "GetInt", "MP_TS_Gen", 0));
+            Assert.InRange(Skill(child, "MP_TS_Vit"), 65f, 75f);
+            Assert.Equal(2, Invoke(Zdo(child), "GetInt", "MP_TW_How", 0));
         }
 
         [Fact]

@@ -1034,6 +1034,13 @@ namespace CysaRa.Content
         [HarmonyPostfix, HarmonyPatch(typeof(Tameable), nameof(Tameable.OnConsumedItem))]
         private static void Fed(Tameable __instance) => TameSkills.Fed(__instance);
 
+        [HarmonyPostfix, HarmonyPatch(typeof(Tameable), nameof(Tameable.GetHoverText))]
+        private static void SkillLine(Tameable __instance, ref string __result)
+        {
+            string line = TameSkills.Hover(__instance);
+            if (!string.IsNullOrEmpty(line) && !string.IsNullOrEmpty(__result)) __result += "\n" + line;
+        }
+
         [HarmonyPrefix, HarmonyPatch(typeof(Character), nameof(Character.Damage))]
         private static void Hitting(Character __instance, HitData hit) => TameSkills.Hitting(__instance, hit);
 

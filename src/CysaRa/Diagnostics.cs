@@ -798,6 +798,12 @@ namespace CysaRa
                     return;
                 }
 
+                if (args != null && args.Length > 0 && string.Equals(args[0], "tameskills", StringComparison.OrdinalIgnoreCase))
+                {
+                    Print(TameSkills.Admin(Player.m_localPlayer, args));
+                    return;
+                }
+
                 if (args != null && args.Length > 0 && string.Equals(args[0], "mosskin", StringComparison.OrdinalIgnoreCase))
                 {
                     foreach (var line in (args.Length > 1 && string.Equals(args[1], "clear", StringComparison.OrdinalIgnoreCase)

@@ -153,6 +153,15 @@ namespace CysaRa.Tests
         }
 
         [Fact]
+        public void ATamesHoverCarriesItsSkillLine()
+        {
+            object tameable = Tameable(Tame(30f));
+            string line = (string)Invoke(Ours("TameSkills"), "Hover", tameable);
+            Assert.False(string.IsNullOrEmpty(line), "the tame has no skill line");
+            Assert.EndsWith("\n" + line, (string)Invoke(tameable, "GetHoverText"));
+        }
+
+        [Fact]
         public void FeedingATameTrainsItsSkills()
         {
             object boar = Tame(30f);

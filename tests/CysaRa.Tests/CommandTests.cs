@@ -18,7 +18,7 @@ namespace CysaRa.Tests
             "cysara kraken hitboxes", "cysara kraken hitboxes",
             "cysara water clear 900", "cysara water clear abc",
             "cysara map", "cysara map all on", "cysara map", "cysara map all off",
-            "cysara pregen", "cysara hallow", "cysara recovery", "cysara gravejarl",
+            "cysara pregen", "cysara hallow", "cysara recovery", "cysara gravejarl", "cysara tameskills",
             "mp_import status", "mp_import undo", "mp_import x",
             "mp_itemsafe", "mp_itemsafe chest", "mp_itemsafe all",
             "realms", "realms found", "season", "sieges", "servercharacter",
@@ -145,6 +145,7 @@ namespace CysaRa.Tests
             Assert.Contains("Usage: cysara hallow", English("cysara hallow"));
             Assert.Contains("World recovery", English("cysara recovery"));
             Assert.Contains("The Gravejarl is off", English("cysara gravejarl"));
+            Assert.Contains("Tame skills are switched off", English("cysara tameskills"));
         }
 
         [Fact]

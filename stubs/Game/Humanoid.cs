@@ -427,6 +427,7 @@ public partial class Humanoid : Character
         }
 
         UpdateEquipmentStatusEffects();
+        SetupAnimationState();
     }
 
     public void SetupVisEquipment(VisEquipment visEq, bool isRagdoll)

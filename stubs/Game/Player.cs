@@ -10,8 +10,16 @@ public partial class Player : Humanoid
     {
     }
 
+    // Puts on again the items the inventory holds as equipped (after a load); an item that cannot be put on is no longer equipped.
     public void EquipInventoryItems()
     {
+        foreach (ItemDrop.ItemData item in m_inventory.GetEquippedItems())
+        {
+            if (!EquipItem(item, false))
+            {
+                item.m_equipped = false;
+            }
+        }
     }
 
     public void FindHoverObject(out GameObject hover, out Character hoverCreature)
@@ -1008,14 +1016,7 @@ public partial class Player : Humanoid
             m_skills.Load(skills);
         }
 
-        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems().ToList())
-        {
-            if (item.m_equipped)
-            {
-                item.m_equipped = false;
-                EquipItem(item, false);
-            }
-        }
+        EquipInventoryItems();
     }
 
     private static void WriteSet(ZPackage pkg, HashSet<string> set)

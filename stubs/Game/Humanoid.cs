@@ -386,9 +386,9 @@ public partial class Humanoid : Character
     {
         if (m_rightItem != null)
         {
-            m_hiddenRightItem = m_rightItem;
-            UnequipItem(m_rightItem, false);
-            m_hiddenRightItem = m_hiddenRightItem ?? null;
+            ItemDrop.ItemData right = m_rightItem;
+            UnequipItem(right, false);
+            m_hiddenRightItem = right;
         }
 
         if (!onlyRightHand && m_leftItem != null)

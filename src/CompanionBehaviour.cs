@@ -41,6 +41,8 @@ namespace CysaRa.Content
         private float _nextLabour;
         private float _mendAgain;
         private readonly CompanionUnstuck _unstuck = new CompanionUnstuck();
+        private float _nextApart;
+        private bool _wornBack;
 
         internal ZDO Zdo => View != null && View.IsValid() ? View.GetZDO() : null;
 
@@ -159,9 +161,14 @@ namespace CysaRa.Content
             LeavePost();
         }
 
-        /// <summary>The crew part, which runs even while the AI is held at a post.</summary>
+        /// <summary>The crew part, which runs even while the AI is held at a post; before it, on every peer, the body is kept from shoving players.</summary>
         private void Update()
         {
+            if (Time.time >= _nextApart)
+            {
+                _nextApart = Time.time + CompanionRoom.ApartEvery;
+                CompanionRoom.KeepApart(Body);
+            }
             if (!InCharge || Body == null || Body.IsDead())
             {
                 LeavePost();
@@ -206,7 +213,14 @@ namespace CysaRa.Content
             {
                 return;
             }
+            // The gear it was given comes back once its bag has loaded, which is after the body starts.
+            if (!_wornBack && CompanionGear.BagReady(_bag))
+            {
+                _wornBack = true;
+                CompanionGear.RestoreWorn(View, _bag, _humanoid, transform.position);
+            }
             CompanionFight.Tick(_fight, Body, _humanoid, _ai);
+            CompanionFight.MindDoors(_fight, Body, _ai, _duty != null);
             bool fighting = CompanionFight.InFight(_fight, _ai);
 
             JobKind kind = CompanionJobs.Read(Zdo, out Vector3 at);

@@ -248,6 +248,88 @@ namespace CysaRa.Tests
         }
 
         [Fact]
+        public void ACompanionThatDiesIsToldToItsOwnersRecordWhichLosesItsShareOfXp()
+        {
+            object loss = Field(Field(Type("CysaRa", "CysaRa.Plugin"), "CompanionDeathXpLoss"), "_entry");
+            object wasLoss = Field(loss, "Value");
+            IDictionary record = (IDictionary)Field(LocalPlayer, "m_customData");
+            object wasRecord = record["MP_CompanionProgress0"];
+            object companion = Spawn(7);
+            try
+            {
+                loss.GetType().GetProperty("Value").SetValue(loss, 50);
+                record["MP_CompanionProgress0"] = "7|10";
+                Invoke(Field(Component(companion, Mind), "Body"), "OnDeath");
+                Assert.Equal("7|5", record["MP_CompanionProgress0"]);
+            }
+            finally
+            {
+                loss.GetType().GetProperty("Value").SetValue(loss, wasLoss);
+                record["MP_CompanionProgress0"] = wasRecord;
+                Invoke(Field(Game("ZNetScene"), "instance"), "Destroy", companion);
+            }
+        }
+
+        [Fact]
+        public void ACompanionMindsTheDoorsOnItsWayAfterItsFight()
+        {
+            object companion = Spawn(1);
+            try
+            {
+                // Where it stood when it last moved is the door watch's own mark of progress.
+                Invoke(Component(companion, Mind), "AfterAI");
+                Assert.Equal(Field(Field(companion, "transform"), "position"), Field(Field(Component(companion, Mind), "_fight"), "LastSpot"));
+            }
+            finally
+            {
+                Invoke(Field(Game("ZNetScene"), "instance"), "Destroy", companion);
+            }
+        }
+
+        [Fact]
+        public void ACompanionGetsBackTheGearItWasGivenOnceItsBagHasLoaded()
+        {
+            object companion = Spawn(1);
+            try
+            {
+                // A helmet given to it and saved as worn, then lost from its body as a body loaded again has none.
+                object humanoid = Component(companion, Game("Humanoid"));
+                object body = Invoke(humanoid, "GetInventory");
+                object helmet = Invoke(body, "AddItem", "HelmetLeather", 1, 1, 0, 0L, "", false, false, false, false);
+                ((IDictionary)Field(helmet, "m_customData"))["MP_Given"] = "1";
+                Invoke(Type("CysaRa", "CysaRa.Content.CompanionGear"), "SaveWorn", View(companion), humanoid);
+                Invoke(body, "RemoveItem", helmet);
+
+                Invoke(Component(companion, Mind), "AfterAI");
+                object bag = Invoke(Component(companion, Game("Container")), "GetInventory");
+                Assert.Contains(((IEnumerable)Invoke(bag, "GetAllItems")).Cast<object>(), i => Equals(Field(i, "m_dropPrefab"), Field(helmet, "m_dropPrefab")));
+            }
+            finally
+            {
+                Invoke(Field(Game("ZNetScene"), "instance"), "Destroy", companion);
+            }
+        }
+
+        [Fact]
+        public void ACompanionsBodyIsKeptFromShovingThePlayers()
+        {
+            Type capsule = Type("UnityEngine", "UnityEngine.CapsuleCollider");
+            object companion = Spawn(1);
+            object own = Invoke(companion, "AddComponent", capsule);
+            object players = Invoke(Field(LocalPlayer, "gameObject"), "AddComponent", capsule);
+            try
+            {
+                Invoke(Type("UnityEngine", "UnityEngine.EngineStandIn"), "RunFrames", 150, 0.02f);
+                Assert.True((bool)Invoke(Type("UnityEngine", "UnityEngine.Physics"), "GetIgnoreCollision", own, players), "the companion's capsule still meets the player's");
+            }
+            finally
+            {
+                Invoke(Type("UnityEngine", "UnityEngine.Object"), "Destroy", players);
+                Invoke(Field(Game("ZNetScene"), "instance"), "Destroy", companion);
+            }
+        }
+
+        [Fact]
         public void ASquadSentHomeStandsAtAFreeSpotInFrontOfItsHouse()
         {
             // The stand-in's ground lies under its sea, so the house stands at the sea's surface,

@@ -79,8 +79,8 @@ namespace CysaRa.Patches
             return !__instance.IsPlayer() && __instance.m_group != "CysaRaCompanion";
         }
 
-        // As a companion dies, on the machine simulating it: its gear goes to its owner and
-        // the barracks hears that it fell.
+        // As a companion dies, on the machine simulating it: its gear goes to its owner, its
+        // death is told to its owner's record and the barracks hears that it fell.
         [HarmonyPrefix]
         [HarmonyPatch(typeof(Character), nameof(Character.OnDeath))]
         private static void CompanionFalls(Character __instance)
@@ -89,6 +89,7 @@ namespace CysaRa.Patches
             var nv = __instance.GetComponent<ZNetView>();
             CompanionBarracks.ReportGone(nv != null && nv.IsValid() ? nv.GetZDO() : null, __instance, true);
             CompanionLevels.SaveGear(nv, __instance.GetComponent<Container>(), __instance as Humanoid);
+            CompanionLevels.Tell(nv != null && nv.IsValid() ? nv.GetZDO() : null, true);
         }
 
         // ---- companion interactions ---------------------------------------

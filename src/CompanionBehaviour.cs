@@ -6,9 +6,10 @@ namespace CysaRa.Content
     /// <summary>
     /// A companion's own mind, on its body beside the game's MonsterAI. The owner of the body runs it: after the
     /// game's AI it fights through CompanionFight, works the job it is bound to through CompanionJobs, asks the job
-    /// boards for duty when it is free, keeps a post on its leader's ship through CompanionCrew, and says why it is
-    /// idle. A job is bound through the "MP_CompanionJob" RPC, so anyone may ask and the owner writes it; its view
-    /// also takes the XP, level-up and assist calls that CompanionLevels and CompanionFight send it.
+    /// boards for duty when it is free, eats at a feeder when hungry, keeps a post on its leader's ship through
+    /// CompanionCrew, and says why it is idle. A job is bound through the "MP_CompanionJob" RPC, so anyone may ask and
+    /// the owner writes it; its view also takes the XP, level-up and assist calls that CompanionLevels and
+    /// CompanionFight send it.
     /// </summary>
     internal sealed class CompanionBehaviour : MonoBehaviour
     {
@@ -43,6 +44,9 @@ namespace CysaRa.Content
         private readonly CompanionUnstuck _unstuck = new CompanionUnstuck();
         private float _nextApart;
         private bool _wornBack;
+        private Container _feeder;
+        private float _feederSince;
+        private readonly Dictionary<int, float> _feederSkip = new Dictionary<int, float>();
 
         internal ZDO Zdo => View != null && View.IsValid() ? View.GetZDO() : null;
 
@@ -264,8 +268,50 @@ namespace CysaRa.Content
                 }
             }
 
+            Feed(fighting);
             Labour(fighting);
             WriteTask();
+        }
+
+        /// <summary>
+        /// A hungry companion that is not fighting and on no duty or post goes to the nearest feeder with food in its
+        /// owner's feeder reach and eats there; a follower stays with its leader and eats only from a feeder at hand.
+        /// A feeder it ate from, or could not reach, waits out its eating cooldown.
+        /// </summary>
+        private void Feed(bool fighting)
+        {
+            ZDO zdo = Zdo;
+            CompanionPrefSet prefs = CompanionPrefs.Of(zdo);
+            if (fighting || _duty != null || _post != null || !CompanionFeeder.WantsFood(Body, zdo, prefs.Eat == CompanionPrefs.EatKeepFed))
+            {
+                _feeder = null;
+                return;
+            }
+            if (_feeder == null)
+            {
+                float range = Following ? CompanionFeeder.EatReach : CompanionPrefs.Capped(prefs.Feeder, CompanionFeeder.Range());
+                _feeder = CompanionFeeder.Find(transform.position, OwnerId, _feederSkip, range);
+                _feederSince = Time.time;
+                if (_feeder == null)
+                {
+                    return;
+                }
+            }
+            if (Utils.DistanceXZ(transform.position, _feeder.transform.position) > CompanionFeeder.EatReach)
+            {
+                if (Time.time - _feederSince > CompanionDuty.WalkGiveUpSeconds)
+                {
+                    _feederSkip[_feeder.GetInstanceID()] = Time.time + CompanionFeeder.EatCooldown;
+                    _feeder = null;
+                }
+                return;
+            }
+            if (CompanionFeeder.Eat(Body, View, _feeder, OwnerId))
+            {
+                CompanionFeeder.Digest(Body, View);
+            }
+            _feederSkip[_feeder.GetInstanceID()] = Time.time + CompanionFeeder.EatCooldown;
+            _feeder = null;
         }
 
         /// <summary>The work the companion is walking to or doing for its role, when it has nothing else on.</summary>
@@ -287,7 +333,7 @@ namespace CysaRa.Content
         private void Labour(bool fighting)
         {
             Role role = WorkRole;
-            if ((role != Role.Gatherer && role != Role.Builder) || _job.Bound || _duty != null || _post != null || Following || _bag == null)
+            if ((role != Role.Gatherer && role != Role.Builder) || _job.Bound || _duty != null || _post != null || Following || _feeder != null || _bag == null)
             {
                 DropLabour();
                 return;
@@ -439,22 +485,15 @@ namespace CysaRa.Content
             }
         }
 
-        /// <summary>Where it stands with nothing else to do: at its job, or home; false leaves the game's own idling.</summary>
+        /// <summary>Where it stands with nothing else to do: at the feeder it goes to eat at, at its job, or home; false leaves the game's own idling.</summary>
         internal bool Idle(float dt)
         {
             if (!InCharge || _ai == null || Body == null)
             {
                 return false;
             }
-            if (_job.Bound)
-            {
-                return CompanionJobs.Steer(_job, _ai, Body, dt);
-            }
-            if (Following)
-            {
-                return false;
-            }
-            Component target = LabourTarget;
+            // A feeder it goes to eat at comes before its job and its labour.
+            Component target = _feeder != null ? _feeder : LabourTarget;
             if (target != null)
             {
                 if (_unstuck.Stepping)
@@ -462,11 +501,12 @@ namespace CysaRa.Content
                     _unstuck.Steer(Body, _ai);
                     return true;
                 }
-                bool away = LabourDistance(target) > LabourReach;
+                float reach = _feeder != null ? CompanionFeeder.EatReach : LabourReach;
+                bool away = (_feeder != null ? Utils.DistanceXZ(transform.position, target.transform.position) : LabourDistance(target)) > reach;
                 if (away)
                 {
                     // It aims for 60% of the reach, so it stops well inside the distance at which it works.
-                    CompanionFight.Walk(_ai, dt, target.transform.position, LabourReach * 0.6f);
+                    CompanionFight.Walk(_ai, dt, target.transform.position, reach * 0.6f);
                 }
                 else
                 {
@@ -475,6 +515,14 @@ namespace CysaRa.Content
                 }
                 _unstuck.Tick(Body, target.transform.position, away, null, false);
                 return true;
+            }
+            if (_job.Bound)
+            {
+                return CompanionJobs.Steer(_job, _ai, Body, dt);
+            }
+            if (Following)
+            {
+                return false;
             }
             Vector3 home = HomeSpot;
             float far = Utils.DistanceXZ(transform.position, home);

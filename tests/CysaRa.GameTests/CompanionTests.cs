@@ -401,6 +401,47 @@ namespace CysaRa.Tests
         }
 
         [Fact]
+        public void AHungryCompanionBesideAFeederWithFoodEatsFromIt()
+        {
+            // The stand-in's ground lies under its sea, so the companion and the player's feeder stand at the sea's
+            // surface, where the feeder is not in deep water.
+            float sea = (float)Field(Field(Game("ZoneSystem"), "instance"), "m_waterLevel");
+            object scene = Field(Game("ZNetScene"), "instance");
+            object companion = Spawn(1);
+            object transform = Field(companion, "transform");
+            transform.GetType().GetProperty("position").SetValue(transform, Vector(3f, sea, 3f));
+            object feeder = Invoke(scene, "CreateObject", Invoke(Field(Game("ZDOMan"), "instance"), "CreateNewZDO", Vector(4f, sea, 3f), Hash("MP_CompanionFeeder")));
+            try
+            {
+                Invoke(Component(feeder, Game("Piece")), "SetCreator", (long)Invoke(LocalPlayer, "GetPlayerID"), Activator.CreateInstance(Game("Splatform.PlatformUserID")));
+                object meal = Activator.CreateInstance(Game("ItemDrop+ItemData"));
+                object shared = Activator.CreateInstance(Game("ItemDrop+ItemData+SharedData"));
+                shared.GetType().GetField("m_name").SetValue(shared, "$item_testmeal");
+                shared.GetType().GetField("m_food").SetValue(shared, 20f);
+                shared.GetType().GetField("m_foodBurnTime").SetValue(shared, 600f);
+                shared.GetType().GetField("m_itemType").SetValue(shared, Enum.Parse(Game("ItemDrop+ItemData+ItemType"), "Consumable"));
+                shared.GetType().GetField("m_icons").SetValue(shared, Array.CreateInstance(Type("UnityEngine", "UnityEngine.Sprite"), 0));
+                meal.GetType().GetField("m_shared").SetValue(meal, shared);
+                meal.GetType().GetField("m_stack").SetValue(meal, 2);
+                object container = Component(feeder, Game("Container"));
+                Assert.True((bool)Invoke(Invoke(container, "GetInventory"), "AddItem", meal));
+                // The feeders are scanned at most once a second; the new one is looked for at once.
+                Type feeders = Type("CysaRa", "CysaRa.Content.CompanionFeeder");
+                feeders.GetField("_nextFeederScan", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0f);
+
+                Invoke(Component(companion, Mind), "AfterAI");
+                Assert.Equal(1, Invoke(feeders, "FoodCount", container));
+                Assert.StartsWith("$item_testmeal|", (string)Invoke(Zdo(companion), "GetString", "MP_Fed", ""));
+            }
+            finally
+            {
+                // Gone again, so the player's one companion may still be called by a horn.
+                Invoke(scene, "Destroy", companion);
+                Invoke(scene, "Destroy", feeder);
+            }
+        }
+
+        [Fact]
         public void BodiesBuiltFromTheCompanionsForOthersCarryNoMind()
         {
             object scene = Field(Game("ZNetScene"), "instance");

@@ -306,10 +306,7 @@ namespace CysaRa.Content
                 }
                 return;
             }
-            if (CompanionFeeder.Eat(Body, View, _feeder, OwnerId))
-            {
-                CompanionFeeder.Digest(Body, View);
-            }
+            CompanionFeeder.Eat(Body, View, _feeder, OwnerId);
             _feederSkip[_feeder.GetInstanceID()] = Time.time + CompanionFeeder.EatCooldown;
             _feeder = null;
         }

@@ -35,6 +35,7 @@ namespace CysaRa.Content
         private ICompanionDuty _duty;
         private CompanionCrew.Post _post;
         private float _nextAsk;
+        private float _nextPrefs;
         private CompanionLabour.Job _gather;
         private CompanionBuild.Task _build;
         private CraftingStation _mender;
@@ -116,6 +117,7 @@ namespace CysaRa.Content
                 View.Register<float>(CompanionLevels.XpRpc, OnXp);
                 View.Register<int>(CompanionLevels.LevelUpRpc, OnLevelUp);
                 View.Register<ZDOID, string>(CompanionFight.AssistRpc, OnAssist);
+                View.Register<string>(CompanionPrefs.Rpc, OnPrefs);
                 if (View.IsOwner() && View.GetZDO().GetVec3(HomeKey, Vector3.zero) == Vector3.zero)
                 {
                     View.GetZDO().Set(HomeKey, transform.position);
@@ -127,6 +129,12 @@ namespace CysaRa.Content
         private void OnXp(long sender, float amount)
         {
             CompanionLevels.Receive(Body, View, amount);
+        }
+
+        /// <summary>Its owner's companion settings, packed in one line; the owner of the body keeps them.</summary>
+        private void OnPrefs(long sender, string packed)
+        {
+            CompanionPrefs.Save(View, packed);
         }
 
         private void OnLevelUp(long sender, int level)
@@ -172,6 +180,17 @@ namespace CysaRa.Content
             {
                 _nextApart = Time.time + CompanionRoom.ApartEvery;
                 CompanionRoom.KeepApart(Body);
+            }
+            // Its owner's game hands it the owner's companion settings when they changed.
+            Player me = Player.m_localPlayer;
+            if (Time.time >= _nextPrefs && me != null && OwnerId == me.GetPlayerID())
+            {
+                _nextPrefs = Time.time + 2f;
+                string packed = CompanionPrefs.Pack();
+                if (View.GetZDO().GetString(CompanionPrefs.Key, string.Empty) != packed)
+                {
+                    View.InvokeRPC(CompanionPrefs.Rpc, packed);
+                }
             }
             if (!InCharge || Body == null || Body.IsDead())
             {

@@ -330,6 +330,22 @@ namespace CysaRa.Tests
         }
 
         [Fact]
+        public void ACompanionKeepsItsOwnersCompanionSettings()
+        {
+            object companion = Spawn(1);
+            try
+            {
+                Invoke(Type("UnityEngine", "UnityEngine.EngineStandIn"), "RunFrames", 5, 0.02f);
+                string packed = (string)Invoke(Type("CysaRa", "CysaRa.Content.CompanionPrefs"), "Pack");
+                Assert.Equal(packed, Invoke(Zdo(companion), "GetString", "MP_Prefs", ""));
+            }
+            finally
+            {
+                Invoke(Field(Game("ZNetScene"), "instance"), "Destroy", companion);
+            }
+        }
+
+        [Fact]
         public void ASquadSentHomeStandsAtAFreeSpotInFrontOfItsHouse()
         {
             // The stand-in's ground lies under its sea, so the house stands at the sea's surface,

@@ -9,6 +9,8 @@ using System.Reflection;
 using System.Runtime.Loader;
 using Xunit;
 
+using static CysaRa.Tests.HostRun;
+
 namespace CysaRa.Tests
 {
     [Collection(HostRun.InProcess)]
@@ -21,44 +23,7 @@ namespace CysaRa.Tests
         // One companion prefab built as VikingBody builds the companion's body and added to the game as Jotunn adds prefabs.
         private static readonly Lazy<object> Prefab = new Lazy<object>(BuildPrefab);
 
-        private static Type Type(string assembly, string name)
-        {
-            return HostRun.Loaded(HostRun.InProcessStart, assembly).GetType(name, true);
-        }
-
-        private static Type Game(string name) => Type("assembly_valheim", name);
-
-        private static object Invoke(object owner, string method, params object[] arguments)
-        {
-            Type type = owner as Type ?? owner.GetType();
-            object target = owner is Type ? null : owner;
-            Type[] types = arguments.Select(argument => argument.GetType()).ToArray();
-            MethodInfo found = type.GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance, null, types, null);
-            Assert.True(found != null, type.Name + "." + method + " not found");
-            return found.Invoke(target, arguments);
-        }
-
-        private static object Field(object owner, string name) => HostRun.Field(owner, name);
-
-        private static object Component(object gameObject, Type type)
-        {
-            return gameObject.GetType().GetMethod("GetComponent", System.Type.EmptyTypes).MakeGenericMethod(type).Invoke(gameObject, null);
-        }
-
-        private static object Vector(float x, float y, float z)
-        {
-            return Activator.CreateInstance(Type("UnityEngine", "UnityEngine.Vector3"), x, y, z);
-        }
-
-        // The game's own hash of a name, as its tables are keyed.
-        private static int Hash(string name)
-        {
-            return (int)Invoke(Game("StringExtensionMethods"), "GetStableHashCode", name);
-        }
-
         private static Type Mind => Type("CysaRa", "CysaRa.Content.CompanionBehaviour");
-
-        private static object LocalPlayer => Field(Game("Player"), "m_localPlayer");
 
         private static object BuildPrefab()
         {

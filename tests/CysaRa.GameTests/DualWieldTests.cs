@@ -6,6 +6,8 @@ using System.Linq;
 using System.Reflection;
 using Xunit;
 
+using static CysaRa.Tests.HostRun;
+
 namespace CysaRa.Tests
 {
     [Collection(HostRun.InProcess)]
@@ -13,27 +15,12 @@ namespace CysaRa.Tests
     {
         internal const string Settings = "[0 - Features]\nDual wielding = true\n[4 - Combat]\nOff hand key = RightAlt\n";
 
-        private static Type Type(string assembly, string name)
-        {
-            return HostRun.Loaded(HostRun.InProcessStart, assembly).GetType(name, true);
-        }
-
-        private static Type Game(string name) => Type("assembly_valheim", name);
-
         private static object Player => HostRun.Field(Game("Player"), "m_localPlayer");
-
-        private static object Call(object owner, string method, params object[] arguments)
-        {
-            Type type = owner as Type ?? owner.GetType();
-            MethodInfo found = type.GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance,
-                null, arguments.Select(argument => argument.GetType()).ToArray(), null);
-            return found.Invoke(owner is Type ? null : owner, arguments);
-        }
 
         private static object Give(string name)
         {
-            object prefab = Call(HostRun.Field(Game("ObjectDB"), "instance"), "GetItemPrefab", name);
-            return Call(Player, "PickupPrefab", prefab, 0, false);
+            object prefab = Invoke(HostRun.Field(Game("ObjectDB"), "instance"), "GetItemPrefab", name);
+            return Invoke(Player, "PickupPrefab", prefab, 0, false);
         }
 
         // The player takes the item with the off-hand key held, as a click or hotbar key toggles it.
@@ -41,16 +28,16 @@ namespace CysaRa.Tests
         {
             Type engine = Type("UnityEngine", "UnityEngine.EngineStandIn");
             object key = Enum.Parse(Type("UnityEngine", "UnityEngine.KeyCode"), "RightAlt");
-            Call(engine, "Press", key);
-            Call(engine, "RunFrames", 1, 0.02f);
+            Invoke(engine, "Press", key);
+            Invoke(engine, "RunFrames", 1, 0.02f);
             try
             {
-                Call(Player, "ToggleEquipped", item);
+                Invoke(Player, "ToggleEquipped", item);
             }
             finally
             {
-                Call(engine, "Release", key);
-                Call(engine, "RunFrames", 1, 0.02f);
+                Invoke(engine, "Release", key);
+                Invoke(engine, "RunFrames", 1, 0.02f);
             }
         }
 
@@ -58,8 +45,8 @@ namespace CysaRa.Tests
         {
             foreach (object item in items)
             {
-                Call(Player, "UnequipItem", item, false);
-                Call(Call(Player, "GetInventory"), "RemoveItem", item);
+                Invoke(Player, "UnequipItem", item, false);
+                Invoke(Invoke(Player, "GetInventory"), "RemoveItem", item);
             }
         }
 
@@ -71,7 +58,7 @@ namespace CysaRa.Tests
             object axe = Give("AxeIron");
             try
             {
-                Call(Player, "EquipItem", sword, false);
+                Invoke(Player, "EquipItem", sword, false);
                 TakeWithOffHandKey(axe);
                 Assert.Same(sword, HostRun.Field(Player, "m_rightItem"));
                 Assert.Same(axe, HostRun.Field(Player, "m_leftItem"));
@@ -90,7 +77,7 @@ namespace CysaRa.Tests
             object axe = Give("AxeIron");
             try
             {
-                Call(Player, "EquipItem", sword, false);
+                Invoke(Player, "EquipItem", sword, false);
                 TakeWithOffHandKey(axe);
                 MethodInfo attack = Game("Humanoid").GetMethod("StartAttack");
                 Assert.True((bool)attack.Invoke(Player, new object[] { null, false }));
@@ -117,7 +104,7 @@ namespace CysaRa.Tests
             int before = log.Cast<string>().Count(line => line.Contains("cannot go in the off hand"));
             try
             {
-                Call(Player, "EquipItem", sword, false);
+                Invoke(Player, "EquipItem", sword, false);
                 TakeWithOffHandKey(battleaxe);
                 Assert.Same(battleaxe, HostRun.Field(Player, "m_rightItem"));
                 Assert.Null(HostRun.Field(Player, "m_leftItem"));

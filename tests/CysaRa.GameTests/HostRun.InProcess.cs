@@ -116,5 +116,38 @@ namespace CysaRa.Tests
         {
             return context.Assemblies.Single(assembly => assembly.GetName().Name == name);
         }
+
+        // The tests that look into the one start reach its types, methods, fields and components by name.
+        public static Type Type(string assembly, string name) => Loaded(InProcessStart, assembly).GetType(name, true);
+
+        public static Type Game(string name) => Type("assembly_valheim", name);
+
+        public static object Invoke(object owner, string method, params object[] arguments)
+        {
+            Type type = owner as Type ?? owner.GetType();
+            object target = owner is Type ? null : owner;
+            Type[] types = arguments.Select(argument => argument.GetType()).ToArray();
+            MethodInfo found = type.GetMethod(method, AnyMember, null, types, null);
+            Assert.True(found != null, type.Name + "." + method + " not found");
+            return found.Invoke(target, arguments);
+        }
+
+        public static void SetField(object owner, string name, object value)
+        {
+            Type type = owner as Type ?? owner.GetType();
+            type.GetField(name, AnyMember).SetValue(owner is Type ? null : owner, value);
+        }
+
+        public static object Component(object gameObject, Type type)
+        {
+            return gameObject.GetType().GetMethod("GetComponent", System.Type.EmptyTypes).MakeGenericMethod(type).Invoke(gameObject, null);
+        }
+
+        public static object Vector(float x, float y, float z) => Activator.CreateInstance(Type("UnityEngine", "UnityEngine.Vector3"), x, y, z);
+
+        // The game's own hash of a name, as its tables are keyed.
+        public static int Hash(string name) => (int)Invoke(Game("StringExtensionMethods"), "GetStableHashCode", name);
+
+        public static object LocalPlayer => Field(Game("Player"), "m_localPlayer");
     }
 }

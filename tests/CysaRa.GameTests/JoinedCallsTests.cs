@@ -6,6 +6,8 @@ using System.Linq;
 using System.Reflection;
 using Xunit;
 
+using static CysaRa.Tests.HostRun;
+
 namespace CysaRa.Tests
 {
     [Collection(HostRun.InProcess)]
@@ -15,33 +17,7 @@ namespace CysaRa.Tests
             + "[2 - Player]\nUnderwater diving = true\n"
             + "[6 - World]\nNPC factions = true\nFaction fame = true\nDiplomacy = true\n";
 
-        private static Type Type(string assembly, string name)
-        {
-            return HostRun.Loaded(HostRun.InProcessStart, assembly).GetType(name, true);
-        }
-
-        private static Type Game(string name) => Type("assembly_valheim", name);
-
         private static Type Ours(string name) => Type("CysaRa", name);
-
-        private static object Invoke(object owner, string method, params object[] arguments)
-        {
-            Type type = owner as Type ?? owner.GetType();
-            object target = owner is Type ? null : owner;
-            Type[] types = arguments.Select(argument => argument.GetType()).ToArray();
-            MethodInfo found = type.GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance, null, types, null);
-            Assert.True(found != null, type.Name + "." + method + " not found");
-            return found.Invoke(target, arguments);
-        }
-
-        private static void Set(object owner, string name, object value)
-        {
-            Type type = owner as Type ?? owner.GetType();
-            type.GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance)
-                .SetValue(owner is Type ? null : owner, value);
-        }
-
-        private static object LocalPlayer => HostRun.Field(Game("Player"), "m_localPlayer");
 
         private static int Said(string words)
         {
@@ -79,9 +55,9 @@ namespace CysaRa.Tests
             object prefab = Invoke(HostRun.Field(Game("ObjectDB"), "instance"), "GetItemPrefab", "Bow");
             object bow = Invoke(player, "PickupPrefab", prefab, 0, true);
             object shared = HostRun.Field(bow, "m_shared");
-            if (HostRun.Field(shared, "m_attack") == null) Set(shared, "m_attack", Activator.CreateInstance(Game("Attack")));
+            if (HostRun.Field(shared, "m_attack") == null) SetField(shared, "m_attack", Activator.CreateInstance(Game("Attack")));
             Type diving = Ours("CysaRa.Content.Diving");
-            Set(diving, "HeadUnder", true);
+            SetField(diving, "HeadUnder", true);
             try
             {
                 int before = Said("You cannot draw a bow under water.");
@@ -90,7 +66,7 @@ namespace CysaRa.Tests
             }
             finally
             {
-                Set(diving, "HeadUnder", false);
+                SetField(diving, "HeadUnder", false);
                 Invoke(player, "UnequipItem", bow, false);
                 Invoke(Invoke(player, "GetInventory"), "RemoveItem", bow);
             }
@@ -103,7 +79,7 @@ namespace CysaRa.Tests
             Type diplomacy = Ours("CysaRa.Content.Diplomacy");
             string key = (string)Invoke(Ours("CysaRa.Content.Fame"), "KeyOf", LocalPlayer);
             object bond = Invoke(diplomacy, "BondOf", key, 2, true);
-            Set(bond, "PactUntil", 100000);
+            SetField(bond, "PactUntil", 100000);
             try
             {
                 object events = HostRun.Field(Game("RandEventSystem"), "instance");
@@ -116,7 +92,7 @@ namespace CysaRa.Tests
             }
             finally
             {
-                Set(bond, "PactUntil", -1);
+                SetField(bond, "PactUntil", -1);
             }
         }
 
@@ -126,21 +102,21 @@ namespace CysaRa.Tests
         {
             string key = (string)Invoke(Ours("CysaRa.Content.Fame"), "KeyOf", LocalPlayer);
             object bond = Invoke(Ours("CysaRa.Content.Diplomacy"), "BondOf", key, 1, true);
-            Set(bond, "AllyUntil", 100000);
+            SetField(bond, "AllyUntil", 100000);
             object events = HostRun.Field(Game("RandEventSystem"), "instance");
             object nowhere = Activator.CreateInstance(Type("UnityEngine", "UnityEngine.Vector3"), 0f, 0f, 0f);
             try
             {
                 object raid = Raid("army_eikthyr");
-                Set(raid, "m_nearBaseOnly", true);
-                Set(raid, "m_eventRange", 100f);
+                SetField(raid, "m_nearBaseOnly", true);
+                SetField(raid, "m_eventRange", 100f);
                 int before = Said("Your allies come to help!");
                 Invoke(events, "SetRandomEvent", raid, Invoke(HostRun.Field(Game("ZNet"), "instance"), "GetReferencePosition"));
                 Assert.Equal(before + 1, Said("Your allies come to help!"));
             }
             finally
             {
-                Set(bond, "AllyUntil", -1);
+                SetField(bond, "AllyUntil", -1);
                 Game("RandEventSystem").GetMethod("SetRandomEvent").Invoke(events, new object[] { null, nowhere });
             }
         }
@@ -148,7 +124,7 @@ namespace CysaRa.Tests
         private static object Raid(string name)
         {
             object raid = Activator.CreateInstance(Game("RandomEvent"));
-            Set(raid, "m_name", name);
+            SetField(raid, "m_name", name);
             return raid;
         }
     }

@@ -8,6 +8,8 @@ using System.Linq;
 using System.Reflection;
 using Xunit;
 
+using static CysaRa.Tests.HostRun;
+
 namespace CysaRa.Tests
 {
     [Collection(HostRun.InProcess)]
@@ -16,51 +18,11 @@ namespace CysaRa.Tests
         internal const string Settings = "[3 - Building]\nWaterproof pieces with tar or resin = true\nSturdy steep beams = true\n"
             + "[5 - Production]\nPlanting row length = 3\n[6 - World]\nTame skills = true\nTame skills pass to offspring = true\n";
 
-        private static Type Type(string assembly, string name)
-        {
-            return HostRun.Loaded(HostRun.InProcessStart, assembly).GetType(name, true);
-        }
-
-        private static Type Game(string name) => Type("assembly_valheim", name);
-
         private static Type Ours(string name) => Type("CysaRa", "CysaRa.Content." + name);
-
-        private static object Invoke(object owner, string method, params object[] arguments)
-        {
-            Type type = owner as Type ?? owner.GetType();
-            object target = owner is Type ? null : owner;
-            Type[] types = arguments.Select(argument => argument.GetType()).ToArray();
-            MethodInfo found = type.GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance, null, types, null);
-            Assert.True(found != null, type.Name + "." + method + " not found");
-            return found.Invoke(target, arguments);
-        }
-
-        private static object Field(object owner, string name) => HostRun.Field(owner, name);
-
-        private static void SetField(object owner, string name, object value)
-        {
-            Type type = owner as Type ?? owner.GetType();
-            type.GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance)
-                .SetValue(owner is Type ? null : owner, value);
-        }
-
-        private static object Component(object gameObject, Type type)
-        {
-            return gameObject.GetType().GetMethod("GetComponent", System.Type.EmptyTypes).MakeGenericMethod(type).Invoke(gameObject, null);
-        }
 
         private static object Add(object gameObject, Type type) => Invoke(gameObject, "AddComponent", type);
 
         private static object NewObject(string name) => Activator.CreateInstance(Type("UnityEngine", "UnityEngine.GameObject"), name);
-
-        private static object Vector(float x, float y, float z)
-        {
-            return Activator.CreateInstance(Type("UnityEngine", "UnityEngine.Vector3"), x, y, z);
-        }
-
-        private static int Hash(string name) => (int)Invoke(Game("StringExtensionMethods"), "GetStableHashCode", name);
-
-        private static object LocalPlayer => Field(Game("Player"), "m_localPlayer");
 
         // A wild boar made from its world data as the game loads one, owned here.
         private static object Boar()

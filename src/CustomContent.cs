@@ -125,6 +125,7 @@ namespace CysaRa.Content
             Safe("RuneHearth", RuneHearth.Register);
             Safe("RuneLights", RuneLights.Register);
             Safe("RuneStakes", RuneStakes.Register);
+            Safe("Saga", Saga.Register);
             Safe("SeedBed", SeedBed.Register);
             Safe("ShipArms", ShipArms.Register);
             Safe("ShipCombat", ShipCombat.Register);

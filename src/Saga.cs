@@ -26,8 +26,28 @@ namespace CysaRa.Content
             + "and he answers when it breaks.";
 
         // The red cloak in its chest.
+        internal const string CloakPrefab = "MP_CapeRed";
         internal const string CloakName = "Cloak of the Red One";
         internal const string CloakDescription = "The colour he wore when he hid what he was. It is only a cloak. He will know you in it anyway.";
+        private const string CloakBase = "CapeLinen";
+
+        /// <summary>
+        /// The red cloak, made on the game's linen cape. Nothing crafts it: it lies in the chest at
+        /// the Red One's Rest, and the Wanderer's Eye asks for it.
+        /// </summary>
+        internal static void Register()
+        {
+            GameObject cape = PrefabManager.Instance.CreateClonedPrefab(CloakPrefab, CloakBase);
+            if (cape == null || cape.GetComponent<ItemDrop>() == null)
+            {
+                Plugin.Log.LogWarning("Could not copy the game's CapeLinen, so the Red One's cloak is left out and the Wanderer's Eye cannot be made.");
+                return;
+            }
+            if (!ItemManager.Instance.AddItem(new CustomItem(cape, false, new ItemConfig { Name = CloakName, Description = CloakDescription })))
+            {
+                Plugin.Log.LogWarning("Could not add the Red One's cloak.");
+            }
+        }
 
         // Lookup keys prefix_0 up to prefix_(count - 1).
         private static string[] Keys(string prefix, int count)

@@ -170,6 +170,17 @@ internal static class WorldFinds
                !name.StartsWith("MP_Camp_", StringComparison.Ordinal);
     }
 
+    // The saga stones and the Red One's Rest are set down only while "Saga stones enabled" is on.
+    [HarmonyPrefix, HarmonyPatch(typeof(ZoneSystem), nameof(ZoneSystem.PlaceLocations))]
+    private static bool NoSagaStonesWhenOff(ZoneSystem __instance, Vector2s zoneID)
+    {
+        if (Plugin.SagaStonesEnabled != null && Plugin.SagaStonesEnabled.Value) return true;
+        if (!__instance.m_locationInstances.TryGetValue(zoneID, out var instance) || instance.m_placed ||
+            instance.m_location == null) return true;
+        var name = instance.m_location.m_prefabName ?? "";
+        return !name.StartsWith("MP_SagaStone_", StringComparison.Ordinal) && name != Saga.ShrinePrefab;
+    }
+
     internal static void Init()
     {
         ZoneManager.OnVanillaLocationsAvailable += RegisterLocations;
@@ -212,6 +223,15 @@ internal static class WorldFinds
         }
 
         Plugin.Log.LogInfo($"Registered {caches} forgotten cache location(s) and {camps} abandoned camp location(s).");
+
+        var stones = 0;
+        foreach (var stone in Saga.Stones)
+        {
+            if (RegisterSagaStone(stone)) stones++;
+        }
+
+        Plugin.Log.LogInfo($"Registered {stones} saga stone location(s) and " +
+                           (RegisterShrine() ? "the Red One's Rest." : "no Red One's Rest."));
         if (Missing.Count > 0)
             Plugin.Log.LogWarning("Left out of the world finds because the game has nothing by that name: " +
                                   string.Join(", ", Missing));
@@ -329,6 +349,90 @@ internal static class WorldFinds
         // Pit and banner, plus one for the chest, plus one for the note. A full camp makes 4.
         if (added) Plugin.Log.LogInfo($"Built the {biome} camp from {pieces + 1 + (hasNote ? 1 : 0)} pieces.");
         return added;
+    }
+
+    // A saga stone: the game's own stone of its kind, telling the saga's texts under their labels.
+    private static bool RegisterSagaStone(Saga.Stone kind)
+    {
+        var made = ZoneManager.Instance.CreateLocationContainer(kind.Prefab);
+        if (made == null) return false;
+
+        var rune = CopyStone(made, kind.BaseLocation, Vector3.zero);
+        if (rune == null)
+        {
+            Plugin.Log.LogWarning($"The {kind.Biome} saga stone has no stone of {kind.BaseLocation}, so it is left out.");
+            UnityEngine.Object.Destroy(made);
+            return false;
+        }
+
+        rune.m_topic = Loc.Token(kind.Topics[0]);
+        rune.m_label = "";
+        rune.m_text = Loc.Token(kind.Texts[0]);
+        rune.m_locationName = "";
+        rune.m_randomTexts = new List<RuneStone.RandomRuneText>();
+        for (var i = 0; i < kind.Texts.Length; i++)
+        {
+            rune.m_randomTexts.Add(new RuneStone.RandomRuneText
+            {
+                m_topic = Loc.Token(kind.Topics[i]),
+                m_label = "MP_Saga_" + kind.Prefab + "_" + i,
+                m_text = Loc.Token(kind.Texts[i])
+            });
+        }
+
+        return AddPlace(made, kind.Biome, kind.Quantity);
+    }
+
+    // The Red One's Rest: two fires, one stone, one chest, and in it the colour he wore.
+    private static bool RegisterShrine()
+    {
+        var made = ZoneManager.Instance.CreateLocationContainer(Saga.ShrinePrefab);
+        if (made == null) return false;
+
+        Place(made, "fire_pit", new Vector3(-1.8f, 0f, 0.6f), Quaternion.identity);
+        Place(made, "fire_pit", new Vector3(1.8f, 0f, 0.6f), Quaternion.identity);
+        var rune = CopyStone(made, "Runestone_Meadows", new Vector3(0f, 0f, 1.4f));
+        var hasChest = Chest(made, new Vector3(0f, 0f, -0.6f), null,
+            new[] { new Loot(Saga.CloakPrefab, 1, 1) }, 1, 1);
+        if (rune == null || !hasChest)
+        {
+            Plugin.Log.LogWarning("The Red One's Rest has no " + (rune == null ? "stone" : "chest") + ", so it is left out.");
+            UnityEngine.Object.Destroy(made);
+            return false;
+        }
+
+        rune.m_name = Saga.ShrineName;
+        rune.m_topic = Saga.ShrineTopic;
+        rune.m_label = RedOneShrine.ShrineLabel;
+        rune.m_text = Saga.ShrineText;
+        rune.m_locationName = "";
+        rune.m_randomTexts = new List<RuneStone.RandomRuneText>();
+
+        // Past the Mistlands, where the last cache's map points on to it.
+        return AddPlace(made, Heightmap.Biome.AshLands, 1);
+    }
+
+    // A saga place in its biome, set down as a cache is.
+    private static bool AddPlace(GameObject made, Heightmap.Biome biome, int quantity)
+    {
+        var location = new CustomLocation(made, false, new LocationConfig
+        {
+            Biome = biome,
+            Quantity = quantity,
+            MinDistance = 100f,
+            MaxDistance = 10500f,
+            ExteriorRadius = 5f,
+            ClearArea = true,
+            RandomRotation = true,
+            SlopeRotation = false,
+            MinTerrainDelta = 0f,
+            MaxTerrainDelta = 2f,
+            MinAltitude = 1f,
+            IconAlways = false,
+            IconPlaced = false
+        });
+        if (location.Location != null) location.Location.m_applyRandomDamage = false;
+        return ZoneManager.Instance.AddCustomLocation(location);
     }
 
     // The distinct component types a made object carries, for the log.
@@ -520,7 +624,7 @@ internal static class WorldFinds
         var chest = made != null ? made.GetComponent<Container>() : null;
         if (chest == null) return false;
 
-        chest.m_name = Loc.Token(name);
+        if (name != null) chest.m_name = Loc.Token(name);
 
         var drops = new List<DropTable.DropData>();
         foreach (var item in loot)
@@ -559,11 +663,52 @@ internal static class WorldFinds
     private static bool Stone(GameObject parent, Vector3 localPosition, string name, string topic,
         string[] texts, string locationName, string pinName)
     {
-        var location = ZoneManager.Instance.GetZoneLocation("Runestone_Meadows");
+        var rune = CopyStone(parent, "Runestone_Meadows", localPosition);
+        // If the runestone prefab has no RuneStone on it, the stone is simply left out. This
+        // does not block the cache, because only the chest is required.
+        if (rune == null) return false;
+
+        rune.m_name = Loc.Token(name);
+        rune.m_topic = Loc.Token(topic);
+        rune.m_label = "";
+        rune.m_text = Loc.Token(texts[0]);
+        rune.m_locationName = locationName ?? "";
+        // The pin falls back to "Pin" when no name is given. That only matters for a stone
+        // that shows a map, and camps do not.
+        rune.m_pinName = pinName != null ? Loc.Token(pinName) : "Pin";
+        rune.m_pinType = Minimap.PinType.Icon3;
+        // Only a stone given a location name reveals a map, so camp notes never point
+        // anywhere.
+        rune.m_showMap = !string.IsNullOrEmpty(locationName);
+
+        rune.m_randomTexts = new List<RuneStone.RandomRuneText>();
+        // Random texts are filled only when there is more than one text. A cache with its
+        // single map text always shows m_text. A camp note picks one of the six, and each of
+        // the six also appears in the random list.
+        if (texts.Length > 1)
+        {
+            foreach (var text in texts)
+            {
+                rune.m_randomTexts.Add(new RuneStone.RandomRuneText
+                {
+                    m_topic = Loc.Token(topic),
+                    m_label = "",
+                    m_text = Loc.Token(text)
+                });
+            }
+        }
+
+        return true;
+    }
+
+    // A copy of the RuneStone of the game's location by that name, set down in the parent.
+    private static RuneStone CopyStone(GameObject parent, string baseLocation, Vector3 localPosition)
+    {
+        var location = ZoneManager.Instance.GetZoneLocation(baseLocation);
         if (location == null)
         {
-            Missing.Add("Runestone_Meadows");
-            return false;
+            Missing.Add(baseLocation);
+            return null;
         }
 
         try
@@ -573,52 +718,18 @@ internal static class WorldFinds
             var original = runestonePrefab != null
                 ? runestonePrefab.GetComponentInChildren<RuneStone>(true)
                 : null;
-            // If the runestone prefab has no RuneStone on it, the stone is simply left out. This
-            // does not block the cache, because only the chest is required.
-            if (original == null) return false;
+            if (original == null) return null;
 
             var stone = UnityEngine.Object.Instantiate(original.gameObject, parent.transform);
             stone.name = original.gameObject.name;
             stone.transform.localPosition = localPosition;
             stone.transform.localRotation = Quaternion.identity;
-
-            var rune = stone.GetComponent<RuneStone>();
-            rune.m_name = Loc.Token(name);
-            rune.m_topic = Loc.Token(topic);
-            rune.m_label = "";
-            rune.m_text = Loc.Token(texts[0]);
-            rune.m_locationName = locationName ?? "";
-            // The pin falls back to "Pin" when no name is given. That only matters for a stone
-            // that shows a map, and camps do not.
-            rune.m_pinName = pinName != null ? Loc.Token(pinName) : "Pin";
-            rune.m_pinType = Minimap.PinType.Icon3;
-            // Only a stone given a location name reveals a map, so camp notes never point
-            // anywhere.
-            rune.m_showMap = !string.IsNullOrEmpty(locationName);
-
-            rune.m_randomTexts = new List<RuneStone.RandomRuneText>();
-            // Random texts are filled only when there is more than one text. A cache with its
-            // single map text always shows m_text. A camp note picks one of the six, and each of
-            // the six also appears in the random list.
-            if (texts.Length > 1)
-            {
-                foreach (var text in texts)
-                {
-                    rune.m_randomTexts.Add(new RuneStone.RandomRuneText
-                    {
-                        m_topic = Loc.Token(topic),
-                        m_label = "",
-                        m_text = Loc.Token(text)
-                    });
-                }
-            }
-
-            return true;
+            return stone.GetComponent<RuneStone>();
         }
         catch (Exception e)
         {
             Plugin.Log.LogWarning($"Could not make the stone for {parent.name}: " + e.Message);
-            return false;
+            return null;
         }
     }
 }

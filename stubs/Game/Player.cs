@@ -697,6 +697,14 @@ public partial class Player : Humanoid
         return m_knownTexts.ToList();
     }
 
+    public void AddKnownText(string label, string text)
+    {
+        if (label.Length > 0 && !m_knownTexts.ContainsKey(label))
+        {
+            m_knownTexts.Add(label, text);
+        }
+    }
+
     public bool HaveUniqueKey(string name)
     {
         return m_uniques.Contains(name);

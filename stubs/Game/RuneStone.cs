@@ -32,6 +32,10 @@ public partial class RuneStone : MonoBehaviour, Hoverable, Interactable
         }
         RandomRuneText text = GetRandomText();
         string shown = text != null ? text.m_text : m_text;
+        if (character is Player player)
+        {
+            player.AddKnownText(text != null ? text.m_label : m_label, shown);
+        }
         character.Message(MessageHud.MessageType.Center, Localization.instance.Localize(shown));
         return true;
     }

@@ -6,6 +6,7 @@ namespace CysaRa.Content
     using System.Reflection;
     using System.Text;
     using BepInEx.Bootstrap;
+    using BepInEx.Configuration;
     using HarmonyLib;
     using Jotunn.Managers;
     using UnityEngine;
@@ -181,6 +182,7 @@ namespace CysaRa.Content
             // Coming back from crafting starts the bench empty, with no item and no action, before
             // the panel is built.
             if (_panel == null) { _item = null; _act = Act.None; Forget(); Build(); }
+            Hotkeys(player);
             Pulse();
             // The display is fed every frame with the current theme colour, so a change of action
             // or item tints it without waiting for the reread.
@@ -198,6 +200,25 @@ namespace CysaRa.Content
             // A rebuild happens only when something the panel shows has changed, and this compares
             // against the signature taken at the last Build.
             if (Signature(player) != _seen) Build();
+        }
+
+        /// <summary>
+        /// The enchanting keys, each picking what its button picks. A key whose button the menu
+        /// does not show does nothing.
+        /// </summary>
+        private static void Hotkeys(Player player)
+        {
+            Act act = Pressed(Plugin.EnchantRerollKey) ? Act.Reroll
+                : Pressed(Plugin.EnchantRaiseKey) ? Act.Raise
+                : Pressed(Plugin.EnchantCleanseKey) ? Act.Lift
+                : Pressed(Plugin.EnchantFocusKey) ? Act.Focus
+                : Act.None;
+            if (act != Act.None && Menu(player).Exists(choice => choice.Act == act)) Pick(act);
+        }
+
+        private static bool Pressed(ConfigEntry<KeyboardShortcut> key)
+        {
+            return key != null && Shortcuts.Down(key.Value);
         }
 
         // The item frame pulses while the panel is up, its colour set at a throttled rate.

@@ -312,10 +312,10 @@ namespace CysaRa.Content
 
         // ------------------------------------------------------------------ the changes
 
-        /// <summary>May this piece be changed here now: enchanting and rarity on, a table near, the piece in the bag and no legendary.</summary>
+        /// <summary>May this piece be changed here now: enchanting and rarity on, at a table or near one, the piece in the bag and no legendary.</summary>
         private static bool Ready(Player player, ItemDrop.ItemData item)
         {
-            return On && LootRarity.On && player != null && item != null && TableNear(player) != null
+            return On && LootRarity.On && player != null && item != null && (AtTable(player) ?? TableNear(player)) != null
                    && player.GetInventory().ContainsItem(item) && LootRarity.CanCarry(item) && !SupporterLegendaries.Is(item);
         }
 

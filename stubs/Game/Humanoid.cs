@@ -30,9 +30,9 @@ public partial class Humanoid : Character
         return default;
     }
 
-    public GameObject GetHoverObject()
+    public virtual GameObject GetHoverObject()
     {
-        return default;
+        return null;
     }
 
     // removed LeftItem

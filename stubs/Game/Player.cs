@@ -1489,6 +1489,11 @@ public partial class Player : Humanoid
         UpdateAvailablePiecesList();
     }
 
+    public override GameObject GetHoverObject()
+    {
+        return m_hovering;
+    }
+
     public Piece GetHoveringPiece()
     {
         return m_hoveringPiece;

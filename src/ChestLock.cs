@@ -1,4 +1,4 @@
-// Locked chests: a chest marked locked ("MP_ChestLocked" on its ZDO) is passed by stations, companions and the collectors, and by crafting when that switch is on.
+// Locked chests: the Lock chest key marks a chest locked ("MP_ChestLocked" on its ZDO), and a locked chest is passed by stations, companions and the collectors, and by crafting when that switch is on.
 using System;
 using BepInEx.Configuration;
 using HarmonyLib;

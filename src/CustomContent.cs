@@ -144,6 +144,7 @@ namespace CysaRa.Content
             Safe("Ulfarr", Ulfarr.Register);
             Safe("UlfarrAltar", UlfarrAltar.Register);
             Safe("Underwater", Underwater.Register);
+            Safe("UnderwaterGear", UnderwaterGear.Register);
             Safe("Vehicles", Vehicles.Register);
             Safe("VendorUnlocks", VendorUnlocks.Register);
             Safe("Vetr", Vetr.Register);

@@ -219,7 +219,7 @@ namespace CysaRa.Content
             }
             // Cancel closes before anything else reads input, so the same press is not also taken
             // as a board action.
-            if (Player.m_localPlayer == null || !GreatTree.On || ControllerUi.CancelPressed())
+            if (Player.m_localPlayer == null || !GreatTree.On || GreatTree.MapOn || ControllerUi.CancelPressed())
             {
                 Close();
                 return;

@@ -36,6 +36,9 @@ namespace CysaRa.Content
         // The add-on's cast being loosed, whose mark goes on what it puts into the world; null for a legend's own.
         private static CastSpec _marking;
 
+        // How many things the add-on's cast being loosed has marked: its shots made, or its areas.
+        private static int _marked;
+
         private static readonly List<Character> Near = new List<Character>(32);
 
         // ------------------------------------------------------------ the casting list
@@ -653,6 +656,7 @@ namespace CysaRa.Content
             }
 
             _marking = spec;
+            _marked = 0;
             try
             {
                 result.Hits = Loose(caster, striker, cast, bite, Color.clear, target, point, spec.HitPlayers, spec.Skill);
@@ -663,7 +667,8 @@ namespace CysaRa.Content
             }
 
             Marked(caster, target, spec);
-            result.Fired = true;
+            // A shot cast fired only when a shot was made; an area or a look always stands.
+            result.Fired = LegendKit.Prefab(prefab).GetComponent<Projectile>() == null || _marked > 0;
             return result;
         }
 
@@ -700,6 +705,8 @@ namespace CysaRa.Content
             {
                 return;
             }
+
+            _marked++;
 
             ApiMark mark = made.GetComponent<ApiMark>();
             if (mark == null)

@@ -113,6 +113,7 @@ namespace CysaRa
             SharedChests.Tick,
             ShipPlatform.Tick,
             TrashAndRecycle.Tick,
+            InventoryRows.Tick,
             UnderwaterSonar.Tick,
             ObliteratorPassives.Tick,
             Flashbang.Tick,

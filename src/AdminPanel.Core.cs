@@ -83,6 +83,7 @@ namespace CysaRa.Content
         private static GameObject _focusWanted;
         private static bool _blocking;
         private static readonly List<Action> LaterQueue = new List<Action>();
+        private static int _boardShown;
 
         private const float Width = 1100f;
         private const float Height = 760f;
@@ -292,6 +293,19 @@ namespace CysaRa.Content
                     VetrCard(_content);
                     foreach (Guide.Card card in Guide.Cards()) GuideCard(_content, card.Title, card.Body);
                     break;
+                case Tab.Leaderboard:
+                    _content = FullScroll();
+                    Leaderboard.Ask();
+                    FillBoard();
+                    break;
+                case Tab.Factions:
+                    _content = FullScroll();
+                    Header(_content, TabName(Tab.Factions));
+                    for (int faction = 1; faction < FactionBook.Count; faction++)
+                        if (FactionBook.Active(faction))
+                            LabelCell(CardRow(_content, 42f), FactionBook.Name(faction) + "\n<size=13><color=#a99bb0>"
+                                + FactionSeats.SeatLine(faction) + "</color></size>");
+                    break;
                 default:
                     _content = FullScroll();
                     Note(_content, TabName(_tab));
@@ -356,6 +370,7 @@ namespace CysaRa.Content
                 }
             }
             if (_panel == null) return;
+            if (_tab == Tab.Leaderboard && _boardShown != Leaderboard.Version) FillBoard();
             if (ControllerUi.CancelPressed() && !Typing())
             {
                 Close();
@@ -1750,6 +1765,7 @@ namespace CysaRa.Content
             StartActions(mods.FirstOrDefault(m => m.Ours));
 
             string needle = (_settingSearch ?? "").Trim();
+            Expanding(needle.Length > 0, needle);
             foreach (ModConfig mod in mods)
             {
                 List<SettingRow> rows = _rowsCache[mod].Where(row => !row.Secret && (needle.Length == 0
@@ -1758,7 +1774,6 @@ namespace CysaRa.Content
                     || Loc.T(row.Definition.Key ?? "").IndexOf(needle, StringComparison.OrdinalIgnoreCase) >= 0)).ToList();
                 if (rows.Count == 0) continue;
                 Header(_entryList, mod.Name);
-                Expanding(needle.Length > 0, needle);
                 Sections(rows, client, admin);
             }
             if (_left > 0) Note(_entryList, Loc.T("panel_more_left", _left));
@@ -2179,6 +2194,19 @@ namespace CysaRa.Content
                 LabelCell(card, NoTags(id));
                 FixedButton(card, Loc.T("panel_unban"), 90f, false, () => { if (Allowed()) AdminPlayers.Ask("unban", id); });
             }
+        }
+
+        // The leaderboard as the server last sent it, best first.
+        private static void FillBoard()
+        {
+            if (_content == null) return;
+            Clear(_content);
+            _boardShown = Leaderboard.Version;
+            Header(_content, TabName(Tab.Leaderboard));
+            if (Leaderboard.Seen.Count == 0) Note(_content, Loc.T("panel_list_empty"));
+            foreach (Leaderboard.Row row in Leaderboard.Seen)
+                LabelCell(CardRow(_content, 42f), row.Name + "\n<size=13><color=#a99bb0>"
+                    + Loc.T("panel_board_row", row.Kills, row.Bosses, row.Deaths, SagaRecord.Clock((long)row.Seconds)) + "</color></size>");
         }
 
         // The admin log, newest first.

@@ -1,5 +1,6 @@
 // Tests of the admin panel through one start of the host in this process: the panel opened with its key, the creature
-// spawner, the settings page's groups and search, the supporters' list and the starting values a joining client asks for.
+// spawner, the settings page's groups and search, the supporters' list, the starting values a joining client asks for,
+// and the Leaderboard and Factions tabs.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -16,7 +17,7 @@ namespace CysaRa.Tests
     {
         internal const string Settings = "[0 - Features]\nStarting values for new players = true\n"
             + "[3 - Building]\nSupporter names = true\n"
-            + "[6 - World]\nAdmin panel key = F7\n";
+            + "[6 - World]\nAdmin panel key = F7\nServer leaderboard = true\nLeaderboard key = F8\nNPC factions = true\nVillage = true\nFaction war = true\n";
 
         // What was seen at each step, in the order the steps ran.
         private static readonly Lazy<Dictionary<string, object>> Seen = new Lazy<Dictionary<string, object>>(Start);
@@ -34,6 +35,7 @@ namespace CysaRa.Tests
             SettingsPage(seen);
             SupportersList(seen);
             JoiningClient(seen);
+            Board(seen);
             if ((bool)Get(Panel, "IsOpen"))
             {
                 Press("F7");
@@ -80,7 +82,30 @@ namespace CysaRa.Tests
             Search("");
             Search("Red One");
             seen["search again shows"] = Shows("Red One health");
+            Click(Fold("Red One boss"));
+            Search("nothing has this name");
+            Search("Red One");
+            seen["search after no match shows"] = Shows("Red One health");
             Search("");
+        }
+
+        // The leaderboard key opens its tab, listing the player's row after a kill is credited as the game's death hook
+        // does; a later answer from the server shows again. Then the Factions tab, from the rail.
+        private static void Board(Dictionary<string, object> seen)
+        {
+            Type board = Type("CysaRa", "CysaRa.Content.Leaderboard");
+            object killer = Call(HostRun.LocalPlayer, "GetZDOID");
+            object none = Get(Type("assembly_valheim", "ZDOID"), "None");
+            Call(board, "Report", "kill", none, killer, "Boar", false);
+            Press("F8");
+            seen["board tab"] = Get(Panel, "_tab").ToString();
+            seen["board"] = string.Join("|", Texts(Get(Get(Panel, "_content"), "gameObject")));
+            Call(board, "Report", "kill", none, killer, "Eikthyr", true);
+            Call(board, "Ask");
+            Frames();
+            seen["board again"] = string.Join("|", Texts(Get(Get(Panel, "_content"), "gameObject")));
+            Click(ButtonWith(Get(Panel, "_leafRow"), "Factions"));
+            seen["factions"] = string.Join("|", Texts(Get(Get(Panel, "_content"), "gameObject")));
         }
 
         // A supporter on the list: their title after their name, their body for a companion named after them.
@@ -174,7 +199,8 @@ namespace CysaRa.Tests
             Assert.Equal(true, seen["health under its feature"]);
         }
 
-        // A group shut during a search opens again in the next search (Expanding clears the shut groups).
+        // A group shut during a search opens again in the next search, after one that matched nothing too (Expanding
+        // clears the shut groups).
         [Fact]
         public void GroupsShutInASearchOpenAgainInTheNext()
         {
@@ -182,6 +208,25 @@ namespace CysaRa.Tests
             Assert.Equal(true, seen["search shows"]);
             Assert.Equal(false, seen["shut in search"]);
             Assert.Equal(true, seen["search again shows"]);
+            Assert.Equal(true, seen["search after no match shows"]);
+        }
+
+        [Fact]
+        public void TheLeaderboardKeyOpensItsTabWithThePlayersKillsShownAgainAsNewAnswersArrive()
+        {
+            Dictionary<string, object> seen = Seen.Value;
+            string name = (string)Call(HostRun.LocalPlayer, "GetPlayerName");
+            Assert.Equal("Leaderboard", seen["board tab"]);
+            Assert.Contains(name + "\n<size=13><color=#a99bb0>Kills: 1   Boss kills: 0", (string)seen["board"]);
+            Assert.Contains(name + "\n<size=13><color=#a99bb0>Kills: 2   Boss kills: 1", (string)seen["board again"]);
+        }
+
+        [Fact]
+        public void TheFactionsTabListsTheActiveFactionsWithTheirSeats()
+        {
+            string shown = (string)Seen.Value["factions"];
+            Assert.Contains("Hearthguard\n<size=13><color=#a99bb0>No seat</color>", shown);
+            Assert.Contains("Ashen Host\n<size=13><color=#a99bb0>No seat</color>", shown);
         }
 
         [Fact]

@@ -90,6 +90,7 @@ namespace CysaRa.Content
             Safe("LanternColours", LanternColours.Register);
             Safe("LanternConstructs", LanternConstructs.Register);
             Safe("LanternRing", LanternRing.Register);
+            Safe("Lanterns", Lanterns.Register);
             Safe("LeapStones", LeapStones.Register);
             Safe("LivingWater", LivingWater.Register);
             Safe("LootRunes", LootRunes.Register);

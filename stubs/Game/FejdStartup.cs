@@ -1,4 +1,4 @@
-// The game's plain stand-in: FejdStartup, the main menu: the character chosen, the world chosen and the move to the main scene.
+// The game's plain stand-in: FejdStartup, the main menu: its object database, the character chosen, the world chosen and the move to the main scene.
 using FileHelpers;
 using TMPro;
 using UnityEngine;
@@ -17,12 +17,24 @@ public partial class FejdStartup : MonoBehaviour
     public string m_selectedCharacter = "";
     public FileSource m_selectedCharacterSource = FileSource.Local;
     public bool m_guiSetUp;
+    public GameObject m_objectDBPrefab;
 
     public static FejdStartup instance => m_instance;
 
     public void Awake()
     {
         m_instance = this;
+        SetupObjectDB();
+    }
+
+    // The menu's object database, copied from the game's one.
+    public void SetupObjectDB()
+    {
+        ObjectDB database = gameObject.AddComponent<ObjectDB>();
+        if (m_objectDBPrefab != null)
+        {
+            database.CopyOtherDB(m_objectDBPrefab.GetComponent<ObjectDB>());
+        }
     }
 
     public void Start()

@@ -62,7 +62,7 @@ public static class GameStandIn
         AddSingleton<AudioMan>(null, "_AudioMan", null);
         AddSingleton<MusicMan>(null, "_MusicMan", null);
         AddSingleton<DLCMan>(null, "_DLCMan", null);
-        MainMenuRoot = AddSingleton<FejdStartup>(null, "FejdStartup", null);
+        MainMenuRoot = AddSingleton<FejdStartup>(null, "FejdStartup", menu => menu.m_objectDBPrefab = ObjectDBPrefab());
         EngineStandIn.RunFrame();
     }
 
@@ -115,24 +115,7 @@ public static class GameStandIn
         });
 
         GameMainRoot = new GameObject("_GameMain");
-        AddSingleton<ObjectDB>(GameMainRoot, "ObjectDB", database =>
-        {
-            foreach (GameObject prefab in VanillaPrefabs)
-            {
-                if (prefab.GetComponent<ItemDrop>() != null)
-                {
-                    database.m_items.Add(prefab);
-                }
-            }
-            database.m_StatusEffects.AddRange(VanillaStatusEffects);
-            foreach (GameObject prefab in VanillaPrefabs)
-            {
-                if (prefab.GetComponent<TerrainOp>() != null)
-                {
-                    database.m_terrainOps.Add(prefab.GetComponent<TerrainOp>());
-                }
-            }
-        });
+        AddSingleton<ObjectDB>(GameMainRoot, "ObjectDB", FillObjectDB);
         AddSingleton<ZoneSystem>(GameMainRoot, "ZoneSystem", zones => zones.m_locations.AddRange(VanillaLocations));
         AddSingleton<RandEventSystem>(GameMainRoot, "RandEventSystem", null);
         AddSingleton<EnvMan>(GameMainRoot, "EnvMan", null);
@@ -268,6 +251,34 @@ public static class GameStandIn
         setUp?.Invoke(component);
         gameObject.SetActive(true);
         return gameObject;
+    }
+
+    // The game's object database as a prefab (an asset: it does not wake), which the menu copies its own from.
+    private static GameObject ObjectDBPrefab()
+    {
+        var prefab = new GameObject("ObjectDB");
+        EngineStandIn.MarkAsAsset(prefab);
+        FillObjectDB(prefab.AddComponent<ObjectDB>());
+        return prefab;
+    }
+
+    private static void FillObjectDB(ObjectDB database)
+    {
+        foreach (GameObject prefab in VanillaPrefabs)
+        {
+            if (prefab.GetComponent<ItemDrop>() != null)
+            {
+                database.m_items.Add(prefab);
+            }
+        }
+        database.m_StatusEffects.AddRange(VanillaStatusEffects);
+        foreach (GameObject prefab in VanillaPrefabs)
+        {
+            if (prefab.GetComponent<TerrainOp>() != null)
+            {
+                database.m_terrainOps.Add(prefab.GetComponent<TerrainOp>());
+            }
+        }
     }
 
     private static GameObject NewChild(GameObject parent, string name)

@@ -5,6 +5,7 @@ using System.Reflection;
 using HarmonyLib;
 using Jotunn.Managers;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 namespace Jotunn
 {
@@ -35,6 +36,7 @@ namespace Jotunn
             Patch(typeof(FejdStartup), "Awake", nameof(FejdStartupAwake));
             Patch(typeof(ZNetScene), "Awake", nameof(ZNetSceneAwake));
             Patch(typeof(ObjectDB), "Awake", nameof(ObjectDBAwake));
+            Patch(typeof(ObjectDB), "CopyOtherDB", nameof(ObjectDBCopyOtherDB));
             Patch(typeof(ZoneSystem), "Awake", nameof(ZoneSystemAwake));
             Patch(typeof(Localization), "SetupLanguage", nameof(SetupLanguage));
             Patch(typeof(Terminal), "InitTerminal", nameof(InitTerminal));
@@ -113,9 +115,14 @@ namespace Jotunn
 
         private static void FejdStartupAwake()
         {
+            GUIManager.Instance.GuiAvailable();
+        }
+
+        // The menu copies the game's object database: the game's prefabs are there, after the plug-ins' own prefixes.
+        private static void ObjectDBCopyOtherDB()
+        {
             PrefabManager.Instance.VanillaPrefabsAvailable();
             ItemManager.Instance.ResolveWaiting();
-            GUIManager.Instance.GuiAvailable();
         }
 
         private static void ZNetSceneAwake(ZNetScene __instance)
@@ -125,7 +132,8 @@ namespace Jotunn
 
         private static void ObjectDBAwake(ObjectDB __instance)
         {
-            if (_registeredDatabase == __instance) return;
+            // The menu's object database is filled by CopyOtherDB; the world's takes the added things.
+            if (_registeredDatabase == __instance || SceneManager.GetActiveScene().name == "start") return;
             _registeredDatabase = __instance;
             ObjectDBRegistered = false;
             Settled = false;

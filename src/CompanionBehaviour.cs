@@ -21,6 +21,15 @@ namespace CysaRa.Content
         /// <summary>How far from its home a gatherer or builder looks for work, unless a setting says otherwise.</summary>
         private const float WorkRange = 20f;
 
+        /// <summary>A healer's heal unless the settings say otherwise: so much health, every so many seconds, within so many metres.</summary>
+        private const float HealAmount = 10f;
+        private const float HealSeconds = 5f;
+        private const float HealRange = 10f;
+
+        /// <summary>How far around its post a guard watches, and how far from it it chases, unless the settings say otherwise.</summary>
+        private const float GuardRadius = 15f;
+        private const float GuardLeash = 30f;
+
         /// <summary>Every companion body awake in this game.</summary>
         internal static readonly List<CompanionBehaviour> All = new List<CompanionBehaviour>();
 
@@ -48,6 +57,10 @@ namespace CysaRa.Content
         private Container _feeder;
         private float _feederSince;
         private readonly Dictionary<int, float> _feederSkip = new Dictionary<int, float>();
+        private Character _patient;
+        private float _nextHeal;
+        private readonly Dictionary<Character, float> _healingUntil = new Dictionary<Character, float>();
+        private Character _watched;
 
         internal ZDO Zdo => View != null && View.IsValid() ? View.GetZDO() : null;
 
@@ -68,8 +81,8 @@ namespace CysaRa.Content
             }
         }
 
-        /// <summary>Badly hurt (under a quarter of its health): it runs back to its leader and keeps out of fights.</summary>
-        internal bool Fleeing => Body != null && !Body.IsDead() && Body.GetHealthPercentage() < 0.25f;
+        /// <summary>Badly hurt (under "Companion retreat health", never at 0): it runs back to its leader and keeps out of fights.</summary>
+        internal bool Fleeing => Body != null && !Body.IsDead() && Plugin.CompanionRetreatHealth != null && Body.GetHealthPercentage() < Plugin.CompanionRetreatHealth.Value;
 
         /// <summary>Sitting or standing at a post on its leader's ship.</summary>
         internal bool AtPost => _post != null;
@@ -244,7 +257,6 @@ namespace CysaRa.Content
             }
             CompanionFight.Tick(_fight, Body, _humanoid, _ai);
             CompanionFight.MindDoors(_fight, Body, _ai, _duty != null);
-            bool fighting = CompanionFight.InFight(_fight, _ai);
 
             JobKind kind = CompanionJobs.Read(Zdo, out Vector3 at);
             if (kind != _job.Kind || at != _job.At)
@@ -256,6 +268,8 @@ namespace CysaRa.Content
                 _job.Target = null;
                 _job.Cart = Zdo.GetZDOID(CompanionCart.CartKey);
             }
+            Watch();
+            bool fighting = CompanionFight.InFight(_fight, _ai);
             if (_job.Bound && !fighting && CompanionJobs.KindOn(kind) && _bag != null)
             {
                 CompanionJobs.Work(_job, Body, _humanoid, _bag, View);
@@ -287,9 +301,99 @@ namespace CysaRa.Content
                 }
             }
 
+            Heal();
             Feed(fighting);
             Labour(fighting);
             WriteTask();
+        }
+
+        /// <summary>A setting in metres, seconds or health, where 0 keeps the built-in value.</summary>
+        private static float Or(Synced<float> setting, float builtIn)
+        {
+            return setting != null && setting.Value > 0f ? setting.Value : builtIn;
+        }
+
+        /// <summary>
+        /// A guard at its post takes on the nearest foe within its radius of the post, and lets go of it once it has
+        /// chased it past its leash from the post (or has lost it), so it goes back.
+        /// </summary>
+        private void Watch()
+        {
+            if (!_job.Bound || _job.Kind != JobKind.Guard || Following || _ai == null)
+            {
+                _watched = null;
+                return;
+            }
+            if (_watched != null && (_watched.IsDead() || _ai.GetTargetCreature() != _watched ||
+                Utils.DistanceXZ(transform.position, _job.At) > Or(Plugin.GuardLeash, GuardLeash)))
+            {
+                _watched = null;
+                CompanionFight.Drop(_ai);
+            }
+            if (_watched == null && _ai.GetTargetCreature() == null)
+            {
+                _watched = CompanionSense.NearestThreat(Body, _job.At, Or(Plugin.GuardRadius, GuardRadius), null, false);
+                if (_watched != null && !CompanionFight.Engage(Body, _ai, _watched, "it came near the post"))
+                {
+                    _watched = null;
+                }
+            }
+        }
+
+        /// <summary>
+        /// A healer heals the most hurt of its leader and the others in its reach, one heal every so many seconds; told
+        /// to heal to full, it keeps to one until they are. A heal with extra seconds gives its amount again over them.
+        /// </summary>
+        private void Heal()
+        {
+            if (WorkRole != Role.Healer)
+            {
+                return;
+            }
+            float amount = Or(Plugin.HealerHealAmount, HealAmount);
+            float extra = Plugin.HealerHealExtraSeconds != null ? Plugin.HealerHealExtraSeconds.Value : 0f;
+            foreach (KeyValuePair<Character, float> healing in new List<KeyValuePair<Character, float>>(_healingUntil))
+            {
+                if (healing.Key == null || Time.time >= healing.Value || extra <= 0f)
+                {
+                    _healingUntil.Remove(healing.Key);
+                    continue;
+                }
+                healing.Key.Heal(amount * Time.deltaTime / extra, false);
+            }
+            if (Time.time < _nextHeal)
+            {
+                return;
+            }
+            float range = Or(Plugin.HealerHealRange, HealRange);
+            if (Plugin.HealerHealsToFull == null || !Plugin.HealerHealsToFull.Value || !Hurt(_patient, range))
+            {
+                _patient = null;
+                foreach (Character other in Character.GetAllCharacters())
+                {
+                    if (Hurt(other, range) && (_patient == null || other.GetHealthPercentage() < _patient.GetHealthPercentage()))
+                    {
+                        _patient = other;
+                    }
+                }
+            }
+            if (_patient == null)
+            {
+                return;
+            }
+            _nextHeal = Time.time + Or(Plugin.HealerHealSeconds, HealSeconds);
+            _patient.Heal(amount, true);
+            if (extra > 0f)
+            {
+                _healingUntil[_patient] = Time.time + extra;
+            }
+        }
+
+        /// <summary>A living player or companion but itself, short of its full health, within the healer's reach.</summary>
+        private bool Hurt(Character other, float range)
+        {
+            return other != null && other != Body && !other.IsDead() && (other.IsPlayer() || CompanionFight.IsCompanion(other)) &&
+                other.GetHealth() < other.GetMaxHealth() && Vector3.Distance(transform.position, other.transform.position) <= range;
         }
 
         /// <summary>
@@ -550,10 +654,10 @@ namespace CysaRa.Content
             return false;
         }
 
-        /// <summary>Keeps out of fights: a healer, a badly hurt body, a body at its post, or one at its work.</summary>
+        /// <summary>Keeps out of fights: a healer, a badly hurt body, a body at its post, or one at its work but a guard on a foe of its watch.</summary>
         internal bool HoldsBack()
         {
-            return _post != null || Fleeing || WorkRole == Role.Healer || (_job.Bound && !Following);
+            return _post != null || Fleeing || WorkRole == Role.Healer || (_job.Bound && !Following && _watched == null);
         }
 
         internal bool WillFight(Character target)

@@ -422,6 +422,73 @@ namespace CysaRa.Tests
             }
         }
 
+        private static void Place(object thing, object at) => Field(thing, "transform").GetType().GetProperty("position").SetValue(Field(thing, "transform"), at);
+
+        [Fact]
+        public void AHealerHealsItsHurtLeaderByItsAmountOnlyWithinItsRange()
+        {
+            object companion = Spawn(1);
+            object mind = Component(companion, Mind);
+            Invoke(Zdo(companion), "Set", "MP_CompanionRole", 4);
+            object amount = Field(Field(Type("CysaRa", "CysaRa.Plugin"), "HealerHealAmount"), "_entry");
+            object health = Invoke(LocalPlayer, "GetHealth");
+            object at = Field(Field(LocalPlayer, "transform"), "position");
+            try
+            {
+                // Beside its hurt leader it heals by the built-in 10, and by "Healer heal amount" once set.
+                Place(companion, Invoke(at, "op_Addition", at, Vector(2f, 0f, 0f)));
+                Invoke(LocalPlayer, "SetHealth", 1f);
+                Invoke(mind, "AfterAI");
+                Assert.Equal(11f, Invoke(LocalPlayer, "GetHealth"));
+                amount.GetType().GetProperty("Value").SetValue(amount, 3f);
+                SetField(mind, "_nextHeal", 0f);
+                Invoke(mind, "AfterAI");
+                Assert.Equal(14f, Invoke(LocalPlayer, "GetHealth"));
+
+                // Past its reach (the built-in 10 m) it heals nobody.
+                Place(companion, Invoke(at, "op_Addition", at, Vector(12f, 0f, 0f)));
+                SetField(mind, "_nextHeal", 0f);
+                Invoke(mind, "AfterAI");
+                Assert.Equal(14f, Invoke(LocalPlayer, "GetHealth"));
+            }
+            finally
+            {
+                amount.GetType().GetProperty("Value").SetValue(amount, 0f);
+                Invoke(LocalPlayer, "SetHealth", health);
+                Invoke(Field(Game("ZNetScene"), "instance"), "Destroy", companion);
+            }
+        }
+
+        [Fact]
+        public void AGuardAtItsPostTakesOnAFoeWithinItsRadiusAndLetsItGoPastItsLeash()
+        {
+            object scene = Field(Game("ZNetScene"), "instance");
+            object companion = Spawn(1);
+            object mind = Component(companion, Mind);
+            object ai = Component(companion, Game("MonsterAI"));
+            object foe = Invoke(scene, "CreateObject", Invoke(Field(Game("ZDOMan"), "instance"), "CreateNewZDO", Vector(13f, 0f, 3f), Hash("Greydwarf")));
+            object character = Component(foe, Game("Character"));
+            SetField(character, "m_faction", Enum.Parse(Game("Character+Faction"), "ForestMonsters"));
+            try
+            {
+                // The guard's job (JobKind 4) at its spot; a foe 10 m off is within the built-in 15 m of its watch.
+                Invoke(View(companion), "InvokeRPC", "MP_CompanionJob", new object[] { 4, Vector(3f, 0f, 3f) });
+                Invoke(mind, "AfterAI");
+                Assert.Equal(character, Invoke(ai, "GetTargetCreature"));
+
+                // Chased past the built-in 30 m leash, it lets the foe go.
+                Place(companion, Vector(40f, 0f, 3f));
+                Place(foe, Vector(42f, 0f, 3f));
+                Invoke(mind, "AfterAI");
+                Assert.Null(Invoke(ai, "GetTargetCreature"));
+            }
+            finally
+            {
+                Invoke(scene, "Destroy", companion);
+                Invoke(scene, "Destroy", foe);
+            }
+        }
+
         [Fact]
         public void BodiesBuiltFromTheCompanionsForOthersCarryNoMind()
         {

@@ -138,6 +138,18 @@ namespace CysaRa.Content
         }
 
         /// <summary>
+        /// "Horn calls them over": the player's companions around come to their side, as the barracks' call to follow
+        /// brings them; with "Horn leaves stayers" only those already following come, and those told to stay keep their place.
+        /// </summary>
+        internal static void CallOver(Player player)
+        {
+            if (player == null || !On || Plugin.HornCallsThemOver == null || !Plugin.HornCallsThemOver.Value) return;
+            bool leave = Plugin.HornLeavesStayers != null && Plugin.HornLeavesStayers.Value;
+            CompanionBarracks.Send(ZDOID.None, CompanionBarracks.OrderNearby, CompanionBarracks.OrderFollow + ";;"
+                + CompanionBarracks.CallReach.ToString("0", System.Globalization.CultureInfo.InvariantCulture) + (leave ? ";f" : ""));
+        }
+
+        /// <summary>
         /// Before a companion starts: its default items follow "Companion gear" (item names, comma
         /// separated) when set, else the set its level's tier allows; empty keeps its own.
         /// </summary>

@@ -48,6 +48,8 @@ namespace CysaRa.Content
         private CompanionLabour.Job _gather;
         private CompanionBuild.Task _build;
         private CraftingStation _mender;
+        private Container _chest;
+        private float _stockAgain;
         private float _labourSince;
         private float _nextLabour;
         private float _mendAgain;
@@ -436,7 +438,7 @@ namespace CysaRa.Content
 
         /// <summary>The work the companion is walking to or doing for its role, when it has nothing else on.</summary>
         private Component LabourTarget =>
-            _mender != null ? _mender : _gather.Target != null ? _gather.Target : _build.Target;
+            _mender != null ? _mender : _chest != null ? _chest : _gather.Target != null ? _gather.Target : _build.Target;
 
         private float LabourReach => WorkRole == Role.Gatherer ? CompanionLabour.Reach : CompanionBuild.Reach;
 
@@ -448,7 +450,7 @@ namespace CysaRa.Content
         /// <summary>
         /// A gatherer or builder that is bound to no job, on no duty or post and follows nobody works around its
         /// home: it looks for work, walks to it, gives up on what it cannot reach, and chops, mines, mends its tools,
-        /// repairs, fuels, fills and builds.
+        /// carries a full bag to a chest, repairs, fuels, fills and builds.
         /// </summary>
         private void Labour(bool fighting)
         {
@@ -495,6 +497,10 @@ namespace CysaRa.Content
                     {
                         _mendAgain = Time.time + 120f;
                     }
+                    if (_chest != null)
+                    {
+                        _stockAgain = Time.time + 120f;
+                    }
                     DropLabour();
                 }
                 return;
@@ -521,6 +527,13 @@ namespace CysaRa.Content
                 DropLabour();
                 return;
             }
+            if (_chest != null)
+            {
+                Container chest = _chest;
+                CompanionWork.StockWhere(_bag, chest, OwnerId, item => Hauls(item, chest));
+                DropLabour();
+                return;
+            }
             if (!CompanionLabour.Swing(Body, _humanoid, _bag, _gather, out ItemDrop.ItemData broken))
             {
                 CompanionLabour.GiveUpOn(_gather.Target, 120f);
@@ -536,10 +549,19 @@ namespace CysaRa.Content
             }
         }
 
-        /// <summary>A worn tool to mend at a bench in reach first, else a tree, log, stump or rock to work.</summary>
+        /// <summary>A full bag to empty into a chest first, a worn tool to mend at a bench in reach next, else a tree, log, stump or rock to work.</summary>
         private void LookForGathering()
         {
             Vector3 home = HomeSpot;
+            if (Time.time >= _stockAgain && !_bag.GetInventory().HaveEmptySlot())
+            {
+                _chest = FindChest(home);
+                if (_chest != null)
+                {
+                    BeginLabour();
+                    return;
+                }
+            }
             if (Time.time >= _mendAgain && CompanionLabour.NeedsMending(_bag, _humanoid))
             {
                 _mender = CompanionLabour.FindMender(_bag, _humanoid, home, WorkRange, OwnerId);
@@ -555,6 +577,37 @@ namespace CysaRa.Content
                 }
             }
             BeginLabour();
+        }
+
+        /// <summary>The nearest chest of its owner's within "Gatherer chest range" of its home (else the companions' chest range) that takes some of what it gathered.</summary>
+        private Container FindChest(Vector3 home)
+        {
+            Container best = null;
+            foreach (Container chest in Nearby.Containers(home, Or(Plugin.GathererChestRange, CompanionJobs.ChestRange)))
+            {
+                if (chest == null || chest.IsInUse() || !CompanionSense.OwnerCanUse(chest, OwnerId) || (best != null &&
+                    Vector3.Distance(transform.position, chest.transform.position) >= Vector3.Distance(transform.position, best.transform.position)))
+                {
+                    continue;
+                }
+                foreach (ItemDrop.ItemData item in _bag.GetInventory().GetAllItems())
+                {
+                    if (!CompanionWork.IsKeepsake(item) && Hauls(item, chest))
+                    {
+                        best = chest;
+                        break;
+                    }
+                }
+            }
+            return best;
+        }
+
+        /// <summary>What a gatherer hauls to a chest: the materials it has room for, with "Gatherer stacks onto matching chests" only those it already holds.</summary>
+        private static bool Hauls(ItemDrop.ItemData item, Container chest)
+        {
+            Inventory into = chest.GetInventory();
+            return item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Material && into.CanAddItem(item) &&
+                (Plugin.GathererStacksOntoMatchingChests == null || !Plugin.GathererStacksOntoMatchingChests.Value || into.ContainsItemByName(item.m_shared.m_name));
         }
 
         private void LookForBuilding()
@@ -585,6 +638,7 @@ namespace CysaRa.Content
             _gather = default(CompanionLabour.Job);
             _build = default(CompanionBuild.Task);
             _mender = null;
+            _chest = null;
         }
 
         /// <summary>What it is doing, in words, for its hover and the boards: following, its labour, or its job's step.</summary>

@@ -1,4 +1,5 @@
-// Whose a companion is, and sending every companion of yours home (crouch and sound a horn, twice to be sure), near or far.
+// Whose a companion is, and sending every companion of yours home (crouch and sound a horn, twice to be sure), near or far,
+// or with "Dismiss one companion" the nearest one.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -86,16 +87,45 @@ namespace CysaRa.Content
             {
                 return;
             }
+            // "Dismiss one companion": the nearest one this client holds goes home, not all of them.
+            bool one = Plugin.DismissOneCompanion != null && Plugin.DismissOneCompanion.Value;
             if (Time.time > _sureUntil)
             {
                 _sureUntil = Time.time + SureFor;
-                player.Message(MessageHud.MessageType.Center, Loc.T("compd_sure"));
+                player.Message(MessageHud.MessageType.Center, Loc.T(one ? "compd_sure_one" : "compd_sure"));
                 return;
             }
             _sureUntil = -1f;
 
             long id = player.GetPlayerID();
             string name = player.GetPlayerName();
+            if (one)
+            {
+                ZDO nearest = null;
+                if (ZDOMan.instance != null)
+                {
+                    List<ZDO> found = new List<ZDO>();
+                    foreach (string prefab in Prefabs)
+                    {
+                        found.Clear();
+                        ZDOMan.instance.GetAllZDOsWithPrefab(prefab, found);
+                        foreach (ZDO zdo in found)
+                        {
+                            if (zdo != null && zdo.IsValid() && zdo.IsOwner() && !WasDismissed(zdo) && BelongsTo(zdo, id, name) && (nearest == null ||
+                                Vector3.Distance(zdo.GetPosition(), player.transform.position) < Vector3.Distance(nearest.GetPosition(), player.transform.position)))
+                            {
+                                nearest = zdo;
+                            }
+                        }
+                    }
+                }
+                if (nearest != null)
+                {
+                    Dismiss(nearest);
+                }
+                player.Message(MessageHud.MessageType.Center, Loc.T(nearest != null ? "compd_sent_one" : "compd_none"));
+                return;
+            }
             List<ZDOID> done = new List<ZDOID>();
             if (ZDOMan.instance != null)
             {

@@ -20,7 +20,7 @@ namespace CysaRa.Content
         [HarmonyPatch(typeof(Character), "Damage")]
         private static void HitHarder(Character __instance, HitData hit)
         {
-            if (__instance == null || hit == null || !CompanionLevels.On) return;
+            if (__instance == null || hit == null) return;
             Character attacker = hit.GetAttacker();
             // Only hits by companions on another character are scaled; self-hits are ignored.
             if (attacker == null || attacker == __instance || attacker.m_group != "CysaRaCompanion") return;
@@ -33,8 +33,8 @@ namespace CysaRa.Content
             // When the bow skill feature is on, ranged hits are left to it and not scaled here.
             if (CompanionBowSkill.On && CompanionBowSkill.Ranged(hit.m_skill)) return;
             float factor = CompanionLevels.DamageFactor(attacker);
-            // A factor at or near 1 is skipped; 1.001 absorbs float noise.
-            if (factor > 1.001f) hit.ApplyModifier(factor);
+            // A factor at or near 1 is skipped; 0.001 absorbs float noise.
+            if (Mathf.Abs(factor - 1f) > 0.001f) hit.ApplyModifier(factor);
         }
 
         [HarmonyPrefix]

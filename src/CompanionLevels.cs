@@ -90,15 +90,20 @@ namespace CysaRa.Content
             return Mathf.Clamp(level, 1, Mathf.Max(1, reached));
         }
 
-        // Applied to what they deal, not their defence - getting hit harder would be no fun at all.
+        // Applied to what they deal, not their defence - getting hit harder would be no fun at all. A warrior hits harder
+        // with each level; none hits under "Companion minimum strength", and a gatherer hits at its "Gatherer combat
+        // strength" share of that.
         internal static float DamageFactor(Character character)
         {
-            if (!On || character == null || CompanionRole.Read(character.GetComponent<ZNetView>()) != Role.Warrior)
+            if (character == null)
             {
                 return 1f;
             }
 
-            return 1f + 0.05f * (FightLevel(Level(character)) - 1);
+            Role role = CompanionRole.Read(character.GetComponent<ZNetView>());
+            float strength = On && role == Role.Warrior ? 1f + 0.05f * (FightLevel(Level(character)) - 1) : 1f;
+            strength = Mathf.Max(strength, Plugin.CompanionMinimumStrength != null ? Plugin.CompanionMinimumStrength.Value : 1f);
+            return role == Role.Gatherer && Plugin.GathererCombatStrength != null ? strength * Plugin.GathererCombatStrength.Value : strength;
         }
 
         // Faster work, capped - at the fastest, taking half as long.

@@ -466,19 +466,21 @@ namespace CysaRa.Tests
             object companion = Spawn(1);
             object mind = Component(companion, Mind);
             object ai = Component(companion, Game("MonsterAI"));
-            object foe = Invoke(scene, "CreateObject", Invoke(Field(Game("ZDOMan"), "instance"), "CreateNewZDO", Vector(13f, 0f, 3f), Hash("Greydwarf")));
+            object foe = Invoke(scene, "CreateObject", Invoke(Field(Game("ZDOMan"), "instance"), "CreateNewZDO", Vector(310f, 0f, 300f), Hash("Greydwarf")));
             object character = Component(foe, Game("Character"));
             SetField(character, "m_faction", Enum.Parse(Game("Character+Faction"), "ForestMonsters"));
             try
             {
-                // The guard's job (JobKind 4) at its spot; a foe 10 m off is within the built-in 15 m of its watch.
-                Invoke(View(companion), "InvokeRPC", "MP_CompanionJob", new object[] { 4, Vector(3f, 0f, 3f) });
+                // The guard's job (JobKind 4) at its spot, away from what other tests leave; a foe 10 m off is within the
+                // built-in 15 m of its watch.
+                Place(companion, Vector(300f, 0f, 300f));
+                Invoke(View(companion), "InvokeRPC", "MP_CompanionJob", new object[] { 4, Vector(300f, 0f, 300f) });
                 Invoke(mind, "AfterAI");
                 Assert.Equal(character, Invoke(ai, "GetTargetCreature"));
 
                 // Chased past the built-in 30 m leash, it lets the foe go.
-                Place(companion, Vector(40f, 0f, 3f));
-                Place(foe, Vector(42f, 0f, 3f));
+                Place(companion, Vector(340f, 0f, 300f));
+                Place(foe, Vector(342f, 0f, 300f));
                 Invoke(mind, "AfterAI");
                 Assert.Null(Invoke(ai, "GetTargetCreature"));
             }
@@ -486,6 +488,51 @@ namespace CysaRa.Tests
             {
                 Invoke(scene, "Destroy", companion);
                 Invoke(scene, "Destroy", foe);
+            }
+        }
+
+        [Fact]
+        public void AGathererWithAFullBagStacksItsHaulOntoTheChestThatHoldsItWhenToldTo()
+        {
+            object scene = Field(Game("ZNetScene"), "instance");
+            object companion = Spawn(1, "MP_CompanionGatherer");
+            Invoke(Zdo(companion), "Set", "MP_CompanionRole", 1);
+            object stacks = Field(Field(Type("CysaRa", "CysaRa.Plugin"), "GathererStacksOntoMatchingChests"), "_entry");
+            object[] chests = new[] { Vector(4f, 0f, 3f), Vector(3f, 0f, 5f) }.Select(at => Invoke(scene, "CreateObject", Invoke(Field(Game("ZDOMan"), "instance"), "CreateNewZDO", at, Hash("piece_chest_wood")))).ToArray();
+            try
+            {
+                foreach (object chest in chests)
+                {
+                    Invoke(Component(chest, Game("Piece")), "SetCreator", (long)Invoke(LocalPlayer, "GetPlayerID"), Activator.CreateInstance(Game("Splatform.PlatformUserID")));
+                }
+                // The farther chest holds wood; the bag is full of stone and one stack of wood.
+                object held = Invoke(Component(chests[1], Game("Container")), "GetInventory");
+                string wood = (string)Field(Field(Invoke(held, "AddItem", "Wood", 1, 1, 0, 0L, "", false, false, false, false), "m_shared"), "m_name");
+                object bag = Invoke(Component(companion, Game("Container")), "GetInventory");
+                Invoke(bag, "AddItem", "Wood", 10, 1, 0, 0L, "", false, false, false, false);
+                for (int x = 0; x < (int)Invoke(bag, "GetWidth"); x++)
+                {
+                    for (int y = 0; y < (int)Invoke(bag, "GetHeight"); y++)
+                    {
+                        Invoke(bag, "AddItem", "Stone", 1, 1, 0, 0L, "", Activator.CreateInstance(Game("Vector2i"), x, y), false, false, false, false);
+                    }
+                }
+                stacks.GetType().GetProperty("Value").SetValue(stacks, true);
+
+                // It picks the chest, then puts its wood in with the wood, and nothing in the nearer, empty chest.
+                Invoke(Component(companion, Mind), "AfterAI");
+                Invoke(Component(companion, Mind), "AfterAI");
+                Assert.Equal(11, Invoke(held, "CountItems", wood, -1, true));
+                Assert.Equal(0, Invoke(Invoke(Component(chests[0], Game("Container")), "GetInventory"), "NrOfItems"));
+            }
+            finally
+            {
+                stacks.GetType().GetProperty("Value").SetValue(stacks, false);
+                Invoke(scene, "Destroy", companion);
+                foreach (object chest in chests)
+                {
+                    Invoke(scene, "Destroy", chest);
+                }
             }
         }
 

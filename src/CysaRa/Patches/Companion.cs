@@ -43,6 +43,7 @@ namespace CysaRa.Patches
                       : name == "MP_HealerHorn"   ? Role.Healer
                       : Role.Guard;
             Companion.TrySummon(player, role);
+            Companion.CallOver(player);
             return false;
         }
 
@@ -353,7 +354,8 @@ namespace CysaRa.Patches
             {
                 labelled += CompanionUnarm.HoverLine(__instance);
                 labelled += "\n[<color=yellow><b>" + Loc.T("compb_dismiss_keys")
-                      + "</b></color>] " + Loc.T("compb_dismiss_all");
+                      + "</b></color>] " + Loc.T(Plugin.DismissOneCompanion != null && Plugin.DismissOneCompanion.Value
+                          ? "compb_dismiss_nearest" : "compb_dismiss_all");
             }
             __result = labelled;
             _hoverFor = __instance; _hoverLocal = me;

@@ -138,15 +138,17 @@ namespace CysaRa.Content
         }
 
         /// <summary>
-        /// "Horn calls them over": the player's companions around come to their side, as the barracks' call to follow
-        /// brings them; with "Horn leaves stayers" only those already following come, and those told to stay keep their place.
+        /// "Horn calls them over": the player's companions this game holds come to their side and follow them; with
+        /// "Horn leaves stayers" those told to stay (following nobody) keep their place.
         /// </summary>
         internal static void CallOver(Player player)
         {
             if (player == null || !On || Plugin.HornCallsThemOver == null || !Plugin.HornCallsThemOver.Value) return;
             bool leave = Plugin.HornLeavesStayers != null && Plugin.HornLeavesStayers.Value;
-            CompanionBarracks.Send(ZDOID.None, CompanionBarracks.OrderNearby, CompanionBarracks.OrderFollow + ";;"
-                + CompanionBarracks.CallReach.ToString("0", System.Globalization.CultureInfo.InvariantCulture) + (leave ? ";f" : ""));
+            foreach (CompanionBehaviour companion in new List<CompanionBehaviour>(CompanionBehaviour.All))
+            {
+                if (CompanionDismiss.BelongsTo(companion.Zdo, player) && !(leave && !companion.Following)) companion.CallOver(player);
+            }
         }
 
         /// <summary>

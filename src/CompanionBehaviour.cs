@@ -89,7 +89,7 @@ namespace CysaRa.Content
         /// <summary>Sitting or standing at a post on its leader's ship.</summary>
         internal bool AtPost => _post != null;
 
-        private bool Following
+        internal bool Following
         {
             get
             {
@@ -717,6 +717,25 @@ namespace CysaRa.Content
         internal bool WillFight(Character target)
         {
             return target != null && !target.IsDead() && !HoldsBack();
+        }
+
+        /// <summary>Called over by its owner's horn: it lets go of its job, stands beside them and follows them, as the game's command to follow writes it.</summary>
+        internal void CallOver(Player player)
+        {
+            if (!InCharge || Body == null || Body.IsDead() || _ai == null)
+            {
+                return;
+            }
+            if (CompanionJobs.Read(Zdo, out Vector3 at) != JobKind.None)
+            {
+                Bind(JobKind.None, Vector3.zero);
+            }
+            if (Companion.SafeSpotBeside(player.transform, out Vector3 spot))
+            {
+                transform.position = spot;
+            }
+            _ai.SetFollowTarget(player.gameObject);
+            Zdo.Set(ZDOVars.s_follow, player.GetPlayerName());
         }
 
         /// <summary>Binds it to a job at a spot, or with no job and a zero spot lets it go; the owner writes it.</summary>

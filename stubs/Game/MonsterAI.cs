@@ -22,6 +22,7 @@ public partial class MonsterAI : BaseAI
     public Vector3 m_lastKnownTargetPos;
     public Character m_targetCreature;
     public StaticTarget m_targetStatic;
+    private GameObject m_follow;
 
     public bool CanSeeTarget(Character target)
     {
@@ -40,7 +41,7 @@ public partial class MonsterAI : BaseAI
 
     public GameObject GetFollowTarget()
     {
-        return default;
+        return m_follow;
     }
 
     public StaticTarget GetStaticTarget()
@@ -124,6 +125,7 @@ public partial class MonsterAI : BaseAI
 
     public void SetFollowTarget(GameObject gameObject)
     {
+        m_follow = gameObject;
     }
 
     public void SetPatrolPoint()

@@ -537,6 +537,71 @@ namespace CysaRa.Tests
         }
 
         [Fact]
+        public void TheHornCallsOverTheCompanionsThatFollowAndLeavesTheStayers()
+        {
+            // The stand-in's ground lies under its sea, so the player calls from the sea's surface, where a spot is found.
+            float sea = (float)Field(Field(Game("ZoneSystem"), "instance"), "m_waterLevel");
+            object plugin = Type("CysaRa", "CysaRa.Plugin");
+            object[] settings = { Field(Field(plugin, "HornCallsThemOver"), "_entry"), Field(Field(plugin, "HornLeavesStayers"), "_entry") };
+            object was = Field(Field(LocalPlayer, "transform"), "position");
+            object follower = Spawn(1), stayer = Spawn(1);
+            try
+            {
+                Place(LocalPlayer, Vector(0f, sea, 0f));
+                Place(follower, Vector(30f, sea, 0f));
+                Place(stayer, Vector(0f, sea, 30f));
+                Invoke(Component(follower, Game("MonsterAI")), "SetFollowTarget", Field(LocalPlayer, "gameObject"));
+                foreach (object setting in settings)
+                {
+                    setting.GetType().GetProperty("Value").SetValue(setting, true);
+                }
+
+                Invoke(Type("CysaRa", "CysaRa.Content.Companion"), "CallOver", LocalPlayer);
+                Assert.True((float)Invoke(Type("UnityEngine", "UnityEngine.Vector3"), "Distance", Vector(0f, sea, 0f), Field(Field(follower, "transform"), "position")) < 4f, "the follower did not come over");
+                Assert.Equal(Vector(0f, sea, 30f), Field(Field(stayer, "transform"), "position"));
+            }
+            finally
+            {
+                foreach (object setting in settings)
+                {
+                    setting.GetType().GetProperty("Value").SetValue(setting, false);
+                }
+                Place(LocalPlayer, was);
+                Invoke(Field(Game("ZNetScene"), "instance"), "Destroy", follower);
+                Invoke(Field(Game("ZNetScene"), "instance"), "Destroy", stayer);
+            }
+        }
+
+        [Fact]
+        public void ToldToDismissOneTheHornSendsTheNearestCompanionHome()
+        {
+            object dismissOne = Field(Field(Type("CysaRa", "CysaRa.Plugin"), "DismissOneCompanion"), "_entry");
+            object was = Field(Field(LocalPlayer, "transform"), "position");
+            object near = Spawn(1, "MP_Companion"), far = Spawn(1, "MP_Companion");
+            try
+            {
+                // Away from the companions other tests leave.
+                Place(LocalPlayer, Vector(500f, 0f, 500f));
+                Invoke(Zdo(near), "SetPosition", Vector(505f, 0f, 500f));
+                Invoke(Zdo(far), "SetPosition", Vector(520f, 0f, 500f));
+                dismissOne.GetType().GetProperty("Value").SetValue(dismissOne, true);
+
+                // Crouched at the horn twice, to be sure.
+                Invoke(Type("CysaRa", "CysaRa.Content.CompanionDismiss"), "Confirm", LocalPlayer);
+                Invoke(Type("CysaRa", "CysaRa.Content.CompanionDismiss"), "Confirm", LocalPlayer);
+                Assert.True((bool)Invoke(Zdo(near), "GetBool", "MP_Dismissed", false), "the nearest companion did not go home");
+                Assert.False((bool)Invoke(Zdo(far), "GetBool", "MP_Dismissed", false), "a farther companion went home too");
+            }
+            finally
+            {
+                dismissOne.GetType().GetProperty("Value").SetValue(dismissOne, false);
+                Place(LocalPlayer, was);
+                Invoke(Field(Game("ZNetScene"), "instance"), "Destroy", near);
+                Invoke(Field(Game("ZNetScene"), "instance"), "Destroy", far);
+            }
+        }
+
+        [Fact]
         public void BodiesBuiltFromTheCompanionsForOthersCarryNoMind()
         {
             object scene = Field(Game("ZNetScene"), "instance");

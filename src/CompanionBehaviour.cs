@@ -726,7 +726,7 @@ namespace CysaRa.Content
             {
                 return;
             }
-            if (CompanionJobs.Read(Zdo, out Vector3 at) != JobKind.None)
+            if (CompanionJobs.Read(Zdo, out _) != JobKind.None)
             {
                 Bind(JobKind.None, Vector3.zero);
             }

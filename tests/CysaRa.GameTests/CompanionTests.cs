@@ -602,6 +602,40 @@ namespace CysaRa.Tests
         }
 
         [Fact]
+        public void AGathererHitsAtItsCombatStrengthShareOfAFightersHit()
+        {
+            object scene = Field(Game("ZNetScene"), "instance");
+            object companion = Spawn(1, "MP_CompanionGatherer");
+            Invoke(Zdo(companion), "Set", "MP_CompanionRole", 1);
+            object strength = Field(Field(Type("CysaRa", "CysaRa.Plugin"), "GathererCombatStrength"), "_entry");
+            object foe = Invoke(scene, "CreateObject", Invoke(Field(Game("ZDOMan"), "instance"), "CreateNewZDO", Vector(-300f, 0f, -300f), Hash("Greydwarf")));
+            object character = Component(foe, Game("Character"));
+            float Lost()
+            {
+                object hit = Activator.CreateInstance(Game("HitData"));
+                object damage = Field(hit, "m_damage");
+                SetField(damage, "m_slash", 20f);
+                SetField(hit, "m_damage", damage);
+                Invoke(hit, "SetAttacker", Field(Component(companion, Mind), "Body"));
+                float before = (float)Invoke(character, "GetHealth");
+                Invoke(character, "Damage", hit);
+                return before - (float)Invoke(character, "GetHealth");
+            }
+            try
+            {
+                float full = Lost();
+                strength.GetType().GetProperty("Value").SetValue(strength, 0.5f);
+                Assert.Equal(full / 2f, Lost(), 3);
+            }
+            finally
+            {
+                strength.GetType().GetProperty("Value").SetValue(strength, 1f);
+                Invoke(scene, "Destroy", companion);
+                Invoke(scene, "Destroy", foe);
+            }
+        }
+
+        [Fact]
         public void BodiesBuiltFromTheCompanionsForOthersCarryNoMind()
         {
             object scene = Field(Game("ZNetScene"), "instance");

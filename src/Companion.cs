@@ -138,6 +138,20 @@ namespace CysaRa.Content
         }
 
         /// <summary>
+        /// "Horn calls them over": the player's companions this game holds come to their side and follow them; with
+        /// "Horn leaves stayers" those told to stay (following nobody) keep their place.
+        /// </summary>
+        internal static void CallOver(Player player)
+        {
+            if (player == null || !On || Plugin.HornCallsThemOver == null || !Plugin.HornCallsThemOver.Value) return;
+            bool leave = Plugin.HornLeavesStayers != null && Plugin.HornLeavesStayers.Value;
+            foreach (CompanionBehaviour companion in new List<CompanionBehaviour>(CompanionBehaviour.All))
+            {
+                if (CompanionDismiss.BelongsTo(companion.Zdo, player) && !(leave && !companion.Following)) companion.CallOver(player);
+            }
+        }
+
+        /// <summary>
         /// Before a companion starts: its default items follow "Companion gear" (item names, comma
         /// separated) when set, else the set its level's tier allows; empty keeps its own.
         /// </summary>

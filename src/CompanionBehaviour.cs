@@ -21,6 +21,15 @@ namespace CysaRa.Content
         /// <summary>How far from its home a gatherer or builder looks for work, unless a setting says otherwise.</summary>
         private const float WorkRange = 20f;
 
+        /// <summary>A healer's heal unless the settings say otherwise: so much health, every so many seconds, within so many metres.</summary>
+        private const float HealAmount = 10f;
+        private const float HealSeconds = 5f;
+        private const float HealRange = 10f;
+
+        /// <summary>How far around its post a guard watches, and how far from it it chases, unless the settings say otherwise.</summary>
+        private const float GuardRadius = 15f;
+        private const float GuardLeash = 30f;
+
         /// <summary>Every companion body awake in this game.</summary>
         internal static readonly List<CompanionBehaviour> All = new List<CompanionBehaviour>();
 
@@ -39,6 +48,8 @@ namespace CysaRa.Content
         private CompanionLabour.Job _gather;
         private CompanionBuild.Task _build;
         private CraftingStation _mender;
+        private Container _chest;
+        private float _stockAgain;
         private float _labourSince;
         private float _nextLabour;
         private float _mendAgain;
@@ -48,6 +59,10 @@ namespace CysaRa.Content
         private Container _feeder;
         private float _feederSince;
         private readonly Dictionary<int, float> _feederSkip = new Dictionary<int, float>();
+        private Character _patient;
+        private float _nextHeal;
+        private readonly Dictionary<Character, float> _healingUntil = new Dictionary<Character, float>();
+        private Character _watched;
 
         internal ZDO Zdo => View != null && View.IsValid() ? View.GetZDO() : null;
 
@@ -68,13 +83,13 @@ namespace CysaRa.Content
             }
         }
 
-        /// <summary>Badly hurt (under a quarter of its health): it runs back to its leader and keeps out of fights.</summary>
-        internal bool Fleeing => Body != null && !Body.IsDead() && Body.GetHealthPercentage() < 0.25f;
+        /// <summary>Badly hurt (under "Companion retreat health", never at 0): it runs back to its leader and keeps out of fights.</summary>
+        internal bool Fleeing => Body != null && !Body.IsDead() && Plugin.CompanionRetreatHealth != null && Body.GetHealthPercentage() < Plugin.CompanionRetreatHealth.Value;
 
         /// <summary>Sitting or standing at a post on its leader's ship.</summary>
         internal bool AtPost => _post != null;
 
-        private bool Following
+        internal bool Following
         {
             get
             {
@@ -244,7 +259,6 @@ namespace CysaRa.Content
             }
             CompanionFight.Tick(_fight, Body, _humanoid, _ai);
             CompanionFight.MindDoors(_fight, Body, _ai, _duty != null);
-            bool fighting = CompanionFight.InFight(_fight, _ai);
 
             JobKind kind = CompanionJobs.Read(Zdo, out Vector3 at);
             if (kind != _job.Kind || at != _job.At)
@@ -256,6 +270,8 @@ namespace CysaRa.Content
                 _job.Target = null;
                 _job.Cart = Zdo.GetZDOID(CompanionCart.CartKey);
             }
+            Watch();
+            bool fighting = CompanionFight.InFight(_fight, _ai);
             if (_job.Bound && !fighting && CompanionJobs.KindOn(kind) && _bag != null)
             {
                 CompanionJobs.Work(_job, Body, _humanoid, _bag, View);
@@ -287,9 +303,99 @@ namespace CysaRa.Content
                 }
             }
 
+            Heal();
             Feed(fighting);
             Labour(fighting);
             WriteTask();
+        }
+
+        /// <summary>A setting in metres, seconds or health, where 0 keeps the built-in value.</summary>
+        private static float Or(Synced<float> setting, float builtIn)
+        {
+            return setting != null && setting.Value > 0f ? setting.Value : builtIn;
+        }
+
+        /// <summary>
+        /// A guard at its post takes on the nearest foe within its radius of the post, and lets go of it once it has
+        /// chased it past its leash from the post (or has lost it), so it goes back.
+        /// </summary>
+        private void Watch()
+        {
+            if (!_job.Bound || _job.Kind != JobKind.Guard || Following || _ai == null)
+            {
+                _watched = null;
+                return;
+            }
+            if (_watched != null && (_watched.IsDead() || _ai.GetTargetCreature() != _watched ||
+                Utils.DistanceXZ(transform.position, _job.At) > Or(Plugin.GuardLeash, GuardLeash)))
+            {
+                _watched = null;
+                CompanionFight.Drop(_ai);
+            }
+            if (_watched == null && _ai.GetTargetCreature() == null)
+            {
+                _watched = CompanionSense.NearestThreat(Body, _job.At, Or(Plugin.GuardRadius, GuardRadius), null, false);
+                if (_watched != null && !CompanionFight.Engage(Body, _ai, _watched, "it came near the post"))
+                {
+                    _watched = null;
+                }
+            }
+        }
+
+        /// <summary>
+        /// A healer heals the most hurt of its leader and the others in its reach, one heal every so many seconds; told
+        /// to heal to full, it keeps to one until they are. A heal with extra seconds gives its amount again over them.
+        /// </summary>
+        private void Heal()
+        {
+            if (WorkRole != Role.Healer)
+            {
+                return;
+            }
+            float amount = Or(Plugin.HealerHealAmount, HealAmount);
+            float extra = Plugin.HealerHealExtraSeconds != null ? Plugin.HealerHealExtraSeconds.Value : 0f;
+            foreach (KeyValuePair<Character, float> healing in new List<KeyValuePair<Character, float>>(_healingUntil))
+            {
+                if (healing.Key == null || Time.time >= healing.Value || extra <= 0f)
+                {
+                    _healingUntil.Remove(healing.Key);
+                    continue;
+                }
+                healing.Key.Heal(amount * Time.deltaTime / extra, false);
+            }
+            if (Time.time < _nextHeal)
+            {
+                return;
+            }
+            float range = Or(Plugin.HealerHealRange, HealRange);
+            if (Plugin.HealerHealsToFull == null || !Plugin.HealerHealsToFull.Value || !Hurt(_patient, range))
+            {
+                _patient = null;
+                foreach (Character other in Character.GetAllCharacters())
+                {
+                    if (Hurt(other, range) && (_patient == null || other.GetHealthPercentage() < _patient.GetHealthPercentage()))
+                    {
+                        _patient = other;
+                    }
+                }
+            }
+            if (_patient == null)
+            {
+                return;
+            }
+            _nextHeal = Time.time + Or(Plugin.HealerHealSeconds, HealSeconds);
+            _patient.Heal(amount, true);
+            if (extra > 0f)
+            {
+                _healingUntil[_patient] = Time.time + extra;
+            }
+        }
+
+        /// <summary>A living player or companion but itself, short of its full health, within the healer's reach.</summary>
+        private bool Hurt(Character other, float range)
+        {
+            return other != null && other != Body && !other.IsDead() && (other.IsPlayer() || CompanionFight.IsCompanion(other)) &&
+                other.GetHealth() < other.GetMaxHealth() && Vector3.Distance(transform.position, other.transform.position) <= range;
         }
 
         /// <summary>
@@ -332,7 +438,7 @@ namespace CysaRa.Content
 
         /// <summary>The work the companion is walking to or doing for its role, when it has nothing else on.</summary>
         private Component LabourTarget =>
-            _mender != null ? _mender : _gather.Target != null ? _gather.Target : _build.Target;
+            _mender != null ? _mender : _chest != null ? _chest : _gather.Target != null ? _gather.Target : _build.Target;
 
         private float LabourReach => WorkRole == Role.Gatherer ? CompanionLabour.Reach : CompanionBuild.Reach;
 
@@ -344,7 +450,7 @@ namespace CysaRa.Content
         /// <summary>
         /// A gatherer or builder that is bound to no job, on no duty or post and follows nobody works around its
         /// home: it looks for work, walks to it, gives up on what it cannot reach, and chops, mines, mends its tools,
-        /// repairs, fuels, fills and builds.
+        /// carries a full bag to a chest, repairs, fuels, fills and builds.
         /// </summary>
         private void Labour(bool fighting)
         {
@@ -391,6 +497,10 @@ namespace CysaRa.Content
                     {
                         _mendAgain = Time.time + 120f;
                     }
+                    if (_chest != null)
+                    {
+                        _stockAgain = Time.time + 120f;
+                    }
                     DropLabour();
                 }
                 return;
@@ -417,6 +527,13 @@ namespace CysaRa.Content
                 DropLabour();
                 return;
             }
+            if (_chest != null)
+            {
+                Container chest = _chest;
+                CompanionWork.StockWhere(_bag, chest, OwnerId, item => Hauls(item, chest));
+                DropLabour();
+                return;
+            }
             if (!CompanionLabour.Swing(Body, _humanoid, _bag, _gather, out ItemDrop.ItemData broken))
             {
                 CompanionLabour.GiveUpOn(_gather.Target, 120f);
@@ -432,10 +549,19 @@ namespace CysaRa.Content
             }
         }
 
-        /// <summary>A worn tool to mend at a bench in reach first, else a tree, log, stump or rock to work.</summary>
+        /// <summary>A full bag to empty into a chest first, a worn tool to mend at a bench in reach next, else a tree, log, stump or rock to work.</summary>
         private void LookForGathering()
         {
             Vector3 home = HomeSpot;
+            if (Time.time >= _stockAgain && !_bag.GetInventory().HaveEmptySlot())
+            {
+                _chest = FindChest(home);
+                if (_chest != null)
+                {
+                    BeginLabour();
+                    return;
+                }
+            }
             if (Time.time >= _mendAgain && CompanionLabour.NeedsMending(_bag, _humanoid))
             {
                 _mender = CompanionLabour.FindMender(_bag, _humanoid, home, WorkRange, OwnerId);
@@ -451,6 +577,37 @@ namespace CysaRa.Content
                 }
             }
             BeginLabour();
+        }
+
+        /// <summary>The nearest chest of its owner's within "Gatherer chest range" of its home (else the companions' chest range) that takes some of what it gathered.</summary>
+        private Container FindChest(Vector3 home)
+        {
+            Container best = null;
+            foreach (Container chest in Nearby.Containers(home, Or(Plugin.GathererChestRange, CompanionJobs.ChestRange)))
+            {
+                if (chest == null || chest.IsInUse() || !CompanionSense.OwnerCanUse(chest, OwnerId) || (best != null &&
+                    Vector3.Distance(transform.position, chest.transform.position) >= Vector3.Distance(transform.position, best.transform.position)))
+                {
+                    continue;
+                }
+                foreach (ItemDrop.ItemData item in _bag.GetInventory().GetAllItems())
+                {
+                    if (!CompanionWork.IsKeepsake(item) && Hauls(item, chest))
+                    {
+                        best = chest;
+                        break;
+                    }
+                }
+            }
+            return best;
+        }
+
+        /// <summary>What a gatherer hauls to a chest: the materials it has room for, with "Gatherer stacks onto matching chests" only those it already holds.</summary>
+        private static bool Hauls(ItemDrop.ItemData item, Container chest)
+        {
+            Inventory into = chest.GetInventory();
+            return item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Material && into.CanAddItem(item) &&
+                (Plugin.GathererStacksOntoMatchingChests == null || !Plugin.GathererStacksOntoMatchingChests.Value || into.ContainsItemByName(item.m_shared.m_name));
         }
 
         private void LookForBuilding()
@@ -481,6 +638,7 @@ namespace CysaRa.Content
             _gather = default(CompanionLabour.Job);
             _build = default(CompanionBuild.Task);
             _mender = null;
+            _chest = null;
         }
 
         /// <summary>What it is doing, in words, for its hover and the boards: following, its labour, or its job's step.</summary>
@@ -550,15 +708,34 @@ namespace CysaRa.Content
             return false;
         }
 
-        /// <summary>Keeps out of fights: a healer, a badly hurt body, a body at its post, or one at its work.</summary>
+        /// <summary>Keeps out of fights: a healer, a badly hurt body, a body at its post, or one at its work but a guard on a foe of its watch.</summary>
         internal bool HoldsBack()
         {
-            return _post != null || Fleeing || WorkRole == Role.Healer || (_job.Bound && !Following);
+            return _post != null || Fleeing || WorkRole == Role.Healer || (_job.Bound && !Following && _watched == null);
         }
 
         internal bool WillFight(Character target)
         {
             return target != null && !target.IsDead() && !HoldsBack();
+        }
+
+        /// <summary>Called over by its owner's horn: it lets go of its job, stands beside them and follows them, as the game's command to follow writes it.</summary>
+        internal void CallOver(Player player)
+        {
+            if (!InCharge || Body == null || Body.IsDead() || _ai == null)
+            {
+                return;
+            }
+            if (CompanionJobs.Read(Zdo, out _) != JobKind.None)
+            {
+                Bind(JobKind.None, Vector3.zero);
+            }
+            if (Companion.SafeSpotBeside(player.transform, out Vector3 spot))
+            {
+                transform.position = spot;
+            }
+            _ai.SetFollowTarget(player.gameObject);
+            Zdo.Set(ZDOVars.s_follow, player.GetPlayerName());
         }
 
         /// <summary>Binds it to a job at a spot, or with no job and a zero spot lets it go; the owner writes it.</summary>

@@ -422,6 +422,219 @@ namespace CysaRa.Tests
             }
         }
 
+        private static void Place(object thing, object at) => Field(thing, "transform").GetType().GetProperty("position").SetValue(Field(thing, "transform"), at);
+
+        [Fact]
+        public void AHealerHealsItsHurtLeaderByItsAmountOnlyWithinItsRange()
+        {
+            object companion = Spawn(1);
+            object mind = Component(companion, Mind);
+            Invoke(Zdo(companion), "Set", "MP_CompanionRole", 4);
+            object amount = Field(Field(Type("CysaRa", "CysaRa.Plugin"), "HealerHealAmount"), "_entry");
+            object health = Invoke(LocalPlayer, "GetHealth");
+            object at = Field(Field(LocalPlayer, "transform"), "position");
+            try
+            {
+                // Beside its hurt leader it heals by the built-in 10, and by "Healer heal amount" once set.
+                Place(companion, Invoke(at, "op_Addition", at, Vector(2f, 0f, 0f)));
+                Invoke(LocalPlayer, "SetHealth", 1f);
+                Invoke(mind, "AfterAI");
+                Assert.Equal(11f, Invoke(LocalPlayer, "GetHealth"));
+                amount.GetType().GetProperty("Value").SetValue(amount, 3f);
+                SetField(mind, "_nextHeal", 0f);
+                Invoke(mind, "AfterAI");
+                Assert.Equal(14f, Invoke(LocalPlayer, "GetHealth"));
+
+                // Past its reach (the built-in 10 m) it heals nobody.
+                Place(companion, Invoke(at, "op_Addition", at, Vector(12f, 0f, 0f)));
+                SetField(mind, "_nextHeal", 0f);
+                Invoke(mind, "AfterAI");
+                Assert.Equal(14f, Invoke(LocalPlayer, "GetHealth"));
+            }
+            finally
+            {
+                amount.GetType().GetProperty("Value").SetValue(amount, 0f);
+                Invoke(LocalPlayer, "SetHealth", health);
+                Invoke(Field(Game("ZNetScene"), "instance"), "Destroy", companion);
+            }
+        }
+
+        [Fact]
+        public void AGuardAtItsPostTakesOnAFoeWithinItsRadiusAndLetsItGoPastItsLeash()
+        {
+            object scene = Field(Game("ZNetScene"), "instance");
+            object companion = Spawn(1);
+            object mind = Component(companion, Mind);
+            object ai = Component(companion, Game("MonsterAI"));
+            object foe = Invoke(scene, "CreateObject", Invoke(Field(Game("ZDOMan"), "instance"), "CreateNewZDO", Vector(310f, 0f, 300f), Hash("Greydwarf")));
+            object character = Component(foe, Game("Character"));
+            SetField(character, "m_faction", Enum.Parse(Game("Character+Faction"), "ForestMonsters"));
+            try
+            {
+                // The guard's job (JobKind 4) at its spot, away from what other tests leave; a foe 10 m off is within the
+                // built-in 15 m of its watch.
+                Place(companion, Vector(300f, 0f, 300f));
+                Invoke(View(companion), "InvokeRPC", "MP_CompanionJob", new object[] { 4, Vector(300f, 0f, 300f) });
+                Invoke(mind, "AfterAI");
+                Assert.Equal(character, Invoke(ai, "GetTargetCreature"));
+
+                // Chased past the built-in 30 m leash, it lets the foe go.
+                Place(companion, Vector(340f, 0f, 300f));
+                Place(foe, Vector(342f, 0f, 300f));
+                Invoke(mind, "AfterAI");
+                Assert.Null(Invoke(ai, "GetTargetCreature"));
+            }
+            finally
+            {
+                Invoke(scene, "Destroy", companion);
+                Invoke(scene, "Destroy", foe);
+            }
+        }
+
+        [Fact]
+        public void AGathererWithAFullBagStacksItsHaulOntoTheChestThatHoldsItWhenToldTo()
+        {
+            object scene = Field(Game("ZNetScene"), "instance");
+            object companion = Spawn(1, "MP_CompanionGatherer");
+            Invoke(Zdo(companion), "Set", "MP_CompanionRole", 1);
+            object stacks = Field(Field(Type("CysaRa", "CysaRa.Plugin"), "GathererStacksOntoMatchingChests"), "_entry");
+            object[] chests = new[] { Vector(4f, 0f, 3f), Vector(3f, 0f, 5f) }.Select(at => Invoke(scene, "CreateObject", Invoke(Field(Game("ZDOMan"), "instance"), "CreateNewZDO", at, Hash("piece_chest_wood")))).ToArray();
+            try
+            {
+                foreach (object chest in chests)
+                {
+                    Invoke(Component(chest, Game("Piece")), "SetCreator", (long)Invoke(LocalPlayer, "GetPlayerID"), Activator.CreateInstance(Game("Splatform.PlatformUserID")));
+                }
+                // The farther chest holds wood; the bag is full of stone and one stack of wood.
+                object held = Invoke(Component(chests[1], Game("Container")), "GetInventory");
+                string wood = (string)Field(Field(Invoke(held, "AddItem", "Wood", 1, 1, 0, 0L, "", false, false, false, false), "m_shared"), "m_name");
+                object bag = Invoke(Component(companion, Game("Container")), "GetInventory");
+                Invoke(bag, "AddItem", "Wood", 10, 1, 0, 0L, "", false, false, false, false);
+                for (int x = 0; x < (int)Invoke(bag, "GetWidth"); x++)
+                {
+                    for (int y = 0; y < (int)Invoke(bag, "GetHeight"); y++)
+                    {
+                        Invoke(bag, "AddItem", "Stone", 1, 1, 0, 0L, "", Activator.CreateInstance(Game("Vector2i"), x, y), false, false, false, false);
+                    }
+                }
+                stacks.GetType().GetProperty("Value").SetValue(stacks, true);
+
+                // It picks the chest, then puts its wood in with the wood, and nothing in the nearer, empty chest.
+                Invoke(Component(companion, Mind), "AfterAI");
+                Invoke(Component(companion, Mind), "AfterAI");
+                Assert.Equal(11, Invoke(held, "CountItems", wood, -1, true));
+                Assert.Equal(0, Invoke(Invoke(Component(chests[0], Game("Container")), "GetInventory"), "NrOfItems"));
+            }
+            finally
+            {
+                stacks.GetType().GetProperty("Value").SetValue(stacks, false);
+                Invoke(scene, "Destroy", companion);
+                foreach (object chest in chests)
+                {
+                    Invoke(scene, "Destroy", chest);
+                }
+            }
+        }
+
+        [Fact]
+        public void TheHornCallsOverTheCompanionsThatFollowAndLeavesTheStayers()
+        {
+            // The stand-in's ground lies under its sea, so the player calls from the sea's surface, where a spot is found.
+            float sea = (float)Field(Field(Game("ZoneSystem"), "instance"), "m_waterLevel");
+            object plugin = Type("CysaRa", "CysaRa.Plugin");
+            object[] settings = { Field(Field(plugin, "HornCallsThemOver"), "_entry"), Field(Field(plugin, "HornLeavesStayers"), "_entry") };
+            object was = Field(Field(LocalPlayer, "transform"), "position");
+            object follower = Spawn(1), stayer = Spawn(1);
+            try
+            {
+                Place(LocalPlayer, Vector(0f, sea, 0f));
+                Place(follower, Vector(30f, sea, 0f));
+                Place(stayer, Vector(0f, sea, 30f));
+                Invoke(Component(follower, Game("MonsterAI")), "SetFollowTarget", Field(LocalPlayer, "gameObject"));
+                foreach (object setting in settings)
+                {
+                    setting.GetType().GetProperty("Value").SetValue(setting, true);
+                }
+
+                Invoke(Type("CysaRa", "CysaRa.Content.Companion"), "CallOver", LocalPlayer);
+                Assert.True((float)Invoke(Type("UnityEngine", "UnityEngine.Vector3"), "Distance", Vector(0f, sea, 0f), Field(Field(follower, "transform"), "position")) < 4f, "the follower did not come over");
+                Assert.Equal(Vector(0f, sea, 30f), Field(Field(stayer, "transform"), "position"));
+            }
+            finally
+            {
+                foreach (object setting in settings)
+                {
+                    setting.GetType().GetProperty("Value").SetValue(setting, false);
+                }
+                Place(LocalPlayer, was);
+                Invoke(Field(Game("ZNetScene"), "instance"), "Destroy", follower);
+                Invoke(Field(Game("ZNetScene"), "instance"), "Destroy", stayer);
+            }
+        }
+
+        [Fact]
+        public void ToldToDismissOneTheHornSendsTheNearestCompanionHome()
+        {
+            object dismissOne = Field(Field(Type("CysaRa", "CysaRa.Plugin"), "DismissOneCompanion"), "_entry");
+            object was = Field(Field(LocalPlayer, "transform"), "position");
+            object near = Spawn(1, "MP_Companion"), far = Spawn(1, "MP_Companion");
+            try
+            {
+                // Away from the companions other tests leave.
+                Place(LocalPlayer, Vector(500f, 0f, 500f));
+                Invoke(Zdo(near), "SetPosition", Vector(505f, 0f, 500f));
+                Invoke(Zdo(far), "SetPosition", Vector(520f, 0f, 500f));
+                dismissOne.GetType().GetProperty("Value").SetValue(dismissOne, true);
+
+                // Crouched at the horn twice, to be sure.
+                Invoke(Type("CysaRa", "CysaRa.Content.CompanionDismiss"), "Confirm", LocalPlayer);
+                Invoke(Type("CysaRa", "CysaRa.Content.CompanionDismiss"), "Confirm", LocalPlayer);
+                Assert.True((bool)Invoke(Zdo(near), "GetBool", "MP_Dismissed", false), "the nearest companion did not go home");
+                Assert.False((bool)Invoke(Zdo(far), "GetBool", "MP_Dismissed", false), "a farther companion went home too");
+            }
+            finally
+            {
+                dismissOne.GetType().GetProperty("Value").SetValue(dismissOne, false);
+                Place(LocalPlayer, was);
+                Invoke(Field(Game("ZNetScene"), "instance"), "Destroy", near);
+                Invoke(Field(Game("ZNetScene"), "instance"), "Destroy", far);
+            }
+        }
+
+        [Fact]
+        public void AGathererHitsAtItsCombatStrengthShareOfAFightersHit()
+        {
+            object scene = Field(Game("ZNetScene"), "instance");
+            object companion = Spawn(1, "MP_CompanionGatherer");
+            Invoke(Zdo(companion), "Set", "MP_CompanionRole", 1);
+            object strength = Field(Field(Type("CysaRa", "CysaRa.Plugin"), "GathererCombatStrength"), "_entry");
+            object foe = Invoke(scene, "CreateObject", Invoke(Field(Game("ZDOMan"), "instance"), "CreateNewZDO", Vector(-300f, 0f, -300f), Hash("Greydwarf")));
+            object character = Component(foe, Game("Character"));
+            float Lost()
+            {
+                object hit = Activator.CreateInstance(Game("HitData"));
+                object damage = Field(hit, "m_damage");
+                SetField(damage, "m_slash", 20f);
+                SetField(hit, "m_damage", damage);
+                Invoke(hit, "SetAttacker", Field(Component(companion, Mind), "Body"));
+                float before = (float)Invoke(character, "GetHealth");
+                Invoke(character, "Damage", hit);
+                return before - (float)Invoke(character, "GetHealth");
+            }
+            try
+            {
+                float full = Lost();
+                strength.GetType().GetProperty("Value").SetValue(strength, 0.5f);
+                Assert.Equal(full / 2f, Lost(), 3);
+            }
+            finally
+            {
+                strength.GetType().GetProperty("Value").SetValue(strength, 1f);
+                Invoke(scene, "Destroy", companion);
+                Invoke(scene, "Destroy", foe);
+            }
+        }
+
         [Fact]
         public void BodiesBuiltFromTheCompanionsForOthersCarryNoMind()
         {

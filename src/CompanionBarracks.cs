@@ -1378,7 +1378,7 @@ namespace CysaRa.Content
             finally { if (taken) zdo.SetOwner(0L); }
         }
 
-        private static void Write(ZDO zdo, int order, string arg, Vector3 at)
+        internal static void Write(ZDO zdo, int order, string arg, Vector3 at)
         {
             switch (order)
             {

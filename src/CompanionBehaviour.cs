@@ -83,8 +83,11 @@ namespace CysaRa.Content
             }
         }
 
-        /// <summary>Badly hurt (under "Companion retreat health", never at 0): it runs back to its leader and keeps out of fights.</summary>
-        internal bool Fleeing => Body != null && !Body.IsDead() && Plugin.CompanionRetreatHealth != null && Body.GetHealthPercentage() < Plugin.CompanionRetreatHealth.Value;
+        /// <summary>
+        /// Badly hurt (under its owner's "Companion retreat at", else under "Companion retreat health", never at 0): it
+        /// runs back to its leader and keeps out of fights.
+        /// </summary>
+        internal bool Fleeing => Body != null && !Body.IsDead() && Body.GetHealthPercentage() < Or(CompanionPrefs.Of(Zdo).Retreat, Or(Plugin.CompanionRetreatHealth, 0f));
 
         /// <summary>Sitting or standing at a post on its leader's ship.</summary>
         internal bool AtPost => _post != null;
@@ -133,6 +136,7 @@ namespace CysaRa.Content
                 View.Register<int>(CompanionLevels.LevelUpRpc, OnLevelUp);
                 View.Register<ZDOID, string>(CompanionFight.AssistRpc, OnAssist);
                 View.Register<string>(CompanionPrefs.Rpc, OnPrefs);
+                View.Register<int, string, Vector3>(CompanionBarracks.OrderRpc, OnOrder);
                 if (View.IsOwner() && View.GetZDO().GetVec3(HomeKey, Vector3.zero) == Vector3.zero)
                 {
                     View.GetZDO().Set(HomeKey, transform.position);
@@ -150,6 +154,38 @@ namespace CysaRa.Content
         private void OnPrefs(long sender, string packed)
         {
             CompanionPrefs.Save(View, packed);
+        }
+
+        /// <summary>
+        /// An order from the barracks or the household, sent to the owner of the loaded body: it is written on the body's
+        /// data as on a body nobody holds, and then carried out: its job let go, the body put where it was sent, and the
+        /// leader it now follows (or nobody) followed.
+        /// </summary>
+        private void OnOrder(long sender, int order, string arg, Vector3 at)
+        {
+            ZDO zdo = Zdo;
+            if (!InCharge || _ai == null)
+            {
+                return;
+            }
+            bool bound = CompanionJobs.Read(zdo, out _) != JobKind.None;
+            string leader = zdo.GetString(ZDOVars.s_follow, string.Empty);
+            Vector3 was = zdo.GetPosition();
+            CompanionBarracks.Write(zdo, order, arg, at);
+            if (bound && CompanionJobs.Read(zdo, out _) == JobKind.None)
+            {
+                Bind(JobKind.None, Vector3.zero);
+            }
+            if (zdo.GetPosition() != was)
+            {
+                transform.position = zdo.GetPosition();
+            }
+            string follow = zdo.GetString(ZDOVars.s_follow, string.Empty);
+            if (follow != leader)
+            {
+                Player player = Player.GetAllPlayers().Find(p => p.GetPlayerName() == follow);
+                _ai.SetFollowTarget(follow.Length > 0 && player != null ? player.gameObject : null);
+            }
         }
 
         private void OnLevelUp(long sender, int level)
@@ -315,6 +351,11 @@ namespace CysaRa.Content
             return setting != null && setting.Value > 0f ? setting.Value : builtIn;
         }
 
+        private static float Or(float value, float builtIn)
+        {
+            return value > 0f ? value : builtIn;
+        }
+
         /// <summary>
         /// A guard at its post takes on the nearest foe within its radius of the post, and lets go of it once it has
         /// chased it past its leash from the post (or has lost it), so it goes back.
@@ -334,7 +375,7 @@ namespace CysaRa.Content
             }
             if (_watched == null && _ai.GetTargetCreature() == null)
             {
-                _watched = CompanionSense.NearestThreat(Body, _job.At, Or(Plugin.GuardRadius, GuardRadius), null, false);
+                _watched = CompanionSense.NearestThreat(Body, _job.At, CompanionPrefs.Capped(CompanionPrefs.Of(Zdo).Guard, Or(Plugin.GuardRadius, GuardRadius)), null, false);
                 if (_watched != null && !CompanionFight.Engage(Body, _ai, _watched, "it came near the post"))
                 {
                     _watched = null;

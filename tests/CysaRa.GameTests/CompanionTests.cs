@@ -492,6 +492,45 @@ namespace CysaRa.Tests
         }
 
         [Fact]
+        public void AFollowOrderFromTheHouseholdReachesALoadedCompanionAtItsJob()
+        {
+            object companion = Spawn(1, "MP_Companion");
+            try
+            {
+                // Bound to the guard's job (JobKind 4), then told to follow as the household tells one companion.
+                Invoke(View(companion), "InvokeRPC", "MP_CompanionJob", new object[] { 4, Vector(3f, 0f, 3f) });
+                Invoke(Type("CysaRa", "CysaRa.Content.CompanionBarracks"), "Send", Field(Zdo(companion), "m_uid"), 1, "");
+                Assert.Equal(0, Invoke(Zdo(companion), "GetInt", "MP_Job", 0));
+                Assert.Equal(Field(LocalPlayer, "gameObject"), Invoke(Component(companion, Game("MonsterAI")), "GetFollowTarget"));
+                Assert.True((float)Invoke(Type("UnityEngine", "UnityEngine.Vector3"), "Distance", Field(Field(LocalPlayer, "transform"), "position"), Field(Field(companion, "transform"), "position")) < 3f, "the companion did not come over");
+            }
+            finally
+            {
+                Invoke(Field(Game("ZNetScene"), "instance"), "Destroy", companion);
+            }
+        }
+
+        [Fact]
+        public void ACompanionBacksOffAtItsOwnersRetreatShareThoughTheServersNeverDoes()
+        {
+            object companion = Spawn(1);
+            object mind = Component(companion, Mind);
+            object body = Field(mind, "Body");
+            try
+            {
+                // "Companion retreat health" is 0 (never), until the owner's game hands over "Companion retreat at" 0.5.
+                Invoke(body, "SetHealth", (float)Invoke(body, "GetMaxHealth") * 0.3f);
+                Assert.False((bool)Field(mind, "Fleeing"));
+                Invoke(View(companion), "InvokeRPC", "MP_CompanionPrefs", new object[] { "1;rt=0.5" });
+                Assert.True((bool)Field(mind, "Fleeing"));
+            }
+            finally
+            {
+                Invoke(Field(Game("ZNetScene"), "instance"), "Destroy", companion);
+            }
+        }
+
+        [Fact]
         public void AGathererWithAFullBagStacksItsHaulOntoTheChestThatHoldsItWhenToldTo()
         {
             object scene = Field(Game("ZNetScene"), "instance");

@@ -9,7 +9,7 @@ namespace CysaRa.Content
     /// boards for duty when it is free, eats at a feeder when hungry, keeps a post on its leader's ship through
     /// CompanionCrew, and says why it is idle. A job is bound through the "MP_CompanionJob" RPC, so anyone may ask and
     /// the owner writes it; its view also takes the XP, level-up and assist calls that CompanionLevels and
-    /// CompanionFight send it.
+    /// CompanionFight send it, and the orders of the barracks and the household (CompanionBarracks.OrderRpc).
     /// </summary>
     internal sealed class CompanionBehaviour : MonoBehaviour
     {

@@ -99,34 +99,8 @@ namespace CysaRa.Content
 
             long id = player.GetPlayerID();
             string name = player.GetPlayerName();
-            if (one)
-            {
-                ZDO nearest = null;
-                if (ZDOMan.instance != null)
-                {
-                    List<ZDO> found = new List<ZDO>();
-                    foreach (string prefab in Prefabs)
-                    {
-                        found.Clear();
-                        ZDOMan.instance.GetAllZDOsWithPrefab(prefab, found);
-                        foreach (ZDO zdo in found)
-                        {
-                            if (zdo != null && zdo.IsValid() && zdo.IsOwner() && !WasDismissed(zdo) && BelongsTo(zdo, id, name) && (nearest == null ||
-                                Vector3.Distance(zdo.GetPosition(), player.transform.position) < Vector3.Distance(nearest.GetPosition(), player.transform.position)))
-                            {
-                                nearest = zdo;
-                            }
-                        }
-                    }
-                }
-                if (nearest != null)
-                {
-                    Dismiss(nearest);
-                }
-                player.Message(MessageHud.MessageType.Center, Loc.T(nearest != null ? "compd_sent_one" : "compd_none"));
-                return;
-            }
-            List<ZDOID> done = new List<ZDOID>();
+            // The companions this client holds.
+            List<ZDO> held = new List<ZDO>();
             if (ZDOMan.instance != null)
             {
                 List<ZDO> found = new List<ZDO>();
@@ -138,11 +112,34 @@ namespace CysaRa.Content
                     {
                         if (zdo != null && zdo.IsValid() && zdo.IsOwner() && !WasDismissed(zdo) && BelongsTo(zdo, id, name))
                         {
-                            Dismiss(zdo);
-                            done.Add(zdo.m_uid);
+                            held.Add(zdo);
                         }
                     }
                 }
+            }
+            if (one)
+            {
+                ZDO nearest = null;
+                foreach (ZDO zdo in held)
+                {
+                    if (nearest == null || Vector3.Distance(zdo.GetPosition(), player.transform.position)
+                        < Vector3.Distance(nearest.GetPosition(), player.transform.position))
+                    {
+                        nearest = zdo;
+                    }
+                }
+                if (nearest != null)
+                {
+                    Dismiss(nearest);
+                }
+                player.Message(MessageHud.MessageType.Center, Loc.T(nearest != null ? "compd_sent_one" : "compd_none"));
+                return;
+            }
+            List<ZDOID> done = new List<ZDOID>();
+            foreach (ZDO zdo in held)
+            {
+                Dismiss(zdo);
+                done.Add(zdo.m_uid);
             }
 
             if (ZRoutedRpc.instance == null || ZNet.instance == null || ZNet.instance.IsServer())

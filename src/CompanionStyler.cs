@@ -163,7 +163,7 @@ namespace CysaRa.Content
             GUIManager.BlockInput(true);
             ControllerUi.Focus(_panel);
 
-            GameObject title = gui.CreateText(_target.m_name, _panel.transform, top, top,
+            GameObject title = gui.CreateText(_target.GetHoverName(), _panel.transform, top, top,
                 new Vector2(0f, -48f), gui.NorseBold, 32, gui.ValheimOrange, true, Color.black,
                 500f, 46f, false);
             Centre(title);

@@ -9,9 +9,10 @@ namespace CysaRa.Content
 {
     /// <summary>
     /// The hip lantern (MP_HipLantern; LanternBelt wears it) is on with HipLantern, and its flame
-    /// warms with HipFlame as well. The bright lanterns (MP_BrightLantern_*) light 6 m times Reach,
-    /// at the game's lantern strength of 1.5, with a slow soft pulse, shadows up close and the
-    /// game's light fade: Tick tunes every one near the local player. Register makes the hip lantern from the game's
+    /// warms with HipFlame as well. The bright lanterns a player builds (MP_BrightLantern_*) light
+    /// 6 m times Reach, at the game's lantern strength of 1.5, with a slow soft pulse, shadows up
+    /// close and the game's light fade: Tick tunes every built one near the local player. Lanterns
+    /// nobody built keep the game's own light. Register makes the hip lantern from the game's
     /// lantern and the bright lanterns from its wall and pole lanterns.
     /// </summary>
     internal static class Lanterns
@@ -90,7 +91,7 @@ namespace CysaRa.Content
             Piece.GetAllPiecesInRadius(me.transform.position, Near, Found);
             foreach (Piece piece in Found)
             {
-                if (piece == null) continue;
+                if (piece == null || !piece.IsPlacedByPlayer()) continue;
                 if (!piece.gameObject.name.StartsWith(BrightPrefix, System.StringComparison.Ordinal)) continue;
                 int id = piece.gameObject.GetInstanceID();
                 if (Tuned.TryGetValue(id, out float was) && Mathf.Abs(was - reach) < 0.01f) continue;

@@ -392,7 +392,7 @@ internal static class WorldFinds
         Place(made, "fire_pit", new Vector3(-1.8f, 0f, 0.6f), Quaternion.identity);
         Place(made, "fire_pit", new Vector3(1.8f, 0f, 0.6f), Quaternion.identity);
         var rune = CopyStone(made, "Runestone_Meadows", new Vector3(0f, 0f, 1.4f));
-        var hasChest = Chest(made, new Vector3(0f, 0f, -0.6f), null,
+        var hasChest = Chest(made, new Vector3(0f, 0f, -0.6f), "rest_find_shrine_chest",
             new[] { new Loot(Saga.CloakPrefab, 1, 1) }, 1, 1);
         if (rune == null || !hasChest)
         {
@@ -624,7 +624,7 @@ internal static class WorldFinds
         var chest = made != null ? made.GetComponent<Container>() : null;
         if (chest == null) return false;
 
-        if (name != null) chest.m_name = Loc.Token(name);
+        chest.m_name = Loc.Token(name);
 
         var drops = new List<DropTable.DropData>();
         foreach (var item in loot)

@@ -17,7 +17,7 @@ public partial class FejdStartup : MonoBehaviour
     public string m_selectedCharacter = "";
     public FileSource m_selectedCharacterSource = FileSource.Local;
     public bool m_guiSetUp;
-    public GameObject m_objectDBPrefab;
+    internal GameObject m_objectDBPrefab;
 
     public static FejdStartup instance => m_instance;
 
@@ -28,7 +28,7 @@ public partial class FejdStartup : MonoBehaviour
     }
 
     // The menu's object database, copied from the game's one.
-    public void SetupObjectDB()
+    private void SetupObjectDB()
     {
         ObjectDB database = gameObject.AddComponent<ObjectDB>();
         if (m_objectDBPrefab != null)

@@ -697,7 +697,7 @@ public partial class Player : Humanoid
         return m_knownTexts.ToList();
     }
 
-    public void AddKnownText(string label, string text)
+    internal void AddKnownText(string label, string text)
     {
         if (label.Length > 0 && !m_knownTexts.ContainsKey(label))
         {

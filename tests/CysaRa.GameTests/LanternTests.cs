@@ -45,13 +45,14 @@ namespace CysaRa.Tests
             }
         }
 
-        // A bright wall lantern stood in the world is lit to 6 m times "Bright lantern reach".
+        // A bright wall lantern a player built is lit to 6 m times "Bright lantern reach".
         [Fact]
-        public void ABrightLanternReachesAsFarAsTheSettingGives()
+        public void ABuiltBrightLanternReachesAsFarAsTheSettingGives()
         {
             object lantern = Made("MP_BrightLantern_Wall");
             try
             {
+                Invoke(Component(lantern, Game("Piece")), "SetCreator", (long)Invoke(LocalPlayer, "GetPlayerID"), Activator.CreateInstance(Game("Splatform.PlatformUserID")));
                 Frames(75);
                 object light = Component(lantern, Type("UnityEngine", "UnityEngine.Light"));
                 Assert.Equal(6f * 1.75f, (float)Field(light, "range"), 3);

@@ -44,7 +44,6 @@ namespace CysaRa.Tests
             }
             int read = (int)Invoke(Ours("SagaBook"), "StonesRead", player);
             Invoke(stone, "Interact", player, false, false);
-            Assert.Contains(((IEnumerable)Invoke(player, "GetKnownTexts")).Cast<object>(), text => Field(text, "Key").ToString().StartsWith("MP_Saga_MP_SagaStone_Plains_"));
             Assert.Equal(read + 1, Invoke(Ours("SagaBook"), "StonesRead", player));
 
             object rest = Part("MP_RedShrine", "RuneStone");

@@ -503,6 +503,7 @@ namespace CysaRa.Content
 
         private static void AuditRecord(string who, string id, string mod, string section, string key, string before, string after, bool refused, string where)
         {
+            if (Plugin.AdminChangeLog == null || !Plugin.AdminChangeLog.Value) return;
             AuditCommand(who, id, "set " + mod + " " + section + "/" + key + " " + before + " -> " + after, refused ? "REFUSED" : "", where);
         }
 
@@ -1830,8 +1831,10 @@ namespace CysaRa.Content
             {
                 try
                 {
+                    string before = row.Entry.GetSerializedValue();
                     row.Entry.SetSerializedValue(value ?? "");
                     row.Mod.Config.Save();
+                    AuditRecord(LocalName(), AdminLock.LocalAuditId(), row.Mod.Ours ? OursWord : row.Mod.Guid, row.Definition.Section, row.Definition.Key, before, row.Entry.GetSerializedValue(), false, "local");
                 }
                 catch (Exception e)
                 {

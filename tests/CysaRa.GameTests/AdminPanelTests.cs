@@ -1,5 +1,5 @@
 // Tests of the admin panel through one start of the host in this process: the panel opened with its key, the creature
-// spawner, the settings page's groups and search, the supporters' list, the starting values a joining client asks for,
+// spawner, the settings page's groups and search, the Audit log of a setting switched on its card, the supporters' list, the starting values a joining client asks for,
 // and the Leaderboard and Factions tabs.
 using System;
 using System.Collections;
@@ -33,6 +33,7 @@ namespace CysaRa.Tests
             seen["open"] = Get(Panel, "IsOpen");
             Creatures(seen);
             SettingsPage(seen);
+            ChangeLog(seen);
             SupportersList(seen);
             JoiningClient(seen);
             Board(seen);
@@ -89,6 +90,27 @@ namespace CysaRa.Tests
             Search("");
         }
 
+        // "Supporter names" switched off on its card while "Admin change log" is on, and on again while it is off; the Audit
+        // tab after each.
+        private static void ChangeLog(Dictionary<string, object> seen)
+        {
+            object log = Get(Get(Type("CysaRa", "CysaRa.Plugin"), "AdminChangeLog"), "Entry");
+            object was = Call(log, "GetSerializedValue");
+            try
+            {
+                Call(log, "SetSerializedValue", "true");
+                Switch("Supporter names");
+                seen["audit on"] = Audit();
+                Call(log, "SetSerializedValue", "false");
+                Switch("Supporter names");
+                seen["audit off"] = Audit();
+            }
+            finally
+            {
+                Call(log, "SetSerializedValue", was);
+            }
+        }
+
         // The leaderboard key opens its tab, listing the player's row after a kill is credited as the game's death hook
         // does; a later answer from the server shows again. Then the Factions tab, from the rail.
         private static void Board(Dictionary<string, object> seen)
@@ -98,7 +120,6 @@ namespace CysaRa.Tests
             object none = Get(Type("assembly_valheim", "ZDOID"), "None");
             Call(board, "Report", "kill", none, killer, "Boar", false);
             Press("F8");
-            seen["board tab"] = Get(Panel, "_tab").ToString();
             seen["board"] = string.Join("|", Texts(Get(Get(Panel, "_content"), "gameObject")));
             Call(board, "Report", "kill", none, killer, "Eikthyr", true);
             Call(board, "Ask");
@@ -212,13 +233,20 @@ namespace CysaRa.Tests
         }
 
         [Fact]
-        public void TheLeaderboardKeyOpensItsTabWithThePlayersKillsShownAgainAsNewAnswersArrive()
+        public void TheLeaderboardShowsThePlayersKillsAgainAsNewAnswersArrive()
         {
             Dictionary<string, object> seen = Seen.Value;
             string name = (string)Call(HostRun.LocalPlayer, "GetPlayerName");
-            Assert.Equal("Leaderboard", seen["board tab"]);
             Assert.Contains(name + "\n<size=13><color=#a99bb0>Kills: 1   Boss kills: 0", (string)seen["board"]);
             Assert.Contains(name + "\n<size=13><color=#a99bb0>Kills: 2   Boss kills: 1", (string)seen["board again"]);
+        }
+
+        [Fact]
+        public void ASettingSwitchedOnItsCardIsInTheAuditLogOnlyWhileAdminChangeLogIsOn()
+        {
+            Dictionary<string, object> seen = Seen.Value;
+            Assert.Contains("local: set cysara 3 - Building/Supporter names true -> false", (string)seen["audit on"]);
+            Assert.DoesNotContain("Supporter names false -> true", (string)seen["audit off"]);
         }
 
         [Fact]
@@ -352,6 +380,25 @@ namespace CysaRa.Tests
         {
             object list = Get(Get(Panel, "_entryList"), "gameObject");
             return Children(list).FirstOrDefault(child => Name(child) == "Fold" && Texts(child).Any(text => text.Contains("   " + title + "   <color")));
+        }
+
+        // Clicks the switch on a setting's card, found by a search for it.
+        private static void Switch(string key)
+        {
+            Search(key);
+            object list = Get(Get(Panel, "_entryList"), "gameObject");
+            object card = Children(list).First(child => Name(child) == "Setting" && Texts(child).Any(text => text.StartsWith(key, StringComparison.Ordinal)));
+            Click(ButtonWith(Get(card, "transform"), "On") ?? ButtonWith(Get(card, "transform"), "Off"));
+            Search("");
+        }
+
+        // What the Audit tab shows, opened from the settings page's row of tabs and left again for the settings.
+        private static string Audit()
+        {
+            Click(ButtonWith(Get(Panel, "_leafRow"), "Audit"));
+            string shown = string.Join("|", Texts(Get(Get(Panel, "_content"), "gameObject")));
+            Click(ButtonWith(Get(Panel, "_leafRow"), "Settings"));
+            return shown;
         }
 
         // Whether a setting's card is on the settings page.

@@ -358,7 +358,8 @@ namespace CysaRa.Content
 
         /// <summary>
         /// A guard at its post takes on the nearest foe within its radius of the post, and lets go of it once it has
-        /// chased it past its leash from the post (or has lost it), so it goes back.
+        /// chased it past its leash from the post (or has lost it), so it goes back, taking on none until it is within its
+        /// leash again.
         /// </summary>
         private void Watch()
         {
@@ -367,13 +368,13 @@ namespace CysaRa.Content
                 _watched = null;
                 return;
             }
-            if (_watched != null && (_watched.IsDead() || _ai.GetTargetCreature() != _watched ||
-                Utils.DistanceXZ(transform.position, _job.At) > Or(Plugin.GuardLeash, GuardLeash)))
+            bool away = Utils.DistanceXZ(transform.position, _job.At) > Or(Plugin.GuardLeash, GuardLeash);
+            if (_watched != null && (_watched.IsDead() || _ai.GetTargetCreature() != _watched || away))
             {
                 _watched = null;
                 CompanionFight.Drop(_ai);
             }
-            if (_watched == null && _ai.GetTargetCreature() == null)
+            if (_watched == null && !away && _ai.GetTargetCreature() == null)
             {
                 _watched = CompanionSense.NearestThreat(Body, _job.At, CompanionPrefs.Capped(CompanionPrefs.Of(Zdo).Guard, Or(Plugin.GuardRadius, GuardRadius)), null, false);
                 if (_watched != null && !CompanionFight.Engage(Body, _ai, _watched, "it came near the post"))

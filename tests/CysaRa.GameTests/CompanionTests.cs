@@ -469,6 +469,7 @@ namespace CysaRa.Tests
             object foe = Invoke(scene, "CreateObject", Invoke(Field(Game("ZDOMan"), "instance"), "CreateNewZDO", Vector(310f, 0f, 300f), Hash("Greydwarf")));
             object character = Component(foe, Game("Character"));
             SetField(character, "m_faction", Enum.Parse(Game("Character+Faction"), "ForestMonsters"));
+            object[] settings = { Field(Field(Type("CysaRa", "CysaRa.Plugin"), "GuardRadius"), "_entry"), Field(Field(Type("CysaRa", "CysaRa.Plugin"), "GuardLeash"), "_entry") };
             try
             {
                 // The guard's job (JobKind 4) at its spot, away from what other tests leave; a foe 10 m off is within the
@@ -483,9 +484,28 @@ namespace CysaRa.Tests
                 Place(foe, Vector(342f, 0f, 300f));
                 Invoke(mind, "AfterAI");
                 Assert.Null(Invoke(ai, "GetTargetCreature"));
+
+                // With a leash (10 m) shorter than its radius (25 m), it takes on a foe 12 m off, lets it go at 11 m and
+                // takes on none, that one neither, until it is back within its leash.
+                settings[0].GetType().GetProperty("Value").SetValue(settings[0], 25f);
+                settings[1].GetType().GetProperty("Value").SetValue(settings[1], 10f);
+                Place(companion, Vector(300f, 0f, 300f));
+                Place(foe, Vector(312f, 0f, 300f));
+                Invoke(mind, "AfterAI");
+                Assert.Equal(character, Invoke(ai, "GetTargetCreature"));
+                Place(companion, Vector(311f, 0f, 300f));
+                Invoke(mind, "AfterAI");
+                Assert.Null(Invoke(ai, "GetTargetCreature"));
+                Place(companion, Vector(305f, 0f, 300f));
+                Invoke(mind, "AfterAI");
+                Assert.Equal(character, Invoke(ai, "GetTargetCreature"));
             }
             finally
             {
+                foreach (object setting in settings)
+                {
+                    setting.GetType().GetProperty("Value").SetValue(setting, 0f);
+                }
                 Invoke(scene, "Destroy", companion);
                 Invoke(scene, "Destroy", foe);
             }

@@ -91,8 +91,7 @@ namespace CysaRa.Content
         }
 
         // Applied to what they deal, not their defence - getting hit harder would be no fun at all. A warrior hits harder
-        // with each level; none hits under "Companion minimum strength", and a gatherer hits at its "Gatherer combat
-        // strength" share of that.
+        // with each level, and a gatherer hits at its "Gatherer combat strength" share of that.
         internal static float DamageFactor(Character character)
         {
             if (character == null)
@@ -102,7 +101,6 @@ namespace CysaRa.Content
 
             Role role = CompanionRole.Read(character.GetComponent<ZNetView>());
             float strength = On && role == Role.Warrior ? 1f + 0.05f * (FightLevel(Level(character)) - 1) : 1f;
-            strength = Mathf.Max(strength, Plugin.CompanionMinimumStrength != null ? Plugin.CompanionMinimumStrength.Value : 1f);
             return role == Role.Gatherer && Plugin.GathererCombatStrength != null ? strength * Plugin.GathererCombatStrength.Value : strength;
         }
 

@@ -1,6 +1,9 @@
-// Tests of the companion's mind after the host's start: the body VikingBody builds carries CompanionBehaviour, which
-// takes a job, registers the XP, level-up and assist calls on the companion's view and brings its level into its
-// owner's record as it wakes; the bodies built from it for others carry none.
+// Tests of the companions after the host's start: the horns and bodies are registered and the warrior's horn calls one
+// with its mind (none on the bodies built for others); the horn asks for barracks, calls followers over and dismisses
+// the nearest; a companion takes a job, its view's calls, its owner's settings and orders, brings its level, gear and
+// death into its owner's record, gets its gear back, shows its bag, minds doors, shoves no player and backs off at its
+// retreat share; the carter's cart, the builder's repair, the feeder, the healer's range, the guard's radius and leash
+// (no foe taken past it), the gatherer's chests and combat strength share, and a squad sent home.
 using System;
 using System.Collections;
 using System.IO;

@@ -1,6 +1,9 @@
-// Tests of the companion's mind after the host's start: the body VikingBody builds carries CompanionBehaviour, which
-// takes a job, registers the XP, level-up and assist calls on the companion's view and brings its level into its
-// owner's record as it wakes; the bodies built from it for others carry none.
+// Tests of the companions after the host's start: the horns and bodies are registered and the warrior's horn calls one
+// with its mind (none on the bodies built for others); the horn asks for barracks, calls followers over and dismisses
+// the nearest; a companion takes a job, its view's calls, its owner's settings and orders, brings its level, gear and
+// death into its owner's record, gets its gear back, shows its bag, minds doors, shoves no player and backs off at its
+// retreat share; the carter's cart, the builder's repair, the feeder, the healer's range, the guard's radius and leash
+// (no foe taken past it), the gatherer's chests and combat strength share, and a squad sent home.
 using System;
 using System.Collections;
 using System.IO;
@@ -469,6 +472,7 @@ namespace CysaRa.Tests
             object foe = Invoke(scene, "CreateObject", Invoke(Field(Game("ZDOMan"), "instance"), "CreateNewZDO", Vector(310f, 0f, 300f), Hash("Greydwarf")));
             object character = Component(foe, Game("Character"));
             SetField(character, "m_faction", Enum.Parse(Game("Character+Faction"), "ForestMonsters"));
+            object[] settings = { Field(Field(Type("CysaRa", "CysaRa.Plugin"), "GuardRadius"), "_entry"), Field(Field(Type("CysaRa", "CysaRa.Plugin"), "GuardLeash"), "_entry") };
             try
             {
                 // The guard's job (JobKind 4) at its spot, away from what other tests leave; a foe 10 m off is within the
@@ -483,9 +487,28 @@ namespace CysaRa.Tests
                 Place(foe, Vector(342f, 0f, 300f));
                 Invoke(mind, "AfterAI");
                 Assert.Null(Invoke(ai, "GetTargetCreature"));
+
+                // With a leash (10 m) shorter than its radius (25 m), it takes on a foe 12 m off, lets it go at 11 m and
+                // takes on none, that one neither, until it is back within its leash.
+                settings[0].GetType().GetProperty("Value").SetValue(settings[0], 25f);
+                settings[1].GetType().GetProperty("Value").SetValue(settings[1], 10f);
+                Place(companion, Vector(300f, 0f, 300f));
+                Place(foe, Vector(312f, 0f, 300f));
+                Invoke(mind, "AfterAI");
+                Assert.Equal(character, Invoke(ai, "GetTargetCreature"));
+                Place(companion, Vector(311f, 0f, 300f));
+                Invoke(mind, "AfterAI");
+                Assert.Null(Invoke(ai, "GetTargetCreature"));
+                Place(companion, Vector(305f, 0f, 300f));
+                Invoke(mind, "AfterAI");
+                Assert.Equal(character, Invoke(ai, "GetTargetCreature"));
             }
             finally
             {
+                foreach (object setting in settings)
+                {
+                    setting.GetType().GetProperty("Value").SetValue(setting, 0f);
+                }
                 Invoke(scene, "Destroy", companion);
                 Invoke(scene, "Destroy", foe);
             }

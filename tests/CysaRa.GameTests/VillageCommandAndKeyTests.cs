@@ -1,6 +1,7 @@
-// The villages command and the window keys, tried in one start of the host in this process: a village the world has
-// raised is listed by the command, its other verbs reach their handlers, and the admin panel, leaderboard and
-// diplomacy keys open and close their windows.
+// The villages command, a village's words and the window keys, tried in one start of the host in this process: a village
+// the world has raised is listed by the command, its other verbs reach their handlers, `villages styles` tells each
+// style's count and each village's place, distance and style, the village's lore reads in English, and the admin
+// panel, leaderboard and diplomacy keys open and close their windows.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -50,6 +51,14 @@ namespace CysaRa.Tests
             seen["clear"] = Said("villages clear 20");
             seen["unknown"] = Said("villages foo");
 
+            // A second plain village, 200 m west and 90 m north of the player, for the styles; then the first one's lore.
+            object west = Activator.CreateInstance(Type("assembly_valheim", "ZoneSystem+ZoneLocation"));
+            Put(west, "m_prefabName", "MP_Village");
+            Call(zones, "RegisterLocation", west, Activator.CreateInstance(Type("UnityEngine", "UnityEngine.Vector3"), -200f, 0f, 90f), true);
+            Frames(600);
+            seen["styles"] = Said("villages styles");
+            seen["lore"] = Call(Type("CysaRa", "CysaRa.Content.VillageLore"), "History", at, false);
+
             Type panel = Type("CysaRa", "CysaRa.Content.AdminPanel");
             Press("F7");
             seen["panel opened"] = Get(panel, "IsOpen");
@@ -76,6 +85,15 @@ namespace CysaRa.Tests
             Assert.Contains("The faction war is on.", (string)seen["war"]);
             Assert.Contains("Nothing of a village to clear within 20 m.", (string)seen["clear"]);
             Assert.Contains("Usage: villages", (string)seen["unknown"]);
+        }
+
+        [Fact]
+        public void VillageStylesTellsEachStyleAndEachVillagesPlaceDistanceAndStyleAndTheLoreReadsInEnglish()
+        {
+            Dictionary<string, object> seen = Seen.Value;
+            Assert.Contains("plain, 0 longhouse, 0 highland, 0 stilt, 0 fort.", (string)seen["styles"]);
+            Assert.Contains(" at -200, 90, 219 m away: Plain", (string)seen["styles"]);
+            Assert.DoesNotContain("vlore_", (string)seen["lore"]);
         }
 
         [Fact]

@@ -60,7 +60,7 @@ namespace CysaRa.Tests
             string folder = NewFolder("in-process", SummonTests.Settings + ObjectHookTests.Settings + JoinedPartsTests.Settings
                 + VillageCommandAndKeyTests.Settings + AdminPanelTests.Settings + CompanionTests.Settings + UncalledPartsTests.Settings
                 + JoinedCallsTests.Settings + DualWieldTests.Settings + SagaStoneTests.Settings + EnchantTests.Settings + ChestLockTests.Settings
-                + OrderTests.Settings + LanternTests.Settings + WordsTests.Settings);
+                + OrderTests.Settings + LanternTests.Settings);
             // The world stays up after the host's input ends, and the tests go on in it; its folder goes with the process.
             AppDomain.CurrentDomain.ProcessExit += (sender, arguments) => Remove(folder);
             return StartInProcess(folder);

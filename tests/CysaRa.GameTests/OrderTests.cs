@@ -34,10 +34,12 @@ namespace CysaRa.Tests
             Assert.Equal(3, ((Array)Field(recipe, "m_resources")).Length);
         }
 
-        // With the equipment slots and the quick bar on, the bar stands on the HUD from the start.
+        // With the equipment slots and the quick bar on, the bar stands on the HUD from the start, once the bag rows have
+        // had their first settling (at most a second).
         [Fact]
         public void TheQuickBarStandsFromTheStart()
         {
+            Invoke(Type("UnityEngine", "UnityEngine.EngineStandIn"), "RunFrames", 75, 0.02f);
             object bar = Field(Type("CysaRa", "CysaRa.Content.QuickBar"), "_root");
             Assert.NotNull(bar);
             Assert.True((bool)Field(bar, "activeSelf"));

@@ -92,6 +92,18 @@ namespace CysaRa.Patches
         private static void GuildHover(PrivateArea __instance, ref string __result)
         {
             __result = Guilds.WardHover(__instance, __result);
+            GuildWards.Hover(__instance, ref __result);
+        }
+
+        /// <summary>
+        /// A guild ward's use, as the guild wards word it; a press they do not take goes back to the game.
+        /// </summary>
+        [HarmonyPrefix]
+        [HarmonyPatch(typeof(PrivateArea), "Interact")]
+        private static bool GuildWardUse(PrivateArea __instance, Humanoid human, bool hold, bool alt, ref bool __result)
+        {
+            __result = GuildWards.Interact(__instance, human, hold, alt);
+            return !__result;
         }
 
         /// <summary>

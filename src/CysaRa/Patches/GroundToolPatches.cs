@@ -68,8 +68,9 @@ namespace CysaRa.Patches
         /// </summary>
         [HarmonyPrefix]
         [HarmonyPatch(typeof(TerrainComp), "InternalDoOperation")]
-        private static bool ResetInstead(TerrainComp __instance, Vector3 pos, TerrainOp.Settings modifier)
+        private static bool ResetInstead(TerrainComp __instance, Vector3 pos, ref TerrainOp.Settings modifier)
         {
+            HoeCraft.BeforeOperation(__instance, pos, ref modifier);
             // -777 in m_smoothPower is the marker for a Reset ground stroke; any other value, or
             // no settings, runs the game's operation unchanged.
             if (modifier == null || modifier.m_smoothPower != -777f)

@@ -158,6 +158,20 @@ internal static class BuildingSkill
         }
     }
 
+    /// <summary>Repair reaches further: the piece the hammer would mend is looked for out to the longer reach, and the placing reach is put back after.</summary>
+    [HarmonyPrefix, HarmonyPatch(typeof(Player), "UpdateWearNTearHover")]
+    private static void LongerRepairReach(Player __instance, out float __state)
+    {
+        __state = __instance.m_maxPlaceDistance;
+        __instance.m_maxPlaceDistance *= RepairReach();
+    }
+
+    [HarmonyPostfix, HarmonyPatch(typeof(Player), "UpdateWearNTearHover")]
+    private static void PlacingReachAgain(Player __instance, float __state)
+    {
+        __instance.m_maxPlaceDistance = __state;
+    }
+
     /// <summary>Remembers the damaged piece the local player is about to repair and its last repair time, so the postfix can tell whether it was mended.</summary>
     [HarmonyPrefix, HarmonyPatch(typeof(Player), nameof(Player.Repair))]
     private static void BeforeMending(Player __instance, Piece repairPiece, out (WearNTear? target, float before) __state)

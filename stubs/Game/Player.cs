@@ -1502,6 +1502,21 @@ public partial class Player : Humanoid
         return m_hovering;
     }
 
+    public void UpdateWearNTearHover()
+    {
+        m_hoveringPiece = null;
+        if (!InPlaceMode() || GameCamera.instance == null || m_eye == null)
+        {
+            return;
+        }
+        Transform camera = GameCamera.instance.transform;
+        if (Physics.Raycast(camera.position, camera.forward, out RaycastHit hit, 50f, m_placeRayMask) && hit.collider != null
+            && Vector3.Distance(m_eye.position, hit.point) < m_maxPlaceDistance)
+        {
+            m_hoveringPiece = hit.collider.GetComponentInParent<Piece>();
+        }
+    }
+
     public Piece GetHoveringPiece()
     {
         return m_hoveringPiece;

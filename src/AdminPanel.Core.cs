@@ -2810,7 +2810,8 @@ namespace CysaRa.Content
                 }
                 else if (Plugin.LeaderboardKey != null && !Keys.Typing() && !Typing() && Shortcuts.Down(Plugin.LeaderboardKey.Value))
                 {
-                    Open(Tab.Leaderboard);
+                    if (ZeldaTutorial.OpensOnBoard(__instance)) ZeldaTutorial.Begin(__instance, false);
+                    else Open(Tab.Leaderboard);
                 }
                 Tick();
             }

@@ -53,6 +53,7 @@ namespace CysaRa.Content
         internal static void Run()
         {
             if (!Wanted) return;
+            StopCinematic();
             // Covers startup screens loaded before SkipLogos was hooked.
             var loaders = UnityEngine.Object.FindObjectsOfType<SceneLoader>();
             for (int i = 0; i < loaders.Length; i++) SkipLogos(loaders[i]);

@@ -101,6 +101,7 @@ namespace CysaRa.Patches
         private static void Fog()
         {
             Diving.ApplyFog();
+            FlyWater.ApplyFog();
         }
     }
 }

@@ -108,6 +108,7 @@ namespace CysaRa.Content
             {
                 return;
             }
+            Wear();
 
             _moves = GetComponentInChildren<Animator>(true);
             if (_moves != null)

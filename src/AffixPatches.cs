@@ -62,6 +62,8 @@ namespace CysaRa.Content
             {
                 hit.ApplyModifier(1f + EnragedShare * Affixes.Scale);
             }
+            TraitPowers.Outgoing(attacker, hit, striker);
+            BossAffixes.Outgoing(attacker, hit);
             if (Affixes.Has(victim, Affix.Reflective) && attacker != null && attacker.IsPlayer() && attacker != __instance)
             {
                 float back = Mathf.Min(hit.GetTotalDamage() * ReflectedShare * Affixes.Scale, Affixes.ThornsCeiling(attacker));
@@ -79,6 +81,9 @@ namespace CysaRa.Content
             {
                 hit.ApplyModifier(Mathf.Max(0.05f, 1f - ShieldedShare * Affixes.Scale));
             }
+            TraitPowers.Incoming(__instance, hit, victim);
+            TraitPowers.Guarded(__instance, hit);
+            BossAffixes.Incoming(__instance, hit);
         }
 
         [HarmonyPostfix]

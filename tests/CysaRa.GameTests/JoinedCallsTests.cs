@@ -13,7 +13,7 @@ namespace CysaRa.Tests
     [Collection(HostRun.InProcess)]
     public class JoinedCallsTests
     {
-        internal const string Settings = "[0 - Features]\nCompanions = true\n"
+        internal const string Settings = "[0 - Features]\nCompanions = true\nCreature traits = true\n"
             + "[2 - Player]\nUnderwater diving = true\n"
             + "[6 - World]\nNPC factions = true\nFaction fame = true\nDiplomacy = true\n";
 
@@ -118,6 +118,34 @@ namespace CysaRa.Tests
             {
                 SetField(bond, "AllyUntil", -1);
                 Game("RandEventSystem").GetMethod("SetRandomEvent").Invoke(events, new object[] { null, nowhere });
+            }
+        }
+
+        // A Burning creature's blow on the player comes with a quarter of it more as fire.
+        [Fact]
+        public void ABurningCreaturesBlowAddsFire()
+        {
+            object scene = Field(Game("ZNetScene"), "instance");
+            object zdo = Invoke(Field(Game("ZDOMan"), "instance"), "CreateNewZDO", Vector(-320f, 0f, -300f), Hash("Greydwarf"));
+            Invoke(zdo, "Set", "MP_Affix", (int)Enum.Parse(Ours("CysaRa.Content.Affix"), "Burning"));
+            object foe = Invoke(scene, "CreateObject", zdo);
+            object player = LocalPlayer;
+            float had = (float)Invoke(player, "GetHealth");
+            try
+            {
+                object hit = Activator.CreateInstance(Game("HitData"));
+                object damage = Field(hit, "m_damage");
+                SetField(damage, "m_blunt", 20f);
+                SetField(hit, "m_damage", damage);
+                Invoke(hit, "SetAttacker", Component(foe, Game("Character")));
+                Invoke(player, "Damage", hit);
+                Assert.Equal(5f, (float)Field(Field(hit, "m_damage"), "m_fire"), 3);
+                Assert.Equal(25f, had - (float)Invoke(player, "GetHealth"), 3);
+            }
+            finally
+            {
+                Invoke(player, "SetHealth", had);
+                Invoke(scene, "Destroy", foe);
             }
         }
 

@@ -76,6 +76,7 @@ internal static class BossProfiles
         Add(ThognShow.Profile());
         Add(Hraevengr.Profile());
         Add(HallowKingShow.Profile());
+        Add(Audulfr.Profile());
     }
 
     /// <summary>

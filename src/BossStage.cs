@@ -77,6 +77,7 @@ internal sealed class BossStage : MonoBehaviour
     /// once.
     /// </summary>
     private bool _quiet = true;
+    private bool _ownMusic;
     private BossLooks.ArenaLook _arena;
     private GameObject _ambient;
     private float _nextArenaFx;
@@ -823,22 +824,53 @@ internal sealed class BossStage : MonoBehaviour
             return;
         }
 
-        if (BossDirector.MusicOn && Profile.Music.Length > 0 && !Profile.OwnMusic())
+        if (BossDirector.MusicOn && Profile.Music.Length > 0)
         {
             // The music starts within 60 m of him, or inside the ring while within 100 m. It is
             // only given back past 100 m, and between those the current state holds.
             if (toBoss < Profile.Grown(60f) || toCenter < Profile.Ring && toBoss < Profile.Grown(100f))
             {
-                cinema.Music(this, Profile.Music);
+                if (!Profile.OwnMusic())
+                {
+                    cinema.Music(this, Profile.Music);
+                }
+                else
+                {
+                    cinema.MusicLeave(this);
+                    OwnMusic(true);
+                }
             }
             else if (toBoss > Profile.Grown(100f))
             {
                 cinema.MusicLeave(this);
+                OwnMusic(false);
             }
         }
         else
         {
             cinema.MusicLeave(this);
+            OwnMusic(false);
+        }
+    }
+
+    /// <summary>
+    /// A profile with its own music has it started once on the way in, so a later turn's music is
+    /// not undone, and given back on the way out.
+    /// </summary>
+    private void OwnMusic(bool on)
+    {
+        if (on == _ownMusic)
+        {
+            return;
+        }
+        _ownMusic = on;
+        if (on)
+        {
+            MosskinMusic.Fight();
+        }
+        else
+        {
+            MosskinMusic.Quiet();
         }
     }
 
@@ -860,6 +892,7 @@ internal sealed class BossStage : MonoBehaviour
             return;
         }
         _quiet = true;
+        OwnMusic(false);
 
         BossLooks.Drop(_arena, fade);
         _arena = null;

@@ -121,31 +121,33 @@ namespace CysaRa.Tests
             }
         }
 
-        // A Burning creature's blow on the player comes with a quarter of it more as fire.
+        // A Burning creature's blow comes with a quarter of it more as fire.
         [Fact]
         public void ABurningCreaturesBlowAddsFire()
         {
             object scene = Field(Game("ZNetScene"), "instance");
-            object zdo = Invoke(Field(Game("ZDOMan"), "instance"), "CreateNewZDO", Vector(-320f, 0f, -300f), Hash("Greydwarf"));
+            object zdos = Field(Game("ZDOMan"), "instance");
+            object zdo = Invoke(zdos, "CreateNewZDO", Vector(-320f, 0f, -300f), Hash("Greydwarf"));
             Invoke(zdo, "Set", "MP_Affix", (int)Enum.Parse(Ours("CysaRa.Content.Affix"), "Burning"));
             object foe = Invoke(scene, "CreateObject", zdo);
-            object player = LocalPlayer;
-            float had = (float)Invoke(player, "GetHealth");
+            object struck = Invoke(scene, "CreateObject", Invoke(zdos, "CreateNewZDO", Vector(-322f, 0f, -300f), Hash("Greydwarf")));
+            object victim = Component(struck, Game("Character"));
             try
             {
                 object hit = Activator.CreateInstance(Game("HitData"));
                 object damage = Field(hit, "m_damage");
-                SetField(damage, "m_blunt", 20f);
+                SetField(damage, "m_blunt", 8f);
                 SetField(hit, "m_damage", damage);
                 Invoke(hit, "SetAttacker", Component(foe, Game("Character")));
-                Invoke(player, "Damage", hit);
-                Assert.Equal(5f, (float)Field(Field(hit, "m_damage"), "m_fire"), 3);
-                Assert.Equal(25f, had - (float)Invoke(player, "GetHealth"), 3);
+                float had = (float)Invoke(victim, "GetHealth");
+                Invoke(victim, "Damage", hit);
+                Assert.Equal(2f, (float)Field(Field(hit, "m_damage"), "m_fire"), 3);
+                Assert.Equal(10f, had - (float)Invoke(victim, "GetHealth"), 3);
             }
             finally
             {
-                Invoke(player, "SetHealth", had);
                 Invoke(scene, "Destroy", foe);
+                Invoke(scene, "Destroy", struck);
             }
         }
 

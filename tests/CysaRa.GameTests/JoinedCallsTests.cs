@@ -13,7 +13,7 @@ namespace CysaRa.Tests
     [Collection(HostRun.InProcess)]
     public class JoinedCallsTests
     {
-        internal const string Settings = "[0 - Features]\nCompanions = true\n"
+        internal const string Settings = "[0 - Features]\nCompanions = true\nCreature traits = true\n"
             + "[2 - Player]\nUnderwater diving = true\n"
             + "[6 - World]\nNPC factions = true\nFaction fame = true\nDiplomacy = true\n";
 
@@ -118,6 +118,36 @@ namespace CysaRa.Tests
             {
                 SetField(bond, "AllyUntil", -1);
                 Game("RandEventSystem").GetMethod("SetRandomEvent").Invoke(events, new object[] { null, nowhere });
+            }
+        }
+
+        // A Burning creature's blow comes with a quarter of it more as fire.
+        [Fact]
+        public void ABurningCreaturesBlowAddsFire()
+        {
+            object scene = Field(Game("ZNetScene"), "instance");
+            object zdos = Field(Game("ZDOMan"), "instance");
+            object zdo = Invoke(zdos, "CreateNewZDO", Vector(-320f, 0f, -300f), Hash("Greydwarf"));
+            Invoke(zdo, "Set", "MP_Affix", (int)Enum.Parse(Ours("CysaRa.Content.Affix"), "Burning"));
+            object foe = Invoke(scene, "CreateObject", zdo);
+            object struck = Invoke(scene, "CreateObject", Invoke(zdos, "CreateNewZDO", Vector(-322f, 0f, -300f), Hash("Greydwarf")));
+            object victim = Component(struck, Game("Character"));
+            try
+            {
+                object hit = Activator.CreateInstance(Game("HitData"));
+                object damage = Field(hit, "m_damage");
+                SetField(damage, "m_blunt", 8f);
+                SetField(hit, "m_damage", damage);
+                Invoke(hit, "SetAttacker", Component(foe, Game("Character")));
+                float had = (float)Invoke(victim, "GetHealth");
+                Invoke(victim, "Damage", hit);
+                Assert.Equal(2f, (float)Field(Field(hit, "m_damage"), "m_fire"), 3);
+                Assert.Equal(10f, had - (float)Invoke(victim, "GetHealth"), 3);
+            }
+            finally
+            {
+                Invoke(scene, "Destroy", foe);
+                Invoke(scene, "Destroy", struck);
             }
         }
 

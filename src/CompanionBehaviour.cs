@@ -30,6 +30,9 @@ namespace CysaRa.Content
         private const float GuardRadius = 15f;
         private const float GuardLeash = 30f;
 
+        /// <summary>How often its meals and its level give it health back: as the game pays a player's food, every 10 seconds.</summary>
+        private const float RegenSeconds = 10f;
+
         /// <summary>Every companion body awake in this game.</summary>
         internal static readonly List<CompanionBehaviour> All = new List<CompanionBehaviour>();
 
@@ -63,6 +66,7 @@ namespace CysaRa.Content
         private float _nextHeal;
         private readonly Dictionary<Character, float> _healingUntil = new Dictionary<Character, float>();
         private Character _watched;
+        private float _nextRegen;
 
         internal ZDO Zdo => View != null && View.IsValid() ? View.GetZDO() : null;
 
@@ -293,6 +297,19 @@ namespace CysaRa.Content
                 _wornBack = true;
                 CompanionGear.RestoreWorn(View, _bag, _humanoid, transform.position);
             }
+            // Once its bag has loaded it keeps its gear as its loadout and its level say, and its arrows topped up when it cares to.
+            if (_wornBack)
+            {
+                CompanionCombat.StashNativeWeapons(_bag, _humanoid);
+                CompanionCombat.RestoreNativeWeapons(_humanoid);
+                CompanionCombat.KeepSidearm(_bag, _humanoid);
+                CompanionCombat.StockQuiver(_bag, _humanoid);
+                CompanionLevels.Dress(Body, _humanoid, _bag, WorkRole);
+                if (CompanionArmoury.Cares(Zdo, CompanionArmoury.RefillAmmo))
+                {
+                    CompanionArmoury.Refill(_bag, _humanoid, transform.position, CompanionJobs.ChestRange, OwnerId);
+                }
+            }
             CompanionFight.Tick(_fight, Body, _humanoid, _ai);
             CompanionFight.MindDoors(_fight, Body, _ai, _duty != null);
 
@@ -341,6 +358,12 @@ namespace CysaRa.Content
 
             Heal();
             Feed(fighting);
+            if (Time.time >= _nextRegen)
+            {
+                _nextRegen = Time.time + RegenSeconds;
+                CompanionFeeder.Digest(Body, View);
+                CompanionLevels.Regen(Body);
+            }
             Labour(fighting);
             WriteTask();
         }
@@ -368,7 +391,7 @@ namespace CysaRa.Content
                 _watched = null;
                 return;
             }
-            bool away = Utils.DistanceXZ(transform.position, _job.At) > Or(Plugin.GuardLeash, GuardLeash);
+            bool away = Utils.DistanceXZ(transform.position, _job.Post) > Or(Plugin.GuardLeash, GuardLeash);
             if (_watched != null && (_watched.IsDead() || _ai.GetTargetCreature() != _watched || away))
             {
                 _watched = null;
@@ -376,7 +399,7 @@ namespace CysaRa.Content
             }
             if (_watched == null && !away && _ai.GetTargetCreature() == null)
             {
-                _watched = CompanionSense.NearestThreat(Body, _job.At, CompanionPrefs.Capped(CompanionPrefs.Of(Zdo).Guard, Or(Plugin.GuardRadius, GuardRadius)), null, false);
+                _watched = CompanionSense.NearestThreat(Body, _job.Post, CompanionPrefs.Capped(CompanionPrefs.Of(Zdo).Guard, Or(Plugin.GuardRadius, GuardRadius)), null, false);
                 if (_watched != null && !CompanionFight.Engage(Body, _ai, _watched, "it came near the post"))
                 {
                     _watched = null;

@@ -851,6 +851,31 @@ namespace CysaRa.Content
                 {
                     CompanionCart.HitchTo(cart, self);
                 }
+                // A full cart he pulls is taken to one of its chests and unloaded there.
+                List<Container> stores = job.Step == JobStep.None && CompanionCart.Hitched(cart, self) && CompanionCart.Full(cart)
+                    ? CompanionCart.Stores(cart.transform.position, CompanionSense.OwnerId(nview)) : null;
+                if (stores != null && stores.Count > 0) job.Begin(JobStep.Store, stores[0], "");
+            }
+
+            // On patrol a guard walks its route from the nearest stop, and watches at each for its seconds before the next.
+            if (job.Kind == JobKind.Guard)
+            {
+                List<Vector3> route = CompanionPatrol.Route(job.At);
+                int stop = route.IndexOf(job.Stop);
+                if (stop < 0)
+                {
+                    job.Stop = route.Count > 0 ? route[CompanionPatrol.Nearest(route, self.transform.position)] : Vector3.zero;
+                    job.RestUntil = 0f;
+                }
+                else if (job.RestUntil <= 0f && Utils.DistanceXZ(self.transform.position, job.Stop) <= 3f)
+                {
+                    job.RestUntil = Time.time + CompanionPatrol.WatchSeconds;
+                }
+                else if (job.RestUntil > 0f && Time.time >= job.RestUntil)
+                {
+                    job.Stop = route[(stop + 1) % route.Count];
+                    job.RestUntil = 0f;
+                }
             }
 
             if (job.Kind == JobKind.Gardener)
@@ -921,6 +946,7 @@ namespace CysaRa.Content
             long owner = CompanionSense.OwnerId(nview);
             if (job.Kind == JobKind.Gardener) CompanionGarden.Act(job, self, body, bag, owner);
             else if (job.Kind == JobKind.Cook || job.Kind == JobKind.Alchemist) CompanionCook.Act(job, self, bag, owner);
+            else if (job.Kind == JobKind.Carter) CompanionCart.Empty(((Vagon)job.Anchor).m_container, self.transform.position, owner, int.MaxValue, true);
         }
 
         // One steering step for a companion on a job. True while he is on it, so the
@@ -938,7 +964,7 @@ namespace CysaRa.Content
 
             // A moment between steps: stand near the spot rather than drifting off. A carter's spot
             // is his cart's harness by day and the nearest bed at night.
-            Vector3 spot = job.At;
+            Vector3 spot = job.Post;
             if (job.Kind == JobKind.Carter && job.Anchor is Vagon cart)
             {
                 spot = CompanionCart.Night() ? CompanionCart.BedNear(job.At, job.At) : CompanionCart.Hitch(cart);

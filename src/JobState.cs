@@ -38,8 +38,13 @@ namespace CysaRa.Content
         internal ZDOID Cart = ZDOID.None;
         internal int Turn;
         internal int Mode;
+        // The stop of its patrol a guard walks to or watches at; zero while it has none.
+        internal Vector3 Stop;
 
         internal bool Bound { get { return Kind != JobKind.None; } }
+
+        // Where a guard keeps watch: the stop of its patrol while patrols are on, else its post.
+        internal Vector3 Post { get { return Kind == JobKind.Guard && CompanionPatrol.On && Stop != Vector3.zero ? Stop : At; } }
 
         /// <summary>
         /// Clears anchor, step and skip data but keeps Kind, At, Tally, Cart, Turn and Mode, so the

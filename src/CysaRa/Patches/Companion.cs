@@ -55,6 +55,8 @@ namespace CysaRa.Patches
         {
             // Only companions are dressed; every other Humanoid starts unchanged.
             if (__instance == null || __instance.m_group != "CysaRaCompanion") return;
+            // Its own weapons are known as its own before the gear its tier allows takes their place.
+            CompanionCombat.RememberNativeAttacks(__instance);
             Companion.ApplyGear(__instance);
 
             // Then filter its default loadout against what the ZDO carries.

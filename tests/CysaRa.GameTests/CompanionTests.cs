@@ -3,7 +3,8 @@
 // the nearest; a companion takes a job, its view's calls, its owner's settings and orders, brings its level, gear and
 // death into its owner's record, gets its gear back, shows its bag, minds doors, shoves no player and backs off at its
 // retreat share; the carter's cart, the builder's repair, the feeder, the healer's range, the guard's radius and leash
-// (no foe taken past it), the gatherer's chests and combat strength share, and a squad sent home.
+// (no foe taken past it), the gatherer's chests and combat strength share, and a squad sent home; its arrows topped up from a
+// chest when it cares to, its meal healing it and its bonus gone when the meal ends, and its own weapon known as its own.
 using System;
 using System.Collections;
 using System.IO;
@@ -426,6 +427,124 @@ namespace CysaRa.Tests
         }
 
         private static void Place(object thing, object at) => Field(thing, "transform").GetType().GetProperty("position").SetValue(Field(thing, "transform"), at);
+
+        [Fact]
+        public void ACompanionThatCaresToRefillTakesArrowsFromAChestNearItAndOtherwiseNone()
+        {
+            object scene = Field(Game("ZNetScene"), "instance");
+            object companion = Spawn(1);
+            object chest = Invoke(scene, "CreateObject", Invoke(Field(Game("ZDOMan"), "instance"), "CreateNewZDO", Vector(202f, 0f, -200f), Hash("piece_chest_wood")));
+            // The stand-in's bow and arrows name no ammunition; here they name the game's arrows.
+            object[] shared = new[] { "Bow", "ArrowWood" }.Select(name => Field(Field(Component(Invoke(Field(Game("ObjectDB"), "instance"), "GetItemPrefab", name), Game("ItemDrop")), "m_itemData"), "m_shared")).ToArray();
+            Type armoury = Type("CysaRa", "CysaRa.Content.CompanionArmoury");
+            object bag = Component(companion, Game("Container"));
+            try
+            {
+                foreach (object data in shared)
+                {
+                    SetField(data, "m_ammoType", "$ammo_arrows");
+                }
+                // Away from what other tests leave: a bow in its bag and no arrows, 50 arrows in the player's chest beside it.
+                Place(companion, Vector(200f, 0f, -200f));
+                Invoke(Component(chest, Game("Piece")), "SetCreator", (long)Invoke(LocalPlayer, "GetPlayerID"), Activator.CreateInstance(Game("Splatform.PlatformUserID")));
+                object held = Invoke(Component(chest, Game("Container")), "GetInventory");
+                Invoke(held, "AddItem", "ArrowWood", 50, 1, 0, 0L, "", false, false, false, false);
+                Invoke(Invoke(bag, "GetInventory"), "AddItem", "Bow", 1, 1, 0, 0L, "", false, false, false, false);
+
+                // With "refill" off in its loadout it takes none; turned on, it takes the chest's arrows.
+                Invoke(Component(companion, Mind), "AfterAI");
+                Assert.Equal(0, Invoke(armoury, "AmmoCount", bag, "$ammo_arrows"));
+                Invoke(armoury, "SetCare", View(companion), 1, true);
+                Invoke(Component(companion, Mind), "AfterAI");
+                Assert.Equal(50, Invoke(armoury, "AmmoCount", bag, "$ammo_arrows"));
+                Assert.Equal(0, Invoke(held, "NrOfItems"));
+            }
+            finally
+            {
+                foreach (object data in shared)
+                {
+                    SetField(data, "m_ammoType", "");
+                }
+                Invoke(scene, "Destroy", companion);
+                Invoke(scene, "Destroy", chest);
+            }
+        }
+
+        [Fact]
+        public void AFedCompanionHealsByItsMealOverTimeAndLosesItsBonusWhenTheMealEnds()
+        {
+            object companion = Spawn(1);
+            object mind = Component(companion, Mind);
+            object body = Field(mind, "Body");
+            object net = Field(Game("ZNet"), "instance");
+            double now = (double)Invoke(net, "GetTimeSeconds");
+            try
+            {
+                // Away from what other tests leave: its natural cap as the horn writes it, a meal of 20 health and 5
+                // regeneration for ten minutes as the feeder writes one, and the body worn down to 10.
+                float natural = (float)Invoke(body, "GetMaxHealth");
+                Place(companion, Vector(-200f, 0f, 200f));
+                Invoke(Zdo(companion), "Set", "MP_MaxHealth", natural);
+                Invoke(Zdo(companion), "Set", "MP_Fed", "$item_testmeal|20|5|600|" + (now + 600.0).ToString(System.Globalization.CultureInfo.InvariantCulture));
+                Invoke(body, "SetHealth", 10f);
+                Invoke(mind, "AfterAI");
+                Assert.Equal(natural + 20f, Invoke(body, "GetMaxHealth"));
+                Assert.Equal(15f, Invoke(body, "GetHealth"));
+                // Not again in the same moment, but once its time comes round.
+                Invoke(mind, "AfterAI");
+                Assert.Equal(15f, Invoke(body, "GetHealth"));
+                SetField(mind, "_nextRegen", 0f);
+                Invoke(mind, "AfterAI");
+                Assert.Equal(20f, Invoke(body, "GetHealth"));
+
+                // The meal over, its bonus is gone.
+                Invoke(net, "SetNetTime", now + 601.0);
+                SetField(mind, "_nextRegen", 0f);
+                Invoke(mind, "AfterAI");
+                Assert.Equal(natural, Invoke(body, "GetMaxHealth"));
+            }
+            finally
+            {
+                Invoke(net, "SetNetTime", now);
+                Invoke(Field(Game("ZNetScene"), "instance"), "Destroy", companion);
+            }
+        }
+
+        [Fact]
+        public void ACompanionsOwnWeaponCountsAsItsOwnAndItsWorkSwingIsTheWeapons()
+        {
+            object club = Invoke(Field(Game("ObjectDB"), "instance"), "GetItemPrefab", "Club");
+            object shared = Field(Field(Component(club, Game("ItemDrop")), "m_itemData"), "m_shared");
+            object attack = Field(shared, "m_attack");
+            object humanoid = Component(Prefab.Value, Game("Humanoid"));
+            object[] was = { Field(attack, "m_attackAnimation"), Field(shared, "m_aiAttackRange"), Field(humanoid, "m_defaultItems") };
+            Array own = Array.CreateInstance(Type("UnityEngine", "UnityEngine.GameObject"), 1);
+            own.SetValue(club, 0);
+            object companion = null;
+            try
+            {
+                // A body that comes with a club of its own, which swings as its attack says.
+                SetField(attack, "m_attackAnimation", "swing_club");
+                SetField(shared, "m_aiAttackRange", 2f);
+                SetField(humanoid, "m_defaultItems", own);
+                companion = Spawn(1);
+                Invoke(Type("UnityEngine", "UnityEngine.EngineStandIn"), "RunFrames", 1, 0.02f);
+                Type combat = Type("CysaRa", "CysaRa.Content.CompanionCombat");
+                object held = ((IEnumerable)Invoke(Invoke(Component(companion, Game("Humanoid")), "GetInventory"), "GetAllItems")).Cast<object>().Single(i => Equals(Field(i, "m_dropPrefab"), club));
+                Assert.True((bool)Invoke(combat, "IsNative", held), "the companion's own club is not known as its own");
+                Assert.Equal("swing_club", Field(combat, "SwingAnimation"));
+            }
+            finally
+            {
+                SetField(attack, "m_attackAnimation", was[0]);
+                SetField(shared, "m_aiAttackRange", was[1]);
+                SetField(humanoid, "m_defaultItems", was[2]);
+                if (companion != null)
+                {
+                    Invoke(Field(Game("ZNetScene"), "instance"), "Destroy", companion);
+                }
+            }
+        }
 
         [Fact]
         public void AHealerHealsItsHurtLeaderByItsAmountOnlyWithinItsRange()

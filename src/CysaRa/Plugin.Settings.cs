@@ -955,8 +955,8 @@ namespace CysaRa
                 "Companions earn experience and level up as they fight and work, growing stronger with each level. This is a server setting.");
             CompanionXpMultiplier = Bind(SecContent, "Companion XP multiplier", 1f,
                 "Multiplies the experience companions earn. 1 is as made. This is a server setting.");
-            CompanionMaxLevel = Bind(SecContent, "Companion max level", 0,
-                "The highest level companions can reach (1 to 30). 0 keeps the built-in 10. This is a server setting.");
+            CompanionMaxLevel = Bind(SecContent, "Companion max level", 10,
+                "The highest level companions can reach (1 to 30). This is a server setting.");
             CompanionGearByLevel = Bind(SecContent, "Companion gear by level", false,
                 "Companions with no gear given are handed better gear as they level up. This is a server setting.");
             CompanionKeepLevels = Bind(SecContent, "Companion keep levels", false,

@@ -63,7 +63,7 @@ namespace CysaRa.Content
         /// <summary>A kill or a death seen on this client, sent to the server (counted at once on the server).</summary>
         internal static void Report(string kind, ZDOID victim, ZDOID attacker, string prefab, bool boss)
         {
-            if (!On || ZNet.instance == null || ZRoutedRpc.instance == null) return;
+            if ((!On && kind != "kill") || ZNet.instance == null || ZRoutedRpc.instance == null) return;
             var pkg = new ZPackage();
             pkg.Write(kind ?? "");
             pkg.Write(victim);
@@ -83,12 +83,18 @@ namespace CysaRa.Content
 
         internal static void OnEvent(long sender, ZPackage pkg)
         {
-            if (!On || ZNet.instance == null || !ZNet.instance.IsServer() || pkg == null) return;
+            if (ZNet.instance == null || !ZNet.instance.IsServer() || pkg == null) return;
             string kind = pkg.ReadString();
             ZDOID victim = pkg.ReadZDOID();
             ZDOID attacker = pkg.ReadZDOID();
-            pkg.ReadString();
+            string prefab = pkg.ReadString();
             bool boss = pkg.ReadBool();
+            if (kind == "kill")
+            {
+                VillageErrands.Killed(attacker, ZDOMan.instance != null ? ZDOMan.instance.GetZDO(victim) : null, prefab);
+                Village.KilledVillager(attacker, Fame.KeyOf(attacker), prefab);
+            }
+            if (!On) return;
             Load();
             if (kind == "kill")
             {

@@ -136,6 +136,7 @@ namespace CysaRa.Content
             if (record.Reputation != was)
             {
                 Plugin.Log.LogInfo("The Hearthguard's reputation of " + key + " went from " + was + " to " + record.Reputation + Reason(why) + ".");
+                Diplomacy.Ledger(key, FactionBook.Hearthguard, why, record.Reputation - was);
                 Save();
             }
         }
@@ -158,6 +159,7 @@ namespace CysaRa.Content
             {
                 Plugin.Log.LogInfo("The standing of " + key + " with the " + FactionBook.Name(faction) + " went from " + was + " to " +
                     record.Standing[faction] + Reason(why) + ".");
+                Diplomacy.Ledger(key, faction, why, record.Standing[faction] - was);
                 Save();
             }
         }

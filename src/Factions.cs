@@ -275,12 +275,13 @@ namespace CysaRa.Content
             return Mathf.Max(1, Mathf.RoundToInt(count * Mathf.Clamp(AshenNumbers.Value, 0.1f, 5f)));
         }
 
-        private static List<ZDOID> Field(Vector3 at, int side, string body, int count, int tier, Vector3 home, List<ZDOID> made)
+        private static List<ZDOID> Field(Vector3 at, int side, string body, int count, int tier, Vector3 home, List<ZDOID> made, bool garrison = false)
         {
             float strength = side == FactionBook.Ashen ? AshenPower : 1f;
             for (int i = 0; i < count; i++)
             {
-                GameObject go = Raise(string.IsNullOrEmpty(body) ? BodyFor(side, tier) : body, at, side, tier, home, strength);
+                GameObject go = Raise((garrison ? VillageTiers.Foe(at, false) : null) ?? (string.IsNullOrEmpty(body) ? BodyFor(side, tier) : body), at, side, tier, home, strength);
+                VillageTiers.Raise(go, at, false, garrison);
                 Character character = go != null ? go.GetComponent<Character>() : null;
                 if (character != null)
                 {
@@ -298,10 +299,11 @@ namespace CysaRa.Content
                 return;
             }
             int first = made.Count;
-            Field(spot, side, body, AshenCount(side, Mathf.Max(0, count)), tier, spot, made);
+            Field(spot, side, body, AshenCount(side, Mathf.Max(0, count)), tier, spot, made, true);
             if (champion)
             {
-                GameObject go = Raise(FactionBook.Champion(side), spot, side, tier, spot, 1f);
+                GameObject go = Raise(VillageTiers.Foe(spot, true) ?? FactionBook.Champion(side), spot, side, tier, spot, 1f);
+                VillageTiers.Raise(go, spot, true, true);
                 Character character = go != null ? go.GetComponent<Character>() : null;
                 if (character != null)
                 {

@@ -1040,6 +1040,8 @@ namespace CysaRa.Content
         private static void Award(ZDOID killer, int side)
         {
             string key = Fame.KeyOf(killer);
+            Diplomacy.Attacked(key, side);
+            FactionWar.Slain(killer, side);
             Fame.Award(key, 1);
             if (side == FactionBook.Hearthguard)
             {

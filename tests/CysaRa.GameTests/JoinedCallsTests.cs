@@ -15,7 +15,7 @@ namespace CysaRa.Tests
     {
         internal const string Settings = "[0 - Features]\nCompanions = true\n"
             + "[2 - Player]\nUnderwater diving = true\n"
-            + "[6 - World]\nNPC factions = true\nFaction fame = true\nDiplomacy = true\n";
+            + "[6 - World]\nNPC factions = true\nFaction fame = true\nDiplomacy = true\nVillage = true\nVillage talk = true\n";
 
         private static Type Ours(string name) => Type("CysaRa", name);
 
@@ -119,6 +119,87 @@ namespace CysaRa.Tests
                 SetField(bond, "AllyUntil", -1);
                 Game("RandEventSystem").GetMethod("SetRandomEvent").Invoke(events, new object[] { null, nowhere });
             }
+        }
+
+        // A kill the server hears of counts toward the killer's hunt errand near its place, not far off, with the leaderboard off.
+        [Fact]
+        public void AReportedKillCountsTowardAHuntErrand()
+        {
+            Type errands = Ours("CysaRa.Content.VillageErrands");
+            string key = (string)Invoke(Ours("CysaRa.Content.Fame"), "KeyOf", LocalPlayer);
+            Invoke(errands, "EnsureLoaded");
+            object errand = Activator.CreateInstance(Ours("CysaRa.Content.VillageErrands+Errand"));
+            SetField(errand, "Kind", 1);
+            SetField(errand, "Target", "near");
+            SetField(errand, "Need", 2);
+            SetField(errand, "At", Vector(900f, 0f, 900f));
+            var active = (IDictionary)HostRun.Field(errands, "Active");
+            active[key] = errand;
+            // The stand-in's Greydwarf is of the forest's monsters, as the game's is.
+            object greydwarf = Component(Invoke(HostRun.Field(Game("ZNetScene"), "instance"), "GetPrefab", "Greydwarf"), Game("Character"));
+            object faction = HostRun.Field(greydwarf, "m_faction");
+            SetField(greydwarf, "m_faction", Enum.Parse(Game("Character+Faction"), "ForestMonsters"));
+            try
+            {
+                Slay(Spawned("Greydwarf", 910f, 900f));
+                Assert.Equal(1, HostRun.Field(errand, "Done"));
+                Slay(Spawned("Greydwarf", 1200f, 900f));
+                Assert.Equal(1, HostRun.Field(errand, "Done"));
+                Slay(Spawned("Greydwarf", 890f, 905f));
+                Assert.Equal(2, HostRun.Field(errand, "Done"));
+            }
+            finally
+            {
+                active.Remove(key);
+                SetField(greydwarf, "m_faction", faction);
+            }
+        }
+
+        // Slaying a villager lowers the killer's Hearthguard reputation, noted in the ledger; slaying a fighter of a
+        // side the killer has a pact with breaks it.
+        [Fact]
+        public void SlayingAVillagerOrAFighterOfASideAtPeaceCostsTheKiller()
+        {
+            Type fame = Ours("CysaRa.Content.Fame");
+            Type diplomacy = Ours("CysaRa.Content.Diplomacy");
+            string key = (string)Invoke(fame, "KeyOf", LocalPlayer);
+            int reputation = (int)Invoke(fame, "Reputation", key);
+            var kept = (int[])HostRun.Field(Invoke(diplomacy, "BondOf", key, 1, true), "Ledger");
+            int slain = kept[2];
+            Slay(Spawned("MP_Villager", 950f, -900f));
+            Assert.True((int)Invoke(fame, "Reputation", key) <= reputation - 8, "the villager's death cost no reputation");
+            Assert.Equal(slain - 8, kept[2]);
+
+            object bond = Invoke(diplomacy, "BondOf", key, 3, true);
+            SetField(bond, "PactUntil", 100000);
+            int broken = (int)HostRun.Field(bond, "Broken");
+            object fighter = Spawned("Greydwarf", 950f, -920f);
+            Invoke(Invoke(Component(fighter, Game("ZNetView")), "GetZDO"), "Set", "MP_FactionSide", 3);
+            try
+            {
+                Slay(fighter);
+                Assert.Equal(broken + 1, HostRun.Field(bond, "Broken"));
+                Assert.True((int)HostRun.Field(bond, "PactUntil") < 100000, "the pact outlived the kill");
+            }
+            finally
+            {
+                SetField(bond, "PactUntil", -1);
+                SetField(bond, "WarUntil", -1);
+            }
+        }
+
+        private static object Spawned(string prefab, float x, float z)
+        {
+            object zdo = Invoke(HostRun.Field(Game("ZDOMan"), "instance"), "CreateNewZDO", Vector(x, 0f, z), Hash(prefab));
+            return Invoke(HostRun.Field(Game("ZNetScene"), "instance"), "CreateObject", zdo);
+        }
+
+        // The local player's blow that kills.
+        private static void Slay(object creature)
+        {
+            object hit = Activator.CreateInstance(Game("HitData"), 1e10f);
+            Invoke(hit, "SetAttacker", LocalPlayer);
+            Invoke(Component(creature, Game("Character")), "Damage", hit);
         }
 
         private static object Raid(string name)

@@ -139,6 +139,7 @@ namespace CysaRa.Tests
             object greydwarf = Component(Invoke(HostRun.Field(Game("ZNetScene"), "instance"), "GetPrefab", "Greydwarf"), Game("Character"));
             object faction = HostRun.Field(greydwarf, "m_faction");
             SetField(greydwarf, "m_faction", Enum.Parse(Game("Character+Faction"), "ForestMonsters"));
+            bool board = Leaderboard(false);
             try
             {
                 Slay(Spawned("Greydwarf", 910f, 900f));
@@ -152,6 +153,7 @@ namespace CysaRa.Tests
             {
                 active.Remove(key);
                 SetField(greydwarf, "m_faction", faction);
+                Leaderboard(board);
             }
         }
 
@@ -166,17 +168,17 @@ namespace CysaRa.Tests
             int reputation = (int)Invoke(fame, "Reputation", key);
             var kept = (int[])HostRun.Field(Invoke(diplomacy, "BondOf", key, 1, true), "Ledger");
             int slain = kept[2];
-            Slay(Spawned("MP_Villager", 950f, -900f));
-            Assert.True((int)Invoke(fame, "Reputation", key) <= reputation - 8, "the villager's death cost no reputation");
-            Assert.Equal(slain - 8, kept[2]);
-
             object bond = Invoke(diplomacy, "BondOf", key, 3, true);
             SetField(bond, "PactUntil", 100000);
             int broken = (int)HostRun.Field(bond, "Broken");
             object fighter = Spawned("Greydwarf", 950f, -920f);
             Invoke(Invoke(Component(fighter, Game("ZNetView")), "GetZDO"), "Set", "MP_FactionSide", 3);
+            bool board = Leaderboard(false);
             try
             {
+                Slay(Spawned("MP_Villager", 950f, -900f));
+                Assert.True((int)Invoke(fame, "Reputation", key) <= reputation - 8, "the villager's death cost no reputation");
+                Assert.Equal(slain - 8, kept[2]);
                 Slay(fighter);
                 Assert.Equal(broken + 1, HostRun.Field(bond, "Broken"));
                 Assert.True((int)HostRun.Field(bond, "PactUntil") < 100000, "the pact outlived the kill");
@@ -185,7 +187,17 @@ namespace CysaRa.Tests
             {
                 SetField(bond, "PactUntil", -1);
                 SetField(bond, "WarUntil", -1);
+                Leaderboard(board);
             }
+        }
+
+        // The kills here are handed on with "Server leaderboard" off, and stay off its rows; it was on or off before.
+        private static bool Leaderboard(bool on)
+        {
+            object entry = HostRun.Field(HostRun.Field(Ours("CysaRa.Plugin"), "ServerLeaderboard"), "_entry");
+            bool was = (bool)entry.GetType().GetProperty("Value").GetValue(entry);
+            entry.GetType().GetProperty("Value").SetValue(entry, on);
+            return was;
         }
 
         private static object Spawned(string prefab, float x, float z)

@@ -2317,6 +2317,19 @@ namespace CysaRa.Content
             _hallAdd = Column(shell, -1f);
             _hallEdit = Column(shell, -1f);
             RectTransform foot = Row(shell, 36f);
+            Bryti steward = Bryti.At(board);
+            if (steward != null)
+                SmallButton(foot, Loc.T("hall_let_bryti_go", steward.Name), 200f, false, () =>
+                {
+                    Tell(Loc.T("bryti_let_go", steward.Name));
+                    steward.LetGo();
+                    OpenHall(board);
+                });
+            else if (Bryti.On)
+                SmallButton(foot, Loc.T("hall_hire_bryti", Bryti.HireFee), 200f, false, () =>
+                {
+                    if (Bryti.Hire(board, Player.m_localPlayer)) OpenHall(board);
+                });
             Spacer(foot);
             SmallButton(foot, Loc.T("barr_close"), 100f, false, CloseHall);
             _hallAt = 0f;
@@ -2727,6 +2740,40 @@ namespace CysaRa.Content
             _excavationTitle.text = Loc.T("feata_excavation");
             _excavationFacing = Label(shell, "", 15, TextColor, TextAnchor.MiddleLeft, false);
             _excavationSummary = Label(shell, "", 14, Muted, TextAnchor.UpperLeft, false);
+            RectTransform shape = Row(shell, 36f);
+            LabelCell(shape, Loc.T("tabs_shape"));
+            SmallButton(shape, Loc.T("tabs_shape_" + Excavation.Mode.ToString().ToLowerInvariant()), 160f, false, () =>
+            {
+                Excavation.Mode = (Excavation.Shape)(((int)Excavation.Mode + 1) % Enum.GetValues(typeof(Excavation.Shape)).Length);
+                Excavation.ClampValues();
+                OpenExcavation();
+            });
+            void Number(string caption, float value, Action<float> set)
+            {
+                RectTransform row = Row(shell, 36f);
+                LabelCell(row, caption);
+                InputField field = CreateInputField(row, "", InputField.ContentType.DecimalNumber, value.ToString("0.##", CultureInfo.InvariantCulture), text =>
+                {
+                    if (float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float typed)) set(typed);
+                    Excavation.ClampValues();
+                    OpenExcavation();
+                });
+                Sized(field, 90f, 30f);
+            }
+            Number(Loc.T("tabs_length"), Excavation.Length, value => Excavation.Length = value);
+            Number(Loc.T("tabs_width"), Excavation.Width, value => Excavation.Width = value);
+            Number(Excavation.HeightCaption(), Excavation.Height, value => Excavation.Height = value);
+            Number(Loc.T("tabs_steps"), Excavation.Steps, value => Excavation.Steps = Mathf.RoundToInt(value));
+            Number(Loc.T("tabs_thickness"), Excavation.Thickness, value => Excavation.Thickness = value);
+            Number(Loc.T("tabs_slope"), Excavation.Slope, value => Excavation.Slope = value);
+            RectTransform snaps = Row(shell, 36f);
+            SmallButton(snaps, Loc.T("tabs_snap_45"), 150f, false, Excavation.Snap45);
+            SmallButton(snaps, Loc.T("tabs_snap_grid"), 150f, false, Excavation.SnapGrid);
+            SmallButton(snaps, Loc.T("tabs_match_far_end"), 150f, false, () =>
+            {
+                Excavation.MatchFarEnd();
+                OpenExcavation();
+            });
             return true;
         }
 

@@ -1,4 +1,5 @@
 // The plug-in's own VillageBanner, written from its users: the banner a village flies.
+using System.Text;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using UnityEngine;
@@ -35,7 +36,42 @@ namespace CysaRa.Content
                 // Nobody built it, so nobody may take it down with the hammer.
                 piece.m_canBeRemoved = false;
             }
+            made.AddComponent<Post>();
             PrefabManager.Instance.AddPrefab(new CustomPrefab(made, false));
+        }
+
+        /// <summary>The banner's hover, with the war's lines, and its use, the tribute paid at it.</summary>
+        internal sealed class Post : MonoBehaviour, Hoverable, Interactable
+        {
+            private VillageLife.Known Village => VillageLife.KnownNear(transform.position, 30f);
+
+            public string GetHoverName()
+            {
+                return Loc.T("village_banner");
+            }
+
+            public string GetHoverText()
+            {
+                StringBuilder text = new StringBuilder(GetHoverName());
+                FactionWar.AppendBanner(text, Village, Oaths.Of(Player.m_localPlayer));
+                return Localization.instance != null ? Localization.instance.Localize(text.ToString()) : text.ToString();
+            }
+
+            public bool Interact(Humanoid user, bool hold, bool alt)
+            {
+                Player player = user as Player;
+                if (hold || player == null || player != Player.m_localPlayer || !FactionWar.CanTribute(Village, Oaths.Of(player)))
+                {
+                    return false;
+                }
+                FactionWar.AskTribute(player);
+                return true;
+            }
+
+            public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+            {
+                return false;
+            }
         }
     }
 }

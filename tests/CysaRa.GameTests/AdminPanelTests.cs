@@ -1,6 +1,6 @@
 // Tests of the admin panel through one start of the host in this process: the panel opened with its key, the creature
 // spawner, the settings page's groups and search, the Audit log of a setting switched on its card, the supporters' list, the starting values a joining client asks for,
-// and the Leaderboard and Factions tabs.
+// the Leaderboard and Factions tabs, and the excavation window.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -15,8 +15,8 @@ namespace CysaRa.Tests
     [Collection(HostRun.InProcess)]
     public class AdminPanelTests
     {
-        internal const string Settings = "[0 - Features]\nStarting values for new players = true\n"
-            + "[3 - Building]\nSupporter names = true\n"
+        internal const string Settings = "[0 - Features]\nStarting values for new players = true\nExcavation = true\n"
+            + "[3 - Building]\nSupporter names = true\nExcavation key = Keypad3\n"
             + "[6 - World]\nAdmin panel key = F7\nServer leaderboard = true\nLeaderboard key = F8\nNPC factions = true\nVillage = true\nFaction war = true\n";
 
         // What was seen at each step, in the order the steps ran.
@@ -270,6 +270,43 @@ namespace CysaRa.Tests
         public void ANewCharacterAsksForItsStartingValuesOnceTheServersSettingsArrive()
         {
             Assert.Equal(1, Seen.Value["asked"]);
+        }
+
+        // The excavation window, opened with its key while a pickaxe is held: the shape picked and the sizes typed in it
+        // are what the dig takes, and its snaps turn the facing to 45° and onto the grid.
+        [Fact]
+        public void TheExcavationWindowSetsWhatTheDigTakesAndItsSnapsTurnTheFacing()
+        {
+            _context = HostRun.InProcessStart;
+            Type excavation = Type("CysaRa", "CysaRa.Content.Excavation");
+            object player = HostRun.LocalPlayer;
+            object pickaxe = Call(player, "PickupPrefab", Call(Get(Type("assembly_valheim", "ObjectDB"), "instance"), "GetItemPrefab", "PickaxeAntler"), 0, true);
+            Put(Get(pickaxe, "m_shared"), "m_skillType", Enum.Parse(Type("assembly_valheim", "Skills+SkillType"), "Pickaxes"));
+            Call(player, "EquipItem", pickaxe, true);
+            try
+            {
+                Press("Keypad3");
+                Click(ButtonWith(Get(Panel, "_excavation"), "Pit"));
+                foreach ((int field, string text) in new[] { (0, "12"), (1, "6"), (2, "3") })
+                {
+                    object[] fields = (object[])Call(Get(Panel, "_excavation"), "GetComponentsInChildren", Type("UnityEngine", "UnityEngine.UI.InputField"), true);
+                    Call(Get(fields[field], "onEndEdit"), "Invoke", text);
+                    Frames();
+                }
+                object job = Call(excavation, "Current", player);
+                Assert.Equal("Line 12 6 3", string.Join(" ", new[] { "Mode", "Length", "Width", "Height" }.Select(name => Get(job, name))));
+                Put(excavation, "Yaw", 67f);
+                Click(ButtonWith(Get(Panel, "_excavation"), "Snap to 45°"));
+                Assert.Equal(45f, Get(excavation, "Yaw"));
+                Click(ButtonWith(Get(Panel, "_excavation"), "Snap to the grid"));
+                Assert.EndsWith(", on the grid", (string)Get(Get(Panel, "_excavationFacing"), "text"));
+            }
+            finally
+            {
+                Call(excavation, "Close");
+                Call(player, "UnequipItem", pickaxe, false);
+                Call(Call(player, "GetInventory"), "RemoveItem", pickaxe);
+            }
         }
 
         // ── Reaching the started game ══════════════════════

@@ -3,6 +3,7 @@
 // style's count and each village's place, distance and style, the village's lore reads in English, and the admin
 // panel, leaderboard and diplomacy keys open and close their windows.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -20,6 +21,7 @@ namespace CysaRa.Tests
             "Village = true\n" +
             "NPC factions = true\n" +
             "Faction war = true\n" +
+            "Village oaths = true\n" +
             "Faction fame = true\n" +
             "Villages in every biome = true\n" +
             "Diplomacy = true\n" +
@@ -106,6 +108,60 @@ namespace CysaRa.Tests
             Assert.Equal("Leaderboard", seen["leaderboard tab"]);
             Assert.Equal(true, seen["diplomacy opened"]);
             Assert.Equal(false, seen["diplomacy closed"]);
+        }
+
+        // A player sworn to the Hearthguard at the banner of a village of theirs in the war: its hover shows the war's lines
+        // with the tribute, and its use pays the tribute, which the server takes.
+        [Fact]
+        public void TheVillageBannerShowsTheWarsLinesAndTakesASwornPlayersTribute()
+        {
+            Type life = HostRun.Type("CysaRa", "CysaRa.Content.VillageLife");
+            Type oaths = HostRun.Type("CysaRa", "CysaRa.Content.Oaths");
+            object player = HostRun.LocalPlayer;
+            object at = HostRun.Vector(3000f, 0f, 3000f);
+            object was = Get(Get(player, "transform"), "position");
+            object place = Activator.CreateInstance(HostRun.Type("CysaRa", "CysaRa.Content.VillageLife+Place"));
+            object known = Activator.CreateInstance(HostRun.Type("CysaRa", "CysaRa.Content.VillageLife+Known"));
+            foreach (object village in new[] { place, known })
+            {
+                HostRun.SetField(village, "Centre", at);
+                HostRun.SetField(village, "Clan", 1);
+            }
+            HostRun.SetField(known, "War", true);
+            IList places = (IList)Get(life, "List");
+            IList heard = (IList)Get(life, "Heard");
+            string key = (string)HostRun.Invoke(HostRun.Type("CysaRa", "CysaRa.Content.Fame"), "KeyOf", player);
+            Type unityObject = HostRun.Type("UnityEngine", "UnityEngine.Object");
+            object prefab = HostRun.Invoke(Get(HostRun.Game("ZNetScene"), "instance"), "GetPrefab", "MP_VillageBanner");
+            object banner = unityObject.GetMethod("Instantiate", new[] { unityObject }).Invoke(null, new[] { prefab });
+            object inventory = HostRun.Invoke(player, "GetInventory");
+            try
+            {
+                places.Add(place);
+                heard.Add(known);
+                Get(player, "transform").GetType().GetProperty("position").SetValue(Get(player, "transform"), at);
+                Get(banner, "transform").GetType().GetProperty("position").SetValue(Get(banner, "transform"), at);
+                HostRun.Invoke(oaths, "Set", key, 1);
+                HostRun.Invoke(HostRun.Invoke(HostRun.Component(player, HostRun.Game("ZNetView")), "GetZDO"), "Set", "MP_FactionOath", 1);
+                HostRun.SetField(oaths, "_nextRefresh", 0f);
+                HostRun.Invoke(oaths, "ClientTick");
+                object coins = HostRun.Invoke(inventory, "AddItem", "Coins", 50, 1, 0, 0L, "", false, false, false, false);
+                object post = HostRun.Component(banner, HostRun.Type("CysaRa", "CysaRa.Content.VillageBanner+Post"));
+                string hover = (string)HostRun.Invoke(post, "GetHoverText");
+                Assert.Contains("All is calm.", hover);
+                Assert.Contains("Tribute: 50 coins", hover);
+                Assert.True((bool)HostRun.Invoke(post, "Interact", player, false, false));
+                Assert.True((float)Get(place, "Tribute") > 0f);
+                Assert.Equal(0, HostRun.Invoke(inventory, "CountItems", (string)Get(Get(coins, "m_shared"), "m_name"), -1, true));
+            }
+            finally
+            {
+                places.Remove(place);
+                heard.Remove(known);
+                HostRun.Invoke(oaths, "Set", key, 0);
+                Get(player, "transform").GetType().GetProperty("position").SetValue(Get(player, "transform"), was);
+                HostRun.Invoke(unityObject, "Destroy", banner);
+            }
         }
 
         // ── Reaching the started game ══════════════════════

@@ -135,16 +135,21 @@ namespace CysaRa.Tests
             object prefab = HostRun.Invoke(Get(HostRun.Game("ZNetScene"), "instance"), "GetPrefab", "MP_VillageBanner");
             object banner = unityObject.GetMethod("Instantiate", new[] { unityObject }).Invoke(null, new[] { prefab });
             object inventory = HostRun.Invoke(player, "GetInventory");
+            // The oath on the server's record and on the player's own data, as this machine reads it.
+            void Swear(int oath)
+            {
+                HostRun.Invoke(oaths, "Set", key, oath);
+                HostRun.Invoke(HostRun.Invoke(HostRun.Component(player, HostRun.Game("ZNetView")), "GetZDO"), "Set", "MP_FactionOath", oath);
+                HostRun.SetField(oaths, "_nextRefresh", 0f);
+                HostRun.Invoke(oaths, "ClientTick");
+            }
             try
             {
                 places.Add(place);
                 heard.Add(known);
                 Get(player, "transform").GetType().GetProperty("position").SetValue(Get(player, "transform"), at);
                 Get(banner, "transform").GetType().GetProperty("position").SetValue(Get(banner, "transform"), at);
-                HostRun.Invoke(oaths, "Set", key, 1);
-                HostRun.Invoke(HostRun.Invoke(HostRun.Component(player, HostRun.Game("ZNetView")), "GetZDO"), "Set", "MP_FactionOath", 1);
-                HostRun.SetField(oaths, "_nextRefresh", 0f);
-                HostRun.Invoke(oaths, "ClientTick");
+                Swear(1);
                 object coins = HostRun.Invoke(inventory, "AddItem", "Coins", 50, 1, 0, 0L, "", false, false, false, false);
                 object post = HostRun.Component(banner, HostRun.Type("CysaRa", "CysaRa.Content.VillageBanner+Post"));
                 string hover = (string)HostRun.Invoke(post, "GetHoverText");
@@ -158,7 +163,7 @@ namespace CysaRa.Tests
             {
                 places.Remove(place);
                 heard.Remove(known);
-                HostRun.Invoke(oaths, "Set", key, 0);
+                Swear(0);
                 Get(player, "transform").GetType().GetProperty("position").SetValue(Get(player, "transform"), was);
                 HostRun.Invoke(unityObject, "Destroy", banner);
             }

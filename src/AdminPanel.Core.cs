@@ -2728,6 +2728,7 @@ namespace CysaRa.Content
         private static Text _excavationFacing;
         private static Text _excavationSummary;
         private static Text _excavationTitle;
+        private static Button _excavationAction;
 
         internal static bool ExcavationOpen => _excavation != null;
 
@@ -2774,13 +2775,14 @@ namespace CysaRa.Content
                 Excavation.MatchFarEnd();
                 OpenExcavation();
             });
+            _excavationAction = SmallButton(Row(shell, 36f), Loc.T("tabs_dig"), 150f, true, Excavation.Dig);
             return true;
         }
 
         internal static void RefreshExcavation(string facing, string summary, string mode)
         {
             if (_excavation == null) return;
-            _excavationTitle.text = Loc.T("feata_excavation") + "   <color=#a99bb0>" + mode + "</color>";
+            SetText(_excavationAction, mode);
             _excavationFacing.text = facing ?? "";
             _excavationSummary.text = summary ?? "";
         }
@@ -2798,6 +2800,7 @@ namespace CysaRa.Content
             _excavationFacing = null;
             _excavationSummary = null;
             _excavationTitle = null;
+            _excavationAction = null;
         }
 
         // A short list of choices under a button; picking one closes it.

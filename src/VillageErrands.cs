@@ -354,6 +354,7 @@ namespace CysaRa.Content
         /// </summary>
         internal static void Killed(ZDOID attacker, ZDO body, string prefab)
         {
+            EnsureLoaded();
             if (!Tracking || body == null || Active.Count == 0)
             {
                 return;
@@ -399,6 +400,7 @@ namespace CysaRa.Content
         /// </summary>
         internal static void RaidHeld(VillageLife.Place place, IEnumerable<ZDOID> fighters)
         {
+            EnsureLoaded();
             if (!Tracking || place == null || fighters == null || Active.Count == 0)
             {
                 return;

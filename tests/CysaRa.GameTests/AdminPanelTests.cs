@@ -273,7 +273,7 @@ namespace CysaRa.Tests
         }
 
         // The excavation window, opened with its key while a pickaxe is held: the shape picked and the sizes typed in it
-        // are what the dig takes, and its snaps turn the facing to 45° and onto the grid.
+        // are what the dig takes, its snaps turn the facing to 45° and onto the grid, and its action digs.
         [Fact]
         public void TheExcavationWindowSetsWhatTheDigTakesAndItsSnapsTurnTheFacing()
         {
@@ -300,6 +300,12 @@ namespace CysaRa.Tests
                 Assert.Equal(45f, Get(excavation, "Yaw"));
                 Click(ButtonWith(Get(Panel, "_excavation"), "Snap to the grid"));
                 Assert.EndsWith(", on the grid", (string)Get(Get(Panel, "_excavationFacing"), "text"));
+                // The window's action digs: the dig closes the window, or says why it could not (the stand-in's world has
+                // no ground under it).
+                var log = (IList)Get(Get(Type("assembly_valheim", "MessageHud"), "instance"), "m_messageLog");
+                int before = log.Count;
+                Click(ButtonWith(Get(Panel, "_excavation"), "Dig"));
+                Assert.True(log.Count == before + 1 || !(bool)Get(Panel, "ExcavationOpen"), "the window's action did not dig");
             }
             finally
             {

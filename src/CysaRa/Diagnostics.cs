@@ -52,6 +52,7 @@ namespace CysaRa
             || string.Equals(word, "gravejarl", StringComparison.OrdinalIgnoreCase)
             || string.Equals(word, "ulfarr", StringComparison.OrdinalIgnoreCase)
             || string.Equals(word, "bokr", StringComparison.OrdinalIgnoreCase)
+            || string.Equals(word, "audulfr", StringComparison.OrdinalIgnoreCase)
             || string.Equals(word, "thogn", StringComparison.OrdinalIgnoreCase)
             || string.Equals(word, "hraevengr", StringComparison.OrdinalIgnoreCase)
             || string.Equals(word, "hallow", StringComparison.OrdinalIgnoreCase);
@@ -846,6 +847,14 @@ namespace CysaRa
                 {
                     foreach (var line in (args.Length > 1 && string.Equals(args[1], "clear", StringComparison.OrdinalIgnoreCase)
                         ? Bokr.Clear() : Bokr.Summon()))
+                        Print(line);
+                    return;
+                }
+
+                if (args != null && args.Length > 0 && string.Equals(args[0], "audulfr", StringComparison.OrdinalIgnoreCase))
+                {
+                    foreach (var line in (args.Length > 1 && string.Equals(args[1], "clear", StringComparison.OrdinalIgnoreCase)
+                        ? Audulfr.Clear() : Audulfr.Summon()))
                         Print(line);
                     return;
                 }

@@ -1235,6 +1235,7 @@ namespace CysaRa.Content
             if (placed > 0)
             {
                 Plugin.Log.LogInfo($"Replay boss altars: this world was made before it had {what}, so {placed} were set down in land nobody has explored yet. They appear when that ground is first visited, and Hugin marks the nearest one.");
+                PointTo(Player.m_localPlayer, name, AltarPins[Array.IndexOf(AltarNames, name)]);
             }
             else
             {

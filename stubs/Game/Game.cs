@@ -62,7 +62,8 @@ public partial class Game : MonoBehaviour
         }
         if (ZRoutedRpc.instance != null)
         {
-            ZRoutedRpc.instance.Register<string, Vector3, bool>("DiscoverClosestLocation", RPC_DiscoverClosestLocation);
+            ZRoutedRpc.instance.Register<string, Vector3, string, int, bool>("DiscoverClosestLocation", RPC_DiscoverClosestLocation);
+            ZRoutedRpc.instance.Register<string, int, Vector3>("DiscoverLocationResponse", RPC_DiscoverLocationResponse);
         }
     }
 
@@ -329,19 +330,35 @@ public partial class Game : MonoBehaviour
     {
         if (ZRoutedRpc.instance != null)
         {
-            ZRoutedRpc.instance.InvokeRoutedRPC("DiscoverClosestLocation", name, point, discoverAll);
+            ZRoutedRpc.instance.InvokeRoutedRPC("DiscoverClosestLocation", name, point, pinName, pinType, discoverAll);
         }
         else
         {
-            RPC_DiscoverClosestLocation(ZNet.GetUID(), name, point, discoverAll);
+            RPC_DiscoverClosestLocation(ZNet.GetUID(), name, point, pinName, pinType, discoverAll);
         }
     }
 
-    public void RPC_DiscoverClosestLocation(long sender, string name, Vector3 point, bool discoverAll)
+    /// <summary>The server finds the nearest instance and sends its place back to the asker as a pin.</summary>
+    public void RPC_DiscoverClosestLocation(long sender, string name, Vector3 point, string pinName, int pinType, bool discoverAll)
     {
-        if (ZoneSystem.instance != null)
+        if (ZoneSystem.instance != null && ZoneSystem.instance.FindClosestLocation(name, point, out ZoneSystem.LocationInstance closest))
         {
-            ZoneSystem.instance.FindClosestLocation(name, point, out ZoneSystem.LocationInstance closest);
+            if (ZRoutedRpc.instance != null)
+            {
+                ZRoutedRpc.instance.InvokeRoutedRPC(sender, "DiscoverLocationResponse", pinName, pinType, closest.m_position);
+            }
+            else
+            {
+                RPC_DiscoverLocationResponse(sender, pinName, pinType, closest.m_position);
+            }
+        }
+    }
+
+    public void RPC_DiscoverLocationResponse(long sender, string pinName, int pinType, Vector3 position)
+    {
+        if (Minimap.instance != null)
+        {
+            Minimap.instance.AddPin(position, (Minimap.PinType)pinType, pinName, true, false);
         }
     }
 

@@ -291,6 +291,7 @@ internal static class VaultWorn
             if (trigger == "full_bar")
             {
                 DalretorSet.FullBar(player);
+                WolfMoon.FullBar(player, skip);
             }
         }
         finally

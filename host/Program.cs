@@ -76,6 +76,7 @@ namespace Host
                 string command = line.Trim();
                 if (command == "quit")
                 {
+                    Run("quitting", Application.Quit);
                     break;
                 }
                 if (command.Length == 0)
@@ -98,10 +99,6 @@ namespace Host
                 ShowPrinted();
             }
 
-            if (!Application.HasQuit)
-            {
-                Run("quitting", EngineStandIn.Quit);
-            }
             ShowPrinted();
             BepInEx.Logging.Logger.Listeners.Remove(consoleListener);
             return 0;

@@ -78,6 +78,11 @@ public partial class Game : MonoBehaviour
         }
     }
 
+    public void OnApplicationQuit()
+    {
+        Shutdown();
+    }
+
     public void Update()
     {
         m_saveTimer += Time.deltaTime;

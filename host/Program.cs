@@ -76,7 +76,6 @@ namespace Host
                 string command = line.Trim();
                 if (command == "quit")
                 {
-                    Run("quitting", Application.Quit);
                     break;
                 }
                 if (command.Length == 0)
@@ -99,6 +98,10 @@ namespace Host
                 ShowPrinted();
             }
 
+            if (!Application.HasQuit)
+            {
+                Run("quitting", Application.Quit);
+            }
             ShowPrinted();
             BepInEx.Logging.Logger.Listeners.Remove(consoleListener);
             return 0;

@@ -61,14 +61,20 @@ namespace CysaRa.Tests
                 + VillageCommandAndKeyTests.Settings + AdminPanelTests.Settings + CompanionTests.Settings + UncalledPartsTests.Settings
                 + JoinedCallsTests.Settings + DualWieldTests.Settings + SagaStoneTests.Settings + EnchantTests.Settings + ChestLockTests.Settings
                 + OrderTests.Settings + LanternTests.Settings);
-            // The world stays up after the host's input ends, and the tests go on in it; its folder goes with the process.
+            // The world stays up while the host waits for its first line, and the tests go on in it; its folder goes with the process.
             AppDomain.CurrentDomain.ProcessExit += (sender, arguments) => Remove(folder);
             return StartInProcess(folder);
         }
 
+        // The host's input, stopping it where it waits for its first line, before the end of input would quit the game.
+        private sealed class HeldAtFirstLine : TextReader
+        {
+            public override string ReadLine() => throw new OperationCanceledException("the host waits for its first line");
+        }
+
         /// <summary>
         /// Runs the host's Main on the folder inside this process, in a load context of its own so that its static state does
-        /// not mix with the other tests', with no lines typed.
+        /// not mix with the other tests', until it waits for its first line.
         /// </summary>
         private static AssemblyLoadContext StartInProcess(string gameFolder)
         {
@@ -79,9 +85,12 @@ namespace CysaRa.Tests
             TextReader input = System.Console.In;
             try
             {
-                System.Console.SetIn(new StringReader(string.Empty));
-                object exit = host.GetType("Host.Program", true).GetMethod("Main").Invoke(null, new object[] { new[] { gameFolder } });
-                Assert.Equal(0, exit);
+                System.Console.SetIn(new HeldAtFirstLine());
+                host.GetType("Host.Program", true).GetMethod("Main").Invoke(null, new object[] { new[] { gameFolder } });
+                Assert.Fail("the host stopped before it read a line");
+            }
+            catch (TargetInvocationException stopped) when (stopped.InnerException is OperationCanceledException)
+            {
             }
             finally
             {

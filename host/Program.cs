@@ -100,7 +100,7 @@ namespace Host
 
             if (!Application.HasQuit)
             {
-                Run("quitting", EngineStandIn.Quit);
+                Run("quitting", Application.Quit);
             }
             ShowPrinted();
             BepInEx.Logging.Logger.Listeners.Remove(consoleListener);

@@ -622,12 +622,12 @@ internal static class DiplomacyPanel
 
             int relation = FactionBook.Relation(side.Id, other.Id);
             string name = "<color=#" + Hex(Colours[other.Id]) + ">" + FactionBook.Name(other.Id) + "</color>";
-            // Relation 0 counts as friend and 2 as neutral; any other value is listed as a foe.
-            if (relation == 0)
+            // Allied sides are listed as friends and neutral ones as neutral; any other value is listed as a foe.
+            if (relation == FactionBook.Allied)
             {
                 friends.Add(name);
             }
-            else if (relation == 2)
+            else if (relation == FactionBook.Neutral)
             {
                 neutral.Add(name);
             }

@@ -629,11 +629,11 @@ namespace CysaRa.Content
             }
             if (Time.time >= _mendAgain && CompanionLabour.NeedsMending(_bag, _humanoid))
             {
-                _mender = CompanionLabour.FindMender(_bag, _humanoid, home, WorkRange, OwnerId);
+                _mender = CompanionLabour.FindMender(_bag, _humanoid, home, CompanionPrefs.Capped(CompanionPrefs.Of(Zdo).Reach, WorkRange), OwnerId);
             }
             if (_mender == null)
             {
-                _gather = CompanionLabour.Find(Body, _humanoid, _bag, home, WorkRange, OwnerId, null, null, out string refusal);
+                _gather = CompanionLabour.Find(Body, _humanoid, _bag, home, CompanionPrefs.Capped(CompanionPrefs.Of(Zdo).Reach, WorkRange), OwnerId, null, null, out string refusal);
                 if (_gather.Target == null)
                 {
                     // Told to the owner: the nearest work it had no tool good enough for.
@@ -648,7 +648,7 @@ namespace CysaRa.Content
         private Container FindChest(Vector3 home)
         {
             Container best = null;
-            foreach (Container chest in Nearby.Containers(home, Or(Plugin.GathererChestRange, CompanionJobs.ChestRange)))
+            foreach (Container chest in Nearby.Containers(home, CompanionPrefs.Capped(CompanionPrefs.Of(Zdo).Chests, Or(Plugin.GathererChestRange, CompanionJobs.ChestRange))))
             {
                 if (chest == null || chest.IsInUse() || !CompanionSense.OwnerCanUse(chest, OwnerId) || (best != null &&
                     Vector3.Distance(transform.position, chest.transform.position) >= Vector3.Distance(transform.position, best.transform.position)))
@@ -677,7 +677,7 @@ namespace CysaRa.Content
 
         private void LookForBuilding()
         {
-            float range = Plugin.BuilderWorkRange != null && Plugin.BuilderWorkRange.Value > 0f ? Plugin.BuilderWorkRange.Value : WorkRange;
+            float range = CompanionPrefs.Capped(CompanionPrefs.Of(Zdo).Reach, Plugin.BuilderWorkRange != null && Plugin.BuilderWorkRange.Value > 0f ? Plugin.BuilderWorkRange.Value : WorkRange);
             _build = CompanionBuild.Find(Body, _bag, range, HomeSpot, OwnerId);
             if (_build.Target == null)
             {

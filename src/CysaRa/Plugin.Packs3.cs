@@ -808,7 +808,7 @@ namespace CysaRa
             CysaRa.Content.CompanionPrefs.GuardReach = Own(Config.Bind(SecContent, "Companion guard radius", 0f,
                 "How far, in metres, your guarding companions watch around their post; it can only bring the server's radius in. 0 keeps the server's. On a server that controls player options, the server's value is used while you are connected."), 0f);
             CysaRa.Content.CompanionPrefs.RecallReach = Own(Config.Bind(SecContent, "Companion recall reach", 0f,
-                "How far, in metres, your companions stray before they are called back to you; it can only bring the server's reach in. 0 keeps the server's. On a server that controls player options, the server's value is used while you are connected."), 0f);
+                "How far from you, in metres, your companions come through a portal with you; it can only bring the server's reach in. 0 keeps the server's. On a server that controls player options, the server's value is used while you are connected."), 0f);
             CysaRa.Content.CompanionPrefs.RetreatAt = Own(Config.Bind(SecContent, "Companion retreat at", 0f, new ConfigDescription(
                 "The share of its health, from 0 to 1, at which your companion draws back from a fight. 0 keeps the server's. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<float>(0f, 1f))), 0f);

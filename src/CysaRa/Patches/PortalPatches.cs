@@ -370,9 +370,10 @@ namespace CysaRa.Patches
                 bool isCompanion = item.m_group == "CysaRaCompanion";
                 bool takeIt = isCompanion ? recallRange > 0f || followsEnabled : followsEnabled;
                 // For example, with a recall distance of 40 a companion within 40 m comes; with a
-                // recall distance of 10 the 15 m floor applies.
+                // recall distance of 10 the 15 m floor applies. Its owner's recall reach of 20 brings
+                // 40 in to 20.
                 float withinReach = isCompanion
-                    ? (recallRange > 0f ? Mathf.Max(FollowRange, recallRange) : FollowRange)
+                    ? (recallRange > 0f ? Mathf.Max(FollowRange, CompanionPrefs.Capped(CompanionPrefs.Of(item).Recall, recallRange)) : FollowRange)
                     : radius;
                 float distance = Vector3.Distance(item.transform.position, centre);
                 if (!takeIt || distance > withinReach) continue;

@@ -190,8 +190,8 @@ namespace CysaRa
                 "Adds a page to the radial menu with buttons for CysaRa's keys and settings. On a server that controls player options, the server's value is used while you are connected."), false);
             PanelScaleSetting = Config.Bind(SecQoL, "Panel scale", 0f,
                 "How big CysaRa's windows are drawn (0.25 to 3). 0 sizes them by the screen.");
-            HudBarLongest = Config.Bind(SecQoL, "HUD bar longest", 0f,
-                "The longest, in pixels, the health, stamina and eitr bars may grow (128 to 2000). 0 keeps the built-in length.");
+            HudBarLongest = Config.Bind(SecQoL, "HUD bar longest", 400f,
+                "The longest, in pixels, the health, stamina and eitr bars may grow (128 to 2000); a longer bar is cut to it.");
             RadialMenuExtras = Config.Bind(SecQoL, "Radial menu extras", "",
                 "Buttons of your own for the radial menu, as Label=action pairs apart by commas, where the action is a console line or a method to run.");
             RadialMenuAllowedMethods = Bind(SecQoL, "Radial menu allowed methods", "",
@@ -290,8 +290,8 @@ namespace CysaRa
                 "How strong the effects of CysaRa's own skills are (0.25 to 3). 1 is as made. This is a server setting.");
             MountWhistleKey = Config.Bind(SecPlayer, "Mount whistle key", KeyboardShortcut.Empty,
                 "The key that whistles for your mount to come to you. Empty turns the key off.");
-            CrouchHeight = Bind(SecPlayer, "Crouch height", 0f,
-                "How tall your body is while crouching, as a share of standing height (0.5 to 1), when Smaller body when crouching is on. 0 keeps the built-in 0.7. This is a server setting.");
+            CrouchHeight = Bind(SecPlayer, "Crouch height", 0.7f,
+                "How tall your body is while crouching, as a share of standing height (0.5 to 1), when Smaller body when crouching is on. This is a server setting.");
             WaterWorkedOutBy = Bind(SecPlayer, "Water worked out by", "",
                 "How water's depth and flow are worked out for swimming and diving. Empty is the game's own way. This is a server setting.");
             FoodDurationMultiplier = Bind(SecPlayer, "Food duration multiplier", 1f,
@@ -514,18 +514,18 @@ namespace CysaRa
                 "Lets players fly a free camera around their building with the build camera key, to look at it from anywhere. This is a server setting.");
             BuildCameraPlacement = Bind(SecBuild, "Build camera placement", false,
                 "Lets you place and remove pieces while looking through the build camera. This is a server setting.");
-            BuildCameraReach = Bind(SecBuild, "Build camera reach", 0f,
-                "How far, in metres, you can place and remove pieces from the build camera (10 to 100). This is a server setting.");
-            GroundCollectRange = Bind(SecBuild, "Ground collect range", 0f,
+            BuildCameraReach = Bind(SecBuild, "Build camera reach", 50f,
+                "How far, in metres, you can place and remove pieces from the build camera (10 to 100), when Build camera placement is on. This is a server setting.");
+            GroundCollectRange = Bind(SecBuild, "Ground collect range", 10f,
                 "How far, in metres, a chest reaches for items on the ground (1 to 20), when Chests collect items on the ground is on. This is a server setting.");
             GroundCollectOnlyHeld = Bind(SecBuild, "Ground collect only held", false,
                 "Chests only pick up items of kinds they already hold. This is a server setting.");
-            GroundCollectDelay = Bind(SecBuild, "Ground collect delay", 0f,
+            GroundCollectDelay = Bind(SecBuild, "Ground collect delay", 10f,
                 "How many seconds an item lies on the ground before a chest picks it up (2 to 900). This is a server setting.");
             BuildCameraDistance = Bind(SecBuild, "Build camera distance", 0f,
                 "How far, in metres, the build camera may move from your character. 0 sets no limit. This is a server setting.");
-            BuildCameraSpeed = Bind(SecBuild, "Build camera speed", 0f,
-                "The fastest the build camera flies (2 to 100). 0 keeps the game's free camera speed. This is a server setting.");
+            BuildCameraSpeed = Bind(SecBuild, "Build camera speed", 100f,
+                "The fastest the build camera flies (2 to 100); a faster free camera is slowed to it and a slower one is left as it is. This is a server setting.");
             BuildCameraWheelTurns = Own(Config.Bind(SecBuild, "Build camera wheel turns pieces", false,
                 "While flying the build camera, the mouse wheel turns the piece in your hand instead of moving the camera. On a server that controls player options, the server's value is used while you are connected."), false);
             HoeRadiusMultiplier = Range(SecBuild, "Hoe radius multiplier", 1f, 1f, 10f,
@@ -587,8 +587,8 @@ namespace CysaRa
                 "The key that steps through the snap points of the piece you aim at, nearest first, marking the chosen one; after the last, the game's own choice comes back. Empty turns the key off.");
             FreeRotationEnabled = Bind(SecBuild, "Free rotation enabled", false,
                 "Lets you turn pieces by Rotation step instead of the game's fixed step, and tilt them on the other axes with a rotation gizmo while building. This is a server setting.");
-            RotationStep = Bind(SecBuild, "Rotation step", 0f,
-                "How many degrees one turn of the mouse wheel rotates a piece while Free rotation enabled is on (1 to 90). 0 keeps the game's 22.5. This is a server setting.");
+            RotationStep = Bind(SecBuild, "Rotation step", 22.5f,
+                "How many degrees one turn of the mouse wheel rotates a piece while Free rotation enabled is on (1 to 90). The game's is 22.5. This is a server setting.");
             TiltForwardKey = Config.Bind(SecBuild, "Tilt forward key", KeyboardShortcut.Empty,
                 "The key that tilts the piece in your hand forward, when Free rotation enabled is on. Empty turns the key off.");
             TiltBackKey = Config.Bind(SecBuild, "Tilt back key", KeyboardShortcut.Empty,
@@ -713,8 +713,8 @@ namespace CysaRa
                 "Multiplies what berries, mushrooms and other pickables give. 1 is the game's own. This is a server setting.");
             AllTamesCanFollow = Bind(SecCraft, "All tames can follow", false,
                 "Any tame creature can be told to follow you or stay, not only those the game lets follow. This is a server setting.");
-            MultiCraftAmount = Bind(SecCraft, "Multi craft amount", 0,
-                "How many items holding the craft button makes at once (2 to 100). 0 keeps the game's own 5. This is a server setting.");
+            MultiCraftAmount = Bind(SecCraft, "Multi craft amount", 5,
+                "How many items holding the craft button makes at once (2 to 100). The game's own is 5. This is a server setting.");
             RepairEverythingAtOnce = Bind(SecCraft, "Repair everything at once", false,
                 "One press of repair at a station mends every item it can repair, instead of one at a time. This is a server setting.");
             GearBreaksAtZero = Bind(SecCraft, "Gear breaks at zero", false,
@@ -767,7 +767,7 @@ namespace CysaRa
                 "Multiplies how long taming takes for every creature. 1 is the game's own. This is a server setting.");
             AnimalFoodAttractionRange = Bind(SecCraft, "Animal food attraction range", 1f,
                 "Widens how far tame animals notice food to eat: 2 doubles it, up to six times. 1 or less is the game's own. This is a server setting.");
-            TamePantryRange = Bind(SecCraft, "Tame pantry range", 0f,
+            TamePantryRange = Bind(SecCraft, "Tame pantry range", 5f,
                 "How far, in metres, hungry tames look for a chest to eat from (1 to 20), when Tames eat from nearby chests is on. This is a server setting.");
             CropsGrowAnywhere = Bind(SecCraft, "Crops grow anywhere", false,
                 "Crops can be planted and grow in every biome, and stand cold and heat there. This is a server setting.");
@@ -787,8 +787,8 @@ namespace CysaRa
                 "What the obliterator does on its own: Used up sends items you use up to it, Shrine works on items near an obliterator shrine. Empty is the game's own. This is a server setting.");
             ObliteratorPassiveItems = Bind(SecCraft, "Obliterator passive items", "",
                 "Items, by name apart by commas, that Obliterator passive mode sends to the obliterator. This is a server setting.");
-            ObliteratorShrineRange = Bind(SecCraft, "Obliterator shrine range", 0f,
-                "How far, in metres, from an obliterator items are sent to it in Shrine mode of Obliterator passive mode. This is a server setting.");
+            ObliteratorShrineRange = Bind(SecCraft, "Obliterator shrine range", 30f,
+                "How far, in metres, from an obliterator you have the passive powers of the Obliterator passive items it holds, in Shrine mode of Obliterator passive mode (5 to 100). This is a server setting.");
             UpgradeTreeKey = Config.Bind(SecCraft, "Upgrade tree key", KeyboardShortcut.Empty,
                 "The key that opens the upgrade tree. Empty turns the key off.");
             CultivatorClearsWild = Bind(SecCraft, "Cultivator clears wild spawners", false,
@@ -861,8 +861,8 @@ namespace CysaRa
                 "Multiplies the chance that a creature spawns with stars (at most 100 percent). 1 is the game's own. This is a server setting.");
             FallDamageMultiplier = Range(SecCombat, "Fall damage multiplier", 1f, 0f, 5f,
                 "Multiplies the damage players take from falling (0 to 5). 1 is the game's own. This is a server setting.");
-            FallDamageCap = Bind(SecCombat, "Fall damage cap", 0,
-                "The most damage one fall can do, as a percent of the player's health. 0 or 100 sets no limit. This is a server setting.");
+            FallDamageCap = Bind(SecCombat, "Fall damage cap", 100,
+                "The most damage one fall can do to a player, after Fall damage multiplier, as a percent of the player's maximum health (0 to 100). 100 sets no limit and 0 takes fall damage away. This is a server setting.");
             NewSettingsStartOff = Bind(SecCombat, "Settings added by updates start off", false,
                 "Server settings that an update adds to cysara.cfg are written at the game's own value, off, instead of their defaults, so an update switches nothing new on. This is a server setting.");
             InstantEnemyLoot = Bind(SecCombat, "Instant enemy loot", false,
@@ -975,7 +975,7 @@ namespace CysaRa
                 "Adds the alchemist job, for companions who brew meads at fermenters and cauldrons. This is a server setting.");
             GuardPatrols = Bind(SecContent, "Guard patrols", false,
                 "Guard companions walk a patrol between the waypoints you set, when companion jobs are on. This is a server setting.");
-            GuardWatchSeconds = Bind(SecContent, "Guard watch seconds", 0,
+            GuardWatchSeconds = Bind(SecContent, "Guard watch seconds", 20,
                 "How many seconds a guard stands watch at each waypoint of its patrol (5 to 300). This is a server setting.");
             GathererCarts = Bind(SecContent, "Gatherer carts", false,
                 "Gatherer companions load a cart you give them and pull it home when full. This is a server setting.");

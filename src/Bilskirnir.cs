@@ -180,7 +180,7 @@ namespace CysaRa.Content
             {
                 // Distance from the centre as a share of the radius, 0 at centre and 1 at the
                 // edge.
-                var outer = Mathf.Clamp01(OdinsRavens.Flat(victim.transform.position - ground).magnitude / Mathf.Max(1f, wide));
+                var outer = Mathf.Clamp01(Utils.DistanceXZ(victim.transform.position, ground) / Mathf.Max(1f, wide));
                 // Damage falls off linearly to Outer at the edge. With Share 3.2 and Outer 0.45,
                 // the edge gets 1.44.
                 var took = LegendKit.Roll(player, item, Share * Mathf.Lerp(1f, Mathf.Clamp01(Outer), outer));

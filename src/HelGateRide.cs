@@ -81,10 +81,10 @@ internal sealed class HelGateRide
         if (way.sqrMagnitude < 0.01f) way = OdinsRavens.Flat(player.transform.forward);
         way.Normalize();
         // Stops 1.6 m short of an aimed creature so the ride does not end inside it.
-        float stop = Mathf.Min(far, OdinsRavens.Flat(aimed - from).magnitude - (target != null ? 1.6f : 0f));
+        float stop = Mathf.Min(far, Utils.DistanceXZ(aimed, from) - (target != null ? 1.6f : 0f));
         // If stopping short leaves under 4 m, it rides 4 m past the creature instead. For a
         // creature 3 m away, the ride is 7 m.
-        if (target != null && stop < ThroughClose) stop = Mathf.Min(far, OdinsRavens.Flat(target.transform.position - from).magnitude + ThroughPast);
+        if (target != null && stop < ThroughClose) stop = Mathf.Min(far, Utils.DistanceXZ(target.transform.position, from) + ThroughPast);
         float reached = Vegtamr.Path(from, way, stop, out landing);
         // The real ground walk may end the road early, so the check is on what was reached, not
         // what was asked for.

@@ -120,8 +120,8 @@ namespace CysaRa.Content
             foreach (var other in near)
             {
                 var offset = other.transform.position - player.transform.position;
-                var ahead = Vector3.Dot(OdinsRavens.Flat(offset), forward);
-                var wide = (OdinsRavens.Flat(offset) - forward * ahead).magnitude;
+                var ahead = Vector3.Dot(offset, forward);
+                var wide = (Vector3.ProjectOnPlane(offset, Vector3.up) - forward * ahead).magnitude;
 
                 // Only foes in front, no further than the reach and within 1.4 sideways of the
                 // line are struck. Anything behind the wielder (ahead < 0) is skipped.

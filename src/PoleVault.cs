@@ -59,7 +59,7 @@ internal sealed class PoleVault
         Vector3 move = OdinsRavens.Flat(player.GetMoveDir());
         // The move direction must point mostly opposite the facing (dot below -0.35) to vault
         // backwards; sideways input keeps the facing.
-        Vector3 way = move.sqrMagnitude > 0.01f && Vector3.Dot(move, facing) < -0.35f
+        Vector3 way = Utils.LengthXZ(player.GetMoveDir()) > 0.1f && Vector3.Dot(move, facing) < -0.35f
             ? -facing : facing;
         // Distance is clamped to 2 to 14 m after growth, so a big reach cannot fling the player
         // across the map.

@@ -75,7 +75,7 @@ namespace CysaRa.Content
             var stamina = girded ? Cheap : Stamina;
             if (!player.HaveStamina(stamina)) { LegendKit.Say(player, "legend_thrudhendr_stride_tired"); return; }
             var from = player.transform.position;
-            var way = OdinsRavens.Flat(player.GetMoveDir());
+            var way = Vector3.ProjectOnPlane(player.GetMoveDir(), Vector3.up);
             // Movement below 0.2 m/s squared length counts as standing; fall back to facing, then
             // to world forward.
             if (way.sqrMagnitude <= 0.04f) way = OdinsRavens.Flat(player.transform.forward).normalized;

@@ -317,7 +317,7 @@ namespace CysaRa.Content
             // 25 is 5 squared. Resting within 5 flat units of the old spot updates it quietly
             // without a message.
             bool fresh = !_hasRest
-                || OdinsRavens.Flat(at - _rest).sqrMagnitude > 25f;
+                || Vector3.ProjectOnPlane(at - _rest, Vector3.up).sqrMagnitude > 25f;
 
             _rest = at;
             _hasRest = true;
@@ -365,7 +365,7 @@ namespace CysaRa.Content
                 SaveRest(player, player.transform.position);
             }
 
-            return OdinsRavens.Flat(player.transform.position - _rest).magnitude;
+            return Utils.DistanceXZ(player.transform.position, _rest);
         }
 
         private static void Resting(Player player)
@@ -488,7 +488,7 @@ namespace CysaRa.Content
         private static void Running(Player player)
         {
             Vector3 at = player.transform.position;
-            Vector3 moved = OdinsRavens.Flat(at - _lastAt);
+            Vector3 moved = Vector3.ProjectOnPlane(at - _lastAt, Vector3.up);
             _lastAt = at;
 
             // 16 is 4 squared.

@@ -519,7 +519,7 @@ namespace CysaRa.Content
             // OpensAt.
             int need = level + 1;
             string line = Loc.T("legend_awake_line", pct, kills.ToString(CultureInfo.InvariantCulture),
-                Loc.T(StageWords[need]), OpensAt[need].ToString(CultureInfo.InvariantCulture));
+                Loc.T(StageWords[need]), (need >= Special ? Mathf.Min(SpecialPercent, OpensAt[Special]) : OpensAt[need]).ToString(CultureInfo.InvariantCulture));
             if (need < Special)
             {
                 line += "\n" + Loc.T("legend_awake_after", StagesFrom(need + 1));
@@ -534,7 +534,7 @@ namespace CysaRa.Content
             for (int stage = Mathf.Max(first, Projectile); stage <= Special; stage++)
             {
                 stages.Add(Loc.T("legend_stage_at", Loc.T(StageWords[stage]),
-                    OpensAt[stage].ToString(CultureInfo.InvariantCulture)));
+                    (stage >= Special ? Mathf.Min(SpecialPercent, OpensAt[Special]) : OpensAt[stage]).ToString(CultureInfo.InvariantCulture)));
             }
             return string.Join(", ", stages.ToArray());
         }

@@ -555,7 +555,7 @@ namespace CysaRa.Content
             // A single bar is used instead of a double bar so every Flipped call runs and records
             // its state. With short-circuit evaluation, a boss listed after the first one that
             // flipped would keep a stale state.
-            var changed = Flipped(MosskinPrefab, Mosskin.On) | Flipped(GravejarlPrefab, Gravejarl.On) | Flipped(VordrPrefab, Vordr.On) | Flipped(UlfarrPrefab, Ulfarr.On) | Flipped("MP_BokrAltar", Bokr.On) | Flipped("MP_ThognAltar", Thogn.On) | Flipped(HraevengrPrefab, Hraevengr.On);
+            var changed = Flipped(MosskinPrefab, Mosskin.On) | Flipped(GravejarlPrefab, Gravejarl.On) | Flipped(VordrPrefab, Vordr.On) | Flipped(UlfarrPrefab, Ulfarr.On) | Flipped("MP_BokrAltar", Bokr.On) | Flipped("MP_ThognAltar", Thogn.On) | Flipped(HraevengrPrefab, Hraevengr.On) | Flipped(KrakenPrefab, KrakenAltarsOn);
             if (!changed) return;
             TopUp();
         }

@@ -36,7 +36,7 @@ namespace CysaRa
             HornLeavesStayers = Bind(SecQoL, "Horn leaves stayers", false,
                 "Companions told to stay keep their place when a horn is sounded. This is a server setting.");
             QuickFillKey = Config.Bind(SecQoL, "Quick fill key", KeyboardShortcut.Empty,
-                "The key that fills the station you look at with fuel and ore from your bag, when Quick fill stations is on. Empty turns the key off.");
+                "Hold this key while you use a station to fill it with as much of its fuel or ore from your bag as fits, when Quick fill stations is on. Empty turns the key off.");
             ShowOreSupport = Own(Config.Bind(SecQoL, "Show ore support", false,
                 "While a pickaxe is in hand, the ore deposit you look at shows how each piece is held up: green on the ground, amber held by its neighbours, red hanging from nothing. On a server that controls player options, the server's value is used while you are connected."), false);
             PaintRoadKey = Config.Bind(SecQoL, "Paint road key", KeyboardShortcut.Empty,
@@ -72,7 +72,7 @@ namespace CysaRa
             GlowOnGamePortals = Own(Config.Bind(SecQoL, "Glow on game portals", false,
                 "The game's own portals glow like tiered portals do. On a server that controls player options, the server's value is used while you are connected."), false);
             PortalDestinationPicker = Bind(SecQoL, "Portal destination picker", false,
-                "Using a portal opens a list of the portals in the world to choose where you go; Alt and use keeps the game's own rename. This is a server setting.");
+                "Alt and use on a portal opens a list of the portals in the world to choose where you go, or plain use with Portal picker on E. This is a server setting.");
             HuntingGlow = Own(Config.Bind(SecQoL, "Hunting glow", false,
                 "With the Hunting skill, creatures you can hunt nearby glow so you can find them. On a server that controls player options, the server's value is used while you are connected."), false);
             HuntingGlowStrength = Own(Config.Bind(SecQoL, "Hunting glow strength", 1f,
@@ -92,7 +92,7 @@ namespace CysaRa
             ThemedTitleScreen = Config.Bind(SecQoL, "Themed title screen", false,
                 "Shows CysaRa's own picture behind the title screen.");
             YuleTitleScreen = Config.Bind(SecQoL, "Yule title screen", false,
-                "Shows the Yule picture behind the title screen all year, not only at Yule.");
+                "Shows the Yule picture behind the title screen at Yule, from the 1st of December to the 6th of January.");
             KeepAchievements = Config.Bind(SecQoL, "Keep achievements", false,
                 "Keeps the game's achievements working in a world where cheats or devcommands have been used.");
             DetailedLog = Config.Bind(SecQoL, "Detailed log", false,
@@ -102,7 +102,7 @@ namespace CysaRa
             ClockHudEnabled = Own(Config.Bind(SecQoL, "Clock", false,
                 "Shows a clock on the HUD: the day and the time of day in the game, then the time on this machine. On a server that controls player options, the server's value is used while you are connected."), false);
             LighterGraphics = Config.Bind(SecQoL, "Lighter graphics", "",
-                "A preset that lowers graphics for slow machines: Balanced, Low end, or Keep for the game's own. Lighter shadows, grass, detail and effects follow it while they are empty or Preset.");
+                "A preset that lowers graphics for slow machines: Balanced, Low end, or Keep for the game's own. Lighter shadows, grass and detail follow it while they are empty or Preset, and Lighter effects too at Low end.");
             LighterShadows = Config.Bind(SecQoL, "Lighter shadows", "",
                 "How much shadows are lowered: Keep, Least, any other word eases them, and empty or Preset follows Lighter graphics.");
             LighterGrass = Config.Bind(SecQoL, "Lighter grass", "",
@@ -110,7 +110,7 @@ namespace CysaRa
             LighterDetail = Config.Bind(SecQoL, "Lighter detail", "",
                 "How much far detail is lowered: Keep, Least, any other word eases it, and empty or Preset follows Lighter graphics.");
             LighterEffects = Config.Bind(SecQoL, "Lighter effects", "",
-                "How much effects such as particles are lowered: Keep, Least, any other word eases them, and empty or Preset follows Lighter graphics.");
+                "How much effects such as particles are lowered: Keep, Least, any other word eases them, and empty or Preset lowers them only when Lighter graphics is Low end.");
             ShowMeadLine = Own(Config.Bind(SecQoL, "Show the mead line", false,
                 "Shows a line on the HUD with the meads and their time left. On a server that controls player options, the server's value is used while you are connected."), false);
             ShowGuideHint = Own(Config.Bind(SecQoL, "Show the guide hint on join", false,
@@ -120,15 +120,15 @@ namespace CysaRa
             NorseMeanings = Own(Config.Bind(SecQoL, "Norse meanings", false,
                 "Writes the meaning of CysaRa's Norse names beside them in brackets, in your language, map pins too. On a server that controls player options, the server's value is used while you are connected."), false);
             ShowGrowTimers = Own(Config.Bind(SecQoL, "Show grow timers", false,
-                "Crops, saplings, fermenters and stations show how long they still need when you look at them. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Crops and saplings show how long they still need to grow, and picked bushes how long until they grow back, when you look at them. On a server that controls player options, the server's value is used while you are connected."), false);
             ShowTamingProgress = Own(Config.Bind(SecQoL, "Show taming progress", false,
                 "A creature being tamed shows how far its taming has come when you look at it. On a server that controls player options, the server's value is used while you are connected."), false);
             ShowBreedingStatus = Own(Config.Bind(SecQoL, "Show breeding status", false,
                 "Tame creatures show whether they can breed and how near they are to it when you look at them. On a server that controls player options, the server's value is used while you are connected."), false);
             ShowTameInfo = Own(Config.Bind(SecQoL, "Show tame info", false,
-                "Looking at a tame creature shows its level, food and other facts about it, with your taming skill. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Looking at a creature that can be tamed shows what it eats and, until it is tamed, which saddle it is ridden with, once your Ranching skill allows. On a server that controls player options, the server's value is used while you are connected."), false);
             TameLabelsFromAfar = Own(Config.Bind(SecQoL, "Tame labels from afar", false,
-                "Tame creatures' name labels show from further away, not only when you look right at them. On a server that controls player options, the server's value is used while you are connected."), false);
+                "The taming and breeding labels show over every animal nearby at once, not only the one you look right at. On a server that controls player options, the server's value is used while you are connected."), false);
             HideDustClouds = Own(Config.Bind(SecQoL, "Hide dust clouds", false,
                 "Placing, removing and repairing pieces and working the ground make no dust clouds. On a server that controls player options, the server's value is used while you are connected."), false);
             HolsterOffsetOneHanded = Own(Config.Bind(SecQoL, "Holster offset one-handed", "",
@@ -181,7 +181,7 @@ namespace CysaRa
             GodModeExtras = Own(Config.Bind(SecQoL, "God mode extras", false,
                 "For an admin in god mode, using stamina and eitr costs nothing and nothing staggers you. On a server that controls player options, the server's value is used while you are connected."), false);
             CompanionMapIcons = Own(Config.Bind(SecQoL, "Companion map icons", false,
-                "Your companions are marked on the map. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Every companion around you, not only yours, is marked on the map. On a server that controls player options, the server's value is used while you are connected."), false);
             HudLayoutEnabled = Config.Bind(SecQoL, "Move HUD pieces", false,
                 "Lets you move the parts of the HUD where you want them with the HUD layout key.");
             HudLayoutKey = Config.Bind(SecQoL, "HUD layout key", KeyboardShortcut.Empty,
@@ -193,7 +193,7 @@ namespace CysaRa
             HudBarLongest = Config.Bind(SecQoL, "HUD bar longest", 400f,
                 "The longest, in pixels, the health, stamina and eitr bars may grow (128 to 2000); a longer bar is cut to it.");
             RadialMenuExtras = Config.Bind(SecQoL, "Radial menu extras", "",
-                "Buttons of your own for the radial menu, as Label=action pairs apart by commas, where the action is a console line or a method to run.");
+                "Buttons of your own for the radial menu, as Label=action pairs apart by semicolons, where the action is key: a key to press, method: a method to run, toggle:, disable: or step: a setting, or command: an admin panel command.");
             RadialMenuAllowedMethods = Bind(SecQoL, "Radial menu allowed methods", "",
                 "Methods, by full name or by type followed by .*, apart by commas, that players' radial menu buttons may run on this server. The host and admins may run any. This is a server setting.");
             AdminPanelSteamIds = Bind(SecQoL, "Admin panel Steam IDs", "",
@@ -213,7 +213,7 @@ namespace CysaRa
             PortalPickerOnUse = Own(Config.Bind(SecQoL, "Portal picker on E", false,
                 "Using a portal opens the destination picker; with this off, the picker opens with Alt and use instead. On a server that controls player options, the server's value is used while you are connected."), false);
             MapShipsAndPortals = Bind(SecQoL, "Ships and portals on the map", false,
-                "Your ships and portals are marked on the map. This is a server setting.");
+                "Every ship and portal in the world is marked on the map, not only yours. This is a server setting.");
             ShowAreaSize = Own(Config.Bind(SecQoL, "Show area size while building", false,
                 "Shows the size of the build or ground area while you build. On a server that controls player options, the server's value is used while you are connected."), false);
             TamesEatFromChests = Bind(SecQoL, "Tames eat from nearby chests", false,
@@ -269,7 +269,7 @@ namespace CysaRa
             NoDoubleTapDodgeForMe = Config.Bind(SecPlayer, "No double tap dodge for me", false,
                 "Turns double tap to dodge off for you alone, even where the server has it on.");
             UseItemsInWater = Bind(SecPlayer, "Use items in water", false,
-                "Lets players eat, drink and use items while swimming in deep water. Off refuses them there, as the game does. This is a server setting.");
+                "Lets players eat and drink while swimming in deep water. Off refuses it there. This is a server setting.");
             StaminaCostMultiplier = Bind(SecPlayer, "Stamina cost multiplier", 1f,
                 "Multiplies the stamina every action costs: 0.5 halves it, 0 makes every action free. 1 is the game's own. This is a server setting.");
             RunSpeedMultiplier = Bind(SecPlayer, "Run speed multiplier", 1f,
@@ -323,7 +323,7 @@ namespace CysaRa
             NoFloatingOre = Bind(SecWorld, "No floating ore", false,
                 "When part of an ore deposit is mined away, the pieces left hanging from nothing break off and drop, instead of floating in the air. This is a server setting.");
             FlametalNeverSinks = Bind(SecWorld, "Flametal ore never sinks", false,
-                "Flametal ore dropped in lava or water stays where it can be picked up instead of sinking away. This is a server setting.");
+                "The lava leviathans that carry flametal ore neither react to hits nor sink away while you mine them. This is a server setting.");
             ServerLogsToKeep = Bind(SecWorld, "Server logs to keep", 0,
                 "How many of its past logs a dedicated server keeps a copy of. 0 keeps none. This is a server setting.");
             MistlandsMist = Bind(SecWorld, "Mistlands mist", 1f,
@@ -343,27 +343,27 @@ namespace CysaRa
             DrakkarSize = Bind(SecWorld, "Drakkar size", "",
                 "The drakkar's cargo hold, as columns x rows (for example 8x5). Empty is the game's own. This is a server setting.");
             TailwindWhenSailing = Bind(SecWorld, "Tailwind when sailing", "",
-                "Helpful turns the wind a little toward the back of your sail; Always behind puts it straight behind you. Empty is the game's own wind. This is a server setting.");
+                "Helpful takes away the part of the wind that blows against your heading, so it comes from the side at worst; Always behind puts it straight behind you. Both work only while the sail is up. Empty is the game's own wind. This is a server setting.");
             ShipSpeedMultiplier = Bind(SecWorld, "Ship speed multiplier", 1f,
                 "Multiplies the speed of every ship under sail. 1 is the game's own. This is a server setting.");
             RaftSpeedMultiplier = Bind(SecWorld, "Raft speed multiplier", 1f,
-                "Multiplies the raft's speed. 1 is the game's own. This is a server setting.");
+                "Multiplies the raft's speed under sail (0.5 to 3); rowing keeps its own. 1 is the game's own. This is a server setting.");
             RaftTurningMultiplier = Bind(SecWorld, "Raft turning multiplier", 1f,
                 "Multiplies how fast the raft turns. 1 is the game's own. This is a server setting.");
             KarveSpeedMultiplier = Bind(SecWorld, "Karve speed multiplier", 1f,
-                "Multiplies the karve's speed. 1 is the game's own. This is a server setting.");
+                "Multiplies the karve's speed under sail (0.5 to 3); rowing keeps its own. 1 is the game's own. This is a server setting.");
             KarveTurningMultiplier = Bind(SecWorld, "Karve turning multiplier", 1f,
                 "Multiplies how fast the karve turns. 1 is the game's own. This is a server setting.");
             LongshipSpeedMultiplier = Bind(SecWorld, "Longship speed multiplier", 1f,
-                "Multiplies the longship's speed. 1 is the game's own. This is a server setting.");
+                "Multiplies the longship's speed under sail (0.5 to 3); rowing keeps its own. 1 is the game's own. This is a server setting.");
             LongshipTurningMultiplier = Bind(SecWorld, "Longship turning multiplier", 1f,
                 "Multiplies how fast the longship turns. 1 is the game's own. This is a server setting.");
             DrakkarSpeedMultiplier = Bind(SecWorld, "Drakkar speed multiplier", 1f,
-                "Multiplies the drakkar's speed. 1 is the game's own. This is a server setting.");
+                "Multiplies the drakkar's speed under sail (0.5 to 3); rowing keeps its own. 1 is the game's own. This is a server setting.");
             DrakkarTurningMultiplier = Bind(SecWorld, "Drakkar turning multiplier", 1f,
                 "Multiplies how fast the drakkar turns. 1 is the game's own. This is a server setting.");
             SkiffSpeedMultiplier = Bind(SecWorld, "Skiff speed multiplier", 1f,
-                "Multiplies the skiff's speed. 1 is as made. This is a server setting.");
+                "Multiplies the skiff's speed under sail (0.5 to 3); rowing keeps its own. 1 is as made. This is a server setting.");
             SkiffTurningMultiplier = Bind(SecWorld, "Skiff turning multiplier", 1f,
                 "Multiplies how fast the skiff turns. 1 is as made. This is a server setting.");
             SeaSerpentAlertAllowed = Bind(SecWorld, "Sea serpent alert allowed", false,
@@ -377,15 +377,15 @@ namespace CysaRa
             ExploreRadiusLand = Bind(SecWorld, "Explore radius on land", 1f,
                 "Multiplies how far around you the map is uncovered on land. 1 is the game's own. This is a server setting.");
             WishboneFindTargets = Bind(SecWorld, "Wishbone find targets", "",
-                "Which kinds of buried things the wishbone can point to, apart by commas. Empty keeps the game's own finds. This is a server setting.");
+                "Which other kinds of find the wishbone can also point to, apart by commas: Dungeon, Vegvisir, Altar and Ore. Empty keeps the game's own finds. This is a server setting.");
             WishboneReach = Bind(SecWorld, "Wishbone reach", 0f,
-                "How far, in metres, the wishbone senses what it looks for. 0 keeps the game's own reach. This is a server setting.");
+                "How far, in metres, the wishbone looks for the kinds Wishbone find targets adds (at least 20); the game's own finds keep their own reach. 0 uses the game's widest reach. This is a server setting.");
             WishboneTargetKey = Config.Bind(SecWorld, "Wishbone target key", KeyboardShortcut.Empty,
-                "The key that switches which kind of buried thing the wishbone points to. Empty turns the key off.");
+                "The key that switches which kind of find the wishbone points to. Empty turns the key off.");
             TieredPortalsEnabled = Bind(SecWorld, "Tiered portals enabled", false,
                 "Adds portals of higher tiers, built from better materials, each tier bringing perks of its own that show when you look at it. This is a server setting.");
             SilverPortalFollowsItsTier = Bind(SecWorld, "Silver portal follows its tier", false,
-                "The silver portal carries metals and ores, as its tier allows, even when portals otherwise do not. This is a server setting.");
+                "Silver and higher portals carry only the metals and ores their tier allows; off, they let every item through. This is a server setting.");
             WaterFlowSeconds = Bind(SecWorld, "Water flow seconds", 0f,
                 "How many seconds flowing water takes to spread one step. 0 keeps the built-in speed. This is a server setting.");
             WaterCellsPerSource = Bind(SecWorld, "Water cells per source", 200,
@@ -397,7 +397,7 @@ namespace CysaRa
             WaterSourcesPerPlayer = Bind(SecWorld, "Water sources per player", 10,
                 "How many flowing water sources each player may place. This is a server setting.");
             WaterfallsEnabled = Bind(SecWorld, "Waterfalls enabled", false,
-                "Lets flowing water pour over edges as waterfalls. This is a server setting.");
+                "Adds a waterfall piece: built at an edge, it pours a sheet of water down to whatever is below. This is a server setting.");
             WaterfallMaxDrop = Range(SecWorld, "Waterfall max drop", 40f, 5f, 100f,
                 "The furthest, in metres, a waterfall falls (5 to 100). This is a server setting.");
             TamesFollowThroughPortals = Bind(SecWorld, "Tames follow through portals", false,
@@ -427,7 +427,7 @@ namespace CysaRa
             EnemiesAtPortals = Bind(SecWorld, "Enemies at portals", "",
                 "What alerted enemies near a portal do: Block the portal stops it opening while they are near, Come through lets them follow you. Empty is the game's own. This is a server setting.");
             PortalPerksFollowTiers = Bind(SecWorld, "Portal perks follow tiers", false,
-                "Each tier of portal brings its own perks (carts, tames, lower toll and faster travel), shown when you look at it. This is a server setting.");
+                "Each tier of portal brings its own perks (tames and following enemies from iron, carts from silver, a lower toll), shown when you look at it. This is a server setting.");
             FasterPortalTravel = Bind(SecWorld, "Faster portal travel", "Off",
                 "Shortens the fade and the wait at the far side of a portal trip: Quick for every portal, By portal tier more for higher tiers, Off is the game's own. This is a server setting.");
             PortalStations = Bind(SecWorld, "Portal stations", "Off",
@@ -451,7 +451,7 @@ namespace CysaRa
             PlayersChooseTheirOwn = Bind(SecWorld, "Players choose their own", "",
                 "Settings, by section/key apart by commas, that this server lets its players choose for themselves while the server controls player options. All lets them choose every player option. This is a server setting.");
             LockSettings = Bind(SecWorld, "Lock settings between updates", false,
-                "Keeps every setting's value in cysara.lock.txt beside this file, so a setting an update adds or the file loses starts at the locked value instead of its default. This is a server setting.");
+                "Keeps every setting's value in cysara.lock.txt beside this file, so a setting an update adds or the file loses starts at the locked value instead of its default. Each machine uses its own value, not the server's.");
             AnimalGrowUpTimes = Bind(SecWorld, "Animal grow up times", "",
                 "How long young animals take to grow up, for each kind: Name=amount pairs apart by commas, where a plain number multiplies the time (Boar=0.5) and +seconds adds to it (Wolf=+600). Kinds not listed keep the game's own time. This is a server setting.");
             TamingTimes = Bind(SecWorld, "Taming times", "",
@@ -469,9 +469,9 @@ namespace CysaRa
             AdminCommandsOff = Bind(SecWorld, "Admin commands off", "",
                 "Console commands, apart by commas or spaces, that admin tools never run here. This is a server setting.");
             AdminCommandsOnJoin = Config.Bind(SecWorld, "Admin commands on join", "",
-                "Console lines, one after another, that run for you five seconds after you join a world, when you are an admin.");
+                "Console lines, one after another, that run for you five seconds after you join a world, when you are an admin with Admin devcommands on or you host it.");
             MapTeleportKey = Config.Bind(SecWorld, "Map teleport key", KeyboardShortcut.Empty,
-                "Hold this key and click the map to teleport there, for admins. Empty leaves Ctrl and click.");
+                "Hold this key and click the map to teleport there, for admins. Empty leaves only Ctrl and click, which works while the admin map's click to teleport is on.");
             CopyMapTableMarkers = Bind(SecWorld, "Copy map table markers", false,
                 "Reading a map table also copies the markers others have written on it into your map. This is a server setting.");
             TakeOthersMapTableMarkers = Own(Config.Bind(SecWorld, "Take others map table markers", false,

@@ -575,7 +575,7 @@ namespace CysaRa
             CysaRa.Content.MountSize.Growth = Bind(SecPlayer, "Mounts grow with their level", true,
                 "A mount that can grow gets bigger as it levels up, up to its full size at level 5. Off keeps each at its starting size. Needs Mounts. This is a server setting.");
             CysaRa.Content.MountSize.Multiplier = Range(SecPlayer, "Mount size multiplier", 1f, 0.5f, 2f,
-                "Scales every mount's size. 1 is as made. Needs Mounts. This is a server setting.");
+                "Scales the size of saddled mounts of the kinds made bigger than their creature, never below the creature's own size. 1 is as made. Needs Mounts. This is a server setting.");
         }
 
         /// <summary>Binds the stepping aside key; it starts unbound.</summary>

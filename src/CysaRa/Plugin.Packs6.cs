@@ -289,11 +289,11 @@ namespace CysaRa
             CysaRa.Content.SettlementSiege.CooldownMinutes = Range(SecCombat, "Settlement assault cooldown minutes", 60, 5, 1440,
                 "How many minutes of world time a village rests after an assault before it can be called on again. This is a server setting.");
             CysaRa.Content.SettlementSiege.AshenShare = Range(SecCombat, "Villages that start ashen", 0, 0, 100,
-                "How many villages in a hundred start held by the Ashen, to be taken back by assault. 0 starts none so. Needs Settlement assaults. This is a server setting.");
+                "How many villages in a hundred may start held by the Ashen, to be taken back by assault; each kind of village takes its own share of it, from three in ten to all. 0 starts none so. Needs Settlement assaults. This is a server setting.");
             CysaRa.Content.SettlementSiege.Raids = Bind(SecCombat, "Village raids", false,
                 "Raiders can fall on a village while one of its defenders is near. Needs Village, NPC factions and Upgraded sieges. This is a server setting.");
             CysaRa.Content.SettlementSiege.RaidChance = Range(SecCombat, "Village raid chance", 0, 0, 100,
-                "The chance in a hundred, rolled at most once a day for each village, that it is raided while a defender is near. 0 raids none. This is a server setting.");
+                "The chance in a hundred, rolled at most once a day for each village, that it is raided while a defender is near; a running war's raids come at no less than even odds. 0 raids none but those. This is a server setting.");
         }
 
         /// <summary>Binds shared meals; the key is the one HookGate names.</summary>
@@ -321,7 +321,7 @@ namespace CysaRa
             CysaRa.Content.ShieldBash.Enabled = Bind(SecCombat, "Tower shield bash", false,
                 "Attacking while blocking with a tower shield bashes instead: a blunt hit on every foe in a short arc ahead that pushes them back and slows them a moment. This is a server setting.");
             CysaRa.Content.ShieldBash.Damage = Range(SecCombat, "Tower shield bash damage", 1f, 0.25f, 3f,
-                "How hard a shield bash hits, as a multiplier on a quarter of your armour plus the shield's block power. This is a server setting.");
+                "How hard a shield bash hits, as a multiplier on a quarter of your armour and the shield's block power added together. This is a server setting.");
         }
         /// <summary>Binds the ship anchor and its key.</summary>
         private void BindPackShipAnchor()
@@ -409,7 +409,7 @@ namespace CysaRa
             CysaRa.Content.ShipKit.BoostStrength = Range("10 - Sailing", "Surtling boost strength", 0.5f, 0.1f, 2f,
                 "How hard the boost drives the ship, as a share of its sail's pull. This is a server setting.");
             CysaRa.Content.ShipKit.BoostKeyEntry = Config.Bind("10 - Sailing", "Surtling boost key", KeyboardShortcut.Empty,
-                "Turns the surtling boost of the longship you are on on and off. Empty turns the key off. Needs Surtling boost.");
+                "Turns the surtling boost of the longship you steer on and off. Empty turns the key off. Needs Surtling boost.");
         }
 
         /// <summary>Binds the ship lamp piece.</summary>
@@ -570,11 +570,11 @@ namespace CysaRa
             CysaRa.Content.SkillTuning.Cooking = Range(SecPlayer, "Cooking skill strength", 1f, 0f, 3f,
                 "How strong the Cooking skill's effects are, as a multiplier on each of its effect settings. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.CookingStats = Range(SecPlayer, "Cooking skill food stats strength", 1f, 0f, 3f,
-                "How strong the Cooking skill's richer food is: at skill 100 and 1, food you cooked gives a quarter more health, stamina and eitr. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Cooking skill's richer food is: at your Cooking skill 100 and 1, any cooked dish you eat gives a quarter more health, stamina and eitr. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.CookingRegen = Range(SecPlayer, "Cooking skill food regeneration strength", 1f, 0f, 3f,
-                "How strong the Cooking skill's better healing is: at skill 100 and 1, food you cooked heals half again as fast. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Cooking skill's better healing is: at your Cooking skill 100 and 1, any cooked dish you eat heals half again as fast. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.CookingLength = Range(SecPlayer, "Cooking skill food length strength", 1f, 0f, 3f,
-                "How strong the Cooking skill's longer meals are: at skill 100 and 1, food you cooked lasts a fifth longer. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Cooking skill's longer meals are: at your Cooking skill 100 and 1, any cooked dish you eat lasts a fifth longer. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.CookingBrewSpeed = Range(SecPlayer, "Cooking skill brewing speed strength", 1f, 0f, 3f,
                 "How strong the Cooking skill's quicker brewing is: at skill 100 and 1, your fermenters work twice as fast. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.CookingBrewYield = Range(SecPlayer, "Cooking skill brewing yield strength", 1f, 0f, 3f,

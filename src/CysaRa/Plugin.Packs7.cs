@@ -510,13 +510,13 @@ namespace CysaRa
             CysaRa.Content.UlfarrPowers.Pounce = Bind(SecWorld, "Ulfarr pounce", false,
                 "Ulfarr leaps at you and strikes where he lands, more often at each stage. Needs Ulfarr boss on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.PounceRest = Range(SecWorld, "Ulfarr pounce rest", 14f, 4f, 120f,
-                "How many seconds Ulfarr rests between pounces at his first stage; the rest shrinks by 15 percent a stage. Needs Ulfarr pounce on. This is a server setting.");
+                "How many seconds Ulfarr rests between pounces at his first stage; each later stage divides the rest by 1.15. Needs Ulfarr pounce on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.Pack = Bind(SecWorld, "Ulfarr pack", false,
                 "From his second stage Ulfarr howls and wolves of his pack come out of the snow to fight with him. Needs Ulfarr stages on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.PackSize = Range(SecWorld, "Ulfarr pack size", 3, 1, 10,
                 "How many wolves come at each howl. Boss scaling can raise it. Needs Ulfarr pack on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.PackLimit = Range(SecWorld, "Ulfarr pack limit", 6, 1, 20,
-                "The most wolves of Ulfarr's pack standing at once. Boss scaling can raise it. Needs Ulfarr pack on. This is a server setting.");
+                "The most wolves of Ulfarr's pack standing at once. Needs Ulfarr pack on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.Breath = Bind(SecWorld, "Ulfarr frost breath", false,
                 "From his second stage Ulfarr breathes frost. Needs Ulfarr stages on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.Burst = Bind(SecWorld, "Ulfarr burst", false,
@@ -569,7 +569,7 @@ namespace CysaRa
             CysaRa.Content.VordrPowers.Water = Bind(SecWorld, "Vordr calls from the water", false,
                 "From his second stage Vordr calls creatures out of the water every thirty seconds. Needs Vordr stages on. This is a server setting.");
             CysaRa.Content.VordrPowers.WaterLimit = Range(SecWorld, "Vordr water creature limit", 6, 1, 30,
-                "The most creatures Vordr has called standing at once. Boss scaling can raise it. Needs Vordr calls from the water on. This is a server setting.");
+                "The most creatures Vordr has called standing at once, and the most he calls in each stage. Needs Vordr calls from the water on. This is a server setting.");
             CysaRa.Content.VordrPowers.Fire = Bind(SecWorld, "Vordr fire", false,
                 "At his third stage every blow of Vordr's carries fire; fire hurts him less and frost more. Needs Vordr stages on. This is a server setting.");
             CysaRa.Content.VordrPowers.Reeds = Bind(SecWorld, "Vordr reed wall", false,
@@ -891,7 +891,7 @@ namespace CysaRa
         private void BindPackWildDragons()
         {
             CysaRa.Content.WildDragons.Enabled = Bind("0 - Features", "Wild dragons", false,
-                "Six wild dragons roam the world, one for each land from the Black Forest to the Ashlands, each with its own element and loot and each let loose when that land's boss falls. Off: no wild dragons. This is a server setting.");
+                "Six wild dragons roam the world, one for each land from the Black Forest to the Ashlands, each with its own loot and an element (two share fire), each let loose when the boss of the land before it falls. Off: no wild dragons. This is a server setting.");
         }
 
         /// <summary>Binds wild creatures earning stars; the key is the one the pilots name.</summary>

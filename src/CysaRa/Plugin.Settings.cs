@@ -497,7 +497,7 @@ namespace CysaRa
             IgnoreStability = Bind(SecBuild, "Ignore structural stability", false,
                 "Every building piece counts as fully supported, so you can build as high and far out as you like. This is a server setting.");
             BuildInDungeons = Bind(SecBuild, "Build in dungeons", false,
-                "Lets players build inside dungeons and other places where the game forbids it. This is a server setting.");
+                "Lets players build inside dungeons, caves and crypts, except in a boss room while its fight is on. This is a server setting.");
             BuildRangeMultiplier = Bind(SecBuild, "Build range multiplier", 1f,
                 "Multiplies how far from you pieces can be placed. 1 is the game's own. This is a server setting.");
             WorldGridOnGround = Own(Config.Bind(SecBuild, "World grid on ground", false,
@@ -618,7 +618,7 @@ namespace CysaRa
             BuildingsDecayInRain = Bind(SecBuild, "Buildings decay in the rain", false,
                 "Wooden pieces out in the rain, not under a roof, are worn down by it over time. Off spares them from the rain. This is a server setting.");
             RainWearMultiplier = Bind(SecBuild, "Rain wear multiplier", 1f,
-                "Multiplies how fast rain wears down pieces left out in it. 1 is the game's own. This is a server setting.");
+                "The share of rain's wear that pieces left out in it take (0 to 1): 0.5 is half, 0 none. 1 is the game's own. This is a server setting.");
             WaterproofEnabled = Bind(SecBuild, "Waterproof pieces with tar or resin", false,
                 "Lets players waterproof wooden pieces with tar or resin, so rain no longer wears them down, using the waterproof key. This is a server setting.");
             WaterproofHolds = Bind(SecBuild, "Waterproof holds", false,
@@ -632,7 +632,7 @@ namespace CysaRa
             AutoDoorRange = Bind(SecBuild, "Auto door range", 2.5f,
                 "How near, in metres, you come to a door before it opens by itself (1 to 5). This is a server setting.");
             AutoDoorClose = Bind(SecBuild, "Doors close behind you", false,
-                "Doors you went through close behind you by themselves. This is a server setting.");
+                "Doors that opened by themselves as you walked up close behind you once no one is near them. This is a server setting.");
             AutoDoorCloseDelay = Bind(SecBuild, "Auto door close delay", 3f,
                 "How many seconds after you pass a door closes behind you. This is a server setting.");
             DoubleDoors = Bind(SecBuild, "Double doors open together", false,
@@ -650,7 +650,7 @@ namespace CysaRa
             TerrainAreaLength = Bind(SecBuild, "Terrain area length", 0,
                 "The most hoe or cultivator spots along that one click may work at once. 0 works one spot, as the game does. This is a server setting.");
             PlantAnythingEnabled = Bind(SecBuild, "Plant anything enabled", false,
-                "Lets the cultivator plant berry bushes, mushrooms and flowers, each costing one of what it grows. This is a server setting.");
+                "Lets the cultivator plant berry bushes, mushrooms and flowers, each costing some of what it grows: 5 berries, or 3 of the others. This is a server setting.");
             RainCropBoost = Bind(SecBuild, "Rain crop boost", 0f,
                 "Makes healthy crops under open sky grow this much faster while it rains: 0.5 is half as fast again. 0 adds nothing. This is a server setting.");
             SmokePassesOpenPieces = Bind(SecBuild, "Smoke passes open pieces", false,
@@ -684,7 +684,7 @@ namespace CysaRa
             BeehiveSpeedMultiplier = Bind(SecCraft, "Beehive speed multiplier", 1f,
                 "Multiplies how fast beehives make honey. 1 is the game's own. This is a server setting.");
             BeehiveHoneyMultiplier = Bind(SecCraft, "Beehive honey multiplier", 1,
-                "Multiplies how much honey a beehive holds and gives. 1 is the game's own. This is a server setting.");
+                "Multiplies how much honey a beehive gives when it is emptied. 1 is the game's own. This is a server setting.");
             BeehiveCapacity = Bind(SecCraft, "Beehive capacity", 4,
                 "The most honey a beehive holds before it must be emptied. 4 is the game's own. This is a server setting.");
             FireplaceFuelMultiplier = Bind(SecCraft, "Fireplace fuel multiplier", 1f,
@@ -702,7 +702,7 @@ namespace CysaRa
             TreeReplantTrigger = Bind(SecCraft, "Tree replant trigger", "",
                 "When the sapling is planted: When the tree falls, or When the stump is cleared. Anything else plants at whichever comes first. This is a server setting.");
             TreeReplantDelayMinutes = Bind(SecCraft, "Tree replant delay minutes", 0,
-                "How many minutes after a tree is felled its sapling is planted. 0 plants it at once. This is a server setting.");
+                "How many minutes a replanted sapling waits before it starts to grow. 0 lets it grow at once. This is a server setting.");
             ExtraRecipesEnabled = Bind(SecCraft, "Extra recipes enabled", false,
                 "Adds CysaRa's extra recipes and changes what some of the game's recipes cost or make. This is a server setting.");
             RecipeDiscovery = Bind(SecCraft, "Recipe discovery", "",
@@ -732,9 +732,9 @@ namespace CysaRa
             CraftingQueueAmount = Range(SecCraft, "Crafting queue amount", 1, 1, 100,
                 "How many crafts you can queue at a station with one press (1 to 100). 1 is the game's own. This is a server setting.");
             ToolsNeverWearOut = Bind(SecCraft, "Tools never wear out", false,
-                "Tools (axes, pickaxes, the hoe, hammer and cultivator) never lose durability. This is a server setting.");
+                "The building tools (the hammer, hoe and cultivator) never lose durability. This is a server setting.");
             ToolsCostNoStamina = Bind(SecCraft, "Tools cost no stamina", false,
-                "Swinging a tool (axe, pickaxe, hoe, hammer, cultivator) costs no stamina. This is a server setting.");
+                "Using a building tool (hammer, hoe, cultivator) costs no stamina. This is a server setting.");
             ExtraUpgradeLevels = Bind(SecCraft, "Extra upgrade levels", 0,
                 "Lets gear be upgraded this many levels past its highest quality in the game (at most 50), each level costing more. 0 keeps the game's own limit. This is a server setting.");
             RepairOnOpeningAStation = Bind(SecCraft, "Repair on opening a station", false,
@@ -748,7 +748,7 @@ namespace CysaRa
             PlantingRowWidth = Bind(SecCraft, "Planting row width", 0,
                 "The most crops across that one cultivator click may plant at once. 0 plants one, as the game does. This is a server setting.");
             SmelterOutput = Bind(SecCraft, "Smelter output", 0,
-                "How many bars a smelter gives for each ore (1 to 5). 0 or 1 is the game's own. This is a server setting.");
+                "How many of their product smelters, kilns and other such stations give for each thing put in, such as bars for each ore (1 to 5). 0 or 1 is the game's own. This is a server setting.");
             BronzePerCraft = Bind(SecCraft, "Bronze per craft", 0,
                 "How many bronze bars one bronze craft makes. 0 is the game's own. This is a server setting.");
             PlantGrowTimeMultiplier = Bind(SecCraft, "Plant grow time multiplier", 1f,
@@ -784,9 +784,9 @@ namespace CysaRa
             ObliteratorYieldMultiplier = Range(SecCraft, "Obliterator yield multiplier", 1, 1, 10,
                 "Multiplies what the obliterator gives back for what it destroys (1 to 10). 1 is the game's own. This is a server setting.");
             ObliteratorPassiveMode = Bind(SecCraft, "Obliterator passive mode", "",
-                "What the obliterator does on its own: Used up sends items you use up to it, Shrine works on items near an obliterator shrine. Empty is the game's own. This is a server setting.");
+                "What the obliterator does with Obliterator passive items: Used up burns them and gives their passive powers for good to whoever pulled the lever, Shrine keeps them from burning and gives their powers to players near it. Empty is the game's own. This is a server setting.");
             ObliteratorPassiveItems = Bind(SecCraft, "Obliterator passive items", "",
-                "Items, by name apart by commas, that Obliterator passive mode sends to the obliterator. This is a server setting.");
+                "Items, by name apart by commas, whose passive powers the obliterator gives in Obliterator passive mode. This is a server setting.");
             ObliteratorShrineRange = Bind(SecCraft, "Obliterator shrine range", 30f,
                 "How far, in metres, from an obliterator you have the passive powers of the Obliterator passive items it holds, in Shrine mode of Obliterator passive mode (5 to 100). This is a server setting.");
             UpgradeTreeKey = Config.Bind(SecCraft, "Upgrade tree key", KeyboardShortcut.Empty,
@@ -800,9 +800,9 @@ namespace CysaRa
             EnemyHealthMultiplier = Bind(SecCombat, "Enemy health multiplier", 1f,
                 "Multiplies the health of every enemy creature. 1 is the game's own. This is a server setting.");
             EnemyDamageMultiplier = Bind(SecCombat, "Enemy damage multiplier", 1f,
-                "Multiplies the damage enemy creatures do. 1 is the game's own. This is a server setting.");
+                "Multiplies the damage creatures do to players. 1 is the game's own. This is a server setting.");
             PlayerDamageMultiplier = Bind(SecCombat, "Player damage multiplier", 1f,
-                "Multiplies the damage players do. 1 is the game's own. This is a server setting.");
+                "Multiplies the damage players do to creatures. 1 is the game's own. This is a server setting.");
             HrodvitnirDrawsBlood = Own(Config.Bind(SecCombat, "Hrodvitnir draws blood", false,
                 "Lets Hrodvitnir, the bow, shoot on your own health when you carry no arrows: it uses arrows first, then health for each shot. On a server that controls player options, the server's value is used while you are connected."), false);
             FlashbangStrength = Config.Bind(SecCombat, "Flashbang strength", 1f,
@@ -864,7 +864,7 @@ namespace CysaRa
             FallDamageCap = Bind(SecCombat, "Fall damage cap", 100,
                 "The most damage one fall can do to a player, after Fall damage multiplier, as a percent of the player's maximum health (0 to 100). 100 sets no limit and 0 takes fall damage away. This is a server setting.");
             NewSettingsStartOff = Bind(SecCombat, "Settings added by updates start off", false,
-                "Server settings that an update adds to cysara.cfg are written at the game's own value, off, instead of their defaults, so an update switches nothing new on. This is a server setting.");
+                "Server settings that an update adds to cysara.cfg are written at the game's own value, off, instead of their defaults, so an update switches nothing new on. Each machine uses its own value, not the server's.");
             InstantEnemyLoot = Bind(SecCombat, "Instant enemy loot", false,
                 "Killed enemies drop their loot at once, without waiting for the body to fade. This is a server setting.");
             TransmogKey = Config.Bind(SecCombat, "Transmog key", KeyboardShortcut.Empty,
@@ -966,7 +966,7 @@ namespace CysaRa
             CompanionNameFilter = Bind(SecContent, "Companion name filter", false,
                 "Filters rude words out of the names players give their companions. This is a server setting.");
             CompanionDeathXpLoss = Bind(SecContent, "Companion death XP loss", 0,
-                "The percent of its experience a companion loses when it falls (0 to 100). This is a server setting.");
+                "The percent of its experience towards the next level a companion loses when it falls, when Companion keep levels is on (0 to 100). This is a server setting.");
             CookStockTarget = Bind(SecContent, "Cook stock target", 10,
                 "How many of each meal cook companions keep made at a cooking station or cauldron before they stop. This is a server setting.");
             CookOrders = Bind(SecContent, "Cook orders", false,
@@ -1024,13 +1024,13 @@ namespace CysaRa
             FavouriteItemKey = Config.Bind(SecChests, "Favourite item key", KeyboardShortcut.Empty,
                 "The key that stars or unstars the item you point at in your bag, when Favourite items is on. Empty turns the key off.");
             TrashItemKey = Config.Bind(SecChests, "Trash item key", KeyboardShortcut.Empty,
-                "The key that destroys the item you hold, when Trash items is on. Empty turns the key off.");
+                "The key that, pressed twice, destroys the item under the mouse in your open bag, when Trash items is on. Empty turns the key off.");
             RecycleItemKey = Config.Bind(SecChests, "Recycle item key", KeyboardShortcut.Empty,
                 "The key that breaks the item you point at back down into materials, when Recycling is on. Empty turns the key off.");
             StoreAllKey = Config.Bind(SecChests, "Store all key", KeyboardShortcut.Empty,
-                "The key that empties your bag into the open chest, passing items on to a chest nearby that suits them better; what the bag keeps stays. Empty turns the key off.");
+                "The key that empties your bag into the open chest, passing items on to a chest nearby that suits them better when Chests pass to neighbours is on; what the bag keeps stays. Empty turns the key off.");
             RestockKey = Config.Bind(SecChests, "Restock key", KeyboardShortcut.Empty,
-                "The key that tops up the stacks your bag already holds from chests nearby. Empty turns the key off.");
+                "The key that tops up the stacks of ammo, food, meads and other consumables your bag already holds from chests nearby. Empty turns the key off.");
             HouseChests = Bind(SecChests, "House chests", false,
                 "Chests marked by a sign or name with the kind of things they hold (ore, food, wood and so on) are where quick stack, store all and tidy send those things. This is a server setting.");
             TidyHouseKey = Config.Bind(SecChests, "Tidy house key", KeyboardShortcut.Empty,
@@ -1071,7 +1071,7 @@ namespace CysaRa
                 "How many food slots the equipment panel has (0 to 3). On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<int>(0, 3))), 3);
             TrashItems = Bind("9 - Crafting and inventory", "Trash items", false,
-                "Lets players destroy the item they hold with the trash key. This is a server setting.");
+                "Lets players destroy the item under the mouse in their open bag by pressing the trash key twice; worn, favourite and legendary items are refused. This is a server setting.");
             RecycleReturn = Bind("9 - Crafting and inventory", "Recycle return", 0f,
                 "The share of an item's materials recycling gives back (0 to 1): 0.5 is half. This is a server setting.");
             RestockAmmoTo = Own(Config.Bind("9 - Crafting and inventory", "Restock ammo to", 0,
@@ -1083,19 +1083,19 @@ namespace CysaRa
             StorageButtons = Own(Config.Bind("9 - Crafting and inventory", "Storage buttons", false,
                 "Shows store all, restock, tidy and trash as a row of buttons above your bag in the inventory, for clicking instead of keys. On a server that controls player options, the server's value is used while you are connected."), false);
             TrashRecycles = Bind("9 - Crafting and inventory", "Trash recycles", false,
-                "Trashing an item that can be recycled gives back its materials, as recycling does, instead of destroying it. This is a server setting.");
+                "Throwing an item away with the trash button of Storage buttons gives back its materials, as recycling does, instead of destroying it, where it can be recycled. This is a server setting.");
             BagRowsBeyondNine = Bind("9 - Crafting and inventory", "Bag rows past 9", 0,
                 "How many more rows pockets and backpacks may give the bag past the game's limit of 9. Rows that still hold items are kept until emptied. This is a server setting.");
             ItemDurabilityLossMultiplier = Bind("9 - Crafting and inventory", "Item durability loss multiplier", 1f,
                 "Multiplies how fast weapons and tools lose durability: 0.5 is half as fast, 0 never. 1 is the game's own. This is a server setting.");
             QuickSlotsAnyItem = Own(Config.Bind("9 - Crafting and inventory", "Quick slots take any item", false,
-                "The quick slots take any item, not only food, meads and tools. On a server that controls player options, the server's value is used while you are connected."), false);
+                "The food slots of the equipment panel take any item, not only food; the quick slots take any item either way. On a server that controls player options, the server's value is used while you are connected."), false);
             QuickStackOnlyWhenOpen = Own(Config.Bind("9 - Crafting and inventory", "Quick-stack only with a bag or chest open", false,
                 "Quick stack only works while your bag or a chest is open, so the key does nothing by mistake in play. On a server that controls player options, the server's value is used while you are connected."), false);
             QuickStackHotbar = Own(Config.Bind("9 - Crafting and inventory", "Quick-stack takes the hotbar", false,
                 "Quick stack also puts away matching items from your hotbar, the top row of your bag. On a server that controls player options, the server's value is used while you are connected."), false);
             RecyclingEnabled = Bind("9 - Crafting and inventory", "Recycling", false,
-                "Lets you break crafted items back down into part of their materials, with the recycle key or in a chest's recycle tab. This is a server setting.");
+                "Lets you break crafted items back down into part of their materials, with the recycle key, the recycle chest key or the Recycle tab at a crafting station. This is a server setting.");
             RestockFoodTo = Own(Config.Bind("9 - Crafting and inventory", "Restock food and meads to", 0,
                 "How many of each food and mead restock fills a stack to. 0 fills it to a full stack. On a server that controls player options, the server's value is used while you are connected."), 0);
         }
@@ -1131,13 +1131,13 @@ namespace CysaRa
             ReinforcedChestEnabled = Bind("0 - Features", "Reinforced chest", false,
                 "Adds the reinforced chest, a bigger chest made with iron. This is a server setting.");
             TamingRopesEnabled = Bind("0 - Features", "Taming ropes", false,
-                "Adds taming ropes, crafted in tiers, to lead creatures and help tame them. This is a server setting.");
+                "Adds the first taming rope, thrown on a wild creature to calm it for a while and take off part of its taming time; the other tiers need Taming rope tiers. This is a server setting.");
         }
 
         private void BindSettingsDiscord()
         {
             DiscordWebhookUrl = Config.Bind(SecDiscord, "Discord webhook URL", "",
-                "The address of the Discord webhook that this server posts joins, deaths, bosses and milestones to. Empty posts nothing.");
+                "The address of the Discord webhook that this server posts its list of players online to, every Discord online minutes. Empty posts nothing.");
             DiscordJoins = Config.Bind(SecDiscord, "Discord joins", false,
                 "Posts to Discord when a player joins or leaves.");
             DiscordBosses = Config.Bind(SecDiscord, "Discord bosses", false,

@@ -18,13 +18,13 @@ namespace CysaRa
             CysaRa.Content.LootRarity.Rewards = Bind(SecWorld, "Loot rarity rewards", true,
                 "Bosses, sieges and bounties give rarity gear as a reward. Needs Loot rarity. This is a server setting.");
             CysaRa.Content.LootRarity.PlainNames = Bind(SecWorld, "Loot rarity plain names", false,
-                "Rarity gear keeps its plain item name, without its tier in it. This is a server setting.");
+                "Rarity gear a bounty pays keeps its plain item name, without its tier in it. This is a server setting.");
             CysaRa.Content.LootRarity.CurseChance = Range(SecWorld, "Loot rarity curse chance", 0, 0, 100,
                 "The chance in a hundred that a rarity piece is found cursed. 0 curses nothing. This is a server setting.");
             CysaRa.Content.LootRarity.Strength = Range(SecWorld, "Loot rarity strength", 1f, 0f, 5f,
                 "How strong the marks and kinds on rarity gear are, as a multiplier: 1 is as made, 0 takes their strength away. This is a server setting.");
             CysaRa.Content.LootRarity.Chance = Range(SecWorld, "Loot rarity chance", 0, 0, 100,
-                "The chance in a hundred, grown by the creature's stars and for bosses, that a creature drops a piece of rarity gear from its land. 0 drops none. This is a server setting.");
+                "How often a creature that drops no gear of its own drops a piece of rarity gear from its land: a twenty-fifth of this is its chance in a hundred, doubled for each star, and a boss always does. 0 drops none. This is a server setting.");
             CysaRa.Content.LootRarity.CreatureGear = Bind(SecWorld, "Loot rarity adds gear to creature drops", false,
                 "Creatures can drop a piece of rarity gear from their land at Loot rarity chance. Needs Loot rarity. This is a server setting.");
         }
@@ -35,7 +35,7 @@ namespace CysaRa
             CysaRa.Content.Enchanting.Enabled = Bind(SecWorld, "Enchanting", false,
                 "Adds the enchanting table, which works marks into gear. Off is the game's own way. This is a server setting.");
             CysaRa.Content.Enchanting.StoneChance = Range(SecWorld, "Enchanting stone chance", 0, 0, 100,
-                "The chance in a hundred that enchanting gives a stone back. 0 gives none. This is a server setting.");
+                "The chance in a hundred that a creature that is not tamed drops a runestone when it dies. 0 drops none. This is a server setting.");
         }
 
         /// <summary>

@@ -102,7 +102,7 @@ namespace CysaRa
             CysaRa.Content.WorldRecovery.Days = Bind(SecWorld, "World recovery days", 7,
                 "How many in-game days nobody must come near a place before World recovery makes it fresh, at least 1. Needs World recovery on. This is a server setting.");
             CysaRa.Content.Bosses.Enabled = Bind(SecWorld, "Fight bosses again", false,
-                "Beaten bosses can be called again. Off: a boss once beaten stays beaten, as in the game. This is a server setting.");
+                "The guide gains a card on fighting beaten bosses again, and Take a power again works only while this is on. This is a server setting.");
             CysaRa.Content.Bosses.PowerEnabled = Bind(SecWorld, "Take a power again", false,
                 "A Forsaken power you already hold can be taken again at its stand, which starts it afresh. This is a server setting.");
             CysaRa.Content.Bosses.All = Bind("0 - Features", "All CysaRa bosses", false,

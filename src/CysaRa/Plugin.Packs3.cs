@@ -708,7 +708,7 @@ namespace CysaRa
             CysaRa.Content.CombatSkills.DodgeEnabled = Bind("0 - Features", "Dodge skill bonuses", false,
                 "Dodging costs less stamina as your Dodge skill rises. This is a server setting.");
             CysaRa.Content.CombatSkills.SneakEnabled = Bind("0 - Features", "Sneak skill bonuses", false,
-                "You crouch walk faster as your Sneak skill rises, more so with a bow, crossbow, spear or knife while Hunting steadies the bow is on. This is a server setting.");
+                "You crouch walk faster as your Sneak skill rises, more so with a bow, crossbow, spear or knife while the Hunting skill is on. This is a server setting.");
             CysaRa.Content.CombatSkills.ReliableBlock = Bind(SecCombat, "Reliable block", false,
                 "A blocked hit that would stagger you is held as long as you still have stamina. This is a server setting.");
         }
@@ -833,7 +833,7 @@ namespace CysaRa
                 "When the nameplates of other tamed creatures show: as in the game, always, or never. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueList<string>(CysaRa.Content.CompanionPrefs.PlateChoices))), CysaRa.Content.CompanionPrefs.PlateChoices[0]);
             CysaRa.Content.CompanionPrefs.LeadReach = Own(Config.Bind(SecContent, "Your lead tames radius", 0f,
-                "How far, in metres, her light leads your tames; it can only bring the server's radius in. 0 keeps the server's. On a server that controls player options, the server's value is used while you are connected."), 0f);
+                "How far, in metres, the Lead tames key reaches for your tames; it can only bring the server's radius in. 0 keeps the server's. On a server that controls player options, the server's value is used while you are connected."), 0f);
         }
 
         /// <summary>Binds keeping smoke off companions, the key HookGate names.</summary>

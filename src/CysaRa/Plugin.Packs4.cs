@@ -141,7 +141,7 @@ namespace CysaRa
             CysaRa.Content.CreatureFear.Enabled = Bind(SecCombat, "Creature fear", false,
                 "Creatures that stand far enough below a player's gear tier flee instead of fighting. Bosses, tames, folk, bounties and creatures near a home never flee. Off: creatures fight as they always have. This is a server setting.");
             CysaRa.Content.CreatureFear.Gap = Range(SecCombat, "Creature fear tier gap", 2, 1, 6,
-                "How many tiers the power of a player's armour and weapon must stand above a creature's own tier before it flees; creatures of three stars or more count one tier higher. Needs Creature fear. This is a server setting.");
+                "How many tiers the power of a player's armour and weapon must stand above a creature's own tier before it flees; creatures of two stars or more count one tier higher. Needs Creature fear. This is a server setting.");
         }
 
         /// <summary>Binds the damage meter.</summary>

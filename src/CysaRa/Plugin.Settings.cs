@@ -431,9 +431,9 @@ namespace CysaRa
             FasterPortalTravel = Bind(SecWorld, "Faster portal travel", "Off",
                 "Shortens the fade and the wait at the far side of a portal trip: Quick for every portal, By portal tier more for higher tiers, Off is the game's own. This is a server setting.");
             PortalStations = Bind(SecWorld, "Portal stations", "Off",
-                "Off is the game's own. Stations adds a portal tier that works as a station; Stations and travel stone adds the travel stone too, which takes you home. This is a server setting.");
+                "Off is the game's own. Stations adds a portal tier that works as a station; Stations and travel stone adds the travel stone too, which opens the portal picker wherever you are, to travel to a portal you choose. This is a server setting.");
             TravelStoneCooldown = Range(SecWorld, "Travel stone cooldown", 15, 1, 240,
-                "How many minutes the travel stone waits after taking you home before it works again (1 to 240). This is a server setting.");
+                "How many minutes the travel stone waits after a trip before it works again (1 to 240). This is a server setting.");
             ServerListEnabled = Config.Bind(SecWorld, "Server list enabled", false,
                 "Lists this server on CysaRa's server list, so players can find and join it.");
             ServerListName = Config.Bind(SecWorld, "Server list name", "",

@@ -15,7 +15,7 @@ namespace CysaRa.Content
         internal const float Window = 60f;
 
         /// <summary>Frames of copies on one spot within the window that are still allowed.</summary>
-        internal const int Cap = 30;
+        internal const int Cap = 120;
 
         /// <summary>How far from the centre, across the ground, the buried pile reaches.</summary>
         internal const float PileReach = 4f;

@@ -306,12 +306,14 @@ namespace CysaRa
                 + "world and are never saved, the same item made on one spot in more than 120 frames within a "
                 + "minute is held back too, and the server clears items already buried at the centre. The log "
                 + "names what made them. Off: every item is kept, as in the game. This is a server setting.", true);
-            // The description keeps the first of each quieted line and a once-a-minute count of
+            // The description says which quieted lines still show and the once-a-minute count of
             // what was held back.
             Content.StabilityFixes.LogSpam = Bind(SecWorld, "Fix log spam", false,
                 "Quiets lines the game writes to the log over and over: failed sends on a busy connection, "
                 + "objects from mods that are gone, temporary objects cleared when someone leaves, chest open "
-                + "lines and the biome check. The first of each still shows, and once a minute one line says how "
+                + "lines and the biome check. The first line about each missing object or biome still shows, a "
+                + "failed send shows again after ten quiet seconds, chest lines never show and the cleared "
+                + "temporary objects get one line in all, and once a minute one line says how "
                 + "many were held back. This is a server setting.");
             // one toggle for every hook into world saving, world loading and the game's object data.
             // Off lasts one session; a CysaRa updated for the new Valheim switches them back on.

@@ -239,7 +239,7 @@ namespace CysaRa.Tests
         {
             Assert.Contains("Vein mining off", English("mining"));
             Assert.Contains("Usage: mining", English("mining foo"));
-            Assert.Contains("No boss altars needed a reset.", English("mp_altar_reset"));
+            Assert.Contains("No world altar within 60 m held a wrong item.", English("mp_altar_reset"));
             Assert.Contains("Kinds: forest, swamp, frost, plains, dusk, ash", English("mp_dragon foo"));
             Assert.Contains("Cleared 0 objects.", English("mp_underwater_scene clear"));
         }

@@ -277,7 +277,7 @@ namespace CysaRa
             CysaRa.Content.MapIcons.Enabled = Own(Config.Bind(SecQoL, "Extra map icons", false,
                 "Adds more icons to place pins with on the map. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.MapIcons.CycleKey = Config.Bind(SecQoL, "Extra map icon key", new KeyboardShortcut(KeyCode.P, KeyCode.LeftShift),
-                "Steps through the extra map icons for the next pin you place, back to the map's own. Needs Extra map icons.");
+                "Steps through the extra map icons that the pins you place from then on take, back to the map's own. Needs Extra map icons.");
         }
 
         /// <summary>
@@ -392,7 +392,7 @@ namespace CysaRa
             CysaRa.Content.MidgardSkills.ForagingOn = Bind(SecPlayer, "Foraging skill", true,
                 "The Foraging skill rises as you pick and shows in the skills list. Needs New skills enabled. This is a server setting.");
             CysaRa.Content.MidgardSkills.SailingOn = Bind(SecPlayer, "Sailing skill", true,
-                "The Sailing skill rises as you sail, shows in the skills list and lets you see farther at sea. Needs New skills enabled. This is a server setting.");
+                "The Sailing skill rises as you steer a ship under way and shows in the skills list; it widens what you see at sea only with Sailing skill enabled. Needs New skills enabled. This is a server setting.");
             CysaRa.Content.MidgardSkills.PackhorseOn = Bind(SecPlayer, "Packhorse skill", true,
                 "The Packhorse skill rises as you ride and as a pet with a loaded pack travels with you, and adds to what you can carry. Needs New skills enabled. This is a server setting.");
             CysaRa.Content.MidgardSkills.BreathingOn = Bind(SecPlayer, "Breath holding skill", true,
@@ -834,7 +834,7 @@ namespace CysaRa
             CysaRa.Content.PlantingGuide.Snap = Own(Config.Bind(SecQoL, "Planting snap", false,
                 "A crop being placed snaps to the nearest spot where it grows, and can be nudged from there in steps. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.PlantingGuide.Restrict = Own(Config.Bind(SecQoL, "Planting restriction", false,
-                "A crop is not planted where the game would let you place it but it would not grow, and a label says why. On a server that controls player options, the server's value is used while you are connected."), false);
+                "A crop is not planted where the game would let you place it but it would not grow, and a message says why when you try. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.PlantingGuide.Step = Own(Config.Bind(SecQoL, "Planting nudge step", 0.1f, new ConfigDescription(
                 "How far, in metres, one nudge moves a snapped crop. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<float>(0.01f, 0.5f))), 0.1f);

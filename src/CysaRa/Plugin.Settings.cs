@@ -830,7 +830,7 @@ namespace CysaRa
             OffHandKey = Config.Bind(SecCombat, "Off hand key", KeyboardShortcut.Empty,
                 "The key that takes a second one-handed weapon into your off hand, when Dual wielding is on. Empty turns the key off.");
             WeaponReadoutEnabled = Own(Config.Bind(SecCombat, "Weapon readout", false,
-                "Shows a small readout near the crosshair with the ammo you carry and what your weapon's next swing or shot costs. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Shows a small readout near the crosshair: how much ammo you carry for the held weapon, or how many shots your Eitr or swings your stamina still allow. On a server that controls player options, the server's value is used while you are connected."), false);
             WeaponReadoutPosition = Own(Config.Bind(SecCombat, "Weapon readout position", "Right of crosshair",
                 "Where the weapon readout sits: Right of crosshair beside it, Custom where Weapon readout across and Weapon readout up put it, and any other value below the crosshair. On a server that controls player options, the server's value is used while you are connected."), "Right of crosshair");
             WeaponReadoutAcross = Config.Bind(SecCombat, "Weapon readout across", 0f,

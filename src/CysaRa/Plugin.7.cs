@@ -234,7 +234,7 @@ namespace CysaRa
                 "Once an hour a dedicated server frees memory it no longer uses, and that can freeze it for half a "
                 + "second while people play. On, the server waits until nobody has been on for 2 minutes, and does "
                 + "it anyway after 12 hours. It writes how long the cleanup took and how much memory it freed to "
-                + "the log. Only a dedicated server does anything with this. This is a server setting.");
+                + "the log, on any machine with this on. Only a dedicated server holds the cleanup back. This is a server setting.");
             // The description limits the wait this removes to Steam connections.
             Content.StabilityFixes.LeavePause = Bind(SecWorld, "Fix pause when a player leaves", false,
                 "Every time a Steam player leaves or drops, the game holds the whole server still for a tenth of a "

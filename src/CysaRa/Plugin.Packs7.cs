@@ -870,7 +870,7 @@ namespace CysaRa
         private void BindPackWhoAddedThis()
         {
             CysaRa.Content.WhoAddedThis.Enabled = Own(Config.Bind(SecQoL, "Say which mod added a thing", false,
-                "Item, piece and creature tooltips say which mod added the thing. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Item tooltips say which mod added the item. On a server that controls player options, the server's value is used while you are connected."), false);
         }
 
         /// <summary>Binds the baby dragons; the key is the one the dragon pilots name.</summary>

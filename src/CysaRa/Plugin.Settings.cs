@@ -345,25 +345,25 @@ namespace CysaRa
             TailwindWhenSailing = Bind(SecWorld, "Tailwind when sailing", "",
                 "Helpful takes away the part of the wind that blows against your heading, so it comes from the side at worst; Always behind puts it straight behind you. Both work only while the sail is up. Empty is the game's own wind. This is a server setting.");
             ShipSpeedMultiplier = Bind(SecWorld, "Ship speed multiplier", 1f,
-                "Multiplies the speed of every ship under sail. 1 is the game's own. This is a server setting.");
+                "Multiplies the speed of every ship under sail and at the oars (0.5 to 3). 1 is the game's own. This is a server setting.");
             RaftSpeedMultiplier = Bind(SecWorld, "Raft speed multiplier", 1f,
-                "Multiplies the raft's speed under sail (0.5 to 3); rowing keeps its own. 1 is the game's own. This is a server setting.");
+                "Multiplies the raft's speed under sail and at the oars (0.5 to 3). 1 is the game's own. This is a server setting.");
             RaftTurningMultiplier = Bind(SecWorld, "Raft turning multiplier", 1f,
                 "Multiplies how fast the raft turns. 1 is the game's own. This is a server setting.");
             KarveSpeedMultiplier = Bind(SecWorld, "Karve speed multiplier", 1f,
-                "Multiplies the karve's speed under sail (0.5 to 3); rowing keeps its own. 1 is the game's own. This is a server setting.");
+                "Multiplies the karve's speed under sail and at the oars (0.5 to 3). 1 is the game's own. This is a server setting.");
             KarveTurningMultiplier = Bind(SecWorld, "Karve turning multiplier", 1f,
                 "Multiplies how fast the karve turns. 1 is the game's own. This is a server setting.");
             LongshipSpeedMultiplier = Bind(SecWorld, "Longship speed multiplier", 1f,
-                "Multiplies the longship's speed under sail (0.5 to 3); rowing keeps its own. 1 is the game's own. This is a server setting.");
+                "Multiplies the longship's speed under sail and at the oars (0.5 to 3). 1 is the game's own. This is a server setting.");
             LongshipTurningMultiplier = Bind(SecWorld, "Longship turning multiplier", 1f,
                 "Multiplies how fast the longship turns. 1 is the game's own. This is a server setting.");
             DrakkarSpeedMultiplier = Bind(SecWorld, "Drakkar speed multiplier", 1f,
-                "Multiplies the drakkar's speed under sail (0.5 to 3); rowing keeps its own. 1 is the game's own. This is a server setting.");
+                "Multiplies the drakkar's speed under sail and at the oars (0.5 to 3). 1 is the game's own. This is a server setting.");
             DrakkarTurningMultiplier = Bind(SecWorld, "Drakkar turning multiplier", 1f,
                 "Multiplies how fast the drakkar turns. 1 is the game's own. This is a server setting.");
             SkiffSpeedMultiplier = Bind(SecWorld, "Skiff speed multiplier", 1f,
-                "Multiplies the skiff's speed under sail (0.5 to 3); rowing keeps its own. 1 is as made. This is a server setting.");
+                "Multiplies the skiff's speed under sail and at the oars (0.5 to 3). 1 is as made. This is a server setting.");
             SkiffTurningMultiplier = Bind(SecWorld, "Skiff turning multiplier", 1f,
                 "Multiplies how fast the skiff turns. 1 is as made. This is a server setting.");
             SeaSerpentAlertAllowed = Bind(SecWorld, "Sea serpent alert allowed", false,
@@ -934,7 +934,7 @@ namespace CysaRa
             CompanionTalk = Own(Config.Bind(SecContent, "Companion talk", "Normal",
                 "How often companions talk when idle: Sparse (every 5 minutes), Normal (every 2.5 minutes) or Chatty (every minute). On a server that controls player options, the server's value is used while you are connected."), "Normal");
             BuildersLoadKilns = Bind(SecContent, "Builders load kilns", false,
-                "Builder companions also carry wood to kilns and keep enough wood back for them. This is a server setting.");
+                "Builder companions also carry wood from chests to kilns, and then leave a reserve of wood in the chests that they never take. This is a server setting.");
             GuardRadius = Bind(SecContent, "Guard radius", 0f,
                 "How far, in metres, a guard companion watches around its post. 0 keeps the built-in radius. This is a server setting.");
             GuardLeash = Bind(SecContent, "Guard leash", 0f,
@@ -980,7 +980,7 @@ namespace CysaRa
             GathererCarts = Bind(SecContent, "Gatherer carts", false,
                 "Gatherer companions load a cart you give them and pull it home when full. This is a server setting.");
             CompanionCrew = Bind(SecContent, "Companions crew ships", false,
-                "Companions board your ship with you and row or man it as crew. This is a server setting.");
+                "Companions that follow you ride your ship with you while it sails, each on a free seat or a spot by the mast; they do not row or steer it. This is a server setting.");
         }
 
         private void BindSettingsContainers()

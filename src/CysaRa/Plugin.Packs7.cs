@@ -181,7 +181,7 @@ namespace CysaRa
         private void BindPackSteepBeams()
         {
             CysaRa.Content.SteepBeams.Enabled = Bind(SecBuild, "Sturdy steep beams", false,
-                "Steep and upright beams carry their load as well as level ones. Off: steep beams hold as in the game. This is a server setting.");
+                "Beams, poles and logs at 67° take their support as a 1 m upright pole would, and pieces resting on them hold as on a pole. Off: steep beams hold as in the game. This is a server setting.");
         }
 
         /// <summary>Binds the summer heat; the key is the one the seasons pilot names ("6 - World/Summer heat").</summary>

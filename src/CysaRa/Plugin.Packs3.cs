@@ -847,7 +847,7 @@ namespace CysaRa
         private void BindPackCompanionSteward()
         {
             CysaRa.Content.CompanionSteward.Allowed = Bind(SecContent, "Barracks steward", false,
-                "Adds the barracks steward, a viking built with the hammer who stands where he was placed and tends the furnaces, fires and benches near him. Needs Companions. This is a server setting.");
+                "Adds the barracks steward, a viking built with the hammer who stands where he was placed and houses companions like a barracks; talk to him to see them. Needs Companions. This is a server setting.");
         }
 
         /// <summary>Binds unarming companions; the switch is the key HookGate names.</summary>

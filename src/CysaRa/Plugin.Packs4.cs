@@ -914,7 +914,7 @@ namespace CysaRa
         private void BindPackLanternCharge()
         {
             CysaRa.Content.LanternCharge.Most = Range(SecWorld, "Lantern Ring charge", 200f, 10f, 1000f,
-                "The most charge a Lantern Ring holds for its powers and flight. This is a server setting.");
+                "The most charge a Lantern Ring holds for its powers and flight at its first level; each level the ring grows adds a tenth of this. This is a server setting.");
         }
 
         /// <summary>Binds the Lantern Ring's growth; the keys and words are the ones the ring pilots name.</summary>

@@ -181,7 +181,7 @@ namespace CysaRa
             CysaRa.Content.SeaTime.Busier = Bind("10 - Sailing", "Sea gets busier", false,
                 "The longer a ship stays out on the open sea, the more it meets: sea events, shoals of fish and gulls come more often. Needs Living Water. This is a server setting.");
             CysaRa.Content.SeaTime.Hazards = Bind("10 - Sailing", "Sea hazards", false,
-                "The longer a ship stays out on the open sea, the more hazards rise in deep water: big waves, drifting timber and ice, whirlpools and, after Moder, spouts in a storm. Needs Living Water. This is a server setting.");
+                "Once Bonemass is dead, the longer a ship stays out on the open sea, the more hazards rise in deep water: big waves, drifting timber and ice, whirlpools and, after Moder, spouts in a storm. Needs Living Water. This is a server setting.");
             CysaRa.Content.SeaTime.WaveRate = Range("10 - Sailing", "Sea hazard wave rate", 1f, 0f, 5f,
                 "How often big waves rise, as a multiplier: 1 is as made, 0 none. Needs Sea hazards. This is a server setting.");
             CysaRa.Content.SeaTime.SpoutRate = Range("10 - Sailing", "Sea hazard spout rate", 1f, 0f, 5f,

@@ -527,7 +527,7 @@ namespace CysaRa
             BuildCameraSpeed = Bind(SecBuild, "Build camera speed", 100f,
                 "The fastest the build camera flies (2 to 100); a faster free camera is slowed to it and a slower one is left as it is. This is a server setting.");
             BuildCameraWheelTurns = Own(Config.Bind(SecBuild, "Build camera wheel turns pieces", false,
-                "While flying the build camera, the mouse wheel turns the piece in your hand instead of moving the camera. On a server that controls player options, the server's value is used while you are connected."), false);
+                "While placing from the build camera, the mouse wheel turns the piece in your hand instead of changing how fast the camera flies. On a server that controls player options, the server's value is used while you are connected."), false);
             HoeRadiusMultiplier = Range(SecBuild, "Hoe radius multiplier", 1f, 1f, 10f,
                 "Multiplies how wide the hoe levels, raises and paints the ground (1 to 10). 1 is the game's own. This is a server setting.");
             WorldGridEnabled = Bind(SecBuild, "World grid enabled", false,

@@ -3,13 +3,13 @@
 namespace CysaRa.Content
 {
     /// <summary>
-    /// What a creature called up by a trait is: none, called kin, a split half, an echo or a boss's thrall. Saved as 0 to 4.
+    /// What a creature called up by a trait is: none, a split half, called kin, an echo or a boss's thrall. Saved as 0 to 4.
     /// </summary>
     internal enum KinKind
     {
         None = 0,
-        Called = 1,
-        Split = 2,
+        Split = 1,
+        Called = 2,
         Echo = 3,
         Thrall = 4
     }

@@ -1258,6 +1258,12 @@ namespace CysaRa.Content
                     VillageStyles.Command(sender, where);
                     return;
             }
+            if ((verb == "clear" || verb == "give" || verb == "threat" || verb == "resolve" || verb == "turn")
+                && !AdminPanel.IsAdmin(sender))
+            {
+                TellPeer(sender, 3, "panel_only_admin", 0);
+                return;
+            }
             if (verb == "clear")
             {
                 VillageClear.Run(sender, arg, where);

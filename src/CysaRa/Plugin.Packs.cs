@@ -60,7 +60,7 @@ namespace CysaRa
             CysaRa.Content.Village.Purse = Range(SecWorld, "Village trader purse", 1000, 0, 100000,
                 "The most coins the village trader holds to buy from players. This is a server setting.");
             CysaRa.Content.Village.StandingPrices = Bind(SecWorld, "Village prices follow standing", false,
-                "Village prices and bounties follow your standing with the Hearthguard, and shut to those with none. This is a server setting.");
+                "Village prices and bounties follow your standing with the Hearthguard, and shut to those whose standing is -50 or lower. This is a server setting.");
             CysaRa.Content.Village.NearTheStart = Bind(SecWorld, "Village near the start", false,
                 "Places a village near the start of a new world. This is a server setting.");
             CysaRa.Content.VillageLife.Growth = Bind(SecWorld, "Village growth", false,

@@ -127,7 +127,7 @@ namespace CysaRa
             CysaRa.Content.Affixes.Enabled = Bind("0 - Features", "Creature traits", false,
                 "Creatures can be born with a trait, such as Shielded, Enraged, Reflective or Hardy, that makes them harder to fight. Off: no traits, as in the game. This is a server setting.");
             CysaRa.Content.Affixes.Chance = Range(SecCombat, "Creature trait chance", 0, 0, 100,
-                "The chance in a hundred that a creature is born with a trait. 0 gives none. Needs Creature traits. This is a server setting.");
+                "The chance in a hundred that a creature is born with a trait. 0 gives none unless Traits follow stars adds its 10 a star. Needs Creature traits. This is a server setting.");
             CysaRa.Content.Affixes.Strength = Range(SecCombat, "Creature trait strength", 1f, 0f, 5f,
                 "How strong creature traits are, as a multiplier: 1 is as made, 0 takes their strength away. Needs Creature traits. This is a server setting.");
             CysaRa.Content.Affixes.BetterLoot = Bind(SecCombat, "Creature traits pay better", false,
@@ -154,7 +154,7 @@ namespace CysaRa
                 new[] { "Free", "Raspberries", "Blueberries", "Resin", "Coal", "Guck" },
                 "What one coat of paint costs: nothing, or one of the item named. This is a server setting.");
             CysaRa.Content.ArmourPaint.Key = Config.Bind(SecCombat, "Paint key", KeyboardShortcut.Empty,
-                "Press it to paint your armour; held while you open the build menu on a piece it paints the piece instead, when Building painting is on. Empty turns the key off.");
+                "Hold it while you open the build menu on a built piece to paint the piece instead, when Building painting is on. Empty turns the key off.");
         }
 
         /// <summary>
@@ -251,7 +251,7 @@ namespace CysaRa
         private void BindPackBeehiveSpace()
         {
             CysaRa.Content.BeehiveSpace.Check = Own(Config.Bind("5 - Production", "Beehive space check", false,
-                "A beehive says what stops it: the wrong land or too little open space around it. On a server that controls player options, the server's value is used while you are connected."), false);
+                "While you place a beehive, a spot of the wrong land or with too little open space around it is refused, and you are told which. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.BeehiveSpace.IgnoreSpace = Bind("5 - Production", "Beehives ignore space", false,
                 "Beehives make honey however crowded the space around them is; they still need the right land. This is a server setting.");
         }
@@ -287,7 +287,7 @@ namespace CysaRa
         private void BindPackBoatFirstPerson()
         {
             CysaRa.Content.BoatFirstPerson.Enabled = Own(Config.Bind("10 - Sailing", "First person on ships", false,
-                "While you are aboard a ship the camera moves to your eyes, and back out a moment after you step off. On a server that controls player options, the server's value is used while you are connected."), false);
+                "While you are aboard a ship the camera moves to your eyes, and back out a moment after you step off. It needs your own setting on, and on a server that controls player options the server's value on too."), false);
         }
 
         /// <summary>Binds the four body skills, each its own switch.</summary>
@@ -418,7 +418,7 @@ namespace CysaRa
             CysaRa.Content.BossDirector.ArenaSize = Range("0 - Features", "Boss arena size", 1f, 1f, 3f,
                 "Multiplies the size of the ring a boss fight holds. 1 is as made. This is a server setting.");
             CysaRa.Content.BossDirector.SkipScenesEntry = Config.Bind(SecQoL, "Skip boss cutscenes", false,
-                "Skips the slow motion of cinematic boss fights for you.");
+                "Skips the scenes of cinematic boss fights for you: the intro's shake and camera shot, the titles, the screen flashes and the slow motion.");
         }
 
         /// <summary>Binds boss domains, the key the arena pilot names.</summary>
@@ -455,7 +455,7 @@ namespace CysaRa
             CysaRa.Content.BossRewards.Powers = Bind(SecWorld, "Boss trophy powers", false,
                 "Each boss trophy carries a timed power, taken like a Forsaken power. This is a server setting.");
             CysaRa.Content.BossRewards.Marks = Bind(SecWorld, "Boss marks", false,
-                "Every boss a player kills gives them a lasting mark, kept by the server for each world, and the marks add up to a small bonus. This is a server setting.");
+                "Each of the mod's bosses gives every player within 60 metres of its fall a lasting mark, kept by the server for each world, and the marks add up to a small bonus. This is a server setting.");
             CysaRa.Content.BossRewards.GameMarks = Bind(SecWorld, "Boss marks from the game's bosses", false,
                 "The game's own bosses give boss marks too. Needs Boss marks. This is a server setting.");
         }
@@ -472,7 +472,7 @@ namespace CysaRa
             CysaRa.Content.BossScaling.MostPlayers = Range(SecWorld, "Boss scaling most players", 10, 1, 20,
                 "The most players counted when a boss grows. Needs Boss scaling. This is a server setting.");
             CysaRa.Content.BossScaling.HealthShare = Range(SecWorld, "Boss scaling health share", 0.6f, 0f, 2f,
-                "How much health a boss gains for each player past the first, as a share of its own. Needs Boss scaling. This is a server setting.");
+                "How much health a boss gains with the players past the first, as a share of its own: the full share for the second player and a little less for each one after. Needs Boss scaling. This is a server setting.");
             CysaRa.Content.BossScaling.DamageShare = Range(SecWorld, "Boss scaling damage share", 0.1f, 0f, 1f,
                 "How much harder a boss hits for each player past the first, as a share of its own blows. Needs Boss scaling. This is a server setting.");
             CysaRa.Content.BossScaling.SummonShare = Range(SecWorld, "Boss scaling summon share", 0.35f, 0f, 2f,
@@ -517,11 +517,11 @@ namespace CysaRa
         private void BindPackBowStrength()
         {
             CysaRa.Content.BowStrength.Enabled = Bind(SecCombat, "Bow strength", false,
-                "Every bow and crossbow has a weight from 1 to 6 that your Strength skill and the weapon's own skill pull against: pull above it draws faster and cheaper, pull below it slower and dearer. Adds the Strength skill. This is a server setting.");
+                "Every bow and crossbow has a weight from 1 to 6 that your Strength skill and the weapon's own skill pull against: pull above it draws faster and cheaper, pull below it slower and dearer, though a crossbow is never slowed. Adds the Strength skill. This is a server setting.");
             CysaRa.Content.BowStrength.BonusMost = Range(SecCombat, "Bow strength most bonus", 25, 0, 50,
                 "The most, in percent, that pulling well above a bow's weight takes off its draw. Needs Bow strength. This is a server setting.");
             CysaRa.Content.BowStrength.SkillLevels = Bind(SecCombat, "Bow and crossbow needs", "",
-                "The Bows level each weapon needs, as item names and levels split by commas, like BowFineWood:20. A weapon used short of it draws as if too heavy and earns no bonus. Empty needs none. Needs Bow strength. This is a server setting.");
+                "The Bows level each bow needs, as item names and levels split by commas, like BowFineWood:20; crossbows listed are passed over. A bow used short of it draws as if too heavy and earns no bonus. Empty needs none. Needs Bow strength. This is a server setting.");
         }
 
         /// <summary>Binds the build camera's own switches, next to the build camera keys bound already.</summary>

@@ -828,7 +828,7 @@ namespace CysaRa
             SlopeCombatHelp = Bind(SecCombat, "Slope combat help", false,
                 "Melee swings reach creatures above and below you on a slope, instead of passing over or under them. This is a server setting.");
             OffHandKey = Config.Bind(SecCombat, "Off hand key", KeyboardShortcut.Empty,
-                "The key that takes a second one-handed weapon into your off hand, when Dual wielding is on. Empty turns the key off.");
+                "Hold this key while you equip a second one-handed weapon to take it into your off hand, when Dual wielding is on. Empty turns the key off.");
             WeaponReadoutEnabled = Own(Config.Bind(SecCombat, "Weapon readout", false,
                 "Shows a small readout near the crosshair: how much ammo you carry for the held weapon, or how many shots your Eitr or swings your stamina still allow. On a server that controls player options, the server's value is used while you are connected."), false);
             WeaponReadoutPosition = Own(Config.Bind(SecCombat, "Weapon readout position", "Right of crosshair",
@@ -852,7 +852,7 @@ namespace CysaRa
             LootingKnifeBonus = Range(SecCombat, "Looting knife bonus", 0, 0, 200,
                 "Extra chance, in percent, of extra loot when an animal is killed with a knife (0 to 200), added to Looting bonus at 100. This is a server setting.");
             HuntingSkillEnabled = Bind(SecCombat, "Hunting skill", false,
-                "Adds the Hunting skill, which helps bows, crossbows, spears and knives against animals and lets you stalk them. This is a server setting.");
+                "Adds the Hunting skill, raised by bow and crossbow hits on wild animals and by killing them; with Sneak skill bonuses on it quickens your crouched walk with a bow, crossbow, spear or knife. This is a server setting.");
             HuntingGlowAllowed = Bind(SecCombat, "Hunting glow allowed", false,
                 "Lets players turn on the hunting glow, which lights up animals near them with the Hunting skill. This is a server setting.");
             HuntingGlowRange = Bind(SecCombat, "Hunting glow range", 0f,
@@ -868,7 +868,7 @@ namespace CysaRa
             InstantEnemyLoot = Bind(SecCombat, "Instant enemy loot", false,
                 "Killed enemies drop their loot at once, without waiting for the body to fade. This is a server setting.");
             TransmogKey = Config.Bind(SecCombat, "Transmog key", KeyboardShortcut.Empty,
-                "The key that makes the item you point at look like another, when Transmog is on. Empty turns the key off.");
+                "Hold this key and right-click an item in your bag to wear its look over that slot's gear, or right-click what you wear to clear it, when Transmog is on. Empty turns the key off.");
             AmmoSlot = Own(Config.Bind(SecCombat, "Ammo slot", false,
                 "Adds an ammo slot to the equipment panel, for the arrows or bolts you shoot. On a server that controls player options, the server's value is used while you are connected."), false);
             CreatureLootMultiplier = Bind(SecCombat, "Creature loot multiplier", 1f,
@@ -890,25 +890,25 @@ namespace CysaRa
             CompanionGear = Bind(SecContent, "Companion gear", "",
                 "Items, by name apart by commas, every new companion is given. Empty gives each kind its own gear. This is a server setting.");
             CompanionRecallDistance = Bind(SecContent, "Companion recall distance", 0f,
-                "Companions within this many metres come through a portal with you. 0 leaves them behind. This is a server setting.");
+                "Companions following you within this many metres, at least 15, come through a portal with you. 0 leaves them behind unless Tames follow through portals is on, which brings those within 15 metres. This is a server setting.");
             CompanionScaleToSkill = Bind(SecContent, "Scale companion to player skill", false,
-                "Companions roll their skills with their owner's skill for the weapon they hold, instead of their own level. This is a server setting.");
+                "With Companion bows follow skill on, a companion's bow and crossbow rolls follow its owner's skill instead of its own level. This is a server setting.");
             CompanionBowsFollowSkill = Bind(SecContent, "Companion bows follow skill", false,
-                "A companion's bow skill follows its level, so it hits harder and draws faster as it levels up. This is a server setting.");
+                "A companion's bow and crossbow hits are rolled from its level, as a player's are from skill, so they hit harder as it levels up (from its owner's skill when companion levels are off). This is a server setting.");
             CompanionMinimumStrength = Bind(SecContent, "Companion minimum strength", 1f,
                 "The least strength companions fight with, as a share of their full strength, whatever their level. This is a server setting.");
             GathererReach = Bind(SecContent, "Gatherer reach", 0f,
-                "How far, in metres, gatherer companions go to pick things up. 0 keeps the built-in reach. This is a server setting.");
+                "How far around itself, in metres, a gatherer companion picks up loose items after each swing at its work. 0 keeps the built-in 3 metres. This is a server setting.");
             GathererChestRange = Bind(SecContent, "Gatherer chest range", 0f,
                 "How far, in metres, gatherer companions carry what they gather to a chest. 0 keeps the built-in range. This is a server setting.");
             GathererStacksOntoMatchingChests = Bind(SecContent, "Gatherer stacks onto matching chests", false,
                 "Gatherer companions put what they gather into chests that already hold the same items. This is a server setting.");
             GathererCombatStrength = Bind(SecContent, "Gatherer combat strength", 1f,
-                "How strong gatherer companions are in a fight, as a share of a fighter's strength. 1 is as strong. This is a server setting.");
+                "Multiplies the damage gatherer companions deal in a fight; their health is not changed. 1 is as made, without a warrior's level bonus. This is a server setting.");
             BuilderWorkRange = Bind(SecContent, "Builder work range", 0f,
                 "How far, in metres, builder companions go to build plans. 0 keeps the built-in range. This is a server setting.");
             HealerCompanion = Bind(SecContent, "Healer companion", false,
-                "Lets players hire a healer companion, who heals you and the others in your group instead of fighting. This is a server setting.");
+                "Lets players hire a healer companion, who heals the most hurt player or companion near it instead of fighting. This is a server setting.");
             HealerHealAmount = Bind(SecContent, "Healer heal amount", 0f,
                 "How much health a healer companion gives with each heal. 0 keeps the built-in amount. This is a server setting.");
             HealerHealSeconds = Bind(SecContent, "Healer heal seconds", 0f,
@@ -968,9 +968,9 @@ namespace CysaRa
             CompanionDeathXpLoss = Bind(SecContent, "Companion death XP loss", 0,
                 "The percent of its experience towards the next level a companion loses when it falls, when Companion keep levels is on (0 to 100). This is a server setting.");
             CookStockTarget = Bind(SecContent, "Cook stock target", 10,
-                "How many of each meal cook companions keep made at a cooking station or cauldron before they stop. This is a server setting.");
+                "How many of each meal, counted in the chests nearby, cook companions keep stocked before they stop: always at a cauldron, at a cooking station only in the Jobs in order way of Cook orders or once set away from 10. This is a server setting.");
             CookOrders = Bind(SecContent, "Cook orders", false,
-                "Lets you tell a cook companion what to cook, instead of the cook choosing from what the kitchen has. This is a server setting.");
+                "Binding a cook companion again at its kitchen switches how it works: the whole kitchen, only that station, or the kitchen's jobs in a set order. This is a server setting.");
             AlchemistJob = Bind(SecContent, "Alchemist job", false,
                 "Adds the alchemist job, for companions who brew meads at fermenters and cauldrons. This is a server setting.");
             GuardPatrols = Bind(SecContent, "Guard patrols", false,
@@ -990,7 +990,7 @@ namespace CysaRa
             ChestSearchRange = Bind(SecChests, "Chest search range", 20f,
                 "How far, in metres, crafting, building, station filling and builder companions look for chests to take materials from. This is a server setting.");
             StationsUseNearbyChests = Bind(SecChests, "Stations use nearby chests", false,
-                "Smelters, kilns, fires and other stations take their fuel and ore from chests nearby by themselves. This is a server setting.");
+                "Using a smelter, kiln, fire or other station with none of its fuel or ore in your bag takes one from a chest within Chest search range, and Quick fill stations draws on those chests too. This is a server setting.");
             StationChestTypes = Bind(SecChests, "StationChestTypes", "",
                 "Which kinds of station take fuel and ore from nearby chests, apart by commas (smelter, kiln, fireplace, torch and so on). Empty or all means every station. This is a server setting.");
             WoodChestSize = Bind(SecChests, "Wood chest size", "",
@@ -1006,13 +1006,13 @@ namespace CysaRa
             CartSize = Bind(SecChests, "Cart size", "",
                 "The cart's cargo space, as columns x rows. Empty is the game's own. This is a server setting.");
             QuickStackRange = Bind(SecChests, "Quick stack range", 0f,
-                "How far, in metres, quick stack looks for chests to put your stacks into. This is a server setting.");
+                "How far, in metres, quick stack, restock and tidy look for chests around you, and how far a chest passes items on to its neighbours. This is a server setting.");
             SmeltersFillChests = Bind(SecChests, "Smelters fill chests", false,
                 "What smelters, kilns and other stations make goes into a chest nearby instead of dropping on the ground. This is a server setting.");
             SmelterChestRange = Range(SecChests, "Smelter chest range", 10f, 5f, 50f,
                 "How far, in metres, a station looks for a chest to put what it makes into, when Smelters fill chests is on (5 to 50). This is a server setting.");
             SharedChestsEnabled = Bind(SecChests, "Shared chests enabled", false,
-                "Lets players reach into other players' wooden chests to take and put things, as far as the chest's ward allows. This is a server setting.");
+                "Lets players reach into a chest another player is using to take and put things, as far as the chest's ward allows; carts, ships, graves and loot chests are left out. This is a server setting.");
             ChestSnapPointsEnabled = Bind(SecChests, "Chest snap points", false,
                 "Gives the game's chests a snap point at each corner, so one chest sits square on top of another. This is a server setting.");
             QuickStackKey = Config.Bind(SecChests, "Quick stack key", KeyboardShortcut.Empty,
@@ -1022,7 +1022,7 @@ namespace CysaRa
             FavouriteItems = Bind(SecChests, "Favourite items", false,
                 "Lets players star items in their own bag. Starred items have a gold frame and stay behind when stacking into a chest. This is a server setting.");
             FavouriteItemKey = Config.Bind(SecChests, "Favourite item key", KeyboardShortcut.Empty,
-                "The key that stars or unstars the item you point at in your bag, when Favourite items is on. Empty turns the key off.");
+                "Hold this key and click an item in your bag to star or unstar it, when Favourite items is on. Empty turns the key off.");
             TrashItemKey = Config.Bind(SecChests, "Trash item key", KeyboardShortcut.Empty,
                 "The key that, pressed twice, destroys the item under the mouse in your open bag, when Trash items is on. Empty turns the key off.");
             RecycleItemKey = Config.Bind(SecChests, "Recycle item key", KeyboardShortcut.Empty,
@@ -1048,7 +1048,7 @@ namespace CysaRa
             SeeThroughSails = Own(Config.Bind("10 - Sailing", "See through sails", 0f,
                 "How much of the view sails let through while you sail, in percent. 0 is the game's own solid sail. On a server that controls player options, the server's value is used while you are connected."), 0f);
             SailingZoomOut = Own(Config.Bind("10 - Sailing", "Sailing zoom out", 0f,
-                "How much further the camera pulls back while you steer a ship (1 to 3 times). 0 or 1 is the game's own. On a server that controls player options, the server's value is used while you are connected."), 0f);
+                "How much further the camera may zoom out while you steer a ship or sit on one (1 to 3 times). 0 or 1 is the game's own. On a server that controls player options, the server's value is used while you are connected."), 0f);
         }
 
         private void BindSettingsCraftingAndInventory()
@@ -1079,7 +1079,7 @@ namespace CysaRa
             RestockOnlyFavourites = Own(Config.Bind("9 - Crafting and inventory", "Restock only favourites", false,
                 "Restock only tops up stacks you have starred as favourites. On a server that controls player options, the server's value is used while you are connected."), false);
             SortBy = Own(Config.Bind("9 - Crafting and inventory", "Sort by", "Type",
-                "How the sort key orders items: Type, Weight, Rarity, Name, Value, Food health, Food stamina, or Food time. On a server that controls player options, the server's value is used while you are connected."), "Type");
+                "How the sort key orders items: Type, Weight, Rarity, Name, Value, Food health, Food stamina, or Food duration. On a server that controls player options, the server's value is used while you are connected."), "Type");
             StorageButtons = Own(Config.Bind("9 - Crafting and inventory", "Storage buttons", false,
                 "Shows store all, restock, tidy and trash as a row of buttons above your bag in the inventory, for clicking instead of keys. On a server that controls player options, the server's value is used while you are connected."), false);
             TrashRecycles = Bind("9 - Crafting and inventory", "Trash recycles", false,
@@ -1111,15 +1111,15 @@ namespace CysaRa
             CompanionJobs = Bind("0 - Features", "Companion jobs", false,
                 "Lets companions be given a job at a station of your base: cook, alchemist, gardener, guard or carter. This is a server setting.");
             CarriedMaps = Bind("0 - Features", "Carried maps", false,
-                "Adds a map made from leather scraps that you carry and read in your hands, drawn as you explore. This is a server setting.");
+                "Adds a map made from leather scraps at a cartography table, drawn there with what you have explored and redrawn there later, that you carry and read in your hands. This is a server setting.");
             CompanionsEnabled = Bind("0 - Features", "Companions", false,
                 "Lets players hire companions who follow them, fight, gather and build. Off takes every companion feature out. This is a server setting.");
             DualWieldEnabled = Bind("0 - Features", "Dual wielding", false,
                 "Lets players take a second one-handed weapon in the off hand and fight with both. This is a server setting.");
             ExcavationEnabled = Bind("0 - Features", "Excavation", false,
-                "Lets players dig out a room in the ground or rock with a pickaxe, using the excavation key. This is a server setting.");
+                "Lets players reshape the ground with a pickaxe in hand, using the excavation key: dig a pit, trench or room, or raise a mound, ramp or stairs. This is a server setting.");
             FlashbangsEnabled = Bind("0 - Features", "Flashbangs", false,
-                "Adds flashbangs, thrown bombs that blind and daze creatures near where they burst. Off takes their recipes away. This is a server setting.");
+                "Adds flashbangs, thrown bombs whose burst blinds the players near it who look at it and, for Flashbang daze seconds, dazes the creatures near it. Off takes their recipes away. This is a server setting.");
             GlassAndRoundPiecesEnabled = Bind("0 - Features", "Glass and round pieces", false,
                 "Adds glass and round building pieces to the hammer. This is a server setting.");
             DvergrAndMarblePiecesEnabled = Bind("0 - Features", "Dvergr and marble pieces", false,

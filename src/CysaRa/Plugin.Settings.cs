@@ -44,7 +44,7 @@ namespace CysaRa
             PlacedPickablesNotFarmable = Bind(SecQoL, "Placed pickables not farmable", false,
                 "Berries, mushrooms and other pickables placed by players cannot be picked for their loot, only by the player who placed them. This is a server setting.");
             TieredPortalGlow = Own(Config.Bind(SecQoL, "Tiered portal glow", 1f, new ConfigDescription(
-                "How bright the glow of tiered portals is (0.25 to 5). 1 is as made. On a server that controls player options, the server's value is used while you are connected.",
+                "How bright the glow of tiered portals is, and of the game's own portals with Glow on game portals on (0.25 to 5). 1 is as made. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<float>(0.25f, 5f))), 1f);
             NightBrightness = Own(Config.Bind(SecQoL, "Night brightness", 1f, new ConfigDescription(
                 "How bright nights are (0 to 3). 1 is the game's own. On a server that controls player options, the server's value is used while you are connected.",
@@ -152,7 +152,7 @@ namespace CysaRa
             FermenterTimer = Own(Config.Bind(SecQoL, "Fermenter timer", false,
                 "A fermenter shows how long until its mead is done when you look at it. On a server that controls player options, the server's value is used while you are connected."), false);
             FermenterTimerStyle = Own(Config.Bind(SecQoL, "Fermenter timer style", "Both",
-                "How the fermenter timer shows: Text in words, Bar as a bar, Both as both. On a server that controls player options, the server's value is used while you are connected."), "Both");
+                "How the fermenter timer and the Production timers show: Text in words, Bar as a bar, Both as both. On a server that controls player options, the server's value is used while you are connected."), "Both");
             HoverStats = Own(Config.Bind(SecQoL, "Hover stats", false,
                 "Looking at items, pickables, chests, stations, creatures and building pieces shows more about them; the Hover stats settings below choose which. On a server that controls player options, the server's value is used while you are connected."), false);
             HoverStatsItems = Own(Config.Bind(SecQoL, "Hover stats items", false,
@@ -162,7 +162,7 @@ namespace CysaRa
             HoverStatsContainers = Own(Config.Bind(SecQoL, "Hover stats containers", false,
                 "With Hover stats on, chests show how full they are and what they hold most of. On a server that controls player options, the server's value is used while you are connected."), false);
             HoverStatsTopItems = Own(Config.Bind(SecQoL, "Hover stats top items", 3, new ConfigDescription(
-                "How many of the items a chest holds most of show when you look at it (0 to 5). 0 shows only how full it is. On a server that controls player options, the server's value is used while you are connected.",
+                "How many of the items a chest holds most of show when you look at it (0 to 5), in its hover stats and its Item icons on hover. 0 shows only how full it is, and one icon. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<int>(0, 5))), 3);
             HoverStatsStations = Own(Config.Bind(SecQoL, "Hover stats stations", false,
                 "With Hover stats on, crafting stations show their level and how many extensions they have. On a server that controls player options, the server's value is used while you are connected."), false);
@@ -171,7 +171,7 @@ namespace CysaRa
             ShowBugSmashers = Bind(SecQoL, "Show bug smashers", false,
                 "Sets up a stone at the start naming the players who helped find and fix CysaRa's bugs. This is a server setting.");
             AdminConsoleCommands = Bind(SecQoL, "Admin console commands", false,
-                "Lets admins use CysaRa's console commands while devcommands are on. The host of a world may always use them. This is a server setting.");
+                "Lets admins use CysaRa's console commands while Admin devcommands is on. The host of a world may always use them. This is a server setting.");
             MapCursorCoordinates = Own(Config.Bind(SecQoL, "Map cursor coordinates", false,
                 "For admins, the big map shows the world coordinates under the mouse. On a server that controls player options, the server's value is used while you are connected."), false);
             MapCoordinatesForPlayers = Bind(SecQoL, "Map coordinates for players", false,
@@ -209,9 +209,9 @@ namespace CysaRa
             HoverStatsPieces = Own(Config.Bind(SecQoL, "Hover stats build pieces", false,
                 "With Hover stats on, building pieces show their health and support. On a server that controls player options, the server's value is used while you are connected."), false);
             LetStaffHelp = Bind(SecQoL, "Let CysaRa staff help here", false,
-                "Lets CysaRa's staff (Hallvard Stone, Brironor and TorraRex) count as admins on this server while they play here, so they can help. This is a server setting.");
+                "Lets CysaRa's staff (Hallvard Stone, Brironor and TorraRex) past the Admin panel Steam IDs list on this server while they play here, so they can help when they are admins. This is a server setting.");
             PortalPickerOnUse = Own(Config.Bind(SecQoL, "Portal picker on E", false,
-                "Using a portal opens the destination picker; with this off, the picker opens with Alt and use instead. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Using a portal opens the destination picker, when Portal destination picker is on; with this off, the picker opens with Alt and use instead. On a server that controls player options, the server's value is used while you are connected."), false);
             MapShipsAndPortals = Bind(SecQoL, "Ships and portals on the map", false,
                 "Every ship and portal in the world is marked on the map, not only yours. This is a server setting.");
             ShowAreaSize = Own(Config.Bind(SecQoL, "Show area size while building", false,
@@ -279,7 +279,7 @@ namespace CysaRa
             WetEffect = Bind(SecPlayer, "Wet effect", "",
                 "What being wet does: No penalty keeps the wet status but takes away its penalty, Never applied means you never get wet. Empty is the game's own. This is a server setting.");
             ArmourNeverSlowsYou = Bind(SecPlayer, "Armour never slows you", false,
-                "Armour never lowers your movement speed. This is a server setting.");
+                "Armour, shields and any other equipped gear never lower your movement speed. This is a server setting.");
             FlowingWaterEnabled = Bind(SecPlayer, "Flowing water", false,
                 "Adds flowing water: water sources you place run downhill and spread over the ground, filling hollows. This is a server setting.");
             SkillXpMultiplier = Bind(SecPlayer, "Skill XP multiplier", 1f,
@@ -401,13 +401,13 @@ namespace CysaRa
             WaterfallMaxDrop = Range(SecWorld, "Waterfall max drop", 40f, 5f, 100f,
                 "The furthest, in metres, a waterfall falls (5 to 100). This is a server setting.");
             TamesFollowThroughPortals = Bind(SecWorld, "Tames follow through portals", false,
-                "Tames that follow you go through a portal with you. This is a server setting.");
+                "Tames that follow you go through a portal with you, and any tame can be told to follow you or stay. This is a server setting.");
             TamesThroughPortals = Bind(SecWorld, "Tames through portals", "Following",
-                "Which tames go through a portal with you: Following (those following you), Following and named, or All tamed near the portal. This is a server setting.");
+                "Which tames go through a portal with you, when Tames follow through portals is on: Following (those following you), Following and named, or All tamed (every tame near the portal). This is a server setting.");
             PortalTravelRadius = Range(SecWorld, "Portal travel radius", 15f, 5f, 50f,
                 "How far, in metres, from a portal creatures are taken through with you, and enemies counted (5 to 50). This is a server setting.");
             PortalCreatureLimit = Bind(SecWorld, "Portal creature limit", 0,
-                "The most creatures that go through a portal with you on one trip. 0 sets no limit. This is a server setting.");
+                "The most tames, and apart from them the most enemies, that go through a portal with you on one trip; companions do not count. 0 sets no limit. This is a server setting.");
             PortalsTakeWolves = Bind(SecWorld, "Portals take wolves", false,
                 "Tame wolves may go through portals with you. Off keeps them back. This is a server setting.");
             PortalsTakeBoars = Bind(SecWorld, "Portals take boars", false,
@@ -455,7 +455,7 @@ namespace CysaRa
             AnimalGrowUpTimes = Bind(SecWorld, "Animal grow up times", "",
                 "How long young animals take to grow up, for each kind: Name=amount pairs apart by commas, where a plain number multiplies the time (Boar=0.5) and +seconds adds to it (Wolf=+600). Kinds not listed keep the game's own time. This is a server setting.");
             TamingTimes = Bind(SecWorld, "Taming times", "",
-                "How long taming takes, for each kind: Name=amount pairs apart by commas, where a plain number multiplies the time (Wolf=0.5) and +seconds adds to it. Kinds not listed keep the game's own time. This is a server setting.");
+                "How long taming takes, for each kind: Name=amount pairs apart by commas, where a plain number multiplies the time (Wolf=0.5) and +seconds adds to it. Kinds not listed take only Taming time multiplier. This is a server setting.");
             BreedingTimes = Bind(SecWorld, "Breeding times", "",
                 "How long tame animals take to breed, for each kind: Name=amount pairs apart by commas, where a plain number multiplies the time and +seconds adds to it. Kinds not listed keep the game's own time. This is a server setting.");
             AdminPanelKey = Config.Bind(SecWorld, "Admin panel key", KeyboardShortcut.Empty,
@@ -473,7 +473,7 @@ namespace CysaRa
             MapTeleportKey = Config.Bind(SecWorld, "Map teleport key", KeyboardShortcut.Empty,
                 "Hold this key and click the map to teleport there, for admins. Empty leaves only Ctrl and click, which works while the admin map's click to teleport is on.");
             CopyMapTableMarkers = Bind(SecWorld, "Copy map table markers", false,
-                "Reading a map table also copies the markers others have written on it into your map. This is a server setting.");
+                "Reading a map table also copies the markers others have written on it into your map, for players with Take others map table markers on; off, only the explored land is copied. This is a server setting.");
             TakeOthersMapTableMarkers = Own(Config.Bind(SecWorld, "Take others map table markers", false,
                 "Reading a map table takes the markers other players wrote on it into your own map, when Copy map table markers is on. On a server that controls player options, the server's value is used while you are connected."), false);
             ServerLeaderboard = Bind(SecWorld, "Server leaderboard", false,
@@ -491,7 +491,7 @@ namespace CysaRa
             WorkbenchExtensionRangeMultiplier = Range(SecBuild, "Workbench extension range multiplier", 1f, 1f, 10f,
                 "Multiplies how far a workbench extension may stand from its station (1 to 10). 1 is the game's own. This is a server setting.");
             NoDoubleTapDodgeWhileBuilding = Own(Config.Bind(SecBuild, "No double tap dodge while building", false,
-                "Double tap to dodge does nothing while you hold the hammer, hoe or cultivator. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Double tap to dodge does nothing while you hold the hammer, hoe or cultivator, fly the build camera or hold Left Alt. On a server that controls player options, the server's value is used while you are connected."), false);
             FreeBuilding = Bind(SecBuild, "Free building", false,
                 "Placing pieces costs no materials and needs no workbench, pieces can be taken apart without one, and every piece can be copied. Crafting still costs as usual. This is a server setting.");
             IgnoreStability = Bind(SecBuild, "Ignore structural stability", false,
@@ -507,7 +507,7 @@ namespace CysaRa
             HammerRepairsShipsAnywhere = Bind(SecBuild, "Hammer repairs ships anywhere", false,
                 "Ships can be repaired with the hammer anywhere, not only near a workbench. This is a server setting.");
             BoatRepairNeedsWorkbench = Bind(SecBuild, "Boat repair needs workbench", false,
-                "A ship still needs a workbench nearby to be repaired, even where building needs no station. This is a server setting.");
+                "A ship still needs a workbench nearby to be repaired or taken apart, even where building needs no station. This is a server setting.");
             AreaRepairRadius = Bind(SecBuild, "Area repair radius", 0f,
                 "One repair with the hammer mends every damaged piece within this many metres. 0 repairs one piece at a time, as the game does. This is a server setting.");
             BuildCameraAllowed = Bind(SecBuild, "Build camera", false,
@@ -541,7 +541,7 @@ namespace CysaRa
             WorldGridKey = Config.Bind(SecBuild, "World grid key", KeyboardShortcut.Empty,
                 "The key that shows and hides the world grid. Empty turns the key off.");
             WorldGridSizeKey = Config.Bind(SecBuild, "World grid size key", KeyboardShortcut.Empty,
-                "The key that steps through world grid sizes. Empty turns the key off.");
+                "The key that steps through world grid sizes while the grid shows, or through crop grid sizes with a crop in hand. Empty turns the key off.");
             ZoneBordersEnabled = Bind(SecBuild, "Zone borders enabled", false,
                 "Lets players show the borders of the world's zones on the ground with the zone borders key. This is a server setting.");
             ZoneBordersKey = Config.Bind(SecBuild, "Zone borders key", KeyboardShortcut.Empty,
@@ -566,7 +566,7 @@ namespace CysaRa
             SeaLevelOffset = Range(SecBuild, "Sea level offset", 0f, -4f, 4f,
                 "Lifts or lowers the sea's surface by this many metres (-4 to 4). 0 is the game's own. This is a server setting.");
             ShoreWaveTaper = Range(SecBuild, "Shore wave taper", 0f, 0f, 20f,
-                "How wide, in metres, a band along the shore where waves die down (0 to 20). 0 is the game's own. This is a server setting.");
+                "The water depth, in metres, below which waves die down toward the shore (0 to 20). 0 is the game's own. This is a server setting.");
             WaveRiseLimit = Range(SecBuild, "Wave rise limit", 0f, 0f, 8f,
                 "The most, in metres, waves may rise above the sea's level (0 to 8). 0 sets no limit. This is a server setting.");
             WaveFallLimit = Range(SecBuild, "Wave fall limit", 0f, 0f, 8f,
@@ -598,9 +598,9 @@ namespace CysaRa
             RollRightKey = Config.Bind(SecBuild, "Roll right key", KeyboardShortcut.Empty,
                 "The key that rolls the piece in your hand to the right, when Free rotation enabled is on. Empty turns the key off.");
             ResetRotationKey = Config.Bind(SecBuild, "Reset rotation key", KeyboardShortcut.Empty,
-                "The key that turns the piece in your hand back to its first rotation. Empty turns the key off.");
+                "The key that turns the piece in your hand back to its first rotation, when Free rotation enabled is on, and a scaled piece back to its own size. Empty turns the key off.");
             ArrowsPassThroughCages = Bind(SecBuild, "Arrows pass through cages", false,
-                "Arrows and bolts fly through cages, grates, fences and bars instead of stopping on them. This is a server setting.");
+                "Arrows, bolts and other projectiles fly through cages, grates, fences and bars instead of stopping on them. This is a server setting.");
             AreaWiderKey = Config.Bind(SecBuild, "Area wider key", KeyboardShortcut.Empty,
                 "The key that makes the build or ground area one wider. Empty turns the key off.");
             AreaNarrowerKey = Config.Bind(SecBuild, "Area narrower key", KeyboardShortcut.Empty,
@@ -612,7 +612,7 @@ namespace CysaRa
             AreaSideKey = Config.Bind(SecBuild, "Area side key", KeyboardShortcut.Empty,
                 "The key that runs the build or ground area out to the other side. Empty turns the key off.");
             WorkbenchRangeMultiplier = Bind(SecBuild, "Workbench range multiplier", 1f,
-                "Multiplies how far around a workbench you can build. 1 is the game's own. This is a server setting.");
+                "Multiplies how far around a workbench or any other crafting station you can build; less than 1 counts as 1. 1 is the game's own. This is a server setting.");
             StationsAnywhere = Bind(SecBuild, "Stations without roof or fire", false,
                 "Crafting stations work without a roof over them or a fire beside them. This is a server setting.");
             BuildingsDecayInRain = Bind(SecBuild, "Buildings decay in the rain", false,
@@ -640,7 +640,7 @@ namespace CysaRa
             WardRangeMultiplier = Range(SecBuild, "Ward range multiplier", 1f, 0.5f, 10f,
                 "Multiplies how far a ward protects around it (0.5 to 10). 1 is the game's own. This is a server setting.");
             SupporterNames = Bind(SecBuild, "Supporter names", false,
-                "Places a mead stone at the start naming the people who support CysaRa (the hall of mead). This is a server setting.");
+                "Places a mead stone at the start naming the people who support CysaRa (the hall of mead), and marks supporters, and companions named after them, as mead givers. This is a server setting.");
             BuildAreaWidth = Bind(SecBuild, "Build area width", 0,
                 "The most pieces across that one hammer click may place at once. 0 places one piece, as the game does. This is a server setting.");
             BuildAreaLength = Bind(SecBuild, "Build area length", 0,
@@ -664,9 +664,9 @@ namespace CysaRa
             HudLayoutSnap = Config.Bind(SecBuild, "HUD layout snap", false,
                 "Parts of the HUD snap to each other's edges and to guide lines while you move them in the HUD layout editor.");
             TurnLeftKey = Config.Bind(SecBuild, "Turn left key", KeyboardShortcut.Empty,
-                "The key that turns the piece in your hand one step to the left. Empty turns the key off.");
+                "The key that turns the piece in your hand one step to the left, when Free rotation enabled is on. Empty turns the key off.");
             TurnRightKey = Config.Bind(SecBuild, "Turn right key", KeyboardShortcut.Empty,
-                "The key that turns the piece in your hand one step to the right. Empty turns the key off.");
+                "The key that turns the piece in your hand one step to the right, when Free rotation enabled is on. Empty turns the key off.");
             HammerRemovesShipsAndCarts = Bind(SecBuild, "Hammer takes apart ships and carts", false,
                 "Lets the hammer take apart carts and ships, once they are empty, like any other piece. This is a server setting.");
         }
@@ -676,7 +676,7 @@ namespace CysaRa
             PlainCraftingWindow = Config.Bind(SecCraft, "Plain crafting window", false,
                 "Keeps the game's own plain crafting window: no search box, category tabs or other CysaRa additions to it.");
             RemoveWithoutStation = Bind(SecCraft, "Remove without station", false,
-                "Lets players take apart pieces without a crafting station nearby. This is a server setting.");
+                "Lets players take apart and repair pieces without a crafting station nearby. This is a server setting.");
             SmelterSpeedMultiplier = Bind(SecCraft, "Smelter speed multiplier", 1f,
                 "Multiplies how fast smelters, kilns and other stations turn their input into output. 1 is the game's own. This is a server setting.");
             FermenterSpeedMultiplier = Bind(SecCraft, "Fermenter speed multiplier", 1f,
@@ -742,7 +742,7 @@ namespace CysaRa
             PlantingRowLength = Bind(SecCraft, "Planting row length", 0,
                 "The most crops along that one cultivator click may plant at once. 0 plants one, as the game does. This is a server setting.");
             CropGrowTimes = Bind(SecCraft, "Crop grow times", "",
-                "How long crops take to grow, for each kind: Name=amount pairs apart by commas, where a plain number multiplies the time and +seconds adds to it. Crops not listed keep the game's own time. This is a server setting.");
+                "How long crops take to grow, for each kind: Name=amount pairs apart by commas, where a plain number multiplies the time and +seconds adds to it. Crops not listed take only Plant grow time multiplier. This is a server setting.");
             BushRegrowTimes = Bind(SecCraft, "Bush regrow times", "",
                 "How long berry bushes and other pickables take to grow back, for each kind: Name=amount pairs apart by commas, where a plain number multiplies the time and +seconds adds to it. This is a server setting.");
             PlantingRowWidth = Bind(SecCraft, "Planting row width", 0,
@@ -750,9 +750,9 @@ namespace CysaRa
             SmelterOutput = Bind(SecCraft, "Smelter output", 0,
                 "How many of their product smelters, kilns and other such stations give for each thing put in, such as bars for each ore (1 to 5). 0 or 1 is the game's own. This is a server setting.");
             BronzePerCraft = Bind(SecCraft, "Bronze per craft", 0,
-                "How many bronze bars one bronze craft makes. 0 is the game's own. This is a server setting.");
+                "Multiplies how many bronze bars each bronze recipe makes (1 to 5). 0 or 1 is the game's own. This is a server setting.");
             PlantGrowTimeMultiplier = Bind(SecCraft, "Plant grow time multiplier", 1f,
-                "Multiplies how long every crop and sapling takes to grow: 0.5 grows them twice as fast. 1 is the game's own. This is a server setting.");
+                "Multiplies how long every crop and sapling takes to grow, and berry bushes and other pickables to grow back: 0.5 grows them twice as fast. 1 is the game's own. This is a server setting.");
             BeehiveCropBoost = Bind(SecCraft, "Beehives speed up crops", 0f,
                 "Makes healthy crops near a beehive grow this much faster: 0.5 is half as fast again. 0 adds nothing. This is a server setting.");
             BeehivePollinationRange = Bind(SecCraft, "Beehive pollination range", 10f,
@@ -766,7 +766,7 @@ namespace CysaRa
             TamingTimeMultiplier = Bind(SecCraft, "Taming time multiplier", 1f,
                 "Multiplies how long taming takes for every creature. 1 is the game's own. This is a server setting.");
             AnimalFoodAttractionRange = Bind(SecCraft, "Animal food attraction range", 1f,
-                "Widens how far tame animals notice food to eat: 2 doubles it, up to six times. 1 or less is the game's own. This is a server setting.");
+                "Widens how far animals notice food to eat, wild ones being tamed as well as tames: 2 doubles it, up to six times. 1 or less is the game's own. This is a server setting.");
             TamePantryRange = Bind(SecCraft, "Tame pantry range", 5f,
                 "How far, in metres, hungry tames look for a chest to eat from (1 to 20), when Tames eat from nearby chests is on. This is a server setting.");
             CropsGrowAnywhere = Bind(SecCraft, "Crops grow anywhere", false,
@@ -798,7 +798,7 @@ namespace CysaRa
         private void BindSettingsCombat()
         {
             EnemyHealthMultiplier = Bind(SecCombat, "Enemy health multiplier", 1f,
-                "Multiplies the health of every enemy creature. 1 is the game's own. This is a server setting.");
+                "Multiplies the health of every creature but players and companions, tames and animals too. 1 is the game's own. This is a server setting.");
             EnemyDamageMultiplier = Bind(SecCombat, "Enemy damage multiplier", 1f,
                 "Multiplies the damage creatures do to players. 1 is the game's own. This is a server setting.");
             PlayerDamageMultiplier = Bind(SecCombat, "Player damage multiplier", 1f,

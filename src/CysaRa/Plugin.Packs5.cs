@@ -594,7 +594,7 @@ namespace CysaRa
             CysaRa.Content.Mounts.StaminaDrain = Range(SecPlayer, "Mount stamina drain", 1f, 0f, 2f,
                 "Scales the stamina a mount uses while ridden. 1 is the game's own, 0 rides for free. Needs Mounts. This is a server setting.");
             CysaRa.Content.Mounts.FedRegen = Range(SecPlayer, "Fed mount stamina regen", 1f, 1f, 5f,
-                "How much faster a fed mount gets its stamina back, as a multiplier. 1 is the game's own. Needs Mounts. This is a server setting.");
+                "How much faster any fed saddled mount gets its stamina back, as a multiplier, whether Mounts is on or not. 1 is the game's own. This is a server setting.");
             CysaRa.Content.Mounts.NotRidden = Bind(SecPlayer, "Creatures nobody rides", "",
                 "Creature prefab names, separated by commas, that nobody can ride on this server, such as Wolf, Boar. Empty lets every mount be ridden. Needs Mounts. This is a server setting.");
         }
@@ -681,7 +681,7 @@ namespace CysaRa
         private void BindPackOneFurnace()
         {
             CysaRa.Content.OneFurnace.Enabled = Bind(SecCraft, "One furnace", false,
-                "The blast furnace works everything the smelter works, and the smelter stops. This is a server setting.");
+                "The blast furnace also takes every ore the smelter takes, giving the same bars; the smelter keeps working. This is a server setting.");
             CysaRa.Content.OneFurnace.BlastFurnaceSpeed = Bind(SecCraft, "Blast furnace speed multiplier", 1f,
                 "The blast furnace's own speed, on top of the smelter speed multiplier: 1 is the normal rate, 2 twice as fast. This is a server setting.");
         }
@@ -718,7 +718,7 @@ namespace CysaRa
             CysaRa.Content.PackhorseCarry.FromSkills = Bind(SecPlayer, "Carry weight from skills", "",
                 "Skills that add to what you can carry, each with the weight it adds at its top level, such as Run:20; Swim=10. The Packhorse skill raises the sum. Empty adds nothing. This is a server setting.");
             CysaRa.Content.PackhorseCarry.EasierCarts = Bind(SecPlayer, "Carts are lighter for a strong back", false,
-                "A cart you pull is lighter by as much as your carry weight is raised above your own base, down to half its weight. This is a server setting.");
+                "A cart you pull weighs only your base carry weight's share of your raised carry weight: at half again your base it weighs two thirds as much, never less than half. This is a server setting.");
         }
 
         /// <summary>
@@ -741,7 +741,7 @@ namespace CysaRa
         private void BindPackPetPacks()
         {
             CysaRa.Content.PetPacks.Enabled = Bind(SecPlayer, "Pet packs", false,
-                "Adds a craftable pack a tame can wear, which carries cargo its owner opens by holding the use key. Portals hold the cargo to their own tier. This is a server setting.");
+                "Adds a craftable pack a tame can wear, which carries cargo that any player a ward lets in opens by holding the use key on the tame. Portals hold the cargo to their own tier. This is a server setting.");
         }
 
         /// <summary>Binds the pieces left out; the key is PieceChoice.Key, the one the pilots name.</summary>
@@ -964,14 +964,14 @@ namespace CysaRa
         private void BindPackRanchingSkill()
         {
             CysaRa.Content.RanchingSkill.Enabled = Bind(SecPlayer, "Ranching skill", false,
-                "Raising and slaughtering animals trains a Ranching skill that brings faster taming, bigger yields, a wider pantry reach and more eggs. This is a server setting.");
+                "Raising and slaughtering animals trains a Ranching skill that brings faster taming, bigger yields, a wider pantry reach and a higher breeding limit. This is a server setting.");
         }
 
         /// <summary>Binds the recipe settings; the key is the one HookGate names.</summary>
         private void BindPackRecipes()
         {
             CysaRa.Content.Recipes.StoneAndAntlerPickaxes = Bind(SecCraft, "Stone and antler pickaxes", false,
-                "Adds the stone pickaxe, with the limits of what stone and antler pickaxes can mine. This is a server setting.");
+                "Hits of the game's stone pickaxe on ore rocks, veins and giant remains do nothing, so it only breaks stone; no recipe is added and the antler pickaxe is left as it is. This is a server setting.");
         }
 
         /// <summary>

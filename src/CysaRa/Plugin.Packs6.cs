@@ -433,9 +433,9 @@ namespace CysaRa
         private void BindPackShipPlatform()
         {
             CysaRa.Content.ShipPlatform.Enabled = Bind("10 - Sailing", "Build on ships", false,
-                "Building pieces placed on a ship are fixed to her hull and sail with her. This is a server setting.");
+                "Does nothing in this version, where building on ships is switched off in the code: turning it on only writes a warning to the log, and pieces already fixed to a deck stay where they stand. This is a server setting.");
             CysaRa.Content.ShipPlatform.Limit = Range("10 - Sailing", "Build on ships piece limit", 40, 1, 100,
-                "The most building pieces one ship carries. Needs Build on ships. This is a server setting.");
+                "The most building pieces one ship would carry; it changes nothing in this version, where Build on ships is switched off in the code. This is a server setting.");
         }
 
         /// <summary>
@@ -566,7 +566,7 @@ namespace CysaRa
             CysaRa.Content.SkillTuning.FarmingReach = Range(SecPlayer, "Farming skill reach strength", 1f, 0f, 3f,
                 "How strong the Farming skill's reach is: at skill 100 and 1, a harvest reaches half again as far. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.FarmingGrowth = Range(SecPlayer, "Farming skill growth strength", 1f, 0f, 3f,
-                "How strong the Farming skill's quicker growth is: at skill 100 and 1, what you plant grows a quarter faster, at most nine tenths. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Farming skill's quicker growth is: at skill 100 and 1, what you plant takes a quarter less time to grow, at most nine tenths less. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.Cooking = Range(SecPlayer, "Cooking skill strength", 1f, 0f, 3f,
                 "How strong the Cooking skill's effects are, as a multiplier on each of its effect settings. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.CookingStats = Range(SecPlayer, "Cooking skill food stats strength", 1f, 0f, 3f,
@@ -652,7 +652,7 @@ namespace CysaRa
             CysaRa.Content.SkillTuning.Hunting = Range(SecPlayer, "Hunting skill strength", 1f, 0f, 3f,
                 "How strong the Hunting skill's effects are, as a multiplier on each of its effect settings. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.HuntingBow = Range(SecPlayer, "Hunting skill bow strength", 1f, 0f, 3f,
-                "How strong the Hunting skill's help with the bow is: its draw, stamina, reloading, recoil, critical arrows and arrows found again grow with the skill by this much. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Hunting skill's help with the bow is: its draw, stamina, reloading, critical arrows against prey and arrows found again grow with the skill by this much. Needs Hunting steadies the bow. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.HuntingStalk = Range(SecPlayer, "Hunting skill stalking strength", 1f, 0f, 3f,
                 "How strong the Hunting skill's stalking is: at skill 100 and 1, you move a quarter faster while crouching with a bow, crossbow, spear or knife. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.HuntingYield = Range(SecPlayer, "Hunting skill yield strength", 1f, 0f, 3f,
@@ -700,7 +700,7 @@ namespace CysaRa
             CysaRa.Content.SpellMarks.Enabled = Bind(SecWorld, "Spell marks", false,
                 "Ember, Frost, Fracture, Thunder and Rootbinder marks on gear can follow a blow with the matching staff's burst, and a Ward mark raises a shield around you when a blow takes much of your health. Needs Loot rarity. This is a server setting.");
             CysaRa.Content.SpellMarks.Chance = Range(SecWorld, "Spell mark chance", 0, 0, 100,
-                "The chance in a hundred that a blow with marked gear casts the mark's spell. 0 casts none. This is a server setting.");
+                "The chance in a hundred that a blow with a weapon bearing an Ember, Frost, Fracture, Thunder or Rootbinder mark casts its burst; a Ward mark's shield does not roll it. 0 casts no bursts. This is a server setting.");
             CysaRa.Content.SpellMarks.Bite = Range(SecWorld, "Spell mark burst strength", 0.5f, 0.05f, 2f,
                 "How much damage a spell mark's burst deals, as a share of the mark's strength: 0.5 is half. This is a server setting.");
             CysaRa.Content.SpellMarks.Rest = Range(SecWorld, "Spell mark rest seconds", 6f, 0.5f, 60f,

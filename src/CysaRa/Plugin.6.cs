@@ -268,8 +268,8 @@ namespace CysaRa
             RuneRest.Heads = Bind("0 - Features", "Rune construct heads", false,
                 "Adds the Smidshofud, a stone construct head built with the hammer at a workbench once Bonemass is dead, for 8 " +
                 "stone, 4 copper and 2 Surtling cores. Glue it onto a contraption that has a Device Battery in its cradle and start " +
-                "the contraption: it rolls or drifts after whoever glued it, keeps about 3 m back, and gives any monster within 12 m " +
-                "of you a light knock of 15 blunt every 2 seconds. It carries a hold of 10 slots, as much as a wood chest: hold " +
+                "the contraption: it rolls or drifts after whoever glued it, keeps about 3 m back, and goes after the nearest monster within 12 m " +
+                "of you, giving it a light knock of 15 blunt every 2 seconds. It carries a hold of 10 slots, as much as a wood chest: hold " +
                 "Shift and press use on the contraption to open it. Only a Device Battery powers it, never a ring. It never " +
                 "touches players or tames, and it stops when the battery runs dry. It burns 1 unit a second while it follows. " +
                 "Taking the head off spills the hold onto the ground. Needs Contraptions on. This is a server setting.");

@@ -322,7 +322,7 @@ namespace CysaRa
                 + "its hooks into world saving, world loading and the game's object data off for that "
                 + "session, so a changed game cannot cost you your world, and says so at the top left. "
                 + "Smooth world saves, the save and load stability fixes, worn paths, map sharing saves, "
-                + "the companion limit watch, network pacing and the save interval sit out until a "
+                + "the companion limit watch and network pacing sit out until a "
                 + "CysaRa update tested on that Valheim; everything else works. On, they run anyway. "
                 + "Only turn it on if you are sure the update left those parts alone. This is a server setting.");
         }

@@ -586,7 +586,7 @@ namespace CysaRa
             CysaRa.Content.UiTweaks.BiomeNotices = Own(Config.Bind(SecQoL, "Biome notices", false,
                 "Announces the name of a land on screen when you stay in it after crossing into it. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.UiTweaks.DurabilityColours = Own(Config.Bind(SecQoL, "Coloured durability bars", false,
-                "Colours the wear bars of your gear in the bag and on the hotbar from green through yellow to red, pulsing when a piece is about to break. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Colours the wear bars of your gear in the bag and on the hotbar from green through yellow to red, pulsing orange once a piece is nearly worn out, if Gear breaks at zero is on. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.UiTweaks.FoodColours = Own(Config.Bind(SecQoL, "Coloured food bars", false,
                 "Tints each food on the HUD by what it gives most: red for health, yellow for stamina, blue for eitr and pink for both health and stamina. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.UiTweaks.HotbarAmmo = Own(Config.Bind(SecQoL, "Ammo count on the hotbar", false,
@@ -620,7 +620,7 @@ namespace CysaRa
             CysaRa.Content.UnderwaterSonar.Key = Config.Bind(SecPlayer, "Sonar key", KeyboardShortcut.Empty,
                 "Press it with the diving gear on to send out the sonar echo. Empty sends none. Needs Underwater sonar.");
             CysaRa.Content.UnderwaterSonar.Readout = Own(Config.Bind(SecPlayer, "Dive readout", false,
-                "While your head is under water, a line over the breath bar shows the depth, the air left, and the nearest known site and sea chest. On a server that controls player options, the server's value is used while you are connected."), false);
+                "While your head is under water, a line over the breath bar shows the depth, the air left and the nearest known site, and with Sea guardians on the nearest sea chest. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.UnderwaterSonar.Charts = Bind("10 - Sailing", "Sea charts", false,
                 "Sea charts can be read: one pins the nearest sunken sites on the map, and a treasure chart, with Sea guardians on, a distant treasure site. Needs the diving gear. This is a server setting.");
         }
@@ -775,7 +775,7 @@ namespace CysaRa
             CysaRa.Content.Trajectory.Allowed = Bind(SecCombat, "Aim trajectory allowed", false,
                 "Players may turn on Aim trajectory. Off: nobody sees the arc. This is a server setting.");
             CysaRa.Content.Trajectory.Shown = Own(Config.Bind(SecCombat, "Aim trajectory", false,
-                "While you aim a ready bow, crossbow or throw, an arc shows where the shot flies and a mark where it lands, longer as your skill grows. Needs Aim trajectory allowed. On a server that controls player options, the server's value is used while you are connected."), false);
+                "While you draw a bow or hold a loaded crossbow, an arc shows where the shot flies and a mark where it lands, longer as your Hunting skill grows while Hunting skill is on. Needs Aim trajectory allowed. On a server that controls player options, the server's value is used while you are connected."), false);
         }
 
         /// <summary>Binds the transmog wardrobe, beside Transmog, which it needs.</summary>

@@ -684,7 +684,7 @@ namespace CysaRa
             CysaRa.Content.CoinWallet.Enabled = Bind("9 - Crafting and inventory", "Coin wallet", false,
                 "Coins you pick up go into a wallet instead of your bag, and traders are paid from it. This is a server setting.");
             CysaRa.Content.CoinWallet.Weightless = Bind("9 - Crafting and inventory", "Coins weigh nothing", true,
-                "Coins weigh nothing while the coin wallet is on. Needs Coin wallet. This is a server setting.");
+                "Coins weigh nothing, in the bag as in the wallet, whether Coin wallet is on or not. This is a server setting.");
         }
 
         /// <summary>
@@ -727,7 +727,7 @@ namespace CysaRa
             CysaRa.Content.CombatTweaks.KnockbackOnCreatures = Range(SecCombat, "Knockback on creatures multiplier", 1f, 0f, 2f,
                 "Multiplies how far hits push creatures back: 0 takes knockback away, 2 doubles it. 1 is the game's own. This is a server setting.");
             CysaRa.Content.CombatTweaks.FistsSpareYourThings = Own(Config.Bind(SecCombat, "Fists spare your things", false,
-                "Your bare fists do no damage to built pieces. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Your bare fists do no damage to built pieces, tamed creatures or companions. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.CombatTweaks.PieceDamage = Own(Config.Bind(SecCombat, "Your damage to built pieces", 1f, new ConfigDescription(
                 "The share of your damage that pieces players built take from you, from 1, all of it as in the game, to 0, none. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<float>(0f, 1f))), 1f);
@@ -786,7 +786,7 @@ namespace CysaRa
             CysaRa.Content.CompanionOptions.GardenersChestSeedsOnly = Bind(SecContent, "Gardeners plant only chest seeds", false,
                 "Gardener companions plant only seeds they take from chests. This is a server setting.");
             CysaRa.Content.CompanionOptions.CooksFoodBarrelsOnly = Bind(SecContent, "Cooks use only food barrels", false,
-                "Cook companions take what they cook with only from food barrels. This is a server setting.");
+                "Cook companions take what they cook with only from food and meat barrels, or from a chest named for that item. This is a server setting.");
             CysaRa.Content.CompanionOptions.GardenSignReach = Range(SecContent, "Garden sign reach", 16f, 8f, 64f,
                 "How far, in metres, a garden sign marks the ground a gardener companion tends. This is a server setting.");
         }
@@ -867,7 +867,7 @@ namespace CysaRa
             CysaRa.Content.CookingSkill.Fermenter = Bind(SecCraft, "Cooking skill brewing", false,
                 "A fermenter filled by a good cook brews faster and gives more, and brewing raises Cooking. Needs Cooking skill bonuses. This is a server setting.");
             CysaRa.Content.CookingSkill.FoodRegen = Bind(SecPlayer, "Food feeds stamina regeneration", false,
-                "The stamina of the food you have eaten speeds up your stamina regeneration, cooked food more so. This is a server setting.");
+                "The stamina of the food you have eaten speeds up your stamina regeneration, and cooked food more so as your Cooking skill rises, while Cooking skill bonuses is on. This is a server setting.");
         }
     }
 }

@@ -121,7 +121,7 @@ namespace CysaRa
         private void BindPackCraftingCarts()
         {
             CysaRa.Content.CraftingCarts.Enabled = Bind(SecCraft, "Crafting carts", false,
-                "Players can build workbenches, forges and cauldrons on a cart, drag them around and work from them, and the cart's hold counts toward crafting from nearby chests. Off: no crafting carts, as in the game. This is a server setting.");
+                "Players can build workbenches, forges, black forges, cauldrons, stonecutters and artisan tables on a cart, drag them around and work from them, and the cart's hold counts toward crafting from nearby chests. Off: no crafting carts, as in the game. This is a server setting.");
         }
 
         /// <summary>
@@ -196,7 +196,7 @@ namespace CysaRa
         private void BindPackDrawBar()
         {
             CysaRa.Content.DrawBar.Shown = Own(Config.Bind(SecCombat, "Weapon readout draw bar", false,
-                "Shows a bar under the middle of the screen that fills while you draw a bow." + Packs4OptionNote), false);
+                "Shows a bar under the middle of the screen that fills while you draw a bow. Needs Weapon readout." + Packs4OptionNote), false);
         }
 
         /// <summary>
@@ -450,7 +450,7 @@ namespace CysaRa
             CysaRa.Content.Gravejarl.Health = Range(SecWorld, "Gravejarl health", 10000f, 10f, 100000f,
                 "How much health the Gravejarl has. Needs Gravejarl boss. This is a server setting.");
             CysaRa.Content.Gravejarl.Damage = Range(SecWorld, "Gravejarl damage", 60f, 1f, 2000f,
-                "How hard a blow of the Gravejarl's sword lands; his axe and bow hit for a share of it. Needs Gravejarl boss. This is a server setting.");
+                "How hard the Gravejarl's sword, or his draugr weapon without Gravejarl weapons, hits; his grave axe hits 1.35 times as hard and his bow 0.55 times. Needs Gravejarl boss. This is a server setting.");
             CysaRa.Content.Gravejarl.Size = Range(SecWorld, "Gravejarl size", 1.1f, 0.5f, 3f,
                 "How tall the Gravejarl stands, as a share of a draugr's frame. 1 is a draugr's own size. Needs Gravejarl boss. This is a server setting.");
             CysaRa.Content.Gravejarl.WeakTo = Choice(SecWorld, "Gravejarl weak to", "Spirit", kinds,
@@ -515,7 +515,7 @@ namespace CysaRa
             CysaRa.Content.GreatTree.UndoMinutes = Range(SecWorld, "Great tree free undo minutes", 5, 0, 60,
                 "For how many minutes after taking a node it can be taken back for free. 0 gives no free undo. This is a server setting.");
             CysaRa.Content.GreatTree.NodesOff = Bind(SecWorld, "Great tree nodes off", "",
-                "Great tree nodes the server switches off, by their ids set apart by commas. Empty leaves every node on. This is a server setting.");
+                "Great tree nodes the server switches off, by their ids, or every node of a cluster, page or region by its name, set apart by commas. Empty leaves every node on. This is a server setting.");
         }
 
         /// <summary>Binds the Farming level that growth timers need.</summary>
@@ -623,9 +623,9 @@ namespace CysaRa
             CysaRa.Content.HoeSize.Enabled = Own(Config.Bind(SecBuild, "Scroll to size the hoe and cultivator", false,
                 "While the hoe size key is held, the mouse wheel makes the hoe's or cultivator's tool bigger or smaller." + Packs4OptionNote), false);
             CysaRa.Content.HoeSize.Key = Config.Bind(SecBuild, "Hoe size key", KeyboardShortcut.Empty,
-                "While this key is held with a hoe or cultivator tool picked, the mouse wheel sizes the tool. Empty turns the key off.");
+                "While this key is held with a hoe or cultivator tool picked, the mouse wheel sizes the tool. Needs Scroll to size the hoe and cultivator. Empty turns the key off.");
             CysaRa.Content.HoeSize.ShapeKey = Config.Bind(SecBuild, "Hoe shape key", KeyboardShortcut.Empty,
-                "The key that turns the picked hoe or cultivator tool between round and square. Empty turns the key off.");
+                "The key that turns the picked hoe or cultivator tool between round and square. Needs Scroll to size the hoe and cultivator. Empty turns the key off.");
             CysaRa.Content.HoeSize.Biggest = Range(SecBuild, "Biggest hoe and cultivator size", 0f, 0f, 20f,
                 "The biggest radius, in metres, the hoe and cultivator may be scrolled to, when that is more than Hoe radius multiplier allows. 0 leaves the multiplier as the only limit. This is a server setting.");
         }
@@ -727,21 +727,21 @@ namespace CysaRa
             CysaRa.Content.HraevengrPowers.Aura = Bind(SecWorld, "Hraevengr aura", false,
                 "Hraevengr gives off a chilling aura that chills whoever stands near him. Needs Hraevengr boss. This is a server setting.");
             CysaRa.Content.HraevengrPowers.AuraReach = Range(SecWorld, "Hraevengr aura reach", 12f, 3f, 60f,
-                "How many metres Hraevengr's chilling aura reaches. Needs Hraevengr aura. This is a server setting.");
+                "How many metres Hraevengr's chilling aura reaches at his first stage; it reaches a quarter further at each later stage, and further on a larger Hraevengr. Needs Hraevengr aura. This is a server setting.");
             CysaRa.Content.HraevengrPowers.Nova = Bind(SecWorld, "Hraevengr frost nova", false,
                 "Hraevengr now and then bursts with a frost nova around him, after a warning. Needs Hraevengr boss. This is a server setting.");
             CysaRa.Content.HraevengrPowers.Rimefall = Bind(SecWorld, "Hraevengr rimefall", false,
-                "Rime falls on every player within his reach, after a warning. Needs Hraevengr stages. This is a server setting.");
+                "From his second stage, rime falls where up to six players within 35 metres of him stand, after a warning. Needs Hraevengr stages. This is a server setting.");
             CysaRa.Content.HraevengrPowers.Oathsworn = Bind(SecWorld, "Hraevengr oathsworn", false,
                 "Hraevengr calls up his oathsworn to fight beside him. Needs Hraevengr stages. This is a server setting.");
             CysaRa.Content.HraevengrPowers.OathSize = Range(SecWorld, "Hraevengr oathsworn wave", 2, 1, 10,
-                "How many oathsworn Hraevengr calls up at once. Needs Hraevengr oathsworn. This is a server setting.");
+                "How many oathsworn Hraevengr calls up at once, two more in his third stage, scaled for the players near. Needs Hraevengr oathsworn. This is a server setting.");
             CysaRa.Content.HraevengrPowers.OathLimit = Range(SecWorld, "Hraevengr oathsworn limit", 5, 1, 20,
-                "The most of his oathsworn Hraevengr can have standing at once. Needs Hraevengr oathsworn. This is a server setting.");
+                "The most of his oathsworn Hraevengr can have standing at once, three more in his third stage. Needs Hraevengr oathsworn. This is a server setting.");
             CysaRa.Content.HraevengrPowers.Hallfall = Bind(SecWorld, "Hraevengr hallfall", false,
                 "Hraevengr brings the hall down on everyone but those standing in the few lit places. Needs Hraevengr stages. This is a server setting.");
             CysaRa.Content.HraevengrPowers.HallRest = Range(SecWorld, "Hraevengr hallfall rest seconds", 40f, 15f, 300f,
-                "How many seconds Hraevengr waits between bringing the hall down. Needs Hraevengr hallfall. This is a server setting.");
+                "How many seconds Hraevengr waits between bringing the hall down; once he rages near the end, 0.6 of that. Needs Hraevengr hallfall. This is a server setting.");
         }
 
         /// <summary>Binds the HUD buttons on the radial menu.</summary>
@@ -764,9 +764,9 @@ namespace CysaRa
         private void BindPackHuntingTracks()
         {
             CysaRa.Content.HuntingTracks.Tracks = Bind(SecCombat, "Hunting tracks on the minimap", false,
-                "Wild prey near you is marked on the minimap with its name and distance, further out as your Hunting rank grows. Needs Hunting skill. This is a server setting.");
+                "The nearest wild prey is marked on the minimap with its name and distance, one to three of them and further out as your Hunting rank grows. Needs Hunting skill. This is a server setting.");
             CysaRa.Content.HuntingTracks.PreyYield = Bind(SecCombat, "Hunting more meat from starred prey", false,
-                "Starred prey you kill gives more meat as your Hunting rank grows. Needs Hunting skill. This is a server setting.");
+                "Starred prey you kill drops more of everything that stacks, meat and hides alike, as your Hunting rank grows; trophies stay as they are. Needs Hunting skill. This is a server setting.");
         }
 
         /// <summary>
@@ -972,7 +972,7 @@ namespace CysaRa
             CysaRa.Content.LegendCaches.MoveDays = Range(SecWorld, "Legendary caches move after days", 5, 1, 100,
                 "How many days a legendary cache stands before it is taken up and laid somewhere else. This is a server setting.");
             CysaRa.Content.LegendCaches.CircleSize = Range(SecWorld, "Legendary caches search circle", 120, 30, 700,
-                "How wide, in metres, the circle is that shows roughly where a legendary cache lies; it is wider from afar and shrinks with each stone read. This is a server setting.");
+                "The radius, in metres, of the circle that shows roughly where a legendary cache lies, seen from afar; close by it is down to 0.4 of that, and it shrinks with each stone read. This is a server setting.");
         }
 
         /// <summary>Binds where legendaries are found; readers hold the share to 1 to 100 and take 100 when unbound.</summary>

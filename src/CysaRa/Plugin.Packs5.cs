@@ -106,7 +106,7 @@ namespace CysaRa
             CysaRa.Content.LegendGrowth.Strength = Range(SecWorld, "Legendary custom strength", 100f, 25f, 300f,
                 "How strong supporter legendaries hit, in percent, when Legendary balance is Custom. 100 is as made. This is a server setting.");
             CysaRa.Content.LegendGrowth.FinisherGrows = Bind(SecWorld, "Legendary finisher needs growth", false,
-                "A growing legendary's finisher opens only once the weapon has been fed the kills to the top of its road. Off: the finisher is there from the start. This is a server setting.");
+                "A growing legendary's finisher opens only once the weapon has been fed the kills to the top of its road. While Legendaries start dormant is on, it opens with the special instead, whatever this says; with both off, the finisher is there from the start. This is a server setting.");
             CysaRa.Content.LegendGrowth.KeepsGrowing = Bind(SecWorld, "Legendaries keep growing", false,
                 "A legendary that has reached the top of its road keeps growing on a late road of its own, fed by more kills. This is a server setting.");
             CysaRa.Content.LegendGrowth.LateBonus = Range(SecWorld, "Legendary late growth percent", 10f, 1f, 25f,
@@ -232,14 +232,14 @@ namespace CysaRa
         private void BindPackLootMarksWards()
         {
             CysaRa.Content.LootMarksWards.Enabled = Bind(SecWorld, "Protection marks", false,
-                "Rarity armour can carry a ward mark that resists one kind of elemental damage, more so from the higher tiers. Needs Loot rarity more marks. This is a server setting.");
+                "Rarity armour can carry a ward mark that resists one kind of elemental damage, more so from the higher tiers, or a mark that adds to its heat resistance. Needs Loot rarity more marks. This is a server setting.");
         }
 
         /// <summary>Binds the rune sockets; "Rune sockets" is the key HookGate and the pilots name.</summary>
         private void BindPackLootRunes()
         {
             CysaRa.Content.LootRunes.Enabled = Bind(SecWorld, "Rune sockets", false,
-                "Rare and legendary weapons and armour get rune sockets, and Elder Runes drop that set a power in them. Needs Loot rarity. This is a server setting.");
+                "Rare, epic and legendary weapons and armour get one, two and three rune sockets, and Elder Runes drop that set a power in them. Needs Loot rarity. This is a server setting.");
             CysaRa.Content.LootRunes.Salvage = Bind(SecWorld, "Enchanting breaks down gear", false,
                 "At the enchanting table a piece of rarity gear can be broken down into runestones by its tier, giving back any runes set in it. Needs Enchanting and Loot rarity. This is a server setting.");
         }
@@ -592,7 +592,7 @@ namespace CysaRa
         private void BindPackMounts()
         {
             CysaRa.Content.Mounts.StaminaDrain = Range(SecPlayer, "Mount stamina drain", 1f, 0f, 2f,
-                "Scales the stamina a mount uses while ridden. 1 is the game's own, 0 rides for free. Needs Mounts. This is a server setting.");
+                "Scales the stamina every saddled ride uses while ridden, the game's own as well, whether Mounts is on or not. 1 is the game's own, 0 rides for free. This is a server setting.");
             CysaRa.Content.Mounts.FedRegen = Range(SecPlayer, "Fed mount stamina regen", 1f, 1f, 5f,
                 "How much faster any fed saddled mount gets its stamina back, as a multiplier, whether Mounts is on or not. 1 is the game's own. This is a server setting.");
             CysaRa.Content.Mounts.NotRidden = Bind(SecPlayer, "Creatures nobody rides", "",

@@ -165,7 +165,7 @@ namespace CysaRa
                 "The fastest, in metres a second, a rune rocket pushes a ship. Once a ship goes this fast the rocket stops pushing " +
                 "it any faster. Needs Dvergr rune devices on. This is a server setting.");
             RuneDevices.BurstKey = Config.Bind("10 - Sailing", "Rune burst key", KeyboardShortcut.Empty,
-                "Press it while you steer a ship with an Eldflaug to fire a burst. Each burst burns 20 units from the battery in " +
+                "Press it while you steer a ship with an Eldflaug, or within 20 metres of a cart or contraption with one, to fire a burst. A burst burns 20 units, a contraption's 20 for each Eldflaug up to 80, from the battery in " +
                 "its power socket. Empty turns the key off.");
             // The costs in these texts fit together. A 120-unit battery is six Eldflaug bursts of
             // 20, and a 400-unit battery is twenty. A Surtling core at the post adds 60 units, so
@@ -256,7 +256,7 @@ namespace CysaRa
                 "This is a server setting.");
             RuneFeel.Parts = Bind("0 - Features", "Rune springs and stakes", false,
                 "Adds two more parts for contraptions, built with the hammer at a workbench. The Fjodr is a spring: start the " +
-                "contraption or hit it and the plate shoots out, so it throws the contraption off the ground or a wall it faces, and " +
+                "contraption, or hit it with Lively contraptions on, and the plate shoots out, so it throws the contraption off the ground or a wall it faces, and " +
                 "throws you up about 4 m if you stand on the plate. It needs no battery and rests 2 s between throws. A light " +
                 "contraption goes about 6 m up, a heavy one less, more springs throw more. The Stikill part is a stake: when its " +
                 "point touches the ground, a wall or a building it holds the contraption there, and the contraption can only turn " +

@@ -80,8 +80,8 @@ namespace CysaRa
             // more are called as they fall. Hallow night reuses it as the per-player limit for its
             // own dead.
             Content.HallowSettings.KingMinionLimit = Range(SecWorld, "Hallow King minion limit", 6, 1, 30,
-                "The most of his own minions the Hallow King can have standing at once. He calls more as they fall. "
-                + "Needs Hallow King minions on. This is a server setting.");
+                "The most of his own minions the Hallow King can have standing at once; he calls more as they fall. Hallow "
+                + "night also lets this many of its risen dead stand for each player near. His minions need Hallow King minions on. This is a server setting.");
             // Hallow night, with its own master toggle
             Content.HallowNight.Enabled = Bind("0 - Features", "Hallow night", false,
                 "On Halloween, 31 October and 1 November by the server's clock, the Hallow King and his dead come out "

@@ -596,7 +596,7 @@ namespace CysaRa
             CysaRa.Content.Mounts.FedRegen = Range(SecPlayer, "Fed mount stamina regen", 1f, 1f, 5f,
                 "How much faster any fed saddled mount gets its stamina back, as a multiplier, whether Mounts is on or not. 1 is the game's own. This is a server setting.");
             CysaRa.Content.Mounts.NotRidden = Bind(SecPlayer, "Creatures nobody rides", "",
-                "Creature prefab names, separated by commas, that nobody can ride on this server, such as Wolf, Boar. Empty lets every mount be ridden. Needs Mounts. This is a server setting.");
+                "Creature prefab names, separated by commas, that nobody can ride on this server, such as Wolf, Boar. Empty lets every mount be ridden. It holds with Mounts off too, for the game's own mounts. This is a server setting.");
         }
 
         /// <summary>Binds riding any tame big enough; readers hold the size factor to 0.5 to 3.</summary>
@@ -633,7 +633,7 @@ namespace CysaRa
         private void BindPackOdinsAlfodr()
         {
             CysaRa.Content.OdinsAlfodr.RavensKey = Config.Bind(SecWorld, "Alfodr ravens key", KeyboardShortcut.Empty,
-                "While you carry Odin's Alfodr, press it to fly or rest the ravens that mark nearby foes and what you hit. Empty leaves it unbound.");
+                "While you wear the piece of Odin's Alfodr that holds the ravens, press it to fly or rest the ravens that mark nearby foes and what you hit. Empty leaves it unbound.");
         }
 
         /// <summary>Binds Gungnir's gifts, each on its own key; they start unbound.</summary>

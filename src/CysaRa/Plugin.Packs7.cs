@@ -412,7 +412,7 @@ namespace CysaRa
             CysaRa.Content.Thogn.Damage = Range(SecWorld, "Thogn damage", 150f, 1f, 2000f,
                 "How hard Thogn's attacks land before your armour; each of his spells takes its share of this one number. Needs Thogn boss on. This is a server setting.");
             CysaRa.Content.Thogn.Size = Range(SecWorld, "Thogn size", 1.6f, 0.5f, 3f,
-                "Scales Thogn and his reach with him; 1 is a Dverger's height. Needs Thogn boss on. This is a server setting.");
+                "Scales Thogn's body; 1 is a Dverger's height. Needs Thogn boss on. This is a server setting.");
             CysaRa.Content.Thogn.WeakTo = Choice(SecWorld, "Thogn weak to", "Poison",
                 new[] { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" },
                 "Which kind of damage bites deeper into Thogn. None leaves him evenly armoured. Needs Thogn boss on. This is a server setting.");

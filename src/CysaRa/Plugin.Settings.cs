@@ -654,7 +654,7 @@ namespace CysaRa
             RainCropBoost = Bind(SecBuild, "Rain crop boost", 0f,
                 "Makes healthy crops under open sky grow this much faster while it rains: 0.5 is half as fast again. 0 adds nothing. This is a server setting.");
             SmokePassesOpenPieces = Bind(SecBuild, "Smoke passes open pieces", false,
-                "Smoke from fires rises through open pieces such as fences, grates and windows instead of gathering under them. This is a server setting.");
+                "Smoke from fires rises through open pieces such as fences, grates, cages and gates instead of gathering under them. This is a server setting.");
             StructuralSupportMultiplier = Range(SecBuild, "Structural support multiplier", 1f, 1f, 5f,
                 "Multiplies how much weight building pieces can carry, so you can build higher and further out (1 to 5). 1 is the game's own. This is a server setting.");
             PlanModeKey = Config.Bind(SecBuild, "Plan mode key", KeyboardShortcut.Empty,
@@ -804,7 +804,7 @@ namespace CysaRa
             PlayerDamageMultiplier = Bind(SecCombat, "Player damage multiplier", 1f,
                 "Multiplies the damage players do to creatures. 1 is the game's own. This is a server setting.");
             HrodvitnirDrawsBlood = Own(Config.Bind(SecCombat, "Hrodvitnir draws blood", false,
-                "Lets Hrodvitnir, the bow, shoot on your own health when you carry no arrows: it uses arrows first, then health for each shot. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Hrodvitnir, the bow, uses your arrows while you carry any and otherwise costs health for each shot, never the last point; off, it looses its own shaft for free. On a server that controls player options, the server's value is used while you are connected."), false);
             FlashbangStrength = Config.Bind(SecCombat, "Flashbang strength", 1f,
                 "How strong a flashbang's flash looks on your own screen (0 to 1). 1 is as made.");
             FlashbangDaze = Bind(SecCombat, "Flashbang daze", 0f,

@@ -26,7 +26,7 @@ namespace CysaRa
             CysaRa.Content.LootRarity.Chance = Range(SecWorld, "Loot rarity chance", 0, 0, 100,
                 "How often a creature that drops no gear of its own drops a piece of rarity gear from its land: a twenty-fifth of this is its chance in a hundred, doubled for each star, and a boss always does. 0 drops none. This is a server setting.");
             CysaRa.Content.LootRarity.CreatureGear = Bind(SecWorld, "Loot rarity adds gear to creature drops", false,
-                "Creatures can drop a piece of rarity gear from their land at Loot rarity chance. Needs Loot rarity. This is a server setting.");
+                "Creatures that drop no gear of their own can drop a piece of rarity gear from their land, at a twenty-fifth of Loot rarity chance doubled for each star, and always for a boss if that chance is above 0. Needs Loot rarity. This is a server setting.");
         }
 
         /// <summary>Binds the enchanting table; the key is the one Step aside and the pilots name.</summary>
@@ -52,7 +52,7 @@ namespace CysaRa
             CysaRa.Content.Village.Rarity = Range(SecWorld, "Village rarity", 40, 0, 200,
                 "How many villages the world tries to place in new ground. This is a server setting.");
             CysaRa.Content.Village.Villagers = Range(SecWorld, "Villagers", 4, 0, 8,
-                "How many villagers live in each village, up to 8. This is a server setting.");
+                "How many villagers live in each village, up to 8; a hamlet has one fewer, a town two more and a stronghold three more. This is a server setting.");
             CysaRa.Content.Village.TraderBuys = Bind(SecWorld, "Village trader buys from players", false,
                 "The village trader also buys things from players, paying from the village purse. This is a server setting.");
             CysaRa.Content.Village.RestockMinutes = Range(SecWorld, "Village restock minutes", 60, 5, 720,
@@ -62,7 +62,7 @@ namespace CysaRa
             CysaRa.Content.Village.StandingPrices = Bind(SecWorld, "Village prices follow standing", false,
                 "Village prices and bounties follow your standing with the Hearthguard, and shut to those whose standing is -50 or lower. This is a server setting.");
             CysaRa.Content.Village.NearTheStart = Bind(SecWorld, "Village near the start", false,
-                "Places a village near the start of a new world. This is a server setting.");
+                "Places a village near the start of a new world. Needs Village. This is a server setting.");
             CysaRa.Content.VillageLife.Growth = Bind(SecWorld, "Village growth", false,
                 "Villages grow with the trade and help they get. Needs Village. This is a server setting.");
         }

@@ -182,7 +182,7 @@ namespace CysaRa
             CysaRa.Content.ArrowRetrieval.ByKind = Bind(SecCombat, "Arrow recovery by arrow kind", false,
                 "Each kind of arrow comes back at its own share of Arrow recovery chance: sturdy ones more often, fire arrows never. This is a server setting.");
             CysaRa.Content.ArrowRetrieval.FromKills = Bind(SecCombat, "Arrow recovery from kills", false,
-                "Arrows that hit a creature stay in it and drop where it dies, instead of where they struck. This is a server setting.");
+                "Arrows that hit a creature and are recovered stay in it and drop where it dies, instead of where they struck. Needs Arrow recovery chance above 0. This is a server setting.");
         }
 
         /// <summary>Binds the walls that stop attacks; the key is the one HookGate and the pilots name.</summary>

@@ -900,7 +900,7 @@ namespace CysaRa
             GathererReach = Bind(SecContent, "Gatherer reach", 0f,
                 "How far around itself, in metres, a gatherer companion picks up loose items after each swing at its work. 0 keeps the built-in 3 metres. This is a server setting.");
             GathererChestRange = Bind(SecContent, "Gatherer chest range", 0f,
-                "How far, in metres, gatherer companions carry what they gather to a chest. 0 keeps the built-in range. This is a server setting.");
+                "How far, in metres, gatherer companions carry what they gather to a chest. 0 uses Chest search range. This is a server setting.");
             GathererStacksOntoMatchingChests = Bind(SecContent, "Gatherer stacks onto matching chests", false,
                 "Gatherer companions put what they gather into chests that already hold the same items. This is a server setting.");
             GathererCombatStrength = Bind(SecContent, "Gatherer combat strength", 1f,
@@ -926,7 +926,7 @@ namespace CysaRa
             BuilderPlansEnabled = Bind(SecContent, "Builder plans enabled", false,
                 "Lets you lay pieces down as plans with the plan mode key. A plan costs nothing to place; anyone, builder companions too, fills it in with the materials later. This is a server setting.");
             GathererIgnoreList = Bind(SecContent, "Gatherer ignore list", "",
-                "Items, by name apart by commas, that gatherer companions never pick up. This is a server setting.");
+                "Items, by name apart by commas, that gatherer and gardener companions never pick up. This is a server setting.");
             GathererLeavesAnimalFood = Bind(SecContent, "Gatherer leaves animal food alone", false,
                 "Gatherer companions leave food alone that a tame animal nearby is eating. This is a server setting.");
             CompanionsLeaveTrays = Bind(SecContent, "Companions leave serving trays alone", false,
@@ -958,7 +958,7 @@ namespace CysaRa
             CompanionMaxLevel = Bind(SecContent, "Companion max level", 10,
                 "The highest level companions can reach (1 to 30). This is a server setting.");
             CompanionGearByLevel = Bind(SecContent, "Companion gear by level", false,
-                "Companions with no gear given are handed better gear as they level up. This is a server setting.");
+                "Companions with no gear given are handed better gear as they level up. Needs Companion levels. This is a server setting.");
             CompanionKeepLevels = Bind(SecContent, "Companion keep levels", false,
                 "Companions keep their level when they fall; only Companion death XP loss is taken. This is a server setting.");
             CompanionKeepGear = Bind(SecContent, "Companion keep gear", false,
@@ -972,13 +972,13 @@ namespace CysaRa
             CookOrders = Bind(SecContent, "Cook orders", false,
                 "Binding a cook companion again at its kitchen switches how it works: the whole kitchen, only that station, or the kitchen's jobs in a set order. This is a server setting.");
             AlchemistJob = Bind(SecContent, "Alchemist job", false,
-                "Adds the alchemist job, for companions who brew meads at fermenters and cauldrons. This is a server setting.");
+                "Adds the alchemist job, for companions who brew meads at fermenters and cauldrons. Needs Companion jobs. This is a server setting.");
             GuardPatrols = Bind(SecContent, "Guard patrols", false,
                 "Guard companions walk a patrol between the waypoints you set, when companion jobs are on. This is a server setting.");
             GuardWatchSeconds = Bind(SecContent, "Guard watch seconds", 20,
                 "How many seconds a guard stands watch at each waypoint of its patrol (5 to 300). This is a server setting.");
             GathererCarts = Bind(SecContent, "Gatherer carts", false,
-                "Gatherer companions load a cart you give them and pull it home when full. This is a server setting.");
+                "Gatherer companions load a cart you give them and pull it home when full. Needs Companion jobs. This is a server setting.");
             CompanionCrew = Bind(SecContent, "Companions crew ships", false,
                 "Companions that follow you ride your ship with you while it sails, each on a free seat or a spot by the mast; they do not row or steer it. This is a server setting.");
         }
@@ -986,9 +986,9 @@ namespace CysaRa
         private void BindSettingsContainers()
         {
             CraftFromNearbyChests = Bind(SecChests, "Craft from nearby chests", false,
-                "Crafting, building and the forge also use materials from chests within Chest search range, not only from your bag. This is a server setting.");
+                "Crafting, building, the forge and paid repairs also use materials from chests within Chest search range, not only from your bag. This is a server setting.");
             ChestSearchRange = Bind(SecChests, "Chest search range", 20f,
-                "How far, in metres, crafting, building, station filling and builder companions look for chests to take materials from. This is a server setting.");
+                "How far, in metres, crafting, building, paid repairs, the forge, station filling and companions look for chests to take materials from or put things in. This is a server setting.");
             StationsUseNearbyChests = Bind(SecChests, "Stations use nearby chests", false,
                 "Using a smelter, kiln, fire or other station with none of its fuel or ore in your bag takes one from a chest within Chest search range, and Quick fill stations draws on those chests too. This is a server setting.");
             StationChestTypes = Bind(SecChests, "StationChestTypes", "",
@@ -1109,7 +1109,7 @@ namespace CysaRa
             NeverStepAsideFor = Own(Config.Bind("0 - Features", "Never step aside for", "",
                 "Jobs, by rule id apart by commas, that CysaRa keeps doing itself even when another mod does them too. On a server that controls player options, the server's value is used while you are connected."), "");
             CompanionJobs = Bind("0 - Features", "Companion jobs", false,
-                "Lets companions be given a job at a station of your base: cook, alchemist, gardener, guard or carter. This is a server setting.");
+                "Lets companions be given a job at a station of your base: cook or gardener, and alchemist, guard or carter when Alchemist job, Guard patrols or Gatherer carts is on. This is a server setting.");
             CarriedMaps = Bind("0 - Features", "Carried maps", false,
                 "Adds a map made from leather scraps at a cartography table, drawn there with what you have explored and redrawn there later, that you carry and read in your hands. This is a server setting.");
             CompanionsEnabled = Bind("0 - Features", "Companions", false,

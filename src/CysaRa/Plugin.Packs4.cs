@@ -852,7 +852,7 @@ namespace CysaRa
             CysaRa.Content.Ladders.ClimbSpeed = Range(SecPlayer, "Ladder climb speed", 1f, 1f, 2f,
                 "How fast you climb a ladder, as a multiplier: 1 is the game's own and 2 twice as fast. Needs Comfortable ladders. This is a server setting.");
             CysaRa.Content.Ladders.Quiet = Own(Config.Bind(SecPlayer, "Quiet ladders", false,
-                "Climbing a ladder makes no jump sound." + Packs4OptionNote), false);
+                "Climbing a ladder makes no jump sound. Needs Comfortable ladders." + Packs4OptionNote), false);
         }
 
         /// <summary>
@@ -872,7 +872,7 @@ namespace CysaRa
             CysaRa.Content.LanternRing.FlightDrain = Range(SecWorld, "Lantern Ring flight drain", 2f, 0.1f, 20f,
                 "How much charge the Lantern Ring spends each second of flight. Needs Lantern Ring flight. This is a server setting.");
             CysaRa.Content.LanternRing.ChangeRest = Range(SecWorld, "Lantern Ring colour change rest", 0f, 0f, 10080f,
-                "How many minutes a Lantern Ring's colour must rest before it can be changed again. 0 lets it change at any time. This is a server setting.");
+                "How many minutes a player must wait after changing their Lantern Ring colour before changing it again. 0 lets it change at any time. This is a server setting.");
             CysaRa.Content.LanternRing.FlightKey = Config.Bind(SecWorld, "Lantern Ring flight key", KeyboardShortcut.Empty,
                 "The key that starts and stops flying on the Lantern Ring. Empty turns the key off.");
             CysaRa.Content.LanternRing.JumpLands = Config.Bind(SecCombat, "Double tap jump ends Lantern Ring flight", false,
@@ -947,9 +947,9 @@ namespace CysaRa
         private void BindPackLanternTeam()
         {
             CysaRa.Content.LanternTeam.Support = Bind("0 - Features", "Ring support", false,
-                "A Lantern Ring power cast near a friend lends them your light, at most once every five seconds. Needs Lantern Ring powers. This is a server setting.");
+                "A Lantern Ring power cast within 12 metres of a friend's lasting power gives their ring three fifths of its cost in charge, at most once every five seconds. Needs Lantern Ring powers. This is a server setting.");
             CysaRa.Content.LanternTeam.Team = Bind("0 - Features", "Ring team attacks", false,
-                "Lantern Ring powers cast by friends close together and within a few seconds join into stronger team attacks. Needs Lantern Ring powers. This is a server setting.");
+                "Lantern Ring powers cast by different players, friends or not, close together and within a few seconds join into stronger team attacks. Needs Lantern Ring powers. This is a server setting.");
             CysaRa.Content.LanternTeam.Scope = Choice("0 - Features", "Ring support reaches", "Party or guild", new[] { "Party or guild", "Anyone" },
                 "Who counts as a friend for Ring support and Ring team attacks: only your party or guild, or Anyone. This is a server setting.");
         }

@@ -347,11 +347,11 @@ namespace CysaRa
         private void BindPackMelbelioSassbreaker()
         {
             CysaRa.Content.MelbelioSassbreaker.HornKey = Config.Bind(SecWorld, "Sassbreaker horn key", KeyboardShortcut.Empty,
-                "With the Sassbreaker in hand, press it to blow a horn that slows foes in front of you. Empty leaves it unbound.");
+                "With the Sassbreaker in hand, press it to blow a horn that staggers and slows the foes round you. Empty leaves it unbound.");
             CysaRa.Content.MelbelioSassbreaker.HerdKey = Config.Bind(SecWorld, "Sassbreaker herd key", KeyboardShortcut.Empty,
                 "With the Sassbreaker in hand, press it to send a herd of unicorns charging down a lane ahead. Empty leaves it unbound.");
             CysaRa.Content.MelbelioSassbreaker.FinishKey = Config.Bind(SecWorld, "Sassbreaker finish key", KeyboardShortcut.Empty,
-                "With the Sassbreaker in hand, press it for the fireworks finish, waves of strikes round where you hit. Empty leaves it unbound.");
+                "With the Sassbreaker in hand, press it for the fireworks finish, waves of strikes round where you stand. Empty leaves it unbound.");
         }
 
         /// <summary>Binds the Sparkleguard's shout; the key starts unbound.</summary>
@@ -376,7 +376,7 @@ namespace CysaRa
         private void BindPackMidgardCape()
         {
             CysaRa.Content.MidgardCape.GiveOnFirstLogin = Bind(SecPlayer, "Give the CysaRa cape on first login", false,
-                "A new character is given the CysaRa cape once, worn when the shoulders are free, in the bag otherwise. This is a server setting.");
+                "Every character that has never had the CysaRa cape is given it once, worn when the shoulders are free, in the bag otherwise. This is a server setting.");
             CysaRa.Content.MidgardCape.SkillBoost = Range(SecPlayer, "CysaRa cape skill boost", 0, 0, CysaRa.Content.MidgardCape.MaxBoost,
                 "How much faster, in percent, its wearer learns skills while the CysaRa cape is worn. 0 teaches nothing. This is a server setting.");
         }
@@ -471,7 +471,7 @@ namespace CysaRa
             CysaRa.Content.MosskinPowers.QuakeBite = Range(SecWorld, "Mosskin earthquake damage", 60f, 0f, 500f,
                 "How much damage Mosskin's earthquake does. Needs Mosskin earthquake. This is a server setting.");
             CysaRa.Content.MosskinPowers.QuakeReach = Range(SecWorld, "Mosskin earthquake radius", 8f, 2f, 30f,
-                "How far round the blow, in metres, Mosskin's earthquake reaches. Needs Mosskin earthquake. This is a server setting.");
+                "How far round Mosskin, in metres, his earthquake reaches. Needs Mosskin earthquake. This is a server setting.");
             CysaRa.Content.MosskinPowers.QuakeRest = Range(SecWorld, "Mosskin earthquake seconds", 18f, 3f, 120f,
                 "The least time, in seconds, between two of Mosskin's earthquakes. Needs Mosskin earthquake. This is a server setting.");
             CysaRa.Content.MosskinPowers.Vines = Bind(SecWorld, "Mosskin vine cage", false,
@@ -547,14 +547,14 @@ namespace CysaRa
         private void BindPackMountBarding()
         {
             CysaRa.Content.MountBarding.Allowed = Bind(SecPlayer, "Mount barding", false,
-                "A ride can wear barding, a coat buckled on that takes blows so the saddle does not. Needs Mounts. This is a server setting.");
+                "A ride can wear barding, a coat buckled on whose armour softens every blow the ride takes. Needs Mounts. This is a server setting.");
         }
 
         /// <summary>Binds the safe dismount; the key is the one HookGate and the pilots name.</summary>
         private void BindPackMountDismount()
         {
             CysaRa.Content.MountDismount.Enabled = Bind("0 - Features", "Safe dismount", false,
-                "Leaving the saddle puts you on the nearest spot round the mount with a floor, room to stand and a clear way to it. Off: you get off where the game puts you. This is a server setting.");
+                "Leaving the saddle puts you on the first spot round the mount, trying where the game puts you first, that has a floor, room to stand and a clear way to it. Off: you get off where the game puts you. This is a server setting.");
         }
 
         /// <summary>Binds the mounts' guarding and perks.</summary>

@@ -73,7 +73,7 @@ namespace CysaRa
         private void BindPackRingOath()
         {
             CysaRa.Content.RingOath.Enabled = Bind("0 - Features", "Ring oath", false,
-                "At a hearth you can swear the ring oath, four lines spoken into your microphone; once sworn, your ring drains less and its powers grow for a while. Needs Lantern Ring. This is a server setting.");
+                "At a rune hearth you can swear the ring oath, four lines spoken into your microphone; once sworn, your ring drains less and its powers grow for a while. Needs Lantern Ring. This is a server setting.");
             CysaRa.Content.RingOath.Minutes = Range(SecWorld, "Ring oath minutes", 10f, 1f, 30f,
                 "How many minutes the bond of a sworn ring oath lasts. This is a server setting.");
             CysaRa.Content.RingOath.DrainCut = Range(SecWorld, "Ring oath drain cut", 30f, 0f, 50f,

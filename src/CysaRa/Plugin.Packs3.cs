@@ -400,7 +400,7 @@ namespace CysaRa
             CysaRa.Content.BossDirector.Music = Bind(SecWorld, "Cinematic boss music", false,
                 "A boss fight plays its own music. Needs Cinematic boss fights. This is a server setting.");
             CysaRa.Content.BossDirector.Arena = Bind(SecWorld, "Cinematic boss arena", false,
-                "A boss fight holds a ring around the boss, and a boss left with no player inside his ring heals back. Needs Cinematic boss fights. This is a server setting.");
+                "A boss fight holds a ring around the boss's ground; once the players near it have stayed out of the ring and away from him for six seconds, he stops hunting and heals back. Needs Cinematic boss fights. This is a server setting.");
             CysaRa.Content.BossDirector.SetPieces = Bind(SecWorld, "Cinematic boss set pieces", false,
                 "When a boss steps up a stage he roars, shoves those near him back and cannot be hurt for a moment while his volley starts. Needs Cinematic boss fights. This is a server setting.");
             CysaRa.Content.BossDirector.Supers = Bind(SecWorld, "Cinematic boss super moves", false,
@@ -412,7 +412,7 @@ namespace CysaRa
             CysaRa.Content.BossDirector.SlowMotion = Bind(SecWorld, "Cinematic slow motion", false,
                 "The great moments of a boss fight play in slow motion, unless you skip boss cutscenes. Needs Cinematic boss fights. This is a server setting.");
             CysaRa.Content.BossDirector.ArenaHealing = Range(SecWorld, "Cinematic arena healing", 1f, 0f, 5f,
-                "How much of his health, in percent, a boss heals each time he is checked while no player stands inside his arena. 0 heals nothing. Needs Cinematic boss arena. This is a server setting.");
+                "How much of his health, in percent, a boss heals each second once the players near his arena have stayed out of it for six seconds; with no player within 70 metres of the ring he heals none. 0 heals nothing. Needs Cinematic boss arena. This is a server setting.");
             CysaRa.Content.BossDirector.SuperDamage = Range(SecWorld, "Cinematic boss super move damage", 1f, 0.1f, 5f,
                 "Multiplies the damage of the bosses' great moves. 1 is as made. Needs Cinematic boss super moves. This is a server setting.");
             CysaRa.Content.BossDirector.ArenaSize = Range("0 - Features", "Boss arena size", 1f, 1f, 3f,
@@ -519,7 +519,7 @@ namespace CysaRa
             CysaRa.Content.BowStrength.Enabled = Bind(SecCombat, "Bow strength", false,
                 "Every bow and crossbow has a weight from 1 to 6 that your Strength skill and the weapon's own skill pull against: pull above it draws faster and cheaper, pull below it slower and dearer, though a crossbow is never slowed. Adds the Strength skill. This is a server setting.");
             CysaRa.Content.BowStrength.BonusMost = Range(SecCombat, "Bow strength most bonus", 25, 0, 50,
-                "The most, in percent, that pulling well above a bow's weight takes off its draw. Needs Bow strength. This is a server setting.");
+                "The most, in percent, that pulling well above a weapon's weight takes off a bow's draw time and stamina or a crossbow's reload. Needs Bow strength. This is a server setting.");
             CysaRa.Content.BowStrength.SkillLevels = Bind(SecCombat, "Bow and crossbow needs", "",
                 "The Bows level each bow needs, as item names and levels split by commas, like BowFineWood:20; crossbows listed are passed over. A bow used short of it draws as if too heavy and earns no bonus. Empty needs none. Needs Bow strength. This is a server setting.");
         }
@@ -742,7 +742,7 @@ namespace CysaRa
             CysaRa.Content.CompanionArmour.Enabled = Bind(SecContent, "Companion armour protects", false,
                 "The armour a companion wears takes a share off the hits it takes, after its resistances. This is a server setting.");
             CysaRa.Content.CompanionArmour.Strength = Range(SecContent, "Companion armour strength", 50, 10, 100,
-                "The share of its worn armour, in percent, that a companion's hits are reduced by. Needs Companion armour protects. This is a server setting.");
+                "The share of its worn armour, in percent, that counts against the hits a companion takes, the way your armour counts against yours. Needs Companion armour protects. This is a server setting.");
         }
 
         /// <summary>

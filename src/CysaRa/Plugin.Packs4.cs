@@ -400,18 +400,18 @@ namespace CysaRa
             CysaRa.Content.ForgivingHits.Enabled = Bind(SecCombat, "Forgiving hits", false,
                 "Your melee swings also hit what stood in their way a moment ago, so lag does not make you miss. This is a server setting.");
             CysaRa.Content.ForgivingHits.Window = Range(SecCombat, "Forgiving hits window", 0, 0, 250,
-                "How many milliseconds back a swing may look for where its targets were, never further back than your ping. 0 looks only at now. This is a server setting.");
+                "How many milliseconds back a swing may look for where its targets were, never further back than your ping. 0 still tries where the network last placed them, but no earlier spot. This is a server setting.");
             CysaRa.Content.ForgivingHits.Margin = Range(SecCombat, "Forgiving hits margin", 0f, 0f, 1f,
-                "How many metres wider a swing is drawn. 0 is the game's own. This is a server setting.");
+                "How many metres wider a swing is drawn when it would otherwise miss a hostile creature another machine runs. 0 widens nothing. This is a server setting.");
         }
 
         /// <summary>Binds the boss powers from trophies on item stands.</summary>
         private void BindPackForsakenStands()
         {
             CysaRa.Content.ForsakenStands.Enabled = Bind(SecWorld, "Forsaken power stands", false,
-                "Holding use on an item stand with a boss trophy on it gives you that boss's power, once the boss has fallen. This is a server setting.");
+                "Pressing use, not holding it, on an item stand a player built with a boss trophy on it gives you that boss's power, once the boss has fallen. This is a server setting.");
             CysaRa.Content.ForsakenStands.NeedWorkbench = Bind(SecWorld, "Forsaken power stands need a workbench", false,
-                "A trophy stand only gives a power near a workbench. Needs Forsaken power stands. This is a server setting.");
+                "A trophy stand only gives a power near a workbench. Needs Forsaken power stands or Boss trophy powers. This is a server setting.");
         }
 
         /// <summary>
@@ -446,7 +446,7 @@ namespace CysaRa
         {
             string[] kinds = { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" };
             CysaRa.Content.Gravejarl.Enabled = Bind("0 - Features", "Gravejarl boss", false,
-                "Adds the Gravejarl, a draugr boss with his own body, weapons and loot, called up at his altar once the Elder has fallen. Off: nothing of him is added. This is a server setting.");
+                "Adds the Gravejarl, a draugr boss with his own body, weapons and loot, called up at his altar once Bonemass has fallen. Off: nothing of him is added. This is a server setting.");
             CysaRa.Content.Gravejarl.Health = Range(SecWorld, "Gravejarl health", 10000f, 10f, 100000f,
                 "How much health the Gravejarl has. Needs Gravejarl boss. This is a server setting.");
             CysaRa.Content.Gravejarl.Damage = Range(SecWorld, "Gravejarl damage", 60f, 1f, 2000f,
@@ -509,7 +509,7 @@ namespace CysaRa
             CysaRa.Content.GreatTree.AcceptsImports = Bind(SecWorld, "Great tree accepts claimed points", false,
                 "The server credits points that other parts of a character's play claim for it, up to Great tree free points cap. Off: such claims are turned down. This is a server setting.");
             CysaRa.Content.GreatTree.RefundCoins = Range(SecWorld, "Great tree refund coins", 5, 0, 100,
-                "How many coins taking one node back costs. This is a server setting.");
+                "How many coins taking a node back costs for each point the node cost, once its free undo minutes are over. This is a server setting.");
             CysaRa.Content.GreatTree.ResetCoins = Range(SecWorld, "Great tree reset coins", 200, 0, 5000,
                 "How many coins starting the great tree over costs, after the first time, which is free. This is a server setting.");
             CysaRa.Content.GreatTree.UndoMinutes = Range(SecWorld, "Great tree free undo minutes", 5, 0, 60,
@@ -544,7 +544,7 @@ namespace CysaRa
         private void BindPackHallowSettings()
         {
             CysaRa.Content.HallowSettings.Evernight = Bind(SecWorld, "Hallow King night sky", false,
-                "While the Hallow King is up, the sky above his fight turns to this world's night. Needs Hallow Hunt on. This is a server setting.");
+                "While the Hallow King is up, his fight asks for a night sky of its own that this build never adds, so on its own this changes nothing. Needs Hallow Hunt on. This is a server setting.");
         }
 
         /// <summary>Binds copying a piece with the hammer; the key is the one Hook gate names.</summary>
@@ -563,11 +563,11 @@ namespace CysaRa
         private void BindPackHarvest()
         {
             CysaRa.Content.Harvest.Bulk = Bind(SecCraft, "Bulk harvest", false,
-                "Picking a ripe crop, berry bush or beehive with the alternate use key also picks the ripe ones around it. This is a server setting.");
+                "Picking anything ripe, such as a crop, berries or mushrooms, or a beehive with the alternate use key also picks the ripe ones around it. This is a server setting.");
             CysaRa.Content.Harvest.Radius = Range(SecCraft, "Bulk harvest radius", 5f, 1f, 20f,
                 "How many metres around the one you pick bulk harvest reaches, before the Farming skill's bonus. This is a server setting.");
             CysaRa.Content.Harvest.Picks = Own(Config.Bind(SecCraft, "Bulk harvest picks", CysaRa.Content.Harvest.SameKind,
-                new ConfigDescription("What bulk harvest picks around you: Same kind as the one you picked, or Everything ripe." + Packs4OptionNote,
+                new ConfigDescription("What bulk harvest picks around the one you picked: Same kind as it, or Everything ripe." + Packs4OptionNote,
                     new AcceptableValueList<string>(CysaRa.Content.Harvest.SameKind, CysaRa.Content.Harvest.Everything))), CysaRa.Content.Harvest.SameKind);
             CysaRa.Content.Harvest.Replant = Bind(SecCraft, "Replant after harvest", false,
                 "A crop you harvest is planted again from its own seed in your inventory. This is a server setting.");

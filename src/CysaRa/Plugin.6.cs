@@ -69,7 +69,7 @@ namespace CysaRa
                 "are wood, corewood, stone, iron, marble, grausten, ancient, ice and timber. 1.5 lets that material reach half " +
                 "as far again and 0.5 half as far. Numbers run from 0.25 to 5. Empty changes nothing. This is a server setting.");
             BuildGuard.FiresOnWood = Bind(SecBuild, "Fires on wooden floors", false,
-                "The campfire and the bonfire can be built on wooden floors and other wooden pieces, which the game refuses. Only " +
+                "Every fire the game keeps off wood, the campfire and bonfire among them, can be built on wooden floors and pieces. Only " +
                 "where they may stand changes: Fire needs open space above and Smoke size still decide whether a fire under a roof " +
                 "keeps burning. Off is the game's own way. This is a server setting.");
             // The cost is 10 stone and 2 wood for a 2 by 2 bed half a metre high. Pieces already
@@ -158,11 +158,11 @@ namespace CysaRa
             // The default push is 1, with bounds of 0.25 and 2. At the lowest setting a burst
             // pushes a quarter as hard as the default.
             RuneDevices.RocketStrength = Range("10 - Sailing", "Rune rocket strength", 1f, 0.25f, 2f,
-                "How hard the Eldflaug pushes a ship during a burst. 2 pushes twice as hard as 1. Needs Dvergr rune devices on. This is a server setting.");
+                "How hard the Eldflaug pushes a ship, cart or contraption during a burst, and how hard a Rune bellows blast shoves. 2 pushes twice as hard as 1. Needs Dvergr rune devices on. This is a server setting.");
             // The default is 14 metres a second, between 6 and 24. The bellows text also names
             // this entry as its ceiling, so renaming the key means changing that description too.
             RuneDevices.TopSpeed = Range("10 - Sailing", "Rune device top speed", 14f, 6f, 24f,
-                "The fastest, in metres a second, a rune rocket pushes a ship. Once a ship goes this fast the rocket stops pushing " +
+                "The fastest, in metres a second, rune devices push a ship, cart or contraption (a cart 12 at most). Once it goes this fast they stop pushing " +
                 "it any faster. Needs Dvergr rune devices on. This is a server setting.");
             RuneDevices.BurstKey = Config.Bind("10 - Sailing", "Rune burst key", KeyboardShortcut.Empty,
                 "Press it while you steer a ship with an Eldflaug, or within 20 metres of a cart or contraption with one, to fire a burst. A burst burns 20 units, a contraption's 20 for each Eldflaug up to 80, from the battery in " +

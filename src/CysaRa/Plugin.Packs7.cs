@@ -590,7 +590,7 @@ namespace CysaRa
             CysaRa.Content.UiTweaks.FoodColours = Own(Config.Bind(SecQoL, "Coloured food bars", false,
                 "Tints each food on the HUD by what it gives most: red for health, yellow for stamina, blue for eitr and pink for both health and stamina. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.UiTweaks.HotbarAmmo = Own(Config.Bind(SecQoL, "Ammo count on the hotbar", false,
-                "Bows and crossbows on the hotbar show how much of their ammo you carry. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Items on the hotbar that use ammo, such as bows and crossbows, show how much of their ammo you carry. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.UiTweaks.InstantInventory = Own(Config.Bind(SecQoL, "Inventory opens instantly", false,
                 "Your inventory opens and closes at once instead of sliding in. On a server that controls player options, the server's value is used while you are connected."), false);
         }
@@ -629,7 +629,7 @@ namespace CysaRa
         private void BindPackUnlockLog()
         {
             CysaRa.Content.UnlockLog.Enabled = Config.Bind(SecQoL, "Unlocks in the Saga Book", false,
-                "Keeps a page in the Saga Book of the recipes, materials and stations you unlock, with the newest first, up to 300 for each character.");
+                "Keeps a page in the Saga Book of the recipes, build pieces, materials and stations you unlock, with the newest first, up to 300 for each character.");
         }
 
         /// <summary>
@@ -759,7 +759,7 @@ namespace CysaRa
         private void BindPackTorchModes()
         {
             CysaRa.Content.TorchModes.Enabled = Bind(SecCraft, "Timed torches per light", false,
-                "Alt and use on a timed fire you built chooses when that one burns: always, at night or in the dark. Off: every timed fire follows Timed torches. This is a server setting.");
+                "Alt and use on a timed fire any player built, outside wards that keep you out, chooses when that one burns: always, at night or in the dark. Off: every timed fire follows Timed torches. This is a server setting.");
         }
 
         /// <summary>Binds buying several at traders; the key is the one TraderLots, the pilots and the overlap list name.</summary>
@@ -803,7 +803,7 @@ namespace CysaRa
         private void BindPackTwoHandsAsOne()
         {
             CysaRa.Content.TwoHandsAsOne.Enabled = Bind(SecCombat, "Two handed weapons in one hand", false,
-                "Weapons made for two hands can be held in one, leaving the other hand free. Off: they take both hands, as in the game. This is a server setting.");
+                "Greatswords, battleaxes, sledges and atgeirs become one-handed and swing like their one-handed kin, leaving the other hand free. Off: they take both hands, as in the game. This is a server setting.");
         }
 
         /// <summary>Binds keeping spawns out of wards; readers hold the margin to 0 to 100 metres.</summary>

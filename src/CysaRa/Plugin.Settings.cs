@@ -409,11 +409,11 @@ namespace CysaRa
             PortalCreatureLimit = Bind(SecWorld, "Portal creature limit", 0,
                 "The most tames, and apart from them the most enemies, that go through a portal with you on one trip; companions do not count. 0 sets no limit. This is a server setting.");
             PortalsTakeWolves = Bind(SecWorld, "Portals take wolves", false,
-                "Tame wolves may go through portals with you. Off keeps them back. This is a server setting.");
+                "Tame wolves may go through portals with you, when Tames follow through portals is on. Off keeps them back. This is a server setting.");
             PortalsTakeBoars = Bind(SecWorld, "Portals take boars", false,
-                "Tame boars may go through portals with you. Off keeps them back. This is a server setting.");
+                "Tame boars may go through portals with you, when Tames follow through portals is on. Off keeps them back. This is a server setting.");
             PortalsTakeLox = Bind(SecWorld, "Portals take lox", false,
-                "Tame lox may go through portals with you. Off keeps them back. This is a server setting.");
+                "Tame lox may go through portals with you, when Tames follow through portals is on. Off keeps them back. This is a server setting.");
             CreaturesLeftAtPortals = Bind(SecWorld, "Creatures left at portals", "",
                 "Creatures, by name apart by commas, that never go through a portal with you. This is a server setting.");
             PortalToll = Range(SecWorld, "Portal toll", 0, 0, 90,
@@ -449,7 +449,7 @@ namespace CysaRa
             ServerControlsPlayerOptions = Bind(SecWorld, "Server controls player options", false,
                 "On a server, players' own options follow the values in this server's file while they are connected, except those the server lets them choose for themselves. This is a server setting.");
             PlayersChooseTheirOwn = Bind(SecWorld, "Players choose their own", "",
-                "Settings, by section/key apart by commas, that this server lets its players choose for themselves while the server controls player options. All lets them choose every player option. This is a server setting.");
+                "Player options, by name or section/key apart by commas, that this server lets its players choose for themselves while the server controls player options. All lets them choose every choosable one but the brightness, fog, glow, ore mark, cave pin and sea serpent alert options, which must each be named. This is a server setting.");
             LockSettings = Bind(SecWorld, "Lock settings between updates", false,
                 "Keeps every setting's value in cysara.lock.txt beside this file, so a setting an update adds or the file loses starts at the locked value instead of its default. Each machine uses its own value, not the server's.");
             AnimalGrowUpTimes = Bind(SecWorld, "Animal grow up times", "",
@@ -586,7 +586,7 @@ namespace CysaRa
             TargetSnapPointKey = Config.Bind(SecBuild, "Target snap point key", KeyboardShortcut.Empty,
                 "The key that steps through the snap points of the piece you aim at, nearest first, marking the chosen one; after the last, the game's own choice comes back. Empty turns the key off.");
             FreeRotationEnabled = Bind(SecBuild, "Free rotation enabled", false,
-                "Lets you turn pieces by Rotation step instead of the game's fixed step, and tilt them on the other axes with a rotation gizmo while building. This is a server setting.");
+                "Lets you turn pieces by Rotation step instead of the game's fixed step, and tilt and roll them on the other axes with the tilt and roll keys while building. This is a server setting.");
             RotationStep = Bind(SecBuild, "Rotation step", 22.5f,
                 "How many degrees one turn of the mouse wheel rotates a piece while Free rotation enabled is on (1 to 90). The game's is 22.5. This is a server setting.");
             TiltForwardKey = Config.Bind(SecBuild, "Tilt forward key", KeyboardShortcut.Empty,
@@ -634,7 +634,7 @@ namespace CysaRa
             AutoDoorClose = Bind(SecBuild, "Doors close behind you", false,
                 "Doors that opened by themselves as you walked up close behind you once no one is near them. This is a server setting.");
             AutoDoorCloseDelay = Bind(SecBuild, "Auto door close delay", 3f,
-                "How many seconds after you pass a door closes behind you. This is a server setting.");
+                "How many seconds after no one is near it a door closes behind you (1 to 30), when Doors close behind you is on. This is a server setting.");
             DoubleDoors = Bind(SecBuild, "Double doors open together", false,
                 "Opening or closing one leaf of a pair of doors side by side swings the other leaf too. This is a server setting.");
             WardRangeMultiplier = Range(SecBuild, "Ward range multiplier", 1f, 0.5f, 10f,
@@ -652,11 +652,11 @@ namespace CysaRa
             PlantAnythingEnabled = Bind(SecBuild, "Plant anything enabled", false,
                 "Lets the cultivator plant berry bushes, mushrooms and flowers, each costing some of what it grows: 5 berries, or 3 of the others. This is a server setting.");
             RainCropBoost = Bind(SecBuild, "Rain crop boost", 0f,
-                "Makes healthy crops under open sky grow this much faster while it rains: 0.5 is half as fast again. 0 adds nothing. This is a server setting.");
+                "Makes healthy crops and saplings under open sky grow this much faster while it rains: 0.5 is half as fast again, and together with Beehives speed up crops at most twice as fast. 0 adds nothing. This is a server setting.");
             SmokePassesOpenPieces = Bind(SecBuild, "Smoke passes open pieces", false,
                 "Smoke from fires rises through open pieces such as fences, grates, cages and gates instead of gathering under them. This is a server setting.");
             StructuralSupportMultiplier = Range(SecBuild, "Structural support multiplier", 1f, 1f, 5f,
-                "Multiplies how much weight building pieces can carry, so you can build higher and further out (1 to 5). 1 is the game's own. This is a server setting.");
+                "Makes support reach further: each piece up or out loses this many times less support, so you can build higher and further out (1 to 5). 1 is the game's own. This is a server setting.");
             PlanModeKey = Config.Bind(SecBuild, "Plan mode key", KeyboardShortcut.Empty,
                 "The key that switches plan mode on and off, to lay pieces down as plans. Empty turns the key off.");
             BuildCameraKey = Config.Bind(SecBuild, "Build camera key", KeyboardShortcut.Empty,

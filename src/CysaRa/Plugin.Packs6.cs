@@ -223,7 +223,7 @@ namespace CysaRa
             CysaRa.Content.Seasons.StartingSeason = Choice(SecWorld, "Starting season", CysaRa.Content.Seasons.Names[0], CysaRa.Content.Seasons.Names,
                 "The season the world's first day falls in. Needs Seasons. This is a server setting.");
             CysaRa.Content.Seasons.Crops = Bind(SecWorld, "Seasons change crops", true,
-                "Crops grow faster in summer and slower in autumn, and in winter a crop out in the cold rests and stops growing. Needs Seasons. This is a server setting.");
+                "Crops and everything else planted, saplings too, grow faster in summer and slower in autumn, and in winter a plant out in the cold rests and stops growing. Needs Seasons. This is a server setting.");
             CysaRa.Content.Seasons.Weather = Bind(SecWorld, "Seasons change the weather", true,
                 "The weather follows the season: more rain in spring and autumn, less in summer, and snow instead of rain in a temperate winter. Needs Seasons. This is a server setting.");
             CysaRa.Content.Seasons.Cold = Bind(SecWorld, "Winter is cold", true,
@@ -234,7 +234,7 @@ namespace CysaRa
                 new[] { CysaRa.Content.Seasons.FreezeWinter, CysaRa.Content.Seasons.FreezeShoulders, CysaRa.Content.Seasons.FreezeNights },
                 "When Seasons bring freezing makes it freeze: all winter, from the last third of autumn to the first third of spring, or only on winter nights. This is a server setting.");
             CysaRa.Content.Seasons.TorchWarms = Bind(SecWorld, "Torch keeps off the freeze", false,
-                "A torch in your hand, or a burning hip lantern, turns the seasons' freezing into mere cold for you. This is a server setting.");
+                "A torch in your hand, or a burning hip lantern, turns the seasons' freezing into mere cold for you. Needs Seasons bring freezing. This is a server setting.");
             CysaRa.Content.Seasons.GrassColours = Bind(SecWorld, "Seasons colour the grass", true,
                 "The grass takes the colour of the season, turning golden in autumn and pale in winter. Needs Seasons. This is a server setting.");
             CysaRa.Content.Seasons.TreeColours = Bind(SecWorld, "Seasons colour the trees", true,
@@ -287,7 +287,7 @@ namespace CysaRa
             CysaRa.Content.SettlementSiege.Assaults = Bind(SecCombat, "Settlement assaults", false,
                 "A player sworn to one side can sound a war horn at a village held by another to start an assault, and the village's defenders come out in three waves. Needs Village oaths and Upgraded sieges. This is a server setting.");
             CysaRa.Content.SettlementSiege.CooldownMinutes = Range(SecCombat, "Settlement assault cooldown minutes", 60, 5, 1440,
-                "How many minutes of world time a village rests after an assault before it can be called on again. This is a server setting.");
+                "How many minutes of world time a village rests, counted from the war horn that starts an assault, before it can be called on again. This is a server setting.");
             CysaRa.Content.SettlementSiege.AshenShare = Range(SecCombat, "Villages that start ashen", 0, 0, 100,
                 "How many villages in a hundred may start held by the Ashen, to be taken back by assault; each kind of village takes its own share of it, from three in ten to all. 0 starts none so. Needs Settlement assaults. This is a server setting.");
             CysaRa.Content.SettlementSiege.Raids = Bind(SecCombat, "Village raids", false,
@@ -307,9 +307,9 @@ namespace CysaRa
         private void BindPackShelter()
         {
             CysaRa.Content.Shelter.FloorsAreRoofs = Bind(SecBuild, "Floors count as a roof", false,
-                "Anything built overhead counts as a roof: a spot under a floor keeps the rain off, gives shelter and lets a crafting station work. This is a server setting.");
+                "Anything solid overhead counts as a roof, built or not, such as a floor, a deck or an overhanging rock: a spot under it keeps the rain off, gives shelter and lets a crafting station work. This is a server setting.");
             CysaRa.Content.Shelter.StandsTakeAnything = Bind(SecBuild, "Item stands take any item", false,
-                "Item stands take any item, not only the ones the game lets hang on them. This is a server setting.");
+                "Item stands that players build take any item, not only the ones the game lets hang on them; stands in the world's own places keep the game's rule. This is a server setting.");
         }
 
         /// <summary>
@@ -339,7 +339,7 @@ namespace CysaRa
         private void BindPackShipArms()
         {
             CysaRa.Content.ShipArms.Enabled = Bind("10 - Sailing", "Viking ship weapons", false,
-                "Ships from the shipyard can carry weapons: a harpoon on a line that hooks what it hits, a sling that lobs clay pots that burn where they break, and a war horn that spurs whoever blows it. They never hurt tames or other players. Needs Shipyard. This is a server setting.");
+                "Ships from the shipyard can carry weapons: a harpoon on a line that hooks what it hits, a sling that lobs clay pots that burn where they break, and a war horn that spurs whoever blows it. They never hurt tames or other players. Needs Shipyard, and Sea combat to fire the harpoon and sling. This is a server setting.");
             CysaRa.Content.ShipArms.ReelKey = Config.Bind("10 - Sailing", "Harpoon reel key", KeyboardShortcut.Empty,
                 "Winds a hooked harpoon line in, or holds it. Empty turns the key off. Needs Viking ship weapons.");
             CysaRa.Content.ShipArms.CutKey = Config.Bind("10 - Sailing", "Harpoon cut key", KeyboardShortcut.Empty,
@@ -350,7 +350,7 @@ namespace CysaRa
         private void BindPackShipCombat()
         {
             CysaRa.Content.ShipCombat.Enabled = Bind("10 - Sailing", "Sea combat", false,
-                "Ballistae and harpoons on a ship's rail can be manned and fired, and a ship repair kit made at the workbench patches a hull out at sea. This is a server setting.");
+                "Ballistae and harpoons on the rail of a ship from the shipyard can be manned and fired, and a ship repair kit made at the workbench patches a hull out at sea. This is a server setting.");
         }
 
         /// <summary>
@@ -403,7 +403,7 @@ namespace CysaRa
             CysaRa.Content.ShipKit.ShieldPaint = Bind("10 - Sailing", "Longship shield colours", false,
                 "The shields fitted to a longship can be painted in a choice of colour schemes. Needs Longship upgrades. This is a server setting.");
             CysaRa.Content.ShipKit.BoostEnabled = Bind("10 - Sailing", "Surtling boost", false,
-                "A longship's brazier can burn surtling cores to drive the ship on, switched on and off with the boost key. Needs Longship upgrades. This is a server setting.");
+                "A ship you steer can burn surtling cores, from a fitted longship's brazier or else from her hold, to drive her on, switched on and off with the boost key. This is a server setting.");
             CysaRa.Content.ShipKit.BoostSeconds = Range("10 - Sailing", "Surtling boost seconds", 300f, 30f, 1800f,
                 "How many seconds one surtling core burns in the boost, up to half again as long with the sailing skill. This is a server setting.");
             CysaRa.Content.ShipKit.BoostStrength = Range("10 - Sailing", "Surtling boost strength", 0.5f, 0.1f, 2f,
@@ -445,7 +445,7 @@ namespace CysaRa
         private void BindPackShipyard()
         {
             CysaRa.Content.Shipyard.Enabled = Bind("10 - Sailing", "Shipyard", false,
-                "Adds a shipwright's yard where you design a ship part by part, lay its hull down in stages and launch it. The ship still sails as the game's own. This is a server setting.");
+                "Adds a shipwright's yard where you design a ship part by part, lay its hull down in stages and launch it. The parts chosen set how fast she sails, turns and rows and how much damage she can take. This is a server setting.");
             CysaRa.Content.Shipyard.CostScale = Range("10 - Sailing", "Shipyard cost", 1f, 0f, 3f,
                 "What the shipyard's ship parts cost, as a multiplier on their materials: 1 is as listed, 0 makes them free. This is a server setting.");
         }
@@ -542,7 +542,7 @@ namespace CysaRa
         private void BindPackSkillTuning()
         {
             CysaRa.Content.SkillTuning.Mining = Range(SecPlayer, "Mining skill strength", 1f, 0f, 3f,
-                "How strong the Mining skill's effect is: at skill 100 and 1, your hits on ore rocks and deposits give half as much ore again. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Mining skill's effect is: at skill 100 and 1, your hits on rocks and deposits give half as much again of what they chiefly drop, stone as well as ore. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.Foraging = Range(SecPlayer, "Foraging skill strength", 1f, 0f, 3f,
                 "How strong the Foraging skill's effects are, as a multiplier on both of its effect settings. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.ForagingPick = Range(SecPlayer, "Foraging skill extra pick strength", 1f, 0f, 3f,
@@ -564,7 +564,7 @@ namespace CysaRa
             CysaRa.Content.SkillTuning.FarmingRows = Range(SecPlayer, "Farming skill rows strength", 1f, 0f, 3f,
                 "How strong the Farming skill's rows are: at skill 100 and 1, you plant two rows at once. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.FarmingReach = Range(SecPlayer, "Farming skill reach strength", 1f, 0f, 3f,
-                "How strong the Farming skill's reach is: at skill 100 and 1, a harvest reaches half again as far. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Farming skill's reach is: at skill 100 and 1, a bulk harvest reaches half again as far. Needs Bulk harvest. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.FarmingGrowth = Range(SecPlayer, "Farming skill growth strength", 1f, 0f, 3f,
                 "How strong the Farming skill's quicker growth is: at skill 100 and 1, what you plant takes a quarter less time to grow, at most nine tenths less. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.Cooking = Range(SecPlayer, "Cooking skill strength", 1f, 0f, 3f,
@@ -586,7 +586,7 @@ namespace CysaRa
             CysaRa.Content.SkillTuning.RanchingYield = Range(SecPlayer, "Ranching skill yield strength", 1f, 0f, 3f,
                 "How strong the Ranching skill's bigger yield is: at skill 100 and 1, animals you butcher drop half as much again. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.RanchingPantry = Range(SecPlayer, "Ranching skill pantry strength", 1f, 0f, 3f,
-                "How strong the Ranching skill's pantry reach is: at skill 100 and 1, tames find food half again as far away. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Ranching skill's pantry reach is: at skill 100 and 1, tames look for food in chests and feeders half again as far away. Needs Tames eat from nearby chests or Tame pen pieces. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.RanchingBreeding = Range(SecPlayer, "Ranching skill breeding strength", 1f, 0f, 3f,
                 "How strong the Ranching skill's breeding is: at skill 100 and 1, animals near you breed until there are four more of them than the game's limit. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.RanchingTames = Range(SecPlayer, "Ranching skill tame growth strength", 1f, 0f, 3f,
@@ -654,11 +654,11 @@ namespace CysaRa
             CysaRa.Content.SkillTuning.HuntingBow = Range(SecPlayer, "Hunting skill bow strength", 1f, 0f, 3f,
                 "How strong the Hunting skill's help with the bow is: its draw, stamina, reloading, critical arrows against prey and arrows found again grow with the skill by this much. Needs Hunting steadies the bow. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.HuntingStalk = Range(SecPlayer, "Hunting skill stalking strength", 1f, 0f, 3f,
-                "How strong the Hunting skill's stalking is: at skill 100 and 1, you move a quarter faster while crouching with a bow, crossbow, spear or knife. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Hunting skill's stalking is: at skill 100 and 1, you move a quarter faster while crouching with a bow, crossbow, spear or knife. Needs Sneak skill bonuses. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.HuntingYield = Range(SecPlayer, "Hunting skill yield strength", 1f, 0f, 3f,
-                "How strong the Hunting skill's bigger yield is: at skill 100 and 1, prey you kill drops a quarter more for each star past the first. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Hunting skill's bigger yield is: at skill 100 and 1, prey you kill drops a quarter more for each star past the first. Needs Hunting more meat from starred prey. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.Strength = Range(SecPlayer, "Strength skill strength", 1f, 0f, 3f,
-                "How strong the Strength skill's effect is: how much harder your bows pull as the skill grows. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Strength skill's effect is: how much harder your bows and crossbows pull as the skill grows. Needs Bow strength. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
         }
         /// <summary>Binds the sneak hit readout under the key HookGate names.</summary>
         private void BindPackSneakDamage()
@@ -680,7 +680,7 @@ namespace CysaRa
             CysaRa.Content.SpawnerTiming.Speed = Range(SecWorld, "Creature spawner speed", 1f, 0.1f, 10f,
                 "How often creature spawners, such as greydwarf nests, bring out a new creature, as a multiplier: 2 is twice as often, 0.5 half as often, 1 the game's own. This is a server setting.");
             CysaRa.Content.SpawnerTiming.Limit = Range(SecWorld, "Creature spawner limit", 1f, 0.1f, 5f,
-                "How many of a kind a creature spawner keeps alive around it, as a multiplier on its own number, never fewer than one: 1 is the game's own. This is a server setting.");
+                "How many creatures a creature spawner keeps alive near it and in all, as a multiplier on its own numbers, never fewer than one: 1 is the game's own. This is a server setting.");
         }
 
         /// <summary>Binds spear thrusting; the key is the one the pilots name in "4 - Combat".</summary>

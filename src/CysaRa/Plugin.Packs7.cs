@@ -265,16 +265,16 @@ namespace CysaRa
                 CysaRa.Content.TameKnockoutMath.SecondsMin, CysaRa.Content.TameKnockoutMath.SecondsMax,
                 "How many seconds a knocked out tame stays down before it gets up. Needs Tames get knocked out. This is a server setting.");
             CysaRa.Content.TameKnockout.WakeHome = Bind(SecQoL, "Knocked out tames wake in their pasture", false,
-                "A knocked out tame gets up back in its pasture instead of where it fell. Needs Tames get knocked out. This is a server setting.");
+                "A knocked out tame that belongs to a pasture gets up back in it instead of where it fell. Needs Tames get knocked out and Work area markers. This is a server setting.");
         }
 
         /// <summary>Binds leading tames with a key; readers hold the radius to 0 to 50 metres and take 0, which turns the key off, when unbound.</summary>
         private void BindPackTameLead()
         {
             CysaRa.Content.TameLead.Radius = Range(SecContent, "Lead tames radius", 0f, 0f, 50f,
-                "How near, in metres, your tames must be for the lead tames key to reach them. 0 turns the key off. This is a server setting.");
+                "How near, in metres, tames must be for the lead tames key to reach them, whoever tamed them. 0 turns the key off. This is a server setting.");
             CysaRa.Content.TameLead.Key = Config.Bind(SecContent, "Lead tames key", KeyboardShortcut.Empty,
-                "Press it to have your free tames within Lead tames radius follow you, or, when none is free, to tell the ones following you to stay. Empty leaves tames to the game's own commands.");
+                "Press it to have the free tames within Lead tames radius follow you, whoever tamed them, or, when none is free, to tell the ones following you to stay. Empty leaves tames to the game's own commands.");
         }
 
         /// <summary>Binds the butcher knife rule; the key is the one HookGate and the tame care pilot name.</summary>
@@ -325,7 +325,7 @@ namespace CysaRa
             CysaRa.Content.TameSkills.Share = Range(SecWorld, "Tame skills mother's share", 0.5f, 0f, 1f,
                 "How much of a young one's skills come from its mother, from 0 to 1; the rest comes from the father. 0.5 weighs both the same. Needs Tame skills pass to offspring. This is a server setting.");
             CysaRa.Content.TameSkills.Mutations = Bind(SecWorld, "Tame skills mutations", false,
-                "One young in twenty is born with a trait neither parent had. Needs Tame skills pass to offspring. This is a server setting.");
+                "One young in twenty gains one more trait picked at random, which can be one neither parent had. Needs Tame skills pass to offspring. This is a server setting.");
         }
 
         /// <summary>Binds the tame spacing; the keys are the ones the field comments and pilots name. Readers hold the distance to 0 to 30 metres.</summary>
@@ -342,7 +342,7 @@ namespace CysaRa
         private void BindPackTameTroll()
         {
             CysaRa.Content.TameTroll.Enabled = Bind("0 - Features", "Troll shoulder ride", false,
-                "Trolls can be tamed by feeding them, with the boar's taming, and ridden on the shoulder. Off: trolls stay wild and eat as in the game. This is a server setting.");
+                "Trolls can be tamed by feeding them, with the boar's taming, and, with Mounts on, ridden on the shoulder. Off: trolls stay wild and eat as in the game. This is a server setting.");
         }
 
         /// <summary>Binds the tame window's key and its long text.</summary>
@@ -351,7 +351,7 @@ namespace CysaRa
             CysaRa.Content.TameWindow.Key = Config.Bind(SecQoL, "Tame window key", KeyboardShortcut.Empty,
                 "Press it while looking at a tame, or riding one, to open its window: what it eats, its care, skills, traits and kin, with buttons to order, pet or rename it. Empty opens no window.");
             CysaRa.Content.TameWindow.LongText = Config.Bind(SecQoL, "Tame window long text", false,
-                "The tame window explains each skill in full instead of the short line.");
+                "A tame's hover text and its animal label list each skill in full instead of the short line that points to the tame window.");
         }
 
         /// <summary>Binds the tamer steward; "Tamer steward" is the key HookGate names.</summary>
@@ -386,7 +386,7 @@ namespace CysaRa
             CysaRa.Content.TankardToast.Enabled = Bind(SecPlayer, "Tankard toasts", false,
                 "Raising a tankard with tasty mead in your pack drinks one, and for about two minutes your walk sways and your view blurs. This is a server setting.");
             CysaRa.Content.TankardToast.Blur = Own(Config.Bind(SecQoL, "Tipsy blur", 1f, new ConfigDescription(
-                "How strongly a tankard toast sways your walk and blurs your view, from 0 to 2: 1 is as made, 0 turns it off for you. On a server that controls player options, the server's value is used while you are connected.",
+                "How strongly a tankard toast sways your walk and blurs your view, from 0 to 2: 1 is as made and already the strongest, above it the toast only comes on sooner and wears off later, 0 turns it off for you. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<float>(0f, 2f))), 1f);
         }
 
@@ -445,7 +445,7 @@ namespace CysaRa
             CysaRa.Content.ThognPowers.TowerCount = Range(SecWorld, "Thogn tower Dverger", 3, 1, 8,
                 "How many Dverger answer Thogn from the towers. Needs Thogn towers answer on. This is a server setting.");
             CysaRa.Content.ThognPowers.Mending = Range(SecWorld, "Thogn mending", 0.3f, 0f, 5f,
-                "The percent of Thogn's full health a mender near him heals each second. 0 heals nothing. Needs Thogn towers answer on. This is a server setting.");
+                "The percent of Thogn's full health he heals each second while at least one mender stands within 25 metres of him, however many do. 0 heals nothing. Needs Thogn towers answer on. This is a server setting.");
             CysaRa.Content.ThognPowers.Ward = Bind(SecWorld, "Thogn ward", false,
                 "From his second stage, while he has a foe, Thogn every so often raises a ward that takes away part of every blow for a while. Needs Thogn stages on. This is a server setting.");
             CysaRa.Content.ThognPowers.WardRest = Range(SecWorld, "Thogn ward rest", 45f, 15f, 300f,

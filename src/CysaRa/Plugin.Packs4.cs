@@ -148,7 +148,7 @@ namespace CysaRa
         private void BindPackDamageMeter()
         {
             CysaRa.Content.DamageMeter.Enabled = Own(Config.Bind(SecQoL, "Damage meter", false,
-                "Keeps a record of each fight, the damage you and your pets dealt and took, what was healed and the kills, and shows it on the meter panel." + Packs4OptionNote), false);
+                "Keeps a record of each fight, the damage you and your pets dealt, the damage you took, what was healed and the kills, and shows it on the meter panel." + Packs4OptionNote), false);
             CysaRa.Content.DamageMeter.Key = Config.Bind(SecQoL, "Damage meter key", KeyboardShortcut.Empty,
                 "The key that hides and shows the damage meter panel. Empty turns the key off.");
             CysaRa.Content.DamageMeter.Shares = Bind(SecCombat, "Damage meter shared", false,

@@ -508,7 +508,7 @@ namespace CysaRa
             CysaRa.Content.UlfarrPowers.DamageStep = Range(SecWorld, "Ulfarr damage step", 1.2f, 1f, 3f,
                 "Each stage past the first multiplies Ulfarr's hits by this: at 1.2 the second stage hits 1.2 times as hard and the third 1.44 times. Needs Ulfarr stages on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.Pounce = Bind(SecWorld, "Ulfarr pounce", false,
-                "Ulfarr leaps at you and strikes where he lands, more often at each stage. Needs Ulfarr boss on. This is a server setting.");
+                "Ulfarr leaps at the farthest player 8 to 32 metres from him and strikes where he lands, more often at each stage while Ulfarr stages is on. Needs Ulfarr boss on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.PounceRest = Range(SecWorld, "Ulfarr pounce rest", 14f, 4f, 120f,
                 "How many seconds Ulfarr rests between pounces at his first stage; each later stage divides the rest by 1.15. Needs Ulfarr pounce on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.Pack = Bind(SecWorld, "Ulfarr pack", false,
@@ -745,7 +745,7 @@ namespace CysaRa
             CysaRa.Content.VillageTalk.Enabled = Bind(SecWorld, "Village talk", false,
                 "You can ask a villager about their home and what it needs now to grow. Needs Village. This is a server setting.");
             CysaRa.Content.VillageTalk.RumourPins = Bind(SecWorld, "Village rumour pins", false,
-                "A rumour a villager tells you puts a pin on your map, roughly where the thing is, once. Needs Village talk. This is a server setting.");
+                "A rumour a villager tells you, or the camp of an errand they offer you, puts a pin on your map, roughly where the thing is, once. Needs Village talk. This is a server setting.");
         }
 
         /// <summary>Binds the village sizes; they need Village.</summary>

@@ -203,7 +203,7 @@ namespace CysaRa
                 "Gives admins tools to repair the world from the F5 console and the World tools buttons in F9. "
                 + "cysara world count shows what is around you, find lists where a thing is, remove takes a "
                 + "thing away in a radius or your zone, reset makes your zone fresh again, and places sets "
-                + "dungeons and camps down again. Player builds, tames, graves and items players own are kept "
+                + "dungeons and camps down again. Graves always stay; player builds, tames and owned items are kept "
                 + "unless you add builds. Anything that changes the world shows a preview first and needs "
                 + "cysara world confirm, and the world is saved with a backup right before. cysara "
                 + "world undo puts back what the last remove took. Admins only. This is a server setting.");

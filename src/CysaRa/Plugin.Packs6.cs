@@ -546,7 +546,7 @@ namespace CysaRa
             CysaRa.Content.SkillTuning.Foraging = Range(SecPlayer, "Foraging skill strength", 1f, 0f, 3f,
                 "How strong the Foraging skill's effects are, as a multiplier on both of its effect settings. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.ForagingPick = Range(SecPlayer, "Foraging skill extra pick strength", 1f, 0f, 3f,
-                "How strong the Foraging skill's extra picks are: at skill 100 and 1, a pick has a one in two chance of giving one more. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Foraging skill's extra picks are: at skill 100 and 1, a pick has a one in two chance of giving as much again. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.ForagingRegrow = Range(SecPlayer, "Foraging skill regrow strength", 1f, 0f, 3f,
                 "How strong the Foraging skill's quicker regrowth is: at skill 100 and 1, what you pick grows back in half the time, at most three quarters sooner. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.Sailing = Range(SecPlayer, "Sailing skill strength", 1f, 0f, 3f,

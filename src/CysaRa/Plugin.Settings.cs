@@ -445,7 +445,7 @@ namespace CysaRa
             SagaStonesEnabled = Bind(SecWorld, "Saga stones enabled", false,
                 "Puts saga stones around the world, old places that tell a tale in the saga book and have something to find. This is a server setting.");
             WorldFindsEnabled = Bind(SecWorld, "World finds enabled", false,
-                "Puts things to find around the world, shown in the saga book once found. This is a server setting.");
+                "Puts things to find around the world: forgotten caches whose stone shows the way to the next, abandoned camps and coin hoards. This is a server setting.");
             ServerControlsPlayerOptions = Bind(SecWorld, "Server controls player options", false,
                 "On a server, players' own options follow the values in this server's file while they are connected, except those the server lets them choose for themselves. This is a server setting.");
             PlayersChooseTheirOwn = Bind(SecWorld, "Players choose their own", "",

@@ -888,7 +888,7 @@ namespace CysaRa
             CysaRa.Content.LanternBelt.OnBelt = Bind(SecCraft, "Hip lantern on the belt", false,
                 "The hip lantern can be worn lit on the belt, where every player sees it. Needs Hip lantern. This is a server setting.");
             CysaRa.Content.LanternBelt.ResinMinutes = Bind(SecCraft, "Hip lantern resin minutes", 0f,
-                "How many in-game minutes of light one piece of resin gives the belt lantern, taken from your inventory as it burns. 0 burns without fuel. This is a server setting.");
+                "How many in-game minutes of light one piece of resin gives the hip lantern, worn or lit on the belt, taken from your inventory as it burns; a flaming one burns it twice as fast. 0 burns without fuel. This is a server setting.");
             CysaRa.Content.LanternBelt.Colour = Own(Config.Bind(SecCraft, "Hip lantern colour", "Warm",
                 new ConfigDescription("The colour of the light of your belt lantern." + Packs4OptionNote,
                     new AcceptableValueList<string>(CysaRa.Content.LanternBelt.ColourNames))), "Warm");

@@ -522,7 +522,7 @@ namespace CysaRa
         private void BindPackGrowTimerGate()
         {
             CysaRa.Content.GrowTimerGate.Level = Range(SecQoL, "Grow timers need Farming level", 0, 0, 100,
-                "The Farming skill level a player needs before a plant's growth timer shows to them. 0 shows it to everyone. This is a server setting.");
+                "The Farming skill level a player needs before the timers of Show grow timers, regrowth as well as growth, show to them. 0 shows them to everyone. This is a server setting.");
         }
 
         /// <summary>Binds the grudge rope.</summary>

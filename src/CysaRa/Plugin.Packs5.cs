@@ -394,7 +394,7 @@ namespace CysaRa
             CysaRa.Content.MidgardSkills.SailingOn = Bind(SecPlayer, "Sailing skill", true,
                 "The Sailing skill rises as you steer a ship under way and shows in the skills list; it widens what you see at sea only with Sailing skill enabled. Needs New skills enabled. This is a server setting.");
             CysaRa.Content.MidgardSkills.PackhorseOn = Bind(SecPlayer, "Packhorse skill", true,
-                "The Packhorse skill rises as you ride and as a pet with a loaded pack travels with you, and adds to what you can carry. Needs New skills enabled. This is a server setting.");
+                "The Packhorse skill rises as you walk or ride carrying at least half of what you can and as a pet with a loaded pack travels with you, and adds to what you can carry. Needs New skills enabled. This is a server setting.");
             CysaRa.Content.MidgardSkills.BreathingOn = Bind(SecPlayer, "Breath holding skill", true,
                 "The Breath holding skill rises under water and adds to how long you can hold your breath. Needs New skills enabled. This is a server setting.");
         }
@@ -473,7 +473,7 @@ namespace CysaRa
             CysaRa.Content.MosskinPowers.QuakeReach = Range(SecWorld, "Mosskin earthquake radius", 8f, 2f, 30f,
                 "How far round Mosskin, in metres, his earthquake reaches. Needs Mosskin earthquake. This is a server setting.");
             CysaRa.Content.MosskinPowers.QuakeRest = Range(SecWorld, "Mosskin earthquake seconds", 18f, 3f, 120f,
-                "The least time, in seconds, between two of Mosskin's earthquakes. Needs Mosskin earthquake. This is a server setting.");
+                "The least time, in seconds, between two of Mosskin's earthquakes, divided at each rage step by Mosskin rage attack rate step. Needs Mosskin earthquake. This is a server setting.");
             CysaRa.Content.MosskinPowers.Vines = Bind(SecWorld, "Mosskin vine cage", false,
                 "Mosskin raises a ring of roots under a player near him, which holds whoever stands in it still. Needs Mosskin boss. This is a server setting.");
             CysaRa.Content.MosskinPowers.VineReach = Range(SecWorld, "Mosskin vine cage reach", 20f, 5f, 60f,
@@ -520,7 +520,7 @@ namespace CysaRa
         private void BindPackRedOnePowers()
         {
             CysaRa.Content.RedOnePowers.Stages = Bind(SecWorld, "Red One stages", false,
-                "As the Red One loses health he steps up into a second and a third stage, and his weapons hit harder at each. Needs Red One boss. This is a server setting.");
+                "As the Red One loses health he steps up into a second and a third stage, at each of which his weapons hit harder by Red One stage damage step. Needs Red One boss. This is a server setting.");
             CysaRa.Content.RedOnePowers.SecondPhase = Range(SecWorld, "Red One second stage health", 65, 5, 95,
                 "The health, in percent, at which the Red One steps up to his second stage. Needs Red One stages. This is a server setting.");
             CysaRa.Content.RedOnePowers.ThirdPhase = Range(SecWorld, "Red One third stage health", 30, 5, 95,

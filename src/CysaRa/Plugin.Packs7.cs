@@ -358,7 +358,7 @@ namespace CysaRa
         private void BindPackTamerSteward()
         {
             CysaRa.Content.TamerSteward.Allowed = Bind(SecContent, "Tamer steward", false,
-                "Players can build the tamer steward, who lists the tames each player owns, turns breeding off for a kind and sends a tame to a pasture. This is a server setting.");
+                "Players can build the tamer steward, who lists the tames each player owns, turns breeding off for a kind and, with Work area markers on, sends a tame to a pasture. This is a server setting.");
             CysaRa.Content.TamerSteward.Caps = Bind(SecContent, "Tamer steward breeding caps", "",
                 "The breeding limit of each kind, as a comma list of kind=count like Boar=10, Wolf=0: an animal of that kind stops breeding once that many of its kind and their young are near it. A kind left out keeps the usual limit. Empty sets none. This is a server setting.");
         }

@@ -962,7 +962,7 @@ namespace CysaRa
             CompanionKeepLevels = Bind(SecContent, "Companion keep levels", false,
                 "Companions keep their level when they fall; only Companion death XP loss is taken. This is a server setting.");
             CompanionKeepGear = Bind(SecContent, "Companion keep gear", false,
-                "Companions keep their gear when they fall. This is a server setting.");
+                "When a companion falls, the gear it carried and wore is kept for your next companion of the same job. This is a server setting.");
             CompanionNameFilter = Bind(SecContent, "Companion name filter", false,
                 "Filters rude words out of the names players give their companions. This is a server setting.");
             CompanionDeathXpLoss = Bind(SecContent, "Companion death XP loss", 0,

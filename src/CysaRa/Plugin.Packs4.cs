@@ -570,7 +570,7 @@ namespace CysaRa
                 new ConfigDescription("What bulk harvest picks around the one you picked: Same kind as it, or Everything ripe." + Packs4OptionNote,
                     new AcceptableValueList<string>(CysaRa.Content.Harvest.SameKind, CysaRa.Content.Harvest.Everything))), CysaRa.Content.Harvest.SameKind);
             CysaRa.Content.Harvest.Replant = Bind(SecCraft, "Replant after harvest", false,
-                "A crop you harvest is planted again from its own seed in your inventory. This is a server setting.");
+                "A crop you harvest is planted again from its own seed, paid from your inventory or, when you have none, from the seed the crop drops. This is a server setting.");
             CysaRa.Content.Harvest.ReplantKey = Config.Bind(SecCraft, "Replant after harvest pause key", KeyboardShortcut.Empty,
                 "The key that pauses replanting after harvest, and starts it again. Empty turns the key off.");
         }
@@ -818,7 +818,7 @@ namespace CysaRa
         private void BindPackKeepGear()
         {
             CysaRa.Content.KeepGear.Enabled = Bind(SecPlayer, "Keep gear on death", false,
-                "Whatever can be equipped stays in your bag when you die, and what you wore is worn again; everything else goes to the tombstone. Off: death works as in the game. This is a server setting.");
+                "Whatever can be equipped, and ammo that cannot, stays in your bag when you die, and what you wore is worn again; everything else goes to the tombstone. Off: death works as in the game. This is a server setting.");
         }
 
         /// <summary>Binds the custom key actions; the key is the name the actions' own log lines give.</summary>

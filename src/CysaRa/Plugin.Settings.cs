@@ -946,7 +946,7 @@ namespace CysaRa
             CompanionUnstuck = Bind(SecContent, "Companion unstuck", false,
                 "A companion that has not moved for a while sidesteps, and failing that is brought beside its owner. This is a server setting.");
             CompanionRetreatHealth = Bind(SecContent, "Companion retreat health", 0f,
-                "The share of its health below which a companion backs off from a fight (0 to 1). 0 never backs off. This is a server setting.");
+                "The share of its health below which a companion backs off from a fight (0 to 1), used where its owner's Companion retreat at is 0. 0 never backs off unless the owner's is set. This is a server setting.");
             CompanionSmartFight = Bind(SecContent, "Companions fight smarter", false,
                 "Companions choose their weapons with sense, such as keeping their distance with a bow instead of punching. This is a server setting.");
             CompanionFoodDurationMultiplier = Bind(SecContent, "Companion food duration multiplier", 1f,

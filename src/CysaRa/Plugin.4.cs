@@ -173,7 +173,7 @@ namespace CysaRa
             // Moves Night length percent by 12 points. At 30, summer nights take 18 and winter
             // nights 42.
             Content.Daylight.SeasonsChangeDaylight = Bind(SecWorld, "Seasons change daylight", false,
-                "With Seasons on, summer nights are 12 points shorter and winter nights 12 points longer than Night length percent, the way the north really turns. Spring and autumn keep it as set. Off keeps every season the same. This is a server setting.");
+                "With Seasons on, summer nights are 12 points shorter and winter nights 12 points longer than Night length percent, the way the north really turns. Spring and autumn keep it as set. Daylight follows the year takes over when both are on, and only with both off does every season keep the same night. This is a server setting.");
             // When both are on, this takes over from Seasons change daylight. It swings the same
             // 12 points, at its fullest mid summer and mid winter.
             Content.Daylight.FollowsYear = Bind(SecWorld, "Daylight follows the year", false,

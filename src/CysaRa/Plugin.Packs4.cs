@@ -643,7 +643,7 @@ namespace CysaRa
         private void BindPackHonestLoot()
         {
             CysaRa.Content.HonestLoot.Enabled = Bind(SecCombat, "Honest loot", false,
-                "A creature that dies with no player's hit, no last blow from a player's side and no player near drops nothing, so traps and stray deaths give no loot. This is a server setting.");
+                "A creature other than a boss that dies with no player's hit, no last blow from a player's side and no player near drops nothing, so traps and stray deaths give no loot. This is a server setting.");
             CysaRa.Content.HonestLoot.Reach = Bind(SecCombat, "Honest loot reach", 20f,
                 "How many metres from a dying creature a player counts as having taken part. 0 leaves only the hits to count. This is a server setting.");
         }

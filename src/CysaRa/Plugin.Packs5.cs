@@ -396,7 +396,7 @@ namespace CysaRa
             CysaRa.Content.MidgardSkills.PackhorseOn = Bind(SecPlayer, "Packhorse skill", true,
                 "The Packhorse skill rises as you walk or ride carrying at least half of what you can and as a pet with a loaded pack travels with you, and adds to what you can carry. Needs New skills enabled. This is a server setting.");
             CysaRa.Content.MidgardSkills.BreathingOn = Bind(SecPlayer, "Breath holding skill", true,
-                "The Breath holding skill rises under water and adds to how long you can hold your breath. Needs New skills enabled. This is a server setting.");
+                "The Breath holding skill rises while your head is under water and adds to how long you can hold your breath. Needs New skills enabled and Underwater diving. This is a server setting.");
         }
 
         /// <summary>Binds the minimap wheel zoom, a player option with the key PersonalChoice and HookGate name.</summary>

@@ -496,13 +496,13 @@ namespace CysaRa
             CysaRa.Content.Sieges.FactionSieges = Bind(SecCombat, "Faction sieges", false,
                 "Adds the Ashen Host's siege to the raids. This is a server setting.");
             CysaRa.Content.Sieges.SeasonalSieges = Bind(SecCombat, "Seasonal sieges", false,
-                "Adds the seasonal raids: the wolves, the equinox and Yule. This is a server setting.");
+                "Adds the seasonal raids: the wolves, the equinox and Yule. Needs Upgraded sieges. This is a server setting.");
             CysaRa.Content.Sieges.Scoring = Bind(SecCombat, "Siege scoring", false,
                 "A siege is scored from its defenders, wards, guards, villagers, kills and the raiders left standing, and only a good score holds it. Off: a siege is held while anyone still defends. This is a server setting.");
             CysaRa.Content.Sieges.Rewards = Choice(SecCombat, "Siege rewards", "Off", new[] { "Off", "Chest", "Rarity drops", "Chest and rarity drops" },
                 "What a held siege gives: nothing, a chest of loot, rarity gear from the raiders, or both. Rarity drops need Loot rarity. This is a server setting.");
             CysaRa.Content.Sieges.Shrine = Bind(SecCombat, "War horn shrine", false,
-                "Adds a war horn shrine to build, which starts a challenge siege of a chosen level next to it. Steps aside while Valheim Fortress is loaded. This is a server setting.");
+                "Adds a war horn shrine to build, which starts a challenge siege of a chosen level next to it. Needs Upgraded sieges. Steps aside while Valheim Fortress is loaded. This is a server setting.");
             CysaRa.Content.Sieges.ShrineCooldown = Range(SecCombat, "War horn shrine rest minutes", 20, 1, 240,
                 "How many minutes a war horn shrine rests before it can be sounded again. This is a server setting.");
         }

@@ -483,7 +483,7 @@ namespace CysaRa
             DiplomacyKey = Config.Bind(SecWorld, "Diplomacy key", KeyboardShortcut.Empty,
                 "The key that opens the diplomacy table when Diplomacy is on, or else the realms window when Realms is on. Empty turns the key off.");
             RarityGlow = Own(Config.Bind(SecWorld, "Loot rarity glow", false,
-                "Loot of a higher rarity glows in its rarity's colour, lying on the ground and in the world. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Loot of a higher rarity glows in its rarity's colour, lying on the ground, in your and other players' hands, and as a wisp around the gear you wear. Needs Loot rarity. On a server that controls player options, the server's value is used while you are connected."), false);
         }
 
         private void BindSettingsBuilding()

@@ -20,7 +20,7 @@ namespace CysaRa
             CysaRa.Content.LootRarity.PlainNames = Bind(SecWorld, "Loot rarity plain names", false,
                 "Rarity gear a bounty pays keeps its plain item name, without its tier in it. This is a server setting.");
             CysaRa.Content.LootRarity.CurseChance = Range(SecWorld, "Loot rarity curse chance", 0, 0, 100,
-                "The chance in a hundred that a rarity piece is found cursed. 0 curses nothing. This is a server setting.");
+                "The chance in a hundred that a rarity piece comes cursed, when found or when its marks are drawn again at the enchanting table. 0 curses nothing. This is a server setting.");
             CysaRa.Content.LootRarity.Strength = Range(SecWorld, "Loot rarity strength", 1f, 0f, 5f,
                 "How strong the marks and kinds on rarity gear are, as a multiplier: 1 is as made, 0 takes their strength away. This is a server setting.");
             CysaRa.Content.LootRarity.Chance = Range(SecWorld, "Loot rarity chance", 0, 0, 100,

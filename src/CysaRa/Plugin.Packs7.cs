@@ -898,7 +898,7 @@ namespace CysaRa
         private void BindPackWildStars()
         {
             CysaRa.Content.WildStars.Enabled = Bind(SecWorld, "Wild creatures earn stars", false,
-                "A wild creature that kills a player, a tame or a companion earns a star, and players near are told. Off: creatures keep the stars they spawned with. This is a server setting.");
+                "A wild creature other than a boss that kills a player, a tame or a companion earns a star, up to two, and players near are told. Off: creatures keep the stars they spawned with. This is a server setting.");
         }
 
         /// <summary>Binds the work area markers; the key is the one HookGate names.</summary>

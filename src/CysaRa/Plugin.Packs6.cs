@@ -373,7 +373,7 @@ namespace CysaRa
             CysaRa.Content.ShipHandling.BattleOars = Bind("10 - Sailing", "Battle oars", false,
                 "The crew rows: a ship's rowing benches add their push on top of the game's, more for a skilled helmsman. Needs Ship handling. This is a server setting.");
             CysaRa.Content.ShipHandling.OarStrength = Range("10 - Sailing", "Battle oar strength", 1f, 0f, 3f,
-                "How hard the battle oars push, as a multiple of the ship's own push astern. 0 adds no rowing. Needs Battle oars. This is a server setting.");
+                "How hard the battle oars push at half speed; the push grows with it but stays below the ship's own push astern. 0 adds no rowing. Needs Battle oars. This is a server setting.");
         }
 
         /// <summary>

@@ -960,7 +960,7 @@ namespace CysaRa
             CompanionGearByLevel = Bind(SecContent, "Companion gear by level", false,
                 "Companions with no gear given are handed better gear as they level up. Needs Companion levels. This is a server setting.");
             CompanionKeepLevels = Bind(SecContent, "Companion keep levels", false,
-                "Companions keep their level when they fall; only Companion death XP loss is taken. This is a server setting.");
+                "Companions keep their level when they fall; only Companion death XP loss is taken. Needs Companion levels. This is a server setting.");
             CompanionKeepGear = Bind(SecContent, "Companion keep gear", false,
                 "When a companion falls, the gear it carried and wore is kept for your next companion of the same job. This is a server setting.");
             CompanionNameFilter = Bind(SecContent, "Companion name filter", false,

@@ -201,7 +201,7 @@ namespace CysaRa
             // Only players the ward lets in can send the lift. It stops rather than come down on
             // someone standing under it.
             Content.PackDoors.Lifts = Bind(SecBuild, "Lifts", false,
-                "Adds a lift to the hammer: a floor with a platform that rides straight up to a height you set and back down. Press the use key on it or on the platform to send it, or step on a pressure plate beside it to call it to your floor, and hold the alternate place key with use to set its height and speed. Whoever the game gives the lift to moves it for everyone, every player sees it glide the same way, and anyone standing on it, companions and tames included, rides along. It stops rather than come down on someone standing under it. Only players the ward lets in can send it. This is a server setting.");
+                "Adds a lift to the hammer: a floor with a platform that rides straight up to a height you set and back down. Press the use key on it or on the platform to send it, or, with Pressure plates on, step on a pressure plate beside it to call it to your floor, and hold the alternate place key with use to set its height and speed. Whoever the game gives the lift to moves it for everyone, every player sees it glide the same way, and anyone standing on it, companions and tames included, rides along. It stops rather than come down on someone standing under it. Only players the ward lets in can send it. This is a server setting.");
         }
 
         /// <summary>

@@ -433,7 +433,7 @@ namespace CysaRa
         private void BindPackGrabCarry()
         {
             CysaRa.Content.GrabCarry.Key = Config.Bind(SecBuild, "Grab and glue key", KeyboardShortcut.Empty,
-                "The key that picks up the piece the rune hand is aimed at, to carry it as the build ghost, or puts a carried piece back. Attack sets it down. Empty turns the key off.");
+                "The key that picks up the piece the rune hand is aimed at, to carry it as the build ghost, or puts a carried piece back. Attack sets it down. Empty turns the key off. Needs Grab and glue.");
         }
 
         /// <summary>

@@ -688,7 +688,7 @@ namespace CysaRa
             CysaRa.Content.VeinMining.Enabled = Bind(SecWorld, "Vein mining", false,
                 "Striking a deposit with a pickaxe goes on mining the rest of it, one hit at a time, with the game's own drops, wear and skill. Off: one hit breaks one piece, as in the game. This is a server setting.");
             CysaRa.Content.VeinMining.Radius = Range(SecWorld, "Vein mining reach", 8f, 2f, 20f,
-                "How far, in metres, vein mining goes on to the next rock of the same kind once a lone rock is gone. Needs Vein mining. This is a server setting.");
+                "How far, in metres, vein mining reaches for the vein a lone rock breaks open into, and for the next rock of the same kind once a lone rock is gone. Needs Vein mining. This is a server setting.");
             CysaRa.Content.VeinMining.StaminaPercent = Range(SecWorld, "Vein mining stamina percent", 50, 0, 200,
                 "The stamina each further hit of vein mining costs, in percent of the pickaxe's own swing. Needs Vein mining. This is a server setting.");
             CysaRa.Content.VeinMining.Key = Own(Config.Bind(SecWorld, "Vein mining key",

@@ -658,9 +658,9 @@ namespace CysaRa
             StructuralSupportMultiplier = Range(SecBuild, "Structural support multiplier", 1f, 1f, 5f,
                 "Makes support reach further: each piece up or out loses this many times less support, so you can build higher and further out (1 to 5). 1 is the game's own. This is a server setting.");
             PlanModeKey = Config.Bind(SecBuild, "Plan mode key", KeyboardShortcut.Empty,
-                "The key that switches plan mode on and off, to lay pieces down as plans. Empty turns the key off.");
+                "The key that switches plan mode on and off, to lay pieces down as plans, when Builder plans enabled is on. Empty turns the key off.");
             BuildCameraKey = Config.Bind(SecBuild, "Build camera key", KeyboardShortcut.Empty,
-                "The key that switches the build camera on and off. Empty turns the key off.");
+                "The key that switches the build camera on and off, when Build camera is on. Empty turns the key off.");
             HudLayoutSnap = Config.Bind(SecBuild, "HUD layout snap", false,
                 "Parts of the HUD snap to each other's edges and to guide lines while you move them in the HUD layout editor.");
             TurnLeftKey = Config.Bind(SecBuild, "Turn left key", KeyboardShortcut.Empty,

@@ -28,11 +28,11 @@ namespace CysaRa
             // optional fifth boss part and All in place of a trader. Keep the text in step with
             // what TraderLedger accepts. The default, empty, adds nothing.
             CysaRa.Content.TraderLedger.ExtraGoods = Bind(SecWorld, "Trader extra goods", "",
-                "More things for Haldor, Hildir and the Bog Witch to sell, on top of their own stock. Write each one as Trader:Item:Stack:Price and split them with commas, like Haldor:Wood:50:25, Hildir:Tar:10:120, BogWitch:Honey:5:40. Put a boss on the end, like Haldor:BlackMetal:10:300:Yagluth, and it only shows once that boss has fallen: for the whole world, or for each player on their own when Per player boss progression is on. All in place of the trader name sells it everywhere. Items are prefab names. The village trader keeps its own server run stock. Empty adds nothing. This is a server setting.");
+                "More things for Haldor, Hildir and the Bog Witch to sell, on top of their own stock. Write each one as Trader:Item:Stack:Price and split them with commas, like Haldor:Wood:50:25, Hildir:Tar:10:120, BogWitch:Honey:5:40. Put a boss on the end, like Haldor:BlackMetal:10:300:Yagluth, and it only shows once that boss has fallen: for the whole world, or for each player on their own when Boss progress per character is on. All in place of the trader name sells it everywhere. Items are prefab names. The village trader keeps its own server run stock. Empty adds nothing. This is a server setting.");
             // Each entry has two parts, Item:Boss, unlike the four or five parts in Trader extra
             // goods. Empty, the default, changes nothing.
             CysaRa.Content.TraderLedger.BossLocks = Bind(SecWorld, "Trader goods wait for bosses", "",
-                "Hold back things the traders already sell until a boss falls, so the shop grows with the world. Write each one as Item:Boss and split them with commas, like Wishbone:Elder, MeadTasty:Bonemass, BeltStrength:Eikthyr. Boss names are Eikthyr, Elder, Bonemass, Moder, Yagluth, Queen and Fader, or any game key. It follows Per player boss progression like everything else that waits for a boss. Empty changes nothing. This is a server setting.");
+                "Hold back things the traders already sell until a boss falls, so the shop grows with the world. Write each one as Item:Boss and split them with commas, like Wishbone:Elder, MeadTasty:Bonemass, BeltStrength:Eikthyr. Boss names are Eikthyr, Elder, Bonemass, Moder, Yagluth, Queen and Fader, or any game key. It follows Boss progress per character like everything else that waits for a boss. Empty changes nothing. This is a server setting.");
             // Only this switch and the Hildir loom and Haldor barrel hoop switches pass a fifth
             // argument to Bind, so keep the three vendor unlock switches alike. The text promises
             // that purchases are still remembered while it is off, so turning it off only takes
@@ -151,7 +151,7 @@ namespace CysaRa
                 "How much bigger a creature grows for each star past two, as a share of its size. 0.1 makes a four star creature a fifth bigger than a two star one. It stops at two and a half times. 0 keeps every creature past two stars at the two star size. This is a server setting.");
             // boss progression caps the skills
             Content.SkillCaps.CapsByBoss = Bind(SecWorld, "Skill caps by bosses beaten", "",
-                "Skills stop rising at a cap that lifts as bosses fall. Write the caps in order split with commas, the first for no boss beaten, the next for one boss, and so on, like 20, 30, 40, 50, 60, 70, 85, 100. Past the end of the list skills are free again. With Per player boss progression on each player counts their own bosses, so someone who skipped a fight stays capped until they win it. It covers every skill, the CysaRa ones too, and never takes a level away. Empty is the game's own way. This is a server setting.");
+                "Skills stop rising at a cap that lifts as bosses fall. Write the caps in order split with commas, the first for no boss beaten, the next for one boss, and so on, like 20, 30, 40, 50, 60, 70, 85, 100. Past the end of the list skills are free again. With Boss progress per character on each player counts their own bosses, so someone who skipped a fight stays capped until they win it. It covers every skill, the CysaRa ones too, and never takes a level away. Empty is the game's own way. This is a server setting.");
 
             // Ranges from 0 to 10 like the other loot scales, with 1 as the game's own. The scale
             // is applied on top of Creature loot multiplier.
@@ -169,7 +169,7 @@ namespace CysaRa
 
             // day and night lengths
             Content.Daylight.NightPercent = Range(SecWorld, "Night length percent", 30, 10, 60,
-                "How much of each day is night, in percent. The game gives night 30. 20 makes long days and short nights, 45 long nights. The whole day still lasts Day length in seconds, and sleeping still wakes you at dawn. 30 is the game's own. This is a server setting.");
+                "How much of each day is night, in percent. The game gives night 30. 20 makes long days and short nights, 45 long nights. The whole day still lasts Day length seconds, and sleeping still wakes you at dawn. 30 is the game's own. This is a server setting.");
             // Moves Night length percent by 12 points. At 30, summer nights take 18 and winter
             // nights 42.
             Content.Daylight.SeasonsChangeDaylight = Bind(SecWorld, "Seasons change daylight", false,
@@ -177,7 +177,7 @@ namespace CysaRa
             // When both are on, this takes over from Seasons change daylight. It swings the same
             // 12 points, at its fullest mid summer and mid winter.
             Content.Daylight.FollowsYear = Bind(SecWorld, "Daylight follows the year", false,
-                "With Seasons on, the day grows and shrinks a little every day through the year instead of jumping at each new season: the longest day falls in the middle of summer and the longest night in the middle of winter, up to 12 points either side of Night length percent, and spring and autumn pass right through it. The whole day still lasts Day length in seconds and sleeping still wakes you at dawn. It works on its own and takes over from Seasons change daylight when both are on. Off is the game's own way. This is a server setting.");
+                "With Seasons on, the day grows and shrinks a little every day through the year instead of jumping at each new season: the longest day falls in the middle of summer and the longest night in the middle of winter, up to 12 points either side of Night length percent, and spring and autumn pass right through it. The whole day still lasts Day length seconds and sleeping still wakes you at dawn. It works on its own and takes over from Seasons change daylight when both are on. Off is the game's own way. This is a server setting.");
 
             // recipes you can change
             RecipeTuning.RecipeChanges = Bind("9 - Crafting and inventory", "Recipe changes", "",
@@ -217,7 +217,7 @@ namespace CysaRa
             // Entries use name=days with an equals sign, unlike the colon lists elsewhere here. A
             // huge value such as 100000 is how a place is kept from ever coming back.
             Content.WorldRecovery.PlaceDays = Bind(SecWorld, "World recovery days per place", "",
-                "Gives some places their own wait instead of World recovery days, as a comma list of name=days, like SunkenCrypt4=3, GoblinCamp2=14, Leviathan=5. Use the same names as World recovery places, and Leviathan or LeviathanLava for the leviathans. A place you leave out waits World recovery days. A huge number like 100000 means that place never comes back. Needs World recovery on. This is a server setting.");
+                "Gives some places their own wait instead of World recovery days, as a comma list of name=days, like SunkenCrypt4=3, GoblinCamp2=14, Leviathan=5. Use the places' own prefab names, and Leviathan or LeviathanLava for the leviathans. A place you leave out waits World recovery days. A huge number like 100000 means that place never comes back. Needs World recovery on. This is a server setting.");
             Content.WorldRecovery.TellPlayers = Bind(SecWorld, "World recovery tells players", false,
                 "The first player to come back to a place World recovery made fresh is told it has woken again, with its dead walking and its chests full. The first time ever, Hugin lands and explains. Needs World recovery on. This is a server setting.");
             // The range is 0 to 10080 minutes, which is seven days. 0 does not make items vanish
@@ -273,7 +273,7 @@ namespace CysaRa
             // Only matters while Server map share is not Off. A marker stays until the player who
             // placed it removes it, and death markers are never shared.
             Content.MapShare.Markers = Bind(SecWorld, "Server map shares markers", false,
-                "With Server map share on, the markers players place are kept on the server too and shared with the same people. The server never forgets a marker by itself: only the player who placed it can take it away, so a lost map gets its markers back on the next join. Removing someone else's marker only takes it off your own map. Copy markers from map tables off, or a player's own Take markers other players left on map tables off, keeps other players' markers off that map. Death markers are never shared. Off: only the explored land is shared. This is a server setting.");
+                "With Server map share on, the markers players place are kept on the server too and shared with the same people. The server never forgets a marker by itself: only the player who placed it can take it away, so a lost map gets its markers back on the next join. Removing someone else's marker only takes it off your own map. Copy map table markers off, or a player's own Take others map table markers off, keeps other players' markers off that map. Death markers are never shared. Off: only the explored land is shared. This is a server setting.");
             // Not wrapped in Own, unlike the options below, because its text promises it always
             // stays the player's choice.
             Content.MapShare.KeepMine = Config.Bind(SecQoL, "Keep my map to myself", false,
@@ -304,7 +304,7 @@ namespace CysaRa
             // everyone but their own.
             Content.MultiplayerTweaks.Pvp = Choice(SecWorld, "Player versus player", "Players choose",
                 new[] { "Players choose", "Always on", "Always off" },
-                "Players choose: as in the game, each player ticks PvP in the inventory. Always on or Always off sets it for everyone and locks the tick box. Always on with No friendly fire in groups on makes guilds and parties fight everyone but their own. This is a server setting.",
+                "Players choose: as in the game, each player ticks PvP in the inventory. Always on or Always off sets it for everyone and locks the tick box. Always on with Groups no friendly fire on makes guilds and parties fight everyone but their own. This is a server setting.",
                 "Players choose");
             Content.MultiplayerTweaks.Pings = Choice(SecWorld, "Map pings", "As in the game",
                 new[] { "As in the game", "Group only", "Off" },

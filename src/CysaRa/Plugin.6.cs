@@ -229,7 +229,7 @@ namespace CysaRa
                 "mouths spray, shock stones strike nearby foes and the Runaljos lights come on. Hold the Rune lift key near one with " +
                 "lift bladders to lift it. Wings make it glide once it is in the air and moving, wheels let it roll, wood floats and " +
                 "stone sinks, and a hard knock sets off any fuse bomb on it, bigger with a fuller battery and tamed by a running " +
-                "water mouth. Aim the Rune Hand at a part and press the Grab key to take it off again. Type contraption save <name> " +
+                "water mouth. Aim the Rune Hand at a part and press the Grab and glue key to take it off again. Type contraption save <name> " +
                 "in the console while you look at one to keep it, and contraption spawn <name> to build it again for its " +
                 "materials. A contraption holds at most 32 parts within 16 m. Needs Grab and glue and Dvergr rune devices on, and " +
                 "the devices need Device batteries. This is a server setting.");

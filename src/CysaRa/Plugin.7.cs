@@ -17,11 +17,12 @@ namespace CysaRa
                 + "the hammer, and make the Hallow Crown and the Rusted Scythe from the embers the King drops. Admins "
                 + "can call him with cysara hallow king. Off stops anything new, and what you already have stays "
                 + "yours. This is a server setting.");
-            // The Elder-relative default keeps the King at the Elder's tier. The value is per
-            // player, and the float range runs from 10 to 100000.
+            // The Elder-relative default keeps the King at the Elder's tier. The float range runs
+            // from 10 to 100000.
             Content.HallowSettings.KingHealth = Range(SecWorld, "Hallow King health", 4000f, 10f, 100000f,
-                "How much health the Hallow King has, for one player. The Elder has 2500 and Mosskin 5000, so the 4000 "
-                + "he starts at keeps him at the Elder's tier. Boss scaling adds to it for every extra player nearby. "
+                "How much health the Hallow King has. The Elder has 2500 and Mosskin 5000, so the 4000 "
+                + "he starts at keeps him at the Elder's tier. With more players nearby he takes less damage from "
+                + "each blow: by Boss scaling's share while it is on, else by the game's own scaling. "
                 + "Needs Hallow Hunt on. This is a server setting.");
             // This is the base for a scythe swing. The description puts the mace slam a little
             // above it, so both attacks scale off this one number.
@@ -346,10 +347,11 @@ namespace CysaRa
                 + "Off, as it starts, adds nothing: no stone and no boss. This is a server setting.");
             // 6 - World, shown and sent to clients
             Content.Audulfr.Health = Range(SecWorld, "Audulfr health", 12000f, 10f, 200000f,
-                "How much health Auðúlfr the Gold-Road King has, for one player. Bonemass has 5000 and the "
+                "How much health Auðúlfr the Gold-Road King has. Bonemass has 5000 and the "
                 + "Gravejarl 10000, so the 12000 he starts at puts him a little past the Gravejarl: he is fought "
-                + "after Bonemass, by someone already wearing what the mountain gives. Boss scaling adds to it "
-                + "for every extra player nearby. Needs Audulfr boss on. This is a server setting.");
+                + "after Bonemass, by someone already wearing what the mountain gives. With more players nearby he "
+                + "takes less damage from each blow: by Boss scaling's share while it is on, else by the game's "
+                + "own scaling. Needs Audulfr boss on. This is a server setting.");
             // The other attacks are derived from this one number. A coin lands at a little over
             // half of 85, about 45. The charge lands about a third more, about 113. A Úlfbrandr
             // swing lands at nine tenths, about 76. The last stage lands near 112, about 1.32

@@ -313,7 +313,7 @@ namespace CysaRa
             CysaRa.Content.Bokr.Enabled = Bind("0 - Features", "Bokr boss", false,
                 "Adds Bokr, a Fuling berserker boss with his own altar, body and maul, who drops black metal, needles, tar, linen thread and a totem. This is a server setting.");
             CysaRa.Content.Bokr.Health = Range(SecWorld, "Bokr health", 20000f, 10f, 200000f,
-                "How much health Bokr has, for one player. Needs Bokr boss. This is a server setting.");
+                "How much health Bokr has. With more players nearby he takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Bokr boss. This is a server setting.");
             CysaRa.Content.Bokr.Damage = Range(SecWorld, "Bokr damage", 150f, 1f, 2000f,
                 "How hard one blow of Bokr's maul lands, before your armour. Needs Bokr boss. This is a server setting.");
             CysaRa.Content.Bokr.Size = Range(SecWorld, "Bokr size", 1.4f, 0.5f, 3f,

@@ -426,7 +426,7 @@ namespace CysaRa
             CysaRa.Content.Mosskin.Enabled = Bind("0 - Features", "Mosskin boss", false,
                 "Adds Mosskin, a boss built on the troll with his own body, weapons and drops: a Mossheart put into the Moss Ring raises him, and he walks in to the stone. Off adds nothing. This is a server setting.");
             CysaRa.Content.Mosskin.Health = Range(SecWorld, "Mosskin health", 5000f, 10f, 100000f,
-                "How much health Mosskin has, for one player. Needs Mosskin boss. This is a server setting.");
+                "How much health Mosskin has. With more players nearby it takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Mosskin boss. This is a server setting.");
             CysaRa.Content.Mosskin.Damage = Range(SecWorld, "Mosskin damage", 90f, 1f, 2000f,
                 "How hard one of Mosskin's blows lands, before armour. Needs Mosskin boss. This is a server setting.");
             CysaRa.Content.Mosskin.Size = Range(SecWorld, "Mosskin size", 1.4f, 0.2f, 4f,
@@ -492,7 +492,7 @@ namespace CysaRa
             CysaRa.Content.RedOne.Enabled = Bind("0 - Features", "Red One boss", false,
                 "Adds the Red One, a boss built on the Charred warrior: a Wanderer's Eye, crafted at the black forge once Fader is down, laid on the saga stone calls him. He drops Gungnir, his trophy and materials. Off adds nothing. This is a server setting.");
             CysaRa.Content.RedOne.Health = Range(SecWorld, "Red One health", 30000f, 10f, 200000f,
-                "How much health the Red One has, for one player. Needs Red One boss. This is a server setting.");
+                "How much health the Red One has. With more players nearby he takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Red One boss. This is a server setting.");
             CysaRa.Content.RedOne.Damage = Range(SecWorld, "Red One damage", 140f, 1f, 2000f,
                 "How hard the Red One's spear lands, before armour; his other attacks are worked out from it. Needs Red One boss. This is a server setting.");
             CysaRa.Content.RedOne.Size = Range(SecWorld, "Red One size", 1.4f, 0.5f, 3f,

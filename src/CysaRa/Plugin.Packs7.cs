@@ -349,7 +349,7 @@ namespace CysaRa
         private void BindPackTameWindow()
         {
             CysaRa.Content.TameWindow.Key = Config.Bind(SecQoL, "Tame window key", KeyboardShortcut.Empty,
-                "Press it while looking at a tame, or riding one, to open its window: what it eats, its care, skills, traits and kin, with buttons to order, pet or rename it. Empty opens no window.");
+                "Press it while looking at a tame, or riding one, to open its window: what it eats, its care, skills, traits and kin, with buttons to order it, mark it as a pet or rename it. Empty opens no window.");
             CysaRa.Content.TameWindow.LongText = Config.Bind(SecQoL, "Tame window long text", false,
                 "A tame's hover text and its animal label list each skill in full instead of the short line that points to the tame window.");
         }
@@ -374,7 +374,7 @@ namespace CysaRa
         private void BindPackTamingRope()
         {
             CysaRa.Content.TamingRope.Tiers = Bind(SecCraft, "Taming rope tiers", false,
-                "Adds the better taming ropes past the first; each holds a creature calm for longer and takes more off its taming time. Needs Taming ropes. This is a server setting.");
+                "Adds the better taming ropes past the first; they hold a creature calm for longer than the first and take more off its taming time, the best one all of it. Needs Taming ropes. This is a server setting.");
         }
 
         /// <summary>
@@ -408,7 +408,7 @@ namespace CysaRa
             CysaRa.Content.Thogn.Enabled = Bind("0 - Features", "Thogn boss", false,
                 "Adds Thogn the Unanswering, a Dverger mage boss in his own body, called once the Queen has fallen by laying a Fourth Horn, made at a black forge, at his rune stone. Off, as it starts, adds nothing: no horn and no boss. This is a server setting.");
             CysaRa.Content.Thogn.Health = Range(SecWorld, "Thogn health", 24000f, 10f, 200000f,
-                "How much health Thogn has, for one player. Boss scaling adds to it for every extra player nearby. Needs Thogn boss on. This is a server setting.");
+                "How much health Thogn has. With more players nearby he takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Thogn boss on. This is a server setting.");
             CysaRa.Content.Thogn.Damage = Range(SecWorld, "Thogn damage", 150f, 1f, 2000f,
                 "How hard Thogn's attacks land before your armour; each of his spells takes its share of this one number. Needs Thogn boss on. This is a server setting.");
             CysaRa.Content.Thogn.Size = Range(SecWorld, "Thogn size", 1.6f, 0.5f, 3f,
@@ -475,7 +475,7 @@ namespace CysaRa
             CysaRa.Content.Ulfarr.Enabled = Bind("0 - Features", "Ulfarr boss", false,
                 "Adds Ulfarr the Unfed, a boss built on the Fenring cultist in his own body, called once Moder has fallen by laying an Unfed Portion, cooked at a cauldron, on his Feeding Stone. Off, as it starts, adds nothing: no portion and no boss. This is a server setting.");
             CysaRa.Content.Ulfarr.Health = Range(SecWorld, "Ulfarr health", 14000f, 10f, 200000f,
-                "How much health Ulfarr has, for one player. Boss scaling adds to it for every extra player nearby. Needs Ulfarr boss on. This is a server setting.");
+                "How much health Ulfarr has. With more players nearby he takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Ulfarr boss on. This is a server setting.");
             CysaRa.Content.Ulfarr.Damage = Range(SecWorld, "Ulfarr damage", 110f, 1f, 2000f,
                 "How hard Ulfarr's claws land before your armour; his other attacks are worked out from this one number. Needs Ulfarr boss on. This is a server setting.");
             CysaRa.Content.Ulfarr.Size = Range(SecWorld, "Ulfarr size", 1.5f, 0.5f, 3f,
@@ -539,7 +539,7 @@ namespace CysaRa
             CysaRa.Content.Vordr.Enabled = Bind("0 - Features", "Vordr boss", false,
                 "Adds Vordr, the drowned king, a boss built on the abomination in his own body, called once the Elder has fallen by laying a Drowned Ember, worked at a forge, at his altar. Off, as it starts, adds nothing: no ember and no boss. This is a server setting.");
             CysaRa.Content.Vordr.Health = Range(SecWorld, "Vordr health", 8000f, 10f, 100000f,
-                "How much health Vordr has, for one player. Boss scaling adds to it for every extra player nearby. Needs Vordr boss on. This is a server setting.");
+                "How much health Vordr has. With more players nearby he takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Vordr boss on. This is a server setting.");
             CysaRa.Content.Vordr.Damage = Range(SecWorld, "Vordr damage", 135f, 1f, 2000f,
                 "How hard Vordr's hardest blow lands before your armour; his other weapons are scaled against it. Needs Vordr boss on. This is a server setting.");
             CysaRa.Content.Vordr.Size = Range(SecWorld, "Vordr size", 1f, 0.2f, 4f,
@@ -555,11 +555,11 @@ namespace CysaRa
         private void BindPackVordrPowers()
         {
             CysaRa.Content.VordrPowers.Stages = Bind(SecWorld, "Vordr stages", false,
-                "As Vordr loses health he goes through three stages, telling everyone near. What happens in each stage has its own settings. Off, as it starts, leaves him one stage from full health to dead. Needs Vordr boss on. This is a server setting.");
+                "As Vordr loses health he goes through three stages, the third only with Vordr fire on, telling everyone near. What happens in each stage has its own settings. Off, as it starts, leaves him one stage from full health to dead. Needs Vordr boss on. This is a server setting.");
             CysaRa.Content.VordrPowers.SecondPhase = Range(SecWorld, "Vordr second stage health", 60, 5, 95,
                 "The health, in percent, at which Vordr's second stage starts. Needs Vordr stages on. This is a server setting.");
             CysaRa.Content.VordrPowers.ThirdPhase = Range(SecWorld, "Vordr third stage health", 30, 5, 95,
-                "The health, in percent, at which Vordr's third stage starts. Never above the second stage. Needs Vordr stages on. This is a server setting.");
+                "The health, in percent, at which Vordr's third stage starts. Never above the second stage. Needs Vordr stages and Vordr fire on. This is a server setting.");
             CysaRa.Content.VordrPowers.Pools = Bind(SecWorld, "Vordr poison pools", false,
                 "From his second stage Vordr's slams leave a poison pool where they land, for ten seconds. Needs Vordr stages on. This is a server setting.");
             CysaRa.Content.VordrPowers.PoolBite = Range(SecWorld, "Vordr poison pool damage", 15f, 1f, 200f,

@@ -261,7 +261,7 @@ namespace CysaRa
             UnderwaterDiving = Bind(SecPlayer, "Underwater diving", false,
                 "Lets players dive under water with the dive key and swim there while their breath lasts. This is a server setting.");
             DivingBreathSeconds = Bind(SecPlayer, "Diving breath seconds", 45f,
-                "How many seconds a player can hold their breath under water while diving. This is a server setting.");
+                "How many seconds a player can hold their breath under water while diving, before skill, diving gear and potions lengthen it. This is a server setting.");
             DiveKey = Config.Bind(SecPlayer, "Dive key", KeyboardShortcut.Empty,
                 "The key that dives under water while swimming, when Underwater diving is on. Empty turns the key off.");
             DodgeKey = Config.Bind(SecPlayer, "Dodge key", KeyboardShortcut.Empty,
@@ -367,15 +367,15 @@ namespace CysaRa
             SkiffTurningMultiplier = Bind(SecWorld, "Skiff turning multiplier", 1f,
                 "Multiplies how fast the skiff turns. 1 is as made. This is a server setting.");
             SeaSerpentAlertAllowed = Bind(SecWorld, "Sea serpent alert allowed", false,
-                "Lets players be warned when a sea serpent comes within Sea serpent alert range of them at sea. This is a server setting.");
+                "Lets players be warned when a sea serpent comes within Sea serpent alert range of them while they are on a ship. This is a server setting.");
             SeaSerpentAlertRange = Bind(SecWorld, "Sea serpent alert range", 80f,
                 "How near, in metres, a sea serpent comes before the sea serpent alert warns you. This is a server setting.");
             SailingSkillEnabled = Bind(SecWorld, "Sailing skill enabled", false,
                 "Adds the Sailing skill on its own, even with New skills enabled off. This is a server setting.");
             ExploreRadiusSea = Bind(SecWorld, "Explore radius sea", 1f,
-                "Multiplies how far around you the map is uncovered while at sea. 1 is the game's own. This is a server setting.");
+                "Multiplies how far around you the map is uncovered while aboard or steering a ship. 1 is the game's own. This is a server setting.");
             ExploreRadiusLand = Bind(SecWorld, "Explore radius on land", 1f,
-                "Multiplies how far around you the map is uncovered on land. 1 is the game's own. This is a server setting.");
+                "Multiplies how far around you the map is uncovered when not aboard a ship, swimming included. 1 is the game's own. This is a server setting.");
             WishboneFindTargets = Bind(SecWorld, "Wishbone find targets", "",
                 "Which other kinds of find the wishbone can also point to, apart by commas: Dungeon, Vegvisir, Altar and Ore. Empty keeps the game's own finds. This is a server setting.");
             WishboneReach = Bind(SecWorld, "Wishbone reach", 0f,
@@ -395,7 +395,7 @@ namespace CysaRa
             WaterCellsInWorld = Bind(SecWorld, "Water cells in world", 5000,
                 "The most cells of flowing water the whole world can hold at once. This is a server setting.");
             WaterSourcesPerPlayer = Bind(SecWorld, "Water sources per player", 10,
-                "How many flowing water sources each player may place. This is a server setting.");
+                "How many flowing water sources each player may place. 0 sets no limit. This is a server setting.");
             WaterfallsEnabled = Bind(SecWorld, "Waterfalls enabled", false,
                 "Adds a waterfall piece: built at an edge, it pours a sheet of water down to whatever is below. This is a server setting.");
             WaterfallMaxDrop = Range(SecWorld, "Waterfall max drop", 40f, 5f, 100f,
@@ -708,7 +708,7 @@ namespace CysaRa
             RecipeDiscovery = Bind(SecCraft, "Recipe discovery", "",
                 "Hard makes a new recipe or piece show only once you have all of its materials in full, instead of when you first pick one up. Empty is the game's own. This is a server setting.");
             ResourceYieldMultiplier = Bind(SecCraft, "Resource yield multiplier", 1f,
-                "Multiplies what trees, rocks and ore give when felled or mined. 1 is the game's own. This is a server setting.");
+                "Multiplies the drops of trees, rocks, ore and anything else that drops loot when broken. 1 is the game's own. This is a server setting.");
             PickupYieldMultiplier = Bind(SecCraft, "Pickup yield multiplier", 1f,
                 "Multiplies what berries, mushrooms and other pickables give. 1 is the game's own. This is a server setting.");
             AllTamesCanFollow = Bind(SecCraft, "All tames can follow", false,

@@ -487,7 +487,7 @@ namespace CysaRa
         private void BindPackGreatTree()
         {
             CysaRa.Content.GreatTree.Enabled = Bind(SecWorld, "Great tree", false,
-                "The upgrade tree becomes the great tree, whose points the server works out from your levels, the bosses beaten and your deeds, and spends on nodes for you. Needs Upgrade tree. This is a server setting.");
+                "The upgrade tree becomes the great tree, whose points the server works out from your levels, the bosses beaten and your deeds, and keeps the nodes you spend them on. Needs Upgrade tree. This is a server setting.");
             CysaRa.Content.GreatTree.MapEnabled = Bind(SecWorld, "Great tree map", false,
                 "The great tree is laid out as one wide map with several starts, instead of its pages. Needs Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.Balance = Choice(SecWorld, "Great tree balance", "Vanilla", new[] { "Vanilla", "Path", "Stronger" },
@@ -719,9 +719,9 @@ namespace CysaRa
             CysaRa.Content.HraevengrPowers.Stages = Bind(SecWorld, "Hraevengr stages", false,
                 "Hraevengr fights in three stages set by his health, his blows growing harder at each. Needs Hraevengr boss. This is a server setting.");
             CysaRa.Content.HraevengrPowers.SecondPhase = Range(SecWorld, "Hraevengr second stage health", 65, 5, 95,
-                "The health, in percent, at which Hraevengr's second stage begins. Needs Hraevengr stages. This is a server setting.");
+                "The health, in percent, at which Hraevengr's second stage begins. Needs Hraevengr stages or Cinematic boss fights. This is a server setting.");
             CysaRa.Content.HraevengrPowers.ThirdPhase = Range(SecWorld, "Hraevengr third stage health", 30, 5, 95,
-                "The health, in percent, at which Hraevengr's third stage begins. Never above the second stage. Needs Hraevengr stages. This is a server setting.");
+                "The health, in percent, at which Hraevengr's third stage begins. Never above the second stage. Needs Hraevengr stages or Cinematic boss fights. This is a server setting.");
             CysaRa.Content.HraevengrPowers.DamageStep = Range(SecWorld, "Hraevengr damage step", 1.2f, 1f, 3f,
                 "How much harder Hraevengr's blows land with each stage, as a multiplier. 1 keeps them the same. Needs Hraevengr stages. This is a server setting.");
             CysaRa.Content.HraevengrPowers.Aura = Bind(SecWorld, "Hraevengr aura", false,
@@ -979,7 +979,7 @@ namespace CysaRa
         private void BindPackLegendFinds()
         {
             CysaRa.Content.LegendFinds.OutsidePercent = Range(SecWorld, "Legendary finds outside their home", 100f, 1f, 100f,
-                "The chance of finding a legendary away from its home stretch of the world, in percent of its chance there. 100 makes it the same everywhere. This is a server setting.");
+                "The chance of finding a legendary away from its home stretch of the world, in percent of its listed chance. Below 100, or with Legendary rumours, its home stretch gives four times that chance. This is a server setting.");
         }
 
         /// <summary>Binds the key that turns a legend; the pilots take the middle mouse button when it is unbound.</summary>

@@ -443,7 +443,7 @@ namespace CysaRa
         private void BindPackMosskinMusic()
         {
             CysaRa.Content.MosskinMusic.Enabled = Bind(SecWorld, "Mosskin music", false,
-                "Mosskin's fight plays his own music, one piece for each turn of the fight. Needs Mosskin boss. This is a server setting.");
+                "Mosskin's fight plays his own music: one piece with Cinematic boss music, another from his first rage with Mosskin rage. Needs Mosskin boss. This is a server setting.");
         }
 
         /// <summary>
@@ -457,9 +457,9 @@ namespace CysaRa
             CysaRa.Content.MosskinPowers.Rage = Bind(SecWorld, "Mosskin rage", false,
                 "As Mosskin loses health he rages twice: at each step his swings land harder, come more often and he runs faster. Needs Mosskin boss. This is a server setting.");
             CysaRa.Content.MosskinPowers.SecondPhase = Range(SecWorld, "Mosskin second stage health", 50, 5, 95,
-                "The health, in percent, at which Mosskin rages the first time. Needs Mosskin rage. This is a server setting.");
+                "The health, in percent, at which Mosskin rages the first time, and his second stage begins. Needs Mosskin rage or Cinematic boss fights. This is a server setting.");
             CysaRa.Content.MosskinPowers.ThirdPhase = Range(SecWorld, "Mosskin third stage health", 30, 5, 95,
-                "The health, in percent, at which Mosskin rages the second time. Never above the second stage. Needs Mosskin rage. This is a server setting.");
+                "The health, in percent, at which Mosskin rages the second time, and his third stage begins. Never above the second stage. Needs Mosskin rage or Cinematic boss fights. This is a server setting.");
             CysaRa.Content.MosskinPowers.DamageStep = Range(SecWorld, "Mosskin rage damage step", 1f, 1f, 3f,
                 "How much harder Mosskin's blows land at each rage step, as a multiplier: 1.2 is a fifth harder a step. Needs Mosskin rage. This is a server setting.");
             CysaRa.Content.MosskinPowers.SpeedStep = Range(SecWorld, "Mosskin rage speed step", 1f, 1f, 2f,
@@ -522,9 +522,9 @@ namespace CysaRa
             CysaRa.Content.RedOnePowers.Stages = Bind(SecWorld, "Red One stages", false,
                 "As the Red One loses health he steps up into a second and a third stage, at each of which his weapons hit harder by Red One stage damage step. Needs Red One boss. This is a server setting.");
             CysaRa.Content.RedOnePowers.SecondPhase = Range(SecWorld, "Red One second stage health", 65, 5, 95,
-                "The health, in percent, at which the Red One steps up to his second stage. Needs Red One stages. This is a server setting.");
+                "The health, in percent, at which the Red One steps up to his second stage. Needs Red One stages or Cinematic boss fights. This is a server setting.");
             CysaRa.Content.RedOnePowers.ThirdPhase = Range(SecWorld, "Red One third stage health", 30, 5, 95,
-                "The health, in percent, at which the Red One steps up to his third stage. Never above the second stage. Needs Red One stages. This is a server setting.");
+                "The health, in percent, at which the Red One steps up to his third stage. Never above the second stage. Needs Red One stages or Cinematic boss fights. This is a server setting.");
             CysaRa.Content.RedOnePowers.DamageStep = Range(SecWorld, "Red One stage damage step", 1f, 1f, 3f,
                 "How much harder the Red One's weapons hit at each stage, as a multiplier. Needs Red One stages. This is a server setting.");
             CysaRa.Content.RedOnePowers.Wolves = Bind(SecWorld, "Red One wolves", false,

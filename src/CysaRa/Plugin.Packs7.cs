@@ -188,7 +188,7 @@ namespace CysaRa
         private void BindPackSummerHeat()
         {
             CysaRa.Content.SummerHeat.Enabled = Bind(SecWorld, "Summer heat", false,
-                "In summer, standing in the strongest sun warms you up. Needs Seasons. This is a server setting.");
+                "In summer, standing in the midday sun of the Meadows, Plains or Ashlands makes you warm, which slows your stamina refill. Needs Seasons. This is a server setting.");
         }
 
         /// <summary>Binds supporter legendaries in loot; the key is the one the pilots name.</summary>

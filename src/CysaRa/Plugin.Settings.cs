@@ -451,7 +451,7 @@ namespace CysaRa
             PlayersChooseTheirOwn = Bind(SecWorld, "Players choose their own", "",
                 "Player options, by name or section/key apart by commas, that this server lets its players choose for themselves while the server controls player options. All lets them choose every choosable one but the brightness, fog, glow, ore mark, cave pin and sea serpent alert options, which must each be named. This is a server setting.");
             LockSettings = Bind(SecWorld, "Lock settings between updates", false,
-                "Keeps every setting's value in cysara.lock.txt beside this file, so a setting an update adds or the file loses starts at the locked value instead of its default. Each machine uses its own value, not the server's.");
+                "Keeps every setting's value in cysara.lock.txt beside this file, so a setting the file no longer holds starts at the value the lock kept for it instead of its default. Each machine uses its own value, not the server's.");
             AnimalGrowUpTimes = Bind(SecWorld, "Animal grow up times", "",
                 "How long young animals take to grow up, for each kind: Name=amount pairs apart by commas, where a plain number multiplies the time (Boar=0.5) and +seconds adds to it (Wolf=+600). Kinds not listed keep the game's own time. This is a server setting.");
             TamingTimes = Bind(SecWorld, "Taming times", "",

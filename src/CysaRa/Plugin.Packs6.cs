@@ -79,7 +79,7 @@ namespace CysaRa
             CysaRa.Content.RingOath.DrainCut = Range(SecWorld, "Ring oath drain cut", 30f, 0f, 50f,
                 "How many percent less charge a ring drains while its bearer is bound by the oath. This is a server setting.");
             CysaRa.Content.RingOath.PowerUp = Range(SecWorld, "Ring oath power up", 10f, 0f, 25f,
-                "How many percent stronger ring powers are while their bearer is bound by the oath. This is a server setting.");
+                "How many percent more damage ring powers do while their bearer is bound by the oath. This is a server setting.");
             CysaRa.Content.RingOath.ShoutBonus = Range(SecWorld, "Ring oath shout bonus", 1f, 0f, 1f,
                 "How much a loudly spoken oath adds to its power up, from 0, where loudness counts for nothing, to 1, where a shouted oath adds up to half as much again. This is a server setting.");
             CysaRa.Content.RingOath.Sensitivity = Own(Config.Bind(SecQoL, "Oath microphone sensitivity", -45f, new ConfigDescription(

@@ -567,7 +567,7 @@ namespace CysaRa
             CysaRa.Content.VordrPowers.Soak = Bind(SecWorld, "Vordr soaks players", false,
                 "From his second stage Vordr soaks the players near him every few seconds. Needs Vordr stages on. This is a server setting.");
             CysaRa.Content.VordrPowers.Water = Bind(SecWorld, "Vordr calls from the water", false,
-                "From his second stage Vordr calls creatures out of the water every thirty seconds. Needs Vordr stages on. This is a server setting.");
+                "From his second stage, while he fights, Vordr calls creatures up around him every thirty seconds: leeches out of deep water, blobs out of the ground elsewhere. Needs Vordr stages on. This is a server setting.");
             CysaRa.Content.VordrPowers.WaterLimit = Range(SecWorld, "Vordr water creature limit", 6, 1, 30,
                 "The most creatures Vordr has called standing at once, and the most he calls in each stage. Needs Vordr calls from the water on. This is a server setting.");
             CysaRa.Content.VordrPowers.Fire = Bind(SecWorld, "Vordr fire", false,
@@ -688,7 +688,7 @@ namespace CysaRa
             CysaRa.Content.VeinMining.Enabled = Bind(SecWorld, "Vein mining", false,
                 "Striking a deposit with a pickaxe goes on mining the rest of it, one hit at a time, with the game's own drops, wear and skill. Off: one hit breaks one piece, as in the game. This is a server setting.");
             CysaRa.Content.VeinMining.Radius = Range(SecWorld, "Vein mining reach", 8f, 2f, 20f,
-                "How far, in metres, vein mining reaches for the vein a lone rock breaks open into, and for the next rock of the same kind once a lone rock is gone. Needs Vein mining. This is a server setting.");
+                "How far, in metres, vein mining reaches: each further hit goes to the nearest piece of the deposit within this many metres of you, and the run stops once none is. It also reaches this far for the vein a lone rock breaks open into, and for the next rock of the same kind once a lone rock is gone. Needs Vein mining. This is a server setting.");
             CysaRa.Content.VeinMining.StaminaPercent = Range(SecWorld, "Vein mining stamina percent", 50, 0, 200,
                 "The stamina each further hit of vein mining costs, in percent of the pickaxe's own swing. Needs Vein mining. This is a server setting.");
             CysaRa.Content.VeinMining.Key = Own(Config.Bind(SecWorld, "Vein mining key",

@@ -431,7 +431,7 @@ namespace CysaRa
             FasterPortalTravel = Bind(SecWorld, "Faster portal travel", "Off",
                 "Shortens the fade and the wait at the far side of a portal trip: Quick for every portal, By portal tier more for higher tiers, Off is the game's own. This is a server setting.");
             PortalStations = Bind(SecWorld, "Portal stations", "Off",
-                "Off is the game's own. Stations adds a portal tier that works as a station; Stations and travel stone adds the travel stone too, which opens the portal picker wherever you are, to travel to a portal you choose. This is a server setting.");
+                "Off is the game's own. Stations adds a portal tier that works as a station, when Tiered portals enabled is on; Stations and travel stone adds the travel stone too, which opens the portal picker wherever you are, to travel to a portal you choose. This is a server setting.");
             TravelStoneCooldown = Range(SecWorld, "Travel stone cooldown", 15, 1, 240,
                 "How many minutes the travel stone waits after a trip before it works again (1 to 240). This is a server setting.");
             ServerListEnabled = Config.Bind(SecWorld, "Server list enabled", false,
@@ -1109,7 +1109,7 @@ namespace CysaRa
             NeverStepAsideFor = Own(Config.Bind("0 - Features", "Never step aside for", "",
                 "Jobs, by rule id apart by commas, that CysaRa keeps doing itself even when another mod does them too. On a server that controls player options, the server's value is used while you are connected."), "");
             CompanionJobs = Bind("0 - Features", "Companion jobs", false,
-                "Lets companions be given a job at a station of your base: cook or gardener, and alchemist, guard or carter when Alchemist job, Guard patrols or Gatherer carts is on. This is a server setting.");
+                "Lets companions be given a job at a station of your base: cook or gardener, and alchemist, guard or carter when Alchemist job, Guard patrols or Gatherer carts is on. Needs Companions on. This is a server setting.");
             CarriedMaps = Bind("0 - Features", "Carried maps", false,
                 "Adds a map made from leather scraps at a cartography table, drawn there with what you have explored and redrawn there later, that you carry and read in your hands. This is a server setting.");
             CompanionsEnabled = Bind("0 - Features", "Companions", false,

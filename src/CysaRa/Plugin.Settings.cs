@@ -580,7 +580,7 @@ namespace CysaRa
             ExtraSnapPointsMode = Own(Config.Bind(SecBuild, "Extra snap points mode", "Off",
                 "Adds snap points along the edges of building pieces: Middles adds the middle of each edge, Quarters the quarter points too, Off none. On a server that controls player options, the server's value is used while you are connected."), "Off");
             SignSnapPointsEnabled = Bind(SecBuild, "Sign snap points", false,
-                "Signs, item stands and other wall pieces turn to face out of the wall they are aimed at, sit flush against it and line up with its snap points. Hold Alt to place them freely. This is a server setting.");
+                "Signs, item stands and other wall pieces turn to face out of the wall they are aimed at, sit flush against it and line up with its snap points. Hold the alternate place key, Left Shift unless you changed it, to place them freely. This is a server setting.");
             TargetSnapPointsEnabled = Bind(SecBuild, "Target snap points enabled", false,
                 "Lets you choose which snap point of the piece you aim at the piece in your hand snaps to, with the target snap point key. This is a server setting.");
             TargetSnapPointKey = Config.Bind(SecBuild, "Target snap point key", KeyboardShortcut.Empty,
@@ -620,7 +620,7 @@ namespace CysaRa
             RainWearMultiplier = Bind(SecBuild, "Rain wear multiplier", 1f,
                 "The share of rain's wear that pieces left out in it take (0 to 1): 0.5 is half, 0 none. 1 is the game's own. This is a server setting.");
             WaterproofEnabled = Bind(SecBuild, "Waterproof pieces with tar or resin", false,
-                "Lets players waterproof wooden pieces with tar or resin, so rain no longer wears them down, using the waterproof key. This is a server setting.");
+                "Lets players waterproof built pieces with tar or resin, so rain no longer wears them down, using the waterproof key. This is a server setting.");
             WaterproofHolds = Bind(SecBuild, "Waterproof holds", false,
                 "Waterproofed pieces stay waterproof for good, instead of losing it over time. This is a server setting.");
             WaterproofCost = Bind(SecBuild, "Waterproof cost", 1,

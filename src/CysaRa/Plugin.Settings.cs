@@ -515,13 +515,13 @@ namespace CysaRa
             BuildCameraPlacement = Bind(SecBuild, "Build camera placement", false,
                 "Lets you place and remove pieces while looking through the build camera. This is a server setting.");
             BuildCameraReach = Bind(SecBuild, "Build camera reach", 50f,
-                "How far, in metres, you can place and remove pieces from the build camera (10 to 100), when Build camera placement is on. This is a server setting.");
+                "How far, in metres, you can at least place and remove pieces from the build camera (10 to 100), when Build camera placement is on; a longer reach of your own is kept. This is a server setting.");
             GroundCollectRange = Bind(SecBuild, "Ground collect range", 10f,
                 "How far, in metres, a chest reaches for items on the ground (1 to 20), when Chests collect items on the ground is on. This is a server setting.");
             GroundCollectOnlyHeld = Bind(SecBuild, "Ground collect only held", false,
-                "Chests only pick up items of kinds they already hold. This is a server setting.");
+                "Chests only pick up items of kinds they already hold, when Chests collect items on the ground is on. This is a server setting.");
             GroundCollectDelay = Bind(SecBuild, "Ground collect delay", 10f,
-                "How many seconds an item lies on the ground before a chest picks it up (2 to 900). This is a server setting.");
+                "How many seconds an item lies on the ground before a chest picks it up (2 to 900), when Chests collect items on the ground is on. This is a server setting.");
             BuildCameraDistance = Bind(SecBuild, "Build camera distance", 0f,
                 "How far, in metres, the build camera may move from your character. 0 sets no limit. This is a server setting.");
             BuildCameraSpeed = Bind(SecBuild, "Build camera speed", 100f,
@@ -541,7 +541,7 @@ namespace CysaRa
             WorldGridKey = Config.Bind(SecBuild, "World grid key", KeyboardShortcut.Empty,
                 "The key that shows and hides the world grid. Empty turns the key off.");
             WorldGridSizeKey = Config.Bind(SecBuild, "World grid size key", KeyboardShortcut.Empty,
-                "The key that steps through world grid sizes while the grid shows, or through crop grid sizes with a crop in hand. Empty turns the key off.");
+                "The key that, while the world grid shows, steps through world grid sizes, or through crop grid sizes with a crop in hand. Empty turns the key off.");
             ZoneBordersEnabled = Bind(SecBuild, "Zone borders enabled", false,
                 "Lets players show the borders of the world's zones on the ground with the zone borders key. This is a server setting.");
             ZoneBordersKey = Config.Bind(SecBuild, "Zone borders key", KeyboardShortcut.Empty,
@@ -600,7 +600,7 @@ namespace CysaRa
             ResetRotationKey = Config.Bind(SecBuild, "Reset rotation key", KeyboardShortcut.Empty,
                 "The key that turns the piece in your hand back to its first rotation, when Free rotation enabled is on, and a scaled piece back to its own size. Empty turns the key off.");
             ArrowsPassThroughCages = Bind(SecBuild, "Arrows pass through cages", false,
-                "Arrows, bolts and other projectiles fly through cages, grates, fences and bars instead of stopping on them. This is a server setting.");
+                "Arrows, bolts and other projectiles fly through cages, grates, fences, bars and decorative walls instead of stopping on them. This is a server setting.");
             AreaWiderKey = Config.Bind(SecBuild, "Area wider key", KeyboardShortcut.Empty,
                 "The key that makes the build or ground area one wider. Empty turns the key off.");
             AreaNarrowerKey = Config.Bind(SecBuild, "Area narrower key", KeyboardShortcut.Empty,
@@ -626,7 +626,7 @@ namespace CysaRa
             WaterproofCost = Bind(SecBuild, "Waterproof cost", 1,
                 "How much tar or resin waterproofing one piece costs. 0 makes it free. This is a server setting.");
             WaterproofKey = Config.Bind(SecBuild, "Waterproof key", KeyboardShortcut.Empty,
-                "The key that waterproofs the wooden piece you look at with tar or resin, when Waterproof pieces with tar or resin is on. Empty turns the key off.");
+                "The key that waterproofs the built piece you look at with tar or resin while the hammer is out, when Waterproof pieces with tar or resin is on. Empty turns the key off.");
             AutoDoorOpen = Bind(SecBuild, "Doors open as you walk up", false,
                 "Doors open by themselves as you walk up to them. This is a server setting.");
             AutoDoorRange = Bind(SecBuild, "Auto door range", 2.5f,
@@ -700,7 +700,7 @@ namespace CysaRa
             TreeReplantChance = Bind(SecCraft, "Tree replant chance", 100,
                 "The chance, in percent, that a felled tree leaves a sapling that grows again, when Felled trees replant themselves is on. This is a server setting.");
             TreeReplantTrigger = Bind(SecCraft, "Tree replant trigger", "",
-                "When the sapling is planted: When the tree falls, or When the stump is cleared. Anything else plants at whichever comes first. This is a server setting.");
+                "When the sapling is planted: When the tree falls, or When the stump is cleared. Anything else plants one at each, or only at the fall where trees leave no stump. This is a server setting.");
             TreeReplantDelayMinutes = Bind(SecCraft, "Tree replant delay minutes", 0,
                 "How many minutes a replanted sapling waits before it starts to grow. 0 lets it grow at once. This is a server setting.");
             ExtraRecipesEnabled = Bind(SecCraft, "Extra recipes enabled", false,
@@ -726,7 +726,7 @@ namespace CysaRa
             ForgeKeepsGear = Bind(SecCraft, "Forge keeps gear", false,
                 "A failed upgrade at the Forge of Potential spends its materials but leaves the gear as it was. This is a server setting.");
             ForgeSureIdols = Range(SecCraft, "Forge sure idols", 0, 0, 10,
-                "How many times the idols a sure upgrade at the Forge of Potential costs, holding its key for a roll that cannot fail (0 to 10). 0 turns sure upgrades off. This is a server setting.");
+                "How many times the idols a sure upgrade at the Forge of Potential costs, holding the alternate place key as you craft for a roll that cannot fail (0 to 10). 0 turns sure upgrades off. This is a server setting.");
             ForgeChanceMultiplier = Range(SecCraft, "Forge chance multiplier", 1f, 0.1f, 1f,
                 "Multiplies the chance an upgrade at the Forge of Potential succeeds (0.1 to 1). 1 is as made. This is a server setting.");
             CraftingQueueAmount = Range(SecCraft, "Crafting queue amount", 1, 1, 100,
@@ -792,7 +792,7 @@ namespace CysaRa
             UpgradeTreeKey = Config.Bind(SecCraft, "Upgrade tree key", KeyboardShortcut.Empty,
                 "The key that opens the upgrade tree. Empty turns the key off.");
             CultivatorClearsWild = Bind(SecCraft, "Cultivator clears wild spawners", false,
-                "The cultivator can also clear wild berry bushes, mushrooms and other pickables outside your wards, not only those placed by players. This is a server setting.");
+                "The cultivator can also clear wild berry bushes, mushrooms and other pickables that grow back outside any active ward, not only those placed by players or inside a ward. This is a server setting.");
         }
 
         private void BindSettingsCombat()
@@ -962,7 +962,7 @@ namespace CysaRa
             CompanionKeepLevels = Bind(SecContent, "Companion keep levels", false,
                 "Companions keep their level when they fall; only Companion death XP loss is taken. Needs Companion levels. This is a server setting.");
             CompanionKeepGear = Bind(SecContent, "Companion keep gear", false,
-                "When a companion falls, the gear it carried and wore is kept for your next companion of the same job. This is a server setting.");
+                "When a companion falls, the gear it carried and wore is kept for your next companion of the same kind. This is a server setting.");
             CompanionNameFilter = Bind(SecContent, "Companion name filter", false,
                 "Filters rude words out of the names players give their companions. This is a server setting.");
             CompanionDeathXpLoss = Bind(SecContent, "Companion death XP loss", 0,
@@ -980,7 +980,7 @@ namespace CysaRa
             GathererCarts = Bind(SecContent, "Gatherer carts", false,
                 "Gatherer companions load a cart you give them and pull it home when full. Needs Companion jobs. This is a server setting.");
             CompanionCrew = Bind(SecContent, "Companions crew ships", false,
-                "Companions that follow you ride your ship with you while it sails, each on a free seat or a spot by the mast; they do not row or steer it. This is a server setting.");
+                "Companions that follow you ride the ship you are on while it moves, under sail or oars, each on a free seat or a spot by the mast; they do not row or steer it. This is a server setting.");
         }
 
         private void BindSettingsContainers()
@@ -992,7 +992,7 @@ namespace CysaRa
             StationsUseNearbyChests = Bind(SecChests, "Stations use nearby chests", false,
                 "Using a smelter, kiln, fire or other station with none of its fuel or ore in your bag takes one from a chest within Chest search range, and Quick fill stations draws on those chests too. This is a server setting.");
             StationChestTypes = Bind(SecChests, "StationChestTypes", "",
-                "Which kinds of station take fuel and ore from nearby chests, apart by commas (smelter, kiln, fireplace, torch and so on). Empty or all means every station. This is a server setting.");
+                "Which kinds of station take fuel and ore from nearby chests, apart by commas (smelter, kiln, fireplace, torch and so on), when Stations use nearby chests is on. Empty or all means every station. This is a server setting.");
             WoodChestSize = Bind(SecChests, "Wood chest size", "",
                 "The wood chest's size, as columns x rows (for example 6x4). Empty is the game's own. This is a server setting.");
             PersonalChestSize = Bind(SecChests, "Personal chest size", "",
@@ -1030,7 +1030,7 @@ namespace CysaRa
             StoreAllKey = Config.Bind(SecChests, "Store all key", KeyboardShortcut.Empty,
                 "The key that empties your bag into the open chest, passing items on to a chest nearby that suits them better when Chests pass to neighbours is on; what the bag keeps stays. Empty turns the key off.");
             RestockKey = Config.Bind(SecChests, "Restock key", KeyboardShortcut.Empty,
-                "The key that tops up the stacks of ammo, food, meads and other consumables your bag already holds from chests nearby. Empty turns the key off.");
+                "The key that tops up each stack your bag already holds, ammo, food and meads as well as materials, from chests nearby. Empty turns the key off.");
             HouseChests = Bind(SecChests, "House chests", false,
                 "Chests marked by a sign or name with the kind of things they hold (ore, food, wood and so on) are where quick stack, store all and tidy send those things. This is a server setting.");
             TidyHouseKey = Config.Bind(SecChests, "Tidy house key", KeyboardShortcut.Empty,
@@ -1119,7 +1119,7 @@ namespace CysaRa
             ExcavationEnabled = Bind("0 - Features", "Excavation", false,
                 "Lets players reshape the ground with a pickaxe in hand, using the excavation key: dig a pit, trench or room, or raise a mound, ramp or stairs. This is a server setting.");
             FlashbangsEnabled = Bind("0 - Features", "Flashbangs", false,
-                "Adds flashbangs, thrown bombs whose burst blinds the players near it who look at it and, for Flashbang daze seconds, dazes the creatures near it. Off takes their recipes away. This is a server setting.");
+                "Adds flashbangs, thrown bombs whose burst blinds the players near it that nothing shields from it, those looking at it most, and, for Flashbang daze seconds, dazes the untamed creatures near it. Off takes their recipes away. This is a server setting.");
             GlassAndRoundPiecesEnabled = Bind("0 - Features", "Glass and round pieces", false,
                 "Adds glass and round building pieces to the hammer. This is a server setting.");
             DvergrAndMarblePiecesEnabled = Bind("0 - Features", "Dvergr and marble pieces", false,

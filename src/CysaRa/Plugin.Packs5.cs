@@ -136,7 +136,7 @@ namespace CysaRa
         private void BindPackLegendPresence()
         {
             CysaRa.Content.LegendPresence.Wanted = Config.Bind(SecWorld, "Legendary presence", true,
-                "A wielded legendary glows at the weapon hand, bursts with its element where it hits, and from the fourth tier rings the ground where it lands. Off hides these effects.");
+                "An awake legendary you wield bursts with its element where it hits, glows at the weapon hand from the second tier, and from the fourth tier rings the ground where it lands. Off hides these effects.");
         }
 
         /// <summary>Binds the raven's rumours of where the supporter legendaries sleep.</summary>
@@ -264,7 +264,7 @@ namespace CysaRa
         private void BindPackLumberjackSkill()
         {
             CysaRa.Content.LumberjackSkill.Enabled = Bind(SecPlayer, "Lumberjacking", false,
-                "Your woodcutting skill brings harder chops, more wood, less harm from falling trees, a little more speed in forests and faster growing saplings. This is a server setting.");
+                "Your woodcutting skill brings harder chops, more wood, less harm from falling trees, a little more speed in forests and, with Felled trees replant themselves and Farming skill on, faster growth for the saplings your felled trees leave. This is a server setting.");
         }
 
         /// <summary>

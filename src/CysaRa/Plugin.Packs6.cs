@@ -552,7 +552,7 @@ namespace CysaRa
             CysaRa.Content.SkillTuning.Sailing = Range(SecPlayer, "Sailing skill strength", 1f, 0f, 3f,
                 "How strong the Sailing skill's effects are: the helmsman's stronger sail, wider sight at sea, quicker turning and the wind handling all scale by it. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.Packhorse = Range(SecPlayer, "Packhorse skill strength", 1f, 0f, 3f,
-                "How strong the Packhorse skill's effects are: at skill 100 and 1, you carry 100 more, mounts carry more, carts pull lighter and portal tolls are cut by up to half. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Packhorse skill's effects are: at skill 100 and 1, you carry 100 more, mounts carry more, carts pull lighter with Carts are lighter for a strong back, and portal tolls are cut by up to half. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.Breathing = Range(SecPlayer, "Breathing skill strength", 1f, 0f, 3f,
                 "How strong the Breathing skill's effect is: at skill 100 and 1, your breath under water lasts twice as long, which is also the most. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.Farming = Range(SecPlayer, "Farming skill strength", 1f, 0f, 3f,

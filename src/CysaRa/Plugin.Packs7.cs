@@ -759,7 +759,7 @@ namespace CysaRa
         private void BindPackTorchModes()
         {
             CysaRa.Content.TorchModes.Enabled = Bind(SecCraft, "Timed torches per light", false,
-                "Alt and use on a timed fire any player built, outside wards that keep you out, chooses when that one burns: always, at night or in the dark. Off: every timed fire follows Timed torches. This is a server setting.");
+                "Use while holding the alternate place key on a timed fire any player built, outside wards that keep you out, chooses when that one burns: always, at night or in the dark. Off: every timed fire follows Timed torches. This is a server setting.");
         }
 
         /// <summary>Binds buying several at traders; the key is the one TraderLots, the pilots and the overlap list name.</summary>

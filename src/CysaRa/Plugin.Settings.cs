@@ -72,7 +72,7 @@ namespace CysaRa
             GlowOnGamePortals = Own(Config.Bind(SecQoL, "Glow on game portals", false,
                 "The game's own portals glow like tiered portals do. On a server that controls player options, the server's value is used while you are connected."), false);
             PortalDestinationPicker = Bind(SecQoL, "Portal destination picker", false,
-                "Alt and use on a portal opens a list of the portals in the world to choose where you go, or plain use with Portal picker on E. This is a server setting.");
+                "Use while holding the alternate place key on a portal opens a list of the portals in the world to choose where you go, or plain use with Portal picker on E. This is a server setting.");
             HuntingGlow = Own(Config.Bind(SecQoL, "Hunting glow", false,
                 "With the Hunting skill, creatures you can hunt nearby glow so you can find them. On a server that controls player options, the server's value is used while you are connected."), false);
             HuntingGlowStrength = Own(Config.Bind(SecQoL, "Hunting glow strength", 1f,

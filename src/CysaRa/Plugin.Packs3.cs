@@ -614,7 +614,7 @@ namespace CysaRa
         private void BindPackCartoTravel()
         {
             CysaRa.Content.CartoTravel.Enabled = Bind(SecWorld, "Cartography travel", false,
-                "Trophies upgrade the cartography table tier by tier, and using the table with Alt held opens the map to pick a spot and travel there for one way stone. This is a server setting.");
+                "Trophies upgrade the cartography table tier by tier, and using the table while holding the alternate place key opens the map to pick a spot and travel there for one way stone. This is a server setting.");
         }
 
         /// <summary>

@@ -211,7 +211,7 @@ namespace CysaRa
             LetStaffHelp = Bind(SecQoL, "Let CysaRa staff help here", false,
                 "Lets CysaRa's staff (Hallvard Stone, Brironor and TorraRex) past the Admin panel Steam IDs list on this server while they play here, so they can help when they are admins. This is a server setting.");
             PortalPickerOnUse = Own(Config.Bind(SecQoL, "Portal picker on E", false,
-                "Using a portal opens the destination picker, when Portal destination picker is on; with this off, the picker opens with Alt and use instead. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Using a portal opens the destination picker, when Portal destination picker is on; with this off, the picker opens with use while holding the alternate place key instead. On a server that controls player options, the server's value is used while you are connected."), false);
             MapShipsAndPortals = Bind(SecQoL, "Ships and portals on the map", false,
                 "Every ship and portal in the world is marked on the map, not only yours. This is a server setting.");
             ShowAreaSize = Own(Config.Bind(SecQoL, "Show area size while building", false,

@@ -70,7 +70,7 @@ namespace CysaRa
                 "as far again and 0.5 half as far. Numbers run from 0.25 to 5. Empty changes nothing. This is a server setting.");
             BuildGuard.FiresOnWood = Bind(SecBuild, "Fires on wooden floors", false,
                 "Every fire the game keeps off wood, the campfire and bonfire among them, can be built on wooden floors and pieces. Only " +
-                "where they may stand changes: Fire needs open space above and Smoke size still decide whether a fire under a roof " +
+                "where they may stand changes: Fire needs open space and Smoke size still decide whether a fire under a roof " +
                 "keeps burning. Off is the game's own way. This is a server setting.");
             // The cost is 10 stone and 2 wood for a 2 by 2 bed half a metre high. Pieces already
             // built stay when the entry is turned off.

@@ -18,13 +18,13 @@ namespace CysaRa
             CysaRa.Content.LootRarity.Rewards = Bind(SecWorld, "Loot rarity rewards", true,
                 "Bosses, sieges and bounties give rarity gear as a reward. Needs Loot rarity. This is a server setting.");
             CysaRa.Content.LootRarity.PlainNames = Bind(SecWorld, "Loot rarity plain names", false,
-                "Rarity gear a bounty pays keeps its plain item name, without its tier in it. This is a server setting.");
+                "Bounties name the rarity gear they pay without its tier: the reward line says gear instead of rare gear, and the message names the piece by its plain item name. The piece keeps its tier. Needs Loot rarity and Loot rarity rewards. This is a server setting.");
             CysaRa.Content.LootRarity.CurseChance = Range(SecWorld, "Loot rarity curse chance", 0, 0, 100,
                 "The chance in a hundred that a rarity piece comes cursed, when found or when its marks are drawn again at the enchanting table. 0 curses nothing. This is a server setting.");
             CysaRa.Content.LootRarity.Strength = Range(SecWorld, "Loot rarity strength", 1f, 0f, 5f,
                 "How strong the marks and kinds on rarity gear are, as a multiplier: 1 is as made, 0 takes their strength away. This is a server setting.");
             CysaRa.Content.LootRarity.Chance = Range(SecWorld, "Loot rarity chance", 0, 0, 100,
-                "How often a creature that drops no gear of its own drops a piece of rarity gear from its land: a twenty-fifth of this is its chance in a hundred, doubled for each star, and a boss always does. 0 drops none. This is a server setting.");
+                "How often a creature that drops no gear of its own drops a piece of rarity gear from its land: a twenty-fifth of this is its chance in a hundred, doubled for each star, and a boss always does. 0 drops none. Needs Loot rarity and Loot rarity adds gear to creature drops. This is a server setting.");
             CysaRa.Content.LootRarity.CreatureGear = Bind(SecWorld, "Loot rarity adds gear to creature drops", false,
                 "Creatures that drop no gear of their own can drop a piece of rarity gear from their land, at a twenty-fifth of Loot rarity chance doubled for each star, and always for a boss if that chance is above 0. Needs Loot rarity. This is a server setting.");
         }
@@ -35,7 +35,7 @@ namespace CysaRa
             CysaRa.Content.Enchanting.Enabled = Bind(SecWorld, "Enchanting", false,
                 "Adds the enchanting table, which works marks into gear. Off is the game's own way. This is a server setting.");
             CysaRa.Content.Enchanting.StoneChance = Range(SecWorld, "Enchanting stone chance", 0, 0, 100,
-                "The chance in a hundred that a creature that is not tamed drops a runestone when it dies. 0 drops none. This is a server setting.");
+                "The chance in a hundred that a creature that is not tamed drops a runestone when it dies. 0 drops none. Needs Enchanting. This is a server setting.");
         }
 
         /// <summary>

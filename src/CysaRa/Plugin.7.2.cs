@@ -218,7 +218,7 @@ namespace CysaRa
             Ultrahand.AscendKey = Config.Bind(SecBuild, "Rune Ascend key", KeyboardShortcut.Empty, "With the Rune Hand out and a roof up to 12 metres above you, press it to rise up through the roof and stand on top. It needs room up there and 3 seconds to cool down, and it does not work in dungeons. Needs Ultrahand on. Empty turns the key off.");
             // The text gives the rules: one fuse per weapon, 10 to 30 percent more damage, and the
             // weapon used is the one held last or else the first one in the bag.
-            Ultrahand.FuseKey = Config.Bind(SecBuild, "Rune Fuse key", KeyboardShortcut.Empty, "With the Rune Hand out, press it to fuse a monster part lying near you, or one you hold with the Ultrahand, onto your melee weapon: the one you held last, or the first one in your bag. It then hits 10 to 30 percent harder with the monster's kind of damage, and bigger monsters and trophies give more. One fuse per weapon, press it again to take the fuse off. Needs Ultrahand on. Empty turns the key off.");
+            Ultrahand.FuseKey = Config.Bind(SecBuild, "Rune Fuse key", KeyboardShortcut.Empty, "With the Rune Hand out, press it to fuse a monster part lying near you, or one you hold with the Ultrahand, onto your melee weapon: the one you held last, or the first one in your bag. It then hits 10 to 30 percent harder, in the monster's element or, from a monster with none, in the weapon's own main kind of damage, and bigger monsters and trophies give more. One fuse per weapon, press it again to take the fuse off. Needs Ultrahand on. Empty turns the key off.");
         }
 
         /// <summary>

@@ -98,7 +98,7 @@ namespace CysaRa
             CysaRa.Content.Guilds.NoFriendlyFire = Bind(SecWorld, "Guilds no friendly fire", false,
                 "Guild members cannot hurt each other. Needs Guilds. This is a server setting.");
             CysaRa.Content.Groups.ShareWards = Bind(SecWorld, "Groups share wards", false,
-                "Members of the same party or guild are let in at each other's wards, whatever each group's own switch says. This is a server setting.");
+                "Members of the same party or guild are let in at each other's wards, whatever each group's own switch says. Needs Parties or Guilds. This is a server setting.");
             CysaRa.Content.Groups.NoFriendlyFire = Bind(SecWorld, "Groups no friendly fire", false,
                 "Members of the same party or guild cannot hurt each other, whatever each group's own switch says. This is a server setting.");
         }

@@ -906,7 +906,7 @@ namespace CysaRa
         private void BindPackLanternCalm()
         {
             CysaRa.Content.LanternCalm.Brightness = Config.Bind(SecQoL, "Light effects brightness", CysaRa.Content.LanternCalm.Fallback,
-                new ConfigDescription("How bright CysaRa's flashes and lamps are close to your eyes, from 0.1 to 1; far away they keep their full strength.",
+                new ConfigDescription("How bright the Lantern Ring's flashes, lamps and glows are, from 0.1 to 1; flashes and lamps far from your eyes keep their full strength.",
                     new AcceptableValueRange<float>(0.1f, 1f)));
         }
 

@@ -496,7 +496,7 @@ namespace CysaRa
             CysaRa.Content.RedOne.Damage = Range(SecWorld, "Red One damage", 140f, 1f, 2000f,
                 "How hard the Red One's spear lands, before armour; his other attacks are worked out from it. Needs Red One boss. This is a server setting.");
             CysaRa.Content.RedOne.Size = Range(SecWorld, "Red One size", 1.4f, 0.5f, 3f,
-                "Scales the Red One and his reach with him; 1 is the Charred warrior's size. Needs Red One boss. This is a server setting.");
+                "Scales the Red One; 1 is the Charred warrior's size. Needs Red One boss. This is a server setting.");
             CysaRa.Content.RedOne.Arrive = Range(SecWorld, "Red One arrival distance", 26f, 0f, 90f,
                 "How far from the saga stone the Red One appears, in metres, before he comes to it. Needs Red One boss. This is a server setting.");
             CysaRa.Content.RedOne.WeakTo = Choice(SecWorld, "Red One weak to", "Frost", CysaRa.Content.BossWeakness.Kinds,

@@ -488,11 +488,11 @@ namespace CysaRa
             CysaRa.Content.Sieges.Chance = Range(SecCombat, "Siege chance", 1f, 0f, 5f,
                 "The chance of a raid at each roll, as a multiplier on the game's own chance, held to at most 100 percent. 0 brings none. This is a server setting.");
             CysaRa.Content.Sieges.WarningSeconds = Range(SecCombat, "Siege warning seconds", 0, 0, 120,
-                "How many seconds of warning come before a raid the game rolls, added before the fight so the fighting time stays the same. 0 gives no extra warning. This is a server setting.");
+                "How many seconds of warning come before a raid the game rolls, added before the fight so the fighting time stays the same. 0 gives no extra warning. Needs Upgraded sieges. This is a server setting.");
             CysaRa.Content.Sieges.Book = Bind(SecCombat, "Siege book", false,
                 "Reads the raids from cysara-sieges.json beside the other CysaRa configs, writing a template of it the first time, and from cysara-sieges-<world>.json for one world, where raids can be changed, added or switched off by name. This is a server setting.");
             CysaRa.Content.Sieges.Disabled = Bind(SecCombat, "Sieges switched off", "",
-                "The raids, by name, that never come, split by commas or semicolons. Empty switches none off. This is a server setting.");
+                "The raids, by name, that never come, split by commas or semicolons. Empty switches none off. Needs Upgraded sieges. This is a server setting.");
             CysaRa.Content.Sieges.FactionSieges = Bind(SecCombat, "Faction sieges", false,
                 "Adds the Ashen Host's siege to the raids. This is a server setting.");
             CysaRa.Content.Sieges.SeasonalSieges = Bind(SecCombat, "Seasonal sieges", false,
@@ -550,7 +550,7 @@ namespace CysaRa
             CysaRa.Content.SkillTuning.ForagingRegrow = Range(SecPlayer, "Foraging skill regrow strength", 1f, 0f, 3f,
                 "How strong the Foraging skill's quicker regrowth is: at skill 100 and 1, what you pick grows back in half the time, at most three quarters sooner. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.Sailing = Range(SecPlayer, "Sailing skill strength", 1f, 0f, 3f,
-                "How strong the Sailing skill's effects are: the helmsman's stronger sail, wider sight at sea, quicker turning and the wind handling all scale by it. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Sailing skill's effects are: the helmsman's stronger sail and rowing, wider sight at sea, quicker turning and the wind handling all scale by it. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.Packhorse = Range(SecPlayer, "Packhorse skill strength", 1f, 0f, 3f,
                 "How strong the Packhorse skill's effects are: at skill 100 and 1, you carry 100 more, mounts carry more, carts pull lighter with Carts are lighter for a strong back, and portal tolls are cut by up to half. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.Breathing = Range(SecPlayer, "Breathing skill strength", 1f, 0f, 3f,

@@ -662,7 +662,7 @@ namespace CysaRa
         private void BindPackVaultGear()
         {
             CysaRa.Content.VaultGear.Crafting = Bind(SecCraft, "Vault gear crafting", false,
-                "The armour pieces of the vault's content pack can be crafted at their stations. Off: their recipes stay hidden. This is a server setting.");
+                "The helmets, chest and leg pieces, capes and shields of the vault's content pack can be crafted at their stations. Off: their recipes stay hidden. This is a server setting.");
         }
 
         /// <summary>Binds the vault's offline mode.</summary>

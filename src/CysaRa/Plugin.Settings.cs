@@ -32,7 +32,7 @@ namespace CysaRa
             StackSizeMultiplier = Bind(SecQoL, "Stack size multiplier", 1f,
                 "Multiplies how many of an item fit in one stack. 1 is the game's own. This is a server setting.");
             HornCallsThemOver = Bind(SecQoL, "Horn calls them over", false,
-                "Sounding a horn calls your companions over to you. This is a server setting.");
+                "Sounding a companion horn, unless you crouch, also calls your companions over to you. Needs Companions. This is a server setting.");
             HornLeavesStayers = Bind(SecQoL, "Horn leaves stayers", false,
                 "Companions told to stay keep their place when a horn is sounded. This is a server setting.");
             QuickFillKey = Config.Bind(SecQoL, "Quick fill key", KeyboardShortcut.Empty,
@@ -774,13 +774,13 @@ namespace CysaRa
             ExtraCropBiomes = Bind(SecCraft, "Extra crop biomes", "",
                 "Biomes, apart by commas, where every crop may also be planted and grow, on top of its own. Empty adds none. This is a server setting.");
             EnchantRerollKey = Config.Bind(SecCraft, "Enchant reroll key", KeyboardShortcut.Empty,
-                "The key that rerolls the enchantment of the item at the enchanting table. Empty turns the key off.");
+                "The key that picks reroll on the enchanting table, as its button does; the reroll still waits for the confirm button, and pressing it again clears the pick. Empty turns the key off.");
             EnchantRaiseKey = Config.Bind(SecCraft, "Enchant raise key", KeyboardShortcut.Empty,
-                "The key that raises the enchantment of the item at the enchanting table. Empty turns the key off.");
+                "The key that picks raise on the enchanting table, as its button does; the raise still waits for the confirm button, and pressing it again clears the pick. Empty turns the key off.");
             EnchantCleanseKey = Config.Bind(SecCraft, "Enchant cleanse key", KeyboardShortcut.Empty,
-                "The key that cleanses the enchantment from the item at the enchanting table. Empty turns the key off.");
+                "The key that picks cleanse on the enchanting table, as its button does; the cleanse still waits for the confirm button, and pressing it again clears the pick. Empty turns the key off.");
             EnchantFocusKey = Config.Bind(SecCraft, "Enchant focus key", KeyboardShortcut.Empty,
-                "The key that focuses the enchantment of the item at the enchanting table. Empty turns the key off.");
+                "The key that picks focus on the enchanting table, as its button does; the focus still waits for the confirm button, and pressing it again clears the pick. Empty turns the key off.");
             ObliteratorYieldMultiplier = Range(SecCraft, "Obliterator yield multiplier", 1, 1, 10,
                 "Multiplies what the obliterator gives back for what it destroys (1 to 10). 1 is the game's own. This is a server setting.");
             ObliteratorPassiveMode = Bind(SecCraft, "Obliterator passive mode", "",
@@ -790,7 +790,7 @@ namespace CysaRa
             ObliteratorShrineRange = Bind(SecCraft, "Obliterator shrine range", 30f,
                 "How far, in metres, from an obliterator you have the passive powers of the Obliterator passive items it holds, in Shrine mode of Obliterator passive mode (5 to 100). This is a server setting.");
             UpgradeTreeKey = Config.Bind(SecCraft, "Upgrade tree key", KeyboardShortcut.Empty,
-                "The key that opens the upgrade tree. Empty turns the key off.");
+                "The key that opens and closes the upgrade tree, or the Great tree in its place when that is on. Empty turns the key off.");
             CultivatorClearsWild = Bind(SecCraft, "Cultivator clears wild spawners", false,
                 "The cultivator can also clear wild berry bushes, mushrooms and other pickables that grow back outside any active ward, not only those placed by players or inside a ward. This is a server setting.");
         }
@@ -900,7 +900,7 @@ namespace CysaRa
             GathererReach = Bind(SecContent, "Gatherer reach", 0f,
                 "How far around itself, in metres, a gatherer companion picks up loose items after each swing at its work. 0 keeps the built-in 3 metres. This is a server setting.");
             GathererChestRange = Bind(SecContent, "Gatherer chest range", 0f,
-                "How far, in metres, gatherer companions carry what they gather to a chest. 0 uses Chest search range. This is a server setting.");
+                "How far from its home, in metres, a gatherer companion looks for a chest to carry what it gathered to. 0 uses Chest search range. This is a server setting.");
             GathererStacksOntoMatchingChests = Bind(SecContent, "Gatherer stacks onto matching chests", false,
                 "Gatherer companions put what they gather into chests that already hold the same items. This is a server setting.");
             GathererCombatStrength = Bind(SecContent, "Gatherer combat strength", 1f,
@@ -928,7 +928,7 @@ namespace CysaRa
             GathererIgnoreList = Bind(SecContent, "Gatherer ignore list", "",
                 "Items, by name apart by commas, that gatherer and gardener companions never pick up. This is a server setting.");
             GathererLeavesAnimalFood = Bind(SecContent, "Gatherer leaves animal food alone", false,
-                "Gatherer companions leave food alone that a tame animal nearby is eating. This is a server setting.");
+                "Gatherer and gardener companions leave a dropped item alone when a tame animal within 12 metres eats that kind of item. This is a server setting.");
             CompanionsLeaveTrays = Bind(SecContent, "Companions leave serving trays alone", false,
                 "Gatherer companions leave alone a feast set out on a serving tray. This is a server setting.");
             CompanionTalk = Own(Config.Bind(SecContent, "Companion talk", "Normal",

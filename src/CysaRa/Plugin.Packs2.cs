@@ -27,7 +27,7 @@ namespace CysaRa
             CysaRa.Content.DragBuild.Key = Config.Bind(SecBuild, "Drag to build key", new KeyboardShortcut(KeyCode.None),
                 "Hold it while you press attack on a piece and drag to lay many at once. Empty turns dragging off for you. Needs Drag to build.");
             CysaRa.Content.ItemDrawers.Enabled = Bind(SecChests, "Item drawers", false,
-                "Adds drawers: a container with a drawer front that holds stacks of one item and remembers it when emptied. Use takes a stack out, use with the alt key puts all of that item you carry in. This is a server setting.");
+                "Adds drawers: a container with a drawer front that holds stacks of one item and remembers it when emptied. Use takes a stack out, use with the game's alternate place key held puts all of that item you carry in. This is a server setting.");
             CysaRa.Content.ItemDrawers.Capacity = Range(SecChests, "Item drawer stacks", 4, 1, 64,
                 "How many stacks of its item one drawer holds. This is a server setting.");
             CysaRa.Content.ItemDrawers.HideEmpty = Bind(SecChests, "Item drawers hide empty", false,
@@ -96,7 +96,7 @@ namespace CysaRa
         private void BindPackWorld2()
         {
             CysaRa.Content.Realms.Enabled = Bind(SecWorld, "Realms", false,
-                "Villages belong to realms with a jarl and a seat, which keep standing with each other, march bands against each other and trade on their own terms. Off: no realms. This is a server setting.");
+                "Villages belong to realms with a jarl and a seat, which keep standing with each other, march bands against each other and trade on their own terms. Needs Village, and one of Village growth, Village oaths, Village raids, Settlement assaults, More factions or Faction war. Off: no realms. This is a server setting.");
             CysaRa.Content.WorldRecovery.Enabled = Bind(SecWorld, "World recovery", false,
                 "Places a player has been to come back fresh, the way the game first built them, once nobody has been near them for World recovery days. Nothing a player built is touched. Off: places stay as they were left, as in the game. This is a server setting, and only the server or host runs it.");
             CysaRa.Content.WorldRecovery.Days = Bind(SecWorld, "World recovery days", 7,
@@ -138,7 +138,7 @@ namespace CysaRa
             CysaRa.Content.Lanterns.HipLantern = Bind(SecCraft, "Hip lantern", false,
                 "Adds the hip lantern, a lantern worn at the belt that lights the way with both hands free. This is a server setting.");
             CysaRa.Content.Lanterns.HipFlame = Bind(SecCraft, "Hip lantern flame", false,
-                "A hip lantern of quality 2 or more burns with a warming flame. Needs Hip lantern. This is a server setting.");
+                "A burning hip lantern of quality 2 or more warms you as a fire does; in the Mountain and the Deep North only while you resist frost. Needs Hip lantern. This is a server setting.");
             CysaRa.Content.Lanterns.BrightReach = Range(SecCraft, "Bright lantern reach", 1.75f, 0.5f, 3f,
                 "How far the bright lanterns reach, times the 6 m of the game's lantern. This is a server setting.");
         }

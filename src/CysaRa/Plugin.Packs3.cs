@@ -672,7 +672,7 @@ namespace CysaRa
         private void BindPackChestTrails()
         {
             CysaRa.Content.ChestTrails.Enabled = Config.Bind(SecQoL, "Show chests used for crafting", false,
-                "Draws a line from the crafting station you use to every nearby chest crafting can take from: gold when it holds something the selected recipe needs.");
+                "Draws a line from the crafting station you use to each nearby chest crafting can take from, at most 24: gold when it holds something the selected recipe needs. Needs Craft from nearby chests.");
         }
 
         /// <summary>

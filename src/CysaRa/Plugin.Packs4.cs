@@ -739,7 +739,7 @@ namespace CysaRa
             CysaRa.Content.HraevengrPowers.OathLimit = Range(SecWorld, "Hraevengr oathsworn limit", 5, 1, 20,
                 "The most of his oathsworn Hraevengr can have standing at once, three more in his third stage. Needs Hraevengr oathsworn. This is a server setting.");
             CysaRa.Content.HraevengrPowers.Hallfall = Bind(SecWorld, "Hraevengr hallfall", false,
-                "Hraevengr brings the hall down on everyone but those standing in the few lit places. Needs Hraevengr stages. This is a server setting.");
+                "In his third stage Hraevengr brings the hall down on every player within about 20 m of him, further on a larger Hraevengr, but those standing in the few lit places. Needs Hraevengr stages. This is a server setting.");
             CysaRa.Content.HraevengrPowers.HallRest = Range(SecWorld, "Hraevengr hallfall rest seconds", 40f, 15f, 300f,
                 "How many seconds Hraevengr waits between bringing the hall down; once he rages near the end, 0.6 of that. Needs Hraevengr hallfall. This is a server setting.");
         }

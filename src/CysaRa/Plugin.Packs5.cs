@@ -596,7 +596,7 @@ namespace CysaRa
             CysaRa.Content.Mounts.FedRegen = Range(SecPlayer, "Fed mount stamina regen", 1f, 1f, 5f,
                 "How much faster any fed saddled mount gets its stamina back, as a multiplier, whether Mounts is on or not. 1 is the game's own. This is a server setting.");
             CysaRa.Content.Mounts.NotRidden = Bind(SecPlayer, "Creatures nobody rides", "",
-                "Creature prefab names, separated by commas, that nobody can ride on this server, such as Wolf, Boar. Empty lets every mount be ridden. It holds with Mounts off too, for the game's own mounts. This is a server setting.");
+                "Creature prefab names, separated by commas, that nobody can ride on this server, such as Wolf, Boar; a name also stops every creature whose prefab name contains it, in any case. Empty lets every mount be ridden. It holds with Mounts off too, for the game's own mounts. This is a server setting.");
         }
 
         /// <summary>Binds riding any tame big enough; readers hold the size factor to 0.5 to 3.</summary>

@@ -73,7 +73,7 @@ namespace CysaRa
         private void BindPackRingOath()
         {
             CysaRa.Content.RingOath.Enabled = Bind("0 - Features", "Ring oath", false,
-                "At a rune hearth you can swear the ring oath, four lines spoken into your microphone; once sworn, your ring drains less and its powers grow for a while. Needs Lantern Ring. This is a server setting.");
+                "At a rune hearth you can swear the ring oath, four lines spoken into your microphone; once sworn, your ring drains less and the blows of its powers do more damage for a while. Needs Lantern Ring. This is a server setting.");
             CysaRa.Content.RingOath.Minutes = Range(SecWorld, "Ring oath minutes", 10f, 1f, 30f,
                 "How many minutes the bond of a sworn ring oath lasts. This is a server setting.");
             CysaRa.Content.RingOath.DrainCut = Range(SecWorld, "Ring oath drain cut", 30f, 0f, 50f,
@@ -291,9 +291,9 @@ namespace CysaRa
             CysaRa.Content.SettlementSiege.AshenShare = Range(SecCombat, "Villages that start ashen", 0, 0, 100,
                 "How many villages in a hundred may start held by the Ashen, to be taken back by assault; each kind of village takes its own share of it, from three in ten to all. 0 starts none so. Needs Settlement assaults. This is a server setting.");
             CysaRa.Content.SettlementSiege.Raids = Bind(SecCombat, "Village raids", false,
-                "Raiders can fall on a village while one of its defenders is near. Needs Village, NPC factions and Upgraded sieges. This is a server setting.");
+                "Raiders can fall on a village the Hearthguard hold while a player not sworn to the raiders is near, at the odds of Village raid chance. Needs Village, NPC factions and Upgraded sieges. This is a server setting.");
             CysaRa.Content.SettlementSiege.RaidChance = Range(SecCombat, "Village raid chance", 0, 0, 100,
-                "The chance in a hundred, rolled at most once a day for each village, that it is raided while a defender is near; a running war's raids come at no less than even odds. 0 raids none but those. This is a server setting.");
+                "The chance in a hundred, rolled at most once a day for each village the first clan holds, that it is raided while a defender is near; a running war's raids come at no less than even odds. 0 raids none but those. The daily roll needs Village raids. This is a server setting.");
         }
 
         /// <summary>Binds shared meals; the key is the one HookGate names.</summary>
@@ -339,7 +339,7 @@ namespace CysaRa
         private void BindPackShipArms()
         {
             CysaRa.Content.ShipArms.Enabled = Bind("10 - Sailing", "Viking ship weapons", false,
-                "Ships from the shipyard can carry weapons: a harpoon on a line that hooks what it hits, a sling that lobs clay pots that burn where they break, and a war horn that spurs whoever blows it. They never hurt tames or other players. Needs Shipyard, and Sea combat to fire the harpoon and sling. This is a server setting.");
+                "Ships from the shipyard can carry weapons: a harpoon on a line that hooks what it hits, a sling that lobs clay pots that burn where they break, and a war horn that spurs whoever blows it. Their hits spare tames and players, but a pot that breaks on another ship leaves fires on her deck that burn whoever stands in them, tames and players too. Needs Shipyard, and Sea combat to fire the harpoon and sling. This is a server setting.");
             CysaRa.Content.ShipArms.ReelKey = Config.Bind("10 - Sailing", "Harpoon reel key", KeyboardShortcut.Empty,
                 "Winds a hooked harpoon line in, or holds it. Empty turns the key off. Needs Viking ship weapons.");
             CysaRa.Content.ShipArms.CutKey = Config.Bind("10 - Sailing", "Harpoon cut key", KeyboardShortcut.Empty,
@@ -373,7 +373,7 @@ namespace CysaRa
             CysaRa.Content.ShipHandling.BattleOars = Bind("10 - Sailing", "Battle oars", false,
                 "The crew rows: a ship's rowing benches add their push on top of the game's, more for a skilled helmsman. Needs Ship handling. This is a server setting.");
             CysaRa.Content.ShipHandling.OarStrength = Range("10 - Sailing", "Battle oar strength", 1f, 0f, 3f,
-                "How hard the battle oars push at half speed; the push grows with it but stays below the ship's own push astern. 0 adds no rowing. Needs Battle oars. This is a server setting.");
+                "How hard the battle oars row: the ship's push astern and at slow speed grows with it, and at half speed they add a forward push that stays below that push astern. 0 adds no rowing. Needs Battle oars. This is a server setting.");
         }
 
         /// <summary>

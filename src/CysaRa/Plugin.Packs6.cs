@@ -614,49 +614,49 @@ namespace CysaRa
             CysaRa.Content.SkillTuning.TenacityDamage = Range(SecPlayer, "Tenacity skill damage strength", 1f, 0f, 3f,
                 "How strong the Tenacity skill's toughness is: at skill 100 and 1, you take 15 percent less damage, at most half. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.TenacityStagger = Range(SecPlayer, "Tenacity skill stagger strength", 1f, 0f, 3f,
-                "How strong the Tenacity skill's steadiness is: at skill 100 and 1, you are staggered a quarter less, at most half. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Tenacity skill's steadiness is: at skill 100 and 1, you are staggered a quarter less, at most half. 1 is as made, 0 turns it off, 3 is the most. Needs Tenacity skill. This is a server setting.");
             CysaRa.Content.SkillTuning.Endurance = Range(SecPlayer, "Endurance skill strength", 1f, 0f, 3f,
-                "How strong the Endurance skill's effects are, as a multiplier on both of its effect settings. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Endurance skill's effects are, as a multiplier on both of its effect settings. 1 is as made, 0 turns it off, 3 is the most. Needs Endurance skill. This is a server setting.");
             CysaRa.Content.SkillTuning.EnduranceStamina = Range(SecPlayer, "Endurance skill stamina strength", 1f, 0f, 3f,
-                "How strong the Endurance skill's bigger stamina is: at skill 100 and 1, you have 50 more stamina. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Endurance skill's bigger stamina is: at skill 100 and 1, you have 50 more stamina. 1 is as made, 0 turns it off, 3 is the most. Needs Endurance skill. This is a server setting.");
             CysaRa.Content.SkillTuning.EnduranceRegen = Range(SecPlayer, "Endurance skill regeneration strength", 1f, 0f, 3f,
-                "How strong the Endurance skill's quicker recovery is: at skill 100 and 1, stamina comes back a quarter faster. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Endurance skill's quicker recovery is: at skill 100 and 1, stamina comes back a quarter faster. 1 is as made, 0 turns it off, 3 is the most. Needs Endurance skill. This is a server setting.");
             CysaRa.Content.SkillTuning.Vitality = Range(SecPlayer, "Vitality skill strength", 1f, 0f, 3f,
-                "How strong the Vitality skill's effects are, as a multiplier on both of its effect settings. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Vitality skill's effects are, as a multiplier on both of its effect settings. 1 is as made, 0 turns it off, 3 is the most. Needs Vitality skill. This is a server setting.");
             CysaRa.Content.SkillTuning.VitalityHealth = Range(SecPlayer, "Vitality skill health strength", 1f, 0f, 3f,
-                "How strong the Vitality skill's bigger health is: at skill 100 and 1, you have 50 more health. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Vitality skill's bigger health is: at skill 100 and 1, you have 50 more health. 1 is as made, 0 turns it off, 3 is the most. Needs Vitality skill. This is a server setting.");
             CysaRa.Content.SkillTuning.VitalityRegen = Range(SecPlayer, "Vitality skill regeneration strength", 1f, 0f, 3f,
-                "How strong the Vitality skill's quicker healing is: at skill 100 and 1, health comes back a fifth faster. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Vitality skill's quicker healing is: at skill 100 and 1, health comes back a fifth faster. 1 is as made, 0 turns it off, 3 is the most. Needs Vitality skill. This is a server setting.");
             CysaRa.Content.SkillTuning.Eitr = Range(SecPlayer, "Eitr skill strength", 1f, 0f, 3f,
-                "How strong the Eitr skill's effects are, as a multiplier on both of its effect settings. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Eitr skill's effects are, as a multiplier on both of its effect settings. 1 is as made, 0 turns it off, 3 is the most. Needs Eitr skill. This is a server setting.");
             CysaRa.Content.SkillTuning.EitrPool = Range(SecPlayer, "Eitr skill pool strength", 1f, 0f, 3f,
-                "How strong the Eitr skill's bigger pool is: at skill 100 and 1, you have 40 more eitr. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Eitr skill's bigger pool is: at skill 100 and 1, you have 40 more eitr. 1 is as made, 0 turns it off, 3 is the most. Needs Eitr skill. This is a server setting.");
             CysaRa.Content.SkillTuning.EitrRegen = Range(SecPlayer, "Eitr skill regeneration strength", 1f, 0f, 3f,
-                "How strong the Eitr skill's quicker recovery is: at skill 100 and 1, eitr comes back a quarter faster. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Eitr skill's quicker recovery is: at skill 100 and 1, eitr comes back a quarter faster. 1 is as made, 0 turns it off, 3 is the most. Needs Eitr skill. This is a server setting.");
             CysaRa.Content.SkillTuning.Exploration = Range(SecPlayer, "Exploration skill strength", 1f, 0f, 3f,
-                "How strong the Exploration skill's effects are, as a multiplier on both of its effect settings. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Exploration skill's effects are, as a multiplier on both of its effect settings. 1 is as made, 0 turns it off, 3 is the most. Needs Exploration skill. This is a server setting.");
             CysaRa.Content.SkillTuning.ExplorationSight = Range(SecPlayer, "Exploration skill sight strength", 1f, 0f, 3f,
-                "How strong the Exploration skill's wider sight is: at skill 100 and 1, the map reveals half again as far around you. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Exploration skill's wider sight is: at skill 100 and 1, the map reveals half again as far around you. 1 is as made, 0 turns it off, 3 is the most. Needs Exploration skill. This is a server setting.");
             CysaRa.Content.SkillTuning.ExplorationSpeed = Range(SecPlayer, "Exploration skill speed strength", 1f, 0f, 3f,
-                "How strong the Exploration skill's quicker stride is: at skill 100 and 1, you walk 8 percent faster. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Exploration skill's quicker stride is: at skill 100 and 1, you walk 8 percent faster. 1 is as made, 0 turns it off, 3 is the most. Needs Exploration skill. This is a server setting.");
             CysaRa.Content.SkillTuning.Herbalist = Range(SecPlayer, "Herbalist skill strength", 1f, 0f, 3f,
-                "How strong the Herbalist skill's effects are, as a multiplier on both of its effect settings. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Herbalist skill's effects are, as a multiplier on both of its effect settings. 1 is as made, 0 turns it off, 3 is the most. Needs Herbalist skill. This is a server setting.");
             CysaRa.Content.SkillTuning.HerbalistHerb = Range(SecPlayer, "Herbalist skill extra herb strength", 1f, 0f, 3f,
-                "How strong the Herbalist skill's extra herbs are: at skill 100 and 1, a picked herb has a one in two chance of giving one more. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Herbalist skill's extra herbs are: at skill 100 and 1, a picked herb has a one in two chance of giving one more. 1 is as made, 0 turns it off, 3 is the most. Needs Herbalist skill. This is a server setting.");
             CysaRa.Content.SkillTuning.HerbalistMead = Range(SecPlayer, "Herbalist skill mead strength", 1f, 0f, 3f,
-                "How strong the Herbalist skill's sooner draughts are: at skill 100 and 1, a potion's effect on you and the wait for the next run out 30 percent sooner, at most three quarters. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Herbalist skill's sooner draughts are: at skill 100 and 1, a potion's effect on you and the wait for the next run out 30 percent sooner, at most three quarters. 1 is as made, 0 turns it off, 3 is the most. Needs Herbalist skill. This is a server setting.");
             CysaRa.Content.SkillTuning.Dodge = Range(SecPlayer, "Dodge skill strength", 1f, 0f, 3f,
-                "How strong the Dodge skill's effects are: at skill 100 and 1, a dodge costs a quarter less stamina, at most 60 percent, and the double tap to dodge waits a tenth of a second longer. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Dodge skill's effects are: at skill 100 and 1, a dodge costs a quarter less stamina, at most 60 percent, and the double tap to dodge waits a tenth of a second longer. 1 is as made, 0 turns it off, 3 is the most. Needs Dodge skill bonuses. This is a server setting.");
             CysaRa.Content.SkillTuning.Sneak = Range(SecPlayer, "Sneak skill strength", 1f, 0f, 3f,
-                "How strong the Sneak skill's effect is: at skill 100 and 1, you move half again as fast while crouching. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Sneak skill's effect is: at skill 100 and 1, you move half again as fast while crouching. 1 is as made, 0 turns it off, 3 is the most. Needs Sneak skill bonuses. This is a server setting.");
             CysaRa.Content.SkillTuning.Hunting = Range(SecPlayer, "Hunting skill strength", 1f, 0f, 3f,
-                "How strong the Hunting skill's effects are, as a multiplier on each of its effect settings. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Hunting skill's effects are, as a multiplier on each of its effect settings. 1 is as made, 0 turns it off, 3 is the most. Needs Hunting skill. This is a server setting.");
             CysaRa.Content.SkillTuning.HuntingBow = Range(SecPlayer, "Hunting skill bow strength", 1f, 0f, 3f,
-                "How strong the Hunting skill's help with the bow is: its draw, stamina, reloading, critical arrows against prey and arrows found again grow with the skill by this much. Needs Hunting steadies the bow. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Hunting skill's help with the bow is: its draw, stamina, reloading, critical arrows against prey and arrows found again grow with the skill by this much. Needs Hunting skill and Hunting steadies the bow. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.HuntingStalk = Range(SecPlayer, "Hunting skill stalking strength", 1f, 0f, 3f,
-                "How strong the Hunting skill's stalking is: at skill 100 and 1, you move a quarter faster while crouching with a bow, crossbow, spear or knife. Needs Sneak skill bonuses. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Hunting skill's stalking is: at skill 100 and 1, you move a quarter faster while crouching with a bow, crossbow, spear or knife. Needs Hunting skill and Sneak skill bonuses. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.HuntingYield = Range(SecPlayer, "Hunting skill yield strength", 1f, 0f, 3f,
-                "How strong the Hunting skill's bigger yield is: at skill 100 and 1, prey you kill drops a quarter more for each star past the first. Needs Hunting more meat from starred prey. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Hunting skill's bigger yield is: at skill 100 and 1, prey you kill drops a quarter more for each star past the first. Needs Hunting skill and Hunting more meat from starred prey. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.Strength = Range(SecPlayer, "Strength skill strength", 1f, 0f, 3f,
                 "How strong the Strength skill's effect is: how much harder your bows and crossbows pull as the skill grows. Needs Bow strength. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
         }
@@ -700,13 +700,13 @@ namespace CysaRa
             CysaRa.Content.SpellMarks.Enabled = Bind(SecWorld, "Spell marks", false,
                 "Ember, Frost, Fracture, Thunder and Rootbinder marks on gear can follow a blow with the matching staff's burst, and a Ward mark raises a shield around you when a blow takes much of your health. Needs Loot rarity. This is a server setting.");
             CysaRa.Content.SpellMarks.Chance = Range(SecWorld, "Spell mark chance", 0, 0, 100,
-                "The chance in a hundred that a blow with a weapon bearing an Ember, Frost, Fracture, Thunder or Rootbinder mark casts its burst; a Ward mark's shield does not roll it. 0 casts no bursts. This is a server setting.");
+                "The chance in a hundred that a blow with a weapon bearing an Ember, Frost, Fracture, Thunder or Rootbinder mark casts its burst; a Ward mark's shield does not roll it. 0 casts no bursts. Needs Spell marks. This is a server setting.");
             CysaRa.Content.SpellMarks.Bite = Range(SecWorld, "Spell mark burst strength", 0.5f, 0.05f, 2f,
-                "How much damage a spell mark's burst deals, as a share of the mark's strength: 0.5 is half. This is a server setting.");
+                "How much damage a spell mark's burst deals, as a share of the mark's strength: 0.5 is half. Needs Spell marks. This is a server setting.");
             CysaRa.Content.SpellMarks.Rest = Range(SecWorld, "Spell mark rest seconds", 6f, 0.5f, 60f,
-                "How many seconds pass before a spell mark casts again; the burst and the ward each keep their own wait. This is a server setting.");
+                "How many seconds pass before a spell mark casts again; the burst and the ward each keep their own wait. Needs Spell marks. This is a server setting.");
             CysaRa.Content.SpellMarks.Hard = Range(SecWorld, "Ward mark blow percent", 25, 5, 100,
-                "How many percent of your most health one blow must take before a Ward mark raises its shield. This is a server setting.");
+                "How many percent of your most health one blow must take before a Ward mark raises its shield. Needs Spell marks. This is a server setting.");
         }
 
         /// <summary>
@@ -719,9 +719,9 @@ namespace CysaRa
             CysaRa.Content.StationAutomation.Enabled = Bind(SecCraft, "Stations fuel themselves", false,
                 "Smelters, kilns, fires, cooking stations and the like take their fuel and what they work on from the chests around them, and can put what they made back, so they keep going while you are away. This is a server setting.");
             CysaRa.Content.StationAutomation.KilnStopsAt = Bind(SecCraft, "Kiln stops at", 0,
-                "A kiln is no longer fed once the chests around it hold this many of one of its products. 0 never stops it. This is a server setting.");
+                "A kiln is no longer fed once the chests around it hold this many of one of its products. 0 never stops it. Needs Stations fuel themselves. This is a server setting.");
             CysaRa.Content.StationAutomation.LeaveInChests = Bind(SecCraft, "Stations leave in chests", 0,
-                "How many of each thing a station leaves behind, counted over all the chests it takes from. 0 takes everything it needs. This is a server setting.");
+                "How many of each thing a station leaves behind, counted over all the chests it takes from. 0 takes everything it needs. Needs Stations fuel themselves. This is a server setting.");
         }
 
         /// <summary>

@@ -123,13 +123,13 @@ namespace CysaRa
         private void BindPackStationRules()
         {
             CysaRa.Content.StationRules.Ranges = Bind(SecCraft, "Station chest range", "",
-                "How far, in metres, each kind of station reaches for chests to fuel itself from, as a comma list of kind:metres like kiln:15, smelter:20, all:10. A reach is held between 1 and 100; a kind left out keeps its own reach. Empty changes nothing. This is a server setting.");
+                "How far, in metres, each kind of station reaches for chests to fuel itself from, as a comma list of kind:metres like kiln:15, smelter:20, all:10. A reach is held between 1 and 100; a kind left out keeps its own reach. Empty changes nothing. Needs Stations fuel themselves. This is a server setting.");
             CysaRa.Content.StationRules.Keeps = Bind(SecCraft, "Station keeps in chests", "",
-                "How many of an item the stations leave in the chests they fuel themselves from, as a comma list of item:count like Wood:50, Coal:20. An item left out follows the stations' own count to leave in chests. Empty changes nothing. This is a server setting.");
+                "How many of an item the stations leave in the chests they fuel themselves from, as a comma list of item:count like Wood:50, Coal:20. An item left out follows the stations' own count to leave in chests. Empty changes nothing. Needs Stations fuel themselves. This is a server setting.");
             CysaRa.Content.StationRules.MostMade = Bind(SecCraft, "Station max production", "",
-                "A kind of station stops filling itself once the chests it uses hold this many of what it makes, as a comma list of kind:count like kiln:200. 0 or a kind left out sets no limit. Empty changes nothing. This is a server setting.");
+                "A kind of station stops filling itself once the chests it uses hold this many of what it makes, as a comma list of kind:count like kiln:200. 0 or a kind left out sets no limit. Empty changes nothing. Needs Stations fuel themselves. This is a server setting.");
             CysaRa.Content.StationRules.ByKind = Bind(SecCraft, "Stations fuel themselves by kind", "",
-                "Which kinds of station fuel themselves, and with what, for everyone, as a comma list like Smelter=on 20, Cooking station=off, Oven=on !RawMeat. A kind left out follows Stations fuel themselves. Empty changes nothing. This is a server setting.");
+                "Which kinds of station fuel themselves, and with what, for everyone, as a comma list like Smelter=on 20, Cooking station=off, Oven=on !RawMeat. A kind left out follows Stations fuel themselves. Empty changes nothing. Needs Stations fuel themselves. This is a server setting.");
             CysaRa.Content.StationRules.YourByKind = Own(Config.Bind(SecCraft, "Your stations by kind", "",
                 "Your own choice of which kinds of station fuel themselves, written like Stations fuel themselves by kind, on top of the server's. Empty keeps the server's choice. On a server that controls player options, the server's value is used while you are connected."), "");
         }
@@ -307,7 +307,7 @@ namespace CysaRa
         {
             CysaRa.Content.TamePets.Limit = Range(SecQoL, "Pets per player", CysaRa.Content.TameKnockoutMath.LimitDefault,
                 CysaRa.Content.TameKnockoutMath.LimitMin, CysaRa.Content.TameKnockoutMath.LimitMax,
-                "How many of their tames each player may mark as pets. This is a server setting.");
+                "How many of their tames each player may mark as pets. Needs Tames get knocked out. This is a server setting.");
         }
 
         /// <summary>
@@ -349,9 +349,9 @@ namespace CysaRa
         private void BindPackTameWindow()
         {
             CysaRa.Content.TameWindow.Key = Config.Bind(SecQoL, "Tame window key", KeyboardShortcut.Empty,
-                "Press it while looking at a tame, or riding one, to open its window: what it eats, its care, skills, traits and kin, with buttons to order it, mark it as a pet or rename it. Empty opens no window.");
+                "Press it while looking at a tame, or riding one, to open its window: what it eats, its care, skills, traits and kin, with buttons to order it, mark it as a pet or rename it. Empty opens no window. Needs Tame skills.");
             CysaRa.Content.TameWindow.LongText = Config.Bind(SecQoL, "Tame window long text", false,
-                "A tame's hover text and its animal label list each skill in full instead of the short line that points to the tame window.");
+                "A tame's hover text and its animal label list each skill in full instead of the short line that points to the tame window. Needs Tame skills.");
         }
 
         /// <summary>Binds the tamer steward; "Tamer steward" is the key HookGate names.</summary>
@@ -406,13 +406,13 @@ namespace CysaRa
         private void BindPackThogn()
         {
             CysaRa.Content.Thogn.Enabled = Bind("0 - Features", "Thogn boss", false,
-                "Adds Thogn the Unanswering, a Dverger mage boss in his own body, called once the Queen has fallen by laying a Fourth Horn, made at a black forge, at his rune stone. Off, as it starts, adds nothing: no horn and no boss. This is a server setting.");
+                "Adds Thogn the Unanswering, a Dverger mage boss in his own body, called once the Queen has fallen by laying a Fourth Horn, made at a black forge, at his rune stone. Off, as it starts, adds nothing unless All CysaRa bosses is on: no horn and no boss. This is a server setting.");
             CysaRa.Content.Thogn.Health = Range(SecWorld, "Thogn health", 24000f, 10f, 200000f,
-                "How much health Thogn has. With more players nearby he takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Thogn boss on. This is a server setting.");
+                "How much health Thogn has. With more players nearby he takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Thogn boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.Thogn.Damage = Range(SecWorld, "Thogn damage", 150f, 1f, 2000f,
-                "How hard Thogn's attacks land before your armour; each of his spells takes its share of this one number. Needs Thogn boss on. This is a server setting.");
+                "How hard Thogn's attacks land before your armour; each of his spells takes its share of this one number. Needs Thogn boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.Thogn.Size = Range(SecWorld, "Thogn size", 1.6f, 0.5f, 3f,
-                "Scales Thogn's body; 1 is a Dverger's height. Needs Thogn boss on. This is a server setting.");
+                "Scales Thogn's body; 1 is a Dverger's height. Needs Thogn boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.Thogn.WeakTo = Choice(SecWorld, "Thogn weak to", "Poison",
                 new[] { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" },
                 "Which kind of damage bites deeper into Thogn. None leaves him evenly armoured. Needs Thogn boss on. This is a server setting.");
@@ -420,7 +420,7 @@ namespace CysaRa
                 new[] { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" },
                 "Which kind of damage barely troubles Thogn. Set it to the same kind as Thogn weak to and the weakness wins. Needs Thogn boss on. This is a server setting.");
             CysaRa.Content.Thogn.Arrive = Range(SecWorld, "Thogn arrival distance", 14f, 0f, 90f,
-                "How far from his rune stone Thogn appears, in metres. 0 brings him at the stone itself. Needs Thogn boss on. This is a server setting.");
+                "How far from his rune stone Thogn appears, in metres. 0 brings him at the stone itself. Needs Thogn boss or All CysaRa bosses on. This is a server setting.");
         }
 
         /// <summary>
@@ -433,7 +433,7 @@ namespace CysaRa
         private void BindPackThognPowers()
         {
             CysaRa.Content.ThognPowers.Stages = Bind(SecWorld, "Thogn stages", false,
-                "As Thogn loses health he goes through three stages, hitting harder at each and telling everyone near. What happens in each stage has its own settings. Off, as it starts, leaves him one stage from full health to dead. Needs Thogn boss on. This is a server setting.");
+                "As Thogn loses health he goes through three stages, hitting harder at each and telling everyone near. What happens in each stage has its own settings. Off, as it starts, leaves him one stage from full health to dead. Needs Thogn boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.ThognPowers.SecondPhase = Range(SecWorld, "Thogn second stage health", 65, 5, 95,
                 "The health, in percent, at which Thogn's second stage starts. Needs Thogn stages on. This is a server setting.");
             CysaRa.Content.ThognPowers.ThirdPhase = Range(SecWorld, "Thogn third stage health", 30, 5, 95,
@@ -473,13 +473,13 @@ namespace CysaRa
         private void BindPackUlfarr()
         {
             CysaRa.Content.Ulfarr.Enabled = Bind("0 - Features", "Ulfarr boss", false,
-                "Adds Ulfarr the Unfed, a boss built on the Fenring cultist in his own body, called once Moder has fallen by laying an Unfed Portion, cooked at a cauldron, on his Feeding Stone. Off, as it starts, adds nothing: no portion and no boss. This is a server setting.");
+                "Adds Ulfarr the Unfed, a boss built on the Fenring cultist in his own body, called once Moder has fallen by laying an Unfed Portion, cooked at a cauldron, on his Feeding Stone. Off, as it starts, adds nothing unless All CysaRa bosses is on: no portion and no boss. This is a server setting.");
             CysaRa.Content.Ulfarr.Health = Range(SecWorld, "Ulfarr health", 14000f, 10f, 200000f,
-                "How much health Ulfarr has. With more players nearby he takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Ulfarr boss on. This is a server setting.");
+                "How much health Ulfarr has. With more players nearby he takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.Ulfarr.Damage = Range(SecWorld, "Ulfarr damage", 110f, 1f, 2000f,
-                "How hard Ulfarr's claws land before your armour; his other attacks are worked out from this one number. Needs Ulfarr boss on. This is a server setting.");
+                "How hard Ulfarr's claws land before your armour; his other attacks are worked out from this one number. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.Ulfarr.Size = Range(SecWorld, "Ulfarr size", 1.5f, 0.5f, 3f,
-                "Scales Ulfarr and his reach with him; 1 is a Fenring's height. Needs Ulfarr boss on. This is a server setting.");
+                "Scales Ulfarr and his reach with him; 1 is a Fenring's height. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.Ulfarr.WeakTo = Choice(SecWorld, "Ulfarr weak to", "Fire",
                 new[] { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" },
                 "Which kind of damage bites deeper into Ulfarr. None leaves him evenly armoured. Needs Ulfarr boss on. This is a server setting.");
@@ -487,7 +487,7 @@ namespace CysaRa
                 new[] { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" },
                 "Which kind of damage barely troubles Ulfarr. Set it to the same kind as Ulfarr weak to and the weakness wins. Needs Ulfarr boss on. This is a server setting.");
             CysaRa.Content.Ulfarr.Arrive = Range(SecWorld, "Ulfarr arrival distance", 22f, 0f, 90f,
-                "How far from the Feeding Stone Ulfarr comes down, in metres, facing it. 0 brings him at the stone itself. Needs Ulfarr boss on. This is a server setting.");
+                "How far from the Feeding Stone Ulfarr comes down, in metres, facing it. 0 brings him at the stone itself. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
         }
 
         /// <summary>
@@ -500,7 +500,7 @@ namespace CysaRa
         private void BindPackUlfarrPowers()
         {
             CysaRa.Content.UlfarrPowers.Stages = Bind(SecWorld, "Ulfarr stages", false,
-                "As Ulfarr loses health he goes through three stages, hitting harder at each and telling everyone near. What happens in each stage has its own settings. Off, as it starts, leaves him one stage from full health to dead. Needs Ulfarr boss on. This is a server setting.");
+                "As Ulfarr loses health he goes through three stages, hitting harder at each and telling everyone near. What happens in each stage has its own settings. Off, as it starts, leaves him one stage from full health to dead. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.SecondPhase = Range(SecWorld, "Ulfarr second stage health", 65, 5, 95,
                 "The health, in percent, at which Ulfarr's second stage, the Pack, starts. Needs Ulfarr stages on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.ThirdPhase = Range(SecWorld, "Ulfarr third stage health", 30, 5, 95,
@@ -508,7 +508,7 @@ namespace CysaRa
             CysaRa.Content.UlfarrPowers.DamageStep = Range(SecWorld, "Ulfarr damage step", 1.2f, 1f, 3f,
                 "Each stage past the first multiplies Ulfarr's hits by this: at 1.2 the second stage hits 1.2 times as hard and the third 1.44 times. Needs Ulfarr stages on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.Pounce = Bind(SecWorld, "Ulfarr pounce", false,
-                "Ulfarr leaps at the farthest player 8 to 32 metres from him and strikes where he lands, more often at each stage while Ulfarr stages is on. Needs Ulfarr boss on. This is a server setting.");
+                "Ulfarr leaps at the farthest player 8 to 32 metres from him and strikes where he lands, more often at each stage while Ulfarr stages is on. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.PounceRest = Range(SecWorld, "Ulfarr pounce rest", 14f, 4f, 120f,
                 "How many seconds Ulfarr rests between pounces at his first stage; each later stage divides the rest by 1.15. Needs Ulfarr pounce on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.Pack = Bind(SecWorld, "Ulfarr pack", false,
@@ -537,13 +537,13 @@ namespace CysaRa
         private void BindPackVordr()
         {
             CysaRa.Content.Vordr.Enabled = Bind("0 - Features", "Vordr boss", false,
-                "Adds Vordr, the drowned king, a boss built on the abomination in his own body, called once the Elder has fallen by laying a Drowned Ember, worked at a forge, at his altar. Off, as it starts, adds nothing: no ember and no boss. This is a server setting.");
+                "Adds Vordr, the drowned king, a boss built on the abomination in his own body, called once the Elder has fallen by laying a Drowned Ember, worked at a forge, at his altar. Off, as it starts, adds nothing unless All CysaRa bosses is on: no ember and no boss. This is a server setting.");
             CysaRa.Content.Vordr.Health = Range(SecWorld, "Vordr health", 8000f, 10f, 100000f,
-                "How much health Vordr has. With more players nearby he takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Vordr boss on. This is a server setting.");
+                "How much health Vordr has. With more players nearby he takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Vordr boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.Vordr.Damage = Range(SecWorld, "Vordr damage", 135f, 1f, 2000f,
-                "How hard Vordr's hardest blow lands before your armour; his other weapons are scaled against it. Needs Vordr boss on. This is a server setting.");
+                "How hard Vordr's hardest blow lands before your armour; his other weapons are scaled against it. Needs Vordr boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.Vordr.Size = Range(SecWorld, "Vordr size", 1f, 0.2f, 4f,
-                "Scales Vordr; 1 is an abomination's frame. Needs Vordr boss on. This is a server setting.");
+                "Scales Vordr; 1 is an abomination's frame. Needs Vordr boss or All CysaRa bosses on. This is a server setting.");
         }
 
         /// <summary>
@@ -555,7 +555,7 @@ namespace CysaRa
         private void BindPackVordrPowers()
         {
             CysaRa.Content.VordrPowers.Stages = Bind(SecWorld, "Vordr stages", false,
-                "As Vordr loses health he goes through three stages, the third only with Vordr fire on, telling everyone near. What happens in each stage has its own settings. Off, as it starts, leaves him one stage from full health to dead. Needs Vordr boss on. This is a server setting.");
+                "As Vordr loses health he goes through three stages, the third only with Vordr fire on, telling everyone near. What happens in each stage has its own settings. Off, as it starts, leaves him one stage from full health to dead. Needs Vordr boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.VordrPowers.SecondPhase = Range(SecWorld, "Vordr second stage health", 60, 5, 95,
                 "The health, in percent, at which Vordr's second stage starts. Needs Vordr stages on. This is a server setting.");
             CysaRa.Content.VordrPowers.ThirdPhase = Range(SecWorld, "Vordr third stage health", 30, 5, 95,
@@ -573,7 +573,7 @@ namespace CysaRa
             CysaRa.Content.VordrPowers.Fire = Bind(SecWorld, "Vordr fire", false,
                 "At his third stage every blow of Vordr's carries fire; fire hurts him less and frost more. Needs Vordr stages on. This is a server setting.");
             CysaRa.Content.VordrPowers.Reeds = Bind(SecWorld, "Vordr reed wall", false,
-                "On a rest Vordr raises a ring of roots around the fight, cleared the moment he dies. It does not need Vordr stages. Needs Vordr boss on. This is a server setting.");
+                "On a rest Vordr raises a ring of roots around the fight, cleared the moment he dies. It does not need Vordr stages. Needs Vordr boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.VordrPowers.ReedCount = Range(SecWorld, "Vordr reed count", 12, 4, 24,
                 "How many roots stand in Vordr's ring. Needs Vordr reed wall on. This is a server setting.");
             CysaRa.Content.VordrPowers.ReedRest = Range(SecWorld, "Vordr reed rest", 40f, 10f, 300f,
@@ -622,7 +622,7 @@ namespace CysaRa
             CysaRa.Content.UnderwaterSonar.Readout = Own(Config.Bind(SecPlayer, "Dive readout", false,
                 "While your head is under water, a line over the breath bar shows the depth, the air left and the nearest known site, and with Sea guardians on the nearest sea chest. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.UnderwaterSonar.Charts = Bind("10 - Sailing", "Sea charts", false,
-                "Sea charts can be read: one pins the nearest sunken sites on the map, and a treasure chart, with Sea guardians on, a distant treasure site. Needs the diving gear. This is a server setting.");
+                "Sea charts can be read: one pins the nearest sunken sites on the map, and a treasure chart, with Sea guardians on, a distant treasure site. Needs Underwater world. This is a server setting.");
         }
 
         /// <summary>Binds the unlock book; the key is the one Step aside and the pilots name.</summary>
@@ -729,7 +729,7 @@ namespace CysaRa
                 new[] { CysaRa.Content.VillageReturn.Off, CysaRa.Content.VillageReturn.Respawn, CysaRa.Content.VillageReturn.Immortal },
                 "What happens to a villager who falls. Off: they stay dead. Respawn: a fresh villager with their home, role, name and level comes back after Villager return minutes, when no player is near. Immortal: a killing blow is stopped, and they flee when badly hurt and mend. Needs Village. This is a server setting.");
             CysaRa.Content.VillageReturn.ReturnMinutes = Range(SecWorld, "Villager return minutes", 10, 1, 120,
-                "How many minutes a fallen villager takes to come back. Needs Villagers who fall set to Respawn. This is a server setting.");
+                "How many minutes a fallen villager takes to come back. Needs Village, and Villagers who fall set to Respawn. This is a server setting.");
         }
 
         /// <summary>Binds the village styles; they need Village.</summary>

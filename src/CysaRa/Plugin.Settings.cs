@@ -34,13 +34,13 @@ namespace CysaRa
             HornCallsThemOver = Bind(SecQoL, "Horn calls them over", false,
                 "Sounding a companion horn, unless you crouch, also calls your companions over to you. Needs Companions. This is a server setting.");
             HornLeavesStayers = Bind(SecQoL, "Horn leaves stayers", false,
-                "Companions told to stay keep their place when a horn is sounded. This is a server setting.");
+                "Companions told to stay keep their place when a horn calls them over. Needs Horn calls them over and Companions. This is a server setting.");
             QuickFillKey = Config.Bind(SecQoL, "Quick fill key", KeyboardShortcut.Empty,
                 "Hold this key while you use a station to fill it with as much of its fuel or ore from your bag as fits, when Quick fill stations is on. Empty turns the key off.");
             ShowOreSupport = Own(Config.Bind(SecQoL, "Show ore support", false,
                 "While a pickaxe is in hand, the ore deposit you look at shows how each piece is held up: green on the ground, amber held by its neighbours, red hanging from nothing. On a server that controls player options, the server's value is used while you are connected."), false);
             PaintRoadKey = Config.Bind(SecQoL, "Paint road key", KeyboardShortcut.Empty,
-                "Hold this key on a carried map to paint roads on it. Empty turns the key off.");
+                "Hold this key on a carried map to paint roads on it. Empty turns the key off. Needs Paint roads on carried maps and Carried maps.");
             PlacedPickablesNotFarmable = Bind(SecQoL, "Placed pickables not farmable", false,
                 "Berries, mushrooms and other pickables placed by players cannot be picked for their loot, only by the player who placed them. This is a server setting.");
             TieredPortalGlow = Own(Config.Bind(SecQoL, "Tiered portal glow", 1f, new ConfigDescription(
@@ -82,9 +82,9 @@ namespace CysaRa
             CartHitchEnabled = Bind(SecQoL, "Cart hitch enabled", false,
                 "Lets you hitch a nearby cart with the cart hitch key, without walking into its shafts. This is a server setting.");
             CartHitchRange = Range(SecQoL, "Cart hitch range", 5f, 2f, 10f,
-                "How far, in metres, the cart hitch key reaches for a cart (2 to 10). This is a server setting.");
+                "How far, in metres, the cart hitch key reaches for a cart (2 to 10). Needs Cart hitch enabled. This is a server setting.");
             CartHitchKey = Config.Bind(SecQoL, "Cart hitch key", KeyboardShortcut.Empty,
-                "The key that hitches or unhitches a cart near you. Empty turns the key off.");
+                "The key that hitches or unhitches a cart near you. Empty turns the key off. Needs Cart hitch enabled.");
             SaddleSeatHeight = Own(Config.Bind(SecQoL, "Saddle seat height", 0f,
                 "Lifts or lowers where you sit on a mount, in metres, to fit the saddle. 0 keeps the worked out seat. On a server that controls player options, the server's value is used while you are connected."), 0f);
             SkipIntroEnabled = Config.Bind(SecQoL, "Skip intro", false,
@@ -185,7 +185,7 @@ namespace CysaRa
             HudLayoutEnabled = Config.Bind(SecQoL, "Move HUD pieces", false,
                 "Lets you move the parts of the HUD where you want them with the HUD layout key.");
             HudLayoutKey = Config.Bind(SecQoL, "HUD layout key", KeyboardShortcut.Empty,
-                "The key that opens the HUD layout editor, to move the parts of the HUD. Empty turns the key off.");
+                "The key that opens the HUD layout editor, to move the parts of the HUD. Empty turns the key off. Needs Move HUD pieces.");
             RadialMenuPage = Own(Config.Bind(SecQoL, "Radial menu page", false,
                 "Adds a page to the radial menu with buttons for CysaRa's keys and settings. On a server that controls player options, the server's value is used while you are connected."), false);
             PanelScaleSetting = Config.Bind(SecQoL, "Panel scale", 0f,
@@ -261,7 +261,7 @@ namespace CysaRa
             UnderwaterDiving = Bind(SecPlayer, "Underwater diving", false,
                 "Lets players dive under water with the dive key and swim there while their breath lasts. This is a server setting.");
             DivingBreathSeconds = Bind(SecPlayer, "Diving breath seconds", 45f,
-                "How many seconds a player can hold their breath under water while diving, before skill, diving gear and potions lengthen it. This is a server setting.");
+                "How many seconds a player can hold their breath under water while diving, before skill, diving gear and potions lengthen it. Needs Underwater diving. This is a server setting.");
             DiveKey = Config.Bind(SecPlayer, "Dive key", KeyboardShortcut.Empty,
                 "The key that dives under water while swimming, when Underwater diving is on. Empty turns the key off.");
             DodgeKey = Config.Bind(SecPlayer, "Dodge key", KeyboardShortcut.Empty,
@@ -289,7 +289,7 @@ namespace CysaRa
             NewSkillStrength = Range(SecPlayer, "New skill strength", 1f, 0.25f, 3f,
                 "How strong the effects of CysaRa's own skills are (0.25 to 3). 1 is as made. This is a server setting.");
             MountWhistleKey = Config.Bind(SecPlayer, "Mount whistle key", KeyboardShortcut.Empty,
-                "The key that whistles for your mount to come to you. Empty turns the key off.");
+                "The key that whistles for your mount to come to you. Empty turns the key off. Needs Mounts.");
             CrouchHeight = Bind(SecPlayer, "Crouch height", 0.7f,
                 "How tall your body is while crouching, as a share of standing height (0.5 to 1), when Smaller body when crouching is on. This is a server setting.");
             WaterWorkedOutBy = Bind(SecPlayer, "Water worked out by", "",
@@ -301,11 +301,11 @@ namespace CysaRa
             ShowEverySkill = Own(Config.Bind(SecPlayer, "Show every skill from the start", false,
                 "The skills window lists every skill from the start, not only those you have raised. On a server that controls player options, the server's value is used while you are connected."), false);
             QuickFood1Key = Config.Bind(SecPlayer, "Quick food 1 key", KeyboardShortcut.Empty,
-                "The key that eats the food in the equipment panel's first food slot. Empty turns the key off.");
+                "The key that eats the food in the equipment panel's first food slot. Empty turns the key off. Needs Equipment and quick slots allowed and Equipment and quick slots.");
             QuickFood2Key = Config.Bind(SecPlayer, "Quick food 2 key", KeyboardShortcut.Empty,
-                "The key that eats the food in the equipment panel's second food slot. Empty turns the key off.");
+                "The key that eats the food in the equipment panel's second food slot. Empty turns the key off. Needs Equipment and quick slots allowed and Equipment and quick slots.");
             QuickFood3Key = Config.Bind(SecPlayer, "Quick food 3 key", KeyboardShortcut.Empty,
-                "The key that eats the food in the equipment panel's third food slot. Empty turns the key off.");
+                "The key that eats the food in the equipment panel's third food slot. Empty turns the key off. Needs Equipment and quick slots allowed and Equipment and quick slots.");
             SmallerCrouchBody = Bind(SecPlayer, "Smaller body when crouching", false,
                 "Your body gets shorter while crouching, so you fit through low gaps. Standing up waits until there is room. This is a server setting.");
             WeaponsInWater = Bind(SecPlayer, "Weapons in water", false,
@@ -331,7 +331,7 @@ namespace CysaRa
             MapOnlyAtTables = Bind(SecWorld, "Map only at cartography tables", false,
                 "The world map only opens while you stand at a map table. This is a server setting.");
             CarriedMapRoads = Bind(SecWorld, "Paint roads on carried maps", false,
-                "Lets players paint roads on carried maps with the paint road key. This is a server setting.");
+                "Lets players paint roads on carried maps with the paint road key. Needs Carried maps. This is a server setting.");
             VehiclesComeApartWithCargo = Bind(SecWorld, "Vehicles come apart with cargo", false,
                 "Carts and ships can be taken apart with the hammer with their cargo still in them, not only once they are empty. This is a server setting.");
             EverythingFloats = Bind(SecWorld, "Everything floats", false,
@@ -369,7 +369,7 @@ namespace CysaRa
             SeaSerpentAlertAllowed = Bind(SecWorld, "Sea serpent alert allowed", false,
                 "Lets players be warned when a sea serpent comes within Sea serpent alert range of them while they are on a ship. This is a server setting.");
             SeaSerpentAlertRange = Bind(SecWorld, "Sea serpent alert range", 80f,
-                "How near, in metres, a sea serpent comes before the sea serpent alert warns you. This is a server setting.");
+                "How near, in metres, a sea serpent comes before the sea serpent alert warns you (20 to 200). Needs Sea serpent alert allowed and Sea serpent alert. This is a server setting.");
             SailingSkillEnabled = Bind(SecWorld, "Sailing skill enabled", false,
                 "Adds the Sailing skill on its own, even with New skills enabled off. This is a server setting.");
             ExploreRadiusSea = Bind(SecWorld, "Explore radius sea", 1f,
@@ -385,17 +385,17 @@ namespace CysaRa
             TieredPortalsEnabled = Bind(SecWorld, "Tiered portals enabled", false,
                 "Adds portals of higher tiers, built from better materials, each tier bringing perks of its own that show when you look at it. This is a server setting.");
             SilverPortalFollowsItsTier = Bind(SecWorld, "Silver portal follows its tier", false,
-                "Silver and higher portals carry only the metals and ores their tier allows; off, they let every item through. This is a server setting.");
+                "Silver and higher portals carry only the metals and ores their tier allows; off, they let every item through. Needs Tiered portals enabled. This is a server setting.");
             WaterFlowSeconds = Bind(SecWorld, "Water flow seconds", 0f,
-                "How many seconds flowing water takes to spread one step. 0 keeps the built-in speed. This is a server setting.");
+                "How many seconds flowing water takes to spread one step. 0 keeps the built-in speed. Needs Flowing water. This is a server setting.");
             WaterCellsPerSource = Bind(SecWorld, "Water cells per source", 200,
-                "How much water one flowing water source can spread, in cells. This is a server setting.");
+                "How much water one flowing water source can spread, in cells. Needs Flowing water. This is a server setting.");
             WaterSpreadDistance = Bind(SecWorld, "Water spread distance", 0,
-                "How far, in metres, flowing water may spread from its source. 0 sets no limit besides Water cells per source. This is a server setting.");
+                "How far, in metres, flowing water may spread from its source. 0 sets no limit besides Water cells per source. Needs Flowing water. This is a server setting.");
             WaterCellsInWorld = Bind(SecWorld, "Water cells in world", 5000,
-                "The most cells of flowing water the whole world can hold at once. This is a server setting.");
+                "The most cells of flowing water the whole world can hold at once. Needs Flowing water. This is a server setting.");
             WaterSourcesPerPlayer = Bind(SecWorld, "Water sources per player", 10,
-                "How many flowing water sources each player may place. 0 sets no limit. This is a server setting.");
+                "How many flowing water sources each player may place. 0 sets no limit. Needs Flowing water. This is a server setting.");
             WaterfallsEnabled = Bind(SecWorld, "Waterfalls enabled", false,
                 "Adds a waterfall piece: built at an edge, it pours a sheet of water down to whatever is below. This is a server setting.");
             WaterfallMaxDrop = Range(SecWorld, "Waterfall max drop", 40f, 5f, 100f,

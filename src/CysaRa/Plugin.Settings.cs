@@ -433,7 +433,7 @@ namespace CysaRa
             PortalStations = Bind(SecWorld, "Portal stations", "Off",
                 "Off is the game's own. Stations adds a portal tier that works as a station, when Tiered portals enabled is on; Stations and travel stone adds the travel stone too, which opens the portal picker wherever you are, to travel to a portal you choose. This is a server setting.");
             TravelStoneCooldown = Range(SecWorld, "Travel stone cooldown", 15, 1, 240,
-                "How many minutes the travel stone waits after a trip before it works again (1 to 240). This is a server setting.");
+                "How many minutes the travel stone waits after a trip before it works again (1 to 240). Needs Portal stations set to Stations and travel stone. This is a server setting.");
             ServerListEnabled = Config.Bind(SecWorld, "Server list enabled", false,
                 "Lists this server on CysaRa's server list, so players can find and join it.");
             ServerListName = Config.Bind(SecWorld, "Server list name", "",
@@ -513,7 +513,7 @@ namespace CysaRa
             BuildCameraAllowed = Bind(SecBuild, "Build camera", false,
                 "Lets players fly a free camera around their building with the build camera key, to look at it from anywhere. This is a server setting.");
             BuildCameraPlacement = Bind(SecBuild, "Build camera placement", false,
-                "Lets you place and remove pieces while looking through the build camera. This is a server setting.");
+                "Lets you place and remove pieces while looking through the build camera. Needs Build camera. This is a server setting.");
             BuildCameraReach = Bind(SecBuild, "Build camera reach", 50f,
                 "How far, in metres, you can at least place and remove pieces from the build camera (10 to 100), when Build camera placement is on; a longer reach of your own is kept. This is a server setting.");
             GroundCollectRange = Bind(SecBuild, "Ground collect range", 10f,
@@ -523,9 +523,9 @@ namespace CysaRa
             GroundCollectDelay = Bind(SecBuild, "Ground collect delay", 10f,
                 "How many seconds an item lies on the ground before a chest picks it up (2 to 900), when Chests collect items on the ground is on. This is a server setting.");
             BuildCameraDistance = Bind(SecBuild, "Build camera distance", 0f,
-                "How far, in metres, the build camera may move from your character. 0 sets no limit. This is a server setting.");
+                "How far, in metres, the build camera may move from your character. 0 sets no limit. Needs Build camera. This is a server setting.");
             BuildCameraSpeed = Bind(SecBuild, "Build camera speed", 100f,
-                "The fastest the build camera flies (2 to 100); a faster free camera is slowed to it and a slower one is left as it is. This is a server setting.");
+                "The fastest the build camera flies (2 to 100); a faster free camera is slowed to it and a slower one is left as it is. Needs Build camera. This is a server setting.");
             BuildCameraWheelTurns = Own(Config.Bind(SecBuild, "Build camera wheel turns pieces", false,
                 "While placing from the build camera, the mouse wheel turns the piece in your hand instead of changing how fast the camera flies. On a server that controls player options, the server's value is used while you are connected."), false);
             HoeRadiusMultiplier = Range(SecBuild, "Hoe radius multiplier", 1f, 1f, 10f,
@@ -539,13 +539,13 @@ namespace CysaRa
                 "The size, in metres, of one square of the grid that crops snap to (0.25 to 4).",
                 new AcceptableValueRange<float>(0.25f, 4f)));
             WorldGridKey = Config.Bind(SecBuild, "World grid key", KeyboardShortcut.Empty,
-                "The key that shows and hides the world grid. Empty turns the key off.");
+                "The key that shows and hides the world grid, when World grid enabled is on. Empty turns the key off.");
             WorldGridSizeKey = Config.Bind(SecBuild, "World grid size key", KeyboardShortcut.Empty,
                 "The key that, while the world grid shows, steps through world grid sizes, or through crop grid sizes with a crop in hand. Empty turns the key off.");
             ZoneBordersEnabled = Bind(SecBuild, "Zone borders enabled", false,
                 "Lets players show the borders of the world's zones on the ground with the zone borders key. This is a server setting.");
             ZoneBordersKey = Config.Bind(SecBuild, "Zone borders key", KeyboardShortcut.Empty,
-                "The key that shows and hides the borders of the world's zones on the ground. Empty turns the key off.");
+                "The key that shows and hides the borders of the world's zones on the ground, when Zone borders enabled is on. Empty turns the key off.");
             SquareGroundTools = Bind(SecBuild, "Hoe and cultivator work in squares", false,
                 "The hoe and the cultivator work on a square instead of a circle, lined up with the world grid. This is a server setting.");
             ResetGroundEnabled = Bind(SecBuild, "Reset ground on the hoe", false,
@@ -558,9 +558,9 @@ namespace CysaRa
                 "How many metres one press of the ground higher or lower key moves the height (0.01 to 2).",
                 new AcceptableValueRange<float>(0.01f, 2f)));
             ExcavationMaxSize = Range(SecBuild, "Excavation max size", 100f, 4f, 100f,
-                "The biggest room, in metres across, the excavation window can dig out at once (4 to 100). This is a server setting.");
+                "The biggest room, in metres across, the excavation window can dig out at once (4 to 100). Needs Excavation. This is a server setting.");
             ExcavationMaxDepth = Range(SecBuild, "Excavation max depth", 8f, 8f, 30f,
-                "The deepest, in metres, the excavation window can dig (8 to 30). This is a server setting.");
+                "The deepest, in metres, the excavation window can dig (8 to 30). Needs Excavation. This is a server setting.");
             TerrainHeightLimit = Bind(SecBuild, "Terrain height limit", 0f,
                 "How far, in metres, the ground may be raised or lowered from where it was made (8 to 64). 0 keeps the game's own 8. This is a server setting.");
             SeaLevelOffset = Range(SecBuild, "Sea level offset", 0f, -4f, 4f,
@@ -572,7 +572,7 @@ namespace CysaRa
             WaveFallLimit = Range(SecBuild, "Wave fall limit", 0f, 0f, 8f,
                 "The most, in metres, waves may sink below the sea's level (0 to 8). 0 sets no limit. This is a server setting.");
             ExcavationKey = Config.Bind(SecBuild, "Excavation key", KeyboardShortcut.Empty,
-                "The key that, with a pickaxe in hand, opens the excavation window to dig out a room. Empty turns the key off.");
+                "The key that, with a pickaxe in hand, opens the excavation window to dig out a room, when Excavation is on. Empty turns the key off.");
             ExcavationRotateLeftKey = Config.Bind(SecBuild, "Excavation rotate left key", KeyboardShortcut.Empty,
                 "The key that turns the excavation's room to the left. Empty turns the key off.");
             ExcavationRotateRightKey = Config.Bind(SecBuild, "Excavation rotate right key", KeyboardShortcut.Empty,
@@ -584,7 +584,7 @@ namespace CysaRa
             TargetSnapPointsEnabled = Bind(SecBuild, "Target snap points enabled", false,
                 "Lets you choose which snap point of the piece you aim at the piece in your hand snaps to, with the target snap point key. This is a server setting.");
             TargetSnapPointKey = Config.Bind(SecBuild, "Target snap point key", KeyboardShortcut.Empty,
-                "The key that steps through the snap points of the piece you aim at, nearest first, marking the chosen one; after the last, the game's own choice comes back. Empty turns the key off.");
+                "The key that steps through the snap points of the piece you aim at, nearest first, marking the chosen one; after the last, the game's own choice comes back. Needs Target snap points enabled. Empty turns the key off.");
             FreeRotationEnabled = Bind(SecBuild, "Free rotation enabled", false,
                 "Lets you turn pieces by Rotation step instead of the game's fixed step, and tilt and roll them on the other axes with the tilt and roll keys while building. This is a server setting.");
             RotationStep = Bind(SecBuild, "Rotation step", 22.5f,
@@ -624,13 +624,13 @@ namespace CysaRa
             WaterproofHolds = Bind(SecBuild, "Waterproof holds", false,
                 "Waterproofed pieces stay waterproof for good, instead of losing it over time. This is a server setting.");
             WaterproofCost = Bind(SecBuild, "Waterproof cost", 1,
-                "How much tar or resin waterproofing one piece costs. 0 makes it free. This is a server setting.");
+                "How much tar or resin waterproofing one piece costs. 0 makes it free. Needs Waterproof pieces with tar or resin. This is a server setting.");
             WaterproofKey = Config.Bind(SecBuild, "Waterproof key", KeyboardShortcut.Empty,
                 "The key that waterproofs the built piece you look at with tar or resin while the hammer is out, when Waterproof pieces with tar or resin is on. Empty turns the key off.");
             AutoDoorOpen = Bind(SecBuild, "Doors open as you walk up", false,
                 "Doors open by themselves as you walk up to them. This is a server setting.");
             AutoDoorRange = Bind(SecBuild, "Auto door range", 2.5f,
-                "How near, in metres, you come to a door before it opens by itself (1 to 5). This is a server setting.");
+                "How near, in metres, you come to a door before it opens by itself (1 to 5), and how far off everyone must be before it closes behind you. Needs Doors open as you walk up or Doors close behind you. This is a server setting.");
             AutoDoorClose = Bind(SecBuild, "Doors close behind you", false,
                 "Doors that opened by themselves as you walked up close behind you once no one is near them. This is a server setting.");
             AutoDoorCloseDelay = Bind(SecBuild, "Auto door close delay", 3f,
@@ -702,7 +702,7 @@ namespace CysaRa
             TreeReplantTrigger = Bind(SecCraft, "Tree replant trigger", "",
                 "When the sapling is planted: When the tree falls, or When the stump is cleared. Anything else plants one at each, or only at the fall where trees leave no stump. This is a server setting.");
             TreeReplantDelayMinutes = Bind(SecCraft, "Tree replant delay minutes", 0,
-                "How many minutes a replanted sapling waits before it starts to grow. 0 lets it grow at once. This is a server setting.");
+                "How many minutes a replanted sapling waits before it starts to grow. 0 lets it grow at once. Needs Felled trees replant themselves. This is a server setting.");
             ExtraRecipesEnabled = Bind(SecCraft, "Extra recipes enabled", false,
                 "Adds CysaRa's extra recipes and changes what some of the game's recipes cost or make. This is a server setting.");
             RecipeDiscovery = Bind(SecCraft, "Recipe discovery", "",
@@ -808,17 +808,17 @@ namespace CysaRa
             FlashbangStrength = Config.Bind(SecCombat, "Flashbang strength", 1f,
                 "How strong a flashbang's flash looks on your own screen (0 to 1). 1 is as made.");
             FlashbangDaze = Bind(SecCombat, "Flashbang daze", 0f,
-                "How many seconds a flashbang dazes the creatures it catches. 0 turns the daze off. This is a server setting.");
+                "How many seconds a flashbang dazes the creatures it catches. 0 turns the daze off. Needs Flashbangs. This is a server setting.");
             FlashbangDazeBosses = Bind(SecCombat, "Flashbang daze bosses", false,
-                "Flashbangs daze bosses too. This is a server setting.");
+                "Flashbangs daze bosses too. Needs Flashbangs. This is a server setting.");
             DualWieldTwoHanded = Bind(SecCombat, "Dual wield two handed", false,
-                "Lets two-handed weapons be paired too while dual wielding. This is a server setting.");
+                "Lets two-handed weapons be paired too while dual wielding. Needs Dual wielding. This is a server setting.");
             DualWieldPickaxes = Bind(SecCombat, "Dual wield pickaxes", false,
-                "Lets a pickaxe be held in each hand while dual wielding. This is a server setting.");
+                "Lets a pickaxe be held in each hand while dual wielding. Needs Dual wielding. This is a server setting.");
             DualWieldDamageMultiplier = Bind(SecCombat, "Dual wield damage multiplier", 1f,
-                "Multiplies the damage of attacks made with a weapon in each hand. 1 is as made. This is a server setting.");
+                "Multiplies the damage of attacks made with a weapon in each hand. 1 is as made. Needs Dual wielding. This is a server setting.");
             DualWieldStaminaMultiplier = Bind(SecCombat, "Dual wield stamina multiplier", 1f,
-                "Multiplies the stamina attacks cost with a weapon in each hand. 1 is as made. This is a server setting.");
+                "Multiplies the stamina attacks cost with a weapon in each hand. 1 is as made. Needs Dual wielding. This is a server setting.");
             ShieldFollowsWeapon = Bind(SecCombat, "Shield follows weapon", false,
                 "Equipping a one-handed weapon with the off hand empty puts your last shield back on, if you still carry it unbroken. This is a server setting.");
             AxeCombosOnTrees = Bind(SecCombat, "Axe combos on trees", false,
@@ -842,21 +842,21 @@ namespace CysaRa
             LootingSkillEnabled = Bind(SecCombat, "Looting skill enabled", false,
                 "Adds the Looting skill: creatures you kill may drop extra loot, more as the skill rises. This is a server setting.");
             LootingBonusAt100 = Range(SecCombat, "Looting bonus at 100", 0, 0, 200,
-                "The chance, in percent, of extra loot at Looting skill 100 (0 to 200); it grows with the skill from 0. This is a server setting.");
+                "The chance, in percent, of extra loot at Looting skill 100 (0 to 200); it grows with the skill from 0. Needs Looting skill enabled. This is a server setting.");
             LootingOnTamed = Bind(SecCombat, "Looting on tamed", 0f,
-                "How much the Looting chance counts for tame creatures you kill: 1 in full, 0 not at all. This is a server setting.");
+                "How much the Looting chance counts for tame creatures you kill: 1 in full, 0 not at all. Needs Looting skill enabled. This is a server setting.");
             LootingOnWild = Bind(SecCombat, "Looting on wild", 0f,
-                "How much the Looting chance counts for wild creatures you kill: 1 in full, 0 not at all. This is a server setting.");
+                "How much the Looting chance counts for wild creatures you kill: 1 in full, 0 not at all. Needs Looting skill enabled. This is a server setting.");
             LootingOnHumanoids = Bind(SecCombat, "Looting on humanoids", 0f,
-                "How much the Looting chance counts for humanoids you kill, such as Greydwarfs and Fulings: 1 in full, 0 not at all. This is a server setting.");
+                "How much the Looting chance counts for humanoids you kill, such as Greydwarfs and Fulings: 1 in full, 0 not at all. Needs Looting skill enabled. This is a server setting.");
             LootingKnifeBonus = Range(SecCombat, "Looting knife bonus", 0, 0, 200,
-                "Extra chance, in percent, of extra loot when an animal is killed with a knife (0 to 200), added to Looting bonus at 100. This is a server setting.");
+                "Extra chance, in percent, of extra loot when an animal is killed with a knife (0 to 200), added to Looting bonus at 100. Needs Looting skill enabled. This is a server setting.");
             HuntingSkillEnabled = Bind(SecCombat, "Hunting skill", false,
                 "Adds the Hunting skill, raised by bow and crossbow hits on wild animals and by killing them; with Sneak skill bonuses on it quickens your crouched walk with a bow, crossbow, spear or knife. This is a server setting.");
             HuntingGlowAllowed = Bind(SecCombat, "Hunting glow allowed", false,
                 "Lets players turn on the hunting glow, which lights up animals near them with the Hunting skill. This is a server setting.");
             HuntingGlowRange = Bind(SecCombat, "Hunting glow range", 0f,
-                "How far, in metres, the hunting glow reaches at full Hunting skill (at least 15). It grows from a quarter of that at skill 0. This is a server setting.");
+                "How far, in metres, the hunting glow reaches at full Hunting skill (at least 15). It grows from a quarter of that at skill 0. Needs Hunting skill and Hunting glow allowed. This is a server setting.");
             CreatureStarChanceMultiplier = Bind(SecCombat, "Creature star chance multiplier", 1f,
                 "Multiplies the chance that a creature spawns with stars (at most 100 percent). 1 is the game's own. This is a server setting.");
             FallDamageMultiplier = Range(SecCombat, "Fall damage multiplier", 1f, 0f, 5f,
@@ -936,9 +936,9 @@ namespace CysaRa
             BuildersLoadKilns = Bind(SecContent, "Builders load kilns", false,
                 "Builder companions also carry wood from chests to kilns, and then leave a reserve of wood in the chests that they never take. This is a server setting.");
             GuardRadius = Bind(SecContent, "Guard radius", 0f,
-                "How far, in metres, a guard companion watches around its post. 0 keeps the built-in radius. This is a server setting.");
+                "How far, in metres, a guard companion watches around its post. 0 keeps the built-in radius. Needs Companion jobs and Companions. This is a server setting.");
             GuardLeash = Bind(SecContent, "Guard leash", 0f,
-                "How far, in metres, a guard companion chases a foe before going back to its post. 0 keeps the built-in leash. This is a server setting.");
+                "How far, in metres, a guard companion chases a foe before going back to its post. 0 keeps the built-in leash. Needs Companion jobs and Companions. This is a server setting.");
             FeederRange = Range(SecContent, "Feeder range", 20f, 5f, 50f,
                 "How far, in metres, companions go to eat from a feeder (5 to 50). This is a server setting.");
             FeederLook = Bind(SecContent, "Feeder look", "Table",
@@ -954,9 +954,9 @@ namespace CysaRa
             CompanionLevelsEnabled = Bind(SecContent, "Companion levels", false,
                 "Companions earn experience and level up as they fight and work, growing stronger with each level. This is a server setting.");
             CompanionXpMultiplier = Bind(SecContent, "Companion XP multiplier", 1f,
-                "Multiplies the experience companions earn. 1 is as made. This is a server setting.");
+                "Multiplies the experience companions earn. 1 is as made. Needs Companion levels. This is a server setting.");
             CompanionMaxLevel = Bind(SecContent, "Companion max level", 10,
-                "The highest level companions can reach (1 to 30). This is a server setting.");
+                "The highest level companions can reach (1 to 30). Needs Companion levels. This is a server setting.");
             CompanionGearByLevel = Bind(SecContent, "Companion gear by level", false,
                 "Companions with no gear given are handed better gear as they level up. Needs Companion levels. This is a server setting.");
             CompanionKeepLevels = Bind(SecContent, "Companion keep levels", false,
@@ -968,15 +968,15 @@ namespace CysaRa
             CompanionDeathXpLoss = Bind(SecContent, "Companion death XP loss", 0,
                 "The percent of its experience towards the next level a companion loses when it falls, when Companion keep levels is on (0 to 100). This is a server setting.");
             CookStockTarget = Bind(SecContent, "Cook stock target", 10,
-                "How many of each meal, counted in the chests nearby, cook companions keep stocked before they stop: always at a cauldron, at a cooking station only in the Jobs in order way of Cook orders or once set away from 10. This is a server setting.");
+                "How many of each meal, counted in the chests nearby, cook companions keep stocked before they stop: always at a cauldron, at a cooking station only in the Jobs in order way of Cook orders or once set away from 10. Needs Companion jobs and Companions. This is a server setting.");
             CookOrders = Bind(SecContent, "Cook orders", false,
-                "Binding a cook companion again at its kitchen switches how it works: the whole kitchen, only that station, or the kitchen's jobs in a set order. This is a server setting.");
+                "Binding a cook companion again at its kitchen switches how it works: the whole kitchen, only that station, or the kitchen's jobs in a set order. Needs Companion jobs and Companions. This is a server setting.");
             AlchemistJob = Bind(SecContent, "Alchemist job", false,
                 "Adds the alchemist job, for companions who brew meads at fermenters and cauldrons. Needs Companion jobs. This is a server setting.");
             GuardPatrols = Bind(SecContent, "Guard patrols", false,
                 "Guard companions walk a patrol between the waypoints you set, when companion jobs are on. This is a server setting.");
             GuardWatchSeconds = Bind(SecContent, "Guard watch seconds", 20,
-                "How many seconds a guard stands watch at each waypoint of its patrol (5 to 300). This is a server setting.");
+                "How many seconds a guard stands watch at each waypoint of its patrol (5 to 300). Needs Guard patrols, Companion jobs and Companions. This is a server setting.");
             GathererCarts = Bind(SecContent, "Gatherer carts", false,
                 "Gatherer companions load a cart you give them and pull it home when full. Needs Companion jobs. This is a server setting.");
             CompanionCrew = Bind(SecContent, "Companions crew ships", false,
@@ -1034,7 +1034,7 @@ namespace CysaRa
             HouseChests = Bind(SecChests, "House chests", false,
                 "Chests marked by a sign or name with the kind of things they hold (ore, food, wood and so on) are where quick stack, store all and tidy send those things. This is a server setting.");
             TidyHouseKey = Config.Bind(SecChests, "Tidy house key", KeyboardShortcut.Empty,
-                "The key that puts stray items in nearby chests back into the chests whose sign or name says they belong there. Empty turns the key off.");
+                "The key that puts stray items in nearby chests back into the chests whose sign or name says they belong there. Needs House chests or Label station. Empty turns the key off.");
             ChestsPassToNeighbours = Bind(SecChests, "Chests pass to neighbours", false,
                 "A chest that is full, or that another chest nearby suits better, passes items on to that chest when you store or quick stack. This is a server setting.");
             GroundCollectEnabled = Bind(SecChests, "Chests collect items on the ground", false,
@@ -1060,9 +1060,9 @@ namespace CysaRa
             Transmog = Bind("9 - Crafting and inventory", "Transmog", false,
                 "Lets you make your gear look like another piece with the transmog key, keeping its stats. This is a server setting.");
             TransmogOnlyForAllies = Bind("9 - Crafting and inventory", "Transmog only for allies", false,
-                "Only your allies see your transmogged look; everyone else sees the gear you really wear. This is a server setting.");
+                "Only your allies see your transmogged look; everyone else sees the gear you really wear. Needs Transmog. This is a server setting.");
             WeaponTransmog = Bind("9 - Crafting and inventory", "Weapon transmog", false,
-                "Transmog also works on weapons, bows, shields and torches held in hand. This is a server setting.");
+                "Transmog also works on weapons, bows, shields and torches held in hand. Needs Transmog. This is a server setting.");
             EquipmentAndQuickSlotsAllowed = Bind("9 - Crafting and inventory", "Equipment and quick slots allowed", false,
                 "Lets players show an equipment and quick slots panel at the bottom of the bag, with slots for their armour, trinkets, food, ammo and quick items. This is a server setting.");
             EquipmentAndQuickSlots = Own(Config.Bind("9 - Crafting and inventory", "Equipment and quick slots", false,

@@ -970,16 +970,16 @@ namespace CysaRa
             CysaRa.Content.LegendCaches.Enabled = Bind(SecWorld, "Legendary caches", false,
                 "A legendary with a home in the world can lie in a cache near it, a chest guarded by that land's own creatures, which gives each player the legendary once. Needs Supporter legendaries in loot. This is a server setting.");
             CysaRa.Content.LegendCaches.MoveDays = Range(SecWorld, "Legendary caches move after days", 5, 1, 100,
-                "How many days a legendary cache stands before it is taken up and laid somewhere else. This is a server setting.");
+                "How many days a legendary cache stands before it is taken up and laid somewhere else. Needs Legendary caches and Supporter legendaries in loot. This is a server setting.");
             CysaRa.Content.LegendCaches.CircleSize = Range(SecWorld, "Legendary caches search circle", 120, 30, 700,
-                "The radius, in metres, of the circle that shows roughly where a legendary cache lies, seen from afar; close by it is down to 0.4 of that, and it shrinks with each stone read. This is a server setting.");
+                "The radius, in metres, of the circle that shows roughly where a legendary cache lies, seen from afar; close by it is down to 0.4 of that, and it shrinks with each stone read. Needs Legendary caches and Supporter legendaries in loot. This is a server setting.");
         }
 
         /// <summary>Binds where legendaries are found; readers hold the share to 1 to 100 and take 100 when unbound.</summary>
         private void BindPackLegendFinds()
         {
             CysaRa.Content.LegendFinds.OutsidePercent = Range(SecWorld, "Legendary finds outside their home", 100f, 1f, 100f,
-                "The chance of finding a legendary away from its home stretch of the world, in percent of its listed chance. Below 100, or with Legendary rumours, its home stretch gives four times that chance. This is a server setting.");
+                "The chance of finding a legendary away from its home stretch of the world, in percent of its listed chance. Below 100, or with Legendary rumours, its home stretch gives four times that chance. Boss and mini-boss drops keep their listed chance either way. Needs Supporter legendaries in loot. This is a server setting.");
         }
 
         /// <summary>Binds the key that turns a legend; the pilots take the middle mouse button when it is unbound.</summary>

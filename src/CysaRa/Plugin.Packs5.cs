@@ -248,7 +248,7 @@ namespace CysaRa
         private void BindPackLootSets()
         {
             CysaRa.Content.LootSets.Enabled = Bind(SecWorld, "Loot sets", false,
-                "Rarity gear can drop as a piece of a named set, whose worn pieces add bonuses and, with a full set, powers. This is a server setting.");
+                "Rarity gear can drop as a piece of a named set, whose worn pieces add bonuses and, with a full set, powers. Needs Loot rarity, or Another mod handles loot rarity, or Loot sets beside Epic Loot while Loot rarity stands aside for another mod. This is a server setting.");
             CysaRa.Content.LootSets.BesideOthers = Bind(SecWorld, "Loot sets beside Epic Loot", false,
                 "While another mod such as Epic Loot rolls the loot and Loot rarity stands aside, set pieces still drop beside it. Needs Loot sets. This is a server setting.");
         }
@@ -626,7 +626,7 @@ namespace CysaRa
         private void BindPackOdinStones()
         {
             CysaRa.Content.OdinStones.Wanted = Config.Bind(SecQoL, "Odin at the spawn stones", true,
-                "Odin the Red stands beside the spawn stones, and the alt use key on a boss stone or the rune stone near them opens his pages. Off leaves the stones as the game has them.");
+                "Odin the Red stands beside the spawn stones, and using a boss stone or the rune stone near them while holding the game's alternate place key opens his pages. Off leaves the stones as the game has them.");
         }
 
         /// <summary>Binds Odin's Alfodr's raven key; it starts unbound.</summary>
@@ -858,7 +858,7 @@ namespace CysaRa
                 "When your helmet is hidden while you wear it: Never, Indoors or Always. Needs Players may hide their helmet. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueList<string>("Never", "Indoors", "Always"))), "Never");
             CysaRa.Content.PlayerTweaks.HideHelmetKey = Config.Bind(SecPlayer, "Hide your helmet key", KeyboardShortcut.Empty,
-                "Press it to switch between showing and hiding your helmet. Empty leaves it unbound.");
+                "Press it to switch between showing and hiding your helmet. Empty leaves it unbound. Needs Players may hide their helmet.");
         }
 
         /// <summary>Binds the tiered portal frames, a player option with the key PersonalChoice and HookGate name.</summary>
@@ -905,33 +905,33 @@ namespace CysaRa
             CysaRa.Content.ProximityVoice.UseMicrophone = Config.Bind(SecQoL, "Voice microphone", false,
                 "Your microphone is used for proximity voice. Off: you only listen.");
             CysaRa.Content.ProximityVoice.TalkKey = Config.Bind(SecQoL, "Voice talk key", KeyboardShortcut.Empty,
-                "Hold it to talk when Voice activation is off. Empty leaves it unbound.");
+                "Hold it to talk when Voice activation is off. Empty leaves it unbound. Needs Proximity voice.");
             CysaRa.Content.ProximityVoice.VoiceActivation = Own(Config.Bind(SecQoL, "Voice activation", false,
                 "Your microphone sends whenever you speak above the activation level, instead of while the talk key is held. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.ProximityVoice.ActivationLevel = Own(Config.Bind(SecQoL, "Voice activation level", -40f, new ConfigDescription(
                 "How loud, in decibels, you must speak for voice activation to send. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<float>(CysaRa.Content.VoiceMath.MeterFloorDb, 0f))), -40f);
             CysaRa.Content.ProximityVoice.Device = Config.Bind(SecQoL, "Voice microphone device", "",
-                "The name of the microphone to use. Empty picks one.");
+                "The name of the microphone to use. Empty picks one. Needs Proximity voice.");
             CysaRa.Content.ProximityVoice.OutputDevice = Config.Bind(SecQoL, "Voice output device", "",
-                "The name of the device voices play on. Empty uses the game's own.");
+                "The name of the device voices play on. Empty uses the game's own. Needs Proximity voice.");
             CysaRa.Content.ProximityVoice.Volume = Config.Bind(SecQoL, "Voice volume", 1f, new ConfigDescription(
-                "How loud the voices you hear play: 1 is as sent, 0 silent.",
+                "How loud the voices you hear play: 1 is as sent, 0 silent. Needs Proximity voice.",
                 new AcceptableValueRange<float>(0f, CysaRa.Content.VoiceMath.MostVolume)));
             CysaRa.Content.ProximityVoice.MicGain = Config.Bind(SecQoL, "Voice microphone gain", 1f, new ConfigDescription(
-                "Scales your microphone before it is sent: 1 is as recorded, 2 twice as loud.",
+                "Scales your microphone before it is sent: 1 is as recorded, 2 twice as loud. Needs Proximity voice.",
                 new AcceptableValueRange<float>(CysaRa.Content.VoiceMath.LeastMicGain, CysaRa.Content.VoiceMath.MostMicGain)));
             CysaRa.Content.ProximityVoice.AutoGain = Config.Bind(SecQoL, "Voice automatic gain", false,
-                "Your microphone's level is evened out by itself before it is sent, on top of Voice microphone gain.");
+                "Your microphone's level is evened out by itself before it is sent, on top of Voice microphone gain. Needs Proximity voice.");
             CysaRa.Content.ProximityVoice.Ducking = Config.Bind(SecQoL, "Voice ducking", 0f, new ConfigDescription(
-                "How much the game's sound is lowered while someone else talks: 0 not at all, 0.9 nearly silent.",
+                "How much the game's sound is lowered while someone else talks: 0 not at all, 0.9 nearly silent. Needs Proximity voice.",
                 new AcceptableValueRange<float>(0f, CysaRa.Content.VoiceMath.MostDucking)));
             CysaRa.Content.ProximityVoice.HearMyself = Config.Bind(SecQoL, "Hear your own voice", false,
-                "The server sends your own voice back to you, to check how you sound.");
+                "The server sends your own voice back to you, to check how you sound. Needs Proximity voice.");
             CysaRa.Content.ProximityVoice.MutedPlayers = Config.Bind(SecQoL, "Voice muted players", "",
-                "Names of players, separated by commas, whose voices you do not hear.");
+                "Names of players, separated by commas, whose voices you do not hear. Needs Proximity voice.");
             CysaRa.Content.ProximityVoice.PlayerVolumes = Config.Bind(SecQoL, "Voice player volumes", "",
-                "Your own volume for single players, as name=volume pairs separated by commas, such as Astrid=0.5. Players not listed play at 1.");
+                "Your own volume for single players, as name=volume pairs separated by commas, such as Astrid=0.5. Players not listed play at 1. Needs Proximity voice.");
         }
 
         /// <summary>

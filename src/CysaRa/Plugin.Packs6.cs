@@ -61,7 +61,7 @@ namespace CysaRa
             CysaRa.Content.RingBattery.Enabled = Bind("0 - Features", "Ring batteries", false,
                 "Adds the ring battery, a stone made at the forge that stores Lantern Ring charge and pours it back into the ring you wear. Needs Lantern Ring. This is a server setting.");
             CysaRa.Content.RingBattery.LevelsPerCharge = Range(SecWorld, "Ring battery levels per charge", 5, 1, 10,
-                "A ring battery holds one full ring charge for every this many levels of the ring: at 5, a ring of level 1 to 5 fills one charge and 6 to 10 two. This is a server setting.");
+                "A ring battery holds one full ring charge for every this many levels of the ring: at 5, a ring of level 1 to 5 fills one charge and 6 to 10 two. Needs Ring batteries and Lantern Ring. This is a server setting.");
         }
 
         /// <summary>
@@ -75,13 +75,13 @@ namespace CysaRa
             CysaRa.Content.RingOath.Enabled = Bind("0 - Features", "Ring oath", false,
                 "At a rune hearth you can swear the ring oath, four lines spoken into your microphone; once sworn, your ring drains less and the blows of its powers do more damage for a while. Needs Lantern Ring. This is a server setting.");
             CysaRa.Content.RingOath.Minutes = Range(SecWorld, "Ring oath minutes", 10f, 1f, 30f,
-                "How many minutes the bond of a sworn ring oath lasts. This is a server setting.");
+                "How many minutes the bond of a sworn ring oath lasts. Needs Ring oath and Lantern Ring. This is a server setting.");
             CysaRa.Content.RingOath.DrainCut = Range(SecWorld, "Ring oath drain cut", 30f, 0f, 50f,
-                "How many percent less charge a ring drains while its bearer is bound by the oath. This is a server setting.");
+                "How many percent less charge a ring drains while its bearer is bound by the oath. Needs Ring oath and Lantern Ring. This is a server setting.");
             CysaRa.Content.RingOath.PowerUp = Range(SecWorld, "Ring oath power up", 10f, 0f, 25f,
-                "How many percent more damage ring powers do while their bearer is bound by the oath. This is a server setting.");
+                "How many percent more damage ring powers do while their bearer is bound by the oath. Needs Ring oath and Lantern Ring. This is a server setting.");
             CysaRa.Content.RingOath.ShoutBonus = Range(SecWorld, "Ring oath shout bonus", 1f, 0f, 1f,
-                "How much a loudly spoken oath adds to its power up, from 0, where loudness counts for nothing, to 1, where a shouted oath adds up to half as much again. This is a server setting.");
+                "How much a loudly spoken oath adds to its power up, from 0, where loudness counts for nothing, to 1, where a shouted oath adds up to half as much again. Needs Ring oath and Lantern Ring. This is a server setting.");
             CysaRa.Content.RingOath.Sensitivity = Own(Config.Bind(SecQoL, "Oath microphone sensitivity", -45f, new ConfigDescription(
                 "The level, in dB, your voice must reach to count as speaking a line of the ring oath; lower hears a quieter voice. A noisy room raises it on its own. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<float>(-70f, -20f))), -45f);
@@ -105,7 +105,7 @@ namespace CysaRa
         private void BindPackRuneHearth()
         {
             CysaRa.Content.RuneHearth.Seconds = Range(SecWorld, "Rune hearth fill seconds", 5f, 1f, 60f,
-                "How many seconds the rune hearth takes to fill an empty Lantern Ring; topping up takes its share of that. This is a server setting.");
+                "How many seconds the rune hearth takes to fill an empty Lantern Ring; topping up takes its share of that. Needs Lantern Ring. This is a server setting.");
         }
 
         /// <summary>Binds the Saga Book; the key is the one Step aside and the pilots name ("0 - Features/Saga Book").</summary>
@@ -127,13 +127,13 @@ namespace CysaRa
             CysaRa.Content.SagaBounties.Enabled = Bind(SecWorld, "Bounties", false,
                 "The Hearthguard post bounties on a board: take one, a pin marks where the beast roams, and it walks into the world when you come near. Needs Saga Book. This is a server setting.");
             CysaRa.Content.SagaBounties.RewardStrength = Range(SecWorld, "Bounty reward strength", 1f, 0f, 5f,
-                "How much a bounty pays, as a multiplier: 1 pays as listed, 0 pays nothing. This is a server setting.");
+                "How much a bounty pays, as a multiplier: 1 pays as listed, 0 pays nothing. Needs Bounties and Saga Book. This is a server setting.");
             CysaRa.Content.SagaBounties.CreatureStrength = Range(SecWorld, "Bounty creature strength", 1f, 0.5f, 5f,
-                "How much health a bounty's beast has, as a multiplier on its listed strength. This is a server setting.");
+                "How much health a bounty's beast has, as a multiplier on its listed strength. Needs Bounties and Saga Book. This is a server setting.");
             CysaRa.Content.SagaBounties.TimeLimit = Range(SecWorld, "Bounty time limit minutes", 45, 10, 240,
-                "How many minutes you have to take down a bounty's beast before the bounty runs out. This is a server setting.");
+                "How many minutes you have to take down a bounty's beast before the bounty runs out. Needs Bounties and Saga Book. This is a server setting.");
             CysaRa.Content.SagaBounties.Cooldown = Range(SecWorld, "Bounty cooldown minutes", 10, 0, 240,
-                "How many minutes you wait after a bounty is done before taking the next; half as long after one given up or run out. This is a server setting.");
+                "How many minutes you wait after a bounty is done before taking the next; half as long after one given up or run out. Needs Bounties and Saga Book. This is a server setting.");
         }
 
         /// <summary>Binds the deeds; readers hold the reward strength to 0 to 5 and take 1 when unbound.</summary>
@@ -142,7 +142,7 @@ namespace CysaRa
             CysaRa.Content.SagaDeeds.Enabled = Bind(SecWorld, "Deeds", false,
                 "The Saga Book writes down the deeds your character does, from hunts to lands walked, paying a reward and telling of each the first time. Needs Saga Book. This is a server setting.");
             CysaRa.Content.SagaDeeds.RewardStrength = Range(SecWorld, "Deed reward strength", 1f, 0f, 5f,
-                "How much a deed pays, as a multiplier: 1 pays as listed, 0 pays nothing. This is a server setting.");
+                "How much a deed pays, as a multiplier: 1 pays as listed, 0 pays nothing. Needs Deeds and Saga Book. This is a server setting.");
         }
         /// <summary>
         /// Binds the sailing skill's hold on the wind. Readers hold the angle share to 0 to 1
@@ -287,7 +287,7 @@ namespace CysaRa
             CysaRa.Content.SettlementSiege.Assaults = Bind(SecCombat, "Settlement assaults", false,
                 "A player sworn to one side can sound a war horn at a village held by another to start an assault, and the village's defenders come out in three waves. Needs Village oaths and Upgraded sieges. This is a server setting.");
             CysaRa.Content.SettlementSiege.CooldownMinutes = Range(SecCombat, "Settlement assault cooldown minutes", 60, 5, 1440,
-                "How many minutes of world time a village rests, counted from the war horn that starts an assault, before it can be called on again. This is a server setting.");
+                "How many minutes of world time a village rests, counted from the war horn that starts an assault, before it can be called on again. Needs Settlement assaults. This is a server setting.");
             CysaRa.Content.SettlementSiege.AshenShare = Range(SecCombat, "Villages that start ashen", 0, 0, 100,
                 "How many villages in a hundred may start held by the Ashen, to be taken back by assault; each kind of village takes its own share of it, from three in ten to all. 0 starts none so. Needs Settlement assaults. This is a server setting.");
             CysaRa.Content.SettlementSiege.Raids = Bind(SecCombat, "Village raids", false,
@@ -405,9 +405,9 @@ namespace CysaRa
             CysaRa.Content.ShipKit.BoostEnabled = Bind("10 - Sailing", "Surtling boost", false,
                 "A ship you steer can burn surtling cores, from a fitted longship's brazier or else from her hold, to drive her on, switched on and off with the boost key. This is a server setting.");
             CysaRa.Content.ShipKit.BoostSeconds = Range("10 - Sailing", "Surtling boost seconds", 300f, 30f, 1800f,
-                "How many seconds one surtling core burns in the boost, up to half again as long with the sailing skill. This is a server setting.");
+                "How many seconds one surtling core burns in the boost, up to half again as long with the sailing skill. Needs Surtling boost. This is a server setting.");
             CysaRa.Content.ShipKit.BoostStrength = Range("10 - Sailing", "Surtling boost strength", 0.5f, 0.1f, 2f,
-                "How hard the boost drives the ship, as a share of its sail's pull. This is a server setting.");
+                "How hard the boost drives the ship, as a share of its sail's pull. Needs Surtling boost. This is a server setting.");
             CysaRa.Content.ShipKit.BoostKeyEntry = Config.Bind("10 - Sailing", "Surtling boost key", KeyboardShortcut.Empty,
                 "Turns the surtling boost of the longship you steer on and off. Empty turns the key off. Needs Surtling boost.");
         }
@@ -458,9 +458,9 @@ namespace CysaRa
             CysaRa.Content.SiegeScale.Enabled = Bind(SecCombat, "Sieges follow your base", false,
                 "A raid on a base comes as hard as the base draws it: its wealth, size, the bosses beaten, the fame of those who live there and how many they are raise its tier, which brings more raiders with more stars, escorts and, at the top, a warlord. Needs Upgraded sieges. This is a server setting.");
             CysaRa.Content.SiegeScale.Strength = Range(SecCombat, "Siege threat strength", 1f, 0.25f, 2f,
-                "How much a base's threat tier adds to its raids, as a multiplier: 1 is as made. This is a server setting.");
+                "How much a base's threat tier adds to its raids, as a multiplier: 1 is as made. Needs Sieges follow your base and Upgraded sieges. This is a server setting.");
             CysaRa.Content.SiegeScale.Cap = Range(SecCombat, "Siege threat most raiders", 2f, 1f, 3f,
-                "The most a base's threat tier multiplies the number of raiders by. This is a server setting.");
+                "The most a base's threat tier multiplies the number of raiders by. Needs Sieges follow your base and Upgraded sieges. This is a server setting.");
             CysaRa.Content.SiegeScale.EnvyEnabled = Bind(SecCombat, "Siege envy", false,
                 "The factions grow envious of a hoard past what they tolerate: your standing with them falls and their raids turn on you, unless you pay them tribute. Needs Sieges follow your base, NPC factions and Faction fame. This is a server setting.");
         }
@@ -476,35 +476,35 @@ namespace CysaRa
             CysaRa.Content.Sieges.Enabled = Bind("0 - Features", "Upgraded sieges", false,
                 "The raids the game sends on bases can be made harder and longer with the Siege settings, and the sieges CysaRa adds can come. Steps aside while Custom Raids is loaded. This is a server setting.");
             CysaRa.Content.Sieges.Strength = Range(SecCombat, "Siege strength", 1f, 0.25f, 5f,
-                "How many raiders of each kind may gather at once, as a multiplier: 1 is the game's own. This is a server setting.");
+                "How many raiders of each kind may gather at once, as a multiplier: 1 is the game's own. Needs Upgraded sieges. This is a server setting.");
             CysaRa.Content.Sieges.Waves = Range(SecCombat, "Siege waves", 1f, 0.25f, 5f,
-                "How quickly new raiders are brought in, as a multiplier: 2 brings them twice as often, 1 is the game's own. This is a server setting.");
+                "How quickly new raiders are brought in, as a multiplier: 2 brings them twice as often, 1 is the game's own. Needs Upgraded sieges. This is a server setting.");
             CysaRa.Content.Sieges.Length = Range(SecCombat, "Siege length", 1f, 0.25f, 5f,
-                "How long the fighting part of a raid lasts, as a multiplier; the warning before it stays as it is. 1 is the game's own. This is a server setting.");
+                "How long the fighting part of a raid lasts, as a multiplier; the warning before it stays as it is. 1 is the game's own. Needs Upgraded sieges. This is a server setting.");
             CysaRa.Content.Sieges.GrowWithWorld = Bind(SecCombat, "Sieges grow with the world", false,
-                "Raids grow in strength and length by 12 percent for every boss the world has beaten. This is a server setting.");
+                "Raids grow in strength and length by 12 percent for every boss the world has beaten. Needs Upgraded sieges. This is a server setting.");
             CysaRa.Content.Sieges.CheckMinutes = Range(SecCombat, "Siege check minutes", 0, 0, 240,
-                "Every this many minutes the game rolls whether a raid comes. 0 keeps the game's own interval. This is a server setting.");
+                "Every this many minutes the game rolls whether a raid comes. 0 keeps the game's own interval. Needs Upgraded sieges. This is a server setting.");
             CysaRa.Content.Sieges.Chance = Range(SecCombat, "Siege chance", 1f, 0f, 5f,
-                "The chance of a raid at each roll, as a multiplier on the game's own chance, held to at most 100 percent. 0 brings none. This is a server setting.");
+                "The chance of a raid at each roll, as a multiplier on the game's own chance, held to at most 100 percent. 0 brings none. Needs Upgraded sieges. This is a server setting.");
             CysaRa.Content.Sieges.WarningSeconds = Range(SecCombat, "Siege warning seconds", 0, 0, 120,
                 "How many seconds of warning come before a raid the game rolls, added before the fight so the fighting time stays the same. 0 gives no extra warning. Needs Upgraded sieges. This is a server setting.");
             CysaRa.Content.Sieges.Book = Bind(SecCombat, "Siege book", false,
-                "Reads the raids from cysara-sieges.json beside the other CysaRa configs, writing a template of it the first time, and from cysara-sieges-<world>.json for one world, where raids can be changed, added or switched off by name. This is a server setting.");
+                "Reads the raids from cysara-sieges.json beside the other CysaRa configs, writing a template of it the first time, and from cysara-sieges-<world>.json for one world, where raids can be changed, added or switched off by name. Needs Upgraded sieges. This is a server setting.");
             CysaRa.Content.Sieges.Disabled = Bind(SecCombat, "Sieges switched off", "",
                 "The raids, by name, that never come, split by commas or semicolons. Empty switches none off. Needs Upgraded sieges. This is a server setting.");
             CysaRa.Content.Sieges.FactionSieges = Bind(SecCombat, "Faction sieges", false,
-                "Adds the Ashen Host's siege to the raids. This is a server setting.");
+                "Adds the Ashen Host's siege to the raids. Needs Upgraded sieges. This is a server setting.");
             CysaRa.Content.Sieges.SeasonalSieges = Bind(SecCombat, "Seasonal sieges", false,
                 "Adds the seasonal raids: the wolves, the equinox and Yule. Needs Upgraded sieges. This is a server setting.");
             CysaRa.Content.Sieges.Scoring = Bind(SecCombat, "Siege scoring", false,
-                "A siege is scored from its defenders, wards, guards, villagers, kills and the raiders left standing, and only a good score holds it. Off: a siege is held while anyone still defends. This is a server setting.");
+                "A siege is scored from its defenders, wards, guards, villagers, kills and the raiders left standing, and only a good score holds it. Off: a siege is held while anyone still defends. Needs Upgraded sieges. This is a server setting.");
             CysaRa.Content.Sieges.Rewards = Choice(SecCombat, "Siege rewards", "Off", new[] { "Off", "Chest", "Rarity drops", "Chest and rarity drops" },
                 "What a held siege gives: nothing, a chest of loot, rarity gear from the raiders, or both. Rarity drops need Loot rarity. This is a server setting.");
             CysaRa.Content.Sieges.Shrine = Bind(SecCombat, "War horn shrine", false,
                 "Adds a war horn shrine to build, which starts a challenge siege of a chosen level next to it. Needs Upgraded sieges. Steps aside while Valheim Fortress is loaded. This is a server setting.");
             CysaRa.Content.Sieges.ShrineCooldown = Range(SecCombat, "War horn shrine rest minutes", 20, 1, 240,
-                "How many minutes a war horn shrine rests before it can be sounded again. This is a server setting.");
+                "How many minutes a war horn shrine rests before it can be sounded again. Needs War horn shrine and Upgraded sieges. This is a server setting.");
         }
 
         /// <summary>Binds the skill gates; the words are SkillGates.Off, Gentle and Strict, and any other word counts as Off.</summary>
@@ -542,77 +542,77 @@ namespace CysaRa
         private void BindPackSkillTuning()
         {
             CysaRa.Content.SkillTuning.Mining = Range(SecPlayer, "Mining skill strength", 1f, 0f, 3f,
-                "How strong the Mining skill's effect is: at skill 100 and 1, your hits on rocks and deposits give half as much again of what they chiefly drop, stone as well as ore. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Mining skill's effect is: at skill 100 and 1, your hits on rocks and deposits give half as much again of what they chiefly drop, stone as well as ore. 1 is as made, 0 turns it off, 3 is the most. Needs Mining skill and New skills enabled. This is a server setting.");
             CysaRa.Content.SkillTuning.Foraging = Range(SecPlayer, "Foraging skill strength", 1f, 0f, 3f,
-                "How strong the Foraging skill's effects are, as a multiplier on both of its effect settings. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Foraging skill's effects are, as a multiplier on both of its effect settings. 1 is as made, 0 turns it off, 3 is the most. Needs Foraging skill and New skills enabled. This is a server setting.");
             CysaRa.Content.SkillTuning.ForagingPick = Range(SecPlayer, "Foraging skill extra pick strength", 1f, 0f, 3f,
-                "How strong the Foraging skill's extra picks are: at skill 100 and 1, a pick has a one in two chance of giving as much again. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Foraging skill's extra picks are: at skill 100 and 1, a pick has a one in two chance of giving as much again. 1 is as made, 0 turns it off, 3 is the most. Needs Foraging skill and New skills enabled. This is a server setting.");
             CysaRa.Content.SkillTuning.ForagingRegrow = Range(SecPlayer, "Foraging skill regrow strength", 1f, 0f, 3f,
-                "How strong the Foraging skill's quicker regrowth is: at skill 100 and 1, what you pick grows back in half the time, at most three quarters sooner. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Foraging skill's quicker regrowth is: at skill 100 and 1, what you pick grows back in half the time, at most three quarters sooner. 1 is as made, 0 turns it off, 3 is the most. Needs Foraging skill and New skills enabled. This is a server setting.");
             CysaRa.Content.SkillTuning.Sailing = Range(SecPlayer, "Sailing skill strength", 1f, 0f, 3f,
                 "How strong the Sailing skill's effects are: the helmsman's stronger sail and rowing, wider sight at sea, quicker turning and the wind handling all scale by it. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.Packhorse = Range(SecPlayer, "Packhorse skill strength", 1f, 0f, 3f,
-                "How strong the Packhorse skill's effects are: at skill 100 and 1, you carry 100 more, mounts carry more, carts pull lighter with Carts are lighter for a strong back, and portal tolls are cut by up to half. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Packhorse skill's effects are: at skill 100 and 1, you carry 100 more, mounts carry more, carts pull lighter with Carts are lighter for a strong back, and portal tolls are cut by up to half. 1 is as made, 0 turns it off, 3 is the most. Needs Packhorse skill and New skills enabled. This is a server setting.");
             CysaRa.Content.SkillTuning.Breathing = Range(SecPlayer, "Breathing skill strength", 1f, 0f, 3f,
-                "How strong the Breathing skill's effect is: at skill 100 and 1, your breath under water lasts twice as long, which is also the most. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Breathing skill's effect is: at skill 100 and 1, your breath under water lasts twice as long, which is also the most. 1 is as made, 0 turns it off, 3 is the most. Needs Breath holding skill and New skills enabled. This is a server setting.");
             CysaRa.Content.SkillTuning.Farming = Range(SecPlayer, "Farming skill strength", 1f, 0f, 3f,
-                "How strong the Farming skill's effects are, as a multiplier on each of its effect settings. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Farming skill's effects are, as a multiplier on each of its effect settings. 1 is as made, 0 turns it off, 3 is the most. Needs Farming skill. This is a server setting.");
             CysaRa.Content.SkillTuning.FarmingCrop = Range(SecPlayer, "Farming skill extra crop strength", 1f, 0f, 3f,
-                "How strong the Farming skill's bigger harvest is: at skill 100 and 1, a picked crop has a one in four chance of giving one more. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Farming skill's bigger harvest is: at skill 100 and 1, a picked crop has a one in four chance of giving one more. 1 is as made, 0 turns it off, 3 is the most. Needs Farming skill. This is a server setting.");
             CysaRa.Content.SkillTuning.FarmingStamina = Range(SecPlayer, "Farming skill stamina strength", 1f, 0f, 3f,
                 "How strong the Farming skill's stamina saving is: at skill 100 and 1, farming work costs a quarter less stamina, at most three quarters less. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.FarmingRows = Range(SecPlayer, "Farming skill rows strength", 1f, 0f, 3f,
                 "How strong the Farming skill's rows are: at skill 100 and 1, you plant two rows at once. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.FarmingReach = Range(SecPlayer, "Farming skill reach strength", 1f, 0f, 3f,
-                "How strong the Farming skill's reach is: at skill 100 and 1, a bulk harvest reaches half again as far. Needs Bulk harvest. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Farming skill's reach is: at skill 100 and 1, a bulk harvest reaches half again as far. Needs Farming skill and Bulk harvest. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.FarmingGrowth = Range(SecPlayer, "Farming skill growth strength", 1f, 0f, 3f,
-                "How strong the Farming skill's quicker growth is: at skill 100 and 1, what you plant takes a quarter less time to grow, at most nine tenths less. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Farming skill's quicker growth is: at skill 100 and 1, what you plant takes a quarter less time to grow, at most nine tenths less. 1 is as made, 0 turns it off, 3 is the most. Needs Farming skill. This is a server setting.");
             CysaRa.Content.SkillTuning.Cooking = Range(SecPlayer, "Cooking skill strength", 1f, 0f, 3f,
-                "How strong the Cooking skill's effects are, as a multiplier on each of its effect settings. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Cooking skill's effects are, as a multiplier on each of its effect settings. 1 is as made, 0 turns it off, 3 is the most. Needs Cooking skill bonuses. This is a server setting.");
             CysaRa.Content.SkillTuning.CookingStats = Range(SecPlayer, "Cooking skill food stats strength", 1f, 0f, 3f,
-                "How strong the Cooking skill's richer food is: at your Cooking skill 100 and 1, any cooked dish you eat gives a quarter more health, stamina and eitr. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Cooking skill's richer food is: at your Cooking skill 100 and 1, any cooked dish you eat gives a quarter more health, stamina and eitr. 1 is as made, 0 turns it off, 3 is the most. Needs Cooking skill bonuses. This is a server setting.");
             CysaRa.Content.SkillTuning.CookingRegen = Range(SecPlayer, "Cooking skill food regeneration strength", 1f, 0f, 3f,
-                "How strong the Cooking skill's better healing is: at your Cooking skill 100 and 1, any cooked dish you eat heals half again as fast. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Cooking skill's better healing is: at your Cooking skill 100 and 1, any cooked dish you eat heals half again as fast. 1 is as made, 0 turns it off, 3 is the most. Needs Cooking skill bonuses. This is a server setting.");
             CysaRa.Content.SkillTuning.CookingLength = Range(SecPlayer, "Cooking skill food length strength", 1f, 0f, 3f,
-                "How strong the Cooking skill's longer meals are: at your Cooking skill 100 and 1, any cooked dish you eat lasts a fifth longer. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Cooking skill's longer meals are: at your Cooking skill 100 and 1, any cooked dish you eat lasts a fifth longer. 1 is as made, 0 turns it off, 3 is the most. Needs Cooking skill bonuses. This is a server setting.");
             CysaRa.Content.SkillTuning.CookingBrewSpeed = Range(SecPlayer, "Cooking skill brewing speed strength", 1f, 0f, 3f,
-                "How strong the Cooking skill's quicker brewing is: at skill 100 and 1, your fermenters work twice as fast. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Cooking skill's quicker brewing is: at skill 100 and 1, your fermenters work twice as fast. 1 is as made, 0 turns it off, 3 is the most. Needs Cooking skill brewing and Cooking skill bonuses. This is a server setting.");
             CysaRa.Content.SkillTuning.CookingBrewYield = Range(SecPlayer, "Cooking skill brewing yield strength", 1f, 0f, 3f,
-                "How strong the Cooking skill's bigger brews are: at skill 100 and 1, a fermenter gives half as much again. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Cooking skill's bigger brews are: at skill 100 and 1, a fermenter gives half as much again. 1 is as made, 0 turns it off, 3 is the most. Needs Cooking skill brewing and Cooking skill bonuses. This is a server setting.");
             CysaRa.Content.SkillTuning.Ranching = Range(SecPlayer, "Ranching skill strength", 1f, 0f, 3f,
-                "How strong the Ranching skill's effects are, as a multiplier on each of its effect settings. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Ranching skill's effects are, as a multiplier on each of its effect settings. 1 is as made, 0 turns it off, 3 is the most. Needs Ranching skill. This is a server setting.");
             CysaRa.Content.SkillTuning.RanchingTaming = Range(SecPlayer, "Ranching skill taming strength", 1f, 0f, 3f,
-                "How strong the Ranching skill's quicker taming is: at skill 100 and 1, creatures near you tame twice as fast. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Ranching skill's quicker taming is: at skill 100 and 1, creatures near you tame twice as fast. 1 is as made, 0 turns it off, 3 is the most. Needs Ranching skill. This is a server setting.");
             CysaRa.Content.SkillTuning.RanchingYield = Range(SecPlayer, "Ranching skill yield strength", 1f, 0f, 3f,
-                "How strong the Ranching skill's bigger yield is: at skill 100 and 1, animals you butcher drop half as much again. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Ranching skill's bigger yield is: at skill 100 and 1, animals you butcher drop half as much again. 1 is as made, 0 turns it off, 3 is the most. Needs Ranching skill. This is a server setting.");
             CysaRa.Content.SkillTuning.RanchingPantry = Range(SecPlayer, "Ranching skill pantry strength", 1f, 0f, 3f,
-                "How strong the Ranching skill's pantry reach is: at skill 100 and 1, tames look for food in chests and feeders half again as far away. Needs Tames eat from nearby chests or Tame pen pieces. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Ranching skill's pantry reach is: at skill 100 and 1, tames look for food in chests and feeders half again as far away. Needs Ranching skill, and Tames eat from nearby chests or Tame pen pieces. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.RanchingBreeding = Range(SecPlayer, "Ranching skill breeding strength", 1f, 0f, 3f,
-                "How strong the Ranching skill's breeding is: at skill 100 and 1, animals near you breed until there are four more of them than the game's limit. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Ranching skill's breeding is: at skill 100 and 1, animals near you breed until there are four more of them than the game's limit. 1 is as made, 0 turns it off, 3 is the most. Needs Ranching skill. This is a server setting.");
             CysaRa.Content.SkillTuning.RanchingTames = Range(SecPlayer, "Ranching skill tame growth strength", 1f, 0f, 3f,
-                "How strong the Ranching skill's help to tames is: with a rancher near, tames raise their own skills faster by this much. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Ranching skill's help to tames is: with a rancher near, tames raise their own skills faster by this much. 1 is as made, 0 turns it off, 3 is the most. Needs Ranching skill and Tame skills. This is a server setting.");
             CysaRa.Content.SkillTuning.Lumberjacking = Range(SecPlayer, "Lumberjacking skill strength", 1f, 0f, 3f,
-                "How strong the Lumberjacking skill's effects are, as a multiplier on each of its effect settings and on how much less of a tree's wood is held back. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Lumberjacking skill's effects are, as a multiplier on each of its effect settings and on how much less of a tree's wood is held back. 1 is as made, 0 turns it off, 3 is the most. Needs Lumberjacking. This is a server setting.");
             CysaRa.Content.SkillTuning.LumberjackingChop = Range(SecPlayer, "Lumberjacking skill chop strength", 1f, 0f, 3f,
-                "How strong the Lumberjacking skill's harder chops are: at skill 100 and 1, you hit trees half again as hard. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Lumberjacking skill's harder chops are: at skill 100 and 1, you hit trees half again as hard. 1 is as made, 0 turns it off, 3 is the most. Needs Lumberjacking. This is a server setting.");
             CysaRa.Content.SkillTuning.LumberjackingYield = Range(SecPlayer, "Lumberjacking skill yield strength", 1f, 0f, 3f,
-                "How strong the Lumberjacking skill's bigger yield is: at skill 100 and 1, trees give half as much wood again. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Lumberjacking skill's bigger yield is: at skill 100 and 1, trees give half as much wood again. 1 is as made, 0 turns it off, 3 is the most. Needs Lumberjacking. This is a server setting.");
             CysaRa.Content.SkillTuning.LumberjackingFalling = Range(SecPlayer, "Lumberjacking skill falling tree strength", 1f, 0f, 3f,
-                "How strong the Lumberjacking skill's guard against falling trees is: at skill 100 and 1, a falling tree hurts you half as much, at most nine tenths less. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Lumberjacking skill's guard against falling trees is: at skill 100 and 1, a falling tree hurts you half as much, at most nine tenths less. 1 is as made, 0 turns it off, 3 is the most. Needs Lumberjacking. This is a server setting.");
             CysaRa.Content.SkillTuning.LumberjackingSpeed = Range(SecPlayer, "Lumberjacking skill forest speed strength", 1f, 0f, 3f,
-                "How strong the Lumberjacking skill's ease in the woods is: at skill 100 and 1, you move a tenth faster in forests. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Lumberjacking skill's ease in the woods is: at skill 100 and 1, you move a tenth faster in forests. 1 is as made, 0 turns it off, 3 is the most. Needs Lumberjacking. This is a server setting.");
             CysaRa.Content.SkillTuning.Building = Range(SecPlayer, "Building skill strength", 1f, 0f, 3f,
-                "How strong the Building skill's effects are, as a multiplier on each of its effect settings. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Building skill's effects are, as a multiplier on each of its effect settings. 1 is as made, 0 turns it off, 3 is the most. Needs Building skill. This is a server setting.");
             CysaRa.Content.SkillTuning.BuildingHealth = Range(SecPlayer, "Building skill piece health strength", 1f, 0f, 3f,
-                "How strong the Building skill's sturdier pieces are: at skill 100 and 1, what you build has half as much health again. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Building skill's sturdier pieces are: at skill 100 and 1, what you build has half as much health again. 1 is as made, 0 turns it off, 3 is the most. Needs Building skill. This is a server setting.");
             CysaRa.Content.SkillTuning.BuildingStamina = Range(SecPlayer, "Building skill stamina strength", 1f, 0f, 3f,
-                "How strong the Building skill's stamina saving is: at skill 100 and 1, building costs a quarter less stamina, at most three quarters less. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Building skill's stamina saving is: at skill 100 and 1, building costs a quarter less stamina, at most three quarters less. 1 is as made, 0 turns it off, 3 is the most. Needs Building skill. This is a server setting.");
             CysaRa.Content.SkillTuning.BuildingReach = Range(SecPlayer, "Building skill repair reach strength", 1f, 0f, 3f,
-                "How strong the Building skill's repair reach is: at skill 100 and 1, you repair half again as far. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Building skill's repair reach is: at skill 100 and 1, you repair half again as far. 1 is as made, 0 turns it off, 3 is the most. Needs Building skill. This is a server setting.");
             CysaRa.Content.SkillTuning.Tenacity = Range(SecPlayer, "Tenacity skill strength", 1f, 0f, 3f,
-                "How strong the Tenacity skill's effects are, as a multiplier on both of its effect settings. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Tenacity skill's effects are, as a multiplier on both of its effect settings. 1 is as made, 0 turns it off, 3 is the most. Needs Tenacity skill. This is a server setting.");
             CysaRa.Content.SkillTuning.TenacityDamage = Range(SecPlayer, "Tenacity skill damage strength", 1f, 0f, 3f,
-                "How strong the Tenacity skill's toughness is: at skill 100 and 1, you take 15 percent less damage, at most half. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Tenacity skill's toughness is: at skill 100 and 1, you take 15 percent less damage, at most half. 1 is as made, 0 turns it off, 3 is the most. Needs Tenacity skill. This is a server setting.");
             CysaRa.Content.SkillTuning.TenacityStagger = Range(SecPlayer, "Tenacity skill stagger strength", 1f, 0f, 3f,
                 "How strong the Tenacity skill's steadiness is: at skill 100 and 1, you are staggered a quarter less, at most half. 1 is as made, 0 turns it off, 3 is the most. Needs Tenacity skill. This is a server setting.");
             CysaRa.Content.SkillTuning.Endurance = Range(SecPlayer, "Endurance skill strength", 1f, 0f, 3f,

@@ -90,7 +90,7 @@ namespace CysaRa
             CysaRa.Content.AdminBuildZones.Enabled = Bind(SecBuild, "Only admins build near spawn and boss altars", false,
                 "Only admins can build or remove pieces near the spawn stone and the boss altars; others are told why. Off lets everyone build there, as in the game. This is a server setting.");
             CysaRa.Content.AdminBuildZones.Radius = Range(SecBuild, "Admin only build radius", 30f, 5f, 100f,
-                "How far, in metres, around the spawn stone and each boss altar only admins may build. This is a server setting.");
+                "How far, in metres, around the spawn stone and each boss altar only admins may build. Needs Only admins build near spawn and boss altars. This is a server setting.");
         }
 
         /// <summary>Binds the keys of the admin regalia's powers, in the order of its powers.</summary>
@@ -216,7 +216,7 @@ namespace CysaRa
         private void BindPackAutoPinToggle()
         {
             CysaRa.Content.AutoPinToggle.Button = Config.Bind(SecQoL, "Auto pin button on the big map", false,
-                "Shows a button on the big map that hides the automatic pins and brings them back.");
+                "Shows a button on the big map that hides the automatic pins and brings them back. Needs Auto map pins or Mark ore on your map.");
             CysaRa.Content.AutoPinToggle.Key = Config.Bind(SecQoL, "Auto pin hide key", KeyboardShortcut.Empty,
                 "Press it to hide the automatic pins on the map, and again to bring them back. Empty turns the key off.");
         }
@@ -232,7 +232,7 @@ namespace CysaRa
             CysaRa.Content.Backpack.BiomePacks = Bind("9 - Crafting and inventory", "Biome backpacks", false,
                 "The backpack can be upgraded further with each land, up to level 7, and each level adds a charm. Needs Backpack. This is a server setting.");
             CysaRa.Content.Backpack.CarryPerLevel = Range("9 - Crafting and inventory", "Backpack carry weight per level", 15, 0, 30,
-                "The carry weight each level of the worn backpack adds. This is a server setting.");
+                "The carry weight each level of the worn backpack adds. Needs Backpack. This is a server setting.");
             CysaRa.Content.Backpack.Slot = Own(Config.Bind("9 - Crafting and inventory", "Backpack slot", true,
                 "The backpack is worn in a slot of its own. Needs Backpack. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.Backpack.ShowOnBack = Config.Bind("9 - Crafting and inventory", "Show the backpack on your back", true,
@@ -265,9 +265,9 @@ namespace CysaRa
             CysaRa.Content.Blacksmithing.Enabled = Bind(SecWorld, "Blacksmithing skill", false,
                 "Adds the Blacksmithing skill: crafting and repairing raise it, gear you make carries your skill in it and repairs cost less as it grows. This is a server setting.");
             CysaRa.Content.Blacksmithing.DurabilityAt100 = Range(SecWorld, "Blacksmithing durability at skill 100", 0, 0, 200,
-                "How much more durability, in percent, gear made at Blacksmithing 100 has; less skill gives a share of it. 0 adds none. This is a server setting.");
+                "How much more durability, in percent, gear made at Blacksmithing 100 has; less skill gives a share of it. 0 adds none. Needs Blacksmithing skill. This is a server setting.");
             CysaRa.Content.Blacksmithing.RepairDiscountAt100 = Range(SecWorld, "Blacksmithing repair discount at skill 100", 0, 0, 100,
-                "How much less, in percent, a repair costs at Blacksmithing 100; less skill gives a share of it. 0 takes nothing off. This is a server setting.");
+                "How much less, in percent, a repair costs at Blacksmithing 100; less skill gives a share of it. 0 takes nothing off. Needs Blacksmithing skill and Repair cost above 0. This is a server setting.");
         }
 
         /// <summary>Binds the blueprints; readers hold the most pieces to 1 to 5000 and take 500 when unbound.</summary>
@@ -276,7 +276,7 @@ namespace CysaRa
             CysaRa.Content.Blueprints.Enabled = Bind(SecBuild, "Blueprints", false,
                 "Lets you save an area of built pieces as a blueprint with the blueprint console command and put it down again elsewhere, as finished pieces or as plans. This is a server setting.");
             CysaRa.Content.Blueprints.MaxPieces = Range(SecBuild, "Blueprint most pieces", 500, 1, 5000,
-                "The most pieces one blueprint may hold. This is a server setting.");
+                "The most pieces one blueprint may hold. Needs Blueprints. This is a server setting.");
             CysaRa.Content.Blueprints.SelectKey = Config.Bind(SecBuild, "Blueprint select key", KeyboardShortcut.Empty,
                 "Press it at two corners to mark the area a blueprint is saved from. Needs Blueprints. Empty turns the key off.");
             CysaRa.Content.Blueprints.PlaceKey = Config.Bind(SecBuild, "Blueprint place key", KeyboardShortcut.Empty,
@@ -335,9 +335,9 @@ namespace CysaRa
             CysaRa.Content.BokrPowers.Stages = Bind(SecWorld, "Bokr stages", false,
                 "As Bokr loses health he steps into a second and a third stage, and his own blows land harder in each. Off, he fights the same to the end. Needs Bokr boss. This is a server setting.");
             CysaRa.Content.BokrPowers.SecondPhase = Range(SecWorld, "Bokr second stage health", 60, 5, 95,
-                "The health, in percent, at which Bokr steps into his second stage. Needs Bokr stages. This is a server setting.");
+                "The health, in percent, at which Bokr steps into his second stage. Needs Bokr stages or Cinematic boss fights. This is a server setting.");
             CysaRa.Content.BokrPowers.ThirdPhase = Range(SecWorld, "Bokr third stage health", 30, 5, 95,
-                "The health, in percent, at which Bokr steps into his third stage. Never above the second stage. Needs Bokr stages. This is a server setting.");
+                "The health, in percent, at which Bokr steps into his third stage. Never above the second stage. Needs Bokr stages or Cinematic boss fights. This is a server setting.");
             CysaRa.Content.BokrPowers.DamageStep = Range(SecWorld, "Bokr damage per stage", 1.15f, 1f, 3f,
                 "What Bokr's blows are multiplied by with each stage he steps into. 1 keeps them as they were. Needs Bokr stages. This is a server setting.");
             CysaRa.Content.BokrPowers.Tribe = Bind(SecWorld, "Bokr calls his tribe", false,
@@ -416,7 +416,7 @@ namespace CysaRa
             CysaRa.Content.BossDirector.SuperDamage = Range(SecWorld, "Cinematic boss super move damage", 1f, 0.1f, 5f,
                 "Multiplies the damage of the bosses' great moves. 1 is as made. Needs Cinematic boss super moves. This is a server setting.");
             CysaRa.Content.BossDirector.ArenaSize = Range("0 - Features", "Boss arena size", 1f, 1f, 3f,
-                "Multiplies the size of the ring a boss fight holds. 1 is as made. This is a server setting.");
+                "Multiplies the size of the ring a boss fight holds. 1 is as made. Needs Cinematic boss fights. This is a server setting.");
             CysaRa.Content.BossDirector.SkipScenesEntry = Config.Bind(SecQoL, "Skip boss cutscenes", false,
                 "Skips the scenes of cinematic boss fights for you: the intro's shake and camera shot, the titles, the screen flashes and the slow motion.");
         }
@@ -505,7 +505,7 @@ namespace CysaRa
             CysaRa.Content.BowCraft.CritDamage = Range(SecCombat, "Critical arrow damage multiplier", 2f, 1f, 10f,
                 "What a critical arrow's damage is multiplied by. This is a server setting.");
             CysaRa.Content.BowCraft.HuntingSteadies = Bind(SecCombat, "Hunting steadies the bow", false,
-                "Your Hunting skill makes you draw and reload faster and gives you a better critical chance against prey. This is a server setting.");
+                "Your Hunting skill makes you draw and reload faster and gives you a better critical chance against prey. Needs Hunting skill. This is a server setting.");
             CysaRa.Content.BowCraft.CrouchedDraw = Bind(SecCombat, "Stay crouched while drawing a bow", false,
                 "Drawing a bow while you crouch keeps you crouched. This is a server setting.");
         }
@@ -593,7 +593,7 @@ namespace CysaRa
         private void BindPackBuildUndo()
         {
             CysaRa.Content.BuildUndo.Key = Config.Bind(SecBuild, "Build undo key", KeyboardShortcut.Empty,
-                "Press it to take back your last drag to build, however many pieces it laid, or your last move of a piece. Empty turns the key off.");
+                "Press it to take back your last drag to build, however many pieces it laid, or your last move of a piece. Needs Drag to build or Grab and glue. Empty turns the key off.");
         }
 
         /// <summary>Binds the Building skill, decided by the host.</summary>

@@ -150,7 +150,7 @@ namespace CysaRa
             CysaRa.Content.DamageMeter.Enabled = Own(Config.Bind(SecQoL, "Damage meter", false,
                 "Keeps a record of each fight, the damage you and your pets dealt, the damage you took, what was healed and the kills, and shows it on the meter panel." + Packs4OptionNote), false);
             CysaRa.Content.DamageMeter.Key = Config.Bind(SecQoL, "Damage meter key", KeyboardShortcut.Empty,
-                "The key that hides and shows the damage meter panel. Empty turns the key off.");
+                "The key that hides and shows the damage meter panel. Needs Damage meter. Empty turns the key off.");
             CysaRa.Content.DamageMeter.Shares = Bind(SecCombat, "Damage meter shared", false,
                 "The host passes each player's damage meter totals on to players nearby or in the same party, so the meter shows the whole group. Needs Damage meter. This is a server setting.");
         }
@@ -324,9 +324,9 @@ namespace CysaRa
             CysaRa.Content.FireKeeping.TimedTorches = Choice(SecCraft, "Timed torches", "Off", new[] { "Off", "At night", "In the dark" },
                 "Torches, sconces, braziers, candles and lanterns burn only At night, or In the dark, which also lights them in weather that is always dark, and rest the rest of the time without using fuel. Off: they burn as in the game. This is a server setting.");
             CysaRa.Content.FireKeeping.LightAt = Range(SecCraft, "Timed torches light at", CysaRa.Content.FireKeeping.DuskHour, 14, 22,
-                "The hour timed torches light at. At 18, with going out at 6, they follow the game's own night. This is a server setting.");
+                "The hour timed torches light at. At 18, with going out at 6, they follow the game's own night. Needs Timed torches other than Off. This is a server setting.");
             CysaRa.Content.FireKeeping.OutAt = Range(SecCraft, "Timed torches go out at", CysaRa.Content.FireKeeping.DawnHour, 2, 10,
-                "The hour timed torches go out at. This is a server setting.");
+                "The hour timed torches go out at. Needs Timed torches other than Off. This is a server setting.");
             CysaRa.Content.FireKeeping.OvenFuel = Bind(SecCraft, "Ovens never run out of fuel", false,
                 "Ovens and other cooking stations that use fuel are kept full, so they never go out. This is a server setting.");
         }
@@ -358,7 +358,7 @@ namespace CysaRa
             CysaRa.Content.FocusRunes.Enabled = Bind(SecWorld, "Focus runes", false,
                 "The enchanting table can make focus runes, each tied to one spell. Needs Enchanting, Loot rarity and Spell marks. This is a server setting.");
             CysaRa.Content.FocusRunes.StoneCost = Range(SecWorld, "Focus rune stone cost", 8, 1, 99,
-                "How many runestones each focus rune costs, beside its own ingredient. This is a server setting.");
+                "How many runestones each focus rune costs, beside its own ingredient. Needs Focus runes. This is a server setting.");
         }
 
         /// <summary>Binds walking through your followers; the key is the one the ride pilot names.</summary>
@@ -400,9 +400,9 @@ namespace CysaRa
             CysaRa.Content.ForgivingHits.Enabled = Bind(SecCombat, "Forgiving hits", false,
                 "Your melee swings also hit what stood in their way a moment ago, so lag does not make you miss. This is a server setting.");
             CysaRa.Content.ForgivingHits.Window = Range(SecCombat, "Forgiving hits window", 0, 0, 250,
-                "How many milliseconds back a swing may look for where its targets were, never further back than your ping. 0 still tries where the network last placed them, but no earlier spot. This is a server setting.");
+                "How many milliseconds back a swing may look for where its targets were, never further back than your ping. 0 still tries where the network last placed them, but no earlier spot. Needs Forgiving hits. This is a server setting.");
             CysaRa.Content.ForgivingHits.Margin = Range(SecCombat, "Forgiving hits margin", 0f, 0f, 1f,
-                "How many metres wider a swing is drawn when it would otherwise miss a hostile creature another machine runs. 0 widens nothing. This is a server setting.");
+                "How many metres wider a swing is drawn when it would otherwise miss a hostile creature another machine runs. 0 widens nothing. Needs Forgiving hits. This is a server setting.");
         }
 
         /// <summary>Binds the boss powers from trophies on item stands.</summary>
@@ -426,7 +426,7 @@ namespace CysaRa
                 new[] { CysaRa.Content.Glue.Own, CysaRa.Content.Glue.WhereYouBuild, CysaRa.Content.Glue.AdminsOnly },
                 "Which pieces players may move with grab and glue: Your own pieces, Pieces where you may build, or none at all with Admins only. Admins may always move any piece. This is a server setting.");
             CysaRa.Content.Glue.Reach = Range(SecBuild, "Grab and glue reach", 32f, 4f, 64f,
-                "How many metres a piece may be moved in one go, and how far from you it and its new place may be. This is a server setting.");
+                "How many metres a piece may be moved in one go, and how far from you it and its new place may be. Needs Grab and glue. This is a server setting.");
         }
 
         /// <summary>Binds the grab and glue key.</summary>
@@ -487,31 +487,31 @@ namespace CysaRa
         private void BindPackGreatTree()
         {
             CysaRa.Content.GreatTree.Enabled = Bind(SecWorld, "Great tree", false,
-                "The upgrade tree becomes the great tree, whose points the server works out from your levels, the bosses beaten and your deeds, and keeps the nodes you spend them on. Needs Upgrade tree. This is a server setting.");
+                "The upgrade tree becomes the great tree, whose points the server works out from your levels, the bosses beaten and your deeds, and keeps the nodes you spend them on. Needs Upgrade tree. Needs Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.MapEnabled = Bind(SecWorld, "Great tree map", false,
                 "The great tree is laid out as one wide map with several starts, instead of its pages. Needs Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.Balance = Choice(SecWorld, "Great tree balance", "Vanilla", new[] { "Vanilla", "Path", "Stronger" },
                 "Which balance the great tree's node values and caps follow: Vanilla as the tree is written, or the Path or Stronger preset of the tree file. This is a server setting.");
             CysaRa.Content.GreatTree.LevelSpeed = Range(SecWorld, "Great tree level speed", 1f, 0.25f, 4f,
-                "How fast great tree levels come against your skill total. 1 is the tree's own pace. This is a server setting.");
+                "How fast great tree levels come against your skill total. 1 is the tree's own pace. Needs Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.PointCeilings = Bind(SecWorld, "Great tree point ceilings", "",
                 "The most points a character may spend for each number of bosses beaten, as numbers set apart by commas, such as 15, 45, 80. Empty keeps the tree's own ceilings. This is a server setting.");
             CysaRa.Content.GreatTree.PerBoss = Range(SecWorld, "Great tree points per boss", 10, 0, 50,
-                "How many great tree points each of the game's bosses beaten gives. This is a server setting.");
+                "How many great tree points each of the game's bosses beaten gives. Needs Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.PerMidgardBoss = Range(SecWorld, "Great tree points per CysaRa boss", 3, 0, 20,
-                "How many great tree points each of CysaRa's own bosses beaten gives. This is a server setting.");
+                "How many great tree points each of CysaRa's own bosses beaten gives. Needs Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.DeedsPerPoint = Range(SecWorld, "Great tree deeds per point", 2, 0, 50,
-                "How many deeds earn one great tree point. 0 gives no points for deeds. This is a server setting.");
+                "How many deeds earn one great tree point. 0 gives no points for deeds. Needs Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.FloorsPerPoint = Range(SecWorld, "Great tree tower floors per point", 10, 0, 100,
-                "How many floors of the tower climbed earn one great tree point. 0 gives no points for floors. This is a server setting.");
+                "How many floors of the tower climbed earn one great tree point. 0 gives no points for floors. Needs Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.FreeCap = Range(SecWorld, "Great tree free points cap", 50, 0, 500,
-                "The most free points a character can be credited from all other sources together. This is a server setting.");
+                "The most free points a character can be credited from all other sources together. Needs Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.AcceptsImports = Bind(SecWorld, "Great tree accepts claimed points", false,
-                "The server credits points that other parts of a character's play claim for it, up to Great tree free points cap. Off: such claims are turned down. This is a server setting.");
+                "The server credits points that other parts of a character's play claim for it, up to Great tree free points cap. Off: such claims are turned down. Needs Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.RefundCoins = Range(SecWorld, "Great tree refund coins", 5, 0, 100,
-                "How many coins taking a node back costs for each point the node cost, once its free undo minutes are over. This is a server setting.");
+                "How many coins taking a node back costs for each point the node cost, once its free undo minutes are over. Needs Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.ResetCoins = Range(SecWorld, "Great tree reset coins", 200, 0, 5000,
-                "How many coins starting the great tree over costs, after the first time, which is free. This is a server setting.");
+                "How many coins starting the great tree over costs, after the first time, which is free. Needs Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.UndoMinutes = Range(SecWorld, "Great tree free undo minutes", 5, 0, 60,
                 "For how many minutes after taking a node it can be taken back for free. 0 gives no free undo. This is a server setting.");
             CysaRa.Content.GreatTree.NodesOff = Bind(SecWorld, "Great tree nodes off", "",
@@ -553,7 +553,7 @@ namespace CysaRa
             CysaRa.Content.HammerCopy.Enabled = Bind(SecBuild, "Copy piece with the hammer", false,
                 "Point at a placed piece and press the copy key to pick the same piece in your hammer. This is a server setting.");
             CysaRa.Content.HammerCopy.Key = Config.Bind(SecBuild, "Copy piece with the hammer key", KeyboardShortcut.Empty,
-                "The key that picks the piece you point at in your hammer. Empty turns the key off.");
+                "The key that picks the piece you point at in your hammer. Needs Copy piece with the hammer. Empty turns the key off.");
         }
 
         /// <summary>
@@ -565,14 +565,14 @@ namespace CysaRa
             CysaRa.Content.Harvest.Bulk = Bind(SecCraft, "Bulk harvest", false,
                 "Picking anything ripe, such as a crop, berries or mushrooms, or a beehive with the alternate use key also picks the ripe ones around it. This is a server setting.");
             CysaRa.Content.Harvest.Radius = Range(SecCraft, "Bulk harvest radius", 5f, 1f, 20f,
-                "How many metres around the one you pick bulk harvest reaches, before the Farming skill's bonus. This is a server setting.");
+                "How many metres around the one you pick bulk harvest reaches, before the Farming skill's bonus. Needs Bulk harvest. This is a server setting.");
             CysaRa.Content.Harvest.Picks = Own(Config.Bind(SecCraft, "Bulk harvest picks", CysaRa.Content.Harvest.SameKind,
                 new ConfigDescription("What bulk harvest picks around the one you picked: Same kind as it, or Everything ripe." + Packs4OptionNote,
                     new AcceptableValueList<string>(CysaRa.Content.Harvest.SameKind, CysaRa.Content.Harvest.Everything))), CysaRa.Content.Harvest.SameKind);
             CysaRa.Content.Harvest.Replant = Bind(SecCraft, "Replant after harvest", false,
                 "A crop you harvest is planted again from its own seed, paid from your inventory or, when you have none, from the seed the crop drops. This is a server setting.");
             CysaRa.Content.Harvest.ReplantKey = Config.Bind(SecCraft, "Replant after harvest pause key", KeyboardShortcut.Empty,
-                "The key that pauses replanting after harvest, and starts it again. Empty turns the key off.");
+                "The key that pauses replanting after harvest, and starts it again. Needs Replant after harvest. Empty turns the key off.");
         }
 
         /// <summary>Binds the Herbalist skill; the key is the one Hook gate names.</summary>
@@ -595,9 +595,9 @@ namespace CysaRa
             CysaRa.Content.HoeCraft.Enabled = Own(Config.Bind(SecBuild, "Hoe height lock and slope", false,
                 "Lock the hoe's level tool to a height, or cut a slope between two points you mark." + Packs4OptionNote), false);
             CysaRa.Content.HoeCraft.LockKey = Config.Bind(SecBuild, "Hoe height lock key", KeyboardShortcut.Empty,
-                "The key that locks the level tool to the height you point at. Empty turns the key off.");
+                "The key that locks the level tool to the height you point at. Needs Hoe height lock and slope. Empty turns the key off.");
             CysaRa.Content.HoeCraft.SlopeKey = Config.Bind(SecBuild, "Hoe slope key", KeyboardShortcut.Empty,
-                "The key that marks the start and then the end of a slope for the level tool. Empty turns the key off.");
+                "The key that marks the start and then the end of a slope for the level tool. Needs Hoe height lock and slope. Empty turns the key off.");
         }
 
         /// <summary>Binds the hoe and cultivator grid; the key is the one Step aside and the hoe pilot name.</summary>
@@ -627,7 +627,7 @@ namespace CysaRa
             CysaRa.Content.HoeSize.ShapeKey = Config.Bind(SecBuild, "Hoe shape key", KeyboardShortcut.Empty,
                 "The key that turns the picked hoe or cultivator tool between round and square. Needs Scroll to size the hoe and cultivator. Empty turns the key off.");
             CysaRa.Content.HoeSize.Biggest = Range(SecBuild, "Biggest hoe and cultivator size", 0f, 0f, 20f,
-                "The biggest radius, in metres, the hoe and cultivator may be scrolled to, when that is more than Hoe radius multiplier allows. 0 leaves the multiplier as the only limit. This is a server setting.");
+                "The biggest radius, in metres, the hoe and cultivator may be scrolled to, when that is more than Hoe radius multiplier allows. 0 leaves the multiplier as the only limit. Needs Scroll to size the hoe and cultivator. This is a server setting.");
         }
 
         /// <summary>Binds the hoe undo; the key is the one Step aside and the hoe pilot name.</summary>
@@ -636,7 +636,7 @@ namespace CysaRa
             CysaRa.Content.HoeUndo.Enabled = Own(Config.Bind(SecBuild, "Hoe undo", false,
                 "Your last strokes with the hoe and cultivator can be undone, near you and where the ward lets you." + Packs4OptionNote), false);
             CysaRa.Content.HoeUndo.Key = Config.Bind(SecBuild, "Hoe undo key", KeyboardShortcut.Empty,
-                "The key that undoes your last stroke with the hoe or cultivator. Empty turns the key off.");
+                "The key that undoes your last stroke with the hoe or cultivator. Needs Hoe undo. Empty turns the key off.");
         }
 
         /// <summary>Binds honest loot; the key is the one Hook gate names, and readers take 20 metres when unbound.</summary>
@@ -645,7 +645,7 @@ namespace CysaRa
             CysaRa.Content.HonestLoot.Enabled = Bind(SecCombat, "Honest loot", false,
                 "A creature other than a boss that dies with no player's hit, no last blow from a player's side and no player near drops nothing, so traps and stray deaths give no loot. This is a server setting.");
             CysaRa.Content.HonestLoot.Reach = Bind(SecCombat, "Honest loot reach", 20f,
-                "How many metres from a dying creature a player counts as having taken part. 0 leaves only the hits to count. This is a server setting.");
+                "How many metres from a dying creature a player counts as having taken part. 0 leaves only the hits to count. Needs Honest loot. This is a server setting.");
         }
 
         /// <summary>Binds the horses; the key is the one the horse pilots name.</summary>
@@ -661,7 +661,7 @@ namespace CysaRa
             CysaRa.Content.HouseholdControl.Allowed = Bind(SecContent, "Companion and tame commands", false,
                 "One key brings up a wheel to give orders to your companions and tames: call them, keep them where they are, set them to guard, give them a stance or a job, or send them to a work area. The companion pages need Companions. This is a server setting.");
             CysaRa.Content.HouseholdControl.Key = Config.Bind(SecContent, "Companion and tame commands key", KeyboardShortcut.Empty,
-                "The key that brings up the wheel of orders for your companions and tames. Empty turns the key off.");
+                "The key that brings up the wheel of orders for your companions and tames. Needs Companion and tame commands. Empty turns the key off.");
         }
 
         /// <summary>Binds the item icons on hover; the key is the one Step aside names.</summary>
@@ -787,9 +787,9 @@ namespace CysaRa
             CysaRa.Content.ItemBrowser.Enabled = Own(Config.Bind(SecQoL, "Item and recipe browser", false,
                 "A panel that shows every item and recipe, and from each one what it is made of, what it goes into, where it comes from and what it fits." + Packs4OptionNote), false);
             CysaRa.Content.ItemBrowser.Key = Config.Bind(SecQoL, "Item and recipe browser key", KeyboardShortcut.Empty,
-                "The key that opens and shuts the item and recipe browser, or, with the pointer over an item in your inventory or an open chest, opens that item in it. Empty turns the key off.");
+                "The key that opens and shuts the item and recipe browser, or, with the pointer over an item in your inventory or an open chest, opens that item in it. Needs Item and recipe browser. Empty turns the key off.");
             CysaRa.Content.ItemBrowser.OnlyKnown = Bind(SecQoL, "Item and recipe browser only known", false,
-                "The item and recipe browser shows only what the player already knows of, so nothing is given away before it is found. This is a server setting.");
+                "The item and recipe browser shows only what the player already knows of, so nothing is given away before it is found. Needs Item and recipe browser. This is a server setting.");
         }
 
         /// <summary>Binds the item magnet; readers clamp the radius to 0 to 40 metres, and 0 turns it off.</summary>
@@ -809,9 +809,9 @@ namespace CysaRa
             CysaRa.Content.JarlsBench.Enabled = Bind(SecCraft, "CysaRa stations", false,
                 "Adds Jarl's Bench and its four pillars, the runes, the enchanting table, the anvil and the altar. Once what it waits for is beaten, CysaRa's own recipes move off the game's tables onto it. Off hands them back. This is a server setting.");
             CysaRa.Content.JarlsBench.Needs = Bind(SecCraft, "CysaRa stations wait for", "none",
-                "The boss that must be beaten before Jarl's Bench takes CysaRa's recipes, by name such as Eikthyr or The Elder. none, or empty, needs nothing. This is a server setting.");
+                "The boss that must be beaten before Jarl's Bench takes CysaRa's recipes, by name such as Eikthyr or The Elder. none, or empty, needs nothing. Needs CysaRa stations. This is a server setting.");
             CysaRa.Content.JarlsBench.TakesBasics = Bind(SecCraft, "CysaRa stations take the basic kit", false,
-                "Jarl's Bench also takes the basic kit: the flashbang, the lantern, the backpack, the rope, the whetstones, the saddles and the mossheart. Off leaves those where they are. This is a server setting.");
+                "Jarl's Bench also takes the basic kit: the flashbang, the lantern, the backpack, the rope, the whetstones, the saddles and the mossheart. Off leaves those where they are. Needs CysaRa stations. This is a server setting.");
         }
 
         /// <summary>Binds keeping gear on death.</summary>
@@ -841,7 +841,7 @@ namespace CysaRa
             CysaRa.Content.LabelStation.Enabled = Bind(SecChests, "Label station", false,
                 "Adds the label station, whose drawers hold the labels the chests near it can be given. This is a server setting.");
             CysaRa.Content.LabelStation.Key = Config.Bind(SecChests, "Label station key", KeyboardShortcut.Empty,
-                "The key that gives the chest you look at a label from a label station near it. Empty turns the key off.");
+                "The key that gives the chest you look at a label from a label station near it. Needs Label station. Empty turns the key off.");
         }
 
         /// <summary>Binds the ladder climb; "Comfortable ladders" is the key Hook gate names. Readers clamp the speed to 1 to 2.</summary>
@@ -872,9 +872,9 @@ namespace CysaRa
             CysaRa.Content.LanternRing.FlightDrain = Range(SecWorld, "Lantern Ring flight drain", 2f, 0.1f, 20f,
                 "How much charge the Lantern Ring spends each second of flight. Needs Lantern Ring flight. This is a server setting.");
             CysaRa.Content.LanternRing.ChangeRest = Range(SecWorld, "Lantern Ring colour change rest", 0f, 0f, 10080f,
-                "How many minutes a player must wait after changing their Lantern Ring colour before changing it again. 0 lets it change at any time. This is a server setting.");
+                "How many minutes a player must wait after changing their Lantern Ring colour before changing it again. 0 lets it change at any time. Needs Lantern Ring. This is a server setting.");
             CysaRa.Content.LanternRing.FlightKey = Config.Bind(SecWorld, "Lantern Ring flight key", KeyboardShortcut.Empty,
-                "The key that starts and stops flying on the Lantern Ring. Empty turns the key off.");
+                "The key that starts and stops flying on the Lantern Ring. Needs Lantern Ring flight. Empty turns the key off.");
             CysaRa.Content.LanternRing.JumpLands = Config.Bind(SecCombat, "Double tap jump ends Lantern Ring flight", false,
                 "Pressing jump twice quickly while flying on the Lantern Ring lands you.");
         }
@@ -888,7 +888,7 @@ namespace CysaRa
             CysaRa.Content.LanternBelt.OnBelt = Bind(SecCraft, "Hip lantern on the belt", false,
                 "The hip lantern can be worn lit on the belt, where every player sees it. Needs Hip lantern. This is a server setting.");
             CysaRa.Content.LanternBelt.ResinMinutes = Bind(SecCraft, "Hip lantern resin minutes", 0f,
-                "How many in-game minutes of light one piece of resin gives the hip lantern, worn or lit on the belt, taken from your inventory as it burns; a flaming one burns it twice as fast. 0 burns without fuel. This is a server setting.");
+                "How many in-game minutes of light one piece of resin gives the hip lantern, worn or lit on the belt, taken from your inventory as it burns; a flaming one burns it twice as fast. 0 burns without fuel. Needs Hip lantern. This is a server setting.");
             CysaRa.Content.LanternBelt.Colour = Own(Config.Bind(SecCraft, "Hip lantern colour", "Warm",
                 new ConfigDescription("The colour of the light of your belt lantern." + Packs4OptionNote,
                     new AcceptableValueList<string>(CysaRa.Content.LanternBelt.ColourNames))), "Warm");
@@ -914,7 +914,7 @@ namespace CysaRa
         private void BindPackLanternCharge()
         {
             CysaRa.Content.LanternCharge.Most = Range(SecWorld, "Lantern Ring charge", 200f, 10f, 1000f,
-                "The most charge a Lantern Ring holds for its powers and flight at its first level; each level the ring grows adds a tenth of this. This is a server setting.");
+                "The most charge a Lantern Ring holds for its powers and flight at its first level; each level the ring grows adds a tenth of this. Needs Lantern Ring. This is a server setting.");
         }
 
         /// <summary>Binds the Lantern Ring's growth; the keys and words are the ones the ring pilots name.</summary>
@@ -936,11 +936,11 @@ namespace CysaRa
             CysaRa.Content.LanternPowers.Enabled = Bind("0 - Features", "Lantern Ring powers", false,
                 "The Lantern Ring casts powers from its slots, each on its own key, spending its charge. Needs Lantern Ring. This is a server setting.");
             CysaRa.Content.LanternPowers.CostScale = Range(SecWorld, "Lantern Ring power cost", 1f, 0f, 5f,
-                "How much charge the Lantern Ring's powers cost, as a multiplier. 1 is as made, 0 makes them free. This is a server setting.");
+                "How much charge the Lantern Ring's powers cost, as a multiplier. 1 is as made, 0 makes them free. Needs Lantern Ring powers. This is a server setting.");
             CysaRa.Content.LanternPowers.DamageScale = Range(SecWorld, "Lantern Ring power damage", 1f, 0f, 5f,
-                "How hard the Lantern Ring's powers hit, as a multiplier. 1 is as made. This is a server setting.");
+                "How hard the Lantern Ring's powers hit, as a multiplier. 1 is as made. Needs Lantern Ring powers. This is a server setting.");
             CysaRa.Content.LanternPowers.RestScale = Range(SecWorld, "Lantern Ring power rest", 1f, 0.1f, 5f,
-                "How long the Lantern Ring's powers rest between casts, as a multiplier. 1 is as made. This is a server setting.");
+                "How long the Lantern Ring's powers rest between casts, as a multiplier. 1 is as made. Needs Lantern Ring powers. This is a server setting.");
         }
 
         /// <summary>Binds the Lantern Rings working together; the keys and words are the ones the ring pilots name.</summary>

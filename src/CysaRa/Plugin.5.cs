@@ -183,7 +183,7 @@ namespace CysaRa
             CysaRa.Content.Bryti.Allowed = Bind(SecContent, "Bryti", false, "Lets you hire a Bryti at a Hall Board, the old Norse steward who runs a farm for its owner. Open the board and hire him for 50 coins from your bag. He lives at the board and does the light jobs himself: lights, fuel, feeders and hauling. He is not free: every morning he takes his wage in coins from the chests in the board's area, or two pieces of food when they hold too few coins, and with neither he sits on his hands until you pay. He can't be hurt. Let him go from the board. Only matters when Hall Board is on. This is a server setting.");
             // An int from 1 to 100. The lower limit of 1 means a hired Bryti always costs
             // something each morning.
-            CysaRa.Content.Bryti.Wage = Range(SecContent, "Bryti daily wage", 10, 1, 100, "How many coins the Bryti takes from the chests in the board's area each morning. When they hold fewer coins than that, he takes two pieces of food instead. This is a server setting.");
+            CysaRa.Content.Bryti.Wage = Range(SecContent, "Bryti daily wage", 10, 1, 100, "How many coins the Bryti takes from the chests in the board's area each morning. When they hold fewer coins than that, he takes two pieces of food instead. Needs Bryti and Hall Board on. This is a server setting.");
 
             // Stays after both Allowed entries and Wage are assigned. Running it earlier would see
             // those fields unset.

@@ -20,7 +20,7 @@ namespace CysaRa
             CysaRa.Content.LootRarity.PlainNames = Bind(SecWorld, "Loot rarity plain names", false,
                 "Bounties name the rarity gear they pay without its tier: the reward line says gear instead of rare gear, and the message names the piece by its plain item name. The piece keeps its tier. Needs Loot rarity and Loot rarity rewards. This is a server setting.");
             CysaRa.Content.LootRarity.CurseChance = Range(SecWorld, "Loot rarity curse chance", 0, 0, 100,
-                "The chance in a hundred that a rarity piece comes cursed, when found or when its marks are drawn again at the enchanting table. 0 curses nothing. This is a server setting.");
+                "The chance in a hundred that a rarity piece comes cursed, when found or when its marks are drawn again at the enchanting table. 0 curses nothing. Needs Loot rarity. This is a server setting.");
             CysaRa.Content.LootRarity.Strength = Range(SecWorld, "Loot rarity strength", 1f, 0f, 5f,
                 "How strong the marks and kinds on rarity gear are, as a multiplier: 1 is as made, 0 takes their strength away. This is a server setting.");
             CysaRa.Content.LootRarity.Chance = Range(SecWorld, "Loot rarity chance", 0, 0, 100,
@@ -33,7 +33,7 @@ namespace CysaRa
         private void BindPackEnchanting()
         {
             CysaRa.Content.Enchanting.Enabled = Bind(SecWorld, "Enchanting", false,
-                "Adds the enchanting table, which works marks into gear. Off is the game's own way. This is a server setting.");
+                "Adds the enchanting table, which works marks into gear. Off is the game's own way. Needs Loot rarity. This is a server setting.");
             CysaRa.Content.Enchanting.StoneChance = Range(SecWorld, "Enchanting stone chance", 0, 0, 100,
                 "The chance in a hundred that a creature that is not tamed drops a runestone when it dies. 0 drops none. Needs Enchanting. This is a server setting.");
         }
@@ -50,17 +50,17 @@ namespace CysaRa
             CysaRa.Content.Village.Biome = Choice(SecWorld, "Village biome", CysaRa.Content.Village.BiomeChoices[0], CysaRa.Content.Village.BiomeChoices,
                 "The lands new villages are placed in. This is a server setting.");
             CysaRa.Content.Village.Rarity = Range(SecWorld, "Village rarity", 40, 0, 200,
-                "How many villages the world tries to place in new ground. This is a server setting.");
+                "How many villages the world tries to place in new ground. Needs Village. This is a server setting.");
             CysaRa.Content.Village.Villagers = Range(SecWorld, "Villagers", 4, 0, 8,
-                "How many villagers live in each village, up to 8; a hamlet has one fewer, a town two more and a stronghold three more. This is a server setting.");
+                "How many villagers live in each village, up to 8; a hamlet has one fewer, a town two more and a stronghold three more. Needs Village. This is a server setting.");
             CysaRa.Content.Village.TraderBuys = Bind(SecWorld, "Village trader buys from players", false,
-                "The village trader also buys things from players, paying from the village purse. This is a server setting.");
+                "The village trader also buys things from players, paying from the village purse. Needs Village. This is a server setting.");
             CysaRa.Content.Village.RestockMinutes = Range(SecWorld, "Village restock minutes", 60, 5, 720,
-                "How many minutes the village trader takes to restock its wares and purse. This is a server setting.");
+                "How many minutes the village trader takes to restock its wares and purse. Needs Village. This is a server setting.");
             CysaRa.Content.Village.Purse = Range(SecWorld, "Village trader purse", 1000, 0, 100000,
-                "The most coins the village trader holds to buy from players. This is a server setting.");
+                "The most coins the village trader holds to buy from players. Needs Village. This is a server setting.");
             CysaRa.Content.Village.StandingPrices = Bind(SecWorld, "Village prices follow standing", false,
-                "Village prices and bounties follow your standing with the Hearthguard, and shut to those whose standing is -50 or lower. This is a server setting.");
+                "Village prices and bounties follow your standing with the Hearthguard, and shut to those whose standing is -50 or lower. Needs Village. This is a server setting.");
             CysaRa.Content.Village.NearTheStart = Bind(SecWorld, "Village near the start", false,
                 "Places a village near the start of a new world. Needs Village. This is a server setting.");
             CysaRa.Content.VillageLife.Growth = Bind(SecWorld, "Village growth", false,
@@ -73,7 +73,7 @@ namespace CysaRa
             CysaRa.Content.Parties.Enabled = Bind(SecWorld, "Parties", false,
                 "Players can form parties. This is a server setting.");
             CysaRa.Content.Parties.SizeLimit = Range(SecWorld, "Party size limit", 5, 2, 10,
-                "The most players in one party. This is a server setting.");
+                "The most players in one party. Needs Parties. This is a server setting.");
             CysaRa.Content.Parties.ShareWards = Bind(SecWorld, "Parties share wards", false,
                 "Party members are let in at each other's wards. Needs Parties. This is a server setting.");
             CysaRa.Content.Parties.NoFriendlyFire = Bind(SecWorld, "Parties no friendly fire", false,
@@ -92,7 +92,7 @@ namespace CysaRa
             CysaRa.Content.Guilds.Enabled = Bind(SecWorld, "Guilds", false,
                 "Players can found guilds and join them. This is a server setting.");
             CysaRa.Content.Guilds.SizeLimit = Range(SecWorld, "Guild size limit", 40, 2, 200,
-                "The most players in one guild. This is a server setting.");
+                "The most players in one guild. Needs Guilds. This is a server setting.");
             CysaRa.Content.Guilds.ShareWards = Bind(SecWorld, "Guilds share wards", false,
                 "Guild members are let in at each other's wards. Needs Guilds. This is a server setting.");
             CysaRa.Content.Guilds.NoFriendlyFire = Bind(SecWorld, "Guilds no friendly fire", false,
@@ -100,7 +100,7 @@ namespace CysaRa
             CysaRa.Content.Groups.ShareWards = Bind(SecWorld, "Groups share wards", false,
                 "Members of the same party or guild are let in at each other's wards, whatever each group's own switch says. Needs Parties or Guilds. This is a server setting.");
             CysaRa.Content.Groups.NoFriendlyFire = Bind(SecWorld, "Groups no friendly fire", false,
-                "Members of the same party or guild cannot hurt each other, whatever each group's own switch says. This is a server setting.");
+                "Members of the same party or guild cannot hurt each other, whatever each group's own switch says. Needs Parties or Guilds. This is a server setting.");
         }
 
         /// <summary>Binds the feature switches the admin panel and the ring altar read.</summary>

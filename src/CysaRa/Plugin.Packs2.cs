@@ -21,7 +21,7 @@ namespace CysaRa
             CysaRa.Content.DragBuild.Enabled = Bind(SecBuild, "Drag to build", false,
                 "Hold the drag key, press attack on a piece you can place and drag: letting go lays a line or a grid of that piece, each one paid for. Off builds one piece at a time, as in the game. This is a server setting.");
             CysaRa.Content.DragBuild.Most = Range(SecBuild, "Drag to build most pieces", 20, 1, CysaRa.Content.DragBuildMath.Farthest,
-                "The most pieces one drag lays along each side. This is a server setting.");
+                "The most pieces one drag lays along each side. Needs Drag to build. This is a server setting.");
             // KeyCode.None gives an empty shortcut, so the drag key starts unbound until a
             // player sets one.
             CysaRa.Content.DragBuild.Key = Config.Bind(SecBuild, "Drag to build key", new KeyboardShortcut(KeyCode.None),
@@ -104,11 +104,11 @@ namespace CysaRa
             CysaRa.Content.Bosses.Enabled = Bind(SecWorld, "Fight bosses again", false,
                 "The guide gains a card on fighting beaten bosses again, and Take a power again works only while this is on. This is a server setting.");
             CysaRa.Content.Bosses.PowerEnabled = Bind(SecWorld, "Take a power again", false,
-                "A Forsaken power you already hold can be taken again at its stand, which starts it afresh. This is a server setting.");
+                "A Forsaken power you already hold can be taken again at its stand, which starts it afresh. Needs Fight bosses again. This is a server setting.");
             CysaRa.Content.Bosses.All = Bind("0 - Features", "All CysaRa bosses", false,
                 "Every one of CysaRa's own bosses is on, whatever its own switch says. This is a server setting.");
             CysaRa.Content.Bosses.PowerDays = Bind(SecWorld, "Take a power again days", 1,
-                "A power is taken again at most once in this many in-game days. 0 sets no wait. Needs Take a power again. This is a server setting.");
+                "A power is taken again at most once in this many in-game days. 0 sets no wait. Needs Fight bosses again and Take a power again. This is a server setting.");
             CysaRa.Content.TameStars.Enabled = Bind(SecWorld, "Tames earn stars", false,
                 "Tamed creatures earn stars from the kills they make. Off: tames keep the stars they were born with, as in the game. This is a server setting.");
             CysaRa.Content.TameStars.Kills = Range(SecWorld, "Tame star kills", 20, 5, 200,

@@ -396,7 +396,7 @@ namespace CysaRa
                 "over the ground or the sea. It burns half a unit a second and stops when you let go or the battery runs dry, then " +
                 "sinks back down slowly. Needs Dvergr rune devices and Device batteries on. This is a server setting.");
             RuneAir.LiftKey = Config.Bind("10 - Sailing", "Rune lift key", KeyboardShortcut.Empty,
-                "Hold it while you steer or stand on a ship with a Loftbelgr, or next to a cart with one, to lift it. Empty turns " +
+                "Hold it while you steer or stand on a ship with a Loftbelgr, or next to a cart with one, to lift it. Needs Dvergr rune devices, Device batteries and Rune lift bladders. Empty turns " +
                 "the key off.");
             // Each throw takes 10 units from a battery in the bag, so a full Device Battery covers
             // 12 throws.

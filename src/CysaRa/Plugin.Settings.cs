@@ -894,7 +894,7 @@ namespace CysaRa
             CompanionScaleToSkill = Bind(SecContent, "Scale companion to player skill", false,
                 "With Companion bows follow skill on, a companion's bow and crossbow rolls follow its owner's skill instead of its own level. This is a server setting.");
             CompanionBowsFollowSkill = Bind(SecContent, "Companion bows follow skill", false,
-                "A companion's bow and crossbow hits are rolled from its level, as a player's are from skill, so they hit harder as it levels up (from its owner's skill when companion levels are off). This is a server setting.");
+                "A companion's bow and crossbow hits are rolled from its level, as a player's are from skill, so they hit harder as it levels up (from its owner's skill when Companion levels is off or Scale companion to player skill is on). This is a server setting.");
             CompanionMinimumStrength = Bind(SecContent, "Companion minimum strength", 1f,
                 "The least strength companions fight with, as a share of their full strength, whatever their level. This is a server setting.");
             GathererReach = Bind(SecContent, "Gatherer reach", 0f,

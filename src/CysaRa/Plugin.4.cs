@@ -156,7 +156,7 @@ namespace CysaRa
             // Ranges from 0 to 10 like the other loot scales, with 1 as the game's own. The scale
             // is applied on top of Creature loot multiplier.
             Content.LootMultipliers.AnimalLoot = Range(SecCombat, "Animal loot multiplier", 1f, 0f, 10f,
-                "Scales what animals drop when they die, deer, boar, lox, wolves and the rest, on top of Creature loot multiplier. 2 is twice as much. 1 is the game's own. This is a server setting.");
+                "Scales what creatures of the game's own animal faction, like deer and boar, drop when they die, on top of Creature loot multiplier. 2 is twice as much. 1 is the game's own. This is a server setting.");
             Content.LootMultipliers.BossLoot = Range(SecCombat, "Boss loot multiplier", 1f, 0f, 10f,
                 "Scales what a boss drops when it dies, trophies included, on top of Creature loot multiplier. It counts the game's bosses and the CysaRa ones alike. 1 is the game's own. This is a server setting.");
             // Only stacking items are scaled, and each stack stays between one and a full stack.

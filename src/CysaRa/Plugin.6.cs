@@ -130,10 +130,10 @@ namespace CysaRa
             // the old pair unread.
             RuneArms.SprayKey = Config.Bind("10 - Sailing", "Rune spray key", KeyboardShortcut.Empty,
                 "Press it while you steer a ship with a Vatnsmunnr to spray water for four seconds. Each water mouth burns " +
-                "2 units a second from the battery in the power socket. Empty turns the key off.");
+                "2 units a second from the battery in the power socket. With Rune emitters on it also sets off the emitters fitted to the ship. Spraying needs Rune water mouth, Dvergr rune devices and Device batteries. Empty turns the key off.");
             RuneArms.ShootKey = Config.Bind("10 - Sailing", "Rune cannon key", KeyboardShortcut.Empty,
                 "Press it while you steer a ship with a Skotbelgr to fire the cannon that faces where you look. Each shot burns " +
-                "8 units from the battery in the power socket. Empty turns the key off.");
+                "8 units from the battery in the power socket. On foot, with Contraptions on, it fires the cannon of the nearest contraption instead. Needs Rune cannon, Dvergr rune devices and Device batteries. Empty turns the key off.");
         }
 
         // Rune rockets and the device batteries, the rune lights and the rune stakes.
@@ -206,7 +206,7 @@ namespace CysaRa
                 "setting.");
             RuneFan.Key = Config.Bind("10 - Sailing", "Rune bellows key", KeyboardShortcut.Empty,
                 "Press it while you steer a ship, or stand by a cart, with a Vindbelgr to start or stop it. It burns 1 unit a " +
-                "second from the battery in its power socket. Empty turns the key off.");
+                "second from the battery in its power socket. With Contraptions on and no such ship or cart at hand, it runs the nearest contraption instead. Needs Rune bellows, Dvergr rune devices and Device batteries. Empty turns the key off.");
             // The carried powers add cost on top of the bellows' own 1 unit a second. This entry
             // only switches the blast; it is read together with Rune bellows, whose key starts and
             // stops it.
@@ -396,7 +396,7 @@ namespace CysaRa
                 "over the ground or the sea. It burns half a unit a second and stops when you let go or the battery runs dry, then " +
                 "sinks back down slowly. Needs Dvergr rune devices and Device batteries on. This is a server setting.");
             RuneAir.LiftKey = Config.Bind("10 - Sailing", "Rune lift key", KeyboardShortcut.Empty,
-                "Hold it while you steer or stand on a ship with a Loftbelgr, or next to a cart with one, to lift it. Needs Dvergr rune devices, Device batteries and Rune lift bladders. Empty turns " +
+                "Hold it while you steer or stand on a ship with a Loftbelgr, or next to a cart with one, to lift it; with Contraptions on and none of those at hand, it lifts the nearest contraption. Needs Dvergr rune devices, Device batteries and Rune lift bladders. Empty turns " +
                 "the key off.");
             // Each throw takes 10 units from a battery in the bag, so a full Device Battery covers
             // 12 throws.

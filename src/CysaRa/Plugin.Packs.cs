@@ -107,7 +107,7 @@ namespace CysaRa
         private void BindPackFeatures()
         {
             CysaRa.Content.LanternAltar.WaitsForEikthyr = Bind("0 - Features", "Ring altar waits for Eikthyr", false,
-                "The ring altar sleeps until Eikthyr has fallen. This is a server setting.");
+                "The ring altar sleeps until Eikthyr has fallen. Needs Lantern Ring. This is a server setting.");
             CysaRa.Content.AdminPanel.StartValuesSetting = Bind("0 - Features", "Starting values for new players", false,
                 "New players start with the starting values set in the admin panel. This is a server setting.");
         }

@@ -65,7 +65,7 @@ namespace CysaRa
             // health.
             Content.HallowSettings.KingThirdStage = Range(SecWorld, "Hallow King third stage health", 30, 5, 95,
                 "The health, in percent, at which the Hallow King grows all five heads. Never above the second stage. "
-                + "Needs Hallow King stages on. This is a server setting.");
+                + "Needs Hallow Hunt and Hallow King stages on. This is a server setting.");
             // This toggle is independent of the stages, so roots and vines can run from full
             // health.
             Content.HallowSettings.KingRoots = Bind(SecWorld, "Hallow King roots", false,

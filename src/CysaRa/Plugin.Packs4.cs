@@ -462,7 +462,7 @@ namespace CysaRa
             CysaRa.Content.Gravejarl.Rack = Bind(SecWorld, "Gravejarl weapons", false,
                 "The Gravejarl carries his own sword and grave axe instead of copies of a draugr's weapons. Needs Gravejarl boss. This is a server setting.");
             CysaRa.Content.Gravejarl.Bowman = Bind(SecWorld, "Gravejarl bow", false,
-                "The Gravejarl also carries his own bow and shoots at those who keep their distance. Needs Gravejarl weapons. This is a server setting.");
+                "The Gravejarl also carries his own bow and shoots at those who keep their distance. Needs Gravejarl boss and Gravejarl weapons. This is a server setting.");
             CysaRa.Content.Gravejarl.WoundedAt = Range(SecWorld, "Gravejarl grave axe health", 50, 5, 95,
                 "The health, in percent, below which the Gravejarl draws his grave axe. Needs Gravejarl weapons. This is a server setting.");
         }
@@ -487,7 +487,7 @@ namespace CysaRa
         private void BindPackGreatTree()
         {
             CysaRa.Content.GreatTree.Enabled = Bind(SecWorld, "Great tree", false,
-                "The upgrade tree becomes the great tree, whose points the server works out from your levels, the bosses beaten and your deeds, and keeps the nodes you spend them on. Needs Upgrade tree. Needs Great tree. This is a server setting.");
+                "The upgrade tree becomes the great tree, whose points the server works out from your levels, the bosses beaten and your deeds, and keeps the nodes you spend them on. Needs Upgrade tree. This is a server setting.");
             CysaRa.Content.GreatTree.MapEnabled = Bind(SecWorld, "Great tree map", false,
                 "The great tree is laid out as one wide map with several starts, instead of its pages. Needs Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.Balance = Choice(SecWorld, "Great tree balance", "Vanilla", new[] { "Vanilla", "Path", "Stronger" },

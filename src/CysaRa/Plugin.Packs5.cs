@@ -526,7 +526,7 @@ namespace CysaRa
             CysaRa.Content.RedOnePowers.ThirdPhase = Range(SecWorld, "Red One third stage health", 30, 5, 95,
                 "The health, in percent, at which the Red One steps up to his third stage. Never above the second stage. Needs Red One stages or Cinematic boss fights. This is a server setting.");
             CysaRa.Content.RedOnePowers.DamageStep = Range(SecWorld, "Red One stage damage step", 1f, 1f, 3f,
-                "How much harder the Red One's weapons hit at each stage, as a multiplier. Needs Red One stages. This is a server setting.");
+                "How much harder the Red One's weapons hit at each stage, as a multiplier. Needs Red One boss and Red One stages. This is a server setting.");
             CysaRa.Content.RedOnePowers.Wolves = Bind(SecWorld, "Red One wolves", false,
                 "From his second stage the Red One calls wolf pups to him, a few calls a stage. Needs Red One stages. This is a server setting.");
             CysaRa.Content.RedOnePowers.WolfHealth = Range(SecWorld, "Red One wolf health", 900f, 10f, 20000f,
@@ -806,7 +806,7 @@ namespace CysaRa
         private void BindPackPinnedRecipes()
         {
             CysaRa.Content.PinnedRecipes.Enabled = Config.Bind(SecQoL, "Pinned recipes", false,
-                "You can pin the recipes you use so they stay at the top of the crafting list.");
+                "You can pin the recipes you use so they stay at the top of the crafting list. Not while Plain crafting window is on.");
         }
 
         /// <summary>Binds the room plants need; the key is the one the pilots name, and readers hold it to PlantRoom.Least to 1.</summary>

@@ -449,7 +449,7 @@ namespace CysaRa
             CysaRa.Content.ThognPowers.Ward = Bind(SecWorld, "Thogn ward", false,
                 "From his second stage, while he has a foe, Thogn every so often raises a ward that takes away part of every blow for a while. Needs Thogn stages on. This is a server setting.");
             CysaRa.Content.ThognPowers.WardRest = Range(SecWorld, "Thogn ward rest", 45f, 15f, 300f,
-                "How many seconds Thogn waits between raising his ward. Needs Thogn ward on. This is a server setting.");
+                "How many seconds Thogn waits between raising his ward. Needs Thogn boss, Thogn stages and Thogn ward on. This is a server setting.");
             CysaRa.Content.ThognPowers.WardShare = Range(SecWorld, "Thogn ward share", 70, 10, 100,
                 "The percent of each blow Thogn's ward takes away: at 70 three tenths still land, at 100 nothing does. Needs Thogn ward on. This is a server setting.");
             CysaRa.Content.ThognPowers.Seekers = Bind(SecWorld, "Thogn seekers", false,

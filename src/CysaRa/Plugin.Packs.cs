@@ -79,7 +79,7 @@ namespace CysaRa
             CysaRa.Content.Parties.NoFriendlyFire = Bind(SecWorld, "Parties no friendly fire", false,
                 "Party members cannot hurt each other. Needs Parties. This is a server setting.");
             CysaRa.Content.Parties.ForceMapVisibility = Bind(SecWorld, "Parties show on the map", false,
-                "Party members always show to each other on the map. Needs Parties. This is a server setting.");
+                "While a player is in a party, their place on the map is shown to everyone and cannot be hidden. Needs Parties. This is a server setting.");
         }
 
         /// <summary>

@@ -79,7 +79,7 @@ namespace CysaRa
             CysaRa.Content.Parties.NoFriendlyFire = Bind(SecWorld, "Parties no friendly fire", false,
                 "Party members cannot hurt each other. Needs Parties. This is a server setting.");
             CysaRa.Content.Parties.ForceMapVisibility = Bind(SecWorld, "Parties show on the map", false,
-                "While a player is in a party, their place on the map is shown to everyone and cannot be hidden. Needs Parties. This is a server setting.");
+                "While a player is in a party, their place on the map is shown to everyone (only to their party and guild with Map shows only group members on) and cannot be hidden. Needs Parties. This is a server setting.");
         }
 
         /// <summary>

@@ -29,7 +29,7 @@ namespace CysaRa
             CysaRa.Content.ItemDrawers.Enabled = Bind(SecChests, "Item drawers", false,
                 "Adds drawers: a container with a drawer front that holds stacks of one item and remembers it when emptied. Use takes a stack out, use with the game's alternate place key held puts all of that item you carry in. This is a server setting.");
             CysaRa.Content.ItemDrawers.Capacity = Range(SecChests, "Item drawer stacks", 4, 1, 64,
-                "How many stacks of its item one drawer holds. This is a server setting.");
+                "How many stacks of its item one drawer holds. Needs Item drawers. This is a server setting.");
             CysaRa.Content.ItemDrawers.HideEmpty = Bind(SecChests, "Item drawers hide empty", false,
                 "A drawer with nothing in it shows no item on its front. This is a server setting.");
         }

@@ -530,7 +530,7 @@ namespace CysaRa
             CysaRa.Content.BuildCamera.EscapeLeaves = Config.Bind(SecBuild, "Build camera escape leaves", false,
                 "Escape leaves the build camera instead of opening the menu.");
             CysaRa.Content.BuildCamera.PicksUp = Bind(SecBuild, "Build camera picks up items", false,
-                "Items near the build camera are picked up as they would be near you. This is a server setting.");
+                "Items near the build camera are picked up as they would be near you. Needs Build camera. This is a server setting.");
         }
 
         /// <summary>Binds handing copied rotations to other build mods, a player option.</summary>
@@ -706,7 +706,7 @@ namespace CysaRa
         private void BindPackCombatSkills()
         {
             CysaRa.Content.CombatSkills.DodgeEnabled = Bind("0 - Features", "Dodge skill bonuses", false,
-                "Dodging costs less stamina as your Dodge skill rises. This is a server setting.");
+                "Dodging costs less stamina, and the double tap to dodge waits a little longer, as your Dodge skill rises. This is a server setting.");
             CysaRa.Content.CombatSkills.SneakEnabled = Bind("0 - Features", "Sneak skill bonuses", false,
                 "You crouch walk faster as your Sneak skill rises, more so with a bow, crossbow, spear or knife while the Hunting skill is on. This is a server setting.");
             CysaRa.Content.CombatSkills.ReliableBlock = Bind(SecCombat, "Reliable block", false,

@@ -430,7 +430,7 @@ namespace CysaRa
             CysaRa.Content.Mosskin.Damage = Range(SecWorld, "Mosskin damage", 90f, 1f, 2000f,
                 "How hard one of Mosskin's blows lands, before armour. Needs Mosskin boss. This is a server setting.");
             CysaRa.Content.Mosskin.Size = Range(SecWorld, "Mosskin size", 1.4f, 0.2f, 4f,
-                "Scales Mosskin and his reach with him; 1 is a troll's size. Needs Mosskin boss. This is a server setting.");
+                "Scales Mosskin; 1 is a troll's size. Needs Mosskin boss. This is a server setting.");
             CysaRa.Content.Mosskin.Arrive = Range(SecWorld, "Mosskin arrival distance", 24f, 0f, 90f,
                 "How far from the Moss Ring Mosskin rises, in metres, before he walks in to the stone. 0 puts him beside the stone. Needs Mosskin boss. This is a server setting.");
             CysaRa.Content.Mosskin.WeakTo = Choice(SecWorld, "Mosskin weak to", "Fire", CysaRa.Content.BossWeakness.Kinds,
@@ -655,7 +655,7 @@ namespace CysaRa
             CysaRa.Content.OdinsGungnirName.TordafenKey = Config.Bind(SecWorld, "Tordafen name key", KeyboardShortcut.Empty,
                 "Hold it with Tordafen in hand to write its name in lights over you. Empty leaves it unbound.");
             CysaRa.Content.OdinsGungnirName.LantenoKey = Config.Bind(SecWorld, "Lanteno name key", KeyboardShortcut.Empty,
-                "Hold it with Lanteno in hand to write its name in lights over you. Empty leaves it unbound.");
+                "Hold it with the Sassbreaker in hand or the Sparkleguard helm on to write LANTENO in lights over you. Empty leaves it unbound.");
             CysaRa.Content.OdinsGungnirName.CreatorKey = Config.Bind(SecWorld, "Creator name key", KeyboardShortcut.Empty,
                 "Hold it with the creator's weapon in hand to write the creator's name in lights over you. Empty leaves it unbound.");
         }

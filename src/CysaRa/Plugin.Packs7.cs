@@ -559,7 +559,7 @@ namespace CysaRa
             CysaRa.Content.VordrPowers.SecondPhase = Range(SecWorld, "Vordr second stage health", 60, 5, 95,
                 "The health, in percent, at which Vordr's second stage starts. Needs Vordr stages on. This is a server setting.");
             CysaRa.Content.VordrPowers.ThirdPhase = Range(SecWorld, "Vordr third stage health", 30, 5, 95,
-                "The health, in percent, at which Vordr's third stage starts. Never above the second stage. Needs Vordr stages and Vordr fire on. This is a server setting.");
+                "The health, in percent, at which Vordr's third stage starts. Never above the second stage. Read for Vordr fire, with Vordr stages on, and for his stages in Cinematic boss fights. This is a server setting.");
             CysaRa.Content.VordrPowers.Pools = Bind(SecWorld, "Vordr poison pools", false,
                 "From his second stage Vordr's slams leave a poison pool where they land, for ten seconds. Needs Vordr stages on. This is a server setting.");
             CysaRa.Content.VordrPowers.PoolBite = Range(SecWorld, "Vordr poison pool damage", 15f, 1f, 200f,

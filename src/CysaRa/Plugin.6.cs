@@ -154,7 +154,7 @@ namespace CysaRa
             // Unlike the sailing keys, this shortcut sits in SecPlayer next to the height it
             // belongs to.
             RuneDevices.LeapKey = Config.Bind(SecPlayer, "Leapshield key", KeyboardShortcut.Empty,
-                "Press it while you hold block with the Leapshield to jump. Empty turns the key off.");
+                "Press it while you hold block with the Leapshield to jump. Empty turns the key off. Needs Dvergr rune devices.");
             // The default push is 1, with bounds of 0.25 and 2. At the lowest setting a burst
             // pushes a quarter as hard as the default.
             RuneDevices.RocketStrength = Range("10 - Sailing", "Rune rocket strength", 1f, 0.25f, 2f,
@@ -166,7 +166,7 @@ namespace CysaRa
                 "it any faster. Needs Dvergr rune devices on. This is a server setting.");
             RuneDevices.BurstKey = Config.Bind("10 - Sailing", "Rune burst key", KeyboardShortcut.Empty,
                 "Press it while you steer a ship with an Eldflaug, or within 20 metres of a cart or contraption with one, to fire a burst. A burst burns 20 units, a contraption's 20 for each Eldflaug up to 80, from the battery in " +
-                "its power socket. Empty turns the key off.");
+                "its power socket. Needs Dvergr rune devices and Device batteries, and Contraptions for a contraption. Empty turns the key off.");
             // The costs in these texts fit together. A 120-unit battery is six Eldflaug bursts of
             // 20, and a 400-unit battery is twenty. A Surtling core at the post adds 60 units, so
             // two cores fill a Device Battery from empty. These figures are only text here, and
@@ -237,7 +237,7 @@ namespace CysaRa
             // stone, 0.2 for the level stone and half a unit for the homing crate.
             RuneMove.Enabled = Bind("0 - Features", "Rune motion stones", false,
                 "Adds six more parts for contraptions, built with the hammer at a workbench. The Leidarsteinn is a steering stone: " +
-                "stand on the contraption while it runs and it turns the way you look, or press A and D near it, for half a unit a " +
+                "stand on the contraption while it runs and it turns the way you look, or press the game's left and right keys near it, for half a unit a " +
                 "second while you steer. The Svifsteinn is a hover stone that holds the contraption 1.5 m over the ground for 1 unit " +
                 "a second, but only near the ground, so it is no balloon. The Jafnsteinn is a level stone that calms pitch and roll " +
                 "on any contraption, in the air too, for 0.2 units a second. The Fylgivagn is a homing crate that makes the " +
@@ -270,7 +270,7 @@ namespace CysaRa
                 "stone, 4 copper and 2 Surtling cores. Glue it onto a contraption that has a Device Battery in its cradle and start " +
                 "the contraption: it rolls or drifts after whoever glued it, keeps about 3 m back, and goes after the nearest monster within 12 m " +
                 "of you, giving it a light knock of 15 blunt every 2 seconds. It carries a hold of 10 slots, as much as a wood chest: hold " +
-                "Shift and press use on the contraption to open it. Only a Device Battery powers it, never a ring. It never " +
+                "the alternate place key and press use on the contraption to open it. Only a Device Battery powers it, never a ring. It never " +
                 "touches players or tames, and it stops when the battery runs dry. It burns 1 unit a second while it follows. " +
                 "Taking the head off spills the hold onto the ground. Needs Contraptions on. This is a server setting.");
         }

@@ -202,7 +202,7 @@ namespace CysaRa
             Ultrahand.Weight = Range(SecBuild, "Ultrahand weight limit", 800f, 10f, 20000f, "The heaviest thing, in kilograms, the Ultrahand can lift. Nothing wider than 20 metres lifts at all. Needs Ultrahand on. This is a server setting.");
             // The cost is stamina per second for every 100 kg held. For example, 5 while holding
             // 400 kg drains 20 a second. At 0, holding is free.
-            Ultrahand.Stamina = Range(SecBuild, "Ultrahand stamina cost", 0f, 0f, 20f, "How much stamina a second the Ultrahand takes for every 100 kg you hold. 0 holds things for free. Run out and you drop it. Needs Ultrahand on. This is a server setting.");
+            Ultrahand.Stamina = Range(SecBuild, "Ultrahand stamina cost", 0f, 0f, 20f, "How much stamina a second the Ultrahand takes for every 100 kg you hold. 0 holds things for free. Run out and you drop it. Needs Ultrahand, Contraptions, Grab and glue and Dvergr rune devices on. This is a server setting.");
             // The turn keys default to Q and E, and the snap key to LeftControl. With snap held,
             // each press turns 15 degrees.
             Ultrahand.TurnLeftKey = Config.Bind(SecBuild, "Ultrahand turn left key", new KeyboardShortcut(KeyCode.Q), "While you hold something with the Ultrahand, hold it to turn the thing left. With the Ultrahand snap key held, each press turns it 15 degrees. Empty turns the key off.");
@@ -215,7 +215,7 @@ namespace CysaRa
             Ultrahand.RecallKey = Config.Bind(SecBuild, "Rune Recall key", KeyboardShortcut.Empty, "With the Rune Hand out, aim at a contraption or at something you moved with the Ultrahand in the last 10 seconds and press it to rewind it along its path, up to 8 seconds back. It costs 10 stamina and needs 4 seconds to cool down. Press it again to stop. Needs Ultrahand on. Empty turns the key off.");
             // The text says this needs a roof within 12 m, room up there, and a 3 second cooldown,
             // and it does not work in dungeons.
-            Ultrahand.AscendKey = Config.Bind(SecBuild, "Rune Ascend key", KeyboardShortcut.Empty, "With the Rune Hand out and a roof up to 12 metres above you, press it to rise up through the roof and stand on top. It needs room up there and 3 seconds to cool down, and it does not work in dungeons. Needs Ultrahand on. Empty turns the key off.");
+            Ultrahand.AscendKey = Config.Bind(SecBuild, "Rune Ascend key", KeyboardShortcut.Empty, "With the Rune Hand out and a roof up to 12 metres above you, press it to rise up through the roof and stand on top. It needs room up there and 3 seconds to cool down, and it does not work in dungeons. Needs Ultrahand, Contraptions, Grab and glue and Dvergr rune devices on. Empty turns the key off.");
             // The text gives the rules: one fuse per weapon, 10 to 30 percent more damage, and the
             // weapon used is the one held last or else the first one in the bag.
             Ultrahand.FuseKey = Config.Bind(SecBuild, "Rune Fuse key", KeyboardShortcut.Empty, "With the Rune Hand out, press it to fuse a monster part lying near you, or one you hold with the Ultrahand, onto your melee weapon: the one you held last, or the first one in your bag. It then hits 10 to 30 percent harder, in the monster's element or, from a monster with none, in the weapon's own main kind of damage, and bigger monsters and trophies give more. One fuse per weapon, press it again to take the fuse off. Needs Ultrahand on. Empty turns the key off.");

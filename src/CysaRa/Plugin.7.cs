@@ -57,7 +57,7 @@ namespace CysaRa
             // This is an int percent from 5 to 95. With the default 65, the second head comes at
             // 65% health, which is 2600 of the default 4000.
             Content.HallowSettings.KingSecondStage = Range(SecWorld, "Hallow King second stage health", 65, 5, 95,
-                "The health, in percent, at which the Hallow King grows his second head. Needs Hallow King stages on. "
+                "The health, in percent, at which the Hallow King grows his second head. Needs Hallow Hunt, and Hallow King stages or Cinematic boss fights on. "
                 + "This is a server setting.");
             // Both stage ranges allow 5 to 95 on their own, so this binding does not order them
             // against KingSecondStage. The description's "never above" has to hold where the value
@@ -75,14 +75,14 @@ namespace CysaRa
             // KingStages as well as the master toggle.
             Content.HallowSettings.KingMinions = Bind(SecWorld, "Hallow King minions", false,
                 "From his second stage the Hallow King calls skeletons and greydwarfs with pumpkin heads out of the "
-                + "ground, a few more for every extra player nearby. They crumble when he falls or leaves. Needs "
+                + "ground, a few more for every extra player nearby while Boss scaling is on. They crumble when he falls or leaves. Needs "
                 + "Hallow Hunt and Hallow King stages on. This is a server setting.");
             // This caps how many minions stand at once, not how many are called in total, because
             // more are called as they fall. Hallow night reuses it as the per-player limit for its
             // own dead.
             Content.HallowSettings.KingMinionLimit = Range(SecWorld, "Hallow King minion limit", 6, 1, 30,
                 "The most of his own minions the Hallow King can have standing at once; he calls more as they fall. Hallow "
-                + "night also lets this many of its risen dead stand for each player near. His minions need Hallow King minions on. This is a server setting.");
+                + "night also lets this many of its risen dead stand for each player near. His minions need Hallow Hunt, Hallow King stages and Hallow King minions on. This is a server setting.");
             // Hallow night, with its own master toggle
             Content.HallowNight.Enabled = Bind("0 - Features", "Hallow night", false,
                 "On Halloween, 31 October and 1 November by the server's clock, the Hallow King and his dead come out "
@@ -96,7 +96,7 @@ namespace CysaRa
             // HallowNight.Enabled is off.
             Content.HallowNight.Always = Bind(SecWorld, "Hallow night always", false,
                 "Lets Hallow night run on any date, not just 31 October and 1 November. "
-                + "Handy for admins to try it out. Needs Hallow night on. This is a server setting.");
+                + "Handy for admins to try it out. Needs Hallow Hunt and Hallow night on. This is a server setting.");
             // This is a float percent from 0 to 100. A Lost Head and a Shrine take 3 pumpkins
             // each, so 6 drops at a 0.30 chance average 6 / 0.30 = 20 night kills. At 0, no
             // pumpkins drop and the King can only be called by the admin command.
@@ -201,7 +201,7 @@ namespace CysaRa
             // The description promises a preview, a confirm and a backup before any world change,
             // so this toggle gates destructive admin commands.
             Content.WorldTools.Enabled = Bind(SecWorld, "World tools", false,
-                "Gives admins tools to repair the world from the F5 console and the World tools buttons in F9. "
+                "Gives admins tools to repair the world from the F5 console and the World tools buttons in the admin panel. "
                 + "cysara world count shows what is around you, find lists where a thing is, remove takes a "
                 + "thing away in a radius or your zone, reset makes your zone fresh again, and places sets "
                 + "dungeons and camps down again. Graves always stay; player builds, tames and owned items are kept "
@@ -395,7 +395,7 @@ namespace CysaRa
             Content.Audulfr.Toll = Range(SecWorld, "Audulfr toll", 150, 0, 5000,
                 "How many coins the Tollsteinn takes to call Auðúlfr. He pays it back with interest when he "
                 + "falls, so a good fight earns more than it costs. 0 calls him for free and he pays back "
-                + "nothing. Needs Audulfr boss on. This is a server setting.");
+                + "nothing. Needs Audulfr boss or All CysaRa bosses on. This is a server setting.");
             // Payback is the toll times (1 + Interest / 100). At 50, a toll of 150 comes back as
             // 150 × 1.5 = 225. With a toll of 0, the payback is always 0 whatever the interest.
             Content.Audulfr.Interest = Range(SecWorld, "Audulfr interest", 50, 0, 300,
@@ -408,7 +408,7 @@ namespace CysaRa
             Content.Audulfr.SceptreChance = Range(SecWorld, "Audulfr Gullsproti chance", 20, 0, 100,
                 "The chance, in percent, that Auðúlfr leaves Gullsproti, his sceptre, for each player close by "
                 + "when he falls. Every fall that leaves nothing counts, and the fourth one in a row is sure. "
-                + "Once you carry one, the chance drops to a quarter. 0 means only the sure fourth fall gives "
+                + "Once you carry one, the chance drops to a quarter and no fall is sure. 0 means only the sure fourth fall gives "
                 + "it. Needs Audulfr boss on. This is a server setting.");
             // This is rolled apart from SceptreChance and has its own count of empty falls, so a
             // player can get both blades from one fall.
@@ -416,7 +416,7 @@ namespace CysaRa
                 "The chance, in percent, that Auðúlfr leaves Úlfbrandr, his wolf blade, for each player close by "
                 + "when he falls. It is rolled on its own, apart from Gullsproti, with its own count: every fall "
                 + "that leaves no Úlfbrandr counts, and the fourth one in a row is sure. Once you carry one, the "
-                + "chance drops to a quarter. 0 means only the sure fourth fall gives it. Needs Audulfr boss on. "
+                + "chance drops to a quarter. 0 means only the sure fourth fall gives it. Needs Audulfr boss or All CysaRa bosses on. "
                 + "This is a server setting.");
             // the three stages and their powers, default off so the fight starts as it did
             Content.AudulfrPowers.Stages = Bind(SecWorld, "Audulfr stages", false,
@@ -430,12 +430,12 @@ namespace CysaRa
             // This is an int percent from 5 to 95. At 65 on the default 12000 health, the second
             // stage starts at 7800.
             Content.AudulfrPowers.SecondPhase = Range(SecWorld, "Audulfr second stage health", 65, 5, 95,
-                "The health, in percent, at which Auðúlfr's pack runs the road. Needs Audulfr stages on. This is "
+                "The health, in percent, at which Auðúlfr steps into his second stage. Needs Audulfr stages or Cinematic boss fights. This is "
                 + "a server setting.");
             // As with the Hallow stages, this range alone does not keep the value below
             // SecondPhase. At 30 on the default 12000 health, the third stage starts at 3600.
             Content.AudulfrPowers.ThirdPhase = Range(SecWorld, "Audulfr third stage health", 30, 5, 95,
-                "The health, in percent, at which every coin comes due. Never above the second stage. Needs "
+                "The health, in percent, at which every coin comes due. Never above the second stage. Needs Audulfr boss or All CysaRa bosses on, and Cinematic boss fights or "
                 + "Audulfr stages on. This is a server setting.");
             // This needs Stages on. The description gives 3, 5 and 7 coins for stages one to
             // three.

@@ -337,7 +337,7 @@ namespace CysaRa
             CysaRa.Content.BokrPowers.SecondPhase = Range(SecWorld, "Bokr second stage health", 60, 5, 95,
                 "The health, in percent, at which Bokr steps into his second stage. Needs Bokr stages or Cinematic boss fights. This is a server setting.");
             CysaRa.Content.BokrPowers.ThirdPhase = Range(SecWorld, "Bokr third stage health", 30, 5, 95,
-                "The health, in percent, at which Bokr steps into his third stage. Never above the second stage. Needs Bokr stages or Cinematic boss fights. This is a server setting.");
+                "The health, in percent, at which Bokr steps into his third stage. Never above the second stage. Needs Bokr boss, and Bokr stages or Cinematic boss fights. This is a server setting.");
             CysaRa.Content.BokrPowers.DamageStep = Range(SecWorld, "Bokr damage per stage", 1.15f, 1f, 3f,
                 "What Bokr's blows are multiplied by with each stage he steps into. 1 keeps them as they were. Needs Bokr stages. This is a server setting.");
             CysaRa.Content.BokrPowers.Tribe = Bind(SecWorld, "Bokr calls his tribe", false,
@@ -351,23 +351,23 @@ namespace CysaRa
             CysaRa.Content.BokrPowers.Shield = Bind(SecWorld, "Bokr shamans shield him", false,
                 "Bokr's shamans put a shield on him that has to be broken before he can be hurt again; after it breaks he waits a while before another goes up. Needs Bokr calls his tribe. This is a server setting.");
             CysaRa.Content.BokrPowers.ShieldStrength = Range(SecWorld, "Bokr shield strength", 1500f, 50f, 50000f,
-                "How much damage the shaman's shield on Bokr takes before it breaks. Needs Bokr shamans shield him. This is a server setting.");
+                "How much damage the shaman's shield on Bokr takes before it breaks. Needs Bokr boss or All CysaRa bosses, Bokr stages, Bokr calls his tribe and Bokr shamans shield him. This is a server setting.");
             CysaRa.Content.BokrPowers.Eats = Bind(SecWorld, "Bokr eats his tribe", false,
                 "Every little while Bokr heals from the Fulings of his tribe standing near him. Needs Bokr calls his tribe. This is a server setting.");
             CysaRa.Content.BokrPowers.PageHeal = Range(SecWorld, "Bokr heal per Fuling", 0.5f, 0.05f, 5f,
                 "How much Bokr heals for each Fuling of his near him when he eats, in percent of his health. Needs Bokr eats his tribe. This is a server setting.");
             CysaRa.Content.BokrPowers.Nova = Bind(SecWorld, "Bokr fire nova", false,
-                "In his third stage Bokr smashes the ground and sends out a ring of fire around him. Needs Bokr stages. This is a server setting.");
+                "In his third stage Bokr smashes the ground and sends out a ring of fire around him. Needs Bokr boss or All CysaRa bosses, and Bokr stages. This is a server setting.");
             CysaRa.Content.BokrPowers.NovaDamage = Range(SecWorld, "Bokr fire nova damage", 45f, 1f, 1000f,
                 "How hard Bokr's fire nova hits. Needs Bokr fire nova. This is a server setting.");
             CysaRa.Content.BokrPowers.NovaRest = Range(SecWorld, "Bokr fire nova seconds", 20f, 5f, 300f,
-                "How many seconds Bokr waits between fire novas. Needs Bokr fire nova. This is a server setting.");
+                "How many seconds Bokr waits between fire novas. Needs Bokr fire nova and Bokr stages. This is a server setting.");
             CysaRa.Content.BokrPowers.Meteors = Bind(SecWorld, "Bokr meteors", false,
                 "In his third stage Bokr brings a rain of meteors down on his foes nearby. Needs Bokr stages. This is a server setting.");
             CysaRa.Content.BokrPowers.MeteorCount = Range(SecWorld, "Bokr meteor count", 4, 1, 20,
-                "How many meteors fall in each of Bokr's rains. Needs Bokr meteors. This is a server setting.");
+                "How many meteors fall in each of Bokr's rains. Needs Bokr boss or All CysaRa bosses, Bokr stages and Bokr meteors. This is a server setting.");
             CysaRa.Content.BokrPowers.MeteorDamage = Range(SecWorld, "Bokr meteor damage", 90f, 1f, 1000f,
-                "How hard each of Bokr's meteors hits. Needs Bokr meteors. This is a server setting.");
+                "How hard each of Bokr's meteors hits. Needs Bokr boss or All CysaRa bosses, Bokr stages and Bokr meteors. This is a server setting.");
             CysaRa.Content.BokrPowers.MeteorRest = Range(SecWorld, "Bokr meteor seconds", 25f, 5f, 300f,
                 "How many seconds Bokr waits between rains of meteors. Needs Bokr meteors. This is a server setting.");
         }
@@ -406,7 +406,7 @@ namespace CysaRa
             CysaRa.Content.BossDirector.Supers = Bind(SecWorld, "Cinematic boss super moves", false,
                 "Bosses use a great move, marked on the ground before it lands. Needs Cinematic boss fights. This is a server setting.");
             CysaRa.Content.BossDirector.Ambient = Bind(SecWorld, "Cinematic boss ambience", false,
-                "The place around a boss fight comes alive with sounds and sights of its own. Needs Cinematic boss fights. This is a server setting.");
+                "From a boss's second stage, a slow swirl of motes rises and circles around him while you are within 100 metres of him. Needs Cinematic boss fights. This is a server setting.");
             CysaRa.Content.BossDirector.Deaths = Bind(SecWorld, "Cinematic boss deaths", false,
                 "A boss's fall is played as a scene to the players within 120 metres. Needs Cinematic boss fights. This is a server setting.");
             CysaRa.Content.BossDirector.SlowMotion = Bind(SecWorld, "Cinematic slow motion", false,
@@ -414,9 +414,9 @@ namespace CysaRa
             CysaRa.Content.BossDirector.ArenaHealing = Range(SecWorld, "Cinematic arena healing", 1f, 0f, 5f,
                 "How much of his health, in percent, a boss heals each second once the players near his arena have stayed out of it for six seconds; with no player within 70 metres of the ring he heals none. 0 heals nothing. Needs Cinematic boss arena. This is a server setting.");
             CysaRa.Content.BossDirector.SuperDamage = Range(SecWorld, "Cinematic boss super move damage", 1f, 0.1f, 5f,
-                "Multiplies the damage of the bosses' great moves. 1 is as made. Needs Cinematic boss super moves. This is a server setting.");
+                "Multiplies the damage of the bosses' great moves and of the volleys they loose when they step up a stage. 1 is as made. Needs Cinematic boss super moves or Cinematic boss set pieces. This is a server setting.");
             CysaRa.Content.BossDirector.ArenaSize = Range("0 - Features", "Boss arena size", 1f, 1f, 3f,
-                "Multiplies the size of the ring a boss fight holds. 1 is as made. Needs Cinematic boss fights. This is a server setting.");
+                "Multiplies the size of the ring a boss fight holds, and of the ring his domain covers. 1 is as made. Needs Cinematic boss fights or Boss domains. This is a server setting.");
             CysaRa.Content.BossDirector.SkipScenesEntry = Config.Bind(SecQoL, "Skip boss cutscenes", false,
                 "Skips the scenes of cinematic boss fights for you: the intro's shake and camera shot, the titles, the screen flashes and the slow motion.");
         }
@@ -453,7 +453,7 @@ namespace CysaRa
             CysaRa.Content.BossRewards.Trophies = Bind(SecWorld, "Boss trophies", false,
                 "The mod's bosses leave a trophy for every player near the kill. This is a server setting.");
             CysaRa.Content.BossRewards.Powers = Bind(SecWorld, "Boss trophy powers", false,
-                "Each boss trophy carries a timed power, taken like a Forsaken power. This is a server setting.");
+                "The trophies of the mod's bosses and of Eikthyr, the Elder, Bonemass, Moder and Yagluth each carry a timed power, taken like a Forsaken power. This is a server setting.");
             CysaRa.Content.BossRewards.Marks = Bind(SecWorld, "Boss marks", false,
                 "Each of the mod's bosses gives every player within 60 metres of its fall a lasting mark, kept by the server for each world, and the marks add up to a small bonus. This is a server setting.");
             CysaRa.Content.BossRewards.GameMarks = Bind(SecWorld, "Boss marks from the game's bosses", false,
@@ -788,7 +788,7 @@ namespace CysaRa
             CysaRa.Content.CompanionOptions.CooksFoodBarrelsOnly = Bind(SecContent, "Cooks use only food barrels", false,
                 "Cook companions take what they cook with only from food and meat barrels, or from a chest named for that item. This is a server setting.");
             CysaRa.Content.CompanionOptions.GardenSignReach = Range(SecContent, "Garden sign reach", 16f, 8f, 64f,
-                "How far, in metres, a garden sign marks the ground a gardener companion tends. This is a server setting.");
+                "How far, in metres, a garden sign marks the ground a gardener companion tends. Needs Companion jobs and Companions. This is a server setting.");
         }
 
         /// <summary>

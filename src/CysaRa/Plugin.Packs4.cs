@@ -263,7 +263,7 @@ namespace CysaRa
             CysaRa.Content.EquipmentSlots.Quick6Key = Config.Bind(Packs4Inventory, "Quick slot 6 key", KeyboardShortcut.Empty,
                 "The key that uses the item in quick slot 6. Empty turns the key off. Needs Equipment and quick slots allowed and Equipment and quick slots.");
             CysaRa.Content.EquipmentSlots.EatFoodSlotsKey = Config.Bind(Packs4Inventory, "Eat from every food slot key", KeyboardShortcut.Empty,
-                "The key that eats the food in every food slot at once. Empty turns the key off.");
+                "The key that eats the food in every food slot at once. Empty turns the key off. Needs Equipment and quick slots allowed and Equipment and quick slots.");
         }
 
         /// <summary>
@@ -452,7 +452,7 @@ namespace CysaRa
             CysaRa.Content.Gravejarl.Damage = Range(SecWorld, "Gravejarl damage", 60f, 1f, 2000f,
                 "How hard the Gravejarl's sword, or his draugr weapon without Gravejarl weapons, hits; his grave axe hits 1.35 times as hard and his bow 0.55 times. Needs Gravejarl boss. This is a server setting.");
             CysaRa.Content.Gravejarl.Size = Range(SecWorld, "Gravejarl size", 1.1f, 0.5f, 3f,
-                "How tall the Gravejarl stands, as a share of a draugr's frame. 1 is a draugr's own size. Needs Gravejarl boss. This is a server setting.");
+                "How tall the Gravejarl stands, as a share of a draugr's frame. 1 is a draugr's own size. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Gravejarl.WeakTo = Choice(SecWorld, "Gravejarl weak to", "Spirit", kinds,
                 "Which kind of damage bites deeper into the Gravejarl. None leaves him evenly armoured. Needs Gravejarl boss. This is a server setting.");
             CysaRa.Content.Gravejarl.Resists = Choice(SecWorld, "Gravejarl shrugs off", "Poison", kinds,
@@ -460,7 +460,7 @@ namespace CysaRa
             CysaRa.Content.Gravejarl.Arrive = Range(SecWorld, "Gravejarl rises from", 18f, 0f, 90f,
                 "How many metres from his altar the Gravejarl rises before he walks in to it. At half a metre or less he rises right beside it. Needs Gravejarl boss. This is a server setting.");
             CysaRa.Content.Gravejarl.Rack = Bind(SecWorld, "Gravejarl weapons", false,
-                "The Gravejarl carries his own sword and grave axe instead of copies of a draugr's weapons. Needs Gravejarl boss. This is a server setting.");
+                "The Gravejarl carries his own sword and grave axe instead of copies of a draugr's weapons. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Gravejarl.Bowman = Bind(SecWorld, "Gravejarl bow", false,
                 "The Gravejarl also carries his own bow and shoots at those who keep their distance. Needs Gravejarl boss and Gravejarl weapons. This is a server setting.");
             CysaRa.Content.Gravejarl.WoundedAt = Range(SecWorld, "Gravejarl grave axe health", 50, 5, 95,
@@ -476,7 +476,7 @@ namespace CysaRa
             CysaRa.Content.GravejarlPowers.SecondPhase = Range(SecWorld, "Gravejarl second stage health", 60, 5, 95,
                 "The health, in percent, at which the Gravejarl's second stage begins. Needs Gravejarl boss. This is a server setting.");
             CysaRa.Content.GravejarlPowers.ThirdPhase = Range(SecWorld, "Gravejarl third stage health", 25, 5, 95,
-                "The health, in percent, at which the Gravejarl's third stage begins. Never above the second stage. Needs Gravejarl boss. This is a server setting.");
+                "The health, in percent, at which the Gravejarl's third stage begins. Never above the second stage. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
         }
 
         /// <summary>
@@ -495,17 +495,17 @@ namespace CysaRa
             CysaRa.Content.GreatTree.LevelSpeed = Range(SecWorld, "Great tree level speed", 1f, 0.25f, 4f,
                 "How fast great tree levels come against your skill total. 1 is the tree's own pace. Needs Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.PointCeilings = Bind(SecWorld, "Great tree point ceilings", "",
-                "The most points a character may spend for each number of bosses beaten, as numbers set apart by commas, such as 15, 45, 80. Empty keeps the tree's own ceilings. This is a server setting.");
+                "The most points a character may spend for each number of bosses beaten, as numbers set apart by commas, such as 15, 45, 80. Empty keeps the tree's own ceilings. Needs Upgrade tree and Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.PerBoss = Range(SecWorld, "Great tree points per boss", 10, 0, 50,
                 "How many great tree points each of the game's bosses beaten gives. Needs Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.PerMidgardBoss = Range(SecWorld, "Great tree points per CysaRa boss", 3, 0, 20,
-                "How many great tree points each of CysaRa's own bosses beaten gives. Needs Great tree. This is a server setting.");
+                "How many great tree points each of CysaRa's own bosses beaten gives. Needs Upgrade tree and Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.DeedsPerPoint = Range(SecWorld, "Great tree deeds per point", 2, 0, 50,
                 "How many deeds earn one great tree point. 0 gives no points for deeds. Needs Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.FloorsPerPoint = Range(SecWorld, "Great tree tower floors per point", 10, 0, 100,
                 "How many floors of the tower climbed earn one great tree point. 0 gives no points for floors. Needs Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.FreeCap = Range(SecWorld, "Great tree free points cap", 50, 0, 500,
-                "The most free points a character can be credited from all other sources together. Needs Great tree. This is a server setting.");
+                "The most free points a character can be credited from all other sources together. Needs Upgrade tree and Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.AcceptsImports = Bind(SecWorld, "Great tree accepts claimed points", false,
                 "The server credits points that other parts of a character's play claim for it, up to Great tree free points cap. Off: such claims are turned down. Needs Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.RefundCoins = Range(SecWorld, "Great tree refund coins", 5, 0, 100,
@@ -513,7 +513,7 @@ namespace CysaRa
             CysaRa.Content.GreatTree.ResetCoins = Range(SecWorld, "Great tree reset coins", 200, 0, 5000,
                 "How many coins starting the great tree over costs, after the first time, which is free. Needs Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.UndoMinutes = Range(SecWorld, "Great tree free undo minutes", 5, 0, 60,
-                "For how many minutes after taking a node it can be taken back for free. 0 gives no free undo. This is a server setting.");
+                "For how many minutes after taking a node it can be taken back for free. 0 gives no free undo. Needs Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.NodesOff = Bind(SecWorld, "Great tree nodes off", "",
                 "Great tree nodes the server switches off, by their ids, or every node of a cluster, page or region by its name, set apart by commas. Empty leaves every node on. This is a server setting.");
         }
@@ -563,7 +563,7 @@ namespace CysaRa
         private void BindPackHarvest()
         {
             CysaRa.Content.Harvest.Bulk = Bind(SecCraft, "Bulk harvest", false,
-                "Picking anything ripe, such as a crop, berries or mushrooms, or a beehive with the alternate use key also picks the ripe ones around it. This is a server setting.");
+                "Picking anything ripe, such as a crop, berries or mushrooms, or a beehive, while holding the alternate place key also picks the ripe ones around it. This is a server setting.");
             CysaRa.Content.Harvest.Radius = Range(SecCraft, "Bulk harvest radius", 5f, 1f, 20f,
                 "How many metres around the one you pick bulk harvest reaches, before the Farming skill's bonus. Needs Bulk harvest. This is a server setting.");
             CysaRa.Content.Harvest.Picks = Own(Config.Bind(SecCraft, "Bulk harvest picks", CysaRa.Content.Harvest.SameKind,
@@ -693,7 +693,7 @@ namespace CysaRa
         {
             string[] kinds = { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" };
             CysaRa.Content.Hraevengr.Enabled = Bind("0 - Features", "Hraevengr boss", false,
-                "Adds Hraevengr, a frost boss with glaive blows and a frost bolt, called up by laying an Unpaid Ring on the Cold High Seat once Moder has fallen. Off: nothing of him is added. This is a server setting.");
+                "Adds Hraevengr, a frost boss with glaive blows and a frost bolt, called up by laying an Unpaid Ring on the Cold High Seat once Moder has fallen. Off: nothing of him is added, unless All CysaRa bosses is on. This is a server setting.");
             CysaRa.Content.Hraevengr.Health = Range(SecWorld, "Hraevengr health", 15000f, 10f, 200000f,
                 "How much health Hraevengr has. Needs Hraevengr boss. This is a server setting.");
             CysaRa.Content.Hraevengr.Damage = Range(SecWorld, "Hraevengr damage", 110f, 1f, 2000f,
@@ -731,17 +731,17 @@ namespace CysaRa
             CysaRa.Content.HraevengrPowers.Nova = Bind(SecWorld, "Hraevengr frost nova", false,
                 "Hraevengr now and then bursts with a frost nova around him, after a warning. Needs Hraevengr boss. This is a server setting.");
             CysaRa.Content.HraevengrPowers.Rimefall = Bind(SecWorld, "Hraevengr rimefall", false,
-                "From his second stage, rime falls where up to six players within 35 metres of him stand, after a warning. Needs Hraevengr stages. This is a server setting.");
+                "From his second stage, rime falls where up to six players within 35 metres of him stand, after a warning. Needs Hraevengr boss or All CysaRa bosses, and Hraevengr stages. This is a server setting.");
             CysaRa.Content.HraevengrPowers.Oathsworn = Bind(SecWorld, "Hraevengr oathsworn", false,
                 "Hraevengr calls up his oathsworn to fight beside him. Needs Hraevengr stages. This is a server setting.");
             CysaRa.Content.HraevengrPowers.OathSize = Range(SecWorld, "Hraevengr oathsworn wave", 2, 1, 10,
-                "How many oathsworn Hraevengr calls up at once, two more in his third stage, scaled for the players near. Needs Hraevengr oathsworn. This is a server setting.");
+                "How many oathsworn Hraevengr calls up at once, two more in his third stage, scaled for the players near while Boss scaling is on. Needs Hraevengr boss or All CysaRa bosses, Hraevengr stages and Hraevengr oathsworn. This is a server setting.");
             CysaRa.Content.HraevengrPowers.OathLimit = Range(SecWorld, "Hraevengr oathsworn limit", 5, 1, 20,
                 "The most of his oathsworn Hraevengr can have standing at once, three more in his third stage. Needs Hraevengr oathsworn. This is a server setting.");
             CysaRa.Content.HraevengrPowers.Hallfall = Bind(SecWorld, "Hraevengr hallfall", false,
                 "In his third stage Hraevengr brings the hall down on every player within about 20 m of him, further on a larger Hraevengr, but those standing in the few lit places. Needs Hraevengr stages. This is a server setting.");
             CysaRa.Content.HraevengrPowers.HallRest = Range(SecWorld, "Hraevengr hallfall rest seconds", 40f, 15f, 300f,
-                "How many seconds Hraevengr waits between bringing the hall down; once he rages near the end, 0.6 of that. Needs Hraevengr hallfall. This is a server setting.");
+                "How many seconds Hraevengr waits between bringing the hall down; once he rages near the end, 0.6 of that. Needs Hraevengr boss or All CysaRa bosses, Hraevengr stages and Hraevengr hallfall. This is a server setting.");
         }
 
         /// <summary>Binds the HUD buttons on the radial menu.</summary>
@@ -947,7 +947,7 @@ namespace CysaRa
         private void BindPackLanternTeam()
         {
             CysaRa.Content.LanternTeam.Support = Bind("0 - Features", "Ring support", false,
-                "A Lantern Ring power cast within 12 metres of a friend's lasting power gives their ring three fifths of its cost in charge, at most once every five seconds. Needs Lantern Ring powers. This is a server setting.");
+                "A Lantern Ring power cast within 12 metres of a friend's lasting power gives their ring three fifths of its cost in charge, at most once every five seconds. Needs Lantern Ring and Lantern Ring powers. This is a server setting.");
             CysaRa.Content.LanternTeam.Team = Bind("0 - Features", "Ring team attacks", false,
                 "Lantern Ring powers cast by different players, friends or not, close together and within a few seconds join into stronger team attacks. Needs Lantern Ring powers. This is a server setting.");
             CysaRa.Content.LanternTeam.Scope = Choice("0 - Features", "Ring support reaches", "Party or guild", new[] { "Party or guild", "Anyone" },

@@ -145,7 +145,7 @@ namespace CysaRa
             CysaRa.Content.LegendRumours.Enabled = Bind(SecWorld, "Legendary rumours", false,
                 "A raven tells each character once, as they travel, the land, quarter and place to search for a supporter legendary, which is likelier to drop there. Needs Supporter legendaries in loot. This is a server setting.");
             CysaRa.Content.LegendRumours.OnMap = Bind(SecWorld, "Legendary rumours on the map", false,
-                "The raven also draws the search area on the map. Needs Legendary rumours. This is a server setting.");
+                "The raven also draws the search area on the map. Needs Legendary rumours and Supporter legendaries in loot. This is a server setting.");
         }
 
         /// <summary>Binds the legendaries' sounds; readers hold the volume to 0 to 1.</summary>
@@ -184,7 +184,7 @@ namespace CysaRa
             CysaRa.Content.LivingWater.Raiders = Bind("10 - Sailing", "Sea King raiders", false,
                 "Sea King raiders and merchants sail the sea once Bonemass has fallen. Needs Living Water. This is a server setting.");
             CysaRa.Content.LivingWater.RaiderStrength = Range("10 - Sailing", "Sea King raider strength", 1f, 0.25f, 3f,
-                "How many raiders crew a raider ship and how hard its shots and rams hit, as a multiplier. Needs Sea King raiders. This is a server setting.");
+                "How many raiders crew a raider ship and how hard its shots and rams hit, as a multiplier. Needs Living Water and Sea King raiders. This is a server setting.");
             CysaRa.Content.LivingWater.KrakenHealth = Range(SecWorld, "Kraken health", 16000f, 1000f, 200000f,
                 "How much health the Kraken has. Needs Living Water. This is a server setting.");
             CysaRa.Content.LivingWater.KrakenDamage = Range(SecWorld, "Kraken damage", 125f, 1f, 1000f,
@@ -225,7 +225,7 @@ namespace CysaRa
         private void BindPackLootMarksBody()
         {
             CysaRa.Content.LootMarksBody.Held = Bind(SecWorld, "Weapon marks keep you warm", false,
-                "Warmth and comfort marks also roll on weapons, tools and shields and count while they are held, so a warm axe in hand turns freezing to cold. Off: only worn gear carries them. This is a server setting.");
+                "Warmth and comfort marks also roll on weapons, tools and shields and count while they are held, so a warm axe in hand turns freezing to cold. Off: only worn gear carries them. Needs Loot rarity more marks. This is a server setting.");
         }
 
         /// <summary>Binds the ward marks; the key is the one HookGate names.</summary>
@@ -426,13 +426,13 @@ namespace CysaRa
             CysaRa.Content.Mosskin.Enabled = Bind("0 - Features", "Mosskin boss", false,
                 "Adds Mosskin, a boss built on the troll with his own body, weapons and drops: a Mossheart put into the Moss Ring raises him, and he walks in to the stone. Off adds nothing. This is a server setting.");
             CysaRa.Content.Mosskin.Health = Range(SecWorld, "Mosskin health", 5000f, 10f, 100000f,
-                "How much health Mosskin has. With more players nearby it takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Mosskin boss. This is a server setting.");
+                "How much health Mosskin has. With more players nearby it takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Mosskin.Damage = Range(SecWorld, "Mosskin damage", 90f, 1f, 2000f,
                 "How hard one of Mosskin's blows lands, before armour. Needs Mosskin boss. This is a server setting.");
             CysaRa.Content.Mosskin.Size = Range(SecWorld, "Mosskin size", 1.4f, 0.2f, 4f,
                 "Scales Mosskin; 1 is a troll's size. Needs Mosskin boss. This is a server setting.");
             CysaRa.Content.Mosskin.Arrive = Range(SecWorld, "Mosskin arrival distance", 24f, 0f, 90f,
-                "How far from the Moss Ring Mosskin rises, in metres, before he walks in to the stone. 0 puts him beside the stone. Needs Mosskin boss. This is a server setting.");
+                "How far from the Moss Ring Mosskin rises, in metres, before he walks in to the stone. 0 puts him beside the stone. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Mosskin.WeakTo = Choice(SecWorld, "Mosskin weak to", "Fire", CysaRa.Content.BossWeakness.Kinds,
                 "Which kind of damage bites deeper into Mosskin. None leaves him evenly armoured. Needs Mosskin boss. This is a server setting.");
             CysaRa.Content.Mosskin.Resists = Choice(SecWorld, "Mosskin shrugs off", "Pierce", CysaRa.Content.BossWeakness.Kinds,
@@ -457,29 +457,29 @@ namespace CysaRa
             CysaRa.Content.MosskinPowers.Rage = Bind(SecWorld, "Mosskin rage", false,
                 "As Mosskin loses health he rages twice: at each step his swings land harder, come more often and he runs faster. Needs Mosskin boss. This is a server setting.");
             CysaRa.Content.MosskinPowers.SecondPhase = Range(SecWorld, "Mosskin second stage health", 50, 5, 95,
-                "The health, in percent, at which Mosskin rages the first time, and his second stage begins. Needs Mosskin rage or Cinematic boss fights. This is a server setting.");
+                "The health, in percent, at which Mosskin rages the first time, and his second stage begins. Needs Mosskin boss, and Mosskin rage or Cinematic boss fights. This is a server setting.");
             CysaRa.Content.MosskinPowers.ThirdPhase = Range(SecWorld, "Mosskin third stage health", 30, 5, 95,
-                "The health, in percent, at which Mosskin rages the second time, and his third stage begins. Never above the second stage. Needs Mosskin rage or Cinematic boss fights. This is a server setting.");
+                "The health, in percent, at which Mosskin rages the second time, and his third stage begins. Never above the second stage. Needs Mosskin boss or All CysaRa bosses, and Mosskin rage or Cinematic boss fights. This is a server setting.");
             CysaRa.Content.MosskinPowers.DamageStep = Range(SecWorld, "Mosskin rage damage step", 1f, 1f, 3f,
-                "How much harder Mosskin's blows land at each rage step, as a multiplier: 1.2 is a fifth harder a step. Needs Mosskin rage. This is a server setting.");
+                "How much harder Mosskin's blows land at each rage step, as a multiplier: 1.2 is a fifth harder a step. Needs Mosskin boss or All CysaRa bosses, and Mosskin rage. This is a server setting.");
             CysaRa.Content.MosskinPowers.SpeedStep = Range(SecWorld, "Mosskin rage speed step", 1f, 1f, 2f,
                 "How much faster Mosskin moves at each rage step, as a multiplier. Needs Mosskin rage. This is a server setting.");
             CysaRa.Content.MosskinPowers.RateStep = Range(SecWorld, "Mosskin rage attack rate step", 1f, 1f, 3f,
                 "How much more often Mosskin attacks and uses his powers at each rage step, as a multiplier. Needs Mosskin rage. This is a server setting.");
             CysaRa.Content.MosskinPowers.Quake = Bind(SecWorld, "Mosskin earthquake", false,
-                "The ground round Mosskin shakes and hurts those on it when one of his overhead blows lands. Needs Mosskin boss. This is a server setting.");
+                "The ground round Mosskin shakes and hurts those on it when one of his overhead blows lands. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.MosskinPowers.QuakeBite = Range(SecWorld, "Mosskin earthquake damage", 60f, 0f, 500f,
                 "How much damage Mosskin's earthquake does. Needs Mosskin earthquake. This is a server setting.");
             CysaRa.Content.MosskinPowers.QuakeReach = Range(SecWorld, "Mosskin earthquake radius", 8f, 2f, 30f,
-                "How far round Mosskin, in metres, his earthquake reaches. Needs Mosskin earthquake. This is a server setting.");
+                "How far round Mosskin, in metres, his earthquake reaches. Needs Mosskin boss or All CysaRa bosses, and Mosskin earthquake. This is a server setting.");
             CysaRa.Content.MosskinPowers.QuakeRest = Range(SecWorld, "Mosskin earthquake seconds", 18f, 3f, 120f,
-                "The least time, in seconds, between two of Mosskin's earthquakes, divided at each rage step by Mosskin rage attack rate step. Needs Mosskin earthquake. This is a server setting.");
+                "The least time, in seconds, between two of Mosskin's earthquakes, divided at each rage step by Mosskin rage attack rate step. Needs Mosskin boss or All CysaRa bosses, and Mosskin earthquake. This is a server setting.");
             CysaRa.Content.MosskinPowers.Vines = Bind(SecWorld, "Mosskin vine cage", false,
                 "Mosskin raises a ring of roots under a player near him, which holds whoever stands in it still. Needs Mosskin boss. This is a server setting.");
             CysaRa.Content.MosskinPowers.VineReach = Range(SecWorld, "Mosskin vine cage reach", 20f, 5f, 60f,
                 "How near Mosskin, in metres, a player must be for the vines to come up under them. Needs Mosskin vine cage. This is a server setting.");
             CysaRa.Content.MosskinPowers.VineRest = Range(SecWorld, "Mosskin vine cage seconds", 25f, 3f, 120f,
-                "The least time, in seconds, between two of Mosskin's vine cages. Needs Mosskin vine cage. This is a server setting.");
+                "The least time, in seconds, between two of Mosskin's vine cages. Needs Mosskin boss or All CysaRa bosses, and Mosskin vine cage. This is a server setting.");
         }
 
         /// <summary>
@@ -490,11 +490,11 @@ namespace CysaRa
         private void BindPackRedOne()
         {
             CysaRa.Content.RedOne.Enabled = Bind("0 - Features", "Red One boss", false,
-                "Adds the Red One, a boss built on the Charred warrior: a Wanderer's Eye, crafted at the black forge once Fader is down, laid on the saga stone calls him. He drops Gungnir, his trophy and materials. Off adds nothing. This is a server setting.");
+                "Adds the Red One, a boss built on the Charred warrior: a Wanderer's Eye, crafted at the black forge once Fader is down, laid on the saga stone calls him. He drops Gungnir, his trophy and materials. Off, as it starts, adds nothing unless All CysaRa bosses is on. This is a server setting.");
             CysaRa.Content.RedOne.Health = Range(SecWorld, "Red One health", 30000f, 10f, 200000f,
                 "How much health the Red One has. With more players nearby he takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Red One boss. This is a server setting.");
             CysaRa.Content.RedOne.Damage = Range(SecWorld, "Red One damage", 140f, 1f, 2000f,
-                "How hard the Red One's spear lands, before armour; his other attacks are worked out from it. Needs Red One boss. This is a server setting.");
+                "How hard the Red One's spear lands, before armour; his other attacks are worked out from it. Needs Red One boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.RedOne.Size = Range(SecWorld, "Red One size", 1.4f, 0.5f, 3f,
                 "Scales the Red One; 1 is the Charred warrior's size. Needs Red One boss. This is a server setting.");
             CysaRa.Content.RedOne.Arrive = Range(SecWorld, "Red One arrival distance", 26f, 0f, 90f,
@@ -524,7 +524,7 @@ namespace CysaRa
             CysaRa.Content.RedOnePowers.SecondPhase = Range(SecWorld, "Red One second stage health", 65, 5, 95,
                 "The health, in percent, at which the Red One steps up to his second stage. Needs Red One stages or Cinematic boss fights. This is a server setting.");
             CysaRa.Content.RedOnePowers.ThirdPhase = Range(SecWorld, "Red One third stage health", 30, 5, 95,
-                "The health, in percent, at which the Red One steps up to his third stage. Never above the second stage. Needs Red One stages or Cinematic boss fights. This is a server setting.");
+                "The health, in percent, at which the Red One steps up to his third stage. Never above the second stage. Needs Red One boss, and Red One stages or Cinematic boss fights. This is a server setting.");
             CysaRa.Content.RedOnePowers.DamageStep = Range(SecWorld, "Red One stage damage step", 1f, 1f, 3f,
                 "How much harder the Red One's weapons hit at each stage, as a multiplier. Needs Red One boss and Red One stages. This is a server setting.");
             CysaRa.Content.RedOnePowers.Wolves = Bind(SecWorld, "Red One wolves", false,
@@ -764,7 +764,7 @@ namespace CysaRa
             CysaRa.Content.PieceNudge.DownKey = Config.Bind(SecBuild, "Lower piece key", KeyboardShortcut.Empty,
                 "Press or hold it while placing a piece to lower it a step. Empty leaves it unbound. Needs Raise and lower pieces.");
             CysaRa.Content.PieceNudge.Step = Config.Bind(SecBuild, "Raise and lower step", 0.1f, new ConfigDescription(
-                "How far, in metres, one press of the raise or lower key moves a piece.",
+                "How far, in metres, one press of the raise or lower key moves a piece. Needs Raise and lower pieces.",
                 new AcceptableValueRange<float>(0.01f, 1f)));
         }
 
@@ -905,7 +905,7 @@ namespace CysaRa
             CysaRa.Content.ProximityVoice.UseMicrophone = Config.Bind(SecQoL, "Voice microphone", false,
                 "Your microphone is used for proximity voice. Off: you only listen.");
             CysaRa.Content.ProximityVoice.TalkKey = Config.Bind(SecQoL, "Voice talk key", KeyboardShortcut.Empty,
-                "Hold it to talk when Voice activation is off. Empty leaves it unbound. Needs Proximity voice.");
+                "Hold it to talk when Voice activation is off. Empty leaves it unbound. Needs Proximity voice and Voice microphone.");
             CysaRa.Content.ProximityVoice.VoiceActivation = Own(Config.Bind(SecQoL, "Voice activation", false,
                 "Your microphone sends whenever you speak above the activation level, instead of while the talk key is held. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.ProximityVoice.ActivationLevel = Own(Config.Bind(SecQoL, "Voice activation level", -40f, new ConfigDescription(

@@ -151,7 +151,7 @@ namespace CysaRa
         private void BindPackSailingWind()
         {
             CysaRa.Content.SailingWind.Enabled = Bind("10 - Sailing", "Sailing wind handling", false,
-                "As the captain's sailing skill grows, the sail pulls better with the wind at an awkward angle and pulls harder in any wind. Needs Sailing skill enabled. This is a server setting.");
+                "As the captain's sailing skill grows, the sail pulls better with the wind at an awkward angle and pulls harder in any wind. Needs the Sailing skill: Sailing skill enabled, or New skills enabled with Sailing skill on. This is a server setting.");
             CysaRa.Content.SailingWind.AngleShare = Range("10 - Sailing", "Sailing wind angle share", 0.5f, 0f, 1f,
                 "How much of the pull lost to an awkward wind a captain of sailing skill 100 wins back, from 0, none, to 1, all of it. Lower levels win back their share of it. Needs Sailing wind handling. This is a server setting.");
             CysaRa.Content.SailingWind.TopSpeedPerLevel = Range("10 - Sailing", "Sailing wind top speed share", 0.1f, 0f, 0.5f,
@@ -187,7 +187,7 @@ namespace CysaRa
             CysaRa.Content.SeaTime.SpoutRate = Range("10 - Sailing", "Sea hazard spout rate", 1f, 0f, 5f,
                 "How often water spouts rise in a storm, as a multiplier: 1 is as made, 0 none. Needs Sea hazards. This is a server setting.");
             CysaRa.Content.SeaTime.PoolRate = Range("10 - Sailing", "Sea hazard whirlpool rate", 1f, 0f, 5f,
-                "How often whirlpools open, as a multiplier: 1 is as made, 0 none. Needs Sea hazards. This is a server setting.");
+                "How often whirlpools open, as a multiplier: 1 is as made, 0 none. Needs Living Water and Sea hazards. This is a server setting.");
             CysaRa.Content.SeaTime.DebrisRate = Range("10 - Sailing", "Sea hazard drift rate", 1f, 0f, 5f,
                 "How often drifting timber, or ice in cold water, turns up, as a multiplier: 1 is as made, 0 none. Needs Sea hazards. This is a server setting.");
         }
@@ -321,7 +321,7 @@ namespace CysaRa
             CysaRa.Content.ShieldBash.Enabled = Bind(SecCombat, "Tower shield bash", false,
                 "Attacking while blocking with a tower shield bashes instead: a blunt hit on every foe in a short arc ahead that pushes them back and slows them a moment. This is a server setting.");
             CysaRa.Content.ShieldBash.Damage = Range(SecCombat, "Tower shield bash damage", 1f, 0.25f, 3f,
-                "How hard a shield bash hits, as a multiplier on a quarter of your armour and the shield's block power added together. This is a server setting.");
+                "How hard a shield bash hits, as a multiplier on a quarter of your armour and the shield's block power added together. Needs Tower shield bash. This is a server setting.");
         }
         /// <summary>Binds the ship anchor and its key.</summary>
         private void BindPackShipAnchor()
@@ -399,7 +399,7 @@ namespace CysaRa
             CysaRa.Content.ShipKit.Enabled = Bind("10 - Sailing", "Longship upgrades", false,
                 "A plain longship can be fitted with parts, such as a mast that lowers, a lantern, new sails, a tent, shields, a hold and a brazier, paid in materials and gated by the sailing skill. What was paid comes back in crates when the ship is lost or taken apart. This is a server setting.");
             CysaRa.Content.ShipKit.CostScale = Range("10 - Sailing", "Longship upgrade cost", 1f, 0f, 3f,
-                "What longship upgrades cost, as a multiplier on their materials: 1 is as listed, 0 makes them free. This is a server setting.");
+                "What longship upgrades cost, as a multiplier on their materials: 1 is as listed, 0 makes them free. Needs Longship upgrades. This is a server setting.");
             CysaRa.Content.ShipKit.ShieldPaint = Bind("10 - Sailing", "Longship shield colours", false,
                 "The shields fitted to a longship can be painted in a choice of colour schemes. Needs Longship upgrades. This is a server setting.");
             CysaRa.Content.ShipKit.BoostEnabled = Bind("10 - Sailing", "Surtling boost", false,
@@ -462,7 +462,7 @@ namespace CysaRa
             CysaRa.Content.SiegeScale.Cap = Range(SecCombat, "Siege threat most raiders", 2f, 1f, 3f,
                 "The most a base's threat tier multiplies the number of raiders by. Needs Sieges follow your base and Upgraded sieges. This is a server setting.");
             CysaRa.Content.SiegeScale.EnvyEnabled = Bind(SecCombat, "Siege envy", false,
-                "The factions grow envious of a hoard past what they tolerate: your standing with them falls and their raids turn on you, unless you pay them tribute. Needs Sieges follow your base, NPC factions and Faction fame. This is a server setting.");
+                "The factions grow envious of a hoard past what they tolerate: your standing with them falls and their raids turn on you, unless you pay them tribute. Needs Upgraded sieges, Sieges follow your base, NPC factions and Faction fame. This is a server setting.");
         }
 
         /// <summary>
@@ -704,9 +704,9 @@ namespace CysaRa
             CysaRa.Content.SpellMarks.Bite = Range(SecWorld, "Spell mark burst strength", 0.5f, 0.05f, 2f,
                 "How much damage a spell mark's burst deals, as a share of the mark's strength: 0.5 is half. Needs Spell marks. This is a server setting.");
             CysaRa.Content.SpellMarks.Rest = Range(SecWorld, "Spell mark rest seconds", 6f, 0.5f, 60f,
-                "How many seconds pass before a spell mark casts again; the burst and the ward each keep their own wait. Needs Spell marks. This is a server setting.");
+                "How many seconds pass before a spell mark casts again; the burst and the ward each keep their own wait. Needs Spell marks and Loot rarity. This is a server setting.");
             CysaRa.Content.SpellMarks.Hard = Range(SecWorld, "Ward mark blow percent", 25, 5, 100,
-                "How many percent of your most health one blow must take before a Ward mark raises its shield. Needs Spell marks. This is a server setting.");
+                "How many percent of your most health one blow must take before a Ward mark raises its shield. Needs Spell marks and Loot rarity. This is a server setting.");
         }
 
         /// <summary>

@@ -123,9 +123,9 @@ namespace CysaRa
         private void BindPackStationRules()
         {
             CysaRa.Content.StationRules.Ranges = Bind(SecCraft, "Station chest range", "",
-                "How far, in metres, each kind of station reaches for chests to fuel itself from, as a comma list of kind:metres like kiln:15, smelter:20, all:10. A reach is held between 1 and 100; a kind left out keeps its own reach. Empty changes nothing. Needs Stations fuel themselves. This is a server setting.");
+                "How far, in metres, each kind of station reaches for chests, as a comma list of kind:metres like kiln:15, smelter:20, all:10: the chests it fuels itself from or takes from with Stations use nearby chests, and the one it fills with Smelters fill chests; collector sets a collector's reach for its chest. A reach is held between 1 and 100; a kind left out keeps its own reach. Empty changes nothing. Needs Stations fuel themselves, Stations use nearby chests, Smelters fill chests or Collectors fill a chest beside them. This is a server setting.");
             CysaRa.Content.StationRules.Keeps = Bind(SecCraft, "Station keeps in chests", "",
-                "How many of an item the stations leave in the chests they fuel themselves from, as a comma list of item:count like Wood:50, Coal:20. An item left out follows the stations' own count to leave in chests. Empty changes nothing. Needs Stations fuel themselves. This is a server setting.");
+                "How many of an item stay in the chests when stations fuel themselves from them, when Stations use nearby chests fills a station, and when companion cooks and Hall Board jobs take from them, as a comma list of item:count like Wood:50, Coal:20. For stations that fuel themselves, an item left out follows Stations leave in chests. Empty changes nothing. This is a server setting.");
             CysaRa.Content.StationRules.MostMade = Bind(SecCraft, "Station max production", "",
                 "A kind of station stops filling itself once the chests it uses hold this many of what it makes, as a comma list of kind:count like kiln:200. 0 or a kind left out sets no limit. Empty changes nothing. Needs Stations fuel themselves. This is a server setting.");
             CysaRa.Content.StationRules.ByKind = Bind(SecCraft, "Stations fuel themselves by kind", "",
@@ -435,9 +435,9 @@ namespace CysaRa
             CysaRa.Content.ThognPowers.Stages = Bind(SecWorld, "Thogn stages", false,
                 "As Thogn loses health he goes through three stages, hitting harder at each and telling everyone near. What happens in each stage has its own settings. Off, as it starts, leaves him one stage from full health to dead. Needs Thogn boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.ThognPowers.SecondPhase = Range(SecWorld, "Thogn second stage health", 65, 5, 95,
-                "The health, in percent, at which Thogn's second stage starts. Needs Thogn stages on. This is a server setting.");
+                "The health, in percent, at which Thogn's second stage starts. Needs Thogn boss or All CysaRa bosses, and Thogn stages or Cinematic boss fights on. This is a server setting.");
             CysaRa.Content.ThognPowers.ThirdPhase = Range(SecWorld, "Thogn third stage health", 30, 5, 95,
-                "The health, in percent, at which Thogn's third stage starts. Never above the second stage. Needs Thogn stages on. This is a server setting.");
+                "The health, in percent, at which Thogn's third stage starts. Never above the second stage. Needs Thogn boss or All CysaRa bosses, and Thogn stages or Cinematic boss fights on. This is a server setting.");
             CysaRa.Content.ThognPowers.DamageStep = Range(SecWorld, "Thogn damage step", 1.2f, 1f, 3f,
                 "Each stage past the first multiplies Thogn's hits by this: at 1.2 the second stage hits 1.2 times as hard and the third 1.44 times. Needs Thogn stages on. This is a server setting.");
             CysaRa.Content.ThognPowers.Towers = Bind(SecWorld, "Thogn towers answer", false,
@@ -453,7 +453,7 @@ namespace CysaRa
             CysaRa.Content.ThognPowers.WardShare = Range(SecWorld, "Thogn ward share", 70, 10, 100,
                 "The percent of each blow Thogn's ward takes away: at 70 three tenths still land, at 100 nothing does. Needs Thogn ward on. This is a server setting.");
             CysaRa.Content.ThognPowers.Seekers = Bind(SecWorld, "Thogn seekers", false,
-                "At his third stage, every thirty seconds, Thogn calls a wave of seekers on whoever he is fighting. Needs Thogn stages on. This is a server setting.");
+                "At his third stage, every thirty seconds, Thogn calls a wave of seekers on whoever he is fighting. Needs Thogn boss or All CysaRa bosses, and Thogn stages on. This is a server setting.");
             CysaRa.Content.ThognPowers.SeekerLimit = Range(SecWorld, "Thogn seeker limit", 6, 1, 30,
                 "The most seekers Thogn has standing, and calls in one stage. Boss scaling can raise it. Needs Thogn seekers on. This is a server setting.");
             CysaRa.Content.ThognPowers.Late = Bind(SecWorld, "Thogn late attacks", false,
@@ -502,11 +502,11 @@ namespace CysaRa
             CysaRa.Content.UlfarrPowers.Stages = Bind(SecWorld, "Ulfarr stages", false,
                 "As Ulfarr loses health he goes through three stages, hitting harder at each and telling everyone near. What happens in each stage has its own settings. Off, as it starts, leaves him one stage from full health to dead. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.SecondPhase = Range(SecWorld, "Ulfarr second stage health", 65, 5, 95,
-                "The health, in percent, at which Ulfarr's second stage, the Pack, starts. Needs Ulfarr stages on. This is a server setting.");
+                "The health, in percent, at which Ulfarr's second stage, the Pack, starts. Needs Ulfarr stages or Cinematic boss fights. This is a server setting.");
             CysaRa.Content.UlfarrPowers.ThirdPhase = Range(SecWorld, "Ulfarr third stage health", 30, 5, 95,
-                "The health, in percent, at which Ulfarr's third stage, the Fires Go Out, starts. Never above the second stage. Needs Ulfarr stages on. This is a server setting.");
+                "The health, in percent, at which Ulfarr's third stage, the Fires Go Out, starts. Never above the second stage. Needs Ulfarr boss or All CysaRa bosses, and Ulfarr stages or Cinematic boss fights on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.DamageStep = Range(SecWorld, "Ulfarr damage step", 1.2f, 1f, 3f,
-                "Each stage past the first multiplies Ulfarr's hits by this: at 1.2 the second stage hits 1.2 times as hard and the third 1.44 times. Needs Ulfarr stages on. This is a server setting.");
+                "Each stage past the first multiplies Ulfarr's hits by this: at 1.2 the second stage hits 1.2 times as hard and the third 1.44 times. Needs Ulfarr stages on, and Ulfarr boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.Pounce = Bind(SecWorld, "Ulfarr pounce", false,
                 "Ulfarr leaps at the farthest player 8 to 32 metres from him and strikes where he lands, more often at each stage while Ulfarr stages is on. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.PounceRest = Range(SecWorld, "Ulfarr pounce rest", 14f, 4f, 120f,
@@ -569,7 +569,7 @@ namespace CysaRa
             CysaRa.Content.VordrPowers.Water = Bind(SecWorld, "Vordr calls from the water", false,
                 "From his second stage, while he fights, Vordr calls creatures up around him every thirty seconds: leeches out of deep water, blobs out of the ground elsewhere. Needs Vordr stages on. This is a server setting.");
             CysaRa.Content.VordrPowers.WaterLimit = Range(SecWorld, "Vordr water creature limit", 6, 1, 30,
-                "The most creatures Vordr has called standing at once, and the most he calls in each stage. Needs Vordr calls from the water on. This is a server setting.");
+                "The most creatures Vordr has called standing at once, and the most he calls in each stage. Needs Vordr calls from the water and Vordr stages on. This is a server setting.");
             CysaRa.Content.VordrPowers.Fire = Bind(SecWorld, "Vordr fire", false,
                 "At his third stage every blow of Vordr's carries fire; fire hurts him less and frost more. Needs Vordr stages on. This is a server setting.");
             CysaRa.Content.VordrPowers.Reeds = Bind(SecWorld, "Vordr reed wall", false,
@@ -618,7 +618,7 @@ namespace CysaRa
             CysaRa.Content.UnderwaterSonar.Enabled = Own(Config.Bind(SecPlayer, "Underwater sonar", false,
                 "With the diving gear on, the sonar key sends out an echo that pins the sunken sites near you on the map. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.UnderwaterSonar.Key = Config.Bind(SecPlayer, "Sonar key", KeyboardShortcut.Empty,
-                "Press it with the diving gear on to send out the sonar echo. Empty sends none. Needs Underwater sonar.");
+                "Press it with the diving gear on to send out the sonar echo. Empty sends none. Needs Underwater world and Underwater sonar.");
             CysaRa.Content.UnderwaterSonar.Readout = Own(Config.Bind(SecPlayer, "Dive readout", false,
                 "While your head is under water, a line over the breath bar shows the depth, the air left and the nearest known site, and with Sea guardians on the nearest sea chest. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.UnderwaterSonar.Charts = Bind("10 - Sailing", "Sea charts", false,
@@ -711,7 +711,7 @@ namespace CysaRa
             CysaRa.Content.VillageBiomes.Enabled = Bind(SecWorld, "Villages in every biome", false,
                 "The later lands get villages of their own, as many as Village rarity gives: stilt villages in the swamp, stone halls in the mountains, timber forts on the plains, outposts in the mistlands, fortresses in the ashlands and ice halls in the deep north. Needs Village. This is a server setting.");
             CysaRa.Content.VillageBiomes.ExploredLand = Bind(SecWorld, "Villages in every biome in explored land", false,
-                "The villages of the later lands are also placed in land already explored, not only in new land. Needs Villages in every biome. This is a server setting.");
+                "The villages of the later lands are also placed in land already explored, not only in new land. Needs Village, Villages in every biome and New places in unexplored land of old worlds. This is a server setting.");
         }
 
         /// <summary>Binds the village walls; they need Village, and Village growth or Settlement assaults.</summary>

@@ -36,7 +36,7 @@ namespace CysaRa
             HornLeavesStayers = Bind(SecQoL, "Horn leaves stayers", false,
                 "Companions told to stay keep their place when a horn calls them over. Needs Horn calls them over and Companions. This is a server setting.");
             QuickFillKey = Config.Bind(SecQoL, "Quick fill key", KeyboardShortcut.Empty,
-                "Hold this key while you use a station to fill it with as much of its fuel or ore from your bag as fits, when Quick fill stations is on. Empty turns the key off.");
+                "Hold this key while you use a station to fill it with as much of its fuel or ore as fits, from your bag and then, with Stations use nearby chests on, from chests nearby, when Quick fill stations is on. Empty turns the key off.");
             ShowOreSupport = Own(Config.Bind(SecQoL, "Show ore support", false,
                 "While a pickaxe is in hand, the ore deposit you look at shows how each piece is held up: green on the ground, amber held by its neighbours, red hanging from nothing. On a server that controls player options, the server's value is used while you are connected."), false);
             PaintRoadKey = Config.Bind(SecQoL, "Paint road key", KeyboardShortcut.Empty,
@@ -193,7 +193,7 @@ namespace CysaRa
             HudBarLongest = Config.Bind(SecQoL, "HUD bar longest", 400f,
                 "The longest, in pixels, the health, stamina and eitr bars may grow (128 to 2000); a longer bar is cut to it.");
             RadialMenuExtras = Config.Bind(SecQoL, "Radial menu extras", "",
-                "Buttons of your own for the radial menu, as Label=action pairs apart by semicolons, where the action is key: a key to press, method: a method to run, toggle:, disable: or step: a setting, or command: an admin panel command.");
+                "Buttons of your own for the radial menu, as Label=action pairs apart by semicolons, where the action is key: a key to press, method: a method to run, toggle: or step: a setting, or command: an admin panel command.");
             RadialMenuAllowedMethods = Bind(SecQoL, "Radial menu allowed methods", "",
                 "Methods, by full name or by type followed by .*, apart by commas, that players' radial menu buttons may run on this server. The host and admins may run any. This is a server setting.");
             AdminPanelSteamIds = Bind(SecQoL, "Admin panel Steam IDs", "",
@@ -287,7 +287,7 @@ namespace CysaRa
             NewSkillsEnabled = Bind(SecPlayer, "New skills enabled", false,
                 "Adds CysaRa's own skills, Mining, Foraging, Sailing, Packhorse and Breathing, which rise as you use them and help what they name. This is a server setting.");
             NewSkillStrength = Range(SecPlayer, "New skill strength", 1f, 0.25f, 3f,
-                "How strong the effects of CysaRa's own skills are (0.25 to 3). 1 is as made. This is a server setting.");
+                "How strong the effects of CysaRa's own skills, and of the bonuses it adds to the game's skills such as Sneak, are (0.25 to 3). 1 is as made. This is a server setting.");
             MountWhistleKey = Config.Bind(SecPlayer, "Mount whistle key", KeyboardShortcut.Empty,
                 "The key that whistles for your mount to come to you. Empty turns the key off. Needs Mounts.");
             CrouchHeight = Bind(SecPlayer, "Crouch height", 0.7f,
@@ -367,7 +367,7 @@ namespace CysaRa
             SkiffTurningMultiplier = Bind(SecWorld, "Skiff turning multiplier", 1f,
                 "Multiplies how fast the skiff turns. 1 is as made. This is a server setting.");
             SeaSerpentAlertAllowed = Bind(SecWorld, "Sea serpent alert allowed", false,
-                "Lets players be warned when a sea serpent comes within Sea serpent alert range of them while they are on a ship. This is a server setting.");
+                "Lets players who turn on Sea serpent alert be warned when a sea serpent comes within Sea serpent alert range of them while they are on a ship. This is a server setting.");
             SeaSerpentAlertRange = Bind(SecWorld, "Sea serpent alert range", 80f,
                 "How near, in metres, a sea serpent comes before the sea serpent alert warns you (20 to 200). Needs Sea serpent alert allowed and Sea serpent alert. This is a server setting.");
             SailingSkillEnabled = Bind(SecWorld, "Sailing skill enabled", false,
@@ -399,7 +399,7 @@ namespace CysaRa
             WaterfallsEnabled = Bind(SecWorld, "Waterfalls enabled", false,
                 "Adds a waterfall piece: built at an edge, it pours a sheet of water down to whatever is below. This is a server setting.");
             WaterfallMaxDrop = Range(SecWorld, "Waterfall max drop", 40f, 5f, 100f,
-                "The furthest, in metres, a waterfall falls (5 to 100). This is a server setting.");
+                "The furthest, in metres, a waterfall falls (5 to 100). Needs Waterfalls enabled. This is a server setting.");
             TamesFollowThroughPortals = Bind(SecWorld, "Tames follow through portals", false,
                 "Tames that follow you go through a portal with you, and any tame can be told to follow you or stay. This is a server setting.");
             TamesThroughPortals = Bind(SecWorld, "Tames through portals", "Following",
@@ -427,7 +427,7 @@ namespace CysaRa
             EnemiesAtPortals = Bind(SecWorld, "Enemies at portals", "",
                 "What alerted enemies near a portal do: Block the portal stops it opening while they are near, Come through lets them follow you. Empty is the game's own. This is a server setting.");
             PortalPerksFollowTiers = Bind(SecWorld, "Portal perks follow tiers", false,
-                "Each tier of portal brings its own perks (tames and following enemies from iron, carts from silver, a lower toll), shown when you look at it. This is a server setting.");
+                "Each tier of portal brings its own perks, shown when you look at it: tames and enemies follow from iron, carts from silver, and Portal toll is halved at iron and gone from silver; lower portals, the game's own too, leave them behind. Each perk still needs its own setting: Tames follow through portals, Enemies at portals set to Come through, Carts through portals. This is a server setting.");
             FasterPortalTravel = Bind(SecWorld, "Faster portal travel", "Off",
                 "Shortens the fade and the wait at the far side of a portal trip: Quick for every portal, By portal tier more for higher tiers, Off is the game's own. This is a server setting.");
             PortalStations = Bind(SecWorld, "Portal stations", "Off",
@@ -479,7 +479,7 @@ namespace CysaRa
             ServerLeaderboard = Bind(SecWorld, "Server leaderboard", false,
                 "Keeps a leaderboard of what each player has done in this world, which everyone can open. This is a server setting.");
             LeaderboardKey = Config.Bind(SecWorld, "Leaderboard key", KeyboardShortcut.Empty,
-                "The key that opens the server leaderboard. Empty turns the key off.");
+                "The key that opens the server leaderboard. With Contraptions on, pressed while you hold the Rune Hand or look at a contraption, it starts the Rune Hand tutorial instead. Empty turns the key off.");
             DiplomacyKey = Config.Bind(SecWorld, "Diplomacy key", KeyboardShortcut.Empty,
                 "The key that opens the diplomacy table when Diplomacy is on, or else the realms window when Realms is on. Empty turns the key off.");
             RarityGlow = Own(Config.Bind(SecWorld, "Loot rarity glow", false,
@@ -536,7 +536,7 @@ namespace CysaRa
                 "The size, in metres, of one square of the world grid (0.25 to 8).",
                 new AcceptableValueRange<float>(0.25f, 8f)));
             CropGridSize = Config.Bind(SecBuild, "Crop grid size", 1f, new ConfigDescription(
-                "The size, in metres, of one square of the grid that crops snap to (0.25 to 4).",
+                "The size, in metres, of one square of the grid that crops snap to while the world grid is shown (0.25 to 4). Needs World grid enabled.",
                 new AcceptableValueRange<float>(0.25f, 4f)));
             WorldGridKey = Config.Bind(SecBuild, "World grid key", KeyboardShortcut.Empty,
                 "The key that shows and hides the world grid, when World grid enabled is on. Empty turns the key off.");
@@ -574,9 +574,9 @@ namespace CysaRa
             ExcavationKey = Config.Bind(SecBuild, "Excavation key", KeyboardShortcut.Empty,
                 "The key that, with a pickaxe in hand, opens the excavation window to dig out a room, when Excavation is on. Empty turns the key off.");
             ExcavationRotateLeftKey = Config.Bind(SecBuild, "Excavation rotate left key", KeyboardShortcut.Empty,
-                "The key that turns the excavation's room to the left. Empty turns the key off.");
+                "While the excavation window is open, the key that turns its room to the left. Empty turns the key off. Needs Excavation.");
             ExcavationRotateRightKey = Config.Bind(SecBuild, "Excavation rotate right key", KeyboardShortcut.Empty,
-                "The key that turns the excavation's room to the right. Empty turns the key off.");
+                "While the excavation window is open, the key that turns its room to the right. Empty turns the key off. Needs Excavation.");
             ExtraSnapPointsMode = Own(Config.Bind(SecBuild, "Extra snap points mode", "Off",
                 "Adds snap points along the edges of building pieces: Middles adds the middle of each edge, Quarters the quarter points too, Off none. On a server that controls player options, the server's value is used while you are connected."), "Off");
             SignSnapPointsEnabled = Bind(SecBuild, "Sign snap points", false,
@@ -632,7 +632,7 @@ namespace CysaRa
             AutoDoorRange = Bind(SecBuild, "Auto door range", 2.5f,
                 "How near, in metres, you come to a door before it opens by itself (1 to 5), and how far off everyone must be before it closes behind you. Needs Doors open as you walk up or Doors close behind you. This is a server setting.");
             AutoDoorClose = Bind(SecBuild, "Doors close behind you", false,
-                "Doors that opened by themselves as you walked up close behind you once no one is near them. This is a server setting.");
+                "Doors that opened by themselves as you walked up close behind you once no one is near them. Needs Doors open as you walk up. This is a server setting.");
             AutoDoorCloseDelay = Bind(SecBuild, "Auto door close delay", 3f,
                 "How many seconds after no one is near it a door closes behind you (1 to 30), when Doors close behind you is on. This is a server setting.");
             DoubleDoors = Bind(SecBuild, "Double doors open together", false,
@@ -700,7 +700,7 @@ namespace CysaRa
             TreeReplantChance = Bind(SecCraft, "Tree replant chance", 100,
                 "The chance, in percent, that a felled tree leaves a sapling that grows again, when Felled trees replant themselves is on. This is a server setting.");
             TreeReplantTrigger = Bind(SecCraft, "Tree replant trigger", "",
-                "When the sapling is planted: When the tree falls, or When the stump is cleared. Anything else plants one at each, or only at the fall where trees leave no stump. This is a server setting.");
+                "When the sapling is planted: When the tree falls, or When the stump is cleared. Anything else plants one at each, or only at the fall where trees leave no stump. Needs Felled trees replant themselves. This is a server setting.");
             TreeReplantDelayMinutes = Bind(SecCraft, "Tree replant delay minutes", 0,
                 "How many minutes a replanted sapling waits before it starts to grow. 0 lets it grow at once. Needs Felled trees replant themselves. This is a server setting.");
             ExtraRecipesEnabled = Bind(SecCraft, "Extra recipes enabled", false,
@@ -806,7 +806,7 @@ namespace CysaRa
             HrodvitnirDrawsBlood = Own(Config.Bind(SecCombat, "Hrodvitnir draws blood", false,
                 "Hrodvitnir, the bow, uses your arrows while you carry any and otherwise costs health for each shot, never the last point; off, it looses its own shaft for free. On a server that controls player options, the server's value is used while you are connected."), false);
             FlashbangStrength = Config.Bind(SecCombat, "Flashbang strength", 1f,
-                "How strong a flashbang's flash looks on your own screen (0 to 1). 1 is as made.");
+                "How strongly a flashbang's burst reaches you on your own machine, the flash on your screen and the lowered game sound alike (0 to 1). 1 is as made. Needs Flashbangs.");
             FlashbangDaze = Bind(SecCombat, "Flashbang daze", 0f,
                 "How many seconds a flashbang dazes the creatures it catches. 0 turns the daze off. Needs Flashbangs. This is a server setting.");
             FlashbangDazeBosses = Bind(SecCombat, "Flashbang daze bosses", false,
@@ -834,7 +834,7 @@ namespace CysaRa
             WeaponReadoutPosition = Own(Config.Bind(SecCombat, "Weapon readout position", "Right of crosshair",
                 "Where the weapon readout sits: Right of crosshair beside it, Custom where Weapon readout across and Weapon readout up put it, and any other value below the crosshair. On a server that controls player options, the server's value is used while you are connected."), "Right of crosshair");
             WeaponReadoutAcross = Config.Bind(SecCombat, "Weapon readout across", 0f,
-                "How far across the screen the weapon readout sits when Weapon readout position is Custom.");
+                "How far across the screen the weapon readout sits when Weapon readout position is Custom. Needs Weapon readout.");
             WeaponReadoutUp = Config.Bind(SecCombat, "Weapon readout up", 0f,
                 "How far up the screen the weapon readout sits when Weapon readout position is Custom.");
             AmmoSwitchKey = Config.Bind(SecCombat, "Ammo switch key", KeyboardShortcut.Empty,
@@ -854,7 +854,7 @@ namespace CysaRa
             HuntingSkillEnabled = Bind(SecCombat, "Hunting skill", false,
                 "Adds the Hunting skill, raised by bow and crossbow hits on wild animals and by killing them; with Sneak skill bonuses on it quickens your crouched walk with a bow, crossbow, spear or knife. This is a server setting.");
             HuntingGlowAllowed = Bind(SecCombat, "Hunting glow allowed", false,
-                "Lets players turn on the hunting glow, which lights up animals near them with the Hunting skill. This is a server setting.");
+                "Lets players turn on the hunting glow, which lights up animals near them with the Hunting skill. Needs Hunting skill. This is a server setting.");
             HuntingGlowRange = Bind(SecCombat, "Hunting glow range", 0f,
                 "How far, in metres, the hunting glow reaches at full Hunting skill (at least 15). It grows from a quarter of that at skill 0. Needs Hunting skill and Hunting glow allowed. This is a server setting.");
             CreatureStarChanceMultiplier = Bind(SecCombat, "Creature star chance multiplier", 1f,
@@ -938,7 +938,7 @@ namespace CysaRa
             GuardRadius = Bind(SecContent, "Guard radius", 0f,
                 "How far, in metres, a guard companion watches around its post. 0 keeps the built-in radius. Needs Companion jobs and Companions. This is a server setting.");
             GuardLeash = Bind(SecContent, "Guard leash", 0f,
-                "How far, in metres, a guard companion chases a foe before going back to its post. 0 keeps the built-in leash. Needs Companion jobs and Companions. This is a server setting.");
+                "How far, in metres, a guard companion chases a foe before going back to its post. 0 keeps the built-in leash. Needs Guard patrols, Companion jobs and Companions. This is a server setting.");
             FeederRange = Range(SecContent, "Feeder range", 20f, 5f, 50f,
                 "How far, in metres, companions go to eat from a feeder (5 to 50). This is a server setting.");
             FeederLook = Bind(SecContent, "Feeder look", "Table",
@@ -972,7 +972,7 @@ namespace CysaRa
             CookOrders = Bind(SecContent, "Cook orders", false,
                 "Binding a cook companion again at its kitchen switches how it works: the whole kitchen, only that station, or the kitchen's jobs in a set order. Needs Companion jobs and Companions. This is a server setting.");
             AlchemistJob = Bind(SecContent, "Alchemist job", false,
-                "Adds the alchemist job, for companions who brew meads at fermenters and cauldrons. Needs Companion jobs. This is a server setting.");
+                "Adds the alchemist job, for companions who brew meads at fermenters and cauldrons. Needs Companion jobs and Companions. This is a server setting.");
             GuardPatrols = Bind(SecContent, "Guard patrols", false,
                 "Guard companions walk a patrol between the waypoints you set, when companion jobs are on. This is a server setting.");
             GuardWatchSeconds = Bind(SecContent, "Guard watch seconds", 20,
@@ -1010,7 +1010,7 @@ namespace CysaRa
             SmeltersFillChests = Bind(SecChests, "Smelters fill chests", false,
                 "What smelters, kilns and other stations make goes into a chest nearby instead of dropping on the ground. This is a server setting.");
             SmelterChestRange = Range(SecChests, "Smelter chest range", 10f, 5f, 50f,
-                "How far, in metres, a station looks for a chest to put what it makes into, when Smelters fill chests is on (5 to 50). This is a server setting.");
+                "How far, in metres, a station looks for a chest to put what it makes into, when Smelters fill chests is on, and for the chests it takes fuel and work from and fills, when Stations fuel themselves is on (5 to 50). This is a server setting.");
             SharedChestsEnabled = Bind(SecChests, "Shared chests enabled", false,
                 "Lets players reach into a chest another player is using to take and put things, as far as the chest's ward allows; carts, ships, graves and loot chests are left out. This is a server setting.");
             ChestSnapPointsEnabled = Bind(SecChests, "Chest snap points", false,
@@ -1030,7 +1030,7 @@ namespace CysaRa
             StoreAllKey = Config.Bind(SecChests, "Store all key", KeyboardShortcut.Empty,
                 "The key that empties your bag into the open chest, passing items on to a chest nearby that suits them better when Chests pass to neighbours is on; what the bag keeps stays. Empty turns the key off.");
             RestockKey = Config.Bind(SecChests, "Restock key", KeyboardShortcut.Empty,
-                "The key that tops up each stack your bag already holds, ammo, food and meads as well as materials, from chests nearby. Empty turns the key off.");
+                "The key that tops up the ammo, food and mead stacks your bag already holds from chests nearby; other items are not restocked. Empty turns the key off.");
             HouseChests = Bind(SecChests, "House chests", false,
                 "Chests marked by a sign or name with the kind of things they hold (ore, food, wood and so on) are where quick stack, store all and tidy send those things. This is a server setting.");
             TidyHouseKey = Config.Bind(SecChests, "Tidy house key", KeyboardShortcut.Empty,
@@ -1073,7 +1073,7 @@ namespace CysaRa
             TrashItems = Bind("9 - Crafting and inventory", "Trash items", false,
                 "Lets players destroy the item under the mouse in their open bag by pressing the trash key twice; worn, favourite and legendary items are refused. This is a server setting.");
             RecycleReturn = Bind("9 - Crafting and inventory", "Recycle return", 0f,
-                "The share of an item's materials recycling gives back (0 to 1): 0.5 is half. This is a server setting.");
+                "The share of an item's materials recycling gives back (0 to 1): 0.5 is half. Needs Recycling. This is a server setting.");
             RestockAmmoTo = Own(Config.Bind("9 - Crafting and inventory", "Restock ammo to", 0,
                 "How many arrows or bolts restock fills each ammo stack to. 0 fills it to a full stack. On a server that controls player options, the server's value is used while you are connected."), 0);
             RestockOnlyFavourites = Own(Config.Bind("9 - Crafting and inventory", "Restock only favourites", false,
@@ -1125,7 +1125,7 @@ namespace CysaRa
             DvergrAndMarblePiecesEnabled = Bind("0 - Features", "Dvergr and marble pieces", false,
                 "Adds Dvergr and marble building pieces to the hammer. This is a server setting.");
             HideOwnMapMarker = Bind("0 - Features", "Hide your marker on carried maps", false,
-                "Your own marker is hidden on carried maps and on the big map read at a table, so a map shows the land, not where you stand. This is a server setting.");
+                "Your own marker is hidden on carried maps and on the big map read at a table, so a map shows the land, not where you stand. Needs Carried maps or Map only at cartography tables. This is a server setting.");
             MountsEnabled = Bind("0 - Features", "Mounts", false,
                 "Lets players saddle tame creatures and ride them, and whistle for their mount with the mount whistle key. This is a server setting.");
             ReinforcedChestEnabled = Bind("0 - Features", "Reinforced chest", false,

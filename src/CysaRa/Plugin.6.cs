@@ -122,7 +122,7 @@ namespace CysaRa
                 "server setting.");
             RuneArms.Buildings = Bind(SecCombat, "Rune cannon hits buildings", false,
                 "On, Skotbelgr rocks damage buildings and ships like any other hit. Off, a rock that lands on a building or a " +
-                "ship does it no damage. Needs Rune cannon on. This is a server setting.");
+                "ship does it no damage. Needs Rune cannon, Dvergr rune devices and Device batteries on. This is a server setting.");
             // Keys are bound straight on BepInEx's Config with KeyboardShortcut.Empty as the
             // default. A fresh config file therefore has no key set, and nothing fires from the
             // keyboard until a player picks one. BepInEx knows an entry by its section and key

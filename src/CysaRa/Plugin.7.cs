@@ -65,7 +65,7 @@ namespace CysaRa
             // health.
             Content.HallowSettings.KingThirdStage = Range(SecWorld, "Hallow King third stage health", 30, 5, 95,
                 "The health, in percent, at which the Hallow King grows all five heads. Never above the second stage. "
-                + "Needs Hallow Hunt and Hallow King stages on. This is a server setting.");
+                + "Needs Hallow Hunt, and Hallow King stages or Cinematic boss fights on. This is a server setting.");
             // This toggle is independent of the stages, so roots and vines can run from full
             // health.
             Content.HallowSettings.KingRoots = Bind(SecWorld, "Hallow King roots", false,
@@ -150,7 +150,7 @@ namespace CysaRa
                 + "lifts the contraption limits to Contraption part limit parts within 32 m, joins planks that touch "
                 + "into fewer colliders so big builds stay smooth, and Running contraptions per player caps how many "
                 + "run at once. Typing contraption save, spawn and list in the console still works. Needs "
-                + "Contraptions on. This is a server setting.");
+                + "Contraptions, Grab and glue and Dvergr rune devices on. This is a server setting.");
             // This is an int from 16 to 128 with a default of 64, double the 32 parts used with
             // Autobuild off.
             Content.Autobuild.PartLimitSetting = Range(SecBuild, "Contraption part limit", 64, 16, 128,
@@ -344,14 +344,14 @@ namespace CysaRa
                 + "player close by, wolf fangs and pelts, and sometimes Gullsproti itself or Úlfbrandr, his wolf "
                 + "blade. He never breaks your walls, and one toll is one fight. Admins can also call him with "
                 + "cysara audulfr in the console. His stages and powers have their own settings in 6 - World. "
-                + "Off, as it starts, adds nothing: no stone and no boss. This is a server setting.");
+                + "Off, as it starts, adds nothing, no stone and no boss, unless All CysaRa bosses is on. This is a server setting.");
             // 6 - World, shown and sent to clients
             Content.Audulfr.Health = Range(SecWorld, "Audulfr health", 12000f, 10f, 200000f,
                 "How much health Auðúlfr the Gold-Road King has. Bonemass has 5000 and the "
                 + "Gravejarl 10000, so the 12000 he starts at puts him a little past the Gravejarl: he is fought "
                 + "after Bonemass, by someone already wearing what the mountain gives. With more players nearby he "
                 + "takes less damage from each blow: by Boss scaling's share while it is on, else by the game's "
-                + "own scaling. Needs Audulfr boss on. This is a server setting.");
+                + "own scaling. Needs Audulfr boss or All CysaRa bosses on. This is a server setting.");
             // The other attacks are derived from this one number. A coin lands at a little over
             // half of 85, about 45. The charge lands about a third more, about 113. A Úlfbrandr
             // swing lands at nine tenths, about 76. The last stage lands near 112, about 1.32
@@ -363,33 +363,33 @@ namespace CysaRa
                 + "second stage, lands at nine tenths of a thrust, mostly slash with a little spirit, and "
                 + "staggers. He starts at 85, and with Audulfr stages on his last stage lands near 112. His "
                 + "sceptre is his own copy, so nobody else's spear is made stronger by this. Needs Audulfr boss "
-                + "on. This is a server setting.");
+                + "or All CysaRa bosses on. This is a server setting.");
             // This is scaled against a man's height, while the Hallow King's size is scaled
             // against the Elder's. The same number therefore means a different height for each
             // boss.
             Content.Audulfr.Size = Range(SecWorld, "Audulfr size", 1.5f, 0.5f, 3f,
                 "Scales Auðúlfr and his reach with him. 1 is a man's height; the 1.5 he starts at is half again "
-                + "a man's size, so he looks down on you without filling the road. Needs Audulfr boss on. This is "
+                + "a man's size, so he looks down on you without filling the road. Needs Audulfr boss or All CysaRa bosses on. This is "
                 + "a server setting.");
             // The choice list must stay identical to Resists and to the Hallow lists.
             Content.Audulfr.WeakTo = Choice(SecWorld, "Audulfr weak to", "Blunt",
                 new[] { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" },
                 "Which kind of damage bites deeper into Auðúlfr. His gold plate is old and dented, and a mace or "
                 + "a sledge dents it further. None leaves him evenly armoured against everything. Needs Audulfr "
-                + "boss on. This is a server setting.");
+                + "boss or All CysaRa bosses on. This is a server setting.");
             // As with the Hallow King, the weakness wins when this equals WeakTo, so the two are
             // not checked against each other here.
             Content.Audulfr.Resists = Choice(SecWorld, "Audulfr shrugs off", "Frost",
                 new[] { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" },
                 "Which kind of damage barely troubles him. He has walked the mountain roads in his wolf cloak for "
                 + "a long time, and the cold has nothing left to tell him. Set it to the same kind as Audulfr weak "
-                + "to and the weakness wins. None leaves him evenly armoured. Needs Audulfr boss on. This is a "
+                + "to and the weakness wins. None leaves him evenly armoured. Needs Audulfr boss or All CysaRa bosses on. This is a "
                 + "server setting.");
             // This is a float in metres from 0 to 90. At 0, he appears at the Tollsteinn itself.
             Content.Audulfr.Arrive = Range(SecWorld, "Audulfr arrival distance", 30f, 0f, 90f,
                 "How far down the road from the Tollsteinn Auðúlfr appears, in metres, before he walks in to "
                 + "collect. He comes along the road the stone stands by, facing it, so you see him coming. 0 "
-                + "brings him at the stone itself. Needs Audulfr boss on. This is a server setting.");
+                + "brings him at the stone itself. Needs Audulfr boss or All CysaRa bosses on. This is a server setting.");
             // This is an int number of coins from 0 to 5000. At 0, he is called for free and pays
             // back nothing.
             Content.Audulfr.Toll = Range(SecWorld, "Audulfr toll", 150, 0, 5000,
@@ -401,7 +401,7 @@ namespace CysaRa
             Content.Audulfr.Interest = Range(SecWorld, "Audulfr interest", 50, 0, 300,
                 "How much more than the toll Auðúlfr leaves when he falls, in percent. At 50, a toll of 150 "
                 + "comes back as 225 coins, in one pile where he fell. 0 gives the toll back and nothing more. "
-                + "Needs Audulfr boss on. This is a server setting.");
+                + "Needs Audulfr boss or All CysaRa bosses on. This is a server setting.");
             // This is an int percent rolled per player close by. The description adds a sure drop
             // on the fourth empty fall in a row, and a quarter chance once the player carries one,
             // so the default 20 becomes 5.
@@ -409,7 +409,7 @@ namespace CysaRa
                 "The chance, in percent, that Auðúlfr leaves Gullsproti, his sceptre, for each player close by "
                 + "when he falls. Every fall that leaves nothing counts, and the fourth one in a row is sure. "
                 + "Once you carry one, the chance drops to a quarter and no fall is sure. 0 means only the sure fourth fall gives "
-                + "it. Needs Audulfr boss on. This is a server setting.");
+                + "it. Needs Audulfr boss or All CysaRa bosses on. This is a server setting.");
             // This is rolled apart from SceptreChance and has its own count of empty falls, so a
             // player can get both blades from one fall.
             Content.Audulfr.SwordChance = Range(SecWorld, "Audulfr Úlfbrandr chance", 20, 0, 100,
@@ -426,11 +426,11 @@ namespace CysaRa
                 + "wide at anyone who comes close, keeping the sceptre for reach. What happens in each stage has "
                 + "its own settings: Audulfr gold hail, Audulfr spirit wolves and Audulfr road charge. Off, as it "
                 + "starts, leaves him fighting with his sceptre alone from full health to dead. Needs Audulfr "
-                + "boss on. This is a server setting.");
+                + "boss or All CysaRa bosses on. This is a server setting.");
             // This is an int percent from 5 to 95. At 65 on the default 12000 health, the second
             // stage starts at 7800.
             Content.AudulfrPowers.SecondPhase = Range(SecWorld, "Audulfr second stage health", 65, 5, 95,
-                "The health, in percent, at which Auðúlfr steps into his second stage. Needs Audulfr stages or Cinematic boss fights. This is "
+                "The health, in percent, at which Auðúlfr steps into his second stage. Needs Audulfr boss or All CysaRa bosses, and Audulfr stages or Cinematic boss fights. This is "
                 + "a server setting.");
             // As with the Hallow stages, this range alone does not keep the value below
             // SecondPhase. At 30 on the default 12000 health, the third stage starts at 3600.
@@ -444,20 +444,20 @@ namespace CysaRa
                 + "marks the ground under each player near him and a little way round him, and a moment later "
                 + "the coins come down there. Step out of the ring and they miss. Three coins at first, five at "
                 + "the second stage and seven at the third, a little quicker each stage. Off, as it starts, "
-                + "keeps his coins in his purse. Needs Audulfr stages on. This is a server setting.");
+                + "keeps his coins in his purse. Needs Audulfr boss or All CysaRa bosses, and Audulfr stages on. This is a server setting.");
             // The wolves come only at the second and third stage, so this has no effect without
             // Stages.
             Content.AudulfrPowers.Pack = Bind(SecWorld, "Audulfr spirit wolves", false,
                 "At his second stage, and again at his third, Auðúlfr howls and spirit wolves rise out of the "
                 + "road to run with him. They bite softer than a mountain wolf, drop nothing and fade after 45 "
-                + "seconds or when he falls. Off, as it starts, leaves him to fight alone. Needs Audulfr stages "
-                + "on. This is a server setting.");
+                + "seconds or when he falls. Off, as it starts, leaves him to fight alone. Needs Audulfr boss or "
+                + "All CysaRa bosses, and Audulfr stages on. This is a server setting.");
             // This is an int from 1 to 8 per howl. The description says boss scaling can raise it,
             // but never past twelve at once.
             Content.AudulfrPowers.PackSize = Range(SecWorld, "Audulfr spirit wolf count", 3, 1, 8,
                 "How many spirit wolves come each time Auðúlfr howls. With Boss scaling on, the summon share "
                 + "raises it for every extra player nearby, never past twelve at once. Needs Audulfr spirit "
-                + "wolves on. This is a server setting.");
+                + "wolves, Audulfr stages, and Audulfr boss or All CysaRa bosses on. This is a server setting.");
             // This comes from the second stage about every twenty seconds, and more often at the
             // third.
             Content.AudulfrPowers.Charge = Bind(SecWorld, "Audulfr road charge", false,
@@ -465,7 +465,7 @@ namespace CysaRa
                 + "ground where he will go, and a moment later he charges along it and tramples anyone still "
                 + "standing on it. When you are along the road from him he charges down the road itself, "
                 + "otherwise straight at you. At his third stage he charges more often. Off, as it starts, keeps "
-                + "him walking. Needs Audulfr stages on. This is a server setting.");
+                + "him walking. Needs Audulfr boss or All CysaRa bosses, and Audulfr stages on. This is a server setting.");
         }
     }
 }

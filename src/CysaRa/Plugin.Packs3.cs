@@ -313,17 +313,17 @@ namespace CysaRa
             CysaRa.Content.Bokr.Enabled = Bind("0 - Features", "Bokr boss", false,
                 "Adds Bokr, a Fuling berserker boss with his own altar, body and maul, who drops black metal, needles, tar, linen thread and a totem. This is a server setting.");
             CysaRa.Content.Bokr.Health = Range(SecWorld, "Bokr health", 20000f, 10f, 200000f,
-                "How much health Bokr has. With more players nearby he takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Bokr boss. This is a server setting.");
+                "How much health Bokr has. With more players nearby he takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Bokr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Bokr.Damage = Range(SecWorld, "Bokr damage", 150f, 1f, 2000f,
-                "How hard one blow of Bokr's maul lands, before your armour. Needs Bokr boss. This is a server setting.");
+                "How hard one blow of Bokr's maul lands, before your armour. Needs Bokr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Bokr.Size = Range(SecWorld, "Bokr size", 1.4f, 0.5f, 3f,
-                "Scales Bokr and his maul; 1 is a Fuling berserker's own size. Needs Bokr boss. This is a server setting.");
+                "Scales Bokr and his maul; 1 is a Fuling berserker's own size. Needs Bokr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Bokr.WeakTo = Choice(SecWorld, "Bokr weak to", "Frost", CysaRa.Content.BossWeakness.Kinds,
-                "Which kind of damage bites deeper into Bokr. None leaves him evenly armoured. Needs Bokr boss. This is a server setting.");
+                "Which kind of damage bites deeper into Bokr. None leaves him evenly armoured. Needs Bokr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Bokr.Resists = Choice(SecWorld, "Bokr shrugs off", "Pierce", CysaRa.Content.BossWeakness.Kinds,
-                "Which kind of damage barely troubles Bokr. Set it to the same kind as Bokr weak to and the weakness wins. Needs Bokr boss. This is a server setting.");
+                "Which kind of damage barely troubles Bokr. Set it to the same kind as Bokr weak to and the weakness wins. Needs Bokr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Bokr.Arrive = Range(SecWorld, "Bokr arrival distance", 22f, 0f, 90f,
-                "How far from his altar, in metres, Bokr stands when he is called; 0 puts him at the stone. Needs Bokr boss. This is a server setting.");
+                "How far from his altar, in metres, Bokr stands when he is called; 0 puts him at the stone. Needs Bokr boss or All CysaRa bosses. This is a server setting.");
         }
 
         /// <summary>
@@ -333,43 +333,43 @@ namespace CysaRa
         private void BindPackBokrPowers()
         {
             CysaRa.Content.BokrPowers.Stages = Bind(SecWorld, "Bokr stages", false,
-                "As Bokr loses health he steps into a second and a third stage, and his own blows land harder in each. Off, he fights the same to the end. Needs Bokr boss. This is a server setting.");
+                "As Bokr loses health he steps into a second and a third stage, and his own blows land harder in each. Off, he fights the same to the end. Needs Bokr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.BokrPowers.SecondPhase = Range(SecWorld, "Bokr second stage health", 60, 5, 95,
-                "The health, in percent, at which Bokr steps into his second stage. Needs Bokr stages or Cinematic boss fights. This is a server setting.");
+                "The health, in percent, at which Bokr steps into his second stage. Needs Bokr boss or All CysaRa bosses, and Bokr stages or Cinematic boss fights. This is a server setting.");
             CysaRa.Content.BokrPowers.ThirdPhase = Range(SecWorld, "Bokr third stage health", 30, 5, 95,
-                "The health, in percent, at which Bokr steps into his third stage. Never above the second stage. Needs Bokr boss, and Bokr stages or Cinematic boss fights. This is a server setting.");
+                "The health, in percent, at which Bokr steps into his third stage. Never above the second stage. Needs Bokr boss or All CysaRa bosses, and Bokr stages or Cinematic boss fights. This is a server setting.");
             CysaRa.Content.BokrPowers.DamageStep = Range(SecWorld, "Bokr damage per stage", 1.15f, 1f, 3f,
-                "What Bokr's blows are multiplied by with each stage he steps into. 1 keeps them as they were. Needs Bokr stages. This is a server setting.");
+                "What Bokr's blows are multiplied by with each stage he steps into. 1 keeps them as they were. Needs Bokr boss or All CysaRa bosses, and Bokr stages. This is a server setting.");
             CysaRa.Content.BokrPowers.Tribe = Bind(SecWorld, "Bokr calls his tribe", false,
-                "From his second stage Bokr calls Fulings of his own, warriors, archers and shamans that drop nothing and are gone when he falls. Needs Bokr stages. This is a server setting.");
+                "From his second stage Bokr calls Fulings of his own, warriors, archers and shamans that drop nothing and are gone when he falls. Needs Bokr boss or All CysaRa bosses, and Bokr stages. This is a server setting.");
             CysaRa.Content.BokrPowers.TribeSize = Range(SecWorld, "Bokr tribe per call", 4, 1, 12,
-                "How many Fulings Bokr calls each time. Needs Bokr calls his tribe. This is a server setting.");
+                "How many Fulings Bokr calls each time. Needs Bokr boss or All CysaRa bosses, Bokr stages and Bokr calls his tribe. This is a server setting.");
             CysaRa.Content.BokrPowers.TribeLimit = Range(SecWorld, "Bokr tribe limit", 8, 1, 30,
-                "The most of his own Fulings Bokr can have standing at once. Needs Bokr calls his tribe. This is a server setting.");
+                "The most of his own Fulings Bokr can have standing at once. Needs Bokr boss or All CysaRa bosses, Bokr stages and Bokr calls his tribe. This is a server setting.");
             CysaRa.Content.BokrPowers.TribeRest = Range(SecWorld, "Bokr tribe call seconds", 45f, 10f, 300f,
-                "How many seconds Bokr waits between calls to his tribe. Needs Bokr calls his tribe. This is a server setting.");
+                "How many seconds Bokr waits between calls to his tribe. Needs Bokr boss or All CysaRa bosses, Bokr stages and Bokr calls his tribe. This is a server setting.");
             CysaRa.Content.BokrPowers.Shield = Bind(SecWorld, "Bokr shamans shield him", false,
-                "Bokr's shamans put a shield on him that has to be broken before he can be hurt again; after it breaks he waits a while before another goes up. Needs Bokr calls his tribe. This is a server setting.");
+                "Bokr's shamans put a shield on him that has to be broken before he can be hurt again; after it breaks he waits a while before another goes up. Needs Bokr boss or All CysaRa bosses, Bokr stages and Bokr calls his tribe. This is a server setting.");
             CysaRa.Content.BokrPowers.ShieldStrength = Range(SecWorld, "Bokr shield strength", 1500f, 50f, 50000f,
                 "How much damage the shaman's shield on Bokr takes before it breaks. Needs Bokr boss or All CysaRa bosses, Bokr stages, Bokr calls his tribe and Bokr shamans shield him. This is a server setting.");
             CysaRa.Content.BokrPowers.Eats = Bind(SecWorld, "Bokr eats his tribe", false,
-                "Every little while Bokr heals from the Fulings of his tribe standing near him. Needs Bokr calls his tribe. This is a server setting.");
+                "Every little while Bokr heals from the Fulings of his tribe standing near him. Needs Bokr boss or All CysaRa bosses, Bokr stages and Bokr calls his tribe. This is a server setting.");
             CysaRa.Content.BokrPowers.PageHeal = Range(SecWorld, "Bokr heal per Fuling", 0.5f, 0.05f, 5f,
-                "How much Bokr heals for each Fuling of his near him when he eats, in percent of his health. Needs Bokr eats his tribe. This is a server setting.");
+                "How much Bokr heals for each Fuling of his near him when he eats, in percent of his health. Needs Bokr boss or All CysaRa bosses, Bokr stages, Bokr calls his tribe and Bokr eats his tribe. This is a server setting.");
             CysaRa.Content.BokrPowers.Nova = Bind(SecWorld, "Bokr fire nova", false,
                 "In his third stage Bokr smashes the ground and sends out a ring of fire around him. Needs Bokr boss or All CysaRa bosses, and Bokr stages. This is a server setting.");
             CysaRa.Content.BokrPowers.NovaDamage = Range(SecWorld, "Bokr fire nova damage", 45f, 1f, 1000f,
-                "How hard Bokr's fire nova hits. Needs Bokr fire nova. This is a server setting.");
+                "How hard Bokr's fire nova hits. Needs Bokr boss or All CysaRa bosses, Bokr stages and Bokr fire nova. This is a server setting.");
             CysaRa.Content.BokrPowers.NovaRest = Range(SecWorld, "Bokr fire nova seconds", 20f, 5f, 300f,
-                "How many seconds Bokr waits between fire novas. Needs Bokr fire nova and Bokr stages. This is a server setting.");
+                "How many seconds Bokr waits between fire novas. Needs Bokr boss or All CysaRa bosses, Bokr stages and Bokr fire nova. This is a server setting.");
             CysaRa.Content.BokrPowers.Meteors = Bind(SecWorld, "Bokr meteors", false,
-                "In his third stage Bokr brings a rain of meteors down on his foes nearby. Needs Bokr stages. This is a server setting.");
+                "In his third stage Bokr brings a rain of meteors down on his foes nearby. Needs Bokr boss or All CysaRa bosses, and Bokr stages. This is a server setting.");
             CysaRa.Content.BokrPowers.MeteorCount = Range(SecWorld, "Bokr meteor count", 4, 1, 20,
                 "How many meteors fall in each of Bokr's rains. Needs Bokr boss or All CysaRa bosses, Bokr stages and Bokr meteors. This is a server setting.");
             CysaRa.Content.BokrPowers.MeteorDamage = Range(SecWorld, "Bokr meteor damage", 90f, 1f, 1000f,
                 "How hard each of Bokr's meteors hits. Needs Bokr boss or All CysaRa bosses, Bokr stages and Bokr meteors. This is a server setting.");
             CysaRa.Content.BokrPowers.MeteorRest = Range(SecWorld, "Bokr meteor seconds", 25f, 5f, 300f,
-                "How many seconds Bokr waits between rains of meteors. Needs Bokr meteors. This is a server setting.");
+                "How many seconds Bokr waits between rains of meteors. Needs Bokr boss or All CysaRa bosses, Bokr stages and Bokr meteors. This is a server setting.");
         }
 
         /// <summary>Binds bone meal, the key HookGate names.</summary>
@@ -412,7 +412,7 @@ namespace CysaRa
             CysaRa.Content.BossDirector.SlowMotion = Bind(SecWorld, "Cinematic slow motion", false,
                 "The great moments of a boss fight play in slow motion, unless you skip boss cutscenes. Needs Cinematic boss fights. This is a server setting.");
             CysaRa.Content.BossDirector.ArenaHealing = Range(SecWorld, "Cinematic arena healing", 1f, 0f, 5f,
-                "How much of his health, in percent, a boss heals each second once the players near his arena have stayed out of it for six seconds; with no player within 70 metres of the ring he heals none. 0 heals nothing. Needs Cinematic boss arena. This is a server setting.");
+                "How much of his health, in percent, a boss heals each second once the players near his arena have stayed out of it for six seconds; with no player within 70 metres of the ring he heals none. 0 heals nothing. Needs Cinematic boss fights and Cinematic boss arena. This is a server setting.");
             CysaRa.Content.BossDirector.SuperDamage = Range(SecWorld, "Cinematic boss super move damage", 1f, 0.1f, 5f,
                 "Multiplies the damage of the bosses' great moves and of the volleys they loose when they step up a stage. 1 is as made. Needs Cinematic boss super moves or Cinematic boss set pieces. This is a server setting.");
             CysaRa.Content.BossDirector.ArenaSize = Range("0 - Features", "Boss arena size", 1f, 1f, 3f,
@@ -706,7 +706,7 @@ namespace CysaRa
         private void BindPackCombatSkills()
         {
             CysaRa.Content.CombatSkills.DodgeEnabled = Bind("0 - Features", "Dodge skill bonuses", false,
-                "Dodging costs less stamina, and the double tap to dodge waits a little longer, as your Dodge skill rises. This is a server setting.");
+                "Dodging costs less stamina, and with Double tap to dodge on the double tap waits a little longer, as your Dodge skill rises. This is a server setting.");
             CysaRa.Content.CombatSkills.SneakEnabled = Bind("0 - Features", "Sneak skill bonuses", false,
                 "You crouch walk faster as your Sneak skill rises, more so with a bow, crossbow, spear or knife while the Hunting skill is on. This is a server setting.");
             CysaRa.Content.CombatSkills.ReliableBlock = Bind(SecCombat, "Reliable block", false,

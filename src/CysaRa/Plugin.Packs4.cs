@@ -298,7 +298,7 @@ namespace CysaRa
             CysaRa.Content.FactionWar.Enabled = Bind(SecWorld, "Faction war", false,
                 "The factions fight over the villages: each side holds villages, plans pushes against the others, wins influence through the folk and takes tribute at its banners. Needs Village and NPC factions. This is a server setting.");
             CysaRa.Content.FactionWar.Turning = Bind(SecWorld, "Faction war night guards", false,
-                "The folk of villages held by the wolves turn into guards at night. Needs More factions and Village. This is a server setting.");
+                "The folk of villages held by the wolves turn into guards at night. Needs More factions, NPC factions and Village. This is a server setting.");
         }
 
         /// <summary>Binds the fame readout's own switch; on hides it.</summary>
@@ -358,7 +358,7 @@ namespace CysaRa
             CysaRa.Content.FocusRunes.Enabled = Bind(SecWorld, "Focus runes", false,
                 "The enchanting table can make focus runes, each tied to one spell. Needs Enchanting, Loot rarity and Spell marks. This is a server setting.");
             CysaRa.Content.FocusRunes.StoneCost = Range(SecWorld, "Focus rune stone cost", 8, 1, 99,
-                "How many runestones each focus rune costs, beside its own ingredient. Needs Focus runes. This is a server setting.");
+                "How many runestones each focus rune costs, beside its own ingredient. Needs Focus runes, Enchanting, Loot rarity and Spell marks. This is a server setting.");
         }
 
         /// <summary>Binds walking through your followers; the key is the one the ride pilot names.</summary>
@@ -446,25 +446,25 @@ namespace CysaRa
         {
             string[] kinds = { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" };
             CysaRa.Content.Gravejarl.Enabled = Bind("0 - Features", "Gravejarl boss", false,
-                "Adds the Gravejarl, a draugr boss with his own body, weapons and loot, called up at his altar once Bonemass has fallen. Off: nothing of him is added. This is a server setting.");
+                "Adds the Gravejarl, a draugr boss with his own body, weapons and loot, called up at his altar once Bonemass has fallen. Off, unless All CysaRa bosses is on, nothing of him is added. This is a server setting.");
             CysaRa.Content.Gravejarl.Health = Range(SecWorld, "Gravejarl health", 10000f, 10f, 100000f,
-                "How much health the Gravejarl has. Needs Gravejarl boss. This is a server setting.");
+                "How much health the Gravejarl has. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Gravejarl.Damage = Range(SecWorld, "Gravejarl damage", 60f, 1f, 2000f,
-                "How hard the Gravejarl's sword, or his draugr weapon without Gravejarl weapons, hits; his grave axe hits 1.35 times as hard and his bow 0.55 times. Needs Gravejarl boss. This is a server setting.");
+                "How hard the Gravejarl's sword, or his draugr weapon without Gravejarl weapons, hits; his grave axe hits 1.35 times as hard and his bow 0.55 times. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Gravejarl.Size = Range(SecWorld, "Gravejarl size", 1.1f, 0.5f, 3f,
                 "How tall the Gravejarl stands, as a share of a draugr's frame. 1 is a draugr's own size. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Gravejarl.WeakTo = Choice(SecWorld, "Gravejarl weak to", "Spirit", kinds,
-                "Which kind of damage bites deeper into the Gravejarl. None leaves him evenly armoured. Needs Gravejarl boss. This is a server setting.");
+                "Which kind of damage bites deeper into the Gravejarl. None leaves him evenly armoured. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Gravejarl.Resists = Choice(SecWorld, "Gravejarl shrugs off", "Poison", kinds,
-                "Which kind of damage barely troubles the Gravejarl. Needs Gravejarl boss. This is a server setting.");
+                "Which kind of damage barely troubles the Gravejarl. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Gravejarl.Arrive = Range(SecWorld, "Gravejarl rises from", 18f, 0f, 90f,
-                "How many metres from his altar the Gravejarl rises before he walks in to it. At half a metre or less he rises right beside it. Needs Gravejarl boss. This is a server setting.");
+                "How many metres from his altar the Gravejarl rises before he walks in to it. At half a metre or less he rises right beside it. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Gravejarl.Rack = Bind(SecWorld, "Gravejarl weapons", false,
                 "The Gravejarl carries his own sword and grave axe instead of copies of a draugr's weapons. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Gravejarl.Bowman = Bind(SecWorld, "Gravejarl bow", false,
-                "The Gravejarl also carries his own bow and shoots at those who keep their distance. Needs Gravejarl boss and Gravejarl weapons. This is a server setting.");
+                "The Gravejarl also carries his own bow and shoots at those who keep their distance. Needs Gravejarl boss or All CysaRa bosses, and Gravejarl weapons. This is a server setting.");
             CysaRa.Content.Gravejarl.WoundedAt = Range(SecWorld, "Gravejarl grave axe health", 50, 5, 95,
-                "The health, in percent, below which the Gravejarl draws his grave axe. Needs Gravejarl weapons. This is a server setting.");
+                "The health, in percent, below which the Gravejarl draws his grave axe. Needs Gravejarl boss or All CysaRa bosses, and Gravejarl weapons. This is a server setting.");
         }
 
         /// <summary>
@@ -474,7 +474,7 @@ namespace CysaRa
         private void BindPackGravejarlPowers()
         {
             CysaRa.Content.GravejarlPowers.SecondPhase = Range(SecWorld, "Gravejarl second stage health", 60, 5, 95,
-                "The health, in percent, at which the Gravejarl's second stage begins. Needs Gravejarl boss. This is a server setting.");
+                "The health, in percent, at which the Gravejarl's second stage begins. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.GravejarlPowers.ThirdPhase = Range(SecWorld, "Gravejarl third stage health", 25, 5, 95,
                 "The health, in percent, at which the Gravejarl's third stage begins. Never above the second stage. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
         }
@@ -489,33 +489,33 @@ namespace CysaRa
             CysaRa.Content.GreatTree.Enabled = Bind(SecWorld, "Great tree", false,
                 "The upgrade tree becomes the great tree, whose points the server works out from your levels, the bosses beaten and your deeds, and keeps the nodes you spend them on. Needs Upgrade tree. This is a server setting.");
             CysaRa.Content.GreatTree.MapEnabled = Bind(SecWorld, "Great tree map", false,
-                "The great tree is laid out as one wide map with several starts, instead of its pages. Needs Great tree. This is a server setting.");
+                "The great tree is laid out as one wide map with several starts, instead of its pages. Needs Upgrade tree and Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.Balance = Choice(SecWorld, "Great tree balance", "Vanilla", new[] { "Vanilla", "Path", "Stronger" },
                 "Which balance the great tree's node values and caps follow: Vanilla as the tree is written, or the Path or Stronger preset of the tree file. This is a server setting.");
             CysaRa.Content.GreatTree.LevelSpeed = Range(SecWorld, "Great tree level speed", 1f, 0.25f, 4f,
-                "How fast great tree levels come against your skill total. 1 is the tree's own pace. Needs Great tree. This is a server setting.");
+                "How fast great tree levels come against your skill total. 1 is the tree's own pace. Needs Upgrade tree and Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.PointCeilings = Bind(SecWorld, "Great tree point ceilings", "",
                 "The most points a character may spend for each number of bosses beaten, as numbers set apart by commas, such as 15, 45, 80. Empty keeps the tree's own ceilings. Needs Upgrade tree and Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.PerBoss = Range(SecWorld, "Great tree points per boss", 10, 0, 50,
-                "How many great tree points each of the game's bosses beaten gives. Needs Great tree. This is a server setting.");
+                "How many great tree points each of the game's bosses beaten gives. Needs Upgrade tree and Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.PerMidgardBoss = Range(SecWorld, "Great tree points per CysaRa boss", 3, 0, 20,
                 "How many great tree points each of CysaRa's own bosses beaten gives. Needs Upgrade tree and Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.DeedsPerPoint = Range(SecWorld, "Great tree deeds per point", 2, 0, 50,
-                "How many deeds earn one great tree point. 0 gives no points for deeds. Needs Great tree. This is a server setting.");
+                "How many deeds earn one great tree point. 0 gives no points for deeds. Needs Upgrade tree, Great tree, Deeds and Saga Book. This is a server setting.");
             CysaRa.Content.GreatTree.FloorsPerPoint = Range(SecWorld, "Great tree tower floors per point", 10, 0, 100,
-                "How many floors of the tower climbed earn one great tree point. 0 gives no points for floors. Needs Great tree. This is a server setting.");
+                "How many floors of the tower climbed earn one great tree point. 0 gives no points for floors. Needs Upgrade tree and Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.FreeCap = Range(SecWorld, "Great tree free points cap", 50, 0, 500,
                 "The most free points a character can be credited from all other sources together. Needs Upgrade tree and Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.AcceptsImports = Bind(SecWorld, "Great tree accepts claimed points", false,
-                "The server credits points that other parts of a character's play claim for it, up to Great tree free points cap. Off: such claims are turned down. Needs Great tree. This is a server setting.");
+                "The server credits points that other parts of a character's play claim for it, up to Great tree free points cap. Off: such claims are turned down. Needs Upgrade tree and Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.RefundCoins = Range(SecWorld, "Great tree refund coins", 5, 0, 100,
-                "How many coins taking a node back costs for each point the node cost, once its free undo minutes are over. Needs Great tree. This is a server setting.");
+                "How many coins taking a node back costs for each point the node cost, once its free undo minutes are over. Needs Upgrade tree and Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.ResetCoins = Range(SecWorld, "Great tree reset coins", 200, 0, 5000,
-                "How many coins starting the great tree over costs, after the first time, which is free. Needs Great tree. This is a server setting.");
+                "How many coins starting the great tree over costs, after the first time, which is free. Needs Upgrade tree and Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.UndoMinutes = Range(SecWorld, "Great tree free undo minutes", 5, 0, 60,
-                "For how many minutes after taking a node it can be taken back for free. 0 gives no free undo. Needs Great tree. This is a server setting.");
+                "For how many minutes after taking a node it can be taken back for free. 0 gives no free undo. Needs Upgrade tree and Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.NodesOff = Bind(SecWorld, "Great tree nodes off", "",
-                "Great tree nodes the server switches off, by their ids, or every node of a cluster, page or region by its name, set apart by commas. Empty leaves every node on. This is a server setting.");
+                "Great tree nodes the server switches off, by their ids, or every node of a cluster, page or region by its name, set apart by commas. Empty leaves every node on. Needs Upgrade tree and Great tree. This is a server setting.");
         }
 
         /// <summary>Binds the Farming level that growth timers need.</summary>
@@ -695,17 +695,17 @@ namespace CysaRa
             CysaRa.Content.Hraevengr.Enabled = Bind("0 - Features", "Hraevengr boss", false,
                 "Adds Hraevengr, a frost boss with glaive blows and a frost bolt, called up by laying an Unpaid Ring on the Cold High Seat once Moder has fallen. Off: nothing of him is added, unless All CysaRa bosses is on. This is a server setting.");
             CysaRa.Content.Hraevengr.Health = Range(SecWorld, "Hraevengr health", 15000f, 10f, 200000f,
-                "How much health Hraevengr has. Needs Hraevengr boss. This is a server setting.");
+                "How much health Hraevengr has. Needs Hraevengr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Hraevengr.Damage = Range(SecWorld, "Hraevengr damage", 110f, 1f, 2000f,
-                "How hard Hraevengr's blows land, before your armour. Needs Hraevengr boss. This is a server setting.");
+                "How hard Hraevengr's blows land, before your armour. Needs Hraevengr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Hraevengr.Size = Range(SecWorld, "Hraevengr size", 1.5f, 0.5f, 3f,
-                "Scales Hraevengr and his reach with him. 1 is the size of the frame he is built on. Needs Hraevengr boss. This is a server setting.");
+                "Scales Hraevengr and his reach with him. 1 is the size of the frame he is built on. Needs Hraevengr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Hraevengr.WeakTo = Choice(SecWorld, "Hraevengr weak to", "Spirit", kinds,
-                "Which kind of damage bites deeper into Hraevengr. None leaves him evenly armoured. Needs Hraevengr boss. This is a server setting.");
+                "Which kind of damage bites deeper into Hraevengr. None leaves him evenly armoured. Needs Hraevengr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Hraevengr.Resists = Choice(SecWorld, "Hraevengr shrugs off", "Frost", kinds,
-                "Which kind of damage barely troubles Hraevengr. Needs Hraevengr boss. This is a server setting.");
+                "Which kind of damage barely troubles Hraevengr. Needs Hraevengr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Hraevengr.Arrive = Range(SecWorld, "Hraevengr rises from", 20f, 0f, 90f,
-                "How many metres from the Cold High Seat Hraevengr rises before he walks in to it. Needs Hraevengr boss. This is a server setting.");
+                "How many metres from the Cold High Seat Hraevengr rises before he walks in to it. Needs Hraevengr boss or All CysaRa bosses. This is a server setting.");
         }
 
         /// <summary>
@@ -717,29 +717,29 @@ namespace CysaRa
         private void BindPackHraevengrPowers()
         {
             CysaRa.Content.HraevengrPowers.Stages = Bind(SecWorld, "Hraevengr stages", false,
-                "Hraevengr fights in three stages set by his health, his blows growing harder at each. Needs Hraevengr boss. This is a server setting.");
+                "Hraevengr fights in three stages set by his health, his blows growing harder at each. Needs Hraevengr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.HraevengrPowers.SecondPhase = Range(SecWorld, "Hraevengr second stage health", 65, 5, 95,
-                "The health, in percent, at which Hraevengr's second stage begins. Needs Hraevengr stages or Cinematic boss fights. This is a server setting.");
+                "The health, in percent, at which Hraevengr's second stage begins. Needs Hraevengr boss or All CysaRa bosses, and Hraevengr stages or Cinematic boss fights. This is a server setting.");
             CysaRa.Content.HraevengrPowers.ThirdPhase = Range(SecWorld, "Hraevengr third stage health", 30, 5, 95,
-                "The health, in percent, at which Hraevengr's third stage begins. Never above the second stage. Needs Hraevengr stages or Cinematic boss fights. This is a server setting.");
+                "The health, in percent, at which Hraevengr's third stage begins. Never above the second stage. Needs Hraevengr boss or All CysaRa bosses, and Hraevengr stages or Cinematic boss fights. This is a server setting.");
             CysaRa.Content.HraevengrPowers.DamageStep = Range(SecWorld, "Hraevengr damage step", 1.2f, 1f, 3f,
-                "How much harder Hraevengr's blows land with each stage, as a multiplier. 1 keeps them the same. Needs Hraevengr stages. This is a server setting.");
+                "How much harder Hraevengr's blows land with each stage, as a multiplier. 1 keeps them the same. Needs Hraevengr boss or All CysaRa bosses, and Hraevengr stages. This is a server setting.");
             CysaRa.Content.HraevengrPowers.Aura = Bind(SecWorld, "Hraevengr aura", false,
-                "Hraevengr gives off a chilling aura that chills whoever stands near him. Needs Hraevengr boss. This is a server setting.");
+                "Hraevengr gives off a chilling aura that chills whoever stands near him. Needs Hraevengr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.HraevengrPowers.AuraReach = Range(SecWorld, "Hraevengr aura reach", 12f, 3f, 60f,
-                "How many metres Hraevengr's chilling aura reaches at his first stage; it reaches a quarter further at each later stage, and further on a larger Hraevengr. Needs Hraevengr aura. This is a server setting.");
+                "How many metres Hraevengr's chilling aura reaches at his first stage; it reaches a quarter further at each later stage, and further on a larger Hraevengr. Needs Hraevengr boss or All CysaRa bosses, and Hraevengr aura. This is a server setting.");
             CysaRa.Content.HraevengrPowers.Nova = Bind(SecWorld, "Hraevengr frost nova", false,
-                "Hraevengr now and then bursts with a frost nova around him, after a warning. Needs Hraevengr boss. This is a server setting.");
+                "Hraevengr now and then bursts with a frost nova around him, after a warning. Needs Hraevengr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.HraevengrPowers.Rimefall = Bind(SecWorld, "Hraevengr rimefall", false,
                 "From his second stage, rime falls where up to six players within 35 metres of him stand, after a warning. Needs Hraevengr boss or All CysaRa bosses, and Hraevengr stages. This is a server setting.");
             CysaRa.Content.HraevengrPowers.Oathsworn = Bind(SecWorld, "Hraevengr oathsworn", false,
-                "Hraevengr calls up his oathsworn to fight beside him. Needs Hraevengr stages. This is a server setting.");
+                "Hraevengr calls up his oathsworn to fight beside him. Needs Hraevengr boss or All CysaRa bosses, and Hraevengr stages. This is a server setting.");
             CysaRa.Content.HraevengrPowers.OathSize = Range(SecWorld, "Hraevengr oathsworn wave", 2, 1, 10,
                 "How many oathsworn Hraevengr calls up at once, two more in his third stage, scaled for the players near while Boss scaling is on. Needs Hraevengr boss or All CysaRa bosses, Hraevengr stages and Hraevengr oathsworn. This is a server setting.");
             CysaRa.Content.HraevengrPowers.OathLimit = Range(SecWorld, "Hraevengr oathsworn limit", 5, 1, 20,
-                "The most of his oathsworn Hraevengr can have standing at once, three more in his third stage. Needs Hraevengr oathsworn. This is a server setting.");
+                "The most of his oathsworn Hraevengr can have standing at once, three more in his third stage. Needs Hraevengr boss or All CysaRa bosses, Hraevengr stages and Hraevengr oathsworn. This is a server setting.");
             CysaRa.Content.HraevengrPowers.Hallfall = Bind(SecWorld, "Hraevengr hallfall", false,
-                "In his third stage Hraevengr brings the hall down on every player within about 20 m of him, further on a larger Hraevengr, but those standing in the few lit places. Needs Hraevengr stages. This is a server setting.");
+                "In his third stage Hraevengr brings the hall down on every player within about 20 m of him, further on a larger Hraevengr, but those standing in the few lit places. Needs Hraevengr boss or All CysaRa bosses, and Hraevengr stages. This is a server setting.");
             CysaRa.Content.HraevengrPowers.HallRest = Range(SecWorld, "Hraevengr hallfall rest seconds", 40f, 15f, 300f,
                 "How many seconds Hraevengr waits between bringing the hall down; once he rages near the end, 0.6 of that. Needs Hraevengr boss or All CysaRa bosses, Hraevengr stages and Hraevengr hallfall. This is a server setting.");
         }
@@ -870,11 +870,11 @@ namespace CysaRa
             CysaRa.Content.LanternRing.Flight = Bind("0 - Features", "Lantern Ring flight", false,
                 "An awake Lantern Ring can lift its wearer in open air and fly on its charge. Needs Lantern Ring. This is a server setting.");
             CysaRa.Content.LanternRing.FlightDrain = Range(SecWorld, "Lantern Ring flight drain", 2f, 0.1f, 20f,
-                "How much charge the Lantern Ring spends each second of flight. Needs Lantern Ring flight. This is a server setting.");
+                "How much charge the Lantern Ring spends each second of flight. Needs Lantern Ring and Lantern Ring flight. This is a server setting.");
             CysaRa.Content.LanternRing.ChangeRest = Range(SecWorld, "Lantern Ring colour change rest", 0f, 0f, 10080f,
                 "How many minutes a player must wait after changing their Lantern Ring colour before changing it again. 0 lets it change at any time. Needs Lantern Ring. This is a server setting.");
             CysaRa.Content.LanternRing.FlightKey = Config.Bind(SecWorld, "Lantern Ring flight key", KeyboardShortcut.Empty,
-                "The key that starts and stops flying on the Lantern Ring. Needs Lantern Ring flight. Empty turns the key off.");
+                "The key that starts and stops flying on the Lantern Ring. Needs Lantern Ring and Lantern Ring flight. Empty turns the key off.");
             CysaRa.Content.LanternRing.JumpLands = Config.Bind(SecCombat, "Double tap jump ends Lantern Ring flight", false,
                 "Pressing jump twice quickly while flying on the Lantern Ring lands you.");
         }

@@ -340,7 +340,7 @@ namespace CysaRa
         private void BindPackMeginBounties()
         {
             CysaRa.Content.MeginBounties.Enabled = Bind(SecWorld, "Haldor Megin bounties", false,
-                "Every few days Haldor may offer a hunt on a strong creature from the last boss's tier, paying coin and an oath rune. Needs Bounties. This is a server setting.");
+                "Every few days Haldor may offer a hunt on a strong creature from the last boss's tier, paying coin and an oath rune. Needs Bounties and Saga Book. This is a server setting.");
         }
 
         /// <summary>Binds the Sassbreaker's called gifts; each key starts unbound.</summary>
@@ -424,26 +424,26 @@ namespace CysaRa
         private void BindPackMosskin()
         {
             CysaRa.Content.Mosskin.Enabled = Bind("0 - Features", "Mosskin boss", false,
-                "Adds Mosskin, a boss built on the troll with his own body, weapons and drops: a Mossheart put into the Moss Ring raises him, and he walks in to the stone. Off adds nothing. This is a server setting.");
+                "Adds Mosskin, a boss built on the troll with his own body, weapons and drops: a Mossheart put into the Moss Ring raises him, and he walks in to the stone. Off adds nothing unless All CysaRa bosses is on. This is a server setting.");
             CysaRa.Content.Mosskin.Health = Range(SecWorld, "Mosskin health", 5000f, 10f, 100000f,
                 "How much health Mosskin has. With more players nearby it takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Mosskin.Damage = Range(SecWorld, "Mosskin damage", 90f, 1f, 2000f,
-                "How hard one of Mosskin's blows lands, before armour. Needs Mosskin boss. This is a server setting.");
+                "How hard one of Mosskin's blows lands, before armour. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Mosskin.Size = Range(SecWorld, "Mosskin size", 1.4f, 0.2f, 4f,
-                "Scales Mosskin; 1 is a troll's size. Needs Mosskin boss. This is a server setting.");
+                "Scales Mosskin; 1 is a troll's size. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Mosskin.Arrive = Range(SecWorld, "Mosskin arrival distance", 24f, 0f, 90f,
                 "How far from the Moss Ring Mosskin rises, in metres, before he walks in to the stone. 0 puts him beside the stone. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Mosskin.WeakTo = Choice(SecWorld, "Mosskin weak to", "Fire", CysaRa.Content.BossWeakness.Kinds,
-                "Which kind of damage bites deeper into Mosskin. None leaves him evenly armoured. Needs Mosskin boss. This is a server setting.");
+                "Which kind of damage bites deeper into Mosskin. None leaves him evenly armoured. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Mosskin.Resists = Choice(SecWorld, "Mosskin shrugs off", "Pierce", CysaRa.Content.BossWeakness.Kinds,
-                "Which kind of damage barely troubles Mosskin. Set to the same kind as Mosskin weak to and the weakness wins. Needs Mosskin boss. This is a server setting.");
+                "Which kind of damage barely troubles Mosskin. Set to the same kind as Mosskin weak to and the weakness wins. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
         }
 
         /// <summary>Binds Mosskin's music; an unbound switch reads as off.</summary>
         private void BindPackMosskinMusic()
         {
             CysaRa.Content.MosskinMusic.Enabled = Bind(SecWorld, "Mosskin music", false,
-                "Mosskin's fight plays his own music: one piece with Cinematic boss music, another from his first rage with Mosskin rage. Needs Mosskin boss. This is a server setting.");
+                "Mosskin's fight plays his own music: one piece with Cinematic boss music, another from his first rage with Mosskin rage. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
         }
 
         /// <summary>
@@ -455,29 +455,29 @@ namespace CysaRa
         private void BindPackMosskinPowers()
         {
             CysaRa.Content.MosskinPowers.Rage = Bind(SecWorld, "Mosskin rage", false,
-                "As Mosskin loses health he rages twice: at each step his swings land harder, come more often and he runs faster. Needs Mosskin boss. This is a server setting.");
+                "As Mosskin loses health he rages twice: at each step his swings land harder, come more often and he runs faster. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.MosskinPowers.SecondPhase = Range(SecWorld, "Mosskin second stage health", 50, 5, 95,
-                "The health, in percent, at which Mosskin rages the first time, and his second stage begins. Needs Mosskin boss, and Mosskin rage or Cinematic boss fights. This is a server setting.");
+                "The health, in percent, at which Mosskin rages the first time, and his second stage begins. Needs Mosskin boss or All CysaRa bosses, and Mosskin rage or Cinematic boss fights. This is a server setting.");
             CysaRa.Content.MosskinPowers.ThirdPhase = Range(SecWorld, "Mosskin third stage health", 30, 5, 95,
                 "The health, in percent, at which Mosskin rages the second time, and his third stage begins. Never above the second stage. Needs Mosskin boss or All CysaRa bosses, and Mosskin rage or Cinematic boss fights. This is a server setting.");
             CysaRa.Content.MosskinPowers.DamageStep = Range(SecWorld, "Mosskin rage damage step", 1f, 1f, 3f,
                 "How much harder Mosskin's blows land at each rage step, as a multiplier: 1.2 is a fifth harder a step. Needs Mosskin boss or All CysaRa bosses, and Mosskin rage. This is a server setting.");
             CysaRa.Content.MosskinPowers.SpeedStep = Range(SecWorld, "Mosskin rage speed step", 1f, 1f, 2f,
-                "How much faster Mosskin moves at each rage step, as a multiplier. Needs Mosskin rage. This is a server setting.");
+                "How much faster Mosskin moves at each rage step, as a multiplier. Needs Mosskin boss or All CysaRa bosses, and Mosskin rage. This is a server setting.");
             CysaRa.Content.MosskinPowers.RateStep = Range(SecWorld, "Mosskin rage attack rate step", 1f, 1f, 3f,
-                "How much more often Mosskin attacks and uses his powers at each rage step, as a multiplier. Needs Mosskin rage. This is a server setting.");
+                "How much more often Mosskin attacks and uses his powers at each rage step, as a multiplier. Needs Mosskin boss or All CysaRa bosses, and Mosskin rage. This is a server setting.");
             CysaRa.Content.MosskinPowers.Quake = Bind(SecWorld, "Mosskin earthquake", false,
                 "The ground round Mosskin shakes and hurts those on it when one of his overhead blows lands. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.MosskinPowers.QuakeBite = Range(SecWorld, "Mosskin earthquake damage", 60f, 0f, 500f,
-                "How much damage Mosskin's earthquake does. Needs Mosskin earthquake. This is a server setting.");
+                "How much damage Mosskin's earthquake does. Needs Mosskin boss or All CysaRa bosses, and Mosskin earthquake. This is a server setting.");
             CysaRa.Content.MosskinPowers.QuakeReach = Range(SecWorld, "Mosskin earthquake radius", 8f, 2f, 30f,
                 "How far round Mosskin, in metres, his earthquake reaches. Needs Mosskin boss or All CysaRa bosses, and Mosskin earthquake. This is a server setting.");
             CysaRa.Content.MosskinPowers.QuakeRest = Range(SecWorld, "Mosskin earthquake seconds", 18f, 3f, 120f,
                 "The least time, in seconds, between two of Mosskin's earthquakes, divided at each rage step by Mosskin rage attack rate step. Needs Mosskin boss or All CysaRa bosses, and Mosskin earthquake. This is a server setting.");
             CysaRa.Content.MosskinPowers.Vines = Bind(SecWorld, "Mosskin vine cage", false,
-                "Mosskin raises a ring of roots under a player near him, which holds whoever stands in it still. Needs Mosskin boss. This is a server setting.");
+                "Mosskin raises a ring of roots under a player near him, which holds whoever stands in it still. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.MosskinPowers.VineReach = Range(SecWorld, "Mosskin vine cage reach", 20f, 5f, 60f,
-                "How near Mosskin, in metres, a player must be for the vines to come up under them. Needs Mosskin vine cage. This is a server setting.");
+                "How near Mosskin, in metres, a player must be for the vines to come up under them. Needs Mosskin boss or All CysaRa bosses, and Mosskin vine cage. This is a server setting.");
             CysaRa.Content.MosskinPowers.VineRest = Range(SecWorld, "Mosskin vine cage seconds", 25f, 3f, 120f,
                 "The least time, in seconds, between two of Mosskin's vine cages. Needs Mosskin boss or All CysaRa bosses, and Mosskin vine cage. This is a server setting.");
         }
@@ -492,23 +492,23 @@ namespace CysaRa
             CysaRa.Content.RedOne.Enabled = Bind("0 - Features", "Red One boss", false,
                 "Adds the Red One, a boss built on the Charred warrior: a Wanderer's Eye, crafted at the black forge once Fader is down, laid on the saga stone calls him. He drops Gungnir, his trophy and materials. Off, as it starts, adds nothing unless All CysaRa bosses is on. This is a server setting.");
             CysaRa.Content.RedOne.Health = Range(SecWorld, "Red One health", 30000f, 10f, 200000f,
-                "How much health the Red One has. With more players nearby he takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Red One boss. This is a server setting.");
+                "How much health the Red One has. With more players nearby he takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Red One boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.RedOne.Damage = Range(SecWorld, "Red One damage", 140f, 1f, 2000f,
                 "How hard the Red One's spear lands, before armour; his other attacks are worked out from it. Needs Red One boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.RedOne.Size = Range(SecWorld, "Red One size", 1.4f, 0.5f, 3f,
-                "Scales the Red One; 1 is the Charred warrior's size. Needs Red One boss. This is a server setting.");
+                "Scales the Red One; 1 is the Charred warrior's size. Needs Red One boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.RedOne.Arrive = Range(SecWorld, "Red One arrival distance", 26f, 0f, 90f,
-                "How far from the saga stone the Red One appears, in metres, before he comes to it. Needs Red One boss. This is a server setting.");
+                "How far from the saga stone the Red One appears, in metres, before he comes to it. Needs Red One boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.RedOne.WeakTo = Choice(SecWorld, "Red One weak to", "Frost", CysaRa.Content.BossWeakness.Kinds,
-                "Which kind of damage bites deeper into the Red One. None leaves him evenly armoured. Needs Red One boss. This is a server setting.");
+                "Which kind of damage bites deeper into the Red One. None leaves him evenly armoured. Needs Red One boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.RedOne.Resists = Choice(SecWorld, "Red One shrugs off", "Lightning", CysaRa.Content.BossWeakness.Kinds,
-                "Which kind of damage barely troubles the Red One. Set to the same kind as Red One weak to and the weakness wins. Needs Red One boss. This is a server setting.");
+                "Which kind of damage barely troubles the Red One. Set to the same kind as Red One weak to and the weakness wins. Needs Red One boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.RedOne.Throws = Bind(SecWorld, "Red One throws his spear", false,
-                "The Red One also throws his spear at you. Needs Red One boss. This is a server setting.");
+                "The Red One also throws his spear at you. Needs Red One boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.RedOne.Beam = Bind(SecWorld, "Red One spear beam", false,
-                "The Red One also casts a beam of lightning out of his spear. Needs Red One boss. This is a server setting.");
+                "The Red One also casts a beam of lightning out of his spear. Needs Red One boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.RedOne.Lightning = Bind(SecWorld, "Red One lightning", false,
-                "The Red One also strikes from afar with a red lightning wave. Needs Red One boss. This is a server setting.");
+                "The Red One also strikes from afar with a red lightning wave. Needs Red One boss or All CysaRa bosses. This is a server setting.");
         }
 
         /// <summary>
@@ -520,27 +520,27 @@ namespace CysaRa
         private void BindPackRedOnePowers()
         {
             CysaRa.Content.RedOnePowers.Stages = Bind(SecWorld, "Red One stages", false,
-                "As the Red One loses health he steps up into a second and a third stage, at each of which his weapons hit harder by Red One stage damage step. Needs Red One boss. This is a server setting.");
+                "As the Red One loses health he steps up into a second and a third stage, at each of which his weapons hit harder by Red One stage damage step. Needs Red One boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.RedOnePowers.SecondPhase = Range(SecWorld, "Red One second stage health", 65, 5, 95,
-                "The health, in percent, at which the Red One steps up to his second stage. Needs Red One stages or Cinematic boss fights. This is a server setting.");
+                "The health, in percent, at which the Red One steps up to his second stage. Needs Red One boss or All CysaRa bosses, and Red One stages or Cinematic boss fights. This is a server setting.");
             CysaRa.Content.RedOnePowers.ThirdPhase = Range(SecWorld, "Red One third stage health", 30, 5, 95,
-                "The health, in percent, at which the Red One steps up to his third stage. Never above the second stage. Needs Red One boss, and Red One stages or Cinematic boss fights. This is a server setting.");
+                "The health, in percent, at which the Red One steps up to his third stage. Never above the second stage. Needs Red One boss or All CysaRa bosses, and Red One stages or Cinematic boss fights. This is a server setting.");
             CysaRa.Content.RedOnePowers.DamageStep = Range(SecWorld, "Red One stage damage step", 1f, 1f, 3f,
-                "How much harder the Red One's weapons hit at each stage, as a multiplier. Needs Red One boss and Red One stages. This is a server setting.");
+                "How much harder the Red One's weapons hit at each stage, as a multiplier. Needs Red One boss or All CysaRa bosses, and Red One stages. This is a server setting.");
             CysaRa.Content.RedOnePowers.Wolves = Bind(SecWorld, "Red One wolves", false,
-                "From his second stage the Red One calls wolf pups to him, a few calls a stage. Needs Red One stages. This is a server setting.");
+                "From his second stage the Red One calls wolf pups to him, a few calls a stage. Needs Red One boss or All CysaRa bosses, and Red One stages. This is a server setting.");
             CysaRa.Content.RedOnePowers.WolfHealth = Range(SecWorld, "Red One wolf health", 900f, 10f, 20000f,
-                "How much health each of the Red One's wolf pups has. Needs Red One wolves. This is a server setting.");
+                "How much health each of the Red One's wolf pups has. Needs Red One boss or All CysaRa bosses, Red One stages and Red One wolves. This is a server setting.");
             CysaRa.Content.RedOnePowers.SkyFall = Bind(SecWorld, "Red One calls the sky", false,
-                "At his third stage the Red One brings spears down out of the sky with lightning where the players stand, each spot marked first. Needs Red One stages. This is a server setting.");
+                "At his third stage the Red One brings spears down out of the sky with lightning where the players stand, each spot marked first. Needs Red One boss or All CysaRa bosses, and Red One stages. This is a server setting.");
             CysaRa.Content.RedOnePowers.SkyFallDamage = Range(SecWorld, "Red One sky spear damage", 105f, 1f, 1000f,
-                "How much lightning damage a spear from the sky does, with some pierce besides. Needs Red One calls the sky. This is a server setting.");
+                "How much lightning damage a spear from the sky does, with some pierce besides. Needs Red One boss or All CysaRa bosses, Red One stages and Red One calls the sky. This is a server setting.");
             CysaRa.Content.RedOnePowers.SkyFallRest = Range(SecWorld, "Red One sky spear seconds", 12f, 3f, 120f,
-                "The time, in seconds, between two falls of spears from the sky. Needs Red One calls the sky. This is a server setting.");
+                "The time, in seconds, between two falls of spears from the sky. Needs Red One boss or All CysaRa bosses, Red One stages and Red One calls the sky. This is a server setting.");
             CysaRa.Content.RedOnePowers.Ravens = Bind(SecWorld, "Red One ravens", false,
-                "Two ravens wheel above the Red One. Needs Red One boss. This is a server setting.");
+                "Two ravens wheel above the Red One. Needs Red One boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.RedOnePowers.Aura = Bind(SecWorld, "Red One raven feathers", false,
-                "Dark feathers drop behind the Red One as he walks. Needs Red One boss. This is a server setting.");
+                "Dark feathers drop behind the Red One as he walks. Needs Red One boss or All CysaRa bosses. This is a server setting.");
         }
 
         /// <summary>Binds barding; the key is the one HookGate names.</summary>
@@ -605,7 +605,7 @@ namespace CysaRa
             CysaRa.Content.MountsBySize.Allowed = Bind(SecPlayer, "Ride any big tame", false,
                 "Every tame creature at least as big as a boar, times Ride any big tame size, takes the boar's saddle, scaled to its width. Needs Mounts. This is a server setting.");
             CysaRa.Content.MountsBySize.MinSize = Range(SecPlayer, "Ride any big tame size", 1f, 0.5f, 3f,
-                "How big a tame must be to be ridden, as a share of a boar's size: 1 is a boar, 2 twice that. Needs Ride any big tame. This is a server setting.");
+                "How big a creature must be, as a share of a boar's size, for a tame to be ridden with Ride any big tame and for a wild one to be tamed with Tame any creature: 1 is a boar, 2 twice that. Needs Ride any big tame and Mounts, or Tame any creature. This is a server setting.");
         }
 
         /// <summary>Binds fighting from the saddle, under the section the pilots name.</summary>
@@ -734,7 +734,7 @@ namespace CysaRa
             CysaRa.Content.PassivePowers.Burst = Bind(SecWorld, "Passive boss power burst", false,
                 "The power key still starts a short burst of the real power while passives are on. Needs Passive boss powers. This is a server setting.");
             CysaRa.Content.PassivePowers.BurstSeconds = Range(SecWorld, "Passive boss power burst seconds", 30, 5, 300,
-                "How long, in seconds, a burst of the real power runs. Needs Passive boss power burst. This is a server setting.");
+                "How long, in seconds, a burst of the real power runs at most; a power that runs shorter keeps its own length. Needs Passive boss power burst and Passive boss powers. This is a server setting.");
         }
 
         /// <summary>Binds the pet packs.</summary>

@@ -153,9 +153,9 @@ namespace CysaRa
             CysaRa.Content.SailingWind.Enabled = Bind("10 - Sailing", "Sailing wind handling", false,
                 "As the captain's sailing skill grows, the sail pulls better with the wind at an awkward angle and pulls harder in any wind. Needs the Sailing skill: Sailing skill enabled, or New skills enabled with Sailing skill on. This is a server setting.");
             CysaRa.Content.SailingWind.AngleShare = Range("10 - Sailing", "Sailing wind angle share", 0.5f, 0f, 1f,
-                "How much of the pull lost to an awkward wind a captain of sailing skill 100 wins back, from 0, none, to 1, all of it. Lower levels win back their share of it. Needs Sailing wind handling. This is a server setting.");
+                "How much of the pull lost to an awkward wind a captain of sailing skill 100 wins back, from 0, none, to 1, all of it. Lower levels win back their share of it. Needs Sailing wind handling and the Sailing skill. This is a server setting.");
             CysaRa.Content.SailingWind.TopSpeedPerLevel = Range("10 - Sailing", "Sailing wind top speed share", 0.1f, 0f, 0.5f,
-                "How much harder the sail pulls under a captain of sailing skill 100, as a share of its pull: 0.1 is a tenth harder. Lower levels get their share of it. This is a server setting.");
+                "How much harder the sail pulls under a captain of sailing skill 100, as a share of its pull: 0.1 is a tenth harder. Lower levels get their share of it. Needs Sailing wind handling and the Sailing skill. This is a server setting.");
         }
 
         /// <summary>Binds the kraken's altar, which also needs Living Water.</summary>
@@ -189,7 +189,7 @@ namespace CysaRa
             CysaRa.Content.SeaTime.PoolRate = Range("10 - Sailing", "Sea hazard whirlpool rate", 1f, 0f, 5f,
                 "How often whirlpools open, as a multiplier: 1 is as made, 0 none. Needs Living Water and Sea hazards. This is a server setting.");
             CysaRa.Content.SeaTime.DebrisRate = Range("10 - Sailing", "Sea hazard drift rate", 1f, 0f, 5f,
-                "How often drifting timber, or ice in cold water, turns up, as a multiplier: 1 is as made, 0 none. Needs Sea hazards. This is a server setting.");
+                "How often drifting timber, or ice in cold water, turns up, as a multiplier: 1 is as made, 0 none. Needs Living Water and Sea hazards. This is a server setting.");
         }
 
         /// <summary>Binds the sea depth map, a player option whose key the pilots and HookGate name ("2 - Player").</summary>
@@ -247,10 +247,10 @@ namespace CysaRa
                 "Where the season readout sits: Top left with the other readouts, Bottom left, or Custom at the place set by Season position across and up. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueList<string>("Top left", "Bottom left", "Custom"))), "Top left");
             CysaRa.Content.Seasons.HudAcross = Config.Bind(SecQoL, "Season position across", 0.1f, new ConfigDescription(
-                "With Season position set to Custom, how far across the screen the readout sits, from 0 at the left edge to 1 at the right.",
+                "With Season position set to Custom, how far across the screen the season readout sits, from 0 at the left edge to 1 at the right. Needs Seasons and Show season on the HUD.",
                 new AcceptableValueRange<float>(0f, 1f)));
             CysaRa.Content.Seasons.HudUp = Config.Bind(SecQoL, "Season position up", 0.9f, new ConfigDescription(
-                "With Season position set to Custom, how far up the screen the readout sits, from 0 at the bottom to 1 at the top.",
+                "With Season position set to Custom, how far up the screen the season readout sits, from 0 at the bottom to 1 at the top. Needs Seasons and Show season on the HUD.",
                 new AcceptableValueRange<float>(0f, 1f)));
         }
 
@@ -285,15 +285,15 @@ namespace CysaRa
         private void BindPackSettlementSiege()
         {
             CysaRa.Content.SettlementSiege.Assaults = Bind(SecCombat, "Settlement assaults", false,
-                "A player sworn to one side can sound a war horn at a village held by another to start an assault, and the village's defenders come out in three waves. Needs Village oaths and Upgraded sieges. This is a server setting.");
+                "A player sworn to one side can sound a war horn at a village held by another to start an assault, and the village's defenders come out in three waves. Needs Village oaths, Upgraded sieges, Village and NPC factions. This is a server setting.");
             CysaRa.Content.SettlementSiege.CooldownMinutes = Range(SecCombat, "Settlement assault cooldown minutes", 60, 5, 1440,
-                "How many minutes of world time a village rests, counted from the war horn that starts an assault, before it can be called on again. Needs Settlement assaults. This is a server setting.");
+                "How many minutes of world time a village rests, counted from the war horn that starts an assault, before it can be called on again. Needs Settlement assaults, Village oaths, Upgraded sieges, Village and NPC factions. This is a server setting.");
             CysaRa.Content.SettlementSiege.AshenShare = Range(SecCombat, "Villages that start ashen", 0, 0, 100,
-                "How many villages in a hundred may start held by the Ashen, to be taken back by assault; each kind of village takes its own share of it, from three in ten to all. 0 starts none so. Needs Settlement assaults. This is a server setting.");
+                "How many villages in a hundred may start held by the Ashen, to be taken back by assault; each kind of village takes its own share of it, from three in ten to all. 0 starts none so. Needs Settlement assaults, Village oaths, Upgraded sieges, Village and NPC factions. This is a server setting.");
             CysaRa.Content.SettlementSiege.Raids = Bind(SecCombat, "Village raids", false,
                 "Raiders can fall on a village the Hearthguard hold while a player not sworn to the raiders is near, at the odds of Village raid chance. Needs Village, NPC factions and Upgraded sieges. This is a server setting.");
             CysaRa.Content.SettlementSiege.RaidChance = Range(SecCombat, "Village raid chance", 0, 0, 100,
-                "The chance in a hundred, rolled at most once a day for each village the first clan holds, that it is raided while a defender is near; a running war's raids come at no less than even odds. 0 raids none but those. The daily roll needs Village raids. This is a server setting.");
+                "The chance in a hundred, rolled at most once a day for each village the first clan holds, that it is raided while a defender is near; a running war's raids come at no less than even odds. 0 raids none but those. The daily roll needs Village raids, Village, NPC factions and Upgraded sieges. This is a server setting.");
         }
 
         /// <summary>Binds shared meals; the key is the one HookGate names.</summary>
@@ -373,7 +373,7 @@ namespace CysaRa
             CysaRa.Content.ShipHandling.BattleOars = Bind("10 - Sailing", "Battle oars", false,
                 "The crew rows: a ship's rowing benches add their push on top of the game's, more for a skilled helmsman. Needs Ship handling. This is a server setting.");
             CysaRa.Content.ShipHandling.OarStrength = Range("10 - Sailing", "Battle oar strength", 1f, 0f, 3f,
-                "How hard the battle oars row: the ship's push astern and at slow speed grows with it, and at half speed they add a forward push that stays below that push astern. 0 adds no rowing. Needs Battle oars. This is a server setting.");
+                "How hard the battle oars row: the ship's push astern and at slow speed grows with it, and at half speed they add a forward push that stays below that push astern. 0 adds no rowing. Needs Ship handling and Battle oars. This is a server setting.");
         }
 
         /// <summary>
@@ -447,7 +447,7 @@ namespace CysaRa
             CysaRa.Content.Shipyard.Enabled = Bind("10 - Sailing", "Shipyard", false,
                 "Adds a shipwright's yard where you design a ship part by part, lay its hull down in stages and launch it. The parts chosen set how fast she sails, turns and rows and how much damage she can take. This is a server setting.");
             CysaRa.Content.Shipyard.CostScale = Range("10 - Sailing", "Shipyard cost", 1f, 0f, 3f,
-                "What the shipyard's ship parts cost, as a multiplier on their materials: 1 is as listed, 0 makes them free. This is a server setting.");
+                "What the shipyard's ship parts cost, as a multiplier on their materials: 1 is as listed, 0 makes them free. Needs Shipyard. This is a server setting.");
         }
         /// <summary>
         /// Binds the sieges that follow a base's threat. Readers hold the strength to 0.25 to 2
@@ -550,11 +550,11 @@ namespace CysaRa
             CysaRa.Content.SkillTuning.ForagingRegrow = Range(SecPlayer, "Foraging skill regrow strength", 1f, 0f, 3f,
                 "How strong the Foraging skill's quicker regrowth is: at skill 100 and 1, what you pick grows back in half the time, at most three quarters sooner. 1 is as made, 0 turns it off, 3 is the most. Needs Foraging skill and New skills enabled. This is a server setting.");
             CysaRa.Content.SkillTuning.Sailing = Range(SecPlayer, "Sailing skill strength", 1f, 0f, 3f,
-                "How strong the Sailing skill's effects are: the helmsman's stronger sail and rowing, wider sight at sea, quicker turning and the wind handling all scale by it. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Sailing skill's effects are: the helmsman's stronger sail with New skills enabled and Sailing skill on, wider sight at sea with Sailing skill enabled, quicker turning and rowing with Ship handling (rowing with Battle oars too), and Sailing wind handling all scale by it. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.Packhorse = Range(SecPlayer, "Packhorse skill strength", 1f, 0f, 3f,
-                "How strong the Packhorse skill's effects are: at skill 100 and 1, you carry 100 more, mounts carry more, carts pull lighter with Carts are lighter for a strong back, and portal tolls are cut by up to half. 1 is as made, 0 turns it off, 3 is the most. Needs Packhorse skill and New skills enabled. This is a server setting.");
+                "How strong the Packhorse skill's effects are: at skill 100 and 1, you carry 100 more, mounts carry more with Mounts on, carts pull lighter with Carts are lighter for a strong back, and a Portal toll is cut by up to half. 1 is as made, 0 turns it off, 3 is the most. Needs Packhorse skill and New skills enabled. This is a server setting.");
             CysaRa.Content.SkillTuning.Breathing = Range(SecPlayer, "Breathing skill strength", 1f, 0f, 3f,
-                "How strong the Breathing skill's effect is: at skill 100 and 1, your breath under water lasts twice as long, which is also the most. 1 is as made, 0 turns it off, 3 is the most. Needs Breath holding skill and New skills enabled. This is a server setting.");
+                "How strong the Breathing skill's effect is: at skill 100 and 1, your breath under water lasts twice as long, which is also the most. 1 is as made, 0 turns it off, 3 is the most. Needs Breath holding skill, New skills enabled and Underwater diving. This is a server setting.");
             CysaRa.Content.SkillTuning.Farming = Range(SecPlayer, "Farming skill strength", 1f, 0f, 3f,
                 "How strong the Farming skill's effects are, as a multiplier on each of its effect settings. 1 is as made, 0 turns it off, 3 is the most. Needs Farming skill. This is a server setting.");
             CysaRa.Content.SkillTuning.FarmingCrop = Range(SecPlayer, "Farming skill extra crop strength", 1f, 0f, 3f,
@@ -700,9 +700,9 @@ namespace CysaRa
             CysaRa.Content.SpellMarks.Enabled = Bind(SecWorld, "Spell marks", false,
                 "Ember, Frost, Fracture, Thunder and Rootbinder marks on gear can follow a blow with the matching staff's burst, and a Ward mark raises a shield around you when a blow takes much of your health. Needs Loot rarity. This is a server setting.");
             CysaRa.Content.SpellMarks.Chance = Range(SecWorld, "Spell mark chance", 0, 0, 100,
-                "The chance in a hundred that a blow with a weapon bearing an Ember, Frost, Fracture, Thunder or Rootbinder mark casts its burst; a Ward mark's shield does not roll it. 0 casts no bursts. Needs Spell marks. This is a server setting.");
+                "The chance in a hundred that a blow with a weapon bearing an Ember, Frost, Fracture, Thunder or Rootbinder mark casts its burst; a Ward mark's shield does not roll it. 0 casts no bursts. Needs Spell marks and Loot rarity. This is a server setting.");
             CysaRa.Content.SpellMarks.Bite = Range(SecWorld, "Spell mark burst strength", 0.5f, 0.05f, 2f,
-                "How much damage a spell mark's burst deals, as a share of the mark's strength: 0.5 is half. Needs Spell marks. This is a server setting.");
+                "How much damage a spell mark's burst deals, as a share of the mark's strength: 0.5 is half. Needs Spell marks and Loot rarity. This is a server setting.");
             CysaRa.Content.SpellMarks.Rest = Range(SecWorld, "Spell mark rest seconds", 6f, 0.5f, 60f,
                 "How many seconds pass before a spell mark casts again; the burst and the ward each keep their own wait. Needs Spell marks and Loot rarity. This is a server setting.");
             CysaRa.Content.SpellMarks.Hard = Range(SecWorld, "Ward mark blow percent", 25, 5, 100,

@@ -415,10 +415,10 @@ namespace CysaRa
                 "Scales Thogn's body; 1 is a Dverger's height. Needs Thogn boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.Thogn.WeakTo = Choice(SecWorld, "Thogn weak to", "Poison",
                 new[] { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" },
-                "Which kind of damage bites deeper into Thogn. None leaves him evenly armoured. Needs Thogn boss on. This is a server setting.");
+                "Which kind of damage bites deeper into Thogn. None leaves him evenly armoured. Needs Thogn boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.Thogn.Resists = Choice(SecWorld, "Thogn shrugs off", "Frost",
                 new[] { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" },
-                "Which kind of damage barely troubles Thogn. Set it to the same kind as Thogn weak to and the weakness wins. Needs Thogn boss on. This is a server setting.");
+                "Which kind of damage barely troubles Thogn. Set it to the same kind as Thogn weak to and the weakness wins. Needs Thogn boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.Thogn.Arrive = Range(SecWorld, "Thogn arrival distance", 14f, 0f, 90f,
                 "How far from his rune stone Thogn appears, in metres. 0 brings him at the stone itself. Needs Thogn boss or All CysaRa bosses on. This is a server setting.");
         }
@@ -439,29 +439,29 @@ namespace CysaRa
             CysaRa.Content.ThognPowers.ThirdPhase = Range(SecWorld, "Thogn third stage health", 30, 5, 95,
                 "The health, in percent, at which Thogn's third stage starts. Never above the second stage. Needs Thogn boss or All CysaRa bosses, and Thogn stages or Cinematic boss fights on. This is a server setting.");
             CysaRa.Content.ThognPowers.DamageStep = Range(SecWorld, "Thogn damage step", 1.2f, 1f, 3f,
-                "Each stage past the first multiplies Thogn's hits by this: at 1.2 the second stage hits 1.2 times as hard and the third 1.44 times. Needs Thogn stages on. This is a server setting.");
+                "Each stage past the first multiplies Thogn's hits by this: at 1.2 the second stage hits 1.2 times as hard and the third 1.44 times. Needs Thogn boss or All CysaRa bosses, and Thogn stages on. This is a server setting.");
             CysaRa.Content.ThognPowers.Towers = Bind(SecWorld, "Thogn towers answer", false,
-                "At his second stage Dverger come out of the towers to fight for Thogn, with menders among them who heal him while they stand near him; at his third stage they leave him. Needs Thogn stages on. This is a server setting.");
+                "At his second stage Dverger come out of the towers to fight for Thogn, with menders among them who heal him while they stand near him; at his third stage they leave him. Needs Thogn boss or All CysaRa bosses, and Thogn stages on. This is a server setting.");
             CysaRa.Content.ThognPowers.TowerCount = Range(SecWorld, "Thogn tower Dverger", 3, 1, 8,
-                "How many Dverger answer Thogn from the towers. Needs Thogn towers answer on. This is a server setting.");
+                "How many Dverger answer Thogn from the towers. Needs Thogn boss or All CysaRa bosses, Thogn stages and Thogn towers answer on. This is a server setting.");
             CysaRa.Content.ThognPowers.Mending = Range(SecWorld, "Thogn mending", 0.3f, 0f, 5f,
-                "The percent of Thogn's full health he heals each second while at least one mender stands within 25 metres of him, however many do. 0 heals nothing. Needs Thogn towers answer on. This is a server setting.");
+                "The percent of Thogn's full health he heals each second while at least one mender stands within 25 metres of him, however many do. 0 heals nothing. Needs Thogn boss or All CysaRa bosses, Thogn stages and Thogn towers answer on. This is a server setting.");
             CysaRa.Content.ThognPowers.Ward = Bind(SecWorld, "Thogn ward", false,
-                "From his second stage, while he has a foe, Thogn every so often raises a ward that takes away part of every blow for a while. Needs Thogn stages on. This is a server setting.");
+                "From his second stage, while he has a foe, Thogn every so often raises a ward that takes away part of every blow for a while. Needs Thogn boss or All CysaRa bosses, and Thogn stages on. This is a server setting.");
             CysaRa.Content.ThognPowers.WardRest = Range(SecWorld, "Thogn ward rest", 45f, 15f, 300f,
-                "How many seconds Thogn waits between raising his ward. Needs Thogn boss, Thogn stages and Thogn ward on. This is a server setting.");
+                "How many seconds Thogn waits between raising his ward. Needs Thogn boss or All CysaRa bosses, Thogn stages and Thogn ward on. This is a server setting.");
             CysaRa.Content.ThognPowers.WardShare = Range(SecWorld, "Thogn ward share", 70, 10, 100,
-                "The percent of each blow Thogn's ward takes away: at 70 three tenths still land, at 100 nothing does. Needs Thogn ward on. This is a server setting.");
+                "The percent of each blow Thogn's ward takes away: at 70 three tenths still land, at 100 nothing does. Needs Thogn boss or All CysaRa bosses, Thogn stages and Thogn ward on. This is a server setting.");
             CysaRa.Content.ThognPowers.Seekers = Bind(SecWorld, "Thogn seekers", false,
                 "At his third stage, every thirty seconds, Thogn calls a wave of seekers on whoever he is fighting. Needs Thogn boss or All CysaRa bosses, and Thogn stages on. This is a server setting.");
             CysaRa.Content.ThognPowers.SeekerLimit = Range(SecWorld, "Thogn seeker limit", 6, 1, 30,
-                "The most seekers Thogn has standing, and calls in one stage. Boss scaling can raise it. Needs Thogn seekers on. This is a server setting.");
+                "The most seekers Thogn has standing, and calls in one stage. Boss scaling can raise it. Needs Thogn boss or All CysaRa bosses, Thogn stages and Thogn seekers on. This is a server setting.");
             CysaRa.Content.ThognPowers.Late = Bind(SecWorld, "Thogn late attacks", false,
-                "From his third stage Thogn also rains fire and throws his ice ring. Off: he all but never uses them. Needs Thogn stages on. This is a server setting.");
+                "From his third stage Thogn also rains fire and throws his ice ring. Off: he all but never uses them. Needs Thogn boss or All CysaRa bosses, and Thogn stages on. This is a server setting.");
             CysaRa.Content.ThognPowers.Silence = Bind(SecWorld, "Thogn silence", false,
-                "At his third stage players near Thogn fall silent: their Forsaken power does not answer. Needs Thogn stages on. This is a server setting.");
+                "At his third stage players near Thogn fall silent: their Forsaken power does not answer. Needs Thogn boss or All CysaRa bosses, and Thogn stages on. This is a server setting.");
             CysaRa.Content.ThognPowers.SilenceReach = Range(SecWorld, "Thogn silence reach", 30f, 5f, 100f,
-                "How near Thogn, in metres, a player falls silent. Needs Thogn silence on. This is a server setting.");
+                "How near Thogn, in metres, a player falls silent. Needs Thogn boss or All CysaRa bosses, Thogn stages and Thogn silence on. This is a server setting.");
         }
 
         /// <summary>
@@ -482,10 +482,10 @@ namespace CysaRa
                 "Scales Ulfarr and his reach with him; 1 is a Fenring's height. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.Ulfarr.WeakTo = Choice(SecWorld, "Ulfarr weak to", "Fire",
                 new[] { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" },
-                "Which kind of damage bites deeper into Ulfarr. None leaves him evenly armoured. Needs Ulfarr boss on. This is a server setting.");
+                "Which kind of damage bites deeper into Ulfarr. None leaves him evenly armoured. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.Ulfarr.Resists = Choice(SecWorld, "Ulfarr shrugs off", "Frost",
                 new[] { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" },
-                "Which kind of damage barely troubles Ulfarr. Set it to the same kind as Ulfarr weak to and the weakness wins. Needs Ulfarr boss on. This is a server setting.");
+                "Which kind of damage barely troubles Ulfarr. Set it to the same kind as Ulfarr weak to and the weakness wins. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.Ulfarr.Arrive = Range(SecWorld, "Ulfarr arrival distance", 22f, 0f, 90f,
                 "How far from the Feeding Stone Ulfarr comes down, in metres, facing it. 0 brings him at the stone itself. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
         }
@@ -502,7 +502,7 @@ namespace CysaRa
             CysaRa.Content.UlfarrPowers.Stages = Bind(SecWorld, "Ulfarr stages", false,
                 "As Ulfarr loses health he goes through three stages, hitting harder at each and telling everyone near. What happens in each stage has its own settings. Off, as it starts, leaves him one stage from full health to dead. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.SecondPhase = Range(SecWorld, "Ulfarr second stage health", 65, 5, 95,
-                "The health, in percent, at which Ulfarr's second stage, the Pack, starts. Needs Ulfarr stages or Cinematic boss fights. This is a server setting.");
+                "The health, in percent, at which Ulfarr's second stage, the Pack, starts. Needs Ulfarr boss or All CysaRa bosses, and Ulfarr stages or Cinematic boss fights. This is a server setting.");
             CysaRa.Content.UlfarrPowers.ThirdPhase = Range(SecWorld, "Ulfarr third stage health", 30, 5, 95,
                 "The health, in percent, at which Ulfarr's third stage, the Fires Go Out, starts. Never above the second stage. Needs Ulfarr boss or All CysaRa bosses, and Ulfarr stages or Cinematic boss fights on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.DamageStep = Range(SecWorld, "Ulfarr damage step", 1.2f, 1f, 3f,
@@ -510,23 +510,23 @@ namespace CysaRa
             CysaRa.Content.UlfarrPowers.Pounce = Bind(SecWorld, "Ulfarr pounce", false,
                 "Ulfarr leaps at the farthest player 8 to 32 metres from him and strikes where he lands, more often at each stage while Ulfarr stages is on. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.PounceRest = Range(SecWorld, "Ulfarr pounce rest", 14f, 4f, 120f,
-                "How many seconds Ulfarr rests between pounces at his first stage; each later stage divides the rest by 1.15. Needs Ulfarr pounce on. This is a server setting.");
+                "How many seconds Ulfarr rests between pounces at his first stage; each later stage divides the rest by 1.15. Needs Ulfarr boss or All CysaRa bosses, and Ulfarr pounce on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.Pack = Bind(SecWorld, "Ulfarr pack", false,
-                "From his second stage Ulfarr howls and wolves of his pack come out of the snow to fight with him. Needs Ulfarr stages on. This is a server setting.");
+                "From his second stage Ulfarr howls and wolves of his pack come out of the snow to fight with him. Needs Ulfarr boss or All CysaRa bosses, and Ulfarr stages on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.PackSize = Range(SecWorld, "Ulfarr pack size", 3, 1, 10,
-                "How many wolves come at each howl. Boss scaling can raise it. Needs Ulfarr pack on. This is a server setting.");
+                "How many wolves come at each howl. Boss scaling can raise it. Needs Ulfarr boss or All CysaRa bosses, Ulfarr stages and Ulfarr pack on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.PackLimit = Range(SecWorld, "Ulfarr pack limit", 6, 1, 20,
-                "The most wolves of Ulfarr's pack standing at once. Needs Ulfarr pack on. This is a server setting.");
+                "The most wolves of Ulfarr's pack standing at once. Needs Ulfarr boss or All CysaRa bosses, Ulfarr stages and Ulfarr pack on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.Breath = Bind(SecWorld, "Ulfarr frost breath", false,
-                "From his second stage Ulfarr breathes frost. Needs Ulfarr stages on. This is a server setting.");
+                "From his second stage Ulfarr breathes frost. Needs Ulfarr boss or All CysaRa bosses, and Ulfarr stages on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.Burst = Bind(SecWorld, "Ulfarr burst", false,
-                "At his third stage Ulfarr bursts with frost around him every so often. Needs Ulfarr stages on. This is a server setting.");
+                "At his third stage Ulfarr bursts with frost around him every so often. Needs Ulfarr boss or All CysaRa bosses, and Ulfarr stages on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.BurstRest = Range(SecWorld, "Ulfarr burst rest", 18f, 5f, 120f,
-                "How many seconds Ulfarr waits between bursts. Needs Ulfarr burst on. This is a server setting.");
+                "How many seconds Ulfarr waits between bursts. Needs Ulfarr boss or All CysaRa bosses, Ulfarr stages and Ulfarr burst on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.Cold = Bind(SecWorld, "Ulfarr cold", false,
-                "At his third stage players within 20 metres of Ulfarr are gripped by cold, which a campfire or burning takes off. Needs Ulfarr stages on. This is a server setting.");
+                "At his third stage players within 20 metres of Ulfarr are gripped by cold, which a campfire or burning takes off. Needs Ulfarr boss or All CysaRa bosses, and Ulfarr stages on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.Storm = Bind(SecWorld, "Ulfarr snowstorm", false,
-                "At his third stage a snowstorm blows over the fight for players outdoors within 80 metres of him, until he falls or they leave. Needs Ulfarr stages on. This is a server setting.");
+                "At his third stage a snowstorm blows over the fight for players outdoors within 80 metres of him, until he falls or they leave. Needs Ulfarr boss or All CysaRa bosses, and Ulfarr stages on. This is a server setting.");
         }
 
         /// <summary>
@@ -557,27 +557,27 @@ namespace CysaRa
             CysaRa.Content.VordrPowers.Stages = Bind(SecWorld, "Vordr stages", false,
                 "As Vordr loses health he goes through three stages, the third only with Vordr fire on, telling everyone near. What happens in each stage has its own settings. Off, as it starts, leaves him one stage from full health to dead. Needs Vordr boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.VordrPowers.SecondPhase = Range(SecWorld, "Vordr second stage health", 60, 5, 95,
-                "The health, in percent, at which Vordr's second stage starts. Needs Vordr stages on. This is a server setting.");
+                "The health, in percent, at which Vordr's second stage starts. Needs Vordr boss or All CysaRa bosses, and Vordr stages or Cinematic boss fights on. This is a server setting.");
             CysaRa.Content.VordrPowers.ThirdPhase = Range(SecWorld, "Vordr third stage health", 30, 5, 95,
-                "The health, in percent, at which Vordr's third stage starts. Never above the second stage. Read for Vordr fire, with Vordr stages on, and for his stages in Cinematic boss fights. This is a server setting.");
+                "The health, in percent, at which Vordr's third stage starts. Never above the second stage. Read for Vordr fire, with Vordr stages on, and for his stages in Cinematic boss fights. Needs Vordr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.VordrPowers.Pools = Bind(SecWorld, "Vordr poison pools", false,
-                "From his second stage Vordr's slams leave a poison pool where they land, for ten seconds. Needs Vordr stages on. This is a server setting.");
+                "From his second stage Vordr's slams leave a poison pool where they land, for ten seconds. Needs Vordr boss or All CysaRa bosses, and Vordr stages on. This is a server setting.");
             CysaRa.Content.VordrPowers.PoolBite = Range(SecWorld, "Vordr poison pool damage", 15f, 1f, 200f,
-                "How much poison a pool of Vordr's deals. Needs Vordr poison pools on. This is a server setting.");
+                "How much poison a pool of Vordr's deals. Needs Vordr boss or All CysaRa bosses, Vordr stages and Vordr poison pools on. This is a server setting.");
             CysaRa.Content.VordrPowers.Soak = Bind(SecWorld, "Vordr soaks players", false,
-                "From his second stage Vordr soaks the players near him every few seconds. Needs Vordr stages on. This is a server setting.");
+                "From his second stage Vordr soaks the players near him every few seconds. Needs Vordr boss or All CysaRa bosses, and Vordr stages on. This is a server setting.");
             CysaRa.Content.VordrPowers.Water = Bind(SecWorld, "Vordr calls from the water", false,
-                "From his second stage, while he fights, Vordr calls creatures up around him every thirty seconds: leeches out of deep water, blobs out of the ground elsewhere. Needs Vordr stages on. This is a server setting.");
+                "From his second stage, while he fights, Vordr calls creatures up around him every thirty seconds: leeches out of deep water, blobs out of the ground elsewhere. Needs Vordr boss or All CysaRa bosses, and Vordr stages on. This is a server setting.");
             CysaRa.Content.VordrPowers.WaterLimit = Range(SecWorld, "Vordr water creature limit", 6, 1, 30,
-                "The most creatures Vordr has called standing at once, and the most he calls in each stage. Needs Vordr calls from the water and Vordr stages on. This is a server setting.");
+                "The most creatures Vordr has called standing at once, and the most he calls in each stage. Needs Vordr boss or All CysaRa bosses, Vordr stages and Vordr calls from the water on. This is a server setting.");
             CysaRa.Content.VordrPowers.Fire = Bind(SecWorld, "Vordr fire", false,
-                "At his third stage every blow of Vordr's carries fire; fire hurts him less and frost more. Needs Vordr stages on. This is a server setting.");
+                "At his third stage every blow of Vordr's carries fire; fire hurts him less and frost more. Needs Vordr boss or All CysaRa bosses, and Vordr stages on. This is a server setting.");
             CysaRa.Content.VordrPowers.Reeds = Bind(SecWorld, "Vordr reed wall", false,
                 "On a rest Vordr raises a ring of roots around the fight, cleared the moment he dies. It does not need Vordr stages. Needs Vordr boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.VordrPowers.ReedCount = Range(SecWorld, "Vordr reed count", 12, 4, 24,
-                "How many roots stand in Vordr's ring. Needs Vordr reed wall on. This is a server setting.");
+                "How many roots stand in Vordr's ring. Needs Vordr boss or All CysaRa bosses, and Vordr reed wall on. This is a server setting.");
             CysaRa.Content.VordrPowers.ReedRest = Range(SecWorld, "Vordr reed rest", 40f, 10f, 300f,
-                "How many seconds Vordr waits before raising his roots again. Needs Vordr reed wall on. This is a server setting.");
+                "How many seconds Vordr waits before raising his roots again. Needs Vordr boss or All CysaRa bosses, and Vordr reed wall on. This is a server setting.");
         }
 
         /// <summary>Binds the interface tweaks; the keys are the ones the player option list and the overlap list name.</summary>
@@ -669,7 +669,7 @@ namespace CysaRa
         private void BindPackVaultPack()
         {
             CysaRa.Content.VaultPack.Offline = Config.Bind(SecWorld, "Vault offline", false,
-                "The vault never asks the website for a newer pack of legendaries or downloads its bundles, and uses only the pack it has saved and the built-in legendaries.");
+                "The vault never asks the website for a newer pack of legendaries or downloads its bundles, and uses only the built-in legendaries and the pack it has saved, or on a server the server's pack.");
         }
 
         /// <summary>Binds the skiff and the wain.</summary>

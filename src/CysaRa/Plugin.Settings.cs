@@ -515,7 +515,7 @@ namespace CysaRa
             BuildCameraPlacement = Bind(SecBuild, "Build camera placement", false,
                 "Lets you place and remove pieces while looking through the build camera. Needs Build camera. This is a server setting.");
             BuildCameraReach = Bind(SecBuild, "Build camera reach", 50f,
-                "How far, in metres, you can at least place and remove pieces from the build camera (10 to 100), when Build camera placement is on; a longer reach of your own is kept. This is a server setting.");
+                "How far, in metres, you can at least place and remove pieces from the build camera (10 to 100), when Build camera and Build camera placement are on; a longer reach of your own is kept. This is a server setting.");
             GroundCollectRange = Bind(SecBuild, "Ground collect range", 10f,
                 "How far, in metres, a chest reaches for items on the ground (1 to 20), when Chests collect items on the ground is on. This is a server setting.");
             GroundCollectOnlyHeld = Bind(SecBuild, "Ground collect only held", false,
@@ -634,7 +634,7 @@ namespace CysaRa
             AutoDoorClose = Bind(SecBuild, "Doors close behind you", false,
                 "Doors that opened by themselves as you walked up close behind you once no one is near them. Needs Doors open as you walk up. This is a server setting.");
             AutoDoorCloseDelay = Bind(SecBuild, "Auto door close delay", 3f,
-                "How many seconds after no one is near it a door closes behind you (1 to 30), when Doors close behind you is on. This is a server setting.");
+                "How many seconds after no one is near it a door closes behind you (1 to 30), when Doors close behind you and Doors open as you walk up are on. This is a server setting.");
             DoubleDoors = Bind(SecBuild, "Double doors open together", false,
                 "Opening or closing one leaf of a pair of doors side by side swings the other leaf too. This is a server setting.");
             WardRangeMultiplier = Range(SecBuild, "Ward range multiplier", 1f, 0.5f, 10f,
@@ -790,7 +790,7 @@ namespace CysaRa
             ObliteratorShrineRange = Bind(SecCraft, "Obliterator shrine range", 30f,
                 "How far, in metres, from an obliterator you have the passive powers of the Obliterator passive items it holds, in Shrine mode of Obliterator passive mode (5 to 100). This is a server setting.");
             UpgradeTreeKey = Config.Bind(SecCraft, "Upgrade tree key", KeyboardShortcut.Empty,
-                "The key that opens and closes the upgrade tree, or the Great tree in its place when that is on. Empty turns the key off.");
+                "The key that opens and closes the upgrade tree, or the Great tree in its place when that is on. Needs Upgrade tree. Empty turns the key off.");
             CultivatorClearsWild = Bind(SecCraft, "Cultivator clears wild spawners", false,
                 "The cultivator can also clear wild berry bushes, mushrooms and other pickables that grow back outside any active ward, not only those placed by players or inside a ward. This is a server setting.");
         }
@@ -962,7 +962,7 @@ namespace CysaRa
             CompanionKeepLevels = Bind(SecContent, "Companion keep levels", false,
                 "Companions keep their level when they fall; only Companion death XP loss is taken. Needs Companion levels. This is a server setting.");
             CompanionKeepGear = Bind(SecContent, "Companion keep gear", false,
-                "When a companion falls, the gear it carried and wore is kept for your next companion of the same kind. This is a server setting.");
+                "When a companion falls, the gear it carried and wore is kept for your next companion of the same kind. Needs Companions. This is a server setting.");
             CompanionNameFilter = Bind(SecContent, "Companion name filter", false,
                 "Filters rude words out of the names players give their companions. This is a server setting.");
             CompanionDeathXpLoss = Bind(SecContent, "Companion death XP loss", 0,
@@ -974,7 +974,7 @@ namespace CysaRa
             AlchemistJob = Bind(SecContent, "Alchemist job", false,
                 "Adds the alchemist job, for companions who brew meads at fermenters and cauldrons. Needs Companion jobs and Companions. This is a server setting.");
             GuardPatrols = Bind(SecContent, "Guard patrols", false,
-                "Guard companions walk a patrol between the waypoints you set, when companion jobs are on. This is a server setting.");
+                "Guard companions walk a patrol between the waypoints you set. Needs Companion jobs and Companions. This is a server setting.");
             GuardWatchSeconds = Bind(SecContent, "Guard watch seconds", 20,
                 "How many seconds a guard stands watch at each waypoint of its patrol (5 to 300). Needs Guard patrols, Companion jobs and Companions. This is a server setting.");
             GathererCarts = Bind(SecContent, "Gatherer carts", false,
@@ -1083,7 +1083,7 @@ namespace CysaRa
             StorageButtons = Own(Config.Bind("9 - Crafting and inventory", "Storage buttons", false,
                 "Shows store all, restock, tidy and trash as a row of buttons above your bag in the inventory, for clicking instead of keys. On a server that controls player options, the server's value is used while you are connected."), false);
             TrashRecycles = Bind("9 - Crafting and inventory", "Trash recycles", false,
-                "Throwing an item away with the trash button of Storage buttons gives back its materials, as recycling does, instead of destroying it, where it can be recycled. This is a server setting.");
+                "Throwing an item away with the trash button of Storage buttons gives back its materials, as recycling does, instead of destroying it, where it can be recycled. Needs Recycling. This is a server setting.");
             BagRowsBeyondNine = Bind("9 - Crafting and inventory", "Bag rows past 9", 0,
                 "How many more rows pockets and backpacks may give the bag past the game's limit of 9. Rows that still hold items are kept until emptied. This is a server setting.");
             ItemDurabilityLossMultiplier = Bind("9 - Crafting and inventory", "Item durability loss multiplier", 1f,

@@ -252,7 +252,7 @@ namespace CysaRa
                 "turns the body and two facing apart spin it. Wheels grip the ground so the body goes where they point instead of " +
                 "sliding sideways, and while the body runs on a battery the wheels drive it themselves, a quarter unit a second for " +
                 "each wheel on the ground. Hit a contraption with a weapon or an arrow to start or stop it. Put a piece down to glue " +
-                "it and it squares up with what you glue it to and closes the gap, so planks line up flush. Needs Contraptions on. " +
+                "it and it squares up with what you glue it to and closes the gap, so planks line up flush. Needs Contraptions, Grab and glue and Dvergr rune devices on. " +
                 "This is a server setting.");
             RuneFeel.Parts = Bind("0 - Features", "Rune springs and stakes", false,
                 "Adds two more parts for contraptions, built with the hammer at a workbench. The Fjodr is a spring: start the " +
@@ -261,7 +261,7 @@ namespace CysaRa
                 "contraption goes about 6 m up, a heavy one less, more springs throw more. The Stikill part is a stake: when its " +
                 "point touches the ground, a wall or a building it holds the contraption there, and the contraption can only turn " +
                 "round the stake, so a stake and a bellows make a windmill. Grab the contraption with the Rune Hand to pull it " +
-                "loose. Needs Contraptions on. The spring comes once the Elder is dead, the stake once Eikthyr is dead. Off hides " +
+                "loose. Needs Contraptions, Grab and glue and Dvergr rune devices on. The spring comes once the Elder is dead, the stake once Eikthyr is dead. Off hides " +
                 "the parts from the hammer, and ones already glued on do nothing. This is a server setting.");
             // The head draws 1 unit a second while it follows, so a full 120-unit battery keeps it
             // going for 120 seconds. It knocks for 15 blunt every 2 seconds, within 12 metres.
@@ -272,7 +272,7 @@ namespace CysaRa
                 "of you, giving it a light knock of 15 blunt every 2 seconds. It carries a hold of 10 slots, as much as a wood chest: hold " +
                 "the alternate place key and press use on the contraption to open it. Only a Device Battery powers it, never a ring. It never " +
                 "touches players or tames, and it stops when the battery runs dry. It burns 1 unit a second while it follows. " +
-                "Taking the head off spills the hold onto the ground. Needs Contraptions on. This is a server setting.");
+                "Taking the head off spills the hold onto the ground. Needs Contraptions, Grab and glue and Dvergr rune devices on. This is a server setting.");
         }
 
         // The incubator, the dragon rides and raising and the tents, nest and stations.
@@ -293,7 +293,7 @@ namespace CysaRa
             WildDragonRide.NoQueen = Bind("0 - Features", "Dragon saddle without the Queen", false,
                 "Lets the Dragon saddle be forged before this world has beaten the Queen, so riders can take a grown whelp up into " +
                 "the sky sooner. The cost, the forge level and everything else about the saddle stay the same. Off, as it starts, " +
-                "keeps the Queen as the gate. Needs Dragon riding on. This is a server setting.");
+                "keeps the Queen as the gate. Needs Dragon riding, Mounts and Baby dragons on. This is a server setting.");
             // The bond thresholds are 50 to pass the whelp stage and take the saddle, and 75 to
             // fly. Flight height runs from 20 to 80 metres. A hungry day can cost growth but never
             // a whole stage.
@@ -332,7 +332,7 @@ namespace CysaRa
             // days. The lowest value, 0.1, stretches a stage to 30 days, and the highest, 5, cuts
             // it to 0.6 of a day.
             DragonRaise.Speed = Range(SecWorld, "Dragon growth speed", 1f, 0.1f, 5f,
-                "How fast a whelp grows while Dragon raising is on. 1 is three in-game days a stage, 2 is twice as fast and 0.5 is " +
+                "How fast a whelp grows while Dragon raising and Baby dragons are on. 1 is three in-game days a stage, 2 is twice as fast and 0.5 is " +
                 "half as fast. This is a server setting.");
             // Catch-up is capped twice: by how long the last meal would have lasted, and at one
             // stage per load.

@@ -503,7 +503,7 @@ namespace CysaRa
             CysaRa.Content.GreatTree.DeedsPerPoint = Range(SecWorld, "Great tree deeds per point", 2, 0, 50,
                 "How many deeds earn one great tree point. 0 gives no points for deeds. Needs Upgrade tree, Great tree, Deeds and Saga Book. This is a server setting.");
             CysaRa.Content.GreatTree.FloorsPerPoint = Range(SecWorld, "Great tree tower floors per point", 10, 0, 100,
-                "How many floors of the tower climbed earn one great tree point. 0 gives no points for floors. Needs Upgrade tree and Great tree. This is a server setting.");
+                "How many tower floors earn one great tree point. Nothing in CysaRa counts tower floors, so this acts only on floors already kept in the great tree's records. 0 gives no points for floors. Needs Upgrade tree and Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.FreeCap = Range(SecWorld, "Great tree free points cap", 50, 0, 500,
                 "The most free points a character can be credited from all other sources together. Needs Upgrade tree and Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.AcceptsImports = Bind(SecWorld, "Great tree accepts claimed points", false,

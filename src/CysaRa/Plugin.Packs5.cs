@@ -167,7 +167,7 @@ namespace CysaRa
             CysaRa.Content.LegendWaking.StartDormant = Bind(SecWorld, "Legendaries start dormant", true,
                 "A new legendary starts asleep and opens its powers one by one as it is fed kills: the projectile once awake, then the secondary, combo, area and special. Off: every power is there from the start. This is a server setting.");
             CysaRa.Content.LegendWaking.SpecialAt = Range(SecWorld, "Legendary special opens at percent", 100f, 25f, 100f,
-                "How far along its kills, in percent, a waking legendary opens its special. 100 opens it at the end. Needs Legendaries start dormant. This is a server setting.");
+                "How far awake, in percent, a waking legendary is when it opens its special; waking runs ahead of its kills, so 50 opens it at about two fifths of them. 100 opens it at the end. Needs Legendaries start dormant. This is a server setting.");
         }
 
         /// <summary>

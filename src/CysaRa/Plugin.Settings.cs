@@ -904,9 +904,9 @@ namespace CysaRa
             GathererStacksOntoMatchingChests = Bind(SecContent, "Gatherer stacks onto matching chests", false,
                 "Gatherer companions put what they gather into chests that already hold the same items. This is a server setting.");
             GathererCombatStrength = Bind(SecContent, "Gatherer combat strength", 1f,
-                "Multiplies the damage gatherer companions deal in a fight; their health is not changed. 1 is as made, without a warrior's level bonus. This is a server setting.");
+                "Multiplies the damage gatherer companions deal in a fight; their health is not changed. Their bow and crossbow hits are left as they are while Companion bows follow skill is on. 1 is as made, without a warrior's level bonus. This is a server setting.");
             BuilderWorkRange = Bind(SecContent, "Builder work range", 0f,
-                "How far, in metres, builder companions go to build plans. 0 keeps the built-in range. This is a server setting.");
+                "How far, in metres, builder companions look around them for work: plans to build, pieces to repair, and fires and stations to fill. 0 keeps the built-in 20 metres. This is a server setting.");
             HealerCompanion = Bind(SecContent, "Healer companion", false,
                 "Lets players hire a healer companion, who heals the most hurt player or companion near it instead of fighting. This is a server setting.");
             HealerHealAmount = Bind(SecContent, "Healer heal amount", 0f,

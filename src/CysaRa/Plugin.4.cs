@@ -177,7 +177,7 @@ namespace CysaRa
             // When both are on, this takes over from Seasons change daylight. It swings the same
             // 12 points, at its fullest mid summer and mid winter.
             Content.Daylight.FollowsYear = Bind(SecWorld, "Daylight follows the year", false,
-                "With Seasons on, the day grows and shrinks a little every day through the year instead of jumping at each new season: the longest day falls in the middle of summer and the longest night in the middle of winter, up to 12 points either side of Night length percent, and spring and autumn pass right through it. The whole day still lasts Day length seconds and sleeping still wakes you at dawn. It works on its own and takes over from Seasons change daylight when both are on. Off is the game's own way. This is a server setting.");
+                "With Seasons on, the day grows and shrinks a little every day through the year instead of jumping at each new season: the longest day falls in the middle of summer and the longest night in the middle of winter, up to 12 points either side of Night length percent, and spring and autumn pass right through it. The whole day still lasts Day length seconds and sleeping still wakes you at dawn. It works on its own and takes over from Seasons change daylight when both are on. Off, the night keeps to Night length percent, or steps with the seasons while Seasons change daylight is on. This is a server setting.");
 
             // recipes you can change
             RecipeTuning.RecipeChanges = Bind("9 - Crafting and inventory", "Recipe changes", "",

@@ -216,7 +216,7 @@ namespace CysaRa
                 "or standing within 3 m of the bellows, sends its power down the wind: fire burns, frost chills, lightning shocks, " +
                 "the light beam burns the dead harder, and water puts out fires and soaks foes. Fire and water together only make " +
                 "steam, and water makes the lightning reach further. Each carried power costs extra battery on top of the 1 unit a " +
-                "second. Buildings only burn when Rune flame burns buildings is on. Needs Rune bellows on. This is a server setting.");
+                "second. Buildings only burn when Rune flame burns buildings is on. Needs Rune bellows, Dvergr rune devices and Device batteries on. This is a server setting.");
             // A contraption is limited to 32 parts within 16 metres. The console words contraption
             // save and contraption spawn are spelled out here for players, so renaming the
             // commands means changing this text.
@@ -251,7 +251,7 @@ namespace CysaRa
                 "Makes contraptions act more like real machines. Bellows and rockets push from where they sit, so one on the side " +
                 "turns the body and two facing apart spin it. Wheels grip the ground so the body goes where they point instead of " +
                 "sliding sideways, and while the body runs on a battery the wheels drive it themselves, a quarter unit a second for " +
-                "each wheel on the ground. Hit a contraption with a weapon or an arrow to start or stop it. Put a piece down to glue " +
+                "each wheel on the ground. Hit a contraption with a weapon or an arrow to start or stop it. Let a piece go with the Ultrahand to glue " +
                 "it and it squares up with what you glue it to and closes the gap, so planks line up flush. Needs Contraptions, Grab and glue and Dvergr rune devices on. " +
                 "This is a server setting.");
             RuneFeel.Parts = Bind("0 - Features", "Rune springs and stakes", false,

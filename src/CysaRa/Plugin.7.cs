@@ -57,14 +57,14 @@ namespace CysaRa
             // This is an int percent from 5 to 95. With the default 65, the second head comes at
             // 65% health, which is 2600 of the default 4000.
             Content.HallowSettings.KingSecondStage = Range(SecWorld, "Hallow King second stage health", 65, 5, 95,
-                "The health, in percent, at which the Hallow King grows his second head. Needs Hallow Hunt, and Hallow King stages or Cinematic boss fights on. "
+                "The health, in percent, at which the Hallow King's second stage starts; he grows his second head there only with Hallow King stages on. Needs Hallow Hunt, and Hallow King stages or Cinematic boss fights on. "
                 + "This is a server setting.");
             // Both stage ranges allow 5 to 95 on their own, so this binding does not order them
             // against KingSecondStage. The description's "never above" has to hold where the value
             // is read. At the default 30, the third stage comes at 1200 of the default 4000
             // health.
             Content.HallowSettings.KingThirdStage = Range(SecWorld, "Hallow King third stage health", 30, 5, 95,
-                "The health, in percent, at which the Hallow King grows all five heads. Never above the second stage. "
+                "The health, in percent, at which the Hallow King reaches his third stage, growing all five heads with Hallow King stages on. Never above the second stage. "
                 + "Needs Hallow Hunt, and Hallow King stages or Cinematic boss fights on. This is a server setting.");
             // This toggle is independent of the stages, so roots and vines can run from full
             // health.
@@ -101,7 +101,7 @@ namespace CysaRa
             // each, so 6 drops at a 0.30 chance average 6 / 0.30 = 20 night kills. At 0, no
             // pumpkins drop and the King can only be called by the admin command.
             Content.HallowSettings.PumpkinChance = Range(SecWorld, "Hallow pumpkin chance", 30f, 0f, 100f,
-                "The chance, in percent, that a Greydwarf killed at night in the Black Forest drops a Hallow "
+                "The chance, in percent, that a wild Greydwarf killed at night in the Black Forest, from 10 October to 2 November once Eikthyr has fallen, drops a Hallow "
                 + "pumpkin. A Lost Head and a Hallow Shrine take 3 each, so at 30 about twenty kills bring the first "
                 + "King. 0 means none drop. Needs Hallow Hunt on. This is a server setting.");
         }
@@ -164,7 +164,7 @@ namespace CysaRa
                 + "Starting one more tells them to stop one first. This is a server setting.");
             // the key, prefs
             Content.Autobuild.Key = Config.Bind(SecBuild, "Autobuild key", KeyboardShortcut.Empty,
-                "Press it to open your Autobuild schematics, and again to close them. Needs Autobuild on. Empty turns the key off.");
+                "Press it to open your Autobuild schematics, and again to close them; while you place a ghost copy it drops the ghost and opens them again. Needs Autobuild, Contraptions, Grab and glue and Dvergr rune devices on. Empty turns the key off.");
         }
 
         // --- Item safe, 9 - Crafting and inventory
@@ -322,7 +322,7 @@ namespace CysaRa
                 "When Valheim updates to a version this CysaRa was not tested on, CysaRa leaves "
                 + "its hooks into world saving, world loading and the game's object data off for that "
                 + "session, so a changed game cannot cost you your world, and says so at the top left. "
-                + "Smooth world saves, the save and load stability fixes, worn paths, map sharing saves, "
+                + "Smooth world saves, the save and load stability fixes, Fix teleport ghosts, Fix log spam, worn paths, the server map share, "
                 + "the companion limit watch and network pacing sit out until a "
                 + "CysaRa update tested on that Valheim; everything else works. On, they run anyway. "
                 + "Only turn it on if you are sure the update left those parts alone. This is a server setting.");

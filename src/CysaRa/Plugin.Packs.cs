@@ -22,7 +22,7 @@ namespace CysaRa
             CysaRa.Content.LootRarity.CurseChance = Range(SecWorld, "Loot rarity curse chance", 0, 0, 100,
                 "The chance in a hundred that a rarity piece comes cursed, when found or when its marks are drawn again at the enchanting table. 0 curses nothing. Needs Loot rarity. This is a server setting.");
             CysaRa.Content.LootRarity.Strength = Range(SecWorld, "Loot rarity strength", 1f, 0f, 5f,
-                "How strong the marks and kinds on rarity gear are, as a multiplier: 1 is as made, 0 takes their strength away. This is a server setting.");
+                "How strong the marks and kinds on rarity gear and the bites of loot set powers are, as a multiplier: 1 is as made, 0 takes their strength away, though all-or-nothing marks such as wards and comfort stay whole. Needs Loot rarity or Loot sets. This is a server setting.");
             CysaRa.Content.LootRarity.Chance = Range(SecWorld, "Loot rarity chance", 0, 0, 100,
                 "How often a creature that drops no gear of its own drops a piece of rarity gear from its land: a twenty-fifth of this is its chance in a hundred, doubled for each star, and a boss always does. 0 drops none. Needs Loot rarity and Loot rarity adds gear to creature drops. This is a server setting.");
             CysaRa.Content.LootRarity.CreatureGear = Bind(SecWorld, "Loot rarity adds gear to creature drops", false,

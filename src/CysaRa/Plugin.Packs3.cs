@@ -274,7 +274,7 @@ namespace CysaRa
         private void BindPackBlueprints()
         {
             CysaRa.Content.Blueprints.Enabled = Bind(SecBuild, "Blueprints", false,
-                "Lets you save an area of built pieces as a blueprint with the blueprint console command and put it down again elsewhere, as finished pieces or as plans. This is a server setting.");
+                "Lets you save an area of built pieces as a blueprint with the blueprint console command and put it down again elsewhere: as plans, which need Builder plans enabled, or as finished pieces with Free building on or as an admin. This is a server setting.");
             CysaRa.Content.Blueprints.MaxPieces = Range(SecBuild, "Blueprint most pieces", 500, 1, 5000,
                 "The most pieces one blueprint may hold. Needs Blueprints. This is a server setting.");
             CysaRa.Content.Blueprints.SelectKey = Config.Bind(SecBuild, "Blueprint select key", KeyboardShortcut.Empty,
@@ -365,7 +365,7 @@ namespace CysaRa
             CysaRa.Content.BokrPowers.Meteors = Bind(SecWorld, "Bokr meteors", false,
                 "In his third stage Bokr brings a rain of meteors down on his foes nearby. Needs Bokr boss or All CysaRa bosses, and Bokr stages. This is a server setting.");
             CysaRa.Content.BokrPowers.MeteorCount = Range(SecWorld, "Bokr meteor count", 4, 1, 20,
-                "How many meteors fall in each of Bokr's rains. Needs Bokr boss or All CysaRa bosses, Bokr stages and Bokr meteors. This is a server setting.");
+                "How many meteors fall in each of Bokr's rains; Boss scaling can raise it. Needs Bokr boss or All CysaRa bosses, Bokr stages and Bokr meteors. This is a server setting.");
             CysaRa.Content.BokrPowers.MeteorDamage = Range(SecWorld, "Bokr meteor damage", 90f, 1f, 1000f,
                 "How hard each of Bokr's meteors hits. Needs Bokr boss or All CysaRa bosses, Bokr stages and Bokr meteors. This is a server setting.");
             CysaRa.Content.BokrPowers.MeteorRest = Range(SecWorld, "Bokr meteor seconds", 25f, 5f, 300f,
@@ -658,7 +658,7 @@ namespace CysaRa
             CysaRa.Content.ChestNames.Colours = Bind(SecChests, "Chest name colours", false,
                 "Chests can be given a colour, kept on the chest itself. This is a server setting.");
             CysaRa.Content.ChestNames.ColourKey = Config.Bind(SecChests, "Chest colour key", KeyboardShortcut.Empty,
-                "Press it while you look at a chest to change its colour. Needs Chest name colours. Empty turns the key off.");
+                "Press it while you look at a chest to change the colour of its name. Needs Chest name colours. Empty turns the key off.");
         }
 
         /// <summary>Binds the chest snap points' player option, beside Chest snap points.</summary>

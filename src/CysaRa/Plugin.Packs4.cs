@@ -189,7 +189,7 @@ namespace CysaRa
         private void BindPackDragonFury()
         {
             CysaRa.Content.DragonFury.Enabled = Bind(SecWorld, "Wild dragon fury", false,
-                "Wild dragons attack with a volley of elemental breath, then meteors or lightning, then a ring of the element's ground effects around their target, which hurt and push whoever is in reach. Needs Wild dragons. This is a server setting.");
+                "Wild dragons attack with a volley of elemental breath, then meteors or lightning (the swamp dragon's poison has neither), then a ring of the element's ground effects around their target, which hurt and push their foes in reach. Needs Wild dragons. This is a server setting.");
         }
 
         /// <summary>Binds the bow draw bar, under the key PersonalChoice names.</summary>

@@ -136,7 +136,7 @@ namespace CysaRa
         private void BindPackLegendPresence()
         {
             CysaRa.Content.LegendPresence.Wanted = Config.Bind(SecWorld, "Legendary presence", true,
-                "An awake legendary you wield bursts with its element where it hits, glows at the weapon hand from the second tier, and from the fourth tier rings the ground where it lands. Off hides these effects.");
+                "An awake legendary you wield bursts with its element where it hits, glows at the weapon hand from the second tier, and from the fourth tier rings the ground where it lands. Off hides these effects, and so does the Light level of legendary effects.");
         }
 
         /// <summary>Binds the raven's rumours of where the supporter legendaries sleep.</summary>
@@ -202,7 +202,7 @@ namespace CysaRa
         private void BindPackLootAwaken()
         {
             CysaRa.Content.LootAwaken.Enabled = Bind(SecWorld, "Marks awaken", false,
-                "A piece of rarity gear can come with one mark asleep, which wakes after enough kills with the piece on and then grows a rank every hundred kills up to its cap. Needs Loot rarity more marks. This is a server setting.");
+                "A piece of Epic or Legendary rarity gear can come with one mark asleep, which wakes after enough kills with the piece on and then grows a rank every hundred kills up to its cap. Needs Loot rarity and Loot rarity more marks. This is a server setting.");
         }
 
         /// <summary>Binds Haldor's sealed bundles; the key is the one the pilots name.</summary>
@@ -239,7 +239,7 @@ namespace CysaRa
         private void BindPackLootRunes()
         {
             CysaRa.Content.LootRunes.Enabled = Bind(SecWorld, "Rune sockets", false,
-                "Rare, epic and legendary weapons and armour get one, two and three rune sockets, and Elder Runes drop that set a power in them. Needs Loot rarity. This is a server setting.");
+                "Rare, epic and legendary weapons and armour get one, two and three rune sockets, and, with Enchanting on too, Elder Runes drop that set a power in them. Needs Loot rarity. This is a server setting.");
             CysaRa.Content.LootRunes.Salvage = Bind(SecWorld, "Enchanting breaks down gear", false,
                 "At the enchanting table a piece of rarity gear can be broken down into runestones by its tier, giving back any runes set in it. Needs Enchanting and Loot rarity. This is a server setting.");
         }
@@ -248,7 +248,7 @@ namespace CysaRa
         private void BindPackLootSets()
         {
             CysaRa.Content.LootSets.Enabled = Bind(SecWorld, "Loot sets", false,
-                "Rarity gear can drop as a piece of a named set, whose worn pieces add bonuses and, with a full set, powers. Needs Loot rarity, or Another mod handles loot rarity, or Loot sets beside Epic Loot while Loot rarity stands aside for another mod. This is a server setting.");
+                "A boss that falls can leave a piece of gear from its named set, whose worn pieces add bonuses and, for most sets, a power once the set is full. Needs Loot rarity, or Another mod handles loot rarity, or Loot sets beside Epic Loot while Loot rarity stands aside for another mod. This is a server setting.");
             CysaRa.Content.LootSets.BesideOthers = Bind(SecWorld, "Loot sets beside Epic Loot", false,
                 "While another mod such as Epic Loot rolls the loot and Loot rarity stands aside, set pieces still drop beside it. Needs Loot sets. This is a server setting.");
         }
@@ -479,7 +479,7 @@ namespace CysaRa
             CysaRa.Content.MosskinPowers.VineReach = Range(SecWorld, "Mosskin vine cage reach", 20f, 5f, 60f,
                 "How near Mosskin, in metres, a player must be for the vines to come up under them. Needs Mosskin boss or All CysaRa bosses, and Mosskin vine cage. This is a server setting.");
             CysaRa.Content.MosskinPowers.VineRest = Range(SecWorld, "Mosskin vine cage seconds", 25f, 3f, 120f,
-                "The least time, in seconds, between two of Mosskin's vine cages. Needs Mosskin boss or All CysaRa bosses, and Mosskin vine cage. This is a server setting.");
+                "The least time, in seconds, between two of Mosskin's vine cages, divided at each rage step by Mosskin rage attack rate step. Needs Mosskin boss or All CysaRa bosses, and Mosskin vine cage. This is a server setting.");
         }
 
         /// <summary>

@@ -185,7 +185,7 @@ namespace CysaRa
             CysaRa.Content.SeaTime.WaveRate = Range("10 - Sailing", "Sea hazard wave rate", 1f, 0f, 5f,
                 "How often big waves rise, as a multiplier: 1 is as made, 0 none. Needs Sea hazards. This is a server setting.");
             CysaRa.Content.SeaTime.SpoutRate = Range("10 - Sailing", "Sea hazard spout rate", 1f, 0f, 5f,
-                "How often water spouts rise in a storm, as a multiplier: 1 is as made, 0 none. Needs Sea hazards. This is a server setting.");
+                "How often water spouts rise in a storm once Moder is dead, as a multiplier: 1 is as made, 0 none. Needs Living Water and Sea hazards. This is a server setting.");
             CysaRa.Content.SeaTime.PoolRate = Range("10 - Sailing", "Sea hazard whirlpool rate", 1f, 0f, 5f,
                 "How often whirlpools open, as a multiplier: 1 is as made, 0 none. Needs Living Water and Sea hazards. This is a server setting.");
             CysaRa.Content.SeaTime.DebrisRate = Range("10 - Sailing", "Sea hazard drift rate", 1f, 0f, 5f,
@@ -397,7 +397,7 @@ namespace CysaRa
         private void BindPackShipKit()
         {
             CysaRa.Content.ShipKit.Enabled = Bind("10 - Sailing", "Longship upgrades", false,
-                "A plain longship can be fitted with parts, such as a mast that lowers, a lantern, new sails, a tent, shields, a hold and a brazier, paid in materials and gated by the sailing skill. What was paid comes back in crates when the ship is lost or taken apart. This is a server setting.");
+                "A plain longship can be fitted with parts, such as a mast that lowers, a lantern, new sails, a tent, shields, a hold and a brazier, paid in materials and gated by the Sailing skill while that skill is on. What was paid comes back in crates when the ship is lost or taken apart. This is a server setting.");
             CysaRa.Content.ShipKit.CostScale = Range("10 - Sailing", "Longship upgrade cost", 1f, 0f, 3f,
                 "What longship upgrades cost, as a multiplier on their materials: 1 is as listed, 0 makes them free. Needs Longship upgrades. This is a server setting.");
             CysaRa.Content.ShipKit.ShieldPaint = Bind("10 - Sailing", "Longship shield colours", false,
@@ -423,7 +423,7 @@ namespace CysaRa
         private void BindPackShipPlanks()
         {
             CysaRa.Content.ShipPlanks.Enabled = Bind("10 - Sailing", "Ship hull planks", false,
-                "A ship from the shipyard wears plank by plank: holes slow her and leak her health, and wood and resin in her hold or a repair mend them. Needs Shipyard. This is a server setting.");
+                "A ship from the shipyard wears plank by plank: holes slow her under sail and leak her health, and a repair, or wood and resin in her hold when she is fitted with Stores, mend them. Needs Shipyard. This is a server setting.");
         }
 
         /// <summary>

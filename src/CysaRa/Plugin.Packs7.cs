@@ -297,7 +297,7 @@ namespace CysaRa
             CysaRa.Content.TamePens.Enabled = Bind(SecQoL, "Tame pen pieces", false,
                 "Adds pen pieces for tames: a feeder, a water trough and a hay bale. Tames near a water trough stay fed longer and eggs near a hay bale hatch sooner. This is a server setting.");
             CysaRa.Content.TamePens.Separate = Bind(SecQoL, "Separate tame and companion feeders", false,
-                "Tames eat only from tame feeders and companions only from their own. Needs Tame pen pieces. This is a server setting.");
+                "Tames stop eating from companion feeders and keep to tame feeders and chests; companions never eat from tame feeders anyway. Needs Tame pen pieces and Tames eat from nearby chests. This is a server setting.");
             CysaRa.Content.TamePens.FeederLook = Choice(SecQoL, "Tame feeder look", "Trough", new[] { "Trough", "Chest" },
                 "Whether the tame feeder looks like a trough or a chest. Needs Tame pen pieces. This is a server setting.");
         }
@@ -606,7 +606,7 @@ namespace CysaRa
         private void BindPackUnderwaterGuardians()
         {
             CysaRa.Content.UnderwaterGuardians.Enabled = Bind("10 - Sailing", "Sea guardians", false,
-                "Lampreys and serpent whelps live down in the sea and guard the wreck chests, pearls and coral, and wreck chests refill with a chance of deep mead or a treasure chart. Needs Underwater world and the diving gear. Off leaves the whole sea quiet. This is a server setting.");
+                "Lampreys and serpent whelps live down in the sea and guard the wreck chests, pearls and coral, and wreck chests refill with a chance of deep mead, or, with Sea charts on, of a treasure chart or a sea chart. Needs Underwater world and the diving gear. Off leaves the whole sea quiet. This is a server setting.");
         }
 
         /// <summary>

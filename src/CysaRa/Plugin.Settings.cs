@@ -423,13 +423,13 @@ namespace CysaRa
             ItemsPortalsNeverCarry = Bind(SecWorld, "Items portals never carry", "",
                 "Items, by name apart by commas, that no portal lets through, even when Portals carry everything is on. This is a server setting.");
             CartsThroughPortals = Bind(SecWorld, "Carts through portals", false,
-                "A cart you pull goes through a portal with you. This is a server setting.");
+                "A cart you pull goes through a portal with you, though not by travel stone, and with Portal perks follow tiers on only through the silver portal and better. This is a server setting.");
             EnemiesAtPortals = Bind(SecWorld, "Enemies at portals", "",
                 "What alerted enemies near a portal do: Block the portal stops it opening while they are near, Come through lets them follow you. Empty is the game's own. This is a server setting.");
             PortalPerksFollowTiers = Bind(SecWorld, "Portal perks follow tiers", false,
                 "Each tier of portal brings its own perks, shown when you look at it: tames and enemies follow from iron, carts from silver, and Portal toll is halved at iron and gone from silver; lower portals, the game's own too, leave them behind. Each perk still needs its own setting: Tames follow through portals, Enemies at portals set to Come through, Carts through portals. This is a server setting.");
             FasterPortalTravel = Bind(SecWorld, "Faster portal travel", "Off",
-                "Shortens the fade and the wait at the far side of a portal trip: Quick for every portal, By portal tier more for higher tiers, Off is the game's own. This is a server setting.");
+                "Shortens the fade and the wait at the far side of a portal trip: Quick for every portal, By portal tier more for each higher tier from the Bronze portal up to the Portal station, while a trip through the game's own portal or the Black metal portal is left as the game makes it, Off is the game's own. The tiers need Tiered portals enabled. This is a server setting.");
             PortalStations = Bind(SecWorld, "Portal stations", "Off",
                 "Off is the game's own. Stations adds a portal tier that works as a station, when Tiered portals enabled is on; Stations and travel stone adds the travel stone too, which opens the portal picker wherever you are, to travel to a portal you choose. This is a server setting.");
             TravelStoneCooldown = Range(SecWorld, "Travel stone cooldown", 15, 1, 240,
@@ -560,7 +560,7 @@ namespace CysaRa
             ExcavationMaxSize = Range(SecBuild, "Excavation max size", 100f, 4f, 100f,
                 "The biggest room, in metres across, the excavation window can dig out at once (4 to 100). Needs Excavation. This is a server setting.");
             ExcavationMaxDepth = Range(SecBuild, "Excavation max depth", 8f, 8f, 30f,
-                "The deepest, in metres, the excavation window can dig (8 to 30). Needs Excavation. This is a server setting.");
+                "The deepest, in metres, the excavation window can dig, and the highest it can raise a mound, hill, dome, terrace or ramp (8 to 30). Needs Excavation. This is a server setting.");
             TerrainHeightLimit = Bind(SecBuild, "Terrain height limit", 0f,
                 "How far, in metres, the ground may be raised or lowered from where it was made (8 to 64). 0 keeps the game's own 8. This is a server setting.");
             SeaLevelOffset = Range(SecBuild, "Sea level offset", 0f, -4f, 4f,
@@ -760,7 +760,7 @@ namespace CysaRa
             ShowBeehivePollinationRange = Own(Config.Bind(SecCraft, "Show beehive pollination range", false,
                 "Looking at a beehive shows the area in which it speeds up crops. On a server that controls player options, the server's value is used while you are connected."), false);
             FireNeedsOpenSpace = Bind(SecCraft, "Fire needs open space", 1f,
-                "How much room around a fire the game asks for before it burns (0 to 1): 1 is the game's own check, 0 lets fires burn anywhere. This is a server setting.");
+                "How much room around a fire the game asks for before it burns (0 to 1): 1 is the game's own check, 0 asks for none, so a fire burns however closed in it is. This is a server setting.");
             SmokeSize = Bind(SecCraft, "Smoke size", 1f,
                 "How big the smoke from fires is (0 to 2). 0 makes fires give no smoke; 1 is the game's own. This is a server setting.");
             TamingTimeMultiplier = Bind(SecCraft, "Taming time multiplier", 1f,
@@ -808,7 +808,7 @@ namespace CysaRa
             FlashbangStrength = Config.Bind(SecCombat, "Flashbang strength", 1f,
                 "How strongly a flashbang's burst reaches you on your own machine, the flash on your screen and the lowered game sound alike (0 to 1). 1 is as made. Needs Flashbangs.");
             FlashbangDaze = Bind(SecCombat, "Flashbang daze", 0f,
-                "How many seconds a flashbang dazes the creatures it catches. 0 turns the daze off. Needs Flashbangs. This is a server setting.");
+                "How many seconds a flashbang dazes the creatures it catches, tames aside and bosses only with Flashbang daze bosses on. 0 turns the daze off. Needs Flashbangs. This is a server setting.");
             FlashbangDazeBosses = Bind(SecCombat, "Flashbang daze bosses", false,
                 "Flashbangs daze bosses too. Needs Flashbangs. This is a server setting.");
             DualWieldTwoHanded = Bind(SecCombat, "Dual wield two handed", false,
@@ -856,7 +856,7 @@ namespace CysaRa
             HuntingGlowAllowed = Bind(SecCombat, "Hunting glow allowed", false,
                 "Lets players turn on the hunting glow, which lights up animals near them with the Hunting skill. Needs Hunting skill. This is a server setting.");
             HuntingGlowRange = Bind(SecCombat, "Hunting glow range", 0f,
-                "How far, in metres, the hunting glow reaches at full Hunting skill (at least 15). It grows from a quarter of that at skill 0. Needs Hunting skill and Hunting glow allowed. This is a server setting.");
+                "How far, in metres, the hunting glow reaches at full Hunting skill (at least 15). It grows from a quarter of that at skill 0. Needs Hunting skill, Hunting glow allowed and the player's own Hunting glow. This is a server setting.");
             CreatureStarChanceMultiplier = Bind(SecCombat, "Creature star chance multiplier", 1f,
                 "Multiplies the chance that a creature spawns with stars (at most 100 percent). 1 is the game's own. This is a server setting.");
             FallDamageMultiplier = Range(SecCombat, "Fall damage multiplier", 1f, 0f, 5f,
@@ -886,9 +886,9 @@ namespace CysaRa
             CompanionHealthMultiplier = Bind(SecContent, "Companion health multiplier", 1f,
                 "Multiplies companions' health. 1 is as made. This is a server setting.");
             CompanionLevel = Bind(SecContent, "Companion level", 1,
-                "The level a newly hired companion starts at. 1 is a plain companion with no stars. This is a server setting.");
+                "The level a newly hired companion starts at. 1 is a plain companion with no stars. Not used when Companion keep levels brings back a level kept for that kind of companion. This is a server setting.");
             CompanionGear = Bind(SecContent, "Companion gear", "",
-                "Items, by name apart by commas, every new companion is given. Empty gives each kind its own gear. This is a server setting.");
+                "Items, by name apart by commas, every new companion is given. Empty gives each kind its own gear, or the gear of its level with Companion gear by level on. This is a server setting.");
             CompanionRecallDistance = Bind(SecContent, "Companion recall distance", 0f,
                 "Companions following you within this many metres, at least 15, come through a portal with you. 0 leaves them behind unless Tames follow through portals is on, which brings those within 15 metres. This is a server setting.");
             CompanionScaleToSkill = Bind(SecContent, "Scale companion to player skill", false,
@@ -1087,7 +1087,7 @@ namespace CysaRa
             BagRowsBeyondNine = Bind("9 - Crafting and inventory", "Bag rows past 9", 0,
                 "How many more rows pockets and backpacks may give the bag past the game's limit of 9. Rows that still hold items are kept until emptied. This is a server setting.");
             ItemDurabilityLossMultiplier = Bind("9 - Crafting and inventory", "Item durability loss multiplier", 1f,
-                "Multiplies how fast weapons and tools lose durability: 0.5 is half as fast, 0 never. 1 is the game's own. This is a server setting.");
+                "Multiplies how fast weapons and tools lose durability: 0.5 is half as fast, 0 never. Items left out of durability changes and Items that burn out, torches by default, keep the world's own rate. 1 is the game's own. This is a server setting.");
             QuickSlotsAnyItem = Own(Config.Bind("9 - Crafting and inventory", "Quick slots take any item", false,
                 "The food slots of the equipment panel take any item, not only food; the quick slots take any item either way. On a server that controls player options, the server's value is used while you are connected."), false);
             QuickStackOnlyWhenOpen = Own(Config.Bind("9 - Crafting and inventory", "Quick-stack only with a bag or chest open", false,
@@ -1095,7 +1095,7 @@ namespace CysaRa
             QuickStackHotbar = Own(Config.Bind("9 - Crafting and inventory", "Quick-stack takes the hotbar", false,
                 "Quick stack also puts away matching items from your hotbar, the top row of your bag. On a server that controls player options, the server's value is used while you are connected."), false);
             RecyclingEnabled = Bind("9 - Crafting and inventory", "Recycling", false,
-                "Lets you break crafted items back down into part of their materials, with the recycle key, the recycle chest key or the Recycle tab at a crafting station. This is a server setting.");
+                "Lets you break crafted items back down into part of their materials, with the recycle key, the recycle chest key or, with Recycle tab on, the Recycle tab at a crafting station. This is a server setting.");
             RestockFoodTo = Own(Config.Bind("9 - Crafting and inventory", "Restock food and meads to", 0,
                 "How many of each food and mead restock fills a stack to. 0 fills it to a full stack. On a server that controls player options, the server's value is used while you are connected."), 0);
         }

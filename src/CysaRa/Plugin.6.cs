@@ -133,7 +133,7 @@ namespace CysaRa
                 "2 units a second from the battery in the power socket. With Rune emitters on it also sets off the emitters fitted to the ship. Spraying needs Rune water mouth, Dvergr rune devices and Device batteries. Empty turns the key off.");
             RuneArms.ShootKey = Config.Bind("10 - Sailing", "Rune cannon key", KeyboardShortcut.Empty,
                 "Press it while you steer a ship with a Skotbelgr to fire the cannon that faces where you look. Each shot burns " +
-                "8 units from the battery in the power socket. On foot, with Contraptions on, it fires the cannon of the nearest contraption instead. Needs Rune cannon, Dvergr rune devices and Device batteries. Empty turns the key off.");
+                "8 units from the battery in the power socket. On foot, with Contraptions and Grab and glue on, it fires the cannon of the nearest contraption instead. Needs Rune cannon, Dvergr rune devices and Device batteries. Empty turns the key off.");
         }
 
         // Rune rockets and the device batteries, the rune lights and the rune stakes.
@@ -225,7 +225,7 @@ namespace CysaRa
                 "down a piece you carry so it touches another piece and the two become a contraption. Glue on more planks, beams, " +
                 "stone, or the new part pieces from the hammer: a wheel, a battery cradle, a bellows, a lift bladder, a glider " +
                 "wing, a fuse bomb, a water mouth and a shock stone. Seat a Device Battery in the cradle and use the contraption, " +
-                "or press the Rune bellows key near it, to run everything on it at once: bellows push the way they face, water " +
+                "or, with Rune bellows on, press the Rune bellows key near it, to run everything on it at once: bellows push the way they face, water " +
                 "mouths spray, shock stones strike nearby foes and the Runaljos lights come on. Hold the Rune lift key near one with " +
                 "lift bladders to lift it. Wings make it glide once it is in the air and moving, wheels let it roll, wood floats and " +
                 "stone sinks, and a hard knock sets off any fuse bomb on it, bigger with a fuller battery and tamed by a running " +
@@ -242,9 +242,9 @@ namespace CysaRa
                 "a second, but only near the ground, so it is no balloon. The Jafnsteinn is a level stone that calms pitch and roll " +
                 "on any contraption, in the air too, for 0.2 units a second. The Fylgivagn is a homing crate that makes the " +
                 "contraption follow whoever glued it and stop 4 m away, for half a unit a second. The sled runner is a low friction " +
-                "floor, so a contraption slides along on one or two runners, and the big Hvel is a wheel half as big again as the " +
-                "small one. Needs Contraptions, Dvergr rune devices and Device batteries on. Off hides the parts from the hammer, " +
-                "and ones already glued on do nothing. This is a server setting.");
+                "floor, so a contraption slides along on one or two runners, and the big Hvel is a wheel 1.6 times the size of the " +
+                "small one. Needs Grab and glue, Contraptions, Dvergr rune devices and Device batteries on. Off hides the parts from the hammer, " +
+                "and the four stones already glued on do nothing, though glued runners still slide and a glued Hvel still rolls. This is a server setting.");
             // Each wheel on the ground draws a quarter unit a second, so four grounded wheels take
             // 1 unit a second.
             RuneFeel.Lively = Bind("0 - Features", "Lively contraptions", false,

@@ -13,7 +13,7 @@ namespace CysaRa
                 "Adds the Hallow Hunt for Halloween, in the Black Forest once this world has beaten Eikthyr. "
                 + "The Hallow King, a huge tree with a jack-o'-lantern head in blue fire, a rusted scythe and a spiked "
                 + "mace, comes when you lay a Lost Head on a Hallow Shrine at night. Greydwarfs killed at night in the "
-                + "Black Forest drop the Hallow pumpkins you need for the head and the shrine. Build the shrine with "
+                + "Black Forest from 10 October to 2 November drop the Hallow pumpkins you need for the head and the shrine; outside those dates the Hunt's own creatures, the King too, drop nothing. Build the shrine with "
                 + "the hammer, and make the Hallow Crown and the Rusted Scythe from the embers the King drops. Admins "
                 + "can call him with cysara hallow king. Off stops anything new, and what you already have stays "
                 + "yours. This is a server setting.");
@@ -140,9 +140,9 @@ namespace CysaRa
             // brings back the 32-part contraption.
             Content.Autobuild.Enabled = Bind("0 - Features", "Autobuild", false,
                 "Adds Autobuild, the Zelda way to build a contraption again from a saved plan. Press the Autobuild "
-                + "key to open your schematics. Look at a contraption and press Save current to keep it, and you get "
-                + "a Construct scroll for it that you can give to a friend, who reads it to add it to their own "
-                + "list. Pick Build and a ghost copy follows where you look, green where it fits and red where it "
+                + "key to open your schematics. Look at a contraption and press Save the one in front of you to keep it, and you get "
+                + "an Autobuild scroll for it that you can give to a friend, who reads it to add it to their own "
+                + "list. Pick Build it and a ghost copy follows where you look, green where it fits and red where it "
                 + "would go into the ground or into another piece. Left click builds it and pays the materials from "
                 + "your bag and, with Craft from nearby chests on, from the chests around you. Right click cancels, "
                 + "the mouse wheel turns it and the alternate place key with the wheel raises it. Rename and Delete "
@@ -161,7 +161,7 @@ namespace CysaRa
             // once, not how many are built.
             Content.Autobuild.RunningCap = Range(SecBuild, "Running contraptions per player", 3, 1, 10,
                 "How many contraptions built by one player can run at the same time while Autobuild is on. "
-                + "Starting one more tells them to stop one first. This is a server setting.");
+                + "Starting one more tells them to stop one first. Needs Autobuild, Contraptions, Grab and glue and Dvergr rune devices on. This is a server setting.");
             // the key, prefs
             Content.Autobuild.Key = Config.Bind(SecBuild, "Autobuild key", KeyboardShortcut.Empty,
                 "Press it to open your Autobuild schematics, and again to close them; while you place a ghost copy it drops the ghost and opens them again. Needs Autobuild, Contraptions, Grab and glue and Dvergr rune devices on. Empty turns the key off.");
@@ -408,14 +408,14 @@ namespace CysaRa
             Content.Audulfr.SceptreChance = Range(SecWorld, "Audulfr Gullsproti chance", 20, 0, 100,
                 "The chance, in percent, that Auðúlfr leaves Gullsproti, his sceptre, for each player close by "
                 + "when he falls. Every fall that leaves nothing counts, and the fourth one in a row is sure. "
-                + "Once you carry one, the chance drops to a quarter and no fall is sure. 0 means only the sure fourth fall gives "
+                + "Once you carry one or have had one, the chance drops to a quarter and no fall is sure. 0 means only the sure fourth fall gives "
                 + "it. Needs Audulfr boss or All CysaRa bosses on. This is a server setting.");
             // This is rolled apart from SceptreChance and has its own count of empty falls, so a
             // player can get both blades from one fall.
             Content.Audulfr.SwordChance = Range(SecWorld, "Audulfr Úlfbrandr chance", 20, 0, 100,
                 "The chance, in percent, that Auðúlfr leaves Úlfbrandr, his wolf blade, for each player close by "
                 + "when he falls. It is rolled on its own, apart from Gullsproti, with its own count: every fall "
-                + "that leaves no Úlfbrandr counts, and the fourth one in a row is sure. Once you carry one, the "
+                + "that leaves no Úlfbrandr counts, and the fourth one in a row is sure. Once you carry one or have had one, no fall is sure and the "
                 + "chance drops to a quarter. 0 means only the sure fourth fall gives it. Needs Audulfr boss or All CysaRa bosses on. "
                 + "This is a server setting.");
             // the three stages and their powers, default off so the fight starts as it did

@@ -263,7 +263,7 @@ namespace CysaRa
         private void BindPackBlacksmithing()
         {
             CysaRa.Content.Blacksmithing.Enabled = Bind(SecWorld, "Blacksmithing skill", false,
-                "Adds the Blacksmithing skill: crafting and repairing raise it, gear you make carries your skill in it and repairs cost less as it grows. This is a server setting.");
+                "Adds the Blacksmithing skill: crafting and repairing raise it, gear you make carries your skill in it, and repairs cost less as it grows when Repair cost and Blacksmithing repair discount at skill 100 are above 0. This is a server setting.");
             CysaRa.Content.Blacksmithing.DurabilityAt100 = Range(SecWorld, "Blacksmithing durability at skill 100", 0, 0, 200,
                 "How much more durability, in percent, gear made at Blacksmithing 100 has; less skill gives a share of it. 0 adds none. Needs Blacksmithing skill. This is a server setting.");
             CysaRa.Content.Blacksmithing.RepairDiscountAt100 = Range(SecWorld, "Blacksmithing repair discount at skill 100", 0, 0, 100,
@@ -453,7 +453,7 @@ namespace CysaRa
             CysaRa.Content.BossRewards.Trophies = Bind(SecWorld, "Boss trophies", false,
                 "The mod's bosses leave a trophy for every player near the kill. This is a server setting.");
             CysaRa.Content.BossRewards.Powers = Bind(SecWorld, "Boss trophy powers", false,
-                "The trophies of the mod's bosses and of Eikthyr, the Elder, Bonemass, Moder and Yagluth each carry a timed power, taken like a Forsaken power. This is a server setting.");
+                "The trophies of the mod's bosses each carry a timed power, taken like a Forsaken power from an item stand a player built with the trophy on it; the game's bosses' trophies do that only with Forsaken power stands on. This is a server setting.");
             CysaRa.Content.BossRewards.Marks = Bind(SecWorld, "Boss marks", false,
                 "Each of the mod's bosses gives every player within 60 metres of its fall a lasting mark, kept by the server for each world, and the marks add up to a small bonus. This is a server setting.");
             CysaRa.Content.BossRewards.GameMarks = Bind(SecWorld, "Boss marks from the game's bosses", false,
@@ -758,7 +758,7 @@ namespace CysaRa
             CysaRa.Content.CompanionBarracks.NeedsHouse = Bind(SecContent, "Companions need a barracks", false,
                 "A household can only keep as many companions as its barracks house. Needs Companions. This is a server setting.");
             CysaRa.Content.CompanionBarracks.PerHouse = Range(SecContent, "Companions per barracks", 2, 1, 10,
-                "How many companions each barracks houses, never more than the companion limit. Needs Companions need a barracks. This is a server setting.");
+                "How many companions each barracks houses; a household never keeps more than Companions per player. Needs Companions and Companions need a barracks. This is a server setting.");
         }
 
         /// <summary>Binds companions resting in beds, the key HookGate and the class name.</summary>
@@ -786,7 +786,7 @@ namespace CysaRa
             CysaRa.Content.CompanionOptions.GardenersChestSeedsOnly = Bind(SecContent, "Gardeners plant only chest seeds", false,
                 "Gardener companions plant only seeds they take from chests. This is a server setting.");
             CysaRa.Content.CompanionOptions.CooksFoodBarrelsOnly = Bind(SecContent, "Cooks use only food barrels", false,
-                "Cook companions take what they cook with only from food and meat barrels, or from a chest named for that item. This is a server setting.");
+                "Cook and alchemist companions take what they cook and brew with only from food and meat barrels, or from a chest named for that item. Needs Companion jobs and Companions. This is a server setting.");
             CysaRa.Content.CompanionOptions.GardenSignReach = Range(SecContent, "Garden sign reach", 16f, 8f, 64f,
                 "How far, in metres, a garden sign marks the ground a gardener companion tends. Needs Companion jobs and Companions. This is a server setting.");
         }
@@ -856,7 +856,7 @@ namespace CysaRa
             CysaRa.Content.CompanionUnarm.Allowed = Bind(SecContent, "Companions can be unarmed", false,
                 "A key puts a companion's weapons away, then its gear, and fetches them back. Needs Companions. This is a server setting.");
             CysaRa.Content.CompanionUnarm.Key = Config.Bind(SecContent, "Companion unarm key", KeyboardShortcut.Empty,
-                "Press it while you look at your companion to put its weapons away, then its gear, then fetch them back. Needs Companions can be unarmed. Empty turns the key off.");
+                "Press it while you look at your companion to put its weapons away, then its gear, then fetch them back. Needs Companions can be unarmed and Companions. Empty turns the key off.");
         }
 
         /// <summary>Binds the Cooking skill bonuses; the switch is the key Step aside names.</summary>

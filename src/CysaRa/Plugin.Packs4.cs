@@ -249,7 +249,7 @@ namespace CysaRa
             CysaRa.Content.EquipmentSlots.QuickSwapBack = Own(Config.Bind(Packs4Inventory, "Quick slots swap back", false,
                 "Using a quick slot again to put away a weapon or tool drawn from it puts back what you held before." + Packs4OptionNote), false);
             CysaRa.Content.EquipmentSlots.UnlockAsYouProgress = Bind(Packs4Inventory, "Slots unlock as you progress", false,
-                "The extra equipment slots stay shut until the boss each one waits for has fallen. Off: every slot is open from the start. This is a server setting.");
+                "The extra equipment slots stay shut until the boss each one waits for has fallen. Off: every slot is open from the start. Needs Equipment and quick slots allowed and Equipment and quick slots. This is a server setting.");
             CysaRa.Content.EquipmentSlots.Quick1Key = Config.Bind(Packs4Inventory, "Quick slot 1 key", KeyboardShortcut.Empty,
                 "The key that uses the item in quick slot 1. Empty turns the key off. Needs Equipment and quick slots allowed and Equipment and quick slots.");
             CysaRa.Content.EquipmentSlots.Quick2Key = Config.Bind(Packs4Inventory, "Quick slot 2 key", KeyboardShortcut.Empty,
@@ -586,7 +586,7 @@ namespace CysaRa
         private void BindPackHerbWard()
         {
             CysaRa.Content.HerbWard.Enabled = Bind(SecWorld, "Herb ward", false,
-                "Adds the herb ward, a smouldering bundle of herbs built at the herb table that calms, warms or repels by the tonic burnt in it. Needs Herbalist skill. This is a server setting.");
+                "Adds the herb ward, a smouldering bundle of herbs built at the herb table that calms, warms or, with Hunting tonic on, repels by the tonic burnt in it. Needs Herbalist skill. This is a server setting.");
         }
 
         /// <summary>Binds the hoe height lock and slope; the key is the one Step aside and the hoe pilot name.</summary>
@@ -652,14 +652,14 @@ namespace CysaRa
         private void BindPackHorses()
         {
             CysaRa.Content.Horses.Enabled = Bind("0 - Features", "Horses", false,
-                "Adds horses, with their own saddle, that can be tamed and ridden. This is a server setting.");
+                "Adds horses, with their own saddle, that can be tamed and, with Mounts on, ridden. This is a server setting.");
         }
 
         /// <summary>Binds the household wheel; the key is the one Hook gate names.</summary>
         private void BindPackHouseholdControl()
         {
             CysaRa.Content.HouseholdControl.Allowed = Bind(SecContent, "Companion and tame commands", false,
-                "One key brings up a wheel to give orders to your companions and tames: call them, keep them where they are, set them to guard, give them a stance or a job, or send them to a work area. The companion pages need Companions. This is a server setting.");
+                "One key brings up a wheel to give orders to your companions and tames: call them, keep them where they are, set them to guard, give them a stance or a job, or send them to a work area. The companion pages need Companions, and the work area page needs Work area markers. This is a server setting.");
             CysaRa.Content.HouseholdControl.Key = Config.Bind(SecContent, "Companion and tame commands key", KeyboardShortcut.Empty,
                 "The key that brings up the wheel of orders for your companions and tames. Needs Companion and tame commands. Empty turns the key off.");
         }
@@ -798,7 +798,7 @@ namespace CysaRa
             CysaRa.Content.ItemMagnet.Radius = Range(SecQoL, "Item magnet radius", 0f, 0f, 40f,
                 "Items on the ground within this many metres are drawn towards you to be picked up, when that is further than the game's own pickup range. 0 turns the magnet off. This is a server setting.");
             CysaRa.Content.ItemMagnet.Key = Config.Bind(SecQoL, "Item magnet key", KeyboardShortcut.Empty,
-                "The key that turns the item magnet off and on again for you. Empty turns the key off.");
+                "The key that turns the item magnet off and on again for you. Needs Item magnet radius above 0. Empty turns the key off.");
             CysaRa.Content.ItemMagnet.OnlyCarried = Own(Config.Bind(SecQoL, "Item magnet only what you carry", false,
                 "The item magnet only draws in items of kinds you already carry." + Packs4OptionNote), false);
         }
@@ -936,9 +936,9 @@ namespace CysaRa
             CysaRa.Content.LanternPowers.Enabled = Bind("0 - Features", "Lantern Ring powers", false,
                 "The Lantern Ring casts powers from its slots, each on its own key, spending its charge. Needs Lantern Ring. This is a server setting.");
             CysaRa.Content.LanternPowers.CostScale = Range(SecWorld, "Lantern Ring power cost", 1f, 0f, 5f,
-                "How much charge the Lantern Ring's powers cost, as a multiplier. 1 is as made, 0 makes them free. Needs Lantern Ring powers. This is a server setting.");
+                "How much charge the Lantern Ring's powers cost, as a multiplier. 1 is as made, 0 makes them free. Needs Lantern Ring and Lantern Ring powers. This is a server setting.");
             CysaRa.Content.LanternPowers.DamageScale = Range(SecWorld, "Lantern Ring power damage", 1f, 0f, 5f,
-                "How hard the Lantern Ring's powers hit, as a multiplier. 1 is as made. Needs Lantern Ring powers. This is a server setting.");
+                "How hard the Lantern Ring's powers hit and how much their heals mend, as a multiplier. 1 is as made. Needs Lantern Ring and Lantern Ring powers. This is a server setting.");
             CysaRa.Content.LanternPowers.RestScale = Range(SecWorld, "Lantern Ring power rest", 1f, 0.1f, 5f,
                 "How long the Lantern Ring's powers rest between casts, as a multiplier. 1 is as made. Needs Lantern Ring powers. This is a server setting.");
         }
@@ -949,9 +949,9 @@ namespace CysaRa
             CysaRa.Content.LanternTeam.Support = Bind("0 - Features", "Ring support", false,
                 "A Lantern Ring power cast within 12 metres of a friend's lasting power gives their ring three fifths of its cost in charge, at most once every five seconds. Needs Lantern Ring and Lantern Ring powers. This is a server setting.");
             CysaRa.Content.LanternTeam.Team = Bind("0 - Features", "Ring team attacks", false,
-                "Lantern Ring powers cast by different players, friends or not, close together and within a few seconds join into stronger team attacks. Needs Lantern Ring powers. This is a server setting.");
+                "Lantern Ring powers cast by different players, friends or not, close together and within a few seconds join into stronger team attacks. Needs Lantern Ring powers and Lantern Ring. This is a server setting.");
             CysaRa.Content.LanternTeam.Scope = Choice("0 - Features", "Ring support reaches", "Party or guild", new[] { "Party or guild", "Anyone" },
-                "Who counts as a friend for Ring support and Ring team attacks: only your party or guild, or Anyone. This is a server setting.");
+                "Who counts as a friend for Ring support: only your party or guild, or Anyone. Ring team attacks pair any two players whatever this says. This is a server setting.");
         }
 
         /// <summary>Binds the leap stones; the key is the one the leap stone pilot and the Odin stones name.</summary>
@@ -972,7 +972,7 @@ namespace CysaRa
             CysaRa.Content.LegendCaches.MoveDays = Range(SecWorld, "Legendary caches move after days", 5, 1, 100,
                 "How many days a legendary cache stands before it is taken up and laid somewhere else. Needs Legendary caches and Supporter legendaries in loot. This is a server setting.");
             CysaRa.Content.LegendCaches.CircleSize = Range(SecWorld, "Legendary caches search circle", 120, 30, 700,
-                "The radius, in metres, of the circle that shows roughly where a legendary cache lies, seen from afar; close by it is down to 0.4 of that, and it shrinks with each stone read. Needs Legendary caches and Supporter legendaries in loot. This is a server setting.");
+                "The radius, in metres, of the circle that shows roughly where a legendary cache lies, seen from afar; close by it is down to 0.4 of that, and it shrinks with each stone read. Needs Legendary caches, Legendary rumours, Legendary rumours on the map and Supporter legendaries in loot. This is a server setting.");
         }
 
         /// <summary>Binds where legendaries are found; readers hold the share to 1 to 100 and take 100 when unbound.</summary>

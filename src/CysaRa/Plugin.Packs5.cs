@@ -232,7 +232,7 @@ namespace CysaRa
         private void BindPackLootMarksWards()
         {
             CysaRa.Content.LootMarksWards.Enabled = Bind(SecWorld, "Protection marks", false,
-                "Rarity armour can carry a ward mark that resists one kind of elemental damage, more so from the higher tiers, or a mark that adds to its heat resistance. Needs Loot rarity more marks. This is a server setting.");
+                "Rarity armour can carry a ward mark that resists one kind of elemental damage, more so from the higher tiers, or a mark that adds to its heat resistance. Needs Loot rarity more marks and Loot rarity. This is a server setting.");
         }
 
         /// <summary>Binds the rune sockets; "Rune sockets" is the key HookGate and the pilots name.</summary>
@@ -490,7 +490,7 @@ namespace CysaRa
         private void BindPackRedOne()
         {
             CysaRa.Content.RedOne.Enabled = Bind("0 - Features", "Red One boss", false,
-                "Adds the Red One, a boss built on the Charred warrior: a Wanderer's Eye, crafted at the black forge once Fader is down, laid on the saga stone calls him. He drops Gungnir, his trophy and materials. Off, as it starts, adds nothing unless All CysaRa bosses is on. This is a server setting.");
+                "Adds the Red One, a boss built on the Charred warrior: a Wanderer's Eye, crafted at the black forge once Fader is down, laid on the saga stone of the Red One's Rest calls him; that stone is only placed while Saga stones enabled is on. He drops Gungnir, his trophy and materials. Off, as it starts, adds nothing unless All CysaRa bosses is on. This is a server setting.");
             CysaRa.Content.RedOne.Health = Range(SecWorld, "Red One health", 30000f, 10f, 200000f,
                 "How much health the Red One has. With more players nearby he takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Red One boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.RedOne.Damage = Range(SecWorld, "Red One damage", 140f, 1f, 2000f,

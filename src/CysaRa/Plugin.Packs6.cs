@@ -77,9 +77,9 @@ namespace CysaRa
             CysaRa.Content.RingOath.Minutes = Range(SecWorld, "Ring oath minutes", 10f, 1f, 30f,
                 "How many minutes the bond of a sworn ring oath lasts. Needs Ring oath and Lantern Ring. This is a server setting.");
             CysaRa.Content.RingOath.DrainCut = Range(SecWorld, "Ring oath drain cut", 30f, 0f, 50f,
-                "How many percent less charge a ring drains while its bearer is bound by the oath. Needs Ring oath and Lantern Ring. This is a server setting.");
+                "How many percent less charge a ring drains while its bearer is bound by the oath. Needs Ring oath and Lantern Ring, and Lantern Ring flight or Lantern Ring powers. This is a server setting.");
             CysaRa.Content.RingOath.PowerUp = Range(SecWorld, "Ring oath power up", 10f, 0f, 25f,
-                "How many percent more damage ring powers do while their bearer is bound by the oath. Needs Ring oath and Lantern Ring. This is a server setting.");
+                "How many percent more damage ring powers do while their bearer is bound by the oath. Needs Ring oath, Lantern Ring and Lantern Ring powers. This is a server setting.");
             CysaRa.Content.RingOath.ShoutBonus = Range(SecWorld, "Ring oath shout bonus", 1f, 0f, 1f,
                 "How much a loudly spoken oath adds to its power up, from 0, where loudness counts for nothing, to 1, where a shouted oath adds up to half as much again. Needs Ring oath and Lantern Ring. This is a server setting.");
             CysaRa.Content.RingOath.Sensitivity = Own(Config.Bind(SecQoL, "Oath microphone sensitivity", -45f, new ConfigDescription(
@@ -183,7 +183,7 @@ namespace CysaRa
             CysaRa.Content.SeaTime.Hazards = Bind("10 - Sailing", "Sea hazards", false,
                 "Once Bonemass is dead, the longer a ship stays out on the open sea, the more hazards rise in deep water: big waves, drifting timber and ice, whirlpools and, after Moder, spouts in a storm. Needs Living Water. This is a server setting.");
             CysaRa.Content.SeaTime.WaveRate = Range("10 - Sailing", "Sea hazard wave rate", 1f, 0f, 5f,
-                "How often big waves rise, as a multiplier: 1 is as made, 0 none. Needs Sea hazards. This is a server setting.");
+                "How often big waves rise, as a multiplier: 1 is as made, 0 none. Needs Living Water and Sea hazards. This is a server setting.");
             CysaRa.Content.SeaTime.SpoutRate = Range("10 - Sailing", "Sea hazard spout rate", 1f, 0f, 5f,
                 "How often water spouts rise in a storm once Moder is dead, as a multiplier: 1 is as made, 0 none. Needs Living Water and Sea hazards. This is a server setting.");
             CysaRa.Content.SeaTime.PoolRate = Range("10 - Sailing", "Sea hazard whirlpool rate", 1f, 0f, 5f,
@@ -339,7 +339,7 @@ namespace CysaRa
         private void BindPackShipArms()
         {
             CysaRa.Content.ShipArms.Enabled = Bind("10 - Sailing", "Viking ship weapons", false,
-                "Ships from the shipyard can carry weapons: a harpoon on a line that hooks what it hits, a sling that lobs clay pots that burn where they break, and a war horn that spurs whoever blows it. Their hits spare tames and players, but a pot that breaks on another ship leaves fires on her deck that burn whoever stands in them, tames and players too. Needs Shipyard, and Sea combat to fire the harpoon and sling. This is a server setting.");
+                "Ships from the shipyard can carry weapons: a harpoon on a line that hooks what it hits, a sling that lobs clay pots that burn where they break, and a war horn that spurs every player aboard and the companions following them. Their hits spare tames and players, but a pot that breaks on another ship leaves fires on her deck that burn whoever stands in them, tames and players too. Needs Shipyard, and Sea combat to fire the harpoon and sling. This is a server setting.");
             CysaRa.Content.ShipArms.ReelKey = Config.Bind("10 - Sailing", "Harpoon reel key", KeyboardShortcut.Empty,
                 "Winds a hooked harpoon line in, or holds it. Empty turns the key off. Needs Viking ship weapons.");
             CysaRa.Content.ShipArms.CutKey = Config.Bind("10 - Sailing", "Harpoon cut key", KeyboardShortcut.Empty,
@@ -656,7 +656,7 @@ namespace CysaRa
             CysaRa.Content.SkillTuning.HuntingStalk = Range(SecPlayer, "Hunting skill stalking strength", 1f, 0f, 3f,
                 "How strong the Hunting skill's stalking is: at skill 100 and 1, you move a quarter faster while crouching with a bow, crossbow, spear or knife. Needs Hunting skill and Sneak skill bonuses. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.HuntingYield = Range(SecPlayer, "Hunting skill yield strength", 1f, 0f, 3f,
-                "How strong the Hunting skill's bigger yield is: at skill 100 and 1, prey you kill drops a quarter more for each star past the first. Needs Hunting skill and Hunting more meat from starred prey. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Hunting skill's bigger yield is: at skill 100 and 1, starred prey you kill drops a quarter more for each star it has. Needs Hunting skill and Hunting more meat from starred prey. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.Strength = Range(SecPlayer, "Strength skill strength", 1f, 0f, 3f,
                 "How strong the Strength skill's effect is: how much harder your bows and crossbows pull as the skill grows. Needs Bow strength. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
         }

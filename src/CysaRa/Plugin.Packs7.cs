@@ -655,7 +655,7 @@ namespace CysaRa
             CysaRa.Content.UpgradeTree.RespecCooldownMinutes = Range(SecWorld, "Upgrade tree respec cooldown minutes", 10, 0, 1440,
                 "How many minutes a character waits before taking back their upgrade tree points again. 0 sets no wait. Needs Upgrade tree. This is a server setting.");
             CysaRa.Content.UpgradeTree.Strength = Range(SecWorld, "Upgrade tree strength", 1f, 0f, 2f,
-                "How much each upgrade in the tree is worth, as a multiplier: 1 is as made, 0 gives nothing. Needs Upgrade tree. This is a server setting.");
+                "How much each upgrade in the tree is worth, as a multiplier: 1 is as made, 0 gives nothing but the comfort upgrade's 1 comfort, which is never scaled. Needs Upgrade tree. This is a server setting.");
         }
 
         /// <summary>Binds the crafting of the vault's armour pieces.</summary>
@@ -745,7 +745,7 @@ namespace CysaRa
             CysaRa.Content.VillageTalk.Enabled = Bind(SecWorld, "Village talk", false,
                 "You can ask a villager about their home and what it needs now to grow. Needs Village. This is a server setting.");
             CysaRa.Content.VillageTalk.RumourPins = Bind(SecWorld, "Village rumour pins", false,
-                "A rumour a villager tells you, or the camp of an errand they offer you, puts a pin on your map, roughly where the thing is, once. Needs Village talk. This is a server setting.");
+                "A rumour a villager tells you, or the camp of an errand they offer you, puts a pin on your map, roughly where the thing is, once. Needs Village talk and Village. This is a server setting.");
         }
 
         /// <summary>Binds the village sizes; they need Village.</summary>

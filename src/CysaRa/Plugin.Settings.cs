@@ -169,7 +169,7 @@ namespace CysaRa
             HoverStatsCreatures = Own(Config.Bind(SecQoL, "Hover stats creatures", false,
                 "With Hover stats on, creatures show their health when you look at them. On a server that controls player options, the server's value is used while you are connected."), false);
             ShowBugSmashers = Bind(SecQoL, "Show bug smashers", false,
-                "Sets up a stone at the start naming the players who helped find and fix CysaRa's bugs. This is a server setting.");
+                "Sets up a stone at the start for the players who helped find and fix CysaRa's bugs; this build carries no names, so it says nobody yet. This is a server setting.");
             AdminConsoleCommands = Bind(SecQoL, "Admin console commands", false,
                 "Lets admins use CysaRa's console commands while Admin devcommands is on. The host of a world may always use them. This is a server setting.");
             MapCursorCoordinates = Own(Config.Bind(SecQoL, "Map cursor coordinates", false,
@@ -209,7 +209,7 @@ namespace CysaRa
             HoverStatsPieces = Own(Config.Bind(SecQoL, "Hover stats build pieces", false,
                 "With Hover stats on, building pieces show their health and support. On a server that controls player options, the server's value is used while you are connected."), false);
             LetStaffHelp = Bind(SecQoL, "Let CysaRa staff help here", false,
-                "Lets CysaRa's staff (Hallvard Stone, Brironor and TorraRex) past the Admin panel Steam IDs list on this server while they play here, so they can help when they are admins. This is a server setting.");
+                "Lets CysaRa's staff past the Admin panel Steam IDs list on this server while they play here, so they can help when they are admins; this build lists no staff, so it lets no one past. This is a server setting.");
             PortalPickerOnUse = Own(Config.Bind(SecQoL, "Portal picker on E", false,
                 "Using a portal opens the destination picker, when Portal destination picker is on; with this off, the picker opens with use while holding the alternate place key instead. On a server that controls player options, the server's value is used while you are connected."), false);
             MapShipsAndPortals = Bind(SecQoL, "Ships and portals on the map", false,
@@ -479,7 +479,7 @@ namespace CysaRa
             ServerLeaderboard = Bind(SecWorld, "Server leaderboard", false,
                 "Keeps a leaderboard of what each player has done in this world, which everyone can open. This is a server setting.");
             LeaderboardKey = Config.Bind(SecWorld, "Leaderboard key", KeyboardShortcut.Empty,
-                "The key that opens the server leaderboard. With Contraptions on, pressed while you hold the Rune Hand or look at a contraption, it starts the Rune Hand tutorial instead. Empty turns the key off.");
+                "The key that opens the server leaderboard. With Contraptions, Grab and glue and Dvergr rune devices on, pressed while you hold the Rune Hand or look at a contraption, it starts the Rune Hand tutorial instead. Empty turns the key off.");
             DiplomacyKey = Config.Bind(SecWorld, "Diplomacy key", KeyboardShortcut.Empty,
                 "The key that opens the diplomacy table when Diplomacy is on, or else the realms window when Realms is on. Empty turns the key off.");
             RarityGlow = Own(Config.Bind(SecWorld, "Loot rarity glow", false,
@@ -507,7 +507,7 @@ namespace CysaRa
             HammerRepairsShipsAnywhere = Bind(SecBuild, "Hammer repairs ships anywhere", false,
                 "Ships can be repaired with the hammer anywhere, not only near a workbench. This is a server setting.");
             BoatRepairNeedsWorkbench = Bind(SecBuild, "Boat repair needs workbench", false,
-                "A ship still needs a workbench nearby to be repaired or taken apart, even where building needs no station. This is a server setting.");
+                "A ship still needs a workbench nearby to be repaired or taken apart, even where building needs no station. Needs Free building or Remove without station. This is a server setting.");
             AreaRepairRadius = Bind(SecBuild, "Area repair radius", 0f,
                 "One repair with the hammer mends every damaged piece within this many metres. 0 repairs one piece at a time, as the game does. This is a server setting.");
             BuildCameraAllowed = Bind(SecBuild, "Build camera", false,
@@ -560,7 +560,7 @@ namespace CysaRa
             ExcavationMaxSize = Range(SecBuild, "Excavation max size", 100f, 4f, 100f,
                 "The biggest room, in metres across, the excavation window can dig out at once (4 to 100). Needs Excavation. This is a server setting.");
             ExcavationMaxDepth = Range(SecBuild, "Excavation max depth", 8f, 8f, 30f,
-                "The deepest, in metres, the excavation window can dig, and the highest it can raise a mound, hill, dome, terrace or ramp (8 to 30). Needs Excavation. This is a server setting.");
+                "The deepest, in metres, the excavation window can dig, and the highest it can raise a mound, hill, dome, terrace or ramp (8 to 30), though the ground never moves further than Terrain height limit allows. Needs Excavation. This is a server setting.");
             TerrainHeightLimit = Bind(SecBuild, "Terrain height limit", 0f,
                 "How far, in metres, the ground may be raised or lowered from where it was made (8 to 64). 0 keeps the game's own 8. This is a server setting.");
             SeaLevelOffset = Range(SecBuild, "Sea level offset", 0f, -4f, 4f,
@@ -618,7 +618,7 @@ namespace CysaRa
             BuildingsDecayInRain = Bind(SecBuild, "Buildings decay in the rain", false,
                 "Wooden pieces out in the rain, not under a roof, are worn down by it over time. Off spares them from the rain. This is a server setting.");
             RainWearMultiplier = Bind(SecBuild, "Rain wear multiplier", 1f,
-                "The share of rain's wear that pieces left out in it take (0 to 1): 0.5 is half, 0 none. 1 is the game's own. This is a server setting.");
+                "The share of rain's wear that pieces left out in it take (0 to 1): 0.5 is half, 0 none. 1 is the game's own. Needs Buildings decay in the rain. This is a server setting.");
             WaterproofEnabled = Bind(SecBuild, "Waterproof pieces with tar or resin", false,
                 "Lets players waterproof built pieces with tar or resin, so rain no longer wears them down, using the waterproof key. This is a server setting.");
             WaterproofHolds = Bind(SecBuild, "Waterproof holds", false,
@@ -776,7 +776,7 @@ namespace CysaRa
             EnchantRerollKey = Config.Bind(SecCraft, "Enchant reroll key", KeyboardShortcut.Empty,
                 "The key that picks reroll on the enchanting table, as its button does; the reroll still waits for the confirm button, and pressing it again clears the pick. Empty turns the key off.");
             EnchantRaiseKey = Config.Bind(SecCraft, "Enchant raise key", KeyboardShortcut.Empty,
-                "The key that picks raise on the enchanting table, as its button does; the raise still waits for the confirm button, and pressing it again clears the pick. Empty turns the key off.");
+                "The key that picks raise on the enchanting table, as its button does; the raise still waits for the confirm button, and pressing it again clears the pick. Needs Enchanting. Empty turns the key off.");
             EnchantCleanseKey = Config.Bind(SecCraft, "Enchant cleanse key", KeyboardShortcut.Empty,
                 "The key that picks cleanse on the enchanting table, as its button does; the cleanse still waits for the confirm button, and pressing it again clears the pick. Empty turns the key off.");
             EnchantFocusKey = Config.Bind(SecCraft, "Enchant focus key", KeyboardShortcut.Empty,
@@ -836,7 +836,7 @@ namespace CysaRa
             WeaponReadoutAcross = Config.Bind(SecCombat, "Weapon readout across", 0f,
                 "How far across the screen the weapon readout sits when Weapon readout position is Custom. Needs Weapon readout.");
             WeaponReadoutUp = Config.Bind(SecCombat, "Weapon readout up", 0f,
-                "How far up the screen the weapon readout sits when Weapon readout position is Custom.");
+                "How far up the screen the weapon readout sits when Weapon readout position is Custom. Needs Weapon readout.");
             AmmoSwitchKey = Config.Bind(SecCombat, "Ammo switch key", KeyboardShortcut.Empty,
                 "The key that switches to the next kind of arrow or bolt you carry. Empty turns the key off.");
             LootingSkillEnabled = Bind(SecCombat, "Looting skill enabled", false,
@@ -880,7 +880,7 @@ namespace CysaRa
             CompanionLimit = Bind(SecContent, "Companions per player", 1,
                 "How many companions each player may have at once. This is a server setting.");
             CompanionLimitPerKind = Bind(SecContent, "Companion limit per kind", 0,
-                "How many companions of one kind (role) each player may have at once. 0 sets no limit per kind. This is a server setting.");
+                "How many companions of one kind (role) each player may have at once. 0 sets no limit per kind. Needs Companions. This is a server setting.");
             DismissOneCompanion = Bind(SecContent, "Dismiss one companion", false,
                 "Lets you dismiss one companion at a time, instead of all together. This is a server setting.");
             CompanionHealthMultiplier = Bind(SecContent, "Companion health multiplier", 1f,
@@ -908,7 +908,7 @@ namespace CysaRa
             BuilderWorkRange = Bind(SecContent, "Builder work range", 0f,
                 "How far, in metres, builder companions look around them for work: plans to build, pieces to repair, and fires and stations to fill. 0 keeps the built-in 20 metres. This is a server setting.");
             HealerCompanion = Bind(SecContent, "Healer companion", false,
-                "Lets players hire a healer companion, who heals the most hurt player or companion near it instead of fighting. This is a server setting.");
+                "Lets players hire a healer companion, who heals the most hurt player or companion near it instead of fighting. Needs Companions. This is a server setting.");
             HealerHealAmount = Bind(SecContent, "Healer heal amount", 0f,
                 "How much health a healer companion gives with each heal. 0 keeps the built-in amount. This is a server setting.");
             HealerHealSeconds = Bind(SecContent, "Healer heal seconds", 0f,
@@ -942,17 +942,17 @@ namespace CysaRa
             FeederRange = Range(SecContent, "Feeder range", 20f, 5f, 50f,
                 "How far, in metres, companions go to eat from a feeder (5 to 50). This is a server setting.");
             FeederLook = Bind(SecContent, "Feeder look", "Table",
-                "What the companion feeder looks like: Table, Small table or Chest. This is a server setting.");
+                "What the companion feeder looks like: Table, Small table or Chest. Needs Companions. This is a server setting.");
             CompanionUnstuck = Bind(SecContent, "Companion unstuck", false,
                 "A companion that has not moved for a while sidesteps, and failing that is brought beside its owner. This is a server setting.");
             CompanionRetreatHealth = Bind(SecContent, "Companion retreat health", 0f,
                 "The share of its health below which a companion backs off from a fight (0 to 1), used where its owner's Companion retreat at is 0. 0 never backs off unless the owner's is set. This is a server setting.");
             CompanionSmartFight = Bind(SecContent, "Companions fight smarter", false,
-                "Companions choose their weapons with sense, such as keeping their distance with a bow instead of punching. This is a server setting.");
+                "A companion with a loaded bow or other ranged weapon keeps it in hand when a foe comes too close to shoot, instead of switching to its fists, unless it carries another weapon it can use that close. This is a server setting.");
             CompanionFoodDurationMultiplier = Bind(SecContent, "Companion food duration multiplier", 1f,
                 "Multiplies how long the food companions eat lasts. 1 is the game's own. This is a server setting.");
             CompanionLevelsEnabled = Bind(SecContent, "Companion levels", false,
-                "Companions earn experience and level up as they fight and work, growing stronger with each level. This is a server setting.");
+                "Companions earn experience and level up as they fight and work, growing stronger with each level. Needs Companions. This is a server setting.");
             CompanionXpMultiplier = Bind(SecContent, "Companion XP multiplier", 1f,
                 "Multiplies the experience companions earn. 1 is as made. Needs Companion levels. This is a server setting.");
             CompanionMaxLevel = Bind(SecContent, "Companion max level", 10,
@@ -966,7 +966,7 @@ namespace CysaRa
             CompanionNameFilter = Bind(SecContent, "Companion name filter", false,
                 "Filters rude words out of the names players give their companions. This is a server setting.");
             CompanionDeathXpLoss = Bind(SecContent, "Companion death XP loss", 0,
-                "The percent of its experience towards the next level a companion loses when it falls, when Companion keep levels is on (0 to 100). This is a server setting.");
+                "The percent of its experience towards the next level a companion loses when it falls, when Companion keep levels is on (0 to 100). Needs Companion levels and Companions. This is a server setting.");
             CookStockTarget = Bind(SecContent, "Cook stock target", 10,
                 "How many of each meal, counted in the chests nearby, cook companions keep stocked before they stop: always at a cauldron, at a cooking station only in the Jobs in order way of Cook orders or once set away from 10. Needs Companion jobs and Companions. This is a server setting.");
             CookOrders = Bind(SecContent, "Cook orders", false,
@@ -980,7 +980,7 @@ namespace CysaRa
             GathererCarts = Bind(SecContent, "Gatherer carts", false,
                 "Gatherer companions load a cart you give them and pull it home when full. Needs Companion jobs. This is a server setting.");
             CompanionCrew = Bind(SecContent, "Companions crew ships", false,
-                "Companions that follow you ride the ship you are on while it moves, under sail or oars, each on a free seat or a spot by the mast; they do not row or steer it. This is a server setting.");
+                "Companions that follow you ride the ship you are on while it moves, under sail or oars, each on a free seat or a spot by the mast; they do not row or steer it. Needs Companions. This is a server setting.");
         }
 
         private void BindSettingsContainers()
@@ -1006,7 +1006,7 @@ namespace CysaRa
             CartSize = Bind(SecChests, "Cart size", "",
                 "The cart's cargo space, as columns x rows. Empty is the game's own. This is a server setting.");
             QuickStackRange = Bind(SecChests, "Quick stack range", 0f,
-                "How far, in metres, quick stack, restock and tidy look for chests around you, and how far a chest passes items on to its neighbours. This is a server setting.");
+                "How far, in metres, quick stack, restock and tidy look for chests around you, and, with Chests pass to neighbours on, how far a chest passes items on to its neighbours. This is a server setting.");
             SmeltersFillChests = Bind(SecChests, "Smelters fill chests", false,
                 "What smelters, kilns and other stations make goes into a chest nearby instead of dropping on the ground. This is a server setting.");
             SmelterChestRange = Range(SecChests, "Smelter chest range", 10f, 5f, 50f,

@@ -272,7 +272,7 @@ namespace CysaRa
                 "of you, giving it a light knock of 15 blunt every 2 seconds. It carries a hold of 10 slots, as much as a wood chest: hold " +
                 "the alternate place key and press use on the contraption to open it. Only a Device Battery powers it, never a ring. It never " +
                 "touches players or tames, and it stops when the battery runs dry. It burns 1 unit a second while it follows. " +
-                "Taking the head off spills the hold onto the ground. Needs Contraptions, Grab and glue and Dvergr rune devices on. This is a server setting.");
+                "Taking the head off spills the hold onto the ground. Needs Contraptions, Grab and glue, Dvergr rune devices and Device batteries on. This is a server setting.");
         }
 
         // The incubator, the dragon rides and raising and the tents, nest and stations.
@@ -346,7 +346,7 @@ namespace CysaRa
                 "Adds the Dragon Egg Incubator to the hammer, built at a workbench: a standing brazier on a stone base with a " +
                 "pillar beside it. Lay a wild dragon egg in its fire and keep the fire fed with wood, coal or Surtling cores. The " +
                 "egg glows brighter as it grows, a small figure of its dragon stands on the pillar, and the whelp hatches right " +
-                "there after an hour of warmth. If the fire goes out the egg just waits and never starts over, and an egg you take " +
+                "there after half an hour of warmth. If the fire goes out the egg just waits and never starts over, and an egg you take " +
                 "out keeps its warmth for later. Look at it to see if the egg is warm and how long is left. Needs Baby dragons " +
                 "on. This is a server setting.");
             // Upgrade levels run up to 4. One camp per player is stated here as a rule for

@@ -90,7 +90,7 @@ namespace CysaRa
                 + "more than the Hallow King minion limit each, and once a night the King rises at a Hallow Shrine "
                 + "near you, or 80 to 160 m away, and walks to you with his boss bar. One King at a time, and after "
                 + "he falls or walks off he comes again the next night, never inside a ward and never in a world's "
-                + "first 3 days. The dead crumble at dawn. Admins can start it with cysara hallow night. Needs "
+                + "first 3 days, nor before Eikthyr falls unless Boss progress per character is on. The dead crumble at dawn. Admins can start it with cysara hallow night. Needs "
                 + "Hallow Hunt on. This is a server setting.");
             // This only widens the date check for Hallow night, so it has no effect while
             // HallowNight.Enabled is off.
@@ -129,8 +129,8 @@ namespace CysaRa
             // This defaults off, so the Eldmunnr fire leaves buildings unharmed unless an admin
             // opts in.
             Content.RuneEmit.Burns = Bind(SecCombat, "Rune flame burns buildings", false,
-                "On, the Eldmunnr fire also scorches wooden buildings standing in its cone, like any fire. Off, "
-                + "buildings take no harm from it. Needs Rune emitters on. This is a server setting.");
+                "On, the Eldmunnr fire also scorches built pieces standing in its cone, never a contraption's own. Off, "
+                + "buildings take no harm from it. Needs Rune emitters, Dvergr rune devices and Device batteries on. This is a server setting.");
         }
 
         // --- Autobuild and its schematics, 0 - Features, 3 - Building
@@ -156,7 +156,7 @@ namespace CysaRa
             Content.Autobuild.PartLimitSetting = Range(SecBuild, "Contraption part limit", 64, 16, 128,
                 "How many parts one contraption can hold while Autobuild is on, from 16 to 128. 64 is the Zelda "
                 + "feel. More parts cost the player who drives it a little more frame time. With Autobuild off a "
-                + "contraption holds 32 parts, as before. This is a server setting.");
+                + "contraption holds 32 parts, as before. Needs Contraptions, Grab and glue and Dvergr rune devices on. This is a server setting.");
             // This is a per-player count from 1 to 10. It limits how many contraptions run at
             // once, not how many are built.
             Content.Autobuild.RunningCap = Range(SecBuild, "Running contraptions per player", 3, 1, 10,
@@ -340,7 +340,7 @@ namespace CysaRa
                 + "Tollsteinn with the hammer at a stonecutter from twenty stone and two silver, set it beside a "
                 + "road you have paved, and once this world has beaten Bonemass pay the toll in coin: he comes "
                 + "down the road to collect. He fights with Gullsproti, his wolf-headed sceptre, and when he "
-                + "falls he leaves the toll back with interest, his wolf helm and a Gráfeldr pelt for every "
+                + "falls he leaves the toll back with interest, his wolf-head helm as a trophy and a Gráfeldr pelt for every "
                 + "player close by, wolf fangs and pelts, and sometimes Gullsproti itself or Úlfbrandr, his wolf "
                 + "blade. He never breaks your walls, and one toll is one fight. Admins can also call him with "
                 + "cysara audulfr in the console. His stages and powers have their own settings in 6 - World. "

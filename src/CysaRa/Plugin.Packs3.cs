@@ -97,23 +97,23 @@ namespace CysaRa
         private void BindPackAdminRegalia()
         {
             CysaRa.Content.AdminRegalia.FlyKey = Config.Bind(SecWorld, "Admin regalia fly key", KeyboardShortcut.Empty,
-                "While you wear the admin regalia as an admin, press it to start or stop flying. Empty turns the key off.");
+                "While you wear the admin regalia's crown as an admin, press it to start or stop flying. Empty turns the key off.");
             CysaRa.Content.AdminRegalia.BlinkKey = Config.Bind(SecWorld, "Admin regalia blink key", KeyboardShortcut.Empty,
-                "While you wear the admin regalia as an admin, press it to blink to where you aim. Empty turns the key off.");
+                "While you wear the admin regalia's crown as an admin, press it to blink to where you aim. Empty turns the key off.");
             CysaRa.Content.AdminRegalia.HealKey = Config.Bind(SecWorld, "Admin regalia heal key", KeyboardShortcut.Empty,
-                "While you wear the admin regalia as an admin, press it to heal yourself and the players near you fully. Empty turns the key off.");
+                "While you wear the admin regalia's crown as an admin, press it to heal yourself and the players near you fully. Empty turns the key off.");
             CysaRa.Content.AdminRegalia.MendKey = Config.Bind(SecWorld, "Admin regalia mend key", KeyboardShortcut.Empty,
-                "While you wear the admin regalia as an admin, press it to repair the built pieces near you and your worn down gear. Empty turns the key off.");
+                "While you wear the admin regalia's crown as an admin, press it to repair the built pieces near you and your worn down gear. Empty turns the key off.");
             CysaRa.Content.AdminRegalia.SmiteKey = Config.Bind(SecWorld, "Admin regalia smite key", KeyboardShortcut.Empty,
-                "While you wear the admin regalia as an admin, press it to smite the creature you aim at. Empty turns the key off.");
+                "While you wear the admin regalia's crown as an admin, press it to smite the creature you aim at. Empty turns the key off.");
             CysaRa.Content.AdminRegalia.FreezeKey = Config.Bind(SecWorld, "Admin regalia freeze key", KeyboardShortcut.Empty,
-                "While you wear the admin regalia as an admin, press it to freeze the creature you aim at, or let it go. Empty turns the key off.");
+                "While you wear the admin regalia's crown as an admin, press it to freeze the creature you aim at, or let it go. Empty turns the key off.");
             CysaRa.Content.AdminRegalia.GhostKey = Config.Bind(SecWorld, "Admin regalia ghost key", KeyboardShortcut.Empty,
-                "While you wear the admin regalia as an admin, press it to turn ghost mode on or off. Empty turns the key off.");
+                "While you wear the admin regalia's crown as an admin, press it to turn ghost mode on or off. Empty turns the key off.");
             CysaRa.Content.AdminRegalia.SummonKey = Config.Bind(SecWorld, "Admin regalia summon key", KeyboardShortcut.Empty,
-                "While you wear the admin regalia as an admin, tap it to pick another player and hold it to summon them to you. Empty turns the key off.");
+                "While you wear the admin regalia's crown as an admin, tap it to pick another player and hold it to summon them to you. Empty turns the key off.");
             CysaRa.Content.AdminRegalia.ClearKey = Config.Bind(SecWorld, "Admin regalia clear key", KeyboardShortcut.Empty,
-                "While you wear the admin regalia as an admin, press it to kill the hostile creatures within 40 metres, sparing bosses and tames. Empty turns the key off.");
+                "While you wear the admin regalia's crown as an admin, press it to kill the hostile creatures within 40 metres, sparing bosses and tames. Empty turns the key off.");
         }
 
         /// <summary>
@@ -353,7 +353,7 @@ namespace CysaRa
             CysaRa.Content.BokrPowers.ShieldStrength = Range(SecWorld, "Bokr shield strength", 1500f, 50f, 50000f,
                 "How much damage the shaman's shield on Bokr takes before it breaks. Needs Bokr boss or All CysaRa bosses, Bokr stages, Bokr calls his tribe and Bokr shamans shield him. This is a server setting.");
             CysaRa.Content.BokrPowers.Eats = Bind(SecWorld, "Bokr eats his tribe", false,
-                "Every little while Bokr heals from the Fulings of his tribe standing near him. Needs Bokr boss or All CysaRa bosses, Bokr stages and Bokr calls his tribe. This is a server setting.");
+                "From his second stage, every little while Bokr heals from the Fulings of his tribe standing near him. Needs Bokr boss or All CysaRa bosses, Bokr stages and Bokr calls his tribe. This is a server setting.");
             CysaRa.Content.BokrPowers.PageHeal = Range(SecWorld, "Bokr heal per Fuling", 0.5f, 0.05f, 5f,
                 "How much Bokr heals for each Fuling of his near him when he eats, in percent of his health. Needs Bokr boss or All CysaRa bosses, Bokr stages, Bokr calls his tribe and Bokr eats his tribe. This is a server setting.");
             CysaRa.Content.BokrPowers.Nova = Bind(SecWorld, "Bokr fire nova", false,
@@ -408,13 +408,13 @@ namespace CysaRa
             CysaRa.Content.BossDirector.Ambient = Bind(SecWorld, "Cinematic boss ambience", false,
                 "From a boss's second stage, a slow swirl of motes rises and circles around him while you are within 100 metres of him. Needs Cinematic boss fights. This is a server setting.");
             CysaRa.Content.BossDirector.Deaths = Bind(SecWorld, "Cinematic boss deaths", false,
-                "A boss's fall is played as a scene to the players within 120 metres. Needs Cinematic boss fights. This is a server setting.");
+                "A boss's fall is played as a scene to the players within 100 metres of him, further with a bigger Boss arena size. Needs Cinematic boss fights. This is a server setting.");
             CysaRa.Content.BossDirector.SlowMotion = Bind(SecWorld, "Cinematic slow motion", false,
                 "The great moments of a boss fight play in slow motion, unless you skip boss cutscenes. Needs Cinematic boss fights. This is a server setting.");
             CysaRa.Content.BossDirector.ArenaHealing = Range(SecWorld, "Cinematic arena healing", 1f, 0f, 5f,
                 "How much of his health, in percent, a boss heals each second once the players near his arena have stayed out of it for six seconds; with no player within 70 metres of the ring he heals none. 0 heals nothing. Needs Cinematic boss fights and Cinematic boss arena. This is a server setting.");
             CysaRa.Content.BossDirector.SuperDamage = Range(SecWorld, "Cinematic boss super move damage", 1f, 0.1f, 5f,
-                "Multiplies the damage of the bosses' great moves and of the volleys they loose when they step up a stage. 1 is as made. Needs Cinematic boss super moves or Cinematic boss set pieces. This is a server setting.");
+                "Multiplies the damage of the bosses' great moves and of the volleys they loose when they step up a stage. 1 is as made. Needs Cinematic boss fights, and Cinematic boss super moves or Cinematic boss set pieces. This is a server setting.");
             CysaRa.Content.BossDirector.ArenaSize = Range("0 - Features", "Boss arena size", 1f, 1f, 3f,
                 "Multiplies the size of the ring a boss fight holds, and of the ring his domain covers. 1 is as made. Needs Cinematic boss fights or Boss domains. This is a server setting.");
             CysaRa.Content.BossDirector.SkipScenesEntry = Config.Bind(SecQoL, "Skip boss cutscenes", false,
@@ -782,7 +782,7 @@ namespace CysaRa
         private void BindPackCompanionOptions()
         {
             CysaRa.Content.CompanionOptions.BuildersOnlyKilns = Bind(SecContent, "Builders only load kilns", false,
-                "Builder companions load only kilns, leaving the other stations alone. This is a server setting.");
+                "Builder companions load only kilns, leaving smelters, furnaces and the other such stations alone; they still keep fires fuelled. This is a server setting.");
             CysaRa.Content.CompanionOptions.GardenersChestSeedsOnly = Bind(SecContent, "Gardeners plant only chest seeds", false,
                 "Gardener companions plant only seeds they take from chests. This is a server setting.");
             CysaRa.Content.CompanionOptions.CooksFoodBarrelsOnly = Bind(SecContent, "Cooks use only food barrels", false,

@@ -312,7 +312,7 @@ namespace CysaRa
         private void BindPackFarmingSkill()
         {
             CysaRa.Content.FarmingSkill.Enabled = Bind(SecPlayer, "Farming skill", false,
-                "Adds the Farming skill: planting trains it, and with it what you plant grows faster, crops you pick may give one more and your harvest reaches further. This is a server setting.");
+                "Adds the Farming skill: planting trains it, and with it what you plant grows faster, crops you pick may give one more and, with Bulk harvest on, your bulk harvest reaches further. This is a server setting.");
         }
 
         /// <summary>
@@ -324,7 +324,7 @@ namespace CysaRa
             CysaRa.Content.FireKeeping.TimedTorches = Choice(SecCraft, "Timed torches", "Off", new[] { "Off", "At night", "In the dark" },
                 "Torches, sconces, braziers, candles and lanterns burn only At night, or In the dark, which also lights them in weather that is always dark, and rest the rest of the time without using fuel. Off: they burn as in the game. This is a server setting.");
             CysaRa.Content.FireKeeping.LightAt = Range(SecCraft, "Timed torches light at", CysaRa.Content.FireKeeping.DuskHour, 14, 22,
-                "The hour timed torches light at. At 18, with going out at 6, they follow the game's own night. Needs Timed torches other than Off. This is a server setting.");
+                "The hour timed torches light at. At 18, with going out at 6, they follow the game's own night. Needs Timed torches other than Off, or a light set to burn at night or in the dark with Timed torches per light. This is a server setting.");
             CysaRa.Content.FireKeeping.OutAt = Range(SecCraft, "Timed torches go out at", CysaRa.Content.FireKeeping.DawnHour, 2, 10,
                 "The hour timed torches go out at. Needs Timed torches other than Off. This is a server setting.");
             CysaRa.Content.FireKeeping.OvenFuel = Bind(SecCraft, "Ovens never run out of fuel", false,
@@ -536,7 +536,7 @@ namespace CysaRa
         private void BindPackHallStyle()
         {
             CysaRa.Content.HallStyle.Style = Config.Bind(SecQoL, "Interface style", CysaRa.Content.HallStyle.Classic,
-                new ConfigDescription("The look of CysaRa's windows: Classic is the game's own look, Hall a stone and bone one. Hall gives way to Classic while SeneaL UI draws the interface.",
+                new ConfigDescription("The look of the inventory, the crafting window and the tame window: Classic is the game's own look, Hall a stone and bone one, which the crafting window leaves out while Plain crafting window is on. Hall gives way to Classic while SeneaL UI draws the interface.",
                     new AcceptableValueList<string>(CysaRa.Content.HallStyle.Classic, CysaRa.Content.HallStyle.Hall)));
         }
 
@@ -766,7 +766,7 @@ namespace CysaRa
             CysaRa.Content.HuntingTracks.Tracks = Bind(SecCombat, "Hunting tracks on the minimap", false,
                 "The nearest wild prey is marked on the minimap with its name and distance, one to three of them and further out as your Hunting rank grows. Needs Hunting skill. This is a server setting.");
             CysaRa.Content.HuntingTracks.PreyYield = Bind(SecCombat, "Hunting more meat from starred prey", false,
-                "Starred prey you kill drops more of everything that stacks, meat and hides alike, as your Hunting rank grows; trophies stay as they are. Needs Hunting skill. This is a server setting.");
+                "Starred prey you kill drops more of everything that stacks, meat, hides and trophies alike, as your Hunting rank grows. Needs Hunting skill. This is a server setting.");
         }
 
         /// <summary>
@@ -898,7 +898,7 @@ namespace CysaRa
         private void BindPackLanternBody()
         {
             CysaRa.Content.LanternBody.HandSize = Config.Bind(SecQoL, "Lantern Ring size on the hand", 1f,
-                new ConfigDescription("How large the worn Lantern Ring is drawn on your hand, as a multiple of its usual size.",
+                new ConfigDescription("How large a worn Lantern Ring is drawn on the hand, yours and other players' alike in your game, as a multiple of its usual size.",
                     new AcceptableValueRange<float>(CysaRa.Content.LanternBody.SmallestHand, CysaRa.Content.LanternBody.LargestHand)));
         }
 
@@ -940,7 +940,7 @@ namespace CysaRa
             CysaRa.Content.LanternPowers.DamageScale = Range(SecWorld, "Lantern Ring power damage", 1f, 0f, 5f,
                 "How hard the Lantern Ring's powers hit and how much their heals mend, as a multiplier. 1 is as made. Needs Lantern Ring and Lantern Ring powers. This is a server setting.");
             CysaRa.Content.LanternPowers.RestScale = Range(SecWorld, "Lantern Ring power rest", 1f, 0.1f, 5f,
-                "How long the Lantern Ring's powers rest between casts, as a multiplier. 1 is as made. Needs Lantern Ring powers. This is a server setting.");
+                "How long the Lantern Ring's powers rest between casts, as a multiplier. 1 is as made. Needs Lantern Ring and Lantern Ring powers. This is a server setting.");
         }
 
         /// <summary>Binds the Lantern Rings working together; the keys and words are the ones the ring pilots name.</summary>

@@ -120,7 +120,7 @@ namespace CysaRa
         private void BindPackLegendHeirloom()
         {
             CysaRa.Content.LegendHeirloom.Power = Range(SecWorld, "Heirloom power", 150f, 100f, 300f,
-                "Under the Heirloom balance, a legendary hits as hard as the best ordinary weapon of its skill you have carried, times this percent, and never more. This is a server setting.");
+                "Under the Heirloom balance, a legendary hits as hard as the best ordinary weapon of its skill you have carried, or a share of its own damage that grows with the bosses beaten if that is more, times this percent, and never more than its own damage times this percent. This is a server setting.");
             CysaRa.Content.LegendHeirloom.SkillBoost = Range(SecWorld, "Heirloom skill boost", 25f, 0f, 50f,
                 "Under the Heirloom balance, how much faster, in percent, you learn skills while you hold a legendary at its top tier; lower tiers give a share of it. 0 gives no boost. This is a server setting.");
         }
@@ -178,7 +178,7 @@ namespace CysaRa
         private void BindPackLivingWater()
         {
             CysaRa.Content.LivingWater.Enabled = Bind("0 - Features", "Living Water", false,
-                "Adds the Kraken and its spawn, sea events, sea hazards and sea life, with the items they give. Off adds nothing to the sea. This is a server setting.");
+                "Adds the Kraken and its spawn and sea events, with the items they give; sea hazards and sea life also need Sea hazards and Sea gets busier. Off adds nothing to the sea. This is a server setting.");
             CysaRa.Content.LivingWater.EventRate = Range("10 - Sailing", "Sea event rate", 1f, 0f, 5f,
                 "How often sea events come, as a multiplier: 1 as made, 2 twice as often, 0 none. Needs Living Water. This is a server setting.");
             CysaRa.Content.LivingWater.Raiders = Bind("10 - Sailing", "Sea King raiders", false,
@@ -216,7 +216,7 @@ namespace CysaRa
         private void BindPackLootMarks()
         {
             CysaRa.Content.LootMarks.Enabled = Bind(SecWorld, "Loot rarity more marks", false,
-                "Rarity gear rolls marks of its own, such as warmth, comfort and wards, on top of its tier. Needs Loot rarity. This is a server setting.");
+                "Rarity gear rolls marks of its own, such as warmth, comfort and, with Protection marks on, wards, on top of its tier. Needs Loot rarity. This is a server setting.");
             CysaRa.Content.LootMarks.Names = Bind(SecWorld, "Loot rarity names", false,
                 "Rarity gear gets a name made from its strongest mark. Needs Loot rarity. This is a server setting.");
         }
@@ -912,7 +912,7 @@ namespace CysaRa
                 "How loud, in decibels, you must speak for voice activation to send. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<float>(CysaRa.Content.VoiceMath.MeterFloorDb, 0f))), -40f);
             CysaRa.Content.ProximityVoice.Device = Config.Bind(SecQoL, "Voice microphone device", "",
-                "The name of the microphone to use. Empty picks one. Needs Proximity voice.");
+                "The name of the microphone to use. Empty picks one. Needs Proximity voice and Voice microphone.");
             CysaRa.Content.ProximityVoice.OutputDevice = Config.Bind(SecQoL, "Voice output device", "",
                 "The name of the device voices play on. Empty uses the game's own. Needs Proximity voice.");
             CysaRa.Content.ProximityVoice.Volume = Config.Bind(SecQoL, "Voice volume", 1f, new ConfigDescription(
@@ -927,7 +927,7 @@ namespace CysaRa
                 "How much the game's sound is lowered while someone else talks: 0 not at all, 0.9 nearly silent. Needs Proximity voice.",
                 new AcceptableValueRange<float>(0f, CysaRa.Content.VoiceMath.MostDucking)));
             CysaRa.Content.ProximityVoice.HearMyself = Config.Bind(SecQoL, "Hear your own voice", false,
-                "The server sends your own voice back to you, to check how you sound. Needs Proximity voice.");
+                "The server sends your own voice back to you, to check how you sound. Needs Proximity voice and Voice microphone.");
             CysaRa.Content.ProximityVoice.MutedPlayers = Config.Bind(SecQoL, "Voice muted players", "",
                 "Names of players, separated by commas, whose voices you do not hear. Needs Proximity voice.");
             CysaRa.Content.ProximityVoice.PlayerVolumes = Config.Bind(SecQoL, "Voice player volumes", "",

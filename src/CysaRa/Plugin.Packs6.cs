@@ -341,7 +341,7 @@ namespace CysaRa
             CysaRa.Content.ShipArms.Enabled = Bind("10 - Sailing", "Viking ship weapons", false,
                 "Ships from the shipyard can carry weapons: a harpoon on a line that hooks what it hits, a sling that lobs clay pots that burn where they break, and a war horn that spurs every player aboard and the companions following them. Their hits spare tames and players, but a pot that breaks on another ship leaves fires on her deck that burn whoever stands in them, tames and players too. Needs Shipyard, and Sea combat to fire the harpoon and sling. This is a server setting.");
             CysaRa.Content.ShipArms.ReelKey = Config.Bind("10 - Sailing", "Harpoon reel key", KeyboardShortcut.Empty,
-                "Winds a hooked harpoon line in, or holds it. Empty turns the key off. Needs Viking ship weapons.");
+                "Winds a hooked harpoon line in, or holds it. Empty turns the key off. Needs Viking ship weapons, Shipyard and Sea combat.");
             CysaRa.Content.ShipArms.CutKey = Config.Bind("10 - Sailing", "Harpoon cut key", KeyboardShortcut.Empty,
                 "Cuts a harpoon line; jump cuts it too. Empty leaves only jump. Needs Viking ship weapons, Shipyard and Sea combat.");
         }
@@ -646,7 +646,7 @@ namespace CysaRa
             CysaRa.Content.SkillTuning.HerbalistMead = Range(SecPlayer, "Herbalist skill mead strength", 1f, 0f, 3f,
                 "How strong the Herbalist skill's sooner draughts are: at skill 100 and 1, a potion's effect on you and the wait for the next run out 30 percent sooner, at most three quarters. 1 is as made, 0 turns it off, 3 is the most. Needs Herbalist skill. This is a server setting.");
             CysaRa.Content.SkillTuning.Dodge = Range(SecPlayer, "Dodge skill strength", 1f, 0f, 3f,
-                "How strong the Dodge skill's effects are: at skill 100 and 1, a dodge costs a quarter less stamina, at most 60 percent, and the double tap to dodge waits a tenth of a second longer. 1 is as made, 0 turns it off, 3 is the most. Needs Dodge skill bonuses. This is a server setting.");
+                "How strong the Dodge skill's effects are: at skill 100 and 1, a dodge costs a quarter less stamina, at most 60 percent, and with Double tap to dodge on the double tap waits a tenth of a second longer. 1 is as made, 0 turns it off, 3 is the most. Needs Dodge skill bonuses. This is a server setting.");
             CysaRa.Content.SkillTuning.Sneak = Range(SecPlayer, "Sneak skill strength", 1f, 0f, 3f,
                 "How strong the Sneak skill's effect is: at skill 100 and 1, you move half again as fast while crouching. 1 is as made, 0 turns it off, 3 is the most. Needs Sneak skill bonuses. This is a server setting.");
             CysaRa.Content.SkillTuning.Hunting = Range(SecPlayer, "Hunting skill strength", 1f, 0f, 3f,
@@ -717,11 +717,11 @@ namespace CysaRa
         private void BindPackStationAutomation()
         {
             CysaRa.Content.StationAutomation.Enabled = Bind(SecCraft, "Stations fuel themselves", false,
-                "Smelters, kilns, fires, cooking stations and the like take their fuel and what they work on from the chests around them, and can put what they made back, so they keep going while you are away. This is a server setting.");
+                "Smelters, kilns, fires, cooking stations and the like take their fuel and what they work on from the chests around them, and with Smelters fill chests on they put what they made back, so they keep going while you are away. This is a server setting.");
             CysaRa.Content.StationAutomation.KilnStopsAt = Bind(SecCraft, "Kiln stops at", 0,
                 "A kiln is no longer fed once the chests around it hold this many of one of its products. 0 never stops it. Needs Stations fuel themselves. This is a server setting.");
             CysaRa.Content.StationAutomation.LeaveInChests = Bind(SecCraft, "Stations leave in chests", 0,
-                "How many of each thing a station leaves behind, counted over all the chests it takes from. 0 takes everything it needs. Needs Stations fuel themselves. This is a server setting.");
+                "How many of each thing a station leaves behind, counted over all the chests it takes from; an item named in Station keeps in chests keeps that count instead. 0 takes everything it needs. Needs Stations fuel themselves. This is a server setting.");
         }
 
         /// <summary>

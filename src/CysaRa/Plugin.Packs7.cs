@@ -127,7 +127,7 @@ namespace CysaRa
             CysaRa.Content.StationRules.Keeps = Bind(SecCraft, "Station keeps in chests", "",
                 "How many of an item stay in the chests when stations fuel themselves from them, when Stations use nearby chests fills a station, and when companion cooks and Hall Board jobs take from them, as a comma list of item:count like Wood:50, Coal:20. For stations that fuel themselves, an item left out follows Stations leave in chests. Empty changes nothing. This is a server setting.");
             CysaRa.Content.StationRules.MostMade = Bind(SecCraft, "Station max production", "",
-                "A kind of station stops filling itself once the chests it uses hold this many of what it makes, as a comma list of kind:count like kiln:200. 0 or a kind left out sets no limit. Empty changes nothing. Needs Stations fuel themselves. This is a server setting.");
+                "A kind of station stops filling itself once the chests it uses hold this many of what it makes, as a comma list of kind:count like kiln:200; companion cooks and alchemists stop filling cooking stations and barrels there too. 0 or a kind left out sets no limit. Empty changes nothing. Needs Stations fuel themselves, or Companion jobs for the companions. This is a server setting.");
             CysaRa.Content.StationRules.ByKind = Bind(SecCraft, "Stations fuel themselves by kind", "",
                 "Which kinds of station fuel themselves, and with what, for everyone, as a comma list like Smelter=on 20, Cooking station=off, Oven=on !RawMeat. A kind left out follows Stations fuel themselves. Empty changes nothing. Needs Stations fuel themselves. This is a server setting.");
             CysaRa.Content.StationRules.YourByKind = Own(Config.Bind(SecCraft, "Your stations by kind", "",
@@ -686,7 +686,7 @@ namespace CysaRa
         private void BindPackVeinMining()
         {
             CysaRa.Content.VeinMining.Enabled = Bind(SecWorld, "Vein mining", false,
-                "Striking a deposit with a pickaxe goes on mining the rest of it, one hit at a time, with the game's own drops, wear and skill. Off: one hit breaks one piece, as in the game. This is a server setting.");
+                "Striking a deposit with a pickaxe while you hold the game's alternate place key, or always if Vein mining key says so, goes on mining the rest of it, one hit at a time, with the game's own drops, wear and skill. Off: one hit breaks one piece, as in the game. This is a server setting.");
             CysaRa.Content.VeinMining.Radius = Range(SecWorld, "Vein mining reach", 8f, 2f, 20f,
                 "How far, in metres, vein mining reaches: each further hit goes to the nearest piece of the deposit within this many metres of you, and the run stops once none is. It also reaches this far for the vein a lone rock breaks open into, and for the next rock of the same kind once a lone rock is gone. Needs Vein mining. This is a server setting.");
             CysaRa.Content.VeinMining.StaminaPercent = Range(SecWorld, "Vein mining stamina percent", 50, 0, 200,
@@ -711,14 +711,14 @@ namespace CysaRa
             CysaRa.Content.VillageBiomes.Enabled = Bind(SecWorld, "Villages in every biome", false,
                 "The later lands get villages of their own, as many as Village rarity gives: stilt villages in the swamp, stone halls in the mountains, timber forts on the plains, outposts in the mistlands, fortresses in the ashlands and ice halls in the deep north. Needs Village. This is a server setting.");
             CysaRa.Content.VillageBiomes.ExploredLand = Bind(SecWorld, "Villages in every biome in explored land", false,
-                "The villages of the later lands are also placed in land already explored, not only in new land. Needs Village, Villages in every biome and New places in unexplored land of old worlds. This is a server setting.");
+                "The villages of the later lands are also placed in land already explored, not only in new land. Needs Village, Villages in every biome and New places in old worlds. This is a server setting.");
         }
 
         /// <summary>Binds the village walls; they need Village, and Village growth or Settlement assaults.</summary>
         private void BindPackVillageLooks()
         {
             CysaRa.Content.VillageLooks.Walls = Bind(SecWorld, "Village walls", false,
-                "A village that has grown enough raises a wall of its clan's pieces around it, with a gate, mends it daily and opens it again when it no longer wants one. Needs Village, and Village growth or Settlement assaults. This is a server setting.");
+                "A village that has grown enough raises a wall of its clan's pieces around it, with a gate, mends it daily and opens it again when it no longer wants one. Needs Village, and Village growth or Settlement assaults with Village oaths, Upgraded sieges and NPC factions. This is a server setting.");
         }
 
         /// <summary>Binds what happens to villagers who fall; readers hold the wait to 1 to 120 minutes and take 10 when unbound.</summary>
@@ -810,7 +810,7 @@ namespace CysaRa
         private void BindPackWardSpawns()
         {
             CysaRa.Content.WardSpawns.NoSpawns = Bind(SecWorld, "No spawns in active wards", false,
-                "Creatures do not spawn inside an active ward, or within Ward spawn margin of it. Raids and other events still bring theirs. Off: creatures spawn as in the game. This is a server setting.");
+                "Creatures of the world's own spawning do not spawn inside an active ward, or within Ward spawn margin of it. Nests and other spawners, raids and other events still bring theirs. Off: creatures spawn as in the game. This is a server setting.");
             CysaRa.Content.WardSpawns.Margin = Range(SecWorld, "Ward spawn margin", 0f, 0f, CysaRa.Content.WardSpawns.MostMargin,
                 "How many metres beyond a ward's own reach spawns are kept out too. Needs No spawns in active wards. This is a server setting.");
         }

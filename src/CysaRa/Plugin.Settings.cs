@@ -193,7 +193,7 @@ namespace CysaRa
             HudBarLongest = Config.Bind(SecQoL, "HUD bar longest", 400f,
                 "The longest, in pixels, the health, stamina and eitr bars may grow (128 to 2000); a longer bar is cut to it.");
             RadialMenuExtras = Config.Bind(SecQoL, "Radial menu extras", "",
-                "Buttons of your own for the radial menu, as Label=action pairs apart by semicolons, where the action is key: a key to press, method: a method to run, toggle: or step: a setting, or command: an admin panel command.");
+                "Buttons of your own for the radial menu's CysaRa page, as Label=action pairs apart by semicolons, where the action is key: a key to press, method: a method to run, toggle: or step: a setting, or command: an admin panel command. Needs Radial menu page.");
             RadialMenuAllowedMethods = Bind(SecQoL, "Radial menu allowed methods", "",
                 "Methods, by full name or by type followed by .*, apart by commas, that players' radial menu buttons may run on this server. The host and admins may run any. This is a server setting.");
             AdminPanelSteamIds = Bind(SecQoL, "Admin panel Steam IDs", "",
@@ -329,13 +329,13 @@ namespace CysaRa
             MistlandsMist = Bind(SecWorld, "Mistlands mist", 1f,
                 "How much of the Mistlands mist there is (0 to 1): 0.5 is half, 0 clears it. 1 is the game's own. This is a server setting.");
             MapOnlyAtTables = Bind(SecWorld, "Map only at cartography tables", false,
-                "The world map only opens while you stand at a map table. This is a server setting.");
+                "The world map only opens while you stand at a map table; a carried map, with Carried maps on, still opens it anywhere. This is a server setting.");
             CarriedMapRoads = Bind(SecWorld, "Paint roads on carried maps", false,
                 "Lets players paint roads on carried maps with the paint road key. Needs Carried maps. This is a server setting.");
             VehiclesComeApartWithCargo = Bind(SecWorld, "Vehicles come apart with cargo", false,
                 "Carts and ships can be taken apart with the hammer with their cargo still in them, not only once they are empty. This is a server setting.");
             EverythingFloats = Bind(SecWorld, "Everything floats", false,
-                "Every item dropped in water floats, not only those the game lets float. This is a server setting.");
+                "Every item dropped in water floats, not only those the game lets float, apart from those listed in Items that sink. This is a server setting.");
             KarveSize = Bind(SecWorld, "Karve size", "",
                 "The karve's cargo hold, as columns x rows (for example 6x4). Empty is the game's own. This is a server setting.");
             LongshipSize = Bind(SecWorld, "Longship size", "",
@@ -381,7 +381,7 @@ namespace CysaRa
             WishboneReach = Bind(SecWorld, "Wishbone reach", 0f,
                 "How far, in metres, the wishbone looks for the kinds Wishbone find targets adds (at least 20); the game's own finds keep their own reach. 0 uses the game's widest reach. This is a server setting.");
             WishboneTargetKey = Config.Bind(SecWorld, "Wishbone target key", KeyboardShortcut.Empty,
-                "The key that switches which kind of find the wishbone points to. Empty turns the key off.");
+                "The key that switches which kind of find the wishbone points to, between the game's own finds and the kinds Wishbone find targets adds; with that list empty it does nothing. Empty turns the key off.");
             TieredPortalsEnabled = Bind(SecWorld, "Tiered portals enabled", false,
                 "Adds portals of higher tiers, built from better materials, each tier bringing perks of its own that show when you look at it. This is a server setting.");
             SilverPortalFollowsItsTier = Bind(SecWorld, "Silver portal follows its tier", false,
@@ -403,7 +403,7 @@ namespace CysaRa
             TamesFollowThroughPortals = Bind(SecWorld, "Tames follow through portals", false,
                 "Tames that follow you go through a portal with you, and any tame can be told to follow you or stay. This is a server setting.");
             TamesThroughPortals = Bind(SecWorld, "Tames through portals", "Following",
-                "Which tames go through a portal with you, when Tames follow through portals is on: Following (those following you), Following and named, or All tamed (every tame near the portal). This is a server setting.");
+                "Which tames go through a portal with you, when Tames follow through portals is on: Following (those following you), Following and named, or All tamed (every tame near the portal that follows no one else). This is a server setting.");
             PortalTravelRadius = Range(SecWorld, "Portal travel radius", 15f, 5f, 50f,
                 "How far, in metres, from a portal creatures are taken through with you, and enemies counted (5 to 50). This is a server setting.");
             PortalCreatureLimit = Bind(SecWorld, "Portal creature limit", 0,
@@ -443,7 +443,7 @@ namespace CysaRa
             ServerListDescription = Config.Bind(SecWorld, "Server list description", "",
                 "A few words about this server, shown on the server list.");
             SagaStonesEnabled = Bind(SecWorld, "Saga stones enabled", false,
-                "Puts saga stones around the world, old places that tell a tale in the saga book and have something to find. This is a server setting.");
+                "Puts saga stones around the world, old stones that tell a tale in the saga book, and the Red One's Rest in the Ashlands, with his chest to find. This is a server setting.");
             WorldFindsEnabled = Bind(SecWorld, "World finds enabled", false,
                 "Puts things to find around the world: forgotten caches whose stone shows the way to the next, abandoned camps and coin hoards. This is a server setting.");
             ServerControlsPlayerOptions = Bind(SecWorld, "Server controls player options", false,
@@ -509,9 +509,9 @@ namespace CysaRa
             BoatRepairNeedsWorkbench = Bind(SecBuild, "Boat repair needs workbench", false,
                 "A ship still needs a workbench nearby to be repaired or taken apart, even where building needs no station. Needs Free building or Remove without station. This is a server setting.");
             AreaRepairRadius = Bind(SecBuild, "Area repair radius", 0f,
-                "One repair with the hammer mends every damaged piece within this many metres. 0 repairs one piece at a time, as the game does. This is a server setting.");
+                "One repair with the hammer, unless you crouch, also mends every damaged piece within this many metres of you. 0 repairs one piece at a time, as the game does, unless Repair connected pieces is on. This is a server setting.");
             BuildCameraAllowed = Bind(SecBuild, "Build camera", false,
-                "Lets players fly a free camera around their building with the build camera key, to look at it from anywhere. This is a server setting.");
+                "Lets players fly a free camera around their building with the build camera key, to look at it from anywhere; while it flies, the player is in god mode. This is a server setting.");
             BuildCameraPlacement = Bind(SecBuild, "Build camera placement", false,
                 "Lets you place and remove pieces while looking through the build camera. Needs Build camera. This is a server setting.");
             BuildCameraReach = Bind(SecBuild, "Build camera reach", 50f,
@@ -533,7 +533,7 @@ namespace CysaRa
             WorldGridEnabled = Bind(SecBuild, "World grid enabled", false,
                 "Lets players show a grid laid over the world with the world grid key, to line up pieces and ground work. This is a server setting.");
             WorldGridSize = Config.Bind(SecBuild, "World grid size", 1f, new ConfigDescription(
-                "The size, in metres, of one square of the world grid (0.25 to 8).",
+                "The size, in metres, of one square of the world grid (0.25 to 8). Needs World grid enabled.",
                 new AcceptableValueRange<float>(0.25f, 8f)));
             CropGridSize = Config.Bind(SecBuild, "Crop grid size", 1f, new ConfigDescription(
                 "The size, in metres, of one square of the grid that crops snap to while the world grid is shown (0.25 to 4). Needs World grid enabled.",
@@ -810,7 +810,7 @@ namespace CysaRa
             FlashbangDaze = Bind(SecCombat, "Flashbang daze", 0f,
                 "How many seconds a flashbang dazes the creatures it catches, tames aside and bosses only with Flashbang daze bosses on. 0 turns the daze off. Needs Flashbangs. This is a server setting.");
             FlashbangDazeBosses = Bind(SecCombat, "Flashbang daze bosses", false,
-                "Flashbangs daze bosses too. Needs Flashbangs. This is a server setting.");
+                "Flashbangs daze bosses too. Needs Flashbangs and Flashbang daze above 0. This is a server setting.");
             DualWieldTwoHanded = Bind(SecCombat, "Dual wield two handed", false,
                 "Lets two-handed weapons be paired too while dual wielding. Needs Dual wielding. This is a server setting.");
             DualWieldPickaxes = Bind(SecCombat, "Dual wield pickaxes", false,
@@ -840,7 +840,7 @@ namespace CysaRa
             AmmoSwitchKey = Config.Bind(SecCombat, "Ammo switch key", KeyboardShortcut.Empty,
                 "The key that switches to the next kind of arrow or bolt you carry. Empty turns the key off.");
             LootingSkillEnabled = Bind(SecCombat, "Looting skill enabled", false,
-                "Adds the Looting skill: creatures you kill may drop extra loot, more as the skill rises. This is a server setting.");
+                "Adds the Looting skill: creatures you kill may drop extra loot, more as the skill rises, at the chance Looting bonus at 100 and Looting knife bonus set and by each kind's Looting on wild, humanoids or tamed share. All of those are 0 as made, so it adds no loot until they are raised. This is a server setting.");
             LootingBonusAt100 = Range(SecCombat, "Looting bonus at 100", 0, 0, 200,
                 "The chance, in percent, of extra loot at Looting skill 100 (0 to 200); it grows with the skill from 0. Needs Looting skill enabled. This is a server setting.");
             LootingOnTamed = Bind(SecCombat, "Looting on tamed", 0f,
@@ -882,7 +882,7 @@ namespace CysaRa
             CompanionLimitPerKind = Bind(SecContent, "Companion limit per kind", 0,
                 "How many companions of one kind (role) each player may have at once. 0 sets no limit per kind. Needs Companions. This is a server setting.");
             DismissOneCompanion = Bind(SecContent, "Dismiss one companion", false,
-                "Lets you dismiss one companion at a time, instead of all together. This is a server setting.");
+                "Lets you dismiss one companion at a time, the nearest, instead of all together. Needs Companions. This is a server setting.");
             CompanionHealthMultiplier = Bind(SecContent, "Companion health multiplier", 1f,
                 "Multiplies companions' health. 1 is as made. This is a server setting.");
             CompanionLevel = Bind(SecContent, "Companion level", 1,
@@ -940,11 +940,11 @@ namespace CysaRa
             GuardLeash = Bind(SecContent, "Guard leash", 0f,
                 "How far, in metres, a guard companion chases a foe before going back to its post. 0 keeps the built-in leash. Needs Guard patrols, Companion jobs and Companions. This is a server setting.");
             FeederRange = Range(SecContent, "Feeder range", 20f, 5f, 50f,
-                "How far, in metres, companions go to eat from a feeder (5 to 50). This is a server setting.");
+                "How far, in metres, companions, and tames that eat from feeders, go to eat from a feeder (5 to 50). This is a server setting.");
             FeederLook = Bind(SecContent, "Feeder look", "Table",
                 "What the companion feeder looks like: Table, Small table or Chest. Needs Companions. This is a server setting.");
             CompanionUnstuck = Bind(SecContent, "Companion unstuck", false,
-                "A companion that has not moved for a while sidesteps, and failing that is brought beside its owner. This is a server setting.");
+                "A companion that has not moved for a while on its way to a feeder or to its work sidesteps to get free. Needs Companions. This is a server setting.");
             CompanionRetreatHealth = Bind(SecContent, "Companion retreat health", 0f,
                 "The share of its health below which a companion backs off from a fight (0 to 1), used where its owner's Companion retreat at is 0. 0 never backs off unless the owner's is set. This is a server setting.");
             CompanionSmartFight = Bind(SecContent, "Companions fight smarter", false,
@@ -978,7 +978,7 @@ namespace CysaRa
             GuardWatchSeconds = Bind(SecContent, "Guard watch seconds", 20,
                 "How many seconds a guard stands watch at each waypoint of its patrol (5 to 300). Needs Guard patrols, Companion jobs and Companions. This is a server setting.");
             GathererCarts = Bind(SecContent, "Gatherer carts", false,
-                "Gatherer companions load a cart you give them and pull it home when full. Needs Companion jobs. This is a server setting.");
+                "Gatherer companions load a cart you give them and pull it home when full. Needs Companion jobs and Companions. This is a server setting.");
             CompanionCrew = Bind(SecContent, "Companions crew ships", false,
                 "Companions that follow you ride the ship you are on while it moves, under sail or oars, each on a free seat or a spot by the mast; they do not row or steer it. Needs Companions. This is a server setting.");
         }
@@ -992,7 +992,7 @@ namespace CysaRa
             StationsUseNearbyChests = Bind(SecChests, "Stations use nearby chests", false,
                 "Using a smelter, kiln, fire or other station with none of its fuel or ore in your bag takes one from a chest within Chest search range, and Quick fill stations draws on those chests too. This is a server setting.");
             StationChestTypes = Bind(SecChests, "StationChestTypes", "",
-                "Which kinds of station take fuel and ore from nearby chests, apart by commas (smelter, kiln, fireplace, torch and so on), when Stations use nearby chests is on. Empty or all means every station. This is a server setting.");
+                "Which kinds of station take fuel and ore from nearby chests, apart by commas (smelter, kiln, fireplace, torch and so on), when Stations use nearby chests or Stations fuel themselves is on. Empty or all means every station. This is a server setting.");
             WoodChestSize = Bind(SecChests, "Wood chest size", "",
                 "The wood chest's size, as columns x rows (for example 6x4). Empty is the game's own. This is a server setting.");
             PersonalChestSize = Bind(SecChests, "Personal chest size", "",
@@ -1034,7 +1034,7 @@ namespace CysaRa
             HouseChests = Bind(SecChests, "House chests", false,
                 "Chests marked by a sign or name with the kind of things they hold (ore, food, wood and so on) are where quick stack, store all and tidy send those things. This is a server setting.");
             TidyHouseKey = Config.Bind(SecChests, "Tidy house key", KeyboardShortcut.Empty,
-                "The key that puts stray items in nearby chests back into the chests whose sign or name says they belong there. Needs House chests or Label station. Empty turns the key off.");
+                "The key that takes stray items out of nearby marked chests and puts them in the chests whose sign or name says they belong there, or else in one that already holds them. Needs House chests or Label station. Empty turns the key off.");
             ChestsPassToNeighbours = Bind(SecChests, "Chests pass to neighbours", false,
                 "A chest that is full, or that another chest nearby suits better, passes items on to that chest when you store or quick stack. This is a server setting.");
             GroundCollectEnabled = Bind(SecChests, "Chests collect items on the ground", false,
@@ -1119,7 +1119,7 @@ namespace CysaRa
             ExcavationEnabled = Bind("0 - Features", "Excavation", false,
                 "Lets players reshape the ground with a pickaxe in hand, using the excavation key: dig a pit, trench or room, or raise a mound, ramp or stairs. This is a server setting.");
             FlashbangsEnabled = Bind("0 - Features", "Flashbangs", false,
-                "Adds flashbangs, thrown bombs whose burst blinds the players near it that nothing shields from it, those looking at it most, and, for Flashbang daze seconds, dazes the untamed creatures near it. Off takes their recipes away. This is a server setting.");
+                "Adds flashbangs, thrown bombs whose burst blinds the players near it that nothing shields from it, those looking at it most, and, for the seconds Flashbang daze sets, dazes the untamed creatures near it. Off takes their recipes away. This is a server setting.");
             GlassAndRoundPiecesEnabled = Bind("0 - Features", "Glass and round pieces", false,
                 "Adds glass and round building pieces to the hammer. This is a server setting.");
             DvergrAndMarblePiecesEnabled = Bind("0 - Features", "Dvergr and marble pieces", false,

@@ -82,11 +82,11 @@ namespace CysaRa
                 "it out of the build menu; ones already built stay. This is a server setting.");
             // The 2000 pieces walked and 200 mended per press are stated only in this text.
             Patches.AreaRepairPatches.RepairJoined = Bind(SecBuild, "Repair connected pieces", false,
-                "One press of repair with the hammer also mends every damaged piece joined to the one you repair, walking from " +
+                "One press of repair with the hammer, unless you crouch, also mends every damaged piece joined to the one you repair, walking from " +
                 "piece to touching piece through the whole building, up to 2000 pieces walked and 200 mended a press. Each piece " +
                 "costs the same stamina, eitr and hammer wear as repairing it on its own, needs the workbench or forge it was " +
                 "built at in range, and is never touched inside somebody else's ward. The sweep stops when you run out of stamina. " +
-                "It works alongside Area repair radius, and one press does both. Off is the game's own way, one piece per press. " +
+                "It works alongside Area repair radius, and one press does both. Off is one piece per press, as the game does, unless Area repair radius is above 0. " +
                 "This is a server setting.");
         }
 
@@ -166,7 +166,7 @@ namespace CysaRa
                 "it any faster. Needs Dvergr rune devices on. This is a server setting.");
             RuneDevices.BurstKey = Config.Bind("10 - Sailing", "Rune burst key", KeyboardShortcut.Empty,
                 "Press it while you steer a ship with an Eldflaug, or within 20 metres of a cart or contraption with one, to fire a burst. A burst burns 20 units, a contraption's 20 for each Eldflaug up to 80, from the battery in " +
-                "its power socket. Needs Dvergr rune devices and Device batteries, and Contraptions for a contraption. Empty turns the key off.");
+                "its power socket. Needs Dvergr rune devices and Device batteries, and Contraptions and Grab and glue for a contraption. Empty turns the key off.");
             // The costs in these texts fit together. A 120-unit battery is six Eldflaug bursts of
             // 20, and a 400-unit battery is twenty. A Surtling core at the post adds 60 units, so
             // two cores fill a Device Battery from empty. These figures are only text here, and
@@ -206,7 +206,7 @@ namespace CysaRa
                 "setting.");
             RuneFan.Key = Config.Bind("10 - Sailing", "Rune bellows key", KeyboardShortcut.Empty,
                 "Press it while you steer a ship, or stand by a cart, with a Vindbelgr to start or stop it. It burns 1 unit a " +
-                "second from the battery in its power socket. With Contraptions on and no such ship or cart at hand, it runs the nearest contraption instead. Needs Rune bellows, Dvergr rune devices and Device batteries. Empty turns the key off.");
+                "second from the battery in its power socket. With Contraptions and Grab and glue on and no such ship or cart at hand, it runs the nearest contraption instead. Needs Rune bellows, Dvergr rune devices and Device batteries. Empty turns the key off.");
             // The carried powers add cost on top of the bellows' own 1 unit a second. This entry
             // only switches the blast; it is read together with Rune bellows, whose key starts and
             // stops it.

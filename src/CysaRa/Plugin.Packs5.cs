@@ -129,7 +129,7 @@ namespace CysaRa
         private void BindPackLegendHeirloomLook()
         {
             CysaRa.Content.LegendHeirloomLook.Wanted = Config.Bind(SecWorld, "Heirloom looks", false,
-                "A held legendary shows what its record has earned: a trail where the edge swings from the third tier, and mist along the blade from the fourth.");
+                "A held legendary shows what its record has earned: a trail where the edge swings from the third tier, and mist along the blade from the fourth. Nothing shows while your legendary effects come out Light (see My legendary effects).");
         }
 
         /// <summary>Binds the legendary presence; an unbound entry leaves the presence on.</summary>
@@ -209,7 +209,7 @@ namespace CysaRa
         private void BindPackLootGamble()
         {
             CysaRa.Content.LootGamble.Enabled = Bind(SecWorld, "Haldor gambles", false,
-                "Haldor and Hildir sell a sealed bundle that opens into a piece of rarity gear from the lands you have reached. Needs Loot rarity. This is a server setting.");
+                "Haldor and Hildir sell a sealed bundle that opens into a piece of rarity gear from the lands the world's beaten bosses have opened: the Meadows at first, and one land further with each boss. Needs Loot rarity. This is a server setting.");
         }
 
         /// <summary>Binds the rarity marks; the keys are the ones the loot pilots name.</summary>
@@ -443,7 +443,7 @@ namespace CysaRa
         private void BindPackMosskinMusic()
         {
             CysaRa.Content.MosskinMusic.Enabled = Bind(SecWorld, "Mosskin music", false,
-                "Mosskin's fight plays his own music: one piece with Cinematic boss music, another from his first rage with Mosskin rage. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
+                "Mosskin's fight plays his own music: one piece with Cinematic boss fights and Cinematic boss music, another from his first rage with Mosskin rage. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
         }
 
         /// <summary>

@@ -201,7 +201,7 @@ namespace CysaRa
             CarriedWeaponsOnBody = Own(Config.Bind(SecQoL, "Carried weapons on the body", false,
                 "Weapons and tools you carry but are not holding show on your body, on your back and belt. On a server that controls player options, the server's value is used while you are connected."), false);
             DoubleTapDodge = Bind(SecQoL, "Double tap to dodge", false,
-                "Tapping a direction key twice quickly dodges that way. This is a server setting.");
+                "Tapping a direction key twice quickly dodges that way, unless the player turns it off with No double tap dodge for me (or, while building, No double tap dodge while building). This is a server setting.");
             HideSkyTree = Own(Config.Bind(SecQoL, "Hide the sky tree", false,
                 "Hides Yggdrasil, the great tree in the sky. On a server that controls player options, the server's value is used while you are connected."), false);
             HolsterWeaponPositions = Own(Config.Bind(SecQoL, "Holstered weapon positions", false,
@@ -275,7 +275,7 @@ namespace CysaRa
             RunSpeedMultiplier = Bind(SecPlayer, "Run speed multiplier", 1f,
                 "Multiplies how fast players run. 1 is the game's own. This is a server setting.");
             PathSpeedMultiplier = Bind(SecPlayer, "Path speed multiplier", 1f,
-                "Players move this much faster on paths and roads: 1.2 is a fifth faster. 1 or less adds nothing. This is a server setting.");
+                "Players jog and run this much faster on paved ground, such as the hoe's paved road, but not on dirt paths: 1.2 is a fifth faster. 1 or less adds nothing. This is a server setting.");
             WetEffect = Bind(SecPlayer, "Wet effect", "",
                 "What being wet does: No penalty keeps the wet status but takes away its penalty, Never applied means you never get wet. Empty is the game's own. This is a server setting.");
             ArmourNeverSlowsYou = Bind(SecPlayer, "Armour never slows you", false,
@@ -489,7 +489,7 @@ namespace CysaRa
         private void BindSettingsBuilding()
         {
             WorkbenchExtensionRangeMultiplier = Range(SecBuild, "Workbench extension range multiplier", 1f, 1f, 10f,
-                "Multiplies how far a workbench extension may stand from its station (1 to 10). 1 is the game's own. This is a server setting.");
+                "Multiplies how far an extension of any crafting station, not only the workbench, may stand from its station (1 to 10). 1 is the game's own. This is a server setting.");
             NoDoubleTapDodgeWhileBuilding = Own(Config.Bind(SecBuild, "No double tap dodge while building", false,
                 "Double tap to dodge does nothing while you hold the hammer, hoe or cultivator, fly the build camera or hold Left Alt. On a server that controls player options, the server's value is used while you are connected."), false);
             FreeBuilding = Bind(SecBuild, "Free building", false,
@@ -774,13 +774,13 @@ namespace CysaRa
             ExtraCropBiomes = Bind(SecCraft, "Extra crop biomes", "",
                 "Biomes, apart by commas, where every crop may also be planted and grow, on top of its own. Empty adds none. This is a server setting.");
             EnchantRerollKey = Config.Bind(SecCraft, "Enchant reroll key", KeyboardShortcut.Empty,
-                "The key that picks reroll on the enchanting table, as its button does; the reroll still waits for the confirm button, and pressing it again clears the pick. Empty turns the key off.");
+                "The key that picks reroll on the enchanting table, as its button does; the reroll still waits for the confirm button, and pressing it again clears the pick. Needs Enchanting. Empty turns the key off.");
             EnchantRaiseKey = Config.Bind(SecCraft, "Enchant raise key", KeyboardShortcut.Empty,
                 "The key that picks raise on the enchanting table, as its button does; the raise still waits for the confirm button, and pressing it again clears the pick. Needs Enchanting. Empty turns the key off.");
             EnchantCleanseKey = Config.Bind(SecCraft, "Enchant cleanse key", KeyboardShortcut.Empty,
-                "The key that picks cleanse on the enchanting table, as its button does; the cleanse still waits for the confirm button, and pressing it again clears the pick. Empty turns the key off.");
+                "The key that picks cleanse on the enchanting table, as its button does; the cleanse still waits for the confirm button, and pressing it again clears the pick. Needs Enchanting and a Loot rarity curse chance above 0. Empty turns the key off.");
             EnchantFocusKey = Config.Bind(SecCraft, "Enchant focus key", KeyboardShortcut.Empty,
-                "The key that picks focus on the enchanting table, as its button does; the focus still waits for the confirm button, and pressing it again clears the pick. Empty turns the key off.");
+                "The key that picks focus on the enchanting table, as its button does; the focus still waits for the confirm button, and pressing it again clears the pick. Needs Enchanting, Focus runes, Loot rarity and Spell marks. Empty turns the key off.");
             ObliteratorYieldMultiplier = Range(SecCraft, "Obliterator yield multiplier", 1, 1, 10,
                 "Multiplies what the obliterator gives back for what it destroys (1 to 10). 1 is the game's own. This is a server setting.");
             ObliteratorPassiveMode = Bind(SecCraft, "Obliterator passive mode", "",
@@ -878,15 +878,15 @@ namespace CysaRa
         private void BindSettingsCompanions()
         {
             CompanionLimit = Bind(SecContent, "Companions per player", 1,
-                "How many companions each player may have at once. This is a server setting.");
+                "How many companions each player may have at once. Needs Companions. This is a server setting.");
             CompanionLimitPerKind = Bind(SecContent, "Companion limit per kind", 0,
                 "How many companions of one kind (role) each player may have at once. 0 sets no limit per kind. Needs Companions. This is a server setting.");
             DismissOneCompanion = Bind(SecContent, "Dismiss one companion", false,
                 "Lets you dismiss one companion at a time, the nearest, instead of all together. Needs Companions. This is a server setting.");
             CompanionHealthMultiplier = Bind(SecContent, "Companion health multiplier", 1f,
-                "Multiplies companions' health. 1 is as made. This is a server setting.");
+                "Multiplies companions' health. 1 is as made. Needs Companions. This is a server setting.");
             CompanionLevel = Bind(SecContent, "Companion level", 1,
-                "The level a newly hired companion starts at. 1 is a plain companion with no stars. Not used when Companion keep levels brings back a level kept for that kind of companion. This is a server setting.");
+                "The level a newly hired companion starts at. 1 is a plain companion with no stars. Not used when Companion keep levels brings back a level kept for that kind of companion. Needs Companions. This is a server setting.");
             CompanionGear = Bind(SecContent, "Companion gear", "",
                 "Items, by name apart by commas, every new companion is given. Empty gives each kind its own gear, or the gear of its level with Companion gear by level on. This is a server setting.");
             CompanionRecallDistance = Bind(SecContent, "Companion recall distance", 0f,
@@ -920,7 +920,7 @@ namespace CysaRa
             HealerHealExtraSeconds = Bind(SecContent, "Healer heal extra seconds", 0f,
                 "How many seconds a heal over time from a healer companion lasts. 0 gives none. This is a server setting.");
             CompanionBody = Bind(SecContent, "Companion body", "",
-                "The body new companions are made with: Viking, Fuling, or anything else for a Dvergr. This is a server setting.");
+                "The body new companions are made with: Viking, Fuling, or anything else for a Dvergr. Needs Companions. This is a server setting.");
             CompanionCombatLog = Own(Config.Bind(SecContent, "Companion combat log", false,
                 "Writes what your companions do in a fight to the log. On a server that controls player options, the server's value is used while you are connected."), false);
             BuilderPlansEnabled = Bind(SecContent, "Builder plans enabled", false,

@@ -216,7 +216,7 @@ namespace CysaRa
                 "or standing within 3 m of the bellows, sends its power down the wind: fire burns, frost chills, lightning shocks, " +
                 "the light beam burns the dead harder, and water puts out fires and soaks foes. Fire and water together only make " +
                 "steam, and water makes the lightning reach further. Each carried power costs extra battery on top of the 1 unit a " +
-                "second. Buildings only burn when Rune flame burns buildings is on. Needs Rune bellows, Dvergr rune devices and Device batteries on. This is a server setting.");
+                "second. The mouths' powers are carried only with Rune emitters on, and water only with Rune water mouth on. Buildings only burn when Rune flame burns buildings is on. Needs Rune bellows, Dvergr rune devices and Device batteries on. This is a server setting.");
             // A contraption is limited to 32 parts within 16 metres. The console words contraption
             // save and contraption spawn are spelled out here for players, so renaming the
             // commands means changing this text.
@@ -320,9 +320,9 @@ namespace CysaRa
             // Young dragon and 8 when grown. A ridden breath costs 15 saddle stamina. The text
             // says riding attacks depend on Dragon riding, not on this entry.
             DragonBreath.Enabled = Bind("0 - Features", "Tame dragon breath", false,
-                "A tame dragon from the Juvenile stage on breathes its kind's breath at foes while it follows you: fire, poison, " +
+                "A tame dragon from the Juvenile stage on breathes its kind's breath at the foes it fights, following you or not: fire, poison, " +
                 "frost, lightning, or the wind wyvern's gust. A Juvenile breathes weakly every 16 seconds, a Young one every 10 " +
-                "seconds and a grown one every 8 seconds and hardest, and Dragons grow stronger adds to it. A saddled dragon " +
+                "seconds and a grown one every 8 seconds and hardest; without Dragon raising only a whelp's last two stages breathe, weakly every 16 seconds and, grown, hardest every 8. Dragons grow stronger adds to it. A saddled dragon " +
                 "breathes where you look on the attack key and bites or claws on the secondary attack whether this is on or off, " +
                 "as long as Dragon riding is on; a breath costs 15 saddle stamina and waits for its cooldown. It never hurts " +
                 "players or other tames. Off, as it starts, leaves a following dragon with bites and claws as before. Needs Baby " +

@@ -15,9 +15,9 @@ namespace CysaRa
         private void BindPackBuildHelpers()
         {
             CysaRa.Content.ChestLock.Enabled = Bind(SecChests, "Locked chests", false,
-                "A chest can be marked locked, and then crafting stations, companions and the collectors pass it by. Off: every chest is open to them, as in the game. This is a server setting.");
+                "A chest can be marked locked, and then stations that fill from chests, companions and the collectors pass it by, and crafting, building and repairing from nearby chests too with Locked chests keep crafting out on. Off: every chest is open to them, as in the game. This is a server setting.");
             CysaRa.Content.ChestLock.Key = Config.Bind(SecChests, "Lock chest key", KeyboardShortcut.Empty,
-                "Press it while you look at a chest you may open to lock it, so crafting stations, companions and the collectors pass it by, and press it again to unlock it. Empty turns it off. Needs Locked chests.");
+                "Press it while you look at a built chest you may open to lock it, so stations that fill from chests, companions and the collectors pass it by, and press it again to unlock it. Empty turns it off. Needs Locked chests.");
             CysaRa.Content.DragBuild.Enabled = Bind(SecBuild, "Drag to build", false,
                 "Hold the drag key, press attack on a piece you can place and drag: letting go lays a line or a grid of that piece, each one paid for. Off builds one piece at a time, as in the game. This is a server setting.");
             CysaRa.Content.DragBuild.Most = Range(SecBuild, "Drag to build most pieces", 20, 1, CysaRa.Content.DragBuildMath.Farthest,

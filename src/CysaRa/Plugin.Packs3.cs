@@ -323,7 +323,7 @@ namespace CysaRa
             CysaRa.Content.Bokr.Resists = Choice(SecWorld, "Bokr shrugs off", "Pierce", CysaRa.Content.BossWeakness.Kinds,
                 "Which kind of damage barely troubles Bokr. Set it to the same kind as Bokr weak to and the weakness wins. Needs Bokr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Bokr.Arrive = Range(SecWorld, "Bokr arrival distance", 22f, 0f, 90f,
-                "How far from his altar, in metres, Bokr stands when he is called; 0 puts him at the stone. Needs Bokr boss or All CysaRa bosses. This is a server setting.");
+                "How far from his altar, in metres, Bokr rises when he is called, before he comes to it; 0 puts him at the stone. Needs Bokr boss or All CysaRa bosses. This is a server setting.");
         }
 
         /// <summary>

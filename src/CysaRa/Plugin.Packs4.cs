@@ -446,7 +446,7 @@ namespace CysaRa
         {
             string[] kinds = { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" };
             CysaRa.Content.Gravejarl.Enabled = Bind("0 - Features", "Gravejarl boss", false,
-                "Adds the Gravejarl, a draugr boss with his own body, weapons and loot, called up at his altar once Bonemass has fallen. Off, unless All CysaRa bosses is on, nothing of him is added. This is a server setting.");
+                "Adds the Gravejarl, a draugr boss with his own body and loot, called up at his altar once Bonemass has fallen; he carries his own weapons only with Gravejarl weapons on. Off, unless All CysaRa bosses is on, nothing of him is added. This is a server setting.");
             CysaRa.Content.Gravejarl.Health = Range(SecWorld, "Gravejarl health", 10000f, 10f, 100000f,
                 "How much health the Gravejarl has. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Gravejarl.Damage = Range(SecWorld, "Gravejarl damage", 60f, 1f, 2000f,
@@ -811,7 +811,7 @@ namespace CysaRa
             CysaRa.Content.JarlsBench.Needs = Bind(SecCraft, "CysaRa stations wait for", "none",
                 "The boss that must be beaten before Jarl's Bench takes CysaRa's recipes, by name such as Eikthyr or The Elder. none, or empty, needs nothing. Needs CysaRa stations. This is a server setting.");
             CysaRa.Content.JarlsBench.TakesBasics = Bind(SecCraft, "CysaRa stations take the basic kit", false,
-                "Jarl's Bench also takes the basic kit: the flashbang, the lantern, the backpack, the rope, the whetstones, the saddles and the mossheart. Off leaves those where they are. Needs CysaRa stations. This is a server setting.");
+                "Jarl's Bench also takes the basic kit: the flashbang, the lantern, the backpack, the first taming rope, the rough and fine whetstones, the boar and wolf saddles, the mossheart and the recipes of Extra recipes enabled. Off leaves those where they are. Needs CysaRa stations. This is a server setting.");
         }
 
         /// <summary>Binds keeping gear on death.</summary>
@@ -947,7 +947,7 @@ namespace CysaRa
         private void BindPackLanternTeam()
         {
             CysaRa.Content.LanternTeam.Support = Bind("0 - Features", "Ring support", false,
-                "A Lantern Ring power cast within 12 metres of a friend's lasting power gives their ring three fifths of its cost in charge, at most once every five seconds. Needs Lantern Ring and Lantern Ring powers. This is a server setting.");
+                "A Lantern Ring power cast within 12 metres of a friend's lasting power gives their ring three fifths of its cost in charge, at most once every five seconds. Needs Lantern Ring and Lantern Ring powers, and Parties or Guilds unless Ring support reaches is Anyone. This is a server setting.");
             CysaRa.Content.LanternTeam.Team = Bind("0 - Features", "Ring team attacks", false,
                 "Lantern Ring powers cast by different players, friends or not, close together and within a few seconds join into stronger team attacks. Needs Lantern Ring powers and Lantern Ring. This is a server setting.");
             CysaRa.Content.LanternTeam.Scope = Choice("0 - Features", "Ring support reaches", "Party or guild", new[] { "Party or guild", "Anyone" },
@@ -979,7 +979,7 @@ namespace CysaRa
         private void BindPackLegendFinds()
         {
             CysaRa.Content.LegendFinds.OutsidePercent = Range(SecWorld, "Legendary finds outside their home", 100f, 1f, 100f,
-                "The chance of finding a legendary away from its home stretch of the world, in percent of its listed chance. Below 100, or with Legendary rumours, its home stretch gives four times that chance. Boss and mini-boss drops keep their listed chance either way. Needs Supporter legendaries in loot. This is a server setting.");
+                "The chance of finding a legendary away from its home stretch of the world, in percent of its listed chance. Below 100, or with Legendary rumours, its home stretch gives four times its listed chance. Boss and mini-boss drops keep their listed chance either way. Needs Supporter legendaries in loot. This is a server setting.");
         }
 
         /// <summary>Binds the key that turns a legend; the pilots take the middle mouse button when it is unbound.</summary>

@@ -257,7 +257,7 @@ namespace CysaRa
         private void BindPackLootTonic()
         {
             CysaRa.Content.LootTonic.Enabled = Bind(SecCraft, "Hunting tonic", false,
-                "Adds the hunting tonic, brewed at the herb table: while it is on you, what you kill drops half again as much. Needs Herbalist skill. This is a server setting.");
+                "Adds the hunting tonic, brewed at the herb table: while it is on you, each drop of an untamed creature you kill comes half again as large, and at least one more. Needs Herbalist skill. This is a server setting.");
         }
 
         /// <summary>Binds the woodcutting skill; the key is the one HookGate names.</summary>
@@ -657,7 +657,7 @@ namespace CysaRa
             CysaRa.Content.OdinsGungnirName.LantenoKey = Config.Bind(SecWorld, "Lanteno name key", KeyboardShortcut.Empty,
                 "Hold it with the Sassbreaker in hand or the Sparkleguard helm on to write LANTENO in lights over you. Empty leaves it unbound.");
             CysaRa.Content.OdinsGungnirName.CreatorKey = Config.Bind(SecWorld, "Creator name key", KeyboardShortcut.Empty,
-                "Hold it with the creator's weapon in hand to write the creator's name in lights over you. Empty leaves it unbound.");
+                "Hold it with the creator's weapon in hand to write the creator's name in lights in the air ahead of you. Empty leaves it unbound.");
         }
 
         /// <summary>Binds the catch up of new places; the key is the one the village pilot names.</summary>

@@ -153,7 +153,7 @@ namespace CysaRa
             CysaRa.Content.SailingWind.Enabled = Bind("10 - Sailing", "Sailing wind handling", false,
                 "As the captain's sailing skill grows, the sail pulls better with the wind at an awkward angle and pulls harder in any wind. Needs the Sailing skill: Sailing skill enabled, or New skills enabled with Sailing skill on. This is a server setting.");
             CysaRa.Content.SailingWind.AngleShare = Range("10 - Sailing", "Sailing wind angle share", 0.5f, 0f, 1f,
-                "How much of the pull lost to an awkward wind a captain of sailing skill 100 wins back, from 0, none, to 1, all of it. Lower levels win back their share of it. Needs Sailing wind handling and the Sailing skill. This is a server setting.");
+                "How much of the pull lost to an awkward wind a captain of sailing skill 100 wins back, from 0, none, to 1, all of it. Lower levels win back their share of it. Needs Sailing wind handling and the Sailing skill: Sailing skill enabled, or New skills enabled with Sailing skill on. This is a server setting.");
             CysaRa.Content.SailingWind.TopSpeedPerLevel = Range("10 - Sailing", "Sailing wind top speed share", 0.1f, 0f, 0.5f,
                 "How much harder the sail pulls under a captain of sailing skill 100, as a share of its pull: 0.1 is a tenth harder. Lower levels get their share of it. Needs Sailing wind handling and the Sailing skill. This is a server setting.");
         }

@@ -479,7 +479,7 @@ namespace CysaRa
             ServerLeaderboard = Bind(SecWorld, "Server leaderboard", false,
                 "Keeps a leaderboard of what each player has done in this world, which everyone can open. This is a server setting.");
             LeaderboardKey = Config.Bind(SecWorld, "Leaderboard key", KeyboardShortcut.Empty,
-                "The key that opens the server leaderboard. With Contraptions, Grab and glue and Dvergr rune devices on, pressed while you hold the Rune Hand or look at a contraption, it starts the Rune Hand tutorial instead. Empty turns the key off.");
+                "The key that opens the server leaderboard, which lists players only with Server leaderboard on. With Contraptions, Grab and glue and Dvergr rune devices on, pressed while you hold the Rune Hand or look at a contraption, it starts the Rune Hand tutorial instead. Empty turns the key off.");
             DiplomacyKey = Config.Bind(SecWorld, "Diplomacy key", KeyboardShortcut.Empty,
                 "The key that opens the diplomacy table when Diplomacy is on, or else the realms window when Realms is on. Empty turns the key off.");
             RarityGlow = Own(Config.Bind(SecWorld, "Loot rarity glow", false,
@@ -978,7 +978,7 @@ namespace CysaRa
             GuardWatchSeconds = Bind(SecContent, "Guard watch seconds", 20,
                 "How many seconds a guard stands watch at each waypoint of its patrol (5 to 300). Needs Guard patrols, Companion jobs and Companions. This is a server setting.");
             GathererCarts = Bind(SecContent, "Gatherer carts", false,
-                "Gatherer companions load a cart you give them and pull it home when full. Needs Companion jobs and Companions. This is a server setting.");
+                "A gatherer companion given a cart hitches to it by day, and once the cart is full pulls it to a chest nearby and unloads it there. Needs Companion jobs and Companions. This is a server setting.");
             CompanionCrew = Bind(SecContent, "Companions crew ships", false,
                 "Companions that follow you ride the ship you are on while it moves, under sail or oars, each on a free seat or a spot by the mast; they do not row or steer it. Needs Companions. This is a server setting.");
         }

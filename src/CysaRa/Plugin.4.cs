@@ -169,7 +169,7 @@ namespace CysaRa
 
             // day and night lengths
             Content.Daylight.NightPercent = Range(SecWorld, "Night length percent", 30, 10, 60,
-                "How much of each day is night, in percent. The game gives night 30. 20 makes long days and short nights, 45 long nights. The whole day still lasts Day length seconds, and sleeping still wakes you at dawn. 30 is the game's own. This is a server setting.");
+                "How much of each day is night, in percent. The game gives night 30. 20 makes long days and short nights, 45 long nights. With Seasons on, Seasons change daylight or Daylight follows the year moves it up to 12 points with the season. The whole day still lasts Day length seconds, and sleeping still wakes you at dawn. 30 is the game's own. This is a server setting.");
             // Moves Night length percent by 12 points. At 30, summer nights take 18 and winter
             // nights 42.
             Content.Daylight.SeasonsChangeDaylight = Bind(SecWorld, "Seasons change daylight", false,
@@ -217,7 +217,7 @@ namespace CysaRa
             // Entries use name=days with an equals sign, unlike the colon lists elsewhere here. A
             // huge value such as 100000 is how a place is kept from ever coming back.
             Content.WorldRecovery.PlaceDays = Bind(SecWorld, "World recovery days per place", "",
-                "Gives some places their own wait instead of World recovery days, as a comma list of name=days, like SunkenCrypt4=3, GoblinCamp2=14, Leviathan=5. Use the places' own prefab names, and Leviathan or LeviathanLava for the leviathans. A place you leave out waits World recovery days. A huge number like 100000 means that place never comes back. Needs World recovery on. This is a server setting.");
+                "Gives some places their own wait instead of World recovery days, as a comma list of name=days, like SunkenCrypt4=3, GoblinCamp2=14, Leviathan=5. Use the places' own prefab names, and Leviathan or LeviathanLava for the leviathans, which come back only with World recovery leviathans on. A place you leave out waits World recovery days. A huge number like 100000 means that place never comes back. Needs World recovery on. This is a server setting.");
             Content.WorldRecovery.TellPlayers = Bind(SecWorld, "World recovery tells players", false,
                 "The first player to come back to a place World recovery made fresh is told it has woken again, with its dead walking and its chests full. The first time ever, Hugin lands and explains. Needs World recovery on. This is a server setting.");
             // The range is 0 to 10080 minutes, which is seven days. 0 does not make items vanish
@@ -269,7 +269,7 @@ namespace CysaRa
             // Off is the default. Sharing only adds land, and the text promises nothing on a
             // player's own map is ever taken away.
             Content.MapShare.Mode = Choice(SecWorld, "Server map share", "Off", new[] { "Off", "Everyone", "Guild", "Party", "Guild and party" },
-                "The server keeps one shared map for the world. What each player explores goes to the server, which saves it in its own file beside the world save and hands it back to everyone on the list when they join and as they play, so the land your friends found shows on your map the way land from a cartography table does. Everyone shares with all players, Guild with your guild, Party with your party, and Guild and party with both. Map only at cartography tables holds the shared land back until you read a table. It only adds to maps: nothing on anyone's own map is ever taken away, and a player who turns Keep my map to myself on, or leaves, keeps their map as it is. Off: as in the game, maps are only shared at cartography tables. This is a server setting.");
+                "The server keeps one shared map for the world. What each player explores goes to the server, which saves it in its own file beside the world save and hands it back to everyone on the list when they join and as they play, so the land your friends found shows on your map the way land from a cartography table does. Everyone shares with all players, Guild with your guild, Party with your party, and Guild and party with both; Guild needs Guilds on and Party needs Parties on. Map only at cartography tables holds the shared land back until you read a table. It only adds to maps: nothing on anyone's own map is ever taken away, and a player who turns Keep my map to myself on, or leaves, keeps their map as it is. Off: as in the game, maps are only shared at cartography tables. This is a server setting.");
             // Only matters while Server map share is not Off. A marker stays until the player who
             // placed it removes it, and death markers are never shared.
             Content.MapShare.Markers = Bind(SecWorld, "Server map shares markers", false,
@@ -292,7 +292,7 @@ namespace CysaRa
             // the three choices below.
             Content.MultiplayerTweaks.Arrival = Choice(SecWorld, "Arrival message", "As in the game",
                 new[] { "As in the game", "No shout", "Group only", "Off" },
-                "What happens when a player joins and shouts I have arrived. As in the game: everyone hears the shout and sees it on the map. No shout: it is said out loud for those nearby only, with no mark on the map. Group only: only your party and guild members hear it and see where you came in. Off: nothing is said. This is a server setting.",
+                "What happens when a player joins and shouts I have arrived. As in the game: everyone hears the shout and sees it on the map. No shout: it is said out loud for those nearby only, with no mark on the map. Group only: only your party and guild members hear it and see where you came in; it needs Parties or Guilds. Off: nothing is said. This is a server setting.",
                 "As in the game");
             // With Once you have been there, a pin shows after the player walks within 50 metres
             // of the place. Markers players place themselves are never touched.
@@ -308,7 +308,7 @@ namespace CysaRa
                 "Players choose");
             Content.MultiplayerTweaks.Pings = Choice(SecWorld, "Map pings", "As in the game",
                 new[] { "As in the game", "Group only", "Off" },
-                "Pings from the map. As in the game: everyone sees them. Group only: a ping reaches only your party and guild members. Off: nobody can ping the map. This is a server setting.",
+                "Pings from the map. As in the game: everyone sees them. Group only: a ping reaches only your party and guild members, so it needs Parties or Guilds. Off: nobody can ping the map. This is a server setting.",
                 "As in the game");
         }
     }

@@ -238,11 +238,11 @@ namespace CysaRa
                 "Chests locked with Lock chest key are also passed by when you build, craft and repair from nearby chests, the same as stations, collectors and companions pass them by. Players still open and use them as always, and the chest says so when you look at it. Needs Locked chests on. This is a server setting.");
             // This is per player and defaults to Empty. The text says it only works while Craft
             // from nearby chests is on.
-            CraftPullRules.PauseKey = Config.Bind(SecChests, "Crafting from chests pause key", KeyboardShortcut.Empty, "Press it to stop building and crafting from nearby chests for yourself, and press it again to carry on, so a chest of good wood stays put while you build a shed; repair costs still take from them. Only works when Craft from nearby chests is on, and only for you. Empty turns it off.");
+            CraftPullRules.PauseKey = Config.Bind(SecChests, "Crafting from chests pause key", KeyboardShortcut.Empty, "Press it to stop building with the hammer and crafting at stations from nearby chests for yourself, and press it again to carry on, so a chest of good wood stays put while you build a shed; repair costs, Autobuild, plans, construction sites and CysaRa's other windows that build from chests still take from them. Only works when Craft from nearby chests is on, and only for you. Empty turns it off.");
             // The text says that on a server that controls player options, the server's value is
             // used while the player is connected.
             CraftPullRules.SayPulls = Own(Config.Bind(SecQoL, "Say what crafting took from chests", false,
-                "After you build, craft or repair with things from nearby chests, a line at the top left says what came out of the chests and how many. On a server that controls player options, the server's value is used while you are connected."), false);
+                "After you build or craft with things from nearby chests, a line at the top left says what came out of the chests and how many. On a server that controls player options, the server's value is used while you are connected."), false);
             // The text says the server's value is used while connected, as above. Stacking runs
             // every ten seconds and only inside a ward that lets the player in. Worn gear,
             // favourites and Jarl weapons always stay.

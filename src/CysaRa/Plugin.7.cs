@@ -40,13 +40,13 @@ namespace CysaRa
             Content.HallowSettings.KingWeakTo = Choice(SecWorld, "Hallow King weak to", "Fire",
                 new[] { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" },
                 "Which kind of damage bites deeper into the Hallow King. He is old dry wood, and fire takes him fast. "
-                + "None leaves him evenly armoured against everything. Needs Hallow Hunt on. This is a server setting.");
+                + "None leaves him with no weakness, though Hallow King shrugs off still holds. Needs Hallow Hunt on. This is a server setting.");
             // The description says the weakness wins when this equals KingWeakTo, so nothing
             // rejects the two being the same.
             Content.HallowSettings.KingResists = Choice(SecWorld, "Hallow King shrugs off", "Pierce",
                 new[] { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" },
-                "Which kind of damage barely troubles him. Arrows and spears go through his hollow body and out the "
-                + "other side. Set it to the same kind as Hallow King weak to and the weakness wins. Needs Hallow Hunt "
+                "Which kind of damage barely troubles him. As made it is Pierce, so arrows and spears do him little harm. "
+                + "Set it to the same kind as Hallow King weak to and the weakness wins. Needs Hallow Hunt "
                 + "on. This is a server setting.");
             // This is a plain toggle that defaults off. KingSecondStage, KingThirdStage and
             // KingMinions only take effect with it on.
@@ -161,7 +161,7 @@ namespace CysaRa
             // once, not how many are built.
             Content.Autobuild.RunningCap = Range(SecBuild, "Running contraptions per player", 3, 1, 10,
                 "How many contraptions built by one player can run at the same time while Autobuild is on. "
-                + "Starting one more tells them to stop one first. Needs Autobuild, Contraptions, Grab and glue and Dvergr rune devices on. This is a server setting.");
+                + "Starting one more tells them to stop one first. Needs Autobuild, Contraptions, Grab and glue, Dvergr rune devices and Device batteries on. This is a server setting.");
             // the key, prefs
             Content.Autobuild.Key = Config.Bind(SecBuild, "Autobuild key", KeyboardShortcut.Empty,
                 "Press it to open your Autobuild schematics, and again to close them; while you place a ghost copy it drops the ghost and opens them again. Needs Autobuild, Contraptions, Grab and glue and Dvergr rune devices on. Empty turns the key off.");
@@ -375,7 +375,7 @@ namespace CysaRa
             Content.Audulfr.WeakTo = Choice(SecWorld, "Audulfr weak to", "Blunt",
                 new[] { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" },
                 "Which kind of damage bites deeper into Auðúlfr. His gold plate is old and dented, and a mace or "
-                + "a sledge dents it further. None leaves him evenly armoured against everything. Needs Audulfr "
+                + "a sledge dents it further. None gives him no weak spot, though Audulfr shrugs off still holds. Needs Audulfr "
                 + "boss or All CysaRa bosses on. This is a server setting.");
             // As with the Hallow King, the weakness wins when this equals WeakTo, so the two are
             // not checked against each other here.
@@ -383,7 +383,7 @@ namespace CysaRa
                 new[] { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" },
                 "Which kind of damage barely troubles him. He has walked the mountain roads in his wolf cloak for "
                 + "a long time, and the cold has nothing left to tell him. Set it to the same kind as Audulfr weak "
-                + "to and the weakness wins. None leaves him evenly armoured. Needs Audulfr boss or All CysaRa bosses on. This is a "
+                + "to and the weakness wins. None leaves him with nothing he shrugs off, though Audulfr weak to still holds. Needs Audulfr boss or All CysaRa bosses on. This is a "
                 + "server setting.");
             // This is a float in metres from 0 to 90. At 0, he appears at the Tollsteinn itself.
             Content.Audulfr.Arrive = Range(SecWorld, "Audulfr arrival distance", 30f, 0f, 90f,

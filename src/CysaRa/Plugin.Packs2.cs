@@ -96,9 +96,9 @@ namespace CysaRa
         private void BindPackWorld2()
         {
             CysaRa.Content.Realms.Enabled = Bind(SecWorld, "Realms", false,
-                "Villages belong to realms with a jarl and a seat, which keep standing with each other, march bands against each other and trade on their own terms. Needs Village, and one of Village growth, Village oaths, Village raids, Settlement assaults, More factions or Faction war. Off: no realms. This is a server setting.");
+                "Villages belong to realms with a jarl and a seat, which keep standing with each other, march bands against each other and trade on their own terms. Needs Village, and one of: Village growth; Village oaths, More factions or Faction war, each with NPC factions; Village raids with NPC factions and Upgraded sieges; or Settlement assaults with Village oaths, NPC factions and Upgraded sieges. Off: no realms. This is a server setting.");
             CysaRa.Content.WorldRecovery.Enabled = Bind(SecWorld, "World recovery", false,
-                "Places a player has been to come back fresh, the way the game first built them, once nobody has been near them for World recovery days. Nothing a player built is touched. Off: places stay as they were left, as in the game. This is a server setting, and only the server or host runs it.");
+                "Places a player has been to come back fresh, the way the game first built them, once nobody has been near them for World recovery days, or a place's own wait from World recovery days per place; the start, the traders, the boss altars and the meteorite never do. Nothing a player built is touched, nor graves, tames or items a player dropped or made. Off: places stay as they were left, as in the game. This is a server setting, and only the server or host runs it.");
             CysaRa.Content.WorldRecovery.Days = Bind(SecWorld, "World recovery days", 7,
                 "How many in-game days nobody must come near a place before World recovery makes it fresh, at least 1. Needs World recovery on. This is a server setting.");
             CysaRa.Content.Bosses.Enabled = Bind(SecWorld, "Fight bosses again", false,

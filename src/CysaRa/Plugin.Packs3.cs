@@ -319,7 +319,7 @@ namespace CysaRa
             CysaRa.Content.Bokr.Size = Range(SecWorld, "Bokr size", 1.4f, 0.5f, 3f,
                 "Scales Bokr and his maul; 1 is a Fuling berserker's own size. Needs Bokr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Bokr.WeakTo = Choice(SecWorld, "Bokr weak to", "Frost", CysaRa.Content.BossWeakness.Kinds,
-                "Which kind of damage bites deeper into Bokr. None leaves him evenly armoured. Needs Bokr boss or All CysaRa bosses. This is a server setting.");
+                "Which kind of damage bites deeper into Bokr. None leaves him with no weakness, though Bokr shrugs off still holds. Needs Bokr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Bokr.Resists = Choice(SecWorld, "Bokr shrugs off", "Pierce", CysaRa.Content.BossWeakness.Kinds,
                 "Which kind of damage barely troubles Bokr. Set it to the same kind as Bokr weak to and the weakness wins. Needs Bokr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Bokr.Arrive = Range(SecWorld, "Bokr arrival distance", 22f, 0f, 90f,
@@ -432,7 +432,7 @@ namespace CysaRa
         private void BindPackBossOfferings()
         {
             CysaRa.Content.BossOfferings.Wanted = Bind(SecWorld, "Boss offerings", "",
-                "What each boss altar asks for instead of the game's own offering, as the boss, a colon, the item and how many, parts split by semicolons, like Eikthyr: TrophyDeer 2. Empty leaves every altar as in the game. This is a server setting.");
+                "What each boss altar asks for instead of the game's own offering, as the boss's prefab name, a colon, the item and how many, parts split by semicolons, like Eikthyr: TrophyDeer 2. Altars that take their offering on item stands keep the game's own. Empty leaves every altar as in the game. This is a server setting.");
         }
 
         /// <summary>
@@ -453,7 +453,7 @@ namespace CysaRa
             CysaRa.Content.BossRewards.Trophies = Bind(SecWorld, "Boss trophies", false,
                 "The mod's bosses leave a trophy for every player near the kill. This is a server setting.");
             CysaRa.Content.BossRewards.Powers = Bind(SecWorld, "Boss trophy powers", false,
-                "The trophies of the mod's bosses each carry a timed power, taken like a Forsaken power from an item stand a player built with the trophy on it; the game's bosses' trophies do that only with Forsaken power stands on. This is a server setting.");
+                "The trophies of the mod's bosses, Auðúlfr's aside, each carry a timed power, taken like a Forsaken power from an item stand a player built with the trophy on it; the game's bosses' trophies do that only with Forsaken power stands on. This is a server setting.");
             CysaRa.Content.BossRewards.Marks = Bind(SecWorld, "Boss marks", false,
                 "Each of the mod's bosses gives every player within 60 metres of its fall a lasting mark, kept by the server for each world, and the marks add up to a small bonus. This is a server setting.");
             CysaRa.Content.BossRewards.GameMarks = Bind(SecWorld, "Boss marks from the game's bosses", false,
@@ -472,7 +472,7 @@ namespace CysaRa
             CysaRa.Content.BossScaling.MostPlayers = Range(SecWorld, "Boss scaling most players", 10, 1, 20,
                 "The most players counted when a boss grows. Needs Boss scaling. This is a server setting.");
             CysaRa.Content.BossScaling.HealthShare = Range(SecWorld, "Boss scaling health share", 0.6f, 0f, 2f,
-                "How much health a boss gains with the players past the first, as a share of its own: the full share for the second player and a little less for each one after. Needs Boss scaling. This is a server setting.");
+                "How much tougher a boss gets with the players past the first, as a share of its own health, given as less damage from each blow rather than more health: the full share for the second player and a little less for each one after. Needs Boss scaling. This is a server setting.");
             CysaRa.Content.BossScaling.DamageShare = Range(SecWorld, "Boss scaling damage share", 0.1f, 0f, 1f,
                 "How much harder a boss hits for each player past the first, as a share of its own blows. Needs Boss scaling. This is a server setting.");
             CysaRa.Content.BossScaling.SummonShare = Range(SecWorld, "Boss scaling summon share", 0.35f, 0f, 2f,
@@ -537,7 +537,7 @@ namespace CysaRa
         private void BindPackBuildModCompat()
         {
             CysaRa.Content.BuildModCompat.Enabled = Own(Config.Bind(SecBuild, "Copied rotation goes to other build mods", false,
-                "When you copy a piece with the hammer, its rotation is handed to Perfect Placement or ValheimPlus's free rotation, which would put their own back otherwise. On a server that controls player options, the server's value is used while you are connected."), false);
+                "When you copy a piece with the hammer, its rotation is handed to Perfect Placement or ValheimPlus's free rotation, which would put their own back otherwise. Needs Copy piece with the hammer. On a server that controls player options, the server's value is used while you are connected."), false);
         }
 
         /// <summary>Binds the loosened placement rules, each its own switch; the slopes key is the one the build pilot names.</summary>
@@ -804,7 +804,7 @@ namespace CysaRa
             CysaRa.Content.CompanionPrefs.WorkReach = Own(Config.Bind(SecContent, "Companion work reach", 0f,
                 "How far, in metres, your companions go for their work; it can only bring the server's reach in. 0 keeps the server's. On a server that controls player options, the server's value is used while you are connected."), 0f);
             CysaRa.Content.CompanionPrefs.ChestReach = Own(Config.Bind(SecContent, "Companion chest reach", 0f,
-                "How far, in metres, your companions go to chests; it can only bring the server's reach in. 0 keeps the server's. On a server that controls player options, the server's value is used while you are connected."), 0f);
+                "How far from home, in metres, your gatherer companions look for a chest to carry what they gathered to; it can only bring the server's reach in. 0 keeps the server's. On a server that controls player options, the server's value is used while you are connected."), 0f);
             CysaRa.Content.CompanionPrefs.GuardReach = Own(Config.Bind(SecContent, "Companion guard radius", 0f,
                 "How far, in metres, your guarding companions watch around their post; it can only bring the server's radius in. 0 keeps the server's. On a server that controls player options, the server's value is used while you are connected."), 0f);
             CysaRa.Content.CompanionPrefs.RecallReach = Own(Config.Bind(SecContent, "Companion recall reach", 0f,

@@ -121,7 +121,7 @@ namespace CysaRa
         private void BindPackCraftingCarts()
         {
             CysaRa.Content.CraftingCarts.Enabled = Bind(SecCraft, "Crafting carts", false,
-                "Players can build workbenches, forges, black forges, cauldrons, stonecutters and artisan tables on a cart, drag them around and work from them, and the cart's hold counts toward crafting from nearby chests. Off: no crafting carts, as in the game. This is a server setting.");
+                "Players can build workbenches, forges, black forges, cauldrons, stonecutters and artisan tables on a cart, drag them around and work from them, and the cart's hold counts toward crafting from nearby chests. Off takes them out of the build menu, but carts already built keep working. This is a server setting.");
         }
 
         /// <summary>
@@ -454,7 +454,7 @@ namespace CysaRa
             CysaRa.Content.Gravejarl.Size = Range(SecWorld, "Gravejarl size", 1.1f, 0.5f, 3f,
                 "How tall the Gravejarl stands, as a share of a draugr's frame. 1 is a draugr's own size. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Gravejarl.WeakTo = Choice(SecWorld, "Gravejarl weak to", "Spirit", kinds,
-                "Which kind of damage bites deeper into the Gravejarl. None leaves him evenly armoured. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
+                "Which kind of damage bites deeper into the Gravejarl. None leaves him with no weakness, though Gravejarl shrugs off still holds. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Gravejarl.Resists = Choice(SecWorld, "Gravejarl shrugs off", "Poison", kinds,
                 "Which kind of damage barely troubles the Gravejarl. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Gravejarl.Arrive = Range(SecWorld, "Gravejarl rises from", 18f, 0f, 90f,
@@ -701,7 +701,7 @@ namespace CysaRa
             CysaRa.Content.Hraevengr.Size = Range(SecWorld, "Hraevengr size", 1.5f, 0.5f, 3f,
                 "Scales Hraevengr and his reach with him. 1 is the size of the frame he is built on. Needs Hraevengr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Hraevengr.WeakTo = Choice(SecWorld, "Hraevengr weak to", "Spirit", kinds,
-                "Which kind of damage bites deeper into Hraevengr. None leaves him evenly armoured. Needs Hraevengr boss or All CysaRa bosses. This is a server setting.");
+                "Which kind of damage bites deeper into Hraevengr. None leaves him with no weakness, though Hraevengr shrugs off still holds. Needs Hraevengr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Hraevengr.Resists = Choice(SecWorld, "Hraevengr shrugs off", "Frost", kinds,
                 "Which kind of damage barely troubles Hraevengr. Needs Hraevengr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Hraevengr.Arrive = Range(SecWorld, "Hraevengr rises from", 20f, 0f, 90f,

@@ -225,7 +225,7 @@ namespace CysaRa
         private void BindPackLootMarksBody()
         {
             CysaRa.Content.LootMarksBody.Held = Bind(SecWorld, "Weapon marks keep you warm", false,
-                "Warmth and comfort marks also roll on weapons, tools and shields and count while they are held, so a warm axe in hand turns freezing to cold. Off: only worn gear carries them. Needs Loot rarity more marks. This is a server setting.");
+                "Warmth and comfort marks also roll on weapons, tools and shields and count while they are held, so a warm axe in hand turns freezing to cold. Off: only worn gear carries them. Needs Loot rarity and Loot rarity more marks. This is a server setting.");
         }
 
         /// <summary>Binds the ward marks; the key is the one HookGate names.</summary>
@@ -333,7 +333,7 @@ namespace CysaRa
         private void BindPackMarkNotes()
         {
             CysaRa.Content.MarkNotes.Shown = Own(Config.Bind(SecQoL, "Mark explanations", false,
-                "Short notes under the marks on items and spells say what each does, and the journal gets a page of the marks on what you wear. On a server that controls player options, the server's value is used while you are connected."), false);
+                "The journal gets a page of the marks on what you wear. On a server that controls player options, the server's value is used while you are connected."), false);
         }
 
         /// <summary>Binds Haldor's Megin bounties; the key is the one HookGate names.</summary>
@@ -434,7 +434,7 @@ namespace CysaRa
             CysaRa.Content.Mosskin.Arrive = Range(SecWorld, "Mosskin arrival distance", 24f, 0f, 90f,
                 "How far from the Moss Ring Mosskin rises, in metres, before he walks in to the stone. 0 puts him beside the stone. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Mosskin.WeakTo = Choice(SecWorld, "Mosskin weak to", "Fire", CysaRa.Content.BossWeakness.Kinds,
-                "Which kind of damage bites deeper into Mosskin. None leaves him evenly armoured. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
+                "Which kind of damage bites deeper into Mosskin. None leaves him with no weakness, though Mosskin shrugs off still holds. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Mosskin.Resists = Choice(SecWorld, "Mosskin shrugs off", "Pierce", CysaRa.Content.BossWeakness.Kinds,
                 "Which kind of damage barely troubles Mosskin. Set to the same kind as Mosskin weak to and the weakness wins. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
         }
@@ -500,7 +500,7 @@ namespace CysaRa
             CysaRa.Content.RedOne.Arrive = Range(SecWorld, "Red One arrival distance", 26f, 0f, 90f,
                 "How far from the saga stone the Red One appears, in metres, before he comes to it. Needs Red One boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.RedOne.WeakTo = Choice(SecWorld, "Red One weak to", "Frost", CysaRa.Content.BossWeakness.Kinds,
-                "Which kind of damage bites deeper into the Red One. None leaves him evenly armoured. Needs Red One boss or All CysaRa bosses. This is a server setting.");
+                "Which kind of damage bites deeper into the Red One. None leaves him with no weakness, though Red One shrugs off still holds. Needs Red One boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.RedOne.Resists = Choice(SecWorld, "Red One shrugs off", "Lightning", CysaRa.Content.BossWeakness.Kinds,
                 "Which kind of damage barely troubles the Red One. Set to the same kind as Red One weak to and the weakness wins. Needs Red One boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.RedOne.Throws = Bind(SecWorld, "Red One throws his spear", false,
@@ -664,7 +664,7 @@ namespace CysaRa
         private void BindPackOldPlaces()
         {
             CysaRa.Content.OldPlaces.Enabled = Bind(SecWorld, "New places in old worlds", false,
-                "Place kinds CysaRa adds are put into a world made without them: registered in land nobody has walked, and set down in explored land once nobody is near, keeping their spacing. Places already standing are left alone. This is a server setting.");
+                "Place kinds CysaRa adds are put into a world made without them: registered in land nobody has walked, and set down in explored land once nobody is near, keeping their spacing. The villages of the later lands go only into new land unless Villages in every biome in explored land is on. Places already standing are left alone. This is a server setting.");
         }
 
         /// <summary>Binds the seeding of old worlds when they are hosted.</summary>
@@ -698,9 +698,9 @@ namespace CysaRa
                 "How near, in metres, an ore rock must be to be marked. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<float>(5f, 200f))), 40f);
             CysaRa.Content.OrePins.Labels = Own(Config.Bind(SecQoL, "Your own ore names", "",
-                "Names of your own for the ore pins, as pairs separated by commas, such as CopperOre=Copper, TinOre=Tin. Empty keeps the game's names. On a server that controls player options, the server's value is used while you are connected."), "");
+                "Names of your own for the ore pins, as pairs separated by commas, such as CopperOre=Copper, TinOre=Tin. Empty keeps the game's names. Needs Mark ore on your map. On a server that controls player options, the server's value is used while you are connected."), "");
             CysaRa.Content.OrePins.LeftOut = Own(Config.Bind(SecQoL, "Ore left unmarked", "",
-                "Ore names, separated by commas, that are never marked on your map. Empty marks every ore. On a server that controls player options, the server's value is used while you are connected."), "");
+                "Ore names, separated by commas, that are never marked on your map. Empty marks every ore. Needs Mark ore on your map. On a server that controls player options, the server's value is used while you are connected."), "");
             CysaRa.Content.OrePins.Skip = Config.Bind(SecQoL, "Never mark ore for me", false,
                 "Keeps ore marks off for you even while Mark ore on your map is on, whatever the server says.");
         }
@@ -791,7 +791,7 @@ namespace CysaRa
         private void BindPackPieceTilt()
         {
             CysaRa.Content.PieceTilt.Gizmo = Own(Config.Bind(SecBuild, "Rotation gizmo", false,
-                "While a placed piece is tilted or rolled, rings on it show its axes and the one last turned. Needs Free rotation enabled. On a server that controls player options, the server's value is used while you are connected."), false);
+                "While you place a piece that can turn, rings on it show its axes and the one last turned. Needs Free rotation enabled. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.PieceTilt.TiltScrollKey = Config.Bind(SecBuild, "Tilt scroll key", KeyboardShortcut.Empty,
                 "Hold it while scrolling to tilt the piece you place instead of turning it. Empty leaves it unbound. Needs Free rotation enabled.");
             CysaRa.Content.PieceTilt.RollScrollKey = Config.Bind(SecBuild, "Roll scroll key", KeyboardShortcut.Empty,
@@ -820,7 +820,7 @@ namespace CysaRa
         private void BindPackPlanting()
         {
             CysaRa.Content.Planting.Preview = Own(Config.Bind(SecQoL, "Planting preview", false,
-                "While planting a row, pale copies of the plant stand on the other spots of the row, red where it will not take, with a count of the spots and how long the crop takes to grow. On a server that controls player options, the server's value is used while you are connected."), false);
+                "While planting a row, pale copies of the plant stand on the other spots of the row, red where it will not take, with a count of how many spots take; how long the crop takes to grow is shown only with Show grow timers on. On a server that controls player options, the server's value is used while you are connected."), false);
         }
 
         /// <summary>
@@ -907,9 +907,9 @@ namespace CysaRa
             CysaRa.Content.ProximityVoice.TalkKey = Config.Bind(SecQoL, "Voice talk key", KeyboardShortcut.Empty,
                 "Hold it to talk when Voice activation is off. Empty leaves it unbound. Needs Proximity voice and Voice microphone.");
             CysaRa.Content.ProximityVoice.VoiceActivation = Own(Config.Bind(SecQoL, "Voice activation", false,
-                "Your microphone sends whenever you speak above the activation level, instead of while the talk key is held. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Your microphone sends whenever you speak above the activation level, instead of while the talk key is held. Needs Proximity voice and Voice microphone. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.ProximityVoice.ActivationLevel = Own(Config.Bind(SecQoL, "Voice activation level", -40f, new ConfigDescription(
-                "How loud, in decibels, you must speak for voice activation to send. On a server that controls player options, the server's value is used while you are connected.",
+                "How loud, in decibels, you must speak for voice activation to send. Needs Voice activation, Proximity voice and Voice microphone. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<float>(CysaRa.Content.VoiceMath.MeterFloorDb, 0f))), -40f);
             CysaRa.Content.ProximityVoice.Device = Config.Bind(SecQoL, "Voice microphone device", "",
                 "The name of the microphone to use. Empty picks one. Needs Proximity voice and Voice microphone.");

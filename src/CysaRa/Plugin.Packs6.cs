@@ -244,7 +244,7 @@ namespace CysaRa
             CysaRa.Content.Seasons.ShowOnHud = Own(Config.Bind(SecQoL, "Show season on the HUD", true,
                 "Shows the season and the days left in it on your screen while Seasons are on. On a server that controls player options, the server's value is used while you are connected."), true);
             CysaRa.Content.Seasons.HudPosition = Own(Config.Bind(SecQoL, "Season position", "Top left", new ConfigDescription(
-                "Where the season readout sits: Top left with the other readouts, Bottom left, or Custom at the place set by Season position across and up. On a server that controls player options, the server's value is used while you are connected.",
+                "Where the season readout sits: Top left with the other readouts, Bottom left, or Custom at the place set by Season position across and up. Needs Seasons and Show season on the HUD. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueList<string>("Top left", "Bottom left", "Custom"))), "Top left");
             CysaRa.Content.Seasons.HudAcross = Config.Bind(SecQoL, "Season position across", 0.1f, new ConfigDescription(
                 "With Season position set to Custom, how far across the screen the season readout sits, from 0 at the left edge to 1 at the right. Needs Seasons and Show season on the HUD.",

@@ -127,9 +127,9 @@ namespace CysaRa
             CysaRa.Content.StationRules.Keeps = Bind(SecCraft, "Station keeps in chests", "",
                 "How many of an item stay in the chests when stations fuel themselves from them, when Stations use nearby chests fills a station, and when companion cooks and Hall Board jobs take from them, as a comma list of item:count like Wood:50, Coal:20. For stations that fuel themselves, an item left out follows Stations leave in chests. Empty changes nothing. This is a server setting.");
             CysaRa.Content.StationRules.MostMade = Bind(SecCraft, "Station max production", "",
-                "A kind of station stops filling itself once the chests it uses hold this many of what it makes, as a comma list of kind:count like kiln:200; companion cooks and alchemists stop filling cooking stations and barrels there too. 0 or a kind left out sets no limit. Empty changes nothing. Needs Stations fuel themselves, or Companion jobs for the companions. This is a server setting.");
+                "A kind of station stops filling itself once the chests it uses hold this many of what it makes, as a comma list of kind:count like kiln:200; companion cooks and alchemists stop filling cooking stations and barrels there too. 0 or a kind left out sets no limit of its own, though companion cooks can still stop at Cook stock target. Empty changes nothing. Needs Stations fuel themselves, or Companion jobs and Companions for the companions. This is a server setting.");
             CysaRa.Content.StationRules.ByKind = Bind(SecCraft, "Stations fuel themselves by kind", "",
-                "Which kinds of station fuel themselves, and with what, for everyone, as a comma list like Smelter=on 20, Cooking station=off, Oven=on !RawMeat. A kind left out follows Stations fuel themselves. Empty changes nothing. Needs Stations fuel themselves. This is a server setting.");
+                "Which kinds of station fuel themselves, and with what, for everyone, as a comma list like Smelter=on 20, Cooking station=off, Oven=on !RawMeat. A kind left out follows Stations fuel themselves. Empty changes nothing. The fuelling needs Stations fuel themselves; a kind turned off here, and the items it leaves out, also hold for Stations use nearby chests. This is a server setting.");
             CysaRa.Content.StationRules.YourByKind = Own(Config.Bind(SecCraft, "Your stations by kind", "",
                 "Your own choice of which kinds of station fuel themselves, written like Stations fuel themselves by kind, on top of the server's. Empty keeps the server's choice. On a server that controls player options, the server's value is used while you are connected."), "");
         }
@@ -150,7 +150,7 @@ namespace CysaRa
         private void BindPackStationTimers()
         {
             CysaRa.Content.StationTimers.Enabled = Own(Config.Bind(SecQoL, "Production timers", false,
-                "Adds the time left and a progress bar to the hover text of smelters, cooking stations, fires, beehives and sap collectors, with how many chests feed the station. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Adds the time left, and on smelters, beehives and sap collectors a progress bar, as Fermenter timer style picks, to the hover text of smelters, cooking stations, fires, beehives and sap collectors, with how many chests feed the station. On a server that controls player options, the server's value is used while you are connected."), false);
         }
 
         /// <summary>Binds the status icons that move out from under the minimap (the key other mods' overlap list names).</summary>
@@ -386,7 +386,7 @@ namespace CysaRa
             CysaRa.Content.TankardToast.Enabled = Bind(SecPlayer, "Tankard toasts", false,
                 "Raising a tankard with tasty mead in your pack drinks one, and for about two minutes your walk sways and your view blurs. This is a server setting.");
             CysaRa.Content.TankardToast.Blur = Own(Config.Bind(SecQoL, "Tipsy blur", 1f, new ConfigDescription(
-                "How strongly a tankard toast sways your walk and blurs your view, from 0 to 2: 1 is as made and already the strongest, above it the toast only comes on sooner and wears off later, 0 turns it off for you. On a server that controls player options, the server's value is used while you are connected.",
+                "How strongly a tankard toast sways your walk and blurs your view, from 0 to 2: 1 is as made and already the strongest, above it the toast only comes on sooner and wears off later, 0 turns it off for you. Needs Tankard toasts. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<float>(0f, 2f))), 1f);
         }
 
@@ -415,7 +415,7 @@ namespace CysaRa
                 "Scales Thogn's body; 1 is a Dverger's height. Needs Thogn boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.Thogn.WeakTo = Choice(SecWorld, "Thogn weak to", "Poison",
                 new[] { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" },
-                "Which kind of damage bites deeper into Thogn. None leaves him evenly armoured. Needs Thogn boss or All CysaRa bosses on. This is a server setting.");
+                "Which kind of damage bites deeper into Thogn. None leaves him with no weakness, though Thogn shrugs off still holds. Needs Thogn boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.Thogn.Resists = Choice(SecWorld, "Thogn shrugs off", "Frost",
                 new[] { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" },
                 "Which kind of damage barely troubles Thogn. Set it to the same kind as Thogn weak to and the weakness wins. Needs Thogn boss or All CysaRa bosses on. This is a server setting.");
@@ -433,7 +433,7 @@ namespace CysaRa
         private void BindPackThognPowers()
         {
             CysaRa.Content.ThognPowers.Stages = Bind(SecWorld, "Thogn stages", false,
-                "As Thogn loses health he goes through three stages, hitting harder at each and telling everyone near. What happens in each stage has its own settings. Off, as it starts, leaves him one stage from full health to dead. Needs Thogn boss or All CysaRa bosses on. This is a server setting.");
+                "As Thogn loses health he goes through three stages, hitting harder at each and telling everyone near. What happens in each stage has its own settings. Off, as it starts, leaves him one stage from full health to dead, but for the stages Cinematic boss fights gives him. Needs Thogn boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.ThognPowers.SecondPhase = Range(SecWorld, "Thogn second stage health", 65, 5, 95,
                 "The health, in percent, at which Thogn's second stage starts. Needs Thogn boss or All CysaRa bosses, and Thogn stages or Cinematic boss fights on. This is a server setting.");
             CysaRa.Content.ThognPowers.ThirdPhase = Range(SecWorld, "Thogn third stage health", 30, 5, 95,
@@ -445,7 +445,7 @@ namespace CysaRa
             CysaRa.Content.ThognPowers.TowerCount = Range(SecWorld, "Thogn tower Dverger", 3, 1, 8,
                 "How many Dverger answer Thogn from the towers. Needs Thogn boss or All CysaRa bosses, Thogn stages and Thogn towers answer on. This is a server setting.");
             CysaRa.Content.ThognPowers.Mending = Range(SecWorld, "Thogn mending", 0.3f, 0f, 5f,
-                "The percent of Thogn's full health he heals each second while at least one mender stands within 25 metres of him, however many do. 0 heals nothing. Needs Thogn boss or All CysaRa bosses, Thogn stages and Thogn towers answer on. This is a server setting.");
+                "The percent of Thogn's full health he heals each second in his second stage while at least one mender stands within 25 metres of him, however many do. 0 heals nothing. Needs Thogn boss or All CysaRa bosses, Thogn stages and Thogn towers answer on. This is a server setting.");
             CysaRa.Content.ThognPowers.Ward = Bind(SecWorld, "Thogn ward", false,
                 "From his second stage, while he has a foe, Thogn every so often raises a ward that takes away part of every blow for a while. Needs Thogn boss or All CysaRa bosses, and Thogn stages on. This is a server setting.");
             CysaRa.Content.ThognPowers.WardRest = Range(SecWorld, "Thogn ward rest", 45f, 15f, 300f,
@@ -482,7 +482,7 @@ namespace CysaRa
                 "Scales Ulfarr and his reach with him; 1 is a Fenring's height. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.Ulfarr.WeakTo = Choice(SecWorld, "Ulfarr weak to", "Fire",
                 new[] { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" },
-                "Which kind of damage bites deeper into Ulfarr. None leaves him evenly armoured. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
+                "Which kind of damage bites deeper into Ulfarr. None leaves him with no weakness, though Ulfarr shrugs off still holds. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.Ulfarr.Resists = Choice(SecWorld, "Ulfarr shrugs off", "Frost",
                 new[] { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" },
                 "Which kind of damage barely troubles Ulfarr. Set it to the same kind as Ulfarr weak to and the weakness wins. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
@@ -500,7 +500,7 @@ namespace CysaRa
         private void BindPackUlfarrPowers()
         {
             CysaRa.Content.UlfarrPowers.Stages = Bind(SecWorld, "Ulfarr stages", false,
-                "As Ulfarr loses health he goes through three stages, hitting harder at each and telling everyone near. What happens in each stage has its own settings. Off, as it starts, leaves him one stage from full health to dead. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
+                "As Ulfarr loses health he goes through three stages, hitting harder at each and telling everyone near. What happens in each stage has its own settings. Off, as it starts, leaves him one stage from full health to dead, but for the stages Cinematic boss fights gives him. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.SecondPhase = Range(SecWorld, "Ulfarr second stage health", 65, 5, 95,
                 "The health, in percent, at which Ulfarr's second stage, the Pack, starts. Needs Ulfarr boss or All CysaRa bosses, and Ulfarr stages or Cinematic boss fights. This is a server setting.");
             CysaRa.Content.UlfarrPowers.ThirdPhase = Range(SecWorld, "Ulfarr third stage health", 30, 5, 95,
@@ -555,7 +555,7 @@ namespace CysaRa
         private void BindPackVordrPowers()
         {
             CysaRa.Content.VordrPowers.Stages = Bind(SecWorld, "Vordr stages", false,
-                "As Vordr loses health he goes through three stages, the third only with Vordr fire on, telling everyone near. What happens in each stage has its own settings. Off, as it starts, leaves him one stage from full health to dead. Needs Vordr boss or All CysaRa bosses on. This is a server setting.");
+                "As Vordr loses health he goes through three stages, the third only with Vordr fire on, telling everyone near. What happens in each stage has its own settings. Off, as it starts, leaves him one stage from full health to dead, but for the stages Cinematic boss fights gives him. Needs Vordr boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.VordrPowers.SecondPhase = Range(SecWorld, "Vordr second stage health", 60, 5, 95,
                 "The health, in percent, at which Vordr's second stage starts. Needs Vordr boss or All CysaRa bosses, and Vordr stages or Cinematic boss fights on. This is a server setting.");
             CysaRa.Content.VordrPowers.ThirdPhase = Range(SecWorld, "Vordr third stage health", 30, 5, 95,
@@ -620,7 +620,7 @@ namespace CysaRa
             CysaRa.Content.UnderwaterSonar.Key = Config.Bind(SecPlayer, "Sonar key", KeyboardShortcut.Empty,
                 "Press it with the diving gear on to send out the sonar echo. Empty sends none. Needs Underwater world and Underwater sonar.");
             CysaRa.Content.UnderwaterSonar.Readout = Own(Config.Bind(SecPlayer, "Dive readout", false,
-                "While your head is under water, a line over the breath bar shows the depth, the air left and the nearest known site, and with Sea guardians on the nearest sea chest. On a server that controls player options, the server's value is used while you are connected."), false);
+                "While your head is under water, a line over the breath bar shows the depth, the air left and the nearest known site, and with Sea guardians on the nearest sea chest. Needs Underwater diving. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.UnderwaterSonar.Charts = Bind("10 - Sailing", "Sea charts", false,
                 "Sea charts can be read: one pins the nearest sunken sites on the map, and a treasure chart, with Sea guardians on, a distant treasure site. Needs Underwater world. This is a server setting.");
         }

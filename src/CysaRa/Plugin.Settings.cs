@@ -36,7 +36,7 @@ namespace CysaRa
             HornLeavesStayers = Bind(SecQoL, "Horn leaves stayers", false,
                 "Companions told to stay keep their place when a horn calls them over. Needs Horn calls them over and Companions. This is a server setting.");
             QuickFillKey = Config.Bind(SecQoL, "Quick fill key", KeyboardShortcut.Empty,
-                "Hold this key while you use a station to fill it with as much of its fuel or ore as fits, from your bag and then, with Stations use nearby chests on, from chests nearby, when Quick fill stations is on. Empty turns the key off.");
+                "Hold this key while you use a station to fill it with as much of its fuel, or of what it works on, as fits, from your bag and then, with Stations use nearby chests on, from chests nearby, when Quick fill stations is on. Empty turns the key off.");
             ShowOreSupport = Own(Config.Bind(SecQoL, "Show ore support", false,
                 "While a pickaxe is in hand, the ore deposit you look at shows how each piece is held up: green on the ground, amber held by its neighbours, red hanging from nothing. On a server that controls player options, the server's value is used while you are connected."), false);
             PaintRoadKey = Config.Bind(SecQoL, "Paint road key", KeyboardShortcut.Empty,
@@ -120,7 +120,7 @@ namespace CysaRa
             NorseMeanings = Own(Config.Bind(SecQoL, "Norse meanings", false,
                 "Writes the meaning of CysaRa's Norse names beside them in brackets, in your language, map pins too. On a server that controls player options, the server's value is used while you are connected."), false);
             ShowGrowTimers = Own(Config.Bind(SecQoL, "Show grow timers", false,
-                "Crops and saplings show how long they still need to grow, and picked bushes how long until they grow back, when you look at them. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Crops and saplings show how long they still need to grow, and picked bushes how long until they grow back, when you look at them, once your Farming skill reaches Grow timers need Farming level. On a server that controls player options, the server's value is used while you are connected."), false);
             ShowTamingProgress = Own(Config.Bind(SecQoL, "Show taming progress", false,
                 "A creature being tamed shows how far its taming has come when you look at it. On a server that controls player options, the server's value is used while you are connected."), false);
             ShowBreedingStatus = Own(Config.Bind(SecQoL, "Show breeding status", false,
@@ -132,17 +132,17 @@ namespace CysaRa
             HideDustClouds = Own(Config.Bind(SecQoL, "Hide dust clouds", false,
                 "Placing, removing and repairing pieces and working the ground make no dust clouds. On a server that controls player options, the server's value is used while you are connected."), false);
             HolsterOffsetOneHanded = Own(Config.Bind(SecQoL, "Holster offset one-handed", "",
-                "Where a holstered one-handed weapon sits, as x, y, z in centimetres, then a bar and pitch, yaw, roll in degrees (either part may be left out), when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
+                "How far a holstered one-handed weapon is moved from its built-in place, as x, y, z in centimetres, then a bar and how far it is turned, as pitch, yaw, roll in degrees (either part may be left out), when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
             HolsterOffsetTwoHanded = Own(Config.Bind(SecQoL, "Holster offset two-handed", "",
-                "Where a holstered two-handed weapon sits, as x, y, z in centimetres, then a bar and pitch, yaw, roll in degrees (either part may be left out), when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
+                "How far a holstered two-handed weapon is moved from its built-in place, as x, y, z in centimetres, then a bar and how far it is turned, as pitch, yaw, roll in degrees (either part may be left out), when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
             HolsterOffsetBow = Own(Config.Bind(SecQoL, "Holster offset bow", "",
-                "Where a holstered bow sits, as x, y, z in centimetres, then a bar and pitch, yaw, roll in degrees (either part may be left out), when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
+                "How far a holstered bow is moved from its built-in place, as x, y, z in centimetres, then a bar and how far it is turned, as pitch, yaw, roll in degrees (either part may be left out), when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
             HolsterOffsetShield = Own(Config.Bind(SecQoL, "Holster offset shield", "",
-                "Where a holstered shield sits, as x, y, z in centimetres, then a bar and pitch, yaw, roll in degrees (either part may be left out), when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
+                "How far a holstered shield is moved from its built-in place, as x, y, z in centimetres, then a bar and how far it is turned, as pitch, yaw, roll in degrees (either part may be left out), when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
             HolsterOffsetTool = Own(Config.Bind(SecQoL, "Holster offset tool", "",
-                "Where a holstered tool sits, as x, y, z in centimetres, then a bar and pitch, yaw, roll in degrees (either part may be left out), when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
+                "How far a holstered tool is moved from its built-in place, as x, y, z in centimetres, then a bar and how far it is turned, as pitch, yaw, roll in degrees (either part may be left out), when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
             HolsterOffsetAtgeir = Own(Config.Bind(SecQoL, "Holster offset atgeir", "",
-                "Where a holstered atgeir sits, as x, y, z in centimetres, then a bar and pitch, yaw, roll in degrees (either part may be left out), when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
+                "How far a holstered atgeir is moved from its built-in place, as x, y, z in centimetres, then a bar and how far it is turned, as pitch, yaw, roll in degrees (either part may be left out), when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
             CraftingSearch = Own(Config.Bind(SecQoL, "Crafting search", false,
                 "Adds a search box to the crafting window to find a recipe by name. On a server that controls player options, the server's value is used while you are connected."), false);
             CraftSortButton = Own(Config.Bind(SecQoL, "Craft sort button", false,
@@ -427,7 +427,7 @@ namespace CysaRa
             EnemiesAtPortals = Bind(SecWorld, "Enemies at portals", "",
                 "What alerted enemies near a portal do: Block the portal stops it opening while they are near, Come through lets them follow you. Empty is the game's own. This is a server setting.");
             PortalPerksFollowTiers = Bind(SecWorld, "Portal perks follow tiers", false,
-                "Each tier of portal brings its own perks, shown when you look at it: tames and enemies follow from iron, carts from silver, and Portal toll is halved at iron and gone from silver; lower portals, the game's own too, leave them behind. Each perk still needs its own setting: Tames follow through portals, Enemies at portals set to Come through, Carts through portals. This is a server setting.");
+                "Each tier of portal brings its own perks, shown when you look at it: tames and enemies follow from iron, carts from silver, and Portal toll is halved at iron and gone from silver; lower portals, the game's own too, leave them behind. Each perk still needs its own setting: Tames follow through portals, Enemies at portals set to Come through, Carts through portals; iron and silver portals are built only with Tiered portals enabled. This is a server setting.");
             FasterPortalTravel = Bind(SecWorld, "Faster portal travel", "Off",
                 "Shortens the fade and the wait at the far side of a portal trip: Quick for every portal, By portal tier more for each higher tier from the Bronze portal up to the Portal station, while a trip through the game's own portal or the Black metal portal is left as the game makes it, Off is the game's own. The tiers need Tiered portals enabled. This is a server setting.");
             PortalStations = Bind(SecWorld, "Portal stations", "Off",
@@ -630,7 +630,7 @@ namespace CysaRa
             AutoDoorOpen = Bind(SecBuild, "Doors open as you walk up", false,
                 "Doors open by themselves as you walk up to them. This is a server setting.");
             AutoDoorRange = Bind(SecBuild, "Auto door range", 2.5f,
-                "How near, in metres, you come to a door before it opens by itself (1 to 5), and how far off everyone must be before it closes behind you. Needs Doors open as you walk up or Doors close behind you. This is a server setting.");
+                "How near, in metres, you come to a door before it opens by itself (1 to 5), and, with Doors close behind you on, how far off everyone must be before it closes behind you. Needs Doors open as you walk up. This is a server setting.");
             AutoDoorClose = Bind(SecBuild, "Doors close behind you", false,
                 "Doors that opened by themselves as you walked up close behind you once no one is near them. Needs Doors open as you walk up. This is a server setting.");
             AutoDoorCloseDelay = Bind(SecBuild, "Auto door close delay", 3f,
@@ -700,7 +700,7 @@ namespace CysaRa
             TreeReplantChance = Bind(SecCraft, "Tree replant chance", 100,
                 "The chance, in percent, that a felled tree leaves a sapling that grows again, when Felled trees replant themselves is on. This is a server setting.");
             TreeReplantTrigger = Bind(SecCraft, "Tree replant trigger", "",
-                "When the sapling is planted: When the tree falls, or When the stump is cleared. Anything else plants one at each, or only at the fall where trees leave no stump. Needs Felled trees replant themselves. This is a server setting.");
+                "When the sapling is planted: When the tree falls, or When the stump is cleared. Anything else plants one at each. Where trees leave no stump, whatever the choice, it is planted at the fall. Needs Felled trees replant themselves. This is a server setting.");
             TreeReplantDelayMinutes = Bind(SecCraft, "Tree replant delay minutes", 0,
                 "How many minutes a replanted sapling waits before it starts to grow. 0 lets it grow at once. Needs Felled trees replant themselves. This is a server setting.");
             ExtraRecipesEnabled = Bind(SecCraft, "Extra recipes enabled", false,
@@ -742,7 +742,7 @@ namespace CysaRa
             PlantingRowLength = Bind(SecCraft, "Planting row length", 0,
                 "The most crops along that one cultivator click may plant at once. 0 plants one, as the game does. This is a server setting.");
             CropGrowTimes = Bind(SecCraft, "Crop grow times", "",
-                "How long crops take to grow, for each kind: Name=amount pairs apart by commas, where a plain number multiplies the time and +seconds adds to it. Crops not listed take only Plant grow time multiplier. This is a server setting.");
+                "How long crops take to grow, for each kind: Name=amount pairs apart by commas, where a plain number multiplies the time and +seconds adds to it. Plant grow time multiplier applies on top, and alone to crops not listed; Farming skill and Seasons change crops can still change any crop's time. This is a server setting.");
             BushRegrowTimes = Bind(SecCraft, "Bush regrow times", "",
                 "How long berry bushes and other pickables take to grow back, for each kind: Name=amount pairs apart by commas, where a plain number multiplies the time and +seconds adds to it. This is a server setting.");
             PlantingRowWidth = Bind(SecCraft, "Planting row width", 0,
@@ -890,7 +890,7 @@ namespace CysaRa
             CompanionGear = Bind(SecContent, "Companion gear", "",
                 "Items, by name apart by commas, every new companion is given. Empty gives each kind its own gear, or the gear of its level with Companion gear by level on. This is a server setting.");
             CompanionRecallDistance = Bind(SecContent, "Companion recall distance", 0f,
-                "Companions following you within this many metres, at least 15, come through a portal with you. 0 leaves them behind unless Tames follow through portals is on, which brings those within 15 metres. This is a server setting.");
+                "Companions following you within this many metres, at least 15, come through a portal with you; their owner's Companion recall reach can bring this in, never below 15. 0 leaves them behind unless Tames follow through portals is on, which brings those within 15 metres. This is a server setting.");
             CompanionScaleToSkill = Bind(SecContent, "Scale companion to player skill", false,
                 "With Companion bows follow skill on, a companion's bow and crossbow rolls follow its owner's skill instead of its own level. This is a server setting.");
             CompanionBowsFollowSkill = Bind(SecContent, "Companion bows follow skill", false,
@@ -968,7 +968,7 @@ namespace CysaRa
             CompanionDeathXpLoss = Bind(SecContent, "Companion death XP loss", 0,
                 "The percent of its experience towards the next level a companion loses when it falls, when Companion keep levels is on (0 to 100). Needs Companion levels and Companions. This is a server setting.");
             CookStockTarget = Bind(SecContent, "Cook stock target", 10,
-                "How many of each meal, counted in the chests nearby, cook companions keep stocked before they stop: always at a cauldron, at a cooking station only in the Jobs in order way of Cook orders or once set away from 10. Needs Companion jobs and Companions. This is a server setting.");
+                "How many of each meal or mead, counted in the chests nearby, cook companions keep stocked before they stop: always at a cauldron; at a cooking station only in the Jobs in order way of Cook orders or once set away from 10, and at a barrel only in that way. Where Station max production sets a count for cooking stations or barrels, that count is used there instead. Needs Companion jobs and Companions. This is a server setting.");
             CookOrders = Bind(SecContent, "Cook orders", false,
                 "Binding a cook companion again at its kitchen switches how it works: the whole kitchen, only that station, or the kitchen's jobs in a set order. Needs Companion jobs and Companions. This is a server setting.");
             AlchemistJob = Bind(SecContent, "Alchemist job", false,

@@ -123,7 +123,7 @@ internal static class BuildNearPlaces
             {
                 if (Told.Add(name))
                 {
-                    Plugin.Log.LogInfo($"Building is let near {name}, which the game keeps free of building, because {(stone ? "Build near the spawn stones" : "Build near boss altars and forges")} is on.");
+                    Plugin.Log.LogInfo($"Building is let near {name}, which the game keeps free of building, because {(stone ? "Build near the spawn stones" : "Build in no-build places")} is on.");
                 }
 
                 continue;

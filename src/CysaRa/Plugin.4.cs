@@ -308,7 +308,7 @@ namespace CysaRa
                 "Players choose");
             Content.MultiplayerTweaks.Pings = Choice(SecWorld, "Map pings", "As in the game",
                 new[] { "As in the game", "Group only", "Off" },
-                "Pings from the map. As in the game: everyone sees them. Group only: a ping reaches only your party and guild members, so it needs Parties or Guilds. Off: nobody can ping the map. This is a server setting.",
+                "Pings from the map, and by the same rule those of World ping key. As in the game: everyone sees them. Group only: a ping reaches only your party and guild members, so it needs Parties or Guilds. Off: nobody can ping the map, and nobody sees another player's pings. This is a server setting.",
                 "As in the game");
         }
     }

@@ -250,7 +250,7 @@ namespace CysaRa
             RuneFeel.Lively = Bind("0 - Features", "Lively contraptions", false,
                 "Makes contraptions act more like real machines. Bellows and rockets push from where they sit, so one on the side " +
                 "turns the body and two facing apart spin it. Wheels grip the ground so the body goes where they point instead of " +
-                "sliding sideways, and while the body runs on a battery the wheels drive it themselves, a quarter unit a second for " +
+                "sliding sideways, and while the body runs on a battery, with Device batteries on, the wheels drive it, a quarter unit a second for " +
                 "each wheel on the ground. Hit a contraption with a weapon or an arrow to start or stop it. Let a piece go with the Ultrahand to glue " +
                 "it and it squares up with what you glue it to and closes the gap, so planks line up flush. Needs Contraptions, Grab and glue and Dvergr rune devices on. " +
                 "This is a server setting.");
@@ -286,7 +286,7 @@ namespace CysaRa
                 "Hold jump and it takes off and climbs, steer with the camera and forward, let go of jump and it glides along, hold " +
                 "crouch to come down, and it lands by itself close to the ground. Flying costs saddle stamina and climbing costs " +
                 "more, so an empty mount sinks back to the ground. Getting off in the air puts you down on the ground under it. A " +
-                "whelp that is still growing will not take the saddle. Off, as it starts, keeps the saddle out of the forge. Needs " +
+                "whelp still growing will not take it, save a young dragon of bond 50 with Dragon raising on, which flies as that setting says. Off, as it starts, keeps the saddle out of the forge. Needs " +
                 "Mounts and Baby dragons on. This is a server setting.");
             // This entry only lifts the Queen gate. Every other part of the saddle recipe stays as
             // Dragon riding describes it.

@@ -275,7 +275,7 @@ namespace CysaRa
             Content.StabilityFixes.TeleportGhosts = Bind(SecWorld, "Fix teleport ghosts", false,
                 "After someone goes far through a portal, players near that portal can keep seeing them standing "
                 + "there, because the server checks where they were instead of where they went. On, the server "
-                + "checks again where they landed and tells those players to drop the old picture. Works for "
+                + "checks again where anything that moves into another part of the world lands, by portal or otherwise, and tells those players to drop the old picture. Works for "
                 + "vanilla and console players too. This is a server setting.");
             // The description says the merge waits until nobody is looking after that ground.
             Content.StabilityFixes.TerrainEdits = Bind(SecWorld, "Fix doubled terrain edits", false,

@@ -48,7 +48,7 @@ namespace CysaRa
             CysaRa.Content.Village.Enabled = Bind(SecWorld, "Village", false,
                 "New ground can hold a village with a trader and villagers of the Hearthguard. Off: no villages, as in the game. This is a server setting.");
             CysaRa.Content.Village.Biome = Choice(SecWorld, "Village biome", CysaRa.Content.Village.BiomeChoices[0], CysaRa.Content.Village.BiomeChoices,
-                "The lands new villages are placed in. This is a server setting.");
+                "The lands new plain villages are placed in while Village sizes is off; sized villages, those of Villages in every biome and the one of Village near the start keep lands of their own. Needs Village. This is a server setting.");
             CysaRa.Content.Village.Rarity = Range(SecWorld, "Village rarity", 40, 0, 200,
                 "How many villages the world tries to place in new ground. Needs Village. This is a server setting.");
             CysaRa.Content.Village.Villagers = Range(SecWorld, "Villagers", 4, 0, 8,
@@ -56,7 +56,7 @@ namespace CysaRa
             CysaRa.Content.Village.TraderBuys = Bind(SecWorld, "Village trader buys from players", false,
                 "The village trader also buys things from players, paying from the village purse. Needs Village. This is a server setting.");
             CysaRa.Content.Village.RestockMinutes = Range(SecWorld, "Village restock minutes", 60, 5, 720,
-                "How many minutes the village trader takes to restock its wares and purse. Needs Village. This is a server setting.");
+                "How many minutes pass between two restocks of the village trader's wares and purse; each restock tops them up part way. Needs Village. This is a server setting.");
             CysaRa.Content.Village.Purse = Range(SecWorld, "Village trader purse", 1000, 0, 100000,
                 "How many coins the village trader's purse is filled up to at each restock, half of that at a time. It pays for what the trader buys from players and for errands; what players spend there is added to it, past this, until the next restock. Needs Village. This is a server setting.");
             CysaRa.Content.Village.StandingPrices = Bind(SecWorld, "Village prices follow standing", false,

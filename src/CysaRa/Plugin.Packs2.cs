@@ -43,12 +43,12 @@ namespace CysaRa
             CysaRa.Content.Compass.Enabled = Own(Config.Bind(SecQoL, "Compass", false,
                 "Shows a compass bar at the top or bottom of the screen. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.Compass.Position = Own(Config.Bind(SecQoL, "Compass position", "Top", new ConfigDescription(
-                "Where the compass bar sits: at the Top or the Bottom of the screen. On a server that controls player options, the server's value is used while you are connected.",
+                "Where the compass bar sits: at the Top or the Bottom of the screen. Needs Compass. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueList<string>("Top", "Bottom"))), "Top");
             CysaRa.Content.Compass.Markers = Own(Config.Bind(SecQoL, "Compass markers", false,
                 "The map's pins near you show on the compass bar too. Needs Compass. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.Compass.MarkerRange = Own(Config.Bind(SecQoL, "Compass marker range", 300f,
-                "How far away, in metres, a map pin still shows on the compass. On a server that controls player options, the server's value is used while you are connected."), 300f);
+                "How far away, in metres, a map pin still shows on the compass. Needs Compass and Compass markers. On a server that controls player options, the server's value is used while you are connected."), 300f);
             CysaRa.Content.ClearSails.Amount = Own(Config.Bind(SecQoL, "Clear sails", 0f, new ConfigDescription(
                 "How much of the view a ship's sails let through, from 0, the game's own solid sails, to 0.9, so the sea ahead shows past them. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<float>(0f, 0.9f))), 0f);
@@ -81,10 +81,10 @@ namespace CysaRa
             CysaRa.Content.AutoPins.Deposits = Own(Config.Bind(SecQoL, "Auto pin other deposits", true,
                 "Auto map pins marks other deposits. On a server that controls player options, the server's value is used while you are connected."), true);
             CysaRa.Content.AutoPins.Reach = Own(Config.Bind(SecQoL, "Auto pin range", 30f, new ConfigDescription(
-                "How near, in metres, a thing must be for Auto map pins to mark it. On a server that controls player options, the server's value is used while you are connected.",
+                "How near, in metres, a thing must be for Auto map pins to mark it; a ship you leave is marked however far away it lies. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<float>(5f, 200f))), 30f);
             CysaRa.Content.AutoPins.Spacing = Own(Config.Bind(SecQoL, "Auto pin spacing", 0f,
-                "A new spot within this many metres of a pin of its kind gets no pin of its own. 0 pins every spot. On a server that controls player options, the server's value is used while you are connected."), 0f);
+                "A new spot within this many metres of a pin of its kind gets no pin of its own. 0 pins every spot. Needs Auto map pins. On a server that controls player options, the server's value is used while you are connected."), 0f);
         }
 
         /// <summary>
@@ -122,7 +122,7 @@ namespace CysaRa
             CysaRa.Content.Factions.AshenNumbers = Range(SecWorld, "Ashen faction numbers", 1f, 0.1f, 5f,
                 "How many fighters the Ashen send, as a multiplier: 1 is as made. It also sets how many come in the Ashen Host of Faction sieges. Needs NPC factions, or Faction sieges and Upgraded sieges. This is a server setting.");
             CysaRa.Content.Factions.AshenStrength = Range(SecWorld, "Ashen faction strength", 1f, 0f, 3f,
-                "How hard the Ashen fighters are, as a multiplier: 1 is as made. It also sets how soon the Ashen Host of Faction sieges gains stars as bosses fall. Needs NPC factions, or Faction sieges and Upgraded sieges. This is a server setting.");
+                "How hard the Ashen fighters are, as a multiplier on their chance of each star: 1 is as made, 0 gives them none. It also sets how soon the Ashen Host of Faction sieges gains stars as bosses fall. Needs NPC factions, or Faction sieges and Upgraded sieges. This is a server setting.");
             CysaRa.Content.FactionBook.More = Bind(SecWorld, "More factions", false,
                 "Adds more factions to the world beside the first ones. Needs NPC factions. This is a server setting.");
         }

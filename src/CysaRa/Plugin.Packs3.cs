@@ -152,7 +152,7 @@ namespace CysaRa
                 "Worn armour and shields can be painted with a main colour, an accent and a pattern that every player sees. Off: armour keeps its own colours, as in the game. This is a server setting.");
             CysaRa.Content.ArmourPaint.Cost = Choice(SecCombat, "Armour painting cost", "Free",
                 new[] { "Free", "Raspberries", "Blueberries", "Resin", "Coal", "Guck" },
-                "What one coat of paint costs: nothing, or one of the item named. This is a server setting.");
+                "What one coat of paint costs, on a worn piece of armour or shield and on each built piece painted with Building painting: nothing, or one of the item named. This is a server setting.");
             CysaRa.Content.ArmourPaint.Key = Config.Bind(SecCombat, "Paint key", KeyboardShortcut.Empty,
                 "Hold it while you open the build menu on a built piece to paint the piece instead, when Building painting is on. Empty turns the key off.");
         }
@@ -201,10 +201,10 @@ namespace CysaRa
             CysaRa.Content.AutoEat.Enabled = Own(Config.Bind(SecPlayer, "Auto eat", false,
                 "When a food is running low you eat the same food again from your bag, and you are told when the bag has none left. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.AutoEat.WarnPercent = Own(Config.Bind(SecPlayer, "Auto eat warning percent", 5, new ConfigDescription(
-                "The share of a food's time left, in percent, at which you are warned that it runs low. On a server that controls player options, the server's value is used while you are connected.",
+                "The share of a food's time left, in percent, at which you are warned that it runs low. Needs Auto eat. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<int>(1, 50))), 5);
             CysaRa.Content.AutoEat.EatPercent = Own(Config.Bind(SecPlayer, "Auto eat percent", 2, new ConfigDescription(
-                "The share of a food's time left, in percent, at which it is eaten again from your bag; never above the warning percent, and 0 waits until it runs out. On a server that controls player options, the server's value is used while you are connected.",
+                "The share of a food's time left, in percent, at which it is eaten again from your bag; never above the warning percent, and 0 waits until it runs out. Needs Auto eat. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<int>(0, 50))), 2);
             CysaRa.Content.AutoEat.PauseNearStations = Own(Config.Bind(SecPlayer, "Auto eat pauses near a workbench or on a boat", false,
                 "Your food timers stand still while you stand by a crafting station or are aboard a ship. Needs Auto eat. On a server that controls player options, the server's value is used while you are connected."), false);
@@ -234,7 +234,7 @@ namespace CysaRa
             CysaRa.Content.Backpack.CarryPerLevel = Range("9 - Crafting and inventory", "Backpack carry weight per level", 15, 0, 30,
                 "The carry weight each level of the worn backpack adds. Needs Backpack. This is a server setting.");
             CysaRa.Content.Backpack.Slot = Own(Config.Bind("9 - Crafting and inventory", "Backpack slot", true,
-                "The backpack is worn in a slot of its own. Needs Backpack. On a server that controls player options, the server's value is used while you are connected."), false);
+                "The backpack is worn in a slot of its own on the equipment panel. Needs Backpack, Equipment and quick slots and Equipment and quick slots allowed. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.Backpack.ShowOnBack = Config.Bind("9 - Crafting and inventory", "Show the backpack on your back", true,
                 "The backpack you wear shows on your character's back.");
         }
@@ -243,7 +243,7 @@ namespace CysaRa
         private void BindPackBagFill()
         {
             CysaRa.Content.BagFill.From = Own(Config.Bind("9 - Crafting and inventory", "New items fill the bag from", "Vanilla", new ConfigDescription(
-                "Where picked up items go first in your bag: Vanilla keeps the game's order, Top fills from the top row and takes the hotbar last, Bottom fills from the bottom row. On a server that controls player options, the server's value is used while you are connected.",
+                "Where picked up items go first in your bag: Vanilla keeps the game's order, Top fills from the top row, taking the hotbar last only for items the game would put at the bottom, Bottom fills from the bottom row. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueList<string>("Vanilla", "Top", "Bottom"))), "Vanilla");
         }
 
@@ -505,7 +505,7 @@ namespace CysaRa
             CysaRa.Content.BowCraft.CritDamage = Range(SecCombat, "Critical arrow damage multiplier", 2f, 1f, 10f,
                 "What a critical arrow's damage is multiplied by. This is a server setting.");
             CysaRa.Content.BowCraft.HuntingSteadies = Bind(SecCombat, "Hunting steadies the bow", false,
-                "Your Hunting skill makes you draw and reload faster and gives you a better critical chance against prey. Needs Hunting skill. This is a server setting.");
+                "Your Hunting skill makes you draw and reload faster, for less draw stamina, gives you a better critical chance against prey and, where arrows can be found again, finds more of them. Needs Hunting skill. This is a server setting.");
             CysaRa.Content.BowCraft.CrouchedDraw = Bind(SecCombat, "Stay crouched while drawing a bow", false,
                 "Drawing a bow while you crouch keeps you crouched. This is a server setting.");
         }
@@ -645,7 +645,7 @@ namespace CysaRa
         private void BindPackChatWindow()
         {
             CysaRa.Content.ChatWindow.Enabled = Own(Config.Bind(SecQoL, "Better chat window", false,
-                "The chat window becomes a piece of the HUD layout that you can move and scale. On a server that controls player options, the server's value is used while you are connected."), false);
+                "The chat window becomes a piece of the HUD layout that you can move and scale. Needs Move HUD pieces. On a server that controls player options, the server's value is used while you are connected."), false);
         }
 
         /// <summary>Binds chest names and colours; the switches are the keys the pilots and HookGate name.</summary>
@@ -788,7 +788,7 @@ namespace CysaRa
             CysaRa.Content.CompanionOptions.CooksFoodBarrelsOnly = Bind(SecContent, "Cooks use only food barrels", false,
                 "Cook and alchemist companions take what they cook and brew with only from food and meat barrels, or from a chest named for that item. Needs Companion jobs and Companions. This is a server setting.");
             CysaRa.Content.CompanionOptions.GardenSignReach = Range(SecContent, "Garden sign reach", 16f, 8f, 64f,
-                "How far, in metres, a garden sign marks the ground a gardener companion tends. Needs Companion jobs and Companions. This is a server setting.");
+                "How far, in metres, a garden sign marks the ground a gardener companion tends, and the chests it takes seeds from. Needs Companion jobs and Companions. This is a server setting.");
         }
 
         /// <summary>
@@ -802,38 +802,38 @@ namespace CysaRa
                 "How far behind you, in metres, your companions follow. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<float>(2f, 20f))), CysaRa.Content.CompanionPrefs.DefaultFollow);
             CysaRa.Content.CompanionPrefs.WorkReach = Own(Config.Bind(SecContent, "Companion work reach", 0f,
-                "How far, in metres, your companions go for their work; it can only bring the server's reach in. 0 keeps the server's. On a server that controls player options, the server's value is used while you are connected."), 0f);
+                "How far, in metres, your gatherer and builder companions go for their work; it can only bring their reach in, Builder work range for builders and 20 metres for gatherers. 0 keeps it. On a server that controls player options, the server's value is used while you are connected."), 0f);
             CysaRa.Content.CompanionPrefs.ChestReach = Own(Config.Bind(SecContent, "Companion chest reach", 0f,
                 "How far from home, in metres, your gatherer companions look for a chest to carry what they gathered to; it can only bring the server's reach in. 0 keeps the server's. On a server that controls player options, the server's value is used while you are connected."), 0f);
             CysaRa.Content.CompanionPrefs.GuardReach = Own(Config.Bind(SecContent, "Companion guard radius", 0f,
-                "How far, in metres, your guarding companions watch around their post; it can only bring the server's radius in. 0 keeps the server's. On a server that controls player options, the server's value is used while you are connected."), 0f);
+                "How far, in metres, your guarding companions watch around their post; it can only bring the server's radius in. 0 keeps the server's. Needs Companion jobs and Companions. On a server that controls player options, the server's value is used while you are connected."), 0f);
             CysaRa.Content.CompanionPrefs.RecallReach = Own(Config.Bind(SecContent, "Companion recall reach", 0f,
-                "How far from you, in metres, your companions come through a portal with you; it can only bring the server's reach in. 0 keeps the server's. On a server that controls player options, the server's value is used while you are connected."), 0f);
+                "How far from you, in metres, your companions come through a portal with you; it can only bring the server's Companion recall distance in, never below 15 m, and does nothing while that is 0. 0 keeps the server's. On a server that controls player options, the server's value is used while you are connected."), 0f);
             CysaRa.Content.CompanionPrefs.RetreatAt = Own(Config.Bind(SecContent, "Companion retreat at", 0f, new ConfigDescription(
                 "The share of its health, from 0 to 1, at which your companion draws back from a fight. 0 keeps the server's. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<float>(0f, 1f))), 0f);
             CysaRa.Content.CompanionPrefs.FeederReach = Own(Config.Bind(SecContent, "Companion feeder reach", 0f,
-                "How far, in metres, your companions go to a feeder; it can only bring the server's reach in. 0 keeps the server's. On a server that controls player options, the server's value is used while you are connected."), 0f);
+                "How far, in metres, your companions that are not following you go to a feeder; it can only bring the server's reach in. 0 keeps the server's. On a server that controls player options, the server's value is used while you are connected."), 0f);
             CysaRa.Content.CompanionPrefs.FightChoice = Own(Config.Bind(SecContent, "Companion fighters take on", CysaRa.Content.CompanionPrefs.FightChoices[0], new ConfigDescription(
-                "What your fighting companions take on: only what goes for you and them, or anything close to you. On a server that controls player options, the server's value is used while you are connected.",
+                "What your fighting companions should take on: only what goes for you and them, or anything close to you. The choice is kept on your companions but nothing acts on it, so it has no effect. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueList<string>(CysaRa.Content.CompanionPrefs.FightChoices))), CysaRa.Content.CompanionPrefs.FightChoices[0]);
             CysaRa.Content.CompanionPrefs.EatChoice = Own(Config.Bind(SecContent, "Companion meals", CysaRa.Content.CompanionPrefs.EatChoices[0], new ConfigDescription(
-                "When your companions eat: when they are hurt, or all the time to keep them fed. On a server that controls player options, the server's value is used while you are connected.",
+                "When your companions go to a feeder to eat: when they are hurt or have no meal in them, or whenever a meal is missing or half gone, to keep them fed. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueList<string>(CysaRa.Content.CompanionPrefs.EatChoices))), CysaRa.Content.CompanionPrefs.EatChoices[0]);
             CysaRa.Content.CompanionPrefs.SleepAtNight = Own(Config.Bind(SecContent, "Companions sleep at night", false,
-                "Your companions go to sleep at night. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Meant to have your companions sleep at night; the choice is kept on your companions but nothing acts on it, so it has no effect. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.CompanionPrefs.Quiet = Own(Config.Bind(SecContent, "Your companions keep quiet", false,
                 "Your companions do not talk. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.CompanionPrefs.OnlyGiven = Own(Config.Bind(SecContent, "Companions wear only what you give", false,
-                "Your companions wear only the gear you give them, and never pick up better gear themselves. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Your companions wear only the gear you give them, and never pick up better gear themselves. Needs Companions. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.CompanionPrefs.CompanionPlates = Own(Config.Bind(SecContent, "Companion nameplates", CysaRa.Content.CompanionPrefs.PlateChoices[0], new ConfigDescription(
-                "When your companions' nameplates show: as in the game, always, or never. On a server that controls player options, the server's value is used while you are connected.",
+                "When companions' nameplates show, other players' companions as well as yours: as in the game, always within 30 m of you, or never. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueList<string>(CysaRa.Content.CompanionPrefs.PlateChoices))), CysaRa.Content.CompanionPrefs.PlateChoices[0]);
             CysaRa.Content.CompanionPrefs.TamePlates = Own(Config.Bind(SecContent, "Tame nameplates", CysaRa.Content.CompanionPrefs.PlateChoices[0], new ConfigDescription(
-                "When the nameplates of other tamed creatures show: as in the game, always, or never. On a server that controls player options, the server's value is used while you are connected.",
+                "When the nameplates of other tamed creatures show: as in the game, always within 30 m of you, or never. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueList<string>(CysaRa.Content.CompanionPrefs.PlateChoices))), CysaRa.Content.CompanionPrefs.PlateChoices[0]);
             CysaRa.Content.CompanionPrefs.LeadReach = Own(Config.Bind(SecContent, "Your lead tames radius", 0f,
-                "How far, in metres, the Lead tames key reaches for your tames; it can only bring the server's radius in. 0 keeps the server's. On a server that controls player options, the server's value is used while you are connected."), 0f);
+                "How far, in metres, the Lead tames key reaches for tames, whoever tamed them; it can only bring the server's Lead tames radius in. 0 keeps the server's. On a server that controls player options, the server's value is used while you are connected."), 0f);
         }
 
         /// <summary>Binds keeping smoke off companions, the key HookGate names.</summary>

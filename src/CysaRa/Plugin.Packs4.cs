@@ -206,7 +206,7 @@ namespace CysaRa
         private void BindPackDurabilityLeftOut()
         {
             CysaRa.Content.DurabilityLeftOut.Names = Bind(Packs4Inventory, CysaRa.Content.DurabilityLeftOut.SettingName, "",
-                "Items, by prefab name, name token or name, set apart by commas, that wear at the world's own rate while used to attack, block, build or repair, whatever the durability multipliers say. Empty leaves none out. This is a server setting.");
+                "Items, by prefab name, name token or name, set apart by commas, that wear at the world's own rate while held or used to attack, block, build or repair, whatever the durability multipliers say. Empty leaves none out. This is a server setting.");
             CysaRa.Content.DurabilityLeftOut.BurnOut = Bind(Packs4Inventory, CysaRa.Content.DurabilityLeftOut.BurnOutName, CysaRa.Content.DurabilityLeftOut.BurnOutDefault,
                 "Items that burn out, such as torches, set apart by commas, that also wear at the world's own rate whatever the durability multipliers say. This is a server setting.");
         }
@@ -233,21 +233,21 @@ namespace CysaRa
         private void BindPackEquipmentSlots()
         {
             CysaRa.Content.EquipmentSlots.TrinketSlot = Own(Config.Bind(Packs4Inventory, "Trinket slot", true,
-                "The equipment panel has a slot of its own for a trinket beside the utility slot. Off: a trinket is worn in the utility slot." + Packs4OptionNote), false);
+                "The equipment panel has a slot of its own for a trinket beside the utility slot; it needs Equipment and quick slots and Equipment and quick slots allowed. Off: a trinket is worn in the utility slot." + Packs4OptionNote), false);
             CysaRa.Content.EquipmentSlots.SecondAmmoSlot = Own(Config.Bind(Packs4Inventory, "Second ammo slot", false,
-                "The equipment panel has a second ammo slot beside the first. Needs Ammo slot." + Packs4OptionNote), false);
+                "The equipment panel has a second ammo slot beside the first. Needs Ammo slot, Equipment and quick slots and Equipment and quick slots allowed." + Packs4OptionNote), false);
             CysaRa.Content.EquipmentSlots.SecondUtilitySlot = Own(Config.Bind(Packs4Inventory, "Second utility slot", false,
-                "The equipment panel has a second utility slot, so two different utility items can be worn at once." + Packs4OptionNote), false);
+                "The equipment panel has a second utility slot, so two different utility items can be worn at once. Needs Equipment and quick slots and Equipment and quick slots allowed." + Packs4OptionNote), false);
             CysaRa.Content.EquipmentSlots.QuickSlots = Own(Config.Bind(Packs4Inventory, "Quick slots", 0, new ConfigDescription(
-                "How many quick slots the equipment panel has, each used with its own key. 0 gives none." + Packs4OptionNote,
+                "How many quick slots the equipment panel has, each used with its own key. 0 gives none. Needs Equipment and quick slots allowed and Equipment and quick slots." + Packs4OptionNote,
                 new AcceptableValueRange<int>(0, 6))), 0);
             CysaRa.Content.EquipmentSlots.MiscSlots = Own(Config.Bind(Packs4Inventory, "Misc slots", 0, new ConfigDescription(
-                "How many slots the equipment panel has for trophies, fish, coins and other odds and ends. 0 gives none." + Packs4OptionNote,
+                "How many slots the equipment panel has for trophies, fish, coins and other odds and ends. 0 gives none. Needs Equipment and quick slots and Equipment and quick slots allowed." + Packs4OptionNote,
                 new AcceptableValueRange<int>(0, 2))), 0);
             CysaRa.Content.EquipmentSlots.RefillFromBag = Own(Config.Bind(Packs4Inventory, "Refill slots from the bag", false,
-                "A stack used up from a food, ammo or quick slot is filled again from a matching stack in your bag." + Packs4OptionNote), false);
+                "A stack used up from a food, ammo or quick slot is filled again from a matching stack in your bag. Needs Equipment and quick slots and Equipment and quick slots allowed." + Packs4OptionNote), false);
             CysaRa.Content.EquipmentSlots.QuickSwapBack = Own(Config.Bind(Packs4Inventory, "Quick slots swap back", false,
-                "Using a quick slot again to put away a weapon or tool drawn from it puts back what you held before." + Packs4OptionNote), false);
+                "Using a quick slot again to put away a weapon or tool drawn from it puts back what you held before. Needs Equipment and quick slots allowed and Equipment and quick slots." + Packs4OptionNote), false);
             CysaRa.Content.EquipmentSlots.UnlockAsYouProgress = Bind(Packs4Inventory, "Slots unlock as you progress", false,
                 "The extra equipment slots stay shut until the boss each one waits for has fallen. Off: every slot is open from the start. Needs Equipment and quick slots allowed and Equipment and quick slots. This is a server setting.");
             CysaRa.Content.EquipmentSlots.Quick1Key = Config.Bind(Packs4Inventory, "Quick slot 1 key", KeyboardShortcut.Empty,
@@ -289,7 +289,7 @@ namespace CysaRa
         private void BindPackExtraSnapPoints()
         {
             CysaRa.Content.ExtraSnapPoints.FenceSnaps = Own(Config.Bind(SecBuild, "Fence snap points", false,
-                "Fences, stakes and palisades get snap points at the four corners of their ends, so a panel can be set between two ends." + Packs4OptionNote), false);
+                "Fences, stakes and palisades with fewer than two snap points of their own get snap points at the four corners of their ends, so a panel can be set between two ends." + Packs4OptionNote), false);
         }
 
         /// <summary>Binds the war between the factions; it also needs the villages and the factions.</summary>
@@ -322,7 +322,7 @@ namespace CysaRa
         private void BindPackFireKeeping()
         {
             CysaRa.Content.FireKeeping.TimedTorches = Choice(SecCraft, "Timed torches", "Off", new[] { "Off", "At night", "In the dark" },
-                "Torches, sconces, braziers, candles and lanterns burn only At night, or In the dark, which also lights them in weather that is always dark, and rest the rest of the time without using fuel. Off: they burn as in the game. This is a server setting.");
+                "Torches, sconces, braziers, candles and jack-o-turnips burn only At night, or In the dark, which also lights them in weather that is always dark, and rest the rest of the time without using fuel. Off: they burn as in the game, unless Timed torches per light gives one its own. This is a server setting.");
             CysaRa.Content.FireKeeping.LightAt = Range(SecCraft, "Timed torches light at", CysaRa.Content.FireKeeping.DuskHour, 14, 22,
                 "The hour timed torches light at. At 18, with going out at 6, they follow the game's own night. Needs Timed torches other than Off, or a light set to burn at night or in the dark with Timed torches per light. This is a server setting.");
             CysaRa.Content.FireKeeping.OutAt = Range(SecCraft, "Timed torches go out at", CysaRa.Content.FireKeeping.DawnHour, 2, 10,
@@ -424,7 +424,7 @@ namespace CysaRa
                 "Players can pick up placed pieces and set them down elsewhere, checked by the server. This is a server setting.");
             CysaRa.Content.Glue.Who = Choice(SecBuild, "Grab and glue pieces", CysaRa.Content.Glue.Own,
                 new[] { CysaRa.Content.Glue.Own, CysaRa.Content.Glue.WhereYouBuild, CysaRa.Content.Glue.AdminsOnly },
-                "Which pieces players may move with grab and glue: Your own pieces, Pieces where you may build, or none at all with Admins only. Admins may always move any piece. This is a server setting.");
+                "Which pieces players may move with grab and glue: Your own pieces, Pieces where you may build, or none at all with Admins only. Admins may always move any piece. Needs Grab and glue. This is a server setting.");
             CysaRa.Content.Glue.Reach = Range(SecBuild, "Grab and glue reach", 32f, 4f, 64f,
                 "How many metres a piece may be moved in one go, and how far from you it and its new place may be. Needs Grab and glue. This is a server setting.");
         }
@@ -456,7 +456,7 @@ namespace CysaRa
             CysaRa.Content.Gravejarl.WeakTo = Choice(SecWorld, "Gravejarl weak to", "Spirit", kinds,
                 "Which kind of damage bites deeper into the Gravejarl. None leaves him with no weakness, though Gravejarl shrugs off still holds. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Gravejarl.Resists = Choice(SecWorld, "Gravejarl shrugs off", "Poison", kinds,
-                "Which kind of damage barely troubles the Gravejarl. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
+                "Which kind of damage barely troubles the Gravejarl. Set it to the same kind as Gravejarl weak to and the weakness wins. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Gravejarl.Arrive = Range(SecWorld, "Gravejarl rises from", 18f, 0f, 90f,
                 "How many metres from his altar the Gravejarl rises before he walks in to it. At half a metre or less he rises right beside it. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Gravejarl.Rack = Bind(SecWorld, "Gravejarl weapons", false,
@@ -491,7 +491,7 @@ namespace CysaRa
             CysaRa.Content.GreatTree.MapEnabled = Bind(SecWorld, "Great tree map", false,
                 "The great tree is laid out as one wide map with several starts, instead of its pages. Needs Upgrade tree and Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.Balance = Choice(SecWorld, "Great tree balance", "Vanilla", new[] { "Vanilla", "Path", "Stronger" },
-                "Which balance the great tree's node values and caps follow: Vanilla as the tree is written, or the Path or Stronger preset of the tree file. This is a server setting.");
+                "Which balance the great tree's node values and caps follow: Vanilla as the tree is written, or the Path or Stronger preset of the tree file. Needs Upgrade tree and Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.LevelSpeed = Range(SecWorld, "Great tree level speed", 1f, 0.25f, 4f,
                 "How fast great tree levels come against your skill total. 1 is the tree's own pace. Needs Upgrade tree and Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.PointCeilings = Bind(SecWorld, "Great tree point ceilings", "",
@@ -567,7 +567,7 @@ namespace CysaRa
             CysaRa.Content.Harvest.Radius = Range(SecCraft, "Bulk harvest radius", 5f, 1f, 20f,
                 "How many metres around the one you pick bulk harvest reaches, before the Farming skill's bonus. Needs Bulk harvest. This is a server setting.");
             CysaRa.Content.Harvest.Picks = Own(Config.Bind(SecCraft, "Bulk harvest picks", CysaRa.Content.Harvest.SameKind,
-                new ConfigDescription("What bulk harvest picks around the one you picked: Same kind as it, or Everything ripe." + Packs4OptionNote,
+                new ConfigDescription("What bulk harvest picks around the one you picked: Same kind as it, or Everything ripe. Needs Bulk harvest." + Packs4OptionNote,
                     new AcceptableValueList<string>(CysaRa.Content.Harvest.SameKind, CysaRa.Content.Harvest.Everything))), CysaRa.Content.Harvest.SameKind);
             CysaRa.Content.Harvest.Replant = Bind(SecCraft, "Replant after harvest", false,
                 "A crop you harvest is planted again from its own seed, paid from your inventory or, when you have none, from the seed the crop drops. This is a server setting.");
@@ -634,7 +634,7 @@ namespace CysaRa
         private void BindPackHoeUndo()
         {
             CysaRa.Content.HoeUndo.Enabled = Own(Config.Bind(SecBuild, "Hoe undo", false,
-                "Your last strokes with the hoe and cultivator can be undone, near you and where the ward lets you." + Packs4OptionNote), false);
+                "Your last ten strokes with the hoe and cultivator can be undone with Hoe undo key, one at a time, within 40 metres of you and where the ward lets you." + Packs4OptionNote), false);
             CysaRa.Content.HoeUndo.Key = Config.Bind(SecBuild, "Hoe undo key", KeyboardShortcut.Empty,
                 "The key that undoes your last stroke with the hoe or cultivator. Needs Hoe undo. Empty turns the key off.");
         }
@@ -703,7 +703,7 @@ namespace CysaRa
             CysaRa.Content.Hraevengr.WeakTo = Choice(SecWorld, "Hraevengr weak to", "Spirit", kinds,
                 "Which kind of damage bites deeper into Hraevengr. None leaves him with no weakness, though Hraevengr shrugs off still holds. Needs Hraevengr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Hraevengr.Resists = Choice(SecWorld, "Hraevengr shrugs off", "Frost", kinds,
-                "Which kind of damage barely troubles Hraevengr. Needs Hraevengr boss or All CysaRa bosses. This is a server setting.");
+                "Which kind of damage barely troubles Hraevengr. Set it to the same kind as Hraevengr weak to and the weakness wins. Needs Hraevengr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Hraevengr.Arrive = Range(SecWorld, "Hraevengr rises from", 20f, 0f, 90f,
                 "How many metres from the Cold High Seat Hraevengr rises before he walks in to it. Needs Hraevengr boss or All CysaRa bosses. This is a server setting.");
         }
@@ -748,7 +748,7 @@ namespace CysaRa
         private void BindPackHudToggles()
         {
             CysaRa.Content.HudToggles.Buttons = Own(Config.Bind(SecQoL, "HUD buttons on the radial menu", false,
-                "The radial menu's HUD section gets switches for the compass, clock, season sign, fame bar and death counter, so you can clear the HUD without the config." + Packs4OptionNote), false);
+                "The CysaRa page of the radial menu gets switches for the compass, clock, season sign (while Seasons is on), fame bar (while NPC factions and Faction fame are on) and death counter, so you can clear the HUD without the config. Needs Radial menu page." + Packs4OptionNote), false);
         }
 
         /// <summary>Binds the hunting glow's switch for this player alone, beside the glow's own settings.</summary>
@@ -785,7 +785,7 @@ namespace CysaRa
         private void BindPackItemBrowser()
         {
             CysaRa.Content.ItemBrowser.Enabled = Own(Config.Bind(SecQoL, "Item and recipe browser", false,
-                "A panel that shows every item and recipe, and from each one what it is made of, what it goes into, where it comes from and what it fits." + Packs4OptionNote), false);
+                "A panel, opened with Item and recipe browser key, that shows every item and recipe, and from each one what it is made of, what it goes into, where it comes from and what it fits." + Packs4OptionNote), false);
             CysaRa.Content.ItemBrowser.Key = Config.Bind(SecQoL, "Item and recipe browser key", KeyboardShortcut.Empty,
                 "The key that opens and shuts the item and recipe browser, or, with the pointer over an item in your inventory or an open chest, opens that item in it. Needs Item and recipe browser. Empty turns the key off.");
             CysaRa.Content.ItemBrowser.OnlyKnown = Bind(SecQoL, "Item and recipe browser only known", false,
@@ -800,7 +800,7 @@ namespace CysaRa
             CysaRa.Content.ItemMagnet.Key = Config.Bind(SecQoL, "Item magnet key", KeyboardShortcut.Empty,
                 "The key that turns the item magnet off and on again for you. Needs Item magnet radius above 0. Empty turns the key off.");
             CysaRa.Content.ItemMagnet.OnlyCarried = Own(Config.Bind(SecQoL, "Item magnet only what you carry", false,
-                "The item magnet only draws in items of kinds you already carry." + Packs4OptionNote), false);
+                "The item magnet only draws in items of kinds you already carry. Needs Item magnet radius above 0." + Packs4OptionNote), false);
         }
 
         /// <summary>Binds Jarl's Bench; "CysaRa stations" is the name the bench's own log lines give it.</summary>
@@ -890,7 +890,7 @@ namespace CysaRa
             CysaRa.Content.LanternBelt.ResinMinutes = Bind(SecCraft, "Hip lantern resin minutes", 0f,
                 "How many in-game minutes of light one piece of resin gives the hip lantern, worn or lit on the belt, taken from your inventory as it burns; a flaming one burns it twice as fast. 0 burns without fuel. Needs Hip lantern. This is a server setting.");
             CysaRa.Content.LanternBelt.Colour = Own(Config.Bind(SecCraft, "Hip lantern colour", "Warm",
-                new ConfigDescription("The colour of the light of your belt lantern." + Packs4OptionNote,
+                new ConfigDescription("Meant to set the colour of your belt lantern's light; the choice is shared on your character but nothing acts on it, so it has no effect." + Packs4OptionNote,
                     new AcceptableValueList<string>(CysaRa.Content.LanternBelt.ColourNames))), "Warm");
         }
 
@@ -924,7 +924,7 @@ namespace CysaRa
                 "The Lantern Ring begins as an ordinary ring and what it gives back grows as it is used. Needs Lantern Ring. This is a server setting.");
             CysaRa.Content.LanternGrowth.Pace = Choice(SecWorld, "Ring growth", CysaRa.Content.LanternGrowth.VanillaPace,
                 new[] { CysaRa.Content.LanternGrowth.VanillaPace, CysaRa.Content.LanternGrowth.FastPace },
-                "How fast the Lantern Ring grows: Vanilla feel at the pace of the game's own progress, or Fast. Needs Lantern Ring grows. This is a server setting.");
+                "How fast the Lantern Ring grows: Vanilla feel at the pace of the game's own progress, its level held to the bosses beaten, or set by them while Lantern Ring grows is off; or Fast, with no cap and every power open from the first level, at which the ring stays while Lantern Ring grows is off. Needs Lantern Ring. This is a server setting.");
         }
 
         /// <summary>
@@ -951,7 +951,7 @@ namespace CysaRa
             CysaRa.Content.LanternTeam.Team = Bind("0 - Features", "Ring team attacks", false,
                 "Lantern Ring powers cast by different players, friends or not, close together and within a few seconds join into stronger team attacks. Needs Lantern Ring powers and Lantern Ring. This is a server setting.");
             CysaRa.Content.LanternTeam.Scope = Choice("0 - Features", "Ring support reaches", "Party or guild", new[] { "Party or guild", "Anyone" },
-                "Who counts as a friend for Ring support: only your party or guild, or Anyone. Ring team attacks pair any two players whatever this says. This is a server setting.");
+                "Who counts as a friend for Ring support: only your party while Parties is on or your guild while Guilds is on, or Anyone. Ring team attacks pair any two players whatever this says. Needs Ring support, Lantern Ring powers and Lantern Ring. This is a server setting.");
         }
 
         /// <summary>Binds the leap stones; the key is the one the leap stone pilot and the Odin stones name.</summary>
@@ -968,7 +968,7 @@ namespace CysaRa
         private void BindPackLegendCaches()
         {
             CysaRa.Content.LegendCaches.Enabled = Bind(SecWorld, "Legendary caches", false,
-                "A legendary with a home in the world can lie in a cache near it, a chest guarded by that land's own creatures, which gives each player the legendary once. Needs Supporter legendaries in loot. This is a server setting.");
+                "A legendary with a home in the world can lie in a cache near it, a chest guarded by that land's own creatures, which gives each player the legendary once; while it is on, world chests and creatures other than bosses roll no legendaries. Needs Supporter legendaries in loot. This is a server setting.");
             CysaRa.Content.LegendCaches.MoveDays = Range(SecWorld, "Legendary caches move after days", 5, 1, 100,
                 "How many days a legendary cache stands before it is taken up and laid somewhere else. Needs Legendary caches and Supporter legendaries in loot. This is a server setting.");
             CysaRa.Content.LegendCaches.CircleSize = Range(SecWorld, "Legendary caches search circle", 120, 30, 700,

@@ -102,7 +102,7 @@ namespace CysaRa
         {
             CysaRa.Content.LegendGrowth.Balance = Choice(SecWorld, "Legendary balance", "As made",
                 new[] { "As made", "Progression", "Gentle", "Mighty", "Custom", CysaRa.Content.LegendHeirloom.Mode },
-                "How strong supporter legendaries hit. As made keeps them as they were made; Progression opens their strength as the world beats bosses and as each weapon is fed kills; Gentle is 60 percent, Mighty 150 percent, Custom takes Legendary custom strength, and Heirloom matches them to the best ordinary weapons you have carried. This is a server setting.");
+                "How strong supporter legendaries hit. As made keeps them as they were made; Progression opens their strength as the world beats bosses and as each weapon is fed kills; Gentle is 60 percent, Mighty 150 percent, Custom takes Legendary custom strength, and Heirloom scales them to the best ordinary weapon of their skill you have carried, times Heirloom power. This is a server setting.");
             CysaRa.Content.LegendGrowth.Strength = Range(SecWorld, "Legendary custom strength", 100f, 25f, 300f,
                 "How strong supporter legendaries hit, in percent, when Legendary balance is Custom. 100 is as made. This is a server setting.");
             CysaRa.Content.LegendGrowth.FinisherGrows = Bind(SecWorld, "Legendary finisher needs growth", false,
@@ -188,7 +188,7 @@ namespace CysaRa
             CysaRa.Content.LivingWater.KrakenHealth = Range(SecWorld, "Kraken health", 16000f, 1000f, 200000f,
                 "How much health the Kraken has. Needs Living Water. This is a server setting.");
             CysaRa.Content.LivingWater.KrakenDamage = Range(SecWorld, "Kraken damage", 125f, 1f, 1000f,
-                "How hard one of the Kraken's hits lands, before armour. Needs Living Water. This is a server setting.");
+                "How hard the Kraken's heaviest slam lands, before armour; its other blows and its hits on ships are worked out from it, and each stage past its first adds 15 percent. Needs Living Water. This is a server setting.");
         }
 
         /// <summary>Binds the loading screen tips, a player option with the key PersonalChoice names.</summary>
@@ -603,7 +603,7 @@ namespace CysaRa
         private void BindPackMountsBySize()
         {
             CysaRa.Content.MountsBySize.Allowed = Bind(SecPlayer, "Ride any big tame", false,
-                "Every tame creature at least as big as a boar, times Ride any big tame size, takes the boar's saddle, scaled to its width. Needs Mounts. This is a server setting.");
+                "Every tame creature that does not fly and has no saddle of its own, at least as big as a boar times Ride any big tame size, takes the boar's saddle, scaled to its width. Needs Mounts. This is a server setting.");
             CysaRa.Content.MountsBySize.MinSize = Range(SecPlayer, "Ride any big tame size", 1f, 0.5f, 3f,
                 "How big a creature must be, as a share of a boar's size, for a tame to be ridden with Ride any big tame and for a wild one to be tamed with Tame any creature: 1 is a boar, 2 twice that. Needs Ride any big tame and Mounts, or Tame any creature. This is a server setting.");
         }
@@ -695,7 +695,7 @@ namespace CysaRa
             CysaRa.Content.OrePins.Enabled = Own(Config.Bind(SecQoL, "Mark ore on your map", false,
                 "Ore rocks you come near are marked on your map with a pin of their ore. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.OrePins.Reach = Own(Config.Bind(SecQoL, "Ore mark range", 40f, new ConfigDescription(
-                "How near, in metres, an ore rock must be to be marked. On a server that controls player options, the server's value is used while you are connected.",
+                "How near, in metres, an ore rock must be to be marked. Needs Mark ore on your map. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<float>(5f, 200f))), 40f);
             CysaRa.Content.OrePins.Labels = Own(Config.Bind(SecQoL, "Your own ore names", "",
                 "Names of your own for the ore pins, as pairs separated by commas, such as CopperOre=Copper, TinOre=Tin. Empty keeps the game's names. Needs Mark ore on your map. On a server that controls player options, the server's value is used while you are connected."), "");
@@ -716,7 +716,7 @@ namespace CysaRa
         private void BindPackPackhorseCarry()
         {
             CysaRa.Content.PackhorseCarry.FromSkills = Bind(SecPlayer, "Carry weight from skills", "",
-                "Skills that add to what you can carry, each with the weight it adds at its top level, such as Run:20; Swim=10. The Packhorse skill raises the sum. Empty adds nothing. This is a server setting.");
+                "Skills that add to what you can carry, each with the weight it adds at its top level, such as Run:20; Swim=10. With Packhorse skill and New skills enabled on, the Packhorse skill raises the sum. Empty adds nothing. This is a server setting.");
             CysaRa.Content.PackhorseCarry.EasierCarts = Bind(SecPlayer, "Carts are lighter for a strong back", false,
                 "A cart you pull weighs only your base carry weight's share of your raised carry weight: at half again your base it weighs two thirds as much, never less than half. This is a server setting.");
         }
@@ -748,7 +748,7 @@ namespace CysaRa
         private void BindPackPieceChoice()
         {
             CysaRa.Content.PieceChoice.LeftOut = Bind(SecBuild, CysaRa.Content.PieceChoice.Key, "",
-                "Building pieces, by prefab or shown name and separated by commas, that are taken off the build menus. Empty leaves every piece in. This is a server setting.");
+                "CysaRa's building pieces, by prefab or shown name and separated by commas, that are taken off the build menus. Empty leaves every piece in. This is a server setting.");
         }
 
         /// <summary>
@@ -834,9 +834,9 @@ namespace CysaRa
             CysaRa.Content.PlantingGuide.Snap = Own(Config.Bind(SecQoL, "Planting snap", false,
                 "A crop being placed snaps to the nearest spot where it grows, and can be nudged from there in steps. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.PlantingGuide.Restrict = Own(Config.Bind(SecQoL, "Planting restriction", false,
-                "A crop is not planted where the game would let you place it but it would not grow, and a message says why when you try. On a server that controls player options, the server's value is used while you are connected."), false);
+                "A crop is not planted where the game would let you place it but it would not grow, or where it would stunt a growing plant beside it, and a message says why when you try. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.PlantingGuide.Step = Own(Config.Bind(SecQoL, "Planting nudge step", 0.1f, new ConfigDescription(
-                "How far, in metres, one nudge moves a snapped crop. On a server that controls player options, the server's value is used while you are connected.",
+                "How far, in metres, one nudge moves a snapped crop. Needs Planting snap. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<float>(0.01f, 0.5f))), 0.1f);
         }
 
@@ -853,7 +853,7 @@ namespace CysaRa
             CysaRa.Content.PlayerTweaks.EquipWhileRunning = Bind(SecPlayer, "Run while changing weapons", false,
                 "You keep running at full speed while a weapon is equipped or put away. This is a server setting.");
             CysaRa.Content.PlayerTweaks.HideHelmetAllowed = Bind(SecPlayer, "Players may hide their helmet", false,
-                "Players can choose to hide their helmet while still wearing it. Off shows every helmet. This is a server setting.");
+                "Players can choose to hide their helmet from their own view while still wearing it; other players still see it. Off shows every helmet. This is a server setting.");
             CysaRa.Content.PlayerTweaks.HideHelmet = Own(Config.Bind(SecPlayer, "Hide your helmet", "Never", new ConfigDescription(
                 "When your helmet is hidden while you wear it: Never, Indoors or Always. Needs Players may hide their helmet. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueList<string>("Never", "Indoors", "Always"))), "Never");
@@ -879,7 +879,7 @@ namespace CysaRa
         private void BindPackPortalMapPick()
         {
             CysaRa.Content.PortalMapPick.Enabled = Own(Config.Bind(SecQoL, "Pick a portal on the map", false,
-                "The portal destination panel gets a button that opens the map, where a click on a portal picks it. On a server that controls player options, the server's value is used while you are connected."), false);
+                "The portal destination panel gets a button that opens the map, where a click on a portal picks it. Needs Portal destination picker or Portal stations. On a server that controls player options, the server's value is used while you are connected."), false);
         }
 
         /// <summary>Binds choosing portal links.</summary>
@@ -950,7 +950,7 @@ namespace CysaRa
         private void BindPackQuickBar()
         {
             CysaRa.Content.QuickBar.Enabled = Own(Config.Bind(SecQoL, "Quick slot bar", false,
-                "Shows a row of your quick and food equipment slots on the HUD next to the hotbar. Needs Equipment and quick slots. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Shows a row of your quick and food equipment slots on the HUD next to the hotbar. Needs Equipment and quick slots allowed and Equipment and quick slots. On a server that controls player options, the server's value is used while you are connected."), false);
         }
 
         /// <summary>Binds the ammo quiver bar, a player option with the key PersonalChoice and HookGate name.</summary>

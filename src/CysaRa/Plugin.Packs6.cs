@@ -83,7 +83,7 @@ namespace CysaRa
             CysaRa.Content.RingOath.ShoutBonus = Range(SecWorld, "Ring oath shout bonus", 1f, 0f, 1f,
                 "How much a loudly spoken oath adds to its power up, from 0, where loudness counts for nothing, to 1, where a shouted oath adds up to half as much again. Needs Ring oath and Lantern Ring. This is a server setting.");
             CysaRa.Content.RingOath.Sensitivity = Own(Config.Bind(SecQoL, "Oath microphone sensitivity", -45f, new ConfigDescription(
-                "The level, in dB, your voice must reach to count as speaking a line of the ring oath; lower hears a quieter voice. A noisy room raises it on its own. On a server that controls player options, the server's value is used while you are connected.",
+                "The level, in dB, your voice must reach to count as speaking a line of the ring oath; lower hears a quieter voice. A noisy room raises it on its own. Needs Ring oath and Lantern Ring. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<float>(-70f, -20f))), -45f);
         }
 
@@ -232,7 +232,7 @@ namespace CysaRa
                 "Out in the open, outside the Ashlands, it is freezing in the season set by Freezing season. Needs Seasons. This is a server setting.");
             CysaRa.Content.Seasons.FreezingSeason = Choice(SecWorld, "Freezing season", CysaRa.Content.Seasons.FreezeWinter,
                 new[] { CysaRa.Content.Seasons.FreezeWinter, CysaRa.Content.Seasons.FreezeShoulders, CysaRa.Content.Seasons.FreezeNights },
-                "When Seasons bring freezing makes it freeze: all winter, from the last third of autumn to the first third of spring, or only on winter nights. This is a server setting.");
+                "When Seasons bring freezing makes it freeze: all winter, from the last third of autumn to the first third of spring, or only on winter nights. Needs Seasons and Seasons bring freezing. This is a server setting.");
             CysaRa.Content.Seasons.TorchWarms = Bind(SecWorld, "Torch keeps off the freeze", false,
                 "A torch in your hand, or a burning hip lantern, turns the seasons' freezing into mere cold for you. Needs Seasons bring freezing. This is a server setting.");
             CysaRa.Content.Seasons.GrassColours = Bind(SecWorld, "Seasons colour the grass", true,
@@ -500,7 +500,7 @@ namespace CysaRa
             CysaRa.Content.Sieges.Scoring = Bind(SecCombat, "Siege scoring", false,
                 "A siege is scored from its defenders, wards, guards, villagers, kills and the raiders left standing, and only a good score holds it. Off: a siege is held while anyone still defends. Needs Upgraded sieges. This is a server setting.");
             CysaRa.Content.Sieges.Rewards = Choice(SecCombat, "Siege rewards", "Off", new[] { "Off", "Chest", "Rarity drops", "Chest and rarity drops" },
-                "What a held siege gives: nothing, a chest of loot, rarity gear from the raiders, or both. Rarity drops need Loot rarity. This is a server setting.");
+                "What a held siege gives: nothing, a chest of loot, rarity gear dropped where it was held, or both; a war horn shrine challenge always gives both. Rarity drops need Loot rarity and Loot rarity rewards. Needs Upgraded sieges. This is a server setting.");
             CysaRa.Content.Sieges.Shrine = Bind(SecCombat, "War horn shrine", false,
                 "Adds a war horn shrine to build, which starts a challenge siege of a chosen level next to it. Needs Upgraded sieges. Steps aside while Valheim Fortress is loaded. This is a server setting.");
             CysaRa.Content.Sieges.ShrineCooldown = Range(SecCombat, "War horn shrine rest minutes", 20, 1, 240,

@@ -131,7 +131,7 @@ namespace CysaRa
             CysaRa.Content.StationRules.ByKind = Bind(SecCraft, "Stations fuel themselves by kind", "",
                 "Which kinds of station fuel themselves, and with what, for everyone, as a comma list like Smelter=on 20, Cooking station=off, Oven=on !RawMeat. A kind left out follows Stations fuel themselves. Empty changes nothing. The fuelling needs Stations fuel themselves; a kind turned off here, and the items it leaves out, also hold for Stations use nearby chests. This is a server setting.");
             CysaRa.Content.StationRules.YourByKind = Own(Config.Bind(SecCraft, "Your stations by kind", "",
-                "Your own choice of which kinds of station fuel themselves, written like Stations fuel themselves by kind, on top of the server's. Empty keeps the server's choice. On a server that controls player options, the server's value is used while you are connected."), "");
+                "Your own choice of which kinds of station fuel themselves, written like Stations fuel themselves by kind, on top of the server's; a station set on its own panel to run anyway ignores yours, and a kind you turn off also holds for Stations use nearby chests. Empty keeps the server's choice. Needs Stations fuel themselves or Stations use nearby chests. On a server that controls player options, the server's value is used while you are connected."), "");
         }
 
         /// <summary>
@@ -260,7 +260,7 @@ namespace CysaRa
         {
             CysaRa.Content.TameKnockout.Mode = Choice(SecQoL, "Tames get knocked out", CysaRa.Content.TameKnockoutMath.OffName,
                 CysaRa.Content.TameKnockoutMath.Names,
-                "Which tames fall down knocked out instead of dying when their health runs out: Off, Pets only or All tames. Off: tames die, as in the game. This is a server setting.");
+                "Which tames fall down knocked out instead of dying when their health runs out: Off, Pets only or All tames; the butcher knife still kills a tame that is not a pet, and companions and summoned creatures are never spared. Off: tames die, as in the game. This is a server setting.");
             CysaRa.Content.TameKnockout.DownSeconds = Range(SecQoL, "Knocked out tames get up after", CysaRa.Content.TameKnockoutMath.SecondsDefault,
                 CysaRa.Content.TameKnockoutMath.SecondsMin, CysaRa.Content.TameKnockoutMath.SecondsMax,
                 "How many seconds a knocked out tame stays down before it gets up. Needs Tames get knocked out. This is a server setting.");
@@ -384,9 +384,9 @@ namespace CysaRa
         private void BindPackTankardToast()
         {
             CysaRa.Content.TankardToast.Enabled = Bind(SecPlayer, "Tankard toasts", false,
-                "Raising a tankard with tasty mead in your pack drinks one, and for about two minutes your walk sways and your view blurs. This is a server setting.");
+                "Raising a tankard with tasty mead in your pack drinks one, and for about two minutes your walk sways and your view blurs; raised again while that mead still works, it comes back up instead. This is a server setting.");
             CysaRa.Content.TankardToast.Blur = Own(Config.Bind(SecQoL, "Tipsy blur", 1f, new ConfigDescription(
-                "How strongly a tankard toast sways your walk and blurs your view, from 0 to 2: 1 is as made and already the strongest, above it the toast only comes on sooner and wears off later, 0 turns it off for you. Needs Tankard toasts. On a server that controls player options, the server's value is used while you are connected.",
+                "How strongly a tankard toast sways your walk and blurs your view, from 0 to 2: 1 is as made and already the strongest, above it the full sway and blur only come sooner and start to fade later, still ending when the toast does, 0 turns it off for you. Needs Tankard toasts. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<float>(0f, 2f))), 1f);
         }
 
@@ -586,7 +586,7 @@ namespace CysaRa
             CysaRa.Content.UiTweaks.BiomeNotices = Own(Config.Bind(SecQoL, "Biome notices", false,
                 "Announces the name of a land on screen when you stay in it after crossing into it. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.UiTweaks.DurabilityColours = Own(Config.Bind(SecQoL, "Coloured durability bars", false,
-                "Colours the wear bars of your gear in the bag and on the hotbar from green through yellow to red, pulsing orange once a piece is nearly worn out, if Gear breaks at zero is on. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Colours the wear bars of gear in your bag, in an open chest and on the hotbar from green through yellow to red, pulsing orange once a piece is nearly worn out, if Gear breaks at zero is on. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.UiTweaks.FoodColours = Own(Config.Bind(SecQoL, "Coloured food bars", false,
                 "Tints each food on the HUD by what it gives most: red for health, yellow for stamina, blue for eitr and pink for both health and stamina. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.UiTweaks.HotbarAmmo = Own(Config.Bind(SecQoL, "Ammo count on the hotbar", false,
@@ -616,7 +616,7 @@ namespace CysaRa
         private void BindPackUnderwaterSonar()
         {
             CysaRa.Content.UnderwaterSonar.Enabled = Own(Config.Bind(SecPlayer, "Underwater sonar", false,
-                "With the diving gear on, the sonar key sends out an echo that pins the sunken sites near you on the map. On a server that controls player options, the server's value is used while you are connected."), false);
+                "With the diving gear on, the Sonar key sends out an echo that pins the sunken sites near you on the map. Needs Underwater world. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.UnderwaterSonar.Key = Config.Bind(SecPlayer, "Sonar key", KeyboardShortcut.Empty,
                 "Press it with the diving gear on to send out the sonar echo. Empty sends none. Needs Underwater world and Underwater sonar.");
             CysaRa.Content.UnderwaterSonar.Readout = Own(Config.Bind(SecPlayer, "Dive readout", false,
@@ -718,7 +718,7 @@ namespace CysaRa
         private void BindPackVillageLooks()
         {
             CysaRa.Content.VillageLooks.Walls = Bind(SecWorld, "Village walls", false,
-                "A village that has grown enough raises a wall of its clan's pieces around it, with a gate, mends it daily and opens it again when it no longer wants one. Needs Village, and Village growth or Settlement assaults with Village oaths, Upgraded sieges and NPC factions. This is a server setting.");
+                "A village that has grown enough, and any Ashen village or faction capital, raises a wall of its clan's pieces around it, with a gate, mends it daily and takes it down again when it no longer wants one; a village whose layout already has walls of its own keeps those instead. Needs Village, and Village growth or Settlement assaults with Village oaths, Upgraded sieges and NPC factions. This is a server setting.");
         }
 
         /// <summary>Binds what happens to villagers who fall; readers hold the wait to 1 to 120 minutes and take 10 when unbound.</summary>
@@ -736,14 +736,14 @@ namespace CysaRa
         private void BindPackVillageStyles()
         {
             CysaRa.Content.VillageStyles.Enabled = Bind(SecWorld, "Village styles", false,
-                "Villages are shared out evenly among the clans' styles and dressed in their look. Off: every village stays plain. Needs Village. This is a server setting.");
+                "Villages are shared out evenly among five building styles, Plain, Longhouse, Highland, Stilt and Fort, and built in that style's look, so a fifth stay plain. Off: every village stays plain. Needs Village. This is a server setting.");
         }
 
         /// <summary>Binds asking villagers about their home; it needs Village.</summary>
         private void BindPackVillageTalk()
         {
             CysaRa.Content.VillageTalk.Enabled = Bind(SecWorld, "Village talk", false,
-                "You can ask a villager about their home and what it needs now to grow. Needs Village. This is a server setting.");
+                "You can talk with a villager: ask about their home and, with Village growth on, what it needs now to grow, hear rumours of places around, and take on errands. Needs Village. This is a server setting.");
             CysaRa.Content.VillageTalk.RumourPins = Bind(SecWorld, "Village rumour pins", false,
                 "A rumour a villager tells you, or the camp of an errand they offer you, puts a pin on your map, roughly where the thing is, once. Needs Village talk and Village. This is a server setting.");
         }
@@ -819,7 +819,7 @@ namespace CysaRa
         private void BindPackWaterproofing()
         {
             CysaRa.Content.Waterproofing.ByUsing = Bind(SecBuild, "Waterproof by using tar or resin", false,
-                "Using tar or resin from the hotbar on a built piece waterproofs it, paid with that material first. Needs Waterproof pieces with tar or resin. This is a server setting.");
+                "Using tar or resin from the hotbar on a built piece waterproofs it, paid with that material only, never the other. Needs Waterproof pieces with tar or resin. This is a server setting.");
         }
 
         /// <summary>
@@ -863,7 +863,7 @@ namespace CysaRa
         private void BindPackWhiteWinter()
         {
             CysaRa.Content.WhiteWinter.Enabled = Bind(SecWorld, "White winters", false,
-                "In winter, building pieces out in the open keep their snow and the ground turns towards the mountains' white, all put back when winter ends. Needs Seasons. This is a server setting.");
+                "In winter, building pieces out in the open, outside the Ashlands and the sea, keep their snow and the ground turns towards the mountains' white, all put back when winter ends. Needs Seasons. This is a server setting.");
         }
 
         /// <summary>Binds saying which mod added a thing; the key is the one HookGate, the pilots and the player option list name.</summary>
@@ -920,7 +920,7 @@ namespace CysaRa
         private void BindPackWorldPing()
         {
             CysaRa.Content.WorldPing.Key = Config.Bind(SecQoL, "World ping key", KeyboardShortcut.Empty,
-                "Press it to ping the spot under your crosshair in the world for everyone, with the game's own yellow ping, naming the creature there if there is one. Empty sends no pings.");
+                "Press it to ping the spot under your crosshair in the world for those Map pings lets see it, with the game's own yellow ping, naming the creature there if there is one. Empty sends no pings.");
             CysaRa.Content.WorldPing.OnCompass = Config.Bind(SecQoL, "Pings on the compass", false,
                 "Pings from players show on the compass too. Needs the compass.");
         }

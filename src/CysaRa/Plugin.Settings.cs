@@ -52,29 +52,29 @@ namespace CysaRa
             FogDensity = Own(Config.Bind(SecQoL, "Fog density", 1f,
                 "How thick fog is (0 to 1): 0.5 is half as thick, 0 clears it. 1 is the game's own. On a server that controls player options, the server's value is used while you are connected."), 1f);
             MeadowsBrightness = Own(Config.Bind(SecQoL, "Meadows brightness", 1f,
-                "How bright the Meadows are (0.5 to 3); the fog there lightens with it. 1 is the game's own. On a server that controls player options, the server's value is used while you are connected."), 1f);
+                "How bright the Meadows are (0.5 to 3); the fog there brightens or dims with it, by half as much. 1 is the game's own. On a server that controls player options, the server's value is used while you are connected."), 1f);
             BlackForestBrightness = Own(Config.Bind(SecQoL, "Black Forest brightness", 1f,
-                "How bright the Black Forest is (0.5 to 3); the fog there lightens with it. 1 is the game's own. On a server that controls player options, the server's value is used while you are connected."), 1f);
+                "How bright the Black Forest is (0.5 to 3); the fog there brightens or dims with it, by half as much. 1 is the game's own. On a server that controls player options, the server's value is used while you are connected."), 1f);
             SwampBrightness = Own(Config.Bind(SecQoL, "Swamp brightness", 1f,
-                "How bright the Swamp is (0.5 to 3); the fog there lightens with it. 1 is the game's own. On a server that controls player options, the server's value is used while you are connected."), 1f);
+                "How bright the Swamp is (0.5 to 3); the fog there brightens or dims with it, by half as much. 1 is the game's own. On a server that controls player options, the server's value is used while you are connected."), 1f);
             MountainBrightness = Own(Config.Bind(SecQoL, "Mountain brightness", 1f,
-                "How bright the Mountains are (0.5 to 3); the fog there lightens with it. 1 is the game's own. On a server that controls player options, the server's value is used while you are connected."), 1f);
+                "How bright the Mountains are (0.5 to 3); the fog there brightens or dims with it, by half as much. 1 is the game's own. On a server that controls player options, the server's value is used while you are connected."), 1f);
             PlainsBrightness = Own(Config.Bind(SecQoL, "Plains brightness", 1f,
-                "How bright the Plains are (0.5 to 3); the fog there lightens with it. 1 is the game's own. On a server that controls player options, the server's value is used while you are connected."), 1f);
+                "How bright the Plains are (0.5 to 3); the fog there brightens or dims with it, by half as much. 1 is the game's own. On a server that controls player options, the server's value is used while you are connected."), 1f);
             MistlandsBrightness = Own(Config.Bind(SecQoL, "Mistlands brightness", 1f,
-                "How bright the Mistlands are (0.5 to 3); the fog there lightens with it. 1 is the game's own. On a server that controls player options, the server's value is used while you are connected."), 1f);
+                "How bright the Mistlands are (0.5 to 3); the fog there brightens or dims with it, by half as much. 1 is the game's own. On a server that controls player options, the server's value is used while you are connected."), 1f);
             AshlandsBrightness = Own(Config.Bind(SecQoL, "Ashlands brightness", 1f,
-                "How bright the Ashlands are (0.5 to 3); the fog there lightens with it. 1 is the game's own. On a server that controls player options, the server's value is used while you are connected."), 1f);
+                "How bright the Ashlands are (0.5 to 3); the fog there brightens or dims with it, by half as much. 1 is the game's own. On a server that controls player options, the server's value is used while you are connected."), 1f);
             DeepNorthBrightness = Own(Config.Bind(SecQoL, "Deep North brightness", 1f,
-                "How bright the Deep North is (0.5 to 3); the fog there lightens with it. 1 is the game's own. On a server that controls player options, the server's value is used while you are connected."), 1f);
+                "How bright the Deep North is (0.5 to 3); the fog there brightens or dims with it, by half as much. 1 is the game's own. On a server that controls player options, the server's value is used while you are connected."), 1f);
             OceanBrightness = Own(Config.Bind(SecQoL, "Ocean brightness", 1f,
-                "How bright the Ocean is (0.5 to 3); the fog there lightens with it. 1 is the game's own. On a server that controls player options, the server's value is used while you are connected."), 1f);
+                "How bright the Ocean is (0.5 to 3); the fog there brightens or dims with it, by half as much. 1 is the game's own. On a server that controls player options, the server's value is used while you are connected."), 1f);
             GlowOnGamePortals = Own(Config.Bind(SecQoL, "Glow on game portals", false,
                 "The game's own portals glow like tiered portals do. On a server that controls player options, the server's value is used while you are connected."), false);
             PortalDestinationPicker = Bind(SecQoL, "Portal destination picker", false,
                 "Use while holding the alternate place key on a portal opens a list of the portals in the world to choose where you go, or plain use with Portal picker on E. This is a server setting.");
             HuntingGlow = Own(Config.Bind(SecQoL, "Hunting glow", false,
-                "With the Hunting skill, creatures you can hunt nearby glow so you can find them. On a server that controls player options, the server's value is used while you are connected."), false);
+                "With the Hunting skill, creatures you can hunt nearby glow so you can find them, unless Hunting glow off for me is on. Needs Hunting skill and Hunting glow allowed. On a server that controls player options, the server's value is used while you are connected."), false);
             HuntingGlowStrength = Own(Config.Bind(SecQoL, "Hunting glow strength", 1f,
                 "How bright the hunting glow is (0.25 to 3), before it grows with your Hunting skill. On a server that controls player options, the server's value is used while you are connected."), 1f);
             BreedingLimitMultiplier = Bind(SecQoL, "Breeding limit multiplier", 1f,
@@ -94,7 +94,7 @@ namespace CysaRa
             YuleTitleScreen = Config.Bind(SecQoL, "Yule title screen", false,
                 "Shows the Yule picture behind the title screen at Yule, from the 1st of December to the 6th of January.");
             KeepAchievements = Config.Bind(SecQoL, "Keep achievements", false,
-                "Keeps the game's achievements working in a world where cheats or devcommands have been used.");
+                "Keeps the game's achievements, and CysaRa's saga deeds, working in a world where cheats or devcommands have been used, and lets cheat commands run without the confirmcheats step.");
             DetailedLog = Config.Bind(SecQoL, "Detailed log", false,
                 "Writes every repeated line to the log instead of only the first of each kind. Useful when reporting a problem.");
             DeathCounterEnabled = Own(Config.Bind(SecQoL, "Death counter", false,
@@ -116,23 +116,23 @@ namespace CysaRa
             ShowGuideHint = Own(Config.Bind(SecQoL, "Show the guide hint on join", false,
                 "Tells you on joining a world how to open the guide to what this world has switched on. On a server that controls player options, the server's value is used while you are connected."), false);
             ShowFeatureHints = Own(Config.Bind(SecQoL, "Show feature hints", false,
-                "Shows short hints about CysaRa's features in the middle of the screen, each once, when they first matter. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Shows short hints about CysaRa's features in the middle of the screen, each once each time you join a world, when they first matter. On a server that controls player options, the server's value is used while you are connected."), false);
             NorseMeanings = Own(Config.Bind(SecQoL, "Norse meanings", false,
                 "Writes the meaning of CysaRa's Norse names beside them in brackets, in your language, map pins too. On a server that controls player options, the server's value is used while you are connected."), false);
             ShowGrowTimers = Own(Config.Bind(SecQoL, "Show grow timers", false,
                 "Crops and saplings show how long they still need to grow, and picked bushes how long until they grow back, when you look at them, once your Farming skill reaches Grow timers need Farming level. On a server that controls player options, the server's value is used while you are connected."), false);
             ShowTamingProgress = Own(Config.Bind(SecQoL, "Show taming progress", false,
-                "A creature being tamed shows how far its taming has come when you look at it. On a server that controls player options, the server's value is used while you are connected."), false);
+                "A creature being tamed shows how far its taming has come when you look at it, once your Ranching skill reaches Tame info by Ranching skill while that and Ranching skill are set. On a server that controls player options, the server's value is used while you are connected."), false);
             ShowBreedingStatus = Own(Config.Bind(SecQoL, "Show breeding status", false,
-                "Tame creatures show whether they can breed and how near they are to it when you look at them. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Tame creatures show whether they can breed and how near they are to it when you look at them, once your Ranching skill reaches 15 above Tame info by Ranching skill (100 at most) while that and Ranching skill are set. On a server that controls player options, the server's value is used while you are connected."), false);
             ShowTameInfo = Own(Config.Bind(SecQoL, "Show tame info", false,
                 "Looking at a creature that can be tamed shows what it eats and, until it is tamed, which saddle it is ridden with, once your Ranching skill allows. On a server that controls player options, the server's value is used while you are connected."), false);
             TameLabelsFromAfar = Own(Config.Bind(SecQoL, "Tame labels from afar", false,
-                "The taming and breeding labels show over every animal nearby at once, not only the one you look right at. On a server that controls player options, the server's value is used while you are connected."), false);
+                "The taming and breeding labels show over every animal nearby at once, not only the one you look right at. Needs Show taming progress or Show breeding status. On a server that controls player options, the server's value is used while you are connected."), false);
             HideDustClouds = Own(Config.Bind(SecQoL, "Hide dust clouds", false,
                 "Placing, removing and repairing pieces and working the ground make no dust clouds. On a server that controls player options, the server's value is used while you are connected."), false);
             HolsterOffsetOneHanded = Own(Config.Bind(SecQoL, "Holster offset one-handed", "",
-                "How far a holstered one-handed weapon is moved from its built-in place, as x, y, z in centimetres, then a bar and how far it is turned, as pitch, yaw, roll in degrees (either part may be left out), when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
+                "How far a holstered one-handed weapon, or a torch holstered on the right, is moved from its built-in place, as x, y, z in centimetres, then a bar and how far it is turned, as pitch, yaw, roll in degrees (either part may be left out), when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
             HolsterOffsetTwoHanded = Own(Config.Bind(SecQoL, "Holster offset two-handed", "",
                 "How far a holstered two-handed weapon is moved from its built-in place, as x, y, z in centimetres, then a bar and how far it is turned, as pitch, yaw, roll in degrees (either part may be left out), when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
             HolsterOffsetBow = Own(Config.Bind(SecQoL, "Holster offset bow", "",
@@ -140,15 +140,15 @@ namespace CysaRa
             HolsterOffsetShield = Own(Config.Bind(SecQoL, "Holster offset shield", "",
                 "How far a holstered shield is moved from its built-in place, as x, y, z in centimetres, then a bar and how far it is turned, as pitch, yaw, roll in degrees (either part may be left out), when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
             HolsterOffsetTool = Own(Config.Bind(SecQoL, "Holster offset tool", "",
-                "How far a holstered tool is moved from its built-in place, as x, y, z in centimetres, then a bar and how far it is turned, as pitch, yaw, roll in degrees (either part may be left out), when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
+                "How far a holstered tool, or a torch holstered on the left, is moved from its built-in place, as x, y, z in centimetres, then a bar and how far it is turned, as pitch, yaw, roll in degrees (either part may be left out), when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
             HolsterOffsetAtgeir = Own(Config.Bind(SecQoL, "Holster offset atgeir", "",
                 "How far a holstered atgeir is moved from its built-in place, as x, y, z in centimetres, then a bar and how far it is turned, as pitch, yaw, roll in degrees (either part may be left out), when Holstered weapon positions is on. Empty keeps the built-in place. On a server that controls player options, the server's value is used while you are connected."), "");
             CraftingSearch = Own(Config.Bind(SecQoL, "Crafting search", false,
-                "Adds a search box to the crafting window to find a recipe by name. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Adds a search box to the crafting window to find a recipe by name; the Hall interface style has it even with this off. Not while Plain crafting window is on. On a server that controls player options, the server's value is used while you are connected."), false);
             CraftSortButton = Own(Config.Bind(SecQoL, "Craft sort button", false,
-                "Adds a button to the crafting window that sorts the recipe list. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Adds a button to the crafting window that sorts the recipe list. Not while Plain crafting window is on. On a server that controls player options, the server's value is used while you are connected."), false);
             CraftCategoryTabs = Own(Config.Bind(SecQoL, "Craft category tabs", false,
-                "Splits the crafting window's recipe list into tabs by kind (weapons, armour, food and so on). On a server that controls player options, the server's value is used while you are connected."), false);
+                "Splits the crafting window's recipe list into tabs by kind (weapons, armour, food and so on); the Hall interface style has them even with this off. Not while Plain crafting window is on. On a server that controls player options, the server's value is used while you are connected."), false);
             FermenterTimer = Own(Config.Bind(SecQoL, "Fermenter timer", false,
                 "A fermenter shows how long until its mead is done when you look at it. On a server that controls player options, the server's value is used while you are connected."), false);
             FermenterTimerStyle = Own(Config.Bind(SecQoL, "Fermenter timer style", "Both",
@@ -158,11 +158,11 @@ namespace CysaRa
             HoverStatsItems = Own(Config.Bind(SecQoL, "Hover stats items", false,
                 "With Hover stats on, items lying on the ground show their stack, quality and durability when you look at them. On a server that controls player options, the server's value is used while you are connected."), false);
             HoverStatsPickables = Own(Config.Bind(SecQoL, "Hover stats pickables", false,
-                "With Hover stats on, berries, mushrooms and other pickables show what they give and when they grow back. On a server that controls player options, the server's value is used while you are connected."), false);
+                "With Hover stats on, berries, mushrooms and other pickables ready to pick show what they give and how long they take to grow back once picked. On a server that controls player options, the server's value is used while you are connected."), false);
             HoverStatsContainers = Own(Config.Bind(SecQoL, "Hover stats containers", false,
                 "With Hover stats on, chests show how full they are and what they hold most of. On a server that controls player options, the server's value is used while you are connected."), false);
             HoverStatsTopItems = Own(Config.Bind(SecQoL, "Hover stats top items", 3, new ConfigDescription(
-                "How many of the items a chest holds most of show when you look at it (0 to 5), in its hover stats and its Item icons on hover. 0 shows only how full it is, and one icon. On a server that controls player options, the server's value is used while you are connected.",
+                "How many of the items a chest holds most of show when you look at it (0 to 5), in its hover stats, with Hover stats and Hover stats containers on, and in its Item icons on hover. 0 shows only how full it is, and one icon. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<int>(0, 5))), 3);
             HoverStatsStations = Own(Config.Bind(SecQoL, "Hover stats stations", false,
                 "With Hover stats on, crafting stations show their level and how many extensions they have. On a server that controls player options, the server's value is used while you are connected."), false);
@@ -197,7 +197,7 @@ namespace CysaRa
             RadialMenuAllowedMethods = Bind(SecQoL, "Radial menu allowed methods", "",
                 "Methods, by full name or by type followed by .*, apart by commas, that players' radial menu buttons may run on this server. The host and admins may run any. This is a server setting.");
             AdminPanelSteamIds = Bind(SecQoL, "Admin panel Steam IDs", "",
-                "Steam IDs, apart by commas, of the admins who may change this server's CysaRa settings from the admin panel. Empty lets everyone on adminlist.txt change them. This is a server setting.");
+                "Steam IDs (or other platform or PlayFab IDs), apart by commas, of the admins who may use CysaRa's admin powers on this server: the admin panel and its settings, the admin tools and commands, and admin access to locked chests and doors. Empty lets everyone on adminlist.txt use them. This is a server setting.");
             CarriedWeaponsOnBody = Own(Config.Bind(SecQoL, "Carried weapons on the body", false,
                 "Weapons and tools you carry but are not holding show on your body, on your back and belt. On a server that controls player options, the server's value is used while you are connected."), false);
             DoubleTapDodge = Bind(SecQoL, "Double tap to dodge", false,
@@ -337,9 +337,9 @@ namespace CysaRa
             EverythingFloats = Bind(SecWorld, "Everything floats", false,
                 "Every item dropped in water floats, not only those the game lets float, apart from those listed in Items that sink. This is a server setting.");
             KarveSize = Bind(SecWorld, "Karve size", "",
-                "The karve's cargo hold, as columns x rows (for example 6x4). Empty is the game's own. This is a server setting.");
+                "The karve's cargo hold, as columns x rows (for example 6x4): columns only ever widen it, up to 8, and rows go from 1 to 20. Empty is the game's own. This is a server setting.");
             LongshipSize = Bind(SecWorld, "Longship size", "",
-                "The longship's cargo hold, as columns x rows (for example 8x4). Empty is the game's own. This is a server setting.");
+                "The longship's cargo hold, as columns x rows (for example 8x4): columns only ever widen it, up to 8, and rows go from 1 to 20. Empty is the game's own. This is a server setting.");
             DrakkarSize = Bind(SecWorld, "Drakkar size", "",
                 "The drakkar's cargo hold, as columns x rows (for example 8x5). Empty is the game's own. This is a server setting.");
             TailwindWhenSailing = Bind(SecWorld, "Tailwind when sailing", "",
@@ -371,7 +371,7 @@ namespace CysaRa
             SeaSerpentAlertRange = Bind(SecWorld, "Sea serpent alert range", 80f,
                 "How near, in metres, a sea serpent comes before the sea serpent alert warns you (20 to 200). Needs Sea serpent alert allowed and Sea serpent alert. This is a server setting.");
             SailingSkillEnabled = Bind(SecWorld, "Sailing skill enabled", false,
-                "Adds the Sailing skill on its own, even with New skills enabled off. This is a server setting.");
+                "Adds the Sailing skill on its own, even with New skills enabled off, and only this way does the skill also widen how far the map is uncovered at sea. This is a server setting.");
             ExploreRadiusSea = Bind(SecWorld, "Explore radius sea", 1f,
                 "Multiplies how far around you the map is uncovered while aboard or steering a ship. 1 is the game's own. This is a server setting.");
             ExploreRadiusLand = Bind(SecWorld, "Explore radius on land", 1f,
@@ -417,7 +417,7 @@ namespace CysaRa
             CreaturesLeftAtPortals = Bind(SecWorld, "Creatures left at portals", "",
                 "Creatures, by name apart by commas, that never go through a portal with you. This is a server setting.");
             PortalToll = Range(SecWorld, "Portal toll", 0, 0, 90,
-                "Each trip through a portal takes this percent of every item kind you carry that a portal would not let through (0 to 90). 0 takes nothing. This is a server setting.");
+                "Each trip through a portal takes this percent, rounded up, of every item kind you and a cart you bring carry that a portal would not let through (0 to 90); the Packhorse skill cuts it by up to half, and Portal perks follow tiers halves it at iron and lifts it from silver. 0 takes nothing. This is a server setting.");
             PortalTollFreeItems = Bind(SecWorld, "Portal toll free items", "",
                 "Items, by name apart by commas, that Portal toll never takes. This is a server setting.");
             ItemsPortalsNeverCarry = Bind(SecWorld, "Items portals never carry", "",
@@ -483,7 +483,7 @@ namespace CysaRa
             DiplomacyKey = Config.Bind(SecWorld, "Diplomacy key", KeyboardShortcut.Empty,
                 "The key that opens the diplomacy table when Diplomacy is on, or else the realms window when Realms is on. Empty turns the key off.");
             RarityGlow = Own(Config.Bind(SecWorld, "Loot rarity glow", false,
-                "Loot of a higher rarity glows in its rarity's colour, lying on the ground, in your and other players' hands, and as a wisp around the gear you wear. Needs Loot rarity. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Loot of a higher rarity glows in its rarity's colour, lying on the ground and in your and other players' hands, and the best such piece you wear gives off a small light beside you, white or in its element's colour. Needs Loot rarity. On a server that controls player options, the server's value is used while you are connected."), false);
         }
 
         private void BindSettingsBuilding()
@@ -501,7 +501,7 @@ namespace CysaRa
             BuildRangeMultiplier = Bind(SecBuild, "Build range multiplier", 1f,
                 "Multiplies how far from you pieces can be placed. 1 is the game's own. This is a server setting.");
             WorldGridOnGround = Own(Config.Bind(SecBuild, "World grid on ground", false,
-                "The world grid lies on the ground for every piece, not only for ground pieces and crops. On a server that controls player options, the server's value is used while you are connected."), false);
+                "The world grid lies on the ground for every piece, not only for ground pieces and crops. Needs World grid enabled, with the grid shown by the World grid key. On a server that controls player options, the server's value is used while you are connected."), false);
             OreSupportKey = Config.Bind(SecBuild, "Ore support key", KeyboardShortcut.Empty,
                 "The key that shows or hides how ore deposits are held up, when Show ore support is on. Empty turns the key off.");
             HammerRepairsShipsAnywhere = Bind(SecBuild, "Hammer repairs ships anywhere", false,
@@ -527,7 +527,7 @@ namespace CysaRa
             BuildCameraSpeed = Bind(SecBuild, "Build camera speed", 100f,
                 "The fastest the build camera flies (2 to 100); a faster free camera is slowed to it and a slower one is left as it is. Needs Build camera. This is a server setting.");
             BuildCameraWheelTurns = Own(Config.Bind(SecBuild, "Build camera wheel turns pieces", false,
-                "While placing from the build camera, the mouse wheel turns the piece in your hand instead of changing how fast the camera flies. On a server that controls player options, the server's value is used while you are connected."), false);
+                "While placing from the build camera, the mouse wheel turns the piece in your hand instead of changing how fast the camera flies. Needs Build camera and Build camera placement. On a server that controls player options, the server's value is used while you are connected."), false);
             HoeRadiusMultiplier = Range(SecBuild, "Hoe radius multiplier", 1f, 1f, 10f,
                 "Multiplies how wide the hoe levels, raises and paints the ground (1 to 10). 1 is the game's own. This is a server setting.");
             WorldGridEnabled = Bind(SecBuild, "World grid enabled", false,
@@ -692,7 +692,7 @@ namespace CysaRa
             InfiniteFireplaceFuel = Bind(SecCraft, "Infinite fireplace fuel", false,
                 "Fires, torches and braziers burn for ever without using fuel. This is a server setting.");
             QuickFillStations = Bind(SecCraft, "Quick fill stations", false,
-                "Lets you fill a station with fuel and ore from your bag at once with the quick fill key. This is a server setting.");
+                "Lets you fill a station at once with as much of its fuel, or of what it works on, as fits by holding the quick fill key as you use it: from your bag, and with Stations use nearby chests on from chests nearby too. This is a server setting.");
             CropsNeedRoom = Bind(SecCraft, "Crops need room to be planted", false,
                 "A crop can only be planted where it can grow: in a biome it grows in, under open sky and neither too hot nor too cold. The player is told why a spot is refused. This is a server setting.");
             TreeReplanting = Bind(SecCraft, "Felled trees replant themselves", false,
@@ -758,7 +758,7 @@ namespace CysaRa
             BeehivePollinationRange = Bind(SecCraft, "Beehive pollination range", 10f,
                 "How far, in metres, a beehive speeds up crops around it, when Beehives speed up crops is above 0. This is a server setting.");
             ShowBeehivePollinationRange = Own(Config.Bind(SecCraft, "Show beehive pollination range", false,
-                "Looking at a beehive shows the area in which it speeds up crops. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Looking at a beehive a player built shows the area in which it speeds up crops, when Beehives speed up crops is above 0. On a server that controls player options, the server's value is used while you are connected."), false);
             FireNeedsOpenSpace = Bind(SecCraft, "Fire needs open space", 1f,
                 "How much room around a fire the game asks for before it burns (0 to 1): 1 is the game's own check, 0 asks for none, so a fire burns however closed in it is. This is a server setting.");
             SmokeSize = Bind(SecCraft, "Smoke size", 1f,
@@ -830,9 +830,9 @@ namespace CysaRa
             OffHandKey = Config.Bind(SecCombat, "Off hand key", KeyboardShortcut.Empty,
                 "Hold this key while you equip a second one-handed weapon to take it into your off hand, when Dual wielding is on. Empty turns the key off.");
             WeaponReadoutEnabled = Own(Config.Bind(SecCombat, "Weapon readout", false,
-                "Shows a small readout near the crosshair: how much ammo you carry for the held weapon, or how many shots your Eitr or swings your stamina still allow. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Shows a small readout near the crosshair: the name and count of the ammo stack the held weapon shoots from, or how many shots your Eitr or swings your stamina still allow. On a server that controls player options, the server's value is used while you are connected."), false);
             WeaponReadoutPosition = Own(Config.Bind(SecCombat, "Weapon readout position", "Right of crosshair",
-                "Where the weapon readout sits: Right of crosshair beside it, Custom where Weapon readout across and Weapon readout up put it, and any other value below the crosshair. On a server that controls player options, the server's value is used while you are connected."), "Right of crosshair");
+                "Where the weapon readout sits: Right of crosshair beside it, Custom where Weapon readout across and Weapon readout up put it, and any other value low in the middle of the screen, below the crosshair. Needs Weapon readout. On a server that controls player options, the server's value is used while you are connected."), "Right of crosshair");
             WeaponReadoutAcross = Config.Bind(SecCombat, "Weapon readout across", 0f,
                 "How far across the screen the weapon readout sits when Weapon readout position is Custom. Needs Weapon readout.");
             WeaponReadoutUp = Config.Bind(SecCombat, "Weapon readout up", 0f,
@@ -870,7 +870,7 @@ namespace CysaRa
             TransmogKey = Config.Bind(SecCombat, "Transmog key", KeyboardShortcut.Empty,
                 "Hold this key and right-click an item in your bag to wear its look over that slot's gear, or right-click what you wear to clear it, when Transmog is on. Empty turns the key off.");
             AmmoSlot = Own(Config.Bind(SecCombat, "Ammo slot", false,
-                "Adds an ammo slot to the equipment panel, for the arrows or bolts you shoot. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Adds an ammo slot to the equipment panel, for the arrows or bolts you shoot. Needs Equipment and quick slots and Equipment and quick slots allowed. On a server that controls player options, the server's value is used while you are connected."), false);
             CreatureLootMultiplier = Bind(SecCombat, "Creature loot multiplier", 1f,
                 "Multiplies what creatures drop when killed. 1 is the game's own. This is a server setting.");
         }
@@ -936,7 +936,7 @@ namespace CysaRa
             BuildersLoadKilns = Bind(SecContent, "Builders load kilns", false,
                 "Builder companions also carry wood from chests to kilns, and then leave a reserve of wood in the chests that they never take. This is a server setting.");
             GuardRadius = Bind(SecContent, "Guard radius", 0f,
-                "How far, in metres, a guard companion watches around its post. 0 keeps the built-in radius. Needs Companion jobs and Companions. This is a server setting.");
+                "How far, in metres, a guard companion watches around its post. 0 keeps the built-in radius. Needs Guard patrols, Companion jobs and Companions. This is a server setting.");
             GuardLeash = Bind(SecContent, "Guard leash", 0f,
                 "How far, in metres, a guard companion chases a foe before going back to its post. 0 keeps the built-in leash. Needs Guard patrols, Companion jobs and Companions. This is a server setting.");
             FeederRange = Range(SecContent, "Feeder range", 20f, 5f, 50f,
@@ -994,17 +994,17 @@ namespace CysaRa
             StationChestTypes = Bind(SecChests, "StationChestTypes", "",
                 "Which kinds of station take fuel and ore from nearby chests, apart by commas (smelter, kiln, fireplace, torch and so on), when Stations use nearby chests or Stations fuel themselves is on. Empty or all means every station. This is a server setting.");
             WoodChestSize = Bind(SecChests, "Wood chest size", "",
-                "The wood chest's size, as columns x rows (for example 6x4). Empty is the game's own. This is a server setting.");
+                "The wood chest's size, as columns x rows (for example 6x4): columns only ever widen it, up to 8, and rows go from 1 to 20. Empty is the game's own. This is a server setting.");
             PersonalChestSize = Bind(SecChests, "Personal chest size", "",
-                "The personal chest's size, as columns x rows. Empty is the game's own. This is a server setting.");
+                "The personal chest's size, as columns x rows: columns only ever widen it, up to 8, and rows go from 1 to 20. Empty is the game's own. This is a server setting.");
             ReinforcedChestSize = Bind(SecChests, "Reinforced chest size", "",
-                "The reinforced chest's size, as columns x rows. Empty is the game's own. This is a server setting.");
+                "The reinforced chest's size, as columns x rows: columns only ever widen it, up to 8, and rows go from 1 to 20. Empty is the game's own. This is a server setting.");
             BlackMetalChestSize = Bind(SecChests, "Black metal chest size", "",
-                "The black metal chest's size, as columns x rows. Empty is the game's own. This is a server setting.");
+                "The black metal chest's size, as columns x rows: columns only ever widen it, up to 8, and rows go from 1 to 20. Empty is the game's own. This is a server setting.");
             BarrelSize = Bind(SecChests, "Barrel size", "",
-                "The size of barrels and CysaRa's food, seed, meat and mead barrels, as columns x rows. Empty is the game's own. This is a server setting.");
+                "The size of barrels and CysaRa's food, seed, meat and mead barrels, as columns x rows: columns only ever widen it, up to 8, and rows go from 1 to 20. Empty is the game's own. This is a server setting.");
             CartSize = Bind(SecChests, "Cart size", "",
-                "The cart's cargo space, as columns x rows. Empty is the game's own. This is a server setting.");
+                "The cart's cargo space, as columns x rows: columns only ever widen it, up to 8, and rows go from 1 to 20. Empty is the game's own. This is a server setting.");
             QuickStackRange = Bind(SecChests, "Quick stack range", 0f,
                 "How far, in metres, quick stack, restock and tidy look for chests around you, and, with Chests pass to neighbours on, how far a chest passes items on to its neighbours. This is a server setting.");
             SmeltersFillChests = Bind(SecChests, "Smelters fill chests", false,
@@ -1016,7 +1016,7 @@ namespace CysaRa
             ChestSnapPointsEnabled = Bind(SecChests, "Chest snap points", false,
                 "Gives the game's chests a snap point at each corner, so one chest sits square on top of another. This is a server setting.");
             QuickStackKey = Config.Bind(SecChests, "Quick stack key", KeyboardShortcut.Empty,
-                "The key that puts the stacks in your bag into nearby chests that already hold the same items. Empty turns the key off.");
+                "The key that puts the stacks in your bag into the chest you have open and chests within Quick stack range that already hold the same items. Empty turns the key off.");
             SortKey = Config.Bind(SecChests, "Sort key", KeyboardShortcut.Empty,
                 "The key that sorts your bag, or the open chest. Empty turns the key off.");
             FavouriteItems = Bind(SecChests, "Favourite items", false,
@@ -1030,7 +1030,7 @@ namespace CysaRa
             StoreAllKey = Config.Bind(SecChests, "Store all key", KeyboardShortcut.Empty,
                 "The key that empties your bag into the open chest, passing items on to a chest nearby that suits them better when Chests pass to neighbours is on; what the bag keeps stays. Empty turns the key off.");
             RestockKey = Config.Bind(SecChests, "Restock key", KeyboardShortcut.Empty,
-                "The key that tops up the ammo, food and mead stacks your bag already holds from chests nearby; other items are not restocked. Empty turns the key off.");
+                "The key that tops up the ammo, food and mead stacks your bag already holds from the chest you have open and chests within Quick stack range; other items are not restocked. Empty turns the key off.");
             HouseChests = Bind(SecChests, "House chests", false,
                 "Chests marked by a sign or name with the kind of things they hold (ore, food, wood and so on) are where quick stack, store all and tidy send those things. This is a server setting.");
             TidyHouseKey = Config.Bind(SecChests, "Tidy house key", KeyboardShortcut.Empty,
@@ -1044,7 +1044,7 @@ namespace CysaRa
         private void BindSettingsSailing()
         {
             SeaSerpentAlert = Own(Config.Bind("10 - Sailing", "Sea serpent alert", false,
-                "Warns you when a sea serpent comes near while you are at sea, where the server allows the alert. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Warns you when a sea serpent comes within Sea serpent alert range while you are on a ship. Needs Sea serpent alert allowed. On a server that controls player options, the server's value is used while you are connected."), false);
             SeeThroughSails = Own(Config.Bind("10 - Sailing", "See through sails", 0f,
                 "How much of the view sails let through while you sail, in percent. 0 is the game's own solid sail. On a server that controls player options, the server's value is used while you are connected."), 0f);
             SailingZoomOut = Own(Config.Bind("10 - Sailing", "Sailing zoom out", 0f,
@@ -1066,9 +1066,9 @@ namespace CysaRa
             EquipmentAndQuickSlotsAllowed = Bind("9 - Crafting and inventory", "Equipment and quick slots allowed", false,
                 "Lets players show an equipment and quick slots panel at the bottom of the bag, with slots for their armour, trinkets, food, ammo and quick items. This is a server setting.");
             EquipmentAndQuickSlots = Own(Config.Bind("9 - Crafting and inventory", "Equipment and quick slots", false,
-                "Shows the equipment and quick slots panel in rows of its own at the bottom of your bag, where the server allows it. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Shows the equipment and quick slots panel in rows of its own at the bottom of your bag. Needs Equipment and quick slots allowed. On a server that controls player options, the server's value is used while you are connected."), false);
             FoodSlots = Own(Config.Bind("9 - Crafting and inventory", "Food slots", 3, new ConfigDescription(
-                "How many food slots the equipment panel has (0 to 3). On a server that controls player options, the server's value is used while you are connected.",
+                "How many food slots the equipment panel has (0 to 3). Needs Equipment and quick slots allowed and Equipment and quick slots. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<int>(0, 3))), 3);
             TrashItems = Bind("9 - Crafting and inventory", "Trash items", false,
                 "Lets players destroy the item under the mouse in their open bag by pressing the trash key twice; worn, favourite and legendary items are refused. This is a server setting.");
@@ -1077,7 +1077,7 @@ namespace CysaRa
             RestockAmmoTo = Own(Config.Bind("9 - Crafting and inventory", "Restock ammo to", 0,
                 "How many arrows or bolts restock fills each ammo stack to. 0 fills it to a full stack. On a server that controls player options, the server's value is used while you are connected."), 0);
             RestockOnlyFavourites = Own(Config.Bind("9 - Crafting and inventory", "Restock only favourites", false,
-                "Restock only tops up stacks you have starred as favourites. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Restock only tops up stacks you have starred as favourites. Needs Restock key and Favourite items. On a server that controls player options, the server's value is used while you are connected."), false);
             SortBy = Own(Config.Bind("9 - Crafting and inventory", "Sort by", "Type",
                 "How the sort key orders items: Type, Weight, Rarity, Name, Value, Food health, Food stamina, or Food duration. On a server that controls player options, the server's value is used while you are connected."), "Type");
             StorageButtons = Own(Config.Bind("9 - Crafting and inventory", "Storage buttons", false,
@@ -1089,9 +1089,9 @@ namespace CysaRa
             ItemDurabilityLossMultiplier = Bind("9 - Crafting and inventory", "Item durability loss multiplier", 1f,
                 "Multiplies how fast weapons and tools lose durability: 0.5 is half as fast, 0 never. Items left out of durability changes and Items that burn out, torches by default, keep the world's own rate. 1 is the game's own. This is a server setting.");
             QuickSlotsAnyItem = Own(Config.Bind("9 - Crafting and inventory", "Quick slots take any item", false,
-                "The food slots of the equipment panel take any item, not only food; the quick slots take any item either way. On a server that controls player options, the server's value is used while you are connected."), false);
+                "The food slots of the equipment panel take any item, not only food; the quick slots take any item either way. Needs Equipment and quick slots and Equipment and quick slots allowed. On a server that controls player options, the server's value is used while you are connected."), false);
             QuickStackOnlyWhenOpen = Own(Config.Bind("9 - Crafting and inventory", "Quick-stack only with a bag or chest open", false,
-                "Quick stack only works while your bag or a chest is open, so the key does nothing by mistake in play. On a server that controls player options, the server's value is used while you are connected."), false);
+                "The quick stack key only works while your bag or a chest is open, so it does nothing by mistake in play; Quick-stack at home still runs with the bag shut. On a server that controls player options, the server's value is used while you are connected."), false);
             QuickStackHotbar = Own(Config.Bind("9 - Crafting and inventory", "Quick-stack takes the hotbar", false,
                 "Quick stack also puts away matching items from your hotbar, the top row of your bag. On a server that controls player options, the server's value is used while you are connected."), false);
             RecyclingEnabled = Bind("9 - Crafting and inventory", "Recycling", false,

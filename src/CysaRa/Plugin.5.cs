@@ -127,7 +127,7 @@ namespace CysaRa
             // A float from 0 to 3, where 0 is off, 1 is modest and 2 is twice as strong. Its
             // description leaves paved road speed to Path speed multiplier whenever that is above
             // 1.
-            CysaRa.Content.GroundEffects.Strength = Range(SecPlayer, "Ground effects", 0f, 0f, 3f, "The ground under your feet changes how you move. Paved roads and dirt paths are fast, easy on stamina and let you carry more, and carts roll lighter on them. Stone and wood floors are a little quicker. Snow, deep snow and swamp mud slow you, cut your jump and tire you, and ash wears you down. Fields you have tilled are soft going. Rain turns dirt and fields to mud, and with Seasons change the weather on, winter grass counts as snow. 1 gives modest effects, 2 twice as strong. 0 is off. Path speed multiplier still sets the speed on paved road when it is above 1. This is a server setting.");
+            CysaRa.Content.GroundEffects.Strength = Range(SecPlayer, "Ground effects", 0f, 0f, 3f, "The ground under your feet changes how you move. Paved roads and dirt paths are fast, easy on stamina and let you carry more, and carts roll lighter on them. Stone and wood floors are a little quicker. Snow, deep snow and swamp mud slow you, cut your jump and tire you, and ash wears you down. Fields you have tilled are soft going. In the Meadows, Black Forest, Plains and Mistlands, rain turns dirt and fields to mud, and with Seasons and Seasons change the weather on, winter grass in the Meadows and Black Forest counts as snow. 1 gives modest effects, 2 twice as strong. 0 is off. Path speed multiplier still sets the speed on paved road when it is above 1. This is a server setting.");
         }
 
         /// <summary>

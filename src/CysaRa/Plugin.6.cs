@@ -366,7 +366,7 @@ namespace CysaRa
             DragonNest.Enabled = Bind("0 - Features", "Dragon nest", false,
                 "Adds a dragon nest to the hammer, under Furniture, for 12 wood and 4 deer hide at a workbench: a straw bed inside " +
                 "a ring of logs, wide enough for a grown dragon. A tame dragon resting on it heals three times as fast as anywhere " +
-                "else, as long as it is fed and not fighting, and a whelp on its nest stays dry in the rain as if it had a roof over " +
+                "else, as long as it is fed and not fighting, and, with Dragon raising on, a whelp on its nest grows in the rain as if it had a roof over " +
                 "it. Tell a dragon to stay within 8 metres of a nest and it keeps to the nest instead of the spot where you left it. " +
                 "Needs Baby dragons on. Off takes it out of the build menu and nests already built go quiet. This is a server " +
                 "setting.");
@@ -396,7 +396,7 @@ namespace CysaRa
                 "over the ground or the sea. It burns half a unit a second and stops when you let go or the battery runs dry, then " +
                 "sinks back down slowly. Needs Dvergr rune devices and Device batteries on. This is a server setting.");
             RuneAir.LiftKey = Config.Bind("10 - Sailing", "Rune lift key", KeyboardShortcut.Empty,
-                "Hold it while you steer or stand on a ship with a Loftbelgr, or next to a cart with one, to lift it; with Contraptions on and none of those at hand, it lifts the nearest contraption. Needs Dvergr rune devices, Device batteries and Rune lift bladders. Empty turns " +
+                "Hold it while you steer or stand on a ship with a Loftbelgr, or next to a cart with one, to lift it; with Contraptions and Grab and glue on and none of those at hand, it lifts the nearest contraption. Needs Dvergr rune devices, Device batteries and Rune lift bladders. Empty turns " +
                 "the key off.");
             // Each throw takes 10 units from a battery in the bag, so a full Device Battery covers
             // 12 throws.

@@ -296,7 +296,7 @@ namespace CysaRa
 
             // The text says that while this is on, bosses no longer roll creature traits, so the
             // two systems never stack on one boss. It needs Creature traits on.
-            BossAffixes.Enabled = Bind(SecCombat, "Boss affixes", false, "Every boss fight draws affixes from a pool of ten, two for the first four bosses and three from Yagluth on, and shows them under the boss bar with what they do, like Hrimkaldr, rime cold, which chills and slows you near the boss. None of them makes a boss unfair: at most a sixth more toughness, a sixth harder blows below half health and four thralls over a whole fight. A boss keeps the affixes it was given, and with Creature traits pay better on each one adds a little more of the boss's own drops. Bosses no longer roll creature traits while it is on. Needs Creature traits on. This is a server setting.");
+            BossAffixes.Enabled = Bind(SecCombat, "Boss affixes", false, "Every boss fight draws affixes from a pool of ten, two for the first four bosses and three from Yagluth on, and shows them under the boss bar with what they do, like Hrimkaldr, rime cold, which chills and slows you near the boss. None of them makes a boss unfair: each adds a little, such as 15% off the blows it takes, 15% harder blows below half health or four thralls over a whole fight. A boss keeps the affixes it was given, and with Creature traits pay better on each one adds a little more of the boss's own drops. Bosses no longer roll creature traits while it is on. Needs Creature traits on. This is a server setting.");
         }
     }
 }

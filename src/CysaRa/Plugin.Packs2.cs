@@ -104,11 +104,11 @@ namespace CysaRa
             CysaRa.Content.Bosses.Enabled = Bind(SecWorld, "Fight bosses again", false,
                 "The guide gains a card on fighting beaten bosses again, and Take a power again works only while this is on. This is a server setting.");
             CysaRa.Content.Bosses.PowerEnabled = Bind(SecWorld, "Take a power again", false,
-                "A Forsaken power you already hold can be taken again at its stand, which starts it afresh. Needs Fight bosses again. This is a server setting.");
+                "A Forsaken power you already hold can be taken again at its stand, which starts it afresh. Needs Fight bosses again, and Forsaken power stands or Boss trophy powers. This is a server setting.");
             CysaRa.Content.Bosses.All = Bind("0 - Features", "All CysaRa bosses", false,
                 "Every one of CysaRa's own bosses but the Hallow King is on, whatever its own switch says. This is a server setting.");
             CysaRa.Content.Bosses.PowerDays = Bind(SecWorld, "Take a power again days", 1,
-                "A power is taken again at most once in this many in-game days. 0 sets no wait. Needs Fight bosses again and Take a power again. This is a server setting.");
+                "A power is taken again at most once in this many in-game days. 0 sets no wait. Needs Fight bosses again, Take a power again, and Forsaken power stands or Boss trophy powers. This is a server setting.");
             CysaRa.Content.TameStars.Enabled = Bind(SecWorld, "Tames earn stars", false,
                 "Tamed creatures earn stars from the kills they make. Off: tames keep the stars they were born with, as in the game. This is a server setting.");
             CysaRa.Content.TameStars.Kills = Range(SecWorld, "Tame star kills", 20, 5, 200,

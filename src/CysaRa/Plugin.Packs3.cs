@@ -131,7 +131,7 @@ namespace CysaRa
             CysaRa.Content.Affixes.Strength = Range(SecCombat, "Creature trait strength", 1f, 0f, 5f,
                 "How strong creature traits are, as a multiplier on what they add to health, damage, speed, healing and the like: 1 is as made, 0 takes that away. Frostbound's chill and the helpers, copies and blinks of Summoner, Splitting, Mirrored and Blinking stay as they are. Needs Creature traits. This is a server setting.");
             CysaRa.Content.Affixes.BetterLoot = Bind(SecCombat, "Creature traits pay better", false,
-                "A creature with traits drops more: half again for one trait and a quarter more for each further one, and boss affixes add to a boss's drops. Needs Creature traits. This is a server setting.");
+                "A creature with traits drops more: half again for one trait and a quarter more for each further one, and with Boss affixes on a boss's affixes add to its drops. Needs Creature traits. This is a server setting.");
             CysaRa.Content.Affixes.ShieldedWeight = Range(SecCombat, "Shielded trait weight", 100, 0, 100,
                 "How often Shielded is drawn against the other traits, from 0, never, to 100, full weight. Needs Creature traits. This is a server setting.");
             CysaRa.Content.Affixes.EnragedWeight = Range(SecCombat, "Enraged trait weight", 100, 0, 100,

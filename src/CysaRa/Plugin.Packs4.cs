@@ -358,7 +358,7 @@ namespace CysaRa
             CysaRa.Content.FocusRunes.Enabled = Bind(SecWorld, "Focus runes", false,
                 "The enchanting table can make focus runes, each tied to one spell. Needs Enchanting, Loot rarity and Spell marks. This is a server setting.");
             CysaRa.Content.FocusRunes.StoneCost = Range(SecWorld, "Focus rune stone cost", 8, 1, 99,
-                "How many runestones each focus rune costs, beside its own ingredient. Needs Focus runes, Enchanting, Loot rarity and Spell marks. This is a server setting.");
+                "How many runestones each focus rune costs, beside its own ingredient. Needs Focus runes, Enchanting, Loot rarity and Spell marks. The cost is set once as each game starts, from that game's own value, so a server's value does not change it.");
         }
 
         /// <summary>Binds walking through your followers; the key is the one the ride pilot names.</summary>
@@ -460,7 +460,7 @@ namespace CysaRa
             CysaRa.Content.Gravejarl.Arrive = Range(SecWorld, "Gravejarl rises from", 18f, 0f, 90f,
                 "How many metres from his altar the Gravejarl rises before he walks in to it. At half a metre or less he rises right beside it. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Gravejarl.Rack = Bind(SecWorld, "Gravejarl weapons", false,
-                "The Gravejarl carries his own sword and grave axe instead of copies of a draugr's weapons. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
+                "The Gravejarl carries his own sword and grave axe instead of copies of a draugr's weapons. Needs Gravejarl boss or All CysaRa bosses. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.Gravejarl.Bowman = Bind(SecWorld, "Gravejarl bow", false,
                 "The Gravejarl also carries his own bow and shoots at those who keep their distance. Needs Gravejarl boss or All CysaRa bosses, and Gravejarl weapons. This is a server setting.");
             CysaRa.Content.Gravejarl.WoundedAt = Range(SecWorld, "Gravejarl grave axe health", 50, 5, 95,
@@ -727,7 +727,7 @@ namespace CysaRa
             CysaRa.Content.HraevengrPowers.Aura = Bind(SecWorld, "Hraevengr aura", false,
                 "Hraevengr gives off a chilling aura that chills whoever stands near him. Needs Hraevengr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.HraevengrPowers.AuraReach = Range(SecWorld, "Hraevengr aura reach", 12f, 3f, 60f,
-                "How many metres Hraevengr's chilling aura reaches at his first stage; it reaches a quarter further at each later stage, and further on a larger Hraevengr. Needs Hraevengr boss or All CysaRa bosses, and Hraevengr aura. This is a server setting.");
+                "How many metres Hraevengr's chilling aura reaches at his first stage; with Hraevengr stages on it reaches a quarter further at each later stage, and further on a larger Hraevengr. Needs Hraevengr boss or All CysaRa bosses, and Hraevengr aura. This is a server setting.");
             CysaRa.Content.HraevengrPowers.Nova = Bind(SecWorld, "Hraevengr frost nova", false,
                 "Hraevengr now and then bursts with a frost nova around him, after a warning. Needs Hraevengr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.HraevengrPowers.Rimefall = Bind(SecWorld, "Hraevengr rimefall", false,

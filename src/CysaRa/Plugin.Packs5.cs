@@ -376,7 +376,7 @@ namespace CysaRa
         private void BindPackMidgardCape()
         {
             CysaRa.Content.MidgardCape.GiveOnFirstLogin = Bind(SecPlayer, "Give the CysaRa cape on first login", false,
-                "Every character that has never had the CysaRa cape is given it once, worn when the shoulders are free, in the bag otherwise. This is a server setting.");
+                "Every character not yet given the CysaRa cape is given it once, when it spawns with a free bag slot, worn when the shoulders are free, in the bag otherwise. This is a server setting.");
             CysaRa.Content.MidgardCape.SkillBoost = Range(SecPlayer, "CysaRa cape skill boost", 0, 0, CysaRa.Content.MidgardCape.MaxBoost,
                 "How much faster, in percent, its wearer learns skills while the CysaRa cape is worn. 0 teaches nothing. This is a server setting.");
         }
@@ -651,11 +651,11 @@ namespace CysaRa
         private void BindPackOdinsGungnirName()
         {
             CysaRa.Content.OdinsGungnirName.NameKey = Config.Bind(SecWorld, "Gungnir name key", KeyboardShortcut.Empty,
-                "Hold it with Gungnir in hand to write its name in lights over you. Empty leaves it unbound.");
+                "Hold it with Gungnir in hand to write its name in lights in the air ahead of you. Empty leaves it unbound.");
             CysaRa.Content.OdinsGungnirName.TordafenKey = Config.Bind(SecWorld, "Tordafen name key", KeyboardShortcut.Empty,
-                "Hold it with Tordafen in hand to write its name in lights over you. Empty leaves it unbound.");
+                "Hold it with Tordafen in hand to write its name in lights in the air ahead of you. Empty leaves it unbound.");
             CysaRa.Content.OdinsGungnirName.LantenoKey = Config.Bind(SecWorld, "Lanteno name key", KeyboardShortcut.Empty,
-                "Hold it with the Sassbreaker in hand or the Sparkleguard helm on to write LANTENO in lights over you. Empty leaves it unbound.");
+                "Hold it with the Sassbreaker in hand or the Sparkleguard helm on to write LANTENO in lights in the air ahead of you. Empty leaves it unbound.");
             CysaRa.Content.OdinsGungnirName.CreatorKey = Config.Bind(SecWorld, "Creator name key", KeyboardShortcut.Empty,
                 "Hold it with the creator's weapon in hand to write the creator's name in lights in the air ahead of you. Empty leaves it unbound.");
         }
@@ -999,15 +999,15 @@ namespace CysaRa
         private void BindPackRevive()
         {
             CysaRa.Content.Revive.Enabled = Bind(SecPlayer, "Revive", false,
-                "A player about to die with a friend within reach goes down instead, and the friend brings them back by holding interact near them. This is a server setting.");
+                "A player about to die with another player up within Revive friend range, or with Companions revive you on one of their companions, goes down instead, and another player brings them back by holding interact near them. This is a server setting.");
             CysaRa.Content.Revive.DownedSeconds = Range(SecPlayer, "Revive downed seconds", 45f, 5f, 600f,
                 "How long, in seconds, a downed player lasts before they die. Needs Revive. This is a server setting.");
             CysaRa.Content.Revive.HoldSeconds = Range(SecPlayer, "Revive hold seconds", 5f, 0.5f, 30f,
-                "How long, in seconds, a friend holds interact to bring a downed player back. Needs Revive. This is a server setting.");
+                "How long, in seconds, another player holds interact, or with Companions revive you on a companion tends them, to bring a downed player back. Needs Revive. This is a server setting.");
             CysaRa.Content.Revive.HealthPercent = Range(SecPlayer, "Revive health percent", 30f, 1f, 100f,
                 "How much of their health, in percent, a revived player comes back with. Needs Revive. This is a server setting.");
             CysaRa.Content.Revive.FriendRange = Range(SecPlayer, "Revive friend range", 64f, 8f, 256f,
-                "How near, in metres, a friend must be for a dying player to go down instead. Needs Revive. This is a server setting.");
+                "How near, in metres, another player who is not down must be for a dying player to go down instead, or, with Companions revive you on and no such player near, one of their own companions. Needs Revive. This is a server setting.");
             CysaRa.Content.Revive.DownedSafe = Bind(SecPlayer, "Revive downed are safe", false,
                 "No hit reaches a downed player. Off: a hit while down makes them bleed out. Needs Revive. This is a server setting.");
             CysaRa.Content.Revive.CompanionsRevive = Bind(SecPlayer, "Companions revive you", false,

@@ -73,13 +73,13 @@ namespace CysaRa
         private void BindPackRingOath()
         {
             CysaRa.Content.RingOath.Enabled = Bind("0 - Features", "Ring oath", false,
-                "At a rune hearth you can swear the ring oath, four lines spoken into your microphone; once sworn, your ring drains less and the blows of its powers do more damage for a while. Needs Lantern Ring. This is a server setting.");
+                "At a rune hearth you can swear the ring oath, four lines spoken into your microphone; once sworn, your ring drains less and the blows of its powers do more damage for a while. Needs Lantern Ring, and Proximity voice with your own Voice microphone on to speak the lines. This is a server setting.");
             CysaRa.Content.RingOath.Minutes = Range(SecWorld, "Ring oath minutes", 10f, 1f, 30f,
                 "How many minutes the bond of a sworn ring oath lasts. Needs Ring oath and Lantern Ring. This is a server setting.");
             CysaRa.Content.RingOath.DrainCut = Range(SecWorld, "Ring oath drain cut", 30f, 0f, 50f,
                 "How many percent less charge a ring drains while its bearer is bound by the oath. Needs Ring oath and Lantern Ring, and Lantern Ring flight or Lantern Ring powers. This is a server setting.");
             CysaRa.Content.RingOath.PowerUp = Range(SecWorld, "Ring oath power up", 10f, 0f, 25f,
-                "How many percent more damage ring powers do while their bearer is bound by the oath. Needs Ring oath, Lantern Ring and Lantern Ring powers. This is a server setting.");
+                "How many percent more damage ring powers do while their bearer is bound by the oath, before Ring oath shout bonus adds up to half as much again for a loud oath. Needs Ring oath, Lantern Ring and Lantern Ring powers. This is a server setting.");
             CysaRa.Content.RingOath.ShoutBonus = Range(SecWorld, "Ring oath shout bonus", 1f, 0f, 1f,
                 "How much a loudly spoken oath adds to its power up, from 0, where loudness counts for nothing, to 1, where a shouted oath adds up to half as much again. Needs Ring oath and Lantern Ring. This is a server setting.");
             CysaRa.Content.RingOath.Sensitivity = Own(Config.Bind(SecQoL, "Oath microphone sensitivity", -45f, new ConfigDescription(
@@ -140,7 +140,7 @@ namespace CysaRa
         private void BindPackSagaDeeds()
         {
             CysaRa.Content.SagaDeeds.Enabled = Bind(SecWorld, "Deeds", false,
-                "The Saga Book writes down the deeds your character does, from hunts to lands walked, paying a reward and telling of each the first time. Needs Saga Book. This is a server setting.");
+                "The Saga Book writes down the deeds your character does, from hunts to lands walked, paying a reward and telling of each the first time; deeds already done when a character's saga starts are written in without rewards. Needs Saga Book. This is a server setting.");
             CysaRa.Content.SagaDeeds.RewardStrength = Range(SecWorld, "Deed reward strength", 1f, 0f, 5f,
                 "How much a deed pays, as a multiplier: 1 pays as listed, 0 pays nothing. Needs Deeds and Saga Book. This is a server setting.");
         }
@@ -409,7 +409,7 @@ namespace CysaRa
             CysaRa.Content.ShipKit.BoostStrength = Range("10 - Sailing", "Surtling boost strength", 0.5f, 0.1f, 2f,
                 "How hard the boost drives the ship, as a share of its sail's pull. Needs Surtling boost. This is a server setting.");
             CysaRa.Content.ShipKit.BoostKeyEntry = Config.Bind("10 - Sailing", "Surtling boost key", KeyboardShortcut.Empty,
-                "Turns the surtling boost of the longship you steer on and off. Empty turns the key off. Needs Surtling boost.");
+                "Turns the surtling boost of the ship you steer on and off. Empty turns the key off. Needs Surtling boost.");
         }
 
         /// <summary>Binds the ship lamp piece.</summary>
@@ -458,7 +458,7 @@ namespace CysaRa
             CysaRa.Content.SiegeScale.Enabled = Bind(SecCombat, "Sieges follow your base", false,
                 "A raid on a base comes as hard as the base draws it: its wealth, size, the bosses beaten, the fame of those who live there and how many they are raise its tier, which brings more raiders with more stars, escorts and, at the top, a warlord. Needs Upgraded sieges. This is a server setting.");
             CysaRa.Content.SiegeScale.Strength = Range(SecCombat, "Siege threat strength", 1f, 0.25f, 2f,
-                "How much a base's threat tier adds to its raids, as a multiplier: 1 is as made. Needs Sieges follow your base and Upgraded sieges. This is a server setting.");
+                "How much a base's threat tier adds to its raids, as a multiplier: 1 is as made, and above 1 only the numbers and escorts grow, not the stars. Needs Sieges follow your base and Upgraded sieges. This is a server setting.");
             CysaRa.Content.SiegeScale.Cap = Range(SecCombat, "Siege threat most raiders", 2f, 1f, 3f,
                 "The most a base's threat tier multiplies the number of raiders by. Needs Sieges follow your base and Upgraded sieges. This is a server setting.");
             CysaRa.Content.SiegeScale.EnvyEnabled = Bind(SecCombat, "Siege envy", false,
@@ -498,7 +498,7 @@ namespace CysaRa
             CysaRa.Content.Sieges.SeasonalSieges = Bind(SecCombat, "Seasonal sieges", false,
                 "Adds the seasonal raids: the wolves, the equinox and Yule. Needs Upgraded sieges. This is a server setting.");
             CysaRa.Content.Sieges.Scoring = Bind(SecCombat, "Siege scoring", false,
-                "A siege is scored from its defenders, wards, guards, villagers, kills and the raiders left standing, and only a good score holds it. Off: a siege is held while anyone still defends. Needs Upgraded sieges. This is a server setting.");
+                "A siege is scored from its defenders, wards, guards, villagers, kills and the raiders left standing, and only a score of 40 or more holds it. Off: a siege is held while anyone still defends. Either way a war horn shrine challenge is held while anyone defends and at most one raider stands. Needs Upgraded sieges. This is a server setting.");
             CysaRa.Content.Sieges.Rewards = Choice(SecCombat, "Siege rewards", "Off", new[] { "Off", "Chest", "Rarity drops", "Chest and rarity drops" },
                 "What a held siege gives: nothing, a chest of loot, rarity gear dropped where it was held, or both; a war horn shrine challenge always gives both. Rarity drops need Loot rarity and Loot rarity rewards. Needs Upgraded sieges. This is a server setting.");
             CysaRa.Content.Sieges.Shrine = Bind(SecCombat, "War horn shrine", false,

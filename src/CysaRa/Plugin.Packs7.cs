@@ -510,7 +510,7 @@ namespace CysaRa
             CysaRa.Content.UlfarrPowers.Pounce = Bind(SecWorld, "Ulfarr pounce", false,
                 "Ulfarr leaps at the farthest player 8 to 32 metres from him and strikes where he lands, more often at each stage while Ulfarr stages is on. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.PounceRest = Range(SecWorld, "Ulfarr pounce rest", 14f, 4f, 120f,
-                "How many seconds Ulfarr rests between pounces at his first stage; each later stage divides the rest by 1.15. Needs Ulfarr boss or All CysaRa bosses, and Ulfarr pounce on. This is a server setting.");
+                "How many seconds Ulfarr rests between pounces at his first stage; with Ulfarr stages on, each later stage divides the rest by 1.15. Needs Ulfarr boss or All CysaRa bosses, and Ulfarr pounce on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.Pack = Bind(SecWorld, "Ulfarr pack", false,
                 "From his second stage Ulfarr howls and wolves of his pack come out of the snow to fight with him. Needs Ulfarr boss or All CysaRa bosses, and Ulfarr stages on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.PackSize = Range(SecWorld, "Ulfarr pack size", 3, 1, 10,
@@ -575,7 +575,7 @@ namespace CysaRa
             CysaRa.Content.VordrPowers.Reeds = Bind(SecWorld, "Vordr reed wall", false,
                 "On a rest Vordr raises a ring of roots around the fight, cleared the moment he dies. It does not need Vordr stages. Needs Vordr boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.VordrPowers.ReedCount = Range(SecWorld, "Vordr reed count", 12, 4, 24,
-                "How many roots stand in Vordr's ring. Needs Vordr boss or All CysaRa bosses, and Vordr reed wall on. This is a server setting.");
+                "The most of Vordr's roots standing at once: each ring raises as many as still fit under it, and none when fewer than four fit. Needs Vordr boss or All CysaRa bosses, and Vordr reed wall on. This is a server setting.");
             CysaRa.Content.VordrPowers.ReedRest = Range(SecWorld, "Vordr reed rest", 40f, 10f, 300f,
                 "How many seconds Vordr waits before raising his roots again. Needs Vordr boss or All CysaRa bosses, and Vordr reed wall on. This is a server setting.");
         }
@@ -655,7 +655,7 @@ namespace CysaRa
             CysaRa.Content.UpgradeTree.RespecCooldownMinutes = Range(SecWorld, "Upgrade tree respec cooldown minutes", 10, 0, 1440,
                 "How many minutes a character waits before taking back their upgrade tree points again. 0 sets no wait. Needs Upgrade tree. This is a server setting.");
             CysaRa.Content.UpgradeTree.Strength = Range(SecWorld, "Upgrade tree strength", 1f, 0f, 2f,
-                "How much each upgrade in the tree is worth, as a multiplier: 1 is as made, 0 gives nothing but the comfort upgrade's 1 comfort, which is never scaled. Needs Upgrade tree. This is a server setting.");
+                "How much each upgrade in the tree, and each node of the Great tree, is worth, as a multiplier: 1 is as made, 0 gives nothing but the upgrade tree's comfort upgrade, whose 1 comfort is never scaled. Needs Upgrade tree. This is a server setting.");
         }
 
         /// <summary>Binds the crafting of the vault's armour pieces.</summary>

@@ -325,7 +325,7 @@ namespace CysaRa
             FlametalNeverSinks = Bind(SecWorld, "Flametal ore never sinks", false,
                 "The lava leviathans that carry flametal ore neither react to hits nor sink away while you mine them. This is a server setting.");
             ServerLogsToKeep = Bind(SecWorld, "Server logs to keep", 0,
-                "How many of its past logs a dedicated server keeps a copy of. 0 keeps none. This is a server setting.");
+                "How many runs' logs, this run's among them, a dedicated server keeps copies of in BepInEx's logs folder. 0 copies none and leaves older copies as they are. This is a server setting.");
             MistlandsMist = Bind(SecWorld, "Mistlands mist", 1f,
                 "How much of the Mistlands mist there is (0 to 1): 0.5 is half, 0 clears it. 1 is the game's own. This is a server setting.");
             MapOnlyAtTables = Bind(SecWorld, "Map only at cartography tables", false,
@@ -429,7 +429,7 @@ namespace CysaRa
             PortalPerksFollowTiers = Bind(SecWorld, "Portal perks follow tiers", false,
                 "Each tier of portal brings its own perks, shown when you look at it: tames and enemies follow from iron, carts from silver, and Portal toll is halved at iron and gone from silver; lower portals, the game's own too, leave them behind. Each perk still needs its own setting: Tames follow through portals, Enemies at portals set to Come through, Carts through portals; iron and silver portals are built only with Tiered portals enabled. This is a server setting.");
             FasterPortalTravel = Bind(SecWorld, "Faster portal travel", "Off",
-                "Shortens the fade and the wait at the far side of a portal trip: Quick for every portal, By portal tier more for each higher tier from the Bronze portal up to the Portal station, while a trip through the game's own portal or the Black metal portal is left as the game makes it, Off is the game's own. The tiers need Tiered portals enabled. This is a server setting.");
+                "Shortens the fade and the wait at the far side of a portal trip: Quick for every portal and every other far teleport too, By portal tier more for each higher tier from the Bronze portal up to the Portal station, leaving the game's own portal, the Black metal portal and other teleports as the game makes them, Off is the game's own. Either choice also cuts the fade of a near teleport to a tenth of a second. The tiers need Tiered portals enabled. This is a server setting.");
             PortalStations = Bind(SecWorld, "Portal stations", "Off",
                 "Off is the game's own. Stations adds a portal tier that works as a station, when Tiered portals enabled is on; Stations and travel stone adds the travel stone too, which opens the portal picker wherever you are, to travel to a portal you choose. This is a server setting.");
             TravelStoneCooldown = Range(SecWorld, "Travel stone cooldown", 15, 1, 240,
@@ -443,7 +443,7 @@ namespace CysaRa
             ServerListDescription = Config.Bind(SecWorld, "Server list description", "",
                 "A few words about this server, shown on the server list.");
             SagaStonesEnabled = Bind(SecWorld, "Saga stones enabled", false,
-                "Puts saga stones around the world, old stones that tell a tale in the saga book, and the Red One's Rest in the Ashlands, with his chest to find. This is a server setting.");
+                "Puts saga stones around the world, old stones that each tell a tale, kept in the Saga Book when Saga Book is on, and the Red One's Rest in the Ashlands, with his chest to find. This is a server setting.");
             WorldFindsEnabled = Bind(SecWorld, "World finds enabled", false,
                 "Puts things to find around the world: forgotten caches whose stone shows the way to the next, abandoned camps and coin hoards. This is a server setting.");
             ServerControlsPlayerOptions = Bind(SecWorld, "Server controls player options", false,
@@ -826,7 +826,7 @@ namespace CysaRa
             KeepCrossbowsLoaded = Bind(SecCombat, "Keep crossbows loaded", false,
                 "A loaded crossbow remembers its bolt when you put it away or swap weapons, and is still loaded when you take it out again. This is a server setting.");
             SlopeCombatHelp = Bind(SecCombat, "Slope combat help", false,
-                "Melee swings reach creatures above and below you on a slope, instead of passing over or under them. This is a server setting.");
+                "Your melee swings, pickaxes aside, follow your aim up or down a slope, up to 45 degrees, so they reach creatures above and below you instead of passing over or under them. This is a server setting.");
             OffHandKey = Config.Bind(SecCombat, "Off hand key", KeyboardShortcut.Empty,
                 "Hold this key while you equip a second one-handed weapon to take it into your off hand, when Dual wielding is on. Empty turns the key off.");
             WeaponReadoutEnabled = Own(Config.Bind(SecCombat, "Weapon readout", false,
@@ -972,7 +972,7 @@ namespace CysaRa
             CookOrders = Bind(SecContent, "Cook orders", false,
                 "Binding a cook companion again at its kitchen switches how it works: the whole kitchen, only that station, or the kitchen's jobs in a set order. Needs Companion jobs and Companions. This is a server setting.");
             AlchemistJob = Bind(SecContent, "Alchemist job", false,
-                "Adds the alchemist job, for companions who brew meads at fermenters and cauldrons. Needs Companion jobs and Companions. This is a server setting.");
+                "Adds the alchemist job, for companions who brew at the mead ketill and the herb table and fill and tap fermenters. Needs Companion jobs and Companions. This is a server setting.");
             GuardPatrols = Bind(SecContent, "Guard patrols", false,
                 "Guard companions walk a patrol between the waypoints you set. Needs Companion jobs and Companions. This is a server setting.");
             GuardWatchSeconds = Bind(SecContent, "Guard watch seconds", 20,
@@ -1026,7 +1026,7 @@ namespace CysaRa
             TrashItemKey = Config.Bind(SecChests, "Trash item key", KeyboardShortcut.Empty,
                 "The key that, pressed twice, destroys the item under the mouse in your open bag, when Trash items is on. Empty turns the key off.");
             RecycleItemKey = Config.Bind(SecChests, "Recycle item key", KeyboardShortcut.Empty,
-                "The key that breaks the item you point at back down into materials, when Recycling is on. Empty turns the key off.");
+                "The key that breaks the item under the mouse in your open bag back down into materials, when Recycling is on. Empty turns the key off.");
             StoreAllKey = Config.Bind(SecChests, "Store all key", KeyboardShortcut.Empty,
                 "The key that empties your bag into the open chest, passing items on to a chest nearby that suits them better when Chests pass to neighbours is on; what the bag keeps stays. Empty turns the key off.");
             RestockKey = Config.Bind(SecChests, "Restock key", KeyboardShortcut.Empty,

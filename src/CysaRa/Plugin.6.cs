@@ -301,7 +301,7 @@ namespace CysaRa
                 "Turns raising a dragon whelp into a long project. A whelp grows through five stages, hatchling, whelp, juvenile, " +
                 "young dragon and grown, and each stage takes three in-game days while it is fed. It grows at half pace in the wrong " +
                 "weather for its kind: Black Forest and Plains whelps want it dry and warm, Swamp whelps want it warm, Frost whelps " +
-                "want the cold and no fire close by, Mistlands whelps hate freezing nights and Ashlands whelps want a fire close by " +
+                "want no fire close by and no Ashlands, Mistlands whelps hate freezing weather and Ashlands whelps want a fire close by " +
                 "or the Ashlands. Pet it with the use key once a day and that day it grows faster. Feeding and petting build its " +
                 "bond, hunger wears the bond down, and a whelp left hungry for a whole day loses some of its growth but never a " +
                 "stage. It needs a bond of 50 to grow past the whelp stage and to take the Dragon saddle, and 75 to fly. A young " +

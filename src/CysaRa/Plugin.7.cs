@@ -313,7 +313,7 @@ namespace CysaRa
                 "Quiets lines the game writes to the log over and over: failed sends on a busy connection, "
                 + "objects from mods that are gone, temporary objects cleared when someone leaves, chest open "
                 + "lines and the biome check. The first line about each missing object or biome still shows, a "
-                + "failed send shows again after ten quiet seconds, chest lines never show and the cleared "
+                + "failed send shows at most once every ten seconds, chest lines never show and the cleared "
                 + "temporary objects get one line in all, and once a minute one line says how "
                 + "many were held back. This is a server setting.");
             // one toggle for every hook into world saving, world loading and the game's object data.

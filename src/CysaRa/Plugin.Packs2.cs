@@ -136,7 +136,7 @@ namespace CysaRa
             CysaRa.Content.StaminaActions.Swings = Bind(SecPlayer, "Weapon swing stamina", "",
                 "Changes the stamina a weapon swing costs by its skill, as a comma list of Skill=factor, like Swords=0.8, Axes=1.2. A factor is held between 0 and 10; a skill left out costs as in the game. Empty changes nothing. This is a server setting.");
             CysaRa.Content.Lanterns.HipLantern = Bind(SecCraft, "Hip lantern", false,
-                "Adds the hip lantern, a lantern held in the hand like the game's own; with Hip lantern on the belt on it can also hang lit at the belt and light the way with both hands free. This is a server setting.");
+                "Lets the hip lantern, a lantern held in the hand like the game's own, burn resin and flame as its own settings say; with Hip lantern on the belt on it can also hang lit at the belt and light the way with both hands free. Off, it is a plain lantern. This is a server setting.");
             CysaRa.Content.Lanterns.HipFlame = Bind(SecCraft, "Hip lantern flame", false,
                 "A burning hip lantern of quality 2 or more warms you as a fire does; in the Mountain and the Deep North only while you resist frost. Needs Hip lantern. This is a server setting.");
             CysaRa.Content.Lanterns.BrightReach = Range(SecCraft, "Bright lantern reach", 1.75f, 0.5f, 3f,

@@ -474,9 +474,9 @@ namespace CysaRa
             CysaRa.Content.BossScaling.HealthShare = Range(SecWorld, "Boss scaling health share", 0.6f, 0f, 2f,
                 "How much tougher a boss gets with the players past the first, as a share of its own health, given as less damage from each blow rather than more health: the full share for the second player and a little less for each one after. Needs Boss scaling. This is a server setting.");
             CysaRa.Content.BossScaling.DamageShare = Range(SecWorld, "Boss scaling damage share", 0.1f, 0f, 1f,
-                "How much harder a boss hits for each player past the first, as a share of its own blows. Needs Boss scaling. This is a server setting.");
+                "How much harder a boss hits players for each player past the first, as a share of its own blows; all the players together add at most half. Needs Boss scaling. This is a server setting.");
             CysaRa.Content.BossScaling.SummonShare = Range(SecWorld, "Boss scaling summon share", 0.35f, 0f, 2f,
-                "How many more creatures a boss summons for each player past the first, as a share of its own. Needs Boss scaling. This is a server setting.");
+                "How many more creatures a boss summons for each player past the first, as a share of its own; all the players together at most triple them. Needs Boss scaling. This is a server setting.");
             CysaRa.Content.BossScaling.AloneRelief = Range(SecWorld, "Boss scaling alone relief", 0.85f, 0.25f, 1f,
                 "What a boss's health is multiplied by when a player fights it alone. 1 gives no relief. Needs Boss scaling. This is a server setting.");
             CysaRa.Content.BossScaling.GrowWithWorld = Bind(SecWorld, "Boss scaling grows with the world", false,

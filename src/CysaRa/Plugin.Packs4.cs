@@ -326,7 +326,7 @@ namespace CysaRa
             CysaRa.Content.FireKeeping.LightAt = Range(SecCraft, "Timed torches light at", CysaRa.Content.FireKeeping.DuskHour, 14, 22,
                 "The hour timed torches light at. At 18, with going out at 6, they follow the game's own night. Needs Timed torches other than Off, or a light set to burn at night or in the dark with Timed torches per light. This is a server setting.");
             CysaRa.Content.FireKeeping.OutAt = Range(SecCraft, "Timed torches go out at", CysaRa.Content.FireKeeping.DawnHour, 2, 10,
-                "The hour timed torches go out at. Needs Timed torches other than Off. This is a server setting.");
+                "The hour timed torches go out at. Needs Timed torches other than Off, or a light set to burn at night or in the dark with Timed torches per light. This is a server setting.");
             CysaRa.Content.FireKeeping.OvenFuel = Bind(SecCraft, "Ovens never run out of fuel", false,
                 "Ovens and other cooking stations that use fuel are kept full, so they never go out. This is a server setting.");
         }
@@ -652,7 +652,7 @@ namespace CysaRa
         private void BindPackHorses()
         {
             CysaRa.Content.Horses.Enabled = Bind("0 - Features", "Horses", false,
-                "Adds horses, with their own saddle, that can be tamed and, with Mounts on, ridden. This is a server setting.");
+                "Adds horses that can be tamed and, with Mounts on, saddled with their own saddle and ridden. This is a server setting.");
         }
 
         /// <summary>Binds the household wheel; the key is the one Hook gate names.</summary>
@@ -870,7 +870,7 @@ namespace CysaRa
             CysaRa.Content.LanternRing.Flight = Bind("0 - Features", "Lantern Ring flight", false,
                 "An awake Lantern Ring can lift its wearer in open air and fly on its charge. Needs Lantern Ring. This is a server setting.");
             CysaRa.Content.LanternRing.FlightDrain = Range(SecWorld, "Lantern Ring flight drain", 2f, 0.1f, 20f,
-                "How much charge the Lantern Ring spends each second of flight. Needs Lantern Ring and Lantern Ring flight. This is a server setting.");
+                "How much charge the Lantern Ring spends each second of powered flight, two and a half times that while speeding up; gliding spends none. Needs Lantern Ring and Lantern Ring flight. This is a server setting.");
             CysaRa.Content.LanternRing.ChangeRest = Range(SecWorld, "Lantern Ring colour change rest", 0f, 0f, 10080f,
                 "How many minutes a player must wait after changing their Lantern Ring colour before changing it again. 0 lets it change at any time. Needs Lantern Ring. This is a server setting.");
             CysaRa.Content.LanternRing.FlightKey = Config.Bind(SecWorld, "Lantern Ring flight key", KeyboardShortcut.Empty,

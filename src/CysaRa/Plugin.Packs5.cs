@@ -540,7 +540,7 @@ namespace CysaRa
             CysaRa.Content.RedOnePowers.Ravens = Bind(SecWorld, "Red One ravens", false,
                 "Two ravens wheel above the Red One. Needs Red One boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.RedOnePowers.Aura = Bind(SecWorld, "Red One raven feathers", false,
-                "Dark feathers drop behind the Red One as he walks. Needs Red One boss or All CysaRa bosses. This is a server setting.");
+                "Dark feathers keep drifting down off the Red One the whole time he is out, walking or standing still. Needs Red One boss or All CysaRa bosses. This is a server setting.");
         }
 
         /// <summary>Binds barding; the key is the one HookGate names.</summary>

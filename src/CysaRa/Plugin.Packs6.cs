@@ -127,7 +127,7 @@ namespace CysaRa
             CysaRa.Content.SagaBounties.Enabled = Bind(SecWorld, "Bounties", false,
                 "The Hearthguard post bounties on a board: take one, a pin marks where the beast roams, and it walks into the world when you come near. Needs Saga Book. This is a server setting.");
             CysaRa.Content.SagaBounties.RewardStrength = Range(SecWorld, "Bounty reward strength", 1f, 0f, 5f,
-                "How much a bounty pays, as a multiplier: 1 pays as listed, 0 pays nothing. Needs Bounties and Saga Book. This is a server setting.");
+                "How much a bounty pays: its coins are multiplied by it and its goods grow at half that rate; 1 pays as listed, 0 pays no coins, goods or gear, though a Megin bounty still gives its rune. Needs Bounties and Saga Book. This is a server setting.");
             CysaRa.Content.SagaBounties.CreatureStrength = Range(SecWorld, "Bounty creature strength", 1f, 0.5f, 5f,
                 "How much health a bounty's beast has, as a multiplier on its listed strength. Needs Bounties and Saga Book. This is a server setting.");
             CysaRa.Content.SagaBounties.TimeLimit = Range(SecWorld, "Bounty time limit minutes", 45, 10, 240,
@@ -142,7 +142,7 @@ namespace CysaRa
             CysaRa.Content.SagaDeeds.Enabled = Bind(SecWorld, "Deeds", false,
                 "The Saga Book writes down the deeds your character does, from hunts to lands walked, paying a reward and telling of each the first time; deeds already done when a character's saga starts are written in without rewards. Needs Saga Book. This is a server setting.");
             CysaRa.Content.SagaDeeds.RewardStrength = Range(SecWorld, "Deed reward strength", 1f, 0f, 5f,
-                "How much a deed pays, as a multiplier: 1 pays as listed, 0 pays nothing. Needs Deeds and Saga Book. This is a server setting.");
+                "How much a deed pays, as a multiplier on each thing it gives: 1 pays as listed, 0 pays nothing, though a deed's title is still earned. Needs Deeds and Saga Book. This is a server setting.");
         }
         /// <summary>
         /// Binds the sailing skill's hold on the wind. Readers hold the angle share to 0 to 1

@@ -752,7 +752,7 @@ namespace CysaRa
         private void BindPackVillageTiers()
         {
             CysaRa.Content.VillageTiers.Enabled = Bind(SecWorld, "Village sizes", false,
-                "Villages come in sizes by how dangerous the land is: hamlets, villages, towns and strongholds, each with its own foes, loot, coins and walls. Off: every village is a plain village. Needs Village. This is a server setting.");
+                "Villages come in sizes by how dangerous the land is: hamlets, villages, towns and strongholds, each with its own foes, loot, coins and walls. Off: every village is a plain village, but those Villages in every biome adds keep the size their kind gives, with its foes, loot, coins and walls. Needs Village. This is a server setting.");
         }
 
         /// <summary>Binds the timed torches per light, beside Timed torches; the key is the one HookGate names.</summary>

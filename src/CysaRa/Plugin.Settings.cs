@@ -1085,7 +1085,7 @@ namespace CysaRa
             TrashRecycles = Bind("9 - Crafting and inventory", "Trash recycles", false,
                 "Throwing an item away with the trash button of Storage buttons gives back its materials, as recycling does, instead of destroying it, where it can be recycled. Needs Recycling. This is a server setting.");
             BagRowsBeyondNine = Bind("9 - Crafting and inventory", "Bag rows past 9", 0,
-                "How many more rows pockets and backpacks may give the bag past the game's limit of 9. Rows that still hold items are kept until emptied. This is a server setting.");
+                "How many more rows, at most 3, pockets, backpacks and Extra inventory rows may give the bag past the game's limit of 9. Rows that still hold items are kept until emptied. This is a server setting.");
             ItemDurabilityLossMultiplier = Bind("9 - Crafting and inventory", "Item durability loss multiplier", 1f,
                 "Multiplies how fast weapons and tools lose durability: 0.5 is half as fast, 0 never. Items left out of durability changes and Items that burn out, torches by default, keep the world's own rate. 1 is the game's own. This is a server setting.");
             QuickSlotsAnyItem = Own(Config.Bind("9 - Crafting and inventory", "Quick slots take any item", false,
@@ -1113,7 +1113,7 @@ namespace CysaRa
             CarriedMaps = Bind("0 - Features", "Carried maps", false,
                 "Adds a map made from leather scraps at a cartography table, drawn there with what you have explored and redrawn there later, that you carry and read in your hands. This is a server setting.");
             CompanionsEnabled = Bind("0 - Features", "Companions", false,
-                "Lets players hire companions who follow them, fight, gather and build. Off takes every companion feature out. This is a server setting.");
+                "Lets players hire companions who follow them, fight, gather and build, called by sounding a horn made at a workbench. Off: the horns cannot be made or sounded and every feature that needs Companions stops, but companions already called stay and go on following, fighting and working. This is a server setting.");
             DualWieldEnabled = Bind("0 - Features", "Dual wielding", false,
                 "Lets players take a second one-handed weapon in the off hand and fight with both. This is a server setting.");
             ExcavationEnabled = Bind("0 - Features", "Excavation", false,
@@ -1125,7 +1125,7 @@ namespace CysaRa
             DvergrAndMarblePiecesEnabled = Bind("0 - Features", "Dvergr and marble pieces", false,
                 "Adds Dvergr and marble building pieces to the hammer. This is a server setting.");
             HideOwnMapMarker = Bind("0 - Features", "Hide your marker on carried maps", false,
-                "Your own marker is hidden on carried maps and on the big map read at a table, so a map shows the land, not where you stand. Needs Carried maps or Map only at cartography tables. This is a server setting.");
+                "Your own marker is hidden on carried maps and on the big map read at a table, so a map shows the land, not where you stand. Needs Carried maps or Map only at cartography tables, except in a world set to have no map, where it works alone. This is a server setting.");
             MountsEnabled = Bind("0 - Features", "Mounts", false,
                 "Lets players saddle tame creatures and ride them, and whistle for their mount with the mount whistle key. This is a server setting.");
             ReinforcedChestEnabled = Bind("0 - Features", "Reinforced chest", false,

@@ -158,7 +158,7 @@ namespace CysaRa
             // The default push is 1, with bounds of 0.25 and 2. At the lowest setting a burst
             // pushes a quarter as hard as the default.
             RuneDevices.RocketStrength = Range("10 - Sailing", "Rune rocket strength", 1f, 0.25f, 2f,
-                "How hard the Eldflaug pushes a ship, cart or contraption during a burst, and how hard a Rune bellows blast shoves. 2 pushes twice as hard as 1. Needs Dvergr rune devices on. This is a server setting.");
+                "How hard the Eldflaug pushes a ship, cart or contraption during a burst, and how hard a Rune bellows blast shoves. 2 pushes twice as hard as 1. Needs Dvergr rune devices and Device batteries on. This is a server setting.");
             // The default is 14 metres a second, between 6 and 24. The bellows text also names
             // this entry as its ceiling, so renaming the key means changing that description too.
             RuneDevices.TopSpeed = Range("10 - Sailing", "Rune device top speed", 14f, 6f, 24f,

@@ -112,7 +112,7 @@ namespace CysaRa
             CysaRa.Content.TameStars.Enabled = Bind(SecWorld, "Tames earn stars", false,
                 "Tamed creatures earn stars from the kills they make. Off: tames keep the stars they were born with, as in the game. This is a server setting.");
             CysaRa.Content.TameStars.Kills = Range(SecWorld, "Tame star kills", 20, 5, 200,
-                "How many kills a tame needs for its first star; the next takes more. Needs Tames earn stars. This is a server setting.");
+                "How many kills a tame needs for its first star, a foe with as much health as the tame counting one, a weaker foe less and a stronger one up to one and a half, and a kill it only helped with half; the second star takes twice as many. Needs Tames earn stars. This is a server setting.");
             CysaRa.Content.Factions.Enabled = Bind(SecWorld, "NPC factions", false,
                 "The world holds NPC factions that stand with or against each other and against you, as the world's progress opens them up. Off: no factions. This is a server setting.");
             CysaRa.Content.Factions.EventMinutes = Bind(SecWorld, "NPC faction event minutes", 0,

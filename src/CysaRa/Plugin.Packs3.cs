@@ -180,7 +180,7 @@ namespace CysaRa
         private void BindPackArrowRetrieval()
         {
             CysaRa.Content.ArrowRetrieval.ByKind = Bind(SecCombat, "Arrow recovery by arrow kind", false,
-                "Each kind of arrow comes back at its own share of Arrow recovery chance: sturdy ones more often, fire arrows never. This is a server setting.");
+                "Each kind of arrow comes back at its own share of Arrow recovery chance: sturdy ones more often, fire arrows never, and poison and frost arrows come back as obsidian ones. This is a server setting.");
             CysaRa.Content.ArrowRetrieval.FromKills = Bind(SecCombat, "Arrow recovery from kills", false,
                 "Arrows that hit a creature and are recovered stay in it and drop where it dies, instead of where they struck. Needs Arrow recovery chance above 0. This is a server setting.");
         }
@@ -315,7 +315,7 @@ namespace CysaRa
             CysaRa.Content.Bokr.Health = Range(SecWorld, "Bokr health", 20000f, 10f, 200000f,
                 "How much health Bokr has. With more players nearby he takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Bokr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Bokr.Damage = Range(SecWorld, "Bokr damage", 150f, 1f, 2000f,
-                "How hard one blow of Bokr's maul lands, before your armour. Needs Bokr boss or All CysaRa bosses. This is a server setting.");
+                "How hard one swing of Bokr's maul lands, before your armour; the blows of his rage land at four fifths of it. Needs Bokr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Bokr.Size = Range(SecWorld, "Bokr size", 1.4f, 0.5f, 3f,
                 "Scales Bokr and his maul; 1 is a Fuling berserker's own size. Needs Bokr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Bokr.WeakTo = Choice(SecWorld, "Bokr weak to", "Frost", CysaRa.Content.BossWeakness.Kinds,
@@ -394,27 +394,27 @@ namespace CysaRa
         private void BindPackBossDirector()
         {
             CysaRa.Content.BossDirector.Enabled = Bind("0 - Features", "Cinematic boss fights", false,
-                "Boss fights play as scenes: an opening, music, an arena, set pieces and great moves, each with its own switch below. Off: bosses fight as in the game. This is a server setting.");
+                "Fights with CysaRa's own bosses play as scenes: an opening, music, an arena, set pieces and great moves, each with its own switch below. Off: they fight as in the game. This is a server setting.");
             CysaRa.Content.BossDirector.Intro = Bind(SecWorld, "Cinematic boss intro", false,
-                "The first moment of a boss fight is played to the players near it. Needs Cinematic boss fights. This is a server setting.");
+                "The first moment of a fight with one of CysaRa's bosses is played to the players near it. Needs Cinematic boss fights. This is a server setting.");
             CysaRa.Content.BossDirector.Music = Bind(SecWorld, "Cinematic boss music", false,
-                "A boss fight plays its own music. Needs Cinematic boss fights. This is a server setting.");
+                "A CysaRa boss's fight music plays once you come within 60 metres of him, or into his ring within 100, fighting or not, and stops once you are past 100 metres; Boss arena size widens these. Needs Cinematic boss fights. This is a server setting.");
             CysaRa.Content.BossDirector.Arena = Bind(SecWorld, "Cinematic boss arena", false,
-                "A boss fight holds a ring around the boss's ground; once the players near it have stayed out of the ring and away from him for six seconds, he stops hunting and heals back. Needs Cinematic boss fights. This is a server setting.");
+                "A fight with one of CysaRa's bosses holds a ring around the boss's ground; once the players near it have stayed out of the ring and away from him for six seconds, he stops hunting and heals back. Needs Cinematic boss fights. This is a server setting.");
             CysaRa.Content.BossDirector.SetPieces = Bind(SecWorld, "Cinematic boss set pieces", false,
-                "When a boss steps up a stage he roars, shoves those near him back and cannot be hurt for a moment while his volley starts. Needs Cinematic boss fights. This is a server setting.");
+                "When one of CysaRa's bosses steps up a stage he roars, shoves those near him back and cannot be hurt for a moment while his volley starts. Needs Cinematic boss fights. This is a server setting.");
             CysaRa.Content.BossDirector.Supers = Bind(SecWorld, "Cinematic boss super moves", false,
-                "Bosses use a great move, marked on the ground before it lands. Needs Cinematic boss fights. This is a server setting.");
+                "CysaRa's bosses use a great move, marked on the ground before it lands. Needs Cinematic boss fights. This is a server setting.");
             CysaRa.Content.BossDirector.Ambient = Bind(SecWorld, "Cinematic boss ambience", false,
-                "From a boss's second stage, a slow swirl of motes rises and circles around him while you are within 100 metres of him. Needs Cinematic boss fights. This is a server setting.");
+                "From a CysaRa boss's second stage, a slow swirl of motes rises and circles around him while you are within 100 metres of him. Needs Cinematic boss fights. This is a server setting.");
             CysaRa.Content.BossDirector.Deaths = Bind(SecWorld, "Cinematic boss deaths", false,
-                "A boss's fall is played as a scene to the players within 100 metres of him, further with a bigger Boss arena size. Needs Cinematic boss fights. This is a server setting.");
+                "The fall of one of CysaRa's own bosses is played as a scene to the players within 100 metres of him, further with a bigger Boss arena size. Needs Cinematic boss fights. This is a server setting.");
             CysaRa.Content.BossDirector.SlowMotion = Bind(SecWorld, "Cinematic slow motion", false,
-                "The great moments of a boss fight play in slow motion, unless you skip boss cutscenes. Needs Cinematic boss fights. This is a server setting.");
+                "The great moments of a fight with one of CysaRa's bosses play in slow motion, unless you skip boss cutscenes. Needs Cinematic boss fights. This is a server setting.");
             CysaRa.Content.BossDirector.ArenaHealing = Range(SecWorld, "Cinematic arena healing", 1f, 0f, 5f,
-                "How much of his health, in percent, a boss heals each second once the players near his arena have stayed out of it for six seconds; with no player within 70 metres of the ring he heals none. 0 heals nothing. Needs Cinematic boss fights and Cinematic boss arena. This is a server setting.");
+                "How much of his health, in percent, one of CysaRa's bosses heals each second once the players near his arena have stayed out of it for six seconds; with no player within 70 metres of the ring he heals none. 0 heals nothing. Needs Cinematic boss fights and Cinematic boss arena. This is a server setting.");
             CysaRa.Content.BossDirector.SuperDamage = Range(SecWorld, "Cinematic boss super move damage", 1f, 0.1f, 5f,
-                "Multiplies the damage of the bosses' great moves and of the volleys they loose when they step up a stage. 1 is as made. Needs Cinematic boss fights, and Cinematic boss super moves or Cinematic boss set pieces. This is a server setting.");
+                "Multiplies the damage of the great moves of CysaRa's bosses and of the volleys they loose when they step up a stage. 1 is as made. Needs Cinematic boss fights, and Cinematic boss super moves or Cinematic boss set pieces. This is a server setting.");
             CysaRa.Content.BossDirector.ArenaSize = Range("0 - Features", "Boss arena size", 1f, 1f, 3f,
                 "Multiplies the size of the ring a boss fight holds, and of the ring his domain covers. 1 is as made. Needs Cinematic boss fights or Boss domains. This is a server setting.");
             CysaRa.Content.BossDirector.SkipScenesEntry = Config.Bind(SecQoL, "Skip boss cutscenes", false,
@@ -455,7 +455,7 @@ namespace CysaRa
             CysaRa.Content.BossRewards.Powers = Bind(SecWorld, "Boss trophy powers", false,
                 "The trophies of the mod's bosses, Auðúlfr's aside, each carry a timed power, taken like a Forsaken power from an item stand a player built with the trophy on it; the game's bosses' trophies do that only with Forsaken power stands on. This is a server setting.");
             CysaRa.Content.BossRewards.Marks = Bind(SecWorld, "Boss marks", false,
-                "Each of the mod's bosses gives every player within 60 metres of its fall a lasting mark, kept by the server for each world, and the marks add up to a small bonus. This is a server setting.");
+                "Mosskin, Vordr, Gravejarl, Ulfarr, Bokr, Thogn, the Red One and Hraevengr each give every player within 60 metres of their fall a lasting mark, kept by the server for each world, and the marks add up to a small bonus. This is a server setting.");
             CysaRa.Content.BossRewards.GameMarks = Bind(SecWorld, "Boss marks from the game's bosses", false,
                 "The game's own bosses give boss marks too. Needs Boss marks. This is a server setting.");
         }

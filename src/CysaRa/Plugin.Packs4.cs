@@ -426,7 +426,7 @@ namespace CysaRa
                 new[] { CysaRa.Content.Glue.Own, CysaRa.Content.Glue.WhereYouBuild, CysaRa.Content.Glue.AdminsOnly },
                 "Which pieces players may move with grab and glue: Your own pieces, Pieces where you may build, or none at all with Admins only. Admins may always move any piece. Needs Grab and glue. This is a server setting.");
             CysaRa.Content.Glue.Reach = Range(SecBuild, "Grab and glue reach", 32f, 4f, 64f,
-                "How many metres a piece may be moved in one go, and how far from you it and its new place may be. Needs Grab and glue. This is a server setting.");
+                "How many metres a piece may be moved in one go, and how far from you it and its new place may be; with Contraptions on, also how near you must be to a contraption to glue a part to it or take one off. Needs Grab and glue. This is a server setting.");
         }
 
         /// <summary>Binds the grab and glue key.</summary>
@@ -725,7 +725,7 @@ namespace CysaRa
             CysaRa.Content.HraevengrPowers.DamageStep = Range(SecWorld, "Hraevengr damage step", 1.2f, 1f, 3f,
                 "How much harder Hraevengr's blows land with each stage, as a multiplier. 1 keeps them the same. Needs Hraevengr boss or All CysaRa bosses, and Hraevengr stages. This is a server setting.");
             CysaRa.Content.HraevengrPowers.Aura = Bind(SecWorld, "Hraevengr aura", false,
-                "Hraevengr gives off a chilling aura that chills whoever stands near him. Needs Hraevengr boss or All CysaRa bosses. This is a server setting.");
+                "Hraevengr gives off a chilling aura that chills every player who stands near him. Needs Hraevengr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.HraevengrPowers.AuraReach = Range(SecWorld, "Hraevengr aura reach", 12f, 3f, 60f,
                 "How many metres Hraevengr's chilling aura reaches at his first stage; with Hraevengr stages on it reaches a quarter further at each later stage, and further on a larger Hraevengr. Needs Hraevengr boss or All CysaRa bosses, and Hraevengr aura. This is a server setting.");
             CysaRa.Content.HraevengrPowers.Nova = Bind(SecWorld, "Hraevengr frost nova", false,
@@ -809,7 +809,7 @@ namespace CysaRa
             CysaRa.Content.JarlsBench.Enabled = Bind(SecCraft, "CysaRa stations", false,
                 "Adds Jarl's Bench and its four pillars, the runes, the enchanting table, the anvil and the altar. Once what it waits for is beaten, CysaRa's own recipes move off the game's tables onto it. Off hands them back. This is a server setting.");
             CysaRa.Content.JarlsBench.Needs = Bind(SecCraft, "CysaRa stations wait for", "none",
-                "The boss that must be beaten before Jarl's Bench takes CysaRa's recipes, by name such as Eikthyr or The Elder. none, or empty, needs nothing. Needs CysaRa stations. This is a server setting.");
+                "The boss that must be beaten before Jarl's Bench can be built and takes CysaRa's recipes, by name such as Eikthyr or The Elder. none, or empty, needs nothing. Needs CysaRa stations. This is a server setting.");
             CysaRa.Content.JarlsBench.TakesBasics = Bind(SecCraft, "CysaRa stations take the basic kit", false,
                 "Jarl's Bench also takes the basic kit: the flashbang, the lantern, the backpack, the first taming rope, the rough and fine whetstones, the boar and wolf saddles, the mossheart and the recipes of Extra recipes enabled. Off leaves those where they are. Needs CysaRa stations. This is a server setting.");
         }
@@ -888,7 +888,7 @@ namespace CysaRa
             CysaRa.Content.LanternBelt.OnBelt = Bind(SecCraft, "Hip lantern on the belt", false,
                 "The hip lantern can be worn lit on the belt, where every player sees it. Needs Hip lantern. This is a server setting.");
             CysaRa.Content.LanternBelt.ResinMinutes = Bind(SecCraft, "Hip lantern resin minutes", 0f,
-                "How many in-game minutes of light one piece of resin gives the hip lantern, worn or lit on the belt, taken from your inventory as it burns; a flaming one burns it twice as fast. 0 burns without fuel. Needs Hip lantern. This is a server setting.");
+                "How many in-game minutes one piece of resin keeps the hip lantern burning, worn or lit on the belt, taken from your inventory as it burns; a flaming one burns it twice as fast. Out of resin you are told so and its light still shows, but it counts as out and warms you no more. 0 burns without fuel. Needs Hip lantern. This is a server setting.");
             CysaRa.Content.LanternBelt.Colour = Own(Config.Bind(SecCraft, "Hip lantern colour", "Warm",
                 new ConfigDescription("Meant to set the colour of your belt lantern's light; the choice is shared on your character but nothing acts on it, so it has no effect." + Packs4OptionNote,
                     new AcceptableValueList<string>(CysaRa.Content.LanternBelt.ColourNames))), "Warm");

@@ -347,11 +347,11 @@ namespace CysaRa
         private void BindPackMelbelioSassbreaker()
         {
             CysaRa.Content.MelbelioSassbreaker.HornKey = Config.Bind(SecWorld, "Sassbreaker horn key", KeyboardShortcut.Empty,
-                "With the Sassbreaker in hand, press it to blow a horn that staggers and slows the foes round you. Empty leaves it unbound.");
+                "With the Sassbreaker in hand, press it to blow a horn that staggers and slows the foes round you; while Legendaries start dormant is on, only once it has woken as far as its secondary. Empty leaves it unbound.");
             CysaRa.Content.MelbelioSassbreaker.HerdKey = Config.Bind(SecWorld, "Sassbreaker herd key", KeyboardShortcut.Empty,
-                "With the Sassbreaker in hand, press it to send a herd of unicorns charging down a lane ahead. Empty leaves it unbound.");
+                "With the Sassbreaker in hand, press it to send a herd of unicorns charging down a lane ahead; while Legendaries start dormant is on, only once it has woken as far as its area stage. Empty leaves it unbound.");
             CysaRa.Content.MelbelioSassbreaker.FinishKey = Config.Bind(SecWorld, "Sassbreaker finish key", KeyboardShortcut.Empty,
-                "With the Sassbreaker in hand, press it for the fireworks finish, waves of strikes round where you stand. Empty leaves it unbound.");
+                "With the Sassbreaker in hand, press it for the fireworks finish, waves of strikes round where you stand, which spends a full charge; while Legendaries start dormant is on, only once it has woken to its special. Empty leaves it unbound.");
         }
 
         /// <summary>Binds the Sparkleguard's shout; the key starts unbound.</summary>
@@ -455,7 +455,7 @@ namespace CysaRa
         private void BindPackMosskinPowers()
         {
             CysaRa.Content.MosskinPowers.Rage = Bind(SecWorld, "Mosskin rage", false,
-                "As Mosskin loses health he rages twice: at each step his swings land harder, come more often and he runs faster. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
+                "As Mosskin loses health he rages twice: at each step his swings land harder, come more often and he runs faster by Mosskin rage damage step, Mosskin rage attack rate step and Mosskin rage speed step, which change nothing at their default of 1. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.MosskinPowers.SecondPhase = Range(SecWorld, "Mosskin second stage health", 50, 5, 95,
                 "The health, in percent, at which Mosskin rages the first time, and his second stage begins. Needs Mosskin boss or All CysaRa bosses, and Mosskin rage or Cinematic boss fights. This is a server setting.");
             CysaRa.Content.MosskinPowers.ThirdPhase = Range(SecWorld, "Mosskin third stage health", 30, 5, 95,
@@ -775,7 +775,7 @@ namespace CysaRa
         private void BindPackPieceScale()
         {
             CysaRa.Content.PieceScale.Enabled = Bind(SecBuild, "Piece scaling", false,
-                "While placing a piece, the bigger and smaller keys scale it in steps, and it is built at that size. This is a server setting.");
+                "While placing a piece, the Bigger piece key and Smaller piece key scale it in steps, and it is built at that size. This is a server setting.");
             CysaRa.Content.PieceScale.Limit = Range(SecBuild, "Piece scaling limit", 2f, 1f, 4f,
                 "How far a piece can be scaled either way: 2 lets it go from half to twice its size. Needs Piece scaling. This is a server setting.");
             CysaRa.Content.PieceScale.BiggerKey = Config.Bind(SecBuild, "Bigger piece key", KeyboardShortcut.Empty,
@@ -999,7 +999,7 @@ namespace CysaRa
         private void BindPackRevive()
         {
             CysaRa.Content.Revive.Enabled = Bind(SecPlayer, "Revive", false,
-                "A player about to die with another player up within Revive friend range, or with Companions revive you on one of their companions, goes down instead, and another player brings them back by holding interact near them. This is a server setting.");
+                "A player about to die with another player up within Revive friend range, or with Companions revive you on one of their companions, goes down instead, and another player brings them back by holding interact near them, or that companion by staying beside them. This is a server setting.");
             CysaRa.Content.Revive.DownedSeconds = Range(SecPlayer, "Revive downed seconds", 45f, 5f, 600f,
                 "How long, in seconds, a downed player lasts before they die. Needs Revive. This is a server setting.");
             CysaRa.Content.Revive.HoldSeconds = Range(SecPlayer, "Revive hold seconds", 5f, 0.5f, 30f,

@@ -162,7 +162,7 @@ namespace CysaRa
         private void BindPackSeaAltar()
         {
             CysaRa.Content.SeaAltar.Enabled = Bind("10 - Sailing", "Kraken altars", false,
-                "Places the kraken's altar on the sea, a slab floating on the water: offer bait at it and the kraken rises. Needs Living Water. This is a server setting.");
+                "Places the kraken's altar on the sea, a slab floating on the water: offer kraken bait at it once Moder is dead and the kraken rises. Needs Living Water. This is a server setting.");
         }
 
         /// <summary>Binds the ore on the sea floor; the key is the one the pilots name in "10 - Sailing".</summary>
@@ -350,7 +350,7 @@ namespace CysaRa
         private void BindPackShipCombat()
         {
             CysaRa.Content.ShipCombat.Enabled = Bind("10 - Sailing", "Sea combat", false,
-                "Ballistae and harpoons on the rail of a ship from the shipyard can be manned and fired, and a ship repair kit made at the workbench patches a hull out at sea. This is a server setting.");
+                "Ballistae on the rail of a ship from the shipyard can be manned and fired, her boarding hooks thrown to pull another ship alongside and her plank lowered, the harpoon and sling of Viking ship weapons fired, and a ship repair kit made at the workbench patches a hull out at sea. This is a server setting.");
         }
 
         /// <summary>
@@ -371,7 +371,7 @@ namespace CysaRa
             CysaRa.Content.ShipHandling.KeelGrip = Range("10 - Sailing", "Ship keel grip", 2f, 1f, 4f,
                 "How hard the keel holds against drifting sideways, as a multiplier on the game's own: 1 is the game's. Needs Ship handling. This is a server setting.");
             CysaRa.Content.ShipHandling.BattleOars = Bind("10 - Sailing", "Battle oars", false,
-                "The crew rows: a ship's rowing benches add their push on top of the game's, more for a skilled helmsman. Needs Ship handling. This is a server setting.");
+                "The crew rows: a ship gets more push astern and at slow speed and a forward push at half speed, more with Shipyard seats and for a helmsman skilled in Sailing (Sailing skill enabled, or New skills enabled with Sailing skill). Needs Ship handling. This is a server setting.");
             CysaRa.Content.ShipHandling.OarStrength = Range("10 - Sailing", "Battle oar strength", 1f, 0f, 3f,
                 "How hard the battle oars row: the ship's push astern and at slow speed grows with it, and at half speed they add a forward push that stays below that push astern. 0 adds no rowing. Needs Ship handling and Battle oars. This is a server setting.");
         }

@@ -321,7 +321,7 @@ namespace CysaRa
             CysaRa.Content.TameSkills.Strength = Range(SecWorld, "Tame skills strength", 1f, 0f, 2f,
                 "How much the tame skills do for a creature, as a multiplier: 1 is as made, 0 gives nothing. Needs Tame skills. This is a server setting.");
             CysaRa.Content.TameSkills.PassOn = Bind(SecWorld, "Tame skills pass to offspring", false,
-                "A young one is born with its parents' skills and traits, plus or minus a bit. Needs Tame skills. This is a server setting.");
+                "A young one is born with its parents' skills blended, plus or minus a bit, and each of their traits by chance. Needs Tame skills. This is a server setting.");
             CysaRa.Content.TameSkills.Share = Range(SecWorld, "Tame skills mother's share", 0.5f, 0f, 1f,
                 "How much of a young one's skills come from its mother, from 0 to 1; the rest comes from the father. 0.5 weighs both the same. Needs Tame skills pass to offspring. This is a server setting.");
             CysaRa.Content.TameSkills.Mutations = Bind(SecWorld, "Tame skills mutations", false,
@@ -441,9 +441,9 @@ namespace CysaRa
             CysaRa.Content.ThognPowers.DamageStep = Range(SecWorld, "Thogn damage step", 1.2f, 1f, 3f,
                 "Each stage past the first multiplies Thogn's hits by this: at 1.2 the second stage hits 1.2 times as hard and the third 1.44 times. Needs Thogn boss or All CysaRa bosses, and Thogn stages on. This is a server setting.");
             CysaRa.Content.ThognPowers.Towers = Bind(SecWorld, "Thogn towers answer", false,
-                "At his second stage Dverger come out of the towers to fight for Thogn, with menders among them who heal him while they stand near him; at his third stage they leave him. Needs Thogn boss or All CysaRa bosses, and Thogn stages on. This is a server setting.");
+                "At his second stage Dverger appear around Thogn to fight for him, with menders among them who heal him while they stand near him; at his third stage they leave him. Needs Thogn boss or All CysaRa bosses, and Thogn stages on. This is a server setting.");
             CysaRa.Content.ThognPowers.TowerCount = Range(SecWorld, "Thogn tower Dverger", 3, 1, 8,
-                "How many Dverger answer Thogn from the towers. Needs Thogn boss or All CysaRa bosses, Thogn stages and Thogn towers answer on. This is a server setting.");
+                "How many Dverger appear around Thogn to fight for him at his second stage; with Boss scaling on, more players can raise it, up to 12. Needs Thogn boss or All CysaRa bosses, Thogn stages and Thogn towers answer on. This is a server setting.");
             CysaRa.Content.ThognPowers.Mending = Range(SecWorld, "Thogn mending", 0.3f, 0f, 5f,
                 "The percent of Thogn's full health he heals each second in his second stage while at least one mender stands within 25 metres of him, however many do. 0 heals nothing. Needs Thogn boss or All CysaRa bosses, Thogn stages and Thogn towers answer on. This is a server setting.");
             CysaRa.Content.ThognPowers.Ward = Bind(SecWorld, "Thogn ward", false,
@@ -487,7 +487,7 @@ namespace CysaRa
                 new[] { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" },
                 "Which kind of damage barely troubles Ulfarr. Set it to the same kind as Ulfarr weak to and the weakness wins. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.Ulfarr.Arrive = Range(SecWorld, "Ulfarr arrival distance", 22f, 0f, 90f,
-                "How far from the Feeding Stone Ulfarr comes down, in metres, facing it. 0 brings him at the stone itself. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
+                "How far from the Feeding Stone Ulfarr comes down, in metres, facing it, before he walks in to it. 0 brings him at the stone itself. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
         }
 
         /// <summary>
@@ -606,7 +606,7 @@ namespace CysaRa
         private void BindPackUnderwaterGuardians()
         {
             CysaRa.Content.UnderwaterGuardians.Enabled = Bind("10 - Sailing", "Sea guardians", false,
-                "Lampreys and serpent whelps live down in the sea and guard the wreck chests, pearls and coral, and wreck chests refill with a chance of deep mead, or, with Sea charts on, of a treasure chart or a sea chart. Needs Underwater world and the diving gear. Off leaves the whole sea quiet. This is a server setting.");
+                "Lampreys and serpent whelps live down in the sea and guard the wreck chests, pearls and coral, and wreck chests refill with a chance of deep mead, or, with Sea charts on, of a treasure chart or a sea chart. Needs Underwater world. Off: no guardians come and wreck chests do not refill. This is a server setting.");
         }
 
         /// <summary>
@@ -891,7 +891,7 @@ namespace CysaRa
         private void BindPackWildDragons()
         {
             CysaRa.Content.WildDragons.Enabled = Bind("0 - Features", "Wild dragons", false,
-                "Six wild dragons roam the world, one for each land from the Black Forest to the Ashlands, each with its own loot and an element (two share fire), each let loose when the boss of the land before it falls. Off: no wild dragons. This is a server setting.");
+                "Six kinds of wild dragon roam the world, one for each land from the Black Forest to the Ashlands, each with its own loot and an element (two share fire), each let loose when the boss of the land before it falls. Off: no wild dragons. This is a server setting.");
         }
 
         /// <summary>Binds wild creatures earning stars; the key is the one the pilots name.</summary>
@@ -922,7 +922,7 @@ namespace CysaRa
             CysaRa.Content.WorldPing.Key = Config.Bind(SecQoL, "World ping key", KeyboardShortcut.Empty,
                 "Press it to ping the spot under your crosshair in the world for those Map pings lets see it, with the game's own yellow ping, naming the creature there if there is one. Empty sends no pings.");
             CysaRa.Content.WorldPing.OnCompass = Config.Bind(SecQoL, "Pings on the compass", false,
-                "Pings from players show on the compass too. Needs the compass.");
+                "Pings from players show on the compass too. Needs Compass.");
         }
 
         /// <summary>Binds the pregeneration's frame budget; readers hold it to 2 to 50 milliseconds and take 8 when unbound.</summary>

@@ -277,11 +277,11 @@ namespace CysaRa
             PathSpeedMultiplier = Bind(SecPlayer, "Path speed multiplier", 1f,
                 "Players jog and run this much faster on paved ground, such as the hoe's paved road, but not on dirt paths: 1.2 is a fifth faster. 1 or less adds nothing. This is a server setting.");
             WetEffect = Bind(SecPlayer, "Wet effect", "",
-                "What being wet does: No penalty keeps the wet status but takes away its penalty, Never applied means you never get wet. Empty is the game's own. This is a server setting.");
+                "What being wet does: No penalty keeps the wet status but takes away what it does to your speed and stamina, though not its slower health regeneration, Never applied means you never get wet. Empty is the game's own. This is a server setting.");
             ArmourNeverSlowsYou = Bind(SecPlayer, "Armour never slows you", false,
                 "Armour, shields and any other equipped gear never lower your movement speed. This is a server setting.");
             FlowingWaterEnabled = Bind(SecPlayer, "Flowing water", false,
-                "Adds flowing water: water sources you place run downhill and spread over the ground, filling hollows. This is a server setting.");
+                "Adds flowing water: water sources you place spread, a metre at a time, over the ground around them that lies no higher than their own surface, filling it level with the source. This is a server setting.");
             SkillXpMultiplier = Bind(SecPlayer, "Skill XP multiplier", 1f,
                 "Multiplies how fast every skill rises. 1 is the game's own. This is a server setting.");
             NewSkillsEnabled = Bind(SecPlayer, "New skills enabled", false,
@@ -405,7 +405,7 @@ namespace CysaRa
             TamesThroughPortals = Bind(SecWorld, "Tames through portals", "Following",
                 "Which tames go through a portal with you, when Tames follow through portals is on: Following (those following you), Following and named, or All tamed (every tame near the portal that follows no one else). This is a server setting.");
             PortalTravelRadius = Range(SecWorld, "Portal travel radius", 15f, 5f, 50f,
-                "How far, in metres, from a portal creatures are taken through with you, and enemies counted (5 to 50). This is a server setting.");
+                "How far, in metres, from you at a portal tames and enemies are taken through with you, and enemies counted (5 to 50); companions come by their own reach. This is a server setting.");
             PortalCreatureLimit = Bind(SecWorld, "Portal creature limit", 0,
                 "The most tames, and apart from them the most enemies, that go through a portal with you on one trip; companions do not count. 0 sets no limit. This is a server setting.");
             PortalsTakeWolves = Bind(SecWorld, "Portals take wolves", false,
@@ -572,7 +572,7 @@ namespace CysaRa
             WaveFallLimit = Range(SecBuild, "Wave fall limit", 0f, 0f, 8f,
                 "The most, in metres, waves may sink below the sea's level (0 to 8). 0 sets no limit. This is a server setting.");
             ExcavationKey = Config.Bind(SecBuild, "Excavation key", KeyboardShortcut.Empty,
-                "The key that, with a pickaxe in hand, opens the excavation window to dig out a room, when Excavation is on. Empty turns the key off.");
+                "The key that, with a pickaxe in hand, opens the excavation window to dig out or raise ground in a chosen shape, and closes it again, when Excavation is on. Empty turns the key off.");
             ExcavationRotateLeftKey = Config.Bind(SecBuild, "Excavation rotate left key", KeyboardShortcut.Empty,
                 "While the excavation window is open, the key that turns its room to the left. Empty turns the key off. Needs Excavation.");
             ExcavationRotateRightKey = Config.Bind(SecBuild, "Excavation rotate right key", KeyboardShortcut.Empty,
@@ -676,7 +676,7 @@ namespace CysaRa
             PlainCraftingWindow = Config.Bind(SecCraft, "Plain crafting window", false,
                 "Keeps the game's own plain crafting window: no search box, category tabs or other CysaRa additions to it.");
             RemoveWithoutStation = Bind(SecCraft, "Remove without station", false,
-                "Lets players take apart and repair pieces without a crafting station nearby. This is a server setting.");
+                "Lets players take apart and repair pieces without a crafting station nearby, ships too unless Boat repair needs workbench is on. This is a server setting.");
             SmelterSpeedMultiplier = Bind(SecCraft, "Smelter speed multiplier", 1f,
                 "Multiplies how fast smelters, kilns and other stations turn their input into output. 1 is the game's own. This is a server setting.");
             FermenterSpeedMultiplier = Bind(SecCraft, "Fermenter speed multiplier", 1f,
@@ -1020,7 +1020,7 @@ namespace CysaRa
             SortKey = Config.Bind(SecChests, "Sort key", KeyboardShortcut.Empty,
                 "The key that sorts your bag, or the open chest. Empty turns the key off.");
             FavouriteItems = Bind(SecChests, "Favourite items", false,
-                "Lets players star items in their own bag. Starred items have a gold frame and stay behind when stacking into a chest. This is a server setting.");
+                "Lets players star items in their own bag with Favourite item key. Starred items have a gold frame, stay behind when stacking into a chest and are never trashed. This is a server setting.");
             FavouriteItemKey = Config.Bind(SecChests, "Favourite item key", KeyboardShortcut.Empty,
                 "Hold this key and click an item in your bag to star or unstar it, when Favourite items is on. Empty turns the key off.");
             TrashItemKey = Config.Bind(SecChests, "Trash item key", KeyboardShortcut.Empty,
@@ -1095,7 +1095,7 @@ namespace CysaRa
             QuickStackHotbar = Own(Config.Bind("9 - Crafting and inventory", "Quick-stack takes the hotbar", false,
                 "Quick stack also puts away matching items from your hotbar, the top row of your bag. On a server that controls player options, the server's value is used while you are connected."), false);
             RecyclingEnabled = Bind("9 - Crafting and inventory", "Recycling", false,
-                "Lets you break crafted items back down into part of their materials, with the recycle key, the recycle chest key or, with Recycle tab on, the Recycle tab at a crafting station. This is a server setting.");
+                "Lets you break crafted items back down into part of their materials, with the Recycle item key, the Recycle chest key or, with Recycle tab on, the Recycle tab at a crafting station. This is a server setting.");
             RestockFoodTo = Own(Config.Bind("9 - Crafting and inventory", "Restock food and meads to", 0,
                 "How many of each food and mead restock fills a stack to. 0 fills it to a full stack. On a server that controls player options, the server's value is used while you are connected."), 0);
         }

@@ -205,7 +205,7 @@ namespace CysaRa
                 "Device batteries on. Off hides the recipe, and fitted bellows stay on the ship but do nothing. This is a server " +
                 "setting.");
             RuneFan.Key = Config.Bind("10 - Sailing", "Rune bellows key", KeyboardShortcut.Empty,
-                "Press it while you steer a ship, or stand by a cart, with a Vindbelgr to start or stop it. It burns 1 unit a " +
+                "Press it while you steer or stand on a ship, or stand by a cart, with a Vindbelgr to start or stop it. It burns 1 unit a " +
                 "second from the battery in its power socket. With Contraptions and Grab and glue on and no such ship or cart at hand, it runs the nearest contraption instead. Needs Rune bellows, Dvergr rune devices and Device batteries. Empty turns the key off.");
             // The carried powers add cost on top of the bellows' own 1 unit a second. This entry
             // only switches the blast; it is read together with Rune bellows, whose key starts and

@@ -206,7 +206,7 @@ namespace CysaRa
                 + "thing away in a radius or your zone, reset makes your zone fresh again, and places sets "
                 + "dungeons and camps down again. Graves always stay; player builds, tames and owned items are kept "
                 + "unless you add builds. Anything that changes the world shows a preview first and needs "
-                + "cysara world confirm, and the world is saved with a backup right before. cysara "
+                + "cysara world confirm, and unless you add nobackup the world is saved with a backup right before. cysara "
                 + "world undo puts back what the last remove took. Admins only. This is a server setting.");
             // This watch is separate from World tools. The description lets fix, confirm and undo
             // work with only this one on.
@@ -368,7 +368,7 @@ namespace CysaRa
             // against the Elder's. The same number therefore means a different height for each
             // boss.
             Content.Audulfr.Size = Range(SecWorld, "Audulfr size", 1.5f, 0.5f, 3f,
-                "Scales Auðúlfr and his reach with him. 1 is a man's height; the 1.5 he starts at is half again "
+                "Scales Auðúlfr, and his reach with him above 1 (below 1 it stays as at 1). 1 is a man's height; the 1.5 he starts at is half again "
                 + "a man's size, so he looks down on you without filling the road. Needs Audulfr boss or All CysaRa bosses on. This is "
                 + "a server setting.");
             // The choice list must stay identical to Resists and to the Hallow lists.

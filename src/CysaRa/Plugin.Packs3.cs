@@ -265,7 +265,7 @@ namespace CysaRa
             CysaRa.Content.Blacksmithing.Enabled = Bind(SecWorld, "Blacksmithing skill", false,
                 "Adds the Blacksmithing skill: crafting and repairing raise it, gear you make carries your skill in it, and repairs cost less as it grows when Repair cost and Blacksmithing repair discount at skill 100 are above 0. This is a server setting.");
             CysaRa.Content.Blacksmithing.DurabilityAt100 = Range(SecWorld, "Blacksmithing durability at skill 100", 0, 0, 200,
-                "How much more durability, in percent, gear made at Blacksmithing 100 has; less skill gives a share of it. 0 adds none. Needs Blacksmithing skill. This is a server setting.");
+                "How much more durability, in percent, gear made at Blacksmithing 100 has; less skill gives a share of it, and items named in Items left out of durability changes or Items that burn out get none. 0 adds none. Needs Blacksmithing skill. This is a server setting.");
             CysaRa.Content.Blacksmithing.RepairDiscountAt100 = Range(SecWorld, "Blacksmithing repair discount at skill 100", 0, 0, 100,
                 "How much less, in percent, a repair costs at Blacksmithing 100; less skill gives a share of it. 0 takes nothing off. Needs Blacksmithing skill and Repair cost above 0. This is a server setting.");
         }
@@ -311,7 +311,7 @@ namespace CysaRa
         private void BindPackBokr()
         {
             CysaRa.Content.Bokr.Enabled = Bind("0 - Features", "Bokr boss", false,
-                "Adds Bokr, a Fuling berserker boss with his own altar, body and maul, who drops black metal, needles, tar, linen thread and a totem. This is a server setting.");
+                "Adds Bokr, a Fuling berserker boss with his own altar, body and maul, who drops black metal, needles, tar, linen thread, two totems and a berserker trophy, and for each player his own trophy and a ledger page. This is a server setting.");
             CysaRa.Content.Bokr.Health = Range(SecWorld, "Bokr health", 20000f, 10f, 200000f,
                 "How much health Bokr has. With more players nearby he takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Bokr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Bokr.Damage = Range(SecWorld, "Bokr damage", 150f, 1f, 2000f,
@@ -349,7 +349,7 @@ namespace CysaRa
             CysaRa.Content.BokrPowers.TribeRest = Range(SecWorld, "Bokr tribe call seconds", 45f, 10f, 300f,
                 "How many seconds Bokr waits between calls to his tribe. Needs Bokr boss or All CysaRa bosses, Bokr stages and Bokr calls his tribe. This is a server setting.");
             CysaRa.Content.BokrPowers.Shield = Bind(SecWorld, "Bokr shamans shield him", false,
-                "Bokr's shamans put a shield on him that has to be broken before he can be hurt again; after it breaks he waits a while before another goes up. Needs Bokr boss or All CysaRa bosses, Bokr stages and Bokr calls his tribe. This is a server setting.");
+                "Bokr's shamans put a shield on him that takes the damage dealt to him until it breaks or the last shaman near him falls; after it comes down he waits a while before another goes up. Needs Bokr boss or All CysaRa bosses, Bokr stages and Bokr calls his tribe. This is a server setting.");
             CysaRa.Content.BokrPowers.ShieldStrength = Range(SecWorld, "Bokr shield strength", 1500f, 50f, 50000f,
                 "How much damage the shaman's shield on Bokr takes before it breaks. Needs Bokr boss or All CysaRa bosses, Bokr stages, Bokr calls his tribe and Bokr shamans shield him. This is a server setting.");
             CysaRa.Content.BokrPowers.Eats = Bind(SecWorld, "Bokr eats his tribe", false,

@@ -499,7 +499,7 @@ namespace CysaRa
             CysaRa.Content.GreatTree.PerBoss = Range(SecWorld, "Great tree points per boss", 10, 0, 50,
                 "How many great tree points each of the game's bosses beaten gives. Needs Upgrade tree and Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.PerMidgardBoss = Range(SecWorld, "Great tree points per CysaRa boss", 3, 0, 20,
-                "How many great tree points each of CysaRa's own bosses beaten gives. Needs Upgrade tree and Great tree. This is a server setting.");
+                "How many great tree points Mosskin, Vordr, Gravejarl, Ulfarr, Bokr, Thogn, the Red One and Hraevengr each give every character within 60 metres of their fall, each boss once for each character. Needs Upgrade tree and Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.DeedsPerPoint = Range(SecWorld, "Great tree deeds per point", 2, 0, 50,
                 "How many deeds earn one great tree point. 0 gives no points for deeds. Needs Upgrade tree, Great tree, Deeds and Saga Book. This is a server setting.");
             CysaRa.Content.GreatTree.FloorsPerPoint = Range(SecWorld, "Great tree tower floors per point", 10, 0, 100,
@@ -699,7 +699,7 @@ namespace CysaRa
             CysaRa.Content.Hraevengr.Damage = Range(SecWorld, "Hraevengr damage", 110f, 1f, 2000f,
                 "How hard Hraevengr's blows land, before your armour. Needs Hraevengr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Hraevengr.Size = Range(SecWorld, "Hraevengr size", 1.5f, 0.5f, 3f,
-                "Scales Hraevengr and his reach with him. 1 is the size of the frame he is built on. Needs Hraevengr boss or All CysaRa bosses. This is a server setting.");
+                "Scales Hraevengr, and his reach with him above 1 (below 1 it stays as at 1). 1 is the size of the frame he is built on. Needs Hraevengr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Hraevengr.WeakTo = Choice(SecWorld, "Hraevengr weak to", "Spirit", kinds,
                 "Which kind of damage bites deeper into Hraevengr. None leaves him with no weakness, though Hraevengr shrugs off still holds. Needs Hraevengr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Hraevengr.Resists = Choice(SecWorld, "Hraevengr shrugs off", "Frost", kinds,
@@ -807,9 +807,9 @@ namespace CysaRa
         private void BindPackJarlsBench()
         {
             CysaRa.Content.JarlsBench.Enabled = Bind(SecCraft, "CysaRa stations", false,
-                "Adds Jarl's Bench and its four pillars, the runes, the enchanting table, the anvil and the altar. Once what it waits for is beaten, CysaRa's own recipes move off the game's tables onto it. Off hands them back. This is a server setting.");
+                "Adds Jarl's Bench and its four pillars, the runes, the enchanting table, the anvil and the altar. Once what it waits for is beaten, CysaRa's runes, altar offerings, legendaries, vault gear and some of its kit move off the game's tables onto it. Off hands them back. This is a server setting.");
             CysaRa.Content.JarlsBench.Needs = Bind(SecCraft, "CysaRa stations wait for", "none",
-                "The boss that must be beaten before Jarl's Bench can be built and takes CysaRa's recipes, by name such as Eikthyr or The Elder. none, or empty, needs nothing. Needs CysaRa stations. This is a server setting.");
+                "The boss that must be beaten before Jarl's Bench can be built and takes CysaRa's runes, altar offerings, legendaries, vault gear and some of its kit, by name such as Eikthyr or The Elder. none, or empty, needs nothing. Needs CysaRa stations. This is a server setting.");
             CysaRa.Content.JarlsBench.TakesBasics = Bind(SecCraft, "CysaRa stations take the basic kit", false,
                 "Jarl's Bench also takes the basic kit: the flashbang, the lantern, the backpack, the first taming rope, the rough and fine whetstones, the boar and wolf saddles, the mossheart and the recipes of Extra recipes enabled. Off leaves those where they are. Needs CysaRa stations. This is a server setting.");
         }
@@ -841,7 +841,7 @@ namespace CysaRa
             CysaRa.Content.LabelStation.Enabled = Bind(SecChests, "Label station", false,
                 "Adds the label station, whose drawers hold the labels the chests near it can be given. This is a server setting.");
             CysaRa.Content.LabelStation.Key = Config.Bind(SecChests, "Label station key", KeyboardShortcut.Empty,
-                "The key that gives the chest you look at a label from a label station near it. Needs Label station. Empty turns the key off.");
+                "The key that opens the label picker for the chest you look at, with the labels of the nearest label station within 50 m. Needs Label station. Empty turns the key off.");
         }
 
         /// <summary>Binds the ladder climb; "Comfortable ladders" is the key Hook gate names. Readers clamp the speed to 1 to 2.</summary>
@@ -958,7 +958,7 @@ namespace CysaRa
         private void BindPackLeapStones()
         {
             CysaRa.Content.LeapStones.Enabled = Bind(SecBuild, "Leap stones", false,
-                "Adds the leap stone, a stone you jump off, whose height you set by using it. This is a server setting.");
+                "Adds the leap stone, which throws a player or a cart standing on it up into the air, as high as you set by using it: 4, 8 or 12 m. This is a server setting.");
         }
 
         /// <summary>
@@ -986,7 +986,7 @@ namespace CysaRa
         private void BindPackLegendForms()
         {
             CysaRa.Content.LegendForms.TurnKey = Config.Bind(SecCombat, "Legendary turn key", new KeyboardShortcut(UnityEngine.KeyCode.Mouse2),
-                "The key that turns a legendary weapon to its other form, and, held, winds up its finisher. Empty turns the key off.");
+                "The key that turns a legendary weapon to its other form, and, held with a full charge, winds up its finisher; while Legendaries start dormant is on, the finisher only once the weapon has woken to its special. Empty turns the key off.");
         }
 
         /// <summary>

@@ -104,13 +104,13 @@ namespace CysaRa
                 new[] { "As made", "Progression", "Gentle", "Mighty", "Custom", CysaRa.Content.LegendHeirloom.Mode },
                 "How strong supporter legendaries hit. As made keeps them as they were made; Progression opens their strength as the world beats bosses and as each weapon is fed kills; Gentle is 60 percent, Mighty 150 percent, Custom takes Legendary custom strength, and Heirloom scales them to the best ordinary weapon of their skill you have carried, times Heirloom power. This is a server setting.");
             CysaRa.Content.LegendGrowth.Strength = Range(SecWorld, "Legendary custom strength", 100f, 25f, 300f,
-                "How strong supporter legendaries hit, in percent, when Legendary balance is Custom. 100 is as made. This is a server setting.");
+                "How strong supporter legendaries hit and block, their powers too, in percent, when Legendary balance is Custom. 100 is as made. This is a server setting.");
             CysaRa.Content.LegendGrowth.FinisherGrows = Bind(SecWorld, "Legendary finisher needs growth", false,
                 "A growing legendary's finisher opens only once the weapon has been fed the kills to the top of its road. While Legendaries start dormant is on, it opens with the special instead, whatever this says; with both off, the finisher is there from the start. This is a server setting.");
             CysaRa.Content.LegendGrowth.KeepsGrowing = Bind(SecWorld, "Legendaries keep growing", false,
                 "A legendary that has reached the top of its road keeps growing on a late road of its own, fed by more kills. This is a server setting.");
             CysaRa.Content.LegendGrowth.LateBonus = Range(SecWorld, "Legendary late growth percent", 10f, 1f, 25f,
-                "How much more a legendary hits at the end of its late road, in percent. Needs Legendaries keep growing. This is a server setting.");
+                "How much more a legendary's damage, block and worn armour are at the end of its late road, in percent. Needs Legendaries keep growing. This is a server setting.");
         }
 
         /// <summary>
@@ -358,7 +358,7 @@ namespace CysaRa
         private void BindPackMelbelioSparkleguard()
         {
             CysaRa.Content.MelbelioSparkleguard.LookKey = Config.Bind(SecWorld, "Sparkleguard look at me key", KeyboardShortcut.Empty,
-                "While you wear the Sparkleguard, press it to shout: foes near you turn on you and hit softer for a while. Empty leaves it unbound.");
+                "While you wear the Sparkleguard, press it to shout: foes near you turn on you and hit softer for a while; while Legendaries start dormant is on, only once it has woken. Empty leaves it unbound.");
         }
 
         /// <summary>Binds how long HUD messages stay; readers hold it to the game's 4 to 12 seconds.</summary>
@@ -633,18 +633,18 @@ namespace CysaRa
         private void BindPackOdinsAlfodr()
         {
             CysaRa.Content.OdinsAlfodr.RavensKey = Config.Bind(SecWorld, "Alfodr ravens key", KeyboardShortcut.Empty,
-                "While you wear the piece of Odin's Alfodr that holds the ravens, press it to fly or rest the ravens that mark nearby foes and what you hit. Empty leaves it unbound.");
+                "While you wear the piece of Odin's Alfodr that holds the ravens, press it to fly or rest the ravens that mark nearby foes and what you hit; while Legendaries start dormant is on, only once that piece has woken. Empty leaves it unbound.");
         }
 
         /// <summary>Binds Gungnir's gifts, each on its own key; they start unbound.</summary>
         private void BindPackOdinsGungnirGifts()
         {
             CysaRa.Content.OdinsGungnirGifts.EyeKey = Config.Bind(SecWorld, "Gungnir eye key", KeyboardShortcut.Empty,
-                "With Gungnir in hand, press it for Odin's Eye, which marks and slows foes near you. Empty leaves it unbound.");
+                "With Gungnir in hand, press it for Odin's Eye, which marks and slows foes near you; while Legendaries start dormant is on, only once it has woken as far as its secondary. Empty leaves it unbound.");
             CysaRa.Content.OdinsGungnirGifts.CallKey = Config.Bind(SecWorld, "Gungnir call key", KeyboardShortcut.Empty,
-                "With Gungnir in hand, press it to call warriors to fight beside you for a while. Empty leaves it unbound.");
+                "With Gungnir in hand, press it to call warriors to fight beside you for a while; while Legendaries start dormant is on, only once it has woken as far as its area stage. Empty leaves it unbound.");
             CysaRa.Content.OdinsGungnirGifts.StormKey = Config.Bind(SecWorld, "Gungnir storm key", KeyboardShortcut.Empty,
-                "With Gungnir in hand, press it for Ragnarok, waves of lightning round you. Empty leaves it unbound.");
+                "With Gungnir in hand, press it for Ragnarok, waves of lightning round where you stand; while Legendaries start dormant is on, only once it has woken to its special. Empty leaves it unbound.");
         }
 
         /// <summary>Binds the keys held to write a weapon's name in lights; they start unbound.</summary>
@@ -728,7 +728,7 @@ namespace CysaRa
         private void BindPackPassivePowers()
         {
             CysaRa.Content.PassivePowers.Enabled = Bind(SecWorld, "Passive boss powers", false,
-                "The guardian power you have earned is worn all the time as a weakened copy whenever the real power is not running. This is a server setting.");
+                "The guardian power you have earned is worn all the time as a weakened copy whenever the real power is not running. While this is on, the power key is refused unless Passive boss power burst is on. This is a server setting.");
             CysaRa.Content.PassivePowers.Strength = Range(SecWorld, "Passive boss power strength", 0.25f, 0.05f, 1f,
                 "How much of the real power's numbers a passive power keeps: 0.25 is a quarter, 1 all of it. Needs Passive boss powers. This is a server setting.");
             CysaRa.Content.PassivePowers.Burst = Bind(SecWorld, "Passive boss power burst", false,

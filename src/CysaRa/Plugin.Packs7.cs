@@ -479,7 +479,7 @@ namespace CysaRa
             CysaRa.Content.Ulfarr.Damage = Range(SecWorld, "Ulfarr damage", 110f, 1f, 2000f,
                 "How hard Ulfarr's claws land before your armour; his other attacks are worked out from this one number. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.Ulfarr.Size = Range(SecWorld, "Ulfarr size", 1.5f, 0.5f, 3f,
-                "Scales Ulfarr and his reach with him; 1 is a Fenring's height. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
+                "Scales Ulfarr, and his reach with him once he is well above 1; his reach never shrinks below what it is at 1, a Fenring's height. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.Ulfarr.WeakTo = Choice(SecWorld, "Ulfarr weak to", "Fire",
                 new[] { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" },
                 "Which kind of damage bites deeper into Ulfarr. None leaves him with no weakness, though Ulfarr shrugs off still holds. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
@@ -830,13 +830,13 @@ namespace CysaRa
         private void BindPackWeaponStances()
         {
             CysaRa.Content.WeaponStances.Enabled = Bind(SecCombat, CysaRa.Content.WeaponStances.SettingName, false,
-                "A one-handed weapon of a fitting skill can be held in both hands, and a two-handed one in one, chosen with the stance key and remembered for each weapon; a stowed shield is carried on the back. Off: weapons are held as made. This is a server setting.");
+                "A one-handed weapon of a fitting skill can be held in both hands, and with Two handed weapons in one hand on a two-handed one in one, chosen with the stance key and remembered for each weapon; a stowed shield is carried on the back. Off: weapons are held as made. This is a server setting.");
             CysaRa.Content.WeaponStances.TwoHandDamage = Range(SecCombat, "Two hand grip damage", 1.5f,
                 CysaRa.Content.WeaponStances.Least, CysaRa.Content.WeaponStances.Most,
                 "The damage of a one-handed weapon held in both hands, as a multiplier. Needs Weapon stances. This is a server setting.");
             CysaRa.Content.WeaponStances.OneHandDamage = Range(SecCombat, "One hand grip damage", 0.75f,
                 CysaRa.Content.WeaponStances.Least, CysaRa.Content.WeaponStances.Most,
-                "The damage of a two-handed weapon held in one hand, as a multiplier. Needs Weapon stances. This is a server setting.");
+                "The damage of a two-handed weapon held in one hand, as a multiplier. Needs Weapon stances and Two handed weapons in one hand. This is a server setting.");
             CysaRa.Content.WeaponStances.Key = Config.Bind(SecCombat, "Weapon stance key", KeyboardShortcut.Empty,
                 "Press it with a weapon in hand to change the grip it is held in. Empty changes no grip. Needs Weapon stances.");
         }

@@ -465,7 +465,7 @@ namespace CysaRa
             AdminChangeLog = Bind(SecWorld, "Admin change log", false,
                 "Keeps a log of every setting admins change from the admin panel. This is a server setting.");
             AdminDevcommands = Bind(SecWorld, "Admin devcommands", false,
-                "Lets admins turn on devcommands on this server. This is a server setting.");
+                "Lets admins use CysaRa's own admin commands: the admin panel's added commands and aliases, and the commands the server runs for them. The host of a world may always use them. This is a server setting.");
             AdminCommandsOff = Bind(SecWorld, "Admin commands off", "",
                 "Console commands, apart by commas or spaces, that admin tools never run here. This is a server setting.");
             AdminCommandsOnJoin = Config.Bind(SecWorld, "Admin commands on join", "",
@@ -558,7 +558,7 @@ namespace CysaRa
                 "How many metres one press of the ground higher or lower key moves the height (0.01 to 2).",
                 new AcceptableValueRange<float>(0.01f, 2f)));
             ExcavationMaxSize = Range(SecBuild, "Excavation max size", 100f, 4f, 100f,
-                "The biggest room, in metres across, the excavation window can dig out at once (4 to 100). Needs Excavation. This is a server setting.");
+                "The most, in metres, a shape from the excavation window may be long or wide, dug or raised (4 to 100). Needs Excavation. This is a server setting.");
             ExcavationMaxDepth = Range(SecBuild, "Excavation max depth", 8f, 8f, 30f,
                 "The deepest, in metres, the excavation window can dig, and the highest it can raise a mound, hill, dome, terrace or ramp (8 to 30), though the ground never moves further than Terrain height limit allows. Needs Excavation. This is a server setting.");
             TerrainHeightLimit = Bind(SecBuild, "Terrain height limit", 0f,
@@ -700,7 +700,7 @@ namespace CysaRa
             TreeReplantChance = Bind(SecCraft, "Tree replant chance", 100,
                 "The chance, in percent, that a felled tree leaves a sapling that grows again, when Felled trees replant themselves is on. This is a server setting.");
             TreeReplantTrigger = Bind(SecCraft, "Tree replant trigger", "",
-                "When the sapling is planted: When the tree falls, or When the stump is cleared. Anything else plants one at each. Where trees leave no stump, whatever the choice, it is planted at the fall. Needs Felled trees replant themselves. This is a server setting.");
+                "When the sapling is planted: When the tree falls, or When the stump is cleared. Anything else plants one at each. With Tree stumps set to No stump, whatever the choice, it is planted at the fall. Needs Felled trees replant themselves. This is a server setting.");
             TreeReplantDelayMinutes = Bind(SecCraft, "Tree replant delay minutes", 0,
                 "How many minutes a replanted sapling waits before it starts to grow. 0 lets it grow at once. Needs Felled trees replant themselves. This is a server setting.");
             ExtraRecipesEnabled = Bind(SecCraft, "Extra recipes enabled", false,

@@ -78,11 +78,11 @@ namespace CysaRa
             // Minutes per item range from 0.5 to 1440, and 1440 is 24 × 60, one whole day. With
             // the default of 30 minutes and a capacity of 10, a tar collector fills in 300 game
             // minutes, five game hours.
-            CysaRa.Content.Collectors.TarMinutes = Range(SecCraft, "Tar collector minutes", 30f, 0.5f, 1440f, "How many minutes of game time the Tar collector takes to gather one tar. Needs Tar collector. This is a server setting.");
+            CysaRa.Content.Collectors.TarMinutes = Range(SecCraft, "Tar collector minutes", 30f, 0.5f, 1440f, "How many real minutes of the world's running time the Tar collector takes to gather one tar, counted even while nobody is near. Needs Tar collector. This is a server setting.");
             // With the defaults, 20 × 10 = 200 game minutes to fill, before the season changes the
             // pace.
-            CysaRa.Content.Collectors.FeatherMinutes = Range(SecCraft, "Feather collector minutes", 20f, 0.5f, 1440f, "How many minutes of game time the Feather collector takes to gather one feather, before the season changes it. Needs Feather collector. This is a server setting.");
-            CysaRa.Content.Collectors.GuckMinutes = Range(SecCraft, "Guck collector minutes", 30f, 0.5f, 1440f, "How many minutes of game time the Guck collector takes to gather one guck. Needs Guck collector. This is a server setting.");
+            CysaRa.Content.Collectors.FeatherMinutes = Range(SecCraft, "Feather collector minutes", 20f, 0.5f, 1440f, "How many real minutes of the world's running time the Feather collector takes to gather one feather, counted even while nobody is near, before the season changes it. Needs Feather collector. This is a server setting.");
+            CysaRa.Content.Collectors.GuckMinutes = Range(SecCraft, "Guck collector minutes", 30f, 0.5f, 1440f, "How many real minutes of the world's running time the Guck collector takes to gather one guck, counted even while nobody is near. Needs Guck collector. This is a server setting.");
             // An int from 1 to 100, so a collector always holds at least one item.
             CysaRa.Content.Collectors.Capacity = Range(SecCraft, "Collector capacity", 10, 1, 100, "How much a Tar, Feather or Guck collector holds before it is full and waits to be emptied, by you or, with Collectors fill a chest beside them on, into a chest beside it. This is a server setting.");
             CysaRa.Content.Collectors.FillChests = Bind(SecCraft, "Collectors fill a chest beside them", false, "A Tar, Feather or Guck collector puts what it gathers straight into a chest within 2.5 metres of it, or what Station chest range gives collector, as long as nobody has that chest open and it has room. Only when no chest beside it can take more does the collector fill up and wait. Private and locked chests, and chests on carts or ships, are left alone. This is a server setting.");

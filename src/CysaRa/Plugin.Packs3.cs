@@ -149,10 +149,10 @@ namespace CysaRa
         private void BindPackArmourPaint()
         {
             CysaRa.Content.ArmourPaint.Enabled = Bind(SecCombat, "Armour painting", false,
-                "Worn armour and shields can be painted with a main colour, an accent and a pattern that every player sees. Off: armour keeps its own colours, as in the game. This is a server setting.");
+                "Helmets, chest and leg pieces, capes and shields in your bag can be painted at an armour paint table with a main colour, an accent and a pattern that every player sees while they are worn. Off: armour keeps its own colours, as in the game. This is a server setting.");
             CysaRa.Content.ArmourPaint.Cost = Choice(SecCombat, "Armour painting cost", "Free",
                 new[] { "Free", "Raspberries", "Blueberries", "Resin", "Coal", "Guck" },
-                "What one coat of paint costs, on a worn piece of armour or shield and on each built piece painted with Building painting: nothing, or one of the item named. This is a server setting.");
+                "What one coat of paint costs, on a piece of armour or shield at the armour paint table and on each built piece painted with Building painting: nothing, or one of the item named. This is a server setting.");
             CysaRa.Content.ArmourPaint.Key = Config.Bind(SecCombat, "Paint key", KeyboardShortcut.Empty,
                 "Hold it while you open the build menu on a built piece to paint the piece instead, when Building painting is on. Empty turns the key off.");
         }
@@ -216,9 +216,9 @@ namespace CysaRa
         private void BindPackAutoPinToggle()
         {
             CysaRa.Content.AutoPinToggle.Button = Config.Bind(SecQoL, "Auto pin button on the big map", false,
-                "Shows a button on the big map that hides the automatic pins and brings them back. Needs Auto map pins or Mark ore on your map.");
+                "Shows a button on the big map that hides the automatic berry, mushroom, thistle, beehive, deposit and ore pins and brings them back; dungeon, portal and ship pins stay. Needs Auto map pins or Mark ore on your map.");
             CysaRa.Content.AutoPinToggle.Key = Config.Bind(SecQoL, "Auto pin hide key", KeyboardShortcut.Empty,
-                "Press it to hide the automatic pins on the map, and again to bring them back. Empty turns the key off.");
+                "Press it to hide the automatic berry, mushroom, thistle, beehive, deposit and ore pins on the map, and again to bring them back; dungeon, portal and ship pins stay. Empty turns the key off.");
         }
 
         /// <summary>

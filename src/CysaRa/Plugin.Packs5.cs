@@ -424,7 +424,7 @@ namespace CysaRa
         private void BindPackMosskin()
         {
             CysaRa.Content.Mosskin.Enabled = Bind("0 - Features", "Mosskin boss", false,
-                "Adds Mosskin, a boss built on the troll with his own body, weapons and drops: a Mossheart put into the Moss Ring raises him, and he walks in to the stone. Off adds nothing unless All CysaRa bosses is on. This is a server setting.");
+                "Adds Mosskin, a boss built on the troll with his own body, weapons and drops: once Eikthyr has fallen, a Mossheart put into the Moss Ring raises him, and he walks in to the stone. Off adds nothing unless All CysaRa bosses is on. This is a server setting.");
             CysaRa.Content.Mosskin.Health = Range(SecWorld, "Mosskin health", 5000f, 10f, 100000f,
                 "How much health Mosskin has. With more players nearby it takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Mosskin.Damage = Range(SecWorld, "Mosskin damage", 90f, 1f, 2000f,
@@ -563,7 +563,7 @@ namespace CysaRa
             CysaRa.Content.MountGuard.FightBack = Bind(SecPlayer, "Mounts fight for their rider", false,
                 "A ridden mount bites the nearest foe in front of it or what last struck you, and keeps guarding you for a while after the ride. Needs Mounts. This is a server setting.");
             CysaRa.Content.MountGuard.Perks = Bind(SecPlayer, "Mount perks", false,
-                "Each kind of mount gets a perk of its own, such as a wolf healing from its bites or a heavy hide softening blows. Needs Mounts. This is a server setting.");
+                "Wolf, boar, deer and troll mounts and heavy ones such as the lox each get a perk of their own, such as a wolf healing from its bites or a heavy hide softening blows; other mounts, such as horses and dragons, get none. Needs Mounts. This is a server setting.");
         }
 
         /// <summary>
@@ -941,7 +941,7 @@ namespace CysaRa
         private void BindPackQueuedWeaponChanges()
         {
             CysaRa.Content.QueuedWeaponChanges.Enabled = Bind(SecCombat, "Queue weapon changes", false,
-                "A weapon change pressed while you are still finishing a swing is remembered and done when the attack ends, instead of being ignored. This is a server setting.");
+                "A weapon change pressed while you are still finishing a swing is remembered and done when the attack ends, instead of being ignored, if the attack ends within Queue weapon changes seconds of the press. This is a server setting.");
             CysaRa.Content.QueuedWeaponChanges.Window = Range(SecCombat, "Queue weapon changes seconds", 1f, 0.1f, 5f,
                 "How long, in seconds, a weapon change pressed during an attack is remembered. Needs Queue weapon changes. This is a server setting.");
         }

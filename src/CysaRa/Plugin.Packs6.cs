@@ -169,7 +169,7 @@ namespace CysaRa
         private void BindPackSeaOre()
         {
             CysaRa.Content.SeaOre.Enabled = Bind("10 - Sailing", "Underwater ore", false,
-                "Ore lies at spots on the sea floor, its kind set by how deep the water is, and comes back some days after it is taken. Needs Underwater world. This is a server setting.");
+                "Ore lies at spots on the sea floor, its kind set by how deep the water is, each kind once its boss has fallen (Eikthyr for copper and tin, the Elder for iron, Moder for silver), and comes back some days after it is taken. Needs Underwater world. This is a server setting.");
         }
 
         /// <summary>
@@ -486,7 +486,7 @@ namespace CysaRa
             CysaRa.Content.Sieges.CheckMinutes = Range(SecCombat, "Siege check minutes", 0, 0, 240,
                 "Every this many minutes the game rolls whether a raid comes. 0 keeps the game's own interval. Needs Upgraded sieges. This is a server setting.");
             CysaRa.Content.Sieges.Chance = Range(SecCombat, "Siege chance", 1f, 0f, 5f,
-                "The chance of a raid at each roll, as a multiplier on the game's own chance, held to at most 100 percent. 0 brings none. Needs Upgraded sieges. This is a server setting.");
+                "The chance of a raid at each roll, as a multiplier on the game's own chance, held to at most 100 percent. 0 brings none at the rolls; raids with a timer of their own, such as the equinox and Yule of Seasonal sieges or timed ones in the Siege book, keep their own chance. Needs Upgraded sieges. This is a server setting.");
             CysaRa.Content.Sieges.WarningSeconds = Range(SecCombat, "Siege warning seconds", 0, 0, 120,
                 "How many seconds of warning come before a raid the game rolls, added before the fight so the fighting time stays the same. 0 gives no extra warning. Needs Upgraded sieges. This is a server setting.");
             CysaRa.Content.Sieges.Book = Bind(SecCombat, "Siege book", false,

@@ -950,7 +950,7 @@ namespace CysaRa
         private void BindPackWornPaths()
         {
             CysaRa.Content.WornPaths.Enabled = Bind(SecWorld, "Worn paths", false,
-                "Ground walked often enough wears into a path, deeper the more feet go over it, and the server keeps it for the world. It never touches water, the Ashlands or ground already cultivated or paved. This is a server setting.");
+                "Ground walked often enough wears into a path painted on the ground, plainer and wider the more feet go over it, and the server keeps it for the world. It never touches water, the Ashlands or ground already cultivated or paved. This is a server setting.");
             CysaRa.Content.WornPaths.Speed = Range(SecWorld, "Worn paths speed", 1f, 0.1f, 10f,
                 "How fast walked ground wears into a path, as a multiplier: 1 is as made. Needs Worn paths. This is a server setting.");
             CysaRa.Content.WornPaths.Cap = Bind(SecWorld, "Worn paths most patches", 2000,

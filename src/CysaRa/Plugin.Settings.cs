@@ -662,7 +662,7 @@ namespace CysaRa
             BuildCameraKey = Config.Bind(SecBuild, "Build camera key", KeyboardShortcut.Empty,
                 "The key that switches the build camera on and off, when Build camera is on. Empty turns the key off.");
             HudLayoutSnap = Config.Bind(SecBuild, "HUD layout snap", false,
-                "Parts of the HUD snap to each other's edges and to guide lines while you move them in the HUD layout editor.");
+                "Parts of the HUD snap to the screen's edges and middle, and to the edges and middles of the two parts nearest them, while you move them in the HUD layout editor.");
             TurnLeftKey = Config.Bind(SecBuild, "Turn left key", KeyboardShortcut.Empty,
                 "The key that turns the piece in your hand one step to the left, when Free rotation enabled is on. Empty turns the key off.");
             TurnRightKey = Config.Bind(SecBuild, "Turn right key", KeyboardShortcut.Empty,
@@ -754,7 +754,7 @@ namespace CysaRa
             PlantGrowTimeMultiplier = Bind(SecCraft, "Plant grow time multiplier", 1f,
                 "Multiplies how long every crop and sapling takes to grow, and berry bushes and other pickables to grow back: 0.5 grows them twice as fast. 1 is the game's own. This is a server setting.");
             BeehiveCropBoost = Bind(SecCraft, "Beehives speed up crops", 0f,
-                "Makes healthy crops near a beehive grow this much faster: 0.5 is half as fast again. 0 adds nothing. This is a server setting.");
+                "Makes healthy crops and saplings within Beehive pollination range of a beehive grow this much faster: 0.5 is half as fast again, and alone or together with Rain crop boost at most twice as fast. 0 adds nothing. This is a server setting.");
             BeehivePollinationRange = Bind(SecCraft, "Beehive pollination range", 10f,
                 "How far, in metres, a beehive speeds up crops around it, when Beehives speed up crops is above 0. This is a server setting.");
             ShowBeehivePollinationRange = Own(Config.Bind(SecCraft, "Show beehive pollination range", false,
@@ -1060,7 +1060,7 @@ namespace CysaRa
             Transmog = Bind("9 - Crafting and inventory", "Transmog", false,
                 "Lets you make your gear look like another piece with the transmog key, keeping its stats. This is a server setting.");
             TransmogOnlyForAllies = Bind("9 - Crafting and inventory", "Transmog only for allies", false,
-                "Only your allies see your transmogged look; everyone else sees the gear you really wear. Needs Transmog. This is a server setting.");
+                "Only players in your party or guild, with Parties or Guilds on, see your transmogged look; everyone else sees the gear you really wear. Needs Transmog. This is a server setting.");
             WeaponTransmog = Bind("9 - Crafting and inventory", "Weapon transmog", false,
                 "Transmog also works on weapons, bows, shields and torches held in hand. Needs Transmog. This is a server setting.");
             EquipmentAndQuickSlotsAllowed = Bind("9 - Crafting and inventory", "Equipment and quick slots allowed", false,
@@ -1131,7 +1131,7 @@ namespace CysaRa
             ReinforcedChestEnabled = Bind("0 - Features", "Reinforced chest", false,
                 "Adds the reinforced chest, a bigger chest made with iron. This is a server setting.");
             TamingRopesEnabled = Bind("0 - Features", "Taming ropes", false,
-                "Adds the first taming rope, thrown on a wild creature to calm it for a while and take off part of its taming time; the other tiers need Taming rope tiers. This is a server setting.");
+                "Adds the first taming rope, used on a wild creature within 6 metres to calm it for a while and take off part of its taming time; the other tiers need Taming rope tiers. This is a server setting.");
         }
 
         private void BindSettingsDiscord()

@@ -376,7 +376,7 @@ namespace CysaRa
         private void BindPackBoneMeal()
         {
             CysaRa.Content.BoneMeal.Enabled = Bind(SecCraft, "Bone meal fertilizer", false,
-                "Using bone fragments on a crop that is less than half grown spends two of them and brings its harvest a quarter of its grow time nearer. This is a server setting.");
+                "Using bone fragments from the hotbar on a crop or sapling that is less than half grown spends two of them and moves it a quarter of its grow time nearer to grown. This is a server setting.");
         }
 
         /// <summary>Binds the boss loot chest, the key the boss pilots name.</summary>
@@ -410,7 +410,7 @@ namespace CysaRa
             CysaRa.Content.BossDirector.Deaths = Bind(SecWorld, "Cinematic boss deaths", false,
                 "The fall of one of CysaRa's own bosses is played as a scene to the players within 100 metres of him, further with a bigger Boss arena size. Needs Cinematic boss fights. This is a server setting.");
             CysaRa.Content.BossDirector.SlowMotion = Bind(SecWorld, "Cinematic slow motion", false,
-                "The great moments of a fight with one of CysaRa's bosses play in slow motion, unless you skip boss cutscenes. Needs Cinematic boss fights. This is a server setting.");
+                "The opening and the fall of a fight with one of CysaRa's bosses play in slow motion, unless you skip boss cutscenes. Needs Cinematic boss fights, and Cinematic boss intro or Cinematic boss deaths. This is a server setting.");
             CysaRa.Content.BossDirector.ArenaHealing = Range(SecWorld, "Cinematic arena healing", 1f, 0f, 5f,
                 "How much of his health, in percent, one of CysaRa's bosses heals each second once the players near his arena have stayed out of it for six seconds; with no player within 70 metres of the ring he heals none. 0 heals nothing. Needs Cinematic boss fights and Cinematic boss arena. This is a server setting.");
             CysaRa.Content.BossDirector.SuperDamage = Range(SecWorld, "Cinematic boss super move damage", 1f, 0.1f, 5f,
@@ -453,7 +453,7 @@ namespace CysaRa
             CysaRa.Content.BossRewards.Trophies = Bind(SecWorld, "Boss trophies", false,
                 "The mod's bosses leave a trophy for every player near the kill. This is a server setting.");
             CysaRa.Content.BossRewards.Powers = Bind(SecWorld, "Boss trophy powers", false,
-                "The trophies of the mod's bosses, Auðúlfr's aside, each carry a timed power, taken like a Forsaken power from an item stand a player built with the trophy on it; the game's bosses' trophies do that only with Forsaken power stands on. This is a server setting.");
+                "The trophies of the mod's bosses, Auðúlfr's and the Hallow King's aside, each carry a timed power, taken like a Forsaken power from an item stand a player built with the trophy on it; the game's bosses' trophies do that only with Forsaken power stands on. This is a server setting.");
             CysaRa.Content.BossRewards.Marks = Bind(SecWorld, "Boss marks", false,
                 "Mosskin, Vordr, Gravejarl, Ulfarr, Bokr, Thogn, the Red One and Hraevengr each give every player within 60 metres of their fall a lasting mark, kept by the server for each world, and the marks add up to a small bonus. This is a server setting.");
             CysaRa.Content.BossRewards.GameMarks = Bind(SecWorld, "Boss marks from the game's bosses", false,

@@ -592,7 +592,7 @@ namespace CysaRa
             CysaRa.Content.SkillTuning.RanchingTames = Range(SecPlayer, "Ranching skill tame growth strength", 1f, 0f, 3f,
                 "How strong the Ranching skill's help to tames is: with a rancher near, tames raise their own skills faster by this much. 1 is as made, 0 turns it off, 3 is the most. Needs Ranching skill and Tame skills. This is a server setting.");
             CysaRa.Content.SkillTuning.Lumberjacking = Range(SecPlayer, "Lumberjacking skill strength", 1f, 0f, 3f,
-                "How strong the Lumberjacking skill's effects are, as a multiplier on each of its effect settings and on how much less wood builder companions leave in chests while Builders load kilns is on. 1 is as made, 0 turns them off but for the faster growth of saplings from felled trees, 3 is the most. Needs Lumberjacking. This is a server setting.");
+                "How strong the Lumberjacking skill's effects are, as a multiplier on each of its effect settings and on how much less wood builder companions leave in chests while Builders load kilns is on. 1 is as made, 0 turns them off but for the faster growth of saplings replanted from felled trees, which needs Farming skill, 3 is the most. Needs Lumberjacking. This is a server setting.");
             CysaRa.Content.SkillTuning.LumberjackingChop = Range(SecPlayer, "Lumberjacking skill chop strength", 1f, 0f, 3f,
                 "How strong the Lumberjacking skill's harder chops are: at skill 100 and 1, you hit trees half again as hard. 1 is as made, 0 turns it off, 3 is the most. Needs Lumberjacking. This is a server setting.");
             CysaRa.Content.SkillTuning.LumberjackingYield = Range(SecPlayer, "Lumberjacking skill yield strength", 1f, 0f, 3f,

@@ -209,7 +209,7 @@ namespace CysaRa
         private void BindPackSwimHop()
         {
             CysaRa.Content.SwimHop.Enabled = Bind(SecPlayer, "Hop out of water", false,
-                "Jump while swimming leaps you onto the nearest ledge within reach, like a dock or a hull, farther and for less stamina as your swim skill grows. Off: the jump key does nothing in water, as in the game. This is a server setting.");
+                "Jump while swimming leaps you onto the nearest ledge just ahead of where you look, like a dock or a hull, reaching higher and costing less stamina as your swim skill grows. Off: the jump key does nothing in water, as in the game. This is a server setting.");
         }
 
         /// <summary>

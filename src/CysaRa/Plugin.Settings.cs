@@ -730,7 +730,7 @@ namespace CysaRa
             ForgeChanceMultiplier = Range(SecCraft, "Forge chance multiplier", 1f, 0.1f, 1f,
                 "Multiplies the chance an upgrade at the Forge of Potential succeeds (0.1 to 1). 1 is as made. This is a server setting.");
             CraftingQueueAmount = Range(SecCraft, "Crafting queue amount", 1, 1, 100,
-                "How many crafts you can queue at a station with one press (1 to 100). 1 is the game's own. This is a server setting.");
+                "How many of an item one press of Craft makes, one after another (1 to 100), unless an amount above 1 is picked on the crafting window itself; upgrades are made one at a time. 1 is the game's own. This is a server setting.");
             ToolsNeverWearOut = Bind(SecCraft, "Tools never wear out", false,
                 "The building tools (the hammer, hoe and cultivator) never lose durability. This is a server setting.");
             ToolsCostNoStamina = Bind(SecCraft, "Tools cost no stamina", false,
@@ -774,11 +774,11 @@ namespace CysaRa
             ExtraCropBiomes = Bind(SecCraft, "Extra crop biomes", "",
                 "Biomes, apart by commas, where every crop may also be planted and grow, on top of its own. Empty adds none. This is a server setting.");
             EnchantRerollKey = Config.Bind(SecCraft, "Enchant reroll key", KeyboardShortcut.Empty,
-                "The key that picks reroll on the enchanting table, as its button does; the reroll still waits for the confirm button, and pressing it again clears the pick. Needs Enchanting. Empty turns the key off.");
+                "The key that picks reroll on the enchanting table, as its button does; the reroll still waits for the confirm button, and pressing it again clears the pick. Needs Enchanting and Loot rarity. Empty turns the key off.");
             EnchantRaiseKey = Config.Bind(SecCraft, "Enchant raise key", KeyboardShortcut.Empty,
-                "The key that picks raise on the enchanting table, as its button does; the raise still waits for the confirm button, and pressing it again clears the pick. Needs Enchanting. Empty turns the key off.");
+                "The key that picks raise on the enchanting table, as its button does; the raise still waits for the confirm button, and pressing it again clears the pick. Needs Enchanting and Loot rarity. Empty turns the key off.");
             EnchantCleanseKey = Config.Bind(SecCraft, "Enchant cleanse key", KeyboardShortcut.Empty,
-                "The key that picks cleanse on the enchanting table, as its button does; the cleanse still waits for the confirm button, and pressing it again clears the pick. Needs Enchanting and a Loot rarity curse chance above 0. Empty turns the key off.");
+                "The key that picks cleanse on the enchanting table, as its button does; the cleanse still waits for the confirm button, and pressing it again clears the pick. Needs Enchanting, Loot rarity and a Loot rarity curse chance above 0. Empty turns the key off.");
             EnchantFocusKey = Config.Bind(SecCraft, "Enchant focus key", KeyboardShortcut.Empty,
                 "The key that picks focus on the enchanting table, as its button does; the focus still waits for the confirm button, and pressing it again clears the pick. Needs Enchanting, Focus runes, Loot rarity and Spell marks. Empty turns the key off.");
             ObliteratorYieldMultiplier = Range(SecCraft, "Obliterator yield multiplier", 1, 1, 10,
@@ -1119,7 +1119,7 @@ namespace CysaRa
             ExcavationEnabled = Bind("0 - Features", "Excavation", false,
                 "Lets players reshape the ground with a pickaxe in hand, using the excavation key: dig a pit, trench or room, or raise a mound, ramp or stairs. This is a server setting.");
             FlashbangsEnabled = Bind("0 - Features", "Flashbangs", false,
-                "Adds flashbangs, thrown bombs whose burst blinds the players near it that nothing shields from it, those looking at it most, and, for the seconds Flashbang daze sets, dazes the untamed creatures near it. Off takes their recipes away. This is a server setting.");
+                "Adds flashbangs, thrown bombs whose burst blinds the players near it that nothing shields from it, those looking at it most, and, for the seconds Flashbang daze sets, dazes the untamed creatures near it, bosses only with Flashbang daze bosses on. Off takes their recipes away. This is a server setting.");
             GlassAndRoundPiecesEnabled = Bind("0 - Features", "Glass and round pieces", false,
                 "Adds glass and round building pieces to the hammer. This is a server setting.");
             DvergrAndMarblePiecesEnabled = Bind("0 - Features", "Dvergr and marble pieces", false,

@@ -249,7 +249,7 @@ namespace CysaRa
             // 1 unit a second.
             RuneFeel.Lively = Bind("0 - Features", "Lively contraptions", false,
                 "Makes contraptions act more like real machines. Bellows and rockets push from where they sit, so one on the side " +
-                "turns the body and two facing apart spin it. Wheels grip the ground so the body goes where they point instead of " +
+                "turns the body as it pushes, though two on their own facing straight opposite ways cancel out and push nothing. Wheels grip the ground so the body goes where they point instead of " +
                 "sliding sideways, and while the body runs on a battery, with Device batteries on, the wheels drive it, a quarter unit a second for " +
                 "each wheel on the ground. Hit a contraption with a weapon or an arrow to start or stop it. Let a piece go with the Ultrahand to glue " +
                 "it and it squares up with what you glue it to and closes the gap, so planks line up flush. Needs Contraptions, Grab and glue and Dvergr rune devices on. " +

@@ -811,7 +811,7 @@ namespace CysaRa
             CysaRa.Content.JarlsBench.Needs = Bind(SecCraft, "CysaRa stations wait for", "none",
                 "The boss that must be beaten before Jarl's Bench can be built and takes CysaRa's runes, altar offerings, legendaries, vault gear and some of its kit, by name such as Eikthyr or The Elder. none, or empty, needs nothing. Needs CysaRa stations. This is a server setting.");
             CysaRa.Content.JarlsBench.TakesBasics = Bind(SecCraft, "CysaRa stations take the basic kit", false,
-                "Jarl's Bench also takes the basic kit: the flashbang, the lantern, the backpack, the first taming rope, the rough and fine whetstones, the boar and wolf saddles, the mossheart and the recipes of Extra recipes enabled. Off leaves those where they are. Needs CysaRa stations. This is a server setting.");
+                "Jarl's Bench also takes the basic kit: the flashbang, the lantern, the backpack, the first taming rope, the rough and fine whetstones, the boar and wolf saddles and the mossheart. Off leaves those where they are. Needs CysaRa stations. This is a server setting.");
         }
 
         /// <summary>Binds keeping gear on death.</summary>

@@ -104,13 +104,13 @@ namespace CysaRa
             LighterGraphics = Config.Bind(SecQoL, "Lighter graphics", "",
                 "A preset that lowers graphics for slow machines: Balanced, Low end, or Keep for the game's own. Lighter shadows, grass and detail follow it while they are empty or Preset, and Lighter effects too at Low end.");
             LighterShadows = Config.Bind(SecQoL, "Lighter shadows", "",
-                "How much shadows are lowered: Keep, Least, any other word eases them, and empty or Preset follows Lighter graphics.");
+                "How much shadows are lowered: Keep leaves them, Least switches them off, any other word eases them, and empty or Preset follows Lighter graphics.");
             LighterGrass = Config.Bind(SecQoL, "Lighter grass", "",
-                "How much grass is thinned: Keep, Least, any other word eases it, and empty or Preset follows Lighter graphics.");
+                "How much grass is thinned: Keep leaves it, Least takes it away, any other word halves it, and empty or Preset follows Lighter graphics.");
             LighterDetail = Config.Bind(SecQoL, "Lighter detail", "",
-                "How much far detail is lowered: Keep, Least, any other word eases it, and empty or Preset follows Lighter graphics.");
+                "How much far detail is lowered: Keep leaves it, Least lowers it most, any other word eases it, and empty or Preset follows Lighter graphics.");
             LighterEffects = Config.Bind(SecQoL, "Lighter effects", "",
-                "How much effects such as particles are lowered: Keep, Least, any other word eases them, and empty or Preset lowers them only when Lighter graphics is Low end.");
+                "How much effects such as particles are lowered: Keep leaves them, Least lowers them most, any other word eases them, and empty or Preset lowers them only when Lighter graphics is Low end.");
             ShowMeadLine = Own(Config.Bind(SecQoL, "Show the mead line", false,
                 "Shows a line on the HUD with the meads and their time left. On a server that controls player options, the server's value is used while you are connected."), false);
             ShowGuideHint = Own(Config.Bind(SecQoL, "Show the guide hint on join", false,
@@ -578,7 +578,7 @@ namespace CysaRa
             ExcavationRotateRightKey = Config.Bind(SecBuild, "Excavation rotate right key", KeyboardShortcut.Empty,
                 "While the excavation window is open, the key that turns its room to the right. Empty turns the key off. Needs Excavation.");
             ExtraSnapPointsMode = Own(Config.Bind(SecBuild, "Extra snap points mode", "Off",
-                "Adds snap points along the edges of building pieces: Middles adds the middle of each edge, Quarters the quarter points too, Off none. On a server that controls player options, the server's value is used while you are connected."), "Off");
+                "Adds snap points to the game's building pieces: Middles adds the middle between the two snap points of a beam or pole, and the middle of each side and the centre of a flat piece with four, such as a wall or floor; Quarters adds the same and the quarter points along two-point pieces too; Off none. On a server that controls player options, the server's value is used while you are connected."), "Off");
             SignSnapPointsEnabled = Bind(SecBuild, "Sign snap points", false,
                 "Signs, item stands and other wall pieces turn to face out of the wall they are aimed at, sit flush against it and line up with its snap points. Hold the alternate place key, Left Shift unless you changed it, to place them freely. This is a server setting.");
             TargetSnapPointsEnabled = Bind(SecBuild, "Target snap points enabled", false,

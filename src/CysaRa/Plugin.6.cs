@@ -211,10 +211,10 @@ namespace CysaRa
             // only switches the blast; it is read together with Rune bellows, whose key starts and
             // stops it.
             RuneGust.Enabled = Bind("0 - Features", "Rune bellows blast", false,
-                "On, a running Vindbelgr also blows a cone of wind out of its back, about 8 m long. The wind shoves foes, loose " +
+                "On, a running Vindbelgr on a ship or cart also blows a cone of wind out of its back, about 8 m long. The wind shoves foes, loose " +
                 "items and light carts away, and it never pushes players, tames or villagers. A Rune mouth fitted on the same ship, " +
                 "or standing within 3 m of the bellows, sends its power down the wind: fire burns, frost chills, lightning shocks, " +
-                "the light beam burns the dead harder, and water puts out fires and soaks foes. Fire and water together only make " +
+                "the light beam burns the dead harder, and water puts out fires and soaks foes. With water, fire only makes " +
                 "steam, and water makes the lightning reach further. Each carried power costs extra battery on top of the 1 unit a " +
                 "second. The mouths' powers are carried only with Rune emitters on, and water only with Rune water mouth on. Buildings only burn when Rune flame burns buildings is on. Needs Rune bellows, Dvergr rune devices and Device batteries on. This is a server setting.");
             // A contraption is limited to 32 parts within 16 metres. The console words contraption
@@ -232,7 +232,7 @@ namespace CysaRa
                 "water mouth. Aim the Rune Hand at a part and press the Grab and glue key to take it off again. Type contraption save <name> " +
                 "in the console while you look at one to keep it, and contraption spawn <name> to build it again for its " +
                 "materials. A contraption holds at most 32 parts within 16 m. Needs Grab and glue and Dvergr rune devices on, and " +
-                "the devices need Device batteries. This is a server setting.");
+                "the devices need Device batteries; the bellows push only with Rune bellows on, the water mouths with Rune water mouth, the lights with Rune lights, the lift with Rune lift bladders and the fuse bombs with Rune fuse bombs. This is a server setting.");
             // The running costs per second are half a unit for the steering stone, 1 for the hover
             // stone, 0.2 for the level stone and half a unit for the homing crate.
             RuneMove.Enabled = Bind("0 - Features", "Rune motion stones", false,

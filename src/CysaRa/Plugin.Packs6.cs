@@ -83,7 +83,7 @@ namespace CysaRa
             CysaRa.Content.RingOath.ShoutBonus = Range(SecWorld, "Ring oath shout bonus", 1f, 0f, 1f,
                 "How much a loudly spoken oath adds to its power up, from 0, where loudness counts for nothing, to 1, where a shouted oath adds up to half as much again. Needs Ring oath and Lantern Ring. This is a server setting.");
             CysaRa.Content.RingOath.Sensitivity = Own(Config.Bind(SecQoL, "Oath microphone sensitivity", -45f, new ConfigDescription(
-                "The level, in dB, your voice must reach to count as speaking a line of the ring oath; lower hears a quieter voice. A noisy room raises it on its own. Needs Ring oath and Lantern Ring. On a server that controls player options, the server's value is used while you are connected.",
+                "The level, in dB, your voice must reach to count as speaking a line of the ring oath; lower hears a quieter voice. A noisy room raises it on its own. Needs Ring oath and Lantern Ring, and Proximity voice with Voice microphone on. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<float>(-70f, -20f))), -45f);
         }
 
@@ -640,7 +640,7 @@ namespace CysaRa
             CysaRa.Content.SkillTuning.ExplorationSpeed = Range(SecPlayer, "Exploration skill speed strength", 1f, 0f, 3f,
                 "How strong the Exploration skill's quicker stride is: at skill 100 and 1, you walk 8 percent faster. 1 is as made, 0 turns it off, 3 is the most. Needs Exploration skill. This is a server setting.");
             CysaRa.Content.SkillTuning.Herbalist = Range(SecPlayer, "Herbalist skill strength", 1f, 0f, 3f,
-                "How strong the Herbalist skill's effects are, as a multiplier on both of its effect settings. 1 is as made, 0 turns it off, 3 is the most. Needs Herbalist skill. This is a server setting.");
+                "How strong the Herbalist skill's effects are, as a multiplier on both of its effect settings, the extra herbs and the quicker meads. 1 is as made, 0 turns them off, 3 is the most. Needs Herbalist skill. This is a server setting.");
             CysaRa.Content.SkillTuning.HerbalistHerb = Range(SecPlayer, "Herbalist skill extra herb strength", 1f, 0f, 3f,
                 "How strong the Herbalist skill's extra herbs are: at skill 100 and 1, a picked herb has a one in two chance of giving one more. 1 is as made, 0 turns it off, 3 is the most. Needs Herbalist skill. This is a server setting.");
             CysaRa.Content.SkillTuning.HerbalistMead = Range(SecPlayer, "Herbalist skill mead strength", 1f, 0f, 3f,
@@ -650,7 +650,7 @@ namespace CysaRa
             CysaRa.Content.SkillTuning.Sneak = Range(SecPlayer, "Sneak skill strength", 1f, 0f, 3f,
                 "How strong the Sneak skill's effect is: at skill 100 and 1, you move half again as fast while crouching. 1 is as made, 0 turns it off, 3 is the most. Needs Sneak skill bonuses. This is a server setting.");
             CysaRa.Content.SkillTuning.Hunting = Range(SecPlayer, "Hunting skill strength", 1f, 0f, 3f,
-                "How strong the Hunting skill's effects are, as a multiplier on each of its effect settings. 1 is as made, 0 turns it off, 3 is the most. Needs Hunting skill. This is a server setting.");
+                "How strong the Hunting skill's bow, stalking and yield effects are, as a multiplier on each of their effect settings. 1 is as made, 0 turns them off, 3 is the most. Needs Hunting skill, and Hunting steadies the bow, Sneak skill bonuses or Hunting more meat from starred prey for the effect each one switches on. This is a server setting.");
             CysaRa.Content.SkillTuning.HuntingBow = Range(SecPlayer, "Hunting skill bow strength", 1f, 0f, 3f,
                 "How strong the Hunting skill's help with the bow is: its draw, stamina, reloading, critical arrows against prey and arrows found again grow with the skill by this much. Needs Hunting skill and Hunting steadies the bow. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.HuntingStalk = Range(SecPlayer, "Hunting skill stalking strength", 1f, 0f, 3f,

@@ -106,7 +106,7 @@ namespace CysaRa
             LighterShadows = Config.Bind(SecQoL, "Lighter shadows", "",
                 "How much shadows are lowered: Keep leaves them, Least switches them off, any other word eases them, and empty or Preset follows Lighter graphics.");
             LighterGrass = Config.Bind(SecQoL, "Lighter grass", "",
-                "How much grass is thinned: Keep leaves it, Least takes it away, any other word halves it, and empty or Preset follows Lighter graphics.");
+                "How much grass is thinned: Keep leaves it, Least takes it away, any other word halves it and draws it less far, and empty or Preset follows Lighter graphics.");
             LighterDetail = Config.Bind(SecQoL, "Lighter detail", "",
                 "How much far detail is lowered: Keep leaves it, Least lowers it most, any other word eases it, and empty or Preset follows Lighter graphics.");
             LighterEffects = Config.Bind(SecQoL, "Lighter effects", "",
@@ -421,7 +421,7 @@ namespace CysaRa
             PortalTollFreeItems = Bind(SecWorld, "Portal toll free items", "",
                 "Items, by name apart by commas, that Portal toll never takes. This is a server setting.");
             ItemsPortalsNeverCarry = Bind(SecWorld, "Items portals never carry", "",
-                "Items, by name apart by commas, that no portal lets through, even when Portals carry everything is on. This is a server setting.");
+                "Items, by name apart by commas, that no portal but the game's stone portal, which takes everything, lets through, even when Portals carry everything is on. This is a server setting.");
             CartsThroughPortals = Bind(SecWorld, "Carts through portals", false,
                 "A cart you pull goes through a portal with you, though not by travel stone, and with Portal perks follow tiers on only through the silver portal and better. This is a server setting.");
             EnemiesAtPortals = Bind(SecWorld, "Enemies at portals", "",
@@ -662,7 +662,7 @@ namespace CysaRa
             BuildCameraKey = Config.Bind(SecBuild, "Build camera key", KeyboardShortcut.Empty,
                 "The key that switches the build camera on and off, when Build camera is on. Empty turns the key off.");
             HudLayoutSnap = Config.Bind(SecBuild, "HUD layout snap", false,
-                "Parts of the HUD snap to the screen's edges and middle, and to the edges and middles of the two parts nearest them, while you move them in the HUD layout editor.");
+                "Parts of the HUD snap to the screen's edges and middle, and to the edges and middles of the two parts nearest them, while you move them in the HUD layout editor. Needs Move HUD pieces.");
             TurnLeftKey = Config.Bind(SecBuild, "Turn left key", KeyboardShortcut.Empty,
                 "The key that turns the piece in your hand one step to the left, when Free rotation enabled is on. Empty turns the key off.");
             TurnRightKey = Config.Bind(SecBuild, "Turn right key", KeyboardShortcut.Empty,

@@ -287,7 +287,7 @@ namespace CysaRa
             NewSkillsEnabled = Bind(SecPlayer, "New skills enabled", false,
                 "Adds CysaRa's own skills, Mining, Foraging, Sailing, Packhorse and Breathing, which rise as you use them and help what they name. This is a server setting.");
             NewSkillStrength = Range(SecPlayer, "New skill strength", 1f, 0.25f, 3f,
-                "How strong the effects of CysaRa's own skills, and of the bonuses it adds to the game's skills such as Sneak, are (0.25 to 3). 1 is as made. This is a server setting.");
+                "How strong the effects of CysaRa's own skills, and of the bonuses it adds to the game's skills such as Sneak, are (0.25 to 3), on top of each skill's own strength setting; the effects those settings do not scale, and the Looting and Blacksmithing skills, do not follow it either. 1 is as made. This is a server setting.");
             MountWhistleKey = Config.Bind(SecPlayer, "Mount whistle key", KeyboardShortcut.Empty,
                 "The key that whistles for your mount to come to you. Empty turns the key off. Needs Mounts.");
             CrouchHeight = Bind(SecPlayer, "Crouch height", 0.7f,

@@ -105,7 +105,7 @@ namespace CysaRa
                 "the battery in the power socket. You can also build it with the hammer as a standing water mouth next to a " +
                 "Battery Post and use it to spray. The water puts out spreading fire, fires that can be turned off go out like in " +
                 "rain, and a campfire or hearth loses its fuel, but only where you can use the ward. Creatures it hits get wet, " +
-                "which puts out burning, and are pushed back gently without harm. Players, tames and village folk are never pushed. " +
+                "which puts out burning, and are pushed back gently without harm. Players and tames are never pushed, nor village folk unless they are your foes. " +
                 "Needs Dvergr rune devices and Device batteries on. Off hides the recipe and the piece and the water mouths do " +
                 "nothing, but fitted ones stay on the ship. This is a server setting.");
             // At 8 units a shot, a 120-unit Device Battery gives 15 shots and a 400-unit Big
@@ -260,7 +260,7 @@ namespace CysaRa
                 "throws you up about 4 m if you stand on the plate. It needs no battery and rests 2 s between throws. A light " +
                 "contraption goes about 6 m up, a heavy one less, more springs throw more. The Stikill part is a stake: when its " +
                 "point touches the ground, a wall or a building it holds the contraption there, and the contraption can only turn " +
-                "round the stake, so a stake and a bellows make a windmill. Grab the contraption with the Rune Hand to pull it " +
+                "round the stake, so a stake and a bellows make a windmill, with Rune bellows and Device batteries on. Lift the contraption with the Ultrahand to pull it " +
                 "loose. Needs Contraptions, Grab and glue and Dvergr rune devices on. The spring comes once the Elder is dead, the stake once Eikthyr is dead. Off hides " +
                 "the parts from the hammer, and ones already glued on do nothing. This is a server setting.");
             // The head draws 1 unit a second while it follows, so a full 120-unit battery keeps it

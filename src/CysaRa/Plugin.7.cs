@@ -40,7 +40,7 @@ namespace CysaRa
             Content.HallowSettings.KingWeakTo = Choice(SecWorld, "Hallow King weak to", "Fire",
                 new[] { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" },
                 "Which kind of damage bites deeper into the Hallow King. He is old dry wood, and fire takes him fast. "
-                + "None leaves him with no weakness, though Hallow King shrugs off still holds. Needs Hallow Hunt on. This is a server setting.");
+                + "None adds no weakness to those of the Elder he is built on, and Hallow King shrugs off still holds. Needs Hallow Hunt on. This is a server setting.");
             // The description says the weakness wins when this equals KingWeakTo, so nothing
             // rejects the two being the same.
             Content.HallowSettings.KingResists = Choice(SecWorld, "Hallow King shrugs off", "Pierce",
@@ -123,7 +123,7 @@ namespace CysaRa
                 + "power socket. Glued to a contraption, with Contraptions on, they run while it runs. A Spegill mirror "
                 + "piece turns the beam and the lightning the way it faces, up to two mirrors in a row. A bellows on "
                 + "the same contraption makes the fire reach further, a running water mouth makes the frost bite "
-                + "harder and turns the fire to steam. Players, tames and village folk are never hurt. Needs Dvergr "
+                + "harder and turns the fire to steam (the bellows needs Rune bellows on, the water mouth Rune water mouth). Players and tames are never hurt, nor village folk unless they are your foes. Needs Dvergr "
                 + "rune devices and Device batteries on. Off hides the recipes and the mouths do nothing, but fitted "
                 + "ones stay on the ship. This is a server setting.");
             // This defaults off, so the Eldmunnr fire leaves buildings unharmed unless an admin

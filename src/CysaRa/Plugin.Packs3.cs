@@ -319,7 +319,7 @@ namespace CysaRa
             CysaRa.Content.Bokr.Size = Range(SecWorld, "Bokr size", 1.4f, 0.5f, 3f,
                 "Scales Bokr and his maul; 1 is a Fuling berserker's own size. Needs Bokr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Bokr.WeakTo = Choice(SecWorld, "Bokr weak to", "Frost", CysaRa.Content.BossWeakness.Kinds,
-                "Which kind of damage bites deeper into Bokr. None leaves him with no weakness, though Bokr shrugs off still holds. Needs Bokr boss or All CysaRa bosses. This is a server setting.");
+                "Which kind of damage bites deeper into Bokr. None adds no weakness to those of the creature he is built on, and Bokr shrugs off still holds. Needs Bokr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Bokr.Resists = Choice(SecWorld, "Bokr shrugs off", "Pierce", CysaRa.Content.BossWeakness.Kinds,
                 "Which kind of damage barely troubles Bokr. Set it to the same kind as Bokr weak to and the weakness wins. Needs Bokr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Bokr.Arrive = Range(SecWorld, "Bokr arrival distance", 22f, 0f, 90f,

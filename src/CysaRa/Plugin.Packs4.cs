@@ -454,7 +454,7 @@ namespace CysaRa
             CysaRa.Content.Gravejarl.Size = Range(SecWorld, "Gravejarl size", 1.1f, 0.5f, 3f,
                 "How tall the Gravejarl stands, as a share of a draugr's frame. 1 is a draugr's own size. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Gravejarl.WeakTo = Choice(SecWorld, "Gravejarl weak to", "Spirit", kinds,
-                "Which kind of damage bites deeper into the Gravejarl. None leaves him with no weakness, though Gravejarl shrugs off still holds. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
+                "Which kind of damage bites deeper into the Gravejarl. None adds no weakness to those of the creature he is built on, and Gravejarl shrugs off still holds. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Gravejarl.Resists = Choice(SecWorld, "Gravejarl shrugs off", "Poison", kinds,
                 "Which kind of damage barely troubles the Gravejarl. Set it to the same kind as Gravejarl weak to and the weakness wins. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Gravejarl.Arrive = Range(SecWorld, "Gravejarl rises from", 18f, 0f, 90f,

@@ -434,7 +434,7 @@ namespace CysaRa
             CysaRa.Content.Mosskin.Arrive = Range(SecWorld, "Mosskin arrival distance", 24f, 0f, 90f,
                 "How far from the Moss Ring Mosskin rises, in metres, before he walks in to the stone. 0 puts him beside the stone. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Mosskin.WeakTo = Choice(SecWorld, "Mosskin weak to", "Fire", CysaRa.Content.BossWeakness.Kinds,
-                "Which kind of damage bites deeper into Mosskin. None leaves him with no weakness, though Mosskin shrugs off still holds. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
+                "Which kind of damage bites deeper into Mosskin. None adds no weakness to those of the creature he is built on, and Mosskin shrugs off still holds. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Mosskin.Resists = Choice(SecWorld, "Mosskin shrugs off", "Pierce", CysaRa.Content.BossWeakness.Kinds,
                 "Which kind of damage barely troubles Mosskin. Set to the same kind as Mosskin weak to and the weakness wins. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
         }
@@ -500,7 +500,7 @@ namespace CysaRa
             CysaRa.Content.RedOne.Arrive = Range(SecWorld, "Red One arrival distance", 26f, 0f, 90f,
                 "How far from the saga stone the Red One appears, in metres, before he comes to it. Needs Red One boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.RedOne.WeakTo = Choice(SecWorld, "Red One weak to", "Frost", CysaRa.Content.BossWeakness.Kinds,
-                "Which kind of damage bites deeper into the Red One. None leaves him with no weakness, though Red One shrugs off still holds. Needs Red One boss or All CysaRa bosses. This is a server setting.");
+                "Which kind of damage bites deeper into the Red One. None adds no weakness to those of the creature he is built on, and Red One shrugs off still holds. Needs Red One boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.RedOne.Resists = Choice(SecWorld, "Red One shrugs off", "Lightning", CysaRa.Content.BossWeakness.Kinds,
                 "Which kind of damage barely troubles the Red One. Set to the same kind as Red One weak to and the weakness wins. Needs Red One boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.RedOne.Throws = Bind(SecWorld, "Red One throws his spear", false,
@@ -709,7 +709,7 @@ namespace CysaRa
         private void BindPackOtherLoot()
         {
             CysaRa.Content.OtherLoot.Enabled = Bind(SecWorld, "Another mod handles loot rarity", false,
-                "Another mod, such as Epic Loot or Path of Valheiman, gives gear its rarity on this server, so CysaRa stands back and leaves that mod's rolls alone while its own Loot rarity is off. This is a server setting.");
+                "Another mod, such as Epic Loot or Path of Valheiman, gives gear its rarity on this server, so CysaRa leaves that mod's rolls alone: gear it has marked never gets a CysaRa rarity or counts as a set piece, even while Loot rarity is on. While Loot rarity is off, CysaRa stands back, and with Loot sets on, set pieces still drop, plain, beside it. This is a server setting.");
         }
 
         /// <summary>Binds the Packhorse carry bonuses.</summary>

@@ -415,7 +415,7 @@ namespace CysaRa
                 "Scales Thogn's body; 1 is a Dverger's height. Needs Thogn boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.Thogn.WeakTo = Choice(SecWorld, "Thogn weak to", "Poison",
                 new[] { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" },
-                "Which kind of damage bites deeper into Thogn. None leaves him with no weakness, though Thogn shrugs off still holds. Needs Thogn boss or All CysaRa bosses on. This is a server setting.");
+                "Which kind of damage bites deeper into Thogn. None adds no weakness to those of the creature he is built on, and Thogn shrugs off still holds. Needs Thogn boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.Thogn.Resists = Choice(SecWorld, "Thogn shrugs off", "Frost",
                 new[] { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" },
                 "Which kind of damage barely troubles Thogn. Set it to the same kind as Thogn weak to and the weakness wins. Needs Thogn boss or All CysaRa bosses on. This is a server setting.");
@@ -905,7 +905,7 @@ namespace CysaRa
         private void BindPackWorkAreas()
         {
             CysaRa.Content.WorkAreas.Allowed = Bind(SecContent, "Work area markers", false,
-                "Players can build work area markers, a post with a banner or a carved stone, with a kind, a reach and a name, and send companions and tames to work or stay there. This is a server setting.");
+                "Players can build work area markers, a post with a banner or a carved stone, with a kind, a reach and a name, and send companions and tames to work or stay there. Sending companions needs Companions. This is a server setting.");
         }
 
         /// <summary>Binds where the world grid lines up, beside the World grid settings.</summary>

@@ -156,7 +156,7 @@ namespace CysaRa
             HoverStats = Own(Config.Bind(SecQoL, "Hover stats", false,
                 "Looking at items, pickables, chests, stations, creatures and building pieces shows more about them; the Hover stats settings below choose which. On a server that controls player options, the server's value is used while you are connected."), false);
             HoverStatsItems = Own(Config.Bind(SecQoL, "Hover stats items", false,
-                "With Hover stats on, items lying on the ground show their stack, quality and durability when you look at them. On a server that controls player options, the server's value is used while you are connected."), false);
+                "With Hover stats on, items lying on the ground show their weight, and their stack, quality and durability where they have them, when you look at them. On a server that controls player options, the server's value is used while you are connected."), false);
             HoverStatsPickables = Own(Config.Bind(SecQoL, "Hover stats pickables", false,
                 "With Hover stats on, berries, mushrooms and other pickables ready to pick show what they give and how long they take to grow back once picked. On a server that controls player options, the server's value is used while you are connected."), false);
             HoverStatsContainers = Own(Config.Bind(SecQoL, "Hover stats containers", false,
@@ -1032,7 +1032,7 @@ namespace CysaRa
             RestockKey = Config.Bind(SecChests, "Restock key", KeyboardShortcut.Empty,
                 "The key that tops up the ammo, food and mead stacks your bag already holds from the chest you have open and chests within Quick stack range; other items are not restocked. Empty turns the key off.");
             HouseChests = Bind(SecChests, "House chests", false,
-                "Chests marked by a sign or name with the kind of things they hold (ore, food, wood and so on) are where quick stack, store all and tidy send those things. This is a server setting.");
+                "Chests marked by a sign or name with the kind of things they hold (ore, food, wood and so on) are where quick stack and tidy send those things, and store all too while Chests pass to neighbours is on. This is a server setting.");
             TidyHouseKey = Config.Bind(SecChests, "Tidy house key", KeyboardShortcut.Empty,
                 "The key that takes stray items out of nearby marked chests and puts them in the chests whose sign or name says they belong there, or else in one that already holds them. Needs House chests or Label station. Empty turns the key off.");
             ChestsPassToNeighbours = Bind(SecChests, "Chests pass to neighbours", false,

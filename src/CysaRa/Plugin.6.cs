@@ -84,7 +84,7 @@ namespace CysaRa
             Patches.AreaRepairPatches.RepairJoined = Bind(SecBuild, "Repair connected pieces", false,
                 "One press of repair with the hammer, unless you crouch, also mends every damaged piece joined to the one you repair, walking from " +
                 "piece to touching piece through the whole building, up to 2000 pieces walked and 200 mended a press. Each piece " +
-                "costs the same stamina, eitr and hammer wear as repairing it on its own, needs the workbench or forge it was " +
+                "costs the same stamina, eitr and hammer wear as repairing it on its own, needs a crafting station of the kind it was " +
                 "built at in range, and is never touched inside somebody else's ward. The sweep stops when you run out of stamina. " +
                 "It works alongside Area repair radius, and one press does both. Off is one piece per press, as the game does, unless Area repair radius is above 0. " +
                 "This is a server setting.");
@@ -304,7 +304,7 @@ namespace CysaRa
                 "want no fire close by and no Ashlands, Mistlands whelps hate freezing weather and Ashlands whelps want a fire close by " +
                 "or the Ashlands. Pet it with the use key once a day and that day it grows faster. Feeding and petting build its " +
                 "bond, hunger wears the bond down, and a whelp left hungry for a whole day loses some of its growth but never a " +
-                "stage. It needs a bond of 50 to grow past the whelp stage and to take the Dragon saddle, and 75 to fly. A young " +
+                "stage. It needs a bond of 50 to grow past the whelp stage and to take the Dragon saddle, and 75 to fly. With Dragon riding on, a young " +
                 "dragon glides when you jump off a height, a grown one climbs, and every hour in the air lets it fly higher and " +
                 "faster, from 20 up to 80 metres. Off, as it starts, keeps the old quick growth. Needs Baby dragons on. This is a " +
                 "server setting.");

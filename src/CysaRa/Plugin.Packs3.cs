@@ -786,7 +786,7 @@ namespace CysaRa
             CysaRa.Content.CompanionOptions.GardenersChestSeedsOnly = Bind(SecContent, "Gardeners plant only chest seeds", false,
                 "Gardener companions plant only seeds they take from chests. This is a server setting.");
             CysaRa.Content.CompanionOptions.CooksFoodBarrelsOnly = Bind(SecContent, "Cooks use only food barrels", false,
-                "Cook and alchemist companions take what they cook and brew with only from food and meat barrels, or from a chest named for that item. Needs Companion jobs and Companions. This is a server setting.");
+                "Cook companions, and alchemist companions with Alchemist job on, take what they cook and brew with, beyond what they carry, only from food and meat barrels or from a chest named for that item. Needs Companion jobs and Companions. This is a server setting.");
             CysaRa.Content.CompanionOptions.GardenSignReach = Range(SecContent, "Garden sign reach", 16f, 8f, 64f,
                 "How far, in metres, a garden sign marks the ground a gardener companion tends, and the chests it takes seeds from. Needs Companion jobs and Companions. This is a server setting.");
         }

@@ -312,7 +312,7 @@ namespace CysaRa
         private void BindPackFarmingSkill()
         {
             CysaRa.Content.FarmingSkill.Enabled = Bind(SecPlayer, "Farming skill", false,
-                "Adds the Farming skill: planting trains it, and with it what you plant grows faster, crops you pick may give one more and, with Bulk harvest on, your bulk harvest reaches further. This is a server setting.");
+                "Gives the game's own Farming skill more to do: planting and picking crops train it further, and with it what you plant grows faster, crops you pick may give one more and, with Bulk harvest on, your bulk harvest reaches further. This is a server setting.");
         }
 
         /// <summary>
@@ -491,7 +491,7 @@ namespace CysaRa
             CysaRa.Content.GreatTree.MapEnabled = Bind(SecWorld, "Great tree map", false,
                 "The great tree is laid out as one wide map with several starts, instead of its pages. Needs Upgrade tree and Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.Balance = Choice(SecWorld, "Great tree balance", "Vanilla", new[] { "Vanilla", "Path", "Stronger" },
-                "Which balance the great tree's node values and caps follow: Vanilla as the tree is written, or the Path or Stronger preset of the tree file. Needs Upgrade tree and Great tree. This is a server setting.");
+                "Which balance the great tree's node values and caps follow: Vanilla as the tree is written, or the Path or Stronger preset of the tree file. The mod's own tree has no presets, so Path and Stronger change something only with a server tree file that sets them. Needs Upgrade tree and Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.LevelSpeed = Range(SecWorld, "Great tree level speed", 1f, 0.25f, 4f,
                 "How fast great tree levels come against your skill total. 1 is the tree's own pace. Needs Upgrade tree and Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.PointCeilings = Bind(SecWorld, "Great tree point ceilings", "",

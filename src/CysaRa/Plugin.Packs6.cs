@@ -112,7 +112,7 @@ namespace CysaRa
         private void BindPackSagaBook()
         {
             CysaRa.Content.SagaBook.Enabled = Bind("0 - Features", "Saga Book", false,
-                "Adds the Saga Book, one panel that reads back the creatures, items, lands, bosses, skills and deeds your character has met, and holds the bounties. Off while the Almanac mod is loaded. This is a server setting.");
+                "Adds the Saga Book, one panel that reads back the creatures, items, lands, bosses and skills your character has met, and your deeds with Deeds on, and holds the bounties with Bounties on. Off while the Almanac mod is loaded. This is a server setting.");
             CysaRa.Content.SagaBook.Key = Config.Bind(SecQoL, "Saga Book key", KeyboardShortcut.Empty,
                 "Opens and closes the Saga Book. Empty leaves the book to the boards that open it. Needs Saga Book.");
         }
@@ -423,7 +423,7 @@ namespace CysaRa
         private void BindPackShipPlanks()
         {
             CysaRa.Content.ShipPlanks.Enabled = Bind("10 - Sailing", "Ship hull planks", false,
-                "A ship from the shipyard wears plank by plank: holes slow her under sail and leak her health, and a repair, or wood and resin in her hold when she is fitted with Stores, mend them. Needs Shipyard. This is a server setting.");
+                "A ship from the shipyard wears plank by plank: holes slow her under sail, those in the lower half of her sides leak her health down to a quarter, and a repair, or wood and resin in her hold when she is fitted with Stores, mend them. Needs Shipyard. This is a server setting.");
         }
 
         /// <summary>
@@ -652,7 +652,7 @@ namespace CysaRa
             CysaRa.Content.SkillTuning.Hunting = Range(SecPlayer, "Hunting skill strength", 1f, 0f, 3f,
                 "How strong the Hunting skill's bow, stalking and yield effects are, as a multiplier on each of their effect settings. 1 is as made, 0 turns them off, 3 is the most. Needs Hunting skill, and Hunting steadies the bow, Sneak skill bonuses or Hunting more meat from starred prey for the effect each one switches on. This is a server setting.");
             CysaRa.Content.SkillTuning.HuntingBow = Range(SecPlayer, "Hunting skill bow strength", 1f, 0f, 3f,
-                "How strong the Hunting skill's help with the bow is: its draw, stamina, reloading, critical arrows against prey and arrows found again grow with the skill by this much. Needs Hunting skill and Hunting steadies the bow. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Hunting skill's help with the bow is: its draw, stamina, reloading, critical arrows against prey and, with Arrow recovery chance above 0, arrows found again grow with the skill by this much. Needs Hunting skill and Hunting steadies the bow. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.HuntingStalk = Range(SecPlayer, "Hunting skill stalking strength", 1f, 0f, 3f,
                 "How strong the Hunting skill's stalking is: at skill 100 and 1, you move a quarter faster while crouching with a bow, crossbow, spear or knife. Needs Hunting skill and Sneak skill bonuses. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.HuntingYield = Range(SecPlayer, "Hunting skill yield strength", 1f, 0f, 3f,

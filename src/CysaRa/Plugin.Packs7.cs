@@ -125,7 +125,7 @@ namespace CysaRa
             CysaRa.Content.StationRules.Ranges = Bind(SecCraft, "Station chest range", "",
                 "How far, in metres, each kind of station reaches for chests, as a comma list of kind:metres like kiln:15, smelter:20, all:10: the chests it fuels itself from or takes from with Stations use nearby chests, and the one it fills with Smelters fill chests; collector sets a collector's reach for its chest. A reach is held between 1 and 100; a kind left out keeps its own reach. Empty changes nothing. Needs Stations fuel themselves, Stations use nearby chests, Smelters fill chests or Collectors fill a chest beside them. This is a server setting.");
             CysaRa.Content.StationRules.Keeps = Bind(SecCraft, "Station keeps in chests", "",
-                "How many of an item stay in the chests when stations fuel themselves from them, when Stations use nearby chests fills a station, and when companion cooks and Hall Board jobs take from them, as a comma list of item:count like Wood:50, Coal:20. For stations that fuel themselves, an item left out follows Stations leave in chests. Empty changes nothing. This is a server setting.");
+                "How many of an item stay in the chests when stations fuel themselves from them, when Stations use nearby chests fills a station, and when companion cooks, with Companion jobs and Companions on, and Hall Board jobs take from them, as a comma list of item:count like Wood:50, Coal:20. For stations that fuel themselves, an item left out follows Stations leave in chests. Empty changes nothing. Needs Stations fuel themselves, Stations use nearby chests, Companion jobs or Hall Board. This is a server setting.");
             CysaRa.Content.StationRules.MostMade = Bind(SecCraft, "Station max production", "",
                 "A kind of station stops filling itself once the chests it uses hold this many of what it makes, as a comma list of kind:count like kiln:200; companion cooks and alchemists stop filling cooking stations and barrels there too. 0 or a kind left out sets no limit of its own, though companion cooks can still stop at Cook stock target. Empty changes nothing. Needs Stations fuel themselves, or Companion jobs and Companions for the companions. This is a server setting.");
             CysaRa.Content.StationRules.ByKind = Bind(SecCraft, "Stations fuel themselves by kind", "",
@@ -599,7 +599,7 @@ namespace CysaRa
         private void BindPackUnderwater()
         {
             CysaRa.Content.Underwater.Enabled = Bind("0 - Features", "Underwater world", false,
-                "Adds the underwater world: sunken places to dive to, ruin, coral and kelp pieces to build under water, and hoards in the wreck chests. Off, as it starts, leaves the sea as in the game. This is a server setting.");
+                "Adds the underwater world: sunken places to dive to, set with ruin, coral and kelp pieces, and hoards in the wreck chests. Off, as it starts, leaves the sea as in the game. This is a server setting.");
         }
 
         /// <summary>Binds the sea guardians; the key is the one the underwater pilots name ("10 - Sailing/Sea guardians").</summary>

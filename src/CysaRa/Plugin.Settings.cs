@@ -1075,9 +1075,9 @@ namespace CysaRa
             RecycleReturn = Bind("9 - Crafting and inventory", "Recycle return", 0f,
                 "The share of an item's materials recycling gives back (0 to 1): 0.5 is half. Needs Recycling. This is a server setting.");
             RestockAmmoTo = Own(Config.Bind("9 - Crafting and inventory", "Restock ammo to", 0,
-                "How many arrows or bolts restock fills each ammo stack to. 0 fills it to a full stack. On a server that controls player options, the server's value is used while you are connected."), 0);
+                "How many arrows or bolts restock fills each ammo stack to. 0 fills it to a full stack. Needs Restock key or Storage buttons. On a server that controls player options, the server's value is used while you are connected."), 0);
             RestockOnlyFavourites = Own(Config.Bind("9 - Crafting and inventory", "Restock only favourites", false,
-                "Restock only tops up stacks you have starred as favourites. Needs Restock key and Favourite items. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Restock only tops up stacks you have starred as favourites. Needs Restock key or Storage buttons, and Favourite items. On a server that controls player options, the server's value is used while you are connected."), false);
             SortBy = Own(Config.Bind("9 - Crafting and inventory", "Sort by", "Type",
                 "How the sort key orders items: Type, Weight, Rarity, Name, Value, Food health, Food stamina, or Food duration. On a server that controls player options, the server's value is used while you are connected."), "Type");
             StorageButtons = Own(Config.Bind("9 - Crafting and inventory", "Storage buttons", false,
@@ -1097,7 +1097,7 @@ namespace CysaRa
             RecyclingEnabled = Bind("9 - Crafting and inventory", "Recycling", false,
                 "Lets you break crafted items back down into part of their materials, with the Recycle item key, the Recycle chest key or, with Recycle tab on, the Recycle tab at a crafting station. This is a server setting.");
             RestockFoodTo = Own(Config.Bind("9 - Crafting and inventory", "Restock food and meads to", 0,
-                "How many of each food and mead restock fills a stack to. 0 fills it to a full stack. On a server that controls player options, the server's value is used while you are connected."), 0);
+                "How many of each food and mead restock fills a stack to. 0 fills it to a full stack. Needs Restock key or Storage buttons. On a server that controls player options, the server's value is used while you are connected."), 0);
         }
 
         private void BindSettingsFeatures()

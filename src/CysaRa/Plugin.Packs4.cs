@@ -807,9 +807,9 @@ namespace CysaRa
         private void BindPackJarlsBench()
         {
             CysaRa.Content.JarlsBench.Enabled = Bind(SecCraft, "CysaRa stations", false,
-                "Adds Jarl's Bench and its four pillars, the runes, the enchanting table, the anvil and the altar. Once what it waits for is beaten, CysaRa's runes, altar offerings, legendaries, vault gear and some of its kit move off the game's tables onto it. Off hands them back. This is a server setting.");
+                "Adds Jarl's Bench and its four pillars, the runes, the enchanting table, the anvil and the altar. Once what it waits for is beaten, CysaRa's runes, most altar offerings, legendaries, vault gear and some of its kit move off the game's tables onto it. Off hands them back. This is a server setting.");
             CysaRa.Content.JarlsBench.Needs = Bind(SecCraft, "CysaRa stations wait for", "none",
-                "The boss that must be beaten before Jarl's Bench can be built and takes CysaRa's runes, altar offerings, legendaries, vault gear and some of its kit, by name such as Eikthyr or The Elder. none, or empty, needs nothing. Needs CysaRa stations. This is a server setting.");
+                "The boss that must be beaten before Jarl's Bench can be built and takes CysaRa's runes, most altar offerings, legendaries, vault gear and some of its kit, by name such as Eikthyr or The Elder. none, or empty, needs nothing. Needs CysaRa stations. This is a server setting.");
             CysaRa.Content.JarlsBench.TakesBasics = Bind(SecCraft, "CysaRa stations take the basic kit", false,
                 "Jarl's Bench also takes the basic kit: the flashbang, the lantern, the backpack, the first taming rope, the rough and fine whetstones, the boar and wolf saddles and the mossheart. Off leaves those where they are. Needs CysaRa stations. This is a server setting.");
         }

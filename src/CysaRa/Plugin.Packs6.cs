@@ -274,7 +274,7 @@ namespace CysaRa
         private void BindPackSettingActions()
         {
             CysaRa.Content.SettingActions.AllowedSettings = Bind(SecQoL, "Radial menu allowed settings", "",
-                "The server settings players may flip or step from a radial menu button, split by commas or semicolons, each as Section/Key or a bare key. Empty lets none through. This is a server setting.");
+                "The server settings a radial menu button may ask the server to flip or step, split by commas or semicolons, each as Section/Key or a bare key. The server still makes the change only for an admin, who needs no list, and refuses everyone else. Empty lets none through. This is a server setting.");
         }
 
         /// <summary>
@@ -403,7 +403,7 @@ namespace CysaRa
             CysaRa.Content.ShipKit.ShieldPaint = Bind("10 - Sailing", "Longship shield colours", false,
                 "The shields fitted to a longship can be painted in a choice of colour schemes. Needs Longship upgrades. This is a server setting.");
             CysaRa.Content.ShipKit.BoostEnabled = Bind("10 - Sailing", "Surtling boost", false,
-                "A ship you steer can burn surtling cores, from a fitted longship's brazier or else from her hold, to drive her on, switched on and off with the boost key. This is a server setting.");
+                "A ship you steer can burn surtling cores, from a fitted longship's brazier or else from her hold, to drive her on, switched on and off with Surtling boost key, which has no key until you set one. This is a server setting.");
             CysaRa.Content.ShipKit.BoostSeconds = Range("10 - Sailing", "Surtling boost seconds", 300f, 30f, 1800f,
                 "How many seconds one surtling core burns in the boost, up to half again as long with the sailing skill. Needs Surtling boost. This is a server setting.");
             CysaRa.Content.ShipKit.BoostStrength = Range("10 - Sailing", "Surtling boost strength", 0.5f, 0.1f, 2f,

@@ -401,9 +401,9 @@ namespace CysaRa
             WaterfallMaxDrop = Range(SecWorld, "Waterfall max drop", 40f, 5f, 100f,
                 "The furthest, in metres, a waterfall falls (5 to 100). Needs Waterfalls enabled. This is a server setting.");
             TamesFollowThroughPortals = Bind(SecWorld, "Tames follow through portals", false,
-                "Tames that follow you go through a portal with you, and any tame can be told to follow you or stay. This is a server setting.");
+                "Tames that follow you go through a portal with you, and any tame can be told to follow you or stay. Wolves, boars and lox go only with Portals take wolves, Portals take boars and Portals take lox on. This is a server setting.");
             TamesThroughPortals = Bind(SecWorld, "Tames through portals", "Following",
-                "Which tames go through a portal with you, when Tames follow through portals is on: Following (those following you), Following and named, or All tamed (every tame near the portal that follows no one else). This is a server setting.");
+                "Which tames go through a portal with you, when Tames follow through portals is on: Following (those following you), Following and named, or All tamed (every tame near the portal that follows no one else). Wolves, boars and lox go only with Portals take wolves, Portals take boars and Portals take lox on. This is a server setting.");
             PortalTravelRadius = Range(SecWorld, "Portal travel radius", 15f, 5f, 50f,
                 "How far, in metres, from you at a portal tames and enemies are taken through with you, and enemies counted (5 to 50); companions come by their own reach. This is a server setting.");
             PortalCreatureLimit = Bind(SecWorld, "Portal creature limit", 0,

@@ -20,7 +20,7 @@ namespace CysaRa
             // wording is left holding a string no longer in the list.
             BuildGuard.Pieces = Choice(SecBuild, "Protect built pieces from", "Off",
                 new[] { "Off", "Creatures", "Players", "Creatures and players", "Everything" },
-                "Which hits the pieces players built shrug off. Off is the game's own way. Creatures: monsters and " +
+                "Which hits the pieces players built shrug off. Off is the game's own way, but for tames and companions, whose hits never hurt a built piece whatever this says. Creatures: monsters and " +
                 "animals cannot hurt your walls, raids included, while players still can. Players: no player can " +
                 "break a built piece with a weapon, a tool or magic, you included, while monsters still can. " +
                 "Creatures and players: neither can. Everything: nothing hurts a built piece at all, fire, falling " +
@@ -33,7 +33,8 @@ namespace CysaRa
             // cover the hits it leaves alone, so the two descriptions need to stay in step.
             BuildGuard.BoatsUnhurt = Bind(SecBuild, "Boats take no damage", false,
                 "Boats players built take no damage from anything: monsters, players, rocks, the sea floor, waves, " +
-                "capsizing and the boiling Ashlands sea. Off is the game's own way. This is a server setting.");
+                "capsizing and the boiling Ashlands sea. Off is the game's own way, but for tames and companions, whose hits never hurt " +
+                "a boat players built whatever this says. This is a server setting.");
             BuildGuard.BoatsWaterproof = Bind(SecBuild, "Boats take no water damage", false,
                 "Boats no longer take a knock each time they slam down hard on the water in rough seas, and never " +
                 "wear down from being wet. Rocks, the sea floor, monsters, capsizing and the Ashlands sea still " +
@@ -43,7 +44,8 @@ namespace CysaRa
             // the water knocks.
             BuildGuard.CartsUnhurt = Bind(SecBuild, "Carts take no damage", false,
                 "Carts players built take no damage from anything: monsters, players, rocks, falls and bumps. Off " +
-                "is the game's own way. This is a server setting.");
+                "is the game's own way, but for tames and companions, whose hits never hurt a cart players built whatever " +
+                "this says. This is a server setting.");
             BuildGuard.CartsWaterproof = Bind(SecBuild, "Carts take no water damage", false,
                 "A cart standing in water, floating or sunk, takes no knocks from the river bed or the shore and " +
                 "never wears down from being wet. Out of the water it bumps and breaks the game's way, and monsters " +

@@ -144,7 +144,7 @@ namespace CysaRa
                 + "an Autobuild scroll for it that you can give to a friend, who reads it to add it to their own "
                 + "list. Pick Build it and a ghost copy follows where you look, green where it fits and red where it "
                 + "would go into the ground or into another piece. Left click builds it and pays the materials from "
-                + "your bag and, with Craft from nearby chests on, from the chests around you. Right click cancels, "
+                + "your bag and, with Craft from nearby chests on, from the chests around you; the host, a solo player and admins build it free. Right click cancels, "
                 + "the mouse wheel turns it and the alternate place key with the wheel raises it. Rename and Delete "
                 + "tidy the list. Schematics are kept on your character, so they stay through a reinstall. It also "
                 + "lifts the contraption limits to Contraption part limit parts within 32 m, joins planks that touch "

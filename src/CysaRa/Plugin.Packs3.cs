@@ -402,7 +402,7 @@ namespace CysaRa
             CysaRa.Content.BossDirector.Arena = Bind(SecWorld, "Cinematic boss arena", false,
                 "A fight with one of CysaRa's bosses holds a ring around the boss's ground; once the players near it have stayed out of the ring and away from him for six seconds, he stops hunting and heals back. Needs Cinematic boss fights. This is a server setting.");
             CysaRa.Content.BossDirector.SetPieces = Bind(SecWorld, "Cinematic boss set pieces", false,
-                "When one of CysaRa's bosses steps up a stage he roars, shoves those near him back and cannot be hurt for a moment while his volley starts. Needs Cinematic boss fights. This is a server setting.");
+                "When one of CysaRa's bosses steps up a stage he roars, shoves those near him back and cannot be hurt for a moment; some bosses also bring down a volley of marked strikes on and around the players near them, most only at the third stage. Needs Cinematic boss fights. This is a server setting.");
             CysaRa.Content.BossDirector.Supers = Bind(SecWorld, "Cinematic boss super moves", false,
                 "CysaRa's bosses use a great move, marked on the ground before it lands. Needs Cinematic boss fights. This is a server setting.");
             CysaRa.Content.BossDirector.Ambient = Bind(SecWorld, "Cinematic boss ambience", false,

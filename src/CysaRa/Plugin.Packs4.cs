@@ -388,7 +388,7 @@ namespace CysaRa
         private void BindPackForge()
         {
             CysaRa.Content.Forge.Enabled = Bind(SecCraft, "Part crafting", false,
-                "Adds the forge: pick a design and seat materials in its slots, which change the item's numbers within fixed limits above its tier in the game. This is a server setting.");
+                "Adds a weaponsmith's bench, an armourer's bench, a carpenter's bench and a furnace to the hammer; use one of the benches to pick a design and seat materials in its slots, which change the item's numbers, some up and some down, within fixed limits from its tier in the game. This is a server setting.");
         }
 
         /// <summary>

@@ -213,7 +213,7 @@ namespace CysaRa
             Content.WorldTools.Watch = Bind(SecWorld, "Runaway objects watch", false,
                 "The server counts what is in the zones around each player every 10 seconds and tells admins "
                 + "when one thing starts multiplying in a zone, like a spawner gone wild near the spawn stones. "
-                + "It names the thing, the zone and how fast it grows, and cysara world fix, or Fix in F9, "
+                + "It names the thing, the zone and how fast it grows, and cysara world fix in the console "
                 + "takes away the new copies in just that zone after a preview and a confirm, keeping as many as "
                 + "were there before. Player builds never count. Admins can use fix, confirm and undo with this on "
                 + "even when World tools is off. This is a server setting.");

@@ -394,7 +394,7 @@ namespace CysaRa
             CysaRa.Content.MidgardSkills.SailingOn = Bind(SecPlayer, "Sailing skill", true,
                 "The Sailing skill rises as you steer a ship under way and shows in the skills list; it widens what you see at sea only with Sailing skill enabled. Needs New skills enabled. This is a server setting.");
             CysaRa.Content.MidgardSkills.PackhorseOn = Bind(SecPlayer, "Packhorse skill", true,
-                "The Packhorse skill rises as you walk or ride carrying at least half of what you can and as a pet with a loaded pack travels with you, and adds to what you can carry. Needs New skills enabled. This is a server setting.");
+                "The Packhorse skill rises as you walk, or with Mounts on ride, carrying at least half of what you can and as a pet with a loaded pack travels with you, and adds to what you can carry. Needs New skills enabled. This is a server setting.");
             CysaRa.Content.MidgardSkills.BreathingOn = Bind(SecPlayer, "Breath holding skill", true,
                 "The Breath holding skill rises while your head is under water and adds to how long you can hold your breath. Needs New skills enabled and Underwater diving. This is a server setting.");
         }

@@ -27,7 +27,7 @@ namespace CysaRa
             // This is the base for a scythe swing. The description puts the mace slam a little
             // above it, so both attacks scale off this one number.
             Content.HallowSettings.KingDamage = Range(SecWorld, "Hallow King damage", 70f, 1f, 2000f,
-                "How hard one swing of the Hallow King's scythe lands, before your armour. His mace slam lands a "
+                "How hard one swing of the Hallow King's scythe lands in his first stage, before your armour; his second stage hits a tenth harder and his third a fifth. His mace slam lands a "
                 + "little harder. 70 is a bit over a troll's blow, so bronze or troll leather and a shield up are what "
                 + "he expects. Needs Hallow Hunt on. This is a server setting.");
             // This scales from the Elder's height, so 1.2 is a fifth taller than that. The 0.5 to

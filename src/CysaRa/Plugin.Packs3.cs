@@ -251,7 +251,7 @@ namespace CysaRa
         private void BindPackBeehiveSpace()
         {
             CysaRa.Content.BeehiveSpace.Check = Own(Config.Bind("5 - Production", "Beehive space check", false,
-                "While you place a beehive, a spot of the wrong land or with too little open space around it is refused, and you are told which. On a server that controls player options, the server's value is used while you are connected."), false);
+                "While you place a beehive, a spot of the wrong land, or with too little open space around it while Beehives ignore space is off, is refused, and you are told which. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.BeehiveSpace.IgnoreSpace = Bind("5 - Production", "Beehives ignore space", false,
                 "Beehives make honey however crowded the space around them is; they still need the right land. This is a server setting.");
         }

@@ -157,7 +157,7 @@ namespace CysaRa
         private void BindPackStatusFollow()
         {
             CysaRa.Content.StatusFollow.Enabled = Own(Config.Bind(SecQoL, "Status icons follow the minimap", false,
-                "Moves the row of status effect icons out from under the small minimap so it sits beside and below it. Off leaves the row where the game puts it. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Moves the row of status effect icons out from under the small minimap so it sits just below it, lined up with the map's outer edge. Off leaves the row where the game puts it. On a server that controls player options, the server's value is used while you are connected."), false);
         }
 
         /// <summary>

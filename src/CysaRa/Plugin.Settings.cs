@@ -425,7 +425,7 @@ namespace CysaRa
             CartsThroughPortals = Bind(SecWorld, "Carts through portals", false,
                 "A cart you pull goes through a portal with you, though not by travel stone, and with Portal perks follow tiers on only through the silver portal and better. This is a server setting.");
             EnemiesAtPortals = Bind(SecWorld, "Enemies at portals", "",
-                "What alerted enemies near a portal do: Block the portal stops it opening while they are near, Come through lets them follow you. Empty is the game's own. This is a server setting.");
+                "What alerted enemies near a portal do: Block the portal stops it opening while they are near, Come through lets them follow you, and with Portal perks follow tiers on only through the iron portal and better. Empty is the game's own. This is a server setting.");
             PortalPerksFollowTiers = Bind(SecWorld, "Portal perks follow tiers", false,
                 "Each tier of portal brings its own perks, shown when you look at it: tames and enemies follow from iron, carts from silver, and Portal toll is halved at iron and gone from silver; lower portals, the game's own too, leave them behind. Each perk still needs its own setting: Tames follow through portals, Enemies at portals set to Come through, Carts through portals; iron and silver portals are built only with Tiered portals enabled. This is a server setting.");
             FasterPortalTravel = Bind(SecWorld, "Faster portal travel", "Off",

@@ -120,7 +120,7 @@ namespace CysaRa
             CysaRa.Content.Factions.FameEnabled = Bind(SecWorld, "Faction fame", false,
                 "What you do for or against a faction earns fame or ill will with it, which changes how it meets you. Needs NPC factions. This is a server setting.");
             CysaRa.Content.Factions.AshenNumbers = Range(SecWorld, "Ashen faction numbers", 1f, 0.1f, 5f,
-                "How many fighters the Ashen send, as a multiplier: 1 is as made. It also sets how many come in the Ashen Host of Faction sieges. Needs NPC factions, or Faction sieges and Upgraded sieges. This is a server setting.");
+                "How many fighters the Ashen send, as a multiplier: 1 is as made, though the Ashen escorts Sieges follow your base adds to a raid are not changed. It also sets how many come in the Ashen Host of Faction sieges. Needs NPC factions, or Faction sieges and Upgraded sieges. This is a server setting.");
             CysaRa.Content.Factions.AshenStrength = Range(SecWorld, "Ashen faction strength", 1f, 0f, 3f,
                 "How hard the Ashen fighters are, as a multiplier on their chance of each star: 1 is as made, 0 gives them none. It also sets how soon the Ashen Host of Faction sieges gains stars as bosses fall. Needs NPC factions, or Faction sieges and Upgraded sieges. This is a server setting.");
             CysaRa.Content.FactionBook.More = Bind(SecWorld, "More factions", false,

@@ -473,13 +473,13 @@ namespace CysaRa
             CysaRa.Content.MosskinPowers.QuakeReach = Range(SecWorld, "Mosskin earthquake radius", 8f, 2f, 30f,
                 "How far round Mosskin, in metres, his earthquake reaches. Needs Mosskin boss or All CysaRa bosses, and Mosskin earthquake. This is a server setting.");
             CysaRa.Content.MosskinPowers.QuakeRest = Range(SecWorld, "Mosskin earthquake seconds", 18f, 3f, 120f,
-                "The least time, in seconds, between two of Mosskin's earthquakes, divided at each rage step by Mosskin rage attack rate step. Needs Mosskin boss or All CysaRa bosses, and Mosskin earthquake. This is a server setting.");
+                "The least time, in seconds, between two of Mosskin's earthquakes, divided at each rage step by Mosskin rage attack rate step while Mosskin rage is on. Needs Mosskin boss or All CysaRa bosses, and Mosskin earthquake. This is a server setting.");
             CysaRa.Content.MosskinPowers.Vines = Bind(SecWorld, "Mosskin vine cage", false,
                 "Mosskin raises a ring of roots under a player near him, which holds whoever stands in it still. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.MosskinPowers.VineReach = Range(SecWorld, "Mosskin vine cage reach", 20f, 5f, 60f,
                 "How near Mosskin, in metres, a player must be for the vines to come up under them. Needs Mosskin boss or All CysaRa bosses, and Mosskin vine cage. This is a server setting.");
             CysaRa.Content.MosskinPowers.VineRest = Range(SecWorld, "Mosskin vine cage seconds", 25f, 3f, 120f,
-                "The least time, in seconds, between two of Mosskin's vine cages, divided at each rage step by Mosskin rage attack rate step. Needs Mosskin boss or All CysaRa bosses, and Mosskin vine cage. This is a server setting.");
+                "The least time, in seconds, between two of Mosskin's vine cages, divided at each rage step by Mosskin rage attack rate step while Mosskin rage is on. Needs Mosskin boss or All CysaRa bosses, and Mosskin vine cage. This is a server setting.");
         }
 
         /// <summary>

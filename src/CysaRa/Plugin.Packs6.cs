@@ -456,9 +456,9 @@ namespace CysaRa
         private void BindPackSiegeScale()
         {
             CysaRa.Content.SiegeScale.Enabled = Bind(SecCombat, "Sieges follow your base", false,
-                "A raid on a base comes as hard as the base draws it: its wealth, size, the bosses beaten, the fame of those who live there and how many they are raise its tier, which brings more raiders with more stars, escorts and, at the top, a warlord. Needs Upgraded sieges. This is a server setting.");
+                "A raid on a base comes as hard as the base draws it: its wealth, size, the bosses beaten, the fame of those who live there and how many they are raise its tier, which brings more raiders with more stars, escorts (with NPC factions on) and, at the top, a warlord. Needs Upgraded sieges. This is a server setting.");
             CysaRa.Content.SiegeScale.Strength = Range(SecCombat, "Siege threat strength", 1f, 0.25f, 2f,
-                "How much a base's threat tier adds to its raids, as a multiplier: 1 is as made, and above 1 only the numbers and escorts grow, not the stars. Needs Sieges follow your base and Upgraded sieges. This is a server setting.");
+                "How much a base's threat tier adds to its raids, as a multiplier: 1 is as made, and above 1 only the numbers and, with NPC factions on, the escorts grow, not the stars. Needs Sieges follow your base and Upgraded sieges. This is a server setting.");
             CysaRa.Content.SiegeScale.Cap = Range(SecCombat, "Siege threat most raiders", 2f, 1f, 3f,
                 "The most a base's threat tier multiplies the number of raiders by. Needs Sieges follow your base and Upgraded sieges. This is a server setting.");
             CysaRa.Content.SiegeScale.EnvyEnabled = Bind(SecCombat, "Siege envy", false,

@@ -284,10 +284,10 @@ namespace CysaRa
             // entries that must be on.
             WildDragonRide.Enabled = Bind("0 - Features", "Dragon riding", false,
                 "A grown dragon whelp takes a Dragon saddle, forged at a level 4 forge from carapace, linen thread, black metal " +
-                "and eitr once this world has beaten the Queen. Use the saddle on the grown whelp and climb on with the use key. " +
+                "and eitr once this world has beaten the Queen, or before with Dragon saddle without the Queen on. Use the saddle on the grown whelp and climb on with the use key. " +
                 "Hold jump and it takes off and climbs, steer with the camera and forward, let go of jump and it glides along, hold " +
                 "crouch to come down, and it lands by itself close to the ground. Flying costs saddle stamina and climbing costs " +
-                "more, so an empty mount sinks back to the ground. Getting off in the air puts you down on the ground under it. A " +
+                "more, so an empty mount sinks back to the ground. Getting off in the air puts you down on the ground below, at its side. A " +
                 "whelp still growing will not take it, save a young dragon of bond 50 with Dragon raising on, which flies as that setting says. Off, as it starts, keeps the saddle out of the forge. Needs " +
                 "Mounts and Baby dragons on. This is a server setting.");
             // This entry only lifts the Queen gate. Every other part of the saddle recipe stays as

@@ -501,7 +501,7 @@ namespace CysaRa
             CysaRa.Content.BowCraft.ArcheryXp = Range(SecCombat, "Archery experience multiplier", 1f, 0f, 10f,
                 "Multiplies the experience you earn in Bows, Crossbows and Hunting. 1 is the game's own. This is a server setting.");
             CysaRa.Content.BowCraft.CritChance = Range(SecCombat, "Critical arrow chance", 0, 0, 100,
-                "The chance in a hundred that an arrow you shoot is a critical one and does more damage. At 0 only the bonus Hunting steadies the bow gives against prey can make one. This is a server setting.");
+                "The chance in a hundred that an arrow you shoot is a critical one and does more damage. At 0 only the bonus Hunting steadies the bow gives against prey can make one; critical marks on your gear roll their own critical blows apart from this. This is a server setting.");
             CysaRa.Content.BowCraft.CritDamage = Range(SecCombat, "Critical arrow damage multiplier", 2f, 1f, 10f,
                 "What a critical arrow's damage is multiplied by. This is a server setting.");
             CysaRa.Content.BowCraft.HuntingSteadies = Bind(SecCombat, "Hunting steadies the bow", false,

@@ -460,7 +460,7 @@ namespace CysaRa
             CysaRa.Content.Gravejarl.Arrive = Range(SecWorld, "Gravejarl rises from", 18f, 0f, 90f,
                 "How many metres from his altar the Gravejarl rises before he walks in to it. At half a metre or less he rises right beside it. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Gravejarl.Rack = Bind(SecWorld, "Gravejarl weapons", false,
-                "The Gravejarl carries his own sword and grave axe instead of copies of a draugr's weapons. Needs Gravejarl boss or All CysaRa bosses. Read as the game starts, from that game's own values, so a server's value does not change it.");
+                "The Gravejarl carries his own copies of a draugr's sword and axe, the axe as his grave axe, which hits harder and is drawn only below Gravejarl grave axe health, instead of copies of the weapons of the draugr elite he is built on. Needs Gravejarl boss or All CysaRa bosses. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.Gravejarl.Bowman = Bind(SecWorld, "Gravejarl bow", false,
                 "The Gravejarl also carries his own bow and shoots at those who keep their distance. Needs Gravejarl boss or All CysaRa bosses, and Gravejarl weapons. This is a server setting.");
             CysaRa.Content.Gravejarl.WoundedAt = Range(SecWorld, "Gravejarl grave axe health", 50, 5, 95,

@@ -75,13 +75,13 @@ namespace CysaRa
             CysaRa.Content.RingOath.Enabled = Bind("0 - Features", "Ring oath", false,
                 "At a rune hearth you can swear the ring oath, four lines spoken into your microphone; once sworn, your ring drains less and the blows of its powers do more damage for a while. Needs Lantern Ring, and Proximity voice with your own Voice microphone on to speak the lines. This is a server setting.");
             CysaRa.Content.RingOath.Minutes = Range(SecWorld, "Ring oath minutes", 10f, 1f, 30f,
-                "How many minutes the bond of a sworn ring oath lasts. Needs Ring oath and Lantern Ring. This is a server setting.");
+                "How many minutes the bond of a sworn ring oath lasts. Needs Ring oath and Lantern Ring, and Proximity voice with Voice microphone on. This is a server setting.");
             CysaRa.Content.RingOath.DrainCut = Range(SecWorld, "Ring oath drain cut", 30f, 0f, 50f,
-                "How many percent less charge a ring drains while its bearer is bound by the oath. Needs Ring oath and Lantern Ring, and Lantern Ring flight or Lantern Ring powers. This is a server setting.");
+                "How many percent less charge a ring drains while its bearer is bound by the oath. Needs Ring oath and Lantern Ring, and Lantern Ring flight or Lantern Ring powers, and Proximity voice with Voice microphone on. This is a server setting.");
             CysaRa.Content.RingOath.PowerUp = Range(SecWorld, "Ring oath power up", 10f, 0f, 25f,
-                "How many percent more damage ring powers do while their bearer is bound by the oath, before Ring oath shout bonus adds up to half as much again for a loud oath. Needs Ring oath, Lantern Ring and Lantern Ring powers. This is a server setting.");
+                "How many percent more damage ring powers do while their bearer is bound by the oath, before Ring oath shout bonus adds up to half as much again for a loud oath. Needs Ring oath, Lantern Ring and Lantern Ring powers, and Proximity voice with Voice microphone on. This is a server setting.");
             CysaRa.Content.RingOath.ShoutBonus = Range(SecWorld, "Ring oath shout bonus", 1f, 0f, 1f,
-                "How much a loudly spoken oath adds to its power up, from 0, where loudness counts for nothing, to 1, where a shouted oath adds up to half as much again. Needs Ring oath and Lantern Ring. This is a server setting.");
+                "How much a loudly spoken oath adds to its power up, from 0, where loudness counts for nothing, to 1, where a shouted oath adds up to half as much again. Needs Ring oath, Lantern Ring and Lantern Ring powers, and Proximity voice with Voice microphone on to speak the oath. This is a server setting.");
             CysaRa.Content.RingOath.Sensitivity = Own(Config.Bind(SecQoL, "Oath microphone sensitivity", -45f, new ConfigDescription(
                 "The level, in dB, your voice must reach to count as speaking a line of the ring oath; lower hears a quieter voice. A noisy room raises it on its own. Needs Ring oath and Lantern Ring, and Proximity voice with Voice microphone on. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<float>(-70f, -20f))), -45f);
@@ -462,7 +462,7 @@ namespace CysaRa
             CysaRa.Content.SiegeScale.Cap = Range(SecCombat, "Siege threat most raiders", 2f, 1f, 3f,
                 "The most a base's threat tier multiplies the number of raiders by. Needs Sieges follow your base and Upgraded sieges. This is a server setting.");
             CysaRa.Content.SiegeScale.EnvyEnabled = Bind(SecCombat, "Siege envy", false,
-                "The factions grow envious of a hoard past what they tolerate: your standing with them falls and their raids turn on you, unless you pay them tribute. Needs Upgraded sieges, Sieges follow your base, NPC factions and Faction fame. This is a server setting.");
+                "The factions grow envious of a hoard past what they tolerate: your standing with them falls and their raids turn on you, unless you pay them tribute in one of their villages with Village on, or through Diplomacy with it on. Needs Upgraded sieges, Sieges follow your base, NPC factions and Faction fame. This is a server setting.");
         }
 
         /// <summary>
@@ -542,7 +542,7 @@ namespace CysaRa
         private void BindPackSkillTuning()
         {
             CysaRa.Content.SkillTuning.Mining = Range(SecPlayer, "Mining skill strength", 1f, 0f, 3f,
-                "How strong the Mining skill's effect is: at skill 100 and 1, your hits on rocks and deposits give half as much again of what they chiefly drop, stone as well as ore. 1 is as made, 0 turns it off, 3 is the most. Needs Mining skill and New skills enabled. This is a server setting.");
+                "How strong the Mining skill's effect is: at skill 100 and 1, your hits on rocks and deposits that break away piece by piece give half as much again of what they chiefly drop, stone as well as ore; a lone rock that breaks whole in one go is not raised. 1 is as made, 0 turns it off, 3 is the most. Needs Mining skill and New skills enabled. This is a server setting.");
             CysaRa.Content.SkillTuning.Foraging = Range(SecPlayer, "Foraging skill strength", 1f, 0f, 3f,
                 "How strong the Foraging skill's effects are, as a multiplier on both of its effect settings. 1 is as made, 0 turns it off, 3 is the most. Needs Foraging skill and New skills enabled. This is a server setting.");
             CysaRa.Content.SkillTuning.ForagingPick = Range(SecPlayer, "Foraging skill extra pick strength", 1f, 0f, 3f,
@@ -698,11 +698,11 @@ namespace CysaRa
         private void BindPackSpellMarks()
         {
             CysaRa.Content.SpellMarks.Enabled = Bind(SecWorld, "Spell marks", false,
-                "Ember, Frost, Fracture, Thunder and Rootbinder marks on gear can follow a blow with the matching staff's burst, and a Ward mark raises a shield around you when a blow takes much of your health. Needs Loot rarity. This is a server setting.");
+                "Ember, Frost, Fracture, Thunder and Rootbinder marks on the weapon you strike with can follow its blow with the matching staff's burst, as often as Spell mark chance says (at 0, as it starts, never), and a Ward mark you wear raises a shield around you when one blow at you comes to Ward mark blow percent of your health or more. Needs Loot rarity. This is a server setting.");
             CysaRa.Content.SpellMarks.Chance = Range(SecWorld, "Spell mark chance", 0, 0, 100,
                 "The chance in a hundred that a blow with a weapon bearing an Ember, Frost, Fracture, Thunder or Rootbinder mark casts its burst; a Ward mark's shield does not roll it. 0 casts no bursts. Needs Spell marks and Loot rarity. This is a server setting.");
             CysaRa.Content.SpellMarks.Bite = Range(SecWorld, "Spell mark burst strength", 0.5f, 0.05f, 2f,
-                "How much damage a spell mark's burst deals, as a share of the mark's strength: 0.5 is half. Needs Spell marks and Loot rarity. This is a server setting.");
+                "How much damage a spell mark's burst deals, as a share of the mark's strength: 0.5 is half. Needs Spell marks, Loot rarity and Spell mark chance above 0. This is a server setting.");
             CysaRa.Content.SpellMarks.Rest = Range(SecWorld, "Spell mark rest seconds", 6f, 0.5f, 60f,
                 "How many seconds pass before a spell mark casts again; the burst and the ward each keep their own wait. Needs Spell marks and Loot rarity. This is a server setting.");
             CysaRa.Content.SpellMarks.Hard = Range(SecWorld, "Ward mark blow percent", 25, 5, 100,

@@ -792,7 +792,7 @@ namespace CysaRa
         private void BindPackTrophyBait()
         {
             CysaRa.Content.TrophyBait.Enabled = Bind(SecWorld, "Trophy bait at a fire", false,
-                "A trophy burnt at a lit fire in the land its kind lives in calls that kind: a few moments later some of them come out a little beyond the flames to hunt you. This is a server setting.");
+                "A trophy burnt at a lit fire in the land its kind lives in calls that kind: a few moments later some of them come out 18 to 26 metres from the fire to hunt you. This is a server setting.");
             CysaRa.Content.TrophyBait.FailChance = Range(SecWorld, "Trophy bait fail chance", 25f, 0f, 90f,
                 "The chance in a hundred that nothing answers a burnt trophy. Needs Trophy bait at a fire. This is a server setting.");
             CysaRa.Content.TrophyBait.FrenzyChance = Range(SecWorld, "Trophy bait frenzy chance", 10f, 0f, 50f,

@@ -89,7 +89,7 @@ namespace CysaRa
             // Only wooden pieces in the water or at the waterline are spared. Stone and metal keep
             // the game's wet wear.
             CysaRa.Content.Waterproofing.DryDocks = Bind(SecBuild, "Wood in water stays sound", false,
-                "The game wears down any piece standing in water, a little every minute until it sits at half health, rain or shine, so dock posts, pier legs and stilts rot out from under you. Turn this on and wood, core wood, fine wood and every other wooden piece that stands in the water or sits right at the waterline takes no wet wear at all. Stone and metal wear the way they always have, and rain on dry land still wears down unroofed wood the way Buildings decay in the rain and Rain wear multiplier say. Off is the game's own way. This is a server setting.");
+                "The game wears down any piece standing in water, a little every minute until it sits at half health, rain or shine, so dock posts, pier legs and stilts rot out from under you. Turn this on and wood, core wood, fine wood and every other wooden piece that stands in the water or sits right at the waterline takes no wet wear at all. Stone and metal wear the way they always have, and rain on dry land still wears down unroofed wood the way Buildings decay in the rain and Rain wear multiplier say. Off leaves them to Buildings decay in the rain: the game's way while that is on, no wet wear while it is off. This is a server setting.");
             // Needs Buildings decay in the rain. Every exception in the text still holds: Rain
             // spares these pieces, Wood in water stays sound, tar or resin waterproofing and
             // fires. Inside a ward, wear only goes past half health while a player that ward lets

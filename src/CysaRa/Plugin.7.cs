@@ -40,14 +40,14 @@ namespace CysaRa
             Content.HallowSettings.KingWeakTo = Choice(SecWorld, "Hallow King weak to", "Fire",
                 new[] { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" },
                 "Which kind of damage bites deeper into the Hallow King. He is old dry wood, and fire takes him fast. "
-                + "None adds no weakness to those of the Elder he is built on, and Hallow King shrugs off still holds. Needs Hallow Hunt on. This is a server setting.");
+                + "None adds no weakness to those of the Elder he is built on, and Hallow King shrugs off still holds. Needs Hallow Hunt on. Read as the game starts, from that game's own values, so a server's value does not change it.");
             // The description says the weakness wins when this equals KingWeakTo, so nothing
             // rejects the two being the same.
             Content.HallowSettings.KingResists = Choice(SecWorld, "Hallow King shrugs off", "Pierce",
                 new[] { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" },
                 "Which kind of damage barely troubles him. As made it is Pierce, so arrows and spears do him little harm. "
                 + "Set it to the same kind as Hallow King weak to and the weakness wins. Needs Hallow Hunt "
-                + "on. This is a server setting.");
+                + "on. Read as the game starts, from that game's own values, so a server's value does not change it.");
             // This is a plain toggle that defaults off. KingSecondStage, KingThirdStage and
             // KingMinions only take effect with it on.
             Content.HallowSettings.KingStages = Bind(SecWorld, "Hallow King stages", false,
@@ -376,15 +376,15 @@ namespace CysaRa
                 new[] { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" },
                 "Which kind of damage bites deeper into Auðúlfr. His gold plate is old and dented, and a mace or "
                 + "a sledge dents it further. None gives him no weak spot, though Audulfr shrugs off still holds. Needs Audulfr "
-                + "boss or All CysaRa bosses on. This is a server setting.");
+                + "boss or All CysaRa bosses on. Read as the game starts, from that game's own values, so a server's value does not change it.");
             // As with the Hallow King, the weakness wins when this equals WeakTo, so the two are
             // not checked against each other here.
             Content.Audulfr.Resists = Choice(SecWorld, "Audulfr shrugs off", "Frost",
                 new[] { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" },
                 "Which kind of damage barely troubles him. He has walked the mountain roads in his wolf cloak for "
                 + "a long time, and the cold has nothing left to tell him. Set it to the same kind as Audulfr weak "
-                + "to and the weakness wins. None leaves him with nothing he shrugs off, though Audulfr weak to still holds. Needs Audulfr boss or All CysaRa bosses on. This is a "
-                + "server setting.");
+                + "to and the weakness wins. None leaves him with nothing he shrugs off, though Audulfr weak to still holds. Needs Audulfr boss or All CysaRa bosses on. Read as the game starts, from that game's own values, so a server's value "
+                + "does not change it.");
             // This is a float in metres from 0 to 90. At 0, he appears at the Tollsteinn itself.
             Content.Audulfr.Arrive = Range(SecWorld, "Audulfr arrival distance", 30f, 0f, 90f,
                 "How far down the road from the Tollsteinn Auðúlfr appears, in metres, before he walks in to "

@@ -129,7 +129,7 @@ namespace CysaRa
             CysaRa.Content.Affixes.Chance = Range(SecCombat, "Creature trait chance", 0, 0, 100,
                 "The chance in a hundred that a creature is born with a trait. 0 gives none unless Traits follow stars adds its 10 a star. Needs Creature traits. This is a server setting.");
             CysaRa.Content.Affixes.Strength = Range(SecCombat, "Creature trait strength", 1f, 0f, 5f,
-                "How strong creature traits are, as a multiplier on what they add to health, damage, speed, healing and the like: 1 is as made, 0 takes that away. Frostbound's chill and the helpers, copies and blinks of Summoner, Splitting, Mirrored and Blinking stay as they are. Needs Creature traits. This is a server setting.");
+                "How strong creature traits are, as a multiplier on what they add to health, damage, speed, healing and the like: 1 is as made, 0 takes that away. Frostbound's chill and the helpers, copies and blinks of Summoner, Splitting, Mirrored and Blinking stay as they are, and Plaguebearer's death cloud still poisons for at least 5, never more than 60. Needs Creature traits. This is a server setting.");
             CysaRa.Content.Affixes.BetterLoot = Bind(SecCombat, "Creature traits pay better", false,
                 "A creature with traits drops more: half again for one trait and a quarter more for each further one, and with Boss affixes on a boss's affixes add to its drops. Needs Creature traits. This is a server setting.");
             CysaRa.Content.Affixes.ShieldedWeight = Range(SecCombat, "Shielded trait weight", 100, 0, 100,
@@ -319,9 +319,9 @@ namespace CysaRa
             CysaRa.Content.Bokr.Size = Range(SecWorld, "Bokr size", 1.4f, 0.5f, 3f,
                 "Scales Bokr and his maul; 1 is a Fuling berserker's own size. Needs Bokr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Bokr.WeakTo = Choice(SecWorld, "Bokr weak to", "Frost", CysaRa.Content.BossWeakness.Kinds,
-                "Which kind of damage bites deeper into Bokr. None adds no weakness to those of the creature he is built on, and Bokr shrugs off still holds. Needs Bokr boss or All CysaRa bosses. This is a server setting.");
+                "Which kind of damage bites deeper into Bokr. None adds no weakness to those of the creature he is built on, and Bokr shrugs off still holds. Needs Bokr boss or All CysaRa bosses. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.Bokr.Resists = Choice(SecWorld, "Bokr shrugs off", "Pierce", CysaRa.Content.BossWeakness.Kinds,
-                "Which kind of damage barely troubles Bokr. Set it to the same kind as Bokr weak to and the weakness wins. Needs Bokr boss or All CysaRa bosses. This is a server setting.");
+                "Which kind of damage barely troubles Bokr. Set it to the same kind as Bokr weak to and the weakness wins. Needs Bokr boss or All CysaRa bosses. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.Bokr.Arrive = Range(SecWorld, "Bokr arrival distance", 22f, 0f, 90f,
                 "How far from his altar, in metres, Bokr rises when he is called, before he comes to it; 0 puts him at the stone. Needs Bokr boss or All CysaRa bosses. This is a server setting.");
         }

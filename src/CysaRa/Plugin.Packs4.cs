@@ -454,9 +454,9 @@ namespace CysaRa
             CysaRa.Content.Gravejarl.Size = Range(SecWorld, "Gravejarl size", 1.1f, 0.5f, 3f,
                 "How tall the Gravejarl stands, as a share of a draugr's frame. 1 is a draugr's own size. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Gravejarl.WeakTo = Choice(SecWorld, "Gravejarl weak to", "Spirit", kinds,
-                "Which kind of damage bites deeper into the Gravejarl. None adds no weakness to those of the creature he is built on, and Gravejarl shrugs off still holds. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
+                "Which kind of damage bites deeper into the Gravejarl. None adds no weakness to those of the creature he is built on, and Gravejarl shrugs off still holds. Needs Gravejarl boss or All CysaRa bosses. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.Gravejarl.Resists = Choice(SecWorld, "Gravejarl shrugs off", "Poison", kinds,
-                "Which kind of damage barely troubles the Gravejarl. Set it to the same kind as Gravejarl weak to and the weakness wins. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
+                "Which kind of damage barely troubles the Gravejarl. Set it to the same kind as Gravejarl weak to and the weakness wins. Needs Gravejarl boss or All CysaRa bosses. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.Gravejarl.Arrive = Range(SecWorld, "Gravejarl rises from", 18f, 0f, 90f,
                 "How many metres from his altar the Gravejarl rises before he walks in to it. At half a metre or less he rises right beside it. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Gravejarl.Rack = Bind(SecWorld, "Gravejarl weapons", false,
@@ -507,7 +507,7 @@ namespace CysaRa
             CysaRa.Content.GreatTree.FreeCap = Range(SecWorld, "Great tree free points cap", 50, 0, 500,
                 "The most free points a character can be credited from all other sources together. Needs Upgrade tree and Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.AcceptsImports = Bind(SecWorld, "Great tree accepts claimed points", false,
-                "The server credits points that other parts of a character's play claim for it, up to Great tree free points cap. Off: such claims are turned down. Needs Upgrade tree and Great tree. This is a server setting.");
+                "The server credits free points that add-ons claim for a character through CysaRa's tree API, up to Great tree free points cap; nothing in CysaRa itself claims any. Off: such claims are turned down. Needs Upgrade tree and Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.RefundCoins = Range(SecWorld, "Great tree refund coins", 5, 0, 100,
                 "How many coins taking a node back costs for each point the node cost, once its free undo minutes are over. Needs Upgrade tree and Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.ResetCoins = Range(SecWorld, "Great tree reset coins", 200, 0, 5000,
@@ -701,9 +701,9 @@ namespace CysaRa
             CysaRa.Content.Hraevengr.Size = Range(SecWorld, "Hraevengr size", 1.5f, 0.5f, 3f,
                 "Scales Hraevengr, and his reach with him above 1 (below 1 it stays as at 1). 1 is the size of the frame he is built on. Needs Hraevengr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Hraevengr.WeakTo = Choice(SecWorld, "Hraevengr weak to", "Spirit", kinds,
-                "Which kind of damage bites deeper into Hraevengr. None leaves him with no weakness, though Hraevengr shrugs off still holds. Needs Hraevengr boss or All CysaRa bosses. This is a server setting.");
+                "Which kind of damage bites deeper into Hraevengr. None leaves him with no weakness, though Hraevengr shrugs off still holds. Needs Hraevengr boss or All CysaRa bosses. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.Hraevengr.Resists = Choice(SecWorld, "Hraevengr shrugs off", "Frost", kinds,
-                "Which kind of damage barely troubles Hraevengr. Set it to the same kind as Hraevengr weak to and the weakness wins. Needs Hraevengr boss or All CysaRa bosses. This is a server setting.");
+                "Which kind of damage barely troubles Hraevengr. Set it to the same kind as Hraevengr weak to and the weakness wins. Needs Hraevengr boss or All CysaRa bosses. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.Hraevengr.Arrive = Range(SecWorld, "Hraevengr rises from", 20f, 0f, 90f,
                 "How many metres from the Cold High Seat Hraevengr rises before he walks in to it. Needs Hraevengr boss or All CysaRa bosses. This is a server setting.");
         }

@@ -165,7 +165,7 @@ namespace CysaRa
         private void BindPackLegendWaking()
         {
             CysaRa.Content.LegendWaking.StartDormant = Bind(SecWorld, "Legendaries start dormant", true,
-                "A new legendary starts asleep and opens its powers one by one as it is fed kills: the projectile once awake, then the secondary, combo, area and special. Off: every power is there from the start. This is a server setting.");
+                "A new legendary starts asleep and wakes once a boss it has struck falls near you; from then it opens its powers one by one as it is fed kills: the projectile at once, then the secondary, combo, area and special. Off: every power is there from the start. This is a server setting.");
             CysaRa.Content.LegendWaking.SpecialAt = Range(SecWorld, "Legendary special opens at percent", 100f, 25f, 100f,
                 "How far awake, in percent, a waking legendary is when it opens its special; waking runs ahead of its kills, so 50 opens it at about two fifths of them. 100 opens it at the end. Needs Legendaries start dormant. This is a server setting.");
         }
@@ -434,9 +434,9 @@ namespace CysaRa
             CysaRa.Content.Mosskin.Arrive = Range(SecWorld, "Mosskin arrival distance", 24f, 0f, 90f,
                 "How far from the Moss Ring Mosskin rises, in metres, before he walks in to the stone. 0 puts him beside the stone. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Mosskin.WeakTo = Choice(SecWorld, "Mosskin weak to", "Fire", CysaRa.Content.BossWeakness.Kinds,
-                "Which kind of damage bites deeper into Mosskin. None adds no weakness to those of the creature he is built on, and Mosskin shrugs off still holds. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
+                "Which kind of damage bites deeper into Mosskin. None adds no weakness to those of the creature he is built on, and Mosskin shrugs off still holds. Needs Mosskin boss or All CysaRa bosses. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.Mosskin.Resists = Choice(SecWorld, "Mosskin shrugs off", "Pierce", CysaRa.Content.BossWeakness.Kinds,
-                "Which kind of damage barely troubles Mosskin. Set to the same kind as Mosskin weak to and the weakness wins. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
+                "Which kind of damage barely troubles Mosskin. Set to the same kind as Mosskin weak to and the weakness wins. Needs Mosskin boss or All CysaRa bosses. Read as the game starts, from that game's own values, so a server's value does not change it.");
         }
 
         /// <summary>Binds Mosskin's music; an unbound switch reads as off.</summary>
@@ -500,9 +500,9 @@ namespace CysaRa
             CysaRa.Content.RedOne.Arrive = Range(SecWorld, "Red One arrival distance", 26f, 0f, 90f,
                 "How far from the saga stone the Red One appears, in metres, before he comes to it. Needs Red One boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.RedOne.WeakTo = Choice(SecWorld, "Red One weak to", "Frost", CysaRa.Content.BossWeakness.Kinds,
-                "Which kind of damage bites deeper into the Red One. None adds no weakness to those of the creature he is built on, and Red One shrugs off still holds. Needs Red One boss or All CysaRa bosses. This is a server setting.");
+                "Which kind of damage bites deeper into the Red One. None adds no weakness to those of the creature he is built on, and Red One shrugs off still holds. Needs Red One boss or All CysaRa bosses. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.RedOne.Resists = Choice(SecWorld, "Red One shrugs off", "Lightning", CysaRa.Content.BossWeakness.Kinds,
-                "Which kind of damage barely troubles the Red One. Set to the same kind as Red One weak to and the weakness wins. Needs Red One boss or All CysaRa bosses. This is a server setting.");
+                "Which kind of damage barely troubles the Red One. Set to the same kind as Red One weak to and the weakness wins. Needs Red One boss or All CysaRa bosses. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.RedOne.Throws = Bind(SecWorld, "Red One throws his spear", false,
                 "The Red One also throws his spear at you. Needs Red One boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.RedOne.Beam = Bind(SecWorld, "Red One spear beam", false,

@@ -265,7 +265,7 @@ namespace CysaRa
         private void BindPackServerCharacters()
         {
             CysaRa.Content.ServerCharacters.Keep = Bind(SecWorld, "Server keeps characters", false,
-                "A dedicated server keeps each player's character and hands it back when they join, so the character played there is never the one in the player's own files. This is a server setting.");
+                "A dedicated server keeps each player's character and hands it back when they join, and play there is never saved to the player's own files; on a first join the player brings their own character unless Server characters start fresh is on. This is a server setting.");
             CysaRa.Content.ServerCharacters.StartFresh = Bind(SecWorld, "Server characters start fresh", false,
                 "A player the server keeps no character for yet starts with a new one rather than bringing their own. Needs Server keeps characters. This is a server setting.");
         }
@@ -584,7 +584,7 @@ namespace CysaRa
             CysaRa.Content.SkillTuning.RanchingTaming = Range(SecPlayer, "Ranching skill taming strength", 1f, 0f, 3f,
                 "How strong the Ranching skill's quicker taming is: at skill 100 and 1, creatures near you tame twice as fast. 1 is as made, 0 turns it off, 3 is the most. Needs Ranching skill. This is a server setting.");
             CysaRa.Content.SkillTuning.RanchingYield = Range(SecPlayer, "Ranching skill yield strength", 1f, 0f, 3f,
-                "How strong the Ranching skill's bigger yield is: at skill 100 and 1, animals you butcher drop half as much again. 1 is as made, 0 turns it off, 3 is the most. Needs Ranching skill. This is a server setting.");
+                "How strong the Ranching skill's bigger yield is: at skill 100 and 1, tamed animals you kill drop half as much again of each stacking item. 1 is as made, 0 turns it off, 3 is the most. Needs Ranching skill. This is a server setting.");
             CysaRa.Content.SkillTuning.RanchingPantry = Range(SecPlayer, "Ranching skill pantry strength", 1f, 0f, 3f,
                 "How strong the Ranching skill's pantry reach is: at skill 100 and 1, tames look for food in chests and feeders half again as far away. Needs Ranching skill, and Tames eat from nearby chests or Tame pen pieces. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.RanchingBreeding = Range(SecPlayer, "Ranching skill breeding strength", 1f, 0f, 3f,

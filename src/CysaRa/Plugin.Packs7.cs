@@ -150,7 +150,7 @@ namespace CysaRa
         private void BindPackStationTimers()
         {
             CysaRa.Content.StationTimers.Enabled = Own(Config.Bind(SecQoL, "Production timers", false,
-                "Adds the time left, and on smelters, beehives and sap collectors a progress bar, as Fermenter timer style picks, to the hover text of smelters, cooking stations, fires, beehives and sap collectors, with how many chests feed the station. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Adds the time left, and on smelters, beehives and sap collectors a progress bar, as Fermenter timer style picks, to the hover text of smelters, cooking stations, fires, beehives and sap collectors, and, with Stations fuel themselves on, how many chests feed the station. On a server that controls player options, the server's value is used while you are connected."), false);
         }
 
         /// <summary>Binds the status icons that move out from under the minimap (the key other mods' overlap list names).</summary>
@@ -349,7 +349,7 @@ namespace CysaRa
         private void BindPackTameWindow()
         {
             CysaRa.Content.TameWindow.Key = Config.Bind(SecQoL, "Tame window key", KeyboardShortcut.Empty,
-                "Press it while looking at a tame, or riding one, to open its window: what it eats, its care, skills, traits and kin, with buttons to order it, mark it as a pet or rename it. Empty opens no window. Needs Tame skills.");
+                "Press it while looking at a tame, or riding one, to open its window: what it eats, its care, skills, traits and kin, with buttons to order it or rename it and, while Tames get knocked out is not Off, to mark your own tame as a pet. Empty opens no window. Needs Tame skills.");
             CysaRa.Content.TameWindow.LongText = Config.Bind(SecQoL, "Tame window long text", false,
                 "A tame's hover text and its animal label list each skill in full instead of the short line that points to the tame window. Needs Tame skills.");
         }
@@ -415,10 +415,10 @@ namespace CysaRa
                 "Scales Thogn's body; 1 is a Dverger's height. Needs Thogn boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.Thogn.WeakTo = Choice(SecWorld, "Thogn weak to", "Poison",
                 new[] { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" },
-                "Which kind of damage bites deeper into Thogn. None adds no weakness to those of the creature he is built on, and Thogn shrugs off still holds. Needs Thogn boss or All CysaRa bosses on. This is a server setting.");
+                "Which kind of damage bites deeper into Thogn. None adds no weakness to those of the creature he is built on, and Thogn shrugs off still holds. Needs Thogn boss or All CysaRa bosses on. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.Thogn.Resists = Choice(SecWorld, "Thogn shrugs off", "Frost",
                 new[] { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" },
-                "Which kind of damage barely troubles Thogn. Set it to the same kind as Thogn weak to and the weakness wins. Needs Thogn boss or All CysaRa bosses on. This is a server setting.");
+                "Which kind of damage barely troubles Thogn. Set it to the same kind as Thogn weak to and the weakness wins. Needs Thogn boss or All CysaRa bosses on. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.Thogn.Arrive = Range(SecWorld, "Thogn arrival distance", 14f, 0f, 90f,
                 "How far from his rune stone Thogn appears, in metres. 0 brings him at the stone itself. Needs Thogn boss or All CysaRa bosses on. This is a server setting.");
         }
@@ -482,10 +482,10 @@ namespace CysaRa
                 "Scales Ulfarr, and his reach with him once he is well above 1; his reach never shrinks below what it is at 1, a Fenring's height. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.Ulfarr.WeakTo = Choice(SecWorld, "Ulfarr weak to", "Fire",
                 new[] { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" },
-                "Which kind of damage bites deeper into Ulfarr. None leaves him with no weakness, though Ulfarr shrugs off still holds. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
+                "Which kind of damage bites deeper into Ulfarr. None leaves him with no weakness, though Ulfarr shrugs off still holds. Needs Ulfarr boss or All CysaRa bosses on. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.Ulfarr.Resists = Choice(SecWorld, "Ulfarr shrugs off", "Frost",
                 new[] { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" },
-                "Which kind of damage barely troubles Ulfarr. Set it to the same kind as Ulfarr weak to and the weakness wins. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
+                "Which kind of damage barely troubles Ulfarr. Set it to the same kind as Ulfarr weak to and the weakness wins. Needs Ulfarr boss or All CysaRa bosses on. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.Ulfarr.Arrive = Range(SecWorld, "Ulfarr arrival distance", 22f, 0f, 90f,
                 "How far from the Feeding Stone Ulfarr comes down, in metres, facing it, before he walks in to it. 0 brings him at the stone itself. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
         }

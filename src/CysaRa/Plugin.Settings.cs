@@ -126,7 +126,7 @@ namespace CysaRa
             ShowBreedingStatus = Own(Config.Bind(SecQoL, "Show breeding status", false,
                 "Tame creatures show whether they can breed and how near they are to it when you look at them, once your Ranching skill reaches 15 above Tame info by Ranching skill (100 at most) while that and Ranching skill are set. On a server that controls player options, the server's value is used while you are connected."), false);
             ShowTameInfo = Own(Config.Bind(SecQoL, "Show tame info", false,
-                "Looking at a creature that can be tamed shows what it eats and, until it is tamed, which saddle it is ridden with, once your Ranching skill allows. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Looking at a creature that can be tamed shows what it eats and, until it is tamed, which saddle it is ridden with, once your Ranching skill reaches 30 above Tame info by Ranching skill (100 at most) while that and Ranching skill are set. On a server that controls player options, the server's value is used while you are connected."), false);
             TameLabelsFromAfar = Own(Config.Bind(SecQoL, "Tame labels from afar", false,
                 "The taming and breeding labels show over every animal nearby at once, not only the one you look right at. Needs Show taming progress or Show breeding status. On a server that controls player options, the server's value is used while you are connected."), false);
             HideDustClouds = Own(Config.Bind(SecQoL, "Hide dust clouds", false,
@@ -888,7 +888,7 @@ namespace CysaRa
             CompanionLevel = Bind(SecContent, "Companion level", 1,
                 "The level a newly hired companion starts at. 1 is a plain companion with no stars. Not used when Companion keep levels brings back a level kept for that kind of companion. Needs Companions. This is a server setting.");
             CompanionGear = Bind(SecContent, "Companion gear", "",
-                "Items, by name apart by commas, every new companion is given. Empty gives each kind its own gear, or the gear of its level with Companion gear by level on. This is a server setting.");
+                "Items, by name apart by commas, every new companion is given. Empty gives each kind its own gear, or the gear of its level with Companion gear by level and Companion levels on. This is a server setting.");
             CompanionRecallDistance = Bind(SecContent, "Companion recall distance", 0f,
                 "Companions following you within this many metres, at least 15, come through a portal with you; their owner's Companion recall reach can bring this in, never below 15. 0 leaves them behind unless Tames follow through portals is on, which brings those within 15 metres. This is a server setting.");
             CompanionScaleToSkill = Bind(SecContent, "Scale companion to player skill", false,
@@ -988,7 +988,7 @@ namespace CysaRa
             CraftFromNearbyChests = Bind(SecChests, "Craft from nearby chests", false,
                 "Crafting, building, the forge and paid repairs also use materials from chests within Chest search range, not only from your bag. This is a server setting.");
             ChestSearchRange = Bind(SecChests, "Chest search range", 20f,
-                "How far, in metres, crafting, building, paid repairs, the forge, station filling and companions look for chests to take materials from or put things in. This is a server setting.");
+                "How far, in metres, crafting, building, paid repairs, the forge, station filling and companions look for chests to take materials from or put things in. Crafting, building, repairs and the forge need Craft from nearby chests, station filling needs Stations use nearby chests, and companions' jobs need Companion jobs and Companions. This is a server setting.");
             StationsUseNearbyChests = Bind(SecChests, "Stations use nearby chests", false,
                 "Using a smelter, kiln, fire or other station with none of its fuel or ore in your bag takes one from a chest within Chest search range, and Quick fill stations draws on those chests too. This is a server setting.");
             StationChestTypes = Bind(SecChests, "StationChestTypes", "",

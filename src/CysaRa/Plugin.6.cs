@@ -326,7 +326,7 @@ namespace CysaRa
                 "frost, lightning, or the wind wyvern's gust. A Juvenile breathes weakly every 16 seconds, a Young one every 10 " +
                 "seconds and a grown one every 8 seconds and hardest; without Dragon raising only a whelp's last two stages breathe, weakly every 16 seconds and, grown, hardest every 8. Dragons grow stronger adds to it. A saddled dragon " +
                 "breathes where you look on the attack key and bites or claws on the secondary attack whether this is on or off, " +
-                "as long as Dragon riding is on; a breath costs 15 saddle stamina and waits for its cooldown. It never hurts " +
+                "as long as Dragon riding and Mounts are on; a breath costs 15 saddle stamina and waits for its cooldown. It never hurts " +
                 "players or other tames. Off, as it starts, leaves a following dragon with bites and claws as before. Needs Baby " +
                 "dragons on. This is a server setting.");
             // Range gets the default, then the lowest, then the highest value: 1 between 0.1 and

@@ -424,7 +424,7 @@ namespace CysaRa
         private void BindPackMosskin()
         {
             CysaRa.Content.Mosskin.Enabled = Bind("0 - Features", "Mosskin boss", false,
-                "Adds Mosskin, a boss built on the troll with his own body, weapons and drops: once Eikthyr has fallen, a Mossheart put into the Moss Ring raises him, and he walks in to the stone. Off adds nothing unless All CysaRa bosses is on. This is a server setting.");
+                "Adds Mosskin, a boss built on the troll with his own body and drops and his own copies of the troll's weapons, set to his own damage: once Eikthyr has fallen, a Mossheart put into the Moss Ring raises him, and he walks in to the stone. Off adds nothing unless All CysaRa bosses is on. This is a server setting.");
             CysaRa.Content.Mosskin.Health = Range(SecWorld, "Mosskin health", 5000f, 10f, 100000f,
                 "How much health Mosskin has. With more players nearby it takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Mosskin.Damage = Range(SecWorld, "Mosskin damage", 90f, 1f, 2000f,

@@ -361,7 +361,7 @@ namespace CysaRa
         private void BindPackShipHandling()
         {
             CysaRa.Content.ShipHandling.Enabled = Bind("10 - Sailing", "Ship handling", false,
-                "Ships keep going the way they are pointed: the rudder bites harder, sails fill quicker, the keel holds against drifting sideways, and the helmsman's sailing skill and the kind of boat count. Off: ships handle as in the game. This is a server setting.");
+                "Ships keep going the way they are pointed: the rudder bites harder, sails fill quicker, the keel holds against drifting sideways, and the kind of boat counts, as does the helmsman's Sailing skill while that skill is on (Sailing skill enabled, or New skills enabled with Sailing skill). Off: ships handle as in the game. This is a server setting.");
             CysaRa.Content.ShipHandling.Rudder = Range("10 - Sailing", "Ship rudder", 1.5f, 1f, 3f,
                 "How quickly a ship comes round at full rudder, as a multiplier on the game's turn: 1.5 turns half again as fast. Needs Ship handling. This is a server setting.");
             CysaRa.Content.ShipHandling.SteeringSpeed = Range("10 - Sailing", "Ship steering speed", 1.5f, 0f, 4f,

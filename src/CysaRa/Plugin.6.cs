@@ -160,11 +160,11 @@ namespace CysaRa
             // The default push is 1, with bounds of 0.25 and 2. At the lowest setting a burst
             // pushes a quarter as hard as the default.
             RuneDevices.RocketStrength = Range("10 - Sailing", "Rune rocket strength", 1f, 0.25f, 2f,
-                "How hard the Eldflaug pushes a ship, cart or contraption during a burst, and how hard a Rune bellows blast shoves. 2 pushes twice as hard as 1. Needs Dvergr rune devices and Device batteries on. This is a server setting.");
+                "How hard the Eldflaug pushes a ship, a cart or, with Contraptions and Grab and glue on, a contraption during a burst, and how hard a Rune bellows blast shoves, with Rune bellows and Rune bellows blast on. 2 pushes twice as hard as 1. Needs Dvergr rune devices and Device batteries on. This is a server setting.");
             // The default is 14 metres a second, between 6 and 24. The bellows text also names
             // this entry as its ceiling, so renaming the key means changing that description too.
             RuneDevices.TopSpeed = Range("10 - Sailing", "Rune device top speed", 14f, 6f, 24f,
-                "The fastest, in metres a second, rune devices push a ship, cart or contraption (a cart 12 at most). Once it goes this fast they stop pushing " +
+                "The fastest, in metres a second, rune devices push a ship, cart or, with Contraptions and Grab and glue on, contraption (a cart 12 at most). Once it goes this fast they stop pushing " +
                 "it any faster. Needs Dvergr rune devices on. This is a server setting.");
             RuneDevices.BurstKey = Config.Bind("10 - Sailing", "Rune burst key", KeyboardShortcut.Empty,
                 "Press it while you steer a ship with an Eldflaug, or within 20 metres of a cart or contraption with one, to fire a burst. A burst burns 20 units, a contraption's 20 for each Eldflaug up to 80, from the battery in " +

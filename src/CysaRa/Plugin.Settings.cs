@@ -76,7 +76,7 @@ namespace CysaRa
             HuntingGlow = Own(Config.Bind(SecQoL, "Hunting glow", false,
                 "With the Hunting skill, creatures you can hunt nearby glow so you can find them, unless Hunting glow off for me is on. Needs Hunting skill and Hunting glow allowed. On a server that controls player options, the server's value is used while you are connected."), false);
             HuntingGlowStrength = Own(Config.Bind(SecQoL, "Hunting glow strength", 1f,
-                "How bright the hunting glow is (0.25 to 3), before it grows with your Hunting skill. On a server that controls player options, the server's value is used while you are connected."), 1f);
+                "How bright the hunting glow is (0.25 to 3), before it grows with your Hunting skill. Needs Hunting glow, Hunting skill and Hunting glow allowed. On a server that controls player options, the server's value is used while you are connected."), 1f);
             BreedingLimitMultiplier = Bind(SecQoL, "Breeding limit multiplier", 1f,
                 "Multiplies how many tame animals may live near each other before they stop breeding. 1 is the game's own. This is a server setting.");
             CartHitchEnabled = Bind(SecQoL, "Cart hitch enabled", false,

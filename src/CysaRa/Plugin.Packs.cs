@@ -64,7 +64,7 @@ namespace CysaRa
             CysaRa.Content.Village.NearTheStart = Bind(SecWorld, "Village near the start", false,
                 "Places a village near the start of a new world, or of an older one with New places in old worlds on. Needs Village. This is a server setting.");
             CysaRa.Content.VillageLife.Growth = Bind(SecWorld, "Village growth", false,
-                "Villages grow with the trade and help they get. Needs Village. This is a server setting.");
+                "Villages grow with each day they are left in peace, and a little more with the trade and help they get; a lost raid or war sets them back. Ashen villages do not grow. Needs Village. This is a server setting.");
         }
 
         /// <summary>Binds the parties; readers clamp the size to 2 to 10 and take 5 when unbound.</summary>

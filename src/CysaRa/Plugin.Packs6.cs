@@ -671,7 +671,7 @@ namespace CysaRa
         private void BindPackSpawnHint()
         {
             CysaRa.Content.SpawnHint.Show = Own(Config.Bind(SecWorld, "Show where creatures spawn", false,
-                "While you build, a coloured line on your screen says whether monsters can spawn where the piece would stand: green inside a base or near a ward that stops spawns, orange elsewhere. On a server that controls player options, the server's value is used while you are connected."), false);
+                "While you build, a coloured line on your screen says whether monsters can spawn where the piece would stand: green inside a base or, while No spawns in active wards is on, near an active ward, orange elsewhere. On a server that controls player options, the server's value is used while you are connected."), false);
         }
 
         /// <summary>Binds the creature spawners' timing; readers hold the speed to 0.1 to 10 and the limit to 0.1 to 5.</summary>

@@ -123,7 +123,7 @@ namespace CysaRa
         private void BindPackStationRules()
         {
             CysaRa.Content.StationRules.Ranges = Bind(SecCraft, "Station chest range", "",
-                "How far, in metres, each kind of station reaches for chests, as a comma list of kind:metres like kiln:15, smelter:20, all:10: the chests it fuels itself from or takes from with Stations use nearby chests, and the one it fills with Smelters fill chests; collector sets a collector's reach for its chest. A reach is held between 1 and 100; a kind left out keeps its own reach. Empty changes nothing. Needs Stations fuel themselves, Stations use nearby chests, Smelters fill chests or Collectors fill a chest beside them. This is a server setting.");
+                "How far, in metres, each kind of station reaches for chests, as a comma list of kind:metres like kiln:15, smelter:20, all:10: the chests it fuels itself from and the one it fills with Smelters fill chests, and, with Stations use nearby chests, how far around you chests are drawn from when you fill it; collector sets a collector's reach for its chest. A reach is held between 1 and 100; a kind left out keeps its own reach. Empty changes nothing. Needs Stations fuel themselves, Stations use nearby chests, Smelters fill chests or Collectors fill a chest beside them. This is a server setting.");
             CysaRa.Content.StationRules.Keeps = Bind(SecCraft, "Station keeps in chests", "",
                 "How many of an item stay in the chests when stations fuel themselves from them, when Stations use nearby chests fills a station, and when companion cooks, with Companion jobs and Companions on, and Hall Board jobs take from them, as a comma list of item:count like Wood:50, Coal:20. For stations that fuel themselves, an item left out follows Stations leave in chests. Empty changes nothing. Needs Stations fuel themselves, Stations use nearby chests, Companion jobs or Hall Board. This is a server setting.");
             CysaRa.Content.StationRules.MostMade = Bind(SecCraft, "Station max production", "",
@@ -325,7 +325,7 @@ namespace CysaRa
             CysaRa.Content.TameSkills.Share = Range(SecWorld, "Tame skills mother's share", 0.5f, 0f, 1f,
                 "How much of a young one's skills come from its mother, from 0 to 1; the rest comes from the father. 0.5 weighs both the same. Needs Tame skills pass to offspring. This is a server setting.");
             CysaRa.Content.TameSkills.Mutations = Bind(SecWorld, "Tame skills mutations", false,
-                "One young in twenty gains one more trait picked at random, which can be one neither parent had. Needs Tame skills pass to offspring. This is a server setting.");
+                "One young in twenty is also given a trait picked at random, which can be one neither parent had or one it already has. Needs Tame skills and Tame skills pass to offspring. This is a server setting.");
         }
 
         /// <summary>Binds the tame spacing; the keys are the ones the field comments and pilots name. Readers hold the distance to 0 to 30 metres.</summary>

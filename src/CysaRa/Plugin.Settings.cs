@@ -674,7 +674,7 @@ namespace CysaRa
         private void BindSettingsProduction()
         {
             PlainCraftingWindow = Config.Bind(SecCraft, "Plain crafting window", false,
-                "Keeps the game's own plain crafting window: no search box, category tabs or other CysaRa additions to it.");
+                "Keeps the game's own plain crafting window: no search box, category tabs, sort button, item preview, pinned recipes or Hall style crafting. The Repair and Recycle tabs still show while they are on.");
             RemoveWithoutStation = Bind(SecCraft, "Remove without station", false,
                 "Lets players take apart and repair pieces without a crafting station nearby, ships too unless Boat repair needs workbench is on. This is a server setting.");
             SmelterSpeedMultiplier = Bind(SecCraft, "Smelter speed multiplier", 1f,

@@ -493,7 +493,7 @@ namespace CysaRa
             NoDoubleTapDodgeWhileBuilding = Own(Config.Bind(SecBuild, "No double tap dodge while building", false,
                 "Double tap to dodge does nothing while you hold the hammer, hoe or cultivator, fly the build camera or hold Left Alt. On a server that controls player options, the server's value is used while you are connected."), false);
             FreeBuilding = Bind(SecBuild, "Free building", false,
-                "Placing pieces costs no materials and needs no workbench, pieces can be taken apart without one, and every piece can be copied. Crafting still costs as usual. This is a server setting.");
+                "Placing pieces costs no materials and needs no workbench, pieces can be taken apart without one, and with Copy piece with the hammer on any piece of the tool in hand can be copied, even one not yet learned. A line laid by Drag to build is still paid for and still needs its station. Crafting still costs as usual. This is a server setting.");
             IgnoreStability = Bind(SecBuild, "Ignore structural stability", false,
                 "Every building piece counts as fully supported, so you can build as high and far out as you like. This is a server setting.");
             BuildInDungeons = Bind(SecBuild, "Build in dungeons", false,
@@ -758,7 +758,7 @@ namespace CysaRa
             BeehivePollinationRange = Bind(SecCraft, "Beehive pollination range", 10f,
                 "How far, in metres, a beehive speeds up crops around it, when Beehives speed up crops is above 0. This is a server setting.");
             ShowBeehivePollinationRange = Own(Config.Bind(SecCraft, "Show beehive pollination range", false,
-                "Looking at a beehive a player built shows the area in which it speeds up crops, when Beehives speed up crops is above 0. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Looking at a beehive a player built draws a ring on the ground at Beehive pollination range, the area in which it speeds up crops while Beehives speed up crops is above 0; the ring shows even at 0. On a server that controls player options, the server's value is used while you are connected."), false);
             FireNeedsOpenSpace = Bind(SecCraft, "Fire needs open space", 1f,
                 "How much room around a fire the game asks for before it burns (0 to 1): 1 is the game's own check, 0 asks for none, so a fire burns however closed in it is. This is a server setting.");
             SmokeSize = Bind(SecCraft, "Smoke size", 1f,

@@ -957,7 +957,7 @@ namespace CysaRa
         private void BindPackQuiver()
         {
             CysaRa.Content.Quiver.Shown = Own(Config.Bind(SecCombat, "Ammo quiver bar", false,
-                "While a weapon that shoots ammo is held, a bar shows the kinds of ammo you carry, with keys to choose one. On a server that controls player options, the server's value is used while you are connected."), false);
+                "While a weapon that shoots ammo is held, a bar shows up to four kinds of ammo you carry, the one in use lit, and Ammo switch key steps through your kinds in the bar's order. On a server that controls player options, the server's value is used while you are connected."), false);
         }
 
         /// <summary>Binds the Ranching skill; the key is the one HookGate names.</summary>

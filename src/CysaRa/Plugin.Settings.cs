@@ -381,7 +381,7 @@ namespace CysaRa
             WishboneReach = Bind(SecWorld, "Wishbone reach", 0f,
                 "How far, in metres, the wishbone looks for the kinds Wishbone find targets adds (at least 20); the game's own finds keep their own reach. 0 uses the game's widest reach. This is a server setting.");
             WishboneTargetKey = Config.Bind(SecWorld, "Wishbone target key", KeyboardShortcut.Empty,
-                "The key that switches which kind of find the wishbone points to, between the game's own finds and the kinds Wishbone find targets adds; with that list empty it does nothing. Empty turns the key off.");
+                "The key that steps what the wishbone points to between all its finds and each kind Wishbone find targets adds in turn, the game's own finds kept in every step; with that list empty it does nothing. Empty turns the key off.");
             TieredPortalsEnabled = Bind(SecWorld, "Tiered portals enabled", false,
                 "Adds portals of higher tiers, built from better materials, each tier bringing perks of its own that show when you look at it. This is a server setting.");
             SilverPortalFollowsItsTier = Bind(SecWorld, "Silver portal follows its tier", false,

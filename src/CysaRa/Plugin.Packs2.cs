@@ -53,7 +53,7 @@ namespace CysaRa
                 "How much of the view a ship's sails let through, from 0, the game's own solid sails, to 0.9, so the sea ahead shows past them. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<float>(0f, 0.9f))), 0f);
             CysaRa.Content.CharacterPreview.Enabled = Own(Config.Bind(SecQoL, "Character preview", false,
-                "The bag screen shows your character turning slowly in the gear you wear. On a server that controls player options, the server's value is used while you are connected."), false);
+                "The bag screen shows your character turning slowly in the gear you wear, in the equipment panel's portrait. Needs Equipment and quick slots allowed and Equipment and quick slots, unless it was moved with the HUD layout key. On a server that controls player options, the server's value is used while you are connected."), false);
         }
 
         /// <summary>
@@ -100,7 +100,7 @@ namespace CysaRa
             CysaRa.Content.WorldRecovery.Enabled = Bind(SecWorld, "World recovery", false,
                 "Places a player has been to come back fresh, the way the game first built them, once nobody has been near them for World recovery days, or a place's own wait from World recovery days per place; the start, the traders, the boss altars and the meteorite never do. Nothing a player built is touched, nor graves, tames or items a player dropped or made. Off: places stay as they were left, as in the game. This is a server setting, and only the server or host runs it.");
             CysaRa.Content.WorldRecovery.Days = Bind(SecWorld, "World recovery days", 7,
-                "How many in-game days nobody must come near a place before World recovery makes it fresh, at least 1. Needs World recovery on. This is a server setting.");
+                "How many in-game days nobody must come near a place before World recovery makes it fresh, at least 1; a place listed in World recovery days per place waits its own days instead. Needs World recovery on. This is a server setting.");
             CysaRa.Content.Bosses.Enabled = Bind(SecWorld, "Fight bosses again", false,
                 "The guide gains a card on fighting beaten bosses again, and Take a power again works only while this is on. This is a server setting.");
             CysaRa.Content.Bosses.PowerEnabled = Bind(SecWorld, "Take a power again", false,

@@ -619,7 +619,7 @@ namespace CysaRa
         private void BindPackOaths()
         {
             CysaRa.Content.Oaths.Enabled = Bind(SecWorld, "Village oaths", false,
-                "A player can swear a loyalty oath to the faction that holds a village, or renounce it, by talking to a villager near the village's middle, kept by the server for this world. Needs Village and NPC factions. This is a server setting.");
+                "A player can swear a loyalty oath to the faction that holds a village, or renounce it, by talking to a villager near the village's middle, kept by the server for this world. Needs Village, Village talk and NPC factions. This is a server setting.");
         }
 
         /// <summary>Binds Odin at the spawn stones; the key is the one HookGate names, and an unbound entry reads as on.</summary>

@@ -405,7 +405,7 @@ namespace CysaRa
             CysaRa.Content.ShipKit.BoostEnabled = Bind("10 - Sailing", "Surtling boost", false,
                 "A ship you steer can burn surtling cores, from a fitted longship's brazier or else from her hold, to drive her on, switched on and off with Surtling boost key, which has no key until you set one. This is a server setting.");
             CysaRa.Content.ShipKit.BoostSeconds = Range("10 - Sailing", "Surtling boost seconds", 300f, 30f, 1800f,
-                "How many seconds one surtling core burns in the boost, up to half again as long with the sailing skill. Needs Surtling boost. This is a server setting.");
+                "How many seconds one surtling core burns in the boost at full sail (slower settings burn it more slowly), up to half again as long with the Sailing skill (Sailing skill enabled, or New skills enabled with Sailing skill). Needs Surtling boost. This is a server setting.");
             CysaRa.Content.ShipKit.BoostStrength = Range("10 - Sailing", "Surtling boost strength", 0.5f, 0.1f, 2f,
                 "How hard the boost drives the ship, as a share of its sail's pull. Needs Surtling boost. This is a server setting.");
             CysaRa.Content.ShipKit.BoostKeyEntry = Config.Bind("10 - Sailing", "Surtling boost key", KeyboardShortcut.Empty,

@@ -202,7 +202,7 @@ namespace CysaRa
         private void BindPackSupporterPerks()
         {
             CysaRa.Content.SupporterPerks.Enabled = Bind(SecWorld, "Supporter perks", false,
-                "Adds the supporter cloak recipe, and while Supporter names is on shows the names and chat lines of CysaRa's supporters in gold. This is a server setting.");
+                "Adds the supporter cloak recipe, and while Supporter names is on shows the names of CysaRa's supporters in gold, over them and at the start of their chat lines. This is a server setting.");
         }
 
         /// <summary>Binds the hop out of water; the key is the one HookGate names.</summary>
@@ -512,11 +512,11 @@ namespace CysaRa
             CysaRa.Content.UlfarrPowers.PounceRest = Range(SecWorld, "Ulfarr pounce rest", 14f, 4f, 120f,
                 "How many seconds Ulfarr rests between pounces at his first stage; with Ulfarr stages on, each later stage divides the rest by 1.15. Needs Ulfarr boss or All CysaRa bosses, and Ulfarr pounce on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.Pack = Bind(SecWorld, "Ulfarr pack", false,
-                "From his second stage Ulfarr howls and wolves of his pack come out of the snow to fight with him. Needs Ulfarr boss or All CysaRa bosses, and Ulfarr stages on. This is a server setting.");
+                "From his second stage Ulfarr howls and his pack, wolves with every third an Ulv, comes out of the snow to fight with him. Needs Ulfarr boss or All CysaRa bosses, and Ulfarr stages on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.PackSize = Range(SecWorld, "Ulfarr pack size", 3, 1, 10,
-                "How many wolves come at each howl. Boss scaling can raise it. Needs Ulfarr boss or All CysaRa bosses, Ulfarr stages and Ulfarr pack on. This is a server setting.");
+                "How many of his pack, wolves with every third an Ulv, come at each howl, never more than Ulfarr pack limit leaves room for. Boss scaling can raise it. Needs Ulfarr boss or All CysaRa bosses, Ulfarr stages and Ulfarr pack on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.PackLimit = Range(SecWorld, "Ulfarr pack limit", 6, 1, 20,
-                "The most wolves of Ulfarr's pack standing at once. Needs Ulfarr boss or All CysaRa bosses, Ulfarr stages and Ulfarr pack on. This is a server setting.");
+                "The most of Ulfarr's pack, wolves and Ulvs, standing at once. Needs Ulfarr boss or All CysaRa bosses, Ulfarr stages and Ulfarr pack on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.Breath = Bind(SecWorld, "Ulfarr frost breath", false,
                 "From his second stage Ulfarr breathes frost. Needs Ulfarr boss or All CysaRa bosses, and Ulfarr stages on. This is a server setting.");
             CysaRa.Content.UlfarrPowers.Burst = Bind(SecWorld, "Ulfarr burst", false,

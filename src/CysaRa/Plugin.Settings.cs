@@ -391,7 +391,7 @@ namespace CysaRa
             WaterCellsPerSource = Bind(SecWorld, "Water cells per source", 200,
                 "How much water one flowing water source can spread, in cells. Needs Flowing water. This is a server setting.");
             WaterSpreadDistance = Bind(SecWorld, "Water spread distance", 0,
-                "How far, in metres, flowing water may spread from its source. 0 sets no limit besides Water cells per source. Needs Flowing water. This is a server setting.");
+                "How far, in metres, flowing water may spread from its source. 0 sets no limit besides Water cells per source and Water cells in world. Needs Flowing water. This is a server setting.");
             WaterCellsInWorld = Bind(SecWorld, "Water cells in world", 5000,
                 "The most cells of flowing water the whole world can hold at once. Needs Flowing water. This is a server setting.");
             WaterSourcesPerPlayer = Bind(SecWorld, "Water sources per player", 10,

@@ -727,7 +727,7 @@ namespace CysaRa
             CysaRa.Content.CombatTweaks.KnockbackOnCreatures = Range(SecCombat, "Knockback on creatures multiplier", 1f, 0f, 2f,
                 "Multiplies how far hits push creatures back: 0 takes knockback away, 2 doubles it. 1 is the game's own. This is a server setting.");
             CysaRa.Content.CombatTweaks.FistsSpareYourThings = Own(Config.Bind(SecCombat, "Fists spare your things", false,
-                "Your bare fists do no damage to built pieces, tamed creatures or companions. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Your unarmed hits, bare fists and fist weapons alike, do no damage to built pieces, tamed creatures or companions. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.CombatTweaks.PieceDamage = Own(Config.Bind(SecCombat, "Your damage to built pieces", 1f, new ConfigDescription(
                 "The share of your damage that pieces players built take from you, from 1, all of it as in the game, to 0, none. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<float>(0f, 1f))), 1f);

@@ -402,7 +402,7 @@ namespace CysaRa
             CysaRa.Content.ForgivingHits.Window = Range(SecCombat, "Forgiving hits window", 0, 0, 250,
                 "How many milliseconds back a swing may look for where its targets were, never further back than your ping. 0 still tries where the network last placed them, but no earlier spot. Needs Forgiving hits. This is a server setting.");
             CysaRa.Content.ForgivingHits.Margin = Range(SecCombat, "Forgiving hits margin", 0f, 0f, 1f,
-                "How many metres wider a swing is drawn when it would otherwise miss a hostile creature another machine runs. 0 widens nothing. Needs Forgiving hits. This is a server setting.");
+                "How many metres wider a hostile creature another machine runs is taken to be, where it stands or where it stood a moment ago, when your swing would otherwise miss it. 0 widens nothing. Needs Forgiving hits. This is a server setting.");
         }
 
         /// <summary>Binds the boss powers from trophies on item stands.</summary>

@@ -321,7 +321,7 @@ namespace CysaRa
             WorldSaveIntervalMinutes = Bind(SecWorld, "World save interval minutes", 30,
                 "How often, in minutes, the world is saved. 30 is the game's own. This is a server setting.");
             NoFloatingOre = Bind(SecWorld, "No floating ore", false,
-                "When part of an ore deposit is mined away, the pieces left hanging from nothing break off and drop, instead of floating in the air. This is a server setting.");
+                "When part of an ore deposit or other rock of many pieces is mined away, the pieces left hanging from nothing break off and drop, instead of floating in the air. This is a server setting.");
             FlametalNeverSinks = Bind(SecWorld, "Flametal ore never sinks", false,
                 "The lava leviathans that carry flametal ore neither react to hits nor sink away while you mine them. This is a server setting.");
             ServerLogsToKeep = Bind(SecWorld, "Server logs to keep", 0,

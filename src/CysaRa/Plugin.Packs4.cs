@@ -448,9 +448,9 @@ namespace CysaRa
             CysaRa.Content.Gravejarl.Enabled = Bind("0 - Features", "Gravejarl boss", false,
                 "Adds the Gravejarl, a draugr boss with his own body and loot, called up at his altar once Bonemass has fallen; he carries his own weapons only with Gravejarl weapons on. Off, unless All CysaRa bosses is on, nothing of him is added. This is a server setting.");
             CysaRa.Content.Gravejarl.Health = Range(SecWorld, "Gravejarl health", 10000f, 10f, 100000f,
-                "How much health the Gravejarl has. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
+                "How much health the Gravejarl has. Needs Gravejarl boss or All CysaRa bosses. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.Gravejarl.Damage = Range(SecWorld, "Gravejarl damage", 60f, 1f, 2000f,
-                "How hard the Gravejarl's sword, or his draugr weapon without Gravejarl weapons, hits; his grave axe hits 1.35 times as hard and his bow 0.55 times. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
+                "How hard the Gravejarl's sword, or his draugr weapon without Gravejarl weapons, hits; his grave axe hits 1.35 times as hard and his bow 0.55 times. Needs Gravejarl boss or All CysaRa bosses. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.Gravejarl.Size = Range(SecWorld, "Gravejarl size", 1.1f, 0.5f, 3f,
                 "How tall the Gravejarl stands, as a share of a draugr's frame. 1 is a draugr's own size. Needs Gravejarl boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Gravejarl.WeakTo = Choice(SecWorld, "Gravejarl weak to", "Spirit", kinds,
@@ -462,9 +462,9 @@ namespace CysaRa
             CysaRa.Content.Gravejarl.Rack = Bind(SecWorld, "Gravejarl weapons", false,
                 "The Gravejarl carries his own copies of a draugr's sword and axe, the axe as his grave axe, which hits harder and is drawn only below Gravejarl grave axe health, instead of copies of the weapons of the draugr elite he is built on. Needs Gravejarl boss or All CysaRa bosses. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.Gravejarl.Bowman = Bind(SecWorld, "Gravejarl bow", false,
-                "The Gravejarl also carries his own bow and shoots at those who keep their distance. Needs Gravejarl boss or All CysaRa bosses, and Gravejarl weapons. This is a server setting.");
+                "The Gravejarl also carries his own bow and shoots at those who keep their distance. Needs Gravejarl boss or All CysaRa bosses, and Gravejarl weapons. Whether he carries it is read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.Gravejarl.WoundedAt = Range(SecWorld, "Gravejarl grave axe health", 50, 5, 95,
-                "The health, in percent, below which the Gravejarl draws his grave axe. Needs Gravejarl boss or All CysaRa bosses, and Gravejarl weapons. This is a server setting.");
+                "The health, in percent, below which the Gravejarl draws his grave axe. Needs Gravejarl boss or All CysaRa bosses, and Gravejarl weapons. Read as the game starts, from that game's own values, so a server's value does not change it.");
         }
 
         /// <summary>

@@ -528,9 +528,9 @@ namespace CysaRa
             CysaRa.Content.RedOnePowers.DamageStep = Range(SecWorld, "Red One stage damage step", 1f, 1f, 3f,
                 "How much harder the Red One's weapons hit at each stage, as a multiplier. Needs Red One boss or All CysaRa bosses, and Red One stages. This is a server setting.");
             CysaRa.Content.RedOnePowers.Wolves = Bind(SecWorld, "Red One wolves", false,
-                "From his second stage the Red One calls wolf pups to him, a few calls a stage. Needs Red One boss or All CysaRa bosses, and Red One stages. This is a server setting.");
+                "From his second stage the Red One calls two full-grown wolves, Geri and Freki, to him, up to four a stage. Needs Red One boss or All CysaRa bosses, and Red One stages. This is a server setting.");
             CysaRa.Content.RedOnePowers.WolfHealth = Range(SecWorld, "Red One wolf health", 900f, 10f, 20000f,
-                "How much health each of the Red One's wolf pups has. Needs Red One boss or All CysaRa bosses, Red One stages and Red One wolves. This is a server setting.");
+                "How much health each of the Red One's wolves, Geri and Freki, has. Needs Red One boss or All CysaRa bosses, Red One stages and Red One wolves. This is a server setting.");
             CysaRa.Content.RedOnePowers.SkyFall = Bind(SecWorld, "Red One calls the sky", false,
                 "At his third stage the Red One brings spears down out of the sky with lightning where the players stand, each spot marked first. Needs Red One boss or All CysaRa bosses, and Red One stages. This is a server setting.");
             CysaRa.Content.RedOnePowers.SkyFallDamage = Range(SecWorld, "Red One sky spear damage", 105f, 1f, 1000f,

@@ -112,7 +112,7 @@ namespace CysaRa
             CysaRa.Content.StationQueue.Enabled = Bind(SecCraft, "Station make lists", false,
                 "A station that fuels itself can be given a list of what to make, in order and how many of each, kept on the station for every player. Off: it takes whatever it finds, bar what the station's choices leave out. Needs Stations fuel themselves. This is a server setting.");
             CysaRa.Content.StationQueue.Key = Config.Bind(SecCraft, "Station make list key", KeyboardShortcut.Empty,
-                "Press it while looking at a station to open the window where you choose what that station makes. Empty opens no window. Needs Stations fuel themselves.");
+                "Press it while looking at a station to open its window, where you choose what that station takes from chests and, with Station make lists on, what it makes; press it again to close it. Empty opens no window. Needs Stations fuel themselves.");
         }
 
         /// <summary>

@@ -383,7 +383,7 @@ namespace CysaRa
             WishboneTargetKey = Config.Bind(SecWorld, "Wishbone target key", KeyboardShortcut.Empty,
                 "The key that steps what the wishbone points to between all its finds and each kind Wishbone find targets adds in turn, the game's own finds kept in every step; with that list empty it does nothing. Empty turns the key off.");
             TieredPortalsEnabled = Bind(SecWorld, "Tiered portals enabled", false,
-                "Adds portals of higher tiers, built from better materials, each tier bringing perks of its own that show when you look at it. This is a server setting.");
+                "Adds portals of higher tiers, built from better materials, each tier letting through more of what the game keeps out of portals, such as ores and metals, shown when you look at it; other perks by tier need Portal perks follow tiers. This is a server setting.");
             SilverPortalFollowsItsTier = Bind(SecWorld, "Silver portal follows its tier", false,
                 "Silver and higher portals carry only the metals and ores their tier allows; off, they let every item through. Needs Tiered portals enabled. This is a server setting.");
             WaterFlowSeconds = Bind(SecWorld, "Water flow seconds", 0f,

@@ -77,7 +77,7 @@ namespace CysaRa
             CysaRa.Content.Parties.ShareWards = Bind(SecWorld, "Parties share wards", false,
                 "Party members are let in at each other's wards. Needs Parties. This is a server setting.");
             CysaRa.Content.Parties.NoFriendlyFire = Bind(SecWorld, "Parties no friendly fire", false,
-                "Party members cannot hurt each other. Needs Parties. This is a server setting.");
+                "Party members cannot hurt each other, unless the two are in a duel. Needs Parties. This is a server setting.");
             CysaRa.Content.Parties.ForceMapVisibility = Bind(SecWorld, "Parties show on the map", false,
                 "While a player is in a party, their place on the map is shown to everyone (only to their party and guild with Map shows only group members on) and cannot be hidden. Needs Parties. This is a server setting.");
         }
@@ -96,11 +96,11 @@ namespace CysaRa
             CysaRa.Content.Guilds.ShareWards = Bind(SecWorld, "Guilds share wards", false,
                 "Guild members are let in at each other's wards. Needs Guilds. This is a server setting.");
             CysaRa.Content.Guilds.NoFriendlyFire = Bind(SecWorld, "Guilds no friendly fire", false,
-                "Guild members cannot hurt each other. Needs Guilds. This is a server setting.");
+                "Guild members cannot hurt each other, unless the two are in a duel. Needs Guilds. This is a server setting.");
             CysaRa.Content.Groups.ShareWards = Bind(SecWorld, "Groups share wards", false,
                 "Members of the same party or guild are let in at each other's wards, whatever each group's own switch says. Needs Parties or Guilds. This is a server setting.");
             CysaRa.Content.Groups.NoFriendlyFire = Bind(SecWorld, "Groups no friendly fire", false,
-                "Members of the same party or guild cannot hurt each other, whatever each group's own switch says. Needs Parties or Guilds. This is a server setting.");
+                "Members of the same party or guild cannot hurt each other, whatever each group's own switch says, unless the two are in a duel. Needs Parties or Guilds. This is a server setting.");
         }
 
         /// <summary>Binds the feature switches the admin panel and the ring altar read.</summary>

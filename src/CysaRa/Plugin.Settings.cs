@@ -598,7 +598,7 @@ namespace CysaRa
             RollRightKey = Config.Bind(SecBuild, "Roll right key", KeyboardShortcut.Empty,
                 "The key that rolls the piece in your hand to the right, when Free rotation enabled is on. Empty turns the key off.");
             ResetRotationKey = Config.Bind(SecBuild, "Reset rotation key", KeyboardShortcut.Empty,
-                "The key that turns the piece in your hand back to its first rotation, when Free rotation enabled is on, and a scaled piece back to its own size. Empty turns the key off.");
+                "The key that turns the piece in your hand back to its first rotation, when Free rotation enabled is on, and a scaled piece back to its own size, when Piece scaling is on. Empty turns the key off.");
             ArrowsPassThroughCages = Bind(SecBuild, "Arrows pass through cages", false,
                 "Arrows, bolts and other projectiles fly through cages, grates, fences, bars and decorative walls instead of stopping on them. This is a server setting.");
             AreaWiderKey = Config.Bind(SecBuild, "Area wider key", KeyboardShortcut.Empty,

@@ -265,7 +265,7 @@ namespace CysaRa
                 CysaRa.Content.TameKnockoutMath.SecondsMin, CysaRa.Content.TameKnockoutMath.SecondsMax,
                 "How many seconds a knocked out tame stays down before it gets up. Needs Tames get knocked out. This is a server setting.");
             CysaRa.Content.TameKnockout.WakeHome = Bind(SecQoL, "Knocked out tames wake in their pasture", false,
-                "A knocked out tame that belongs to a pasture gets up back in it instead of where it fell. Needs Tames get knocked out and Work area markers. This is a server setting.");
+                "A knocked out tame that belongs to a pasture gets up back in it instead of where it fell, if it fell more than 8 metres from it; one that fell over 60 metres away wearing a pack whose cargo may not travel stays where it fell. Needs Tames get knocked out and Work area markers. This is a server setting.");
         }
 
         /// <summary>Binds leading tames with a key; readers hold the radius to 0 to 50 metres and take 0, which turns the key off, when unbound.</summary>

@@ -313,9 +313,9 @@ namespace CysaRa
             CysaRa.Content.Bokr.Enabled = Bind("0 - Features", "Bokr boss", false,
                 "Adds Bokr, a Fuling berserker boss with his own altar, body and maul, who drops black metal, needles, tar, linen thread, two totems and a berserker trophy, and for each player his own trophy and a ledger page. This is a server setting.");
             CysaRa.Content.Bokr.Health = Range(SecWorld, "Bokr health", 20000f, 10f, 200000f,
-                "How much health Bokr has. With more players nearby he takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Bokr boss or All CysaRa bosses. This is a server setting.");
+                "How much health Bokr has. With more players nearby he takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Bokr boss or All CysaRa bosses. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.Bokr.Damage = Range(SecWorld, "Bokr damage", 150f, 1f, 2000f,
-                "How hard one swing of Bokr's maul lands, before your armour; the blows of his rage land at four fifths of it. Needs Bokr boss or All CysaRa bosses. This is a server setting.");
+                "How hard one swing of Bokr's maul lands, before your armour; the blows of his rage land at four fifths of it. Needs Bokr boss or All CysaRa bosses. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.Bokr.Size = Range(SecWorld, "Bokr size", 1.4f, 0.5f, 3f,
                 "Scales Bokr and his maul; 1 is a Fuling berserker's own size. Needs Bokr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Bokr.WeakTo = Choice(SecWorld, "Bokr weak to", "Frost", CysaRa.Content.BossWeakness.Kinds,

@@ -695,7 +695,7 @@ namespace CysaRa
             CysaRa.Content.Hraevengr.Enabled = Bind("0 - Features", "Hraevengr boss", false,
                 "Adds Hraevengr, a frost boss with glaive blows and a frost bolt, called up by laying an Unpaid Ring on the Cold High Seat once Moder has fallen. Off: nothing of him is added, unless All CysaRa bosses is on. This is a server setting.");
             CysaRa.Content.Hraevengr.Health = Range(SecWorld, "Hraevengr health", 15000f, 10f, 200000f,
-                "How much health Hraevengr has. Needs Hraevengr boss or All CysaRa bosses. This is a server setting.");
+                "How much health Hraevengr has. Needs Hraevengr boss or All CysaRa bosses. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.Hraevengr.Damage = Range(SecWorld, "Hraevengr damage", 110f, 1f, 2000f,
                 "How hard Hraevengr's blows land, before your armour. Needs Hraevengr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Hraevengr.Size = Range(SecWorld, "Hraevengr size", 1.5f, 0.5f, 3f,

@@ -426,9 +426,9 @@ namespace CysaRa
             CysaRa.Content.Mosskin.Enabled = Bind("0 - Features", "Mosskin boss", false,
                 "Adds Mosskin, a boss built on the troll with his own body and drops and his own copies of the troll's weapons, set to his own damage: once Eikthyr has fallen, a Mossheart put into the Moss Ring raises him, and he walks in to the stone. Off adds nothing unless All CysaRa bosses is on. This is a server setting.");
             CysaRa.Content.Mosskin.Health = Range(SecWorld, "Mosskin health", 5000f, 10f, 100000f,
-                "How much health Mosskin has. With more players nearby it takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
+                "How much health Mosskin has. With more players nearby it takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Mosskin boss or All CysaRa bosses. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.Mosskin.Damage = Range(SecWorld, "Mosskin damage", 90f, 1f, 2000f,
-                "How hard one of Mosskin's blows lands, before armour. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
+                "How hard one of Mosskin's blows lands, before armour. Needs Mosskin boss or All CysaRa bosses. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.Mosskin.Size = Range(SecWorld, "Mosskin size", 1.4f, 0.2f, 4f,
                 "Scales Mosskin; 1 is a troll's size. Needs Mosskin boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Mosskin.Arrive = Range(SecWorld, "Mosskin arrival distance", 24f, 0f, 90f,
@@ -492,9 +492,9 @@ namespace CysaRa
             CysaRa.Content.RedOne.Enabled = Bind("0 - Features", "Red One boss", false,
                 "Adds the Red One, a boss built on the Charred warrior: a Wanderer's Eye, crafted at the black forge once Fader is down, laid on the saga stone of the Red One's Rest calls him; that stone is only placed while Saga stones enabled is on. He drops Gungnir, his trophy and materials. Off, as it starts, adds nothing unless All CysaRa bosses is on. This is a server setting.");
             CysaRa.Content.RedOne.Health = Range(SecWorld, "Red One health", 30000f, 10f, 200000f,
-                "How much health the Red One has. With more players nearby he takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Red One boss or All CysaRa bosses. This is a server setting.");
+                "How much health the Red One has. With more players nearby he takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Red One boss or All CysaRa bosses. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.RedOne.Damage = Range(SecWorld, "Red One damage", 140f, 1f, 2000f,
-                "How hard the Red One's spear lands, before armour; his other attacks are worked out from it. Needs Red One boss or All CysaRa bosses. This is a server setting.");
+                "How hard the Red One's spear lands, before armour; his other attacks are worked out from it. Needs Red One boss or All CysaRa bosses. Read as the game starts, from that game's own values, so a server's value does not change it, bar his lightning, worked out from the value in force as he takes it up.");
             CysaRa.Content.RedOne.Size = Range(SecWorld, "Red One size", 1.4f, 0.5f, 3f,
                 "Scales the Red One; 1 is the Charred warrior's size. Needs Red One boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.RedOne.Arrive = Range(SecWorld, "Red One arrival distance", 26f, 0f, 90f,

@@ -408,7 +408,7 @@ namespace CysaRa
             CysaRa.Content.Thogn.Enabled = Bind("0 - Features", "Thogn boss", false,
                 "Adds Thogn the Unanswering, a Dverger mage boss in his own body, called once the Queen has fallen by laying a Fourth Horn, made at a black forge, at his rune stone. Off, as it starts, adds nothing unless All CysaRa bosses is on: no horn and no boss. This is a server setting.");
             CysaRa.Content.Thogn.Health = Range(SecWorld, "Thogn health", 24000f, 10f, 200000f,
-                "How much health Thogn has. With more players nearby he takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Thogn boss or All CysaRa bosses on. This is a server setting.");
+                "How much health Thogn has. With more players nearby he takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Thogn boss or All CysaRa bosses on. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.Thogn.Damage = Range(SecWorld, "Thogn damage", 150f, 1f, 2000f,
                 "How hard Thogn's attacks land before your armour; each of his spells takes its share of this one number. Needs Thogn boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.Thogn.Size = Range(SecWorld, "Thogn size", 1.6f, 0.5f, 3f,
@@ -475,7 +475,7 @@ namespace CysaRa
             CysaRa.Content.Ulfarr.Enabled = Bind("0 - Features", "Ulfarr boss", false,
                 "Adds Ulfarr the Unfed, a boss built on the Fenring cultist in his own body, called once Moder has fallen by laying an Unfed Portion, cooked at a cauldron, on his Feeding Stone. Off, as it starts, adds nothing unless All CysaRa bosses is on: no portion and no boss. This is a server setting.");
             CysaRa.Content.Ulfarr.Health = Range(SecWorld, "Ulfarr health", 14000f, 10f, 200000f,
-                "How much health Ulfarr has. With more players nearby he takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
+                "How much health Ulfarr has. With more players nearby he takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Ulfarr boss or All CysaRa bosses on. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.Ulfarr.Damage = Range(SecWorld, "Ulfarr damage", 110f, 1f, 2000f,
                 "How hard Ulfarr's claws land before your armour; his other attacks are worked out from this one number. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.Ulfarr.Size = Range(SecWorld, "Ulfarr size", 1.5f, 0.5f, 3f,
@@ -539,9 +539,9 @@ namespace CysaRa
             CysaRa.Content.Vordr.Enabled = Bind("0 - Features", "Vordr boss", false,
                 "Adds Vordr, the drowned king, a boss built on the abomination in his own body, called once the Elder has fallen by laying a Drowned Ember, worked at a forge, at his altar. Off, as it starts, adds nothing unless All CysaRa bosses is on: no ember and no boss. This is a server setting.");
             CysaRa.Content.Vordr.Health = Range(SecWorld, "Vordr health", 8000f, 10f, 100000f,
-                "How much health Vordr has. With more players nearby he takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Vordr boss or All CysaRa bosses on. This is a server setting.");
+                "How much health Vordr has. With more players nearby he takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Vordr boss or All CysaRa bosses on. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.Vordr.Damage = Range(SecWorld, "Vordr damage", 135f, 1f, 2000f,
-                "How hard Vordr's hardest blow lands before your armour; his other weapons are scaled against it. Needs Vordr boss or All CysaRa bosses on. This is a server setting.");
+                "How hard Vordr's hardest blow lands before your armour; his other weapons are scaled against it. Needs Vordr boss or All CysaRa bosses on. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.Vordr.Size = Range(SecWorld, "Vordr size", 1f, 0.2f, 4f,
                 "Scales Vordr; 1 is an abomination's frame. Needs Vordr boss or All CysaRa bosses on. This is a server setting.");
         }

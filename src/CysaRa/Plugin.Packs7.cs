@@ -281,7 +281,7 @@ namespace CysaRa
         private void BindPackTameMercy()
         {
             CysaRa.Content.TameMercy.OnlyTheButcher = Bind(SecQoL, "Tames only die to the butcher knife", false,
-                "Tames can be killed only with the butcher knife; any other blow leaves them standing. Off: tames die as in the game. This is a server setting.");
+                "Tames, but for companions and summoned creatures, can be killed only with the butcher knife; any other blow leaves them standing. Off: tames die as in the game. This is a server setting.");
         }
 
         /// <summary>Binds the tameable neck.</summary>

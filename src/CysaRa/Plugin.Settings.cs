@@ -646,9 +646,9 @@ namespace CysaRa
             BuildAreaLength = Bind(SecBuild, "Build area length", 0,
                 "The most pieces along that one hammer click may place at once. 0 places one piece, as the game does. This is a server setting.");
             TerrainAreaWidth = Bind(SecBuild, "Terrain area width", 0,
-                "The most hoe or cultivator spots across that one click may work at once. 0 works one spot, as the game does. This is a server setting.");
+                "Meant to set the most hoe or cultivator spots across that one click may work at once; it caps the ground size a player picks, but nothing picks one above a single spot, so it has no effect. This is a server setting.");
             TerrainAreaLength = Bind(SecBuild, "Terrain area length", 0,
-                "The most hoe or cultivator spots along that one click may work at once. 0 works one spot, as the game does. This is a server setting.");
+                "Meant to set the most hoe or cultivator spots along that one click may work at once; it caps the ground size a player picks, but nothing picks one above a single spot, so it has no effect. This is a server setting.");
             PlantAnythingEnabled = Bind(SecBuild, "Plant anything enabled", false,
                 "Lets the cultivator plant berry bushes, mushrooms and flowers, each costing some of what it grows: 5 berries, or 3 of the others. This is a server setting.");
             RainCropBoost = Bind(SecBuild, "Rain crop boost", 0f,

@@ -503,7 +503,7 @@ namespace CysaRa
             CysaRa.Content.BowCraft.CritChance = Range(SecCombat, "Critical arrow chance", 0, 0, 100,
                 "The chance in a hundred that an arrow you shoot is a critical one and does more damage. At 0 only the bonus Hunting steadies the bow gives against prey can make one; critical marks on your gear roll their own critical blows apart from this. This is a server setting.");
             CysaRa.Content.BowCraft.CritDamage = Range(SecCombat, "Critical arrow damage multiplier", 2f, 1f, 10f,
-                "What a critical arrow's damage is multiplied by. This is a server setting.");
+                "What a critical arrow's damage is multiplied by; an arrow is critical only by Critical arrow chance, or against prey with Hunting steadies the bow. This is a server setting.");
             CysaRa.Content.BowCraft.HuntingSteadies = Bind(SecCombat, "Hunting steadies the bow", false,
                 "Your Hunting skill makes you draw and reload faster, for less draw stamina, gives you a better critical chance against prey and, where arrows can be found again, finds more of them. Needs Hunting skill. This is a server setting.");
             CysaRa.Content.BowCraft.CrouchedDraw = Bind(SecCombat, "Stay crouched while drawing a bow", false,

@@ -757,7 +757,7 @@ namespace CysaRa
             CysaRa.Content.HuntingGlow.OffForMe = Config.Bind(SecQoL, "Hunting glow off for me", false,
                 "Turns the hunting glow on wild prey off for you alone, whatever the server allows. The hunting glow key flips it.");
             CysaRa.Content.HuntingGlow.Key = Config.Bind(SecQoL, "Hunting glow key", KeyboardShortcut.Empty,
-                "The key that turns the hunting glow off and on again for you. Empty turns the key off.");
+                "The key that turns the hunting glow off and on again for you, by flipping Hunting glow off for me. Needs Hunting glow, Hunting glow allowed and Hunting skill. Empty turns the key off.");
         }
 
         /// <summary>Binds what the Hunting rank adds; both also need the Hunting skill.</summary>

@@ -129,7 +129,7 @@ namespace CysaRa
             CysaRa.Content.SagaBounties.RewardStrength = Range(SecWorld, "Bounty reward strength", 1f, 0f, 5f,
                 "How much a bounty pays: its coins are multiplied by it and its goods grow at half that rate; 1 pays as listed, 0 pays no coins, goods or gear, though a Megin bounty still gives its rune. Needs Bounties and Saga Book. This is a server setting.");
             CysaRa.Content.SagaBounties.CreatureStrength = Range(SecWorld, "Bounty creature strength", 1f, 0.5f, 5f,
-                "How much health a bounty's beast has, as a multiplier on its listed strength. Needs Bounties and Saga Book. This is a server setting.");
+                "How much health a bounty's beast has, as a multiplier on its listed strength, held between the creature's own health and 50 times it. Needs Bounties and Saga Book. This is a server setting.");
             CysaRa.Content.SagaBounties.TimeLimit = Range(SecWorld, "Bounty time limit minutes", 45, 10, 240,
                 "How many minutes you have to take down a bounty's beast before the bounty runs out. Needs Bounties and Saga Book. This is a server setting.");
             CysaRa.Content.SagaBounties.Cooldown = Range(SecWorld, "Bounty cooldown minutes", 10, 0, 240,

@@ -401,9 +401,9 @@ namespace CysaRa
             WaterfallMaxDrop = Range(SecWorld, "Waterfall max drop", 40f, 5f, 100f,
                 "The furthest, in metres, a waterfall falls (5 to 100). Needs Waterfalls enabled. This is a server setting.");
             TamesFollowThroughPortals = Bind(SecWorld, "Tames follow through portals", false,
-                "Tames that follow you go through a portal with you, and any tame can be told to follow you or stay. Wolves, boars and lox go only with Portals take wolves, Portals take boars and Portals take lox on. This is a server setting.");
+                "Tames that follow you go through a portal with you, and any tame can be told to follow you or stay. Wolves, boars and lox go only with Portals take wolves, Portals take boars and Portals take lox on, and with Portal perks follow tiers on tames go only through iron portals and up. This is a server setting.");
             TamesThroughPortals = Bind(SecWorld, "Tames through portals", "Following",
-                "Which tames go through a portal with you, when Tames follow through portals is on: Following (those following you), Following and named, or All tamed (every tame near the portal that follows no one else). Wolves, boars and lox go only with Portals take wolves, Portals take boars and Portals take lox on. This is a server setting.");
+                "Which tames go through a portal with you, when Tames follow through portals is on: Following (those following you), Following and named, or All tamed (every tame near the portal that follows no one else). Wolves, boars and lox go only with Portals take wolves, Portals take boars and Portals take lox on, and with Portal perks follow tiers on tames go only through iron portals and up. This is a server setting.");
             PortalTravelRadius = Range(SecWorld, "Portal travel radius", 15f, 5f, 50f,
                 "How far, in metres, from you at a portal tames and enemies are taken through with you, and enemies counted (5 to 50); companions come by their own reach. This is a server setting.");
             PortalCreatureLimit = Bind(SecWorld, "Portal creature limit", 0,
@@ -704,7 +704,7 @@ namespace CysaRa
             TreeReplantDelayMinutes = Bind(SecCraft, "Tree replant delay minutes", 0,
                 "How many minutes a replanted sapling waits before it starts to grow. 0 lets it grow at once. Needs Felled trees replant themselves. This is a server setting.");
             ExtraRecipesEnabled = Bind(SecCraft, "Extra recipes enabled", false,
-                "Adds CysaRa's extra recipes and changes what some of the game's recipes cost or make. This is a server setting.");
+                "Meant to add CysaRa's extra recipes and change what some of the game's recipes cost or make; the list of such recipes is empty, so it has no effect. This is a server setting.");
             RecipeDiscovery = Bind(SecCraft, "Recipe discovery", "",
                 "Hard makes a new recipe or piece show only once you have all of its materials in full, instead of when you first pick one up. Empty is the game's own. This is a server setting.");
             ResourceYieldMultiplier = Bind(SecCraft, "Resource yield multiplier", 1f,

@@ -127,7 +127,7 @@ namespace CysaRa
             CysaRa.Content.Affixes.Enabled = Bind("0 - Features", "Creature traits", false,
                 "Creatures can be born with a trait, such as Shielded, Enraged, Reflective or Hardy, that makes them harder to fight. Off: no traits, as in the game. Needs Creature trait chance above 0, or Traits follow stars for creatures with stars. This is a server setting.");
             CysaRa.Content.Affixes.Chance = Range(SecCombat, "Creature trait chance", 0, 0, 100,
-                "The chance in a hundred that a creature is born with a trait. 0 gives none unless Traits follow stars adds its 10 a star. Needs Creature traits. This is a server setting.");
+                "The chance in a hundred that a creature is born with a trait. 0 gives none unless Traits follow stars adds its 10 a star; a creature a bounty calls up with Bounties on always gets one. Needs Creature traits. This is a server setting.");
             CysaRa.Content.Affixes.Strength = Range(SecCombat, "Creature trait strength", 1f, 0f, 5f,
                 "How strong creature traits are, as a multiplier on what they add to health, damage, speed, healing and the like: 1 is as made, 0 takes that away. Frostbound's chill and the helpers, copies and blinks of Summoner, Splitting, Mirrored and Blinking stay as they are, and Plaguebearer's death cloud still poisons for at least 5, never more than 60. Needs Creature traits. This is a server setting.");
             CysaRa.Content.Affixes.BetterLoot = Bind(SecCombat, "Creature traits pay better", false,
@@ -367,7 +367,7 @@ namespace CysaRa
             CysaRa.Content.BokrPowers.MeteorCount = Range(SecWorld, "Bokr meteor count", 4, 1, 20,
                 "How many meteors fall in each of Bokr's rains; Boss scaling can raise it. Needs Bokr boss or All CysaRa bosses, Bokr stages and Bokr meteors. This is a server setting.");
             CysaRa.Content.BokrPowers.MeteorDamage = Range(SecWorld, "Bokr meteor damage", 90f, 1f, 1000f,
-                "How hard each of Bokr's meteors hits. Needs Bokr boss or All CysaRa bosses, Bokr stages and Bokr meteors. This is a server setting.");
+                "How hard each of Bokr's meteors hits. Needs Bokr boss or All CysaRa bosses, Bokr stages and Bokr meteors. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.BokrPowers.MeteorRest = Range(SecWorld, "Bokr meteor seconds", 25f, 5f, 300f,
                 "How many seconds Bokr waits between rains of meteors. Needs Bokr boss or All CysaRa bosses, Bokr stages and Bokr meteors. This is a server setting.");
         }
@@ -476,7 +476,7 @@ namespace CysaRa
             CysaRa.Content.BossScaling.DamageShare = Range(SecWorld, "Boss scaling damage share", 0.1f, 0f, 1f,
                 "How much harder a boss hits players for each player past the first, as a share of its own blows; all the players together add at most half. Needs Boss scaling. This is a server setting.");
             CysaRa.Content.BossScaling.SummonShare = Range(SecWorld, "Boss scaling summon share", 0.35f, 0f, 2f,
-                "How many more creatures a boss summons for each player past the first, as a share of its own; all the players together at most triple them. Needs Boss scaling. This is a server setting.");
+                "How many more creatures a boss summons for each player past the first, as a share of its own, and likewise the meteors and other things it calls down and the spots its great moves strike; all the players together at most triple them. Needs Boss scaling. This is a server setting.");
             CysaRa.Content.BossScaling.AloneRelief = Range(SecWorld, "Boss scaling alone relief", 0.85f, 0.25f, 1f,
                 "What a boss's health is multiplied by when a player fights it alone. 1 gives no relief. Needs Boss scaling. This is a server setting.");
             CysaRa.Content.BossScaling.GrowWithWorld = Bind(SecWorld, "Boss scaling grows with the world", false,
@@ -546,7 +546,7 @@ namespace CysaRa
             CysaRa.Content.BuildNearPlaces.SpawnStones = Bind(SecBuild, "Build near the spawn stones", false,
                 "Lets you build inside the no-build area around the spawn stones. This is a server setting.");
             CysaRa.Content.BuildNearPlaces.Altars = Bind(SecBuild, "Build in no-build places", false,
-                "Lets you build inside every other place where the game forbids building, such as around boss altars. This is a server setting.");
+                "Lets you build inside the no-build area the game keeps around each of its other places, such as around boss altars; wards still hold. This is a server setting.");
             CysaRa.Content.BuildNearPlaces.LooseChests = Bind(SecBuild, "Chests skip the clipping check", false,
                 "A piece that holds a container can be placed where it overlaps other things. This is a server setting.");
             CysaRa.Content.BuildNearPlaces.LoosePieces = Bind(SecBuild, "Pieces skip the clipping check", false,
@@ -656,7 +656,7 @@ namespace CysaRa
             CysaRa.Content.ChestNames.Key = Config.Bind(SecChests, "Chest name key", KeyboardShortcut.Empty,
                 "Press it while you look at a chest to name it. Needs Chest names. Empty turns the key off.");
             CysaRa.Content.ChestNames.Colours = Bind(SecChests, "Chest name colours", false,
-                "Chests can be given a colour, kept on the chest itself. This is a server setting.");
+                "A chest's name can be given a colour, kept on the chest itself and shown when you look at the chest and on its panel. This is a server setting.");
             CysaRa.Content.ChestNames.ColourKey = Config.Bind(SecChests, "Chest colour key", KeyboardShortcut.Empty,
                 "Press it while you look at a chest to change the colour of its name. Needs Chest name colours. Empty turns the key off.");
         }

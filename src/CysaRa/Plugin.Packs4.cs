@@ -251,17 +251,17 @@ namespace CysaRa
             CysaRa.Content.EquipmentSlots.UnlockAsYouProgress = Bind(Packs4Inventory, "Slots unlock as you progress", false,
                 "The extra equipment slots stay shut until the boss each one waits for has fallen. Off: every slot is open from the start. Needs Equipment and quick slots allowed and Equipment and quick slots. This is a server setting.");
             CysaRa.Content.EquipmentSlots.Quick1Key = Config.Bind(Packs4Inventory, "Quick slot 1 key", KeyboardShortcut.Empty,
-                "The key that uses the item in quick slot 1. Empty turns the key off. Needs Equipment and quick slots allowed and Equipment and quick slots.");
+                "The key that uses the item in quick slot 1. Empty turns the key off. Needs Equipment and quick slots allowed, Equipment and quick slots, and Quick slots at 1 or more.");
             CysaRa.Content.EquipmentSlots.Quick2Key = Config.Bind(Packs4Inventory, "Quick slot 2 key", KeyboardShortcut.Empty,
-                "The key that uses the item in quick slot 2. Empty turns the key off. Needs Equipment and quick slots allowed and Equipment and quick slots.");
+                "The key that uses the item in quick slot 2. Empty turns the key off. Needs Equipment and quick slots allowed, Equipment and quick slots, and Quick slots at 2 or more.");
             CysaRa.Content.EquipmentSlots.Quick3Key = Config.Bind(Packs4Inventory, "Quick slot 3 key", KeyboardShortcut.Empty,
-                "The key that uses the item in quick slot 3. Empty turns the key off. Needs Equipment and quick slots allowed and Equipment and quick slots.");
+                "The key that uses the item in quick slot 3. Empty turns the key off. Needs Equipment and quick slots allowed, Equipment and quick slots, and Quick slots at 3 or more.");
             CysaRa.Content.EquipmentSlots.Quick4Key = Config.Bind(Packs4Inventory, "Quick slot 4 key", KeyboardShortcut.Empty,
-                "The key that uses the item in quick slot 4. Empty turns the key off. Needs Equipment and quick slots allowed and Equipment and quick slots.");
+                "The key that uses the item in quick slot 4. Empty turns the key off. Needs Equipment and quick slots allowed, Equipment and quick slots, and Quick slots at 4 or more.");
             CysaRa.Content.EquipmentSlots.Quick5Key = Config.Bind(Packs4Inventory, "Quick slot 5 key", KeyboardShortcut.Empty,
-                "The key that uses the item in quick slot 5. Empty turns the key off. Needs Equipment and quick slots allowed and Equipment and quick slots.");
+                "The key that uses the item in quick slot 5. Empty turns the key off. Needs Equipment and quick slots allowed, Equipment and quick slots, and Quick slots at 5 or more.");
             CysaRa.Content.EquipmentSlots.Quick6Key = Config.Bind(Packs4Inventory, "Quick slot 6 key", KeyboardShortcut.Empty,
-                "The key that uses the item in quick slot 6. Empty turns the key off. Needs Equipment and quick slots allowed and Equipment and quick slots.");
+                "The key that uses the item in quick slot 6. Empty turns the key off. Needs Equipment and quick slots allowed, Equipment and quick slots, and Quick slots at 6 or more.");
             CysaRa.Content.EquipmentSlots.EatFoodSlotsKey = Config.Bind(Packs4Inventory, "Eat from every food slot key", KeyboardShortcut.Empty,
                 "The key that eats the food in every food slot at once. Empty turns the key off. Needs Equipment and quick slots allowed and Equipment and quick slots.");
         }

@@ -748,7 +748,7 @@ namespace CysaRa
         private void BindPackPieceChoice()
         {
             CysaRa.Content.PieceChoice.LeftOut = Bind(SecBuild, CysaRa.Content.PieceChoice.Key, "",
-                "CysaRa's building pieces, by prefab or shown name and separated by commas, that are taken off the build menus. Empty leaves every piece in. This is a server setting.");
+                "CysaRa's building pieces, by prefab or shown name and separated by commas, that are taken off the build menus. Only some can be: portals, roof, rune and contraption pieces, mooring posts, Yule pieces and the like; its crafting stations, doors and lanterns stay in whatever is named. Empty leaves every piece in. This is a server setting.");
         }
 
         /// <summary>
@@ -849,7 +849,7 @@ namespace CysaRa
             CysaRa.Content.PlayerTweaks.InstantWeapons = Bind(SecPlayer, "Instant weapon changes", false,
                 "Weapons and tools are equipped and put away at once, without the game's wind-up. This is a server setting.");
             CysaRa.Content.PlayerTweaks.InstantArmour = Bind(SecPlayer, "Instant armour changes", false,
-                "Armour is put on and taken off at once, without the game's wind-up. This is a server setting.");
+                "Armour, capes, utility items and trinkets are put on and taken off at once, without the game's wind-up. This is a server setting.");
             CysaRa.Content.PlayerTweaks.EquipWhileRunning = Bind(SecPlayer, "Run while changing weapons", false,
                 "You keep running at full speed while a weapon is equipped or put away. This is a server setting.");
             CysaRa.Content.PlayerTweaks.HideHelmetAllowed = Bind(SecPlayer, "Players may hide their helmet", false,
@@ -1015,7 +1015,7 @@ namespace CysaRa
             CysaRa.Content.Revive.Pose = Bind(SecPlayer, "Revive downed pose", "cower",
                 "The game's emote a downed player is shown in, such as cower or sit. Empty is cower. Needs Revive. This is a server setting.");
             CysaRa.Content.Revive.GiveUpKey = Config.Bind(SecPlayer, "Revive give up key", KeyboardShortcut.Empty,
-                "Press it while down to give up and die at once. Empty leaves it unbound.");
+                "Press it while down to give up and die at once. Empty leaves it unbound. Needs Revive.");
         }
     }
 }

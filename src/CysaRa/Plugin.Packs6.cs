@@ -289,7 +289,7 @@ namespace CysaRa
             CysaRa.Content.SettlementSiege.CooldownMinutes = Range(SecCombat, "Settlement assault cooldown minutes", 60, 5, 1440,
                 "How many minutes of world time a village rests, counted from the war horn that starts an assault, before it can be called on again. Needs Settlement assaults, Village oaths, Upgraded sieges, Village and NPC factions. This is a server setting.");
             CysaRa.Content.SettlementSiege.AshenShare = Range(SecCombat, "Villages that start ashen", 0, 0, 100,
-                "How many villages in a hundred may start held by the Ashen, to be taken back by assault; each kind of village takes its own share of it, from three in ten to all. 0 starts none so. Needs Settlement assaults, Village oaths, Upgraded sieges, Village and NPC factions. This is a server setting.");
+                "How many villages of the later lands in a hundred may start held by the Ashen, to be taken back by assault; each kind of them takes its own share of it, from three in ten to all. 0 starts none so. Needs Settlement assaults, Village oaths, Upgraded sieges, Village, NPC factions and Villages in every biome. This is a server setting.");
             CysaRa.Content.SettlementSiege.Raids = Bind(SecCombat, "Village raids", false,
                 "Raiders can fall on a village the Hearthguard hold while a player not sworn to the raiders is near, at the odds of Village raid chance. Needs Village, NPC factions and Upgraded sieges. This is a server setting.");
             CysaRa.Content.SettlementSiege.RaidChance = Range(SecCombat, "Village raid chance", 0, 0, 100,

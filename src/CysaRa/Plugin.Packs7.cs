@@ -323,7 +323,7 @@ namespace CysaRa
             CysaRa.Content.TameSkills.PassOn = Bind(SecWorld, "Tame skills pass to offspring", false,
                 "A young one is born with its parents' skills blended, plus or minus a bit, and each of their traits by chance. Needs Tame skills. This is a server setting.");
             CysaRa.Content.TameSkills.Share = Range(SecWorld, "Tame skills mother's share", 0.5f, 0f, 1f,
-                "How much of a young one's skills come from its mother, from 0 to 1; the rest comes from the father. 0.5 weighs both the same. Needs Tame skills pass to offspring. This is a server setting.");
+                "How much of a young one's skills come from its mother, from 0 to 1; the rest comes from the father. 0.5 weighs both the same. Needs Tame skills and Tame skills pass to offspring. This is a server setting.");
             CysaRa.Content.TameSkills.Mutations = Bind(SecWorld, "Tame skills mutations", false,
                 "One young in twenty is also given a trait picked at random, which can be one neither parent had or one it already has. Needs Tame skills and Tame skills pass to offspring. This is a server setting.");
         }
@@ -629,7 +629,7 @@ namespace CysaRa
         private void BindPackUnlockLog()
         {
             CysaRa.Content.UnlockLog.Enabled = Config.Bind(SecQoL, "Unlocks in the Saga Book", false,
-                "Keeps a page in the Saga Book of the recipes, build pieces, materials and stations you unlock, with the newest first, up to 300 for each character.");
+                "Keeps a page in the Saga Book of the recipes, build pieces, materials and stations you unlock, with the newest first, up to 300 for each character. Needs Saga Book.");
         }
 
         /// <summary>
@@ -643,17 +643,17 @@ namespace CysaRa
             CysaRa.Content.UpgradeTree.Enabled = Bind(SecWorld, "Upgrade tree", false,
                 "Each character earns points as their skills grow and as bosses fall, and spends them on upgrades in a tree of five branches. Off: no tree, as in the game. This is a server setting.");
             CysaRa.Content.UpgradeTree.SkillTotalPerLevel = Range(SecWorld, "Upgrade tree skill total per level", 50, 1, 1000,
-                "How many skill levels, added up over all your skills, make one level of the upgrade tree. Needs Upgrade tree. This is a server setting.");
+                "How many skill levels, added up over all your skills, make one level of the upgrade tree. Needs Upgrade tree on and Great tree off. This is a server setting.");
             CysaRa.Content.UpgradeTree.PointsPerLevel = Range(SecWorld, "Upgrade tree points per level", 1, 0, 10,
-                "How many points each level of the upgrade tree gives. Needs Upgrade tree. This is a server setting.");
+                "How many points each level of the upgrade tree gives. Needs Upgrade tree on and Great tree off. This is a server setting.");
             CysaRa.Content.UpgradeTree.PointsPerMilestone = Range(SecWorld, "Upgrade tree points per boss", 1, 0, 10,
-                "How many points each boss the world has beaten gives. Needs Upgrade tree. This is a server setting.");
+                "How many points each of the game's seven bosses the world has beaten gives. Needs Upgrade tree on and Great tree off. This is a server setting.");
             CysaRa.Content.UpgradeTree.MaxPoints = Range(SecWorld, "Upgrade tree most points", 20, 0, 200,
-                "The most points one character can hold in the upgrade tree. Needs Upgrade tree. This is a server setting.");
+                "The most points one character can hold in the upgrade tree. Needs Upgrade tree on and Great tree off. This is a server setting.");
             CysaRa.Content.UpgradeTree.RespecCost = Range(SecWorld, "Upgrade tree respec cost", 1, 0, 50,
                 "How many points are lost each time a character takes back what they spent in the upgrade tree. 0 costs nothing. Needs Upgrade tree on and Great tree off. This is a server setting.");
             CysaRa.Content.UpgradeTree.RespecCooldownMinutes = Range(SecWorld, "Upgrade tree respec cooldown minutes", 10, 0, 1440,
-                "How many minutes a character waits before taking back their upgrade tree points again. 0 sets no wait. Needs Upgrade tree. This is a server setting.");
+                "How many minutes a character waits before taking back their upgrade tree points again. 0 sets no wait. Needs Upgrade tree on and Great tree off. This is a server setting.");
             CysaRa.Content.UpgradeTree.Strength = Range(SecWorld, "Upgrade tree strength", 1f, 0f, 2f,
                 "How much each upgrade in the tree, and each node of the Great tree, is worth, as a multiplier: 1 is as made, 0 gives nothing but the upgrade tree's comfort upgrade, whose 1 comfort is never scaled. Needs Upgrade tree. This is a server setting.");
         }
@@ -968,7 +968,7 @@ namespace CysaRa
         private void BindPackHookGate()
         {
             CysaRa.HookGate.Setting = Bind(CysaRa.HookGate.Section, CysaRa.HookGate.Key, false,
-                "Legendary looks load the first time one is needed instead of all at the start, and with Leave switched off features unhooked, parts of CysaRa whose feature is off stay out of the game. Read when the game starts. This is a server setting.");
+                "Legendary looks load the first time one is needed instead of all at the start; that part is read as the game starts, from that game's own value, so a server's value does not change it. With Leave switched off features unhooked, parts of CysaRa whose feature is off stay out of the game, and switching this off while playing brings them back in. This is a server setting.");
             CysaRa.HookGate.LeaveOut = Bind(CysaRa.HookGate.Section, CysaRa.HookGate.LeaveOutKey, false,
                 "Parts of CysaRa whose feature is switched off wait outside the game and hook in when it is switched on, and a part whose feature has been off for a while is taken out again. Needs Load only what you use. This is a server setting.");
         }

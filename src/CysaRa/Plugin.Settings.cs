@@ -341,7 +341,7 @@ namespace CysaRa
             LongshipSize = Bind(SecWorld, "Longship size", "",
                 "The longship's cargo hold, as columns x rows (for example 8x4): columns only ever widen it, up to 8, and rows go from 1 to 20. Empty is the game's own. This is a server setting.");
             DrakkarSize = Bind(SecWorld, "Drakkar size", "",
-                "The drakkar's cargo hold, as columns x rows (for example 8x5). Empty is the game's own. This is a server setting.");
+                "The drakkar's cargo hold, as columns x rows (for example 8x5): columns only ever widen it, up to 8, and rows go from 1 to 20. Empty is the game's own. This is a server setting.");
             TailwindWhenSailing = Bind(SecWorld, "Tailwind when sailing", "",
                 "Helpful takes away the part of the wind that blows against your heading, so it comes from the side at worst; Always behind puts it straight behind you. Both work only while the sail is up. Empty is the game's own wind. This is a server setting.");
             ShipSpeedMultiplier = Bind(SecWorld, "Ship speed multiplier", 1f,
@@ -407,7 +407,7 @@ namespace CysaRa
             PortalTravelRadius = Range(SecWorld, "Portal travel radius", 15f, 5f, 50f,
                 "How far, in metres, from you at a portal tames and enemies are taken through with you, and enemies counted (5 to 50); companions come by their own reach. This is a server setting.");
             PortalCreatureLimit = Bind(SecWorld, "Portal creature limit", 0,
-                "The most tames, and apart from them the most enemies, that go through a portal with you on one trip; companions do not count. 0 sets no limit. This is a server setting.");
+                "The most tames, and apart from them the most enemies, that go through a portal with you on one trip; companions do not count. 0 sets no limit. Needs Tames follow through portals for tames, and Enemies at portals set to Come through for enemies. This is a server setting.");
             PortalsTakeWolves = Bind(SecWorld, "Portals take wolves", false,
                 "Tame wolves may go through portals with you, when Tames follow through portals is on. Off keeps them back. This is a server setting.");
             PortalsTakeBoars = Bind(SecWorld, "Portals take boars", false,
@@ -467,7 +467,7 @@ namespace CysaRa
             AdminDevcommands = Bind(SecWorld, "Admin devcommands", false,
                 "Lets admins use CysaRa's own admin commands: the admin panel's added commands and aliases, and the commands the server runs for them. The host of a world may always use them. This is a server setting.");
             AdminCommandsOff = Bind(SecWorld, "Admin commands off", "",
-                "Console commands, apart by commas or spaces, that admin tools never run here. This is a server setting.");
+                "CysaRa's own admin commands, apart by commas or spaces, that its admin tools never run here; the game's own console commands are not stopped. This is a server setting.");
             AdminCommandsOnJoin = Config.Bind(SecWorld, "Admin commands on join", "",
                 "Console lines, one after another, that run for you five seconds after you join a world, when you are an admin with Admin devcommands on or you host it.");
             MapTeleportKey = Config.Bind(SecWorld, "Map teleport key", KeyboardShortcut.Empty,
@@ -960,7 +960,7 @@ namespace CysaRa
             CompanionGearByLevel = Bind(SecContent, "Companion gear by level", false,
                 "Companions with no gear given are handed better gear as they level up. Needs Companion levels. This is a server setting.");
             CompanionKeepLevels = Bind(SecContent, "Companion keep levels", false,
-                "Companions keep their level when they fall; only Companion death XP loss is taken. Needs Companion levels. This is a server setting.");
+                "Your next companion of a kind starts at the best level and XP one of that kind reached, so a fall costs only Companion death XP loss. Needs Companion levels. This is a server setting.");
             CompanionKeepGear = Bind(SecContent, "Companion keep gear", false,
                 "When a companion falls, the gear it carried and wore is kept for your next companion of the same kind. Needs Companions. This is a server setting.");
             CompanionNameFilter = Bind(SecContent, "Companion name filter", false,

@@ -398,7 +398,7 @@ namespace CysaRa
         private void BindPackForgivingHits()
         {
             CysaRa.Content.ForgivingHits.Enabled = Bind(SecCombat, "Forgiving hits", false,
-                "Your melee swings also hit what stood in their way a moment ago, so lag does not make you miss. This is a server setting.");
+                "Your melee swings also hit a hostile creature another machine runs where it stood a moment ago, so lag does not make you miss. This is a server setting.");
             CysaRa.Content.ForgivingHits.Window = Range(SecCombat, "Forgiving hits window", 0, 0, 250,
                 "How many milliseconds back a swing may look for where its targets were, never further back than your ping. 0 still tries where the network last placed them, but no earlier spot. Needs Forgiving hits. This is a server setting.");
             CysaRa.Content.ForgivingHits.Margin = Range(SecCombat, "Forgiving hits margin", 0f, 0f, 1f,

@@ -494,7 +494,7 @@ namespace CysaRa
             CysaRa.Content.RedOne.Health = Range(SecWorld, "Red One health", 30000f, 10f, 200000f,
                 "How much health the Red One has. With more players nearby he takes less damage from each blow: by Boss scaling's share while it is on, else by the game's own scaling. Needs Red One boss or All CysaRa bosses. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.RedOne.Damage = Range(SecWorld, "Red One damage", 140f, 1f, 2000f,
-                "How hard the Red One's spear lands, before armour; his other attacks are worked out from it. Needs Red One boss or All CysaRa bosses. Read as the game starts, from that game's own values, so a server's value does not change it, bar his lightning, worked out from the value in force as he takes it up.");
+                "How hard the Red One's spear lands, before armour; his throw, beam and lightning are worked out from it, but not the spears he calls from the sky. Needs Red One boss or All CysaRa bosses. Read as the game starts, from that game's own values, so a server's value does not change it, bar his lightning, worked out from the value in force as he takes it up.");
             CysaRa.Content.RedOne.Size = Range(SecWorld, "Red One size", 1.4f, 0.5f, 3f,
                 "Scales the Red One; 1 is the Charred warrior's size. Needs Red One boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.RedOne.Arrive = Range(SecWorld, "Red One arrival distance", 26f, 0f, 90f,

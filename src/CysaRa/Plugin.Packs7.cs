@@ -653,7 +653,7 @@ namespace CysaRa
             CysaRa.Content.UpgradeTree.RespecCost = Range(SecWorld, "Upgrade tree respec cost", 1, 0, 50,
                 "How many points are lost each time a character takes back what they spent in the upgrade tree. 0 costs nothing. Needs Upgrade tree on and Great tree off. This is a server setting.");
             CysaRa.Content.UpgradeTree.RespecCooldownMinutes = Range(SecWorld, "Upgrade tree respec cooldown minutes", 10, 0, 1440,
-                "How many minutes a character waits before taking back their upgrade tree points again. 0 sets no wait. Needs Upgrade tree on and Great tree off. This is a server setting.");
+                "How many minutes a character waits before taking back their upgrade tree points again. 0 sets no wait. Needs Upgrade tree. This is a server setting.");
             CysaRa.Content.UpgradeTree.Strength = Range(SecWorld, "Upgrade tree strength", 1f, 0f, 2f,
                 "How much each upgrade in the tree, and each node of the Great tree, is worth, as a multiplier: 1 is as made, 0 gives nothing but the upgrade tree's comfort upgrade, whose 1 comfort is never scaled. Needs Upgrade tree. This is a server setting.");
         }

@@ -519,7 +519,7 @@ namespace CysaRa
             GroundCollectRange = Bind(SecBuild, "Ground collect range", 10f,
                 "How far, in metres, a chest reaches for items on the ground (1 to 20), when Chests collect items on the ground is on. This is a server setting.");
             GroundCollectOnlyHeld = Bind(SecBuild, "Ground collect only held", false,
-                "Chests only pick up items of kinds they already hold, when Chests collect items on the ground is on. This is a server setting.");
+                "Chests only pick up items of kinds they already hold, when Chests collect items on the ground is on; Dropped items tidy into chests still puts an item whose time is up into any chest with room when none holds its kind. This is a server setting.");
             GroundCollectDelay = Bind(SecBuild, "Ground collect delay", 10f,
                 "How many seconds an item lies on the ground before a chest picks it up (2 to 900), when Chests collect items on the ground is on. This is a server setting.");
             BuildCameraDistance = Bind(SecBuild, "Build camera distance", 0f,

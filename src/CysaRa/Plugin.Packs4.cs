@@ -699,7 +699,7 @@ namespace CysaRa
             CysaRa.Content.Hraevengr.Damage = Range(SecWorld, "Hraevengr damage", 110f, 1f, 2000f,
                 "How hard Hraevengr's blows land, before your armour. Needs Hraevengr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.Hraevengr.Size = Range(SecWorld, "Hraevengr size", 1.5f, 0.5f, 3f,
-                "Scales Hraevengr, and his reach with him above 1 (below 1 it stays as at 1). 1 is the size of the frame he is built on. Needs Hraevengr boss or All CysaRa bosses. This is a server setting.");
+                "Scales Hraevengr, and his reach with him above 1 (below 1 it stays as at 1). 1 is the size of the frame he is built on. Needs Hraevengr boss or All CysaRa bosses. His size is a server setting; his reach is read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.Hraevengr.WeakTo = Choice(SecWorld, "Hraevengr weak to", "Spirit", kinds,
                 "Which kind of damage bites deeper into Hraevengr. None leaves him with no weakness, though Hraevengr shrugs off still holds. Needs Hraevengr boss or All CysaRa bosses. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.Hraevengr.Resists = Choice(SecWorld, "Hraevengr shrugs off", "Frost", kinds,

@@ -758,7 +758,7 @@ namespace CysaRa
         private void BindPackPieceNudge()
         {
             CysaRa.Content.PieceNudge.Enabled = Bind(SecBuild, "Raise and lower pieces", false,
-                "While placing a piece, the raise and lower keys move it up or down, up to 2 metres either way; choosing another piece starts again at its own height. This is a server setting.");
+                "While placing a piece other than a plant, ground work or one bound to the ground, water, a ceiling or a portal's area, the raise and lower keys move it up or down, up to 2 metres either way; choosing another piece starts again at its own height. This is a server setting.");
             CysaRa.Content.PieceNudge.UpKey = Config.Bind(SecBuild, "Raise piece key", KeyboardShortcut.Empty,
                 "Press or hold it while placing a piece to raise it a step. Empty leaves it unbound. Needs Raise and lower pieces.");
             CysaRa.Content.PieceNudge.DownKey = Config.Bind(SecBuild, "Lower piece key", KeyboardShortcut.Empty,
@@ -775,7 +775,7 @@ namespace CysaRa
         private void BindPackPieceScale()
         {
             CysaRa.Content.PieceScale.Enabled = Bind(SecBuild, "Piece scaling", false,
-                "While placing a piece, the Bigger piece key and Smaller piece key scale it in steps, and it is built at that size. This is a server setting.");
+                "While placing a piece other than a ship, cart, plant, ground work or a piece set on water, the Bigger piece key and Smaller piece key scale it in steps, and it is built at that size. This is a server setting.");
             CysaRa.Content.PieceScale.Limit = Range(SecBuild, "Piece scaling limit", 2f, 1f, 4f,
                 "How far a piece can be scaled either way: 2 lets it go from half to twice its size. Needs Piece scaling. This is a server setting.");
             CysaRa.Content.PieceScale.BiggerKey = Config.Bind(SecBuild, "Bigger piece key", KeyboardShortcut.Empty,

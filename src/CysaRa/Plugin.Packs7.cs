@@ -479,7 +479,7 @@ namespace CysaRa
             CysaRa.Content.Ulfarr.Damage = Range(SecWorld, "Ulfarr damage", 110f, 1f, 2000f,
                 "How hard Ulfarr's claws land before your armour; his other attacks are worked out from this one number. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
             CysaRa.Content.Ulfarr.Size = Range(SecWorld, "Ulfarr size", 1.5f, 0.5f, 3f,
-                "Scales Ulfarr, and his reach with him once he is well above 1; his reach never shrinks below what it is at 1, a Fenring's height. Needs Ulfarr boss or All CysaRa bosses on. This is a server setting.");
+                "Scales Ulfarr, and his reach with him once he is well above 1; his reach never shrinks below what it is at 1, a Fenring's height. Needs Ulfarr boss or All CysaRa bosses on. His size is a server setting; his reach is read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.Ulfarr.WeakTo = Choice(SecWorld, "Ulfarr weak to", "Fire",
                 new[] { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" },
                 "Which kind of damage bites deeper into Ulfarr. None leaves him with no weakness, though Ulfarr shrugs off still holds. Needs Ulfarr boss or All CysaRa bosses on. Read as the game starts, from that game's own values, so a server's value does not change it.");

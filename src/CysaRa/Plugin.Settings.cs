@@ -415,7 +415,7 @@ namespace CysaRa
             PortalsTakeLox = Bind(SecWorld, "Portals take lox", false,
                 "Tame lox may go through portals with you, when Tames follow through portals is on. Off keeps them back. This is a server setting.");
             CreaturesLeftAtPortals = Bind(SecWorld, "Creatures left at portals", "",
-                "Creatures, by name apart by commas, that never go through a portal with you. This is a server setting.");
+                "Creatures, by name apart by commas, that never go through a portal with you; companions still come. Needs Tames follow through portals or Enemies at portals set to Come through. This is a server setting.");
             PortalToll = Range(SecWorld, "Portal toll", 0, 0, 90,
                 "Each trip through a portal takes this percent, rounded up, of every item kind you and a cart you bring carry that a portal would not let through (0 to 90); the Packhorse skill cuts it by up to half, and Portal perks follow tiers halves it at iron and lifts it from silver. 0 takes nothing. This is a server setting.");
             PortalTollFreeItems = Bind(SecWorld, "Portal toll free items", "",
@@ -642,9 +642,9 @@ namespace CysaRa
             SupporterNames = Bind(SecBuild, "Supporter names", false,
                 "Places a mead stone at the start naming the people who support CysaRa (the hall of mead), and marks supporters, and companions named after them, as mead givers. This is a server setting.");
             BuildAreaWidth = Bind(SecBuild, "Build area width", 0,
-                "The most pieces across that one hammer click may place at once. 0 places one piece, as the game does. This is a server setting.");
+                "Meant to set the most pieces across that one hammer click may place at once; the hammer always places one piece and only the guide shows it, so it has no effect. This is a server setting.");
             BuildAreaLength = Bind(SecBuild, "Build area length", 0,
-                "The most pieces along that one hammer click may place at once. 0 places one piece, as the game does. This is a server setting.");
+                "Meant to set the most pieces along that one hammer click may place at once; the hammer always places one piece and only the guide shows it, so it has no effect. This is a server setting.");
             TerrainAreaWidth = Bind(SecBuild, "Terrain area width", 0,
                 "Meant to set the most hoe or cultivator spots across that one click may work at once; it caps the ground size a player picks, but nothing picks one above a single spot, so it has no effect. This is a server setting.");
             TerrainAreaLength = Bind(SecBuild, "Terrain area length", 0,

@@ -536,7 +536,7 @@ namespace CysaRa
                 "The size, in metres, of one square of the world grid (0.25 to 8). Needs World grid enabled.",
                 new AcceptableValueRange<float>(0.25f, 8f)));
             CropGridSize = Config.Bind(SecBuild, "Crop grid size", 1f, new ConfigDescription(
-                "The size, in metres, of one square of the grid that crops snap to while the world grid is shown (0.25 to 4). Needs World grid enabled.",
+                "The size, in metres, of one square of the grid that crops snap to while the world grid is shown (0.25 to 4); with World grid mode on Crop rows, a crop near planted ones snaps to rows at the crops' own spacing instead. Needs World grid enabled.",
                 new AcceptableValueRange<float>(0.25f, 4f)));
             WorldGridKey = Config.Bind(SecBuild, "World grid key", KeyboardShortcut.Empty,
                 "The key that shows and hides the world grid, when World grid enabled is on. Empty turns the key off.");

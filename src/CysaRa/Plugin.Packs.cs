@@ -14,7 +14,7 @@ namespace CysaRa
             CysaRa.Content.LootRarity.Enabled = Bind(SecWorld, "Loot rarity", false,
                 "Found, dropped and rewarded gear can come with a rarity tier that adds marks and strength to it. Off is the game's own loot. This is a server setting.");
             CysaRa.Content.LootRarity.KindsEnabled = Bind(SecWorld, "Loot rarity kinds", false,
-                "Rarity weapons also roll a kind of element and rarity armour a ward. Needs Loot rarity. This is a server setting.");
+                "Rarity weapons also roll a kind of element, which adds damage of that element, and rarity armour a ward, an element mark that only colours its glow. Needs Loot rarity. This is a server setting.");
             CysaRa.Content.LootRarity.Rewards = Bind(SecWorld, "Loot rarity rewards", true,
                 "Bosses, sieges and bounties give rarity gear as a reward. Needs Loot rarity. This is a server setting.");
             CysaRa.Content.LootRarity.PlainNames = Bind(SecWorld, "Loot rarity plain names", false,

@@ -478,9 +478,9 @@ namespace CysaRa
             CysaRa.Content.BossScaling.SummonShare = Range(SecWorld, "Boss scaling summon share", 0.35f, 0f, 2f,
                 "How many more creatures a boss summons for each player past the first, as a share of its own, and likewise the meteors and other things it calls down and the spots its great moves strike; all the players together at most triple them. Needs Boss scaling. This is a server setting.");
             CysaRa.Content.BossScaling.AloneRelief = Range(SecWorld, "Boss scaling alone relief", 0.85f, 0.25f, 1f,
-                "What a boss's health is multiplied by when a player fights it alone. 1 gives no relief. Needs Boss scaling. This is a server setting.");
+                "What a boss's health is multiplied by when a player fights it alone, given as more damage from each blow rather than less health. 1 gives no relief. Needs Boss scaling. This is a server setting.");
             CysaRa.Content.BossScaling.GrowWithWorld = Bind(SecWorld, "Boss scaling grows with the world", false,
-                "A boss also grows by a share for each boss the world has beaten past it. Needs Boss scaling. This is a server setting.");
+                "A boss also grows by a share for each boss the world has beaten past the one after it, up to four. Needs Boss scaling. This is a server setting.");
         }
 
         /// <summary>

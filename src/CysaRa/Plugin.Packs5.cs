@@ -897,7 +897,7 @@ namespace CysaRa
         private void BindPackProximityVoice()
         {
             CysaRa.Content.ProximityVoice.Enabled = Bind(SecWorld, "Proximity voice", false,
-                "Players near each other can talk by voice, heard louder the closer they are; the server relays it. This is a server setting.");
+                "Players near each other can talk by voice, heard louder the closer they are; the server relays it. A player talks only with Voice microphone on, and Voice talk key or Voice activation. This is a server setting.");
             CysaRa.Content.ProximityVoice.Range = Range(SecWorld, "Proximity voice range", CysaRa.Content.VoiceMath.StartRange, CysaRa.Content.VoiceMath.LeastRange, CysaRa.Content.VoiceMath.MostRange,
                 "How far, in metres, a voice carries. Needs Proximity voice. This is a server setting.");
             CysaRa.Content.ProximityVoice.ServerMutes = Bind(SecWorld, "Proximity voice server mutes", "",

@@ -349,23 +349,23 @@ namespace CysaRa
             RaftSpeedMultiplier = Bind(SecWorld, "Raft speed multiplier", 1f,
                 "Multiplies the raft's speed under sail and at the oars (0.5 to 3). 1 is the game's own. This is a server setting.");
             RaftTurningMultiplier = Bind(SecWorld, "Raft turning multiplier", 1f,
-                "Multiplies how fast the raft turns. 1 is the game's own. This is a server setting.");
+                "Multiplies how fast the raft turns (0.5 to 3). 1 is the game's own. This is a server setting.");
             KarveSpeedMultiplier = Bind(SecWorld, "Karve speed multiplier", 1f,
                 "Multiplies the karve's speed under sail and at the oars (0.5 to 3). 1 is the game's own. This is a server setting.");
             KarveTurningMultiplier = Bind(SecWorld, "Karve turning multiplier", 1f,
-                "Multiplies how fast the karve turns. 1 is the game's own. This is a server setting.");
+                "Multiplies how fast the karve turns (0.5 to 3). 1 is the game's own. This is a server setting.");
             LongshipSpeedMultiplier = Bind(SecWorld, "Longship speed multiplier", 1f,
                 "Multiplies the longship's speed under sail and at the oars (0.5 to 3). 1 is the game's own. This is a server setting.");
             LongshipTurningMultiplier = Bind(SecWorld, "Longship turning multiplier", 1f,
-                "Multiplies how fast the longship turns. 1 is the game's own. This is a server setting.");
+                "Multiplies how fast the longship turns (0.5 to 3). 1 is the game's own. This is a server setting.");
             DrakkarSpeedMultiplier = Bind(SecWorld, "Drakkar speed multiplier", 1f,
                 "Multiplies the drakkar's speed under sail and at the oars (0.5 to 3). 1 is the game's own. This is a server setting.");
             DrakkarTurningMultiplier = Bind(SecWorld, "Drakkar turning multiplier", 1f,
-                "Multiplies how fast the drakkar turns. 1 is the game's own. This is a server setting.");
+                "Multiplies how fast the drakkar turns (0.5 to 3). 1 is the game's own. This is a server setting.");
             SkiffSpeedMultiplier = Bind(SecWorld, "Skiff speed multiplier", 1f,
                 "Multiplies the skiff's speed under sail and at the oars (0.5 to 3). 1 is as made. This is a server setting.");
             SkiffTurningMultiplier = Bind(SecWorld, "Skiff turning multiplier", 1f,
-                "Multiplies how fast the skiff turns. 1 is as made. This is a server setting.");
+                "Multiplies how fast the skiff turns (0.5 to 3). 1 is as made. This is a server setting.");
             SeaSerpentAlertAllowed = Bind(SecWorld, "Sea serpent alert allowed", false,
                 "Lets players who turn on Sea serpent alert be warned when a sea serpent comes within Sea serpent alert range of them while they are on a ship. This is a server setting.");
             SeaSerpentAlertRange = Bind(SecWorld, "Sea serpent alert range", 80f,
@@ -1056,7 +1056,7 @@ namespace CysaRa
             ArmourDurabilityLossMultiplier = Bind("9 - Crafting and inventory", "Armour durability loss multiplier", 1f,
                 "Multiplies how fast armour loses durability: 0.5 is half as fast, 0 never. 1 is the game's own. This is a server setting.");
             ExtraInventoryRows = Bind("9 - Crafting and inventory", "Extra inventory rows", 0,
-                "Adds this many rows to every player's bag. 0 keeps the game's four rows. This is a server setting.");
+                "Adds this many rows to every player's bag, at most 4, or up to 3 more with Bag rows past 9. 0 keeps the game's four rows. This is a server setting.");
             Transmog = Bind("9 - Crafting and inventory", "Transmog", false,
                 "Lets you make your gear look like another piece with the transmog key, keeping its stats. This is a server setting.");
             TransmogOnlyForAllies = Bind("9 - Crafting and inventory", "Transmog only for allies", false,

@@ -83,9 +83,9 @@ namespace CysaRa
             // Material words and prefab names go in one comma list. Waterproofed pieces are spared
             // whatever the list holds, and empty spares nothing more.
             CysaRa.Content.Waterproofing.RainSpares = Bind(SecBuild, "Rain spares these pieces", "",
-                "Pieces rain never wears down, even under the open sky, while everything else still weathers the way Rain wear multiplier says. Write materials or piece names split with commas: wood, corewood, stone, iron, marble, ashstone, ancient or timber, or a prefab name like wood_wall_roof. Waterproofed pieces are spared too while Waterproof pieces with tar or resin is on. Empty spares nothing. This is a server setting.");
+                "Pieces rain never wears down, even under the open sky, while everything else still weathers the way Rain wear multiplier says. Write materials or piece names split with commas: wood, corewood, stone, iron, marble, ashstone, ancient or timber, or a prefab name like wood_wall_roof. Waterproofed pieces are spared too while Waterproof pieces with tar or resin is on. Empty spares nothing. Needs Buildings decay in the rain. This is a server setting.");
             CysaRa.Content.Waterproofing.FiresKeepRainOff = Bind(SecBuild, "Fires keep the rain off", false,
-                "A piece inside the warmth of a burning fire, a hearth, a brazier or a torch takes no rain wear, so a campfire under the stars keeps the posts around it dry. Once the fire goes out the rain gets to work again. Off is the game's own way. This is a server setting.");
+                "A piece inside the warmth of a burning fire, a hearth, a brazier or a torch takes no rain wear, so a campfire under the stars keeps the posts around it dry. Once the fire goes out the rain gets to work again. Off is the game's own way. Needs Buildings decay in the rain. This is a server setting.");
             // Only wooden pieces in the water or at the waterline are spared. Stone and metal keep
             // the game's wet wear.
             CysaRa.Content.Waterproofing.DryDocks = Bind(SecBuild, "Wood in water stays sound", false,

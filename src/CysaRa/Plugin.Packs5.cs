@@ -919,10 +919,10 @@ namespace CysaRa
                 "How loud the voices you hear play: 1 is as sent, 0 silent. Needs Proximity voice.",
                 new AcceptableValueRange<float>(0f, CysaRa.Content.VoiceMath.MostVolume)));
             CysaRa.Content.ProximityVoice.MicGain = Config.Bind(SecQoL, "Voice microphone gain", 1f, new ConfigDescription(
-                "Scales your microphone before it is sent: 1 is as recorded, 2 twice as loud. Needs Proximity voice.",
+                "Scales your microphone before it is sent: 1 is as recorded, 2 twice as loud. Needs Proximity voice and Voice microphone.",
                 new AcceptableValueRange<float>(CysaRa.Content.VoiceMath.LeastMicGain, CysaRa.Content.VoiceMath.MostMicGain)));
             CysaRa.Content.ProximityVoice.AutoGain = Config.Bind(SecQoL, "Voice automatic gain", false,
-                "Your microphone's level is evened out by itself before it is sent, on top of Voice microphone gain. Needs Proximity voice.");
+                "Your microphone's level is evened out by itself before it is sent, on top of Voice microphone gain. Needs Proximity voice and Voice microphone.");
             CysaRa.Content.ProximityVoice.Ducking = Config.Bind(SecQoL, "Voice ducking", 0f, new ConfigDescription(
                 "How much the game's sound is lowered while someone else talks: 0 not at all, 0.9 nearly silent. Needs Proximity voice.",
                 new AcceptableValueRange<float>(0f, CysaRa.Content.VoiceMath.MostDucking)));

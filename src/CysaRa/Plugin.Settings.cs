@@ -620,7 +620,7 @@ namespace CysaRa
             RainWearMultiplier = Bind(SecBuild, "Rain wear multiplier", 1f,
                 "The share of rain's wear that pieces left out in it take (0 to 1): 0.5 is half, 0 none. 1 is the game's own. Needs Buildings decay in the rain. This is a server setting.");
             WaterproofEnabled = Bind(SecBuild, "Waterproof pieces with tar or resin", false,
-                "Lets players waterproof built pieces with tar or resin, so rain no longer wears them down, using the waterproof key. This is a server setting.");
+                "Lets players waterproof built pieces with tar or resin, so rain no longer wears them down, using the waterproof key. Rain wears pieces only while Buildings decay in the rain is on. This is a server setting.");
             WaterproofHolds = Bind(SecBuild, "Waterproof holds", false,
                 "Waterproofed pieces stay waterproof for good, instead of losing it over time. This is a server setting.");
             WaterproofCost = Bind(SecBuild, "Waterproof cost", 1,

@@ -46,7 +46,7 @@ namespace CysaRa
         private void BindPackVillage()
         {
             CysaRa.Content.Village.Enabled = Bind(SecWorld, "Village", false,
-                "New ground can hold a village with a trader and villagers of the Hearthguard. Off: no villages, as in the game. This is a server setting.");
+                "New ground can hold a village with a trader and villagers of the Hearthguard. Off: no new villages are placed, as in the game; villages already standing stay, but their trader does not trade. This is a server setting.");
             CysaRa.Content.Village.Biome = Choice(SecWorld, "Village biome", CysaRa.Content.Village.BiomeChoices[0], CysaRa.Content.Village.BiomeChoices,
                 "The lands new plain villages are placed in while Village sizes is off; sized villages, those of Villages in every biome and the one of Village near the start keep lands of their own. Needs Village. This is a server setting.");
             CysaRa.Content.Village.Rarity = Range(SecWorld, "Village rarity", 40, 0, 200,

@@ -806,7 +806,7 @@ namespace CysaRa
             CysaRa.Content.CompanionPrefs.ChestReach = Own(Config.Bind(SecContent, "Companion chest reach", 0f,
                 "How far from home, in metres, your gatherer companions look for a chest to carry what they gathered to; it can only bring the server's reach in. 0 keeps the server's. On a server that controls player options, the server's value is used while you are connected."), 0f);
             CysaRa.Content.CompanionPrefs.GuardReach = Own(Config.Bind(SecContent, "Companion guard radius", 0f,
-                "How far, in metres, your guarding companions watch around their post; it can only bring the server's radius in. 0 keeps the server's. Needs Companion jobs and Companions. On a server that controls player options, the server's value is used while you are connected."), 0f);
+                "How far, in metres, your guarding companions watch around their post; it can only bring the server's radius in. 0 keeps the server's. Needs Guard patrols, Companion jobs and Companions. On a server that controls player options, the server's value is used while you are connected."), 0f);
             CysaRa.Content.CompanionPrefs.RecallReach = Own(Config.Bind(SecContent, "Companion recall reach", 0f,
                 "How far from you, in metres, your companions come through a portal with you; it can only bring the server's Companion recall distance in, never below 15 m, and does nothing while that is 0. 0 keeps the server's. On a server that controls player options, the server's value is used while you are connected."), 0f);
             CysaRa.Content.CompanionPrefs.RetreatAt = Own(Config.Bind(SecContent, "Companion retreat at", 0f, new ConfigDescription(

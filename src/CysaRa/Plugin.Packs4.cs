@@ -305,7 +305,7 @@ namespace CysaRa
         private void BindPackFameHud()
         {
             CysaRa.Content.FameHud.Hidden = Own(Config.Bind(SecQoL, "Hide fame bar", false,
-                "Hides the line at the top left that shows your fame and reputation while factions and fame are on." + Packs4OptionNote), false);
+                "Hides the line at the top left that shows your fame and reputation while NPC factions and Faction fame are on." + Packs4OptionNote), false);
         }
 
         /// <summary>Binds the Farming skill.</summary>

@@ -642,9 +642,9 @@ namespace CysaRa
             SupporterNames = Bind(SecBuild, "Supporter names", false,
                 "Places a mead stone at the start naming the people who support CysaRa (the hall of mead), and marks supporters, and companions named after them, as mead givers. This is a server setting.");
             BuildAreaWidth = Bind(SecBuild, "Build area width", 0,
-                "Meant to set the most pieces across that one hammer click may place at once; the hammer always places one piece and only the guide shows it, so it has no effect. This is a server setting.");
+                "The most pieces across that one hammer click may place at once. 0 places one piece, as the game does. This is a server setting.");
             BuildAreaLength = Bind(SecBuild, "Build area length", 0,
-                "Meant to set the most pieces along that one hammer click may place at once; the hammer always places one piece and only the guide shows it, so it has no effect. This is a server setting.");
+                "The most pieces along that one hammer click may place at once. 0 places one piece, as the game does. This is a server setting.");
             TerrainAreaWidth = Bind(SecBuild, "Terrain area width", 0,
                 "Meant to set the most hoe or cultivator spots across that one click may work at once; it caps the ground size a player picks, but nothing picks one above a single spot, so it has no effect. This is a server setting.");
             TerrainAreaLength = Bind(SecBuild, "Terrain area length", 0,
@@ -714,7 +714,7 @@ namespace CysaRa
             AllTamesCanFollow = Bind(SecCraft, "All tames can follow", false,
                 "Any tame creature can be told to follow you or stay, not only those the game lets follow. This is a server setting.");
             MultiCraftAmount = Bind(SecCraft, "Multi craft amount", 5,
-                "How many items holding the craft button makes at once (2 to 100). The game's own is 5. This is a server setting.");
+                "How many times holding the craft button crafts the recipe at once (2 to 100), each time paying for and making what one craft does. The game's own is 5. This is a server setting.");
             RepairEverythingAtOnce = Bind(SecCraft, "Repair everything at once", false,
                 "One press of repair at a station mends every item it can repair, instead of one at a time. This is a server setting.");
             GearBreaksAtZero = Bind(SecCraft, "Gear breaks at zero", false,
@@ -740,13 +740,13 @@ namespace CysaRa
             RepairOnOpeningAStation = Bind(SecCraft, "Repair on opening a station", false,
                 "Opening a crafting station repairs all the gear it can repair at once. This is a server setting.");
             PlantingRowLength = Bind(SecCraft, "Planting row length", 0,
-                "The most crops along that one cultivator click may plant at once. 0 plants one, as the game does. This is a server setting.");
+                "The most crops along that one cultivator click may plant at once, within the size a player picks with the mouse wheel while Hoe size key is held. 0 plants one, as the game does. Needs Scroll to size the hoe and cultivator. This is a server setting.");
             CropGrowTimes = Bind(SecCraft, "Crop grow times", "",
                 "How long crops take to grow, for each kind: Name=amount pairs apart by commas, where a plain number multiplies the time and +seconds adds to it. Plant grow time multiplier applies on top, and alone to crops not listed; Farming skill and Seasons change crops can still change any crop's time. This is a server setting.");
             BushRegrowTimes = Bind(SecCraft, "Bush regrow times", "",
                 "How long berry bushes and other pickables take to grow back, for each kind: Name=amount pairs apart by commas, where a plain number multiplies the time and +seconds adds to it. This is a server setting.");
             PlantingRowWidth = Bind(SecCraft, "Planting row width", 0,
-                "The most crops across that one cultivator click may plant at once. 0 plants one, as the game does. This is a server setting.");
+                "The most crops across that one cultivator click may plant at once, within the size a player picks with the mouse wheel while Hoe size key is held. 0 plants one, as the game does. Needs Scroll to size the hoe and cultivator. This is a server setting.");
             SmelterOutput = Bind(SecCraft, "Smelter output", 0,
                 "How many of their product smelters, kilns and other such stations give for each thing put in, such as bars for each ore (1 to 5). 0 or 1 is the game's own. This is a server setting.");
             BronzePerCraft = Bind(SecCraft, "Bronze per craft", 0,

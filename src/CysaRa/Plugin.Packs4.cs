@@ -372,7 +372,7 @@ namespace CysaRa
         private void BindPackFoodBarrels()
         {
             CysaRa.Content.FoodBarrels.Enabled = Bind("0 - Features", "Food barrels", false,
-                "Adds barrels that each take only one kind of thing: food, seeds or meat. This is a server setting.");
+                "Adds a seed barrel that takes only seeds, a meat barrel that takes only raw meat and fish, and a food barrel that takes any food or produce, seeds and meat too. This is a server setting.");
             CysaRa.Content.FoodBarrels.MeadsEnabled = Bind("0 - Features", "Mead barrels", false,
                 "Adds barrels that take only mead bases, and barrels that take only drinks. This is a server setting.");
         }

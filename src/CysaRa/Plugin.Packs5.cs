@@ -504,7 +504,7 @@ namespace CysaRa
             CysaRa.Content.RedOne.Resists = Choice(SecWorld, "Red One shrugs off", "Lightning", CysaRa.Content.BossWeakness.Kinds,
                 "Which kind of damage barely troubles the Red One. Set to the same kind as Red One weak to and the weakness wins. Needs Red One boss or All CysaRa bosses. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.RedOne.Throws = Bind(SecWorld, "Red One throws his spear", false,
-                "The Red One also throws his spear at you. Needs Red One boss or All CysaRa bosses. This is a server setting.");
+                "The Red One also throws his spear at you. Needs Red One boss or All CysaRa bosses. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.RedOne.Beam = Bind(SecWorld, "Red One spear beam", false,
                 "The Red One also casts a beam of lightning out of his spear. Needs Red One boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.RedOne.Lightning = Bind(SecWorld, "Red One lightning", false,
@@ -903,7 +903,7 @@ namespace CysaRa
             CysaRa.Content.ProximityVoice.ServerMutes = Bind(SecWorld, "Proximity voice server mutes", "",
                 "Names of players, separated by commas, that nobody on this server can hear. Needs Proximity voice. This is a server setting.");
             CysaRa.Content.ProximityVoice.UseMicrophone = Config.Bind(SecQoL, "Voice microphone", false,
-                "Your microphone is used for proximity voice. Off: you only listen.");
+                "Your microphone is used for proximity voice. Off: you only listen. Needs Proximity voice.");
             CysaRa.Content.ProximityVoice.TalkKey = Config.Bind(SecQoL, "Voice talk key", KeyboardShortcut.Empty,
                 "Hold it to talk when Voice activation is off. Empty leaves it unbound. Needs Proximity voice and Voice microphone.");
             CysaRa.Content.ProximityVoice.VoiceActivation = Own(Config.Bind(SecQoL, "Voice activation", false,

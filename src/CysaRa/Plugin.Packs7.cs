@@ -563,7 +563,7 @@ namespace CysaRa
             CysaRa.Content.VordrPowers.Pools = Bind(SecWorld, "Vordr poison pools", false,
                 "From his second stage Vordr's slams leave a poison pool where they land, for ten seconds. Needs Vordr boss or All CysaRa bosses, and Vordr stages on. This is a server setting.");
             CysaRa.Content.VordrPowers.PoolBite = Range(SecWorld, "Vordr poison pool damage", 15f, 1f, 200f,
-                "How much poison a pool of Vordr's deals. Needs Vordr boss or All CysaRa bosses, Vordr stages and Vordr poison pools on. This is a server setting.");
+                "How much poison a pool of Vordr's deals. Needs Vordr boss or All CysaRa bosses, Vordr stages and Vordr poison pools on. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.VordrPowers.Soak = Bind(SecWorld, "Vordr soaks players", false,
                 "From his second stage Vordr soaks the players near him every few seconds. Needs Vordr boss or All CysaRa bosses, and Vordr stages on. This is a server setting.");
             CysaRa.Content.VordrPowers.Water = Bind(SecWorld, "Vordr calls from the water", false,

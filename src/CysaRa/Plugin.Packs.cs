@@ -16,7 +16,7 @@ namespace CysaRa
             CysaRa.Content.LootRarity.KindsEnabled = Bind(SecWorld, "Loot rarity kinds", false,
                 "Rarity weapons also roll a kind of element, which adds damage of that element, and rarity armour a ward, an element mark that only colours its glow. Needs Loot rarity. This is a server setting.");
             CysaRa.Content.LootRarity.Rewards = Bind(SecWorld, "Loot rarity rewards", true,
-                "Bosses, sieges and bounties give rarity gear as a reward. Needs Loot rarity. This is a server setting.");
+                "CysaRa's own bosses, sieges and bounties give rarity gear as a reward. Needs Loot rarity. This is a server setting.");
             CysaRa.Content.LootRarity.PlainNames = Bind(SecWorld, "Loot rarity plain names", false,
                 "Bounties name the rarity gear they pay without its tier: the reward line says gear instead of rare gear, and the message names the piece by its plain item name. The piece keeps its tier. Needs Loot rarity, Loot rarity rewards, Bounties and Saga Book. This is a server setting.");
             CysaRa.Content.LootRarity.CurseChance = Range(SecWorld, "Loot rarity curse chance", 0, 0, 100,

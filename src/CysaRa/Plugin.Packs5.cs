@@ -218,7 +218,7 @@ namespace CysaRa
             CysaRa.Content.LootMarks.Enabled = Bind(SecWorld, "Loot rarity more marks", false,
                 "Rarity gear rolls marks of its own, such as warmth, comfort and, with Protection marks on, wards, on top of its tier. Needs Loot rarity. This is a server setting.");
             CysaRa.Content.LootMarks.Names = Bind(SecWorld, "Loot rarity names", false,
-                "Rarity gear gets a name made from its strongest mark. Needs Loot rarity. This is a server setting.");
+                "Rarity gear gets a name of its own, most often made from its strongest mark, else after an old owner. Needs Loot rarity. This is a server setting.");
         }
 
         /// <summary>Binds the held marks; the key is the one the pilots name.</summary>
@@ -506,7 +506,7 @@ namespace CysaRa
             CysaRa.Content.RedOne.Throws = Bind(SecWorld, "Red One throws his spear", false,
                 "The Red One also throws his spear at you. Needs Red One boss or All CysaRa bosses. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.RedOne.Beam = Bind(SecWorld, "Red One spear beam", false,
-                "The Red One also casts a beam of lightning out of his spear. Needs Red One boss or All CysaRa bosses. This is a server setting.");
+                "The Red One also casts a beam of lightning out of his spear. Needs Red One boss or All CysaRa bosses. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.RedOne.Lightning = Bind(SecWorld, "Red One lightning", false,
                 "The Red One also strikes from afar with a red lightning wave. Needs Red One boss or All CysaRa bosses. This is a server setting.");
         }

@@ -854,7 +854,7 @@ namespace CysaRa
         private void BindPackCompanionUnarm()
         {
             CysaRa.Content.CompanionUnarm.Allowed = Bind(SecContent, "Companions can be unarmed", false,
-                "A key puts a companion's weapons away, then its gear, and fetches them back. Needs Companions. This is a server setting.");
+                "A key puts your own companion's weapons away, then its gear, and fetches them back. Needs Companions. This is a server setting.");
             CysaRa.Content.CompanionUnarm.Key = Config.Bind(SecContent, "Companion unarm key", KeyboardShortcut.Empty,
                 "Press it while you look at your companion to put its weapons away, then its gear, then fetch them back. Needs Companions can be unarmed and Companions. Empty turns the key off.");
         }

@@ -898,7 +898,7 @@ namespace CysaRa
         private void BindPackLanternBody()
         {
             CysaRa.Content.LanternBody.HandSize = Config.Bind(SecQoL, "Lantern Ring size on the hand", 1f,
-                new ConfigDescription("How large a worn Lantern Ring is drawn on the hand, yours and other players' alike in your game, as a multiple of its usual size.",
+                new ConfigDescription("How large a worn Lantern Ring is drawn on the hand, yours and other players' alike in your game, as a multiple of its usual size. Needs Lantern Ring.",
                     new AcceptableValueRange<float>(CysaRa.Content.LanternBody.SmallestHand, CysaRa.Content.LanternBody.LargestHand)));
         }
 

@@ -446,7 +446,7 @@ namespace CysaRa
         {
             string[] kinds = { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" };
             CysaRa.Content.Gravejarl.Enabled = Bind("0 - Features", "Gravejarl boss", false,
-                "Adds the Gravejarl, a draugr boss with his own body and loot, called up at his altar once Bonemass has fallen; he carries his own weapons only with Gravejarl weapons on. Off, unless All CysaRa bosses is on, nothing of him is added. This is a server setting.");
+                "Adds the Gravejarl, a draugr boss with his own body and loot, called up at his altar once Bonemass has fallen; he carries his own weapons only with Gravejarl weapons on. Off, unless All CysaRa bosses is on, his altar is not placed in new land, his offering has no recipe and nothing calls him up. This is a server setting.");
             CysaRa.Content.Gravejarl.Health = Range(SecWorld, "Gravejarl health", 10000f, 10f, 100000f,
                 "How much health the Gravejarl has. Needs Gravejarl boss or All CysaRa bosses. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.Gravejarl.Damage = Range(SecWorld, "Gravejarl damage", 60f, 1f, 2000f,
@@ -693,7 +693,7 @@ namespace CysaRa
         {
             string[] kinds = { "None", "Fire", "Frost", "Lightning", "Poison", "Spirit", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe" };
             CysaRa.Content.Hraevengr.Enabled = Bind("0 - Features", "Hraevengr boss", false,
-                "Adds Hraevengr, a frost boss with glaive blows and a frost bolt, called up by laying an Unpaid Ring on the Cold High Seat once Moder has fallen. Off: nothing of him is added, unless All CysaRa bosses is on. This is a server setting.");
+                "Adds Hraevengr, a frost boss with glaive blows and a frost bolt, called up by laying an Unpaid Ring on the Cold High Seat once Moder has fallen. Off, unless All CysaRa bosses is on, his seat is not placed in new land, the Unpaid Ring has no recipe and nothing calls him up. This is a server setting.");
             CysaRa.Content.Hraevengr.Health = Range(SecWorld, "Hraevengr health", 15000f, 10f, 200000f,
                 "How much health Hraevengr has. Needs Hraevengr boss or All CysaRa bosses. Read as the game starts, from that game's own values, so a server's value does not change it.");
             CysaRa.Content.Hraevengr.Damage = Range(SecWorld, "Hraevengr damage", 110f, 1f, 2000f,

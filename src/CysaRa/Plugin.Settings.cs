@@ -966,7 +966,7 @@ namespace CysaRa
             CompanionNameFilter = Bind(SecContent, "Companion name filter", false,
                 "Filters rude words out of the names players give their companions. This is a server setting.");
             CompanionDeathXpLoss = Bind(SecContent, "Companion death XP loss", 0,
-                "The percent of its experience towards the next level a companion loses when it falls, when Companion keep levels is on (0 to 100). Needs Companion levels and Companions. This is a server setting.");
+                "The percent of the experience towards the next level that the best record kept for a companion's kind loses when a companion of that kind falls, when Companion keep levels is on (0 to 100); your next companion of that kind starts from that record. Needs Companion levels and Companions. This is a server setting.");
             CookStockTarget = Bind(SecContent, "Cook stock target", 10,
                 "How many of each meal or mead, counted in the chests nearby, cook companions keep stocked before they stop: always at a cauldron; at a cooking station only in the Jobs in order way of Cook orders or once set away from 10, and at a barrel only in that way. Where Station max production sets a count for cooking stations or barrels, that count is used there instead. Needs Companion jobs and Companions. This is a server setting.");
             CookOrders = Bind(SecContent, "Cook orders", false,

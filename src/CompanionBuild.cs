@@ -497,7 +497,7 @@ namespace CysaRa.Content
                 LastLook = Looked(seen, tooFar, notOurs, restingOn, working, kilnsOff, text);
                 if (optedOut > 0)
                 {
-                    LastLook = LastLook + ", and it leaves " + optedOut + " smelter(s) alone because Builders feed only kilns is on";
+                    LastLook = LastLook + ", and it leaves " + optedOut + " smelter(s) alone because Builders only load kilns is on";
                 }
                 return default(Task);
             }

@@ -782,7 +782,7 @@ namespace CysaRa
         private void BindPackCompanionOptions()
         {
             CysaRa.Content.CompanionOptions.BuildersOnlyKilns = Bind(SecContent, "Builders only load kilns", false,
-                "Builder companions load only kilns, leaving smelters, furnaces and the other such stations alone; they still keep fires fuelled. This is a server setting.");
+                "Builder companions load only kilns, and those only with Builders load kilns on, leaving smelters, furnaces and the other such stations alone; they still keep fires fuelled. This is a server setting.");
             CysaRa.Content.CompanionOptions.GardenersChestSeedsOnly = Bind(SecContent, "Gardeners plant only chest seeds", false,
                 "Gardener companions plant only seeds they take from chests. This is a server setting.");
             CysaRa.Content.CompanionOptions.CooksFoodBarrelsOnly = Bind(SecContent, "Cooks use only food barrels", false,

@@ -282,7 +282,7 @@ namespace CysaRa
                 "Sometimes a player's game makes a second terrain compiler for ground that already has one, most "
                 + "often in the Deep North. The game later keeps only the one with the most edits and throws the "
                 + "other away, with all its digging, levelling and paint. On, the server merges them into one as "
-                + "soon as the world loads or that ground comes into view on the server, so every edit stays. This is a server setting.");
+                + "soon as the world loads or that ground comes into view on the server, so the edits of both stay; where both changed the same spot, only one of those changes is kept. This is a server setting.");
             // The description gives the timing as a retry every 3 seconds and a new join code
             // after 10 tries, which is about 30 seconds.
             Content.StabilityFixes.JoinCode = Bind(SecWorld, "Fix crossplay join code", false,

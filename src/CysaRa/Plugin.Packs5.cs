@@ -730,7 +730,7 @@ namespace CysaRa
             CysaRa.Content.PassivePowers.Enabled = Bind(SecWorld, "Passive boss powers", false,
                 "The guardian power you have earned is worn all the time as a weakened copy whenever the real power is not running. While this is on, the power key is refused unless Passive boss power burst is on. This is a server setting.");
             CysaRa.Content.PassivePowers.Strength = Range(SecWorld, "Passive boss power strength", 0.25f, 0.05f, 1f,
-                "How much of the real power's numbers a passive power keeps: 0.25 is a quarter, 1 all of it. Needs Passive boss powers. This is a server setting.");
+                "How much of the real power's numbers a passive power keeps: 0.25 is a quarter, 1 all of it, save that its one-off and over-time amounts are always dropped, and its resistances fall one rank below 0.75 and two below 0.35. Needs Passive boss powers. This is a server setting.");
             CysaRa.Content.PassivePowers.Burst = Bind(SecWorld, "Passive boss power burst", false,
                 "The power key still starts a short burst of the real power while passives are on. Needs Passive boss powers. This is a server setting.");
             CysaRa.Content.PassivePowers.BurstSeconds = Range(SecWorld, "Passive boss power burst seconds", 30, 5, 300,

@@ -405,7 +405,7 @@ namespace CysaRa
             TamesThroughPortals = Bind(SecWorld, "Tames through portals", "Following",
                 "Which tames go through a portal with you, when Tames follow through portals is on: Following (those following you), Following and named, or All tamed (every tame near the portal that follows no one else). Wolves, boars and lox go only with Portals take wolves, Portals take boars and Portals take lox on, and with Portal perks follow tiers on tames go only through iron portals and up. This is a server setting.");
             PortalTravelRadius = Range(SecWorld, "Portal travel radius", 15f, 5f, 50f,
-                "How far, in metres, from you at a portal tames and enemies are taken through with you, and enemies counted (5 to 50); companions come by their own reach. This is a server setting.");
+                "How far, in metres, from you at a portal tames and enemies are taken through with you, and enemies counted (5 to 50); companions come by their own reach. Needs Tames follow through portals for tames, and Enemies at portals set to Come through or Block the portal for enemies. This is a server setting.");
             PortalCreatureLimit = Bind(SecWorld, "Portal creature limit", 0,
                 "The most tames, and apart from them the most enemies, that go through a portal with you on one trip; companions do not count. 0 sets no limit. Needs Tames follow through portals for tames, and Enemies at portals set to Come through for enemies. This is a server setting.");
             PortalsTakeWolves = Bind(SecWorld, "Portals take wolves", false,
@@ -1150,7 +1150,7 @@ namespace CysaRa
                 "How often, in minutes, the list of players online is posted to Discord (at most 1440). 0 posts no list.",
                 new AcceptableValueRange<int>(0, 1440)));
             DiscordServerName = Config.Bind(SecDiscord, "Discord server name", "",
-                "The server name used in Discord posts. Empty uses the server's own name, or else the world's.");
+                "The server name used in the list of players online posted to Discord. Empty uses the server's own name, or else the world's. Needs Discord webhook URL and Discord online minutes above 0.");
         }
     }
 }

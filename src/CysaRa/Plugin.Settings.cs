@@ -922,7 +922,7 @@ namespace CysaRa
             CompanionBody = Bind(SecContent, "Companion body", "",
                 "The body new companions are made with: Viking, Fuling, or anything else for a Dvergr. Needs Companions. This is a server setting.");
             CompanionCombatLog = Own(Config.Bind(SecContent, "Companion combat log", false,
-                "Writes what your companions do in a fight to the log. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Writes what companions do in a fight to the log: the ones this game runs, most often those near you, whoever they belong to. On a server that controls player options, the server's value is used while you are connected."), false);
             BuilderPlansEnabled = Bind(SecContent, "Builder plans enabled", false,
                 "Lets you lay pieces down as plans with the plan mode key. A plan costs nothing to place; anyone, builder companions too, fills it in with the materials later. This is a server setting.");
             GathererIgnoreList = Bind(SecContent, "Gatherer ignore list", "",

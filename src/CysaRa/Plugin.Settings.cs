@@ -449,7 +449,7 @@ namespace CysaRa
             ServerControlsPlayerOptions = Bind(SecWorld, "Server controls player options", false,
                 "On a server, players' own options follow the values in this server's file while they are connected, except those the server lets them choose for themselves. This is a server setting.");
             PlayersChooseTheirOwn = Bind(SecWorld, "Players choose their own", "",
-                "Player options, by name or section/key apart by commas, that this server lets its players choose for themselves while the server controls player options. All lets them choose every choosable one but the brightness, fog, glow, ore mark, cave pin and sea serpent alert options, which must each be named. This is a server setting.");
+                "Player options, by name or section/key apart by commas, that this server lets its players choose for themselves while the server controls player options. All lets them choose every choosable one but the brightness options, Fog density, Hunting glow and its strength, Loot rarity glow, Mark ore on your map, Ore mark range, Auto pin dungeons and caves and Sea serpent alert, which must each be named. This is a server setting.");
             LockSettings = Bind(SecWorld, "Lock settings between updates", false,
                 "Keeps every setting's value in cysara.lock.txt beside this file, so a setting the file no longer holds starts at the value the lock kept for it instead of its default. Each machine uses its own value, not the server's.");
             AnimalGrowUpTimes = Bind(SecWorld, "Animal grow up times", "",

@@ -120,9 +120,9 @@ namespace CysaRa
         private void BindPackLegendHeirloom()
         {
             CysaRa.Content.LegendHeirloom.Power = Range(SecWorld, "Heirloom power", 150f, 100f, 300f,
-                "Under the Heirloom balance, a legendary hits as hard as the best ordinary weapon of its skill you have carried, or a share of its own damage that grows with the bosses beaten if that is more, times this percent, and never more than its own damage times this percent, save the late bonus that Legendaries keep growing adds on top. This is a server setting.");
+                "With Legendary balance on Heirloom, a legendary hits as hard as the best ordinary weapon of its skill you have carried, or a share of its own damage that grows with the bosses beaten if that is more, times this percent, and never more than its own damage times this percent, save the late bonus that Legendaries keep growing adds on top. This is a server setting.");
             CysaRa.Content.LegendHeirloom.SkillBoost = Range(SecWorld, "Heirloom skill boost", 25f, 0f, 50f,
-                "Under the Heirloom balance, how much faster, in percent, you learn skills while you hold a legendary at its top tier; lower tiers give a share of it. 0 gives no boost. This is a server setting.");
+                "With Legendary balance on Heirloom, how much faster, in percent, you learn skills while you hold a legendary at its top tier; lower tiers give a share of it. 0 gives no boost. This is a server setting.");
         }
 
         /// <summary>Binds the heirloom looks; the key is the one the pilots name.</summary>

@@ -1036,7 +1036,7 @@ namespace CysaRa
             TidyHouseKey = Config.Bind(SecChests, "Tidy house key", KeyboardShortcut.Empty,
                 "The key that takes stray items out of nearby marked chests and puts them in the chests whose sign or name says they belong there, or else in one that already holds them. Needs House chests or Label station. Empty turns the key off.");
             ChestsPassToNeighbours = Bind(SecChests, "Chests pass to neighbours", false,
-                "A chest that is full, or that another chest nearby suits better, passes items on to that chest when you store or quick stack. This is a server setting.");
+                "A chest that is full, or that another chest within Quick stack range suits better, passes items on to that chest when you store or quick stack. Needs Quick stack range above 0. This is a server setting.");
             GroundCollectEnabled = Bind(SecChests, "Chests collect items on the ground", false,
                 "Chests pick up items lying on the ground near them. This is a server setting.");
         }

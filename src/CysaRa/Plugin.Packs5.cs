@@ -1007,7 +1007,7 @@ namespace CysaRa
             CysaRa.Content.Revive.HealthPercent = Range(SecPlayer, "Revive health percent", 30f, 1f, 100f,
                 "How much of their health, in percent, a revived player comes back with. Needs Revive. This is a server setting.");
             CysaRa.Content.Revive.FriendRange = Range(SecPlayer, "Revive friend range", 64f, 8f, 256f,
-                "How near, in metres, another player who is not down must be for a dying player to go down instead, or, with Companions revive you on and no such player near, one of their own companions. Needs Revive. This is a server setting.");
+                "How near, in metres, another player who is not down must be for a dying player to go down instead, or, with Companions revive you on and no such player near, one of their own companions, which must also be within 40 metres. Needs Revive. This is a server setting.");
             CysaRa.Content.Revive.DownedSafe = Bind(SecPlayer, "Revive downed are safe", false,
                 "No hit reaches a downed player. Off: a hit while down makes them bleed out. Needs Revive. This is a server setting.");
             CysaRa.Content.Revive.CompanionsRevive = Bind(SecPlayer, "Companions revive you", false,

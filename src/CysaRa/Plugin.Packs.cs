@@ -24,9 +24,9 @@ namespace CysaRa
             CysaRa.Content.LootRarity.Strength = Range(SecWorld, "Loot rarity strength", 1f, 0f, 5f,
                 "How strong the marks and kinds on rarity gear and the bites of loot set powers are, as a multiplier: 1 is as made, 0 takes their strength away, though all-or-nothing marks such as wards and comfort stay whole. Needs Loot rarity or Loot sets. This is a server setting.");
             CysaRa.Content.LootRarity.Chance = Range(SecWorld, "Loot rarity chance", 0, 0, 100,
-                "How often a creature that drops no gear of its own drops a piece of rarity gear from its land: a twenty-fifth of this is its chance in a hundred, doubled for each star, and a boss always does. 0 drops none. Needs Loot rarity and Loot rarity adds gear to creature drops. This is a server setting.");
+                "How often an untamed creature that drops no gear of its own drops a piece of rarity gear, from the land Loot rarity adds gear to creature drops says: a twenty-fifth of this is its chance in a hundred, doubled for each star, and a boss always does. 0 drops none. Needs Loot rarity and Loot rarity adds gear to creature drops. This is a server setting.");
             CysaRa.Content.LootRarity.CreatureGear = Bind(SecWorld, "Loot rarity adds gear to creature drops", false,
-                "Creatures that drop no gear of their own can drop a piece of rarity gear from their land, at a twenty-fifth of Loot rarity chance doubled for each star, and always for a boss if that chance is above 0. Needs Loot rarity. This is a server setting.");
+                "Untamed creatures that drop no gear of their own can drop a piece of rarity gear from their land once the boss of the land before it has fallen, else from the last land below it for which that holds (the Deep North counts as the Ashlands), at a twenty-fifth of Loot rarity chance doubled for each star, and always for a boss if that chance is above 0. Needs Loot rarity. This is a server setting.");
         }
 
         /// <summary>Binds the enchanting table; the key is the one Step aside and the pilots name.</summary>

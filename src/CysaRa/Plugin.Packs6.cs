@@ -234,7 +234,7 @@ namespace CysaRa
                 new[] { CysaRa.Content.Seasons.FreezeWinter, CysaRa.Content.Seasons.FreezeShoulders, CysaRa.Content.Seasons.FreezeNights },
                 "When Seasons bring freezing makes it freeze: all winter, from the last third of autumn to the first third of spring, or only on winter nights. Needs Seasons and Seasons bring freezing. This is a server setting.");
             CysaRa.Content.Seasons.TorchWarms = Bind(SecWorld, "Torch keeps off the freeze", false,
-                "A torch in your hand, or a burning hip lantern, turns the seasons' freezing into mere cold for you. Needs Seasons and Seasons bring freezing. This is a server setting.");
+                "A torch in your hand, or a burning hip lantern while Hip lantern is on, turns the seasons' freezing into mere cold for you. Needs Seasons and Seasons bring freezing. This is a server setting.");
             CysaRa.Content.Seasons.GrassColours = Bind(SecWorld, "Seasons colour the grass", true,
                 "The grass takes the colour of the season, turning golden in autumn and pale in winter. Needs Seasons. This is a server setting.");
             CysaRa.Content.Seasons.TreeColours = Bind(SecWorld, "Seasons colour the trees", true,

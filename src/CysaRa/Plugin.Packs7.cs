@@ -367,7 +367,7 @@ namespace CysaRa
         private void BindPackTamesAway()
         {
             CysaRa.Content.TamesAway.Enabled = Bind(SecWorld, "Tames live on while you are away", false,
-                "When you come back to your tames, the time you were away, up to a day, counts for the taming and breeding they were fed for. Off: tames only tame and breed while someone is near, as in the game. This is a server setting.");
+                "When a player comes back near tames, the time nobody was near them, up to a day, counts for the taming and breeding they were fed for. Off: tames only tame and breed while someone is near, as in the game. This is a server setting.");
         }
 
         /// <summary>Binds the taming rope tiers, beside Taming ropes; the key is the one HookGate names.</summary>

@@ -235,7 +235,7 @@ namespace CysaRa
             // This needs Locked chests on. It only affects building, crafting and repairing from
             // nearby chests. Players still open locked chests as before.
             CraftPullRules.LockedKeepOut = Bind(SecChests, "Locked chests keep crafting out", false,
-                "Chests locked with Lock chest key are also passed by when you build, craft and repair from nearby chests, the same as stations, collectors and companions pass them by. Players still open and use them as always, and the chest says so when you look at it. Needs Locked chests on. This is a server setting.");
+                "Chests locked with Lock chest key are also passed by when you build, craft and repair from nearby chests, the same as stations, collectors and companions pass them by. Players still open and use them as always, and the chest says so when you look at it. Needs Locked chests and Craft from nearby chests on. This is a server setting.");
             // This is per player and defaults to Empty. The text says it only works while Craft
             // from nearby chests is on.
             CraftPullRules.PauseKey = Config.Bind(SecChests, "Crafting from chests pause key", KeyboardShortcut.Empty, "Press it to stop building with the hammer and crafting at stations from nearby chests for yourself, and press it again to carry on, so a chest of good wood stays put while you build a shed; repair costs, Autobuild, plans, construction sites and CysaRa's other windows that build from chests still take from them. Only works when Craft from nearby chests is on, and only for you. Empty turns it off.");

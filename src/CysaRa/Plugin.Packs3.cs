@@ -833,7 +833,7 @@ namespace CysaRa
                 "When the nameplates of other tamed creatures show: as in the game, always within 30 m of you, or never. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueList<string>(CysaRa.Content.CompanionPrefs.PlateChoices))), CysaRa.Content.CompanionPrefs.PlateChoices[0]);
             CysaRa.Content.CompanionPrefs.LeadReach = Own(Config.Bind(SecContent, "Your lead tames radius", 0f,
-                "How far, in metres, the Lead tames key reaches for tames, whoever tamed them; it can only bring the server's Lead tames radius in. 0 keeps the server's. On a server that controls player options, the server's value is used while you are connected."), 0f);
+                "How far, in metres, the Lead tames key reaches for tames, whoever tamed them; it can only bring the server's Lead tames radius in. 0 keeps the server's. Needs Lead tames radius above 0. On a server that controls player options, the server's value is used while you are connected."), 0f);
         }
 
         /// <summary>Binds keeping smoke off companions, the key HookGate names.</summary>

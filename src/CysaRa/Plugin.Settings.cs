@@ -1115,7 +1115,7 @@ namespace CysaRa
             CompanionsEnabled = Bind("0 - Features", "Companions", false,
                 "Lets players hire companions who follow them, fight, gather and build, called by sounding a horn made at a workbench. Off: the horns cannot be made or sounded and every feature that needs Companions stops, but companions already called stay and go on following, fighting and working. This is a server setting.");
             DualWieldEnabled = Bind("0 - Features", "Dual wielding", false,
-                "Lets players take a second one-handed weapon in the off hand and fight with both. This is a server setting.");
+                "Lets players take a second one-handed weapon in the off hand, by holding Off hand key as they equip it, and fight with both. This is a server setting.");
             ExcavationEnabled = Bind("0 - Features", "Excavation", false,
                 "Lets players reshape the ground with a pickaxe in hand, using the excavation key: dig a pit, trench or room, or raise a mound, ramp or stairs. This is a server setting.");
             FlashbangsEnabled = Bind("0 - Features", "Flashbangs", false,
@@ -1137,7 +1137,7 @@ namespace CysaRa
         private void BindSettingsDiscord()
         {
             DiscordWebhookUrl = Config.Bind(SecDiscord, "Discord webhook URL", "",
-                "The address of the Discord webhook that this server posts its list of players online to, every Discord online minutes. Empty posts nothing.");
+                "The address of the Discord webhook that this server posts its list of players online to, every Discord online minutes. Needs Discord online minutes above 0. Empty posts nothing.");
             DiscordJoins = Config.Bind(SecDiscord, "Discord joins", false,
                 "Posts to Discord when a player joins or leaves.");
             DiscordBosses = Config.Bind(SecDiscord, "Discord bosses", false,

@@ -21,7 +21,7 @@ namespace CysaRa
             BuildGuard.Pieces = Choice(SecBuild, "Protect built pieces from", "Off",
                 new[] { "Off", "Creatures", "Players", "Creatures and players", "Everything" },
                 "Which hits the pieces players built shrug off. Off is the game's own way, but for tames and companions, whose hits never hurt a built piece whatever this says. Creatures: monsters and " +
-                "animals cannot hurt your walls, raids included, while players still can. Players: no player can " +
+                "animals cannot hurt a built piece, whoever built it, raids included, while players still can. Players: no player can " +
                 "break a built piece with a weapon, a tool or magic, you included, while monsters still can. " +
                 "Creatures and players: neither can. Everything: nothing hurts a built piece at all, fire, falling " +
                 "trees, lightning and the Ashlands included. Taking a piece down with the hammer always works. Wear " +

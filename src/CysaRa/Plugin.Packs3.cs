@@ -180,7 +180,7 @@ namespace CysaRa
         private void BindPackArrowRetrieval()
         {
             CysaRa.Content.ArrowRetrieval.ByKind = Bind(SecCombat, "Arrow recovery by arrow kind", false,
-                "Each kind of arrow comes back at its own share of Arrow recovery chance: sturdy ones more often, fire arrows never, and poison and frost arrows come back as obsidian ones. This is a server setting.");
+                "Each kind of arrow comes back at its own share of Arrow recovery chance: sturdy ones more often, fire arrows never, and poison and frost arrows come back as obsidian ones. Needs Arrow recovery chance above 0. This is a server setting.");
             CysaRa.Content.ArrowRetrieval.FromKills = Bind(SecCombat, "Arrow recovery from kills", false,
                 "Arrows that hit a creature and are recovered stay in it and drop where it dies, instead of where they struck. Needs Arrow recovery chance above 0. This is a server setting.");
         }
@@ -652,7 +652,7 @@ namespace CysaRa
         private void BindPackChestNames()
         {
             CysaRa.Content.ChestNames.Enabled = Bind(SecChests, "Chest names", false,
-                "Chests can be given a name of their own, shown in place of the usual one. This is a server setting.");
+                "Chests can be given a name of their own with Chest name key, shown in place of the usual one. This is a server setting.");
             CysaRa.Content.ChestNames.Key = Config.Bind(SecChests, "Chest name key", KeyboardShortcut.Empty,
                 "Press it while you look at a chest to name it. Needs Chest names. Empty turns the key off.");
             CysaRa.Content.ChestNames.Colours = Bind(SecChests, "Chest name colours", false,

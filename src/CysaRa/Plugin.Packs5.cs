@@ -865,7 +865,7 @@ namespace CysaRa
         private void BindPackPortalFrames()
         {
             CysaRa.Content.PortalFrames.Enabled = Own(Config.Bind(SecQoL, "Tiered portal frames", false,
-                "The frame of each metal portal is tinted in its own metal, and the portal station's in gold. On a server that controls player options, the server's value is used while you are connected."), false);
+                "The frame of each metal portal is tinted in its own metal, and the portal station's in gold. Needs Tiered portals enabled. On a server that controls player options, the server's value is used while you are connected."), false);
         }
 
         /// <summary>Binds the portal links on the map; the key is PortalLinks.SettingKey.</summary>

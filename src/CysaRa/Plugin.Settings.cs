@@ -1032,7 +1032,7 @@ namespace CysaRa
             RestockKey = Config.Bind(SecChests, "Restock key", KeyboardShortcut.Empty,
                 "The key that tops up the ammo, food and mead stacks your bag already holds from the chest you have open and chests within Quick stack range; other items are not restocked. Empty turns the key off.");
             HouseChests = Bind(SecChests, "House chests", false,
-                "Chests marked by a sign or name with the kind of things they hold (ore, food, wood and so on) are where quick stack and tidy send those things, and store all too while Chests pass to neighbours is on. This is a server setting.");
+                "Chests marked by a sign or name with the kind of things they hold (ore, food, wood and so on) are where quick stack and tidy send those things, and store all too while Chests pass to neighbours is on. Needs Quick stack range above 0 for any chest but the one you have open. This is a server setting.");
             TidyHouseKey = Config.Bind(SecChests, "Tidy house key", KeyboardShortcut.Empty,
                 "The key that takes stray items out of nearby marked chests and puts them in the chests whose sign or name says they belong there, or else in one that already holds them. Needs House chests or Label station. Empty turns the key off.");
             ChestsPassToNeighbours = Bind(SecChests, "Chests pass to neighbours", false,

@@ -425,7 +425,7 @@ namespace CysaRa
         private void BindPackBossDomains()
         {
             CysaRa.Content.BossDomains.Enabled = Bind("0 - Features", "Boss domains", false,
-                "While a boss fight is on, a player standing inside the boss's ring sees the boss's own sky instead of the world's weather. This is a server setting.");
+                "While a CysaRa boss's fight is on, a player standing inside the boss's ring sees the boss's own sky instead of the world's weather. Needs that boss's own switch or All CysaRa bosses. This is a server setting.");
         }
 
         /// <summary>Binds the boss offerings, the key the boss chest pilot names.</summary>
@@ -665,7 +665,7 @@ namespace CysaRa
         private void BindPackChestSnapPoints()
         {
             CysaRa.Content.ChestSnapPoints.OnlyChests = Own(Config.Bind(SecChests, "Chests sit on the floor", false,
-                "A chest in your hand snaps only to the snap points of another chest, so it sits on the floor instead of on the snap points of floors and walls. On a server that controls player options, the server's value is used while you are connected."), false);
+                "A chest in your hand snaps only to the snap points of another chest, so it sits on the floor instead of on the snap points of floors and walls. Needs Chest snap points. On a server that controls player options, the server's value is used while you are connected."), false);
         }
 
         /// <summary>Binds the chest trails, the key ChestTrails names.</summary>

@@ -758,7 +758,7 @@ namespace CysaRa
         private void BindPackPieceNudge()
         {
             CysaRa.Content.PieceNudge.Enabled = Bind(SecBuild, "Raise and lower pieces", false,
-                "While placing a piece other than a plant, ground work or one bound to the ground, water, a ceiling or a portal's area, the raise and lower keys move it up or down, up to 2 metres either way; choosing another piece starts again at its own height. This is a server setting.");
+                "While placing a piece other than a plant, ground work or one bound to the ground, water, a ceiling or a portal's area, Raise piece key and Lower piece key, both empty at first, move it up or down, up to 2 metres either way; choosing another piece starts again at its own height. This is a server setting.");
             CysaRa.Content.PieceNudge.UpKey = Config.Bind(SecBuild, "Raise piece key", KeyboardShortcut.Empty,
                 "Press or hold it while placing a piece to raise it a step. Empty leaves it unbound. Needs Raise and lower pieces.");
             CysaRa.Content.PieceNudge.DownKey = Config.Bind(SecBuild, "Lower piece key", KeyboardShortcut.Empty,

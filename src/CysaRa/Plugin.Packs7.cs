@@ -274,7 +274,7 @@ namespace CysaRa
             CysaRa.Content.TameLead.Radius = Range(SecContent, "Lead tames radius", 0f, 0f, 50f,
                 "How near, in metres, tames must be for the lead tames key to reach them, whoever tamed them. 0 turns the key off. This is a server setting.");
             CysaRa.Content.TameLead.Key = Config.Bind(SecContent, "Lead tames key", KeyboardShortcut.Empty,
-                "Press it to have the free tames within Lead tames radius follow you, whoever tamed them, or, when none is free, to tell the ones following you to stay; only tames that can follow count: those the game lets follow, saddled mounts, and any tame while All tames can follow or Tames follow through portals is on. Empty leaves tames to the game's own commands.");
+                "Press it to have the free tames within Lead tames radius follow you, whoever tamed them, or, when none is free, to tell the ones following you to stay; only tames that can follow count: those the game lets follow, saddled mounts, and any tame while All tames can follow or Tames follow through portals is on. Needs Lead tames radius above 0. Empty leaves tames to the game's own commands.");
         }
 
         /// <summary>Binds the butcher knife rule; the key is the one HookGate and the tame care pilot name.</summary>

@@ -44,7 +44,7 @@ namespace CysaRa
             PlacedPickablesNotFarmable = Bind(SecQoL, "Placed pickables not farmable", false,
                 "Berries, mushrooms and other pickables placed by players cannot be picked for their loot, only by the player who placed them. This is a server setting.");
             TieredPortalGlow = Own(Config.Bind(SecQoL, "Tiered portal glow", 1f, new ConfigDescription(
-                "How bright the glow of tiered portals is, and of the game's own portals with Glow on game portals on (0.25 to 5). 1 is as made. On a server that controls player options, the server's value is used while you are connected.",
+                "How bright the glow of tiered portals is, with Tiered portals enabled on, and of the game's own portals with Glow on game portals on (0.25 to 5). 1 is as made. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<float>(0.25f, 5f))), 1f);
             NightBrightness = Own(Config.Bind(SecQoL, "Night brightness", 1f, new ConfigDescription(
                 "How bright nights are (0 to 3). 1 is the game's own. On a server that controls player options, the server's value is used while you are connected.",
@@ -692,7 +692,7 @@ namespace CysaRa
             InfiniteFireplaceFuel = Bind(SecCraft, "Infinite fireplace fuel", false,
                 "Fires, torches and braziers burn for ever without using fuel. This is a server setting.");
             QuickFillStations = Bind(SecCraft, "Quick fill stations", false,
-                "Lets you fill a station at once with as much of its fuel, or of what it works on, as fits by holding the quick fill key as you use it: from your bag, and with Stations use nearby chests on from chests nearby too. This is a server setting.");
+                "Lets you fill a station at once with as much of its fuel, or of what it works on, as fits by holding the quick fill key as you use it: from your bag, and with Stations use nearby chests on from chests nearby too. Needs Quick fill key set, as it is empty at first. This is a server setting.");
             CropsNeedRoom = Bind(SecCraft, "Crops need room to be planted", false,
                 "A crop can only be planted where it can grow: in a biome it grows in, under open sky and neither too hot nor too cold. The player is told why a spot is refused. This is a server setting.");
             TreeReplanting = Bind(SecCraft, "Felled trees replant themselves", false,
@@ -1093,7 +1093,7 @@ namespace CysaRa
             QuickStackOnlyWhenOpen = Own(Config.Bind("9 - Crafting and inventory", "Quick-stack only with a bag or chest open", false,
                 "The quick stack key only works while your bag or a chest is open, so it does nothing by mistake in play; Quick-stack at home still runs with the bag shut. On a server that controls player options, the server's value is used while you are connected."), false);
             QuickStackHotbar = Own(Config.Bind("9 - Crafting and inventory", "Quick-stack takes the hotbar", false,
-                "Quick stack also puts away matching items from your hotbar, the top row of your bag. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Quick stack also puts away matching items from your hotbar, the top row of your bag. Needs Quick stack key set, or Quick-stack at home. On a server that controls player options, the server's value is used while you are connected."), false);
             RecyclingEnabled = Bind("9 - Crafting and inventory", "Recycling", false,
                 "Lets you break crafted items back down into part of their materials, with the Recycle item key, the Recycle chest key or, with Recycle tab on, the Recycle tab at a crafting station. This is a server setting.");
             RestockFoodTo = Own(Config.Bind("9 - Crafting and inventory", "Restock food and meads to", 0,

@@ -135,7 +135,7 @@ namespace CysaRa
             // succeeds at most one time in two. Going from two stars to ten takes eight successes,
             // at best one in 256.
             Content.StarLevels.MostStars = Range(SecCombat, "Most creature stars", 2, 2, 10,
-                "The most stars a creature can spawn with. The game stops at 2. Past that, a creature that already rolled two stars keeps rolling with the same chance for each star after, never better than one in two, so three and four stars are rare and ten is a legend even when the star chance is turned right up. Each star adds health, damage and loot the game's own way. Creatures past two stars wear the two star look and show a gold +1, +2 and so on by their stars. Bosses, tames and players are never touched. 2 is the game's own. This is a server setting.");
+                "The most stars a creature can spawn with, unless Most stars by biome gives its biome more. The game stops at 2. Past that, a creature that already rolled two stars keeps rolling with the same chance for each star after, never better than one in two, so three and four stars are rare and ten is a legend even when the star chance is turned right up. Each star adds health, damage and loot the game's own way. Creatures past two stars wear the two star look and show a gold +1, +2 and so on by their stars. Bosses, tames and players are never touched. 2 is the game's own. This is a server setting.");
             // A biome entry raises the limit above Most creature stars. Empty uses Most creature
             // stars everywhere.
             Content.StarLevels.MostStarsByBiome = Bind(SecCombat, "Most stars by biome", "",

@@ -306,7 +306,7 @@ namespace CysaRa
                 "want no fire close by and no Ashlands, Mistlands whelps hate freezing weather and Ashlands whelps want a fire close by " +
                 "or the Ashlands. Pet it with the use key once a day and that day it grows faster. Feeding and petting build its " +
                 "bond, hunger wears the bond down, and a whelp left hungry for a whole day loses some of its growth but never a " +
-                "stage. It needs a bond of 50 to grow past the whelp stage and to take the Dragon saddle, and 75 to fly. With Dragon riding on, a young " +
+                "stage. It needs a bond of 50 to grow past the whelp stage and to take the Dragon saddle, and 75 to fly. With Dragon riding and Mounts on, a young " +
                 "dragon glides when you jump off a height, a grown one climbs, and every hour in the air lets it fly higher and " +
                 "faster, from 20 up to 80 metres. Off, as it starts, keeps the old quick growth. Needs Baby dragons on. This is a " +
                 "server setting.");

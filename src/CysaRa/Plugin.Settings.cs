@@ -171,7 +171,7 @@ namespace CysaRa
             ShowBugSmashers = Bind(SecQoL, "Show bug smashers", false,
                 "Sets up a stone at the start for the players who helped find and fix CysaRa's bugs; this build carries no names, so it says nobody yet. This is a server setting.");
             AdminConsoleCommands = Bind(SecQoL, "Admin console commands", false,
-                "Lets admins use CysaRa's console commands while Admin devcommands is on. The host of a world may always use them. This is a server setting.");
+                "Lets admins use CysaRa's console commands while Admin devcommands is on. The host of a world may always use them, unless Admin panel Steam IDs is filled in and leaves the host out. This is a server setting.");
             MapCursorCoordinates = Own(Config.Bind(SecQoL, "Map cursor coordinates", false,
                 "For admins, the big map shows the world coordinates under the mouse. On a server that controls player options, the server's value is used while you are connected."), false);
             MapCoordinatesForPlayers = Bind(SecQoL, "Map coordinates for players", false,

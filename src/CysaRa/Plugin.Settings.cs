@@ -195,7 +195,7 @@ namespace CysaRa
             RadialMenuExtras = Config.Bind(SecQoL, "Radial menu extras", "",
                 "Buttons of your own for the radial menu's CysaRa page, as Label=action pairs apart by semicolons, where the action is key: a key to press, method: a method to run, toggle: or step: a setting, or command: an admin panel command. Needs Radial menu page.");
             RadialMenuAllowedMethods = Bind(SecQoL, "Radial menu allowed methods", "",
-                "Methods, by full name or by type followed by .*, apart by commas, that players' radial menu buttons may run on this server. The host and admins may run any. This is a server setting.");
+                "Methods, by full name or by type followed by .*, apart by commas, that players' radial menu buttons may run on this server. The host and admins may run any. Needs Radial menu page and Radial menu extras. This is a server setting.");
             AdminPanelSteamIds = Bind(SecQoL, "Admin panel Steam IDs", "",
                 "Steam IDs (or other platform or PlayFab IDs), apart by commas, of the admins who may use CysaRa's admin powers on this server: the admin panel and its settings, the admin tools and commands, and admin access to locked chests and doors. Empty lets everyone on adminlist.txt use them. This is a server setting.");
             CarriedWeaponsOnBody = Own(Config.Bind(SecQoL, "Carried weapons on the body", false,
@@ -419,7 +419,7 @@ namespace CysaRa
             PortalToll = Range(SecWorld, "Portal toll", 0, 0, 90,
                 "Each trip through a portal takes this percent, rounded up, of every item kind you and a cart you bring carry that a portal would not let through (0 to 90); the Packhorse skill cuts it by up to half, and Portal perks follow tiers halves it at iron and lifts it from silver. 0 takes nothing. This is a server setting.");
             PortalTollFreeItems = Bind(SecWorld, "Portal toll free items", "",
-                "Items, by name apart by commas, that Portal toll never takes. This is a server setting.");
+                "Items, by name apart by commas, that Portal toll never takes. Needs Portal toll above 0. This is a server setting.");
             ItemsPortalsNeverCarry = Bind(SecWorld, "Items portals never carry", "",
                 "Items, by name apart by commas, that no portal but the game's stone portal, which takes everything, lets through, even when Portals carry everything is on. This is a server setting.");
             CartsThroughPortals = Bind(SecWorld, "Carts through portals", false,

@@ -820,7 +820,7 @@ namespace CysaRa
         private void BindPackPlanting()
         {
             CysaRa.Content.Planting.Preview = Own(Config.Bind(SecQoL, "Planting preview", false,
-                "While planting a row, pale copies of the plant stand on the other spots of the row, red where it will not take, with a count of how many spots take; how long the crop takes to grow is shown only with Show grow timers on. On a server that controls player options, the server's value is used while you are connected."), false);
+                "While planting a row, pale copies of the plant stand on the other spots of the row, red where it will not take, with a count of how many spots take; how long the crop takes to grow is shown only with Show grow timers on. Needs Planting row length or Planting row width above 1, and Scroll to size the hoe and cultivator with Hoe size key set. On a server that controls player options, the server's value is used while you are connected."), false);
         }
 
         /// <summary>

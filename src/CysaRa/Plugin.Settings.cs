@@ -1147,7 +1147,7 @@ namespace CysaRa
             DiscordMilestones = Config.Bind(SecDiscord, "Discord milestones", false,
                 "Posts to Discord when a player reaches a milestone, such as a skill level or a new biome.");
             DiscordOnlineMinutes = Config.Bind(SecDiscord, "Discord online minutes", 0, new ConfigDescription(
-                "How often, in minutes, the list of players online is posted to Discord (at most 1440). 0 posts no list.",
+                "How often, in minutes, the list of players online is posted to Discord (at most 1440). 0 posts no list. Needs Discord webhook URL.",
                 new AcceptableValueRange<int>(0, 1440)));
             DiscordServerName = Config.Bind(SecDiscord, "Discord server name", "",
                 "The server name used in the list of players online posted to Discord. Empty uses the server's own name, or else the world's. Needs Discord webhook URL and Discord online minutes above 0.");

@@ -642,9 +642,9 @@ namespace CysaRa
             SupporterNames = Bind(SecBuild, "Supporter names", false,
                 "Places a mead stone at the start naming the people who support CysaRa (the hall of mead), and marks supporters, and companions named after them, as mead givers. This is a server setting.");
             BuildAreaWidth = Bind(SecBuild, "Build area width", 0,
-                "The most pieces across that one hammer click may place at once. 0 places one piece, as the game does. This is a server setting.");
+                "Meant to set the most pieces across that one hammer click may place at once; it caps the build size a player picks, but nothing picks one above a single piece, so it has no effect. This is a server setting.");
             BuildAreaLength = Bind(SecBuild, "Build area length", 0,
-                "The most pieces along that one hammer click may place at once. 0 places one piece, as the game does. This is a server setting.");
+                "Meant to set the most pieces along that one hammer click may place at once; it caps the build size a player picks, but nothing picks one above a single piece, so it has no effect. This is a server setting.");
             TerrainAreaWidth = Bind(SecBuild, "Terrain area width", 0,
                 "Meant to set the most hoe or cultivator spots across that one click may work at once; it caps the ground size a player picks, but nothing picks one above a single spot, so it has no effect. This is a server setting.");
             TerrainAreaLength = Bind(SecBuild, "Terrain area length", 0,

@@ -409,7 +409,7 @@ namespace CysaRa
         private void BindPackForsakenStands()
         {
             CysaRa.Content.ForsakenStands.Enabled = Bind(SecWorld, "Forsaken power stands", false,
-                "Pressing use, not holding it, on an item stand a player built with a boss trophy on it gives you that boss's power, once the boss has fallen. This is a server setting.");
+                "Pressing use, not holding it, on an item stand a player built with one of the game's bosses' trophies on it gives you that boss's power, once the boss has fallen; the trophies of CysaRa's bosses do that only with Boss trophy powers on. This is a server setting.");
             CysaRa.Content.ForsakenStands.NeedWorkbench = Bind(SecWorld, "Forsaken power stands need a workbench", false,
                 "A trophy stand only gives a power near a workbench. Needs Forsaken power stands or Boss trophy powers. This is a server setting.");
         }

@@ -89,8 +89,8 @@ namespace CysaRa
                 + "on their own. At dusk skeletons and greydwarfs with pumpkin heads rise around every player, never "
                 + "more than the Hallow King minion limit each, and once a night the King rises at a Hallow Shrine "
                 + "near you, or 80 to 160 m away, and walks to you with his boss bar. One King at a time, and after "
-                + "he falls or walks off he comes again the next night, never inside a ward and never in a world's "
-                + "first 3 days, nor before Eikthyr falls unless Boss progress per character is on. The dead crumble at dawn. Admins can start it with cysara hallow night. Needs "
+                + "he falls or walks off he comes again the next night, never inside a ward and never before the "
+                + "world's day 3, nor before Eikthyr falls unless Boss progress per character is on. The dead crumble at dawn. Admins can start it with cysara hallow night. Needs "
                 + "Hallow Hunt on. This is a server setting.");
             // This only widens the date check for Hallow night, so it has no effect while
             // HallowNight.Enabled is off.
@@ -314,8 +314,8 @@ namespace CysaRa
                 + "objects from mods that are gone, temporary objects cleared when someone leaves, chest open "
                 + "lines and the biome check. The first line about each missing object or biome still shows, a "
                 + "failed send shows at most once every ten seconds, chest lines never show and the cleared "
-                + "temporary objects get one line in all, and once a minute one line says how "
-                + "many were held back. This is a server setting.");
+                + "temporary objects get one line in all, and once a minute a line for each kind says how "
+                + "many of it were held back. This is a server setting.");
             // one toggle for every hook into world saving, world loading and the game's object data.
             // Off lasts one session; a CysaRa updated for the new Valheim switches them back on.
             GameGuard.RunUntested = Bind(SecWorld, "Run world hooks on untested game versions", false,

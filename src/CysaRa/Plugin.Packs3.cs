@@ -559,7 +559,7 @@ namespace CysaRa
         private void BindPackBuildPaint()
         {
             CysaRa.Content.BuildPaint.Enabled = Bind(SecBuild, "Building painting", false,
-                "Built pieces can be painted in colours every player sees: hold the paint key while you open the build menu on a piece. This is a server setting.");
+                "Built pieces can be painted in colours every player sees: hold the paint key while you open the build menu on a piece. Needs Paint key set, as it is empty at first. This is a server setting.");
         }
 
         /// <summary>

@@ -702,7 +702,7 @@ namespace CysaRa
         private void BindPackVetr()
         {
             CysaRa.Content.Vetr.Enabled = Bind("0 - Features", "Vetrnætr", false,
-                "Holds Vetrnætr, the October season: while it holds, kills drop soul candles, bosses leave keepsakes the traders sell for candles, and who finds every keepsake is given the trophy. Off: no season. This is a server setting.");
+                "Lets Vetrnætr, the October season, hold through October by the server's clock, or whenever an admin forces it with cysara vetr force on: while it holds, kills drop soul candles, bosses leave keepsakes the traders sell for candles, and who finds every keepsake is given the trophy. Off: no season. This is a server setting.");
         }
 
         /// <summary>Binds the villages of the later lands; they need Village too.</summary>

@@ -509,7 +509,7 @@ namespace CysaRa
             BoatRepairNeedsWorkbench = Bind(SecBuild, "Boat repair needs workbench", false,
                 "A ship still needs a workbench nearby to be repaired or taken apart, even where building needs no station. Needs Free building or Remove without station. This is a server setting.");
             AreaRepairRadius = Bind(SecBuild, "Area repair radius", 0f,
-                "One repair with the hammer, unless you crouch, also mends every damaged piece within this many metres of you. 0 repairs one piece at a time, as the game does, unless Repair connected pieces is on. This is a server setting.");
+                "One repair with the hammer, unless you crouch, also mends the damaged pieces within this many metres of you, up to 200, each at a lone repair's cost while your stamina and eitr last, skipping those you could not repair alone for a ward or a missing station. 0 repairs one piece at a time, as the game does, unless Repair connected pieces is on. This is a server setting.");
             BuildCameraAllowed = Bind(SecBuild, "Build camera", false,
                 "Lets players fly a free camera around their building with the build camera key, to look at it from anywhere; while it flies, the player is in god mode. This is a server setting.");
             BuildCameraPlacement = Bind(SecBuild, "Build camera placement", false,
@@ -1071,7 +1071,7 @@ namespace CysaRa
                 "How many food slots the equipment panel has (0 to 3). Needs Equipment and quick slots allowed and Equipment and quick slots. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<int>(0, 3))), 3);
             TrashItems = Bind("9 - Crafting and inventory", "Trash items", false,
-                "Lets players destroy the item under the mouse in their open bag by pressing the trash key twice; worn, favourite and legendary items are refused. This is a server setting.");
+                "Lets players destroy the item under the mouse in their open bag by pressing Trash item key twice; worn and favourite items and legendaries are refused. Needs Trash item key set, as it is empty at first. This is a server setting.");
             RecycleReturn = Bind("9 - Crafting and inventory", "Recycle return", 0f,
                 "The share of an item's materials recycling gives back (0 to 1): 0.5 is half. Needs Recycling. This is a server setting.");
             RestockAmmoTo = Own(Config.Bind("9 - Crafting and inventory", "Restock ammo to", 0,

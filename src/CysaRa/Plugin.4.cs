@@ -239,7 +239,7 @@ namespace CysaRa
             // With Any tree that grows here, a tree with no sapling of its own gets one only if
             // some sapling suits the land.
             Patches.TreeReplantPatches.Species = Choice(SecCraft, "Tree replant species", "Same tree", new[] { "Same tree", "Any tree that grows here" },
-                "Which sapling a felled tree leaves behind. Same tree plants the kind that stood there. Any tree that grows here draws one at random from every sapling that suits the land at that spot, so a birch wood can come back mixed with beech and oak, and a tree with no sapling of its own gets one that suits the land, if there is one. Only matters while Felled trees replant themselves is on. This is a server setting.");
+                "Which sapling a felled tree leaves behind. Same tree plants the kind that stood there. Any tree that grows here draws one at random from every sapling that suits the land at that spot, so a birch wood can come back mixed with beech and oak, and a tree with no sapling of its own gets one that suits the land, if there is one, as it falls, but none when its stump is cleared. Only matters while Felled trees replant themselves is on. This is a server setting.");
             // In spring the replant chance counts twice, and in winter nothing is planted. Needs
             // both Seasons and Felled trees replant themselves on.
             Patches.TreeReplantPatches.FollowSeasons = Bind(SecCraft, "Tree replanting follows the seasons", false,

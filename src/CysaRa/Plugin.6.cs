@@ -259,7 +259,7 @@ namespace CysaRa
             RuneFeel.Parts = Bind("0 - Features", "Rune springs and stakes", false,
                 "Adds two more parts for contraptions, built with the hammer at a workbench. The Fjodr is a spring: start the " +
                 "contraption, or hit it with Lively contraptions on, and the plate shoots out, so it throws the contraption off the ground or a wall it faces, and " +
-                "throws you up about 4 m if you stand on the plate. It needs no battery and rests 2 s between throws. A light " +
+                "throws you up about 4 m if you stand on the plate. It draws no power itself, though starting a contraption needs a battery, and it rests 2 s between throws. A light " +
                 "contraption goes about 6 m up, a heavy one less, more springs throw more. The Stikill part is a stake: when its " +
                 "point touches the ground, a wall or a building it holds the contraption there, and the contraption can only turn " +
                 "round the stake, so a stake and a bellows make a windmill, with Rune bellows and Device batteries on. Lift the contraption with the Ultrahand to pull it " +

@@ -515,7 +515,7 @@ namespace CysaRa
             CysaRa.Content.GreatTree.UndoMinutes = Range(SecWorld, "Great tree free undo minutes", 5, 0, 60,
                 "For how many minutes after taking a node it can be taken back for free. 0 gives no free undo. Needs Upgrade tree and Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.NodesOff = Bind(SecWorld, "Great tree nodes off", "",
-                "Great tree nodes the server switches off, by their ids, or every node of a cluster, page or region by its name, set apart by commas. Empty leaves every node on. Needs Upgrade tree and Great tree. This is a server setting.");
+                "Great tree nodes the server switches off, by their ids, or every node of a cluster, page or region by its id, set apart by commas. Empty leaves every node on. Needs Upgrade tree and Great tree. This is a server setting.");
         }
 
         /// <summary>Binds the Farming level that growth timers need.</summary>

@@ -319,7 +319,7 @@ namespace CysaRa
         private void BindPackShieldBash()
         {
             CysaRa.Content.ShieldBash.Enabled = Bind(SecCombat, "Tower shield bash", false,
-                "Attacking while blocking with a tower shield bashes instead: a blunt hit on every foe in a short arc ahead that pushes them back and slows them a moment. This is a server setting.");
+                "Attacking while blocking with a tower shield bashes instead: a blunt hit on every foe in a short arc ahead that pushes them back and slows them a moment; in multiplayer, a foe another player's game runs is not slowed. This is a server setting.");
             CysaRa.Content.ShieldBash.Damage = Range(SecCombat, "Tower shield bash damage", 1f, 0.25f, 3f,
                 "How hard a shield bash hits, as a multiplier on a quarter of your armour and the shield's block power added together. Needs Tower shield bash. This is a server setting.");
         }
@@ -664,7 +664,7 @@ namespace CysaRa
         private void BindPackSneakDamage()
         {
             CysaRa.Content.SneakDamage.Readout = Config.Bind(SecCombat, "Sneak hit readout", false,
-                "When a hit you land is a sneak attack, tells you its sneak bonus and the damage the hit dealt. The hit itself is not changed.");
+                "When a hit you land is a sneak attack, tells you its sneak bonus and the damage the hit dealt; in multiplayer, a hit on a creature another player's game runs gives no readout. The hit itself is not changed.");
         }
 
         /// <summary>Binds the spawn hint, a player option under the key PersonalChoice and HookGate name ("6 - World").</summary>

@@ -842,7 +842,7 @@ namespace CysaRa
             LootingSkillEnabled = Bind(SecCombat, "Looting skill enabled", false,
                 "Adds the Looting skill: creatures you kill may drop extra loot, more as the skill rises, at the chance Looting bonus at 100 and Looting knife bonus set and by each kind's Looting on wild, humanoids or tamed share. All of those are 0 as made, so it adds no loot until they are raised. This is a server setting.");
             LootingBonusAt100 = Range(SecCombat, "Looting bonus at 100", 0, 0, 200,
-                "The chance, in percent, of extra loot at Looting skill 100 (0 to 200); it grows with the skill from 0. Needs Looting skill enabled. This is a server setting.");
+                "The chance, in percent, of extra loot at Looting skill 100 (0 to 200) from a kind that counts in full; it grows with the skill from 0 and is scaled by that kind's Looting on wild, humanoids or tamed, which are 0 as made, so it adds nothing until one is raised. Needs Looting skill enabled. This is a server setting.");
             LootingOnTamed = Bind(SecCombat, "Looting on tamed", 0f,
                 "How much the Looting chance counts for tame creatures you kill: 1 in full, 0 not at all. Needs Looting skill enabled. This is a server setting.");
             LootingOnWild = Bind(SecCombat, "Looting on wild", 0f,

@@ -104,7 +104,7 @@ namespace CysaRa
                 "Adds the Vatnsmunnr, a Dvergr water mouth made at a forge once Bonemass is dead. Use it on a ship's helm while " +
                 "you look where you want it: the bow on a karve, or the bow, port or starboard side on a longship. Press the Rune " +
                 "spray key while you steer and each water mouth on the ship sprays for four seconds, burning 2 units a second from " +
-                "the battery in the power socket. You can also build it with the hammer as a standing water mouth next to a " +
+                "the battery in the power socket. On a ship it needs Rune spray key set, as it is empty at first. You can also build it with the hammer as a standing water mouth next to a " +
                 "Battery Post and use it to spray. The water puts out spreading fire, fires that can be turned off go out like in " +
                 "rain, and a campfire or hearth loses its fuel, but only where you can use the ward. Creatures it hits get wet, " +
                 "which puts out burning, and are pushed back gently without harm. Players and tames are never pushed, nor village folk unless they are your foes. " +
@@ -119,7 +119,7 @@ namespace CysaRa
                 "way a cannon faces and press the Rune cannon key while you steer to fire a rock. Each shot burns 8 units from the " +
                 "battery in the power socket, and the cannon rests 2 seconds between shots. A rock hits for 45 blunt damage and " +
                 "knocks back. Other players are only hit when both of you have PvP on, the same as with arrows. " +
-                "Buildings and ships take no damage unless Rune cannon hits buildings is on. Needs Dvergr rune devices and Device " +
+                "Buildings and ships take no damage unless Rune cannon hits buildings is on. Needs Rune cannon key set, as it is empty at first, and Dvergr rune devices and Device " +
                 "batteries on. Off hides the recipe and the cannons do nothing, but fitted ones stay on the ship. This is a " +
                 "server setting.");
             RuneArms.Buildings = Bind(SecCombat, "Rune cannon hits buildings", false,
@@ -147,7 +147,7 @@ namespace CysaRa
                 "holding block to glide down slowly with no fall damage. One Surtling core gives three jumps and it takes them from " +
                 "your bag by itself. The Eldflaug, a rune rocket made at the forge once the Elder is dead: use it on a ship's helm to " +
                 "fit it at the stern, seat a Device Battery there too, and press the Rune burst key while you steer for a three " +
-                "second push. The rocket needs Device batteries on to fire. Off hides the recipes and the devices do nothing, but " +
+                "second push. The rocket needs Device batteries on to fire. Needs Leapshield key and Rune burst key set, as they are empty at first. Off hides the recipes and the devices do nothing, but " +
                 "fitted rockets and seated batteries stay on the ship. This is a server setting.");
             // The default is 12 metres, with 6 and 20 as the bounds. This and the other Range
             // entries keep their default inside their own bounds.
@@ -203,7 +203,7 @@ namespace CysaRa
                 "fit it at the back, where the Eldflaug goes, and seat a Device Battery there too. Press the Rune bellows key to " +
                 "start it and again to stop it. It gives a steady push with no wind and burns 1 unit a second, so a full Device " +
                 "Battery runs it for 2 minutes, and it stops by itself when the battery is empty. It never pushes past Rune device " +
-                "top speed, and does nothing while the ship is anchored, moored or held by a stake. Needs Dvergr rune devices and " +
+                "top speed, and does nothing while the ship is anchored, moored or held by a stake. Needs Rune bellows key set, as it is empty at first. Needs Dvergr rune devices and " +
                 "Device batteries on. Off hides the recipe, and fitted bellows stay on the ship but do nothing. This is a server " +
                 "setting.");
             RuneFan.Key = Config.Bind("10 - Sailing", "Rune bellows key", KeyboardShortcut.Empty,
@@ -396,7 +396,7 @@ namespace CysaRa
                 "Adds the Loftbelgr, a lift bladder made at a level 2 forge once Moder is dead. Use it on a ship's helm or a cart " +
                 "to fit it, seat a Device Battery there, then hold the Rune lift key to rise 3 metres a second, up to 12 metres " +
                 "over the ground or the sea. It burns half a unit a second and stops when you let go or the battery runs dry, then " +
-                "sinks back down slowly. Needs Dvergr rune devices and Device batteries on. This is a server setting.");
+                "sinks back down slowly. Needs Rune lift key set, as it is empty at first, and Dvergr rune devices and Device batteries on. This is a server setting.");
             RuneAir.LiftKey = Config.Bind("10 - Sailing", "Rune lift key", KeyboardShortcut.Empty,
                 "Hold it while you steer or stand on a ship with a Loftbelgr, or next to a cart with one, to lift it; with Contraptions and Grab and glue on and none of those at hand, it lifts the nearest contraption. Needs Dvergr rune devices, Device batteries and Rune lift bladders. Empty turns " +
                 "the key off.");

@@ -120,7 +120,7 @@ namespace CysaRa
                 + "skeletons and ghosts, the undead most. Fit them on a ship's helm like the Vatnsmunnr, the bow on a "
                 + "karve or the bow and sides on a longship, and press the Rune spray key while you steer to fire "
                 + "them for four seconds: a mouth burns 4 units a second and the beam 3 from the battery in the "
-                + "power socket. Glued to a contraption, with Contraptions on, they run while it runs. A Spegill mirror "
+                + "power socket. On a ship they need Rune spray key set, as it is empty at first. Glued to a contraption, with Contraptions on, they run while it runs. A Spegill mirror "
                 + "piece turns the beam and the lightning the way it faces, up to two mirrors in a row. A bellows on "
                 + "the same contraption makes the fire reach further, a running water mouth makes the frost bite "
                 + "harder and turns the fire to steam (the bellows needs Rune bellows on, the water mouth Rune water mouth). Players and tames are never hurt, nor village folk unless they are your foes. Needs Dvergr "

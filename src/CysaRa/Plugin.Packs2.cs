@@ -15,7 +15,7 @@ namespace CysaRa
         private void BindPackBuildHelpers()
         {
             CysaRa.Content.ChestLock.Enabled = Bind(SecChests, "Locked chests", false,
-                "A chest can be marked locked, and then stations that fill from chests, companions and the collectors pass it by, and crafting, building and repairing from nearby chests too with Locked chests keep crafting out on. Off: every chest is open to them, as in the game. This is a server setting.");
+                "A chest can be marked locked with Lock chest key, and then stations that fill from chests, companions and the collectors pass it by, and crafting, building and repairing from nearby chests too with Locked chests keep crafting out on. Off: every chest is open to them, as in the game. Needs Lock chest key set, as it is empty at first. This is a server setting.");
             CysaRa.Content.ChestLock.Key = Config.Bind(SecChests, "Lock chest key", KeyboardShortcut.Empty,
                 "Press it while you look at a built chest you may open to lock it, so stations that fill from chests, companions and the collectors pass it by, and press it again to unlock it. Empty turns it off. Needs Locked chests.");
             CysaRa.Content.DragBuild.Enabled = Bind(SecBuild, "Drag to build", false,

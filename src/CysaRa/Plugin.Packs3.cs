@@ -652,11 +652,11 @@ namespace CysaRa
         private void BindPackChestNames()
         {
             CysaRa.Content.ChestNames.Enabled = Bind(SecChests, "Chest names", false,
-                "Chests can be given a name of their own with Chest name key, shown in place of the usual one. This is a server setting.");
+                "Chests can be given a name of their own with Chest name key, shown in place of the usual one. Needs Chest name key set, as it is empty at first. This is a server setting.");
             CysaRa.Content.ChestNames.Key = Config.Bind(SecChests, "Chest name key", KeyboardShortcut.Empty,
                 "Press it while you look at a chest to name it. Needs Chest names. Empty turns the key off.");
             CysaRa.Content.ChestNames.Colours = Bind(SecChests, "Chest name colours", false,
-                "A chest's name can be given a colour, kept on the chest itself and shown when you look at the chest and on its panel. This is a server setting.");
+                "A chest's name can be given a colour, kept on the chest itself and shown when you look at the chest and on its panel. Needs Chest colour key set, as it is empty at first. This is a server setting.");
             CysaRa.Content.ChestNames.ColourKey = Config.Bind(SecChests, "Chest colour key", KeyboardShortcut.Empty,
                 "Press it while you look at a chest to change the colour of its name. Needs Chest name colours. Empty turns the key off.");
         }
@@ -854,7 +854,7 @@ namespace CysaRa
         private void BindPackCompanionUnarm()
         {
             CysaRa.Content.CompanionUnarm.Allowed = Bind(SecContent, "Companions can be unarmed", false,
-                "A key puts your own companion's weapons away, then its gear, and fetches them back. Needs Companions. This is a server setting.");
+                "A key puts your own companion's weapons away, then its gear, and fetches them back. Needs Companions, and Companion unarm key set, as it is empty at first. This is a server setting.");
             CysaRa.Content.CompanionUnarm.Key = Config.Bind(SecContent, "Companion unarm key", KeyboardShortcut.Empty,
                 "Press it while you look at your companion to put its weapons away, then its gear, then fetch them back. Needs Companions can be unarmed and Companions. Empty turns the key off.");
         }

@@ -182,7 +182,7 @@ namespace CysaRa
             CysaRa.Content.DoorFlip.Key = Config.Bind(SecBuild, "Door direction key", KeyboardShortcut.Empty,
                 "The key that makes the door you look at, one placed by a player, swing the other way for everyone. With Hold the door direction key, the door swings the other way only while the key is held. Empty turns the key off.");
             CysaRa.Content.DoorFlip.Hold = Own(Config.Bind(SecBuild, "Hold the door direction key", false,
-                "Doors you open while holding the door direction key swing the other way, and a press no longer turns a door for good." + Packs4OptionNote), false);
+                "Doors you open while holding the door direction key swing the other way, and a press no longer turns a door for good. Needs Door direction key set, as it is empty at first." + Packs4OptionNote), false);
         }
 
         /// <summary>Binds the wild dragons' fury.</summary>
@@ -421,7 +421,7 @@ namespace CysaRa
         private void BindPackGlue()
         {
             CysaRa.Content.Glue.Enabled = Bind(SecBuild, "Grab and glue", false,
-                "Players can pick up placed pieces and set them down elsewhere, checked by the server. This is a server setting.");
+                "Players can pick up placed pieces and set them down elsewhere, checked by the server. Needs Grab and glue key set, as it is empty at first. This is a server setting.");
             CysaRa.Content.Glue.Who = Choice(SecBuild, "Grab and glue pieces", CysaRa.Content.Glue.Own,
                 new[] { CysaRa.Content.Glue.Own, CysaRa.Content.Glue.WhereYouBuild, CysaRa.Content.Glue.AdminsOnly },
                 "Which pieces players may move with grab and glue: Your own pieces, Pieces where you may build, or none at all with Admins only. Admins may always move any piece. Needs Grab and glue. This is a server setting.");
@@ -551,7 +551,7 @@ namespace CysaRa
         private void BindPackHammerCopy()
         {
             CysaRa.Content.HammerCopy.Enabled = Bind(SecBuild, "Copy piece with the hammer", false,
-                "Point at a placed piece and press the copy key to pick the same piece in your hammer. This is a server setting.");
+                "Point at a placed piece and press the copy key to pick the same piece in your hammer. Needs Copy piece with the hammer key set, as it is empty at first. This is a server setting.");
             CysaRa.Content.HammerCopy.Key = Config.Bind(SecBuild, "Copy piece with the hammer key", KeyboardShortcut.Empty,
                 "The key that picks the piece you point at in your hammer. Needs Copy piece with the hammer. Empty turns the key off.");
         }
@@ -593,7 +593,7 @@ namespace CysaRa
         private void BindPackHoeCraft()
         {
             CysaRa.Content.HoeCraft.Enabled = Own(Config.Bind(SecBuild, "Hoe height lock and slope", false,
-                "Lock the hoe's level tool to a height, or cut a slope between two points you mark." + Packs4OptionNote), false);
+                "Lock the hoe's level tool to a height, or cut a slope between two points you mark. Needs Hoe height lock key and Hoe slope key set, as they are empty at first." + Packs4OptionNote), false);
             CysaRa.Content.HoeCraft.LockKey = Config.Bind(SecBuild, "Hoe height lock key", KeyboardShortcut.Empty,
                 "The key that locks the level tool to the height you point at. Needs Hoe height lock and slope. Empty turns the key off.");
             CysaRa.Content.HoeCraft.SlopeKey = Config.Bind(SecBuild, "Hoe slope key", KeyboardShortcut.Empty,
@@ -634,7 +634,7 @@ namespace CysaRa
         private void BindPackHoeUndo()
         {
             CysaRa.Content.HoeUndo.Enabled = Own(Config.Bind(SecBuild, "Hoe undo", false,
-                "Your last ten strokes with the hoe and cultivator can be undone with Hoe undo key, one at a time, within 40 metres of you and where the ward lets you." + Packs4OptionNote), false);
+                "Your last ten strokes with the hoe and cultivator can be undone with Hoe undo key, one at a time, within 40 metres of you and where the ward lets you. Needs Hoe undo key set, as it is empty at first." + Packs4OptionNote), false);
             CysaRa.Content.HoeUndo.Key = Config.Bind(SecBuild, "Hoe undo key", KeyboardShortcut.Empty,
                 "The key that undoes your last stroke with the hoe or cultivator. Needs Hoe undo. Empty turns the key off.");
         }
@@ -659,7 +659,7 @@ namespace CysaRa
         private void BindPackHouseholdControl()
         {
             CysaRa.Content.HouseholdControl.Allowed = Bind(SecContent, "Companion and tame commands", false,
-                "One key brings up a wheel to give orders to your companions and tames: call them, keep them where they are, set them to guard, give them a stance or a job, or send them to a work area. The companion pages need Companions, and the work area page needs Work area markers. This is a server setting.");
+                "One key brings up a wheel to give orders to your companions and tames: call them, keep them where they are, set them to guard, give them a stance or a job, or send them to a work area. The companion pages need Companions, and the work area page needs Work area markers. Needs Companion and tame commands key set, as it is empty at first. This is a server setting.");
             CysaRa.Content.HouseholdControl.Key = Config.Bind(SecContent, "Companion and tame commands key", KeyboardShortcut.Empty,
                 "The key that brings up the wheel of orders for your companions and tames. Needs Companion and tame commands. Empty turns the key off.");
         }
@@ -785,7 +785,7 @@ namespace CysaRa
         private void BindPackItemBrowser()
         {
             CysaRa.Content.ItemBrowser.Enabled = Own(Config.Bind(SecQoL, "Item and recipe browser", false,
-                "A panel, opened with Item and recipe browser key, that shows every item and recipe, and from each one what it is made of, what it goes into, where it comes from and what it fits." + Packs4OptionNote), false);
+                "A panel, opened with Item and recipe browser key, that shows every item and recipe, and from each one what it is made of, what it goes into, where it comes from and what it fits. Needs Item and recipe browser key set, as it is empty at first." + Packs4OptionNote), false);
             CysaRa.Content.ItemBrowser.Key = Config.Bind(SecQoL, "Item and recipe browser key", KeyboardShortcut.Empty,
                 "The key that opens and shuts the item and recipe browser, or, with the pointer over an item in your inventory or an open chest, opens that item in it. Needs Item and recipe browser. Empty turns the key off.");
             CysaRa.Content.ItemBrowser.OnlyKnown = Bind(SecQoL, "Item and recipe browser only known", false,
@@ -839,7 +839,7 @@ namespace CysaRa
         private void BindPackLabelStation()
         {
             CysaRa.Content.LabelStation.Enabled = Bind(SecChests, "Label station", false,
-                "Adds the label station, whose drawers hold the labels the chests near it can be given. This is a server setting.");
+                "Adds the label station, whose drawers hold the labels the chests near it can be given. Needs Label station key set, as it is empty at first. This is a server setting.");
             CysaRa.Content.LabelStation.Key = Config.Bind(SecChests, "Label station key", KeyboardShortcut.Empty,
                 "The key that opens the label picker for the chest you look at, with the labels of the nearest label station within 50 m. Needs Label station. Empty turns the key off.");
         }

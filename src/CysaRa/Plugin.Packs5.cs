@@ -257,7 +257,7 @@ namespace CysaRa
         private void BindPackLootTonic()
         {
             CysaRa.Content.LootTonic.Enabled = Bind(SecCraft, "Hunting tonic", false,
-                "Adds the hunting tonic, brewed at the herb table: while it is on you, each drop of an untamed creature you kill comes half again as large, and at least one more. Needs Herbalist skill. This is a server setting.");
+                "Adds the hunting tonic, brewed at the herb table: while it is on you, each drop of an untamed creature you kill comes half again as large, and at least one more; in multiplayer, not from a creature another player's game runs. Needs Herbalist skill. This is a server setting.");
         }
 
         /// <summary>Binds the woodcutting skill; the key is the one HookGate names.</summary>
@@ -775,7 +775,7 @@ namespace CysaRa
         private void BindPackPieceScale()
         {
             CysaRa.Content.PieceScale.Enabled = Bind(SecBuild, "Piece scaling", false,
-                "While placing a piece other than a ship, cart, plant, ground work or a piece set on water, the Bigger piece key and Smaller piece key scale it in steps, and it is built at that size. This is a server setting.");
+                "While placing a piece other than a ship, cart, plant, ground work or a piece set on water, the Bigger piece key and Smaller piece key scale it in steps, and it is built at that size. Needs Bigger piece key and Smaller piece key set, as they are empty at first. This is a server setting.");
             CysaRa.Content.PieceScale.Limit = Range(SecBuild, "Piece scaling limit", 2f, 1f, 4f,
                 "How far a piece can be scaled either way: 2 lets it go from half to twice its size. Needs Piece scaling. This is a server setting.");
             CysaRa.Content.PieceScale.BiggerKey = Config.Bind(SecBuild, "Bigger piece key", KeyboardShortcut.Empty,
@@ -957,7 +957,7 @@ namespace CysaRa
         private void BindPackQuiver()
         {
             CysaRa.Content.Quiver.Shown = Own(Config.Bind(SecCombat, "Ammo quiver bar", false,
-                "While a weapon that shoots ammo is held, a bar shows up to four kinds of ammo you carry, the one in use lit, and Ammo switch key steps through your kinds in the bar's order. On a server that controls player options, the server's value is used while you are connected."), false);
+                "While a weapon that shoots ammo is held, a bar shows up to four kinds of ammo you carry, the one in use lit, and Ammo switch key, once set, as it is empty at first, steps through your kinds in the bar's order. On a server that controls player options, the server's value is used while you are connected."), false);
         }
 
         /// <summary>Binds the Ranching skill; the key is the one HookGate names.</summary>

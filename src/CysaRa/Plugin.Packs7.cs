@@ -110,7 +110,7 @@ namespace CysaRa
         private void BindPackStationQueue()
         {
             CysaRa.Content.StationQueue.Enabled = Bind(SecCraft, "Station make lists", false,
-                "A station that fuels itself can be given a list of what to make, in order and how many of each, kept on the station for every player. Off: it takes whatever it finds, bar what the station's choices leave out. Needs Stations fuel themselves. This is a server setting.");
+                "A station that fuels itself can be given a list of what to make, in order and how many of each, kept on the station for every player, chosen in the window Station make list key opens. Off: it takes whatever it finds, bar what the station's choices leave out. Needs Stations fuel themselves, and Station make list key set, as it is empty at first. This is a server setting.");
             CysaRa.Content.StationQueue.Key = Config.Bind(SecCraft, "Station make list key", KeyboardShortcut.Empty,
                 "Press it while looking at a station to open its window, where you choose what that station takes from chests and, with Station make lists on, what it makes; press it again to close it. Empty opens no window. Needs Stations fuel themselves.");
         }
@@ -616,7 +616,7 @@ namespace CysaRa
         private void BindPackUnderwaterSonar()
         {
             CysaRa.Content.UnderwaterSonar.Enabled = Own(Config.Bind(SecPlayer, "Underwater sonar", false,
-                "With the diving gear on, the Sonar key sends out an echo that pins the sunken sites near you on the map. Needs Underwater world. On a server that controls player options, the server's value is used while you are connected."), false);
+                "With the diving gear on, the Sonar key sends out an echo that pins the sunken sites near you on the map. Needs Underwater world, and Sonar key set, as it is empty at first. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.UnderwaterSonar.Key = Config.Bind(SecPlayer, "Sonar key", KeyboardShortcut.Empty,
                 "Press it with the diving gear on to send out the sonar echo. Empty sends none. Needs Underwater world and Underwater sonar.");
             CysaRa.Content.UnderwaterSonar.Readout = Own(Config.Bind(SecPlayer, "Dive readout", false,
@@ -830,7 +830,7 @@ namespace CysaRa
         private void BindPackWeaponStances()
         {
             CysaRa.Content.WeaponStances.Enabled = Bind(SecCombat, CysaRa.Content.WeaponStances.SettingName, false,
-                "A one-handed weapon of a fitting skill can be held in both hands, and with Two handed weapons in one hand on a two-handed one in one, chosen with the stance key and remembered for each weapon; a stowed shield is carried on the back. Off: weapons are held as made. This is a server setting.");
+                "A one-handed weapon of a fitting skill can be held in both hands, and with Two handed weapons in one hand on a two-handed one in one, chosen with the stance key and remembered for each weapon; a stowed shield is carried on the back. Needs Weapon stance key set, as it is empty at first. Off: weapons are held as made. This is a server setting.");
             CysaRa.Content.WeaponStances.TwoHandDamage = Range(SecCombat, "Two hand grip damage", 1.5f,
                 CysaRa.Content.WeaponStances.Least, CysaRa.Content.WeaponStances.Most,
                 "The damage of a one-handed weapon held in both hands, as a multiplier. Needs Weapon stances. This is a server setting.");

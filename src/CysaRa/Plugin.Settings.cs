@@ -80,9 +80,9 @@ namespace CysaRa
             BreedingLimitMultiplier = Bind(SecQoL, "Breeding limit multiplier", 1f,
                 "Multiplies how many tame animals may live near each other before they stop breeding. 1 is the game's own. This is a server setting.");
             CartHitchEnabled = Bind(SecQoL, "Cart hitch enabled", false,
-                "Lets you hitch a nearby cart with the cart hitch key, without walking into its shafts. This is a server setting.");
+                "Lets you hitch a nearby cart with the cart hitch key, without walking into its shafts. Needs Cart hitch key set, as it is empty at first. This is a server setting.");
             CartHitchRange = Range(SecQoL, "Cart hitch range", 5f, 2f, 10f,
-                "How far, in metres, the cart hitch key reaches for a cart (2 to 10). Needs Cart hitch enabled. This is a server setting.");
+                "How far, in metres, the cart hitch key reaches for a cart (2 to 10). Needs Cart hitch enabled, and Cart hitch key set, as it is empty at first. This is a server setting.");
             CartHitchKey = Config.Bind(SecQoL, "Cart hitch key", KeyboardShortcut.Empty,
                 "The key that hitches or unhitches a cart near you. Empty turns the key off. Needs Cart hitch enabled.");
             SaddleSeatHeight = Own(Config.Bind(SecQoL, "Saddle seat height", 0f,
@@ -183,7 +183,7 @@ namespace CysaRa
             CompanionMapIcons = Own(Config.Bind(SecQoL, "Companion map icons", false,
                 "Every companion around you, not only yours, is marked on the map. On a server that controls player options, the server's value is used while you are connected."), false);
             HudLayoutEnabled = Config.Bind(SecQoL, "Move HUD pieces", false,
-                "Lets you move the parts of the HUD where you want them with the HUD layout key.");
+                "Lets you move the parts of the HUD where you want them with the HUD layout key. Needs HUD layout key set, as it is empty at first.");
             HudLayoutKey = Config.Bind(SecQoL, "HUD layout key", KeyboardShortcut.Empty,
                 "The key that opens the HUD layout editor, to move the parts of the HUD. Empty turns the key off. Needs Move HUD pieces.");
             RadialMenuPage = Own(Config.Bind(SecQoL, "Radial menu page", false,
@@ -259,7 +259,7 @@ namespace CysaRa
             WakeRestores = Bind(SecPlayer, "Wake restores", "Everything",
                 "What waking up refills, when Wake fully restored is on: Everything, or any of Health, Stamina and Eitr. This is a server setting.");
             UnderwaterDiving = Bind(SecPlayer, "Underwater diving", false,
-                "Lets players dive under water with the dive key and swim there while their breath lasts. This is a server setting.");
+                "Lets players dive under water with the dive key and swim there while their breath lasts. Needs Dive key set, as it is empty at first. This is a server setting.");
             DivingBreathSeconds = Bind(SecPlayer, "Diving breath seconds", 45f,
                 "How many seconds a player can hold their breath under water while diving, before skill, diving gear and potions lengthen it. Needs Underwater diving. This is a server setting.");
             DiveKey = Config.Bind(SecPlayer, "Dive key", KeyboardShortcut.Empty,
@@ -415,13 +415,13 @@ namespace CysaRa
             PortalsTakeLox = Bind(SecWorld, "Portals take lox", false,
                 "Tame lox may go through portals with you, when Tames follow through portals is on. Off keeps them back. This is a server setting.");
             CreaturesLeftAtPortals = Bind(SecWorld, "Creatures left at portals", "",
-                "Creatures, by name apart by commas, that never go through a portal with you; companions still come. Needs Tames follow through portals or Enemies at portals set to Come through. This is a server setting.");
+                "Creatures, by prefab name or a part of one, apart by commas, that never go through a portal with you; companions still come. Needs Tames follow through portals or Enemies at portals set to Come through. This is a server setting.");
             PortalToll = Range(SecWorld, "Portal toll", 0, 0, 90,
                 "Each trip through a portal takes this percent, rounded up, of every item kind you and a cart you bring carry that a portal would not let through (0 to 90); the Packhorse skill cuts it by up to half, and Portal perks follow tiers halves it at iron and lifts it from silver. 0 takes nothing. This is a server setting.");
             PortalTollFreeItems = Bind(SecWorld, "Portal toll free items", "",
                 "Items, by name apart by commas, that Portal toll never takes. Needs Portal toll above 0. This is a server setting.");
             ItemsPortalsNeverCarry = Bind(SecWorld, "Items portals never carry", "",
-                "Items, by name apart by commas, that no portal but the game's stone portal, which takes everything, lets through, even when Portals carry everything is on. This is a server setting.");
+                "Items, by prefab name apart by commas, that no portal but the game's stone portal, which takes everything, lets through, even when Portals carry everything is on. This is a server setting.");
             CartsThroughPortals = Bind(SecWorld, "Carts through portals", false,
                 "A cart you pull goes through a portal with you, though not by travel stone, and with Portal perks follow tiers on only through the silver portal and better. This is a server setting.");
             EnemiesAtPortals = Bind(SecWorld, "Enemies at portals", "",
@@ -511,7 +511,7 @@ namespace CysaRa
             AreaRepairRadius = Bind(SecBuild, "Area repair radius", 0f,
                 "One repair with the hammer, unless you crouch, also mends the damaged pieces within this many metres of you, up to 200, each at a lone repair's cost while your stamina and eitr last, skipping those you could not repair alone for a ward or a missing station. 0 repairs one piece at a time, as the game does, unless Repair connected pieces is on. This is a server setting.");
             BuildCameraAllowed = Bind(SecBuild, "Build camera", false,
-                "Lets players fly a free camera around their building with the build camera key, to look at it from anywhere; while it flies, the player is in god mode. This is a server setting.");
+                "Lets players fly a free camera around their building with the build camera key, to look at it from anywhere; while it flies, the player is in god mode. Needs Build camera key set, as it is empty at first. This is a server setting.");
             BuildCameraPlacement = Bind(SecBuild, "Build camera placement", false,
                 "Lets you place and remove pieces while looking through the build camera. Needs Build camera. This is a server setting.");
             BuildCameraReach = Bind(SecBuild, "Build camera reach", 50f,
@@ -531,7 +531,7 @@ namespace CysaRa
             HoeRadiusMultiplier = Range(SecBuild, "Hoe radius multiplier", 1f, 1f, 10f,
                 "Multiplies how wide the hoe levels, raises and paints the ground (1 to 10). 1 is the game's own. This is a server setting.");
             WorldGridEnabled = Bind(SecBuild, "World grid enabled", false,
-                "Lets players show a grid laid over the world with the world grid key, to line up pieces and ground work. This is a server setting.");
+                "Lets players show a grid laid over the world with the world grid key, to line up pieces and ground work. Needs World grid key set, as it is empty at first, or Radial menu page on for its button. This is a server setting.");
             WorldGridSize = Config.Bind(SecBuild, "World grid size", 1f, new ConfigDescription(
                 "The size, in metres, of one square of the world grid (0.25 to 8). Needs World grid enabled.",
                 new AcceptableValueRange<float>(0.25f, 8f)));
@@ -543,7 +543,7 @@ namespace CysaRa
             WorldGridSizeKey = Config.Bind(SecBuild, "World grid size key", KeyboardShortcut.Empty,
                 "The key that, while the world grid shows, steps through world grid sizes, or through crop grid sizes with a crop in hand. Empty turns the key off.");
             ZoneBordersEnabled = Bind(SecBuild, "Zone borders enabled", false,
-                "Lets players show the borders of the world's zones on the ground with the zone borders key. This is a server setting.");
+                "Lets players show the borders of the world's zones on the ground with the zone borders key. Needs Zone borders key set, as it is empty at first, or Radial menu page on for its button. This is a server setting.");
             ZoneBordersKey = Config.Bind(SecBuild, "Zone borders key", KeyboardShortcut.Empty,
                 "The key that shows and hides the borders of the world's zones on the ground, when Zone borders enabled is on. Empty turns the key off.");
             SquareGroundTools = Bind(SecBuild, "Hoe and cultivator work in squares", false,
@@ -582,11 +582,11 @@ namespace CysaRa
             SignSnapPointsEnabled = Bind(SecBuild, "Sign snap points", false,
                 "Signs, item stands and other wall pieces turn to face out of the wall they are aimed at, sit flush against it and line up with its snap points. Hold the alternate place key, Left Shift unless you changed it, to place them freely. This is a server setting.");
             TargetSnapPointsEnabled = Bind(SecBuild, "Target snap points enabled", false,
-                "Lets you choose which snap point of the piece you aim at the piece in your hand snaps to, with the target snap point key. This is a server setting.");
+                "Lets you choose which snap point of the piece you aim at the piece in your hand snaps to, with the target snap point key. Needs Target snap point key set, as it is empty at first. This is a server setting.");
             TargetSnapPointKey = Config.Bind(SecBuild, "Target snap point key", KeyboardShortcut.Empty,
                 "The key that steps through the snap points of the piece you aim at, nearest first, marking the chosen one; after the last, the game's own choice comes back. Needs Target snap points enabled. Empty turns the key off.");
             FreeRotationEnabled = Bind(SecBuild, "Free rotation enabled", false,
-                "Lets you turn pieces by Rotation step instead of the game's fixed step, and tilt and roll them on the other axes with the tilt and roll keys while building. This is a server setting.");
+                "Lets you turn pieces by Rotation step instead of the game's fixed step, and tilt and roll them on the other axes with the tilt and roll keys while building; those keys are empty at first, so tilting and rolling need them set. This is a server setting.");
             RotationStep = Bind(SecBuild, "Rotation step", 22.5f,
                 "How many degrees one turn of the mouse wheel rotates a piece while Free rotation enabled is on (1 to 90). The game's is 22.5. This is a server setting.");
             TiltForwardKey = Config.Bind(SecBuild, "Tilt forward key", KeyboardShortcut.Empty,
@@ -620,7 +620,7 @@ namespace CysaRa
             RainWearMultiplier = Bind(SecBuild, "Rain wear multiplier", 1f,
                 "The share of rain's wear that pieces left out in it take (0 to 1): 0.5 is half, 0 none. 1 is the game's own. Needs Buildings decay in the rain. This is a server setting.");
             WaterproofEnabled = Bind(SecBuild, "Waterproof pieces with tar or resin", false,
-                "Lets players waterproof built pieces with tar or resin, so rain no longer wears them down, using the waterproof key. Rain wears pieces only while Buildings decay in the rain is on. This is a server setting.");
+                "Lets players waterproof built pieces with tar or resin, so rain no longer wears them down, using the waterproof key. Needs Waterproof key set, as it is empty at first, or Waterproof by using tar or resin on. Rain wears pieces only while Buildings decay in the rain is on. This is a server setting.");
             WaterproofHolds = Bind(SecBuild, "Waterproof holds", false,
                 "Waterproofed pieces stay waterproof for good, instead of losing it over time. This is a server setting.");
             WaterproofCost = Bind(SecBuild, "Waterproof cost", 1,
@@ -740,13 +740,13 @@ namespace CysaRa
             RepairOnOpeningAStation = Bind(SecCraft, "Repair on opening a station", false,
                 "Opening a crafting station repairs all the gear it can repair at once. This is a server setting.");
             PlantingRowLength = Bind(SecCraft, "Planting row length", 0,
-                "The most crops along that one cultivator click may plant at once, within the size a player picks with the mouse wheel while Hoe size key is held. 0 plants one, as the game does. Needs Scroll to size the hoe and cultivator. This is a server setting.");
+                "The most crops along that one cultivator click may plant at once, within the size a player picks with the mouse wheel while Hoe size key is held. 0 plants one, as the game does. Needs Scroll to size the hoe and cultivator, and Hoe size key set, as it is empty at first. This is a server setting.");
             CropGrowTimes = Bind(SecCraft, "Crop grow times", "",
                 "How long crops take to grow, for each kind: Name=amount pairs apart by commas, where a plain number multiplies the time and +seconds adds to it. Plant grow time multiplier applies on top, and alone to crops not listed; Farming skill and Seasons change crops can still change any crop's time. This is a server setting.");
             BushRegrowTimes = Bind(SecCraft, "Bush regrow times", "",
                 "How long berry bushes and other pickables take to grow back, for each kind: Name=amount pairs apart by commas, where a plain number multiplies the time and +seconds adds to it. This is a server setting.");
             PlantingRowWidth = Bind(SecCraft, "Planting row width", 0,
-                "The most crops across that one cultivator click may plant at once, within the size a player picks with the mouse wheel while Hoe size key is held. 0 plants one, as the game does. Needs Scroll to size the hoe and cultivator. This is a server setting.");
+                "The most crops across that one cultivator click may plant at once, within the size a player picks with the mouse wheel while Hoe size key is held. 0 plants one, as the game does. Needs Scroll to size the hoe and cultivator, and Hoe size key set, as it is empty at first. This is a server setting.");
             SmelterOutput = Bind(SecCraft, "Smelter output", 0,
                 "How many of their product smelters, kilns and other such stations give for each thing put in, such as bars for each ore (1 to 5). 0 or 1 is the game's own. This is a server setting.");
             BronzePerCraft = Bind(SecCraft, "Bronze per craft", 0,
@@ -1020,7 +1020,7 @@ namespace CysaRa
             SortKey = Config.Bind(SecChests, "Sort key", KeyboardShortcut.Empty,
                 "The key that sorts your bag, or the open chest. Empty turns the key off.");
             FavouriteItems = Bind(SecChests, "Favourite items", false,
-                "Lets players star items in their own bag with Favourite item key. Starred items have a gold frame, stay behind when stacking into a chest and are never trashed. This is a server setting.");
+                "Lets players star items in their own bag with Favourite item key. Starred items have a gold frame, stay behind when stacking into a chest and are never trashed. Needs Favourite item key set, as it is empty at first. This is a server setting.");
             FavouriteItemKey = Config.Bind(SecChests, "Favourite item key", KeyboardShortcut.Empty,
                 "Hold this key and click an item in your bag to star or unstar it, when Favourite items is on. Empty turns the key off.");
             TrashItemKey = Config.Bind(SecChests, "Trash item key", KeyboardShortcut.Empty,
@@ -1058,7 +1058,7 @@ namespace CysaRa
             ExtraInventoryRows = Bind("9 - Crafting and inventory", "Extra inventory rows", 0,
                 "Adds this many rows to every player's bag, at most 4, or up to 3 more with Bag rows past 9. 0 keeps the game's four rows. This is a server setting.");
             Transmog = Bind("9 - Crafting and inventory", "Transmog", false,
-                "Lets you make your gear look like another piece with the transmog key, keeping its stats. This is a server setting.");
+                "Lets you make your gear look like another piece with the transmog key, keeping its stats. Needs Transmog key set, as it is empty at first, or Transmog wardrobe on. This is a server setting.");
             TransmogOnlyForAllies = Bind("9 - Crafting and inventory", "Transmog only for allies", false,
                 "Only players in your party or guild, with Parties or Guilds on, see your transmogged look; everyone else sees the gear you really wear. Needs Transmog. This is a server setting.");
             WeaponTransmog = Bind("9 - Crafting and inventory", "Weapon transmog", false,
@@ -1095,7 +1095,7 @@ namespace CysaRa
             QuickStackHotbar = Own(Config.Bind("9 - Crafting and inventory", "Quick-stack takes the hotbar", false,
                 "Quick stack also puts away matching items from your hotbar, the top row of your bag. Needs Quick stack key set, or Quick-stack at home. On a server that controls player options, the server's value is used while you are connected."), false);
             RecyclingEnabled = Bind("9 - Crafting and inventory", "Recycling", false,
-                "Lets you break crafted items back down into part of their materials, with the Recycle item key, the Recycle chest key or, with Recycle tab on, the Recycle tab at a crafting station. This is a server setting.");
+                "Lets you break crafted items back down into part of their materials, with the Recycle item key, the Recycle chest key or, with Recycle tab on, the Recycle tab at a crafting station. Needs one of those keys set, as they are empty at first, or Recycle tab on. This is a server setting.");
             RestockFoodTo = Own(Config.Bind("9 - Crafting and inventory", "Restock food and meads to", 0,
                 "How many of each food and mead restock fills a stack to. 0 fills it to a full stack. Needs Restock key or Storage buttons. On a server that controls player options, the server's value is used while you are connected."), 0);
         }
@@ -1115,7 +1115,7 @@ namespace CysaRa
             CompanionsEnabled = Bind("0 - Features", "Companions", false,
                 "Lets players hire companions who follow them, fight, gather and build, called by sounding a horn made at a workbench. Off: the horns cannot be made or sounded and every feature that needs Companions stops, but companions already called stay and go on following, fighting and working. This is a server setting.");
             DualWieldEnabled = Bind("0 - Features", "Dual wielding", false,
-                "Lets players take a second one-handed weapon in the off hand, by holding Off hand key as they equip it, and fight with both. This is a server setting.");
+                "Lets players take a second one-handed weapon in the off hand, by holding Off hand key as they equip it, and fight with both. Needs Off hand key set, as it is empty at first. This is a server setting.");
             ExcavationEnabled = Bind("0 - Features", "Excavation", false,
                 "Lets players reshape the ground with a pickaxe in hand, using the excavation key: dig a pit, trench or room, or raise a mound, ramp or stairs. This is a server setting.");
             FlashbangsEnabled = Bind("0 - Features", "Flashbangs", false,
@@ -1127,7 +1127,7 @@ namespace CysaRa
             HideOwnMapMarker = Bind("0 - Features", "Hide your marker on carried maps", false,
                 "Your own marker is hidden on carried maps and on the big map read at a table, so a map shows the land, not where you stand. Needs Carried maps or Map only at cartography tables, except in a world set to have no map, where it works alone. This is a server setting.");
             MountsEnabled = Bind("0 - Features", "Mounts", false,
-                "Lets players saddle tame creatures and ride them, and whistle for their mount with the mount whistle key. This is a server setting.");
+                "Lets players saddle tame creatures and ride them, and whistle for their mount with the mount whistle key, which needs Mount whistle key set, as it is empty at first. This is a server setting.");
             ReinforcedChestEnabled = Bind("0 - Features", "Reinforced chest", false,
                 "Adds the reinforced chest, a bigger chest made with iron. This is a server setting.");
             TamingRopesEnabled = Bind("0 - Features", "Taming ropes", false,

@@ -182,7 +182,7 @@ namespace CysaRa
             CysaRa.Content.LivingWater.EventRate = Range("10 - Sailing", "Sea event rate", 1f, 0f, 5f,
                 "How often sea events come, as a multiplier: 1 as made, 2 twice as often, 0 none. Needs Living Water. This is a server setting.");
             CysaRa.Content.LivingWater.Raiders = Bind("10 - Sailing", "Sea King raiders", false,
-                "Sea King raiders and merchants sail the sea once Bonemass has fallen. Needs Living Water. This is a server setting.");
+                "Sea King raiders and merchants can come at sea once Bonemass has fallen, 2,500 m or more from the world's centre, or nearer where Sea gets busier has made the sea busy enough. Needs Living Water. This is a server setting.");
             CysaRa.Content.LivingWater.RaiderStrength = Range("10 - Sailing", "Sea King raider strength", 1f, 0.25f, 3f,
                 "How many raiders crew a raider ship and how hard its shots and rams hit, as a multiplier. Needs Living Water and Sea King raiders. This is a server setting.");
             CysaRa.Content.LivingWater.KrakenHealth = Range(SecWorld, "Kraken health", 16000f, 1000f, 200000f,

@@ -327,7 +327,7 @@ namespace CysaRa
         private void BindPackShipAnchor()
         {
             CysaRa.Content.ShipAnchor.Enabled = Bind("10 - Sailing", "Ship anchor", false,
-                "The anchor key drops a ship's anchor, holding her to the spot where it went down, and weighs it again. This is a server setting.");
+                "The anchor key drops a ship's anchor, holding her to the spot where it went down, and weighs it again. Needs Ship anchor key set, as it is empty at first. This is a server setting.");
             CysaRa.Content.ShipAnchor.Key = Config.Bind("10 - Sailing", "Ship anchor key", KeyboardShortcut.Empty,
                 "Drops or weighs the anchor of the ship you steer or stand on. Empty turns the key off. Needs Ship anchor.");
         }

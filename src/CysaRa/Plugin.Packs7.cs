@@ -307,7 +307,7 @@ namespace CysaRa
         {
             CysaRa.Content.TamePets.Limit = Range(SecQoL, "Pets per player", CysaRa.Content.TameKnockoutMath.LimitDefault,
                 CysaRa.Content.TameKnockoutMath.LimitMin, CysaRa.Content.TameKnockoutMath.LimitMax,
-                "How many of their tames each player may mark as pets. Needs Tames get knocked out. This is a server setting.");
+                "How many of their tames each player may mark as pets, in the window Tame window key opens, which is empty at first. Needs Tames get knocked out. This is a server setting.");
         }
 
         /// <summary>
@@ -394,7 +394,7 @@ namespace CysaRa
         private void BindPackTeammateBeacons()
         {
             CysaRa.Content.TeammateBeacons.Enabled = Own(Config.Bind(SecQoL, "Teammate beacons", false,
-                "Marks your party members on the compass, in red when one is dead or badly hurt. Needs Parties and Compass. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Marks your party members on the compass, in red when one near enough to be loaded here is dead or below 30% health. Needs Parties and Compass. On a server that controls player options, the server's value is used while you are connected."), false);
         }
 
         /// <summary>

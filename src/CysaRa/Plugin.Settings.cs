@@ -128,7 +128,7 @@ namespace CysaRa
             ShowTameInfo = Own(Config.Bind(SecQoL, "Show tame info", false,
                 "Looking at a creature that can be tamed shows what it eats and, until it is tamed, which saddle it is ridden with, once your Ranching skill reaches 30 above Tame info by Ranching skill (100 at most) while that and Ranching skill are set. On a server that controls player options, the server's value is used while you are connected."), false);
             TameLabelsFromAfar = Own(Config.Bind(SecQoL, "Tame labels from afar", false,
-                "The taming and breeding labels show over every animal nearby at once, not only the one you look right at. Needs Show taming progress or Show breeding status. On a server that controls player options, the server's value is used while you are connected."), false);
+                "The taming and breeding labels show over the animals within 40 m at once, at most 24, not only the one you look right at. Needs Show taming progress or Show breeding status. On a server that controls player options, the server's value is used while you are connected."), false);
             HideDustClouds = Own(Config.Bind(SecQoL, "Hide dust clouds", false,
                 "Placing, removing and repairing pieces and working the ground make no dust clouds. On a server that controls player options, the server's value is used while you are connected."), false);
             HolsterOffsetOneHanded = Own(Config.Bind(SecQoL, "Holster offset one-handed", "",
@@ -213,7 +213,7 @@ namespace CysaRa
             PortalPickerOnUse = Own(Config.Bind(SecQoL, "Portal picker on E", false,
                 "Using a portal opens the destination picker, when Portal destination picker is on; with this off, the picker opens with use while holding the alternate place key instead. On a server that controls player options, the server's value is used while you are connected."), false);
             MapShipsAndPortals = Bind(SecQoL, "Ships and portals on the map", false,
-                "Every ship and portal in the world is marked on the map, not only yours. This is a server setting.");
+                "Ships, carts and portals in the world are marked on the map, not only yours, up to 500 marks, ships and carts first. This is a server setting.");
             ShowAreaSize = Own(Config.Bind(SecQoL, "Show area size while building", false,
                 "Shows the size of the build or ground area while you build. On a server that controls player options, the server's value is used while you are connected."), false);
             TamesEatFromChests = Bind(SecQoL, "Tames eat from nearby chests", false,

@@ -621,7 +621,7 @@ namespace CysaRa
         private void BindPackHoeSize()
         {
             CysaRa.Content.HoeSize.Enabled = Own(Config.Bind(SecBuild, "Scroll to size the hoe and cultivator", false,
-                "While the hoe size key is held, the mouse wheel makes the hoe's or cultivator's tool bigger or smaller." + Packs4OptionNote), false);
+                "While the hoe size key is held, the mouse wheel makes the hoe's or cultivator's tool bigger or smaller. Needs Hoe size key set, as it is empty at first." + Packs4OptionNote), false);
             CysaRa.Content.HoeSize.Key = Config.Bind(SecBuild, "Hoe size key", KeyboardShortcut.Empty,
                 "While this key is held with a hoe or cultivator tool picked, the mouse wheel sizes the tool. Needs Scroll to size the hoe and cultivator. Empty turns the key off.");
             CysaRa.Content.HoeSize.ShapeKey = Config.Bind(SecBuild, "Hoe shape key", KeyboardShortcut.Empty,

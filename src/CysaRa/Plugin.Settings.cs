@@ -850,7 +850,7 @@ namespace CysaRa
             LootingOnHumanoids = Bind(SecCombat, "Looting on humanoids", 0f,
                 "How much the Looting chance counts for humanoids you kill, such as Greydwarfs and Fulings: 1 in full, 0 not at all. Needs Looting skill enabled. This is a server setting.");
             LootingKnifeBonus = Range(SecCombat, "Looting knife bonus", 0, 0, 200,
-                "Extra chance, in percent, of extra loot when an animal is killed with a knife (0 to 200), added to Looting bonus at 100. Needs Looting skill enabled. This is a server setting.");
+                "Extra chance, in percent, of extra loot when an animal is killed with a knife (0 to 200), added to Looting bonus at 100 and, like it, scaled by the kind's Looting on wild, humanoids or tamed, which are 0 as made. Needs Looting skill enabled. This is a server setting.");
             HuntingSkillEnabled = Bind(SecCombat, "Hunting skill", false,
                 "Adds the Hunting skill, raised by bow and crossbow hits on wild animals and by killing them; with Sneak skill bonuses on it quickens your crouched walk with a bow, crossbow, spear or knife. This is a server setting.");
             HuntingGlowAllowed = Bind(SecCombat, "Hunting glow allowed", false,

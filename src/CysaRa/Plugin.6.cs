@@ -85,9 +85,9 @@ namespace CysaRa
             // The 2000 pieces walked and 200 mended per press are stated only in this text.
             Patches.AreaRepairPatches.RepairJoined = Bind(SecBuild, "Repair connected pieces", false,
                 "One press of repair with the hammer, unless you crouch, also mends every damaged piece joined to the one you repair, walking from " +
-                "piece to touching piece through the whole building, up to 2000 pieces walked and 200 mended a press. Each piece " +
+                "piece to any piece whose centre is within 2.5 m, up to 2000 pieces walked and 200 mended a press. Each piece " +
                 "costs the same stamina, eitr and hammer wear as repairing it on its own, needs a crafting station of the kind it was " +
-                "built at in range, and is never touched inside somebody else's ward. The sweep stops when you run out of stamina. " +
+                "built at in range, and is never touched inside somebody else's ward. The sweep stops when you run out of stamina or eitr. " +
                 "It works alongside Area repair radius, and one press does both. Off is one piece per press, as the game does, unless Area repair radius is above 0. " +
                 "This is a server setting.");
         }

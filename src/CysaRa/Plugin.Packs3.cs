@@ -76,7 +76,7 @@ namespace CysaRa
         private void BindPackAchievementGoals()
         {
             CysaRa.Content.AchievementGoals.Enabled = Own(Config.Bind(SecQoL, "Achievement goals", false,
-                "Pin up to three of the game's achievements and a board at the right of the screen keeps score of them for this character. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Pin up to three of the game's achievements and a board at the right of the screen keeps score of them for this character. Needs Achievement goals key set, as it is empty at first. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.AchievementGoals.Key = Config.Bind(SecQoL, "Achievement goals key", KeyboardShortcut.Empty,
                 "Opens and closes the list of achievements to pin. Needs Achievement goals. Empty turns the key off.");
         }

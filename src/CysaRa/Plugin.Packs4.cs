@@ -239,7 +239,7 @@ namespace CysaRa
             CysaRa.Content.EquipmentSlots.SecondUtilitySlot = Own(Config.Bind(Packs4Inventory, "Second utility slot", false,
                 "The equipment panel has a second utility slot, so two different utility items can be worn at once. Needs Equipment and quick slots and Equipment and quick slots allowed." + Packs4OptionNote), false);
             CysaRa.Content.EquipmentSlots.QuickSlots = Own(Config.Bind(Packs4Inventory, "Quick slots", 0, new ConfigDescription(
-                "How many quick slots the equipment panel has, each used with its own key. 0 gives none. Needs Equipment and quick slots allowed and Equipment and quick slots." + Packs4OptionNote,
+                "How many quick slots the equipment panel has, each used with its own key, once that key is set, as the Quick slot keys are empty at first. 0 gives none. Needs Equipment and quick slots allowed and Equipment and quick slots." + Packs4OptionNote,
                 new AcceptableValueRange<int>(0, 6))), 0);
             CysaRa.Content.EquipmentSlots.MiscSlots = Own(Config.Bind(Packs4Inventory, "Misc slots", 0, new ConfigDescription(
                 "How many slots the equipment panel has for trophies, fish, coins and other odds and ends. 0 gives none. Needs Equipment and quick slots and Equipment and quick slots allowed." + Packs4OptionNote,
@@ -247,7 +247,7 @@ namespace CysaRa
             CysaRa.Content.EquipmentSlots.RefillFromBag = Own(Config.Bind(Packs4Inventory, "Refill slots from the bag", false,
                 "A stack used up from a food, ammo or quick slot is filled again from a matching stack in your bag. Needs Equipment and quick slots and Equipment and quick slots allowed." + Packs4OptionNote), false);
             CysaRa.Content.EquipmentSlots.QuickSwapBack = Own(Config.Bind(Packs4Inventory, "Quick slots swap back", false,
-                "Using a quick slot again to put away a weapon or tool drawn from it puts back what you held before. Needs Equipment and quick slots allowed and Equipment and quick slots." + Packs4OptionNote), false);
+                "Using a quick slot again to put away a weapon or tool drawn from it puts back what you held before. Needs Equipment and quick slots allowed and Equipment and quick slots, and a Quick slot key set, as they are empty at first, or Radial menu page on for its quick slot buttons." + Packs4OptionNote), false);
             CysaRa.Content.EquipmentSlots.UnlockAsYouProgress = Bind(Packs4Inventory, "Slots unlock as you progress", false,
                 "The extra equipment slots stay shut until the boss each one waits for has fallen. Off: every slot is open from the start. Needs Equipment and quick slots allowed and Equipment and quick slots. This is a server setting.");
             CysaRa.Content.EquipmentSlots.Quick1Key = Config.Bind(Packs4Inventory, "Quick slot 1 key", KeyboardShortcut.Empty,

@@ -403,7 +403,7 @@ namespace CysaRa
         private void BindPackMinimapWheel()
         {
             CysaRa.Content.MinimapWheel.Enabled = Own(Config.Bind(SecQoL, "Minimap mouse wheel zoom", false,
-                "With the small map shown, the mouse wheel zooms the small map instead of the camera: over the small map while the pointer is shown, or with the minimap zoom key held. On a server that controls player options, the server's value is used while you are connected."), false);
+                "With the small map shown, the mouse wheel zooms the small map instead of the camera: over the small map while the pointer is shown, or with the minimap zoom key held, once Minimap zoom key is set, as it is empty at first. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.MinimapWheel.Modifier = Config.Bind(SecQoL, "Minimap zoom key", KeyboardShortcut.Empty,
                 "Hold it while the pointer is hidden to zoom the small map with the mouse wheel. Needs Minimap mouse wheel zoom.");
         }

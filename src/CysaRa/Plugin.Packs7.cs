@@ -260,7 +260,7 @@ namespace CysaRa
         {
             CysaRa.Content.TameKnockout.Mode = Choice(SecQoL, "Tames get knocked out", CysaRa.Content.TameKnockoutMath.OffName,
                 CysaRa.Content.TameKnockoutMath.Names,
-                "Which tames fall down knocked out instead of dying when their health runs out: Off, Pets only or All tames; the butcher knife still kills a tame that is not a pet, and companions and summoned creatures are never spared. Off: tames die, as in the game. This is a server setting.");
+                "Which tames fall down knocked out instead of dying when their health runs out: Off, Pets only or All tames; the butcher knife still kills a tame that is not a pet, and companions and summoned creatures are never spared; pets are marked in the window Tame window key opens, which is empty at first. Off: tames die, as in the game. This is a server setting.");
             CysaRa.Content.TameKnockout.DownSeconds = Range(SecQoL, "Knocked out tames get up after", CysaRa.Content.TameKnockoutMath.SecondsDefault,
                 CysaRa.Content.TameKnockoutMath.SecondsMin, CysaRa.Content.TameKnockoutMath.SecondsMax,
                 "How many seconds a knocked out tame stays down before it gets up. Needs Tames get knocked out. This is a server setting.");
@@ -272,7 +272,7 @@ namespace CysaRa
         private void BindPackTameLead()
         {
             CysaRa.Content.TameLead.Radius = Range(SecContent, "Lead tames radius", 0f, 0f, 50f,
-                "How near, in metres, tames must be for the lead tames key to reach them, whoever tamed them. 0 turns the key off. This is a server setting.");
+                "How near, in metres, tames must be for the lead tames key to reach them, whoever tamed them. 0 turns the key off. Needs Lead tames key set, as it is empty at first. This is a server setting.");
             CysaRa.Content.TameLead.Key = Config.Bind(SecContent, "Lead tames key", KeyboardShortcut.Empty,
                 "Press it to have the free tames within Lead tames radius follow you, whoever tamed them, or, when none is free, to tell the ones following you to stay; only tames that can follow count: those the game lets follow, saddled mounts, and any tame while All tames can follow or Tames follow through portals is on. Needs Lead tames radius above 0. Empty leaves tames to the game's own commands.");
         }

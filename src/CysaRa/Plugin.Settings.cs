@@ -331,7 +331,7 @@ namespace CysaRa
             MapOnlyAtTables = Bind(SecWorld, "Map only at cartography tables", false,
                 "The world map only opens while you stand at a map table; a carried map, with Carried maps on, still opens it anywhere. This is a server setting.");
             CarriedMapRoads = Bind(SecWorld, "Paint roads on carried maps", false,
-                "Lets players paint roads on carried maps with the paint road key. Needs Carried maps. This is a server setting.");
+                "Lets players paint roads on carried maps with the paint road key. Needs Carried maps, and Paint road key set, as it is empty at first. This is a server setting.");
             VehiclesComeApartWithCargo = Bind(SecWorld, "Vehicles come apart with cargo", false,
                 "Carts and ships can be taken apart with the hammer with their cargo still in them, not only once they are empty. This is a server setting.");
             EverythingFloats = Bind(SecWorld, "Everything floats", false,
@@ -477,7 +477,7 @@ namespace CysaRa
             TakeOthersMapTableMarkers = Own(Config.Bind(SecWorld, "Take others map table markers", false,
                 "Reading a map table takes the markers other players wrote on it into your own map, when Copy map table markers is on. On a server that controls player options, the server's value is used while you are connected."), false);
             ServerLeaderboard = Bind(SecWorld, "Server leaderboard", false,
-                "Keeps a leaderboard of what each player has done in this world, which everyone can open. This is a server setting.");
+                "Keeps a leaderboard of what each player has done in this world, which everyone can open. Needs Leaderboard key or Admin panel key set, as they are empty at first. This is a server setting.");
             LeaderboardKey = Config.Bind(SecWorld, "Leaderboard key", KeyboardShortcut.Empty,
                 "The key that opens the server leaderboard, which lists players only with Server leaderboard on. With Contraptions, Grab and glue and Dvergr rune devices on, pressed while you hold the Rune Hand or look at a contraption, it starts the Rune Hand tutorial instead. Empty turns the key off.");
             DiplomacyKey = Config.Bind(SecWorld, "Diplomacy key", KeyboardShortcut.Empty,
@@ -924,7 +924,7 @@ namespace CysaRa
             CompanionCombatLog = Own(Config.Bind(SecContent, "Companion combat log", false,
                 "Writes what companions do in a fight to the log: the ones this game runs, most often those near you, whoever they belong to. On a server that controls player options, the server's value is used while you are connected."), false);
             BuilderPlansEnabled = Bind(SecContent, "Builder plans enabled", false,
-                "Lets you lay pieces down as plans with the plan mode key. A plan costs nothing to place; anyone, builder companions too, fills it in with the materials later. This is a server setting.");
+                "Lets you lay pieces down as plans with the plan mode key. A plan costs nothing to place; anyone, builder companions too, fills it in with the materials later. Needs Plan mode key set, as it is empty at first, or Radial menu page on for its button. This is a server setting.");
             GathererIgnoreList = Bind(SecContent, "Gatherer ignore list", "",
                 "Items, by name apart by commas, that gatherer and gardener companions never pick up. This is a server setting.");
             GathererLeavesAnimalFood = Bind(SecContent, "Gatherer leaves animal food alone", false,
@@ -1117,7 +1117,7 @@ namespace CysaRa
             DualWieldEnabled = Bind("0 - Features", "Dual wielding", false,
                 "Lets players take a second one-handed weapon in the off hand, by holding Off hand key as they equip it, and fight with both. Needs Off hand key set, as it is empty at first. This is a server setting.");
             ExcavationEnabled = Bind("0 - Features", "Excavation", false,
-                "Lets players reshape the ground with a pickaxe in hand, using the excavation key: dig a pit, trench or room, or raise a mound, ramp or stairs. This is a server setting.");
+                "Lets players reshape the ground with a pickaxe in hand, using the excavation key: dig a pit, trench or room, or raise a mound, ramp or stairs. Needs Excavation key set, as it is empty at first, or Radial menu page on for its button. This is a server setting.");
             FlashbangsEnabled = Bind("0 - Features", "Flashbangs", false,
                 "Adds flashbangs, thrown bombs whose burst blinds the players near it that nothing shields from it, those looking at it most, and, for the seconds Flashbang daze sets, dazes the untamed creatures near it, bosses only with Flashbang daze bosses on. Off takes their recipes away. This is a server setting.");
             GlassAndRoundPiecesEnabled = Bind("0 - Features", "Glass and round pieces", false,

@@ -419,7 +419,7 @@ namespace CysaRa
             PortalToll = Range(SecWorld, "Portal toll", 0, 0, 90,
                 "Each trip through a portal takes this percent, rounded up, of every item kind you and a cart you bring carry that a portal would not let through (0 to 90); the Packhorse skill cuts it by up to half, and Portal perks follow tiers halves it at iron and lifts it from silver. 0 takes nothing. This is a server setting.");
             PortalTollFreeItems = Bind(SecWorld, "Portal toll free items", "",
-                "Items, by name apart by commas, that Portal toll never takes. Needs Portal toll above 0. This is a server setting.");
+                "Items, by prefab name apart by commas, that Portal toll never takes. Needs Portal toll above 0. This is a server setting.");
             ItemsPortalsNeverCarry = Bind(SecWorld, "Items portals never carry", "",
                 "Items, by prefab name apart by commas, that no portal but the game's stone portal, which takes everything, lets through, even when Portals carry everything is on. This is a server setting.");
             CartsThroughPortals = Bind(SecWorld, "Carts through portals", false,

@@ -457,7 +457,7 @@ namespace CysaRa
             CysaRa.Content.BossRewards.Marks = Bind(SecWorld, "Boss marks", false,
                 "Mosskin, Vordr, Gravejarl, Ulfarr, Bokr, Thogn, the Red One and Hraevengr each give every player within 60 metres of their fall a lasting mark, kept by the server for each world, and the marks add up to a small bonus. This is a server setting.");
             CysaRa.Content.BossRewards.GameMarks = Bind(SecWorld, "Boss marks from the game's bosses", false,
-                "The game's own bosses give boss marks too. Needs Boss marks. This is a server setting.");
+                "Eikthyr, the Elder, Bonemass, Moder and Yagluth give boss marks too; the Queen and Fader do not. Needs Boss marks. This is a server setting.");
         }
 
         /// <summary>

@@ -706,7 +706,7 @@ namespace CysaRa
             ExtraRecipesEnabled = Bind(SecCraft, "Extra recipes enabled", false,
                 "Meant to add CysaRa's extra recipes and change what some of the game's recipes cost or make; the list of such recipes is empty, so it has no effect. This is a server setting.");
             RecipeDiscovery = Bind(SecCraft, "Recipe discovery", "",
-                "Hard makes a new recipe or piece show only once you have all of its materials in full, instead of when you first pick one up. Empty is the game's own. This is a server setting.");
+                "Hard makes a new recipe or piece show only once you have all of its materials in full, instead of once you have picked up each of them. Empty is the game's own. This is a server setting.");
             ResourceYieldMultiplier = Bind(SecCraft, "Resource yield multiplier", 1f,
                 "Multiplies the drops of trees, rocks, ore and anything else that drops loot when broken. 1 is the game's own. This is a server setting.");
             PickupYieldMultiplier = Bind(SecCraft, "Pickup yield multiplier", 1f,

@@ -282,7 +282,7 @@ namespace CysaRa
             Content.MultiplayerTweaks.SkipValkyrie = Own(Config.Bind(SecQoL, "Skip the Valkyrie ride", false,
                 "A new character starts standing at the start stone instead of riding in on the Valkyrie, and the opening text and film for a new world are left out too. On a server that controls player options, the server's value is used while you are connected."), false);
             Content.MultiplayerTweaks.TutorialsRead = Own(Config.Bind(SecQoL, "Tutorials you turned off count as read", false,
-                "While Hugin's tutorials are turned off in the game's settings, every tutorial you run into is marked as read, so turning them back on later does not bring a flock of old lessons. CysaRa's own news from Hugin, like boss warnings, legendary rumours and the first village, is never marked, so it waits for you. On a server that controls player options, the server's value is used while you are connected."), false);
+                "While Hugin's tutorials are turned off in the game's settings, every tutorial you run into is marked as read, so turning them back on later does not bring a flock of old lessons. CysaRa's own news from Hugin, like boss warnings, legendary rumours and the first village, is never marked, so it waits for you; only the world recovery tip is marked like the game's. On a server that controls player options, the server's value is used while you are connected."), false);
             // The allowed list has to hold the default, "As in the game", which is also repeated
             // as the second argument to Own.
             Content.UnlockPopups.Mode = Own(Config.Bind(SecQoL, "New unlock pop ups", "As in the game", new ConfigDescription(

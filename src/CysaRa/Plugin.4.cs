@@ -181,7 +181,7 @@ namespace CysaRa
 
             // recipes you can change
             RecipeTuning.RecipeChanges = Bind("9 - Crafting and inventory", "Recipe changes", "",
-                "Change what a recipe costs, makes or needs. Split recipes with semicolons. Write the item's prefab name, then x and how many one craft makes, then a colon and what it takes, then @ and the station and its level: Tar x6: Resin 8, Coal 4 @ workbench 2; IronNails x20: Iron 1; Chain @ forge 1; ArrowFlint: off. Give Item 4+2 to also set how many more each upgrade costs. Off takes a recipe out. Stations are workbench, forge, stonecutter, artisan, cauldron, blackforge, galdr, preptable, meadcauldron or none. It works on CysaRa recipes too, and clearing it puts every recipe back at once. Empty changes nothing. This is a server setting.");
+                "Change what a recipe costs, makes or needs. Split recipes with semicolons. Write the item's prefab name, then x and how many one craft makes, then a colon and what it takes, then @ and the station and its level: ArrowWood x30: Wood 10 @ workbench 2; IronNails x20: Iron 1; BronzeNails @ forge 2; ArrowFlint: off. Give Item 4+2 to also set how many more each upgrade costs. Off takes a recipe out. Stations are workbench, forge, stonecutter, artisan, cauldron, blackforge, galdr, preptable, meadcauldron or none. It changes only recipes that exist, CysaRa's too, and adds none; clearing it puts every recipe back at once. Empty changes nothing. This is a server setting.");
         }
 
         /// <summary>

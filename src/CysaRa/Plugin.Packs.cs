@@ -12,7 +12,7 @@ namespace CysaRa
         private void BindPackLootRarity()
         {
             CysaRa.Content.LootRarity.Enabled = Bind(SecWorld, "Loot rarity", false,
-                "Found, dropped and rewarded gear can come with a rarity tier that adds marks and strength to it. Off is the game's own loot. This is a server setting.");
+                "Gear can come with a rarity tier that adds marks and strength to it: from CysaRa's own bosses, sieges and bounties while Loot rarity rewards is on, from Haldor gambles, loot sets and the enchanting table, and dropped by creatures only with Loot rarity adds gear to creature drops on and Loot rarity chance above 0; gear found in the world's chests stays plain. Off is the game's own loot. This is a server setting.");
             CysaRa.Content.LootRarity.KindsEnabled = Bind(SecWorld, "Loot rarity kinds", false,
                 "Rarity weapons also roll a kind of element, which adds damage of that element, and rarity armour a ward, an element mark that only colours its glow. Needs Loot rarity. This is a server setting.");
             CysaRa.Content.LootRarity.Rewards = Bind(SecWorld, "Loot rarity rewards", true,

@@ -116,7 +116,7 @@ namespace CysaRa
             CysaRa.Content.Factions.Enabled = Bind(SecWorld, "NPC factions", false,
                 "The world holds NPC factions that stand with or against each other and against you, as the world's progress opens them up. Off: no factions. This is a server setting.");
             CysaRa.Content.Factions.EventMinutes = Bind(SecWorld, "NPC faction event minutes", 0,
-                "Every this many minutes two factions at war meet and fight 60 to 100 m from a player, for at most as many minutes. 0 stages none. Needs NPC factions. This is a server setting.");
+                "At most every this many minutes two factions at war that the world's progress has opened meet and fight 60 to 100 m from a player, for at most as many minutes; none comes while a raid is on, while three such fights are already going, or where the spot would fall within 300 m of the start. 0 stages none. Needs NPC factions. This is a server setting.");
             CysaRa.Content.Factions.FameEnabled = Bind(SecWorld, "Faction fame", false,
                 "What you do for or against a faction earns fame or ill will with it, which changes how it meets you. Needs NPC factions. This is a server setting.");
             CysaRa.Content.Factions.AshenNumbers = Range(SecWorld, "Ashen faction numbers", 1f, 0.1f, 5f,

@@ -441,7 +441,7 @@ namespace CysaRa
             // three.
             Content.AudulfrPowers.Hail = Bind(SecWorld, "Audulfr gold hail", false,
                 "From his first stage, every so often Auðúlfr throws a hail of gold coins: a soft gold ring "
-                + "marks the ground under each player near him and a little way round him, and a moment later "
+                + "marks the ground under the players near him, one for each coin, and a little way round him, and a moment later "
                 + "the coins come down there. Step out of the ring and they miss. Three coins at first, five at "
                 + "the second stage and seven at the third, a little quicker each stage. Off, as it starts, "
                 + "keeps his coins in his purse. Needs Audulfr boss or All CysaRa bosses, and Audulfr stages on. This is a server setting.");

@@ -345,7 +345,7 @@ namespace CysaRa
             CysaRa.Content.BokrPowers.TribeSize = Range(SecWorld, "Bokr tribe per call", 4, 1, 12,
                 "How many Fulings Bokr calls each time. Needs Bokr boss or All CysaRa bosses, Bokr stages and Bokr calls his tribe. This is a server setting.");
             CysaRa.Content.BokrPowers.TribeLimit = Range(SecWorld, "Bokr tribe limit", 8, 1, 30,
-                "The most of his own Fulings Bokr can have standing at once. Needs Bokr boss or All CysaRa bosses, Bokr stages and Bokr calls his tribe. This is a server setting.");
+                "The most of his own Fulings Bokr can have standing within 45 m of him at once. Needs Bokr boss or All CysaRa bosses, Bokr stages and Bokr calls his tribe. This is a server setting.");
             CysaRa.Content.BokrPowers.TribeRest = Range(SecWorld, "Bokr tribe call seconds", 45f, 10f, 300f,
                 "How many seconds Bokr waits between calls to his tribe. Needs Bokr boss or All CysaRa bosses, Bokr stages and Bokr calls his tribe. This is a server setting.");
             CysaRa.Content.BokrPowers.Shield = Bind(SecWorld, "Bokr shamans shield him", false,
@@ -442,7 +442,7 @@ namespace CysaRa
         private void BindPackBossProgress()
         {
             CysaRa.Content.BossProgress.Enabled = Bind(SecWorld, "Boss progress per character", false,
-                "Each character carries the boss keys it earned itself, kept with the character instead of the world. This is a server setting.");
+                "Each character carries the boss keys it earned itself, kept with the character instead of the world; in multiplayer only the player whose game runs the boss earns its key. This is a server setting.");
             CysaRa.Content.BossProgress.ShareReach = Range(SecWorld, "Boss progress share reach", 100, 10, 400,
                 "How close to a boss, in metres, a character has to be for the boss's defeat to count for it. Needs Boss progress per character. This is a server setting.");
         }

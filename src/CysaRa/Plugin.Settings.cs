@@ -696,7 +696,7 @@ namespace CysaRa
             CropsNeedRoom = Bind(SecCraft, "Crops need room to be planted", false,
                 "A crop can only be planted where it can grow: in a biome it grows in, under open sky and neither too hot nor too cold. The player is told why a spot is refused. This is a server setting.");
             TreeReplanting = Bind(SecCraft, "Felled trees replant themselves", false,
-                "A felled tree leaves a sapling of its kind that grows into a new tree. This is a server setting.");
+                "A felled tree leaves a sapling of its kind that grows into a new tree, where one can be planted: a kind with a sapling, land that suits it, room, building allowed and no ward that refuses the feller. This is a server setting.");
             TreeReplantChance = Bind(SecCraft, "Tree replant chance", 100,
                 "The chance, in percent, that a felled tree leaves a sapling that grows again, when Felled trees replant themselves is on. This is a server setting.");
             TreeReplantTrigger = Bind(SecCraft, "Tree replant trigger", "",

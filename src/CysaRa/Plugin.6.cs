@@ -233,7 +233,7 @@ namespace CysaRa
                 "stone sinks, and a hard knock sets off any fuse bomb on it, bigger with a fuller battery and tamed by a running " +
                 "water mouth. Aim the Rune Hand at a part and press the Grab and glue key to take it off again. Type contraption save <name> " +
                 "in the console while you look at one to keep it, and contraption spawn <name> to build it again for its " +
-                "materials. A contraption holds at most 32 parts within 16 m. Needs Grab and glue and Dvergr rune devices on, and " +
+                "materials. A contraption holds at most 32 parts within 16 m. The lift needs Rune lift key set and taking a part off by key needs Grab and glue key set, as they are empty at first. Needs Grab and glue and Dvergr rune devices on, and " +
                 "the devices need Device batteries; the bellows push only with Rune bellows on, the water mouths with Rune water mouth, the lights with Rune lights, the lift with Rune lift bladders and the fuse bombs with Rune fuse bombs. This is a server setting.");
             // The running costs per second are half a unit for the steering stone, 1 for the hover
             // stone, 0.2 for the level stone and half a unit for the homing crate.

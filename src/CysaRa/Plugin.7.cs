@@ -140,7 +140,7 @@ namespace CysaRa
             // brings back the 32-part contraption.
             Content.Autobuild.Enabled = Bind("0 - Features", "Autobuild", false,
                 "Adds Autobuild, the Zelda way to build a contraption again from a saved plan. Press the Autobuild "
-                + "key to open your schematics. Look at a contraption and press Save the one in front of you to keep it, and you get "
+                + "key, once set, as it is empty at first, or type contraption menu in the console, to open your schematics. Look at a contraption and press Save the one in front of you to keep it, and you get "
                 + "an Autobuild scroll for it that you can give to a friend, who reads it to add it to their own "
                 + "list. Pick Build it and a ghost copy follows where you look, green where it fits and red where it "
                 + "would go into the ground or into another piece. Left click builds it and pays the materials from "
@@ -341,7 +341,7 @@ namespace CysaRa
                 + "road you have paved, and once this world has beaten Bonemass pay the toll in coin: he comes "
                 + "down the road to collect. He fights with Gullsproti, his wolf-headed sceptre, and when he "
                 + "falls he leaves the toll back with interest, his wolf-head helm as a trophy and a Gráfeldr pelt for every "
-                + "player close by, wolf fangs and pelts, and sometimes Gullsproti itself or Úlfbrandr, his wolf "
+                + "player on the server, wolf fangs and pelts, and sometimes Gullsproti itself or Úlfbrandr, his wolf "
                 + "blade. He never breaks your walls, and one toll is one fight. Admins can also call him with "
                 + "cysara audulfr in the console. His stages and powers have their own settings in 6 - World. "
                 + "Off, as it starts, adds nothing, no stone and no boss, unless All CysaRa bosses is on. This is a server setting.");

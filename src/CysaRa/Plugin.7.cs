@@ -86,7 +86,7 @@ namespace CysaRa
             // Hallow night, with its own master toggle
             Content.HallowNight.Enabled = Bind("0 - Features", "Hallow night", false,
                 "On Halloween, 31 October and 1 November by the server's clock, the Hallow King and his dead come out "
-                + "on their own. At dusk skeletons and greydwarfs with pumpkin heads rise around every player, never "
+                + "on their own. At dusk skeletons and greydwarfs with pumpkin heads rise around every player not in a dungeon or over water, never "
                 + "more than the Hallow King minion limit each, and once a night the King rises at a Hallow Shrine "
                 + "near you, or 80 to 160 m away, and walks to you with his boss bar. One King at a time, and after "
                 + "he falls or walks off he comes again the next night, never inside a ward and never before the "

@@ -220,7 +220,7 @@ namespace CysaRa
         private void BindPackSwimming()
         {
             CysaRa.Content.Swimming.Enabled = Bind(SecPlayer, "Swimming skill rewards", false,
-                "Your swim skill makes you swim faster, tire slower and get stamina back while treading water, growing from the game's own values at skill 0 to the values below at skill 100. This is a server setting.");
+                "Your swim skill makes you swim faster, tire slower and get stamina back while treading water, growing from the game's own values at skill 0 to the values below at skill 100. The values below start at the game's own, so it changes nothing until one of them is set. This is a server setting.");
             CysaRa.Content.Swimming.SpeedAtMaxSkill = Range(SecPlayer, "Swimming speed at top skill", 1f, 1f, 3f,
                 "How fast you swim at swim skill 100, times the game's own speed. 1 changes nothing. Needs Swimming skill rewards. This is a server setting.");
             CysaRa.Content.Swimming.StaminaAtMaxSkill = Range(SecPlayer, "Swimming stamina drain at top skill", 1f, 0.1f, 1f,

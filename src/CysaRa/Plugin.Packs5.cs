@@ -903,7 +903,7 @@ namespace CysaRa
             CysaRa.Content.ProximityVoice.ServerMutes = Bind(SecWorld, "Proximity voice server mutes", "",
                 "Names of players, separated by commas, that nobody on this server can hear. Needs Proximity voice. This is a server setting.");
             CysaRa.Content.ProximityVoice.UseMicrophone = Config.Bind(SecQoL, "Voice microphone", false,
-                "Your microphone is used for proximity voice. Off: you only listen. Needs Proximity voice.");
+                "Your microphone is used for proximity voice: it sends while Voice talk key is held, which is empty at first, or whenever you speak with Voice activation on. Off: you only listen. Needs Proximity voice.");
             CysaRa.Content.ProximityVoice.TalkKey = Config.Bind(SecQoL, "Voice talk key", KeyboardShortcut.Empty,
                 "Hold it to talk when Voice activation is off. Empty leaves it unbound. Needs Proximity voice and Voice microphone.");
             CysaRa.Content.ProximityVoice.VoiceActivation = Own(Config.Bind(SecQoL, "Voice activation", false,

@@ -57,7 +57,7 @@ namespace CysaRa
             // The range is 0 to 240 minutes, so a buyback lasts four hours at most. 0, the
             // default, turns buyback off completely.
             CysaRa.Content.TraderLedger.BuybackMinutes = Range(SecWorld, "Trader buyback minutes", 0, 0, 240,
-                "Something you sell to Haldor, Hildir or the Bog Witch stays on their shelf for you for this many minutes, at exactly what they paid you, in case you sold the wrong thing. Only you see it, and it goes when you buy it back, when the time runs out or when you leave the game. 0 is the game's own way: sold is sold. This is a server setting.");
+                "Something you sell to Haldor, Hildir or the Bog Witch stays on their shelf for you for this many minutes, at exactly what they paid you, in case you sold the wrong thing; only your last 24 sales are kept. Only you see it, and it goes when you buy it back, when the time runs out or when you leave the game. 0 is the game's own way: sold is sold. This is a server setting.");
             // Each piece costs this value times its quality. At 50 coins a quality 3 helmet costs
             // 150. The top of the range, 1000, puts a quality 4 piece at 4000 coins.
             CysaRa.Content.TraderLedger.RepairCoins = Range(SecWorld, "Trader repair coins", 0, 0, 1000,

@@ -698,7 +698,7 @@ namespace CysaRa
         private void BindPackSpellMarks()
         {
             CysaRa.Content.SpellMarks.Enabled = Bind(SecWorld, "Spell marks", false,
-                "Ember, Frost, Fracture, Thunder and Rootbinder marks on the weapon you strike with can follow its blow with the matching staff's burst, as often as Spell mark chance says (at 0, as it starts, never), and a Ward mark you wear raises a shield around you when one blow at you comes to Ward mark blow percent of your health or more. Needs Loot rarity. This is a server setting.");
+                "Ember, Frost, Fracture, Thunder and Rootbinder marks on the weapon you strike with can follow its blow with the matching staff's burst, as often as Spell mark chance says (at 0, as it starts, never), and a Ward mark you wear raises a shield around you when one blow at you comes to Ward mark blow percent of your health or more. The marks are set with focus runes at the enchanting table. Needs Loot rarity and Enchanting. This is a server setting.");
             CysaRa.Content.SpellMarks.Chance = Range(SecWorld, "Spell mark chance", 0, 0, 100,
                 "The chance in a hundred that a blow with a weapon bearing an Ember, Frost, Fracture, Thunder or Rootbinder mark casts its burst; a Ward mark's shield does not roll it. 0 casts no bursts. Needs Spell marks and Loot rarity. This is a server setting.");
             CysaRa.Content.SpellMarks.Bite = Range(SecWorld, "Spell mark burst strength", 0.5f, 0.05f, 2f,

@@ -686,7 +686,7 @@ namespace CysaRa
         private void BindPackVeinMining()
         {
             CysaRa.Content.VeinMining.Enabled = Bind(SecWorld, "Vein mining", false,
-                "Striking a deposit with a pickaxe while you hold the game's alternate place key, or always if Vein mining key says so, goes on mining the rest of it, one hit at a time, with the game's own drops, wear and skill. Off: one hit breaks one piece, as in the game. This is a server setting.");
+                "Striking a deposit with a pickaxe while you hold the game's alternate place key, or always if Vein mining key says so, goes on mining the rest of it, one hit at a time, with the game's own drops, wear and skill. It stops when you let go of the key, when no piece is left within Vein mining reach, at a ward you may not use, when your stamina runs out, when the pickaxe wears out, or after 400 hits. Off: one hit breaks one piece, as in the game. This is a server setting.");
             CysaRa.Content.VeinMining.Radius = Range(SecWorld, "Vein mining reach", 8f, 2f, 20f,
                 "How far, in metres, vein mining reaches: each further hit goes to the nearest piece of the deposit within this many metres of you, and the run stops once none is. It also reaches this far for the vein a lone rock breaks open into, and for the next rock of the same kind once a lone rock is gone. Needs Vein mining. This is a server setting.");
             CysaRa.Content.VeinMining.StaminaPercent = Range(SecWorld, "Vein mining stamina percent", 50, 0, 200,

@@ -129,7 +129,7 @@ namespace CysaRa
         private void BindPackLegendHeirloomLook()
         {
             CysaRa.Content.LegendHeirloomLook.Wanted = Config.Bind(SecWorld, "Heirloom looks", false,
-                "A held legendary shows what its record has earned: a trail where the edge swings from the third tier, and mist along the blade from the fourth. Nothing shows while your legendary effects come out Light (see My legendary effects).");
+                "Your held legendary shows what its record has earned, on your own screen only: a trail where the edge swings from the third tier, and mist along the blade from the fourth. Nothing shows while your legendary effects come out Light (see My legendary effects).");
         }
 
         /// <summary>Binds the legendary presence; an unbound entry leaves the presence on.</summary>
@@ -143,9 +143,9 @@ namespace CysaRa
         private void BindPackLegendRumours()
         {
             CysaRa.Content.LegendRumours.Enabled = Bind(SecWorld, "Legendary rumours", false,
-                "A raven tells each character once, as they travel, the land, quarter and place to search for a supporter legendary, which is likelier to drop there. Needs Supporter legendaries in loot. This is a server setting.");
+                "Each supporter legendary gets a stretch of the world where it is four times likelier to drop, and in a game you host or play alone a saga stone of its land names where to search for it. The raven meant to tell each character of it as they travel is run by nothing, so no rumour is told. Needs Supporter legendaries in loot. This is a server setting.");
             CysaRa.Content.LegendRumours.OnMap = Bind(SecWorld, "Legendary rumours on the map", false,
-                "The raven also draws the search area on the map. Needs Legendary rumours and Supporter legendaries in loot. This is a server setting.");
+                "Meant to have the raven draw the search area on the map, but the raven is run by nothing, so this has no effect. Needs Legendary rumours and Supporter legendaries in loot. This is a server setting.");
         }
 
         /// <summary>Binds the legendaries' sounds; readers hold the volume to 0 to 1.</summary>

@@ -756,7 +756,7 @@ namespace CysaRa
             CysaRa.Content.StationCapacity.WindmillBarley = Range(SecCraft, "Windmill barley capacity", CysaRa.Content.CapacityMath.Windmill.Input, 1, CysaRa.Content.CapacityMath.MostInput,
                 "How much barley a windmill holds to work on. 50 is the game's own. This is a server setting.");
             CysaRa.Content.StationCapacity.HotTubWood = Range(SecCraft, "Hot tub wood capacity", CysaRa.Content.CapacityMath.HotTub.Fuel, 1, CysaRa.Content.CapacityMath.MostFuel,
-                "How much wood a hot tub holds. 10 is the game's own. This is a server setting.");
+                "Meant to set how much wood a hot tub holds, but the hot tub is a fire, not a smelter, so it has no effect; it holds the game's 10. This is a server setting.");
         }
     }
 }

@@ -131,7 +131,7 @@ namespace CysaRa
             CysaRa.Content.StationRules.ByKind = Bind(SecCraft, "Stations fuel themselves by kind", "",
                 "Which kinds of station fuel themselves, and with what, for everyone, as a comma list like Smelter=on 20, Cooking station=off, Oven=on !RawMeat. A kind left out follows Stations fuel themselves. Empty changes nothing. The fuelling needs Stations fuel themselves; a kind turned off here, and the items it leaves out, also hold for Stations use nearby chests. This is a server setting.");
             CysaRa.Content.StationRules.YourByKind = Own(Config.Bind(SecCraft, "Your stations by kind", "",
-                "Your own choice of which kinds of station fuel themselves, written like Stations fuel themselves by kind, on top of the server's; a station set on its own panel to run anyway ignores yours, and a kind you turn off also holds for Stations use nearby chests. Empty keeps the server's choice. Needs Stations fuel themselves or Stations use nearby chests. On a server that controls player options, the server's value is used while you are connected."), "");
+                "Your own choice of which kinds of station fuel themselves, written like Stations fuel themselves by kind, on top of the server's. It follows the choice of whichever player's game runs the station, so in multiplayer yours holds for the stations your game runs, whoever built them. A station set on its own panel to run anyway ignores yours, and a kind you turn off also holds for Stations use nearby chests. Empty keeps the server's choice. Needs Stations fuel themselves or Stations use nearby chests. On a server that controls player options, the server's value is used while you are connected."), "");
         }
 
         /// <summary>

@@ -19,7 +19,7 @@ namespace CysaRa
             CysaRa.Content.ChestLock.Key = Config.Bind(SecChests, "Lock chest key", KeyboardShortcut.Empty,
                 "Press it while you look at a built chest you may open to lock it, so stations that fill from chests, companions and the collectors pass it by, and press it again to unlock it. Empty turns it off. Needs Locked chests.");
             CysaRa.Content.DragBuild.Enabled = Bind(SecBuild, "Drag to build", false,
-                "Hold the drag key, press attack on a piece you can place and drag: letting go lays a line or a grid of that piece, each one paid for. Off builds one piece at a time, as in the game. Needs Drag to build key set, as it is empty at first. This is a server setting.");
+                "Hold the drag key, press attack on a piece you can place, other than a crop, ground work, a ship or a cart, and drag: letting go lays a line or a grid of that piece, each one paid for. Off builds one piece at a time, as in the game. Needs Drag to build key set, as it is empty at first. This is a server setting.");
             CysaRa.Content.DragBuild.Most = Range(SecBuild, "Drag to build most pieces", 20, 1, CysaRa.Content.DragBuildMath.Farthest,
                 "The most pieces one drag lays along each side. Needs Drag to build. This is a server setting.");
             // KeyCode.None gives an empty shortcut, so the drag key starts unbound until a

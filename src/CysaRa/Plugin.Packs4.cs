@@ -424,7 +424,7 @@ namespace CysaRa
                 "Players can pick up placed pieces and set them down elsewhere, checked by the server. Needs Grab and glue key set, as it is empty at first. This is a server setting.");
             CysaRa.Content.Glue.Who = Choice(SecBuild, "Grab and glue pieces", CysaRa.Content.Glue.Own,
                 new[] { CysaRa.Content.Glue.Own, CysaRa.Content.Glue.WhereYouBuild, CysaRa.Content.Glue.AdminsOnly },
-                "Which pieces players may move with grab and glue: Your own pieces, Pieces where you may build, or none at all with Admins only. Admins may always move any piece. Needs Grab and glue. This is a server setting.");
+                "Which pieces players may move with grab and glue: Your own pieces, Pieces where you may build, counting only pieces a player built, or none at all with Admins only. Admins may move any piece grab and glue can move, whoever built it. Needs Grab and glue. This is a server setting.");
             CysaRa.Content.Glue.Reach = Range(SecBuild, "Grab and glue reach", 32f, 4f, 64f,
                 "How many metres a piece may be moved in one go, and how far from you it and its new place may be; with Contraptions on, also how near you must be to a contraption to glue a part to it or take one off. Needs Grab and glue. This is a server setting.");
         }

@@ -507,7 +507,7 @@ namespace CysaRa
             HammerRepairsShipsAnywhere = Bind(SecBuild, "Hammer repairs ships anywhere", false,
                 "Ships can be repaired with the hammer anywhere, not only near a workbench. This is a server setting.");
             BoatRepairNeedsWorkbench = Bind(SecBuild, "Boat repair needs workbench", false,
-                "A ship still needs a workbench nearby to be repaired or taken apart, even where building needs no station. Needs Free building or Remove without station. This is a server setting.");
+                "A ship still needs a workbench nearby to be repaired, even where building needs no station; taking one apart still needs none. Needs Free building or Remove without station. This is a server setting.");
             AreaRepairRadius = Bind(SecBuild, "Area repair radius", 0f,
                 "One repair with the hammer, unless you crouch, also mends the damaged pieces within this many metres of you, up to 200, each at a lone repair's cost while your stamina and eitr last, skipping those you could not repair alone for a ward or a missing station. 0 repairs one piece at a time, as the game does, unless Repair connected pieces is on. This is a server setting.");
             BuildCameraAllowed = Bind(SecBuild, "Build camera", false,
@@ -523,7 +523,7 @@ namespace CysaRa
             GroundCollectDelay = Bind(SecBuild, "Ground collect delay", 10f,
                 "How many seconds an item lies on the ground before a chest picks it up (2 to 900), when Chests collect items on the ground is on. This is a server setting.");
             BuildCameraDistance = Bind(SecBuild, "Build camera distance", 0f,
-                "How far, in metres, the build camera may move from your character. 0 sets no limit. Needs Build camera. This is a server setting.");
+                "How far, in metres, the build camera may move from your character (5 to 1000). 0 sets no limit. Needs Build camera. This is a server setting.");
             BuildCameraSpeed = Bind(SecBuild, "Build camera speed", 100f,
                 "The fastest the build camera flies (2 to 100); a faster free camera is slowed to it and a slower one is left as it is. Needs Build camera. This is a server setting.");
             BuildCameraWheelTurns = Own(Config.Bind(SecBuild, "Build camera wheel turns pieces", false,

@@ -626,7 +626,7 @@ namespace CysaRa
         private void BindPackOdinStones()
         {
             CysaRa.Content.OdinStones.Wanted = Config.Bind(SecQoL, "Odin at the spawn stones", true,
-                "Odin the Red stands beside the spawn stones, and using a boss stone or the rune stone near them while holding the game's alternate place key opens his pages. Off leaves the stones as the game has them.");
+                "The first time each character comes within 22 metres of the spawn stones, Odin the Red comes down from the sky beside them, speaks, and leaves again; after that, using a boss stone or the rune stone near them while holding the game's alternate place key opens his pages. Off leaves the stones as the game has them.");
         }
 
         /// <summary>Binds Odin's Alfodr's raven key; it starts unbound.</summary>

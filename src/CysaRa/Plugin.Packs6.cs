@@ -339,7 +339,7 @@ namespace CysaRa
         private void BindPackShipArms()
         {
             CysaRa.Content.ShipArms.Enabled = Bind("10 - Sailing", "Viking ship weapons", false,
-                "Ships from the shipyard can carry weapons: a harpoon on a line that hooks what it hits, a sling that lobs clay pots that burn where they break, and a war horn that spurs every player aboard and the companions following them. Their hits spare tames and players, but a pot that breaks on another ship leaves fires on her deck that burn whoever stands in them, tames and players too. Needs Shipyard, and Sea combat to fire the harpoon and sling. This is a server setting.");
+                "Ships from the shipyard can carry weapons: a harpoon on a line that hooks a creature or another ship it hits within 40 metres, a sling that lobs clay pots that burn where they break, and a war horn that spurs every player aboard and the companions following them. Their hits spare tames and players, but a pot that breaks on another ship leaves fires on her deck that burn whoever stands in them, tames and players too. Needs Shipyard, and Sea combat to fire the harpoon and sling. This is a server setting.");
             CysaRa.Content.ShipArms.ReelKey = Config.Bind("10 - Sailing", "Harpoon reel key", KeyboardShortcut.Empty,
                 "Winds a hooked harpoon line in, or holds it. Empty turns the key off. Needs Viking ship weapons, Shipyard and Sea combat.");
             CysaRa.Content.ShipArms.CutKey = Config.Bind("10 - Sailing", "Harpoon cut key", KeyboardShortcut.Empty,

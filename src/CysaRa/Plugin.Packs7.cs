@@ -233,7 +233,7 @@ namespace CysaRa
         private void BindPackTameAny()
         {
             CysaRa.Content.TameAny.Enabled = Bind(SecWorld, "Tame any creature", false,
-                "Big four legged and flying wild creatures can be tamed with food like a boar, with a taming time that grows with their health. Off: only the game's own tameables. This is a server setting.");
+                "Big four legged and flying wild creatures can be tamed with food like a boar, with a taming time that grows with their health. Bosses, sea serpents and leviathans, and some kinds it leaves alone, such as Ulvs, Morgens, Gjalls, deer and hares, are left out. Off: only the game's own tameables. This is a server setting.");
         }
 
         /// <summary>Binds the tameable deer and hares; the keys are the ones the pilots and Odin's wake list name.</summary>

@@ -934,7 +934,7 @@ namespace CysaRa
         private void BindPackLanternPowers()
         {
             CysaRa.Content.LanternPowers.Enabled = Bind("0 - Features", "Lantern Ring powers", false,
-                "The Lantern Ring casts powers from its slots, each on its own key, spending its charge. Needs Lantern Ring. This is a server setting.");
+                "Meant to let the Lantern Ring cast powers from its slots, each on its own key, spending its charge; nothing binds those keys, so no power can be cast and it has no effect. Needs Lantern Ring. This is a server setting.");
             CysaRa.Content.LanternPowers.CostScale = Range(SecWorld, "Lantern Ring power cost", 1f, 0f, 5f,
                 "How much charge the Lantern Ring's powers cost, as a multiplier. 1 is as made, 0 makes them free. Needs Lantern Ring and Lantern Ring powers. This is a server setting.");
             CysaRa.Content.LanternPowers.DamageScale = Range(SecWorld, "Lantern Ring power damage", 1f, 0f, 5f,
@@ -947,9 +947,9 @@ namespace CysaRa
         private void BindPackLanternTeam()
         {
             CysaRa.Content.LanternTeam.Support = Bind("0 - Features", "Ring support", false,
-                "A Lantern Ring power cast within 12 metres of a friend's lasting power gives their ring three fifths of its cost in charge, at most once every five seconds. Needs Lantern Ring and Lantern Ring powers, and Parties or Guilds unless Ring support reaches is Anyone. This is a server setting.");
+                "Meant to make a Lantern Ring power cast within 12 metres of a friend's lasting power give their ring three fifths of its cost in charge, at most once every five seconds; no power can be cast, as nothing binds the power keys, so it has no effect. Needs Lantern Ring and Lantern Ring powers, and Parties or Guilds unless Ring support reaches is Anyone. This is a server setting.");
             CysaRa.Content.LanternTeam.Team = Bind("0 - Features", "Ring team attacks", false,
-                "Lantern Ring powers cast by different players, friends or not, close together and within a few seconds join into stronger team attacks. Needs Lantern Ring powers and Lantern Ring. This is a server setting.");
+                "Meant to join Lantern Ring powers cast by different players, friends or not, close together and within a few seconds into stronger team attacks; no power can be cast, as nothing binds the power keys, so it has no effect. Needs Lantern Ring powers and Lantern Ring. This is a server setting.");
             CysaRa.Content.LanternTeam.Scope = Choice("0 - Features", "Ring support reaches", "Party or guild", new[] { "Party or guild", "Anyone" },
                 "Who counts as a friend for Ring support: only your party while Parties is on or your guild while Guilds is on, or Anyone. Ring team attacks pair any two players whatever this says. Needs Ring support, Lantern Ring powers and Lantern Ring. This is a server setting.");
         }

@@ -73,7 +73,7 @@ namespace CysaRa
         private void BindPackRingOath()
         {
             CysaRa.Content.RingOath.Enabled = Bind("0 - Features", "Ring oath", false,
-                "At a rune hearth you can swear the ring oath, four lines spoken into your microphone; once sworn, your ring drains less and the blows of its powers do more damage for a while. Needs Lantern Ring, and Proximity voice with your own Voice microphone on to speak the lines. This is a server setting.");
+                "At a rune hearth you can swear the ring oath, four lines spoken into your microphone; once sworn, your ring drains less charge for a while. Needs Lantern Ring, and Proximity voice with your own Voice microphone on to speak the lines. This is a server setting.");
             CysaRa.Content.RingOath.Minutes = Range(SecWorld, "Ring oath minutes", 10f, 1f, 30f,
                 "How many minutes the bond of a sworn ring oath lasts. Needs Ring oath and Lantern Ring, and Proximity voice with Voice microphone on. This is a server setting.");
             CysaRa.Content.RingOath.DrainCut = Range(SecWorld, "Ring oath drain cut", 30f, 0f, 50f,
@@ -112,7 +112,7 @@ namespace CysaRa
         private void BindPackSagaBook()
         {
             CysaRa.Content.SagaBook.Enabled = Bind("0 - Features", "Saga Book", false,
-                "Adds the Saga Book, one panel that reads back the creatures, items, lands, bosses and skills your character has met, and your deeds with Deeds on, and holds the bounties with Bounties on. Off while the Almanac mod is loaded. This is a server setting.");
+                "Adds the Saga Book, one panel that reads back the creatures, items, lands, bosses and skills your character has met, and your deeds with Deeds on, and holds the bounties with Bounties on. This is a server setting.");
             CysaRa.Content.SagaBook.Key = Config.Bind(SecQoL, "Saga Book key", KeyboardShortcut.Empty,
                 "Opens and closes the Saga Book. Empty leaves the book to the boards that open it. Needs Saga Book.");
         }

@@ -400,7 +400,7 @@ namespace CysaRa
             CysaRa.Content.ForgivingHits.Enabled = Bind(SecCombat, "Forgiving hits", false,
                 "Your melee swings also hit a hostile creature another machine runs where it stood a moment ago, so lag does not make you miss. This is a server setting.");
             CysaRa.Content.ForgivingHits.Window = Range(SecCombat, "Forgiving hits window", 0, 0, 250,
-                "How many milliseconds back a swing may look for where its targets were, never further back than your ping. 0 still tries where the network last placed them, but no earlier spot. Needs Forgiving hits. This is a server setting.");
+                "How many milliseconds back a swing may look for where its targets were, never further back than your ping; on the host, whose ping reads 0, the whole window. 0 still tries where the network last placed them, but no earlier spot. Needs Forgiving hits. This is a server setting.");
             CysaRa.Content.ForgivingHits.Margin = Range(SecCombat, "Forgiving hits margin", 0f, 0f, 1f,
                 "How many metres wider a hostile creature another machine runs is taken to be, where it stands or where it stood a moment ago, when your swing would otherwise miss it. 0 widens nothing. Needs Forgiving hits. This is a server setting.");
         }

@@ -143,7 +143,7 @@ namespace CysaRa
             CysaRa.Content.StationTabs.RepairTab = Bind("9 - Crafting and inventory", "Repair tab", false,
                 "Adds a Repair tab at a crafting station's side that lists the worn gear this station can mend, most worn first, and repairs one piece at a click. Off: only the game's own repair. This is a server setting.");
             CysaRa.Content.StationTabs.RecycleTab = Bind("9 - Crafting and inventory", "Recycle tab", false,
-                "Adds a Recycle tab at a crafting station's side: click a row once to arm it and again to break that item back down into materials. Needs Recycling. This is a server setting.");
+                "Adds a Recycle tab at a crafting station's side: click a row once to arm it and again to break that item back down into materials. Needs Recycling, and Recycle return above 0, as it is 0 at first. This is a server setting.");
         }
 
         /// <summary>Binds the production timers; the key is the one the pilots name.</summary>

@@ -884,7 +884,7 @@ namespace CysaRa
             DismissOneCompanion = Bind(SecContent, "Dismiss one companion", false,
                 "Lets you dismiss one companion at a time, the nearest, instead of all together. Needs Companions. This is a server setting.");
             CompanionHealthMultiplier = Bind(SecContent, "Companion health multiplier", 1f,
-                "Multiplies companions' health. 1 is as made. Needs Companions. This is a server setting.");
+                "Multiplies companions' health, as they are hired; ones hired before keep theirs. 1 is as made. Needs Companions. This is a server setting.");
             CompanionLevel = Bind(SecContent, "Companion level", 1,
                 "The level a newly hired companion starts at. 1 is a plain companion with no stars. Not used when Companion keep levels brings back a level kept for that kind of companion. Needs Companions. This is a server setting.");
             CompanionGear = Bind(SecContent, "Companion gear", "",
@@ -1034,7 +1034,7 @@ namespace CysaRa
             HouseChests = Bind(SecChests, "House chests", false,
                 "Chests marked by a sign or name with the kind of things they hold (ore, food, wood and so on) are where quick stack and tidy send those things, and store all too while Chests pass to neighbours is on. Needs Quick stack range above 0 for any chest but the one you have open. This is a server setting.");
             TidyHouseKey = Config.Bind(SecChests, "Tidy house key", KeyboardShortcut.Empty,
-                "The key that takes stray items out of nearby marked chests and puts them in the chests whose sign or name says they belong there, or else in one that already holds them. Needs House chests or Label station. Empty turns the key off.");
+                "The key that takes stray items out of nearby marked chests and puts them in the chests whose sign or name says they belong there, or else in one that already holds them. Needs House chests or Label station, and Quick stack range above 0, as it is 0 at first. Empty turns the key off.");
             ChestsPassToNeighbours = Bind(SecChests, "Chests pass to neighbours", false,
                 "A chest that is full, or that another chest within Quick stack range suits better, passes items on to that chest when you store or quick stack. Needs Quick stack range above 0. This is a server setting.");
             GroundCollectEnabled = Bind(SecChests, "Chests collect items on the ground", false,
@@ -1073,7 +1073,7 @@ namespace CysaRa
             TrashItems = Bind("9 - Crafting and inventory", "Trash items", false,
                 "Lets players destroy the item under the mouse in their open bag by pressing Trash item key twice; worn and favourite items and legendaries are refused. Needs Trash item key set, as it is empty at first. This is a server setting.");
             RecycleReturn = Bind("9 - Crafting and inventory", "Recycle return", 0f,
-                "The share of an item's materials recycling gives back (0 to 1): 0.5 is half. Needs Recycling. This is a server setting.");
+                "The share of an item's materials recycling gives back (0 to 1): 0.5 is half, and 0, as it starts, gives nothing back. Needs Recycling. This is a server setting.");
             RestockAmmoTo = Own(Config.Bind("9 - Crafting and inventory", "Restock ammo to", 0,
                 "How many arrows or bolts restock fills each ammo stack to. 0 fills it to a full stack. Needs Restock key or Storage buttons. On a server that controls player options, the server's value is used while you are connected."), 0);
             RestockOnlyFavourites = Own(Config.Bind("9 - Crafting and inventory", "Restock only favourites", false,
@@ -1083,7 +1083,7 @@ namespace CysaRa
             StorageButtons = Own(Config.Bind("9 - Crafting and inventory", "Storage buttons", false,
                 "Shows store all, restock, tidy and trash as a row of buttons above your bag in the inventory, for clicking instead of keys. On a server that controls player options, the server's value is used while you are connected."), false);
             TrashRecycles = Bind("9 - Crafting and inventory", "Trash recycles", false,
-                "Throwing an item away with the trash button of Storage buttons gives back its materials, as recycling does, instead of destroying it, where it can be recycled. Needs Recycling. This is a server setting.");
+                "Throwing an item away with the trash button of Storage buttons gives back its materials, as recycling does, instead of destroying it, where it can be recycled. Needs Recycling, and Recycle return above 0, as it is 0 at first. This is a server setting.");
             BagRowsBeyondNine = Bind("9 - Crafting and inventory", "Bag rows past 9", 0,
                 "How many more rows, at most 3, pockets, backpacks and Extra inventory rows may give the bag past the game's limit of 9. Rows that still hold items are kept until emptied. This is a server setting.");
             ItemDurabilityLossMultiplier = Bind("9 - Crafting and inventory", "Item durability loss multiplier", 1f,
@@ -1095,7 +1095,7 @@ namespace CysaRa
             QuickStackHotbar = Own(Config.Bind("9 - Crafting and inventory", "Quick-stack takes the hotbar", false,
                 "Quick stack also puts away matching items from your hotbar, the top row of your bag. Needs Quick stack key set, or Quick-stack at home. On a server that controls player options, the server's value is used while you are connected."), false);
             RecyclingEnabled = Bind("9 - Crafting and inventory", "Recycling", false,
-                "Lets you break crafted items back down into part of their materials, with the Recycle item key, the Recycle chest key or, with Recycle tab on, the Recycle tab at a crafting station. Needs one of those keys set, as they are empty at first, or Recycle tab on. This is a server setting.");
+                "Lets you break crafted items back down into part of their materials, with the Recycle item key, the Recycle chest key or, with Recycle tab on, the Recycle tab at a crafting station. Needs one of those keys set, as they are empty at first, or Recycle tab on, and Recycle return above 0, as it is 0 at first. This is a server setting.");
             RestockFoodTo = Own(Config.Bind("9 - Crafting and inventory", "Restock food and meads to", 0,
                 "How many of each food and mead restock fills a stack to. 0 fills it to a full stack. Needs Restock key or Storage buttons. On a server that controls player options, the server's value is used while you are connected."), 0);
         }

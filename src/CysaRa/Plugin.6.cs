@@ -107,7 +107,7 @@ namespace CysaRa
                 "the battery in the power socket. On a ship it needs Rune spray key set, as it is empty at first. You can also build it with the hammer as a standing water mouth next to a " +
                 "Battery Post and use it to spray. The water puts out spreading fire, fires that can be turned off go out like in " +
                 "rain, and a campfire or hearth loses its fuel, but only where you can use the ward. Creatures it hits get wet, " +
-                "which puts out burning, and are pushed back gently without harm. Players and tames are never pushed, nor village folk unless they are your foes. " +
+                "which puts out burning, and your foes are pushed back gently without harm. Players, tames, peaceful animals and village folk that are not your foes are never pushed. " +
                 "Needs Dvergr rune devices and Device batteries on. Off hides the recipe and the piece and the water mouths do " +
                 "nothing, but fitted ones stay on the ship. This is a server setting.");
             // At 8 units a shot, a 120-unit Device Battery gives 15 shots and a 400-unit Big

@@ -944,7 +944,7 @@ namespace CysaRa
             FeederLook = Bind(SecContent, "Feeder look", "Table",
                 "What the companion feeder looks like: Table, Small table or Chest. Needs Companions. This is a server setting.");
             CompanionUnstuck = Bind(SecContent, "Companion unstuck", false,
-                "A companion that has not moved for a while on its way to a feeder or to its work sidesteps to get free. Needs Companions. This is a server setting.");
+                "A companion that has not moved for a while on its way to a feeder or to gathering or building work round its home sidesteps to get free; one on a job from Companion jobs does not. Needs Companions. This is a server setting.");
             CompanionRetreatHealth = Bind(SecContent, "Companion retreat health", 0f,
                 "The share of its health below which a companion backs off from a fight (0 to 1), used where its owner's Companion retreat at is 0. 0 never backs off unless the owner's is set. This is a server setting.");
             CompanionSmartFight = Bind(SecContent, "Companions fight smarter", false,

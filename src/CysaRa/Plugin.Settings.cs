@@ -846,9 +846,9 @@ namespace CysaRa
             LootingOnTamed = Bind(SecCombat, "Looting on tamed", 0f,
                 "How much the Looting chance counts for tame creatures you kill: 1 in full, 0 not at all. Needs Looting skill enabled. This is a server setting.");
             LootingOnWild = Bind(SecCombat, "Looting on wild", 0f,
-                "How much the Looting chance counts for wild creatures you kill: 1 in full, 0 not at all. Needs Looting skill enabled. This is a server setting.");
+                "How much the Looting chance counts for wild creatures you kill that never fight back, such as deer: 1 in full, 0 not at all. Boars, wolves and every other creature that fights count by Looting on humanoids. Needs Looting skill enabled. This is a server setting.");
             LootingOnHumanoids = Bind(SecCombat, "Looting on humanoids", 0f,
-                "How much the Looting chance counts for humanoids you kill, such as Greydwarfs and Fulings: 1 in full, 0 not at all. Needs Looting skill enabled. This is a server setting.");
+                "How much the Looting chance counts for untamed creatures you kill that fight back, wild boars and wolves as much as Greydwarfs and Fulings: 1 in full, 0 not at all. Needs Looting skill enabled. This is a server setting.");
             LootingKnifeBonus = Range(SecCombat, "Looting knife bonus", 0, 0, 200,
                 "Extra chance, in percent, of extra loot when an animal is killed with a knife (0 to 200), added to Looting bonus at 100 and, like it, scaled by the kind's Looting on wild, humanoids or tamed, which are 0 as made. Needs Looting skill enabled. This is a server setting.");
             HuntingSkillEnabled = Bind(SecCombat, "Hunting skill", false,

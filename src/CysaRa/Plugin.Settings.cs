@@ -1012,7 +1012,7 @@ namespace CysaRa
             SmelterChestRange = Range(SecChests, "Smelter chest range", 10f, 5f, 50f,
                 "How far, in metres, a station looks for a chest to put what it makes into, when Smelters fill chests is on, and for the chests it takes fuel and work from and fills, when Stations fuel themselves is on (5 to 50). This is a server setting.");
             SharedChestsEnabled = Bind(SecChests, "Shared chests enabled", false,
-                "Lets players reach into a chest another player is using to take and put things, as far as the chest's ward allows; carts, ships, graves and loot chests are left out. This is a server setting.");
+                "Lets players reach into a chest another player is using to take and put things, as far as the chest's ward allows; carts, ships and graves are left out, and so are the world's loot chests while Loot chests per player is on. This is a server setting.");
             ChestSnapPointsEnabled = Bind(SecChests, "Chest snap points", false,
                 "Gives the game's chests a snap point at each corner, so one chest sits square on top of another. This is a server setting.");
             QuickStackKey = Config.Bind(SecChests, "Quick stack key", KeyboardShortcut.Empty,

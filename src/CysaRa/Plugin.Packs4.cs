@@ -282,7 +282,7 @@ namespace CysaRa
         private void BindPackExtraPieces()
         {
             CysaRa.Content.ExtraPieces.Enabled = Bind(SecBuild, "Extra building pieces", false,
-                "Adds building pieces made from the game's own: darkwood walls, floors and stairs, and flametal pillars tilted at 26, 45 and 67 degrees. This is a server setting.");
+                "Adds building pieces made from the game's own: darkwood walls, floors and stairs, and flametal pillars tilted at about 26, 45 and 63 degrees. This is a server setting.");
         }
 
         /// <summary>Binds the snap points on fence ends beside Extra snap points mode.</summary>

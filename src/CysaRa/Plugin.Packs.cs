@@ -18,7 +18,7 @@ namespace CysaRa
             CysaRa.Content.LootRarity.Rewards = Bind(SecWorld, "Loot rarity rewards", true,
                 "CysaRa's own bosses, sieges and bounties give rarity gear as a reward. Needs Loot rarity. This is a server setting.");
             CysaRa.Content.LootRarity.PlainNames = Bind(SecWorld, "Loot rarity plain names", false,
-                "Bounties name the rarity gear they pay without its tier: the reward line says gear instead of rare gear, and the message names the piece by its plain item name. The piece keeps its tier. Needs Loot rarity, Loot rarity rewards, Bounties and Saga Book. This is a server setting.");
+                "Bounties name the rarity gear they pay without its tier: the reward line says gear instead of Magic or better gear, and the message names the piece by its plain item name. The piece keeps its tier. Needs Loot rarity, Loot rarity rewards, Bounties and Saga Book. This is a server setting.");
             CysaRa.Content.LootRarity.CurseChance = Range(SecWorld, "Loot rarity curse chance", 0, 0, 100,
                 "The chance in a hundred that a rarity piece comes cursed, when found or when its marks are drawn at the enchanting table, a plain piece's first ones too. 0 curses nothing. Needs Loot rarity. This is a server setting.");
             CysaRa.Content.LootRarity.Strength = Range(SecWorld, "Loot rarity strength", 1f, 0f, 5f,

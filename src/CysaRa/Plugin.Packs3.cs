@@ -765,7 +765,7 @@ namespace CysaRa
         private void BindPackCompanionBedRest()
         {
             CysaRa.Content.CompanionBedRest.NeedsBed = Bind(SecContent, "Companions rest in beds", false,
-                "Companions only regenerate by a bed, a stone work marker or a small barracks; away from one they heal only from what they eat. This is a server setting.");
+                "Companions only regenerate by a bed, a stone work marker or a small barracks; away from one they do not regenerate, though what they eat, a healer companion and a level up still heal them. This is a server setting.");
         }
 
         /// <summary>Binds changing a companion's body.</summary>

@@ -125,7 +125,7 @@ namespace CysaRa
         private void BindPackAffixes()
         {
             CysaRa.Content.Affixes.Enabled = Bind("0 - Features", "Creature traits", false,
-                "Creatures can be born with a trait, such as Shielded, Enraged, Reflective or Hardy, that makes them harder to fight. Off: no traits, as in the game. Needs Creature trait chance above 0, or Traits follow stars for creatures with stars. This is a server setting.");
+                "Creatures can be born with a trait, such as Shielded, Enraged, Reflective or Hardy, that makes them harder to fight. Off: no traits, as in the game. Needs Creature trait chance above 0, or Traits follow stars for creatures with stars; a creature a bounty calls up gets one even so. This is a server setting.");
             CysaRa.Content.Affixes.Chance = Range(SecCombat, "Creature trait chance", 0, 0, 100,
                 "The chance in a hundred that a creature is born with a trait. 0 gives none unless Traits follow stars adds its 10 a star; a creature a bounty calls up with Bounties on always gets one. Needs Creature traits. This is a server setting.");
             CysaRa.Content.Affixes.Strength = Range(SecCombat, "Creature trait strength", 1f, 0f, 5f,

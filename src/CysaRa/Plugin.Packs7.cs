@@ -335,7 +335,7 @@ namespace CysaRa
                 "How far, in metres, a following tame keeps behind you. 0 is the game's own distance. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<float>(0f, 30f))), 0f);
             CysaRa.Content.TameSpacing.BigKeepBack = Own(Config.Bind(SecQoL, "Big tames keep their distance", false,
-                "Every tame that follows you keeps back by its own size (its width plus 3 metres), so big ones do not walk into you; in multiplayer, not one another player's game runs. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Every tame that follows you keeps back by its own size (its width plus 3 metres), so big ones do not walk into you; in multiplayer, a tame another player's game runs does not keep back. On a server that controls player options, the server's value is used while you are connected."), false);
         }
 
         /// <summary>Binds the tameable troll; the key is the one the tames pilot waits on ("0 - Features/Troll shoulder ride").</summary>

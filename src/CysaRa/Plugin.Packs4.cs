@@ -936,11 +936,11 @@ namespace CysaRa
             CysaRa.Content.LanternPowers.Enabled = Bind("0 - Features", "Lantern Ring powers", false,
                 "Meant to let the Lantern Ring cast powers from its slots, each on its own key, spending its charge; nothing binds those keys, so no power can be cast and it has no effect. Needs Lantern Ring. This is a server setting.");
             CysaRa.Content.LanternPowers.CostScale = Range(SecWorld, "Lantern Ring power cost", 1f, 0f, 5f,
-                "How much charge the Lantern Ring's powers cost, as a multiplier. 1 is as made, 0 makes them free. Needs Lantern Ring and Lantern Ring powers. This is a server setting.");
+                "How much charge the Lantern Ring's powers cost, as a multiplier. 1 is as made, 0 makes them free. No power can be cast, as nothing binds the power keys, so it has no effect. Needs Lantern Ring and Lantern Ring powers. This is a server setting.");
             CysaRa.Content.LanternPowers.DamageScale = Range(SecWorld, "Lantern Ring power damage", 1f, 0f, 5f,
-                "How hard the Lantern Ring's powers hit and how much their heals mend, as a multiplier. 1 is as made. Needs Lantern Ring and Lantern Ring powers. This is a server setting.");
+                "How hard the Lantern Ring's powers hit and how much their heals mend, as a multiplier. 1 is as made. No power can be cast, as nothing binds the power keys, so it has no effect. Needs Lantern Ring and Lantern Ring powers. This is a server setting.");
             CysaRa.Content.LanternPowers.RestScale = Range(SecWorld, "Lantern Ring power rest", 1f, 0.1f, 5f,
-                "How long the Lantern Ring's powers rest between casts, as a multiplier. 1 is as made. Needs Lantern Ring and Lantern Ring powers. This is a server setting.");
+                "How long the Lantern Ring's powers rest between casts, as a multiplier. 1 is as made. No power can be cast, as nothing binds the power keys, so it has no effect. Needs Lantern Ring and Lantern Ring powers. This is a server setting.");
         }
 
         /// <summary>Binds the Lantern Rings working together; the keys and words are the ones the ring pilots name.</summary>
@@ -951,7 +951,7 @@ namespace CysaRa
             CysaRa.Content.LanternTeam.Team = Bind("0 - Features", "Ring team attacks", false,
                 "Meant to join Lantern Ring powers cast by different players, friends or not, close together and within a few seconds into stronger team attacks; no power can be cast, as nothing binds the power keys, so it has no effect. Needs Lantern Ring powers and Lantern Ring. This is a server setting.");
             CysaRa.Content.LanternTeam.Scope = Choice("0 - Features", "Ring support reaches", "Party or guild", new[] { "Party or guild", "Anyone" },
-                "Who counts as a friend for Ring support: only your party while Parties is on or your guild while Guilds is on, or Anyone. Ring team attacks pair any two players whatever this says. Needs Ring support, Lantern Ring powers and Lantern Ring. This is a server setting.");
+                "Who counts as a friend for Ring support: only your party while Parties is on or your guild while Guilds is on, or Anyone. Ring team attacks pair any two players whatever this says. No power can be cast, as nothing binds the power keys, so it has no effect. Needs Ring support, Lantern Ring powers and Lantern Ring. This is a server setting.");
         }
 
         /// <summary>Binds the leap stones; the key is the one the leap stone pilot and the Odin stones name.</summary>

@@ -520,7 +520,7 @@ namespace CysaRa
         private void BindPackRedOnePowers()
         {
             CysaRa.Content.RedOnePowers.Stages = Bind(SecWorld, "Red One stages", false,
-                "As the Red One loses health he steps up into a second and a third stage, at each of which his weapons hit harder by Red One stage damage step. Needs Red One boss or All CysaRa bosses. This is a server setting.");
+                "As the Red One loses health he steps up into a second and a third stage, at each of which his weapons' damage is multiplied by Red One stage damage step; at its default of 1 they hit no harder. Needs Red One boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.RedOnePowers.SecondPhase = Range(SecWorld, "Red One second stage health", 65, 5, 95,
                 "The health, in percent, at which the Red One steps up to his second stage. Needs Red One boss or All CysaRa bosses, and Red One stages or Cinematic boss fights. This is a server setting.");
             CysaRa.Content.RedOnePowers.ThirdPhase = Range(SecWorld, "Red One third stage health", 30, 5, 95,

@@ -501,7 +501,7 @@ namespace CysaRa
             BuildRangeMultiplier = Bind(SecBuild, "Build range multiplier", 1f,
                 "Multiplies how far from you pieces can be placed. 1 is the game's own. This is a server setting.");
             WorldGridOnGround = Own(Config.Bind(SecBuild, "World grid on ground", false,
-                "The world grid lies on the ground for every piece, not only for ground pieces and crops. Needs World grid enabled, with the grid shown by the World grid key. On a server that controls player options, the server's value is used while you are connected."), false);
+                "The world grid lies on the ground for every piece, not only for ground pieces and crops. Needs World grid enabled, with the grid shown by the World grid key, which is empty at first, or by its button on Radial menu page. On a server that controls player options, the server's value is used while you are connected."), false);
             OreSupportKey = Config.Bind(SecBuild, "Ore support key", KeyboardShortcut.Empty,
                 "The key that shows or hides how ore deposits are held up, when Show ore support is on. Empty turns the key off.");
             HammerRepairsShipsAnywhere = Bind(SecBuild, "Hammer repairs ships anywhere", false,

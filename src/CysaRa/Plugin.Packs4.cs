@@ -766,7 +766,7 @@ namespace CysaRa
             CysaRa.Content.HuntingTracks.Tracks = Bind(SecCombat, "Hunting tracks on the minimap", false,
                 "The nearest wild prey is marked on the minimap with its name and distance, one to three of them and further out as your Hunting rank grows. Needs Hunting skill. This is a server setting.");
             CysaRa.Content.HuntingTracks.PreyYield = Bind(SecCombat, "Hunting more meat from starred prey", false,
-                "Starred prey you kill drops more of everything that stacks, meat, hides and trophies alike, as your Hunting rank grows; in multiplayer, not prey another player's game runs. Needs Hunting skill. This is a server setting.");
+                "Starred prey you kill drops more of everything that stacks, meat, hides and trophies alike, as your Hunting rank grows; in multiplayer, prey another player's game runs drops no more. Needs Hunting skill. This is a server setting.");
         }
 
         /// <summary>

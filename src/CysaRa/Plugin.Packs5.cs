@@ -257,7 +257,7 @@ namespace CysaRa
         private void BindPackLootTonic()
         {
             CysaRa.Content.LootTonic.Enabled = Bind(SecCraft, "Hunting tonic", false,
-                "Adds the hunting tonic, brewed at the herb table: while it is on you, each drop of an untamed creature you kill comes half again as large, and at least one more; in multiplayer, not from a creature another player's game runs. Needs Herbalist skill. This is a server setting.");
+                "Adds the hunting tonic, brewed at the herb table: while it is on you, each drop of an untamed creature you kill comes half again as large, and at least one more; in multiplayer, a creature another player's game runs drops no more. Needs Herbalist skill. This is a server setting.");
         }
 
         /// <summary>Binds the woodcutting skill; the key is the one HookGate names.</summary>

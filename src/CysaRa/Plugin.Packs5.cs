@@ -664,7 +664,7 @@ namespace CysaRa
         private void BindPackOldPlaces()
         {
             CysaRa.Content.OldPlaces.Enabled = Bind(SecWorld, "New places in old worlds", false,
-                "Place kinds CysaRa adds are put into a world made without them: registered in land nobody has walked, and set down in explored land once nobody is near, keeping their spacing. The villages of the later lands go only into new land unless Villages in every biome in explored land is on. Places already standing are left alone. This is a server setting.");
+                "The villages, boss altars, Red One shrine and undersea places CysaRa adds are put into a world made without them: registered in land nobody has walked, and set down in explored land once nobody is near, keeping their spacing. The villages of the later lands go only into new land unless Villages in every biome in explored land is on. Places already standing are left alone. This is a server setting.");
         }
 
         /// <summary>Binds the seeding of old worlds when they are hosted.</summary>

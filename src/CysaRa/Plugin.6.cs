@@ -243,7 +243,7 @@ namespace CysaRa
                 "second while you steer. The Svifsteinn is a hover stone that holds the contraption 1.5 m over the ground for 1 unit " +
                 "a second, but only near the ground, so it is no balloon. The Jafnsteinn is a level stone that calms pitch and roll " +
                 "on any contraption, in the air too, for 0.2 units a second. The Fylgivagn is a homing crate that makes the " +
-                "contraption follow whoever glued it and stop 4 m away, for half a unit a second. The sled runner is a low friction " +
+                "contraption follow the player who made it and stop 4 m away, for half a unit a second. The sled runner is a low friction " +
                 "floor, so a contraption slides along on one or two runners, and the big Hvel is a wheel 1.6 times the size of the " +
                 "small one. Needs Grab and glue, Contraptions, Dvergr rune devices and Device batteries on. Off hides the parts from the hammer, " +
                 "and the four stones already glued on do nothing, though glued runners still slide and a glued Hvel still rolls. This is a server setting.");
@@ -270,8 +270,8 @@ namespace CysaRa
             RuneRest.Heads = Bind("0 - Features", "Rune construct heads", false,
                 "Adds the Smidshofud, a stone construct head built with the hammer at a workbench once Bonemass is dead, for 8 " +
                 "stone, 4 copper and 2 Surtling cores. Glue it onto a contraption that has a Device Battery in its cradle and start " +
-                "the contraption: it rolls or drifts after whoever glued it, keeps about 3 m back, and goes after the nearest monster within 12 m " +
-                "of you, giving it a light knock of 15 blunt every 2 seconds. It carries a hold of 10 slots, as much as a wood chest: hold " +
+                "the contraption: it rolls or drifts after the player who made the contraption, keeps about 3 m back, and goes after the nearest monster within 12 m " +
+                "of that player, giving it a light knock of 15 blunt every 2 seconds. It carries a hold of 10 slots, as much as a wood chest: hold " +
                 "the alternate place key and press use on the contraption to open it. Only a Device Battery powers it, never a ring. It never " +
                 "touches players or tames, and it stops when the battery runs dry. It burns 1 unit a second while it follows. " +
                 "Taking the head off spills the hold onto the ground. Needs Contraptions, Grab and glue, Dvergr rune devices and Device batteries on. This is a server setting.");

@@ -30,7 +30,7 @@ namespace CysaRa
         private void BindSettingsQualityOfLife()
         {
             StackSizeMultiplier = Bind(SecQoL, "Stack size multiplier", 1f,
-                "Multiplies how many of an item fit in one stack. 1 is the game's own. This is a server setting.");
+                "Multiplies how many of an item that stacks, or of a mead base, fit in one stack; items that hold one to a slot stay at one. 1 is the game's own. This is a server setting.");
             HornCallsThemOver = Bind(SecQoL, "Horn calls them over", false,
                 "Sounding a companion horn, unless you crouch, also calls your companions over to you. Needs Companions. This is a server setting.");
             HornLeavesStayers = Bind(SecQoL, "Horn leaves stayers", false,

@@ -846,9 +846,9 @@ namespace CysaRa
             LootingOnTamed = Bind(SecCombat, "Looting on tamed", 0f,
                 "How much the Looting chance counts for tame creatures you kill: 1 in full, 0 not at all. Needs Looting skill enabled. This is a server setting.");
             LootingOnWild = Bind(SecCombat, "Looting on wild", 0f,
-                "How much the Looting chance counts for wild creatures you kill that never fight back, such as deer: 1 in full, 0 not at all. Boars, wolves and every other creature that fights count by Looting on humanoids. Needs Looting skill enabled. This is a server setting.");
+                "How much the Looting chance counts for untamed creatures you kill that are not humanoids: 1 in full, 0 not at all. Needs Looting skill enabled. This is a server setting.");
             LootingOnHumanoids = Bind(SecCombat, "Looting on humanoids", 0f,
-                "How much the Looting chance counts for untamed creatures you kill that fight back, wild boars and wolves as much as Greydwarfs and Fulings: 1 in full, 0 not at all. Needs Looting skill enabled. This is a server setting.");
+                "How much the Looting chance counts for untamed humanoids you kill, such as Greydwarfs and Fulings: 1 in full, 0 not at all. Needs Looting skill enabled. This is a server setting.");
             LootingKnifeBonus = Range(SecCombat, "Looting knife bonus", 0, 0, 200,
                 "Extra chance, in percent, of extra loot when an animal is killed with a knife (0 to 200), added to Looting bonus at 100 and, like it, scaled by the kind's Looting on wild, humanoids or tamed, which are 0 as made. Needs Looting skill enabled. This is a server setting.");
             HuntingSkillEnabled = Bind(SecCombat, "Hunting skill", false,
@@ -1006,7 +1006,7 @@ namespace CysaRa
             CartSize = Bind(SecChests, "Cart size", "",
                 "The cart's cargo space, as columns x rows: columns only ever widen it, up to 8, and rows go from 1 to 20. Empty is the game's own. This is a server setting.");
             QuickStackRange = Bind(SecChests, "Quick stack range", 0f,
-                "How far, in metres, quick stack, restock and tidy look for chests around you, and, with Chests pass to neighbours on, how far a chest passes items on to its neighbours. This is a server setting.");
+                "How far, in metres, quick stack, restock and tidy look for chests around you, and, with Chests pass to neighbours on, how far a chest passes items on to its neighbours. At 0, as it starts, they reach no chest around you. This is a server setting.");
             SmeltersFillChests = Bind(SecChests, "Smelters fill chests", false,
                 "What smelters, kilns and other stations make goes into a chest nearby instead of dropping on the ground. This is a server setting.");
             SmelterChestRange = Range(SecChests, "Smelter chest range", 10f, 5f, 50f,

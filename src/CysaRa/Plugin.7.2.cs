@@ -231,7 +231,7 @@ namespace CysaRa
             // Autobuild and the other windows that build from chests use the same list, and an
             // empty list takes anything.
             CraftPullRules.NeverTakes = Bind(SecChests, "Crafting never takes", "",
-                "Things Craft from nearby chests never takes from the chests around you, with commas between. Write an item's name as the game shows it or its prefab name, a kind word from House chests signs like Food, Meads, Seeds, Trophies or Valuables, or a kind of chest, like piece_chest_private or Cart, to leave that chest out. Put ! in front of a name to let that one through, like Food, !Honey. Autobuild, construction sites, plans and the other CysaRa windows that build from chests follow the same list. Empty takes anything. This is a server setting.");
+                "Things Craft from nearby chests never takes from the chests around you, with commas between. Write an item's name as the game shows it or its prefab name, a kind word from House chests signs like Food, Meads, Seeds, Trophies or Valuables, or a kind of chest, like piece_chest_private or Cart, to leave that chest out. Put ! in front of a name to let that one through, like Food, !Honey. Autobuild, construction sites, plans and the other CysaRa windows that build from chests follow the same list. A crafting cart's hold is not held to it: crafting takes anything from that hold. Empty takes anything. This is a server setting.");
             // This needs Locked chests on. It only affects building, crafting and repairing from
             // nearby chests. Players still open locked chests as before.
             CraftPullRules.LockedKeepOut = Bind(SecChests, "Locked chests keep crafting out", false,

@@ -247,7 +247,7 @@ namespace CysaRa
             CysaRa.Content.EquipmentSlots.RefillFromBag = Own(Config.Bind(Packs4Inventory, "Refill slots from the bag", false,
                 "A stack used up from a food, ammo or quick slot is filled again from a matching stack in your bag. Needs Equipment and quick slots and Equipment and quick slots allowed." + Packs4OptionNote), false);
             CysaRa.Content.EquipmentSlots.QuickSwapBack = Own(Config.Bind(Packs4Inventory, "Quick slots swap back", false,
-                "Using a quick slot again to put away a weapon or tool drawn from it puts back what you held before. Needs Equipment and quick slots allowed and Equipment and quick slots, and a Quick slot key set, as they are empty at first, or Radial menu page on for its quick slot buttons." + Packs4OptionNote), false);
+                "Using a quick slot again to put away a weapon or tool drawn from it puts back what you held before. Needs Equipment and quick slots allowed, Equipment and quick slots and Quick slots at 1 or more, and a Quick slot key set, as they are empty at first, or Radial menu page on for its quick slot buttons." + Packs4OptionNote), false);
             CysaRa.Content.EquipmentSlots.UnlockAsYouProgress = Bind(Packs4Inventory, "Slots unlock as you progress", false,
                 "The extra equipment slots stay shut until the boss each one waits for has fallen. Off: every slot is open from the start. Needs Equipment and quick slots allowed and Equipment and quick slots. This is a server setting.");
             CysaRa.Content.EquipmentSlots.Quick1Key = Config.Bind(Packs4Inventory, "Quick slot 1 key", KeyboardShortcut.Empty,

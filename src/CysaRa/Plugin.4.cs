@@ -79,7 +79,7 @@ namespace CysaRa
             // Percent per boss beaten, from 0 to 50, applied on top of the room counts above. 0
             // turns it off.
             CysaRa.Content.DungeonRooms.GrowthPerBoss = Range(SecWorld, "Dungeons grow with each boss", 0, 0, 50,
-                "Dungeons generated after a boss falls come out bigger, by this many percent for every boss the world has beaten, on top of the room numbers above. So an early crypt stays small and one you find after Moder is a real delve. Only ground generated after the kill counts, and what is already there stays as it is. 0 turns it off. This is a server setting.");
+                "Dungeons generated after a boss falls come out bigger, by this many percent for each of the game's own bosses the world has beaten, on top of the room numbers above. So an early crypt stays small and one you find after Moder is a real delve. Only ground generated after the kill counts, and what is already there stays as it is. 0 turns it off. This is a server setting.");
             // Material words and prefab names go in one comma list. Waterproofed pieces are spared
             // whatever the list holds, and empty spares nothing more.
             CysaRa.Content.Waterproofing.RainSpares = Bind(SecBuild, "Rain spares these pieces", "",
@@ -143,7 +143,7 @@ namespace CysaRa
             // Allows one extra star per boss beaten, never past either limit. With Most creature
             // stars at 6 and two bosses down, creatures stop at 4.
             Content.StarLevels.FollowBosses = Bind(SecCombat, "Stars follow bosses beaten", false,
-                "Stars past two only open up as the world beats bosses: one more star allowed for every boss down, never past Most creature stars or the biome's own limit. A fresh world plays like the game, and the wilds get meaner as you go. Off lets the limits apply from day one. This is a server setting.");
+                "Stars past two only open up as the world beats bosses: one more star allowed for each of the game's own bosses down, never past Most creature stars or the biome's own limit. A fresh world plays like the game, and the wilds get meaner as you go. Off lets the limits apply from day one. Needs Most creature stars above 2 or Most stars by biome set, as Most creature stars is 2 at first. This is a server setting.");
             // Growth for each star past two. At 0.1 a four star creature is 1 + 2 × 0.1 = 1.2
             // times the size of a two star one. The text caps size at two and a half times, which
             // 0.5 reaches at five stars.

@@ -482,7 +482,7 @@ namespace CysaRa
             CysaRa.Content.Sieges.Length = Range(SecCombat, "Siege length", 1f, 0.25f, 5f,
                 "How long the fighting part of a raid lasts, as a multiplier; the warning before it stays as it is. 1 is the game's own. Needs Upgraded sieges. This is a server setting.");
             CysaRa.Content.Sieges.GrowWithWorld = Bind(SecCombat, "Sieges grow with the world", false,
-                "Raids grow in strength and length by 12 percent for every boss the world has beaten. Needs Upgraded sieges. This is a server setting.");
+                "Raids grow in strength and length by 12 percent for each of the game's own bosses the world has beaten; CysaRa's bosses do not count. Needs Upgraded sieges. This is a server setting.");
             CysaRa.Content.Sieges.CheckMinutes = Range(SecCombat, "Siege check minutes", 0, 0, 240,
                 "Every this many minutes the game rolls whether a raid comes. 0 keeps the game's own interval. Needs Upgraded sieges. This is a server setting.");
             CysaRa.Content.Sieges.Chance = Range(SecCombat, "Siege chance", 1f, 0f, 5f,
@@ -698,9 +698,9 @@ namespace CysaRa
         private void BindPackSpellMarks()
         {
             CysaRa.Content.SpellMarks.Enabled = Bind(SecWorld, "Spell marks", false,
-                "Ember, Frost, Fracture, Thunder and Rootbinder marks on the weapon you strike with can follow its blow with the matching staff's burst, as often as Spell mark chance says (at 0, as it starts, never), and a Ward mark you wear raises a shield around you when one blow at you comes to Ward mark blow percent of your health or more. The marks are set with focus runes at the enchanting table. Needs Loot rarity and Enchanting. This is a server setting.");
+                "Ember, Frost, Fracture, Thunder and Rootbinder marks on the weapon you strike with can follow its blow with the matching staff's burst, as often as Spell mark chance says (at 0, as it starts, never), and a Ward mark you wear raises a shield around you when one blow at you comes to Ward mark blow percent of your health or more. The marks are set with focus runes at the enchanting table. Needs Loot rarity, Enchanting and Focus runes. This is a server setting.");
             CysaRa.Content.SpellMarks.Chance = Range(SecWorld, "Spell mark chance", 0, 0, 100,
-                "The chance in a hundred that a blow with a weapon bearing an Ember, Frost, Fracture, Thunder or Rootbinder mark casts its burst; a Ward mark's shield does not roll it. 0 casts no bursts. Needs Spell marks and Loot rarity. This is a server setting.");
+                "The chance in a hundred that a blow with a weapon bearing an Ember, Frost, Fracture, Thunder or Rootbinder mark casts its burst; a Ward mark's shield does not roll it. 0 casts no bursts. Needs Spell marks, Loot rarity, Enchanting and Focus runes. This is a server setting.");
             CysaRa.Content.SpellMarks.Bite = Range(SecWorld, "Spell mark burst strength", 0.5f, 0.05f, 2f,
                 "How much damage a spell mark's burst deals, as a share of the mark's strength: 0.5 is half. Needs Spell marks, Loot rarity and Spell mark chance above 0. This is a server setting.");
             CysaRa.Content.SpellMarks.Rest = Range(SecWorld, "Spell mark rest seconds", 6f, 0.5f, 60f,

@@ -152,7 +152,7 @@ namespace CysaRa
             // The default is 12 metres, with 6 and 20 as the bounds. This and the other Range
             // entries keep their default inside their own bounds.
             RuneDevices.LeapHeight = Range(SecPlayer, "Leapshield height", 12f, 6f, 20f,
-                "How high, in metres, one Leapshield jump throws you. Needs Dvergr rune devices on. This is a server setting.");
+                "How high, in metres, one Leapshield jump throws you. Needs Dvergr rune devices on and Leapshield key set, as it is empty at first. This is a server setting.");
             // Unlike the sailing keys, this shortcut sits in SecPlayer next to the height it
             // belongs to.
             RuneDevices.LeapKey = Config.Bind(SecPlayer, "Leapshield key", KeyboardShortcut.Empty,

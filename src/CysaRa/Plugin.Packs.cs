@@ -60,7 +60,7 @@ namespace CysaRa
             CysaRa.Content.Village.Purse = Range(SecWorld, "Village trader purse", 1000, 0, 100000,
                 "How many coins the village trader's purse is filled up to at each restock, half of that at a time. It pays for what the trader buys from players and for errands; what players spend there is added to it, past this, until the next restock. Needs Village. This is a server setting.");
             CysaRa.Content.Village.StandingPrices = Bind(SecWorld, "Village prices follow standing", false,
-                "Village buying and selling prices follow your standing with the Hearthguard, and trade, the village board's bounties and errands shut to those whose standing is -50 or lower. Needs Village. This is a server setting.");
+                "Village buying and selling prices follow your standing with the Hearthguard, and trade, the village board's bounties and errands shut to those whose standing is -50 or lower. Needs Village, NPC factions and Faction fame, as standing moves only with them. This is a server setting.");
             CysaRa.Content.Village.NearTheStart = Bind(SecWorld, "Village near the start", false,
                 "Places a village near the start of a new world, or of an older one with New places in old worlds on. Needs Village. This is a server setting.");
             CysaRa.Content.VillageLife.Growth = Bind(SecWorld, "Village growth", false,

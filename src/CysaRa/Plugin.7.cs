@@ -201,11 +201,11 @@ namespace CysaRa
             // The description promises a preview, a confirm and a backup before any world change,
             // so this toggle gates destructive admin commands.
             Content.WorldTools.Enabled = Bind(SecWorld, "World tools", false,
-                "Gives admins tools to repair the world from the F5 console and the World tools buttons in the admin panel. "
+                "Gives admins tools to repair the world from the F5 console. "
                 + "cysara world count shows what is around you, find lists where a thing is, remove takes a "
                 + "thing away in a radius or your zone, reset makes your zone fresh again, and places sets "
                 + "dungeons and camps down again. Graves always stay; player builds, tames and owned items are kept "
-                + "unless you add builds. Anything that changes the world shows a preview first and needs "
+                + "unless you add builds. Remove, reset and places show a preview first and need "
                 + "cysara world confirm, and unless you add nobackup the world is saved with a backup right before. cysara "
                 + "world undo puts back what the last remove took. Admins only. This is a server setting.");
             // This watch is separate from World tools. The description lets fix, confirm and undo

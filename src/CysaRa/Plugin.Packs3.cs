@@ -491,7 +491,7 @@ namespace CysaRa
         private void BindPackBowCraft()
         {
             CysaRa.Content.BowCraft.DrawSpeed = Range(SecCombat, "Bow draw speed multiplier", 1f, 0.25f, 4f,
-                "Multiplies how fast you draw a bow. 1 is the game's own. This is a server setting.");
+                "Multiplies how fast you draw a bow; below 1 a part-drawn bow counts as less drawn, but the full draw still comes at the game's own time. 1 is the game's own. This is a server setting.");
             CysaRa.Content.BowCraft.DrawStamina = Range(SecCombat, "Bow draw stamina multiplier", 1f, 0f, 3f,
                 "Multiplies the stamina drawing a bow costs. 1 is the game's own. This is a server setting.");
             CysaRa.Content.BowCraft.ReloadSpeed = Range(SecCombat, "Crossbow reload speed multiplier", 1f, 0.25f, 4f,

@@ -451,11 +451,11 @@ namespace CysaRa
         private void BindPackBossRewards()
         {
             CysaRa.Content.BossRewards.Trophies = Bind(SecWorld, "Boss trophies", false,
-                "Mosskin, Vordr, Gravejarl, Ulfarr, Bokr, Thogn and the Red One leave one trophy for every living player within 60 metres of the kill, in place of their own trophy drop. This is a server setting.");
+                "Mosskin, Vordr, Gravejarl, Ulfarr, Bokr, Thogn, the Red One and Hraevengr leave one trophy for every living player within 60 metres of the kill, in place of their own trophy drop. This is a server setting.");
             CysaRa.Content.BossRewards.Powers = Bind(SecWorld, "Boss trophy powers", false,
                 "The trophies of the mod's bosses, Auðúlfr's and the Hallow King's aside, each carry a timed power, taken like a Forsaken power from an item stand a player built with the trophy on it; the game's bosses' trophies do that only with Forsaken power stands on. This is a server setting.");
             CysaRa.Content.BossRewards.Marks = Bind(SecWorld, "Boss marks", false,
-                "Mosskin, Vordr, Gravejarl, Ulfarr, Bokr, Thogn and the Red One each give every player within 60 metres of their fall a lasting mark, kept by the server for each world, and the marks add up to a small bonus. This is a server setting.");
+                "Mosskin, Vordr, Gravejarl, Ulfarr, Bokr, Thogn, the Red One and Hraevengr each give every player within 60 metres of their fall a lasting mark, kept by the server for each world, and the marks add up to a small bonus. This is a server setting.");
             CysaRa.Content.BossRewards.GameMarks = Bind(SecWorld, "Boss marks from the game's bosses", false,
                 "Eikthyr, the Elder, Bonemass, Moder and Yagluth give boss marks too; the Queen and Fader do not. Needs Boss marks. This is a server setting.");
         }

@@ -499,7 +499,7 @@ namespace CysaRa
             CysaRa.Content.GreatTree.PerBoss = Range(SecWorld, "Great tree points per boss", 10, 0, 50,
                 "How many great tree points each of the game's bosses beaten gives. Needs Upgrade tree and Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.PerMidgardBoss = Range(SecWorld, "Great tree points per CysaRa boss", 3, 0, 20,
-                "How many great tree points Mosskin, Vordr, Gravejarl, Ulfarr, Bokr, Thogn and the Red One each give every character within 60 metres of their fall, each boss once for each character. Needs Upgrade tree and Great tree. This is a server setting.");
+                "How many great tree points Mosskin, Vordr, Gravejarl, Ulfarr, Bokr, Thogn, the Red One and Hraevengr each give every character within 60 metres of their fall, each boss once for each character. Needs Upgrade tree and Great tree. This is a server setting.");
             CysaRa.Content.GreatTree.DeedsPerPoint = Range(SecWorld, "Great tree deeds per point", 2, 0, 50,
                 "How many deeds earn one great tree point. 0 gives no points for deeds. Needs Upgrade tree, Great tree, Deeds and Saga Book. This is a server setting.");
             CysaRa.Content.GreatTree.FloorsPerPoint = Range(SecWorld, "Great tree tower floors per point", 10, 0, 100,

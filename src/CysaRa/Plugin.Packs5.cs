@@ -748,7 +748,7 @@ namespace CysaRa
         private void BindPackPieceChoice()
         {
             CysaRa.Content.PieceChoice.LeftOut = Bind(SecBuild, CysaRa.Content.PieceChoice.Key, "",
-                "CysaRa's building pieces, by prefab or shown name and separated by commas, that are taken off the build menus. Only some can be: portals, roof, rune and contraption pieces, mooring posts, Yule pieces and the like; its crafting stations, doors and lanterns stay in whatever is named. Empty leaves every piece in. This is a server setting.");
+                "CysaRa's building pieces, by prefab or shown name and separated by commas, that are taken off the build menus. Only some can be: portals, roof and contraption pieces, rune pieces but the Rune lamp and the Hitching stake, mooring posts, Yule pieces (the Yule lantern too) and the like; its crafting stations, doors and other lanterns stay in whatever is named. Empty leaves every piece in. This is a server setting.");
         }
 
         /// <summary>

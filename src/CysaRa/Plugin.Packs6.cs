@@ -291,7 +291,7 @@ namespace CysaRa
             CysaRa.Content.SettlementSiege.AshenShare = Range(SecCombat, "Villages that start ashen", 0, 0, 100,
                 "How many villages of the later lands in a hundred may start held by the Ashen, to be taken back by assault; each kind of them takes its own share of it, from three in ten to all. 0 starts none so. Needs Settlement assaults, Village oaths, Upgraded sieges, Village, NPC factions and Villages in every biome. This is a server setting.");
             CysaRa.Content.SettlementSiege.Raids = Bind(SecCombat, "Village raids", false,
-                "Raiders can fall on a village the Hearthguard hold while a player not sworn to the raiders is near, at the odds of Village raid chance. Needs Village, NPC factions and Upgraded sieges. This is a server setting.");
+                "Raiders can fall on a village the Hearthguard hold while a player not sworn to the raiders is near, at the odds of Village raid chance. Needs Village, NPC factions, Upgraded sieges and Village raid chance above 0, as it is 0 at first. This is a server setting.");
             CysaRa.Content.SettlementSiege.RaidChance = Range(SecCombat, "Village raid chance", 0, 0, 100,
                 "The chance in a hundred, rolled at most once a day for each village the first clan holds, that it is raided while a defender is near; a running war's raids come at no less than even odds. 0 raids none but those. The daily roll needs Village raids, Village, NPC factions and Upgraded sieges. This is a server setting.");
         }

@@ -818,7 +818,7 @@ namespace CysaRa
                 "What your fighting companions should take on: only what goes for you and them, or anything close to you. The choice is kept on your companions but nothing acts on it, so it has no effect. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueList<string>(CysaRa.Content.CompanionPrefs.FightChoices))), CysaRa.Content.CompanionPrefs.FightChoices[0]);
             CysaRa.Content.CompanionPrefs.EatChoice = Own(Config.Bind(SecContent, "Companion meals", CysaRa.Content.CompanionPrefs.EatChoices[0], new ConfigDescription(
-                "When your companions go to a feeder to eat: when they are hurt or have no meal in them, or whenever a meal is missing or half gone, to keep them fed. On a server that controls player options, the server's value is used while you are connected.",
+                "When your companions go to a feeder to eat: when they have no meal in them, or when they are hurt and a meal is missing or half gone; or whenever a meal is missing or half gone, to keep them fed. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueList<string>(CysaRa.Content.CompanionPrefs.EatChoices))), CysaRa.Content.CompanionPrefs.EatChoices[0]);
             CysaRa.Content.CompanionPrefs.SleepAtNight = Own(Config.Bind(SecContent, "Companions sleep at night", false,
                 "Meant to have your companions sleep at night; the choice is kept on your companions but nothing acts on it, so it has no effect. On a server that controls player options, the server's value is used while you are connected."), false);

@@ -333,7 +333,7 @@ namespace CysaRa
         private void BindPackBokrPowers()
         {
             CysaRa.Content.BokrPowers.Stages = Bind(SecWorld, "Bokr stages", false,
-                "As Bokr loses health he steps into a second and a third stage, and his own blows land harder in each. Off, he fights the same to the end. Needs Bokr boss or All CysaRa bosses. This is a server setting.");
+                "As Bokr loses health he steps into a second and a third stage, and his own blows land harder in each. Off, he fights the same to the end, but for the stages Cinematic boss fights gives him. Needs Bokr boss or All CysaRa bosses. This is a server setting.");
             CysaRa.Content.BokrPowers.SecondPhase = Range(SecWorld, "Bokr second stage health", 60, 5, 95,
                 "The health, in percent, at which Bokr steps into his second stage. Needs Bokr boss or All CysaRa bosses, and Bokr stages or Cinematic boss fights. This is a server setting.");
             CysaRa.Content.BokrPowers.ThirdPhase = Range(SecWorld, "Bokr third stage health", 30, 5, 95,

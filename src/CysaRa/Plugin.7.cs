@@ -357,7 +357,7 @@ namespace CysaRa
             // swing lands at nine tenths, about 76. The last stage lands near 112, about 1.32
             // times 85.
             Content.Audulfr.Damage = Range(SecWorld, "Audulfr damage", 85f, 1f, 2000f,
-                "How hard one thrust of Auðúlfr's sceptre lands, before your armour. Every blow he lands himself is "
+                "How hard one thrust of Auðúlfr's sceptre lands, before your armour. Every blow he lands himself but his great move (Cinematic boss super moves) is "
                 + "worked out from this one number. With Audulfr stages on, each gold coin of his hail (Audulfr gold hail) lands at a little over half of "
                 + "it, his charge down the road (Audulfr road charge) at about a third more, and Úlfbrandr, the sword he draws from his "
                 + "second stage, at nine tenths of a thrust, mostly slash with a little spirit, and "

@@ -586,7 +586,7 @@ namespace CysaRa
             CysaRa.Content.SkillTuning.RanchingYield = Range(SecPlayer, "Ranching skill yield strength", 1f, 0f, 3f,
                 "How strong the Ranching skill's bigger yield is: at skill 100 and 1, tamed animals you kill drop half as much again of each stacking item. 1 is as made, 0 turns it off, 3 is the most. Needs Ranching skill. This is a server setting.");
             CysaRa.Content.SkillTuning.RanchingPantry = Range(SecPlayer, "Ranching skill pantry strength", 1f, 0f, 3f,
-                "How strong the Ranching skill's pantry reach is: at skill 100 and 1, tames look for food in chests and feeders half again as far away. Needs Ranching skill, and Tames eat from nearby chests or Tame pen pieces. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "How strong the Ranching skill's pantry reach is: at skill 100 and 1, tames look for food in chests half again as far away, and in feeders as far as that only where it passes Feeder range. Needs Ranching skill, and Tames eat from nearby chests or Tame pen pieces. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.RanchingBreeding = Range(SecPlayer, "Ranching skill breeding strength", 1f, 0f, 3f,
                 "How strong the Ranching skill's breeding is: at skill 100 and 1, animals near you breed until there are four more of them than the game's limit. 1 is as made, 0 turns it off, 3 is the most. Needs Ranching skill. This is a server setting.");
             CysaRa.Content.SkillTuning.RanchingTames = Range(SecPlayer, "Ranching skill tame growth strength", 1f, 0f, 3f,

@@ -968,11 +968,11 @@ namespace CysaRa
         private void BindPackLegendCaches()
         {
             CysaRa.Content.LegendCaches.Enabled = Bind(SecWorld, "Legendary caches", false,
-                "Meant to lay a legendary with a home in the world in a cache near it, a chest guarded by that land's own creatures, but nothing lays the caches; all it does is stop world chests and creatures other than bosses from rolling legendaries, so while it is on legendaries come only from bosses. Needs Supporter legendaries in loot. This is a server setting.");
+                "A legendary with a home in the world can lie in a cache near it, a chest guarded by that land's own creatures, which gives each player the legendary once; while it is on, world chests and creatures other than bosses roll no legendaries. Needs Supporter legendaries in loot. This is a server setting.");
             CysaRa.Content.LegendCaches.MoveDays = Range(SecWorld, "Legendary caches move after days", 5, 1, 100,
-                "How many days a legendary cache would stand before it is moved. Nothing lays the caches, so it has no effect. Needs Legendary caches and Supporter legendaries in loot. This is a server setting.");
+                "How many days a legendary cache stands before it is taken up and laid somewhere else. Needs Legendary caches and Supporter legendaries in loot. This is a server setting.");
             CysaRa.Content.LegendCaches.CircleSize = Range(SecWorld, "Legendary caches search circle", 120, 30, 700,
-                "The radius, in metres, of the circle that would show roughly where a legendary cache lies. Nothing lays the caches nor draws the rumours on the map, so it has no effect. Needs Legendary caches, Legendary rumours, Legendary rumours on the map and Supporter legendaries in loot. This is a server setting.");
+                "The radius, in metres, of the circle that shows roughly where a legendary cache lies, seen from afar; close by it is down to 0.4 of that, and it shrinks with each stone read. Needs Legendary caches, Legendary rumours, Legendary rumours on the map and Supporter legendaries in loot. This is a server setting.");
         }
 
         /// <summary>Binds where legendaries are found; readers hold the share to 1 to 100 and take 100 when unbound.</summary>

@@ -143,9 +143,9 @@ namespace CysaRa
         private void BindPackLegendRumours()
         {
             CysaRa.Content.LegendRumours.Enabled = Bind(SecWorld, "Legendary rumours", false,
-                "Each supporter legendary gets a stretch of the world where it is four times likelier to drop, and in a game you host or play alone a saga stone of its land names where to search for it. The raven meant to tell each character of it as they travel is run by nothing, so no rumour is told. Needs Supporter legendaries in loot. This is a server setting.");
+                "Each supporter legendary gets a stretch of the world where it is four times likelier to drop, and a raven tells each character once, as they travel, the land, quarter and place to search for it; in a game you host or play alone a saga stone of its land names it too. Needs Supporter legendaries in loot. This is a server setting.");
             CysaRa.Content.LegendRumours.OnMap = Bind(SecWorld, "Legendary rumours on the map", false,
-                "Meant to have the raven draw the search area on the map, but the raven is run by nothing, so this has no effect. Needs Legendary rumours and Supporter legendaries in loot. This is a server setting.");
+                "The raven also draws the search area on the map. Needs Legendary rumours and Supporter legendaries in loot. This is a server setting.");
         }
 
         /// <summary>Binds the legendaries' sounds; readers hold the volume to 0 to 1.</summary>

@@ -119,6 +119,7 @@ namespace CysaRa
             Flashbang.Tick,
             LegendCharge.Tick,
             LegendForms.Tick,
+            LegendRumours.Tick,
             StormwingPowers.Tick,
             DeathCounter.Tick,
             ClockHud.Tick,

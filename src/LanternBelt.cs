@@ -368,6 +368,7 @@ internal sealed class HipOnBelt : MonoBehaviour
     private ZNetView _view;
     private GameObject _model;
     private bool _shown;
+    private int _colour;
     private float _next;
 
     private void Awake()
@@ -391,13 +392,19 @@ internal sealed class HipOnBelt : MonoBehaviour
             LanternBelt.Publish(_player, zdo);
 
         bool shown = Lanterns.HipOn && !_player.IsDead() && zdo.GetInt(LanternBelt.BeltKey, 0) != 0;
-        // The model is rebuilt when the state changes, or when it should show but is missing. If
-        // Build returned null, it retries every quarter second.
-        if (shown == _shown && (!shown || _model != null)) return;
+        int colour = zdo.GetInt(LanternBelt.ColourKey, 0);
+        // The model is rebuilt when the state or the colour changes, or when it should show but is
+        // missing. If Build returned null, it retries every quarter second.
+        if (shown == _shown && colour == _colour && (!shown || _model != null)) return;
         _shown = shown;
+        _colour = colour;
 
         if (_model != null) { UnityEngine.Object.Destroy(_model); _model = null; }
         if (shown) _model = LanternBelt.Build(_player);
+        // A fresh model's lights take the tint once, so a change never builds up.
+        if (_model != null)
+            foreach (Light light in _model.GetComponentsInChildren<Light>(true))
+                light.color *= LanternBelt.Tint(colour);
     }
 
     private void OnDestroy()

@@ -890,7 +890,7 @@ namespace CysaRa
             CysaRa.Content.LanternBelt.ResinMinutes = Bind(SecCraft, "Hip lantern resin minutes", 0f,
                 "How many in-game minutes one piece of resin keeps the hip lantern burning, worn or lit on the belt, taken from your inventory as it burns; a flaming one burns it twice as fast. Out of resin you are told so and its light still shows, but it counts as out and warms you no more. 0 burns without fuel. Needs Hip lantern. This is a server setting.");
             CysaRa.Content.LanternBelt.Colour = Own(Config.Bind(SecCraft, "Hip lantern colour", "Warm",
-                new ConfigDescription("Meant to set the colour of your belt lantern's light; the choice is shared on your character but nothing acts on it, so it has no effect." + Packs4OptionNote,
+                new ConfigDescription("The colour of the light of your belt lantern, as every player sees it." + Packs4OptionNote,
                     new AcceptableValueList<string>(CysaRa.Content.LanternBelt.ColourNames))), "Warm");
         }
 

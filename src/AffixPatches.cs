@@ -95,6 +95,7 @@ namespace CysaRa.Content
             {
                 __result = Affixes.NameOf(first) + " " + __result;
             }
+            __result = TraitKin.NameOf(TraitKin.KindOf(__instance), __result);
         }
     }
 }

@@ -498,9 +498,10 @@ namespace CysaRa.Content
             // Runs last, so the meanings go onto the language as finally set up.
             try
             {
-                // Any language setup clears the pin tables, whether or not the setting is on, so
-                // pins never keep another language's texts.
+                // Any language setup clears the pin tables and the kin names, whether or not the
+                // setting is on, so neither keeps another language's texts.
                 _pinsFor = null;
+                TraitKin.ForgetNames();
                 // The meanings are added only when on; when off, the freshly set-up strings are
                 // already plain.
                 if (_on) Loc.Relive(__instance, language, EveryGlossedKey());

@@ -35,8 +35,8 @@ namespace CysaRa
         }
 
         /// <summary>
-        /// Binds the compass, clear sails and the character preview, player options whose keys
-        /// are the ones PersonalChoice and the pilots name. Readers hold sails to 0 to 0.9.
+        /// Binds the compass and the character preview, player options whose keys are the ones
+        /// PersonalChoice and the pilots name; clear sails read See through sails, held to 0 to 0.9.
         /// </summary>
         private void BindPackCompass()
         {
@@ -49,9 +49,7 @@ namespace CysaRa
                 "The map's pins near you show on the compass bar too. Needs Compass. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.Compass.MarkerRange = Own(Config.Bind(SecQoL, "Compass marker range", 300f,
                 "How far away, in metres, a map pin still shows on the compass. Needs Compass and Compass markers. On a server that controls player options, the server's value is used while you are connected."), 300f);
-            CysaRa.Content.ClearSails.Amount = Own(Config.Bind(SecQoL, "Clear sails", 0f, new ConfigDescription(
-                "How much of the view a ship's sails let through, from 0, the game's own solid sails, to 0.9, so the sea ahead shows past them. On a server that controls player options, the server's value is used while you are connected.",
-                new AcceptableValueRange<float>(0f, 0.9f))), 0f);
+            CysaRa.Content.ClearSails.Amount = SeeThroughSails;
             CysaRa.Content.CharacterPreview.Enabled = Own(Config.Bind(SecQoL, "Character preview", false,
                 "The bag screen shows your character turning slowly in the gear you wear, in the equipment panel's portrait. Needs Equipment and quick slots allowed and Equipment and quick slots, unless it was moved with the HUD layout key. On a server that controls player options, the server's value is used while you are connected."), false);
         }

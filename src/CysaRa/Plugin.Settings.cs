@@ -1046,7 +1046,7 @@ namespace CysaRa
             SeaSerpentAlert = Own(Config.Bind("10 - Sailing", "Sea serpent alert", false,
                 "Warns you when a sea serpent comes within Sea serpent alert range while you are on a ship. Needs Sea serpent alert allowed. On a server that controls player options, the server's value is used while you are connected."), false);
             SeeThroughSails = Own(Config.Bind("10 - Sailing", "See through sails", 0f,
-                "How much of the view sails let through while you sail, in percent. 0 is the game's own solid sail. On a server that controls player options, the server's value is used while you are connected."), 0f);
+                "How much of the view a ship's sails let through, from 0, the game's own solid sails, to 0.9, so the sea ahead shows past them. On a server that controls player options, the server's value is used while you are connected."), 0f);
             SailingZoomOut = Own(Config.Bind("10 - Sailing", "Sailing zoom out", 0f,
                 "How much further the camera may zoom out while you steer a ship or sit on one (1 to 3 times). 0 or 1 is the game's own. On a server that controls player options, the server's value is used while you are connected."), 0f);
         }

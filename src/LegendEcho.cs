@@ -95,14 +95,15 @@ namespace CysaRa.Content
             Count(player, item, legend, "stack", foe, scale);
         }
 
-        /// <summary>Fires every rule of the legend with this (uncounted) trigger; true when any went off.</summary>
+        /// <summary>Fires every rule of the legend with this (uncounted) trigger, a secondary one also the rules that
+        /// fire on it besides their own; true when any went off.</summary>
         internal static bool Fire(Player player, ItemDrop.ItemData item, Legend legend, string trigger, Character foe, float scale)
         {
             if (player == null || legend == null || string.IsNullOrEmpty(trigger)) return false;
             bool any = false;
             foreach (EchoRule rule in Rules(legend))
             {
-                if (rule.Trigger != trigger) continue;
+                if (rule.Trigger != trigger && !(rule.AlsoSecondary && trigger == "secondary")) continue;
                 if (Go(player, item, legend, rule, foe, scale)) any = true;
             }
             return any;

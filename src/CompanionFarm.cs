@@ -110,7 +110,8 @@ namespace CysaRa.Content
             return item != null && item.m_shared != null && Produce.Contains(item.m_shared.m_name);
         }
 
-        // Seed by its shared name in the bag and in the chests around the garden that machines may draw from (none locked).
+        // Seed by its shared name in the bag and in the chests around the garden that machines may draw from (none locked);
+        // with "Gardeners plant only chest seeds" the bag's seed is left out.
         internal static int Seeds(Container bag, Vector3 at, string seed)
         {
             if (string.IsNullOrEmpty(seed))
@@ -118,7 +119,7 @@ namespace CysaRa.Content
                 return 0;
             }
             int count = 0;
-            Inventory own = bag != null ? bag.GetInventory() : null;
+            Inventory own = bag != null && !CompanionOptions.ChestSeedsOnly ? bag.GetInventory() : null;
             if (own != null)
             {
                 count += own.CountItems(seed);
@@ -133,7 +134,7 @@ namespace CysaRa.Content
             return count;
         }
 
-        // Takes the seed from the bag first, then from the chests Seeds counts.
+        // Takes the seed from the bag first, then from the chests Seeds counts; the bag only where Seeds counts it.
         internal static void PaySeeds(Container bag, Vector3 at, string seed, int amount)
         {
             if (string.IsNullOrEmpty(seed) || amount <= 0)
@@ -141,7 +142,7 @@ namespace CysaRa.Content
                 return;
             }
             int left = amount;
-            Inventory own = bag != null ? bag.GetInventory() : null;
+            Inventory own = bag != null && !CompanionOptions.ChestSeedsOnly ? bag.GetInventory() : null;
             if (own != null)
             {
                 int take = Mathf.Min(left, own.CountItems(seed));

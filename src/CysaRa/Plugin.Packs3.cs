@@ -784,7 +784,7 @@ namespace CysaRa
             CysaRa.Content.CompanionOptions.BuildersOnlyKilns = Bind(SecContent, "Builders only load kilns", false,
                 "Builder companions load only kilns, and those only with Builders load kilns on, leaving smelters, furnaces and the other such stations alone; they still keep fires fuelled. This is a server setting.");
             CysaRa.Content.CompanionOptions.GardenersChestSeedsOnly = Bind(SecContent, "Gardeners plant only chest seeds", false,
-                "Gardener companions plant only seeds they take from chests. This is a server setting.");
+                "Gardener companions leave the seeds in their own bag, and plant from the chests within Garden sign reach of their garden, or from seed dropped where they replant. Needs Companion jobs and Companions. This is a server setting.");
             CysaRa.Content.CompanionOptions.CooksFoodBarrelsOnly = Bind(SecContent, "Cooks use only food barrels", false,
                 "Cook companions, and alchemist companions with Alchemist job on, take what they cook and brew with, beyond what they carry, only from food and meat barrels or from a chest named for that item. Needs Companion jobs and Companions. This is a server setting.");
             CysaRa.Content.CompanionOptions.GardenSignReach = Range(SecContent, "Garden sign reach", 16f, 8f, 64f,

@@ -324,6 +324,7 @@ namespace CysaRa.Content
                 _job.Cart = Zdo.GetZDOID(CompanionCart.CartKey);
             }
             Watch();
+            TakeOn();
             bool fighting = CompanionFight.InFight(_fight, _ai);
             if (_job.Bound && !fighting && CompanionJobs.KindOn(kind) && _bag != null)
             {
@@ -404,6 +405,25 @@ namespace CysaRa.Content
                 {
                     _watched = null;
                 }
+            }
+        }
+
+        /// <summary>
+        /// A following companion with no foe takes on what its owner's "Companion fighters take on" says: the nearest
+        /// foe within its alert range of its leader that goes for it or its leader, or any foe that near.
+        /// </summary>
+        private void TakeOn()
+        {
+            GameObject leader = _ai != null ? _ai.GetFollowTarget() : null;
+            if (leader == null || _ai.GetTargetCreature() != null)
+            {
+                return;
+            }
+            bool near = CompanionPrefs.Of(Zdo).Fight == CompanionPrefs.FightAnythingNear;
+            Character threat = CompanionSense.NearestThreat(Body, leader.transform.position, _ai.m_alertRange, leader.GetComponent<Character>(), !near);
+            if (threat != null)
+            {
+                CompanionFight.Engage(Body, _ai, threat, near ? "it came close to its leader" : "it goes for the group");
             }
         }
 

@@ -93,6 +93,9 @@ namespace CysaRa.Content
         /// </summary>
         internal bool Fleeing => Body != null && !Body.IsDead() && Body.GetHealthPercentage() < Or(CompanionPrefs.Of(Zdo).Retreat, Or(Plugin.CompanionRetreatHealth, 0f));
 
+        /// <summary>Night, and its owner's "Companions sleep at night" is on, while it follows nobody and has no job, duty or post.</summary>
+        private bool Asleep => CompanionPrefs.Of(Zdo).Sleep && CompanionCart.Night() && !_job.Bound && _duty == null && _post == null && !Following;
+
         /// <summary>Sitting or standing at a post on its leader's ship.</summary>
         internal bool AtPost => _post != null;
 
@@ -539,8 +542,14 @@ namespace CysaRa.Content
         /// </summary>
         private void Labour(bool fighting)
         {
+            // A sleeper does no labour at night and says so; by day it is busy again.
+            bool asleep = Asleep;
+            if (asleep != (Zdo.GetString(IdleKey, string.Empty) == CompanionDuty.WhyNight))
+            {
+                GoIdle(asleep ? CompanionDuty.WhyNight : string.Empty, string.Empty);
+            }
             Role role = WorkRole;
-            if ((role != Role.Gatherer && role != Role.Builder) || _job.Bound || _duty != null || _post != null || Following || _feeder != null || _bag == null)
+            if ((role != Role.Gatherer && role != Role.Builder) || _job.Bound || _duty != null || _post != null || Following || _feeder != null || _bag == null || asleep)
             {
                 DropLabour();
                 return;
@@ -783,7 +792,8 @@ namespace CysaRa.Content
             {
                 return false;
             }
-            Vector3 home = HomeSpot;
+            // A sleeper goes to the bed near its home at night.
+            Vector3 home = Asleep ? CompanionCart.BedNear(HomeSpot, HomeSpot) : HomeSpot;
             float far = Utils.DistanceXZ(transform.position, home);
             if (far > 4f)
             {

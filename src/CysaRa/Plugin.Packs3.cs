@@ -821,7 +821,7 @@ namespace CysaRa
                 "When your companions go to a feeder to eat: when they have no meal in them, or when they are hurt and a meal is missing or half gone; or whenever a meal is missing or half gone, to keep them fed. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueList<string>(CysaRa.Content.CompanionPrefs.EatChoices))), CysaRa.Content.CompanionPrefs.EatChoices[0]);
             CysaRa.Content.CompanionPrefs.SleepAtNight = Own(Config.Bind(SecContent, "Companions sleep at night", false,
-                "Meant to have your companions sleep at night; the choice is kept on your companions but nothing acts on it, so it has no effect. On a server that controls player options, the server's value is used while you are connected."), false);
+                "At night your companions that follow nobody and have no job or duty leave their work and go to the bed near their home, or home when no bed is near. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.CompanionPrefs.Quiet = Own(Config.Bind(SecContent, "Your companions keep quiet", false,
                 "Your companions do not talk. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.CompanionPrefs.OnlyGiven = Own(Config.Bind(SecContent, "Companions wear only what you give", false,

@@ -811,7 +811,7 @@ namespace CysaRa.Content
 
         internal bool WillFight(Character target)
         {
-            return target != null && !target.IsDead() && !HoldsBack();
+            return target != null && !target.IsDead() && !HoldsBack() && (!HouseholdControl.TamesOn || TameControl.Allows(_ai, Body, target));
         }
 
         /// <summary>Called over by its owner's horn: it lets go of its job, stands beside them and follows them, as the game's command to follow writes it.</summary>

@@ -239,7 +239,7 @@ namespace CysaRa.Content
         }
 
         // who the creature may attack at all, by its stance and by whom the target is after
-        private static bool Allows(MonsterAI ai, Character body, Character target)
+        internal static bool Allows(MonsterAI ai, Character body, Character target)
         {
             ZDO zdo = ZdoOf(body);
             int stance = HouseholdControl.StanceOf(zdo);
@@ -271,7 +271,7 @@ namespace CysaRa.Content
             Character target = TargetOf(__instance);
             if (target == null) return;
             Character body = BodyOf(__instance);
-            if (body == null || !body.IsTamed() || body.m_group == "CysaRaCompanion") return;
+            if (body == null || (!body.IsTamed() && body.m_group != "CysaRaCompanion")) return;
             try { if (!Allows(__instance, body, target)) TargetOf(__instance) = null; }
             catch (Exception e)
             {

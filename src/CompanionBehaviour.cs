@@ -93,6 +93,9 @@ namespace CysaRa.Content
         /// </summary>
         internal bool Fleeing => Body != null && !Body.IsDead() && Body.GetHealthPercentage() < Or(CompanionPrefs.Of(Zdo).Retreat, Or(Plugin.CompanionRetreatHealth, 0f));
 
+        /// <summary>Night, and its owner's "Companions sleep at night" is on, while it follows nobody and has no job, duty or post.</summary>
+        private bool Asleep => CompanionPrefs.Of(Zdo).Sleep && CompanionCart.Night() && !_job.Bound && _duty == null && _post == null && !Following;
+
         /// <summary>Sitting or standing at a post on its leader's ship.</summary>
         internal bool AtPost => _post != null;
 
@@ -324,6 +327,7 @@ namespace CysaRa.Content
                 _job.Cart = Zdo.GetZDOID(CompanionCart.CartKey);
             }
             Watch();
+            TakeOn();
             bool fighting = CompanionFight.InFight(_fight, _ai);
             if (_job.Bound && !fighting && CompanionJobs.KindOn(kind) && _bag != null)
             {
@@ -404,6 +408,25 @@ namespace CysaRa.Content
                 {
                     _watched = null;
                 }
+            }
+        }
+
+        /// <summary>
+        /// A following companion with no foe takes on what its owner's "Companion fighters take on" says: the nearest
+        /// foe within its alert range of its leader that goes for it or its leader, or any foe that near.
+        /// </summary>
+        private void TakeOn()
+        {
+            GameObject leader = _ai != null ? _ai.GetFollowTarget() : null;
+            if (leader == null || _ai.GetTargetCreature() != null)
+            {
+                return;
+            }
+            bool near = CompanionPrefs.Of(Zdo).Fight == CompanionPrefs.FightAnythingNear;
+            Character threat = CompanionSense.NearestThreat(Body, leader.transform.position, _ai.m_alertRange, leader.GetComponent<Character>(), !near);
+            if (threat != null)
+            {
+                CompanionFight.Engage(Body, _ai, threat, near ? "it came close to its leader" : "it goes for the group");
             }
         }
 
@@ -519,8 +542,14 @@ namespace CysaRa.Content
         /// </summary>
         private void Labour(bool fighting)
         {
+            // A sleeper does no labour at night and says so; by day it is busy again.
+            bool asleep = Asleep;
+            if (asleep != (Zdo.GetString(IdleKey, string.Empty) == CompanionDuty.WhyNight))
+            {
+                GoIdle(asleep ? CompanionDuty.WhyNight : string.Empty, string.Empty);
+            }
             Role role = WorkRole;
-            if ((role != Role.Gatherer && role != Role.Builder) || _job.Bound || _duty != null || _post != null || Following || _feeder != null || _bag == null)
+            if ((role != Role.Gatherer && role != Role.Builder) || _job.Bound || _duty != null || _post != null || Following || _feeder != null || _bag == null || asleep)
             {
                 DropLabour();
                 return;
@@ -763,7 +792,8 @@ namespace CysaRa.Content
             {
                 return false;
             }
-            Vector3 home = HomeSpot;
+            // A sleeper goes to the bed near its home at night.
+            Vector3 home = Asleep ? CompanionCart.BedNear(HomeSpot, HomeSpot) : HomeSpot;
             float far = Utils.DistanceXZ(transform.position, home);
             if (far > 4f)
             {
@@ -781,7 +811,7 @@ namespace CysaRa.Content
 
         internal bool WillFight(Character target)
         {
-            return target != null && !target.IsDead() && !HoldsBack();
+            return target != null && !target.IsDead() && !HoldsBack() && (!HouseholdControl.TamesOn || TameControl.Allows(_ai, Body, target));
         }
 
         /// <summary>Called over by its owner's horn: it lets go of its job, stands beside them and follows them, as the game's command to follow writes it.</summary>

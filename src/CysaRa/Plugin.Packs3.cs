@@ -784,7 +784,7 @@ namespace CysaRa
             CysaRa.Content.CompanionOptions.BuildersOnlyKilns = Bind(SecContent, "Builders only load kilns", false,
                 "Builder companions load only kilns, and those only with Builders load kilns on, leaving smelters, furnaces and the other such stations alone; they still keep fires fuelled. This is a server setting.");
             CysaRa.Content.CompanionOptions.GardenersChestSeedsOnly = Bind(SecContent, "Gardeners plant only chest seeds", false,
-                "Gardener companions plant only seeds they take from chests. This is a server setting.");
+                "Gardener companions leave the seeds in their own bag, and plant from the chests within Garden sign reach of their garden, or from seed dropped where they replant. Needs Companion jobs and Companions. This is a server setting.");
             CysaRa.Content.CompanionOptions.CooksFoodBarrelsOnly = Bind(SecContent, "Cooks use only food barrels", false,
                 "Cook companions, and alchemist companions with Alchemist job on, take what they cook and brew with, beyond what they carry, only from food and meat barrels or from a chest named for that item. Needs Companion jobs and Companions. This is a server setting.");
             CysaRa.Content.CompanionOptions.GardenSignReach = Range(SecContent, "Garden sign reach", 16f, 8f, 64f,
@@ -815,13 +815,13 @@ namespace CysaRa
             CysaRa.Content.CompanionPrefs.FeederReach = Own(Config.Bind(SecContent, "Companion feeder reach", 0f,
                 "How far, in metres, your companions that are not following you go to a feeder; it can only bring the server's reach in. 0 keeps the server's. On a server that controls player options, the server's value is used while you are connected."), 0f);
             CysaRa.Content.CompanionPrefs.FightChoice = Own(Config.Bind(SecContent, "Companion fighters take on", CysaRa.Content.CompanionPrefs.FightChoices[0], new ConfigDescription(
-                "What your fighting companions should take on: only what goes for you and them, or anything close to you. The choice is kept on your companions but nothing acts on it, so it has no effect. On a server that controls player options, the server's value is used while you are connected.",
+                "What your companions that follow you go for when they have no foe: only what goes for you and them, or anything close to you, within their alert range of you. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueList<string>(CysaRa.Content.CompanionPrefs.FightChoices))), CysaRa.Content.CompanionPrefs.FightChoices[0]);
             CysaRa.Content.CompanionPrefs.EatChoice = Own(Config.Bind(SecContent, "Companion meals", CysaRa.Content.CompanionPrefs.EatChoices[0], new ConfigDescription(
                 "When your companions go to a feeder to eat: when they have no meal in them, or when they are hurt and a meal is missing or half gone; or whenever a meal is missing or half gone, to keep them fed. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueList<string>(CysaRa.Content.CompanionPrefs.EatChoices))), CysaRa.Content.CompanionPrefs.EatChoices[0]);
             CysaRa.Content.CompanionPrefs.SleepAtNight = Own(Config.Bind(SecContent, "Companions sleep at night", false,
-                "Meant to have your companions sleep at night; the choice is kept on your companions but nothing acts on it, so it has no effect. On a server that controls player options, the server's value is used while you are connected."), false);
+                "At night your companions that follow nobody and have no job or duty leave their work and go to the bed near their home, or home when no bed is near. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.CompanionPrefs.Quiet = Own(Config.Bind(SecContent, "Your companions keep quiet", false,
                 "Your companions do not talk. On a server that controls player options, the server's value is used while you are connected."), false);
             CysaRa.Content.CompanionPrefs.OnlyGiven = Own(Config.Bind(SecContent, "Companions wear only what you give", false,

@@ -105,8 +105,9 @@ namespace CysaRa.Patches
             _recipe = recipe;
             // May be null when crafting by hand; Trouble then skips the station check.
             _station = player.GetCurrentCraftingStation();
-            // The press itself makes the first item, so a queue of 5 leaves 4 to be made here.
-            _left = wanted - 1;
+            // The press itself makes the first item, and every finished item counts down, the
+            // first too, so a queue of 5 makes 5.
+            _left = wanted;
             _made = 0;
         }
 

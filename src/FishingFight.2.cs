@@ -754,14 +754,14 @@ internal static class FishingFight
     {
         bool first = false, biggest = false;
         // Only ordinary fish are recorded, so specials never count as first or biggest.
-        if (made.Special == PickSpecial.None) FishingRecords.Add(owner, made, perfect, out first, out biggest);
+        if (made.Special == PickSpecial.None) FishingRecords.Add(owner, made, perfect, out biggest, out first);
         bool notable = made.Special == PickSpecial.None && made.Kind != null &&
                        (made.Kind.Rarity >= FishRarity.Rare || first ||
                         (biggest && made.Kind.Rarity >= FishRarity.Uncommon));
         // Rare fish, first catches and new records get the trophy and a stronger cue.
         if (notable)
         {
-            FishingHud.Trophy(made, first, perfect);
+            FishingHud.Trophy(made, biggest, perfect);
             Fishing.Sound(made.Kind.Rarity == FishRarity.Legendary || first
                               ? "sfx_achievement_unlocked"
                               : "sfx_gui_biomefound", owner.transform.position, 0.8f);

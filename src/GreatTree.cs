@@ -1045,7 +1045,7 @@ namespace CysaRa.Content
                         case "mark":
                             if (stat.Code.Length > 0 && value > 0f)
                             {
-                                Marks[stat.Code] = value;
+                                Marks[stat.Code] = sum.Value;
                             }
                             break;
                     }

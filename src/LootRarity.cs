@@ -858,7 +858,9 @@ namespace CysaRa.Content
             }
             Record record = Read(item);
             record.Spell = spell;
-            record.Lent = SpellMarks.Bite != null ? SpellMarks.Bite.Value : 1f;
+            // The spell's strength is what the piece's marks give together, curses left out.
+            record.Lent = 0f;
+            EachExtra(item, (code, amount) => record.Lent += amount);
             Write(item, record);
             return true;
         }

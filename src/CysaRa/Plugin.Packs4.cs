@@ -206,7 +206,7 @@ namespace CysaRa
         private void BindPackDurabilityLeftOut()
         {
             CysaRa.Content.DurabilityLeftOut.Names = Bind(Packs4Inventory, CysaRa.Content.DurabilityLeftOut.SettingName, "",
-                "Items, by prefab name, name token or name, set apart by commas, that wear at the world's own rate while held or used to attack, block, build or repair, whatever the durability multipliers say. Empty leaves none out. This is a server setting.");
+                "Items, by prefab name, name token or name, set apart by commas, that wear at the world's own rate while held or used to attack, block, build or repair, or worn as armour a hit wears, whatever the durability multipliers say. Empty leaves none out. This is a server setting.");
             CysaRa.Content.DurabilityLeftOut.BurnOut = Bind(Packs4Inventory, CysaRa.Content.DurabilityLeftOut.BurnOutName, CysaRa.Content.DurabilityLeftOut.BurnOutDefault,
                 "Items that burn out, such as torches, set apart by commas, that also wear at the world's own rate whatever the durability multipliers say. This is a server setting.");
         }

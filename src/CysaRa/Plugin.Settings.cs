@@ -1054,7 +1054,7 @@ namespace CysaRa
         private void BindSettingsCraftingAndInventory()
         {
             ArmourDurabilityLossMultiplier = Bind("9 - Crafting and inventory", "Armour durability loss multiplier", 1f,
-                "Multiplies how fast armour loses durability: 0.5 is half as fast, 0 never. 1 is the game's own. This is a server setting.");
+                "Multiplies how fast armour loses durability, on top of Item durability loss multiplier: 0.5 is half as fast, 0 never. Armour named in Items left out of durability changes keeps the world's own rate. 1 is the game's own. This is a server setting.");
             ExtraInventoryRows = Bind("9 - Crafting and inventory", "Extra inventory rows", 0,
                 "Adds this many rows to every player's bag, at most 4, or up to 3 more with Bag rows past 9. 0 keeps the game's four rows. This is a server setting.");
             Transmog = Bind("9 - Crafting and inventory", "Transmog", false,
@@ -1087,7 +1087,7 @@ namespace CysaRa
             BagRowsBeyondNine = Bind("9 - Crafting and inventory", "Bag rows past 9", 0,
                 "How many more rows, at most 3, pockets, backpacks and Extra inventory rows may give the bag past the game's limit of 9. Rows that still hold items are kept until emptied. This is a server setting.");
             ItemDurabilityLossMultiplier = Bind("9 - Crafting and inventory", "Item durability loss multiplier", 1f,
-                "Multiplies how fast weapons and tools lose durability: 0.5 is half as fast, 0 never. Items left out of durability changes and Items that burn out, torches by default, keep the world's own rate. 1 is the game's own. This is a server setting.");
+                "Multiplies how fast weapons, tools and armour lose durability: 0.5 is half as fast, 0 never. Items left out of durability changes and Items that burn out, torches by default, keep the world's own rate. 1 is the game's own. This is a server setting.");
             QuickSlotsAnyItem = Own(Config.Bind("9 - Crafting and inventory", "Quick slots take any item", false,
                 "The food slots of the equipment panel take any item, not only food; the quick slots take any item either way. Needs Equipment and quick slots and Equipment and quick slots allowed. On a server that controls player options, the server's value is used while you are connected."), false);
             QuickStackOnlyWhenOpen = Own(Config.Bind("9 - Crafting and inventory", "Quick-stack only with a bag or chest open", false,

@@ -1061,8 +1061,15 @@ public partial class Player : Humanoid
         return m_trophies;
     }
 
+    // One worn armour piece, picked at random, loses the hit's damage.
     public void DamageArmorDurability(HitData hit)
     {
+        List<ItemDrop.ItemData> worn = new List<ItemDrop.ItemData> { m_chestItem, m_legItem, m_helmetItem, m_shoulderItem }.FindAll(item => item != null);
+        if (worn.Count > 0 && hit.GetTotalDamage() > 0f)
+        {
+            ItemDrop.ItemData piece = worn[UnityEngine.Random.Range(0, worn.Count)];
+            piece.m_durability = Mathf.Max(0f, piece.m_durability - hit.GetTotalDamage());
+        }
     }
 
     public void Dodge(Vector3 dodgeDir)

@@ -16,7 +16,8 @@ namespace CysaRa.Content
     /// Clients report kills and deaths ("CysaRa_StatEvent"); the server counts them by player name,
     /// notes who is online and for how long, keeps the record in cysara-leaderboard-&lt;world&gt;.txt
     /// and answers "CysaRa_BoardRequest" with the rows ("CysaRa_BoardResult"). Only while "Server
-    /// leaderboard" is on.
+    /// leaderboard" is on. Joins, leaves, boss kills and deaths are posted to Discord under their
+    /// switches either way.
     /// </summary>
     [HarmonyPatch]
     internal static class Leaderboard
@@ -63,7 +64,7 @@ namespace CysaRa.Content
         /// <summary>A kill or a death seen on this client, sent to the server (counted at once on the server).</summary>
         internal static void Report(string kind, ZDOID victim, ZDOID attacker, string prefab, bool boss)
         {
-            if ((!On && kind != "kill") || ZNet.instance == null || ZRoutedRpc.instance == null) return;
+            if (ZNet.instance == null || ZRoutedRpc.instance == null) return;
             var pkg = new ZPackage();
             pkg.Write(kind ?? "");
             pkg.Write(victim);
@@ -93,6 +94,16 @@ namespace CysaRa.Content
             {
                 VillageErrands.Killed(attacker, ZDOMan.instance != null ? ZDOMan.instance.GetZDO(victim) : null, prefab);
                 Village.KilledVillager(attacker, Fame.KeyOf(attacker), prefab);
+                if (boss && Plugin.DiscordBosses != null && Plugin.DiscordBosses.Value)
+                {
+                    string beaten = SagaRecord.Localize(SagaRecord.CreatureToken(prefab));
+                    DiscordFeed.Post(DiscordFeed.Name(NameOf(PeerOf(attacker))) + " beat " + DiscordFeed.Name(beaten.Length > 0 ? beaten : prefab) + ".");
+                }
+            }
+            else if (kind == "death" && Plugin.DiscordDeaths != null && Plugin.DiscordDeaths.Value)
+            {
+                long dead = PeerOf(victim);
+                DiscordFeed.Post(DiscordFeed.Name(NameOf(dead != 0L ? dead : sender)) + " died.");
             }
             if (!On) return;
             Load();
@@ -172,11 +183,13 @@ namespace CysaRa.Content
         {
             if (peer == null || peer.m_uid == 0L) return;
             Present[peer.m_uid] = new Online { Name = peer.m_playerName ?? "", Since = Time.time };
+            if (Plugin.DiscordJoins != null && Plugin.DiscordJoins.Value) DiscordFeed.Post(DiscordFeed.Name(peer.m_playerName) + " joined.");
         }
 
         internal static void PeerLeft(long uid)
         {
             if (!Present.TryGetValue(uid, out Online online)) return;
+            if (Plugin.DiscordJoins != null && Plugin.DiscordJoins.Value) DiscordFeed.Post(DiscordFeed.Name(online.Name) + " left.");
             if (On)
             {
                 Load();

@@ -1137,13 +1137,13 @@ namespace CysaRa
         private void BindSettingsDiscord()
         {
             DiscordWebhookUrl = Config.Bind(SecDiscord, "Discord webhook URL", "",
-                "The address of the Discord webhook that this server posts its list of players online to, every Discord online minutes. Needs Discord online minutes above 0. Empty posts nothing.");
+                "The address of the Discord webhook that this server posts to: its list of players online every Discord online minutes, and joins and leaves, bosses beaten and deaths while Discord joins, Discord bosses and Discord deaths are on. Empty posts nothing.");
             DiscordJoins = Config.Bind(SecDiscord, "Discord joins", false,
-                "Posts to Discord when a player joins or leaves.");
+                "Posts to Discord when a player joins or leaves. Needs Discord webhook URL.");
             DiscordBosses = Config.Bind(SecDiscord, "Discord bosses", false,
-                "Posts to Discord when a boss is beaten.");
+                "Posts to Discord when a boss is beaten. Needs Discord webhook URL.");
             DiscordDeaths = Config.Bind(SecDiscord, "Discord deaths", false,
-                "Posts to Discord when a player dies.");
+                "Posts to Discord when a player dies. Needs Discord webhook URL.");
             DiscordMilestones = Config.Bind(SecDiscord, "Discord milestones", false,
                 "Posts to Discord when a player reaches a milestone, such as a skill level or a new biome.");
             DiscordOnlineMinutes = Config.Bind(SecDiscord, "Discord online minutes", 0, new ConfigDescription(

@@ -44,7 +44,7 @@ namespace CysaRa.Tests
             object[] was =
             {
                 Set(plugin, "DiscordWebhookUrl", "https://discord.com/api/webhooks/0/slip"), Set(plugin, "DiscordJoins", true),
-                Set(plugin, "DiscordBosses", true), Set(plugin, "DiscordDeaths", true)
+                Set(plugin, "DiscordBosses", true), Set(plugin, "DiscordDeaths", true), Set(plugin, "ServerLeaderboard", false)
             };
             object net = Field(Game("ZNet"), "instance");
             object peer = Activator.CreateInstance(Game("ZNetPeer"), null, false);
@@ -76,6 +76,7 @@ namespace CysaRa.Tests
                 Set(plugin, "DiscordJoins", was[1]);
                 Set(plugin, "DiscordBosses", was[2]);
                 Set(plugin, "DiscordDeaths", was[3]);
+                Set(plugin, "ServerLeaderboard", was[4]);
             }
         }
 
@@ -143,6 +144,7 @@ namespace CysaRa.Tests
             finally
             {
                 Invoke(gui, "Hide");
+                Invoke(inventory, "RemoveItem", name, (int)Invoke(inventory, "CountItems", name, -1, true) - before, -1, true);
                 SetField(player, "m_noPlacementCost", false);
                 Set(plugin, "CraftingQueueAmount", was);
             }
@@ -158,7 +160,16 @@ namespace CysaRa.Tests
             object made = Activator.CreateInstance(Ours("CysaRa.Content.FishCatch"), true);
             SetField(made, "Kind", kind);
             SetField(made, "Kg", 1f);
-            Invoke(Ours("CysaRa.Content.FishingFight"), "Celebrate", LocalPlayer, made, false, false, false);
+            var data = (IDictionary<string, string>)Field(LocalPlayer, "m_customData");
+            data.TryGetValue("MP_fish_log", out string log);
+            try
+            {
+                Invoke(Ours("CysaRa.Content.FishingFight"), "Celebrate", LocalPlayer, made, false, false, false);
+            }
+            finally
+            {
+                data["MP_fish_log"] = log ?? "";
+            }
             object trophy = Field(Ours("CysaRa.Content.FishingHud"), "_trophy");
             Assert.NotNull(trophy);
             object heading = Invoke(Field(trophy, "transform"), "Find", "Label");

@@ -7,8 +7,9 @@ using UnityEngine;
 namespace CysaRa.Content;
 
 // Items named in either list wear at the world's own durability rate, left out of any other
-// change to it, while they are used to attack, block, build or repair. A name matches the
-// item's prefab name, its name token or its translated name.
+// change to it, while they are used to attack, block, build or repair, or worn as armour a hit
+// wears (DurabilityPatches). A name matches the item's prefab name, its name token or its
+// translated name.
 [HarmonyPatch]
 internal static class DurabilityLeftOut
 {

@@ -27,7 +27,7 @@ namespace CysaRa
             CysaRa.Content.DragBuild.Key = Config.Bind(SecBuild, "Drag to build key", new KeyboardShortcut(KeyCode.None),
                 "Hold it while you press attack on a piece and drag to lay many at once. Empty turns dragging off for you. Needs Drag to build.");
             CysaRa.Content.ItemDrawers.Enabled = Bind(SecChests, "Item drawers", false,
-                "Adds drawers: a container with a drawer front that holds stacks of one item and remembers it when emptied. Use takes a stack out, use with the game's alternate place key held puts all of that item you carry in. This is a server setting.");
+                "Meant to add drawers, containers with a drawer front that hold stacks of one item and remember it when emptied; only its guide card reads it and no piece is made a drawer, so it has no effect. This is a server setting.");
             CysaRa.Content.ItemDrawers.Capacity = Range(SecChests, "Item drawer stacks", 4, 1, 64,
                 "How many stacks of its item one drawer holds. Needs Item drawers. This is a server setting.");
             CysaRa.Content.ItemDrawers.HideEmpty = Bind(SecChests, "Item drawers hide empty", false,

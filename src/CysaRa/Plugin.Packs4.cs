@@ -222,7 +222,7 @@ namespace CysaRa
         private void BindPackEpicLootTogether()
         {
             CysaRa.Content.EpicLootTogether.Enabled = Bind(SecWorld, "Boss sets with Epic Loot", false,
-                "With Epic Loot loaded, Loot rarity does not stand aside but keeps to boss sets and rewards, and leaves the rest of the loot to Epic Loot. Off: Loot rarity stands aside for Epic Loot. This is a server setting.");
+                "Meant to have Loot rarity, with Epic Loot loaded, keep to boss sets and rewards instead of standing aside, and leave the rest of the loot to Epic Loot; only test pilots read the switch, so it has no effect. This is a server setting.");
         }
 
         /// <summary>

@@ -981,7 +981,7 @@ namespace CysaRa
         private void BindPackRedHugin()
         {
             CysaRa.Content.RedHugin.Enabled = Own(Config.Bind(SecQoL, "Red Hugin for CysaRa messages", true,
-                "CysaRa's own raven messages come with a red Hugin, so they are told apart from the game's lessons. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Meant to give CysaRa's own raven messages a red Hugin, so they are told apart from the game's lessons; nothing reads it but a settings migration that switches it on once, so it has no effect. On a server that controls player options, the server's value is used while you are connected."), false);
         }
 
         /// <summary>Binds re-equipping after a swim; the key is the one HookGate names.</summary>

@@ -560,9 +560,9 @@ namespace CysaRa
             CysaRa.Content.SkillTuning.FarmingCrop = Range(SecPlayer, "Farming skill extra crop strength", 1f, 0f, 3f,
                 "How strong the Farming skill's bigger harvest is: at skill 100 and 1, a picked crop has a one in four chance of giving one more. 1 is as made, 0 turns it off, 3 is the most. Needs Farming skill. This is a server setting.");
             CysaRa.Content.SkillTuning.FarmingStamina = Range(SecPlayer, "Farming skill stamina strength", 1f, 0f, 3f,
-                "How strong the Farming skill's stamina saving is: at skill 100 and 1, farming work costs a quarter less stamina, at most three quarters less. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "Meant to set how strong the Farming skill's stamina saving is: at skill 100 and 1, farming work would cost a quarter less stamina, at most three quarters less; only the farming guide card reads it, so it has no effect. 1 is as made, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.FarmingRows = Range(SecPlayer, "Farming skill rows strength", 1f, 0f, 3f,
-                "How strong the Farming skill's rows are: at skill 100 and 1, you plant two rows at once. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
+                "Meant to set how strong the Farming skill's rows are: at skill 100 and 1, you would plant two rows at once; only the farming guide card reads it, so it has no effect. 1 is as made, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.FarmingReach = Range(SecPlayer, "Farming skill reach strength", 1f, 0f, 3f,
                 "How strong the Farming skill's reach is: at skill 100 and 1, a bulk harvest reaches half again as far. Needs Farming skill and Bulk harvest. 1 is as made, 0 turns it off, 3 is the most. This is a server setting.");
             CysaRa.Content.SkillTuning.FarmingGrowth = Range(SecPlayer, "Farming skill growth strength", 1f, 0f, 3f,

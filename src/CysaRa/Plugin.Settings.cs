@@ -42,7 +42,7 @@ namespace CysaRa
             PaintRoadKey = Config.Bind(SecQoL, "Paint road key", KeyboardShortcut.Empty,
                 "Hold this key on a carried map to paint roads on it. Empty turns the key off. Needs Paint roads on carried maps and Carried maps.");
             PlacedPickablesNotFarmable = Bind(SecQoL, "Placed pickables not farmable", false,
-                "Berries, mushrooms and other pickables placed by players cannot be picked for their loot, only by the player who placed them. This is a server setting.");
+                "Meant to let berries, mushrooms and other pickables placed by players be picked for their loot only by the player who placed them; nothing treats placed pickables apart, so it has no effect. This is a server setting.");
             TieredPortalGlow = Own(Config.Bind(SecQoL, "Tiered portal glow", 1f, new ConfigDescription(
                 "How bright the glow of tiered portals is, with Tiered portals enabled on, and of the game's own portals with Glow on game portals on (0.25 to 5). 1 is as made. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueRange<float>(0.25f, 5f))), 1f);
@@ -112,7 +112,7 @@ namespace CysaRa
             LighterEffects = Config.Bind(SecQoL, "Lighter effects", "",
                 "How much effects such as particles are lowered: Keep leaves them, Least lowers them most, any other word eases them, and empty or Preset lowers them only when Lighter graphics is Low end.");
             ShowMeadLine = Own(Config.Bind(SecQoL, "Show the mead line", false,
-                "Shows a line on the HUD with the meads and their time left. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Meant to show a line on the HUD with the meads and their time left; it is only listed among the personal choices and nothing draws the line, so it has no effect. On a server that controls player options, the server's value is used while you are connected."), false);
             ShowGuideHint = Own(Config.Bind(SecQoL, "Show the guide hint on join", false,
                 "Tells you on joining a world how to open the guide to what this world has switched on. On a server that controls player options, the server's value is used while you are connected."), false);
             ShowFeatureHints = Own(Config.Bind(SecQoL, "Show feature hints", false,
@@ -215,7 +215,7 @@ namespace CysaRa
             MapShipsAndPortals = Bind(SecQoL, "Ships and portals on the map", false,
                 "Ships, carts and portals in the world are marked on the map, not only yours, up to 500 marks, ships and carts first. This is a server setting.");
             ShowAreaSize = Own(Config.Bind(SecQoL, "Show area size while building", false,
-                "Shows the size of the build or ground area while you build. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Meant to show the size of the build or ground area while you build; it is only listed among the personal choices and nothing shows the size, so it has no effect. On a server that controls player options, the server's value is used while you are connected."), false);
             TamesEatFromChests = Bind(SecQoL, "Tames eat from nearby chests", false,
                 "Hungry tame creatures eat food from chests near them. This is a server setting.");
         }
@@ -293,7 +293,7 @@ namespace CysaRa
             CrouchHeight = Bind(SecPlayer, "Crouch height", 0.7f,
                 "How tall your body is while crouching, as a share of standing height (0.5 to 1), when Smaller body when crouching is on. This is a server setting.");
             WaterWorkedOutBy = Bind(SecPlayer, "Water worked out by", "",
-                "How water's depth and flow are worked out for swimming and diving. Empty is the game's own way. This is a server setting.");
+                "Meant to choose how water's depth and flow are worked out for swimming and diving, empty for the game's own way; nothing works out water another way, so it has no effect. This is a server setting.");
             FoodDurationMultiplier = Bind(SecPlayer, "Food duration multiplier", 1f,
                 "Multiplies how long food lasts: 2 makes each meal last twice as long. 1 is the game's own. This is a server setting.");
             FoodStatsMultiplier = Range(SecPlayer, "Food stats multiplier", 1f, 0.1f, 3f,
@@ -333,7 +333,7 @@ namespace CysaRa
             CarriedMapRoads = Bind(SecWorld, "Paint roads on carried maps", false,
                 "Lets players paint roads on carried maps with the paint road key. Needs Carried maps, and Paint road key set, as it is empty at first. This is a server setting.");
             VehiclesComeApartWithCargo = Bind(SecWorld, "Vehicles come apart with cargo", false,
-                "Carts and ships can be taken apart with the hammer with their cargo still in them, not only once they are empty. This is a server setting.");
+                "Meant to let carts and ships be taken apart with the hammer with their cargo still in them, not only once they are empty; the guide describes it, but nothing lets the hammer take a ship or cart apart, so it has no effect. This is a server setting.");
             EverythingFloats = Bind(SecWorld, "Everything floats", false,
                 "Every item dropped in water floats, not only those the game lets float, apart from those listed in Items that sink. This is a server setting.");
             KarveSize = Bind(SecWorld, "Karve size", "",
@@ -435,13 +435,13 @@ namespace CysaRa
             TravelStoneCooldown = Range(SecWorld, "Travel stone cooldown", 15, 1, 240,
                 "How many minutes the travel stone waits after a trip before it works again (1 to 240). Needs Portal stations set to Stations and travel stone. This is a server setting.");
             ServerListEnabled = Config.Bind(SecWorld, "Server list enabled", false,
-                "Lists this server on CysaRa's server list, so players can find and join it.");
+                "Meant to list this server on CysaRa's server list, so players can find and join it; there is no server list to join, so it has no effect.");
             ServerListName = Config.Bind(SecWorld, "Server list name", "",
-                "The name this server shows on the server list. Empty uses the server's own name.");
+                "Meant to be the name this server shows on the server list, empty for the server's own name; there is no server list to join, so it has no effect.");
             ServerListAddress = Config.Bind(SecWorld, "Server list address", "",
-                "The address players join this server by from the server list. Empty finds it by itself.");
+                "Meant to be the address players join this server by from the server list, empty to find it by itself; there is no server list to join, so it has no effect.");
             ServerListDescription = Config.Bind(SecWorld, "Server list description", "",
-                "A few words about this server, shown on the server list.");
+                "Meant to be a few words about this server, shown on the server list; there is no server list to join, so it has no effect.");
             SagaStonesEnabled = Bind(SecWorld, "Saga stones enabled", false,
                 "Puts saga stones around the world, old stones that each tell a tale, kept in the Saga Book when Saga Book is on, and the Red One's Rest in the Ashlands, with his chest to find. This is a server setting.");
             WorldFindsEnabled = Bind(SecWorld, "World finds enabled", false,
@@ -461,7 +461,7 @@ namespace CysaRa
             AdminPanelKey = Config.Bind(SecWorld, "Admin panel key", KeyboardShortcut.Empty,
                 "The key that opens the admin panel, which shows what this world has switched on and lets admins change it. Empty turns the key off.");
             AdminPanelRemoteMods = Bind(SecWorld, "Admin panel remote mods", "",
-                "Mods, by name apart by commas, that the admin panel may change settings of on this server. This is a server setting.");
+                "Meant to name the mods, apart by commas, that the admin panel may change settings of on this server; nothing reads the list, so it has no effect. This is a server setting.");
             AdminChangeLog = Bind(SecWorld, "Admin change log", false,
                 "Keeps a log of every setting admins change from the admin panel. This is a server setting.");
             AdminDevcommands = Bind(SecWorld, "Admin devcommands", false,
@@ -505,7 +505,7 @@ namespace CysaRa
             OreSupportKey = Config.Bind(SecBuild, "Ore support key", KeyboardShortcut.Empty,
                 "The key that shows or hides how ore deposits are held up, when Show ore support is on. Empty turns the key off.");
             HammerRepairsShipsAnywhere = Bind(SecBuild, "Hammer repairs ships anywhere", false,
-                "Ships can be repaired with the hammer anywhere, not only near a workbench. This is a server setting.");
+                "Meant to let ships be repaired with the hammer anywhere, not only near a workbench; only a test pilot reads it, so it has no effect. This is a server setting.");
             BoatRepairNeedsWorkbench = Bind(SecBuild, "Boat repair needs workbench", false,
                 "A ship still needs a workbench nearby to be repaired, even where building needs no station; taking one apart still needs none. Needs Free building or Remove without station. This is a server setting.");
             AreaRepairRadius = Bind(SecBuild, "Area repair radius", 0f,
@@ -602,15 +602,15 @@ namespace CysaRa
             ArrowsPassThroughCages = Bind(SecBuild, "Arrows pass through cages", false,
                 "Arrows, bolts and other projectiles fly through cages, grates, fences, bars and decorative walls instead of stopping on them. This is a server setting.");
             AreaWiderKey = Config.Bind(SecBuild, "Area wider key", KeyboardShortcut.Empty,
-                "The key that makes the build or ground area one wider. Empty turns the key off.");
+                "Meant to be the key that makes the build or ground area one wider; the guide's area hints name it, but nothing acts on a press, so it has no effect.");
             AreaNarrowerKey = Config.Bind(SecBuild, "Area narrower key", KeyboardShortcut.Empty,
-                "The key that makes the build or ground area one narrower. Empty turns the key off.");
+                "Meant to be the key that makes the build or ground area one narrower; the guide's area hints name it, but nothing acts on a press, so it has no effect.");
             AreaLongerKey = Config.Bind(SecBuild, "Area longer key", KeyboardShortcut.Empty,
-                "The key that makes the build or ground area one longer. Empty turns the key off.");
+                "Meant to be the key that makes the build or ground area one longer; the guide's area hints name it, but nothing acts on a press, so it has no effect.");
             AreaShorterKey = Config.Bind(SecBuild, "Area shorter key", KeyboardShortcut.Empty,
-                "The key that makes the build or ground area one shorter. Empty turns the key off.");
+                "Meant to be the key that makes the build or ground area one shorter; the guide's area hints name it, but nothing acts on a press, so it has no effect.");
             AreaSideKey = Config.Bind(SecBuild, "Area side key", KeyboardShortcut.Empty,
-                "The key that runs the build or ground area out to the other side. Empty turns the key off.");
+                "Meant to be the key that runs the build or ground area out to the other side; the guide's area hints name it, but nothing acts on a press, so it has no effect.");
             WorkbenchRangeMultiplier = Bind(SecBuild, "Workbench range multiplier", 1f,
                 "Multiplies how far around a workbench or any other crafting station you can build; less than 1 counts as 1. 1 is the game's own. This is a server setting.");
             StationsAnywhere = Bind(SecBuild, "Stations without roof or fire", false,
@@ -622,7 +622,7 @@ namespace CysaRa
             WaterproofEnabled = Bind(SecBuild, "Waterproof pieces with tar or resin", false,
                 "Lets players waterproof built pieces with tar or resin, so rain no longer wears them down, using the waterproof key. Needs Waterproof key set, as it is empty at first, or Waterproof by using tar or resin on. Rain wears pieces only while Buildings decay in the rain is on. This is a server setting.");
             WaterproofHolds = Bind(SecBuild, "Waterproof holds", false,
-                "Waterproofed pieces stay waterproof for good, instead of losing it over time. This is a server setting.");
+                "Meant to keep waterproofed pieces waterproof for good, instead of losing it over time; waterproofing is a flag on the piece that never wears off and nothing reads this, so it has no effect. This is a server setting.");
             WaterproofCost = Bind(SecBuild, "Waterproof cost", 1,
                 "How much tar or resin waterproofing one piece costs. 0 makes it free. Needs Waterproof pieces with tar or resin. This is a server setting.");
             WaterproofKey = Config.Bind(SecBuild, "Waterproof key", KeyboardShortcut.Empty,
@@ -668,7 +668,7 @@ namespace CysaRa
             TurnRightKey = Config.Bind(SecBuild, "Turn right key", KeyboardShortcut.Empty,
                 "The key that turns the piece in your hand one step to the right, when Free rotation enabled is on. Empty turns the key off.");
             HammerRemovesShipsAndCarts = Bind(SecBuild, "Hammer takes apart ships and carts", false,
-                "Lets the hammer take apart carts and ships, once they are empty, like any other piece. This is a server setting.");
+                "Meant to let the hammer take apart carts and ships, once they are empty, like any other piece; the guide describes it, but nothing lets the hammer take a ship or cart apart, so it has no effect. This is a server setting.");
         }
 
         private void BindSettingsProduction()
@@ -896,7 +896,7 @@ namespace CysaRa
             CompanionBowsFollowSkill = Bind(SecContent, "Companion bows follow skill", false,
                 "A companion's bow and crossbow hits are rolled from its level, as a player's are from skill, so they hit harder as it levels up (from its owner's skill when Companion levels is off or Scale companion to player skill is on). This is a server setting.");
             CompanionMinimumStrength = Bind(SecContent, "Companion minimum strength", 1f,
-                "The least strength companions fight with, as a share of their full strength, whatever their level. This is a server setting.");
+                "Meant to set the least strength companions fight with, as a share of their full strength, whatever their level; a companion's strength starts at full and only grows, and nothing reads this, so it has no effect. This is a server setting.");
             GathererReach = Bind(SecContent, "Gatherer reach", 0f,
                 "How far around itself, in metres, a gatherer companion picks up loose items after each swing at its work. 0 keeps the built-in 3 metres. This is a server setting.");
             GathererChestRange = Bind(SecContent, "Gatherer chest range", 0f,
@@ -1121,7 +1121,7 @@ namespace CysaRa
             FlashbangsEnabled = Bind("0 - Features", "Flashbangs", false,
                 "Adds flashbangs, thrown bombs whose burst blinds the players near it that nothing shields from it, those looking at it most, and, for the seconds Flashbang daze sets, dazes the untamed creatures near it, bosses only with Flashbang daze bosses on. Off takes their recipes away. This is a server setting.");
             GlassAndRoundPiecesEnabled = Bind("0 - Features", "Glass and round pieces", false,
-                "Adds glass and round building pieces to the hammer. This is a server setting.");
+                "Meant to add glass and round building pieces to the hammer; only its guide card and the admin panel's list read it and nothing adds those pieces, so it has no effect. This is a server setting.");
             DvergrAndMarblePiecesEnabled = Bind("0 - Features", "Dvergr and marble pieces", false,
                 "Adds Dvergr and marble building pieces to the hammer. This is a server setting.");
             HideOwnMapMarker = Bind("0 - Features", "Hide your marker on carried maps", false,
@@ -1145,7 +1145,7 @@ namespace CysaRa
             DiscordDeaths = Config.Bind(SecDiscord, "Discord deaths", false,
                 "Posts to Discord when a player dies.");
             DiscordMilestones = Config.Bind(SecDiscord, "Discord milestones", false,
-                "Posts to Discord when a player reaches a milestone, such as a skill level or a new biome.");
+                "Meant to post to Discord when a player reaches a milestone, such as a skill level or a new biome; nothing writes those posts, so it has no effect.");
             DiscordOnlineMinutes = Config.Bind(SecDiscord, "Discord online minutes", 0, new ConfigDescription(
                 "How often, in minutes, the list of players online is posted to Discord (at most 1440). 0 posts no list. Needs Discord webhook URL.",
                 new AcceptableValueRange<int>(0, 1440)));

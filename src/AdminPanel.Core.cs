@@ -1336,8 +1336,8 @@ namespace CysaRa.Content
         private static void SiegeRows(Transform parent)
         {
             RectTransform row = Row(parent, 40f);
-            Sized(MakeButton(row, Loc.T("admin_siege_start"), false, () => Run("siege start"), false), 0f, 38f, 1f);
-            Sized(MakeButton(row, Loc.T("admin_siege_stop"), false, () => Run("siege stop"), false), 0f, 38f, 1f);
+            Sized(MakeButton(row, Loc.T("admin_siege_start"), false, () => UseLine("sieges start "), false), 0f, 38f, 1f);
+            Sized(MakeButton(row, Loc.T("admin_siege_stop"), false, () => Run("sieges stop"), false), 0f, 38f, 1f);
         }
 
         // ── The settings page ══════════════════════
@@ -2679,6 +2679,11 @@ namespace CysaRa.Content
             SmallButton(size, Loc.T(info.DayOnly ? "area_day_only" : "area_all_day"), 160f, info.DayOnly, () => AreaDay()).interactable = may;
             Spacer(size);
             SmallButton(size, Loc.T("barr_close"), 100f, false, CloseArea);
+            RectTransform what = Row(shell, 36f);
+            SmallButton(what, WorkAreas.KindName(info.Kind), 160f, false, () => AreaStep()).interactable = may;
+            InputField name = CreateInputField(what, Loc.T("barr_col_name"), InputField.ContentType.Standard, info.Name, AreaName);
+            name.interactable = may;
+            Sized(name, 0f, 30f, 1f);
             Hold();
             ControllerUi.Focus(_area);
         }
@@ -2698,6 +2703,28 @@ namespace CysaRa.Content
             if (_areaMarker == null || !_areaMarker.Standing) return;
             AreaInfo info = _areaMarker.Info;
             info.DayOnly = !info.DayOnly;
+            _areaMarker.Save(info);
+            WorkMarker marker = _areaMarker;
+            OpenArea(marker);
+        }
+
+        private static void AreaStep()
+        {
+            if (_areaMarker == null || !_areaMarker.Standing) return;
+            AreaInfo info = _areaMarker.Info;
+            info.Kind = (AreaKind)(((int)info.Kind + 1) % Enum.GetValues(typeof(AreaKind)).Length);
+            _areaMarker.Save(info);
+            WorkMarker marker = _areaMarker;
+            OpenArea(marker);
+        }
+
+        private static void AreaName(string text)
+        {
+            if (_areaMarker == null || !_areaMarker.Standing) return;
+            AreaInfo info = _areaMarker.Info;
+            string name = WorkAreas.Clean(text);
+            if (name == info.Name) return;
+            info.Name = name;
             _areaMarker.Save(info);
             WorkMarker marker = _areaMarker;
             OpenArea(marker);

@@ -583,7 +583,7 @@ namespace CysaRa.Content
             }
             if (_mender != null)
             {
-                CompanionLabour.Mend(_bag, _humanoid, transform.position, out string shortOf);
+                CompanionLabour.Mend(_bag, _humanoid, transform.position, out string shortOf, CompanionArmoury.Cares(Zdo, CompanionArmoury.MendGear));
                 if (shortOf != null)
                 {
                     Plugin.Log.LogInfo("Gatherer " + Body.m_name + " could not mend: " + shortOf + ".");
@@ -627,9 +627,10 @@ namespace CysaRa.Content
                     return;
                 }
             }
-            if (Time.time >= _mendAgain && CompanionLabour.NeedsMending(_bag, _humanoid))
+            bool gear = CompanionArmoury.Cares(Zdo, CompanionArmoury.MendGear);
+            if (Time.time >= _mendAgain && CompanionLabour.NeedsMending(_bag, _humanoid, gear))
             {
-                _mender = CompanionLabour.FindMender(_bag, _humanoid, home, CompanionPrefs.Capped(CompanionPrefs.Of(Zdo).Reach, WorkRange), OwnerId);
+                _mender = CompanionLabour.FindMender(_bag, _humanoid, home, CompanionPrefs.Capped(CompanionPrefs.Of(Zdo).Reach, WorkRange), OwnerId, gear);
             }
             if (_mender == null)
             {

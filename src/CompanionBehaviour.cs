@@ -303,6 +303,7 @@ namespace CysaRa.Content
                 CompanionCombat.StashNativeWeapons(_bag, _humanoid);
                 CompanionCombat.RestoreNativeWeapons(_humanoid);
                 CompanionCombat.KeepSidearm(_bag, _humanoid);
+                CompanionCombat.EnsureUsable(Body, _humanoid, 1f);
                 CompanionCombat.StockQuiver(_bag, _humanoid);
                 CompanionLevels.Dress(Body, _humanoid, _bag, WorkRole);
                 if (CompanionArmoury.Cares(Zdo, CompanionArmoury.RefillAmmo))

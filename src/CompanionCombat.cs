@@ -467,7 +467,8 @@ namespace CysaRa.Content {
             ItemDrop.ItemData clone = spare.Clone();
             clone.m_stack = 1;
             clone.m_equipped = false;
-            // The clone is tagged as given so later passes scale it and treat it as the player's.
+            // The clone is tagged as given so EnsureUsable, which the companion's tick runs next,
+            // scales it, and so it is treated as the player's.
             clone.m_customData["MP_Given"] = "1";
             if (!bodyInv.AddItem(clone)) {
                 return;

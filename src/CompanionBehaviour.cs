@@ -52,6 +52,8 @@ namespace CysaRa.Content
         private CompanionBuild.Task _build;
         private CraftingStation _mender;
         private Container _chest;
+        private HallErrand _errand;
+        private float _nextErrand;
         private float _stockAgain;
         private float _labourSince;
         private float _nextLabour;
@@ -520,6 +522,11 @@ namespace CysaRa.Content
         /// </summary>
         private void Labour(bool fighting)
         {
+            if (Errand(fighting))
+            {
+                DropLabour();
+                return;
+            }
             Role role = WorkRole;
             if ((role != Role.Gatherer && role != Role.Builder) || _job.Bound || _duty != null || _post != null || Following || _feeder != null || _bag == null)
             {
@@ -700,6 +707,75 @@ namespace CysaRa.Content
             GoIdle(string.Empty, string.Empty);
         }
 
+        /// <summary>
+        /// A gatherer, builder or healer on no other job, inside the area of a hall board its owner (or nobody) made whose plan
+        /// has its companions on, takes the board's next errand for its trade's hands (as the board counts them) and works it
+        /// as the Bryti does: it works each step at the errand's mark, gives up on what it cannot reach, and reports what it did.
+        /// </summary>
+        private bool Errand(bool fighting)
+        {
+            Role role = WorkRole;
+            HallHands hands = role == Role.Gatherer ? HallHands.Lights | HallHands.Fuel | HallHands.Tames | HallHands.Haul
+                : role == Role.Builder ? HallHands.Furnace | HallHands.Repairs : role == Role.Healer ? HallHands.Kitchen : HallHands.None;
+            if (hands == HallHands.None || _job.Bound || _duty != null || _post != null || Following || _feeder != null || _bag == null)
+            {
+                if (_errand != null)
+                {
+                    HallPlanner.Free(_errand.Target);
+                    _errand = null;
+                }
+                return false;
+            }
+            if (_errand != null && (_errand.Phase == HallPhase.Done || _errand.Phase == HallPhase.Failed))
+            {
+                if (_errand.Phase == HallPhase.Failed && _errand.Target != null)
+                {
+                    HallPlanner.Skip(_errand.Target, 45f);
+                }
+                HallWork.Finish(_errand);
+                _errand = null;
+            }
+            Inventory carry = _bag.GetInventory();
+            if (_errand == null)
+            {
+                if (fighting || Time.time < _nextErrand)
+                {
+                    return false;
+                }
+                _nextErrand = Time.time + CompanionDuty.AskSeconds;
+                HallBoardPost board = HallBoard.Covering(transform.position, OwnerId);
+                _errand = board != null && board.Plan.Companions ? HallPlanner.Next(board, hands, transform.position, carry) : null;
+                if (_errand == null)
+                {
+                    return false;
+                }
+                GoIdle(string.Empty, string.Empty);
+            }
+            Vector3 at = transform.position;
+            if (fighting)
+            {
+                return true;
+            }
+            if (HallWork.Arrived(_errand, at))
+            {
+                HallWork.Step(_errand, Body, carry);
+            }
+            else if (HallWork.Stalled(_errand, at))
+            {
+                _errand.Phase = HallPlanner.Have(carry, _errand.Shared) > 0 && _errand.From != null && _errand.Phase == HallPhase.Deliver
+                    ? HallPhase.Deliver
+                    : HallPhase.Return;
+                _errand.ProgressAt = Time.time;
+                _errand.Started = Time.time;
+                _errand.Closest = float.MaxValue;
+                if (_errand.Phase == HallPhase.Return)
+                {
+                    HallPlanner.Skip(_errand.Target, 60f);
+                }
+            }
+            return true;
+        }
+
         private void DropLabour()
         {
             _gather = default(CompanionLabour.Job);
@@ -719,6 +795,7 @@ namespace CysaRa.Content
             string task = Following ? "Following"
                 : (_gather.Target != null ? CompanionLabour.Describe(_gather)
                 : _build.Target != null ? CompanionBuild.Describe(_build)
+                : _errand != null ? Bryti.Describe(_errand)
                 : CompanionJobs.Describe(_job)) ?? string.Empty;
             if (zdo.GetString(TaskKey, string.Empty) != task)
             {
@@ -755,6 +832,18 @@ namespace CysaRa.Content
                     CompanionFight.Face(_ai, target.transform.position);
                 }
                 _unstuck.Tick(Body, target.transform.position, away, null, false);
+                return true;
+            }
+            if (_errand != null)
+            {
+                if (HallWork.Arrived(_errand, transform.position))
+                {
+                    _ai.StopMoving();
+                }
+                else
+                {
+                    CompanionFight.Walk(_ai, dt, _errand.Point, _errand.Reach * 0.6f, Utils.DistanceXZ(transform.position, _errand.Point) > 8f);
+                }
                 return true;
             }
             if (_job.Bound)

@@ -9,7 +9,8 @@ namespace CysaRa.Content
     {
         Fetch,
         Deliver,
-        Work,
+        /// <summary>The work at the target with nothing to fetch first, which is the delivery's step.</summary>
+        Work = Deliver,
         Store,
         Return,
         Done,

@@ -96,6 +96,8 @@ namespace CysaRa.Tests
             {
                 allowed.GetType().GetProperty("Value").SetValue(allowed, was);
                 Destroy(companion, board, chest, smelter);
+                // The builder looked for damaged pieces once its errand was done; the next builder looks anew.
+                SetField(Type("CysaRa", "CysaRa.Content.CompanionBuild"), "_nextDamagedScan", 0f);
             }
         }
 

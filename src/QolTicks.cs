@@ -15,6 +15,7 @@ internal static class QolTicks
         HoverIcons.Tick,
         BuildPanel.Tick,
         Lanterns.Tick,
+        CaveDust.Tick,
         LoadingScreen.Tick,
         AchievementGoals.Tick,
         ArrowRetrieval.Tick,
@@ -30,7 +31,7 @@ internal static class QolTicks
     /// One flag per entry in Parts, matched by index; a part added to Parts needs this length
     /// raised with it.
     /// </summary>
-    private static readonly bool[] Broken = new bool[15];
+    private static readonly bool[] Broken = new bool[16];
     private static readonly int Timed = Timing.Part("QoL pack after Hud.Update");
 
     /// <summary>The parts that follow the local player on the Hud: the quiver, the draw bar, the arc and the ring's rumour.</summary>

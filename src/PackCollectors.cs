@@ -1,3 +1,5 @@
+using Jotunn.Managers;
+
 namespace CysaRa.Content
 {
     /// <summary>
@@ -6,7 +8,12 @@ namespace CysaRa.Content
     /// </summary>
     internal static class PackCollectors
     {
-        internal static void Init() { Collectors.Init(); }
+        internal static void Init()
+        {
+            Collectors.Init();
+            ConfigSync.Changed += HiddenPieces.Apply;
+            PieceManager.OnPiecesRegistered += HiddenPieces.Apply;
+        }
 
         internal static void Register() { Collectors.Register(); }
 

@@ -25,5 +25,15 @@ namespace CysaRa.Patches
             if (Content.Waterproofing.HoldRain(__instance, time, RainTimer(__instance)))
                 RainTimer(__instance) = time;
         }
+
+        // After the game's own wear, rain keeps at what Content.RainWreck lets it wear, and a
+        // waterproofed piece takes its tint.
+        [HarmonyPostfix]
+        [HarmonyPatch(typeof(WearNTear), "UpdateWear")]
+        private static void RainWearsOn(WearNTear __instance, float time)
+        {
+            Content.RainWreck.AfterWear(__instance, time);
+            Content.RainWreck.TintIfSealed(__instance);
+        }
     }
 }

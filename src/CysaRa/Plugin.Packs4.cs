@@ -934,24 +934,31 @@ namespace CysaRa
         private void BindPackLanternPowers()
         {
             CysaRa.Content.LanternPowers.Enabled = Bind("0 - Features", "Lantern Ring powers", false,
-                "Meant to let the Lantern Ring cast powers from its slots, each on its own key, spending its charge; nothing binds those keys, so no power can be cast and it has no effect. Needs Lantern Ring. This is a server setting.");
+                "The Lantern Ring casts powers from its slots, each on its own key, spending its charge. Needs Lantern Ring. This is a server setting.");
             CysaRa.Content.LanternPowers.CostScale = Range(SecWorld, "Lantern Ring power cost", 1f, 0f, 5f,
-                "How much charge the Lantern Ring's powers cost, as a multiplier. 1 is as made, 0 makes them free. No power can be cast, as nothing binds the power keys, so it has no effect. Needs Lantern Ring and Lantern Ring powers. This is a server setting.");
+                "How much charge the Lantern Ring's powers cost, as a multiplier. 1 is as made, 0 makes them free. Needs Lantern Ring and Lantern Ring powers. This is a server setting.");
             CysaRa.Content.LanternPowers.DamageScale = Range(SecWorld, "Lantern Ring power damage", 1f, 0f, 5f,
-                "How hard the Lantern Ring's powers hit and how much their heals mend, as a multiplier. 1 is as made. No power can be cast, as nothing binds the power keys, so it has no effect. Needs Lantern Ring and Lantern Ring powers. This is a server setting.");
+                "How hard the Lantern Ring's powers hit and how much their heals mend, as a multiplier. 1 is as made. Needs Lantern Ring and Lantern Ring powers. This is a server setting.");
             CysaRa.Content.LanternPowers.RestScale = Range(SecWorld, "Lantern Ring power rest", 1f, 0.1f, 5f,
-                "How long the Lantern Ring's powers rest between casts, as a multiplier. 1 is as made. No power can be cast, as nothing binds the power keys, so it has no effect. Needs Lantern Ring and Lantern Ring powers. This is a server setting.");
+                "How long the Lantern Ring's powers rest between casts, as a multiplier. 1 is as made. Needs Lantern Ring and Lantern Ring powers. This is a server setting.");
+            for (int slot = 0; slot < 10; slot++)
+            {
+                CysaRa.Content.LanternPowers.Keys[slot] = Config.Bind(SecWorld, "Lantern Ring power " + (slot + 1) + " key", KeyboardShortcut.Empty,
+                    "The key that casts power " + (slot + 1) + " of the Lantern Ring's colour, in the order its tooltip lists them; while you fly, power 2's key dives instead. Needs Lantern Ring and Lantern Ring powers. Empty turns the key off.");
+            }
+            CysaRa.Content.LanternPowers.Keys[10] = Config.Bind(SecWorld, "Lantern Ring great power key", KeyboardShortcut.Empty,
+                "The key that casts the great power of the Lantern Ring's colour, the last its tooltip lists. Needs Lantern Ring and Lantern Ring powers. Empty turns the key off.");
         }
 
         /// <summary>Binds the Lantern Rings working together; the keys and words are the ones the ring pilots name.</summary>
         private void BindPackLanternTeam()
         {
             CysaRa.Content.LanternTeam.Support = Bind("0 - Features", "Ring support", false,
-                "Meant to make a Lantern Ring power cast within 12 metres of a friend's lasting power give their ring three fifths of its cost in charge, at most once every five seconds; no power can be cast, as nothing binds the power keys, so it has no effect. Needs Lantern Ring and Lantern Ring powers, and Parties or Guilds unless Ring support reaches is Anyone. This is a server setting.");
+                "A Lantern Ring power cast within 12 metres of a friend's lasting power gives their ring three fifths of its cost in charge, at most once every five seconds. Needs Lantern Ring and Lantern Ring powers, and Parties or Guilds unless Ring support reaches is Anyone. This is a server setting.");
             CysaRa.Content.LanternTeam.Team = Bind("0 - Features", "Ring team attacks", false,
-                "Meant to join Lantern Ring powers cast by different players, friends or not, close together and within a few seconds into stronger team attacks; no power can be cast, as nothing binds the power keys, so it has no effect. Needs Lantern Ring powers and Lantern Ring. This is a server setting.");
+                "Lantern Ring powers cast by different players, friends or not, close together and within a few seconds join into stronger team attacks. Needs Lantern Ring powers and Lantern Ring. This is a server setting.");
             CysaRa.Content.LanternTeam.Scope = Choice("0 - Features", "Ring support reaches", "Party or guild", new[] { "Party or guild", "Anyone" },
-                "Who counts as a friend for Ring support: only your party while Parties is on or your guild while Guilds is on, or Anyone. Ring team attacks pair any two players whatever this says. No power can be cast, as nothing binds the power keys, so it has no effect. Needs Ring support, Lantern Ring powers and Lantern Ring. This is a server setting.");
+                "Who counts as a friend for Ring support: only your party while Parties is on or your guild while Guilds is on, or Anyone. Ring team attacks pair any two players whatever this says. Needs Ring support, Lantern Ring powers and Lantern Ring. This is a server setting.");
         }
 
         /// <summary>Binds the leap stones; the key is the one the leap stone pilot and the Odin stones name.</summary>

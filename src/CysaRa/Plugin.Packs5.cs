@@ -957,7 +957,12 @@ namespace CysaRa
         private void BindPackQuiver()
         {
             CysaRa.Content.Quiver.Shown = Own(Config.Bind(SecCombat, "Ammo quiver bar", false,
-                "While a weapon that shoots ammo is held, a bar shows up to four kinds of ammo you carry, the one in use lit, and Ammo switch key, once set, as it is empty at first, steps through your kinds in the bar's order. On a server that controls player options, the server's value is used while you are connected."), false);
+                "While a weapon that shoots ammo is held, a bar shows up to four kinds of ammo you carry, the one in use lit; Ammo quiver key 1 to 4 pick the kind in that place of the bar, and Ammo switch key steps through your kinds in the bar's order, each once set, as they are empty at first. On a server that controls player options, the server's value is used while you are connected."), false);
+            for (int place = 0; place < CysaRa.Content.Quiver.Size; place++)
+            {
+                CysaRa.Content.Quiver.Keys[place] = Config.Bind(SecCombat, "Ammo quiver key " + (place + 1), KeyboardShortcut.Empty,
+                    "The key that picks the kind of ammo in place " + (place + 1) + " of the ammo quiver bar, counted from the left. Needs Ammo quiver bar. Empty turns the key off.");
+            }
         }
 
         /// <summary>Binds the Ranching skill; the key is the one HookGate names.</summary>

@@ -928,7 +928,10 @@ namespace CysaRa.Content
             foreach (MarkLine line in lines)
             {
                 text.Append('\n').Append(line.Curse ? "<color=#e05050>" + line.Text + "</color>" : line.Text);
+                MarkNotes.Mark(text, line.Code);
             }
+            SpellOn(item, out int spell, out _);
+            MarkNotes.Spell(text, spell);
         }
 
         /// <summary>A copy of a piece to try a change on, its record its own.</summary>
@@ -958,7 +961,10 @@ namespace CysaRa.Content
             foreach (MarkLine line in MarksOf(item))
             {
                 text.Append('\n').Append(Paint(tier, line.Curse ? "<color=#e05050>" + line.Text + "</color>" : line.Text));
+                MarkNotes.Mark(text, line.Code);
             }
+            SpellOn(item, out int spell, out _);
+            MarkNotes.Spell(text, spell);
             __result = text.ToString();
         }
 

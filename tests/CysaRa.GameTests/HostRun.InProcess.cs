@@ -60,7 +60,7 @@ namespace CysaRa.Tests
             string folder = NewFolder("in-process", SummonTests.Settings + ObjectHookTests.Settings + JoinedPartsTests.Settings
                 + VillageCommandAndKeyTests.Settings + AdminPanelTests.Settings + CompanionTests.Settings + UncalledPartsTests.Settings
                 + JoinedCallsTests.Settings + DualWieldTests.Settings + SagaStoneTests.Settings + EnchantTests.Settings + ChestLockTests.Settings
-                + OrderTests.Settings + LanternTests.Settings);
+                + OrderTests.Settings + LanternTests.Settings + StartedPartsTests.Settings);
             // The world stays up while the host waits for its first line, and the tests go on in it; its folder goes with the process.
             AppDomain.CurrentDomain.ProcessExit += (sender, arguments) => Remove(folder);
             return StartInProcess(folder);

@@ -934,7 +934,7 @@ namespace CysaRa
         private void BindPackLanternPowers()
         {
             CysaRa.Content.LanternPowers.Enabled = Bind("0 - Features", "Lantern Ring powers", false,
-                "The Lantern Ring casts powers from its slots, each on its own key, spending its charge. Needs Lantern Ring. This is a server setting.");
+                "The Lantern Ring casts powers from its slots, each on its own key (Lantern Ring power 1 key to Lantern Ring power 10 key and Lantern Ring great power key), spending its charge. Needs Lantern Ring. This is a server setting.");
             CysaRa.Content.LanternPowers.CostScale = Range(SecWorld, "Lantern Ring power cost", 1f, 0f, 5f,
                 "How much charge the Lantern Ring's powers cost, as a multiplier. 1 is as made, 0 makes them free. Needs Lantern Ring and Lantern Ring powers. This is a server setting.");
             CysaRa.Content.LanternPowers.DamageScale = Range(SecWorld, "Lantern Ring power damage", 1f, 0f, 5f,

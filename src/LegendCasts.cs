@@ -841,7 +841,7 @@ namespace CysaRa.Content
         /// <summary>A started attack: a primary one is a swing and counts toward every_nth; a secondary one fires the secondary casts.</summary>
         [HarmonyPostfix]
         [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.StartAttack), new Type[] { typeof(Character), typeof(bool) })]
-        private static void Attacked(Humanoid __instance, Character target, bool secondaryAttack, bool __result)
+        private static void Attacked(Humanoid __instance, bool secondaryAttack, bool __result)
         {
             if (!__result || !(__instance is Player player) || player != Player.m_localPlayer)
             {
@@ -860,7 +860,7 @@ namespace CysaRa.Content
                 if (secondaryAttack)
                 {
                     Fire(player, weapon, legend, "secondary", null, Vector3.zero);
-                    LegendEcho.Fire(player, weapon, legend, "secondary", target, 1f);
+                    LegendEcho.Fire(player, weapon, legend, "secondary", null, 1f);
                     return;
                 }
 

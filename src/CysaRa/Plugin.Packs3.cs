@@ -815,7 +815,7 @@ namespace CysaRa
             CysaRa.Content.CompanionPrefs.FeederReach = Own(Config.Bind(SecContent, "Companion feeder reach", 0f,
                 "How far, in metres, your companions that are not following you go to a feeder; it can only bring the server's reach in. 0 keeps the server's. On a server that controls player options, the server's value is used while you are connected."), 0f);
             CysaRa.Content.CompanionPrefs.FightChoice = Own(Config.Bind(SecContent, "Companion fighters take on", CysaRa.Content.CompanionPrefs.FightChoices[0], new ConfigDescription(
-                "What your companions that follow you go for when they have no foe: only what goes for you and them, or anything close to you, within their alert range of you. On a server that controls player options, the server's value is used while you are connected.",
+                "What your companions that follow you go for when they have no foe: what goes for you and them, or anything close to you, within their alert range of you. On a server that controls player options, the server's value is used while you are connected.",
                 new AcceptableValueList<string>(CysaRa.Content.CompanionPrefs.FightChoices))), CysaRa.Content.CompanionPrefs.FightChoices[0]);
             CysaRa.Content.CompanionPrefs.EatChoice = Own(Config.Bind(SecContent, "Companion meals", CysaRa.Content.CompanionPrefs.EatChoices[0], new ConfigDescription(
                 "When your companions go to a feeder to eat: when they have no meal in them, or when they are hurt and a meal is missing or half gone; or whenever a meal is missing or half gone, to keep them fed. On a server that controls player options, the server's value is used while you are connected.",

@@ -333,7 +333,7 @@ namespace CysaRa
         private void BindPackMarkNotes()
         {
             CysaRa.Content.MarkNotes.Shown = Own(Config.Bind(SecQoL, "Mark explanations", false,
-                "Short notes under the marks on items and spells say what each does, and the journal gets a page of the marks on what you wear. On a server that controls player options, the server's value is used while you are connected."), false);
+                "Short notes under the combat marks (life steal, critical hits, opener, bleeding, frost, chain lightning, fire, sunder, eitr on hit and thorns), the ward and heat marks and a piece's spell say what they do, and the journal gets a page of the marks on what you wear. On a server that controls player options, the server's value is used while you are connected."), false);
         }
 
         /// <summary>Binds Haldor's Megin bounties; the key is the one HookGate names.</summary>

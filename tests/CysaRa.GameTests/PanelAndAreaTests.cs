@@ -1,5 +1,6 @@
-// Tests of a work area after the host's start: its card steps its kind and names it, and Shift+E sends a following
-// gatherer to it, where a pasture takes tames only.
+// Tests of the admin panel after the host's start: its siege buttons stop a running siege and leave the start to be
+// finished, and a work area's card steps its kind and names it, and Shift+E sends a following gatherer to it, where a
+// pasture takes tames only.
 using System;
 using System.Collections;
 using System.Linq;
@@ -23,6 +24,42 @@ namespace CysaRa.Tests
         {
             object card = Field(Panel, "_area");
             return (object[])Invoke(card, "GetComponentsInChildren", Type("UnityEngine", type), true);
+        }
+
+        [Fact]
+        public void TheSiegeButtonsStopARunningSiegeAndLeaveItsStartInTheCommandLine()
+        {
+            object events = Field(Game("RandEventSystem"), "s_instance");
+            object siege = Activator.CreateInstance(Game("RandomEvent"));
+            SetField(siege, "m_name", "army_eikthyr");
+            object tab = Field(Panel, "_tab");
+            try
+            {
+                Invoke(Panel, "OpenCommandsForPilot");
+                Frames(6);
+                SetField(events, "m_randomEvent", siege);
+
+                Click("Stop the siege");
+                Assert.Null(Field(events, "m_randomEvent"));
+
+                Click("Start a siege");
+                Assert.Equal("sieges start ", Field(Field(Panel, "_commandField"), "text"));
+            }
+            finally
+            {
+                SetField(events, "m_randomEvent", null);
+                Invoke(Panel, "Close");
+                SetField(Panel, "_tab", tab);
+            }
+        }
+
+        private static void Click(string label)
+        {
+            object[] buttons = (object[])Invoke(Field(Panel, "_panel"), "GetComponentsInChildren", Type("UnityEngine", "UnityEngine.UI.Button"), true);
+            object button = buttons.Single(one => ((object[])Invoke(Field(one, "gameObject"), "GetComponentsInChildren", Type("UnityEngine", "UnityEngine.UI.Text"), true))
+                .Any(text => (string)Field(text, "text") == label));
+            Invoke(Field(button, "onClick"), "Invoke");
+            Frames(6);
         }
 
         [Fact]
@@ -62,14 +99,14 @@ namespace CysaRa.Tests
                 Assert.Contains("Gathering area, reaching 12 m", hover);
                 Assert.Contains("Send your followers to work here", hover);
 
-                Invoke(Field(InCard("UnityEngine.UI.InputField").Single(), "onEndEdit"), "Invoke", "Birch wood");
-                Assert.Equal("Birch wood", Invoke(marker, "GetHoverName"));
-                Assert.Equal("Birch wood", Field(InCard("UnityEngine.UI.Text").First(), "text"));
-
                 Invoke(marker, "Interact", player, false, true);
                 Assert.Equal("Sent 1 of your squads to the work area.", Said);
                 object zdo = Invoke(Component(companion, Game("ZNetView")), "GetZDO");
                 Assert.Equal(Vector(6f, 0f, 6f), Invoke(zdo, "GetVec3", "MP_AreaAt", Vector(0f, 0f, 0f)));
+
+                Invoke(Field(InCard("UnityEngine.UI.InputField").Single(), "onEndEdit"), "Invoke", "Birch wood");
+                Assert.Equal("Birch wood", Invoke(marker, "GetHoverName"));
+                Assert.Equal("Birch wood", Field(InCard("UnityEngine.UI.Text").First(), "text"));
             }
             finally
             {

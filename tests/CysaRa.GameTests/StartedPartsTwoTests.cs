@@ -150,21 +150,19 @@ namespace CysaRa.Tests
             Invoke(Invoke(LocalPlayer, "GetInventory"), "RemoveItem", sword);
         }
 
-        // A heavy attack at a foe fires the echo rule that fires on a secondary attack besides its own trigger.
+        // A heavy attack, started as the game starts a player's, fires the echo rule of a secondary attack.
         [Fact]
         public void AHeavyAttackFiresTheEchoPowers()
         {
-            object rule = Wield("thrumuskjalfti", "ThrumuskjalftiClass", out object sword);
-            object foe = Made("Greydwarf", -350f);
+            object rule = Wield("helsjon", "HelsjonClass", out object sword);
             try
             {
-                Assert.True((bool)Game("Humanoid").GetMethod("StartAttack").Invoke(LocalPlayer, new[] { Component(foe, Game("Character")), (object)true }));
+                Assert.True((bool)Game("Humanoid").GetMethod("StartAttack").Invoke(LocalPlayer, new object[] { null, true }));
                 Assert.Equal(1, (int)Field(rule, "Fired"));
             }
             finally
             {
-                Drop("thrumuskjalfti", sword);
-                Gone(foe);
+                Drop("helsjon", sword);
             }
         }
 

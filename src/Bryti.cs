@@ -696,20 +696,7 @@ namespace CysaRa.Content
                 }
                 else if (HallWork.Stalled(_errand, at))
                 {
-                    // When stuck, he keeps delivering only if he is already delivering, carries
-                    // the errand's goods and knows where they came from; otherwise he gives up and
-                    // returns, and the target is put aside for 60 seconds.
-                    _errand.Phase = (_carry != null && HallPlanner.Have(_carry, _errand.Shared) > 0
-                        && _errand.From != null && _errand.Phase == HallPhase.Deliver)
-                        ? HallPhase.Deliver
-                        : HallPhase.Return;
-                    _errand.ProgressAt = Time.time;
-                    _errand.Started = Time.time;
-                    _errand.Closest = float.MaxValue;
-                    if (_errand.Phase == HallPhase.Return)
-                    {
-                        HallPlanner.Skip(_errand.Target, 60f);
-                    }
+                    HallWork.Stuck(_errand, _carry);
                 }
                 else
                 {

@@ -791,16 +791,7 @@ namespace CysaRa.Content
             }
             else if (HallWork.Stalled(_errand, at))
             {
-                _errand.Phase = HallPlanner.Have(carry, _errand.Shared) > 0 && _errand.From != null && _errand.Phase == HallPhase.Deliver
-                    ? HallPhase.Deliver
-                    : HallPhase.Return;
-                _errand.ProgressAt = Time.time;
-                _errand.Started = Time.time;
-                _errand.Closest = float.MaxValue;
-                if (_errand.Phase == HallPhase.Return)
-                {
-                    HallPlanner.Skip(_errand.Target, 60f);
-                }
+                HallWork.Stuck(_errand, carry);
             }
             return true;
         }

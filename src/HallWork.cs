@@ -42,6 +42,25 @@ namespace CysaRa.Content
                    || Time.time - errand.Started > 150f;
         }
 
+        /// <summary>
+        /// When stuck, a helper keeps delivering only if it is already delivering, carries the errand's goods and knows
+        /// where they came from; otherwise it gives up and returns, and the target is put aside for 60 seconds.
+        /// </summary>
+        internal static void Stuck(HallErrand errand, Inventory carry)
+        {
+            errand.Phase = (carry != null && HallPlanner.Have(carry, errand.Shared) > 0
+                && errand.From != null && errand.Phase == HallPhase.Deliver)
+                ? HallPhase.Deliver
+                : HallPhase.Return;
+            errand.ProgressAt = Time.time;
+            errand.Started = Time.time;
+            errand.Closest = float.MaxValue;
+            if (errand.Phase == HallPhase.Return)
+            {
+                HallPlanner.Skip(errand.Target, 60f);
+            }
+        }
+
         internal static void Step(HallErrand errand, Character self, Inventory carry)
         {
             // The thing worked on can go between walking and the work: it burned, was taken,

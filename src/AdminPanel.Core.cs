@@ -2400,12 +2400,11 @@ namespace CysaRa.Content
             farmers = 0;
             cooks = 0;
             if (_hallBoard == null) return;
-            foreach (Character body in Character.GetAllCharacters())
+            foreach (CompanionBehaviour mate in CompanionBehaviour.All)
             {
-                if (body == null || !CompanionSteward.Is(body)) continue;
-                if (Vector3.Distance(body.transform.position, _hallBoard.transform.position) > 40f) continue;
-                ZNetView view = body.GetComponent<ZNetView>();
-                switch (CompanionRole.Read(view))
+                if (mate == null) continue;
+                if (Vector3.Distance(mate.transform.position, _hallBoard.transform.position) > 40f) continue;
+                switch (mate.WorkRole)
                 {
                     case Role.Gatherer: handy++; break;
                     case Role.Builder: smiths++; break;

@@ -168,6 +168,10 @@ namespace CysaRa.Content
             {
                 _pendingDone.TryGetValue(jobId, out int had);
                 _pendingDone[jobId] = had + done;
+                // The plan read until the flush counts it too, so the next errand planned for a counted job sees it.
+                HallJob counted = Plan.Find(jobId);
+                if (counted != null)
+                    counted.Done += done;
                 // _flushAt only moves earlier here, so a stream of done reports still flushes
                 // within a second of the first; it starts at 0, so the first report flushes at
                 // once.

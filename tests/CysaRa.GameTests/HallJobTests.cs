@@ -1,6 +1,6 @@
 // Tests of the companion's tick after the host's start for the parts it joins: a builder near a Hall Board takes the
-// board's Furnace job and feeds the smelter from the board's chests, a gatherer with "Mend gear" on mends the worn
-// helmet it wears, and a bow taken from the bag is made usable (no draw, no reload).
+// board's Furnace job and feeds the smelter from the board's chests up to the job's target, as the board's window shows,
+// a gatherer with "Mend gear" on mends the worn helmet it wears, and a bow taken from the bag is made usable (no draw, no reload).
 using System;
 using System.Collections;
 using System.Linq;
@@ -51,33 +51,49 @@ namespace CysaRa.Tests
             }
         }
 
+        // A board of the player's with one Furnace job for 5 copper, a chest with the given copper ore and a smelter that makes
+        // copper of it, all within a builder's reach at (-300, 0, 300), away from what other tests leave.
+        private static object[] FurnaceJob(int ore)
+        {
+            Type boards = Type("CysaRa", "CysaRa.Content.HallBoard");
+            object plan = Activator.CreateInstance(Type("CysaRa", "CysaRa.Content.HallPlan"), true);
+            object job = Invoke(boards, "NewJob", plan, Enum.Parse(Type("CysaRa", "CysaRa.Content.HallKind"), "Furnace"));
+            SetField(job, "Item", "Copper");
+            SetField(job, "Target", 5);
+            Invoke(Field(plan, "Jobs"), "Add", job);
+            object board = Build("MP_HallBoard", Vector(-300f, 0f, 300f));
+            Invoke(Zdo(board), "Set", "MP_HallJobs", (string)Invoke(boards, "Pack", plan));
+            object chest = Build("piece_chest_wood", Vector(-299f, 0f, 301f));
+            Invoke(Invoke(Component(chest, Game("Container")), "GetInventory"), "AddItem", "CopperOre", ore, 1, 0, 0L, "", false, false, false, false);
+            object smelter = Build("smelter", Vector(-301f, 0f, 301f));
+            object conversion = Activator.CreateInstance(Game("Smelter+ItemConversion"));
+            SetField(conversion, "m_from", ItemDrop("CopperOre"));
+            SetField(conversion, "m_to", ItemDrop("Copper"));
+            Invoke(Field(Component(smelter, Game("Smelter")), "m_conversion"), "Add", conversion);
+            return new[] { board, chest, smelter };
+        }
+
+        private static object Allowed => Field(Field(Type("CysaRa", "CysaRa.Content.HallBoard"), "Allowed"), "_entry");
+
+        private static void Allow(object value) => Allowed.GetType().GetProperty("Value").SetValue(Allowed, value);
+
+        private static int Ore(object chest) => (int)Invoke(Invoke(Component(chest, Game("Container")), "GetInventory"), "CountItems",
+            Field(Field(Field(ItemDrop("CopperOre"), "m_itemData"), "m_shared"), "m_name"), -1, true);
+
+        private static int Queued(object smelter) => (int)Invoke(Zdo(smelter), "GetInt", Field(Game("ZDOVars"), "s_queued"), 0);
+
+        private static object Row(object board) => ((IEnumerable)Field(Field(Component(board, Type("CysaRa", "CysaRa.Content.HallBoardPost")), "Plan"), "Jobs")).Cast<object>().Single();
+
         [Fact]
         public void ABuilderNearABoardWithAFurnaceJobFeedsTheSmelterFromTheBoardsChests()
         {
-            object allowed = Field(Field(Type("CysaRa", "CysaRa.Content.HallBoard"), "Allowed"), "_entry");
-            object was = Field(allowed, "Value");
-            object companion = null, board = null, chest = null, smelter = null;
+            object was = Field(Allowed, "Value");
+            object companion = null;
+            object[] pieces = { };
             try
             {
-                allowed.GetType().GetProperty("Value").SetValue(allowed, true);
-                // A board with one Furnace job for 5 copper, a chest of copper ore and a smelter that makes copper of it,
-                // all within the builder's reach, away from what other tests leave.
-                Type boards = Type("CysaRa", "CysaRa.Content.HallBoard");
-                object plan = Activator.CreateInstance(Type("CysaRa", "CysaRa.Content.HallPlan"), true);
-                object job = Invoke(boards, "NewJob", plan, Enum.Parse(Type("CysaRa", "CysaRa.Content.HallKind"), "Furnace"));
-                SetField(job, "Item", "Copper");
-                SetField(job, "Target", 5);
-                Invoke(Field(plan, "Jobs"), "Add", job);
-                board = Build("MP_HallBoard", Vector(-300f, 0f, 300f));
-                Invoke(Zdo(board), "Set", "MP_HallJobs", (string)Invoke(boards, "Pack", plan));
-                chest = Build("piece_chest_wood", Vector(-299f, 0f, 301f));
-                object stock = Invoke(Component(chest, Game("Container")), "GetInventory");
-                Invoke(stock, "AddItem", "CopperOre", 10, 1, 0, 0L, "", false, false, false, false);
-                smelter = Build("smelter", Vector(-301f, 0f, 301f));
-                object conversion = Activator.CreateInstance(Game("Smelter+ItemConversion"));
-                SetField(conversion, "m_from", ItemDrop("CopperOre"));
-                SetField(conversion, "m_to", ItemDrop("Copper"));
-                Invoke(Field(Component(smelter, Game("Smelter")), "m_conversion"), "Add", conversion);
+                Allow(true);
+                pieces = FurnaceJob(10);
                 companion = Spawn("MP_CompanionBuilder", 2, Vector(-300f, 0f, 301f));
                 object mind = Component(companion, Mind);
 
@@ -86,17 +102,94 @@ namespace CysaRa.Tests
                 {
                     Invoke(mind, "AfterAI");
                 }
-                Assert.Equal(5, Invoke(Zdo(smelter), "GetInt", Field(Game("ZDOVars"), "s_queued"), 0));
-                Assert.Equal(5, Invoke(stock, "CountItems", Field(Field(Field(ItemDrop("CopperOre"), "m_itemData"), "m_shared"), "m_name"), -1, true));
+                Assert.Equal(5, Queued(pieces[2]));
+                Assert.Equal(5, Ore(pieces[1]));
                 Invoke(Type("UnityEngine", "UnityEngine.EngineStandIn"), "RunFrames", 1, 0.02f);
-                object row = ((IEnumerable)Field(Field(Component(board, Type("CysaRa", "CysaRa.Content.HallBoardPost")), "Plan"), "Jobs")).Cast<object>().Single();
-                Assert.Equal(5, Field(row, "Done"));
+                Assert.Equal(5, Field(Row(pieces[0]), "Done"));
             }
             finally
             {
-                allowed.GetType().GetProperty("Value").SetValue(allowed, was);
-                Destroy(companion, board, chest, smelter);
+                Allow(was);
+                Destroy(pieces.Append(companion).ToArray());
                 // The builder looked for damaged pieces once its errand was done; the next builder looks anew.
+                SetField(Type("CysaRa", "CysaRa.Content.CompanionBuild"), "_nextDamagedScan", 0f);
+            }
+        }
+
+        // The board's window shows a job taken by the companions of its trade near the board: a gatherer does not feed a
+        // smelter, a builder does.
+        [Fact]
+        public void TheBoardsRowShowsAJobUnderWayWhileABuilderWorksItAndDoneAtItsTarget()
+        {
+            Type panel = Type("CysaRa", "CysaRa.Content.AdminPanel");
+            object was = Field(Allowed, "Value");
+            object gatherer = null, builder = null;
+            object[] pieces = { };
+            try
+            {
+                Allow(true);
+                pieces = FurnaceJob(10);
+                gatherer = Spawn("MP_CompanionGatherer", 1, Vector(-300f, 0f, 299f));
+                Invoke(panel, "OpenHall", Component(pieces[0], Type("CysaRa", "CysaRa.Content.HallBoardPost")));
+                Func<string> row = () =>
+                {
+                    Invoke(panel, "FillHall", false);
+                    object[] texts = (object[])Invoke(Field(Field(panel, "_hallList"), "gameObject"), "GetComponentsInChildren", Type("UnityEngine", "UnityEngine.UI.Text"), true);
+                    return string.Join("|", texts.Select(text => (string)Field(text, "text")));
+                };
+                Assert.Contains("Nobody to do it", row());
+
+                builder = Spawn("MP_CompanionBuilder", 2, Vector(-300f, 0f, 301f));
+                object mind = Component(builder, Mind);
+                Invoke(mind, "AfterAI");
+                Assert.Contains("Under way", row());
+                Assert.Contains("0/5", row());
+                Invoke(mind, "AfterAI");
+                Invoke(mind, "AfterAI");
+                Assert.Contains("5/5", row());
+                Assert.Contains("Done", row());
+            }
+            finally
+            {
+                Allow(was);
+                Invoke(panel, "CloseHall");
+                Destroy(pieces.Append(gatherer).Append(builder).ToArray());
+                SetField(Type("CysaRa", "CysaRa.Content.CompanionBuild"), "_nextDamagedScan", 0f);
+            }
+        }
+
+        // What a builder reported for a counted job is counted when it asks for its next errand, before the board writes it.
+        // With "Builders only load kilns" on, the builder's own topping up of smelters leaves this one to the board.
+        [Fact]
+        public void AFurnaceJobOfFiveFeedsFiveThoughTheChestHoldsMore()
+        {
+            object kilns = Field(Field(Type("CysaRa", "CysaRa.Content.CompanionOptions"), "BuildersOnlyKilns"), "_entry");
+            object[] was = { Field(Allowed, "Value"), Field(kilns, "Value") };
+            object companion = null;
+            object[] pieces = { };
+            try
+            {
+                Allow(true);
+                kilns.GetType().GetProperty("Value").SetValue(kilns, true);
+                pieces = FurnaceJob(12);
+                companion = Spawn("MP_CompanionBuilder", 2, Vector(-300f, 0f, 301f));
+                object mind = Component(companion, Mind);
+
+                // It asks the board again each three seconds; a second errand of 5 would take the chest down to 2.
+                for (int tick = 0; tick < 6; tick++)
+                {
+                    Invoke(mind, "AfterAI");
+                    Invoke(Type("UnityEngine", "UnityEngine.EngineStandIn"), "RunFrames", 80, 0.05f);
+                }
+                Assert.Equal(5, Queued(pieces[2]));
+                Assert.Equal(7, Ore(pieces[1]));
+                Assert.Equal(5, Field(Row(pieces[0]), "Done"));
+            }
+            finally
+            {
+                Allow(was[0]);
+                kilns.GetType().GetProperty("Value").SetValue(kilns, was[1]);
+                Destroy(pieces.Append(companion).ToArray());
                 SetField(Type("CysaRa", "CysaRa.Content.CompanionBuild"), "_nextDamagedScan", 0f);
             }
         }

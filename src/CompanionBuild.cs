@@ -347,7 +347,7 @@ namespace CysaRa.Content
                 float sqrMagnitude3 = (((Component)station).transform.position - position).sqrMagnitude;
                 // Only stations nearer than the best one so far are considered. For the same
                 // station, fuel is preferred over input.
-                if (!(sqrMagnitude3 > num) && !(sqrMagnitude3 >= num2) && !GivenUp(station) && !StationAutomation.Tends(station) && !CompanionOptions.BuilderSkips(station) && PlayerBuilt(station))
+                if (!(sqrMagnitude3 > num) && !(sqrMagnitude3 >= num2) && !GivenUp(station) && !StationAutomation.Tends(station) && !BoardFeeds(station) && !CompanionOptions.BuilderSkips(station) && PlayerBuilt(station))
                 {
                     if (StationFuelWanted(station, topUpOnly: true) > 0 && HasSupply(bag, ((Component)station).transform.position, station.m_fuelItem))
                     {
@@ -442,7 +442,7 @@ namespace CysaRa.Content
                     notOurs++;
                     continue;
                 }
-                if (GivenUp(station) || StationAutomation.Tends(station))
+                if (GivenUp(station) || StationAutomation.Tends(station) || BoardFeeds(station))
                 {
                     restingOn++;
                     continue;
@@ -914,6 +914,16 @@ namespace CysaRa.Content
                 return false;
             }
             return Nearby.TakeFrom(list, name, 1) == 1;
+        }
+
+        /// <summary>
+        /// A smelter in the area of a hall board whose plan has its companions and a Furnace job on is fed by the board's
+        /// errands, up to the job's target.
+        /// </summary>
+        private static bool BoardFeeds(Smelter station)
+        {
+            HallBoardPost board = HallBoard.Covering(((Component)station).transform.position, _owner);
+            return board != null && board.Plan.Companions && board.Plan.Jobs.Exists((HallJob job) => job.Kind == HallKind.Furnace && job.On);
         }
 
         /// <summary>

@@ -159,18 +159,15 @@ namespace CysaRa.Tests
         }
 
         // What a builder reported for a counted job is counted when it asks for its next errand, before the board writes it.
-        // With "Builders only load kilns" on, the builder's own topping up of smelters leaves this one to the board.
         [Fact]
         public void AFurnaceJobOfFiveFeedsFiveThoughTheChestHoldsMore()
         {
-            object kilns = Field(Field(Type("CysaRa", "CysaRa.Content.CompanionOptions"), "BuildersOnlyKilns"), "_entry");
-            object[] was = { Field(Allowed, "Value"), Field(kilns, "Value") };
+            object was = Field(Allowed, "Value");
             object companion = null;
             object[] pieces = { };
             try
             {
                 Allow(true);
-                kilns.GetType().GetProperty("Value").SetValue(kilns, true);
                 pieces = FurnaceJob(12);
                 companion = Spawn("MP_CompanionBuilder", 2, Vector(-300f, 0f, 301f));
                 object mind = Component(companion, Mind);
@@ -187,8 +184,7 @@ namespace CysaRa.Tests
             }
             finally
             {
-                Allow(was[0]);
-                kilns.GetType().GetProperty("Value").SetValue(kilns, was[1]);
+                Allow(was);
                 Destroy(pieces.Append(companion).ToArray());
                 SetField(Type("CysaRa", "CysaRa.Content.CompanionBuild"), "_nextDamagedScan", 0f);
             }

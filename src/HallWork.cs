@@ -406,7 +406,8 @@ namespace CysaRa.Content
                 // One call per unit used, each adding one unit of fuel.
                 view.InvokeRPC("RPC_AddFuel");
             }
-            errand.Credit = used;
+            // Fuel is credited to no job: a furnace counts its ore, a kitchen its meals.
+            errand.Credit = 0;
         }
 
         private static void AddOre(HallErrand errand, ZNetView view, Inventory carry)

@@ -190,6 +190,43 @@ namespace CysaRa.Tests
             }
         }
 
+        // Coal put into a smelter burning coal counts nothing toward the Furnace job; its ore does.
+        [Fact]
+        public void TheCoalAFurnaceJobPutsInCountsNothingTowardItsTarget()
+        {
+            object was = Field(Allowed, "Value");
+            object companion = null;
+            object[] pieces = { };
+            try
+            {
+                Allow(true);
+                pieces = FurnaceJob(12);
+                object smelter = Component(pieces[2], Game("Smelter"));
+                SetField(smelter, "m_fuelItem", ItemDrop("Coal"));
+                // It bakes nothing while the test watches, so its queue shows all the ore put in.
+                SetField(smelter, "m_secPerProduct", 100000f);
+                Invoke(Invoke(Component(pieces[1], Game("Container")), "GetInventory"), "AddItem", "Coal", 30, 1, 0, 0L, "", false, false, false, false);
+                companion = Spawn("MP_CompanionBuilder", 2, Vector(-300f, 0f, 301f));
+                object mind = Component(companion, Mind);
+
+                for (int tick = 0; tick < 8; tick++)
+                {
+                    Invoke(mind, "AfterAI");
+                    Invoke(Type("UnityEngine", "UnityEngine.EngineStandIn"), "RunFrames", 80, 0.05f);
+                }
+                Assert.Equal(10f, (float)Invoke(smelter, "GetFuel"));
+                Assert.Equal(5, Queued(pieces[2]));
+                Assert.Equal(7, Ore(pieces[1]));
+                Assert.Equal(5, Field(Row(pieces[0]), "Done"));
+            }
+            finally
+            {
+                Allow(was);
+                Destroy(pieces.Append(companion).ToArray());
+                SetField(Type("CysaRa", "CysaRa.Content.CompanionBuild"), "_nextDamagedScan", 0f);
+            }
+        }
+
         [Fact]
         public void AGathererWithMendGearOnMendsTheWornHelmetItWears()
         {

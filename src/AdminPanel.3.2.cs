@@ -537,6 +537,7 @@ namespace CysaRa.Content
             {
                 if (string.IsNullOrEmpty(key)) continue;
                 int cut = key.IndexOf('/');
+                if (feature.Count == 2 && cut >= 0) feature[1] = key.Substring(0, cut);
                 feature.Add(cut >= 0 ? key.Substring(cut + 1) : key);
             }
             // A group with no usable keys is dropped, and a same-id group already there stays.
@@ -687,13 +688,26 @@ namespace CysaRa.Content
             string[] set = FeatureAt(feature);
             if (set.Length < 3 || Plugin.Settings == null) return false;
             ConfigDefinition definition = new ConfigDefinition(set[1], set[2]);
-            if (!Plugin.Settings.ContainsKey(definition) || Plugin.Settings[definition].SettingType != typeof(bool))
+            ConfigFile settings = SettingsWith(definition);
+            if (settings == null || settings[definition].SettingType != typeof(bool))
                 return false;
-            // The server's value is preferred, and the local value is used when there is none.
-            string value = ConfigSync.EffectiveValue(set[1] + "/" + set[2])
-                ?? Plugin.Settings[definition].BoxedValue?.ToString() ?? "";
+            // For this mod's settings the server's value is preferred, and the local value is used
+            // when there is none.
+            string value = (settings == Plugin.Settings ? ConfigSync.EffectiveValue(set[1] + "/" + set[2]) : null)
+                ?? settings[definition].BoxedValue?.ToString() ?? "";
             on = string.Equals(value.Trim(), "true", StringComparison.OrdinalIgnoreCase);
             return true;
+        }
+
+        /// <summary>This mod's settings when they hold the definition, else the
+        /// first loaded mod's settings that do.</summary>
+        private static ConfigFile SettingsWith(ConfigDefinition definition)
+        {
+            if (Plugin.Settings != null && Plugin.Settings.ContainsKey(definition)) return Plugin.Settings;
+            foreach (PluginInfo info in BepInEx.Bootstrap.Chainloader.PluginInfos.Values)
+                if (info != null && info.Instance != null && info.Instance.Config != null && info.Instance.Config.ContainsKey(definition))
+                    return info.Instance.Config;
+            return null;
         }
 
         /// <summary>Indexes the rows of our own settings by key, so groups can find

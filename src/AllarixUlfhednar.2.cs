@@ -232,10 +232,13 @@ internal static class AllarixUlfhednar
             for (var i = 0; i < wearable.Length; i++)
             {
                 if (wearable[i] == null) continue;
+                // A copy made by an earlier dressing is traced back to the game's material it came from.
+                if (Undyed.TryGetValue(wearable[i], out var first) && first != null) wearable[i] = first;
                 var cloth = wear.ClothMaterials.Contains(Strip(wearable[i].name));
                 // Each material is copied, so the game's shared materials are never changed.
                 var own = new Material(wearable[i]);
                 own.name = Strip(wearable[i].name) + "_Ulfhednar";
+                Undyed[own] = wearable[i];
                 Dye(own, wear, cloth, albedo, glow);
                 if (skin != null)
                     foreach (var property in BodyTextures)
@@ -755,6 +758,9 @@ internal static class AllarixUlfhednar
     // Dyed textures by their source and palette, so each is made only once.
     private static readonly Dictionary<string, Texture2D> Dyed =
         new Dictionary<string, Texture2D>(StringComparer.Ordinal);
+
+    // Each dyed material copy and the game's material it was copied from.
+    private static readonly Dictionary<Material, Material> Undyed = new Dictionary<Material, Material>();
 
     // Wolf Sight's see-through-walls material, one per colour.
     private static readonly Dictionary<Color, Material> Ghosts = new Dictionary<Color, Material>();

@@ -70,12 +70,14 @@ namespace CysaRa.Content
 
         private UnityEngine.GameObject Held(UnityEngine.GameObject shown, UnityEngine.GameObject had)
         {
-            // Each new held instance is scaled once, when it first appears, so it matches the body
-            // scale. Comparing with the last instance stops it being scaled again every frame.
+            // Each new held instance that does not already inherit the body scale is scaled once,
+            // when it first appears, so it matches the body scale. Comparing with the last instance
+            // stops it being scaled again every frame.
             if(shown == null) return shown;
             if(shown == had) return shown;
 
-            shown.transform.localScale *= transform.localScale.x;
+            if(!shown.transform.IsChildOf(transform))
+                shown.transform.localScale *= transform.localScale.x;
             return shown;
         }
 

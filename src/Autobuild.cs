@@ -946,6 +946,7 @@ namespace CysaRa.Content
                 }
                 foreach (var particles in holder.GetComponentsInChildren<ParticleSystem>(true))
                 {
+                    if (particles == null) continue;
                     UnityEngine.Object.DestroyImmediate(particles.gameObject);
                 }
 

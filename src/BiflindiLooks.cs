@@ -473,7 +473,8 @@ namespace CysaRa.Content
         {
             _litOn = null;
             _board = null;
-            for (int i = 0; i < 4; i++) Quarters[i] = null;
+            for (int i = 0; i < 4; i++) { if (Quarters[i] != null) Quarters[i].enabled = false; Quarters[i] = null; }
+            if (_quarterLamp != null) _quarterLamp.intensity = 0f;
             _quarterLamp = null;
         }
     }

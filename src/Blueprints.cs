@@ -1044,7 +1044,7 @@ namespace CysaRa.Content
         // while plans are active or the player may not place real pieces, and real otherwise.
         private static void Begin(Player player, string rawName, string mode)
         {
-            string name = CleanName(rawName);
+            string name = (rawName ?? "").Trim().Length > 0 ? rawName.Trim() : null;
             if (name == null)
             {
                 Say(Loc.T("blueprints_bad_name"));

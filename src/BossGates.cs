@@ -112,7 +112,7 @@ namespace CysaRa.Content
                 // is skipped.
                 if (split > 0 && split < clause.Length - 1)
                 {
-                    string name = clause.Substring(0, split).Trim();
+                    string name = clause.Substring(0, split).Trim().TrimEnd(':').Trim();
                     float number;
                     if (name.Length > 0
                         && float.TryParse(clause.Substring(split + 1).Trim(), System.Globalization.NumberStyles.Float,

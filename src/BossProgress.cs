@@ -87,8 +87,9 @@ internal static class BossProgress
             case GlobalKeys.defeated_bonemass: name = Keys[2]; return true;
             case GlobalKeys.defeated_goblinking: name = Keys[4]; return true;
             case GlobalKeys.defeated_dragon: name = Keys[3]; return true;
-            // The queen and Fader keys have no case here, so they give false with an empty name
-            // even though Watched accepts them.
+            case GlobalKeys.defeated_queen: name = Keys[5]; return true;
+            case GlobalKeys.defeated_fader: name = Keys[6]; return true;
+            // Any other key is not watched here, so it gives false with an empty name.
             default: name = ""; return false;
         }
     }

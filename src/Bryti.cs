@@ -457,16 +457,15 @@ namespace CysaRa.Content
             int wage = DailyWage;
             // Coins are taken only when the chests together hold the whole wage; partial coin
             // payment never happens.
-            if (HallChests.Count(chests, CoinShared) >= wage)
+            if (HallChests.Count(chests, CoinShared) >= wage && CoinsReady(chests, wage))
             {
                 int owed = wage;
                 foreach (Container chest in chests)
                 {
                     Inventory inventory = chest.GetInventory();
                     int take = Mathf.Min(owed, inventory.CountItems(CoinShared, -1, true));
-                    // A chest is touched only if ownership for writing is gained; if some are
-                    // refused, owed stays above zero and payment falls through to food, though
-                    // coins already taken from other chests stay taken.
+                    // A chest is touched only if ownership for writing is gained; CoinsReady has
+                    // already made sure the chests held for writing cover the whole wage.
                     if (take > 0 && Nearby.OwnForWrite(chest))
                     {
                         inventory.RemoveItem(CoinShared, take, -1, true);
@@ -509,6 +508,24 @@ namespace CysaRa.Content
             }
             // Payment fails only when fewer than two food items can be taken; any food already
             // removed in the attempt is not returned.
+            return false;
+        }
+
+        private static bool CoinsReady(List<Container> chests, int wage)
+        {
+            int ready = 0;
+            foreach (Container chest in chests)
+            {
+                int have = chest.GetInventory().CountItems(CoinShared, -1, true);
+                if (have > 0 && Nearby.OwnForWrite(chest))
+                {
+                    ready += have;
+                    if (ready >= wage)
+                    {
+                        return true;
+                    }
+                }
+            }
             return false;
         }
 

@@ -112,7 +112,9 @@ namespace CysaRa.Content
 
             Vector2 screen = ZInput.pointerPosition;
             if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(imgRect, screen, null, out Vector2 local)) return false;
-            Vector2 normalised = Rect.PointToNormalized(imgRect.rect, local);
+            Rect imgBounds = imgRect.rect;
+            Vector2 normalised = new Vector2((local.x - imgBounds.x) / imgBounds.width,
+                                             (local.y - imgBounds.y) / imgBounds.height);
             // Points outside the visible image are refused, so drawing and erasing only react over
             // the map itself.
             if (normalised.x < 0f || normalised.x > 1f || normalised.y < 0f || normalised.y > 1f) return false;

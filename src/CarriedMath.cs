@@ -136,11 +136,11 @@ namespace CysaRa.Content
             if (list.Count != 2) return;
             CarriedPick a = list[0];
             CarriedPick b = list[1];
-            // With exactly one shield on the back, the shield gets the second place. Otherwise
+            // With exactly one shield on the back, the shield gets the first place. Otherwise
             // each item keeps the side it had before where possible, so items do not swap between
             // updates.
             bool keep = back && a.Shield != b.Shield
-                ? a.Shield
+                ? b.Shield
                 : a.Before == second || (a.Before != first && b.Before == first);
             a.Slot = keep ? second : first;
             b.Slot = keep ? first : second;

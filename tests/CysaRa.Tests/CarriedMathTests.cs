@@ -129,8 +129,8 @@ namespace CysaRa.Tests
             board.Shield = true;
             CarriedPick sword = Pick(1, false, true);
             CarriedMath.Assign(new List<CarriedPick> { board, sword });
-            Assert.Equal(CarriedMath.BackTwo, board.Slot);
-            Assert.Equal(CarriedMath.BackOne, sword.Slot);
+            Assert.Equal(CarriedMath.BackOne, board.Slot);
+            Assert.Equal(CarriedMath.BackTwo, sword.Slot);
         }
 
         [Fact]

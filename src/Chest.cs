@@ -16,6 +16,11 @@ internal static class ConsoleGuard
     /// </summary>
     private static readonly System.Collections.Generic.HashSet<System.Reflection.MethodInfo> Looked = new();
 
+    /// <summary>
+    /// The scan result for each patch method looked at, null when nothing was missing.
+    /// </summary>
+    private static readonly System.Collections.Generic.Dictionary<System.Reflection.MethodInfo, string> Found = new();
+
     internal static int LookedAt => ConsoleGuard.Looked.Count;
     internal static void Check()
     {
@@ -44,13 +49,22 @@ internal static class ConsoleGuard
         foreach (Patch hit in all)
         {
             System.Reflection.MethodInfo method = hit?.PatchMethod;
-            // A failed Add means the method was already scanned, so it is skipped here too.
-            if (method == null || !ConsoleGuard.Looked.Add(method))
+            if (method == null)
             {
                 continue;
             }
 
-            string what = ConsoleGuard.Missing(method);
+            // A failed Add means the method was already scanned, so its earlier result is reused.
+            string what;
+            if (ConsoleGuard.Looked.Add(method))
+            {
+                what = ConsoleGuard.Missing(method);
+                ConsoleGuard.Found[method] = what;
+            }
+            else
+            {
+                ConsoleGuard.Found.TryGetValue(method, out what);
+            }
             if (what == null)
             {
                 continue;

@@ -181,7 +181,7 @@ namespace CysaRa.Content
             joint.breakForce = cart.m_breakForce;
             joint.xMotion = ConfigurableJointMotion.Limited;
             joint.yMotion = ConfigurableJointMotion.Limited;
-            joint.zMotion = ConfigurableJointMotion.Locked;
+            joint.zMotion = ConfigurableJointMotion.Limited;
             // A tiny linear limit with a spring and damper keeps the cart close to the body
             // without a rigid lock, so bumps are absorbed rather than snapped.
             joint.linearLimit = new SoftJointLimit { limit = 0.001f };

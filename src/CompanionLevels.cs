@@ -381,7 +381,7 @@ namespace CysaRa.Content
             }
 
             int tier = Mathf.Min(Mathf.FloorToInt(((Mathf.Clamp(level, 1, cap) - 1) * (float)Tiers.Length / (cap - 1)) + 0.001f),
-                Tiers.Length) - 1;
+                Tiers.Length - 1);
             while (tier > 0 && !Unlocked(tier))
             {
                 tier--;
@@ -1076,7 +1076,9 @@ namespace CysaRa.Content
                         return;
                     }
 
-                    // With nothing of its own to add, the record is stored from this one, which is empty.
+                    // With nothing of its own to add, the record keeps the set it already holds.
+                    CompanionGear.Forget(view, bag, humanoid);
+                    return;
                 }
 
                 StoreGear(local, role, bagBytes, worn, companion);

@@ -51,6 +51,7 @@ namespace CysaRa.Content
             copy.SetFloat("_Saturation", source.GetFloat("_Saturation") + shift.Saturation);
             copy.SetFloat("_Value", source.GetFloat("_Value") + shift.Value);
             Tinted[key] = copy;
+            Origin[copy] = source;
             return copy;
         }
 
@@ -78,6 +79,14 @@ namespace CysaRa.Content
                 bool changed = false;
                 for (int i = 0; i < materials.Length; i++)
                 {
+                    Material original;
+                    // A copy tinted for an earlier role goes back to its source first, so the
+                    // current role's tint is taken from the original robe.
+                    if (materials[i] != null && Origin.TryGetValue(materials[i], out original) && original != null)
+                    {
+                        materials[i] = original;
+                    }
+
                     if (!IsRobe(materials[i]))
                     {
                         continue;
@@ -296,6 +305,9 @@ namespace CysaRa.Content
 
         /// Keyed by source material and role. Cleared only with the process.
         private static readonly Dictionary<string, Material> Tinted = new Dictionary<string, Material>();
+
+        /// Each tinted copy mapped to the source material it was cloned from.
+        private static readonly Dictionary<Material, Material> Origin = new Dictionary<Material, Material>();
 
         private struct Shift
         {

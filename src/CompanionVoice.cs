@@ -89,7 +89,8 @@ namespace CysaRa.Content
 
                 int key = character.GetInstanceID();
                 Seen.Add(key);
-                if (!States.TryGetValue(key, out State last))
+                bool fresh = !States.TryGetValue(key, out State last);
+                if (fresh)
                 {
                     // The first sighting takes the present surroundings as already known, so it
                     // does not remark on them at once. The first idle line comes on its own clock
@@ -105,6 +106,7 @@ namespace CysaRa.Content
                 bool bagFull = role == Role.Gatherer && carrying != null && carrying.GetInventory() != null
                                && !carrying.GetInventory().HaveEmptySlot();
                 bool hurt = character.GetHealthPercentage() < 0.35f;
+                if (fresh) { last.Hurt = hurt; last.Home = hasHome; last.BagFull = bagFull; }
 
                 string[] pick = null;
                 // A single line has to win when several things change at once; this order is the answer to that.

@@ -65,15 +65,28 @@ internal static class ConstructHead
             return picked;
         }
 
-        foreach (MeshRenderer one in prefab.GetComponentsInChildren<MeshRenderer>())
+        foreach (MeshRenderer one in prefab.GetComponentsInChildren<MeshRenderer>(true))
         {
-            if (one != null && one.gameObject.activeInHierarchy)
+            if (one != null && Shown(one.transform, prefab.transform))
             {
                 picked.Add(one);
             }
         }
 
         return picked;
+    }
+
+    private static bool Shown(Transform one, Transform root)
+    {
+        for (Transform at = one; at != null && at != root; at = at.parent)
+        {
+            if (!at.gameObject.activeSelf)
+            {
+                return false;
+            }
+        }
+
+        return true;
     }
 
     private static List<Renderer> Copy(GameObject prefab, Transform into, int level, bool shadows)

@@ -108,6 +108,13 @@ namespace CysaRa.Content
             _rockets.Clear();
             _cannons.Clear();
             _heads.Clear();
+            foreach (Light glow in _glows)
+            {
+                if (glow != null)
+                {
+                    Destroy(glow.gameObject);
+                }
+            }
             _glows.Clear();
             _rest.Clear();
             foreach (ContraptionPart member in GetComponentsInChildren<ContraptionPart>())

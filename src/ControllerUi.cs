@@ -56,7 +56,7 @@ namespace CysaRa.Content
 
                     // Content grows downward, so negating the local y gives the distance from the
                     // content top. The half height is subtracted from that.
-                    var top = -item.localPosition.y - item.rect.height * 0.5f;
+                    var top = -Scroll.content.InverseTransformPoint(item.position).y - item.rect.height * 0.5f;
                     // Centers the item in the viewport. Normalized position 1 is the top. With top
                     // 450, viewport 300 and range 600, wanted is 1 - 300/600 = 0.5.
                     var wanted = Mathf.Clamp01(1f - (top - Scroll.viewport.rect.height * 0.5f) / range);

@@ -349,8 +349,16 @@ namespace CysaRa
                 string key = KeyName(part);
                 // If any part is not known, the whole binding is left as it was.
                 if (key == null) return null;
-                // A key typed twice appears once, so "ctrl+ctrl+k" becomes "LeftControl + K".
+                // A key typed twice appears once, so "ctrl+ctrl+k" becomes "K + LeftControl".
                 if (!keys.Contains(key)) keys.Add(key);
+            }
+            // The main key goes first and the held modifiers follow it.
+            int main = keys.FindIndex(k => !k.EndsWith("Control", StringComparison.Ordinal) && !k.EndsWith("Shift", StringComparison.Ordinal) && !k.EndsWith("Alt", StringComparison.Ordinal) && !k.EndsWith("Command", StringComparison.Ordinal));
+            if (main > 0)
+            {
+                string mainKey = keys[main];
+                keys.RemoveAt(main);
+                keys.Insert(0, mainKey);
             }
             return keys.Count != 0 ? string.Join(" + ", keys.ToArray()) : null;
         }

@@ -209,6 +209,13 @@ namespace CysaRa
             Patch[][] all = Snapshot(info);
             Touched.TryGetValue(original, out var types);
             types = types ?? new List<Type>();
+            // A method that fails with none of the CysaRa classes on it puts no blame on any of them.
+            Keep(info, all, p => Owner(p) == null);
+            if (!Build(original, out _))
+            {
+                Keep(info, all, p => { Type owner = Owner(p); return owner == null || !broken.Contains(owner); });
+                return result;
+            }
             bool built = true;
             for (int i = 0; i < types.Count; i++)
             {

@@ -55,6 +55,10 @@ namespace CysaRa
         private static readonly Dictionary<string, HashSet<string>> Shipped =
             new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
 
+        // The keys of every language read from a player's extra file.
+        private static readonly Dictionary<string, HashSet<string>> Extra =
+            new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
+
         private static bool _loaded;
         private static bool _registered;
 
@@ -275,6 +279,8 @@ namespace CysaRa
             if (!string.IsNullOrEmpty(text)) { Put(language, key, SettingWords.Resolve(language, text)); return; }
             // A key a language already ships keeps its shipped word, rather than being narrowed back to English.
             if (Shipped.TryGetValue(language, out HashSet<string> shipped) && shipped.Contains(key)) return;
+            // A key the player's extra file translates keeps the player's word as well.
+            if (Extra.TryGetValue(language, out HashSet<string> extra) && extra.Contains(key)) return;
             Put(language, key, SettingWords.Resolve(language, english));
         }
 
@@ -458,6 +464,8 @@ namespace CysaRa
                     if (!Languages.TryGetValue(language, out Dictionary<string, string> current))
                         Languages[language] = current = new Dictionary<string, string>(StringComparer.Ordinal);
                     HashSet<string> shipped = ShippedIn(language);
+                    if (!Extra.TryGetValue(language, out HashSet<string> extra))
+                        Extra[language] = extra = new HashSet<string>(StringComparer.Ordinal);
                     var added = 0;
                     foreach (KeyValuePair<string, string> pair in parsed)
                     {
@@ -465,6 +473,7 @@ namespace CysaRa
                         // Shipped keys stay.
                         if (shipped.Contains(pair.Key)) continue;
                         current[pair.Key] = SettingWords.Resolve(language, pair.Value);
+                        extra.Add(pair.Key);
                         added++;
                     }
                     Plugin.Log?.LogInfo("Read " + added + " CysaRa words for " + language + " from " + path + ".");

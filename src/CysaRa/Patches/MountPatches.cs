@@ -372,7 +372,9 @@ namespace CysaRa.Patches
             {
                 // The vanilla values, captured once.
                 if (Regen.Count > 64)
-                    Regen.Clear();
+                    foreach (Sadle dead in new System.Collections.Generic.List<Sadle>(Regen.Keys))
+                        if (dead == null)
+                            Regen.Remove(dead);
                 saved = new Vector2(__instance.m_staminaRegen, __instance.m_staminaRegenHungry);
                 Regen[__instance] = saved;
             }

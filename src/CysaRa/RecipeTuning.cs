@@ -61,6 +61,10 @@ namespace CysaRa
                     Baselines[recipe] = baseline;
                 }
                 int want = baseline * per;
+                if (Originals.TryGetValue(recipe, out Original saved))
+                {
+                    saved.Amount = want;
+                }
                 if (recipe.m_amount != want)
                 {
                     recipe.m_amount = want;

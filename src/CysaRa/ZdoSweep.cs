@@ -170,7 +170,7 @@ namespace CysaRa
                         for (int p = 0; p < length; p++)
                             if (prefab == hashes[p]) { found.Add(zdo); break; }
                     }
-                    // Objects outside the sector lists, read via the portal list, are added only
+                    // Objects outside the sector lists, read via the built-in search, are added only
                     // once the walk has ended.
                     if (logical > 0 && Past(deadline)) return index >= sectorLists.Length && Outside(world, hashes, found);
                 }
@@ -180,12 +180,14 @@ namespace CysaRa
 
         private static bool Outside(ZDOMan world, int[] hashes, List<ZDO> found)
         {
-            foreach (ZDO zdo in world.GetPortalList())
+            ZNetScene scene = ZNetScene.instance;
+            for (int p = 0; p < hashes.Length; p++)
             {
-                if (zdo == null) continue;
-                int prefab = zdo.GetPrefab();
-                for (int p = 0; p < hashes.Length; p++)
-                    if (prefab == hashes[p]) { found.Add(zdo); break; }
+                GameObject prefab = scene != null ? scene.GetPrefab(hashes[p]) : null;
+                if (prefab == null) continue;
+                // An index past the sector array makes the built-in search read only the outside sectors.
+                int outsideIndex = int.MaxValue;
+                world.GetAllZDOsWithPrefabIterative(prefab.name, found, ref outsideIndex);
             }
             // The pass drops entries that have since become invalid, including ones collected on
             // earlier frames.

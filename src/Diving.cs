@@ -248,7 +248,7 @@ namespace CysaRa.Content
             // When neither diving nor under, the game's own swim velocity is left untouched.
             if (!diveHeld && !submerged)
             {
-                _tilt = 0f;
+                Straighten(player);
                 return;
             }
             _lastDiveTime = Time.time;

@@ -233,7 +233,7 @@ namespace CysaRa.Content
                         // With no kind, Amount is 60, so a meteor does 18 of the element's damage
                         // plus 6 blunt.
                         Element(count, element, Amount * 0.3f);
-                        count.m_damage.m_blunt = Amount * 0.1f;
+                        count.m_damage.m_blunt += Amount * 0.1f;
                         count.m_pushForce = 40f;
                         burst.Setup(_body, (target - start).normalized * 38f, 30f, count, null, null);
                     }

@@ -258,7 +258,7 @@ namespace CysaRa.Content
             var center = player.GetCenterPoint();
             OdinsTwinBlades.Around(player, center, rule.NovaRadius, Near);
             var struck = 0;
-            foreach (var foe in Near)
+            foreach (var foe in Near.ToArray())
             {
                 if (foe == null || foe == player || foe.IsDead()) continue;
                 var away = foe.GetCenterPoint() - center;

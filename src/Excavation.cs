@@ -1783,7 +1783,7 @@ namespace CysaRa.Content
             {
                 // These limits are looser than ClampValues, so a job from another client passes as
                 // long as it stays bounded.
-                return Enum.IsDefined(typeof(Shape), Mode) && Enum.IsDefined(typeof(Place), Direction) && Enum.IsDefined(typeof(Paint), Surface) && Length >= 0.5f && Wide >= 0.5f && Length <= max + Edge && Wide <= max + Edge && Mathf.Abs(Height) <= Excavation.MaxDepth + Edge && Steps >= 1 && Steps <= 64 && Slope >= 0f && Slope <= 64f && !float.IsNaN(Reference) && !float.IsNaN(Yaw);
+                return Enum.IsDefined(typeof(Shape), Mode) && Enum.IsDefined(typeof(Place), Direction) && Enum.IsDefined(typeof(Paint), Surface) && Length >= 0.5f && Wide >= 0.5f && Length <= max + Edge && Wide <= max + Edge && Mathf.Abs(Height) <= Excavation.MaxDepth + Edge && Steps >= 1 && Steps <= 64 && Slope >= 0f && Slope <= 64f && !float.IsNaN(Reference) && !float.IsNaN(Yaw) && !float.IsInfinity(Yaw);
             }
 
             public void Write(ZPackage pkg)

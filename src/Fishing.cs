@@ -111,9 +111,9 @@ namespace CysaRa.Content
             else if (wg != null) floor = wg.GetHeight(at.x, at.z);
             float depth = sea - floor;
             place.Sea = SeaOn;
-            // Deep water needs both the DeepNorth biome and at least 25 of depth; everywhere else
-            // counts as coast.
-            place.Deep = place.Biome == Heightmap.Biome.DeepNorth && depth >= 25f;
+            // Deep water needs both the Ocean or DeepNorth biome and at least 25 of depth;
+            // everywhere else counts as coast.
+            place.Deep = (place.Biome == Heightmap.Biome.Ocean || place.Biome == Heightmap.Biome.DeepNorth) && depth >= 25f;
             place.Coast = !place.Deep;
             place.Spot = FishingSpots.InSpot(at);
             place.Lure = string.Equals(bait, Lure, System.StringComparison.Ordinal);

@@ -64,7 +64,7 @@ namespace CysaRa.Content
                     return false;
                 }
                 int day = Day;
-                return day == _forcedDay || (IsDerbyDay(day) && Daylight);
+                return day == _forcedDay || (IsDerbyDay(day) && Daylight && day != _endedDay);
             }
         }
 
@@ -95,6 +95,7 @@ namespace CysaRa.Content
         private static bool _boardFinal;
         private static bool _closed = true;
         private static int _forcedDay = -1;
+        private static int _endedDay = -1;
         private static long _leader;
         private static int _prizedDay = -1;
         private static float _nextCheck;
@@ -110,6 +111,7 @@ namespace CysaRa.Content
             _keptDay = -1;
             _closed = true;
             _forcedDay = -1;
+            _endedDay = -1;
             _leader = 0L;
             _was = false;
             if (ZRoutedRpc.instance == null)
@@ -216,6 +218,7 @@ namespace CysaRa.Content
             {
                 Close();
             }
+            _endedDay = Day;
             Force(-1);
         }
 
@@ -332,7 +335,7 @@ namespace CysaRa.Content
 
         private static void BoardHeard(long sender, ZPackage pkg)
         {
-            if (pkg == null)
+            if (pkg == null || !ConfigSync.FromServer(sender))
             {
                 return;
             }

@@ -329,9 +329,9 @@ namespace CysaRa.Content
             System.Text.StringBuilder text = new System.Text.StringBuilder();
             if (profile.Design.Armour)
             {
-                Row(text, "forge_stat_armour", plain.GetArmor(1, 0f), made.GetArmor(1, 0f), true);
-                Row(text, "forge_stat_durability", plain.GetMaxDurability(1), made.GetMaxDurability(1), true);
-                Row(text, "forge_stat_weight", plain.GetNonStackedWeight(), made.GetNonStackedWeight(), false);
+                Row(text, "forge_stat_armour", made.GetArmor(1, 0f), plain.GetArmor(1, 0f), true);
+                Row(text, "forge_stat_durability", made.GetMaxDurability(1), plain.GetMaxDurability(1), true);
+                Row(text, "forge_stat_weight", made.GetNonStackedWeight(), plain.GetNonStackedWeight(), false);
                 // Both values come from the made item's base modifier. The part bonus is added to
                 // the first to show the forged figure beside the plain one.
                 float plainMovement = made.m_shared.m_movementModifier;
@@ -339,12 +339,12 @@ namespace CysaRa.Content
             }
             else
             {
-                Row(text, "forge_stat_damage", Hit(plain.GetDamage(1, 0f)), Hit(made.GetDamage(1, 0f)), true);
+                Row(text, "forge_stat_damage", Hit(made.GetDamage(1, 0f)), Hit(plain.GetDamage(1, 0f)), true);
                 if (profile.Total.ElementShare > 0f)
                     text.Append("<color=#9fdc6a>").Append(Loc.T("forge_stat_element", Loc.T("forge_element_" + profile.Total.Element.ToString().ToLowerInvariant()))).Append("</color>\n");
 
-                Row(text, "forge_stat_durability", plain.GetMaxDurability(1), made.GetMaxDurability(1), true);
-                Row(text, "forge_stat_weight", plain.GetNonStackedWeight(), made.GetNonStackedWeight(), false);
+                Row(text, "forge_stat_durability", made.GetMaxDurability(1), plain.GetMaxDurability(1), true);
+                Row(text, "forge_stat_weight", made.GetNonStackedWeight(), plain.GetNonStackedWeight(), false);
                 float plainSwing = profile.Design.Bow ? made.m_shared.m_attack.m_drawStaminaDrain : made.m_shared.m_attack.m_attackStamina;
                 // Stamina is shown scaled from the base attack value, because the swing bonus is
                 // applied on the player rather than on the item.
@@ -353,7 +353,7 @@ namespace CysaRa.Content
                 // A bow has no parry; a row that would only ever read nothing is left out
                 // rather than printed as zeroes.
                 if (!profile.Design.Bow && made.GetBaseBlockPower(1) > 0f)
-                    Row(text, "forge_stat_block", plain.GetBaseBlockPower(1), made.GetBaseBlockPower(1), true);
+                    Row(text, "forge_stat_block", made.GetBaseBlockPower(1), plain.GetBaseBlockPower(1), true);
             }
 
             ArmourPaintPanel.Place(ArmourPaintPanel.Label(_body, text.ToString().TrimEnd('\n'), 15, ArmourPaintPanel.TextColor, TextAnchor.UpperLeft, false).rectTransform, left, 70f, 300f, 160f);

@@ -177,7 +177,7 @@ namespace CysaRa.Content
                 }
             }
 
-            if (big)
+            if (big && !fog)
             {
                 float most = hard ? flat : round;
                 if (widest > most)
@@ -204,7 +204,7 @@ namespace CysaRa.Content
             {
                 // Only big round smoke is passed as big here, so the level's darker shade never
                 // reaches horizontal billboards or small systems.
-                Material next = Calmed(mats[i], big && !hard, debris, arc, brightness, fog);
+                Material next = Calmed(mats[i], big && !hard && !fog, debris, arc, brightness, fog);
                 if (next != mats[i])
                 {
                     mats[i] = next;

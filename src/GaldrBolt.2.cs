@@ -29,7 +29,7 @@ namespace CysaRa.Content
         internal float Range = 42.0f;
         internal float Blast = 1.2f;
         internal float Push = 15.0f;
-        internal HitData.DamageType Element = HitData.DamageType.Pickaxe;
+        internal HitData.DamageType Element = HitData.DamageType.Lightning;
         internal string Source = "staff_skeleton_projectile";
         internal string Hit = "fx_DvergerMage_Mistile_die";
         internal string Sound = "sfx_dverger_ball_start";

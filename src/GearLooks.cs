@@ -225,6 +225,9 @@ internal static class GearLooks
 
         Material template = Template(root);
 
+        // With no model for the look the game's own meshes stay; Build reports it and gives null.
+        if (Meshes(look, out Texture _).Count == 0) return Build(look, root.transform, template, root.layer);
+
         // The old renderers, their mesh filters and any LOD group over them are destroyed.
         foreach (Renderer renderer in root.GetComponentsInChildren<Renderer>(true))
         {

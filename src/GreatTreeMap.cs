@@ -1429,7 +1429,7 @@ namespace CysaRa.Content
                 // cross.
                 screen = Vector2.zero;
             }
-            else if (!MouseInView(out screen) || OverCard(Input.mousePosition) || _dragMoved)
+            else if (!MouseInView(out screen) || OverCard(Input.mousePosition) || (_dragging && _dragMoved))
             {
                 // float.MaxValue marks "no pointer", so nothing is hovered and the tip is not
                 // moved.

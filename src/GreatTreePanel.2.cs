@@ -615,6 +615,8 @@ namespace CysaRa.Content
             }
 
             Bottom(gui);
+            // The node buttons point at the frame buttons just made, so their links are wired again.
+            Navigation();
         }
 
         /// <summary>Reset, copy / paste / plan, the sources and the switching pass: the things that are not spending a point on this tree.</summary>

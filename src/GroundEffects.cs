@@ -194,8 +194,8 @@ namespace CysaRa.Content
 		{
 			switch (material)
 			{
-				case FootStep.GroundMaterial.Snow: return Ground.Snow;
-				case FootStep.GroundMaterial.SnowLight:
+				case FootStep.GroundMaterial.Snow:
+				case FootStep.GroundMaterial.SnowLight: return Ground.Snow;
 				case FootStep.GroundMaterial.SnowHeavy: return Ground.DeepSnow;
 				case FootStep.GroundMaterial.Tar:
 				case FootStep.GroundMaterial.Mud: return Ground.Mud;

@@ -215,7 +215,8 @@ namespace CysaRa.Content
                 bool bendable = baked.vertexCount == draft.vertexCount;
                 Vector3[] at = bendable ? baked.vertices : draft.vertices;
                 Vector3[] normals = bendable ? baked.normals : draft.normals;
-                Vector4[] tangents0 = draft.tangents;
+                Vector4[] posed = baked.tangents;
+                Vector4[] tangents0 = bendable && posed.Length == draft.vertexCount ? posed : draft.tangents;
                 Object.Destroy(baked);
                 for (int i = 0; i < at.Length; i++)
                 {

@@ -33,6 +33,9 @@ namespace CysaRa.Content
         /// in Tick, so no second swap starts meanwhile.
         /// </summary>
         private static bool _busy;
+        // The stand whose coroutine is waiting; if it is destroyed or deactivated the wait no longer holds.
+        private static MonoBehaviour _busyStand;
+        private static bool Waiting => _busy && _busyStand != null && _busyStand.gameObject.activeInHierarchy;
 
         /// <summary>
         /// These references may be null if the field or method is not found, so every use checks
@@ -80,7 +83,7 @@ namespace CysaRa.Content
             // set.
             if (_claimedFrame == Time.frameCount) return true;
             // Mirrors the checks in Tick, so a press is only claimed when Tick would act on it.
-            if (!On || _busy || SwapKey == null) return false;
+            if (!On || Waiting || SwapKey == null) return false;
             Player p = Player.m_localPlayer;
             if (p == null || p.IsDead() || Ui.Busy() || !Shortcuts.Down(SwapKey.Value)) return false;
             GameObject hover = p.GetHoverObject();
@@ -94,7 +97,7 @@ namespace CysaRa.Content
         // Starts a swap with the stand being looked at when the key is pressed.
         internal static void Tick()
         {
-            if (!On || _busy || SwapKey == null) return;
+            if (!On || Waiting || SwapKey == null) return;
             Player player = Player.m_localPlayer;
             if (player == null || player.IsDead() || Ui.Busy() || !Shortcuts.Down(SwapKey.Value)) return;
             GameObject hover = player.GetHoverObject();
@@ -154,6 +157,7 @@ namespace CysaRa.Content
             // Ask the owner for the stand and stay busy until it arrives, so holding the key does not ask again and again.
             view.InvokeRPC("RPC_RequestOwn");
             _busy = true;
+            _busyStand = stand;
             stand.StartCoroutine(WaitForOwner(stand, view, player, swap));
         }
 

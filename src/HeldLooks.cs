@@ -58,6 +58,8 @@ namespace CysaRa.Content
 
         private static ItemDrop.ItemData _saidItem;
         private static int _saidWhy;
+        private static ItemDrop.ItemData _priorItem;
+        private static int _priorWhy;
         private const float LoudStep = 0.05f;
 
         // Bumped whenever a look is built.
@@ -465,12 +467,14 @@ namespace CysaRa.Content
                     : !LootRarity.Kinds ? 3
                     : kind < 3 ? 4
                     : 0;
-            // Only the last item and reason are kept, so switching back and forth between two
-            // weapons logs each switch again.
-            if (why == 0 || (item == _saidItem && why == _saidWhy))
+            // Only the last two items and reasons are kept, one for each hand, so switching among
+            // more weapons logs each switch again.
+            if (why == 0 || (item == _saidItem && why == _saidWhy) || (item == _priorItem && why == _priorWhy))
             {
                 return;
             }
+            _priorItem = _saidItem;
+            _priorWhy = _saidWhy;
             _saidItem = item;
             _saidWhy = why;
             string reason;

@@ -465,6 +465,7 @@ namespace CysaRa.Content
                 // Width tapers from the full width at the root to 0.05 at the tip; the half goes
                 // to each side of the centre line.
                 var half = Mathf.Lerp(width, 0.05f, t) * 0.5f;
+                var ring = spots.Count;
                 spots.Add(p - side * half);
                 spots.Add(p + side * half);
                 maps.Add(new Vector2(0f, 0.5f));
@@ -472,13 +473,14 @@ namespace CysaRa.Content
                 var d = from + (length - from) * t;
                 far.Add(d);
                 far.Add(d);
-                if (i < steps)
+                if (i > 0)
                 {
-                    var k = start + i * 2;
+                    var k = start;
                     // Both windings, so the mark shows from either side.
-                    tris.AddRange(new[] { k, k + 1, k + 3, k, k + 3, k + 2,
-                                          k, k + 3, k + 1, k, k + 2, k + 3 });
+                    tris.AddRange(new[] { k, k + 1, ring + 1, k, ring + 1, ring,
+                                          k, ring + 1, k + 1, k, ring, ring + 1 });
                 }
+                start = ring;
 
                 // One fork off the middle of the trunk, sideways.
                 if (depth == 0 && i == steps / 2 && rng.NextDouble() < 0.7)

@@ -234,7 +234,7 @@ namespace CysaRa.Content
 
                 hmap.WorldToVertexMask(centre, out int vx, out int vy);
 
-                if (Box(vx, vy, span, edge, out patch.PX, out patch.PY, out patch.PW, out patch.PH))
+                if (Box(vx, vy, span, edge - 1, out patch.PX, out patch.PY, out patch.PW, out patch.PH))
                 {
                     int cells = patch.PW * patch.PH;
                     patch.PaintMod = new bool[cells];
@@ -244,7 +244,7 @@ namespace CysaRa.Content
                     {
                         for (int x = 0; x < patch.PW; x++)
                         {
-                            int at = (patch.PY + y) * stride + patch.PX + x;
+                            int at = (patch.PY + y) * edge + patch.PX + x;
                             int i = y * patch.PW + x;
 
                             if (at < paint.Length && at < mask.Length)
@@ -515,9 +515,9 @@ namespace CysaRa.Content
 
                         int vx = px + x;
                         int vy = py + y;
-                        int i = vy * stride + vx;
+                        int i = vy * (stride - 1) + vx;
 
-                        if (vx < 0 || vy < 0 || vx >= stride || vy >= stride || i >= paint.Length || i >= mask.Length)
+                        if (vx < 0 || vy < 0 || vx >= stride - 1 || vy >= stride - 1 || i >= paint.Length || i >= mask.Length)
                         {
                             continue;
                         }

@@ -118,6 +118,7 @@ namespace CysaRa.Content
                 // The corners are read at the base position, then position and scale are put back,
                 // so the piece is never left moved.
                 rect.anchoredPosition = _base;
+                rect.localScale = new Vector3(_baseScale, _baseScale, size.z);
                 rect.GetWorldCorners(corners);
                 rect.anchoredPosition = pos;
                 rect.localScale = size;
@@ -409,6 +410,8 @@ namespace CysaRa.Content
                         Unseen(spot);
                     // Dropping the entry means a piece that comes back later gets a fresh mover
                     // and its saved place again.
+                    if (Live.TryGetValue(spot.Id, out kept) && kept != null)
+                        kept.Release();
                     Live.Remove(spot.Id);
                     continue;
                 }

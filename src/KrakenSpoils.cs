@@ -115,10 +115,22 @@ internal sealed class KrakenSpoils : MonoBehaviour
                 bool fit = (a != null && a.AddItem(line.Key, take)) || (b != null && b.AddItem(line.Key, take));
                 if (!fit)
                 {
-                    // The whole remainder counts as spilled, but only one object is spawned for
-                    // it, whatever the count.
+                    // The whole remainder counts as spilled and is spawned in stacks no larger
+                    // than the max stack, so none of it is lost.
                     spilled += left;
-                    Instantiate(line.Key, at + Vector3.up, Quaternion.identity);
+                    while (left > 0)
+                    {
+                        int part = Mathf.Min(left, stack);
+                        GameObject dropped = Instantiate(line.Key, at + Vector3.up, Quaternion.identity);
+                        ItemDrop drop = dropped.GetComponent<ItemDrop>();
+                        if (drop != null)
+                        {
+                            drop.SetStack(part);
+                        }
+
+                        left -= part;
+                    }
+
                     break;
                 }
 

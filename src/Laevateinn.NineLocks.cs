@@ -62,10 +62,13 @@ namespace CysaRa.Content
             // The GameObject is captured here so the hit callback can hand that exact spear on to
             // Plant.
             GameObject body = spear.gameObject;
-            // Life is clamped to 2 to 60 s, so 22 stays 22 and 90 becomes 60.
-            spear.m_ttl = Mathf.Clamp(Life, 2f, 60f);                     // seconds a stuck spear stays
-            // This replaces any earlier hit handler on this spear; only Stuck runs on impact.
-            spear.m_onHit = (met, point, water) => Stuck(player, item, legend, body, met, point, water);
+            // This replaces any earlier hit handler on this spear; only this handler runs on impact.
+            spear.m_onHit = (met, point, water) =>
+            {
+                // Life is clamped to 2 to 60 s, so 22 stays 22 and 90 becomes 60.
+                if (spear != null) spear.m_ttl = Mathf.Clamp(Life, 2f, 60f);   // seconds a stuck spear stays
+                Stuck(player, item, legend, body, met, point, water);
+            };
             Laevateinn.Show(Cast, from);
         }
 

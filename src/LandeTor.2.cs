@@ -495,7 +495,7 @@ namespace CysaRa.Content
                     Unseed(__instance);
                     // Falls back to a spear in the inventory, so a foe can still bloom after the
                     // spear is put away.
-                    ItemDrop.ItemData bearer = weapon ?? Carried(local);
+                    ItemDrop.ItemData bearer = legend != null ? weapon : Carried(local);
                     if (Power<AskrBloom>(bearer == null ? null : SupporterLegendaries.Of(bearer), "askr_bloom")
                             is AskrBloom felled
                         && LegendWaking.Opens(bearer, 4))
@@ -513,8 +513,8 @@ namespace CysaRa.Content
                     {
                         if (!Seeded(body)) return;
                         Unseed(body);
-                        Held(local, out ItemDrop.ItemData fell);
-                        ItemDrop.ItemData bearer = fell ?? Carried(local);
+                        Legend kept = Held(local, out ItemDrop.ItemData fell);
+                        ItemDrop.ItemData bearer = kept != null ? fell : Carried(local);
                         if (Power<AskrBloom>(bearer == null ? null : SupporterLegendaries.Of(bearer), "askr_bloom")
                                 is AskrBloom tree
                             && LegendWaking.Opens(bearer, 4))

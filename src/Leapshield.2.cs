@@ -161,7 +161,8 @@ namespace CysaRa.Content
             // still reset on that step so the drop so far is not counted.
             if (!held || !player.HaveStamina(0.1f))
             {
-                if (Gliding) { Gliding = false; Soft(player); }
+                Gliding = false;
+                Soft(player);
                 return;
             }
             float delta = Time.fixedDeltaTime;

@@ -326,7 +326,8 @@ internal static class LegendCharge
     internal static bool ReleaseOnBlock(Player player, ItemDrop.ItemData item, Legend legend)
     {
         // Returns true only when the bar was full and has been spent on this block.
-        if (player == null || legend?.Bar is not { Release: LegendBar.NextBlock } || _held < FullOf(legend))
+        if (player == null || legend?.Bar is not { Release: LegendBar.NextBlock } || _held < FullOf(legend)
+            || !LegendGrowth.FinisherEarned(item))
             return false;
 
         Spend();

@@ -109,7 +109,7 @@ namespace CysaRa.Content
 
                     // A lattice that was out of reach, or one carrying no light at all, is left exactly as
                     // it was rather than given a glow of its own.
-                    if (peak <= 0.004f || peak >= 0.999f) continue;
+                    if (peak <= 0.004f) continue;
 
                     // This is what makes the legends all read the same light. Each lattice is measured at its
                     // brightest and its glow raised to the same level, so a lattice whose artist was

@@ -1073,7 +1073,7 @@ namespace CysaRa.Content
                 projectile.m_ttl = slash.Life;
                 projectile.m_canHitWater = false;
                 projectile.m_respawnItemOnHit = false;
-                projectile.m_spawnOnHit = null;
+                projectile.m_spawnOnHit = slash.Fracture ? projectile.m_spawnOnHit : null;
                 projectile.m_hitEffects = Effects(slash.Boom.Length != 0 ? slash.Boom : QuiverHits);
                 projectile.m_hitWaterEffects = new EffectList();
                 projectile.m_spawnOnHitEffects = new EffectList();

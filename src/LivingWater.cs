@@ -395,7 +395,7 @@ namespace CysaRa.Content
             long seen = zdo.GetLong(SeenKey, 0);
             // Only a later time is written, so the stored time never moves backward and the ZDO is
             // not written again within the same second.
-            if (AnyPlayerNear(at, within)) { if (now > seen) zdo.Set(SeenKey, now); }
+            if (AnyPlayerNear(at, within)) { if (now > seen) { zdo.Set(SeenKey, now); seen = now; } }
             // A seen time of 0 means no player has been near since the object was made, so it is
             // never counted as left behind until someone has come close at least once.
             return seen > 0 && now - seen > (long)after;

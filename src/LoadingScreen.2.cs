@@ -283,7 +283,7 @@ namespace CysaRa.Content
 
         private static void GotTips(long sender, ZPackage pkg)
         {
-            if (ZNet.instance == null || ZNet.instance.IsServer()) return;
+            if (ZNet.instance == null || ZNet.instance.IsServer() || ZNet.instance.GetServerPeer() == null || sender != ZNet.instance.GetServerPeer().m_uid) return;
             try
             {
                 // The count comes from the server and is capped at MostTips; a negative count
@@ -314,7 +314,7 @@ namespace CysaRa.Content
 
         private static void GotImage(long sender, ZPackage pkg)
         {
-            if (ZNet.instance == null || ZNet.instance.IsServer()) return;
+            if (ZNet.instance == null || ZNet.instance.IsServer() || ZNet.instance.GetServerPeer() == null || sender != ZNet.instance.GetServerPeer().m_uid) return;
             try
             {
                 string name = Path.GetFileName(pkg.ReadString() ?? "");

@@ -546,6 +546,11 @@ namespace CysaRa.Content
             {
                 return;
             }
+            ZNetPeer server = ZNet.instance.GetServerPeer();
+            if (server == null || sender != server.m_uid)
+            {
+                return;
+            }
             try
             {
                 // Only the bare file name is kept, so a name with folders in it cannot write
@@ -559,7 +564,14 @@ namespace CysaRa.Content
                 {
                     return;
                 }
-                System.IO.File.WriteAllBytes(System.IO.Path.Combine(CacheFolder(), name), data);
+                string folder = CacheFolder();
+                string path = System.IO.Path.Combine(folder, name);
+                // No more than MostImages pictures are kept for a server.
+                if (!System.IO.File.Exists(path) && ImageFiles(folder).Count >= MostImages)
+                {
+                    return;
+                }
+                System.IO.File.WriteAllBytes(path, data);
                 // The picture is picked up on the next list rebuild.
                 _picturesFrom = null;
             }

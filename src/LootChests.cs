@@ -186,6 +186,7 @@ namespace CysaRa.Content
             // The copy is written straight away so a new copy and its index entry exist before any
             // change.
             WriteCopy(container);
+            LastRevision(container) = zdo.DataRevision;
         }
 
         /// Saves the open copy and puts the chest's shared contents back in front of it.

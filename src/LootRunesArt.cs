@@ -65,7 +65,7 @@ namespace CysaRa.Content
                     float grain = Mathf.PerlinNoise(noiseX + u * 5f, noiseY + v * 5f) * 0.6f
                                 + Mathf.PerlinNoise(noiseX + u * 19f, noiseY + v * 19f) * 0.4f;
                     float stone = 0.55f + 0.7f * grain;
-                    stone *= Mathf.Lerp(1f, 0.45f, Mathf.SmoothStep(0.7f, 1.02f, r));
+                    stone *= Mathf.Lerp(1f, 0.45f, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.7f, 1.02f, r)));
                     // Brightens one diagonal and darkens the other, by up to 18 percent, as if lit
                     // from one corner.
                     stone *= 1f + 0.18f * Mathf.Clamp((dy - dx) * 0.5f, -1f, 1f);
@@ -80,11 +80,11 @@ namespace CysaRa.Content
                     float d = Nearest(strokes, sx, sy);
 
                     // cut is 1 inside the stroke core, below 0.0275, and fades to 0 at 0.05.
-                    float cut = 1f - Mathf.SmoothStep(Stroke * 0.55f, Stroke, d);
+                    float cut = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(Stroke * 0.55f, Stroke, d));
                     float lit = Mathf.Exp(-(d / 0.12f) * (d / 0.12f)) * 0.9f;
                     // A dark rim just outside the cut, between 0.05 and 0.08, with no rim on the
                     // cut itself.
-                    float ao = Mathf.SmoothStep(Stroke * 1.6f, Stroke, d) * (1f - cut);
+                    float ao = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(Stroke * 1.6f, Stroke, d)) * (1f - cut);
 
                     col *= 1f - 0.35f * ao;
                     col = Color.Lerp(col, glow, cut);

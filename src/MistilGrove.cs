@@ -147,7 +147,7 @@ internal sealed class MistilGrove : MonoBehaviour
             var rim = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
 
             _spots[i] = new Vector3(_at.x,
-                    Mathf.Lerp(_at.y, _innerY[i], grown), _at.z)
+                    Mathf.Lerp(_at.y, InnerHeight(angle), grown), _at.z)
                 + rim * _wide * ripple * grown;
         }
 
@@ -155,6 +155,15 @@ internal sealed class MistilGrove : MonoBehaviour
         {
             _inner.SetPositions(_spots);
         }
+    }
+
+    // The inner ring's ground height at a given angle, blended between the two nearest samples.
+    private float InnerHeight(float angle)
+    {
+        float t = Mathf.Repeat(angle / (Mathf.PI * 2f), 1f) * Points;
+        int a = (int)t % Points;
+        int b = (a + 1) % Points;
+        return Mathf.Lerp(_innerY[a], _innerY[b], t - (int)t);
     }
 
     // Hold one ring's colour, dimmed by how far through it all is.

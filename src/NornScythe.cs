@@ -84,7 +84,7 @@ namespace CysaRa.Content
             {
                 // Points from the target back to the player, so Pull drags foes inward.
                 Vector3 in_ = OdinsRavens.Flat(player.transform.position - who.transform.position);
-                Nornahjol.Strike(player, item, who, Blow(1f, legend), Pull, 0.5f, in_);
+                Nornahjol.Strike(player, item, who, Blow(LegendKit.Roll(player, item, 1f), legend), Pull, 0.5f, in_);
             }
 
             // The harvest runs afterwards, so the pull has time to gather foes before the second

@@ -377,7 +377,7 @@ namespace CysaRa.Content
             if (BossFx.NoScreen()) return null;
             // Only one storm lives at a time: an older one is ended quickly before the new one
             // takes its place in Live.
-            if (Live != null) Live.End(true);
+            if (Live != null) { Live.End(true); Live.Calm(); }
             var go = new GameObject("MP_OdinStorm");
             var storm = go.AddComponent<OdinStorm>();
             storm._land = land; storm._towards = towards; storm._born = Time.time;

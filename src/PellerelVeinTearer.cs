@@ -1029,17 +1029,18 @@ namespace CysaRa.Content
 						if (rupture != null)
 						{
 							// Arrows more than one window apart start the count over.
-							if (Time.time > _ruptureUntil)
+							Wound struck = Bleeding[__instance];
+							if (Time.time > struck.HitsUntil)
 							{
-								_ruptures = 0;
+								struck.Hits = 0;
 							}
 
-							_ruptures++;
-							_ruptureUntil = Time.time + rupture.Window;
+							_ruptures = ++struck.Hits;
+							struck.HitsUntil = Time.time + rupture.Window;
 
-							if (_ruptures >= rupture.Every)
+							if (struck.Hits >= rupture.Every)
 							{
-								_ruptures = 0;
+								struck.Hits = _ruptures = 0;
 								Rupture(player, held, rupture, bolt, __instance);
 								// The rupturing arrow replaces the wound rather than deepening it,
 								// so Open is skipped.
@@ -1109,6 +1110,9 @@ namespace CysaRa.Content
 			internal float Every = 1f;
 			internal float Each;
 			internal int Ticks;
+			// Arrows counted toward a rupture on this body, and when the count lapses
+			internal int Hits;
+			internal float HitsUntil;
 			internal bool Pvp;
 			internal string Look;
 			internal ItemDrop.ItemData Item;
@@ -1133,7 +1137,7 @@ namespace CysaRa.Content
 		private static float _drunk;
 		private static float _drinkUntil;
 
-		// Arrows counted toward a rupture, and when the count lapses
+		// Arrows counted toward a rupture on the body struck last (read by the pilot), and when the count lapses
 		private static int _ruptures;
 		private static float _ruptureUntil;
 

@@ -187,7 +187,7 @@ namespace CysaRa.Content
         {
             if (chest == null) return null;
             ZNetView shared = SharedChests.View != null ? SharedChests.View(chest) : null;
-            return shared != null ? shared : chest.GetComponent<ZNetView>();
+            return shared != null ? shared : chest.GetComponentInParent<ZNetView>();
         }
 
         /// <summary>Doors are touched on their own view, which every player holds a copy of.</summary>

@@ -329,7 +329,14 @@ namespace CysaRa.Content
             string waveBefore = SiegeWatch.LastWave;
             // The raid is placed on the ground below the floor, not where the player stands.
             RandomEvent ev = Begin(name, new Vector3(ground.x, ground.y, ground.z));
-            if (!c.Expect(ev != null, "the raid did not start")) yield break;
+            if (!c.Expect(ev != null, "the raid did not start"))
+            {
+                p.TeleportTo(ground + Vector3.up, p.transform.rotation, false);
+                yield return new WaitForSeconds(4f);
+                foreach (GameObject o in Made) PilotKit.Remove(o);
+                Made.Clear();
+                yield break;
+            }
             yield return new WaitForSeconds(10f);
             c.Put("player_y_after", p.transform.position.y);
             yield return Finish(c, "dungeon");
@@ -487,6 +494,7 @@ namespace CysaRa.Content
         /// </summary>
         static IEnumerator Bosses(TestPilot.Check c)
         {
+            bool hadKey = ZoneSystem.instance.GetGlobalKey("defeated_eikthyr");
             ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
             yield return new WaitForSeconds(1f);
             int clear = Sieges.BossesBeaten();
@@ -514,7 +522,7 @@ namespace CysaRa.Content
             c.Expect(clear == world && gone == world && clear >= 1, "the boss count flapped: " + clear + " with the player, " + gone + " without, world " + world);
             // The key set at the start is removed, so later audits see the boss state they began
             // with.
-            ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr");
+            if (!hadKey) ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr");
         }
 
         // -------------------------------------------------- raid line, two players

@@ -166,6 +166,7 @@ namespace CysaRa.Content
             float nearest = float.MaxValue;
             foreach (object v in caches.Values)
             {
+                if (v == null || Traverse.Create(v).Field("Taken").GetValue<bool>()) { continue; }
                 string id = Traverse.Create(v).Field("Id").GetValue<string>();
                 Vector3 spot = Traverse.Create(v).Field("Spot").GetValue<Vector3>();
                 Legend leg = null;

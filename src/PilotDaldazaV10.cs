@@ -321,7 +321,7 @@ namespace CysaRa.Content
                 // saved colours let GlowBack undo it.
                 foreach (var m in r.sharedMaterials)
                 {
-                    if (m == null || !m.HasProperty("_EmissionColor")) continue;
+                    if (m == null || !m.HasProperty("_EmissionColor") || back.Any(kv => kv.Key == m)) continue;
                     back.Add(new KeyValuePair<Material, Color>(m, m.GetColor("_EmissionColor")));
                     m.SetColor("_EmissionColor", Color.black);
                 }

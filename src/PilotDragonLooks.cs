@@ -302,9 +302,9 @@ namespace CysaRa.Content
 
             BoneWeight[] weights = body.sharedMesh.boneWeights;
             Mesh posed = new Mesh();
-            // The true flag bakes with the renderer's scale, so the points fit TransformPoint
-            // below.
-            body.BakeMesh(posed, true);
+            // The false flag bakes without the renderer's scale, so TransformPoint below applies
+            // it once.
+            body.BakeMesh(posed, false);
             Vector3[] at = posed.vertices;
 
             // BakeMesh reports vertices in the renderer's own coordinates. The

@@ -49,12 +49,15 @@ namespace CysaRa.Content
             Player me = PilotKit.Me;
             string seen = null;
             string kinds = null;
+            List<string> owned = new List<string>();
             if (me != null)
             {
                 // The seen lists are kept before any test calls Forget, which wipes them; Put
                 // later writes them back, or removes the key if there was nothing to keep.
                 me.m_customData.TryGetValue("MP_SeenPieces", out seen);
                 me.m_customData.TryGetValue("MP_SeenKinds", out kinds);
+                foreach (HiddenPlans.Plan p in HiddenPlans.Plans)
+                    if (me.HaveUniqueKey(HiddenPlans.KeyOf(p.Kind))) owned.Add(HiddenPlans.KeyOf(p.Kind));
             }
 
             try
@@ -93,6 +96,7 @@ namespace CysaRa.Content
                     Put(me, "MP_SeenPieces", seen);
                     Put(me, "MP_SeenKinds", kinds);
                     foreach (HiddenPlans.Plan p in HiddenPlans.Plans) me.RemoveUniqueKey(HiddenPlans.KeyOf(p.Kind));
+                    foreach (string k in owned) me.AddUniqueKey(k);
                 }
 
                 // On the way out every setting goes back to what was read at the start, and a

@@ -56,6 +56,7 @@ internal static class PilotFury
         GameObject? made = PilotKit.Spawn(kind.Prefab, PilotKit.Ahead(22f), level: 1);
         if (!c.Expect(made != null, "no " + kind.Prefab))
         {
+            p.SetGodMode(false);
             yield break;
         }
 
@@ -64,6 +65,7 @@ internal static class PilotFury
         DragonFury? fury = made!.GetComponent<DragonFury>();
         if (!c.Expect(fury != null, "the dragon has no fury part"))
         {
+            p.SetGodMode(false);
             PilotKit.Remove(made);
             yield break;
         }
@@ -77,6 +79,7 @@ internal static class PilotFury
             ai.enabled = false;
         }
 
+        p.SetGodMode(false);
         float before = p.GetHealth();
         GameObject mid = new GameObject("MP_FuryCam");
         // The camera anchor sits 45% of the way from the player to the dragon, about 9.9 m out for

@@ -19,6 +19,7 @@ internal static class PilotFury {
     }
     // Forcing is switched off once every kind has run.
     DragonFury.Force = false;
+    PilotKit.Me.SetGodMode(false);
   }
 
   private static IEnumerator Ready(TestPilot.Check c) {
@@ -45,6 +46,7 @@ internal static class PilotFury {
     if (ai != null) ai.enabled = false;
 
     // Health is read before the cast, so health_lost covers only this fury.
+    me.SetGodMode(false);
     float before = me.GetHealth();
     // A camera point between you and the dragon, looking toward it.
     GameObject mid = new GameObject("MP_FuryCam");

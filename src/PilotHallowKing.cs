@@ -89,6 +89,8 @@ namespace CysaRa.Content
             // Every test after this one needs a King, so the suite ends here when none came.
             if (_king == null)
             {
+                Day(false);
+                yield return PilotLegend.ClearArea(120f);
                 yield break;
             }
 
@@ -414,6 +416,9 @@ namespace CysaRa.Content
 
             if (!c.Expect(_king != null, "he never came"))
             {
+                EnvMan.instance.m_debugEnv = "";
+                Day(false);
+                Traverse.Create(p).Field("m_godMode").SetValue(false);
                 yield break;
             }
 

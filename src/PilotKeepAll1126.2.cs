@@ -544,7 +544,8 @@ namespace CysaRa.Content
             // there is one, so every feature is sure of a bag slot before the bag fills.
             foreach (PilotKeepFeature f in map.Toggled())
             {
-                List<string> onesOf = f.Things.Where(thing => map.Kinds[thing] == "item").ToList();
+                List<string> onesOf = f.Things.Where(thing => map.Kinds[thing] == "item"
+                    && !thing.StartsWith(SpellConjured, StringComparison.Ordinal)).ToList();
 
                 string put = onesOf.FirstOrDefault(Equipable) ?? onesOf.FirstOrDefault();
                 if (put != null && !order.Contains(put))

@@ -287,7 +287,7 @@ namespace CysaRa.Content
         {
             List<KeyValuePair<Material, Color>> saved = new List<KeyValuePair<Material, Color>>();
             // A material listed twice is dimmed twice and saved twice; Undim replays the pairs in
-            // list order, so the later pair, which holds the once-dimmed colour, ends up applied.
+            // reverse order, so the earlier pair, which holds the original colour, ends up applied.
             foreach (Material m in mats)
             {
                 if (m == null || !m.HasProperty("_Color")) continue;
@@ -302,8 +302,8 @@ namespace CysaRa.Content
 
         internal static void Undim(List<KeyValuePair<Material, Color>> was)
         {
-            foreach (var pair in was)
-                if (pair.Key != null) pair.Key.SetColor("_Color", pair.Value);
+            for (int j = was.Count - 1; j >= 0; j--)
+                if (was[j].Key != null) was[j].Key.SetColor("_Color", was[j].Value);
         }
 
         // Makes the given materials matte by zeroing their gloss values; the
@@ -332,9 +332,9 @@ namespace CysaRa.Content
         {
             // Entries with -1 are skipped, so properties the material never had are not added on
             // restore.
-            foreach (var pair in was)
-                for (int i = 0; i < Shines.Length && pair.Key != null; i++)
-                    if (pair.Value[i] >= 0f) pair.Key.SetFloat(Shines[i], pair.Value[i]);
+            for (int j = was.Count - 1; j >= 0; j--)
+                for (int i = 0; i < Shines.Length && was[j].Key != null; i++)
+                    if (was[j].Value[i] >= 0f) was[j].Key.SetFloat(Shines[i], was[j].Value[i]);
         }
 
         /// <summary>

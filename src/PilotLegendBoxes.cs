@@ -43,6 +43,7 @@ namespace CysaRa.Content
                                    c => Bases(c), 30f);
                 yield return t.Run(S, "the server lays one box near",
                                    c => Lay(c), 30f);
+                if (_legend != null)
                 yield return t.Run(S, "the box rises with its guards when a player comes",
                                    c => Rise(c), 150f);
             }

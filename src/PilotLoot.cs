@@ -132,7 +132,7 @@ namespace CysaRa.Content
               ItemDrop.ItemData item = PilotKit.Make(prefab, 1);
               // A prefab that cannot be made fails for every tier, so the tier loop stops after
               // the first report and does not repeat the same problem four times.
-              if (item == null) { problems.Add(prefab + " missing"); break; }
+              if (item == null) { failed++; problems.Add(prefab + " missing"); break; }
               // A roll only counts when Give succeeds and the item really ends up at the tier that
               // was asked for.
               if (LootRarity.Give(item, tier) && LootRarity.TierOf(item) == tier) { made++; rolled.Add(item); }
@@ -975,7 +975,7 @@ namespace CysaRa.Content
       c.Put("hits", string.Join(",", hits.Select(PilotKit.F).ToArray()));
       c.Put("biggest_hit", hits.Max());
       c.Put("troll_lost_total", troll.GetMaxHealth() - troll.GetHealth());
-      c.Expect(troll.GetMaxHealth() - troll.GetHealth() > hits.Sum() - 0.1f || hits.Max() > hits.Min() * 1.5f, "victory bolt never added damage");
+      c.Expect(troll.GetMaxHealth() - troll.GetHealth() > hits.Sum() + 0.1f || hits.Max() > hits.Min() * 1.5f, "victory bolt never added damage");
 
       p.SetGodMode(false);
       PilotKit.Heal(p);

@@ -155,8 +155,12 @@ namespace CysaRa.Content
                 var found = new List<string>();
                 Calls.Clear();
                 _watching = true;
+                // The window takes its baseline before the map opens, so sources started by the
+                // mode switch itself count as started.
+                IEnumerator window = Watch(3f, found);
+                window.MoveNext();
                 map.SetMapMode(Minimap.MapMode.Large);
-                yield return Watch(3f, found);
+                yield return window;
                 _watching = false;
                 // The box is read before the map goes back to small, while the large-map panel
                 // still shows it.

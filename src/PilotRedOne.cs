@@ -71,10 +71,10 @@ namespace CysaRa.Content
 
             yield return t.Run(S, "switches on", c => On(c));
             yield return t.Run(S, "open meadow in the afternoon", c => Meadow(c), 150f);
-            // A zero spot means the meadow was not found, and the hype run stops before summoning.
+            // A zero spot means the meadow was not found, and the hype run skips summoning.
             _onSpot = _spot != Vector3.zero;
-            if (!_onSpot) yield break;
-            yield return t.Run(S, "summon, bind, detail levels and spear in hand", c => Summon(c), 60f);
+            if (_onSpot)
+                yield return t.Run(S, "summon, bind, detail levels and spear in hand", c => Summon(c), 60f);
 
             if (_boss != null)
             {

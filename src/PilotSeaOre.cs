@@ -21,6 +21,7 @@ namespace CysaRa.Content
         private static bool _ready;
         private static SeaOreSpot _staged;
         private static GameObject _deposit;
+        private static string _setKey;
         private static readonly string[] OreItems = new string[]
             { "CopperOre", "TinOre", "IronScrap", "SilverOre" };
 
@@ -63,6 +64,12 @@ namespace CysaRa.Content
                 // Only a valid view is destroyed, since the spot may already be gone when the
                 // world unloads.
                 if (nv != null && nv.IsValid()) nv.Destroy();
+            }
+            // a boss key set only for the mining check is taken back off the world
+            if (_setKey != null && ZoneSystem.instance != null)
+            {
+                ZoneSystem.instance.RemoveGlobalKey(_setKey);
+                _setKey = null;
             }
         }
 
@@ -204,6 +211,7 @@ namespace CysaRa.Content
                 c.Put("spawned_while_locked", early);
                 c.Expect(!early, "ore spawned before its boss was beaten");
                 ZoneSystem.instance.SetGlobalKey(SeaOreMath.Keys[kind]);
+                _setKey = SeaOreMath.Keys[kind];
                 yield return new WaitForSeconds(1f);
             }
             bool ok = _staged.Check(true);

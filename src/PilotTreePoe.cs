@@ -107,7 +107,16 @@ namespace CysaRa.Content
             yield return t.Run(S, "a page build is made with the map off", c => PagesFirst(c), 90f);
             // Every later check assumes the tree is up, so if the first case leaves it inactive
             // the rest of the run is dropped rather than failing one by one.
-            if (!GreatTree.Active) yield break;
+            if (!GreatTree.Active)
+            {
+                GreatTreePanel.Close();
+                PilotKit.Cfg(World, "Great tree map", mapWas ?? (object)false);
+                PilotKit.Cfg(World, "Great tree point ceilings", "15, 45, 80, 120, 160, 205, 250, 300");
+                PilotKit.Cfg(World, "Great tree nodes off", "");
+                PilotKit.Cfg(World, "Great tree", false);
+                PilotKit.Cfg(World, "Upgrade tree", false);
+                yield break;
+            }
             yield return t.Run(S, "the map switches on and the page build moves over", c => MoveOver(c), 60f);
             yield return t.Run(S, "rebuild my old build takes the old build back along the cheapest paths",
                 c => Rebuild(c), 40f);

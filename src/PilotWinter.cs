@@ -94,7 +94,7 @@ namespace CysaRa.Content
             int meshes = 0;
             foreach (var p in made)
             {
-                var w = p.GetComponent<WearNTear>();
+                var w = p != null ? p.GetComponent<WearNTear>() : null;
                 if (w == null || w.m_snow == null) continue;
                 meshes++;
                 // Updating by hand gives an answer now instead of waiting for each piece's own

@@ -328,6 +328,7 @@ namespace CysaRa.Content
         private static IEnumerator RemoveUndo(TestPilot.Check c)
         {
             var zone = Near(-2, 2);
+            var old = WorldTools.InZone(zone).Where(z => z.GetPrefab() == Stone.GetStableHashCode()).Select(z => z.GetPosition()).ToList();
             var baseFree = CountOf(zone, Stone, freeOnly: true);
             var free = Ids(Grid(zone, Stone, 20, built: false, step: 2f, new Vector2(0, 0)));
             var owned = Ids(Grid(zone, Stone, 5, built: true, step: 2f, new Vector2(16f, 0f)));
@@ -365,9 +366,9 @@ namespace CysaRa.Content
             c.Put("back", back);
             c.Expect(back == baseFree + 20, "undo put every free stone back");
             c.Expect(WorldTools.UndoCount == 0, "undo empties after use");
-            // The restored stones may come back under new ids, so they are added to Made to be
-            // cleaned up at the end.
-            foreach (var z in WorldTools.InZone(zone).Where(z => z.GetPrefab() == Stone.GetStableHashCode())) Made.Add(z.m_uid);
+            // The restored stones may come back under new ids, so those not lying where a stone
+            // lay before the leg are added to Made to be cleaned up at the end.
+            foreach (var z in WorldTools.InZone(zone).Where(z => z.GetPrefab() == Stone.GetStableHashCode() && !old.Any(p => p == z.GetPosition()))) Made.Add(z.m_uid);
             var none = Ask("undo", zone);
             c.Expect(Said(none, "worldtools_undo_none"), "a second undo has nothing to put back");
         }
@@ -502,6 +503,7 @@ namespace CysaRa.Content
         private static IEnumerator Runaway(TestPilot.Check c)
         {
             var zone = Near(1, 1);
+            var old = WorldTools.InZone(zone).Where(z => z.GetPrefab() == Stone.GetStableHashCode()).Select(z => z.GetPosition()).ToList();
             // Stones set down before the watch starts, with ids that sort after this session's.
             var early = Early(zone, 6);
             // The fix must keep the older stones by when they were seen and not by id order; these
@@ -585,7 +587,7 @@ namespace CysaRa.Content
             c.Expect(Said(undone, "worldtools_undo_done"), "the fix can be undone");
             yield return PilotKit.Frames(3);
             c.Expect(CountOf(zone, Stone, freeOnly: true) == total, "undo brings the fixed copies back");
-            foreach (var z in WorldTools.InZone(zone).Where(z => z.GetPrefab() == Stone.GetStableHashCode())) Made.Add(z.m_uid);
+            foreach (var z in WorldTools.InZone(zone).Where(z => z.GetPrefab() == Stone.GetStableHashCode() && !old.Any(p => p == z.GetPosition()))) Made.Add(z.m_uid);
             Cleanup();
             Setup(tools: true, watch: false);
         }

@@ -528,7 +528,7 @@ namespace CysaRa.Content
 
         // every sapling that will take, paid out of the inventory handed in; how many it will do
         internal static int PlantGrid(GameObject sapling, Vector3 centre, Vector3 along, int length, int width, Inventory seeds,
-            List<Vector3> planted = null)
+            List<Vector3> planted = null, float spacing = 0f)
         {
             Piece piece = sapling != null ? sapling.GetComponent<Piece>() : null;
             Plant plant = sapling != null ? sapling.GetComponent<Plant>() : null;
@@ -538,7 +538,8 @@ namespace CysaRa.Content
             }
 
             int done = 0;
-            foreach (Vector3 spot in Spots(centre, along, length, width, Spacing(plant)))
+            // the spacing the preview laid out, when the caller hands it in
+            foreach (Vector3 spot in Spots(centre, along, length, width, spacing > 0f ? spacing : Spacing(plant)))
             {
                 // Payment is checked before each spot, so the row stops at the first spot the
                 // seeds no longer cover; spots after it are not tried.

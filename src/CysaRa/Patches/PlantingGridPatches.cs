@@ -119,7 +119,7 @@ namespace CysaRa.Patches
             int width = AreaSize.Width(AreaSize.Kind.Planting);
             if (!Content.Planting.Grid(plant) || length * width <= 1) return;
             Content.Planting.Layout row = Content.Planting.LayoutFor(__instance, Ghost != null ? Ghost(__instance) : null, plant, length, width);
-            if (row != null) Content.Planting.PlantGrid(piece.gameObject, row.Centre, row.Along, length, width, __instance.GetInventory());
+            if (row != null) Content.Planting.PlantGrid(piece.gameObject, row.Centre, row.Along, length, width, __instance.GetInventory(), null, row.Spacing);
         }
 
         // Every new ghost starts where the game thinks it should, which

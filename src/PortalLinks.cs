@@ -42,6 +42,9 @@ namespace CysaRa.Content
         /// <summary>Every portal noted so far, by its object id.</summary>
         private static readonly Dictionary<ZDOID, Gate> Seen = new Dictionary<ZDOID, Gate>();
 
+        /// <summary>Noted portals whose object no longer exists, gathered before they are dropped.</summary>
+        private static readonly List<ZDOID> Gone = new List<ZDOID>();
+
         /// <summary>The portals drawn this frame.</summary>
         private static readonly List<Gate> Known = new List<Gate>();
 
@@ -136,6 +139,25 @@ namespace CysaRa.Content
                     Position = teleport.transform.position,
                     Tag = teleport.GetText() ?? ""
                 };
+            }
+
+            // A portal whose object is gone from the world, such as one taken down, is dropped.
+            var zdos = ZDOMan.instance;
+            if (zdos != null)
+            {
+                Gone.Clear();
+                foreach (var id in Seen.Keys)
+                {
+                    if (zdos.GetZDO(id) == null)
+                    {
+                        Gone.Add(id);
+                    }
+                }
+
+                foreach (var id in Gone)
+                {
+                    Seen.Remove(id);
+                }
             }
         }
 

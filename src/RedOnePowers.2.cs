@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Reflection;
 using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
@@ -539,6 +540,8 @@ namespace CysaRa.Content
             {
                 if (item != null && item.m_shared != null)
                 {
+                    // His own copy of the item data, so scaling it never touches other Red Ones.
+                    item.m_shared = Unshare(item.m_shared);
                     _mine.Add(item);
                     // The damage is copied here, before any stage changes it.
                     _mineDamage.Add(item.m_shared.m_damages);
@@ -546,6 +549,13 @@ namespace CysaRa.Content
             }
 
             _took = true;
+        }
+
+        /// <summary>A shallow copy of an item's data, kept by this Red One alone.</summary>
+        private static ItemDrop.ItemData.SharedData Unshare(ItemDrop.ItemData.SharedData shared)
+        {
+            MethodInfo clone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
+            return (ItemDrop.ItemData.SharedData)clone.Invoke(shared, null);
         }
 
         /// <summary>

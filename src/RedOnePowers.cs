@@ -281,7 +281,13 @@ namespace CysaRa.Content
                 RavenWings.Flap(_wings[wing]);
         }
 
-        private void OnDestroy() { Clear(); }
+        private void OnDestroy()
+        {
+            Clear();
+            // The weapons' shared data goes back to the damage recorded by Own.
+            for (int index = 0; index < _mine.Count; index++)
+                if (_mine[index] != null && _mine[index].m_shared != null) _mine[index].m_shared.m_damages = _mineDamage[index];
+        }
 
         private void Clear()
         {

@@ -346,9 +346,9 @@ namespace CysaRa.Content
         internal static Character Weakest(Player player, Vector3 from, Vector3 aim, float range, float cone)
         {
             List<Character> hit = new List<Character>(24);
-            // The search sphere sits halfway along the cone at 0.55 of its length, so it just
-            // covers the whole reach: range 4 gives a sphere at 2 with radius 2.2.
-            OdinsTwinBlades.Around(player, from + aim * range * 0.5f, range * 0.55f, hit);
+            // The search sphere is centred on the point with the full reach as its radius, so it
+            // covers the whole cone at any angle: range 4 gives a sphere of radius 4.
+            OdinsTwinBlades.Around(player, from, range, hit);
             Character best = null;
             float worst = 2f;
             float distance = float.MaxValue;

@@ -204,6 +204,7 @@ namespace CysaRa.Content {
         /// At most 64 piece colliders per segment; any beyond that are not scorched by that burst.
         /// </summary>
         private static readonly Collider[] Hits = new Collider[64];
+        private static readonly HashSet<WearNTear> Seen = new HashSet<WearNTear>();
         private struct Segment { public Vector3 From, Way; public float Length; }
 
         private static void Mirror(Transform holder, float size) {
@@ -506,11 +507,12 @@ namespace CysaRa.Content {
             int found = Physics.OverlapSphereNonAlloc(seg.From + seg.Way * (seg.Length * 0.5f),
                 seg.Length * 0.5f + 1f, Hits, PieceMask(), QueryTriggerInteraction.Ignore);
             int burnt = 0;
+            Seen.Clear();
             for (int i = 0; i < found; i++) {
                 WearNTear wear = Hits[i] != null ? Hits[i].GetComponentInParent<WearNTear>() : null;
                 // Pieces under any contraption are never scorched, so the device cannot burn
                 // itself or others.
-                if (wear == null || wear.GetComponentInParent<Contraption>() != null) continue;
+                if (wear == null || wear.GetComponentInParent<Contraption>() != null || !Seen.Add(wear)) continue;
                 // Tested half a metre above the piece origin, nearer its body than its base.
                 if (!Inside(Element.Fire, seg, wear.transform.position + Vector3.up * 0.5f, false)) continue;
                 HitData hit = new HitData();

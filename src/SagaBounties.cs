@@ -504,7 +504,7 @@ namespace CysaRa.Content
             var hunt = Find(active.Id);
             // When the system is turned off, the bounty is kept and only the pin is hidden. A
             // bounty whose hunt has gone from the list is closed as lost, with no wait.
-            if (!On || hunt == null) { if (!On) { DropPin(); return; } Finish(player, active, "lost", 0); return; }
+            if (!On || hunt == null) { if (!On) { DropPin(); return; } if (!_heard) { Want(); return; } Finish(player, active, "lost", 0); return; }
             if (_pin == null) ShowPin(active, hunt);
             // Expiry is checked before spawning, so a bounty that runs out while unvisited never
             // raises its beast.

@@ -483,6 +483,7 @@ namespace CysaRa.Content
         /// </summary>
         private static int _tintState = -1;
         private static bool _hadTrees;
+        private static bool _hadGrasses;
         private static bool _leavesFound;
 
         private static void FollowTint(bool active)
@@ -498,11 +499,20 @@ namespace CysaRa.Content
             var clutter = ClutterSystem.instance;
             // A new clutter system after a scene change needs its materials collected and tinted
             // again.
-            if (state == _tintState && clutter == _tintOwner && trees == _hadTrees) return;
+            if (state == _tintState && clutter == _tintOwner && trees == _hadTrees && grasses == _hadGrasses) return;
+
+            // When either kind is switched, every material goes back to its original and the store is collected afresh.
+            if (trees != _hadTrees || grasses != _hadGrasses)
+            {
+                foreach (var kv in Originals) if (kv.Key != null) kv.Key.SetColor(ColorId, kv.Value);
+                Originals.Clear();
+                _leavesFound = false;
+            }
 
             _tintState = state;
             _tintOwner = clutter;
             _hadTrees = trees;
+            _hadGrasses = grasses;
 
             if (clutter != null && grasses) Collect(clutter);
             if (trees) CollectLeaves();

@@ -582,7 +582,8 @@ internal sealed class ShipKitRig : MonoBehaviour
         // A short code for which fittings are active, such as "atbp"; when it changes, the set of
         // colliders has changed, so collisions with the hull are ignored again.
         string parts = (shields || tent || lamp || store > 0 ? "a" : "") + (tent ? "t" : "") + (store >= 1 ? "b" : "") + (store >= 2 ? "c" : "")
-                       + (on ? "p" : "") + (cap ? "m" : "");
+                       + (on ? "p" : "") + (cap ? "m" : "") + (shields ? "s" : "") + (lamp ? "l" : "")
+                       + (ShipKit.Has(bits, 6) ? "f" : "") + "w" + arms.ToString(CultureInfo.InvariantCulture);
         if (parts != _shownParts)
         {
             _shownParts = parts;

@@ -86,8 +86,8 @@ namespace CysaRa.Content
             {
                 if (!HalfAnswer(result))
                 {
-                    _asks = 0;
-                    // Returning true lets the game handle a good answer its own way.
+                    // Returning true lets the game handle a good answer its own way. The count
+                    // restarts only after the game's check finishes without throwing.
                     return true;
                 }
                 Again(__instance, "PlayFab sent back an answer with no lobby list");
@@ -102,6 +102,14 @@ namespace CysaRa.Content
                 // check runs.
                 return true;
             }
+        }
+
+        // Runs only when the game's check returned without throwing.
+        [HarmonyPostfix]
+        [HarmonyPatch(typeof(ZPlayFabMatchmaking), "OnCheckJoinCodeSuccess")]
+        private static void GoodAnswerHandled(bool __runOriginal)
+        {
+            if (__runOriginal) _asks = 0;
         }
 
         // When the game's check throws on the answer, the exception is swallowed and the check

@@ -492,6 +492,7 @@ namespace CysaRa.Content
 
             int left = amount;
             int perStack = Mathf.Max(1, fancy.m_shared.m_maxStackSize);
+            Dictionary<Inventory, int> added = new Dictionary<Inventory, int>();
 
             foreach (Container chest in ranked)
             {
@@ -525,11 +526,23 @@ namespace CysaRa.Content
                     }
 
                     left -= s;
+                    added[inventory] = (added.TryGetValue(inventory, out int had) ? had : 0) + s;
                 }
             }
 
-            // Whether anything at all was put away.
-            return left < amount;
+            // A batch that did not fully fit is taken back out, so it stays whole in the station.
+            if (left > 0)
+            {
+                foreach (KeyValuePair<Inventory, int> pair in added)
+                {
+                    pair.Key.RemoveItem(shared, pair.Value);
+                }
+
+                return false;
+            }
+
+            // Whether the whole amount was put away.
+            return true;
         }
 
         private static int Rank(Container chest, string shared)

@@ -356,11 +356,12 @@ namespace CysaRa.Content
             {
                 Button button = child.GetComponent<Button>();
                 // Only the last button hooked is remembered, so with two or more enchantment tabs
-                // each Place adds another Close listener to the ones that are not last.
+                // a tab may be hooked again; its earlier Close listener is removed first.
                 if (button != null && button != _hookedEnchant)
                 {
                     // An enchantment tab opens its own panel, so a repair or
                     // recycle panel already open closes.
+                    button.onClick.RemoveListener(Close);
                     button.onClick.AddListener(Close);
                     _hookedEnchant = button;
                 }

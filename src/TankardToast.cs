@@ -136,6 +136,7 @@ namespace CysaRa.Content
                     }
                 }
             }
+            if (Array.IndexOf(_fields, null) >= 0) { _dof = null; return false; }
             _was = new float[FieldNames.Length];
             for (int i = 0; i < FieldNames.Length; i++) _was[i] = (float)_fields[i].GetValue(_dof);
             _wasOn = _dof.enabled;

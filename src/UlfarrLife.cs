@@ -65,6 +65,12 @@ namespace CysaRa.Content
 
             Plugin.Log.LogInfo("Ulfarr wears the Fenring's own skeleton now: " + note);
 
+            // Tag-prefixed parts hidden by Tidy before binding are his own, so they are drawn again.
+            foreach (var r in GetComponentsInChildren<Renderer>(true))
+                if (r != null && r.forceRenderingOff && (r is MeshRenderer || r is SkinnedMeshRenderer) &&
+                    !r.transform.IsChildOf(body) && r.gameObject.name.StartsWith(UlfarrBind.Tag, StringComparison.Ordinal))
+                    r.forceRenderingOff = false;
+
             // He animates with the Fenring's body hidden, so the animators must not be
             // culled while that body is out of view.
             int kept = 0;
@@ -157,7 +163,7 @@ namespace CysaRa.Content
                 if (r == null || r.forceRenderingOff) continue;
                 if (!(r is MeshRenderer || r is SkinnedMeshRenderer)) continue;
                 if (body != null && r.transform.IsChildOf(body)) continue;
-                // Before binding, these parts are hidden too. Once hidden, nothing here shows them
+                // Before binding, these parts are hidden too. A successful Bind shows them
                 // again.
                 if (_bound && r.gameObject.name.StartsWith(UlfarrBind.Tag, StringComparison.Ordinal)) continue;
                 // Anything under a particle system is left drawn.

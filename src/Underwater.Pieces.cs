@@ -55,7 +55,7 @@ namespace CysaRa.Content
                 {
                     continue;
                 }
-                piece.m_enabled = false;
+                piece.m_enabled = on;
                 piece.m_canRockJade = !on;
             }
         }

@@ -396,6 +396,8 @@ internal static class UnderwaterKit
         var groups = new Dictionary<Material, List<CombineInstance>>();
         var order = new List<Material>();
         var orphan = 0;
+        MeshRenderer lastOrphan = null;
+        Piece lastPiece = null;
 
         foreach (var p in pieces)
         {
@@ -404,6 +406,15 @@ internal static class UnderwaterKit
             // given their own renderer.
             if (!p.Mesh.isReadable)
             {
+                // Further submeshes of the same placed mesh share the renderer made for it.
+                if (lastPiece != null && lastPiece.Mesh == p.Mesh && lastPiece.Where == p.Where)
+                {
+                    var shared = lastOrphan.sharedMaterials;
+                    shared[p.Sub] = p.Mat;
+                    lastOrphan.sharedMaterials = shared;
+                    lastPiece = p;
+                    continue;
+                }
                 // A mesh that cannot be read cannot be combined, so it gets a renderer of its own.
                 var child = new GameObject("part" + orphan++);
                 child.transform.SetParent(level.transform, false);
@@ -418,6 +429,8 @@ internal static class UnderwaterKit
                 for (var i = 0; i < mats.Length; i++) mats[i] = p.Mat;
                 mr.sharedMaterials = mats;
                 made.Add(mr);
+                lastOrphan = mr;
+                lastPiece = p;
                 continue;
             }
             if (!groups.TryGetValue(p.Mat, out var list)) { list = new List<CombineInstance>(); groups[p.Mat] = list; order.Add(p.Mat); }
@@ -503,11 +516,14 @@ internal static class UnderwaterKit
             if (part.Solid)
             {
                 var centre = place.MultiplyPoint3x4(box.center);
-                // The collider keeps only the combined turn and tilt rotated size, not a rotated
-                // box; components can come out negative, which the collider step later makes
-                // positive with Abs.
-                var size = Quaternion.Euler(part.Turn) * Quaternion.Euler(part.Pre)
-                         * Vector3.Scale(box.size, part.Size);
+                // The collider keeps the axis-aligned extent of the turned and tilted box, not a
+                // rotated box.
+                var rot = Matrix4x4.Rotate(Quaternion.Euler(part.Turn) * Quaternion.Euler(part.Pre));
+                var scaled = Vector3.Scale(box.size, part.Size);
+                var size = new Vector3(
+                    Mathf.Abs(rot.m00) * scaled.x + Mathf.Abs(rot.m01) * scaled.y + Mathf.Abs(rot.m02) * scaled.z,
+                    Mathf.Abs(rot.m10) * scaled.x + Mathf.Abs(rot.m11) * scaled.y + Mathf.Abs(rot.m12) * scaled.z,
+                    Mathf.Abs(rot.m20) * scaled.x + Mathf.Abs(rot.m21) * scaled.y + Mathf.Abs(rot.m22) * scaled.z);
                 solids.Add(new Bounds(centre, size));
             }
         }

@@ -52,7 +52,7 @@ namespace CysaRa.Content
             if (tiers == 0) return set;
             // Only raises the last band: an object already culling later than the cull distance
             // keeps that later reach.
-            set[tiers - 1] = Mathf.Max(set[tiers - 1], cull);
+            set[tiers - 1] = Mathf.Min(set[tiers - 1], cull);
             for (int i = tiers - 2; i >= 0; i--)
             {
                 // Each closer band must sit at least 5% above the next; otherwise it is pushed to

@@ -363,13 +363,13 @@ namespace CysaRa.Content
                     string file2 = Path.GetFileName(file);
                     if (file2.EndsWith(Ending, StringComparison.OrdinalIgnoreCase))
                     {
-                        // Copy names start with the bundle name up to the first dot; Usable does
-                        // not reject dots in names, so a dotted name is cut at its first dot here.
-                        int cut = file2.IndexOf('.');
+                        // Copy names start with the bundle name up to the Unity part; Usable does
+                        // not reject dots in names, so the name is cut where the Unity part starts.
+                        int cut = file2.LastIndexOf(mine, StringComparison.Ordinal);
                         string bundle = cut > 0 ? file2.Substring(0, cut) : file2;
-                        // True when the Unity part does not come right after the bundle name,
-                        // which covers copies from another Unity version.
-                        bool othersPatch = file2.IndexOf(mine, StringComparison.Ordinal) != cut;
+                        // True when the Unity part is missing, which covers copies from another
+                        // Unity version.
+                        bool othersPatch = cut < 0;
                         bool older;
                         string wanted;
                         // Only bundles in the pack are checked for checksum; a copy of a bundle

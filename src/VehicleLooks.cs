@@ -14,11 +14,15 @@ namespace CysaRa.Content
         {
             if (prefab == null || holder == null) return 0;
             var hidden = new HashSet<Renderer>();
+            var first = new HashSet<Renderer>();
             // Renderers found only in LOD levels past the first are skipped, so each part is
             // copied once at its finest level.
             foreach (LODGroup lod in prefab.GetComponentsInChildren<LODGroup>())
             {
                 LOD[] lods = lod.GetLODs();
+                if (lods.Length > 0)
+                    foreach (Renderer r in lods[0].renderers)
+                        if (r != null) first.Add(r);
                 for (int k = 1; k < lods.Length; k++)
                     foreach (Renderer r in lods[k].renderers)
                         if (r != null) hidden.Add(r);
@@ -27,7 +31,7 @@ namespace CysaRa.Content
             int n = 0;
             foreach (MeshRenderer mr in prefab.GetComponentsInChildren<MeshRenderer>())
             {
-                if (mr == null || hidden.Contains(mr)) continue;
+                if (mr == null || (hidden.Contains(mr) && !first.Contains(mr))) continue;
                 if (skipPart != null && skipPart(mr.transform)) continue;
                 MeshFilter mf = mr.GetComponent<MeshFilter>();
                 if (mf == null || mf.sharedMesh == null) continue;

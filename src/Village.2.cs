@@ -1476,7 +1476,7 @@ namespace CysaRa.Content
         }
 
         /// <summary>
-        /// Fills the first container within 9 m that is owned here and not open. Returns true even
+        /// Fills the first supply chest nobody built within 9 m that is owned here and not open. Returns true even
         /// when nothing was missing, which still counts as handled.
         /// </summary>
         private static bool RestockLoaded(Vector3 where)
@@ -1490,6 +1490,12 @@ namespace CysaRa.Content
                 }
                 ZNetView view = box.GetComponent<ZNetView>();
                 if (view == null || !view.IsValid() || !view.IsOwner())
+                {
+                    continue;
+                }
+                // Only the village's own chest counts: a player's chest or cart nearby is skipped.
+                ZDO zdo = view.GetZDO();
+                if (zdo == null || zdo.GetPrefab() != SupplyChest.GetStableHashCode() || zdo.GetLong(ZDOVars.s_creator, 0L) != 0L)
                 {
                     continue;
                 }

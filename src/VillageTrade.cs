@@ -797,6 +797,7 @@ namespace CysaRa.Content
         internal static void Buy(string prefab)
         {
             if (String.IsNullOrEmpty(prefab) || ZNet.instance == null) return;
+            if (!CanPay(prefab)) return;
 
             _waiting = _request = _request + 1;
             ZPackage pkg = new ZPackage();
@@ -804,6 +805,32 @@ namespace CysaRa.Content
             pkg.Write(prefab);
             Send(BuyRpc, pkg, OnBuyRequest);
             if (SagaBook.On) SagaRecord.Add("trades", 1L);
+        }
+
+        // The host takes its stock when it answers, so a buy the bag cannot pay for or hold is not sent at all.
+        private static bool CanPay(string prefab)
+        {
+            Player player = Player.m_localPlayer;
+            if (player == null) return false;
+            foreach (VillageTrade.Shown shown in Offers)
+            {
+                if (shown.Prefab != prefab) continue;
+                Inventory inventory = player.GetInventory();
+                if (inventory.CountItems(CoinName(), -1, true) < shown.Price)
+                {
+                    player.Message(MessageHud.MessageType.Center, Loc.T("village_no_coin"), 0, null);
+                    return false;
+                }
+                GameObject goods = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefab) : null;
+                ItemDrop drop = goods != null ? goods.GetComponent<ItemDrop>() : null;
+                if (drop != null && !inventory.CanAddItem(drop.m_itemData, Mathf.Min(shown.Stack, Mathf.Max(1, drop.m_itemData.m_shared.m_maxStackSize))))
+                {
+                    player.Message(MessageHud.MessageType.Center, Loc.T("village_no_room"), 0, null);
+                    return false;
+                }
+                return true;
+            }
+            return true;
         }
 
         // The goods go into escrow: taken out of the inventory here, so they cannot be sold twice, and given back

@@ -613,8 +613,17 @@ namespace CysaRa.Content
             float amount = LegendKit.Roll(player, held, rule.Share) * (who.IsPlayer() ? 0.5f : 1f);
             Vector3 centre = who.GetCenterPoint();
 
-            JarlPowers.Strike(player, held, who, JarlPowers.Of(HitData.DamageType.Lightning, amount), rule.Push, 1.5f,
-                centre - from);
+            bool was = _quiet;
+            _quiet = true;
+            try
+            {
+                JarlPowers.Strike(player, held, who, JarlPowers.Of(HitData.DamageType.Lightning, amount), rule.Push, 1.5f,
+                    centre - from);
+            }
+            finally
+            {
+                _quiet = was;
+            }
 
             Open(player, held, slash, who);
 

@@ -207,9 +207,11 @@ namespace CysaRa.Content
         private static GameObject Melee(WildDragonKind kind, GameObject source, string part,
             float pierce, float slash, float range, float reach)
         {
+            // A copy registered by an earlier call is already shaped, so it is returned as is.
+            bool shaped = PrefabManager.Instance.GetPrefab(kind.Prefab + "_" + part) != null;
             GameObject made = Copy(kind, source, part);
             ItemDrop.ItemData.SharedData data = Shared(made);
-            if (data == null)
+            if (data == null || shaped)
             {
                 // A copy without item data is returned unshaped rather than dropped.
                 return made;

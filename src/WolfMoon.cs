@@ -243,7 +243,7 @@ internal static class WolfMoon
     internal static void Struck(Player player, Character target)
     {
         // Dead targets and players without any wolf moon item are skipped before any work is done.
-        if (player == null || target == null || target.IsDead() || !Cares) return;
+        if (player == null || player != Player.m_localPlayer || target == null || target.IsDead() || !Cares) return;
         try
         {
             Hit(player, player.GetCurrentWeapon(), target);

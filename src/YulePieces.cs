@@ -269,9 +269,9 @@ namespace CysaRa.Content
 
             // Strip runs before Dress, so only the vanilla look is removed and the bundle model
             // added next is left whole.
-            Strip(prefab);
             GameObject own = Bundles.Prefab(Bundle, spec.Model);
-            // Without the bundle model the stripped clone keeps its colliders and WearNTear, so it
+            if (own != null) Strip(prefab);
+            // Without the bundle model the clone keeps its vanilla look, colliders and WearNTear, so it
             // still builds and breaks but shows nothing of its own.
             if (own != null) Dress(prefab, own);
             // Tune runs after Dress, so the light Shine adds is not removed by Strip and sits

@@ -145,6 +145,7 @@ internal static class ZeldaTracker
         _text.raycastTarget = false;
         // Built hidden; Show turns it on in the same call that writes its first text.
         _root.SetActive(false);
+        _shown = "";
     }
 
     /// <summary>

@@ -189,7 +189,7 @@ namespace CysaRa.Content
                 foreach (LightLod lod in glow.GetComponents<LightLod>()) UnityEngine.Object.DestroyImmediate(lod);
                 UnityEngine.Object.DestroyImmediate(glow);
             }
-            foreach (ParticleSystem sparks in prefab.GetComponentsInChildren<ParticleSystem>(true)) UnityEngine.Object.DestroyImmediate(sparks.gameObject);
+            foreach (ParticleSystem sparks in prefab.GetComponentsInChildren<ParticleSystem>(true)) if (sparks != null) UnityEngine.Object.DestroyImmediate(sparks.gameObject);
             foreach (MeshRenderer mesh in prefab.GetComponentsInChildren<MeshRenderer>(true))
             {
                 MeshFilter own = mesh.GetComponent<MeshFilter>();

@@ -1300,6 +1300,12 @@ namespace CysaRa.Content
                 }
             }
 
+            // With nothing to add, the record keeps the set it already holds.
+            if (Held(local, (Role)roleValue) > 0)
+            {
+                return;
+            }
+
             StoreGear(local, (Role)roleValue, bag, worn, source);
         }
 

@@ -61,13 +61,20 @@ internal static class ConstructHead
         }
         // A prefab with no LODGroup only has a first level.
         if (level > 0) return renderers;
-        foreach (MeshRenderer part in prefab.GetComponentsInChildren<MeshRenderer>())
+        foreach (MeshRenderer part in prefab.GetComponentsInChildren<MeshRenderer>(true))
         {
             // Inactive children are left out so hidden variants of the piece do not show up in the
-            // head.
-            if (part != null && part.gameObject.activeInHierarchy) renderers.Add(part);
+            // head; the prefab's own holder may be inactive, so only the prefab's own parts count.
+            if (part != null && Shown(part.transform, prefab.transform)) renderers.Add(part);
         }
         return renderers;
+    }
+
+    private static bool Shown(Transform part, Transform root)
+    {
+        for (Transform at = part; at != null && at != root; at = at.parent)
+            if (!at.gameObject.activeSelf) return false;
+        return true;
     }
 
     // Copies renderers, not gameobjects, so nothing else the prefab carries

@@ -217,6 +217,27 @@ namespace CysaRa.Tests
         }
 
         [Fact]
+        public void ACompanionThatDiesCarryingNothingLeavesTheGearAlreadyInItsOwnersRecord()
+        {
+            IDictionary record = (IDictionary)Field(LocalPlayer, "m_customData");
+            record.Remove("MP_CompanionGear0");
+            object first = Spawn(1);
+            Invoke(Invoke(Component(first, Game("Container")), "GetInventory"), "AddItem", "HelmetLeather", 1, 1, 0, 0L, "", false, false, false, false);
+            Invoke(Field(Component(first, Mind), "Body"), "OnDeath");
+            object saved = record["MP_CompanionGear0"];
+            Assert.NotNull(saved);
+
+            Invoke(Field(Component(Spawn(1), Mind), "Body"), "OnDeath");
+            Assert.Equal(saved, record["MP_CompanionGear0"]);
+        }
+
+        [Fact]
+        public void TheFirstTierOfLevelGearIsWornFromLevelOne()
+        {
+            Assert.Equal(0, (int)Invoke(Type("CysaRa", "CysaRa.Content.CompanionLevels"), "TierFor", 1));
+        }
+
+        [Fact]
         public void ACompanionThatDiesIsToldToItsOwnersRecordWhichLosesItsShareOfXp()
         {
             object loss = Field(Field(Type("CysaRa", "CysaRa.Plugin"), "CompanionDeathXpLoss"), "_entry");

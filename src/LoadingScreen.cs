@@ -505,6 +505,11 @@ namespace CysaRa.Content
             {
                 return;
             }
+            ZNetPeer server = ZNet.instance.GetServerPeer();
+            if (server == null || sender != server.m_uid)
+            {
+                return;
+            }
             try
             {
                 // The count is capped at MostTips; a negative count reads nothing. Lines past the

@@ -324,7 +324,10 @@ namespace CysaRa.Content
                 // to its last part and cannot write outside this server's cache folder; anything
                 // not a png or jpg, empty, or over BiggestImage is dropped.
                 if (data == null || data.Length == 0 || data.Length > BiggestImage || (ext != ".png" && ext != ".jpg" && ext != ".jpeg")) return;
-                File.WriteAllBytes(Path.Combine(CacheFolder(), name), data);
+                string folder = CacheFolder();
+                // No more than MostImages pictures are kept for a server.
+                if (!File.Exists(Path.Combine(folder, name)) && ImageFiles(folder).Count >= MostImages) return;
+                File.WriteAllBytes(Path.Combine(folder, name), data);
                 _picturesFrom = null;
             }
             catch (Exception e)

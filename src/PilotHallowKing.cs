@@ -177,6 +177,7 @@ namespace CysaRa.Content
 
             if (_king == null)
             {
+                yield return PilotLegend.ClearArea(120f);
                 yield break;
             }
 

@@ -43,7 +43,11 @@ namespace CysaRa.Content
             yield return t.Run(S, "admin call and look", c => Admin(c), 90f);
             // Every later step works on this King, so without one the suite stops here.
             if (_king == null)
+            {
+                Day(night: false);
+                yield return PilotLegend.ClearArea(120f);
                 yield break;
+            }
             yield return t.Run(S, "boss bar and banner", c => Bar(c), 40f);
             yield return t.Run(S, "stage one fight", c => Fight(c, 1, 30f), 60f);
             yield return t.Run(S, "stage two: second head, lob and minions", c => Stage(c, 0.6f, 2, 2), 120f);
@@ -84,7 +88,10 @@ namespace CysaRa.Content
             });
             yield return t.Run(S, "admin call and look", c => Admin(c), 90f);
             if (_king == null)
+            {
+                yield return PilotLegend.ClearArea(120f);
                 yield break;
+            }
             yield return t.Run(S, "boss bar and banner", c => Bar(c), 40f);
             yield return t.Run(S, "stage two: second head, lob and minions", c => Stage(c, 0.6f, 2, 2), 120f);
             yield return t.Run(S, "stage three: five heads", c => Stage(c, 0.25f, 3, 5), 120f);
@@ -221,7 +228,11 @@ namespace CysaRa.Content
                 _king = PilotLegend.FindNear("MP_HallowKing", p.transform.position, 120f);
             }
             if (!c.Expect(_king != null, "he never came"))
+            {
+                EnvMan.instance.m_debugEnv = "";
+                Day(night: false);
                 yield break;
+            }
             c.Put("came_from_m", Utils.DistanceXZ(_king.transform.position, p.transform.position).ToString("0.0"));
 
             // After 6 s, how far he has walked toward the player since arriving.

@@ -88,11 +88,10 @@ internal static class PilotRedOne
         Saved.Clear();
         yield return t.Run(S, "switches on", c => On(c));
         yield return t.Run(S, "open meadow in the afternoon", c => Meadow(c), 150f);
-        // A zero spot means the meadow step did not finish, so the rest of the hype run is
-        // skipped. Summon also reads _onSpot to decide where he appears.
+        // A zero spot means the meadow step did not finish, so summoning is skipped. Summon also
+        // reads _onSpot to decide where he appears.
         _onSpot = _spot != Vector3.zero;
-        if (!_onSpot) { yield break; }
-        yield return t.Run(S, "summon, bind, detail levels and spear in hand", c => Summon(c), 60f);
+        if (_onSpot) { yield return t.Run(S, "summon, bind, detail levels and spear in hand", c => Summon(c), 60f); }
         if (_boss != null)
         {
             yield return t.Run(S, "hype shots", c => Heroic(c), 90f);

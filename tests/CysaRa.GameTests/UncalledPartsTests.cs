@@ -1,7 +1,8 @@
 // Tests of first-commit parts that nothing called, joined where the game does what their names say: the sealed tint put
 // back after a highlight, a chick's record as it hatches, a tame's hit points set up anew, a ride step, a pet, a meal, a
 // fight and a birth training or passing on a tame's skills, sturdy steep beams standing aside for another mod, a
-// companion called back with the looks and name it was given, and a crop's row planted by the click that places it.
+// companion called back with the looks and name it was given, and a crop's row planted by the click that places it, at the
+// spacing its preview shows.
 using System;
 using System.Collections;
 using System.Linq;
@@ -280,6 +281,61 @@ namespace CysaRa.Tests
                 .Select(plant => (float)Invoke(Type("UnityEngine", "UnityEngine.Vector3"), "Distance", at.GetValue(Field(plant, "transform")), centre))
                 .Where(distance => distance > 0.3f).ToList();
             Assert.True(beside.Count == 2, "the row's two spots beside the clicked crop hold " + beside.Count + " crops");
+        }
+
+        [Fact]
+        public void WithTheBuildingGridOnTheRowIsPlantedAtTheSpacingItsPreviewShows()
+        {
+            // The same row of three as above, now with the building grid on, where the preview spans whole grid cells.
+            Type area = Ours("AreaSize");
+            object planting = Enum.Parse(area.GetNestedType("Kind", BindingFlags.NonPublic), "Planting");
+            MethodInfo grow = area.GetMethod("Grow", BindingFlags.NonPublic | BindingFlags.Static);
+            object gridEntry = Field(Field(Type("CysaRa", "CysaRa.Plugin"), "WorldGridEnabled"), "Entry");
+            PropertyInfo boxed = gridEntry.GetType().GetProperty("BoxedValue");
+            object gridWas = boxed.GetValue(gridEntry);
+            object onWas = Field(Ours("WorldGrid"), "_on");
+            grow.Invoke(null, new object[] { null, planting, 2 });
+            boxed.SetValue(gridEntry, true);
+            SetField(Ours("WorldGrid"), "_on", true);
+            object player = LocalPlayer;
+            object piece = Component(Invoke(Field(Game("ZNetScene"), "instance"), "GetPrefab", "sapling_carrot"), Game("Piece"));
+            object ghost = NewObject("sapling_carrot_ghost");
+            object centre = Vector(40f, 0f, 40f);
+            object turn = Field(Type("UnityEngine", "UnityEngine.Quaternion"), "identity");
+            PropertyInfo at = Field(ghost, "transform").GetType().GetProperty("position");
+            at.SetValue(Field(ghost, "transform"), centre);
+            object ground = NewObject("ground");
+            at.SetValue(Field(ground, "transform"), centre);
+            Add(ground, Game("Heightmap"));
+            object oldGhost = Field(player, "m_placementGhost");
+            object oldYaw = Field(player, "m_lookYaw");
+            SetField(player, "m_placementGhost", ghost);
+            SetField(player, "m_lookYaw", turn);
+            MethodInfo all = Type("UnityEngine", "UnityEngine.Object").GetMethods().First(method => method.Name == "FindObjectsOfType"
+                && method.IsGenericMethod && method.GetParameters().Length == 0).MakeGenericMethod(Game("Plant"));
+            var before = ((IEnumerable)all.Invoke(null, null)).Cast<object>().ToList();
+            float shown;
+            try
+            {
+                shown = (float)Field(Invoke(Ours("Planting"), "LayoutFor", player, ghost,
+                    Component(Field(piece, "gameObject"), Game("Plant")), 3, 1), "Spacing");
+                Invoke(player, "PlacePiece", piece, centre, turn, false, false);
+            }
+            finally
+            {
+                SetField(player, "m_placementGhost", oldGhost);
+                SetField(player, "m_lookYaw", oldYaw);
+                grow.Invoke(null, new object[] { null, planting, -2 });
+                boxed.SetValue(gridEntry, gridWas);
+                SetField(Ours("WorldGrid"), "_on", onWas);
+                Invoke(Type("UnityEngine", "UnityEngine.Object"), "DestroyImmediate", ground);
+            }
+            var beside = ((IEnumerable)all.Invoke(null, null)).Cast<object>().Except(before)
+                .Select(plant => (float)Invoke(Type("UnityEngine", "UnityEngine.Vector3"), "Distance", at.GetValue(Field(plant, "transform")), centre))
+                .Where(distance => distance > 0.3f).ToList();
+            Assert.True(beside.Count == 2, "the row's two spots beside the clicked crop hold " + beside.Count + " crops");
+            Assert.All(beside, distance => Assert.True(Math.Abs(distance - shown) < 0.01f,
+                "a crop was planted " + distance + " m from the clicked one, where the preview showed " + shown + " m"));
         }
     }
 }

@@ -352,6 +352,16 @@ namespace CysaRa.Content
                 {
                     Plugin.Log.LogInfo("Ulfarr wears the Fenring's own skeleton now: " + how);
 
+                    // His tagged parts, hidden by Tidy before binding, are drawn again.
+                    foreach (var r in GetComponentsInChildren<Renderer>(true))
+                    {
+                        if (r != null && r.forceRenderingOff && (r is MeshRenderer || r is SkinnedMeshRenderer) &&
+                            !r.transform.IsChildOf(ours) && r.gameObject.name.StartsWith(UlfarrBind.Tag, StringComparison.Ordinal))
+                        {
+                            r.forceRenderingOff = false;
+                        }
+                    }
+
                     // Animators keep animating while the Fenring's own
                     // renderers are hidden.
                     var kept = 0;

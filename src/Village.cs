@@ -1449,14 +1449,17 @@ namespace CysaRa.Content
 
         private static bool RestockLoaded(Vector3 where)
         {
-            // The first container within 9 m that this peer owns and nobody is using stops the
-            // search, even when it needed nothing.
+            // The first supply chest nobody built within 9 m that this peer owns and nobody is
+            // using stops the search, even when it needed nothing.
             foreach (Collider hit in Physics.OverlapSphere(where, 9f))
             {
                 Container here = hit != null ? hit.GetComponentInParent<Container>() : null;
                 if (here == null || here.IsInUse()) continue;
                 ZNetView view = here.GetComponent<ZNetView>();
                 if (view == null || !view.IsValid() || !view.IsOwner()) continue;
+                // Only the village's own chest counts, as in RestockFar: a player's chest or cart nearby is skipped.
+                ZDO zdo = view.GetZDO();
+                if (zdo == null || zdo.GetPrefab() != SupplyChest.GetStableHashCode() || zdo.GetLong(ZDOVars.s_creator, 0L) != 0L) continue;
                 Inventory hold = here.GetInventory();
                 if (hold == null) continue;
                 int added = TopUp(hold);

@@ -198,7 +198,7 @@ namespace CysaRa.Content
                 // left out.
                 for (int i = 1; i < lods.Length; i++)
                     foreach (Renderer r in lods[i].renderers)
-                        if (r != null) farRing.Add(r);
+                        if (r != null && System.Array.IndexOf(lods[0].renderers, r) < 0) farRing.Add(r);
             }
 
             WearNTear wnt = GetComponent<WearNTear>();

@@ -1500,7 +1500,7 @@ namespace CysaRa.Content
                 {
                     foreach (Renderer renderer in lods[i].renderers)
                     {
-                        if (renderer != null)
+                        if (renderer != null && Array.IndexOf(lods[0].renderers, renderer) < 0)
                         {
                             nearOnly.Add(renderer);
                         }

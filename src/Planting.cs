@@ -805,7 +805,7 @@ namespace CysaRa.Content
                 {
                     foreach (Renderer renderer in lods[lod].renderers)
                     {
-                        if (renderer != null)
+                        if (renderer != null && Array.IndexOf(lods[0].renderers, renderer) < 0)
                         {
                             far.Add(renderer);
                         }

@@ -366,7 +366,7 @@ internal static class PaintTable
             {
                 foreach (Renderer lower in levels[level].renderers)
                 {
-                    if (lower != null)
+                    if (lower != null && Array.IndexOf(levels[0].renderers, lower) < 0)
                     {
                         skip.Add(lower);
                     }
@@ -486,7 +486,7 @@ internal static class PaintTable
             {
                 foreach (Renderer lower in levels[level].renderers)
                 {
-                    if (lower != null)
+                    if (lower != null && Array.IndexOf(levels[0].renderers, lower) < 0)
                     {
                         skip.Add(lower);
                     }

@@ -106,7 +106,7 @@ namespace CysaRa.Content
                 // Index 0 is the full-detail mesh; the lower levels are left out.
                 for (int i = 1; i < formations.Length; i++)
                     foreach (Renderer sketch in formations[i].renderers)
-                        if (sketch != null) foreignFormations.Add(sketch);
+                        if (sketch != null && Array.IndexOf(formations[0].renderers, sketch) < 0) foreignFormations.Add(sketch);
             }
 
             Matrix4x4 into = source.transform.worldToLocalMatrix;

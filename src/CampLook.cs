@@ -432,7 +432,7 @@ namespace CysaRa.Content
                 {
                     foreach (Renderer r in lods[i].renderers)
                     {
-                        if (r != null) minor.Add(r);
+                        if (r != null && Array.IndexOf(lods[0].renderers, r) < 0) minor.Add(r);
                     }
                 }
             }

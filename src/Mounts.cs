@@ -587,7 +587,7 @@ namespace CysaRa.Content
                     {
                         foreach (Renderer renderer in lods[level].renderers)
                         {
-                            if (renderer != null)
+                            if (renderer != null && Array.IndexOf(lods[0].renderers, renderer) < 0)
                             {
                                 lowerLods.Add(renderer);
                             }

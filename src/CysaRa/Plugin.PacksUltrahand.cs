@@ -17,8 +17,8 @@ namespace CysaRa
     public partial class Plugin : BaseUnityPlugin
     {
         // BindPackHallow, BindPackRuneEmit, BindPackAutobuild, BindPackStability and BindPackItemSafe
-        // repeat Plugin.7.cs, which is built, so they stay out of the build.
-#if PLUGIN_7_REPEATS
+        // repeat Plugin.PacksHallow.cs, which is built, so they stay out of the build.
+#if PLUGIN_PACKS_HALLOW_REPEATS
         // The Hallow Hunt, on or off as one:
         private void BindPackHallow()
         {

@@ -3,7 +3,7 @@ using UnityEngine;
 namespace CysaRa.Content
 {
     /// <summary>
-    /// A Legend's claim on the world (issue #282): where it stands now, what it
+    /// A Legend's claim on the world: where it stands now, what it
     /// is called, and how it last found its way home.
     /// </summary>
     internal sealed class LegendHome

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace CysaRa.Content
 {
     /// <summary>
-    /// The Legendary Presence (issue #278): a legendary that is wielded or
+    /// The Legendary Presence: a legendary that is wielded or
     /// swung is SEEN to be raised — a lantern-bright glow held at the
     /// weapon hand, a broken burst of its element where it connects, and
     /// from the fourth tier a nova ring where it lands. Every effect is
@@ -203,7 +203,7 @@ namespace CysaRa.Content
         }
 
         /// <summary>
-        /// A big moment — the loose that fires BIG (issue #278): the
+        /// A big moment — the loose that fires BIG: the
         /// element's nova and ring at the release point, and a camera
         /// shake, so the seen effect matches the damage the release
         /// already deals.

@@ -8,7 +8,7 @@ using UnityEngine;
 namespace CysaRa.Content
 {
   /// <summary>
-  /// Checks the fix for issue 1117: every weapon carried on the back or
+  /// Checks that every weapon carried on the back or
   /// holstered has to lie on the item below it, in every order it was
   /// equipped and sheathed. The holster offsets are checked as well, for one
   /// handed, two handed, shield, bow, tool and atgeir.

@@ -13,7 +13,7 @@ using Logger = Jotunn.Logger;
 namespace CysaRa.Content
 {
     /// <summary>
-    /// Pilot checks for the #1108 fixes.
+    /// Pilot checks for a batch of fixes.
     ///
     /// A staff's shield passes between friends while real damage does not. Ground dug past the
     /// terrain height limit stays when the limit is lowered. A village stranded with the Ashen Host

@@ -6,7 +6,7 @@ using UnityEngine;
 namespace CysaRa.Content
 {
     /// <summary>
-    /// The fixes from the issue 1108 batch: the staff of protection pushing between
+    /// Checks of a batch of fixes: the staff of protection pushing between
     /// friends, the terrain height limit raising the dug shore, the village the
     /// Ashen Host took with an old wave, the equipment panel keeping focus, and the
     /// sea markers and octopuses left behind in the save.

@@ -8,7 +8,7 @@ using UnityEngine;
 namespace CysaRa.Content
 {
     /// <summary>
-    /// Pilot checks for the build ideas working through issues 113-124.
+    /// Pilot checks for the build ideas.
     ///
     /// Each item is a setting, so each check switches it where it has to, looks for what the
     /// setting does, and puts the setting back.

@@ -7,7 +7,7 @@ using UnityEngine;
 namespace CysaRa.Content
 {
     /// <summary>
-    /// Standing checks for issue #1207. A boss killed by the player leaves its
+    /// Standing checks: a boss killed by the player leaves its
     /// trophy under a lowered boss loot multiplier, a dormant legendary set
     /// wakes on the first kill, and raiseskill still raises the skill.
     /// Drive with midgardpilot run fix1207.

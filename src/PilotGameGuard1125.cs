@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace CysaRa.Content
 {
-    // The gameguard pilot pass, issue 1125. On a Valheim CysaRa was not tested on, the
+    // The gameguard pilot pass. On a Valheim CysaRa was not tested on, the
     // guard holds the world hooks (among them HearthSave, StabilitySpawnerLinks and
     // NetworkPacing) and leaves the rest of the mod untouched.
     [HarmonyPatch]

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace CysaRa.Content
 {
-  /// <summary>In-game pilot for #1125, hoe and cultivator sizing.</summary>
+  /// <summary>In-game pilot for hoe and cultivator sizing.</summary>
   internal static class PilotHoe1125
   {
     private const string S = "hoe1125";

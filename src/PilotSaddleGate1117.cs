@@ -5,7 +5,7 @@ using UnityEngine;
 namespace CysaRa.Content
 {
     /// <summary>
-    /// Issue 1117 test suite ("saddlegate1117").
+    /// Test suite ("saddlegate1117") for the dragon saddle gate.
     /// Scenario: with the setting on, every Dragon saddle recipe opens without
     /// the Queen; off again, the Queen gates the saddle as before. Every wild
     /// dragon always drops its egg.

@@ -7,7 +7,7 @@ using Object = UnityEngine.Object;
 namespace CysaRa.Content
 {
     /// <summary>
-    /// Issue 1102 test suite ("seaore").
+    /// Test suite ("seaore") for the sea ore.
     /// Scenario: ore spots ride with the sunken sites, shallow deposits first
     /// then deeper and rarer, gated by the same bosses as the vanilla ones.
     /// A staged deposit on the sea floor is mined, keeps its state in the world

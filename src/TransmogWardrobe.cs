@@ -8,7 +8,7 @@ using UnityEngine.UI;
 
 namespace CysaRa.Content
 {
-    // A buildable wardrobe for choosing and saving outfit looks (idea #56).
+    // A buildable wardrobe for choosing and saving outfit looks.
     internal static class TransmogWardrobe
     {
         internal static Synced<bool> Enabled;

@@ -1,4 +1,4 @@
-// Tests of first-commit parts that nothing ran before (issue 17): after one start of the host with their settings on, each
+// Tests of first-commit parts that nothing ran before: after one start of the host with their settings on, each
 // is found where the program joins it, looked at in the game's stand-in while the game still runs.
 using System;
 using System.Collections;

@@ -1,4 +1,4 @@
-// Parts that started too late or not at all (issue 25), and an add-on's shot cast that fires only when the shot is
+// Parts that started too late or not at all, and an add-on's shot cast that fires only when the shot is
 // made: looked at in the one start of the host in this process.
 using System;
 using System.Collections;

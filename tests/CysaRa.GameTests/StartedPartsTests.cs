@@ -1,4 +1,4 @@
-// Tests of first-commit parts the running program never started (issue 63), in the one start of the host in this process:
+// Tests of first-commit parts the running program never started, in the one start of the host in this process:
 // a cave's dust thinned by the QoL tick, the hidden pieces put in the hammer as their setting turns on, rain wearing a
 // soaked wood piece past half, a ring power cast on its key, a quiver key picking its ammo, and a mark's note in a tooltip.
 using System;

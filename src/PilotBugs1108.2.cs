@@ -20,7 +20,7 @@ namespace CysaRa.Content
     /// by an old raid trades again. Closing the inventory lets go of any controller focus in the
     /// equipment panel. Finished sea markers and far octopus swarms leave the save.
     /// </summary>
-    internal static class PilotBugs1108
+    internal static class PilotBugs
     {
         private const string S = "bugs1108";
 

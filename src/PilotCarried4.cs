@@ -291,7 +291,7 @@ namespace CysaRa.Content
                 && backInst.TryGetValue(InnerBack, out var innerInst)
                 && backInst.TryGetValue(OuterBack, out var outerInst))
             {
-                PilotBackOrder1117.Crossing(c, Matrix4x4.Translate(CarriedOnBody.Origin(shown, InnerBack))
+                PilotBackOrder.Crossing(c, Matrix4x4.Translate(CarriedOnBody.Origin(shown, InnerBack))
                     * shown.Back.worldToLocalMatrix, innerInst, outerInst, tag);
             }
 

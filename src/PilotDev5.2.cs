@@ -48,7 +48,7 @@ namespace CysaRa.Content
 			PilotMapSound.Register();
 			PilotCarriedMap.Register();
 			PilotCarried4.Register();
-			PilotBackOrder1117.Register();
+			PilotBackOrder.Register();
 			PilotSlotTips.Register();
 			PilotGraveFood.Register();
 			PilotHotfix1553.Register();
@@ -100,7 +100,7 @@ namespace CysaRa.Content
 			PilotSmall161.Register();
 			PilotPromises1113.Register();
 			PilotCombat161.Register();
-			PilotBugs1108.Register();
+			PilotBugs.Register();
 			PilotLegendGallery.Register();
 			PilotHeirloomTiers.Register();
 			PilotLegendLook.Register();
@@ -124,7 +124,7 @@ namespace CysaRa.Content
 			PilotTree1121.Register();
 			PilotShapes1119.Register();
 			PilotLegendPower1119.Register();
-			PilotSaddleGate1117.Register();
+			PilotSaddleGate.Register();
 			PilotServerOnly1121.Register();
 			PilotImporter.Register();
 			PilotMountReach1117.Register();

@@ -53,7 +53,7 @@ namespace CysaRa.Content
             PilotMapSound.Register();
             PilotCarriedMap.Register();
             PilotCarried4.Register();
-            PilotBackOrder1117.Register();
+            PilotBackOrder.Register();
             PilotSlotTips.Register();
             PilotGraveFood.Register();
             PilotHotfix1553.Register();
@@ -107,7 +107,7 @@ namespace CysaRa.Content
             PilotSmall161.Register();
             PilotPromises1113.Register();
             PilotCombat161.Register();
-            PilotBugs1108.Register();
+            PilotBugs.Register();
             PilotLegendGallery.Register();
             PilotHeirloomTiers.Register();
             PilotLegendLook.Register();
@@ -138,7 +138,7 @@ namespace CysaRa.Content
             PilotShapes1119.Register();
 #endif
             PilotLegendPower1119.Register();
-            PilotSaddleGate1117.Register();
+            PilotSaddleGate.Register();
 #if TESTPILOT
             PilotServerOnly1121.Register();
 #endif
@@ -208,7 +208,7 @@ namespace CysaRa.Content
             PilotArena1121.Register();
             PilotTent1124.Register();
             PilotLyIdeas1125.Register();
-            PilotHoe1125.Register();
+            PilotHoe.Register();
             PilotStance1125.Register();
             PilotWeather1125.Register();
             PilotSeasons1125.Register();

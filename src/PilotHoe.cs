@@ -5,7 +5,7 @@ using UnityEngine;
 namespace CysaRa.Content
 {
   /// <summary>In-game pilot for hoe and cultivator sizing.</summary>
-  internal static class PilotHoe1125
+  internal static class PilotHoe
   {
     private const string S = "hoe1125";
     private const string Level = "mud_road_v2";

@@ -11,7 +11,7 @@ namespace CysaRa.Content
     /// Ashen Host took with an old wave, the equipment panel keeping focus, and the
     /// sea markers and octopuses left behind in the save.
     /// </summary>
-    internal static class PilotBugs1108
+    internal static class PilotBugs
     {
         const string S = "bugs1108";
 

@@ -10,7 +10,7 @@ namespace CysaRa.Content
     /// the Queen; off again, the Queen gates the saddle as before. Every wild
     /// dragon always drops its egg.
     /// </summary>
-    internal static class PilotSaddleGate1117
+    internal static class PilotSaddleGate
     {
         private const string S = "saddlegate1117";
         private const string Features = "0 - Features";

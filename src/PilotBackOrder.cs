@@ -13,7 +13,7 @@ namespace CysaRa.Content
   /// equipped and sheathed. The holster offsets are checked as well, for one
   /// handed, two handed, shield, bow, tool and atgeir.
   /// </summary>
-  internal static class PilotBackOrder1117
+  internal static class PilotBackOrder
   {
     private const string S = "backorder1117";
     private const string Section = "1 - Quality of Life";

@@ -246,7 +246,7 @@ internal static class ItemSafeMath
     internal static bool PastLimit(int y, int most)
     {
         // The limit is never below 9, however small most is.
-        return y >= Math.Max(9, most);
+        return y >= Math.Max(GameRows, most);
     }
 
     internal static bool Waited(float since, float now, float wait)

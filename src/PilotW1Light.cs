@@ -350,9 +350,9 @@ namespace CysaRa.Content
             // AskFan toggles the fan. The fan was left running by the previous step, so this call
             // turns it off. The baseline is only taken after the wait and the walk, so any
             // stopping drift is not counted.
+            yield return Near();
             deck.AskFan(me);
             yield return new WaitForSeconds(1.5f);
-            yield return Near();
             float before = deck.Units;
             float blown = deck.BlownFor;
             yield return new WaitForSeconds(3f);

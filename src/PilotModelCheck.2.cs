@@ -71,7 +71,7 @@ namespace CysaRa.Content
             {
                 Set = "aptrganga",
                 Ids = new[] { "aptrganga_helm", "aptrganga_chest", "aptrganga_legs", "aptrganga_cape" },
-                Models = Named("MP_LegendModel_Aptrganga_", new string[0]),
+                Models = Named("MP_LegendModel_Aptrganga_", new[] { "Crown", "Brow" }),
             },
         };
 

@@ -46,7 +46,7 @@ namespace CysaRa.Content
             new Kit
             {
                 Set = "aptrganga", Ids = new[] { "aptrganga_helm", "aptrganga_chest", "aptrganga_legs", "aptrganga_cape" },
-                Models = Named("MP_LegendModel_Aptrganga_")
+                Models = Named("MP_LegendModel_Aptrganga_", "Crown", "Brow")
             }
         };
 
